@@ -1,0 +1,7 @@
+using System.Numerics;
+
+namespace NorroRia.Bake;
+
+public sealed partial class GarmentBaker
+{
+}

@@ -1,0 +1,10 @@
+using System.Numerics;
+using NorroRia.LegacyPartner;
+using NorroRia.Pattern;
+using RbfxMauiHost.Native;
+
+namespace NorroRia.Bake;
+
+public sealed partial class GarmentBaker
+{
+}

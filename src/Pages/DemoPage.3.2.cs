@@ -1,0 +1,223 @@
+using System.Text.Json;
+using NorroRia.Appearance;
+using NorroRia.Audio.VoicevoxCore;
+using NorroRia.Motion;
+using NorroRia.Rbfx;
+using NorroRia.Rbfx.SceneAssembler;
+using NorroRia.Storage;
+using NorroRia.Studio;
+using Microsoft.Maui.Storage;
+using Plugin.Maui.Audio;
+
+namespace NorroRia.Pages;
+
+public partial class DemoPage : RbfxHostPage
+{
+    internal string SpeechCreditForCheck { get; private set; } = "";
+    internal string SceneInfoForCheck => (SceneInfoLabel.Text ?? "").Replace('\u00A0', ' ').Trim();
+    internal bool SceneInfoRowKeptForCheck => SceneInfoLabel.IsVisible && SceneInfoLabel.Height > 0;
+    private static bool OtherLanguageBundled(SceneArchive.Entry e) => e.Bundled && OtherLanguageBundledId(e.Id);
+    private static bool OtherLanguageBundledId(string id)
+    {
+        if (Localization.Str.IsEnglish)
+            return !id.EndsWith("_en", StringComparison.Ordinal) && BundledSceneIds.Contains(id + "_en");
+        return id.EndsWith("_en", StringComparison.Ordinal) && BundledSceneIds.Contains(id[..^3]);
+    }
+    private static IAudioPlayer CreateFilePlayer(string path, out Stream source)
+    {
+        source = null;
+        return AudioManager.Current.CreatePlayer(path);
+    }
+
+    /// <summary>話し声（鳴らす部品と、いま読み出している素材）。</summary>
+    private IAudioPlayer _audio => _sounds.Count > 0 ? _sounds[0].Player : null;
+    private ScenePlayer.AudioClip _audioClip => _sounds.Count > 0 ? _sounds[0].Clip : null;
+    private bool _audioStarted => _sounds.Count > 0 && _sounds[0].Started;
+    /// <summary>音を切る確かめ用。</summary>
+    private static bool AudioMuted => Environment.GetEnvironmentVariable("ATOI_NO_AUDIO") == "1";
+    private static bool GarmentLagsOneFrame => Environment.GetEnvironmentVariable("ATOI_GARMENT_LAG") == "1";
+    /// <summary>照合用だけ、図を従来の本体多角形（スキンメッシュ）で形作る（回帰）。</summary>
+    private static GarmentDisplay GarmentDisplayMode => Environment.GetEnvironmentVariable("ATOI_GARMENT_DISPLAY") == "skinned" ? GarmentDisplay.Skinned : GarmentDisplay.Dynamic;
+
+    protected override BoxView RbfxHostSurface => Demo3DSurface;
+
+    protected override (float R, float G, float B, float A) RbfxClearColor => (0.24f, PlaceStepM, 0.28f, 1f);
+
+    protected override float RbfxLightHeightOffset => 30f;
+
+    private static void Log(string message) => Console.WriteLine(message);
+
+    private void SetStatus(string message, bool ok)
+    {
+        StatusLabel.Text = message;
+        Log("[Demo] " + (ok ? "": "NG: ") + message);
+    }
+
+    protected override async void OnRbfxInitialized()
+    {
+        _reinitPending = RbfxInitCount > 1;
+        try { await OnRbfxInitializedCoreAsync(); }
+        finally { _reinitPending = false; UpdateButtons(); }
+    }
+    private async Task OnRbfxInitializedCoreAsync()
+    {
+        _initPathAt = RbfxInitCount;
+        await LoadThumbIndexAsync();
+        RescanAppearances();
+        try
+        {
+            _catalog = await AppearanceItemCatalog.LoadAsync();
+            await using var rig = await FileSystem.OpenAppPackageFileAsync("bodies/rigdef-1.json");
+            _rigdef = (await JsonDocument.ParseAsync(rig)).RootElement.Clone();
+            Log("[Demo] 品目の一覧：" + string.Join("・", _catalog.Ids));
+        }
+        catch (Exception e) { Log("[Demo] 品目の一覧を読めなかった: " + e.Message); }
+        try
+        {
+            _setCatalog = await StageSetCatalog.LoadAsync(Log);
+            Log("[Demo] 撮影セットの一覧：" + string.Join("・", _setCatalog.Ids));
+            _propCatalog = await PropCatalog.LoadAsync(Log);
+            Log("[Demo] 物の品目の一覧：" + string.Join("・", _propCatalog.Ids));
+            await AssetCatalog.LoadAsync();
+            _mySetGen = MySetStore.Generation;
+        }
+        catch (Exception e) { Log("[Demo] 撮影セットの一覧を読めなかった: " + e.Message); }
+        UpdateButtons();
+
+        // 品目の上書き（自動検査用）
+        var ov = Environment.GetEnvironmentVariable("ATOI_ITEMS");
+        if (ov != null) _overrideItems = ov.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(id => (System.Text.Json.Nodes.JsonNode)System.Text.Json.Nodes.JsonValue.Create(id)!).ToList();
+        var ovJson = Environment.GetEnvironmentVariable("ATOI_ITEMS_JSON");
+        if (ovJson != null && ovJson.Length > 0) { try { _overrideItems = System.Text.Json.Nodes.JsonNode.Parse(ovJson)!.AsArray().Select(n => n!.DeepClone()).ToList(); } catch (Exception e) { Log("[Demo] ATOI_ITEMS_JSON を読めない: " + e.Message); } }
+
+        // 動きの一覧を読む。失敗しても先へ進む。
+        if (RbfxInitCount > 1 && _motions.Count > 0) Log($"[Demo] 動きの一覧 {_motions.Count} 本は前のを使う（作り直し {RbfxInitCount} 回目）");
+        else try
+        {
+            var libSw = System.Diagnostics.Stopwatch.StartNew();
+            _motions = await MotionLibrary.LoadAllAsync();
+            _dlGen = AssetDownloads.Generation;
+            Log($"[Demo] 動きの一覧 {_motions.Count} 本を読んだ {libSw.Elapsed.TotalMilliseconds:0} ms（5-59 (3)）");
+            // 確かめ用のスイッチ：刻みを使わない
+            var noBeat = Environment.GetEnvironmentVariable("ATOI_BEAT_WARP");
+            if (noBeat == "off" || noBeat == "0") _motions = _motions.Select(m => m with { Beat = null }).ToList();
+        }
+        catch (Exception e) { SetStatus(Localization.Str.Main_MotionListLoadFailed(e.Message), false); }
+
+        if (RbfxInitCount > 1 && int.TryParse(Environment.GetEnvironmentVariable("ATOI_SLOW_REINIT_MS"), out var slowMs) && slowMs > 0)
+        { Log($"[Demo] 作り直しの道を {slowMs} ms 遅らせる（ATOI_SLOW_REINIT_MS）"); await Task.Delay(slowMs); }
+
+        _linkCheckedAtInit = RbfxInitCount;
+        if (PendingLink is { } link) { PendingLink = null; if (RbfxInitCount > 1) await RestoreAfterReinitAsync(link); else await OpenPresLinkAsync(link, true); return; }
+        if (PendingStart is { } first) { PendingStart = null; await StartFromHomeAsync(first); return; }
+        if (RbfxInitCount > 1) { await RestoreAfterReinitAsync(); return; }
+        SetStatus(Localization.Str.Main_Ready3D, true);
+        await ApplyAutorunOrientationAsync();
+        var autorun = Environment.GetEnvironmentVariable("ATOI_AUTORUN");
+        switch (autorun)
+        {
+            case "demo": await AutoCheckAsync(); break;
+            case "demo-scene": await SceneCheckAsync(); break;
+            case "demo-exposure": await ExposureCheckAsync(); break;
+            case "demo-posetrack": await PoseTrackAsync(); break;
+            case "demo-video": await VideoFramesAsync(); break;
+            case "demo-bake": await BakeCheckAsync(); break;
+            case "demo-bake-batch": await BakeBatchAsync(); break;
+            case "demo-garment-assets": await GarmentAssetBuildAsync(); break;
+            case "demo-dress-textures": await DressTextureBuildAsync(); break;
+            case "demo-garment-switch": await GarmentSwitchCheckAsync(); break;
+            case "demo-memory": await MemoryCheckAsync(); break;
+            case "demo-power": await PowerCheckAsync(); break;
+            case "demo-restart": await RestartCheckAsync(); break;
+            case "demo-appearance": await AppearanceSwitchCheckAsync(); break;
+            case "demo-shell": await ShellCheckAsync(); break;
+            case "demo-lipsync": await LipsyncCheckAsync(); break;
+            case "demo-vv-synth": await VoicevoxSynthCheckAsync(); break;
+            case "demo-vv-open": await VoicevoxOpenCheckAsync(); break;
+            case "demo-script": await ScriptCheckAsync(); break;
+            case "demo-script-import": await ScriptImportCheckAsync(); break;
+            case "demo-talk-import": await TalkImportCheckAsync(); break;
+            case "demo-vv-mem": await VoicevoxMemCheckAsync(); break;
+            case "demo-vv-clean": VoicevoxCheckCleanUp(); break;
+            case "demo-lipdump": await LipDumpAsync(); break;
+            case "demo-audio": await AudioCheckAsync(); break;
+            case "demo-expr": await ExpressionShotsAsync(); break;
+            case "demo-export": await ExportCheckAsync(); break;
+            case "demo-live": await LiveL1CheckAsync(); break;
+            case "demo-live-camera": await LiveCameraCheckAsync(); break;
+            case "demo-live-recv": await LiveRecvCheckAsync(); break;
+            case "demo-live-slides": await LiveSlidesCheckAsync(); break;
+            case "demo-live-prep-text": await LivePrepTextCheckAsync(); break;
+            case "demo-live-board": await LiveBoardCheckAsync(); break;
+            case "demo-live-stream": await LiveStreamCheckAsync(); break;
+            case "demo-stream-leak": StreamLeakScanCheck(); break;
+            case "demo-stream-key": StreamKeyStoreCheck(); break;
+            case "demo-live-ui": await LiveUiLoopCheckAsync(); break;
+            case "demo-slides": await SlidesCheckAsync(); break;
+            case "demo-ar-probe": await ArProbeAsync(); break;
+            case "demo-ar": await ArModeAutorunAsync(); break;
+            case "demo-arcore-probe": await ArCoreProbeAsync(); break;
+            case "demo-ar-math": await ArMathCheckAsync(); break;
+            case "demo-pres-pack": await PresPackCheckAsync(); break;
+            case "demo-pres-sign": await PresSignCheckAsync(); break;
+            case "demo-pres-actor": await PresActorCheckAsync(); break;
+            case "demo-pres-edge": await PresEdgeCheckAsync(); break;
+            case "demo-video-slides": await VideoSlidesCheckAsync(); break;
+            case "demo-export-ui": await ExportUiCheckAsync(); break;
+            case "demo-set": await StageSetCheckAsync(); break;
+            case "demo-outdoor-probe": await OutdoorProbeAsync(); break;
+            case "demo-outdoor-set": await OutdoorSetCheckAsync(); break;
+            case "demo-outdoor-meadow": await OutdoorMeadowCheckAsync(); break;
+            case "demo-outdoor-forest": await OutdoorForestCheckAsync(); break;
+            case "demo-blocking": await BlockingCheckAsync(); break;
+            case "demo-pierce": await PierceCheckAsync(); break;
+            case "demo-captions": await CaptionCheckAsync(); break;
+            case "demo-caption-preview": await CaptionPreviewCheckAsync(); break;
+            case "demo-caption-lang": await CaptionLangCheckAsync(); break;
+            case "demo-record": await RecordCheckAsync(); break;
+            case "demo-template": await TemplateCheckAsync(); break;
+            case "demo-template-ui": await TemplateUiCheckAsync(); break;
+            case "demo-crowd": await CrowdCheckAsync(); break;
+            case "demo-blocks": await BlockCheckAsync(); break;
+            case "demo-path": await PathCheckAsync(); break;
+            case "demo-gaze": await GazeCheckAsync(); break;
+            case "demo-edit": await EditCheckAsync(); break;
+            case "demo-edit-ui": await EditUiCheckAsync(); break;
+            case "demo-edit-tempo": await EditTempoCheckAsync(); break;
+            case "demo-edit-mem": await EditMemCheckAsync(); break;
+            case "demo-scenes-ui": await ScenesUiCheckAsync(); break;
+            case "demo-choreo": await ChoreoCheckAsync(); break;
+            case "demo-light-live": await LightLiveCheckAsync(); break;
+            case "demo-ears": await EarHeightCheckAsync(); break;
+            case "demo-ops": await OpsCheckAsync(); break;
+            case "demo-videofit": await VideoFitCheckAsync(); break;
+            case "demo-open-ui": await OpenLikeButtonAsync(); break;
+            case "demo-jacket-hands": await JacketHandsCheckAsync(); break;
+            case "demo-open-notice": await OpenNoticeCheckAsync(); break;
+            case "demo-nudity": await NudityCheckAsync(); break;
+            case "demo-song-read": await SongReadCheckAsync(); break;
+            case "demo-separate": await SeparateCheckAsync(); break;
+            case "demo-separate-voice": await SeparateVoiceCheckAsync(); break;
+            case "demo-song-lines": await SongLinesCheckAsync(); break;
+            case "demo-bring-song": await BringSongCheckAsync(); break;
+            case "demo-song-decode": await SongDecodeCheckAsync(); break;
+            case "demo-song-line-timing": await LineTimingCheckAsync(); break;
+            case "demo-whisper-pack": await WhisperPackCheckAsync(); break;
+            case "demo-bring-pick": await BringPickCheckAsync(); break;
+            case "demo-bring-combo": await BringComboCheckAsync(); break;
+            case "demo-ui-walk": await UiWalkCheckAsync(); break;
+            case "demo-floorplan": await FloorPlanCheckAsync(); break;
+            case "demo-aspect": await AspectCheckAsync(); break;
+            case "demo-ui-look": await UiLookAsync(); break;
+            case "demo-thumbs": await ThumbsShootAsync(); break;
+            case "demo-actor-stills": await ActorStillsAsync(); break;
+            case "demo-tshirt-arms": await TshirtArmsCheckAsync(); break;
+            case "demo-learn-stills": await LearnStillsAsync(); break;
+            case "demo-asset-stills": await AssetStillsAsync(); break;
+            case "demo-studio-stills": await StudioStillsAsync(); break;
+            case "demo-pick": await PickCheckAsync(); break;
+            case "demo-collar": await CollarStillsAsync(); break;
+        }
+    }
+    private bool Stale(int gen) => gen != _engineGen;
+}

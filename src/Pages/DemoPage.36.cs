@@ -1,0 +1,5 @@
+namespace NorroRia.Pages;
+
+public partial class DemoPage
+{
+}

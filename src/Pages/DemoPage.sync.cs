@@ -1,0 +1,19 @@
+/*
+ * Extends the sync-check row with bone, pass flag and reason, and pairs left/right cues with
+ * optional deltas.
+ */
+using NorroRia.Motion.VideoFit.ContactDetect;
+
+namespace NorroRia.Pages;
+
+public partial class DemoPage
+{
+    public sealed partial record SyncRow
+    {
+        public string Bone { get; init; } = "";
+        public bool Ok { get; init; }
+        public string Why { get; init; } = "";
+    }
+
+    private sealed record CueInput(SegCue SegL, SegCue SegR, double? DeltaL, double? DeltaR);
+}
