@@ -79,6 +79,14 @@ public static partial class Str
     public static string Record_PickFailed(object a0) => Format("Record_PickFailed", a0);
     public static string Record_CantReadWav(object a0, object a1) => Format("Record_CantReadWav", a0, a1);
     public static string Record_TooShort(object a0, object a1) => Format("Record_TooShort", a0, a1);
+    public static string Record_WavNotWav => Get("Record_WavNotWav");
+    public static string Record_WavBroken => Get("Record_WavBroken");
+    public static string Record_WavUnsupported(object a0, object a1) => Format("Record_WavUnsupported", a0, a1);
+    public static string Record_NoteNoisy(object a0, object a1, object a2) => Format("Record_NoteNoisy", a0, a1, a2);
+    public static string Record_NoteSilent(object a0) => Format("Record_NoteSilent", a0);
+    public static string Record_NoteFewPauses(object a0, object a1, object a2, object a3) => Format("Record_NoteFewPauses", a0, a1, a2, a3);
+    public static string Record_NoteUnevenPace(object a0, object a1, object a2) => Format("Record_NoteUnevenPace", a0, a1, a2);
+    public static string Record_FewVoice => Get("Record_FewVoice");
     /// <summary>
     /// Eight values reach Format as the key followed by a0 through a7, so a caller's fifth argument
     /// is a4. The signature fixes the count, so a call with seven arguments is a compile error.
@@ -132,6 +140,7 @@ public static partial class Str
     public static string Edit_Size => Get("Edit_Size");
     public static string Edit_Speed => Get("Edit_Speed");
     public static string Edit_Delete => Get("Edit_Delete");
+    public static string Edit_DeleteTarget(object a0, object a1) => Format("Edit_DeleteTarget", a0, a1);
     public static string Edit_CannotPlace(object a0) => Format("Edit_CannotPlace", a0);
     public static string Edit_CheckingPierce => Get("Edit_CheckingPierce");
     public static string Edit_RightHand => Get("Edit_RightHand");

@@ -280,6 +280,9 @@ public static partial class Str
     public static string Pres_SplitActorsOff => Get("Pres_SplitActorsOff");
     public static string Pres_FallbackStarter(object a0) => Format("Pres_FallbackStarter", a0);
     public static string Pres_FallbackAuto => Get("Pres_FallbackAuto");
+    public static string Pres_FallbackTitle => Get("Pres_FallbackTitle");
+    public static string Pres_FallbackUnknown => Get("Pres_FallbackUnknown");
+    public static string Motions_MotionLook(object a0) => Format("Motions_MotionLook", a0);
     /// <summary>
     /// PresActor_ is a separate prefix from Pres_, and each member still reads only its own key.
     /// Fallback and FallbackNoPack take one value, and FallbackFailed takes two.

@@ -243,6 +243,8 @@ public static partial class Str
     public static string Tailor_OutfitSwapped(object a0, object a1) => Format("Tailor_OutfitSwapped", a0, a1);
     public static string Tailor_Applied(object a0, object a1) => Format("Tailor_Applied", a0, a1);
     public static string Tailor_ApplyFailed(object a0) => Format("Tailor_ApplyFailed", a0);
+    public static string Tailor_NoteClothMoves => Get("Tailor_NoteClothMoves");
+    public static string Unsupported_MissingAssets(object a0) => Format("Unsupported_MissingAssets", a0);
     public static string Tailor_NotFound(object a0) => Format("Tailor_NotFound", a0);
     public static string Tailor_NewName => Get("Tailor_NewName");
     /// <summary>
@@ -417,6 +419,7 @@ public static partial class Str
     public static string Import_PresOpen => Get("Import_PresOpen");
     public static string Import_HeadBorrow => Get("Import_HeadBorrow");
     public static string Import_Borrow => Get("Import_Borrow");
+    public static string Import_WarnLost(object a0) => Format("Import_WarnLost", a0);
     public static string Import_HeadOutside => Get("Import_HeadOutside");
     public static string Import_Script => Get("Import_Script");
     public static string Import_Song => Get("Import_Song");

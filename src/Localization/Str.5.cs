@@ -331,6 +331,7 @@ public static partial class Str
     public static string PresPrompt_Ai         => Get("PresPrompt_Ai");
     public static string PresPrompt_HintClaude => Get("PresPrompt_HintClaude");
     public static string PresPrompt_HintChatGpt=> Get("PresPrompt_HintChatGpt");
+    public static string PresPrompt_HintName => Get("PresPrompt_HintName");
     public static string PresPrompt_Topic      => Get("PresPrompt_Topic");
     /// <summary>
     /// Each Ph key pairs with the label above it but is its own entry, so the two can be reworded
@@ -341,10 +342,20 @@ public static partial class Str
     public static string PresPrompt_AudiencePh => Get("PresPrompt_AudiencePh");
     public static string PresPrompt_Seconds    => Get("PresPrompt_Seconds");
     public static string PresPrompt_Slides     => Get("PresPrompt_Slides");
+    public static string PresPrompt_SecondsPlaceholder => Get("PresPrompt_SecondsPlaceholder");
+    public static string PresPrompt_SlidesPlaceholder => Get("PresPrompt_SlidesPlaceholder");
     public static string PresPrompt_Images     => Get("PresPrompt_Images");
     public static string PresPrompt_ImagesPh   => Get("PresPrompt_ImagesPh");
     public static string PresPrompt_Videos     => Get("PresPrompt_Videos");
     public static string PresPrompt_VideosPh   => Get("PresPrompt_VideosPh");
+    public static string PresPrompt_HeadAiNote => Get("PresPrompt_HeadAiNote");
+    public static string PresPrompt_HeadPres => Get("PresPrompt_HeadPres");
+    public static string PresPrompt_HeadLimit => Get("PresPrompt_HeadLimit");
+    public static string PresPrompt_LimitNote => Get("PresPrompt_LimitNote");
+    public static string PresPrompt_HeadSource => Get("PresPrompt_HeadSource");
+    public static string PresPrompt_HeadText => Get("PresPrompt_HeadText");
+    public static string PresPrompt_HeadTextNote => Get("PresPrompt_HeadTextNote");
+    public static string PresPrompt_ButtonHint => Get("PresPrompt_ButtonHint");
     public static string PresPrompt_EmptyNote  => Get("PresPrompt_EmptyNote");
     public static string PresPrompt_Preview    => Get("PresPrompt_Preview");
     public static string PresPrompt_Copy       => Get("PresPrompt_Copy");

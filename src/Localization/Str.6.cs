@@ -507,6 +507,7 @@ namespace NorroRia.Localization
         /// call.
         /// </summary>
         public static string Voice_SceneCredit(object voices) => Format("Voice_SceneCredit", voices);
+        public static string Voice_CreditRomaji(object a0, object a1) => Format("Voice_CreditRomaji", a0, a1);
         public static string Export_VoiceCreditNote => Get("Export_VoiceCreditNote");
         public static string Export_CopyCredit => Get("Export_CopyCredit");
         public static string Export_CreditCopied => Get("Export_CreditCopied");

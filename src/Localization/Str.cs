@@ -34,6 +34,10 @@ public static partial class Str
     /// <summary>いま英語の画面か。</summary>
     public static bool IsEnglish => Culture.TwoLetterISOLanguageName == "en";
 
+    /// <summary>The string catalogue: Resources/Strings/Strings.resx, embedded under this name.</summary>
+    private static readonly System.Resources.ResourceManager Rm =
+        new("NorroRia.Resources.Strings.Strings", typeof(Str).Assembly);
+
     /// <summary>キーの文。なければキーをそのまま返す。</summary>
     public static string Get(string key) => Rm.GetString(key, Culture) ?? key;
 
@@ -296,6 +300,7 @@ public static partial class Str
     public static string Rail_Open => Get(nameof(Rail_Open));
     public static string Common_Pause => Get(nameof(Common_Pause));
     public static string Common_Close => Get(nameof(Common_Close));
+    public static string Common_OK => Get(nameof(Common_OK));
     public static string Common_None => Get(nameof(Common_None));
     public static string Common_AsInScene => Get(nameof(Common_AsInScene));
     public static string Common_Hide => Get(nameof(Common_Hide));
@@ -403,6 +408,8 @@ public static partial class Str
     public static string Main_GarmentSegmentsIgnored(object a0) => Format(nameof(Main_GarmentSegmentsIgnored), a0);
     public static string Main_SceneOpened(object a0, object a1) => Format(nameof(Main_SceneOpened), a0, a1);
     public static string Main_SceneOpenFailed(object a0) => Format(nameof(Main_SceneOpenFailed), a0);
+    public static string Main_SceneNotBuilt(object a0) => Format(nameof(Main_SceneNotBuilt), a0);
+    public static string Main_StageReady(object a0, object a1, object a2) => Format(nameof(Main_StageReady), a0, a1, a2);
     public static string Main_GarmentSourceSitting => Get(nameof(Main_GarmentSourceSitting));
     public static string Main_GarmentSourceUi => Get(nameof(Main_GarmentSourceUi));
     public static string Main_GarmentSourceEnv => Get(nameof(Main_GarmentSourceEnv));
@@ -433,11 +440,13 @@ public static partial class Str
     public static string Scenes_LengthAbout(object a0) => Format(nameof(Scenes_LengthAbout), a0);
     public static string Scenes_Length(object a0) => Format(nameof(Scenes_Length), a0);
     public static string Scenes_LengthNone => Get(nameof(Scenes_LengthNone));
+    public static string Scenes_LengthAfterRecording => Get(nameof(Scenes_LengthAfterRecording));
     public static string Scenes_BundledUnchanged => Get(nameof(Scenes_BundledUnchanged));
     public static string Scenes_RowBundled => Get(nameof(Scenes_RowBundled));
     public static string Scenes_RowOpen => Get(nameof(Scenes_RowOpen));
     public static string Scenes_ShowMore(object a0, object a1, object a2) => Format(nameof(Scenes_ShowMore), a0, a1, a2);
     public static string Scenes_ListFailed(object a0) => Format(nameof(Scenes_ListFailed), a0);
+    public static string Scenes_Unreadable => Get(nameof(Scenes_Unreadable));
     public static string Scenes_Selected(object a0) => Format(nameof(Scenes_Selected), a0);
     public static string Scenes_SelectedBundled(object a0) => Format(nameof(Scenes_SelectedBundled), a0);
 
@@ -460,6 +469,14 @@ public static partial class Str
     public static string Scenes_RenameRefused(object a0) => Format(nameof(Scenes_RenameRefused), a0);
     public static string Scenes_Renamed(object a0, object a1) => Format(nameof(Scenes_Renamed), a0, a1);
     public static string Scenes_RenameFailed(object a0) => Format(nameof(Scenes_RenameFailed), a0);
+    public static string Scenes_NameEmpty => Get(nameof(Scenes_NameEmpty));
+    public static string Scenes_NameEdgeSpace => Get(nameof(Scenes_NameEdgeSpace));
+    public static string Scenes_NameTooLong(object a0) => Format(nameof(Scenes_NameTooLong), a0);
+    public static string Scenes_NameStart(object a0) => Format(nameof(Scenes_NameStart), a0);
+    public static string Scenes_NameBadChars(object a0) => Format(nameof(Scenes_NameBadChars), a0);
+    public static string Scenes_NameControl => Get(nameof(Scenes_NameControl));
+    public static string Scenes_NameBundled(object a0) => Format(nameof(Scenes_NameBundled), a0);
+    public static string Scenes_NameExists(object a0) => Format(nameof(Scenes_NameExists), a0);
     public static string Scenes_DeleteArmed(object a0) => Format(nameof(Scenes_DeleteArmed), a0);
     public static string Scenes_Deleted(object a0) => Format(nameof(Scenes_Deleted), a0);
     public static string Scenes_DeleteFailed(object a0) => Format(nameof(Scenes_DeleteFailed), a0);
@@ -481,4 +498,24 @@ public static partial class Str
     /// between calls while the wording stays fixed by Culture.
     /// </summary>
     public static string Scenes_PickFailed(object a0) => Format(nameof(Scenes_PickFailed), a0);
+
+    /// <summary>scene ZIP</summary>
+    public static string Zip_OutsideEntry(object a0) => Format(nameof(Zip_OutsideEntry), a0);
+    public static string Zip_UnknownEntry(object a0) => Format(nameof(Zip_UnknownEntry), a0);
+    public static string Zip_ManifestUnreadable => Get(nameof(Zip_ManifestUnreadable));
+    public static string Zip_NoManifest => Get(nameof(Zip_NoManifest));
+    public static string Zip_WrongFormat(object a0, object a1) => Format(nameof(Zip_WrongFormat), a0, a1);
+    public static string Zip_NoScene => Get(nameof(Zip_NoScene));
+    public static string Zip_DefaultName => Get(nameof(Zip_DefaultName));
+    public static string Zip_NoteRenamed(object a0, object a1) => Format(nameof(Zip_NoteRenamed), a0, a1);
+    public static string Zip_NotePatternName(object a0) => Format(nameof(Zip_NotePatternName), a0);
+    public static string Zip_KindFace => Get(nameof(Zip_KindFace));
+    public static string Zip_KindPattern => Get(nameof(Zip_KindPattern));
+    public static string Zip_KindMakeup => Get(nameof(Zip_KindMakeup));
+    public static string Zip_NoteSame(object a0, object a1) => Format(nameof(Zip_NoteSame), a0, a1);
+    public static string Zip_NoteDifferent(object a0, object a1) => Format(nameof(Zip_NoteDifferent), a0, a1);
+    public static string Zip_NotePlaced(object a0, object a1) => Format(nameof(Zip_NotePlaced), a0, a1);
+    public static string Zip_NoteMissingDownload(object a0, object a1, object a2) => Format(nameof(Zip_NoteMissingDownload), a0, a1, a2);
+    public static string Zip_NoteMissing(object a0, object a1) => Format(nameof(Zip_NoteMissing), a0, a1);
+    public static string Zip_NoteVersion(object a0, object a1, object a2, object a3) => Format(nameof(Zip_NoteVersion), a0, a1, a2, a3);
 }

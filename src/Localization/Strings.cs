@@ -93,6 +93,7 @@ public static partial class Str
     public static string Makeup_PartLipstick => Get("Makeup_PartLipstick");
     public static string Makeup_PartGloss => Get("Makeup_PartGloss");
     public static string Makeup_PartMissing => Get("Makeup_PartMissing");
+    public static string Makeup_PartNew => Get("Makeup_PartNew");
     /// <summary>
     /// Makeup_On and Makeup_Off are a pair of labels. Each is fetched on its own, so swapping
     /// between them means two separate Get calls.
@@ -202,6 +203,7 @@ public static partial class Str
     /// </summary>
     public static string Cloth_Update3D => Get("Cloth_Update3D");
     public static string Cloth_Drape => Get("Cloth_Drape");
+    public static string Cloth_Apply => Get("Cloth_Apply");
     public static string Cloth_Stop => Get("Cloth_Stop");
     public static string Cloth_KeepShape => Get("Cloth_KeepShape");
     /// <summary>
