@@ -12,12 +12,6 @@ namespace NorroRia.Motion;
 
 public static partial class Blocking
 {
-    public sealed partial record DoorInfo(string Key, double OpenDeg, double OpenS, double CloseS,
-        Vector2? Pivot = null, Vector2? FreeEdge = null, Vector2? SwingDir = null,
-        string ItemId = "", Vector2? Inward = null, Vector2? WallCenter = null,
-        Vector2? HallMin = null, Vector2? HallMax = null,
-        IReadOnlyDictionary<string, (string File, double At)> Sounds = null!);
-
     /// <summary>One authored angle×height up-clip: the body at a LOW prop, hooking
     /// it, rising, and ending up standing on it. <c>Fall</c>: the fall the rise is
     /// arrived FROM. <c>Path</c>: the root path sampled at <c>Fps</c> over

@@ -21,7 +21,7 @@ public static partial class Blocking
         string Key, double OpenDeg, double OpenS, double CloseS,
         Vector2? Pivot, Vector2? FreeEdge, Vector2? SwingDir, string ItemId,
         Vector2? Inward, Vector2? WallCenter, Vector2? HallMin, Vector2? HallMax,
-        IReadOnlyDictionary<string, (string Sound, double Volume)> Sounds)
+        IReadOnlyDictionary<string, (string File, double At)> Sounds)
     {
         /// <summary>Signed depth of a point along Inward, measured from the
         /// wall centre. 0 when Inward or WallCenter is missing.</summary>

@@ -5,7 +5,7 @@
  */
 namespace NorroRia.Motion;
 
-public static class Blocking
+public static partial class Blocking
 {
     public const string ScreenAnchor = "screen";
 

@@ -78,15 +78,9 @@ public sealed partial class ScenePlayer {
     /// <param name="LeadSeconds">How long a cue's opening vowel has to land
     /// before its spoken instant. <c>0</c> for anything that is not a spoken cue.</param>
     /// <param name="Track">The synthetic performance applied on top of <see cref="Script"/>.</param>
-    public sealed partial record Lipsync(
-        string Expr, double MaxWeight = 0.62, AudioEnvelope.Options? Envelope = null,
-        string? Script = null, string Mode = ModeVisemes, string? File = null,
-        double BlendSeconds = 0.012, double LeadSeconds = 0,
-        VisemeTrack? Track = null) {
+    public sealed partial record Lipsync {
         /// <summary>
-        /// This is an exact, case-sensitive string comparison against ModeVisemes. Because
-        /// ModeVisemes is also the default Mode, a Lipsync built without naming a mode reports
-        /// true.
+        /// This is an exact, case-sensitive string comparison against ModeVisemes.
         /// </summary>
         public bool IsVisemes => Mode == ModeVisemes;
     }

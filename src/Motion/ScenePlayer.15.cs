@@ -12,9 +12,6 @@ namespace NorroRia.Motion;
 /// <summary>コマを時刻で引いて描画モデルを返す。</summary>
 public sealed partial class ScenePlayer
 {
-    /// <summary>1体について毎フレームの合成後レイヤー(base+motion+emote)。</summary>
-    public readonly record struct LayerState(string Motion, int Layer, double Time, double LengthSeconds, double Weight, bool Mirror, double Intensity);
-
     /// <summary>1フレーム分の状態。Layersは body(layer0)+face(layer1) の合成順。</summary>
     public sealed record Frame(double T,
         IReadOnlyList<LayerState> Layers,

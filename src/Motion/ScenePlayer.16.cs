@@ -12,14 +12,6 @@ namespace NorroRia.Motion;
 
 public sealed partial class ScenePlayer
 {
-    public sealed record GazeTarget(string? Kind, string? ActorId, double X, double Y, double Z)
-    {
-        /// <summary>
-        /// Ordinal and case-sensitive, so only an exact lowercase "none" counts.
-        /// </summary>
-        public bool IsNone => string.Equals(Kind, "none", StringComparison.Ordinal);
-    }
-
     public sealed record GazeEntry(At At, GazeTarget Target, double? Strength, double? BlendSeconds, string? Error = null);
 
     public sealed record GazeSegment(double Start, GazeTarget Target, double Strength, double BlendSeconds);
@@ -60,13 +52,4 @@ public sealed partial class ScenePlayer
         /// </summary>
         public string Label => Page is { } page ? $"{File} の {page} ページ" : File;
     }
-
-    public sealed record SlideVideo(
-        string File,
-        At At,
-        double? Start,
-        double Duration,
-        bool Audio,
-        double Volume,
-        string? Error = null);
 }
