@@ -8,7 +8,6 @@
 using NorroRia.Media;
 using SixLabors.Fonts;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Drawing.Processing;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using MauiImage = Microsoft.Maui.Graphics.IImage;

@@ -9,7 +9,6 @@
  * the package's "motions" folder.
  */
 using System.Text.Json;
-using NorroRia.Motion.Ani;
 using NorroRia.Storage;
 using Microsoft.Maui.Storage;
 

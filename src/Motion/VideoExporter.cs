@@ -107,7 +107,7 @@ internal static class VideoExporter
             var cb = o.GreenBack
                 ? RbfxBridge.CaptureBegin(w, h, 0f, 1f, 0f, 1f, 1u)
                 : RbfxBridge.CaptureBegin(w, h, 0f, 0f, 0f, 1f, 0u);
-            if (cb != RbfxApiResult.Success)
+            if (cb != RbfxApiResult.Ok)
                 return Outcome.Fail($"描画先を作れない（{cb}：{RbfxBridge.GetLastError()}）");
             captureBegun = true;
 
@@ -138,7 +138,7 @@ internal static class VideoExporter
             var wm = o.Watermark
                 ? await Watermark.CreateAsync(w, h, 0.15, 0.6f)
                 : null;
-            if (wm != null) log($"[Export] 透かし：{wm.Source} {wm.Width}×{wm.Height} 左上 ({wm.Position.x},{wm.Position.y})");
+            if (wm != null) log($"[Export] 透かし：{wm.Source} {wm.Width}×{wm.Height} 左上 ({wm.Position.X},{wm.Position.Y})");
 
             // The caption is a second texture drawn onto the same bytes as the watermark, and its
             // rows are clipped to the frame — so its size is checked against this export's here.
@@ -241,7 +241,7 @@ internal static class VideoExporter
                 var tk = source.Tick(dt);
                 // Tick failures go through FailOrSuspendedAsync because a render can fail as a
                 // result of backgrounding.
-                if (tk != RbfxApiResult.Success)
+                if (tk != RbfxApiResult.Ok)
                     return await FailOrSuspendedAsync(source, suspendAtStart, $"描画に失敗（フレーム {i}、{tk}：{RbfxBridge.GetLastError()}）");
                 var r0 = Stopwatch.GetTimestamp();
 
@@ -249,7 +249,7 @@ internal static class VideoExporter
                 var rr = RbfxBridge.CaptureReadRgba(buffer, out var gw, out var gh);
                 // The readback must also report the capture's exact size, or the frame fails here;
                 // this failure is not checked for suspension.
-                if (rr != RbfxApiResult.Success || gw != w || gh != h)
+                if (rr != RbfxApiResult.Ok || gw != w || gh != h)
                     return Outcome.Fail($"画素を読み戻せない（フレーム {i}、{rr}：{RbfxBridge.GetLastError()}）");
                 var r1 = Stopwatch.GetTimestamp();
 
@@ -257,8 +257,8 @@ internal static class VideoExporter
                 // count it, and say it happened.
                 if (check != null && i % o.DoubleTickCheckEvery == 0)
                 {
-                    if (source.Tick(dt) == RbfxApiResult.Success &&
-                        RbfxBridge.CaptureReadRgba(check, out _, out _) == RbfxApiResult.Success)
+                    if (source.Tick(dt) == RbfxApiResult.Ok &&
+                        RbfxBridge.CaptureReadRgba(check, out _, out _) == RbfxApiResult.Ok)
                     {
                         dtChecked++;
                         if (!buffer.AsSpan().SequenceEqual(check))
@@ -407,7 +407,7 @@ internal static class VideoExporter
             var cb = o.GreenBack
                 ? RbfxBridge.CaptureBegin(w, h, 0f, 1f, 0f, 1f, 1u)
                 : RbfxBridge.CaptureBegin(w, h, 0f, 0f, 0f, 1f, 0u);
-            if (cb != RbfxApiResult.Success)
+            if (cb != RbfxApiResult.Ok)
                 return Outcome.Fail($"描画先を作れない（{cb}：{RbfxBridge.GetLastError()}）");
             captureBegun = true;
             source.SetFrameAspect(w > 0 && h > 0 ? (float)w / h : null);
@@ -429,9 +429,9 @@ internal static class VideoExporter
                 // There is no token here, so the decode cannot be cancelled.
                 if (sf != null && await sf.TakeAsync(0, CancellationToken.None) is { } svf)
                 {
-                    Buffer.BlockCopy(svf.Bytes, 0, buffer, 0, buffer.Length);
+                    Buffer.BlockCopy(svf.Rgba, 0, buffer, 0, buffer.Length);
                     fromVideo = true;
-                    log($"[Export] 静止画 t={t:0.000} は動画 {sf.Segment.SlideIndex} 枚目（{sf.Segment.Label}）の元のコマ {svf.Coded}");
+                    log($"[Export] 静止画 t={t:0.000} は動画 {sf.Segment.SlideIndex} 枚目（{sf.Segment.Label}）の元のコマ {svf.Key}");
                 }
                 foreach (var f in stillFeeds)
                     foreach (var line in f.LogLines) log(line);
@@ -443,12 +443,12 @@ internal static class VideoExporter
                 var tk = source.Tick(1.0 / Math.Max(1, o.Fps));
                 // Suspended is checked at once, without the short wait used by
                 // FailOrSuspendedAsync.
-                if (tk != RbfxApiResult.Success)
+                if (tk != RbfxApiResult.Ok)
                     return source.Suspended
                         ? new Outcome(false, SuspendedMessage, null, OutcomeKind.Suspended)
                         : Outcome.Fail($"描画に失敗（{tk}：{RbfxBridge.GetLastError()}）");
                 var rr = RbfxBridge.CaptureReadRgba(buffer, out var gw, out var gh);
-                if (rr != RbfxApiResult.Success || gw != w || gh != h)
+                if (rr != RbfxApiResult.Ok || gw != w || gh != h)
                     return Outcome.Fail($"画素を読み戻せない（{rr}：{RbfxBridge.GetLastError()}）");
             }
             var t1 = Stopwatch.GetTimestamp();
@@ -476,7 +476,7 @@ internal static class VideoExporter
                 StageStat.From("読み戻す", new List<double>()),
                 StageStat.From("透かし", new List<double>()),
                 StageStat.From("エンコード", new List<double>()),
-                double.NaN, size, new List<(int, double, ulong, double)> { (0, t, hash, source.MouthWeight) });
+                double.NaN, size, new List<(int, double, ulong, double)> { (0, t, hash, source.MouthWeight) }, 0, 0);
             return new Outcome(true, $"静止画を書いた（{w}×{h}・{size / 1048576.0:0.0}MB・{total.Elapsed.TotalSeconds:0.0}秒）", stats, OutcomeKind.Ok);
         }
         catch (Exception ex)

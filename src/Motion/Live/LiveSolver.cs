@@ -12,7 +12,7 @@
  */
 using System.Diagnostics;
 using NorroRia.Motion.VideoFit;
-using NorroRia.Motion.VideoFit.HandSelect;
+using static NorroRia.Motion.VideoFit.HandSelect;
 
 namespace NorroRia.Motion.Live;
 

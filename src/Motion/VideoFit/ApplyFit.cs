@@ -9,8 +9,6 @@
  * then converted to parent-relative quaternions under side-swapped names. All of this mutates one
  * shared pose, so every public call reposes from scratch and calls must not overlap.
  */
-using NorroRia.Motion.Det;
-using NorroRia.Motion.Ttwg;
 using NorroRia.Motion.VideoFit;
 using System;
 using System.Collections.Generic;

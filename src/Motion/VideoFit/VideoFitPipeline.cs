@@ -11,7 +11,6 @@
  */
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using NorroRia.Motion.Fit;
 
 namespace NorroRia.Motion.VideoFit;
 

@@ -5,7 +5,6 @@
  * comes from RotBetween and is applied to all 33 landmarks in every frame. The axis's angle from
  * +Z is returned as TiltDeg.
  */
-using NorroRia.Morph.Experimental;
 
 namespace NorroRia.Motion.VideoFit;
 
