@@ -101,7 +101,7 @@ public static partial class Blocking
             tl ??= new Timeline
             {
                 ActorId = actor?["id"]?.GetValue<string>() ?? "a1",
-                StartP = ReadPlace(actor)?.p ?? Vector2.Zero,
+                StartP = ReadPlace(actor)?.pos ?? Vector2.Zero,
                 StartYaw = ReadPlace(actor)?.yaw ?? 0,
             };
             ApplyPropEvents(tl, double.MaxValue, true);
@@ -111,7 +111,7 @@ public static partial class Blocking
             tl ??= new Timeline
             {
                 ActorId = actor?["id"]?.GetValue<string>() ?? "a1",
-                StartP = ReadPlace(actor)?.p ?? Vector2.Zero,
+                StartP = ReadPlace(actor)?.pos ?? Vector2.Zero,
                 StartYaw = ReadPlace(actor)?.yaw ?? 0,
             };
             BuildSwings(tl, doorEvents, markers, notes, log);
@@ -211,7 +211,7 @@ public static partial class Blocking
             if((g["target"] as JsonObject) is { } t && t["self_m"] is JsonArray sm && sm.Count == 3)
             {
                 double sec = ResolveAt(g["at"], ResolveMarker, 0, notes, "視線（self_m）").GetValueOrDefault();
-                (Vector2 p, float yaw) = tl is { } tlAt ? tlAt.At(sec) : (actor!["place"]?["sit"]?.GetValue<string>() is { } seat && SeatOf(seat, input, input.BodyHeightCm / 165f, notes) is { } sit ? (sit.SitP, sit.Yaw) : (ReadPlace(actor)?.p ?? Vector2.Zero, ReadPlace(actor)?.yaw ?? 0f));
+                (Vector2 p, float yaw) = tl is { } tlAt ? tlAt.At(sec) : (actor!["place"]?["sit"]?.GetValue<string>() is { } seat && SeatOf(seat, input, input.BodyHeightCm / 165f, notes) is { } sit ? (sit.SitP, sit.Yaw) : (ReadPlace(actor)?.pos ?? Vector2.Zero, ReadPlace(actor)?.yaw ?? 0f));
                 float right = (float)sm[0]!.GetValue<double>();
                 float up = (float)sm[1]!.GetValue<double>();
                 float fwd = (float)sm[2]!.GetValue<double>();

@@ -346,8 +346,8 @@ public sealed partial class ScenePlayer
             }
             // frame falls back to full_body only when no view is named. spotAt carries the parsed
             // At only when it names a marker, and seconds uses at.Seconds or 0.
-            cameras.Add(new CameraCut(seconds: at.Seconds ?? 0, frame: Str(cc, "frame") ?? (view == null ? "full_body" : null), toward: Str(cc, GazeActor), view: view, zoom: zoom, zoomSeconds: duration, transform: Str(cc, "to"), spotAt: at.Marker == null ? null : at, afterPrevious: false,
-                follow: follow, leadS: leadS, azDeg: azDeg, elDeg: elDeg, moveS: moveS, side: Str(cc, "side"), screen: Str(cc, "screen"), actorSize: actorSize));
+            cameras.Add(new CameraCut(At: at.Seconds ?? 0, Frame: Str(cc, "frame") ?? (view == null ? "full_body" : null), ActorId: Str(cc, GazeActor), View: view, Zoom: zoom, DurationSeconds: duration, ZoomTo: Str(cc, "to"), AtRule: at.Marker == null ? null : at, FromMarker: false,
+                Follow: follow, LeadSeconds: leadS, AzDeg: azDeg, ElDeg: elDeg, MoveSeconds: moveS, Side: Str(cc, "side"), Screen: Str(cc, "screen"), ActorSize: actorSize));
         }
 
         // lights：照明の列。
@@ -357,10 +357,10 @@ public sealed partial class ScenePlayer
         if (root.TryGetProperty("lights", out var lt) && lt.ValueKind == System.Text.Json.JsonValueKind.Array)
             foreach (var l in lt.EnumerateArray())
                 lights.Add(new LightCue(
-                    seconds: Num(l, "at", 0.0),
-                    preset: l.TryGetProperty("preset", out var lp0) && lp0.ValueKind == System.Text.Json.JsonValueKind.String ? lp0.GetString()! : "",
-                    brightness: Num(l, "brightness", 1.0),
-                    warmth: Num(l, "warmth", 0.0)));
+                    At: Num(l, "at", 0.0),
+                    Preset: l.TryGetProperty("preset", out var lp0) && lp0.ValueKind == System.Text.Json.JsonValueKind.String ? lp0.GetString()! : "",
+                    Brightness: Num(l, "brightness", 1.0),
+                    Warmth: Num(l, "warmth", 0.0)));
 
         // captions：字幕の様式。
         string? captions = null;
@@ -380,11 +380,11 @@ public sealed partial class ScenePlayer
                 // lasts 2 seconds, and blank English text becomes null.
                 var e = ParseEntry(t, song);
                 titles.Add(new TitleCue(
-                    kind: t.TryGetProperty("kind", out var kd) && kd.ValueKind == System.Text.Json.JsonValueKind.String ? kd.GetString()! : "",
-                    at: e.At,
-                    seconds: e.DurationSeconds ?? 2.0,
-                    text: t.TryGetProperty("text", out var tt) && tt.ValueKind == System.Text.Json.JsonValueKind.String ? tt.GetString()! : "",
-                    textEn: t.TryGetProperty("text_en", out var te) && te.ValueKind == System.Text.Json.JsonValueKind.String && te.GetString().Trim().Length > 0 ? te.GetString() : null));
+                    Kind: t.TryGetProperty("kind", out var kd) && kd.ValueKind == System.Text.Json.JsonValueKind.String ? kd.GetString()! : "",
+                    At: e.At,
+                    DurationSeconds: e.DurationSeconds ?? 2.0,
+                    Text: t.TryGetProperty("text", out var tt) && tt.ValueKind == System.Text.Json.JsonValueKind.String ? tt.GetString()! : "",
+                    TextEn: t.TryGetProperty("text_en", out var te) && te.ValueKind == System.Text.Json.JsonValueKind.String && te.GetString().Trim().Length > 0 ? te.GetString() : null));
             }
 
         // template：差し込む型とその欄。
@@ -400,15 +400,15 @@ public sealed partial class ScenePlayer
             // id defaults to empty and version to 0; a version that is not an integer makes
             // GetInt32 throw.
             template = new TemplateRef(
-                id: tmpl.TryGetProperty("id", out var tid) && tid.ValueKind == System.Text.Json.JsonValueKind.String ? tid.GetString()! : "",
-                version: tmpl.TryGetProperty("version", out var tv) && tv.ValueKind == System.Text.Json.JsonValueKind.Number ? tv.GetInt32() : 0,
-                fields: tplFields);
+                Id: tmpl.TryGetProperty("id", out var tid) && tid.ValueKind == System.Text.Json.JsonValueKind.String ? tid.GetString()! : "",
+                Version: tmpl.TryGetProperty("version", out var tv) && tv.ValueKind == System.Text.Json.JsonValueKind.Number ? tv.GetInt32() : 0,
+                Fields: tplFields);
         }
 
         // length_s is required. A number fixes the length, while an object defers it to a
         // LengthRule and leaves length at 0. When both after_audio and after_marker are given,
         // after_audio wins because it is tested first. The marker form stores an empty audio id
-        // with the name in AfterMarker, and offset_s defaults to 0 in both forms.
+        // with the name in Marker, and offset_s defaults to 0 in both forms.
         var lengthEl = root.GetProperty("length_s");
         double length = 0;
         LengthRule? lengthRule = null;
@@ -422,7 +422,7 @@ public sealed partial class ScenePlayer
         else if (lengthEl.ValueKind == System.Text.Json.JsonValueKind.Object
                  && lengthEl.TryGetProperty("after_marker", out var amId) && amId.ValueKind == System.Text.Json.JsonValueKind.String)
             // 長さ＝目印の時点から（読み込みで解く）。
-            lengthRule = new LengthRule("", lengthEl.TryGetProperty("offset_s", out var off0) && off0.ValueKind == System.Text.Json.JsonValueKind.Number ? off0.GetDouble() : 0.0, AfterMarker: amId.GetString());
+            lengthRule = new LengthRule("", lengthEl.TryGetProperty("offset_s", out var off0) && off0.ValueKind == System.Text.Json.JsonValueKind.Number ? off0.GetDouble() : 0.0, Marker: amId.GetString());
         else
             throw new System.FormatException("length_s は秒の数か {\"after_audio\": 録音の id, \"offset_s\": 秒}か {\"after_marker\": 目印, \"offset_s\": 秒}");
 

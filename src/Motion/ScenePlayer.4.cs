@@ -117,8 +117,8 @@ public sealed partial class ScenePlayer
     {
         // The 1e-9 margin lets values at a range boundary pass despite floating-point rounding.
         static bool inRange(double v, (double Min, double Max) r) => v >= r.Min - 1e-9 && v <= r.Max + 1e-9;
-        void ck(string key, double? value, (double Min, double Max)? range)
-        { if (value.HasValue && range is { } r && !inRange(value.Value, r)) problems.Add($"{where}：{key} {value} は「{info.Name}」の {r.Min}〜{r.Max} の外"); }
+        void ck(string key, double? value, MotionLibrary.ParamRange? range)
+        { if (value.HasValue && range is { } r && !inRange(value.Value, (r.Min, r.Max))) problems.Add($"{where}：{key} {value} は「{info.Name}」の {r.Min}〜{r.Max} の外"); }
         ck("speed", e.Speed, info.Params?.Speed);
         ck("intensity", e.Intensity, info.Params?.Intensity);
         if (info.Params?.RepeatMax is { } max && e.RepeatCount is { } rc && rc > max) problems.Add($"{where}：repeat {rc} は「{info.Name}」の上限 {max} を超える");
@@ -299,13 +299,13 @@ public sealed partial class ScenePlayer
                 var tt = t + li.LeadSeconds;
                 // The envelope is read in clip-local time, measured from the clip's At.
                 var amt = System.Math.Clamp(li.MaxWeight, 0, 1) * env.LevelAt(tt - clip.At);
-                if (ScenePlayer.LipGates.TryGetValue(clip.Id, out var gates)) amt *= ScenePlayer.GateWeight(gates, tt);
+                if (this.LipGates.TryGetValue(clip.Id, out var gates)) amt *= ScenePlayer.GateWeight(gates, tt);
                 if (amt <= 0) continue;
                 Visemes.Evaluate(track, tt - clip.At, li.BlendSeconds, amt, exprWeights);
                 continue;
             }
             var a = System.Math.Clamp(li.MaxWeight, 0, 1) * env.LevelAt(t + lipsyncLeadSeconds - clip.At);
-            if (ScenePlayer.LipGates.TryGetValue(clip.Id, out var gates2)) a *= ScenePlayer.GateWeight(gates2, t + lipsyncLeadSeconds);
+            if (this.LipGates.TryGetValue(clip.Id, out var gates2)) a *= ScenePlayer.GateWeight(gates2, t + lipsyncLeadSeconds);
             // Amplitude lip movement drives one expression and merges into it by taking the
             // stronger weight.
             exprWeights[li.Expr] = System.Math.Max(exprWeights.GetValueOrDefault(li.Expr), a);
@@ -317,7 +317,7 @@ public sealed partial class ScenePlayer
         var light = this.Source.Lights is { } lits
             ? lits.Where(c => c.At <= t + 1e-9).OrderBy(c => c.At).LastOrDefault()
             : null;
-        return new ScenePlayer.Frame(t, layers, exprWeights, cut, light, this.ZoomProgress(cut, t), this.GazeAt(t));
+        return new ScenePlayer.Frame(t, layers, exprWeights, cut, light, ScenePlayer.ZoomProgress(cut, t), this.GazeAt(t));
     }
     /// <summary>立ち位置の上書き。あれば PlaceAt は台本の行程の代わりにこれを返す。</summary>
     public System.Func<double, ScenePlayer.Place>? PlaceOverride { get; set; }

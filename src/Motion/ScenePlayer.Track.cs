@@ -253,14 +253,14 @@ public sealed partial class ScenePlayer
             .Concat(Exprs.Select(e => string.Format(inv, "  face       表情 {0,-10} {1,6:0.00}〜{2,6:0.00}秒 重み{3:0.00}", e.Expr, e.Start, e.End, e.Weight)))
             .Concat(Lips.Select(l => string.Format(
                 inv, "  audio      録音 {0,-10} {1,6:0.00}〜{2,6:0.00}秒 {3}／{4}",
-                l.Clip.Id, l.Clip.At, l.Clip.At + l.Envelope.DurationSeconds,
-                l.Clip.Lipsync is { IsVisemes: true } lt
+                l.clip.Id, l.clip.At, l.clip.At + l.envelope.DurationSeconds,
+                l.clip.Lipsync is { IsVisemes: true } lt
                     ? $"口パク 口形素 {lt.File}（{lt.Track?.Describe() ?? "未読"}）最大 {lt.MaxWeight:0.00}"
-                        + (LipGates.TryGetValue(l.Clip.Id, out var ys) ? $"（{ActorId} の区間 {ys.Count} つ）" : "")
-                    : l.Clip.Lipsync is null ? "口パクなし"
-                    : $"口パク {l.Clip.Lipsync.Expr} 最大 {l.Clip.Lipsync.MaxWeight:0.00}"
-                        + (LipGates.TryGetValue(l.Clip.Id, out var xs) ? $"（{ActorId} の区間 {xs.Count} つ）" : ""),
-                l.Envelope.Describe())));
+                        + (LipGates.TryGetValue(l.clip.Id, out var ys) ? $"（{ActorId} の区間 {ys.Count} つ）" : "")
+                    : l.clip.Lipsync is null ? "口パクなし"
+                    : $"口パク {l.clip.Lipsync.Expr} 最大 {l.clip.Lipsync.MaxWeight:0.00}"
+                        + (LipGates.TryGetValue(l.clip.Id, out var xs) ? $"（{ActorId} の区間 {xs.Count} つ）" : ""),
+                l.envelope.Describe())));
         if (Source.Song is { } song)
             rows = rows.Append(string.Format(
                 inv, "  song       録音 {0} テンポ {1} {2}/4 小節 {3} 秒 × {4}（小節 1 の頭 {5:0.000} 秒）",
