@@ -1,0 +1,103 @@
+/*
+ * The top-down plan of a stage: the floor rectangle, whether it has room walls, a cyclorama arc
+ * or a photo wall, the props with their footprints and wall openings, the actors, the camera, the
+ * room lamps and the walk paths. It is plain data that the plan view draws; the static helpers
+ * give the selection ids of props and actors, a prop's footprint from its model bounds, and a
+ * point-in-polygon test for picking.
+ */
+using System.Globalization;
+using System.Numerics;
+
+namespace NorroRia.Motion;
+
+public sealed class FloorPlan
+{
+    /// <summary>A door or window set in a wall: the hole's two ends on the wall line, the room's
+    /// inward unit, and for a door its pivot, free edge, opening angle and the sign of its swing.</summary>
+    public sealed record WallSymbol(string Kind, string? Wall, Vector2 HoleA, Vector2 HoleB, Vector2 Inward,
+        Vector2? Pivot, Vector2? FreeEdge, float OpenDeg, float Sign, string Hinge, string Swing,
+        float BaseYM, float AlongM);
+
+    public sealed record Prop(string Key, string Name, Vector2 Center, float YawDeg, Vector2[] Footprint,
+        string? On, string? Locked, WallSymbol? Opening);
+
+    public sealed record Actor(int Index, string Id, Vector2 P, float YawDeg, bool Seated, string? Locked);
+
+    /// <summary>The camera from above: where it stands, the point it looks at and half its
+    /// horizontal field of view.</summary>
+    public sealed record Camera(Vector2 P, Vector2 Look, float HalfFovDeg);
+
+    public sealed record Lamp(string Name, Vector2 P, bool Optional);
+
+    public string SetName { get; init; } = "";
+    /// <summary>The floor's min and max corners, when the set has a floor.</summary>
+    public (Vector2, Vector2)? Floor { get; init; }
+    public bool Walls { get; init; }
+    public bool RoomResizable { get; init; }
+    /// <summary>Radius and arc of a cyclorama backdrop around the origin.</summary>
+    public (float r, float arc)? Cyclorama { get; init; }
+    /// <summary>Depth and width of a photo wall.</summary>
+    public (float y, float w)? PhotoWall { get; init; }
+    public List<Prop> Props { get; init; } = new();
+    public List<Actor> Actors { get; init; } = new();
+    public Camera? Cam { get; init; }
+    public List<Lamp> Lamps { get; init; } = new();
+    public List<Vector2[]> Paths { get; init; } = new();
+    public double TimeS { get; init; }
+
+    public static string PropId(string key) => "prop:" + key;
+
+    public static string ActorId(int index) => "actor:" + index.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>The corners of everything drawn, widened by <paramref name="margin"/> metres.</summary>
+    public (Vector2 Min, Vector2 Max) Bounds(float margin)
+    {
+        var pts = new List<Vector2>();
+        if (Floor is { } f) { pts.Add(f.Item1); pts.Add(f.Item2); }
+        if (Cyclorama is { } c) { pts.Add(new Vector2(-c.r, 0)); pts.Add(new Vector2(c.r, c.r)); }
+        if (PhotoWall is { } w) { pts.Add(new Vector2(-w.w / 2, w.y)); pts.Add(new Vector2(w.w / 2, w.y)); }
+        foreach (var p in Props) pts.AddRange(p.Footprint);
+        foreach (var a in Actors) pts.Add(a.P);
+        if (Cam is { } cam) pts.Add(cam.P);
+        foreach (var l in Lamps) pts.Add(l.P);
+        foreach (var path in Paths) pts.AddRange(path);
+        if (pts.Count == 0) return (new Vector2(-1 - margin), new Vector2(1 + margin));
+        var min = pts.Aggregate(Vector2.Min);
+        var max = pts.Aggregate(Vector2.Max);
+        return (min - new Vector2(margin), max + new Vector2(margin));
+    }
+
+    public string Describe() => string.Format(CultureInfo.InvariantCulture,
+        "{0}：物 {1}（{2}）・人 {3}・灯り {4}・道すじ {5}{6}{7} {8:0.00} 秒",
+        SetName, Props.Count, string.Join("・", Props.Select(p => p.Key)), Actors.Count, Lamps.Count, Paths.Count,
+        Walls ? "・壁あり" : "", Cam is null ? "" : "・カメラ", TimeS);
+
+    /// <summary>A prop's floor outline: the model's x/z bounds scaled to metres, turned by the
+    /// placement's yaw plus the model's own front yaw and moved to where it stands (the same
+    /// mapping as WallMount.GlbToFloor).</summary>
+    public static Vector2[] PropFootprint(Vector2 at, float yawDeg, float frontYawDeg, float metersPerUnit, Vector3 min, Vector3 max)
+    {
+        float yaw = yawDeg + frontYawDeg;
+        return new[]
+        {
+            WallMount.GlbToFloor(at, yaw, metersPerUnit, min.X, min.Z),
+            WallMount.GlbToFloor(at, yaw, metersPerUnit, max.X, min.Z),
+            WallMount.GlbToFloor(at, yaw, metersPerUnit, max.X, max.Z),
+            WallMount.GlbToFloor(at, yaw, metersPerUnit, min.X, max.Z),
+        };
+    }
+
+    /// <summary>Even-odd test of a point against a closed polygon.</summary>
+    public static bool PointInPolygon(Vector2 p, Vector2[] poly)
+    {
+        bool inside = false;
+        for (int i = 0, j = poly.Length - 1; i < poly.Length; j = i++)
+        {
+            var a = poly[i];
+            var b = poly[j];
+            if ((a.Y > p.Y) != (b.Y > p.Y) && p.X < (b.X - a.X) * (p.Y - a.Y) / (b.Y - a.Y) + a.X)
+                inside = !inside;
+        }
+        return inside;
+    }
+}
