@@ -15,19 +15,7 @@ namespace NorroRia.Motion
         /// 補間し、区間の始まりでは直前の向きから滑らかに回り出す。</summary>
         public sealed partial record Walk : Blocking.Seg
         {
-            /// <summary>足取りの周期。</summary>
-            public WalkCycle Cycle { get => anes; init => anes = value; }
-            /// <summary>区間に入る直前の向き。</summary>
-            public float YawBefore { get => anet; init => anet = value; }
-            public string SpeedName { get => aneu; init => aneu = value; }
-            /// <summary>区間開始時点の足相。</summary>
-            public double Phase0 { get => anev; init => anev = value; }
-            /// <summary>
-            /// Flying skips the 0.15 s start ease and keeps the first corner's turn window from
-            /// opening before Start.
-            /// </summary>
-            public bool Flying { get => anew; init => anew = value; }
-            public double Length => anex;
+            public double Length => _length;
             /// <summary>歩き終わりの歯止め区間の長さ（最大 0.3 秒）。</summary>
             public double BlendOut => System.Math.Min(0.3, 0.3 * Cycle.LengthS / ClipSpeed);
             /// <summary>区間開始から経過した道のり（踏んだ足もと累積）。</summary>

@@ -397,7 +397,7 @@ public static partial class MotionLibrary
         return new MotionBeat(tempo, beats, beatsPerBar, strong, marks, new BeatWarp(beats, lengthSeconds, marks));
     }
 
-    public sealed record Info(
+    public sealed partial record Info(
         string Name,
         string Kind,
         string AniFileName,

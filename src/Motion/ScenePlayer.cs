@@ -291,8 +291,8 @@ public sealed partial class ScenePlayer
         {
             // Actors with no body are dropped by OfType<string>, and each unknown name is reported
             // once.
-            foreach (var unknown in scene.Actors.Select(x => x.Body).OfType<string>()
-                .Distinct(StringComparer.Ordinal).Where(b => !poses.HasRestHead(b)))
+            foreach (var unknown in scene.Actors.Select(x => x.Appearance.Body).OfType<string>()
+                .Distinct(StringComparer.Ordinal).Where(b => !poses.HasRestBody(b)))
             {
                 notes.Add($"触れない検査：体型 {unknown} は静止の骨の頭の表に無いので {poses.FallbackRestBody} の骨で測る");
             }
@@ -314,7 +314,7 @@ public sealed partial class ScenePlayer
             // Takes the actor with the tallest known rest head. If no body has a value, headCm is
             // null and body stays 1.
             var (tallest, headCm) = scene.Actors
-                .Select(x => (x.Id, poses.RestHeadCm(x.Body)))
+                .Select(x => (x.Id, poses.RestHeadCm(x.Appearance.Body)))
                 .Where(t => t.Item2.HasValue)
                 .OrderByDescending(t => t.Item2)
                 .FirstOrDefault();
