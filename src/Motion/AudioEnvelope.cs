@@ -39,8 +39,12 @@ public sealed class AudioEnvelope
     public double Rate { get; }
     public double DurationSeconds { get; }
     public Options Settings { get; }
+    /// <summary>The source's sample rate, channel count and bits per sample.</summary>
+    public int SampleRate { get; }
+    public int Channels { get; }
+    public int BitsPerSample { get; }
     /// <summary>RMS loudness of each row in dB (full scale = 0).</summary>
-    public IReadOnlyList<float> Db { get; }
+    public IReadOnlyList<float> RmsDb { get; }
     /// <summary>Loudness mapped onto 0–1 before smoothing.</summary>
     public IReadOnlyList<float> Raw { get; }
     /// <summary>The smoothed mouth opening, 0–1.</summary>
@@ -49,9 +53,12 @@ public sealed class AudioEnvelope
     const double RowSeconds = 0.01;
     const float SilenceDb = -100f;
 
-    AudioEnvelope(float[] samples, int sampleRate, Options options)
+    AudioEnvelope(float[] samples, int sampleRate, int channels, int bits, Options options)
     {
         Settings = options;
+        SampleRate = sampleRate;
+        Channels = channels;
+        BitsPerSample = bits;
         Rate = RowSeconds;
         DurationSeconds = sampleRate > 0 ? samples.Length / (double)sampleRate : 0;
         int hop = Math.Max(1, (int)Math.Round(sampleRate * RowSeconds));
@@ -81,18 +88,18 @@ public sealed class AudioEnvelope
             y += (raw[r] - y) * (raw[r] > y ? up : down);
             level[r] = (float)y;
         }
-        Db = db;
+        RmsDb = db;
         Raw = raw;
         Level = level;
     }
 
     public static AudioEnvelope FromSamples(float[] samples, int sampleRate, Options? options = null)
-        => new(samples, sampleRate, options ?? Options.Default);
+        => new(samples, sampleRate, 1, 32, options ?? Options.Default);
 
     public static AudioEnvelope FromWav(Stream stream, Options? options = null)
     {
-        var (samples, rate, _, _) = ReadWav(stream);
-        return new AudioEnvelope(samples, rate, options ?? Options.Default);
+        var (samples, rate, channels, bits) = ReadWav(stream);
+        return new AudioEnvelope(samples, rate, channels, bits, options ?? Options.Default);
     }
 
     public static AudioEnvelope FromWav(string path, Options? options = null)
@@ -142,7 +149,7 @@ public sealed class AudioEnvelope
 
     public string Describe()
     {
-        float peak = Db.Count > 0 ? Db.Max() : SilenceDb;
+        float peak = RmsDb.Count > 0 ? RmsDb.Max() : SilenceDb;
         int open = Level.Count(l => l >= 0.5f);
         return string.Format(CultureInfo.InvariantCulture,
             "長さ {0:0.00}秒・{1} 区切り（{2:0}ms ごと）・最大 {3:0.0}dB・幅 {4:0}dB・立ち上がり {5:0}ms・戻り {6:0}ms・半分以上開く {7:0.0}%",

@@ -30,7 +30,7 @@ public static class SceneCamera
     // Height of the hair above the head node when nothing was measured.
     const float HeadTopDefaultM = 0.14f;
 
-    public sealed record Pose(Vector3 Position, Vector3 Look)
+    public readonly record struct Pose(Vector3 Position, Vector3 Look)
     {
         public float Distance => Vector3.Distance(Position, Look);
         /// <summary>0 in front of an actor facing −Z (the camera on the −Z side), growing to the right.</summary>
@@ -79,6 +79,10 @@ public static class SceneCamera
     public sealed record Backdrop(string Kind, float RadiusM, float ArcDeg, float HeightM, float WallDistanceM,
         float WallHalfWidthM, float WallBottomM, float WallTopM, float FloorHalfX, float FloorHalfZ)
     {
+        public string Describe() => Kind == "cyclorama"
+            ? string.Format(CultureInfo.InvariantCulture, "ホリゾント 半径 {0:0.0}m・{1:0}°・高さ {2:0.0}m", RadiusM, ArcDeg, HeightM)
+            : string.Format(CultureInfo.InvariantCulture, "写真の壁 {0:0.0}m 先・幅 {1:0.0}m・高さ {2:0.0}〜{3:0.0}m", WallDistanceM, WallHalfWidthM * 2, WallBottomM, WallTopM);
+
         /// <summary>The backdrop's width for messages, in metres.</summary>
         public float WidthLabelM => Kind == "cyclorama" ? RadiusM * ArcDeg * MathF.PI / 180f : WallHalfWidthM * 2;
     }
@@ -92,11 +96,19 @@ public static class SceneCamera
     /// <summary>A screen of the set: its centre, the normal it faces and its size.</summary>
     public sealed record ScreenFace(string Key, Vector3 CenterM, Vector3 NormalM, float WidthM, float HeightM);
 
-    public enum SlidesPhase { Push, Dissolve, Reveal, Hold }
+    /// <summary>Push moves the camera, Dissolve brings the flat slide in over the picture, Full
+    /// keeps it. SlidesPhaseAt gives only these three; Reveal (the slide fading back out) and Hold
+    /// are named for callers that run the way back.</summary>
+    public enum SlidesPhase { Push, Dissolve, Full, Reveal, Hold }
 
     /// <summary>Where a slides cut's move stands: the phase and its progress, the pose it starts
     /// from, the pose that fills the screen, and the cut before it.</summary>
     public sealed record SlidesMove(SlidesPhase Phase, double K, Pose From, Pose Fill, ScenePlayer.CameraCut Prev);
+
+    /// <summary>Margins of the picture (shares of its height and width) that heads and faces should
+    /// stay out of: wider at the bottom for captions, and taller on a portrait picture.</summary>
+    public static (float Top, float Bottom, float Left, float Right) SafeAreaFor(float aspect)
+        => aspect < 1f ? (0.08f, 0.16f, 0.05f, 0.05f) : (0.05f, 0.12f, 0.05f, 0.05f);
 
     /// <summary>Smoothstep on 0–1, clamped.</summary>
     public static double EaseInOut(double x)
@@ -364,7 +376,7 @@ public static class SceneCamera
     }
 
     /// <summary>The phase of a slides cut's move at time t and its progress within the phase: the
-    /// push for MoveSeconds, then 0.4 s each of dissolve and reveal, then hold.</summary>
+    /// push for MoveSeconds, then 0.4 s of dissolve, then full.</summary>
     public static (SlidesPhase Phase, double K) SlidesPhaseAt(ScenePlayer.CameraCut cut, double t)
     {
         const double Fade = 0.4;
@@ -372,9 +384,7 @@ public static class SceneCamera
         if (e < cut.MoveSeconds) return (SlidesPhase.Push, cut.MoveSeconds > 0 ? Math.Max(0, e) / cut.MoveSeconds : 1);
         e -= cut.MoveSeconds;
         if (e < Fade) return (SlidesPhase.Dissolve, e / Fade);
-        e -= Fade;
-        if (e < Fade) return (SlidesPhase.Reveal, e / Fade);
-        return (SlidesPhase.Hold, 1);
+        return (SlidesPhase.Full, 1);
     }
 
     /// <summary>Casts rays through a grid over the picture and counts those that hit neither the
