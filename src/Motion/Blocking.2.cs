@@ -55,6 +55,8 @@ public static partial class Blocking
         var pendingEvents = new List<(string prop, JsonObject ev)>();
         var doorEvents = new List<(string key, double t, double atDeg, DoorInfo info, IReadOnlyList<double> waypoints)>();
         var provisional = new Dictionary<string, double>(StringComparer.Ordinal);
+        // Recordings whose start is being resolved, so a start that refers to itself ends.
+        var resolving = new HashSet<string>(StringComparer.Ordinal);
         bool doorBusy = false;
         if(root["props"] is JsonObject props)
         {
@@ -260,6 +262,99 @@ public static partial class Blocking
         // written JSON.
         var outText = changed ? root.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) : json;
         return new Result(changed ? outText : json, tl, notes, log, markers);
+
+        // A mark by name: the input's and the ones planning has added, then a queued recording's
+        // start ("<id>/"), resolved on first use. A mark produced by planning is remembered as
+        // provisional, since later door events may still move it.
+        double? ResolveMarker(string name)
+        {
+            if (allMarkers.TryGetValue(name, out var known)) return known;
+            if (markers.TryGetValue(name, out var made))
+            {
+                provisional.TryAdd(name, made);
+                return made;
+            }
+            int slash = name.IndexOf('/');
+            if (slash <= 0) return null;
+            var id = name[..slash];
+            int k = deferred.FindIndex(d => d.id == id);
+            if (k < 0) return null;
+            if (deferred[k].sec is null && resolving.Add(id))
+            {
+                var d = deferred[k];
+                var sec = ResolveAt(d.at, ResolveMarker, 0, notes, $"録音「{id}」の始まり");
+                resolving.Remove(id);
+                if (sec is double sv) deferred[k] = (d.item, d.id, d.at, sv);
+            }
+            return name.Length == slash + 1 ? deferred[k].sec : null;
+        }
+
+        // Prop events up to a time: a fall ({"at", "fall": direction}) is planned against the
+        // actor's place then, a door ({"at", "open": deg or true} / {"at", "close": true}) becomes a
+        // door event for BuildSwings. On the final call an event whose time cannot be resolved is
+        // reported and dropped.
+        void ApplyPropEvents(Timeline t, double until, bool final)
+        {
+            for (int i = 0; i < pendingEvents.Count; i++)
+            {
+                var (prop, ev) = pendingEvents[i];
+                var where = $"物「{prop}」の出来事";
+                var sec = ev["at"] is { } at ? ResolveAt(at, ResolveMarker, 0, notes, where) : 0;
+                if (sec is not double s)
+                {
+                    if (final) { notes.Add(where + "の時刻が解けない（置かない）"); pendingEvents.RemoveAt(i--); }
+                    continue;
+                }
+                if (s > until) continue;
+                pendingEvents.RemoveAt(i--);
+                if (ev["fall"] is JsonValue fv && fv.TryGetValue(out string? want))
+                {
+                    var shape = input.Props.FirstOrDefault(p => p.Key == prop);
+                    if (shape == null) { notes.Add($"{where}：倒れる物がセットに無い"); continue; }
+                    var fall = PlanFall(shape, want!, s, t.At(s).P, input, log);
+                    if (fall == null) { notes.Add($"{where}：形が無いので倒せない"); continue; }
+                    t.Falls.Add(fall);
+                    markers[$"{prop}/fall"] = s;
+                    markers[$"{prop}/fallen"] = fall.End;
+                }
+                else if (ev.ContainsKey("open") || ev.ContainsKey("close"))
+                {
+                    var door = input.Doors?.FirstOrDefault(d => d.Key == prop);
+                    if (door == null) { notes.Add($"{where}：扉がセットに無い"); continue; }
+                    double target = ev.ContainsKey("close") ? 0
+                        : ev["open"] is JsonValue ov && ov.TryGetValue(out double deg) ? Math.Clamp(deg, 0, door.OpenDeg) : door.OpenDeg;
+                    doorEvents.Add((prop, s, target, door, null!));
+                }
+                else notes.Add($"{where}：分からない（fall・open・close）");
+            }
+        }
+
+        // The sound a door plays for open, close or closed: none at all when door_sounds is false,
+        // the scene's own choice when it names one (null silences it), else the door item's.
+        (string file, double off)? DoorSoundFor(string key, string kind)
+        {
+            if (allOff) return null;
+            if (over.TryGetValue(kind, out var chosen)) return chosen;
+            var door = input.Doors?.FirstOrDefault(d => d.Key == key);
+            return door?.Sounds != null && door.Sounds.TryGetValue(kind, out var own) && !string.IsNullOrEmpty(own.File)
+                ? (own.File, own.At) : null;
+        }
+
+        // Adds a door sound to the scene's audio, numbered per door and kind.
+        void AddDoorSound(string key, string kind, (string file, double off) sound, double at)
+        {
+            if (audioArr == null)
+            {
+                audioArr = root["audio"] as JsonArray ?? new JsonArray();
+                root["audio"] = audioArr;
+            }
+            int n = count[key + "/" + kind] = count.GetValueOrDefault(key + "/" + kind) + 1;
+            var id = $"door_{key}_{kind}" + (n == 1 ? "" : n.ToString(CultureInfo.InvariantCulture));
+            double when = Math.Max(0, at + sound.off);
+            audioArr.Add(new JsonObject { ["id"] = id, ["file"] = sound.file, ["at"] = R(when) });
+            changed = true;
+            log.Add(F($"扉 {key} の {kind} の音 {Path.GetFileName(sound.file)} を {when:0.00} 秒に置く（{id}）"));
+        }
     }
 
     /// <summary>
