@@ -83,7 +83,7 @@ public static partial class Blocking
             if (seat != null && (m.ContainsKey("to") || m.ContainsKey("door") || m.ContainsKey("face_deg") || m.ContainsKey("sit") || m.ContainsKey("stand")))
             {
                 // Anything but staying seated starts by getting up.
-                (pos, yaw) = StandUp(tl, track, seat, e.tCur, speedName, log, ref e);
+                (pos, yaw) = StandUp(tl, track, seat, seatedPose, e.tCur, speedName, log, ref e);
                 seat = null;
             }
 
@@ -135,7 +135,7 @@ public static partial class Blocking
                     PendingFalls(tl, e.tCur, input, obst, log);
                     spot = (FreeSpot(want, input, obst, log), m["face_deg"] is JsonValue fd ? (float)fd.GetValue<double>() : yaw, "書いた位置");
                 }
-                else if (to.GetValue<string>() is { } key)
+                else if (to is JsonValue tv && tv.TryGetValue(out string? key))
                 {
                     var obst = Obstacles(input, key);
                     PendingFalls(tl, e.tCur, input, obst, log);
@@ -185,11 +185,11 @@ public static partial class Blocking
     }
 
     /// <summary>Gets up from a seat: the body moves from the hip spot to the feet spot.</summary>
-    private static (Vector2, float) StandUp(Timeline tl, Track track, SeatInfo seat, double t, string speedName, List<string> log, ref Eval e)
+    private static (Vector2, float) StandUp(Timeline tl, Track track, SeatInfo seat, string seatedPose, double t, string speedName, List<string> log, ref Eval e)
     {
         double len = StandSeconds(speedName);
         tl.Segs.Add(new Transition(t, t + len, seat.SitP, seat.StandP, seat.Yaw, false, seat.Key));
-        track.Pose(t, MidPoseFor("pose_sit"), len / 2);
+        track.Pose(t, MidPoseFor(seatedPose), len / 2);
         track.Pose(t + len / 2, "pose_stand", len / 2);
         log.Add(F($"{t:0.00}〜{t + len:0.00} 秒 {seat.Key} から立つ"));
         e.tCur = t + len;
