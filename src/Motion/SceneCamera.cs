@@ -148,9 +148,10 @@ public static class SceneCamera
     {
         var fwd = pose.Look - pose.Position;
         fwd = fwd.LengthSquared() < 1e-12f ? -Vector3.UnitZ : Vector3.Normalize(fwd);
-        var right = Vector3.Cross(fwd, Vector3.UnitY);
+        // The engine's world is left-handed (x right, y up, z forward), so right = up × forward.
+        var right = Vector3.Cross(Vector3.UnitY, fwd);
         right = right.LengthSquared() < 1e-8f ? Vector3.UnitX : Vector3.Normalize(right);
-        var up = Vector3.Cross(right, fwd);
+        var up = Vector3.Cross(fwd, right);
         return (fwd, right, up);
     }
 

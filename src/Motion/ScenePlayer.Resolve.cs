@@ -182,7 +182,8 @@ public sealed partial class ScenePlayer
                     break;
                 }
             placed.Add((seg, open));
-            prevEnd = open ? start : end;
+            // After an open entry the next one follows one cycle of it (at once after a pose).
+            prevEnd = open ? start + info.LengthSeconds / speed : end;
         }
         foreach (var (seg, _) in placed)
             if (seg.End > seg.Start || seg.Layer == 0) segments.Add(seg);
