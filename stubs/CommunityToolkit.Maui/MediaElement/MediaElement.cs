@@ -2,16 +2,17 @@
  * Stands in for CommunityToolkit.Maui.Views.MediaElement. Nothing is decoded or drawn: the element
  * keeps the state of a player. Setting Source opens it (Opening, then Paused, or Playing with
  * ShouldAutoPlay) and raises MediaOpened with the length and picture size read from the file's
- * header; a missing or unreadable file gives Failed and MediaFailed. While playing, Position
- * follows the wall clock; at the end MediaEnded is raised and the state becomes Stopped (or
- * playback starts over with ShouldLoopPlayback). Events are raised through the element's
- * dispatcher when it has one.
+ * header; a missing or unreadable file, or a source that is no file, gives Failed and MediaFailed.
+ * While playing, Position follows the wall clock; at the end MediaEnded is raised and the state
+ * becomes Stopped (or playback starts over with IsLooping). Events are raised through the
+ * dispatcher of the thread the element was made on, when it has one.
  */
 using System.Diagnostics;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Core.Primitives;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
 
 namespace CommunityToolkit.Maui.Views;
 
@@ -26,9 +27,11 @@ public class MediaElement : View
         nameof(Volume), typeof(double), typeof(MediaElement), 1.0,
         coerceValue: (_, v) => Math.Clamp((double)v, 0.0, 1.0));
 
-    public static readonly BindableProperty CurrentStateProperty = BindableProperty.Create(
-        nameof(CurrentState), typeof(MediaElementState), typeof(MediaElement), MediaElementState.None);
+    public static readonly BindableProperty CurrentStateInternalProperty = BindableProperty.Create(
+        nameof(CurrentStateInternal), typeof(MediaElementState), typeof(MediaElement), MediaElementState.None);
 
+    /// <summary>The dispatcher of the thread the element was made on, if it has one.</summary>
+    readonly IDispatcher? _dispatcher = Microsoft.Maui.Dispatching.Dispatcher.GetForCurrentThread();
     readonly object _gate = new();
     readonly Stopwatch _clock = new();
     TimeSpan _base;
@@ -48,15 +51,16 @@ public class MediaElement : View
         set => SetValue(VolumeProperty, value);
     }
 
-    public MediaElementState CurrentState
+    /// <summary>The player's state; the page's XAML binds to it under this name.</summary>
+    public MediaElementState CurrentStateInternal
     {
-        get => (MediaElementState)GetValue(CurrentStateProperty);
-        private set => SetValue(CurrentStateProperty, value);
+        get => (MediaElementState)GetValue(CurrentStateInternalProperty);
+        private set => SetValue(CurrentStateInternalProperty, value);
     }
 
     public bool ShouldMute { get; set; }
     public bool ShouldAutoPlay { get; set; }
-    public bool ShouldLoopPlayback { get; set; }
+    public bool IsLooping { get; set; }
     public bool ShouldKeepScreenOn { get; set; }
     public bool ShouldShowPlaybackControls { get; set; } = true;
     public Aspect Aspect { get; set; } = Aspect.AspectFit;
@@ -90,7 +94,7 @@ public class MediaElement : View
     {
         lock (_gate)
         {
-            if (CurrentState is not (MediaElementState.Paused or MediaElementState.Stopped)) return;
+            if (CurrentStateInternal is not (MediaElementState.Paused or MediaElementState.Stopped)) return;
             // Playing again after the end starts from the beginning.
             if (_base >= Duration) _base = TimeSpan.Zero;
             _clock.Restart();
@@ -103,7 +107,7 @@ public class MediaElement : View
     {
         lock (_gate)
         {
-            if (CurrentState is not (MediaElementState.Playing or MediaElementState.Buffering)) return;
+            if (CurrentStateInternal is not (MediaElementState.Playing or MediaElementState.Buffering)) return;
             Hold(Position);
         }
         SetState(MediaElementState.Paused);
@@ -113,7 +117,7 @@ public class MediaElement : View
     {
         lock (_gate)
         {
-            if (CurrentState is not (MediaElementState.Playing or MediaElementState.Buffering or MediaElementState.Paused)) return;
+            if (CurrentStateInternal is not (MediaElementState.Playing or MediaElementState.Buffering or MediaElementState.Paused)) return;
             Hold(TimeSpan.Zero);
         }
         SetState(MediaElementState.Stopped);
@@ -127,7 +131,7 @@ public class MediaElement : View
         {
             if (Duration <= TimeSpan.Zero) return Task.CompletedTask;
             var to = position < TimeSpan.Zero ? TimeSpan.Zero : position > Duration ? Duration : position;
-            if (CurrentState == MediaElementState.Playing)
+            if (CurrentStateInternal == MediaElementState.Playing)
             {
                 _base = to;
                 _clock.Restart();
@@ -162,9 +166,9 @@ public class MediaElement : View
         lock (_gate)
         {
             // A timer of an older source, or one that fired after a pause or a seek, is stale.
-            if (open != _openCount || CurrentState != MediaElementState.Playing) return;
+            if (open != _openCount || CurrentStateInternal != MediaElementState.Playing) return;
             if (_base + _clock.Elapsed < Duration) { ArmEnd(); return; }
-            if (ShouldLoopPlayback)
+            if (IsLooping)
             {
                 _base = TimeSpan.Zero;
                 _clock.Restart();
@@ -173,7 +177,7 @@ public class MediaElement : View
             else Hold(Duration);
         }
         MediaEnded?.Invoke(this, EventArgs.Empty);
-        if (!ShouldLoopPlayback) SetState(MediaElementState.Stopped);
+        if (!IsLooping) SetState(MediaElementState.Stopped);
     }
 
     void Open(MediaSource? source)
@@ -229,17 +233,16 @@ public class MediaElement : View
 
     void SetState(MediaElementState state)
     {
-        var before = CurrentState;
+        var before = CurrentStateInternal;
         if (before == state) return;
-        CurrentState = state;
+        CurrentStateInternal = state;
         StateChanged?.Invoke(this, new MediaStateChangedEventArgs(before, state));
     }
 
     /// <summary>Runs the action on the element's dispatcher, or at once where there is none.</summary>
     void Post(Action action)
     {
-        var dispatcher = Dispatcher;
-        if (dispatcher is not null) dispatcher.Dispatch(action);
+        if (_dispatcher is not null) _dispatcher.Dispatch(action);
         else action();
     }
 }
