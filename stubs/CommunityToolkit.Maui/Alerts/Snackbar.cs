@@ -11,28 +11,20 @@ namespace CommunityToolkit.Maui.Alerts;
 /// <summary>A message with an action button, shown for a while.</summary>
 public class Snackbar : ISnackbar
 {
-    public string Text { get; init; } = "";
-    public Action? Action { get; init; }
-    public string ActionButtonText { get; init; } = "OK";
-    public TimeSpan Duration { get; init; } = TimeSpan.FromSeconds(3);
-    public SnackbarOptions VisualOptions { get; init; } = new();
+    string _text = "";
+    string _actionButtonText = "OK";
+    TimeSpan _duration;
 
-    /// <summary>Makes a snackbar; it shows only when <see cref="Show"/> is called.</summary>
+    /// <summary>Makes a snackbar; it shows only when <see cref="Show"/> is called. The action and
+    /// the visual options only matter where a snackbar is drawn.</summary>
     public static ISnackbar Make(string message, Action? action = null, string actionButtonText = "OK",
         TimeSpan? duration = null, SnackbarOptions? visualOptions = null)
-        => new Snackbar
-        {
-            Text = message,
-            Action = action,
-            ActionButtonText = actionButtonText,
-            Duration = duration ?? TimeSpan.FromSeconds(3),
-            VisualOptions = visualOptions ?? new(),
-        };
+        => new Snackbar { _text = message, _actionButtonText = actionButtonText, _duration = duration ?? TimeSpan.FromSeconds(3) };
 
     public async Task Show(CancellationToken token = default)
     {
-        Console.WriteLine($"[Snackbar] {Text} [{ActionButtonText}]");
-        try { await Task.Delay(Duration, token); }
+        Console.WriteLine($"[Snackbar] {_text} [{_actionButtonText}]");
+        try { await Task.Delay(_duration, token); }
         catch (OperationCanceledException) { }
     }
 }

@@ -10,18 +10,18 @@ namespace CommunityToolkit.Maui.Alerts;
 /// <summary>A short message shown for a while.</summary>
 public class Toast : IToast
 {
-    public string Text { get; init; } = "";
-    public ToastDuration Duration { get; init; } = ToastDuration.Short;
-    public double TextSize { get; init; } = 14;
+    string _text = "";
+    ToastDuration _duration;
 
-    /// <summary>Makes a toast; it shows only when <see cref="Show"/> is called.</summary>
+    /// <summary>Makes a toast; it shows only when <see cref="Show"/> is called. The text size only
+    /// matters where a toast is drawn.</summary>
     public static IToast Make(string message, ToastDuration duration = ToastDuration.Short, double textSize = 14)
-        => new Toast { Text = message, Duration = duration, TextSize = textSize };
+        => new Toast { _text = message, _duration = duration };
 
     public async Task Show(CancellationToken token = default)
     {
-        Console.WriteLine("[Toast] " + Text);
-        try { await Task.Delay(Duration == ToastDuration.Long ? 3500 : 2000, token); }
+        Console.WriteLine("[Toast] " + _text);
+        try { await Task.Delay(_duration == ToastDuration.Long ? 3500 : 2000, token); }
         catch (OperationCanceledException) { }
     }
 }
