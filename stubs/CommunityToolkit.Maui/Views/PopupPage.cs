@@ -29,16 +29,19 @@ sealed class PopupPage : ContentPage
         var shape = Options.PopupOptionsDefaults.Shape;
         _frame = new Border
         {
-            // Each frame gets its own shape: one shape element cannot belong to two borders.
-            StrokeShape = shape is RoundRectangle r ? new RoundRectangle { CornerRadius = r.CornerRadius } : shape,
             Stroke = shape?.Stroke,
             StrokeThickness = shape?.StrokeThickness ?? 0,
             BackgroundColor = popup.BackgroundColor,
-            Shadow = options.Shadow,
             HorizontalOptions = popup.HorizontalOptions,
             VerticalOptions = popup.VerticalOptions,
             Content = popup,
         };
+
+        // Each frame gets its own shape: one shape element cannot belong to two borders.
+        if (shape is not null)
+            _frame.StrokeShape = shape is RoundRectangle r ? new RoundRectangle { CornerRadius = r.CornerRadius } : shape;
+        if (options.Shadow is not null)
+            _frame.Shadow = options.Shadow;
 
         var overlay = new BoxView { Color = Colors.Transparent };
         var tap = new TapGestureRecognizer();
