@@ -1094,13 +1094,16 @@ internal static class PoseTextureBaker
 
     private static async Task<(byte[] Rgba, int Width, int Height)> DecodePngToRgbaAsync(string path)
     {
-        await File.ReadAllBytesAsync(path);
-        return (Array.Empty<byte>(), 0, 0);
+        using var image = await SixLabors.ImageSharp.Image.LoadAsync<SixLabors.ImageSharp.PixelFormats.Rgba32>(path);
+        var rgba = new byte[image.Width * image.Height * 4];
+        image.CopyPixelDataTo(rgba);
+        return (rgba, image.Width, image.Height);
     }
 
-    private static Task SaveRgbaAsPngAsync(byte[] rgba, int width, int height, string path)
+    private static async Task SaveRgbaAsPngAsync(byte[] rgba, int width, int height, string path)
     {
-        throw new PlatformNotSupportedException("PNG保存はAndroid/iOSでのみサポートします。");
+        using var image = SixLabors.ImageSharp.Image.LoadPixelData<SixLabors.ImageSharp.PixelFormats.Rgba32>(rgba, width, height);
+        await SixLabors.ImageSharp.ImageExtensions.SaveAsPngAsync(image, path);
     }
 
     /// <summary>
