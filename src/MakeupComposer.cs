@@ -11,6 +11,7 @@
 using System.Numerics;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using Image = SixLabors.ImageSharp.Image;
 
 namespace NorroRia;
 
@@ -957,9 +958,9 @@ public static class MakeupComposer
                 int p = (mask.Y0 + j) * width + mask.X0 + i;
                 if (pixels[p * 4 + 3] < 8) continue;
                 // Max, not blend, so gloss and glitter layers can share the buffer in any order.
-                specular[p * 3] = MathF.Max(specular[p * 3], color.r * amount);
-                specular[p * 3 + 1] = MathF.Max(specular[p * 3 + 1], color.g * amount);
-                specular[p * 3 + 2] = MathF.Max(specular[p * 3 + 2], color.b * amount);
+                specular[p * 3] = MathF.Max(specular[p * 3], color.Item1 * amount);
+                specular[p * 3 + 1] = MathF.Max(specular[p * 3 + 1], color.Item2 * amount);
+                specular[p * 3 + 2] = MathF.Max(specular[p * 3 + 2], color.Item3 * amount);
                 touched++;
             }
         }
@@ -1180,7 +1181,7 @@ public static class MakeupComposer
         if (layer.ColorSrgb() is not { } color) return 0;
         // The sRGB colour is decoded once so the blend happens in linear space like the rest of
         // the buffer.
-        float cr = MakeupComposer.SrgbToLinear(color.r), cg = MakeupComposer.SrgbToLinear(color.g), cb = MakeupComposer.SrgbToLinear(color.b);
+        float cr = MakeupComposer.SrgbToLinear(color.Item1), cg = MakeupComposer.SrgbToLinear(color.Item2), cb = MakeupComposer.SrgbToLinear(color.Item3);
         // Only an exact "multiply" multiplies; any other value blends toward the colour itself.
         bool multiply = string.Equals(layer.Blend, "multiply", StringComparison.Ordinal);
         int touched = 0;

@@ -113,12 +113,12 @@ public static class NecktieBuilder
                 // If the ray misses even at the centre, the vertex is placed at z = 0 facing -Z,
                 // and near counts the miss.
                 if (p0hit.HasValue)
-                { var pr = surface.Project(p0hit.Value); surf = p0hit.Value; skin = pr.skin;
+                { var pr = surface.Project(p0hit.Value); surf = p0hit.Value; skin = pr.Skin;
                   // Flipping to -Z makes the lift move vertices back toward the side the rays came
                   // from.
-                  nrm = pr.n.Z > 0 ? Mul(pr.n, -1) : pr.n; }       // 胸（前）向きへ
+                  nrm = pr.N.Z > 0 ? Mul(pr.N, -1) : pr.N; }       // 胸（前）向きへ
                 else
-                { near++; surf = new Vec3(x0, yy, 0); nrm = new Vec3(0, 0, -1); skin = surface.Project(new Vec3(x0, yy, 0)).skin; }
+                { near++; surf = new Vec3(x0, yy, 0); nrm = new Vec3(0, 0, -1); skin = surface.Project(new Vec3(x0, yy, 0)).Skin; }
 
                 // Both layers share the same skin and UV, so the pattern lines up front and back.
                 var (uu, vv) = Twist(x0, yy);
@@ -162,15 +162,15 @@ public static class NecktieBuilder
                 // Missed grid points are counted in near and get no vertex.
                 if (!hit.HasValue) { near++; continue; }
                 var pr = surface.Project(hit.Value);
-                Vec3 nk = pr.n.Z > 0 ? Mul(pr.n, -1) : pr.n;
+                Vec3 nk = pr.N.Z > 0 ? Mul(pr.N, -1) : pr.N;
                 // The bulge falls off toward the sides: the centre (rf = 0) keeps the full th2,
                 // and the edges (rf = ±0.5) keep 0.65·th2.
                 double bulge = th2 * (1 - 0.35 * (2 * rf) * (2 * rf));
                 var (uu2, vv2) = Twist(x0b, v);
-                bKnot[a2, b] = m.Add(Add(hit.Value, Mul(nk, spec.LiftCm + bulge)), pr.skin, uu2, vv2);
+                bKnot[a2, b] = m.Add(Add(hit.Value, Mul(nk, spec.LiftCm + bulge)), pr.Skin, uu2, vv2);
                 // The back layer sits just 0.1 cm off the shell, under the front layer at LiftCm +
                 // bulge.
-                nBack[a2, b] = m.Add(Add(hit.Value, Mul(nk, 0.1)), pr.skin, uu2, vv2);
+                nBack[a2, b] = m.Add(Add(hit.Value, Mul(nk, 0.1)), pr.Skin, uu2, vv2);
                 if (b == 2) nOfBack[a2] = nk;
             }
         }

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static NorroRia.Appearance.BodyShellBuilder;
+using Shell = NorroRia.Appearance.BodyShellBuilder.Shell;
 
 namespace NorroRia.Appearance;
 

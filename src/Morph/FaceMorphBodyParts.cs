@@ -9,7 +9,6 @@ using System.Globalization;
 using System.Numerics;
 using System.Text;
 using System.Text.Json;
-using NorroRia.Morph.Experimental;
 
 namespace NorroRia.Morph;
 
