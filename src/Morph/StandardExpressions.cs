@@ -7,7 +7,6 @@
  */
 using System.Numerics;
 using System.Text.Json.Nodes;
-using NorroRia.Media;
 
 namespace NorroRia.Morph;
 
