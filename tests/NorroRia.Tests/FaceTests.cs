@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using NorroRia.Morph;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using Image = SixLabors.ImageSharp.Image;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -125,6 +126,119 @@ public class FaceTests
         MakeupSettingIo.WriteStroke(stroke, mask);
         Assert.Equal(mask, MakeupSettingIo.ReadStroke(stroke));
         Assert.Throws<ArgumentException>(() => MakeupSettingIo.WriteStroke(stroke, new byte[10]));
+    }
+
+    /// <summary>Face mesh positions (one vertex per corner) in the mesh axes, in cm.</summary>
+    private static float[] FacePositions(Vector3[] landmarks)
+    {
+        var tri = FaceMeshTopology.TriangleIndices;
+        var pos = new float[tri.Length * 3];
+        for (int i = 0; i < tri.Length; i++)
+        {
+            var p = FaceMorphBuilder.ToFaceMeshAxes(landmarks[tri[i]].X, landmarks[tri[i]].Y, landmarks[tri[i]].Z) * 30f;
+            pos[i * 3] = p.X; pos[i * 3 + 1] = p.Y; pos[i * 3 + 2] = p.Z;
+        }
+        return pos;
+    }
+
+    [Fact]
+    public void StandardMouthOpenMorphDropsTheChinAndKeepsTheForehead()
+    {
+        var expressions = StandardExpressions.Parse(File.ReadAllText(RawFile("standard_expressions.json")));
+        var open = expressions.Single(e => e.Name == "mouthOpen");
+        var pos = FacePositions(open.Neutral);
+        var indices = Enumerable.Range(0, FaceMeshTopology.TriangleIndices.Length).ToArray();
+        var morph = FaceMorphBuilder.BuildOnFace("mouthOpen", open.Neutral, open.Target, pos, indices,
+            new FaceMorphBuilder.FaceMorphOptions(), open.Extras);
+        int chin = Array.IndexOf(FaceMeshTopology.TriangleIndices, 17);
+        int brow = Array.IndexOf(FaceMeshTopology.TriangleIndices, 9);
+        Assert.True(morph.FaceMeshDeltas[chin][1] < -0.3f);
+        Assert.True(new Vector3(morph.FaceMeshDeltas[brow][0], morph.FaceMeshDeltas[brow][1], morph.FaceMeshDeltas[brow][2]).Length() < 0.01f);
+        Assert.True(morph.NonZeroCount > 0);
+    }
+
+    [Fact]
+    public void StandardExpressionsRejectAWrongPointCount()
+    {
+        var bad = """{"neutral":{"landmarks":[0,0,0]},"expressions":[{"name":"x","landmarks":[0,0,0]}]}""";
+        Assert.Throws<InvalidDataException>(() => StandardExpressions.Parse(bad));
+    }
+
+    [Fact]
+    public void MouthInteriorMapsLipPointsIntoItsRectAndStampsIt()
+    {
+        var interior = MouthInterior.Parse(File.ReadAllText(RawFile("mouth_interior.json")));
+        Assert.True(interior.TryGetUv(13, out float u, out float v));
+        Assert.InRange(u, MouthInterior.UvRect.U0, MouthInterior.UvRect.U1);
+        Assert.InRange(v, MouthInterior.UvRect.V0, MouthInterior.UvRect.V1);
+        Assert.False(interior.TryGetUv(1, out _, out _));
+
+        using var texture = new Image<Rgba32>(512, 512, new Rgba32(200, 160, 140, 255));
+        using var mouth = Image.Load<Rgba32>(RawFile("mouth_interior.png"));
+        MouthInterior.StampInto(texture, mouth);
+        Assert.Equal(mouth[0, 0], texture[(int)(u * 512), (int)((1 - v) * 512)]);
+        Assert.Equal(new Rgba32(200, 160, 140, 255), texture[400, 100]);
+    }
+
+    private static JsonObject CaptureJson(Vector3[] landmarks, Matrix4x4? rotation = null)
+    {
+        var list = new JsonArray();
+        for (int i = 0; i < landmarks.Length; i++)
+        {
+            FaceMeshUvTable.TryGetUv(i, out float u, out float v);
+            list.Add(new JsonObject { ["index"] = i, ["x"] = landmarks[i].X, ["y"] = landmarks[i].Y, ["z"] = landmarks[i].Z, ["u"] = u, ["v"] = v });
+        }
+        var m = rotation ?? Matrix4x4.Identity;
+        return new JsonObject
+        {
+            ["landmarks"] = list,
+            ["frameWidth"] = 256, ["frameHeight"] = 256,
+            ["facialTransformationMatrix"] = new JsonArray(
+                m.M11, m.M12, m.M13, m.M14, m.M21, m.M22, m.M23, m.M24,
+                m.M31, m.M32, m.M33, m.M34, m.M41, m.M42, m.M43, m.M44),
+        };
+    }
+
+    [Fact]
+    public async Task FrontalizerTurnsAYawedScanBackToTheFront()
+    {
+        var dir = Directory.CreateTempSubdirectory("front").FullName;
+        var rot = Matrix4x4.CreateRotationY(25f * MathF.PI / 180f);
+        var center = new Vector3(0.5f, 0.5f, 0f);
+        var turned = CanonicalLandmarks().Select(p => Vector3.Transform(p - center, rot) + center).ToArray();
+        var front = Path.Combine(dir, "Front.json");
+        File.WriteAllText(front, CaptureJson(turned, rot).ToJsonString());
+        var result = await FrontFrontalizer.TryGenerateFromFrontJsonAsync(front, Path.Combine(dir, "out.json"));
+        Assert.True(result.Success, result.Message);
+        var outPoints = JsonNode.Parse(File.ReadAllText(result.OutputPath!))!["landmarks"]!.AsArray();
+        float Z(int i) => outPoints[i]!["z"]!.GetValue<float>();
+        Assert.True(MathF.Abs(Z(33) - Z(263)) < MathF.Abs(turned[33].Z - turned[263].Z) / 3);
+
+        var missing = await FrontFrontalizer.TryGenerateFromFrontJsonAsync(Path.Combine(dir, "none.json"), Path.Combine(dir, "x.json"));
+        Assert.False(missing.Success);
+    }
+
+    [Fact]
+    public async Task FiveViewsBakeAFaceAtlasAndAMissingViewFails()
+    {
+        var dir = Directory.CreateTempSubdirectory("atlas").FullName;
+        var json = CaptureJson(CanonicalLandmarks());
+        foreach (var pose in new[] { "Front", "Left45", "Right45", "Up20", "Down20" })
+        {
+            File.WriteAllText(Path.Combine(dir, pose + ".json"), json.ToJsonString());
+            using var photo = new Image<Rgba32>(256, 256, new Rgba32(180, 120, 100, 255));
+            photo.SaveAsPng(Path.Combine(dir, pose + ".png"));
+        }
+        var result = await PoseTextureBaker.TryBakeAsync(dir, 256);
+        Assert.True(result.Success, result.Message);
+        using var atlas = Image.Load<Rgba32>(result.AtlasPngPath!);
+        Assert.Equal(256, atlas.Width);
+        var cheek = PixelAt(atlas, Uv(205));
+        Assert.InRange(cheek.R, 170, 190);
+        Assert.InRange(cheek.G, 110, 130);
+
+        File.Delete(Path.Combine(dir, "Up20.png"));
+        Assert.False((await PoseTextureBaker.TryBakeAsync(dir, 256)).Success);
     }
 
     [Fact]
