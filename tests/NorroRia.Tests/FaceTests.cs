@@ -242,6 +242,98 @@ public class FaceTests
     }
 
     [Fact]
+    public async Task FrontPhotoBakesAFaceTexture()
+    {
+        var dir = Directory.CreateTempSubdirectory("frontbake").FullName;
+        File.WriteAllText(Path.Combine(dir, "Front.json"), CaptureJson(CanonicalLandmarks()).ToJsonString());
+        using (var photo = new Image<Rgba32>(256, 256, new Rgba32(200, 150, 130, 255)))
+            photo.SaveAsPng(Path.Combine(dir, "Front.png"));
+        var outDir = Path.Combine(dir, "out");
+        var (result, texturePath, summary) = await FrontTextureBaker.BakeCaptureDirectoryAsync(dir, outDir, new FrontTextureBaker.Options(TextureSize: 256));
+        Assert.True(result.CoveredFraction > 0.2, summary);
+        Assert.True(File.Exists(Path.Combine(outDir, FrontTextureBaker.DecisionFileName)));
+        using var texture = Image.Load<Rgba32>(texturePath);
+        var cheek = PixelAt(texture, Uv(205));
+        Assert.InRange(cheek.R, 190, 210);
+        Assert.InRange(cheek.B, 120, 140);
+        await Assert.ThrowsAsync<FileNotFoundException>(() => FrontTextureBaker.BakeCaptureDirectoryAsync(outDir, dir, new FrontTextureBaker.Options()));
+    }
+
+    [Fact]
+    public void KabschFitRecoversScaleRotationAndShift()
+    {
+        var a = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 2, 0), new Vector3(0, 0, 3), new Vector3(1, 1, 1) };
+        var q = Quaternion.CreateFromYawPitchRoll(0.4f, -0.2f, 0.1f);
+        var b = a.Select(p => 2f * Vector3.Transform(p, q) + new Vector3(5, -1, 2)).ToArray();
+        var fit = Similarity.Fit(a, b);
+        Assert.Equal(2f, fit.Scale, 3);
+        for (int i = 0; i < a.Length; i++) Assert.True(Vector3.Distance(b[i], fit.Apply(a[i])) < 1e-3f);
+    }
+
+    [Fact]
+    public void FaceShapeFitMovesTheNoseAndRejectsAWrongMesh()
+    {
+        var lm = CanonicalLandmarks();
+        var seed = FacePositions(lm);
+        var normals = new float[seed.Length];
+        for (int i = 2; i < normals.Length; i += 3) normals[i] = 1f;
+        var indices = Enumerable.Range(0, FaceMeshTopology.TriangleIndices.Length).ToArray();
+        var longNose = lm.Select((p, i) => i is 1 or 4 or 5 ? p with { Z = p.Z - 0.05f } : p).ToArray();
+        var result = FaceShapeReplacer.Build(seed, normals, indices, longNose, new FaceShapeReplacer.Options());
+        int nose = Array.IndexOf(FaceMeshTopology.TriangleIndices, 1);
+        Assert.True(MathF.Abs(result.Positions[nose * 3 + 2] - seed[nose * 3 + 2]) > 0.3f);
+        Assert.Throws<InvalidDataException>(() => FaceShapeReplacer.Build(seed[..30], normals[..30], indices, lm, new FaceShapeReplacer.Options()));
+    }
+
+    [Fact]
+    public void HeadContourMovesOnlyVerticesNearTheOval()
+    {
+        // a 3×1 strip of quads along x, the first column on the oval
+        var pos = new List<float>();
+        var tri = new List<int>();
+        for (int x = 0; x < 3; x++)
+        {
+            float x0 = x * 10, x1 = x0 + 10;
+            int b = pos.Count / 3;
+            pos.AddRange([x0, 0, 0, x1, 0, 0, x1, 10, 0, x0, 10, 0]);
+            tri.AddRange([b, b + 1, b + 2, b, b + 2, b + 3]);
+        }
+        var positions = pos.ToArray();
+        var normals = Enumerable.Range(0, positions.Length).Select(i => i % 3 == 2 ? 1f : 0f).ToArray();
+        var oval = new[] { new Vector3(0, 0, 0), new Vector3(0, 10, 0) };
+        var shift = new[] { new Vector3(0, 0, 1), new Vector3(0, 0, 1) };
+        var result = HeadContourDeformer.Apply(positions, normals, tri.ToArray(), oval, shift, null, null, new HeadContourDeformer.Options(RadiusCm: 5f));
+        Assert.Equal(1f, result.Positions[2], 3);
+        Assert.Equal(0f, result.Positions[positions.Length - 1], 3);
+        Assert.True(result.SeamCorners > 0);
+    }
+
+    [Fact]
+    public void CollarBandFollowsTheFaceEdgeAndTakesItsSkin()
+    {
+        var lm = CanonicalLandmarks();
+        var flat = FacePositions(lm);
+        var face = Enumerable.Range(0, flat.Length / 3).Select(i => new Vector3(flat[i * 3], flat[i * 3 + 1], flat[i * 3 + 2])).ToList();
+        var faceIndices = Enumerable.Range(0, face.Count).ToList();
+        var uvs = FaceMeshTopology.TriangleIndices.Select(i => { var uv = Uv(i); return new Vector2(uv.X, 1f - uv.Y); }).ToList();
+        // body: one triangle just outside the chin and one far away
+        var chin = face[Array.IndexOf(FaceMeshTopology.TriangleIndices, 152)];
+        var body = new List<Vector3> { chin + new Vector3(0, -2, 0), chin + new Vector3(1, -2, 0), chin + new Vector3(0, -3, 0),
+            chin + new Vector3(0, -80, 0), chin + new Vector3(1, -80, 0), chin + new Vector3(0, -81, 0) };
+        var unwrap = HeadCollarUnwrap.Build(body, [0, 1, 2, 3, 4, 5], face, faceIndices, new HeadCollarUnwrap.Options());
+        Assert.Equal(36, unwrap.RingPoints);
+        Assert.Equal(3, unwrap.VerticesInReach);
+
+        var ring = HeadCollarUnwrap.RingUv(face, uvs, faceIndices);
+        using var skin = new Image<Rgba32>(128, 128, new Rgba32(200, 150, 130, 255));
+        var baked = HeadCollarTextureBaker.Bake(skin, ring, 64, 16, new HeadCollarTextureBaker.Options());
+        using var band = baked.Texture;
+        Assert.Equal(64, band.Width);
+        Assert.Equal(200f, baked.BaseSkin.X * (baked.BaseSkin.X <= 1f ? 255f : 1f), 0);
+        Assert.Throws<ArgumentException>(() => HeadCollarTextureBaker.Bake(skin, ring.Take(2).ToList(), 64, 16, new HeadCollarTextureBaker.Options()));
+    }
+
+    [Fact]
     public void SpeedProbeTimesTheRegionTable()
     {
         var line = SpeedProbe.Describe(Table());
