@@ -334,6 +334,20 @@ public class FaceTests
     }
 
     [Fact]
+    public void MouthPartsBuildTeethThatFollowTheJaw()
+    {
+        var lm = CanonicalLandmarks();
+        Vector3 Rest(int i) => FaceMorphBuilder.ToFaceMeshAxes(lm[i].X, lm[i].Y, lm[i].Z) * 30f;
+        var picture = MouthParts.Picture.Parse(File.ReadAllText(RawFile("mouth_teeth.json")));
+        var mouth = new MouthParts(i => Rest(i), picture);
+        Assert.NotEmpty(mouth.Teeth.Indices);
+        Assert.All(mouth.Teeth.Uv, t => Assert.InRange(t, 0f, 1f));
+        mouth.Fill(i => i == MouthParts.JawLandmark ? Rest(i) - Vector3.UnitY : Rest(i));
+        Assert.True(mouth.JawDropCm > 0.5f);
+        Assert.Throws<InvalidDataException>(() => new MouthParts(i => i == 61 ? null : Rest(i), picture));
+    }
+
+    [Fact]
     public void SpeedProbeTimesTheRegionTable()
     {
         var line = SpeedProbe.Describe(Table());
