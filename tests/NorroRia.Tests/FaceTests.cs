@@ -155,6 +155,12 @@ public class FaceTests
         Assert.True(morph.FaceMeshDeltas[chin][1] < -0.3f);
         Assert.True(new Vector3(morph.FaceMeshDeltas[brow][0], morph.FaceMeshDeltas[brow][1], morph.FaceMeshDeltas[brow][2]).Length() < 0.01f);
         Assert.True(morph.NonZeroCount > 0);
+
+        // the body under the chin follows the opened jaw; the body far away does not
+        int chinLandmark = Array.IndexOf(FaceMeshTopology.TriangleIndices, 152);
+        float[] body = [pos[chinLandmark * 3], pos[chinLandmark * 3 + 1] - 1.5f, pos[chinLandmark * 3 + 2], 0, -60, 0];
+        var attached = FaceMorphBodyParts.Attach([morph], body, pos, out _);
+        Assert.Equal([0], attached[0].BodyIndices!);
     }
 
     [Fact]
