@@ -42,6 +42,27 @@ internal static class MacPresenterMonitor
 
     static nint S(string n) => sel_registerName(n);
 
+    /// <summary>
+    /// Installs the monitor once, for left-button and key downs and ups of the whole app. Where the
+    /// Objective-C runtime is missing it only says so, and presenter keys come through the app
+    /// delegate's key commands alone.
+    /// </summary>
+    internal static unsafe void Install()
+    {
+        if (_monitor != IntPtr.Zero) return;
+        try
+        {
+            using var block = new BlockLiteral((delegate* unmanaged<nint, nint, nint>)&Trampoline, null, typeof(MacPresenterMonitor), nameof(Trampoline));
+            _monitor = MsgMonitor(objc_getClass("NSEvent"), S("addLocalMonitorForEventsMatchingMask:handler:"),
+                MaskLeftDown | MaskLeftUp | MaskKeyDown | MaskKeyUp, &block);
+            Console.WriteLine($"[Presenter] 監視を立てた（{(_monitor != IntPtr.Zero ? "OK" : "NG")}）");
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            Console.WriteLine($"[Presenter] 監視を立てられない：{ex.GetType().Name}");
+        }
+    }
+
     [UnmanagedCallersOnly]
     static nint Trampoline(nint block, nint ev)
     {
