@@ -1,0 +1,132 @@
+// Tests of the Apple host stand-in: UIApplication.Main launching a small MAUI app of the test's own,
+// showing its page on UIKit views, running the main thread, and keeping app data.
+using Foundation;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
+using UIKit;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class HostTests
+{
+    sealed class TinyApp(Func<Window> window) : Application
+    {
+        protected override Window CreateWindow(IActivationState? activationState) => window();
+    }
+
+    [Register("TinyDelegate")]
+    sealed class TinyDelegate : MauiUIApplicationDelegate
+    {
+        public static Func<Window> MakeWindow = () => new Window(new ContentPage());
+        public static int Terminated;
+
+        protected override MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder.UseMauiApp(_ => new TinyApp(MakeWindow));
+            return builder.Build();
+        }
+
+        public override void WillTerminate(UIApplication application) => Terminated++;
+    }
+
+    /// <summary>Runs UIApplication.Main on its own thread, as a program's main thread, and waits for it to end.</summary>
+    static void RunApp(Func<Window> window, params string[] args)
+    {
+        TinyDelegate.MakeWindow = window;
+        Exception? error = null;
+        var main = new Thread(() =>
+        {
+            try { UIApplication.Main(args, null, typeof(TinyDelegate)); }
+            catch (Exception ex) { error = ex; }
+        });
+        main.Start();
+        Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
+        if (error != null) throw error;
+    }
+
+    static void CloseSoon(Window w) => w.Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(50), () => Application.Current!.CloseWindow(w));
+
+    [Fact]
+    public void MainShowsThePageOnUIKitViewsAndEndsWhenTheWindowCloses()
+    {
+        var events = new List<string>();
+        var surface = new BoxView();
+        UIView? seen = null;
+        bool? loaded = null;
+        RunApp(() =>
+        {
+            var page = new ContentPage { Content = new Grid { Padding = 10, Children = { surface } } };
+            var w = new Window(page) { Width = 640, Height = 480 };
+            w.Created += (_, _) => events.Add("Created");
+            w.Activated += (_, _) => events.Add("Activated");
+            w.Destroying += (_, _) => events.Add("Destroying");
+            page.Appearing += (_, _) => events.Add("Appearing");
+            surface.Loaded += (_, _) =>
+            {
+                loaded = true;
+                surface.Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(20), () =>
+                {
+                    seen = surface.Handler?.PlatformView as UIView;
+                    CloseSoon(w);
+                });
+            };
+            return w;
+        });
+        Assert.True(loaded);
+        Assert.Equal(new[] { "Created", "Activated", "Destroying" }, events.Where(e => e != "Appearing"));
+        Assert.Single(events, "Appearing");
+        Assert.NotNull(seen);
+        Assert.NotEqual(IntPtr.Zero, seen!.Handle);
+        Assert.Equal(620, (double)seen.Bounds.Width);
+        Assert.Equal(460, (double)seen.Bounds.Height);
+        Assert.Equal(2, (double)seen.Window!.Screen.Scale);
+        var inWindow = seen.ConvertRectToView(seen.Bounds, seen.Window);
+        Assert.Equal(10, (double)inWindow.X);
+        Assert.Equal(1, TinyDelegate.Terminated);
+    }
+
+    [Fact]
+    public void ShellContentIsMadeAndShownAndBackgroundWorkReturnsToTheMainThread()
+    {
+        var label = new Label { Text = "home" };
+        bool? onMain = null;
+        RunApp(() =>
+        {
+            var shell = new Shell { Items = { new ShellContent { Route = "home", ContentTemplate = new DataTemplate(() => new ContentPage { Content = label }) } } };
+            var w = new Window(shell);
+            label.Loaded += async (_, _) =>
+            {
+                await Task.Run(() => Thread.Sleep(10));
+                onMain = Microsoft.Maui.ApplicationModel.MainThread.IsMainThread;
+                CloseSoon(w);
+            };
+            return w;
+        });
+        Assert.True(onMain);
+        Assert.IsType<UILabel>(label.Handler?.PlatformView);
+    }
+
+    [Fact]
+    public void PreferencesAreKeptInAJsonFileInTheAppDataFolder()
+    {
+        int got = 0;
+        RunApp(() =>
+        {
+            var w = new Window(new ContentPage());
+            w.Created += (_, _) =>
+            {
+                Microsoft.Maui.Storage.Preferences.Default.Set("host_test_count", 41);
+                got = Microsoft.Maui.Storage.Preferences.Default.Get("host_test_count", 0) + 1;
+                Microsoft.Maui.Storage.Preferences.Default.Set("host_test_count", got);
+                CloseSoon(w);
+            };
+            return w;
+        });
+        Assert.Equal(42, got);
+        var file = Path.Combine(AppleFolders.AppData, "Preferences", "standard.json");
+        Assert.Contains("\"host_test_count\": 42", File.ReadAllText(file));
+    }
+}
