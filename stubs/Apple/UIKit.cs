@@ -212,6 +212,13 @@ public class UIView : UIResponder
     public CGRect ConvertRectToView(CGRect rect, UIView? toView)
         => new(ConvertPointToView(rect.Location, toView), rect.Size);
 
+    public bool IsDescendantOfView(UIView view)
+    {
+        for (var v = this; v != null; v = v.Superview)
+            if (ReferenceEquals(v, view)) return true;
+        return false;
+    }
+
     public bool PointInside(CGPoint point, UIEvent? uievent) => Bounds.Contains(point);
 
     /// <summary>

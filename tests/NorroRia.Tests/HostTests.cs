@@ -36,6 +36,7 @@ public class HostTests
     static void RunApp(Func<Window> window, params string[] args)
     {
         TinyDelegate.MakeWindow = window;
+        TinyDelegate.Terminated = 0;
         Exception? error = null;
         var main = new Thread(() =>
         {
