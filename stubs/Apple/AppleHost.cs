@@ -386,15 +386,26 @@ public static class AppleHost
             _ => new UIView(),
         };
 
-        /// <summary>Nothing is drawn here, so a view wants only the size it asks for.</summary>
+        /// <summary>
+        /// Nothing is drawn here: a layout (or page, border, scroll view) wants what its
+        /// cross-platform measure says, as a UIKit container view asks it; any view takes the size
+        /// it requests.
+        /// </summary>
         public override Size GetDesiredSize(double widthConstraint, double heightConstraint)
         {
             var v = VirtualView;
-            double w = v.Width >= 0 ? v.Width : 0, h = v.Height >= 0 ? v.Height : 0;
+            var size = v is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint) : Size.Zero;
+            double w = v.Width >= 0 ? v.Width : size.Width, h = v.Height >= 0 ? v.Height : size.Height;
             return new Size(Math.Min(w, widthConstraint), Math.Min(h, heightConstraint));
         }
 
-        public override void PlatformArrange(Rect rect) => PlatformView.Frame = new CGRect(rect.X, rect.Y, rect.Width, rect.Height);
+        /// <summary>Places the view, then lays out its children inside it, as UIKit's LayoutSubviews does.</summary>
+        public override void PlatformArrange(Rect rect)
+        {
+            PlatformView.Frame = new CGRect(rect.X, rect.Y, rect.Width, rect.Height);
+            if (VirtualView is ICrossPlatformLayout layout)
+                layout.CrossPlatformArrange(new Rect(0, 0, rect.Width, rect.Height));
+        }
     }
 
     internal sealed class HeadlessWindowHandler : ElementHandler<IWindow, UIWindow>

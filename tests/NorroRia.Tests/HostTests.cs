@@ -56,6 +56,8 @@ public class HostTests
         var events = new List<string>();
         var surface = new BoxView();
         UIView? seen = null;
+        double scale = 0;
+        CoreGraphics.CGRect inWindow = default;
         bool? loaded = null;
         RunApp(() =>
         {
@@ -71,6 +73,8 @@ public class HostTests
                 surface.Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(20), () =>
                 {
                     seen = surface.Handler?.PlatformView as UIView;
+                    scale = (double)seen!.Window!.Screen.Scale;
+                    inWindow = seen.ConvertRectToView(seen.Bounds, seen.Window);
                     CloseSoon(w);
                 });
             };
@@ -83,9 +87,9 @@ public class HostTests
         Assert.NotEqual(IntPtr.Zero, seen!.Handle);
         Assert.Equal(620, (double)seen.Bounds.Width);
         Assert.Equal(460, (double)seen.Bounds.Height);
-        Assert.Equal(2, (double)seen.Window!.Screen.Scale);
-        var inWindow = seen.ConvertRectToView(seen.Bounds, seen.Window);
+        Assert.Equal(2, scale);
         Assert.Equal(10, (double)inWindow.X);
+        Assert.Null(seen.Window);
         Assert.Equal(1, TinyDelegate.Terminated);
     }
 
