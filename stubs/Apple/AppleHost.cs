@@ -7,7 +7,9 @@
  * shown page, a layout pass that sizes those views, and the window lifecycle. The loop ends when
  * the last window closes, when the app quits, or on Ctrl+C or a "quit" line on standard input
  * (then Deactivated, Stopped, Destroying and WillTerminate). Other input lines: "stop" and
- * "resume" send the app to the background and back, "open URL" opens a link in the scene.
+ * "resume" send the app to the background and back, "open URL" opens a link in the scene, and
+ * "key NAME" (right, left, up, down, pageup, pagedown, space, return, backspace) presses a key:
+ * the app delegate's key command for it calls its exported selector.
  */
 using System;
 using System.Collections.Generic;
@@ -114,6 +116,8 @@ public static class AppleHost
                     if (cmd == "quit") { loop.Post(Terminate); return; }
                     if (cmd == "stop") loop.Post(() => ForEachWindow(w => { w.Deactivated(); w.Stopped(); }));
                     else if (cmd == "resume") loop.Post(() => ForEachWindow(w => { w.Resumed(); w.Activated(); }));
+                    else if (cmd.StartsWith("key ", StringComparison.Ordinal) && KeyInputs.TryGetValue(cmd[4..].Trim(), out var input))
+                        loop.Post(() => PressKey(input));
                     else if (cmd.StartsWith("open ", StringComparison.Ordinal) && IsLink(cmd[5..].Trim()))
                     {
                         var url = cmd[5..].Trim();
@@ -126,6 +130,26 @@ public static class AppleHost
         })
         { IsBackground = true, Name = "host input" };
         reader.Start();
+    }
+
+    static readonly Dictionary<string, string> KeyInputs = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["right"] = "UIKeyInputRightArrow", ["left"] = "UIKeyInputLeftArrow", ["up"] = "UIKeyInputUpArrow",
+        ["down"] = "UIKeyInputDownArrow", ["pageup"] = "UIKeyInputPageUp", ["pagedown"] = "UIKeyInputPageDown",
+        ["space"] = " ", ["return"] = "\r", ["backspace"] = "\b",
+    };
+
+    /// <summary>Sends a key to the app delegate: its key command for that input calls the method exported under the command's selector.</summary>
+    public static bool PressKey(string input)
+    {
+        if (_delegate is not UIResponder responder) return false;
+        var command = responder.KeyCommands.FirstOrDefault(k => k.Input.ToString() == input && k.ModifierFlags == 0);
+        if (command is null) return false;
+        var method = responder.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            .FirstOrDefault(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == command.Action.Name);
+        if (method is null) return false;
+        method.Invoke(responder, method.GetParameters().Length == 1 ? new object[] { command } : null);
+        return true;
     }
 
     static void ForEachWindow(Action<IWindow> act)

@@ -11,7 +11,6 @@ public enum AudioFormatType : uint
 {
     LinearPCM = 0x6c70636d,   // 'lpcm'
     MPEG4AAC = 0x61616320,    // 'aac '
-    MPEGLayer3 = 0x2e6d7033,  // '.mp3'
 }
 
 [Flags]

@@ -16,8 +16,6 @@ public struct CGPoint : IEquatable<CGPoint>
     public CGPoint(NFloat x, NFloat y) { X = x; Y = y; }
     public CGPoint(double x, double y) { X = (NFloat)x; Y = (NFloat)y; }
 
-    public static readonly CGPoint Empty = default;
-
     public bool Equals(CGPoint o) => X == o.X && Y == o.Y;
     public override bool Equals(object? o) => o is CGPoint p && Equals(p);
     public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -33,8 +31,6 @@ public struct CGSize : IEquatable<CGSize>
 
     public CGSize(NFloat width, NFloat height) { Width = width; Height = height; }
     public CGSize(double width, double height) { Width = (NFloat)width; Height = (NFloat)height; }
-
-    public static readonly CGSize Empty = default;
 
     public bool Equals(CGSize o) => Width == o.Width && Height == o.Height;
     public override bool Equals(object? o) => o is CGSize s && Equals(s);
@@ -53,17 +49,12 @@ public struct CGRect : IEquatable<CGRect>
     public CGRect(double x, double y, double width, double height) : this((NFloat)x, (NFloat)y, (NFloat)width, (NFloat)height) { }
     public CGRect(CGPoint location, CGSize size) { Location = location; Size = size; }
 
-    public static readonly CGRect Empty = default;
-
     public NFloat X { readonly get => Location.X; set => Location.X = value; }
     public NFloat Y { readonly get => Location.Y; set => Location.Y = value; }
     public NFloat Width { readonly get => Size.Width; set => Size.Width = value; }
     public NFloat Height { readonly get => Size.Height; set => Size.Height = value; }
-    public readonly NFloat Left => X;
-    public readonly NFloat Top => Y;
     public readonly NFloat Right => X + Width;
     public readonly NFloat Bottom => Y + Height;
-    public readonly bool IsEmpty => Width <= 0 || Height <= 0;
 
     public readonly NFloat GetMinX() => NFloat.Min(X, X + Width);
     public readonly NFloat GetMaxX() => NFloat.Max(X, X + Width);

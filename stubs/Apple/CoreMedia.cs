@@ -78,13 +78,9 @@ public class CMSampleBuffer : NSObject
     CMSampleBuffer(CMBlockBuffer data, int samples, CMTime time)
     {
         DataBuffer = data;
-        NumSamples = samples;
-        PresentationTimeStamp = time;
     }
 
     public CMBlockBuffer DataBuffer { get; }
-    public nint NumSamples { get; }
-    public CMTime PresentationTimeStamp { get; }
 
     public static CMSampleBuffer? CreateWithPacketDescriptions(CMBlockBuffer? dataBuffer, CMFormatDescription? formatDescription,
         int samplesCount, CMTime sampleTimestamp, AudioStreamPacketDescription[]? packetDescriptions, out CMSampleBufferError error)

@@ -86,7 +86,6 @@ public class NSString : NSObject
     public override string ToString() => _value;
 
     public static implicit operator string(NSString s) => s?._value!;
-    public static explicit operator NSString(string s) => new(s);
 }
 
 public class NSData : NSObject
@@ -97,10 +96,6 @@ public class NSData : NSObject
 
     public static NSData FromString(string s, NSStringEncoding encoding)
         => new(encoding == NSStringEncoding.Unicode ? Encoding.Unicode.GetBytes(s) : Encoding.UTF8.GetBytes(s));
-
-    public static NSData FromArray(byte[] bytes) => new((byte[])bytes.Clone());
-
-    public nuint Length => (nuint)_bytes.Length;
 
     public byte[] ToArray() => (byte[])_bytes.Clone();
 }
@@ -123,24 +118,15 @@ public class NSUrl : NSObject
         => Uri.TryCreate(text, UriKind.Absolute, out _) ? new NSUrl(text) : null;
 
     public string? AbsoluteString => _uri?.OriginalString ?? _text;
-    public string? Scheme => _uri?.Scheme;
-    public string? Host => _uri?.Host;
     public string? Path => _uri is null ? null : _uri.IsFile ? _uri.LocalPath : _uri.AbsolutePath;
-    public bool IsFileUrl => _uri?.IsFile == true;
 
     public override string ToString() => AbsoluteString ?? "";
 }
 
 public class NSDictionary : NSObject
 {
-    protected readonly Dictionary<string, object?> Items = new(StringComparer.Ordinal);
-
+    /// <summary>The launch options: the host launches with none.</summary>
     public NSDictionary() { }
-    public NSDictionary(IDictionary<string, object?> items) { foreach (var kv in items) Items[kv.Key] = kv.Value; }
-
-    public nuint Count => (nuint)Items.Count;
-    public object? this[string key] => Items.TryGetValue(key, out var v) ? v : null;
-    public bool ContainsKey(string key) => Items.ContainsKey(key);
 }
 
 public class NSSet : NSObject, IEnumerable<NSObject>
@@ -148,9 +134,6 @@ public class NSSet : NSObject, IEnumerable<NSObject>
     protected readonly List<NSObject> Items;
 
     public NSSet(params NSObject[] items) => Items = items.Distinct().ToList();
-
-    public nuint Count => (nuint)Items.Count;
-    public NSObject? AnyObject => Items.FirstOrDefault();
 
     public IEnumerator<NSObject> GetEnumerator() => Items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -194,14 +177,6 @@ public class NSBundle : NSObject
 
     public string BundlePath => System.IO.Path.GetFullPath(System.IO.Path.Combine(Base, "..", ".."));
     public string? ResourcePath => System.IO.Path.GetFullPath(System.IO.Path.Combine(Base, "..", "Resources"));
-    public string? BundleIdentifier => AppleFolders.AppName;
-
-    public string? PathForResource(string name, string? ofType)
-    {
-        var file = string.IsNullOrEmpty(ofType) ? name : name + "." + ofType;
-        var p = System.IO.Path.Combine(ResourcePath!, file);
-        return File.Exists(p) ? p : null;
-    }
 }
 
 /// <summary>Where the stand-in keeps the app's own files (the sandbox container on a Mac).</summary>
@@ -241,8 +216,6 @@ public class NSUserDefaults : NSObject
     JsonObject? _values;
 
     NSUserDefaults(string name) => _name = name;
-
-    public NSUserDefaults(string suiteName, NSUserDefaultsType type) : this(suiteName) { }
 
     public static NSUserDefaults StandardUserDefaults => Suite(null);
 
@@ -319,14 +292,6 @@ public class NSUserDefaults : NSObject
     }
 
     public void SetString(string value, string key) => SetValue(JsonValue.Create(value), key);
-
-    public bool Synchronize() => true;
-}
-
-public enum NSUserDefaultsType
-{
-    UserName,
-    SuiteName,
 }
 
 public class NSLocale : NSObject

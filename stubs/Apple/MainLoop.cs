@@ -47,7 +47,11 @@ public sealed class MainLoop
         }
     }
 
-    /// <summary>Runs due actions in order until Stop. An exception from an action ends the loop and is thrown on, as an uncaught exception ends an app.</summary>
+    /// <summary>
+    /// Runs due actions in order until Stop. An exception from an action is reported through
+    /// ObjCRuntime.Runtime.MarshalManagedException (it would cross into the native run loop), then
+    /// ends the loop and is thrown on, as an uncaught exception ends an app.
+    /// </summary>
     public void Run()
     {
         _thread = Thread.CurrentThread;
@@ -69,7 +73,12 @@ public sealed class MainLoop
                     else Monitor.Wait(_gate);
                 }
             }
-            next();
+            try { next(); }
+            catch (Exception ex)
+            {
+                ObjCRuntime.Runtime.OnMarshalManagedException(ex);
+                throw;
+            }
         }
     }
 

@@ -94,10 +94,7 @@ public class UIColor : NSObject
     public NFloat A { get; }
 
     public static UIColor Black { get; } = new(0, 0, 0, 1);
-    public static UIColor White { get; } = new(1, 1, 1, 1);
     public static UIColor Clear { get; } = new(0, 0, 0, 0);
-
-    public static UIColor FromRGBA(NFloat red, NFloat green, NFloat blue, NFloat alpha) => new(red, green, blue, alpha);
 }
 
 public class UIEvent : NSObject { }
@@ -138,8 +135,6 @@ public class UIView : UIResponder
         get => new(0, 0, _frame.Width, _frame.Height);
         set => _frame = new CGRect(_frame.X, _frame.Y, value.Width, value.Height);
     }
-
-    public CGPoint Center => new(_frame.GetMidX(), _frame.GetMidY());
 
     public UIColor? BackgroundColor { get; set; }
     public bool UserInteractionEnabled { get; set; } = true;
@@ -248,18 +243,12 @@ public class UIScreen : NSObject
     public CGRect Bounds { get; set; } = new(0, 0, 1920, 1080);
 }
 
-public class UIViewController : UIResponder
-{
-    public UIView? View { get; set; }
-}
-
 public class UIWindow : UIView
 {
     public UIWindow() { }
     public UIWindow(CGRect frame) : base(frame) { }
 
     public UIScreen Screen { get; set; } = UIScreen.MainScreen;
-    public UIViewController? RootViewController { get; set; }
     public bool IsKeyWindow { get; private set; }
 
     public override UIWindow? Window => this;
@@ -336,7 +325,6 @@ public class UIGestureRecognizer : NSObject
         }
     }
 
-    public bool Enabled { get; set; } = true;
     public bool CancelsTouchesInView { get; set; } = true;
     public bool DelaysTouchesBegan { get; set; }
     public bool DelaysTouchesEnded { get; set; } = true;
@@ -349,8 +337,6 @@ public class UIGestureRecognizer : NSObject
     public virtual void TouchesEnded(NSSet touches, UIEvent evt) { }
     public virtual void TouchesCancelled(NSSet touches, UIEvent evt) { }
     public virtual void Reset() => _state = UIGestureRecognizerState.Possible;
-
-    public CGPoint LocationInView(UIView? view) => View?.ConvertPointToView(default, view) ?? default;
 }
 
 public class UIPinchGestureRecognizer : UIGestureRecognizer
@@ -365,7 +351,6 @@ public class UIPanGestureRecognizer : UIGestureRecognizer
 
     public UIScrollTypeMask AllowedScrollTypesMask { get; set; }
     public nuint MaximumNumberOfTouches { get; set; } = nuint.MaxValue;
-    public nuint MinimumNumberOfTouches { get; set; } = 1;
 
     /// <summary>The pan's travel since it began, in a view's space (only the direction of the view matters here).</summary>
     public CGPoint TranslationInView(UIView? view) => _translation;
@@ -380,8 +365,6 @@ public class UIScene : UIResponder
 
 public class UISceneSession : NSObject
 {
-    public string PersistentIdentifier { get; } = Guid.NewGuid().ToString("N");
-    public string Role => "UIWindowSceneSessionRoleApplication";
 }
 
 public class UIWindowScene : UIScene

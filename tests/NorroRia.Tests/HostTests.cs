@@ -134,4 +134,22 @@ public class HostTests
         var file = Path.Combine(AppleFolders.AppData, "Preferences", "standard.json");
         Assert.Contains("\"host_test_count\": 42", File.ReadAllText(file));
     }
+
+    [Fact]
+    public void QuittingStopsAndDestroysTheWindowThenTerminates()
+    {
+        var events = new List<string>();
+        RunApp(() =>
+        {
+            var w = new Window(new ContentPage());
+            w.Deactivated += (_, _) => events.Add("Deactivated");
+            w.Stopped += (_, _) => events.Add("Stopped");
+            w.Destroying += (_, _) => events.Add("Destroying");
+            w.Created += (_, _) => w.Dispatcher.Dispatch(AppleHost.Terminate);
+            return w;
+        });
+        Assert.Equal(new[] { "Deactivated", "Stopped", "Destroying" }, events);
+        Assert.Equal(1, TinyDelegate.Terminated);
+        Assert.Empty(AppleHost.OpenWindows);
+    }
 }
