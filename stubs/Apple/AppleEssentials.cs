@@ -238,7 +238,7 @@ public static class AppleEssentials
         static bool Is(string p, string[] exts) => exts.Contains(Path.GetExtension(p).ToLowerInvariant());
 
         public Task<FileResult?> PickAsync(PickOptions? options = null) => Task.FromResult(Named(Suits(options)).FirstOrDefault());
-        public Task<IEnumerable<FileResult>> PickMultipleAsync(PickOptions? options = null) => Task.FromResult<IEnumerable<FileResult>>(Named(Suits(options)));
+        public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) => Task.FromResult<IEnumerable<FileResult>?>(Named(Suits(options)));
 
         public bool IsCaptureSupported => false;
         public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => Task.FromResult(Named(p => Is(p, Photos)).FirstOrDefault());
