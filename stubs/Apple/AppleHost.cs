@@ -305,10 +305,18 @@ public static class AppleHost
             return content is null ? null : ((IShellContentController)content).GetOrCreateContent();
         }
 
+        readonly HashSet<Shell> _shells = new();
+
         public void Refresh()
         {
             _refreshQueued = false;
             if (_closed) return;
+            // A Shell switching its item or section makes no page of its own: its navigation asks for the refresh.
+            if (Window is Controls.Window { Page: Shell shell } && _shells.Add(shell))
+            {
+                shell.Navigated += (_, _) => RequestRefresh();
+                shell.PropertyChanged += (_, a) => { if (a.PropertyName == nameof(Shell.CurrentItem)) RequestRefresh(); };
+            }
             var page = ShownPage();
             if (!ReferenceEquals(page, _shown))
             {
@@ -396,6 +404,15 @@ public static class AppleHost
         static readonly CommandMapper<IView, HeadlessViewHandler> Commands = new(ViewHandler.ViewCommandMapper)
         {
             [nameof(IView.InvalidateMeasure)] = (h, _, _) => h._host.RequestRefresh(),
+            // A navigation page's push or pop is done at once: the new stack is the one shown.
+            [nameof(IStackNavigation.RequestNavigation)] = (h, v, args) =>
+            {
+                if (v is IStackNavigation nav && args is NavigationRequest request)
+                {
+                    nav.NavigationFinished(request.NavigationStack);
+                    h._host.RequestRefresh();
+                }
+            },
         };
 
         public HeadlessViewHandler(HostWindow host) : base(Mapper, Commands) => _host = host;
@@ -412,15 +429,40 @@ public static class AppleHost
 
         /// <summary>
         /// Nothing is drawn here: a layout (or page, border, scroll view) wants what its
-        /// cross-platform measure says, as a UIKit container view asks it; any view takes the size
-        /// it requests.
+        /// cross-platform measure says, as a UIKit container view asks it; a view with text wants
+        /// the text's size (see TextSize); any view takes the size it requests.
         /// </summary>
         public override Size GetDesiredSize(double widthConstraint, double heightConstraint)
         {
             var v = VirtualView;
-            var size = v is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint) : Size.Zero;
+            var size = v is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint)
+                : v is IText { Text: { Length: > 0 } text } ? TextSize(v, text, widthConstraint)
+                : Size.Zero;
             double w = v.Width >= 0 ? v.Width : size.Width, h = v.Height >= 0 ? v.Height : size.Height;
             return new Size(Math.Min(w, widthConstraint), Math.Min(h, heightConstraint));
+        }
+
+        /// <summary>
+        /// The text's size without a font engine: each character 0.55 of the font size wide (a
+        /// full-width CJK character 1.0), lines of 1.25 times the size, wrapped at the width
+        /// constraint, plus the view's padding. Font size 14 unless the view sets one.
+        /// </summary>
+        static Size TextSize(IView v, string text, double widthConstraint)
+        {
+            var fontSize = v is ITextStyle { Font.Size: > 0 } style ? style.Font.Size : 14;
+            var pad = v is IPadding p ? p.Padding : default;
+            double widest = 0;
+            int lines = 0;
+            foreach (var line in text.Split('\n'))
+            {
+                double w = 0;
+                foreach (var c in line) w += (c >= 0x2E80 ? 1.0 : 0.55) * fontSize;
+                var room = Math.Max(fontSize, widthConstraint - pad.HorizontalThickness);
+                int wraps = double.IsInfinity(room) ? 1 : Math.Max(1, (int)Math.Ceiling(w / room));
+                lines += wraps;
+                widest = Math.Max(widest, Math.Min(w, room));
+            }
+            return new Size(Math.Ceiling(widest + pad.HorizontalThickness), Math.Ceiling(lines * fontSize * 1.25 + pad.VerticalThickness));
         }
 
         /// <summary>Places the view, then lays out its children inside it, as UIKit's LayoutSubviews does.</summary>
