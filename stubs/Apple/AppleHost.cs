@@ -56,6 +56,7 @@ public static class AppleHost
         DispatcherProvider.SetCurrent(new MainLoopDispatcherProvider(loop));
         AppleFolders.AppName = delegateType.Assembly.GetName().Name ?? AppleFolders.AppName;
         AppleEssentials.Install(loop);
+        AppleNative.Install();
 
         ConsoleCancelEventHandler onCancel = (_, e) =>
         {

@@ -152,4 +152,24 @@ public class HostTests
         Assert.Equal(1, TinyDelegate.Terminated);
         Assert.Empty(AppleHost.OpenWindows);
     }
+
+    [Fact]
+    public void OverlayWindowFindsNoChildWindowWhereTheHostHasNone()
+    {
+        bool? shown = null;
+        string? described = null;
+        RunApp(() =>
+        {
+            var w = new Window(new ContentPage());
+            w.Created += (_, _) =>
+            {
+                shown = NorroRia.Platforms.MacCatalyst.OverlayWindow.SetShown(true);
+                described = NorroRia.Platforms.MacCatalyst.OverlayWindow.Describe();
+                CloseSoon(w);
+            };
+            return w;
+        });
+        Assert.False(shown);
+        Assert.Equal("3D の窓が見つからない", described);
+    }
 }
