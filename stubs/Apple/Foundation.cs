@@ -260,11 +260,12 @@ public class NSUserDefaults : NSObject
 
     public bool ContainsKey(string key) { lock (this) return Values.ContainsKey(key); }
 
+    /// <summary>Stores the value as its JSON text reads back, so a number comes back as any number type.</summary>
     public void SetValue(JsonNode? value, string key)
     {
         lock (this)
         {
-            Values[key] = value;
+            Values[key] = value is null ? null : JsonNode.Parse(value.ToJsonString());
             Save();
         }
     }
