@@ -501,7 +501,8 @@ public static class AppleHost
     {
         static readonly CommandMapper<IApplication, HeadlessApplicationHandler> Commands = new(ElementHandler.ElementCommandMapper)
         {
-            [nameof(IApplication.OpenWindow)] = (h, app, _) => OpenWindow(app, h.MauiContext!),
+            // The request's state names the window the app asked to open.
+            [nameof(IApplication.OpenWindow)] = (h, app, args) => OpenWindow(app, h.MauiContext!, (args as OpenWindowRequest)?.State),
             [nameof(IApplication.CloseWindow)] = (_, _, args) => { if (args is IWindow w) CloseWindow(w); },
             ["Terminate"] = (_, _, _) => Terminate(),
         };

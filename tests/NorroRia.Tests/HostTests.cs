@@ -172,4 +172,29 @@ public class HostTests
         Assert.False(shown);
         Assert.Equal("3D の窓が見つからない", described);
     }
+
+    [Fact]
+    public void ASecondWindowKeepsTheAppRunningUntilItClosesToo()
+    {
+        var second = new Window(new ContentPage());
+        var events = new List<string>();
+        second.Created += (_, _) =>
+        {
+            events.Add("second created");
+            second.Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(300), () => Application.Current!.CloseWindow(second));
+        };
+        RunApp(() =>
+        {
+            var first = new Window(new ContentPage());
+            first.Created += (_, _) =>
+            {
+                Application.Current!.OpenWindow(second);
+                CloseSoon(first);
+            };
+            first.Destroying += (_, _) => events.Add($"first destroyed, {AppleHost.OpenWindows.Count - 1} left");
+            return first;
+        });
+        Assert.Equal(new[] { "second created", "first destroyed, 1 left" }, events);
+        Assert.Equal(1, TinyDelegate.Terminated);
+    }
 }
