@@ -101,7 +101,7 @@ public static class AppleHost
 
     static bool IsLink(string a) => Uri.TryCreate(a, UriKind.Absolute, out var u) && !u.IsFile;
 
-    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "open URL").</summary>
+    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL").</summary>
     static void StartInputReader(MainLoop loop)
     {
         if (Console.IsInputRedirected && Environment.GetEnvironmentVariable("CI") == "true")
@@ -277,7 +277,11 @@ public static class AppleHost
             foreach (var v in UIWindow.Subviews) v.RemoveFromSuperview();
         }
 
-        /// <summary>The page a person would see: the top modal page, else the current page of the window's page.</summary>
+        /// <summary>
+        /// The page a person would see: the top modal page, else the current page of the window's
+        /// page. The containers on the way (Shell, navigation, tabbed and flyout pages) are given
+        /// handlers too, as the platform's renderers of those containers stand there.
+        /// </summary>
         Page? ShownPage()
         {
             if (Window is not Controls.Window w) return null;
@@ -285,6 +289,8 @@ public static class AppleHost
             var page = modal ?? w.Page;
             for (int guard = 0; page != null && guard < 16; guard++)
             {
+                if (page is Shell or FlyoutPage or IPageContainer<Page> && page.Handler is null)
+                    page.Handler = (IViewHandler)CreateHandler(page);
                 Page? inner = page switch
                 {
                     Shell shell => ShellPage(shell),

@@ -197,4 +197,43 @@ public class HostTests
         Assert.Equal(new[] { "second created", "first destroyed, 1 left" }, events);
         Assert.Equal(1, TinyDelegate.Terminated);
     }
+
+    [Fact]
+    public void ShellNavigationShowsTheNewRoutesPage()
+    {
+        var a = new Label { Text = "a" };
+        var b = new Label { Text = "b" };
+        bool bAppeared = false;
+        bool? aOnScreen = null, bOnScreen = null;
+        RunApp(() =>
+        {
+            var pageB = new ContentPage { Content = b };
+            pageB.Appearing += (_, _) => bAppeared = true;
+            var shell = new Shell
+            {
+                Items =
+                {
+                    new ShellContent { Route = "a", Content = new ContentPage { Content = a } },
+                    new ShellContent { Route = "b", ContentTemplate = new DataTemplate(() => pageB) },
+                },
+            };
+            var w = new Window(shell);
+            // Loaded comes as soon as the page is in the window; its views are handled on the next turn.
+            a.Loaded += (_, _) => a.Dispatcher.Dispatch(async () =>
+            {
+                var aView = (UIView)a.Handler!.PlatformView!;
+                await shell.GoToAsync("//b");
+                w.Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(50), () =>
+                {
+                    aOnScreen = aView.Window != null;
+                    bOnScreen = (b.Handler?.PlatformView as UIView)?.Window != null;
+                    Application.Current!.CloseWindow(w);
+                });
+            });
+            return w;
+        });
+        Assert.True(bAppeared);
+        Assert.False(aOnScreen);
+        Assert.True(bOnScreen);
+    }
 }
