@@ -58,8 +58,13 @@ public static class AppleHost
         AppleEssentials.Install(loop);
         AppleNative.Install();
 
+        // The first Ctrl+C ends the app in order on the main thread; a second one, while the main
+        // thread is still busy, ends the process at once.
+        var cancelled = false;
         ConsoleCancelEventHandler onCancel = (_, e) =>
         {
+            if (cancelled) return;
+            cancelled = true;
             e.Cancel = true;
             loop.Post(Terminate);
         };
