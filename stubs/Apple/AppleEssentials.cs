@@ -30,7 +30,7 @@ public static class AppleEssentials
     /// <summary>Everything the app asked the OS to show or open (share sheets, links, haptics), in order.</summary>
     public static readonly List<string> Requests = new();
 
-    static void Record(string what)
+    internal static void Record(string what)
     {
         lock (Requests) Requests.Add(what);
         Console.WriteLine("[Host] " + what);

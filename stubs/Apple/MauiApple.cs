@@ -36,7 +36,7 @@ namespace Microsoft.Maui
             IPlatformApplication.Current = this;
             var mauiApp = CreateMauiApp();
             Services = mauiApp.Services;
-            var context = new MauiContext(Services);
+            var context = new MauiContext(new HostServices(Services));
             Application = Services.GetRequiredService<IApplication>();
             AppleHost.AttachApplication(Application, context);
             Services.GetService<ILifecycleEventService>()?.InvokeEvents<iOSLifecycle.FinishedLaunching>(

@@ -236,4 +236,26 @@ public class HostTests
         Assert.False(aOnScreen);
         Assert.True(bOnScreen);
     }
+
+    [Fact]
+    public void AlertsAreDismissedSinceNoOneIsThereToPress()
+    {
+        bool? ok = null;
+        string? choice = null;
+        RunApp(() =>
+        {
+            var page = new ContentPage();
+            var w = new Window(page);
+            w.Created += (_, _) => w.Dispatcher.Dispatch(async () =>
+            {
+                ok = await page.DisplayAlertAsync("t", "m", "OK", "Cancel");
+                choice = await page.DisplayActionSheetAsync("pick", "Cancel", null, "a", "b");
+                CloseSoon(w);
+            });
+            return w;
+        });
+        Assert.False(ok);
+        Assert.Equal("Cancel", choice);
+        Assert.Contains(AppleEssentials.Requests, r => r.StartsWith("alert: t — m"));
+    }
 }
