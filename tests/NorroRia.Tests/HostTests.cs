@@ -32,6 +32,18 @@ public class HostTests
         public override void WillTerminate(UIApplication application) => Terminated++;
     }
 
+    [Register("SceneDelegate")]
+    sealed class TinySceneDelegate : MauiUISceneDelegate
+    {
+        public static readonly List<string> Links = new();
+
+        public override void WillConnect(UIScene scene, UISceneSession session, UISceneConnectionOptions connectionOptions)
+        {
+            base.WillConnect(scene, session, connectionOptions);
+            foreach (var ctx in connectionOptions.UrlContexts) Links.Add(ctx.Url.AbsoluteString!);
+        }
+    }
+
     /// <summary>Runs UIApplication.Main on its own thread, as a program's main thread, and waits for it to end.</summary>
     static void RunApp(Func<Window> window, params string[] args)
     {
@@ -257,5 +269,18 @@ public class HostTests
         Assert.False(ok);
         Assert.Equal("Cancel", choice);
         Assert.Contains(AppleEssentials.Requests, r => r.StartsWith("alert: t — m"));
+    }
+
+    [Fact]
+    public void TheSceneDelegateGetsTheLinksTheProgramWasStartedWith()
+    {
+        TinySceneDelegate.Links.Clear();
+        RunApp(() =>
+        {
+            var w = new Window(new ContentPage());
+            w.Created += (_, _) => CloseSoon(w);
+            return w;
+        }, "--verbose", "pocketactor://pres?id=7");
+        Assert.Equal(new[] { "pocketactor://pres?id=7" }, TinySceneDelegate.Links);
     }
 }
