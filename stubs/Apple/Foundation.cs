@@ -349,13 +349,12 @@ public class NSUserActivity : NSObject
     public NSUrl? WebPageUrl { get; set; }
 }
 
-public class NSNotification : NSObject
-{
-    public NSNotification(NSString name, NSObject? obj) { Name = name; Object = obj; }
-    public NSString Name { get; }
-    public NSObject? Object { get; }
-}
+public class NSNotification : NSObject { }
 
+/// <summary>
+/// Keeps the app's observers. Nothing on this host changes under the app (no audio route or device
+/// comes or goes), so no notification is ever posted to them.
+/// </summary>
 public class NSNotificationCenter : NSObject
 {
     public static NSNotificationCenter DefaultCenter { get; } = new();
@@ -364,13 +363,14 @@ public class NSNotificationCenter : NSObject
     {
         public required string Name;
         public required Action<NSNotification> Handler;
+        public NSObject? From;
     }
 
     readonly List<Observer> _observers = new();
 
-    public NSObject AddObserver(NSString name, Action<NSNotification> handler)
+    public NSObject AddObserver(NSString name, Action<NSNotification> notify, NSObject? fromObject)
     {
-        var o = new Observer { Name = name.ToString(), Handler = handler };
+        var o = new Observer { Name = name.ToString(), Handler = notify, From = fromObject };
         lock (_observers) _observers.Add(o);
         return o;
     }
@@ -378,13 +378,5 @@ public class NSNotificationCenter : NSObject
     public void RemoveObserver(NSObject observer)
     {
         lock (_observers) _observers.RemoveAll(o => ReferenceEquals(o, observer));
-    }
-
-    public void PostNotificationName(string name, NSObject? obj)
-    {
-        Observer[] now;
-        lock (_observers) now = _observers.Where(o => o.Name == name).ToArray();
-        var n = new NSNotification(new NSString(name), obj);
-        foreach (var o in now) o.Handler(n);
     }
 }
