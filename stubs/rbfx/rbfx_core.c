@@ -1,0 +1,2067 @@
+/*
+ * Stand-in for the rbfx engine and its MAUI bridge: the entry points whose state the managed code
+ * reads back. It keeps the lifecycle (init, external view, size, ticks), the last error text, a
+ * scene of nodes (names, parents, local transforms, world transforms composed up the tree), the
+ * main camera, static and animated models (model path, materials per geometry, masks, bones as
+ * child nodes, morph names and weights), animation layers (time, weight, speed, advanced by
+ * tick), lights, materials created from a path (colour, technique, cull mode, named parameters),
+ * dynamic meshes, geometry readback, cloth particle grids and capture buffers. Nothing is drawn.
+ */
+#include "rbfx_stub.h"
+#include "rbfx_model.h"
+
+#include <math.h>
+#include <stdarg.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+/* ---------- last error ---------- */
+
+static char lastError_[1024];
+
+int rbfx_stub_fail(int code, const char *fmt, ...)
+{
+    va_list ap;
+    va_start(ap, fmt);
+    vsnprintf(lastError_, sizeof lastError_, fmt, ap);
+    va_end(ap);
+    return code;
+}
+
+void rbfx_stub_clear_error(void) { lastError_[0] = 0; }
+
+RBFX_API uint32_t rbfx_get_last_error_utf8(char *buf, uint32_t capacity)
+{
+    uint32_t needed = (uint32_t)strlen(lastError_) + 1;
+    if (buf && capacity > 0)
+    {
+        uint32_t n = needed <= capacity ? needed - 1 : capacity - 1;
+        memcpy(buf, lastError_, n);
+        buf[n] = 0;
+    }
+    return needed;
+}
+
+RBFX_API uint32_t rbfx_get_last_error_utf8_ex(int32_t flags, char *buf, uint32_t capacity)
+{
+    (void)flags;
+    return rbfx_get_last_error_utf8(buf, capacity);
+}
+
+int rbfx_stub_copy_string(const char *text, char *buf, uint32_t capacity, uint32_t *required)
+{
+    uint32_t needed = (uint32_t)strlen(text) + 1;
+    if (required) *required = needed;
+    if (!buf) return RBFX_OK;
+    if (capacity < needed) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "buffer of %u bytes is too small, %u needed", capacity, needed);
+    memcpy(buf, text, needed);
+    return RBFX_OK;
+}
+
+/* ---------- generic handles and stored properties ---------- */
+
+typedef struct
+{
+    uint64_t handle;
+    char key[96];
+    size_t size;
+    unsigned char *data;
+} Prop;
+
+static Prop *props_;
+static size_t propCount_, propCapacity_;
+static uint64_t nextHandle_ = 1;
+
+/* Handles: high byte tells the kind, so a stale handle of one kind is never taken for another. */
+enum { K_GENERIC = 1, K_NODE, K_STATIC, K_ANIMATED, K_LIGHT, K_MATERIAL, K_DMESH, K_GEODATA, K_CLOTH, K_SURFACE };
+#define MAKE_HANDLE(kind, index) (((uint64_t)(kind) << 48) | (uint64_t)((index) + 1))
+#define HANDLE_KIND(h) ((int)((h) >> 48))
+#define HANDLE_INDEX(h) ((size_t)((h) & 0xFFFFFFFFFFFFull) - 1)
+
+uint64_t rbfx_stub_new_handle(void) { return MAKE_HANDLE(K_GENERIC, nextHandle_++); }
+
+int rbfx_stub_handle_ok(uint64_t handle, const char *what)
+{
+    if (handle == 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: handle is 0", what);
+    return RBFX_OK;
+}
+
+void rbfx_stub_prop_set(uint64_t handle, const char *key, const void *data, size_t size)
+{
+    for (size_t i = 0; i < propCount_; i++)
+    {
+        if (props_[i].handle == handle && !strcmp(props_[i].key, key))
+        {
+            props_[i].data = (unsigned char *)realloc(props_[i].data, size + 1);
+            memcpy(props_[i].data, data, size);
+            props_[i].size = size;
+            return;
+        }
+    }
+    if (propCount_ == propCapacity_)
+    {
+        propCapacity_ = propCapacity_ ? propCapacity_ * 2 : 64;
+        props_ = (Prop *)realloc(props_, propCapacity_ * sizeof(Prop));
+    }
+    Prop *p = &props_[propCount_++];
+    p->handle = handle;
+    snprintf(p->key, sizeof p->key, "%s", key);
+    p->data = (unsigned char *)malloc(size + 1);
+    memcpy(p->data, data, size);
+    p->size = size;
+}
+
+int rbfx_stub_prop_get(uint64_t handle, const char *key, void *data, size_t size)
+{
+    for (size_t i = 0; i < propCount_; i++)
+    {
+        if (props_[i].handle == handle && !strcmp(props_[i].key, key))
+        {
+            memset(data, 0, size);
+            memcpy(data, props_[i].data, props_[i].size < size ? props_[i].size : size);
+            return 1;
+        }
+    }
+    return 0;
+}
+
+/* ---------- math ---------- */
+
+static RbfxVector3 V3(float x, float y, float z) { RbfxVector3 v = { x, y, z }; return v; }
+static RbfxVector3 Add(RbfxVector3 a, RbfxVector3 b) { return V3(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
+static RbfxVector3 Sub(RbfxVector3 a, RbfxVector3 b) { return V3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
+static RbfxVector3 Scale(RbfxVector3 a, float s) { return V3(a.X * s, a.Y * s, a.Z * s); }
+static RbfxVector3 Mul(RbfxVector3 a, RbfxVector3 b) { return V3(a.X * b.X, a.Y * b.Y, a.Z * b.Z); }
+static float Dot(RbfxVector3 a, RbfxVector3 b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
+static RbfxVector3 Cross(RbfxVector3 a, RbfxVector3 b) { return V3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X); }
+static float Length(RbfxVector3 a) { return sqrtf(Dot(a, a)); }
+static RbfxVector3 Normalize(RbfxVector3 a) { float l = Length(a); return l > 1e-12f ? Scale(a, 1.f / l) : a; }
+static const RbfxQuaternion Identity = { 1, 0, 0, 0 };
+
+static RbfxQuaternion QMul(RbfxQuaternion a, RbfxQuaternion b)
+{
+    RbfxQuaternion q;
+    q.W = a.W * b.W - a.X * b.X - a.Y * b.Y - a.Z * b.Z;
+    q.X = a.W * b.X + a.X * b.W + a.Y * b.Z - a.Z * b.Y;
+    q.Y = a.W * b.Y + a.Y * b.W + a.Z * b.X - a.X * b.Z;
+    q.Z = a.W * b.Z + a.Z * b.W + a.X * b.Y - a.Y * b.X;
+    return q;
+}
+
+static RbfxQuaternion QConj(RbfxQuaternion a) { RbfxQuaternion q = { a.W, -a.X, -a.Y, -a.Z }; return q; }
+
+static RbfxVector3 QRotate(RbfxQuaternion q, RbfxVector3 v)
+{
+    RbfxVector3 u = V3(q.X, q.Y, q.Z);
+    RbfxVector3 t = Scale(Cross(u, v), 2.f);
+    return Add(Add(v, Scale(t, q.W)), Cross(u, t));
+}
+
+static RbfxVector3 Div(RbfxVector3 a, RbfxVector3 b)
+{
+    return V3(b.X != 0 ? a.X / b.X : 0, b.Y != 0 ? a.Y / b.Y : 0, b.Z != 0 ? a.Z / b.Z : 0);
+}
+
+/* Rotation whose +Z axis is forward and +Y up (the engine's LookAt). */
+static RbfxQuaternion QFromAxes(RbfxVector3 x, RbfxVector3 y, RbfxVector3 z)
+{
+    RbfxQuaternion q;
+    float t = x.X + y.Y + z.Z;
+    if (t > 0)
+    {
+        float s = sqrtf(t + 1.f) * 2.f;
+        q.W = 0.25f * s; q.X = (y.Z - z.Y) / s; q.Y = (z.X - x.Z) / s; q.Z = (x.Y - y.X) / s;
+    }
+    else if (x.X > y.Y && x.X > z.Z)
+    {
+        float s = sqrtf(1.f + x.X - y.Y - z.Z) * 2.f;
+        q.W = (y.Z - z.Y) / s; q.X = 0.25f * s; q.Y = (y.X + x.Y) / s; q.Z = (z.X + x.Z) / s;
+    }
+    else if (y.Y > z.Z)
+    {
+        float s = sqrtf(1.f + y.Y - x.X - z.Z) * 2.f;
+        q.W = (z.X - x.Z) / s; q.X = (y.X + x.Y) / s; q.Y = 0.25f * s; q.Z = (z.Y + y.Z) / s;
+    }
+    else
+    {
+        float s = sqrtf(1.f + z.Z - x.X - y.Y) * 2.f;
+        q.W = (x.Y - y.X) / s; q.X = (z.X + x.Z) / s; q.Y = (z.Y + y.Z) / s; q.Z = 0.25f * s;
+    }
+    return q;
+}
+
+/* ---------- scene: nodes ---------- */
+
+typedef struct
+{
+    int alive;
+    char name[128];
+    long parent; /* node index, -1 for none */
+    long *children;
+    size_t childCount, childCapacity;
+    int enabled, visible;
+    RbfxVector3 position, scale;
+    RbfxQuaternion rotation;
+    /* camera */
+    int isCamera, orthographic;
+    float fov, nearClip, farClip, zoom, orthoSize, aspect;
+    uint32_t viewMask;
+    uint64_t followTarget;
+    int followMode;
+    RbfxVector3 followOffset;
+    uint64_t *components;
+    size_t componentCount;
+} Node;
+
+static Node *nodes_;
+static size_t nodeCount_, nodeCapacity_;
+
+static Node *NodeAt(uint64_t h)
+{
+    if (HANDLE_KIND(h) != K_NODE) return NULL;
+    size_t i = HANDLE_INDEX(h);
+    return i < nodeCount_ && nodes_[i].alive ? &nodes_[i] : NULL;
+}
+
+static size_t NodeIndex(const Node *n) { return (size_t)(n - nodes_); }
+static uint64_t NodeHandle(const Node *n) { return MAKE_HANDLE(K_NODE, NodeIndex(n)); }
+
+static void Unlink(size_t index)
+{
+    long parent = nodes_[index].parent;
+    if (parent < 0) return;
+    Node *p = &nodes_[parent];
+    for (size_t i = 0; i < p->childCount; i++)
+    {
+        if (p->children[i] == (long)index)
+        {
+            memmove(&p->children[i], &p->children[i + 1], (p->childCount - i - 1) * sizeof(long));
+            p->childCount--;
+            break;
+        }
+    }
+    nodes_[index].parent = -1;
+}
+
+static void Link(size_t index, long parent)
+{
+    Unlink(index);
+    nodes_[index].parent = parent;
+    if (parent < 0) return;
+    Node *p = &nodes_[parent];
+    if (p->childCount == p->childCapacity)
+    {
+        p->childCapacity = p->childCapacity ? p->childCapacity * 2 : 4;
+        p->children = (long *)realloc(p->children, p->childCapacity * sizeof(long));
+    }
+    p->children[p->childCount++] = (long)index;
+}
+
+static Node *NewNode(const char *name, long parent)
+{
+    if (nodeCount_ == nodeCapacity_)
+    {
+        nodeCapacity_ = nodeCapacity_ ? nodeCapacity_ * 2 : 64;
+        nodes_ = (Node *)realloc(nodes_, nodeCapacity_ * sizeof(Node));
+    }
+    size_t index = nodeCount_++;
+    Node *n = &nodes_[index];
+    memset(n, 0, sizeof(*n));
+    n->alive = 1;
+    snprintf(n->name, sizeof n->name, "%s", name ? name : "");
+    n->parent = -1;
+    n->enabled = n->visible = 1;
+    n->scale = V3(1, 1, 1);
+    n->rotation = Identity;
+    n->fov = 45.f; n->nearClip = 0.1f; n->farClip = 1000.f; n->zoom = 1.f; n->orthoSize = 20.f; n->aspect = 1.f;
+    n->viewMask = 0xFFFFFFFFu;
+    Link(index, parent);
+    return n;
+}
+
+static int initialized_;
+static long sceneRoot_ = -1;
+static uint64_t mainCamera_;
+
+static long SceneRoot(void)
+{
+    if (sceneRoot_ < 0) sceneRoot_ = (long)NodeIndex(NewNode("Scene", -1));
+    return sceneRoot_;
+}
+
+static void WorldTransform(const Node *n, RbfxVector3 *pos, RbfxQuaternion *rot, RbfxVector3 *scale)
+{
+    RbfxVector3 p = n->position, s = n->scale;
+    RbfxQuaternion r = n->rotation;
+    for (long i = n->parent; i >= 0; i = nodes_[i].parent)
+    {
+        const Node *a = &nodes_[i];
+        p = Add(a->position, QRotate(a->rotation, Mul(a->scale, p)));
+        r = QMul(a->rotation, r);
+        s = Mul(a->scale, s);
+    }
+    if (pos) *pos = p;
+    if (rot) *rot = r;
+    if (scale) *scale = s;
+}
+
+static void ParentWorld(const Node *n, RbfxVector3 *pos, RbfxQuaternion *rot, RbfxVector3 *scale)
+{
+    if (n->parent >= 0) WorldTransform(&nodes_[n->parent], pos, rot, scale);
+    else { *pos = V3(0, 0, 0); *rot = Identity; *scale = V3(1, 1, 1); }
+}
+
+static void DestroyNodeTree(size_t index);
+
+#define GET_NODE(var, h)                                                                   \
+    Node *var = NodeAt(h);                                                                 \
+    if (!var) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: invalid node handle %llu", \
+                                    __func__, (unsigned long long)(h))
+#define CHECK_OUT(p) \
+    if (!(p)) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: output pointer is null", __func__)
+
+/* ---------- lifecycle ---------- */
+
+static uint32_t width_, height_;
+static float scale_ = 1.f, clear_[4] = { 0, 0, 0, 1 };
+static uint64_t surface_;
+static uint64_t frames_;
+static double lastTick_;
+
+RBFX_API uint32_t rbfx_get_abi_version(void) { return RBFX_ABI_VERSION; }
+
+RBFX_API int rbfx_init(RbfxInitParams *p)
+{
+    if (!p) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_init: params are null");
+    if ((p->AbiVersion >> 16) != (RBFX_ABI_VERSION >> 16))
+        return rbfx_stub_fail(RBFX_ABI_MISMATCH, "rbfx_init: ABI 0x%08x is not 0x%08x", p->AbiVersion, RBFX_ABI_VERSION);
+    if (initialized_) return RBFX_OK;
+    initialized_ = 1;
+    width_ = p->Width; height_ = p->Height;
+    clear_[0] = p->ClearR; clear_[1] = p->ClearG; clear_[2] = p->ClearB; clear_[3] = p->ClearA;
+    SceneRoot();
+    rbfx_stub_clear_error();
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_init_v2(RbfxInitParamsV2 *p)
+{
+    if (!p) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_init_v2: params are null");
+    if ((p->AbiVersion >> 16) != (RBFX_ABI_VERSION >> 16))
+        return rbfx_stub_fail(RBFX_ABI_MISMATCH, "rbfx_init_v2: ABI 0x%08x is not 0x%08x", p->AbiVersion, RBFX_ABI_VERSION);
+    initialized_ = 1;
+    width_ = p->Width; height_ = p->Height;
+    clear_[0] = p->ClearR; clear_[1] = p->ClearG; clear_[2] = p->ClearB; clear_[3] = p->ClearA;
+    SceneRoot();
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_attach_external_view(RbfxExternalViewDesc *desc, uint64_t *surface)
+{
+    CHECK_OUT(surface);
+    *surface = 0;
+    if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_attach_external_view: engine is not initialized");
+    if (!desc || desc->PrimaryHandle == NULL) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_attach_external_view: no view handle");
+    width_ = desc->Width; height_ = desc->Height;
+    scale_ = desc->ScaleFactor > 0 ? desc->ScaleFactor : 1.f;
+    surface_ = MAKE_HANDLE(K_SURFACE, 0);
+    *surface = surface_;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_get_runtime_state(RbfxRuntimeStateSnapshot *s)
+{
+    CHECK_OUT(s);
+    s->RuntimeState = !initialized_ ? 0 : surface_ ? 2 : 1;
+    s->ActiveSurface = surface_;
+    s->Width = width_; s->Height = height_;
+    s->ScaleFactor = scale_;
+    s->BootMode = surface_ ? 1 : 0;
+    s->Flags = surface_ ? 1 : 0;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_get_diagnostics_snapshot(RbfxDiagnosticsSnapshot *s)
+{
+    CHECK_OUT(s);
+    s->AbiVersion = RBFX_ABI_VERSION;
+    s->FrameCount = frames_;
+    uint32_t count = 0;
+    for (size_t i = 0; i < nodeCount_; i++) count += nodes_[i].alive;
+    s->NodeCount = count;
+    s->ComponentCount = 0;
+    for (size_t i = 0; i < nodeCount_; i++) if (nodes_[i].alive) s->ComponentCount += (uint32_t)nodes_[i].componentCount;
+    s->LiveHandleCount = count + s->ComponentCount;
+    s->LastErrorCode = lastError_[0] ? 1 : 0;
+    s->LastTickSeconds = lastTick_;
+    return RBFX_OK;
+}
+
+static int ViewRect(float w, float h, float scale)
+{
+    if (!surface_) return rbfx_stub_fail(RBFX_SURFACE_NOT_ATTACHED, "no external view is attached");
+    if (w < 0 || h < 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "view size %gx%g is negative", w, h);
+    if (scale > 0) scale_ = scale;
+    width_ = (uint32_t)(w * scale_ + 0.5f);
+    height_ = (uint32_t)(h * scale_ + 0.5f);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_set_external_view_rect(float x, float y, float w, float h, float scale)
+{
+    (void)x; (void)y;
+    return ViewRect(w, h, scale);
+}
+
+RBFX_API int rbfx_set_external_view_rect_ex(float x, float y, float w, float h, float scale, float windowW, float windowH)
+{
+    (void)x; (void)y; (void)windowW; (void)windowH;
+    return ViewRect(w, h, scale);
+}
+
+RBFX_API int rbfx_resize(uint32_t w, uint32_t h)
+{
+    if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_resize: engine is not initialized");
+    width_ = w; height_ = h;
+    return RBFX_OK;
+}
+
+static void AdvanceAnimations(float dt);
+
+RBFX_API int rbfx_tick(double dt)
+{
+    if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_tick: engine is not initialized");
+    frames_++;
+    lastTick_ = dt;
+    AdvanceAnimations((float)dt);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_save_visual_proof(void)
+{
+    if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_save_visual_proof: engine is not initialized");
+    return RBFX_OK;
+}
+
+/* ---------- components ---------- */
+
+typedef struct
+{
+    char name[256];
+    int layer, looped, playing;
+    float time, weight, speed, fade;
+} AnimLayer;
+
+typedef struct
+{
+    int alive, kind; /* K_STATIC or K_ANIMATED */
+    uint64_t node;
+    char modelPath[1024];
+    RbfxModelData model;
+    uint64_t materials[64];
+    uint32_t viewMask;
+    int castShadows, updateInvisible, occluder, occludee;
+    float lodBias, animationLodBias;
+    float *morphWeights;
+    uint64_t *boneNodes;
+    AnimLayer *anims;
+    size_t animCount;
+    uint64_t dynamicMesh;
+} Model;
+
+typedef struct
+{
+    int alive;
+    uint64_t node;
+    int type, castShadows;
+    RbfxVector3 color;
+    float intensity, range, spotAngle, shadowResolution, shadowIntensity;
+    float biasConstant, biasSlope, biasNormal;
+    uint32_t cascades;
+} Light;
+
+static Model *models_;
+static size_t modelCount_, modelCapacity_;
+static Light *lights_;
+static size_t lightCount_, lightCapacity_;
+
+static Model *ModelAt(uint64_t h)
+{
+    int kind = HANDLE_KIND(h);
+    if (kind != K_STATIC && kind != K_ANIMATED) return NULL;
+    size_t i = HANDLE_INDEX(h);
+    return i < modelCount_ && models_[i].alive ? &models_[i] : NULL;
+}
+
+static Light *LightAt(uint64_t h)
+{
+    if (HANDLE_KIND(h) != K_LIGHT) return NULL;
+    size_t i = HANDLE_INDEX(h);
+    return i < lightCount_ && lights_[i].alive ? &lights_[i] : NULL;
+}
+
+#define GET_MODEL(var, h)                                                                   \
+    Model *var = ModelAt(h);                                                                \
+    if (!var) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: invalid model handle %llu", \
+                                    __func__, (unsigned long long)(h))
+#define GET_LIGHT(var, h)                                                                   \
+    Light *var = LightAt(h);                                                                \
+    if (!var) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: invalid light handle %llu", \
+                                    __func__, (unsigned long long)(h))
+
+static void AddComponent(Node *n, uint64_t h)
+{
+    n->components = (uint64_t *)realloc(n->components, (n->componentCount + 1) * sizeof(uint64_t));
+    n->components[n->componentCount++] = h;
+}
+
+static void ClearModel(Model *m)
+{
+    for (uint32_t i = 0; m->boneNodes && i < m->model.boneCount; i++)
+    {
+        Node *b = NodeAt(m->boneNodes[i]);
+        if (b) DestroyNodeTree(NodeIndex(b));
+    }
+    free(m->boneNodes);
+    free(m->morphWeights);
+    m->boneNodes = NULL;
+    m->morphWeights = NULL;
+    RbfxModelFree(&m->model);
+}
+
+static int AttachModel(uint64_t nodeHandle, int kind, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    GET_NODE(n, nodeHandle);
+    if (modelCount_ == modelCapacity_)
+    {
+        modelCapacity_ = modelCapacity_ ? modelCapacity_ * 2 : 32;
+        models_ = (Model *)realloc(models_, modelCapacity_ * sizeof(Model));
+    }
+    size_t index = modelCount_++;
+    Model *m = &models_[index];
+    memset(m, 0, sizeof(*m));
+    m->alive = 1;
+    m->kind = kind;
+    m->node = nodeHandle;
+    m->viewMask = 0xFFFFFFFFu;
+    m->lodBias = m->animationLodBias = 1.f;
+    m->occludee = 1;
+    *out = MAKE_HANDLE(kind, index);
+    AddComponent(n, *out);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_attach_static_model(uint64_t node, uint64_t *out) { return AttachModel(node, K_STATIC, out); }
+RBFX_API int rbfx_node_attach_animated_model(uint64_t node, uint64_t *out) { return AttachModel(node, K_ANIMATED, out); }
+
+RBFX_API int rbfx_node_attach_light(uint64_t nodeHandle, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    GET_NODE(n, nodeHandle);
+    if (lightCount_ == lightCapacity_)
+    {
+        lightCapacity_ = lightCapacity_ ? lightCapacity_ * 2 : 16;
+        lights_ = (Light *)realloc(lights_, lightCapacity_ * sizeof(Light));
+    }
+    size_t index = lightCount_++;
+    Light *l = &lights_[index];
+    memset(l, 0, sizeof(*l));
+    l->alive = 1;
+    l->node = nodeHandle;
+    l->color = V3(1, 1, 1);
+    l->intensity = 1.f; l->range = 10.f; l->spotAngle = 30.f;
+    l->shadowResolution = 1.f; l->cascades = 1;
+    l->biasConstant = 0.0001f; l->biasSlope = 0.5f;
+    *out = MAKE_HANDLE(K_LIGHT, index);
+    AddComponent(n, *out);
+    return RBFX_OK;
+}
+
+static void DestroyNodeTree(size_t index)
+{
+    Node *n = &nodes_[index];
+    if (!n->alive) return;
+    while (n->childCount > 0) DestroyNodeTree((size_t)n->children[n->childCount - 1]);
+    for (size_t c = 0; c < n->componentCount; c++)
+    {
+        Model *m = ModelAt(n->components[c]);
+        if (m) { ClearModel(m); free(m->anims); m->alive = 0; }
+        Light *l = LightAt(n->components[c]);
+        if (l) l->alive = 0;
+    }
+    free(n->components);
+    n->components = NULL;
+    n->componentCount = 0;
+    Unlink(index);
+    free(n->children);
+    n->children = NULL;
+    n->alive = 0;
+    if (mainCamera_ == MAKE_HANDLE(K_NODE, index)) mainCamera_ = 0;
+}
+
+/* ---------- node entry points ---------- */
+
+static int CreateNode(const char *name, long parent, int camera, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "engine is not initialized");
+    Node *n = NewNode(name, parent);
+    n->isCamera = camera;
+    *out = NodeHandle(n);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_create_node(const char *name, uint64_t *out) { return CreateNode(name, SceneRoot(), 0, out); }
+RBFX_API int rbfx_create_camera_node(const char *name, uint64_t *out) { return CreateNode(name, SceneRoot(), 1, out); }
+
+RBFX_API int rbfx_node_create_child(uint64_t parent, const char *name, uint64_t *out)
+{
+    GET_NODE(p, parent);
+    return CreateNode(name, (long)NodeIndex(p), 0, out);
+}
+
+RBFX_API int rbfx_destroy_node(uint64_t h)
+{
+    GET_NODE(n, h);
+    DestroyNodeTree(NodeIndex(n));
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_set_main_camera(uint64_t h)
+{
+    GET_NODE(n, h);
+    n->isCamera = 1;
+    mainCamera_ = h;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_get_main_node(uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = mainCamera_;
+    if (!mainCamera_) return rbfx_stub_fail(RBFX_NOT_FOUND, "no main camera is set");
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_set_name(uint64_t h, const char *name)
+{
+    GET_NODE(n, h);
+    snprintf(n->name, sizeof n->name, "%s", name ? name : "");
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_get_name(uint64_t h, char *buf, uint32_t capacity, uint32_t *required)
+{
+    GET_NODE(n, h);
+    return rbfx_stub_copy_string(n->name, buf, capacity, required);
+}
+
+RBFX_API int rbfx_node_set_position(uint64_t h, RbfxVector3 v) { GET_NODE(n, h); n->position = v; return RBFX_OK; }
+RBFX_API int rbfx_node_set_rotation(uint64_t h, RbfxQuaternion q) { GET_NODE(n, h); n->rotation = q; return RBFX_OK; }
+RBFX_API int rbfx_node_set_scale(uint64_t h, RbfxVector3 v) { GET_NODE(n, h); n->scale = v; return RBFX_OK; }
+RBFX_API int rbfx_node_get_position(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); *v = n->position; return RBFX_OK; }
+RBFX_API int rbfx_node_get_rotation(uint64_t h, RbfxQuaternion *q) { CHECK_OUT(q); GET_NODE(n, h); *q = n->rotation; return RBFX_OK; }
+RBFX_API int rbfx_node_get_scale(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); *v = n->scale; return RBFX_OK; }
+
+RBFX_API int rbfx_node_get_world_position(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); WorldTransform(n, v, NULL, NULL); return RBFX_OK; }
+RBFX_API int rbfx_node_get_world_rotation(uint64_t h, RbfxQuaternion *q) { CHECK_OUT(q); GET_NODE(n, h); WorldTransform(n, NULL, q, NULL); return RBFX_OK; }
+RBFX_API int rbfx_node_get_world_scale(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); WorldTransform(n, NULL, NULL, v); return RBFX_OK; }
+
+RBFX_API int rbfx_node_get_world_transform_snapshot(uint64_t h, RbfxVector3 *p, RbfxQuaternion *r, RbfxVector3 *s)
+{
+    CHECK_OUT(p); CHECK_OUT(r); CHECK_OUT(s);
+    GET_NODE(n, h);
+    WorldTransform(n, p, r, s);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_set_world_position(uint64_t h, RbfxVector3 v)
+{
+    GET_NODE(n, h);
+    RbfxVector3 pp, ps;
+    RbfxQuaternion pr;
+    ParentWorld(n, &pp, &pr, &ps);
+    n->position = Div(QRotate(QConj(pr), Sub(v, pp)), ps);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_set_world_rotation(uint64_t h, RbfxQuaternion q)
+{
+    GET_NODE(n, h);
+    RbfxVector3 pp, ps;
+    RbfxQuaternion pr;
+    ParentWorld(n, &pp, &pr, &ps);
+    n->rotation = QMul(QConj(pr), q);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_set_world_scale(uint64_t h, RbfxVector3 v)
+{
+    GET_NODE(n, h);
+    RbfxVector3 pp, ps;
+    RbfxQuaternion pr;
+    ParentWorld(n, &pp, &pr, &ps);
+    n->scale = Div(v, ps);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_local_to_world_position(uint64_t h, RbfxVector3 local, RbfxVector3 *out)
+{
+    CHECK_OUT(out);
+    GET_NODE(n, h);
+    RbfxVector3 p, s;
+    RbfxQuaternion r;
+    WorldTransform(n, &p, &r, &s);
+    *out = Add(p, QRotate(r, Mul(s, local)));
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_world_to_local_position(uint64_t h, RbfxVector3 world, RbfxVector3 *out)
+{
+    CHECK_OUT(out);
+    GET_NODE(n, h);
+    RbfxVector3 p, s;
+    RbfxQuaternion r;
+    WorldTransform(n, &p, &r, &s);
+    *out = Div(QRotate(QConj(r), Sub(world, p)), s);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_look_at(uint64_t h, RbfxVector3 target, RbfxVector3 up)
+{
+    GET_NODE(n, h);
+    RbfxVector3 wp;
+    WorldTransform(n, &wp, NULL, NULL);
+    RbfxVector3 z = Sub(target, wp);
+    if (Length(z) < 1e-6f) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_node_look_at: target is at the node");
+    z = Normalize(z);
+    if (Length(up) < 1e-6f) up = V3(0, 1, 0);
+    RbfxVector3 x = Cross(Normalize(up), z);
+    if (Length(x) < 1e-6f) x = Cross(V3(0, 0, 1), z);
+    x = Normalize(x);
+    RbfxVector3 y = Cross(z, x);
+    return rbfx_node_set_world_rotation(h, QFromAxes(x, y, z));
+}
+
+RBFX_API int rbfx_node_set_parent(uint64_t child, uint64_t parent)
+{
+    GET_NODE(c, child);
+    GET_NODE(p, parent);
+    for (long i = (long)NodeIndex(p); i >= 0; i = nodes_[i].parent)
+        if (i == (long)NodeIndex(c)) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_node_set_parent: a node cannot be its own ancestor");
+    Link(NodeIndex(c), (long)NodeIndex(p));
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_detach_parent(uint64_t child)
+{
+    GET_NODE(c, child);
+    Link(NodeIndex(c), SceneRoot());
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_get_parent(uint64_t h, uint64_t *out)
+{
+    CHECK_OUT(out);
+    GET_NODE(n, h);
+    *out = n->parent >= 0 && n->parent != sceneRoot_ ? MAKE_HANDLE(K_NODE, (size_t)n->parent) : 0;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_get_child_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = (uint32_t)n->childCount; return RBFX_OK; }
+
+RBFX_API int rbfx_node_get_child_by_index(uint64_t h, uint32_t index, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    GET_NODE(n, h);
+    if (index >= n->childCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "child index %u of %zu", index, n->childCount);
+    *out = MAKE_HANDLE(K_NODE, (size_t)n->children[index]);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_get_children_list(uint64_t h, uint64_t *buf, uint32_t *count)
+{
+    CHECK_OUT(count);
+    GET_NODE(n, h);
+    if (!buf || *count < n->childCount)
+    {
+        *count = (uint32_t)n->childCount;
+        return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "%zu children", n->childCount);
+    }
+    for (size_t i = 0; i < n->childCount; i++) buf[i] = MAKE_HANDLE(K_NODE, (size_t)n->children[i]);
+    *count = (uint32_t)n->childCount;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_set_enabled(uint64_t h, int32_t on) { GET_NODE(n, h); n->enabled = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_node_set_visible(uint64_t h, int32_t on) { GET_NODE(n, h); n->visible = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_node_get_visible(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->visible; return RBFX_OK; }
+RBFX_API int rbfx_node_get_enabled(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->enabled; return RBFX_OK; }
+
+RBFX_API int rbfx_node_get_enabled_effective(uint64_t h, int32_t *out)
+{
+    CHECK_OUT(out);
+    GET_NODE(n, h);
+    int on = 1;
+    for (long i = (long)NodeIndex(n); i >= 0; i = nodes_[i].parent) on &= nodes_[i].enabled;
+    *out = on;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_node_get_state_snapshot(uint64_t h, RbfxNodeStateSnapshotNative *s)
+{
+    CHECK_OUT(s);
+    GET_NODE(n, h);
+    memset(s, 0, sizeof(*s));
+    s->LocalPosition = n->position;
+    s->LocalRotation = n->rotation;
+    s->LocalScale = n->scale;
+    snprintf(s->Name, sizeof s->Name, "%s", n->name);
+    s->Enabled = n->enabled;
+    rbfx_node_get_enabled_effective(h, &s->EnabledEffective);
+    return RBFX_OK;
+}
+
+/* ---------- scene queries ---------- */
+
+static long FindByName(long index, const char *name, uint32_t *skip)
+{
+    if (index != sceneRoot_ && !strcmp(nodes_[index].name, name))
+    {
+        if (*skip == 0) return index;
+        (*skip)--;
+    }
+    for (size_t i = 0; i < nodes_[index].childCount; i++)
+    {
+        long found = FindByName(nodes_[index].children[i], name, skip);
+        if (found >= 0) return found;
+    }
+    return -1;
+}
+
+RBFX_API int rbfx_scene_find_node_by_name_at(const char *name, uint32_t at, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "engine is not initialized");
+    if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "node name is null");
+    long found = FindByName(SceneRoot(), name, &at);
+    if (found < 0) return rbfx_stub_fail(RBFX_NOT_FOUND, "node not found: %s", name);
+    *out = MAKE_HANDLE(K_NODE, (size_t)found);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_scene_find_node_by_name(const char *name, uint64_t *out) { return rbfx_scene_find_node_by_name_at(name, 0, out); }
+
+RBFX_API int rbfx_scene_find_node_count_by_name(const char *name, uint32_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "node name is null");
+    for (size_t i = 0; i < nodeCount_; i++)
+        if (nodes_[i].alive && (long)i != sceneRoot_ && !strcmp(nodes_[i].name, name)) (*out)++;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_scene_get_node_count(uint32_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    for (size_t i = 0; i < nodeCount_; i++) if (nodes_[i].alive && (long)i != sceneRoot_) (*out)++;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_scene_get_root_child_count(uint32_t *out) { CHECK_OUT(out); *out = (uint32_t)nodes_[SceneRoot()].childCount; return RBFX_OK; }
+
+RBFX_API int rbfx_scene_get_root_child_handle_by_index(uint32_t index, uint64_t *out)
+{
+    return rbfx_node_get_child_by_index(MAKE_HANDLE(K_NODE, (size_t)SceneRoot()), index, out);
+}
+
+static int ComponentIsType(uint64_t h, const char *type)
+{
+    int kind = HANDLE_KIND(h);
+    return (!strcmp(type, "StaticModel") && kind == K_STATIC) || (!strcmp(type, "AnimatedModel") && kind == K_ANIMATED) ||
+           (!strcmp(type, "Light") && kind == K_LIGHT);
+}
+
+RBFX_API int rbfx_scene_get_component_by_type_at(const char *type, uint32_t at, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (!type) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "component type is null");
+    for (size_t i = 0; i < nodeCount_; i++)
+        for (size_t c = 0; nodes_[i].alive && c < nodes_[i].componentCount; c++)
+            if (ComponentIsType(nodes_[i].components[c], type) && at-- == 0) { *out = nodes_[i].components[c]; return RBFX_OK; }
+    return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "no %s component at that index", type);
+}
+
+RBFX_API int rbfx_scene_get_component_count_by_type(const char *type, uint32_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (!type) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "component type is null");
+    for (size_t i = 0; i < nodeCount_; i++)
+        for (size_t c = 0; nodes_[i].alive && c < nodes_[i].componentCount; c++)
+            *out += (uint32_t)ComponentIsType(nodes_[i].components[c], type);
+    return RBFX_OK;
+}
+
+/* ---------- camera ---------- */
+
+RBFX_API int rbfx_camera_set_perspective(uint64_t h, float fov, float nearClip, float farClip)
+{
+    GET_NODE(n, h);
+    if (fov <= 0 || nearClip <= 0 || farClip <= nearClip) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "bad perspective %g %g %g", fov, nearClip, farClip);
+    n->isCamera = 1;
+    n->orthographic = 0;
+    n->fov = fov; n->nearClip = nearClip; n->farClip = farClip;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_set_fov(uint64_t h, float fov) { GET_NODE(n, h); n->fov = fov; return RBFX_OK; }
+RBFX_API int rbfx_camera_set_near_far(uint64_t h, float a, float b) { GET_NODE(n, h); n->nearClip = a; n->farClip = b; return RBFX_OK; }
+RBFX_API int rbfx_camera_set_zoom(uint64_t h, float z) { GET_NODE(n, h); n->zoom = z; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_fov(uint64_t h, float *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->fov; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_zoom(uint64_t h, float *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->zoom; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_near_far(uint64_t h, float *a, float *b) { CHECK_OUT(a); CHECK_OUT(b); GET_NODE(n, h); *a = n->nearClip; *b = n->farClip; return RBFX_OK; }
+
+static float ViewAspect(void) { return width_ > 0 && height_ > 0 ? (float)width_ / (float)height_ : 1.f; }
+
+RBFX_API int rbfx_camera_get_viewport_aspect(uint64_t h, float *out) { CHECK_OUT(out); GET_NODE(n, h); (void)n; *out = ViewAspect(); return RBFX_OK; }
+
+RBFX_API int rbfx_camera_get_state_snapshot(uint64_t h, RbfxCameraStateSnapshotNative *s)
+{
+    CHECK_OUT(s);
+    GET_NODE(n, h);
+    s->FovYDeg = n->fov; s->NearClip = n->nearClip; s->FarClip = n->farClip; s->Zoom = n->zoom;
+    s->ViewMask = n->viewMask; s->IsOrthographic = n->orthographic; s->OrthoSize = n->orthoSize;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_get_viewport_layout_snapshot(uint64_t h, RbfxCameraViewportLayoutSnapshotNative *s)
+{
+    CHECK_OUT(s);
+    GET_NODE(n, h);
+    s->Aspect = ViewAspect(); s->IsOrthographic = n->orthographic; s->Zoom = n->zoom; s->FovYDeg = n->fov;
+    s->NearClip = n->nearClip; s->FarClip = n->farClip; s->OrthoSize = n->orthoSize; s->ViewMask = n->viewMask;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_set_follow_target(uint64_t h, uint64_t target, int32_t mode, RbfxVector3 offset)
+{
+    GET_NODE(n, h);
+    GET_NODE(t, target);
+    (void)t;
+    n->followTarget = target; n->followMode = mode; n->followOffset = offset;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_clear_follow_target(uint64_t h) { GET_NODE(n, h); n->followTarget = 0; n->followMode = 0; return RBFX_OK; }
+
+RBFX_API int rbfx_camera_get_follow_target(uint64_t h, uint64_t *target, int32_t *mode, RbfxVector3 *offset)
+{
+    CHECK_OUT(target); CHECK_OUT(mode); CHECK_OUT(offset);
+    GET_NODE(n, h);
+    *target = n->followTarget; *mode = n->followMode; *offset = n->followOffset;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_world_to_screen_point(uint64_t h, RbfxVector3 world, uint32_t w, uint32_t hgt, RbfxVector3 *out)
+{
+    CHECK_OUT(out);
+    GET_NODE(n, h);
+    RbfxVector3 p;
+    RbfxQuaternion r;
+    WorldTransform(n, &p, &r, NULL);
+    RbfxVector3 v = QRotate(QConj(r), Sub(world, p));
+    float aspect = hgt > 0 ? (float)w / (float)hgt : ViewAspect();
+    float t = tanf(n->fov * 0.5f * 3.14159265f / 180.f) / (n->zoom > 0 ? n->zoom : 1.f);
+    if (v.Z <= 1e-6f) { *out = V3(0, 0, v.Z); return RBFX_OK; }
+    float x = v.X / (v.Z * t * aspect), y = v.Y / (v.Z * t);
+    *out = V3((x * 0.5f + 0.5f) * (float)w, (0.5f - y * 0.5f) * (float)hgt, v.Z);
+    return RBFX_OK;
+}
+
+/* ---------- materials ---------- */
+
+typedef struct
+{
+    int alive;
+    char path[1024], technique[512];
+    float color[4];
+    int cullMode;
+} Material;
+
+static Material *materials_;
+static size_t materialCount_, materialCapacity_;
+
+static Material *MaterialAt(uint64_t h)
+{
+    if (HANDLE_KIND(h) != K_MATERIAL) return NULL;
+    size_t i = HANDLE_INDEX(h);
+    return i < materialCount_ && materials_[i].alive ? &materials_[i] : NULL;
+}
+
+#define GET_MATERIAL(var, h)                                                                   \
+    Material *var = MaterialAt(h);                                                             \
+    if (!var) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: invalid material handle %llu", \
+                                    __func__, (unsigned long long)(h))
+
+static uint64_t NewMaterial(const char *path)
+{
+    if (materialCount_ == materialCapacity_)
+    {
+        materialCapacity_ = materialCapacity_ ? materialCapacity_ * 2 : 32;
+        materials_ = (Material *)realloc(materials_, materialCapacity_ * sizeof(Material));
+    }
+    size_t index = materialCount_++;
+    Material *m = &materials_[index];
+    memset(m, 0, sizeof(*m));
+    m->alive = 1;
+    snprintf(m->path, sizeof m->path, "%s", path ? path : "");
+    m->color[0] = m->color[1] = m->color[2] = m->color[3] = 1.f;
+    m->cullMode = 2;
+    return MAKE_HANDLE(K_MATERIAL, index);
+}
+
+static int FileExists(const char *path)
+{
+    FILE *f = path ? fopen(path, "rb") : NULL;
+    if (f) fclose(f);
+    return f != NULL;
+}
+
+RBFX_API int rbfx_material_create_from_path(const char *path, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (!path || !*path) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "material path is empty");
+    if (!FileExists(path)) return rbfx_stub_fail(RBFX_NOT_FOUND, "material not found: %s", path);
+    *out = NewMaterial(path);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_material_destroy(uint64_t h) { GET_MATERIAL(m, h); m->alive = 0; return RBFX_OK; }
+
+RBFX_API int rbfx_material_set_color_rgba(uint64_t h, float r, float g, float b, float a)
+{
+    GET_MATERIAL(m, h);
+    m->color[0] = r; m->color[1] = g; m->color[2] = b; m->color[3] = a;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_material_set_cull_mode(uint64_t h, int32_t mode) { GET_MATERIAL(m, h); m->cullMode = mode; return RBFX_OK; }
+RBFX_API int rbfx_material_get_cull_mode(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MATERIAL(m, h); *out = m->cullMode; return RBFX_OK; }
+
+RBFX_API int rbfx_material_set_technique(uint64_t h, const char *technique)
+{
+    GET_MATERIAL(m, h);
+    if (!technique || !*technique) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "technique path is empty");
+    snprintf(m->technique, sizeof m->technique, "%s", technique);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_material_get_technique(uint64_t h, char *buf, int32_t capacity)
+{
+    GET_MATERIAL(m, h);
+    return rbfx_stub_copy_string(m->technique, buf, capacity > 0 ? (uint32_t)capacity : 0, NULL);
+}
+
+static void ParamKey(char *key, size_t size, const char *kind, const char *name) { snprintf(key, size, "material.%s.%s", kind, name ? name : ""); }
+
+RBFX_API int rbfx_material_set_float(uint64_t h, const char *name, float value)
+{
+    GET_MATERIAL(m, h);
+    (void)m;
+    if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "parameter name is null");
+    char key[96];
+    ParamKey(key, sizeof key, "float", name);
+    rbfx_stub_prop_set(h, key, &value, sizeof value);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_material_get_float(uint64_t h, const char *name, float *out)
+{
+    CHECK_OUT(out);
+    GET_MATERIAL(m, h);
+    (void)m;
+    char key[96];
+    ParamKey(key, sizeof key, "float", name);
+    if (!rbfx_stub_prop_get(h, key, out, sizeof *out)) return rbfx_stub_fail(RBFX_NOT_FOUND, "material parameter not set: %s", name ? name : "");
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_material_set_shader_parameter_vector4(uint64_t h, const char *name, RbfxVector4 value)
+{
+    GET_MATERIAL(m, h);
+    (void)m;
+    if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "parameter name is null");
+    char key[96];
+    ParamKey(key, sizeof key, "vec4", name);
+    rbfx_stub_prop_set(h, key, &value, sizeof value);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_material_get_shader_parameter_vector4(uint64_t h, const char *name, RbfxVector4 *out)
+{
+    CHECK_OUT(out);
+    GET_MATERIAL(m, h);
+    (void)m;
+    char key[96];
+    ParamKey(key, sizeof key, "vec4", name);
+    if (!rbfx_stub_prop_get(h, key, out, sizeof *out)) return rbfx_stub_fail(RBFX_NOT_FOUND, "material parameter not set: %s", name ? name : "");
+    return RBFX_OK;
+}
+
+/* ---------- static and animated models ---------- */
+
+static int LoadModel(Model *m, const char *path)
+{
+    if (!path || !*path) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "model path is empty");
+    RbfxModelData data;
+    if (!RbfxModelLoad(path, &data)) return rbfx_stub_fail(RBFX_NOT_FOUND, "model not found: %s", path);
+    ClearModel(m);
+    m->model = data;
+    snprintf(m->modelPath, sizeof m->modelPath, "%s", path);
+    memset(m->materials, 0, sizeof m->materials);
+    m->morphWeights = (float *)calloc(data.morphCount + 1, sizeof(float));
+    if (m->kind == K_ANIMATED && data.boneCount > 0)
+    {
+        // Bones become child nodes of the model's node, nested as the skeleton nests them.
+        Node *owner = NodeAt(m->node);
+        m->boneNodes = (uint64_t *)calloc(data.boneCount, sizeof(uint64_t));
+        for (uint32_t i = 0; i < data.boneCount; i++)
+        {
+            int parent = data.boneParents[i];
+            long parentIndex = parent >= 0 && (uint32_t)parent < i && m->boneNodes[parent] ? (long)HANDLE_INDEX(m->boneNodes[parent]) : (owner ? (long)NodeIndex(owner) : SceneRoot());
+            Node *b = NewNode(data.boneNames[i], parentIndex);
+            m->boneNodes[i] = NodeHandle(b);
+            owner = NodeAt(m->node); /* NewNode may move the node array */
+        }
+    }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_static_model_set_model_path(uint64_t h, const char *path) { GET_MODEL(m, h); return LoadModel(m, path); }
+RBFX_API int rbfx_animated_model_set_model_path(uint64_t h, const char *path) { GET_MODEL(m, h); return LoadModel(m, path); }
+
+RBFX_API int rbfx_static_model_get_model_path(uint64_t h, char *buf, uint32_t cap, uint32_t *required) { GET_MODEL(m, h); return rbfx_stub_copy_string(m->modelPath, buf, cap, required); }
+RBFX_API int rbfx_animated_model_get_model_path(uint64_t h, char *buf, uint32_t cap, uint32_t *required) { GET_MODEL(m, h); return rbfx_stub_copy_string(m->modelPath, buf, cap, required); }
+
+static uint32_t GeometryCount(const Model *m) { return m->dynamicMesh ? 1 : m->model.geometryCount; }
+
+static int SetMaterial(Model *m, uint32_t index, uint64_t material)
+{
+    if (material && !MaterialAt(material)) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "invalid material handle");
+    uint32_t count = GeometryCount(m);
+    if (count == 0) count = 1;
+    if (index == 0xFFFFFFFFu)
+    {
+        for (uint32_t i = 0; i < count && i < 64; i++) m->materials[i] = material;
+        return RBFX_OK;
+    }
+    if (index >= count || index >= 64) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "geometry index %u of %u", index, count);
+    m->materials[index] = material;
+    return RBFX_OK;
+}
+
+static int SetMaterialPath(Model *m, const char *path)
+{
+    uint64_t mat = 0;
+    int rc = rbfx_material_create_from_path(path, &mat);
+    return rc != RBFX_OK ? rc : SetMaterial(m, 0xFFFFFFFFu, mat);
+}
+
+RBFX_API int rbfx_static_model_set_material_handle(uint64_t h, uint64_t mat) { GET_MODEL(m, h); return SetMaterial(m, 0xFFFFFFFFu, mat); }
+RBFX_API int rbfx_animated_model_set_material_handle(uint64_t h, uint32_t index, uint64_t mat) { GET_MODEL(m, h); return SetMaterial(m, index, mat); }
+RBFX_API int rbfx_static_model_set_material_path(uint64_t h, const char *path) { GET_MODEL(m, h); return SetMaterialPath(m, path); }
+RBFX_API int rbfx_animated_model_set_material_path(uint64_t h, const char *path) { GET_MODEL(m, h); return SetMaterialPath(m, path); }
+
+static int GetMaterial(Model *m, uint32_t index, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (index >= GeometryCount(m) || index >= 64) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "geometry index %u of %u", index, GeometryCount(m));
+    *out = m->materials[index];
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_static_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out) { GET_MODEL(m, h); return GetMaterial(m, index, out); }
+RBFX_API int rbfx_animated_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out) { GET_MODEL(m, h); return GetMaterial(m, index, out); }
+
+RBFX_API int rbfx_static_model_set_material_color(uint64_t h, float r, float g, float b, float a)
+{
+    GET_MODEL(m, h);
+    if (!m->materials[0]) SetMaterial(m, 0xFFFFFFFFu, NewMaterial(""));
+    return rbfx_material_set_color_rgba(m->materials[0], r, g, b, a);
+}
+
+RBFX_API int rbfx_static_model_get_geometry_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = GeometryCount(m); return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_geometry_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = GeometryCount(m); return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_view_mask(uint64_t h, uint32_t v) { GET_MODEL(m, h); m->viewMask = v; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_view_mask(uint64_t h, uint32_t v) { GET_MODEL(m, h); m->viewMask = v; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_view_mask(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->viewMask; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_view_mask(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->viewMask; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_cast_shadows(uint64_t h, int32_t on) { GET_MODEL(m, h); m->castShadows = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_cast_shadows(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->castShadows; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_update_invisible(uint64_t h, int32_t on) { GET_MODEL(m, h); m->updateInvisible = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_animation_lod_bias(uint64_t h, float v) { GET_MODEL(m, h); m->animationLodBias = v; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_bone_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.boneCount; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_morph_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.morphCount; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_apply_pose_now(uint64_t h) { GET_MODEL(m, h); (void)m; return RBFX_OK; }
+
+RBFX_API int rbfx_animated_model_get_bone_parent_index_by_index(uint64_t h, uint32_t index, int32_t *out)
+{
+    CHECK_OUT(out);
+    GET_MODEL(m, h);
+    if (index >= m->model.boneCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "bone index %u of %u", index, m->model.boneCount);
+    *out = m->model.boneParents[index];
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animated_model_get_bone_name_by_index(uint64_t h, uint32_t index, char *buf, uint32_t cap)
+{
+    GET_MODEL(m, h);
+    if (index >= m->model.boneCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "bone index %u of %u", index, m->model.boneCount);
+    return rbfx_stub_copy_string(m->model.boneNames[index], buf, cap, NULL);
+}
+
+RBFX_API int rbfx_animated_model_get_morph_name_by_index(uint64_t h, uint32_t index, char *buf, uint32_t cap)
+{
+    GET_MODEL(m, h);
+    if (index >= m->model.morphCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "morph index %u of %u", index, m->model.morphCount);
+    return rbfx_stub_copy_string(m->model.morphNames[index], buf, cap, NULL);
+}
+
+RBFX_API int rbfx_animated_model_set_morph_weight(uint64_t h, uint32_t index, float w)
+{
+    GET_MODEL(m, h);
+    if (index >= m->model.morphCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "morph index %u of %u", index, m->model.morphCount);
+    m->morphWeights[index] = w;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animated_model_get_morph_weight(uint64_t h, uint32_t index, float *out)
+{
+    CHECK_OUT(out);
+    GET_MODEL(m, h);
+    if (index >= m->model.morphCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "morph index %u of %u", index, m->model.morphCount);
+    *out = m->morphWeights[index];
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animated_model_set_geometry_indices(uint64_t h, uint32_t geometry, const uint32_t *indices, uint32_t count)
+{
+    GET_MODEL(m, h);
+    if (geometry >= m->model.geometryCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "geometry index %u of %u", geometry, m->model.geometryCount);
+    if (!indices && count) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "indices are null");
+    RbfxGeometryData *g = &m->model.geometries[geometry];
+    for (uint32_t i = 0; i < count; i++)
+        if (indices[i] >= g->vertexCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "index %u past %u vertices", indices[i], g->vertexCount);
+    g->indices = (uint32_t *)realloc(g->indices, ((size_t)count + 1) * sizeof(uint32_t));
+    if (count) memcpy(g->indices, indices, count * sizeof(uint32_t));
+    g->indexCount = count;
+    return RBFX_OK;
+}
+
+static void FillModelSnapshot(const Model *m, char *path, int32_t cap)
+{
+    if (path && cap > 0) snprintf(path, (size_t)cap, "%s", m->modelPath);
+}
+
+RBFX_API int rbfx_static_model_get_state_snapshot(uint64_t h, char *path, int32_t cap, RbfxStaticModelStateSnapshotNative *s)
+{
+    CHECK_OUT(s);
+    GET_MODEL(m, h);
+    FillModelSnapshot(m, path, cap);
+    s->GeometryCount = GeometryCount(m); s->CastShadows = m->castShadows; s->ViewMask = m->viewMask;
+    s->LodBias = m->lodBias; s->Occluder = m->occluder; s->Occludee = m->occludee;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animated_model_get_state_snapshot(uint64_t h, char *path, int32_t cap, RbfxAnimatedModelStateSnapshotNative *s)
+{
+    CHECK_OUT(s);
+    GET_MODEL(m, h);
+    FillModelSnapshot(m, path, cap);
+    s->GeometryCount = GeometryCount(m); s->BoneCount = m->model.boneCount; s->MorphCount = m->model.morphCount;
+    s->CastShadows = m->castShadows; s->ViewMask = m->viewMask; s->LodBias = m->lodBias;
+    s->AnimationLodBias = m->animationLodBias; s->Occluder = m->occluder; s->Occludee = m->occludee;
+    return RBFX_OK;
+}
+
+/* ---------- animation layers ---------- */
+
+static AnimLayer *FindAnim(Model *m, const char *name, int layer)
+{
+    for (size_t i = 0; i < m->animCount; i++)
+        if (!strcmp(m->anims[i].name, name) && (layer < 0 || m->anims[i].layer == layer)) return &m->anims[i];
+    return NULL;
+}
+
+static AnimLayer *AddAnim(Model *m, const char *name, int layer)
+{
+    AnimLayer *a = FindAnim(m, name, layer);
+    if (a) return a;
+    m->anims = (AnimLayer *)realloc(m->anims, (m->animCount + 1) * sizeof(AnimLayer));
+    a = &m->anims[m->animCount++];
+    memset(a, 0, sizeof(*a));
+    snprintf(a->name, sizeof a->name, "%s", name);
+    a->layer = layer;
+    a->speed = 1.f;
+    return a;
+}
+
+static void AdvanceAnimations(float dt)
+{
+    for (size_t i = 0; i < modelCount_; i++)
+    {
+        Model *m = &models_[i];
+        if (!m->alive) continue;
+        for (size_t a = 0; a < m->animCount; a++)
+        {
+            AnimLayer *l = &m->anims[a];
+            if (!l->playing) continue;
+            l->time += l->speed * dt;
+            if (l->fade != 0)
+            {
+                l->weight += l->fade * dt;
+                if (l->weight >= 1.f) { l->weight = 1.f; l->fade = 0; }
+                if (l->weight <= 0.f) { l->weight = 0.f; l->fade = 0; l->playing = 0; }
+            }
+        }
+    }
+}
+
+#define GET_ANIM_MODEL(var, h, name)                                                             \
+    GET_MODEL(var, h);                                                                           \
+    if (var->kind != K_ANIMATED) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: not an animated model", __func__); \
+    if (!(name) || !*(name)) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: animation name is empty", __func__)
+
+RBFX_API int rbfx_animation_controller_play(uint64_t h, const char *name, int32_t layer, int32_t looped)
+{
+    GET_ANIM_MODEL(m, h, name);
+    if (!FileExists(name)) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation not found: %s", name);
+    AnimLayer *a = AddAnim(m, name, layer);
+    a->playing = 1; a->looped = looped != 0; a->weight = 1.f; a->fade = 0;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animation_controller_fade_in(uint64_t h, const char *name, int32_t layer, float seconds)
+{
+    GET_ANIM_MODEL(m, h, name);
+    if (!FileExists(name)) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation not found: %s", name);
+    AnimLayer *a = AddAnim(m, name, layer);
+    a->playing = 1;
+    if (seconds > 0) a->fade = 1.f / seconds; else { a->weight = 1.f; a->fade = 0; }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animation_controller_fade_out(uint64_t h, const char *name, int32_t layer, float seconds)
+{
+    GET_ANIM_MODEL(m, h, name);
+    AnimLayer *a = FindAnim(m, name, layer);
+    if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name);
+    if (seconds > 0) a->fade = -1.f / seconds; else { a->weight = 0; a->playing = 0; }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animation_controller_stop(uint64_t h, const char *name, int32_t layer, float fadeOut)
+{
+    (void)fadeOut;
+    GET_ANIM_MODEL(m, h, name);
+    AnimLayer *a = FindAnim(m, name, layer);
+    if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name);
+    *a = m->anims[--m->animCount];
+    return RBFX_OK;
+}
+
+#define GET_ANIM(a, m, name, layer)                                                      \
+    AnimLayer *a = FindAnim(m, name, layer);                                             \
+    if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name)
+
+RBFX_API int rbfx_animation_controller_set_time(uint64_t h, const char *name, int32_t layer, float t) { GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->time = t; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_set_speed(uint64_t h, const char *name, int32_t layer, float s) { GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->speed = s; return RBFX_OK; }
+
+RBFX_API int rbfx_animation_controller_set_weight(uint64_t h, const char *name, int32_t layer, float w, float fade)
+{
+    GET_ANIM_MODEL(m, h, name);
+    GET_ANIM(a, m, name, layer);
+    if (fade > 0 && w != a->weight) a->fade = (w - a->weight) / fade; else { a->weight = w; a->fade = 0; }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animation_controller_get_time(uint64_t h, const char *name, int32_t layer, float *out) { CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->time; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_get_weight_current(uint64_t h, const char *name, int32_t layer, float *out) { CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->weight; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_get_speed_current(uint64_t h, const char *name, int32_t layer, float *out) { CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->speed; return RBFX_OK; }
+
+RBFX_API int rbfx_animation_controller_get_playing_animation_count(uint64_t h, uint32_t *out)
+{
+    CHECK_OUT(out);
+    GET_MODEL(m, h);
+    *out = 0;
+    for (size_t i = 0; i < m->animCount; i++) *out += (uint32_t)m->anims[i].playing;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_animation_controller_get_playing_animation_name_by_index(uint64_t h, uint32_t index, char *buf, int32_t cap, int32_t *layer)
+{
+    CHECK_OUT(layer);
+    GET_MODEL(m, h);
+    for (size_t i = 0; i < m->animCount; i++)
+    {
+        if (!m->anims[i].playing || index-- != 0) continue;
+        *layer = m->anims[i].layer;
+        return rbfx_stub_copy_string(m->anims[i].name, buf, cap > 0 ? (uint32_t)cap : 0, NULL);
+    }
+    return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "no playing animation at that index");
+}
+
+/* ---------- lights ---------- */
+
+RBFX_API int rbfx_light_set_type(uint64_t h, int32_t t) { GET_LIGHT(l, h); if (t < 0 || t > 2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "light type %d", t); l->type = t; return RBFX_OK; }
+RBFX_API int rbfx_light_set_color(uint64_t h, RbfxVector3 c) { GET_LIGHT(l, h); l->color = c; return RBFX_OK; }
+RBFX_API int rbfx_light_set_intensity(uint64_t h, float v) { GET_LIGHT(l, h); l->intensity = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_range(uint64_t h, float v) { GET_LIGHT(l, h); l->range = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_spot_angle(uint64_t h, float v) { GET_LIGHT(l, h); l->spotAngle = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_cast_shadows(uint64_t h, int32_t on) { GET_LIGHT(l, h); l->castShadows = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_resolution(uint64_t h, float v) { GET_LIGHT(l, h); l->shadowResolution = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_cascade_count(uint64_t h, uint32_t v) { GET_LIGHT(l, h); l->cascades = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_bias(uint64_t h, float c, float s, float n) { GET_LIGHT(l, h); l->biasConstant = c; l->biasSlope = s; l->biasNormal = n; return RBFX_OK; }
+RBFX_API int rbfx_light_get_color(uint64_t h, RbfxVector3 *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->color; return RBFX_OK; }
+RBFX_API int rbfx_light_get_intensity(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->intensity; return RBFX_OK; }
+RBFX_API int rbfx_light_get_shadow_resolution(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->shadowResolution; return RBFX_OK; }
+RBFX_API int rbfx_light_get_shadow_intensity(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->shadowIntensity; return RBFX_OK; }
+RBFX_API int rbfx_light_get_shadow_cascade_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->cascades; return RBFX_OK; }
+
+RBFX_API int rbfx_light_get_shadow_bias(uint64_t h, float *c, float *s, float *n)
+{
+    CHECK_OUT(c); CHECK_OUT(s); CHECK_OUT(n);
+    GET_LIGHT(l, h);
+    *c = l->biasConstant; *s = l->biasSlope; *n = l->biasNormal;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_light_get_state(uint64_t h, int32_t *type, RbfxVector3 *color, float *intensity, float *range, float *spot, int32_t *shadows)
+{
+    CHECK_OUT(type); CHECK_OUT(color); CHECK_OUT(intensity); CHECK_OUT(range); CHECK_OUT(spot); CHECK_OUT(shadows);
+    GET_LIGHT(l, h);
+    *type = l->type; *color = l->color; *intensity = l->intensity; *range = l->range; *spot = l->spotAngle; *shadows = l->castShadows;
+    return RBFX_OK;
+}
+
+/* ---------- dynamic meshes and geometry readback ---------- */
+
+typedef struct
+{
+    int alive, lit;
+    uint32_t vertexCount, indexCount;
+    uint32_t *indices;
+    float *uvs;
+    RbfxVector3 *positions;
+} DynamicMesh;
+
+static DynamicMesh *meshes_;
+static size_t meshCount_, meshCapacity_;
+
+static DynamicMesh *MeshAt(uint64_t h)
+{
+    if (HANDLE_KIND(h) != K_DMESH) return NULL;
+    size_t i = HANDLE_INDEX(h);
+    return i < meshCount_ && meshes_[i].alive ? &meshes_[i] : NULL;
+}
+
+static int CreateMesh(uint32_t vertexCount, const uint32_t *indices, uint32_t indexCount, const float *uvs, uint32_t uvCount, int lit, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (vertexCount == 0 || !indices || indexCount == 0 || indexCount % 3 != 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "dynamic mesh needs vertices and whole triangles");
+    if (uvs && uvCount != vertexCount * 2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "dynamic mesh has %u UV floats for %u vertices", uvCount, vertexCount);
+    for (uint32_t i = 0; i < indexCount; i++)
+        if (indices[i] >= vertexCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "index %u past %u vertices", indices[i], vertexCount);
+    if (meshCount_ == meshCapacity_)
+    {
+        meshCapacity_ = meshCapacity_ ? meshCapacity_ * 2 : 16;
+        meshes_ = (DynamicMesh *)realloc(meshes_, meshCapacity_ * sizeof(DynamicMesh));
+    }
+    size_t index = meshCount_++;
+    DynamicMesh *d = &meshes_[index];
+    memset(d, 0, sizeof(*d));
+    d->alive = 1;
+    d->lit = lit;
+    d->vertexCount = vertexCount;
+    d->indexCount = indexCount;
+    d->indices = (uint32_t *)malloc(indexCount * sizeof(uint32_t));
+    memcpy(d->indices, indices, indexCount * sizeof(uint32_t));
+    d->positions = (RbfxVector3 *)calloc(vertexCount, sizeof(RbfxVector3));
+    if (uvs)
+    {
+        d->uvs = (float *)malloc(uvCount * sizeof(float));
+        memcpy(d->uvs, uvs, uvCount * sizeof(float));
+    }
+    *out = MAKE_HANDLE(K_DMESH, index);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_dynamic_mesh_create(uint32_t vc, const uint32_t *idx, uint32_t ic, const float *uvs, uint32_t uc, uint64_t *out) { return CreateMesh(vc, idx, ic, uvs, uc, 0, out); }
+RBFX_API int rbfx_dynamic_mesh_create_lit(uint32_t vc, const uint32_t *idx, uint32_t ic, const float *uvs, uint32_t uc, uint64_t *out) { return CreateMesh(vc, idx, ic, uvs, uc, 1, out); }
+
+#define GET_MESH(var, h)                                                                      \
+    DynamicMesh *var = MeshAt(h);                                                             \
+    if (!var) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: invalid mesh handle %llu",   \
+                                    __func__, (unsigned long long)(h))
+
+RBFX_API int rbfx_dynamic_mesh_set_positions(uint64_t h, const RbfxVector3 *positions, uint32_t count)
+{
+    GET_MESH(d, h);
+    if (!positions || count != d->vertexCount) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%u positions for %u vertices", count, d->vertexCount);
+    memcpy(d->positions, positions, count * sizeof(RbfxVector3));
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_dynamic_mesh_attach_to_static_model(uint64_t h, uint64_t model)
+{
+    GET_MESH(d, h);
+    (void)d;
+    GET_MODEL(m, model);
+    m->dynamicMesh = h;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_dynamic_mesh_release(uint64_t h)
+{
+    GET_MESH(d, h);
+    for (size_t i = 0; i < modelCount_; i++) if (models_[i].dynamicMesh == h) models_[i].dynamicMesh = 0;
+    free(d->indices); free(d->uvs); free(d->positions);
+    d->alive = 0;
+    return RBFX_OK;
+}
+
+typedef struct
+{
+    int alive;
+    RbfxGeometryData data;
+} GeometrySnapshot;
+
+static GeometrySnapshot *geos_;
+static size_t geoCount_, geoCapacity_;
+
+static GeometrySnapshot *GeoAt(uint64_t h)
+{
+    if (HANDLE_KIND(h) != K_GEODATA) return NULL;
+    size_t i = HANDLE_INDEX(h);
+    return i < geoCount_ && geos_[i].alive ? &geos_[i] : NULL;
+}
+
+#define GET_GEO(var, h)                                                                         \
+    GeometrySnapshot *var = GeoAt(h);                                                           \
+    if (!var) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: invalid geometry handle %llu", \
+                                    __func__, (unsigned long long)(h))
+
+static int GeometryHandle(uint64_t h, uint32_t index, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    GET_MODEL(m, h);
+    if (index >= GeometryCount(m)) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "geometry index %u of %u", index, GeometryCount(m));
+    if (geoCount_ == geoCapacity_)
+    {
+        geoCapacity_ = geoCapacity_ ? geoCapacity_ * 2 : 16;
+        geos_ = (GeometrySnapshot *)realloc(geos_, geoCapacity_ * sizeof(GeometrySnapshot));
+    }
+    size_t slot = geoCount_++;
+    GeometrySnapshot *g = &geos_[slot];
+    memset(g, 0, sizeof(*g));
+    g->alive = 1;
+    DynamicMesh *d = MeshAt(m->dynamicMesh);
+    RbfxGeometryData src;
+    memset(&src, 0, sizeof(src));
+    if (d) { src.vertexCount = d->vertexCount; src.indexCount = d->indexCount; src.positions = (float *)d->positions; src.uvs = d->uvs; src.indices = d->indices; }
+    else src = m->model.geometries[index];
+    g->data.vertexCount = src.vertexCount;
+    g->data.indexCount = src.indexCount;
+    g->data.positions = (float *)calloc((size_t)src.vertexCount * 3 + 1, sizeof(float));
+    if (src.positions) memcpy(g->data.positions, src.positions, (size_t)src.vertexCount * 3 * sizeof(float));
+    if (src.uvs)
+    {
+        g->data.uvs = (float *)malloc((size_t)src.vertexCount * 2 * sizeof(float) + 4);
+        memcpy(g->data.uvs, src.uvs, (size_t)src.vertexCount * 2 * sizeof(float));
+    }
+    g->data.indices = (uint32_t *)calloc((size_t)src.indexCount + 1, sizeof(uint32_t));
+    if (src.indices) memcpy(g->data.indices, src.indices, (size_t)src.indexCount * sizeof(uint32_t));
+    *out = MAKE_HANDLE(K_GEODATA, slot);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_static_model_get_geometry_data_handle(uint64_t h, uint32_t i, uint64_t *out) { return GeometryHandle(h, i, out); }
+RBFX_API int rbfx_animated_model_get_geometry_data_handle(uint64_t h, uint32_t i, uint64_t *out) { return GeometryHandle(h, i, out); }
+
+RBFX_API int rbfx_geometry_data_get_info(uint64_t h, RbfxMeshDataInfo *info)
+{
+    CHECK_OUT(info);
+    GET_GEO(g, h);
+    info->VertexCount = g->data.vertexCount;
+    info->IndexCount = g->data.indexCount;
+    info->UvChannelCount = g->data.uvs ? 1 : 0;
+    info->IndexFormat = 1;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_geometry_data_query_vertex_positions_size(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_GEO(g, h); *out = g->data.vertexCount; return RBFX_OK; }
+
+RBFX_API int rbfx_geometry_data_query_uv_size(uint64_t h, uint32_t channel, uint32_t *out)
+{
+    CHECK_OUT(out);
+    GET_GEO(g, h);
+    if (channel != 0 || !g->data.uvs) { *out = 0; return rbfx_stub_fail(RBFX_NOT_FOUND, "no UV channel %u", channel); }
+    *out = g->data.vertexCount;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_geometry_data_get_vertex_positions(uint64_t h, RbfxVector3 *buf, uint32_t cap, uint32_t *written)
+{
+    CHECK_OUT(written);
+    GET_GEO(g, h);
+    *written = 0;
+    if (!buf || cap < g->data.vertexCount) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "%u positions do not fit in %u", g->data.vertexCount, cap);
+    memcpy(buf, g->data.positions, (size_t)g->data.vertexCount * sizeof(RbfxVector3));
+    *written = g->data.vertexCount;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_geometry_data_get_uvs(uint64_t h, uint32_t channel, RbfxVector2 *buf, uint32_t cap, uint32_t *written)
+{
+    CHECK_OUT(written);
+    GET_GEO(g, h);
+    *written = 0;
+    if (channel != 0 || !g->data.uvs) return rbfx_stub_fail(RBFX_NOT_FOUND, "no UV channel %u", channel);
+    if (!buf || cap < g->data.vertexCount) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "%u UVs do not fit in %u", g->data.vertexCount, cap);
+    memcpy(buf, g->data.uvs, (size_t)g->data.vertexCount * sizeof(RbfxVector2));
+    *written = g->data.vertexCount;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_geometry_data_get_indices(uint64_t h, uint8_t *buf, uint32_t cap, uint32_t *written)
+{
+    CHECK_OUT(written);
+    GET_GEO(g, h);
+    *written = 0;
+    if (!buf || cap < g->data.indexCount) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "%u indices do not fit in %u", g->data.indexCount, cap);
+    memcpy(buf, g->data.indices, (size_t)g->data.indexCount * sizeof(uint32_t));
+    *written = g->data.indexCount;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_geometry_data_release(uint64_t h)
+{
+    GET_GEO(g, h);
+    free(g->data.positions); free(g->data.uvs); free(g->data.indices);
+    g->alive = 0;
+    return RBFX_OK;
+}
+
+/* ---------- model conversion ---------- */
+
+static int Convert(const char *in, const char *out, int glb)
+{
+    if (!in || !*in || !out || !*out) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "model conversion needs input and output paths");
+    return glb ? RbfxConvertGlbToModel(in, out) : RbfxConvertJsonToModel(in, out);
+}
+
+RBFX_API int rbfx_model_convert_glb_to_mdl(const char *in, const char *out) { return Convert(in, out, 1); }
+RBFX_API int rbfx_model_convert_rbfxchar_to_mdl(const char *in, const char *out) { return Convert(in, out, 0); }
+RBFX_API int rbfx_model_convert_rbfxseed_to_mdl(const char *in, const char *out) { return Convert(in, out, 0); }
+
+RBFX_API int rbfx_resource_cache_release_unused(uint32_t *released, uint64_t *before, uint64_t *after)
+{
+    CHECK_OUT(released); CHECK_OUT(before); CHECK_OUT(after);
+    uint64_t bytes = 0;
+    uint32_t freed = 0;
+    for (size_t i = 0; i < geoCount_; i++) if (geos_[i].alive) bytes += (uint64_t)geos_[i].data.vertexCount * 20 + geos_[i].data.indexCount * 4;
+    for (size_t i = 0; i < meshCount_; i++) if (!meshes_[i].alive && meshes_[i].vertexCount) { freed++; meshes_[i].vertexCount = 0; }
+    *released = freed;
+    *before = bytes;
+    *after = bytes;
+    return RBFX_OK;
+}
+
+/* ---------- capture ---------- */
+
+static uint8_t *capture_;
+static int captureW_, captureH_;
+
+RBFX_API int rbfx_capture_begin(int32_t w, int32_t h, float r, float g, float b, float a, uint32_t flags)
+{
+    (void)flags;
+    if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_capture_begin: engine is not initialized");
+    if (w <= 0 || h <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "capture size %dx%d", w, h);
+    free(capture_);
+    capture_ = (uint8_t *)malloc((size_t)w * (size_t)h * 4);
+    captureW_ = w; captureH_ = h;
+    uint8_t px[4] = { (uint8_t)(r * 255.f + .5f), (uint8_t)(g * 255.f + .5f), (uint8_t)(b * 255.f + .5f), (uint8_t)(a * 255.f + .5f) };
+    for (size_t i = 0; i < (size_t)w * (size_t)h; i++) memcpy(capture_ + i * 4, px, 4);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_capture_read_rgba(uint8_t *buf, uint32_t cap, int32_t *w, int32_t *h)
+{
+    CHECK_OUT(w); CHECK_OUT(h);
+    *w = captureW_; *h = captureH_;
+    if (!capture_) return rbfx_stub_fail(RBFX_INVALID_STATE, "no capture is in progress");
+    size_t size = (size_t)captureW_ * (size_t)captureH_ * 4;
+    if (!buf || cap < size) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "capture needs %zu bytes", size);
+    memcpy(buf, capture_, size);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_capture_end(void)
+{
+    if (!capture_) return rbfx_stub_fail(RBFX_INVALID_STATE, "no capture is in progress");
+    free(capture_);
+    capture_ = NULL;
+    return RBFX_OK;
+}
+
+/* ---------- shutdown ---------- */
+
+RBFX_API int rbfx_shutdown(void)
+{
+    if (!initialized_) return RBFX_OK;
+    for (size_t i = 0; i < nodeCount_; i++) if (nodes_[i].alive) { free(nodes_[i].children); free(nodes_[i].components); }
+    for (size_t i = 0; i < modelCount_; i++) if (models_[i].alive) { free(models_[i].boneNodes); free(models_[i].morphWeights); free(models_[i].anims); RbfxModelFree(&models_[i].model); }
+    nodeCount_ = modelCount_ = lightCount_ = materialCount_ = 0;
+    sceneRoot_ = -1;
+    mainCamera_ = 0;
+    surface_ = 0;
+    initialized_ = 0;
+    return RBFX_OK;
+}
+
+/* ---------- cloth ---------- */
+
+typedef struct { uint32_t a, b; float rest; } ClothLink;
+typedef struct { RbfxVector3 a, b; float radius; } Capsule;
+typedef struct { uint32_t particle; RbfxVector3 target; float length; } Tether;
+
+typedef struct
+{
+    int alive;
+    uint32_t cols, rows, count, triCount, linkCount, capsuleCount, tetherCount;
+    RbfxVector3 *pos, *prev;
+    int *fixed;
+    uint32_t *tris;
+    ClothLink *links;
+    Capsule *capsules;
+    Tether *tethers;
+    uint32_t meshContacts;
+} Cloth;
+
+static Cloth *cloths_;
+static size_t clothCount_, clothCapacity_;
+
+static Cloth *ClothAt(uint64_t h)
+{
+    if (HANDLE_KIND(h) != K_CLOTH) return NULL;
+    size_t i = HANDLE_INDEX(h);
+    return i < clothCount_ && cloths_[i].alive ? &cloths_[i] : NULL;
+}
+
+#define GET_CLOTH(var, h)                                                                    \
+    Cloth *var = ClothAt(h);                                                                 \
+    if (!var) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%s: invalid cloth handle %llu", \
+                                    __func__, (unsigned long long)(h))
+
+static void AddLink(Cloth *c, uint32_t a, uint32_t b)
+{
+    c->links[c->linkCount].a = a;
+    c->links[c->linkCount].b = b;
+    c->links[c->linkCount].rest = Length(Sub(c->pos[a], c->pos[b]));
+    c->linkCount++;
+}
+
+RBFX_API int rbfx_cloth_create_rect(uint32_t cols, uint32_t rows, float spacing, RbfxVector3 origin, RbfxVector3 right, RbfxVector3 down, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    if (cols < 2 || rows < 2 || spacing <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "cloth grid %ux%u spacing %g", cols, rows, spacing);
+    if (clothCount_ == clothCapacity_)
+    {
+        clothCapacity_ = clothCapacity_ ? clothCapacity_ * 2 : 8;
+        cloths_ = (Cloth *)realloc(cloths_, clothCapacity_ * sizeof(Cloth));
+    }
+    size_t index = clothCount_++;
+    Cloth *c = &cloths_[index];
+    memset(c, 0, sizeof(*c));
+    c->alive = 1;
+    c->cols = cols; c->rows = rows; c->count = cols * rows;
+    c->pos = (RbfxVector3 *)malloc(c->count * sizeof(RbfxVector3));
+    c->prev = (RbfxVector3 *)malloc(c->count * sizeof(RbfxVector3));
+    c->fixed = (int *)calloc(c->count, sizeof(int));
+    right = Normalize(right);
+    down = Normalize(down);
+    for (uint32_t y = 0; y < rows; y++)
+        for (uint32_t x = 0; x < cols; x++)
+            c->pos[y * cols + x] = Add(origin, Add(Scale(right, spacing * (float)x), Scale(down, spacing * (float)y)));
+    memcpy(c->prev, c->pos, c->count * sizeof(RbfxVector3));
+    c->triCount = (cols - 1) * (rows - 1) * 2;
+    c->tris = (uint32_t *)malloc(c->triCount * 3 * sizeof(uint32_t));
+    c->links = (ClothLink *)malloc(((size_t)cols * rows * 4) * sizeof(ClothLink));
+    uint32_t t = 0;
+    for (uint32_t y = 0; y < rows; y++)
+    {
+        for (uint32_t x = 0; x < cols; x++)
+        {
+            uint32_t i = y * cols + x;
+            if (x + 1 < cols) AddLink(c, i, i + 1);
+            if (y + 1 < rows) AddLink(c, i, i + cols);
+            if (x + 1 < cols && y + 1 < rows)
+            {
+                AddLink(c, i, i + cols + 1);
+                uint32_t tri[6] = { i, i + cols, i + 1, i + 1, i + cols, i + cols + 1 };
+                memcpy(&c->tris[t], tri, sizeof tri);
+                t += 6;
+            }
+        }
+    }
+    *out = MAKE_HANDLE(K_CLOTH, index);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_release(uint64_t h)
+{
+    GET_CLOTH(c, h);
+    free(c->pos); free(c->prev); free(c->fixed); free(c->tris); free(c->links); free(c->capsules); free(c->tethers);
+    c->alive = 0;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_counts(uint64_t h, uint32_t *particles, uint32_t *triangles)
+{
+    CHECK_OUT(particles); CHECK_OUT(triangles);
+    GET_CLOTH(c, h);
+    *particles = c->count; *triangles = c->triCount;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_particle_positions(uint64_t h, RbfxVector3 *buf, uint32_t cap, uint32_t *written)
+{
+    CHECK_OUT(written);
+    GET_CLOTH(c, h);
+    *written = 0;
+    if (!buf || cap < c->count) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "%u particles do not fit in %u", c->count, cap);
+    memcpy(buf, c->pos, c->count * sizeof(RbfxVector3));
+    *written = c->count;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_set_particle_positions(uint64_t h, const RbfxVector3 *buf, uint32_t count, int32_t resetVelocity)
+{
+    GET_CLOTH(c, h);
+    if (!buf || count != c->count) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%u positions for %u particles", count, c->count);
+    for (uint32_t i = 0; i < count; i++)
+    {
+        RbfxVector3 v = Sub(c->pos[i], c->prev[i]);
+        c->pos[i] = buf[i];
+        c->prev[i] = resetVelocity ? buf[i] : Sub(buf[i], v);
+    }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_triangle_indices(uint64_t h, uint32_t *buf, uint32_t cap, uint32_t *written)
+{
+    CHECK_OUT(written);
+    GET_CLOTH(c, h);
+    *written = 0;
+    if (!buf || cap < c->triCount * 3) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "%u indices do not fit in %u", c->triCount * 3, cap);
+    memcpy(buf, c->tris, c->triCount * 3 * sizeof(uint32_t));
+    *written = c->triCount * 3;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_set_row_fixed(uint64_t h, uint32_t row, int32_t on)
+{
+    GET_CLOTH(c, h);
+    if (row >= c->rows) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "row %u of %u", row, c->rows);
+    for (uint32_t x = 0; x < c->cols; x++) c->fixed[row * c->cols + x] = on != 0;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_set_particle_fixed(uint64_t h, uint32_t i, int32_t on)
+{
+    GET_CLOTH(c, h);
+    if (i >= c->count) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "particle %u of %u", i, c->count);
+    c->fixed[i] = on != 0;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_add_capsule_collider(uint64_t h, RbfxVector3 a, RbfxVector3 b, float radius, uint32_t *out)
+{
+    CHECK_OUT(out);
+    GET_CLOTH(c, h);
+    if (radius <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "capsule radius %g", radius);
+    c->capsules = (Capsule *)realloc(c->capsules, (c->capsuleCount + 1) * sizeof(Capsule));
+    c->capsules[c->capsuleCount].a = a;
+    c->capsules[c->capsuleCount].b = b;
+    c->capsules[c->capsuleCount].radius = radius;
+    *out = c->capsuleCount++;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_set_capsule_transform(uint64_t h, uint32_t i, RbfxVector3 a, RbfxVector3 b)
+{
+    GET_CLOTH(c, h);
+    if (i >= c->capsuleCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "capsule %u of %u", i, c->capsuleCount);
+    c->capsules[i].a = a;
+    c->capsules[i].b = b;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_add_tether(uint64_t h, uint32_t particle, RbfxVector3 target, float length, uint32_t *out)
+{
+    CHECK_OUT(out);
+    GET_CLOTH(c, h);
+    if (particle >= c->count) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "particle %u of %u", particle, c->count);
+    c->tethers = (Tether *)realloc(c->tethers, (c->tetherCount + 1) * sizeof(Tether));
+    c->tethers[c->tetherCount].particle = particle;
+    c->tethers[c->tetherCount].target = target;
+    c->tethers[c->tetherCount].length = length;
+    *out = c->tetherCount++;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_set_tether_target(uint64_t h, uint32_t i, RbfxVector3 target)
+{
+    GET_CLOTH(c, h);
+    if (i >= c->tetherCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "tether %u of %u", i, c->tetherCount);
+    c->tethers[i].target = target;
+    return RBFX_OK;
+}
+
+static RbfxVector3 ClosestOnSegment(RbfxVector3 p, RbfxVector3 a, RbfxVector3 b)
+{
+    RbfxVector3 ab = Sub(b, a);
+    float len2 = Dot(ab, ab);
+    float t = len2 > 0 ? Dot(Sub(p, a), ab) / len2 : 0;
+    t = t < 0 ? 0 : t > 1 ? 1 : t;
+    return Add(a, Scale(ab, t));
+}
+
+/* Verlet integration with distance links, tethers and capsule push-out. */
+RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t substeps, uint32_t iterations)
+{
+    GET_CLOTH(c, h);
+    if (dt < 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "negative time step");
+    if (substeps == 0) substeps = 1;
+    if (iterations == 0) iterations = 1;
+    float sdt = dt / (float)substeps;
+    c->meshContacts = 0;
+    for (uint32_t s = 0; s < substeps; s++)
+    {
+        for (uint32_t i = 0; i < c->count; i++)
+        {
+            if (c->fixed[i]) { c->prev[i] = c->pos[i]; continue; }
+            RbfxVector3 v = Scale(Sub(c->pos[i], c->prev[i]), 0.99f);
+            c->prev[i] = c->pos[i];
+            c->pos[i] = Add(Add(c->pos[i], v), Scale(gravity, sdt * sdt));
+        }
+        for (uint32_t it = 0; it < iterations; it++)
+        {
+            for (uint32_t l = 0; l < c->linkCount; l++)
+            {
+                ClothLink *k = &c->links[l];
+                RbfxVector3 d = Sub(c->pos[k->b], c->pos[k->a]);
+                float len = Length(d);
+                if (len < 1e-9f) continue;
+                float wa = c->fixed[k->a] ? 0.f : 1.f, wb = c->fixed[k->b] ? 0.f : 1.f;
+                if (wa + wb == 0) continue;
+                RbfxVector3 corr = Scale(d, (len - k->rest) / (len * (wa + wb)));
+                c->pos[k->a] = Add(c->pos[k->a], Scale(corr, wa));
+                c->pos[k->b] = Sub(c->pos[k->b], Scale(corr, wb));
+            }
+            for (uint32_t t = 0; t < c->tetherCount; t++)
+            {
+                Tether *th = &c->tethers[t];
+                RbfxVector3 d = Sub(c->pos[th->particle], th->target);
+                float len = Length(d);
+                if (len > th->length && !c->fixed[th->particle]) c->pos[th->particle] = Add(th->target, Scale(d, th->length / len));
+            }
+        }
+        for (uint32_t i = 0; i < c->count; i++)
+        {
+            for (uint32_t k = 0; k < c->capsuleCount && !c->fixed[i]; k++)
+            {
+                RbfxVector3 q = ClosestOnSegment(c->pos[i], c->capsules[k].a, c->capsules[k].b);
+                RbfxVector3 d = Sub(c->pos[i], q);
+                float len = Length(d);
+                if (len < c->capsules[k].radius)
+                {
+                    c->pos[i] = Add(q, Scale(len > 1e-9f ? Scale(d, 1.f / len) : V3(0, 0, 1), c->capsules[k].radius));
+                    c->meshContacts++;
+                }
+            }
+        }
+    }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_strain_stats(uint64_t h, float threshold, float *avg, float *max, uint32_t *count, uint32_t *over)
+{
+    CHECK_OUT(avg); CHECK_OUT(max); CHECK_OUT(count); CHECK_OUT(over);
+    GET_CLOTH(c, h);
+    float sum = 0, worst = 0;
+    uint32_t n = 0;
+    for (uint32_t l = 0; l < c->linkCount; l++)
+    {
+        ClothLink *k = &c->links[l];
+        float strain = k->rest > 0 ? Length(Sub(c->pos[k->b], c->pos[k->a])) / k->rest - 1.f : 0.f;
+        sum += strain;
+        if (strain > worst) worst = strain;
+        if (strain > threshold) n++;
+    }
+    *avg = c->linkCount ? sum / (float)c->linkCount : 0;
+    *max = worst;
+    *count = c->linkCount;
+    *over = n;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_worst_strain_particle(uint64_t h, float *strain, uint32_t *a, uint32_t *b, RbfxVector3 *pa, RbfxVector3 *pb, float *rest)
+{
+    CHECK_OUT(strain); CHECK_OUT(a); CHECK_OUT(b); CHECK_OUT(pa); CHECK_OUT(pb); CHECK_OUT(rest);
+    GET_CLOTH(c, h);
+    *strain = 0; *a = *b = 0; *rest = 0;
+    *pa = *pb = V3(0, 0, 0);
+    for (uint32_t l = 0; l < c->linkCount; l++)
+    {
+        ClothLink *k = &c->links[l];
+        float s = k->rest > 0 ? Length(Sub(c->pos[k->b], c->pos[k->a])) / k->rest - 1.f : 0.f;
+        if (l == 0 || s > *strain)
+        {
+            *strain = s; *a = k->a; *b = k->b; *pa = c->pos[k->a]; *pb = c->pos[k->b]; *rest = k->rest;
+        }
+    }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_mesh_collision_stats(uint64_t h, uint32_t *tests, uint32_t *contacts, uint32_t *pushed, float *maxDepth, float *avgDepth)
+{
+    CHECK_OUT(tests); CHECK_OUT(contacts); CHECK_OUT(pushed); CHECK_OUT(maxDepth); CHECK_OUT(avgDepth);
+    GET_CLOTH(c, h);
+    *tests = c->count * c->capsuleCount;
+    *contacts = c->meshContacts;
+    *pushed = c->meshContacts;
+    *maxDepth = 0; *avgDepth = 0;
+    return RBFX_OK;
+}
+
+/* Self collision is not simulated by the stand-in: no pairs and no contacts. */
+RBFX_API int rbfx_cloth_get_self_collision_pair_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
+RBFX_API int rbfx_cloth_get_self_collision_triangle_contact_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
+RBFX_API int rbfx_cloth_get_self_collision_crossed_contact_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
