@@ -765,25 +765,6 @@ RBFX_API int32_t rbfx_capture_world_to_screen_point(RbfxVector3 a0, RbfxVector3 
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_cloth_bake_motion(ClothBakeSettings *a0, uint32_t a1, float *a2, uint32_t a3, uint32_t *a4, float *a5, float *a6, uint32_t a7, uint32_t *a8, float *a9, uint32_t a10, float *a11, uint32_t a12, uint32_t *a13, int32_t *a14, float *a15, int32_t *a16, float *a17, uint32_t a18, int32_t a19, float *a20, uint32_t a21, ClothBakeExtraNative *a22, float *a23, ClothBakeStats *a24, int32_t *a25, int32_t *a26)
-{
-    if (a24) memset(a24, 0, sizeof *a24);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_cloth_bake_motion2(ClothBakeSettings *a0, uint32_t a1, float *a2, uint32_t a3, uint32_t *a4, float *a5, float *a6, uint32_t a7, uint32_t *a8, float *a9, uint32_t a10, float *a11, uint32_t a12, uint32_t *a13, int32_t *a14, float *a15, int32_t *a16, float *a17, uint32_t a18, int32_t a19, float *a20, uint32_t a21, ClothBakeExtra2Native *a22, void *a23, float *a24, ClothBakeStats2 *a25, int32_t *a26, int32_t *a27)
-{
-    if (a25) memset(a25, 0, sizeof *a25);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_cloth_bake_settle(ClothBakeSettings *a0, uint32_t a1, float *a2, uint32_t a3, uint32_t *a4, float *a5, uint32_t a6, uint32_t *a7, uint32_t a8, float *a9, uint32_t a10, uint32_t *a11, int32_t a12, float a13, float *a14, float *a15, int32_t *a16, int32_t *a17, int32_t *a18)
-{
-    if (a15) memset(a15, 0, sizeof *a15);
-    if (a16) memset(a16, 0, sizeof *a16);
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_cloth_clear_capsule_colliders(uint64_t a0)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_clear_capsule_colliders");
