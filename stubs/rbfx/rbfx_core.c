@@ -283,6 +283,21 @@ static Node *NewNode(const char *name, long parent)
 static int initialized_;
 static long sceneRoot_ = -1;
 static uint64_t mainCamera_;
+static uint64_t zone_;
+
+/* The scene's default zone, with the engine's default fog range and ambient colour; the zone
+   setters and getters keep its other properties. */
+static void CreateZone(void)
+{
+    if (zone_) return;
+    zone_ = rbfx_stub_new_handle();
+    float fogStart = 250.f, fogEnd = 1000.f;
+    RbfxVector4 ambient = { 0.1f, 0.1f, 0.1f, 1.f }, fog = { 0, 0, 0, 1.f };
+    rbfx_stub_prop_set(zone_, "zone_fog_start", &fogStart, sizeof fogStart);
+    rbfx_stub_prop_set(zone_, "zone_fog_end", &fogEnd, sizeof fogEnd);
+    rbfx_stub_prop_set(zone_, "zone_ambient_color", &ambient, sizeof ambient);
+    rbfx_stub_prop_set(zone_, "zone_fog_color", &fog, sizeof fog);
+}
 
 static long SceneRoot(void)
 {
@@ -341,6 +356,7 @@ RBFX_API int rbfx_init(RbfxInitParams *p)
     width_ = p->Width; height_ = p->Height;
     clear_[0] = p->ClearR; clear_[1] = p->ClearG; clear_[2] = p->ClearB; clear_[3] = p->ClearA;
     SceneRoot();
+    CreateZone();
     rbfx_stub_clear_error();
     return RBFX_OK;
 }
@@ -354,6 +370,7 @@ RBFX_API int rbfx_init_v2(RbfxInitParamsV2 *p)
     width_ = p->Width; height_ = p->Height;
     clear_[0] = p->ClearR; clear_[1] = p->ClearG; clear_[2] = p->ClearB; clear_[3] = p->ClearA;
     SceneRoot();
+    CreateZone();
     return RBFX_OK;
 }
 
@@ -896,6 +913,12 @@ RBFX_API int rbfx_scene_get_component_by_type_at(const char *type, uint32_t at, 
     CHECK_OUT(out);
     *out = 0;
     if (!type) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "component type is null");
+    if (!strcmp(type, "Zone") && zone_)
+    {
+        if (at != 0) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "no Zone component at that index");
+        *out = zone_;
+        return RBFX_OK;
+    }
     for (size_t i = 0; i < nodeCount_; i++)
         for (size_t c = 0; nodes_[i].alive && c < nodes_[i].componentCount; c++)
             if (ComponentIsType(nodes_[i].components[c], type) && at-- == 0) { *out = nodes_[i].components[c]; return RBFX_OK; }
@@ -907,9 +930,43 @@ RBFX_API int rbfx_scene_get_component_count_by_type(const char *type, uint32_t *
     CHECK_OUT(out);
     *out = 0;
     if (!type) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "component type is null");
+    if (!strcmp(type, "Zone")) { *out = zone_ ? 1 : 0; return RBFX_OK; }
     for (size_t i = 0; i < nodeCount_; i++)
         for (size_t c = 0; nodes_[i].alive && c < nodes_[i].componentCount; c++)
             *out += (uint32_t)ComponentIsType(nodes_[i].components[c], type);
+    return RBFX_OK;
+}
+
+/* A prefab instance is the subtree under its node: its animated models in depth-first order. */
+static void CollectAnimated(long index, uint64_t *found, uint32_t *count, uint32_t want)
+{
+    const Node *n = &nodes_[index];
+    for (size_t c = 0; c < n->componentCount; c++)
+        if (HANDLE_KIND(n->components[c]) == K_ANIMATED && ModelAt(n->components[c]))
+        {
+            if (*count == want && found) *found = n->components[c];
+            (*count)++;
+        }
+    for (size_t i = 0; i < n->childCount; i++) CollectAnimated(n->children[i], found, count, want);
+}
+
+RBFX_API int rbfx_prefab_instance_get_animated_model_count(uint64_t h, uint32_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    GET_NODE(n, h);
+    CollectAnimated((long)NodeIndex(n), NULL, out, 0xFFFFFFFFu);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_prefab_instance_get_animated_model_handle_by_index(uint64_t h, uint32_t index, uint64_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    GET_NODE(n, h);
+    uint32_t count = 0;
+    CollectAnimated((long)NodeIndex(n), out, &count, index);
+    if (index >= count) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "animated model %u of %u", index, count);
     return RBFX_OK;
 }
 
@@ -1739,6 +1796,7 @@ RBFX_API int rbfx_shutdown(void)
     nodeCount_ = modelCount_ = lightCount_ = materialCount_ = 0;
     sceneRoot_ = -1;
     mainCamera_ = 0;
+    zone_ = 0;
     surface_ = 0;
     initialized_ = 0;
     return RBFX_OK;

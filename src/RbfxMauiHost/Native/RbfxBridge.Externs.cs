@@ -42,13 +42,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_get_animation_lod_bias(ulong componentHandle, out float lodBias);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_animation_lod_bias_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_animation_lod_bias_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_animated_model_get_animation_lod_bias_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_bone_count", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_bone_count(ulong componentHandle, out uint boneCount);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_bone_count_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_bone_count_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_animated_model_get_bone_count_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_bone_name_by_index", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_bone_name_by_index(ulong componentHandle, uint boneIndex, nint outName, uint outNameCapacity);
@@ -60,13 +60,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_get_cast_shadows(ulong componentHandle, out int value);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_cast_shadows_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_cast_shadows_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_animated_model_get_cast_shadows_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_geometry_count", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_geometry_count(ulong componentHandle, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_geometry_count_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_geometry_count_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_animated_model_get_geometry_count_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_geometry_data_handle", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_geometry_data_handle(ulong componentHandle, uint geometryIndex, out ulong h);
@@ -78,7 +78,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_get_material_handle(ulong componentHandle, uint geometryIndex, out ulong materialHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_material_handle_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_material_handle_raw(ulong componentHandle, uint geometryIndex, nint arg2);
+    private static extern int rbfx_animated_model_get_material_handle_raw(ulong componentHandle, uint geometryIndex, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_material_path", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_material_path(ulong componentHandle, uint geometryIndex, nint outPathUtf8, uint outPathUtf8Capacity, out uint outRequiredLen);
@@ -90,7 +90,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_get_morph_count(ulong componentHandle, out uint morphCount);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_morph_count_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_morph_count_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_animated_model_get_morph_count_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_morph_name_by_index", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_morph_name_by_index(ulong animatedModelHandle, uint morphIndex, nint outName, uint outNameCapacity);
@@ -99,7 +99,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_get_morph_weight(ulong animatedModelHandle, uint morphIndex, out float outWeight);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_morph_weight_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_morph_weight_raw(ulong animatedModelHandle, uint morphIndex, nint arg2);
+    private static extern int rbfx_animated_model_get_morph_weight_raw(ulong animatedModelHandle, uint morphIndex, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_occludee", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_occludee(ulong componentHandle, out int value);
@@ -108,19 +108,19 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_get_occluder(ulong componentHandle, out int value);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_state_snapshot", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_state_snapshot(ulong componentHandle, nint ptr, int arg2, out RbfxAnimatedModelStateSnapshotNative native);
+    private static extern int rbfx_animated_model_get_state_snapshot(ulong componentHandle, nint ptr, int capacity, out RbfxAnimatedModelStateSnapshotNative native);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_update_invisible", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_update_invisible(ulong componentHandle, out int updateInvisible);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_update_invisible_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_update_invisible_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_animated_model_get_update_invisible_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_view_mask", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_get_view_mask(ulong componentHandle, out uint viewMask);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_get_view_mask_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_get_view_mask_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_animated_model_get_view_mask_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_reset_all_morphs", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_reset_all_morphs(ulong animatedModelHandle);
@@ -129,7 +129,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_set_animation_lod_bias(ulong componentHandle, float lodBias);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_cast_shadows", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_set_cast_shadows(ulong componentHandle, int arg1);
+    private static extern int rbfx_animated_model_set_cast_shadows(ulong componentHandle, int castShadows);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_geometry_indices", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_set_geometry_indices(ulong componentHandle, uint geometryIndex, uint[] indices, uint arg3);
@@ -153,10 +153,10 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_set_morph_weight(ulong animatedModelHandle, uint morphIndex, float weight);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_occludee", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_set_occludee(ulong componentHandle, int arg1);
+    private static extern int rbfx_animated_model_set_occludee(ulong componentHandle, int enable);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_occluder", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_set_occluder(ulong componentHandle, int arg1);
+    private static extern int rbfx_animated_model_set_occluder(ulong componentHandle, int enable);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_update_invisible", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_set_update_invisible(ulong componentHandle, int updateInvisible);
@@ -243,7 +243,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animation_controller_get_playing_animation_count(ulong animatedModelHandle, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_animation_controller_get_playing_animation_name_by_index", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animation_controller_get_playing_animation_name_by_index(ulong animatedModelHandle, uint index, byte[] buffer, int arg3, out int layer);
+    private static extern int rbfx_animation_controller_get_playing_animation_name_by_index(ulong animatedModelHandle, uint index, byte[] buffer, int capacity, out int layer);
 
     [DllImport(DllName, EntryPoint = "rbfx_animation_controller_get_speed_current", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animation_controller_get_speed_current(ulong animatedModelHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string animationPath, int layer, out float speed);
@@ -327,7 +327,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animation_get_time(ulong componentHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string animationName, out float normalizedTime);
 
     [DllImport(DllName, EntryPoint = "rbfx_animation_play", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animation_play(ulong componentHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string animationName, byte layer, int arg3, float fadeTime);
+    private static extern int rbfx_animation_play(ulong componentHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string animationName, byte layer, int looped, float fadeTime);
 
     [DllImport(DllName, EntryPoint = "rbfx_animation_set_speed", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animation_set_speed(ulong componentHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string animationName, float speed);
@@ -381,7 +381,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_camera_get_viewport_layout_snapshot(ulong cameraHandle, out RbfxCameraViewportLayoutSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_camera_get_viewport_layout_snapshot_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_camera_get_viewport_layout_snapshot_raw(ulong cameraHandle, nint arg1);
+    private static extern int rbfx_camera_get_viewport_layout_snapshot_raw(ulong cameraHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_camera_get_zoom", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_camera_get_zoom(ulong cameraNodeHandle, out float outZoom);
@@ -435,7 +435,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_capture_get_camera(out float fovYDeg, out float aspect);
 
     [DllImport(DllName, EntryPoint = "rbfx_capture_read_rgba", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_capture_read_rgba(byte[] buffer, uint arg1, out int width, out int height);
+    private static extern int rbfx_capture_read_rgba(byte[] buffer, uint capacity, out int width, out int height);
 
     [DllImport(DllName, EntryPoint = "rbfx_capture_set_fov", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_capture_set_fov(float fovYDeg);
@@ -450,13 +450,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_add_tether(ulong handle, uint particleIndex, RbfxVector3 target, float maxDistance, out uint outIndex);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_bake_motion", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_bake_motion(ref ClothBakeSettings settings, uint arg1, float[] restXyz, uint arg3, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint arg7, uint[] arg8, float[] tetherMax, uint arg10, float[] bodyXyz, uint arg12, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint arg18, int frames, float[] poses, uint arg21, [In, Out] ClothBakeExtraNative[] arg22, float[] outXyz, out ClothBakeStats stats, int[] progress, int[] cancel);
+    private static extern int rbfx_cloth_bake_motion(ref ClothBakeSettings settings, uint count, float[] restXyz, uint count2, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint count3, uint[] pins, float[] tetherMax, uint count4, float[] bodyXyz, uint count5, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint arg18, int frames, float[] poses, uint count6, [In, Out] ClothBakeExtraNative[] extraNative, float[] outXyz, out ClothBakeStats stats, int[] progress, int[] cancel);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_bake_motion2", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_bake_motion2(ref ClothBakeSettings settings, uint arg1, float[] restXyz, uint arg3, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint arg7, uint[] arg8, float[] tetherMax, uint arg10, float[] bodyXyz, uint arg12, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint arg18, int frames, float[] poses, uint arg21, [In, Out] ClothBakeExtra2Native[] arg22, nint sidesPtr, float[] outXyz, out ClothBakeStats2 stats, int[] progress, int[] cancel);
+    private static extern int rbfx_cloth_bake_motion2(ref ClothBakeSettings settings, uint count, float[] restXyz, uint count2, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint count3, uint[] pins, float[] tetherMax, uint count4, float[] bodyXyz, uint count5, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint arg18, int frames, float[] poses, uint count6, [In, Out] ClothBakeExtra2Native[] extraNative, nint sidesPtr, float[] outXyz, out ClothBakeStats2 stats, int[] progress, int[] cancel);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_bake_settle", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_bake_settle(ref ClothBakeSettings settings, uint arg1, float[] restXyz, uint arg3, uint[] clothIndices, float[] startXyz, uint arg6, uint[] arg7, uint arg8, float[] bodyXyz, uint arg10, uint[] bodyIndices, int maxFrames, float settleCm, float[] outXyz, out float netCm, out int framesUsed, int[] progress, int[] cancel);
+    private static extern int rbfx_cloth_bake_settle(ref ClothBakeSettings settings, uint restXyzLength, float[] restXyz, uint count, uint[] clothIndices, float[] startXyz, uint count2, uint[] pins, uint bodyXyzLength, float[] bodyXyz, uint count3, uint[] bodyIndices, int maxFrames, float settleCm, float[] outXyz, out float netCm, out int framesUsed, int[] progress, int[] cancel);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_clear_capsule_colliders", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_clear_capsule_colliders(ulong handle);
@@ -465,7 +465,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_clear_tethers(ulong handle);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_create_from_mesh", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_create_from_mesh(uint arg0, [In, Out] RbfxVector3[] vertices, uint arg2, uint[] indices, out ulong h);
+    private static extern int rbfx_cloth_create_from_mesh(uint count, [In, Out] RbfxVector3[] vertices, uint count2, uint[] indices, out ulong h);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_create_rect", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_create_rect(uint width, uint height, float spacing, RbfxVector3 origin, RbfxVector3 rightDir, RbfxVector3 downDir, out ulong h);
@@ -507,31 +507,31 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_set_capsule_transform(ulong handle, uint capsuleIndex, RbfxVector3 start, RbfxVector3 end);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_collision_preserves_velocity", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_collision_preserves_velocity(ulong handle, int arg1);
+    private static extern int rbfx_cloth_set_collision_preserves_velocity(ulong handle, int preserve);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_damping", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_set_damping(ulong handle, float damping);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_mesh_collider", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_mesh_collider(ulong handle, [In, Out] RbfxVector3[] vertices, uint arg2, uint[] indices, uint arg4, float skinMargin);
+    private static extern int rbfx_cloth_set_mesh_collider(ulong handle, [In, Out] RbfxVector3[] vertices, uint vertices2, uint[] indices, uint indices2, float skinMargin);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_particle_fixed", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_particle_fixed(ulong handle, uint particleIndex, int arg2);
+    private static extern int rbfx_cloth_set_particle_fixed(ulong handle, uint particleIndex, int fixedFlag);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_particle_positions", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_particle_positions(ulong handle, [In, Out] RbfxVector3[] positions, uint arg2, int arg3);
+    private static extern int rbfx_cloth_set_particle_positions(ulong handle, [In, Out] RbfxVector3[] positions, uint arg2, int resetVelocity);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_row_fixed", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_row_fixed(ulong handle, uint row, int arg2);
+    private static extern int rbfx_cloth_set_row_fixed(ulong handle, uint row, int fixedFlag);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_self_collision_distance", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_set_self_collision_distance(ulong handle, float distance, out uint excludedPairs);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_self_collision_oriented", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_self_collision_oriented(ulong handle, int arg1);
+    private static extern int rbfx_cloth_set_self_collision_oriented(ulong handle, int enabled);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_self_collision_triangle_test", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_self_collision_triangle_test(ulong handle, int arg1);
+    private static extern int rbfx_cloth_set_self_collision_triangle_test(ulong handle, int enabled);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_tether_target", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_set_tether_target(ulong handle, uint tetherIndex, RbfxVector3 target);
@@ -558,10 +558,10 @@ internal static partial class RbfxBridge
     private static extern int rbfx_dynamic_mesh_attach_to_static_model(ulong dynamicMeshHandle, ulong componentHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_mesh_create", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_dynamic_mesh_create(uint vertexCount, uint[] indices, uint arg2, float[] uvs, uint arg4, out ulong h);
+    private static extern int rbfx_dynamic_mesh_create(uint vertexCount, uint[] indices, uint count, float[] uvs, uint uvs2, out ulong h);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_mesh_create_lit", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_dynamic_mesh_create_lit(uint vertexCount, uint[] indices, uint arg2, float[] uvs, uint arg4, out ulong h);
+    private static extern int rbfx_dynamic_mesh_create_lit(uint vertexCount, uint[] indices, uint count, float[] uvs, uint uvs2, out ulong h);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_mesh_release", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_dynamic_mesh_release(ulong handle);
@@ -582,16 +582,16 @@ internal static partial class RbfxBridge
     private static extern int rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch(ulong navmeshHandle, [In, Out] RbfxObstacleSnapshotNative[] items, uint itemsSize, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch_raw(ulong navmeshHandle, [In, Out] RbfxObstacleSnapshotNative[] items, uint itemsSize, nint arg3);
+    private static extern int rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch_raw(ulong navmeshHandle, [In, Out] RbfxObstacleSnapshotNative[] items, uint itemsSize, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(ulong navmeshHandle, uint index, out RbfxObstacleSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index_raw(ulong navmeshHandle, uint index, nint arg2);
+    private static extern int rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index_raw(ulong navmeshHandle, uint index, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_geometry_data_get_indices", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_geometry_data_get_indices(ulong geomHandle, byte[] raw, uint arg2, out uint written);
+    private static extern int rbfx_geometry_data_get_indices(ulong geomHandle, byte[] raw, uint info, out uint written);
 
     [DllImport(DllName, EntryPoint = "rbfx_geometry_data_get_info", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_geometry_data_get_info(ulong geomHandle, out RbfxMeshDataInfo info);
@@ -618,10 +618,10 @@ internal static partial class RbfxBridge
     private static extern int rbfx_get_diagnostics_snapshot(ref RbfxDiagnosticsSnapshot snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_get_last_error_utf8", CallingConvention = CallingConvention.Cdecl)]
-    private static extern uint rbfx_get_last_error_utf8(nint arg0, uint arg1);
+    private static extern uint rbfx_get_last_error_utf8(nint ptr, uint needed);
 
     [DllImport(DllName, EntryPoint = "rbfx_get_last_error_utf8_ex", CallingConvention = CallingConvention.Cdecl)]
-    private static extern uint rbfx_get_last_error_utf8_ex(int arg0, nint arg1, uint arg2);
+    private static extern uint rbfx_get_last_error_utf8_ex(int arg0, nint ptr, uint needed);
 
     [DllImport(DllName, EntryPoint = "rbfx_get_runtime_state", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_get_runtime_state(ref RbfxRuntimeStateSnapshot state);
@@ -681,7 +681,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_joint_set_hinge_motor(ulong jointHandle, in RbfxJointHingeMotorDesc desc);
 
     [DllImport(DllName, EntryPoint = "rbfx_key_event", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_key_event(int keycode, int scancode, int arg2, uint modifiers, int arg4);
+    private static extern int rbfx_key_event(int keycode, int scancode, int arg2, uint modifiers, int repeat);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_cast_shadows", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_light_get_cast_shadows(ulong lightHandle, out int raw);
@@ -699,7 +699,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_light_get_pcf_kernel_mode(ulong lightHandle, out uint pcfMode);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_ramp_texture_path", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_light_get_ramp_texture_path(ulong lightHandle, byte[] path, int arg2);
+    private static extern int rbfx_light_get_ramp_texture_path(ulong lightHandle, byte[] path, int pathLength);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_range", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_light_get_range(ulong lightHandle, out float range);
@@ -723,7 +723,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_light_get_shadow_resolution(ulong lightHandle, out float resolution);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_shape_texture_path", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_light_get_shape_texture_path(ulong lightHandle, byte[] path, int arg2);
+    private static extern int rbfx_light_get_shape_texture_path(ulong lightHandle, byte[] path, int pathLength);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_spot_angle", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_light_get_spot_angle(ulong lightHandle, out float angleDeg);
@@ -735,13 +735,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_light_get_state_snapshot(ulong lightHandle, out RbfxLightStateSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_state_snapshot_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_light_get_state_snapshot_raw(ulong lightHandle, nint arg1);
+    private static extern int rbfx_light_get_state_snapshot_raw(ulong lightHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_type", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_light_get_type(ulong lightHandle, out int rawType);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_set_cast_shadows", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_light_set_cast_shadows(ulong lightHandle, int arg1);
+    private static extern int rbfx_light_set_cast_shadows(ulong lightHandle, int enabled);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_set_color", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_light_set_color(ulong lightHandle, RbfxVector3 color);
@@ -789,7 +789,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_light_set_type(ulong lightHandle, int arg1);
 
     [DllImport(DllName, EntryPoint = "rbfx_material_apply_bundle", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_material_apply_bundle(ulong materialHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string colorParamName, float arg2, float arg3, float arg4, float colorA, [MarshalAs(UnmanagedType.LPUTF8Str)] string roughnessParamName, float roughness, [MarshalAs(UnmanagedType.LPUTF8Str)] string metallicParamName, float metallic, uint textureUnit, [MarshalAs(UnmanagedType.LPUTF8Str)] string texturePath);
+    private static extern int rbfx_material_apply_bundle(ulong materialHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string colorParamName, float colorRgb, float colorRgb2, float colorRgb3, float colorA, [MarshalAs(UnmanagedType.LPUTF8Str)] string roughnessParamName, float roughness, [MarshalAs(UnmanagedType.LPUTF8Str)] string metallicParamName, float metallic, uint textureUnit, [MarshalAs(UnmanagedType.LPUTF8Str)] string texturePath);
 
     [DllImport(DllName, EntryPoint = "rbfx_material_create_from_path", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_material_create_from_path([MarshalAs(UnmanagedType.LPUTF8Str)] string materialPath, out ulong materialHandle);
@@ -813,7 +813,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_material_get_render_state_snapshot(ulong materialHandle, out RbfxMaterialRenderStateSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_material_get_render_state_snapshot_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_material_get_render_state_snapshot_raw(ulong materialHandle, nint arg1);
+    private static extern int rbfx_material_get_render_state_snapshot_raw(ulong materialHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_material_get_shader_parameter_bool", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_material_get_shader_parameter_bool(ulong materialHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string name, out int outValue);
@@ -915,13 +915,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_navigation_mesh_get_agent_max_climb(ulong navMeshHandle, out float outAgentMaxClimb);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_agent_max_climb_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_navigation_mesh_get_agent_max_climb_raw(ulong navMeshHandle, nint arg1);
+    private static extern int rbfx_navigation_mesh_get_agent_max_climb_raw(ulong navMeshHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_agent_max_slope", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_navigation_mesh_get_agent_max_slope(ulong navMeshHandle, out float outAgentMaxSlope);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_agent_max_slope_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_navigation_mesh_get_agent_max_slope_raw(ulong navMeshHandle, nint arg1);
+    private static extern int rbfx_navigation_mesh_get_agent_max_slope_raw(ulong navMeshHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_agent_radius", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_navigation_mesh_get_agent_radius(ulong componentHandle, out float radius);
@@ -945,13 +945,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_navigation_mesh_get_edge_max_error(ulong navMeshHandle, out float outEdgeMaxError);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_edge_max_error_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_navigation_mesh_get_edge_max_error_raw(ulong navMeshHandle, nint arg1);
+    private static extern int rbfx_navigation_mesh_get_edge_max_error_raw(ulong navMeshHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_edge_max_length", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_navigation_mesh_get_edge_max_length(ulong navMeshHandle, out float outEdgeMaxLength);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_edge_max_length_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_navigation_mesh_get_edge_max_length_raw(ulong navMeshHandle, nint arg1);
+    private static extern int rbfx_navigation_mesh_get_edge_max_length_raw(ulong navMeshHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_partition_type", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_navigation_mesh_get_partition_type(ulong navMeshHandle, out int outPartitionType);
@@ -966,13 +966,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_navigation_mesh_get_region_merge_size(ulong navMeshHandle, out float outRegionMergeSize);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_region_merge_size_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_navigation_mesh_get_region_merge_size_raw(ulong navMeshHandle, nint arg1);
+    private static extern int rbfx_navigation_mesh_get_region_merge_size_raw(ulong navMeshHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_region_min_size", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_navigation_mesh_get_region_min_size(ulong navMeshHandle, out float outRegionMinSize);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_region_min_size_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_navigation_mesh_get_region_min_size_raw(ulong navMeshHandle, nint arg1);
+    private static extern int rbfx_navigation_mesh_get_region_min_size_raw(ulong navMeshHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_navigation_mesh_get_tile_size", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_navigation_mesh_get_tile_size(ulong componentHandle, out float tileSize);
@@ -1065,7 +1065,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_node_attach_zone(ulong nodeHandle, out ulong outZoneHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_node_attach_zone_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_node_attach_zone_raw(ulong nodeHandle, nint arg1);
+    private static extern int rbfx_node_attach_zone_raw(ulong nodeHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_node_create_child", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_node_create_child(ulong parentNodeHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string name, out ulong childNodeHandle);
@@ -1125,7 +1125,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_node_get_state_snapshot(ulong nodeHandle, out RbfxNodeStateSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_node_get_state_snapshot_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_node_get_state_snapshot_raw(ulong nodeHandle, nint arg1);
+    private static extern int rbfx_node_get_state_snapshot_raw(ulong nodeHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_node_get_visible", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_node_get_visible(ulong nodeHandle, out int rawVisible);
@@ -1179,7 +1179,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_node_set_scale(ulong nodeHandle, RbfxVector3 scale);
 
     [DllImport(DllName, EntryPoint = "rbfx_node_set_visible", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_node_set_visible(ulong nodeHandle, int arg1);
+    private static extern int rbfx_node_set_visible(ulong nodeHandle, int visible);
 
     [DllImport(DllName, EntryPoint = "rbfx_node_set_world_position", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_node_set_world_position(ulong nodeHandle, RbfxVector3 position);
@@ -1284,13 +1284,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_physics_world_get_constraint_snapshot_batch([In, Out] RbfxPhysicsConstraintSnapshotNative[] items, uint itemsSize, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_constraint_snapshot_batch_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_physics_world_get_constraint_snapshot_batch_raw([In, Out] RbfxPhysicsConstraintSnapshotNative[] items, uint itemsSize, nint arg2);
+    private static extern int rbfx_physics_world_get_constraint_snapshot_batch_raw([In, Out] RbfxPhysicsConstraintSnapshotNative[] items, uint itemsSize, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_constraint_snapshot_by_index", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_physics_world_get_constraint_snapshot_by_index(uint index, out RbfxPhysicsConstraintSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_constraint_snapshot_by_index_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_physics_world_get_constraint_snapshot_by_index_raw(uint index, nint arg1);
+    private static extern int rbfx_physics_world_get_constraint_snapshot_by_index_raw(uint index, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_constraint_type_by_index", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_physics_world_get_constraint_type_by_index(int index, out int type);
@@ -1431,10 +1431,10 @@ internal static partial class RbfxBridge
     private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_kind_by_code(int reasonCode, out int outReasonKind);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_sleep_reason_dictionary_entry_name_at", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_at(int entryIndex, nint arg1, uint arg2, out uint needed);
+    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_at(int entryIndex, nint namePtr, uint needed, out uint needed2);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_sleep_reason_dictionary_entry_name_by_code", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_by_code(int reasonCode, nint arg1, int arg2, out int needed);
+    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_by_code(int reasonCode, nint namePtr, int needed, out int needed2);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_sleep_states_aggregate", CallingConvention = CallingConvention.Cdecl)]
     private static extern bool rbfx_physics_world_get_sleep_states_aggregate(out int sleepingBodiesCount, out int activeIslandCount, out int totalBodiesCount);
@@ -1563,7 +1563,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_prefab_instance_get_animation_controller_handle_by_index(ulong instanceNodeHandle, uint index, out ulong handle);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_animation_controller_handle_by_index_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_animation_controller_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint arg2);
+    private static extern int rbfx_prefab_instance_get_animation_controller_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_camera_count", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_camera_count(ulong instanceNodeHandle, out uint count);
@@ -1581,19 +1581,19 @@ internal static partial class RbfxBridge
     private static extern int rbfx_prefab_instance_get_component_by_type_at(ulong instanceNodeHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeName, uint index, out ulong componentHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_component_by_type_at_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_component_by_type_at_raw(ulong instanceNodeHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeName, uint index, nint arg3);
+    private static extern int rbfx_prefab_instance_get_component_by_type_at_raw(ulong instanceNodeHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeName, uint index, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_component_count_by_type", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_component_count_by_type(ulong instanceNodeHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeName, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_component_count_by_type_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_component_count_by_type_raw(ulong instanceNodeHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeName, nint arg2);
+    private static extern int rbfx_prefab_instance_get_component_count_by_type_raw(ulong instanceNodeHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeName, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_component_count_total", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_component_count_total(ulong instanceNodeHandle, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_component_count_total_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_component_count_total_raw(ulong instanceNodeHandle, nint arg1);
+    private static extern int rbfx_prefab_instance_get_component_count_total_raw(ulong instanceNodeHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_component_handles_by_type_batch", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_component_handles_by_type_batch(ulong handle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeName, ulong[] buf, uint bufSize, out uint count);
@@ -1602,7 +1602,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_prefab_instance_get_light_count(ulong instanceNodeHandle, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_light_count_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_light_count_raw(ulong instanceNodeHandle, nint arg1);
+    private static extern int rbfx_prefab_instance_get_light_count_raw(ulong instanceNodeHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_light_handle_by_index", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_light_handle_by_index(ulong instanceNodeHandle, uint lightIndex, out ulong lightHandle);
@@ -1614,13 +1614,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_prefab_instance_get_navigation_mesh_handle_by_index(ulong instanceNodeHandle, uint index, out ulong handle);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_navigation_mesh_handle_by_index_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_navigation_mesh_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint arg2);
+    private static extern int rbfx_prefab_instance_get_navigation_mesh_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_node_count", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_node_count(ulong instanceNodeHandle, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_node_count_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_node_count_raw(ulong instanceNodeHandle, nint arg1);
+    private static extern int rbfx_prefab_instance_get_node_count_raw(ulong instanceNodeHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_node_handles_batch", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_node_handles_batch(ulong handle, ulong[] buf, uint bufSize, out uint count);
@@ -1644,7 +1644,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_prefab_instance_get_sound_source_handle_by_index(ulong instanceNodeHandle, uint index, out ulong handle);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_sound_source_handle_by_index_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_sound_source_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint arg2);
+    private static extern int rbfx_prefab_instance_get_sound_source_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_source_resource", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_source_resource(ulong instanceNodeHandle, out ulong resourceHandle);
@@ -1659,13 +1659,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_prefab_instance_get_static_model_count(ulong instanceNodeHandle, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_static_model_count_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_static_model_count_raw(ulong instanceNodeHandle, nint arg1);
+    private static extern int rbfx_prefab_instance_get_static_model_count_raw(ulong instanceNodeHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_static_model_handle_by_index", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_get_static_model_handle_by_index(ulong instanceNodeHandle, uint index, out ulong handle);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_get_static_model_handle_by_index_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_prefab_instance_get_static_model_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint arg2);
+    private static extern int rbfx_prefab_instance_get_static_model_handle_by_index_raw(ulong instanceNodeHandle, uint index, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_instance_is_alive", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_instance_is_alive(ulong instanceNodeHandle, out byte isAlive);
@@ -1764,7 +1764,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_rigidbody_contact_event_stats_reset(ulong rigidBodyHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_create_box", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_rigidbody_create_box(ulong nodeHandle, float mass, RbfxVector3 halfExtents, int arg3, out ulong rigidBodyHandle);
+    private static extern int rbfx_rigidbody_create_box(ulong nodeHandle, float mass, RbfxVector3 halfExtents, int isStatic, out ulong rigidBodyHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_destroy", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_rigidbody_destroy(ulong rigidBodyHandle);
@@ -2112,7 +2112,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_rigidbody_set_gravity_override(ulong rigidBodyHandle, RbfxVector3 gravityOverride);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_set_kinematic", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_rigidbody_set_kinematic(ulong rigidBodyHandle, int arg1);
+    private static extern int rbfx_rigidbody_set_kinematic(ulong rigidBodyHandle, int isKinematic);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_set_linear_damping", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_rigidbody_set_linear_damping(ulong rigidBodyHandle, float linearDamping);
@@ -2139,13 +2139,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_rigidbody_set_spinning_friction(ulong rigidBodyHandle, float spinningFriction);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_set_trigger", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_rigidbody_set_trigger(ulong rigidBodyHandle, int arg1);
+    private static extern int rbfx_rigidbody_set_trigger(ulong rigidBodyHandle, int isTrigger);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_set_use_gravity", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_rigidbody_set_use_gravity(ulong rigidBodyHandle, int arg1);
+    private static extern int rbfx_rigidbody_set_use_gravity(ulong rigidBodyHandle, int useGravity);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_shape_set_offset", CallingConvention = CallingConvention.Cdecl)]
-    private static extern bool rbfx_rigidbody_shape_set_offset(ulong rigidBodyHandle, ulong shapeHandle, float arg2, float arg3, float arg4);
+    private static extern bool rbfx_rigidbody_shape_set_offset(ulong rigidBodyHandle, ulong shapeHandle, float offset, float offset2, float offset3);
 
     [DllImport(DllName, EntryPoint = "rbfx_save_visual_proof", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_save_visual_proof();
@@ -2196,7 +2196,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_scene_get_runtime_state_snapshot(ulong sceneHandle, out RbfxSceneRuntimeStateSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_scene_get_runtime_state_snapshot_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_scene_get_runtime_state_snapshot_raw(ulong sceneHandle, nint arg1);
+    private static extern int rbfx_scene_get_runtime_state_snapshot_raw(ulong sceneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_scene_get_static_model_count", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_scene_get_static_model_count(out uint count);
@@ -2322,19 +2322,19 @@ internal static partial class RbfxBridge
     private static extern int rbfx_sound_source_get_playback_snapshot(ulong soundSourceHandle, out RbfxSoundPlaybackSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_get_playback_snapshot_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_sound_source_get_playback_snapshot_raw(ulong soundSourceHandle, nint arg1);
+    private static extern int rbfx_sound_source_get_playback_snapshot_raw(ulong soundSourceHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_get_sound_looped", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_sound_source_get_sound_looped(ulong componentHandle, out int inout);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_get_sound_type", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_sound_source_get_sound_type(ulong componentHandle, byte[] buf, int arg2);
+    private static extern int rbfx_sound_source_get_sound_type(ulong componentHandle, byte[] buf, int bufLength);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_get_time_position", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_sound_source_get_time_position(ulong componentHandle, nint arg1);
+    private static extern int rbfx_sound_source_get_time_position(ulong componentHandle, nint outTimePosition);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_get_time_position", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_sound_source_get_time_position(ulong componentHandle, out float arg1);
+    private static extern int rbfx_sound_source_get_time_position(ulong componentHandle, out float outTimePosition);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_is_playing", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_sound_source_is_playing(ulong componentHandle, out uint inout);
@@ -2355,7 +2355,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_sound_source_set_panning(ulong componentHandle, float panning);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_set_sound_looped", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_sound_source_set_sound_looped(ulong componentHandle, int arg1);
+    private static extern int rbfx_sound_source_set_sound_looped(ulong componentHandle, int looped);
 
     [DllImport(DllName, EntryPoint = "rbfx_sound_source_set_sound_type", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_sound_source_set_sound_type(ulong componentHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string typeStr);
@@ -2367,13 +2367,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_static_model_get_cast_shadows(ulong componentHandle, out int raw);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_cast_shadows_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_get_cast_shadows_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_static_model_get_cast_shadows_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_geometry_count", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_static_model_get_geometry_count(ulong componentHandle, out uint count);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_geometry_count_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_get_geometry_count_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_static_model_get_geometry_count_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_geometry_data_handle", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_static_model_get_geometry_data_handle(ulong componentHandle, uint geometryIndex, out ulong h);
@@ -2385,7 +2385,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_static_model_get_material_handle(ulong componentHandle, uint geometryIndex, out ulong materialHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_material_handle_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_get_material_handle_raw(ulong componentHandle, uint geometryIndex, nint arg2);
+    private static extern int rbfx_static_model_get_material_handle_raw(ulong componentHandle, uint geometryIndex, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_material_path", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_static_model_get_material_path(ulong componentHandle, uint geometryIndex, nint outPathUtf8, uint outPathUtf8Capacity, out uint outRequiredLen);
@@ -2400,16 +2400,16 @@ internal static partial class RbfxBridge
     private static extern int rbfx_static_model_get_occluder(ulong componentHandle, out int raw);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_state_snapshot", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_get_state_snapshot(ulong componentHandle, nint ptr, int arg2, out RbfxStaticModelStateSnapshotNative native);
+    private static extern int rbfx_static_model_get_state_snapshot(ulong componentHandle, nint ptr, int capacity, out RbfxStaticModelStateSnapshotNative native);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_view_mask", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_static_model_get_view_mask(ulong componentHandle, out uint viewMask);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_get_view_mask_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_get_view_mask_raw(ulong componentHandle, nint arg1);
+    private static extern int rbfx_static_model_get_view_mask_raw(ulong componentHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_set_cast_shadows", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_set_cast_shadows(ulong componentHandle, int arg1);
+    private static extern int rbfx_static_model_set_cast_shadows(ulong componentHandle, int castShadows);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_set_lod_bias", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_static_model_set_lod_bias(ulong componentHandle, float lodBias);
@@ -2430,10 +2430,10 @@ internal static partial class RbfxBridge
     private static extern int rbfx_static_model_set_model_path(ulong componentHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string modelPath);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_set_occludee", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_set_occludee(ulong componentHandle, int arg1);
+    private static extern int rbfx_static_model_set_occludee(ulong componentHandle, int enable);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_set_occluder", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_set_occluder(ulong componentHandle, int arg1);
+    private static extern int rbfx_static_model_set_occluder(ulong componentHandle, int enable);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_set_view_mask", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_static_model_set_view_mask(ulong componentHandle, uint viewMask);
@@ -2445,43 +2445,43 @@ internal static partial class RbfxBridge
     private static extern int rbfx_zone_get_ambient_color(ulong zoneHandle, out RbfxVector4 outColor);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_ambient_color_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_ambient_color_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_ambient_color_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_ambient_gradient", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_ambient_gradient(ulong zoneHandle, out int outEnable);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_ambient_gradient_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_ambient_gradient_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_ambient_gradient_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_color", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_fog_color(ulong zoneHandle, out RbfxVector4 outColor);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_color_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_fog_color_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_fog_color_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_end", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_fog_end(ulong zoneHandle, out float outEnd);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_end_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_fog_end_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_fog_end_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_height", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_fog_height(ulong zoneHandle, out float outHeight);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_height_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_fog_height_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_fog_height_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_height_scale", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_fog_height_scale(ulong zoneHandle, out float outScale);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_height_scale_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_fog_height_scale_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_fog_height_scale_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_start", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_fog_start(ulong zoneHandle, out float outStart);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_fog_start_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_fog_start_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_fog_start_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_override_enabled", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_override_enabled(ulong zoneHandle, out int raw);
@@ -2493,19 +2493,19 @@ internal static partial class RbfxBridge
     private static extern int rbfx_zone_get_priority(ulong zoneHandle, out int outPriority);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_priority_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_priority_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_priority_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_state_snapshot", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_state_snapshot(ulong zoneHandle, out RbfxZoneStateSnapshotNative snapshot);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_state_snapshot_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_state_snapshot_raw(ulong zoneHandle, nint arg1);
+    private static extern int rbfx_zone_get_state_snapshot_raw(ulong zoneHandle, nint outValue);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_zone_texture_path", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_get_zone_texture_path(ulong zoneHandle, byte[] outPathBuf, int outPathLen);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_get_zone_texture_path_raw", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_get_zone_texture_path_raw(ulong zoneHandle, nint arg1, int outPathLen);
+    private static extern int rbfx_zone_get_zone_texture_path_raw(ulong zoneHandle, nint outValue, int outPathLen);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_set_ambient_color", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_set_ambient_color(ulong zoneHandle, RbfxVector4 color);
@@ -2532,7 +2532,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_zone_set_fog_start(ulong zoneHandle, float start);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_set_override_enabled", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_set_override_enabled(ulong zoneHandle, int arg1);
+    private static extern int rbfx_zone_set_override_enabled(ulong zoneHandle, int enabled);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_set_override_source_zone_handle", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_zone_set_override_source_zone_handle(ulong zoneHandle, ulong sourceZoneHandle);
@@ -2541,5 +2541,5 @@ internal static partial class RbfxBridge
     private static extern int rbfx_zone_set_priority(ulong zoneHandle, int priority);
 
     [DllImport(DllName, EntryPoint = "rbfx_zone_set_zone_texture_path", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_zone_set_zone_texture_path(ulong zoneHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string arg1);
+    private static extern int rbfx_zone_set_zone_texture_path(ulong zoneHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string path);
 }
