@@ -3058,36 +3058,6 @@ RBFX_API int32_t rbfx_prefab_instance_find_node_count_by_name(uint64_t a0, const
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_prefab_instance_get_animated_model_count(uint64_t a0, uint32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_animated_model_count");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_animated_model_count", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_prefab_instance_get_animated_model_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
-{
-    if (a2) memset(a2, 0, sizeof *a2);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_animated_model_handle_by_index");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_animated_model_handle_by_index", blob, sizeof blob))
-    {
-        if (a2) memcpy(a2, blob + used, sizeof *a2);
-        used += sizeof *a2;
-    }
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
     if (a2) memset(a2, 0, sizeof *a2);
