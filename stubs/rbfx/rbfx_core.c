@@ -1199,6 +1199,9 @@ static int LoadModel(Model *m, const char *path)
             int parent = data.boneParents[i];
             long parentIndex = parent >= 0 && (uint32_t)parent < i && m->boneNodes[parent] ? (long)HANDLE_INDEX(m->boneNodes[parent]) : (owner ? (long)NodeIndex(owner) : SceneRoot());
             Node *b = NewNode(data.boneNames[i], parentIndex);
+            const float *l = data.boneLocal + i * 7;
+            b->position = V3(l[0], l[1], l[2]);
+            b->rotation.W = l[3]; b->rotation.X = l[4]; b->rotation.Y = l[5]; b->rotation.Z = l[6];
             m->boneNodes[i] = NodeHandle(b);
             owner = NodeAt(m->node); /* NewNode may move the node array */
         }

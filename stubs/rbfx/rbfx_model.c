@@ -1,7 +1,8 @@
 /*
  * Stand-in for the engine's model import and .mdl conversion: the converters read an rbfxseed or
  * rbfxchar JSON file or a binary glTF (.glb) and write the stand-in's own model file, a short text
- * file with the skeleton (bone names and parents), the morph names and each geometry's positions,
+ * file with the skeleton (bone names, parents and rest transforms, mirrored on X like the
+ * engine's importer), the morph names and each geometry's positions,
  * UVs and indices. RbfxModelLoad reads such a file back for the static and animated models; any
  * other existing file loads as one empty geometry.
  */
@@ -42,6 +43,7 @@ void RbfxModelFree(RbfxModelData *m)
     }
     free(m->boneNames);
     free(m->boneParents);
+    free(m->boneLocal);
     free(m->morphNames);
     free(m->geometries);
     memset(m, 0, sizeof(*m));
@@ -51,9 +53,53 @@ static void AddBone(RbfxModelData *m, const char *name, int parent)
 {
     m->boneNames = (char **)realloc(m->boneNames, (m->boneCount + 1) * sizeof(char *));
     m->boneParents = (int *)realloc(m->boneParents, (m->boneCount + 1) * sizeof(int));
+    m->boneLocal = (float *)realloc(m->boneLocal, (m->boneCount + 1) * 7 * sizeof(float));
     m->boneNames[m->boneCount] = strdup(name ? name : "");
     m->boneParents[m->boneCount] = parent;
+    float identity[7] = { 0, 0, 0, 1, 0, 0, 0 };
+    memcpy(m->boneLocal + m->boneCount * 7, identity, sizeof identity);
     m->boneCount++;
+}
+
+/* q = a * b, quaternions as w, x, y, z */
+static void QMul(const float *a, const float *b, float *q)
+{
+    float r[4] = {
+        a[0] * b[0] - a[1] * b[1] - a[2] * b[2] - a[3] * b[3],
+        a[0] * b[1] + a[1] * b[0] + a[2] * b[3] - a[3] * b[2],
+        a[0] * b[2] + a[2] * b[0] + a[3] * b[1] - a[1] * b[3],
+        a[0] * b[3] + a[3] * b[0] + a[1] * b[2] - a[2] * b[1] };
+    memcpy(q, r, sizeof r);
+}
+
+/* v' = q^-1 v q-conjugate rotation: rotates v by the inverse of the unit quaternion q */
+static void QRotateInverse(const float *q, const float *v, float *out)
+{
+    float c[4] = { q[0], -q[1], -q[2], -q[3] }, p[4] = { 0, v[0], v[1], v[2] }, t[4], r[4];
+    QMul(c, p, t);
+    QMul(t, q, r);
+    out[0] = r[1]; out[1] = r[2]; out[2] = r[3];
+}
+
+/* Bone rest transforms given in model space become local to the parent bone. */
+static void LocalFromWorld(RbfxModelData *m, const float *world)
+{
+    for (uint32_t i = 0; i < m->boneCount; i++)
+    {
+        float *local = m->boneLocal + i * 7;
+        const float *w = world + i * 7;
+        int parent = m->boneParents[i];
+        if (parent < 0 || (uint32_t)parent >= m->boneCount || parent == (int)i)
+        {
+            memcpy(local, w, 7 * sizeof(float));
+            continue;
+        }
+        const float *pw = world + parent * 7;
+        float d[3] = { w[0] - pw[0], w[1] - pw[1], w[2] - pw[2] };
+        float conj[4] = { pw[3], -pw[4], -pw[5], -pw[6] };
+        QRotateInverse(pw + 3, d, local);
+        QMul(conj, w + 3, local + 3);
+    }
 }
 
 static void AddMorph(RbfxModelData *m, const char *name)
@@ -75,7 +121,11 @@ static int WriteModel(const RbfxModelData *m, const char *path, const char *sour
     FILE *f = fopen(path, "wb");
     if (!f) return 0;
     fprintf(f, "%s\nsource %s\nbones %u\n", MODEL_MAGIC, source, m->boneCount);
-    for (uint32_t i = 0; i < m->boneCount; i++) fprintf(f, "%d %s\n", m->boneParents[i], m->boneNames[i]);
+    for (uint32_t i = 0; i < m->boneCount; i++)
+    {
+        const float *l = m->boneLocal + i * 7;
+        fprintf(f, "%d %.6g %.6g %.6g %.6g %.6g %.6g %.6g %s\n", m->boneParents[i], l[0], l[1], l[2], l[3], l[4], l[5], l[6], m->boneNames[i]);
+    }
     fprintf(f, "morphs %u\n", m->morphCount);
     for (uint32_t i = 0; i < m->morphCount; i++) fprintf(f, "%s\n", m->morphNames[i]);
     fprintf(f, "geometries %u\n", m->geometryCount);
@@ -119,8 +169,10 @@ int RbfxModelLoad(const char *path, RbfxModelData *m)
             for (unsigned i = 0; i < count && (line = strtok_r(NULL, "\n", &save)); i++)
             {
                 int parent = -1, used = 0;
-                sscanf(line, "%d %n", &parent, &used);
+                float l[7] = { 0, 0, 0, 1, 0, 0, 0 };
+                sscanf(line, "%d %f %f %f %f %f %f %f %n", &parent, &l[0], &l[1], &l[2], &l[3], &l[4], &l[5], &l[6], &used);
                 AddBone(m, line + used, parent);
+                memcpy(m->boneLocal + (m->boneCount - 1) * 7, l, sizeof l);
             }
         }
         else if (sscanf(line, "morphs %u", &count) == 1)
@@ -204,6 +256,26 @@ int RbfxConvertJsonToModel(const char *inputPath, const char *outputPath)
         if (parent && parent->kind == JSON_NUMBER) m.boneParents[i] = (int)parent->number;
         for (uint32_t j = 0; pn && j < m.boneCount; j++)
             if (!strcmp(m.boneNames[j], pn)) m.boneParents[i] = (int)j;
+    }
+    if (m.boneCount > 0)
+    {
+        float *world = (float *)calloc((size_t)m.boneCount * 7, sizeof(float));
+        for (uint32_t i = 0; i < m.boneCount; i++)
+        {
+            const JsonValue *bone = bones->items[i];
+            const JsonValue *q = JsonGet(bone, "bind_quat");
+            const JsonValue *p = JsonGet(bone, "head");
+            float *w = world + i * 7;
+            w[0] = -(float)JsonNumber(JsonAt(p, 0), 0);
+            w[1] = (float)JsonNumber(JsonAt(p, 1), 0);
+            w[2] = (float)JsonNumber(JsonAt(p, 2), 0);
+            w[3] = (float)JsonNumber(JsonAt(q, 0), 1);
+            w[4] = (float)JsonNumber(JsonAt(q, 1), 0);
+            w[5] = -(float)JsonNumber(JsonAt(q, 2), 0);
+            w[6] = -(float)JsonNumber(JsonAt(q, 3), 0);
+        }
+        LocalFromWorld(&m, world);
+        free(world);
     }
     const JsonValue *morphs = JsonGet(root, "morphs");
     for (size_t i = 0; morphs && morphs->kind == JSON_ARRAY && i < morphs->count; i++)
@@ -306,6 +378,20 @@ int RbfxConvertGlbToModel(const char *inputPath, const char *outputPath)
         for (size_t c = 0; children && c < children->count; c++)
             for (size_t j = 0; j < joints->count; j++)
                 if (JsonNumber(joints->items[j], -1) == JsonNumber(children->items[c], -2)) m.boneParents[j] = (int)i;
+    }
+    for (size_t i = 0; joints && i < joints->count; i++)
+    {
+        const JsonValue *node = JsonAt(nodes, (size_t)JsonNumber(joints->items[i], 0));
+        const JsonValue *t = JsonGet(node, "translation");
+        const JsonValue *r = JsonGet(node, "rotation");
+        float *l = m.boneLocal + i * 7;
+        l[0] = -(float)JsonNumber(JsonAt(t, 0), 0);
+        l[1] = (float)JsonNumber(JsonAt(t, 1), 0);
+        l[2] = (float)JsonNumber(JsonAt(t, 2), 0);
+        l[3] = (float)JsonNumber(JsonAt(r, 3), 1);
+        l[4] = (float)JsonNumber(JsonAt(r, 0), 0);
+        l[5] = -(float)JsonNumber(JsonAt(r, 1), 0);
+        l[6] = -(float)JsonNumber(JsonAt(r, 2), 0);
     }
     const JsonValue *meshes = JsonGet(gltf, "meshes");
     for (size_t mi = 0; meshes && mi < meshes->count; mi++)

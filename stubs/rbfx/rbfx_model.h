@@ -21,6 +21,7 @@ typedef struct
     uint32_t boneCount;
     char **boneNames;
     int *boneParents;
+    float *boneLocal; /* per bone: position xyz, rotation wxyz, relative to the parent bone */
     uint32_t morphCount;
     char **morphNames;
     uint32_t geometryCount;

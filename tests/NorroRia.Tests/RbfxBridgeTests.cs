@@ -9,7 +9,8 @@ namespace NorroRia.Tests;
 public class RbfxBridgeTests
 {
     private const string Seed = """
-        {"skeleton":{"bones":[{"name":"Hips","parent":""},{"name":"Spine","parent":"Hips"},{"name":"Head","parent":"Spine"}]},
+        {"skeleton":{"bones":[{"name":"Hips","parent":"","head":[0,90,0]},{"name":"Spine","parent":"Hips","head":[0,110,0]},
+                              {"name":"Head","parent":"Spine","head":[3,150,2],"bind_quat":[1,0,0,0]}]},
          "morphs":[{"name":"JawOpen"},{"name":"Smile"}],
          "body_mesh":{"positions":[0,0,0, 1,0,0, 0,1,0],"indices":[0,1,2]}}
         """;
@@ -109,7 +110,9 @@ public class RbfxBridgeTests
         // Bones hang under the model's node in the skeleton's nesting: Head is below Hips, not beside it.
         Assert.True(RbfxSceneUtilities.TryFindChildNodeByName(node, "Head", true, out var head));
         Assert.False(RbfxSceneUtilities.TryFindChildNodeByName(node, "Head", false, out _));
-        Assert.NotEqual(0ul, head);
+        // The rest pose comes from the seed, mirrored on X as the engine imports it.
+        Assert.Equal(RbfxApiResult.Ok, RbfxBridge.NodeGetWorldPosition(head, out var headAt));
+        Assert.Equal((-3f, 150f, 2f), (headAt.X, headAt.Y, headAt.Z));
         Assert.Equal(RbfxApiResult.Ok, RbfxBridge.AnimatedModelGetStateSnapshot(model, out var path, out var state));
         Assert.Equal(mdl, path);
         Assert.Equal((1u, 3u, 2u), (state.GeometryCount, state.BoneCount, state.MorphCount));
