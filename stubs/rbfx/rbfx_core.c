@@ -64,7 +64,7 @@ int rbfx_stub_copy_string(const char *text, char *buf, uint32_t capacity, uint32
 typedef struct
 {
     uint64_t handle;
-    char key[96];
+    char key[160];
     size_t size;
     unsigned char *data;
 } Prop;
@@ -1138,7 +1138,7 @@ RBFX_API int rbfx_material_set_float(uint64_t h, const char *name, float value)
     GET_MATERIAL(m, h);
     (void)m;
     if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "parameter name is null");
-    char key[96];
+    char key[160];
     ParamKey(key, sizeof key, "float", name);
     rbfx_stub_prop_set(h, key, &value, sizeof value);
     return RBFX_OK;
@@ -1149,7 +1149,7 @@ RBFX_API int rbfx_material_get_float(uint64_t h, const char *name, float *out)
     CHECK_OUT(out);
     GET_MATERIAL(m, h);
     (void)m;
-    char key[96];
+    char key[160];
     ParamKey(key, sizeof key, "float", name);
     if (!rbfx_stub_prop_get(h, key, out, sizeof *out)) return rbfx_stub_fail(RBFX_NOT_FOUND, "material parameter not set: %s", name ? name : "");
     return RBFX_OK;
@@ -1160,7 +1160,7 @@ RBFX_API int rbfx_material_set_shader_parameter_vector4(uint64_t h, const char *
     GET_MATERIAL(m, h);
     (void)m;
     if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "parameter name is null");
-    char key[96];
+    char key[160];
     ParamKey(key, sizeof key, "vec4", name);
     rbfx_stub_prop_set(h, key, &value, sizeof value);
     return RBFX_OK;
@@ -1171,7 +1171,7 @@ RBFX_API int rbfx_material_get_shader_parameter_vector4(uint64_t h, const char *
     CHECK_OUT(out);
     GET_MATERIAL(m, h);
     (void)m;
-    char key[96];
+    char key[160];
     ParamKey(key, sizeof key, "vec4", name);
     if (!rbfx_stub_prop_get(h, key, out, sizeof *out)) return rbfx_stub_fail(RBFX_NOT_FOUND, "material parameter not set: %s", name ? name : "");
     return RBFX_OK;
@@ -2126,3 +2126,188 @@ RBFX_API int rbfx_cloth_get_mesh_collision_stats(uint64_t h, uint32_t *tests, ui
 RBFX_API int rbfx_cloth_get_self_collision_pair_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
 RBFX_API int rbfx_cloth_get_self_collision_triangle_contact_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
 RBFX_API int rbfx_cloth_get_self_collision_crossed_contact_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
+
+/* ---------- further reads of the state kept above ---------- */
+
+RBFX_API int rbfx_animated_model_set_cast_shadows(uint64_t h, int32_t on) { GET_MODEL(m, h); m->castShadows = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_cast_shadows(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->castShadows; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_update_invisible(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->updateInvisible; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_animation_lod_bias(uint64_t h, float *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->animationLodBias; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_lod_bias(uint64_t h, float v) { GET_MODEL(m, h); m->lodBias = v; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_lod_bias(uint64_t h, float v) { GET_MODEL(m, h); m->lodBias = v; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_lod_bias(uint64_t h, float *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->lodBias; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_lod_bias(uint64_t h, float *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->lodBias; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_occluder(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occluder = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_occluder(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occluder = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_occludee(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occludee = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_occludee(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occludee = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_occluder(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occluder; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_occluder(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occluder; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_occludee(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occludee; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_occludee(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occludee; return RBFX_OK; }
+
+RBFX_API int rbfx_animated_model_reset_all_morphs(uint64_t h)
+{
+    GET_MODEL(m, h);
+    for (uint32_t i = 0; i < m->model.morphCount; i++) m->morphWeights[i] = 0;
+    return RBFX_OK;
+}
+
+static int SetMaterialBatch(Model *m, const uint64_t *materials, const uint32_t *indices, uint32_t count)
+{
+    if (count && (!materials || !indices)) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "material batch arrays are null");
+    for (uint32_t i = 0; i < count; i++)
+    {
+        int rc = SetMaterial(m, indices[i], materials[i]);
+        if (rc != RBFX_OK) return rc;
+    }
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_static_model_set_material_batch(uint64_t h, const uint64_t *mats, const uint32_t *idx, uint32_t n) { GET_MODEL(m, h); return SetMaterialBatch(m, mats, idx, n); }
+RBFX_API int rbfx_animated_model_set_material_batch(uint64_t h, const uint64_t *mats, const uint32_t *idx, uint32_t n) { GET_MODEL(m, h); return SetMaterialBatch(m, mats, idx, n); }
+
+static int MaterialPath(Model *m, uint32_t index, char *buf, uint32_t cap, uint32_t *required)
+{
+    uint64_t mat = 0;
+    int rc = GetMaterial(m, index, &mat);
+    if (rc != RBFX_OK) return rc;
+    Material *material = MaterialAt(mat);
+    return rbfx_stub_copy_string(material ? material->path : "", buf, cap, required);
+}
+
+RBFX_API int rbfx_static_model_get_material_path(uint64_t h, uint32_t i, char *buf, uint32_t cap, uint32_t *req) { GET_MODEL(m, h); return MaterialPath(m, i, buf, cap, req); }
+RBFX_API int rbfx_animated_model_get_material_path(uint64_t h, uint32_t i, char *buf, uint32_t cap, uint32_t *req) { GET_MODEL(m, h); return MaterialPath(m, i, buf, cap, req); }
+
+RBFX_API int rbfx_light_get_type(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->type; return RBFX_OK; }
+RBFX_API int rbfx_light_get_range(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->range; return RBFX_OK; }
+RBFX_API int rbfx_light_get_spot_angle(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->spotAngle; return RBFX_OK; }
+RBFX_API int rbfx_light_get_cast_shadows(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->castShadows; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_intensity(uint64_t h, float v) { GET_LIGHT(l, h); l->shadowIntensity = v; return RBFX_OK; }
+
+RBFX_API int rbfx_light_get_state_snapshot(uint64_t h, RbfxLightStateSnapshotNative *s)
+{
+    CHECK_OUT(s);
+    GET_LIGHT(l, h);
+    memset(s, 0, sizeof(*s));
+    s->LightType = l->type;
+    s->Color = l->color;
+    s->Range = l->range;
+    s->SpotAngle = l->spotAngle;
+    s->CastShadows = l->castShadows;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_set_view_mask(uint64_t h, uint32_t v) { GET_NODE(n, h); n->viewMask = v; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_view_mask(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->viewMask; return RBFX_OK; }
+
+RBFX_API int rbfx_camera_set_orthographic(uint64_t h, float size)
+{
+    GET_NODE(n, h);
+    if (size <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "orthographic size %g", size);
+    n->orthographic = 1;
+    n->orthoSize = size;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_get_orthographic(uint64_t h, int32_t *on, float *size)
+{
+    CHECK_OUT(on); CHECK_OUT(size);
+    GET_NODE(n, h);
+    *on = n->orthographic;
+    *size = n->orthoSize;
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_camera_screen_to_world_ray(uint64_t h, float x, float y, uint32_t w, uint32_t hgt, RbfxVector3 *origin, RbfxVector3 *dir)
+{
+    CHECK_OUT(origin); CHECK_OUT(dir);
+    GET_NODE(n, h);
+    if (w == 0 || hgt == 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "view size %ux%u", w, hgt);
+    RbfxVector3 p;
+    RbfxQuaternion r;
+    WorldTransform(n, &p, &r, NULL);
+    float aspect = (float)w / (float)hgt;
+    float t = tanf(n->fov * 0.5f * 3.14159265f / 180.f) / (n->zoom > 0 ? n->zoom : 1.f);
+    float nx = x / (float)w * 2.f - 1.f, ny = 1.f - y / (float)hgt * 2.f;
+    *origin = p;
+    *dir = Normalize(QRotate(r, V3(nx * t * aspect, ny * t, 1.f)));
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_material_get_render_state_snapshot(uint64_t h, RbfxMaterialRenderStateSnapshotNative *s)
+{
+    CHECK_OUT(s);
+    GET_MATERIAL(m, h);
+    memset(s, 0, sizeof(*s));
+    s->CullMode = (uint32_t)m->cullMode;
+    snprintf(s->Technique, sizeof s->Technique, "%s", m->technique);
+    return RBFX_OK;
+}
+
+static uint32_t CountComponents(int kind)
+{
+    uint32_t count = 0;
+    for (size_t i = 0; i < nodeCount_; i++)
+        for (size_t c = 0; nodes_[i].alive && c < nodes_[i].componentCount; c++)
+            count += HANDLE_KIND(nodes_[i].components[c]) == kind;
+    return count;
+}
+
+RBFX_API int rbfx_scene_get_static_model_count(uint32_t *out) { CHECK_OUT(out); *out = CountComponents(K_STATIC); return RBFX_OK; }
+RBFX_API int rbfx_scene_get_animated_model_count(uint32_t *out) { CHECK_OUT(out); *out = CountComponents(K_ANIMATED); return RBFX_OK; }
+RBFX_API int rbfx_scene_get_light_count(uint32_t *out) { CHECK_OUT(out); *out = CountComponents(K_LIGHT); return RBFX_OK; }
+
+RBFX_API int rbfx_scene_get_camera_count(uint32_t *out)
+{
+    CHECK_OUT(out);
+    *out = 0;
+    for (size_t i = 0; i < nodeCount_; i++) *out += (uint32_t)(nodes_[i].alive && nodes_[i].isCamera);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_scene_get_component_count_total(uint32_t *out)
+{
+    CHECK_OUT(out);
+    *out = CountComponents(K_STATIC) + CountComponents(K_ANIMATED) + CountComponents(K_LIGHT) + (zone_ ? 1 : 0);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_scene_get_stats(RbfxSceneStats *s)
+{
+    CHECK_OUT(s);
+    rbfx_scene_get_node_count(&s->NodeCount);
+    rbfx_scene_get_component_count_total(&s->ComponentCount);
+    s->HasMainCamera = mainCamera_ != 0;
+    s->HasViewport = mainCamera_ != 0 && surface_ != 0;
+    return RBFX_OK;
+}
+
+static void CollectByPrefix(long index, const char *prefix, size_t len, uint64_t *buf, uint32_t cap, uint32_t *count)
+{
+    const Node *n = &nodes_[index];
+    if (index != sceneRoot_ && !strncmp(n->name, prefix, len))
+    {
+        if (buf && *count < cap) buf[*count] = MAKE_HANDLE(K_NODE, (size_t)index);
+        (*count)++;
+    }
+    for (size_t i = 0; i < n->childCount; i++) CollectByPrefix(n->children[i], prefix, len, buf, cap, count);
+}
+
+/* A zero root searches the whole scene. */
+RBFX_API int rbfx_scene_find_nodes_by_name_prefix(uint64_t root, const char *prefix, uint64_t *buf, uint32_t *count)
+{
+    CHECK_OUT(count);
+    if (!prefix) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "name prefix is null");
+    long start = SceneRoot();
+    if (root)
+    {
+        GET_NODE(r, root);
+        start = (long)NodeIndex(r);
+    }
+    uint32_t cap = buf ? *count : 0, found = 0;
+    CollectByPrefix(start, prefix, strlen(prefix), buf, cap, &found);
+    *count = found;
+    if (found > cap) return rbfx_stub_fail(RBFX_INSUFFICIENT_BUFFER, "%u nodes match", found);
+    return RBFX_OK;
+}

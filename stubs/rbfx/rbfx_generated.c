@@ -1,247 +1,78 @@
 /*
  * Stand-in for the rest of the rbfx bridge's entry points: every export RbfxBridge declares that
- * rbfx_core.c does not keep itself. Generated from the extern declarations. A setter stores its
- * values under the handle and the property name; the getter of the same name (or its _raw form)
- * reads them back, zeros until set. Other calls check their handle and hand out new handles for
- * what they create. A zero handle fails with InvalidArgument and leaves its text for GetLastError.
+ * rbfx_core.c and rbfx_bake.c do not keep themselves. Generated from the extern declarations.
+ * A setter stores its values under the handle, the property name and any name or index it takes;
+ * the getter of the same name reads them back (zeros until set). A _raw export forwards to the
+ * export it is the raw-address form of. Other calls check their handle and hand out new handles
+ * for what they create. A zero handle fails with InvalidArgument and leaves its text for
+ * GetLastError.
  */
 #include "rbfx_stub.h"
 
+#include <stdio.h>
 #include <string.h>
 
-RBFX_API int32_t rbfx_animated_model_get_animation_lod_bias(uint64_t a0, float *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_animation_lod_bias");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animated_model_animation_lod_bias", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_animated_model_get_animation_lod_bias(uint64_t h, float *out);
 
 RBFX_API int32_t rbfx_animated_model_get_animation_lod_bias_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_animation_lod_bias_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_animation_lod_bias(a0, (float *)a1);
 }
+
+int rbfx_animated_model_get_bone_count(uint64_t h, uint32_t *out);
 
 RBFX_API int32_t rbfx_animated_model_get_bone_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_bone_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_bone_count(a0, (uint32_t *)a1);
 }
 
-RBFX_API int32_t rbfx_animated_model_get_cast_shadows(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_cast_shadows");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animated_model_cast_shadows", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_animated_model_get_cast_shadows(uint64_t h, int32_t *out);
 
 RBFX_API int32_t rbfx_animated_model_get_cast_shadows_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_cast_shadows_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_cast_shadows(a0, (int32_t *)a1);
 }
+
+int rbfx_animated_model_get_geometry_count(uint64_t h, uint32_t *out);
 
 RBFX_API int32_t rbfx_animated_model_get_geometry_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_geometry_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_geometry_count(a0, (uint32_t *)a1);
 }
 
-RBFX_API int32_t rbfx_animated_model_get_lod_bias(uint64_t a0, float *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_lod_bias");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animated_model_lod_bias", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_animated_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out);
 
 RBFX_API int32_t rbfx_animated_model_get_material_handle_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_material_handle_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_material_handle(a0, a1, (uint64_t *)a2);
 }
 
-RBFX_API int32_t rbfx_animated_model_get_material_path(uint64_t a0, uint32_t a1, void *a2, uint32_t a3, uint32_t *a4)
-{
-    if (a4) memset(a4, 0, sizeof *a4);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_material_path");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animated_model_material_path", blob, sizeof blob))
-    {
-        if (a4) memcpy(a4, blob + used, sizeof *a4);
-        used += sizeof *a4;
-    }
-    return RBFX_OK;
-}
+int rbfx_animated_model_get_morph_count(uint64_t h, uint32_t *out);
 
 RBFX_API int32_t rbfx_animated_model_get_morph_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_morph_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_morph_count(a0, (uint32_t *)a1);
 }
+
+int rbfx_animated_model_get_morph_weight(uint64_t h, uint32_t index, float *out);
 
 RBFX_API int32_t rbfx_animated_model_get_morph_weight_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_morph_weight_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_morph_weight(a0, a1, (float *)a2);
 }
 
-RBFX_API int32_t rbfx_animated_model_get_occludee(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_occludee");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animated_model_occludee", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_get_occluder(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_occluder");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animated_model_occluder", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_get_update_invisible(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_update_invisible");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animated_model_update_invisible", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_animated_model_get_update_invisible(uint64_t h, int32_t *out);
 
 RBFX_API int32_t rbfx_animated_model_get_update_invisible_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_update_invisible_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_animated_model_get_update_invisible(a0, (int32_t *)a1);
 }
+
+int rbfx_animated_model_get_view_mask(uint64_t h, uint32_t *out);
 
 RBFX_API int32_t rbfx_animated_model_get_view_mask_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_get_view_mask_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_reset_all_morphs(uint64_t a0)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_reset_all_morphs");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_set_cast_shadows(uint64_t a0, int32_t a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_set_cast_shadows");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "animated_model_cast_shadows", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_set_lod_bias(uint64_t a0, float a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_set_lod_bias");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "animated_model_lod_bias", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_set_material_batch(uint64_t a0, uint64_t *a1, uint32_t *a2, uint32_t a3)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_set_material_batch");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a3, sizeof a3);
-    used += sizeof a3;
-    rbfx_stub_prop_set(a0, "animated_model_material_batch", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_set_occludee(uint64_t a0, int32_t a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_set_occludee");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "animated_model_occludee", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_animated_model_set_occluder(uint64_t a0, int32_t a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_animated_model_set_occluder");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "animated_model_occluder", blob, used);
-    return RBFX_OK;
+    return rbfx_animated_model_get_view_mask(a0, (uint32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_animation_apply_track_profile(uint64_t a0, const char *a1, float a2, float a3, float a4, int32_t *a5, float *a6, float *a7)
@@ -269,9 +100,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_current(uint64_t 
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_in_seconds_current");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_in_seconds_current");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_in_seconds_current", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -284,9 +120,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_requested(uint64_
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_in_seconds_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_in_seconds_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_in_seconds_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -299,9 +140,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_current(uint64_t
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_out_seconds_current");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_out_seconds_current");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_out_seconds_current", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -314,9 +160,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_requested(uint64
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_out_seconds_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_out_seconds_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_out_seconds_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -330,9 +181,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy(uint64_t a0, const ch
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_policy");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_policy", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -347,9 +203,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy_current(uint64_t a0, 
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy_current");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_policy_current");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_policy_current", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -362,9 +223,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy_requested(uint64_t a0
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_policy_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_policy_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -378,9 +244,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_current(uint64_t a0
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_snapshot_current");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_snapshot_current");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_snapshot_current", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -396,9 +267,14 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_requested(uint64_t 
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_snapshot_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_snapshot_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_fade_snapshot_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -413,9 +289,14 @@ RBFX_API int32_t rbfx_animation_controller_get_looped_current(uint64_t a0, const
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_looped_current");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_looped_current");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_looped_current", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -428,9 +309,14 @@ RBFX_API int32_t rbfx_animation_controller_get_looped_requested(uint64_t a0, con
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_looped_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_looped_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_looped_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -443,9 +329,14 @@ RBFX_API int32_t rbfx_animation_controller_get_speed_requested(uint64_t a0, cons
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_speed_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_speed_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_speed_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -460,9 +351,14 @@ RBFX_API int32_t rbfx_animation_controller_get_state(uint64_t a0, const char *a1
     if (a5) memset(a5, 0, sizeof *a5);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_state");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_state");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_state", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -479,9 +375,14 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds(uint64_t a0
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_stop_fade_out_seconds");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_stop_fade_out_seconds", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -494,9 +395,14 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_current(uin
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds_current");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_stop_fade_out_seconds_current");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_stop_fade_out_seconds_current", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -509,9 +415,14 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_requested(u
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_stop_fade_out_seconds_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_stop_fade_out_seconds_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -524,9 +435,14 @@ RBFX_API int32_t rbfx_animation_controller_get_weight_requested(uint64_t a0, con
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_weight_requested");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_controller_weight_requested");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_controller_weight_requested", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -562,9 +478,13 @@ RBFX_API int32_t rbfx_animation_get_state(uint64_t a0, const char *a1, int32_t *
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_get_state");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_state");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_state", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -581,9 +501,13 @@ RBFX_API int32_t rbfx_animation_get_time(uint64_t a0, const char *a1, float *a2)
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_get_time");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_time");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "animation_time", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -602,12 +526,15 @@ RBFX_API int32_t rbfx_animation_set_speed(uint64_t a0, const char *a1, float a2)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_set_speed");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_speed");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "animation_speed", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "animation_speed.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -615,12 +542,15 @@ RBFX_API int32_t rbfx_animation_set_time(uint64_t a0, const char *a1, float a2)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_set_time");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "animation_time");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "animation_time", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "animation_time.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -631,33 +561,18 @@ RBFX_API int32_t rbfx_animation_stop(uint64_t a0, const char *a1, float a2)
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_camera_get_orthographic(uint64_t a0, int32_t *a1, float *a2)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    if (a2) memset(a2, 0, sizeof *a2);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_get_orthographic");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "camera_orthographic", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-        if (a2) memcpy(a2, blob + used, sizeof *a2);
-        used += sizeof *a2;
-    }
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_camera_get_projection_offset(uint64_t a0, float *a1, float *a2)
 {
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_get_projection_offset");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "camera_projection_offset");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "camera_projection_offset", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -667,26 +582,11 @@ RBFX_API int32_t rbfx_camera_get_projection_offset(uint64_t a0, float *a1, float
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_camera_get_view_mask(uint64_t a0, uint32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_get_view_mask");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "camera_view_mask", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_camera_get_viewport_layout_snapshot(uint64_t h, RbfxCameraViewportLayoutSnapshotNative *s);
 
 RBFX_API int32_t rbfx_camera_get_viewport_layout_snapshot_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_get_viewport_layout_snapshot_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_camera_get_viewport_layout_snapshot(a0, (RbfxCameraViewportLayoutSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_camera_pick_screen_point(uint64_t a0, float a1, float a2, uint32_t a3, uint32_t a4, float a5, uint64_t *a6, RbfxVector3 *a7, float *a8)
@@ -700,50 +600,20 @@ RBFX_API int32_t rbfx_camera_pick_screen_point(uint64_t a0, float a1, float a2, 
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_camera_screen_to_world_ray(uint64_t a0, float a1, float a2, uint32_t a3, uint32_t a4, RbfxVector3 *a5, RbfxVector3 *a6)
-{
-    if (a5) memset(a5, 0, sizeof *a5);
-    if (a6) memset(a6, 0, sizeof *a6);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_screen_to_world_ray");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_camera_set_orthographic(uint64_t a0, float a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_set_orthographic");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "camera_orthographic", blob, used);
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_camera_set_projection_offset(uint64_t a0, float a1, float a2)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_set_projection_offset");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "camera_projection_offset");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "camera_projection_offset", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_camera_set_view_mask(uint64_t a0, uint32_t a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_set_view_mask");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "camera_view_mask", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -798,11 +668,14 @@ RBFX_API int32_t rbfx_cloth_set_collision_preserves_velocity(uint64_t a0, int32_
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_collision_preserves_velocity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "cloth_collision_preserves_velocity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "cloth_collision_preserves_velocity", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -810,11 +683,14 @@ RBFX_API int32_t rbfx_cloth_set_damping(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_damping");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "cloth_damping");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "cloth_damping", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -822,6 +698,9 @@ RBFX_API int32_t rbfx_cloth_set_mesh_collider(uint64_t a0, RbfxVector3 *a1, uint
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_mesh_collider");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "cloth_mesh_collider");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
@@ -830,7 +709,7 @@ RBFX_API int32_t rbfx_cloth_set_mesh_collider(uint64_t a0, RbfxVector3 *a1, uint
     used += sizeof a4;
     memcpy(blob + used, &a5, sizeof a5);
     used += sizeof a5;
-    rbfx_stub_prop_set(a0, "cloth_mesh_collider", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -846,11 +725,14 @@ RBFX_API int32_t rbfx_cloth_set_self_collision_oriented(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_self_collision_oriented");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "cloth_self_collision_oriented");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "cloth_self_collision_oriented", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -858,11 +740,14 @@ RBFX_API int32_t rbfx_cloth_set_self_collision_triangle_test(uint64_t a0, int32_
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_self_collision_triangle_test");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "cloth_self_collision_triangle_test");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "cloth_self_collision_triangle_test", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -870,11 +755,14 @@ RBFX_API int32_t rbfx_collision_shape_set_box(uint64_t a0, RbfxVector3 a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_collision_shape_set_box");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "collision_shape_box");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "collision_shape_box", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -897,9 +785,12 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_count(uint64_t a0, in
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "dynamic_navigation_mesh_obstacle_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -912,9 +803,13 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index(uint6
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "dynamic_navigation_mesh_obstacle_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -927,9 +822,13 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch(uint64
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_snapshot_batch");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "dynamic_navigation_mesh_obstacle_snapshot_batch", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -949,9 +848,13 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_snapshot_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "dynamic_navigation_mesh_obstacle_snapshot_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -987,9 +890,12 @@ RBFX_API int32_t rbfx_joint_get_disable_collision(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_disable_collision");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "joint_disable_collision");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "joint_disable_collision", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1009,9 +915,12 @@ RBFX_API int32_t rbfx_joint_get_enabled(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_enabled");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "joint_enabled");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "joint_enabled", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1031,9 +940,12 @@ RBFX_API int32_t rbfx_joint_get_hinge_angle(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_angle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "joint_hinge_angle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "joint_hinge_angle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1053,9 +965,12 @@ RBFX_API int32_t rbfx_joint_get_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDe
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_limits");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "joint_hinge_limits");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "joint_hinge_limits", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1075,9 +990,12 @@ RBFX_API int32_t rbfx_joint_get_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_motor");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "joint_hinge_motor");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "joint_hinge_motor", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1096,11 +1014,14 @@ RBFX_API int32_t rbfx_joint_set_disable_collision(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_set_disable_collision");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "joint_disable_collision");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "joint_disable_collision", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1108,11 +1029,14 @@ RBFX_API int32_t rbfx_joint_set_enabled(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_set_enabled");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "joint_enabled");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "joint_enabled", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1135,29 +1059,17 @@ RBFX_API int32_t rbfx_key_event(int32_t a0, int32_t a1, int32_t a2, uint32_t a3,
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_light_get_cast_shadows(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_cast_shadows");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_cast_shadows", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_light_get_light_mask(uint64_t a0, uint32_t *a1)
 {
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_light_mask");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_light_mask");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_light_mask", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1170,9 +1082,12 @@ RBFX_API int32_t rbfx_light_get_pcf_kernel_mode(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_pcf_kernel_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_pcf_kernel_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_pcf_kernel_mode", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1184,22 +1099,12 @@ RBFX_API int32_t rbfx_light_get_ramp_texture_path(uint64_t a0, uint8_t *a1, int3
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_ramp_texture_path");
     if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_light_get_range(uint64_t a0, float *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_range");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_range", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_ramp_texture_path");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
+    return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
 RBFX_API int32_t rbfx_light_get_shadow_fade_distance(uint64_t a0, float *a1)
@@ -1207,9 +1112,12 @@ RBFX_API int32_t rbfx_light_get_shadow_fade_distance(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shadow_fade_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_shadow_fade_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_shadow_fade_distance", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1222,9 +1130,12 @@ RBFX_API int32_t rbfx_light_get_shadow_map_precision_mode(uint64_t a0, uint32_t 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shadow_map_precision_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_shadow_map_precision_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_shadow_map_precision_mode", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1236,70 +1147,33 @@ RBFX_API int32_t rbfx_light_get_shape_texture_path(uint64_t a0, uint8_t *a1, int
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shape_texture_path");
     if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_shape_texture_path");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
+    return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
-RBFX_API int32_t rbfx_light_get_spot_angle(uint64_t a0, float *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_spot_angle");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_spot_angle", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_light_get_state_snapshot(uint64_t a0, RbfxLightStateSnapshotNative *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_state_snapshot");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_state_snapshot", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_light_get_state_snapshot(uint64_t h, RbfxLightStateSnapshotNative *s);
 
 RBFX_API int32_t rbfx_light_get_state_snapshot_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_state_snapshot_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_light_get_type(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_type");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "light_type", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
+    return rbfx_light_get_state_snapshot(a0, (RbfxLightStateSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_light_set_light_mask(uint64_t a0, uint32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_light_mask");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_light_mask");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "light_light_mask", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1307,11 +1181,14 @@ RBFX_API int32_t rbfx_light_set_pcf_kernel_mode(uint64_t a0, uint32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_pcf_kernel_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_pcf_kernel_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "light_pcf_kernel_mode", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1319,7 +1196,10 @@ RBFX_API int32_t rbfx_light_set_ramp_texture_path(uint64_t a0, const char *a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_ramp_texture_path");
     if (rc != RBFX_OK) return rc;
-    if (a1) rbfx_stub_prop_set(a0, "light_ramp_texture_path.text", a1, strlen(a1) + 1);
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_ramp_texture_path");
+    (void)kn;
+    if (a1) rbfx_stub_prop_set(a0, key, a1, strlen(a1) + 1);
     return RBFX_OK;
 }
 
@@ -1327,23 +1207,14 @@ RBFX_API int32_t rbfx_light_set_shadow_fade_distance(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_shadow_fade_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_shadow_fade_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "light_shadow_fade_distance", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_light_set_shadow_intensity(uint64_t a0, float a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_shadow_intensity");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "light_shadow_intensity", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1351,11 +1222,14 @@ RBFX_API int32_t rbfx_light_set_shadow_map_precision_mode(uint64_t a0, uint32_t 
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_shadow_map_precision_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_shadow_map_precision_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "light_shadow_map_precision_mode", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1363,7 +1237,10 @@ RBFX_API int32_t rbfx_light_set_shape_texture_path(uint64_t a0, const char *a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_shape_texture_path");
     if (rc != RBFX_OK) return rc;
-    if (a1) rbfx_stub_prop_set(a0, "light_shape_texture_path.text", a1, strlen(a1) + 1);
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "light_shape_texture_path");
+    (void)kn;
+    if (a1) rbfx_stub_prop_set(a0, key, a1, strlen(a1) + 1);
     return RBFX_OK;
 }
 
@@ -1379,14 +1256,12 @@ RBFX_API int32_t rbfx_material_get_diffuse_texture_path(uint64_t a0, void *a1, u
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_diffuse_texture_path");
     if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_diffuse_texture_path", blob, sizeof blob))
-    {
-        if (a3) memcpy(a3, blob + used, sizeof *a3);
-        used += sizeof *a3;
-    }
-    return RBFX_OK;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_diffuse_texture_path");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
+    return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, (uint32_t *)a3);
 }
 
 RBFX_API int32_t rbfx_material_get_fill_mode(uint64_t a0, int32_t *a1)
@@ -1394,9 +1269,12 @@ RBFX_API int32_t rbfx_material_get_fill_mode(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_fill_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_fill_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_fill_mode", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1409,9 +1287,12 @@ RBFX_API int32_t rbfx_material_get_render_order(uint64_t a0, uint8_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_render_order");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_render_order");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_render_order", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1419,26 +1300,11 @@ RBFX_API int32_t rbfx_material_get_render_order(uint64_t a0, uint8_t *a1)
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_material_get_render_state_snapshot(uint64_t a0, RbfxMaterialRenderStateSnapshotNative *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_render_state_snapshot");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_render_state_snapshot", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_material_get_render_state_snapshot(uint64_t h, RbfxMaterialRenderStateSnapshotNative *s);
 
 RBFX_API int32_t rbfx_material_get_render_state_snapshot_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_render_state_snapshot_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_material_get_render_state_snapshot(a0, (RbfxMaterialRenderStateSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_material_get_shader_parameter_bool(uint64_t a0, const char *a1, int32_t *a2)
@@ -1446,9 +1312,13 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_bool(uint64_t a0, const char
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_bool");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_bool");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_shader_parameter_bool", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -1461,9 +1331,13 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_float(uint64_t a0, const cha
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_float");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_float");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_shader_parameter_float", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -1476,9 +1350,13 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_int(uint64_t a0, const char 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_int");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_int");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_shader_parameter_int", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -1491,9 +1369,13 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_matrix3x4(uint64_t a0, const
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_matrix3x4");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_matrix3x4");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_shader_parameter_matrix3x4", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -1506,9 +1388,13 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_vector2(uint64_t a0, const c
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_vector2");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_vector2");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_shader_parameter_vector2", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -1521,9 +1407,13 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_vector3(uint64_t a0, const c
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_vector3");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_vector3");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_shader_parameter_vector3", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -1542,9 +1432,12 @@ RBFX_API int32_t rbfx_material_get_state(uint64_t a0, float *a1, float *a2, floa
     if (a7) memset(a7, 0, sizeof *a7);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_state");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_state");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_state", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1569,25 +1462,27 @@ RBFX_API int32_t rbfx_material_get_texture_path_by_unit(uint64_t a0, uint32_t a1
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_texture_path_by_unit");
     if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "material_texture_path_by_unit", blob, sizeof blob))
-    {
-        if (a4) memcpy(a4, blob + used, sizeof *a4);
-        used += sizeof *a4;
-    }
-    return RBFX_OK;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_texture_path_by_unit");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
+    return rbfx_stub_copy_string(text, (char *)a2, (uint32_t)a3, (uint32_t *)a4);
 }
 
 RBFX_API int32_t rbfx_material_set_fill_mode(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_fill_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_fill_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "material_fill_mode", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1595,11 +1490,14 @@ RBFX_API int32_t rbfx_material_set_render_order(uint64_t a0, uint8_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_render_order");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_render_order");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "material_render_order", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1607,12 +1505,15 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_bool(uint64_t a0, const char
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_bool");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_bool");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "material_shader_parameter_bool", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "material_shader_parameter_bool.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1620,12 +1521,15 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_float(uint64_t a0, const cha
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_float");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_float");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "material_shader_parameter_float", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "material_shader_parameter_float.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1633,12 +1537,15 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_int(uint64_t a0, const char 
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_int");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_int");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "material_shader_parameter_int", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "material_shader_parameter_int.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1646,12 +1553,15 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_matrix3x4(uint64_t a0, const
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_matrix3x4");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_matrix3x4");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "material_shader_parameter_matrix3x4", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "material_shader_parameter_matrix3x4.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1659,12 +1569,15 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_vector2(uint64_t a0, const c
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_vector2");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_vector2");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "material_shader_parameter_vector2", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "material_shader_parameter_vector2.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1672,12 +1585,15 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_vector3(uint64_t a0, const c
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_vector3");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_vector3");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "material_shader_parameter_vector3", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "material_shader_parameter_vector3.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1685,7 +1601,10 @@ RBFX_API int32_t rbfx_material_set_texture_path(uint64_t a0, const char *a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_texture_path");
     if (rc != RBFX_OK) return rc;
-    if (a1) rbfx_stub_prop_set(a0, "material_texture_path.text", a1, strlen(a1) + 1);
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_texture_path");
+    (void)kn;
+    if (a1) rbfx_stub_prop_set(a0, key, a1, strlen(a1) + 1);
     return RBFX_OK;
 }
 
@@ -1693,6 +1612,10 @@ RBFX_API int32_t rbfx_material_set_vector4(uint64_t a0, const char *a1, float a2
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_vector4");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "material_vector4");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a2, sizeof a2);
@@ -1703,8 +1626,7 @@ RBFX_API int32_t rbfx_material_set_vector4(uint64_t a0, const char *a1, float a2
     used += sizeof a4;
     memcpy(blob + used, &a5, sizeof a5);
     used += sizeof a5;
-    rbfx_stub_prop_set(a0, "material_vector4", blob, used);
-    if (a1) rbfx_stub_prop_set(a0, "material_vector4.text", a1, strlen(a1) + 1);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -1735,9 +1657,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_agent_height", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1750,9 +1675,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_climb(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_climb");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_max_climb");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_agent_max_climb", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1772,9 +1700,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_slope");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_max_slope");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_agent_max_slope", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1794,9 +1725,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_radius(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_radius");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_radius");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_agent_radius", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1809,9 +1743,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_cell_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_cell_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_cell_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_cell_height", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1824,9 +1761,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_cell_size(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_cell_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_cell_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_cell_size", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1839,9 +1779,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_distance(uint64_t a0, fl
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_detail_sample_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_detail_sample_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_detail_sample_distance", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1854,9 +1797,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_max_error(uint64_t a0, f
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_detail_sample_max_error");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_detail_sample_max_error");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_detail_sample_max_error", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1871,9 +1817,14 @@ RBFX_API int32_t rbfx_navigation_mesh_get_distance_to_wall(uint64_t a0, RbfxVect
     if (a5) memset(a5, 0, sizeof *a5);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_distance_to_wall");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_distance_to_wall");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%g,%g,%g", (double)a1.X, (double)a1.Y, (double)a1.Z);
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%g", (double)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_distance_to_wall", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -1890,9 +1841,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_error(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_error");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_edge_max_error");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_edge_max_error", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1912,9 +1866,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_length");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_edge_max_length");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_edge_max_length", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1934,9 +1891,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_partition_type(uint64_t a0, int32_t *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_partition_type");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_partition_type");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_partition_type", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1949,9 +1909,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_random_point(uint64_t a0, RbfxVector3 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_random_point");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_random_point");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_random_point", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -1964,9 +1927,14 @@ RBFX_API int32_t rbfx_navigation_mesh_get_random_point_in_circle(uint64_t a0, Rb
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_random_point_in_circle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_random_point_in_circle");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%g,%g,%g", (double)a1.X, (double)a1.Y, (double)a1.Z);
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%g", (double)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_random_point_in_circle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -1979,9 +1947,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_merge_size(uint64_t a0, float *
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_merge_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_region_merge_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_region_merge_size", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2001,9 +1972,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_min_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_region_min_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_region_min_size", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2023,9 +1997,12 @@ RBFX_API int32_t rbfx_navigation_mesh_get_tile_size(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_tile_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_tile_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "navigation_mesh_tile_size", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2062,11 +2039,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_height(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_agent_height", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2074,11 +2054,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_max_climb(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_max_climb");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_max_climb");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_agent_max_climb", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2086,11 +2069,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_max_slope(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_max_slope");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_max_slope");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_agent_max_slope", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2098,11 +2084,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_radius(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_radius");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_radius");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_agent_radius", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2110,11 +2099,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_cell_height(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_cell_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_cell_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_cell_height", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2122,11 +2114,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_cell_size(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_cell_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_cell_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_cell_size", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2134,11 +2129,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_detail_sample_distance(uint64_t a0, fl
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_detail_sample_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_detail_sample_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_detail_sample_distance", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2146,11 +2144,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_detail_sample_max_error(uint64_t a0, f
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_detail_sample_max_error");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_detail_sample_max_error");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_detail_sample_max_error", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2158,11 +2159,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_edge_max_error(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_edge_max_error");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_edge_max_error");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_edge_max_error", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2170,11 +2174,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_edge_max_length(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_edge_max_length");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_edge_max_length");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_edge_max_length", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2182,11 +2189,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_partition_type(uint64_t a0, int32_t a1
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_partition_type");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_partition_type");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_partition_type", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2194,11 +2204,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_region_merge_size(uint64_t a0, float a
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_region_merge_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_region_merge_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_region_merge_size", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2206,11 +2219,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_region_min_size(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_region_min_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_region_min_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_region_min_size", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2218,11 +2234,14 @@ RBFX_API int32_t rbfx_navigation_mesh_set_tile_size(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_tile_size");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_tile_size");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "navigation_mesh_tile_size", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2344,11 +2363,11 @@ RBFX_API int32_t rbfx_node_event_unsubscribe(uint64_t a0)
     return RBFX_OK;
 }
 
+int rbfx_node_get_state_snapshot(uint64_t h, RbfxNodeStateSnapshotNative *s);
+
 RBFX_API int32_t rbfx_node_get_state_snapshot_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_node_get_state_snapshot_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_node_get_state_snapshot(a0, (RbfxNodeStateSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_notify_surface_lifecycle(RbfxSurfaceLifecycleEvent *a0)
@@ -2361,9 +2380,12 @@ RBFX_API int32_t rbfx_obstacle_get_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "obstacle_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "obstacle_height", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2376,9 +2398,12 @@ RBFX_API int32_t rbfx_obstacle_get_node_handle(uint64_t a0, uint64_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_node_handle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "obstacle_node_handle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "obstacle_node_handle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2391,9 +2416,12 @@ RBFX_API int32_t rbfx_obstacle_get_obstacle_id(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_obstacle_id");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "obstacle_obstacle_id");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "obstacle_obstacle_id", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2406,9 +2434,12 @@ RBFX_API int32_t rbfx_obstacle_get_radius(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_radius");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "obstacle_radius");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "obstacle_radius", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2420,11 +2451,14 @@ RBFX_API int32_t rbfx_obstacle_set_height(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_set_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "obstacle_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "obstacle_height", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2432,11 +2466,14 @@ RBFX_API int32_t rbfx_obstacle_set_radius(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_set_radius");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "obstacle_radius");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "obstacle_radius", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -2452,9 +2489,13 @@ RBFX_API int32_t rbfx_path_get_point(uint64_t a0, uint32_t a1, RbfxVector3 *a2)
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_path_get_point");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "path_point");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "path_point", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -2467,9 +2508,12 @@ RBFX_API int32_t rbfx_path_get_point_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_path_get_point_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "path_point_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "path_point_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2498,9 +2542,13 @@ RBFX_API int32_t rbfx_physics_world_get_body_count_in_island(uint64_t a0, uint32
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_body_count_in_island");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "physics_world_body_count_in_island");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "physics_world_body_count_in_island", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -2513,9 +2561,14 @@ RBFX_API int32_t rbfx_physics_world_get_body_handle_by_island_and_index(uint64_t
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_body_handle_by_island_and_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "physics_world_body_handle_by_island_and_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "physics_world_body_handle_by_island_and_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -2567,9 +2620,13 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_count_in_island(uint64_t a0, 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_constraint_count_in_island");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "physics_world_constraint_count_in_island");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "physics_world_constraint_count_in_island", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -2622,9 +2679,13 @@ RBFX_API int32_t rbfx_physics_world_get_contact_count_in_island(uint64_t a0, uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_contact_count_in_island");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "physics_world_contact_count_in_island");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "physics_world_contact_count_in_island", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -2700,9 +2761,13 @@ RBFX_API int32_t rbfx_physics_world_get_island_by_body_handle(uint64_t a0, uint6
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_island_by_body_handle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "physics_world_island_by_body_handle");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "physics_world_island_by_body_handle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -2715,9 +2780,12 @@ RBFX_API int32_t rbfx_physics_world_get_island_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_island_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "physics_world_island_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "physics_world_island_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -2973,9 +3041,13 @@ RBFX_API int32_t rbfx_prefab_get_instance_node_handle_by_index(uint64_t a0, uint
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_instance_node_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_node_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_node_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -2995,9 +3067,12 @@ RBFX_API int32_t rbfx_prefab_get_instance_root_node(uint64_t a0, uint64_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_instance_root_node");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_root_node");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_root_node", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3010,9 +3085,12 @@ RBFX_API int32_t rbfx_prefab_get_live_instance_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_live_instance_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_live_instance_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_live_instance_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3031,7 +3109,12 @@ RBFX_API int32_t rbfx_prefab_get_resource_path(uint64_t a0, uint8_t *a1, uint32_
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_resource_path");
     if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_resource_path");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
+    return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_detach_parent(uint64_t a0)
@@ -3063,9 +3146,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index(u
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_animation_controller_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_animation_controller_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_animation_controller_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3085,9 +3172,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_camera_count(uint64_t a0, uint32_t *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_camera_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_camera_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_camera_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3100,9 +3190,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_camera_handle_by_index(uint64_t a0, ui
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_camera_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_camera_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_camera_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3115,9 +3209,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_child_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_child_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_child_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_child_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3130,9 +3227,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_child_handle_by_index(uint64_t a0, uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_child_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_child_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_child_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3145,9 +3246,14 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_by_type_at(uint64_t a0, cons
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_by_type_at");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_by_type_at");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_component_by_type_at", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -3167,9 +3273,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type(uint64_t a0, c
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_by_type");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_count_by_type");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_component_count_by_type", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3189,9 +3299,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_total(uint64_t a0, uin
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_total");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_count_total");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_component_count_total", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3211,9 +3324,14 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_handles_by_type_batch(uint64
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_handles_by_type_batch");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_handles_by_type_batch");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a3);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_component_handles_by_type_batch", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a4) memcpy(a4, blob + used, sizeof *a4);
         used += sizeof *a4;
@@ -3226,9 +3344,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_light_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_light_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_light_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_light_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3248,9 +3369,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_light_handle_by_index(uint64_t a0, uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_light_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_light_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_light_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3263,9 +3388,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_count(uint64_t a0, uin
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_navigation_mesh_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_navigation_mesh_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_navigation_mesh_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3278,9 +3406,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_handle_by_index(uint64
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_navigation_mesh_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_navigation_mesh_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_navigation_mesh_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3300,9 +3432,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_node_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_node_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_node_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_node_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3322,9 +3457,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_node_handles_batch(uint64_t a0, uint64
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_node_handles_batch");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_node_handles_batch");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_node_handles_batch", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a3) memcpy(a3, blob + used, sizeof *a3);
         used += sizeof *a3;
@@ -3337,9 +3476,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_parent(uint64_t a0, uint64_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_parent");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_parent");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_parent", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3359,9 +3501,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_count(uint64_t a0, uint32_t 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_rigidbody_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_rigidbody_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_rigidbody_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3374,9 +3519,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_handle_by_index(uint64_t a0,
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_rigidbody_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_rigidbody_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_rigidbody_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3389,9 +3538,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_sound_source_count(uint64_t a0, uint32
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_sound_source_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_sound_source_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_sound_source_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3404,9 +3556,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_sound_source_handle_by_index(uint64_t 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_sound_source_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_sound_source_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_sound_source_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3426,9 +3582,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_source_resource(uint64_t a0, uint64_t 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_source_resource");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_source_resource");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_source_resource", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3448,9 +3607,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_state_snapshot(uint64_t a0, RbfxPrefab
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_state_snapshot");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_state_snapshot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3463,9 +3625,12 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_count(uint64_t a0, uint32
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_static_model_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_static_model_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3485,9 +3650,13 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index(uint64_t 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_static_model_handle_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_instance_static_model_handle_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3514,11 +3683,14 @@ RBFX_API int32_t rbfx_prefab_instance_set_parent(uint64_t a0, uint64_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_set_parent");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_instance_parent");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "prefab_instance_parent", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -3553,9 +3725,12 @@ RBFX_API int32_t rbfx_prefab_resource_get_component_count_total(uint64_t a0, uin
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_component_count_total");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_resource_component_count_total");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_resource_component_count_total", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3568,9 +3743,12 @@ RBFX_API int32_t rbfx_prefab_resource_get_node_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_node_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_resource_node_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_resource_node_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3583,9 +3761,12 @@ RBFX_API int32_t rbfx_prefab_resource_get_state_snapshot(uint64_t a0, RbfxPrefab
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "prefab_resource_state_snapshot");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "prefab_resource_state_snapshot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3612,9 +3793,12 @@ RBFX_API int32_t rbfx_rigid_body_get_linear_velocity(uint64_t a0, RbfxVector3 *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_get_linear_velocity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigid_body_linear_velocity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigid_body_linear_velocity", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3626,11 +3810,14 @@ RBFX_API int32_t rbfx_rigid_body_set_linear_velocity(uint64_t a0, RbfxVector3 a1
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_set_linear_velocity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigid_body_linear_velocity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigid_body_linear_velocity", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -3638,11 +3825,14 @@ RBFX_API int32_t rbfx_rigid_body_set_mass(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_set_mass");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigid_body_mass");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigid_body_mass", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -3692,9 +3882,12 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_capacity(uint64_t a0, 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_capacity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_history_capacity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_event_history_capacity", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3707,9 +3900,12 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_count(uint64_t a0, int
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_history_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_event_history_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3722,9 +3918,13 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_item_by_index(uint64_t
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_item_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_history_item_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_event_history_item_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3736,11 +3936,14 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_set_capacity(uint64_t a0, 
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_set_capacity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_history_capacity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_contact_event_history_capacity", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -3756,9 +3959,12 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_count(uint64_t a0, in
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_snapshot_get_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_snapshot_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_event_snapshot_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3779,9 +3985,13 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_item_by_index(uint64_
     if (a10) memset(a10, 0, sizeof *a10);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_snapshot_item_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_event_snapshot_item_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3810,9 +4020,13 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_count_by_kind(uint64_t a
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_stats_get_count_by_kind");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_stats_count_by_kind");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_event_stats_count_by_kind", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -3825,9 +4039,12 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_total_count(uint64_t a0,
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_stats_get_total_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_stats_total_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_event_stats_total_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3863,9 +4080,12 @@ RBFX_API int32_t rbfx_rigidbody_get_active(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_active");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_active");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_active", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3878,9 +4098,12 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_damping(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_damping");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_damping");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_angular_damping", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3893,9 +4116,12 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_factor(uint64_t a0, RbfxVector3 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_factor");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_factor");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_angular_factor", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3908,9 +4134,12 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_rest_threshold(uint64_t a0, float *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_rest_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_rest_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_angular_rest_threshold", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3923,9 +4152,12 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_velocity(uint64_t a0, RbfxVector3 *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_velocity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_velocity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_angular_velocity", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3938,9 +4170,12 @@ RBFX_API int32_t rbfx_rigidbody_get_anisotropic_friction(uint64_t a0, RbfxVector
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_anisotropic_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_anisotropic_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_anisotropic_friction", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3953,9 +4188,12 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_mode(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_enabled_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_enabled_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_ccd_enabled_mode", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3968,9 +4206,12 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_reason_code(uint64_t a0, int32_t
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_enabled_reason_code");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_enabled_reason_code");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_ccd_enabled_reason_code", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3983,9 +4224,12 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_motion_threshold(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_motion_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_motion_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_ccd_motion_threshold", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -3998,9 +4242,12 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_radius(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_radius");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_radius");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_ccd_radius", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4013,9 +4260,12 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_event_mode(uint64_t a0, int32_t *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_event_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_event_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_collision_event_mode", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4028,9 +4278,12 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_layer(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_layer");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_layer");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_collision_layer", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4043,9 +4296,12 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_mask(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_mask");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_mask");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_collision_mask", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4058,9 +4314,12 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_count(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_count");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_count");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_constraint_count", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4073,9 +4332,13 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_enabled_by_slot(uint64_t a0, int3
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_enabled_by_slot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_enabled_by_slot");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_constraint_enabled_by_slot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -4088,9 +4351,13 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_index_in_world_by_slot(uint64_t a
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_index_in_world_by_slot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_index_in_world_by_slot");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_constraint_index_in_world_by_slot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -4103,9 +4370,13 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_other_body_handle_by_slot(uint64_
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_other_body_handle_by_slot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_other_body_handle_by_slot");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_constraint_other_body_handle_by_slot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -4118,9 +4389,13 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_type_by_slot(uint64_t a0, int32_t
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_type_by_slot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_type_by_slot");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_constraint_type_by_slot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -4140,9 +4415,12 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_damping(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_damping");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_damping");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_damping", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4162,9 +4440,13 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_impulse_by_index(uint64_t a0, int32_
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_impulse_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_impulse_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_impulse_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -4179,9 +4461,13 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_normal_by_index(uint64_t a0, int32_t
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_normal_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_normal_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_normal_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -4200,9 +4486,13 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_point_by_index(uint64_t a0, int32_t 
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_point_by_index");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_point_by_index");
+    kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_point_by_index", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a2) memcpy(a2, blob + used, sizeof *a2);
         used += sizeof *a2;
@@ -4219,9 +4509,12 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_processing_threshold(uint64_t a0, fl
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_processing_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_processing_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_processing_threshold", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4234,9 +4527,12 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_stiffness(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_stiffness");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_stiffness");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_contact_stiffness", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4249,9 +4545,12 @@ RBFX_API int32_t rbfx_rigidbody_get_deactivation_time(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_deactivation_time");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_deactivation_time");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_deactivation_time", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4264,9 +4563,12 @@ RBFX_API int32_t rbfx_rigidbody_get_friction(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_friction", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4279,9 +4581,12 @@ RBFX_API int32_t rbfx_rigidbody_get_gravity_override(uint64_t a0, RbfxVector3 *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_gravity_override");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_gravity_override");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_gravity_override", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4294,9 +4599,12 @@ RBFX_API int32_t rbfx_rigidbody_get_kinematic(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_kinematic");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_kinematic");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_kinematic", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4309,9 +4617,12 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_impulse(uint64_t a0, floa
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_impulse");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_impulse");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_last_contact_event_impulse", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4324,9 +4635,12 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_kind(uint64_t a0, int32_t
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_kind");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_kind");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_last_contact_event_kind", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4341,9 +4655,12 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_normal(uint64_t a0, float
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_normal");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_normal");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_last_contact_event_normal", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4360,9 +4677,12 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_other_body_handle(uint64_
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_other_body_handle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_other_body_handle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_last_contact_event_other_body_handle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4377,9 +4697,12 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_point(uint64_t a0, float 
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_point");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_point");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_last_contact_event_point", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4397,9 +4720,12 @@ RBFX_API int32_t rbfx_rigidbody_get_last_sleep_transition_reason(uint64_t a0, in
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_sleep_transition_reason");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_sleep_transition_reason");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_last_sleep_transition_reason", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4414,9 +4740,12 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_damping(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_damping");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_damping");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_linear_damping", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4429,9 +4758,12 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_factor(uint64_t a0, RbfxVector3 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_factor");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_factor");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_linear_factor", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4444,9 +4776,12 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_rest_threshold(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_rest_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_rest_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_linear_rest_threshold", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4459,9 +4794,12 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_velocity(uint64_t a0, RbfxVector3 *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_velocity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_velocity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_linear_velocity", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4474,9 +4812,12 @@ RBFX_API int32_t rbfx_rigidbody_get_mass(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_mass");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_mass");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_mass", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4489,9 +4830,12 @@ RBFX_API int32_t rbfx_rigidbody_get_position(uint64_t a0, RbfxVector3 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_position");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_position");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_position", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4504,9 +4848,12 @@ RBFX_API int32_t rbfx_rigidbody_get_restitution(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_restitution");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_restitution");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_restitution", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4519,9 +4866,12 @@ RBFX_API int32_t rbfx_rigidbody_get_rolling_friction(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_rolling_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_rolling_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_rolling_friction", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4541,8 +4891,11 @@ RBFX_API int32_t rbfx_rigidbody_get_shapes(uint64_t a0, void *a1, int32_t a2)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_shapes");
     if (rc != RBFX_OK) return rc;
-    char text[512] = "";
-    rbfx_stub_prop_get(a0, "rigidbody_shapes.text", text, sizeof text - 1);
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_shapes");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
     return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
@@ -4554,9 +4907,12 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot(uint64_t a0
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_sleep_diagnostics_reset_snapshot");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_sleep_diagnostics_reset_snapshot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4578,9 +4934,12 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta(uint64
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_sleep_diagnostics_reset_snapshot_meta");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_sleep_diagnostics_reset_snapshot_meta", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4600,9 +4959,12 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_transition_diagnostics(uint64_t a0, in
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_sleep_transition_diagnostics");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_sleep_transition_diagnostics");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_sleep_transition_diagnostics", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4617,9 +4979,12 @@ RBFX_API int32_t rbfx_rigidbody_get_spinning_friction(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_spinning_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_spinning_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_spinning_friction", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4632,9 +4997,12 @@ RBFX_API int32_t rbfx_rigidbody_get_trigger(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_trigger");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_trigger");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_trigger", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4647,9 +5015,12 @@ RBFX_API int32_t rbfx_rigidbody_get_use_gravity(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_use_gravity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_use_gravity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "rigidbody_use_gravity", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -4696,11 +5067,14 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_damping(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_damping");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_damping");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_angular_damping", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4708,11 +5082,14 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_factor(uint64_t a0, RbfxVector3 a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_factor");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_factor");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_angular_factor", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4720,11 +5097,14 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_rest_threshold(uint64_t a0, float a1
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_rest_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_rest_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_angular_rest_threshold", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4732,11 +5112,14 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_velocity(uint64_t a0, RbfxVector3 a1
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_velocity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_velocity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_angular_velocity", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4744,11 +5127,14 @@ RBFX_API int32_t rbfx_rigidbody_set_anisotropic_friction(uint64_t a0, RbfxVector
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_anisotropic_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_anisotropic_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_anisotropic_friction", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4756,11 +5142,14 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_enabled_mode(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_enabled_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_enabled_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_ccd_enabled_mode", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4768,11 +5157,14 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_enabled_reason_code(uint64_t a0, int32_t
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_enabled_reason_code");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_enabled_reason_code");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_ccd_enabled_reason_code", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4780,11 +5172,14 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_motion_threshold(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_motion_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_motion_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_ccd_motion_threshold", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4792,11 +5187,14 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_radius(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_radius");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_radius");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_ccd_radius", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4804,11 +5202,14 @@ RBFX_API int32_t rbfx_rigidbody_set_collision_event_mode(uint64_t a0, int32_t a1
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_collision_event_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_event_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_collision_event_mode", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4816,11 +5217,14 @@ RBFX_API int32_t rbfx_rigidbody_set_collision_layer(uint64_t a0, uint32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_collision_layer");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_layer");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_collision_layer", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4828,11 +5232,14 @@ RBFX_API int32_t rbfx_rigidbody_set_collision_mask(uint64_t a0, uint32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_collision_mask");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_mask");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_collision_mask", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4840,22 +5247,28 @@ RBFX_API int32_t rbfx_rigidbody_set_contact_damping(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_damping");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_damping");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_contact_damping", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_rigidbody_set_contact_event_mode(uint64_t a0, int32_t a1)
 {
     if (rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_event_mode") != RBFX_OK) return 0;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_contact_event_mode", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return 1;
 }
 
@@ -4863,11 +5276,14 @@ RBFX_API int32_t rbfx_rigidbody_set_contact_processing_threshold(uint64_t a0, fl
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_processing_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_processing_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_contact_processing_threshold", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4875,11 +5291,14 @@ RBFX_API int32_t rbfx_rigidbody_set_contact_stiffness(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_stiffness");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_stiffness");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_contact_stiffness", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4887,11 +5306,14 @@ RBFX_API int32_t rbfx_rigidbody_set_deactivation_time(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_deactivation_time");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_deactivation_time");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_deactivation_time", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4899,11 +5321,14 @@ RBFX_API int32_t rbfx_rigidbody_set_friction(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_friction", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4911,11 +5336,14 @@ RBFX_API int32_t rbfx_rigidbody_set_gravity_override(uint64_t a0, RbfxVector3 a1
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_gravity_override");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_gravity_override");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_gravity_override", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4923,11 +5351,14 @@ RBFX_API int32_t rbfx_rigidbody_set_kinematic(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_kinematic");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_kinematic");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_kinematic", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4935,11 +5366,14 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_damping(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_damping");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_damping");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_linear_damping", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4947,11 +5381,14 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_factor(uint64_t a0, RbfxVector3 a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_factor");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_factor");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_linear_factor", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4959,11 +5396,14 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_rest_threshold(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_rest_threshold");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_rest_threshold");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_linear_rest_threshold", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4971,11 +5411,14 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_velocity(uint64_t a0, RbfxVector3 a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_velocity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_velocity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_linear_velocity", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4983,11 +5426,14 @@ RBFX_API int32_t rbfx_rigidbody_set_mass(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_mass");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_mass");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_mass", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -4995,11 +5441,14 @@ RBFX_API int32_t rbfx_rigidbody_set_restitution(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_restitution");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_restitution");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_restitution", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5007,11 +5456,14 @@ RBFX_API int32_t rbfx_rigidbody_set_rolling_friction(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_rolling_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_rolling_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_rolling_friction", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5019,11 +5471,14 @@ RBFX_API int32_t rbfx_rigidbody_set_spinning_friction(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_spinning_friction");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_spinning_friction");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_spinning_friction", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5031,11 +5486,14 @@ RBFX_API int32_t rbfx_rigidbody_set_trigger(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_trigger");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_trigger");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_trigger", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5043,17 +5501,23 @@ RBFX_API int32_t rbfx_rigidbody_set_use_gravity(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_use_gravity");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_use_gravity");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "rigidbody_use_gravity", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_rigidbody_shape_set_offset(uint64_t a0, uint64_t a1, float a2, float a3, float a4)
 {
     if (rbfx_stub_handle_ok(a0, "rbfx_rigidbody_shape_set_offset") != RBFX_OK) return 0;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "rigidbody_shape_offset");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
@@ -5064,7 +5528,7 @@ RBFX_API int32_t rbfx_rigidbody_shape_set_offset(uint64_t a0, uint64_t a1, float
     used += sizeof a3;
     memcpy(blob + used, &a4, sizeof a4);
     used += sizeof a4;
-    rbfx_stub_prop_set(a0, "rigidbody_shape_offset", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return 1;
 }
 
@@ -5073,45 +5537,17 @@ RBFX_API int32_t rbfx_scene_clear_runtime(void)
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_scene_find_nodes_by_name_prefix(uint64_t a0, const char *a1, uint64_t *a2, uint32_t *a3)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_scene_find_nodes_by_name_prefix");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_scene_get_animated_model_count(uint32_t *a0)
-{
-    if (a0) memset(a0, 0, sizeof *a0);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_scene_get_camera_count(uint32_t *a0)
-{
-    if (a0) memset(a0, 0, sizeof *a0);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_scene_get_component_count_total(uint32_t *a0)
-{
-    if (a0) memset(a0, 0, sizeof *a0);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_scene_get_light_count(uint32_t *a0)
-{
-    if (a0) memset(a0, 0, sizeof *a0);
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot(uint64_t a0, RbfxSceneRuntimeStateSnapshotNative *a1)
 {
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_scene_get_runtime_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "scene_runtime_state_snapshot");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "scene_runtime_state_snapshot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5126,18 +5562,6 @@ RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot_raw(uint64_t a0, void *a1
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_scene_get_static_model_count(uint32_t *a0)
-{
-    if (a0) memset(a0, 0, sizeof *a0);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_scene_get_stats(RbfxSceneStats *a0)
-{
-    if (a0) memset(a0, 0, sizeof *a0);
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_scene_get_stats_snapshot(uint64_t a0, uint32_t *a1, uint32_t *a2, uint32_t *a3, uint32_t *a4, uint32_t *a5, uint32_t *a6)
 {
     if (a1) memset(a1, 0, sizeof *a1);
@@ -5148,9 +5572,12 @@ RBFX_API int32_t rbfx_scene_get_stats_snapshot(uint64_t a0, uint32_t *a1, uint32
     if (a6) memset(a6, 0, sizeof *a6);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_scene_get_stats_snapshot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "scene_stats_snapshot");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "scene_stats_snapshot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5220,9 +5647,12 @@ RBFX_API int32_t rbfx_sound_source_3d_get_attenuation(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_attenuation");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_attenuation");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_3d_attenuation", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5235,9 +5665,12 @@ RBFX_API int32_t rbfx_sound_source_3d_get_far_distance(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_far_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_far_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_3d_far_distance", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5250,9 +5683,12 @@ RBFX_API int32_t rbfx_sound_source_3d_get_inner_angle(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_inner_angle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_inner_angle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_3d_inner_angle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5265,9 +5701,12 @@ RBFX_API int32_t rbfx_sound_source_3d_get_near_distance(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_near_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_near_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_3d_near_distance", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5280,9 +5719,12 @@ RBFX_API int32_t rbfx_sound_source_3d_get_outer_angle(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_outer_angle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_outer_angle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_3d_outer_angle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5295,9 +5737,12 @@ RBFX_API int32_t rbfx_sound_source_3d_get_rolloff_factor(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_rolloff_factor");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_rolloff_factor");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_3d_rolloff_factor", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5309,11 +5754,14 @@ RBFX_API int32_t rbfx_sound_source_3d_set_far_distance(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_far_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_far_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_3d_far_distance", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5321,11 +5769,14 @@ RBFX_API int32_t rbfx_sound_source_3d_set_inner_angle(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_inner_angle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_inner_angle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_3d_inner_angle", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5333,11 +5784,14 @@ RBFX_API int32_t rbfx_sound_source_3d_set_near_distance(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_near_distance");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_near_distance");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_3d_near_distance", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5345,11 +5799,14 @@ RBFX_API int32_t rbfx_sound_source_3d_set_outer_angle(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_outer_angle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_outer_angle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_3d_outer_angle", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5357,11 +5814,14 @@ RBFX_API int32_t rbfx_sound_source_3d_set_rolloff_factor(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_rolloff_factor");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_rolloff_factor");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_3d_rolloff_factor", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5370,9 +5830,12 @@ RBFX_API int32_t rbfx_sound_source_get_auto_remove_mode(uint64_t a0, int32_t *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_auto_remove_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_auto_remove_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_auto_remove_mode", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5385,9 +5848,12 @@ RBFX_API int32_t rbfx_sound_source_get_frequency(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_frequency");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_frequency");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_frequency", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5400,9 +5866,12 @@ RBFX_API int32_t rbfx_sound_source_get_gain(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_gain");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_gain");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_gain", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5415,9 +5884,12 @@ RBFX_API int32_t rbfx_sound_source_get_panning(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_panning");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_panning");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_panning", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5430,9 +5902,12 @@ RBFX_API int32_t rbfx_sound_source_get_playback_snapshot(uint64_t a0, RbfxSoundP
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_playback_snapshot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_playback_snapshot");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_playback_snapshot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5452,9 +5927,12 @@ RBFX_API int32_t rbfx_sound_source_get_sound_looped(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_sound_looped");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_sound_looped");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_sound_looped", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5466,7 +5944,12 @@ RBFX_API int32_t rbfx_sound_source_get_sound_type(uint64_t a0, uint8_t *a1, int3
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_sound_type");
     if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_sound_type");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
+    return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
 RBFX_API int32_t rbfx_sound_source_get_time_position(uint64_t a0, float *a1)
@@ -5474,9 +5957,12 @@ RBFX_API int32_t rbfx_sound_source_get_time_position(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_time_position");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_time_position");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "sound_source_time_position", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5503,11 +5989,14 @@ RBFX_API int32_t rbfx_sound_source_set_auto_remove_mode(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_auto_remove_mode");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_auto_remove_mode");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_auto_remove_mode", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5515,11 +6004,14 @@ RBFX_API int32_t rbfx_sound_source_set_frequency(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_frequency");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_frequency");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_frequency", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5527,11 +6019,14 @@ RBFX_API int32_t rbfx_sound_source_set_gain(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_gain");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_gain");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_gain", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5539,11 +6034,14 @@ RBFX_API int32_t rbfx_sound_source_set_panning(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_panning");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_panning");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_panning", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5551,11 +6049,14 @@ RBFX_API int32_t rbfx_sound_source_set_sound_looped(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_sound_looped");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_sound_looped");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "sound_source_sound_looped", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5563,7 +6064,10 @@ RBFX_API int32_t rbfx_sound_source_set_sound_type(uint64_t a0, const char *a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_sound_type");
     if (rc != RBFX_OK) return rc;
-    if (a1) rbfx_stub_prop_set(a0, "sound_source_sound_type.text", a1, strlen(a1) + 1);
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "sound_source_sound_type");
+    (void)kn;
+    if (a1) rbfx_stub_prop_set(a0, key, a1, strlen(a1) + 1);
     return RBFX_OK;
 }
 
@@ -5574,140 +6078,32 @@ RBFX_API int32_t rbfx_sound_source_stop(uint64_t a0)
     return RBFX_OK;
 }
 
+int rbfx_static_model_get_cast_shadows(uint64_t h, int32_t *out);
+
 RBFX_API int32_t rbfx_static_model_get_cast_shadows_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_cast_shadows_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_static_model_get_cast_shadows(a0, (int32_t *)a1);
 }
+
+int rbfx_static_model_get_geometry_count(uint64_t h, uint32_t *out);
 
 RBFX_API int32_t rbfx_static_model_get_geometry_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_geometry_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_static_model_get_geometry_count(a0, (uint32_t *)a1);
 }
 
-RBFX_API int32_t rbfx_static_model_get_lod_bias(uint64_t a0, float *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_lod_bias");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "static_model_lod_bias", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_static_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out);
 
 RBFX_API int32_t rbfx_static_model_get_material_handle_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_material_handle_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_static_model_get_material_handle(a0, a1, (uint64_t *)a2);
 }
 
-RBFX_API int32_t rbfx_static_model_get_material_path(uint64_t a0, uint32_t a1, void *a2, uint32_t a3, uint32_t *a4)
-{
-    if (a4) memset(a4, 0, sizeof *a4);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_material_path");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "static_model_material_path", blob, sizeof blob))
-    {
-        if (a4) memcpy(a4, blob + used, sizeof *a4);
-        used += sizeof *a4;
-    }
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_static_model_get_occludee(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_occludee");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "static_model_occludee", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_static_model_get_occluder(uint64_t a0, int32_t *a1)
-{
-    if (a1) memset(a1, 0, sizeof *a1);
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_occluder");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "static_model_occluder", blob, sizeof blob))
-    {
-        if (a1) memcpy(a1, blob + used, sizeof *a1);
-        used += sizeof *a1;
-    }
-    return RBFX_OK;
-}
+int rbfx_static_model_get_view_mask(uint64_t h, uint32_t *out);
 
 RBFX_API int32_t rbfx_static_model_get_view_mask_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_get_view_mask_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_static_model_set_lod_bias(uint64_t a0, float a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_set_lod_bias");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "static_model_lod_bias", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_static_model_set_material_batch(uint64_t a0, uint64_t *a1, uint32_t *a2, uint32_t a3)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_set_material_batch");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a3, sizeof a3);
-    used += sizeof a3;
-    rbfx_stub_prop_set(a0, "static_model_material_batch", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_static_model_set_occludee(uint64_t a0, int32_t a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_set_occludee");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "static_model_occludee", blob, used);
-    return RBFX_OK;
-}
-
-RBFX_API int32_t rbfx_static_model_set_occluder(uint64_t a0, int32_t a1)
-{
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_static_model_set_occluder");
-    if (rc != RBFX_OK) return rc;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a1, sizeof a1);
-    used += sizeof a1;
-    rbfx_stub_prop_set(a0, "static_model_occluder", blob, used);
-    return RBFX_OK;
+    return rbfx_static_model_get_view_mask(a0, (uint32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_ambient_color(uint64_t a0, RbfxVector4 *a1)
@@ -5715,9 +6111,12 @@ RBFX_API int32_t rbfx_zone_get_ambient_color(uint64_t a0, RbfxVector4 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_color");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_ambient_color");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_ambient_color", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5737,9 +6136,12 @@ RBFX_API int32_t rbfx_zone_get_ambient_gradient(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_gradient");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_ambient_gradient");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_ambient_gradient", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5759,9 +6161,12 @@ RBFX_API int32_t rbfx_zone_get_fog_color(uint64_t a0, RbfxVector4 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_color");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_color");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_fog_color", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5781,9 +6186,12 @@ RBFX_API int32_t rbfx_zone_get_fog_end(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_end");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_end");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_fog_end", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5803,9 +6211,12 @@ RBFX_API int32_t rbfx_zone_get_fog_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_fog_height", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5825,9 +6236,12 @@ RBFX_API int32_t rbfx_zone_get_fog_height_scale(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height_scale");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_height_scale");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_fog_height_scale", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5847,9 +6261,12 @@ RBFX_API int32_t rbfx_zone_get_fog_start(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_start");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_start");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_fog_start", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5869,9 +6286,12 @@ RBFX_API int32_t rbfx_zone_get_override_enabled(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_override_enabled");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_override_enabled");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_override_enabled", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5884,9 +6304,12 @@ RBFX_API int32_t rbfx_zone_get_override_source_zone_handle(uint64_t a0, uint64_t
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_override_source_zone_handle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_override_source_zone_handle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_override_source_zone_handle", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5899,9 +6322,12 @@ RBFX_API int32_t rbfx_zone_get_priority(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_priority");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_priority");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_priority", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5921,9 +6347,12 @@ RBFX_API int32_t rbfx_zone_get_state_snapshot(uint64_t a0, RbfxZoneStateSnapshot
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_state_snapshot");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
-    if (rbfx_stub_prop_get(a0, "zone_state_snapshot", blob, sizeof blob))
+    if (rbfx_stub_prop_get(a0, key, blob, sizeof blob))
     {
         if (a1) memcpy(a1, blob + used, sizeof *a1);
         used += sizeof *a1;
@@ -5942,15 +6371,23 @@ RBFX_API int32_t rbfx_zone_get_zone_texture_path(uint64_t a0, uint8_t *a1, int32
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_zone_texture_path");
     if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_zone_texture_path");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
+    return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
 RBFX_API int32_t rbfx_zone_get_zone_texture_path_raw(uint64_t a0, void *a1, int32_t a2)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_zone_texture_path_raw");
     if (rc != RBFX_OK) return rc;
-    char text[512] = "";
-    rbfx_stub_prop_get(a0, "zone_zone_texture_path.text", text, sizeof text - 1);
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_zone_texture_path");
+    (void)kn;
+    char text[1024] = "";
+    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
     return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
@@ -5958,11 +6395,14 @@ RBFX_API int32_t rbfx_zone_set_ambient_color(uint64_t a0, RbfxVector4 a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_ambient_color");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_ambient_color");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_ambient_color", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5970,11 +6410,14 @@ RBFX_API int32_t rbfx_zone_set_ambient_gradient(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_ambient_gradient");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_ambient_gradient");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_ambient_gradient", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5982,13 +6425,16 @@ RBFX_API int32_t rbfx_zone_set_bounding_box(uint64_t a0, RbfxVector3 a1, RbfxVec
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_bounding_box");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_bounding_box");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
     memcpy(blob + used, &a2, sizeof a2);
     used += sizeof a2;
-    rbfx_stub_prop_set(a0, "zone_bounding_box", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -5996,11 +6442,14 @@ RBFX_API int32_t rbfx_zone_set_fog_color(uint64_t a0, RbfxVector4 a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_color");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_color");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_fog_color", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6008,11 +6457,14 @@ RBFX_API int32_t rbfx_zone_set_fog_end(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_end");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_end");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_fog_end", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6020,11 +6472,14 @@ RBFX_API int32_t rbfx_zone_set_fog_height(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_height");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_height");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_fog_height", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6032,11 +6487,14 @@ RBFX_API int32_t rbfx_zone_set_fog_height_scale(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_height_scale");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_height_scale");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_fog_height_scale", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6044,11 +6502,14 @@ RBFX_API int32_t rbfx_zone_set_fog_start(uint64_t a0, float a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_start");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_fog_start");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_fog_start", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6056,11 +6517,14 @@ RBFX_API int32_t rbfx_zone_set_override_enabled(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_override_enabled");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_override_enabled");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_override_enabled", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6068,11 +6532,14 @@ RBFX_API int32_t rbfx_zone_set_override_source_zone_handle(uint64_t a0, uint64_t
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_override_source_zone_handle");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_override_source_zone_handle");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_override_source_zone_handle", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6080,11 +6547,14 @@ RBFX_API int32_t rbfx_zone_set_priority(uint64_t a0, int32_t a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_priority");
     if (rc != RBFX_OK) return rc;
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_priority");
+    (void)kn;
     unsigned char blob[2048];
     size_t used = 0;
     memcpy(blob + used, &a1, sizeof a1);
     used += sizeof a1;
-    rbfx_stub_prop_set(a0, "zone_priority", blob, used);
+    rbfx_stub_prop_set(a0, key, blob, used);
     return RBFX_OK;
 }
 
@@ -6092,6 +6562,9 @@ RBFX_API int32_t rbfx_zone_set_zone_texture_path(uint64_t a0, const char *a1)
 {
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_zone_texture_path");
     if (rc != RBFX_OK) return rc;
-    if (a1) rbfx_stub_prop_set(a0, "zone_zone_texture_path.text", a1, strlen(a1) + 1);
+    char key[160];
+    int kn = snprintf(key, sizeof key, "%s", "zone_zone_texture_path");
+    (void)kn;
+    if (a1) rbfx_stub_prop_set(a0, key, a1, strlen(a1) + 1);
     return RBFX_OK;
 }
