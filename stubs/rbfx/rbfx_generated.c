@@ -100,6 +100,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_current(uint64_t 
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_in_seconds_current");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_in_seconds_current: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_in_seconds_current");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -120,6 +121,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_requested(uint64_
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_in_seconds_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_in_seconds_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_in_seconds_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -140,6 +142,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_current(uint64_t
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_out_seconds_current");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_out_seconds_current: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_out_seconds_current");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -160,6 +163,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_requested(uint64
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_out_seconds_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_out_seconds_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_out_seconds_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -181,6 +185,8 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy(uint64_t a0, const ch
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_policy: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_policy: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_policy");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -203,6 +209,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy_current(uint64_t a0, 
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy_current");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_policy_current: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_policy_current");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -223,6 +230,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy_requested(uint64_t a0
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_policy_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_policy_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -244,6 +252,8 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_current(uint64_t a0
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_snapshot_current");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_snapshot_current: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_snapshot_current: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_snapshot_current");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -267,6 +277,8 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_requested(uint64_t 
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_snapshot_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_snapshot_requested: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_fade_snapshot_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_fade_snapshot_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -289,6 +301,7 @@ RBFX_API int32_t rbfx_animation_controller_get_looped_current(uint64_t a0, const
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_looped_current");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_looped_current: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_looped_current");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -309,6 +322,7 @@ RBFX_API int32_t rbfx_animation_controller_get_looped_requested(uint64_t a0, con
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_looped_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_looped_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_looped_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -329,6 +343,7 @@ RBFX_API int32_t rbfx_animation_controller_get_speed_requested(uint64_t a0, cons
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_speed_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_speed_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_speed_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -351,6 +366,9 @@ RBFX_API int32_t rbfx_animation_controller_get_state(uint64_t a0, const char *a1
     if (a5) memset(a5, 0, sizeof *a5);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_state");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_state: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_state: output pointer is null");
+    if (!a5) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_state: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_state");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -375,6 +393,7 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds(uint64_t a0
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_stop_fade_out_seconds: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_stop_fade_out_seconds");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -395,6 +414,7 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_current(uin
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds_current");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_stop_fade_out_seconds_current: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_stop_fade_out_seconds_current");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -415,6 +435,7 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_requested(u
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_stop_fade_out_seconds_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_stop_fade_out_seconds_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -435,6 +456,7 @@ RBFX_API int32_t rbfx_animation_controller_get_weight_requested(uint64_t a0, con
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_weight_requested");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_controller_get_weight_requested: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_controller_weight_requested");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -478,6 +500,9 @@ RBFX_API int32_t rbfx_animation_get_state(uint64_t a0, const char *a1, int32_t *
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_get_state");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_get_state: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_get_state: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_get_state: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_state");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -501,6 +526,7 @@ RBFX_API int32_t rbfx_animation_get_time(uint64_t a0, const char *a1, float *a2)
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_get_time");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_animation_get_time: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "animation_time");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -567,6 +593,8 @@ RBFX_API int32_t rbfx_camera_get_projection_offset(uint64_t a0, float *a1, float
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_get_projection_offset");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_camera_get_projection_offset: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_camera_get_projection_offset: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "camera_projection_offset");
     (void)kn;
@@ -785,6 +813,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_count(uint64_t a0, in
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_dynamic_navigation_mesh_get_obstacle_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_count");
     (void)kn;
@@ -803,6 +832,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index(uint6
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -822,6 +852,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch(uint64
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_snapshot_batch");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
@@ -836,11 +867,11 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch(uint64
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch(uint64_t a0, RbfxObstacleSnapshotNative *a1, uint32_t a2, uint32_t *a3);
+
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch_raw(uint64_t a0, RbfxObstacleSnapshotNative *a1, uint32_t a2, void *a3)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch(a0, a1, a2, (uint32_t *)a3);
 }
 
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(uint64_t a0, uint32_t a1, RbfxObstacleSnapshotNative *a2)
@@ -848,6 +879,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "dynamic_navigation_mesh_obstacle_snapshot_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -862,11 +894,11 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(uin
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(uint64_t a0, uint32_t a1, RbfxObstacleSnapshotNative *a2);
+
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(a0, a1, (RbfxObstacleSnapshotNative *)a2);
 }
 
 RBFX_API int32_t rbfx_joint_create_hinge(uint64_t a0, uint64_t a1, uint64_t *a2)
@@ -890,6 +922,7 @@ RBFX_API int32_t rbfx_joint_get_disable_collision(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_disable_collision");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_joint_get_disable_collision: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "joint_disable_collision");
     (void)kn;
@@ -903,11 +936,11 @@ RBFX_API int32_t rbfx_joint_get_disable_collision(uint64_t a0, int32_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_joint_get_disable_collision(uint64_t a0, int32_t *a1);
+
 RBFX_API int32_t rbfx_joint_get_disable_collision_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_disable_collision_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_joint_get_disable_collision(a0, (int32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_joint_get_enabled(uint64_t a0, int32_t *a1)
@@ -915,6 +948,7 @@ RBFX_API int32_t rbfx_joint_get_enabled(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_enabled");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_joint_get_enabled: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "joint_enabled");
     (void)kn;
@@ -928,11 +962,11 @@ RBFX_API int32_t rbfx_joint_get_enabled(uint64_t a0, int32_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_joint_get_enabled(uint64_t a0, int32_t *a1);
+
 RBFX_API int32_t rbfx_joint_get_enabled_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_enabled_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_joint_get_enabled(a0, (int32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_joint_get_hinge_angle(uint64_t a0, float *a1)
@@ -940,6 +974,7 @@ RBFX_API int32_t rbfx_joint_get_hinge_angle(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_angle");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_joint_get_hinge_angle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "joint_hinge_angle");
     (void)kn;
@@ -953,11 +988,11 @@ RBFX_API int32_t rbfx_joint_get_hinge_angle(uint64_t a0, float *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_joint_get_hinge_angle(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_joint_get_hinge_angle_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_angle_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_joint_get_hinge_angle(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_joint_get_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDesc *a1)
@@ -965,6 +1000,7 @@ RBFX_API int32_t rbfx_joint_get_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDe
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_limits");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_joint_get_hinge_limits: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "joint_hinge_limits");
     (void)kn;
@@ -978,11 +1014,11 @@ RBFX_API int32_t rbfx_joint_get_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDe
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_joint_get_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDesc *a1);
+
 RBFX_API int32_t rbfx_joint_get_hinge_limits_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_limits_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_joint_get_hinge_limits(a0, (RbfxJointHingeLimitsDesc *)a1);
 }
 
 RBFX_API int32_t rbfx_joint_get_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc *a1)
@@ -990,6 +1026,7 @@ RBFX_API int32_t rbfx_joint_get_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_motor");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_joint_get_hinge_motor: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "joint_hinge_motor");
     (void)kn;
@@ -1003,11 +1040,11 @@ RBFX_API int32_t rbfx_joint_get_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_joint_get_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc *a1);
+
 RBFX_API int32_t rbfx_joint_get_hinge_motor_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_motor_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_joint_get_hinge_motor(a0, (RbfxJointHingeMotorDesc *)a1);
 }
 
 RBFX_API int32_t rbfx_joint_set_disable_collision(uint64_t a0, int32_t a1)
@@ -1064,6 +1101,7 @@ RBFX_API int32_t rbfx_light_get_light_mask(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_light_mask");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_light_get_light_mask: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "light_light_mask");
     (void)kn;
@@ -1082,6 +1120,7 @@ RBFX_API int32_t rbfx_light_get_pcf_kernel_mode(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_pcf_kernel_mode");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_light_get_pcf_kernel_mode: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "light_pcf_kernel_mode");
     (void)kn;
@@ -1112,6 +1151,7 @@ RBFX_API int32_t rbfx_light_get_shadow_fade_distance(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shadow_fade_distance");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_light_get_shadow_fade_distance: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "light_shadow_fade_distance");
     (void)kn;
@@ -1130,6 +1170,7 @@ RBFX_API int32_t rbfx_light_get_shadow_map_precision_mode(uint64_t a0, uint32_t 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shadow_map_precision_mode");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_light_get_shadow_map_precision_mode: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "light_shadow_map_precision_mode");
     (void)kn;
@@ -1269,6 +1310,7 @@ RBFX_API int32_t rbfx_material_get_fill_mode(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_fill_mode");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_fill_mode: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_fill_mode");
     (void)kn;
@@ -1287,6 +1329,7 @@ RBFX_API int32_t rbfx_material_get_render_order(uint64_t a0, uint8_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_render_order");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_render_order: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_render_order");
     (void)kn;
@@ -1312,6 +1355,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_bool(uint64_t a0, const char
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_bool");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_shader_parameter_bool: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_bool");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -1331,6 +1375,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_float(uint64_t a0, const cha
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_float");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_shader_parameter_float: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_float");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -1350,6 +1395,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_int(uint64_t a0, const char 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_int");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_shader_parameter_int: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_int");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -1369,6 +1415,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_matrix3x4(uint64_t a0, const
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_matrix3x4");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_shader_parameter_matrix3x4: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_matrix3x4");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -1388,6 +1435,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_vector2(uint64_t a0, const c
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_vector2");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_shader_parameter_vector2: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_vector2");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -1407,6 +1455,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_vector3(uint64_t a0, const c
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_vector3");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_shader_parameter_vector3: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_shader_parameter_vector3");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -1432,6 +1481,13 @@ RBFX_API int32_t rbfx_material_get_state(uint64_t a0, float *a1, float *a2, floa
     if (a7) memset(a7, 0, sizeof *a7);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_state");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_state: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_state: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_state: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_state: output pointer is null");
+    if (!a5) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_state: output pointer is null");
+    if (!a6) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_state: output pointer is null");
+    if (!a7) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_material_get_state: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "material_state");
     (void)kn;
@@ -1657,6 +1713,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_height");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_agent_height: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_height");
     (void)kn;
@@ -1675,6 +1732,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_climb(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_climb");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_agent_max_climb: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_max_climb");
     (void)kn;
@@ -1688,11 +1746,11 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_climb(uint64_t a0, float *a1
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_climb(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_climb_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_climb_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_navigation_mesh_get_agent_max_climb(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope(uint64_t a0, float *a1)
@@ -1700,6 +1758,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_slope");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_agent_max_slope: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_max_slope");
     (void)kn;
@@ -1713,11 +1772,11 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope(uint64_t a0, float *a1
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_slope_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_navigation_mesh_get_agent_max_slope(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_radius(uint64_t a0, float *a1)
@@ -1725,6 +1784,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_radius(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_radius");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_agent_radius: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_agent_radius");
     (void)kn;
@@ -1743,6 +1803,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_cell_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_cell_height");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_cell_height: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_cell_height");
     (void)kn;
@@ -1761,6 +1822,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_cell_size(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_cell_size");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_cell_size: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_cell_size");
     (void)kn;
@@ -1779,6 +1841,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_distance(uint64_t a0, fl
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_detail_sample_distance");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_detail_sample_distance: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_detail_sample_distance");
     (void)kn;
@@ -1797,6 +1860,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_max_error(uint64_t a0, f
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_detail_sample_max_error");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_detail_sample_max_error: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_detail_sample_max_error");
     (void)kn;
@@ -1817,6 +1881,9 @@ RBFX_API int32_t rbfx_navigation_mesh_get_distance_to_wall(uint64_t a0, RbfxVect
     if (a5) memset(a5, 0, sizeof *a5);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_distance_to_wall");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_distance_to_wall: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_distance_to_wall: output pointer is null");
+    if (!a5) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_distance_to_wall: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_distance_to_wall");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%g,%g,%g", (double)a1.X, (double)a1.Y, (double)a1.Z);
@@ -1841,6 +1908,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_error(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_error");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_edge_max_error: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_edge_max_error");
     (void)kn;
@@ -1854,11 +1922,11 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_error(uint64_t a0, float *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_error(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_error_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_error_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_navigation_mesh_get_edge_max_error(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length(uint64_t a0, float *a1)
@@ -1866,6 +1934,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_length");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_edge_max_length: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_edge_max_length");
     (void)kn;
@@ -1879,11 +1948,11 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length(uint64_t a0, float *a1
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_length_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_navigation_mesh_get_edge_max_length(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_navigation_mesh_get_partition_type(uint64_t a0, int32_t *a1)
@@ -1891,6 +1960,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_partition_type(uint64_t a0, int32_t *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_partition_type");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_partition_type: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_partition_type");
     (void)kn;
@@ -1909,6 +1979,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_random_point(uint64_t a0, RbfxVector3 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_random_point");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_random_point: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_random_point");
     (void)kn;
@@ -1927,6 +1998,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_random_point_in_circle(uint64_t a0, Rb
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_random_point_in_circle");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_random_point_in_circle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_random_point_in_circle");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%g,%g,%g", (double)a1.X, (double)a1.Y, (double)a1.Z);
@@ -1947,6 +2019,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_merge_size(uint64_t a0, float *
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_merge_size");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_region_merge_size: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_region_merge_size");
     (void)kn;
@@ -1960,11 +2033,11 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_merge_size(uint64_t a0, float *
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_navigation_mesh_get_region_merge_size(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_navigation_mesh_get_region_merge_size_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_merge_size_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_navigation_mesh_get_region_merge_size(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size(uint64_t a0, float *a1)
@@ -1972,6 +2045,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_min_size");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_region_min_size: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_region_min_size");
     (void)kn;
@@ -1985,11 +2059,11 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size(uint64_t a0, float *a1
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_min_size_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_navigation_mesh_get_region_min_size(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_navigation_mesh_get_tile_size(uint64_t a0, float *a1)
@@ -1997,6 +2071,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_tile_size(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_tile_size");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_navigation_mesh_get_tile_size: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "navigation_mesh_tile_size");
     (void)kn;
@@ -2326,11 +2401,11 @@ RBFX_API int32_t rbfx_node_attach_zone(uint64_t a0, uint64_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_node_attach_zone(uint64_t a0, uint64_t *a1);
+
 RBFX_API int32_t rbfx_node_attach_zone_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_zone_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_node_attach_zone(a0, (uint64_t *)a1);
 }
 
 RBFX_API int32_t rbfx_node_event_poll_count(uint64_t a0, int32_t *a1)
@@ -2380,6 +2455,7 @@ RBFX_API int32_t rbfx_obstacle_get_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_height");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_obstacle_get_height: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "obstacle_height");
     (void)kn;
@@ -2398,6 +2474,7 @@ RBFX_API int32_t rbfx_obstacle_get_node_handle(uint64_t a0, uint64_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_node_handle");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_obstacle_get_node_handle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "obstacle_node_handle");
     (void)kn;
@@ -2416,6 +2493,7 @@ RBFX_API int32_t rbfx_obstacle_get_obstacle_id(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_obstacle_id");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_obstacle_get_obstacle_id: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "obstacle_obstacle_id");
     (void)kn;
@@ -2434,6 +2512,7 @@ RBFX_API int32_t rbfx_obstacle_get_radius(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_radius");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_obstacle_get_radius: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "obstacle_radius");
     (void)kn;
@@ -2489,6 +2568,7 @@ RBFX_API int32_t rbfx_path_get_point(uint64_t a0, uint32_t a1, RbfxVector3 *a2)
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_path_get_point");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_path_get_point: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "path_point");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -2508,6 +2588,7 @@ RBFX_API int32_t rbfx_path_get_point_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_path_get_point_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_path_get_point_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "path_point_count");
     (void)kn;
@@ -2542,6 +2623,7 @@ RBFX_API int32_t rbfx_physics_world_get_body_count_in_island(uint64_t a0, uint32
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_body_count_in_island");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_physics_world_get_body_count_in_island: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "physics_world_body_count_in_island");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -2561,6 +2643,7 @@ RBFX_API int32_t rbfx_physics_world_get_body_handle_by_island_and_index(uint64_t
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_body_handle_by_island_and_index");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_physics_world_get_body_handle_by_island_and_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "physics_world_body_handle_by_island_and_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -2620,6 +2703,7 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_count_in_island(uint64_t a0, 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_constraint_count_in_island");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_physics_world_get_constraint_count_in_island: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "physics_world_constraint_count_in_island");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -2652,9 +2736,11 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_batch(RbfxPhysicsCon
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_batch(RbfxPhysicsConstraintSnapshotNative *a0, uint32_t a1, uint32_t *a2);
+
 RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_batch_raw(RbfxPhysicsConstraintSnapshotNative *a0, uint32_t a1, void *a2)
 {
-    return RBFX_OK;
+    return rbfx_physics_world_get_constraint_snapshot_batch(a0, a1, (uint32_t *)a2);
 }
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_by_index(uint32_t a0, RbfxPhysicsConstraintSnapshotNative *a1)
@@ -2663,9 +2749,11 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_by_index(uint32_t a0
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_by_index(uint32_t a0, RbfxPhysicsConstraintSnapshotNative *a1);
+
 RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_by_index_raw(uint32_t a0, void *a1)
 {
-    return RBFX_OK;
+    return rbfx_physics_world_get_constraint_snapshot_by_index(a0, (RbfxPhysicsConstraintSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_type_by_index(int32_t a0, int32_t *a1)
@@ -2679,6 +2767,7 @@ RBFX_API int32_t rbfx_physics_world_get_contact_count_in_island(uint64_t a0, uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_contact_count_in_island");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_physics_world_get_contact_count_in_island: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "physics_world_contact_count_in_island");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -2761,6 +2850,7 @@ RBFX_API int32_t rbfx_physics_world_get_island_by_body_handle(uint64_t a0, uint6
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_island_by_body_handle");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_physics_world_get_island_by_body_handle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "physics_world_island_by_body_handle");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -2780,6 +2870,7 @@ RBFX_API int32_t rbfx_physics_world_get_island_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_island_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_physics_world_get_island_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "physics_world_island_count");
     (void)kn;
@@ -3041,6 +3132,7 @@ RBFX_API int32_t rbfx_prefab_get_instance_node_handle_by_index(uint64_t a0, uint
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_instance_node_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_get_instance_node_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_node_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3055,11 +3147,11 @@ RBFX_API int32_t rbfx_prefab_get_instance_node_handle_by_index(uint64_t a0, uint
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_get_instance_node_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2);
+
 RBFX_API int32_t rbfx_prefab_get_instance_node_handle_by_index_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_instance_node_handle_by_index_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_get_instance_node_handle_by_index(a0, a1, (uint64_t *)a2);
 }
 
 RBFX_API int32_t rbfx_prefab_get_instance_root_node(uint64_t a0, uint64_t *a1)
@@ -3067,6 +3159,7 @@ RBFX_API int32_t rbfx_prefab_get_instance_root_node(uint64_t a0, uint64_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_instance_root_node");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_get_instance_root_node: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_root_node");
     (void)kn;
@@ -3085,6 +3178,7 @@ RBFX_API int32_t rbfx_prefab_get_live_instance_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_live_instance_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_get_live_instance_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_live_instance_count");
     (void)kn;
@@ -3098,11 +3192,11 @@ RBFX_API int32_t rbfx_prefab_get_live_instance_count(uint64_t a0, uint32_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_get_live_instance_count(uint64_t a0, uint32_t *a1);
+
 RBFX_API int32_t rbfx_prefab_get_live_instance_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_live_instance_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_get_live_instance_count(a0, (uint32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_prefab_get_resource_path(uint64_t a0, uint8_t *a1, uint32_t a2)
@@ -3146,6 +3240,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index(u
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_animation_controller_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_animation_controller_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_animation_controller_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3160,11 +3255,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index(u
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2);
+
 RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_animation_controller_handle_by_index_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_animation_controller_handle_by_index(a0, a1, (uint64_t *)a2);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_camera_count(uint64_t a0, uint32_t *a1)
@@ -3172,6 +3267,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_camera_count(uint64_t a0, uint32_t *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_camera_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_camera_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_camera_count");
     (void)kn;
@@ -3190,6 +3286,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_camera_handle_by_index(uint64_t a0, ui
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_camera_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_camera_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_camera_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3209,6 +3306,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_child_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_child_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_child_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_child_count");
     (void)kn;
@@ -3227,6 +3325,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_child_handle_by_index(uint64_t a0, uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_child_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_child_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_child_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3246,6 +3345,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_by_type_at(uint64_t a0, cons
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_by_type_at");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_component_by_type_at: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_by_type_at");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -3261,11 +3361,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_by_type_at(uint64_t a0, cons
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_component_by_type_at(uint64_t a0, const char *a1, uint32_t a2, uint64_t *a3);
+
 RBFX_API int32_t rbfx_prefab_instance_get_component_by_type_at_raw(uint64_t a0, const char *a1, uint32_t a2, void *a3)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_by_type_at_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_component_by_type_at(a0, a1, a2, (uint64_t *)a3);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type(uint64_t a0, const char *a1, uint32_t *a2)
@@ -3273,6 +3373,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type(uint64_t a0, c
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_by_type");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_component_count_by_type: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_count_by_type");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -3287,11 +3388,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type(uint64_t a0, c
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type(uint64_t a0, const char *a1, uint32_t *a2);
+
 RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type_raw(uint64_t a0, const char *a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_by_type_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_component_count_by_type(a0, a1, (uint32_t *)a2);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_component_count_total(uint64_t a0, uint32_t *a1)
@@ -3299,6 +3400,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_total(uint64_t a0, uin
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_total");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_component_count_total: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_count_total");
     (void)kn;
@@ -3312,11 +3414,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_total(uint64_t a0, uin
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_component_count_total(uint64_t a0, uint32_t *a1);
+
 RBFX_API int32_t rbfx_prefab_instance_get_component_count_total_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_total_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_component_count_total(a0, (uint32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_component_handles_by_type_batch(uint64_t a0, const char *a1, uint64_t *a2, uint32_t a3, uint32_t *a4)
@@ -3324,6 +3426,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_handles_by_type_batch(uint64
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_handles_by_type_batch");
     if (rc != RBFX_OK) return rc;
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_component_handles_by_type_batch: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_component_handles_by_type_batch");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%s", a1 ? a1 : "");
@@ -3344,6 +3447,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_light_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_light_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_light_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_light_count");
     (void)kn;
@@ -3357,11 +3461,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_light_count(uint64_t a0, uint32_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_light_count(uint64_t a0, uint32_t *a1);
+
 RBFX_API int32_t rbfx_prefab_instance_get_light_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_light_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_light_count(a0, (uint32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_light_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
@@ -3369,6 +3473,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_light_handle_by_index(uint64_t a0, uin
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_light_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_light_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_light_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3388,6 +3493,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_count(uint64_t a0, uin
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_navigation_mesh_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_navigation_mesh_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_navigation_mesh_count");
     (void)kn;
@@ -3406,6 +3512,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_handle_by_index(uint64
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_navigation_mesh_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_navigation_mesh_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_navigation_mesh_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3420,11 +3527,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_handle_by_index(uint64
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2);
+
 RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_handle_by_index_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_navigation_mesh_handle_by_index_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_navigation_mesh_handle_by_index(a0, a1, (uint64_t *)a2);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_node_count(uint64_t a0, uint32_t *a1)
@@ -3432,6 +3539,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_node_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_node_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_node_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_node_count");
     (void)kn;
@@ -3445,11 +3553,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_node_count(uint64_t a0, uint32_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_node_count(uint64_t a0, uint32_t *a1);
+
 RBFX_API int32_t rbfx_prefab_instance_get_node_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_node_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_node_count(a0, (uint32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_node_handles_batch(uint64_t a0, uint64_t *a1, uint32_t a2, uint32_t *a3)
@@ -3457,6 +3565,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_node_handles_batch(uint64_t a0, uint64
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_node_handles_batch");
     if (rc != RBFX_OK) return rc;
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_node_handles_batch: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_node_handles_batch");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a2);
@@ -3476,6 +3585,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_parent(uint64_t a0, uint64_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_parent");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_parent: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_parent");
     (void)kn;
@@ -3489,11 +3599,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_parent(uint64_t a0, uint64_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_parent(uint64_t a0, uint64_t *a1);
+
 RBFX_API int32_t rbfx_prefab_instance_get_parent_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_parent_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_parent(a0, (uint64_t *)a1);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_count(uint64_t a0, uint32_t *a1)
@@ -3501,6 +3611,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_count(uint64_t a0, uint32_t 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_rigidbody_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_rigidbody_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_rigidbody_count");
     (void)kn;
@@ -3519,6 +3630,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_handle_by_index(uint64_t a0,
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_rigidbody_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_rigidbody_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_rigidbody_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3538,6 +3650,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_sound_source_count(uint64_t a0, uint32
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_sound_source_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_sound_source_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_sound_source_count");
     (void)kn;
@@ -3556,6 +3669,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_sound_source_handle_by_index(uint64_t 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_sound_source_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_sound_source_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_sound_source_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3570,11 +3684,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_sound_source_handle_by_index(uint64_t 
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_sound_source_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2);
+
 RBFX_API int32_t rbfx_prefab_instance_get_sound_source_handle_by_index_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_sound_source_handle_by_index_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_sound_source_handle_by_index(a0, a1, (uint64_t *)a2);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_source_resource(uint64_t a0, uint64_t *a1)
@@ -3582,6 +3696,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_source_resource(uint64_t a0, uint64_t 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_source_resource");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_source_resource: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_source_resource");
     (void)kn;
@@ -3595,11 +3710,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_source_resource(uint64_t a0, uint64_t 
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_source_resource(uint64_t a0, uint64_t *a1);
+
 RBFX_API int32_t rbfx_prefab_instance_get_source_resource_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_source_resource_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_source_resource(a0, (uint64_t *)a1);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_state_snapshot(uint64_t a0, RbfxPrefabInstanceStateSnapshotNative *a1)
@@ -3607,6 +3722,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_state_snapshot(uint64_t a0, RbfxPrefab
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_state_snapshot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_state_snapshot");
     (void)kn;
@@ -3625,6 +3741,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_count(uint64_t a0, uint32
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_static_model_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_static_model_count");
     (void)kn;
@@ -3638,11 +3755,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_count(uint64_t a0, uint32
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_static_model_count(uint64_t a0, uint32_t *a1);
+
 RBFX_API int32_t rbfx_prefab_instance_get_static_model_count_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_count_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_static_model_count(a0, (uint32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
@@ -3650,6 +3767,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index(uint64_t 
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_handle_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_instance_get_static_model_handle_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_instance_static_model_handle_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3664,11 +3782,11 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index(uint64_t 
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2);
+
 RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index_raw(uint64_t a0, uint32_t a1, void *a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_handle_by_index_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_prefab_instance_get_static_model_handle_by_index(a0, a1, (uint64_t *)a2);
 }
 
 RBFX_API int32_t rbfx_prefab_instance_is_alive(uint64_t a0, uint8_t *a1)
@@ -3725,6 +3843,7 @@ RBFX_API int32_t rbfx_prefab_resource_get_component_count_total(uint64_t a0, uin
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_component_count_total");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_resource_get_component_count_total: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_resource_component_count_total");
     (void)kn;
@@ -3743,6 +3862,7 @@ RBFX_API int32_t rbfx_prefab_resource_get_node_count(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_node_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_resource_get_node_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_resource_node_count");
     (void)kn;
@@ -3761,6 +3881,7 @@ RBFX_API int32_t rbfx_prefab_resource_get_state_snapshot(uint64_t a0, RbfxPrefab
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_prefab_resource_get_state_snapshot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "prefab_resource_state_snapshot");
     (void)kn;
@@ -3793,6 +3914,7 @@ RBFX_API int32_t rbfx_rigid_body_get_linear_velocity(uint64_t a0, RbfxVector3 *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_get_linear_velocity");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigid_body_get_linear_velocity: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigid_body_linear_velocity");
     (void)kn;
@@ -3882,6 +4004,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_capacity(uint64_t a0, 
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_capacity");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_history_get_capacity: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_history_capacity");
     (void)kn;
@@ -3900,6 +4023,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_count(uint64_t a0, int
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_history_get_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_history_count");
     (void)kn;
@@ -3918,6 +4042,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_item_by_index(uint64_t
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_item_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_history_get_item_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_history_item_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -3959,6 +4084,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_count(uint64_t a0, in
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_snapshot_get_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_snapshot_count");
     (void)kn;
@@ -3985,6 +4111,15 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_item_by_index(uint64_
     if (a10) memset(a10, 0, sizeof *a10);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a5) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a6) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a7) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a8) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a9) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
+    if (!a10) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_snapshot_get_item_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_snapshot_item_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4020,6 +4155,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_count_by_kind(uint64_t a
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_stats_get_count_by_kind");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_stats_get_count_by_kind: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_stats_count_by_kind");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4039,6 +4175,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_total_count(uint64_t a0,
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_stats_get_total_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_contact_event_stats_get_total_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_stats_total_count");
     (void)kn;
@@ -4080,6 +4217,7 @@ RBFX_API int32_t rbfx_rigidbody_get_active(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_active");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_active: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_active");
     (void)kn;
@@ -4098,6 +4236,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_damping(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_damping");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_angular_damping: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_damping");
     (void)kn;
@@ -4116,6 +4255,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_factor(uint64_t a0, RbfxVector3 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_factor");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_angular_factor: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_factor");
     (void)kn;
@@ -4134,6 +4274,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_rest_threshold(uint64_t a0, float *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_rest_threshold");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_angular_rest_threshold: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_rest_threshold");
     (void)kn;
@@ -4152,6 +4293,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_velocity(uint64_t a0, RbfxVector3 *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_velocity");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_angular_velocity: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_angular_velocity");
     (void)kn;
@@ -4170,6 +4312,7 @@ RBFX_API int32_t rbfx_rigidbody_get_anisotropic_friction(uint64_t a0, RbfxVector
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_anisotropic_friction");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_anisotropic_friction: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_anisotropic_friction");
     (void)kn;
@@ -4188,6 +4331,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_mode(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_enabled_mode");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_ccd_enabled_mode: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_enabled_mode");
     (void)kn;
@@ -4206,6 +4350,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_reason_code(uint64_t a0, int32_t
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_enabled_reason_code");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_ccd_enabled_reason_code: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_enabled_reason_code");
     (void)kn;
@@ -4224,6 +4369,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_motion_threshold(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_motion_threshold");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_ccd_motion_threshold: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_motion_threshold");
     (void)kn;
@@ -4242,6 +4388,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_radius(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_radius");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_ccd_radius: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_ccd_radius");
     (void)kn;
@@ -4260,6 +4407,7 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_event_mode(uint64_t a0, int32_t *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_event_mode");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_collision_event_mode: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_event_mode");
     (void)kn;
@@ -4278,6 +4426,7 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_layer(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_layer");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_collision_layer: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_layer");
     (void)kn;
@@ -4296,6 +4445,7 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_mask(uint64_t a0, uint32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_mask");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_collision_mask: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_collision_mask");
     (void)kn;
@@ -4314,6 +4464,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_count(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_count");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_constraint_count: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_count");
     (void)kn;
@@ -4332,6 +4483,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_enabled_by_slot(uint64_t a0, int3
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_enabled_by_slot");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_constraint_enabled_by_slot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_enabled_by_slot");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4351,6 +4503,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_index_in_world_by_slot(uint64_t a
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_index_in_world_by_slot");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_constraint_index_in_world_by_slot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_index_in_world_by_slot");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4370,6 +4523,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_other_body_handle_by_slot(uint64_
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_other_body_handle_by_slot");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_constraint_other_body_handle_by_slot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_other_body_handle_by_slot");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4389,6 +4543,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_type_by_slot(uint64_t a0, int32_t
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_type_by_slot");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_constraint_type_by_slot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_constraint_type_by_slot");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4415,6 +4570,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_damping(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_damping");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_damping: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_damping");
     (void)kn;
@@ -4440,6 +4596,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_impulse_by_index(uint64_t a0, int32_
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_impulse_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_impulse_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_impulse_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4461,6 +4618,9 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_normal_by_index(uint64_t a0, int32_t
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_normal_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_normal_by_index: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_normal_by_index: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_normal_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_normal_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4486,6 +4646,9 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_point_by_index(uint64_t a0, int32_t 
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_point_by_index");
     if (rc != RBFX_OK) return rc;
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_point_by_index: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_point_by_index: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_point_by_index: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_point_by_index");
     kn += snprintf(key + kn, sizeof key - (size_t)kn, "|%lld", (long long)a1);
@@ -4509,6 +4672,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_processing_threshold(uint64_t a0, fl
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_processing_threshold");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_processing_threshold: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_processing_threshold");
     (void)kn;
@@ -4527,6 +4691,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_stiffness(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_stiffness");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_contact_stiffness: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_stiffness");
     (void)kn;
@@ -4545,6 +4710,7 @@ RBFX_API int32_t rbfx_rigidbody_get_deactivation_time(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_deactivation_time");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_deactivation_time: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_deactivation_time");
     (void)kn;
@@ -4563,6 +4729,7 @@ RBFX_API int32_t rbfx_rigidbody_get_friction(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_friction");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_friction: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_friction");
     (void)kn;
@@ -4581,6 +4748,7 @@ RBFX_API int32_t rbfx_rigidbody_get_gravity_override(uint64_t a0, RbfxVector3 *a
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_gravity_override");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_gravity_override: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_gravity_override");
     (void)kn;
@@ -4599,6 +4767,7 @@ RBFX_API int32_t rbfx_rigidbody_get_kinematic(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_kinematic");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_kinematic: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_kinematic");
     (void)kn;
@@ -4617,6 +4786,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_impulse(uint64_t a0, floa
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_impulse");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_impulse: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_impulse");
     (void)kn;
@@ -4635,6 +4805,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_kind(uint64_t a0, int32_t
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_kind");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_kind: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_kind");
     (void)kn;
@@ -4655,6 +4826,9 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_normal(uint64_t a0, float
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_normal");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_normal: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_normal: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_normal: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_normal");
     (void)kn;
@@ -4677,6 +4851,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_other_body_handle(uint64_
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_other_body_handle");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_other_body_handle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_other_body_handle");
     (void)kn;
@@ -4697,6 +4872,9 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_point(uint64_t a0, float 
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_point");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_point: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_point: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_contact_event_point: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_contact_event_point");
     (void)kn;
@@ -4720,6 +4898,8 @@ RBFX_API int32_t rbfx_rigidbody_get_last_sleep_transition_reason(uint64_t a0, in
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_sleep_transition_reason");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_sleep_transition_reason: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_last_sleep_transition_reason: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_last_sleep_transition_reason");
     (void)kn;
@@ -4740,6 +4920,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_damping(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_damping");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_linear_damping: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_damping");
     (void)kn;
@@ -4758,6 +4939,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_factor(uint64_t a0, RbfxVector3 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_factor");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_linear_factor: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_factor");
     (void)kn;
@@ -4776,6 +4958,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_rest_threshold(uint64_t a0, float *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_rest_threshold");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_linear_rest_threshold: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_rest_threshold");
     (void)kn;
@@ -4794,6 +4977,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_velocity(uint64_t a0, RbfxVector3 *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_velocity");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_linear_velocity: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_linear_velocity");
     (void)kn;
@@ -4812,6 +4996,7 @@ RBFX_API int32_t rbfx_rigidbody_get_mass(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_mass");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_mass: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_mass");
     (void)kn;
@@ -4830,6 +5015,7 @@ RBFX_API int32_t rbfx_rigidbody_get_position(uint64_t a0, RbfxVector3 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_position");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_position: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_position");
     (void)kn;
@@ -4848,6 +5034,7 @@ RBFX_API int32_t rbfx_rigidbody_get_restitution(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_restitution");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_restitution: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_restitution");
     (void)kn;
@@ -4866,6 +5053,7 @@ RBFX_API int32_t rbfx_rigidbody_get_rolling_friction(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_rolling_friction");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_rolling_friction: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_rolling_friction");
     (void)kn;
@@ -4907,6 +5095,10 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot(uint64_t a0
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_sleep_diagnostics_reset_snapshot");
     (void)kn;
@@ -4934,6 +5126,10 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta(uint64
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_sleep_diagnostics_reset_snapshot_meta");
     (void)kn;
@@ -4959,6 +5155,8 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_transition_diagnostics(uint64_t a0, in
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_sleep_transition_diagnostics");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_transition_diagnostics: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_sleep_transition_diagnostics: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_sleep_transition_diagnostics");
     (void)kn;
@@ -4979,6 +5177,7 @@ RBFX_API int32_t rbfx_rigidbody_get_spinning_friction(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_spinning_friction");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_spinning_friction: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_spinning_friction");
     (void)kn;
@@ -4997,6 +5196,7 @@ RBFX_API int32_t rbfx_rigidbody_get_trigger(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_trigger");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_trigger: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_trigger");
     (void)kn;
@@ -5015,6 +5215,7 @@ RBFX_API int32_t rbfx_rigidbody_get_use_gravity(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_use_gravity");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_rigidbody_get_use_gravity: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_use_gravity");
     (void)kn;
@@ -5542,6 +5743,7 @@ RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot(uint64_t a0, RbfxSceneRun
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_scene_get_runtime_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_scene_get_runtime_state_snapshot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "scene_runtime_state_snapshot");
     (void)kn;
@@ -5555,11 +5757,11 @@ RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot(uint64_t a0, RbfxSceneRun
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot(uint64_t a0, RbfxSceneRuntimeStateSnapshotNative *a1);
+
 RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_scene_get_runtime_state_snapshot_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_scene_get_runtime_state_snapshot(a0, (RbfxSceneRuntimeStateSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_scene_get_stats_snapshot(uint64_t a0, uint32_t *a1, uint32_t *a2, uint32_t *a3, uint32_t *a4, uint32_t *a5, uint32_t *a6)
@@ -5572,6 +5774,12 @@ RBFX_API int32_t rbfx_scene_get_stats_snapshot(uint64_t a0, uint32_t *a1, uint32
     if (a6) memset(a6, 0, sizeof *a6);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_scene_get_stats_snapshot");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_scene_get_stats_snapshot: output pointer is null");
+    if (!a2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_scene_get_stats_snapshot: output pointer is null");
+    if (!a3) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_scene_get_stats_snapshot: output pointer is null");
+    if (!a4) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_scene_get_stats_snapshot: output pointer is null");
+    if (!a5) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_scene_get_stats_snapshot: output pointer is null");
+    if (!a6) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_scene_get_stats_snapshot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "scene_stats_snapshot");
     (void)kn;
@@ -5647,6 +5855,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_attenuation(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_attenuation");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_3d_get_attenuation: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_attenuation");
     (void)kn;
@@ -5665,6 +5874,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_far_distance(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_far_distance");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_3d_get_far_distance: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_far_distance");
     (void)kn;
@@ -5683,6 +5893,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_inner_angle(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_inner_angle");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_3d_get_inner_angle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_inner_angle");
     (void)kn;
@@ -5701,6 +5912,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_near_distance(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_near_distance");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_3d_get_near_distance: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_near_distance");
     (void)kn;
@@ -5719,6 +5931,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_outer_angle(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_outer_angle");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_3d_get_outer_angle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_outer_angle");
     (void)kn;
@@ -5737,6 +5950,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_rolloff_factor(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_rolloff_factor");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_3d_get_rolloff_factor: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_3d_rolloff_factor");
     (void)kn;
@@ -5830,6 +6044,7 @@ RBFX_API int32_t rbfx_sound_source_get_auto_remove_mode(uint64_t a0, int32_t *a1
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_auto_remove_mode");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_get_auto_remove_mode: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_auto_remove_mode");
     (void)kn;
@@ -5848,6 +6063,7 @@ RBFX_API int32_t rbfx_sound_source_get_frequency(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_frequency");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_get_frequency: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_frequency");
     (void)kn;
@@ -5866,6 +6082,7 @@ RBFX_API int32_t rbfx_sound_source_get_gain(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_gain");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_get_gain: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_gain");
     (void)kn;
@@ -5884,6 +6101,7 @@ RBFX_API int32_t rbfx_sound_source_get_panning(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_panning");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_get_panning: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_panning");
     (void)kn;
@@ -5902,6 +6120,7 @@ RBFX_API int32_t rbfx_sound_source_get_playback_snapshot(uint64_t a0, RbfxSoundP
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_playback_snapshot");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_get_playback_snapshot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_playback_snapshot");
     (void)kn;
@@ -5915,11 +6134,11 @@ RBFX_API int32_t rbfx_sound_source_get_playback_snapshot(uint64_t a0, RbfxSoundP
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_sound_source_get_playback_snapshot(uint64_t a0, RbfxSoundPlaybackSnapshotNative *a1);
+
 RBFX_API int32_t rbfx_sound_source_get_playback_snapshot_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_playback_snapshot_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_sound_source_get_playback_snapshot(a0, (RbfxSoundPlaybackSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_sound_source_get_sound_looped(uint64_t a0, int32_t *a1)
@@ -5927,6 +6146,7 @@ RBFX_API int32_t rbfx_sound_source_get_sound_looped(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_sound_looped");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_get_sound_looped: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_sound_looped");
     (void)kn;
@@ -5957,6 +6177,7 @@ RBFX_API int32_t rbfx_sound_source_get_time_position(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_time_position");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_sound_source_get_time_position: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "sound_source_time_position");
     (void)kn;
@@ -6111,6 +6332,7 @@ RBFX_API int32_t rbfx_zone_get_ambient_color(uint64_t a0, RbfxVector4 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_color");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_ambient_color: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_ambient_color");
     (void)kn;
@@ -6124,11 +6346,11 @@ RBFX_API int32_t rbfx_zone_get_ambient_color(uint64_t a0, RbfxVector4 *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_ambient_color(uint64_t a0, RbfxVector4 *a1);
+
 RBFX_API int32_t rbfx_zone_get_ambient_color_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_color_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_ambient_color(a0, (RbfxVector4 *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_ambient_gradient(uint64_t a0, int32_t *a1)
@@ -6136,6 +6358,7 @@ RBFX_API int32_t rbfx_zone_get_ambient_gradient(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_gradient");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_ambient_gradient: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_ambient_gradient");
     (void)kn;
@@ -6149,11 +6372,11 @@ RBFX_API int32_t rbfx_zone_get_ambient_gradient(uint64_t a0, int32_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_ambient_gradient(uint64_t a0, int32_t *a1);
+
 RBFX_API int32_t rbfx_zone_get_ambient_gradient_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_gradient_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_ambient_gradient(a0, (int32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_fog_color(uint64_t a0, RbfxVector4 *a1)
@@ -6161,6 +6384,7 @@ RBFX_API int32_t rbfx_zone_get_fog_color(uint64_t a0, RbfxVector4 *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_color");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_fog_color: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_fog_color");
     (void)kn;
@@ -6174,11 +6398,11 @@ RBFX_API int32_t rbfx_zone_get_fog_color(uint64_t a0, RbfxVector4 *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_fog_color(uint64_t a0, RbfxVector4 *a1);
+
 RBFX_API int32_t rbfx_zone_get_fog_color_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_color_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_fog_color(a0, (RbfxVector4 *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_fog_end(uint64_t a0, float *a1)
@@ -6186,6 +6410,7 @@ RBFX_API int32_t rbfx_zone_get_fog_end(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_end");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_fog_end: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_fog_end");
     (void)kn;
@@ -6199,11 +6424,11 @@ RBFX_API int32_t rbfx_zone_get_fog_end(uint64_t a0, float *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_fog_end(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_zone_get_fog_end_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_end_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_fog_end(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_fog_height(uint64_t a0, float *a1)
@@ -6211,6 +6436,7 @@ RBFX_API int32_t rbfx_zone_get_fog_height(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_fog_height: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_fog_height");
     (void)kn;
@@ -6224,11 +6450,11 @@ RBFX_API int32_t rbfx_zone_get_fog_height(uint64_t a0, float *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_fog_height(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_zone_get_fog_height_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_fog_height(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_fog_height_scale(uint64_t a0, float *a1)
@@ -6236,6 +6462,7 @@ RBFX_API int32_t rbfx_zone_get_fog_height_scale(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height_scale");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_fog_height_scale: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_fog_height_scale");
     (void)kn;
@@ -6249,11 +6476,11 @@ RBFX_API int32_t rbfx_zone_get_fog_height_scale(uint64_t a0, float *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_fog_height_scale(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_zone_get_fog_height_scale_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height_scale_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_fog_height_scale(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_fog_start(uint64_t a0, float *a1)
@@ -6261,6 +6488,7 @@ RBFX_API int32_t rbfx_zone_get_fog_start(uint64_t a0, float *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_start");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_fog_start: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_fog_start");
     (void)kn;
@@ -6274,11 +6502,11 @@ RBFX_API int32_t rbfx_zone_get_fog_start(uint64_t a0, float *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_fog_start(uint64_t a0, float *a1);
+
 RBFX_API int32_t rbfx_zone_get_fog_start_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_start_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_fog_start(a0, (float *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_override_enabled(uint64_t a0, int32_t *a1)
@@ -6286,6 +6514,7 @@ RBFX_API int32_t rbfx_zone_get_override_enabled(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_override_enabled");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_override_enabled: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_override_enabled");
     (void)kn;
@@ -6304,6 +6533,7 @@ RBFX_API int32_t rbfx_zone_get_override_source_zone_handle(uint64_t a0, uint64_t
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_override_source_zone_handle");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_override_source_zone_handle: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_override_source_zone_handle");
     (void)kn;
@@ -6322,6 +6552,7 @@ RBFX_API int32_t rbfx_zone_get_priority(uint64_t a0, int32_t *a1)
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_priority");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_priority: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_priority");
     (void)kn;
@@ -6335,11 +6566,11 @@ RBFX_API int32_t rbfx_zone_get_priority(uint64_t a0, int32_t *a1)
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_priority(uint64_t a0, int32_t *a1);
+
 RBFX_API int32_t rbfx_zone_get_priority_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_priority_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_priority(a0, (int32_t *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_state_snapshot(uint64_t a0, RbfxZoneStateSnapshotNative *a1)
@@ -6347,6 +6578,7 @@ RBFX_API int32_t rbfx_zone_get_state_snapshot(uint64_t a0, RbfxZoneStateSnapshot
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
+    if (!a1) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_zone_get_state_snapshot: output pointer is null");
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "zone_state_snapshot");
     (void)kn;
@@ -6360,11 +6592,11 @@ RBFX_API int32_t rbfx_zone_get_state_snapshot(uint64_t a0, RbfxZoneStateSnapshot
     return RBFX_OK;
 }
 
+RBFX_API int32_t rbfx_zone_get_state_snapshot(uint64_t a0, RbfxZoneStateSnapshotNative *a1);
+
 RBFX_API int32_t rbfx_zone_get_state_snapshot_raw(uint64_t a0, void *a1)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_state_snapshot_raw");
-    if (rc != RBFX_OK) return rc;
-    return RBFX_OK;
+    return rbfx_zone_get_state_snapshot(a0, (RbfxZoneStateSnapshotNative *)a1);
 }
 
 RBFX_API int32_t rbfx_zone_get_zone_texture_path(uint64_t a0, uint8_t *a1, int32_t a2)
@@ -6379,16 +6611,11 @@ RBFX_API int32_t rbfx_zone_get_zone_texture_path(uint64_t a0, uint8_t *a1, int32
     return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
 }
 
+RBFX_API int32_t rbfx_zone_get_zone_texture_path(uint64_t a0, uint8_t *a1, int32_t a2);
+
 RBFX_API int32_t rbfx_zone_get_zone_texture_path_raw(uint64_t a0, void *a1, int32_t a2)
 {
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_zone_texture_path_raw");
-    if (rc != RBFX_OK) return rc;
-    char key[160];
-    int kn = snprintf(key, sizeof key, "%s", "zone_zone_texture_path");
-    (void)kn;
-    char text[1024] = "";
-    rbfx_stub_prop_get(a0, key, text, sizeof text - 1);
-    return rbfx_stub_copy_string(text, (char *)a1, (uint32_t)a2, NULL);
+    return rbfx_zone_get_zone_texture_path(a0, (uint8_t *)a1, a2);
 }
 
 RBFX_API int32_t rbfx_zone_set_ambient_color(uint64_t a0, RbfxVector4 a1)
