@@ -5,7 +5,8 @@
  * main camera, static and animated models (model path, materials per geometry, masks, bones as
  * child nodes, morph names and weights), animation layers (time, weight, speed, advanced by
  * tick), lights, materials created from a path (colour, technique, cull mode, named parameters),
- * dynamic meshes, geometry readback, cloth particle grids and capture buffers. Nothing is drawn.
+ * the scene's default zone, dynamic meshes, geometry readback, cloth particle grids and capture
+ * buffers. Nothing is drawn.
  */
 #include "rbfx_stub.h"
 #include "rbfx_model.h"

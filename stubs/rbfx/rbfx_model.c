@@ -1,10 +1,10 @@
 /*
  * Stand-in for the engine's model import and .mdl conversion: the converters read an rbfxseed or
  * rbfxchar JSON file or a binary glTF (.glb) and write the stand-in's own model file, a short text
- * file with the skeleton (bone names, parents and rest transforms, mirrored on X like the
- * engine's importer), the morph names and each geometry's positions,
- * UVs and indices. RbfxModelLoad reads such a file back for the static and animated models; any
- * other existing file loads as one empty geometry.
+ * file with the skeleton (bone names, parents and rest transforms), the morph names and each
+ * geometry's positions, UVs and indices, all mirrored on X like the engine's importer.
+ * RbfxModelLoad reads such a file back for the static and animated models; any other existing
+ * file loads as one empty geometry.
  */
 #include "rbfx_model.h"
 #include "rbfx_json.h"
@@ -116,8 +116,26 @@ static RbfxGeometryData *AddGeometry(RbfxModelData *m)
     return g;
 }
 
-static int WriteModel(const RbfxModelData *m, const char *path, const char *source)
+/* The importer's change of handedness: x is negated, so each triangle's winding is reversed to keep
+   its front face. */
+static void MirrorGeometries(RbfxModelData *m)
 {
+    for (uint32_t g = 0; g < m->geometryCount; g++)
+    {
+        RbfxGeometryData *geo = &m->geometries[g];
+        for (uint32_t v = 0; v < geo->vertexCount; v++) geo->positions[v * 3] = -geo->positions[v * 3];
+        for (uint32_t i = 0; i + 2 < geo->indexCount; i += 3)
+        {
+            uint32_t t = geo->indices[i + 1];
+            geo->indices[i + 1] = geo->indices[i + 2];
+            geo->indices[i + 2] = t;
+        }
+    }
+}
+
+static int WriteModel(RbfxModelData *m, const char *path, const char *source)
+{
+    MirrorGeometries(m);
     FILE *f = fopen(path, "wb");
     if (!f) return 0;
     fprintf(f, "%s\nsource %s\nbones %u\n", MODEL_MAGIC, source, m->boneCount);

@@ -128,9 +128,10 @@ public class RbfxBridgeTests
         Assert.Equal(RbfxApiResult.Ok, RbfxBridge.NodeAttachStaticModel(node, out var model));
         Assert.Equal(RbfxApiResult.Ok, RbfxBridge.StaticModelSetModelPath(model, mdl));
         Assert.Equal(RbfxApiResult.Ok, RbfxSceneUtilities.TryGetMeshDataFromStaticModel(model, 0, out var positions, out _, out var indices));
+        // Mirrored on X as the engine imports it, with the winding turned to keep the front face.
         Assert.Equal(3, positions.Count);
-        Assert.Equal(1f, positions[1].X);
-        Assert.Equal(new uint[] { 0, 1, 2 }, indices);
+        Assert.Equal(-1f, positions[1].X);
+        Assert.Equal(new uint[] { 0, 2, 1 }, indices);
         RbfxBridge.DestroyNode(node);
     }
 
