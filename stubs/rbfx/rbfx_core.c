@@ -12,10 +12,37 @@
 #include "rbfx_model.h"
 
 #include <math.h>
+#include <pthread.h>
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+
+/* ---------- lock ---------- */
+
+static pthread_mutex_t lock_;
+static pthread_once_t lockOnce_ = PTHREAD_ONCE_INIT;
+
+static void InitLock(void)
+{
+    pthread_mutexattr_t attr;
+    pthread_mutexattr_init(&attr);
+    pthread_mutexattr_settype(&attr, PTHREAD_MUTEX_RECURSIVE);
+    pthread_mutex_init(&lock_, &attr);
+    pthread_mutexattr_destroy(&attr);
+}
+
+void *rbfx_stub_lock(void)
+{
+    pthread_once(&lockOnce_, InitLock);
+    pthread_mutex_lock(&lock_);
+    return &lock_;
+}
+
+void rbfx_stub_unlock(void *lock)
+{
+    pthread_mutex_unlock(*(pthread_mutex_t **)lock);
+}
 
 /* ---------- last error ---------- */
 
@@ -34,6 +61,7 @@ void rbfx_stub_clear_error(void) { lastError_[0] = 0; }
 
 RBFX_API uint32_t rbfx_get_last_error_utf8(char *buf, uint32_t capacity)
 {
+    RBFX_LOCK();
     uint32_t needed = (uint32_t)strlen(lastError_) + 1;
     if (buf && capacity > 0)
     {
@@ -46,6 +74,7 @@ RBFX_API uint32_t rbfx_get_last_error_utf8(char *buf, uint32_t capacity)
 
 RBFX_API uint32_t rbfx_get_last_error_utf8_ex(int32_t flags, char *buf, uint32_t capacity)
 {
+    RBFX_LOCK();
     (void)flags;
     return rbfx_get_last_error_utf8(buf, capacity);
 }
@@ -345,10 +374,11 @@ static uint64_t surface_;
 static uint64_t frames_;
 static double lastTick_;
 
-RBFX_API uint32_t rbfx_get_abi_version(void) { return RBFX_ABI_VERSION; }
+RBFX_API uint32_t rbfx_get_abi_version(void) { RBFX_LOCK(); return RBFX_ABI_VERSION; }
 
 RBFX_API int rbfx_init(RbfxInitParams *p)
 {
+    RBFX_LOCK();
     if (!p) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_init: params are null");
     if ((p->AbiVersion >> 16) != (RBFX_ABI_VERSION >> 16))
         return rbfx_stub_fail(RBFX_ABI_MISMATCH, "rbfx_init: ABI 0x%08x is not 0x%08x", p->AbiVersion, RBFX_ABI_VERSION);
@@ -364,6 +394,7 @@ RBFX_API int rbfx_init(RbfxInitParams *p)
 
 RBFX_API int rbfx_init_v2(RbfxInitParamsV2 *p)
 {
+    RBFX_LOCK();
     if (!p) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "rbfx_init_v2: params are null");
     if ((p->AbiVersion >> 16) != (RBFX_ABI_VERSION >> 16))
         return rbfx_stub_fail(RBFX_ABI_MISMATCH, "rbfx_init_v2: ABI 0x%08x is not 0x%08x", p->AbiVersion, RBFX_ABI_VERSION);
@@ -377,6 +408,7 @@ RBFX_API int rbfx_init_v2(RbfxInitParamsV2 *p)
 
 RBFX_API int rbfx_attach_external_view(RbfxExternalViewDesc *desc, uint64_t *surface)
 {
+    RBFX_LOCK();
     CHECK_OUT(surface);
     *surface = 0;
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_attach_external_view: engine is not initialized");
@@ -390,6 +422,7 @@ RBFX_API int rbfx_attach_external_view(RbfxExternalViewDesc *desc, uint64_t *sur
 
 RBFX_API int rbfx_get_runtime_state(RbfxRuntimeStateSnapshot *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     s->RuntimeState = !initialized_ ? 0 : surface_ ? 2 : 1;
     s->ActiveSurface = surface_;
@@ -402,6 +435,7 @@ RBFX_API int rbfx_get_runtime_state(RbfxRuntimeStateSnapshot *s)
 
 RBFX_API int rbfx_get_diagnostics_snapshot(RbfxDiagnosticsSnapshot *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     s->AbiVersion = RBFX_ABI_VERSION;
     s->FrameCount = frames_;
@@ -428,18 +462,21 @@ static int ViewRect(float w, float h, float scale)
 
 RBFX_API int rbfx_set_external_view_rect(float x, float y, float w, float h, float scale)
 {
+    RBFX_LOCK();
     (void)x; (void)y;
     return ViewRect(w, h, scale);
 }
 
 RBFX_API int rbfx_set_external_view_rect_ex(float x, float y, float w, float h, float scale, float windowW, float windowH)
 {
+    RBFX_LOCK();
     (void)x; (void)y; (void)windowW; (void)windowH;
     return ViewRect(w, h, scale);
 }
 
 RBFX_API int rbfx_resize(uint32_t w, uint32_t h)
 {
+    RBFX_LOCK();
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_resize: engine is not initialized");
     width_ = w; height_ = h;
     return RBFX_OK;
@@ -449,6 +486,7 @@ static void AdvanceAnimations(float dt);
 
 RBFX_API int rbfx_tick(double dt)
 {
+    RBFX_LOCK();
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_tick: engine is not initialized");
     frames_++;
     lastTick_ = dt;
@@ -458,6 +496,7 @@ RBFX_API int rbfx_tick(double dt)
 
 RBFX_API int rbfx_save_visual_proof(void)
 {
+    RBFX_LOCK();
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_save_visual_proof: engine is not initialized");
     return RBFX_OK;
 }
@@ -572,11 +611,12 @@ static int AttachModel(uint64_t nodeHandle, int kind, uint64_t *out)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_node_attach_static_model(uint64_t node, uint64_t *out) { return AttachModel(node, K_STATIC, out); }
-RBFX_API int rbfx_node_attach_animated_model(uint64_t node, uint64_t *out) { return AttachModel(node, K_ANIMATED, out); }
+RBFX_API int rbfx_node_attach_static_model(uint64_t node, uint64_t *out) { RBFX_LOCK(); return AttachModel(node, K_STATIC, out); }
+RBFX_API int rbfx_node_attach_animated_model(uint64_t node, uint64_t *out) { RBFX_LOCK(); return AttachModel(node, K_ANIMATED, out); }
 
 RBFX_API int rbfx_node_attach_light(uint64_t nodeHandle, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     GET_NODE(n, nodeHandle);
@@ -634,17 +674,19 @@ static int CreateNode(const char *name, long parent, int camera, uint64_t *out)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_create_node(const char *name, uint64_t *out) { return CreateNode(name, SceneRoot(), 0, out); }
-RBFX_API int rbfx_create_camera_node(const char *name, uint64_t *out) { return CreateNode(name, SceneRoot(), 1, out); }
+RBFX_API int rbfx_create_node(const char *name, uint64_t *out) { RBFX_LOCK(); return CreateNode(name, SceneRoot(), 0, out); }
+RBFX_API int rbfx_create_camera_node(const char *name, uint64_t *out) { RBFX_LOCK(); return CreateNode(name, SceneRoot(), 1, out); }
 
 RBFX_API int rbfx_node_create_child(uint64_t parent, const char *name, uint64_t *out)
 {
+    RBFX_LOCK();
     GET_NODE(p, parent);
     return CreateNode(name, (long)NodeIndex(p), 0, out);
 }
 
 RBFX_API int rbfx_destroy_node(uint64_t h)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     DestroyNodeTree(NodeIndex(n));
     return RBFX_OK;
@@ -652,6 +694,7 @@ RBFX_API int rbfx_destroy_node(uint64_t h)
 
 RBFX_API int rbfx_set_main_camera(uint64_t h)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     n->isCamera = 1;
     mainCamera_ = h;
@@ -660,6 +703,7 @@ RBFX_API int rbfx_set_main_camera(uint64_t h)
 
 RBFX_API int rbfx_camera_get_main_node(uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = mainCamera_;
     if (!mainCamera_) return rbfx_stub_fail(RBFX_NOT_FOUND, "no main camera is set");
@@ -668,6 +712,7 @@ RBFX_API int rbfx_camera_get_main_node(uint64_t *out)
 
 RBFX_API int rbfx_node_set_name(uint64_t h, const char *name)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     snprintf(n->name, sizeof n->name, "%s", name ? name : "");
     return RBFX_OK;
@@ -675,23 +720,25 @@ RBFX_API int rbfx_node_set_name(uint64_t h, const char *name)
 
 RBFX_API int rbfx_node_get_name(uint64_t h, char *buf, uint32_t capacity, uint32_t *required)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     return rbfx_stub_copy_string(n->name, buf, capacity, required);
 }
 
-RBFX_API int rbfx_node_set_position(uint64_t h, RbfxVector3 v) { GET_NODE(n, h); n->position = v; return RBFX_OK; }
-RBFX_API int rbfx_node_set_rotation(uint64_t h, RbfxQuaternion q) { GET_NODE(n, h); n->rotation = q; return RBFX_OK; }
-RBFX_API int rbfx_node_set_scale(uint64_t h, RbfxVector3 v) { GET_NODE(n, h); n->scale = v; return RBFX_OK; }
-RBFX_API int rbfx_node_get_position(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); *v = n->position; return RBFX_OK; }
-RBFX_API int rbfx_node_get_rotation(uint64_t h, RbfxQuaternion *q) { CHECK_OUT(q); GET_NODE(n, h); *q = n->rotation; return RBFX_OK; }
-RBFX_API int rbfx_node_get_scale(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); *v = n->scale; return RBFX_OK; }
+RBFX_API int rbfx_node_set_position(uint64_t h, RbfxVector3 v) { RBFX_LOCK(); GET_NODE(n, h); n->position = v; return RBFX_OK; }
+RBFX_API int rbfx_node_set_rotation(uint64_t h, RbfxQuaternion q) { RBFX_LOCK(); GET_NODE(n, h); n->rotation = q; return RBFX_OK; }
+RBFX_API int rbfx_node_set_scale(uint64_t h, RbfxVector3 v) { RBFX_LOCK(); GET_NODE(n, h); n->scale = v; return RBFX_OK; }
+RBFX_API int rbfx_node_get_position(uint64_t h, RbfxVector3 *v) { RBFX_LOCK(); CHECK_OUT(v); GET_NODE(n, h); *v = n->position; return RBFX_OK; }
+RBFX_API int rbfx_node_get_rotation(uint64_t h, RbfxQuaternion *q) { RBFX_LOCK(); CHECK_OUT(q); GET_NODE(n, h); *q = n->rotation; return RBFX_OK; }
+RBFX_API int rbfx_node_get_scale(uint64_t h, RbfxVector3 *v) { RBFX_LOCK(); CHECK_OUT(v); GET_NODE(n, h); *v = n->scale; return RBFX_OK; }
 
-RBFX_API int rbfx_node_get_world_position(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); WorldTransform(n, v, NULL, NULL); return RBFX_OK; }
-RBFX_API int rbfx_node_get_world_rotation(uint64_t h, RbfxQuaternion *q) { CHECK_OUT(q); GET_NODE(n, h); WorldTransform(n, NULL, q, NULL); return RBFX_OK; }
-RBFX_API int rbfx_node_get_world_scale(uint64_t h, RbfxVector3 *v) { CHECK_OUT(v); GET_NODE(n, h); WorldTransform(n, NULL, NULL, v); return RBFX_OK; }
+RBFX_API int rbfx_node_get_world_position(uint64_t h, RbfxVector3 *v) { RBFX_LOCK(); CHECK_OUT(v); GET_NODE(n, h); WorldTransform(n, v, NULL, NULL); return RBFX_OK; }
+RBFX_API int rbfx_node_get_world_rotation(uint64_t h, RbfxQuaternion *q) { RBFX_LOCK(); CHECK_OUT(q); GET_NODE(n, h); WorldTransform(n, NULL, q, NULL); return RBFX_OK; }
+RBFX_API int rbfx_node_get_world_scale(uint64_t h, RbfxVector3 *v) { RBFX_LOCK(); CHECK_OUT(v); GET_NODE(n, h); WorldTransform(n, NULL, NULL, v); return RBFX_OK; }
 
 RBFX_API int rbfx_node_get_world_transform_snapshot(uint64_t h, RbfxVector3 *p, RbfxQuaternion *r, RbfxVector3 *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(p); CHECK_OUT(r); CHECK_OUT(s);
     GET_NODE(n, h);
     WorldTransform(n, p, r, s);
@@ -700,6 +747,7 @@ RBFX_API int rbfx_node_get_world_transform_snapshot(uint64_t h, RbfxVector3 *p, 
 
 RBFX_API int rbfx_node_set_world_position(uint64_t h, RbfxVector3 v)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     RbfxVector3 pp, ps;
     RbfxQuaternion pr;
@@ -710,6 +758,7 @@ RBFX_API int rbfx_node_set_world_position(uint64_t h, RbfxVector3 v)
 
 RBFX_API int rbfx_node_set_world_rotation(uint64_t h, RbfxQuaternion q)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     RbfxVector3 pp, ps;
     RbfxQuaternion pr;
@@ -720,6 +769,7 @@ RBFX_API int rbfx_node_set_world_rotation(uint64_t h, RbfxQuaternion q)
 
 RBFX_API int rbfx_node_set_world_scale(uint64_t h, RbfxVector3 v)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     RbfxVector3 pp, ps;
     RbfxQuaternion pr;
@@ -730,6 +780,7 @@ RBFX_API int rbfx_node_set_world_scale(uint64_t h, RbfxVector3 v)
 
 RBFX_API int rbfx_node_local_to_world_position(uint64_t h, RbfxVector3 local, RbfxVector3 *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_NODE(n, h);
     RbfxVector3 p, s;
@@ -741,6 +792,7 @@ RBFX_API int rbfx_node_local_to_world_position(uint64_t h, RbfxVector3 local, Rb
 
 RBFX_API int rbfx_node_world_to_local_position(uint64_t h, RbfxVector3 world, RbfxVector3 *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_NODE(n, h);
     RbfxVector3 p, s;
@@ -752,6 +804,7 @@ RBFX_API int rbfx_node_world_to_local_position(uint64_t h, RbfxVector3 world, Rb
 
 RBFX_API int rbfx_node_look_at(uint64_t h, RbfxVector3 target, RbfxVector3 up)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     RbfxVector3 wp;
     WorldTransform(n, &wp, NULL, NULL);
@@ -768,6 +821,7 @@ RBFX_API int rbfx_node_look_at(uint64_t h, RbfxVector3 target, RbfxVector3 up)
 
 RBFX_API int rbfx_node_set_parent(uint64_t child, uint64_t parent)
 {
+    RBFX_LOCK();
     GET_NODE(c, child);
     GET_NODE(p, parent);
     for (long i = (long)NodeIndex(p); i >= 0; i = nodes_[i].parent)
@@ -778,6 +832,7 @@ RBFX_API int rbfx_node_set_parent(uint64_t child, uint64_t parent)
 
 RBFX_API int rbfx_node_detach_parent(uint64_t child)
 {
+    RBFX_LOCK();
     GET_NODE(c, child);
     Link(NodeIndex(c), SceneRoot());
     return RBFX_OK;
@@ -785,16 +840,18 @@ RBFX_API int rbfx_node_detach_parent(uint64_t child)
 
 RBFX_API int rbfx_node_get_parent(uint64_t h, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_NODE(n, h);
     *out = n->parent >= 0 && n->parent != sceneRoot_ ? MAKE_HANDLE(K_NODE, (size_t)n->parent) : 0;
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_node_get_child_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = (uint32_t)n->childCount; return RBFX_OK; }
+RBFX_API int rbfx_node_get_child_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_NODE(n, h); *out = (uint32_t)n->childCount; return RBFX_OK; }
 
 RBFX_API int rbfx_node_get_child_by_index(uint64_t h, uint32_t index, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     GET_NODE(n, h);
@@ -805,6 +862,7 @@ RBFX_API int rbfx_node_get_child_by_index(uint64_t h, uint32_t index, uint64_t *
 
 RBFX_API int rbfx_node_get_children_list(uint64_t h, uint64_t *buf, uint32_t *count)
 {
+    RBFX_LOCK();
     CHECK_OUT(count);
     GET_NODE(n, h);
     if (!buf || *count < n->childCount)
@@ -817,13 +875,14 @@ RBFX_API int rbfx_node_get_children_list(uint64_t h, uint64_t *buf, uint32_t *co
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_node_set_enabled(uint64_t h, int32_t on) { GET_NODE(n, h); n->enabled = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_node_set_visible(uint64_t h, int32_t on) { GET_NODE(n, h); n->visible = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_node_get_visible(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->visible; return RBFX_OK; }
-RBFX_API int rbfx_node_get_enabled(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->enabled; return RBFX_OK; }
+RBFX_API int rbfx_node_set_enabled(uint64_t h, int32_t on) { RBFX_LOCK(); GET_NODE(n, h); n->enabled = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_node_set_visible(uint64_t h, int32_t on) { RBFX_LOCK(); GET_NODE(n, h); n->visible = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_node_get_visible(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_NODE(n, h); *out = n->visible; return RBFX_OK; }
+RBFX_API int rbfx_node_get_enabled(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_NODE(n, h); *out = n->enabled; return RBFX_OK; }
 
 RBFX_API int rbfx_node_get_enabled_effective(uint64_t h, int32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_NODE(n, h);
     int on = 1;
@@ -834,6 +893,7 @@ RBFX_API int rbfx_node_get_enabled_effective(uint64_t h, int32_t *out)
 
 RBFX_API int rbfx_node_get_state_snapshot(uint64_t h, RbfxNodeStateSnapshotNative *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     GET_NODE(n, h);
     memset(s, 0, sizeof(*s));
@@ -865,6 +925,7 @@ static long FindByName(long index, const char *name, uint32_t *skip)
 
 RBFX_API int rbfx_scene_find_node_by_name_at(const char *name, uint32_t at, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "engine is not initialized");
@@ -875,10 +936,11 @@ RBFX_API int rbfx_scene_find_node_by_name_at(const char *name, uint32_t at, uint
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_scene_find_node_by_name(const char *name, uint64_t *out) { return rbfx_scene_find_node_by_name_at(name, 0, out); }
+RBFX_API int rbfx_scene_find_node_by_name(const char *name, uint64_t *out) { RBFX_LOCK(); return rbfx_scene_find_node_by_name_at(name, 0, out); }
 
 RBFX_API int rbfx_scene_find_node_count_by_name(const char *name, uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "node name is null");
@@ -889,16 +951,18 @@ RBFX_API int rbfx_scene_find_node_count_by_name(const char *name, uint32_t *out)
 
 RBFX_API int rbfx_scene_get_node_count(uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     for (size_t i = 0; i < nodeCount_; i++) if (nodes_[i].alive && (long)i != sceneRoot_) (*out)++;
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_scene_get_root_child_count(uint32_t *out) { CHECK_OUT(out); *out = (uint32_t)nodes_[SceneRoot()].childCount; return RBFX_OK; }
+RBFX_API int rbfx_scene_get_root_child_count(uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); *out = (uint32_t)nodes_[SceneRoot()].childCount; return RBFX_OK; }
 
 RBFX_API int rbfx_scene_get_root_child_handle_by_index(uint32_t index, uint64_t *out)
 {
+    RBFX_LOCK();
     return rbfx_node_get_child_by_index(MAKE_HANDLE(K_NODE, (size_t)SceneRoot()), index, out);
 }
 
@@ -911,6 +975,7 @@ static int ComponentIsType(uint64_t h, const char *type)
 
 RBFX_API int rbfx_scene_get_component_by_type_at(const char *type, uint32_t at, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     if (!type) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "component type is null");
@@ -928,6 +993,7 @@ RBFX_API int rbfx_scene_get_component_by_type_at(const char *type, uint32_t at, 
 
 RBFX_API int rbfx_scene_get_component_count_by_type(const char *type, uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     if (!type) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "component type is null");
@@ -953,6 +1019,7 @@ static void CollectAnimated(long index, uint64_t *found, uint32_t *count, uint32
 
 RBFX_API int rbfx_prefab_instance_get_animated_model_count(uint64_t h, uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     GET_NODE(n, h);
@@ -962,6 +1029,7 @@ RBFX_API int rbfx_prefab_instance_get_animated_model_count(uint64_t h, uint32_t 
 
 RBFX_API int rbfx_prefab_instance_get_animated_model_handle_by_index(uint64_t h, uint32_t index, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     GET_NODE(n, h);
@@ -975,6 +1043,7 @@ RBFX_API int rbfx_prefab_instance_get_animated_model_handle_by_index(uint64_t h,
 
 RBFX_API int rbfx_camera_set_perspective(uint64_t h, float fov, float nearClip, float farClip)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     if (fov <= 0 || nearClip <= 0 || farClip <= nearClip) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "bad perspective %g %g %g", fov, nearClip, farClip);
     n->isCamera = 1;
@@ -983,19 +1052,20 @@ RBFX_API int rbfx_camera_set_perspective(uint64_t h, float fov, float nearClip, 
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_camera_set_fov(uint64_t h, float fov) { GET_NODE(n, h); n->fov = fov; return RBFX_OK; }
-RBFX_API int rbfx_camera_set_near_far(uint64_t h, float a, float b) { GET_NODE(n, h); n->nearClip = a; n->farClip = b; return RBFX_OK; }
-RBFX_API int rbfx_camera_set_zoom(uint64_t h, float z) { GET_NODE(n, h); n->zoom = z; return RBFX_OK; }
-RBFX_API int rbfx_camera_get_fov(uint64_t h, float *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->fov; return RBFX_OK; }
-RBFX_API int rbfx_camera_get_zoom(uint64_t h, float *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->zoom; return RBFX_OK; }
-RBFX_API int rbfx_camera_get_near_far(uint64_t h, float *a, float *b) { CHECK_OUT(a); CHECK_OUT(b); GET_NODE(n, h); *a = n->nearClip; *b = n->farClip; return RBFX_OK; }
+RBFX_API int rbfx_camera_set_fov(uint64_t h, float fov) { RBFX_LOCK(); GET_NODE(n, h); n->fov = fov; return RBFX_OK; }
+RBFX_API int rbfx_camera_set_near_far(uint64_t h, float a, float b) { RBFX_LOCK(); GET_NODE(n, h); n->nearClip = a; n->farClip = b; return RBFX_OK; }
+RBFX_API int rbfx_camera_set_zoom(uint64_t h, float z) { RBFX_LOCK(); GET_NODE(n, h); n->zoom = z; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_fov(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_NODE(n, h); *out = n->fov; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_zoom(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_NODE(n, h); *out = n->zoom; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_near_far(uint64_t h, float *a, float *b) { RBFX_LOCK(); CHECK_OUT(a); CHECK_OUT(b); GET_NODE(n, h); *a = n->nearClip; *b = n->farClip; return RBFX_OK; }
 
 static float ViewAspect(void) { return width_ > 0 && height_ > 0 ? (float)width_ / (float)height_ : 1.f; }
 
-RBFX_API int rbfx_camera_get_viewport_aspect(uint64_t h, float *out) { CHECK_OUT(out); GET_NODE(n, h); (void)n; *out = ViewAspect(); return RBFX_OK; }
+RBFX_API int rbfx_camera_get_viewport_aspect(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_NODE(n, h); (void)n; *out = ViewAspect(); return RBFX_OK; }
 
 RBFX_API int rbfx_camera_get_state_snapshot(uint64_t h, RbfxCameraStateSnapshotNative *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     GET_NODE(n, h);
     s->FovYDeg = n->fov; s->NearClip = n->nearClip; s->FarClip = n->farClip; s->Zoom = n->zoom;
@@ -1005,6 +1075,7 @@ RBFX_API int rbfx_camera_get_state_snapshot(uint64_t h, RbfxCameraStateSnapshotN
 
 RBFX_API int rbfx_camera_get_viewport_layout_snapshot(uint64_t h, RbfxCameraViewportLayoutSnapshotNative *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     GET_NODE(n, h);
     s->Aspect = ViewAspect(); s->IsOrthographic = n->orthographic; s->Zoom = n->zoom; s->FovYDeg = n->fov;
@@ -1014,6 +1085,7 @@ RBFX_API int rbfx_camera_get_viewport_layout_snapshot(uint64_t h, RbfxCameraView
 
 RBFX_API int rbfx_camera_set_follow_target(uint64_t h, uint64_t target, int32_t mode, RbfxVector3 offset)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     GET_NODE(t, target);
     (void)t;
@@ -1021,10 +1093,11 @@ RBFX_API int rbfx_camera_set_follow_target(uint64_t h, uint64_t target, int32_t 
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_camera_clear_follow_target(uint64_t h) { GET_NODE(n, h); n->followTarget = 0; n->followMode = 0; return RBFX_OK; }
+RBFX_API int rbfx_camera_clear_follow_target(uint64_t h) { RBFX_LOCK(); GET_NODE(n, h); n->followTarget = 0; n->followMode = 0; return RBFX_OK; }
 
 RBFX_API int rbfx_camera_get_follow_target(uint64_t h, uint64_t *target, int32_t *mode, RbfxVector3 *offset)
 {
+    RBFX_LOCK();
     CHECK_OUT(target); CHECK_OUT(mode); CHECK_OUT(offset);
     GET_NODE(n, h);
     *target = n->followTarget; *mode = n->followMode; *offset = n->followOffset;
@@ -1033,6 +1106,7 @@ RBFX_API int rbfx_camera_get_follow_target(uint64_t h, uint64_t *target, int32_t
 
 RBFX_API int rbfx_camera_world_to_screen_point(uint64_t h, RbfxVector3 world, uint32_t w, uint32_t hgt, RbfxVector3 *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_NODE(n, h);
     RbfxVector3 p;
@@ -1098,6 +1172,7 @@ static int FileExists(const char *path)
 
 RBFX_API int rbfx_material_create_from_path(const char *path, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     if (!path || !*path) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "material path is empty");
@@ -1106,20 +1181,22 @@ RBFX_API int rbfx_material_create_from_path(const char *path, uint64_t *out)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_material_destroy(uint64_t h) { GET_MATERIAL(m, h); m->alive = 0; return RBFX_OK; }
+RBFX_API int rbfx_material_destroy(uint64_t h) { RBFX_LOCK(); GET_MATERIAL(m, h); m->alive = 0; return RBFX_OK; }
 
 RBFX_API int rbfx_material_set_color_rgba(uint64_t h, float r, float g, float b, float a)
 {
+    RBFX_LOCK();
     GET_MATERIAL(m, h);
     m->color[0] = r; m->color[1] = g; m->color[2] = b; m->color[3] = a;
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_material_set_cull_mode(uint64_t h, int32_t mode) { GET_MATERIAL(m, h); m->cullMode = mode; return RBFX_OK; }
-RBFX_API int rbfx_material_get_cull_mode(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MATERIAL(m, h); *out = m->cullMode; return RBFX_OK; }
+RBFX_API int rbfx_material_set_cull_mode(uint64_t h, int32_t mode) { RBFX_LOCK(); GET_MATERIAL(m, h); m->cullMode = mode; return RBFX_OK; }
+RBFX_API int rbfx_material_get_cull_mode(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MATERIAL(m, h); *out = m->cullMode; return RBFX_OK; }
 
 RBFX_API int rbfx_material_set_technique(uint64_t h, const char *technique)
 {
+    RBFX_LOCK();
     GET_MATERIAL(m, h);
     if (!technique || !*technique) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "technique path is empty");
     snprintf(m->technique, sizeof m->technique, "%s", technique);
@@ -1128,6 +1205,7 @@ RBFX_API int rbfx_material_set_technique(uint64_t h, const char *technique)
 
 RBFX_API int rbfx_material_get_technique(uint64_t h, char *buf, int32_t capacity)
 {
+    RBFX_LOCK();
     GET_MATERIAL(m, h);
     return rbfx_stub_copy_string(m->technique, buf, capacity > 0 ? (uint32_t)capacity : 0, NULL);
 }
@@ -1136,6 +1214,7 @@ static void ParamKey(char *key, size_t size, const char *kind, const char *name)
 
 RBFX_API int rbfx_material_set_float(uint64_t h, const char *name, float value)
 {
+    RBFX_LOCK();
     GET_MATERIAL(m, h);
     (void)m;
     if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "parameter name is null");
@@ -1147,6 +1226,7 @@ RBFX_API int rbfx_material_set_float(uint64_t h, const char *name, float value)
 
 RBFX_API int rbfx_material_get_float(uint64_t h, const char *name, float *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_MATERIAL(m, h);
     (void)m;
@@ -1158,6 +1238,7 @@ RBFX_API int rbfx_material_get_float(uint64_t h, const char *name, float *out)
 
 RBFX_API int rbfx_material_set_shader_parameter_vector4(uint64_t h, const char *name, RbfxVector4 value)
 {
+    RBFX_LOCK();
     GET_MATERIAL(m, h);
     (void)m;
     if (!name) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "parameter name is null");
@@ -1169,6 +1250,7 @@ RBFX_API int rbfx_material_set_shader_parameter_vector4(uint64_t h, const char *
 
 RBFX_API int rbfx_material_get_shader_parameter_vector4(uint64_t h, const char *name, RbfxVector4 *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_MATERIAL(m, h);
     (void)m;
@@ -1210,11 +1292,11 @@ static int LoadModel(Model *m, const char *path)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_static_model_set_model_path(uint64_t h, const char *path) { GET_MODEL(m, h); return LoadModel(m, path); }
-RBFX_API int rbfx_animated_model_set_model_path(uint64_t h, const char *path) { GET_MODEL(m, h); return LoadModel(m, path); }
+RBFX_API int rbfx_static_model_set_model_path(uint64_t h, const char *path) { RBFX_LOCK(); GET_MODEL(m, h); return LoadModel(m, path); }
+RBFX_API int rbfx_animated_model_set_model_path(uint64_t h, const char *path) { RBFX_LOCK(); GET_MODEL(m, h); return LoadModel(m, path); }
 
-RBFX_API int rbfx_static_model_get_model_path(uint64_t h, char *buf, uint32_t cap, uint32_t *required) { GET_MODEL(m, h); return rbfx_stub_copy_string(m->modelPath, buf, cap, required); }
-RBFX_API int rbfx_animated_model_get_model_path(uint64_t h, char *buf, uint32_t cap, uint32_t *required) { GET_MODEL(m, h); return rbfx_stub_copy_string(m->modelPath, buf, cap, required); }
+RBFX_API int rbfx_static_model_get_model_path(uint64_t h, char *buf, uint32_t cap, uint32_t *required) { RBFX_LOCK(); GET_MODEL(m, h); return rbfx_stub_copy_string(m->modelPath, buf, cap, required); }
+RBFX_API int rbfx_animated_model_get_model_path(uint64_t h, char *buf, uint32_t cap, uint32_t *required) { RBFX_LOCK(); GET_MODEL(m, h); return rbfx_stub_copy_string(m->modelPath, buf, cap, required); }
 
 static uint32_t GeometryCount(const Model *m) { return m->dynamicMesh ? 1 : m->model.geometryCount; }
 
@@ -1240,10 +1322,10 @@ static int SetMaterialPath(Model *m, const char *path)
     return rc != RBFX_OK ? rc : SetMaterial(m, 0xFFFFFFFFu, mat);
 }
 
-RBFX_API int rbfx_static_model_set_material_handle(uint64_t h, uint64_t mat) { GET_MODEL(m, h); return SetMaterial(m, 0xFFFFFFFFu, mat); }
-RBFX_API int rbfx_animated_model_set_material_handle(uint64_t h, uint32_t index, uint64_t mat) { GET_MODEL(m, h); return SetMaterial(m, index, mat); }
-RBFX_API int rbfx_static_model_set_material_path(uint64_t h, const char *path) { GET_MODEL(m, h); return SetMaterialPath(m, path); }
-RBFX_API int rbfx_animated_model_set_material_path(uint64_t h, const char *path) { GET_MODEL(m, h); return SetMaterialPath(m, path); }
+RBFX_API int rbfx_static_model_set_material_handle(uint64_t h, uint64_t mat) { RBFX_LOCK(); GET_MODEL(m, h); return SetMaterial(m, 0xFFFFFFFFu, mat); }
+RBFX_API int rbfx_animated_model_set_material_handle(uint64_t h, uint32_t index, uint64_t mat) { RBFX_LOCK(); GET_MODEL(m, h); return SetMaterial(m, index, mat); }
+RBFX_API int rbfx_static_model_set_material_path(uint64_t h, const char *path) { RBFX_LOCK(); GET_MODEL(m, h); return SetMaterialPath(m, path); }
+RBFX_API int rbfx_animated_model_set_material_path(uint64_t h, const char *path) { RBFX_LOCK(); GET_MODEL(m, h); return SetMaterialPath(m, path); }
 
 static int GetMaterial(Model *m, uint32_t index, uint64_t *out)
 {
@@ -1254,32 +1336,34 @@ static int GetMaterial(Model *m, uint32_t index, uint64_t *out)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_static_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out) { GET_MODEL(m, h); return GetMaterial(m, index, out); }
-RBFX_API int rbfx_animated_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out) { GET_MODEL(m, h); return GetMaterial(m, index, out); }
+RBFX_API int rbfx_static_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out) { RBFX_LOCK(); GET_MODEL(m, h); return GetMaterial(m, index, out); }
+RBFX_API int rbfx_animated_model_get_material_handle(uint64_t h, uint32_t index, uint64_t *out) { RBFX_LOCK(); GET_MODEL(m, h); return GetMaterial(m, index, out); }
 
 RBFX_API int rbfx_static_model_set_material_color(uint64_t h, float r, float g, float b, float a)
 {
+    RBFX_LOCK();
     GET_MODEL(m, h);
     if (!m->materials[0]) SetMaterial(m, 0xFFFFFFFFu, NewMaterial(""));
     return rbfx_material_set_color_rgba(m->materials[0], r, g, b, a);
 }
 
-RBFX_API int rbfx_static_model_get_geometry_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = GeometryCount(m); return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_geometry_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = GeometryCount(m); return RBFX_OK; }
-RBFX_API int rbfx_static_model_set_view_mask(uint64_t h, uint32_t v) { GET_MODEL(m, h); m->viewMask = v; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_set_view_mask(uint64_t h, uint32_t v) { GET_MODEL(m, h); m->viewMask = v; return RBFX_OK; }
-RBFX_API int rbfx_static_model_get_view_mask(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->viewMask; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_view_mask(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->viewMask; return RBFX_OK; }
-RBFX_API int rbfx_static_model_set_cast_shadows(uint64_t h, int32_t on) { GET_MODEL(m, h); m->castShadows = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_static_model_get_cast_shadows(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->castShadows; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_set_update_invisible(uint64_t h, int32_t on) { GET_MODEL(m, h); m->updateInvisible = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_set_animation_lod_bias(uint64_t h, float v) { GET_MODEL(m, h); m->animationLodBias = v; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_bone_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.boneCount; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_morph_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.morphCount; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_apply_pose_now(uint64_t h) { GET_MODEL(m, h); (void)m; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_geometry_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = GeometryCount(m); return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_geometry_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = GeometryCount(m); return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_view_mask(uint64_t h, uint32_t v) { RBFX_LOCK(); GET_MODEL(m, h); m->viewMask = v; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_view_mask(uint64_t h, uint32_t v) { RBFX_LOCK(); GET_MODEL(m, h); m->viewMask = v; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_view_mask(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->viewMask; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_view_mask(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->viewMask; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_cast_shadows(uint64_t h, int32_t on) { RBFX_LOCK(); GET_MODEL(m, h); m->castShadows = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_cast_shadows(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->castShadows; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_update_invisible(uint64_t h, int32_t on) { RBFX_LOCK(); GET_MODEL(m, h); m->updateInvisible = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_animation_lod_bias(uint64_t h, float v) { RBFX_LOCK(); GET_MODEL(m, h); m->animationLodBias = v; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_bone_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.boneCount; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_morph_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.morphCount; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_apply_pose_now(uint64_t h) { RBFX_LOCK(); GET_MODEL(m, h); (void)m; return RBFX_OK; }
 
 RBFX_API int rbfx_animated_model_get_bone_parent_index_by_index(uint64_t h, uint32_t index, int32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_MODEL(m, h);
     if (index >= m->model.boneCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "bone index %u of %u", index, m->model.boneCount);
@@ -1289,6 +1373,7 @@ RBFX_API int rbfx_animated_model_get_bone_parent_index_by_index(uint64_t h, uint
 
 RBFX_API int rbfx_animated_model_get_bone_name_by_index(uint64_t h, uint32_t index, char *buf, uint32_t cap)
 {
+    RBFX_LOCK();
     GET_MODEL(m, h);
     if (index >= m->model.boneCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "bone index %u of %u", index, m->model.boneCount);
     return rbfx_stub_copy_string(m->model.boneNames[index], buf, cap, NULL);
@@ -1296,6 +1381,7 @@ RBFX_API int rbfx_animated_model_get_bone_name_by_index(uint64_t h, uint32_t ind
 
 RBFX_API int rbfx_animated_model_get_morph_name_by_index(uint64_t h, uint32_t index, char *buf, uint32_t cap)
 {
+    RBFX_LOCK();
     GET_MODEL(m, h);
     if (index >= m->model.morphCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "morph index %u of %u", index, m->model.morphCount);
     return rbfx_stub_copy_string(m->model.morphNames[index], buf, cap, NULL);
@@ -1303,6 +1389,7 @@ RBFX_API int rbfx_animated_model_get_morph_name_by_index(uint64_t h, uint32_t in
 
 RBFX_API int rbfx_animated_model_set_morph_weight(uint64_t h, uint32_t index, float w)
 {
+    RBFX_LOCK();
     GET_MODEL(m, h);
     if (index >= m->model.morphCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "morph index %u of %u", index, m->model.morphCount);
     m->morphWeights[index] = w;
@@ -1311,6 +1398,7 @@ RBFX_API int rbfx_animated_model_set_morph_weight(uint64_t h, uint32_t index, fl
 
 RBFX_API int rbfx_animated_model_get_morph_weight(uint64_t h, uint32_t index, float *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_MODEL(m, h);
     if (index >= m->model.morphCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "morph index %u of %u", index, m->model.morphCount);
@@ -1320,6 +1408,7 @@ RBFX_API int rbfx_animated_model_get_morph_weight(uint64_t h, uint32_t index, fl
 
 RBFX_API int rbfx_animated_model_set_geometry_indices(uint64_t h, uint32_t geometry, const uint32_t *indices, uint32_t count)
 {
+    RBFX_LOCK();
     GET_MODEL(m, h);
     if (geometry >= m->model.geometryCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "geometry index %u of %u", geometry, m->model.geometryCount);
     if (!indices && count) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "indices are null");
@@ -1339,6 +1428,7 @@ static void FillModelSnapshot(const Model *m, char *path, int32_t cap)
 
 RBFX_API int rbfx_static_model_get_state_snapshot(uint64_t h, char *path, int32_t cap, RbfxStaticModelStateSnapshotNative *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     GET_MODEL(m, h);
     FillModelSnapshot(m, path, cap);
@@ -1349,6 +1439,7 @@ RBFX_API int rbfx_static_model_get_state_snapshot(uint64_t h, char *path, int32_
 
 RBFX_API int rbfx_animated_model_get_state_snapshot(uint64_t h, char *path, int32_t cap, RbfxAnimatedModelStateSnapshotNative *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     GET_MODEL(m, h);
     FillModelSnapshot(m, path, cap);
@@ -1408,6 +1499,7 @@ static void AdvanceAnimations(float dt)
 
 RBFX_API int rbfx_animation_controller_play(uint64_t h, const char *name, int32_t layer, int32_t looped)
 {
+    RBFX_LOCK();
     GET_ANIM_MODEL(m, h, name);
     if (!FileExists(name)) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation not found: %s", name);
     AnimLayer *a = AddAnim(m, name, layer);
@@ -1417,6 +1509,7 @@ RBFX_API int rbfx_animation_controller_play(uint64_t h, const char *name, int32_
 
 RBFX_API int rbfx_animation_controller_fade_in(uint64_t h, const char *name, int32_t layer, float seconds)
 {
+    RBFX_LOCK();
     GET_ANIM_MODEL(m, h, name);
     if (!FileExists(name)) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation not found: %s", name);
     AnimLayer *a = AddAnim(m, name, layer);
@@ -1427,6 +1520,7 @@ RBFX_API int rbfx_animation_controller_fade_in(uint64_t h, const char *name, int
 
 RBFX_API int rbfx_animation_controller_fade_out(uint64_t h, const char *name, int32_t layer, float seconds)
 {
+    RBFX_LOCK();
     GET_ANIM_MODEL(m, h, name);
     AnimLayer *a = FindAnim(m, name, layer);
     if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name);
@@ -1436,6 +1530,7 @@ RBFX_API int rbfx_animation_controller_fade_out(uint64_t h, const char *name, in
 
 RBFX_API int rbfx_animation_controller_stop(uint64_t h, const char *name, int32_t layer, float fadeOut)
 {
+    RBFX_LOCK();
     (void)fadeOut;
     GET_ANIM_MODEL(m, h, name);
     AnimLayer *a = FindAnim(m, name, layer);
@@ -1448,23 +1543,25 @@ RBFX_API int rbfx_animation_controller_stop(uint64_t h, const char *name, int32_
     AnimLayer *a = FindAnim(m, name, layer);                                             \
     if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name)
 
-RBFX_API int rbfx_animation_controller_set_time(uint64_t h, const char *name, int32_t layer, float t) { GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->time = t; return RBFX_OK; }
-RBFX_API int rbfx_animation_controller_set_speed(uint64_t h, const char *name, int32_t layer, float s) { GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->speed = s; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_set_time(uint64_t h, const char *name, int32_t layer, float t) { RBFX_LOCK(); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->time = t; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_set_speed(uint64_t h, const char *name, int32_t layer, float s) { RBFX_LOCK(); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->speed = s; return RBFX_OK; }
 
 RBFX_API int rbfx_animation_controller_set_weight(uint64_t h, const char *name, int32_t layer, float w, float fade)
 {
+    RBFX_LOCK();
     GET_ANIM_MODEL(m, h, name);
     GET_ANIM(a, m, name, layer);
     if (fade > 0 && w != a->weight) a->fade = (w - a->weight) / fade; else { a->weight = w; a->fade = 0; }
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_animation_controller_get_time(uint64_t h, const char *name, int32_t layer, float *out) { CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->time; return RBFX_OK; }
-RBFX_API int rbfx_animation_controller_get_weight_current(uint64_t h, const char *name, int32_t layer, float *out) { CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->weight; return RBFX_OK; }
-RBFX_API int rbfx_animation_controller_get_speed_current(uint64_t h, const char *name, int32_t layer, float *out) { CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->speed; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_get_time(uint64_t h, const char *name, int32_t layer, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->time; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_get_weight_current(uint64_t h, const char *name, int32_t layer, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->weight; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_get_speed_current(uint64_t h, const char *name, int32_t layer, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); *out = a->speed; return RBFX_OK; }
 
 RBFX_API int rbfx_animation_controller_get_playing_animation_count(uint64_t h, uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_MODEL(m, h);
     *out = 0;
@@ -1474,6 +1571,7 @@ RBFX_API int rbfx_animation_controller_get_playing_animation_count(uint64_t h, u
 
 RBFX_API int rbfx_animation_controller_get_playing_animation_name_by_index(uint64_t h, uint32_t index, char *buf, int32_t cap, int32_t *layer)
 {
+    RBFX_LOCK();
     CHECK_OUT(layer);
     GET_MODEL(m, h);
     for (size_t i = 0; i < m->animCount; i++)
@@ -1487,23 +1585,24 @@ RBFX_API int rbfx_animation_controller_get_playing_animation_name_by_index(uint6
 
 /* ---------- lights ---------- */
 
-RBFX_API int rbfx_light_set_type(uint64_t h, int32_t t) { GET_LIGHT(l, h); if (t < 0 || t > 2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "light type %d", t); l->type = t; return RBFX_OK; }
-RBFX_API int rbfx_light_set_color(uint64_t h, RbfxVector3 c) { GET_LIGHT(l, h); l->color = c; return RBFX_OK; }
-RBFX_API int rbfx_light_set_intensity(uint64_t h, float v) { GET_LIGHT(l, h); l->intensity = v; return RBFX_OK; }
-RBFX_API int rbfx_light_set_range(uint64_t h, float v) { GET_LIGHT(l, h); l->range = v; return RBFX_OK; }
-RBFX_API int rbfx_light_set_spot_angle(uint64_t h, float v) { GET_LIGHT(l, h); l->spotAngle = v; return RBFX_OK; }
-RBFX_API int rbfx_light_set_cast_shadows(uint64_t h, int32_t on) { GET_LIGHT(l, h); l->castShadows = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_light_set_shadow_resolution(uint64_t h, float v) { GET_LIGHT(l, h); l->shadowResolution = v; return RBFX_OK; }
-RBFX_API int rbfx_light_set_shadow_cascade_count(uint64_t h, uint32_t v) { GET_LIGHT(l, h); l->cascades = v; return RBFX_OK; }
-RBFX_API int rbfx_light_set_shadow_bias(uint64_t h, float c, float s, float n) { GET_LIGHT(l, h); l->biasConstant = c; l->biasSlope = s; l->biasNormal = n; return RBFX_OK; }
-RBFX_API int rbfx_light_get_color(uint64_t h, RbfxVector3 *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->color; return RBFX_OK; }
-RBFX_API int rbfx_light_get_intensity(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->intensity; return RBFX_OK; }
-RBFX_API int rbfx_light_get_shadow_resolution(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->shadowResolution; return RBFX_OK; }
-RBFX_API int rbfx_light_get_shadow_intensity(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->shadowIntensity; return RBFX_OK; }
-RBFX_API int rbfx_light_get_shadow_cascade_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->cascades; return RBFX_OK; }
+RBFX_API int rbfx_light_set_type(uint64_t h, int32_t t) { RBFX_LOCK(); GET_LIGHT(l, h); if (t < 0 || t > 2) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "light type %d", t); l->type = t; return RBFX_OK; }
+RBFX_API int rbfx_light_set_color(uint64_t h, RbfxVector3 c) { RBFX_LOCK(); GET_LIGHT(l, h); l->color = c; return RBFX_OK; }
+RBFX_API int rbfx_light_set_intensity(uint64_t h, float v) { RBFX_LOCK(); GET_LIGHT(l, h); l->intensity = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_range(uint64_t h, float v) { RBFX_LOCK(); GET_LIGHT(l, h); l->range = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_spot_angle(uint64_t h, float v) { RBFX_LOCK(); GET_LIGHT(l, h); l->spotAngle = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_cast_shadows(uint64_t h, int32_t on) { RBFX_LOCK(); GET_LIGHT(l, h); l->castShadows = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_resolution(uint64_t h, float v) { RBFX_LOCK(); GET_LIGHT(l, h); l->shadowResolution = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_cascade_count(uint64_t h, uint32_t v) { RBFX_LOCK(); GET_LIGHT(l, h); l->cascades = v; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_bias(uint64_t h, float c, float s, float n) { RBFX_LOCK(); GET_LIGHT(l, h); l->biasConstant = c; l->biasSlope = s; l->biasNormal = n; return RBFX_OK; }
+RBFX_API int rbfx_light_get_color(uint64_t h, RbfxVector3 *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->color; return RBFX_OK; }
+RBFX_API int rbfx_light_get_intensity(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->intensity; return RBFX_OK; }
+RBFX_API int rbfx_light_get_shadow_resolution(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->shadowResolution; return RBFX_OK; }
+RBFX_API int rbfx_light_get_shadow_intensity(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->shadowIntensity; return RBFX_OK; }
+RBFX_API int rbfx_light_get_shadow_cascade_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->cascades; return RBFX_OK; }
 
 RBFX_API int rbfx_light_get_shadow_bias(uint64_t h, float *c, float *s, float *n)
 {
+    RBFX_LOCK();
     CHECK_OUT(c); CHECK_OUT(s); CHECK_OUT(n);
     GET_LIGHT(l, h);
     *c = l->biasConstant; *s = l->biasSlope; *n = l->biasNormal;
@@ -1512,6 +1611,7 @@ RBFX_API int rbfx_light_get_shadow_bias(uint64_t h, float *c, float *s, float *n
 
 RBFX_API int rbfx_light_get_state(uint64_t h, int32_t *type, RbfxVector3 *color, float *intensity, float *range, float *spot, int32_t *shadows)
 {
+    RBFX_LOCK();
     CHECK_OUT(type); CHECK_OUT(color); CHECK_OUT(intensity); CHECK_OUT(range); CHECK_OUT(spot); CHECK_OUT(shadows);
     GET_LIGHT(l, h);
     *type = l->type; *color = l->color; *intensity = l->intensity; *range = l->range; *spot = l->spotAngle; *shadows = l->castShadows;
@@ -1571,8 +1671,8 @@ static int CreateMesh(uint32_t vertexCount, const uint32_t *indices, uint32_t in
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_dynamic_mesh_create(uint32_t vc, const uint32_t *idx, uint32_t ic, const float *uvs, uint32_t uc, uint64_t *out) { return CreateMesh(vc, idx, ic, uvs, uc, 0, out); }
-RBFX_API int rbfx_dynamic_mesh_create_lit(uint32_t vc, const uint32_t *idx, uint32_t ic, const float *uvs, uint32_t uc, uint64_t *out) { return CreateMesh(vc, idx, ic, uvs, uc, 1, out); }
+RBFX_API int rbfx_dynamic_mesh_create(uint32_t vc, const uint32_t *idx, uint32_t ic, const float *uvs, uint32_t uc, uint64_t *out) { RBFX_LOCK(); return CreateMesh(vc, idx, ic, uvs, uc, 0, out); }
+RBFX_API int rbfx_dynamic_mesh_create_lit(uint32_t vc, const uint32_t *idx, uint32_t ic, const float *uvs, uint32_t uc, uint64_t *out) { RBFX_LOCK(); return CreateMesh(vc, idx, ic, uvs, uc, 1, out); }
 
 #define GET_MESH(var, h)                                                                      \
     DynamicMesh *var = MeshAt(h);                                                             \
@@ -1581,6 +1681,7 @@ RBFX_API int rbfx_dynamic_mesh_create_lit(uint32_t vc, const uint32_t *idx, uint
 
 RBFX_API int rbfx_dynamic_mesh_set_positions(uint64_t h, const RbfxVector3 *positions, uint32_t count)
 {
+    RBFX_LOCK();
     GET_MESH(d, h);
     if (!positions || count != d->vertexCount) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%u positions for %u vertices", count, d->vertexCount);
     memcpy(d->positions, positions, count * sizeof(RbfxVector3));
@@ -1589,6 +1690,7 @@ RBFX_API int rbfx_dynamic_mesh_set_positions(uint64_t h, const RbfxVector3 *posi
 
 RBFX_API int rbfx_dynamic_mesh_attach_to_static_model(uint64_t h, uint64_t model)
 {
+    RBFX_LOCK();
     GET_MESH(d, h);
     (void)d;
     GET_MODEL(m, model);
@@ -1598,6 +1700,7 @@ RBFX_API int rbfx_dynamic_mesh_attach_to_static_model(uint64_t h, uint64_t model
 
 RBFX_API int rbfx_dynamic_mesh_release(uint64_t h)
 {
+    RBFX_LOCK();
     GET_MESH(d, h);
     for (size_t i = 0; i < modelCount_; i++) if (models_[i].dynamicMesh == h) models_[i].dynamicMesh = 0;
     free(d->indices); free(d->uvs); free(d->positions);
@@ -1661,11 +1764,12 @@ static int GeometryHandle(uint64_t h, uint32_t index, uint64_t *out)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_static_model_get_geometry_data_handle(uint64_t h, uint32_t i, uint64_t *out) { return GeometryHandle(h, i, out); }
-RBFX_API int rbfx_animated_model_get_geometry_data_handle(uint64_t h, uint32_t i, uint64_t *out) { return GeometryHandle(h, i, out); }
+RBFX_API int rbfx_static_model_get_geometry_data_handle(uint64_t h, uint32_t i, uint64_t *out) { RBFX_LOCK(); return GeometryHandle(h, i, out); }
+RBFX_API int rbfx_animated_model_get_geometry_data_handle(uint64_t h, uint32_t i, uint64_t *out) { RBFX_LOCK(); return GeometryHandle(h, i, out); }
 
 RBFX_API int rbfx_geometry_data_get_info(uint64_t h, RbfxMeshDataInfo *info)
 {
+    RBFX_LOCK();
     CHECK_OUT(info);
     GET_GEO(g, h);
     info->VertexCount = g->data.vertexCount;
@@ -1675,10 +1779,11 @@ RBFX_API int rbfx_geometry_data_get_info(uint64_t h, RbfxMeshDataInfo *info)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_geometry_data_query_vertex_positions_size(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_GEO(g, h); *out = g->data.vertexCount; return RBFX_OK; }
+RBFX_API int rbfx_geometry_data_query_vertex_positions_size(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_GEO(g, h); *out = g->data.vertexCount; return RBFX_OK; }
 
 RBFX_API int rbfx_geometry_data_query_uv_size(uint64_t h, uint32_t channel, uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_GEO(g, h);
     if (channel != 0 || !g->data.uvs) { *out = 0; return rbfx_stub_fail(RBFX_NOT_FOUND, "no UV channel %u", channel); }
@@ -1688,6 +1793,7 @@ RBFX_API int rbfx_geometry_data_query_uv_size(uint64_t h, uint32_t channel, uint
 
 RBFX_API int rbfx_geometry_data_get_vertex_positions(uint64_t h, RbfxVector3 *buf, uint32_t cap, uint32_t *written)
 {
+    RBFX_LOCK();
     CHECK_OUT(written);
     GET_GEO(g, h);
     *written = 0;
@@ -1699,6 +1805,7 @@ RBFX_API int rbfx_geometry_data_get_vertex_positions(uint64_t h, RbfxVector3 *bu
 
 RBFX_API int rbfx_geometry_data_get_uvs(uint64_t h, uint32_t channel, RbfxVector2 *buf, uint32_t cap, uint32_t *written)
 {
+    RBFX_LOCK();
     CHECK_OUT(written);
     GET_GEO(g, h);
     *written = 0;
@@ -1711,6 +1818,7 @@ RBFX_API int rbfx_geometry_data_get_uvs(uint64_t h, uint32_t channel, RbfxVector
 
 RBFX_API int rbfx_geometry_data_get_indices(uint64_t h, uint8_t *buf, uint32_t cap, uint32_t *written)
 {
+    RBFX_LOCK();
     CHECK_OUT(written);
     GET_GEO(g, h);
     *written = 0;
@@ -1722,6 +1830,7 @@ RBFX_API int rbfx_geometry_data_get_indices(uint64_t h, uint8_t *buf, uint32_t c
 
 RBFX_API int rbfx_geometry_data_release(uint64_t h)
 {
+    RBFX_LOCK();
     GET_GEO(g, h);
     free(g->data.positions); free(g->data.uvs); free(g->data.indices);
     g->alive = 0;
@@ -1736,12 +1845,13 @@ static int Convert(const char *in, const char *out, int glb)
     return glb ? RbfxConvertGlbToModel(in, out) : RbfxConvertJsonToModel(in, out);
 }
 
-RBFX_API int rbfx_model_convert_glb_to_mdl(const char *in, const char *out) { return Convert(in, out, 1); }
-RBFX_API int rbfx_model_convert_rbfxchar_to_mdl(const char *in, const char *out) { return Convert(in, out, 0); }
-RBFX_API int rbfx_model_convert_rbfxseed_to_mdl(const char *in, const char *out) { return Convert(in, out, 0); }
+RBFX_API int rbfx_model_convert_glb_to_mdl(const char *in, const char *out) { RBFX_LOCK(); return Convert(in, out, 1); }
+RBFX_API int rbfx_model_convert_rbfxchar_to_mdl(const char *in, const char *out) { RBFX_LOCK(); return Convert(in, out, 0); }
+RBFX_API int rbfx_model_convert_rbfxseed_to_mdl(const char *in, const char *out) { RBFX_LOCK(); return Convert(in, out, 0); }
 
 RBFX_API int rbfx_resource_cache_release_unused(uint32_t *released, uint64_t *before, uint64_t *after)
 {
+    RBFX_LOCK();
     CHECK_OUT(released); CHECK_OUT(before); CHECK_OUT(after);
     uint64_t bytes = 0;
     uint32_t freed = 0;
@@ -1760,6 +1870,7 @@ static int captureW_, captureH_;
 
 RBFX_API int rbfx_capture_begin(int32_t w, int32_t h, float r, float g, float b, float a, uint32_t flags)
 {
+    RBFX_LOCK();
     (void)flags;
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_capture_begin: engine is not initialized");
     if (w <= 0 || h <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "capture size %dx%d", w, h);
@@ -1773,6 +1884,7 @@ RBFX_API int rbfx_capture_begin(int32_t w, int32_t h, float r, float g, float b,
 
 RBFX_API int rbfx_capture_read_rgba(uint8_t *buf, uint32_t cap, int32_t *w, int32_t *h)
 {
+    RBFX_LOCK();
     CHECK_OUT(w); CHECK_OUT(h);
     *w = captureW_; *h = captureH_;
     if (!capture_) return rbfx_stub_fail(RBFX_INVALID_STATE, "no capture is in progress");
@@ -1784,6 +1896,7 @@ RBFX_API int rbfx_capture_read_rgba(uint8_t *buf, uint32_t cap, int32_t *w, int3
 
 RBFX_API int rbfx_capture_end(void)
 {
+    RBFX_LOCK();
     if (!capture_) return rbfx_stub_fail(RBFX_INVALID_STATE, "no capture is in progress");
     free(capture_);
     capture_ = NULL;
@@ -1794,6 +1907,7 @@ RBFX_API int rbfx_capture_end(void)
 
 RBFX_API int rbfx_shutdown(void)
 {
+    RBFX_LOCK();
     if (!initialized_) return RBFX_OK;
     for (size_t i = 0; i < nodeCount_; i++) if (nodes_[i].alive) { free(nodes_[i].children); free(nodes_[i].components); }
     for (size_t i = 0; i < modelCount_; i++) if (models_[i].alive) { free(models_[i].boneNodes); free(models_[i].morphWeights); free(models_[i].anims); RbfxModelFree(&models_[i].model); }
@@ -1850,6 +1964,7 @@ static void AddLink(Cloth *c, uint32_t a, uint32_t b)
 
 RBFX_API int rbfx_cloth_create_rect(uint32_t cols, uint32_t rows, float spacing, RbfxVector3 origin, RbfxVector3 right, RbfxVector3 down, uint64_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     if (cols < 2 || rows < 2 || spacing <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "cloth grid %ux%u spacing %g", cols, rows, spacing);
@@ -1898,6 +2013,7 @@ RBFX_API int rbfx_cloth_create_rect(uint32_t cols, uint32_t rows, float spacing,
 
 RBFX_API int rbfx_cloth_release(uint64_t h)
 {
+    RBFX_LOCK();
     GET_CLOTH(c, h);
     free(c->pos); free(c->prev); free(c->fixed); free(c->tris); free(c->links); free(c->capsules); free(c->tethers);
     c->alive = 0;
@@ -1906,6 +2022,7 @@ RBFX_API int rbfx_cloth_release(uint64_t h)
 
 RBFX_API int rbfx_cloth_get_counts(uint64_t h, uint32_t *particles, uint32_t *triangles)
 {
+    RBFX_LOCK();
     CHECK_OUT(particles); CHECK_OUT(triangles);
     GET_CLOTH(c, h);
     *particles = c->count; *triangles = c->triCount;
@@ -1914,6 +2031,7 @@ RBFX_API int rbfx_cloth_get_counts(uint64_t h, uint32_t *particles, uint32_t *tr
 
 RBFX_API int rbfx_cloth_get_particle_positions(uint64_t h, RbfxVector3 *buf, uint32_t cap, uint32_t *written)
 {
+    RBFX_LOCK();
     CHECK_OUT(written);
     GET_CLOTH(c, h);
     *written = 0;
@@ -1925,6 +2043,7 @@ RBFX_API int rbfx_cloth_get_particle_positions(uint64_t h, RbfxVector3 *buf, uin
 
 RBFX_API int rbfx_cloth_set_particle_positions(uint64_t h, const RbfxVector3 *buf, uint32_t count, int32_t resetVelocity)
 {
+    RBFX_LOCK();
     GET_CLOTH(c, h);
     if (!buf || count != c->count) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "%u positions for %u particles", count, c->count);
     for (uint32_t i = 0; i < count; i++)
@@ -1938,6 +2057,7 @@ RBFX_API int rbfx_cloth_set_particle_positions(uint64_t h, const RbfxVector3 *bu
 
 RBFX_API int rbfx_cloth_get_triangle_indices(uint64_t h, uint32_t *buf, uint32_t cap, uint32_t *written)
 {
+    RBFX_LOCK();
     CHECK_OUT(written);
     GET_CLOTH(c, h);
     *written = 0;
@@ -1949,6 +2069,7 @@ RBFX_API int rbfx_cloth_get_triangle_indices(uint64_t h, uint32_t *buf, uint32_t
 
 RBFX_API int rbfx_cloth_set_row_fixed(uint64_t h, uint32_t row, int32_t on)
 {
+    RBFX_LOCK();
     GET_CLOTH(c, h);
     if (row >= c->rows) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "row %u of %u", row, c->rows);
     for (uint32_t x = 0; x < c->cols; x++) c->fixed[row * c->cols + x] = on != 0;
@@ -1957,6 +2078,7 @@ RBFX_API int rbfx_cloth_set_row_fixed(uint64_t h, uint32_t row, int32_t on)
 
 RBFX_API int rbfx_cloth_set_particle_fixed(uint64_t h, uint32_t i, int32_t on)
 {
+    RBFX_LOCK();
     GET_CLOTH(c, h);
     if (i >= c->count) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "particle %u of %u", i, c->count);
     c->fixed[i] = on != 0;
@@ -1965,6 +2087,7 @@ RBFX_API int rbfx_cloth_set_particle_fixed(uint64_t h, uint32_t i, int32_t on)
 
 RBFX_API int rbfx_cloth_add_capsule_collider(uint64_t h, RbfxVector3 a, RbfxVector3 b, float radius, uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_CLOTH(c, h);
     if (radius <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "capsule radius %g", radius);
@@ -1978,6 +2101,7 @@ RBFX_API int rbfx_cloth_add_capsule_collider(uint64_t h, RbfxVector3 a, RbfxVect
 
 RBFX_API int rbfx_cloth_set_capsule_transform(uint64_t h, uint32_t i, RbfxVector3 a, RbfxVector3 b)
 {
+    RBFX_LOCK();
     GET_CLOTH(c, h);
     if (i >= c->capsuleCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "capsule %u of %u", i, c->capsuleCount);
     c->capsules[i].a = a;
@@ -1987,6 +2111,7 @@ RBFX_API int rbfx_cloth_set_capsule_transform(uint64_t h, uint32_t i, RbfxVector
 
 RBFX_API int rbfx_cloth_add_tether(uint64_t h, uint32_t particle, RbfxVector3 target, float length, uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     GET_CLOTH(c, h);
     if (particle >= c->count) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "particle %u of %u", particle, c->count);
@@ -2000,6 +2125,7 @@ RBFX_API int rbfx_cloth_add_tether(uint64_t h, uint32_t particle, RbfxVector3 ta
 
 RBFX_API int rbfx_cloth_set_tether_target(uint64_t h, uint32_t i, RbfxVector3 target)
 {
+    RBFX_LOCK();
     GET_CLOTH(c, h);
     if (i >= c->tetherCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "tether %u of %u", i, c->tetherCount);
     c->tethers[i].target = target;
@@ -2018,6 +2144,7 @@ static RbfxVector3 ClosestOnSegment(RbfxVector3 p, RbfxVector3 a, RbfxVector3 b)
 /* Verlet integration with distance links, tethers and capsule push-out. */
 RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t substeps, uint32_t iterations)
 {
+    RBFX_LOCK();
     GET_CLOTH(c, h);
     if (dt < 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "negative time step");
     if (substeps == 0) substeps = 1;
@@ -2075,6 +2202,7 @@ RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t
 
 RBFX_API int rbfx_cloth_get_strain_stats(uint64_t h, float threshold, float *avg, float *max, uint32_t *count, uint32_t *over)
 {
+    RBFX_LOCK();
     CHECK_OUT(avg); CHECK_OUT(max); CHECK_OUT(count); CHECK_OUT(over);
     GET_CLOTH(c, h);
     float sum = 0, worst = 0;
@@ -2096,6 +2224,7 @@ RBFX_API int rbfx_cloth_get_strain_stats(uint64_t h, float threshold, float *avg
 
 RBFX_API int rbfx_cloth_get_worst_strain_particle(uint64_t h, float *strain, uint32_t *a, uint32_t *b, RbfxVector3 *pa, RbfxVector3 *pb, float *rest)
 {
+    RBFX_LOCK();
     CHECK_OUT(strain); CHECK_OUT(a); CHECK_OUT(b); CHECK_OUT(pa); CHECK_OUT(pb); CHECK_OUT(rest);
     GET_CLOTH(c, h);
     *strain = 0; *a = *b = 0; *rest = 0;
@@ -2114,6 +2243,7 @@ RBFX_API int rbfx_cloth_get_worst_strain_particle(uint64_t h, float *strain, uin
 
 RBFX_API int rbfx_cloth_get_mesh_collision_stats(uint64_t h, uint32_t *tests, uint32_t *contacts, uint32_t *pushed, float *maxDepth, float *avgDepth)
 {
+    RBFX_LOCK();
     CHECK_OUT(tests); CHECK_OUT(contacts); CHECK_OUT(pushed); CHECK_OUT(maxDepth); CHECK_OUT(avgDepth);
     GET_CLOTH(c, h);
     *tests = c->count * c->capsuleCount;
@@ -2124,31 +2254,32 @@ RBFX_API int rbfx_cloth_get_mesh_collision_stats(uint64_t h, uint32_t *tests, ui
 }
 
 /* Self collision is not simulated by the stand-in: no pairs and no contacts. */
-RBFX_API int rbfx_cloth_get_self_collision_pair_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
-RBFX_API int rbfx_cloth_get_self_collision_triangle_contact_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
-RBFX_API int rbfx_cloth_get_self_collision_crossed_contact_count(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
+RBFX_API int rbfx_cloth_get_self_collision_pair_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
+RBFX_API int rbfx_cloth_get_self_collision_triangle_contact_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
+RBFX_API int rbfx_cloth_get_self_collision_crossed_contact_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
 
 /* ---------- further reads of the state kept above ---------- */
 
-RBFX_API int rbfx_animated_model_set_cast_shadows(uint64_t h, int32_t on) { GET_MODEL(m, h); m->castShadows = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_cast_shadows(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->castShadows; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_update_invisible(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->updateInvisible; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_animation_lod_bias(uint64_t h, float *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->animationLodBias; return RBFX_OK; }
-RBFX_API int rbfx_static_model_set_lod_bias(uint64_t h, float v) { GET_MODEL(m, h); m->lodBias = v; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_set_lod_bias(uint64_t h, float v) { GET_MODEL(m, h); m->lodBias = v; return RBFX_OK; }
-RBFX_API int rbfx_static_model_get_lod_bias(uint64_t h, float *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->lodBias; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_lod_bias(uint64_t h, float *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->lodBias; return RBFX_OK; }
-RBFX_API int rbfx_static_model_set_occluder(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occluder = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_set_occluder(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occluder = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_static_model_set_occludee(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occludee = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_set_occludee(uint64_t h, int32_t on) { GET_MODEL(m, h); m->occludee = on != 0; return RBFX_OK; }
-RBFX_API int rbfx_static_model_get_occluder(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occluder; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_occluder(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occluder; return RBFX_OK; }
-RBFX_API int rbfx_static_model_get_occludee(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occludee; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_get_occludee(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_MODEL(m, h); *out = m->occludee; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_cast_shadows(uint64_t h, int32_t on) { RBFX_LOCK(); GET_MODEL(m, h); m->castShadows = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_cast_shadows(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->castShadows; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_update_invisible(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->updateInvisible; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_animation_lod_bias(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->animationLodBias; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_lod_bias(uint64_t h, float v) { RBFX_LOCK(); GET_MODEL(m, h); m->lodBias = v; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_lod_bias(uint64_t h, float v) { RBFX_LOCK(); GET_MODEL(m, h); m->lodBias = v; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_lod_bias(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->lodBias; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_lod_bias(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->lodBias; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_occluder(uint64_t h, int32_t on) { RBFX_LOCK(); GET_MODEL(m, h); m->occluder = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_occluder(uint64_t h, int32_t on) { RBFX_LOCK(); GET_MODEL(m, h); m->occluder = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_static_model_set_occludee(uint64_t h, int32_t on) { RBFX_LOCK(); GET_MODEL(m, h); m->occludee = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_set_occludee(uint64_t h, int32_t on) { RBFX_LOCK(); GET_MODEL(m, h); m->occludee = on != 0; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_occluder(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->occluder; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_occluder(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->occluder; return RBFX_OK; }
+RBFX_API int rbfx_static_model_get_occludee(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->occludee; return RBFX_OK; }
+RBFX_API int rbfx_animated_model_get_occludee(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->occludee; return RBFX_OK; }
 
 RBFX_API int rbfx_animated_model_reset_all_morphs(uint64_t h)
 {
+    RBFX_LOCK();
     GET_MODEL(m, h);
     for (uint32_t i = 0; i < m->model.morphCount; i++) m->morphWeights[i] = 0;
     return RBFX_OK;
@@ -2165,8 +2296,8 @@ static int SetMaterialBatch(Model *m, const uint64_t *materials, const uint32_t 
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_static_model_set_material_batch(uint64_t h, const uint64_t *mats, const uint32_t *idx, uint32_t n) { GET_MODEL(m, h); return SetMaterialBatch(m, mats, idx, n); }
-RBFX_API int rbfx_animated_model_set_material_batch(uint64_t h, const uint64_t *mats, const uint32_t *idx, uint32_t n) { GET_MODEL(m, h); return SetMaterialBatch(m, mats, idx, n); }
+RBFX_API int rbfx_static_model_set_material_batch(uint64_t h, const uint64_t *mats, const uint32_t *idx, uint32_t n) { RBFX_LOCK(); GET_MODEL(m, h); return SetMaterialBatch(m, mats, idx, n); }
+RBFX_API int rbfx_animated_model_set_material_batch(uint64_t h, const uint64_t *mats, const uint32_t *idx, uint32_t n) { RBFX_LOCK(); GET_MODEL(m, h); return SetMaterialBatch(m, mats, idx, n); }
 
 static int MaterialPath(Model *m, uint32_t index, char *buf, uint32_t cap, uint32_t *required)
 {
@@ -2177,17 +2308,18 @@ static int MaterialPath(Model *m, uint32_t index, char *buf, uint32_t cap, uint3
     return rbfx_stub_copy_string(material ? material->path : "", buf, cap, required);
 }
 
-RBFX_API int rbfx_static_model_get_material_path(uint64_t h, uint32_t i, char *buf, uint32_t cap, uint32_t *req) { GET_MODEL(m, h); return MaterialPath(m, i, buf, cap, req); }
-RBFX_API int rbfx_animated_model_get_material_path(uint64_t h, uint32_t i, char *buf, uint32_t cap, uint32_t *req) { GET_MODEL(m, h); return MaterialPath(m, i, buf, cap, req); }
+RBFX_API int rbfx_static_model_get_material_path(uint64_t h, uint32_t i, char *buf, uint32_t cap, uint32_t *req) { RBFX_LOCK(); GET_MODEL(m, h); return MaterialPath(m, i, buf, cap, req); }
+RBFX_API int rbfx_animated_model_get_material_path(uint64_t h, uint32_t i, char *buf, uint32_t cap, uint32_t *req) { RBFX_LOCK(); GET_MODEL(m, h); return MaterialPath(m, i, buf, cap, req); }
 
-RBFX_API int rbfx_light_get_type(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->type; return RBFX_OK; }
-RBFX_API int rbfx_light_get_range(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->range; return RBFX_OK; }
-RBFX_API int rbfx_light_get_spot_angle(uint64_t h, float *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->spotAngle; return RBFX_OK; }
-RBFX_API int rbfx_light_get_cast_shadows(uint64_t h, int32_t *out) { CHECK_OUT(out); GET_LIGHT(l, h); *out = l->castShadows; return RBFX_OK; }
-RBFX_API int rbfx_light_set_shadow_intensity(uint64_t h, float v) { GET_LIGHT(l, h); l->shadowIntensity = v; return RBFX_OK; }
+RBFX_API int rbfx_light_get_type(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->type; return RBFX_OK; }
+RBFX_API int rbfx_light_get_range(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->range; return RBFX_OK; }
+RBFX_API int rbfx_light_get_spot_angle(uint64_t h, float *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->spotAngle; return RBFX_OK; }
+RBFX_API int rbfx_light_get_cast_shadows(uint64_t h, int32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_LIGHT(l, h); *out = l->castShadows; return RBFX_OK; }
+RBFX_API int rbfx_light_set_shadow_intensity(uint64_t h, float v) { RBFX_LOCK(); GET_LIGHT(l, h); l->shadowIntensity = v; return RBFX_OK; }
 
 RBFX_API int rbfx_light_get_state_snapshot(uint64_t h, RbfxLightStateSnapshotNative *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     GET_LIGHT(l, h);
     memset(s, 0, sizeof(*s));
@@ -2199,11 +2331,12 @@ RBFX_API int rbfx_light_get_state_snapshot(uint64_t h, RbfxLightStateSnapshotNat
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_camera_set_view_mask(uint64_t h, uint32_t v) { GET_NODE(n, h); n->viewMask = v; return RBFX_OK; }
-RBFX_API int rbfx_camera_get_view_mask(uint64_t h, uint32_t *out) { CHECK_OUT(out); GET_NODE(n, h); *out = n->viewMask; return RBFX_OK; }
+RBFX_API int rbfx_camera_set_view_mask(uint64_t h, uint32_t v) { RBFX_LOCK(); GET_NODE(n, h); n->viewMask = v; return RBFX_OK; }
+RBFX_API int rbfx_camera_get_view_mask(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_NODE(n, h); *out = n->viewMask; return RBFX_OK; }
 
 RBFX_API int rbfx_camera_set_orthographic(uint64_t h, float size)
 {
+    RBFX_LOCK();
     GET_NODE(n, h);
     if (size <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "orthographic size %g", size);
     n->orthographic = 1;
@@ -2213,6 +2346,7 @@ RBFX_API int rbfx_camera_set_orthographic(uint64_t h, float size)
 
 RBFX_API int rbfx_camera_get_orthographic(uint64_t h, int32_t *on, float *size)
 {
+    RBFX_LOCK();
     CHECK_OUT(on); CHECK_OUT(size);
     GET_NODE(n, h);
     *on = n->orthographic;
@@ -2222,6 +2356,7 @@ RBFX_API int rbfx_camera_get_orthographic(uint64_t h, int32_t *on, float *size)
 
 RBFX_API int rbfx_camera_screen_to_world_ray(uint64_t h, float x, float y, uint32_t w, uint32_t hgt, RbfxVector3 *origin, RbfxVector3 *dir)
 {
+    RBFX_LOCK();
     CHECK_OUT(origin); CHECK_OUT(dir);
     GET_NODE(n, h);
     if (w == 0 || hgt == 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "view size %ux%u", w, hgt);
@@ -2238,6 +2373,7 @@ RBFX_API int rbfx_camera_screen_to_world_ray(uint64_t h, float x, float y, uint3
 
 RBFX_API int rbfx_material_get_render_state_snapshot(uint64_t h, RbfxMaterialRenderStateSnapshotNative *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     GET_MATERIAL(m, h);
     memset(s, 0, sizeof(*s));
@@ -2255,12 +2391,13 @@ static uint32_t CountComponents(int kind)
     return count;
 }
 
-RBFX_API int rbfx_scene_get_static_model_count(uint32_t *out) { CHECK_OUT(out); *out = CountComponents(K_STATIC); return RBFX_OK; }
-RBFX_API int rbfx_scene_get_animated_model_count(uint32_t *out) { CHECK_OUT(out); *out = CountComponents(K_ANIMATED); return RBFX_OK; }
-RBFX_API int rbfx_scene_get_light_count(uint32_t *out) { CHECK_OUT(out); *out = CountComponents(K_LIGHT); return RBFX_OK; }
+RBFX_API int rbfx_scene_get_static_model_count(uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); *out = CountComponents(K_STATIC); return RBFX_OK; }
+RBFX_API int rbfx_scene_get_animated_model_count(uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); *out = CountComponents(K_ANIMATED); return RBFX_OK; }
+RBFX_API int rbfx_scene_get_light_count(uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); *out = CountComponents(K_LIGHT); return RBFX_OK; }
 
 RBFX_API int rbfx_scene_get_camera_count(uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     for (size_t i = 0; i < nodeCount_; i++) *out += (uint32_t)(nodes_[i].alive && nodes_[i].isCamera);
@@ -2269,6 +2406,7 @@ RBFX_API int rbfx_scene_get_camera_count(uint32_t *out)
 
 RBFX_API int rbfx_scene_get_component_count_total(uint32_t *out)
 {
+    RBFX_LOCK();
     CHECK_OUT(out);
     *out = CountComponents(K_STATIC) + CountComponents(K_ANIMATED) + CountComponents(K_LIGHT) + (zone_ ? 1 : 0);
     return RBFX_OK;
@@ -2276,6 +2414,7 @@ RBFX_API int rbfx_scene_get_component_count_total(uint32_t *out)
 
 RBFX_API int rbfx_scene_get_stats(RbfxSceneStats *s)
 {
+    RBFX_LOCK();
     CHECK_OUT(s);
     rbfx_scene_get_node_count(&s->NodeCount);
     rbfx_scene_get_component_count_total(&s->ComponentCount);
@@ -2298,6 +2437,7 @@ static void CollectByPrefix(long index, const char *prefix, size_t len, uint64_t
 /* A zero root searches the whole scene. */
 RBFX_API int rbfx_scene_find_nodes_by_name_prefix(uint64_t root, const char *prefix, uint64_t *buf, uint32_t *count)
 {
+    RBFX_LOCK();
     CHECK_OUT(count);
     if (!prefix) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "name prefix is null");
     long start = SceneRoot();

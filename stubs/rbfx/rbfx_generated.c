@@ -77,6 +77,7 @@ RBFX_API int32_t rbfx_animated_model_get_view_mask_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_animation_apply_track_profile(uint64_t a0, const char *a1, float a2, float a3, float a4, int32_t *a5, float *a6, float *a7)
 {
+    RBFX_LOCK();
     if (a5) memset(a5, 0, sizeof *a5);
     if (a6) memset(a6, 0, sizeof *a6);
     if (a7) memset(a7, 0, sizeof *a7);
@@ -87,6 +88,7 @@ RBFX_API int32_t rbfx_animation_apply_track_profile(uint64_t a0, const char *a1,
 
 RBFX_API int32_t rbfx_animation_controller_apply_track_profile(uint64_t a0, const char *a1, int32_t a2, float a3, float a4, float a5, int32_t *a6, float *a7, float *a8)
 {
+    RBFX_LOCK();
     if (a6) memset(a6, 0, sizeof *a6);
     if (a7) memset(a7, 0, sizeof *a7);
     if (a8) memset(a8, 0, sizeof *a8);
@@ -97,6 +99,7 @@ RBFX_API int32_t rbfx_animation_controller_apply_track_profile(uint64_t a0, cons
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_current(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_in_seconds_current");
     if (rc != RBFX_OK) return rc;
@@ -118,6 +121,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_current(uint64_t 
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_requested(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_in_seconds_requested");
     if (rc != RBFX_OK) return rc;
@@ -139,6 +143,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_in_seconds_requested(uint64_
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_current(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_out_seconds_current");
     if (rc != RBFX_OK) return rc;
@@ -160,6 +165,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_current(uint64_t
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_requested(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_out_seconds_requested");
     if (rc != RBFX_OK) return rc;
@@ -181,6 +187,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_out_seconds_requested(uint64
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_policy(uint64_t a0, const char *a1, int32_t a2, int32_t *a3, float *a4)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy");
@@ -206,6 +213,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy(uint64_t a0, const ch
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_policy_current(uint64_t a0, const char *a1, int32_t a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy_current");
     if (rc != RBFX_OK) return rc;
@@ -227,6 +235,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy_current(uint64_t a0, 
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_policy_requested(uint64_t a0, const char *a1, int32_t a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_policy_requested");
     if (rc != RBFX_OK) return rc;
@@ -248,6 +257,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_policy_requested(uint64_t a0
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_current(uint64_t a0, const char *a1, int32_t a2, int32_t *a3, float *a4)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_snapshot_current");
@@ -273,6 +283,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_current(uint64_t a0
 
 RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_requested(uint64_t a0, const char *a1, int32_t a2, int32_t *a3, float *a4)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_fade_snapshot_requested");
@@ -298,6 +309,7 @@ RBFX_API int32_t rbfx_animation_controller_get_fade_snapshot_requested(uint64_t 
 
 RBFX_API int32_t rbfx_animation_controller_get_looped_current(uint64_t a0, const char *a1, int32_t a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_looped_current");
     if (rc != RBFX_OK) return rc;
@@ -319,6 +331,7 @@ RBFX_API int32_t rbfx_animation_controller_get_looped_current(uint64_t a0, const
 
 RBFX_API int32_t rbfx_animation_controller_get_looped_requested(uint64_t a0, const char *a1, int32_t a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_looped_requested");
     if (rc != RBFX_OK) return rc;
@@ -340,6 +353,7 @@ RBFX_API int32_t rbfx_animation_controller_get_looped_requested(uint64_t a0, con
 
 RBFX_API int32_t rbfx_animation_controller_get_speed_requested(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_speed_requested");
     if (rc != RBFX_OK) return rc;
@@ -361,6 +375,7 @@ RBFX_API int32_t rbfx_animation_controller_get_speed_requested(uint64_t a0, cons
 
 RBFX_API int32_t rbfx_animation_controller_get_state(uint64_t a0, const char *a1, int32_t a2, int32_t *a3, float *a4, float *a5)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
     if (a5) memset(a5, 0, sizeof *a5);
@@ -390,6 +405,7 @@ RBFX_API int32_t rbfx_animation_controller_get_state(uint64_t a0, const char *a1
 
 RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds");
     if (rc != RBFX_OK) return rc;
@@ -411,6 +427,7 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds(uint64_t a0
 
 RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_current(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds_current");
     if (rc != RBFX_OK) return rc;
@@ -432,6 +449,7 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_current(uin
 
 RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_requested(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_stop_fade_out_seconds_requested");
     if (rc != RBFX_OK) return rc;
@@ -453,6 +471,7 @@ RBFX_API int32_t rbfx_animation_controller_get_stop_fade_out_seconds_requested(u
 
 RBFX_API int32_t rbfx_animation_controller_get_weight_requested(uint64_t a0, const char *a1, int32_t a2, float *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_controller_get_weight_requested");
     if (rc != RBFX_OK) return rc;
@@ -474,6 +493,7 @@ RBFX_API int32_t rbfx_animation_controller_get_weight_requested(uint64_t a0, con
 
 RBFX_API int32_t rbfx_animation_fade(uint64_t a0, const char *a1, float a2, float a3)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_fade");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -481,6 +501,7 @@ RBFX_API int32_t rbfx_animation_fade(uint64_t a0, const char *a1, float a2, floa
 
 RBFX_API int32_t rbfx_animation_fade_in(uint64_t a0, const char *a1, float a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_fade_in");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -488,6 +509,7 @@ RBFX_API int32_t rbfx_animation_fade_in(uint64_t a0, const char *a1, float a2)
 
 RBFX_API int32_t rbfx_animation_fade_out(uint64_t a0, const char *a1, float a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_fade_out");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -495,6 +517,7 @@ RBFX_API int32_t rbfx_animation_fade_out(uint64_t a0, const char *a1, float a2)
 
 RBFX_API int32_t rbfx_animation_get_state(uint64_t a0, const char *a1, int32_t *a2, float *a3, float *a4)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
@@ -523,6 +546,7 @@ RBFX_API int32_t rbfx_animation_get_state(uint64_t a0, const char *a1, int32_t *
 
 RBFX_API int32_t rbfx_animation_get_time(uint64_t a0, const char *a1, float *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_get_time");
     if (rc != RBFX_OK) return rc;
@@ -543,6 +567,7 @@ RBFX_API int32_t rbfx_animation_get_time(uint64_t a0, const char *a1, float *a2)
 
 RBFX_API int32_t rbfx_animation_play(uint64_t a0, const char *a1, uint8_t a2, int32_t a3, float a4)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_play");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -550,6 +575,7 @@ RBFX_API int32_t rbfx_animation_play(uint64_t a0, const char *a1, uint8_t a2, in
 
 RBFX_API int32_t rbfx_animation_set_speed(uint64_t a0, const char *a1, float a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_set_speed");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -566,6 +592,7 @@ RBFX_API int32_t rbfx_animation_set_speed(uint64_t a0, const char *a1, float a2)
 
 RBFX_API int32_t rbfx_animation_set_time(uint64_t a0, const char *a1, float a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_set_time");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -582,6 +609,7 @@ RBFX_API int32_t rbfx_animation_set_time(uint64_t a0, const char *a1, float a2)
 
 RBFX_API int32_t rbfx_animation_stop(uint64_t a0, const char *a1, float a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_animation_stop");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -589,6 +617,7 @@ RBFX_API int32_t rbfx_animation_stop(uint64_t a0, const char *a1, float a2)
 
 RBFX_API int32_t rbfx_camera_get_projection_offset(uint64_t a0, float *a1, float *a2)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_get_projection_offset");
@@ -619,6 +648,7 @@ RBFX_API int32_t rbfx_camera_get_viewport_layout_snapshot_raw(uint64_t a0, void 
 
 RBFX_API int32_t rbfx_camera_pick_screen_point(uint64_t a0, float a1, float a2, uint32_t a3, uint32_t a4, float a5, uint64_t *a6, RbfxVector3 *a7, float *a8)
 {
+    RBFX_LOCK();
     if (a6) memset(a6, 0, sizeof *a6);
     if (a7) memset(a7, 0, sizeof *a7);
     if (a8) memset(a8, 0, sizeof *a8);
@@ -630,6 +660,7 @@ RBFX_API int32_t rbfx_camera_pick_screen_point(uint64_t a0, float a1, float a2, 
 
 RBFX_API int32_t rbfx_camera_set_projection_offset(uint64_t a0, float a1, float a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_camera_set_projection_offset");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -647,6 +678,7 @@ RBFX_API int32_t rbfx_camera_set_projection_offset(uint64_t a0, float a1, float 
 
 RBFX_API int32_t rbfx_capture_get_camera(float *a0, float *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
@@ -654,17 +686,20 @@ RBFX_API int32_t rbfx_capture_get_camera(float *a0, float *a1)
 
 RBFX_API int32_t rbfx_capture_set_fov(float a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_capture_world_to_screen_point(RbfxVector3 a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_cloth_clear_capsule_colliders(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_clear_capsule_colliders");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -672,6 +707,7 @@ RBFX_API int32_t rbfx_cloth_clear_capsule_colliders(uint64_t a0)
 
 RBFX_API int32_t rbfx_cloth_clear_tethers(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_clear_tethers");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -679,6 +715,7 @@ RBFX_API int32_t rbfx_cloth_clear_tethers(uint64_t a0)
 
 RBFX_API int32_t rbfx_cloth_create_from_mesh(uint32_t a0, RbfxVector3 *a1, uint32_t a2, uint32_t *a3, uint64_t *a4)
 {
+    RBFX_LOCK();
     if (a4) memset(a4, 0, sizeof *a4);
     if (a4) *a4 = rbfx_stub_new_handle();
     return RBFX_OK;
@@ -686,6 +723,7 @@ RBFX_API int32_t rbfx_cloth_create_from_mesh(uint32_t a0, RbfxVector3 *a1, uint3
 
 RBFX_API int32_t rbfx_cloth_set_bend_compliance(uint64_t a0, float a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_bend_compliance");
     if (rc != RBFX_OK) return rc;
@@ -694,6 +732,7 @@ RBFX_API int32_t rbfx_cloth_set_bend_compliance(uint64_t a0, float a1, uint32_t 
 
 RBFX_API int32_t rbfx_cloth_set_collision_preserves_velocity(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_collision_preserves_velocity");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -709,6 +748,7 @@ RBFX_API int32_t rbfx_cloth_set_collision_preserves_velocity(uint64_t a0, int32_
 
 RBFX_API int32_t rbfx_cloth_set_damping(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_damping");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -724,6 +764,7 @@ RBFX_API int32_t rbfx_cloth_set_damping(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_cloth_set_mesh_collider(uint64_t a0, RbfxVector3 *a1, uint32_t a2, uint32_t *a3, uint32_t a4, float a5)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_mesh_collider");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -743,6 +784,7 @@ RBFX_API int32_t rbfx_cloth_set_mesh_collider(uint64_t a0, RbfxVector3 *a1, uint
 
 RBFX_API int32_t rbfx_cloth_set_self_collision_distance(uint64_t a0, float a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_self_collision_distance");
     if (rc != RBFX_OK) return rc;
@@ -751,6 +793,7 @@ RBFX_API int32_t rbfx_cloth_set_self_collision_distance(uint64_t a0, float a1, u
 
 RBFX_API int32_t rbfx_cloth_set_self_collision_oriented(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_self_collision_oriented");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -766,6 +809,7 @@ RBFX_API int32_t rbfx_cloth_set_self_collision_oriented(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_cloth_set_self_collision_triangle_test(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_self_collision_triangle_test");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -781,6 +825,7 @@ RBFX_API int32_t rbfx_cloth_set_self_collision_triangle_test(uint64_t a0, int32_
 
 RBFX_API int32_t rbfx_collision_shape_set_box(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_collision_shape_set_box");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -796,6 +841,7 @@ RBFX_API int32_t rbfx_collision_shape_set_box(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_component_destroy(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_component_destroy");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -803,6 +849,7 @@ RBFX_API int32_t rbfx_component_destroy(uint64_t a0)
 
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_build(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_build");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -810,6 +857,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_build(uint64_t a0)
 
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_count(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_count");
     if (rc != RBFX_OK) return rc;
@@ -829,6 +877,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_count(uint64_t a0, in
 
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index(uint64_t a0, int32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -849,6 +898,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_handle_by_index(uint6
 
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch(uint64_t a0, RbfxObstacleSnapshotNative *a1, uint32_t a2, uint32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch");
     if (rc != RBFX_OK) return rc;
@@ -876,6 +926,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_batch_raw(ui
 
 RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index(uint64_t a0, uint32_t a1, RbfxObstacleSnapshotNative *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index");
     if (rc != RBFX_OK) return rc;
@@ -903,6 +954,7 @@ RBFX_API int32_t rbfx_dynamic_navigation_mesh_get_obstacle_snapshot_by_index_raw
 
 RBFX_API int32_t rbfx_joint_create_hinge(uint64_t a0, uint64_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_create_hinge");
     if (rc != RBFX_OK) return rc;
@@ -912,6 +964,7 @@ RBFX_API int32_t rbfx_joint_create_hinge(uint64_t a0, uint64_t a1, uint64_t *a2)
 
 RBFX_API int32_t rbfx_joint_destroy(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_destroy");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -919,6 +972,7 @@ RBFX_API int32_t rbfx_joint_destroy(uint64_t a0)
 
 RBFX_API int32_t rbfx_joint_get_disable_collision(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_disable_collision");
     if (rc != RBFX_OK) return rc;
@@ -945,6 +999,7 @@ RBFX_API int32_t rbfx_joint_get_disable_collision_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_joint_get_enabled(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_enabled");
     if (rc != RBFX_OK) return rc;
@@ -971,6 +1026,7 @@ RBFX_API int32_t rbfx_joint_get_enabled_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_joint_get_hinge_angle(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_angle");
     if (rc != RBFX_OK) return rc;
@@ -997,6 +1053,7 @@ RBFX_API int32_t rbfx_joint_get_hinge_angle_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_joint_get_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDesc *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_limits");
     if (rc != RBFX_OK) return rc;
@@ -1023,6 +1080,7 @@ RBFX_API int32_t rbfx_joint_get_hinge_limits_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_joint_get_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_get_hinge_motor");
     if (rc != RBFX_OK) return rc;
@@ -1049,6 +1107,7 @@ RBFX_API int32_t rbfx_joint_get_hinge_motor_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_joint_set_disable_collision(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_set_disable_collision");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1064,6 +1123,7 @@ RBFX_API int32_t rbfx_joint_set_disable_collision(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_joint_set_enabled(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_set_enabled");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1079,6 +1139,7 @@ RBFX_API int32_t rbfx_joint_set_enabled(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_joint_set_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDesc *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_set_hinge_limits");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -1086,6 +1147,7 @@ RBFX_API int32_t rbfx_joint_set_hinge_limits(uint64_t a0, RbfxJointHingeLimitsDe
 
 RBFX_API int32_t rbfx_joint_set_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_joint_set_hinge_motor");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -1093,11 +1155,13 @@ RBFX_API int32_t rbfx_joint_set_hinge_motor(uint64_t a0, RbfxJointHingeMotorDesc
 
 RBFX_API int32_t rbfx_key_event(int32_t a0, int32_t a1, int32_t a2, uint32_t a3, int32_t a4)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_light_get_light_mask(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_light_mask");
     if (rc != RBFX_OK) return rc;
@@ -1117,6 +1181,7 @@ RBFX_API int32_t rbfx_light_get_light_mask(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_light_get_pcf_kernel_mode(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_pcf_kernel_mode");
     if (rc != RBFX_OK) return rc;
@@ -1136,6 +1201,7 @@ RBFX_API int32_t rbfx_light_get_pcf_kernel_mode(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_light_get_ramp_texture_path(uint64_t a0, uint8_t *a1, int32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_ramp_texture_path");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1148,6 +1214,7 @@ RBFX_API int32_t rbfx_light_get_ramp_texture_path(uint64_t a0, uint8_t *a1, int3
 
 RBFX_API int32_t rbfx_light_get_shadow_fade_distance(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shadow_fade_distance");
     if (rc != RBFX_OK) return rc;
@@ -1167,6 +1234,7 @@ RBFX_API int32_t rbfx_light_get_shadow_fade_distance(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_light_get_shadow_map_precision_mode(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shadow_map_precision_mode");
     if (rc != RBFX_OK) return rc;
@@ -1186,6 +1254,7 @@ RBFX_API int32_t rbfx_light_get_shadow_map_precision_mode(uint64_t a0, uint32_t 
 
 RBFX_API int32_t rbfx_light_get_shape_texture_path(uint64_t a0, uint8_t *a1, int32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_get_shape_texture_path");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1205,6 +1274,7 @@ RBFX_API int32_t rbfx_light_get_state_snapshot_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_light_set_light_mask(uint64_t a0, uint32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_light_mask");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1220,6 +1290,7 @@ RBFX_API int32_t rbfx_light_set_light_mask(uint64_t a0, uint32_t a1)
 
 RBFX_API int32_t rbfx_light_set_pcf_kernel_mode(uint64_t a0, uint32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_pcf_kernel_mode");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1235,6 +1306,7 @@ RBFX_API int32_t rbfx_light_set_pcf_kernel_mode(uint64_t a0, uint32_t a1)
 
 RBFX_API int32_t rbfx_light_set_ramp_texture_path(uint64_t a0, const char *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_ramp_texture_path");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1246,6 +1318,7 @@ RBFX_API int32_t rbfx_light_set_ramp_texture_path(uint64_t a0, const char *a1)
 
 RBFX_API int32_t rbfx_light_set_shadow_fade_distance(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_shadow_fade_distance");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1261,6 +1334,7 @@ RBFX_API int32_t rbfx_light_set_shadow_fade_distance(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_light_set_shadow_map_precision_mode(uint64_t a0, uint32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_shadow_map_precision_mode");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1276,6 +1350,7 @@ RBFX_API int32_t rbfx_light_set_shadow_map_precision_mode(uint64_t a0, uint32_t 
 
 RBFX_API int32_t rbfx_light_set_shape_texture_path(uint64_t a0, const char *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_light_set_shape_texture_path");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1287,6 +1362,7 @@ RBFX_API int32_t rbfx_light_set_shape_texture_path(uint64_t a0, const char *a1)
 
 RBFX_API int32_t rbfx_material_apply_bundle(uint64_t a0, const char *a1, float a2, float a3, float a4, float a5, const char *a6, float a7, const char *a8, float a9, uint32_t a10, const char *a11)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_apply_bundle");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -1294,6 +1370,7 @@ RBFX_API int32_t rbfx_material_apply_bundle(uint64_t a0, const char *a1, float a
 
 RBFX_API int32_t rbfx_material_get_diffuse_texture_path(uint64_t a0, void *a1, uint32_t a2, uint32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_diffuse_texture_path");
     if (rc != RBFX_OK) return rc;
@@ -1307,6 +1384,7 @@ RBFX_API int32_t rbfx_material_get_diffuse_texture_path(uint64_t a0, void *a1, u
 
 RBFX_API int32_t rbfx_material_get_fill_mode(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_fill_mode");
     if (rc != RBFX_OK) return rc;
@@ -1326,6 +1404,7 @@ RBFX_API int32_t rbfx_material_get_fill_mode(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_material_get_render_order(uint64_t a0, uint8_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_render_order");
     if (rc != RBFX_OK) return rc;
@@ -1352,6 +1431,7 @@ RBFX_API int32_t rbfx_material_get_render_state_snapshot_raw(uint64_t a0, void *
 
 RBFX_API int32_t rbfx_material_get_shader_parameter_bool(uint64_t a0, const char *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_bool");
     if (rc != RBFX_OK) return rc;
@@ -1372,6 +1452,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_bool(uint64_t a0, const char
 
 RBFX_API int32_t rbfx_material_get_shader_parameter_float(uint64_t a0, const char *a1, float *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_float");
     if (rc != RBFX_OK) return rc;
@@ -1392,6 +1473,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_float(uint64_t a0, const cha
 
 RBFX_API int32_t rbfx_material_get_shader_parameter_int(uint64_t a0, const char *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_int");
     if (rc != RBFX_OK) return rc;
@@ -1412,6 +1494,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_int(uint64_t a0, const char 
 
 RBFX_API int32_t rbfx_material_get_shader_parameter_matrix3x4(uint64_t a0, const char *a1, RbfxMatrix3x4 *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_matrix3x4");
     if (rc != RBFX_OK) return rc;
@@ -1432,6 +1515,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_matrix3x4(uint64_t a0, const
 
 RBFX_API int32_t rbfx_material_get_shader_parameter_vector2(uint64_t a0, const char *a1, RbfxVector2 *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_vector2");
     if (rc != RBFX_OK) return rc;
@@ -1452,6 +1536,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_vector2(uint64_t a0, const c
 
 RBFX_API int32_t rbfx_material_get_shader_parameter_vector3(uint64_t a0, const char *a1, RbfxVector3 *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_shader_parameter_vector3");
     if (rc != RBFX_OK) return rc;
@@ -1472,6 +1557,7 @@ RBFX_API int32_t rbfx_material_get_shader_parameter_vector3(uint64_t a0, const c
 
 RBFX_API int32_t rbfx_material_get_state(uint64_t a0, float *a1, float *a2, float *a3, float *a4, float *a5, float *a6, int32_t *a7)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
@@ -1515,6 +1601,7 @@ RBFX_API int32_t rbfx_material_get_state(uint64_t a0, float *a1, float *a2, floa
 
 RBFX_API int32_t rbfx_material_get_texture_path_by_unit(uint64_t a0, uint32_t a1, void *a2, uint32_t a3, uint32_t *a4)
 {
+    RBFX_LOCK();
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_get_texture_path_by_unit");
     if (rc != RBFX_OK) return rc;
@@ -1529,6 +1616,7 @@ RBFX_API int32_t rbfx_material_get_texture_path_by_unit(uint64_t a0, uint32_t a1
 
 RBFX_API int32_t rbfx_material_set_fill_mode(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_fill_mode");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1544,6 +1632,7 @@ RBFX_API int32_t rbfx_material_set_fill_mode(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_material_set_render_order(uint64_t a0, uint8_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_render_order");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1559,6 +1648,7 @@ RBFX_API int32_t rbfx_material_set_render_order(uint64_t a0, uint8_t a1)
 
 RBFX_API int32_t rbfx_material_set_shader_parameter_bool(uint64_t a0, const char *a1, int32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_bool");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1575,6 +1665,7 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_bool(uint64_t a0, const char
 
 RBFX_API int32_t rbfx_material_set_shader_parameter_float(uint64_t a0, const char *a1, float a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_float");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1591,6 +1682,7 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_float(uint64_t a0, const cha
 
 RBFX_API int32_t rbfx_material_set_shader_parameter_int(uint64_t a0, const char *a1, int32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_int");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1607,6 +1699,7 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_int(uint64_t a0, const char 
 
 RBFX_API int32_t rbfx_material_set_shader_parameter_matrix3x4(uint64_t a0, const char *a1, RbfxMatrix3x4 a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_matrix3x4");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1623,6 +1716,7 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_matrix3x4(uint64_t a0, const
 
 RBFX_API int32_t rbfx_material_set_shader_parameter_vector2(uint64_t a0, const char *a1, RbfxVector2 a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_vector2");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1639,6 +1733,7 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_vector2(uint64_t a0, const c
 
 RBFX_API int32_t rbfx_material_set_shader_parameter_vector3(uint64_t a0, const char *a1, RbfxVector3 a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_shader_parameter_vector3");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1655,6 +1750,7 @@ RBFX_API int32_t rbfx_material_set_shader_parameter_vector3(uint64_t a0, const c
 
 RBFX_API int32_t rbfx_material_set_texture_path(uint64_t a0, const char *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_texture_path");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1666,6 +1762,7 @@ RBFX_API int32_t rbfx_material_set_texture_path(uint64_t a0, const char *a1)
 
 RBFX_API int32_t rbfx_material_set_vector4(uint64_t a0, const char *a1, float a2, float a3, float a4, float a5)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_material_set_vector4");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -1688,6 +1785,7 @@ RBFX_API int32_t rbfx_material_set_vector4(uint64_t a0, const char *a1, float a2
 
 RBFX_API int32_t rbfx_navigation_mesh_build(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_build");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -1695,6 +1793,7 @@ RBFX_API int32_t rbfx_navigation_mesh_build(uint64_t a0)
 
 RBFX_API int32_t rbfx_navigation_mesh_find_nearest_point(uint64_t a0, RbfxVector3 a1, RbfxVector3 *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_find_nearest_point");
     if (rc != RBFX_OK) return rc;
@@ -1703,6 +1802,7 @@ RBFX_API int32_t rbfx_navigation_mesh_find_nearest_point(uint64_t a0, RbfxVector
 
 RBFX_API int32_t rbfx_navigation_mesh_find_path(RbfxVector3 a0, RbfxVector3 a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     if (a2) *a2 = rbfx_stub_new_handle();
     return RBFX_OK;
@@ -1710,6 +1810,7 @@ RBFX_API int32_t rbfx_navigation_mesh_find_path(RbfxVector3 a0, RbfxVector3 a1, 
 
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_height(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_height");
     if (rc != RBFX_OK) return rc;
@@ -1729,6 +1830,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_height(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_climb(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_climb");
     if (rc != RBFX_OK) return rc;
@@ -1755,6 +1857,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_climb_raw(uint64_t a0, void 
 
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_max_slope");
     if (rc != RBFX_OK) return rc;
@@ -1781,6 +1884,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_max_slope_raw(uint64_t a0, void 
 
 RBFX_API int32_t rbfx_navigation_mesh_get_agent_radius(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_agent_radius");
     if (rc != RBFX_OK) return rc;
@@ -1800,6 +1904,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_agent_radius(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_get_cell_height(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_cell_height");
     if (rc != RBFX_OK) return rc;
@@ -1819,6 +1924,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_cell_height(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_get_cell_size(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_cell_size");
     if (rc != RBFX_OK) return rc;
@@ -1838,6 +1944,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_cell_size(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_distance(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_detail_sample_distance");
     if (rc != RBFX_OK) return rc;
@@ -1857,6 +1964,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_distance(uint64_t a0, fl
 
 RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_max_error(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_detail_sample_max_error");
     if (rc != RBFX_OK) return rc;
@@ -1876,6 +1984,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_detail_sample_max_error(uint64_t a0, f
 
 RBFX_API int32_t rbfx_navigation_mesh_get_distance_to_wall(uint64_t a0, RbfxVector3 a1, float a2, float *a3, RbfxVector3 *a4, RbfxVector3 *a5)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
     if (a5) memset(a5, 0, sizeof *a5);
@@ -1905,6 +2014,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_distance_to_wall(uint64_t a0, RbfxVect
 
 RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_error(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_error");
     if (rc != RBFX_OK) return rc;
@@ -1931,6 +2041,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_error_raw(uint64_t a0, void *
 
 RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_edge_max_length");
     if (rc != RBFX_OK) return rc;
@@ -1957,6 +2068,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_edge_max_length_raw(uint64_t a0, void 
 
 RBFX_API int32_t rbfx_navigation_mesh_get_partition_type(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_partition_type");
     if (rc != RBFX_OK) return rc;
@@ -1976,6 +2088,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_partition_type(uint64_t a0, int32_t *a
 
 RBFX_API int32_t rbfx_navigation_mesh_get_random_point(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_random_point");
     if (rc != RBFX_OK) return rc;
@@ -1995,6 +2108,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_random_point(uint64_t a0, RbfxVector3 
 
 RBFX_API int32_t rbfx_navigation_mesh_get_random_point_in_circle(uint64_t a0, RbfxVector3 a1, float a2, RbfxVector3 *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_random_point_in_circle");
     if (rc != RBFX_OK) return rc;
@@ -2016,6 +2130,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_random_point_in_circle(uint64_t a0, Rb
 
 RBFX_API int32_t rbfx_navigation_mesh_get_region_merge_size(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_merge_size");
     if (rc != RBFX_OK) return rc;
@@ -2042,6 +2157,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_merge_size_raw(uint64_t a0, voi
 
 RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_region_min_size");
     if (rc != RBFX_OK) return rc;
@@ -2068,6 +2184,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_region_min_size_raw(uint64_t a0, void 
 
 RBFX_API int32_t rbfx_navigation_mesh_get_tile_size(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_get_tile_size");
     if (rc != RBFX_OK) return rc;
@@ -2087,6 +2204,7 @@ RBFX_API int32_t rbfx_navigation_mesh_get_tile_size(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_is_initialized(uint64_t a0, uint8_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_is_initialized");
     if (rc != RBFX_OK) return rc;
@@ -2095,6 +2213,7 @@ RBFX_API int32_t rbfx_navigation_mesh_is_initialized(uint64_t a0, uint8_t *a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_move_along_surface(uint64_t a0, RbfxVector3 a1, RbfxVector3 a2, RbfxVector3 *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_move_along_surface");
     if (rc != RBFX_OK) return rc;
@@ -2103,6 +2222,7 @@ RBFX_API int32_t rbfx_navigation_mesh_move_along_surface(uint64_t a0, RbfxVector
 
 RBFX_API int32_t rbfx_navigation_mesh_raycast(uint64_t a0, RbfxVector3 a1, RbfxVector3 a2, RbfxVector3 *a3, RbfxVector3 *a4)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_raycast");
@@ -2112,6 +2232,7 @@ RBFX_API int32_t rbfx_navigation_mesh_raycast(uint64_t a0, RbfxVector3 a1, RbfxV
 
 RBFX_API int32_t rbfx_navigation_mesh_set_agent_height(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_height");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2127,6 +2248,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_height(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_agent_max_climb(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_max_climb");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2142,6 +2264,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_max_climb(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_agent_max_slope(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_max_slope");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2157,6 +2280,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_max_slope(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_agent_radius(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_agent_radius");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2172,6 +2296,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_agent_radius(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_cell_height(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_cell_height");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2187,6 +2312,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_cell_height(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_cell_size(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_cell_size");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2202,6 +2328,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_cell_size(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_detail_sample_distance(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_detail_sample_distance");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2217,6 +2344,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_detail_sample_distance(uint64_t a0, fl
 
 RBFX_API int32_t rbfx_navigation_mesh_set_detail_sample_max_error(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_detail_sample_max_error");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2232,6 +2360,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_detail_sample_max_error(uint64_t a0, f
 
 RBFX_API int32_t rbfx_navigation_mesh_set_edge_max_error(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_edge_max_error");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2247,6 +2376,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_edge_max_error(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_edge_max_length(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_edge_max_length");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2262,6 +2392,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_edge_max_length(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_partition_type(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_partition_type");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2277,6 +2408,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_partition_type(uint64_t a0, int32_t a1
 
 RBFX_API int32_t rbfx_navigation_mesh_set_region_merge_size(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_region_merge_size");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2292,6 +2424,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_region_merge_size(uint64_t a0, float a
 
 RBFX_API int32_t rbfx_navigation_mesh_set_region_min_size(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_region_min_size");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2307,6 +2440,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_region_min_size(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_navigation_mesh_set_tile_size(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_navigation_mesh_set_tile_size");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2322,6 +2456,7 @@ RBFX_API int32_t rbfx_navigation_mesh_set_tile_size(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_node_attach_animation_controller(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_animation_controller");
     if (rc != RBFX_OK) return rc;
@@ -2331,6 +2466,7 @@ RBFX_API int32_t rbfx_node_attach_animation_controller(uint64_t a0, uint64_t *a1
 
 RBFX_API int32_t rbfx_node_attach_collision_shape(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_collision_shape");
     if (rc != RBFX_OK) return rc;
@@ -2340,6 +2476,7 @@ RBFX_API int32_t rbfx_node_attach_collision_shape(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_node_attach_dynamic_navigation_mesh(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_dynamic_navigation_mesh");
     if (rc != RBFX_OK) return rc;
@@ -2349,6 +2486,7 @@ RBFX_API int32_t rbfx_node_attach_dynamic_navigation_mesh(uint64_t a0, uint64_t 
 
 RBFX_API int32_t rbfx_node_attach_navigation_mesh(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_navigation_mesh");
     if (rc != RBFX_OK) return rc;
@@ -2358,6 +2496,7 @@ RBFX_API int32_t rbfx_node_attach_navigation_mesh(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_node_attach_obstacle(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_obstacle");
     if (rc != RBFX_OK) return rc;
@@ -2367,6 +2506,7 @@ RBFX_API int32_t rbfx_node_attach_obstacle(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_node_attach_rigid_body(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_rigid_body");
     if (rc != RBFX_OK) return rc;
@@ -2376,6 +2516,7 @@ RBFX_API int32_t rbfx_node_attach_rigid_body(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_node_attach_sound_source(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_sound_source");
     if (rc != RBFX_OK) return rc;
@@ -2385,6 +2526,7 @@ RBFX_API int32_t rbfx_node_attach_sound_source(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_node_attach_sound_source_3d(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_sound_source_3d");
     if (rc != RBFX_OK) return rc;
@@ -2394,6 +2536,7 @@ RBFX_API int32_t rbfx_node_attach_sound_source_3d(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_node_attach_zone(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_attach_zone");
     if (rc != RBFX_OK) return rc;
@@ -2410,6 +2553,7 @@ RBFX_API int32_t rbfx_node_attach_zone_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_node_event_poll_count(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_event_poll_count");
     if (rc != RBFX_OK) return rc;
@@ -2418,6 +2562,7 @@ RBFX_API int32_t rbfx_node_event_poll_count(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_node_event_poll_item_by_index(uint64_t a0, int32_t a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_event_poll_item_by_index");
     if (rc != RBFX_OK) return rc;
@@ -2426,6 +2571,7 @@ RBFX_API int32_t rbfx_node_event_poll_item_by_index(uint64_t a0, int32_t a1, int
 
 RBFX_API int32_t rbfx_node_event_subscribe(uint64_t a0, uint32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_event_subscribe");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -2433,6 +2579,7 @@ RBFX_API int32_t rbfx_node_event_subscribe(uint64_t a0, uint32_t a1)
 
 RBFX_API int32_t rbfx_node_event_unsubscribe(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_node_event_unsubscribe");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -2447,11 +2594,13 @@ RBFX_API int32_t rbfx_node_get_state_snapshot_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_notify_surface_lifecycle(RbfxSurfaceLifecycleEvent *a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_obstacle_get_height(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_height");
     if (rc != RBFX_OK) return rc;
@@ -2471,6 +2620,7 @@ RBFX_API int32_t rbfx_obstacle_get_height(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_obstacle_get_node_handle(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_node_handle");
     if (rc != RBFX_OK) return rc;
@@ -2490,6 +2640,7 @@ RBFX_API int32_t rbfx_obstacle_get_node_handle(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_obstacle_get_obstacle_id(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_obstacle_id");
     if (rc != RBFX_OK) return rc;
@@ -2509,6 +2660,7 @@ RBFX_API int32_t rbfx_obstacle_get_obstacle_id(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_obstacle_get_radius(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_get_radius");
     if (rc != RBFX_OK) return rc;
@@ -2528,6 +2680,7 @@ RBFX_API int32_t rbfx_obstacle_get_radius(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_obstacle_set_height(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_set_height");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2543,6 +2696,7 @@ RBFX_API int32_t rbfx_obstacle_set_height(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_obstacle_set_radius(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_obstacle_set_radius");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -2558,6 +2712,7 @@ RBFX_API int32_t rbfx_obstacle_set_radius(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_path_destroy(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_path_destroy");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -2565,6 +2720,7 @@ RBFX_API int32_t rbfx_path_destroy(uint64_t a0)
 
 RBFX_API int32_t rbfx_path_get_point(uint64_t a0, uint32_t a1, RbfxVector3 *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_path_get_point");
     if (rc != RBFX_OK) return rc;
@@ -2585,6 +2741,7 @@ RBFX_API int32_t rbfx_path_get_point(uint64_t a0, uint32_t a1, RbfxVector3 *a2)
 
 RBFX_API int32_t rbfx_path_get_point_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_path_get_point_count");
     if (rc != RBFX_OK) return rc;
@@ -2604,22 +2761,26 @@ RBFX_API int32_t rbfx_path_get_point_count(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_physics_world_contains_sleep_reason_dictionary_code(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_active_island_count(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_body_count(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_body_count_in_island(uint64_t a0, uint32_t a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_body_count_in_island");
     if (rc != RBFX_OK) return rc;
@@ -2640,6 +2801,7 @@ RBFX_API int32_t rbfx_physics_world_get_body_count_in_island(uint64_t a0, uint32
 
 RBFX_API int32_t rbfx_physics_world_get_body_handle_by_island_and_index(uint64_t a0, uint32_t a1, uint32_t a2, uint64_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_body_handle_by_island_and_index");
     if (rc != RBFX_OK) return rc;
@@ -2661,12 +2823,14 @@ RBFX_API int32_t rbfx_physics_world_get_body_handle_by_island_and_index(uint64_t
 
 RBFX_API int32_t rbfx_physics_world_get_broadphase_type(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_collision_callback_mode_counts(int32_t *a0, int32_t *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
@@ -2675,6 +2839,7 @@ RBFX_API int32_t rbfx_physics_world_get_collision_callback_mode_counts(int32_t *
 
 RBFX_API int32_t rbfx_physics_world_get_collision_filter_override_counts(int32_t *a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
@@ -2682,12 +2847,14 @@ RBFX_API int32_t rbfx_physics_world_get_collision_filter_override_counts(int32_t
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_applied_impulse_by_index(int32_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_body_handles_by_index(int32_t a0, uint64_t *a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     return RBFX_OK;
@@ -2695,11 +2862,13 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_body_handles_by_index(int32_t
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_count(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_count_in_island(uint64_t a0, uint32_t a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_constraint_count_in_island");
     if (rc != RBFX_OK) return rc;
@@ -2720,18 +2889,21 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_count_in_island(uint64_t a0, 
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_disable_collision_by_index(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_enabled_by_index(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_batch(RbfxPhysicsConstraintSnapshotNative *a0, uint32_t a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     return RBFX_OK;
 }
@@ -2745,6 +2917,7 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_batch_raw(RbfxPhysic
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_by_index(uint32_t a0, RbfxPhysicsConstraintSnapshotNative *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
@@ -2758,12 +2931,14 @@ RBFX_API int32_t rbfx_physics_world_get_constraint_snapshot_by_index_raw(uint32_
 
 RBFX_API int32_t rbfx_physics_world_get_constraint_type_by_index(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_contact_count_in_island(uint64_t a0, uint32_t a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_contact_count_in_island");
     if (rc != RBFX_OK) return rc;
@@ -2784,11 +2959,13 @@ RBFX_API int32_t rbfx_physics_world_get_contact_count_in_island(uint64_t a0, uin
 
 RBFX_API int32_t rbfx_physics_world_get_contact_manifold_count(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_contact_manifold_diagnostics(int32_t *a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
@@ -2796,6 +2973,7 @@ RBFX_API int32_t rbfx_physics_world_get_contact_manifold_diagnostics(int32_t *a0
 
 RBFX_API int32_t rbfx_physics_world_get_contact_pair_by_index(int32_t a0, uint64_t *a1, uint64_t *a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
@@ -2804,6 +2982,7 @@ RBFX_API int32_t rbfx_physics_world_get_contact_pair_by_index(int32_t a0, uint64
 
 RBFX_API int32_t rbfx_physics_world_get_contact_point_diagnostics(int32_t *a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
@@ -2811,42 +2990,49 @@ RBFX_API int32_t rbfx_physics_world_get_contact_point_diagnostics(int32_t *a0, i
 
 RBFX_API int32_t rbfx_physics_world_get_debug_draw_enabled(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_fps(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_gravity(RbfxVector3 *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_internal_edge(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_interpolation(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_is_simulating(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_island_by_body_handle(uint64_t a0, uint64_t a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_island_by_body_handle");
     if (rc != RBFX_OK) return rc;
@@ -2867,6 +3053,7 @@ RBFX_API int32_t rbfx_physics_world_get_island_by_body_handle(uint64_t a0, uint6
 
 RBFX_API int32_t rbfx_physics_world_get_island_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_get_island_count");
     if (rc != RBFX_OK) return rc;
@@ -2886,36 +3073,42 @@ RBFX_API int32_t rbfx_physics_world_get_island_count(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_physics_world_get_max_sub_steps(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_num_iterations(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_profile_target_fps(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_profile_target_simulation_step(float *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_simulation_step(float *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_aggregate_reset_generation(int32_t *a0, int32_t *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
@@ -2924,6 +3117,7 @@ RBFX_API int32_t rbfx_physics_world_get_sleep_aggregate_reset_generation(int32_t
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_aggregate_reset_snapshot_counts(int32_t *a0, int32_t *a1, int32_t *a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
@@ -2933,6 +3127,7 @@ RBFX_API int32_t rbfx_physics_world_get_sleep_aggregate_reset_snapshot_counts(in
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_aggregate_reset_snapshot_flags(int32_t *a0, int32_t *a1, int32_t *a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
@@ -2942,6 +3137,7 @@ RBFX_API int32_t rbfx_physics_world_get_sleep_aggregate_reset_snapshot_flags(int
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_body_aggregate_diagnostics(int32_t *a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
@@ -2949,48 +3145,56 @@ RBFX_API int32_t rbfx_physics_world_get_sleep_body_aggregate_diagnostics(int32_t
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_reason_dictionary_entry_code_at(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_reason_dictionary_entry_count(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_reason_dictionary_entry_index_by_code(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_reason_dictionary_entry_kind_at(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_reason_dictionary_entry_kind_by_code(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_reason_dictionary_entry_name_at(int32_t a0, void *a1, uint32_t a2, uint32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_reason_dictionary_entry_name_by_code(int32_t a0, void *a1, int32_t a2, int32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_states_aggregate(int32_t *a0, int32_t *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
@@ -2999,6 +3203,7 @@ RBFX_API int32_t rbfx_physics_world_get_sleep_states_aggregate(int32_t *a0, int3
 
 RBFX_API int32_t rbfx_physics_world_get_sleep_transition_aggregate_diagnostics(int32_t *a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
@@ -3006,17 +3211,20 @@ RBFX_API int32_t rbfx_physics_world_get_sleep_transition_aggregate_diagnostics(i
 
 RBFX_API int32_t rbfx_physics_world_get_sleeping_bodies_count(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_split_impulse(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_throttle_diagnostics(int32_t *a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
@@ -3024,24 +3232,28 @@ RBFX_API int32_t rbfx_physics_world_get_throttle_diagnostics(int32_t *a0, int32_
 
 RBFX_API int32_t rbfx_physics_world_get_time_scale_diagnostics(float *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_time_step_profile(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_get_update_enabled(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_query_contact_points_by_shape(uint64_t a0, int32_t a1, void *a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_physics_world_query_contact_points_by_shape");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3049,16 +3261,19 @@ RBFX_API int32_t rbfx_physics_world_query_contact_points_by_shape(uint64_t a0, i
 
 RBFX_API int32_t rbfx_physics_world_reset_sleep_aggregate_diagnostics(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_reset_sleep_body_aggregate_diagnostics(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_reset_sleep_diagnostics_with_snapshot(uint32_t *a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     if (a1) memset(a1, 0, sizeof *a1);
     return 1;
@@ -3066,61 +3281,73 @@ RBFX_API int32_t rbfx_physics_world_reset_sleep_diagnostics_with_snapshot(uint32
 
 RBFX_API int32_t rbfx_physics_world_reset_sleep_transition_aggregate_diagnostics(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_fps(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_gravity(RbfxVector3 a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_interpolation(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_max_sub_steps(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_num_iterations(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_simulation_step(float a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_split_impulse(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_time_step_profile(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_physics_world_set_update_enabled(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_pointer_event(int32_t a0, int32_t a1, int32_t a2, float a3, float a4, float a5, float a6, uint32_t a7, float a8)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_prefab_destroy_instance(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_destroy_instance");
     if (rc != RBFX_OK) return rc;
@@ -3129,6 +3356,7 @@ RBFX_API int32_t rbfx_prefab_destroy_instance(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_prefab_get_instance_node_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_instance_node_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3156,6 +3384,7 @@ RBFX_API int32_t rbfx_prefab_get_instance_node_handle_by_index_raw(uint64_t a0, 
 
 RBFX_API int32_t rbfx_prefab_get_instance_root_node(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_instance_root_node");
     if (rc != RBFX_OK) return rc;
@@ -3175,6 +3404,7 @@ RBFX_API int32_t rbfx_prefab_get_instance_root_node(uint64_t a0, uint64_t *a1)
 
 RBFX_API int32_t rbfx_prefab_get_live_instance_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_live_instance_count");
     if (rc != RBFX_OK) return rc;
@@ -3201,6 +3431,7 @@ RBFX_API int32_t rbfx_prefab_get_live_instance_count_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_prefab_get_resource_path(uint64_t a0, uint8_t *a1, uint32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_get_resource_path");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -3213,6 +3444,7 @@ RBFX_API int32_t rbfx_prefab_get_resource_path(uint64_t a0, uint8_t *a1, uint32_
 
 RBFX_API int32_t rbfx_prefab_instance_detach_parent(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_detach_parent");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3220,6 +3452,7 @@ RBFX_API int32_t rbfx_prefab_instance_detach_parent(uint64_t a0)
 
 RBFX_API int32_t rbfx_prefab_instance_find_node_by_name_at(uint64_t a0, const char *a1, uint32_t a2, uint64_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_find_node_by_name_at");
     if (rc != RBFX_OK) return rc;
@@ -3229,6 +3462,7 @@ RBFX_API int32_t rbfx_prefab_instance_find_node_by_name_at(uint64_t a0, const ch
 
 RBFX_API int32_t rbfx_prefab_instance_find_node_count_by_name(uint64_t a0, const char *a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_find_node_count_by_name");
     if (rc != RBFX_OK) return rc;
@@ -3237,6 +3471,7 @@ RBFX_API int32_t rbfx_prefab_instance_find_node_count_by_name(uint64_t a0, const
 
 RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_animation_controller_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3264,6 +3499,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_animation_controller_handle_by_index_r
 
 RBFX_API int32_t rbfx_prefab_instance_get_camera_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_camera_count");
     if (rc != RBFX_OK) return rc;
@@ -3283,6 +3519,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_camera_count(uint64_t a0, uint32_t *a1
 
 RBFX_API int32_t rbfx_prefab_instance_get_camera_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_camera_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3303,6 +3540,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_camera_handle_by_index(uint64_t a0, ui
 
 RBFX_API int32_t rbfx_prefab_instance_get_child_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_child_count");
     if (rc != RBFX_OK) return rc;
@@ -3322,6 +3560,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_child_count(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_prefab_instance_get_child_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_child_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3342,6 +3581,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_child_handle_by_index(uint64_t a0, uin
 
 RBFX_API int32_t rbfx_prefab_instance_get_component_by_type_at(uint64_t a0, const char *a1, uint32_t a2, uint64_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_by_type_at");
     if (rc != RBFX_OK) return rc;
@@ -3370,6 +3610,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_by_type_at_raw(uint64_t a0, 
 
 RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type(uint64_t a0, const char *a1, uint32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_by_type");
     if (rc != RBFX_OK) return rc;
@@ -3397,6 +3638,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_by_type_raw(uint64_t a
 
 RBFX_API int32_t rbfx_prefab_instance_get_component_count_total(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_count_total");
     if (rc != RBFX_OK) return rc;
@@ -3423,6 +3665,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_count_total_raw(uint64_t a0,
 
 RBFX_API int32_t rbfx_prefab_instance_get_component_handles_by_type_batch(uint64_t a0, const char *a1, uint64_t *a2, uint32_t a3, uint32_t *a4)
 {
+    RBFX_LOCK();
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_component_handles_by_type_batch");
     if (rc != RBFX_OK) return rc;
@@ -3444,6 +3687,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_component_handles_by_type_batch(uint64
 
 RBFX_API int32_t rbfx_prefab_instance_get_light_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_light_count");
     if (rc != RBFX_OK) return rc;
@@ -3470,6 +3714,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_light_count_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_prefab_instance_get_light_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_light_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3490,6 +3735,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_light_handle_by_index(uint64_t a0, uin
 
 RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_navigation_mesh_count");
     if (rc != RBFX_OK) return rc;
@@ -3509,6 +3755,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_count(uint64_t a0, uin
 
 RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_navigation_mesh_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3536,6 +3783,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_navigation_mesh_handle_by_index_raw(ui
 
 RBFX_API int32_t rbfx_prefab_instance_get_node_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_node_count");
     if (rc != RBFX_OK) return rc;
@@ -3562,6 +3810,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_node_count_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_prefab_instance_get_node_handles_batch(uint64_t a0, uint64_t *a1, uint32_t a2, uint32_t *a3)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_node_handles_batch");
     if (rc != RBFX_OK) return rc;
@@ -3582,6 +3831,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_node_handles_batch(uint64_t a0, uint64
 
 RBFX_API int32_t rbfx_prefab_instance_get_parent(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_parent");
     if (rc != RBFX_OK) return rc;
@@ -3608,6 +3858,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_parent_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_rigidbody_count");
     if (rc != RBFX_OK) return rc;
@@ -3627,6 +3878,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_count(uint64_t a0, uint32_t 
 
 RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_rigidbody_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3647,6 +3899,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_rigidbody_handle_by_index(uint64_t a0,
 
 RBFX_API int32_t rbfx_prefab_instance_get_sound_source_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_sound_source_count");
     if (rc != RBFX_OK) return rc;
@@ -3666,6 +3919,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_sound_source_count(uint64_t a0, uint32
 
 RBFX_API int32_t rbfx_prefab_instance_get_sound_source_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_sound_source_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3693,6 +3947,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_sound_source_handle_by_index_raw(uint6
 
 RBFX_API int32_t rbfx_prefab_instance_get_source_resource(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_source_resource");
     if (rc != RBFX_OK) return rc;
@@ -3719,6 +3974,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_source_resource_raw(uint64_t a0, void 
 
 RBFX_API int32_t rbfx_prefab_instance_get_state_snapshot(uint64_t a0, RbfxPrefabInstanceStateSnapshotNative *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
@@ -3738,6 +3994,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_state_snapshot(uint64_t a0, RbfxPrefab
 
 RBFX_API int32_t rbfx_prefab_instance_get_static_model_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_count");
     if (rc != RBFX_OK) return rc;
@@ -3764,6 +4021,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_count_raw(uint64_t a0, vo
 
 RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index(uint64_t a0, uint32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_get_static_model_handle_by_index");
     if (rc != RBFX_OK) return rc;
@@ -3791,6 +4049,7 @@ RBFX_API int32_t rbfx_prefab_instance_get_static_model_handle_by_index_raw(uint6
 
 RBFX_API int32_t rbfx_prefab_instance_is_alive(uint64_t a0, uint8_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_is_alive");
     if (rc != RBFX_OK) return rc;
@@ -3799,6 +4058,7 @@ RBFX_API int32_t rbfx_prefab_instance_is_alive(uint64_t a0, uint8_t *a1)
 
 RBFX_API int32_t rbfx_prefab_instance_set_parent(uint64_t a0, uint64_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instance_set_parent");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -3814,6 +4074,7 @@ RBFX_API int32_t rbfx_prefab_instance_set_parent(uint64_t a0, uint64_t a1)
 
 RBFX_API int32_t rbfx_prefab_instantiate(uint64_t a0, uint64_t a1, void *a2, void *a3, void *a4, uint64_t *a5, int32_t *a6)
 {
+    RBFX_LOCK();
     if (a5) memset(a5, 0, sizeof *a5);
     if (a6) memset(a6, 0, sizeof *a6);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_instantiate");
@@ -3824,6 +4085,7 @@ RBFX_API int32_t rbfx_prefab_instantiate(uint64_t a0, uint64_t a1, void *a2, voi
 
 RBFX_API int32_t rbfx_prefab_load(const char *a0, uint64_t *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a1) *a1 = rbfx_stub_new_handle();
@@ -3832,6 +4094,7 @@ RBFX_API int32_t rbfx_prefab_load(const char *a0, uint64_t *a1, int32_t *a2)
 
 RBFX_API int32_t rbfx_prefab_release(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_release");
     if (rc != RBFX_OK) return rc;
@@ -3840,6 +4103,7 @@ RBFX_API int32_t rbfx_prefab_release(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_prefab_resource_get_component_count_total(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_component_count_total");
     if (rc != RBFX_OK) return rc;
@@ -3859,6 +4123,7 @@ RBFX_API int32_t rbfx_prefab_resource_get_component_count_total(uint64_t a0, uin
 
 RBFX_API int32_t rbfx_prefab_resource_get_node_count(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_node_count");
     if (rc != RBFX_OK) return rc;
@@ -3878,6 +4143,7 @@ RBFX_API int32_t rbfx_prefab_resource_get_node_count(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_prefab_resource_get_state_snapshot(uint64_t a0, RbfxPrefabResourceStateSnapshotNative *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_prefab_resource_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
@@ -3897,6 +4163,7 @@ RBFX_API int32_t rbfx_prefab_resource_get_state_snapshot(uint64_t a0, RbfxPrefab
 
 RBFX_API int32_t rbfx_rebind_external_view(uint64_t a0, RbfxExternalViewDesc *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rebind_external_view");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3904,6 +4171,7 @@ RBFX_API int32_t rbfx_rebind_external_view(uint64_t a0, RbfxExternalViewDesc *a1
 
 RBFX_API int32_t rbfx_rigid_body_apply_impulse(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_apply_impulse");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3911,6 +4179,7 @@ RBFX_API int32_t rbfx_rigid_body_apply_impulse(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_rigid_body_get_linear_velocity(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_get_linear_velocity");
     if (rc != RBFX_OK) return rc;
@@ -3930,6 +4199,7 @@ RBFX_API int32_t rbfx_rigid_body_get_linear_velocity(uint64_t a0, RbfxVector3 *a
 
 RBFX_API int32_t rbfx_rigid_body_set_linear_velocity(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_set_linear_velocity");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -3945,6 +4215,7 @@ RBFX_API int32_t rbfx_rigid_body_set_linear_velocity(uint64_t a0, RbfxVector3 a1
 
 RBFX_API int32_t rbfx_rigid_body_set_mass(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigid_body_set_mass");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -3960,6 +4231,7 @@ RBFX_API int32_t rbfx_rigid_body_set_mass(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_activate(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_activate");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3967,12 +4239,14 @@ RBFX_API int32_t rbfx_rigidbody_activate(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_add_shape(uint64_t a0, uint64_t a1)
 {
+    RBFX_LOCK();
     if (rbfx_stub_handle_ok(a0, "rbfx_rigidbody_add_shape") != RBFX_OK) return 0;
     return 1;
 }
 
 RBFX_API int32_t rbfx_rigidbody_apply_force(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_apply_force");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3980,6 +4254,7 @@ RBFX_API int32_t rbfx_rigidbody_apply_force(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_rigidbody_apply_impulse(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_apply_impulse");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3987,6 +4262,7 @@ RBFX_API int32_t rbfx_rigidbody_apply_impulse(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_rigidbody_apply_torque(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_apply_torque");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -3994,6 +4270,7 @@ RBFX_API int32_t rbfx_rigidbody_apply_torque(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_rigidbody_apply_torque_impulse(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_apply_torque_impulse");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -4001,6 +4278,7 @@ RBFX_API int32_t rbfx_rigidbody_apply_torque_impulse(uint64_t a0, RbfxVector3 a1
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_capacity(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_capacity");
     if (rc != RBFX_OK) return rc;
@@ -4020,6 +4298,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_capacity(uint64_t a0, 
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_count(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_count");
     if (rc != RBFX_OK) return rc;
@@ -4039,6 +4318,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_count(uint64_t a0, int
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_item_by_index(uint64_t a0, int32_t a1, RbfxContactEventHistoryItemNative *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_get_item_by_index");
     if (rc != RBFX_OK) return rc;
@@ -4059,6 +4339,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_get_item_by_index(uint64_t
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_history_set_capacity(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_history_set_capacity");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -4074,6 +4355,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_history_set_capacity(uint64_t a0, 
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_capture(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_snapshot_capture");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -4081,6 +4363,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_capture(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_count(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_snapshot_get_count");
     if (rc != RBFX_OK) return rc;
@@ -4100,6 +4383,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_count(uint64_t a0, in
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_item_by_index(uint64_t a0, int32_t a1, int32_t *a2, uint64_t *a3, float *a4, float *a5, float *a6, float *a7, float *a8, float *a9, float *a10)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
@@ -4152,6 +4436,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_snapshot_get_item_by_index(uint64_
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_count_by_kind(uint64_t a0, int32_t a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_stats_get_count_by_kind");
     if (rc != RBFX_OK) return rc;
@@ -4172,6 +4457,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_count_by_kind(uint64_t a
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_total_count(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_stats_get_total_count");
     if (rc != RBFX_OK) return rc;
@@ -4191,6 +4477,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_stats_get_total_count(uint64_t a0,
 
 RBFX_API int32_t rbfx_rigidbody_contact_event_stats_reset(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_contact_event_stats_reset");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -4198,6 +4485,7 @@ RBFX_API int32_t rbfx_rigidbody_contact_event_stats_reset(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_create_box(uint64_t a0, float a1, RbfxVector3 a2, int32_t a3, uint64_t *a4)
 {
+    RBFX_LOCK();
     if (a4) memset(a4, 0, sizeof *a4);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_create_box");
     if (rc != RBFX_OK) return rc;
@@ -4207,6 +4495,7 @@ RBFX_API int32_t rbfx_rigidbody_create_box(uint64_t a0, float a1, RbfxVector3 a2
 
 RBFX_API int32_t rbfx_rigidbody_destroy(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_destroy");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -4214,6 +4503,7 @@ RBFX_API int32_t rbfx_rigidbody_destroy(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_get_active(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_active");
     if (rc != RBFX_OK) return rc;
@@ -4233,6 +4523,7 @@ RBFX_API int32_t rbfx_rigidbody_get_active(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_angular_damping(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_damping");
     if (rc != RBFX_OK) return rc;
@@ -4252,6 +4543,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_damping(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_angular_factor(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_factor");
     if (rc != RBFX_OK) return rc;
@@ -4271,6 +4563,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_factor(uint64_t a0, RbfxVector3 *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_angular_rest_threshold(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_rest_threshold");
     if (rc != RBFX_OK) return rc;
@@ -4290,6 +4583,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_rest_threshold(uint64_t a0, float *a
 
 RBFX_API int32_t rbfx_rigidbody_get_angular_velocity(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_angular_velocity");
     if (rc != RBFX_OK) return rc;
@@ -4309,6 +4603,7 @@ RBFX_API int32_t rbfx_rigidbody_get_angular_velocity(uint64_t a0, RbfxVector3 *a
 
 RBFX_API int32_t rbfx_rigidbody_get_anisotropic_friction(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_anisotropic_friction");
     if (rc != RBFX_OK) return rc;
@@ -4328,6 +4623,7 @@ RBFX_API int32_t rbfx_rigidbody_get_anisotropic_friction(uint64_t a0, RbfxVector
 
 RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_mode(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_enabled_mode");
     if (rc != RBFX_OK) return rc;
@@ -4347,6 +4643,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_mode(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_reason_code(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_enabled_reason_code");
     if (rc != RBFX_OK) return rc;
@@ -4366,6 +4663,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_enabled_reason_code(uint64_t a0, int32_t
 
 RBFX_API int32_t rbfx_rigidbody_get_ccd_motion_threshold(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_motion_threshold");
     if (rc != RBFX_OK) return rc;
@@ -4385,6 +4683,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_motion_threshold(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_ccd_radius(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_ccd_radius");
     if (rc != RBFX_OK) return rc;
@@ -4404,6 +4703,7 @@ RBFX_API int32_t rbfx_rigidbody_get_ccd_radius(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_collision_event_mode(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_event_mode");
     if (rc != RBFX_OK) return rc;
@@ -4423,6 +4723,7 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_event_mode(uint64_t a0, int32_t *a
 
 RBFX_API int32_t rbfx_rigidbody_get_collision_layer(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_layer");
     if (rc != RBFX_OK) return rc;
@@ -4442,6 +4743,7 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_layer(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_collision_mask(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_collision_mask");
     if (rc != RBFX_OK) return rc;
@@ -4461,6 +4763,7 @@ RBFX_API int32_t rbfx_rigidbody_get_collision_mask(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_constraint_count(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_count");
     if (rc != RBFX_OK) return rc;
@@ -4480,6 +4783,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_count(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_constraint_enabled_by_slot(uint64_t a0, int32_t a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_enabled_by_slot");
     if (rc != RBFX_OK) return rc;
@@ -4500,6 +4804,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_enabled_by_slot(uint64_t a0, int3
 
 RBFX_API int32_t rbfx_rigidbody_get_constraint_index_in_world_by_slot(uint64_t a0, int32_t a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_index_in_world_by_slot");
     if (rc != RBFX_OK) return rc;
@@ -4520,6 +4825,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_index_in_world_by_slot(uint64_t a
 
 RBFX_API int32_t rbfx_rigidbody_get_constraint_other_body_handle_by_slot(uint64_t a0, int32_t a1, uint64_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_other_body_handle_by_slot");
     if (rc != RBFX_OK) return rc;
@@ -4540,6 +4846,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_other_body_handle_by_slot(uint64_
 
 RBFX_API int32_t rbfx_rigidbody_get_constraint_type_by_slot(uint64_t a0, int32_t a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_constraint_type_by_slot");
     if (rc != RBFX_OK) return rc;
@@ -4560,6 +4867,7 @@ RBFX_API int32_t rbfx_rigidbody_get_constraint_type_by_slot(uint64_t a0, int32_t
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_count(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_count");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -4567,6 +4875,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_count(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_damping(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_damping");
     if (rc != RBFX_OK) return rc;
@@ -4586,6 +4895,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_damping(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_event_mode(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_event_mode");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -4593,6 +4903,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_event_mode(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_impulse_by_index(uint64_t a0, int32_t a1, float *a2)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_impulse_by_index");
     if (rc != RBFX_OK) return rc;
@@ -4613,6 +4924,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_impulse_by_index(uint64_t a0, int32_
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_normal_by_index(uint64_t a0, int32_t a1, float *a2, float *a3, float *a4)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
@@ -4641,6 +4953,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_normal_by_index(uint64_t a0, int32_t
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_point_by_index(uint64_t a0, int32_t a1, float *a2, float *a3, float *a4)
 {
+    RBFX_LOCK();
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
@@ -4669,6 +4982,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_point_by_index(uint64_t a0, int32_t 
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_processing_threshold(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_processing_threshold");
     if (rc != RBFX_OK) return rc;
@@ -4688,6 +5002,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_processing_threshold(uint64_t a0, fl
 
 RBFX_API int32_t rbfx_rigidbody_get_contact_stiffness(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_contact_stiffness");
     if (rc != RBFX_OK) return rc;
@@ -4707,6 +5022,7 @@ RBFX_API int32_t rbfx_rigidbody_get_contact_stiffness(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_deactivation_time(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_deactivation_time");
     if (rc != RBFX_OK) return rc;
@@ -4726,6 +5042,7 @@ RBFX_API int32_t rbfx_rigidbody_get_deactivation_time(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_friction(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_friction");
     if (rc != RBFX_OK) return rc;
@@ -4745,6 +5062,7 @@ RBFX_API int32_t rbfx_rigidbody_get_friction(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_gravity_override(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_gravity_override");
     if (rc != RBFX_OK) return rc;
@@ -4764,6 +5082,7 @@ RBFX_API int32_t rbfx_rigidbody_get_gravity_override(uint64_t a0, RbfxVector3 *a
 
 RBFX_API int32_t rbfx_rigidbody_get_kinematic(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_kinematic");
     if (rc != RBFX_OK) return rc;
@@ -4783,6 +5102,7 @@ RBFX_API int32_t rbfx_rigidbody_get_kinematic(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_impulse(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_impulse");
     if (rc != RBFX_OK) return rc;
@@ -4802,6 +5122,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_impulse(uint64_t a0, floa
 
 RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_kind(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_kind");
     if (rc != RBFX_OK) return rc;
@@ -4821,6 +5142,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_kind(uint64_t a0, int32_t
 
 RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_normal(uint64_t a0, float *a1, float *a2, float *a3)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
@@ -4848,6 +5170,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_normal(uint64_t a0, float
 
 RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_other_body_handle(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_contact_event_other_body_handle");
     if (rc != RBFX_OK) return rc;
@@ -4867,6 +5190,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_other_body_handle(uint64_
 
 RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_point(uint64_t a0, float *a1, float *a2, float *a3)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
@@ -4894,6 +5218,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_contact_event_point(uint64_t a0, float 
 
 RBFX_API int32_t rbfx_rigidbody_get_last_sleep_transition_reason(uint64_t a0, int32_t *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_last_sleep_transition_reason");
@@ -4917,6 +5242,7 @@ RBFX_API int32_t rbfx_rigidbody_get_last_sleep_transition_reason(uint64_t a0, in
 
 RBFX_API int32_t rbfx_rigidbody_get_linear_damping(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_damping");
     if (rc != RBFX_OK) return rc;
@@ -4936,6 +5262,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_damping(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_linear_factor(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_factor");
     if (rc != RBFX_OK) return rc;
@@ -4955,6 +5282,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_factor(uint64_t a0, RbfxVector3 *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_linear_rest_threshold(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_rest_threshold");
     if (rc != RBFX_OK) return rc;
@@ -4974,6 +5302,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_rest_threshold(uint64_t a0, float *a1
 
 RBFX_API int32_t rbfx_rigidbody_get_linear_velocity(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_linear_velocity");
     if (rc != RBFX_OK) return rc;
@@ -4993,6 +5322,7 @@ RBFX_API int32_t rbfx_rigidbody_get_linear_velocity(uint64_t a0, RbfxVector3 *a1
 
 RBFX_API int32_t rbfx_rigidbody_get_mass(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_mass");
     if (rc != RBFX_OK) return rc;
@@ -5012,6 +5342,7 @@ RBFX_API int32_t rbfx_rigidbody_get_mass(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_position(uint64_t a0, RbfxVector3 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_position");
     if (rc != RBFX_OK) return rc;
@@ -5031,6 +5362,7 @@ RBFX_API int32_t rbfx_rigidbody_get_position(uint64_t a0, RbfxVector3 *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_restitution(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_restitution");
     if (rc != RBFX_OK) return rc;
@@ -5050,6 +5382,7 @@ RBFX_API int32_t rbfx_rigidbody_get_restitution(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_rolling_friction(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_rolling_friction");
     if (rc != RBFX_OK) return rc;
@@ -5069,6 +5402,7 @@ RBFX_API int32_t rbfx_rigidbody_get_rolling_friction(uint64_t a0, float *a1)
 
 RBFX_API RbfxQuaternion rbfx_rigidbody_get_rotation(uint64_t a0)
 {
+    RBFX_LOCK();
     RbfxQuaternion r;
     memset(&r, 0, sizeof r);
     rbfx_stub_prop_get(a0, "rigidbody_get_rotation", &r, sizeof r);
@@ -5077,6 +5411,7 @@ RBFX_API RbfxQuaternion rbfx_rigidbody_get_rotation(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_get_shapes(uint64_t a0, void *a1, int32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_shapes");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5089,6 +5424,7 @@ RBFX_API int32_t rbfx_rigidbody_get_shapes(uint64_t a0, void *a1, int32_t a2)
 
 RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot(uint64_t a0, int32_t *a1, int32_t *a2, int32_t *a3, int32_t *a4)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
@@ -5120,6 +5456,7 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot(uint64_t a0
 
 RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta(uint64_t a0, int32_t *a1, int32_t *a2, int32_t *a3, int32_t *a4)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
@@ -5151,6 +5488,7 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_diagnostics_reset_snapshot_meta(uint64
 
 RBFX_API int32_t rbfx_rigidbody_get_sleep_transition_diagnostics(uint64_t a0, int32_t *a1, int32_t *a2)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_sleep_transition_diagnostics");
@@ -5174,6 +5512,7 @@ RBFX_API int32_t rbfx_rigidbody_get_sleep_transition_diagnostics(uint64_t a0, in
 
 RBFX_API int32_t rbfx_rigidbody_get_spinning_friction(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_spinning_friction");
     if (rc != RBFX_OK) return rc;
@@ -5193,6 +5532,7 @@ RBFX_API int32_t rbfx_rigidbody_get_spinning_friction(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_trigger(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_trigger");
     if (rc != RBFX_OK) return rc;
@@ -5212,6 +5552,7 @@ RBFX_API int32_t rbfx_rigidbody_get_trigger(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_rigidbody_get_use_gravity(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_get_use_gravity");
     if (rc != RBFX_OK) return rc;
@@ -5231,6 +5572,7 @@ RBFX_API int32_t rbfx_rigidbody_get_use_gravity(uint64_t a0, int32_t *a1)
 
 RBFX_API RbfxVector3 rbfx_rigidbody_get_velocity_at_point(uint64_t a0, float a1, float a2, float a3)
 {
+    RBFX_LOCK();
     RbfxVector3 r;
     memset(&r, 0, sizeof r);
     rbfx_stub_prop_get(a0, "rigidbody_get_velocity_at_point", &r, sizeof r);
@@ -5239,12 +5581,14 @@ RBFX_API RbfxVector3 rbfx_rigidbody_get_velocity_at_point(uint64_t a0, float a1,
 
 RBFX_API int32_t rbfx_rigidbody_remove_shape(uint64_t a0, uint64_t a1)
 {
+    RBFX_LOCK();
     if (rbfx_stub_handle_ok(a0, "rbfx_rigidbody_remove_shape") != RBFX_OK) return 0;
     return 1;
 }
 
 RBFX_API int32_t rbfx_rigidbody_reset_forces(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_reset_forces");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -5252,6 +5596,7 @@ RBFX_API int32_t rbfx_rigidbody_reset_forces(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_reset_last_sleep_transition_reason(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_reset_last_sleep_transition_reason");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -5259,6 +5604,7 @@ RBFX_API int32_t rbfx_rigidbody_reset_last_sleep_transition_reason(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_reset_sleep_transition_diagnostics(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_reset_sleep_transition_diagnostics");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -5266,6 +5612,7 @@ RBFX_API int32_t rbfx_rigidbody_reset_sleep_transition_diagnostics(uint64_t a0)
 
 RBFX_API int32_t rbfx_rigidbody_set_angular_damping(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_damping");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5281,6 +5628,7 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_damping(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_angular_factor(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_factor");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5296,6 +5644,7 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_factor(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_angular_rest_threshold(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_rest_threshold");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5311,6 +5660,7 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_rest_threshold(uint64_t a0, float a1
 
 RBFX_API int32_t rbfx_rigidbody_set_angular_velocity(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_angular_velocity");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5326,6 +5676,7 @@ RBFX_API int32_t rbfx_rigidbody_set_angular_velocity(uint64_t a0, RbfxVector3 a1
 
 RBFX_API int32_t rbfx_rigidbody_set_anisotropic_friction(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_anisotropic_friction");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5341,6 +5692,7 @@ RBFX_API int32_t rbfx_rigidbody_set_anisotropic_friction(uint64_t a0, RbfxVector
 
 RBFX_API int32_t rbfx_rigidbody_set_ccd_enabled_mode(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_enabled_mode");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5356,6 +5708,7 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_enabled_mode(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_ccd_enabled_reason_code(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_enabled_reason_code");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5371,6 +5724,7 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_enabled_reason_code(uint64_t a0, int32_t
 
 RBFX_API int32_t rbfx_rigidbody_set_ccd_motion_threshold(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_motion_threshold");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5386,6 +5740,7 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_motion_threshold(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_ccd_radius(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_ccd_radius");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5401,6 +5756,7 @@ RBFX_API int32_t rbfx_rigidbody_set_ccd_radius(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_collision_event_mode(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_collision_event_mode");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5416,6 +5772,7 @@ RBFX_API int32_t rbfx_rigidbody_set_collision_event_mode(uint64_t a0, int32_t a1
 
 RBFX_API int32_t rbfx_rigidbody_set_collision_layer(uint64_t a0, uint32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_collision_layer");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5431,6 +5788,7 @@ RBFX_API int32_t rbfx_rigidbody_set_collision_layer(uint64_t a0, uint32_t a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_collision_mask(uint64_t a0, uint32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_collision_mask");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5446,6 +5804,7 @@ RBFX_API int32_t rbfx_rigidbody_set_collision_mask(uint64_t a0, uint32_t a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_contact_damping(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_damping");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5461,6 +5820,7 @@ RBFX_API int32_t rbfx_rigidbody_set_contact_damping(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_contact_event_mode(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     if (rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_event_mode") != RBFX_OK) return 0;
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_contact_event_mode");
@@ -5475,6 +5835,7 @@ RBFX_API int32_t rbfx_rigidbody_set_contact_event_mode(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_contact_processing_threshold(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_processing_threshold");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5490,6 +5851,7 @@ RBFX_API int32_t rbfx_rigidbody_set_contact_processing_threshold(uint64_t a0, fl
 
 RBFX_API int32_t rbfx_rigidbody_set_contact_stiffness(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_contact_stiffness");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5505,6 +5867,7 @@ RBFX_API int32_t rbfx_rigidbody_set_contact_stiffness(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_deactivation_time(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_deactivation_time");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5520,6 +5883,7 @@ RBFX_API int32_t rbfx_rigidbody_set_deactivation_time(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_friction(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_friction");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5535,6 +5899,7 @@ RBFX_API int32_t rbfx_rigidbody_set_friction(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_gravity_override(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_gravity_override");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5550,6 +5915,7 @@ RBFX_API int32_t rbfx_rigidbody_set_gravity_override(uint64_t a0, RbfxVector3 a1
 
 RBFX_API int32_t rbfx_rigidbody_set_kinematic(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_kinematic");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5565,6 +5931,7 @@ RBFX_API int32_t rbfx_rigidbody_set_kinematic(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_linear_damping(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_damping");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5580,6 +5947,7 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_damping(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_linear_factor(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_factor");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5595,6 +5963,7 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_factor(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_linear_rest_threshold(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_rest_threshold");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5610,6 +5979,7 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_rest_threshold(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_linear_velocity(uint64_t a0, RbfxVector3 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_linear_velocity");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5625,6 +5995,7 @@ RBFX_API int32_t rbfx_rigidbody_set_linear_velocity(uint64_t a0, RbfxVector3 a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_mass(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_mass");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5640,6 +6011,7 @@ RBFX_API int32_t rbfx_rigidbody_set_mass(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_restitution(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_restitution");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5655,6 +6027,7 @@ RBFX_API int32_t rbfx_rigidbody_set_restitution(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_rolling_friction(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_rolling_friction");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5670,6 +6043,7 @@ RBFX_API int32_t rbfx_rigidbody_set_rolling_friction(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_spinning_friction(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_spinning_friction");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5685,6 +6059,7 @@ RBFX_API int32_t rbfx_rigidbody_set_spinning_friction(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_trigger(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_trigger");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5700,6 +6075,7 @@ RBFX_API int32_t rbfx_rigidbody_set_trigger(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_rigidbody_set_use_gravity(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_rigidbody_set_use_gravity");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5715,6 +6091,7 @@ RBFX_API int32_t rbfx_rigidbody_set_use_gravity(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_rigidbody_shape_set_offset(uint64_t a0, uint64_t a1, float a2, float a3, float a4)
 {
+    RBFX_LOCK();
     if (rbfx_stub_handle_ok(a0, "rbfx_rigidbody_shape_set_offset") != RBFX_OK) return 0;
     char key[160];
     int kn = snprintf(key, sizeof key, "%s", "rigidbody_shape_offset");
@@ -5735,11 +6112,13 @@ RBFX_API int32_t rbfx_rigidbody_shape_set_offset(uint64_t a0, uint64_t a1, float
 
 RBFX_API int32_t rbfx_scene_clear_runtime(void)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot(uint64_t a0, RbfxSceneRuntimeStateSnapshotNative *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_scene_get_runtime_state_snapshot");
     if (rc != RBFX_OK) return rc;
@@ -5766,6 +6145,7 @@ RBFX_API int32_t rbfx_scene_get_runtime_state_snapshot_raw(uint64_t a0, void *a1
 
 RBFX_API int32_t rbfx_scene_get_stats_snapshot(uint64_t a0, uint32_t *a1, uint32_t *a2, uint32_t *a3, uint32_t *a4, uint32_t *a5, uint32_t *a6)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     if (a2) memset(a2, 0, sizeof *a2);
     if (a3) memset(a3, 0, sizeof *a3);
@@ -5805,23 +6185,27 @@ RBFX_API int32_t rbfx_scene_get_stats_snapshot(uint64_t a0, uint32_t *a1, uint32
 
 RBFX_API int32_t rbfx_scene_get_time_scale(float *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_scene_get_update_enabled(int32_t *a0)
 {
+    RBFX_LOCK();
     if (a0) memset(a0, 0, sizeof *a0);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_scene_load_xml(const char *a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_scene_raycast(RbfxVector3 a0, RbfxVector3 a1, float a2, uint64_t *a3, RbfxVector3 *a4, float *a5)
 {
+    RBFX_LOCK();
     if (a3) memset(a3, 0, sizeof *a3);
     if (a4) memset(a4, 0, sizeof *a4);
     if (a5) memset(a5, 0, sizeof *a5);
@@ -5831,27 +6215,32 @@ RBFX_API int32_t rbfx_scene_raycast(RbfxVector3 a0, RbfxVector3 a1, float a2, ui
 
 RBFX_API int32_t rbfx_scene_save_xml(const char *a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_scene_set_time_scale(float a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_scene_set_update_enabled(int32_t a0)
 {
+    RBFX_LOCK();
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_set_transparent_surface(int32_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     return RBFX_OK;
 }
 
 RBFX_API int32_t rbfx_sound_source_3d_get_attenuation(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_attenuation");
     if (rc != RBFX_OK) return rc;
@@ -5871,6 +6260,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_attenuation(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_get_far_distance(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_far_distance");
     if (rc != RBFX_OK) return rc;
@@ -5890,6 +6280,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_far_distance(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_get_inner_angle(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_inner_angle");
     if (rc != RBFX_OK) return rc;
@@ -5909,6 +6300,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_inner_angle(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_get_near_distance(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_near_distance");
     if (rc != RBFX_OK) return rc;
@@ -5928,6 +6320,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_near_distance(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_get_outer_angle(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_outer_angle");
     if (rc != RBFX_OK) return rc;
@@ -5947,6 +6340,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_outer_angle(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_get_rolloff_factor(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_get_rolloff_factor");
     if (rc != RBFX_OK) return rc;
@@ -5966,6 +6360,7 @@ RBFX_API int32_t rbfx_sound_source_3d_get_rolloff_factor(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_set_far_distance(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_far_distance");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5981,6 +6376,7 @@ RBFX_API int32_t rbfx_sound_source_3d_set_far_distance(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_set_inner_angle(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_inner_angle");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -5996,6 +6392,7 @@ RBFX_API int32_t rbfx_sound_source_3d_set_inner_angle(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_set_near_distance(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_near_distance");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6011,6 +6408,7 @@ RBFX_API int32_t rbfx_sound_source_3d_set_near_distance(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_set_outer_angle(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_outer_angle");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6026,6 +6424,7 @@ RBFX_API int32_t rbfx_sound_source_3d_set_outer_angle(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_3d_set_rolloff_factor(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_3d_set_rolloff_factor");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6041,6 +6440,7 @@ RBFX_API int32_t rbfx_sound_source_3d_set_rolloff_factor(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_get_auto_remove_mode(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_auto_remove_mode");
     if (rc != RBFX_OK) return rc;
@@ -6060,6 +6460,7 @@ RBFX_API int32_t rbfx_sound_source_get_auto_remove_mode(uint64_t a0, int32_t *a1
 
 RBFX_API int32_t rbfx_sound_source_get_frequency(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_frequency");
     if (rc != RBFX_OK) return rc;
@@ -6079,6 +6480,7 @@ RBFX_API int32_t rbfx_sound_source_get_frequency(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_get_gain(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_gain");
     if (rc != RBFX_OK) return rc;
@@ -6098,6 +6500,7 @@ RBFX_API int32_t rbfx_sound_source_get_gain(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_get_panning(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_panning");
     if (rc != RBFX_OK) return rc;
@@ -6117,6 +6520,7 @@ RBFX_API int32_t rbfx_sound_source_get_panning(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_get_playback_snapshot(uint64_t a0, RbfxSoundPlaybackSnapshotNative *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_playback_snapshot");
     if (rc != RBFX_OK) return rc;
@@ -6143,6 +6547,7 @@ RBFX_API int32_t rbfx_sound_source_get_playback_snapshot_raw(uint64_t a0, void *
 
 RBFX_API int32_t rbfx_sound_source_get_sound_looped(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_sound_looped");
     if (rc != RBFX_OK) return rc;
@@ -6162,6 +6567,7 @@ RBFX_API int32_t rbfx_sound_source_get_sound_looped(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_sound_source_get_sound_type(uint64_t a0, uint8_t *a1, int32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_sound_type");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6174,6 +6580,7 @@ RBFX_API int32_t rbfx_sound_source_get_sound_type(uint64_t a0, uint8_t *a1, int3
 
 RBFX_API int32_t rbfx_sound_source_get_time_position(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_get_time_position");
     if (rc != RBFX_OK) return rc;
@@ -6193,6 +6600,7 @@ RBFX_API int32_t rbfx_sound_source_get_time_position(uint64_t a0, float *a1)
 
 RBFX_API int32_t rbfx_sound_source_is_playing(uint64_t a0, uint32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_is_playing");
     if (rc != RBFX_OK) return rc;
@@ -6201,6 +6609,7 @@ RBFX_API int32_t rbfx_sound_source_is_playing(uint64_t a0, uint32_t *a1)
 
 RBFX_API int32_t rbfx_sound_source_play_sound(uint64_t a0, const char *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_play_sound");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -6208,6 +6617,7 @@ RBFX_API int32_t rbfx_sound_source_play_sound(uint64_t a0, const char *a1)
 
 RBFX_API int32_t rbfx_sound_source_set_auto_remove_mode(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_auto_remove_mode");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6223,6 +6633,7 @@ RBFX_API int32_t rbfx_sound_source_set_auto_remove_mode(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_sound_source_set_frequency(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_frequency");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6238,6 +6649,7 @@ RBFX_API int32_t rbfx_sound_source_set_frequency(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_set_gain(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_gain");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6253,6 +6665,7 @@ RBFX_API int32_t rbfx_sound_source_set_gain(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_set_panning(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_panning");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6268,6 +6681,7 @@ RBFX_API int32_t rbfx_sound_source_set_panning(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_sound_source_set_sound_looped(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_sound_looped");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6283,6 +6697,7 @@ RBFX_API int32_t rbfx_sound_source_set_sound_looped(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_sound_source_set_sound_type(uint64_t a0, const char *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_set_sound_type");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6294,6 +6709,7 @@ RBFX_API int32_t rbfx_sound_source_set_sound_type(uint64_t a0, const char *a1)
 
 RBFX_API int32_t rbfx_sound_source_stop(uint64_t a0)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_sound_source_stop");
     if (rc != RBFX_OK) return rc;
     return RBFX_OK;
@@ -6329,6 +6745,7 @@ RBFX_API int32_t rbfx_static_model_get_view_mask_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_ambient_color(uint64_t a0, RbfxVector4 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_color");
     if (rc != RBFX_OK) return rc;
@@ -6355,6 +6772,7 @@ RBFX_API int32_t rbfx_zone_get_ambient_color_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_ambient_gradient(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_ambient_gradient");
     if (rc != RBFX_OK) return rc;
@@ -6381,6 +6799,7 @@ RBFX_API int32_t rbfx_zone_get_ambient_gradient_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_fog_color(uint64_t a0, RbfxVector4 *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_color");
     if (rc != RBFX_OK) return rc;
@@ -6407,6 +6826,7 @@ RBFX_API int32_t rbfx_zone_get_fog_color_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_fog_end(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_end");
     if (rc != RBFX_OK) return rc;
@@ -6433,6 +6853,7 @@ RBFX_API int32_t rbfx_zone_get_fog_end_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_fog_height(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height");
     if (rc != RBFX_OK) return rc;
@@ -6459,6 +6880,7 @@ RBFX_API int32_t rbfx_zone_get_fog_height_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_fog_height_scale(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_height_scale");
     if (rc != RBFX_OK) return rc;
@@ -6485,6 +6907,7 @@ RBFX_API int32_t rbfx_zone_get_fog_height_scale_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_fog_start(uint64_t a0, float *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_fog_start");
     if (rc != RBFX_OK) return rc;
@@ -6511,6 +6934,7 @@ RBFX_API int32_t rbfx_zone_get_fog_start_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_override_enabled(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_override_enabled");
     if (rc != RBFX_OK) return rc;
@@ -6530,6 +6954,7 @@ RBFX_API int32_t rbfx_zone_get_override_enabled(uint64_t a0, int32_t *a1)
 
 RBFX_API int32_t rbfx_zone_get_override_source_zone_handle(uint64_t a0, uint64_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_override_source_zone_handle");
     if (rc != RBFX_OK) return rc;
@@ -6549,6 +6974,7 @@ RBFX_API int32_t rbfx_zone_get_override_source_zone_handle(uint64_t a0, uint64_t
 
 RBFX_API int32_t rbfx_zone_get_priority(uint64_t a0, int32_t *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_priority");
     if (rc != RBFX_OK) return rc;
@@ -6575,6 +7001,7 @@ RBFX_API int32_t rbfx_zone_get_priority_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_state_snapshot(uint64_t a0, RbfxZoneStateSnapshotNative *a1)
 {
+    RBFX_LOCK();
     if (a1) memset(a1, 0, sizeof *a1);
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_state_snapshot");
     if (rc != RBFX_OK) return rc;
@@ -6601,6 +7028,7 @@ RBFX_API int32_t rbfx_zone_get_state_snapshot_raw(uint64_t a0, void *a1)
 
 RBFX_API int32_t rbfx_zone_get_zone_texture_path(uint64_t a0, uint8_t *a1, int32_t a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_get_zone_texture_path");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6620,6 +7048,7 @@ RBFX_API int32_t rbfx_zone_get_zone_texture_path_raw(uint64_t a0, void *a1, int3
 
 RBFX_API int32_t rbfx_zone_set_ambient_color(uint64_t a0, RbfxVector4 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_ambient_color");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6635,6 +7064,7 @@ RBFX_API int32_t rbfx_zone_set_ambient_color(uint64_t a0, RbfxVector4 a1)
 
 RBFX_API int32_t rbfx_zone_set_ambient_gradient(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_ambient_gradient");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6650,6 +7080,7 @@ RBFX_API int32_t rbfx_zone_set_ambient_gradient(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_zone_set_bounding_box(uint64_t a0, RbfxVector3 a1, RbfxVector3 a2)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_bounding_box");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6667,6 +7098,7 @@ RBFX_API int32_t rbfx_zone_set_bounding_box(uint64_t a0, RbfxVector3 a1, RbfxVec
 
 RBFX_API int32_t rbfx_zone_set_fog_color(uint64_t a0, RbfxVector4 a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_color");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6682,6 +7114,7 @@ RBFX_API int32_t rbfx_zone_set_fog_color(uint64_t a0, RbfxVector4 a1)
 
 RBFX_API int32_t rbfx_zone_set_fog_end(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_end");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6697,6 +7130,7 @@ RBFX_API int32_t rbfx_zone_set_fog_end(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_zone_set_fog_height(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_height");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6712,6 +7146,7 @@ RBFX_API int32_t rbfx_zone_set_fog_height(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_zone_set_fog_height_scale(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_height_scale");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6727,6 +7162,7 @@ RBFX_API int32_t rbfx_zone_set_fog_height_scale(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_zone_set_fog_start(uint64_t a0, float a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_fog_start");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6742,6 +7178,7 @@ RBFX_API int32_t rbfx_zone_set_fog_start(uint64_t a0, float a1)
 
 RBFX_API int32_t rbfx_zone_set_override_enabled(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_override_enabled");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6757,6 +7194,7 @@ RBFX_API int32_t rbfx_zone_set_override_enabled(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_zone_set_override_source_zone_handle(uint64_t a0, uint64_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_override_source_zone_handle");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6772,6 +7210,7 @@ RBFX_API int32_t rbfx_zone_set_override_source_zone_handle(uint64_t a0, uint64_t
 
 RBFX_API int32_t rbfx_zone_set_priority(uint64_t a0, int32_t a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_priority");
     if (rc != RBFX_OK) return rc;
     char key[160];
@@ -6787,6 +7226,7 @@ RBFX_API int32_t rbfx_zone_set_priority(uint64_t a0, int32_t a1)
 
 RBFX_API int32_t rbfx_zone_set_zone_texture_path(uint64_t a0, const char *a1)
 {
+    RBFX_LOCK();
     int rc = rbfx_stub_handle_ok(a0, "rbfx_zone_set_zone_texture_path");
     if (rc != RBFX_OK) return rc;
     char key[160];

@@ -37,6 +37,12 @@ enum
 
 #define RBFX_ABI_VERSION 0x00010001u
 
+/* One lock for the whole stand-in: every export that touches the kept state holds it until it
+   returns, so calls from several threads see the scene whole. */
+void *rbfx_stub_lock(void);
+void rbfx_stub_unlock(void *lock);
+#define RBFX_LOCK() void *rbfxLock_ __attribute__((cleanup(rbfx_stub_unlock))) = rbfx_stub_lock()
+
 /* error text (rbfx_core.c) */
 int rbfx_stub_fail(int code, const char *fmt, ...);
 void rbfx_stub_clear_error(void);
