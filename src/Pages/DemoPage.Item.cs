@@ -307,7 +307,7 @@ public partial class DemoPage
         {
             System.Collections.Generic.List<PickItem> list = new()
             {
-                new PickItem("solid", Str.Style_Solid, hex0),
+                new PickItem("solid", Str.Fabric_PatSolid, hex0),
             };
             foreach (FabricPatternDef p in FabricCatalog.Patterns)
             {
