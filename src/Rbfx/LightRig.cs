@@ -148,8 +148,8 @@ internal sealed class LightRig
             // The debug line needs the log flag, the variable set to exactly "1", and both native
             // reads to succeed.
             if (log && Environment.GetEnvironmentVariable("ATOI_LIGHT_DEBUG") == "1"
-                && LightGetState(light, out var ls) == RbfxNativeError.RbfxOk
-                && NodeGetWorldPosition(node, out var wpos) == RbfxNativeError.RbfxOk)
+                && LightGetState(light, out var ls) == RbfxApiResult.Ok
+                && NodeGetWorldPosition(node, out var wpos) == RbfxApiResult.Ok)
             {
                 _log($"[{_name}] 灯{slot}（{key}）：種類 {ls.Type}・強さ {ls.Intensity:0.00}・範囲 {ls.Range:0}・角 {ls.SpotAngleDeg:0}・位置 ({wpos.X:0},{wpos.Y:0},{wpos.Z:0})・狙い ({focusCm.X:0},{focusCm.Y:0},{focusCm.Z:0})");
             }
@@ -272,7 +272,7 @@ internal sealed class LightRig
                       + (rl.Kind == LightingPresets.Kind.Spot ? $"角{rl.SpotDeg:0.#}° " : "")
                       + $"範囲{rl.RangeM:0.#}m 強さ{intensity:0.00}");
             if (log && Environment.GetEnvironmentVariable("ATOI_LIGHT_DEBUG") == "1"
-                && LightGetState(light, out var ls) == RbfxNativeError.RbfxOk)
+                && LightGetState(light, out var ls) == RbfxApiResult.Ok)
             {
                 _log($"[{_name}] 灯「{rl.Id}」：種類 {ls.Type}・強さ {ls.Intensity:0.00}・範囲 {ls.Range:0}・角 {ls.SpotAngleDeg:0}");
             }
@@ -291,8 +291,8 @@ internal sealed class LightRig
         // Lamps are reused by id, so the same id in different presets shares one node.
         if (_roomLamps.TryGetValue(id, out var got)) { node = got.node; light = got.light; return true; }
         light = 0;
-        if (RbfxBridge.CreateNode(_name + "Lamp_" + id, out node) != RbfxNativeError.RbfxOk || !IsHandleValid(node)) { return false; }
-        if (RbfxBridge.NodeAttachLight(node, out light) != RbfxNativeError.RbfxOk || !IsHandleValid(light))
+        if (RbfxBridge.CreateNode(_name + "Lamp_" + id, out node) != RbfxApiResult.Ok || !IsHandleValid(node)) { return false; }
+        if (RbfxBridge.NodeAttachLight(node, out light) != RbfxApiResult.Ok || !IsHandleValid(light))
         {
             // If the light cannot be attached, the node is destroyed so no lamp without a light is
             // kept. The dictionary is only updated on success.
@@ -386,8 +386,8 @@ internal sealed class LightRig
     private bool EnsureSlot(int slot)
     {
         if (IsHandleValid(_nodes[slot]) && IsHandleValid(_lights[slot])) { return true; }
-        if (RbfxBridge.CreateNode(_name + "Light" + slot, out ulong node) != RbfxNativeError.RbfxOk || !IsHandleValid(node)) { return false; }
-        if (RbfxBridge.NodeAttachLight(node, out ulong light) != RbfxNativeError.RbfxOk || !IsHandleValid(light))
+        if (RbfxBridge.CreateNode(_name + "Light" + slot, out ulong node) != RbfxApiResult.Ok || !IsHandleValid(node)) { return false; }
+        if (RbfxBridge.NodeAttachLight(node, out ulong light) != RbfxApiResult.Ok || !IsHandleValid(light))
         {
             RbfxBridge.DestroyNode(node);
             return false;
@@ -411,7 +411,7 @@ internal sealed class LightRig
         // when trying to turn it off.
         if (!IsHandleValid(_mainLightNode))
         {
-            if (SceneFindNodeByName("MainLight", out _mainLightNode) != RbfxNativeError.RbfxOk || !IsHandleValid(_mainLightNode))
+            if (SceneFindNodeByName("MainLight", out _mainLightNode) != RbfxApiResult.Ok || !IsHandleValid(_mainLightNode))
             {
                 if (!on) { _log("[" + _name + "] 既定の平行光 MainLight が見つからない（消せない）"); }
                 return;

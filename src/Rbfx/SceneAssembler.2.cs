@@ -19,8 +19,6 @@ using System.Threading.Tasks;
 using RbfxMauiHost.Native;
 using NorroRia.Motion;
 using NorroRia.Pattern;
-using NorroRia.Posing;
-using NorroRia.Reference;
 using NorroRia.Storage;
 using NorroRia.Utilities;
 

@@ -255,7 +255,7 @@ public sealed partial class SceneAssembler
         var indices = built.Triangles.SelectMany(t => new uint[] { (uint)t[0], (uint)t[1], (uint)t[2] })
             .ToArray();
         if (RbfxBridge.DynamicMeshCreate((uint)built.VerticesCm.Length, indices, out var mesh)
-            != RbfxError.Ok)
+            != RbfxApiResult.Ok)
         {
             error = "DynamicMesh を作れなかった（err=" + RbfxBridge.GetLastError() + "）";
             return false;
@@ -263,9 +263,9 @@ public sealed partial class SceneAssembler
 
         // A short-circuit chain: the first failing step skips the rest, and the cleanup below
         // releases the node and mesh that were created.
-        if (RbfxBridge.CreateNode(_name + "GarmentDynamic", out var node) != RbfxError.Ok
-            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxError.Ok
-            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxError.Ok
+        if (RbfxBridge.CreateNode(_name + "GarmentDynamic", out var node) != RbfxApiResult.Ok
+            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
+            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok
             || !TrackDrawn(model, false, "布", mesh))
         {
             error = "StaticModel を作れなかった（err=" + RbfxBridge.GetLastError() + "）";
@@ -276,7 +276,7 @@ public sealed partial class SceneAssembler
 
         // The material is tinted and given cull mode 0 before it is assigned; if the material file
         // cannot be loaded, the model falls back to the same material path without any tint.
-        if (RbfxBridge.MaterialCreateFromPath("Materials/DefaultGrey.xml", out var mat) == RbfxError.Ok)
+        if (RbfxBridge.MaterialCreateFromPath("Materials/DefaultGrey.xml", out var mat) == RbfxApiResult.Ok)
         {
             RbfxBridge.MaterialSetColorRgba(mat, 0.78f, 0.8f, 0.86f, 1f);
             RbfxBridge.MaterialSetCullMode(mat, 0);
@@ -329,10 +329,10 @@ public sealed partial class SceneAssembler
     {
         // The tuple is (ok, node, mesh, back node, back mesh, front material, back material); on
         // failure everything is 0.
-        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh, uvs) != RbfxError.Ok
-            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxError.Ok
-            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxError.Ok
-            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxError.Ok
+        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh, uvs) != RbfxApiResult.Ok
+            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxApiResult.Ok
+            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
+            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok
             || !TrackDrawn(model, false, "布", mesh))
         {
             return (false, 0, 0, 0, 0, 0, 0);
@@ -361,10 +361,10 @@ public sealed partial class SceneAssembler
                     reverseIndices[i + 2] = indices[i + 1];
                 }
                 if (RbfxBridge.DynamicMeshCreate((uint)verts, reverseIndices, out backMesh, uvs)
-                        == RbfxError.Ok
-                    && RbfxBridge.CreateNode(nodeName + "Back", out backNode) == RbfxError.Ok
-                    && RbfxBridge.NodeAttachStaticModel(backNode, out var backModel) == RbfxError.Ok
-                    && RbfxBridge.DynamicMeshAttachToStaticModel(backMesh, backModel) == RbfxError.Ok
+                        == RbfxApiResult.Ok
+                    && RbfxBridge.CreateNode(nodeName + "Back", out backNode) == RbfxApiResult.Ok
+                    && RbfxBridge.NodeAttachStaticModel(backNode, out var backModel) == RbfxApiResult.Ok
+                    && RbfxBridge.DynamicMeshAttachToStaticModel(backMesh, backModel) == RbfxApiResult.Ok
                     && TrackDrawn(backModel, false, "布", backMesh))
                 {
                     // The back shade is capped at 0.999 so the back material is always built with
@@ -403,10 +403,10 @@ public sealed partial class SceneAssembler
     {
         // Same layout as the textured version, but with a flat DefaultGrey material tinted to the
         // given RGB.
-        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh) != RbfxError.Ok
-            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxError.Ok
-            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxError.Ok
-            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxError.Ok
+        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh) != RbfxApiResult.Ok
+            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxApiResult.Ok
+            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
+            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok
             || !TrackDrawn(model, false, "布", mesh))
         {
             return (false, 0, 0, 0, 0, 0, 0);
@@ -415,7 +415,7 @@ public sealed partial class SceneAssembler
         ulong backNode = 0, backMesh = 0;
         ulong frontMaterial = 0, backMaterialOut = 0;
         if (RbfxBridge.MaterialCreateFromPath("Materials/DefaultGrey.xml", out var material)
-            == RbfxError.Ok)
+            == RbfxApiResult.Ok)
         {
             RbfxBridge.MaterialSetColorRgba(material, r, g, b, 1f);
             // The front cull mode depends on TwoSidedCloth, while the back material further down
@@ -434,10 +434,10 @@ public sealed partial class SceneAssembler
                 }
 
                 if (RbfxBridge.DynamicMeshCreate((uint)verts, reverseIndices, out backMesh)
-                        == RbfxError.Ok
-                    && RbfxBridge.CreateNode(nodeName + "Back", out backNode) == RbfxError.Ok
-                    && RbfxBridge.NodeAttachStaticModel(backNode, out var backModel) == RbfxError.Ok
-                    && RbfxBridge.DynamicMeshAttachToStaticModel(backMesh, backModel) == RbfxError.Ok
+                        == RbfxApiResult.Ok
+                    && RbfxBridge.CreateNode(nodeName + "Back", out backNode) == RbfxApiResult.Ok
+                    && RbfxBridge.NodeAttachStaticModel(backNode, out var backModel) == RbfxApiResult.Ok
+                    && RbfxBridge.DynamicMeshAttachToStaticModel(backMesh, backModel) == RbfxApiResult.Ok
                     && TrackDrawn(backModel, false, "布", backMesh))
                 {
                     // A separate back material is made only when BackShade is below 0.999;
@@ -445,7 +445,7 @@ public sealed partial class SceneAssembler
                     // returned.
                     if (BackShade < 0.999f
                         && RbfxBridge.MaterialCreateFromPath("Materials/DefaultGrey.xml", out var backMat)
-                           == RbfxError.Ok)
+                           == RbfxApiResult.Ok)
                     {
                         // Back colour priority is an explicit backRgb, then magenta when
                         // debugging, then the front colour darkened by BackShade, e.g. r = 0.8
@@ -508,17 +508,17 @@ public sealed partial class SceneAssembler
         CreateDetailMesh(int verts, uint[] indices, string nodeName, float r, float g, float b,
             float? roughness)
     {
-        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh) != RbfxError.Ok
-            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxError.Ok
-            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxError.Ok
-            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxError.Ok
+        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh) != RbfxApiResult.Ok
+            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxApiResult.Ok
+            || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
+            || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok
             || !TrackDrawn(model, false, "布", mesh))
         {
             return (false, 0, 0, 0);
         }
 
         ulong material = 0;
-        if (RbfxBridge.MaterialCreateFromPath("Materials/DefaultGrey.xml", out var mat) == RbfxError.Ok)
+        if (RbfxBridge.MaterialCreateFromPath("Materials/DefaultGrey.xml", out var mat) == RbfxApiResult.Ok)
         {
             RbfxBridge.MaterialSetColorRgba(mat, r, g, b, 1f);
             // The fixed cull mode 1 matches the back faces of two-sided cloth, and roughness is

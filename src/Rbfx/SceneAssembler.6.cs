@@ -18,7 +18,6 @@ using System.Security;
 using System.Threading.Tasks;
 using Microsoft.Maui.Storage;
 using NorroRia.Appearance;
-using NorroRia.Assets;
 using NorroRia.Bake;
 using NorroRia.Pattern;
 using RbfxMauiHost.Native;

@@ -11,22 +11,10 @@
 using System.Numerics;
 using NorroRia.Motion;
 using NorroRia.Pattern;
-using NorroRia.Scene;
 using NorroRia.Services;
-using MaterialParams = RbfxMauiHost.Native.MaterialParams;
-using NativeMaterialFlags = RbfxMauiHost.Native.MaterialFlags;
 using RbfxBridge = RbfxMauiHost.Native.RbfxBridge;
-using RbfxBoneKey = RbfxMauiHost.Native.RbfxBoneKey;
-using RbfxBoneKeyFrame = RbfxMauiHost.Native.RbfxBoneKeyFrame;
-using RbfxConstants = RbfxMauiHost.Native.RbfxConstants;
-using RbfxMorphKey = RbfxMauiHost.Native.RbfxMorphKey;
-using RbfxMorphKeyFrame = RbfxMauiHost.Native.RbfxMorphKeyFrame;
 using RbfxQuaternion = RbfxMauiHost.Native.RbfxQuaternion;
 using RbfxVector3 = RbfxMauiHost.Native.RbfxVector3;
-using RbfxPrimitiveKind = RbfxMauiHost.Native.RbfxPrimitiveKind;
-using RbfxRenderSurface = RbfxMauiHost.Native.RbfxRenderSurface;
-using RbfxViewport = RbfxMauiHost.Native.RbfxViewport;
-using RbfxVertexElement = RbfxMauiHost.Native.RbfxVertexElement;
 
 namespace NorroRia.Rbfx;
 

@@ -7,7 +7,6 @@ using System.Numerics;
 using System.Buffers.Binary;
 using NorroRia.Motion;
 using NorroRia.Morph;
-using NorroRia.Rbfx.Ik;
 using RbfxMauiHost.Native;
 
 namespace NorroRia.Rbfx;
@@ -21,8 +20,8 @@ public sealed partial class SceneAssembler
         {
             // A node whose rotation can't be read is skipped, yet the Clear below still drops its
             // record.
-            if (Native.RbfxBridge.NodeGetRotation(node, out var now) != 0) continue;
-            if (SameQ4(Q4.From(now), p.Set)) Native.RbfxBridge.NodeSetRotation(node, p.Base.ToRbfx());
+            if (RbfxBridge.NodeGetRotation(node, out var now) != 0) continue;
+            if (SameQ4(Q4.From(now), p.Set)) RbfxBridge.NodeSetRotation(node, p.Base.ToRbfx());
         }
         _gazeWritten.Clear();
     }

@@ -45,7 +45,7 @@ public sealed partial class SceneAssembler
                 if (w < 1f)
                 {
                     var live = r.Local;
-                    if (Native.RbfxBridge.NodeGetRotation(node, out var cur) == 0)
+                    if (RbfxBridge.NodeGetRotation(node, out var cur) == 0)
                     {
                         var read = new Quaternion(cur.X, cur.Y, cur.Z, cur.W);
                         live = _liveWritten.TryGetValue(node, out var p0) && SameLiveQ(read, p0.Set) ? p0.Base : read;
@@ -53,16 +53,16 @@ public sealed partial class SceneAssembler
                     local = Quaternion.Normalize(Quaternion.Slerp(live, local, w));
                     _liveWritten[node] = (live, local);
                 }
-                else if (_liveWritten.Count > 0 && Native.RbfxBridge.NodeGetRotation(node, out var now) == 0)
+                else if (_liveWritten.Count > 0 && RbfxBridge.NodeGetRotation(node, out var now) == 0)
                 {
                     var read = new Quaternion(now.X, now.Y, now.Z, now.W);
                     _liveWritten[node] = (_liveWritten.TryGetValue(node, out var p0) && SameLiveQ(read, p0.Set) ? p0.Base : read, local);
                 }
-                else if (Native.RbfxBridge.NodeGetRotation(node, out var now2) == 0)
+                else if (RbfxBridge.NodeGetRotation(node, out var now2) == 0)
                 {
                     _liveWritten[node] = (new Quaternion(now2.X, now2.Y, now2.Z, now2.W), local);
                 }
-                Native.RbfxBridge.NodeSetRotation(node, new RbfxQuaternion { X = local.X, Y = local.Y, Z = local.Z, W = local.W });
+                RbfxBridge.NodeSetRotation(node, new RbfxQuaternion { X = local.X, Y = local.Y, Z = local.Z, W = local.W });
                 LiveBonesWritten++;
             }
         }

@@ -69,7 +69,7 @@ public sealed partial class SceneAssembler
     private bool ReadLocal(ulong node, out Q4 q)
     {
         q = Q4.Identity;
-        if (Native.RbfxBridge.NodeGetRotation(node, out var now) != 0) return false;
+        if (RbfxBridge.NodeGetRotation(node, out var now) != 0) return false;
         var read = Q4.From(now);
         // If the node still holds what gaze wrote last frame, the stored Base is returned so the
         // turn doesn't stack on its own output; any other value means something else wrote the
@@ -86,7 +86,7 @@ public sealed partial class SceneAssembler
         // Set is stored after the round trip through the native quaternion, so a later read of the
         // same value passes SameQ4's 1e-6 test.
         var r = q.ToRbfx();
-        Native.RbfxBridge.NodeSetRotation(node, r);
+        RbfxBridge.NodeSetRotation(node, r);
         _gazeWritten[node] = (baseQ, Q4.From(r));
     }
 
@@ -94,8 +94,8 @@ public sealed partial class SceneAssembler
     public D3? GazeEyeWorld()
     {
         var rig = GazeRig();
-        if (rig == null || Native.RbfxBridge.NodeGetWorldPosition(rig.Head, out var pos) != 0
-            || Native.RbfxBridge.NodeGetWorldRotation(rig.Head, out var rot) != 0) return null;
+        if (rig == null || RbfxBridge.NodeGetWorldPosition(rig.Head, out var pos) != 0
+            || RbfxBridge.NodeGetWorldRotation(rig.Head, out var rot) != 0) return null;
         return new D3(pos.X, pos.Y, pos.Z) + Q4.From(rot).Rotate(rig.EyeLocal);
     }
 
@@ -115,8 +115,8 @@ public sealed partial class SceneAssembler
 
         long t0 = Stopwatch.GetTimestamp();
         // Any failed read skips this frame and leaves the previous frame's writes in place.
-        if (Native.RbfxBridge.NodeGetWorldRotation(rig.Spine, out var spineRot) != 0
-            || Native.RbfxBridge.NodeGetWorldPosition(rig.Neck, out var neckPos) != 0
+        if (RbfxBridge.NodeGetWorldRotation(rig.Spine, out var spineRot) != 0
+            || RbfxBridge.NodeGetWorldPosition(rig.Neck, out var neckPos) != 0
             || !ReadLocal(rig.Neck, out var neckBase) || !ReadLocal(rig.Head, out var headBase)) return;
 
         var spineQ = Q4.From(spineRot);

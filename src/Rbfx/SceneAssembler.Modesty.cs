@@ -33,7 +33,7 @@ public sealed partial class SceneAssembler
     private ModestyCover.GuardState ModestyState()
     {
         if (Abandoned || !HasBody) return default;
-        if (Native.RbfxBridge.AnimatedModelGetViewMask(BodyModel, out var mask) != 0 || mask == 0)
+        if (RbfxBridge.AnimatedModelGetViewMask(BodyModel, out var mask) != 0 || mask == 0)
             return new ModestyCover.GuardState(false, 0, true, true, _name);   // 「見せない」を読めないときは、逃がさない
         var sig = CoverSignature();
         if (sig != _coverSig) { _coverSig = sig; MeasureCover(); }            // 読んだものが目で分かるところは、その瞬間のを測る

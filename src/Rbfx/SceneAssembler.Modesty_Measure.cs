@@ -15,7 +15,7 @@ public sealed partial class SceneAssembler
 {
     /// <summary>model が見せているか（表示の重なりが読めて 0 でない）。</summary>
     private static bool ModelDrawn(ulong model, bool animated = false) =>
-        model != 0 && (animated ? Native.RbfxBridge.AnimatedModelGetViewMask(model, out var m) : Native.RbfxBridge.StaticModelGetViewMask(model, out m)) == 0 && m != 0;
+        model != 0 && (animated ? RbfxBridge.AnimatedModelGetViewMask(model, out var m) : RbfxBridge.StaticModelGetViewMask(model, out m)) == 0 && m != 0;
 
     /// <summary>mesh がこの体のもので、しかも見せているか。</summary>
     private bool MeshCounts(ulong mesh) => mesh != 0 && _modelOfMesh.TryGetValue(mesh, out var mdl) && _writtenMeshes.Contains(mesh) && ModelDrawn(mdl);
@@ -44,7 +44,7 @@ public sealed partial class SceneAssembler
         // handle counts as not away, while a failed position read counts as away.
         var g = _liveGarments.FirstOrDefault()?.Node ?? _bakedGarments.FirstOrDefault()?.Node ?? GarmentNode;
         if (!RbfxSceneUtilities.IsHandleValid(g)) return false;
-        if (Native.RbfxBridge.NodeGetWorldPosition(BodyNode, out var bp) != 0 || Native.RbfxBridge.NodeGetWorldPosition(g, out var gp) != 0) return true;
+        if (RbfxBridge.NodeGetWorldPosition(BodyNode, out var bp) != 0 || RbfxBridge.NodeGetWorldPosition(g, out var gp) != 0) return true;
         // Straight-line distance against 3.0: an offset of (3, 4, 0) gives 5 and counts as away.
         return Math.Sqrt((double)((bp.X - gp.X) * (bp.X - gp.X) + (bp.Y - gp.Y) * (bp.Y - gp.Y) + (bp.Z - gp.Z) * (bp.Z - gp.Z))) * 100.0 / 100.0 >= 3.0;
     }

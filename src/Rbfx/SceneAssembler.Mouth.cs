@@ -51,15 +51,15 @@ public sealed partial class SceneAssembler
                 // A part counts as shown only when its node is valid, its model is set, its view
                 // mask is readable and nonzero, and its node is effectively enabled.
                 if (RbfxSceneUtilities.IsHandleValid(part.Node) && part.Model != 0
-                    && Native.RbfxBridge.StaticModelGetViewMask(part.Model, out var mask) == 0 && mask != 0
-                    && Native.RbfxBridge.NodeGetEnabledEffective(part.Node, out var on) == 0 && on != 0)
+                    && RbfxBridge.StaticModelGetViewMask(part.Model, out var mask) == 0 && mask != 0
+                    && RbfxBridge.NodeGetEnabledEffective(part.Node, out var on) == 0 && on != 0)
                     shown++;
             }
         }
         if (!HasBody) return (shown, false, "体なし");
-        var maskResult = Native.RbfxBridge.AnimatedModelGetViewMask(BodyModel, out var bodyMask);
-        var geometryResult = Native.RbfxBridge.AnimatedModelGetGeometryCount(BodyModel, out var geometries);
-        var enabledResult = Native.RbfxBridge.NodeGetEnabledEffective(BodyNode, out var bodyOn);
+        var maskResult = RbfxBridge.AnimatedModelGetViewMask(BodyModel, out var bodyMask);
+        var geometryResult = RbfxBridge.AnimatedModelGetGeometryCount(BodyModel, out var geometries);
+        var enabledResult = RbfxBridge.NodeGetEnabledEffective(BodyNode, out var bodyOn);
         bool bodyDrawn = maskResult == 0 && bodyMask != 0 && geometryResult == 0 && geometries > 0 && enabledResult == 0 && bodyOn != 0;
         // Each field shows the value read, with the mask in hex, or the error code when that read
         // failed.
@@ -73,9 +73,9 @@ public sealed partial class SceneAssembler
         {
             foreach (var part in mouth.Gpu)
             {
-                if (RbfxSceneUtilities.IsHandleValid(part.Node)) Native.RbfxBridge.DestroyNode(part.Node);
-                if (part.Mesh != 0) Native.RbfxBridge.DynamicMeshRelease(part.Mesh);
-                if (RbfxSceneUtilities.IsHandleValid(part.Material)) Native.RbfxBridge.MaterialDestroy(part.Material);
+                if (RbfxSceneUtilities.IsHandleValid(part.Node)) RbfxBridge.DestroyNode(part.Node);
+                if (part.Mesh != 0) RbfxBridge.DynamicMeshRelease(part.Mesh);
+                if (RbfxSceneUtilities.IsHandleValid(part.Material)) RbfxBridge.MaterialDestroy(part.Material);
             }
         }
         // The failure flag and the face load are reset together with the parts.
