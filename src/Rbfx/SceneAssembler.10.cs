@@ -68,7 +68,7 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 骨の世界での回転(先祖をたどって積んだもの)。一度求めた値は覚えておく。
     /// </summary>
-    static Quaternion GlobalRotation(int i, ref ags bones)
+    static Quaternion GlobalRotation(int i, ref SkeletonScope bones)
         => bones.@global.TryGetValue(bones.names[i], out var cached) ? cached
             : (bones.@global[bones.names[i]] = bones.parents[i] >= 0 && bones.parents[i] != i
                 ? GlobalRotation(bones.parents[i], ref bones) * (bones.local.TryGetValue(bones.names[i], out var r) ? r.Item1 : Quaternion.Identity)
@@ -77,7 +77,7 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 三角形が元の向きから裏返ったか。頂点が動いていなければ、また元の面が潰れていれば false。
     /// </summary>
-    static bool IsFlipped(int a0, int b0, int c0, Vector3[] q, int qa, int qb, int qc, ref ahf a)
+    static bool IsFlipped(int a0, int b0, int c0, Vector3[] q, int qa, int qb, int qc, ref MeshScope a)
     {
         // Only corners a0, b0 and c0 are compared with their originals; if none moved, the
         // triangle cannot have turned over.
@@ -119,13 +119,13 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 添字 <paramref name="t"/> から始まる三角形が裏返ったか。
     /// </summary>
-    static bool IsTriangleFlipped(int t, Vector3[] q, ref ahf a)
+    static bool IsTriangleFlipped(int t, Vector3[] q, ref MeshScope a)
         => IsFlipped((int)a.idx[t], (int)a.idx[t + 1], (int)a.idx[t + 2], q, (int)a.idx[t], (int)a.idx[t + 1], (int)a.idx[t + 2], ref a);
 
     /// <summary>
     /// 三角形の 3 頂点のうち、開口部からの高さがいちばん低いもの。
     /// </summary>
-    static float MinHeightAboveOpening(int t, ref ahd a, ref ahf b)
+    static float MinHeightAboveOpening(int t, ref HairHideScope a, ref MeshScope b)
         => MathF.Min(a.hide.HeightAboveOpening(b.orig[(int)b.idx[t]]),
             MathF.Min(a.hide.HeightAboveOpening(b.orig[(int)b.idx[t + 1]]),
                 a.hide.HeightAboveOpening(b.orig[(int)b.idx[t + 2]])));
@@ -133,14 +133,14 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 裏返った場所の内訳(前・横・後ろ)を文字にする。
     /// </summary>
-    static string FlipWhereText(int i, ref ahe a)
+    static string FlipWhereText(int i, ref FlipScope a)
         => $"前 {a.flipWhere[i, 0]}・横 {a.flipWhere[i, 1]}・後ろ {a.flipWhere[i, 2]}";
 
     /// <summary>
     /// DressTint の材質ファイルを書いて読み込む。<paramref name="shade"/> が 1 未満なら後ろ面用、
     /// <paramref name="debug"/> なら色を目立つ色にする。
     /// </summary>
-    static bool TryCreateDressMaterial(float shade, bool debug, out ulong handle, ref ahg a)
+    static bool TryCreateDressMaterial(float shade, bool debug, out ulong handle, ref MaterialScope a)
     {
         string d = a.dir;
         // Every call writes a new file: the tick count keeps names apart, and the suffix is back
@@ -154,9 +154,9 @@ public sealed partial class SceneAssembler
         File.WriteAllText(path,
             "<material>\n" +
             "    <technique name=\"Techniques/DressTint.xml\" />\n" +
-            "    <texture unit=\"diffuse\" name=\"" + SecurityElement.Escape(a.texture.diffuse) + "\" />\n" +
-            "    <texture unit=\"normal\" name=\"" + SecurityElement.Escape(a.texture.normal) + "\" />\n" +
-            FormattableString.Invariant($"    <parameter name=\"DressColor\" value=\"{a.colorSrgb.r} {a.colorSrgb.g} {a.colorSrgb.b} 0\" />\n") +
+            "    <texture unit=\"diffuse\" name=\"" + SecurityElement.Escape(a.texture.CoatPath) + "\" />\n" +
+            "    <texture unit=\"normal\" name=\"" + SecurityElement.Escape(a.texture.NormalPath) + "\" />\n" +
+            FormattableString.Invariant($"    <parameter name=\"DressColor\" value=\"{a.colorSrgb.X} {a.colorSrgb.Y} {a.colorSrgb.Z} 0\" />\n") +
             FormattableString.Invariant($"    <parameter name=\"DressRibbon\" value=\"{rr} {rg} {rb} 0\" />\n") +
             "    <shader vsdefines=\"PBR\" psdefines=\"PBR ALPHAMASK\" />\n" +
             (debug
@@ -176,7 +176,7 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 表と裏の材質に色を付ける。裏は <see cref="BackShade"/> を掛けた色(<see cref="BackDebugColor"/> のときは触らない)。
     /// </summary>
-    static void ApplyColor(ulong front, ulong back, (float r, float g, float b) c, ref ahm a)
+    static void ApplyColor(ulong front, ulong back, (float r, float g, float b) c, ref CountScope a)
     {
         // a.n counts successful colour writes, so each call adds 0, 1 or 2; an invalid handle is
         // skipped without calling the bridge.
@@ -197,7 +197,7 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 材質の DressColor と DressRibbon を書き換える。両方とも書けたときだけ数える。
     /// </summary>
-    static void ApplyDressParameters(ulong m, (float r, float g, float b) srgb, (float r, float g, float b) ribbon, ref ahm a)
+    static void ApplyDressParameters(ulong m, (float r, float g, float b) srgb, (float r, float g, float b) ribbon, ref CountScope a)
     {
         if (RbfxSceneUtilities.IsHandleValid(m))
         {
@@ -216,7 +216,7 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 殻を 1 片ぶん描く材質を作る。織があれば材質ファイルを書いて読み込み、なければ DefaultGrey を下敷きにする。
     /// </summary>
-    bool TryCreateShellMaterial(float shade, float alpha, out ulong handle, ref aho a, ref ahp b)
+    bool TryCreateShellMaterial(float shade, float alpha, out ulong handle, ref ShellScope a, ref ShellFlags b)
     {
         // Textured shells get a written material file; untextured shells start from the engine's
         // DefaultGrey material and are changed in place.

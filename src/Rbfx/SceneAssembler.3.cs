@@ -343,6 +343,16 @@ public sealed partial class SceneAssembler
         var dir = Path.Combine(FileSystem.CacheDirectory,
             _name.ToLowerInvariant() + "_cloth");
         Directory.CreateDirectory(dir);
+        // Writes and loads one DressTint material for this cloth; shade below 1 marks the back.
+        bool MakeMat(float shade, bool debug, out ulong handle, (string Albedo, string Normal) tex,
+            (float R, float G, float B) srgb, float rough, string folder)
+        {
+            var scope = new MaterialScope
+            {
+                dir = folder, nodeName = nodeName, colorSrgb = srgb, texture = tex, roughness = rough,
+            };
+            return TryCreateDressMaterial(shade, debug, out handle, ref scope);
+        }
         ulong backNode = 0, backMesh = 0;
         ulong frontMaterial = 0, backMaterialOut = 0;
         if (MakeMat(1f, false, out var frontMat, texture, colorSrgb, roughness, dir))

@@ -72,6 +72,13 @@ public sealed partial class SceneAssembler
             // Opacity decides whether a back copy may be made and how the message describes the
             // shell.
             var translucent = !material.IsOpaque;
+            // Builds the front or back material of this shell from its picture or flat colour.
+            bool BakeShellMaterial(float shade, float alpha, out ulong handle)
+            {
+                var scope = new ShellScope { owner = this, shell = shell, texturePath = texturePath, material = material };
+                var flags = new ShellFlags { textured = textured, translucent = translucent };
+                return TryCreateShellMaterial(shade, alpha, out handle, ref scope, ref flags);
+            }
             ulong back = 0, backMesh = 0;
             // 不透明で閉じていない殻は裏面も描く（穴から内側が見えるため）。
             if (BakeShellMaterial(1f, material.Opacity, out ulong paint))

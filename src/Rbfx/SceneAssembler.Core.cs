@@ -540,7 +540,7 @@ public sealed partial class SceneAssembler
     private void ApplyHeelTilt()
     {
         if (!HeelTiltOn || HeelFootBones is null || HeelToeBones is null) return;
-        var tilt = _shells.Where(s => s.HasSole).Select(s => s.HeelTiltDeg).DefaultIfEmpty(0f).Max();
+        var tilt = (float)_shells.Where(s => s.HasSole).Select(s => s.HeelTiltDeg).DefaultIfEmpty(0d).Max();
         for (int side = 0; side < HeelFootBones.Length; side++)
         {
             foreach (var (bone, sign) in new[] { (HeelFootBones[side], 1f), (HeelToeBones[side], -1f) })
