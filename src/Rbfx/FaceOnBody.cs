@@ -118,7 +118,7 @@ public static class FaceOnBody
             : face.BaseTexturePath;
 
         // 色の元が渡されていないときだけ読む。
-        using var loaded = colorSource is null ? await Image.LoadAsync<Rgba32>(imagePath, ct) : null;
+        using var loaded = colorSource is null ? await SixLabors.ImageSharp.Image.LoadAsync<Rgba32>(imagePath, ct) : null;
         // loaded is non-null exactly when colorSource is null. Because the method awaits the
         // colorizer before returning, the loaded image stays alive until colouring ends and is
         // disposed afterwards.
@@ -199,7 +199,7 @@ public static class FaceOnBody
         using (var reader = new StreamReader(jsonStream))
             s_mouthInterior = MouthInterior.Parse(await reader.ReadToEndAsync());
         await using var pngStream = await FileSystem.OpenAppPackageFileAsync("mouth_interior.png");
-        s_mouthImage = await Image.LoadAsync<Rgba32>(pngStream);
+        s_mouthImage = await SixLabors.ImageSharp.Image.LoadAsync<Rgba32>(pngStream);
         return s_mouthInterior;
     }
 
@@ -216,7 +216,7 @@ public static class FaceOnBody
         try
         {
             var loadSpan = NorroRia.Utilities.OpSpans.Measure("顔の絵を読む（ImageSharp）");
-            using var image = Image.Load<Rgba32>(texturePath);
+            using var image = SixLabors.ImageSharp.Image.Load<Rgba32>(texturePath);
             loadSpan?.Dispose();
             var padNote = "";
             // 顔の絵の縁の余白を埋めてから口の中を押す。
@@ -382,13 +382,13 @@ public static class FaceOnBody
                        (specular == null
                            ? ""
                            : $"    <texture unit=\"specular\" name=\"{System.Security.SecurityElement.Escape(specular.Value.Path)}\" />\n" +
-                             $"    <parameter name=\"MatSpecColor\" value=\"1 1 1 {specular.Value.Gloss.ToString(System.Globalization.CultureInfo.InvariantCulture)}\" />\n") +
+                             $"    <parameter name=\"MatSpecColor\" value=\"1 1 1 {specular.Value.Power.ToString(System.Globalization.CultureInfo.InvariantCulture)}\" />\n") +
                        "    <parameter name=\"MatDiffColor\" value=\"1 1 1 1\" />\n" +
                        "    <cull value=\"none\" />\n" + // 表の向きが取り込んだ顔に保証できないので、裏面も描く
                        "</material>\n";
         File.WriteAllText(xmlPath, material);
         if (specular != null)
-            Console.WriteLine($"[FaceOnBody] 唇の艶：スペキュラーの絵 {Path.GetFileName(specular.Value.Path)}・鋭さ {specular.Value.Gloss:0}（DiffSpec）");
+            Console.WriteLine($"[FaceOnBody] 唇の艶：スペキュラーの絵 {Path.GetFileName(specular.Value.Path)}・鋭さ {specular.Value.Power:0}（DiffSpec）");
 
         return xmlPath;
     }

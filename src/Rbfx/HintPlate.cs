@@ -57,7 +57,7 @@ public sealed class HintPlate
         // Four vertices with UVs (0,0), (1,0), (0,1) and (1,1). Bit 0 of the index picks the right
         // edge and bit 1 picks the bottom edge, matching the corner loop in PlaceForCamera.
         if (RbfxBridge.DynamicMeshCreate(4, new uint[] { 0, 2, 1, 1, 2, 3 }, out _mesh,
-                new[] { 0f, 0f, 1f, 0f, 0f, 1f, 1f, 1f }, allowShadows: false) != 0
+                new[] { 0f, 0f, 1f, 0f, 0f, 1f, 1f, 1f }, withNormals: false) != 0
             || RbfxBridge.CreateNode("SlideHint", out _node) != 0
             || RbfxBridge.NodeAttachStaticModel(_node, out _model) != 0
             || RbfxBridge.DynamicMeshAttachToStaticModel(_mesh, _model) != 0)

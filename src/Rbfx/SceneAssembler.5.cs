@@ -62,7 +62,7 @@ public sealed partial class SceneAssembler
             // The || chain stops at the first call that does not return 0 and reports the bridge's
             // last error.
             if (RbfxBridge.DynamicMeshCreate((uint)shell.VertexCount, shell.Indices, out ulong mesh,
-                    texCoord0: uv) != 0
+                    uvs: uv) != 0
                 || RbfxBridge.CreateNode($"{_name}Shell{_shells.Count}", out ulong node) != 0
                 || RbfxBridge.NodeAttachStaticModel(node, out ulong model) != 0
                 || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != 0
@@ -96,7 +96,7 @@ public sealed partial class SceneAssembler
                         flipped[i + 2] = shell.Indices[i + 1];
                     }
                     if (RbfxBridge.DynamicMeshCreate((uint)shell.VertexCount, flipped,
-                            out backMesh, texCoord0: uv) == 0
+                            out backMesh, uvs: uv) == 0
                         && RbfxBridge.CreateNode($"{_name}Shell{_shells.Count}Back", out back) == 0
                         && RbfxBridge.NodeAttachStaticModel(back, out ulong bm) == 0
                         && RbfxBridge.DynamicMeshAttachToStaticModel(backMesh, bm) == 0

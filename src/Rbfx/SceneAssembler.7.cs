@@ -64,6 +64,12 @@ public sealed partial class SceneAssembler
         // 0.577. The horizontal half-extent scales that by aspect.
         float tanY = MathF.Tan(fovYDeg * MathF.PI / 360f);
         float tanX = tanY * aspect;
+        var cam = new CameraProjection { cameraPosition = cameraPosition, inv = inv, tanX = tanX, tanY = tanY, width = width, height = height };
+        var grid = new aib { width = width, height = height, idx = BodySkin.Indices, lbd = this };
+        // Projects a world point to pixel X, Y and view depth Z.
+        Vector3 ToCameraAxes(Vector3 p) => cam.Project(p);
+        void Raster(Vector3 p0, Vector3 p1, Vector3 p2, Action<int, float, float> plot) => grid.RasterizeTriangle(p0, p1, p2, plot);
+        string WeightedBone(int triangle) => grid.DominantBone(triangle);
         int pixelCount = width * height;
         // Three depth layers per pixel, all starting at +infinity so any rasterized surface wins:
         // body, garments, and shells that compete with garments. bodyTri and clothId record which
@@ -91,9 +97,9 @@ public sealed partial class SceneAssembler
             int tt = t;
             Raster(buffer[(int)tri[t * 3]], buffer[(int)tri[t * 3 + 1]], buffer[(int)tri[t * 3 + 2]], (id, depth, orientWorld) =>
             {
-                // The pixel index sits above bit 16 of the id the rasterizer passes. A nearer
-                // depth replaces the stored one, giving an ordinary z-buffer.
-                int pixel = id >> 16;
+                // The rasterizer passes the row-major pixel index. A nearer depth replaces the
+                // stored one, giving an ordinary z-buffer.
+                int pixel = id;
                 if (depth >= bodyDepth[pixel]) return;
                 bodyDepth[pixel] = depth;
                 bodyTri[pixel] = tt;
@@ -141,7 +147,7 @@ public sealed partial class SceneAssembler
                 int meshId = labelIndex * 1_000_000 + bvertex;
                 Raster(now[id0], now[id1], now[id2], (id, depth, orient) =>
                 {
-                    int pixel = id >> 16;
+                    int pixel = id;
                     if (depth >= clothDepth[pixel]) return;
                     clothDepth[pixel] = depth;
                     clothId[pixel] = meshId;
@@ -176,7 +182,7 @@ public sealed partial class SceneAssembler
                 Raster(now[(int)s.Tri[t]], now[(int)s.Tri[t + 1]], now[(int)s.Tri[t + 2]], (id, d, _) =>
                 {
                     // A nearer shell pixel takes the competing depth and marks clothId as -1.
-                    if (d >= otherDepth[id >> 16]) return; otherDepth[id >> 16] = d; clothId[id >> 16] = -1;
+                    if (d >= otherDepth[id]) return; otherDepth[id] = d; clothId[id] = -1;
                 });
         }
 
@@ -288,6 +294,9 @@ public sealed partial class SceneAssembler
         Quaternion inv = Quaternion.Inverse(cameraRotation);
         float tanY = MathF.Tan(fovYDeg * MathF.PI / 360f);
         float tanX = tanY * aspect;
+        var cam = new CameraProjection { cameraPosition = cameraPosition, inv = inv, tanX = tanX, tanY = tanY, width = width, height = height };
+        Vector3 ToCameraAxes(Vector3 p) => cam.Project(p);
+        void Raster(Vector3 p0, Vector3 p1, Vector3 p2, int id, float[] depth, int[] ids) => cam.RasterizeIds(p0, p1, p2, id, depth, ids);
         int pixelCount = width * height;
         var bodyDepth = new float[pixelCount];
         var clothDepth = new float[pixelCount];

@@ -212,7 +212,7 @@ public sealed partial class SceneAssembler
     private static string TeethDebugTexture(string path, MouthParts.Picture picture, string dir)
     {
         var file = Path.Combine(dir, "mouth_teeth_debug.png");
-        using var image = Image.Load<Rgba32>(path);
+        using var image = SixLabors.ImageSharp.Image.Load<Rgba32>(path);
         // split is the row halfway between the mouth's upper and lower edges. Rows above it count
         // as upper, the rest as lower.
         var split = (picture.UpperEdgeY + picture.LowerEdgeY) / 2d;

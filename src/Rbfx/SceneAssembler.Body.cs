@@ -72,7 +72,7 @@ public sealed partial class SceneAssembler
             if (textureCopy is not null)
             {
                 GlossSidecar.CopyWith(faceTexture!, textureCopy);
-                faceXml = FaceOnBody.PrepareFaceMaterial(textureCopy);
+                faceXml = FaceOnBody.PrepareFaceMaterial(textureCopy, false);
             }
             FaceMeshSource? src = null;
             try { src = FaceMeshSource.Load(seedPath); } catch { }
@@ -119,7 +119,7 @@ public sealed partial class SceneAssembler
                 if (faceMat != 0)
                 {
                     if (FaceOnBody.CreateMaterial(
-                            FaceOnBody.PrepareBodyVertexColorXml(workDir), "体", out bodyMat, out var bmsg))
+                            FaceOnBody.PrepareBodyVertexColorXml(workDir, null), "体", out bodyMat, out var bmsg))
                     { _preparedMaterials.Add(bodyMat); }
                     else
                         _log($"[{_name}] {bmsg}（差し替えの回で作る）");
@@ -414,7 +414,7 @@ public sealed partial class SceneAssembler
         var prepared = await Task.Run(() =>
         {
             GlossSidecar.CopyWith(texture, copy);   // 光の当たり方の担架も一緒に
-            return FaceOnBody.PrepareFaceMaterial(copy);
+            return FaceOnBody.PrepareFaceMaterial(copy, false);
         });
         if (!HasBody) return (false, "体が無くなった");
         if (bodyNow < 0) return (false, "顔テクスチャーを貼れなかった: 顔の部分が無い");

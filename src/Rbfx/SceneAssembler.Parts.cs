@@ -152,4 +152,18 @@ public sealed partial class SceneAssembler
         ApplyDressParameters(material, srgb, ribbon, ref count);
         n = count.n;
     }
+
+    /// <summary>Depth buffers and lookups shared by the rasterizer callbacks of SkirtGapDiag.</summary>
+    private sealed partial class aib
+    {
+        public int width, height;
+        public float[] bodyDepth = Array.Empty<float>(), clothDepth = Array.Empty<float>(), otherDepth = Array.Empty<float>();
+        public int[] bodyTri = Array.Empty<int>(), clothId = Array.Empty<int>();
+        public sbyte[] clothSign = Array.Empty<sbyte>();
+        /// <summary>The body's triangle list and the assembler whose skin weights name the bones.</summary>
+        public uint[] idx = Array.Empty<uint>();
+        public SceneAssembler lbd = null!;
+        public List<string> labels = new();
+        public Dictionary<int, string> boneCache = new();
+    }
 }
