@@ -10,7 +10,7 @@
  */
 using System.Diagnostics;
 using NorroRia.Bake;
-using NorroRia.Bake.LightGarments;
+using static NorroRia.Bake.LightGarments;
 using NorroRia.Pattern.Fabric;
 using NorroRia.Utilities;
 using RbfxMauiHost.Native;
@@ -403,7 +403,7 @@ public sealed partial class SceneAssembler
             // Every model whose mesh was removed is dropped from _drawn, _meshOfModel and
             // _drawnKind together.
             var model = kv.Key;
-            _drawn.RemoveAll(dd => dd.clothNode == model);
+            _drawn.RemoveAll(dd => dd.Model == model);
             _meshOfModel.Remove(model); _drawnKind.Remove(model);
         }
         // The evaluation is re-run only if something was rebuilt, so the new meshes get vertices.

@@ -44,7 +44,7 @@ public sealed partial class SceneAssembler
                 {
                     // The face mesh is read off the calling thread. Later calls only poll the
                     // task, so this call returns at once.
-                    _mouthFaceLoad = Task.Run(() => new FaceMeshSource(seedPath));
+                    _mouthFaceLoad = Task.Run(() => FaceMeshSource.Load(seedPath));
                     // This continuation only reads the exception, which marks a faulted task as
                     // observed so it is never reported as an unobserved task exception.
                     _mouthFaceLoad.ContinueWith(static t => t.Exception,
@@ -97,6 +97,16 @@ public sealed partial class SceneAssembler
                 var cavityColor = Environment.GetEnvironmentVariable("ATOI_TEETH_CAVITY_COLOR") ?? "0.10 0.035 0.03";
                 // 舌以外は 1 枚のアトラスにまとめて 1 つの動的メッシュにする。
                 var merge = MouthMerged ? parts.Where(t => !ReferenceEquals(t, mouthParts.Tongue)).ToArray() : [];
+                // Binds one part (or the merged parts) to the Head and Jaw bones and makes its mesh.
+                void CreateMouthMesh(MouthParts.Part part, string material, (MouthParts.Part src, int first)[]? sources)
+                {
+                    var build = new MouthBuild
+                    {
+                        rig = rig, only = only, parts = mouthParts, head = head, jaw = jaw, gpu = gpu,
+                        dir = mouthDir, merge = merge, outer = new FaceSeedLoader { seedPath = seedPath, owner = this },
+                    };
+                    build.CreatePart(part, material, sources);
+                }
                 // Merging only happens with at least two parts. With one part, that part falls
                 // through to the per-part loop, because that loop takes every part when
                 // merge.Length is 1 or less.

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using NorroRia.Appearance;
 using NorroRia.Pattern;
 using NorroRia.Storage;
+using NorroRia.Utilities;
 using Microsoft.Maui.Storage;
 using RbfxMauiHost.Native;
 

@@ -234,7 +234,7 @@ public sealed partial class SceneAssembler
     // ===================================================================
 
     /// <summary>軽い布の評価に、体の肘の補正を付ける。付けたときだけ報告文を返す。</summary>
-    private string AttachElbowFix(Bake.LightGarments.LightLive live, LivePlan plan)
+    private string AttachElbowFix(Bake.LightGarments.LightLive live, Bake.LightGarments.LivePlan plan)
     {
         if (!ElbowCorrective.Enabled || LoadedSeedPath is not { } seed) return "";
         _elbow ??= ElbowCorrective.ForSeed(seed, out _);

@@ -321,7 +321,7 @@ public sealed partial class SceneAssembler
     private GazeRigData? _gazeRig;
     private bool _gazeRigTried;
     public double GazeMotionFactor { get; set; } = 1d;
-    private readonly Dictionary<ulong, (Q4, Q4)> _gazeWritten = new();
+    private readonly Dictionary<ulong, (Q4 Base, Q4 Set)> _gazeWritten = new();
     public double LiveWeight { get; set; } = 1d;
     private readonly Dictionary<ulong, (Numerics.Quaternion, Numerics.Quaternion)> _liveWritten = new();
 
