@@ -233,6 +233,7 @@ public sealed partial class SceneAssembler
                 EarNodes, _log, inputs.ShiftCm, EarModels, inputs.Fit, BodyPose, null))
             foreach (var ear in EarModels) TrackDrawn(ear);
         PrepareElbowMorphs(seedPath, true);
+        if (ModestyCover.CoverEnabled) AttachModestyCover(ModestyCover.PlanForSeed(seedPath, _log));
 
         progress?.Invoke("体を出した");
         var message = $"人体 {pattern.BodyId}：{faceNote}（{sw.ElapsedMilliseconds}ms）"

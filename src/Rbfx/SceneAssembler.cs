@@ -323,7 +323,7 @@ public sealed partial class SceneAssembler
     public double GazeMotionFactor { get; set; } = 1d;
     private readonly Dictionary<ulong, (Q4 Base, Q4 Set)> _gazeWritten = new();
     public double LiveWeight { get; set; } = 1d;
-    private readonly Dictionary<ulong, (Numerics.Quaternion, Numerics.Quaternion)> _liveWritten = new();
+    private readonly Dictionary<ulong, (Numerics.Quaternion Base, Numerics.Quaternion Set)> _liveWritten = new();
 
     private ModestyCover? _cover;
     private bool _coverChest;
