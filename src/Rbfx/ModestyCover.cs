@@ -31,13 +31,13 @@ public sealed class ModestyCover
     /// <summary>静止の体（シードの座標、cm）の前面の長方形。Front は前の向きの Z の符号。</summary>
     public sealed record Region(Vector3 Center, float HalfWidth, float HalfHeight, float Front);
 
-    public sealed record Layout(Region Chest, Region Groin)
+    public sealed record RegionLayout(Region Chest, Region Groin)
     {
         public Region this[Part part] => part == Part.Chest ? Chest : Groin;
     }
 
     /// <summary>シードから読んだ置き場所と、板を下げる骨の名前。</summary>
-    public sealed record Plan(string SeedPath, Layout Layout, string ChestBone, string GroinBone, string Note);
+    public sealed record Plan(string SeedPath, RegionLayout Layout, string ChestBone, string GroinBone, string Note);
 
     /// <summary>
     /// 守りの入力。BodyShown は体が見えているか、ViewMask はその表示の印、Covered は服が覆っているか。
@@ -71,7 +71,7 @@ public sealed class ModestyCover
     private static readonly ConcurrentDictionary<string, (DateTime Stamp, Plan Plan)> s_plans = new();
     private static readonly List<ModestyCover> s_live = new();
 
-    public Layout Layout => _plan.Layout;
+    public RegionLayout Layout => _plan.Layout;
     private readonly Plan _plan;
     private readonly ulong _bodyNode;
     private readonly Func<GuardState> _state;
@@ -121,7 +121,7 @@ public sealed class ModestyCover
                 float z = band.Length > 0 ? band.Max(p => p.Z * front) * front : 0f;
                 return new Region(new Vector3(0f, cy, z), hw, hh, front);
             }
-            var layout = new Layout(At(0.725f, 0.045f, 0.09f), At(0.485f, 0.05f, 0.07f));
+            var layout = new RegionLayout(At(0.725f, 0.045f, 0.09f), At(0.485f, 0.05f, 0.07f));
             var names = skin.Bones.Select(b => b.Name).ToHashSet(StringComparer.Ordinal);
             var chestBone = new[] { "Spine2", "Chest", "Spine1", "Spine" }.FirstOrDefault(names.Contains) ?? "";
             var groinBone = new[] { "Hips", "Pelvis", "Root" }.FirstOrDefault(names.Contains) ?? "";
