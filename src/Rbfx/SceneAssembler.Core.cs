@@ -379,9 +379,13 @@ public sealed partial class SceneAssembler
         if (WigModel != 0) wigDrawn = ModelDrawn(WigModel);
         var earsDrawn = EarModels.Count(m => ModelDrawn(m));
         var bodyDrawn = HasBody && ModelDrawn(BodyModel, true);
+        // How far the first cloth node stands from the body node; NaN without cloth or a readable position.
         double gap = double.NaN;
-        if (HasBody && (_liveGarments.Count > 0 || _bakedGarments.Count > 0))
-            gap = ClothAwayFromBody() ? double.PositiveInfinity : 0d;
+        var clothNode = _liveGarments.FirstOrDefault()?.Node ?? _bakedGarments.FirstOrDefault()?.Node ?? GarmentNode;
+        if (HasBody && RbfxSceneUtilities.IsHandleValid(clothNode)
+            && RbfxBridge.NodeGetWorldPosition(BodyNode, out var bp) == 0
+            && RbfxBridge.NodeGetWorldPosition(clothNode, out var cp) == 0)
+            gap = Vector3.Distance(new Vector3(bp.X, bp.Y, bp.Z), new Vector3(cp.X, cp.Y, cp.Z));
         return new DrawProbe(
             Hidden: _buildHidden || _hiddenMasks.Count > 0,
             HasBody: HasBody,
