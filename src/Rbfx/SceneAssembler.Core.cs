@@ -187,8 +187,8 @@ public sealed partial class SceneAssembler
             }
             mdlPath = prepared!;
             if (cacheKey is not null && hidden is null && face is not null)
-                BodySeedCache.Save(cacheKey, seedPath, mdlPath, pattern.BodyId, face.DisplayName,
-                    makeup?.Name ?? "-", _log);
+                BodySeedCache.Save(cacheKey, seedPath, mdlPath, pattern.BodyId, face.FaceId,
+                    makeup?.SettingId ?? "-", _log);
         }
         if (Abandoned) return (false, "組み立ての途中で 3D を初期化し直したのでやめた");
 

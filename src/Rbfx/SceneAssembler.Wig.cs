@@ -7,6 +7,7 @@
  * is chosen, and TryBodyCacheAsync looks a finished seed and model up in BodySeedCache.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -86,8 +87,10 @@ public sealed partial class SceneAssembler
         if (!HasBody) return (false, "先に人体を読むこと。");
         RemoveWig();
         var sw = Stopwatch.StartNew();
-        var mdl = Path.ChangeExtension(push.Src, ".mdl");
-        var rc = ConvertWigGlb(push.Src, mdl);
+        // Under a hat the wig is pushed into the crown or cut at the opening first.
+        var source = HairHide is { } hat ? FitUnderHat(push.Src, hat) : push.Src;
+        var mdl = Path.ChangeExtension(source, ".mdl");
+        var rc = ConvertWigGlb(source, mdl);
         if (rc != RbfxApiResult.Ok || !File.Exists(mdl))
             return (false, $"カツラを mdl にできない rc={rc} err={RbfxBridge.GetLastError()}");
 
@@ -101,7 +104,7 @@ public sealed partial class SceneAssembler
         WigMaterial = material;
         WigGlbPath = glb;
         TrackDrawn(WigModel, false, "髪");
-        try { _hairCheckGlb = GlbMesh.Load(push.Src); } catch { _hairCheckGlb = null; }
+        try { _hairCheckGlb = GlbMesh.Load(source); } catch { _hairCheckGlb = null; }
 
         string bangsNote = "";
         var bangsGlb = push.Dst ?? BangsGlbFor(glb);
@@ -142,11 +145,11 @@ public sealed partial class SceneAssembler
     }
 
     /// <summary>
-    /// 帽子が髪を消す範囲を替える。変わったときだけ、付けているカツラを付け直して効かせる。
+    /// 帽子が髪を消す範囲を替える。形が変わったときだけ、付けているカツラを付け直して効かせる。
     /// </summary>
     public (bool Changed, string Note) SetHairHide(HairHideVolume? hide)
     {
-        if (ReferenceEquals(hide, HairHide)) return (false, HairHideNote);
+        if (hide?.Signature == HairHide?.Signature) return (false, HairHideNote);
         HairHide = hide;
         HairHideNote = hide is null ? "髪を消さない" : $"{hide.ItemId}（{hide.Mode}）{hide.Note}";
         if (WigGlbPath is { } glb && HasBody)
@@ -155,6 +158,72 @@ public sealed partial class SceneAssembler
             if (!ok) _log($"[{_name}] 髪を消す範囲を替えたがカツラを付け直せない：{message}");
         }
         return (true, HairHideNote);
+    }
+
+    /// <summary>
+    /// 帽子の中に収まるようにしたカツラの glb を書く。push の帽子は髪を冠の内側へ押し込み（裏返った三角形を
+    /// 前・横・後ろに分けて数える）、ほかの帽子は開口より上の三角形を描かない。頭の静止姿勢が無ければ元のまま。
+    /// </summary>
+    private string FitUnderHat(string glb, HairHideVolume hat)
+    {
+        if (BodyPose is null || !BodyPose.TryRestMatrix("Head", out var headRest) || !Matrix4x4.Invert(headRest, out var inv))
+            return glb;
+        var scale = UnitsPerMeter * HeadWidthScale;
+        // Glb → body space: scale, the Head rest transform, then mirror X (as the head push does).
+        Vector3 ToBody(Vector3 v) { var t = Vector3.Transform(v * scale, headRest); return t with { X = -t.X }; }
+        Vector3 ToGlb(Vector3 p) => Vector3.Transform(p with { X = -p.X }, inv) / scale;
+        try
+        {
+            var doc = GlbMesh.Load(glb);
+            var geoms = new List<GlbMesh.PartGeometry?>();
+            var hideScope = new HairHideScope { hide = hat };
+            var flips = new FlipScope { flipWhere = new int[doc.Parts.Length, 3] };
+            int hidden = 0, moved = 0;
+            for (int p = 0; p < doc.Parts.Length; p++)
+            {
+                var part = doc.Parts[p];
+                var mesh = new MeshScope { orig = part.Positions.Select(ToBody).ToArray(), idx = part.Indices };
+                if (hat.Mode == "push")
+                {
+                    var now = mesh.orig.Select(v => hat.Push(v)).ToArray();
+                    moved += now.Where((v, i) => v != mesh.orig[i]).Count();
+                    for (int t = 0; t + 2 < mesh.idx.Length; t += 3)
+                    {
+                        if (!IsTriangleFlipped(t, now, ref mesh)) continue;
+                        // Bin 36 (−Z) is the hat's front and bin 0 (+Z) its back, as in the volume's bins.
+                        var c = (mesh.orig[(int)mesh.idx[t]] + mesh.orig[(int)mesh.idx[t + 1]] + mesh.orig[(int)mesh.idx[t + 2]]) / 3f;
+                        float dx = c.X - hat.CenterX, dz = c.Z - hat.CenterZ;
+                        flips.flipWhere[p, MathF.Abs(dx) > MathF.Abs(dz) ? 1 : dz < 0 ? 0 : 2]++;
+                    }
+                    geoms.Add(new GlbMesh.PartGeometry(now.Select(ToGlb).ToArray(), part.Normals, part.Uv, part.Indices));
+                }
+                else
+                {
+                    var kept = new List<uint>(part.Indices.Length);
+                    for (int t = 0; t + 2 < part.Indices.Length; t += 3)
+                    {
+                        if (MinHeightAboveOpening(t, ref hideScope, ref mesh) > -hat.MarginCm) { hidden++; continue; }
+                        kept.Add(part.Indices[t]); kept.Add(part.Indices[t + 1]); kept.Add(part.Indices[t + 2]);
+                    }
+                    geoms.Add(new GlbMesh.PartGeometry(part.Positions, part.Normals, part.Uv, kept.ToArray()));
+                }
+            }
+            var dir = Path.Combine(FileSystem.CacheDirectory, "wig_hat");
+            Directory.CreateDirectory(dir);
+            var key = (uint)hat.Signature.Aggregate(2166136261U, (h, ch) => (h ^ ch) * 16777619U);
+            var outGlb = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(glb)}__hat_{key:x8}.glb");
+            GlbMesh.WriteWithGeometry(doc, outGlb, geoms);
+            HairHideNote = hat.Mode == "push"
+                ? $"{hat.ItemId}：髪を冠の内へ {moved} 点" + string.Concat(Enumerable.Range(0, doc.Parts.Length)
+                    .Select(i => $"／{doc.Parts[i].Name} 裏返り {FlipWhereText(i, ref flips)}"))
+                : $"{hat.ItemId}：開口より上の三角形 {hidden} 枚を描かない";
+            return outGlb;
+        }
+        catch (Exception ex)
+        {
+            HairHideNote = $"{hat.ItemId}：帽子に合わせられない（元のまま）: {ex.Message}";
+            return glb;
+        }
     }
 
     // ===================================================================
