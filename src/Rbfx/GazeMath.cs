@@ -30,7 +30,7 @@ public readonly record struct D3(double X, double Y, double Z)
 }
 
 /// <summary>倍精度の四元数。積は右を先に当てる（a * b は b を回してから a）。</summary>
-public readonly record struct Q4(double W, double X, double Y, double Z)
+internal readonly record struct Q4(double W, double X, double Y, double Z)
 {
     public static readonly Q4 Identity = new(1, 0, 0, 0);
 

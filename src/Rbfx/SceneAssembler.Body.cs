@@ -404,7 +404,7 @@ public sealed partial class SceneAssembler
             var strokes = MakeupSettingStore.LoadStrokes(makeup, setting);
             ProcessMemoryActivity("組み立て：メイクの合成");
             (texture, _) = await MakeupTextures.EnsureFullCompositeAsync(
-                face!, facePath, setting, strokes, mTable);
+                face!, facePath, setting, strokes, mTable, default);
         }
         // The face geometry index is read before the background copy. After the await, the body is
         // checked again before that index is used.

@@ -294,7 +294,7 @@ public sealed partial class SceneAssembler
     // ===================================================================
 
     /// <summary>向き（度、Y 軸まわり）を rbfx の回転にする。</summary>
-    public static RbfxQuaternion PlaceRotation(float yawDeg)
+    internal static RbfxQuaternion PlaceRotation(float yawDeg)
     {
         var q = Quaternion.CreateFromAxisAngle(Vector3.UnitY, yawDeg * MathF.PI / 180f);
         return new RbfxQuaternion(q.W, q.X, q.Y, q.Z);
