@@ -126,14 +126,14 @@ public sealed partial class SceneAssembler
         string WorkDir,
         string? WigGlb,
         (string Src, string Dst, string Note)? WigPush,
-        bool HeadChanges,
+        bool HeadShapeChanges,
         long PrepareMs,
         FaceMeshSource? FaceSource,
         long MdlMs,
         ulong FaceMaterial,
         ulong BodyMaterial,
         long MaterialMs,
-        long WigPreconvertMs,
+        long WigConvMs,
         Dictionary<string, (Vector3 Worldcm, string How)>? EarPlan);
 
     /// <summary>表と裏の材質に色を塗り、塗れた数を n に足す。</summary>
