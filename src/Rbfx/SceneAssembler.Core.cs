@@ -285,6 +285,8 @@ public sealed partial class SceneAssembler
         _modelOfMesh.Clear();
         _writtenMeshes.Clear();
         _shadowBodyNode = 0;
+        _stageSet = null;
+        RestoreZone();
         FaceNote = "";
         BodyTag = "";
     }
@@ -575,12 +577,43 @@ public sealed partial class SceneAssembler
     // 接地影
     // ===================================================================
 
-    /// <summary>舞台の影の板を 1 枚この演者に使わせる。</summary>
+    /// <summary>
+    /// 舞台の影の板を 1 枚この演者に使わせる。シーンの Zone を舞台の広さまで広げ、霧を遠くへ送って
+    /// 空の地平線の色にする（前の値は控え、体を消す時に戻す）。
+    /// </summary>
     public void ShareStageSet(StageSetBuilder stage, int slot)
     {
         _stageSet = stage;
         _shadowSlot = slot;
         _shadowBodyNode = 0;
+        if (_zoneWidened || RbfxBridge.SceneGetComponentByTypeAt("Zone", 0u, out ulong zone) != RbfxApiResult.Ok) return;
+        if (RbfxBridge.ZoneGetFogColor(zone, out var fog) == RbfxApiResult.Ok) _savedFog = fog;
+        if (RbfxBridge.ZoneGetAmbientColor(zone, out var ambient) == RbfxApiResult.Ok) _zoneDefaultAmbient = ambient;
+        if (RbfxBridge.ZoneGetFogStart(zone, out var start) == RbfxApiResult.Ok
+            && RbfxBridge.ZoneGetFogEnd(zone, out var end) == RbfxApiResult.Ok) _savedFogRange = (start, end);
+        RbfxBridge.ZoneSetBoundingBox(zone, new RbfxVector3(-SetZoneHalfCm, -SetZoneHalfCm, -SetZoneHalfCm),
+            new RbfxVector3(SetZoneHalfCm, SetZoneHalfCm, SetZoneHalfCm));
+        RbfxBridge.ZoneSetFogStart(zone, SetFogStartCm);
+        RbfxBridge.ZoneSetFogEnd(zone, SetFogEndCm);
+        if (stage.SkyHorizonColor is { } sky)
+            RbfxBridge.ZoneSetFogColor(zone, new RbfxVector4(sky.R, sky.G, sky.B, 1f));
+        _zoneWidened = true;
+    }
+
+    /// <summary>ShareStageSet で広げた Zone を、控えた霧と環境の色・エンジンの既定の広さへ戻す。</summary>
+    private void RestoreZone()
+    {
+        if (!_zoneWidened) return;
+        _zoneWidened = false;
+        if (RbfxBridge.SceneGetComponentByTypeAt("Zone", 0u, out ulong zone) != RbfxApiResult.Ok) return;
+        RbfxBridge.ZoneSetBoundingBox(zone, new RbfxVector3(-BridgeZoneHalfCm, -BridgeZoneHalfCm, -BridgeZoneHalfCm),
+            new RbfxVector3(BridgeZoneHalfCm, BridgeZoneHalfCm, BridgeZoneHalfCm));
+        if (_savedFogRange is { } range) { RbfxBridge.ZoneSetFogStart(zone, range.Item1); RbfxBridge.ZoneSetFogEnd(zone, range.Item2); }
+        if (_savedFog is { } fog) RbfxBridge.ZoneSetFogColor(zone, fog);
+        if (_zoneDefaultAmbient is { } ambient) RbfxBridge.ZoneSetAmbientColor(zone, ambient);
+        _savedFog = null;
+        _savedFogRange = null;
+        _zoneDefaultAmbient = null;
     }
 
     /// <summary>影の板を両足の下へ置き直す。足が床から離れるほど薄くする。</summary>
