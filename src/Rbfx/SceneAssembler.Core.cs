@@ -225,6 +225,8 @@ public sealed partial class SceneAssembler
         CaptureRest(seedPath, referenceHipHeightCm);
         MorphNames = FaceMorphWeights.Names(BodyModel);
         EnsureBodyPose();
+        // The head's width sets the scale of the ears and the wig, as it does for the seed.
+        HeadWidthScale = WigAttacher.HeadWidthScale(BodyMeshLoader.TryMeasureHeadWidthCm(seedPath, "Head"));
         var inputs = EarAttacher.ReadInputs(seedPath, HeadWidthScale, _log);
         _headShapeKey = face is not null ? inputs.HeadShapeKey : null;
         EarNodes.Clear();
@@ -289,6 +291,7 @@ public sealed partial class SceneAssembler
         RestoreZone();
         FaceNote = "";
         BodyTag = "";
+        HeadWidthScale = 1f;
     }
 
     // ===================================================================
