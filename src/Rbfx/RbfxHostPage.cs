@@ -110,6 +110,16 @@ public abstract class RbfxHostPage : ContentPage
     private ulong cameraAspectCamera_;
     private static readonly bool CameraAspectSyncOn;
     private static readonly bool MacViewRectScaleOn;
+
+    static RbfxHostPage()
+    {
+        // The host's switches are read once: ATOI_HOST_LEAVE_GATE=0 and ATOI_MAC_VIEW_RECT_SCALE=0
+        // turn those off, and ATOI_EDGE_FIT names how the camera follows the surface ("none" stops it).
+        HostLeaveGateOn = Environment.GetEnvironmentVariable("ATOI_HOST_LEAVE_GATE") != "0";
+        EdgeFitMode = Environment.GetEnvironmentVariable("ATOI_EDGE_FIT") is { Length: > 0 } mode ? mode : "aspect";
+        CameraAspectSyncOn = EdgeFitMode != "none";
+        MacViewRectScaleOn = Environment.GetEnvironmentVariable("ATOI_MAC_VIEW_RECT_SCALE") != "0";
+    }
     /// <summary>
     /// Surface size and camera last seen by SyncCameraAspect; -1 makes the first call treat them as
     /// changed and start the retry budget.
