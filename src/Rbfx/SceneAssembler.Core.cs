@@ -42,7 +42,7 @@ public sealed partial class SceneAssembler
         s_plainAlbedoGate = new System.Threading.SemaphoreSlim(1, 1);
         WigPushGapCm = Num("EVSALIA_WIG_PUSH_GAP", 0.3f);
         BackShade = Num("ATOI_CLOTH_BACK_SHADE", 0.7f);
-        FrillBackShade = Num("ATOI_FRILL_BACK_SHADE", 0.85f);
+        FrillBackShade = Num("ATOI_FRILL_BACK_SHADE", 0.92f);
         ClothRoughnessById = new Dictionary<string, float>(StringComparer.Ordinal)
         {
             ["denim"] = 0.9f,
