@@ -88,7 +88,8 @@ public sealed partial class SceneAssembler
         RemoveWig();
         var sw = Stopwatch.StartNew();
         // Under a hat the wig is pushed into the crown or cut at the opening first.
-        var source = HairHide is { } hat ? FitUnderHat(push.Src, hat) : push.Src;
+        var source = push.Src;
+        if (HairHide is { } hat) (source, HairHideNote) = FitUnderHat(push.Src, hat);
         var mdl = Path.ChangeExtension(source, ".mdl");
         var rc = ConvertWigGlb(source, mdl);
         if (rc != RbfxApiResult.Ok || !File.Exists(mdl))
@@ -110,8 +111,13 @@ public sealed partial class SceneAssembler
         var bangsGlb = push.Dst ?? BangsGlbFor(glb);
         if (bangsGlb is not null)
         {
-            var bangsMdl = Path.ChangeExtension(bangsGlb, ".mdl");
             var (bangsTexture, bangsDelta) = WigTextureFor(BangsGlbFor(glb) ?? bangsGlb);
+            if (HairHide is { } bangsHat)
+            {
+                (bangsGlb, var bangsHatNote) = FitUnderHat(bangsGlb, bangsHat);
+                HairHideNote += "／前髪 " + bangsHatNote;
+            }
+            var bangsMdl = Path.ChangeExtension(bangsGlb, ".mdl");
             if (ConvertWigGlb(bangsGlb, bangsMdl) == RbfxApiResult.Ok && File.Exists(bangsMdl)
                 && WigAttacher.TryAttachWig(BodyNode, bangsMdl, out var bangsNode, out var bangsModel, out var bangsMaterial,
                     "Head", UnitsPerMeter, HeadWidthScale, bangsTexture, bangsDelta, _log))
@@ -164,10 +170,10 @@ public sealed partial class SceneAssembler
     /// 帽子の中に収まるようにしたカツラの glb を書く。push の帽子は髪を冠の内側へ押し込み（裏返った三角形を
     /// 前・横・後ろに分けて数える）、ほかの帽子は開口より上の三角形を描かない。頭の静止姿勢が無ければ元のまま。
     /// </summary>
-    private string FitUnderHat(string glb, HairHideVolume hat)
+    private (string Glb, string Note) FitUnderHat(string glb, HairHideVolume hat)
     {
         if (BodyPose is null || !BodyPose.TryRestMatrix("Head", out var headRest) || !Matrix4x4.Invert(headRest, out var inv))
-            return glb;
+            return (glb, $"{hat.ItemId}：頭の静止姿勢が無いので帽子に合わせない");
         var scale = UnitsPerMeter * HeadWidthScale;
         // Glb → body space: scale, the Head rest transform, then mirror X (as the head push does).
         Vector3 ToBody(Vector3 v) { var t = Vector3.Transform(v * scale, headRest); return t with { X = -t.X }; }
@@ -213,16 +219,15 @@ public sealed partial class SceneAssembler
             var key = (uint)hat.Signature.Aggregate(2166136261U, (h, ch) => (h ^ ch) * 16777619U);
             var outGlb = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(glb)}__hat_{key:x8}.glb");
             GlbMesh.WriteWithGeometry(doc, outGlb, geoms);
-            HairHideNote = hat.Mode == "push"
+            var note = hat.Mode == "push"
                 ? $"{hat.ItemId}：髪を冠の内へ {moved} 点" + string.Concat(Enumerable.Range(0, doc.Parts.Length)
                     .Select(i => $"／{doc.Parts[i].Name} 裏返り {FlipWhereText(i, ref flips)}"))
                 : $"{hat.ItemId}：開口より上の三角形 {hidden} 枚を描かない";
-            return outGlb;
+            return (outGlb, note);
         }
         catch (Exception ex)
         {
-            HairHideNote = $"{hat.ItemId}：帽子に合わせられない（元のまま）: {ex.Message}";
-            return glb;
+            return (glb, $"{hat.ItemId}：帽子に合わせられない（元のまま）: {ex.Message}");
         }
     }
 
