@@ -180,11 +180,19 @@ public sealed partial class SceneAssembler
         Vector3 ToGlb(Vector3 p) => Vector3.Transform(p with { X = -p.X }, inv) / scale;
         try
         {
+            HatFlipLast = default;
             var doc = GlbMesh.Load(glb);
             var geoms = new List<GlbMesh.PartGeometry?>();
             var hideScope = new HairHideScope { hide = hat };
             var flips = new FlipScope { flipWhere = new int[doc.Parts.Length, 3] };
-            int hidden = 0, moved = 0;
+            int hidden = 0, moved = 0, flipAll = 0, flipSeen = 0, flipAfter = 0, outside = 0;
+            // A point above the opening that lies beyond the crown would show through the hat.
+            bool Outside(Vector3 v)
+            {
+                if (hat.HeightAboveOpening(v) < 0f) return false;
+                var d = new Vector3(v.X - hat.CenterX, v.Y - hat.PushCenterY, v.Z - hat.CenterZ);
+                return d.Length() > hat.CrownRadiusAt(d.X, d.Y, d.Z);
+            }
             for (int p = 0; p < doc.Parts.Length; p++)
             {
                 var part = doc.Parts[p];
@@ -193,14 +201,26 @@ public sealed partial class SceneAssembler
                 {
                     var now = mesh.orig.Select(v => hat.Push(v)).ToArray();
                     moved += now.Where((v, i) => v != mesh.orig[i]).Count();
+                    var seen = new List<int>();
                     for (int t = 0; t + 2 < mesh.idx.Length; t += 3)
                     {
                         if (!IsTriangleFlipped(t, now, ref mesh)) continue;
+                        flipAll++;
                         // Bin 36 (−Z) is the hat's front and bin 0 (+Z) its back, as in the volume's bins.
                         var c = (mesh.orig[(int)mesh.idx[t]] + mesh.orig[(int)mesh.idx[t + 1]] + mesh.orig[(int)mesh.idx[t + 2]]) / 3f;
                         float dx = c.X - hat.CenterX, dz = c.Z - hat.CenterZ;
                         flips.flipWhere[p, MathF.Abs(dx) > MathF.Abs(dz) ? 1 : dz < 0 ? 0 : 2]++;
+                        // A flip lower than HatSeenAboveRimCm over the opening is not hidden by the hat.
+                        if (MinHeightAboveOpening(t, ref hideScope, ref mesh) < HatSeenAboveRimCm) seen.Add(t);
                     }
+                    flipSeen += seen.Count;
+                    if (HatFlipFixOn)
+                        foreach (var t in seen)
+                            for (int k = 0; k < 3; k++) now[mesh.idx[t + k]] = mesh.orig[mesh.idx[t + k]];
+                    for (int t = 0; t + 2 < mesh.idx.Length; t += 3)
+                        if (IsTriangleFlipped(t, now, ref mesh) && MinHeightAboveOpening(t, ref hideScope, ref mesh) < HatSeenAboveRimCm)
+                            flipAfter++;
+                    outside += now.Count(Outside);
                     geoms.Add(new GlbMesh.PartGeometry(now.Select(ToGlb).ToArray(), part.Normals, part.Uv, part.Indices));
                 }
                 else
@@ -211,18 +231,20 @@ public sealed partial class SceneAssembler
                         if (MinHeightAboveOpening(t, ref hideScope, ref mesh) > -hat.MarginCm) { hidden++; continue; }
                         kept.Add(part.Indices[t]); kept.Add(part.Indices[t + 1]); kept.Add(part.Indices[t + 2]);
                     }
+                    outside += kept.Distinct().Count(i => Outside(mesh.orig[i]));
                     geoms.Add(new GlbMesh.PartGeometry(part.Positions, part.Normals, part.Uv, kept.ToArray()));
                 }
             }
+            HatFlipLast = (flipAll, flipSeen, flipAfter);
             var dir = Path.Combine(FileSystem.CacheDirectory, "wig_hat");
             Directory.CreateDirectory(dir);
             var key = (uint)hat.Signature.Aggregate(2166136261U, (h, ch) => (h ^ ch) * 16777619U);
             var outGlb = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(glb)}__hat_{key:x8}.glb");
             GlbMesh.WriteWithGeometry(doc, outGlb, geoms);
-            var note = hat.Mode == "push"
-                ? $"{hat.ItemId}：髪を冠の内へ {moved} 点" + string.Concat(Enumerable.Range(0, doc.Parts.Length)
-                    .Select(i => $"／{doc.Parts[i].Name} 裏返り {FlipWhereText(i, ref flips)}"))
-                : $"{hat.ItemId}：開口より上の三角形 {hidden} 枚を描かない";
+            var note = (hat.Mode == "push"
+                ? $"{hat.ItemId}：髪を冠の内へ {moved} 点・裏返り {flipAll}（見える所 {flipSeen}・直した後 {flipAfter}）"
+                  + string.Concat(Enumerable.Range(0, doc.Parts.Length).Select(i => $"／{doc.Parts[i].Name} {FlipWhereText(i, ref flips)}"))
+                : $"{hat.ItemId}：開口より上の三角形 {hidden} 枚を描かない") + $"・本体の面の外 {outside}";
             return (outGlb, note);
         }
         catch (Exception ex)
