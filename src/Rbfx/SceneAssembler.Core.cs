@@ -288,6 +288,7 @@ public sealed partial class SceneAssembler
         _writtenMeshes.Clear();
         _shadowBodyNode = 0;
         _stageSet = null;
+        GroundShadowNow = null;
         RestoreZone();
         FaceNote = "";
         BodyTag = "";
@@ -623,6 +624,7 @@ public sealed partial class SceneAssembler
     public void UpdateGroundShadow()
     {
         if (_stageSet is not { HasGroundShadow: true } stage || !HasBody || ShadowFootBones is null) return;
+        var t0 = Stopwatch.GetTimestamp();
         var feet = new List<Vector3>();
         foreach (var bone in ShadowFootBones)
             if (BoneNodes.TryGetValue(bone, out var n) && RbfxBridge.NodeGetWorldPosition(n, out var p) == 0)
@@ -655,5 +657,7 @@ public sealed partial class SceneAssembler
         var opacity = StageSetBuilder.ShadowOpacity * MathF.Max(0f, 1f - lift / ShadowFadeLiftCm);
         stage.UpdateGroundShadow(_shadowSlot, cx, cz, right.X, right.Y, halfU, halfV,
             StageSetBuilder.ShadowLiftCm, opacity);
+        GroundShadowNow = (cx, cz, halfU, halfV, opacity);
+        GroundShadowUpdateMs = Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
     }
 }
