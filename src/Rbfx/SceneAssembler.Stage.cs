@@ -21,7 +21,7 @@ public sealed partial class SceneAssembler
     public StageSetBuilder? StageSet { get; private set; }
 
     /// <summary>照明の組を当てる灯（一度も当てていなければ null）。</summary>
-    public LightRig? Lights { get; private set; }
+    internal LightRig? Lights { get; private set; }
 
     /// <summary>舞台の説明（無ければ「セットなし」）。</summary>
     public string StageSetNote => StageSet?.Note ?? "セットなし";
@@ -36,7 +36,7 @@ public sealed partial class SceneAssembler
     public (int All, int Visible, int After) HatFlipLast { get; private set; }
 
     /// <summary>シーンの Zone の環境光の色（読めなければ null）。</summary>
-    public RbfxVector4? AmbientNow =>
+    internal RbfxVector4? AmbientNow =>
         RbfxBridge.SceneGetComponentByTypeAt("Zone", 0u, out ulong zone) == RbfxApiResult.Ok
         && RbfxBridge.ZoneGetAmbientColor(zone, out var ambient) == RbfxApiResult.Ok ? ambient : null;
 
@@ -78,7 +78,7 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// 照明の組を当てる（null なら外して既定の灯に戻す）。環境光は Zone に書き、舞台には灯の色味を掛ける。
     /// </summary>
-    public void ApplyLighting(LightingPresets.Preset? preset, float brightness, float warmth, RbfxVector3 focusCm, bool log)
+    internal void ApplyLighting(LightingPresets.Preset? preset, float brightness, float warmth, RbfxVector3 focusCm, bool log)
     {
         var zoneOk = RbfxBridge.SceneGetComponentByTypeAt("Zone", 0u, out ulong zone) == RbfxApiResult.Ok;
         if (preset is null)
