@@ -527,18 +527,30 @@ public sealed partial class SceneAssembler
         _log($"[{_name}] 服の骨と体の骨: {compared} 本を比べた・体に無い骨 {missing} 本・静止の向きの差 最大 {worst:F3}°（{worstBone}）");
     }
 
-    /// <summary>服の頂点ごとの型紙の名前（資産の panels.json から。無ければ空）。</summary>
+    /// <summary>
+    /// 服の頂点ごとの型紙の名前。資産のパネル見取り図（panel_uv_layout.json）の各パネルの頂点を、
+    /// パネルの名前（無ければ panel 番号）で埋める。2 枚に出る頂点は先のパネル。見取り図が無ければ空。
+    /// </summary>
     private static string[] ReadPanelNames(GarmentOnBody.Asset asset, int vertexCount)
     {
+        var layoutPath = Path.Combine(asset.Dir, "panel_uv_layout.json");
+        if (!File.Exists(layoutPath)) return Array.Empty<string>();
+        var names = new string[vertexCount];
         try
         {
-            var path = Path.Combine(asset.Dir, "panels.json");
-            if (!File.Exists(path)) return Array.Empty<string>();
-            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
-            var names = doc.RootElement.EnumerateArray().Select(e => e.GetString() ?? "").ToArray();
-            return names.Length == vertexCount ? names : Array.Empty<string>();
+            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(layoutPath));
+            int k = 0;
+            foreach (var panel in doc.RootElement.GetProperty("panels").EnumerateArray())
+            {
+                var name = panel.TryGetProperty("name", out var n) && n.GetString() is { Length: > 0 } text ? text : $"panel{k}";
+                k++;
+                foreach (var index in panel.GetProperty("render_to_physics").EnumerateArray().Select(x => x.GetInt32()))
+                    if (index >= 0 && index < vertexCount) names[index] ??= name;
+            }
         }
         catch { return Array.Empty<string>(); }
+        for (int i = 0; i < names.Length; i++) names[i] ??= "";
+        return names;
     }
 
     // ===================================================================
