@@ -62,7 +62,7 @@ public sealed partial class SceneAssembler
             // The || chain stops at the first call that does not return 0 and reports the bridge's
             // last error.
             if (RbfxBridge.DynamicMeshCreate((uint)shell.VertexCount, shell.Indices, out ulong mesh,
-                    texCoord0: uv) != 0
+                    uvs: uv) != 0
                 || RbfxBridge.CreateNode($"{_name}Shell{_shells.Count}", out ulong node) != 0
                 || RbfxBridge.NodeAttachStaticModel(node, out ulong model) != 0
                 || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != 0
@@ -72,6 +72,13 @@ public sealed partial class SceneAssembler
             // Opacity decides whether a back copy may be made and how the message describes the
             // shell.
             var translucent = !material.IsOpaque;
+            // Builds the front or back material of this shell from its picture or flat colour.
+            bool BakeShellMaterial(float shade, float alpha, out ulong handle)
+            {
+                var scope = new ShellScope { owner = this, shell = shell, texturePath = texturePath, material = material };
+                var flags = new ShellFlags { textured = textured, translucent = translucent };
+                return TryCreateShellMaterial(shade, alpha, out handle, ref scope, ref flags);
+            }
             ulong back = 0, backMesh = 0;
             // 不透明で閉じていない殻は裏面も描く（穴から内側が見えるため）。
             if (BakeShellMaterial(1f, material.Opacity, out ulong paint))
@@ -89,7 +96,7 @@ public sealed partial class SceneAssembler
                         flipped[i + 2] = shell.Indices[i + 1];
                     }
                     if (RbfxBridge.DynamicMeshCreate((uint)shell.VertexCount, flipped,
-                            out backMesh, texCoord0: uv) == 0
+                            out backMesh, uvs: uv) == 0
                         && RbfxBridge.CreateNode($"{_name}Shell{_shells.Count}Back", out back) == 0
                         && RbfxBridge.NodeAttachStaticModel(back, out ulong bm) == 0
                         && RbfxBridge.DynamicMeshAttachToStaticModel(backMesh, bm) == 0
