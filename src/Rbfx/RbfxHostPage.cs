@@ -366,7 +366,7 @@ public abstract class RbfxHostPage : ContentPage
     {
         try
         {
-            NorroRia.Platforms.MacCatalyst.ModestyCover.BeforeTick();
+            ModestyCover.GuardAll();
         }
         catch (Exception)
         {
