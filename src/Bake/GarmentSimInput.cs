@@ -302,8 +302,8 @@ public sealed class GarmentSimInput
                 for (int t = 0; t < garment.Triangles.Length; t++)
                 {
                     var panel = garment.TrianglePanels[t];
-                    bool isCollar = panel is PanelId.CollarStand or PanelId.CollarFallLeft or PanelId.CollarFallRight;
-                    bool isSleeve = panel is PanelId.SleeveLeft or PanelId.SleeveRight;
+                    bool isCollar = panel is PanelId.CollarStand or PanelId.CollarFall or PanelId.CollarFallRight;
+                    bool isSleeve = panel is PanelId.LeftSleeve or PanelId.RightSleeve;
                     if (!isCollar) foreach (var v in garment.Triangles[t]) torsoOrSleeve[v] = true;
                     if (isSleeve) hasSleeves = true;
                     if (!isCollar && !isSleeve) foreach (var v in garment.Triangles[t]) torsoVertex[v] = true;

@@ -5,13 +5,13 @@ namespace NorroRia.Pattern
     /// </summary>
     public static class PanelIds
     {
-        /// <summary>体に属するパネル (Body・Head・ShawlStrap の左右)</summary>
-        public static bool IsBody(PanelId id) => id is PanelId.Head or PanelId.Body
-            or PanelId.ShawlStrap or PanelId.ShawlStrapRight;
+        /// <summary>体に属するパネル (前身頃・後ろ身頃・前の左右)</summary>
+        public static bool IsBody(PanelId id) => id is PanelId.Back or PanelId.Front
+            or PanelId.FrontLeft or PanelId.FrontRight;
 
-        /// <summary>前側のパネル (Body と ShawlStrap の左右)</summary>
-        public static bool IsFront(PanelId id) => id is PanelId.Body
-            or PanelId.ShawlStrap or PanelId.ShawlStrapRight;
+        /// <summary>前側のパネル (前身頃と前の左右)</summary>
+        public static bool IsFront(PanelId id) => id is PanelId.Front
+            or PanelId.FrontLeft or PanelId.FrontRight;
 
         /// <summary>ラペルの左右</summary>
         public static bool IsLapel(PanelId id) => id is PanelId.LapelLeft or PanelId.LapelRight;
