@@ -51,8 +51,8 @@ internal sealed class DressSkirtComponent : IPatternComponent
             throw new InvalidOperationException($"身頃の裾を取れませんでした（前{fr.segments}辺・後{bk.segments}辺）。");
 
         var sector = SkirtSector.FromWaist(
-            hemArc: hemArc,
-            flareDeg: parameters.GetNumber("skirt.flareAngle"),
+            waistCircumferenceM: hemArc,
+            flareAngleDeg: parameters.GetNumber("skirt.flareAngle"),
             lengthM: parameters.GetNumber("skirt.length") / 100.0);   // cm → m
 
         var columns = Math.Max(1, (int)Math.Round(parameters.GetNumber("skirt.radialSegments")));

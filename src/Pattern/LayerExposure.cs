@@ -7,7 +7,6 @@
  * nothing within 30 cm counts as exposed. Areas are summed into a LayerExposureResult.
  */
 using System.Text.Json;
-using NorroRia.PanelRules;
 
 namespace NorroRia.Pattern;
 

@@ -8,6 +8,7 @@
  */
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using Image = SixLabors.ImageSharp.Image;
 using SixLabors.ImageSharp.Processing;
 using System.Text.RegularExpressions;
 

@@ -5,9 +5,6 @@
  * quantile of the outward offsets within a height band around each of those heights. Apply then
  * converts the results to centimetres and adds them to the resolved parameters.
  */
-using NorroRia.Geometry;
-using NorroRia.Smartness;
-using NorroRia.Spline;
 using System.Globalization;
 using System.Text.Json;
 

@@ -193,7 +193,7 @@ public static class LscmSolver
         }
 
         // Step 3 — solve via CG.
-        var x = ConjugateGradientSolver.SolveNormalEquations(A, b, maxIters: 5000, tolerance: 1e-6);
+        var x = ConjugateGradientSolver.SolveNormalEquations(A, b, maxIterations: 5000, tolerance: 1e-6);
 
         // The pinned columns of A are empty, so the solver's values there carry no meaning and are
         // replaced by the fixed pin coordinates.

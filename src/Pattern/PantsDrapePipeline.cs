@@ -14,7 +14,7 @@ namespace NorroRia.Pattern;
 public static class PantsDrapePipeline
 {
     /// <summary>採寸(身体)→ 製図 → 休止形状(3D + 型紙)を生成する。</summary>
-    public static (PantsDraft Draft, PantsRestShape Rest) BuildRestShape(
+    public static (PantsDraft Draft, PantsRestShape RestShape) BuildRestShape(
         BasicTorsoFile body, ResolvedParameters parameters)
     {
         var draft = PantsDrafting.FromBody(body, PantsParameterAdapter.ToOptions(parameters));
@@ -28,7 +28,7 @@ public static class PantsDrapePipeline
     /// <summary>休止形状 → ドレープ入力 WeldedGarment。</summary>
     public static WeldedGarment BuildForDrape(BasicTorsoFile body, ResolvedParameters parameters)
     {
-        var rest = BuildRestShape(body, parameters).Rest;
+        var rest = BuildRestShape(body, parameters).RestShape;
         var idByKey = new Dictionary<string, PanelId>(StringComparer.Ordinal)
         {
             ["front_L"] = PanelId.PantsFrontLeft,

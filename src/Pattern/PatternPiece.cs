@@ -13,5 +13,5 @@ public sealed record PatternPiece(
     double[] U,
     double[] V,
     IReadOnlyDictionary<string, int[]> Connections,
-    IReadOnlyDictionary<string, (double U, double V)>? UvAnchors,
+    IReadOnlyDictionary<string, (double U, double V)>? UvAnchors = null,
     CollarSector? Sector = null);

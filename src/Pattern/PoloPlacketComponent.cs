@@ -53,7 +53,7 @@ internal sealed class PoloPlacketComponent : PoloRectComponentBase
             var stacked = StackRectGrids(left, right, bottom, topV, V0, PoloGuideTargetEdgeM);
             U = stacked.U;
             V = stacked.V;
-            F = stacked.Faces;
+            F = stacked.Triangles;
         }
         else
         {
@@ -61,7 +61,7 @@ internal sealed class PoloPlacketComponent : PoloRectComponentBase
             var bg = BuildRectGrid(left, right, bottom, topV, PoloGuideTargetEdgeM);
             U = bg.U;
             V = bg.V;
-            F = bg.Faces;
+            F = bg.Triangles;
         }
 
         // TopV stores V0, which includes the stand, while NeckTopV keeps the neck point itself.

@@ -42,7 +42,7 @@ public static class FabricCatalog
         new("linen",  "Fabric_MatLinen",  0.90f, WeaveKind.Linen,   0.18f, 1.2f),
         new("leather","Fabric_MatLeather",0.55f, WeaveKind.Grain,   0.14f, 1.4f),
         new("velvet", "Fabric_MatVelvet", 0.75f, WeaveKind.Pile,    0.16f, 9.0f),
-        new("chiffon","Fabric_MatChiffon",0.60f, WeaveKind.Plain,   0.06f, 0.6f, Translucent: 0.25f),
+        new("chiffon","Fabric_MatChiffon",0.60f, WeaveKind.Plain,   0.06f, 0.6f, Lighten: 0.25f),
     };
 
     // ---------- Pattern Attributes ----------
