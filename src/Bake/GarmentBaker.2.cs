@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using NorroRia.LegacyPartner;
 using RbfxMauiHost.Native;
 
 namespace NorroRia.Bake;

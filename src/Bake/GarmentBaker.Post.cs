@@ -1,5 +1,4 @@
 using System.Numerics;
-using NorroRia.LegacyPartner;
 using NorroRia.Pattern;
 using RbfxMauiHost.Native;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using NorroRia.LegacyPartner;
 
 namespace NorroRia.Bake;
 

@@ -124,7 +124,7 @@ public sealed partial class GarmentBaker
     }
 
     var weightSpan = OpSpans.Measure("骨の重みを写す");
-    var transfer = await Task.Run(() => BoneWeightTransfer.Compute(source, cloth));
+    var transfer = await Task.Run(() => BoneWeightTransfer.Transfer(source, cloth));
 
     // Normalize yields four bone slots per vertex, so vertex v uses entries v*4 to v*4+3 in both
     // arrays.
@@ -133,7 +133,7 @@ public sealed partial class GarmentBaker
     // 身頃の頂点は 身頃用に写し直した重みで上書きする。
     if (input.BodiceVertexCount > 0)
     {
-      var hw = await Task.Run(() => BoneWeightTransfer.Compute(BodicePart(), cloth));
+      var hw = await Task.Run(() => BoneWeightTransfer.Transfer(BodicePart(), cloth));
       var (hi, hs) = Normalize(hw.BoneIndices, hw.BoneWeights, input.VertexCount);
       // Copying from index 0 for BodiceVertexCount*4 entries relies on the bodice vertices being
       // the first vertices of the mesh.
