@@ -397,7 +397,7 @@ public static class BakeCheck
             }
             // Runs the per-layer search with a fixed 8 cm gap and 5 cm margin, plus the layer's
             // own NotEdge set and neck margin.
-            var r = BodyUnderGarment.Find(seed.Vertices, seed.Indices, p, tris, maxGapCm: 8.0, marginCm: 5.0, notEdge: layer.NotEdge, neckMarginCm: layer.NeckMarginCm);
+            var r = BodyUnderGarment.Find(seed.Vertices, seed.Indices, p, tris, maxGapCm: 8.0, edgeMarginCm: 5.0, notEdge: layer.NotEdge, neckMarginCm: layer.NeckMarginCm);
             for (int t = 0; t < hidden.Length; t++)
             {
                 hidden[t] |= r.HiddenTriangle[t];

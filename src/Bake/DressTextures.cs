@@ -12,6 +12,7 @@ using System.Globalization;
 using Microsoft.Maui.Storage;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using Image = SixLabors.ImageSharp.Image;
 using NorroRia.Utilities;
 
 namespace NorroRia.Bake;

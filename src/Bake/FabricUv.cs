@@ -7,7 +7,7 @@
  * checked for straddling the wrap seam. Corners of a straddling triangle are copied with one ring
  * added, and the placement transform is applied as each output vertex is first emitted.
  */
-using LightGarments.LivePlan;
+using static NorroRia.Bake.LightGarments.LivePlan;
 
 namespace NorroRia.Bake;
 

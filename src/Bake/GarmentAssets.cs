@@ -14,7 +14,7 @@ using System.Text.Json;
 using NorroRia.Pattern;
 using NorroRia.Storage;
 using NorroRia.Utilities;
-using LightGarments;
+using static NorroRia.Bake.LightGarments;
 
 namespace NorroRia.Bake;
 

@@ -232,7 +232,7 @@ public sealed partial class GarmentBaker
             {
                 var lw = Stopwatch.StartNew();
                 var solved = bottomFirst;
-                var lo = await Task.Run(() => LayerOrder.Bake(bottom, solved));
+                var lo = await Task.Run(() => LayerOrder.Apply(solved, _threads));
                 bottomFirst = lo.Bake;
                 Log?.Invoke($"[Bake] skirt: 突き抜けた裏の層を戻した {lw.Elapsed.TotalSeconds:F1} 秒（{lo.Fixed}/{lo.Samples} 個のコマ・最大 {lo.WorstCm:F2}cm・8 方向から見えた裏 平均 {lo.BeforeCm2:F0}→{lo.AfterCm2:F0}cm²）");
             }
@@ -322,7 +322,7 @@ public sealed partial class GarmentBaker
                 if (sk && sFold && OuterLayerTuck.On)
                 {
                     tw.Restart();
-                    var o2 = await Task.Run(() => OuterLayerTuck.Bake(bottom, bk));
+                    var o2 = await Task.Run(() => OuterLayerTuck.Apply(bk, coverBake, _threads));
                     bk = o2.Bake;
                     Log?.Invoke($"[Bake] {bottom.Input.GarmentId}: {cover.Input.GarmentId} のいちばん外の層の内へ入れた {tw.Elapsed.TotalSeconds:F1} 秒（{o2.Frames}/{bk.Frames} フレーム・延べ {o2.Moved} 点・最大 {o2.WorstCm:F2}cm・入らず戻した標本 延べ {o2.Reverted}）");
                 }

@@ -5,7 +5,6 @@
  * environment variable. For a single-garment bake, creases and cuff edges are then relaxed, and
  * any changes are logged.
  */
-using NorroRia.Bake.Gpu;
 
 namespace NorroRia.Bake;
 

@@ -141,7 +141,7 @@ public static class GarmentParts
             var spec = layer < 0 ? bodiceSpec
                 : layer >= 400 ? new DressTextures.PartSpec(DressTextures.Kind.Puff, layer,
                     LengthCm: tiers!.Puffs[layer - 400].LengthCm, RadiusCm: 0, NeckDropCm: 0, tiers.Layers, false)
-                : layer >= 300 ? new DressTextures.PartSpec(layer == 302 ? DressTextures.Kind.Pearls : DressTextures.Kind.Ornament, layer,
+                : layer >= 300 ? new DressTextures.PartSpec(layer == 302 ? DressTextures.Kind.Pearl : DressTextures.Kind.Ribbon, layer,
                     LengthCm: 0, RadiusCm: 0, NeckDropCm: 0, tiers!.Layers, false)
                 : layer >= 100 ? new DressTextures.PartSpec(DressTextures.Kind.Frill, layer,
                     LengthCm: tiers!.TrimOf(idxs[0]).S.WidthCm, RadiusCm: 0, NeckDropCm: 0, tiers.Layers, false)

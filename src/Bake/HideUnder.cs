@@ -52,7 +52,7 @@ public static class HideUnder
         var hide = coveredCount.Select(k => k == n).ToArray();
         int coveredAll = hide.Count(h => h);
         int coveredOnce = coveredCount.Count(k => k > 0);
-        var frame0 = inner.Frame(0);
+        var frame0 = inner.Frame(0).ToArray();
         if (keepInnerRim || (lowerOnly && waistY is not null))
         {
             var rim = RimVertices(inner.Indices, inner.Verts);

@@ -15,7 +15,7 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Threading;
-using GarmentBaker;
+using static NorroRia.Bake.GarmentBaker;
 
 namespace NorroRia.Bake;
 

@@ -18,9 +18,6 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
-using AToI;
-using AToI.Calc;
-using AToI.Formats;
 
 namespace NorroRia.Bake
 {

@@ -17,7 +17,7 @@ namespace NorroRia.Pattern;
 /// pulled in toward the stand's axis, step by step, as long as they keep the
 /// body margin.
 /// </summary>
-public static class CollarExposureFixer
+public static partial class CollarExposureFixer
 {
     /// <summary>
     /// Edge length of the cubic cells that bin body vertices; NearestBodyDistance only searches the
