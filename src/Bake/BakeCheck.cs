@@ -579,7 +579,7 @@ public static class BakeCheck
                 tris[t] = [(int)triangles[t * 3], (int)triangles[t * 3 + 1], (int)triangles[t * 3 + 2]];
             }
             // Uses a tighter gap than the standing 8 cm, and passes no NotEdge set or neck margin.
-            var r = BodyUnderGarment.Find(skin, seed.Indices, vertices, tris, maxGapCm: SeatHideMaxGapCm, marginCm: 5.0);
+            var r = BodyUnderGarment.Find(skin, seed.Indices, vertices, tris, maxGapCm: SeatHideMaxGapCm, edgeMarginCm: 5.0);
             int extra = 0;
             for (int t = 0; t < hidden.Length; t++)
             {

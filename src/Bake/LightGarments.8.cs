@@ -513,8 +513,21 @@ public static partial class LightGarments
         private readonly List<(string Name, float[] Values)> _ref = new();
         private readonly List<(string Name, ulong Hash)> _refHash = new();
 
+        /// <summary>基準を持って作ったとき、Record・RecordHash は記録せずに基準と突き合わせる。</summary>
+        private readonly bool _seeded;
+
+        public StageCompare() { }
+
+        public StageCompare(StageCompare reference)
+        {
+            _ref.AddRange(reference._ref);
+            _refHash.AddRange(reference._refHash);
+            _seeded = true;
+        }
+
         public void Record(string name, float[] a)
         {
+            if (_seeded) { Compare(name, a); return; }
             // The array is cloned because callers pass Out arrays that later stages change in
             // place.
             _ref.Add((name, (float[])a.Clone()));
@@ -522,6 +535,7 @@ public static partial class LightGarments
 
         public void RecordHash(string name, float[] a)
         {
+            if (_seeded) { CompareHash(name, a); return; }
             _refHash.Add((name, Hash(a)));
         }
 
