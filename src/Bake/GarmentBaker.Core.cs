@@ -66,7 +66,25 @@ public sealed partial class GarmentBaker
     /// <summary>検査用：焼いている最中の数。</summary>
     public static int RunningForCheck;
 
-    public BodySeedSkin.Result Body => _seed;
+    /// <summary>軽いで使う体の網：位置・三角形・骨の重みと、腕の頂点（上腕 1・2、前腕 3・4。1・3 は -X 側）。</summary>
+    public LightGarments.BodyMesh Body => _body ??= BuildBodyMesh();
+    LightGarments.BodyMesh? _body;
+
+    LightGarments.BodyMesh BuildBodyMesh()
+    {
+        int n = _seed.VertexCount;
+        double cx = n == 0 ? 0 : _seed.Vertices.Average(v => v.X);
+        var armVertex = new bool[n];
+        var armPart = new sbyte[n];
+        for (int v = 0; v < n; v++)
+        {
+            string part = DominantBodyPart(v);
+            armVertex[v] = part is "上腕" or "前腕" or "手";
+            sbyte side = (sbyte)(_seed.Vertices[v].X < cx ? 1 : 2);
+            armPart[v] = part switch { "上腕" => side, "前腕" => (sbyte)(side + 2), _ => (sbyte)0 };
+        }
+        return new LightGarments.BodyMesh(_bodyXyz, _bodyIndices, _bodySkinIndices, _bodySkinWeights, armVertex) { ArmPart = armPart };
+    }
     /// <summary>体の形と骨の重みの指紋。</summary>
     public string BodyKey { get; }
 

@@ -26,7 +26,7 @@ public static partial class LightGarments
             // ── Level 1〜3：服の形を調える。いずれも体に載せる前に一度だけ行う ──
             // ════════════════════════════════════════════════════════════
             var (rest, skinIdx, skinW, notes, bottom, inner, outer, onePiece) =
-                await BuildRestAsync(garments, level, poses.BoneNames, body);
+                await BuildRestStageAsync(garments, body, level, poses.BoneNames);
 
         // Keyed by garment id, and every later stage reads and replaces entries here, so each
         // stage sees the output of the ones before it.
