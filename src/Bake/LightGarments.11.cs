@@ -2,7 +2,7 @@
  * Builds a garment's rest stage for a light preview. Each garment's rest positions, bone indices
  * and weights are gathered into dictionaries keyed by garment id. A fixed series of passes then
  * replaces entries in those dictionaries. Weight passes (skirt, then armpit) run first, then shape
- * passes (self-untangle, neckline, optional front lap), and only at Level.Layers or above the
+ * passes (self-untangle, neckline, optional front lap), and only at Level.L2 or above the
  * layering passes (tuck, push over, weight transfer). Later passes read what earlier ones stored,
  * so the order matters, and each pass appends a note that is returned with the dictionaries and
  * roles in a RestStage.
@@ -178,7 +178,7 @@ public static partial class LightGarments
         }
 
         // All layering below relies on the rest shapes already untangled and smoothed above.
-        if (level >= Level.Layers)
+        if (level >= Level.L2)
         {
             if (onePiece != null && outerTop != null)
             {

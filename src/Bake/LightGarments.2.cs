@@ -254,8 +254,8 @@ public static partial class LightGarments
         // ── Level 2〜4：外側の服の裾を内側に隠れる方へ寄せる ──
         // ════════════════════════════════════════════════════════════
         double tuckMsPerFrame = 0;
-        // Layer tucking and hidden-face removal run only at level Two and above.
-        if (level >= Level.Two)
+        // Layer tucking and hidden-face removal run only at level L2 and above.
+        if (level >= Level.L2)
         {
                 var t0 = Stopwatch.GetTimestamp();
                 var tuckFrames = 0;
