@@ -58,6 +58,7 @@ namespace NorroRia.Bake
             {
                 Id = g.Input.GarmentId, Garment = g, Idx = skinIdx[g.Input.GarmentId],
                 W = skinW[g.Input.GarmentId], Rest = rest[g.Input.GarmentId],
+                DrawIndices = g.OrientedIndices,
             }).ToArray();
 
             // Matches by reference because several stages hold Garment objects (dress, inner,

@@ -327,7 +327,9 @@ public static partial class LightGarments
             {
                 // Each partition has its own set because HashSet is not thread-safe, and results
                 // go into a ConcurrentBag.
-                var tmp = new HashSet<int>();
+                var tmp = new List<int>();
+                var seen = new int[g.TriangleCount];
+                int stamp = 0;
                 for (int ei = range.Item1; ei < range.Item2; ei++)
                 {
                     var (a, b) = edges[ei];
@@ -335,9 +337,9 @@ public static partial class LightGarments
                     var pb = At(xyz, b);
                     if (skipNear != null && skipCm > 0
                         && skipNear.Any(q => Vector3.Distance(q, pa) < skipCm || Vector3.Distance(q, pb) < skipCm)) continue;
-                    tmp.Clear();
-                    g.Near(new[] { xyz[a * 3], xyz[a * 3 + 1], xyz[a * 3 + 2] },
-                        new[] { xyz[b * 3], xyz[b * 3 + 1], xyz[b * 3 + 2] }, tmp);
+                    var lo = Vector3.Min(pa, pb);
+                    var hi = Vector3.Max(pa, pb);
+                    g.Query(lo.X, lo.Y, lo.Z, hi.X, hi.Y, hi.Z, tmp, seen, ++stamp);
                     foreach (int t in tmp)
                     {
                         int c = (int)tris[t * 3], d = (int)tris[t * 3 + 1], e = (int)tris[t * 3 + 2];

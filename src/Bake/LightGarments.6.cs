@@ -262,7 +262,7 @@ public static partial class LightGarments
                         : "") +
                     (tz.Puffs.Length == 0 ? "" :
                         "・パフの折れ（60° 超の継ぎ目／最大）" +
-                        string.Join("／", tz.Puffs.Select(p => { var f = p.FoldDiagnose(Out[x.Item2], 60f, _puffPushed![x.Item2], tz.Puffs[0].First, null, null); return $"{p.Name} {f.n} 本・{f.max:0}°（{f.worst}）"; })) +
+                        string.Join("／", tz.Puffs.Select(p => { var f = p.FoldDiagnose(Out[x.Item2], 60f, _puffPushed![x.Item2], tz.Puffs[0].First, null, null); return $"{p.Name} {f.over} 本・{f.maxdeg:0}°（{f.where}）"; })) +
                         (x.g.PuffPush is { } pp ? $"・ならした {pp.LastSmoothed} 点（ならす前からの動き 最大 {pp.LastSmoothDriftCm:0.00}cm）" : ""));
                 // Each entry is the garment id followed by its diagnostics.
                 return $"{x.g.Id}：{diag}{outsiders}";

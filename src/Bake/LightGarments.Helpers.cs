@@ -83,6 +83,19 @@ public static partial class LightGarments
         return l < 1e-20f ? 1f : Vector3.Dot(na, nb) / l;
     }
 
+    /// <summary>骨ごとに単位の 3×4 行列（3 本の軸の列と移動）を並べたもの。</summary>
+    static float[] IdentityMatrices(int bones)
+    {
+        var m = new float[bones * 12];
+        for (int b = 0; b < bones; b++)
+        {
+            m[b * 12] = 1f;
+            m[b * 12 + 4] = 1f;
+            m[b * 12 + 8] = 1f;
+        }
+        return m;
+    }
+
     static int FloatBits(float v) => BitConverter.SingleToInt32Bits(v);
 
     /// <summary>二つの配列の要素ごとの差の最大（長さが違えば無限大）。</summary>

@@ -119,6 +119,9 @@ public static class TuckInside
         public long[]? ProfOut { get; set; }
         /// <summary>最後のフレームでならした点の数と、ならす前からの動きの最大 [cm]。</summary>
         public int LastSmoothed { get; private set; }
+        /// <summary>最後のフレームで押し戻した（つぶした）点の数と、その最大 [cm]。</summary>
+        public int LastSquashed { get; private set; }
+        public float LastSquashMaxCm { get; private set; }
         public float LastSmoothDriftCm { get; private set; }
         /// <summary>内側の層の縁（裾・袖口）の点。</summary>
         internal bool[] Rim => _rim;
@@ -194,6 +197,8 @@ public static class TuckInside
                     ring[v] = true;
                 }
             }
+            LastSquashed = 0;
+            LastSquashMaxCm = 0f;
             for (int i = 0; i < _innerCount; i++)
             {
                 inner[i * 3] += ws.Move[i * 3];
@@ -205,6 +210,8 @@ public static class TuckInside
                     inner[i * 3] -= squash[i * 3] * lambda;
                     inner[i * 3 + 1] -= squash[i * 3 + 1] * lambda;
                     inner[i * 3 + 2] -= squash[i * 3 + 2] * lambda;
+                    float sq = new Vector3(squash[i * 3], squash[i * 3 + 1], squash[i * 3 + 2]).Length() * lambda;
+                    if (sq > 0f) { LastSquashed++; LastSquashMaxCm = MathF.Max(LastSquashMaxCm, sq); }
                 }
             }
             long t3 = Stopwatch.GetTimestamp();
