@@ -111,6 +111,8 @@ public static class TuckInside
 
         readonly float _defaultCell;
 
+        /// <summary>縁の点（裾・袖口）が外側の層を探す距離 [cm]。既定は reachCm と同じ。</summary>
+        public float RimReachCm { get; init; } = float.NaN;
         public float SquashReachCm { get; init; }
         public int SquashRounds { get; init; }
         public float SquashLambda { get; init; }
@@ -162,7 +164,7 @@ public static class TuckInside
                 if (_movable != null && (i >= _movable.Length || !_movable[i])) continue;
                 var p = V(inner, (uint)i);
                 if (!float.IsPositiveInfinity(_hemBelowCm) && p.Y < hemY - _hemBelowCm) continue;
-                float reach = _rim[i] ? Math.Max(_reachCm, 100f) : _reachCm;
+                float reach = _rim[i] && !float.IsNaN(RimReachCm) ? RimReachCm : _reachCm;
                 if (!NearestOuter(outer, p, reach, cell, ws, i, out var q, out var n)) continue;
                 float signed = Vector3.Dot(p - q, n);
                 if (signed <= -_pushCm) continue;
@@ -350,7 +352,10 @@ public static class TuckInside
         int frames = Math.Min(inner.Frames, outer.Frames);
         var face = outerFace ?? Enumerable.Repeat(true, outer.Verts).ToArray();
         var prep = new Prepared(inner.Indices, inner.Verts, outer.Indices, outer.Verts, outer.Frame(0).ToArray(), face,
-            depthCm + (fold ? Prepared.FoldCoverCm : 0f), spread, reachCm, 100f, movable, maxCandidates, hemBelowCm, 0, 0.5f, 2);
+            depthCm + (fold ? Prepared.FoldCoverCm : 0f), spread, reachCm, 100f, movable, maxCandidates, hemBelowCm, 0, 0.5f, 2)
+        {
+            RimReachCm = rimReachCm,
+        };
         var pos = (float[])inner.Positions.Clone();
         int n3 = inner.Verts * 3;
         int start = Math.Clamp(fromFrame, 0, frames);

@@ -1,0 +1,147 @@
+/*
+ * The small steps and tests the live plan builder (BuildPlanAsync) calls: which garments get hang
+ * bones, arm pushes, lap hiding or hand targets; the puff and puff-cuff triangles; the torso
+ * spike measure and neighbours; the tuck step between an inner and an outer garment prepared on
+ * the A pose; the forearm tuck of sleeves; and the repeat check of the hang bones.
+ */
+using System.Globalization;
+using System.Numerics;
+
+namespace NorroRia.Bake;
+
+public static partial class LightGarments
+{
+    /// <summary>垂れ下がる服（スカート・ワンピース）だけが揺れ骨を持つ。</summary>
+    static bool WantsHangBones(LivePlan.GarmentPlan gp) => gp.Garment.Input.HangsFree;
+
+    static bool IsSleevedOuter(GarmentBaker.Garment g) =>
+        GarmentBaker.RoleOf(g.Input.GarmentId) == GarmentBaker.Role.OuterTop && g.Input.HasSleeves;
+
+    /// <summary>袖を腕の外へ押すのは、袖のある外側の上か、それが無いときの袖のある服。</summary>
+    static bool GetsArmPush(GarmentBaker.Garment g, GarmentBaker.Garment? sleevedOuter) =>
+        g.Input.HasSleeves && (sleevedOuter is null || ReferenceEquals(g, sleevedOuter) || !KeepSleevesUnderVest);
+
+    /// <summary>前の打ち合わせ（重なる前身頃）を持つ服。</summary>
+    static bool UsesLapHide(GarmentBaker.Garment g) => g.Input.LapPairs.Length > 0;
+
+    /// <summary>リボン・真珠の飾りを持つ服。</summary>
+    static bool HasRibbon(LivePlan.GarmentPlan gp) => gp.Garment.Tiers?.Ornaments is not null;
+
+    /// <summary>パフスリーブの袖口の縁飾り（袖口の番号 200 台）。</summary>
+    static bool IsPuffTrim(HemTrim t) => t.Code >= 200 && t.Code < 300;
+
+    static IEnumerable<uint> PuffTriangles(PuffSleeve p) => p.Triangles;
+
+    static IEnumerable<uint> TrimTriangles(HemTrim t) => t.Triangles;
+
+    /// <summary>胴の頂点の、胴の隣だけの隣接。</summary>
+    static int[][] TorsoNeighbours(GarmentBaker.Garment g)
+    {
+        var torso = g.Input.TorsoVertex;
+        return Neighbours(g.OrientedIndices, g.Input.VertexCount)
+            .Select((nb, v) => torso[v] ? nb.Where(j => torso[j]).ToArray() : Array.Empty<int>())
+            .ToArray();
+    }
+
+    /// <summary>
+    /// 胴の頂点ごとに、胴の隣の重心からの離れ（cm）、胴の縁（胴でない点と隣り合う）か、注記用の文字。
+    /// </summary>
+    static (float[] Lap, bool[] Rim, string[] Val) TorsoLaplacian(GarmentBaker.Garment g, float[] rest)
+    {
+        int n = g.Input.VertexCount;
+        var torso = g.Input.TorsoVertex;
+        var all = Neighbours(g.OrientedIndices, n);
+        var lap = new float[n];
+        var rim = new bool[n];
+        var val = new string[n];
+        for (int v = 0; v < n; v++)
+        {
+            val[v] = "";
+            if (!torso[v]) continue;
+            var nb = all[v].Where(j => torso[j]).ToArray();
+            rim[v] = all[v].Any(j => !torso[j]);
+            if (nb.Length == 0) continue;
+            Vector3 c = Vector3.Zero;
+            foreach (int j in nb) c += new Vector3(rest[j * 3], rest[j * 3 + 1], rest[j * 3 + 2]);
+            c /= nb.Length;
+            lap[v] = (new Vector3(rest[v * 3], rest[v * 3 + 1], rest[v * 3 + 2]) - c).Length();
+            val[v] = string.Create(CultureInfo.InvariantCulture, $"#{v} {lap[v]:0.0}cm");
+        }
+        return (lap, rim, val);
+    }
+
+    /// <summary>
+    /// 内側の服を外側の服の内へ寄せる段を、A姿勢で用意して一度当て、段の並びに足す。
+    /// firstMovable より前の頂点と、innerMovable が偽の頂点は動かさない。
+    /// </summary>
+    static void AddTuck(List<LivePlan.TuckStep> tucks, List<string> notes, LivePlan.GarmentPlan[] gps, float[][] aPose,
+        GarmentBaker.Garment inner, GarmentBaker.Garment outer, bool[] face, float rimReachCm, bool[]? innerMovable,
+        float hemBelowCm, bool radial, int firstMovable, float? aboveCm)
+    {
+        int ii = Array.FindIndex(gps, p => ReferenceEquals(p.Garment, inner));
+        int oi = Array.FindIndex(gps, p => ReferenceEquals(p.Garment, outer));
+        if (ii < 0 || oi < 0) return;
+        int n = inner.Input.VertexCount;
+        var movable = new bool[n];
+        for (int v = 0; v < n; v++) movable[v] = v >= firstMovable && (innerMovable is null || (v < innerMovable.Length && innerMovable[v]));
+        var prep = new TuckInside.Prepared(inner.OrientedIndices, n, outer.OrientedIndices, outer.Input.VertexCount, aPose[oi], face,
+            0.5f, 3, 6f, 100f, movable, 12, hemBelowCm, 0, 0.5f, 2)
+        {
+            RimReachCm = rimReachCm,
+        };
+        var (moved, worst) = prep.Frame(aPose[oi], aPose[ii], prep.NewWorkspace(), null, null, null, null);
+        tucks.Add(new LivePlan.TuckStep
+        {
+            Inner = ii, Outer = oi, Prep = prep, Radial = radial, CoverTorso = outer.Input.TorsoVertex,
+            FirstMovable = firstMovable, AboveCm = aboveCm, Nb = radial ? Neighbours(inner.OrientedIndices, n) : null,
+        });
+        notes.Add($"{inner.Input.GarmentId}→{outer.Input.GarmentId} 寄せ（A姿勢で {moved} 点・最大 {worst:F2}cm{(radial ? "・水平に縮める" : "")}）");
+    }
+
+    /// <summary>
+    /// 前腕にかぶさる袖（上腕の先より肘の向こうへ出た袖の点）を、上腕の先から pushCm 手前まで戻す。戻した点の数を返す。
+    /// </summary>
+    static int TuckUnderForearmFrame(Span<float> cloth, sbyte[] side, float[] armAll, int ao, sbyte[] part, int[][] nbS, float pushCm)
+    {
+        int moved = 0;
+        for (sbyte s = 1; s <= 2; s++)
+        {
+            var (origin, dir, has) = UpperArmDir(armAll, ao, part, s);
+            if (!has) continue;
+            // 上腕の頂点の主軸の上のいちばん先（肘の側）。
+            float tMax = float.MinValue;
+            for (int i = 0; i < part.Length; i++)
+                if (part[i] == s)
+                    tMax = MathF.Max(tMax, Vector3.Dot(new Vector3(armAll[ao + i * 3], armAll[ao + i * 3 + 1], armAll[ao + i * 3 + 2]) - origin, dir));
+            if (tMax == float.MinValue) continue;
+            float limit = tMax - pushCm;
+            for (int v = 0; v < side.Length; v++)
+            {
+                if (side[v] != s) continue;
+                var p = new Vector3(cloth[v * 3], cloth[v * 3 + 1], cloth[v * 3 + 2]);
+                float t = Vector3.Dot(p - origin, dir);
+                if (t <= limit) continue;
+                // 袖口の縁の点（袖でない隣を持たない点）だけでなく、越えた点はすべて軸に沿って戻す。
+                p -= dir * (t - limit);
+                cloth[v * 3] = p.X; cloth[v * 3 + 1] = p.Y; cloth[v * 3 + 2] = p.Z;
+                moved++;
+            }
+        }
+        _ = nbS;
+        return moved;
+    }
+
+    /// <summary>揺れ骨を、元のスレッド・裏のスレッド・並列で繰り返し、最初の回の記録と比べる。</summary>
+    static async Task<string> HangRepeatCheckAsync(HangingBones hang, float[] M0, float[] before, float[] rest, HangingBones.Recorder rec0)
+    {
+        var f = new fhj
+        {
+            input = before, hb = hang, M0 = M0, rec0 = rec0, rest = rest,
+            inv = CultureInfo.InvariantCulture, par = new string[Math.Max(2, Math.Min(4, Environment.ProcessorCount))],
+        };
+        string here = f.awag("元のスレッド", HangRepeat);
+        string back = await Task.Run(f.awah);
+        await Task.Run(f.awai);
+        return string.Join("／", new[] { here, back }.Concat(f.par));
+    }
+}
