@@ -104,6 +104,7 @@ public static partial class LightGarments
     static int TuckUnderForearmFrame(Span<float> cloth, sbyte[] side, float[] armAll, int ao, sbyte[] part, int[][] nbS, float pushCm)
     {
         int moved = 0;
+        var back = new List<int>();
         for (sbyte s = 1; s <= 2; s++)
         {
             var (origin, dir, has) = UpperArmDir(armAll, ao, part, s);
@@ -121,13 +122,24 @@ public static partial class LightGarments
                 var p = new Vector3(cloth[v * 3], cloth[v * 3 + 1], cloth[v * 3 + 2]);
                 float t = Vector3.Dot(p - origin, dir);
                 if (t <= limit) continue;
-                // 袖口の縁の点（袖でない隣を持たない点）だけでなく、越えた点はすべて軸に沿って戻す。
                 p -= dir * (t - limit);
                 cloth[v * 3] = p.X; cloth[v * 3 + 1] = p.Y; cloth[v * 3 + 2] = p.Z;
+                back.Add(v);
                 moved++;
             }
         }
-        _ = nbS;
+        // 戻した点を、同じ袖の隣の平均へ半分ならして、戻した境目の段を消す。
+        foreach (int v in back)
+        {
+            var nb = nbS[v].Where(j => side[j] == side[v]).ToArray();
+            if (nb.Length == 0) continue;
+            for (int k = 0; k < 3; k++)
+            {
+                float sum = 0f;
+                foreach (int j in nb) sum += cloth[j * 3 + k];
+                cloth[v * 3 + k] = 0.5f * cloth[v * 3 + k] + 0.5f * sum / nb.Length;
+            }
+        }
         return moved;
     }
 
