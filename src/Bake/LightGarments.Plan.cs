@@ -157,3 +157,70 @@ public static partial class LightGarments
         return string.Join("／", new[] { here, back }.Concat(f.par));
     }
 }
+
+public static partial class LightGarments
+{
+    static float[] NewSampleBuffer(LivePlan.GarmentPlan gp, int frames) => new float[frames * gp.Verts * 3];
+
+    /// <summary>ひとつの評価器で見本の姿勢を順に評価し、pos の服ごとの箱へフレームごとに写す。</summary>
+    static void SkinSamples(LivePlan plan, BodyPoses samples, Dictionary<int, float[]> pos, int frames)
+    {
+        var live = plan.NewLive();
+        int stride = plan.BoneCount * 12;
+        for (int f = 0; f < frames; f++)
+        {
+            live.Evaluate(samples.Matrices, f * stride);
+            foreach (var (g, buf) in pos)
+            {
+                int n = plan.Garments[g].Verts * 3;
+                Array.Copy(live.Out[g], 0, buf, f * n, n);
+            }
+        }
+    }
+
+    /// <summary>見本の姿勢の箱を、服の描く三角形で焼きの形にする（最初のフレームは A姿勢の助走）。</summary>
+    static BakeData SampleBake(LivePlan.GarmentPlan gp, float[] pos, int frames) =>
+        new(pos, frames, Math.Min(1, frames), gp.Verts, 1f / 60f, gp.DrawIndices);
+
+    static HideUnder.Result HideUnderDress(string id, GarmentBaker.Garment dress, GarmentBaker.Garment outer, Dictionary<string, BakeData> bakes) =>
+        HideUnder.Bake(bakes[id], outer, bakes[outer.Input.GarmentId]);
+
+    static HideUnder.Result HideUnderInner(string id, GarmentBaker.Garment inner, GarmentBaker.Garment outer, Dictionary<string, BakeData> bakes, float? waistY) =>
+        HideUnder.BakeMany(bakes[id], outer, bakes[outer.Input.GarmentId], waistY);
+
+    /// <summary>
+    /// count フレームを 1 スレッドで評価し、骨で動かす・袖・寄せる・全体・揺れ骨 の時間の合計（ms）を返す。
+    /// 見本が無ければ最初の姿勢を繰り返す。
+    /// </summary>
+    static (double Skin, double Arm, double Tuck, double All, double Hang) TimeFrames(LivePlan plan, LightLive live, BodyPoses? samples, float[] M0, int count)
+    {
+        double skin = 0, arm = 0, tuck = 0, all = 0, hang = 0;
+        int stride = plan.BoneCount * 12;
+        for (int i = 0; i < count; i++)
+        {
+            if (samples is { Frames: > 0 }) live.Evaluate(samples.Matrices, (i % samples.Frames) * stride);
+            else live.Evaluate(M0, 0);
+            skin += live.LastSkinMs;
+            arm += live.LastArmMs;
+            tuck += live.LastTuckMs;
+            all += live.LastMs;
+            hang += live.LastHangMs;
+        }
+        return (skin, arm, tuck, all, hang);
+    }
+
+    /// <summary>計画の指紋の要約：項目の数・値の数と、全体の FNV-1a（64 bit）。</summary>
+    static string LiveFingerprint(LivePlan plan, BodyPoses? samples, float[] M0)
+    {
+        var fp = PlanFingerprint(plan, samples!, M0);
+        ulong h = 1469598103934665603ul;
+        long values = 0;
+        foreach (var (key, v) in fp)
+        {
+            foreach (char c in key) { h ^= c; h *= 1099511628211ul; }
+            foreach (int x in v) { h ^= (uint)x; h *= 1099511628211ul; }
+            values += v.Length;
+        }
+        return $"項目 {fp.Count}・値 {values} 個・指紋 {h:x16}";
+    }
+}
