@@ -156,10 +156,7 @@ public static partial class LightGarments
         await Task.Run(f.awai);
         return string.Join("／", new[] { here, back }.Concat(f.par));
     }
-}
 
-public static partial class LightGarments
-{
     static float[] NewSampleBuffer(LivePlan.GarmentPlan gp, int frames) => new float[frames * gp.Verts * 3];
 
     /// <summary>ひとつの評価器で見本の姿勢を順に評価し、pos の服ごとの箱へフレームごとに写す。</summary>
