@@ -34,7 +34,7 @@ public sealed partial class GarmentBaker
         // Any value but "0", including an unset variable, enables the sleeve pass.
         if (Environment.GetEnvironmentVariable("ATOI_BAKE_SLEEVEFIX") != "0")
         {
-            string report = await LightGarments.FixShortSleevesAsync(garments, result, poses, Body, this);
+            string report = await LightGarments.BakeLayeringAsync(this, poses!, result, garments, Body);
             if (report.Length > 0) Log?.Invoke($"[Bake] {report}");
         }
         // 1 着だけのベイクでは、動きでできた折り目をならす。

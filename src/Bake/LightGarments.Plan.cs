@@ -220,4 +220,65 @@ public static partial class LightGarments
         }
         return $"項目 {fp.Count}・値 {values} 個・指紋 {h:x16}";
     }
+
+    /// <summary>パフスリーブを、袖を沿わせた後の A姿勢の布と、その骨の重みに合わせる。</summary>
+    static PuffSleeve.Fitted FitPuff(PuffSleeve puff, LivePlan.GarmentPlan gp, float[] aPose, IReadOnlyList<float[]> uppers) =>
+        puff.Fit(aPose, gp.Idx, gp.W, uppers);
+
+    /// <summary>パフの付け根の近くの身頃の尖り（胴の隣の重心からの離れ）の大きい順に 3 点と、その数。</summary>
+    static string BodiceSpikeNote(GarmentBaker.Garment g, float[] rest, float[] aPose, int[] seam)
+    {
+        var (lapRest, _, _) = TorsoLaplacian(g, rest);
+        var (lapPose, rim, val) = TorsoLaplacian(g, aPose);
+        var near = new HashSet<int>(seam);
+        foreach (var nb in seam.Where(v => v < g.Input.VertexCount).Select(v => Neighbours(g.OrientedIndices, g.Input.VertexCount)[v]))
+            near.UnionWith(nb);
+        var top = near.Where(v => v < lapPose.Length && rim[v]).OrderByDescending(v => lapPose[v]).Take(3).ToArray();
+        int over = near.Count(v => v < lapPose.Length && lapPose[v] > BodiceSpikeCm);
+        return $"付け根の近くの身頃 {near.Count} 点・{BodiceSpikeCm:0.#}cm 超 {over} 点（A姿勢）："
+            + string.Join("・", top.Select(v => $"{val[v]}（元の形 {lapRest[v]:0.0}cm）"));
+    }
+
+    /// <summary>フレームの各点の折れの強さ：その点を囲む隣り合う三角形の面の向きの差（1−cos）の最大。</summary>
+    static float[] StrainVert(ArraySegment<float> frame, uint[] tris, int n)
+    {
+        var hot = new float[n];
+        var byEdge = new Dictionary<(uint, uint), int>();
+        Vector3 P(uint v) => new(frame[(int)v * 3], frame[(int)v * 3 + 1], frame[(int)v * 3 + 2]);
+        Vector3 Normal(int t)
+        {
+            var c = Vector3.Cross(P(tris[t * 3 + 1]) - P(tris[t * 3]), P(tris[t * 3 + 2]) - P(tris[t * 3]));
+            float l = c.Length();
+            return l > 1e-12f ? c / l : Vector3.Zero;
+        }
+        for (int t = 0; t * 3 + 2 < tris.Length; t++)
+            for (int e = 0; e < 3; e++)
+            {
+                uint a = tris[t * 3 + e], b = tris[t * 3 + (e + 1) % 3];
+                var key = a < b ? (a, b) : (b, a);
+                if (byEdge.TryGetValue(key, out int other))
+                {
+                    float k = 1f - Vector3.Dot(Normal(t), Normal(other));
+                    if (a < n) hot[a] = MathF.Max(hot[a], k);
+                    if (b < n) hot[b] = MathF.Max(hot[b], k);
+                }
+                else byEdge[key] = t;
+            }
+        return hot;
+    }
+
+    /// <summary>三角形 t の点のうち、三角形 other に無い折れた点（0.01 超）の数（0〜3）。</summary>
+    static int HeatNear(float[] rest, uint[] tris, float[] hot, int n, int t, int other)
+    {
+        int count = 0;
+        for (int k = 0; k < 3; k++)
+        {
+            uint v = tris[t * 3 + k];
+            if (v >= n || hot[v] <= 0.01f) continue;
+            if (tris[other * 3] == v || tris[other * 3 + 1] == v || tris[other * 3 + 2] == v) continue;
+            count++;
+        }
+        _ = rest;
+        return count;
+    }
 }
