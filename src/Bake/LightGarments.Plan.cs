@@ -231,8 +231,9 @@ public static partial class LightGarments
         var (lapRest, _, _) = TorsoLaplacian(g, rest);
         var (lapPose, rim, val) = TorsoLaplacian(g, aPose);
         var near = new HashSet<int>(seam);
-        foreach (var nb in seam.Where(v => v < g.Input.VertexCount).Select(v => Neighbours(g.OrientedIndices, g.Input.VertexCount)[v]))
-            near.UnionWith(nb);
+        var all = Neighbours(g.OrientedIndices, g.Input.VertexCount);
+        foreach (int v in seam)
+            if (v < all.Length) near.UnionWith(all[v]);
         var top = near.Where(v => v < lapPose.Length && rim[v]).OrderByDescending(v => lapPose[v]).Take(3).ToArray();
         int over = near.Count(v => v < lapPose.Length && lapPose[v] > BodiceSpikeCm);
         return $"付け根の近くの身頃 {near.Count} 点・{BodiceSpikeCm:0.#}cm 超 {over} 点（A姿勢）："
@@ -278,7 +279,6 @@ public static partial class LightGarments
             if (tris[other * 3] == v || tris[other * 3 + 1] == v || tris[other * 3 + 2] == v) continue;
             count++;
         }
-        _ = rest;
         return count;
     }
 }
