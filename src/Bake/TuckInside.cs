@@ -113,6 +113,8 @@ public static class TuckInside
 
         /// <summary>縁の点（裾・袖口）が外側の層を探す距離 [cm]。既定は reachCm と同じ。</summary>
         public float RimReachCm { get; init; } = float.NaN;
+        /// <summary>点ごとの届く距離 [cm]（null なら reachCm・縁は RimReachCm）。</summary>
+        public float[]? ReachV { get; set; }
         public float SquashReachCm { get; init; }
         public int SquashRounds { get; init; }
         public float SquashLambda { get; init; }
@@ -164,7 +166,8 @@ public static class TuckInside
                 if (_movable != null && (i >= _movable.Length || !_movable[i])) continue;
                 var p = V(inner, (uint)i);
                 if (!float.IsPositiveInfinity(_hemBelowCm) && p.Y < hemY - _hemBelowCm) continue;
-                float reach = _rim[i] && !float.IsNaN(RimReachCm) ? RimReachCm : _reachCm;
+                float reach = ReachV is { } rv && i < rv.Length ? rv[i]
+                    : _rim[i] && !float.IsNaN(RimReachCm) ? RimReachCm : _reachCm;
                 if (!NearestOuter(outer, p, reach, cell, ws, i, out var q, out var n)) continue;
                 float signed = Vector3.Dot(p - q, n);
                 if (signed <= -_pushCm) continue;
