@@ -38,11 +38,11 @@ public static partial class LightGarments
 
         // ToDictionary throws on a duplicate garment id, and ordinal comparison makes ids
         // differing only in case distinct keys.
-        var rest = garments.ToDictionary(g => g.Input.GarmentId, g => g.Positions, StringComparer.Ordinal);
-        var bones = garments.ToDictionary(g => g.Input.GarmentId, g => g.BoneIndices, StringComparer.Ordinal);
-        var weights = garments.ToDictionary(g => g.Input.GarmentId, g => g.BoneWeights, StringComparer.Ordinal);
+        var rest = garments.ToDictionary(g => g.Input.GarmentId, g => g.Settled, StringComparer.Ordinal);
+        var bones = garments.ToDictionary(g => g.Input.GarmentId, g => g.ClothSkinIndices, StringComparer.Ordinal);
+        var weights = garments.ToDictionary(g => g.Input.GarmentId, g => g.ClothSkinWeights, StringComparer.Ordinal);
 
-        foreach (var g in garments.Where(g => g.Input.HasSkirt))
+        foreach (var g in garments.Where(g => g.Input.SkirtGrid is not null))
         {
             string id = g.Input.GarmentId;
             int bodice = g.Input.BodiceVertexCount;
@@ -106,7 +106,7 @@ public static partial class LightGarments
 
         if (NecklineSmoothRounds > 0)
         {
-            foreach (var g in garments.Where(g => g.Input.HasNeckline))
+            foreach (var g in garments.Where(g => GarmentBaker.RoleOf(g.Input.GarmentId) != GarmentBaker.Role.Bottom))
             {
                 string id = g.Input.GarmentId;
                 var r = (float[])rest[id].Clone();
@@ -291,6 +291,6 @@ public static partial class LightGarments
         return new RestStage(rest, bones, weights, notes, bottom, innerTop, outerTop, onePiece);
 
         GarmentBaker.Garment? ByRole(GarmentBaker.Role role)
-            => garments.FirstOrDefault(g => g.Input.Role == role);
+            => garments.FirstOrDefault(g => GarmentBaker.RoleOf(g.Input.GarmentId) == role);
     }
 }
