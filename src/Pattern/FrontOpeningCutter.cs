@@ -52,12 +52,24 @@ public static class FrontOpeningCutter
             double zc = (verts[tri[0]].Z + verts[tri[1]].Z + verts[tri[2]].Z) / 3.0;
             if (zc < zMin || zc > zMax) continue;
             var side = tri.Select(v => verts[v].X - xOfZ(verts[v].Z)).ToArray();
+            // 線の上に 1 点があり、残り 2 点が両側にあれば、向かいの辺を切って 2 つに分ける。
+            int on = Array.FindIndex(side, x => Math.Abs(x) < 1e-12);
+            if (on >= 0)
+            {
+                int p = tri[on], q = tri[(on + 1) % 3], r = tri[(on + 2) % 3];
+                double sq = side[(on + 1) % 3], sr = side[(on + 2) % 3];
+                if (Math.Abs(sq) < 1e-12 || Math.Abs(sr) < 1e-12 || Math.Sign(sq) == Math.Sign(sr)) continue;
+                int qr = Split(q, r);
+                tris[i] = [p, q, qr];
+                tris.Add([p, qr, r]); panels.Add(panel);
+                clipped++;
+                continue;
+            }
             // 1 点だけが反対側にある三角形を、その点を頂点に 3 つへ分ける。
             int lone = -1;
             for (int e = 0; e < 3; e++)
             {
                 double s0 = side[e], s1 = side[(e + 1) % 3], s2 = side[(e + 2) % 3];
-                if (Math.Abs(s0) < 1e-12 || Math.Abs(s1) < 1e-12 || Math.Abs(s2) < 1e-12) continue;
                 if (Math.Sign(s0) != Math.Sign(s1) && Math.Sign(s0) != Math.Sign(s2)) { lone = e; break; }
             }
             if (lone < 0) continue;

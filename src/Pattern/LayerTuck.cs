@@ -70,22 +70,27 @@ public static class LayerTuck
         return i < 0 ? 6 : (verts[i] - p).Length();
     }
 
-    private static int NearestIndex(Vec3 p, IReadOnlyList<Vec3> verts, Dictionary<(int, int, int), List<int>> grid)
+    /// <summary>
+    /// 一番近い点の番号（無ければ -1）。周りの 27 セルから始め、shells 殻まで外へ広げて探す。
+    /// </summary>
+    private static int NearestIndex(Vec3 p, IReadOnlyList<Vec3> verts, Dictionary<(int, int, int), List<int>> grid, int shells = 1)
     {
         int cx = Cell(p.X), cy = Cell(p.Y), cz = Cell(p.Z);
         double best = double.MaxValue;
         int bestIndex = -1;
-        for (int dx = -1; dx <= 1; dx++)
-            for (int dy = -1; dy <= 1; dy++)
-                for (int dz = -1; dz <= 1; dz++)
-                {
-                    if (!grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var list)) continue;
-                    foreach (int vi in list)
+        for (int shell = 1; shell <= shells && bestIndex < 0; shell++)
+            for (int dx = -shell; dx <= shell; dx++)
+                for (int dy = -shell; dy <= shell; dy++)
+                    for (int dz = -shell; dz <= shell; dz++)
                     {
-                        double d2 = (verts[vi] - p).LengthSquared();
-                        if (d2 < best) { best = d2; bestIndex = vi; }
+                        if (shell > 1 && Math.Max(Math.Abs(dx), Math.Max(Math.Abs(dy), Math.Abs(dz))) != shell) continue;
+                        if (!grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var list)) continue;
+                        foreach (int vi in list)
+                        {
+                            double d2 = (verts[vi] - p).LengthSquared();
+                            if (d2 < best) { best = d2; bestIndex = vi; }
+                        }
                     }
-                }
         return bestIndex;
     }
 
@@ -130,7 +135,6 @@ public static class LayerTuck
     {
         if (innerVerts.Length == 0 || innerTriangles.Count == 0 || outerVerts.Count == 0 || outerTriangles.Count == 0) return null;
         var bodyGrid = bodyVerts is { Count: > 0 } ? BuildPointGrid(bodyVerts) : null;
-        var outerGrid = BuildPointGrid(outerVerts);
         var outerTris = BuildTriangleGrid(outerVerts, outerTriangles);
         var toMove = new HashSet<int>();
         int exposed = 0;
@@ -150,15 +154,18 @@ public static class LayerTuck
         foreach (int k in toMove)
         {
             Vec3 p = innerVerts[k];
-            int bi = NearestIndex(p, bodyVerts, bodyGrid);
-            int oi = NearestIndex(p, outerVerts, outerGrid);
-            if (bi < 0 || oi < 0) continue;
+            // 体の点から p へ向かう光線が外の層に当たる距離より、MarginCm 手前まで引く。
+            int bi = NearestIndex(p, bodyVerts, bodyGrid, 10);
+            if (bi < 0) continue;
             Vec3 bodyPoint = bodyVerts[bi];
-            double dIn = (p - bodyPoint).Length();
-            double dOut = (outerVerts[oi] - bodyPoint).Length();
+            Vec3 d = p - bodyPoint;
+            double dIn = d.Length();
+            if (dIn < 1e-9) continue;
+            d /= dIn;
+            if (FirstHit(outerTris, bodyPoint, d) is not double dOut) continue;
             double want = Math.Max(BodyGapCm, dOut - MarginCm);
-            if (dIn <= want || dIn < 1e-9) continue;
-            Vec3 np = bodyPoint + (p - bodyPoint) * (want / dIn);
+            if (dIn <= want) continue;
+            Vec3 np = bodyPoint + d * want;
             maxMove = Math.Max(maxMove, (np - p).Length());
             innerVerts[k] = np;
             moved++;
@@ -198,6 +205,22 @@ public static class LayerTuck
         if (noOuterCm2 + outsideCm2 <= 0) return string.Empty;
         return $"まだ見える内側の層: 外側の層が近くに無い {noOuterCm2:F1}cm²・外側の層より外 {outsideCm2:F1}cm²（"
             + string.Join(" ", byPanel.OrderByDescending(kv => kv.Value).Select(kv => $"{kv.Key}={kv.Value:F0}cm²")) + "）";
+    }
+
+    /// <summary>光線が格子の三角形に最初に当たる距離（RayCm まで）。当たらなければ null。</summary>
+    private static double? FirstHit(Dictionary<(int, int, int), List<(Vec3 A, Vec3 B, Vec3 C)>> grid, Vec3 origin, Vec3 dir)
+    {
+        double? best = null;
+        var visited = new HashSet<(int, int, int)>();
+        for (double s = 0; s <= RayCm; s += CellCm / 2)
+        {
+            var q = (Cell(origin.X + dir.X * s), Cell(origin.Y + dir.Y * s), Cell(origin.Z + dir.Z * s));
+            if (!visited.Add(q) || !grid.TryGetValue(q, out var candidates)) continue;
+            foreach (var tri in candidates)
+                if (RayHitsTriangle(origin, dir, tri.A, tri.B, tri.C) is double t && t > 1e-3 && (best is null || t < best)) best = t;
+            if (best is double b && b < s - CellCm) break;
+        }
+        return best;
     }
 
     /// <summary>光線と三角形の交差（Möller–Trumbore法）。当たれば光線上の距離を返す。</summary>
