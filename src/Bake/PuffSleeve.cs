@@ -42,7 +42,7 @@ namespace NorroRia.Bake;
  *  B0 保持：袖口周回の全辺を RestLength のまま保つ（α は現状維持）。
  *  近接が NormalToTop の仕向け先になる日に壊れないように。
  */
-public sealed class PuffSleeve
+public sealed partial class PuffSleeve
 {
     // 差し込み位置（肩ベースから)。
     // headSleeveId は bake メタの眼で被り袖と確定した id（faceTex の A/G は顔細検）。
