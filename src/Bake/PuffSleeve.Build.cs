@@ -134,7 +134,9 @@ public sealed partial class PuffSleeve
         for (int c = 0; c < puff.VertexCount - count; c++) uv[(count + c) * 2] = (float)c / cols;
         puff.Triangles = [.. triangles];
         puff.Uv = uv;
-        puff.TilesU = MathF.Max(1f, MathF.Round(2 * MathF.PI * 6f / 10f));
+        // 柄は 10cm ごとに 1 枚：袖ぐりの周の長さで割る。
+        float radius = seam.Average(v => { var d = P(pos, v) - o; return (d - axis * Vector3.Dot(d, axis)).Length(); });
+        puff.TilesU = MathF.Max(1f, MathF.Round(2 * MathF.PI * radius / 10f));
         puff.LengthCm = length;
         puff.Note = $"{puff.Name} {rows}×{cols}（長さ {length:0.0}cm・ふくらみ {puffCm:0.#}cm）";
         return puff;
