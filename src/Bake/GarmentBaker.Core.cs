@@ -203,7 +203,7 @@ public sealed partial class GarmentBaker
         [s.BodyMargin, s.Damping, s.BendAlpha, s.SelfCollision, s.SelfTriangles, s.SelfOriented, s.GravityCm, s.StepDt, s.Iterations];
 
     /// <summary>後処理の入力の指紋：服ごとのコマの位置の指紋。</summary>
-    ulong[] HashSources(Garment g, BakeData bake)
+    internal ulong[] HashSources(Garment g, BakeData bake)
     {
         var hashes = new ulong[bake.Frames + 1];
         hashes[0] = Fnv(MemoryMarshal.AsBytes(g.Settled.AsSpan()));
@@ -218,11 +218,13 @@ public sealed partial class GarmentBaker
         }
     }
 
-    /// <summary>後処理を終えた動きを控え、次の回が途中から続けられるようにする。</summary>
+    /// <summary>後処理の名前 → PostBegin が開いた控えの置き場。</summary>
+    readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _postPaths = new(StringComparer.Ordinal);
+
+    /// <summary>後処理を終えた動きを、PostBegin が開いた控えへ書き、次の回が途中から続けられるようにする。</summary>
     internal void PostEnd(string name, ulong[] hashes, BakeData bake)
     {
-        if (!BakeResume.On || CacheDir == null) return;
-        var (path, _, _, _) = PostBegin(name, hashes, bake.Verts);
+        if (!BakeResume.On || CacheDir == null || !_postPaths.TryRemove(name, out var path)) return;
         PostSave(path, hashes, bake.Positions, bake.Verts, name);
     }
 

@@ -1,7 +1,7 @@
 /*
- * Rebakes each patterned outer garment so that its sleeve vertices stay outside the animated arm.
- * It first cuts an arm-only submesh out of the body mesh and solves it over every frame with
- * TuckInside. Each qualifying garment then has its sleeve vertices tagged by side and may get a
+ * Rebakes each sleeved garment that gets the arm push so that its sleeve vertices stay outside the
+ * animated arm. It first cuts an arm-only submesh out of the body mesh and skins it over every
+ * frame. Each qualifying garment then has its sleeve vertices tagged by side and may get a
  * cache lookup keyed on arm hashes. After that come a TuckInside pass, optional cuff closing and
  * forearm tucking on that pass's position buffer, and a second TuckInside pass when cuffs were
  * closed. Each result replaces the garment's entry in result, and the per-garment counts are
@@ -13,7 +13,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using static NorroRia.Bake.LightGarments;
-using static NorroRia.Bake.GarmentLayeringEngine;
 
 namespace NorroRia.Bake;
 
@@ -71,14 +70,17 @@ public static partial class LightGarments
                 Array.Copy(bm.SkinWeights, v * 4, aW, k * 4, 4);
                 apart[k] = bm.ArmPart[v];
             }
-            // 全フレームで解く：停止フレームだけだと，動き始めが飛ぶ。
-            var armCut = await Task.Run(() => TuckInside(poses.Xrot, poses.Xrot, poses.Xrot, aIdx, aW, bm.ParentIndex, aRest, armTris.ToArray(), apart));
+            // 全フレームで解く：停止フレームだけだと，動き始めが飛ぶ。腕を姿勢の行列で全フレーム動かす。
+            var armPos = new float[poses.Frames * naTotal * 3];
+            await Task.Run(() => Parallel.For(0, poses.Frames, f =>
+                SkinFrame(aRest, aIdx, aW, poses.Matrices, f * poses.BoneCount * 12, armPos, f * naTotal * 3)));
+            var armCut = new BakeData(armPos, poses.Frames, poses.LeadIn, naTotal, poses.Dt, armTris.ToArray());
             allArm = Enumerable.Repeat(true, naTotal).ToArray();
             // xCenF is the mean x of all body rest vertices; it decides each sleeve vertex's side.
             float xCenF = 0; for (var v = 0; v < nm; v++) xCenF += bm.Xyz[v * 3]; xCenF /= nm;
             var sleevedOuter = garments.FirstOrDefault(x =>
                 GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.OuterTop && x.Input.HasSleeves && x.LightSkinWeights == null);
-            foreach (var g in garments.Where(x => x.Input.Garment == "outer" && x.Input.Pattern >= 1))
+            foreach (var g in garments.Where(x => GetsArmPush(x, sleevedOuter)))
             {
                 var id = g.Input.GarmentId;
                 var bake = result[id];
@@ -95,44 +97,46 @@ public static partial class LightGarments
                 var frm = Math.Min(bake.Frames, armCut.Frames);
                 var armArm = frm == armCut.Frames ? armCut
                     : armCut with { Positions = armCut.Positions.AsSpan(0, frm * naTotal * 3).ToArray(), Frames = frm };
-                ulong[]? hashes = post == null ? null : await Task.Run(() => Catalog.ShaderHashes(armArm.Positions.AsSpan(), frm, naTotal, armTris, naTotal, naTotal * 3));
+                var inner = frm == bake.Frames ? bake
+                    : bake with { Positions = bake.Positions.AsSpan(0, frm * bake.Verts * 3).ToArray(), Frames = frm };
+                ulong[]? hashes = post == null ? null : await Task.Run(() => post.HashSources(g, armArm));
 
-                string? postPath; int from; float[]? prefix; string reason1;
+                int from; float[]? prefix; string reason1;
                 if (post != null && hashes != null)
                 {
                     // Every setting and mask that shapes the result goes into the key list. The
-                    // returned frame and prefix let TuckInside resume through soFar and prefix.
-                    var (pPath, pFrom, pPrefix, reason) = post.PostBegin($"sleeve_{id}", hashes, bake.Verts,
+                    // returned frame and prefix let the push resume from there.
+                    var (_, pFrom, pPrefix, reason) = post.PostBegin($"sleeve_{id}", hashes, bake.Verts,
                         new object[] { "sleeve-1", id, ArmPushCm, ArmReachCm, CloseCuff, TuckUnderForearm, sleeve.Select(x => x ? 1 : 0).ToArray(), sside.Select(x => (int)x).ToArray(), g.Settled, g.OrientedIndices, armTris.ToArray(), apart.Select(x => (int)x).ToArray(), frm });
-                    postPath = pPath; from = pFrom; prefix = pPrefix; reason1 = reason;
+                    from = pFrom; prefix = pPrefix; reason1 = reason;
                 }
-                else { postPath = null; from = 0; prefix = null; reason1 = ""; }
+                else { from = 0; prefix = null; reason1 = ""; }
                 // The first pass starts from the garment's existing baked positions.
-                var cut = await Task.Run(() => TuckInside(g.Settled, g.Oriented, g.OrientedIndices, g.LightSkinIndices, g.LightSkinWeights!, bm.ParentIndex, armArm.Positions,
-                    armArm.Positions, naTotal, new uint[] { 0, 2, 1 }, null, apart, armArm.Ow[0], bake.Positions, sleeve, sside, post, soFar: from, prefix: prefix));
+                var cut = await Task.Run(() => TuckInside.Apply(inner, armArm, allArm, ArmPushCm, 3, ArmReachCm, 100f,
+                    null, sleeve, 12, 0, null, float.PositiveInfinity, from, prefix, false, false));
                 var cb = cut.Bake;
                 var cvn = cb.Verts * 3; var avn = naTotal * 3;
                 var cm = 0L;
 
-                // Settle and TuckAway both receive pos1, and the second pass starts from it.
+                // Cuff closing and the forearm tuck both edit pos1 in place, and the second pass
+                // starts from it.
                 var pos1 = cb.Positions; var entry = armArm.Positions;
                 var nbSl = Neighbours(g.OrientedIndices, g.Input.VertexCount);
-                // Settle runs once for each index below nsl; its returned counts are added
-                // atomically into cm because the calls run in parallel.
-                if (CloseCuff) await Task.Run(() => Parallel.For(0, nsl, s => Interlocked.Add(ref cm, Settle(s, g.Input.VertexCount, g.Input.Seams, g.Input.SeamEdgeIndex, nbSl, pos1, entry, g.Oriented, ArmLoopMaxLoss, ArmLoopLambda, null)))); // 不自然な折り筋を残さない
-                // Only non-sleeve vertices are tucked, so the side they pass is always 0.
-                if (TuckUnderForearm) await Task.Run(() => Parallel.For(0, g.Input.VertexCount, v => { if (!sleeve[v]) TuckAway(v, sside[v], g.Input.VertexCount, g.GuardA, g.GuardB, g.Oriented, pos1, entry); }));
+                if (CloseCuff) await Task.Run(() => Parallel.For(0, frm, f =>
+                    Interlocked.Add(ref cm, CloseCuffFrame(pos1.AsSpan(f * cvn, cvn), sside, entry, f * avn, apart, nbSl)))); // 不自然な折り筋を残さない
+                if (TuckUnderForearm) await Task.Run(() => Parallel.For(0, frm, f =>
+                    TuckUnderForearmFrame(pos1.AsSpan(f * cvn, cvn), sside, entry, f * avn, apart, nbSl, ArmPushCm)));
 
                 // 袖口を閉じた後に，もう一度腕の外へ寄せる
                 var recut = CloseCuff
-                    ? await Task.Run(() => TuckInside(g.Settled, g.Oriented, g.OrientedIndices, g.LightSkinIndices, g.LightSkinWeights!, bm.ParentIndex, armArm.Positions,
-                        armArm.Positions, naTotal, new uint[] { 0, 2, 1 }, null, apart, armArm.Ow[0], pos1, sleeve, sside, post, soFar: from, prefix: prefix))
+                    ? await Task.Run(() => TuckInside.Apply(cb, armArm, allArm, ArmPushCm, 3, ArmReachCm, 100f,
+                        null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false))
                     : null;
 
                 // When cuffs were closed, the second pass's bake replaces cb.
                 result[id] = recut?.Bake ?? cb;
                 // 袖の素材を記録する
-                if (post != null && hashes != null) await Task.Run(() => post.PostEnd(postPath, result[id]));
+                if (post != null && hashes != null) await Task.Run(() => post.PostEnd($"sleeve_{id}", hashes, result[id]));
                 // The parenthetical with from/frm appears only when PostBegin gave a non-empty
                 // reason.
                 notes.Add($"{id}: 袖を腕の外へ 延べ {cut.MovedTotal} 点・袖口を閉じた 延べ {cm} 点・閉じた後に腕の外へ 延べ {recut?.MovedTotal ?? 0L} 点{(reason1.Length > 0 ? $"（前のフレームを写した {from}/{frm}：{reason1}）" : "")}");
