@@ -43,7 +43,7 @@ public static partial class LightGarments
             // Each garment is skinned on the thread pool but awaited one at a time, so skinMs adds
             // up wall-clock time across garments.
             var baked = await Task.Run(() => BlendBakeRunner.SkinAcrossFrames(
-                g, rest[id], skinIdx[id], skinW[id], poses.Matrices, poses.BoneCount, poses.Frames));
+                g, rest[id], skinIdx[id], skinW[id], poses));
             skinMs += Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
             // Drift is the largest absolute difference over every coordinate between frame 0 and
             // the rest positions; it only goes into the notes and the baked positions are left as
@@ -92,16 +92,14 @@ public static partial class LightGarments
                         System.Array.Copy(bm.SkinWeights, v * 4, aW, map[v] * 4, 4);
                     }
                 var armBake = await Task.Run(() => BlendBakeRunner.SkinAcrossFrames(
-                    BodyMesh.AsGarment(aRest, armTris.ToArray(), Enumerable.Repeat(true, na).ToArray()),
-                    aRest, aIdx, aW, poses.Matrices, poses.BoneCount, poses.Frames));
+                    armTris.ToArray(), aRest, aIdx, aW, poses));
                 var allArm = Enumerable.Repeat(true, na).ToArray();
                 int armFrames = 0;
                 var sleevedOuter = garments.FirstOrDefault(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.OuterTop
                     && x.Input.HasSleeves && x.LightSkinWeights == null);
                 // Only sleeved shirt-role garments without their own light skin weights get the
                 // arm treatment; every other garment keeps its plain skinned result.
-                foreach (var g in garments.Where(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.Shirt && x.Input.HasSleeves
-                    && x.LightSkinWeights == null))
+                foreach (var g in garments.Where(x => GetsArmPush(x, sleevedOuter) && x.LightSkinWeights == null))
                 {
                     // 袖だけ：上半身服のうち、本体（胴）を頂点属性で落とした頂点
                     var sleeve = new bool[g.Input.VertexCount];
@@ -169,9 +167,7 @@ public static partial class LightGarments
                     }
                     // 袖を腕の外へ押し出す
                     var r = await Task.Run(() => TuckInside.Apply(BlendInput(result[id]), BlendInput(armBake), allArm,
-                        ArmPushCm, pad: ArmReachCm, reach: ArmReachCm,
-                        body: new BakeData(bm.Xyz, bm.Indices, bm.Normals, bm.Tangents, bm.Uvs, 0, 1, 1),
-                        parts: bm.ArmPart, sleeve: sleeve, board: 12));
+                        ArmPushCm, 3, ArmReachCm, 100f, null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false));
                     result[id] = r.Bake;
                     armFrames++;
                     // 袖口を肘の内側で閉じ、前腕にかぶさる袖を上腕へ寄せる
@@ -213,7 +209,7 @@ public static partial class LightGarments
                             // A second outward push runs after the cuff and forearm steps, because
                             // those steps move sleeve vertices again after the first push.
                             var res = await Task.Run(() => TuckInside.Apply(BlendInput(result[id]), BlendInput(armBake), allArm,
-                                ArmPushCm, pad: ArmReachCm, reach: 100f));
+                                ArmPushCm, 3, ArmReachCm, 100f, null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false));
                             result[id] = res.Bake;
                             notes.Add($"{id}: 袖口を肘の内側で閉じた 延べ {n0} 点・閉じた後に腕の外へ 延べ {res.MovedTotal} 点");
                         }
@@ -268,6 +264,7 @@ public static partial class LightGarments
                     var tucked = await BlendBakeRunner.TuckInside(pre, (result[outer.Input.GarmentId]),
                         outer.Input.TorsoOrSleeveVertex, outFraction: 1.5f,
                         hemBelowCm: GarmentBaker.TuckHemBelowCm);
+                    tuckFrames += pre.Frames;
                     // When both radial flags are on, the tucked result is recomputed from the
                     // pre-tuck bake and stored in its place.
                     if (FrameRadial && DressRadial) { tucked = await RadialAll(pre, tucked, result[outer.Input.GarmentId], outer.Input.TorsoVertex, onePiece, onePiece.Input.BodiceVertexCount, DressAboveCm); notes.Add(onePiece.Input.GarmentId + ": 毎フレームの寄せをスカートの部分だけ水平に縮める量に直した"); }
@@ -287,6 +284,7 @@ public static partial class LightGarments
                         : await BlendBakeRunner.TuckInside(result[inner.Input.GarmentId], (result[outer.Input.GarmentId]),
                             outer.Input.TorsoVertex, 0.3f,
                             inner.Input.TorsoVertex, hemBelowCm: float.PositiveInfinity);
+                    tuckFrames += result[inner.Input.GarmentId].Frames;
                 }
                 if (bottom != null)
                 {
@@ -299,6 +297,7 @@ public static partial class LightGarments
                         var tucked = await BlendBakeRunner.TuckInside(pre, (result[cover0.Input.GarmentId]),
                             cover0.Input.TorsoVertex, outFraction: 1.5f,
                             hemBelowCm: GarmentBaker.TuckHemBelowCm);
+                        tuckFrames += pre.Frames;
                         if (FrameRadial && bottom.Input.GarmentId == "skirt") { tucked = await RadialAll(pre, tucked, result[cover0.Input.GarmentId], cover0.Input.TorsoVertex, bottom); notes.Add("skirt: 毎フレームの寄せを水平に縮める量に直した"); }
                         result[bottom.Input.GarmentId] = tucked;
                     }
@@ -343,8 +342,8 @@ public static partial class LightGarments
                     var id = onePiece.Input.GarmentId;
                     // Faces of the one-piece that stay under the outer garment are removed; only
                     // the one-piece bake is replaced.
-                    var hidden = await Task.Run(() => HideUnder.HideUnderOther(result[id], result[outer.Input.GarmentId],
-                        onePiece.Input.TorsoVertex, outerIsFront: false));
+                    var hidden = await Task.Run(() => HideUnder.Apply(result[id], result[outer.Input.GarmentId],
+                        10, 3f, 8f, 3f, false, 60, onePiece.Input.TorsoVertex, null, false, null));
                     result[id] = hidden.Bake;
                     notes.Add($"{id}: 隠れる部分を外した {hidden.Hidden} 枚・残り {hidden.Kept} 枚");
                 }
@@ -360,9 +359,9 @@ public static partial class LightGarments
                     }
                     // The outer mask matches the one used when tucking the inner garment, sleeves
                     // included only when the outer has them.
-                    var hid2 = await Task.Run(() => HideUnder.HideUnderOther(result[id], result[outer.Input.GarmentId],
-                        outer.Input.HasSleeves ? outer.Input.TorsoOrSleeveVertex : outer.Input.TorsoVertex,
-                        outWins: true, keepBelowY: waistY, hiddenLower: inner.Input.TorsoVertex));
+                    var hid2 = await Task.Run(() => HideUnder.Apply(result[id], result[outer.Input.GarmentId],
+                        10, 3f, 8f, 3f, false, 60, inner.Input.TorsoVertex,
+                        outer.Input.HasSleeves ? outer.Input.TorsoOrSleeveVertex : outer.Input.TorsoVertex, false, waistY));
                     result[id] = hid2.Bake;
                     notes.Add($"{id}: 隠れる部分を外した {hid2.Hidden} 枚・残り {hid2.Kept} 枚 {hid2.SleeveNote}");
                 }

@@ -134,4 +134,12 @@ public static partial class LightGarments
 
     /// <summary>パフスリーブの付け根の縁の、布の頂点。</summary>
     static IEnumerable<int> PuffSeamVertices(PuffSleeve puff) => puff.SeamVertices;
+
+    /// <summary>焼きそのもの、または window（最初のフレーム・数）で切ったフレームの写し。</summary>
+    static BakeData BlendInput(BakeData bake, (int from, int cnt)? window = null)
+    {
+        if (window is not { } w) return bake;
+        int from = Math.Clamp(w.from, 0, bake.Frames), cnt = Math.Clamp(w.cnt, 0, bake.Frames - from);
+        return bake with { Positions = bake.Positions.AsSpan(from * bake.Verts * 3, cnt * bake.Verts * 3).ToArray(), Frames = cnt, LeadIn = 0 };
+    }
 }
