@@ -128,7 +128,7 @@ public static partial class LightGarments
                     {
                         var ids = dbgs.Split(',').Select(int.Parse)
                             .Where(v => v >= 0 && v < g.Input.VertexCount && sleeve[v])
-                            .Select(v => $"{v}(i={g.Input.GarmentVertexIndex[v]} r={g.Input.BodyCylinderRadius[v]:F1})");
+                            .Select(v => $"{v}(x={g.Settled[v * 3]:F1} y={g.Settled[v * 3 + 1]:F1} z={g.Settled[v * 3 + 2]:F1})");
                         notes.Add(id + " 袖の印：" + string.Join("・", ids));
                     }
                     // 袖を、腕に沿わせる。
@@ -298,7 +298,7 @@ public static partial class LightGarments
                             cover0.Input.TorsoVertex, outFraction: 1.5f,
                             hemBelowCm: GarmentBaker.TuckHemBelowCm);
                         tuckFrames += pre.Frames;
-                        if (FrameRadial && bottom.Input.GarmentId == "skirt") { tucked = await RadialAll(pre, tucked, result[cover0.Input.GarmentId], cover0.Input.TorsoVertex, bottom); notes.Add("skirt: 毎フレームの寄せを水平に縮める量に直した"); }
+                        if (FrameRadial && bottom.Input.GarmentId == "skirt") { tucked = await RadialAll(pre, tucked, result[cover0.Input.GarmentId], cover0.Input.TorsoVertex, bottom, 0); notes.Add("skirt: 毎フレームの寄せを水平に縮める量に直した"); }
                         result[bottom.Input.GarmentId] = tucked;
                     }
                 }
