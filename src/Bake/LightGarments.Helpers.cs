@@ -142,4 +142,51 @@ public static partial class LightGarments
         int from = Math.Clamp(w.from, 0, bake.Frames), cnt = Math.Clamp(w.cnt, 0, bake.Frames - from);
         return bake with { Positions = bake.Positions.AsSpan(from * bake.Verts * 3, cnt * bake.Verts * 3).ToArray(), Frames = cnt, LeadIn = 0 };
     }
+
+    /// <summary>工程ごとの時間と、腕・胸の 1 フレームの時間を 0 に戻す。</summary>
+    public static void ResetStageProf()
+    {
+        Array.Clear(StageProf);
+        Array.Clear(ArmFrameProf);
+        Array.Clear(ChestFrameProf);
+        Array.Clear(PuffProf);
+    }
+
+    /// <summary>工程ごとの時間（ms）の一覧。</summary>
+    public static string StageProfText() => "工程の時間 " + string.Join("・", StageNames.Select((name, i) =>
+        $"{name} {StageProf[i] * 1000.0 / System.Diagnostics.Stopwatch.Frequency:0.0}ms"))
+        + $"・その他 {StageProf[^1] * 1000.0 / System.Diagnostics.Stopwatch.Frequency:0.0}ms";
+
+    /// <summary>パフの工程の時間（ms）の一覧。</summary>
+    public static string PuffProfText() => "パフの時間 " + string.Join("・", PuffProf.Select((t, i) =>
+        $"{i} {t * 1000.0 / System.Diagnostics.Stopwatch.Frequency:0.0}ms"));
+
+    /// <summary>
+    /// 二つの計画の A姿勢の服の形を頂点ごとに比べる。違う値の数と、差の最大（cm）を返し、文にまとめる。
+    /// </summary>
+    public static string ComparePlans(LivePlan a, LivePlan b, BodyPoses? samples, out int bad, out float biggest)
+    {
+        bad = 0;
+        biggest = 0f;
+        var pa = a.APoseBakes();
+        var pb = b.APoseBakes();
+        int points = 0;
+        foreach (var (id, ba) in pa)
+        {
+            if (!pb.TryGetValue(id, out var bb) || bb.Positions.Length != ba.Positions.Length)
+            {
+                bad += ba.Positions.Length;
+                continue;
+            }
+            points += ba.Verts;
+            for (int i = 0; i < ba.Positions.Length; i++)
+            {
+                float d = MathF.Abs(ba.Positions[i] - bb.Positions[i]);
+                if (FloatBits(ba.Positions[i]) != FloatBits(bb.Positions[i])) bad++;
+                if (d > biggest) biggest = d;
+            }
+        }
+        string frames = samples is { Frames: > 0 } ? $"（見本 {samples.Frames} フレームの計画）" : "";
+        return bad == 0 ? $"{points} 点 一致{frames}" : $"{points} 点のうち {bad} 個の値が違う（最大 {biggest:0.000000}cm）{frames}";
+    }
 }
