@@ -463,7 +463,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage {
     /// Counts the entries above zero across all stroke maps.
     /// </summary>
     internal int StrokeTexelsForCheck => _strokes.Values.Sum(m => m.Count(v => v > 0));
-    internal (float yaw, float pitch, float dist) OrbitForCheck => (OrbitAngles.yaw, OrbitAngles.pitch, OrbitDistance);
+    internal (float yaw, float pitch, float dist) OrbitForCheck => (OrbitAngles.azimuth, OrbitAngles.elevation, OrbitDistance);
     internal string BodyIdForCheck => BodyMeshLoader.Patterns[_bodyIndex].BodyId;
     /// <summary>
     /// Null when no faces are loaded; otherwise this is the face selected by _faceIndex.

@@ -11,18 +11,12 @@ using System.Text.Json;
 
 using Microsoft.Maui.Media;
 
-using NorroRia.Ai;
 using NorroRia.Billing;
-using NorroRia.Camera;
-using NorroRia.Calibration;
-using NorroRia.Check;
-using NorroRia.Content;
 using NorroRia.Localization;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
 using NorroRia.Ui;
-using NorroRia.Vrm;
 
 namespace NorroRia.Pages;
 
@@ -144,10 +138,11 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
     /// <summary>
     /// All the tab's controls act on the part in current, which starts as parts[0], so parts must
     /// not be empty. The part chips only appear when there is more than one part to choose from.
+    /// The controls are handed to a PartEditor, which fills them from the setting and writes the
+    /// user's edits back.
     /// </summary>
     private View BuildPartTab(string tabId, PartDef[] parts)
     {
-        PartDef current = parts[0];
         var box = new VerticalStackLayout { Spacing = 8 };
         if (tabId == "eyes") box.Add(LashShortcut());
 
@@ -178,13 +173,12 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         var swatches = new SwatchRow { Title = Str.Makeup_Color };
         box.Add(swatches);
 
+        // Opacity is stored as 0 to 1, saturation as 0 to 2 and brightness as 0.5 to 1.5. Feather
+        // is stored in whole units; the editor sets its maximum from the part's FeatherMax.
         (View opRow, Slider op, Label opText) = SliderRow(Str.Makeup_Opacity, 0, 1, "makeup_opacity_" + tabId);
         (View ftRow, Slider ft, Label ftText) = SliderRow(Str.Makeup_Feather, 0, 100, "makeup_feather_" + tabId);
         (View satRow, Slider sat, Label satText) = SliderRow(Str.Makeup_Saturation, 0.0, 2.0, "makeup_saturation_" + tabId);
         (View briRow, Slider bri, Label briText) = SliderRow(Str.Makeup_Brightness, 0.5, 1.5, "makeup_brightness_" + tabId);
-        // Feather is shown on a 0 to 100 slider but stored as 0 to 1, and its handler divides by
-        // 100. Opacity is stored directly as 0 to 1, saturation as 0 to 2 and brightness as 0.5 to
-        // 1.5.
         box.Add(opRow);
         box.Add(ftRow);
         box.Add(satRow);
@@ -203,53 +197,29 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
             LineBreakMode = LineBreakMode.WordWrap };
         box.Add(bodyRow);
         box.Add(bodyNote);
-        bool quiet = false;  // Refresh が値を入れている間は、層を書き換えない
 
-        // Only the first layer of the part is read, although edits go to every layer of that type.
-        // With no layer present, the sliders take the part's defaults and are hidden. The main
-        // switch stays enabled so the part can be switched on, while the body switch is disabled.
-        void Refresh()
+        var editor = new PartEditor
         {
-            quiet = true;
-            name.Text = current.Name();
-            MakeupLayer? l = FirstOf(current.Type);
-            bool present = l != null;
-            onSwitch.IsToggled = present && l!.Enabled;
-            onLabel.Text = present ? (l!.Enabled ? Str.Makeup_On : Str.Makeup_Off) : Str.Makeup_PartNew;
-            missing.IsVisible = !present;
-            // The stored colour is matched to the nearest palette entry, so a colour that is not
-            // in the palette still highlights its closest swatch.
-            swatches.SelectedId = present ? PaletteColors.Nearest(l!.Color) : null;
-            op.Value = present ? l!.Opacity : current.Default.Opacity;
-            ft.Value = present ? l!.Feather * 100 : current.Default.Feather * 100;
-            sat.Value = present ? l!.Saturation : current.Default.Saturation;
-            bri.Value = present ? l!.Brightness : current.Default.Brightness;
-            // Example: opacity 0.456 is shown as "46%", and saturation 1.26 is shown as "1.3".
-            opText.Text = $"{(int)Math.Round(op.Value * 100)}%";
-            ftText.Text = $"{(int)Math.Round(ft.Value)}";
-            satText.Text = $"{(Math.Round(sat.Value * 10) / 10):0.0}";
-            briText.Text = $"{(Math.Round(bri.Value * 10) / 10):0.0}";
-            bodySwitch.IsToggled = present && l!.ToBody;
-            onSwitch.IsEnabled = true; bodySwitch.IsEnabled = present;
-            opRow.IsVisible = ftRow.IsVisible = satRow.IsVisible = briRow.IsVisible = present;
-            quiet = false;
-        }
-
-        if (chips != null) chips.Picked += type => { current = parts.First(p => p.Type == type); Refresh(); };
-        // Refresh runs after every toggle, so a layer added by switching a part on immediately
-        // shows its sliders and default values.
-        onSwitch.Toggled += (_, e) => { if (quiet == false) SetPartEnabled(current.Type, e.Value); Refresh(); };
-        swatches.Picked += id => { if (quiet == false) EditPart(current.Type, l => l with { Color = PaletteColors.Color(id) }); };
-        // The value text is updated even while quiet, so it always follows the slider.
-        op.ValueChanged += (_, e) => { if (quiet == false) EditPart(current.Type, l => l with { Opacity = e.NewValue }); opText.Text = $"{(int)Math.Round(e.NewValue * 100)}%"; };
-        ft.ValueChanged += (_, e) => { if (quiet == false) EditPart(current.Type, l => l with { Feather = e.NewValue / 100 }); ftText.Text = $"{(int)Math.Round(e.NewValue)}"; };
-        sat.ValueChanged += (_, e) => { if (quiet == false) EditPart(current.Type, l => l with { Saturation = e.NewValue }); satText.Text = $"{Math.Round(e.NewValue * 10) / 10:0.0}"; };
-        bri.ValueChanged += (_, e) => { if (quiet == false) EditPart(current.Type, l => l with { Brightness = e.NewValue }); briText.Text = $"{Math.Round(e.NewValue * 10) / 10:0.0}"; };
-        bodySwitch.Toggled += (_, e) => { if (quiet == false) EditPart(current.Type, l => l with { ToBody = e.Value }); };
-        // Registering the closure lets a page-wide redraw re-read the part after a new look is
+            page = this, parts = parts, current = parts[0],
+            name = name, chips = chips, onSwitch = onSwitch, onLabel = onLabel, missing = missing,
+            swatches = swatches,
+            opacityRow = opRow, featherRow = ftRow, satRow = satRow, briRow = briRow,
+            bodyRow = bodyRow, bodyNote = bodyNote,
+            opacity = op, opacityText = opText, feather = ft, featherText = ftText,
+            sat = sat, satText = satText, bri = bri, briText = briText, bodySwitch = bodySwitch,
+        };
+        if (chips != null) chips.Picked += editor.Select;
+        onSwitch.Toggled += editor.OnEnabledToggled;
+        swatches.Picked += editor.OnColorPicked;
+        op.ValueChanged += editor.OnOpacityChanged;
+        ft.ValueChanged += editor.OnFeatherChanged;
+        sat.ValueChanged += editor.OnSaturationChanged;
+        bri.ValueChanged += editor.OnBrightnessChanged;
+        bodySwitch.Toggled += editor.OnBodyToggled;
+        // Registering the editor lets a page-wide redraw re-read the part after a new look is
         // loaded or a layer is inserted.
-        _refreshers.Add(Refresh);
-        Refresh();
+        _refreshers.Add(editor.Refresh);
+        editor.Refresh();
         return box;
     }
 
@@ -287,7 +257,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         fresh.Clicked += async (_, _) => await PickSettingAsync(null);
         var saveAs = new Button { Text = Str.Makeup_SaveAs, FontSize = 14, MinimumHeightRequest = 44,
             LineBreakMode = LineBreakMode.WordWrap, AutomationId = "makeup_save_as" };
-        saveAs.Clicked += async (_, _) => await SaveAsync(askName: true);
+        saveAs.Clicked += async (_, _) => await SaveAsync(asNew: true);
         var row = new Grid
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
@@ -302,8 +272,8 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
             // own.
             var all = MakeupSettingStore.List();
             _sampleCards!.SetItems(all.Where(s => _sampleIds.Contains(s.SettingId))
-                .OrderBy(s => _sampleInfo.TryGetValue(s.SettingId, out var d) ? d.Name : s.Name, StringComparer.Ordinal)
-                .Select(s => new PickItem(s.SettingId, _sampleInfo[s.SettingId].Name, _sampleInfo[s.SettingId].Glo)).ToList());
+                .OrderBy(s => _sampleInfo.TryGetValue(s.SettingId, out var d) ? d.Item1 : s.Name, StringComparer.Ordinal)
+                .Select(s => new PickItem(s.SettingId, _sampleInfo[s.SettingId].Item1, _sampleInfo[s.SettingId].Item2)).ToList());
             var mine = all.Where(s => _sampleIds.Contains(s.SettingId) == false).ToList();
             _mineCards!.SetItems(mine.Select(s => new PickItem(s.SettingId, s.Name)).ToList());
             // Exactly one of the user's card row and the empty-list note is visible at a time.

@@ -121,7 +121,7 @@ public partial class MakeupPage
         _faceGeometryIndex = -1;
         _faceVertices = null;
         SetStatus("3D初期化完了。", true);
-        PrepareActorAsync();
+        PrepareAsync();
     }
 
     private void SetStatus(string message, bool ok)
@@ -224,7 +224,7 @@ public partial class MakeupPage
         float seedHeadWidthScale = WigAttacher.HeadWidthScale(BodyMeshLoader.TryMeasureHeadWidthCm(pattern.JsonPath, "Head"));
         EarAttacher.TryAttach(_bodyNodeHandle, EarUnitsPerMeter, seedHeadWidthScale,
             EarAttacher.SampleSkinColors(seedOverridePath ?? pattern.JsonPath, seedHeadWidthScale, _ => { }),
-            MakeupWorkDirectory(), _earNodes, _ => { }, EarAttacher.ReadEarShiftCm(seedOverridePath ?? pattern.JsonPath, null), null,
+            MakeupTextures.WorkDirectory(), _earNodes, _ => { }, EarAttacher.ReadEarShiftCm(seedOverridePath ?? pattern.JsonPath, null), null,
             EarAttacher.ReadFit(seedOverridePath ?? pattern.JsonPath, _ => { }));
 
         await AttachHairAsync();

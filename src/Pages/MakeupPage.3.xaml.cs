@@ -51,7 +51,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         // read, so the camera stays where it was.
         if (!RbfxSceneUtilities.IsHandleValid(_headBoneNodeHandle) ||
             RbfxBridge.NodeGetWorldPosition(_headBoneNodeHandle, out var headWorld) !=
-            RbfxNativeStatus.Ok)
+            RbfxApiResult.Ok)
         {
             return;
         }
@@ -121,7 +121,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
                     // Checked after composing and again before applying, so a cancelled run never
                     // replaces the texture on the head.
                     if (ct.IsCancellationRequested) return;
-                    var dir = MakeupWorkDirectory();
+                    var dir = MakeupTextures.WorkDirectory();
                     var path = Path.Combine(dir, $"preview_{DateTime.UtcNow.Ticks}.png");
                     await result.Composite.SaveAsync(path, PreviewPngEncoder, ct);
                     // The specular data is written beside the PNG and then disposed; the composite
@@ -152,7 +152,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
 
             var fullPath = await EnsureFullCompositeAsync(face, setting, ct);
             // The full composite goes through CopyForRbfx before it is applied.
-            if (ApplyFaceTexture(CopyForRbfx(fullPath), apply: false))
+            if (ApplyFaceTexture(MakeupTextures.CopyForRbfx(fullPath), apply: false))
             {
                 var note = $"メイク「{setting.Name}」をフル解像度で貼った" +
                        $"（{(DateTime.UtcNow - startedAt).TotalSeconds:F1}秒、顔＝{face.DisplayName}）";
@@ -329,7 +329,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
     /// side of t = 66. The result is 0–255 per channel, not 0–1. For 6500 K, t = 65 gives R 255, G
     /// ≈ 254.1 and B ≈ 250.0.
     /// </summary>
-    internal static (float R, float G, float B) KelvinToRgb(float kelvin)
+    internal static (float R, float G, float B) BlackbodyRgb(float kelvin)
     {
         double t = Math.Clamp(kelvin, 1000f, 40000f) / 100d;
         double r = t <= 66d ? 255d : 329.698727446 * Math.Pow(t - 60d, -0.1332047592);
@@ -375,7 +375,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
 
     internal static long MsBetween(long from, long to) => (to - from) * 1000L / Stopwatch.Frequency;
 
-    internal readonly partial record struct LightLook(float Brightness, float HeightDeg, float SideDeg, float Kelvin)
+    internal partial record struct LightLook(float Brightness, float HeightDeg, float SideDeg, float Kelvin)
     {
         /// <summary>
         /// Full brightness, the default height angle, no side angle, and the white colour

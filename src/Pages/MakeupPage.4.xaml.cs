@@ -1,10 +1,9 @@
 /*
- * Nested data types for the makeup page: a light setup with value equality, brightness and colour
+ * Nested data types for the makeup page: brightness and colour
  * readings for a face region, hash fingerprints of saved output, the actor to style, part
  * definitions and a collar texture placement. Each is an immutable record or readonly struct, and
  * none calls another.
  */
-using NorroRia.Models;
 using NorroRia.Rbfx;
 using NorroRia.Services;
 using NorroRia.Ui;
@@ -19,25 +18,6 @@ namespace NorroRia.Pages;
 
 public partial class MakeupPage : RbfxHostPage, IChromePage
 {
-    internal readonly partial struct LightLook : IEquatable<LightLook>
-    {
-        public override bool Equals(object? obj) => obj is LightLook other && this.Equals(other);
-
-        /// <summary>
-        /// Compares fields through EqualityComparer&lt;float&gt;.Default, so two NaN values count
-        /// as equal, which the == operator would not do.
-        /// </summary>
-        public bool Equals(LightLook other) => EqualityComparer<float>.Default.Equals(this.Brightness, other.Brightness) && EqualityComparer<float>.Default.Equals(this.HeightDeg, other.HeightDeg) && EqualityComparer<float>.Default.Equals(this.SideDeg, other.SideDeg) && EqualityComparer<float>.Default.Equals(this.Kelvin, other.Kelvin);
-
-        public void Deconstruct(out float Brightness, out float HeightDeg, out float SideDeg, out float Kelvin)
-        {
-            Brightness = this.Brightness;
-            HeightDeg = this.HeightDeg;
-            SideDeg = this.SideDeg;
-            Kelvin = this.Kelvin;
-        }
-    }
-
     private readonly record struct FaceStats(
         double Luma, double Top, double Bottom, double Left, double Right,
         double R, double G, double B, int Pixels)
@@ -65,7 +45,13 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         public string Describe => $"設定 {this.SettingSha[..12]}・保存のファイル {this.FilesSha[..12]}（{this.Files} 個）・貼った絵 {this.TextureSha[..12]}";
     }
 
-    public sealed record ActorTarget(string Name, string BodyId, string FaceId, string MakeupId, string? Wig = null, string? HairColor = null);
+    public sealed record ActorTarget(string Name, string BodyId, string FaceId, string MakeupId, string? Wig = null, string? HairColor = null)
+    {
+        /// <summary>
+        /// Stands for the actor until OnAppearing picks the real one: no name, body, face or makeup.
+        /// </summary>
+        internal static readonly ActorTarget Mock = new("", "", "", "");
+    }
 
     /// <summary>
     /// Name is a delegate, so the label is produced on each call rather than stored.

@@ -25,7 +25,7 @@ public partial class MakeupPage
     {
         var body = new VerticalStackLayout { Spacing = 8 };
 
-        _brushSwitch = new Switch { VerticalOptions = LayoutOptions.Center, AutomationId = "makeup_brush_on" };
+        _brushSwitch = new Microsoft.Maui.Controls.Switch { VerticalOptions = LayoutOptions.Center, AutomationId = "makeup_brush_on" };
         var onRow = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 6 };
         onRow.Add(HelpTip.Row(new Label { Text = Str.Makeup_BrushOn, FontSize = 16, FontAttributes = FontAttributes.Bold, VerticalOptions = LayoutOptions.Center }, "MakeupLayers"), 0, 0);
         onRow.Add(_brushSwitch, 1, 0);
@@ -47,7 +47,7 @@ public partial class MakeupPage
         body.Add(sizeRow);
         body.Add(opRow);
 
-        var erase = new Switch { VerticalOptions = LayoutOptions.Center, AutomationId = "makeup_brush_erase" };
+        var erase = new Microsoft.Maui.Controls.Switch { VerticalOptions = LayoutOptions.Center, AutomationId = "makeup_brush_erase" };
         var eraseRow = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 6 };
         eraseRow.Add(new Label { Text = Str.Makeup_BrushErase, FontSize = 14, VerticalOptions = LayoutOptions.Center }, 0, 0);
         eraseRow.Add(erase, 1, 0);
@@ -56,58 +56,26 @@ public partial class MakeupPage
         var undo = new Button { Text = Str.Makeup_BrushUndo, FontSize = 13, MinimumHeightRequest = 44, HorizontalOptions = LayoutOptions.Start, Padding = new Thickness(12, 4), AutomationId = "makeup_brush_undo" };
         body.Add(undo);
 
-        // The refresher sets controls in code, which raises the same Toggled, Picked and
-        // ValueChanged events a user would. While quiet is true, those echoes do not call back
-        // into the edit methods, so a refresh never marks the setting dirty or rewrites a layer.
-        bool quiet = false;
-        _brushSwitch.Toggled += (_, _) => { if (!quiet) SetBrushMode(_brushSwitch.IsToggled); };
-        layers.Picked += id => { if (!quiet) PickLayer(id); };
-        addLayer.Clicked += async (_, _) => await AddLayerAsync();
-        swatches.Picked += hex => { if (!quiet) PickColor(hex); };
-        op.ValueChanged += (_, e) => { if (!quiet) SetBrushOpacity(e.NewValue); };
-        size.ValueChanged += (_, e) => { if (!quiet) SetBrushRadius(e.NewValue); };
-        erase.Toggled += (_, _) => { if (!quiet) ToggleErase(erase.IsToggled); };
-        undo.Clicked += (_, _) => UndoStroke();
+        // The panel fills the controls from _setting and the page's brush state, and its quiet
+        // flag keeps those writes from being handled as user edits.
+        var panel = new BrushPanel
+        {
+            page = this, layers = layers, swatches = swatches, opRow = opRow, op = op, opText = opText,
+            size = size, sizeText = sizeText, erase = erase, undo = undo,
+        };
+        _brushSwitch.Toggled += panel.OnBrushToggled;
+        layers.Picked += panel.SelectLayer;
+        addLayer.Clicked += panel.OnAddClicked;
+        swatches.Picked += panel.OnColorPicked;
+        op.ValueChanged += panel.OnOpacityChanged;
+        size.ValueChanged += panel.OnSizeChanged;
+        erase.Toggled += panel.OnEraseToggled;
+        undo.Clicked += panel.OnUndoClicked;
 
         // This refresher is stored in the shared _refreshers list so later panel refreshes resync
         // the tab from _setting; it also runs once right away so the controls start filled.
-        _refreshers.Add(() =>
-        {
-            quiet = true;
-            _brushSwitch.IsToggled = _brushMode;
-            layers.Items = [.. _setting.Layers.Select(l => new KeyValuePair<string, string>(l.Id, LayerLabel(l)))];
-            // An index past the end of the layer list selects no chip, shown by the empty id.
-            layers.ValueId = _layerIndex < _setting.Layers.Count ? _setting.Layers[_layerIndex].Id : "";
-
-            // Colour and opacity controls only make sense for a layer whose Type is "stroke"; for
-            // any other layer they are hidden and the value labels are cleared.
-            bool stroke = _layerIndex < _setting.Layers.Count && _setting.Layers[_layerIndex].Type == "stroke";
-            swatches.IsVisible = opRow.IsVisible = stroke;
-            undo.IsEnabled = _strokeUndo.Count > 0;
-            if (!stroke)
-            {
-                sizeText.Text = opText.Text = "";
-            }
-
-            if (stroke)
-            {
-                var l = _setting.Layers[_layerIndex];
-                swatches.ValueId = l.Color;
-
-                // A layer with no brush size of its own (BrushCm zero or less) shows the page-wide
-                // radius; for example, BrushCm 0 with _brushRadiusCm 0.8 shows "0.8 cm", and
-                // BrushCm 3.0 is clamped to the slider maximum and shows "2.5 cm".
-                double cm = l.BrushCm > 0 ? l.BrushCm : _brushRadiusCm;
-                size.Value = Math.Clamp(cm, size.Minimum, size.Maximum);
-                sizeText.Text = $"{size.Value:0.0} cm";
-
-                op.Value = Math.Clamp(l.Opacity, 0, 1);
-                opText.Text = PercentText(op.Value);
-                erase.IsToggled = l.Erase;
-            }
-            quiet = false;
-        });
-        _refreshers[^1]();
+        _refreshers.Add(panel.Refresh);
+        panel.Refresh();
         return body;
     }
 
@@ -300,7 +268,7 @@ public partial class MakeupPage
             // the bare texture.
             _previewCts?.Cancel();
             // The bare view applies the current face's own texture with no makeup composed on it.
-            ApplyFaceTexture(CopyForRbfx(await FaceTexturePathAsync(_faces[_faceIndex])), false);
+            ApplyFaceTexture(MakeupTextures.CopyForRbfx(await FaceTexturePathAsync(_faces[_faceIndex])), false);
             Notice(Str.Makeup_BareShown);
         }
         else

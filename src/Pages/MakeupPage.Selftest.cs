@@ -56,7 +56,7 @@ public partial class MakeupPage
         ((IButtonController)_tabButtons["pick"]).SendClicked();
         // Gives the tab's list time to fill before its cards are searched.
         await Task.Delay(500);
-        if (_mineCards?.Items.Any(p => p.SettingId == newId) == true)
+        if (_mineCards?.Items.Any(p => p.Id == newId) == true)
             Ok("選ぶのタブの「自分のメイク」に出た");
         else Ng("自分のメイクの一覧に出ない");
         await Shot(this, "07_saved");

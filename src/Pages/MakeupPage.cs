@@ -579,7 +579,7 @@ public partial class MakeupPage
             {
                 var sw = Stopwatch.StartNew();
                 var rc = RbfxBridge.ConvertGlbToMdl(source, mdl);
-                if (rc != RbfxApiResult.Success || !File.Exists(mdl))
+                if (rc != RbfxApiResult.Ok || !File.Exists(mdl))
                     return (0, $"変換 rc={rc} {RbfxBridge.GetLastError()}");
                 note = $"変換 {sw.ElapsedMilliseconds}ms";
             }

@@ -204,8 +204,8 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
             await TabsAsync("縦");
             await PartsAsync();
             await TouchAsync();
-            await SaveCheckAsync(created);
-            await OrientationAsync();
+            await OverwriteCheckAsync(created);
+            await CheckRotationAsync();
             await FromTailorAsync(created);
         }
         catch (Exception ex) { Ng($"例外：{ex}"); }
@@ -366,7 +366,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         // The source is installed before PrepareActorAsync starts, so a prepare that completes it
         // straight away is still seen.
         var tcs = Prepared = new TaskCompletionSource<string>();
-        await PrepareActorAsync();
+        await PrepareAsync();
         if (await Task.WhenAny(tcs.Task, Task.Delay(600_000)) != tcs.Task)
             return "NG 10 分で準備が終わらない";
         Prepared = null;

@@ -6,7 +6,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using System.Text.Json;
-using NorroRia.Camera;
 
 namespace NorroRia.Pages;
 
