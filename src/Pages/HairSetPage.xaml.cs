@@ -449,8 +449,8 @@ public partial class HairSetPage : RbfxHostPage
             // Writes a seed that puts the face onto the pattern's JSON, with depth taken from the
             // face's stored depth scale.
             var result = await FaceOnBody.WriteSeedAsync(
-                pattern.JsonPath, face, seedPath, applyBlend: true,
-                new FaceShapeReplacer.Options(AreaMin: 1, AreaMax: 2, DominantOnly: false,
+                pattern.JsonPath, face, seedPath, useShape: true,
+                new FaceShapeReplacer.Options(FixedRings: 1, BlendRings: 2, FitOnOval: false,
                     DepthScale: depth));
 
             // LoadBody has already put its own failure in the status label.
