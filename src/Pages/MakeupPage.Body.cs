@@ -173,7 +173,13 @@ public partial class MakeupPage
     private async Task<bool> RebuildBodyAsync(bool full)
     {
         using var hostWork = HostWork();
-        if (_faces.Count == 0) return await LoadBodyAsync(null);
+        if (_faces.Count == 0)
+        {
+            // Without a face there is nothing to colour the body from, so only the body is loaded.
+            bool loaded = await LoadBodyAsync(null);
+            _bodyToneKey = BodyToneKey(_setting);
+            return loaded;
+        }
         _bodyBusy++;
         try
         {
