@@ -29,8 +29,9 @@ public partial class MakeupPage
     /// </summary>
     private void SchedulePreview()
     {
-        // Nothing is on the head until the body is prepared; the setting is still kept.
-        if (!_prepared) return;
+        // Nothing is on the head until the body is prepared, and the bare face stays shown until
+        // the user goes back to the makeup, which composes it again; the setting is still kept.
+        if (!_prepared || _bareFace) return;
         _previewCts?.Cancel();
         var cts = new CancellationTokenSource();
         _previewCts = cts;
