@@ -467,11 +467,14 @@ public sealed class StreamSession : IAsyncDisposable
         _queue.Dispose();
     }
 
-    public string Summary() => string.Create(CultureInfo.InvariantCulture,
-        $"{SafeUrl}・{Now}・{ElapsedMs / 1000:0.0} 秒・送った {BytesOut / 1048576.0:0.00} MB・画 {_framesSent + _framesThisSecond}・" +
-        $"落とした 待ち {VideoDroppedQueue}・切れ {VideoDroppedOffline}・器なし {VideoNoBuffer}・つなぎ直し {ReconnectTries}" +
-        (_mic != null ? $"・マイク 届いた {_micArrived}・足りない {_micShort}" : "") +
-        (FailReason != null ? "・理由 " + FailReason : ""));
+    public string Summary()
+    {
+        var inv = CultureInfo.InvariantCulture;
+        return string.Create(inv, $"{SafeUrl}・{Now}・{ElapsedMs / 1000:0.0} 秒・送った {BytesOut / 1048576.0:0.00} MB・画 {_framesSent + _framesThisSecond}・")
+            + string.Create(inv, $"落とした 待ち {VideoDroppedQueue}・切れ {VideoDroppedOffline}・器なし {VideoNoBuffer}・つなぎ直し {ReconnectTries}")
+            + (_mic != null ? string.Create(inv, $"・マイク 届いた {_micArrived}・足りない {_micShort}") : "")
+            + (FailReason != null ? "・理由 " + FailReason : "");
+    }
 
     // ---------- キーの字の漏れ ----------
 

@@ -164,7 +164,7 @@ public static class PresDiagnose
         try
         {
             var dl = await PresFetch.DownloadAsync(url, tmp, null, null, null, ct);
-            if (dl.Outcome != PresFetch.Outcome.Ok) add(6, "形式の検査", Level.Ng, dl.Message ?? dl.Outcome.ToString(), "置き場の包みを作り直して置き直す");
+            if (dl.Outcome != PresFetch.Outcome.Done) add(6, "形式の検査", Level.Ng, dl.Message ?? dl.Outcome.ToString(), "置き場の包みを作り直して置き直す");
             else
             {
                 // Bytes per second are converted to megabits per second; for example, 2,500,000
@@ -173,7 +173,7 @@ public static class PresDiagnose
                 bps = dl.BytesPerSec * 8.0 / 1e6;
                 var check = await PresPack.VerifyAndInstallAsync(tmp,
                     new PresPack.SourceInfo(url.AbsoluteUri, dl.FinalUrl?.AbsoluteUri ?? "", dl.ETag, dl.LastModified, dl.Bytes, DateTimeOffset.Now),
-                    library, wigFiles, writeCache: true);
+                    library, wigFiles, stagingOnly: true);
                 // A refusal is reported with its code; otherwise the title, file count and
                 // unpacked size are shown.
                 if (check.Refused is { } refusal) add(6, "形式の検査", Level.Ng, $"{refusal.Message}（{refusal.Code}）", "アプリで包みを作り直して置き直す");
@@ -189,7 +189,7 @@ public static class PresDiagnose
         try
         {
             // The HEAD response is disposed at once, and only its TTFB sample is kept.
-            var (head, _, g) = await PresFetch.SendAsync(HttpMethod.Head, url, ct: ct);
+            var (head, _, g) = await PresFetch.SendAsync(HttpMethod.Head, url, null, ct);
             ttfbSamples.Add(g);
             head.Dispose();
             // The timed read is capped at 16 MB, or at the whole package when smaller, and the cap

@@ -383,7 +383,7 @@ public static partial class PresPack
         // hash the files, check the limits, write the zip, then check its size.
         var plan = await NorroRia.Storage.SceneArchive.PlanExportAsync(sceneId, library, wigFiles, now, device);
         // 顔の元の写真（front.png）は包みに入れない。
-        var packFiles = plan.Files.Where(f => !IsLeftOut(f.ZipPath)).ToList();
+        var packFiles = plan.Files.Where(f => !IsLeftOut(f.Entry)).ToList();
         // 端末で作った動き（user_motions）は包みに入らない。
         if (plan.ExternalMotions.Count > 0)
             throw new InvalidOperationException("端末で作った動き（" + string.Join("・", plan.ExternalMotions) + "）は包みに入らないので、包みにできない");
@@ -440,7 +440,7 @@ public static partial class PresPack
                 var facePrefix = $"private/faces/{face}/";
                 // A face's files leave packFiles once its zip is written. A later actor with that
                 // face therefore passes here only through the byFace entry.
-                if (!packFiles.Any(f => f.ZipPath.StartsWith(facePrefix, StringComparison.Ordinal))
+                if (!packFiles.Any(f => f.Entry.StartsWith(facePrefix, StringComparison.Ordinal))
                     && !byFace.ContainsKey(face)) continue;
                 var fb = PresActor.FallbackFor(actor.Appearance.Body, fallback);
                 if (PresActor.IsMaleBody(actor.Appearance.Body))
@@ -456,8 +456,8 @@ public static partial class PresPack
                             ?.DirectoryPath is { } d ? Path.GetFileName(d) : null
                         : null;
                     var take = packFiles
-                        .Where(f => f.ZipPath.StartsWith(facePrefix, StringComparison.Ordinal)
-                                    || (mkSetting != null && f.ZipPath.StartsWith($"private/makeup_settings/{mkSetting}/", StringComparison.Ordinal)))
+                        .Where(f => f.Entry.StartsWith(facePrefix, StringComparison.Ordinal)
+                                    || (mkSetting != null && f.Entry.StartsWith($"private/makeup_settings/{mkSetting}/", StringComparison.Ordinal)))
                         .ToList();
                     // The zip takes the id of the first actor using the face, and the other actors
                     // with that face reuse it.

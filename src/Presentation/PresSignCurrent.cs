@@ -111,7 +111,7 @@ public static class PresSignCurrent
     private static bool ShouldAsk(byte[]? sig, out string why)
     {
         why = "";
-        if (PresSign.CurrentMode == PresSign.CurrentCheckMode.Off)
+        if (PresSign.CurrentMode == PresSign.Mode.Off)
         { why = "検査の口が off"; return false; }
         var p = Peek(sig);
         if (p == null) { why = "署名が無い・読めない"; return false; }
@@ -135,7 +135,7 @@ public static class PresSignCurrent
     /// </summary>
     public static async Task<Answer?> AskForZipAsync(string zipPath)
     {
-        if (PresSign.CurrentMode == PresSign.CurrentCheckMode.Off) return null;
+        if (PresSign.CurrentMode == PresSign.Mode.Off) return null;
         byte[] manifest;
         byte[]? sig = null;
         try
@@ -209,7 +209,7 @@ public static class PresSignCurrent
         var dir = Path.Combine(PresPack.ReceivedDir, key);
         var mf = Path.Combine(dir, "manifest.json");
         var sp = Path.Combine(dir, "signature.json");
-        if (PresSign.CurrentMode == PresSign.CurrentCheckMode.Off || !File.Exists(mf)) return null;
+        if (PresSign.CurrentMode == PresSign.Mode.Off || !File.Exists(mf)) return null;
         if (!force)
         {
             var last = Read(dir)?["checked"]?.GetValue<string>();

@@ -316,7 +316,7 @@ public static class AssetDownloads
         {   // 古い目録の取り違えを避ける（§9.6）。
             h.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
             h.Pragma.ParseAdd("no-cache");
-        }, ct)).Response;
+        }, ct)).Resp;
         // Any non-success status becomes FetchRefused "status"; callers turn FetchRefused into a
         // failed Outcome rather than a network error.
         if (!resp.IsSuccessStatusCode)
@@ -766,9 +766,9 @@ public static class AssetDownloads
         {
             Directory.CreateDirectory(PartDir);
             // 上限は目録の大きさ（MaxAssetBytes まで）。
-            var r = await PresFetch.DownloadAsync(new Uri(BaseUrl, e.File), part, progress: progress, ct: ct,
+            var r = await PresFetch.DownloadAsync(new Uri(BaseUrl, e.File), part, null, null, progress: progress, ct: ct,
                 maxBytes: Math.Min(e.Size, MaxAssetBytes));
-            if (r.Outcome != PresFetch.Outcome.Ok)
+            if (r.Outcome != PresFetch.Outcome.Done)
             { DeleteQuietly(); return Nope(r.Code ?? r.Outcome.ToString().ToLowerInvariant(), r.Message ?? "落とせませんでした"); }
             Console.WriteLine($"[AssetDl] 落とした {e.Key} 版 {e.Version}：{r.Bytes} バイト・試し {r.Attempts}・続きから {r.Resumes}・{r.Ms} ms");
 
