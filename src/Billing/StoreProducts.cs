@@ -80,6 +80,33 @@ public static class StoreProducts
 	public sealed record Entitlement(string ProductId, string OriginalId,
 		DateTimeOffset? Expires, bool Revoked, bool Upgraded, string Jws);
 
+	/// <summary>
+	/// Reads the store bridge's entitlement list: an array, or an object whose entitlements field
+	/// holds it, of objects with product_id, original_id, expires, revoked, upgraded and jws. An
+	/// error field, text that is not JSON, or any other shape gives null and the reason in error;
+	/// entries without a product id are skipped.
+	/// </summary>
+	public static List<Entitlement>? ParseEntitlements(string json, out string error)
+	{
+		error = "";
+		JsonNode? root;
+		try { root = JsonNode.Parse(json); }
+		catch (System.Text.Json.JsonException e) { error = e.Message; return null; }
+		if (root is JsonObject o && o["error"] is JsonValue ev && ev.TryGetValue(out string err)) { error = err; return null; }
+		var arr = root as JsonArray ?? (root as JsonObject)?["entitlements"] as JsonArray;
+		if (arr is null) { error = "entitlements が無い"; return null; }
+		var list = new List<Entitlement>();
+		foreach (var n in arr.OfType<JsonObject>())
+		{
+			var f = new JsonFields { Node = n };
+			var id = ReadString("product_id", ref f);
+			if (id.Length == 0) continue;
+			list.Add(new Entitlement(id, ReadString("original_id", ref f), ReadDate("expires", ref f),
+				ReadBool("revoked", ref f), ReadBool("upgraded", ref f), ReadString("jws", ref f)));
+		}
+		return list;
+	}
+
 	static string ReadString(string key, ref JsonFields fields) =>
 		fields.Node[key] is JsonValue v && v.TryGetValue(out string s) ? s : "";
 	/// <summary>

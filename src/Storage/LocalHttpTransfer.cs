@@ -22,7 +22,7 @@ namespace NorroRia.Storage;
 /// 同じネットワーク上の 2 台で、ZIP を HTTP で直接やり取りする。
 /// 片方が 1 回だけ待ち受け、もう片方が QR に載せた URL で接続する。
 /// </summary>
-public static class LocalHttpTransfer
+public static partial class LocalHttpTransfer
 {
     /// <summary>
     /// Carries text already meant for the user, so UserMessage returns its message unchanged.
