@@ -55,7 +55,7 @@ namespace NorroRia.Media
         short[] _sinkPcm = Array.Empty<short>();   // 受ける 1本 → 渡す 2本の置き場（形が変わるまで使い回す）
 
         // StartAsync は（戻り値, 何故だめだったか）を返す
-        public async Task<(bool ok,string err)> StartAsync()
+        public async Task<(bool Ok,string Message)> StartAsync()
         {
             try
             {
