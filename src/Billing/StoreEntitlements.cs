@@ -16,9 +16,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using NorroRia.Consent;
 using NorroRia.Diagnostics;
-using NorroRia.Platform;
 using Microsoft.Maui.Storage;
 
 namespace NorroRia.Billing;

@@ -61,7 +61,7 @@ public static class FaceDataStore
         {
             return (face.AlbedoTexturePath, "作り置き");
         }
-        using var source = await Image.LoadAsync<Rgba32>(face.BaseTexturePath, ct);
+        using var source = await SixLabors.ImageSharp.Image.LoadAsync<Rgba32>(face.BaseTexturePath, ct);
         var result = FaceDelighter.Delight(source, table, settings);
         using (result.Texture)
         using (result.Decision)
