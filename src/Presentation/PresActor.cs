@@ -16,7 +16,7 @@ using System.Text.Json.Nodes;
 using NorroRia.Storage;
 
 /// <summary>演者。話者と切り離した共有の持ち物（体・顔・薄化粧を 1 人分）。</summary>
-public static class PresActor
+public static partial class PresActor
 {
     /// <summary>包みの名札。</summary>
     public const string Format = "atoi-actor-1";

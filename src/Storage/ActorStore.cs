@@ -20,10 +20,10 @@ public static class ActorStore
 
     /// <summary>
     /// Thumb is a package path for samples (ThumbIsFile false) and a file path for the user's own
-    /// actors.
+    /// actors. Sample marks the bundled ones.
     /// </summary>
     public sealed record Actor(string Id, string Name, JsonObject Appearance, string? Thumb, bool ThumbIsFile,
-        string? BasedOn, DateTimeOffset Saved);
+        string? BasedOn, DateTimeOffset Saved, bool Sample = false);
 
     /// <summary>自分のアクターの置き場。</summary>
     public static string Root => Path.Combine(AppStoragePaths.DataRoot, "actors");
@@ -50,7 +50,7 @@ public static class ActorStore
                     var id = o["id"]?.GetValue<string>();
                     if (id is null || o["appearance"] is not JsonObject look) continue;
                     list.Add(new Actor(id, o["name"]?.GetValue<string>() ?? id, (JsonObject)look.DeepClone(),
-                        o["thumb"]?.GetValue<string>(), false, null, DateTimeOffset.MinValue));
+                        o["thumb"]?.GetValue<string>(), false, null, DateTimeOffset.MinValue, Sample: true));
                 }
             }
             catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException or JsonException)

@@ -22,7 +22,7 @@ namespace NorroRia.Studio;
 ///
 /// 戻すは一度だけ（`borrow_undo.json`）。
 /// </summary>
-public static class SceneBorrow
+public static partial class SceneBorrow
 {
     /// <summary>
     /// Holds a copy of scene.json taken just before each apply; every apply overwrites it, so only
