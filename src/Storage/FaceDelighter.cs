@@ -126,7 +126,7 @@ public static class FaceDelighter
             dec[i] = new Rgba32((byte)(skin[i] * 255), (byte)(f * 255), (byte)(hole[i] ? 255 : 0), 255);
         }
         var report = new Report(skinCount, filled, holeCount, medL, gLow, gHigh);
-        return new Result(Image.LoadPixelData<Rgba32>(outPx, w, h), Image.LoadPixelData<Rgba32>(dec, w, h), report);
+        return new Result(SixLabors.ImageSharp.Image.LoadPixelData<Rgba32>(outPx, w, h), SixLabors.ImageSharp.Image.LoadPixelData<Rgba32>(dec, w, h), report);
     }
 
     static (float R, float G) Chroma(float[] lin, int i)
