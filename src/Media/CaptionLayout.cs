@@ -8,7 +8,6 @@
  * DrawingOptions.
  */
 using NorroRia.Motion;
-using NorroRia.Motion.Rendering;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Drawing;
 using SixLabors.ImageSharp.Drawing.Processing;

@@ -978,7 +978,7 @@ public static partial class PresPack
                     var id = a["id"]?.GetValue<string>() ?? "";
                     var present = kind switch
                     {
-                        "motion" => library.Any(m => m.Id == id),
+                        "motion" => library.Any(m => m.Name == id),
                         "wig" => wigFiles.Any(x => Path.GetFileNameWithoutExtension(x) == id),
                         "body" => NorroRia.Rbfx.BodyMeshLoader.Patterns.Any(b => b.BodyId == id),
                         _ => true,
