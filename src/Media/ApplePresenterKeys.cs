@@ -21,17 +21,17 @@ public static class ApplePresenterKeys
         Make(UIKeyCommand.RightArrow, "evsaliaPresenterNext:"),
         Make(UIKeyCommand.DownArrow, "evsaliaPresenterNext:"),
         Make(UIKeyCommand.PageDown, "evsaliaPresenterNext:"),
-        Make(" ", "evsaliaPresenterNext:"),
-        Make("\r", "evsaliaPresenterNext:"),
+        Make(new NSString(" "), "evsaliaPresenterNext:"),
+        Make(new NSString("\r"), "evsaliaPresenterNext:"),
         Make(UIKeyCommand.LeftArrow, "evsaliaPresenterPrevious:"),
         Make(UIKeyCommand.UpArrow, "evsaliaPresenterPrevious:"),
         Make(UIKeyCommand.PageUp, "evsaliaPresenterPrevious:"),
-        Make("\b", "evsaliaPresenterPrevious:"),
+        Make(new NSString("\b"), "evsaliaPresenterPrevious:"),
     ];
 
-    private static UIKeyCommand Make(string input, string action)
+    private static UIKeyCommand Make(NSString input, string action)
     {
-        var c = UIKeyCommand.Create((NSString)input, 0, new Selector(action));
+        var c = UIKeyCommand.Create(input, 0, new Selector(action));
         // The window's own focus movement must not take the arrows first.
         c.WantsPriorityOverSystemBehavior = true;
         return c;
