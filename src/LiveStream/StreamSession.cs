@@ -140,9 +140,9 @@ public sealed class StreamSession : IAsyncDisposable
             else if (_flv is null) return Fail("送り先が無い（URL も FLV も無い）");
 
             _clock.Start();
-            SendHeaders();
             for (int i = 0; i < BufferCount; i++) _free.Add(new byte[Width * Height * 4]);
             Now = State.On;
+            SendHeaders();
             _sender = new Thread(SendLoop) { IsBackground = true, Name = "StreamSession.video" };
             _sender.Start();
             await StartMicAsync();
