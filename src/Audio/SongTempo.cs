@@ -139,7 +139,8 @@ public static class SongTempo
                 }
             }
         var note = string.Create(CultureInfo.InvariantCulture,
-            $"{t.Tempo:0.###} → {tempo:0.###} BPM・{t.Bars} → {bars} 小節・1 拍目 {t.FirstBeatSeconds:0.####} → {first:0.####} 秒" + (half ? $"・位相 {phase % 2}" : ""));
+            $"{t.Tempo:0.###} → {tempo:0.###} BPM・{t.Bars} → {bars} 小節・1 拍目 {t.FirstBeatSeconds:0.####} → {first:0.####} 秒")
+            + (half ? $"・位相 {phase % 2}" : "");
         return new(true, root.ToJsonString(Out) + "\n", note, "");
     }
 
