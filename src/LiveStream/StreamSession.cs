@@ -230,7 +230,9 @@ public sealed class StreamSession : IAsyncDisposable
             ReturnBuffer(buf);
             return;
         }
-        _queue.Add((buf, pts));
+        // Stop may close the queue between the state check and the add.
+        try { _queue.Add((buf, pts)); }
+        catch (InvalidOperationException) { ReturnBuffer(buf); }
     }
 
     private void SendLoop()
@@ -326,7 +328,8 @@ public sealed class StreamSession : IAsyncDisposable
         if (sec <= _secondIndex) return;
         _secondIndex = sec;
         long bytes = BytesOut;
-        long d = bytes - _bytesAtSecond;
+        // A reconnect starts a new publisher count, so a second never reads negative.
+        long d = Math.Max(0, bytes - _bytesAtSecond);
         _bytesAtSecond = bytes;
         _sendMbps = d * 8 / 1e6;
         int frames = Interlocked.Exchange(ref _framesThisSecond, 0);
