@@ -1,7 +1,8 @@
 /*
  * Stands in for Plugin.Maui.Audio's recorder. There is no microphone here: the stand-in
- * microphone hears silence. StartAsync notes the time; StopAsync writes the silence of the
- * recorded time as a mono 16-bit WAV at the asked sample rate.
+ * microphone hears silence, or, when ATOI_MIC_WAV names a WAV file, plays that file into the
+ * recording from its start (silence after its end). StartAsync notes the time; StopAsync writes
+ * what the microphone gave over the recorded time as a mono 16-bit WAV at the asked sample rate.
  */
 using System.Diagnostics;
 
@@ -80,9 +81,31 @@ sealed class AudioRecorder : IAudioRecorder
         if (!IsRecording) throw new InvalidOperationException("Not recording.");
         _clock.Stop();
         var samples = new float[(int)Math.Round(_clock.Elapsed.TotalSeconds * _rate)];
+        MicInput(samples, _rate);
         var dir = Path.GetDirectoryName(_path);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         WavData.WriteMono16(_path!, samples, _rate);
         return Task.CompletedTask;
+    }
+
+    /// <summary>Fills the buffer with what the stand-in microphone hears: the ATOI_MIC_WAV file
+    /// resampled to the rate, or silence.</summary>
+    static void MicInput(float[] into, int rate)
+    {
+        var file = Environment.GetEnvironmentVariable("ATOI_MIC_WAV");
+        if (string.IsNullOrEmpty(file) || !File.Exists(file)) return;
+        WavData wav;
+        using (var s = File.OpenRead(file)) wav = WavData.Read(s);
+        var mono = wav.Mono();
+        if (mono.Length == 0 || wav.SampleRate <= 0) return;
+        double step = (double)wav.SampleRate / rate;
+        for (int i = 0; i < into.Length; i++)
+        {
+            double at = i * step;
+            int k = (int)at;
+            if (k >= mono.Length - 1) { if (k == mono.Length - 1) into[i] = mono[k]; break; }
+            float t = (float)(at - k);
+            into[i] = mono[k] * (1 - t) + mono[k + 1] * t;
+        }
     }
 }
