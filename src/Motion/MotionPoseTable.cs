@@ -199,6 +199,60 @@ public sealed class MotionPoseTable
     public EntryCap Entry { get; set; } = EntryCap.None;
     public enum EntryCap { None, Beat1, Turn }
 
+    /// <summary>An overlay's pose where it has effectively entered: its motion, clip time, side and size, with the beat length (unit) the fade is counted in.</summary>
+    public sealed record Effective(MotionPoseTable Table, string Motion, double Time, bool Mirror, double Intensity, double Unit);
+
+    /// <summary>
+    /// The pose an overlay reaches as it enters: EntryMinBeats in with None, one beat (at least
+    /// EntryMinBeats) with Beat1, and with Turn that beat or, when earlier, the first time its
+    /// root turns past AutoBlendDegPerBeat / 2. Null when the motion is not in the table.
+    /// </summary>
+    public Effective? AtEffective(string motion, bool mirror, double unit, double intensity)
+    {
+        if (!_tracks.ContainsKey(motion)) return null;
+        double min = EntryMinBeats * unit;
+        double t = Entry == EntryCap.None ? min : Math.Max(EntryMinBeats, 1) * unit;
+        if (Entry == EntryCap.Turn && TurnTime(motion, mirror, ScenePlayer.AutoBlendDegPerBeat / 2) is double turn && turn < t)
+            t = Math.Max(min, turn);
+        return new Effective(this, motion, t, mirror, intensity, unit);
+    }
+
+    /// <summary>
+    /// Gap with each side's size: a size other than 1 moves every local rotation from the stand
+    /// pose (IntensityBase, when the table holds it) by that fraction, as MotionIntensity does.
+    /// Returns the largest angle in degrees, or null when either motion is unknown.
+    /// </summary>
+    public double? Gap(string a, double ta, bool ma, double ka, string b, double tb, bool mb, double kb,
+        IReadOnlyCollection<string>? only)
+    {
+        if (!_tracks.TryGetValue(a, out Dictionary<string, AniFile.Track>? ta_) ||
+            !_tracks.TryGetValue(b, out Dictionary<string, AniFile.Track>? tb_)) return null;
+        var wa = World(ta_, ta, ma, ka);
+        var wb = World(tb_, tb, mb, kb);
+        double worst = 0;
+        foreach (MotionImporter.RigBone bn in _rig)
+            if (Compared(bn.Name) && (only is null || only.Contains(bn.Name)))
+                worst = Math.Max(worst, MotionRetargeter.AngleDeg(wa[bn.Name], wb[bn.Name]));
+        return worst;
+    }
+
+    private Dictionary<string, Quaternion> World(Dictionary<string, AniFile.Track> tracks, double t, bool mirror, double k)
+    {
+        if (Math.Abs(k - 1) < 1e-9) return World(tracks, t, mirror);
+        _tracks.TryGetValue(ScenePlayer.IntensityBase, out Dictionary<string, AniFile.Track>? stand);
+        var w = new Dictionary<string, Quaternion>(StringComparer.Ordinal);
+        foreach (MotionImporter.RigBone bone in _rig)
+        {
+            string target = mirror ? MotionMirror.MirrorName(bone.Name) : bone.Name;
+            Quaternion local = tracks.TryGetValue(target, out AniFile.Track? tr) ? Sample(tr, t) : Quaternion.Identity;
+            Quaternion rest = stand is not null && stand.TryGetValue(target, out AniFile.Track? st) ? Sample(st, 0) : Quaternion.Identity;
+            local = Quaternion.Slerp(rest, local, (float)k);
+            if (mirror) local = MotionMirror.MirrorRotation(local);
+            w[bone.Name] = bone.Parent is { } parent && w.TryGetValue(parent, out Quaternion pw) ? pw * local : local;
+        }
+        return w;
+    }
+
     /// How long after the root first turns this far, in the motion's own time —
     /// which is what every other time given to this class is. null when the track
     /// has no root, so a caller can read the motion as the player reads it.

@@ -394,7 +394,7 @@ public static class ContactDetect
         double planeDist = VfMath.Norm3(planeToWr[0], planeToWr[1], planeToWr[2]);
         // Normal de la palma: producto cruz muñeca→índice × muñeca→meñique,
         // con el signo de cada lado.
-        var hand = f.Hands3d.FirstOrDefault(x => x.Side == sd).Pts;
+        var hand = f.Hands3d.FirstOrDefault(x => x.Name == sd).Pts;
         double cos = double.NaN;
         if (hand is not null)
         {

@@ -182,11 +182,11 @@ public static class HandSelect
         {
             // When no hand of this side is present, FirstOrDefault yields the default entry, whose
             // Points is null.
-            var h = fr.Hands3d.FirstOrDefault(x => x.Side == s);
-            if (h.Points == null) return null;
+            var h = fr.Hands3d.FirstOrDefault(x => x.Name == s);
+            if (h.Pts == null) return null;
             // Left-hand points have x negated before normalization, the same mirroring Select and
             // LiveMatcher use.
-            var P = Unit(h.Points!.Select(p => s == "L" ? new[] { -p[0], p[1], p[2] } : new[] { p[0], p[1], p[2] }).ToArray());
+            var P = Unit(h.Pts!.Select(p => s == "L" ? new[] { -p[0], p[1], p[2] } : new[] { p[0], p[1], p[2] }).ToArray());
             return voc.ShapeNames.ToDictionary(nm => nm, nm => Dist(rp[s][nm], P));
         }
     }
@@ -546,11 +546,11 @@ public static class HandSelect
         {
             foreach (string s in new[] { "L", "R" })
             {
-                var h = fr.Hands3d.FirstOrDefault(x => x.Side == s);
+                var h = fr.Hands3d.FirstOrDefault(x => x.Name == s);
                 // The null keeps raw aligned with frame indices.
-                if (h.Points == null) { raw[s].Add(null); continue; }
-                var P = Unit(h.Points!.Select(p => s == "L" ? new[] { -p[0], p[1], p[2] } : new[] { p[0], p[1], p[2] }).ToArray());
-                bool ok = gate.TryGetValue(s, out double g) && ThumbReach(h.Points!) < g;
+                if (h.Pts == null) { raw[s].Add(null); continue; }
+                var P = Unit(h.Pts!.Select(p => s == "L" ? new[] { -p[0], p[1], p[2] } : new[] { p[0], p[1], p[2] }).ToArray());
+                bool ok = gate.TryGetValue(s, out double g) && ThumbReach(h.Pts!) < g;
                 string? best = null; double bestD = double.PositiveInfinity;
                 foreach (string nm in voc.ShapeNames)
                 {

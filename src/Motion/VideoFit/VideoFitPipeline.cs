@@ -244,7 +244,7 @@ public sealed class VideoFitPipeline
 
         // Only the first element of the returned tuple is kept; everything downstream uses this
         // prior.
-        var prior = WorldPrior.Build(video, cutoffDeg: options.PriorCutDeg).Item1;
+        var prior = WorldPrior.Build(video, cutDeg: options.PriorCutDeg).Item1;
         // Keys are sorted before hashing so the hash does not depend on dictionary enumeration
         // order.
         if (options.FpTrace is { } fpT)
