@@ -23,6 +23,18 @@ public sealed partial class ScenePlayer
         TransitionTypes = [TransitionCut, TransitionDissolve, TransitionFade];
         VideoExtensions = [".mp4", ".mov", ".m4v"];
         SlideExtensions = [".png", ".jpg", ".jpeg", ".pdf"];
+        ChoreoEvents = ["start", "bar", "beat", "section", "line"];
+        VSpread = FormationVSpreadDefault;
+        // Slots in metres (x to the right, z away from the camera), one per actor in the rule's
+        // order; the slots a group uses are re-centred.
+        Formations = new Dictionary<string, (float, float)[]>(StringComparer.Ordinal)
+        {
+            ["line"] = [(-1.35f, 0f), (-0.45f, 0f), (0.45f, 0f), (1.35f, 0f)],
+            ["v"] = [(0f, -0.4f), (-0.9f, 0.2f), (0.9f, 0.2f), (-1.8f, 0.8f), (1.8f, 0.8f)],
+            ["v_wide"] = [(0f, -0.4f), (-1.3f, 0.2f), (1.3f, 0.2f), (-2.6f, 0.8f), (2.6f, 0.8f)],
+            ["diamond"] = [(0f, -0.6f), (-0.9f, 0f), (0.9f, 0f), (0f, 0.6f)],
+            ["two_rows"] = [(-0.45f, -0.45f), (0.45f, -0.45f), (-0.45f, 0.45f), (0.45f, 0.45f)],
+        };
     }
 
     /// <summary>The repeat mode that loops an entry until the next one (or the scene's end).</summary>
