@@ -118,16 +118,16 @@ public sealed partial class ScenePlayer
                     double startAt = t;
                     if (slots is not null || rule.StepOut is not null)
                     {
-                        var from = at[actor.Id];
-                        float x = slots?[k].X ?? from.XM, z = slots?[k].Z ?? from.ZM;
+                        var cur = at[actor.Id];
+                        float x = slots?[k].X ?? cur.XM, z = slots?[k].Z ?? cur.ZM;
                         if (rule.StepOut is double so) z -= (float)so;
                         double mb = rule.Beats ?? (slots is not null ? FormationDefaultBeats
                             : rule.Travel ? StepOutTravelBeats : StepOutDefaultBeats);
-                        var travel = rule.Travel ? TravelFor(library, x - from.XM, z - from.ZM, choreo.Seed, ri, firing) : null;
+                        var travel = rule.Travel ? TravelFor(library, x - cur.XM, z - cur.ZM, choreo.Seed, ri, firing) : null;
                         moves.Add(new ChoreoMove(actor.Id, ri, rule.On, t, bar, beat, x, z, mb,
                             UseTravel: travel is not null, BeatsGiven: rule.Beats is not null,
-                            Travel: travel?.Name, TravelSide: travel is null ? null : x < from.XM ? "left" : "right"));
-                        at[actor.Id] = from with { XM = x, ZM = z };
+                            Travel: travel?.Name, TravelSide: travel is null ? null : x < cur.XM ? "left" : "right"));
+                        at[actor.Id] = cur with { XM = x, ZM = z };
                         if (travel is not null)
                         {
                             // The travel motion carries the body while it moves; the rule's own
