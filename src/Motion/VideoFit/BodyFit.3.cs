@@ -155,7 +155,7 @@ public sealed partial class BodyFit
 				// strictly closer, no prior is added for this hand.
 				if (_opt.HandPriorLabelCheck)
 				{
-					double[][] raw = f.Hands.FirstOrDefault(((string Side, double[][] Xyz3) h) => h.Side == side2).Xyz3;
+					double[][] raw = f.Hands.FirstOrDefault(((string Side, double[][] Xyz3) h) => h.Side == side2).Item2;
 					if (raw != null)
 					{
 						int wIdx = ((side2 == "L") ? 15 : 16);
@@ -253,7 +253,7 @@ public sealed partial class BodyFit
 			string[] sides2 = new string[2] { "L", "R" };
 			foreach (string sd3 in sides2)
 			{
-				(double A, double B)[] src = c.Spans[sd3];
+				var src = c.Spans[sd3];
 				if (src.Any(pred))
 				{
 					fr.ContactArm.Add(sd3);
@@ -276,7 +276,7 @@ public sealed partial class BodyFit
 		string[] sides = new string[2] { "L", "R" };
 		foreach (string t in sides)
 		{
-			int o = _sl["hand_" + t].Off;
+			int o = _sl["hand_" + t].Item1;
 			double th = Math.Sqrt(x[o] * x[o] + x[o + 1] * x[o + 1] + x[o + 2] * x[o + 2]);
 			if (!(th <= Math.PI))
 			{
@@ -298,7 +298,7 @@ public sealed partial class BodyFit
 	/// </summary>
 	private (double Gap, double Twist) WristBendTwist(double[] x, string sd)
 	{
-		int o = _sl["hand_" + sd].Off;
+		int o = _sl["hand_" + sd].Item1;
 		double r0 = x[o];
 		double r1 = x[o + 1];
 		double r2 = x[o + 2];
@@ -348,7 +348,9 @@ public sealed partial class BodyFit
 		{
 			_handPriorRaw = new string[2] { "L", "R" }.ToDictionary((string s) => s, (string s) => _video.Frames.Select(delegate(VfVideo.Frame f)
 			{
-				double[][] h = f.Hands3d.FirstOrDefault(((string Side, double[][] Xyz3) hh) => hh.Side == s).Xyz3;
+				double[][] h = f.Hands3d.FirstOrDefault(((string Side, double[][] Xyz3) hh) => hh.Side == s).Item2;
+				// Unit direction between two 3D hand landmarks.
+				double[] Dir(int a, int b) => Unit(h[b][0] - h[a][0], h[b][1] - h[a][1], h[b][2] - h[a][2]);
 				return (h != null) ? new ValueTuple<double[], double[]>?((Wrist: Dir(0, 9), Index: Dir(5, 17))) : null;
 			}).ToArray());
 		}
@@ -583,7 +585,7 @@ public sealed partial class BodyFit
 	{
 		void Rot(string bone, string v, double scale)
 		{
-			int off = _sl[v].Off;
+			int off = _sl[v].Item1;
 			VfMath.Rodrigues(x[off] * scale, x[off + 1] * scale, x[off + 2] * scale, w.Rb[_bi[bone]]);
 		}
 		for (int b = 0; b < _nb; b++)
@@ -597,7 +599,7 @@ public sealed partial class BodyFit
 		// gets nothing, so the twist goes entirely to Spine1.
 		if (SpineTwistLow)
 		{
-			int o = _sl["spine"].Off;
+			int o = _sl["spine"].Item1;
 			double rx = x[o];
 			double ry = x[o + 1];
 			double rz = x[o + 2];
@@ -620,17 +622,17 @@ public sealed partial class BodyFit
 			// Elbows and knees each take a single angle about a fixed hinge axis, while the
 			// clavicle's two parameters become the x and z axis-angle components.
 			double[] hg = _hinge["Lower_arm_" + sd];
-			double th = x[_sl["el_" + sd].Off];
+			double th = x[_sl["el_" + sd].Item1];
 			VfMath.Rodrigues(hg[0] * th, hg[1] * th, hg[2] * th, w.Rb[_bi["Lower_arm_" + sd]]);
 			Rot("Middle_bone1_" + sd, "hand_" + sd, 1.0);
 			Rot("Thigh_" + sd, "th_" + sd, 1.0);
 			hg = _hinge["Shin_" + sd];
-			th = x[_sl["kn_" + sd].Off];
+			th = x[_sl["kn_" + sd].Item1];
 			VfMath.Rodrigues(hg[0] * th, hg[1] * th, hg[2] * th, w.Rb[_bi["Shin_" + sd]]);
 			Rot("Foot1_" + sd, "ft_" + sd, 1.0);
 			if (ClavicleOn)
 			{
-				int o3 = _sl["cl_" + sd].Off;
+				int o3 = _sl["cl_" + sd].Item1;
 				VfMath.Rodrigues(x[o3], 0.0, x[o3 + 1], w.Rb[_bi[_opt.ClavicleBone + "_" + sd]]);
 			}
 		}
@@ -644,7 +646,7 @@ public sealed partial class BodyFit
 	private void Fk(double[] x, Work w)
 	{
 		Basis(x, w);
-		int o = _sl["root_t"].Off;
+		int o = _sl["root_t"].Item1;
 		for (int i = 0; i < _nb; i++)
 		{
 			VfMath.R4(w.Rb[i], w.Bm, 0.0, 0.0, 0.0);

@@ -79,7 +79,7 @@ public sealed partial class BodyFit
         var x0 = new double[_nv];
         // Only the first root_t component is set: the anchor's pixel offset from centre in model
         // units. For example, (1100 − 960)/350 = 0.4.
-        x0[_sl["root_t"].off] = (ax - cu) / s0;
+        x0[_sl["root_t"].Item1] = (ax - cu) / s0;
         double[]? best = null; double bestF = double.PositiveInfinity;
         // 마지막 변수 = 스케일 배율, 범위 0.7~1.4
         var rlo = _lo.Append(0.7).ToArray();
@@ -193,7 +193,7 @@ public sealed partial class BodyFit
                 // holds the arm variable indices free in that frame.
                 var fk = new HashSet<int>[frames.Count];
                 foreach (var (sd, ws) in ArmContactWeights(frames, camT!, _opt.ContactArmPassFade)
-                                        .Where(p => passSides.Contains(p.side)))
+                                        .Where(p => passSides.Contains(p.Item1)))
                 {
                     for (int i = 0; i < frames.Count; i++)
                         if (ws[i] > 0) frames[i].ContactW.Add((sd, ws[i]));
@@ -393,7 +393,7 @@ public sealed partial class BodyFit
                     fres.Quat[en] = Quat(w.Rb[_bi[en]]);
                 }
             // root_t 를 Root 의 rest 회전으로 옮긴 위치
-            int t0r = _sl["root_t"].off;
+            int t0r = _sl["root_t"].Item1;
             // RootLoc is the rest matrix applied to root_t: row r uses entries r, r+4 and r+8.
             fres.RootLoc = new[] { rest0[0] * x[t0r] + rest0[4] * x[t0r + 1] + rest0[8] * x[t0r + 2],
                                    rest0[1] * x[t0r] + rest0[5] * x[t0r + 1] + rest0[9] * x[t0r + 2],

@@ -85,6 +85,12 @@ public sealed partial class BodyFit {
         // Per-coordinate temporal scale: the three root_t entries get 1/0.02 = 50 and all others
         // 1/0.1 = 10, so root translation is smoothed five times harder per unit change.
         for (int k = 0; k < nv; k++) c[k] = 1.0 / (k >= ci && k < ci + 3 ? 0.02 : 0.1);
+        // A frame's own cost: the sum of squares of the same residuals the Jacobian is built from.
+        double fcost(int i, double[] xi) {
+            double s = 0;
+            foreach (var v in Residuals(xi, frames[i], cam, null, w, 0.4, 1.0, null, true)) s += v * v;
+            return s;
+        }
         double wv = _opt.GlobalWv, wa = _opt.GlobalWa;
         // Works on copies so that sol is replaced only at the end.
         var X = sol.Select(v => (double[])v.Clone()).ToList();

@@ -544,7 +544,7 @@ public sealed partial class BodyFit
     /// </summary>
     private Frame _liveFrame;
 
-    private int[] _armVarIdx = [];
+    private int[]? _armVarIdx;
     public int VarCount => _nv;
 
     /// <summary>某段的未知数区间。</summary>
