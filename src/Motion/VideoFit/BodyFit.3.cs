@@ -127,7 +127,7 @@ public sealed partial class BodyFit
 		// the detected one; this branch takes precedence over the fixed HandMirrorSide mirror.
 		if (!double.IsNaN(_opt.HiddenHandMirror) && f.Hands.Count == 1 && dng < _opt.HiddenHandGap * hpxv)
 		{
-			string from = f.Hands[0].Side;
+			string from = f.Hands[0].Name;
 			fr.MirrorPair = ((from == "L") ? "R" : "L", from);
 			fr.MirrorW = _opt.HiddenHandMirror;
 		}
