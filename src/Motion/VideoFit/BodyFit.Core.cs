@@ -211,8 +211,8 @@ public sealed partial class BodyFit
     private static readonly double[] ClearHand = [0.5, 1.0];
     private static readonly double[] ClearR = [0.045, 0.04, 0.034, 0.028, 0.025, 0.02];
 
-    /// <summary>Scale of one unknown in the smoothness rows: metres for root_t, radians otherwise.</summary>
-    private const double SmoothRot = 0.1, SmoothRoot = 0.02, SmoothW = 0.3;
+    /// <summary>Scale of one unknown in the smoothness rows (metres for root_t, radians otherwise) and the row weights.</summary>
+    private const double SmoothRot = 0.1, SmoothRoot = 0.02, SmoothW = 0.3, RestW = 0.02;
 
     private readonly double _imgW;
     /// <summary>The camera of the best-scoring start of the first frame; per-frame solves that pass no camera use it.</summary>
@@ -538,6 +538,17 @@ public sealed partial class BodyFit
             int rt = _sl["root_t"].Item1;
             for (int k = 0; k < _nv; k++)
                 r.Add(SmoothW * wSmooth * (x[k] - xprev[k]) / (k >= rt && k < rt + 3 ? SmoothRoot : SmoothRot));
+        }
+
+        // A weak pull of every angle toward the rest pose and of the root's depth toward the
+        // camera plane settles what the picture cannot tell (a twist about a bone's own axis, how
+        // a turn splits between root and spine, the depth of an orthographic view).
+        Mark("rest");
+        {
+            int rt = _sl["root_t"].Item1;
+            for (int k = 0; k < _nv; k++)
+                if (k < rt || k >= rt + 3) r.Add(RestW * x[k] / SmoothRot);
+            r.Add(RestW * x[rt + 1] / SmoothRoot);
         }
 
         Mark("clear");
