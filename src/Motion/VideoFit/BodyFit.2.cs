@@ -274,13 +274,13 @@ namespace NorroRia.Motion.VideoFit
             // the squared sum. A bound at or beyond ±9 is treated as absent.
             double[] Rr(double[] q)
             {
-                Fk(q, w); double[] outp = new double[free.Length + 1]; double[] rigid = (double[])q.Clone();
-                for (int k = 0; k < free.Length; k++) { int i = free[k]; double xk = q[i], p = 0;
+                double[] outp = new double[free.Length + 1];
+                for (int k = 0; k < free.Length; k++) { int i = free[k]; double xk = q[k], p = 0;
                     if (_lo[i] > -9.0 && xk < _lo[i]) p += xk - _lo[i]; if (_hi[i] < 9.0 && xk > _hi[i]) p += xk - _hi[i];
                     outp[k] = Math.Sqrt(2000.0) * p; }
-                // `full` receives the copied vector, with its second entry shifted by `-zRef`,
-                // before the image term is evaluated.
-                Array.Copy(rigid, full, rigid.Length); full[0] = rigid[0]; full[1] = rigid[1] - zRef;
+                // `full` receives x0 with the free values put in, with its second entry shifted by
+                // `-zRef`, before the image term is evaluated.
+                Array.Copy(x0, full, x0.Length); for (int k = 0; k < free.Length; k++) full[free[k]] = q[k]; full[1] -= zRef;
                 Fk(full, w);
                 // The image term is divided by `_imgW`, which puts it on a width-relative scale
                 // next to the bound rows.
