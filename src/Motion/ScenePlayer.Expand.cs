@@ -167,8 +167,9 @@ public sealed partial class ScenePlayer
                     if (g.Key == ChoreoOverTrack)
                         dur = (i + 1 < groupBlocks.Count ? groupBlocks[i + 1].At : scene.LengthSeconds) - b.At;
                     bool loops = info is not null && !info.IsPose && (info.Loop || info.Beat is not null);
+                    // A side is written only for a motion that can change sides.
                     list.Add(new Entry(b.Motion, null, new At(b.At, null, false, 0), loops && dur is null ? RepeatLoop : null,
-                        null, null, null, dur, b.Side));
+                        null, null, null, dur, info?.Side is { Mirror: true } ? b.Side : null));
                 }
                 tracks[g.Key] = list;
             }
