@@ -201,6 +201,24 @@ public sealed class LiveSender : IAsyncDisposable
     /// </summary>
     public void Start() => _task = Task.Factory.StartNew(Loop, TaskCreationOptions.LongRunning).Unwrap();
 
+    /// <summary>
+    /// Hands the newest frame (with its stage timings and capture times) to the send loop. The
+    /// slot holds one frame, so an unsent one is replaced; frames are only counted while not
+    /// connected, and held back while Hold is set or the countdown after connecting runs.
+    /// </summary>
+    public void Offer(LiveFrame f, IReadOnlyDictionary<string, double> ms, LiveWire.NetTimes net)
+    {
+        Offered++;
+        if (!Connected) { NotConnected++; return; }
+        if (Hold || LiveWire.Now < HoldUntil) { Held++; return; }
+        lock (_slotLock)
+        {
+            if (_slot != null) BoxDropped++;
+            _slot = (f, ms, net);
+        }
+        _sig.Release();
+    }
+
     private async Task Loop()
     {
         var ct = _cts.Token;
