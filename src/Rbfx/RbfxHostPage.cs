@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using NorroRia.Platforms.MacCatalyst;
-using CoreFoundation;
 using CoreGraphics;
 using RbfxMauiHost.Native;
 using Foundation;
