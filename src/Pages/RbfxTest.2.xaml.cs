@@ -9,7 +9,6 @@
  */
 using System.Runtime.InteropServices;
 using NorroRia.Pose;
-using NorroRia.Render;
 using RbfxMauiHost;
 using RbfxMauiHost.Native;
 
@@ -54,7 +53,7 @@ public partial class RbfxTestPage : ContentPage
         clothTetherLocalOffsets_ = null;
         clothCapsuleHalfLength_ = 0f;
         ClothStopTestButton.IsEnabled = false;
-        SetJawStatus("布シミュレーション停止・破棄OK", isSuccess: true);
+        SetJawStatus("布シミュレーション停止・破棄OK", pass: true);
     }
 
     /// <summary>
@@ -77,7 +76,7 @@ public partial class RbfxTestPage : ContentPage
                 out var readConvertedVertices,
                 out _,
                 out _,
-                _ => { }) == RbfxApiResult.Success)
+                _ => { }) == RbfxApiResult.Ok)
         {
             LogVertexBounds("[DynamicMeshDiag] readback", readConvertedVertices);
             for (var i = 0; i < readConvertedVertices.Count; i++)
@@ -87,7 +86,7 @@ public partial class RbfxTestPage : ContentPage
         }
 
         // Without a main camera, or with a zero handle, nothing camera-related is queried.
-        if (RbfxBridge.CameraGetMainNode(out var camHandle) != RbfxApiResult.Success || camHandle == 0)
+        if (RbfxBridge.CameraGetMainNode(out var camHandle) != RbfxApiResult.Ok || camHandle == 0)
         {
             return;
         }
@@ -96,7 +95,7 @@ public partial class RbfxTestPage : ContentPage
         RbfxBridge.NodeGetWorldRotation(camHandle, out _);
         var camSnapshotApi = RbfxBridge.CameraGetStateSnapshot(camHandle, out _);
         // The distance is formed only when both world positions were read successfully.
-        if (worldApi == RbfxApiResult.Success && camWorldApi == RbfxApiResult.Success)
+        if (worldApi == RbfxApiResult.Ok && camWorldApi == RbfxApiResult.Ok)
         {
             var dx = nodeWorld.X - camWorld.X;
             var dy = nodeWorld.Y - camWorld.Y;
@@ -113,7 +112,7 @@ public partial class RbfxTestPage : ContentPage
     {
         if (dynamicMeshTestHandle_ == 0)
         {
-            SetJawStatus("動的メッシュ未作成です（先に作成テストを実行してください）", isSuccess: false);
+            SetJawStatus("動的メッシュ未作成です（先に作成テストを実行してください）", pass: false);
             return;
         }
 
@@ -132,13 +131,13 @@ public partial class RbfxTestPage : ContentPage
         };
 
         var updateApi = RbfxBridge.DynamicMeshSetPositions(dynamicMeshTestHandle_, updatedPositions);
-        if (updateApi != RbfxApiResult.Success)
+        if (updateApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"DynamicMeshSetPositions失敗: {updateApi}, err={RbfxBridge.GetLastError()}", isSuccess: false);
+            SetJawStatus($"DynamicMeshSetPositions失敗: {updateApi}, err={RbfxBridge.GetLastError()}", pass: false);
             return;
         }
 
-        SetJawStatus($"動的メッシュ更新OK: 更新回数={dynamicMeshTestUpdateCount_}, yOffset={yOffset:F2}", isSuccess: true);
+        SetJawStatus($"動的メッシュ更新OK: 更新回数={dynamicMeshTestUpdateCount_}, yOffset={yOffset:F2}", pass: true);
     }
 
     /// <summary>
@@ -156,19 +155,19 @@ public partial class RbfxTestPage : ContentPage
         nodeHandle = 0;
         animatedModelHandle = 0;
 
-        if (RbfxBridge.CreateNode(nodeName, out nodeHandle) != RbfxApiResult.Success)
+        if (RbfxBridge.CreateNode(nodeName, out nodeHandle) != RbfxApiResult.Ok)
         {
             return false;
         }
 
-        if (RbfxBridge.NodeAttachAnimatedModel(nodeHandle, out animatedModelHandle) != RbfxApiResult.Success)
+        if (RbfxBridge.NodeAttachAnimatedModel(nodeHandle, out animatedModelHandle) != RbfxApiResult.Ok)
         {
             RbfxBridge.DestroyNode(nodeHandle);
             nodeHandle = 0;
             return false;
         }
 
-        if (RbfxBridge.AnimatedModelSetModelPath(animatedModelHandle, modelPath) != RbfxApiResult.Success)
+        if (RbfxBridge.AnimatedModelSetModelPath(animatedModelHandle, modelPath) != RbfxApiResult.Ok)
         {
             RbfxBridge.DestroyNode(nodeHandle);
             nodeHandle = 0;
@@ -179,7 +178,7 @@ public partial class RbfxTestPage : ContentPage
         // Every view-mask bit is set on the model.
         RbfxBridge.AnimatedModelSetViewMask(animatedModelHandle, uint.MaxValue);
 
-        if (RbfxBridge.NodeSetPosition(nodeHandle, position) != RbfxApiResult.Success)
+        if (RbfxBridge.NodeSetPosition(nodeHandle, position) != RbfxApiResult.Ok)
         {
             RbfxBridge.DestroyNode(nodeHandle);
             nodeHandle = 0;
@@ -195,7 +194,7 @@ public partial class RbfxTestPage : ContentPage
         // The snapshot fills all three cached counts first. A successful dedicated geometry-count
         // read below then overrides the geometry count.
         var snapshotApi = RbfxBridge.AnimatedModelGetStateSnapshot(animatedModelHandle, out _, out var animatedModelState);
-        if (snapshotApi == RbfxApiResult.Success)
+        if (snapshotApi == RbfxApiResult.Ok)
         {
             lastAnimatedGeometryCount_ = animatedModelState.GeometryCount;
             lastAnimatedBoneCount_ = animatedModelState.BoneCount;
@@ -203,15 +202,15 @@ public partial class RbfxTestPage : ContentPage
         }
 
         var geometryCountApi = RbfxBridge.AnimatedModelGetGeometryCount(animatedModelHandle, out var geometryCount);
-        if (geometryCountApi == RbfxApiResult.Success)
+        if (geometryCountApi == RbfxApiResult.Ok)
         {
             lastAnimatedGeometryCount_ = geometryCount;
         }
 
         // If either source reports zero geometries, the model is rejected and the node is torn
         // down like the other failures.
-        if ((geometryCountApi == RbfxApiResult.Success && geometryCount == 0)
-            || (snapshotApi == RbfxApiResult.Success && animatedModelState.GeometryCount == 0))
+        if ((geometryCountApi == RbfxApiResult.Ok && geometryCount == 0)
+            || (snapshotApi == RbfxApiResult.Ok && animatedModelState.GeometryCount == 0))
         {
             RbfxBridge.DestroyNode(nodeHandle);
             nodeHandle = 0;
@@ -228,7 +227,7 @@ public partial class RbfxTestPage : ContentPage
     /// </summary>
     private void LogAllBoneNames(ulong animatedModelHandle)
     {
-        if (RbfxBridge.AnimatedModelGetBoneCount(animatedModelHandle, out var boneCount) != RbfxApiResult.Success)
+        if (RbfxBridge.AnimatedModelGetBoneCount(animatedModelHandle, out var boneCount) != RbfxApiResult.Ok)
         {
             return;
         }
@@ -237,7 +236,7 @@ public partial class RbfxTestPage : ContentPage
         sb.AppendLine($"[BoneList] boneCount={boneCount}");
         for (uint i = 0; i < boneCount; i++)
         {
-            if (RbfxBridge.AnimatedModelGetBoneNameByIndex(animatedModelHandle, i, out var boneName) == RbfxApiResult.Success)
+            if (RbfxBridge.AnimatedModelGetBoneNameByIndex(animatedModelHandle, i, out var boneName) == RbfxApiResult.Ok)
             {
                 sb.AppendLine($"  [{i:D3}] {boneName}");
             }
@@ -300,9 +299,9 @@ public partial class RbfxTestPage : ContentPage
         headBoneName_ = string.Empty;
 
         var countApi = RbfxBridge.AnimatedModelGetBoneCount(animatedModelHandle, out var boneCount);
-        if (countApi != RbfxApiResult.Success)
+        if (countApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"bone count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}");
+            SetJawStatus($"bone count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}", false);
             return false;
         }
 
@@ -310,7 +309,7 @@ public partial class RbfxTestPage : ContentPage
         {
             var nameApi = RbfxBridge.AnimatedModelGetBoneNameByIndex(animatedModelHandle, i, out var boneName);
             // Unreadable or blank names are skipped rather than ending the scan.
-            if (nameApi != RbfxApiResult.Success || string.IsNullOrWhiteSpace(boneName))
+            if (nameApi != RbfxApiResult.Ok || string.IsNullOrWhiteSpace(boneName))
             {
                 continue;
             }
@@ -348,15 +347,15 @@ public partial class RbfxTestPage : ContentPage
         jawMorphName_ = string.Empty;
 
         var countApi = RbfxBridge.AnimatedModelGetMorphCount(animatedModelHandle, out var morphCount);
-        if (countApi != RbfxApiResult.Success)
+        if (countApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"morph count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}");
+            SetJawStatus($"morph count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}", false);
             return false;
         }
 
         if (morphCount == 0)
         {
-            SetJawStatus("morphが見つかりません (count=0)");
+            SetJawStatus("morphが見つかりません (count=0)", false);
             return false;
         }
 
@@ -372,7 +371,7 @@ public partial class RbfxTestPage : ContentPage
         for (uint i = 0; i < morphCount; i++)
         {
             var nameApi = RbfxBridge.AnimatedModelGetMorphNameByIndex(animatedModelHandle, i, out var morphName);
-            if (nameApi != RbfxApiResult.Success)
+            if (nameApi != RbfxApiResult.Ok)
             {
                 continue;
             }
@@ -428,7 +427,7 @@ public partial class RbfxTestPage : ContentPage
         // otherwise always supplies an index.
         if (jawMorphIndex_ < 0)
         {
-            SetJawStatus("jawOpen候補のmorphを特定できません");
+            SetJawStatus("jawOpen候補のmorphを特定できません", false);
             return false;
         }
 
@@ -444,7 +443,7 @@ public partial class RbfxTestPage : ContentPage
     {
         if (!RbfxSceneUtilities.IsHandleValid(demoAnimatedModelHandle_))
         {
-            SetJawStatus("AnimatedModelハンドルが無効です（モデル再ロード後に再試行してください）");
+            SetJawStatus("AnimatedModelハンドルが無効です（モデル再ロード後に再試行してください）", false);
             return false;
         }
 
@@ -458,24 +457,24 @@ public partial class RbfxTestPage : ContentPage
         // Values are clamped to 0..1, so 1.7 is applied as 1.00 and -0.2 as 0.00.
         var clamped = (float)Math.Clamp(value, 0.0, 1.0);
         var setApi = RbfxBridge.AnimatedModelSetMorphWeight(demoAnimatedModelHandle_, (uint)jawMorphIndex_, clamped);
-        if (setApi != RbfxApiResult.Success)
+        if (setApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"morph適用失敗 rc={setApi}, morph='{jawMorphName_}', err={RbfxBridge.GetLastError()}");
+            SetJawStatus($"morph適用失敗 rc={setApi}, morph='{jawMorphName_}', err={RbfxBridge.GetLastError()}", false);
             return false;
         }
 
         // The weight is read back after setting it, and the status shows the requested and stored
         // values side by side.
         var getApi = RbfxBridge.AnimatedModelGetMorphWeight(demoAnimatedModelHandle_, (uint)jawMorphIndex_, out var readback);
-        if (getApi != RbfxApiResult.Success)
+        if (getApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"morph readback失敗 rc={getApi}, err={RbfxBridge.GetLastError()}");
+            SetJawStatus($"morph readback失敗 rc={getApi}, err={RbfxBridge.GetLastError()}", false);
             return false;
         }
 
         var jawBoneLabel = string.IsNullOrWhiteSpace(jawBoneName_) ? "n/a" : jawBoneName_;
         var headBoneLabel = string.IsNullOrWhiteSpace(headBoneName_) ? "n/a" : headBoneName_;
-        SetJawStatus($"value={clamped:F2}, readback={readback:F2}, morph='{jawMorphName_}', jawBone='{jawBoneLabel}', headBone='{headBoneLabel}'", isSuccess: true);
+        SetJawStatus($"value={clamped:F2}, readback={readback:F2}, morph='{jawMorphName_}', jawBone='{jawBoneLabel}', headBone='{headBoneLabel}'", pass: true);
 
         return true;
     }
@@ -500,7 +499,7 @@ public partial class RbfxTestPage : ContentPage
 
         if (string.IsNullOrWhiteSpace(jawBoneName_))
         {
-            SetJawStatus($"jawBone未検出 (bones={lastAnimatedBoneCount_}, morphs={lastAnimatedMorphCount_})");
+            SetJawStatus($"jawBone未検出 (bones={lastAnimatedBoneCount_}, morphs={lastAnimatedMorphCount_})", false);
             return false;
         }
 
@@ -512,7 +511,7 @@ public partial class RbfxTestPage : ContentPage
         else
         {
             var api = RbfxBridge.SceneFindNodeByName(jawBoneName_, out var found);
-            if (api == RbfxApiResult.Success && RbfxSceneUtilities.IsHandleValid(found))
+            if (api == RbfxApiResult.Ok && RbfxSceneUtilities.IsHandleValid(found))
             {
                 jawBoneNodeHandle_ = found;
             }
@@ -520,14 +519,14 @@ public partial class RbfxTestPage : ContentPage
 
         if (!RbfxSceneUtilities.IsHandleValid(jawBoneNodeHandle_))
         {
-            SetJawStatus($"jawBoneノード解決失敗: '{jawBoneName_}'");
+            SetJawStatus($"jawBoneノード解決失敗: '{jawBoneName_}'", false);
             return false;
         }
 
         // The bone's rotation at resolve time becomes the base that TryApplyJawBoneRotation
         // multiplies onto. This keeps repeated slider moves from accumulating.
         var rotationApi = RbfxBridge.NodeGetRotation(jawBoneNodeHandle_, out var baseRotation);
-        if (rotationApi == RbfxApiResult.Success)
+        if (rotationApi == RbfxApiResult.Ok)
         {
             jawBoneBaseRotation_ = baseRotation;
             jawBoneBaseRotationCaptured_ = true;
@@ -578,7 +577,7 @@ public partial class RbfxTestPage : ContentPage
         }
 
         var api = RbfxBridge.SceneFindNodeByName(headBoneName_, out var found);
-        if (api == RbfxApiResult.Success && RbfxSceneUtilities.IsHandleValid(found))
+        if (api == RbfxApiResult.Ok && RbfxSceneUtilities.IsHandleValid(found))
         {
             headBoneNodeHandle = found;
             return true;
@@ -634,7 +633,7 @@ public partial class RbfxTestPage : ContentPage
         }
 
         var getApi = RbfxBridge.NodeGetRotation(targetNodeHandle, out var baseRotation);
-        if (getApi != RbfxApiResult.Success)
+        if (getApi != RbfxApiResult.Ok)
         {
             return;
         }
@@ -786,13 +785,13 @@ public partial class RbfxTestPage : ContentPage
         var baseRotation = jawBoneBaseRotationCaptured_ ? jawBoneBaseRotation_ : new RbfxQuaternion(1f, 0f, 0f, 0f);
         var combined = QuaternionMultiply(baseRotation, delta);
         var setApi = RbfxBridge.NodeSetRotation(jawBoneNodeHandle_, combined);
-        if (setApi != RbfxApiResult.Success)
+        if (setApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"jawBone回転適用失敗 rc={setApi}, err={RbfxBridge.GetLastError()}");
+            SetJawStatus($"jawBone回転適用失敗 rc={setApi}, err={RbfxBridge.GetLastError()}", false);
             return false;
         }
 
-        SetJawStatus($"morph未使用: jawBone='{jawBoneName_}', value={clamped:F2}, angle={angle:F1}deg (bones={lastAnimatedBoneCount_}, morphs={lastAnimatedMorphCount_})", isSuccess: true);
+        SetJawStatus($"morph未使用: jawBone='{jawBoneName_}', value={clamped:F2}, angle={angle:F1}deg (bones={lastAnimatedBoneCount_}, morphs={lastAnimatedMorphCount_})", pass: true);
         return true;
     }
 
@@ -809,13 +808,13 @@ public partial class RbfxTestPage : ContentPage
             return;
         }
 
-        if (EnsureMainCameraReady() != RbfxApiResult.Success)
+        if (EnsureMainCameraReady() != RbfxApiResult.Ok)
         {
             // メインカメラが用意できなかった場合はスキップ
             return;
         }
 
-        if (RbfxBridge.CameraGetMainNode(out var cameraNodeHandle) != RbfxApiResult.Success
+        if (RbfxBridge.CameraGetMainNode(out var cameraNodeHandle) != RbfxApiResult.Ok
             || !RbfxSceneUtilities.IsHandleValid(cameraNodeHandle))
         {
             return;
@@ -823,7 +822,7 @@ public partial class RbfxTestPage : ContentPage
 
         if (!TryComputeFocusTargetAndRadius(targetNodeHandle, out var center, out var radius, preferredGeometryIndex))
         {
-            if (RbfxBridge.NodeGetWorldPosition(targetNodeHandle, out center) != RbfxApiResult.Success)
+            if (RbfxBridge.NodeGetWorldPosition(targetNodeHandle, out center) != RbfxApiResult.Ok)
             {
                 return;
             }

@@ -156,7 +156,7 @@ namespace NorroRia.Pages
             // applied while that capture is empty.
             if (_tPoseWorldPositions.Count == 0)
             {
-                SetJawStatus("PoseTest: T-pose 未キャプチャ — Step4 Load 後に実行", isError: true);
+                SetJawStatus("PoseTest: T-pose 未キャプチャ — Step4 Load 後に実行", pass: false);
                 return;
             }
             // Cancels any running preset animation first, so it cannot overwrite the pose applied
@@ -170,13 +170,13 @@ namespace NorroRia.Pages
                 var lmFrame = lmFactory();
                 ApplyPoseFrame(lmFrame);
                 if (_skelOverlayEnabled) { _skelAlignToModel = true; UpdateSkeletonOverlayFrame(lmFrame); }
-                SetJawStatus("[LMTest] " + presetName, isError: true);
+                SetJawStatus("[LMTest] " + presetName, pass: false);
                 return;
             }
             // Other presets get a fresh token source and run asynchronously without being awaited.
             // The next press cancels them through the field above.
             _poseAnimCts = new CancellationTokenSource();
-            _ = RunPoseAnimationAsync(PosePresets[_poseTestIndex], _poseAnimCts.Token);
+            _ = ApplyPoseAndLogAsync(PosePresets[_poseTestIndex], _poseAnimCts.Token);
         }
 
         /// <summary>

@@ -1,11 +1,9 @@
 /*
- * Code-behind for the rbfx test page: the constructor builds the controls declared in the XAML,
- * and the constant supplies the body mesh label's starting text.
+ * Code-behind for the rbfx test page: the constructor builds the controls declared in the XAML.
  */
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using NorroRia.Rbfx;
-using NorroRia.Vrm;
  
 namespace NorroRia.Pages;
  
@@ -18,9 +16,4 @@ public partial class RbfxTestPage : ContentPage
     {
         InitializeComponent();
     }
- 
-    /// <summary>
-    /// BlendConverter のデフォルト BodyMesh サブフォルダ名（未推論の場合の表示用）。
-    /// </summary>
-    private const string BlendDerivedMdlFallbackFolderName = "Normal";
 }

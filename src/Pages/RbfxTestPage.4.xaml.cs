@@ -1,4 +1,3 @@
-using NorroRia.Models;
 using NorroRia.Pose;
 using NorroRia.Rbfx;
 using NorroRia.Services;
@@ -42,7 +41,7 @@ public partial class RbfxTestPage : ContentPage
         new("LeftHip", "LeftKnee", "Thigh_L", "Shin_L", "LeftAnkle", false, false, "", ""),
         new("LeftKnee", "LeftAnkle", "Shin_L", "Foot1_L", "", false, false, "", ""),
         new("LeftAnkle", "LeftFootIndex", "Foot1_L", "Toe_Roll_L", "", false, false, "", ""),
-        new("RightHip", "RightKnee", "Thigh_R", "Shin_R", "RightAnkle", false, false, "", "", UseUIOrientationMapping: true),
+        new("RightHip", "RightKnee", "Thigh_R", "Shin_R", "RightAnkle", false, false, "", "", NegateMainRollHint: true),
         new("RightKnee", "RightAnkle", "Shin_R", "Foot1_R", "", false, false, "", ""),
         new("RightAnkle", "RightFootIndex", "Foot1_R", "Toe_Roll_R", "", false, false, "", "")
     ];

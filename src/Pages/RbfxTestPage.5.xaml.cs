@@ -6,12 +6,9 @@
  * skeleton overlays.
  */
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Input;
 using Microsoft.Maui.Storage;
 using RbfxMauiHost.Native;
 using NorroRia.Audio;
-using NorroRia.Chat;
-using NorroRia.Chat.Tools;
 using NorroRia.Pose;
 using CommunityToolkit.Maui.Core.Primitives;
 using System;

@@ -314,7 +314,7 @@ public partial class RbfxTestPage
             indices,
             out var meshHandle,
             null,
-            dynamic: false);
+            withNormals: false);
 
         // The mesh is created with only its vertex count; positions are uploaded after the mesh is
         // attached to a component.
@@ -765,7 +765,7 @@ public partial class RbfxTestPage
         }
 
         // DynamicMeshCreate(布)
-        var createMeshResult = RbfxBridge.DynamicMeshCreate(particleCount, indices, out var meshHandle, null, dynamic: false);
+        var createMeshResult = RbfxBridge.DynamicMeshCreate(particleCount, indices, out var meshHandle, null, withNormals: false);
         // The cloth mesh gets one vertex per particle and uses the simulation's triangle indices.
         if (createMeshResult != RbfxApiResult.Ok)
         {

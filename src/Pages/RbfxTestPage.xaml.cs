@@ -492,7 +492,7 @@ public partial class RbfxTestPage
                 return;
             }
             var msg = $"Pose読込完了: {_poseSequence.FrameCount}フレーム ({_poseSequence.PoseModel})";
-            SetJawStatus(msg, ok: true);
+            SetJawStatus(msg, pass: true);
             if (LmMorphStatusLabel is { } lbl) lbl.Text = msg;
         }
         catch (Exception ex)
@@ -589,6 +589,6 @@ public partial class RbfxTestPage
         // The button text names the action the next press will take.
         if (sender is Button btn)
             btn.Text = _skelOverlayEnabled ? "MLPose+ボーン表示 OFF" : "MLPose+ボーン表示 ON";
-        SetJawStatus(_skelOverlayEnabled ? "MLPose+ボーン表示: ON (メッシュ非表示)" : "MLPose+ボーン表示: OFF", ok: true);
+        SetJawStatus(_skelOverlayEnabled ? "MLPose+ボーン表示: ON (メッシュ非表示)" : "MLPose+ボーン表示: OFF", pass: true);
     }
 }
