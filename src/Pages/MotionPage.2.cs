@@ -35,34 +35,6 @@ public partial class MotionPage : RbfxHostPage
         .Where(v => v >= 0d)
         .ToArray();
 
-    private sealed class JointEdgeCheck
-    {
-        public string Label = "";
-        public string UpperBone = "";
-        public string LowerBone = "";
-        public string ChildBone = "";
-        public List<(int E, int F, float R)> Edges = new();
-        public float MaxRatio;
-        public double MaxAt;
-        /// <summary>
-        /// Starts at 9 so the first measured ratio below that replaces it.
-        /// </summary>
-        public float MinRatio = 9f;
-        public double MinAt;
-        public int Frames;
-        public int Over;
-        public int Under;
-        public float UnderBend;
-        public List<float> FrameMax = new();
-        public List<(double T, float R, float Bend)> OverList = new();
-        public Vector3 UpperRestDir, LowerRestDir;
-        public float DevMax, TwistMax, BendMax;
-        public double DevAt, TwistAt;
-        public int DevOver, TwistOver;
-        public int Bent;
-        public List<(double T, Quaternion A, Quaternion B)> Deltas = new();
-    }
-
     /// <summary>
     /// 指定した骨の値が区間内でとる最小と最大を返す。該当するフレームがなければ (0, 0)。
     /// </summary>
@@ -142,7 +114,7 @@ public partial class MotionPage : RbfxHostPage
         {
             // If the head position cannot be read, nothing is saved and Count stays unchanged, so
             // numbering has no gaps.
-            if (RbfxBridge.NodeGetWorldPosition(Page._scene.HeadNode, out RbfxVector3 head) != RbfxResult.Ok)
+            if (RbfxBridge.NodeGetWorldPosition(Page._scene.HeadNode, out RbfxVector3 head) != RbfxApiResult.Ok)
             {
                 return;
             }
@@ -156,7 +128,7 @@ public partial class MotionPage : RbfxHostPage
             await Task.Delay(400);
             RbfxBridge.NodeGetWorldPosition(Page._scene.BodyNode, out RbfxVector3 body);
             Log($"[EarsCheck] {label}: Head world ({head.X:F1},{head.Y:F1},{head.Z:F1}) 体のノード ({body.X:F1},{body.Y:F1},{body.Z:F1}) 距離 {distance:F0}");
-            if (RbfxBridge.SaveVisualProof() != RbfxResult.Ok)
+            if (RbfxBridge.SaveVisualProof() != RbfxApiResult.Ok)
             {
                 return;
             }
@@ -196,11 +168,11 @@ public partial class MotionPage : RbfxHostPage
             }
             else
             {
-                target = RbfxBridge.NodeGetWorldPosition(Page._scene.HeadNode, out RbfxVector3 head) != RbfxResult.Ok ? body : head;
+                target = RbfxBridge.NodeGetWorldPosition(Page._scene.HeadNode, out RbfxVector3 head) != RbfxApiResult.Ok ? body : head;
             }
             Page.SetOrbitTarget(target, distance, az, 0f);
             await Task.Delay(400);
-            if (RbfxBridge.SaveVisualProof() != RbfxResult.Ok)
+            if (RbfxBridge.SaveVisualProof() != RbfxApiResult.Ok)
             {
                 Log("[PoseShots] " + file + " 撮れず");
                 return;

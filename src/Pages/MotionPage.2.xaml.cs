@@ -84,7 +84,7 @@ public partial class MotionPage : RbfxHostPage
         RemoveGarment();
         SetStatus("衣服を脱がせた。", true);
     }
-    private async void OnGarmentCheckClicked(object sender, EventArgs e) => await GarmentCheckAsync();
+    private async void OnGarmentCheckClicked(object sender, EventArgs e) => await RunGarmentFollowCheckAsync();
 
     /// <summary>
     /// 衣服を読んで骨へ載せて着せる。

@@ -23,12 +23,12 @@ public partial class MotionPage : RbfxHostPage
         // call is made.
         if (!LoadJack()) { Log("[MotionCheck] 2a Jack を読めず"); return; }
         string q = "Bip01_L_UpperArm"; WigAttacher.TryFindNodeByName(_jackNode, q, out var qn);
-        var q0 = QA(qn);
+        var q0 = ReadProbeRotation(qn);
         var rc = RbfxBridge.AnimationControllerPlay(_jackModel, JackWalk, 0, 1);
         _currentPath = JackWalk; _currentInfo = null;
         await Wait(0.5);
         RbfxBridge.AnimationControllerGetTime(_jackModel, JackWalk, 0, out var t);
-        Log($"[MotionCheck] 2a 再生 rc={rc} 0.5秒後の時刻={t:F3} 骨 {q} の回転変化 {QD(q0, QA(qn)):F2}°");
+        Log($"[MotionCheck] 2a 再生 rc={rc} 0.5秒後の時刻={t:F3} 骨 {q} の回転変化 {AngleBetween(q0, ReadProbeRotation(qn)):F2}°");
 
         // 明示の時刻合わせ。呼んだ直後に読み戻し、0.2秒後にも読む
         var seek = RbfxBridge.AnimationControllerSetTime(_jackModel, JackWalk, 0, 0.5f);
@@ -61,11 +61,11 @@ public partial class MotionPage : RbfxHostPage
 
         // 停止
         var stop = RbfxBridge.AnimationControllerStop(_jackModel, JackWalk, 0, 0.0f);
-        var qa = QA(qn);
+        var qa = ReadProbeRotation(qn);
         await Wait(0.3);
-        var qb = QA(qn);
+        var qb = ReadProbeRotation(qn);
         RbfxBridge.AnimationControllerGetPlayingAnimationCount(_jackModel, out var cnt);
-        Log($"[MotionCheck] 2a 停止 rc={stop} 停止後0.3秒の回転変化 {QD(qa, qb):F2}° 再生中の数={cnt}");
+        Log($"[MotionCheck] 2a 停止 rc={stop} 停止後0.3秒の回転変化 {AngleBetween(qa, qb):F2}° 再生中の数={cnt}");
         _currentPath = null;
     }
 
@@ -108,8 +108,8 @@ public partial class MotionPage : RbfxHostPage
                 foreach (var b in new[] { "Index_bone1_L", "Index_bone1_R" })
                 {
                     var st = Steps(tr, b);
-                    Log($"[MotionCheck] 直立→指差し（{PoseFadeSeconds}秒）{b}: 飛びの比 {st.Ratio:F2}（t={st.T:F2}、{st.Cm:F2}cm）1フレームの移動の最大 {st.MaxStep:F2}cm"
-                      + $" 始点 {App(tr[0].Q[b])} 終点 {App(tr[^1].Q[b])}");
+                    Log($"[MotionCheck] 直立→指差し（{PoseFadeSeconds}秒）{b}: 飛びの比 {st.Max:F2}（t={st.MaxT:F2}、{st.MaxDist:F2}cm）1フレームの移動の最大 {st.MaxStep:F2}cm"
+                      + $" 始点 {App(tr[0].P[b])} 終点 {App(tr[^1].P[b])}");
                 }
                 await WarmUpAsync(stand);
                 StartTrace(watch);
@@ -119,7 +119,7 @@ public partial class MotionPage : RbfxHostPage
                 // Both index bones are measured, and only the larger ratio and the larger step of
                 // the two are logged.
                 var sL = Steps(tr2, "Index_bone1_R"); var sR = Steps(tr2, "Index_bone1_L");
-                Log($"[MotionCheck] 指差し→直立: 飛びの比 {Math.Max(sL.Ratio, sR.Ratio):F2} 1フレームの移動の最大 {Math.Max(sL.MaxStep, sR.MaxStep):F2}cm");
+                Log($"[MotionCheck] 指差し→直立: 飛びの比 {Math.Max(sL.Max, sR.Max):F2} 1フレームの移動の最大 {Math.Max(sL.MaxStep, sR.MaxStep):F2}cm");
             }
         }
 
@@ -150,23 +150,23 @@ public partial class MotionPage : RbfxHostPage
             // the bone counts as float.MinValue and can never be the peak. For example, a first Y
             // of 100 and a peak of 130 give +30, and the hand with the larger rise is chosen.
             var hand = new[] { "Index_bone1_L", "Index_bone1_R" }
-                .Select(b => (Bone: b, Rise: tr.Max(x => x.Q.TryGetValue(b, out var q) ? q.Y : float.MinValue) - tr[0].Q[b].Y, Q: tr[0].Q[b]))
+                .Select(b => (Bone: b, Rise: tr.Max(x => x.P.TryGetValue(b, out var q) ? q.Y : float.MinValue) - tr[0].P[b].Y, Q: tr[0].P[b]))
                 .OrderByDescending(h => h.Rise).First();
             // App X is the negated rbfx X. For example, an rbfx X of 12 gives an app X of -12.0,
             // which the log reports as the person's left hand.
             Log($"[MotionCheck] 手を振る: いちばん上がった手首 {hand.Bone} +{hand.Rise:F1}cm、その手首のアプリ X={-hand.Q.X:+0.0;-0.0}（負＝本人の左）"
               + $" → 振ったのは本人の{(-hand.Q.X < 0 ? "左" : "右")}手（作ったのは本人の右手）");
             // カツラと頭の距離を見る
-            if (tr[0].Q.ContainsKey("Wig"))
+            if (tr[0].P.ContainsKey("Wig"))
             {
                 // Only samples that contain both Wig and Head count; if the minimum and maximum
                 // distance stay equal, the wig is moving rigidly with the head.
-                var dist = tr.Where(x => x.Q.ContainsKey("Wig") && x.Q.ContainsKey("Head"))
-                            .Select(x => Vector3.Distance(x.Q["Wig"], x.Q["Head"])).ToList();
+                var dist = tr.Where(x => x.P.ContainsKey("Wig") && x.P.ContainsKey("Head"))
+                            .Select(x => Vector3.Distance(x.P["Wig"], x.P["Head"])).ToList();
                 Log($"[MotionCheck] カツラと Head の距離: {dist.Min():F3}〜{dist.Max():F3}cm（変わらなければ頭に付いてきている）");
             }
             var stW = Steps(tr, hand.Bone);
-            Log($"[MotionCheck] 手を振る {hand.Bone}: 飛びの比 {stW.Ratio:F2}（t={stW.T:F2}、{stW.Cm:F2}cm）1フレームの移動の最大 {stW.MaxStep:F2}cm");
+            Log($"[MotionCheck] 手を振る {hand.Bone}: 飛びの比 {stW.Max:F2}（t={stW.MaxT:F2}、{stW.MaxDist:F2}cm）1フレームの移動の最大 {stW.MaxStep:F2}cm");
 
             // 手を振る の終わりを直立の姿勢と比べる
             await Wait(0.3);
@@ -185,7 +185,7 @@ public partial class MotionPage : RbfxHostPage
             // Reports each lower arm's Y change between the first and last traced sample, and the
             // app X of the last sample.
             foreach (var b in new[] { "Lower_arm_L", "Lower_arm_R" })
-                Log($"[MotionCheck] 腕を上げる {b}: Y {tr[0].Q[b].Y:F1}→{tr[^1].Q[b].Y:F1}（+{tr[^1].Q[b].Y - tr[0].Q[b].Y:F1}） アプリ X={-tr[^1].Q[b].X:+0.0;-0.0}");
+                Log($"[MotionCheck] 腕を上げる {b}: Y {tr[0].P[b].Y:F1}→{tr[^1].P[b].Y:F1}（+{tr[^1].P[b].Y - tr[0].P[b].Y:F1}） アプリ X={-tr[^1].P[b].X:+0.0;-0.0}");
             await PlayMotionAsync(stand, 0.0f); await Wait(0.3);
         }
         var twist = M("test_twist");
@@ -199,7 +199,7 @@ public partial class MotionPage : RbfxHostPage
             // Z change from the first to the last sample; a negative value means the arm moved
             // forward, as the log states.
             foreach (var b in new[] { "Upper_arm_L", "Upper_arm_R" })
-                Log($"[MotionCheck] ひねる {b}（アプリ X={-tr[0].Q[b].X:+0.0;-0.0}）: Z {tr[0].Q[b].Z:F1}→{tr[^1].Q[b].Z:F1}（{tr[^1].Q[b].Z - tr[0].Q[b].Z:+0.0;-0.0}、負＝前）");
+                Log($"[MotionCheck] ひねる {b}（アプリ X={-tr[0].P[b].X:+0.0;-0.0}）: Z {tr[0].P[b].Z:F1}→{tr[^1].P[b].Z:F1}（{tr[^1].P[b].Z - tr[0].P[b].Z:+0.0;-0.0}、負＝前）");
             await PlayMotionAsync(stand, 0.0f); await Wait(0.3);
         }
 
@@ -229,24 +229,24 @@ public partial class MotionPage : RbfxHostPage
         var tr = StopTrace();
 
         RbfxBridge.NodeGetPosition(_scene.BodyNode, out var nodeAfter);
-        var q0 = tr[0].Q["Root"]; var q1 = tr[^1].Q["Root"];
-        var minRoot = tr.Min(x => x.Q["Root"].Y);
+        var q0 = tr[0].P["Root"]; var q1 = tr[^1].P["Root"];
+        var minRoot = tr.Min(x => x.P["Root"].Y);
         Log($"[MotionCheck] {clip.Name}: 腰 {App(q0)}→{App(q1)} 差 z{q1.Z - q0.Z:+0.0;-0.0}（負＝正面へ）いちばん下がった {minRoot - q0.Y:F1}cm"
           + $"／体のノード z{nodeBefore.Z:F1}→{nodeAfter.Z:F1}");
         var stR = Steps(tr, "Root");
-        Log($"[MotionCheck] {clip.Name}: 腰の飛びの比 {stR.Ratio:F2}（t={stR.T:F2}、{stR.Cm:F2}cm）1フレームの移動の最大 {stR.MaxStep:F2}cm（終わりで体のノードへ移し替えた所で飛んでいないか）");
+        Log($"[MotionCheck] {clip.Name}: 腰の飛びの比 {stR.Max:F2}（t={stR.MaxT:F2}、{stR.MaxDist:F2}cm）1フレームの移動の最大 {stR.MaxStep:F2}cm（終わりで体のノードへ移し替えた所で飛んでいないか）");
         // The dump runs only when the variable is exactly "1" and prints every second sample.
         if (Environment.GetEnvironmentVariable("ATOI_MOTION_DUMP") == "1")
         {
             var sb = new System.Text.StringBuilder($"[MotionDump] {clip.Name} t / 腰z / 足L(y,z) / 足R(y,z)（rbfx の世界、cm）\n");
             for (var i = 0; i < tr.Count; i += 2)
-                if (tr[i].Q.TryGetValue("Foot1_L", out var fl) && tr[i].Q.TryGetValue("Foot1_R", out var fr))
-                    sb.AppendLine($"  {tr[i].T:F2} {tr[i].Q["Root"].Z,8:F1} {fl.Y,7:F1}{fl.Z,8:F1} {fr.Y,7:F1}{fr.Z,8:F1}");
+                if (tr[i].P.TryGetValue("Foot1_L", out var fl) && tr[i].P.TryGetValue("Foot1_R", out var fr))
+                    sb.AppendLine($"  {tr[i].T:F2} {tr[i].P["Root"].Z,8:F1} {fl.Y,7:F1}{fl.Z,8:F1} {fr.Y,7:F1}{fr.Z,8:F1}");
             Log(sb.ToString());
         }
         foreach (var foot in new[] { "Foot1_L", "Foot1_R" })
         {
-            var feet = tr.Where(x => x.Q.ContainsKey(foot)).Select(x => x.Q[foot]).ToList();
+            var feet = tr.Where(x => x.P.ContainsKey(foot)).Select(x => x.P[foot]).ToList();
             // A foot with fewer than 3 samples is skipped.
             if (feet.Count < 3) continue;
             // 低い間にどれだけ水平に動いたか
@@ -257,7 +257,7 @@ public partial class MotionPage : RbfxHostPage
             {
                 // Samples before 0.35 seconds are ignored, so the blend in from standing is not
                 // counted as foot contact.
-                if (!tr[i].Q.TryGetValue(foot, out var p) || tr[i].T < 0.35) continue;
+                if (!tr[i].P.TryGetValue(foot, out var p) || tr[i].T < 0.35) continue;
                 // A foot counts as low while it is within 3 cm of its lowest Y. For example, with
                 // a lowest Y of 2.0, the anchor at (10, 20) and a later point at (11, 20.5) in X
                 // and Z, the horizontal drift is about 1.12 cm.
@@ -280,7 +280,7 @@ public partial class MotionPage : RbfxHostPage
             {
                 // Only contact intervals longer than 0.1 seconds are used, and trace times are
                 // compared directly with the interval bounds.
-                var inSpan = tr.Where(x => x.T >= t0 && x.T <= t1 && x.Q.ContainsKey(c.RbfxBone)).Select(x => x.Q[c.RbfxBone]).ToList();
+                var inSpan = tr.Where(x => x.T >= t0 && x.T <= t1 && x.P.ContainsKey(c.RbfxBone)).Select(x => x.P[c.RbfxBone]).ToList();
                 if (inSpan.Count < 2) continue;
                 // Drift is the largest horizontal distance from the first sample in the interval,
                 // and span is the vertical range; a negative MaxSlipCm is shown as not measured.
@@ -290,17 +290,17 @@ public partial class MotionPage : RbfxHostPage
                   + $" 接地 {t0:F2}〜{t1:F2}秒 の滑り {drift:F2}cm 上下 {span:F2}cm（書き出し時 {(c.MaxSlipCm < 0 ? "未測定" : $"{c.MaxSlipCm:F2}cm")}）");
             }
         // 両足首の左右の間隔
-        var stepW = tr.Where(x => x.Q.ContainsKey("Foot1_L") && x.Q.ContainsKey("Foot1_R")).Select(x => MathF.Abs(x.Q["Foot1_L"].X - x.Q["Foot1_R"].X)).ToList();
+        var stepW = tr.Where(x => x.P.ContainsKey("Foot1_L") && x.P.ContainsKey("Foot1_R")).Select(x => MathF.Abs(x.P["Foot1_L"].X - x.P["Foot1_R"].X)).ToList();
         // Width is the absolute X difference between the two ankles in each sample where both are
         // present.
         if (stepW.Count > 0) Log($"[MotionCheck] {clip.Name}: 両足首の左右の間隔 {stepW.Min():F1}〜{stepW.Max():F1}cm");
         // 手首は体の中へ入っていないか
         foreach (var wrist in new[] { "Index_bone1_L", "Index_bone1_R" })
         {
-            var pts = tr.Where(x => x.Q.ContainsKey(wrist) && x.Q.ContainsKey("Root")).ToList();
+            var pts = tr.Where(x => x.P.ContainsKey(wrist) && x.P.ContainsKey("Root")).ToList();
             if (pts.Count == 0) continue;
             // Horizontal (X, Z) distance from Root to the wrist, with the closest sample reported.
-            var dMin = pts.Min(x => new Vector2(x.Q[wrist].X - x.Q["Root"].X, x.Q[wrist].Z - x.Q["Root"].Z).Length());
+            var dMin = pts.Min(x => new Vector2(x.P[wrist].X - x.P["Root"].X, x.P[wrist].Z - x.P["Root"].Z).Length());
             Log($"[MotionCheck] {clip.Name}: 手首 {wrist} と体の中心の水平距離 いちばん近いとき {dMin:F1}cm（胴の半幅より小さいと体に食い込んでいる）");
         }
 

@@ -69,7 +69,7 @@ public partial class MotionPage
         // Identity is assigned first so the out value is defined on every false return.
         w = System.Numerics.Quaternion.Identity;
         if (!_scene.BoneNodes.TryGetValue(bone, out var node) || !_scene.Rest.TryGetValue(bone, out var rest)) return false;
-        if (RbfxBridge.NodeGetWorldRotation(node, out var q) != RbfxResult.Ok) return false;
+        if (RbfxBridge.NodeGetWorldRotation(node, out var q) != RbfxApiResult.Ok) return false;
         // System.Numerics applies the right operand first, so this undoes the rest rotation and
         // then applies the current one. Transforming a rest-pose world direction by w therefore
         // gives the direction that bone points in now.

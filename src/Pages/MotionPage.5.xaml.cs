@@ -271,13 +271,13 @@ public partial class MotionPage : RbfxHostPage
                 void MixBone((Quaternion, Vector3) pose)
                 {
                     var (rotation, position) = pose;
-                    MixFingerprint(ref sourcePrint, rotation.X);
-                    MixFingerprint(ref sourcePrint, rotation.Y);
-                    MixFingerprint(ref sourcePrint, rotation.Z);
-                    MixFingerprint(ref sourcePrint, rotation.W);
-                    MixFingerprint(ref sourcePrint, position.X);
-                    MixFingerprint(ref sourcePrint, position.Y);
-                    MixFingerprint(ref sourcePrint, position.Z);
+                    MixHash(rotation.X, ref sourcePrint);
+                    MixHash(rotation.Y, ref sourcePrint);
+                    MixHash(rotation.Z, ref sourcePrint);
+                    MixHash(rotation.W, ref sourcePrint);
+                    MixHash(position.X, ref sourcePrint);
+                    MixHash(position.Y, ref sourcePrint);
+                    MixHash(position.Z, ref sourcePrint);
                 }
 
                 foreach (var bone in rest.OrderBy(k => k.Key, StringComparer.Ordinal))
@@ -286,7 +286,7 @@ public partial class MotionPage : RbfxHostPage
                 }
                 foreach (MotionImporter.Frame frame in frames)
                 {
-                    MixFingerprint(ref sourcePrint, frame.Time);
+                    MixHash(frame.Time, ref sourcePrint);
                     foreach (var bone in frame.Bones.OrderBy(k => k.Key, StringComparer.Ordinal))
                     {
                         MixBone(bone.Value);
@@ -304,6 +304,17 @@ public partial class MotionPage : RbfxHostPage
                     print ^= value;
                     print *= 1099511628211ul;
                 }
+                var repeat = new ImportRepeatCheck
+                {
+                    Dir = dir,
+                    OutName = outName,
+                    Rig = rig,
+                    Data = (rest, frames),
+                    ImportRepeat = importRepeat,
+                    Options = options,
+                    Bytes0 = bytes0,
+                    Json0 = json0,
+                };
                 // Format arguments are evaluated left to right, so the same-thread check finishes
                 // before the background-thread check starts.
                 Log(string.Format(
@@ -311,8 +322,8 @@ public partial class MotionPage : RbfxHostPage
                     outName,
                     bytes0.Length,
                     print,
-                    CheckRepeatedImport("同じスレッド", rig, rest, frames, options, dir, outName, importRepeat, bytes0, json0),
-                    await Task.Run(() => CheckRepeatedImport("別スレッド", rig, rest, frames, options, dir, outName, importRepeat, bytes0, json0))));
+                    repeat.Run("同じスレッド"),
+                    await Task.Run(repeat.RunInBackground)));
             }
 
             File.WriteAllText(Path.Combine(dir, outName + ".motion.json"), result.Json);
@@ -437,7 +448,7 @@ public partial class MotionPage : RbfxHostPage
             }
 
             // The rest pose is read before any clip is played.
-            Dictionary<string, (Quaternion, Vector3)> rest = ReadBonePose(boneNodes);
+            Dictionary<string, (Quaternion, Vector3)> rest = ReadBoneWorld(boneNodes);
 
             AniFile source;
             using (FileStream stream = File.OpenRead(aniFilePath))
@@ -480,7 +491,7 @@ public partial class MotionPage : RbfxHostPage
                 // The pose is applied explicitly before the bones are read, so each frame reflects
                 // the time just set.
                 RbfxBridge.AnimatedModelApplyPoseNow(model);
-                frames.Add(new MotionImporter.Frame(t, ReadBonePose(boneNodes)));
+                frames.Add(new MotionImporter.Frame(t, ReadBoneWorld(boneNodes)));
             }
             RbfxBridge.AnimationControllerStop(model, aniResource, 0, 0f);
             return (rest, frames);

@@ -127,7 +127,7 @@ public partial class MotionPage : RbfxHostPage
         var clip = M(name);
         if (stand != null && clip != null)
         {
-            await PlayMotionAsync(stand, blend: 0f); await Wait(0.5);
+            await PlayMotionAsync(stand, fadeOverride: 0f); await Wait(0.5);
             await CheckRootMotionAsync(clip, stand, watch);            // 腰の弧を渡し直した問題（根元の動きがずらし分まで入った）の切り分け
 
             if (_jointChecks != null)
@@ -141,12 +141,12 @@ public partial class MotionPage : RbfxHostPage
                     c.Bent = c.TwistOver = c.DevOver = 0;
                 }
 
-            await PlayMotionAsync(stand, blend: 0.3f); await Wait(0.6);
+            await PlayMotionAsync(stand, fadeOverride: 0.3f); await Wait(0.6);
             // The clip is warmed up before StartTrace so that preparation time stays out of the
             // traced samples.
             await WarmUpAsync(clip);
             StartTrace(watch);
-            await PlayMotionAsync(clip, blend: 0f);
+            await PlayMotionAsync(clip, fadeOverride: 0f);
             // The extra 0.3 s lets the final frames land inside the trace before it stops.
             await Wait(clip.LengthSeconds + 0.3);
             var trace = StopTrace();
@@ -156,24 +156,24 @@ public partial class MotionPage : RbfxHostPage
             {
                 // Samples before t = 0.35 are left out, and so is any sample missing the hand,
                 // Spine1 or Root.
-                var mid = trace.Where(x => x.t >= 0.35 && x.p.ContainsKey(hand) && x.p.ContainsKey("Spine1") && x.p.ContainsKey("Root")).ToList();
+                var mid = trace.Where(x => x.T >= 0.35 && x.P.ContainsKey(hand) && x.P.ContainsKey("Spine1") && x.P.ContainsKey("Root")).ToList();
                 if (mid.Count == 0) continue;
                 // Only X and Z are used here, so these are distances in the ground plane; Y is
                 // treated as height throughout.
-                float nearChest = mid.Min(x => new Vector2(x.p[hand].X - x.p["Spine1"].X, x.p[hand].Z - x.p["Spine1"].Z).Length());
-                float nearWaist = mid.Min(x => new Vector2(x.p[hand].X - x.p["Root"].X, x.p[hand].Z - x.p["Root"].Z).Length());
+                float nearChest = mid.Min(x => new Vector2(x.P[hand].X - x.P["Spine1"].X, x.P[hand].Z - x.P["Spine1"].Z).Length());
+                float nearWaist = mid.Min(x => new Vector2(x.P[hand].X - x.P["Root"].X, x.P[hand].Z - x.P["Root"].Z).Length());
                 // hipMin holds the largest height above Root and hipArm the smallest, so the log
                 // prints the range as hipArm to hipMin.
-                float hipMin = mid.Max(x => x.p[hand].Y - x.p["Root"].Y);    // 上のほうに来るとき
-                float hipArm = mid.Min(x => x.p[hand].Y - x.p["Root"].Y);    // 下のほうに来るとき（腕を振る振幅の見当になる）
-                var trough = mid.MinBy(x => new Vector2(x.p[hand].X - x.p["Spine1"].X, x.p[hand].Z - x.p["Spine1"].Z).Length());
-                Log($"[MotionCheck] {clip.Name} {hand}: 胸の中心との水平距離の最小 {nearChest:F1}cm（t={trough.t:F2}）・腰との最小 {nearWaist:F1}cm・腰から見た高さ {hipArm:F1}〜{hipMin:F1}cm");
+                float hipMin = mid.Max(x => x.P[hand].Y - x.P["Root"].Y);    // 上のほうに来るとき
+                float hipArm = mid.Min(x => x.P[hand].Y - x.P["Root"].Y);    // 下のほうに来るとき（腕を振る振幅の見当になる）
+                var trough = mid.MinBy(x => new Vector2(x.P[hand].X - x.P["Spine1"].X, x.P[hand].Z - x.P["Spine1"].Z).Length());
+                Log($"[MotionCheck] {clip.Name} {hand}: 胸の中心との水平距離の最小 {nearChest:F1}cm（t={trough.T:F2}）・腰との最小 {nearWaist:F1}cm・腰から見た高さ {hipArm:F1}〜{hipMin:F1}cm");
             }
 
             // 足の高さ（持ち上げる・踏み込む・回す）
             foreach (var foot in new[] { "Foot1_L", "Foot1_R" })
             {
-                var ys = trace.Where(x => x.p.ContainsKey(foot)).Select(x => x.p[foot].Y).ToList();
+                var ys = trace.Where(x => x.P.ContainsKey(foot)).Select(x => x.P[foot].Y).ToList();
                 if (ys.Count > 0) Log($"[MotionCheck] {clip.Name} {foot}: 高さ {ys.Min():F1}〜{ys.Max():F1}cm");
             }
 
@@ -181,15 +181,15 @@ public partial class MotionPage : RbfxHostPage
             ReportJointChecks(clip.Name);
 
             // 頭の高さ（しゃがみの深さ）
-            var ysH = trace.Where(x => x.p.ContainsKey("Head")).Select(x => x.p["Head"].Y).ToList();
+            var ysH = trace.Where(x => x.P.ContainsKey("Head")).Select(x => x.P["Head"].Y).ToList();
             if (ysH.Count > 0) Log($"[MotionCheck] {clip.Name} 頭の高さ {ysH.Min():F1}〜{ysH.Max():F1}cm（しゃがみの深さ）");
 
-            await PlayMotionAsync(stand, blend: 0.4f);
+            await PlayMotionAsync(stand, fadeOverride: 0.4f);
         }
         else Log($"[MotionCheck] 動きが揃っていない（pose_stand か {name}）");
 
         Log("[MotionCheck] ===== 取り込みの確認 終了 =====");
-        SetStatus("取り込みの確認が終わった。", ready: true);
+        SetStatus("取り込みの確認が終わった。", ok: true);
     }
 
     /// <summary>
@@ -205,14 +205,14 @@ public partial class MotionPage : RbfxHostPage
             "Index_bone1_L", "Index_bone1_R", "Spine1", "Foot1_L", "Foot1_R"];
 
         await WarmUpAsync(walk); await WarmUpAsync(wave);
-        await PlayMotionAsync(stand, blend: 0f); await Wait(0.4);
+        await PlayMotionAsync(stand, fadeOverride: 0f); await Wait(0.4);
 
         // 歩きだけ／重ねた を採る（重ね＝歩き＋ wave_upper の振る手。下半身は歩きだけのままであるべき）
         RbfxVector3 home; RbfxBridge.NodeGetPosition(_scene.BodyNode, out home);
         StartTrace(watch);
-        await PlayMotionAsync(walk, blend: 0.25f, loop: true); await Wait(3.0);
+        await PlayMotionAsync(walk, fadeOverride: 0.25f, loopOverride: true); await Wait(3.0);
         var walkOnly = StopTrace();
-        await PlayMotionAsync(stand, blend: 0.3f); await Wait(0.6);
+        await PlayMotionAsync(stand, fadeOverride: 0.3f); await Wait(0.6);
         RbfxBridge.NodeSetPosition(_scene.BodyNode, home);            // 同じ歩数を歩かせる前に戻しておく
         StartTrace(watch);
         await WalkAndWaveAsync(); await Wait(4.2);
@@ -220,25 +220,25 @@ public partial class MotionPage : RbfxHostPage
         // The overlay state is read before the standing pose is played again, so it reflects the
         // moment the traced run ended.
         bool overlayStillOn = _overlayPath != null;
-        await PlayMotionAsync(stand, blend: 0.4f);
+        await PlayMotionAsync(stand, fadeOverride: 0.4f);
 
-        // Each call returns a pair from allz for one bone and axis, taken from the walk-only trace
+        // Each call returns a pair from BoneRange for one bone and axis, taken from the walk-only trace
         // and then the layered trace, so the two can be compared.
-        var (farL, nearL) = allz(walkOnly, "Index_bone1_L", p => p.Y);
-        var (farL2, nearL2) = allz(both, "Index_bone1_L", p => p.Y);
-        var (farR, nearR) = allz(walkOnly, "Index_bone1_R", p => p.Y);
-        var (farR2, nearR2) = allz(both, "Index_bone1_R", p => p.Y);
+        var (farL, nearL) = BoneRange(walkOnly, "Index_bone1_L", p => p.Y);
+        var (farL2, nearL2) = BoneRange(both, "Index_bone1_L", p => p.Y);
+        var (farR, nearR) = BoneRange(walkOnly, "Index_bone1_R", p => p.Y);
+        var (farR2, nearR2) = BoneRange(both, "Index_bone1_R", p => p.Y);
 
         Log($"[MotionCheck] 重ね：振る手の高さ 歩きだけ {farL:F0}〜{nearL:F0}cm → 重ねると {farL2:F0}〜{nearL2:F0}cm");
         Log($"[MotionCheck] 重ね：反対の手の高さ 歩きだけ {farR:F0}〜{nearR:F0}cm → 重ねると {farR2:F0}〜{nearR2:F0}cm（変わらなければ重ねは腕だけに効いている）");
 
         foreach (var (label, tr) in new[] { ("歩きだけ", walkOnly), ("重ねると", both) })
         {
-            var fL = allz(tr, "Foot1_L", p => p.Y); var fR = allz(tr, "Foot1_R", p => p.Y);
-            var root = allz(tr, "Root", p => p.Z);
+            var fL = BoneRange(tr, "Foot1_L", p => p.Y); var fR = BoneRange(tr, "Foot1_R", p => p.Y);
+            var root = BoneRange(tr, "Root", p => p.Z);
             // The duration comes from the first and last samples. For example, values of 0 and 300
             // cm over a 3 s trace give 100 cm per second.
-            double secs = tr[^1].t - tr[0].t;
+            double secs = tr[^1].T - tr[0].T;
             var rootSpeed = (root.Item2 - root.Item1) / secs;
             // Steps is called on Spine1 and Upper_arm_L, and the log prints its first and third
             // values for each.
@@ -253,8 +253,8 @@ public partial class MotionPage : RbfxHostPage
             // Every fourth sample is printed. A row is written only when the left hand is present,
             // but it also reads Root and the right hand from that sample.
             for (int i = 0; i < both.Count; i += 4)
-                if (both[i].p.ContainsKey("Index_bone1_L"))
-                    dump.AppendLine($"  {both[i].t:F2} {both[i].p["Root"].Z,8:F1} {both[i].p["Index_bone1_L"].Y,7:F1} {both[i].p["Index_bone1_R"].Y,7:F1}");
+                if (both[i].P.ContainsKey("Index_bone1_L"))
+                    dump.AppendLine($"  {both[i].T:F2} {both[i].P["Root"].Z,8:F1} {both[i].P["Index_bone1_L"].Y,7:F1} {both[i].P["Index_bone1_R"].Y,7:F1}");
             Log(dump.ToString());
         }
 
@@ -263,8 +263,8 @@ public partial class MotionPage : RbfxHostPage
         await CheckThirdLayerAsync();
 
         // 重ねは終わるときに抜ける
-        var tail = both.Where(x => x.t > both[^1].t - 0.5).ToList();
-        var (farTail, nearTail) = tail.Count > 0 ? (tail.Min(x => x.p["Index_bone1_L"].Y), tail.Max(x => x.p["Index_bone1_L"].Y)) : (0, 0);
+        var tail = both.Where(x => x.T > both[^1].T - 0.5).ToList();
+        var (farTail, nearTail) = tail.Count > 0 ? (tail.Min(x => x.P["Index_bone1_L"].Y), tail.Max(x => x.P["Index_bone1_L"].Y)) : (0, 0);
         Log($"[MotionCheck] 重ね：終わりの 0.5秒の振る手の高さ {farTail:F0}〜{nearTail:F0}cm（歩きだけの {farL:F0}〜{nearL:F0}cm に戻っていれば抜けている）／重ねが残っているか={overlayStillOn}");
     }
 
@@ -282,10 +282,10 @@ public partial class MotionPage : RbfxHostPage
         string? littlePath = await EnsureRetargetedAsync(little);
         if (littlePath == null) return;
 
-        await PlayMotionAsync(stand, blend: 0f); await Wait(0.4);
-        // Waiting 1.2 s lets the walk and wave settle before the first alma reading is taken.
+        await PlayMotionAsync(stand, fadeOverride: 0f); await Wait(0.4);
+        // Waiting 1.2 s lets the walk and wave settle before the first LeftHandSpan reading is taken.
         await WalkAndWaveAsync(); await Wait(1.2);
-        float before = alma();
+        float before = LeftHandSpan();
         // Layer 2 is the third layer, above the walk and wave, and the clip plays once without
         // looping.
         var rc = RbfxBridge.AnimationControllerPlay(_scene.BodyModel, littlePath, layer: 2, looped: 0);
@@ -295,7 +295,7 @@ public partial class MotionPage : RbfxHostPage
         RbfxBridge.AnimationControllerSetWeight(_scene.BodyModel, littlePath, layer: 2, weight: 0, fadeSeconds: 0);
         RbfxBridge.AnimationControllerSetWeight(_scene.BodyModel, littlePath, layer: 2, weight: 1, fadeSeconds: 0.2f);
         await Wait(0.8);
-        float curled = alma();
+        float curled = LeftHandSpan();
         float waveHandHigh = TryWorld("Index_bone1_L", out var hw) ? hw.Y : -1;
         // Either reading becomes -1 when a bone cannot be found. The right hand is measured as the
         // side the curl is not meant to touch.
@@ -305,7 +305,7 @@ public partial class MotionPage : RbfxHostPage
         // The layer is stopped with no fade, and the 0.5 s wait comes before the released reading.
         RbfxBridge.AnimationControllerStop(_scene.BodyModel, littlePath, layer: 2, fadeSeconds: 0);
         await Wait(0.5);
-        float released = alma();
+        float released = LeftHandSpan();
         Log($"[MotionCheck] 3枚目の層（小指だけ・3本の骨）: 小指の先と手首の距離 重ねる前 {before:F1}cm → 重ねて {curled:F1}cm → 外して {released:F1}cm" +
             $"／そのとき振る手の高さ {waveHandHigh:F0}cm（振りは続いている）" +
             $"／反対の手の小指 {otherLittle:F1}cm（触っていない側）" +

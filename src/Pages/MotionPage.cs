@@ -1,11 +1,11 @@
 /*
  * Diagnostic routines that drive a loaded body through poses and clips, photograph it into
  * temporary folders, and log measurements. Each routine first needs LoadBodyAsync to succeed and
- * looks up clips through M, returning the body to "pose_stand" between steps. Shots share one
- * pattern: set a caption, wait, call CloseIn, wait, then call EarsSnapAsync. The routines also
- * share state: _orbitWhole is set before shooting, and PoseShotsAsync replaces entries in
- * _motions, _importedAni and _retargeted. Environment variables choose sources, angles, camera
- * distance and whether joint positions are logged.
+ * looks up clips through M, returning the body to "pose_stand" between steps. Shots go through
+ * EarsShots and PoseShots, which orbit the camera, wait and copy the visual proof image. The
+ * routines also share state: _orbitWhole is set before shooting, and PoseShotsAsync replaces
+ * entries in _motions, _importedAni and _retargeted. Environment variables choose sources,
+ * angles, camera distance and whether joint positions are logged.
  */
 using System.Globalization;
 using NorroRia.Motion;
@@ -26,22 +26,14 @@ public partial class MotionPage : RbfxHostPage
         // The folder is emptied on every run, so only this run's images remain.
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
         Directory.CreateDirectory(dir);
-        var n = 0;
-        async Task Shot(string label, float azimuth)
-        {
-            SetCaption(label);
-            await Wait(0.3);
-            CloseIn(_orbitWhole, azimuth);
-            await Wait(0.5);
-            // n only advances on a successful snap, so file prefixes stay contiguous even when a
-            // capture fails.
-            if (await EarsSnapAsync(Path.Combine(dir, $"{n:00}_{label}.png"))) n++;
-        }
+        // The shots' count only advances on a successful copy, so file prefixes stay contiguous
+        // even when a capture fails.
+        var shots = new EarsShots { Page = this, Dir = dir };
+        async Task Shot(string label, float azimuth) => await shots.ShootAsync(label, azimuth);
         var stand = M("pose_stand");
         // Returns without logging when "pose_stand" is missing, unlike the other missing-clip
         // cases.
         if (stand is null) return;
-        // Set before any Shot call because Shot passes this field to CloseIn when it runs.
         _orbitWhole = false;
         await PlayMotionAsync(stand, 0f); await Wait(0.5);
         // 基準になる直立
@@ -72,7 +64,7 @@ public partial class MotionPage : RbfxHostPage
             FaceMorphWeights.Set(_scene.BodyModel, _scene.MorphNames, "smile", 0f);
             await PlayMotionAsync(stand, 0f); await Wait(0.4);
         }
-        Log($"[EarsCheck] {n} 枚を {dir} に保存");
+        Log($"[EarsCheck] {shots.Count} 枚を {dir} に保存");
         Log("[EarsCheck] ===== 終了 =====");
     }
 
@@ -95,8 +87,8 @@ public partial class MotionPage : RbfxHostPage
         var stand = M("pose_stand");
         if (stand is null) { Log("[PoseShots] pose_stand が無い"); return; }
         _orbitWhole = true;
-        // Only the exact value "1" turns on close-up framing; without it, Shot never calls
-        // CloseIn.
+        // Only the exact value "1" turns on close-up framing; without it, Shot takes only the
+        // wide shot.
         var close = Environment.GetEnvironmentVariable("EVSALIA_POSE_CLOSE") == "1";
         // 寄りの半径（EVSALIA_POSE_CLOSE_M）。既定は 1.3
         var closeMeters = float.TryParse(Environment.GetEnvironmentVariable("EVSALIA_POSE_CLOSE_M"),
@@ -107,19 +99,14 @@ public partial class MotionPage : RbfxHostPage
         var azimuths = (string.IsNullOrEmpty(azEnv) ? new[] { 0f, 90f, -90f }
             : azEnv.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture))).ToArray();
         await PlayMotionAsync(stand, 0f); await Wait(0.5);
+        var shots = new PoseShots { Page = this, Dir = dir, Close = close, CloseMeters = closeMeters, CloseHeight = closeHeight };
         async Task Shot(string name, float az)
         {
-            SetCaption($"{name} / {az}°");
-            await Wait(0.3);
-            if (close) CloseIn(true, az, closeMeters, closeHeight);
-            await Wait(0.5);
             // Every character that is not a letter or digit becomes '_', so a name like "a b.c" is
             // saved as "a_b_c".
             var nm = string.Concat(name.Select(c => char.IsLetterOrDigit(c) ? c : '_'));
-            // A failed snap ends only this Shot call, so the remaining angles and poses still run.
-            // The "000" format pads the angle, so -90 becomes "-090" and 90 becomes "090".
-            if (!await EarsSnapAsync(Path.Combine(dir, $"{nm}_az{az:000}.png"))) { Log($"[PoseShots] 撮れない: {name} az={az}"); return; }
-            Log($"[PoseShots] 保存: {nm}_az{az:000}.png");
+            // A failed snap ends only that shot, so the remaining angles and poses still run.
+            await shots.ShootPoseAsync(nm, az);
         }
         // The reference pose is shot from 0° only, whatever azimuths are configured.
         await Shot("pose_stand", 0f);
@@ -239,12 +226,12 @@ public partial class MotionPage : RbfxHostPage
                 {
                     // Subtracting the Root Z on each frame removes forward travel, leaving only
                     // the arm's swing relative to the hips.
-                    var rel = trace.Where(x => x.Pos.ContainsKey(lower)).Select(x => x.Pos[lower].Z - x.Pos["Root"].Z).ToList();
+                    var rel = trace.Where(x => x.P.ContainsKey(lower)).Select(x => x.P[lower].Z - x.P["Root"].Z).ToList();
                     Log($"[MotionCheck] 取り込んだ歩き {lower}: 腰から見た前後の振り幅 {rel.Max() - rel.Min():F1}cm");
                 }
-                var np = trace.Select(x => x.Pos["Root"].Y).ToList();
-                var lat = trace.Select(x => x.Pos["Root"].X).ToList();
-                var fwd = trace.Select(x => x.Pos["Root"].Z).ToList();
+                var np = trace.Select(x => x.P["Root"].Y).ToList();
+                var lat = trace.Select(x => x.P["Root"].X).ToList();
+                var fwd = trace.Select(x => x.P["Root"].Z).ToList();
                 // Forward travel is printed as min minus max, so it is always zero or negative.
                 Log($"[MotionCheck] 取り込んだ歩き 腰: 上下の振れ {np.Max() - np.Min():F1}cm 左右の振れ {lat.Max() - lat.Min():F1}cm 前進 {fwd.Min() - fwd.Max():F1}cm");
                 await PlayMotionAsync(stand, 0.4f);

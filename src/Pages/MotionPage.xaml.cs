@@ -173,7 +173,7 @@ public partial class MotionPage : Rbfx.RbfxHostPage
             case "motion": await AutoCheckAsync(); break;
             case "motion-ears": await EarsMotionCheckAsync(); break;
             case "motion-import": await ImportCheckAsync(); break;
-            case "motion-garment": await GarmentCheckAsync(); break;
+            case "motion-garment": await RunGarmentFollowCheckAsync(); break;
             case "motion-garment-walk": await GarmentWalkProbeAsync(); break;
             case "motion-garment-sleeve": await GarmentSleeveProbeAsync(); break;
             case "motion-pose-shots": await PoseShotsAsync(); break;
@@ -383,7 +383,7 @@ public partial class MotionPage : Rbfx.RbfxHostPage
         // 1.24 and triggers calibration.
         if (result.RootPath.Count > 1 && result.RootPath.Max(k => new Vector2(k.Item2.X, k.Item2.Z).Length()) > 1f)
         {
-            await CalibrateRootPathAsync(info, outPath);
+            await MeasureRootPathAsync(info, outPath);
         }
         return outPath;
     }
