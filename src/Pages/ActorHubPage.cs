@@ -58,6 +58,33 @@ public sealed partial class ActorHubPage : ContentPage
         Margin = new Thickness(0, 8, 0, 0)
     };
 
+    public ActorHubPage()
+    {
+        Title = Str.Tab_Actor;
+        _list = new VerticalStackLayout { Padding = new Thickness(Pad, 12), Spacing = 8 };
+        _list.Add(new Label { Text = Str.ActorList_Intro, FontSize = 14,
+                              TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap });
+        _sampleCards = new List<View>();
+        _mineCards = new List<View>();
+        _sampleGrid = new Grid { ColumnSpacing = CardGap, RowSpacing = CardGap };
+        _mineGrid = new Grid { ColumnSpacing = CardGap, RowSpacing = CardGap };
+        _mineEmpty = new Label { Text = Str.ActorList_MineEmpty, FontSize = 13,
+                                 TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap };
+        _list.Add(Heading(Str.ActorList_Samples));
+        _list.Add(_sampleGrid);
+        _list.Add(Heading(Str.ActorList_Mine));
+        _list.Add(_mineEmpty);
+        _list.Add(_mineGrid);
+
+        // The detailed tools, one row each; hair and clothes need the dress-up feature.
+        _list.Add(Heading(Str.ActorList_Tools));
+        _list.Add(Row("\uF5BE", Str.Shell_FaceCapture, Str.Actor_FaceDesc, "faceLandmarker"));
+        _list.Add(Row("\uF5BE", Str.Shell_Makeup, Str.Actor_MakeupDesc, "makeup"));
+        _list.Add(Row("\uF5BE", Str.Shell_HairSet, Str.Actor_HairDesc, "hairSet", Feature.Dressup));
+        _list.Add(Row("\uF5BE", Str.Shell_ClothingDesign, Str.Actor_WardrobeDesc, "clothingDesign", Feature.Dressup));
+        Content = new ScrollView { Content = _list };
+    }
+
     protected override async void OnAppearing()
     {
         base.OnAppearing();

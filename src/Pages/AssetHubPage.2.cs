@@ -116,7 +116,7 @@ public sealed partial class AssetHubPage : ContentPage
                 AutomationId = "asset_dl_remove",
                 TextColor = Ui.Theme.DangerText,
             };
-            remove.Clicked += async (_, _) => await RemoveDownloadAsync(a);
+            remove.Clicked += async (_, _) => await RemoveDownloadedAsync(a);
             actions.Add(remove);
         }
         if (mine)
@@ -419,13 +419,13 @@ public sealed partial class AssetHubPage : ContentPage
         }
         else
         {
-            // Withdrawn rows don't count toward "none": Available, Failed and Withdrawn rows give
+            // Withdrawn rows don't count toward "none": Available, OlderInIndex and Withdrawn rows give
             // 2 actionable out of 2 counted, while a lone Withdrawn row reads as none yet is still
             // listed.
             _dlStatus.Text = rows.Count(r => r.State != AssetDownloads.State.Withdrawn) == 0
                 ? Str.Dl_None
                 : Str.Dl_Count(
-                    rows.Count(r => r.State is AssetDownloads.State.Available or AssetDownloads.State.Updatable or AssetDownloads.State.Failed),
+                    rows.Count(r => r.State is AssetDownloads.State.Available or AssetDownloads.State.Update or AssetDownloads.State.OlderInIndex),
                     AssetDownloads.AllInstalled.Count);
         }
         foreach (var r in rows)

@@ -130,8 +130,8 @@ public sealed partial class AssetHubPage
             var from2 = props[chair2];
             builder.PlanSelectNone();
             builder.SetPlanMultiMode(true);
-            builder.PlanSelectForCheck(Plan(chair1));
-            builder.PlanSelectForCheck(Plan(chair2));
+            builder.PlanSelectForCheck(NorroRia.Motion.FloorPlan.PropId(chair1));
+            builder.PlanSelectForCheck(NorroRia.Motion.FloorPlan.PropId(chair2));
             SOk(builder.PlanMultiForCheck.Count == 2, $"まとめて選ぶ：{builder.PlanMultiForCheck.Count} 個");
             // The chairs sit at (1.2,-0.5) and (1.8,-0.5), centred on (1.5,-0.5). Moving that
             // centre to the tap at (0.5,1) gives the expected shift of -1 and +1.5 for both
@@ -181,7 +181,7 @@ public sealed partial class AssetHubPage
         // マグを床へ下ろして戻す
         if (mug != null)
         {
-            builder.PlanSelectForCheck(Plan(mug));
+            builder.PlanSelectForCheck(NorroRia.Motion.FloorPlan.PropId(mug));
             // Tapping (0,-1.4) with the mug selected moves it off the desk, so Item4 should become
             // null.
             builder.PlanTapWorldForCheck(0f, -1.4f);
@@ -393,7 +393,7 @@ public sealed partial class AssetHubPage
                 "消す：" + copyId);
         if (fromWork != null)
             Log($"[SetCheck] 消す前の確かめ：{fromWork} を使う作品 {MySetStore.WorksUsing(fromWork).Count} 件");
-        await FirstTwelveCheckAsync(dir);
+        await CheckFirstTwelveAsync(dir);
 
         // 白いスタジオ：部屋の無いセットでの断り
         builder = await OpenBuilderAsync("set:new:studio_white");

@@ -101,7 +101,7 @@ public sealed partial class AssetHubPage : ContentPage
         // must never bring the page down.
         try
         {
-            await AssetCheckCoreAsync();
+            await RunAssetCheckAsync();
         }
         catch (Exception ex)
         {
