@@ -2,7 +2,7 @@
  * Builds a garment's rest stage for a light preview. Each garment's rest positions, bone indices
  * and weights are gathered into dictionaries keyed by garment id. A fixed series of passes then
  * replaces entries in those dictionaries. Weight passes (skirt, then armpit) run first, then shape
- * passes (self-untangle, neckline, optional front lap), and only at Level.Layers or above the
+ * passes (self-untangle, neckline, optional front lap), and only at Level.L2 or above the
  * layering passes (tuck, push over, weight transfer). Later passes read what earlier ones stored,
  * so the order matters, and each pass appends a note that is returned with the dictionaries and
  * roles in a RestStage.
@@ -38,11 +38,11 @@ public static partial class LightGarments
 
         // ToDictionary throws on a duplicate garment id, and ordinal comparison makes ids
         // differing only in case distinct keys.
-        var rest = garments.ToDictionary(g => g.Input.GarmentId, g => g.Positions, StringComparer.Ordinal);
-        var bones = garments.ToDictionary(g => g.Input.GarmentId, g => g.BoneIndices, StringComparer.Ordinal);
-        var weights = garments.ToDictionary(g => g.Input.GarmentId, g => g.BoneWeights, StringComparer.Ordinal);
+        var rest = garments.ToDictionary(g => g.Input.GarmentId, g => g.Settled, StringComparer.Ordinal);
+        var bones = garments.ToDictionary(g => g.Input.GarmentId, g => g.ClothSkinIndices, StringComparer.Ordinal);
+        var weights = garments.ToDictionary(g => g.Input.GarmentId, g => g.ClothSkinWeights, StringComparer.Ordinal);
 
-        foreach (var g in garments.Where(g => g.Input.HasSkirt))
+        foreach (var g in garments.Where(g => g.Input.SkirtGrid is not null))
         {
             string id = g.Input.GarmentId;
             int bodice = g.Input.BodiceVertexCount;
@@ -106,7 +106,7 @@ public static partial class LightGarments
 
         if (NecklineSmoothRounds > 0)
         {
-            foreach (var g in garments.Where(g => g.Input.HasNeckline))
+            foreach (var g in garments.Where(g => GarmentBaker.RoleOf(g.Input.GarmentId) != GarmentBaker.Role.Bottom))
             {
                 string id = g.Input.GarmentId;
                 var r = (float[])rest[id].Clone();
@@ -178,7 +178,7 @@ public static partial class LightGarments
         }
 
         // All layering below relies on the rest shapes already untangled and smoothed above.
-        if (level >= Level.Layers)
+        if (level >= Level.L2)
         {
             if (onePiece != null && outerTop != null)
             {
@@ -291,6 +291,6 @@ public static partial class LightGarments
         return new RestStage(rest, bones, weights, notes, bottom, innerTop, outerTop, onePiece);
 
         GarmentBaker.Garment? ByRole(GarmentBaker.Role role)
-            => garments.FirstOrDefault(g => g.Input.Role == role);
+            => garments.FirstOrDefault(g => GarmentBaker.RoleOf(g.Input.GarmentId) == role);
     }
 }
