@@ -68,7 +68,7 @@ public sealed partial class AssetHubPage
         // 作者の一言（無ければ出さない）
         string desc = e?.Desc ?? r.Here?.Desc ?? "";
         if (desc.Length > 0)
-            col.Add(new Label { Text = desc, FontSize = 12.5, LineBreakMode = LineBreakMode.WordWrap, MaxLines = 2 }.Id("dl_desc_" + r.Key.Replace('/', '_')));
+            col.Add(new Label { Text = desc, FontSize = 12.5, LineBreakMode = LineBreakMode.WordWrap, MaxLines = 2 }.Press(w => w.AutomationId = "dl_desc_" + r.Key.Replace('/', '_')));
         col.Add(new Label { Text = info, FontSize = 12, TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap });
         // The thumbnail column has a fixed width, the text column takes the remaining space, and
         // the action column sizes to its content.
@@ -83,7 +83,7 @@ public sealed partial class AssetHubPage
             // A transparent button is laid over columns 0 and 1, so the tap target covers the
             // thumbnail and the text but leaves the action column to its own button.
             var open = new Button { BackgroundColor = Microsoft.Maui.Graphics.Colors.Transparent, Text = "", BorderWidth = 0, Padding = 0 }
-                .Id("dl_row_" + e.Kind + "_" + e.Id);
+                .Press(w => w.AutomationId = "dl_row_" + e.Kind + "_" + e.Id);
             SemanticProperties.SetDescription(open, Localization.Str.Dl_ShowPreview(name));
             open.Clicked += async (_, __) => await ShowPreviewSheetAsync(r);
             g.Add(open, 0, 0);
@@ -117,7 +117,7 @@ public sealed partial class AssetHubPage
         {
             Text = TierLock.Label(label, Feature.Download), FontSize = 13, Padding = new Thickness(12, 4),
             MinimumHeightRequest = inSheet ? 44 : 40, BackgroundColor = Theme.Accent, TextColor = Theme.OnAccent,
-        }.Id(inSheet ? "dl_sheet_get" : "dl_get_" + e.Kind + "_" + e.Id);
+        }.Press(w => w.AutomationId = inSheet ? "dl_sheet_get" : "dl_get_" + e.Kind + "_" + e.Id);
         b.HorizontalOptions = inSheet ? LayoutOptions.Start : LayoutOptions.Fill;
         b.VerticalOptions = LayoutOptions.Center;
         // In the sheet, the sheet is closed before the plan check and install, and no button is
@@ -198,7 +198,7 @@ public sealed partial class AssetHubPage
             BackgroundColor = Theme.Surface2,
         };
         var img = new Image { Aspect = Aspect.AspectFill, IsVisible = false }
-            .Id("dl_thumb_" + r.Key.Replace('/', '_'));
+            .Press(w => w.AutomationId = "dl_thumb_" + r.Key.Replace('/', '_'));
         var box = new Border
         {
             Content = new Grid { Children = { icon, img } },
@@ -278,7 +278,7 @@ public sealed partial class AssetHubPage
             Text = glyph, FontSize = 28, Padding = new Thickness(10, 0), WidthRequest = 44, MinimumHeightRequest = 64,
             VerticalOptions = LayoutOptions.Center, BackgroundColor = Color.FromRgba(0d, 0d, 0d, 0.35), TextColor = Colors.White,
             CornerRadius = 22, Margin = new Thickness(6, 0),
-        }.Id(id);
+        }.Press(w => w.AutomationId = id);
         SemanticProperties.SetDescription(b, description);
         return b;
     }

@@ -51,19 +51,19 @@ public sealed partial class AssetHubPage
 
         if (images.Count == 0)
         {
-            body.Add(new Label { Text = Str.Dl_PreviewNone, FontSize = 14, TextColor = Theme.Muted }.Id("dl_pv_none"));
+            body.Add(new Label { Text = Str.Dl_PreviewNone, FontSize = 14, TextColor = Theme.Muted, AutomationId = "dl_pv_none" });
         }
         else
         {
             var failed = new bool[images.Count];
             var shown = 0;
-            var img = new Image { Aspect = Aspect.AspectFit, HeightRequest = 260, IsVisible = false }.Id("dl_pv_image");
+            var img = new Image { Aspect = Aspect.AspectFit, HeightRequest = 260, IsVisible = false, AutomationId = "dl_pv_image" };
             var status = new Label
             {
                 Text = Str.Dl_PreviewLoading, FontSize = 14, TextColor = Theme.Muted, HeightRequest = 260,
                 HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center,
-                BackgroundColor = Theme.Surface2,
-            }.Id("dl_pv_status");
+                BackgroundColor = Theme.Surface2, AutomationId = "dl_pv_status",
+            };
             var frame = new Grid { Children = { status, img } };
 
             // Shows picture i, or the loading / failed text while it has no file.
@@ -139,7 +139,7 @@ public sealed partial class AssetHubPage
         body.Add(info);
 
         if (e.Desc.Length > 0)
-            body.Add(new Label { Text = e.Desc, FontSize = 14, LineBreakMode = LineBreakMode.WordWrap }.Id("dl_pv_desc"));
+            body.Add(new Label { Text = e.Desc, FontSize = 14, LineBreakMode = LineBreakMode.WordWrap, AutomationId = "dl_pv_desc" });
         // A tier without downloads still sees the pictures, with the note above the locked button.
         if (!FeatureTiers.Allows(Feature.Download))
             body.Add(new Label { Text = Str.Dl_LockNote, FontSize = 13, TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap });

@@ -289,11 +289,11 @@ public partial class MotionPage : RbfxHostPage
         // Layer 2 is the third layer, above the walk and wave, and the clip plays once without
         // looping.
         var rc = RbfxBridge.AnimationControllerPlay(_scene.BodyModel, littlePath, layer: 2, looped: 0);
-        RbfxBridge.AnimationControllerSetTime(_scene.BodyModel, littlePath, layer: 2, seconds: 0);
+        RbfxBridge.AnimationControllerSetTime(_scene.BodyModel, littlePath, layer: 2, normalizedTime: 0);
         // The weight is forced to 0 and then faded to 1 over 0.2 s, so the curl blends in from the
         // restarted time 0.
-        RbfxBridge.AnimationControllerSetWeight(_scene.BodyModel, littlePath, layer: 2, weight: 0, fadeSeconds: 0);
-        RbfxBridge.AnimationControllerSetWeight(_scene.BodyModel, littlePath, layer: 2, weight: 1, fadeSeconds: 0.2f);
+        RbfxBridge.AnimationControllerSetWeight(_scene.BodyModel, littlePath, layer: 2, targetWeight: 0, fadeTime: 0);
+        RbfxBridge.AnimationControllerSetWeight(_scene.BodyModel, littlePath, layer: 2, targetWeight: 1, fadeTime: 0.2f);
         await Wait(0.8);
         float curled = LeftHandSpan();
         float waveHandHigh = TryWorld("Index_bone1_L", out var hw) ? hw.Y : -1;
@@ -303,7 +303,7 @@ public partial class MotionPage : RbfxHostPage
             ? Vector3.Distance(oa, ob) : -1;
         await Wait(1.0);                                              // 小指が戻って指が離れるのを待つ
         // The layer is stopped with no fade, and the 0.5 s wait comes before the released reading.
-        RbfxBridge.AnimationControllerStop(_scene.BodyModel, littlePath, layer: 2, fadeSeconds: 0);
+        RbfxBridge.AnimationControllerStop(_scene.BodyModel, littlePath, layer: 2, fadeOutSeconds: 0);
         await Wait(0.5);
         float released = LeftHandSpan();
         Log($"[MotionCheck] 3枚目の層（小指だけ・3本の骨）: 小指の先と手首の距離 重ねる前 {before:F1}cm → 重ねて {curled:F1}cm → 外して {released:F1}cm" +
