@@ -1,8 +1,10 @@
 /*
- * Code-behind for the rbfx test page: the constructor builds the controls declared in the XAML.
+ * Code-behind for the rbfx test page: the constructor the shell's template uses goes through the
+ * model constructor, which builds the controls declared in the XAML and hooks the engine start.
  */
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using NorroRia.PageModels;
 using NorroRia.Rbfx;
  
 namespace NorroRia.Pages;
@@ -12,8 +14,7 @@ namespace NorroRia.Pages;
 /// </summary>
 public partial class RbfxTestPage : ContentPage
 {
-    public RbfxTestPage()
+    public RbfxTestPage() : this(new RbfxTestPageModel())
     {
-        InitializeComponent();
     }
 }
