@@ -316,7 +316,7 @@ public sealed partial class AssetHubPage
         // deletes each created set that still exists, and removes the check project folder,
         // ignoring any errors there, before it logs the summary.
         _ng = 0; _clip = 0;
-        try { await SetBuilderCheckCoreAsync(); }
+        try { await RunSetCheckAsync(); }
         catch (Exception e) { Log($"[SetCheck] NG 例外で止まった：{e}"); _ng++; }
         finally
         {

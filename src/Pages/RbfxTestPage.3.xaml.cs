@@ -1,11 +1,11 @@
 /*
- * Code-behind for the rbfx test page: the constructor builds the controls declared in the XAML,
- * and the constant supplies the body mesh label's starting text.
+ * Code-behind for the rbfx test page: the constructor the shell's template uses goes through the
+ * model constructor, which builds the controls declared in the XAML and hooks the engine start.
  */
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using NorroRia.PageModels;
 using NorroRia.Rbfx;
-using NorroRia.Vrm;
  
 namespace NorroRia.Pages;
  
@@ -14,13 +14,7 @@ namespace NorroRia.Pages;
 /// </summary>
 public partial class RbfxTestPage : ContentPage
 {
-    public RbfxTestPage()
+    public RbfxTestPage() : this(new RbfxTestPageModel())
     {
-        InitializeComponent();
     }
- 
-    /// <summary>
-    /// BlendConverter のデフォルト BodyMesh サブフォルダ名（未推論の場合の表示用）。
-    /// </summary>
-    private const string BlendDerivedMdlFallbackFolderName = "Normal";
 }
