@@ -309,8 +309,8 @@ public partial class AppShell : Shell
             TextColor = Colors.White,
             ActionButtonTextColor = Colors.Yellow,
             CornerRadius = new CornerRadius(0),
-            Font = Font.SystemFontOfSize(18),
-            ActionButtonFont = Font.SystemFontOfSize(14)
+            Font = Microsoft.Maui.Font.SystemFontOfSize(18),
+            ActionButtonFont = Microsoft.Maui.Font.SystemFontOfSize(14)
         };
         // The "OK" action has no callback, and the token is never cancelled, so it does not cut
         // the snackbar short.

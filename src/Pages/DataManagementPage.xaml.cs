@@ -534,7 +534,7 @@ public partial class DataManagementPage : ContentPage
             }
             var all = await Dialogs.AlertAsync(this, Str.Lib_OverwriteTitle,
                 Str.Lib_OverwriteBody(fileName), Str.Lib_OverwriteAll, Str.Lib_SkipAll);
-            bulkChoice = all ? OverwriteChoice.OverwriteAll : OverwriteChoice.SkipAll;
+            bulkChoice = all ? OverwriteChoice.AllOverwrite : OverwriteChoice.AllSkip;
             return bulkChoice.Value;
         });
 

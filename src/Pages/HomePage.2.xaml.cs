@@ -13,11 +13,7 @@ using NorroRia.Localization;
 using NorroRia.Rbfx;
 using NorroRia.Services;
 using NorroRia.Ui;
-using NorroRia.Rendering;
-using NorroRia.Authoring;
 using NorroRia.Studio;
-using NorroRia.Tailor;
-using DemoScript = NorroRia.Authoring.DemoScript;
 
 namespace NorroRia.Pages;
 

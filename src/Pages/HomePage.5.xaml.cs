@@ -196,7 +196,7 @@ public partial class HomePage : ContentPage
 	{
 		try
 		{
-			var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes)).Entries;
+			var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes, 200)).Entries;
 			// Bundled and check-only entries are dropped; the result is kept in _mine for the
 			// genre sheets.
 			_mine = all.Where(e => !e.Bundled && !e.CheckOnly).ToList();

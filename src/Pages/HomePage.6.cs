@@ -35,7 +35,7 @@ public partial class HomePage : ContentPage
             DemoPage.StudioStarted = studioStarted;
             if (!await UpPressSheetAsync("song", "sheet_song_sample_male_chorus"))
             {
-                UpJudge(judgement: false, $"U7 {round}：押せない");
+                UpJudge(pass: false, $"U7 {round}：押せない");
                 // Skips the return home too; if round 1 fails here, both baselines stay unset and
                 // later rounds fail.
                 continue;

@@ -23,7 +23,6 @@ using System.Text.RegularExpressions;                   // 文字の形（正規
 using NorroRia.Ui;                                    // 広域部品（タブをブロックに変える係）
 using QRCoder;                                          // QR画像を作る道具（QRCoder）
 using SixLabors.ImageSharp;                             // 画像を読む・切るの道具
-using Syncfusion.Maui.Toolkit.Carousel;                 // カードめくり（従来の道具・今は予備）
 
 namespace NorroRia.Pages;                             // このファイルがNorroRiaのPagesの住所
 

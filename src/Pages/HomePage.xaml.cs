@@ -12,28 +12,15 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
-using NorroRia.Actor.Cards;
 using Font = Microsoft.Maui.Font;
-using NorroRia.Ai;
-using NorroRia.Ai.Provision;
-using NorroRia.Ai.Recorder;
 using NorroRia.Audio;
 using NorroRia.Billing;
-using NorroRia.Encoding;
 using NorroRia.Localization;
 using NorroRia.Motion;
-using NorroRia.Os;
 using NorroRia.Rbfx;
-using NorroRia.Script;
-using NorroRia.Sessions;
-using NorroRia.Setup;
-using NorroRia.Shapes;
-using NorroRia.Sheets;
-using NorroRia.Station;
 using NorroRia.Storage;
 using NorroRia.Studio;
 using NorroRia.Ui;
-using NorroRia.Welcome;
 
 namespace NorroRia.Pages;
 
@@ -426,7 +413,7 @@ public partial class HomePage : ContentPage
     /// </summary>
     async Task<List<SceneArchive.Entry>> WorksAsync()
     {
-        var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes)).Item1;
+        var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes, 200)).Item1;
         var check = ImportShowsCheckOnly;
         return all.Where(e => !e.Bundled && (check || !e.CheckOnly)).ToList();
     }

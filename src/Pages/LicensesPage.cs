@@ -457,8 +457,8 @@ public sealed partial class LicensesPage : ContentPage
                 Spacing = FormTheme.StackSpacing,
                 Children =
                 {
-                    _count = new Label { FontSize = 12.8, TextColor = Theme.Muted, Margin = new Thickness(4, 0, 4, 4) },
-                    _list = new VerticalStackLayout { Spacing = 8 },
+                    (_count = new Label { FontSize = 12.8, TextColor = Theme.Muted, Margin = new Thickness(4, 0, 4, 4) }),
+                    (_list = new VerticalStackLayout { Spacing = 8 }),
                 },
             },
         };

@@ -197,7 +197,7 @@ public sealed class QrListPage : ContentPage
         // For example, if the next subscription has 3 slots and 5 are used, the note shows. With 5
         // slots and 5 used it stays hidden, because the test is strictly less-than. A product that
         // is unknown or not a subscription also keeps it hidden.
-        _down.IsVisible = next is { Kind: Billing.StoreProducts.Product.Subscription } nx && nx.Slots < r.Used;
+        _down.IsVisible = next is { Kind: Billing.StoreProducts.Kind.Creator } nx && nx.Slots < r.Used;
         if (_down.IsVisible) _down.Text = Str.QrList_DownNote(next!.Slots, r.Used);
 
         var rows = r.Rows ?? System.Array.Empty<S.QrRow>();

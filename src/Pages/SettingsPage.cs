@@ -10,6 +10,7 @@
 using NorroRia.Diagnostics;
 using NorroRia.Localization;
 using NorroRia.Ui;
+using Shapes = Microsoft.Maui.Controls.Shapes;
 
 namespace NorroRia.Pages;
 

@@ -493,12 +493,12 @@ public partial class HomePage
         // Every row's name and note are logged together, so the report shows what the list held
         // even when nothing fails.
         var rows = demo.TemplateTextsForCheck;
-        Log($"[TplBack] {tag}：一覧 {rows.Count} 本：{string.Join("／", rows.Select(t => $"{t.Name}｜{t.Note}"))}");
+        Log($"[TplBack] {tag}：一覧 {rows.Count} 本：{string.Join("／", rows.Select(t => $"{t.name}｜{t.desc}"))}");
         // An empty list counts as one NG. On an English UI, each row whose name or note contains
         // Japanese adds one more.
         if (rows.Count == 0) TplBackNg(tag + "：一覧が空");
         if (Str.IsEnglish)
-            foreach (var (name, note) in rows.Where(t => HasJapanese(t.Name) || HasJapanese(t.Note)))
+            foreach (var (name, note) in rows.Where(t => HasJapanese(t.name) || HasJapanese(t.desc)))
                 TplBackNg($"{tag}：英語の画面で日本語のまま：{name}｜{note}");
     }
 

@@ -279,7 +279,7 @@ public static class ChromeCheck
 	}
 
 	/// <summary>自分と親がすべて見えているか</summary>
-	internal static bool ChainVisible(Element e)
+	internal static bool ChainVisible(this Element e)
 	{
 		// Walks up to the root. Any invisible VisualElement on the way hides the element, and
 		// non-visual parents are ignored.

@@ -173,22 +173,22 @@ public static class HelpTip
         page ??= Shell.Current?.CurrentPage;
         var measured = (page as Pages.DemoPage)?.HelpPopupBoundsForCheck();
         if (measured is not { } m) { Judge(false, tag + "：板と 3D の枠が測れない"); return; }
-        var ox = Math.Min(m.PopupOnScreen.Right, m.ViewportOnScreen.Right) -
-                 Math.Max(m.PopupOnScreen.Left, m.ViewportOnScreen.Left);
-        var oy = Math.Min(m.PopupOnScreen.Bottom, m.ViewportOnScreen.Bottom) -
-                 Math.Max(m.PopupOnScreen.Top, m.ViewportOnScreen.Top);
+        var ox = Math.Min(m.Sheet.Right, m.Stage.Right) -
+                 Math.Max(m.Sheet.Left, m.Stage.Left);
+        var oy = Math.Min(m.Sheet.Bottom, m.Stage.Bottom) -
+                 Math.Max(m.Sheet.Top, m.Stage.Top);
         var overlaps = ox > 1 && oy > 1;
-        Judge(!overlaps, tag + $"：板が 3D に重ならない（{(m.Landscape ? "横" : "縦")}・板 {R(m.PopupOnScreen)}・3D {R(m.ViewportOnScreen)}{(overlaps ? $"・重なり {Math.Max(0, ox):0}×{Math.Max(0, oy):0}" : "")}）");
+        Judge(!overlaps, tag + $"：板が 3D に重ならない（{(m.Landscape ? "横" : "縦")}・板 {R(m.Sheet)}・3D {R(m.Stage)}{(overlaps ? $"・重なり {Math.Max(0, ox):0}×{Math.Max(0, oy):0}" : "")}）");
         // 縦の画面では、板が 3D の枠の左右に収まり、白い面の右の余白が左の余白より狭くないかを見る。
         if (!m.Landscape)
         {
-            var skyMarginLeft = m.SkyOnScreen is { } s ? m.PopupOnScreen.Left - s.Left : double.NaN;
-            var skyMarginRight = m.SkyOnScreen is { } s2 ? s2.Right - m.PopupOnScreen.Right : double.NaN;
-            var contained = m.PopupOnScreen.Left >= m.ViewportOnScreen.Left - 1 &&
-                            m.PopupOnScreen.Right <= m.ViewportOnScreen.Right + 1 &&
-                            (m.SkyOnScreen is null ||
+            var skyMarginLeft = m.Host is { } s ? m.Sheet.Left - s.Left : double.NaN;
+            var skyMarginRight = m.Host is { } s2 ? s2.Right - m.Sheet.Right : double.NaN;
+            var contained = m.Sheet.Left >= m.Stage.Left - 1 &&
+                            m.Sheet.Right <= m.Stage.Right + 1 &&
+                            (m.Host is null ||
                              skyMarginRight >= skyMarginLeft - 2);
-            Judge(contained, tag + $"：板が左右にはみ出さない（板 {m.PopupOnScreen.Left:0}〜{m.PopupOnScreen.Right:0}・3D {m.ViewportOnScreen.Left:0}〜{m.ViewportOnScreen.Right:0}・白い面 {(m.SkyOnScreen is { } skyv ? $"{skyv.Left:0}〜{skyv.Right:0}（余白 左 {skyMarginLeft:0}・右 {skyMarginRight:0}）" : "測れない")}）");
+            Judge(contained, tag + $"：板が左右にはみ出さない（板 {m.Sheet.Left:0}〜{m.Sheet.Right:0}・3D {m.Stage.Left:0}〜{m.Stage.Right:0}・白い面 {(m.Host is { } skyv ? $"{skyv.Left:0}〜{skyv.Right:0}（余白 左 {skyMarginLeft:0}・右 {skyMarginRight:0}）" : "測れない")}）");
         }
     }
 

@@ -241,7 +241,7 @@ public sealed class CardRow : PickRow
                 Aspect = Aspect.AspectFill,
                 WidthRequest = CardSize,
                 HeightRequest = CardSize,
-                Source = Path.IsPathRooted(asset)
+                Source = System.IO.Path.IsPathRooted(asset)
                     ? ImageSource.FromStream(() => new MemoryStream(File.ReadAllBytes(asset)))
                     : ImageSource.FromStream(_ => FileSystem.OpenAppPackageFileAsync(asset)),
             };
