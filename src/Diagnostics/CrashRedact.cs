@@ -482,6 +482,18 @@ public sealed partial class CrashRedact
         return s;
     }
 
+    /// <summary>長い英数列を鍵として塗る。コード由来の名前（<see cref="LooksLikeCode"/>）は残す。</summary>
+    string ReplaceLongToken(Match m)
+    {
+        if (LooksLikeCode(m.Value))
+        {
+            return m.Value;
+        }
+
+        Counts["token"]++;
+        return "<鍵>";
+    }
+
     /// <summary>下線区切りの識別子か、文字種の切り替わりが少ない英数列なら、コード由来の名前とみなす。</summary>
     internal static bool LooksLikeCode(string v)
     {
