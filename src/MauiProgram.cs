@@ -10,6 +10,11 @@ public static class MauiProgram
 {
 	public static MauiApp CreateMauiApp()
 	{
+		// 記録を最初に始める：ここから後の例外とコンソールの出力は溜め場に残り、
+		// 同意があれば不具合の記録を送る仕組みも動き出す。
+		NorroRia.Diagnostics.AppLog.Install();
+		NorroRia.Diagnostics.CrashUpload.Start();
+
 		var builder = MauiApp.CreateBuilder();
 
 		// CommunityToolkit.Maui — popup 等のUIツールキット。

@@ -159,11 +159,11 @@ namespace NorroRia.Pages
         /// </summary>
         private async Task IbFreeAsync()
         {
-            await IbLockedRowsAsync("起動の後すぐ", "1");
+            await IbCheckImportLocksAsync("起動の後すぐ", "1");
             if (await IbOpenSampleAsync("無償で見本を開く", "open1"))
                 await IbPickListAsync(true);
             await IbGoHomeAsync();
-            await IbLockedRowsAsync("作品を開いて戻った後", "2");
+            await IbCheckImportLocksAsync("作品を開いて戻った後", "2");
             await IbOpenSampleAsync("案内を閉じた後に見本を開く", "open2");
             await IbGoHomeAsync();
         }
@@ -432,7 +432,7 @@ namespace NorroRia.Pages
         {
             try
             {
-                await StudioImportCheckCoreAsync();
+                await ImportCheckAsync();
             }
             catch (Exception ex)
             {

@@ -121,7 +121,7 @@ public partial class HomePage : ContentPage
         var all = Stopwatch.StartNew();
         var scenes = new (string u, Func<Task> run)[]{
             ("U1", () => U1Async("U1")), ("U2", U2Async), ("U3", U3Async), ("U4", U4Async), ("U5", U5Async),
-            ("U6", U6Async), ("U7", U7Async), ("U8", U8Async), ("U9", U9Async), ("U10", U10Async), ("U11", U11Async), ("U12", U12Async),
+            ("U6", UpChromeChangedWhileLoading), ("U7", UpU7Async), ("U8", U8Async), ("U9", U9Async), ("U10", U10Async), ("U11", U11Async), ("U12", UpFastClicking),
             ("U14", U14Async)
         };
         foreach (var (id, run) in scenes)

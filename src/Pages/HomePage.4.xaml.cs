@@ -110,8 +110,8 @@ public partial class HomePage : ContentPage
         _checkStarted = true;
         switch (run)
         {
-            case "demo-home": await HomeCheckAsync(); break;
-            case "store-shots": await StoreShotsAsync(); break;
+            case "demo-home": await HomeLoopTestAsync(); break;
+            case "store-shots": await StoreShotRunAsync(this); break;
             case "help-check": await HelpCheckAsync(); break;
             case "template-back": await TemplateBackCheckAsync(); break;
             case "pres-prompt": await PresPromptCheckAsync(); break;

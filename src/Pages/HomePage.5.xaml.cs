@@ -33,6 +33,15 @@ public partial class HomePage : ContentPage
 		// Cleared first so that the button list logged below reflects only this sheet.
 		_sheetButtons.Clear();
 		string? chosen = null;
+		// 板の始め方のボタン。錠の掛かった始め方は「🔒 」を付け、選ぶと "lock:<Feature>" を返す
+		Button Choice(string text, string start, string aid, bool accent = false)
+		{
+			var locked = DemoPage.LockedStart(start);
+			var b = SheetButton(locked is null ? text : "🔒 " + text, aid, null, c => chosen = c,
+				locked is { } f ? "lock:" + f : start);
+			if (accent) b.Style = (Style)Application.Current!.Resources["AccentButton"];
+			return b;
+		}
 		var body = new VerticalStackLayout { Spacing = 10 };
 		body.Add(new Label { Text = g.Desc.Value, FontSize = 13, LineBreakMode = LineBreakMode.WordWrap });
 
@@ -45,7 +54,7 @@ public partial class HomePage : ContentPage
 		var starts = g.StartsHere.ToList();
 		if (starts.Count > 0)
 		{
-			body.Add(GroupLabel(Str.Studio_SheetNew));
+			body.Add(SheetHead(Str.Studio_SheetNew));
 			foreach (var s in starts)
 				if (s.Id == "prompt")
 					body.Add(Choice(s.Name.Value, "home:prompt", "sheet_" + g.Id + "_" + s.Id));
@@ -57,7 +66,7 @@ public partial class HomePage : ContentPage
 		}
 		if (g.Samples.Count > 0 && !arOff)
 		{
-			body.Add(GroupLabel(g.Id == "ar" ? Str.Studio_ArPick : Str.Studio_SheetSamples));
+			body.Add(SheetHead(g.Id == "ar" ? Str.Studio_ArPick : Str.Studio_SheetSamples));
 			// 見本は横に並べる
 			var samples = new HorizontalStackLayout { Spacing = 10 };
 			foreach (var sm in g.Samples)
@@ -98,7 +107,7 @@ public partial class HomePage : ContentPage
 			var mine = _mine.Where(e => e.Genre == g.Id && e.Kind != SceneSource.Official).Take(6).ToList();
 			if (mine.Count > 0)
 			{
-				body.Add(GroupLabel(Str.Studio_SheetMine));
+				body.Add(SheetHead(Str.Studio_SheetMine));
 				foreach (var e in mine)
 					body.Add(Choice(RowText(e), g.Id + ":scene:" + e.Id, "sheet_" + g.Id + "_scene_" + e.Id));
 				// Compares against all of _mine across genres. For example, 2 AR drafts plus 5

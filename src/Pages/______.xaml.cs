@@ -29,7 +29,7 @@ public partial class HomePage
         // failure is logged followed by the end marker.
         try
         {
-            await StudioEntryCheckCoreAsync();
+            await RunStudioCheckAsync();
         }
         catch (Exception ex)
         {
