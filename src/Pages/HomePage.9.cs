@@ -2,11 +2,12 @@
  * Shared pieces of the home page's self-checks: the invariant culture for file rows, the fixed
  * input of the presentation-prompt check and the preference keys it saves and restores, the waits
  * the user-path checks press back after, the tabs a genre is expected to show in the studio, a
- * file picker that never opens a window and counts its calls, and the borrow step the import check
- * drives through the parts sheet and the result sheet.
+ * file picker that never opens a window and counts its calls, the borrow step the import check
+ * drives through the parts sheet and the result sheet, and the pair of scenes a borrow reads.
  */
 using System.Diagnostics;
 using System.Globalization;
+using System.Text.Json.Nodes;
 using NorroRia.Studio;
 using NorroRia.Ui;
 
@@ -15,6 +16,9 @@ namespace NorroRia.Pages;
 public partial class HomePage
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+    /// <summary>借りる先と元の scene.json と、元の作品のある場所。</summary>
+    sealed record JsonObjectPair(JsonObject Target, JsonObject Source, string SourceDir);
 
     /// <summary>
     /// 指示文の確認で入れる値。長さ 90 秒・7 枚・画像 2 つ（一覧になる）・動画 1 つ（行に続く）。

@@ -166,7 +166,7 @@ public sealed partial class LicensesPage : ContentPage
         {
             if (report.Height < 44) Ng($"settings_report の押す所の高さ {report.Height:0}＜44");
             var text = Uri.UnescapeDataString(mail.OriginalString);
-            bool to = text.StartsWith("mailto:support@studio.example?", StringComparison.Ordinal);
+            bool to = text.StartsWith("mailto:" + SettingsPage.ReportAddress + "?", StringComparison.Ordinal);
             bool subject = text.Contains("subject=" + Str.Settings_ReportSubject, StringComparison.Ordinal);
             bool body = text.Contains(Str.Settings_ReportBody(""), StringComparison.Ordinal)
                 && text.Contains(AppInfo.Current.VersionString, StringComparison.Ordinal);
