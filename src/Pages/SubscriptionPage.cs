@@ -69,8 +69,12 @@ public sealed class SubscriptionPage : ContentPage
 
         Content = new ScrollView { Content = stack, AutomationId = "sub_scroll" };
         ShowCurrent(StoreShop.LastStatus);
-        StoreShop.Changed += OnShopChanged;
-        Appearing += async (_, _) => await LoadAsync();
+        // 店の知らせは頁が出ている間だけ受ける
+        Appearing += async (_, _) =>
+        {
+            StoreShop.Changed += OnShopChanged;
+            await LoadAsync();
+        };
         Disappearing += (_, _) => StoreShop.Changed -= OnShopChanged;
     }
 
@@ -91,7 +95,8 @@ public sealed class SubscriptionPage : ContentPage
     public static string Summary()
     {
         var st = StoreShop.LastStatus;
-        if (st == null) return Str.Sub_Loading;
+        // 売らない版では店に購読が無い
+        if (st == null) return StoreShop.Available ? Str.Sub_Loading : Str.Sub_PlanFree;
         if (st.Creator == null && st.Storage == null) return Str.Sub_PlanFree;
         if (st.StorageOnly) return Str.Sub_StorageOnly + "・" + Str.Sub_PlanStorage(st.Storage!.Item.StorageGb);
         var text = PlanName(st.Creator!.Item);
@@ -133,13 +138,18 @@ public sealed class SubscriptionPage : ContentPage
     async Task LoadAsync()
     {
         if (_busy) return;
+        // 売らない版は店に問い合わせない
+        if (!StoreShop.Available)
+        {
+            ShowCurrent(StoreShop.LastStatus);
+            return;
+        }
         _busy = true;
         try
         {
             var st = await StoreShop.StatusAsync();
             ShowCurrent(st.Error == null ? st : StoreShop.LastStatus);
             if (st.Error != null) ShowStatus(Str.Sub_LoadFailed(st.Error));
-            if (!StoreShop.Available) return;
             _offers.Clear();
             _offers.Add(new Label { Text = Str.Sub_Loading, FontSize = 13, TextColor = Theme.Muted });
             var (offers, why) = await StoreShop.OffersAsync();
