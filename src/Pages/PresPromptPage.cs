@@ -96,10 +96,10 @@ public sealed class PresPromptPage : ContentPage
         _claude = Chip("Claude", "claude");
         _chatgpt = Chip("ChatGPT", "chatgpt");
 
-        _topic = NewEditor(Str.PresPrompt_TopicPlaceholder, aid: "pres_prompt_topic", minHeight: 90);
-        _audience = NewEditor(Str.PresPrompt_AudiencePlaceholder, aid: "pres_prompt_audience", minHeight: 64);
-        _images = NewEditor(Str.PresPrompt_ImagesPlaceholder, aid: "pres_prompt_images");
-        _videos = NewEditor(Str.PresPrompt_VideosPlaceholder, aid: "pres_prompt_videos");
+        _topic = NewEditor(Str.PresPrompt_TopicPh, aid: "pres_prompt_topic", minHeight: 90);
+        _audience = NewEditor(Str.PresPrompt_AudiencePh, aid: "pres_prompt_audience", minHeight: 64);
+        _images = NewEditor(Str.PresPrompt_ImagesPh, aid: "pres_prompt_images");
+        _videos = NewEditor(Str.PresPrompt_VideosPh, aid: "pres_prompt_videos");
         _seconds = NewEntry(Str.PresPrompt_SecondsPlaceholder, "pres_prompt_seconds", Keyboard.Numeric);
         _slides = NewEntry(Str.PresPrompt_SlidesPlaceholder, "pres_prompt_slides", Keyboard.Numeric);
 
@@ -139,8 +139,8 @@ public sealed class PresPromptPage : ContentPage
             },
             ColumnSpacing = 8
         };
-        limits.Add(Field(Str.PresPrompt_FieldSeconds, _seconds), 0, 0);
-        limits.Add(Field(Str.PresPrompt_FieldSlides, _slides), 1, 0);
+        limits.Add(Field(Str.PresPrompt_Seconds, _seconds), 0, 0);
+        limits.Add(Field(Str.PresPrompt_Slides, _slides), 1, 0);
 
         var input = new VerticalStackLayout
         {
@@ -149,22 +149,22 @@ public sealed class PresPromptPage : ContentPage
             BackgroundColor = Theme.Surface,
             Children =
             {
-                Head(Str.PresPrompt_HeadAi),
+                Head(Str.PresPrompt_Ai),
                 Small(Str.PresPrompt_HeadAiNote),
                 _hint,
                 new HorizontalStackLayout { Spacing = 8, Children = { _claude, _chatgpt } },
 
                 Head(Str.PresPrompt_HeadPres),
-                Field(Str.PresPrompt_FieldTopic, _topic),
-                Field(Str.PresPrompt_FieldAudience, _audience),
+                Field(Str.PresPrompt_Topic, _topic),
+                Field(Str.PresPrompt_Audience, _audience),
 
                 Head(Str.PresPrompt_HeadLimit),
                 limits,
                 Small(Str.PresPrompt_LimitNote),
 
                 Head(Str.PresPrompt_HeadSource),
-                Field(Str.PresPrompt_FieldImages, _images),
-                Field(Str.PresPrompt_FieldVideos, _videos)
+                Field(Str.PresPrompt_Images, _images),
+                Field(Str.PresPrompt_Videos, _videos)
             }
         };
 
