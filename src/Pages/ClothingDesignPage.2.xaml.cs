@@ -68,7 +68,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         // b, c] the order is b, c, a, so the run finishes back on entry 0.
         foreach (var m in FabricCatalog.Materials.Skip(1).Append(FabricCatalog.Materials[0]))
         {
-            var (ok, ms) = await PressAndWait(_fabMaterialCards.ButtonOf(m.Id));
+            var (ok, ms) = await PressAndWaitFabricAsync(_fabMaterialCards.ButtonOf(m.Id));
             var h = FabricHashForCheck(piece);
             // A press passes only if the hash differs from the one left by the previous press,
             // which is carried forward at the end of each loop.
@@ -89,7 +89,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
 
         // Colour 1 is set before the pattern loop, and the hash baseline is taken after it, so
         // this colour change is not counted as a pattern change.
-        await PressAndWait(_fabColor1.ButtonOf("navy"));
+        await PressAndWaitFabricAsync(_fabColor1.ButtonOf("navy"));
         prevHash = FabricHashForCheck(piece);
         // The pattern image has its own generation counter. Each wait below needs the generation
         // to move past pgen before the new bytes are compared.
@@ -97,7 +97,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         byte[]? prev2d = _patternImageBytes;
         foreach (var p in FabricCatalog.Patterns.Skip(1).Append(FabricCatalog.Patterns[0]))
         {
-            var (ok, ms) = await PressAndWait(_fabPatternCards.ButtonOf(p.Id));
+            var (ok, ms) = await PressAndWaitFabricAsync(_fabPatternCards.ButtonOf(p.Id));
             var h = FabricHashForCheck(piece);
             await WaitPatternImageAsync(pgen, 15); // 型紙の絵は別の仕事で作る
             // Compares the pattern image bytes before and after the press. prev2d can start as
@@ -120,9 +120,9 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
 
         // A two-colour stripe is selected first, so that changing colour 2 has something visible
         // to alter. hs is the baseline after that press.
-        await PressAndWait(_fabPatternCards.ButtonOf("stripe_wide"));
+        await PressAndWaitFabricAsync(_fabPatternCards.ButtonOf("stripe_wide"));
         long hs = FabricHashForCheck(piece);
-        var (c, d) = await PressAndWait(_fabColor2.ButtonOf("yellow"));
+        var (c, d) = await PressAndWaitFabricAsync(_fabColor2.ButtonOf("yellow"));
         // Colors![1] is the second colour slot, and it must equal the value the yellow button
         // writes.
         if (c && FabricHashForCheck(piece) != hs && LookFor(piece).Colors![1] == "#F2C14E") FOk($"色 2 を黄に：絵が替わった（{d} ms）");
@@ -131,7 +131,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         // Visibility is recorded while the stripe is selected, before tartan is pressed, so the
         // check sees colour 3 both hidden and then shown.
         bool c3Hidden = !_fabColor3.IsVisible;
-        await PressAndWait(_fabPatternCards.ButtonOf("tartan"));
+        await PressAndWaitFabricAsync(_fabPatternCards.ButtonOf("tartan"));
         if (c3Hidden && _fabColor3.IsVisible) FOk("色 3 は 3 色の柄（タータン）だけに出る");
         else FNg($"色 3 の出方：ストライプで隠れる {c3Hidden}・タータンで出る {_fabColor3.IsVisible}");
         await Shot(this, "04_tartan_colors");
@@ -163,23 +163,23 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         // raise EffectiveScaleCm and change the image.
         double s0 = LookFor(piece).EffectiveScaleCm;
         long h0 = FabricHashForCheck(piece);
-        var (scaled, ms) = await PressAndWait(ButtonById("fab_scale_plus"));
+        var (scaled, ms) = await PressAndWaitFabricAsync(ButtonById("fab_scale_plus"));
         if (scaled && LookFor(piece).EffectiveScaleCm > s0 && FabricHashForCheck(piece) != h0) FOk($"大きさ ＋：{s0}→{LookFor(piece).EffectiveScaleCm}cm・絵が替わった（{ms} ms）");
         else FNg($"大きさ ＋：{s0}→{LookFor(piece).EffectiveScaleCm}");
 
         h0 = FabricHashForCheck(piece);
-        var (angled, _) = await PressAndWait(_fabAngleChips.ButtonOf("45"));
+        var (angled, _) = await PressAndWaitFabricAsync(_fabAngleChips.ButtonOf("45"));
         if (angled && LookFor(piece).AngleDeg == 45 && FabricHashForCheck(piece) != h0) FOk("向き 45°：絵が替わった");
         else FNg($"向き 45°：{LookFor(piece).AngleDeg}");
 
         h0 = FabricHashForCheck(piece);
-        await PressAndWait(ButtonById("fab_angle_plus"));
+        await PressAndWaitFabricAsync(ButtonById("fab_angle_plus"));
         // The plus button is expected to add 15° to the 45° set just before it, giving 60. If the
         // chip press failed, this check fails too.
         if (LookFor(piece).AngleDeg == 60 && FabricHashForCheck(piece) != h0) FOk("向き ＋15°：60°");
         else FNg($"向き ＋15°：{LookFor(piece).AngleDeg}");
         // The angle goes back to 0 so that later checks start unrotated.
-        await PressAndWait(_fabAngleChips.ButtonOf("0"));
+        await PressAndWaitFabricAsync(_fabAngleChips.ButtonOf("0"));
         Shot3D("06_angle");
 
         h0 = FabricHashForCheck(piece);
@@ -202,7 +202,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
                 FOk($"なぞってずらした：横 {look.OffsetXCm:0.0}cm・縦 {look.OffsetYCm:0.0}cm・絵が替わった（当てる駒は全部のまま）");
             else
                 FNg($"なぞってずらす：横 {look.OffsetXCm:0.0}・縦 {look.OffsetYCm:0.0}・絵 {(FabricHashForCheck(piece) != h0 ? "替" : "同")}・当てる駒 {_fabricTarget}");
-            await PressAndWait(ButtonById("fab_offset_reset"));
+            await PressAndWaitFabricAsync(ButtonById("fab_offset_reset"));
             if (LookFor(piece).OffsetXCm == 0 && LookFor(piece).OffsetYCm == 0) FOk("ずらしを元に戻した");
             else FNg("ずらしが戻らない");
         }
@@ -219,14 +219,14 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
             // A hash for every piece is taken before mirroring, so each left piece must change and
             // each right piece must stay the same.
             var before = ids.ToDictionary(i => i, i => FabricHashForCheck(i));
-            await PressAndWait(_fabMirrorChips.ButtonOf("mirror"));
+            await PressAndWaitFabricAsync(_fabMirrorChips.ButtonOf("mirror"));
             if (left.All(i => FabricHashForCheck(i) != before[i]) && right.All(i => FabricHashForCheck(i) == before[i]))
                 FOk("左右の柄を鏡に：左の駒 " + string.Join("・", left) + " が替わり、右は同じ");
             else
                 FNg("鏡に：" + string.Join("・", ids.Select(i => i + "=" + (FabricHashForCheck(i) != before[i] ? "替" : "同"))));
             Shot3D("06_mirror");
             // Pressing "continue" turns mirroring back off for the checks that follow.
-            await PressAndWait(_fabMirrorChips.ButtonOf("continue"));
+            await PressAndWaitFabricAsync(_fabMirrorChips.ButtonOf("continue"));
         }
         else
         {
@@ -236,8 +236,8 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
 
     private async Task FabSaveAsync(List<(string Id, string Name)> presets)
     {
-        await PressAndWait(_fabMaterialCards.ButtonOf("denim"));
-        await PressAndWait(_fabPatternCards.ButtonOf("gingham"));
+        await PressAndWaitFabricAsync(_fabMaterialCards.ButtonOf("denim"));
+        await PressAndWaitFabricAsync(_fabPatternCards.ButtonOf("gingham"));
         string piece = MainPiece;
         string keyBefore = LookFor(piece).Key;
         // The preset is saved under NameForCheck and then found in _userPresets by that name. The
@@ -342,7 +342,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         // Twenty presses alternate between two patterns (i % 2), so every press forces a redraw.
         for (int i = 0; i < 20; i++)
         {
-            await PressAndWait(_fabPatternCards.ButtonOf(ids[i % 2]));
+            await PressAndWaitFabricAsync(_fabPatternCards.ButtonOf(ids[i % 2]));
         }
         await Task.Delay(800);
         RbfxBridge.ResourceCacheReleaseUnused(out _, out _, out ulong after);

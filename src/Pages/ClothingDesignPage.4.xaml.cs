@@ -329,7 +329,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
       {
          // The normal path starts preparing the actor without awaiting it. The second check below
          // is always true when reached.
-         PrepareActorAsync();
+         PrepareAsync();
          return;
       }
       if (Environment.GetEnvironmentVariable("ATOI_AUTORUN") is "garment-save" or "garment-shots")
