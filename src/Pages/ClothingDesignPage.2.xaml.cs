@@ -163,7 +163,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         // raise EffectiveScaleCm and change the image.
         double s0 = LookFor(piece).EffectiveScaleCm;
         long h0 = FabricHashForCheck(piece);
-        var (scaled, ms) = await PressAndWaitFabricAsync(ButtonById("fab_scale_plus"));
+        var (scaled, ms) = await PressAndWaitFabricAsync(FindAutomationButton("fab_scale_plus"));
         if (scaled && LookFor(piece).EffectiveScaleCm > s0 && FabricHashForCheck(piece) != h0) FOk($"大きさ ＋：{s0}→{LookFor(piece).EffectiveScaleCm}cm・絵が替わった（{ms} ms）");
         else FNg($"大きさ ＋：{s0}→{LookFor(piece).EffectiveScaleCm}");
 
@@ -173,7 +173,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         else FNg($"向き 45°：{LookFor(piece).AngleDeg}");
 
         h0 = FabricHashForCheck(piece);
-        await PressAndWaitFabricAsync(ButtonById("fab_angle_plus"));
+        await PressAndWaitFabricAsync(FindAutomationButton("fab_angle_plus"));
         // The plus button is expected to add 15° to the 45° set just before it, giving 60. If the
         // chip press failed, this check fails too.
         if (LookFor(piece).AngleDeg == 60 && FabricHashForCheck(piece) != h0) FOk("向き ＋15°：60°");
@@ -202,7 +202,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
                 FOk($"なぞってずらした：横 {look.OffsetXCm:0.0}cm・縦 {look.OffsetYCm:0.0}cm・絵が替わった（当てる駒は全部のまま）");
             else
                 FNg($"なぞってずらす：横 {look.OffsetXCm:0.0}・縦 {look.OffsetYCm:0.0}・絵 {(FabricHashForCheck(piece) != h0 ? "替" : "同")}・当てる駒 {_fabricTarget}");
-            await PressAndWaitFabricAsync(ButtonById("fab_offset_reset"));
+            await PressAndWaitFabricAsync(FindAutomationButton("fab_offset_reset"));
             if (LookFor(piece).OffsetXCm == 0 && LookFor(piece).OffsetYCm == 0) FOk("ずらしを元に戻した");
             else FNg("ずらしが戻らない");
         }

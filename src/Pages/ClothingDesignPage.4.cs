@@ -182,7 +182,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             // Takes the first of the actor's garments found in `GarmentChoices`. For ["x", "y"]
             // with "y" at index 3, the indices are -1 and 3, so 3 is picked. Since
             // `FirstOrDefault` returns 0 when nothing matches, no match also means garment 0.
-            var pick = target.Garments.Select(g => Array.FindIndex(GarmentChoices, c => c.Id == g)).FirstOrDefault(i => i >= 0);
+            var pick = target.Garments.Select(g => Array.FindIndex(GarmentChoices, c => c.Key == g)).FirstOrDefault(i => i >= 0);
             _garmentIndex = pick >= 0 ? pick : 0;
             // A newly opened actor starts clean.
             _dirty = false;
@@ -324,7 +324,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             // again.
             if (answer != Str.Cloth_DiscardAndSwitch)
             {
-                _garmentCards.Select(GarmentChoices[_garmentIndex].Id);
+                _garmentCards.Select(GarmentChoices[_garmentIndex].Key);
                 return;
             }
         }
@@ -480,13 +480,13 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
     {
         var column = new VerticalStackLayout { Spacing = 10 };
         _garmentCards = new CardRow { Title = Str.Cloth_GarmentKinds };
-        _garmentCards.SetItems(GarmentChoices.Select((c, i) => new PickItem(c.Id, GarmentName(i), c.Note)).ToList());
+        _garmentCards.SetItems(GarmentChoices.Select((c, i) => new PickItem(c.Key, GarmentName(i), c.Thumb)).ToList());
         _garmentCards.Activate();
         _garmentCards.Picked += id =>
         {
             // Maps the card id to its index; unknown ids are ignored and the switch runs without
             // being awaited.
-            var index = Array.FindIndex(GarmentChoices, c => c.Id == id);
+            var index = Array.FindIndex(GarmentChoices, c => c.Key == id);
             if (index >= 0) _ = PickGarmentAsync(index);
         };
         column.Add(_garmentCards);
@@ -505,7 +505,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         // line.
         _refreshers.Add(() =>
         {
-            _garmentCards.Select(GarmentChoices[_garmentIndex].Id);
+            _garmentCards.Select(GarmentChoices[_garmentIndex].Key);
             RefreshWhoLine();
         });
         return column;

@@ -56,7 +56,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
          body = body.Where(piece => piece.Id != "skirt").ToArray();
       }
       // The widest row sets the width that every row is centred against.
-      var totalWidth = new[] { PieceWidth(collar), PieceWidth(sleeves), PieceWidth(body), PieceWidth(skirt) }.Max();
+      var totalWidth = new[] { RowWidth(collar), RowWidth(sleeves), RowWidth(body), RowWidth(skirt) }.Max();
       var sleeveHeight = sleeves.Length == 0 ? 0 : sleeves.Max(piece => PieceBounds(piece).Item4);
       // `Item4` of the bounds is used as the piece height. The 0.04 gap is added only when there
       // is a skirt, so with no skirt the sleeves start at V = 0.
@@ -71,7 +71,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
       // piece's lowest U and V exactly on the offset.
       void Emit(PatternPiece[] group, double offsetV)
       {
-         var offsetU = (totalWidth - PieceWidth(group)) / 2;
+         var offsetU = (totalWidth - RowWidth(group)) / 2;
          foreach (var piece in group)
          {
             var (boundsU, boundsV, boundsWidth, _) = PieceBounds(piece);
@@ -107,7 +107,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             var frontBounds = PieceBounds(frontPiece);
             // Rebuilds the front piece's U start with the same centring and 0.04 steps that `Emit`
             // used. Changing either formula alone would misalign the placket and pocket.
-            var frontOffsetU = (totalWidth - PieceWidth(body)) / 2;
+            var frontOffsetU = (totalWidth - RowWidth(body)) / 2;
             foreach (var piece in body)
             {
                if (piece.Id == "front") break;

@@ -144,7 +144,7 @@ public partial class ClothingDesignPage {
         }
         // The entry is rewritten even when nothing changed, so rejected or out-of-range typing is
         // replaced by the stored value.
-        if (_sizeEditors.TryGetValue(def.Key, out var editors) && editors.value is { } entry)
+        if (_sizeEditors.TryGetValue(def.Key, out var editors) && editors.Item1 is { } entry)
             entry.Text = row.ValueText;
     }
 
@@ -154,11 +154,11 @@ public partial class ClothingDesignPage {
             if (!_sizeEditors.TryGetValue(row.Definition.Key, out var editors)) continue;
             // A focused entry is left alone so typing is not overwritten mid-edit; its text is
             // committed on Unfocused.
-            if (editors.value is { } entry && entry.Text != row.ValueText && !entry.IsFocused)
+            if (editors.Item1 is { } entry && entry.Text != row.ValueText && !entry.IsFocused)
                 entry.Text = row.ValueText;
             // Comparing first avoids setting IsToggled needlessly, since each change raises
             // Toggled and commits through SetValue again.
-            if (editors.boolSwitch is { } sw && sw.IsToggled != row.BoolValue)
+            if (editors.Item2 is { } sw && sw.IsToggled != row.BoolValue)
                 sw.IsToggled = row.BoolValue;
         }
     }

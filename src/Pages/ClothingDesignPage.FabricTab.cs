@@ -391,7 +391,7 @@ public partial class ClothingDesignPage
         {
             // Components with id 0 are skipped.
             if (p.Component == 0) continue;
-            string? path = MaterialPathFor(PanelIdToTextureId(p.Panel));
+            string? path = ResolveFabricMaterialPath(PanelIdToTextureId(p.Panel));
             if (path is null || path == p.MaterialPath) continue;
             // A non-zero result leaves MaterialPath unchanged, so a later call tries that
             // component again.
@@ -402,7 +402,7 @@ public partial class ClothingDesignPage
         foreach (var a in _appliquePatches ?? Array.Empty<AppliquePatchRender>())
         {
             if (a.Component == 0) continue;
-            string? path = MaterialPathFor(a.TextureId);
+            string? path = ResolveFabricMaterialPath(a.TextureId);
             if (path is null || path == a.MaterialPath) continue;
             if (RbfxMauiHost.Native.RbfxBridge.StaticModelSetMaterialPath(a.Component, path) != 0) continue;
             a.MaterialPath = path;

@@ -91,9 +91,9 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             await SizesAsync();
             if (Environment.GetEnvironmentVariable("ATOI_CLOTHCHECK_GARMENTS") != "0") await GarmentsAsync();
             await TouchAsync();
-            await SaveCheckAsync(presets);
+            await DesignFitFlowForCheck(presets);
             await FitAsync(variants);
-            await OrientationAsync();
+            await RotationCheckAsync();
             await FromTailorAsync();
         }
         catch (Exception e) { Ng("例外：" + e); }
@@ -174,7 +174,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         List<string> ids = g0 == null ? new() : [.. g0.Select(n => n!.GetValue<string>())];
         // Takes the first garment id that some GarmentChoices entry matches on linux; if none
         // match, "tshirt" is expected.
-        string recipeId = ids.FirstOrDefault(g => GarmentChoices.Any(c => c.linux == g)) ?? "tshirt";
+        string recipeId = ids.FirstOrDefault(g => GarmentChoices.Any(c => c.Key == g)) ?? "tshirt";
         bool sameBody = BodyIdForCheck == bodyId && RecipeIdForCheck == recipeId
                        && _target?.Name == first.Name;
         // A pass needs the OK result, the same body, recipe and name, the prepared flag, cloth

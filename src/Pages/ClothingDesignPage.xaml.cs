@@ -62,7 +62,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         // Every later step in this check edits the clearance row, so the check stops early if the
         // row or its entry field is missing.
         var clearance = RowOf("fit.clearance");
-        if (clearance is null || !_sizeEditors.TryGetValue("fit.clearance", out var cl) || cl.Entry is null)
+        if (clearance is null || !_sizeEditors.TryGetValue("fit.clearance", out var cl) || cl.Item1 is null)
         {
             Ng("ゆとり（fit.clearance）の行が無い"); return;
         }
@@ -84,19 +84,19 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                      double.TryParse(was, out var o) && Math.Abs(n - o - step) < 1e-6;
         // Plus must cause a redraw, move the value by one step, show the same text in the entry,
         // mark the design unsaved, and leave the 3D view stale rather than rebuilding it.
-        if (drawn && stepped && cl.Entry.Text == clearance.ValueText && _dirty && Stale3dForCheck)
+        if (drawn && stepped && cl.Item1.Text == clearance.ValueText && _dirty && Stale3dForCheck)
             Ok($"＋：ゆとり {was}→{clearance.ValueText}（1 刻み {step}）・" +
                $"型紙を描き直した {LastPatternMsForCheck:0} ms・" +
                $"題「{Title}」・3D は前のまま");
         else
-            Ng($"＋：ゆとり {was}→{clearance.ValueText}・欄 {cl.Entry.Text}・" +
+            Ng($"＋：ゆとり {was}→{clearance.ValueText}・欄 {cl.Item1.Text}・" +
                $"描き直し {drawn}・保存していない {_dirty}・3D が古い {Stale3dForCheck}");
 
         var n0 = PatternCountForCheck;
         // Typing a value only takes effect after SendCompleted, which acts as the user confirming
         // the entry.
-        cl.Entry.Text = "6";
-        cl.Entry.SendCompleted();
+        cl.Item1.Text = "6";
+        cl.Item1.SendCompleted();
         drawn = await WaitAsync(
             () => PatternCountForCheck > n0 && !BusyForCheck, 30);
         var (w1, _) = PatternSizeForCheck;
@@ -115,8 +115,8 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
 
         // An out-of-range value of 99 passes only if the row clamps it to the definition's Max; a
         // row with no Max fails this step.
-        cl.Entry.Text = "99";
-        cl.Entry.SendCompleted();
+        cl.Item1.Text = "99";
+        cl.Item1.SendCompleted();
         await Task.Delay(300);
         if (clearance.Definition.Max is { } max &&
             double.TryParse(clearance.ValueText, out var m) && Math.Abs(m - max) < 1e-6)
@@ -124,7 +124,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         else Ng("範囲の外：" + clearance.ValueText);
 
         // The sleeve step runs only when this garment has a switch editor for full-length sleeves.
-        if (_sizeEditors.TryGetValue("sleeve.fullLength", out var sl) && sl.Switch is { } sws)
+        if (_sizeEditors.TryGetValue("sleeve.fullLength", out var sl) && sl.Item2 is { } sws)
         {
             var before = PatternCountForCheck;
             // Flips the switch, checks that the row's bool follows it, then flips it back at the
@@ -157,11 +157,11 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         var (w2, _) = PatternSizeForCheck;
         // Reset must restore the starting text in both the row and the entry, clear every explicit
         // override, and return the width to the starting value within 1e-6.
-        if (recomputed && clearance.ValueText == was && cl.Entry.Text == was &&
+        if (recomputed && clearance.ValueText == was && cl.Item1.Text == was &&
             _viewModel.ExplicitOverrides.Count == 0 && Math.Abs(w2 - wBefore) < 1e-6)
             Ok($"全部 標準に戻す：ゆとり {clearance.ValueText}・型紙の幅 {w2:0.000} m（初めと同じ）");
         else
-            Ng($"標準に戻す：ゆとり {clearance.ValueText}/{was}・欄 {cl.Entry.Text}・" +
+            Ng($"標準に戻す：ゆとり {clearance.ValueText}/{was}・欄 {cl.Item1.Text}・" +
                $"替えた値 {_viewModel.ExplicitOverrides.Count}・幅 {w2:0.000}/{wBefore:0.000}");
 
         // 寸法の確認で 3D が古いまま残らないように、元へ戻して描き出す。
@@ -245,9 +245,9 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         await Task.Delay(300);
         var orbited = OrbitForCheck;
         // A drag counts as an orbit only if the yaw changes by more than 20 degrees.
-        if (Math.Abs(orbited.Yaw - start.Yaw) > 20f)
-            Ok($"なぞりで回る：方位 {start.Yaw:0}→{orbited.Yaw:0}°");
-        else Ng($"なぞりで回らない：方位 {start.Yaw:0}→{orbited.Yaw:0}°");
+        if (Math.Abs(orbited.Angle - start.Angle) > 20f)
+            Ok($"なぞりで回る：方位 {start.Angle:0}→{orbited.Angle:0}°");
+        else Ng($"なぞりで回らない：方位 {start.Angle:0}→{orbited.Angle:0}°");
 
         // A pinch with factor 1.5 must bring the camera closer, to under 80% of the distance it
         // had after the drag.

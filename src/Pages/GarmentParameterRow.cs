@@ -58,6 +58,11 @@ public partial class GarmentParameterRow : ObservableObject
         }
     }
 
+    /// <summary>
+    /// ValueText read as a number in the current culture; text that does not parse gives 0.
+    /// </summary>
+    public double NumericValue => double.TryParse(ValueText, out double number) ? number : 0d;
+
     public bool IsNumber => Definition.Type == "number";
     public bool IsEnum => Definition.Type == "enum";
     public bool IsBool => Definition.Type == "bool";
