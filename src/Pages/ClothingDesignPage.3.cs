@@ -178,6 +178,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         _tabs.Add(("size", () => Cloth_TabSize, BuildSizeTab));
         _tabs.Add(("fabric", () => Cloth_TabFabric, BuildFabricTab));
         _tabs.Add(("fit", () => Cloth_TabFit, BuildFitTab));
+        _tabs.Add(("dev", () => "開発", BuildDevTab));
         for (int i = 0; i < _tabs.Count; i++)
         {
             var (id, label, _) = _tabs[i];

@@ -99,7 +99,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         // Tab views are built on first show and cached, so later visits reuse the same view with
         // its state. `First` throws if `id` is not in `_tabs`.
         if (!_tabViews.TryGetValue(id, out var view))
-            _tabViews[id] = view = _tabs.First(t => t.Id == id).Build();
+            _tabViews[id] = view = _tabs.First(t => t.Item1 == id).Item3();
         _tabScroll.Content = view;
         foreach (var (key, button) in _tabButtons)
         {
