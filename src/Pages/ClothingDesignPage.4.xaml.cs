@@ -347,7 +347,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
          var garmentIndex = Array.FindIndex(GarmentChoices, c => c.Item2 == garmentId);
          if (bodyIndex < 0 || garmentIndex < 0)
          {
-            Track($"体型 {bodyId} か衣服 {garmentId} が無い");
+            LogGarmentSave($"体型 {bodyId} か衣服 {garmentId} が無い");
             return;
          }
          // The body is selected and its display refreshed before the recipe loads.
@@ -368,22 +368,22 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                if (parts.Length != 2 || !double.TryParse(parts[1], NumberStyles.Float,
                   CultureInfo.InvariantCulture, out var value))
                {
-                  Track("ATOI_PARAMS の「" + pair + "」を読めない");
+                  LogGarmentSave("ATOI_PARAMS の「" + pair + "」を読めない");
                   return;
                }
                _viewModel.ExplicitOverrides[parts[0]] = JsonDocument.Parse(value.ToString("R",
                   CultureInfo.InvariantCulture)).RootElement.Clone();
             }
-            Track($"パラメータの上書き: {overrides}");
+            LogGarmentSave($"パラメータの上書き: {overrides}");
          }
          ProcessMemory.Activity = "衣服デザイン：人体を読む";
-         Track($"{bodyId} × {garmentId}：人体を読む（管理者＝ネイティブ身長）");
+         LogGarmentSave($"{bodyId} × {garmentId}：人体を読む（管理者＝ネイティブ身長）");
          // A null height with the admin role loads the native height. Success is judged only by
          // the static model handle.
          await LoadBodyAsync(null, "管理者");
          if (!RbfxSceneUtilities.IsHandleValid(_bodyStaticModelHandle))
          {
-            Track("人体を読めなかった");
+            LogGarmentSave("人体を読めなかった");
             return;
          }
          ProcessMemory.Activity = "衣服デザイン：型紙";
@@ -397,8 +397,8 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             while (waits++ < 120 && !StatusLabel.Text.Contains("型紙を生成しました") && !StatusLabel.Text.Contains("失敗"))
                await Task.Delay(250);
          }
-         Track("型紙: " + StatusLabel.Text.Split('\n')[0]);
-         Track("ドレープ開始");
+         LogGarmentSave("型紙: " + StatusLabel.Text.Split('\n')[0]);
+         LogGarmentSave("ドレープ開始");
          ProcessMemory.Activity = "ドレープ（収束まで）";
          // The converged flag is polled every 500 ms for up to five minutes.
          await StartDrapeAsync(true);
@@ -409,17 +409,17 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
          }
          if (!_isClothConverged)
          {
-            Track($"収束しなかった（{clock.Elapsed.TotalSeconds:F0}秒）: {ConvergenceStatusLabel.Text}");
+            LogGarmentSave($"収束しなかった（{clock.Elapsed.TotalSeconds:F0}秒）: {ConvergenceStatusLabel.Text}");
             return;
          }
          ProcessMemory.Activity = "ドレープの後";
-         Track($"収束した（{clock.Elapsed.TotalSeconds:F0}秒）: {ConvergenceStatusLabel.Text}");
-         Track($"メモリ：{ProcessMemory.Summary()}");
-         Track($"ドレープした衣服: {_viewModel.Recipe?.Id}（頂点 {_clothParticleBuffer?.Length}）");
+         LogGarmentSave($"収束した（{clock.Elapsed.TotalSeconds:F0}秒）: {ConvergenceStatusLabel.Text}");
+         LogGarmentSave($"メモリ：{ProcessMemory.Summary()}");
+         LogGarmentSave($"ドレープした衣服: {_viewModel.Recipe?.Id}（頂点 {_clothParticleBuffer?.Length}）");
          // Stops if the recipe that was draped differs from the one requested.
          if (_viewModel.Recipe?.Id != garmentId)
          {
-            Track($"**選んだ衣服（{garmentId}）と違うものがドレープされた**");
+            LogGarmentSave($"**選んだ衣服（{garmentId}）と違うものがドレープされた**");
             return;
          }
          // 完成衣装の撮影（ATOI_AUTORUN=garment-shots）＝6 方位から撮り、
@@ -455,7 +455,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                      $"{bodyId}_{garmentId}{Environment.GetEnvironmentVariable("ATOI_SHOT_TAG")}_{shot++:D2}_方位{azimuth:0}.png"), true);
                }
             }
-            Track($"{shot} 枚を {dir} に保存（保存資産は作らない）");
+            LogGarmentSave($"{shot} 枚を {dir} に保存（保存資産は作らない）");
          }
          else
          {
@@ -467,13 +467,13 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                   && !StatusLabel.Text.Contains("保存に失敗") && !StatusLabel.Text.Contains("保存失敗"))
                   await Task.Delay(500);
             }
-            Track("保存の結果: " + StatusLabel.Text);
+            LogGarmentSave("保存の結果: " + StatusLabel.Text);
          }
       }
       catch (Exception failure)
       {
          // Any exception ends the run as a tracked message instead of escaping the async call.
-         Track($"例外: {failure}");
+         LogGarmentSave($"例外: {failure}");
       }
    }
 

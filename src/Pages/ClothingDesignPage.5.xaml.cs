@@ -130,33 +130,33 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, IChromePag
         var ap = Sub(p, a);
         double d1 = Dot(ab, ap), d2 = Dot(ac, ap);
         // p lies behind a along both edges, so a itself is nearest.
-        if (d1 <= 0 && d2 <= 0) return Dist(p, a);
+        if (d1 <= 0 && d2 <= 0) return Distance(p, a);
         var bp = Sub(p, b);
         double d3 = Dot(ab, bp), d4 = Dot(ac, bp);
-        if (d3 >= 0 && d4 <= d3) return Dist(p, b);
+        if (d3 >= 0 && d4 <= d3) return Distance(p, b);
         double vc = d1 * d4 - d3 * d2;
         // p projects onto edge ab with parameter t = d1/(d1-d3). For example d1=2 and d3=-2 give
         // t=0.5, the midpoint of ab.
         if (vc <= 0 && d1 >= 0 && d3 <= 0)
-            return Dist(p, Add(a, Scale(ab, d1 / (d1 - d3))));
+            return Distance(p, Add(a, Scale(ab, d1 / (d1 - d3))));
         var cp = Sub(p, c);
         double d5 = Dot(ab, cp), d6 = Dot(ac, cp);
-        if (d6 >= 0 && d5 <= d6) return Dist(p, c);
+        if (d6 >= 0 && d5 <= d6) return Distance(p, c);
         double vb = d5 * d2 - d1 * d6;
         if (vb <= 0 && d2 >= 0 && d6 <= 0)
-            return Dist(p, Add(a, Scale(ac, d2 / (d2 - d6))));
+            return Distance(p, Add(a, Scale(ac, d2 / (d2 - d6))));
         double va = d3 * d6 - d5 * d4;
         // Edge bc region: w is the fraction from b toward c where p projects.
         if (va <= 0 && (d4 - d3) >= 0 && (d5 - d6) >= 0)
         {
             double w = (d4 - d3) / ((d4 - d3) + (d5 - d6));
-            return Dist(p, Add(b, Scale(Sub(c, b), w)));
+            return Distance(p, Add(b, Scale(Sub(c, b), w)));
         }
         // Interior case: v and w are barycentric weights along ab and ac, taken from the signed
         // sub-areas va, vb and vc.
         double denom = 1.0 / (va + vb + vc);
         double v = vb * denom, w2 = vc * denom;
-        return Dist(p, Add(a, Add(Scale(ab, v), Scale(ac, w2))));
+        return Distance(p, Add(a, Add(Scale(ab, v), Scale(ac, w2))));
     }
 
     private void OnToggleBodyClicked(object sender, EventArgs e)
@@ -550,8 +550,8 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, IChromePag
         {
             if (!torso.Landmarks.TryGetValue(name, out var lm)) continue;
             var y = torso.WarpAnchors.AnkleYCm + lm.T * (torso.WarpAnchors.NeckYCm - torso.WarpAnchors.AnkleYCm);
-            var (bodyFront, bodyBack) = FrontBackAtHeight(bodyVertices, bodyIndices, y);
-            var (clothFront, clothBack) = FrontBackAtHeight(garmentVertices, garmentIndices, y);
+            var (bodyFront, bodyBack) = MidlineDepthAtHeight(bodyVertices, bodyIndices, y);
+            var (clothFront, clothBack) = MidlineDepthAtHeight(garmentVertices, garmentIndices, y);
             if (bodyFront is null || bodyBack is null || clothFront is null || clothBack is null)
             {
                 lines.Add($"{name}: 中心断面の交点を取得できず");

@@ -119,7 +119,7 @@ public partial class ClothingDesignPage
                 // Each vertex copies its anchor's world position and is pushed along Z by the
                 // piece's layer depth, so every offset is (0, 0, depth); with depth 0.3, an anchor
                 // at (10, 120, 5) gives (10, 120, 5.3).
-                float depth = GetPoloLayerDepthCm(polo.Id);
+                float depth = PieceDepthOffset(polo.Id);
                 for (int i = 0; i < polo.U.Length; i++)
                 {
                     int anchor = NearestFrontPhysicsIndex(polo.U[i], polo.V[i], frontPhysics, frontUv, worldVertices);

@@ -417,9 +417,9 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
                     // Tests are made at pixel centres, converted back into UV units.
                     float cu = uMin + (px + 0.5f) / pixelsPerMeter;
                     float cv = vMax - (py + 0.5f) / pixelsPerMeter;
-                    float d1 = Edge(ax, ay, bx, by, cu, cv);
-                    float d2 = Edge(bx, by, cx, cy, cu, cv);
-                    float d3 = Edge(cx, cy, ax, ay, cu, cv);
+                    float d1 = Cross2(ax, ay, bx, by, cu, cv);
+                    float d2 = Cross2(bx, by, cx, cy, cu, cv);
+                    float d3 = Cross2(cx, cy, ax, ay, cu, cv);
                     // A centre is inside when the three edge values never have opposite signs, so
                     // triangles of either winding are filled and edge points count as inside.
                     bool hasNeg = d1 < 0 || d2 < 0 || d3 < 0;

@@ -21,12 +21,6 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
     static void FNg(string m) { _fng++; FLog("[FabricCheck] NG " + m); }
     static void FOk(string m) { _fok++; FLog("[FabricCheck] OK " + m); }
 
-    // 保存の自動経路の進み具合
-    static void Track(string m) => global::System.Console.WriteLine("[GarmentSave] " + m);
-
-    // 確かめの画の置き場にある png の道
-    static string pzf(string name) => Path.Combine(_shots, name + ".png");
-
     /// <summary>
     /// 主な駒：当てる先に入っている最初の駒、無ければ最初の駒。
     /// </summary>

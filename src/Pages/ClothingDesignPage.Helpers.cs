@@ -1,7 +1,7 @@
 /*
  * Small helpers of the clothing design page: number and JSON reads, the fabric design as stored
  * with a size preset, the fabric pixels handed to the saved drape state, nearest-vertex UV
- * lookups on a panel, the X=0 section of a mesh at one height, and the fields of the row layout
+ * lookups on a panel, and the fields of the row layout
  * helper bdk that DrawPatternPieces fills. Pattern space is Z-up in metres; engine space is Y-up
  * in centimetres.
  */
@@ -46,15 +46,6 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
 
     static int GetInt(JsonElement root, string name) =>
         root.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var i) ? i : 0;
-
-    static float Edge(float ax, float ay, float bx, float by, float px, float py) =>
-        (bx - ax) * (py - ay) - (by - ay) * (px - ax);
-
-    internal static double Dist((double, double, double) u, (double, double, double) v)
-    {
-        var d = Sub(u, v);
-        return Math.Sqrt(Dot(d, d));
-    }
 
     /// <summary>按分点の横線の色：肩線より上はマゼンタ、脇下から肩線まではオレンジ、それ以外は白。</summary>
     static (float, float, float) DivisionRowColor(double z, double underarmZ, double shoulderZ)
@@ -133,44 +124,5 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             if (sq < bestSq) { bestSq = sq; best = i; }
         }
         return frontPhysics[best];
-    }
-
-    /// <summary>ポロの追加パーツを前身頃から浮かせる厚み(cm)。</summary>
-    static float GetPoloLayerDepthCm(string pieceId) => pieceId switch
-    {
-        "pocket" => 0.45f,
-        "placket" => 0.3f,
-        _ => 0.3f,
-    };
-
-    /// <summary>
-    /// 高さ y（cm）の X=0 断面で、メッシュの前（Z が最小）と後（Z が最大）。交わらなければ null。
-    /// </summary>
-    static (double?, double?) FrontBackAtHeight(IReadOnlyList<RbfxVector3> vertices, IReadOnlyList<uint> indices, double y)
-    {
-        double? front = null, back = null;
-        Span<(double X, double Z)> cut = stackalloc (double X, double Z)[3];
-        for (int t = 0; t + 2 < indices.Count; t += 3)
-        {
-            int n = 0;
-            for (int k = 0; k < 3; k++)
-            {
-                var a = vertices[(int)indices[t + k]];
-                var b = vertices[(int)indices[t + (k + 1) % 3]];
-                // 辺が高さ y を跨ぐ所
-                if ((a.Y - y) * (b.Y - y) > 0 || a.Y == b.Y) continue;
-                double s = (y - a.Y) / (b.Y - a.Y);
-                if (n < 3) cut[n++] = (a.X + (b.X - a.X) * s, a.Z + (b.Z - a.Z) * s);
-            }
-            if (n < 2) continue;
-            var p = cut[0]; var q = cut[1];
-            // 切り口の線分が X=0 を跨ぐ所
-            if (p.X * q.X > 0 || p.X == q.X) continue;
-            double r = -p.X / (q.X - p.X);
-            double z = p.Z + (q.Z - p.Z) * r;
-            front = front is { } f ? Math.Min(f, z) : z;
-            back = back is { } bk ? Math.Max(bk, z) : z;
-        }
-        return (front, back);
     }
 }

@@ -75,7 +75,7 @@ public partial class ClothingDesignPage
 
         // t0_solid is the plain baseline taken before any image is applied, and every later
         // difference is measured against it. A failed export is only logged, and the run goes on.
-        if (!await demo.ExportStillForCheckAsync(pzf("t0_solid")))
+        if (!await demo.ExportStillForCheckAsync(ExportImagePath("t0_solid")))
         {
             UNg("書き出しの 1 コマ（無地）を撮れない");
         }
@@ -86,7 +86,7 @@ public partial class ClothingDesignPage
         string lastName = null;
         // lastExport always names the newest export of the current design, so the reopen
         // comparison matches what was actually saved, including the placed variant for tall.
-        var lastExport = pzf("t0_solid");
+        var lastExport = ExportImagePath("t0_solid");
         foreach (var im in images)
         {
             // The image path is set before the user-image card is pressed. UOpenPickerAsync clears
@@ -103,8 +103,8 @@ public partial class ClothingDesignPage
             Shot3D($"t_{im.Key}_scene");
             await Shot(demo, $"t_{im.Key}_tailor");
 
-            var exportOk = await demo.ExportStillForCheckAsync(pzf("t_" + im.Key));
-            var diff = ImageDiff(pzf("t0_solid"), pzf("t_" + im.Key));
+            var exportOk = await demo.ExportStillForCheckAsync(ExportImagePath("t_" + im.Key));
+            var diff = ImageDiff(ExportImagePath("t0_solid"), ExportImagePath("t_" + im.Key));
             // A pass needs all four conditions together. For example, a correct appearance with a
             // diff of 0.004 still fails, because the image must change more than 1% of the
             // exported still.
@@ -119,7 +119,7 @@ public partial class ClothingDesignPage
             }
             UNum($"場面 {im.Key}：書き出しの 1 コマの無地との差 {diff:P1}");
 
-            lastExport = pzf("t_" + im.Key);
+            lastExport = ExportImagePath("t_" + im.Key);
 
             // Only the image keyed tall exercises the placement panel.
             if (im.Key == "tall")
@@ -141,10 +141,10 @@ public partial class ClothingDesignPage
                 await Task.Delay(800);
 
                 var placed = Appearance();
-                var exportOk2 = await demo.ExportStillForCheckAsync(pzf("t_tall_placed"));
+                var exportOk2 = await demo.ExportStillForCheckAsync(ExportImagePath("t_tall_placed"));
                 // diff2 is measured against the tall export rather than the plain baseline, and it
                 // only needs to exceed 0.5% to show that the placement changed.
-                var diff2 = ImageDiff(pzf("t_tall"), pzf("t_tall_placed"));
+                var diff2 = ImageDiff(ExportImagePath("t_tall"), ExportImagePath("t_tall_placed"));
                 Shot3D("t_tall_placed_scene");
                 await Shot(demo, "t_tall_placed_tailor");
                 // Any clipped text in the placement panel is a failure, and only a count of
@@ -171,7 +171,7 @@ public partial class ClothingDesignPage
             UNum($"場面 tall の置き方（1 枚・15°・下 2cm）：繰り返しとの差 {diff2:P1}");
                 // Later reopen comparisons use the placed export, because that is the state that
                 // gets saved.
-                lastExport = pzf("t_tall_placed");
+                lastExport = ExportImagePath("t_tall_placed");
             }
 
             // Saves under a fixed check name. The id reported by the save replaces actorId, and
@@ -203,13 +203,13 @@ public partial class ClothingDesignPage
                 return actorId;
             }
             await Task.Delay(1500);
-            var reExport = await demo.ExportStillForCheckAsync(pzf("t_" + im.Key + "_reopen"));
+            var reExport = await demo.ExportStillForCheckAsync(ExportImagePath("t_" + im.Key + "_reopen"));
             Shot3D("t_" + im.Key + "_reopen_scene");
             // A good reopen differs from the pre-save export by less than 0.5% and from the plain
             // baseline by more than 1%. The scene pattern must also contain the import name, with
             // a null name replaced by "?".
-            var reDiff = ImageDiff(lastExport, pzf("t_" + im.Key + "_reopen"));
-            var reDiffSolid = ImageDiff(pzf("t0_solid"), pzf("t_" + im.Key + "_reopen"));
+            var reDiff = ImageDiff(lastExport, ExportImagePath("t_" + im.Key + "_reopen"));
+            var reDiffSolid = ImageDiff(ExportImagePath("t0_solid"), ExportImagePath("t_" + im.Key + "_reopen"));
             if (reExport &&
                 (ScenePattern()?.Contains(name ?? "?", StringComparison.Ordinal) ?? false) &&
                 reDiff < 0.005 && reDiffSolid > 0.01)
@@ -313,9 +313,9 @@ public partial class ClothingDesignPage
             return actorId;
         }
         await Task.Delay(1500);
-        var reExport2 = await demo.ExportStillForCheckAsync(pzf("t_missing"));
+        var reExport2 = await demo.ExportStillForCheckAsync(ExportImagePath("t_missing"));
         Shot3D("t_missing_scene");
-        var reDiff2 = ImageDiff(pzf("t0_solid"), pzf("t_missing"));
+        var reDiff2 = ImageDiff(ExportImagePath("t0_solid"), ExportImagePath("t_missing"));
         if (reExport2 && reDiff2 < 0.01 && UserPatternStore.PathOf(lastName) == null && ScenePattern() == null)
         {
             UOk($"画像を消して開き直した：落ちずに開き、服は無地（場面の服の柄 なし・無地との差 {reDiff2:P2}・外見の値 {Appearance()?[UserImageCard]} は残る）");

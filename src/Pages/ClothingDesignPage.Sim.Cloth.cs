@@ -724,21 +724,21 @@ public partial class ClothingDesignPage
                 {
                     // Guides and patches are passed to ReleaseNodeAndMesh with no component or
                     // material, while panels pass theirs.
-                    ReleaseNodeAndMesh(guide.Node, guide.Mesh, 0, "");
+                    AddHeldLayerNode(guide.Node, guide.Mesh, 0, "");
                 }
             }
             if (_appliquePatches != null)
             {
                 foreach (var appliquePatch in _appliquePatches)
                 {
-                    ReleaseNodeAndMesh(appliquePatch.Node, appliquePatch.Mesh, 0, "");
+                    AddHeldLayerNode(appliquePatch.Node, appliquePatch.Mesh, 0, "");
                 }
             }
             if (_clothPanels != null)
             {
                 foreach (var panel in _clothPanels)
                 {
-                    ReleaseNodeAndMesh(panel.Node, panel.Mesh, panel.Component, panel.MaterialPath);
+                    AddHeldLayerNode(panel.Node, panel.Mesh, panel.Component, panel.MaterialPath);
                 }
             }
             // The panel array moves to the held slot and the live fields are nulled, so the

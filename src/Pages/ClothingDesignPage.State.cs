@@ -182,6 +182,10 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
     const float ClearanceSectionCylinderRadiusCm = 0.3f;
     const double NominalInverseSubstepDt = 480.0;
 
+    // 柄の行の「自分の画像」のカードと、保存した画像のカードの頭
+    internal const string UserImageCard = NorroRia.Pattern.Fabric.FabricCatalog.ImagePattern;
+    internal const string UserImagePrefix = "up:";
+
     // 確かめ
     internal static string? NameForCheck;
     internal static bool SkipPromptsForCheck;
