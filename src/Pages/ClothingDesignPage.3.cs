@@ -9,7 +9,6 @@
  * orbit.
  */
 using NorroRia.Localization;
-using NorroRia.Models;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
 using NorroRia.Store;

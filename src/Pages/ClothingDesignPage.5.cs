@@ -17,7 +17,7 @@ using NorroRia.Localization;
 using NorroRia.PageModels;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
-using NorroRia.Rbfx.BodyMeshLoader;
+using static NorroRia.Rbfx.BodyMeshLoader;
 using NorroRia.Storage;
 using NorroRia.Ui;
 using NorroRia.Utilities;
@@ -71,7 +71,7 @@ public partial class ClothingDesignPage {
         // "cloth_size_a_b_minus" and "cloth_size_a_b_plus".
         var editorId = "cloth_size_" + key.Replace('.', '_');
         if (row.IsBool) {
-            var sw = new Switch { IsToggled = row.BoolValue, VerticalOptions = LayoutOptions.Center, AutomationId = editorId };
+            var sw = new Microsoft.Maui.Controls.Switch { IsToggled = row.BoolValue, VerticalOptions = LayoutOptions.Center, AutomationId = editorId };
             // The switch commits 1 or 0 through SetValue, so the definition's bounds and step
             // rounding apply to it as well.
             sw.Toggled += (_, _) => SetValue(row, sw.IsToggled ? 1 : 0);
@@ -191,11 +191,11 @@ public partial class ClothingDesignPage {
         stack.Add(SaveDrapeStateButton);
         _keepNote = new Label { FontSize = 11, TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap };
         stack.Add(_keepNote);
-        _showBody = new Switch { IsToggled = true, AutomationId = "cloth_show_body", VerticalOptions = LayoutOptions.Center };
+        _showBody = new Microsoft.Maui.Controls.Switch { IsToggled = true, AutomationId = "cloth_show_body", VerticalOptions = LayoutOptions.Center };
         // Comparing with _bodyVisible means that RefreshFit setting the switch to match the view
         // does not toggle the body a second time.
         _showBody.Toggled += (_, e) => { if (e.Value != _bodyVisible) OnToggleBodyClicked(this, EventArgs.Empty); };
-        _showCloth = new Switch { IsToggled = true, AutomationId = "cloth_show_cloth", VerticalOptions = LayoutOptions.Center };
+        _showCloth = new Microsoft.Maui.Controls.Switch { IsToggled = true, AutomationId = "cloth_show_cloth", VerticalOptions = LayoutOptions.Center };
         // With no cloth panels the switch moves without effect, and the next RefreshFit sets it
         // back to _clothVisible.
         _showCloth.Toggled += (_, e) => { if (e.Value != _clothVisible && _clothPanels?.Length > 0) OnToggleClothClicked(this, EventArgs.Empty); };
@@ -205,7 +205,7 @@ public partial class ClothingDesignPage {
         return stack;
     }
 
-    private static View SwitchRow(string text, Switch sw) {
+    private static View SwitchRow(string text, Microsoft.Maui.Controls.Switch sw) {
         var g = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 6, MinimumHeightRequest = 44 };
         g.Add(new Label { Text = text, FontSize = 14, VerticalOptions = LayoutOptions.Center }, 0, 0);
         g.Add(sw, 1, 0);

@@ -244,7 +244,7 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
                     // 3D break-to-gorge length, e.g. 0.12 / 0.30 m = 0.4; a zero length gives 0.
                     // With several lapels on one piece, the last one wins.
                     double uv = (lapel.GorgePoint - lapel.BreakPoint).Length() > 1e-9
-                        ? Math.Sqrt((upUv[^1].u - upUv[0].u) * (upUv[^1].u - upUv[0].u) + (upUv[^1].v - upUv[0].v) * (upUv[^1].v - upUv[0].v)) / (lapel.GorgePoint - lapel.BreakPoint).Length()
+                        ? Math.Sqrt((upUv[^1].Item1 - upUv[0].Item1) * (upUv[^1].Item1 - upUv[0].Item1) + (upUv[^1].Item2 - upUv[0].Item2) * (upUv[^1].Item2 - upUv[0].Item2)) / (lapel.GorgePoint - lapel.BreakPoint).Length()
                         : 0.0;
                     _frontGuideUvPerM[id] = uv;
                     string check = NorroRia.Pattern.LapelGuideCheck.Measure(

@@ -70,7 +70,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         // The vertex count comes from PatternU, and `uvs` holds two floats per vertex in the same
         // order.
         var meshResult = RbfxBridge.DynamicMeshCreate((uint)count, idx, out var mesh, uvs);
-        if (meshResult != RbfxApiResult.Success)
+        if (meshResult != RbfxApiResult.Ok)
         {
             panelDiagParts.Add($"{patch.PieceId}:DynamicMeshCreate失敗");
             // The failure is recorded in the diagnostics, and the method returns null instead of a
@@ -89,7 +89,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         var materialResult = RbfxBridge.StaticModelSetMaterialPath(component, materialPath);
         // The checker is retried only when a pattern material was attempted. If the checker itself
         // failed, the failure code is reported as it stands.
-        if (materialResult != RbfxApiResult.Success && layout != null)
+        if (materialResult != RbfxApiResult.Ok && layout != null)
         {
             materialResult = RbfxBridge.StaticModelSetMaterialPath(component, "Materials/Checker.xml");
             materialPath = "Materials/Checker.xml";
@@ -100,7 +100,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             ? $" はみ出し{patch.ClampedVertexCount}/{count}(最遠{patch.MaxClampDistanceM * 100:F2}cm)" : string.Empty;
         // "OK(汎用)" marks the checker material and "OK(型紙)" marks the pattern texture. The line
         // also reports the achieved scale and the rotation correction.
-        panelDiagParts.Add($"{patch.PieceId}:{(materialResult == RbfxApiResult.Success
+        panelDiagParts.Add($"{patch.PieceId}:{(materialResult == RbfxApiResult.Ok
             ? (layout == null || materialPath.EndsWith("Checker.xml", StringComparison.Ordinal) ? "OK(汎用)" : "OK(型紙)")
             : $"マテリアル失敗{materialResult}")} 寸法{patch.AchievedScale:F3}倍 回転補正{patch.LocalRotationDeg:F1}°{clampNote}");
         // UvBounds takes the texture layout's bounds when one loaded. Otherwise it uses the
@@ -312,7 +312,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                 }
             }
             var meshResult = RbfxBridge.DynamicMeshCreate((uint)count, tIdx, out var lscmMesh, uvs);
-            if (meshResult != RbfxApiResult.Success)
+            if (meshResult != RbfxApiResult.Ok)
             {
                 panelDiagParts.Add($"{sector.Id}:DynamicMeshCreate失敗");
                 continue;
@@ -328,12 +328,12 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             RbfxBridge.NodeSetEnabled(lscmNode, 1);
             string matPath = layout?.Item1 ?? "Materials/Checker.xml";
             var matResult = RbfxBridge.StaticModelSetMaterialPath(lscmComp, matPath);
-            if (matResult != RbfxApiResult.Success && layout != null)
+            if (matResult != RbfxApiResult.Ok && layout != null)
             {
                 matResult = RbfxBridge.StaticModelSetMaterialPath(lscmComp, "Materials/Checker.xml");
                 matPath = "Materials/Checker.xml";
             }
-            panelDiagParts.Add($"{sector.Id}:{(matResult == RbfxApiResult.Success
+            panelDiagParts.Add($"{sector.Id}:{(matResult == RbfxApiResult.Ok
                 ? (layout == null || matPath.EndsWith("Checker.xml", StringComparison.Ordinal) ? "OK(汎用)" : "OK(型紙)")
                 : $"マテリアル失敗{matResult}")}");
             clothPanels.Add(new ClothPanelRender
@@ -358,7 +358,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         // description.
         var r = RbfxBridge.ClothGetWorstStrainParticle(_clothSim,
             out var strain, out var a, out var b, out var pa, out var pb, out var rest);
-        if (r != RbfxApiResult.Success)
+        if (r != RbfxApiResult.Ok)
         {
             return $"取得失敗 rc={r} err={RbfxBridge.GetLastError()}";
         }
@@ -400,7 +400,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         var grid = gridNullable.Value;
         uint b_idx;
         if (RbfxBridge.ClothGetWorstStrainParticle(_clothSim,
-            out _, out var a, out b_idx, out _, out _, out _) != RbfxApiResult.Success) return;
+            out _, out var a, out b_idx, out _, out _, out _) != RbfxApiResult.Ok) return;
         int rows = grid.Item1, cols = grid.Item2;
         // Proceeds only if the skirt grid covers the whole particle buffer, so that row and column
         // arithmetic on particle indices is valid.
@@ -458,7 +458,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             var path = _frontSidesTinted
                 ? render.MaterialPath
                 : LayerRecolor.Recolor(render.MaterialPath, dir) ?? render.MaterialPath;
-            if (RbfxBridge.StaticModelSetMaterialPath(render.Component, path) == RbfxApiResult.Success) ok++;
+            if (RbfxBridge.StaticModelSetMaterialPath(render.Component, path) == RbfxApiResult.Ok) ok++;
         }
         // The flag flips even when some panels failed to switch, or when none were found.
         _frontSidesTinted = !_frontSidesTinted;

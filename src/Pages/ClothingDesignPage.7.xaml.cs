@@ -10,7 +10,6 @@
  */
 using NorroRia.Ai;
 using System.Diagnostics;
-using NorroRia.Models;
 using NorroRia.PageModels;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;

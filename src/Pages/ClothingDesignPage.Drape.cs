@@ -428,10 +428,10 @@ public partial class ClothingDesignPage
                     render.Patch,
                     render.TextureId,
                     render.HostPanel,
-                    render.UvBounds.U0,
-                    render.UvBounds.V0,
-                    render.UvBounds.U1,
-                    render.UvBounds.V1))
+                    render.UvBounds.MinU,
+                    render.UvBounds.MinV,
+                    render.UvBounds.MaxU,
+                    render.UvBounds.MaxV))
                 .ToArray();
 
             // 骨重みを移送する。

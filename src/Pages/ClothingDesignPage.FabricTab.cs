@@ -103,11 +103,11 @@ public partial class ClothingDesignPage
         string first = firstHex ?? "#F2F2EE";
         // Skips the redraw when the colour is unchanged and the cards are already built or a fill
         // for them is still running.
-        if (_fabThumbColor == first && (_fabMaterialCards.BuiltCount > 0 || _fabFill.Cancel is not null)) return;
+        if (_fabThumbColor == first && (_fabMaterialCards.BuiltCount > 0 || _fabFill.Item1 is not null)) return;
         _fabThumbColor = first;
         // 前の絵を引き継いで、これを最後にする。
-        Task prev = _fabFill.Tail;
-        _fabFill.Cancel?.Cancel();
+        Task prev = _fabFill.Item2;
+        _fabFill.Item1?.Cancel();
         CancellationTokenSource cts = new();
         // The new fill's token goes in first with the previous tail, so a later call can cancel
         // this fill before it starts.
@@ -116,7 +116,7 @@ public partial class ClothingDesignPage
         // The tail is replaced only while this fill still owns the slot. If the fill already
         // finished synchronously, its finally block has cleared the slot, and writing t back would
         // leave a token that is already disposed.
-        if (ReferenceEquals(_fabFill.Cancel, cts)) _fabFill = (cts, t);
+        if (ReferenceEquals(_fabFill.Item1, cts)) _fabFill = (cts, t);
     }
 
     /// <summary>素材と柄の見本を裏で描き、カードを差し替える</summary>
@@ -171,7 +171,7 @@ public partial class ClothingDesignPage
         {
             // Only the fill that still owns the slot resets it, so a newer fill keeps its own
             // token and tail.
-            if (ReferenceEquals(_fabFill.Cancel, cts)) _fabFill = (null, Task.CompletedTask);
+            if (ReferenceEquals(_fabFill.Item1, cts)) _fabFill = (null, Task.CompletedTask);
             cts.Dispose();
         }
     }
@@ -219,8 +219,8 @@ public partial class ClothingDesignPage
     /// <summary>駒の UV の範囲。縁から 0.01 だけ内側に寄せる。</summary>
     private (double U0, double U1, double V0, double V1)? PieceBounds(string tid)
         => TryLoadPatternTexture(tid) is { } tex
-            ? (tex.U0 + 0.01, tex.U1 - 0.01,
-               tex.V0 + 0.01, tex.V1 - 0.01)
+            ? (tex.Item2 + 0.01, tex.Item3 - 0.01,
+               tex.Item4 + 0.01, tex.Item5 - 0.01)
             : null;
 
     /// <summary>
@@ -321,8 +321,8 @@ public partial class ClothingDesignPage
                 // Pixels per UV unit, measured from the texture's own span and not from the inset
                 // bounds. Example: W = 512 over a span of 0.25 gives 2048. The 1e-06 floor avoids
                 // dividing by zero.
-                double scale = m.W / Math.Max(1e-06, (double)(tex.U1 - tex.U0));
-                todo.Add((tid, look, new FabThumb.PieceFrame(m.W, m.H, tex.U0, tex.V1, scale, sx, sy, sgn), m.A, key));
+                double scale = m.W / Math.Max(1e-06, (double)(tex.Item3 - tex.Item2));
+                todo.Add((tid, look, new FabThumb.PieceFrame(m.W, m.H, tex.Item2, tex.Item5, scale, sx, sy, sgn), m.A, key));
             }
             // With nothing to redraw, finished fabrics are still applied to the 3D view, and the
             // finally block still runs.

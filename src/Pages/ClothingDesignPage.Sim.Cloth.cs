@@ -214,7 +214,7 @@ public partial class ClothingDesignPage
             // _convergenceTotalSamples.
             _convergencePreviousPositions = _clothParticleBuffer.ToArray();
             _convergenceLastSummary = "収束状況: 判定中...";
-            UpdateConvergenceUi(_convergenceLastSummary);
+            UpdateConvergenceUi(_convergenceLastSummary, false);
             return;
         }
 
@@ -510,7 +510,7 @@ public partial class ClothingDesignPage
             {
                 _convergenceLastSummary += "\n" + ringText;
             }
-            UpdateConvergenceUi(_convergenceLastSummary, isFinal: true);
+            UpdateConvergenceUi(_convergenceLastSummary, isConverged: true);
             // Exposure is measured before the front-lap fix. The lapel snapshot brackets the lap
             // fix and its measurements for the V-zone report.
             string layerExposureText = MeasureLayerExposure();
@@ -553,14 +553,14 @@ public partial class ClothingDesignPage
             {
                 _convergenceLastSummary += "\n" + ringText;
             }
-            UpdateConvergenceUi(_convergenceLastSummary);
+            UpdateConvergenceUi(_convergenceLastSummary, false);
             SetStatus("ドレープは未収束のため自動停止しました。要因: " + reason + worstStrainText);
         }
         else
         {
             _convergenceLastSummary =
                 $"収束状況: 判定中（{settledText}, {strainText}, {collisionText}, 安定連続{_convergenceStableSamples}/{4}）";
-            UpdateConvergenceUi(_convergenceLastSummary);
+            UpdateConvergenceUi(_convergenceLastSummary, false);
         }
 
         // 点の所属・隣接は不変なので並んだ2配列の中身だけ差し替える。
@@ -592,7 +592,7 @@ public partial class ClothingDesignPage
         var converged = _clothParticleBuffer
             .Select(p => new Vec3(p.X / 100d, -p.Z / 100d, p.Y / 100d))
             .ToArray();
-        UpdateConvergenceUi("収束状況: 身頃が収束。スカートを縫い付けて段2を準備中");
+        UpdateConvergenceUi("収束状況: 身頃が収束。スカートを縫い付けて段2を準備中", false);
         // The method returns true immediately; the assembly and the new drape run later on the
         // main thread.
         MainThread.BeginInvokeOnMainThread(async () =>
@@ -628,7 +628,7 @@ public partial class ClothingDesignPage
                 // On any failure the pending stage is dropped and the bodice result is reported as
                 // final, so the screen is not left waiting.
                 _dressStage2Pending = null;
-                UpdateConvergenceUi("収束状況: 身頃は収束（段2を始められませんでした）", isFinal: true);
+                UpdateConvergenceUi("収束状況: 身頃は収束（段2を始められませんでした）", isConverged: true);
                 StatusLabel.Text = "ワンピース段2の開始に失敗: " + ex.Message;
             }
         });

@@ -76,7 +76,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         var variants = new List<string>();
         // CreateDirectory does nothing if the folder exists, and emptying it leaves only this
         // run's screenshots.
-        _shots = Path.Combine(Path.GetTempPath(), "atoi_clothing_page");
+        _shots = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "atoi_clothing_page");
         Directory.CreateDirectory(_shots);
         foreach (var f in Directory.GetFiles(_shots)) File.Delete(f);
         CLog($"[ClothingCheck] ===== 開始：言葉 {(Str.IsEnglish ? "en" : "ja")}・開発の欄 {(Ui.DevUi.Visible ? "有り" : "無し")}{(Ui.DevUi.ReleaseLook ? "（リリースの見た目）" : "")}・{DeviceInfo.Current.Platform} {DeviceInfo.Current.Model} {DeviceInfo.Current.VersionString} =====");
@@ -133,7 +133,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             if ((page as ContentPage)?.Content is VisualElement view && await view.CaptureAsync() is IScreenshotResult shot)
             {
                 await using var s = await shot.OpenReadAsync(ScreenshotFormat.Png, 100);
-                await using var d = File.Create(Path.Combine(_shots, name + ".png"));
+                await using var d = File.Create(System.IO.Path.Combine(_shots, name + ".png"));
                 await s.CopyToAsync(d);
             }
         }
@@ -148,7 +148,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             // A copy happens only when the bridge returns zero and the proof file exists. The
             // overwrite flag replaces a file left by an earlier shot with the same name.
             if (RbfxBridge.SaveVisualProof() == 0 && File.Exists(VisualProofPath))
-                File.Copy(VisualProofPath, Path.Combine(_shots, name + "_3d.png"), true);
+                File.Copy(VisualProofPath, System.IO.Path.Combine(_shots, name + "_3d.png"), true);
         }
         catch (Exception e) { CLog("[ClothingCheck] 3D の画を撮れない " + name + "：" + e.Message); }
     }
