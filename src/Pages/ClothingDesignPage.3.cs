@@ -11,7 +11,6 @@
 using NorroRia.Localization;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
-using NorroRia.Store;
 using NorroRia.Ui;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;

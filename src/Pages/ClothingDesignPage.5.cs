@@ -12,7 +12,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using NorroRia.Garments;
 using NorroRia.Localization;
 using NorroRia.PageModels;
 using NorroRia.Pattern;

@@ -9,9 +9,7 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Numerics;
-using NorroRia.Model;
 using NorroRia.Pattern;
-using NorroRia.Pattern.Silhouette;
 using NorroRia.Rbfx;
 using NorroRia.Services;
 using Microsoft.Maui.Controls;

@@ -8,7 +8,6 @@
  * self-intersection check runs on a worker thread and appends its result to
  * _convergenceLastSummary on the main thread.
  */
-using NorroRia.Ai;
 using System.Diagnostics;
 using NorroRia.PageModels;
 using NorroRia.Pattern;

@@ -11,16 +11,11 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
-using NorroRia.Archive;
-using NorroRia.Assets;
-using NorroRia.Dev;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
 using static NorroRia.Rbfx.BodyMeshLoader;
-using NorroRia.Skeleton;
 using NorroRia.Storage;
 using NorroRia.Ui;
-using NorroRia.Garment.Shared.BodyAssignment;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Color = Microsoft.Maui.Graphics.Color;

@@ -13,7 +13,6 @@
 
 using System.IO.Compression;
 using System.Text.Json.Nodes;
-using NorroRia.Console;
 using NorroRia.Localization;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using NorroRia.Core;
 using NorroRia.Localization;
 using NorroRia.Pattern.Fabric;
 using NorroRia.Rbfx;
