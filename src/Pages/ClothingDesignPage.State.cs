@@ -139,7 +139,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
     Dictionary<PanelId, (double[] U, double[] V)>? _drapeRenderUvs;
     double _drapeLapCm;
     (int, int)? _skirtGrid;
-    (Vec3, Vec3)? _skirtRingAxisM;
+    (double, double)? _skirtRingAxisM;
     bool _clothStepping;
     bool _clothHangsFree;
     bool _clothStrictConvergence;
