@@ -147,7 +147,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         {
             // The user-image card starts an import with false, the value the one-point button does
             // not use. A prefixed card id carries the image name after the prefix.
-            if (id == UserImageCard) { ImportImageAsync(false); return; }
+            if (id == UserImageCard) { PickPatternImageAsync(false); return; }
             if (id.StartsWith(UserImagePrefix, StringComparison.Ordinal))
             {
                 var name = id[UserImagePrefix.Length..];
@@ -232,7 +232,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         _fabMirrorChips.Picked += id => EditLooks(l => l.Mirror = id == "mirror", "左右の柄 " + id);
         tab.Add(_fabMirrorChips);
         tab.Add(new Label { Text = Str.Fabric_Import, FontSize = 12, FontAttributes = FontAttributes.Bold });
-        tab.Add(Btn(Str.Fabric_ImportOnePoint, "fab_import_onepoint", async (_, _) => await ImportImageAsync(true)));
+        tab.Add(Btn(Str.Fabric_ImportOnePoint, "fab_import_onepoint", async (_, _) => await PickPatternImageAsync(true)));
         var onePoint = new VerticalStackLayout { Spacing = 6 };
         _fabOnePointLine = new Label { FontSize = 12, TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap, AutomationId = "fab_onepoint_line" };
         onePoint.Add(_fabOnePointLine);

@@ -390,7 +390,7 @@ public partial class ClothingDesignPage
         page.Press(page._tabButtons["fabric"]);
         await Task.Delay(1500);
         ULog("[UserPatternCheck] 選ぶ画面を開く：30 秒待つ");
-        var picker = page.ImportImageAsync(false);
+        var picker = page.PickPatternImageAsync(false);
         await Task.WhenAny(picker, Task.Delay(30000));
         ULog("[UserPatternCheck] 選ぶ画面：" + (picker.IsCompleted ? "閉じた" : "開いたまま"));
     }
