@@ -449,7 +449,7 @@ public partial class ClothingDesignPage
             ?? throw new InvalidDataException("ドレープ側の結線を読み戻せません。");
         // Validate runs against the live vertex count before the equality test.
         saved.Validate(drapedVertexCount);
-        if (!GarmentBoneBindingsEquality.Equals(saved, liveBoneBindings))
+        if (saved.DiffAgainst(liveBoneBindings).Length != 0)
         {
             throw new InvalidDataException("保存した骨IDがメモリ上の結線と一致しません。");
         }

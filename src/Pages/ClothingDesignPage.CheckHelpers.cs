@@ -37,7 +37,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
     /// <summary>
     /// 布を当てる駒：「全部」は全駒、「身頃」「袖」はその組の駒、「駒」は型紙で選んだ駒。
     /// </summary>
-    IReadOnlyCollection<string> FabricTargets()
+    HashSet<string> FabricTargets()
     {
         var ids = FabricPieceIds();
         var set = new HashSet<string>(StringComparer.Ordinal);
