@@ -61,7 +61,7 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, IChromePag
         if (!RbfxInitialized) return;
 
         // 人体を差し替える時は、古い人体にかぶせた体ピラーと人体ノードを先に外す。
-        _modesty?.Destroy(restoreStockShirt: false);
+        _modesty?.Destroy(restoreRoot: false);
         _modesty = null;
         // The old node is destroyed and its handle zeroed before creation. If creation below
         // fails, _bodyNodeHandle stays 0 and the visibility toggle then does nothing.

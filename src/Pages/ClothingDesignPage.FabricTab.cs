@@ -271,7 +271,7 @@ public partial class ClothingDesignPage
         string file = Path.Combine(PatternTextureDirectory(), tid + ".png");
         if (!File.Exists(file)) return null;
         DateTime stamp = File.GetLastWriteTimeUtc(file);
-        if (_maskCache.TryGetValue(file, out var c) && c.Stamp == stamp) return (c.W, c.H, c.A, stamp);
+        if (_maskCache.TryGetValue(file, out var c) && c.Item1 == stamp) return (c.Item2, c.Item3, c.Item4, stamp);
         try
         {
             using var img = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Rgba32>(file);

@@ -264,9 +264,9 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         var back = OrbitForCheck;
         // The front button must bring both yaw and distance back to within 1 of the starting
         // values.
-        if (Math.Abs(back.Yaw - start.Yaw) < 1 && Math.Abs(back.Distance - start.Distance) < 1)
-            Ok($"「正面」で戻る：方位 {back.Yaw:0}°・距離 {back.Distance:0}");
-        else Ng($"「正面」で戻らない：方位 {back.Yaw:0}/{start.Yaw:0}・" +
+        if (Math.Abs(back.Angle - start.Angle) < 1 && Math.Abs(back.Distance - start.Distance) < 1)
+            Ok($"「正面」で戻る：方位 {back.Angle:0}°・距離 {back.Distance:0}");
+        else Ng($"「正面」で戻らない：方位 {back.Angle:0}/{start.Angle:0}・" +
                 $"距離 {back.Distance:0}/{start.Distance:0}");
     }
     #endregion
