@@ -60,7 +60,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                 NegativeXSleeveAxis = diagnostics.SleeveAxis("Shoulder_R", "Elbow_R") ?? MirrorAxisX(positiveAxis),
                 Diagnostics = diagnostics,
             };
-            garment = await Task.Run(context.BuildGarment);
+            garment = await Task.Run(() => context.BuildGarment());
             _dressStage2Note = string.Empty;
             _dressStage1Garment = _viewModel.Recipe?.Id == "dress" ? garment : null;
         }
