@@ -9,10 +9,8 @@
  * orbit.
  */
 using NorroRia.Localization;
-using NorroRia.Models;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
-using NorroRia.Store;
 using NorroRia.Ui;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;
@@ -178,6 +176,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         _tabs.Add(("size", () => Cloth_TabSize, BuildSizeTab));
         _tabs.Add(("fabric", () => Cloth_TabFabric, BuildFabricTab));
         _tabs.Add(("fit", () => Cloth_TabFit, BuildFitTab));
+        _tabs.Add(("dev", () => "開発", BuildDevTab));
         for (int i = 0; i < _tabs.Count; i++)
         {
             var (id, label, _) = _tabs[i];

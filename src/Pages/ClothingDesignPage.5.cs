@@ -12,12 +12,11 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using NorroRia.Garments;
 using NorroRia.Localization;
 using NorroRia.PageModels;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
-using NorroRia.Rbfx.BodyMeshLoader;
+using static NorroRia.Rbfx.BodyMeshLoader;
 using NorroRia.Storage;
 using NorroRia.Ui;
 using NorroRia.Utilities;
@@ -71,7 +70,7 @@ public partial class ClothingDesignPage {
         // "cloth_size_a_b_minus" and "cloth_size_a_b_plus".
         var editorId = "cloth_size_" + key.Replace('.', '_');
         if (row.IsBool) {
-            var sw = new Switch { IsToggled = row.BoolValue, VerticalOptions = LayoutOptions.Center, AutomationId = editorId };
+            var sw = new Microsoft.Maui.Controls.Switch { IsToggled = row.BoolValue, VerticalOptions = LayoutOptions.Center, AutomationId = editorId };
             // The switch commits 1 or 0 through SetValue, so the definition's bounds and step
             // rounding apply to it as well.
             sw.Toggled += (_, _) => SetValue(row, sw.IsToggled ? 1 : 0);
@@ -144,7 +143,7 @@ public partial class ClothingDesignPage {
         }
         // The entry is rewritten even when nothing changed, so rejected or out-of-range typing is
         // replaced by the stored value.
-        if (_sizeEditors.TryGetValue(def.Key, out var editors) && editors.value is { } entry)
+        if (_sizeEditors.TryGetValue(def.Key, out var editors) && editors.Item1 is { } entry)
             entry.Text = row.ValueText;
     }
 
@@ -154,11 +153,11 @@ public partial class ClothingDesignPage {
             if (!_sizeEditors.TryGetValue(row.Definition.Key, out var editors)) continue;
             // A focused entry is left alone so typing is not overwritten mid-edit; its text is
             // committed on Unfocused.
-            if (editors.value is { } entry && entry.Text != row.ValueText && !entry.IsFocused)
+            if (editors.Item1 is { } entry && entry.Text != row.ValueText && !entry.IsFocused)
                 entry.Text = row.ValueText;
             // Comparing first avoids setting IsToggled needlessly, since each change raises
             // Toggled and commits through SetValue again.
-            if (editors.boolSwitch is { } sw && sw.IsToggled != row.BoolValue)
+            if (editors.Item2 is { } sw && sw.IsToggled != row.BoolValue)
                 sw.IsToggled = row.BoolValue;
         }
     }
@@ -191,11 +190,11 @@ public partial class ClothingDesignPage {
         stack.Add(SaveDrapeStateButton);
         _keepNote = new Label { FontSize = 11, TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap };
         stack.Add(_keepNote);
-        _showBody = new Switch { IsToggled = true, AutomationId = "cloth_show_body", VerticalOptions = LayoutOptions.Center };
+        _showBody = new Microsoft.Maui.Controls.Switch { IsToggled = true, AutomationId = "cloth_show_body", VerticalOptions = LayoutOptions.Center };
         // Comparing with _bodyVisible means that RefreshFit setting the switch to match the view
         // does not toggle the body a second time.
         _showBody.Toggled += (_, e) => { if (e.Value != _bodyVisible) OnToggleBodyClicked(this, EventArgs.Empty); };
-        _showCloth = new Switch { IsToggled = true, AutomationId = "cloth_show_cloth", VerticalOptions = LayoutOptions.Center };
+        _showCloth = new Microsoft.Maui.Controls.Switch { IsToggled = true, AutomationId = "cloth_show_cloth", VerticalOptions = LayoutOptions.Center };
         // With no cloth panels the switch moves without effect, and the next RefreshFit sets it
         // back to _clothVisible.
         _showCloth.Toggled += (_, e) => { if (e.Value != _clothVisible && _clothPanels?.Length > 0) OnToggleClothClicked(this, EventArgs.Empty); };
@@ -205,7 +204,7 @@ public partial class ClothingDesignPage {
         return stack;
     }
 
-    private static View SwitchRow(string text, Switch sw) {
+    private static View SwitchRow(string text, Microsoft.Maui.Controls.Switch sw) {
         var g = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 6, MinimumHeightRequest = 44 };
         g.Add(new Label { Text = text, FontSize = 14, VerticalOptions = LayoutOptions.Center }, 0, 0);
         g.Add(sw, 1, 0);

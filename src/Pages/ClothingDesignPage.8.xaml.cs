@@ -11,17 +11,11 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
-using NorroRia.Archive;
-using NorroRia.Assets;
-using NorroRia.Dev;
-using NorroRia.Models;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
-using NorroRia.Rbfx.BodyMeshLoader;
-using NorroRia.Skeleton;
+using static NorroRia.Rbfx.BodyMeshLoader;
 using NorroRia.Storage;
 using NorroRia.Ui;
-using NorroRia.Garment.Shared.BodyAssignment;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Color = Microsoft.Maui.Graphics.Color;
@@ -119,7 +113,7 @@ public partial class ClothingDesignPage
                 // Each vertex copies its anchor's world position and is pushed along Z by the
                 // piece's layer depth, so every offset is (0, 0, depth); with depth 0.3, an anchor
                 // at (10, 120, 5) gives (10, 120, 5.3).
-                float depth = GetPoloLayerDepthCm(polo.Id);
+                float depth = PieceDepthOffset(polo.Id);
                 for (int i = 0; i < polo.U.Length; i++)
                 {
                     int anchor = NearestFrontPhysicsIndex(polo.U[i], polo.V[i], frontPhysics, frontUv, worldVertices);
@@ -455,7 +449,7 @@ public partial class ClothingDesignPage
             ?? throw new InvalidDataException("ドレープ側の結線を読み戻せません。");
         // Validate runs against the live vertex count before the equality test.
         saved.Validate(drapedVertexCount);
-        if (!GarmentBoneBindingsEquality.Equals(saved, liveBoneBindings))
+        if (saved.DiffAgainst(liveBoneBindings).Length != 0)
         {
             throw new InvalidDataException("保存した骨IDがメモリ上の結線と一致しません。");
         }
