@@ -27,18 +27,6 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage
 {
-    // 舞台セットの組み立て
-    sealed class SetBuildState
-    {
-        /// <summary>
-        /// Null means the build has never been saved; SaveSetBuildAsNewAsync clears it for a moment
-        /// so that the next save does not target the old id.
-        /// </summary>
-        public string? MineId;         // 組み立て中のマイセット（まだ保存していないときは null）
-        public string Name = "";       // マイセットの名前
-        public bool Dirty;             // 保存していない変更がある
-    }
-
     /// <summary>組み立て中のマイセットを新しい名前で別に保存する。保存できなかったとき null</summary>
     internal async Task<string?> SaveSetBuildAsNewAsync()
     {

@@ -26,13 +26,6 @@ namespace NorroRia.Pages;
 public partial class DemoPage : RbfxHostPage
 {
     /// <summary>
-    /// One result row of an operation probe: its timings in milliseconds, memory readings before,
-    /// after and at peak, and free-text top and note fields.
-    /// </summary>
-    private sealed record OpRow(string Kind, string Name, string Condition, bool Ok,
-        double OpMs, double ShownMs, double MaxStallMs, double MemBefore, double MemAfter, double MemPeak,
-        string Top, string Note);
-    /// <summary>
     /// Minimal binary glTF writer: POSITION / NORMAL / TEXCOORD_0 + triangle indices,
     /// embedded buffer, no JSON dependency.
     /// Also emits the min/max that glTF requires for POSITION accessors.
@@ -350,9 +343,4 @@ public partial class DemoPage : RbfxHostPage
             return Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
     }
-
-    /// <summary>
-    /// Pairs a wig name with a stored makeup entry and a flag recording whether the look changed.
-    /// </summary>
-    private sealed record CrowdLook(string Wig, NorroRia.Storage.MakeupSettingStore.SettingEntry Makeup, bool Changed);
 }
