@@ -14,8 +14,8 @@ using System.Text;
 using CommunityToolkit.Maui.Storage;
 using NorroRia.Bake;
 using NorroRia.Motion;
-using NorroRia.Motion.Blocking;
-using NorroRia.Motion.WallMount;
+using static NorroRia.Motion.Blocking;
+using static NorroRia.Motion.WallMount;
 using NorroRia.Rbfx;
 
 partial class DemoPage

@@ -18,7 +18,7 @@ using NorroRia.Bootstrap;
 using NorroRia.Localization;
 using NorroRia.Media;
 using NorroRia.Motion;
-using NorroRia.Motion.ScenePlayer;
+using static NorroRia.Motion.ScenePlayer;
 using NorroRia.Presentation;
 using NorroRia.Rbfx;
 using NorroRia.Scenario;

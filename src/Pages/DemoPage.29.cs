@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Text;
-using NorroRia.Audio.VoicevoxCore;
+using static NorroRia.Audio.VoicevoxCore;
 using NorroRia.Motion;
 using NorroRia.Studio;
 using Microsoft.Maui.ApplicationModel;

@@ -1,9 +1,9 @@
 using System.Text.Json;
 using NorroRia.Appearance;
-using NorroRia.Audio.VoicevoxCore;
+using static NorroRia.Audio.VoicevoxCore;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
-using NorroRia.Rbfx.SceneAssembler;
+using static NorroRia.Rbfx.SceneAssembler;
 using NorroRia.Storage;
 using NorroRia.Studio;
 using Microsoft.Maui.Storage;

@@ -11,7 +11,7 @@
 using NorroRia.Audio;
 using NorroRia.Localization;
 using NorroRia.Motion;
-using NorroRia.Motion.Blocking;
+using static NorroRia.Motion.Blocking;
 using NorroRia.Rbfx;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;

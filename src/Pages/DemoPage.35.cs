@@ -2,8 +2,8 @@
  * Tracks one scene audio clip's player, source stream and timing; scene time is the clip's start
  * plus the player's position, and Release tears everything down.
  */
-using NorroRia.Motion.ScenePlayer;
-using NorroRia.Motion.VideoFit.ContactDetect;
+using static NorroRia.Motion.ScenePlayer;
+using static NorroRia.Motion.VideoFit.ContactDetect;
 using NorroRia.Rbfx;
 using CommunityToolkit.Maui.Views;
 using Plugin.Maui.Audio;

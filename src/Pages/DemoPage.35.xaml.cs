@@ -14,7 +14,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using NorroRia.Appearance;
 using NorroRia.Bake;
-using NorroRia.Bake.LightGarments;
+using static NorroRia.Bake.LightGarments;
 using NorroRia.Pattern;
 using NorroRia.Pattern.Fabric;
 using NorroRia.Rbfx;

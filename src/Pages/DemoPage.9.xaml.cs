@@ -15,7 +15,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using NorroRia.Localization;
 using NorroRia.Motion;
-using NorroRia.Motion.Blocking;
+using static NorroRia.Motion.Blocking;
 using NorroRia.Rbfx;
 using NorroRia.Ui;
 

@@ -36,7 +36,7 @@ public partial class DemoPage
 	private NorroRia.Appearance.AppearanceItemCatalog _catalog;
 	private double _clock;
 	private Element _devOpenCounts;
-	private int _dipT;
+	private double _dipT;
 	private int _dlGen;
 	private bool _dressFallbackLight;
 	private NorroRia.Motion.SceneCamera.Pose? _edgeAppliedPose;
@@ -74,7 +74,7 @@ public partial class DemoPage
 	private bool _hiddenUndressed;
 	private int _hng;
 	private int _hok;
-	private int _holdSeconds;
+	private double _holdSeconds;
 	private string _hshots;
 	private System.Threading.CancellationTokenSource _imageAdjustCts;
 	private int _initPathAt;
@@ -90,7 +90,7 @@ public partial class DemoPage
 	private bool[] _lastHiddenBody;
 	private NorroRia.Motion.ScenePlayer.LightCue _lastLightCue;
 	private NorroRia.Bake.LightGarments.LivePlan _lastLivePlan;
-	private NorroRia.Motion.SceneCamera.Pose _lastScenePose;
+	private NorroRia.Motion.SceneCamera.Pose? _lastScenePose;
 	private List<(NorroRia.Appearance.AppearanceItem, NorroRia.Appearance.BodyShellBuilder.Shell)> _lastShells;
 	private string _lastStoreDir;
 	private string _lastThumbPath;
@@ -122,7 +122,7 @@ public partial class DemoPage
 	private bool _liveSlidesInitDone;
 	private bool _liveSlidesOn;
 	private bool _liveSlidesPopupOpen;
-	private int _liveSlideSwapFrame;
+	private long _liveSlideSwapFrame;
 	private LiveUiMode _liveUiMode;
 	private int _liveUiRep;
 	private string _liveUiRepMode;
@@ -239,7 +239,7 @@ public partial class DemoPage
 	private NorroRia.Motion.ScenePlayer.Place? _sitPlace;
 	private bool _skinFellBack;
 	private CommunityToolkit.Maui.Views.Popup _slideAdvancePopup;
-	private int _slideHint;
+	private NorroRia.Rbfx.HintPlate _slideHint;
 	private bool _slideHintBuilding;
 	private bool _slideHintHidden;
 	private System.DateTime _slideHintRetryAt;
@@ -278,9 +278,9 @@ public partial class DemoPage
 	private string _tplFlowSceneId;
 	private string _uiCaptionStyle;
 	private string _uiGarmentMode;
-	private double _uiLightBrightness;
+	private double? _uiLightBrightness;
 	private string _uiLights;
-	private double _uiLightWarmth;
+	private double? _uiLightWarmth;
 	private NorroRia.Motion.ScenePlayer.Place? _uiPlace;
 	private string _uiSceneId;
 	private string _uiSet;
@@ -300,7 +300,7 @@ public partial class DemoPage
 	private double _videoStartPos;
 	private CommunityToolkit.Maui.Core.Primitives.MediaElementState _videoState;
 	private double _videoTickWall;
-	private int _videoUiAccum;
+	private double _videoUiAccum;
 	private CommunityToolkit.Maui.Views.MediaElement _videoView;
 	private IReadOnlyList<NorroRia.Motion.SceneCamera.View> _views;
 	private List<string> _voiceCredits;
@@ -384,7 +384,7 @@ public partial class DemoPage
 	private View _planOpRow;
 	private View _planMultiRow;
 	private Dictionary<string, NorroRia.Motion.PropItem> _planItems;
-	private List<(long At, double Gap)> _opsGaps;
+	private List<(double At, double Gap)> _opsGaps;
 	private double _lvPressWall;
 	private (string Id, NorroRia.Rbfx.SceneAssembler Scene)? _loadBuilding;
 	private NorroRia.Ui.SwatchRow _hairToneRow;

@@ -6,7 +6,7 @@
  * scene, player, animator and the Cm scale, and they leave the pose at the last sampled time.
  * Upright also sweeps each prop box's corners to find the lowest point during the rise.
  */
-using NorroRia.Motion.Blocking;
+using static NorroRia.Motion.Blocking;
 using RbfxMauiHost.Native;
 using System;
 using System.Collections.Generic;
