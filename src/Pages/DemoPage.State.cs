@@ -330,7 +330,7 @@ public partial class DemoPage
 	private NorroRia.Motion.ScenePlayer.SlideCue _videoFailedCue;
 	private Dictionary<LiveSlideView, NorroRia.Motion.ScenePlayer.CameraCut> _liveSlideCuts;
 	private TailorState _learnTailorKeep;
-	private Dictionary<string, (bool Ok, IReadOnlyList<string> Found, string Why)> _edgeViewClass;
+	private Dictionary<string, (bool Safe, IReadOnlyList<string> FitProps, string Why)> _edgeViewClass;
 	private IDispatcherTimer _videoTimer;
 	private List<View> _tailorExtras;
 	private List<Button> _scenePopupRows;
