@@ -273,7 +273,7 @@ public partial class DemoPage : global::NorroRia.Rbfx.RbfxHostPage
             if (_planShown)
             {
                 _planSetDirty = false;
-                await SetPlanShownAsync(false);
+                await SetPlanModeAsync(false);
             }
             ApplySetBuildUi(false);
         }

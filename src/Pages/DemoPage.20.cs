@@ -66,7 +66,7 @@ public partial class DemoPage
         // not-saved note.
         var saved = _openSceneId != null && !PresPack.IsReceived(_openSceneId) && await SaveSceneAsync();
         // 平面図を出していたら出し直す
-        if (wasPlan) await SetPlanShownAsync(true);
+        if (wasPlan) await SetPlanModeAsync(true);
         SetStatus(Str.MySet_SavedFromWork(name) + (saved ? "" : "／" + Str.MySet_WorkNotSaved), true);
         Log($"[MySet] 作品「{_openSceneId}」の平面図からマイセット {id}「{name}」・作品を保存 {saved}");
         return id;

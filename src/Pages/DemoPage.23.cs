@@ -102,7 +102,7 @@ public partial class DemoPage
         SetClockForCheck(t);
     }
 
-    internal Task StoreShotPlanAsync(bool on) => SetPlanShownAsync(on);
+    internal Task StoreShotPlanAsync(bool on) => SetPlanModeAsync(on);
 
     /// <summary>出している 3D の場所（画面の pt）。</summary>
     internal Rect? StoreShot3DRect()

@@ -317,7 +317,7 @@ public partial class DemoPage
             using (OpSpans.Measure("照明を置き直す"))
                 ApplyLightingNow();
 
-            using (OpSpans.Measure("演者の最初の描画（シェーダーの翻訳）")) await WaitFirstDrawAsync(2);
+            using (OpSpans.Measure("演者の最初の描画（シェーダーの翻訳）")) await WaitForFirstDrawAsync(2);
 
             await LoadShotAsync("開いた");
             if (ReturnHiddenIfDone()) return false;

@@ -28,7 +28,7 @@ public partial class DemoPage
 	private List<NorroRia.Motion.Blocking.PropShape> _blockingShapes;
 	private int _bodyIndex;
 	private System.Threading.CancellationTokenSource _bringCts;
-	private Dictionary<string, HashSet<string>> _bundledHistory;
+	private static Dictionary<string, HashSet<string>> _bundledHistory;
 	private NorroRia.Motion.SceneCamera.Anchors _camAnchors;
 	private bool _cameraFollowsScene;
 	private List<string> _camTrace;
@@ -72,10 +72,10 @@ public partial class DemoPage
 	private bool _heldSit;
 	private CommunityToolkit.Maui.Views.Popup _helpPopup;
 	private bool _hiddenUndressed;
-	private int _hng;
-	private int _hok;
+	private static int _hng;
+	private static int _hok;
 	private double _holdSeconds;
-	private string _hshots;
+	private static string _hshots;
 	private System.Threading.CancellationTokenSource _imageAdjustCts;
 	private int _initPathAt;
 	private IReadOnlyList<JsonNode> _items;
@@ -159,7 +159,7 @@ public partial class DemoPage
 	private int _osNg;
 	private int _osOk;
 	private NorroRia.Ui.CardRow _outfitCards;
-	private Dictionary<string, List<string>> _outfitsByBody;
+	private static Dictionary<string, List<string>> _outfitsByBody;
 	private string _overrideBody;
 	private string[] _overrideGarments;
 	private List<JsonNode> _overrideItems;
