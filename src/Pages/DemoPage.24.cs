@@ -206,7 +206,7 @@ public partial class DemoPage
             ExportSection.IsVisible = false;
             TemplatePanel.IsVisible = true;
             ShowTemplateList();
-            SetStatus(Localization.Str.Template_StatusIntro, success: true);
+            SetStatus(Localization.Str.Template_StatusIntro, ok: true);
             // The log lists every template in the catalog, including ones the genre filter left
             // out.
             Log("[TemplateUI] 一覧を出した：" + string.Join("・", _tplCatalog.Templates.Select(t => t.Name))
@@ -216,7 +216,7 @@ public partial class DemoPage
         catch (Exception e)
         {
             // On failure the panel is not opened and false is returned.
-            SetStatus(Localization.Str.Template_ListFailed(e.Message), success: false);
+            SetStatus(Localization.Str.Template_ListFailed(e.Message), ok: false);
             return false;
         }
     }

@@ -55,7 +55,7 @@ public partial class DemoPage
                                                : "開く前の署名：" + pre.Info.Text);
                 if (pre.Refused is { } r && PresSign.CurrentMode == PresSign.Mode.Require)
                 {
-                    SetStatus(Str.Pres_Refused(PresSign.UserMessage(r)));
+                    SetStatus(Str.Pres_Refused(PresSign.UserMessage(r)), false);
                     return false;
                 }
             }
@@ -134,7 +134,7 @@ public partial class DemoPage
             if (speech.Problems.Count > 0)
             {
                 foreach (var p in speech.Problems) Log("[Scene] 問題: " + p);
-                SetStatus(Str.Main_SceneProblems(speech.Problems.Count, speech.Problems[0]));
+                SetStatus(Str.Main_SceneProblems(speech.Problems.Count, speech.Problems[0]), false);
                 _player = null;
                 return false;
             }
@@ -248,7 +248,7 @@ public partial class DemoPage
             if (player.Problems.Count > 0)
             {
                 foreach (var p in player.Problems) Log("[Scene] 問題: " + p);
-                SetStatus(Str.Main_SceneProblems(player.Problems.Count, player.Problems[0]));
+                SetStatus(Str.Main_SceneProblems(player.Problems.Count, player.Problems[0]), false);
                 _player = null;
                 return false;
             }
@@ -355,7 +355,7 @@ public partial class DemoPage
                 Log($"[Leave] 離れた作品「{sceneId}」の例外は出さない：{ex.GetType().Name} {ex.Message}");
                 return false;
             }
-            SetStatus(Str.Main_SceneOpenFailed(ex.Message));
+            SetStatus(Str.Main_SceneOpenFailed(ex.Message), false);
             Log($"[Demo] 場面を開けなかった（詳細）: {ex}");
             return false;
         }
@@ -471,7 +471,7 @@ public partial class DemoPage
     {
         // Play toggles between running and paused; pausing keeps `_clock`, so the next press
         // resumes from the same point.
-        if (_player is null) { SetStatus(Str.Edit_OpenSceneFirst); return; }
+        if (_player is null) { SetStatus(Str.Edit_OpenSceneFirst, false); return; }
         if (_running)
         {
             _running = false;

@@ -121,7 +121,7 @@ namespace NorroRia.Pages
         }
 
         /// <summary>止めた理由をバーに出す。理由が無い時は触らない。</summary>
-        private void ShowCameraLimit(string message) { if (message != null) SetStatus(message); }
+        private void ShowCameraLimit(string message) { if (message != null) SetStatus(message, false); }
 
         /// <summary>縦横比が変わったら、選んでいた視点を当て直す。</summary>
         private void RefitUiViewIfAspectChanged()
@@ -186,7 +186,7 @@ namespace NorroRia.Pages
             _uiViewAspect = FrameAspect;
             var (pose, note) = SceneCamera.PlaceView(view, a, FrameAspect, CurrentBackdrop());
             ApplyPose(pose);
-            if (note != null) SetStatus(Localization.Str.Camera_ViewNote(view.DisplayName, note));
+            if (note != null) SetStatus(Localization.Str.Camera_ViewNote(view.DisplayName, note), true);
         }
 
         /// <summary>
