@@ -261,11 +261,11 @@ public partial class DemoPage
                     // otherwise the status text.
                     await StartSceneFromHomeAsync(start, arg,
                         startAct is null ? "scene" : "start",
-                        confirmAction: startAct == "sing" ? Localization.Str.Layout_StartSingAction
+                        action: startAct == "sing" ? Localization.Str.Layout_StartSingAction
                             : startAct == "talk" ? Localization.Str.Layout_StartTalkAction : null,
-                        confirmLabel: startAct == "sing" ? Localization.Str.Layout_StartSingLabel
+                        label: startAct == "sing" ? Localization.Str.Layout_StartSingLabel
                             : startAct == "talk" ? Localization.Str.Layout_StartTalkLabel : null,
-                        lightStart: lightStart, startAct: startAct ?? start);
+                        garment: lightStart, startKind: startAct ?? start);
                     // 開くのに成功したかで決まる（残作業 31）。残作業 58：開くのをやめても返る
                     result = _openSceneId == arg ? $"開いた {arg}"
                         : _startGaveUp || OpenGaveUp(seqBefore, arg) ? $"やめた {arg}（開く途中で頁が別の作品へ移った、残作業 58）"

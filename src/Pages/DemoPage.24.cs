@@ -408,7 +408,7 @@ public partial class DemoPage
         TemplateProblems.IsVisible = false;
         // The new id becomes both the flow's scene and the page's current scene before the
         // recording panel opens.
-        StampStudioGenre(id);
+        StampStudioGenre(id, null);
         _tplFlowSceneId = id;
         _uiSceneId = id;
         // Captured before clearing, so the home route can pass on to the recording panel.

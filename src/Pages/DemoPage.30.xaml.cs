@@ -102,7 +102,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         _tailor = new TailorState { Name = "stills", Look = (JsonObject)samples[0].Appearance.DeepClone() };
         // force: true rebuilds the tailor UI once before the loop, and the garment mode is then
         // fixed to "light" for every shot.
-        await ApplyTailorUiAsync(force: true);
+        await ApplyTailorUiAsync(on: true);
         _uiGarmentMode = "light";
 
         foreach (var s in samples)

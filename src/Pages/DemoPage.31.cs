@@ -148,7 +148,7 @@ public partial class DemoPage : RbfxHostPage
             await Task.Delay(100);
             // Example: idx 3 at t 4.0 and azimuth 30 gives "03_t04.0_うなずき_方位30". Only labels
             // containing 見下ろし get a 35° pitch; all others use 0.
-            await SaveShotAsync(dir, $"{idx++:D2}_t{t:00.0}_{label}_方位{az:0}", frame, az, pitchDeg: label.Contains("見下ろし") ? 35f : 0f);
+            await SaveShotAsync(dir, $"{idx++:D2}_t{t:00.0}_{label}_方位{az:0}", frame, az, el: label.Contains("見下ろし") ? 35f : 0f);
         }
 
         Log($"[SceneCheck] {idx} 枚を {dir} に保存");
