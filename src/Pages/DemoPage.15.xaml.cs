@@ -260,7 +260,7 @@ public partial class DemoPage
                 // Clears progress left on the previous page, so a finished value from the last
                 // pass cannot be caught again.
                 if (Instance is { } previous) previous.BakeProgressForCheck = null;
-                if (!await OpenSceneForCheckAsync("midwork_bake_sit")) { HNg(want + "：座る作品を開けない（" + Here + "）"); return; }
+                if (!await Instance!.OpenSceneForCheckAsync("midwork_bake_sit")) { HNg(want + "：座る作品を開けない（" + Here + "）"); return; }
                 var demo = Instance!;
                 var sw0 = Stopwatch.StartNew();
                 var caught = false;
@@ -301,7 +301,7 @@ public partial class DemoPage
 
                 await Task.Delay(700);
                 sw.Restart();
-                if (!await OpenSceneForCheckAsync("midwork_bake_look")) { HNg(want + "：別の作品を開けない（" + Here + "）"); return; }
+                if (!await Instance!.OpenSceneForCheckAsync("midwork_bake_look")) { HNg(want + "：別の作品を開けない（" + Here + "）"); return; }
                 var stale = "";
                 double ready = -1;
                 // Runs until 120 s, or 6 s after the scene became ready, whichever comes first.
@@ -330,7 +330,7 @@ public partial class DemoPage
             }
             // やめた作品を開き直し、布が最後までできるかを見る
             var full = Stopwatch.StartNew();
-            if (!await OpenSceneForCheckAsync("midwork_bake_sit")) { HNg("やめた作品を開き直せない"); return; }
+            if (!await Instance!.OpenSceneForCheckAsync("midwork_bake_sit")) { HNg("やめた作品を開き直せない"); return; }
             // The seated scene wears two garments, tshirt and skirt, so a complete re-bake is
             // expected to leave exactly two results in _lastBakes.
             if (await HWait(() => Instance!.SceneReadyForCheck("midwork_bake_sit"), 900)
