@@ -10,7 +10,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using NorroRia.Rbfx;
-using NorroRia.Resources.Fonts;
 using NorroRia.Services;
 using Microsoft.Maui.Controls.Shapes;
 using NorroRia.Ui;

@@ -19,25 +19,18 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using NorroRia.Ui;
-using NorroRia.Theming;
 using NorroRia.Localization;
 using Plugin.Maui.Audio;
 using NorroRia.Bake;
-using NorroRia.Modeling;
-using NorroRia.Placement;
 using NorroRia.Diagnostics;
 using NorroRia.Motion;
-using NorroRia.MotionCapture;
 using NorroRia.Storage;
-using NorroRia.StageSets;
 using static NorroRia.Ui.FormattingHelpers;
 using static NorroRia.Theming.ButtonStyles;
 using static NorroRia.Theming.InputStyles;
 using static NorroRia.Theming.PanelStyles;
 using static NorroRia.Ui.LayoutHelpers;
 using NorroRia.Rbfx;
-using NorroRia.Studio.AvatarStudio;
-using NorroRia.Studio.RigCatalog;
 
 namespace NorroRia.Pages {
 public partial class DemoPage : RbfxHostPage

@@ -10,26 +10,12 @@
  */
 using System.Diagnostics;
 using Microsoft.Maui.Graphics;
-using NorroRia.Brep;
-using NorroRia.AtoiIo;
-using NorroRia.AI.AtoiScene;
 using NorroRia.Audio;
-using NorroRia.Audio.FilmScore;
-using NorroRia.Audio.Voice;
 using NorroRia.Bake;
 using NorroRia.Studio;
-using NorroRia.Exif;
-using NorroRia.GarmentUv;
-using NorroRia.Gestures;
-using NorroRia.Imaging;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
 using NorroRia.Ui;
-using NorroRia.Animation.UserAction;
-using NorroRia.Reference;
-using NorroRia.Animation.UserMesh;
-using NorroRia.Studio.DesignWork;
-using NorroRia.Animation.PresetCatalog;
 
 namespace NorroRia.Pages;
 

@@ -12,15 +12,9 @@ using System.Globalization;
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorroRia.Analysis;
-using NorroRia.Directing;
-using NorroRia.Generation;
-using NorroRia.LipSync;
-using NorroRia.Models;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
 using NorroRia.Services;
-using NorroRia.ViewModels;
 
 namespace NorroRia.Pages;
 

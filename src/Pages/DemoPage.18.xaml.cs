@@ -10,7 +10,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorroRia.Bundle;
 using NorroRia.Localization;
 using NorroRia.Motion;
 using NorroRia.Rbfx;

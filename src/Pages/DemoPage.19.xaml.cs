@@ -8,13 +8,10 @@
  * and Winding tests whether a point lies inside a closed triangle mesh.
  */
 using NorroRia.Billing;
-using NorroRia.I18n;
 using NorroRia.Localization;
 using NorroRia.Media;
 using NorroRia.Motion;
-using NorroRia.Motion.Embedded;
 using NorroRia.Rbfx;
-using NorroRia.Rbfx.Embedded;
 using NorroRia.Storage;
 using NorroRia.Studio;
 using NorroRia.Ui;

@@ -13,8 +13,6 @@ using System.IO;
 using System.Numerics;
 using System.Text.Json.Nodes;
 using NorroRia.Billing;
-using NorroRia.Home;
-using NorroRia.Import;
 using NorroRia.Localization;
 using NorroRia.Motion;
 using NorroRia.Rbfx;

@@ -8,16 +8,13 @@
  * UpdateRecordUi redraws everything from that state.
  */
 using CommunityToolkit.Maui.Alerts;
-using CommunityToolkit.Maui.Animations;
 using CommunityToolkit.Maui.Core;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 using System.Text.Json.Nodes;
-using NorroRia.Avatar;
 using NorroRia.Motion;
 using NorroRia.Presentation;
 using NorroRia.Rbfx;
-using NorroRia.ScreenTime;
 using NorroRia.Storage;
 
 namespace NorroRia.Pages;

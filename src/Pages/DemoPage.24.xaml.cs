@@ -11,22 +11,18 @@
 using System.Text.Json;
 using NorroRia.Rbfx;
 using NorroRia.Media;
-using NorroRia.Speech;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
 using RbfxMauiHost.Native;
 using NorroRia.Localization;
 
 using System.Globalization;
-using Syncfusion.Maui.Toolkit.Charts;
 using NorroRia.Motion;
-using NorroRia.Video;
 using SixLabors.ImageSharp.PixelFormats;
 
 using Plugin.Maui.Audio;
 
 using System.Linq;
-using NorroRia.Character;
 using SixLabors.Fonts;
 using SixLabors.ImageSharp.Drawing;
 using SixLabors.ImageSharp.Drawing.Processing;
@@ -36,7 +32,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Application = Microsoft.Maui.Controls.Application;
 using Color = Microsoft.Maui.Graphics.Color;
-using NorroRia.Background;
 namespace NorroRia.Pages;
 
 public partial class DemoPage : RbfxHostPage

@@ -14,14 +14,12 @@ using System.Text.Json.Nodes;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using NorroRia.Bake;
-using NorroRia.Bootstrap;
 using NorroRia.Localization;
 using NorroRia.Media;
 using NorroRia.Motion;
 using static NorroRia.Motion.ScenePlayer;
 using NorroRia.Presentation;
 using NorroRia.Rbfx;
-using NorroRia.Scenario;
 using NorroRia.Storage;
 using NorroRia.Ui;
 

@@ -7,14 +7,11 @@
  * supplies the ratios to check, and CutPose chooses between the player's camera and a resolved
  * cut.
  */
-using NorroRia.Animation;
-using NorroRia.Helpers;
 using NorroRia.Localization;
 using NorroRia.Media;
 using NorroRia.Motion;
 using static NorroRia.Motion.ScenePlayer;
 using static NorroRia.Motion.SceneCamera;
-using NorroRia.Panels;
 using NorroRia.Rbfx;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;

@@ -14,7 +14,6 @@ using SixLabors.ImageSharp;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Syncfusion.Maui.Toolkit.TextInputLayout;
 using CommunityToolkit.Maui.Extensions;
 using NorroRia.Localization;
 using NorroRia.Media;

@@ -18,22 +18,15 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using NorroRia.Cernunnos;
 using System.Diagnostics;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using RbfxMauiHost.Native;
 using NorroRia.Rbfx;
-using NorroRia.Animation;
-using NorroRia.CharacterBuild;
-using NorroRia.Face;
-using NorroRia.Json;
 using NorroRia.Localization;
 using NorroRia.Motion;
-using NorroRia.Remote;
 using NorroRia.Storage;
 using NorroRia.Utilities;
-using NorroRia.Demo;
 
 public partial class DemoPage : RbfxHostPage
 {

@@ -20,7 +20,6 @@ using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorroRia.I18n;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
 using RbfxMauiHost.Native;

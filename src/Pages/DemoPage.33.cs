@@ -9,16 +9,9 @@
 using System.Text.Json;
 using Vector3 = System.Numerics.Vector3;
 
-using NorroRia.Data;
-using NorroRia.Models;
-using NorroRia.Models.Outfits;
 using NorroRia.Services;
-using NorroRia.Avatar;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
-using NorroRia.Resources;
-using NorroRia.Scene;
-using NorroRia.Shell;
 using NorroRia.Storage;
 
 namespace NorroRia.Pages;

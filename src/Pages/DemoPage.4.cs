@@ -1,14 +1,9 @@
 using System.Globalization;
 using System.Text;
 using System.Threading.Tasks;
-using NorroRia.Helpers;
 using NorroRia.Motion;
-using NorroRia.Motion.Color;
-using NorroRia.Motion.Poses;
 using NorroRia.Rbfx;
-using NorroRia.Vq;
 using RbfxMauiHost.Native;
-using Syncfusion.Maui.Toolkit.EffectsView;
 using static RbfxMauiHost.Native.RbfxSceneUtilities;
 
 namespace NorroRia.Pages;

@@ -8,19 +8,9 @@
  * cancel button stop a run, and _lastExportPath and _lastThumbPath are set only on success and
  * feed the share and save buttons.
  */
-using NorroRia.Avatars;
-using NorroRia.Expressions;
-using NorroRia.Films;
-using NorroRia.Input;
-using NorroRia.Library;
 using NorroRia.Media;
-using NorroRia.Models;
 using NorroRia.Motion;
-using NorroRia.Publishing;
-using NorroRia.TimeAudit;
-using NorroRia.Voice;
 using NorroRia.Rbfx;
-using CommunityToolkit.Maui.Media;
 using CommunityToolkit.Maui.Storage;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
@@ -33,15 +23,10 @@ using System.IO.Compression;
 using System.Linq;
 using System.Diagnostics;
 using System.Threading;
-using NorroRia.Effects;
-using NorroRia.Motion.Camera;
 using NorroRia.Utilities;
 using NorroRia.Billing;
 using Debug = System.Diagnostics.Debug;
-using NorroRia.Assets;
-using NorroRia.Cloud;
 using NorroRia.Localization;
-using NorroRia.Login;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
