@@ -71,7 +71,7 @@ public partial class DemoPage : RbfxHostPage
             ShowScenesProblem(Str.Scenes_DeleteFailed(ex.Message), "scene");
         }
         // The panel is rebuilt whether the deletion worked or failed.
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>場面を ZIP に書き出す。同梱の場面は先に手元へ出してから書く</summary>
@@ -113,7 +113,7 @@ public partial class DemoPage : RbfxHostPage
             LogScenes("ZIP に書き出す", entry.Id, false, ex.Message);
             ShowScenesProblem(Str.Scenes_ExportFailed(ex.Message), "zip");
         }
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>ZIP から場面を読み込み、読めたらその場面を選ぶ</summary>
@@ -150,7 +150,7 @@ public partial class DemoPage : RbfxHostPage
             LogScenes("ZIP を読み込む", Path.GetFileName(zip), false, ex.Message);
             ShowScenesProblem(Str.Scenes_ImportFailed(ex.Message), "zip");
         }
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>ZIP を OS の共有シートへ渡す</summary>
@@ -198,7 +198,7 @@ public partial class DemoPage : RbfxHostPage
         {
             ShowScenesProblem(Str.Scenes_DeleteFailed(ex.Message), "scene");
         }
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>
@@ -248,7 +248,7 @@ public partial class DemoPage : RbfxHostPage
         {
             ShowScenesProblem(Str.Scenes_PickFailed(ex.Message), "scene");
         }
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>場面の一覧の操作を scenes_log.tsv に一行ずつ足す</summary>

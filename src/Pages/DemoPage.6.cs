@@ -44,7 +44,7 @@ public partial class DemoPage : RbfxHostPage
 	{
 		var inv = CultureInfo.InvariantCulture;
 		Log("[CaptionPreview] ===== 画面の字幕の確認 開始 =====");
-		var sceneId = slp("ATOI_SCENE", "demo_narrated_captions");
+		var sceneId = Env("ATOI_SCENE", "demo_narrated_captions");
 		if (!await OpenSceneAsync(sceneId)) { Log("[CaptionPreview] NG 場面を開けなかった: " + StatusLabel.Text); return; }
 		// Clears _running and pauses audio before the check starts placing _clock by hand at each
 		// sampled time.
@@ -53,7 +53,7 @@ public partial class DemoPage : RbfxHostPage
 
 		/* Resize first, then sample the same card again. A clean post-setup rebuild is allowed; a card
 		   that first appears or changes only after the resize remains a failure. */
-		var win = slp("ATOI_PREVIEW_WINDOW", "");
+		var win = Env("ATOI_PREVIEW_WINDOW", "");
 		if (!string.IsNullOrEmpty(win) && Window is { } wnd)
 		{
 			// ATOI_PREVIEW_WINDOW is read as "width,height" in invariant culture, for example
@@ -93,8 +93,8 @@ public partial class DemoPage : RbfxHostPage
 		Directory.CreateDirectory(outDir);
 		int ng = 0;
 		// Percent of the shorter side: the default 0.6 on a 1280×720 frame allows 4.32 pixels.
-		var tol = double.Parse(slp("ATOI_CAPTION_PREVIEW_TOL", "0.6"), inv);
-		foreach (var style in slp("ATOI_CAPTION_STYLES", "outline,band").Split(',', StringSplitOptions.RemoveEmptyEntries))
+		var tol = double.Parse(Env("ATOI_CAPTION_PREVIEW_TOL", "0.6"), inv);
+		foreach (var style in Env("ATOI_CAPTION_STYLES", "outline,band").Split(',', StringSplitOptions.RemoveEmptyEntries))
 		{
 			_uiCaptionStyle = style;
 			RefreshCaptionButton();
@@ -116,7 +116,7 @@ public partial class DemoPage : RbfxHostPage
 				continue;
 			}
 			Log($"[CaptionPreview] {style}：画面の絵 {overlay.FrameWidth}×{overlay.FrameHeight}（{overlay.Items.Count} 枚）");
-			var ids = slp("ATOI_CAPTION_PREVIEW_IDS", "");
+			var ids = Env("ATOI_CAPTION_PREVIEW_IDS", "");
 			// An empty ATOI_CAPTION_PREVIEW_IDS takes every item. Otherwise it is a comma list of
 			// cue ids.
 			foreach (var item in overlay.Items.Where(p => ids.Length == 0 || ids.Split(',').Contains(p.Cue.Id)))
@@ -295,14 +295,14 @@ public partial class DemoPage : RbfxHostPage
 	async Task CaptionCheckAsync()
 	{
 		Log("[Captions] ===== 字幕の確認 開始 =====");
-		var sceneId = slq("ATOI_SCENE", "demo_narrated_captions");
+		var sceneId = Env("ATOI_SCENE", "demo_narrated_captions");
 		// Read before the scene opens so the log can compare memory across the check.
 		var mem0 = ProcessMemory.Read();
 
 		if (!await OpenSceneAsync(sceneId)) { Log("[Captions] NG 場面を開けなかった: " + StatusLabel.Text); return; }
 		// Shots are taken only when ATOI_CAPTION_SHOTS is exactly "1". The output folder is named
 		// after the scene and the style in effect after opening.
-		int ng = await CaptionChecksAsync(sceneId, slq("ATOI_CAPTION_SHOTS", "1") == "1",
+		int ng = await CaptionChecksAsync(sceneId, Env("ATOI_CAPTION_SHOTS", "1") == "1",
 			Path.Combine(Path.GetTempPath(), "atoi_demo_captions", sceneId + "_" + CaptionStyleNow));
 		var mem = ProcessMemory.Read();
 		Log($"[Captions] メモリ：開く前 {mem0.Item2:0}MB → 後 最大 {mem.Item2:0}MB／{ProcessMemory.Describe()}");

@@ -107,7 +107,7 @@ public partial class DemoPage : RbfxHostPage
         // covers this export.
         EdgeWatchReset();
         var inv = CultureInfo.InvariantCulture;
-        string sceneId = smo("ATOI_SCENE", "demo_narrated");
+        string sceneId = Env("ATOI_SCENE", "demo_narrated");
         Log("[Export] 起動直後：" + ProcessMemory.Describe());
         var swOpen = Stopwatch.StartNew();
         if (!await OpenSceneAsync(sceneId))
@@ -120,8 +120,8 @@ public partial class DemoPage : RbfxHostPage
         PauseAudio();
         _running = false;
 
-        string aspect = smo("ATOI_EXPORT_ASPECT", "9:16");
-        int shortSide = int.Parse(smo("ATOI_EXPORT_H", "1080"), inv);
+        string aspect = Env("ATOI_EXPORT_ASPECT", "9:16");
+        int shortSide = int.Parse(Env("ATOI_EXPORT_H", "1080"), inv);
         // The number is the short side. With 1080, "16:9" gives 1920×1080 and any other value,
         // including "9:16", gives 1080×1920. Integer division truncates, so 1000 gives 1777.
         var (w, h) = aspect switch
@@ -134,18 +134,18 @@ public partial class DemoPage : RbfxHostPage
         {
             Width = w,
             Height = h,
-            Fps = int.Parse(smo("ATOI_EXPORT_FPS", "30"), inv),
-            FromSeconds = double.Parse(smo("ATOI_EXPORT_FROM", "0"), inv),
+            Fps = int.Parse(Env("ATOI_EXPORT_FPS", "30"), inv),
+            FromSeconds = double.Parse(Env("ATOI_EXPORT_FROM", "0"), inv),
         };
         // The end time can never exceed the scene length, and it defaults to that length.
-        o.ToSeconds = Math.Min(_player.LengthSeconds, double.Parse(smo("ATOI_EXPORT_TO", _player.LengthSeconds.ToString(inv)), inv));
+        o.ToSeconds = Math.Min(_player.LengthSeconds, double.Parse(Env("ATOI_EXPORT_TO", _player.LengthSeconds.ToString(inv)), inv));
         // Each flag is on only when its variable is exactly "1".
-        o.Watermark = smo("ATOI_EXPORT_WATERMARK", "1") == "1";
-        o.WithAudio = smo("ATOI_EXPORT_AUDIO", "1") == "1";
-        o.GreenBack = smo("ATOI_EXPORT_GREEN", "0") == "1";
+        o.Watermark = Env("ATOI_EXPORT_WATERMARK", "1") == "1";
+        o.WithAudio = Env("ATOI_EXPORT_AUDIO", "1") == "1";
+        o.GreenBack = Env("ATOI_EXPORT_GREEN", "0") == "1";
         o.VideoBitrate = VideoExportOptions.BitrateFor(shortSide);
-        o.DoubleTickCheckEvery = int.Parse(smo("ATOI_EXPORT_DOUBLE_TICK_CHECK", "0"), inv);
-        string dump = smo("ATOI_EXPORT_DUMP_FRAMES", "");
+        o.DoubleTickCheckEvery = int.Parse(Env("ATOI_EXPORT_DOUBLE_TICK_CHECK", "0"), inv);
+        string dump = Env("ATOI_EXPORT_DUMP_FRAMES", "");
         // A comma list of frame indices such as "0,30,60". An empty value disables dumping, and a
         // non-integer entry throws.
         o.DumpFrames = dump is { Length: > 0 }
@@ -157,16 +157,16 @@ public partial class DemoPage : RbfxHostPage
                 $"{x.SlideIndex} 枚目 {x.Label} {x.Start:0.000}〜{x.End:0.000} 秒・音 {(x.Audio ? x.Volume.ToString("0.##", inv) : "なし")}")))
             : ExportVideoOff ? "入れない（ATOI_EXPORT_VIDEO=0）" : "無し"));
         o.Captions = await BuildCaptionOverlayAsync(o.Width, o.Height);
-        string lipLead = smo("ATOI_EXPORT_LIP_LEAD_MS", "");
+        string lipLead = Env("ATOI_EXPORT_LIP_LEAD_MS", "");
         // The value is given in milliseconds. Without it, the lead is one frame, which is about 33
         // ms at 30 fps.
         o.LipsyncLeadSeconds = lipLead is { Length: > 0 } ? double.Parse(lipLead, inv) / 1000 : 1.0 / o.Fps;
-        int repeat = int.Parse(smo("ATOI_EXPORT_REPEAT", "1"), inv);
+        int repeat = int.Parse(Env("ATOI_EXPORT_REPEAT", "1"), inv);
 
         string dir;
         try
         {
-            string outDir = smo("ATOI_EXPORT_OUT", "");
+            string outDir = Env("ATOI_EXPORT_OUT", "");
             // A given folder is created if missing; otherwise a fresh folder is made. Any failure
             // is logged and ends the export before audio is prepared.
             dir = outDir is { Length: > 0 } ? Directory.CreateDirectory(outDir).FullName : FreshShotDirectory("atoi_demo_export");
@@ -201,7 +201,7 @@ public partial class DemoPage : RbfxHostPage
                 o.DumpDir = Directory.CreateDirectory(Path.Combine(dir, "dump_" + tag)).FullName;
             }
             // The truth file is written only during the first run.
-            source.Truth = run == 1 && smo("ATOI_EXPORT_TRUTH", "0") == "1"
+            source.Truth = run == 1 && Env("ATOI_EXPORT_TRUTH", "0") == "1"
                 ? new StreamWriter(Path.Combine(dir, "truth.jsonl"))
                 : null;
             _lastCut = null;

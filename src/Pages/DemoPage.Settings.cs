@@ -34,7 +34,7 @@ public partial class DemoPage
     private const string ArM = "[AR] ";
 
     // ---- 場面・品の id ----
-    internal const string DefaultSceneId = "demo";
+    internal const string DefaultSceneId = "demo_narrated";
     internal const string TailorSceneId = "tailor";
     private const string LiveSlidesSceneId = "live_slides";
     private const string NudityScenePrefix = "nudity_";

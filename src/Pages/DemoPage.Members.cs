@@ -1,0 +1,66 @@
+/*
+ * Small members the page's parts share: the environment setting read with a fallback, a byte
+ * count in megabytes, the bundled scene ids, the orientation the page wants and the grid
+ * arrangement for it, and fitting a popup to the operation area once it has been measured.
+ */
+using CommunityToolkit.Maui.Views;
+using Microsoft.Maui.Controls;
+
+namespace NorroRia.Pages;
+
+public partial class DemoPage
+{
+    /// <summary>アプリに同梱する場面（scenes/&lt;id&gt;.scene.json）</summary>
+    private static readonly IReadOnlyList<string> BundledSceneIds =
+    [
+        "demo_narrated", "demo_narrated_aligned", "demo_narrated_captions", "demo_explainer",
+        "pres_intro_5", "pres_video_6", "pres_sample", "pres_sample_en",
+    ];
+
+    /// <summary>環境変数。無いか空なら d。</summary>
+    private static string Env(string n, string d)
+    {
+        var v = Environment.GetEnvironmentVariable(n);
+        return string.IsNullOrEmpty(v) ? d : v;
+    }
+
+    /// <summary>バイト数を MB に。</summary>
+    private static double ToMb(double bytes) => Math.Round(bytes / (1024d * 1024d), 1);
+
+    /// <summary>いま横置きで並べているか。</summary>
+    private bool Landscape => _landscape == true;
+
+    /// <summary>頁が横長なら横置きにしたい。</summary>
+    private bool WantLandscape() => Width > Height;
+
+    /// <summary>
+    /// Landscape puts the operation area in the side column beside the 3D surface; portrait puts
+    /// the surface across the top and the operation area under it.
+    /// </summary>
+    private void ApplyOrientation(bool landscape)
+    {
+        RootGrid.ColumnDefinitions[0].Width = landscape ? new GridLength(SideColumnWidth) : GridLength.Auto;
+        if (landscape)
+        {
+            Grid.SetRow(OpArea, 1); Grid.SetColumn(OpArea, 0); Grid.SetColumnSpan(OpArea, 1);
+            Grid.SetRow(Demo3DSurface, 1); Grid.SetColumn(Demo3DSurface, 1); Grid.SetColumnSpan(Demo3DSurface, 1);
+        }
+        else
+        {
+            Grid.SetRow(OpArea, 2); Grid.SetColumn(OpArea, 0); Grid.SetColumnSpan(OpArea, 2);
+            Grid.SetRow(Demo3DSurface, 1); Grid.SetColumn(Demo3DSurface, 0); Grid.SetColumnSpan(Demo3DSurface, 2);
+        }
+        Grid.SetRow(SceneControls, Grid.GetRow(Demo3DSurface));
+        Grid.SetColumn(SceneControls, Grid.GetColumn(Demo3DSurface));
+        Grid.SetColumnSpan(SceneControls, Grid.GetColumnSpan(Demo3DSurface));
+    }
+
+    /// <summary>Popup を操作の場所の大きさに合わせる。測れてから（大きさが変わるたびに）収め直す。</summary>
+    private void FitPopupToOpArea(Popup popup)
+    {
+        bool land = Landscape;
+        double w = land ? SideColumnWidth : Width;
+        double h = OpArea.Height > 0 ? OpArea.Height : Height;
+        popup.SizeChanged += (_, _) => FitPopup(popup, w, h, land);
+    }
+}
