@@ -63,4 +63,9 @@ public partial class DemoPage
         double h = OpArea.Height > 0 ? OpArea.Height : Height;
         popup.SizeChanged += (_, _) => FitPopup(popup, w, h, land);
     }
+
+    /// <summary>座面の箱を下げる量（cm）：場面全体の最大か、椅子ごと。</summary>
+    private float SeatLoweredFor(string key) =>
+        SeatLowerSceneWide ? (_blkSeatLowered.Count == 0 ? 0f : _blkSeatLowered.Values.Max())
+        : _blkSeatLowered.GetValueOrDefault(key);
 }
