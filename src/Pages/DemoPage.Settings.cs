@@ -5,6 +5,8 @@
  * use; where one serves several places its value fits all of them.
  */
 using System.Globalization;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 
 namespace NorroRia.Pages;
 
@@ -20,6 +22,12 @@ public partial class DemoPage
     internal static TaskCompletionSource<string>? SampleStarted;
     internal static TaskCompletionSource<string>? LearnStarted;
     internal static string? TailorNameForCheck;
+    /// <summary>ホームで選んだ作品を、1 回だけ明かりの見本つきで開く</summary>
+    internal static string? OpenLightOnce;
+    /// <summary>化粧の頁から戻ったときに開く品の板</summary>
+    internal static string? OpenItemPanelOnReturn;
+    /// <summary>点検が見ている品の板</summary>
+    internal static string? ItemPanelForCheck;
 
     // ---- 書式 ----
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -41,7 +49,33 @@ public partial class DemoPage
     private const string PickNone = "none";
     private const string PickScene = "scene";
     private const string GlassesItemId = "glasses";
+    private const string OsScene = "os_scene";
+    private const string OsSetId = "os_set";
+    private const string OsTreeId = "os_tree";
+    private const string ProbeSetId = "probe_set";
+    private const string ProbeTreeId = "probe_tree";
+    private const string MdScene = "md_scene";
+    private const string MdSetId = "md_set";
     private const string LashesItemId = "lashes";
+
+    // ---- 並び ----
+    /// <summary>固定のタブ（ジャンルがタブを決めないとき全部）</summary>
+    private static readonly string[] AllTabs = ["look", "set", "camera", "move", "voice", "song", "share"];
+    /// <summary>仕立てのタブ</summary>
+    private static readonly string[] TailorTabs = ["a_face", "a_makeup", "a_hair", "a_wear", "a_body"];
+    /// <summary>歌い手の枠の印</summary>
+    private static readonly string[] SingerMarks = ["A", "B", "C", "D", "E"];
+    /// <summary>書き出しの長さの選び（秒）</summary>
+    private static readonly double[] ExportLengthChoices = [10, 15, 30, 60];
+    /// <summary>台詞の時刻をずらす一押し（秒）</summary>
+    private static readonly double[] LineTimingSteps = [-0.5, -0.1, 0.1, 0.5];
+    /// <summary>開いたときの知らせに出てはいけない、数えの言葉</summary>
+    private static readonly string[] CountWords = ["count", "件数", "個数"];
+    /// <summary>体ごとの、休みの姿勢の骨の位置（体の節から）</summary>
+    private static readonly Dictionary<string, SortedDictionary<string, System.Numerics.Vector3>> RestPointsSeen = new(StringComparer.Ordinal);
+    /// <summary>場面のファイルを書く形：字下げし、日本語はそのまま</summary>
+    private static readonly JsonSerializerOptions SceneWriteOptions = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    private const string CameraTraceHeader = "i,wall,dt,t,cut_at,actor,view,follow,x,y,z,look_x,look_y,look_z,distance,azimuth_deg,elevation_deg";
 
     // ---- 数 ----
     /// <summary>1 m の cm</summary>
