@@ -254,7 +254,7 @@ public partial class DemoPage
 	private int _speechSynthRuns;
 	private bool _startGaveUp;
 	private string _startKind;
-	private StreamSession _stream;
+	private NorroRia.LiveStream.StreamSession _stream;
 	private bool _streamConfirmed;
 	private bool _streamVideoAudio;
 	private string _studioCard;
