@@ -5,6 +5,8 @@
  */
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
+using NorroRia.Localization;
+using NorroRia.Motion;
 
 namespace NorroRia.Pages;
 
@@ -68,4 +70,24 @@ public partial class DemoPage
     private float SeatLoweredFor(string key) =>
         SeatLowerSceneWide ? (_blkSeatLowered.Count == 0 ? 0f : _blkSeatLowered.Values.Max())
         : _blkSeatLowered.GetValueOrDefault(key);
+
+    /// <summary>字幕の見せ方の名前。</summary>
+    private static string CaptionStyleName(string style) => style switch
+    {
+        "band" => Str.Caption_StyleBand,
+        "off" => Str.Caption_StyleOff,
+        _ => Str.Caption_StyleOutline,
+    };
+
+    /// <summary>字幕のボタンの字：選んでいなければ場面のままの見せ方を、選んでいればその見せ方を出す。</summary>
+    private string CaptionButtonLabel => _uiCaptionStyle is null
+        ? Str.Caption_ButtonAsScene(CaptionStyleName(CaptionStyleNow))
+        : Str.Caption_Button(CaptionStyleName(_uiCaptionStyle));
+
+    /// <summary>立ち位置の計画で、t 秒の主役の置き場。</summary>
+    private ScenePlayer.Place BlockingPlace(double t)
+    {
+        var (p, yaw) = _blocking.At(t);
+        return new ScenePlayer.Place(p.X, p.Y, yaw);
+    }
 }
