@@ -3,6 +3,7 @@
  * count in megabytes, the bundled scene ids, the orientation the page wants and the grid
  * arrangement for it, and fitting a popup to the operation area once it has been measured.
  */
+using System.Text.Json.Nodes;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using NorroRia.Localization;
@@ -90,4 +91,33 @@ public partial class DemoPage
         var (p, yaw) = _blocking.At(t);
         return new ScenePlayer.Place(p.X, p.Y, yaw);
     }
+
+    /// <summary>主役の骨の節。無ければ 0。</summary>
+    private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
+
+    /// <summary>長さ。</summary>
+    private static float Mag(System.Numerics.Vector3 v) => v.Length();
+
+    /// <summary>位置（m）を JSON の [x, y, z] に、mm まで丸めて。</summary>
+    private static JsonArray ToJsonArray(System.Numerics.Vector3 v) =>
+        new(Math.Round(v.X, 3), Math.Round(v.Y, 3), Math.Round(v.Z, 3));
+
+    /// <summary>ファイルの SHA-256（16 進）。</summary>
+    private static string Sha(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
+    }
+
+    /// <summary>場面の JSON の最初の演者。</summary>
+    private static JsonObject FirstActor(JsonNode scene) => (JsonObject)scene["actors"]![0]!;
+
+    /// <summary>寄りの名前。</summary>
+    private static string FrameLabel(string frame) => frame switch
+    {
+        "upper_body" => Str.Camera_FrameUpperBody,
+        "head" => Str.Camera_FrameHead,
+        "full_body" => Str.Camera_FrameFullBody,
+        _ => frame,
+    };
 }
