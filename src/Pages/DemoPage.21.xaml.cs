@@ -374,7 +374,7 @@ public partial class DemoPage : RbfxHostPage
         }
         else
         {
-            PresActorLastSwap = (moment, job.CommitFrameMs, _clock, 0, 0d, 0, 0d, (0, 0, 0));
+            PresActorLastSwap = (moment, job.CommitFrameMs, _clock, 0, 0d, 0, 0d, 0, 0, 0);
         }
     }
 

@@ -405,8 +405,8 @@ public partial class DemoPage
 	private Dictionary<string, float> _blkSeatLowered = new();
 	private (NorroRia.Motion.ScenePlayer.Scene scene, string sceneId, string sceneJson, IReadOnlyDictionary<string, NorroRia.Motion.AudioEnvelope> envelopes, IReadOnlyDictionary<string, int> groupPriority)? _actorsArgs;
 	private static bool s_speechMemProbe;
-	private (float, float) MdLastSpread;
-	private (string, long, double, int, double, int, double, int, int, int) PresActorLastSwap;
+	private static (float, float) MdLastSpread;
+	private (string, long, double, int, double, int, double, int, int, int)? PresActorLastSwap;
 	private bool PresActorTestHold;
 	private int PresActorSwaps;
 	private int MouthOnlyFound;
