@@ -120,4 +120,37 @@ public partial class DemoPage
         "full_body" => Str.Camera_FrameFullBody,
         _ => frame,
     };
+
+    /// <summary>
+    /// Reads each clip's WAV, relative to the scene file's folder, into a level envelope keyed by
+    /// clip id. Given envelopes, only the clips not in it yet are read and added to it. A clip whose
+    /// file is missing or can't be read is left out with a note.
+    /// </summary>
+    private async Task<(Dictionary<string, AudioEnvelope> Envelopes, List<string> Notes)> LoadAudioAsync(
+        string sceneId, ScenePlayer.Scene scene, Dictionary<string, AudioEnvelope>? envelopes = null)
+    {
+        envelopes ??= new Dictionary<string, AudioEnvelope>(StringComparer.Ordinal);
+        var notes = new List<string>();
+        string dir = Path.GetDirectoryName(SceneFilePath(sceneId))!;
+        foreach (var clip in scene.Audio)
+        {
+            if (clip.File.Length == 0 || envelopes.ContainsKey(clip.Id))
+                continue;
+            string path = Path.Combine(dir, clip.File);
+            if (!File.Exists(path))
+            {
+                notes.Add(Str.Main_AudioFileMissing(clip.Id, clip.File));
+                continue;
+            }
+            try
+            {
+                envelopes[clip.Id] = await Task.Run(() => AudioEnvelope.FromWav(path));
+            }
+            catch (Exception ex)
+            {
+                notes.Add(Str.Main_AudioReadFailed(clip.Id, ex.Message));
+            }
+        }
+        return (envelopes, notes);
+    }
 }
