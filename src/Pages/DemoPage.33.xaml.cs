@@ -160,7 +160,7 @@ public partial class DemoPage
                 audioNotes.AddRange(alignments.SelectMany(a => a.Item2.Notes.Select(n => Str.Main_AlignNote(a.Item1, n))));
             }
 
-            var (visScene, visTables) = await LoadVisemesAsync(sceneId, scene);
+            var (visScene, visTables) = await WithOwnVisemesAsync(sceneId, scene);
             scene = visScene;
             audioNotes.AddRange(visTables);
             audioNotes.AddRange(await EnsureChainsAsync(scene));
@@ -226,7 +226,7 @@ public partial class DemoPage
                 {
                     sceneJson = blockedJson;
                     scene = ScenePlayer.Parse(sceneJson);
-                    (visScene, visTables) = await LoadVisemesAsync(sceneId, scene);
+                    (visScene, visTables) = await WithOwnVisemesAsync(sceneId, scene);
                     scene = visScene;
                     if (scene.Audio.Any(a => a.File.Length > 0 && !envelopes.ContainsKey(a.Id)))
                         appearanceNotes.AddRange((await LoadAudioAsync(sceneId, scene, envelopes)).Item2);

@@ -282,7 +282,7 @@ public partial class DemoPage : RbfxHostPage
             Log($"[Choreo] 種を {seedOverride} に");
         }
         var (envelopes, audioNotes) = await LoadAudioAsync(sceneId, scene, null);
-        var (viseScene, visemeNotes) = await LoadVisemesAsync(sceneId, scene);
+        var (viseScene, visemeNotes) = await WithOwnVisemesAsync(sceneId, scene);
         // The scene returned with visemes replaces the parsed one for every step after this.
         scene = viseScene;
         await EnsureChainsAsync(scene);
