@@ -6,6 +6,7 @@
 using System.Text.Json.Nodes;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
 using NorroRia.Localization;
 using NorroRia.Motion;
 
@@ -152,5 +153,49 @@ public partial class DemoPage
             }
         }
         return (envelopes, notes);
+    }
+
+    /// <summary>
+    /// Copies a bundled scene's clip files (scenes/&lt;id&gt;/&lt;file&gt; in the package) beside its
+    /// scene file when they are not there yet. A clip the package does not hold is left to speech
+    /// filling when the scene opens.
+    /// </summary>
+    private static async Task EnsureBundledAudioAsync(string sceneId)
+    {
+        string path = SceneFilePath(sceneId);
+        if (!BundledSceneIds.Contains(sceneId) || !File.Exists(path))
+            return;
+        string dir = Path.GetDirectoryName(path)!;
+        ScenePlayer.Scene scene;
+        try
+        {
+            scene = ScenePlayer.Parse(await File.ReadAllTextAsync(path));
+        }
+        catch (Exception ex)
+        {
+            Log($"[Scene] 同梱の作品「{sceneId}」を読めない：{ex.Message}");
+            return;
+        }
+        foreach (var clip in scene.Audio.Where(a => a.File.Length > 0))
+        {
+            string dst = Path.Combine(dir, clip.File);
+            if (File.Exists(dst))
+                continue;
+            try
+            {
+                await using Stream src = await FileSystem.OpenAppPackageFileAsync("scenes/" + sceneId + "/" + clip.File);
+                Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
+                await using FileStream output = File.Create(dst);
+                await src.CopyToAsync(output);
+                Log($"[Scene] 同梱の声 {sceneId}/{clip.File} を写した");
+            }
+            catch (FileNotFoundException)
+            {
+            }
+            catch (Exception ex)
+            {
+                Log($"[Scene] 同梱の声 {sceneId}/{clip.File} を写せない：{ex.Message}");
+            }
+        }
     }
 }
