@@ -191,6 +191,7 @@ public partial class DemoPage
             }
             catch (FileNotFoundException)
             {
+                continue;
             }
             catch (Exception ex)
             {
