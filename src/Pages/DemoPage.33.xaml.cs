@@ -100,6 +100,15 @@ public partial class DemoPage
         if (openSpans) OpSpans.Start();
         bool gaveUp = false;
         ScenePlayer? ours = null;
+        // True once another open has begun or the engine changed: this open then gives up and
+        // leaves the body hidden for the open that took over.
+        bool ReturnHiddenIfDone()
+        {
+            if (openSeq == _openSeq && !Stale(gen)) return false;
+            gaveUp = true;
+            Log("[Scene] 場面「" + sceneId + "」を開く途中で別の場面を開き始めたのでやめた");
+            return true;
+        }
         try
         {
             await ReloadDownloadsIfChangedAsync();
