@@ -1,0 +1,72 @@
+/*
+ * Applies one edit to the open scene: the edit call turns the open JSON into new JSON or refuses,
+ * the new JSON is resolved against the live player, and only an edit that resolves without
+ * problems becomes the next history generation and is written to the scene file. Adoption times
+ * each stage so the edit checks can table them.
+ */
+using System.Diagnostics;
+using NorroRia.Localization;
+using NorroRia.Motion;
+
+namespace NorroRia.Pages;
+
+public partial class DemoPage
+{
+    /// <summary>編集を一つ当てる。断られたか、解き直しで問題が出たら、場面もファイルもそのまま。</summary>
+    private async Task<EditOutcome> ApplyEditAsync(Func<string, SceneEdit.Result> edit)
+    {
+        var timing = new EditTiming(0, 0, 0, 0, 0, 0);
+        if (_player is null || _openSceneId is null || _openSceneJson is null)
+            return new EditOutcome(false, Str.Edit_OpenSceneFirst, [], timing);
+        // The history belongs to one scene; a history of another scene starts over here.
+        if (_editHistory is null || _editHistorySceneId != _openSceneId)
+        {
+            _editHistory = SceneHistory.Start(Path.GetDirectoryName(SceneFilePath(_openSceneId))!, _openSceneJson);
+            _editHistorySceneId = _openSceneId;
+        }
+        var sw = Stopwatch.StartNew();
+        var result = edit(_openSceneJson);
+        if (!result.Ok)
+            return new EditOutcome(false, result.Refusal, [], timing);
+        double opMs = sw.Elapsed.TotalMilliseconds;
+        var (problems, adopted) = await AdoptEditedJsonAsync(result.Json!);
+        timing = adopted with { OpMs = opMs };
+        if (problems.Count > 0)
+            return new EditOutcome(false, null, problems, timing);
+        sw.Restart();
+        _editHistory.Push(result.Json!);
+        WriteEditedSceneFile(result.Json!);
+        return new EditOutcome(true, null, problems, timing with { SaveMs = sw.Elapsed.TotalMilliseconds });
+    }
+
+    /// <summary>
+    /// Resolves edited scene JSON with the live player's motions, morph names, lip envelopes and
+    /// visemes. Any problem leaves the playing scene untouched; otherwise the animator is prepared,
+    /// the player replaced, the sounds kept in step and the pose applied at the current clock.
+    /// </summary>
+    private async Task<(IReadOnlyList<string> Problems, EditTiming Timing)> AdoptEditedJsonAsync(string json)
+    {
+        var sw = Stopwatch.StartNew();
+        var (scene, _) = await WithOwnVisemesAsync(_openSceneId!, ScenePlayer.Parse(json));
+        var lips = _player!.Lips.ToDictionary(l => l.Clip.Id, l => l.Env, StringComparer.Ordinal);
+        var groupPriority = await LoadGroupPriorityAsync();
+        double before = sw.Elapsed.TotalMilliseconds;
+        var table = await PoseTableForAsync(scene);
+        double poseTableMs = sw.Elapsed.TotalMilliseconds - before;
+        var player = ScenePlayer.Resolve(scene, _motions, groupPriority, _scene.MorphNames, 0, lips, table, _player.Visemes);
+        double resolveMs = sw.Elapsed.TotalMilliseconds - poseTableMs;
+        if (player.Problems.Count > 0)
+            return (player.Problems.ToList(), new EditTiming(0, resolveMs, poseTableMs, 0, 0, 0));
+
+        sw.Restart();
+        await _animator.PrepareAsync(player, _motions, refreshLayered: true);
+        double prepareMs = sw.Elapsed.TotalMilliseconds;
+
+        sw.Restart();
+        _player = player;
+        SyncSounds(player.Source);
+        _animator.Apply(player.Evaluate(_clock));
+        _scene.ApplyBodyPoseNow();
+        return ([], new EditTiming(0, resolveMs, poseTableMs, prepareMs, sw.Elapsed.TotalMilliseconds, 0));
+    }
+}
