@@ -3,12 +3,15 @@
  * count in megabytes, the bundled scene ids, the orientation the page wants and the grid
  * arrangement for it, and fitting a popup to the operation area once it has been measured.
  */
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using NorroRia.Localization;
 using NorroRia.Motion;
+using NorroRia.Rbfx;
+using NorroRia.Utilities;
 
 namespace NorroRia.Pages;
 
@@ -198,5 +201,22 @@ public partial class DemoPage
                 Log($"[Scene] 同梱の声 {sceneId}/{clip.File} を写せない：{ex.Message}");
             }
         }
+    }
+
+    /// 1 人目の化粧を替える（0 は無し）。体を読み直すなら体ごと組み直してカツラを付け直し、しないなら顔の絵だけ貼り替える
+    private async Task<(bool Ok, long Ms, string What)> SwitchMakeupAsync(int makeupIndex, bool reloadBody)
+    {
+        _makeupIndex = makeupIndex; UpdateButtons();
+        var sw = Stopwatch.StartNew();
+        if (!reloadBody)
+        {
+            var (faceOk, faceWhat) = await _scene.ReplaceFaceMakeupAsync(CurrentFace(), SelectedMakeup);
+            return (faceOk, sw.ElapsedMilliseconds, faceWhat);
+        }
+        // The span lasts until the method returns, so it covers the body rebuild and the wig.
+        using var makeupSpan = OpSpans.Measure("化粧を付ける");
+        var (ok, what, rebuilt) = await _scene.ReplaceBodyAsync(BodyMeshLoader.Patterns[_bodyIndex], CurrentFace(), SelectedMakeup);
+        if (ok && rebuilt && SelectedWig is { } wigPath) await _scene.AttachWigAsync(wigPath);
+        return (ok, sw.ElapsedMilliseconds, what);
     }
 }
