@@ -48,7 +48,7 @@ public partial class DemoPage
     {
         var sw = Stopwatch.StartNew();
         var (scene, _) = await WithOwnVisemesAsync(_openSceneId!, ScenePlayer.Parse(json));
-        var lips = _player!.Lips.ToDictionary(l => l.Clip.Id, l => l.Env, StringComparer.Ordinal);
+        var lips = _player!.Lips.ToDictionary(l => l.clip.Id, l => l.envelope, StringComparer.Ordinal);
         var groupPriority = await LoadGroupPriorityAsync();
         double before = sw.Elapsed.TotalMilliseconds;
         var table = await PoseTableForAsync(scene);
@@ -59,7 +59,7 @@ public partial class DemoPage
             return (player.Problems.ToList(), new EditTiming(0, resolveMs, poseTableMs, 0, 0, 0));
 
         sw.Restart();
-        await _animator.PrepareAsync(player, _motions, refreshLayered: true);
+        await _animator.PrepareAsync(player, _motions);
         double prepareMs = sw.Elapsed.TotalMilliseconds;
 
         sw.Restart();
