@@ -310,7 +310,7 @@ public partial class DemoPage
             if (scene.Actors.Count > 1)
             {
                 using (OpSpans.Measure("2 人目以降（AddSceneActorsAsync）"))
-                    appearanceNotes.AddRange(await AddSceneActorsAsync(scene, sceneId, sceneJson, envelopes, groupPriority, false));
+                    appearanceNotes.AddRange(await ActorsPassAsync(scene, sceneId, sceneJson, envelopes, groupPriority, false));
                 if (ReturnHiddenIfDone()) return false;
             }
 

@@ -219,4 +219,31 @@ public partial class DemoPage
         if (ok && rebuilt && SelectedWig is { } wigPath) await _scene.AttachWigAsync(wigPath);
         return (ok, sw.ElapsedMilliseconds, what);
     }
+
+    /// 2 人目から後の人物を外す：動きを止め、服・カツラ・体の順に片づける。
+    private void ClearCrowd()
+    {
+        foreach (var x in _crowd)
+        {
+            x.Animator.StopAll();
+            try
+            {
+                x.Scene.RemoveGarment();
+                x.Scene.RemoveWig();
+                x.Scene.DestroyBody();
+            }
+            catch (Exception ex)
+            {
+                Log($"[Actors] {x.Id} を外せない：{ex.Message}");
+            }
+        }
+        _crowd.Clear();
+    }
+
+    /// <summary>測り始めた時の体・再生器・姿勢がまだ場面のものなら、その測りは生きている。</summary>
+    private bool IsReachJobCurrent(ReachJob job) =>
+        ReferenceEquals(_reachJob, job)
+        && job.Body == _scene.BodyNode
+        && ReferenceEquals(job.Player, _player)
+        && ReferenceEquals(job.Pose, _scene.BodyPose);
 }

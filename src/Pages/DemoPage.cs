@@ -95,7 +95,7 @@ public partial class DemoPage : RbfxHostPage
         {
             var (scene, sceneId, sceneJson, envelopes, groupPriority) = args;
             var sw = Stopwatch.StartNew();
-            notes.AddRange(await AddSceneActorsAsync(scene, sceneId, sceneJson, envelopes, groupPriority, keepPlans: true));
+            notes.AddRange(await ActorsPassAsync(scene, sceneId, sceneJson, envelopes, groupPriority, keepPlans: true));
             notes.Add(Str.Actor_RebuiltForItems(sw.Elapsed.TotalSeconds, _crowd.Count));
             return string.Join("／", notes);
         }
