@@ -35,7 +35,7 @@ public partial class DemoPage
 	private bool _captionPreviewHidden;
 	private NorroRia.Appearance.AppearanceItemCatalog _catalog;
 	private double _clock;
-	private Element _devOpenCounts;
+	private Label _devOpenCounts;
 	private double _dipT;
 	private int _dlGen;
 	private bool _dressFallbackLight;
@@ -172,7 +172,7 @@ public partial class DemoPage
 	private NorroRia.Ui.ChipRow _planAddTags;
 	private Button _planCopyButton;
 	private Button _planDeleteButton;
-	private IReadOnlySet<string> _planMulti;
+	private HashSet<string> _planMulti = new();
 	private bool _planMultiMode;
 	private JsonObject _planOverrides;
 	private Button _planSaveMySetButton;
