@@ -137,7 +137,7 @@ public partial class DemoPage
         if (_exporting || _exportStarting) return null;
         if (_player is null || _openSceneId is null)
         {
-            SetExportStatus(Str.Edit_OpenSceneFirst);
+            SetExportStatus(Str.Edit_OpenSceneFirst, false);
             return null;
         }
 
@@ -166,7 +166,7 @@ public partial class DemoPage
             SetExportStatus(Str.Export_Rebaking, true);
             if (!await SwitchGarmentModeAsync(null))
             {
-                SetExportStatus(Str.Export_BakeFailed);
+                SetExportStatus(Str.Export_BakeFailed, false);
                 return VideoExporter.Outcome.Fail("焼けない");
             }
         }
@@ -176,7 +176,7 @@ public partial class DemoPage
         var encoder = VideoEncoders.Create();
         if (encoder is null)
         {
-          SetExportStatus(Str.Export_NoEncoder);
+          SetExportStatus(Str.Export_NoEncoder, false);
           return VideoExporter.Outcome.Fail("エンコーダ無し");
         }
 
@@ -198,7 +198,7 @@ public partial class DemoPage
         if (frames <= 0)
         {
             encoder.Dispose();
-            SetExportStatus(Str.Export_ZeroLength);
+            SetExportStatus(Str.Export_ZeroLength, false);
             return VideoExporter.Outcome.Fail("長さ 0");
         }
 
@@ -212,7 +212,7 @@ public partial class DemoPage
         catch (Exception ex)
         {
             encoder.Dispose();
-            SetExportStatus(Str.Export_DirFailed(ex.Message));
+            SetExportStatus(Str.Export_DirFailed(ex.Message), false);
             return VideoExporter.Outcome.Fail("置き場");
         }
 
@@ -225,7 +225,7 @@ public partial class DemoPage
         {
             encoder.Dispose();
             SetExportStatus(Str.Export_LowSpaceNotStarted(
-                VideoExportPlan.HumanBytes(needed), VideoExportPlan.HumanBytes(freeBytes)));
+                VideoExportPlan.HumanBytes(needed), VideoExportPlan.HumanBytes(freeBytes)), false);
             return VideoExporter.Outcome.Fail("空き容量不足");
         }
 
@@ -351,11 +351,11 @@ public partial class DemoPage
                 break;
             case VideoExporter.OutcomeKind.Suspended:
                 ExportProgress.Progress = 0;
-                SetExportStatus(Str.Export_SuspendedRetry(outcome.Message));
+                SetExportStatus(Str.Export_SuspendedRetry(outcome.Message), false);
                 break;
             default:
                 ExportProgress.Progress = 0;
-                SetExportStatus(Str.Export_Failed(outcome.Message));
+                SetExportStatus(Str.Export_Failed(outcome.Message), false);
                 break;
         }
 
@@ -417,7 +417,7 @@ public partial class DemoPage
         // The existence check also covers a file that was deleted after the path was recorded.
         if (path is null || !File.Exists(path))
         {
-            SetExportStatus(Str.Export_NothingToShare);
+            SetExportStatus(Str.Export_NothingToShare, false);
             return false;
         }
         try
@@ -436,7 +436,7 @@ public partial class DemoPage
         }
         catch (Exception ex)
         {
-            SetExportStatus(Str.Export_ShareFailed(ex.Message));
+            SetExportStatus(Str.Export_ShareFailed(ex.Message), false);
             return false;
         }
     }
@@ -464,7 +464,7 @@ public partial class DemoPage
     {
         if (path is null || !File.Exists(path))
         {
-            SetExportStatus(Str.Export_NothingToSave);
+            SetExportStatus(Str.Export_NothingToSave, false);
             return false;
         }
         try
@@ -500,7 +500,7 @@ public partial class DemoPage
         }
         catch (Exception ex)
         {
-            SetExportStatus(Str.Export_SaveFailed(ex.Message));
+            SetExportStatus(Str.Export_SaveFailed(ex.Message), false);
             return false;
         }
     }
@@ -522,7 +522,7 @@ public partial class DemoPage
         if (_exporting || _exportStarting) return null;
         if (_player is null || _openSceneId is null)
         {
-            SetExportStatus(Str.Edit_OpenSceneFirst);
+            SetExportStatus(Str.Edit_OpenSceneFirst, false);
             return null;
         }
         SetExportStarting(true);
