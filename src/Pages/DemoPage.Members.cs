@@ -246,4 +246,52 @@ public partial class DemoPage
         && job.Body == _scene.BodyNode
         && ReferenceEquals(job.Player, _player)
         && ReferenceEquals(job.Pose, _scene.BodyPose);
+
+    /// <summary>
+    /// Renders the frame at the current clock to a PNG with the export's size, aspect, captions,
+    /// watermark and background, through the same capture as the video export. Returns the path,
+    /// or null after showing why it failed.
+    /// </summary>
+    private async Task<string?> CaptureStillCoreAsync()
+    {
+        _running = false;
+        PauseAudio();
+        PlayButton.Text = Str.Common_Play;
+        var options = BuildExportOptions();
+        options.Captions = await BuildCaptionOverlayAsync(options.Width, options.Height);
+        try
+        {
+            Directory.CreateDirectory(ExportDir);
+        }
+        catch (Exception ex)
+        {
+            SetExportStatus(Str.Export_StillDirFailed(ex.Message), false);
+            return null;
+        }
+        var name = $"{Media.VideoExportPlan.AspectTag(_exportAspect)}_{Media.VideoExportPlan.ShortSideOf(_exportQuality)}p";
+        var path = Path.Combine(ExportDir, string.Create(Inv, $"atoi_{_openSceneId}_{name}_{_clock:0.00}s.png"));
+        var src = new ExportFrameSource(this) { LipsyncLeadSeconds = options.LipsyncLeadSeconds };
+        StopVideoNow("静止画");
+        PauseFrameLoop();
+        VideoExporter.Outcome outcome;
+        try
+        {
+            outcome = await VideoExporter.CaptureStillAsync(options, src, _clock, path, Log);
+        }
+        catch (Exception ex)
+        {
+            outcome = VideoExporter.Outcome.Fail(ex.Message);
+        }
+        finally
+        {
+            ResumeFrameLoop();
+        }
+        if (!outcome.Ok)
+        {
+            SetExportStatus(Str.Export_StillFailed(outcome.Message), false);
+            return null;
+        }
+        CopyStillForCheck(path);
+        return path;
+    }
 }
