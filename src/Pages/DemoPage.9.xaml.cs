@@ -339,7 +339,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         {
             // Positions are rounded to centimetres before they are stored.
             floor = new System.Numerics.Vector2(MathF.Round(floor.X, 2), MathF.Round(floor.Y, 2));
-            SetPropOverride(prop.Key, floor, prop.YawDeg);
+            SetFloorOverride(prop.Key, floor, prop.YawDeg);
             Log(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Plan] 物 {prop.Key} を置いた：({prop.Center.X:0.00},{prop.Center.Y:0.00}) → ({floor.X:0.00},{floor.Y:0.00})"));
         }

@@ -294,4 +294,23 @@ public partial class DemoPage
         CopyStillForCheck(path);
         return path;
     }
+
+    /// <summary>
+    /// 平面図：選んでいる物を dDeg 回す（群を選んでいれば群を回す）。床の物は向きを、上に置いた物は
+    /// 置いたときの向きを書く。
+    /// </summary>
+    private void PlanTurn(float dDeg)
+    {
+        if (_plan is null) return;
+        if (_planMultiMode) { PlanTurnGroup(dDeg); return; }
+        var prop = _plan.Props.FirstOrDefault(p => FloorPlan.PropId(p.Key) == _planSel);
+        if (prop is null || prop.Locked is not null) return;
+        PushPlanUndo();
+        if (prop.On is not null)
+            SetOnYaw(prop.Key, NormalizeYaw(PlanRelYaw(prop.Key) + dDeg));
+        else
+            SetFloorOverride(prop.Key, prop.Center, NormalizeYaw(prop.YawDeg + dDeg));
+        Log(string.Create(Inv, $"[Plan] 物 {prop.Key} を回した：{dDeg:+0;-0}°"));
+        RefreshPlanView();
+    }
 }
