@@ -313,4 +313,11 @@ public partial class DemoPage
         Log(string.Create(Inv, $"[Plan] 物 {prop.Key} を回した：{dDeg:+0;-0}°"));
         RefreshPlanView();
     }
+
+    /// <summary>場面の一覧の Popup が開いて大きさが決まるまで待つ（5 秒まで）。</summary>
+    private async Task WaitUiAsync()
+    {
+        for (int i = 0; i < 50 && (_scenePopup is null || _scenePopup.Height <= 0); i++)
+            await Task.Delay(100);
+    }
 }
