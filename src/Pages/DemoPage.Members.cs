@@ -320,4 +320,13 @@ public partial class DemoPage
         for (int i = 0; i < 50 && (_scenePopup is null || _scenePopup.Height <= 0); i++)
             await Task.Delay(100);
     }
+
+    /// <summary>画面の 3D の大きさ（画素）。字幕や札の板を、画面と同じ大きさで描くのに使う。</summary>
+    private (int Width, int Height) PreviewCaptionSize()
+    {
+        double density = 1;
+        try { density = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo.Density; } catch (Exception) { }
+        if (density <= 0) density = 1;
+        return ((int)Math.Round(Demo3DSurface.Width * density), (int)Math.Round(Demo3DSurface.Height * density));
+    }
 }
