@@ -423,11 +423,11 @@ public partial class DemoPage : RbfxHostPage
             : _setCatalog.IsUserSet(set.Id)
                 ? Str.Set_EditorNowUser(set.DisplayName, set.Id, set.Version, string.Join("・", _views.Select(v => v.DisplayName)))
                 : Str.Set_EditorNowBundled(set.DisplayName, set.Id, set.Version, string.Join("・", _views.Select(v => v.DisplayName)));
-        AddSetChoiceRow((_uiSet == null ? "✓ " : "") + Str.Set_AsSceneNamed(_sceneSetRef is null ? Str.Common_None : _setCatalog.DisplayNameOf(_sceneSetRef.Id)), null);
-        AddSetChoiceRow((_uiSet == "" ? "✓ " : "") + Str.Set_NonePlain, "");
+        AddSetChoice((_uiSet == null ? "✓ " : "") + Str.Set_AsSceneNamed(_sceneSetRef is null ? Str.Common_None : _setCatalog.DisplayNameOf(_sceneSetRef.Id)), null);
+        AddSetChoice((_uiSet == "" ? "✓ " : "") + Str.Set_NonePlain, "");
         foreach (var id in _setCatalog.Ids)
         {
-            AddSetChoiceRow((_uiSet == id ? "✓ " : "") + (_setCatalog.IsUserSet(id) ? Str.Set_UserSetMark(_setCatalog.DisplayNameOf(id)) : _setCatalog.DisplayNameOf(id)), id);
+            AddSetChoice((_uiSet == id ? "✓ " : "") + (_setCatalog.IsUserSet(id) ? Str.Set_UserSetMark(_setCatalog.DisplayNameOf(id)) : _setCatalog.DisplayNameOf(id)), id);
         }
     }
 
