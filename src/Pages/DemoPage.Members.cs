@@ -329,4 +329,33 @@ public partial class DemoPage
         if (density <= 0) density = 1;
         return ((int)Math.Round(Demo3DSurface.Width * density), (int)Math.Round(Demo3DSurface.Height * density));
     }
+
+    /// <summary>値の散らばり：最小・中央・最大（値が無ければ「—」）。</summary>
+    private static string DescribeSpread(IReadOnlyList<double> values)
+    {
+        if (values.Count == 0) return "—";
+        var sorted = values.OrderBy(v => v).ToArray();
+        return string.Create(Inv, $"最小 {sorted[0]:F2}・中央 {sorted[sorted.Length / 2]:F2}・最大 {sorted[^1]:F2}");
+    }
+
+    /// <summary>見出し・−・値・＋ の一行。ボタンの AutomationId は id_minus と id_plus。</summary>
+    private static View StepRow(string title, Label value, string id, Action minus, Action plus)
+    {
+        var down = new Button { Text = "−", FontSize = ReachChunkMs, MinimumHeightRequest = 44, MinimumWidthRequest = 44, AutomationId = id + "_minus" };
+        var up = new Button { Text = "＋", FontSize = ReachChunkMs, MinimumHeightRequest = 44, MinimumWidthRequest = 44, AutomationId = id + "_plus" };
+        down.Clicked += (_, _) => minus();
+        up.Clicked += (_, _) => plus();
+        value.FontSize = ReachChunkMs;
+        value.VerticalOptions = LayoutOptions.Center;
+        var row = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
+            ColumnSpacing = 6,
+        };
+        row.Add(new Label { Text = title, FontSize = ReachChunkMs, VerticalOptions = LayoutOptions.Center }, 0, 0);
+        row.Add(down, 1, 0);
+        row.Add(value, 2, 0);
+        row.Add(up, 3, 0);
+        return row;
+    }
 }
