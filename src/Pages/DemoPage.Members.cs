@@ -1,7 +1,10 @@
 /*
- * Small members the page's parts share: the environment setting read with a fallback, a byte
- * count in megabytes, the bundled scene ids, the orientation the page wants and the grid
- * arrangement for it, and fitting a popup to the operation area once it has been measured.
+ * Members the page's parts share that the first commit lost: the environment setting read with
+ * a fallback, the bundled scene ids and copying their clip files, reading a scene's clips into
+ * level envelopes, the orientation the page wants and the grid arrangement for it, fitting a popup
+ * to the operation area, caption style names, the blocking place at a time, switching the first
+ * actor's makeup, clearing the crowd, turning a plan prop, the still capture, and small helpers
+ * for the checks (bones, hashes, spreads, step rows).
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;
