@@ -285,9 +285,9 @@ public partial class DemoPage : RbfxHostPage
 		// 動かしたカメラ（ボタン・キーで動かした場合）も除く。自動でつけたところまでは見る
 		var now = CurrentPose(); var applied = _edgeAppliedPose;
 		// A missing applied pose, or a change beyond 0.01 in distance or look point or 0.5° in
-		// azimuth (wrapped through Angle) or elevation, is treated as a manual move.
+		// azimuth (wrapped through NormalizeYaw) or elevation, is treated as a manual move.
 		if (applied is null || Math.Abs(applied.Value.Distance - now.Distance) > 0.01f
-			|| Math.Abs(Angle(applied.Value.AzimuthDeg - now.AzimuthDeg)) > 0.5f
+			|| Math.Abs(NormalizeYaw(applied.Value.AzimuthDeg - now.AzimuthDeg)) > 0.5f
 			|| Math.Abs(applied.Value.ElevationDeg - now.ElevationDeg) > 0.5f
 			|| Vector3.Distance(applied.Value.Look, now.Look) > 0.01f)
 		{ skip = "画面のボタンで動かした"; return null; }
