@@ -11,12 +11,8 @@ using NorroRia.Localization;
 using NorroRia.Motion;
 using NorroRia.Pattern;
 using NorroRia.Presentation;
-using NorroRia.Raytrace;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
-using NorroRia.Studio.AssetCatalog;
-using NorroRia.Studio.Dress;
-using NorroRia.Studio.Emit;
 using NorroRia.Ui;
 using CommunityToolkit.Maui.Alerts;
 using RbfxMauiHost.Native;
@@ -27,18 +23,6 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage
 {
-    // 舞台セットの組み立て
-    sealed class SetBuildState
-    {
-        /// <summary>
-        /// Null means the build has never been saved; SaveSetBuildAsNewAsync clears it for a moment
-        /// so that the next save does not target the old id.
-        /// </summary>
-        public string? MineId;         // 組み立て中のマイセット（まだ保存していないときは null）
-        public string Name = "";       // マイセットの名前
-        public bool Dirty;             // 保存していない変更がある
-    }
-
     /// <summary>組み立て中のマイセットを新しい名前で別に保存する。保存できなかったとき null</summary>
     internal async Task<string?> SaveSetBuildAsNewAsync()
     {
@@ -78,7 +62,7 @@ public partial class DemoPage
         // not-saved note.
         var saved = _openSceneId != null && !PresPack.IsReceived(_openSceneId) && await SaveSceneAsync();
         // 平面図を出していたら出し直す
-        if (wasPlan) await SetPlanShownAsync(true);
+        if (wasPlan) await SetPlanModeAsync(true);
         SetStatus(Str.MySet_SavedFromWork(name) + (saved ? "" : "／" + Str.MySet_WorkNotSaved), true);
         Log($"[MySet] 作品「{_openSceneId}」の平面図からマイセット {id}「{name}」・作品を保存 {saved}");
         return id;

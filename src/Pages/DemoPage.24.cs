@@ -206,7 +206,7 @@ public partial class DemoPage
             ExportSection.IsVisible = false;
             TemplatePanel.IsVisible = true;
             ShowTemplateList();
-            SetStatus(Localization.Str.Template_StatusIntro, success: true);
+            SetStatus(Localization.Str.Template_StatusIntro, ok: true);
             // The log lists every template in the catalog, including ones the genre filter left
             // out.
             Log("[TemplateUI] 一覧を出した：" + string.Join("・", _tplCatalog.Templates.Select(t => t.Name))
@@ -216,7 +216,7 @@ public partial class DemoPage
         catch (Exception e)
         {
             // On failure the panel is not opened and false is returned.
-            SetStatus(Localization.Str.Template_ListFailed(e.Message), success: false);
+            SetStatus(Localization.Str.Template_ListFailed(e.Message), ok: false);
             return false;
         }
     }
@@ -408,7 +408,7 @@ public partial class DemoPage
         TemplateProblems.IsVisible = false;
         // The new id becomes both the flow's scene and the page's current scene before the
         // recording panel opens.
-        StampStudioGenre(id);
+        StampStudioGenre(id, null);
         _tplFlowSceneId = id;
         _uiSceneId = id;
         // Captured before clearing, so the home route can pass on to the recording panel.

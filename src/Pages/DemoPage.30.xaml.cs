@@ -14,7 +14,6 @@ using SixLabors.ImageSharp;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Syncfusion.Maui.Toolkit.TextInputLayout;
 using CommunityToolkit.Maui.Extensions;
 using NorroRia.Localization;
 using NorroRia.Media;
@@ -102,7 +101,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         _tailor = new TailorState { Name = "stills", Look = (JsonObject)samples[0].Appearance.DeepClone() };
         // force: true rebuilds the tailor UI once before the loop, and the garment mode is then
         // fixed to "light" for every shot.
-        await ApplyTailorUiAsync(force: true);
+        await ApplyTailorUiAsync(on: true);
         _uiGarmentMode = "light";
 
         foreach (var s in samples)

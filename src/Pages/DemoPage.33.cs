@@ -9,29 +9,15 @@
 using System.Text.Json;
 using Vector3 = System.Numerics.Vector3;
 
-using NorroRia.Data;
-using NorroRia.Models;
-using NorroRia.Models.Outfits;
 using NorroRia.Services;
-using NorroRia.Avatar;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
-using NorroRia.Resources;
-using NorroRia.Scene;
-using NorroRia.Shell;
 using NorroRia.Storage;
 
 namespace NorroRia.Pages;
 
 public partial class DemoPage : RbfxHostPage
 {
-    /// <summary>
-    /// One result row of an operation probe: its timings in milliseconds, memory readings before,
-    /// after and at peak, and free-text top and note fields.
-    /// </summary>
-    private sealed record OpRow(string Kind, string Name, string Condition, bool Ok,
-        double OpMs, double ShownMs, double MaxStallMs, double MemBefore, double MemAfter, double MemPeak,
-        string Top, string Note);
     /// <summary>
     /// Minimal binary glTF writer: POSITION / NORMAL / TEXCOORD_0 + triangle indices,
     /// embedded buffer, no JSON dependency.
@@ -350,9 +336,4 @@ public partial class DemoPage : RbfxHostPage
             return Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
     }
-
-    /// <summary>
-    /// Pairs a wig name with a stored makeup entry and a flag recording whether the look changed.
-    /// </summary>
-    private sealed record CrowdLook(string Wig, NorroRia.Storage.MakeupSettingStore.SettingEntry Makeup, bool Changed);
 }

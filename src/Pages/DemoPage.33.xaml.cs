@@ -55,7 +55,7 @@ public partial class DemoPage
                                                : "開く前の署名：" + pre.Info.Text);
                 if (pre.Refused is { } r && PresSign.CurrentMode == PresSign.Mode.Require)
                 {
-                    SetStatus(Str.Pres_Refused(PresSign.UserMessage(r)));
+                    SetStatus(Str.Pres_Refused(PresSign.UserMessage(r)), false);
                     return false;
                 }
             }
@@ -100,6 +100,15 @@ public partial class DemoPage
         if (openSpans) OpSpans.Start();
         bool gaveUp = false;
         ScenePlayer? ours = null;
+        // True once another open has begun or the engine changed: this open then gives up and
+        // leaves the body hidden for the open that took over.
+        bool ReturnHiddenIfDone()
+        {
+            if (openSeq == _openSeq && !Stale(gen)) return false;
+            gaveUp = true;
+            Log("[Scene] 場面「" + sceneId + "」を開く途中で別の場面を開き始めたのでやめた");
+            return true;
+        }
         try
         {
             await ReloadDownloadsIfChangedAsync();
@@ -134,7 +143,7 @@ public partial class DemoPage
             if (speech.Problems.Count > 0)
             {
                 foreach (var p in speech.Problems) Log("[Scene] 問題: " + p);
-                SetStatus(Str.Main_SceneProblems(speech.Problems.Count, speech.Problems[0]));
+                SetStatus(Str.Main_SceneProblems(speech.Problems.Count, speech.Problems[0]), false);
                 _player = null;
                 return false;
             }
@@ -160,7 +169,7 @@ public partial class DemoPage
                 audioNotes.AddRange(alignments.SelectMany(a => a.Item2.Notes.Select(n => Str.Main_AlignNote(a.Item1, n))));
             }
 
-            var (visScene, visTables) = await LoadVisemesAsync(sceneId, scene);
+            var (visScene, visTables) = await WithOwnVisemesAsync(sceneId, scene);
             scene = visScene;
             audioNotes.AddRange(visTables);
             audioNotes.AddRange(await EnsureChainsAsync(scene));
@@ -226,7 +235,7 @@ public partial class DemoPage
                 {
                     sceneJson = blockedJson;
                     scene = ScenePlayer.Parse(sceneJson);
-                    (visScene, visTables) = await LoadVisemesAsync(sceneId, scene);
+                    (visScene, visTables) = await WithOwnVisemesAsync(sceneId, scene);
                     scene = visScene;
                     if (scene.Audio.Any(a => a.File.Length > 0 && !envelopes.ContainsKey(a.Id)))
                         appearanceNotes.AddRange((await LoadAudioAsync(sceneId, scene, envelopes)).Item2);
@@ -248,7 +257,7 @@ public partial class DemoPage
             if (player.Problems.Count > 0)
             {
                 foreach (var p in player.Problems) Log("[Scene] 問題: " + p);
-                SetStatus(Str.Main_SceneProblems(player.Problems.Count, player.Problems[0]));
+                SetStatus(Str.Main_SceneProblems(player.Problems.Count, player.Problems[0]), false);
                 _player = null;
                 return false;
             }
@@ -301,7 +310,7 @@ public partial class DemoPage
             if (scene.Actors.Count > 1)
             {
                 using (OpSpans.Measure("2 人目以降（AddSceneActorsAsync）"))
-                    appearanceNotes.AddRange(await AddSceneActorsAsync(scene, sceneId, sceneJson, envelopes, groupPriority, false));
+                    appearanceNotes.AddRange(await ActorsPassAsync(scene, sceneId, sceneJson, envelopes, groupPriority, false));
                 if (ReturnHiddenIfDone()) return false;
             }
 
@@ -317,7 +326,7 @@ public partial class DemoPage
             using (OpSpans.Measure("照明を置き直す"))
                 ApplyLightingNow();
 
-            using (OpSpans.Measure("演者の最初の描画（シェーダーの翻訳）")) await WaitFirstDrawAsync(2);
+            using (OpSpans.Measure("演者の最初の描画（シェーダーの翻訳）")) await WaitForFirstDrawAsync(2);
 
             await LoadShotAsync("開いた");
             if (ReturnHiddenIfDone()) return false;
@@ -355,7 +364,7 @@ public partial class DemoPage
                 Log($"[Leave] 離れた作品「{sceneId}」の例外は出さない：{ex.GetType().Name} {ex.Message}");
                 return false;
             }
-            SetStatus(Str.Main_SceneOpenFailed(ex.Message));
+            SetStatus(Str.Main_SceneOpenFailed(ex.Message), false);
             Log($"[Demo] 場面を開けなかった（詳細）: {ex}");
             return false;
         }
@@ -471,7 +480,7 @@ public partial class DemoPage
     {
         // Play toggles between running and paused; pausing keeps `_clock`, so the next press
         // resumes from the same point.
-        if (_player is null) { SetStatus(Str.Edit_OpenSceneFirst); return; }
+        if (_player is null) { SetStatus(Str.Edit_OpenSceneFirst, false); return; }
         if (_running)
         {
             _running = false;

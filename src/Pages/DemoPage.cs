@@ -9,16 +9,13 @@
  */
 using NorroRia.Rbfx;
 using NorroRia.Motion;
-using NorroRia.Models;
 using NorroRia.Services;
 using NorroRia.Storage;
 using NorroRia.Appearance;
 using NorroRia.Pattern;
-using NorroRia.Geometry;
 using NorroRia.Ui;
 using NorroRia.Localization;
 using NorroRia.Billing;
-using Urho = Urho3DNet;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
@@ -26,7 +23,6 @@ using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
-using CommunityToolkit.Maui.MediaElement;
 using System;
 using System.IO;
 using System.Net.Sockets;
@@ -38,7 +34,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Numerics;
-using UrhoQuat = Urho3DNet.Quaternion;
 using System.Runtime.InteropServices;
 using System.Net.Security;
 using System.Net.Http;
@@ -100,7 +95,7 @@ public partial class DemoPage : RbfxHostPage
         {
             var (scene, sceneId, sceneJson, envelopes, groupPriority) = args;
             var sw = Stopwatch.StartNew();
-            notes.AddRange(await AddSceneActorsAsync(scene, sceneId, sceneJson, envelopes, groupPriority, keepPlans: true));
+            notes.AddRange(await ActorsPassAsync(scene, sceneId, sceneJson, envelopes, groupPriority, keepPlans: true));
             notes.Add(Str.Actor_RebuiltForItems(sw.Elapsed.TotalSeconds, _crowd.Count));
             return string.Join("／", notes);
         }
