@@ -1,0 +1,185 @@
+// Tests of the sewing patterns: drafting each garment kind through the recipe runner on a torso
+// extracted from a simple body mesh, the 3D panel mesh, parameter resolution and the geometry rules.
+using System.Text.Json;
+using NorroRia.Pattern;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class PatternTests
+{
+    static readonly string Raw = Path.Combine(AppContext.BaseDirectory, "../../../../../src/Resources/Raw/garments");
+    static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
+
+    /// <summary>楕円の輪を積んだ胴と 2 本の脚の体（cm、Y が上、+Z が前）を BasicTorsoExtractor で切る。</summary>
+    static BasicTorsoFile Torso()
+    {
+        (double Y, double Rx, double Rz)[] torso =
+        [
+            (72, 16, 11.5), (92, 17.5, 12), (105, 13, 9), (118, 16, 11.5), (126, 16, 11),
+            (136, 13, 9), (141, 5.5, 5.5), (150, 5.5, 5.5), (155, 9, 10), (168, 8, 9),
+        ];
+        (double Y, double Rx, double Rz)[] leg = [(4, 4, 4), (45, 5.5, 5.5), (73, 7.5, 7.5)];
+        var verts = new List<Vec3>();
+        var idx = new List<uint>();
+        Tube(0, torso);
+        Tube(8.5, leg);
+        Tube(-8.5, leg);
+        // 目印は m で（x, 奥行き, 高さ）。
+        var empties = new Dictionary<string, double[]>
+        {
+            ["Foot_back_L"] = [0.085, 0, 0.08], ["Foot_back_R"] = [-0.085, 0, 0.08], ["Neck"] = [0, 0, 1.45], ["HeadTop"] = [0, 0, 1.68],
+            ["Empty_Chin"] = [0, -0.04, 1.52], ["Underarm_L"] = [0.15, 0, 1.26], ["Shoulder_center_L"] = [0.17, 0, 1.38],
+            ["Coccyx"] = [0, 0.1, 0.84], ["Knee_L"] = [0.085, 0, 0.45],
+        };
+        return BasicTorsoExtractor.Extract(verts, idx, empties, isFemale: true).Torso;
+
+        void Tube(double cx, (double Y, double Rx, double Rz)[] profile)
+        {
+            const int Seg = 40;
+            int first = verts.Count, rings = 0;
+            for (double y = profile[0].Y; y <= profile[^1].Y + 1e-9; y += 1.0, rings++)
+            {
+                int k = Math.Max(1, Array.FindIndex(profile, p => p.Y >= y));
+                var (y0, rx0, rz0) = profile[k - 1];
+                var (y1, rx1, rz1) = profile[k];
+                double t = Math.Clamp((y - y0) / (y1 - y0), 0, 1);
+                for (int s = 0; s < Seg; s++)
+                {
+                    double a = 2 * Math.PI * s / Seg;
+                    verts.Add(new Vec3(cx + (rx0 + (rx1 - rx0) * t) * Math.Cos(a), y, (rz0 + (rz1 - rz0) * t) * Math.Sin(a)));
+                }
+            }
+            for (int r = 0; r + 1 < rings; r++)
+                for (int s = 0; s < Seg; s++)
+                {
+                    uint a = (uint)(first + r * Seg + s), b = (uint)(first + r * Seg + (s + 1) % Seg);
+                    uint c = (uint)(first + (r + 1) * Seg + (s + 1) % Seg), d = (uint)(first + (r + 1) * Seg + s);
+                    idx.AddRange([a, b, c, a, c, d]);
+                }
+        }
+    }
+
+    static (GarmentRecipe Recipe, ResolvedParameters Parameters) Recipe(string id, IReadOnlyDictionary<string, JsonElement>? explicitValues = null)
+    {
+        var recipe = JsonSerializer.Deserialize<GarmentRecipe>(File.ReadAllText(Path.Combine(Raw, "recipes", id + ".json")), Options)!;
+        var defs = recipe.Modules.SelectMany(m =>
+            JsonSerializer.Deserialize<GarmentModule>(File.ReadAllText(Path.Combine(Raw, "modules", m + ".json")), Options)!.Parameters).ToArray();
+        return (recipe, GarmentRecipeCatalog.Resolve(defs, explicitValues, null, null, recipe.Overrides));
+    }
+
+    static void AssertFlatAndSound(PatternPiece piece)
+    {
+        Assert.Equal(piece.U.Length, piece.V.Length);
+        Assert.NotEmpty(piece.Triangles);
+        Assert.All(piece.U.Concat(piece.V), x => Assert.True(double.IsFinite(x)));
+        foreach (var t in piece.Triangles)
+        {
+            double area = 0.5 * Math.Abs((piece.U[t[1]] - piece.U[t[0]]) * (piece.V[t[2]] - piece.V[t[0]])
+                                       - (piece.U[t[2]] - piece.U[t[0]]) * (piece.V[t[1]] - piece.V[t[0]]));
+            Assert.True(area > 0, $"{piece.Id}: 潰れた三角形");
+        }
+    }
+
+    [Theory]
+    [InlineData("tshirt", new[] { "front", "back", "left_sleeve", "right_sleeve" })]
+    [InlineData("poloshirt", new[] { "front", "back", "left_sleeve", "right_sleeve", "placket", "pocket" })]
+    [InlineData("skirt", new[] { "skirt" })]
+    [InlineData("pants", new string[0])]
+    [InlineData("vest", new[] { "front_left", "front_right", "back" })]
+    [InlineData("cardigan", new[] { "front_left", "front_right", "back", "left_sleeve", "right_sleeve" })]
+    [InlineData("jacket", new[] { "front_left", "front_right", "back", "left_sleeve", "right_sleeve" })]
+    [InlineData("dress", new[] { "front", "back", "left_sleeve", "right_sleeve" })]
+    public void DraftsEveryGarmentKindIntoFlatSoundPieces(string id, string[] mustHave)
+    {
+        var (recipe, parameters) = Recipe(id);
+        var result = GarmentRecipeRunner.CreateDefaultRunner().Run(recipe, Torso(), parameters);
+        Assert.NotEmpty(result.Pieces);
+        foreach (var name in mustHave) Assert.Contains(result.Pieces, p => p.Id == name);
+        foreach (var piece in result.Pieces) AssertFlatAndSound(piece);
+    }
+
+    [Fact]
+    public void BuildsTheDrapeMeshWithBodyAndSleevePanelsJoinedAtTheArmholes()
+    {
+        var (_, parameters) = Recipe("tshirt");
+        var garment = new GarmentRecipeRunner([]).BuildForDrape("tshirt", Torso(), parameters, null, null);
+        Assert.Equal(garment.Triangles.Length, garment.TrianglePanels.Length);
+        Assert.Contains(PanelId.Front, garment.TrianglePanels);
+        Assert.Contains(PanelId.LeftSleeve, garment.TrianglePanels);
+        Assert.Contains(PanelId.RightSleeve, garment.TrianglePanels);
+        Assert.NotEmpty(GarmentPanelSplitter.ArmholeSeamEdges(garment));
+        Assert.True(garment.NeckBoundaryIndices.Length >= 6);
+        Assert.Equal(garment.Triangles.Length, garment.OrientedTriangles.Length);
+    }
+
+    [Fact]
+    public void ExplicitValuesWinOverPresetsSizesAndRecipeOverrides()
+    {
+        var def = new ParameterDefinition { Key = "sleeve.length", Default = JsonSerializer.SerializeToElement(20.0) };
+        JsonElement N(double v) => JsonSerializer.SerializeToElement(v);
+        var recipe = new Dictionary<string, JsonElement> { ["sleeve.length"] = N(22) };
+        var size = new Dictionary<string, JsonElement> { ["sleeve.length"] = N(24) };
+        var preset = new Dictionary<string, JsonElement> { ["sleeve.length"] = N(26) };
+        var user = new Dictionary<string, JsonElement> { ["sleeve.length"] = N(28) };
+        Assert.Equal(20, GarmentRecipeCatalog.Resolve([def], null, null, null, null).GetNumber("sleeve.length"));
+        Assert.Equal(22, GarmentRecipeCatalog.Resolve([def], null, null, null, recipe).GetNumber("sleeve.length"));
+        Assert.Equal(24, GarmentRecipeCatalog.Resolve([def], null, null, size, recipe).GetNumber("sleeve.length"));
+        Assert.Equal(26, GarmentRecipeCatalog.Resolve([def], null, preset, size, recipe).GetNumber("sleeve.length"));
+        Assert.Equal(28, GarmentRecipeCatalog.Resolve([def], user, preset, size, recipe).GetNumber("sleeve.length"));
+        Assert.Throws<KeyNotFoundException>(() => GarmentRecipeCatalog.Resolve([def], null, null, null, null).GetNumber("skirt.length"));
+    }
+
+    [Fact]
+    public void MoreClearanceMakesALargerPanel()
+    {
+        var torso = Torso();
+        double Width(double clearanceCm)
+        {
+            var (_, p) = Recipe("tshirt", new Dictionary<string, JsonElement> { ["fit.clearance"] = JsonSerializer.SerializeToElement(clearanceCm) });
+            var built = PanelMeshBuilder.Build(torso, TShirtPatternParamsAdapter.ToPatternParams(p));
+            return built.FrontVertices.Max(v => v.X) - built.FrontVertices.Min(v => v.X);
+        }
+        Assert.True(Width(6) > Width(1) + 0.05);
+    }
+
+    [Fact]
+    public void AFrontOpeningSplitsTheFrontIntoTwoHalves()
+    {
+        var (_, p) = Recipe("vest");
+        var pp = TShirtPatternParamsAdapter.ToPatternParams(p);
+        Assert.True(FrontOpeningCutter.HalfWidthM(pp.FrontOpeningWidthM, pp.FrontOpeningLapM) > 0);
+        var g = GarmentBuilder.BuildSleeveless(PanelMeshBuilder.Build(Torso(), pp), Torso(), pp, pp.FrontOpeningWidthM);
+        Assert.Contains(PanelId.FrontLeft, g.TrianglePanels);
+        Assert.Contains(PanelId.FrontRight, g.TrianglePanels);
+        Assert.DoesNotContain(PanelId.Front, g.TrianglePanels);
+        Assert.DoesNotContain(PanelId.LeftSleeve, g.TrianglePanels);
+    }
+
+    [Fact]
+    public void ClipBySurfaceSplitsOnlyTheTrianglesTheLineCrosses()
+    {
+        var verts = new List<Vec3> { new(-1, 0, 0), new(1, 0, 0), new(0.5, 0, 1), new(2, 0, 0), new(3, 0, 0), new(2.5, 0, 1) };
+        var tris = new List<int[]> { new[] { 0, 1, 2 }, new[] { 3, 4, 5 } };
+        var panels = new List<PanelId> { PanelId.FrontRight, PanelId.FrontRight };
+        int clipped = FrontOpeningCutter.ClipBySurface(verts, tris, panels, z => 0.0, PanelId.FrontRight, double.NegativeInfinity, double.PositiveInfinity);
+        Assert.Equal(1, clipped);
+        Assert.Equal(4, tris.Count);
+        Assert.All(tris, t => Assert.True(t.All(k => verts[k].X <= 1e-9) || t.All(k => verts[k].X >= -1e-9)));
+    }
+
+    [Fact]
+    public void TuckPullsAnUncoveredInnerPointUnderTheOuterLayer()
+    {
+        // 体の点は原点、外の層は z=5 の大きな板、内の層の三角形は z=6（外より外）。
+        var body = new List<Vec3> { new(0, 0, 0), new(1, 0, 0), new(0, 1, 0) };
+        var outer = new List<Vec3> { new(-20, -20, 5), new(20, -20, 5), new(0, 20, 5) };
+        var inner = new[] { new Vec3(0, 0, 6), new Vec3(1, 0, 6), new Vec3(0, 1, 6) };
+        var r = LayerTuck.Tuck(inner, [new[] { 0, 1, 2 }], outer, [new[] { 0, 1, 2 }], body);
+        Assert.NotNull(r);
+        Assert.Equal(1, r!.Exposed);
+        Assert.Equal(3, r.Moved);
+        Assert.All(inner, v => Assert.True(v.Z < 5));
+        Assert.Equal(string.Empty, LayerTuck.WhyStillExposed(inner, [new[] { 0, 1, 2 }], null, outer, [new[] { 0, 1, 2 }], body));
+    }
+}
