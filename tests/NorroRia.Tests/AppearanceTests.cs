@@ -1,0 +1,110 @@
+// Tests of the accessory builders: a shell cut from a body by its region and laid in layers, and
+// the hair-hide volume of a hat's opening. Bodies and hats are small meshes the tests make.
+using System.Numerics;
+using NorroRia.Appearance;
+using NorroRia.Pattern;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class AppearanceTests
+{
+    /// <summary>半径 r の筒（y0〜y1、5cm 刻み、16 分割）。上下は開いたまま。</summary>
+    static (Vec3[] Verts, uint[] Idx) Tube(double r, double y0, double y1)
+    {
+        const int Seg = 16;
+        var verts = new List<Vec3>();
+        var idx = new List<uint>();
+        int rings = 0;
+        for (double y = y0; y <= y1 + 1e-9; y += 5, rings++)
+            for (int s = 0; s < Seg; s++)
+            {
+                double a = 2 * Math.PI * s / Seg;
+                verts.Add(new Vec3(r * Math.Cos(a), y, r * Math.Sin(a)));
+            }
+        for (int k = 0; k + 1 < rings; k++)
+            for (int s = 0; s < Seg; s++)
+            {
+                uint a = (uint)(k * Seg + s), b = (uint)(k * Seg + (s + 1) % Seg), c = a + Seg, d = b + Seg;
+                idx.AddRange([a, c, b, b, c, d]);
+            }
+        return (verts.ToArray(), idx.ToArray());
+    }
+
+    /// <summary>筒の体：腰より下は Leg、上は Hips に重みを持つ。</summary>
+    static BodyShellBuilder.WeldedBody Body()
+    {
+        var (v, idx) = Tube(10, 0, 100);
+        var bi = new int[v.Length * 4];
+        var bw = new float[v.Length * 4];
+        for (int i = 0; i < v.Length; i++) { bi[i * 4] = v[i].Y < 60 ? 1 : 0; bw[i * 4] = 1; }
+        var seed = new BodySeedSkin.Result(v, idx, bi, bw,
+            [new BodySeedSkin.Bone("Hips", ""), new BodySeedSkin.Bone("Leg", "Hips")], new(), 100);
+        return new BodyShellBuilder.WeldedBody(seed);
+    }
+
+    static readonly Dictionary<string, Vec3> Marks = new() { ["Waist"] = new Vec3(0, 62, 0) };
+
+    static ShellSpec Spec(ShellRegion region, double mm) =>
+        new(region, mm, new ShellMaterial(0.1f, 0.1f, 0.1f, 0.5f, 0.6f), "auto", 2);
+
+    [Fact]
+    public void AShellCoversOnlyItsRegionAndStandsOffByItsThickness()
+    {
+        // 腰の線 y 57.5 は輪と輪の間：そこで三角形を切る。
+        var shell = BodyShellBuilder.Build("tights", Body(),
+            Spec(new ShellRegion(new HeightBound("Waist", -4.5), null, [], [], 0), 2), Marks);
+        Assert.True(shell.CutVertices > 0);
+        Assert.Equal(57.5, shell.BaseCm.Max(p => p.Y), 6);
+        for (int i = 0; i < shell.VertexCount; i++)
+            Assert.Equal(0.2, (shell.RestCm[i] - shell.BaseCm[i]).Length(), 6);
+        // 足首の縁と腰の切り口の二つの輪。
+        Assert.Equal(2, shell.BoundaryLoops);
+        Assert.Equal(57.5, shell.BoundaryLoopHeightsCm[0], 3);
+    }
+
+    [Fact]
+    public void BoneWeightsSelectTheRegionWhenNoHeightIsGiven()
+    {
+        var body = Body();
+        var inside = BodyShellBuilder.EvaluateRegion(body, new ShellRegion(null, null, ["Leg"], [], 0.5), Marks, out _);
+        for (int i = 0; i < inside.Length; i++) Assert.Equal(body.Positions[i].Y < 60, inside[i]);
+    }
+
+    [Fact]
+    public void AStackedShellIsLaidOnTopOfTheOneBelow()
+    {
+        var body = Body();
+        var stacked = new double[body.Positions.Length];
+        var region = new ShellRegion(new HeightBound("Waist", -2), null, [], [], 0);
+        BodyShellBuilder.Build("tights", body, Spec(region, 2), Marks, stacked);
+        var outer = BodyShellBuilder.Build("socks", body, Spec(region, 3), Marks, stacked);
+        Assert.Equal(0.5, (outer.RestCm[0] - outer.BaseCm[0]).Length(), 6);
+        Assert.Equal(0.5, stacked[0], 6);
+        Assert.Equal(0, stacked[^1]);
+    }
+
+    [Fact]
+    public void AMissingLandmarkIsAnError()
+    {
+        Assert.Throws<KeyNotFoundException>(() => BodyShellBuilder.Build("tights", Body(),
+            Spec(new ShellRegion(new HeightBound("Knee", 0), null, [], [], 0), 2), Marks));
+    }
+
+    [Fact]
+    public void AHatHidesTheHairAboveItsOpening()
+    {
+        // 頭頂 y 20 へ閉じる筒の帽子：開口は y 10、半径 9cm。
+        var (v, idx) = Tube(9, 10, 20);
+        var list = v.ToList();
+        uint top = (uint)list.Count;
+        list.Add(new Vec3(0, 22, 0));
+        var tris = idx.ToList();
+        for (uint s = 0; s < 16; s++) tris.AddRange([top, 32 + (s + 1) % 16, 32 + s]);
+        var hide = HairHideVolume.FromOpening("hat", list.ToArray(), tris.ToArray(), 0.5);
+        Assert.Equal(1, hide.BoundaryLoops);
+        Assert.Equal(10, hide.FrontY, 3);
+        Assert.True(hide.Contains(new Vector3(3, 15, 0)));
+        Assert.False(hide.Contains(new Vector3(3, 5, 0)));
+    }
+}
