@@ -1,6 +1,8 @@
 // Tests of the accessory builders: a shell cut from a body by its region and laid in layers, and
-// the hair-hide volume of a hat's opening. Bodies and hats are small meshes the tests make.
+// glasses fitted to face landmarks, and the hair-hide volume of a hat's opening. Bodies and hats are small meshes the tests make.
 using System.Numerics;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using NorroRia.Appearance;
 using NorroRia.Pattern;
 using Xunit;
@@ -106,5 +108,43 @@ public class AppearanceTests
         Assert.Equal(10, hide.FrontY, 3);
         Assert.True(hide.Contains(new Vector3(3, 15, 0)));
         Assert.False(hide.Contains(new Vector3(3, 5, 0)));
+    }
+
+    [Fact]
+    public void GlassesSitInFrontOfTheEyesFromTheFaceLandmarks()
+    {
+        // 顔は -z を向く。目印の既定は顔の面（z -7）の格子、目と鼻筋だけ置き直す。
+        var lm = new Vector3[FaceMeshSource.LandmarkCount];
+        for (int i = 0; i < lm.Length; i++) lm[i] = new Vector3(-6 + i % 22 * 12f / 21, 150 + i / 22 * 20f / 21, -7);
+        foreach (var i in new[] { 33, 133, 159, 145 }) lm[i] = new Vector3(3.2f, 163, -8);
+        foreach (var i in new[] { 263, 362, 386, 374 }) lm[i] = new Vector3(-3.2f, 163, -8);
+        foreach (var i in new[] { 168, 6 }) lm[i] = new Vector3(0, 163, -9);
+        var tri = FaceMeshTopology.TriangleIndices.ToArray();
+        var faceMesh = new
+        {
+            positions = tri.SelectMany(t => new[] { lm[t].X, lm[t].Y, lm[t].Z }),
+            bone_indices = tri.SelectMany(_ => new[] { 0, 0, 0, 0 }),
+            bone_weights = tri.SelectMany(_ => new[] { 1f, 0, 0, 0 }),
+        };
+        var path = Path.Combine(Path.GetTempPath(), $"glasses_seed_{Guid.NewGuid():N}.json");
+        File.WriteAllText(path, JsonSerializer.Serialize(new { face_mesh = faceMesh }));
+        try
+        {
+            var face = FaceMeshSource.Load(path);
+            var (head, headIdx) = Tube(7.5, 150, 175);
+            var seed = new BodySeedSkin.Result(head, headIdx, new int[head.Length * 4],
+                Enumerable.Range(0, head.Length * 4).Select(i => i % 4 == 0 ? 1f : 0).ToArray(),
+                [new BodySeedSkin.Bone("Head", "")], new(), 175);
+            var raw = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory,
+                "../../../../../src/Resources/Raw/appearance/items/glasses.json")))!.AsObject();
+            var (frame, lens, _, fit) = GlassesBuilder.Build("glasses", RigidSpec.Parse("glasses", raw), face, seed,
+                new Dictionary<string, Vec3> { ["HeadTop"] = new Vec3(0, 175, 0) });
+            Assert.True(frame.TriangleCount > 0 && lens.TriangleCount > 0);
+            Assert.Equal(6.4, fit.PdCm, 1);
+            Assert.True(fit.CenterR.X > 0 && fit.CenterL.X < 0);
+            Assert.True(fit.Forward.Z < -0.9f);
+            Assert.All(lens.RestCm, p => Assert.True(p.Z < -8));
+        }
+        finally { File.Delete(path); }
     }
 }
