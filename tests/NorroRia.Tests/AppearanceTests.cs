@@ -1,5 +1,6 @@
-// Tests of the accessory builders: a shell cut from a body by its region and laid in layers, and
-// glasses fitted to face landmarks, and the hair-hide volume of a hat's opening. Bodies and hats are small meshes the tests make.
+// Tests of the accessory builders: a shell cut from a body by its region and laid in layers,
+// glasses fitted to face landmarks, and a hat read from a glb with the hair-hide volume of its
+// opening. Bodies, faces and hats are small meshes the tests make.
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -94,20 +95,43 @@ public class AppearanceTests
     }
 
     [Fact]
-    public void AHatHidesTheHairAboveItsOpening()
+    public void AHatFromAGlbSitsOnTheHeadTopAndHidesTheHairUnderItsCrown()
     {
-        // 頭頂 y 20 へ閉じる筒の帽子：開口は y 10、半径 9cm。
+        // 頭頂 y 20 へ閉じる筒の帽子（cm）：開口は y 10、半径 9cm。glb には m で書く。
         var (v, idx) = Tube(9, 10, 20);
         var list = v.ToList();
         uint top = (uint)list.Count;
         list.Add(new Vec3(0, 22, 0));
         var tris = idx.ToList();
         for (uint s = 0; s < 16; s++) tris.AddRange([top, 32 + (s + 1) % 16, 32 + s]);
-        var hide = HairHideVolume.FromOpening("hat", list.ToArray(), tris.ToArray(), 0.5);
-        Assert.Equal(1, hide.BoundaryLoops);
-        Assert.Equal(10, hide.FrontY, 3);
-        Assert.True(hide.Contains(new Vector3(3, 15, 0)));
-        Assert.False(hide.Contains(new Vector3(3, 5, 0)));
+        var pos = list.Select(p => new Vector3((float)p.X, (float)p.Y, (float)p.Z) / 100).ToArray();
+        var blank = new GlbMesh.Document
+        {
+            Parts = [new GlbMesh.Part("crown", 0, 0, [], null, null, [])],
+            Json = JsonNode.Parse("""{"asset":{"version":"2.0"},"meshes":[{"name":"crown","primitives":[{"attributes":{}}]}]}""")!.AsObject(),
+            Bin = [],
+        };
+        var path = Path.Combine(Path.GetTempPath(), $"hat_{Guid.NewGuid():N}.glb");
+        GlbMesh.WriteWithGeometry(blank, path, [new GlbMesh.PartGeometry(pos, null, null, tris.ToArray())]);
+        try
+        {
+            var spec = RigidSpec.Parse("hat", JsonNode.Parse("""
+                {"bone": "Hips", "model": {"glb": "hat.glb", "units": "m", "anchor": "Waist", "fit_head_width_cm": 20},
+                 "hair": {"hide": "under_crown", "crown_part": "crown", "margin_cm": 0.5}}
+                """)!.AsObject());
+            var r = RigidModelBuilder.Build("hat", spec, GlbMesh.Load(path), Body().Seed, Marks);
+            // 頭幅 20cm は合わせの幅と同じ：模型は縮めずに目印 y 62 へ載る。
+            Assert.Equal(1, r.Scale, 6);
+            var shell = Assert.Single(r.Shells);
+            Assert.Equal(list.Count, shell.VertexCount);
+            Assert.Equal(62 + 22, shell.RestCm[top].Y, 3);
+            var hide = r.HairHide!;
+            Assert.Equal(1, hide.BoundaryLoops);
+            Assert.Equal(72, hide.FrontY, 3);
+            Assert.True(hide.Contains(new Vector3(3, 77, 0)));
+            Assert.False(hide.Contains(new Vector3(3, 67, 0)));
+        }
+        finally { File.Delete(path); }
     }
 
     [Fact]
