@@ -1,6 +1,6 @@
-// Tests of the accessory builders: a shell cut from a body by its region and laid in layers,
-// glasses fitted to face landmarks, and a hat read from a glb with the hair-hide volume of its
-// opening. Bodies, faces and hats are small meshes the tests make.
+// Tests of the accessory builders: a shell cut from a body by its region and laid in layers, a
+// necktie on a shirt, glasses fitted to face landmarks, and a hat read from a glb with the
+// hair-hide volume of its opening. Bodies, faces and hats are small meshes the tests make.
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -170,5 +170,25 @@ public class AppearanceTests
             Assert.All(lens.RestCm, p => Assert.True(p.Z < -8));
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void ANecktieHangsOnTheShirtFrontFromTheNeckToTheNavel()
+    {
+        var body = Body();
+        var shirt = BodyShellBuilder.Build("shirt", body,
+            Spec(new ShellRegion(null, new HeightBound("Waist", -10), [], [], 0), 2), Marks);
+        var spec = ShellSpec.Parse("tie", JsonNode.Parse("""{"region": {}, "necktie": {}}""")!.AsObject());
+        var marks = new Dictionary<string, Vec3>
+        {
+            ["Shoulder_L"] = new Vec3(10, 95, 0), ["Shoulder_R"] = new Vec3(-10, 95, 0),
+            ["Neck"] = new Vec3(0, 98, 0), ["Navel"] = new Vec3(0, 65, 0),
+        };
+        var tie = NecktieBuilder.Build("tie", shirt, spec.Necktie!, marks);
+        Assert.True(tie.TriangleCount > 0);
+        // 体は -z を向く：ネクタイは胸の前に、前中心から左右 5cm の内に下がる。
+        Assert.All(tie.RestCm, p => Assert.True(p.Z < -9 && Math.Abs(p.X) < 5));
+        Assert.InRange(tie.RestCm.Max(p => p.Y), 95, 100);
+        Assert.InRange(tie.RestCm.Min(p => p.Y), 58, 64);
     }
 }
