@@ -182,4 +182,16 @@ public class PatternTests
         Assert.All(inner, v => Assert.True(v.Z < 5));
         Assert.Equal(string.Empty, LayerTuck.WhyStillExposed(inner, [new[] { 0, 1, 2 }], null, outer, [new[] { 0, 1, 2 }], body));
     }
+
+    [Fact]
+    public void MeshQualityCountsFlippedNeighboursUnweldedPointsAndDegenerateTriangles()
+    {
+        // 0-1-2 と 0-1-3 は辺 0→1 を同じ向きで使う。4 は 2 と 1mm で辺が無い。5-6-7 は一直線。
+        Vec3[] v = [new(0, 0, 0), new(0.1, 0, 0), new(0, 0.1, 0), new(0, -0.1, 0), new(0.001, 0.1, 0), new(1, 0, 0), new(1.1, 0, 0), new(1.2, 0, 0)];
+        var report = MeshQualityChecker.Check("t", v, [[0, 1, 2], [0, 1, 3], [4, 5, 6], [7, 6, 5]]);
+        Assert.Contains("退化三角形(面積≈0): 1件", report);
+        Assert.Contains("同じ有向辺を2枚が共有): 1件", report);
+        Assert.Contains("近接だが非直結の頂点ペア(<3.0mm): 1件", report);
+        Assert.Contains("辺の隣接三角形数異常(0枚 or 3枚以上): 0件", report);
+    }
 }
