@@ -1,8 +1,8 @@
 /*
  * Stands in for Apple's AVFoundation assets and asset writer (AVFoundation namespace), handing the
- * work to Debian's ffmpeg: an asset's duration comes from ffprobe; the writer pipes BGRA frames
- * into ffmpeg (H.264 Main, yuv420p, at the time scale of the frame times) while PCM samples gather
- * in a side file, and finishing muxes the two into the MP4 with AAC audio. Without ffmpeg,
+ * work to Debian's ffmpeg: an asset's duration comes from ffprobe (its tracks and the asset
+ * reader are in AVFoundation.Reader.cs); the writer pipes BGRA frames into ffmpeg (H.264 Main,
+ * yuv420p, at the time scale of the frame times) while PCM samples gather in a side file, and finishing muxes the two into the MP4 with AAC audio. Without ffmpeg,
  * StartWriting fails with an error that says so.
  */
 using System;
@@ -25,6 +25,11 @@ public class AVAsset : NSObject
     AVAsset(string path) => _path = path;
 
     public static AVAsset FromUrl(NSUrl url) => new(url.Path ?? "");
+
+    internal string FilePath => _path;
+
+    /// <summary>The tracks of one kind ("vide", "soun"), in the container's order (AVFoundation.Reader.cs).</summary>
+    public AVAssetTrack[] TracksWithMediaType(string mediaType) => AVAssetTrack.Probe(this, mediaType);
 
     /// <summary>The container's duration (in milliseconds), or an invalid time when it can't be read.</summary>
     public CMTime Duration
@@ -109,6 +114,10 @@ public class AudioSettings
     public double? SampleRate { get; set; }
     public int? NumberChannels { get; set; }
     public int? EncoderBitRate { get; set; }
+    public int? LinearPcmBitDepth { get; set; }
+    public bool? LinearPcmFloat { get; set; }
+    public bool? LinearPcmBigEndian { get; set; }
+    public bool? LinearPcmNonInterleaved { get; set; }
 }
 
 public enum AVAssetWriterStatus : long

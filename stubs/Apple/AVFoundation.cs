@@ -38,6 +38,16 @@ public class AVAudioFormat : NSObject
         Interleaved = interleaved;
     }
 
+    /// <summary>A format from a stream description (AAC, for example): no common PCM format.</summary>
+    public AVAudioFormat(ref AudioStreamBasicDescription description)
+    {
+        StreamDescription = description;
+        CommonFormat = AVAudioCommonFormat.Other;
+        SampleRate = description.SampleRate;
+        ChannelCount = (uint)description.ChannelsPerFrame;
+    }
+
+    public AudioStreamBasicDescription StreamDescription { get; }
     public AVAudioCommonFormat CommonFormat { get; }
     public double SampleRate { get; }
     public uint ChannelCount { get; }
@@ -50,7 +60,10 @@ public class AVAudioBuffer : NSObject
     public AVAudioFormat Format { get; }
 }
 
-/// <summary>Non-interleaved 32-bit float PCM: FloatChannelData points at one pointer per channel.</summary>
+/// <summary>
+/// PCM in one block per channel (non-interleaved), or in one block for all (interleaved 16-bit):
+/// FloatChannelData and Int16ChannelData point at one pointer per block.
+/// </summary>
 public class AVAudioPcmBuffer : AVAudioBuffer
 {
     IntPtr _channels;
@@ -63,9 +76,10 @@ public class AVAudioPcmBuffer : AVAudioBuffer
         int n = (int)Math.Max(1, format.ChannelCount);
         _data = new IntPtr[n];
         _channels = Marshal.AllocHGlobal(IntPtr.Size * n);
+        int perFrame = format.Interleaved && format.CommonFormat == AVAudioCommonFormat.PCMInt16 ? Math.Max(sizeof(float), n * sizeof(short)) : sizeof(float);
         for (int c = 0; c < n; c++)
         {
-            _data[c] = Marshal.AllocHGlobal((IntPtr)(Math.Max(1u, frameCapacity) * sizeof(float)));
+            _data[c] = Marshal.AllocHGlobal((IntPtr)(Math.Max(1u, frameCapacity) * perFrame));
             Marshal.WriteIntPtr(_channels, c * IntPtr.Size, _data[c]);
         }
     }
@@ -79,6 +93,7 @@ public class AVAudioPcmBuffer : AVAudioBuffer
     }
 
     public IntPtr FloatChannelData => _channels;
+    public IntPtr Int16ChannelData => _channels;
 
     internal int Channels => _data.Length;
 
@@ -406,8 +421,11 @@ public enum AVAudioConverterOutputStatus : long
 
 public delegate AVAudioBuffer? AVAudioConverterInputHandler(uint inNumberOfPackets, out AVAudioConverterInputStatus outStatus);
 
-/// <summary>Converts float PCM between rates (linear interpolation) and channel counts (first channels, or the mix down to one).</summary>
-public class AVAudioConverter : NSObject
+/// <summary>
+/// Converts float PCM between rates (linear interpolation) and channel counts (first channels, or
+/// the mix down to one); PCM to AAC is in AVFoundation.Aac.cs.
+/// </summary>
+public partial class AVAudioConverter : NSObject
 {
     readonly AVAudioFormat _from, _to;
 

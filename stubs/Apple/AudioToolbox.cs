@@ -39,6 +39,8 @@ public struct AudioStreamBasicDescription
     public int ChannelsPerFrame;
     public int BitsPerChannel;
     public int Reserved;
+
+    public AudioStreamBasicDescription(AudioFormatType formatType) : this() => Format = formatType;
 }
 
 [StructLayout(LayoutKind.Sequential)]

@@ -1,6 +1,6 @@
 /*
- * Stands in for Apple's CoreGraphics geometry (CoreGraphics namespace): points, sizes and rects in
- * nfloat, with the few helpers the app calls. The bitmap, image and PDF parts are in
+ * Stands in for Apple's CoreGraphics geometry (CoreGraphics namespace): points, sizes, rects and affine
+ * transforms in nfloat, with the few helpers the app calls. The bitmap, image and PDF parts are in
  * CoreGraphics.Imaging.cs.
  */
 using System;
@@ -72,4 +72,15 @@ public struct CGRect : IEquatable<CGRect>
     public static bool operator ==(CGRect a, CGRect b) => a.Equals(b);
     public static bool operator !=(CGRect a, CGRect b) => !a.Equals(b);
     public override string ToString() => $"{{X={X},Y={Y},Width={Width},Height={Height}}}";
+}
+
+/// <summary>[a b 0; c d 0; tx ty 1], as a movie track's preferred transform.</summary>
+public struct CGAffineTransform
+{
+    public NFloat A, B, C, D, Tx, Ty;
+
+    public CGAffineTransform(NFloat a, NFloat b, NFloat c, NFloat d, NFloat tx, NFloat ty)
+    {
+        A = a; B = b; C = c; D = d; Tx = tx; Ty = ty;
+    }
 }

@@ -34,7 +34,9 @@ public class CVPixelBufferAttributes
     public nint? Height { get; set; }
 }
 
-public class CVPixelBuffer : NSObject
+public class CVImageBuffer : NSObject { }
+
+public class CVPixelBuffer : CVImageBuffer
 {
     IntPtr _data;
 

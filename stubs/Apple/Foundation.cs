@@ -1,7 +1,7 @@
 /*
  * Stands in for Apple's Foundation binding (Foundation namespace): the object base with its
- * registration attributes, strings, data, URLs, sets, the main bundle laid out like a Mac app
- * bundle around the program's folder, user defaults kept in a JSON file per suite under the app
+ * registration attributes, strings, data, numbers, URLs (with resource values kept for the
+ * process), sets, the main bundle laid out like a Mac app bundle around the program's folder, user defaults kept in a JSON file per suite under the app
  * data folder, locale, process info, user activities, notifications and errors. Only the members
  * the app calls are here.
  */
@@ -120,7 +120,39 @@ public class NSUrl : NSObject
     public string? AbsoluteString => _uri?.OriginalString ?? _text;
     public string? Path => _uri is null ? null : _uri.IsFile ? _uri.LocalPath : _uri.AbsolutePath;
 
+    public static NSString IsExcludedFromBackupKey { get; } = new("NSURLIsExcludedFromBackupKey");
+
+    static readonly Dictionary<(string Path, string Key), NSObject> Resources = new();
+
+    /// <summary>
+    /// Sets a resource value of the file at this URL. This host makes no backups, so the value is
+    /// kept for the process only; a URL that names no existing file gets an error, as on Apple.
+    /// </summary>
+    public bool SetResource(NSString key, NSObject value, out NSError? error)
+    {
+        var path = _uri is { IsFile: true } ? _uri.LocalPath : null;
+        if (path is null || !(File.Exists(path) || Directory.Exists(path)))
+        {
+            error = new NSError("NSCocoaErrorDomain", 4, "The file doesn't exist: " + _text);
+            return false;
+        }
+        lock (Resources) Resources[(path, key.ToString())] = value;
+        error = null;
+        return true;
+    }
+
     public override string ToString() => AbsoluteString ?? "";
+}
+
+public class NSNumber : NSObject
+{
+    readonly double _value;
+
+    NSNumber(double value) => _value = value;
+
+    public static NSNumber FromBoolean(bool value) => new(value ? 1 : 0);
+
+    public bool BoolValue => _value != 0;
 }
 
 public class NSDictionary : NSObject
