@@ -1,0 +1,111 @@
+/*
+ * Sound and streaming: RtmpPublisher publishes to a small RTMP server the test runs on 127.0.0.1
+ * (handshake, connect, createStream, publish, then the audio and video messages arrive), and
+ * LyricSections splits lyrics into sections with their singers' marks.
+ */
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
+using NorroRia.Audio;
+using NorroRia.LiveStream;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class MediaTests
+{
+    [Fact]
+    public async Task Rtmp_publish_reaches_the_server_with_its_audio_and_video()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var got = new List<(byte Type, byte[] Body)>();
+        var commands = new List<string>();
+        var server = Task.Run(async () =>
+        {
+            using var c = await listener.AcceptTcpClientAsync();
+            var s = c.GetStream();
+            async Task Read(byte[] b) { int o = 0; while (o < b.Length) { int n = await s.ReadAsync(b.AsMemory(o)); if (n <= 0) throw new EndOfStreamException(); o += n; } }
+            async Task Reply(uint streamId, byte[] body)
+            {
+                var h = new byte[12];
+                h[0] = 3;
+                h[4] = (byte)(body.Length >> 16); h[5] = (byte)(body.Length >> 8); h[6] = (byte)body.Length;
+                h[7] = 20;
+                BinaryPrimitives.WriteUInt32LittleEndian(h.AsSpan(8), streamId);
+                await s.WriteAsync(h.Concat(body).ToArray());
+            }
+            var c0c1 = new byte[1537];
+            await Read(c0c1);
+            await s.WriteAsync(new byte[] { 3 }.Concat(new byte[1536]).Concat(c0c1[1..]).ToArray());
+            await Read(new byte[1536]);
+            int chunkSize = 128;
+            var open = new Dictionary<int, (byte Type, uint Sid, int Len, MemoryStream Body)>();
+            var one = new byte[1];
+            while (true)
+            {
+                await Read(one);
+                int fmt = one[0] >> 6, cs = one[0] & 0x3F;
+                if (fmt == 0)
+                {
+                    var mh = new byte[11];
+                    await Read(mh);
+                    open[cs] = (mh[6], BinaryPrimitives.ReadUInt32LittleEndian(mh.AsSpan(7)), (mh[3] << 16) | (mh[4] << 8) | mh[5], new MemoryStream());
+                }
+                var m = open[cs];
+                var part = new byte[Math.Min(chunkSize, m.Len - (int)m.Body.Length)];
+                await Read(part);
+                m.Body.Write(part);
+                if (m.Body.Length < m.Len) continue;
+                var body = m.Body.ToArray();
+                open.Remove(cs);
+                if (m.Type == 1) chunkSize = (int)BinaryPrimitives.ReadUInt32BigEndian(body);
+                else if (m.Type == 20)
+                {
+                    var v = Amf0Reader.ReadAll(body);
+                    var name = v[0] as string;
+                    lock (commands) commands.Add(name!);
+                    if (name == "connect")
+                        await Reply(0, new Amf0Writer().String("_result").Number((double)v[1]!).Null().Object(("code", "NetConnection.Connect.Success")).ToArray());
+                    else if (name == "createStream")
+                        await Reply(0, new Amf0Writer().String("_result").Number((double)v[1]!).Null().Number(1).ToArray());
+                    else if (name == "publish")
+                        await Reply(1, new Amf0Writer().String("onStatus").Number(0).Null().Object(("level", "status"), ("code", "NetStream.Publish.Start")).ToArray());
+                }
+                else
+                {
+                    lock (got) got.Add((m.Type, body));
+                    if (m.Type == 9) return;
+                }
+            }
+        });
+
+        await using (var pub = new RtmpPublisher())
+        {
+            await pub.ConnectAsync($"rtmp://127.0.0.1:{port}/live2", "key-123", false, CancellationToken.None);
+            pub.Send(8, 0, [0xAF, 0x01, 1, 2, 3]);
+            pub.Send(9, 40, Enumerable.Repeat((byte)7, 9000).ToArray());
+            await server.WaitAsync(TimeSpan.FromSeconds(20));
+        }
+        listener.Stop();
+
+        Assert.Equal(["connect", "releaseStream", "FCPublish", "createStream", "publish"], commands);
+        Assert.Equal(8, got[0].Type);
+        Assert.Equal(new byte[] { 0xAF, 0x01, 1, 2, 3 }, got[0].Body);
+        Assert.Equal(9, got[1].Type);
+        Assert.Equal(9000, got[1].Body.Length);
+    }
+
+    [Fact]
+    public void Lyrics_split_into_sections_and_marks_carry_to_later_lines()
+    {
+        var p = LyricSections.Parse("まえがき\n【Aメロ】\n〈①〉ひとつめ\nふたつめ\n【サビ 全員】\nみんなで\n〈②〉ひとりで\n");
+        Assert.Equal(["verse", "chorus"], p.Sections.Select(s => s.Kind));
+        Assert.Equal(4, p.Lines.Count);
+        Assert.Equal(["a1"], p.Lines[1].Actors);
+        Assert.Equal(["all"], p.Lines[2].Actors);
+        Assert.Equal(["a2"], p.Lines[3].Actors);
+        Assert.Throws<FormatException>(() => LyricSections.Parse("【間奏】\nらら"));
+    }
+}
