@@ -1,7 +1,8 @@
 /*
  * Sound and streaming: RtmpPublisher publishes to a small RTMP server the test runs on 127.0.0.1
- * (handshake, connect, createStream, publish, then the audio and video messages arrive), and
- * LyricSections splits lyrics into sections with their singers' marks.
+ * (handshake, connect, createStream, publish, then the audio and video messages arrive);
+ * LyricSections splits lyrics into sections with their singers' marks; LineTiming shifts a song
+ * line and refuses a shift that crosses its neighbour.
  */
 using System.Buffers.Binary;
 using System.Net;
@@ -107,5 +108,19 @@ public class MediaTests
         Assert.Equal(["all"], p.Lines[2].Actors);
         Assert.Equal(["a2"], p.Lines[3].Actors);
         Assert.Throws<FormatException>(() => LyricSections.Parse("【間奏】\nらら"));
+    }
+
+    [Fact]
+    public void A_lyric_line_shifts_and_a_shift_past_its_neighbour_is_refused()
+    {
+        const string scene = "{ \"song\": { \"audio\": \"v\" }, // draft\n \"audio\": [ { \"id\": \"v\", \"at\": 2,"
+            + " \"script\": [ { \"id\": \"l1\", \"at\": 1.0, \"text\": \"a\" }, { \"id\": \"l2\", \"at\": 3.0, \"shift_s\": 0.25, \"text\": \"b\" } ] } ] }";
+        var moved = LineTiming.Shift(scene, "l1", 0.5, 60);
+        Assert.True(moved.Ok);
+        var lines = LineTiming.Read(moved.Json!);
+        Assert.Equal(3.5, lines[0].Shifted, 6);
+        Assert.Equal(5.25, lines[1].Shifted, 6);
+        Assert.Equal("order", LineTiming.Shift(scene, "l1", 2.2, 60).Refusal);
+        Assert.Equal("before_start", LineTiming.Shift(scene, null, -3.5, 60).Refusal);
     }
 }
