@@ -2,7 +2,9 @@
  * Sound and streaming: RtmpPublisher publishes to a small RTMP server the test runs on 127.0.0.1
  * (handshake, connect, createStream, publish, then the audio and video messages arrive);
  * LyricSections splits lyrics into sections with their singers' marks; LineTiming shifts a song
- * line and refuses a shift that crosses its neighbour.
+ * line and refuses a shift that crosses its neighbour; the presenter keys send the arrows, space
+ * and return to next or previous ahead of the system, and a command outside a presentation is
+ * dropped.
  */
 using System.Buffers.Binary;
 using System.Net;
@@ -122,5 +124,19 @@ public class MediaTests
         Assert.Equal(5.25, lines[1].Shifted, 6);
         Assert.Equal("order", LineTiming.Shift(scene, "l1", 2.2, 60).Refusal);
         Assert.Equal("before_start", LineTiming.Shift(scene, null, -3.5, 60).Refusal);
+    }
+
+    [Fact]
+    public void Presenter_keys_go_next_or_previous_and_are_dropped_outside_a_presentation()
+    {
+        var byInput = ApplePresenterKeys.Commands.ToDictionary(c => c.Input.ToString(), c => c.Action.Name);
+        Assert.Equal("evsaliaPresenterNext:", byInput[UIKit.UIKeyCommand.RightArrow.ToString()]);
+        Assert.Equal("evsaliaPresenterNext:", byInput[" "]);
+        Assert.Equal("evsaliaPresenterPrevious:", byInput[UIKit.UIKeyCommand.PageUp.ToString()]);
+        Assert.Equal("evsaliaPresenterPrevious:", byInput["\b"]);
+        Assert.All(ApplePresenterKeys.Commands, c => Assert.True(c.WantsPriorityOverSystemBehavior));
+
+        NorroRia.Media.PresenterInput.Active = false;
+        Assert.False(NorroRia.Media.PresenterInput.Raise(NorroRia.Media.PresenterInput.Command.Next, "key"));
     }
 }
