@@ -22,7 +22,7 @@ using NorroRia.Motion;
 using NorroRia.Pattern;
 using NorroRia.Pattern.Fabric;
 using NorroRia.Rbfx;
-using NorroRia.RbfxMauiHost.Native;
+using RbfxMauiHost.Native;
 using NorroRia.Utilities;
 using Microsoft.Maui.Storage;
 

@@ -10,17 +10,10 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorroRia.Avatar;
-using NorroRia.Pattern.Blueprint;
 using NorroRia.Pattern.Fabric;
-using NorroRia.Pattern.Layout;
-using NorroRia.Pattern.Mesh;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
-using RbfxNative = NorroRia.Rbfx.RbfxNative;
 using NorroRia.Audio;
-using PatternJson = NorroRia.Pattern.Pattern;
-using WigFit = NorroRia.Avatar.WigFit;
 
 namespace NorroRia.Pages;
 

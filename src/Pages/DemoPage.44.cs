@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Numerics;
 using NorroRia.Bake;
-using NorroRia.Geo;
 using NorroRia.Media;
 using NorroRia.Motion;
 using NorroRia.Rbfx;

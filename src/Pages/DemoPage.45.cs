@@ -13,7 +13,6 @@ using System.Runtime.ExceptionServices;
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorroRia.Models;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
 using Microsoft.Maui.Controls;

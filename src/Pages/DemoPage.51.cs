@@ -7,7 +7,7 @@
  * exception.
  */
 using NorroRia.Motion.Live;
-using NorroRia.Motion.Live.LivePrep;
+using static NorroRia.Motion.Live.LivePrep;
 using NorroRia.Rbfx;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;

@@ -11,7 +11,7 @@ using NorroRia.Localization;
 using NorroRia.Rbfx;
 using NorroRia.Services;
 using NorroRia.Motion;
-using NorroRia.Motion.ScenePlayer;
+using static NorroRia.Motion.ScenePlayer;
 using CommunityToolkit.Maui.Views;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;

@@ -6,19 +6,10 @@
  * shows. It logs where the leaf box lands when open and how far each chair box drifts, then saves
  * door and room images at key swing moments unless an environment variable turns this off.
  */
-using NorroRia.CastDb;
-using NorroRia.Debug;
-using NorroRia.Extensions;
-using NorroRia.Homes;
 using NorroRia.Motion;
-using NorroRia.Motion.Blocking;
-using NorroRia.Motion.Lipsync;
-using NorroRia.Motion.Solvers;
-using NorroRia.Motion.Vrm;
+using static NorroRia.Motion.Blocking;
 using NorroRia.Rbfx;
 using NorroRia.Services;
-using NorroRia.Services.Rendering;
-using NorroRia.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using System.Numerics;
 

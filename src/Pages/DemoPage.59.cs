@@ -20,7 +20,6 @@ using NorroRia.Rbfx;
 using NorroRia.Pattern;
 using NorroRia.Bake;
 using NorroRia.Motion;
-using NorroRia.Quality;
 
 namespace NorroRia.Pages;
 

@@ -8,14 +8,11 @@
  * per-scene cache.
  */
 using NorroRia.Appearance;
-using NorroRia.Fitting;
 using NorroRia.Bake;
 using static NorroRia.Bake.LightGarments;
-using NorroRia.Modules;
 using NorroRia.Motion;
 using NorroRia.Pattern;
 using NorroRia.Rbfx;
-using NorroRia.Viewer;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using System.Diagnostics;
 using System.Globalization;

@@ -8,7 +8,6 @@
  */
 using NorroRia.Localization;
 using NorroRia.Motion;
-using NorroRia.WorkManager;
 using System.Text;
 using System.Text.Json.Nodes;
 

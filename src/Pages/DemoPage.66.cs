@@ -13,7 +13,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using NorroRia.Bake;
-using NorroRia.Bake.LightGarments;
+using static NorroRia.Bake.LightGarments;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
 

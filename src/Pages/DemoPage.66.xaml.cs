@@ -6,11 +6,7 @@
  * are then rebuilt and the timings logged. Any failure is logged and shown as a problem message
  * instead.
  */
-using NorroRia.Device;
 using NorroRia.Localization;
-using NorroRia.Navigation;
-using NorroRia.Models;
-using NorroRia.Net;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
 using NorroRia.Ui;
@@ -20,7 +16,6 @@ using Microsoft.Maui.ApplicationModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;
-using Syncfusion.Maui.Toolkit.Charts;
 
 namespace NorroRia.Pages;
 

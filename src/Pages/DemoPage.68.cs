@@ -1,4 +1,3 @@
-using NorroRia.Resources.Strings;
 using NorroRia.Services;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
@@ -11,7 +10,6 @@ using Microsoft.Maui.Graphics;
 using Plugin.Maui.Audio;
 using QRCoder;
 using System;
-using NorroRia.Models;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;

@@ -7,7 +7,6 @@
  * outfit and sets a status label.
  */
 using System.Globalization;
-using CommunityToolkit.Maui.Behaviors;
 using NorroRia.Appearance;
 using NorroRia.Bake;
 using NorroRia.Localization;

@@ -3,7 +3,7 @@
  * rising, then logs the standing pose's drift from the pre-fall pose with an OK or NG verdict.
  */
 using System.Numerics;
-using NorroRia.Motion.Blocking;
+using static NorroRia.Motion.Blocking;
 using NorroRia.Rbfx;
 
 namespace NorroRia.Pages;

@@ -12,7 +12,7 @@ using System.Globalization;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
 using NorroRia.Studio;
-using NorroRia.Studio.AssetCatalog;
+using static NorroRia.Studio.AssetCatalog;
 
 namespace NorroRia.Pages;
 

@@ -4,13 +4,9 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorroRia.Compile;
 using NorroRia.Rbfx;
-using NorroRia.Server;
 using NorroRia.Services;
-using NorroRia.Sound;
 using NorroRia.Storage;
-using NorroRia.Motions;
 using Storage;
 using CommunityToolkit.Maui.Storage;
 using IOFile = System.IO.File;

@@ -9,7 +9,7 @@
  */
 using System.Diagnostics;
 using System.Globalization;
-using NorroRia.Motion.Blocking;
+using static NorroRia.Motion.Blocking;
 using NorroRia.Rbfx;
 using NorroRia.Utilities;
 

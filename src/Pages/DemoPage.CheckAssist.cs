@@ -3,7 +3,6 @@
  * titles, then runs the 3D capture and page screenshot before thawing, so both captures see the
  * frozen state.
  */
-using NorroRia.Live;
 using System.Text.Json.Nodes;
 
 namespace NorroRia.Pages;

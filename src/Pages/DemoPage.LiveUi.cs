@@ -13,10 +13,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Numerics;
 using System.Text;
-using NorroRia.Avatar;
 using NorroRia.Diagnostics;
-using NorroRia.Editor;
-using NorroRia.HostCore;
 using NorroRia.LiveStream;
 using NorroRia.Localization;
 using NorroRia.Media;
@@ -25,14 +22,9 @@ using NorroRia.Motion.Live;
 using NorroRia.Rbfx;
 using NorroRia.Ui;
 using RbfxMauiHost.Native;
-using NorroRia.Net;
 using System.Runtime.CompilerServices;
-using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
-using NorroRia.Ml;
-using NorroRia.Hand;
 using Microsoft.Maui.Dispatching;
-using NorroRia.ExternalTracking;
 
 namespace NorroRia.Pages;
 

@@ -7,21 +7,16 @@
  */
 using System.Diagnostics;
 using NorroRia.Appearance;
-using NorroRia.Evaluate;
 using NorroRia.Localization;
 using NorroRia.Motion;
-using NorroRia.Net;
 using NorroRia.Presentation;
 using NorroRia.Rbfx;
-using NorroRia.Scene;
 using NorroRia.Storage;
 using NorroRia.Studio;
 using NorroRia.Utilities;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
-using CommunityToolkit.Maui.MediaElement;
 using Plugin.Maui.Audio;
-using RbfxMath = NorroRia.Rbfx.RbfxMath;
 using SixLabors.Fonts;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Drawing;

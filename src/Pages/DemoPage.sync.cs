@@ -2,7 +2,7 @@
  * Extends the sync-check row with bone, pass flag and reason, and pairs left/right cues with
  * optional deltas.
  */
-using NorroRia.Motion.VideoFit.ContactDetect;
+using static NorroRia.Motion.VideoFit.ContactDetect;
 
 namespace NorroRia.Pages;
 

@@ -14,10 +14,7 @@ using ImageSharp = SixLabors.ImageSharp.Image;
 using ImageSharpRgba32 = SixLabors.ImageSharp.PixelFormats.Rgba32;
 using NorroRia.Rbfx;
 using NorroRia.Media;
-using NorroRia.LlamaLocal;
 using NorroRia.Motion;
-using NorroRia.Spatial;
-using NorroRia.Voice;
 
 namespace NorroRia.Pages;
 

@@ -16,9 +16,9 @@ using Microsoft.Maui.Devices;
 using NorroRia.LiveNet;
 using NorroRia.Localization;
 using NorroRia.Motion.Live;
-using NorroRia.Presentation.LiveLink;
 using NorroRia.Storage;
 using NorroRia.Ui;
+using static NorroRia.Presentation.LiveLink;
 using static NorroRia.Localization.Str;
 
 namespace NorroRia.Pages;

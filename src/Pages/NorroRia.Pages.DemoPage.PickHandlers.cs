@@ -8,16 +8,10 @@
  * makeup back into the look, and flags it only if the JSON text actually changed.
  */
 using NorroRia.Appearance;
-using NorroRia.Avatar3D;
 using NorroRia.Billing;
 using NorroRia.Bake;
-using NorroRia.Dressing;
-using NorroRia.Face;
-using NorroRia.Hair;
 using NorroRia.Localization;
-using NorroRia.Makeup;
 using NorroRia.Pattern.Fabric;
-using NorroRia.Pattern.Garment;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
 using NorroRia.Ui;
