@@ -282,8 +282,8 @@ public partial class DemoPage : RbfxHostPage
                     SetStatus($"突き抜けを数えている（{body} × {outfit}）…", true);
                     // Runs the boundary check on the thread pool over the captured skin, layers
                     // and poses, with EdgeWatchFrames as the watch length.
-                    var result = await Task.Run(() => NorroRia.Bake.BakeCheck.BoundaryCheck.Run(
-                        skin, layers, poses, EdgeWatchFrames));
+                    var result = await Task.Run(() => NorroRia.Bake.BakeCheck.Measure(
+                        skin, poses, layers, EdgeWatchFrames, hiddenBodyTriangles: hiddenBody));
                     var detail = NorroRia.Bake.BakeCheck.Describe(result, poses.LeadIn, poses.Dt);
                     Log($"[Batch] {body} × {outfit}（{ModeLabel}）: {(_lastBakeSeconds > 0 ? $"作った {_lastBakeSeconds:0} 秒" : "作ってあった")}／{detail}");
                     Log($"[Batch] {body} × {outfit}: 肌が出ていたフレーム数（骨ごと・全 {result.Skin.Frames}）：{result.Skin.FramesByWhere}");

@@ -120,7 +120,7 @@ public partial class DemoPage : RbfxHostPage
                         await Task.Delay(500);
                         // k++ sits inside the file name and runs only when a copy happens, so
                         // numbering stays contiguous even when a save fails.
-                        if (RbfxBridge.SaveVisualProof() == RbfxResult.Ok && File.Exists(source))
+                        if (RbfxBridge.SaveVisualProof() == RbfxApiResult.Ok && File.Exists(source))
                             File.Copy(source, Path.Combine(dir,
                                 $"s_{k++:D3}_{wigTag}{(actorId is null ? "" : actorId + "_")}方位{a:0}_仰角{el:0}.png"), true);
                     }
@@ -371,8 +371,8 @@ public partial class DemoPage : RbfxHostPage
         var garment = _scene.Garment;
         if (bodyPose is null || garmentPose is null || skin is null || garment is null) return null;
 
-        if (RbfxBridge.NodeGetWorldPosition(MainCameraNodeHandle, out var camPos) != RbfxResult.Ok
-            || RbfxBridge.NodeGetWorldRotation(MainCameraNodeHandle, out var camRot) != RbfxResult.Ok)
+        if (RbfxBridge.NodeGetWorldPosition(MainCameraNodeHandle, out var camPos) != RbfxApiResult.Ok
+            || RbfxBridge.NodeGetWorldRotation(MainCameraNodeHandle, out var camRot) != RbfxApiResult.Ok)
             return null;
         // The aspect ratio comes from the 3D surface and falls back to 1.5 before layout. Width
         // 480 at 1.5 gives height 320, never below 1.

@@ -27,9 +27,9 @@ public partial class DemoPage : RbfxHostPage
         Log($"[Lipsync] 場面を開いた {swOpen.Elapsed.TotalSeconds:0.0}秒");
         if (_player == null || _player.Lips.Count == 0) { Log("[Lipsync] NG 場面に録音が無い"); return; }
         // When no clip has lipsync data, FirstOrDefault on the tuple list yields a default tuple
-        // with a null Clip, so the next line falls back to the first recording.
-        var uttered = _player.Lips.FirstOrDefault(l => l.Clip.Lipsync != null);
-        var (clip, env) = uttered.Clip == null ? _player.Lips[0] : uttered;
+        // with a null clip, so the next line falls back to the first recording.
+        var uttered = _player.Lips.FirstOrDefault(l => l.clip.Lipsync != null);
+        var (clip, env) = uttered.clip == null ? _player.Lips[0] : uttered;
         var bed = _audioClip;
         if (bed != null && bed.Id != clip.Id)
             Log($"[Lipsync] 鳴らすのは {bed.Id}、口を動かすのは {clip.Id}（別の録音）");
@@ -74,7 +74,7 @@ public partial class DemoPage : RbfxHostPage
         // Each row's time is its sample index times env.Rate.
         await File.WriteAllLinesAsync(Path.Combine(dir, "envelope.csv"), new[] {"t_s,rms_db,raw,level"}
             .Concat(Enumerable.Range(0, env.Level.Count).Select(i =>
-                string.Format(inv, "{0:F3},{1:F2},{2:F4},{3:F4}", i * env.Rate, env.Db[i], env.Raw[i], env.Level[i]))));
+                string.Format(inv, "{0:F3},{1:F2},{2:F4},{3:F4}", i * env.Rate, env.RmsDb[i], env.Raw[i], env.Level[i]))));
         // Frames that played but have a NaN audio position are dropped, so every gap and rate
         // below uses a real position.
         var lit = log.Where(l => l.Lit && !double.IsNaN(l.Audio)).ToList();

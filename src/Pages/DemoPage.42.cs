@@ -153,7 +153,7 @@ public partial class DemoPage
                     foreach (var b in keyBones)
                     {
                         if (_scene.BoneNodes.TryGetValue(b, out ulong bn) &&
-                            RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxErrorCode.Ok)
+                            RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxApiResult.Ok)
                         {
                             // Bones missing from the scene or whose position read fails are
                             // silently left out, so row counts can differ per bone.
@@ -172,7 +172,7 @@ public partial class DemoPage
                         foreach (var b in stepBones)
                         {
                             if (nodes.TryGetValue(b, out ulong bn) &&
-                                RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxErrorCode.Ok)
+                                RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxApiResult.Ok)
                             {
                                 posCsvAll.Add(string.Create(inv, $"{t:0.0000},{id},{b},{bp.X:0.00000},{bp.Y:0.00000},{bp.Z:0.00000}"));
                             }
@@ -188,7 +188,7 @@ public partial class DemoPage
                         foreach (var b in jointBones)
                         {
                             if (nodes.TryGetValue(b, out ulong bn) &&
-                                RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxErrorCode.Ok)
+                                RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxApiResult.Ok)
                             {
                                 jointCsv.Add(string.Create(inv, $"{t:0.0000},{id},{b},{bp.X:0.00000},{bp.Y:0.00000},{bp.Z:0.00000}"));
                             }
@@ -204,7 +204,7 @@ public partial class DemoPage
                         foreach (var b in handBones)
                         {
                             if (nodes.TryGetValue(b, out ulong bn) &&
-                                RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxErrorCode.Ok)
+                                RbfxBridge.NodeGetWorldPosition(bn, out RbfxVector3 bp) == RbfxApiResult.Ok)
                             {
                                 handCsv.Add(string.Create(inv, $"{t:0.0000},{id},{b},{bp.X:0.00000},{bp.Y:0.00000},{bp.Z:0.00000}"));
                             }
@@ -217,7 +217,7 @@ public partial class DemoPage
                     ulong node = _scene.BoneNodes[name];
                     // A failed rotation read skips this bone for the frame and leaves prev
                     // unchanged.
-                    if (RbfxBridge.NodeGetWorldRotation(node, out RbfxQuaternion q) != RbfxErrorCode.Ok)
+                    if (RbfxBridge.NodeGetWorldRotation(node, out RbfxQuaternion q) != RbfxApiResult.Ok)
                     {
                         continue;
                     }

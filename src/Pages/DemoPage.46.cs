@@ -81,7 +81,7 @@ public partial class DemoPage
     {
         Log("[ExportUI] ===== 動画にする（画面の経路）開始 =====");
         CultureInfo culture = CultureInfo.InvariantCulture;
-        string sceneId = EnvOrDefault("EVSALIA_SCENE", "demo_narrated");
+        string sceneId = EnvOr("EVSALIA_SCENE", "demo_narrated");
         Log("[ExportUI] 場面を開く前：" + ExportEstimateLabel.Text);
         Stopwatch openWatch = Stopwatch.StartNew();
         if (!await OpenSceneAsync(sceneId))
@@ -91,16 +91,16 @@ public partial class DemoPage
         }
 
         Log($"[ExportUI] 場面を開いた {openWatch.Elapsed.TotalSeconds:0.0}秒：{ProcessMemory.Describe()}");
-        _exportAspect = VideoExportPlan.ParseAspect(EnvOrDefault("EVSALIA_EXPORT_ASPECT", "9:16"));
-        _exportQuality = EnvOrDefault("EVSALIA_EXPORT_H", "1080") == "720" ? ExportQuality.Hd720 : ExportQuality.Hd1080;
-        string lengthText = EnvOrDefault("EVSALIA_EXPORT_TO", "");
+        _exportAspect = VideoExportPlan.ParseAspect(EnvOr("EVSALIA_EXPORT_ASPECT", "9:16"));
+        _exportQuality = EnvOr("EVSALIA_EXPORT_H", "1080") == "720" ? ExportQuality.Hd720 : ExportQuality.Hd1080;
+        string lengthText = EnvOr("EVSALIA_EXPORT_TO", "");
         // An empty EVSALIA_EXPORT_TO keeps the scene's own length; any other value must parse as
         // an invariant-culture number, or it throws.
         _exportLengthOverride = (lengthText != null && lengthText.Length > 0) ? double.Parse(lengthText, culture) : (double?)null;
-        _exportWatermark = EnvOrDefault("EVSALIA_EXPORT_WATERMARK", "1") == "1";
-        _exportAudio = EnvOrDefault("EVSALIA_EXPORT_AUDIO", "1") == "1";
-        _exportGreen = EnvOrDefault("EVSALIA_EXPORT_GREEN", "0") == "1";
-        string lights = EnvOrDefault("EVSALIA_EXPORT_LIGHTS", "");
+        _exportWatermark = EnvOr("EVSALIA_EXPORT_WATERMARK", "1") == "1";
+        _exportAudio = EnvOr("EVSALIA_EXPORT_AUDIO", "1") == "1";
+        _exportGreen = EnvOr("EVSALIA_EXPORT_GREEN", "0") == "1";
+        string lights = EnvOr("EVSALIA_EXPORT_LIGHTS", "");
         if (lights != null && lights.Length > 0)
         {
             SetUiLighting(lights);
@@ -113,12 +113,12 @@ public partial class DemoPage
         Log($"[ExportUI] 推定：{ExportEstimateLabel.Text.Replace('\n', '／')}（1 フレームの見込み {VideoExportPlan.MsPerFrame:0.0}ms）");
         // The cancel and suspend timers are not awaited and start before the export. They run on
         // the thread pool and fire the given number of seconds from this point.
-        if (double.TryParse(EnvOrDefault("EVSALIA_EXPORT_CANCEL_AT_S", ""), NumberStyles.Float, culture, out double cancelAt))
+        if (double.TryParse(EnvOr("EVSALIA_EXPORT_CANCEL_AT_S", ""), NumberStyles.Float, culture, out double cancelAt))
         {
             _ = Task.Delay(TimeSpan.FromSeconds(cancelAt)).ContinueWith(_ => OnDevExportCancelAt(cancelAt), TaskScheduler.Default);
         }
 
-        if (double.TryParse(EnvOrDefault("EVSALIA_EXPORT_SUSPEND_AT_S", ""), NumberStyles.Float, culture, out double suspendAt))
+        if (double.TryParse(EnvOr("EVSALIA_EXPORT_SUSPEND_AT_S", ""), NumberStyles.Float, culture, out double suspendAt))
         {
             _ = Task.Delay(TimeSpan.FromSeconds(suspendAt)).ContinueWith(_ => OnDevExportSuspendAt(suspendAt), TaskScheduler.Default);
         }
@@ -159,17 +159,17 @@ public partial class DemoPage
         double speed = (_clock - midClock) / 1.5;
         Log($"[ExportUI] 書き出しの後の再生：{startClock:0.00} → {midClock:0.00} → {_clock:0.00} 秒（最初の 0.5 秒で {midClock - startClock:0.00} 秒・続く 1.5 秒の速さ {speed:0.00} 倍：{((_clock - startClock >= LiveNetGone && speed >= MobileLandscapeMin) ? "進んだ" : "NG 進まない")}）");
         string stillPath = null;
-        if (EnvOrDefault("EVSALIA_EXPORT_STILL", "0") == "1")
+        if (EnvOr("EVSALIA_EXPORT_STILL", "0") == "1")
         {
             // The still is taken at the moment set by EVSALIA_EXPORT_STILL_AT, 5.5 s by default,
             // by moving the clock there before capture.
-            _clock = double.Parse(EnvOrDefault("EVSALIA_EXPORT_STILL_AT", "5.5"), culture);
+            _clock = double.Parse(EnvOr("EVSALIA_EXPORT_STILL_AT", "5.5"), culture);
             Stopwatch stillWatch = Stopwatch.StartNew();
             stillPath = await CaptureStillAsync();
             Log($"[ExportUI] 静止画 {((stillPath != null) ? "OK" : "NG")}（{stillWatch.Elapsed.TotalSeconds:0.0}秒）：{ExportStatusLabel.Text}");
         }
 
-        if (EnvOrDefault("EVSALIA_EXPORT_SAVE", "0") == "1")
+        if (EnvOr("EVSALIA_EXPORT_SAVE", "0") == "1")
         {
             IMediaLibrary library = MediaLibraries.Create();
             // A null library takes the branch that shows a save dialog instead of saving to the
@@ -194,7 +194,7 @@ public partial class DemoPage
             }
         }
 
-        if (EnvOrDefault("EVSALIA_EXPORT_SHARE", "0") == "1")
+        if (EnvOr("EVSALIA_EXPORT_SHARE", "0") == "1")
         {
             // Shares _lastExportPath, which is whatever path the export step left there.
             bool shared = await ShareFileAsync(_lastExportPath, "動画を共有");

@@ -39,7 +39,7 @@ public partial class DemoPage {
   private async Task LiveL1DiagAsync() {
     Log("[LiveL1] ===== ライブ L-1 その場の当て 開始 =====");
     try {
-      var recPath = Sox("ATOI_LIVE_REC", "");
+      var recPath = EnvOr("ATOI_LIVE_REC", "");
       if (recPath.Length == 0 || !File.Exists(recPath)) {
         Log($"[LiveL1] NG 記録が無い（ATOI_LIVE_REC={recPath}）"); return;
       }
@@ -59,14 +59,14 @@ public partial class DemoPage {
       _ = _l1Assets.FaceDepthRig;
 
       _l1Rec = LiveRecording.Load(recPath);
-      _l1Opt = new LiveOptions { Touch = Sox("ATOI_LIVE_TOUCH", "1") == "1" };
+      _l1Opt = new LiveOptions { Touch = EnvOr("ATOI_LIVE_TOUCH", "1") == "1" };
       // 写真の座標で当てる（既定 1）
-      _l1Opt.Intrinsics = Sox("ATOI_LIVE_RAY", "1") != "0" ? _l1Rec.Intrinsics : null;
-      _l1Opt.UpperWorld = Sox("ATOI_LIVE_WORLD", "1") != "0"; // 上半身のだめ押し
-      _l1Opt.HandFlip = Sox("ATOI_LIVE_HANDFLIP", "1") != "0";
+      _l1Opt.Intrinsics = EnvOr("ATOI_LIVE_RAY", "1") != "0" ? _l1Rec.Intrinsics : null;
+      _l1Opt.UpperWorld = EnvOr("ATOI_LIVE_WORLD", "1") != "0"; // 上半身のだめ押し
+      _l1Opt.HandFlip = EnvOr("ATOI_LIVE_HANDFLIP", "1") != "0";
       _l1Opt.WithL3Env();
-      LiveHandSide.ByArm = Sox("ATOI_LIVE_HANDSIDE", "1") != "0";
-      var armMode = Sox("ATOI_LIVE_ARM", "1");
+      LiveHandSide.ByArm = EnvOr("ATOI_LIVE_HANDSIDE", "1") != "0";
+      var armMode = EnvOr("ATOI_LIVE_ARM", "1");
       // Arm modes "1" and "2" both turn on arm ordering with a 4 cm gap between arms; any other
       // value leaves both settings unset.
       if (armMode == "1" || armMode == "2") {
@@ -99,7 +99,7 @@ public partial class DemoPage {
       }
       Log($"[LiveL1] 記録 {Path.GetFileName(recPath)}：{_l1Rec.Frames.Count} コマ・{_l1Rec.Fps:0.##}fps・{_l1Rec.Width}×{_l1Rec.Height}・{clipDur:0.00} 秒（資産と記録 {swLoad.Elapsed.TotalMilliseconds:0}ms）");
 
-      var scene = Sox("ATOI_SCENE", "live_l1_stage");
+      var scene = EnvOr("ATOI_SCENE", "live_l1_stage");
       if (!await OpenSceneAsync(scene) || _player is null) {
         Log($"[LiveL1] NG 場面を開けなかった: {StatusLabel.Text}"); return;
       }
@@ -107,12 +107,12 @@ public partial class DemoPage {
       if (_player.LengthSeconds < clipDur) {
         Log($"[LiveL1] 注意：場面 {_player.LengthSeconds:0.0} 秒が記録 {clipDur:0.0} 秒より短い");
       }
-      if (Sox("ATOI_LIVE_REALTIME", "1") == "1") {
+      if (EnvOr("ATOI_LIVE_REALTIME", "1") == "1") {
         // 実時間で当てながら再生する
         LiveL1Reset();
         _frameDts.Clear(); _clock = 0;
         _running = true; PlayButton.Text = Str.Common_Pause;
-        if (Sox("ATOI_LIVE_DELTAS_OUT", "") is { Length: > 0 } deltasOut)
+        if (EnvOr("ATOI_LIVE_DELTAS_OUT", "") is { Length: > 0 } deltasOut)
           _l1DeltasOut = new StreamWriter(deltasOut);
         _l1Wall0 = _wall.Elapsed.TotalSeconds;
         // The preview is shown only when ATOI_LIVE_PREVIEW_AT is non-empty; the aspect ratio uses
@@ -124,7 +124,7 @@ public partial class DemoPage {
         _l1Realtime = true;
         Log("[LiveL1] 実時間の再生を始めた（校正の間は「位置に着いて正面を見て下さい（1 秒）」）");
         // ATOI_LIVE_SLIDES_AUTO_S＝実時間の再生中に自動でスライドを送る試験（0 で切る）
-        var autoSlidesAt = double.Parse(Sox("ATOI_LIVE_SLIDES_AUTO_S", "0"), CultureInfo.InvariantCulture);
+        var autoSlidesAt = double.Parse(EnvOr("ATOI_LIVE_SLIDES_AUTO_S", "0"), CultureInfo.InvariantCulture);
         var swReal = Stopwatch.StartNew();
         var autoDue = autoSlidesAt;
         var autoDir = 1;
@@ -139,7 +139,7 @@ public partial class DemoPage {
             autoDue += autoSlidesAt;
             if (_liveSlidePage >= _liveSlideCount) autoDir = -1;   // 端で向きを返す
             else if (_liveSlidePage <= 1) autoDir = 1;
-            PresenterInput.Raise(autoDir > 0 ? PresenterInput.Command.Next : PresenterInput.Command.Prev, "auto");
+            PresenterInput.Raise(autoDir > 0 ? PresenterInput.Command.Next : PresenterInput.Command.Previous, "auto");
           }
         }
         if (autoSlidesAt > 0) LiveSlidesEnd();
@@ -155,7 +155,7 @@ public partial class DemoPage {
         if (_l1 != null)
           Log($"[LiveL1] 校正：大きさ {_l1.Scale:0.0} 画素/m・カメラの傾き {_l1.TiltDeg:0.0}°・Hpx {_l1.Hpx:0}");
       }
-      if (Sox("ATOI_LIVE_EXPORT", "1") == "1") {
+      if (EnvOr("ATOI_LIVE_EXPORT", "1") == "1") {
         // Resets again so the export does not start from the state the real-time pass left behind.
         LiveL1Reset();
         // Both variables are set only when absent, so the export length defaults to the take, e.g.

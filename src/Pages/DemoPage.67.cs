@@ -1,7 +1,7 @@
 /*
  * Runs a developer self-check over every requested pair of body type and scene template. For each
  * pair it builds a scene from the template, opens it in the player, and logs timing, alignment
- * breaks, captions, camera cuts, composition, motion sync and hand framing. EnvList switches
+ * breaks, captions, camera cuts, composition, motion sync and hand framing. EnvOr switches
  * choose the templates, the bodies, field and narration overrides, and whether stills, a repeated
  * still-capture loop or a test export run. Each pair adds a line to an in-memory summary and a
  * tab-separated row to summary.tsv, and each NG raises a shared fail count. Created scenes are
@@ -42,27 +42,27 @@ public partial class DemoPage
         // Any value other than the literal all is split on commas, and unknown ids are counted as
         // failures later in the loop. A key repeated in ATOI_TEMPLATE_FIELDS makes the
         // ToDictionary below throw before any scene is made.
-        var templateEnv = EnvList("ATOI_TEMPLATE", "all");
+        var templateEnv = EnvOr("ATOI_TEMPLATE", "all");
         var tids = templateEnv == "all"
             ? catalog.Templates.Select(t => t.Id).ToList()
             : templateEnv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         // "id1=値;id2=値" の形の値で、ひな形の空欄を上書きする。
-        var overrideFields = EnvList("ATOI_TEMPLATE_FIELDS", "").Split(';', StringSplitOptions.RemoveEmptyEntries)
+        var overrideFields = EnvOr("ATOI_TEMPLATE_FIELDS", "").Split(';', StringSplitOptions.RemoveEmptyEntries)
             .Select(kv => kv.Split('=', 2)).Where(kv => kv.Length == 2)
             .ToDictionary(kv => kv[0].Trim(), kv => kv[1], StringComparer.Ordinal);
         // 台本の録音に差し替える。
-        var overrideWav = EnvList("ATOI_TEMPLATE_WAV", "");
+        var overrideWav = EnvOr("ATOI_TEMPLATE_WAV", "");
         // Only the exact string 1 turns these switches on; any other value, true included, leaves
         // them off.
-        var stillBackground = EnvList("ATOI_TEMPLATE_SHOTS", "0") == "1";
-        var exportTest = EnvList("ATOI_TEMPLATE_EXPORT", "0") == "1";
+        var stillBackground = EnvOr("ATOI_TEMPLATE_SHOTS", "0") == "1";
+        var exportTest = EnvOr("ATOI_TEMPLATE_EXPORT", "0") == "1";
         // The folder is fixed under the temp path and reused across runs, so summary.tsv keeps
         // growing.
         var shotDir = Path.Combine(Path.GetTempPath(), "atoi_demo_template");
         var summary = new List<string>();
         var fails = 0;
         // 体型だけひな形の外から渡せるようにしておく。未指定なら 1 体型で回す。
-        var bodies = EnvList("ATOI_TEMPLATE_BODIES", "");
+        var bodies = EnvOr("ATOI_TEMPLATE_BODIES", "");
         // With ATOI_TEMPLATE_BODIES unset, the array holds a single null, so each template runs
         // once with no body override. The value all expands to every BodyMeshLoader pattern;
         // otherwise it is a comma list, so "a, b" gives two passes per template.
@@ -126,10 +126,10 @@ public partial class DemoPage
             var p = _player;
             LogTemplateMemory($"{tid} を開いた後");
             // 静止画だけの切り分け枚数（ATOI_TEMPLATE_STILL_REPEAT、0 なら素通り）
-            if (int.TryParse(EnvList("ATOI_TEMPLATE_STILL_REPEAT", "0"), out var stillRepeat) && stillRepeat > 0)
+            if (int.TryParse(EnvOr("ATOI_TEMPLATE_STILL_REPEAT", "0"), out var stillRepeat) && stillRepeat > 0)
             {
                 // 既定は 9:16。構図は ATOI_TEMPLATE_STILL_SIZES で並べられる。
-                var sizes = EnvList("ATOI_TEMPLATE_STILL_SIZES", "9:16").Split(',', StringSplitOptions.RemoveEmptyEntries)
+                var sizes = EnvOr("ATOI_TEMPLATE_STILL_SIZES", "9:16").Split(',', StringSplitOptions.RemoveEmptyEntries)
                     .Select(a => VideoExportPlan.SizeOf(VideoExportPlan.ParseAspect(a), ExportQuality.Standard1080))
                     .ToArray();
                 var stillPath = Path.Combine(dir, "repeat.png");
@@ -140,7 +140,7 @@ public partial class DemoPage
                     var (sw2, sh2) = sizes[(i - 1) % sizes.Length];
                     // The mode is read on every pass, and any unrecognised value, including the
                     // default still, falls through to ExportStillForCheckAsync at 5 seconds.
-                    var mode = EnvList("ATOI_TEMPLATE_STILL_MODE", "still");
+                    var mode = EnvOr("ATOI_TEMPLATE_STILL_MODE", "still");
                     if (mode == "png")
                         // バッファを経ず GPU → PNG
                         await Task.Run(() => PlayerHooks.SaveSceneProbePng(stillPath, sw2, sh2));
@@ -214,7 +214,7 @@ public partial class DemoPage
                     else
                         await ExportStillForCheckAsync(stillPath, sw2, sh2, 5);
                     // An unparsable or non-positive gap skips the delay.
-                    if (int.TryParse(EnvList("ATOI_TEMPLATE_STILL_GAP_MS", "0"), out var stillGapMs) && stillGapMs > 0)
+                    if (int.TryParse(EnvOr("ATOI_TEMPLATE_STILL_GAP_MS", "0"), out var stillGapMs) && stillGapMs > 0)
                         await Task.Delay(stillGapMs); // 出し方の切り分け：合間に端末を休める
                     // Memory is logged after stills 20, 40, 60 and so on.
                     if (i % 20 == 0) LogTemplateMemory($"静止画 {i} 枚の後");
@@ -223,7 +223,7 @@ public partial class DemoPage
                 LogTemplateMemory("静止画の後に刻みを 3 秒流した後");
                 // Returning here still runs the finally cleanup, but it skips the summary lines
                 // and the fail total.
-                if (EnvList("ATOI_TEMPLATE_STILL_ONLY", "0") == "1")
+                if (EnvOr("ATOI_TEMPLATE_STILL_ONLY", "0") == "1")
                 { Log("[Template] ===== ひな形の確認 終わり：静止画の切り分けだけ（ATOI_TEMPLATE_STILL_ONLY=1）====="); return; }
             }
             // The stopwatch has run since just before OpenSceneAsync, so when the repeat loop ran,
@@ -284,7 +284,7 @@ public partial class DemoPage
             {
                 // Export settings are forced to fixed values, with aspect from ATOI_EXPORT_ASPECT,
                 // so every template is exported the same way.
-                _exportAspect = VideoExportPlan.ParseAspect(EnvList("ATOI_EXPORT_ASPECT", "9:16"));
+                _exportAspect = VideoExportPlan.ParseAspect(EnvOr("ATOI_EXPORT_ASPECT", "9:16"));
                 _exportQuality = ExportQuality.Standard1080;
                 _exportLengthOverride = null;
                 _exportWatermark = true;
@@ -301,7 +301,7 @@ public partial class DemoPage
                 if (outcome?.Ok == true && _lastExportPath is { } exported && File.Exists(exported))
                 {
                     // パスは次の書き出しでも変わらないので、このひな形のぶんを移しておく
-                    var kept = Path.Combine(dir, $"{tid}_{EnvList("ATOI_EXPORT_ASPECT", "9:16").Replace(':', 'x')}_1080p.mp4");
+                    var kept = Path.Combine(dir, $"{tid}_{EnvOr("ATOI_EXPORT_ASPECT", "9:16").Replace(':', 'x')}_1080p.mp4");
                     File.Copy(exported, kept, true);
                     // The size uses decimal megabytes, so 12,345,678 bytes shows as 12.3MB, and
                     // the seconds cover only the export because the stopwatch was restarted just

@@ -114,16 +114,16 @@ public partial class DemoPage : RbfxHostPage
             var bones = new Dictionary<string, Quaternion>(StringComparer.Ordinal);
             // A bone whose rotation read fails is left out of the map, not stored as identity.
             foreach (var (n, h) in _scene.BoneNodes)
-                if (RbfxBridge.NodeGetRotation(h, out var q) == RbfxStatus.Ok)
+                if (RbfxBridge.NodeGetRotation(h, out var q) == RbfxApiResult.Ok)
                     bones[n] = new Quaternion(q.X, q.Y, q.Z, q.W);
             // If there is no Root node or the read fails, Vector3.Zero is recorded.
-            var root = _scene.BoneNodes.TryGetValue("Root", out var rh) && RbfxBridge.NodeGetPosition(rh, out var rv) == RbfxStatus.Ok
+            var root = _scene.BoneNodes.TryGetValue("Root", out var rh) && RbfxBridge.NodeGetPosition(rh, out var rv) == RbfxApiResult.Ok
                 ? new Vector3(rv.X, rv.Y, rv.Z) : Vector3.Zero;
             var morphs = new Dictionary<string, float>(StringComparer.Ordinal);
             // The morph index m is passed as the native index, so MorphNames order must match the
             // model's morph order.
             for (int m = 0; m < _scene.MorphNames.Count; m++)
-                if (RbfxBridge.AnimatedModelGetMorphWeight(_scene.BodyModel, (uint)m, out var w) == RbfxStatus.Ok)
+                if (RbfxBridge.AnimatedModelGetMorphWeight(_scene.BodyModel, (uint)m, out var w) == RbfxApiResult.Ok)
                     morphs[_scene.MorphNames[m]] = w;
             // A repeated time overwrites the earlier sample for that key.
             got[t] = (bones, root, morphs);

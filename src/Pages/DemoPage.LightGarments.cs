@@ -1,6 +1,6 @@
 /*
  * Measures the per-frame light garment path for one scene and writes the results to the log.
- * LightLiveCheckAsync reads its settings through sov, can first build a lengthened copy of the
+ * LightLiveCheckAsync reads its settings through EnvOr, can first build a lengthened copy of the
  * scene with MakeLongSceneAsync, and then opens the scene. It can compare the per-frame plan
  * against the prebaked garments, then plays the scene while timing lists fill, and reports sorted
  * percentiles before running a short timed export. DescribeDiff reduces two bakes to one line of
@@ -33,11 +33,11 @@ public partial class DemoPage
     {
         var inv = CultureInfo.InvariantCulture;
         // Any value other than "0" turns the comparison on.
-        bool compare = (sov("ATOI_LIVE_COMPARE", "1") != "0"); // 作り置きとの比較（0＝しない）
-        double playS = double.Parse(sov("ATOI_LIVE_PLAY_S", "0"), inv);    // 再生は指定の秒まで（0＝場面の終わり）
-        double exportS = double.Parse(sov("ATOI_LIVE_EXPORT_S", "3"), inv);// 書き出しは指定の秒（0＝無し）
-        int longS = int.Parse(sov("ATOI_LIVE_LONG", "0"), inv);            // 場面を指定の秒の長さに延す（0＝今の長さ）
-        string id = sov("ATOI_SCENE", "demo_explainer");                   // 比べる場面
+        bool compare = (EnvOr("ATOI_LIVE_COMPARE", "1") != "0"); // 作り置きとの比較（0＝しない）
+        double playS = double.Parse(EnvOr("ATOI_LIVE_PLAY_S", "0"), inv);    // 再生は指定の秒まで（0＝場面の終わり）
+        double exportS = double.Parse(EnvOr("ATOI_LIVE_EXPORT_S", "3"), inv);// 書き出しは指定の秒（0＝無し）
+        int longS = int.Parse(EnvOr("ATOI_LIVE_LONG", "0"), inv);            // 場面を指定の秒の長さに延す（0＝今の長さ）
+        string id = EnvOr("ATOI_SCENE", "demo_explainer");                   // 比べる場面
         Log("[Live] ===== 軽いの毎フレーム方式 開始（" + id + "）=====");
         Log("[Live] 起動直後：" + Mem);
         try
@@ -49,10 +49,10 @@ public partial class DemoPage
                 id = await MakeLongSceneAsync(id, longS);
                 Log("[Live] 伸ばした場面 " + id + " を作った");
             }
-            if (sov("ATOI_LIVE_BODY", "") is { Length: > 0 } body) _overrideBody = body;
+            if (EnvOr("ATOI_LIVE_BODY", "") is { Length: > 0 } body) _overrideBody = body;
             // The outfit is a '+'-joined list with empty pieces dropped: "a++b" gives ["a","b"].
             // Both overrides are set before OpenSceneAsync runs.
-            if (sov("ATOI_LIVE_OUTFIT", "") is { Length: > 0 } outfit) _overrideGarments = outfit.Split('+', StringSplitOptions.RemoveEmptyEntries);
+            if (EnvOr("ATOI_LIVE_OUTFIT", "") is { Length: > 0 } outfit) _overrideGarments = outfit.Split('+', StringSplitOptions.RemoveEmptyEntries);
             var sw = Stopwatch.StartNew();
             if (!await OpenSceneAsync(id))
             {

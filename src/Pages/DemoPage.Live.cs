@@ -201,7 +201,7 @@ public partial class DemoPage
                         // forward again at page 1.
                         if (_liveSlidePage >= _liveSlideCount) slideDir = -1;
                         else if (_liveSlidePage <= 1) slideDir = 1;
-                        Media.PresenterInput.Raise(slideDir > 0 ? Media.PresenterInput.Command.Next : Media.PresenterInput.Command.Prev, "auto");
+                        Media.PresenterInput.Raise(slideDir > 0 ? Media.PresenterInput.Command.Next : Media.PresenterInput.Command.Previous, "auto");
                     }
                 }
                 return true;

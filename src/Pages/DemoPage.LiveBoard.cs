@@ -82,11 +82,12 @@ public partial class DemoPage
         // commands in arrival order.
         run.Recv.BoardCommand += c =>
             MainThread.BeginInvokeOnMainThread(() => LiveBoardApply(run, t, c));
-        run.Recv.BoardDrawn += (dev, deck, imgs, press) =>
-            // _lb が替わっていたら送らない。
+        run.Recv.BoardDrawn += (id, dev, rev, at) =>
+            // _lb が替わっていたら数えない。板の時刻が無いときは受けた時刻で数える。
             MainThread.BeginInvokeOnMainThread(() =>
             {
-                if (ReferenceEquals(_lb, t)) run.Recv.SendImageToOnce(dev, imgs, deck, press);
+                if (ReferenceEquals(_lb, t) && t.RevAt.TryGetValue(rev, out var sent))
+                    t.Drawn.Add(((double.IsNaN(at) ? LiveWire.Now : at) - sent) * 1000d);
             });
         // A board joining or leaving gets the full state at once and has the voice resent.
         run.Recv.BoardChanged += (dev, deck, shown) => MainThread.BeginInvokeOnMainThread(() => LiveBoardPublish(run, dev));

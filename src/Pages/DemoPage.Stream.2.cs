@@ -1,5 +1,5 @@
 /*
- * Runs an unattended streaming test driven by settings read through Spp. It clears the previous
+ * Runs an unattended streaming test driven by settings read through EnvOr. It clears the previous
  * run's evidence in a per-tag folder, then starts the live receiver without awaiting it, and
  * treats the completion of that receiver task as the signal that the run has ended. Depending on
  * the settings it waits for the performer, a fixed delay or a remote board to start streaming.
@@ -37,12 +37,12 @@ public partial class DemoPage : RbfxHostPage
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Performance", "CA1416")]
     private async Task StreamTestAsync()
     {
-        string tag = Spp("ATOI_LIVE_TAG", "stream");
+        string tag = EnvOr("ATOI_LIVE_TAG", "stream");
         // Parsed with the invariant culture, so fractions use a dot. The default of 60 bounds the
         // self-started streaming loop and, in board mode, the wait of seconds plus 120.
-        double seconds = double.Parse(Spp("ATOI_STREAM_SECONDS", "60"),
+        double seconds = double.Parse(EnvOr("ATOI_STREAM_SECONDS", "60"),
                                       System.Globalization.CultureInfo.InvariantCulture);
-        string startAt = Spp("ATOI_STREAM_START", "before"); // 既定 before
+        string startAt = EnvOr("ATOI_STREAM_START", "before"); // 既定 before
         string outDir = Path.Combine(VideoFitRoot(), "atoi_live_out");
         // The directory must exist before the deletions below: File.Delete tolerates a missing
         // file but throws for a missing directory.
@@ -71,7 +71,7 @@ public partial class DemoPage : RbfxHostPage
         try
         {
             // スライドの指定があれば先に読み込む（; 区切り・相対パスは VideoFitRoot 基準）
-            string slidesFiles = Spp("ATOI_LIVE_SLIDES_FILES", "");
+            string slidesFiles = EnvOr("ATOI_LIVE_SLIDES_FILES", "");
             if (slidesFiles is { Length: > 0 })
             {
                 var (ok, msg) = LiveSlidesFromFiles(slidesFiles.Split(';', StringSplitOptions.RemoveEmptyEntries)
@@ -108,7 +108,7 @@ public partial class DemoPage : RbfxHostPage
             // マカトン以外（法規図=特殊語動作域高 80px・人体図=アクセント核/断音）の声で
             // 品質保証できない恐れ → 見えた瞬間は「開始点だと推測」列に落とし、
             // 固定遅延（条件ごとに計測して実装に数字）へ移行する（3_思索とα 応答2）。
-            if (double.TryParse(Spp("ATOI_STREAM_WAIT_S", "0"),
+            if (double.TryParse(EnvOr("ATOI_STREAM_WAIT_S", "0"),
                                 System.Globalization.NumberStyles.Float,
                                 System.Globalization.CultureInfo.InvariantCulture, out double wait) && wait > 0)
             {
@@ -120,7 +120,7 @@ public partial class DemoPage : RbfxHostPage
                 Log(LST + string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"{wait:0} 秒待った（ATOI_STREAM_WAIT_S）→ 配信を始める"));
             }
-            if (Spp("ATOI_STREAM_VIA", "auto") == "board")
+            if (EnvOr("ATOI_STREAM_VIA", "auto") == "board")
             {
                 // 目印入りで始まりを待つ（手の送信＝広場への決め手投下・50 秒で諦める）
                 while (!StreamBusy && !start.IsCompleted && sw.Elapsed.TotalSeconds < 50) await Task.Delay(100);
@@ -141,12 +141,12 @@ public partial class DemoPage : RbfxHostPage
                 // ついでに声を用意する：録音→登録→画の直前で結合まで＝ストアハウスの反復 GC が
                 // 決め手・防護の同期窓を食うのを、食われないうちに済ませる（台 38 ms の根治）。
                 // 場合分けで段を変えず常設（budget=0 で告知を足さない＝通常の配信は振る舞い不変）。
-                if (Spp("ATOI_LIVE_VIDEO_SCRIPT", "0") == "1")
+                if (EnvOr("ATOI_LIVE_VIDEO_SCRIPT", "0") == "1")
                     await LiveVideoScriptAsync(() => StreamParts.StreamLive || start.IsCompleted);
                 // For example, "18:hello,5:hi" becomes (5,"hi") then (18,"hello") after sorting.
                 // Entries without exactly one colon are dropped, and a non-numeric time throws
                 // into the catch below.
-                var beats = Spp("ATOI_STREAM_VOICE_SCRIPT", "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+                var beats = EnvOr("ATOI_STREAM_VOICE_SCRIPT", "").Split(',', StringSplitOptions.RemoveEmptyEntries)
                     .Select(x => x.Split(':')).Where(x => x.Length == 2)
                     .Select(x => (at: double.Parse(x[0], System.Globalization.CultureInfo.InvariantCulture), text: x[1]))
                     .OrderBy(a => a.at).ToList();
@@ -154,7 +154,7 @@ public partial class DemoPage : RbfxHostPage
                 // 訪問感じません計測器の足跡点検・frame3708 の 31 ms）。
                 // 通常配信は budget=0 で弾をそのまま手前に流す — 場合分けで段を変えず常設
                 // （この mac 計測の IL-only が遅送り 93/85 bins を消した — 2026-07-16）。
-                double gcEvery = double.TryParse(Spp("ATOI_STREAM_GC_EVERY_S", "0"),
+                double gcEvery = double.TryParse(EnvOr("ATOI_STREAM_GC_EVERY_S", "0"),
                     System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double g) ? g : 0;
                 double nextGc = gcEvery;

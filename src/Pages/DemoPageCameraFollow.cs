@@ -491,14 +491,14 @@ public partial class DemoPage
         // cut's anchors.
         scene ??= _scene;
         if (!RbfxSceneUtilities.IsHandleValid(scene.HeadNode)) return null;
-        if (RbfxBridge.NodeGetWorldPosition(scene.HeadNode, out var head) != RbfxErrNo.Ok) return null;
+        if (RbfxBridge.NodeGetWorldPosition(scene.HeadNode, out var head) != RbfxApiResult.Ok) return null;
         // The floor height stays that of the original anchors, and head and thigh positions are
         // divided by Cm before use. The leg height is the average of whichever thigh bones were
         // read, measured from that floor, or NaN if neither was.
         var spring = at0.Base.Y; var leg = float.NaN; int n = 0; var sum = 0f;
         foreach (var b in new[] { "Thigh_L", "Thigh_R" })
             if (scene.BoneNodes.TryGetValue(b, out var h))
-                if (RbfxBridge.NodeGetWorldPosition(h, out var p) == RbfxErrNo.Ok)
+                if (RbfxBridge.NodeGetWorldPosition(h, out var p) == RbfxApiResult.Ok)
                 { sum += p.Y / Cm; n++; }
         if (n > 0) leg = sum / n - spring;
         // The new floor point sits under the head at the original floor height, head height is
