@@ -32,10 +32,10 @@ public partial class DemoPage: NorroRia.Rbfx.RbfxHostPage
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         // These parses run before the `try`, so invalid text throws out of the method and no
         // result files are written.
-        int reps = int.Parse(Sw("ATOI_LIVE_UI_REPS", "10"), inv);
-        double holdAfter = double.Parse(Sw("ATOI_LIVE_UI_HOLD_AFTER", "6"), inv);
-        double peerWait = double.Parse(Sw("ATOI_LIVE_UI_PEER_WAIT", "40"), inv);
-        string tag = Sw("ATOI_LIVE_TAG", "uiloop");
+        int reps = int.Parse(EnvOr("ATOI_LIVE_UI_REPS", "10"), inv);
+        double holdAfter = double.Parse(EnvOr("ATOI_LIVE_UI_HOLD_AFTER", "6"), inv);
+        double peerWait = double.Parse(EnvOr("ATOI_LIVE_UI_PEER_WAIT", "40"), inv);
+        string tag = EnvOr("ATOI_LIVE_TAG", "uiloop");
         var outDir = Path.Combine(VideoFitRoot(), "atoi_live_out", tag);
         Directory.CreateDirectory(outDir);
         // Old outputs are cleared first so a stale `done.txt` from an earlier run cannot be
@@ -46,7 +46,7 @@ public partial class DemoPage: NorroRia.Rbfx.RbfxHostPage
         var rows = new List<string> {
             "回\t止めた側\tつながるまで秒\t短い押しで止まらない\t止めてから閉じるまでms\t閉じた番号につなげない\t結果" };
         int ok = 0;
-        var modes = Sw("ATOI_LIVE_UI_MODES", "mac,phone").Split(',',
+        var modes = EnvOr("ATOI_LIVE_UI_MODES", "mac,phone").Split(',',
             StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // 映るスライドをファイルから選ぶ
         string sl = Environment.GetEnvironmentVariable("ATOI_LIVE_SLIDES_FILES");

@@ -27,7 +27,7 @@ public partial class DemoPage : RbfxHostPage
     async Task RunPresenterEdgeAsync()
     {
         var inv = CultureInfo.InvariantCulture;
-        var sceneId = EdgeEnv("ATOI_SCENE", "pres_intro_5"); // つどう壁
+        var sceneId = EnvOr("ATOI_SCENE", "pres_intro_5"); // つどう壁
         bool desktop = OperatingSystem.IsMacCatalyst() || OperatingSystem.IsWindows();
         var dir = Path.Combine(Path.GetTempPath(), "atoi_pres_edge");
         Directory.CreateDirectory(dir);
@@ -94,7 +94,7 @@ public partial class DemoPage : RbfxHostPage
             {
                 // 寸法ごとの一巡。「now」は今の窓、他は その大きさの窓に置く。
                 // 値の前後の空白は外す。
-                foreach (var s in EdgeEnv("ATOI_EDGE_SIZES", "now,1468x919,1280x800,1100x919,960x919,900x860,760x1000")
+                foreach (var s in EnvOr("ATOI_EDGE_SIZES", "now,1468x919,1280x800,1100x919,960x919,900x860,760x1000")
                              .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (s == "now") jobs.Add(("今の窓", null));
@@ -113,7 +113,7 @@ public partial class DemoPage : RbfxHostPage
             {
                 jobs.Add(("今の向き", null));
                 // 戻す前に 描くコマを止める（戻した直後に カードが消えて 幽霊の 消えかけが撮れる欠け）。
-                if (EdgeEnv("ATOI_EDGE_ROTATE", "1") != "0")
+                if (EnvOr("ATOI_EDGE_ROTATE", "1") != "0")
                 {
                     // All three rotation steps run the same action, which stops _running before
                     // EdgeReset, as the comment above explains.
@@ -126,7 +126,7 @@ public partial class DemoPage : RbfxHostPage
             // An unset or non-integer value gives 0.
             int holdMs = int.TryParse(Environment.GetEnvironmentVariable("ATOI_EDGE_HOLD_MS"), out var hm) ? hm : 0;
             // onlyPastView is true only when the setting equals "all" exactly.
-            bool onlyPastView = EdgeEnv("ATOI_EDGE_VIEWS", "all") == "all";
+            bool onlyPastView = EnvOr("ATOI_EDGE_VIEWS", "all") == "all";
             foreach (var (jobName, rotate) in jobs)
             {
                 if (rotate != null)

@@ -12,6 +12,7 @@ using NorroRia.Motion;
 using NorroRia.Motion.Live;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
+using NorroRia.Ui;
 using NorroRia.LiveStream;
 using NorroRia.Motion.VideoFit;
 using static NorroRia.Bake.LightGarments;

@@ -204,7 +204,7 @@ public partial class DemoPage : RbfxHostPage
             TA(Feature.PresPackage, () => PresMakePackAsync(entry.Id))), 2, 0);
         // The toggle is written to preferences as soon as it is flipped.
         grid.Add(MakeScenesButton(TL(_presSplitActors ? Str.Pres_SplitActorsOn : Str.Pres_SplitActorsOff, Feature.PresPackage), "scenes_pres_split",
-            TA(Feature.PresPackage, () => { _presSplitActors = !_presSplitActors; Prefs.Set(PresOptsSplitKey, _presSplitActors); LogScenes("配役を分ける", entry.Id, true, _presSplitActors ? "する" : "しない"); return Task.CompletedTask; })), 2, 1);
+            TA(Feature.PresPackage, () => { _presSplitActors = !_presSplitActors; Preferences.Default.Set(PresOptsSplitKey, _presSplitActors); LogScenes("配役を分ける", entry.Id, true, _presSplitActors ? "する" : "しない"); return Task.CompletedTask; })), 2, 1);
         grid.Add(MakeScenesButton(Str.Pres_FallbackStarter(_presFallback ?? Str.Pres_FallbackAuto), "scenes_pres_fallback", async () =>
         {
             // `left` is the first fallback choice that some motion starts with, or else the first
@@ -219,7 +219,7 @@ public partial class DemoPage : RbfxHostPage
             var label = pick == Str.Pres_FallbackAuto ? Str.Pres_FallbackAuto : pick[..^(Str.Motions_MotionLook(_motions.FirstOrDefault(m => m.FirstMotion == left)?.Name ?? Str.Pres_FallbackUnknown).Length + 3)];
             _presFallback = pick == Str.Pres_FallbackAuto ? null : left;
             // Choosing auto removes the stored preference instead of saving a value.
-            if (_presFallback != null) Prefs.Set(PresOptsFallbackKey, left); else Prefs.Remove(PresOptsFallbackKey);
+            if (_presFallback != null) Preferences.Default.Set(PresOptsFallbackKey, left); else Preferences.Default.Remove(PresOptsFallbackKey);
             LogScenes("代わりの発表台詞", label);
         }), 3, 0);
         ScenesSelected.Children.Add(grid);
