@@ -64,14 +64,14 @@ public partial class DemoPage : RbfxHostPage
         SeekTo(0);
         // Ends early on success (Prep set) or on either failure (Result not Ok, PrepareFailed), so
         // a failure does not use up the whole wait; the check still demands Prep.
-        var prepared = await WaitUntilAsync(() => job.Prep != null || job.Result is { Ok: false } || job.PrepareFailed != null, 60);
+        var prepared = await WaitUntil(() => job.Prep != null || job.Result is { Ok: false } || job.PrepareFailed != null, 60);
         Check(prepared && job.Prep != null, string.Create(CultureInfo.InvariantCulture,
             $"{step}：再生中に揃って用意した（落とす {job.Result?.FetchMs} ms・揃ったのは始めてから {job.ReadyMs} ms・用意 {job.PreparedMs - job.PrepareStartMs} ms・場面 {_clock:0.0} 秒）"));
         // The optional hook runs after preparation and before waiting for the commit, so it can
         // act on the prepared job.
         if (beforeWait != null) await beforeWait(job);
 
-        var committed = await WaitUntilAsync(() => job.Committed, 60);
+        var committed = await WaitUntil(() => job.Committed, 60);
         Check(committed && job.Moment == want && CurrentFaceId() == realFace, string.Create(CultureInfo.InvariantCulture,
             $"{step}：{want} で替えた（替えた所 {job.Moment ?? "替えていない"}・場面 {job.CommitClock:0.000} 秒・この回 {job.CommitFrameMs} ms・暗転 {job.DipAtCommit:0.00}）"));
         // A slide-moment swap must land on a fully dark frame, with the dip at least 0.999.
@@ -83,7 +83,7 @@ public partial class DemoPage : RbfxHostPage
         // count may exceed the baseline Item10 by at most 2, so a baseline of 3 allows 5.
         if (committed && moment != "video")
         {
-            await WaitUntilAsync(() => PresActorLastSwap is { } s && s.Item1 == job.Moment && _presActorFramesAfter < 0, 6);
+            await WaitUntil(() => PresActorLastSwap is { } s && s.Item1 == job.Moment && _presActorFramesAfter < 0, 6);
             if (PresActorLastSwap is { } swap)
             {
                 Check(swap.Item8 == 0 && swap.Item9 == 0, $"{step}：混ざったコマ {swap.Item8}・裸や欠け {swap.Item9}");
@@ -96,7 +96,7 @@ public partial class DemoPage : RbfxHostPage
         if (committed)
         {
             // Stall and memory figures are read only after the commit window has closed.
-            await WaitUntilAsync(() => CommitWindowClosed(job), 3);
+            await WaitUntil(() => CommitWindowClosed(job), 3);
             int maxStallFrames;
             double maxStallMs;
             // Android gets looser limits: 450 ms and 20 frames, against 250 ms and 8 frames

@@ -47,12 +47,12 @@ public partial class DemoPage {
 
       // The assets are loaded only on the first run, and later runs reuse the cached set.
       _l1Assets ??= Motion.VideoFit.VideoFitPipeline.Assets.FromJson(
-        await ReadTextAsync("videofit/rig_h165_muscular.json"),
-        await ReadTextAsync("videofit/vocab_h165_muscular.json"),
-        await ReadTextAsync("videofit/hand_model_R_h165_muscular.json"),
-        await ReadTextAsync("videofit/hand_model_L_h165_muscular.json"),
-        await ReadTextAsync("videofit/body_mesh_h165_muscular.json"),
-        await ReadTextAsync("bodies/rigdef-1.json"));
+        await ReadPackageText("videofit/rig_h165_muscular.json"),
+        await ReadPackageText("videofit/vocab_h165_muscular.json"),
+        await ReadPackageText("videofit/hand_model_R_h165_muscular.json"),
+        await ReadPackageText("videofit/hand_model_L_h165_muscular.json"),
+        await ReadPackageText("videofit/body_mesh_h165_muscular.json"),
+        await ReadPackageText("bodies/rigdef-1.json"));
       // Reads TorsoField and FaceDepthRig and discards them, so any work their getters do happens
       // here, inside the swLoad timing logged below.
       _ = _l1Assets.TorsoField;

@@ -202,7 +202,7 @@ public partial class DemoPage : RbfxHostPage
             // Only folders containing scene.json count. Ordinal sorting keeps the scene order
             // stable between runs.
             var scenes = Directory.GetDirectories(root).Where(d => File.Exists(Path.Combine(d, "scene.json"))).OrderBy(d => d, StringComparer.Ordinal).ToList();
-            note($"場面 {scenes.Count} 本・開始時 {MemoryText()}");
+            note($"場面 {scenes.Count} 本・開始時 {NorroRia.Utilities.ProcessMemory.Summary()}");
             // Defaults to 2 when the variable is missing or unparsable. Zero or a negative value
             // runs nothing yet still reports OK.
             int runs = int.TryParse(Environment.GetEnvironmentVariable("ATOI_VV_RUNS"), out var r) ? r : 2;
@@ -213,20 +213,20 @@ public partial class DemoPage : RbfxHostPage
                 // don't overwrite each other's output.
                 using (var core = new VoicevoxCore(component, note))
                 {
-                    note($"[{run} 回目] CORE {core.Version} を用意 {sw.ElapsedMilliseconds}ms・{MemoryText()}");
+                    note($"[{run} 回目] CORE {core.Version} を用意 {sw.ElapsedMilliseconds}ms・{NorroRia.Utilities.ProcessMemory.Summary()}");
                     foreach (var scene in scenes)
                     {
                         // The timer restarts per scene, so each line shows the time elapsed within
                         // its scene.
                         sw.Restart();
                         foreach (var w in VoicevoxSpeech.SynthScene(core, File.ReadAllText(Path.Combine(scene, "scene.json")), Path.Combine(scene, $"app{run}"), note, null, null, null))
-                            note($"{Path.GetFileName(scene)}：{w.Wav}・{w.DurationSeconds} 秒・{w.Lines} 文・{sw.ElapsedMilliseconds}ms・{MemoryText()}");
+                            note($"{Path.GetFileName(scene)}：{w.Wav}・{w.DurationSeconds} 秒・{w.Lines} 文・{sw.ElapsedMilliseconds}ms・{NorroRia.Utilities.ProcessMemory.Summary()}");
                     }
                 }
                 // The core is disposed before collecting, so the memory figure shows what remains
                 // after cleanup.
                 GC.Collect();
-                note($"[{run} 回目] 片付けた後 {MemoryText()}");
+                note($"[{run} 回目] 片付けた後 {NorroRia.Utilities.ProcessMemory.Summary()}");
             }
             note("結果 OK");
         }

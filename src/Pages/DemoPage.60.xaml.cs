@@ -31,12 +31,12 @@ public partial class DemoPage : RbfxHostPage
         // The assets are read only on the first call, and later runs reuse the cached _l1Assets.
         if (_l1Assets == null)
         {
-            var rig = await ReadAssetAsync("videofit/rig_h165_muscular.json");
-            var vocab = await ReadAssetAsync("videofit/vocab_h165_muscular.json");
-            var handR = await ReadAssetAsync("videofit/hand_model_R_h165_muscular.json");
-            var handL = await ReadAssetAsync("videofit/hand_model_L_h165_muscular.json");
-            var mesh = await ReadAssetAsync("videofit/body_mesh_h165_muscular.json");
-            var rigdef = await ReadAssetAsync("bodies/rigdef-1.json");
+            var rig = await ReadPackageText("videofit/rig_h165_muscular.json");
+            var vocab = await ReadPackageText("videofit/vocab_h165_muscular.json");
+            var handR = await ReadPackageText("videofit/hand_model_R_h165_muscular.json");
+            var handL = await ReadPackageText("videofit/hand_model_L_h165_muscular.json");
+            var mesh = await ReadPackageText("videofit/body_mesh_h165_muscular.json");
+            var rigdef = await ReadPackageText("bodies/rigdef-1.json");
             _l1Assets = VideoFitPipeline.Assets.FromJson(rig, vocab, handR, handL, mesh, rigdef);
         }
         // Both properties are read and discarded, so any work they do happens here rather than

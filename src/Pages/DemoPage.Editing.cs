@@ -72,6 +72,38 @@ public partial class DemoPage
         await File.WriteAllTextAsync(Path.Combine(shotDir, "scene_after.json"), beforeClose);
         Log($"[EditUI] 区画を開いてから戻るまで：押した {editOps} 回・{editSeconds:0.0} 秒（画を撮る時間を除く）・NG {ng}・閉じる前の印 {marksBeforeClose.Count}・メモリ {NorroRia.Utilities.ProcessMemory.Summary()}");
         Log("[EditUI] ===== 編集画面の確認 終了 =====");
+
+        // 編集の板の中のボタンを AutomationId で探す。
+        Button? Smid(string id) =>
+            EditPanel.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.AutomationId == id);
+
+        // 押して、走った仕事が終わるまで待つ。押した数・かかった時間・貫通の印を一行に残す。
+        async Task MatrixTapAsync(Button? button, string label)
+        {
+            string name = label.Length > 0 ? label : button?.Text ?? "";
+            if (button == null || !button.IsEnabled)
+            {
+                ng++;
+                Log($"[EditUI] NG 押せない：{name}");
+                return;
+            }
+            ops++;
+            int frames0 = _frameCount;
+            var tap = System.Diagnostics.Stopwatch.StartNew();
+            ((IButtonController)button).SendClicked();
+            await Task.Yield();
+            if (_uiTask is { } t) await t;
+            pierceRows.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                $"{name}\t{_pierceMarks.Count}\t{_frameCount - frames0}\t{tap.Elapsed.TotalSeconds:0.000}\t{string.Join(",", _pierceMarks.Values)}"));
+        }
+
+        // 画を撮る時間は区画の時間に数えない。
+        async Task ShotMatrixAsync(string to, string label)
+        {
+            shotWatch.Start();
+            try { await SaveShotAsync(to, label, "full_body", 0f); }
+            finally { shotWatch.Stop(); }
+        }
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ public partial class DemoPage
     // ---- 場面 id ----
     private const string SetBuildSceneId = "set_build";
     private const string PlanDoorScene = "plan_door_check";
-    private const string PlanDoorOpenScene = "plan_door_open_check";
+    private const string PlanDoorOpenScene = "plan_door_check_open";
     private const string FirstTwelveSceneForCheck = "first12_check";
     private const string AssetPreviewSceneId = "asset_preview";
 

@@ -65,7 +65,7 @@ public partial class DemoPage
             string CopyIn(string src)
             {
                 if (copied.TryGetValue(src, out var d)) return d;
-                var n = $"{copied.Count + 1:D3}_{SafeFileName(Path.GetFileName(src))}";
+                var n = $"{copied.Count + 1:D3}_{SafeName(Path.GetFileName(src))}";
                 File.Copy(src, Path.Combine(stage, "slides", n), true);
                 copied[src] = d = "slides/" + n;
                 return d;

@@ -1,0 +1,77 @@
+/*
+ * Small helpers the second half's checks share: averages of timing samples, the floor plan
+ * check's log and verdict lines, JSON arrays for learn-list looks, canonical text for comparing
+ * scripts and scenes, short snippets for log lines and joining a portal URL with a file name.
+ */
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace NorroRia.Pages;
+
+public partial class DemoPage
+{
+    /// <summary>平均（ms）。空なら 0。</summary>
+    private static double MeanMs(IEnumerable<double> v)
+    {
+        double sum = 0;
+        int n = 0;
+        foreach (var x in v) { sum += x; n++; }
+        return n == 0 ? 0 : sum / n;
+    }
+
+    /// <summary>秒を ms に。</summary>
+    private static double sla(double seconds) => seconds * 1000d;
+
+    // ---- 平面図の確かめ（F12〜F16）----
+    private int _pcOk;
+    private int _pcNg;
+
+    private void PcLog(string line) => Log("[PlanCheck] " + line);
+
+    private void PcJudge(bool ok, string what)
+    {
+        if (ok) _pcOk++; else _pcNg++;
+        PcLog($"{(ok ? "OK" : "NG")} {what}（OK {_pcOk}・NG {_pcNg}）");
+    }
+
+    // ---- 見本の外見の JSON ----
+    private static JsonArray JsonStrings(IEnumerable<string> ids) =>
+        new(ids.Select(id => (JsonNode?)JsonValue.Create(id)).ToArray());
+
+    private static JsonObject JsonColors(IEnumerable<(string Garment, string Hex)> colors)
+    {
+        var o = new JsonObject();
+        foreach (var (garment, hex) in colors) o[garment] = hex;
+        return o;
+    }
+
+    /// <summary>
+    /// 比べるための形：JSON は字の並びを揃えて書き、文は改行を揃えて前後の空白を落とす。
+    /// </summary>
+    private static string Canon(object? value) => value switch
+    {
+        null => "",
+        string s => s.Replace("\r\n", "\n").Trim(),
+        JsonNode n => n.ToJsonString(new JsonSerializerOptions { WriteIndented = false }),
+        _ => JsonSerializer.Serialize(value),
+    };
+
+    /// <summary>ログに出す文を 24 字までに詰める。</summary>
+    private static string Snip(string? text)
+    {
+        string t = (text ?? "").Replace('\n', ' ');
+        return t.Length <= 24 ? t : t[..24] + "…";
+    }
+
+    /// <summary>置き場の URL にファイル名をつなぐ（間の / は一つ）。</summary>
+    private static Uri UrlJoin(string portal, string file) =>
+        new(portal.TrimEnd('/') + "/" + file.TrimStart('/'));
+
+    /// <summary>字幕の印に付いた効果の一つを「種類:値」の字にする。</summary>
+    private static string smc(JsonNode? e)
+    {
+        if (e is not JsonObject o) return "";
+        var kv = o.FirstOrDefault(p => p.Key != "at");
+        return kv.Key == null ? "" : kv.Key + ":" + (kv.Value is JsonValue v ? v.ToString() : kv.Value?.ToJsonString());
+    }
+}
