@@ -64,8 +64,8 @@ public partial class DemoPage
     }
 
     /// <summary>置き場の URL にファイル名をつなぐ（間の / は一つ）。</summary>
-    private static Uri UrlJoin(string portal, string file) =>
-        new(portal.TrimEnd('/') + "/" + file.TrimStart('/'));
+    private static Uri UrlJoin(Uri portal, string file) =>
+        new(portal.AbsoluteUri.TrimEnd('/') + "/" + file.TrimStart('/'));
 
     /// <summary>字幕の印に付いた効果の一つを「種類:値」の字にする。</summary>
     private static string smc(JsonNode? e)

@@ -79,6 +79,14 @@ namespace NorroRia.Pages
 			Log($"[UiWalk] 区画 5 つ：字の欠け {clip}・高さ 44 未満 {low}");
 			return;
 
+			// 押して、走った仕事が終わるまで待つ。
+			async Task TapAsync(Button button)
+			{
+				((IButtonController)button).SendClicked();
+				await Task.Yield();
+				if (_uiTask is { } t) await t;
+			}
+
 			async Task Check(string name)
 			{
 				await Task.Delay(500);

@@ -359,5 +359,23 @@ public partial class DemoPage
         // 確かめ用に作った場面を片付ける
         RemoveTemplateCheckScenes("TemplateUI", flowSceneId);
         Log($"[TemplateUI] ===== 導線の確認 終わり：NG {ng} 件（場面 {flowSceneId}）=====");
+
+        // 押せるはずのボタンは押して仕事の終わりを待ち、押せないはずのボタンは押せないことを確かめる。
+        async Task<bool> PerformAsync(Button? button, string label, bool expectEnabled = true)
+        {
+            if (button == null) { ng++; Log($"[TemplateUI] NG ボタンが無い：{label}"); return false; }
+            if (button.IsEnabled != expectEnabled)
+            {
+                ng++;
+                Log($"[TemplateUI] NG {label}：{(button.IsEnabled ? "押せてしまう" : "押せない")}");
+                return false;
+            }
+            if (!expectEnabled) { Log($"[TemplateUI] {label}：押せない（そのはず）"); return true; }
+            ((IButtonController)button).SendClicked();
+            await Task.Yield();
+            if (_uiTask is { } t) await t;
+            Log($"[TemplateUI] 押した：{label}");
+            return true;
+        }
     }
 }
