@@ -92,7 +92,7 @@ public partial class DemoPage
 
         Log($"[ExportUI] 場面を開いた {openWatch.Elapsed.TotalSeconds:0.0}秒：{ProcessMemory.Describe()}");
         _exportAspect = VideoExportPlan.ParseAspect(EnvOr("EVSALIA_EXPORT_ASPECT", "9:16"));
-        _exportQuality = EnvOr("EVSALIA_EXPORT_H", "1080") == "720" ? ExportQuality.Hd720 : ExportQuality.Hd1080;
+        _exportQuality = EnvOr("EVSALIA_EXPORT_H", "1080") == "720" ? ExportQuality.Fast720 : ExportQuality.Standard1080;
         string lengthText = EnvOr("EVSALIA_EXPORT_TO", "");
         // An empty EVSALIA_EXPORT_TO keeps the scene's own length; any other value must parse as
         // an invariant-culture number, or it throws.

@@ -109,7 +109,7 @@ public partial class DemoPage
     void OnCycleExportQualityClicked(object? sender, EventArgs e)
     {
         if (!TierLock.Check(this, Feature.Export1080)) return;
-        _exportQuality = _exportQuality == NorroRia.Media.ExportQuality.Fast720 ? NorroRia.Media.ExportQuality.Max1080 : NorroRia.Media.ExportQuality.Fast720;
+        _exportQuality = _exportQuality == NorroRia.Media.ExportQuality.Fast720 ? NorroRia.Media.ExportQuality.Standard1080 : NorroRia.Media.ExportQuality.Fast720;
         UpdateExportButtons();
     }
 

@@ -180,10 +180,10 @@ public partial class DemoPage
                             // and the check fields stay empty.
                             if (check && _lastPoses != null)
                             {
-                                SetStatus($"突き抜けを数えている（{body} × {set}）…", working: true);
+                                SetStatus($"突き抜けを数えている（{body} × {set}）…", ok: true);
                                 var poses = _lastPoses; var bakes = plan.BakeAll(poses, 0);
                                 var layers = BakeLayers(garments, bakes, plan);
-                                var result = await Task.Run(() => BakeCheck.Check(plan.Mesh, bakes, skin, poses.Dt, layers));
+                                var result = await Task.Run(() => BakeCheck.Measure(skin, poses, layers));
                                 checks = BakeCheck.Describe(result, poses.LeadIn, poses.Dt).Replace('\t', ' ').Replace('\n', ' ');
                                 // The worst cloth depth is taken across all cloth pairs, or 0 when
                                 // there are none.
@@ -194,7 +194,7 @@ public partial class DemoPage
                                 // prefix, so it still counts as OK and is installed.
                                 if (result.Skin.WorstDepthCm >= 1f || worstCloth >= 1f)
                                     verdict = string.Format(inv, "要確認（肌 最深 {0:0.00}cm・服どうし 最深 {1:0.00}cm）", result.Skin.WorstDepthCm, worstCloth);
-                                SetStatus($"伸び・自己交差を数えている（{body} × {set}）…", working: true);
+                                SetStatus($"伸び・自己交差を数えている（{body} × {set}）…", ok: true);
                                 var stretch = await Task.Run(() => GarmentMetrics.Max(plan, bakes));
                                 var self = await Task.Run(() => GarmentMetrics.SelfIntersections(plan, bakes));
                                 // Converts a frame to seconds after the lead-in. For example,
@@ -206,7 +206,7 @@ public partial class DemoPage
                                 int shotCount = -1; string shotNote = "画なし";
                                 if (shots)
                                 {
-                                    SetStatus($"画を撮っている（{body} × {set}）…", working: true);
+                                    SetStatus($"画を撮っている（{body} × {set}）…", ok: true);
                                     var extraTimes = new List<(string Name, double Seconds)>();
                                     if (!double.IsNaN(skinT)) extraTimes.Add(("skin", skinT));
                                     if (!double.IsNaN(stretchT)) extraTimes.Add(("stretch", stretchT));

@@ -247,7 +247,7 @@ public partial class DemoPage
 					_lastBakerBody = baker.Body;
 					if (liveLight)
 					{
-						SetStatus(Str.Main_GarmentLightPreparingPerFrame((int)level), busy: true);
+						SetStatus(Str.Main_GarmentLightPreparingPerFrame((int)level), ok: true);
 						Dictionary<string, (Vec3 Origin, Vec3 Forward)>? restAxes = null;
 						// Rest bone axes are passed to the plan only when a rig definition exists.
 						if (_rigdef is { } rigDef)
@@ -260,7 +260,7 @@ public partial class DemoPage
 					}
 					else if (light)
 					{
-						SetStatus(Str.Main_GarmentLightLevel((int)level), busy: true);
+						SetStatus(Str.Main_GarmentLightLevel((int)level), ok: true);
 						(bakes, lightStats) = await LightGarments.BuildAllAsync(prepared, poses!, level, Log, baker.Body);
 						_lastSkinMsPerFrame = lightStats.SkinMsPerFrame;
 					}
@@ -331,7 +331,7 @@ public partial class DemoPage
 				// as a failure.
 				if (BakeGaveUp(gen, player, "例外 " + ex.GetType().Name + " の後")) return false;
 				Log($"[Bake] 失敗: {ex}");
-				SetStatus(Str.Main_GarmentBakeFailed(ex.Message), busy: false);
+				SetStatus(Str.Main_GarmentBakeFailed(ex.Message), ok: true);
 				return false;
 			}
 			if (BakeGaveUp(gen, player, light ? "軽いで作った後" : "焼いた後")) return false;

@@ -96,7 +96,7 @@ public partial class DemoPage
         if (!_scene.HasBody || _player == null) return;
         var sw = Stopwatch.StartNew();
         var (ok, what) = await SwitchItemsAsync();
-        SetStatus(ok ? Str.Pick_ItemsSwitched(sw.ElapsedMilliseconds, what) : Str.Pick_ItemsSwitchFailed(what), normal: ok);
+        SetStatus(ok ? Str.Pick_ItemsSwitched(sw.ElapsedMilliseconds, what) : Str.Pick_ItemsSwitchFailed(what), ok: ok);
     }
 
     /// 着せ方を順に切り替える（なし → light → baked → なし）
@@ -156,7 +156,7 @@ public partial class DemoPage
         if (!_scene.HasBody) { _makeupIndex = next; UpdateButtons(); return; }   // 体が無ければ選びだけ進める
         // The body is reloaded unless ATOI_MAKEUP_FACEONLY is exactly "1".
         var (ok, ms, what) = await SwitchMakeupAsync(next, reloadBody: !MakeupFaceOnly);
-        SetStatus(ok ? Str.Pick_MakeupSwitched(ms, what) : Str.Pick_MakeupSwitchFailed(what), normal: ok);
+        SetStatus(ok ? Str.Pick_MakeupSwitched(ms, what) : Str.Pick_MakeupSwitchFailed(what), ok: ok);
     }
 
     private async void OnCycleWigClicked(object? sender, EventArgs e)
@@ -164,7 +164,7 @@ public partial class DemoPage
         int next = (_wigIndex + 1) % (_wigFiles.Length + 1);
         if (!_scene.HasBody) { _wigIndex = next; UpdateButtons(); return; }      // 体が無ければ選びだけ進める
         var (ok, ms, what) = await SwitchWigAsync(next);
-        SetStatus(ok ? Str.Pick_WigSwitched(ms, what) : Str.Pick_WigSwitchFailed(what), normal: ok);
+        SetStatus(ok ? Str.Pick_WigSwitched(ms, what) : Str.Pick_WigSwitchFailed(what), ok: ok);
     }
 
     /// 調査用（ATOI_MAKEUP_FACEONLY=1）：化粧の切り替えで体を読み直さない

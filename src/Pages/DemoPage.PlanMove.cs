@@ -114,7 +114,7 @@ public partial class DemoPage
 	{
 		if (!PlanGroupable(id))
 		{
-			SetStatus(Str.Plan_NotGroupable(PlanName(id)), error: false);
+			SetStatus(Str.Plan_NotGroupable(PlanName(id)), ok: true);
 			Log($"[Plan] まとめて選べない：{id}");
 			return;
 		}
@@ -136,7 +136,7 @@ public partial class DemoPage
 		// 人物は群に入れない。
 		if (hit is not null && hit.StartsWith("actor:", StringComparison.Ordinal))
 		{
-			SetStatus(Str.Plan_NotGroupable(PlanName(hit)), error: false);
+			SetStatus(Str.Plan_NotGroupable(PlanName(hit)), ok: true);
 			return;
 		}
 
@@ -287,7 +287,7 @@ public partial class DemoPage
 		// 物は 40 個まで。
 		if ((_plan.Props.Count + keys.Count) > 40)
 		{
-			SetStatus(Str.Plan_TooMany(40), error: false);
+			SetStatus(Str.Plan_TooMany(40), ok: true);
 			return fork;
 		}
 		// Each copy starts from the stage set's own props JSON, and its position fields are

@@ -106,24 +106,24 @@ public partial class DemoPage
         string? sceneId = _requestedSceneId;
         if (sceneId != null)
         {
-            SetStatus(Str.Main_Reinit3DReopening(ShownSceneName(sceneId)), normal: true);
+            SetStatus(Str.Main_Reinit3DReopening(ShownSceneName(sceneId)), ok: true);
             if (await OpenSceneAsync(sceneId))
             {
                 // Playback resumes from the position captured before teardown.
                 _clock = clock;
                 if (refused == null)
-                    SetStatus(Str.Main_Reinit3DReopened(ShownSceneName(sceneId), clock), normal: true);
-                else SetStatus(Str.Pres_RefusedReopened(refused, ShownSceneName(sceneId)), normal: false);
+                    SetStatus(Str.Main_Reinit3DReopened(ShownSceneName(sceneId), clock), ok: true);
+                else SetStatus(Str.Pres_RefusedReopened(refused, ShownSceneName(sceneId)), ok: false);
             }
         }
         else if (_requestedBody)
         {
-            SetStatus(Str.Main_Reinit3DReassembling, normal: true);
+            SetStatus(Str.Main_Reinit3DReassembling, ok: true);
             await AssembleAsync();
             // Skipped when a newer restore has begun, so its status is not overwritten.
-            if (refused != null && !Stale(gen)) SetStatus(refused, normal: false);
+            if (refused != null && !Stale(gen)) SetStatus(refused, ok: false);
         }
-        else SetStatus(refused ?? Str.Main_Reinit3DPickLook, normal: refused == null);
+        else SetStatus(refused ?? Str.Main_Reinit3DPickLook, ok: refused == null);
     }
 
     /// <summary>

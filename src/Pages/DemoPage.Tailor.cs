@@ -295,7 +295,7 @@ public partial class DemoPage
     /// </summary>
     private async void OnTailorSaveClicked(object sender, EventArgs e)
     {
-        if (TierLocked(_setBuild != null ? Feature.SetBuild : Feature.Tailor)) return;
+        if (TierLocked(_setBuild != null ? Feature.SetAndEdit : Feature.Dressup)) return;
         if (_setBuild != null)
         {
             var setSaving = SaveSetBuildAsync();

@@ -19,9 +19,17 @@ namespace NorroRia.Pages
     {
         private enum LiveUiMode
         {
+            None,
+
             Native,
 
             Studio,
+
+            Recv,
+
+            Send,
+
+            Camera,
         }
 
         /// <summary>
