@@ -86,7 +86,7 @@ public partial class DemoPage
         var cap0 = ReadLineTimingCaptions();
         var gates0 = MouthGateSignature();
         var moves0 = MoveSignature();
-        var camera0 = CameraSignature();
+        var camera0 = CameraSignature(inv);
         Log(string.Create(inv, $"[LineTiming] 押す前：行 {lines.Count}・行 {lineNo}（{line.Id}）の字幕 {cap0[line.CueId].Item1:0.000}〜{cap0[line.CueId].Item2:0.000}・門の区間 {gates0.Count(IsGateSpanMark)}・振りの区間 {moves0.Count(IsMoveSpanMark) + LineTimingPlayers().Count}"));
 
         // The last argument is true only for the press meant to cross the next line.
@@ -100,7 +100,7 @@ public partial class DemoPage
         var cap1 = ReadLineTimingCaptions();
         var gates1 = MouthGateSignature();
         var moves1 = MoveSignature();
-        var camera1 = CameraSignature();
+        var camera1 = CameraSignature(inv);
         var prev = lines[lineNo - 2];
         // For example, a start of 12.000 before and 12.500 after gives +0.5; the previous line's
         // end may move +0.5 or stay, and no other cue may change.

@@ -44,7 +44,7 @@ public partial class DemoPage : RbfxHostPage
             Log($"[Pick] 人物のチップ：{ActorChips.Items.Count} 個・見える {ChainVisible(ActorChips)}");
             var ids = new List<string> { "a1" };
             ids.AddRange(_crowd.Select(c => c.Id));
-            await ShootAsync(dir, "a"); await ShootAsync(dir, "b");
+            await ShootAsync(dir, "a", LoadFramesMaxImages, "portrait"); await ShootAsync(dir, "b", LoadFramesMaxImages, "portrait");
             // The a and b shots come from an unchanged scene, so each actor's diff here is its
             // noise floor for the later checks.
             var noise = ids.ToDictionary(a => a, a => StillDiff(Path.Combine(dir, "a_" + a + ".png"), Path.Combine(dir, "b_" + a + ".png"), false));
@@ -60,14 +60,14 @@ public partial class DemoPage : RbfxHostPage
             var sw = Stopwatch.StartNew();
             await PressAsync(wig, "2 人目のカツラ");
             Log($"[Pick] 2 人目のカツラ：{before} → {WigCards.Selected}・{sw.ElapsedMilliseconds}ms・{StatusLabel.Text}");
-            await ShootAsync(dir, "wig");
+            await ShootAsync(dir, "wig", LoadFramesMaxImages, "portrait");
             CheckKeeps("a", "wig", "カツラ", "a2");
             var beforeMakeup = MakeupCards.Selected;
             var makeup = FirstOther(MakeupCards, beforeMakeup, PickNone);
             sw.Restart();
             await PressAsync(makeup, "2 人目のメイク");
             Log($"[Pick] 2 人目のメイク：{beforeMakeup} → {MakeupCards.Selected}・{sw.ElapsedMilliseconds}ms・{StatusLabel.Text}");
-            await ShootAsync(dir, "makeup");
+            await ShootAsync(dir, "makeup", LoadFramesMaxImages, "portrait");
             CheckKeeps("wig", "makeup", "メイク", "a2");
             // These card values are the reference for both the saved JSON and the cards shown
             // after reopening.
@@ -97,7 +97,7 @@ public partial class DemoPage : RbfxHostPage
             _clock = 2;
             _lastCut = null;
             await Task.Delay(600);
-            await ShootAsync(dir, "reopen");
+            await ShootAsync(dir, "reopen", LoadFramesMaxImages, "portrait");
             foreach (var a in ids)
             {
                 // For a2 the diff runs with the flag set, which the log labels as excluding the

@@ -54,7 +54,7 @@ public partial class DemoPage
         await Hit(ScenesButton, "場面の一覧");
         await Shot("1_開いた");
         int realCount = _scenesEntries.Count(x => !x.Bundled);
-        Button? more = FindButton("scenes_more");
+        Button? more = FindButton(this, "scenes_more");
         if (more != null)
         {
             await Hit(more, "");
@@ -62,12 +62,12 @@ public partial class DemoPage
                $"さらに表示で自分の場面が {realCount} → {_scenesEntries.Count(x => !x.Bundled)} 件");
         }
         else Log($"[ScenesUI] 自分の場面が {realCount} 件なので「さらに表示」は出ない");
-        await Hit(FindButton("scenes_row_f3s_self_intro"), "行 f3s_self_intro");
+        await Hit(FindButton(this, "scenes_row_f3s_self_intro"), "行 f3s_self_intro");
         SceneArchive.Entry first = _scenesEntries.First(x => x.Id == "f3s_self_intro");
         await Shot("2_選んだ");
 
         // 複製した写しは、元とバイトまで同じ
-        await Hit(FindButton("scenes_dup"), "複製");
+        await Hit(FindButton(this, "scenes_dup"), "複製");
         Ok(Directory.Exists(SceneArchive.SceneDir(dupId)) && _scenesSel == dupId, "複製が「" + dupId + "」で、選ばれている");
         Ok(File.ReadAllBytes(Path.Combine(SceneArchive.SceneDir(dupId), "scene.json")).AsSpan()
             .SequenceEqual(File.ReadAllBytes(Path.Combine(SceneArchive.SceneDir("f3s_self_intro"), "scene.json"))),
@@ -88,7 +88,7 @@ public partial class DemoPage
             Ok(SceneArchive.CheckName(who, BundledSceneIds, dupId) == why, $"名前「{who}」の種類は {why}");
             Entry? nameBox = ScenesPanel.GetVisualTreeDescendants().OfType<Entry>().FirstOrDefault(x => x.AutomationId == "scenes_name");
             if (nameBox != null) nameBox.Text = who;
-            await Hit(FindButton("scenes_rename"), $"名前を決める「{who}」");
+            await Hit(FindButton(this, "scenes_rename"), $"名前を決める「{who}」");
             Label? problem = ScenesSelected.GetVisualTreeDescendants().OfType<Label>()
                 .FirstOrDefault(l => l.AutomationId == "scenes_problem_scene");
             Ok(problem != null && problem.Text.Contains(have, StringComparison.Ordinal)
@@ -103,7 +103,7 @@ public partial class DemoPage
 
         Entry? renameBox = ScenesPanel.GetVisualTreeDescendants().OfType<Entry>().FirstOrDefault(x => x.AutomationId == "scenes_name");
         if (renameBox != null) renameBox.Text = "f3s_名前の試し";
-        await Hit(FindButton("scenes_rename"), "名前を決める「f3s_名前の試し」");
+        await Hit(FindButton(this, "scenes_rename"), "名前を決める「f3s_名前の試し」");
         Ok(Directory.Exists(SceneArchive.SceneDir("f3s_名前の試し"))
            && !Directory.Exists(SceneArchive.SceneDir(dupId)) && _scenesSel == "f3s_名前の試し",
            "名前が「f3s_名前の試し」になった");
@@ -112,7 +112,7 @@ public partial class DemoPage
             .ToDictionary(Rel, File.ReadAllBytes);
 
         // 外へ出す
-        await Hit(FindButton("scenes_export"), "ZIP に書き出す");
+        await Hit(FindButton(this, "scenes_export"), "ZIP に書き出す");
         string? exported = _scenesZipSel;
         Ok(exported != null && File.Exists(exported), "ZIP ができた（" + Path.GetFileName(exported ?? "") + "）");
         if (exported != null)
@@ -121,18 +121,18 @@ public partial class DemoPage
         await Shot("5_書き出した");
 
         // 確かめる一回目では消えない
-        await Hit(FindButton("scenes_row_f3s_名前の試し"), "行 f3s_名前の試し");
-        await Hit(FindButton("scenes_delete"), "消す（1 回目）");
+        await Hit(FindButton(this, "scenes_row_f3s_名前の試し"), "行 f3s_名前の試し");
+        await Hit(FindButton(this, "scenes_delete"), "消す（1 回目）");
         Ok(Directory.Exists(dir), "1 回目では消えない");
         await Shot("6_消す1回目");
-        await Hit(FindButton("scenes_delete"), "消す（2 回目）");
+        await Hit(FindButton(this, "scenes_delete"), "消す（2 回目）");
         Ok(!Directory.Exists(dir), "2 回目で消えた");
 
         // 書き出した場を読む。
         if (exported != null)
         {
-            await Hit(FindButton("scenes_zip_" + Path.GetFileName(exported)), "ZIP を選ぶ");
-            await Hit(FindButton("scenes_import"), "読み込む");
+            await Hit(FindButton(this, "scenes_zip_" + Path.GetFileName(exported)), "ZIP を選ぶ");
+            await Hit(FindButton(this, "scenes_import"), "読み込む");
             Ok(_scenesSel == "f3s_名前の試し" && Directory.Exists(dir), "読み込んだ場面が「f3s_名前の試し」");
             Dictionary<string, byte[]> after = Directory.Exists(dir)
                 ? Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).ToDictionary(Rel, File.ReadAllBytes)
@@ -141,7 +141,7 @@ public partial class DemoPage
                 && before.All(kv => after.TryGetValue(kv.Key, out byte[]? bytes) && bytes.AsSpan().SequenceEqual(kv.Value));
             Ok(same, $"読み込んだ場面のファイル {after.Count} 個（{string.Join("・", after.Keys.OrderBy(k => k, StringComparer.Ordinal))}）が書き出す前とバイトまで同じ");
             await Shot("7_読み込んだ");
-            await Hit(FindButton("scenes_import"), "もう一度読み込む");
+            await Hit(FindButton(this, "scenes_import"), "もう一度読み込む");
             Ok(_scenesSel == "f3s_名前の試し_2", "2 回目は「f3s_名前の試し_2」で置いた");
         }
 
@@ -168,8 +168,8 @@ public partial class DemoPage
             using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
                 foreach ((string path, string text) in entries) using (StreamWriter w = new(z.CreateEntry(path).Open())) w.Write(text);
             await RebuildScenesPanelAsync();
-            await Hit(FindButton("scenes_zip_" + Path.GetFileName(zip)), $"ZIP を選ぶ（{id}）");
-            await Hit(FindButton("scenes_import"), $"読み込む（{id}）");
+            await Hit(FindButton(this, "scenes_zip_" + Path.GetFileName(zip)), $"ZIP を選ぶ（{id}）");
+            await Hit(FindButton(this, "scenes_import"), $"読み込む（{id}）");
             Label? shown = ScenesZipSelected.GetVisualTreeDescendants().OfType<Label>()
                 .FirstOrDefault(l => l.AutomationId == "scenes_problem_zip");
             Ok(shown != null && !File.Exists(evil) && !Directory.Exists(SceneArchive.SceneDir("f3s_bad")),
@@ -204,9 +204,9 @@ public partial class DemoPage
         File.Delete(badNameZip);
 
         await RebuildScenesPanelAsync();
-        await Hit(FindButton("scenes_row_f3s_名前の試し"), "行 f3s_名前の試し");
+        await Hit(FindButton(this, "scenes_row_f3s_名前の試し"), "行 f3s_名前の試し");
         double seconds = watch.Elapsed.TotalSeconds - shotWatch.Elapsed.TotalSeconds;
-        await Hit(FindButton("scenes_open"), "開く");
+        await Hit(FindButton(this, "scenes_open"), "開く");
         Ok(_player != null && _openSceneId == "f3s_名前の試し" && _player.Problems.Count == 0,
            $"読み込んだ場面を開いた（問題 {_player?.Problems.Count ?? -1}）");
         if (_player != null)

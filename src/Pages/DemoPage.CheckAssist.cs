@@ -33,7 +33,7 @@ public partial class DemoPage
         // With no colour box or no PickRow titles, the joined list is empty.
         HLog($"[LayerCheck]    下の欄の見出し：{string.Join("／", head)}");
         // Only the first tuple value is kept and returned.
-        var (at, _) = await H3D(name);
+        var (at, _) = await H3D(name, null);
         await HShot(this, name + "_page");
         ThawForCheck();
         return at;

@@ -124,7 +124,7 @@ public partial class DemoPage : RbfxHostPage
         ScenesPanel.IsVisible = true;
         ScenesProblems.IsVisible = false;
         ScenesStatus.Text = Str.Scenes_Hint;
-        LogScenes("一覧を開く");
+        LogScenes("一覧を開く", "", true, "");
         await RebuildScenesPanelAsync();
     }
 
@@ -147,7 +147,7 @@ public partial class DemoPage : RbfxHostPage
         ScenesPanel.IsVisible = false;
         SceneControls.IsVisible = true;
         ExportSection.IsVisible = true;
-        LogScenes("一覧を閉じる");
+        LogScenes("一覧を閉じる", "", true, "");
         // Buttons are refreshed once the controls are visible again.
         UpdateButtons();
     }
@@ -211,7 +211,7 @@ public partial class DemoPage : RbfxHostPage
             // choice; an empty choice list would throw here.
             var left = _presFallbackChoices.FirstOrDefault(k => _motions.Any(m => m.FirstMotion == k))
                        ?? _presFallbackChoices[0];
-            LogScenes("代わりの発表台詞", entry.Id, detail: left);
+            LogScenes("代わりの発表台詞", entry.Id, true, left);
             var pick = await PickFromListAsync(Str.Pres_FallbackTitle, [Str.Pres_FallbackAuto,
                 .. _presFallbackChoices.Select(k => $@"{left}（{Str.Motions_MotionLook(_motions.FirstOrDefault(m => m.FirstMotion == k)?.Name ?? Str.Pres_FallbackUnknown)}）")]);
             // Dismissing the picker leaves the setting unchanged.
@@ -220,7 +220,7 @@ public partial class DemoPage : RbfxHostPage
             _presFallback = pick == Str.Pres_FallbackAuto ? null : left;
             // Choosing auto removes the stored preference instead of saving a value.
             if (_presFallback != null) Preferences.Default.Set(PresOptsFallbackKey, left); else Preferences.Default.Remove(PresOptsFallbackKey);
-            LogScenes("代わりの発表台詞", label);
+            LogScenes("代わりの発表台詞", label, true, "");
         }), 3, 0);
         ScenesSelected.Children.Add(grid);
 
@@ -276,7 +276,7 @@ public partial class DemoPage : RbfxHostPage
                 // ZIP area; only the ZIP list is redrawn, not the whole panel.
                 _scenesZipSel = path; _scenesArmed = null;
                 _scenesMsg = (null, null, ScenesMsgZip);
-                LogScenes("ZIP を選ぶ", Path.GetFileName(path));
+                LogScenes("ZIP を選ぶ", Path.GetFileName(path), true, "");
                 BuildZipList();
             };
             ScenesZipList.Children.Add(choice);
@@ -332,13 +332,13 @@ public partial class DemoPage : RbfxHostPage
         _scenesArmed = null;
         ShowScenesProblem(null);
         _scenesMsg = (null, null, "scene");
-        LogScenes("選ぶ", id);
+        LogScenes("選ぶ", id, true, "");
         await RebuildScenesPanelAsync();
     }
 
     async Task ScenesOpenAsync(string id)
     {
-        LogScenes("開く", id);
+        LogScenes("開く", id, true, "");
         _uiSceneId = id;
         // The list is closed before the scene opens.
         OnScenesBackClicked(null, EventArgs.Empty);   // 開けば自分のパネルに戻る
@@ -361,7 +361,7 @@ public partial class DemoPage : RbfxHostPage
             // The copy runs after bundled content has been written out, so the new folder holds
             // the scene and its audio.
             SceneArchive.CopySceneFolder(SceneArchive.SceneDir(entry.Id), SceneArchive.SceneDir(name));
-            LogScenes("複製", entry.Id, detail: name);
+            LogScenes("複製", entry.Id, true, name);
             _scenesSel = name;
             _uiSceneId = name;
             _scenesArmed = null;
@@ -421,7 +421,7 @@ public partial class DemoPage : RbfxHostPage
                     _editHistory?.MoveTo(to);
                 }
             }
-            LogScenes("名前を付ける", id, detail: name);
+            LogScenes("名前を付ける", id, true, name);
             _scenesSel = name;
             _uiSceneId = name;
             _scenesArmed = null;
