@@ -52,7 +52,7 @@ public partial class DemoPage : RbfxHostPage
         while (_running && sw.Elapsed.TotalSeconds < _player.LengthSeconds * 4 + PopupBottomAllowance)
             await Task.Delay(250);
         var fs = EndFrameStats();
-        Log($"[Mem] Tick：平均 {fs.Mean:0.00}ms・95%点 {fs.P95:0.00}ms・最大 {fs.Max:0.00}ms／フレームの間隔の平均 {fs.Interval:0.00}ms（{fs.Count} フレーム）");
+        Log($"[Mem] Tick：平均 {fs.avgMs:0.00}ms・95%点 {fs.p95Ms:0.00}ms・最大 {fs.maxMs:0.00}ms／フレームの間隔の平均 {fs.avgDeltaMs:0.00}ms（{fs.count} フレーム）");
         var dts = _frameDts.ToArray();
         // Values are multiplied by 1000 to print as ms; with no frames recorded both read NaN,
         // since Average or Max on an empty array would throw.
@@ -131,7 +131,7 @@ public partial class DemoPage : RbfxHostPage
                 // readings.
                 var end = await NorroRia.Utilities.PowerProbe.ReadAsync();
                 var ft = EndFrameStats();
-                log($"[Power] {RbfxHostPage.FramePacing} 区切りのまとめ：フレームの間隔の平均 {ft.Interval:0.00}ms（{ft.Count} フレーム・Tick 平均 {ft.Mean:0.00}ms）／{NorroRia.Utilities.PowerProbe.DescribeDelta(start, end)}");
+                log($"[Power] {RbfxHostPage.FramePacing} 区切りのまとめ：フレームの間隔の平均 {ft.avgDeltaMs:0.00}ms（{ft.count} フレーム・Tick 平均 {ft.avgMs:0.00}ms）／{NorroRia.Utilities.PowerProbe.DescribeDelta(start, end)}");
             }
         }
         catch (Exception ex) { log($"[Power] NG {ex}"); }

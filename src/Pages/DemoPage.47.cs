@@ -37,7 +37,7 @@ public partial class DemoPage : RbfxHostPage
         // Without a window, both values fall back to 0.
         var (origW, origH) = (win?.Width ?? 0, win?.Height ?? 0);
         var before = Landscape;
-        ChromeCheck.RequestOrientation(rotate: false, win, null);
+        ChromeCheck.RequestOrientation(portrait: false, win, null);
 
         // Waits up to 6 for Landscape to change, then pauses so layout settles. If Landscape never
         // changes, the check still runs and only logs that the device did not turn.
@@ -70,7 +70,7 @@ public partial class DemoPage : RbfxHostPage
         var closePanel = FindButton(this, "item_panel_close");
         if (closePanel is not null) Click(closePanel);
 
-        ChromeCheck.RequestOrientation(rotate: true, win, (origW, origH));
+        ChromeCheck.RequestOrientation(portrait: true, win, (origW, origH));
         await HWait(() => Landscape == before, 6);
         await Task.Delay(1500);
         HOk($"向きを替えて（{want}）ヘアと衣装のタブと板を見た");

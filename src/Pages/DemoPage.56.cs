@@ -106,7 +106,7 @@ public partial class DemoPage : RbfxHostPage
                 var allOfIt = StillDiff(Path.Combine(dir, "makeup_" + a + ".png"), Path.Combine(dir, "reopen_" + a + ".png"), false);
                 // The pass limit is the larger of 400 and four times the actor's noise. A noise
                 // diff of 50 gives 400, and a noise diff of 150 gives 600.
-                Log($"[Pick] {(d.diff <= Math.Max(400, noise[a].diff * 4) ? "OK" : "NG")} 開き直した後 {a}{(a == "a2" ? "（髪を除く）" : "")}：{DiffText(d)}／全部の差：{DiffText(allOfIt)}");
+                Log($"[Pick] {(d.Over2 <= Math.Max(400, noise[a].Over2 * 4) ? "OK" : "NG")} 開き直した後 {a}{(a == "a2" ? "（髪を除く）" : "")}：{DiffText(d)}／全部の差：{DiffText(allOfIt)}");
             }
             await PressAsync(ActorChips.ButtonOf("1"), "2 人目");
             Log($"[Pick] {(WigCards.Selected == keptWig && MakeupCards.Selected == keptMakeup ? "OK" : "NG")} 開き直した後の 2 人目のカード：カツラ {WigCards.Selected}・メイク {MakeupCards.Selected}");

@@ -212,7 +212,7 @@ public partial class DemoPage
                         finally { ResumeFrameLoop(); }
                     }
                     else
-                        await ExportStillForCheckAsync(stillPath, sw2, sh2, 5);
+                        await ExportStillForCheckAsync(stillPath, sw2, sh2, 5, null);
                     // An unparsable or non-positive gap skips the delay.
                     if (int.TryParse(EnvOr("ATOI_TEMPLATE_STILL_GAP_MS", "0"), out var stillGapMs) && stillGapMs > 0)
                         await Task.Delay(stillGapMs); // 出し方の切り分け：合間に端末を休める

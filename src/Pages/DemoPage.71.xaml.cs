@@ -57,7 +57,7 @@ public partial class DemoPage : RbfxHostPage
         _faceVisit = new FaceVisit(scene, shown, tailor, _tab, target);
 
         _tailor = null;
-        await ApplyTailorUiAsync(resetView: false);
+        await ApplyTailorUiAsync(false);
         await ApplyStudioCardAsync(card);
         _uiGarmentMode = "light";
         _uiSceneId = scene; _startKind = "";

@@ -74,4 +74,15 @@ public partial class DemoPage
         var kv = o.FirstOrDefault(p => p.Key != "at");
         return kv.Key == null ? "" : kv.Key + ":" + (kv.Value is JsonValue v ? v.ToString() : kv.Value?.ToJsonString());
     }
+
+    /// <summary>二つの文の最初に違う所の前後だけを「…a…／…b…」の形で出す。</summary>
+    private static string Shorten(string a, string b)
+    {
+        int i = 0;
+        while (i < a.Length && i < b.Length && a[i] == b[i]) i++;
+        int from = Math.Max(0, i - 20);
+        string Cut(string s) => (from > 0 ? "…" : "") + s.Substring(Math.Min(from, s.Length), Math.Min(60, Math.Max(0, s.Length - from)))
+            + (s.Length > from + 60 ? "…" : "");
+        return $"{i} 字目から：{Cut(a)}／{Cut(b)}";
+    }
 }

@@ -169,7 +169,7 @@ public partial class DemoPage
     // ---- 読み込みと群衆 ----
     private string _loadStage = "";
     private readonly ConcurrentDictionary<string, int> _loadExpect = new();
-    private readonly ConcurrentDictionary<SceneAssembler, IReadOnlyList<string>> _garmentsWorn = new();
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<SceneAssembler, IReadOnlyList<string>> _garmentsWorn = new();
     private int _loadShotN;
     private int _framesInit;
     private int _crowdInit;

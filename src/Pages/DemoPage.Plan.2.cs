@@ -6,7 +6,7 @@
  */
 using NorroRia.Localization;
 using CommunityToolkit.Maui.Core;
-using static Microsoft.Maui.Controls.Colors;
+using static Microsoft.Maui.Graphics.Colors;
 
 namespace NorroRia.Pages;
 

@@ -134,7 +134,7 @@ public partial class DemoPage : RbfxHostPage
             else
             {
                 // カメラ（案 B）を待たず押す（押した瞬間に 5 秒ロールが据わる＝ Stream.cs）
-                if (!await StreamStartAsync("auto", fromCamera: false))
+                if (!await StreamStartAsync("auto", confirm: false))
                 { Log("[Stream] NG 配信を始められない"); net.StopAt = LiveWire.Now; net.StopBy = "mac"; await start; return; }
                 // 音声自動：自分の送出の t を針にして声を足す（オーバーレイレーン・画への影響なし——Stream.cs Rev12）
                 var swv = Stopwatch.StartNew();

@@ -81,7 +81,7 @@ public partial class DemoPage
                 // 既定の見本に戻し、確かめ用に作った場面を片付ける
                 _uiSceneId = "demo_narrated";
                 UpdateButtons();
-                RemoveTemplateCheckScenes("TemplateUI", reopen);
+                RemoveTemplateCheckScenes("TemplateUI", new[] { reopen });
             }
             // Reports at most one NG, however many snapshot fields differ.
             Log($"[TemplateUI] ===== 起動し直して開く 終わり：NG {(left.Count != 0 ? 1 : 0)} 件 =====");
@@ -357,7 +357,7 @@ public partial class DemoPage
         Log("[TemplateUI] " + ProcessMemory.Describe());
         Log("[TemplateUI] 画 → " + root);
         // 確かめ用に作った場面を片付ける
-        RemoveTemplateCheckScenes("TemplateUI", flowSceneId);
+        RemoveTemplateCheckScenes("TemplateUI", new[] { flowSceneId });
         Log($"[TemplateUI] ===== 導線の確認 終わり：NG {ng} 件（場面 {flowSceneId}）=====");
 
         // 押せるはずのボタンは押して仕事の終わりを待ち、押せないはずのボタンは押せないことを確かめる。
