@@ -30,19 +30,19 @@ public partial class DemoPage : RbfxHostPage
         var props = new JsonObject
         {
             ["chair"] = null,  // nulls elided below
-            ["sofa_1"] = SC("sofa", -0.6, 1.45, 0),
-            ["frame_painting_1"] = ZN("+z", "frame_painting", -0.6),
-            ["bookshelf_1"] = SC("bookshelf", 1.6, 1.5, 0),
-            ["floor_lamp_1"] = SC("floor_lamp", -1.9, 1.5, 0),
-            ["wall_clock_1"] = ZN("+x", "wall_clock", LiveNetGone),
-            ["plant_large_1"] = SC("plant_large", 2, -1.4, 0),
-            ["sculpture_abstract_1"] = SC("sculpture_abstract", -2, -0.4, 0),
-            ["rug_1"] = SC("rug", EditWindowPadSeconds, -0.75, 90, "small"),
-            ["ikebana_1"] = SC("ikebana", 2, EditWindowPadSeconds, 0),
-            ["vase_white_1"] = Y("vase_white", -0.40),
-            ["plant_small_1"] = Y("plant_small", -0.15),
-            ["bust_marble_1"] = Y("bust_marble", DipHalfSeconds),
-            ["vase_blue_1"] = Y("vase_blue", 0.40),
+            ["sofa_1"] = FloorPropJson("sofa", -0.6, 1.45, 0),
+            ["frame_painting_1"] = WallPropJson("+z", "frame_painting", -0.6),
+            ["bookshelf_1"] = FloorPropJson("bookshelf", 1.6, 1.5, 0),
+            ["floor_lamp_1"] = FloorPropJson("floor_lamp", -1.9, 1.5, 0),
+            ["wall_clock_1"] = WallPropJson("+x", "wall_clock", LiveNetGone),
+            ["plant_large_1"] = FloorPropJson("plant_large", 2, -1.4, 0),
+            ["sculpture_abstract_1"] = FloorPropJson("sculpture_abstract", -2, -0.4, 0),
+            ["rug_1"] = FloorPropJson("rug", EditWindowPadSeconds, -0.75, 90, "small"),
+            ["ikebana_1"] = FloorPropJson("ikebana", 2, EditWindowPadSeconds, 0),
+            ["vase_white_1"] = DeskPropJson("vase_white", -0.40),
+            ["plant_small_1"] = DeskPropJson("plant_small", -0.15),
+            ["bust_marble_1"] = DeskPropJson("bust_marble", DipHalfSeconds),
+            ["vase_blue_1"] = DeskPropJson("vase_blue", 0.40),
         };
         var clean = new JsonArray(props.Where(kv => kv.Value is not null).Select(kv =>
             (JsonNode)JsonValue.Create(kv.Key)!).ToArray());
