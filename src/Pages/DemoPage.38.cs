@@ -55,8 +55,8 @@ public partial class DemoPage : RbfxHostPage
         var job = _presActorFirst;
         // The first check needs four things: the pack opened, a job exists, the job was built with
         // the fallback, and the visible face is the fallback face.
-        Check(opened.Opened && job != null && job.UsingFallback && CurrentFaceId() == fallbackFace,
-            $"{step}：遅い置き場では既定の演者で始まる（顔 {CurrentFaceId().Substring(0, 8)}…・既定で組んだ {job?.UsingFallback}）");
+        Check(opened.Opened && job != null && job.UsingFallback && CurrentActorFaceId() == fallbackFace,
+            $"{step}：遅い置き場では既定の演者で始まる（顔 {CurrentActorFaceId().Substring(0, 8)}…・既定で組んだ {job?.UsingFallback}）");
         if (job == null) return;
         if (step == "camera") await CaptureAsync("D_既定の演者");
 
@@ -72,7 +72,7 @@ public partial class DemoPage : RbfxHostPage
         if (beforeWait != null) await beforeWait(job);
 
         var committed = await WaitUntil(() => job.Committed, 60);
-        Check(committed && job.Moment == want && CurrentFaceId() == realFace, string.Create(CultureInfo.InvariantCulture,
+        Check(committed && job.Moment == want && CurrentActorFaceId() == realFace, string.Create(CultureInfo.InvariantCulture,
             $"{step}：{want} で替えた（替えた所 {job.Moment ?? "替えていない"}・場面 {job.CommitClock:0.000} 秒・この回 {job.CommitFrameMs} ms・暗転 {job.DipAtCommit:0.00}）"));
         // A slide-moment swap must land on a fully dark frame, with the dip at least 0.999.
         if (moment == "slide")

@@ -296,7 +296,7 @@ public partial class DemoPage : RbfxHostPage
     {
         // Each call shows 20 more rows, then rebuilds the panel with the new limit.
         _scenesLimit += 20; LogScenes("さらに表示", "", true, _scenesLimit.ToString(Inv));
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>シーン欄から AutomationId でボタンを探す</summary>

@@ -66,7 +66,7 @@ public partial class DemoPage : RbfxHostPage
                     // new details section starts from a stopped state.
                     _scenesSel = id;
                     _scenePlaying = false;
-                    BuildScenesList();
+                    _ = BuildScenesListAsync();
                     BuildSelectedScene();
                 };
                 ScenesList.Children.Add(row);
@@ -90,7 +90,7 @@ public partial class DemoPage : RbfxHostPage
                     // row. For example, ownCount 35 with limit 20 offers Min(20, 15) = 15 more.
                     ScenesList.Children.Add(MakeScenesButton(
                         Str.Scenes_ShowMore(Math.Min(20, ownCount - _scenesLimit), ownCount, _scenesLimit),
-                        "scenes_more", () => LoadMoreScenesAsync(), false));
+                        "scenes_more", () => ScenesLoadMoreAsync(), false));
                 }
             }
             // buildMs is the row-building time after loading. The last figure in the log is
