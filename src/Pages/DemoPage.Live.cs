@@ -170,7 +170,7 @@ public partial class DemoPage
             var slideNext = double.NaN;
             var slideDir = 1;
             var play = System.Diagnostics.Stopwatch.StartNew();
-            await LiveRecvCoreAsync(tag, outDir, key, port, false, run =>
+            await RunLiveNetAsync(tag: tag, outDir: outDir, key: key, port: port, ui: false, keep: run =>
             {
                 var recv = run.Recv;
                 // The first callback returns false to stop: once the time limit passes, or once
@@ -205,7 +205,7 @@ public partial class DemoPage
                     }
                 }
                 return true;
-            }, run =>
+            }, onOpened: run =>
             {
                 // Logs a ready-made ATOI_LIVE_SEND value for every local address, using the bound
                 // port and key.

@@ -85,4 +85,7 @@ public partial class DemoPage
             + (s.Length > from + 60 ? "…" : "");
         return $"{i} 字目から：{Cut(a)}／{Cut(b)}";
     }
+
+    /// <summary>いま場面に組んである演者の顔 id（無ければ空）。</summary>
+    private string CurrentActorFaceId() => _faceId ?? "";
 }
