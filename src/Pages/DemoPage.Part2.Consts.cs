@@ -61,4 +61,20 @@ public partial class DemoPage
     private static readonly string? LoadShotsDir = Environment.GetEnvironmentVariable("ATOI_LOAD_SHOTS");
     private static readonly float? CameraFixedScale = float.TryParse(Environment.GetEnvironmentVariable("ATOI_CAMERA_FIXED"),
         System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var fix) ? fix : null;
+
+    // 衣服と帽子の色（生地のカタログの見本の色を、名前は画面の言葉で）
+    private static readonly (string Id, Func<string> Name, string Hex)[] GarmentSwatches =
+        NorroRia.Pattern.Fabric.FabricCatalog.Swatches
+            .Select(s => (s.Id, (Func<string>)(() => NorroRia.Localization.Str.Get(s.LabelKey)), s.Hex)).ToArray();
+
+    // 帽子の柄（先頭は無地。柄は生地のカタログの柄と素材を使う）
+    private static readonly (string Id, Func<string> Name, string Family, string Pat)[] HatPatterns =
+        new (string Pat, string Family)[]
+        {
+            ("solid", "cotton"), ("stripe_narrow", "knit"), ("gingham", "cotton"),
+            ("tartan", "linen"), ("dot", "cotton"), ("houndstooth", "cotton"),
+        }
+        .Select(p => (p.Pat,
+            (Func<string>)(() => NorroRia.Localization.Str.Get(NorroRia.Pattern.Fabric.FabricCatalog.PatternOf(p.Pat)!.NameKey)),
+            p.Family, p.Pat)).ToArray();
 }
