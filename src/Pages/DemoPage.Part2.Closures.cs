@@ -3,7 +3,8 @@
  * the page, the output folder, the finished rows and whether shots are saved for each styling
  * operation; `sqj` sums how far garment vertices moved between two reads. `PoseSweep` carries the
  * azimuths and times to sweep, the reference poses it is compared against, and through `zbs` the
- * page, the bone reader and the proof image paths.
+ * page, the bone reader and the proof image paths. `LearnStillsRun` carries the learn stills run:
+ * its folder, filter, counters and the sample actors whose looks the shots start from.
  */
 using System.Globalization;
 
@@ -55,5 +56,19 @@ public partial class DemoPage
         internal string source = "";
         internal string root = "";
         internal CultureInfo inv = CultureInfo.InvariantCulture;
+    }
+
+    private sealed partial class LearnStillsRun
+    {
+        internal DemoPage Page;
+        internal string dir = "";
+        internal HashSet<string>? only;
+        internal int ok;
+        internal int ng;
+        internal IReadOnlyList<NorroRia.Storage.ActorStore.Actor> samples = [];
+
+        /// <summary>見本の演者の外見の写し（撮るたびに替えるので元は触らない）。</summary>
+        internal System.Text.Json.Nodes.JsonObject LookFor(string actor) =>
+            (System.Text.Json.Nodes.JsonObject)samples.First(s => s.Id == actor).Appearance.DeepClone();
     }
 }

@@ -33,7 +33,8 @@ public partial class DemoPage
         Directory.CreateDirectory(dir);
         Log("[LearnStills] ===== 開始 → " + dir + " =====");
         var samples = await ActorStore.SamplesAsync();
-        _tailor = new TailorState { Name = "learn-stills", Look = LearnSampleLook("sample_a1") };
+        var run = new LearnStillsRun { Page = this, dir = dir, samples = samples };
+        _tailor = new TailorState { Name = "learn-stills", Look = run.LookFor("sample_a1") };
         await ApplyTailorUiAsync(true);
         _uiGarmentMode = "light";
         var ok = 0;
@@ -155,7 +156,19 @@ public partial class DemoPage
         _tailorFrame = null;
         _tailor = null;
         Log($"[LearnStills] ===== 終わり OK {ok}・NG {ng} =====");
+
+        // 一枚撮って、この走りの数を写す。
+        async Task LearnStillAsync(string group, string actor, LearnShot shot)
+        {
+            run.only = only;
+            await run.ShootAsync(group, shot, actor);
+            ok = run.ok;
+            ng = run.ng;
+        }
     }
+
+    // 見比べの化粧：四人に同じ化粧を付ける。
+    private static readonly Action<JsonObject> LearnMakeupSame = l => l["makeup"] = "909c61a989934a27affabfad9be831db";
 
     // 学ぶ用の静止画を正方形・透かしなし・720 で撮る。書き出しの設定は撮った後に元へ戻す。
     async Task<byte[]?> CaptureLearnStillAsync()
