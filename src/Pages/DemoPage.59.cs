@@ -54,7 +54,7 @@ public partial class DemoPage : RbfxHostPage
         String posesHash = Convert.ToHexString(SHA256.HashData(MemoryMarshal.AsBytes(bodyPoses.Matrices.AsSpan()))).Substring(0, VideoTickMs);
         // The clearance list is part of the key, so editing HeldBackClearCandidates invalidates
         // earlier bakes even when the chosen value stays the same.
-        String bodyKey = HeldVersion + "|poses:" + posesHash + "|hold:" + hold + "|boxes:" + string.Join(";", boxes.Select(b => string.Create(inv, $"{b.Name}{b.Pos.X:0},{b.Pos.Y:0},{b.Pos.Z:0}/{b.Size.X:0}x{b.Size.Y:0}x{b.Size.Z:0}"))) + "|back_clear:" + string.Join(",", HeldBackClearCandidates.Select(v => v.ToString("0.#", inv)));
+        String bodyKey = HeldVersion + "|poses:" + posesHash + "|hold:" + hold + "|boxes:" + string.Join(";", boxes.Select(b => string.Create(inv, $"{b.Name}{b.CenterCm.X:0},{b.CenterCm.Y:0},{b.CenterCm.Z:0}/{b.SizeCm.X:0}x{b.SizeCm.Y:0}x{b.SizeCm.Z:0}"))) + "|back_clear:" + string.Join(",", HeldBackClearCandidates.Select(v => v.ToString("0.#", inv)));
         String bakeKey = BakeStore.Key(bodyKey, bodyId, garments, poseLead, flareOf + GarmentBaker.PlanTag(garments) + GarmentBaker.BakedPlanTag(garments, true) + (stepTag.Length > 0 ? "|steps:" + stepTag : ""));
         String dir = BakeStore.Dir(bodyId, sceneId, garments, bakeKey, "held-" + actorId);
 
