@@ -77,4 +77,16 @@ public partial class DemoPage
         .Select(p => (p.Pat,
             (Func<string>)(() => NorroRia.Localization.Str.Get(NorroRia.Pattern.Fabric.FabricCatalog.PatternOf(p.Pat)!.NameKey)),
             p.Family, p.Pat)).ToArray();
+
+    // 平面図の部屋の幅・奥行きと窓の下端の高さの選べる値（m）
+    private static readonly float[] RoomWidths = [3f, 4f, 5f, 6f, 8f];
+    private static readonly float[] RoomDepths = [3f, 4f, 5f, 6f];
+    private static readonly float[] WindowSills = [0.3f, 0.6f, 0.9f, 1.2f];
+
+    // 場面の写しを比べるための書き方（字下げあり、日本語はそのまま）
+    private static readonly System.Text.Json.JsonSerializerOptions SnapshotJson = new()
+    {
+        WriteIndented = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
 }

@@ -196,4 +196,15 @@ public partial class DemoPage
     // ---- 同期の確かめ ----
     private bool _syncWasRunning;
     private readonly Queue<double> _syncShots = new();
+
+    // ---- 歌い手を選ぶ窓・書き出しの長さ・左の列の移し ----
+    private CommunityToolkit.Maui.Views.Popup? _singerPopup;
+    private Button? _singerMake;
+    private double? _exportLengthOverride;
+    private readonly Dictionary<View, (Layout, int)> _studioMoved = new();
+    private LiveFrame? _lpLastFrame;
+    private string? _streamLastState;
+
+    // 発表の代わりの演者（選べる見本の id）
+    private static readonly string[] _presFallbackChoices = NorroRia.Presentation.PresActor.Starters.Select(s => s.Id).ToArray();
 }
