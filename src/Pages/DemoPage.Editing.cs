@@ -309,5 +309,46 @@ public partial class DemoPage
                 File.Copy(Path.Combine(dstDir, name), Path.Combine(shotDir, name), overwrite: true);
         }
         Log($"[EditTempo] NG {ng}・{watch.Elapsed.TotalSeconds:0.0} 秒・メモリ {NorroRia.Utilities.ProcessMemory.Summary()}");
+
+        // テンポと小節の区画のボタン
+        Button? EditTempoButton(string automationId) =>
+            EditSongTempo.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.AutomationId == automationId);
+
+        // 押して、走った仕事が終わるまで待つ。押せないボタンは NG に数える。
+        async Task MatrixTapAsync(Button? button, string label)
+        {
+            string name = label.Length > 0 ? label : button?.Text ?? "";
+            if (button == null || !button.IsEnabled)
+            {
+                ng++;
+                Log($"[EditTempo] NG 押せない：{name}");
+                return;
+            }
+            _uiTask = Task.CompletedTask;
+            ((IButtonController)button).SendClicked();
+            await _uiTask;
+            Log($"[EditTempo] 押した：{name}");
+        }
+
+        Task ShotMatrixAsync(string to, string label) => SaveShotAsync(to, label, "full_body", 0f);
+
+        // 場面のファイルに書いてあるテンポ・1 拍目・小節
+        void LogTempoTiming(string when)
+        {
+            var t = NorroRia.Audio.SongTempo.Read(File.ReadAllText(SceneFilePath(id)));
+            Log(t is null
+                ? $"[EditTempo] {when}：テンポが無い"
+                : FormattableString.Invariant($"[EditTempo] {when}：{t.Tempo:0.###} BPM・1 拍目 {t.FirstBeatSeconds:0.####} 秒・{t.Bars} 小節・{t.BeatsPerBar} 拍"));
+        }
+
+        // 歌詞の時刻ファイルの最初の行（テンポに合わせて直したかを見る）
+        void LogLyricsTiming(string when)
+        {
+            var t = NorroRia.Audio.SongTempo.Read(File.ReadAllText(SceneFilePath(id)));
+            var path = t?.Lyrics is { Length: > 0 } lyrics ? Path.Combine(dstDir, lyrics) : null;
+            if (path is null || !File.Exists(path)) { Log($"[EditTempo] {when}：歌詞の時刻ファイルが無い"); return; }
+            var text = File.ReadAllText(path);
+            Log($"[EditTempo] {when}：歌詞の時刻 {text.Length} 字・{Snip(text)}");
+        }
     }
 }
