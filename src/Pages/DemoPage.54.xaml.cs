@@ -74,10 +74,10 @@ public partial class DemoPage
         var log = _soundLog.ToList();
         var shotDir = FreshShotDirectory("atoi_audio_check");
         await File.WriteAllLinesAsync(Path.Combine(shotDir, "sounds.csv"),
-            new[] { "clock_s,id,lag_ms,master" }.Concat(log.Select(AudioCheckCsvRow)));
+            new[] { "clock_s,id,lag_ms,master" }.Concat(log.Select(r => FormatSoundRow(inv, r))));
         Log("[AudioCheck] フレームごとの記録：" + Path.Combine(shotDir, "sounds.csv"));
 
-        ReportAudioCheckRun("通し", 0d, log, _wall.Elapsed.TotalSeconds - wallStart);
+        ReportAudioCheck(inv, "通し", 0d, log, _wall.Elapsed.TotalSeconds - wallStart);
 
         var frameDts = _frameDts.ToList();
         if (frameDts.Count > 0)
@@ -122,13 +122,13 @@ public partial class DemoPage
         if (speech.Count >= 2)
         {
             var second = speech[1];
-            await RunAudioCheckStepAsync("飛んで再生（" + second.Clip.Id + " の 1.0 秒目へ）",
-                () => AudioCheckJumpInto(second, 1.0), 1.5);
-            await RunAudioCheckStepAsync("一時停止から再開", null, 1.5);
-            await RunAudioCheckStepAsync("後ろへ飛んで再生（" + speech[0].Clip.Id + " の 1.0 秒目へ）",
-                () => AudioCheckJumpInto(speech[0], 1.0), 1.5);
-            await RunAudioCheckStepAsync("録音の終わりをまたぐ（" + second.Clip.Id + " の終わりの 0.6 秒前から）",
-                () => AudioCheckJumpBeforeEnd(second, 0.6), 1.5);
+            await RunAudioCheckAsync(inv, "飛んで再生（" + second.Clip.Id + " の 1.0 秒目へ）",
+                SeekPastStart(second), 1.5);
+            await RunAudioCheckAsync(inv, "一時停止から再開", null, 1.5);
+            await RunAudioCheckAsync(inv, "後ろへ飛んで再生（" + speech[0].Clip.Id + " の 1.0 秒目へ）",
+                SeekPastStart(speech[0]), 1.5);
+            await RunAudioCheckAsync(inv, "録音の終わりをまたぐ（" + second.Clip.Id + " の終わりの 0.6 秒前から）",
+                SeekNearEnd(second), 1.5);
         }
 
         // The first non-speech clip whose id ends in "_sfx" is used. The offset -0.3 starts 0.3 s
@@ -136,25 +136,25 @@ public partial class DemoPage
         var door = others.FirstOrDefault(x => x.Clip.Id.EndsWith("_sfx", StringComparison.Ordinal));
         if (door != null)
         {
-            await RunAudioCheckStepAsync("扉の音の前から（" + door.Clip.Id + " の 0.3 秒前）",
-                () => AudioCheckJumpInto(door, -0.3), 1d);
-            await RunAudioCheckStepAsync("扉の音の途中へ飛ぶ（" + door.Clip.Id + " の 0.2 秒目）",
-                () => AudioCheckJumpInto(door, 0.2), 1d);
+            await RunAudioCheckAsync(inv, "扉の音の前から（" + door.Clip.Id + " の 0.3 秒前）",
+                SeekBeforeStart(door), 1d);
+            await RunAudioCheckAsync(inv, "扉の音の途中へ飛ぶ（" + door.Clip.Id + " の 0.2 秒目）",
+                SeekIntoGap(door), 1d);
         }
 
-        var overlap = others.SelectMany(x => AudioCheckOverlaps(x, speech)).FirstOrDefault();
+        var overlap = others.SelectMany(x => OverlapsWith(speech, x)).FirstOrDefault();
         // A default tuple with a null Item1 means no overlap was found.
         if (overlap.Item1 != null)
         {
-            await RunAudioCheckStepAsync($"重なり（{overlap.Item2.Clip.Id} と {overlap.Item1.Clip.Id}）",
-                () => AudioCheckJumpToOverlap(overlap.Item1, overlap.Item2), 2d);
+            await RunAudioCheckAsync(inv, $"重なり（{overlap.Item2.Clip.Id} と {overlap.Item1.Clip.Id}）",
+                SeekBeforeOverlap(overlap), 2d);
         }
         else
         {
             Log("[AudioCheck] 台詞と扉の音が重なる所は無い");
         }
 
-        await RunAudioCheckStepAsync("巻き戻して再生", AudioCheckRewind, 1d);
+        await RunAudioCheckAsync(inv, "巻き戻して再生", RewindAction(), 1d);
 
         // Sound logging stays on afterwards only when ATOI_AUDIO_TRACE is exactly "1".
         _logSounds = Environment.GetEnvironmentVariable("ATOI_AUDIO_TRACE") == "1";
