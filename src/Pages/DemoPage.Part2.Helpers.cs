@@ -1,7 +1,8 @@
 /*
  * Small helpers the second half's checks share: averages of timing samples, the floor plan
  * check's log and verdict lines, JSON arrays for learn-list looks, canonical text for comparing
- * scripts and scenes, short snippets for log lines and joining a portal URL with a file name.
+ * scripts and scenes, short snippets for log lines, joining a portal URL with a file name, optional
+ * door timing fields and the blocking check's shots.
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -88,4 +89,19 @@ public partial class DemoPage
 
     /// <summary>いま場面に組んである演者の顔 id（無ければ空）。</summary>
     private string CurrentActorFaceId() => _faceId ?? "";
+
+    /// <summary>扉の振りの時刻の欄：数なら秒、無いか数でなければ null。</summary>
+    private static double? OptionalSeconds(string key, JsonNode? block) =>
+        block?[key] is JsonValue v && v.TryGetValue<double>(out var s) ? s : null;
+
+    /// <summary>
+    /// 段取りの確かめの一枚：room は部屋を斜め上から、top は真上から、body は正面の全身、door は扉の側から。
+    /// </summary>
+    private Task BlockingShotAsync(string dir, string label, string view) => view switch
+    {
+        "top" => SaveShotAsync(dir, label, "full_body", 0f, 80f),
+        "body" => SaveShotAsync(dir, label, "full_body", 0f, 0f),
+        "door" => SaveShotAsync(dir, label, "full_body", 90f, 10f),
+        _ => SaveShotAsync(dir, label, "full_body", 0f, 25f),
+    };
 }
