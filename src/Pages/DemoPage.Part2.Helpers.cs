@@ -104,4 +104,7 @@ public partial class DemoPage
         "door" => SaveShotAsync(dir, label, "full_body", 90f, 10f),
         _ => SaveShotAsync(dir, label, "full_body", 0f, 25f),
     };
+
+    /// <summary>平面図の確かめの 3D の一枚（部屋を斜め上から）。</summary>
+    private Task PcShot(string dir, string label) => BlockingShotAsync(dir, label, "room");
 }
