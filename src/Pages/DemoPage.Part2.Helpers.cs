@@ -107,4 +107,27 @@ public partial class DemoPage
 
     /// <summary>平面図の確かめの 3D の一枚（部屋を斜め上から）。</summary>
     private Task PcShot(string dir, string label) => BlockingShotAsync(dir, label, "room");
+
+    /// <summary>
+    /// 立ち位置を 0 から max まで 60 刻みで進め、CheckPlace が初めて断った一つ手前の値とその理由を返す。
+    /// 最後まで断られなければ max と「端まで」。
+    /// </summary>
+    private (float Limit, string Why) SweepLimit(Func<float, NorroRia.Motion.ScenePlayer.Place> at, float max)
+    {
+        float step = max / 60f;
+        float ok = 0f;
+        for (int i = 1; i <= 60; i++)
+        {
+            float v = step * i;
+            var r = CheckPlace(at(v));
+            if (!r.Ok) return (ok, r.Reason);
+            ok = v;
+        }
+        return (ok, "端まで");
+    }
+
+    /// <summary>UI の歩きのログ：3D の面の大きさと窓の中の位置。</summary>
+    private string Dbg3D() => $"{Demo3DSurface.Width:0}×{Demo3DSurface.Height:0}（{BoundsInWindow(Demo3DSurface)}）";
+
+    private string Surface3DInWindowText() => $"・3D の窓の中 {BoundsInWindow(Demo3DSurface)}";
 }
