@@ -61,7 +61,7 @@ public partial class DemoPage
 		for (var i = 0; i < 9; i++)
 		{
 			// If the wait after a tone press fails, the whole colour check stops here.
-			if (!await PickWait(() => HairCheckButtonExt.SendClickedHelper(_hairToneRow!.ButtonOf($"tone{i}")), "色味 " + HairColorScale.Tones[i].Item1, 120)) { HNg("色味を押した後に空かない"); return; }
+			if (!await PickWait(() => Click(_hairToneRow!.ButtonOf($"tone{i}")!), "色味 " + HairColorScale.Tones[i].Item1, 120)) { HNg("色味を押した後に空かない"); return; }
 			var tl = LevelToneOf(TailorLookForCheck);
 			var (f, d) = await H3D($"02_tone{i}", prev, 500, 6);
 			// A tone counts only when the look reports tone i; tone 0 is accepted on the look
@@ -100,7 +100,7 @@ public partial class DemoPage
 		else HNg($"よく使う色：{TailorLookForCheck["hair_color"]?.ToJsonString()}・レベル表示 {_hairLevelValue?.Text}・色味 {_hairToneRow?.Selected}");
 
 		// よく使う色の後に色味を押すと、レベルは 8 から始まる（＋4 で 12）
-		await PickWait(() => HairCheckButtonExt.SendClickedHelper(_hairToneRow!.ButtonOf("tone3")), "色味 アッシュ", 120);
+		await PickWait(() => Click(_hairToneRow!.ButtonOf("tone3")!), "色味 アッシュ", 120);
 		// Four presses after tone 3 are expected to give level 12.
 		for (var i = 0; i < 4; i++) { await PickWait(() => Click(plus), "レベル ＋", 120); }
 		var tlA = LevelToneOf(TailorLookForCheck);
@@ -197,7 +197,7 @@ public partial class DemoPage
 		// Each pass picks a tone and then adds it, giving three shots, each in a different colour.
 		foreach (var (id, _) in plan)
 		{
-			await PickWait(() => HairCheckButtonExt.SendClickedHelper(_hairToneRow!.ButtonOf(id)), "色味 " + id, 120);
+			await PickWait(() => Click(_hairToneRow!.ButtonOf(id)!), "色味 " + id, 120);
 			await PickWait(() => Click(add), "見比べに加える", 120);
 		}
 		// The counter text must match the localized string for 3.

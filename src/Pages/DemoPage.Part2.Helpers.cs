@@ -130,4 +130,22 @@ public partial class DemoPage
     private string Dbg3D() => $"{Demo3DSurface.Width:0}×{Demo3DSurface.Height:0}（{BoundsInWindow(Demo3DSurface)}）";
 
     private string Surface3DInWindowText() => $"・3D の窓の中 {BoundsInWindow(Demo3DSurface)}";
+
+    /// <summary>数の列の指紋：長さと中身の SHA-256 の頭 8 字（同じ焼きかを見比べる）。</summary>
+    private static string Fp(float[] values)
+    {
+        var hash = System.Security.Cryptography.SHA256.HashData(System.Runtime.InteropServices.MemoryMarshal.AsBytes(values.AsSpan()));
+        return $"{values.Length}:{Convert.ToHexString(hash, 0, 4).ToLowerInvariant()}";
+    }
+
+    /// <summary>ノードの名前（読めなければ ?）。</summary>
+    private static string sod(ulong node) =>
+        RbfxMauiHost.Native.RbfxBridge.NodeGetName(node, out string name) == RbfxMauiHost.Native.RbfxApiResult.Ok ? name : "?";
+
+    /// <summary>手の法線を作るための骨の世界での位置（骨が無いか読めなければ null）。</summary>
+    private static System.Numerics.Vector3? WristNormal(string bone, NorroRia.Rbfx.SceneAssembler? scene) =>
+        scene != null && scene.BoneNodes.TryGetValue(bone, out ulong node)
+            && RbfxMauiHost.Native.RbfxBridge.NodeGetWorldPosition(node, out var p) == RbfxMauiHost.Native.RbfxApiResult.Ok
+            ? new System.Numerics.Vector3(p.X, p.Y, p.Z)
+            : null;
 }
