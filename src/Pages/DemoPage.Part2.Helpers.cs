@@ -5,6 +5,7 @@
  * door timing fields and the blocking check's shots.
  */
 using System.Text.Json;
+using NorroRia.Localization;
 using System.Text.Json.Nodes;
 
 namespace NorroRia.Pages;
@@ -148,4 +149,19 @@ public partial class DemoPage
             && RbfxMauiHost.Native.RbfxBridge.NodeGetWorldPosition(node, out var p) == RbfxMauiHost.Native.RbfxApiResult.Ok
             ? new System.Numerics.Vector3(p.X, p.Y, p.Z)
             : null;
+
+    /// <summary>
+    /// 字幕と画面の文が画面の言葉で書いてあるか：英語の画面でかなか漢字を含む文、日本語の画面で
+    /// かなも漢字も無い英字の文を違うと数える。一つでも違えば Bad。
+    /// </summary>
+    private static (bool Bad, string Msg) JudgeCaptionLanguage(string label, List<(string Lang, string Text, string Lift, bool Metal)> texts)
+    {
+        bool english = Str.IsEnglish;
+        static bool HasLatin(string t) => t.Any(c => c is >= 'A' and <= 'Z' or >= 'a' and <= 'z');
+        var wrong = texts.Where(x => english ? HasJapanese(x.Text) : !HasJapanese(x.Text) && HasLatin(x.Text)).ToList();
+        string msg = wrong.Count == 0
+            ? $"[CaptionLang] OK {label}：{texts.Count} 文"
+            : $"[CaptionLang] NG {label}：{texts.Count} 文のうち言葉が違う {wrong.Count}（例「{Snip(wrong[0].Text)}」{wrong[0].Lang}・{wrong[0].Lift}）";
+        return (wrong.Count > 0, msg);
+    }
 }
