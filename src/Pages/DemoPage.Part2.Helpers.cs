@@ -164,4 +164,32 @@ public partial class DemoPage
             : $"[CaptionLang] NG {label}：{texts.Count} 文のうち言葉が違う {wrong.Count}（例「{Snip(wrong[0].Text)}」{wrong[0].Lang}・{wrong[0].Lift}）";
         return (wrong.Count > 0, msg);
     }
+
+    /// <summary>断りの字が画面の言葉で書いてあるか（空なら違う）。</summary>
+    private static bool LooksLikeProblem(string? text) =>
+        !string.IsNullOrWhiteSpace(text) && (Str.IsEnglish ? !HasJapanese(text) : HasJapanese(text));
+
+    /// <summary>
+    /// 端の確かめで一枚撮った後、ATOI_EDGE_HOLD_S（秒）があればその間止めて画面を見られるようにする。
+    /// </summary>
+    private async Task HoldForDebugAsync(string file)
+    {
+        if (!double.TryParse(Environment.GetEnvironmentVariable("ATOI_EDGE_HOLD_S"), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var seconds) || seconds <= 0) return;
+        Log($"[Edge] {file}：{seconds:0.#} 秒止める");
+        await Task.Delay(TimeSpan.FromSeconds(seconds));
+    }
+
+    /// <summary>受け取った発表の置き場にあるファイルと入れ物の数（無ければ 0）。</summary>
+    private static int PresStorageCount() =>
+        Directory.Exists(NorroRia.Presentation.PresPack.ReceivedDir)
+            ? Directory.EnumerateFileSystemEntries(NorroRia.Presentation.PresPack.ReceivedDir, "*", SearchOption.AllDirectories).Count()
+            : 0;
+
+    /// <summary>置きかけ（_staging・_partial）に何も残っていないか。</summary>
+    private static bool PresStorageConsistent()
+    {
+        static bool Empty(string dir) => !Directory.Exists(dir) || !Directory.EnumerateFileSystemEntries(dir).Any();
+        return Empty(NorroRia.Presentation.PresPack.StagingDir) && Empty(NorroRia.Presentation.PresPack.PartialDir);
+    }
 }
