@@ -90,9 +90,9 @@ public partial class DemoPage
             ops++;
             int frames0 = _frameCount;
             var tap = System.Diagnostics.Stopwatch.StartNew();
+            _uiTask = Task.CompletedTask;
             ((IButtonController)button).SendClicked();
-            await Task.Yield();
-            if (_uiTask is { } t) await t;
+            await _uiTask;
             pierceRows.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{name}\t{_pierceMarks.Count}\t{_frameCount - frames0}\t{tap.Elapsed.TotalSeconds:0.000}\t{string.Join(",", _pierceMarks.Values)}"));
         }

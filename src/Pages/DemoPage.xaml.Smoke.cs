@@ -82,9 +82,9 @@ namespace NorroRia.Pages
 			// 押して、走った仕事が終わるまで待つ。
 			async Task TapAsync(Button button)
 			{
+				_uiTask = Task.CompletedTask;
 				((IButtonController)button).SendClicked();
-				await Task.Yield();
-				if (_uiTask is { } t) await t;
+				await _uiTask;
 			}
 
 			async Task Check(string name)

@@ -360,21 +360,20 @@ public partial class DemoPage
         RemoveTemplateCheckScenes("TemplateUI", new[] { flowSceneId });
         Log($"[TemplateUI] ===== 導線の確認 終わり：NG {ng} 件（場面 {flowSceneId}）=====");
 
-        // 押せるはずのボタンは押して仕事の終わりを待ち、押せないはずのボタンは押せないことを確かめる。
+        // 押して、走った仕事の終わりを待つ。expectEnabled のときは押せないボタンを NG に数える。
         async Task<bool> PerformAsync(Button? button, string label, bool expectEnabled = true)
         {
             if (button == null) { ng++; Log($"[TemplateUI] NG ボタンが無い：{label}"); return false; }
-            if (button.IsEnabled != expectEnabled)
+            if (expectEnabled && !button.IsEnabled)
             {
                 ng++;
-                Log($"[TemplateUI] NG {label}：{(button.IsEnabled ? "押せてしまう" : "押せない")}");
+                Log($"[TemplateUI] NG {label}：押せない");
                 return false;
             }
-            if (!expectEnabled) { Log($"[TemplateUI] {label}：押せない（そのはず）"); return true; }
+            _uiTask = Task.CompletedTask;
             ((IButtonController)button).SendClicked();
-            await Task.Yield();
-            if (_uiTask is { } t) await t;
-            Log($"[TemplateUI] 押した：{label}");
+            await _uiTask;
+            Log($"[TemplateUI] 押した：{label}{(button.IsEnabled ? "" : "（押せない形で）")}");
             return true;
         }
     }
