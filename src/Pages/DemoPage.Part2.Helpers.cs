@@ -192,4 +192,38 @@ public partial class DemoPage
         static bool Empty(string dir) => !Directory.Exists(dir) || !Directory.EnumerateFileSystemEntries(dir).Any();
         return Empty(NorroRia.Presentation.PresPack.StagingDir) && Empty(NorroRia.Presentation.PresPack.PartialDir);
     }
+
+    /// <summary>
+    /// 開いている場面の見本：録音 1 本目の台本の文と目印、字幕の文、字幕の出し方、空欄の値、長さ。
+    /// 保存や開き直しの前後で比べる。
+    /// </summary>
+    private SceneSnapshot SnapshotScene()
+    {
+        var doc = _openSceneJson is { } json ? JsonNode.Parse(json) as JsonObject : null;
+        var audio0 = (doc?["audio"] as JsonArray)?.FirstOrDefault() as JsonObject;
+        var script = (audio0?["script"] as JsonArray ?? new JsonArray())
+            .Select(l => l is JsonObject o ? o["text"]?.ToString() ?? "" : l?.ToString() ?? "").ToList();
+        var markers = new SortedDictionary<string, double>(StringComparer.Ordinal);
+        if (audio0?["markers"] is JsonObject mo)
+            foreach (var (k, v) in mo)
+                if (v is JsonValue mv && mv.TryGetValue<double>(out var at)) markers[k] = at;
+        var fields = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        if (doc?["template"]?["fields"] is JsonObject fo)
+            foreach (var (k, v) in fo) fields[k] = v?.ToString() ?? "";
+        var captions = _player?.Captions.Select(c => c.Text).ToList() ?? new List<string>();
+        return new SceneSnapshot(script, markers, captions, CaptionStyleNow, fields, Math.Round(_player?.LengthSeconds ?? 0, 3));
+    }
+
+    /// <summary>二つの見本で違う欄の名前（同じなら空）。</summary>
+    private static List<string> DiffSnapshots(SceneSnapshot a, SceneSnapshot b)
+    {
+        var left = new List<string>();
+        if (!a.Script.SequenceEqual(b.Script)) left.Add("台本");
+        if (!a.Markers.SequenceEqual(b.Markers)) left.Add("目印");
+        if (!a.Captions.SequenceEqual(b.Captions)) left.Add("字幕");
+        if (a.CaptionStyle != b.CaptionStyle) left.Add($"字幕の出し方 {a.CaptionStyle}→{b.CaptionStyle}");
+        if (!a.Fields.SequenceEqual(b.Fields)) left.Add("空欄の値");
+        if (Math.Abs(a.Length - b.Length) > 0.001) left.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"長さ {a.Length:0.000}→{b.Length:0.000}"));
+        return left;
+    }
 }
