@@ -222,5 +222,54 @@ public partial class DemoPage
         if (clipped > 0)
             ng++;
         Log($"[LineTiming] NG {ng}・{watch.Elapsed.TotalSeconds:0.0} 秒・メモリ {ProcessMemory.Summary()}");
+
+        // 編集の区画のボタン
+        Button? EditPanelButton(string automationId) =>
+            EditPanel.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.AutomationId == automationId);
+
+        static bool IsBackButton(Button b) => b.Text == Str.Common_Back;
+
+        // 押して仕事の終わりを待つ。refused のときは断りの字が出ることを、ほかは出ないことを確かめる。
+        async Task PressLineTimingAsync(Button? button, string label, bool refused)
+        {
+            if (button == null || !button.IsEnabled) { Fail($"押せない：{label}"); return; }
+            string before = EditStatus.Text ?? "";
+            _uiTask = Task.CompletedTask;
+            ((IButtonController)button).SendClicked();
+            await _uiTask;
+            string after = EditStatus.Text ?? "";
+            Log($"[LineTiming]   押した：{label}・{Snip(after)}");
+            if (refused && after == before) Fail($"{label}：断らない");
+        }
+
+        // 字幕ごとの始まりと終わり（id から）
+        Dictionary<string, (double, double)> ReadLineTimingCaptions() =>
+            (_player?.Captions ?? []).GroupBy(c => c.Id).ToDictionary(g => g.Key, g => (g.First().Start, g.First().End));
+
+        IEnumerable<ScenePlayer> LineTimingPlayers() =>
+            (_player is { } p ? new[] { p } : []).Concat(_crowd.Select(x => x.Player));
+
+        // 人ごとの口パクの門の区間。区間の頭に [ を付ける。
+        string MouthGateSignature() => string.Join("|", LineTimingPlayers().Select(p =>
+            p.ActorId + ":" + string.Join(",", (p.LipGates ?? new Dictionary<string, IReadOnlyList<(double a, double b)>>())
+                .OrderBy(kv => kv.Key, StringComparer.Ordinal)
+                .SelectMany(kv => kv.Value.Select(g => string.Create(inv, $"[{kv.Key} {g.a:0.000}-{g.b:0.000}")))) ));
+
+        // 人ごとの振りの区間。区間の頭に [ を付ける。
+        string MoveSignature() => string.Join("|", LineTimingPlayers().Select(p =>
+            p.ActorId + ":" + string.Join(",", p.Segments.Select(s => string.Create(inv, $"[{s.Track} {s.Motion} {s.Start:0.000}-{s.End:0.000}")))));
+
+        static bool IsGateSpanMark(char c) => c == '[';
+        static bool IsMoveSpanMark(char c) => c == '[';
+
+        // 場面を値で比べるための形
+        static string NormalizeJson(string text) => System.Text.Json.Nodes.JsonNode.Parse(text)?.ToJsonString() ?? "";
+
+        // 一枚撮って、区画の字の欠けを数える
+        async Task<int> LineTimingShotAsync(string to, string name)
+        {
+            await SaveShotAsync(to, name, "full_body", 0f);
+            return Ui.ChromeCheck.LogClipped(this, name, "[LineTiming]");
+        }
     }
 }
