@@ -246,8 +246,8 @@ public partial class DemoPage
         Dictionary<string, (double, double)> ReadLineTimingCaptions() =>
             (_player?.Captions ?? []).GroupBy(c => c.Id).ToDictionary(g => g.Key, g => (g.First().Start, g.First().End));
 
-        IEnumerable<ScenePlayer> LineTimingPlayers() =>
-            (_player is { } p ? new[] { p } : []).Concat(_crowd.Select(x => x.Player));
+        List<NorroRia.Motion.ScenePlayer> LineTimingPlayers() =>
+            (_player is { } p ? new[] { p } : []).Concat(_crowd.Select(x => x.Player)).ToList();
 
         // 人ごとの口パクの門の区間。区間の頭に [ を付ける。
         string MouthGateSignature() => string.Join("|", LineTimingPlayers().Select(p =>
