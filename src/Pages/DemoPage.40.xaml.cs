@@ -209,6 +209,34 @@ public partial class DemoPage : RbfxHostPage
         // Restores the camera following that was switched off before the probes.
         _cameraFollowsScene = true;
         Log("[Lipsync] ===== 口パクの確認 終了 =====");
+
+        // 飛んでから 1.5 秒流し、録音の位置が場面の時刻についてくるかを見る（飛び先が無ければそのまま再開）。
+        async Task ProbeBedJumpAsync(string label, double? to = null)
+        {
+            if (to is { } at) SeekScene(at);
+            double from = _clock;
+            _lipLog.Clear();
+            _logLips = true;
+            _running = true;
+            await Task.Delay(1500);
+            _running = false;
+            _logLips = false;
+            PauseAudio();
+            var rows = _lipLog.Where(l => !double.IsNaN(l.Audio)).ToList();
+            Log(rows.Count == 0
+                ? $"[Lipsync] {label}（{from:0.00}秒から）：録音が鳴らなかった"
+                : $"[Lipsync] {label}（{from:0.00}秒から）：{rows.Count} フレーム・場面の時刻 − 録音の位置 最大 {rows.Max(l => l.T - l.Audio) * 1000:0.0}ms・最小 {rows.Min(l => l.T - l.Audio) * 1000:0.0}ms");
+            await Task.Delay(250);
+        }
+
+        // 場面の時刻 t の顔を撮る（名前に口の開きを入れる）。
+        async Task ShootLipTimeAsync(string label, double t, float az = 0f)
+        {
+            _clock = t;
+            await Task.Delay(60);
+            var pose = _player.Evaluate(t, 0, null, 0, 1);
+            await SaveShotAsync(dir, $"{++k:D2}_{label}_t{t:00.000}_{expr}{pose.Morphs.GetValueOrDefault(expr):0.00}", "head", az);
+        }
     }
 
     /// <summary>
