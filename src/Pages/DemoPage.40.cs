@@ -66,7 +66,7 @@ public partial class DemoPage : global::NorroRia.Rbfx.RbfxHostPage
 		((Layout)SecAFace).Children.Add(_faceVisitNote);
 		foreach (var (card, scene) in FaceVisitScenes)
 		{
-			StudioCatalog.Genre genre = genres.FirstOrDefault(g => g.Card == card);
+			StudioCatalog.Genre genre = genres.FirstOrDefault(g => g.Id == card);
 			// If the card or scene is missing from the catalogue, the label falls back to the raw
 			// scene id.
 			StudioCatalog.Text name = genre?.Samples.FirstOrDefault(sample => sample.Scene == scene)?.Name;

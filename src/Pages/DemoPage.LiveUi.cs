@@ -165,7 +165,7 @@ public partial class DemoPage
             && LiveWire.Now - _streamEndAt >= 5 && !_streamStopping)
         {
             _streamStopping = true;
-            _ = StreamStopAsync("終わりの画の 5 秒の後");
+            _ = StopStreamAsync("終わりの画の 5 秒の後");
         }
     }
 
@@ -277,7 +277,7 @@ public partial class DemoPage
         if (_stream is { AcceptsVideo: false } && !_streamStopping)
         {
             _streamStopping = true;
-            _ = StreamStopAsync("つなぎ直しの間に止めた");
+            _ = StopStreamAsync("つなぎ直しの間に止めた");
         }
     }
 

@@ -207,4 +207,10 @@ public partial class DemoPage
 
     // 発表の代わりの演者（選べる見本の id）
     private static readonly string[] _presFallbackChoices = NorroRia.Presentation.PresActor.Starters.Select(s => s.Id).ToArray();
+
+    // ---- 外の確かめが待つ口（TierCheck・AssetHubPage から）----
+    internal static TaskCompletionSource<string>? FaceVisitStarted;
+    internal static TaskCompletionSource<string>? SetBuildStarted;
+    /// <summary>マイセットの名前を聞かずに使う名前（確かめの間だけ）。</summary>
+    internal static string? MySetNameForCheck;
 }
