@@ -213,4 +213,12 @@ public partial class DemoPage
     internal static TaskCompletionSource<string>? SetBuildStarted;
     /// <summary>マイセットの名前を聞かずに使う名前（確かめの間だけ）。</summary>
     internal static string? MySetNameForCheck;
+
+    // ---- カメラの追い（遮りの表と固定の確かめ）----
+    private float[]? _occlusionProfile;
+    private OcclusionSamples? _occlusionSamples;
+    private (float Start, float End, bool StartFree, bool EndFree)? _occlusionInterval;
+    private SceneCamera.Pose? _fixedCamera;
+    private List<(double T, SceneCamera.Pose Pose)>? _cameraLog;
+    private bool? _assetStillNoSpin;
 }
