@@ -46,7 +46,7 @@ public partial class DemoPage
                              (System.Array.IndexOf(HatIds, id) >= 0 &&
                               System.Array.IndexOf(HatIds, AppearanceItem.IdOf(n)) >= 0));
         await TailorSetItemsAsync(_tailor, items, id + " を外した");
-        await CloseItemPanelAsync();
+        CloseItemPanelNow();
     }
 
     /// <summary>

@@ -226,4 +226,33 @@ public partial class DemoPage
         if (Math.Abs(a.Length - b.Length) > 0.001) left.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"長さ {a.Length:0.000}→{b.Length:0.000}"));
         return left;
     }
+
+    /// <summary>小物の板がある小物か（眼鏡・まつ毛・帽子）。</summary>
+    private static bool HasItemPanel(string id) =>
+        id == GlassesItemId || id == LashesItemId || Array.IndexOf(HatIds, id) >= 0;
+
+    /// <summary>
+    /// 小物の板を操作の領域に出す：見出しと閉じるボタンの下に板の中身。replace なら開いている板を閉じてから出し、
+    /// そうでなければ同じ小物の板が開いているときはそのままにする。
+    /// </summary>
+    private Task ShowItemPanelAsync(string id, string label, View panel, bool replace)
+    {
+        if (!replace && _itemPanel != null && _itemPanelFor == id) return Task.CompletedTask;
+        CloseItemPanelNow();
+        var close = new Button { Text = "×", FontSize = 14, Padding = new Thickness(8, 2), AutomationId = "item_panel_close" };
+        close.Clicked += (_, _) => CloseItemPanelNow();
+        var head = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
+        head.Add(new Label { Text = label, FontSize = 14, FontAttributes = FontAttributes.Bold, VerticalOptions = LayoutOptions.Center }, 0, 0);
+        head.Add(close, 1, 0);
+        var border = new Border
+        {
+            Padding = new Thickness(10),
+            AutomationId = "item_panel_" + id,
+            Content = new VerticalStackLayout { Spacing = 6, Children = { head, panel } },
+        };
+        _itemPanel = border;
+        _itemPanelFor = id;
+        OpArea.Children.Add(border);
+        return Task.CompletedTask;
+    }
 }

@@ -250,7 +250,7 @@ public partial class DemoPage
             await TailorOpenItemAsync(id);
             return;
         }
-        if (id == PickNone) CloseItemPanelAsync();
+        if (id == PickNone) CloseItemPanelNow();
         var sw = Stopwatch.StartNew();
 
         // The nodes are deep-cloned because a JsonNode can have only one parent, and they are
