@@ -255,4 +255,11 @@ public partial class DemoPage
         OpArea.Children.Add(border);
         return Task.CompletedTask;
     }
+
+    /// <summary>一覧から一つ選ぶ（やめたら null）。</summary>
+    private async Task<string?> PickFromListAsync(string title, string[] items)
+    {
+        var pick = await NorroRia.Ui.Dialogs.ActionSheetAsync(this, title, Str.Common_Cancel, null, items);
+        return pick == null || pick == Str.Common_Cancel ? null : pick;
+    }
 }
