@@ -262,4 +262,24 @@ public partial class DemoPage
         var pick = await NorroRia.Ui.Dialogs.ActionSheetAsync(this, title, Str.Common_Cancel, null, items);
         return pick == null || pick == Str.Common_Cancel ? null : pick;
     }
+
+    /// <summary>群衆の人たちの場面を手放して空にする（3D を作り直すときなど）。</summary>
+    private void AbandonCrowd(string why)
+    {
+        if (_crowd.Count == 0) return;
+        foreach (var x in _crowd) x.Scene.Abandon();
+        Log($"[Crowd] {why}：{_crowd.Count} 人を手放した");
+        _crowd.Clear();
+    }
+
+    /// <summary>
+    /// 3D が作り直されたので、前の器の持ち物（群衆）を手放し、前の器の場面は描かない印を立てる。
+    /// 新しい場面を組むと印は下りる。
+    /// </summary>
+    private void ForgetOldEngineHolders()
+    {
+        _oldEngineScene = true;
+        _crowd.Clear();
+        Log($"[Reinit] 前の 3D の持ち物を手放した（初期化 {RbfxInitCount} 回目）");
+    }
 }
