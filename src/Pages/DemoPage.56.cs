@@ -50,6 +50,18 @@ public partial class DemoPage : RbfxHostPage
             var noise = ids.ToDictionary(a => a, a => StillDiff(Path.Combine(dir, "a_" + a + ".png"), Path.Combine(dir, "b_" + a + ".png"), false));
             foreach (var a in ids) Log($"[Pick] 物差し {a}：{DiffText(noise[a])}");
 
+            // 前の画と今の画を人ごとに比べる：替えた人は物差しを越えて変わり、ほかの人は物差しの内に残る
+            void CheckKeeps(string prev, string now, string what, string changed)
+            {
+                foreach (var a in ids)
+                {
+                    var d = StillDiff(Path.Combine(dir, prev + "_" + a + ".png"), Path.Combine(dir, now + "_" + a + ".png"), false);
+                    bool moved = d.Over2 > Math.Max(400, noise[a].Over2 * 4);
+                    bool ok = a == changed ? moved : !moved;
+                    Log($"[Pick] {(ok ? "OK" : "NG")} {what}を替えた後の {a}（{(a == changed ? "変わるはず" : "残るはず")}）：{DiffText(d)}");
+                }
+            }
+
             await PressAsync(ActorChips.ButtonOf("1"), "2 人目");
             Log($"[Pick] 2 人目を選んだ：カツラ {WigCards.Selected}・メイク {MakeupCards.Selected}");
             var before = WigCards.Selected;
