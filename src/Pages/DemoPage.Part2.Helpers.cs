@@ -282,4 +282,27 @@ public partial class DemoPage
         _crowd.Clear();
         Log($"[Reinit] 前の 3D の持ち物を手放した（初期化 {RbfxInitCount} 回目）");
     }
+
+    /// <summary>
+    /// 今の画を撮って裏面の色（マゼンタ）の画素を数える。keep なら画を path に残す。撮れなければ null。
+    /// </summary>
+    private Task<int?> ProofVisibleAsync(string path, bool keep)
+    {
+        string source = VisualProofPath;
+        if (RbfxMauiHost.Native.RbfxBridge.SaveVisualProof() != RbfxMauiHost.Native.RbfxApiResult.Ok || !File.Exists(source))
+            return Task.FromResult<int?>(null);
+        int count = NorroRia.Bake.GarmentMetrics.CountMagenta(source);
+        if (keep) File.Copy(source, path, true);
+        File.Delete(source);
+        return Task.FromResult<int?>(count);
+    }
+
+    /// <summary>画を縦横半分に縮めて PNG で残す。</summary>
+    private static void SaveSmall(string source, string path)
+    {
+        using var im = SixLabors.ImageSharp.Image.Load(source);
+        SixLabors.ImageSharp.Processing.ProcessingExtensions.Mutate(im,
+            x => SixLabors.ImageSharp.Processing.ResizeExtensions.Resize(x, Math.Max(1, im.Width / 2), Math.Max(1, im.Height / 2)));
+        SixLabors.ImageSharp.ImageExtensions.SaveAsPng(im, path);
+    }
 }
