@@ -30,7 +30,7 @@ public partial class DemoPage : RbfxHostPage
         var prepSw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            var face = FaceDataStore.List().FirstOrDefault(f => f.Path == job.RealFace);
+            var face = FaceDataStore.List().FirstOrDefault(f => f.FaceId == job.RealFace);
             if (face == null) { job.PrepareFailed = $"演者の顔「{job.RealFace}」が見つからない"; ActorLog($"NG {job.PrepareFailed}"); return false; }
             var mk = job.RealMakeup;
             // A null makeup value means no setting, and the first entry matching either SettingId

@@ -257,7 +257,7 @@ public partial class DemoPage : RbfxHostPage
                 {
                     var packFaces = PresPack.PrivateItemsOf(PresPack.KeyOf(Url("/ok/" + faceAlone)), "faces")
                         .Select(p => Path.GetFullPath(p)).ToList();
-                    var face = _faceId == null ? null : FaceDataStore.List().FirstOrDefault(f => f.Id == _faceId);
+                    var face = _faceId == null ? null : FaceDataStore.List().FirstOrDefault(f => f.FaceId == _faceId);
                     Check(face != null && packFaces.Contains(Path.GetFullPath(face.DirectoryPath)),
                         $"顔は包みの中の物（{_faceId}・{face?.DirectoryPath ?? "見つからない"}）");
                     Check(!Directory.Exists(Path.Combine(AppStoragePaths.Faces, _faceId ?? "-")),

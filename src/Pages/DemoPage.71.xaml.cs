@@ -46,7 +46,7 @@ public partial class DemoPage : RbfxHostPage
         var pick = genres.FirstOrDefault(g => g.Id == card);
         // The sample's display name is used only when both the card and the scene are found in the
         // catalog; otherwise the raw scene id is shown in messages.
-        var scenePinned = pick?.Samples.FirstOrDefault(x => x.Id == scene)?.Name.Value;
+        var scenePinned = pick?.Samples.FirstOrDefault(x => x.Scene == scene)?.Name.Value;
         var target = scenePinned ?? scene;
 
         if (_running) OnStopClicked(null!, EventArgs.Empty);

@@ -64,8 +64,8 @@ public partial class DemoPage
             // negative.
             int repeat = int.TryParse(Environment.GetEnvironmentVariable("EVSALIA_SEPARATE_REPEAT"), out int r) && r > 0 ? r : 2;
             SoundIsolationVoice.Kind kind = voice.StartsWith("hq", StringComparison.Ordinal)
-                ? SoundIsolationVoice.Kind.HighQuality
-                : SoundIsolationVoice.Kind.Standard;
+                ? SoundIsolationVoice.Kind.HighQualityVoice
+                : SoundIsolationVoice.Kind.Voice;
             bool mid = voice.EndsWith("_mid", StringComparison.Ordinal);
             string dir = FreshShotDirectory("evsalia_demo_separate");
             if (!File.Exists(path))
