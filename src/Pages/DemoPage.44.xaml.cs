@@ -12,14 +12,14 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
 {
-	private sealed record EditTiming
+	private sealed partial record EditTiming
 	{
-		public double OpMs { get; init; }
-		public double ResolveMs { get; init; }
-		public double PoseTableMs { get; init; }
-		public double PrepareMs { get; init; }
-		public double ApplyMs { get; init; }
-		public double SaveMs { get; init; }
+		public double OpMs { get; init; } = OpMs;
+		public double ResolveMs { get; init; } = ResolveMs;
+		public double PoseTableMs { get; init; } = PoseTableMs;
+		public double PrepareMs { get; init; } = PrepareMs;
+		public double ApplyMs { get; init; } = ApplyMs;
+		public double SaveMs { get; init; } = SaveMs;
 
 		/// <summary>
 		/// Lets callers unpack all six phase timings in declaration order, for example var (op,

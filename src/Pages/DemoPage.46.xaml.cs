@@ -127,7 +127,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         }
     }
 
-    internal sealed record PresOpenResult(string Outcome, string Code, string Message, string SceneId,
+    internal sealed partial record PresOpenResult(string Outcome, string Code, string Message, string SceneId,
         long Ms, PresFetch.Result? Fetch, PresPack.InstallResult? Install,
         bool Opened, bool FromCache, bool NotModified);
 }

@@ -10,9 +10,9 @@ public partial class DemoPage
 {
     public sealed partial record SyncRow
     {
-        public string Bone { get; init; } = "";
-        public bool Ok { get; init; }
-        public string Why { get; init; } = "";
+        public string? Bone { get; init; } = Bone;
+        public bool Ok { get; init; } = Ok;
+        public string? Why { get; init; } = Why;
     }
 
     private sealed record CueInput(SegCue SegL, SegCue SegR, double? DeltaL, double? DeltaR);
