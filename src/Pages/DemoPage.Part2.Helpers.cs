@@ -305,4 +305,10 @@ public partial class DemoPage
             x => SixLabors.ImageSharp.Processing.ResizeExtensions.Resize(x, Math.Max(1, im.Width / 2), Math.Max(1, im.Height / 2)));
         SixLabors.ImageSharp.ImageExtensions.SaveAsPng(im, path);
     }
+
+    /// <summary>記録の欄の文（無ければ null）。</summary>
+    private static string? Q(JsonNode? node) => node?.GetValue<string>();
+
+    /// <summary>報告に載せる文を 80 字までに詰める。</summary>
+    private static string T(string text) => text.Length <= 80 ? text : text[..80] + "…";
 }
