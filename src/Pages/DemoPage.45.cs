@@ -63,7 +63,7 @@ public partial class DemoPage
                 PcLog("NG 平面図ができていない");
                 return;
             }
-            await PcCapturePlan(dir, "dw0_plan");
+            await FloorPlanPhotoSaveAsync(dir, "dw0_plan");
             foreach (var want in new[] { "door", "window" })
             {
                 var (ok, desc) = PcWallMatch(want);
@@ -92,7 +92,7 @@ public partial class DemoPage
                 string.Format(Inv, "F12 平面図：ドア {0} {1:0.000}m・窓 {2} {3:0.000}m 高さ {4:0.00}m", ho.Wall, ho.AlongM, wo.Wall, wo.AlongM, wo.SillM));
 
             // ── F12：組み直して戻った後も ──
-            await PcCapturePlan(dir, "dw1_plan");
+            await FloorPlanPhotoSaveAsync(dir, "dw1_plan");
             // Times the switch back to 3D.
             var sw = Stopwatch.StartNew();
             await SetPlanShownAsync(false);                       // ここで組み直す
@@ -119,7 +119,7 @@ public partial class DemoPage
             {
                 SetWallOption("hinge", hinge);
                 SetWallOption("swing", swing);
-                await PcCapturePlan(dir, $"dw2_{hinge}_{swing}_plan");
+                await FloorPlanPhotoSaveAsync(dir, $"dw2_{hinge}_{swing}_plan");
                 await SetPlanShownAsync(false);
                 var m = _scene.StageSet!.Mounts["door"];
                 // Opens the door to 60° for the 3D image only; the geometric check below
@@ -153,7 +153,7 @@ public partial class DemoPage
                 // Room sizes are set through the room selection, once shrinking to 3×3 m and once
                 // growing to 8×6 m.
                 SetRoomSize(w, l);
-                await PcCapturePlan(dir, $"dw3_room{w}x{l}_plan");
+                await FloorPlanPhotoSaveAsync(dir, $"dw3_room{w}x{l}_plan");
                 await SetPlanShownAsync(false);
                 await PcShot(dir, $"dw3_room{w}x{l}_3d");
                 await SetPlanShownAsync(true);
@@ -234,7 +234,7 @@ public partial class DemoPage
             await PcShot(dir, "dw4_open_3d");
             await SetPlanShownAsync(true);
             await Task.Delay(300);
-            await PcCapturePlan(dir, "dw4_open_plan");
+            await FloorPlanPhotoSaveAsync(dir, "dw4_open_plan");
             var pl = _plan?.Props.FirstOrDefault(p => p.Key == "door");
             // A non-null Locked marks the plan door as view-only, and its text is logged.
             PcJudge(pl != null && pl.Locked != null, $"F16 平面図のドアは見るだけ：{pl?.Locked ?? "動かせる"}");

@@ -18,7 +18,6 @@ using System.Text.Json.Nodes;
 
 #if MACCATALYST
 using UIKit;
-using WebKit;
 #endif
 
 namespace NorroRia.Pages;
