@@ -311,4 +311,34 @@ public partial class DemoPage
 
     /// <summary>報告に載せる文を 80 字までに詰める。</summary>
     private static string T(string text) => text.Length <= 80 ? text : text[..80] + "…";
+
+    /// <summary>
+    /// 口パクの門ごとに、門の中で口が開いていたコマと門の外で閉じていたコマの割合を出す。
+    /// ほかの人は、口が開いていたコマの数だけ。
+    /// </summary>
+    private Task LogLipGatesAsync(string sceneId, List<(double Play, double Audio, double T, double Mouth, bool Lit)> log, List<float[]> others)
+    {
+        if (_player?.LipGates is not { Count: > 0 } gates)
+        {
+            Log($"[Lipsync] {sceneId}：口パクの門が無い");
+            return Task.CompletedTask;
+        }
+        foreach (var (track, spans) in gates)
+        {
+            int inside = 0, open = 0, outside = 0, shut = 0;
+            foreach (var r in log)
+            {
+                if (spans.Any(g => r.T >= g.a && r.T < g.b)) { inside++; if (r.Mouth > 0.05) open++; }
+                else { outside++; if (r.Mouth <= 0.05) shut++; }
+            }
+            Log(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                $"[Lipsync] 門 {track}：{spans.Count} 区間・門の中で開いた {open}/{inside} コマ・門の外で閉じた {shut}/{outside} コマ"));
+        }
+        for (int i = 0; i < (others.FirstOrDefault()?.Length ?? 0); i++)
+        {
+            int opened = others.Count(o => i < o.Length && o[i] > 0.05f);
+            Log($"[Lipsync] ほかの人 {i + 1}：口が開いたコマ {opened}/{others.Count}");
+        }
+        return Task.CompletedTask;
+    }
 }
