@@ -89,4 +89,7 @@ public partial class DemoPage
         WriteIndented = true,
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
+
+    // ライブの演者の既定の見た目（受けた姿勢の骨組みに合わせた体）
+    private const string LiveDefaultAppearanceJson = """{ "body": "h165_muscular" }""";
 }
