@@ -92,4 +92,8 @@ public partial class DemoPage
 
     // ライブの演者の既定の見た目（受けた姿勢の骨組みに合わせた体）
     private const string LiveDefaultAppearanceJson = """{ "body": "h165_muscular" }""";
+
+    /// <summary>同期の確かめで画を撮るのは、主の人の休みからの離れ（cm）がこれに届いてから。</summary>
+    private static readonly double SyncShotStep = double.TryParse(Environment.GetEnvironmentVariable("ATOI_SYNC_SHOT_CM"),
+        System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var shotCm) ? shotCm : 1.0;
 }
