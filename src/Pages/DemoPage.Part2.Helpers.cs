@@ -341,4 +341,42 @@ public partial class DemoPage
         }
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// 平面図の扉と窓の確かめの場面を書く：壁のある部屋（open なら壁の無い舞台）に、扉を手前の壁、
+    /// 窓を右の壁に付け、演者を一人立たせる。
+    /// </summary>
+    private static async Task WritePlanDoorSceneAsync(string sceneId, bool open)
+    {
+        var scene = new JsonObject
+        {
+            ["schema"] = "atoi-scene-2",
+            ["check_only"] = true,
+            ["length_s"] = 600,
+            ["set"] = new JsonObject { ["id"] = open ? "pres_stage" : "room_plain" },
+            ["set_overrides"] = new JsonObject
+            {
+                ["props"] = new JsonObject
+                {
+                    ["door"] = WallPropJson("-z", "door_wood", 1.2),
+                    ["window"] = WallPropJson("+x", "window_wood", 0.5),
+                },
+            },
+            ["actors"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "a1",
+                ["appearance"] = new JsonObject { ["body"] = "h165_slender" },
+                ["garment_motion"] = "light",
+                ["place"] = new JsonObject { ["at_m"] = new JsonArray { 0d, 0d }, ["yaw_deg"] = 0 },
+                ["tracks"] = new JsonObject
+                {
+                    ["full_body"] = new JsonArray(new JsonObject { ["motion"] = "idle", ["at"] = 0d, ["repeat"] = "until_next" }),
+                },
+            }),
+            ["camera"] = new JsonArray(new JsonObject { ["at"] = 0d, ["frame"] = "full_body", ["actor"] = "a1" }),
+        };
+        var path = SceneFilePath(sceneId);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        await File.WriteAllTextAsync(path, scene.ToJsonString(SceneWriteOptions) + "\n");
+    }
 }
