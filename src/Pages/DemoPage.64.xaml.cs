@@ -51,6 +51,12 @@ public partial class DemoPage
         string realFace = actor["face"]!.GetValue<string>();
         string fbFace = actor["fallback_face"]!.GetValue<string>();
 
+        // 口録の箱の名から、その箱の URL（置き場の中の道）
+        Uri PortalCase(string code) => UrlJoin(portal, actor["cases"]![code]!.GetValue<string>());
+
+        // 箱を直のリンクとして開く
+        Task<PresOpenResult> OpenPortalCaseAsync(Uri url) => OpenPresLinkAsync(new Presentation.PresLink.Parsed(url, null, "direct"), true);
+
         if (steps.Contains("fast"))
         {
         // ---- 速い置き場から
