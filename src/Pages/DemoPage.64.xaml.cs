@@ -54,6 +54,9 @@ public partial class DemoPage
         // 口録の箱の名から、その箱の URL（置き場の中の道）
         Uri PortalCase(string code) => UrlJoin(portal, actor["cases"]![code]!.GetValue<string>());
 
+        // いまの演者の包みの中身が置き場に揃っているか
+        bool ActorInScene() => _presActorFirst is { } job && Presentation.PresActor.HaveAll(job.Ref);
+
         // 箱を直のリンクとして開く
         Task<PresOpenResult> OpenPortalCaseAsync(Uri url) => OpenPresLinkAsync(new Presentation.PresLink.Parsed(url, null, "direct"), true);
 
