@@ -2,7 +2,8 @@
  * Turns a list of chosen files into the live slide deck. PDF files give one slide per page, images
  * one slide each, and a video becomes a slide showing its first frame with the video attached.
  * A text file among them is read as presenter notes split per slide. The deck is then written by
- * WriteLiveSlidesScene, which stages and swaps the live folder.
+ * WriteLiveSlidesScene, which stages and swaps the live folder. A presentation scene's own slides
+ * (with their videos) can be taken over as the deck the same way.
  */
 using NorroRia.Media;
 
@@ -56,5 +57,30 @@ public partial class DemoPage
             .Select(Path.GetFileName).ToList();
         string label = names.Count == 1 ? names[0]! : $"{names.FirstOrDefault()} ほか {names.Count - 1} 本";
         return WriteLiveSlidesScene(items, label, "files", notes);
+    }
+
+    /// <summary>
+    /// 発表の場面（場面の id か、場面のフォルダ）のスライドをそのままライブの板にする。動画を差した板は動画ごと。
+    /// </summary>
+    private (bool, string) LiveSlidesFromPack(string pack)
+    {
+        string dir = Directory.Exists(pack) ? pack : Path.GetDirectoryName(SceneFilePath(pack))!;
+        string file = Path.Combine(dir, "scene.json");
+        if (!File.Exists(file)) return (false, $"場面 {pack} が無い");
+        NorroRia.Motion.ScenePlayer.Scene scene;
+        try { scene = NorroRia.Motion.ScenePlayer.Parse(File.ReadAllText(file)); }
+        catch (Exception ex) { return (false, $"場面 {pack} を読めない（{ex.Message}）"); }
+        var notes = new List<string>();
+        var items = new List<(string file, int? page, string text, LiveSlideVideoSel? video)>();
+        foreach (var cue in scene.Slides ?? [])
+        {
+            var src = Path.Combine(dir, cue.File);
+            if (!File.Exists(src)) { notes.Add($"{cue.File} が無い"); continue; }
+            var v = cue.Video is { Error: null or "" } sv && File.Exists(Path.Combine(dir, sv.File))
+                ? new LiveSlideVideoSel(Path.Combine(dir, sv.File), sv.Duration, sv.Audio, sv.Volume)
+                : null;
+            items.Add((src, cue.Page, "", v));
+        }
+        return WriteLiveSlidesScene(items, Path.GetFileName(dir.TrimEnd(Path.DirectorySeparatorChar)), "pack", notes);
     }
 }
