@@ -64,8 +64,8 @@ public partial class DemoPage
     /// </summary>
     private (bool, string) LiveSlidesFromPack(string pack)
     {
-        string dir = Directory.Exists(pack) ? pack : Path.GetDirectoryName(SceneFilePath(pack))!;
-        string file = Path.Combine(dir, "scene.json");
+        string file = Directory.Exists(pack) ? Path.Combine(pack, "scene.json") : SceneFilePath(pack);
+        string dir = Path.GetDirectoryName(file)!;
         if (!File.Exists(file)) return (false, $"場面 {pack} が無い");
         NorroRia.Motion.ScenePlayer.Scene scene;
         try { scene = NorroRia.Motion.ScenePlayer.Parse(File.ReadAllText(file)); }
