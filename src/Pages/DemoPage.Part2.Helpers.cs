@@ -379,4 +379,10 @@ public partial class DemoPage
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         await File.WriteAllTextAsync(path, scene.ToJsonString(SceneWriteOptions) + "\n");
     }
+
+    /// <summary>台本を持つ録音か（録る場面の題材）。</summary>
+    private static bool IsScriptClip(NorroRia.Motion.ScenePlayer.AudioClip clip) => clip.Script is { Count: > 0 };
+
+    /// <summary>行に時刻が書いてあるか（書いてあれば録り直せない）。</summary>
+    private static bool HasLineTime(NorroRia.Motion.ScenePlayer.ScriptLine line) => line.At.HasValue || line.End.HasValue;
 }
