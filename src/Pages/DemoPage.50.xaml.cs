@@ -187,7 +187,7 @@ namespace NorroRia.Pages
         static Func<JsonNode, bool> IsOtherItem(string id) =>
             n =>
             {
-                string itemId = ItemIdOf(n);
+                string itemId = AppearanceItem.IdOf(n);
                 return itemId != id && itemId != "shirt_visible" && itemId != "necktie";
             };
 

@@ -385,4 +385,16 @@ public partial class DemoPage
 
     /// <summary>行に時刻が書いてあるか（書いてあれば録り直せない）。</summary>
     private static bool HasLineTime(NorroRia.Motion.ScenePlayer.ScriptLine line) => line.At.HasValue || line.End.HasValue;
+
+    /// <summary>布の見本の欄：素材と柄。</summary>
+    private static JsonObject JsonFabric(string material, string pattern) =>
+        new() { ["material"] = material, ["pattern"] = pattern };
+
+    /// <summary>骨がその側（名前の終わりが _L か _R）にあるか。</summary>
+    private static bool BoneOnSide(string bone, string side) =>
+        bone.EndsWith("_" + side.TrimStart('_'), StringComparison.Ordinal);
+
+    /// <summary>骨がその側か、左右の無い真ん中の骨か。</summary>
+    private static bool BoneNearSide(string bone, string side) =>
+        BoneOnSide(bone, side) || !(bone.EndsWith("_L", StringComparison.Ordinal) || bone.EndsWith("_R", StringComparison.Ordinal));
 }
