@@ -146,7 +146,7 @@ public partial class DemoPage
             await PickWait(() => Click(card), tag + " 小物 メガネ", 120);
         else
             await PickWait(() => Click(card), tag + " メガネの板", 120);
-        foreach (var shape in FitShapes)
+        foreach (var shape in GlassesShapes.Select(s => s.Id))
         {
             // With a NaN reset, a pick that never updates CheekLast makes d NaN, which fails the
             // >= test and counts as bad.

@@ -96,4 +96,13 @@ public partial class DemoPage
     /// <summary>同期の確かめで画を撮るのは、主の人の休みからの離れ（cm）がこれに届いてから。</summary>
     private static readonly double SyncShotStep = double.TryParse(Environment.GetEnvironmentVariable("ATOI_SYNC_SHOT_CM"),
         System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var shotCm) ? shotCm : 1.0;
+
+    // 眼鏡の合わせの確かめで付ける表情（名前と、口と笑顔の重み）
+    private static readonly (string Tag, Dictionary<string, float> Expr)[] FitExprs =
+    [
+        ("neutral", new()),
+        ("smile", new() { ["smile"] = 1f }),
+        ("mouth", new() { ["mouthOpen"] = 1f }),
+        ("smile_mouth", new() { ["smile"] = 1f, ["mouthOpen"] = 0.6f }),
+    ];
 }
