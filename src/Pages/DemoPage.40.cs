@@ -86,7 +86,7 @@ public partial class DemoPage : global::NorroRia.Rbfx.RbfxHostPage
 			string s = scene;
 			button.Clicked += delegate
 			{
-				VisitFromFace(c, s);
+				_uiTask = OpenFaceVisitFromTailorAsync(c, s);
 			};
 			_faceVisitButtons.Add(button);
 			((Layout)SecAFace).Children.Add(button);

@@ -397,4 +397,8 @@ public partial class DemoPage
     /// <summary>骨がその側か、左右の無い真ん中の骨か。</summary>
     private static bool BoneNearSide(string bone, string side) =>
         BoneOnSide(bone, side) || !(bone.EndsWith("_L", StringComparison.Ordinal) || bone.EndsWith("_R", StringComparison.Ordinal));
+
+    /// <summary>ライブのスライドの場面の一枚：場面と同じ上半身の枠で、縦なら 720×1280、横なら 1280×720。</summary>
+    private Task CaptureShotAsync(string dir, string name, bool portrait) =>
+        SaveAspectStillAsync(dir, name, portrait ? 720 : 1280, portrait ? 1280 : 720, () => FrameCut("upper_body", 0f, 0f));
 }
