@@ -255,8 +255,8 @@ public partial class DemoPage : RbfxHostPage
                                 // not fail.
                                 if (loadFail is null)
                                 {
-                                    Dictionary<string, string>? actorColors = look.Colors;
-                                    Dictionary<string, string>? actorFabrics = look.Fabrics;
+                                    IReadOnlyDictionary<string, (float, float, float)>? actorColors = look.Colors;
+                                    IReadOnlyDictionary<string, NorroRia.Pattern.Fabric.FabricChoice>? actorFabrics = look.Fabrics;
                                     await LoadShotAsync(actor.Id + "_柄の前", actor.Id, sc);
                                     using (var spanFabric0 = OpSpans.Measure("柄の用意（裏で待つ）"))
                                     {
@@ -268,7 +268,7 @@ public partial class DemoPage : RbfxHostPage
                                     }
                                     var spanLiveAdd = OpSpans.Measure("衣服を場面に作る（AddLiveGarments）");
                                     (bool liveOk, string liveMessage) = sc.AddLiveGarments(
-                                        plan, id => EdgeColorFor(actorColors, id), id => NamedFabricFor(actorFabrics, id));
+                                        plan, id => ColorFor(id, actorColors), id => FabricFor(id, actorFabrics));
                                     spanLiveAdd?.Dispose();
                                     // For example, a failed add with message M and reason R gives
                                     // "NG M（R）".
