@@ -263,7 +263,7 @@ public partial class DemoPage : RbfxHostPage
                                         // Task.Run with an async lambda returns the inner task, so
                                         // this await waits for the texture work to finish, not
                                         // just to start.
-                                        await Task.Run(() => PrepareFabricTexturesAsync(plan));
+                                        await Task.Run(() => NorroRia.Rbfx.SceneAssembler.PrepareLiveTexturesAsync(plan, true));
                                         await PrepareFabricTilesAsync(actorFabrics);
                                     }
                                     var spanLiveAdd = OpSpans.Measure("衣服を場面に作る（AddLiveGarments）");
