@@ -401,4 +401,14 @@ public partial class DemoPage
     /// <summary>ライブのスライドの場面の一枚：場面と同じ上半身の枠で、縦なら 720×1280、横なら 1280×720。</summary>
     private Task CaptureShotAsync(string dir, string name, bool portrait) =>
         SaveAspectStillAsync(dir, name, portrait ? 720 : 1280, portrait ? 1280 : 720, () => FrameCut("upper_body", 0f, 0f));
+
+    /// <summary>
+    /// 板が来たり去ったりしたとき、いまの声を欄に出し直し、板へは次の見回りで状態ごと送り直す。
+    /// </summary>
+    private void StreamResendVoice(string why)
+    {
+        StreamVoiceRefresh();
+        if (_lb is { } t) t.NextPublish = 0;
+        Log(LB + $"声を送り直す（{why}）：{StreamVoiceName()}");
+    }
 }
