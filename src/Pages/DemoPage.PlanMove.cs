@@ -297,7 +297,7 @@ public partial class DemoPage
 		var rename = new Dictionary<string, string>(StringComparer.Ordinal);
 		var props = PlanPropsNode();
 		// 親を先に写す — 子が親の写しの上に乗れるように。
-		foreach (var key in keys.OrderBy(PlanStackDepth))
+		foreach (var key in keys.OrderBy(PlanLevel))
 		{
 			// Keys that lack a source object or a _planRaw entry are skipped and do not appear in
 			// the result.
