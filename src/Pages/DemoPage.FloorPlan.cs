@@ -153,12 +153,12 @@ public partial class DemoPage
                 WallMount.Mounted? m = StageSetBuilder.ResolveMount(set, rr, out var why);
 
                 if (m == null) Log($"[Plan] 物 {rr.Placement.Key} を壁に付けられない：{why}");
-                else AddPlanPropFromData(rr, m.Placed, WallMount.ToSymbol(m, rr.Item), roomed || rr.Placement.Wall == null ? null : Str.Plan_LockedOnWall, list, locked);
+                else AddPlanProp(rr, m.Placed, WallMount.ToSymbol(m, rr.Item), roomed || rr.Placement.Wall == null ? null : Str.Plan_LockedOnWall, list, locked);
             }
             else
             {
                 // Floor pieces use their placement exactly as stored.
-                AddPlanPropFromData(rr, rr.Placement, null, null, list, locked);
+                AddPlanProp(rr, rr.Placement, null, null, list, locked);
             }
 
         // 2段目：他の物の上に載る物
@@ -186,7 +186,7 @@ public partial class DemoPage
             var sy = MathF.Sin(y);
             StageSet.PropPlacement own = rr.Placement;
 
-            AddPlanPropFromData(rr, own with
+            AddPlanProp(rr, own with
             {
                 XM = at.X + own.OffsetXM * cy + own.OffsetZM * sy, ZM = at.Z - own.OffsetXM * sy + own.OffsetZM * cy, BaseYM = at.Y, YawDeg = hit.YawDeg + own.YawDeg,
             }, null, null, list, locked);
