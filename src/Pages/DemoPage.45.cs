@@ -74,17 +74,17 @@ public partial class DemoPage
             // The tap point is the middle of the hole's two ends, e.g. A (-2.5,-1) and B (-2.5,0)
             // give (-2.5,-0.5).
             var mid = (door.Opening.HoleA + door.Opening.HoleB) / 2;
-            PcTapWorld(mid.X, mid.Y);
+            PlanTapWorldForCheck(mid.X, mid.Y);
             PcJudge(_planSel == FloorPlan.PropId("door"), $"F12 ドアを押して選ぶ：{_planSel}・向きのボタン {PlanTurnRow.IsVisible}・蝶番のチップ {DoorHingeChips.IsVisible}");
 
             // With the door selected, this tap is the move; the check below expects the door to
             // end on the -x wall at along -0.5 m.
-            PcTapWorld(-2.3f, -0.5f);
+            PlanTapWorldForCheck(-2.3f, -0.5f);
 
             SelectPlan(FloorPlan.PropId("window"));
             // The window is moved the same way and its sill set to 1 m; the check below expects
             // the +z wall, along 1.0 m and sill 1.0 m, each within 1 mm.
-            PcTapWorld(1.0f, 1.8f);
+            PlanTapWorldForCheck(1.0f, 1.8f);
             SetWallOption("sill_m", "1");
             var ho = _plan.Props.First(p => p.Key == "door").Opening;
             var wo = _plan.Props.First(p => p.Key == "window").Opening;
