@@ -411,4 +411,13 @@ public partial class DemoPage
         if (_lb is { } t) t.NextPublish = 0;
         Log(LB + $"声を送り直す（{why}）：{StreamVoiceName()}");
     }
+
+    /// <summary>時刻の列ごとに場面の画を撮って残す（VideoCapture の一走り）。</summary>
+    private Task SaveVideoFramesAsync(string outDir, string label, List<double> times, int waitMs, bool vtNames,
+        string source, string? fixedFrame, float azimuth) =>
+        new VideoCapture
+        {
+            inv = System.Globalization.CultureInfo.InvariantCulture, page = this, times = times, waitMs = waitMs,
+            vtNames = vtNames, source = source, fixedFrame = fixedFrame!, az = azimuth,
+        }.SaveFramesAsync(outDir, label);
 }
