@@ -53,7 +53,7 @@ public partial class DemoPage : RbfxHostPage
     }
 
     Task<(bool ok, string note)> PushGarmentStepsAsync(Dictionary<string, string> sel) =>
-        SwitchGarmentStepsAsync(sel);
+        ApplyGarmentStepsAsync(sel);
 
     // 断られるはずの手順指定を渡し、断られて状態が変わらなければ成功とする。
     async Task<(bool ok, string note)> PushGarmentStepsRandomAsync(Dictionary<string, string> refuse)
@@ -61,7 +61,7 @@ public partial class DemoPage : RbfxHostPage
         // Success needs both a refusal and the very same object afterwards, so a replacement with
         // equal contents still counts as failure.
         var prior = _garmentSteps;
-        var (ok, note) = await SwitchGarmentStepsAsync(refuse);
+        var (ok, note) = await ApplyGarmentStepsAsync(refuse);
         return (!ok && ReferenceEquals(prior, _garmentSteps), (ok ? "替えてしまった" : "断った") + "：" + note);
     }
 
