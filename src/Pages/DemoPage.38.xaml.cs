@@ -52,7 +52,7 @@ public partial class DemoPage : RbfxHostPage
         while (_running && sw.Elapsed.TotalSeconds < _player.LengthSeconds * 4 + PopupBottomAllowance)
             await Task.Delay(250);
         var fs = EndFrameStats();
-        Log($"[Mem] Tick：平均 {fs.Mean:0.00}ms・95%点 {fs.P95:0.00}ms・最大 {fs.Max:0.00}ms／フレームの間隔の平均 {fs.Interval:0.00}ms（{fs.Count} フレーム）");
+        Log($"[Mem] Tick：平均 {fs.avgMs:0.00}ms・95%点 {fs.p95Ms:0.00}ms・最大 {fs.maxMs:0.00}ms／フレームの間隔の平均 {fs.avgDeltaMs:0.00}ms（{fs.count} フレーム）");
         var dts = _frameDts.ToArray();
         // Values are multiplied by 1000 to print as ms; with no frames recorded both read NaN,
         // since Average or Max on an empty array would throw.
@@ -131,7 +131,7 @@ public partial class DemoPage : RbfxHostPage
                 // readings.
                 var end = await NorroRia.Utilities.PowerProbe.ReadAsync();
                 var ft = EndFrameStats();
-                log($"[Power] {RbfxHostPage.FramePacing} 区切りのまとめ：フレームの間隔の平均 {ft.Interval:0.00}ms（{ft.Count} フレーム・Tick 平均 {ft.Mean:0.00}ms）／{NorroRia.Utilities.PowerProbe.DescribeDelta(start, end)}");
+                log($"[Power] {RbfxHostPage.FramePacing} 区切りのまとめ：フレームの間隔の平均 {ft.avgDeltaMs:0.00}ms（{ft.count} フレーム・Tick 平均 {ft.avgMs:0.00}ms）／{NorroRia.Utilities.PowerProbe.DescribeDelta(start, end)}");
             }
         }
         catch (Exception ex) { log($"[Power] NG {ex}"); }
@@ -282,8 +282,8 @@ public partial class DemoPage : RbfxHostPage
                     SetStatus($"突き抜けを数えている（{body} × {outfit}）…", true);
                     // Runs the boundary check on the thread pool over the captured skin, layers
                     // and poses, with EdgeWatchFrames as the watch length.
-                    var result = await Task.Run(() => NorroRia.Bake.BakeCheck.BoundaryCheck.Run(
-                        skin, layers, poses, EdgeWatchFrames));
+                    var result = await Task.Run(() => NorroRia.Bake.BakeCheck.Measure(
+                        skin, poses, layers, EdgeWatchFrames, hiddenBodyTriangles: hiddenBody));
                     var detail = NorroRia.Bake.BakeCheck.Describe(result, poses.LeadIn, poses.Dt);
                     Log($"[Batch] {body} × {outfit}（{ModeLabel}）: {(_lastBakeSeconds > 0 ? $"作った {_lastBakeSeconds:0} 秒" : "作ってあった")}／{detail}");
                     Log($"[Batch] {body} × {outfit}: 肌が出ていたフレーム数（骨ごと・全 {result.Skin.Frames}）：{result.Skin.FramesByWhere}");

@@ -27,9 +27,9 @@ public partial class DemoPage : RbfxHostPage
         Log($"[Lipsync] 場面を開いた {swOpen.Elapsed.TotalSeconds:0.0}秒");
         if (_player == null || _player.Lips.Count == 0) { Log("[Lipsync] NG 場面に録音が無い"); return; }
         // When no clip has lipsync data, FirstOrDefault on the tuple list yields a default tuple
-        // with a null Clip, so the next line falls back to the first recording.
-        var uttered = _player.Lips.FirstOrDefault(l => l.Clip.Lipsync != null);
-        var (clip, env) = uttered.Clip == null ? _player.Lips[0] : uttered;
+        // with a null clip, so the next line falls back to the first recording.
+        var uttered = _player.Lips.FirstOrDefault(l => l.clip.Lipsync != null);
+        var (clip, env) = uttered.clip == null ? _player.Lips[0] : uttered;
         var bed = _audioClip;
         if (bed != null && bed.Id != clip.Id)
             Log($"[Lipsync] 鳴らすのは {bed.Id}、口を動かすのは {clip.Id}（別の録音）");
@@ -74,7 +74,7 @@ public partial class DemoPage : RbfxHostPage
         // Each row's time is its sample index times env.Rate.
         await File.WriteAllLinesAsync(Path.Combine(dir, "envelope.csv"), new[] {"t_s,rms_db,raw,level"}
             .Concat(Enumerable.Range(0, env.Level.Count).Select(i =>
-                string.Format(inv, "{0:F3},{1:F2},{2:F4},{3:F4}", i * env.Rate, env.Db[i], env.Raw[i], env.Level[i]))));
+                string.Format(inv, "{0:F3},{1:F2},{2:F4},{3:F4}", i * env.Rate, env.RmsDb[i], env.Raw[i], env.Level[i]))));
         // Frames that played but have a NaN audio position are dropped, so every gap and rate
         // below uses a real position.
         var lit = log.Where(l => l.Lit && !double.IsNaN(l.Audio)).ToList();
@@ -209,6 +209,34 @@ public partial class DemoPage : RbfxHostPage
         // Restores the camera following that was switched off before the probes.
         _cameraFollowsScene = true;
         Log("[Lipsync] ===== 口パクの確認 終了 =====");
+
+        // 飛んでから 1.5 秒流し、録音の位置が場面の時刻についてくるかを見る（飛び先が無ければそのまま再開）。
+        async Task ProbeBedJumpAsync(string label, double? to = null)
+        {
+            if (to is { } at) SeekScene(at);
+            double from = _clock;
+            _lipLog.Clear();
+            _logLips = true;
+            _running = true;
+            await Task.Delay(1500);
+            _running = false;
+            _logLips = false;
+            PauseAudio();
+            var rows = _lipLog.Where(l => !double.IsNaN(l.Audio)).ToList();
+            Log(rows.Count == 0
+                ? $"[Lipsync] {label}（{from:0.00}秒から）：録音が鳴らなかった"
+                : $"[Lipsync] {label}（{from:0.00}秒から）：{rows.Count} フレーム・場面の時刻 − 録音の位置 最大 {rows.Max(l => l.T - l.Audio) * 1000:0.0}ms・最小 {rows.Min(l => l.T - l.Audio) * 1000:0.0}ms");
+            await Task.Delay(250);
+        }
+
+        // 場面の時刻 t の顔を撮る（名前に口の開きを入れる）。
+        async Task ShootLipTimeAsync(string label, double t, float az = 0f)
+        {
+            _clock = t;
+            await Task.Delay(60);
+            var pose = _player.Evaluate(t, 0, null, 0, 1);
+            await SaveShotAsync(dir, $"{++k:D2}_{label}_t{t:00.000}_{expr}{pose.Morphs.GetValueOrDefault(expr):0.00}", "head", az);
+        }
     }
 
     /// <summary>

@@ -255,20 +255,20 @@ public partial class DemoPage : RbfxHostPage
                                 // not fail.
                                 if (loadFail is null)
                                 {
-                                    Dictionary<string, string>? actorColors = look.Colors;
-                                    Dictionary<string, string>? actorFabrics = look.Fabrics;
+                                    IReadOnlyDictionary<string, (float, float, float)>? actorColors = look.Colors;
+                                    IReadOnlyDictionary<string, NorroRia.Pattern.Fabric.FabricChoice>? actorFabrics = look.Fabrics;
                                     await LoadShotAsync(actor.Id + "_柄の前", actor.Id, sc);
                                     using (var spanFabric0 = OpSpans.Measure("柄の用意（裏で待つ）"))
                                     {
                                         // Task.Run with an async lambda returns the inner task, so
                                         // this await waits for the texture work to finish, not
                                         // just to start.
-                                        await Task.Run(() => PrepareFabricTexturesAsync(plan));
+                                        await Task.Run(() => NorroRia.Rbfx.SceneAssembler.PrepareLiveTexturesAsync(plan, true));
                                         await PrepareFabricTilesAsync(actorFabrics);
                                     }
                                     var spanLiveAdd = OpSpans.Measure("衣服を場面に作る（AddLiveGarments）");
                                     (bool liveOk, string liveMessage) = sc.AddLiveGarments(
-                                        plan, id => EdgeColorFor(actorColors, id), id => NamedFabricFor(actorFabrics, id));
+                                        plan, id => ColorFor(id, actorColors), id => FabricFor(id, actorFabrics));
                                     spanLiveAdd?.Dispose();
                                     // For example, a failed add with message M and reason R gives
                                     // "NG M（R）".

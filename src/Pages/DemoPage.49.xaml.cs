@@ -13,30 +13,15 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.Dispatching;
 using NorroRia.Appearance;
-using NorroRia.Avatar;
 using NorroRia.Motion;
 using NorroRia.Pattern.Fabric;
-using NorroRia.Services.Pattern;
-using NorroRia.Assets;
-using NorroRia.Assets.Convert;
-using NorroRia.Model;
 using NorroRia.Rbfx;
-using NorroRia.Semantic;
-using NorroRia.Bake.LightGarments;
+using static NorroRia.Bake.LightGarments;
 using NorroRia.Pattern;
-using NorroRia.Pattern.Blend;
-using NorroRia.Pattern.Geom;
-using NorroRia.Pattern.Image;
-using NorroRia.Pattern.Repeat;
-using NorroRia.Pattern.Variance;
 using AudioManager = Plugin.Maui.Audio.AudioManager;
 using static RbfxMauiHost.Native.RbfxBridge;
 using static NorroRia.Rbfx.SceneAssembler;
-using static NorroRia.Avatar.Rig.HumanoidRig;
-using NorroRia.Motion.Blocking;
-using NorroRia.Motion.Bodies;
-using NorroRia.Motion.Gesture;
-using MotionBodies = NorroRia.Motion.Bodies;
+using static NorroRia.Motion.Blocking;
 
 namespace NorroRia.Pages;
 
@@ -68,7 +53,7 @@ public partial class DemoPage : RbfxHostPage
     }
 
     Task<(bool ok, string note)> PushGarmentStepsAsync(Dictionary<string, string> sel) =>
-        SwitchGarmentStepsAsync(sel);
+        ApplyGarmentStepsAsync(sel);
 
     // 断られるはずの手順指定を渡し、断られて状態が変わらなければ成功とする。
     async Task<(bool ok, string note)> PushGarmentStepsRandomAsync(Dictionary<string, string> refuse)
@@ -76,7 +61,7 @@ public partial class DemoPage : RbfxHostPage
         // Success needs both a refusal and the very same object afterwards, so a replacement with
         // equal contents still counts as failure.
         var prior = _garmentSteps;
-        var (ok, note) = await SwitchGarmentStepsAsync(refuse);
+        var (ok, note) = await ApplyGarmentStepsAsync(refuse);
         return (!ok && ReferenceEquals(prior, _garmentSteps), (ok ? "替えてしまった" : "断った") + "：" + note);
     }
 

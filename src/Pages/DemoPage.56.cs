@@ -44,11 +44,23 @@ public partial class DemoPage : RbfxHostPage
             Log($"[Pick] 人物のチップ：{ActorChips.Items.Count} 個・見える {ChainVisible(ActorChips)}");
             var ids = new List<string> { "a1" };
             ids.AddRange(_crowd.Select(c => c.Id));
-            await ShootAsync(dir, "a"); await ShootAsync(dir, "b");
+            await ShootAsync(dir, "a", LoadFramesMaxImages, "portrait"); await ShootAsync(dir, "b", LoadFramesMaxImages, "portrait");
             // The a and b shots come from an unchanged scene, so each actor's diff here is its
             // noise floor for the later checks.
             var noise = ids.ToDictionary(a => a, a => StillDiff(Path.Combine(dir, "a_" + a + ".png"), Path.Combine(dir, "b_" + a + ".png"), false));
             foreach (var a in ids) Log($"[Pick] 物差し {a}：{DiffText(noise[a])}");
+
+            // 前の画と今の画を人ごとに比べる：替えた人は物差しを越えて変わり、ほかの人は物差しの内に残る
+            void CheckKeeps(string prev, string now, string what, string changed)
+            {
+                foreach (var a in ids)
+                {
+                    var d = StillDiff(Path.Combine(dir, prev + "_" + a + ".png"), Path.Combine(dir, now + "_" + a + ".png"), false);
+                    bool moved = d.Over2 > Math.Max(400, noise[a].Over2 * 4);
+                    bool ok = a == changed ? moved : !moved;
+                    Log($"[Pick] {(ok ? "OK" : "NG")} {what}を替えた後の {a}（{(a == changed ? "変わるはず" : "残るはず")}）：{DiffText(d)}");
+                }
+            }
 
             await PressAsync(ActorChips.ButtonOf("1"), "2 人目");
             Log($"[Pick] 2 人目を選んだ：カツラ {WigCards.Selected}・メイク {MakeupCards.Selected}");
@@ -60,14 +72,14 @@ public partial class DemoPage : RbfxHostPage
             var sw = Stopwatch.StartNew();
             await PressAsync(wig, "2 人目のカツラ");
             Log($"[Pick] 2 人目のカツラ：{before} → {WigCards.Selected}・{sw.ElapsedMilliseconds}ms・{StatusLabel.Text}");
-            await ShootAsync(dir, "wig");
+            await ShootAsync(dir, "wig", LoadFramesMaxImages, "portrait");
             CheckKeeps("a", "wig", "カツラ", "a2");
             var beforeMakeup = MakeupCards.Selected;
             var makeup = FirstOther(MakeupCards, beforeMakeup, PickNone);
             sw.Restart();
             await PressAsync(makeup, "2 人目のメイク");
             Log($"[Pick] 2 人目のメイク：{beforeMakeup} → {MakeupCards.Selected}・{sw.ElapsedMilliseconds}ms・{StatusLabel.Text}");
-            await ShootAsync(dir, "makeup");
+            await ShootAsync(dir, "makeup", LoadFramesMaxImages, "portrait");
             CheckKeeps("wig", "makeup", "メイク", "a2");
             // These card values are the reference for both the saved JSON and the cards shown
             // after reopening.
@@ -97,7 +109,7 @@ public partial class DemoPage : RbfxHostPage
             _clock = 2;
             _lastCut = null;
             await Task.Delay(600);
-            await ShootAsync(dir, "reopen");
+            await ShootAsync(dir, "reopen", LoadFramesMaxImages, "portrait");
             foreach (var a in ids)
             {
                 // For a2 the diff runs with the flag set, which the log labels as excluding the
@@ -106,7 +118,7 @@ public partial class DemoPage : RbfxHostPage
                 var allOfIt = StillDiff(Path.Combine(dir, "makeup_" + a + ".png"), Path.Combine(dir, "reopen_" + a + ".png"), false);
                 // The pass limit is the larger of 400 and four times the actor's noise. A noise
                 // diff of 50 gives 400, and a noise diff of 150 gives 600.
-                Log($"[Pick] {(d.diff <= Math.Max(400, noise[a].diff * 4) ? "OK" : "NG")} 開き直した後 {a}{(a == "a2" ? "（髪を除く）" : "")}：{DiffText(d)}／全部の差：{DiffText(allOfIt)}");
+                Log($"[Pick] {(d.Over2 <= Math.Max(400, noise[a].Over2 * 4) ? "OK" : "NG")} 開き直した後 {a}{(a == "a2" ? "（髪を除く）" : "")}：{DiffText(d)}／全部の差：{DiffText(allOfIt)}");
             }
             await PressAsync(ActorChips.ButtonOf("1"), "2 人目");
             Log($"[Pick] {(WigCards.Selected == keptWig && MakeupCards.Selected == keptMakeup ? "OK" : "NG")} 開き直した後の 2 人目のカード：カツラ {WigCards.Selected}・メイク {MakeupCards.Selected}");

@@ -170,7 +170,7 @@ public partial class DemoPage
             var slideNext = double.NaN;
             var slideDir = 1;
             var play = System.Diagnostics.Stopwatch.StartNew();
-            await LiveRecvCoreAsync(tag, outDir, key, port, false, run =>
+            await RunLiveNetAsync(tag: tag, outDir: outDir, key: key, port: port, ui: false, keep: run =>
             {
                 var recv = run.Recv;
                 // The first callback returns false to stop: once the time limit passes, or once
@@ -201,11 +201,11 @@ public partial class DemoPage
                         // forward again at page 1.
                         if (_liveSlidePage >= _liveSlideCount) slideDir = -1;
                         else if (_liveSlidePage <= 1) slideDir = 1;
-                        Media.PresenterInput.Raise(slideDir > 0 ? Media.PresenterInput.Command.Next : Media.PresenterInput.Command.Prev, "auto");
+                        Media.PresenterInput.Raise(slideDir > 0 ? Media.PresenterInput.Command.Next : Media.PresenterInput.Command.Previous, "auto");
                     }
                 }
                 return true;
-            }, run =>
+            }, onOpened: run =>
             {
                 // Logs a ready-made ATOI_LIVE_SEND value for every local address, using the bound
                 // port and key.

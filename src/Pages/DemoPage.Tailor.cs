@@ -10,23 +10,14 @@
 using NorroRia.Appearance;
 using NorroRia.Billing;
 using NorroRia.Diagnostics;
-using NorroRia.CurtainCall;
-using NorroRia.Distribution;
-using NorroRia.Editor;
 using NorroRia.Localization;
 using NorroRia.Media;
 using NorroRia.Motion;
-using NorroRia.Mowa;
-using NorroRia.Motion.Drive;
-using NorroRia.Music;
-using NorroRia.Persona;
 using NorroRia.Presentation;
 using NorroRia.Pattern.Fabric;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
-using NorroRia.Things;
 using NorroRia.Ui;
-using CoreGraphics;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Layouts;
@@ -259,7 +250,7 @@ public partial class DemoPage
             await TailorOpenItemAsync(id);
             return;
         }
-        if (id == PickNone) CloseItemPanelAsync();
+        if (id == PickNone) CloseItemPanelNow();
         var sw = Stopwatch.StartNew();
 
         // The nodes are deep-cloned because a JsonNode can have only one parent, and they are
@@ -304,7 +295,7 @@ public partial class DemoPage
     /// </summary>
     private async void OnTailorSaveClicked(object sender, EventArgs e)
     {
-        if (TierLocked(_setBuild != null ? Feature.SetBuild : Feature.Tailor)) return;
+        if (TierLocked(_setBuild != null ? Feature.SetAndEdit : Feature.Dressup)) return;
         if (_setBuild != null)
         {
             var setSaving = SaveSetBuildAsync();
