@@ -6,6 +6,7 @@
  * or the one-point motif of the pieces being dressed (a drag).
  */
 using Microsoft.Maui.Controls;
+using NorroRia.Pattern;
 using NorroRia.Rbfx;
 using NorroRia.Ui;
 using SixLabors.ImageSharp.PixelFormats;

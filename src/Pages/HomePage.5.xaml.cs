@@ -104,7 +104,7 @@ public partial class HomePage : ContentPage
 		if (!arOff && g.Id != "live")
 		{
 			// Takes at most six non-official drafts of this genre, in the order _mine holds them.
-			var mine = _mine.Where(e => e.Genre == g.Id && e.Kind != SceneSource.Official).Take(6).ToList();
+			var mine = _mine.Where(e => e.Genre == g.Id && !e.Bundled).Take(6).ToList();
 			if (mine.Count > 0)
 			{
 				body.Add(SheetHead(Str.Studio_SheetMine));

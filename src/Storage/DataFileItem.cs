@@ -8,7 +8,7 @@ namespace NorroRia.Storage;
 public sealed class DataFileItem
 {
     public required string FilePath { get; init; }
-    public required string DisplayName { get; init; }
+    public required string DisplayName { get; set; }
     public DateTime CapturedAt { get; init; }
     public string CapturedAtText => CapturedAt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
     public DataKind Kind { get; init; }
