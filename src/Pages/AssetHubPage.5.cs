@@ -136,7 +136,7 @@ namespace NorroRia.Pages
             await BackFromBuilderAsync(w, "最初の 12");
             DemoPage.MySetNameForCheck = null;
 
-            await DemoPage.WriteFirstTwelveSceneForCheckAsync();
+            await DemoPage.WriteFirstTwelveCheckSceneAsync();
 
             // The timer starts before the work opens, so the logged seconds include loading and
             // the wait for built props.
