@@ -119,11 +119,11 @@ public partial class AppShell : Shell
         }
         if (Environment.GetEnvironmentVariable("EVSALIA_AUTORUN") == "hair-items")
         {
-            Dispatcher.Dispatch(async () => await NorroRia.Pages.DemoPage.RunHairItemsCheckAsync());
+            Dispatcher.Dispatch(async () => await NorroRia.Pages.DemoPage.RunHairCheckAsync());
         }
         if (Environment.GetEnvironmentVariable("EVSALIA_AUTORUN") == "layer-fabric")
         {
-            Dispatcher.Dispatch(async () => await NorroRia.Pages.DemoPage.RunLayerFabricCheckAsync());
+            Dispatcher.Dispatch(async () => await NorroRia.Pages.DemoPage.RunLayerCheckAsync());
         }
         if (Environment.GetEnvironmentVariable("EVSALIA_AUTORUN") == "midwork")
         {
