@@ -78,6 +78,35 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
     /// </summary>
     private sealed class DrapeStateManifest
     {
+        [JsonPropertyName("format")]
+        public string Format
+        {
+            get;
+            init;
+        } = GarmentDrapeSnapshot.FormatId
+        ;
+        [JsonPropertyName("formatVersion")]
+        public int FormatVersion
+        {
+            get;
+            init;
+        } = GarmentDrapeSnapshot.CurrentFormatVersion
+        ;
+        [JsonPropertyName("stats")]
+        public DrapeStateStats Stats
+        {
+            get;
+            init;
+        } = new DrapeStateStats();
+        /// <summary>
+        /// The saved panel ids, one per panel written to the bindings and the UV layout.
+        /// </summary>
+        [JsonPropertyName("panels")]
+        public string[] Panels
+        {
+            get;
+            init;
+        } = [];
         public int SchemaVersion
         {
             get;
@@ -227,6 +256,15 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             init;
         } = ""
         ;
+    }
+    private sealed class DrapeStateStats
+    {
+        [JsonPropertyName("drapedVertexCount")]
+        public int DrapedVertexCount
+        {
+            get;
+            init;
+        }
     }
     private sealed class DrapeStateSchemas
     {

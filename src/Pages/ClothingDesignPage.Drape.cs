@@ -536,6 +536,8 @@ public partial class ClothingDesignPage
                 },
                 VertexCount = drapedMesh.VerticesCm.Length,
                 TriangleCount = drapedMesh.Triangles.Length,
+                Stats = new DrapeStateStats { DrapedVertexCount = drapedMesh.VerticesCm.Length },
+                Panels = savePanels.Select(panel => GetSavedPanelId(panel.Id)).ToArray(),
                 Assets = new DrapeStateAssets
                 {
                     BindingsFile = "garment_bindings.json",
