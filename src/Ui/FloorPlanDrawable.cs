@@ -246,7 +246,7 @@ public sealed class FloorPlanDrawable : IDrawable
             float inWall = MathF.Min(
                     Vector2.Distance(prop.Footprint[0], prop.Footprint[1]),
                     Vector2.Distance(prop.Footprint[1], prop.Footprint[2]));
-            DrawArrow(canvas, prop.Center, FloorPlan.Facing(prop.YawDeg),
+            DrawArrow(canvas, prop.Center, Blocking.Facing(prop.YawDeg),
                       MathF.Max(0.12f, inWall * 0.45f), sel ? SelectColor : PropLine);
             // Names of props with a non-null On appear only while selected, and lower down, at 14
             // points.
@@ -274,7 +274,7 @@ public sealed class FloorPlanDrawable : IDrawable
             if (actor.Locked != null && !sel) canvas.StrokeDashPattern = new float[] { 3, 3 };
             canvas.DrawCircle(c, pts);
             canvas.StrokeDashPattern = null;
-            DrawArrow(canvas, actor.P, FloorPlan.Facing(actor.YawDeg), 0.41799998f,
+            DrawArrow(canvas, actor.P, Blocking.Facing(actor.YawDeg), 0.41799998f,
                       sel ? SelectColor : Ink);
             
             canvas.FontColor = Microsoft.Maui.Graphics.Color.FromRgb(255, 255, 255);
