@@ -100,4 +100,57 @@ public sealed class FloorPlan
         }
         return inside;
     }
+
+    /// <summary>What a tap at p picks, within slopM: an actor, else a prop (the last drawn first),
+    /// else "room" when p lies on the floor; null off the floor.</summary>
+    public string? Hit(Vector2 p, float slopM)
+    {
+        // Actors are drawn as 0.22 m discs above the props, so they are tried first.
+        for (int i = Actors.Count - 1; i >= 0; i--)
+            if (Vector2.Distance(Actors[i].P, p) <= 0.22f + slopM) return ActorId(Actors[i].Index);
+        for (int i = Props.Count - 1; i >= 0; i--)
+        {
+            var fp = Props[i].Footprint;
+            if (fp.Length < 3) continue;
+            if (PointInPolygon(p, fp) || DistanceToOutline(p, fp) <= slopM) return PropId(Props[i].Key);
+        }
+        if (Floor is { } f && p.X >= f.Item1.X - slopM && p.X <= f.Item2.X + slopM
+            && p.Y >= f.Item1.Y - slopM && p.Y <= f.Item2.Y + slopM)
+            return "room";
+        return null;
+    }
+
+    /// <summary>p moved onto the floor rectangle (unchanged when the plan has no floor).</summary>
+    public Vector2 ClampToFloor(Vector2 p)
+        => Floor is { } f ? Vector2.Clamp(p, Vector2.Min(f.Item1, f.Item2), Vector2.Max(f.Item1, f.Item2)) : p;
+
+    /// <summary>The wall nearest to p and the place along it (x on the ±z walls, z on the ±x walls,
+    /// kept within the wall); null when the plan has no walls.</summary>
+    public (string, float)? NearestWall(Vector2 p)
+    {
+        if (!Walls || Floor is not { } f) return null;
+        var min = Vector2.Min(f.Item1, f.Item2);
+        var max = Vector2.Max(f.Item1, f.Item2);
+        var walls = new (string Wall, float Distance, float Along)[]
+        {
+            ("-x", MathF.Abs(p.X - min.X), Math.Clamp(p.Y, min.Y, max.Y)),
+            ("+x", MathF.Abs(p.X - max.X), Math.Clamp(p.Y, min.Y, max.Y)),
+            ("-z", MathF.Abs(p.Y - min.Y), Math.Clamp(p.X, min.X, max.X)),
+            ("+z", MathF.Abs(p.Y - max.Y), Math.Clamp(p.X, min.X, max.X)),
+        };
+        var best = walls.MinBy(w => w.Distance);
+        return (best.Wall, best.Along);
+    }
+
+    private static float DistanceToOutline(Vector2 p, Vector2[] poly)
+    {
+        float best = float.MaxValue;
+        for (int i = 0, j = poly.Length - 1; i < poly.Length; j = i++)
+        {
+            var ab = poly[i] - poly[j];
+            float t = ab.LengthSquared() > 0 ? Math.Clamp(Vector2.Dot(p - poly[j], ab) / ab.LengthSquared(), 0f, 1f) : 0f;
+            best = MathF.Min(best, Vector2.Distance(p, poly[j] + ab * t));
+        }
+        return best;
+    }
 }
