@@ -71,8 +71,43 @@ public static class SceneCamera
 
     /// <summary>A camera position the set names: where it stands (metres), what it looks at
     /// ("floor" under the actor, "actor" at the hips, "head") with an offset, and the frame it
-    /// widens to when the actor would not fit.</summary>
-    public sealed record View(string Id, string DisplayName, Vector3 AtM, string Look, Vector3 LookOffsetM, string? Fit = null);
+    /// widens to when the actor would not fit, and the keys of the props (screens) it must also
+    /// hold in frame.</summary>
+    public sealed record View(string Id, string DisplayName, Vector3 AtM, string Look, Vector3 LookOffsetM, string? Fit = null,
+        IReadOnlyList<string>? FitProps = null);
+
+    /// <summary>The views a set names under "views" ({id: {display, at_m, look, look_offset_m,
+    /// fit, fit_props}}); a view without a readable at_m is left out with a note, as is an
+    /// unknown fit or look (which then falls back to none and "actor").</summary>
+    public static List<View> ViewsOf(System.Text.Json.Nodes.JsonObject? raw, Action<string> note)
+    {
+        var views = new List<View>();
+        if (raw?["views"] is not System.Text.Json.Nodes.JsonObject vo) return views;
+        foreach (var (id, node) in vo)
+        {
+            if (node is not System.Text.Json.Nodes.JsonObject v) { note($"視点「{id}」が形になっていない"); continue; }
+            if (Vec(v["at_m"]) is not { } at) { note($"視点「{id}」に at_m（[x, y, z]）が無い"); continue; }
+            var look = Str(v["look"]) ?? "actor";
+            if (look is not ("floor" or "actor" or "head")) { note($"視点「{id}」の look「{look}」が分からない（actor で見る）"); look = "actor"; }
+            var fit = Str(v["fit"]);
+            if (fit != null && Array.IndexOf(Frames, fit) < 0) { note($"視点「{id}」の fit「{fit}」が分からない（合わせない）"); fit = null; }
+            var props = v["fit_props"] is System.Text.Json.Nodes.JsonArray fp
+                ? fp.Select(Str).OfType<string>().ToList() : null;
+            // display is a plain name or {ja, en}; English is used on an English interface when given.
+            var display = v["display"] is System.Text.Json.Nodes.JsonObject dn
+                ? (Localization.Str.IsEnglish ? Str(dn["en"]) : null) ?? Str(dn["ja"]) ?? Str(dn["en"]) ?? id
+                : Str(v["display"]) ?? id;
+            views.Add(new View(id, display, at, look, Vec(v["look_offset_m"]) ?? Vector3.Zero, fit, props));
+        }
+        return views;
+
+        static string? Str(System.Text.Json.Nodes.JsonNode? n)
+            => n is System.Text.Json.Nodes.JsonValue jv && jv.TryGetValue<string>(out var s) ? s : null;
+        static Vector3? Vec(System.Text.Json.Nodes.JsonNode? n)
+            => n is System.Text.Json.Nodes.JsonArray a && a.Count == 3 && a.All(x => x is System.Text.Json.Nodes.JsonValue xv && xv.TryGetValue<double>(out _))
+                ? new Vector3((float)a[0]!.GetValue<double>(), (float)a[1]!.GetValue<double>(), (float)a[2]!.GetValue<double>())
+                : null;
+    }
 
     /// <summary>The backdrop behind the actors: a cyclorama arc (radius, arc, height) or a photo wall
     /// (distance, half width, bottom and top heights), and the floor's half extents.</summary>
