@@ -207,6 +207,9 @@ public sealed class SceneAnimator
                 m => _gazeOf.TryGetValue(m, out double g) ? g : 1.0);
     }
 
+    /// <summary>いまの姿の骨の行列（体の skin 行列を並べたもの。体が無ければ空）。切り替えの前後の比べに使う。</summary>
+    public float[] FinalMatrices() => _scene.BodyPose?.SkinMatricesAppSpace() ?? [];
+
     /// <summary>動きを止め、morph を 0 に戻し、視線を外す。</summary>
     public void StopAll()
     {
