@@ -7,7 +7,9 @@
  * The slides cut ("slides_full") turns the camera to fill a screen of the set, leaving a column for
  * the actor; its move runs as push, dissolve and reveal, each phase with its own 0–1 progress.
  * Backdrop checks cast rays through the picture and report how much of it misses the backdrop and
- * the floor. Everything here is pure geometry with no engine state.
+ * the floor. A face-following turn is held where the backdrop still fills the picture, and the
+ * azimuths from which other actors do not hide the target are found with the elevation each needs.
+ * Everything here is pure geometry with no engine state.
  */
 using System.Globalization;
 using System.Numerics;
@@ -480,5 +482,117 @@ public static class SceneCamera
         }
         if (MathF.Abs(h.X) > b.WallHalfWidthM) return 1;
         return h.Y >= b.WallBottomM && h.Y <= b.WallTopM ? 0 : 2;
+    }
+
+    // ---- following a face: the backdrop limit and the free azimuths ----
+
+    /// <summary>The follow turn dAz cut back so that turning the pose by it shows no more of the
+    /// picture off the backdrop than the framed pose already does (unchanged without a backdrop).</summary>
+    public static float ClampFollowAzimuth(Pose pose, float dAz, Backdrop? backdrop, float aspect)
+    {
+        if (backdrop is null || dAz == 0f) return dAz;
+        float allowed = CheckBackdrop(backdrop, pose, aspect).MissFraction + 1e-4f;
+        bool Fits(float d) => CheckBackdrop(backdrop,
+            FromOrbit(pose.Look, pose.Distance, pose.AzimuthDeg + d, pose.ElevationDeg), aspect).MissFraction <= allowed;
+        if (Fits(dAz)) return dAz;
+        // Halving search for the largest share of the turn that still fits.
+        float lo = 0f, hi = 1f;
+        for (int i = 0; i < 16; i++)
+        {
+            float mid = (lo + hi) / 2f;
+            if (Fits(dAz * mid)) lo = mid; else hi = mid;
+        }
+        return dAz * lo;
+    }
+
+    /// <summary>For every azimuth 0, stepDeg, … 360 (the last repeats the first), the lowest
+    /// elevation, from the pose's own up to elMaxDeg above it in elStepDeg steps, at which the line
+    /// from the camera to the look point passes clear of every occluder capsule; NaN where none
+    /// is clear. The camera keeps the pose's look point and distance.</summary>
+    public static float[] MinFreeElevationProfile(Pose pose, IReadOnlyList<(Vector3 P0, Vector3 P1, float Radius)> occluders,
+        float aspect, float stepDeg, float elStepDeg, float elMaxDeg)
+    {
+        int n = (int)MathF.Round(360f / stepDeg);
+        var profile = new float[n + 1];
+        for (int i = 0; i < n; i++)
+        {
+            profile[i] = float.NaN;
+            for (float up = 0f; up <= elMaxDeg + 1e-3f; up += elStepDeg)
+            {
+                float el = pose.ElevationDeg + up;
+                var cam = FromOrbit(pose.Look, pose.Distance, i * stepDeg, el).Position;
+                if (occluders.All(o => SegmentDistance(cam, pose.Look, o.P0, o.P1) > o.Radius)) { profile[i] = el; break; }
+            }
+        }
+        profile[n] = profile[0];
+        return profile;
+    }
+
+    /// <summary>The run of free azimuths (mask[i] is azimuth i·stepDeg) that holds baseDeg, as
+    /// unwrapped degrees around baseDeg: (start, end, whether baseDeg itself is free, whether the
+    /// whole ring is free). A blocked base gives (base, base, false, false).</summary>
+    public static (float Start, float End, bool StartFree, bool EndFree) IntervalFromMask(bool[] mask, float baseDeg, float stepDeg)
+    {
+        int n = mask.Length;
+        if (n == 0) return (baseDeg, baseDeg, false, false);
+        float wrapped = ((baseDeg % 360f) + 360f) % 360f;
+        int i0 = (int)MathF.Round(wrapped / stepDeg) % n;
+        if (!mask[i0]) return (baseDeg, baseDeg, false, false);
+        if (mask.All(b => b)) return (baseDeg - 180f, baseDeg + 180f, true, true);
+        int left = 0, right = 0;
+        while (mask[((i0 - left - 1) % n + n) % n]) left++;
+        while (mask[(i0 + right + 1) % n]) right++;
+        // The base's own offset from its grid cell keeps the ends on the grid.
+        float d = wrapped - i0 * stepDeg;
+        return (baseDeg - d - left * stepDeg, baseDeg - d + right * stepDeg, true, false);
+    }
+
+    /// <summary>The azimuth held inside [start, end] (unwrapped around baseDeg, as IntervalFromMask
+    /// gives it), reading azDeg the short way round from baseDeg.</summary>
+    public static float ClampToInterval(float azDeg, float start, float end, float baseDeg)
+    {
+        float rel = azDeg - baseDeg;
+        while (rel > 180f) rel -= 360f;
+        while (rel < -180f) rel += 360f;
+        return baseDeg + Math.Clamp(rel, start - baseDeg, end - baseDeg);
+    }
+
+    /// <summary>The profile's elevation at azDeg, read linearly between its two grid neighbours;
+    /// a NaN neighbour gives way to the other, and NaN when both are.</summary>
+    public static float ElevationAt(float[] profile, float azDeg, float stepDeg)
+    {
+        int n = profile.Length - 1;
+        if (n <= 0) return float.NaN;
+        float x = (((azDeg % 360f) + 360f) % 360f) / stepDeg;
+        int i = Math.Min((int)MathF.Floor(x), n - 1);
+        float k = x - i;
+        float a = profile[i], b = profile[i + 1];
+        if (float.IsNaN(a)) return b;
+        if (float.IsNaN(b)) return a;
+        return a + (b - a) * k;
+    }
+
+    // Shortest distance between the segments p0–p1 and q0–q1.
+    static float SegmentDistance(Vector3 p0, Vector3 p1, Vector3 q0, Vector3 q1)
+    {
+        var d1 = p1 - p0; var d2 = q1 - q0; var r = p0 - q0;
+        float a = Vector3.Dot(d1, d1), e = Vector3.Dot(d2, d2), f = Vector3.Dot(d2, r);
+        float s, t;
+        if (a <= 1e-9f && e <= 1e-9f) return Vector3.Distance(p0, q0);
+        if (a <= 1e-9f) { s = 0; t = Math.Clamp(f / e, 0f, 1f); }
+        else
+        {
+            float c = Vector3.Dot(d1, r);
+            if (e <= 1e-9f) { t = 0; s = Math.Clamp(-c / a, 0f, 1f); }
+            else
+            {
+                float b = Vector3.Dot(d1, d2), den = a * e - b * b;
+                s = den > 1e-9f ? Math.Clamp((b * f - c * e) / den, 0f, 1f) : 0f;
+                t = (b * s + f) / e;
+                if (t < 0) { t = 0; s = Math.Clamp(-c / a, 0f, 1f); }
+                else if (t > 1) { t = 1; s = Math.Clamp((b - c) / a, 0f, 1f); }
+            }
+        }
+        return Vector3.Distance(p0 + d1 * s, q0 + d2 * t);
     }
 }
