@@ -127,6 +127,14 @@ public sealed class DressOrnaments
     /// <summary>診断の文で、布の頂点の部分の名前を引く（読み込みの後につなぎ直す）。</summary>
     public void SetPartName(Func<int, string> partName) => _partName = partName;
 
+    /// <summary>飾りの頂点 v の呼び名：飾りの種類と、付いていく布の点の名前（無ければ番号）。</summary>
+    public string NameOf(int v)
+    {
+        int i = v - First;
+        var kind = _code[i] switch { BandCode => "帯", BowCode => "蝶結び", PearlCode => "真珠", _ => "飾り" };
+        return $"{kind}（{_partName?.Invoke(_a[i]) ?? $"#{_a[i]}"}）";
+    }
+
     /// <summary>布の今の形から、飾りの頂点を置き直す。</summary>
     public void Frame(float[] pos)
     {
