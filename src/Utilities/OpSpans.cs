@@ -3,7 +3,8 @@
  * the origin that Start sets. Start clears the list, marks the calling thread as the main one,
  * resets the depth and turns recording on. Each Measure scope takes its depth from the
  * async-flowing counter, raises the counter for scopes nested inside it, and on Dispose restores
- * the counter and appends its span under the lock. Stop returns a sorted copy of the spans, which
+ * the counter and appends its span under the lock. Each scope also takes a fresh id and the id of
+ * the scope it opened inside, so a span names its parent. Stop returns a sorted copy of the spans, which
  * Covering, Describe and Totals then read.
  */
 using System.Diagnostics;
@@ -33,6 +34,9 @@ public static class OpSpans
     /// not change the depth the caller sees.
     /// </summary>
     private static readonly AsyncLocal<int> s_depth = new();
+    /// <summary>The id of the innermost open scope of this async flow (0 outside every scope).</summary>
+    private static readonly AsyncLocal<int> s_current = new();
+    private static int s_nextId;
     private static int s_mainThread = -1;
 
     /// <summary>ATOI_GCPROBE=1 のとき、区間の始と終を印し、終ごとに GC を掛ける試みの標。</summary>
@@ -103,12 +107,16 @@ public static class OpSpans
              .OrderByDescending(x => x.Ms);
 
     /// <param name="Depth">入子の深さ。外なるは 0。</param>
-    public readonly record struct Span(string Label, int Depth, double StartMs, double Ms, int Thread);
+    /// <param name="Id">区間の番（1 より）。</param>
+    /// <param name="Parent">包む区間の番。外なるは 0。</param>
+    public readonly record struct Span(string Label, int Depth, double StartMs, double Ms, int Thread, int Id = 0, int Parent = 0);
 
     private sealed class Scope : IDisposable
     {
         private readonly string _label;
         private readonly int _depth;
+        private readonly int _id = Interlocked.Increment(ref s_nextId);
+        private readonly int _parent = s_current.Value;
         /// <summary>
         /// Field initializers run before the constructor body, so the start time is taken before
         /// the probe log.
@@ -123,6 +131,7 @@ public static class OpSpans
             _label = label;
             _depth = s_depth.Value;
             s_depth.Value = _depth + 1;
+            s_current.Value = _id;
             if (GcProbe || GcMarks) ProbeLog("始 " + label);
         }
 
@@ -132,6 +141,7 @@ public static class OpSpans
             if (_done) return;
             _done = true;
             s_depth.Value = _depth;
+            s_current.Value = _parent;
 
             if (GcProbe)
             {
@@ -149,7 +159,7 @@ public static class OpSpans
             // gives 2.5 ms.
             var start = (_start - s_origin) * 1000.0 / Stopwatch.Frequency;
             var ms = Stopwatch.GetElapsedTime(_start).TotalMilliseconds;
-            lock (s_lock) s_spans.Add(new Span(_label, _depth, start, ms, _thread));
+            lock (s_lock) s_spans.Add(new Span(_label, _depth, start, ms, _thread, _id, _parent));
         }
     }
 }
