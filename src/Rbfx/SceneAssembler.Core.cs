@@ -557,6 +557,10 @@ public sealed partial class SceneAssembler
     // 踵
     // ===================================================================
 
+    /// <summary>いま足首に掛けている踵の傾き（度）：底のある殻のうち最も高い踵の角度。傾けない設定なら 0。</summary>
+    public double HeelTiltDeg
+        => HeelTiltOn ? _shells.Where(s => s.HasSole).Select(s => s.HeelTiltDeg).DefaultIfEmpty(0d).Max() : 0d;
+
     /// <summary>
     /// 踵の高い殻を履いている間、足首をその角度だけつま先へ傾け、つま先を戻す。
     /// 書いた回転は覚えておき、誰かが書き換えていれば触らない。
