@@ -24,6 +24,10 @@ public static class FabricCatalog
     /// <summary>Default cell size for image patterns (cm). Since it is a photo of one article, it is larger than the built-in pattern.</summary>
     public static double ImageDefaultScaleCm(bool single) => single ? 24 : 12;
 
+    /// <summary>選んでいない服の素材と柄（MaterialOf と ParseChoice が戻る先）。</summary>
+    public const string DefaultMaterial = "cotton";
+    public const string DefaultPattern = "solid";
+
     // ---------- Material texture properties ----------
     public static FabricMaterial MaterialOf(string id)
         => Materials.FirstOrDefault(m => m.Id == id) ?? Materials[0];

@@ -22,7 +22,11 @@ public readonly record struct PaletteColor(string? Hex, float RelativeToFirst = 
 }
 
 /// <summary>1 枚の布柄の定義。柄と既定の色セットを持つ。</summary>
-public sealed record FabricPatternDef(string Id, string NameKey, double ScaleCm, int ColorCount, PaletteColor[] Defaults, int TilePx = 256);
+public sealed record FabricPatternDef(string Id, string NameKey, double ScaleCm, int ColorCount, PaletteColor[] Defaults, int TilePx = 256)
+{
+    /// <summary>画面の言語での柄の名前。</summary>
+    public string Name => NorroRia.Localization.Str.Get(NameKey);
+}
 
 /// <summary>
 /// 布に配置するワンポイント画像 1 点（画像・大きさ・位置・角度）。
