@@ -28,7 +28,7 @@ public static class PowerProbe
         double? level = null;
         try
         {
-            var l = Battery.Default.ChargeLevel;
+            var l = Microsoft.Maui.Devices.Battery.Default.ChargeLevel;
             if (l >= 0) level = l;
         }
         catch (Exception) { } // 電池を読めない端末
