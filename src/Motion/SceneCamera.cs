@@ -67,6 +67,8 @@ public static class SceneCamera
         /// <summary>The top of the hair above the head node: the measured wig, never less than bare hair.</summary>
         public float HeadTopAboveHead => float.IsNaN(WigUpper) ? HeadTopDefaultM : MathF.Max(HeadTopDefaultM, WigUpper);
         public Vector3 HeadTop => Head + new Vector3(0, HeadTopAboveHead, 0);
+        /// <summary>The top of the hair above the feet: the actor's height with hair.</summary>
+        public float HeadTopAboveFloorM => HeadY + HeadTopAboveHead;
         /// <summary>The hips' height, or a share of the head's when the hips were not measured.</summary>
         public float HipsY => float.IsNaN(Hips) ? HeadY * 0.53f : Hips;
     }
