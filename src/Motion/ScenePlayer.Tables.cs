@@ -2,9 +2,13 @@
  * Tab-separated tables of a choreography expansion for the developer's check folder: ChoreoTable
  * lists every block the expansion placed (actor, time, bar and beat, motion, side, the rule that
  * placed it), and ExclusionTable lists the motions it left out with the reason. Each table starts
- * with a header row; numbers are written in the invariant culture.
+ * with a header row; numbers are written in the invariant culture. ExpandedJson writes the scene
+ * as the expansion left it: the choreography section dropped and each actor's choreography tracks
+ * written out as plain entries, so the file plays the same without the choreographer.
  */
 using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace NorroRia.Motion;
 
@@ -31,5 +35,53 @@ public sealed partial class ScenePlayer
             rows.Add(string.Join('\t', x.Rule >= 0 ? (x.Rule + 1).ToString(CultureInfo.InvariantCulture) : "", x.Event, x.Motion,
                 x.Why.Replace('\t', ' ').Replace('\n', ' ')));
         return rows;
+    }
+
+    /// <summary>展開したあとの場面の JSON：choreo を外し、振りの段（full_body・choreo_over）を展開の結果の項目で書く。</summary>
+    public static string ExpandedJson(string raw, ChoreoResult result)
+    {
+        var root = JsonNode.Parse(raw, null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true })!.AsObject();
+        root.Remove("choreo");
+        var byId = result.Scene.Actors.ToDictionary(a => a.Id, StringComparer.Ordinal);
+        foreach (var aj in (root["actors"] as JsonArray ?? []).OfType<JsonObject>())
+        {
+            if ((string?)aj["id"] is not { } id || !byId.TryGetValue(id, out var actor) || actor.Tracks is null) continue;
+            if (aj["tracks"] is not JsonObject tracks) aj["tracks"] = tracks = new JsonObject();
+            foreach (var track in new[] { ChoreoBaseTrack, ChoreoOverTrack })
+                if (actor.Tracks.TryGetValue(track, out var entries))
+                    tracks[track] = new JsonArray(entries.Select(EntryJson).ToArray<JsonNode?>());
+        }
+        return root.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+    }
+
+    // 段の項目 1 件を台本の書き方に戻す（ParseEntry の逆）
+    private static JsonObject EntryJson(Entry e)
+    {
+        var o = new JsonObject();
+        if (e.Motion != null) o["motion"] = e.Motion;
+        if (e.Expr != null) o["expr"] = e.Expr;
+        o["at"] = AtJson(e.At);
+        if (e.RepeatCount is { } rc) o["repeat"] = rc;
+        else if (e.Repeat != null) o["repeat"] = e.Repeat;
+        if (e.BlendSeconds is { } b) o["blend_s"] = b;
+        if (e.Weight is { } w) o["weight"] = w;
+        if (e.DurationSeconds is { } d) o["duration_s"] = d;
+        if (e.Side != null) o["side"] = e.Side;
+        if (e.Speed is { } sp) o["speed"] = sp;
+        if (e.Intensity is { } it) o["intensity"] = it;
+        if (e.FromSeconds is { } f) o["from_s"] = f;
+        if (e.Over) o["over"] = true;
+        return o;
+    }
+
+    // 時刻：秒はそのまま、目印と「前の後」は offset_s 付きの形
+    private static JsonNode AtJson(At at)
+    {
+        if (at.Seconds is { } sec) return JsonValue.Create(Math.Round(sec + at.Offset, 6))!;
+        var o = new JsonObject();
+        if (at.Marker != null) o["marker"] = at.Marker;
+        else if (at.AfterPrevious) o["after"] = "previous";
+        if (at.Offset != 0) o["offset_s"] = at.Offset;
+        return o;
     }
 }
