@@ -106,7 +106,7 @@ public partial class DemoPage
             var longScene = scene.DeepClone();
             var longBeats = Beats(longScene);
             for (int i = 4; i <= 8; i++) longBeats.Add(new System.Text.Json.Nodes.JsonObject { ["id"] = $"s{i}", ["actor"] = "a1", ["text"] = $"これは途中で止める確かめのための、{i} 番目の長い文です。" });
-            SaveVvScene("", longScene);
+            SaveVvScene("vvt2_stop", longScene);
             int runsBefore = _speechSynthRuns;
             maxGapMs = 0; shown.Clear();
             var stopped = OpenSceneAsync("vvt2_stop");
@@ -138,5 +138,59 @@ public partial class DemoPage
         }
         System.IO.File.WriteAllText(System.IO.Path.Combine(root, "report.txt"), report.ToString());
         System.IO.File.WriteAllText(System.IO.Path.Combine(root, "done.txt"), DateTime.Now.ToString("O"));
+
+        // UI スレッドの空白と状態の表示の移り変わりを、止めるまで見張る
+        async Task BeatAsync()
+        {
+            var sw = Stopwatch.StartNew();
+            while (beating)
+            {
+                double before = sw.Elapsed.TotalMilliseconds;
+                await Task.Delay(10);
+                maxGapMs = Math.Max(maxGapMs, sw.Elapsed.TotalMilliseconds - before - 10);
+                string text = StatusLabel.Text ?? "";
+                if (shown.Count == 0 || shown[^1] != text) shown.Add(text);
+            }
+        }
+
+        // 確かめの場面の写しを消す
+        void CleanupAfterOpen()
+        {
+            var scenes = System.IO.Path.GetDirectoryName(System.IO.Path.GetDirectoryName(SceneFilePath("vvt2_a")))!;
+            if (System.IO.Directory.Exists(scenes))
+                foreach (var d in System.IO.Directory.GetDirectories(scenes, "vvt2_*")) System.IO.Directory.Delete(d, true);
+        }
+
+        // 場面を書く（名前が空なら vvt2_a）
+        void SaveVvScene(string id, System.Text.Json.Nodes.JsonNode? s)
+        {
+            string path = SceneFilePath(id.Length == 0 ? "vvt2_a" : id);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+            System.IO.File.WriteAllText(path, s!.ToJsonString());
+        }
+
+        // 場面を開き、開けたかと合成した回数を返す
+        async Task<(bool Ok, int Runs)> OpenVvAsync(string id, string label)
+        {
+            int runs = _speechSynthRuns;
+            var sw = Stopwatch.StartNew();
+            bool ok = await OpenSceneAsync(id);
+            Log($"[VvOpen] ── {label}：開けた {ok}・合成 {_speechSynthRuns - runs} 回・{sw.ElapsedMilliseconds}ms・いちばん長い空白 {maxGapMs:0}ms・状態「{StatusLabel.Text}」");
+            return (ok, _speechSynthRuns - runs);
+        }
+
+        // 場面の speech/ にある合うファイル（無ければ空）
+        List<string> VvFiles(string id, string pattern)
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(SceneFilePath(id))!, "speech");
+            return System.IO.Directory.Exists(dir) ? System.IO.Directory.GetFiles(dir, pattern).OrderBy(f => f, StringComparer.Ordinal).ToList() : new List<string>();
+        }
+
+        // 結果の説明にある 2 文目の行
+        static string Row(string metaPath) =>
+            System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(metaPath))!["lines"]![1]!.ToJsonString();
+
+        // 場面の台詞の並び
+        static System.Text.Json.Nodes.JsonArray Beats(System.Text.Json.Nodes.JsonNode? s) => s!["script"]!.AsArray();
     }
 }
