@@ -70,13 +70,13 @@ public partial class DemoPage
         if (at + 1 < _presActorFrames.Count) own.Add(_presActorFrames[at + 1].Item1);
 
         var slowAll = near.Count(f => f.Item2 > 0.05);
-        var slow = near.Count(f => f.Item2 > 0.05 && !own.Contains(f.Item1) && !stg(job, f.Item1));
+        var slow = near.Count(f => f.Item2 > 0.05 && !own.Contains(f.Item1) && !PreparingNow(job, f.Item1));
         var slowBefore = before.Count(f => f.Item2 > 0.05);
         // This is -1 when the preparation stall has not been counted; the last field of
         // PresActorLastSwap then falls back to slowBeforeNoPrep.
         var slowPrepBase = job.PrepStall.HasValue ? job.PrepStall.Value.Item5 : -1;
-        var slowBeforeNoPrep = before.Count(f => f.Item2 > 0.05 && !stg(job, f.Item1));
-        var nearOthers = near.Where(f => !own.Contains(f.Item1) && !stg(job, f.Item1)).ToList();
+        var slowBeforeNoPrep = before.Count(f => f.Item2 > 0.05 && !PreparingNow(job, f.Item1));
+        var nearOthers = near.Where(f => !own.Contains(f.Item1) && !PreparingNow(job, f.Item1)).ToList();
         var maxNear = nearOthers.Count > 0 ? nearOthers.Max(f => f.Item2) * 1000d : 0d;
         var maxBefore = before.Count > 0 ? before.Max(f => f.Item2) * 1000d : 0d;
         var beforeSig = at > 0 ? _presActorFrames[at - 1].Item4 : "";
@@ -84,12 +84,12 @@ public partial class DemoPage
         // Looks at 11 frames, from five before the swap frame to five after.
         var bare = _presActorFrames.Skip(Math.Max(0, at - 5)).Take(11).Count(f =>
             (f.Item4.Contains("|体 0|", StringComparison.Ordinal) && !f.Item4.Contains("|隠す 1|", StringComparison.Ordinal))
-            || (stk(f.Item4) == 0 && stj(f.Item4) > 0));
-        // Counts frames among the swap frame and the next four whose sti value matches neither the
+            || (AudienceCols(f.Item4) == 0 && AudienceIndex(f.Item4) > 0));
+        // Counts frames among the swap frame and the next four whose VoicedLine value matches neither the
         // frame before the swap nor the frame five after (clamped to the last frame).
         var mixed = _presActorFrames.Skip(at).Take(5).Count(f =>
-            sti(f.Item4) != sti(beforeSig)
-            && sti(f.Item4) != sti(_presActorFrames[Math.Min(_presActorFrames.Count - 1, at + 5)].Item4));
+            VoicedLine(f.Item4) != VoicedLine(beforeSig)
+            && VoicedLine(f.Item4) != VoicedLine(_presActorFrames[Math.Min(_presActorFrames.Count - 1, at + 5)].Item4));
 
         var lines = _presActorFrames.Skip(Math.Max(0, at - 5)).Take(11).Select(f =>
             string.Create(CultureInfo.InvariantCulture,
@@ -104,7 +104,7 @@ public partial class DemoPage
         foreach (var y in near.Concat(before).Where(f => f.Item2 > 0.05).OrderBy(f => f.Item1))
         {
             ActorLog(string.Create(CultureInfo.InvariantCulture,
-                $"  前後の 50ms 超え：替えたコマから {(y.Item1 - tc) * 1000d:0}ms 間 {y.Item2 * 1000d:0.0}ms 場面 {y.Item3:0.000}{(y.Item1 < tc - 2d ? "（比べ）" : "")}{(stg(job, y.Item1) ? "（用意の間）" : "")}{GcNote(_presActorFrames.IndexOf(y))}"));
+                $"  前後の 50ms 超え：替えたコマから {(y.Item1 - tc) * 1000d:0}ms 間 {y.Item2 * 1000d:0.0}ms 場面 {y.Item3:0.000}{(y.Item1 < tc - 2d ? "（比べ）" : "")}{(PreparingNow(job, y.Item1) ? "（用意の間）" : "")}{GcNote(_presActorFrames.IndexOf(y))}"));
         }
 
         PresActorLastSwap = (job.Moment ?? "?", job.CommitFrameMs, job.CommitClock, slow, maxNear, slowBefore, maxBefore,
