@@ -13,6 +13,7 @@ using NorroRia.Media;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
 using CommunityToolkit.Maui.Core;
+using CommunityToolkit.Maui.Core.Primitives;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Animations;

@@ -300,7 +300,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
             {
                 Text = text,
                 FontSize = ReachChunkMs,
-                TextColor = red ? Ui.Theme.AccentRed : Ui.Theme.TextMuted,
+                TextColor = red ? Ui.Theme.DangerText : Ui.Theme.Muted,
                 FontAttributes = head ? FontAttributes.Bold : FontAttributes.None,
             });
         }
