@@ -429,9 +429,9 @@ public partial class DemoPage : RbfxHostPage
 	/// </summary>
 	string StageSetLabel => _uiSet switch
 	{
-		null => Str.Set_AsSceneNamed(SetRefLabel(_sceneSetRef)),
+		null => Str.Set_AsSceneNamed(SetLabel(_sceneSetRef)),
 		"" => Str.Common_None,
-		var id => SetRefLabel(new StageSet.Ref(id, null, null)),
+		var id => SetLabel(new StageSet.Ref(id, null, null)),
 	};
 
 	/// <summary>

@@ -109,7 +109,7 @@ public partial class DemoPage
         // neither, so the face section gets no scan button.
         if (DeviceInfo.Current.Platform == DevicePlatform.iOS || DeviceInfo.Current.Platform == DevicePlatform.Android)
             SecAFace.Children.Add(ToolButton(Str.Tailor_ToolFaceScan, "tailor_tool_face", "faceLandmarker"));
-        await AddFaceVisitRowAsync();
+        await BuildFaceVisitRowAsync();
         // Rows added to _tailorExtras are moved to the end of their section each time tailoring
         // opens. The face rows, outfit cards, wear note and colour box are not in that list.
         _tailorExtras.Add(ToolButton(Str.Tailor_ToolMakeup, "tailor_tool_makeup", "makeup"));
