@@ -388,7 +388,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         try
         {
             // An empty ATOI_SCRIPT_FILE reaches File.Exists, fails it and is logged as missing.
-            string file = ExpandScriptPath(ScriptEnv("ATOI_SCRIPT_FILE", ""));
+            string file = ResolveInputPath(ScriptEnv("ATOI_SCRIPT_FILE", ""));
             string id = ScriptEnv("ATOI_SCRIPT_ID", "talk_script_import");
             if (!File.Exists(file)) { Log("[TalkImport] NG 台本が無い：" + file); return; }
             // 渡された台本を取り込み用の書き場へ写して使う
