@@ -1,8 +1,9 @@
 /*
  * Members of the page's files 20 to 37 that the first commit lost: the singers a song starts
  * with, the floor-plan edits laid over the effective set, where a check's input file is found,
- * the Japanese marks a wording check looks for, the width of a reading line, and the makeup and
- * wig numbers a switching check is given.
+ * the Japanese marks a wording check looks for, the width of a reading line, the makeup and wig
+ * numbers a switching check is given, and the blocking steps of opening a scene (whether the scene
+ * asks for it, clearing the last plan, measuring the planned one).
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -50,4 +51,34 @@ public partial class DemoPage
 
     /// <summary>ATOI_SWITCH_WIGS の一つ（1 から数える）。読めなければ 0。</summary>
     private static int ParseWigIndex(string s) => int.TryParse(s.Trim(), out var n) ? n : 0;
+
+    /// <summary>場面が段取り（座る・立つ・速さ・扉・行き先など）を使うか。1 人目の moves と置き場で決める。</summary>
+    private static bool WantsBlocking(string sceneJson)
+    {
+        var actor = (JsonNode.Parse(sceneJson, null, new System.Text.Json.JsonDocumentOptions
+            { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true })?["actors"] as JsonArray)?.FirstOrDefault() as JsonObject;
+        if (actor == null) return false;
+        if (actor["moves"] is JsonArray moves && moves.Any(m => m is JsonObject o
+                && (o.ContainsKey("sit") || o.ContainsKey("stand") || o.ContainsKey("speed") || o.ContainsKey("face_deg")
+                    || o.ContainsKey("door") || o.ContainsKey("to") || o.ContainsKey("upright"))))
+            return true;
+        return actor["place"] is JsonObject p && (p.ContainsKey("outside") || p.ContainsKey("stand"));
+    }
+
+    /// <summary>前の場面の段取り（道のり・物の形・箱・椅子の段）を消す。</summary>
+    private void ResetBlocking()
+    {
+        _blocking = null;
+        _blockingShapes = new();
+        _blkBoxes = null;
+        _blockingChairSize.Clear();
+    }
+
+    /// <summary>段取りを解いた場面なら、体と物を測り、布の相手の箱を作る。</summary>
+    private void FinishBlocking()
+    {
+        if (_blocking is not { } tl) return;
+        MeasureBlocking(tl);
+        BuildBlockingBoxes();
+    }
 }
