@@ -122,7 +122,7 @@ public partial class DemoPage
     {
         var b = _setBuild; if (b == null) return;
         var n = await Dialogs.PromptAsync(this, Str.Tailor_RenameTitle, null, Str.Tailor_Ok, Str.Tailor_Cancel,
-            initial: b.Name, maxLength: 24);
+            initialValue: b.Name, maxLength: 24);
         // A blank entry, or a name that is unchanged after trimming, does nothing; the prompt
         // limits input to 24 characters.
         if (string.IsNullOrWhiteSpace(n) || n.Trim() == b.Name) return;
@@ -131,7 +131,7 @@ public partial class DemoPage
         {
             // The same name is written as both the ja and en display text of the saved set.
             await _setCatalog.UpdateUserSetAsync(b.MineId, raw => raw["display"] = new JsonObject { ["ja"] = b.Name, ["en"] = b.Name });
-            await MySetStore.WriteHeaderAsync(b.MineId, b.Name, MySetStore.Find(b.MineId)?.BasedOn);
+            await MySetStore.WriteHeaderAsync(b.MineId, b.Name, MySetStore.Find(b.MineId)?.BasedOn, null);
             _mySetGen = MySetStore.Generation;
         }
         else b.Dirty = true;            // まだ保存していないマイセット
@@ -169,7 +169,7 @@ public partial class DemoPage
         if (_uiGarmentMode == "light" || EnvGarmentMode == "light" || _sceneGarmentMode == "light")
             notes.Add(Str.Sit_LightBreaks);
         var setRef = EffectiveSetRef(scene);
-        var (set, _, _) = _setCatalog.Resolve(setRef);
+        var (set, _) = _setCatalog.Resolve(setRef);
         var bodyId = BodyMeshLoader.Patterns[_bodyIndex].BodyId;
         // When the plan is null, miss carries the reason, which the next line shows to the user.
         var (plan, miss) = SitPlan.Resolve(sitStage, set, _propCatalog, bodyId);
@@ -313,7 +313,7 @@ public partial class DemoPage
             if (ys.Count > 0) elbow = ys.Average() - soleSit;
         }
         var setRef = EffectiveSetRef(_player!.Source);
-        var (setForDesk, _, _) = _setCatalog.Resolve(setRef);
+        var (setForDesk, _) = _setCatalog.Resolve(setRef);
         // The desk is the first prop in the resolved set that has a "top" anchor; with no set or
         // no such prop, the desk comparison is left out.
         var desk = setForDesk == null ? null : _propCatalog.Resolve(setForDesk).Item1

@@ -3,10 +3,12 @@
  * with, the floor-plan edits laid over the effective set, where a check's input file is found,
  * the Japanese marks a wording check looks for, the width of a reading line, the makeup and wig
  * numbers a switching check is given, and the blocking steps of opening a scene (whether the scene
- * asks for it, clearing the last plan, measuring the planned one).
+ * asks for it, clearing the last plan, measuring the planned one), and the chairs of the other
+ * actors who sit.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using NorroRia.Localization;
 using NorroRia.Motion;
 
 namespace NorroRia.Pages;
@@ -80,5 +82,20 @@ public partial class DemoPage
         if (_blocking is not { } tl) return;
         MeasureBlocking(tl);
         BuildBlockingBoxes();
+    }
+
+    /// <summary>2 人目からの座る役者ごとに、椅子と段を決める（決まらなければ知らせを足す）。</summary>
+    private void BeginCrowdSits(ScenePlayer.Scene scene, List<string> notes)
+    {
+        var sitters = scene.Actors.Skip(1).Where(a => a.Sit != null).ToList();
+        if (sitters.Count == 0) return;
+        var (set, _) = _setCatalog.Resolve(EffectiveSetRef(scene));
+        foreach (var a in sitters)
+        {
+            var (plan, miss) = SitPlan.Resolve(a.Sit!, set!, _propCatalog, a.Appearance.Body);
+            if (plan == null) { notes.Add(Str.Sit_NoChair(miss!)); Log($"[Sit] 注: {a.Id}：{miss}"); continue; }
+            _crowdSitPlans[a.Id] = plan;
+            Log($"[Sit] {a.Id}（{a.Appearance.Body}）が {a.Sit} に座る：椅子 {plan.Item.Id}・段 {plan.Placement.Size}");
+        }
     }
 }
