@@ -189,7 +189,7 @@ public partial class DemoPage : RbfxHostPage
 					if (envelope != null)
 						LyricLines.WriteEnvelopeTsv(Path.Combine(dir, $"{tag}.env.tsv"), envelope);
 					if (rd != null)
-						NorroRia.Audio.SongReader.WriteFiles(rd, dir, $"{tag}.read");
+						NorroRia.Audio.SongReader.WriteFiles(rd, dir, $"{tag}.read", null);
 					// 歌い手・段落：読めなければ song.json は出さない。
 					if (secs != null)
 					{
@@ -278,7 +278,7 @@ public partial class DemoPage : RbfxHostPage
 						totals.Add(t0.Elapsed.TotalMilliseconds);
 						// 一回の読みでの割り当ての増え幅。
 						approxMb = (GC.GetTotalAllocatedBytes(true) - gctBefore) / 1048576.0;
-						Log($"[SongRead] {name} {i + 1} 回目 {totals[totals.Count - 1]:0} ms（{string.Join("・", res.Timings.Select(t => $"{t.Stage} {t.Ms:0}"))}）割り当て {approxMb:0.0} MB・使っているメモリ {Environment.WorkingSet / 1048576.0:0} MB");
+						Log($"[SongRead] {name} {i + 1} 回目 {totals[totals.Count - 1]:0} ms（{string.Join("・", res.Timings.Select(t => $"{t.Name} {t.Ms:0}"))}）割り当て {approxMb:0.0} MB・使っているメモリ {Environment.WorkingSet / 1048576.0:0} MB");
 					}
 					// Duration is samples.Length over sampleRate, for example 4,410,000 samples at
 					// 44100 Hz give 100 seconds.
@@ -321,7 +321,7 @@ public partial class DemoPage : RbfxHostPage
 		// Synthesis is refused when other problems exist, or when a lacking line names an engine
 		// other than the one accepted name. A null reason means synthesis may go ahead.
 		string reason = first.OnlyLacking
-			? System.Linq.Enumerable.SelectMany(first.Lacking, m => m.LacksEngine).FirstOrDefault(e => e != "voicevox") is { } eng ? $"声の engine が「{eng}」" : null
+			? System.Linq.Enumerable.SelectMany(first.Lacking, m => m.Engines).FirstOrDefault(e => e != "voicevox") is { } eng ? $"声の engine が「{eng}」" : null
 			: "ほかの問題がある";
 		// The component is only looked up when nothing else has refused synthesis.
 		var component = reason == null ? _findVoicevox() : null;
@@ -333,7 +333,7 @@ public partial class DemoPage : RbfxHostPage
 		}
 		// Only speakers reported as lacking are passed on, so lines that already have audio are
 		// not synthesised again.
-		var only = first.Lacking.Select(m => m.Who).ToHashSet(StringComparer.Ordinal);
+		var only = first.Lacking.Select(m => m.AudioId).ToHashSet(StringComparer.Ordinal);
 		var dir = Path.Combine(sceneDir, "speech");
 		// 合成は一度に一つしか走らせない。
 		await SpeechSynthGate.WaitAsync();

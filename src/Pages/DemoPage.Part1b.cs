@@ -4,7 +4,7 @@
  * the Japanese marks a wording check looks for, the width of a reading line, the makeup and wig
  * numbers a switching check is given, and the blocking steps of opening a scene (whether the scene
  * asks for it, clearing the last plan, measuring the planned one), and the chairs of the other
- * actors who sit.
+ * actors who sit, and the speech recogniser's probe before a song is read.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -97,5 +97,12 @@ public partial class DemoPage
             _crowdSitPlans[a.Id] = plan;
             Log($"[Sit] {a.Id}（{a.Appearance.Body}）が {a.Sit} に座る：椅子 {plan.Item.Id}・段 {plan.Placement.Size}");
         }
+    }
+
+    /// <summary>歌詞の言語の認識の部品を調べる（英語なら足す）。使えなければ missing に理由。</summary>
+    private static async Task<(string Probe, string? Missing)> ProbeSpeechAsync(NorroRia.Audio.LyricLanguage lang)
+    {
+        string probe = await Task.Run(() => NorroRia.Audio.SpeechLines.EnsureComponent(lang, Log));
+        return (probe, NorroRia.Audio.SpeechLines.Unavailable(probe));
     }
 }
