@@ -73,7 +73,7 @@ public partial class DemoPage : RbfxHostPage
         Row(Str.Script_ResultTitle(b.Title), strong: true);
         // Row has just appended the title label, so the last child is the title and the help tip
         // attaches to it.
-        HelpTip.Attach(body!.Children[^1], "PresScript", 44);
+        HelpTip.Attach((View)body!.Children[^1], "PresScript", 44);
         // Create is offered only when a scene was built; this flag also switches the second button
         // between Cancel and Close.
         var ok = b.Result?.Scene != null;
