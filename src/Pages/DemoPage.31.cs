@@ -218,7 +218,7 @@ public partial class DemoPage : RbfxHostPage
         }
         // The verdict is "same" only when all three maxima are exactly zero, so even the smallest
         // float drift reports a difference.
-        Log($"[SceneCheck] 決定的か：{times.Length} 時刻 × 骨 {first[times[0]].Bones.Count} 本で、1回目と2回目の差"
+        Log($"[SceneCheck] 決定的か：{times.Length} 時刻 × 骨 {first[times[0]].bones.Count} 本で、1回目と2回目の差"
             + $" 回転（四元数の成分の差）最大 {diffR:0.#######}（{(where == "" ? "—" : where)}）・腰の位置 最大 {diffT:0.0000}cm・表情の重み 最大 {diffM:0.0000}"
             + $" → {(diffR == 0 && diffT == 0 && diffM == 0 ? "**同じ**" : "**違う**")}");
 
@@ -230,7 +230,7 @@ public partial class DemoPage : RbfxHostPage
             Log($"[SceneCheck] t={t:00.0}: " +
                 $"{string.Join("・", f.Layers.Select(l => $"層{l.Layer} {l.Motion} {l.Time:0.00}s 重み{l.Weight:0.00}"))}" +
                 $"{(f.Morphs.Count > 0 ? "／" + string.Join("・", f.Morphs.Select(m => $"{m.Key} {m.Value:0.00}")) : "")}" +
-                $"／smile の読み戻し {second[t].Morphs.GetValueOrDefault("smile"):0.00}");
+                $"／smile の読み戻し {second[t].morphs.GetValueOrDefault("smile"):0.00}");
         }
 
         // Validation of a deliberately broken scene: unknown motion, unknown marker, a track that doesn't fit the motion, and overlaps.
