@@ -4,7 +4,8 @@
  * the Japanese marks a wording check looks for, the width of a reading line, the makeup and wig
  * numbers a switching check is given, and the blocking steps of opening a scene (whether the scene
  * asks for it, clearing the last plan, measuring the planned one), and the chairs of the other
- * actors who sit, and the speech recogniser's probe before a song is read.
+ * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
+ * measures of the arms probe.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -104,5 +105,40 @@ public partial class DemoPage
     {
         string probe = await Task.Run(() => NorroRia.Audio.SpeechLines.EnsureComponent(lang, Log));
         return (probe, NorroRia.Audio.SpeechLines.Unavailable(probe));
+    }
+
+    /// <summary>前腕の部分木のうち手の骨（前腕そのものとねじれの骨を除いた、手首から先）。</summary>
+    private static HashSet<int> HandBoneSet(NorroRia.Pattern.BodySeedSkin.Result skin, HashSet<int> lowerArm) =>
+        lowerArm.Where(b => !skin.Bones[b].Name.StartsWith("Lower_arm", StringComparison.Ordinal)).ToHashSet();
+
+    /// <summary>一番重い骨が手の骨である頂点の、姿勢を当てた位置の平均（無ければ原点）。</summary>
+    private static System.Numerics.Vector3 HandCenter(HashSet<int> hand, int nv, int[] dom, System.Numerics.Vector3[] pts)
+    {
+        var sum = System.Numerics.Vector3.Zero;
+        int n = 0;
+        for (int v = 0; v < nv && v < pts.Length; v++)
+            if (hand.Contains(dom[v])) { sum += pts[v]; n++; }
+        return n == 0 ? System.Numerics.Vector3.Zero : sum / n;
+    }
+
+    /// <summary>
+    /// 点が上腕の三角形（三つの頂点の一番重い骨がみな上腕）にどれだけ包まれているか：巻き数
+    /// （外なら 0、閉じた腕の中なら 1）。
+    /// </summary>
+    private static double DistanceToArm(System.Numerics.Vector3 p, HashSet<int> arm, int[] dom, uint[] idx, System.Numerics.Vector3[] pts)
+    {
+        double solid = 0;
+        for (int i = 0; i + 2 < idx.Length; i += 3)
+        {
+            int i0 = (int)idx[i], i1 = (int)idx[i + 1], i2 = (int)idx[i + 2];
+            if (!arm.Contains(dom[i0]) || !arm.Contains(dom[i1]) || !arm.Contains(dom[i2])) continue;
+            var a = pts[i0] - p; var b = pts[i1] - p; var c = pts[i2] - p;
+            double la = a.Length(), lb = b.Length(), lc = c.Length();
+            // 三角形が点に張る立体角（Van Oosterom と Strackee の式）
+            double num = System.Numerics.Vector3.Dot(a, System.Numerics.Vector3.Cross(b, c));
+            double den = la * lb * lc + System.Numerics.Vector3.Dot(a, b) * lc + System.Numerics.Vector3.Dot(b, c) * la + System.Numerics.Vector3.Dot(c, a) * lb;
+            solid += 2 * Math.Atan2(num, den);
+        }
+        return solid / (4 * Math.PI);
     }
 }
