@@ -346,7 +346,7 @@ public partial class DemoPage : RbfxHostPage
         // All logging runs on the main thread; task30Started is set in the same call as the t=0
         // log.
         await MainThread.InvokeOnMainThreadAsync(() => { task30Started = true; SkinShowLog(0, _scene, "a1"); });
-        while (AnyBusy()) await Task.Delay(300);
+        while (WorkInFlight) await Task.Delay(300);
         // After nothing is busy (polled every 300 ms), waits another 3 seconds before the t=2 log.
         await Task.Delay(3000);
         await MainThread.InvokeOnMainThreadAsync(() => SkinShowLog(2, _scene, "a1"));

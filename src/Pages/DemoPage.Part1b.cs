@@ -5,7 +5,7 @@
  * numbers a switching check is given, and the blocking steps of opening a scene (whether the scene
  * asks for it, clearing the last plan, measuring the planned one), and the chairs of the other
  * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
- * measures of the arms probe.
+ * measures of the arms probe, and the one-triangle notes of the skirt-gap and skin-show logs.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -141,4 +141,12 @@ public partial class DemoPage
         }
         return solid / (4 * Math.PI);
     }
+
+    /// <summary>スカートの隙間の一行：体の三角形・画素数・布・布の頂点・一番狭い隙間（cm）。</summary>
+    private static string DroppedNote((int Tri, int Hit, string Garment, string Vertex, float Worst) w) =>
+        string.Create(Inv, $"t{w.Tri}:{w.Hit}px {w.Garment} {w.Vertex} {w.Worst:0.0}cm");
+
+    /// <summary>肌の露出の一行：体の三角形・画素数・布・布までの一番遠い隔たり（cm）。</summary>
+    private static string ShownNote((int Tri, int Px, string Garment, float Near) w) =>
+        string.Create(Inv, $"t{w.Tri}:{w.Px}px {w.Garment} {w.Near:0.0}cm");
 }
