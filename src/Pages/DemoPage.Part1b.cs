@@ -5,7 +5,8 @@
  * numbers a switching check is given, and the blocking steps of opening a scene (whether the scene
  * asks for it, clearing the last plan, measuring the planned one), and the chairs of the other
  * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
- * measures of the arms probe, and the one-triangle notes of the skirt-gap and skin-show logs.
+ * measures of the arms probe, the one-triangle notes of the skirt-gap and skin-show logs, and two
+ * steps of opening a scene (reloading the motions after a download, logging the caption languages).
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -149,4 +150,23 @@ public partial class DemoPage
     /// <summary>肌の露出の一行：体の三角形・画素数・布・布までの一番遠い隔たり（cm）。</summary>
     private static string ShownNote((int Tri, int Px, string Garment, float Near) w) =>
         string.Create(Inv, $"t{w.Tri}:{w.Px}px {w.Garment} {w.Near:0.0}cm");
+
+    /// <summary>落とした素材が増えていれば（AssetDownloads の世代が進んでいれば）動きの一覧を読み直す。</summary>
+    private async Task ReloadDownloadsIfChangedAsync()
+    {
+        if (_dlGen == NorroRia.Storage.AssetDownloads.Generation) return;
+        _dlGen = NorroRia.Storage.AssetDownloads.Generation;
+        _motions = await MotionLibrary.LoadAllAsync();
+        Log($"[Demo] 落とした素材が変わったので動きの一覧を読み直した：{_motions.Count} 本");
+    }
+
+    /// <summary>開いた場面の字幕と文字の言語を数えて残す（訳した文の数も）。</summary>
+    private void LogOpenedCaptionLanguage(string sceneId, ScenePlayer player)
+    {
+        var texts = ScenePlayer.CaptionTexts(player.Source, Str.IsEnglish);
+        if (texts.Count == 0) return;
+        Log($"[CaptionLang] 開いた場面「{sceneId}」（画面 {(Str.IsEnglish ? "en" : "ja")}）：字幕と文字 {texts.Count}（"
+            + string.Join("・", texts.GroupBy(t => t.Lang).Select(g => $"{g.Key} {g.Count()}"))
+            + $"）・訳した文 {texts.Count(t => t.Translated)}");
+    }
 }
