@@ -6,7 +6,8 @@
  * asks for it, clearing the last plan, measuring the planned one), and the chairs of the other
  * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
  * measures of the arms probe, the one-triangle notes of the skirt-gap and skin-show logs, and two
- * steps of opening a scene (reloading the motions after a download, logging the caption languages).
+ * steps of opening a scene (reloading the motions after a download, logging the caption languages),
+ * and the try-on of an asset from the assets page on a new tailor look.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -168,5 +169,34 @@ public partial class DemoPage
         Log($"[CaptionLang] 開いた場面「{sceneId}」（画面 {(Str.IsEnglish ? "en" : "ja")}）：字幕と文字 {texts.Count}（"
             + string.Join("・", texts.GroupBy(t => t.Lang).Select(g => $"{g.Key} {g.Count()}"))
             + $"）・訳した文 {texts.Count(t => t.Translated)}");
+    }
+
+    /// <summary>
+    /// 目録の品（「種類/名」）を見た目に当てる：服の組は garments、髪は wig、メイクは makeup、
+    /// 小物は items に足す。当てたら何を当てたか、目録に無いか当てられない種類なら null。
+    /// </summary>
+    private static string? ApplyTryOn(JsonObject look, string key)
+    {
+        var asset = NorroRia.Studio.AssetCatalog.All.Concat(NorroRia.Studio.AssetCatalog.Mine).FirstOrDefault(a => a.Key == key);
+        if (asset == null) return null;
+        switch (asset.Kind)
+        {
+            case "outfit":
+                look["garments"] = new JsonArray(asset.Id.Split('+', StringSplitOptions.RemoveEmptyEntries).Select(g => (JsonNode)g).ToArray());
+                break;
+            case "hair":
+                look["wig"] = asset.Id;
+                break;
+            case "makeup":
+                look["makeup"] = asset.Id;
+                break;
+            case "item":
+                var items = look["items"] as JsonArray ?? (JsonArray)(look["items"] = new JsonArray())!;
+                if (!items.Any(n => (n is JsonValue v ? v.GetValue<string>() : (string?)n?["id"]) == asset.Id)) items.Add(asset.Id);
+                break;
+            default:
+                return null;
+        }
+        return asset.Kind + " " + asset.Id;
     }
 }
