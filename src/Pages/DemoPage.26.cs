@@ -32,9 +32,9 @@ public partial class DemoPage : RbfxHostPage
         // "image" starts a fresh pick with no name, while "up:" ids pass on the text after the
         // prefix, so "up:abc" picks with "abc"; PatternCardId builds these same "up:" ids from the
         // current choice.
-        if (id == "image") { RunPick(() => TailorPickUserImageAsync(garment, null)); return true; }
+        if (id == "image") { RunPick(() => SetTailorPatternImageAsync(garment, null)); return true; }
         if (id.StartsWith("up:", StringComparison.Ordinal))
-        { var n = id["up:".Length..]; RunPick(() => TailorPickUserImageAsync(garment, n)); return true; }
+        { var n = id["up:".Length..]; RunPick(() => SetTailorPatternImageAsync(garment, n)); return true; }
         return false;
     }
 
