@@ -70,7 +70,7 @@ public partial class DemoPage : RbfxHostPage
         // These run after ApplyStageSet so they read the newly built set; SyncPhotoWallControls in
         // particular reads _scene.StageSet.
         ApplyLightingNow(true);
-        PrepareGroundShadow();
+        _scene.UpdateGroundShadow();
         notes.AddRange(PrepareSceneCamera());
         UpdateButtons();
         SyncPhotoWallControls();
