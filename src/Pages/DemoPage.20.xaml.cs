@@ -100,6 +100,31 @@ public partial class DemoPage : RbfxHostPage
         double worst = 0; var mism = new List<string>();
         Walk(a, b, path, ref worst, mism);
         return (worst, mism);
+
+        // 数は差の最大へ、それ以外（文字・真偽・形・数の有る無し）は食い違いへ
+        static void Walk(JsonNode? x, JsonNode? y, string at, ref double most, List<string> bad)
+        {
+            switch (x, y)
+            {
+                case (null, null):
+                    return;
+                case (JsonObject ox, JsonObject oy):
+                    foreach (var key in ox.Select(kv => kv.Key).Union(oy.Select(kv => kv.Key)))
+                        Walk(ox[key], oy[key], at + "/" + key, ref most, bad);
+                    return;
+                case (JsonArray ax, JsonArray ay):
+                    if (ax.Count != ay.Count) bad.Add($"{at}：数 {ax.Count} ≠ {ay.Count}");
+                    for (int i = 0; i < Math.Min(ax.Count, ay.Count); i++)
+                        Walk(ax[i], ay[i], at + "/" + i, ref most, bad);
+                    return;
+                case (JsonValue vx, JsonValue vy) when vx.TryGetValue(out double dx) && vy.TryGetValue(out double dy):
+                    most = Math.Max(most, Math.Abs(dx - dy));
+                    return;
+                default:
+                    if (x?.ToJsonString() != y?.ToJsonString()) bad.Add($"{at}：{x?.ToJsonString() ?? "null"} ≠ {y?.ToJsonString() ?? "null"}");
+                    return;
+            }
+        }
     }
 
     static string SaveCheckDir => Path.Combine(ShotRoot, "atoi_demo_set_save");
