@@ -7,7 +7,8 @@
  * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
  * measures of the arms probe, the one-triangle notes of the skirt-gap and skin-show logs, and two
  * steps of opening a scene (reloading the motions after a download, logging the caption languages),
- * and the try-on of an asset from the assets page on a new tailor look.
+ * the try-on of an asset from the assets page on a new tailor look, and the save check's record
+ * taken under the view the user picked.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -198,5 +199,18 @@ public partial class DemoPage
                 return null;
         }
         return asset.Kind + " " + asset.Id;
+    }
+
+    /// <summary>
+    /// 場面の状態の記録を作り、利用者の選んだ見る場所（無ければ場面のカメラ）へ戻して、その向きを
+    /// camera_t0 に書く。
+    /// </summary>
+    async Task<JsonObject> ShootingSnapshotWithUiViewAsync(string? uiView)
+    {
+        var o = await ShootingSnapshotAsync();
+        PlaceUiOrSceneCamera(uiView);
+        var pose = CurrentPose();
+        o["camera_t0"] = new JsonArray { pose.Position.X, pose.Position.Y, pose.Position.Z, pose.Look.X, pose.Look.Y, pose.Look.Z };
+        return o;
     }
 }
