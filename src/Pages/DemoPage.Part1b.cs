@@ -7,8 +7,9 @@
  * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
  * measures of the arms probe, the one-triangle notes of the skirt-gap and skin-show logs, and two
  * steps of opening a scene (reloading the motions after a download, logging the caption languages),
- * the try-on of an asset from the assets page on a new tailor look, and the save check's record
- * taken under the view the user picked.
+ * the try-on of an asset from the assets page on a new tailor look, the save check's record
+ * taken under the view the user picked, and the appearance-switch check's shots against a
+ * reference picture.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -212,5 +213,35 @@ public partial class DemoPage
         var pose = CurrentPose();
         o["camera_t0"] = new JsonArray { pose.Position.X, pose.Position.Y, pose.Position.Z, pose.Look.X, pose.Look.Y, pose.Look.Z };
         return o;
+    }
+
+    /// <summary>切り替えの前の画を dir/reference.png に残し、その道を返す（撮れなければ null）。</summary>
+    private string? CaptureAppearanceReference(string dir)
+    {
+        var path = Path.Combine(dir, "reference.png");
+        if (RbfxMauiHost.Native.RbfxBridge.SaveVisualProof() == RbfxMauiHost.Native.RbfxApiResult.Ok && File.Exists(VisualProofPath))
+        {
+            File.Copy(VisualProofPath, path, true);
+            return path;
+        }
+        Log("[Appear] 基準の画を撮れない");
+        return null;
+    }
+
+    /// <summary>時刻 t の画を dir/name.png に残し、基準の画との差（0〜1）を記録する。</summary>
+    private async Task SaveAppearanceShotAsync(string dir, double t, string? reference, string name)
+    {
+        _clock = t;
+        await Task.Delay(300);
+        var shot = Path.Combine(dir, name + ".png");
+        if (RbfxMauiHost.Native.RbfxBridge.SaveVisualProof() != RbfxMauiHost.Native.RbfxApiResult.Ok || !File.Exists(VisualProofPath))
+        {
+            Log("[Appear] NG 画を撮れない：" + name);
+            return;
+        }
+        File.Copy(VisualProofPath, shot, true);
+        Log(reference != null && File.Exists(reference)
+            ? string.Create(Inv, $"[Appear] 画 {name}：基準との差 {HDiff(reference, shot):P1}")
+            : "[Appear] 画 " + name);
     }
 }
