@@ -7,7 +7,7 @@
  * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
  * measures of the arms probe, the one-triangle notes of the skirt-gap and skin-show logs, and two
  * steps of opening a scene (reloading the motions after a download, logging the caption languages),
- * the try-on of an asset from the assets page on a new tailor look, the save check's record
+ * how far a seated actor's hands sit above the desk top, the try-on of an asset from the assets page on a new tailor look, the save check's record
  * taken under the view the user picked, and the appearance-switch check's shots against a
  * reference picture.
  */
@@ -243,5 +243,30 @@ public partial class DemoPage
         Log(reference != null && File.Exists(reference)
             ? string.Create(Inv, $"[Appear] 画 {name}：基準との差 {HDiff(reference, shot):P1}")
             : "[Appear] 画 " + name);
+    }
+
+    /// <summary>座った体の左右の手の一番低い所と、組の机（top の目印のある最初の物）の天板との差を記録する。</summary>
+    private void LogSitHandOnDesk(NorroRia.Pattern.BodySeedSkin.Result skin, System.Numerics.Vector3[] posed, float soleSit)
+    {
+        var (set, _) = _setCatalog.Resolve(EffectiveSetRef(_player!.Source));
+        var desk = set == null ? null : _propCatalog.Resolve(set).Item1.FirstOrDefault(p => p.Item.Anchors.ContainsKey("top"));
+        if (desk == null) return;
+        // 天板の高さを体の座標（足裏を座ったときの高さに置いた cm）へ
+        float top = NorroRia.Rbfx.StageSetBuilder.AnchorWorldM(desk.Placement, desk.Item, desk.Item.Anchors["top"]).Y * Cm + soleSit;
+        var parts = new List<string>();
+        foreach (var side in new[] { "L", "R" })
+        {
+            var hand = HandBoneSet(skin, skin.Subtree("Lower_arm_" + side));
+            float low = float.MaxValue;
+            for (int v = 0; v < posed.Length && v < skin.VertexCount; v++)
+            {
+                int best = -1; float bestWeight = 0f;
+                for (int k = 0; k < 4; k++)
+                    if (skin.BoneWeights[v * 4 + k] > bestWeight) { bestWeight = skin.BoneWeights[v * 4 + k]; best = skin.BoneIndices[v * 4 + k]; }
+                if (hand.Contains(best)) low = Math.Min(low, posed[v].Y);
+            }
+            parts.Add(low == float.MaxValue ? $"{side} 手が無い" : string.Create(Inv, $"{side} 手の下 {low - top:+0.0;-0.0}cm"));
+        }
+        Log(string.Create(Inv, $"[Sit] 手と天板（{desk.Item.Id}・天板 {top:0.0}cm）：") + string.Join("・", parts));
     }
 }
