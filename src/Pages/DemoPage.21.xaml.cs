@@ -291,7 +291,7 @@ public partial class DemoPage : RbfxHostPage
     /// The ??= caches the task, so the tick, hidden-swap and other callers all share one
     /// preparation per job.
     /// </summary>
-    private Task<bool> PrepareActorSwapAsync(PresActorJob job) => job.PrepareTask ??= PrepareActorSwapCoreAsync(job);
+    private Task<bool> PrepareActorSwapAsync(PresActorJob job) => job.PrepareTask ??= PrepActorAsync(job);
 
     private void CommitActorSwap(PresActorJob job, string moment)
     {
