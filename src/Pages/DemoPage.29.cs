@@ -27,23 +27,23 @@ public partial class DemoPage
 
         try
         {
-            CleanupAfterOpen();
+            DeleteTestScenes();
 
             var options = new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true };
             var scene = System.Text.Json.Nodes.JsonNode.Parse(await System.IO.File.ReadAllTextAsync(System.IO.Path.Combine(root, "scene.json"))!, null, options);
             var findReal = _findVoicevox;
-            SaveVvScene("", scene);
+            WriteScene("vvt2_a", scene);
 
             // 1. speech/ が空（同梱の照合ファイルを除く）→ 合成して開く
             var open1 = await OpenVvAsync("vvt2_a", "1. speech/ が空");
             Check(open1.Ok && open1.Runs == 1 && _openSceneId == "vvt2_a", "speech/ が空の場面が合成されて開いた");
             Check(_openSceneJson?.Contains("speech/speech.", StringComparison.Ordinal) ?? false, "開いた場面に合成の結果が入った");
-            Check(VvFiles("vvt2_a", "*.speech.json").Count == 1 && VvFiles("vvt2_a", "*.wav").Count == 1 && VvFiles("vvt2_a", "*.visemes.json").Count == 1, "3 つのファイルが 1 組");
-            Check(VvFiles("vvt2_a", "*.tmp").Count == 0, "書きかけのファイルが残っていない");
+            Check(SpeechFiles("vvt2_a", "*.speech.json").Count == 1 && SpeechFiles("vvt2_a", "*.wav").Count == 1 && SpeechFiles("vvt2_a", "*.visemes.json").Count == 1, "3 つのファイルが 1 組");
+            Check(SpeechFiles("vvt2_a", "*.tmp").Count == 0, "書きかけのファイルが残っていない");
             Check(shown.Count >= 2 && shown.Any(s => s == "台詞を合成中 2／3 文"), "進み具合が状態の表示に出た");
 
             // 2. もう一度開く → 合成しない・出来たものはそのまま
-            string wav = VvFiles("vvt2_a", "*.wav")[0];
+            string wav = SpeechFiles("vvt2_a", "*.wav")[0];
             var written = System.IO.File.GetLastWriteTimeUtc(wav);
             var open2 = await OpenVvAsync("vvt2_a", "2. もう一度");
             Check(open2.Ok && open2.Runs == 0, "もう一度開いても合成しない");
@@ -52,39 +52,39 @@ public partial class DemoPage
             // 2b. WAV が無い → 作り直して開く
             System.IO.File.Delete(wav);
             var open2b = await OpenVvAsync("vvt2_a", "2b. WAV を消した");
-            Check(open2b.Ok && open2b.Runs == 1 && System.IO.File.Exists(wav) && VvFiles("vvt2_a", "*.speech.json").Count == 1, "WAV が無ければ作り直して開いた");
+            Check(open2b.Ok && open2b.Runs == 1 && System.IO.File.Exists(wav) && SpeechFiles("vvt2_a", "*.speech.json").Count == 1, "WAV が無ければ作り直して開いた");
 
             // 3. 別の voice にする
-            FirstActor(scene)["style"] = "ノーマル";
-            SaveVvScene("", scene);
+            FirstActorVoice(scene)["style"] = "ノーマル";
+            WriteScene("vvt2_a", scene);
             var open3 = await OpenVvAsync("vvt2_a", "3. voice を替えた");
-            Check(open3.Ok && open3.Runs == 1 && VvFiles("vvt2_a", "*.speech.json").Count == 2, "voice を替えると別の結果を作って開いた");
+            Check(open3.Ok && open3.Runs == 1 && SpeechFiles("vvt2_a", "*.speech.json").Count == 2, "voice を替えると別の結果を作って開いた");
 
             // 4. 文だけ直す → 作り直して開く
-            string meta = VvFiles("vvt2_a", "*.speech.json").Where(p => System.IO.File.ReadAllText(p).Contains("\"ノーマル\"", StringComparison.Ordinal)).Single();
-            string rowBefore = Row(meta);
-            Beats(scene)[1]!["text"] = "もう少しだけ、私の話を聞いてもらえますか？";
-            SaveVvScene("", scene);
+            string meta = SpeechFiles("vvt2_a", "*.speech.json").Where(p => System.IO.File.ReadAllText(p).Contains("\"ノーマル\"", StringComparison.Ordinal)).Single();
+            string rowBefore = SecondLineJson(meta);
+            FirstAudioScript(scene)[1]!["text"] = "もう少しだけ、私の話を聞いてもらえますか？";
+            WriteScene("vvt2_a", scene);
             string wavName = System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(meta))!["wav"]?.GetValue<string>() ?? "";
             Log($"[VvOpen] ── 4 の前：開いている場面「{_openSceneId}」・鳴らす部品 {(_audio == null ? "なし" : $"あり（鳴っている {_audio.IsPlaying}）")}・録音 {_audioClip?.File}・上書きする WAV {wavName}・音を切る {AudioMuted}");
             var open4 = await OpenVvAsync("vvt2_a", "4. 文を直した");
-            Check(open4.Ok && open4.Runs == 1 && VvFiles("vvt2_a", "*.speech.json").Count == 2, "文を直すと作り直して開いた（結果の数は増えない）");
-            string rowAfter = Row(meta);
+            Check(open4.Ok && open4.Runs == 1 && SpeechFiles("vvt2_a", "*.speech.json").Count == 2, "文を直すと作り直して開いた（結果の数は増えない）");
+            string rowAfter = SecondLineJson(meta);
             var declAfter = System.Text.Json.Nodes.JsonNode.Parse(rowAfter)!;
             Check(rowAfter != rowBefore && declAfter["text"]!.GetValue<string>().StartsWith("もう少しだけ", StringComparison.Ordinal) && declAfter["end"]!.GetValue<double>() != System.Text.Json.Nodes.JsonNode.Parse(rowBefore)!["end"]!.GetValue<double>(), "直した文の長さに合わせて時間割を組み直している");
-            int resultsNow = VvFiles("vvt2_a", "*.speech.json").Count;
+            int resultsNow = SpeechFiles("vvt2_a", "*.speech.json").Count;
 
             // 5. Azure の声 → 合成しない・合成に必要なものが無いと説明する
             var azure = scene!.DeepClone();
             azure["actors"]![0]!["voice"] = new System.Text.Json.Nodes.JsonObject { ["engine"] = "azure", ["name"] = "ja-JP-AoiNeural", ["speed"] = 1.0 };
-            SaveVvScene("", azure);
+            WriteScene("vvt2_a", azure);
             var open5 = await OpenVvAsync("vvt2_a", "5. Azure の声");
             Check(!open5.Ok && open5.Runs == 0 && StatusLabel.Text.Contains("この voice の合成結果", StringComparison.Ordinal), "Azure の声は合成せず今の問題が出た");
 
             // 6. VOICEVOX の部品が無い
             var noPart = scene.DeepClone();
-            FirstActor(noPart)["style"] = "ささやき";
-            SaveVvScene("", noPart);
+            FirstActorVoice(noPart)["style"] = "ささやき";
+            WriteScene("vvt2_a", noPart);
             _findVoicevox = () => null;
             try
             {
@@ -95,18 +95,18 @@ public partial class DemoPage
 
             // 7. 話者が同梱に無い → 問題が出て開かない
             var badSpeaker = scene.DeepClone();
-            FirstActor(badSpeaker)["speaker"] = "同梱に無い話者";
-            SaveVvScene("", badSpeaker);
+            FirstActorVoice(badSpeaker)["speaker"] = "同梱に無い話者";
+            WriteScene("vvt2_a", badSpeaker);
             var open7 = await OpenVvAsync("vvt2_a", "7. 同梱に無い話者");
             Check(!open7.Ok && open7.Runs == 1 && StatusLabel.Text.Contains("台詞を合成できなかった", StringComparison.Ordinal), "同梱に無い話者は問題が出て開かない");
-            Check(VvFiles("vvt2_a", "*.speech.json").Count == resultsNow, "失敗で結果が増えていない");
+            Check(SpeechFiles("vvt2_a", "*.speech.json").Count == resultsNow, "失敗で結果が増えていない");
 
             // 8. 合成の途中で別の場面を開く → 中断して後の場面を開く
-            SaveVvScene("", scene);
+            WriteScene("vvt2_a", scene);
             var longScene = scene.DeepClone();
-            var longBeats = Beats(longScene);
+            var longBeats = FirstAudioScript(longScene);
             for (int i = 4; i <= 8; i++) longBeats.Add(new System.Text.Json.Nodes.JsonObject { ["id"] = $"s{i}", ["actor"] = "a1", ["text"] = $"これは途中で止める確かめのための、{i} 番目の長い文です。" });
-            SaveVvScene("vvt2_stop", longScene);
+            WriteScene("vvt2_stop", longScene);
             int runsBefore = _speechSynthRuns;
             maxGapMs = 0; shown.Clear();
             var stopped = OpenSceneAsync("vvt2_stop");
@@ -119,13 +119,13 @@ public partial class DemoPage
                 Log($"[VvOpen] ── 8. 合成の途中で別の場面：後の場面 {openedOther}・前の場面 {stoppedOpened}・{sw.ElapsedMilliseconds}ms・状態「{StatusLabel.Text}」");
                 Check(openedOther && _openSceneId == "vvt2_a" && (StatusLabel.Text.Contains("場面「vvt2_a」を開いた", StringComparison.Ordinal) || StatusLabel.Text.Contains("作品「vvt2_a」を開いた", StringComparison.Ordinal)), "後から開いた場面が開いた");
                 Check(!stoppedOpened && _speechSynthRuns == runsBefore + 1, "前の場面は開かず、合成も増えていない");
-                Check(VvFiles("vvt2_stop", "*").Count == 0, "前の場面の結果は何も書かれていない");
+                Check(SpeechFiles("vvt2_stop", "*").Count == 0, "前の場面の結果は何も書かれていない");
                 Check(OpenSceneButton.IsEnabled, "「開く」ボタンが戻った");
             }
 
             // 9. 止めた場面を開き直す → 合成して開く
             var open9 = await OpenVvAsync("vvt2_stop", "9. 止めた場面を開き直す");
-            Check(open9.Ok && open9.Runs == 1 && VvFiles("vvt2_stop", "*.speech.json").Count == 1, "止めた場面を開き直すと合成して開いた");
+            Check(open9.Ok && open9.Runs == 1 && SpeechFiles("vvt2_stop", "*.speech.json").Count == 1, "止めた場面を開き直すと合成して開いた");
 
             Log(ng == 0 ? "[VvOpen] 結果 OK" : $"[VvOpen] 結果 NG {ng} 件");
         }
@@ -134,7 +134,7 @@ public partial class DemoPage
         {
             beating = false;
             await beat;
-            try { CleanupAfterOpen(); } catch (Exception e) { Log("[VvOpen] 後片付けに失敗 " + e.Message); }
+            try { DeleteTestScenes(); } catch (Exception e) { Log("[VvOpen] 後片付けに失敗 " + e.Message); }
         }
         System.IO.File.WriteAllText(System.IO.Path.Combine(root, "report.txt"), report.ToString());
         System.IO.File.WriteAllText(System.IO.Path.Combine(root, "done.txt"), DateTime.Now.ToString("O"));
@@ -153,22 +153,6 @@ public partial class DemoPage
             }
         }
 
-        // 確かめの場面の写しを消す
-        void CleanupAfterOpen()
-        {
-            var scenes = System.IO.Path.GetDirectoryName(System.IO.Path.GetDirectoryName(SceneFilePath("vvt2_a")))!;
-            if (System.IO.Directory.Exists(scenes))
-                foreach (var d in System.IO.Directory.GetDirectories(scenes, "vvt2_*")) System.IO.Directory.Delete(d, true);
-        }
-
-        // 場面を書く（名前が空なら vvt2_a）
-        void SaveVvScene(string id, System.Text.Json.Nodes.JsonNode? s)
-        {
-            string path = SceneFilePath(id.Length == 0 ? "vvt2_a" : id);
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-            System.IO.File.WriteAllText(path, s!.ToJsonString());
-        }
-
         // 場面を開き、開けたかと合成した回数を返す
         async Task<(bool Ok, int Runs)> OpenVvAsync(string id, string label)
         {
@@ -178,19 +162,5 @@ public partial class DemoPage
             Log($"[VvOpen] ── {label}：開けた {ok}・合成 {_speechSynthRuns - runs} 回・{sw.ElapsedMilliseconds}ms・いちばん長い空白 {maxGapMs:0}ms・状態「{StatusLabel.Text}」");
             return (ok, _speechSynthRuns - runs);
         }
-
-        // 場面の speech/ にある合うファイル（無ければ空）
-        List<string> VvFiles(string id, string pattern)
-        {
-            string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(SceneFilePath(id))!, "speech");
-            return System.IO.Directory.Exists(dir) ? System.IO.Directory.GetFiles(dir, pattern).OrderBy(f => f, StringComparer.Ordinal).ToList() : new List<string>();
-        }
-
-        // 結果の説明にある 2 文目の行
-        static string Row(string metaPath) =>
-            System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(metaPath))!["lines"]![1]!.ToJsonString();
-
-        // 場面の台詞の並び
-        static System.Text.Json.Nodes.JsonArray Beats(System.Text.Json.Nodes.JsonNode? s) => s!["script"]!.AsArray();
     }
 }
