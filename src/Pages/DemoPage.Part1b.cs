@@ -131,19 +131,11 @@ public partial class DemoPage
     /// </summary>
     private static double DistanceToArm(System.Numerics.Vector3 p, HashSet<int> arm, int[] dom, uint[] idx, System.Numerics.Vector3[] pts)
     {
-        double solid = 0;
+        var tris = new List<int>();
         for (int i = 0; i + 2 < idx.Length; i += 3)
-        {
-            int i0 = (int)idx[i], i1 = (int)idx[i + 1], i2 = (int)idx[i + 2];
-            if (!arm.Contains(dom[i0]) || !arm.Contains(dom[i1]) || !arm.Contains(dom[i2])) continue;
-            var a = pts[i0] - p; var b = pts[i1] - p; var c = pts[i2] - p;
-            double la = a.Length(), lb = b.Length(), lc = c.Length();
-            // 三角形が点に張る立体角（Van Oosterom と Strackee の式）
-            double num = System.Numerics.Vector3.Dot(a, System.Numerics.Vector3.Cross(b, c));
-            double den = la * lb * lc + System.Numerics.Vector3.Dot(a, b) * lc + System.Numerics.Vector3.Dot(b, c) * la + System.Numerics.Vector3.Dot(c, a) * lb;
-            solid += 2 * Math.Atan2(num, den);
-        }
-        return solid / (4 * Math.PI);
+            if (arm.Contains(dom[(int)idx[i]]) && arm.Contains(dom[(int)idx[i + 1]]) && arm.Contains(dom[(int)idx[i + 2]]))
+                tris.Add(i);
+        return Winding(pts, idx, tris.ToArray(), p);
     }
 
     /// <summary>スカートの隙間の一行：体の三角形・画素数・布・布の頂点・一番狭い隙間（cm）。</summary>
