@@ -191,8 +191,8 @@ public partial class DemoPage
         // The first build is summarised as a whole and again for its frames and its paste shell
         // alone.
         var report = new System.Text.StringBuilder(
-            $"元の回 {ShellSummary(first.Frames, first.Plate, first.Paste)}（フレーム {ShellSummary(first.Frames)}・パッド {ShellSummary(first.Paste)}）");
-        var firstParts = FitRecords(first.Fit);
+            $"元の回 {ShellHash(first.Frames, first.Plate, first.Paste)}（フレーム {ShellHash(first.Frames)}・パッド {ShellHash(first.Paste)}）");
+        var firstParts = GlassesFitParts(first.Fit);
         int moved = 0;
         string whereMoved = null;
         var reruns = new List<string>();
@@ -201,8 +201,8 @@ public partial class DemoPage
         for (int n = 0; n < RigidRepeat; n++)
         {
             var again = build();
-            reruns.Add(ShellSummary(again.Frames, again.Plate, again.Paste));
-            var parts = FitRecords(again.Fit);
+            reruns.Add(ShellHash(again.Frames, again.Plate, again.Paste));
+            var parts = GlassesFitParts(again.Fit);
             var who = FirstDifference(firstParts, parts);
             if (who != null) { moved++; whereMoved ??= who; }
         }
@@ -272,12 +272,12 @@ public partial class DemoPage
             return $"{n}/{a.Length} 個違う";
         }
 
-        var first = TakeRecords(build);
+        var first = RecordGlassesBuild(build);
         int anyChanged = 0;
         string whatChanged = null;
         for (int run = 0; run < RigidRepeat; run++)
         {
-            var again = TakeRecords(build);
+            var again = RecordGlassesBuild(build);
             string change = null;
             // A different record count is reported on its own, without comparing contents.
             if (again.Count != first.Count)
@@ -332,7 +332,7 @@ public partial class DemoPage
     private static string RigidRepeatCheck(
         Func<BodyShellBuilder.Shell[]> build, BodyShellBuilder.Shell[] first)
     {
-        var expected = ShellValues(first);
+        var expected = ShellBits(first);
         // The same comparison runs on the calling thread and then on a pool thread; .Result blocks
         // until the second finishes.
         return $"値 {expected.Length:N0} 個：" + RepeatCheckOn(build, first, expected, "同じスレッド")

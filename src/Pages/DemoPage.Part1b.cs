@@ -9,7 +9,7 @@
  * steps of opening a scene (reloading the motions after a download, logging the caption languages),
  * how far a seated actor's hands sit above the desk top, the try-on of an asset from the assets page on a new tailor look, the save check's record
  * taken under the view the user picked, and the appearance-switch check's shots against a
- * reference picture.
+ * reference picture, and the shell rebuild repeat check on one thread.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -260,5 +260,22 @@ public partial class DemoPage
             parts.Add(low == float.MaxValue ? $"{side} 手が無い" : string.Create(Inv, $"{side} 手の下 {low - top:+0.0;-0.0}cm"));
         }
         Log(string.Create(Inv, $"[Sit] 手と天板（{desk.Item.Id}・天板 {top:0.0}cm）：") + string.Join("・", parts));
+    }
+
+    /// <summary>殻を RigidRepeat 回作り直し、値（ShellBits）が元の回と変わった回数を where の名で返す。</summary>
+    private static string RepeatCheckOn(Func<NorroRia.Appearance.BodyShellBuilder.Shell[]> build,
+        NorroRia.Appearance.BodyShellBuilder.Shell[] first, long[] expected, string where)
+    {
+        int changed = 0;
+        string? firstAt = null;
+        for (int n = 0; n < RigidRepeat; n++)
+        {
+            var bits = ShellBits(build());
+            string? at = bits.Length != expected.Length
+                ? $"値の数 {expected.Length}/{bits.Length}"
+                : Enumerable.Range(0, bits.Length).FirstOrDefault(i => bits[i] != expected[i], -1) is var i && i >= 0 ? $"値 {i}" : null;
+            if (at != null) { changed++; firstAt ??= at; }
+        }
+        return $"{where} {changed}/{RigidRepeat} 回違う{(firstAt == null ? "" : "（最初 " + firstAt + "）")}・元の回 {ShellHash(first)}";
     }
 }
