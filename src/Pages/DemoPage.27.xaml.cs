@@ -1,6 +1,6 @@
 /*
  * Dresses seated characters and drives full-screen slides. HeldGarmentsPrimaryAsync and
- * HeldGarmentsCrowdAsync both get pieces from PrepareHeldAsync, merge the cloth and shell masks
+ * HeldGarmentsCrowdAsync both get pieces from HeldPrepareAsync, merge the cloth and shell masks
  * with OrHidden, apply the body-triangle hiding, then add each piece with its colour. HeldBoxes
  * and BoxWalls reshape seat boxes and turn them into closed collision shells. ClearSlides runs
  * when a scene is dropped, and UpdateSlides runs for each scene time. Both share
@@ -148,8 +148,8 @@ public partial class DemoPage : RbfxHostPage
         {
             // The status is set before the await, so it stays on screen while poses are collected.
             SetStatus(Str.Main_GarmentBakingCollectingPoses(GarmentListText(garments)), true);
-            (pieces, clothHidden, note) = await PrepareHeldAsync(player.ActorId, _scene, _animator, player, pattern.BodyId, skin,
-                garments, _sitBoxes, sceneId, _garmentSteps, null);
+            (pieces, clothHidden, note) = await HeldPrepareAsync(pattern.BodyId, skin, _sitBoxes, player.ActorId,
+                _scene, null, _animator, player, garments, _garmentSteps, sceneId);
             // BakeGaveUp is asked right after the await, and again in the catch, before anything
             // is logged or applied. When it returns true, this returns false and leaves the scene
             // untouched.
@@ -234,8 +234,8 @@ public partial class DemoPage : RbfxHostPage
         string sceneId, IReadOnlyDictionary<string, string> steps, bool[]? shellHidden,
         IReadOnlyDictionary<string, (float, float, float)> colors, double? shellLiftCm = null)
     {
-        (List<HeldPiece>? pieces, bool[]? clothHidden, string note) = await PrepareHeldAsync(actorId, sc, animator, player,
-            bodyId, bodySkin, garments, fit.Boxes, sceneId, steps, shellLiftCm);
+        (List<HeldPiece>? pieces, bool[]? clothHidden, string note) = await HeldPrepareAsync(bodyId, bodySkin, fit.Boxes, actorId,
+            sc, shellLiftCm, animator, player, garments, steps, sceneId);
         // The first item of the result is log text and the second is the message for the screen.
         if (pieces == null)
             return ("NG 衣服を作れない（" + note + "）", Str.Main_GarmentBakeFailed(note));
