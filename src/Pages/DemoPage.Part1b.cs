@@ -1,15 +1,13 @@
 /*
- * Members of the page's files 20 to 37 that the first commit lost: the singers a song starts
- * with, the floor-plan edits laid over the effective set, where a check's input file is found,
- * the Japanese marks a wording check looks for, the width of a reading line, the makeup and wig
- * numbers a switching check is given, and the blocking steps of opening a scene (whether the scene
- * asks for it, clearing the last plan, measuring the planned one), and the chairs of the other
- * actors who sit, the speech recogniser's probe before a song is read, and the hand and arm
- * measures of the arms probe, the one-triangle notes of the skirt-gap and skin-show logs, and two
- * steps of opening a scene (reloading the motions after a download, logging the caption languages),
- * how far a seated actor's hands sit above the desk top, the try-on of an asset from the assets page on a new tailor look, the save check's record
- * taken under the view the user picked, and the appearance-switch check's shots against a
- * reference picture, and the shell rebuild repeat check on one thread.
+ * Members of the page's files 20 to 37 that the first commit lost. For opening a scene: whether it
+ * asks for blocking, clearing and finishing the blocking plan, the chairs of the other actors who
+ * sit, reloading the motions after a download and logging the caption languages. For the set:
+ * the floor-plan edits laid over the effective set. For songs and tailoring: the singers a song
+ * starts with, the recogniser's probe, and the try-on of an asset on a new look. For the checks:
+ * where an input file is found, the Japanese marks, the width of a reading line, makeup and wig
+ * numbers, the arms probe's hands and winding, the skirt-gap and skin-show notes, the hands over
+ * the desk, the save check's record under the user's view, the appearance shots against a
+ * reference, and the shell rebuild repeat check.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -20,8 +18,8 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage
 {
-    /// <summary>歌い手の枠の初めの人（A〜E）。居なければ同じ番の人に替える。</summary>
-    private static readonly string[] DefaultSingers = ["sample_a1", "sample_a2", "sample_a3", "sample_a4", "sample_a1"];
+    /// <summary>歌い手の枠の初めの人（A〜E）。居なければ同じ番の人に替える（E は決めず同じ番の人）。</summary>
+    private static readonly string[] DefaultSingers = ["sample_a1", "sample_a2", "sample_a3", "sample_a4", ""];
 
     /// <summary>日本語の句読点・かっこ・長音など（かなや漢字が無くても日本語と分かる印）。</summary>
     private static readonly Regex JapaneseMarks = new("[、。「」『』【】・ー〜！？（）：；]", RegexOptions.Compiled);
