@@ -159,11 +159,11 @@ public partial class DemoPage
         _lastCards = BuildCards();
         var notes = new List<string>();
         foreach (var (item, shell) in shells)
-            notes.Add(AddShellPart(item, shell).Note);
+            notes.Add(AddShellPart(item, shell).Item2);
 
         // 板の上の模様も足し直す。
         foreach (var (item, spec) in _lastCards)
-            notes.Add(AddCardsPart(item, spec).Note);
+            notes.Add(AddCardsPart(item, spec).Item2);
         ApplyHairHide();
         _scene.UpdateGarment(_clock);
 
@@ -227,7 +227,7 @@ public partial class DemoPage
             var rims = new List<Vector3>();
             var idx = new List<uint>();
             GlassesBuilder.Tube(rims, idx, first.Fit.OutlineR, trim, tubeSides,
-                leftHandFrames: true, mouthFirst: false, leanToward: first.Fit.Forward);
+                closed: true, caps: false, fixedNormal: first.Fit.Forward);
             var got = rims.SelectMany(v => new[] { v.X, v.Y, v.Z }).ToArray();
             if (k == 0)
             {
