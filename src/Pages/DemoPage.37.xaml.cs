@@ -353,7 +353,7 @@ public partial class DemoPage : RbfxHostPage
             List<int> wigs = !string.IsNullOrEmpty(wigEnv)
                 ? wigEnv.Split(',').Select(ParseWigIndex).Where(i => i > 0).ToList()
                 : Enumerable.Range(1, Math.Min(3, _wigFiles.Length)).ToList();
-            Log("[Appear] メイク " + string.Join("・", makeups.Select(MakeupName)) + "／カツラ " + string.Join("・", wigs.Select(WigName)));
+            Log("[Appear] メイク " + string.Join("・", makeups.Select(i => MakeupName(_makeups[i - 1]))) + "／カツラ " + string.Join("・", wigs.Select(i => WigName(_wigFiles[i - 1]))));
 
             _running = false;
             _cameraFollowsScene = false;
