@@ -230,7 +230,7 @@ public partial class DemoPage : RbfxHostPage
         // Head framing needs head mode, a valid head node and a successful position query; if any
         // of these is missing, the camera falls back to whole-body framing.
         if (!_orbitWhole && RbfxSceneUtilities.IsHandleValid(_scene.HeadNode)
-            && RbfxBridge.NodeGetWorldPosition(_scene.HeadNode, out RbfxVector3 head) == RbfxResult.Ok)
+            && RbfxBridge.NodeGetWorldPosition(_scene.HeadNode, out RbfxVector3 head) == RbfxApiResult.Ok)
         {
             float headDist = 90f;
             SetCameraPerspective(headDist);
@@ -350,7 +350,7 @@ public partial class DemoPage : RbfxHostPage
                 break;
             case "portrait":
                 if (HatTarget() is { } portraitActor && RbfxSceneUtilities.IsHandleValid(portraitActor.HeadNode)
-                    && RbfxBridge.NodeGetWorldPosition(portraitActor.HeadNode, out RbfxVector3 portraitHead) == RbfxResult.Ok)
+                    && RbfxBridge.NodeGetWorldPosition(portraitActor.HeadNode, out RbfxVector3 portraitHead) == RbfxApiResult.Ok)
                 {
                     float dist = 40f;
                     SetCameraPerspective(dist);
@@ -362,7 +362,7 @@ public partial class DemoPage : RbfxHostPage
                 break;
             case "hat":
                 if (HatTarget() is { } hatActor && RbfxSceneUtilities.IsHandleValid(hatActor.HeadNode)
-                    && RbfxBridge.NodeGetWorldPosition(hatActor.HeadNode, out RbfxVector3 hatHead) == RbfxResult.Ok)
+                    && RbfxBridge.NodeGetWorldPosition(hatActor.HeadNode, out RbfxVector3 hatHead) == RbfxApiResult.Ok)
                 {
                     float dist = 50f;
                     SetCameraPerspective(dist);
@@ -374,7 +374,7 @@ public partial class DemoPage : RbfxHostPage
                 // The feet shot aims 12 above the computed floor from 90 away; the legs shot below
                 // uses 45 above the floor from 165 away.
                 if (RbfxSceneUtilities.IsHandleValid(_scene.BodyNode)
-                    && RbfxBridge.NodeGetWorldPosition(_scene.BodyNode, out RbfxVector3 feetBody) == RbfxResult.Ok)
+                    && RbfxBridge.NodeGetWorldPosition(_scene.BodyNode, out RbfxVector3 feetBody) == RbfxApiResult.Ok)
                 {
                     float dist = 90f;
                     SetCameraPerspective(dist);
@@ -387,7 +387,7 @@ public partial class DemoPage : RbfxHostPage
                 // Matches "legs" and "legs:ID". LegsActor returns null when the chosen scene has
                 // no valid body node, so the case falls through.
                 if (frame.StartsWith("legs", StringComparison.Ordinal) && LegsActor(frame) is { } legs
-                    && RbfxBridge.NodeGetWorldPosition(legs.BodyNode, out RbfxVector3 legsBody) == RbfxResult.Ok)
+                    && RbfxBridge.NodeGetWorldPosition(legs.BodyNode, out RbfxVector3 legsBody) == RbfxApiResult.Ok)
                 {
                     float dist = 165f;
                     SetCameraPerspective(dist);
@@ -398,7 +398,7 @@ public partial class DemoPage : RbfxHostPage
                 // "upper_body" reaches this point only when no anchors were available; it then
                 // aims 25 below the head from 150 away.
                 if (frame == "upper_body" && RbfxSceneUtilities.IsHandleValid(_scene.HeadNode)
-                    && RbfxBridge.NodeGetWorldPosition(_scene.HeadNode, out RbfxVector3 upperHead) == RbfxResult.Ok)
+                    && RbfxBridge.NodeGetWorldPosition(_scene.HeadNode, out RbfxVector3 upperHead) == RbfxApiResult.Ok)
                 {
                     float dist = 150f;
                     SetCameraPerspective(dist);
