@@ -32,9 +32,9 @@ public partial class DemoPage : RbfxHostPage
         // "image" starts a fresh pick with no name, while "up:" ids pass on the text after the
         // prefix, so "up:abc" picks with "abc"; PatternCardId builds these same "up:" ids from the
         // current choice.
-        if (id == "image") { RunPick(() => TailorPickUserImageAsync(garment, null)); return true; }
+        if (id == "image") { RunPick(() => SetTailorPatternImageAsync(garment, null)); return true; }
         if (id.StartsWith("up:", StringComparison.Ordinal))
-        { var n = id["up:".Length..]; RunPick(() => TailorPickUserImageAsync(garment, n)); return true; }
+        { var n = id["up:".Length..]; RunPick(() => SetTailorPatternImageAsync(garment, n)); return true; }
         return false;
     }
 
@@ -246,7 +246,7 @@ public partial class DemoPage : RbfxHostPage
     /// </summary>
     internal Task<PresPack.ExportResult> ExportTailorPresPackForCheckAsync() =>
         PresPack.ExportAsync(TailorSceneId, _motions, _wigFiles, DateTime.Now,
-            "check", "user-pattern-check", includeSource: false, scenarioSourceZip: null);
+            "check", "user-pattern-check");
 
     /// <summary>包みを検証して入れ、断られたらその理由を返す（通れば null）。</summary>
     internal async Task<string?> VerifyPresPackForCheckAsync(string zip)
