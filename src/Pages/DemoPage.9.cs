@@ -120,20 +120,20 @@ public partial class DemoPage
         ok = 0;
         foreach (var c in FrameColors)
         {
-            await PanelPick("item_glasses_color", c.Id);
+            await PanelPick("item_glasses_color", c.key);
             var mat = LookItem(GlassesItemId)?["material"];
-            var img = await H3D($"07_color_{c.Id}", prev, 500, 24);
+            var img = await H3D($"07_color_{c.key}", prev, 500, 24);
             // A null Pattern means a plain color, so the material must have no texture key;
             // otherwise the texture string must equal the pattern. The lower 0.0005 threshold
             // allows for small color changes.
-            if ((c.Pattern == null ? mat?["texture"] == null : mat?["texture"]?.GetValue<string>() == c.Pattern)
+            if ((c.texture == null ? mat?["texture"] == null : mat?["texture"]?.GetValue<string>() == c.texture)
                 && img.Diff > 0.0005)
             {
                 ok++;
             }
             else
             {
-                HNg($"枠の色 {c.Id}：{mat?.ToJsonString()}・差 {img.Diff:P2}");
+                HNg($"枠の色 {c.key}：{mat?.ToJsonString()}・差 {img.Diff:P2}");
             }
 
             prev = img.Shot;
@@ -147,16 +147,16 @@ public partial class DemoPage
         ok = 0;
         foreach (var th in FrameThickness)
         {
-            await PanelPick("item_glasses_thickness", th.Id);
+            await PanelPick("item_glasses_thickness", th.key);
             var r = TailorNum(LookItem(GlassesItemId)?["glasses"]?["rim"]?["radius_mm"]);
-            var img = await H3D($"07_thick_{th.Id}", prev, 500, 24);
-            if (Math.Abs(r - th.Mm) < 1e-6 && img.Diff > 0.0005)
+            var img = await H3D($"07_thick_{th.key}", prev, 500, 24);
+            if (Math.Abs(r - th.rimMm) < 1e-6 && img.Diff > 0.0005)
             {
                 ok++;
             }
             else
             {
-                HNg($"太さ {th.Id}：{r}・差 {img.Diff:P2}");
+                HNg($"太さ {th.key}：{r}・差 {img.Diff:P2}");
             }
 
             prev = img.Shot;
@@ -219,9 +219,9 @@ public partial class DemoPage
         {
             foreach (var id in (row switch
             {
-                "item_lashes_length" => LashLengths.Select(x => x.Id),
-                "item_lashes_color" => LashColors.Select(x => x.Id),
-                _ => LashAmounts.Select(x => x.Id),
+                "item_lashes_length" => LashLengths.Select(x => x.key),
+                "item_lashes_color" => LashColors.Select(x => x.key),
+                _ => LashAmounts.Select(x => x.key),
             }).ToArray())
             {
                 await PanelPick(row, id);
