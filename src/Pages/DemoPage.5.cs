@@ -204,6 +204,10 @@ namespace NorroRia.Pages
             var cuts = _player.Source.Camera.OrderBy(c => c.At).ToList();
             var bd = CurrentBackdrop();
             var checks = 0;
+            var headTops = new SortedDictionary<double, System.Numerics.Vector3>();
+            SceneCamera.Pose ResolvePose(ScenePlayer.CameraCut c, double t, SceneCamera.Anchors an, float asp)
+                => SceneCamera.Resolve(c, ScenePlayer.ZoomProgress(c, t), an, _views, asp, bd);
+            System.Numerics.Vector3 HeadTop(double t) => HeadTopAt(t, headTops, a);
             for (int k = 0; k < cuts.Count; k++)
             {
                 var cut = cuts[k];
@@ -228,7 +232,7 @@ namespace NorroRia.Pages
                 bool groupCut = cut.ActorId == "all" && _crowd.Count > 0;
                 // Group cuts add each extra in the group shot. A cut resolved in another scene
                 // lists that scene's anchors as the only "other" point set.
-                var others = groupCut ? _crowd.Where(ExtraInGroupShot).Select(ExtraAnchors).ToList()
+                var others = groupCut ? _crowd.Where(HasActorAnchors).Select(ActorAnchorsOf).ToList()
                     : (sceneAt == null || sceneAt == _scene) ? new List<SceneCamera.Anchors>() : new List<SceneCamera.Anchors> { ca };
                 // `scene` decides whether the page's own character's head and feet are included.
                 var scene = groupCut || sceneAt == null || sceneAt == _scene;

@@ -308,6 +308,11 @@ public partial class DemoPage
         // Seconds map to x as a 40-pixel left gutter plus 40 pixels per second, so 2.5 s lands at
         // 140.
         double px(double s) => 40 + s * 40;
+        void At(View v, double x, double y, double w, double h)
+        {
+            AbsoluteLayout.SetLayoutBounds(v, new Rect(x, y, w, h));
+            EditTimeline.Children.Add(v);
+        }
         EditTimeline.Clear();
         double len = _player!.LengthSeconds;
         // The canvas adds 20 pixels after the clip's end.

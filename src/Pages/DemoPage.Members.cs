@@ -99,6 +99,9 @@ public partial class DemoPage
         return new ScenePlayer.Place(p.X, p.Y, yaw);
     }
 
+    /// <summary>立ち位置の計画で、t 秒の主役の持ち上げ（cm）。再生器の上書きが無ければ 0。</summary>
+    private double BlockingLift(double t) => _player?.LiftOverride?.Invoke(t) ?? 0;
+
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
 
