@@ -143,10 +143,10 @@ public partial class DemoPage : RbfxHostPage
             case "demo-audio": await RunAudioCheckAsync(); break;
             case "demo-expr": await ExpressionShotsAsync(); break;
             case "demo-export": await ExportCheckAsync(); break;
-            case "demo-live": await LiveL1CheckAsync(); break;
+            case "demo-live": await LiveL1DiagAsync(); break;
             case "demo-live-camera": await LiveCameraCheckAsync(); break;
             case "demo-live-recv": await LiveRecvCheckAsync(); break;
-            case "demo-live-slides": await LiveSlidesCheckAsync(); break;
+            case "demo-live-slides": await LiveSlidesShowcaseAsync(); break;
             case "demo-live-prep-text": await RunLivePrepTextAsync(); break;
             case "demo-live-board": await LiveBoardCheckAsync(); break;
             case "demo-live-stream": await LiveStreamCheckAsync(); break;
@@ -177,7 +177,7 @@ public partial class DemoPage : RbfxHostPage
             case "demo-record": await RecordCheckAsync(); break;
             case "demo-template": await RunTemplateCheckAsync(); break;
             case "demo-template-ui": await RunTemplateFlowUiCheckAsync(); break;
-            case "demo-crowd": await CrowdCheckAsync(); break;
+            case "demo-crowd": await CrowdProbeAsync(); break;
             case "demo-blocks": await BlocksCheckAsync(); break;
             case "demo-path": await RunPathCheckAsync(); break;
             case "demo-gaze": await RunGazeCheckAsync(); break;
