@@ -17,6 +17,7 @@ public partial class DemoPage
 	private bool _arMode;
 	private bool _arSliderSetting;
 	private bool _assetPending;
+	private NorroRia.Studio.AssetCatalog.Asset _assetView;
 	private bool _backdropForcedHidden;
 	private bool _bakeGaveUp;
 	private int _blendFromElapsed0;
