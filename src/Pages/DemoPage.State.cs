@@ -189,6 +189,7 @@ public partial class DemoPage
 	private int _prepBeepErrors;
 	private int _prepBeeps;
 	private NorroRia.Motion.Live.LivePrep.Guide _prepShown;
+	private CancellationTokenSource _presCts;
 	private PresActorJob _presActorFirst;
 	private int _presActorFramesAfter;
 	private string _presActorKey;
