@@ -86,7 +86,7 @@ public partial class DemoPage
         if (!_running) OnPlayClicked(null, EventArgs.Empty);
         // The start time is logged with three decimals in invariant culture, whatever the user's
         // locale.
-        LogEdit("字幕の時刻", "2 秒前から聞く", "", shiftedStart.ToString("0.000", CultureInfo.InvariantCulture));
+        LogEdit("字幕の時刻", "2 秒前から聞く", "", shiftedStart.ToString("0.000", CultureInfo.InvariantCulture), true, "");
         return Task.CompletedTask;
     }
 
@@ -174,7 +174,7 @@ public partial class DemoPage
         EditProblems.IsVisible = false;
         // A different hint is shown when baked garments were forced into light mode.
         EditStatus.Text = _editForcedLight ? NorroRia.Localization.Str.Edit_HintBaked : NorroRia.Localization.Str.Edit_Hint;
-        LogEdit("区画を開く", _openSceneId, "", "");
+        LogEdit("区画を開く", _openSceneId, "", "", true, "");
         // The panel is rebuilt only after the selection is reset, so it opens with nothing
         // highlighted.
         RebuildEditPanel();
@@ -190,7 +190,7 @@ public partial class DemoPage
         EditPanel.IsVisible = false;
         SceneControls.IsVisible = true;
         ExportSection.IsVisible = true;
-        LogEdit("区画を閉じる", _openSceneId ?? "", "", "");
+        LogEdit("区画を閉じる", _openSceneId ?? "", "", "", true, "");
         UpdateButtons();
     }
 

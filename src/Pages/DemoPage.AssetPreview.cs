@@ -7,6 +7,7 @@
  */
 using NorroRia.Localization;
 using NorroRia.Studio;
+using NorroRia.Ui;
 
 namespace NorroRia.Pages;
 

@@ -69,4 +69,30 @@ public partial class DemoPage
         _scene.ApplyBodyPoseNow();
         return ([], new EditTiming(0, resolveMs, poseTableMs, prepareMs, sw.Elapsed.TotalMilliseconds, 0));
     }
+    /// <summary>
+    /// 編集の区画を、開いている場面の JSON から組み直す：時間の帯、選んだブロックの操作、戻す・やり直すの可否。
+    /// </summary>
+    private void RebuildEditPanelCore()
+    {
+        EditProblems.IsVisible = false;
+        EditTitle.Text = _openSceneId is null ? "" : ShownSceneName(_openSceneId);
+        EditUndoButton.IsEnabled = _editHistory?.CanUndo == true;
+        EditRedoButton.IsEnabled = _editHistory?.CanRedo == true;
+        if (EditJson is null || _player is null)
+        {
+            EditTimeline.Clear();
+            EditBlockControls.Children.Clear();
+            EditBlockControls.IsVisible = false;
+            return;
+        }
+        var root = System.Text.Json.Nodes.JsonNode.Parse(EditJson, documentOptions: new System.Text.Json.JsonDocumentOptions
+        { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true })!;
+        // Every edit works on the first actor, so the timeline shows that actor's tracks.
+        var blocks = ReadBlocks(root["actors"]?[0]?["tracks"] as System.Text.Json.Nodes.JsonObject);
+        // One row of sentences: the captions of the first language only.
+        var lang = _player.Captions.FirstOrDefault()?.Lang;
+        var sentences = _player.Captions.Where(c => c.Lang == lang).ToList();
+        BuildTimeline(blocks, sentences);
+        BuildBlockControls(blocks);
+    }
 }
