@@ -102,6 +102,10 @@ public partial class DemoPage
     /// <summary>立ち位置の計画で、t 秒の主役の持ち上げ（cm）。再生器の上書きが無ければ 0。</summary>
     private double BlockingLift(double t) => _player?.LiftOverride?.Invoke(t) ?? 0;
 
+    /// <summary>扉の板の t 秒の回り：計画の開き角に開く向きの符号を掛け、軸（Y）の周りに回す。</summary>
+    private System.Numerics.Quaternion DoorRotation((string Key, System.Numerics.Vector2 Pivot, float OpenSign, List<NorroRia.Motion.WallMount.DoorBox> Boxes) door, double t) =>
+        System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitY, door.OpenSign * (float)_blocking.DoorAngle(door.Key, t) * MathF.PI / 180f);
+
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
 

@@ -23,6 +23,7 @@ public partial class DemoPage
 	private int _blendFromElapsed0;
 	private string _blkAssetHash;
 	private List<(string Name, System.Numerics.Vector3[] Pos, System.Numerics.Vector3[][] Rot, System.Numerics.Vector3 Half)> _blkBoxes;
+	private List<(string Key, System.Numerics.Vector2 Pivot, float OpenSign, List<NorroRia.Motion.WallMount.DoorBox> Boxes)> _blkDoors = new();
 	private List<NorroRia.Motion.Blocking.DoorInfo> _blkDoorInfos;
 	private NorroRia.Motion.Blocking.Timeline _blocking;
 	private bool _blockingScene;
@@ -34,6 +35,7 @@ public partial class DemoPage
 	private bool _cameraFollowsScene;
 	private List<string> _camTrace;
 	private bool _captionPreviewHidden;
+	private (NorroRia.Motion.ScenePlayer Player, string Style, int W, int H, NorroRia.Media.CaptionOverlay Overlay)? _captionCache;
 	private NorroRia.Appearance.AppearanceItemCatalog _catalog;
 	private double _clock;
 	private Label _devOpenCounts;
@@ -183,6 +185,8 @@ public partial class DemoPage
 	private NorroRia.Ui.ChipRow _planSizeChips;
 	private Button _planUndoButton;
 	private bool _plateBuilding;
+	private (NorroRia.Motion.ScenePlayer Player, string Style, int W, int H)? _plateKey;
+	private Dictionary<string, string> _pierceMarks = new();
 	private NorroRia.Motion.ScenePlayer _player;
 	private double _popupChrome;
 	private double _popupChromeW;
@@ -327,6 +331,7 @@ public partial class DemoPage
 	private NorroRia.Media.LiveVideoPlayer _lvPreload;
 	private Dictionary<int, LiveVideoSpec> _liveVideos = new();
 	private NorroRia.Rbfx.CaptionPlate _captionPlate;
+	private Dictionary<(NorroRia.Motion.ScenePlayer.CameraCut Cut, float Aspect, NorroRia.Motion.SceneCamera.Backdrop Backdrop), OcclusionSamples> _occlusionSampleCache = new();
 	private System.Diagnostics.Stopwatch _videoWall = new();
 	private Plugin.Maui.Audio.IAudioRecorder _recorder;
 	private NorroRia.Motion.ScenePlayer.SlideCue _videoFailedCue;
