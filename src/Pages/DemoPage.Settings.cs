@@ -65,6 +65,27 @@ public partial class DemoPage
     private static readonly string[] TailorTabs = ["a_face", "a_makeup", "a_hair", "a_wear", "a_body"];
     /// <summary>歌い手の枠の印</summary>
     private static readonly string[] SingerMarks = ["A", "B", "C", "D", "E"];
+    /// <summary>体の ID と表示名の鍵</summary>
+    private static readonly Dictionary<string, string> BodyNames = new(StringComparer.Ordinal)
+    {
+        ["h165_slender"] = "Pick_BodyFemaleSlender",
+        ["h165_skinny"] = "Pick_BodyFemaleSkinny",
+        ["h165_muscular"] = "Pick_BodyFemaleMuscular",
+        ["h184_slender"] = "Pick_BodyMaleSlender",
+        ["h184_skinny"] = "Pick_BodyMaleSkinny",
+    };
+    /// <summary>かつらのファイル名（拡張子なし）と表示名の鍵</summary>
+    private static readonly Dictionary<string, string> WigNames = new(StringComparer.Ordinal)
+    {
+        ["wig_chin_bob_thick_fringe_headlocal"] = "Pick_WigChinBob",
+        ["wig_long_wave_fringe_headlocal"] = "Pick_WigLongWave",
+        ["wig_medium_layered_seethrough_headlocal"] = "Pick_WigMedium",
+        ["wig_twin_tails_headlocal"] = "Pick_WigTwinTails",
+        ["wig_medium_loose_wave_headlocal"] = "Pick_WigMediumLooseWave",
+        ["wig_long_headlocal"] = "Pick_WigLongStraight",
+        ["wig_low_ponytail_headlocal"] = "Pick_WigLowPonytail",
+        ["wig_soft_mash_short_headlocal"] = "Pick_WigSoftMash",
+    };
     /// <summary>書き出しの長さの選び（秒）</summary>
     private static readonly double[] ExportLengthChoices = [10, 15, 30, 60];
     /// <summary>台詞の時刻をずらす一押し（秒）</summary>
