@@ -1,7 +1,7 @@
 /*
  * Runs the receiving side of a live session on this page. LiveRecvUiAsync makes a key and an
  * output folder, then calls LiveUiEnter to hide the operation column and dim the bars. It waits in
- * LiveRecvCoreAsync until either side stops, and its finally block calls LiveUiLeave, which
+ * RunLiveNetAsync until either side stops, and its finally block calls LiveUiLeave, which
  * restores the hidden views and shows a timed notice. Board links come from a camera scan, an
  * environment variable or an outside handoff; LiveLink parses them and LiveBoardPage opens
  * modally. Slide-page videos are read from a selection file, and a player is started or disposed
@@ -166,7 +166,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         if (LiveUiBusy) { StatusLabel.Text = Str.Live_Busy; return; }
         _streamConfirmed = false;
         // Passing null and 0 makes LiveRecvUiAsync generate a random key and a ui_ tag. The port 0
-        // is passed unchanged to LiveRecvCoreAsync.
+        // is passed unchanged to RunLiveNetAsync.
         try { await LiveRecvUiAsync(null, 0, null); }
         catch (Exception ex) { Log(L3 + $"例外: {ex}"); }
     }
@@ -211,15 +211,14 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
             LiveUiEnter(LiveUiMode.Recv);
             // NaN in PeerStopSeenAt means not yet seen, so only the first sighting of PeerStopped
             // is timed.
-            run = await LiveRecvCoreAsync(tag, outDir, key, port, true,
+            run = await RunLiveNetAsync(key, outDir, tag, port, true, LiveRecvShowQr,
                 r =>
                 {
                     // 相手が止めたのを初めて見た時を覚える
                     if (r.Recv.PeerStopped != null && double.IsNaN(r.PeerStopSeenAt))
                         r.PeerStopSeenAt = LiveWire.Now;
                     return r.StopBy == null && r.Recv.PeerStopped == null;    // 止めた／相手が止めたら待ちを終える
-                },
-                LiveRecvShowQr);
+                });
             // The first matching case wins. For example, when StopBy is "mac" and the peer has
             // also stopped, the stopped-here message is chosen over the peer message.
             string hm = DateTime.Now.ToString("HH:mm:ss", inv);
