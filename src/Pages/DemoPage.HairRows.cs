@@ -1,0 +1,48 @@
+/*
+ * What the hair panel's rows read from the tailor look: the level and tone when hair_color is
+ * given that way (a preset colour array has neither), the wig adjustments under wig_adjust with
+ * their neutral values, and the count of shots kept for comparison.
+ */
+using System.Text.Json.Nodes;
+using NorroRia.Localization;
+using NorroRia.Rbfx;
+
+namespace NorroRia.Pages;
+
+public partial class DemoPage
+{
+    /// <summary>かつらの整える値：look の wig_adjust の鍵・何もしない値・表示の形と単位</summary>
+    private sealed record AdjustDef(string Key, double Default, string Format, string Unit);
+
+    private static readonly AdjustDef[] AdjustDefs =
+    [
+        new("up_cm", 0, "0.0", " cm"),
+        new("fwd_cm", 0, "0.0", " cm"),
+        new("scale", 1, "0.00", ""),
+        new("pitch_deg", 0, "0", "°"),
+    ];
+
+    /// <summary>hair_color が {level, tone} なら（色味の番号, レベル）、それ以外は null</summary>
+    private static (int Tone, double Level)? LevelToneOf(JsonObject look)
+    {
+        if (look["hair_color"] is not JsonObject hc) return null;
+        var level = TailorNum(hc["level"]);
+        if (double.IsNaN(level)) return null;
+        // A missing tone is the first tone, as HairColorScale.Parse reads it.
+        var tone = HairColorScale.ToneIndex((string?)hc["tone"] ?? HairColorScale.Tones[0].Name);
+        return tone < 0 ? null : (tone, level);
+    }
+
+    /// <summary>整える値。書いていなければ何もしない値</summary>
+    private static double AdjustOf(JsonObject look, AdjustDef d)
+    {
+        var v = TailorNum(look["wig_adjust"]?[d.Key]);
+        return double.IsNaN(v) ? d.Default : v;
+    }
+
+    /// <summary>見比べに並べた数</summary>
+    private void UpdateCompareCount()
+    {
+        if (_compareCount != null) _compareCount.Text = Str.Hair_CompareCount(_compareShots.Count);
+    }
+}
