@@ -87,6 +87,19 @@ public partial class DemoPage
         _ => Str.Caption_StyleOutline,
     };
 
+    /// <summary>字幕のボタン：いまの見せ方から 縁どり → 帯 → 出さない → 縁どり の順に次へ送る。</summary>
+    private void OnCycleCaptionStyleClicked(object? sender, EventArgs e)
+    {
+        _uiCaptionStyle = CaptionStyleNow switch
+        {
+            "outline" => "band",
+            "band" => "off",
+            _ => "outline",
+        };
+        RefreshCaptionButton();
+        Log($"[CaptionPreview] 字幕の出し方：{CaptionStyleNow}（ボタン）");
+    }
+
     /// <summary>字幕のボタンの字：選んでいなければ場面のままの見せ方を、選んでいればその見せ方を出す。</summary>
     private string CaptionButtonLabel => _uiCaptionStyle is null
         ? Str.Caption_ButtonAsScene(CaptionStyleName(CaptionStyleNow))
