@@ -180,6 +180,19 @@ namespace NorroRia.Pages
             }
             ScenesSay(String.PackSign_Signing, "scene");
 
+            // 署名の結果を覚え、知らせの文にする
+            string Recap(Billing.PackSign.Result r)
+            {
+                LastPackSign = r;
+                string text = !r.Ok ? String.PackSign_Unsigned(SignWhy(r))
+                    : r.Created ? String.PackSign_SignedNew(r.Slots - r.Used, Day(r.Expires))
+                    : r.Replaced ? String.PackSign_SignedReplaced(label, Day(r.Expires))
+                    : String.PackSign_Signed(label, Day(r.Expires));
+                LastPackSignText = text;
+                PackLog($"署名：{(r.Ok ? "OK" : r.Code)}・QR {r.QrId ?? "-"}・期限 {Day(r.Expires)}・{r.Message}");
+                return text;
+            }
+
             string sha;
             // If the manifest cannot be read, an "error" result is built from the exception
             // message and signing stops.
