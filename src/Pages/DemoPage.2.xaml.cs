@@ -31,6 +31,7 @@ partial class DemoPage
     private void MeasureBlocking(Timeline tl)
     {
         var inv = CultureInfo.InvariantCulture;
+        string Describe(double t) => t.ToString("0.00", inv) + " 秒";
         if (_scene.BodySkin is not { } skin || _scene.BodyPose is not { } pose) return;
         const double dt = 1.0 / 30.0;
         // The added one makes t = 0 a sample as well as every whole step up to the clip length.

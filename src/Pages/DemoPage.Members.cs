@@ -119,6 +119,16 @@ public partial class DemoPage
     private System.Numerics.Quaternion DoorRotation((string Key, System.Numerics.Vector2 Pivot, float OpenSign, List<NorroRia.Motion.WallMount.DoorBox> Boxes) door, double t) =>
         System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitY, door.OpenSign * (float)_blocking.DoorAngle(door.Key, t) * MathF.PI / 180f);
 
+    /// <summary>人物の計測位置（1 = 1 cm）をワールドの座標（m）に戻す。SitPlan.WorldToBodyCm の逆。</summary>
+    private static System.Numerics.Vector3 BodyToWorld(System.Numerics.Vector3 bodyCm, ScenePlayer.Place place, float floorY)
+    {
+        var yaw = place.YawDeg * MathF.PI / 180;
+        var cs = MathF.Cos(yaw); var sn = MathF.Sin(yaw);
+        var fx = -bodyCm.X / 100; var fz = bodyCm.Z / 100;
+        var dx = fx * cs + fz * sn; var dz = -fx * sn + fz * cs;
+        return new System.Numerics.Vector3(place.XM + dx, (bodyCm.Y - floorY) / 100, place.ZM + dz);
+    }
+
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
 
