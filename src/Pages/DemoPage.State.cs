@@ -337,7 +337,7 @@ public partial class DemoPage
 	private NorroRia.Motion.ScenePlayer.SlideCue _videoFailedCue;
 	private Dictionary<LiveSlideView, NorroRia.Motion.ScenePlayer.CameraCut> _liveSlideCuts = new();
 	private TailorState _learnTailorKeep;
-	private Dictionary<string, (bool Safe, IReadOnlyList<string> FitProps, string Why)> _edgeViewClass = new();
+	private Dictionary<string, (bool Safe, IReadOnlyList<string> FitProps, string Reason)> _edgeViewClass = new();
 	private IDispatcherTimer _videoTimer;
 	private List<View> _tailorExtras = new();
 	private List<Button> _scenePopupRows;
