@@ -25,11 +25,6 @@ using NorroRia.Bake;
 using NorroRia.Diagnostics;
 using NorroRia.Motion;
 using NorroRia.Storage;
-using static NorroRia.Ui.FormattingHelpers;
-using static NorroRia.Theming.ButtonStyles;
-using static NorroRia.Theming.InputStyles;
-using static NorroRia.Theming.PanelStyles;
-using static NorroRia.Ui.LayoutHelpers;
 using NorroRia.Rbfx;
 
 namespace NorroRia.Pages {
