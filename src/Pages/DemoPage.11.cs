@@ -131,9 +131,9 @@ public partial class DemoPage : RbfxHostPage
 			// Each layout gets one fixed cut at time 0, which LiveSlidesFrame and SlideCutAt
 			// return in place of the timeline's cuts.
 			_liveSlideCuts[LiveSlideView.Actor] = new(0, "upper_body", me);
-			_liveSlideCuts[LiveSlideView.Normal] = new(0, "slides_full", me, CameraSide: "right", L2dCell: "normal", PalmDeg: palm);
-			_liveSlideCuts[LiveSlideView.Small] = new(0, "slides_full", me, CameraSide: "right", L2dCell: "small", PalmDeg: palm);
-			_liveSlideCuts[LiveSlideView.Corner] = new(0, "slides_full", me, CameraSide: "right", L2dCell: "corner", PalmDeg: palm);
+			_liveSlideCuts[LiveSlideView.Normal] = new(0, "slides_full", me, Side: "right", ActorSize: "normal", FaceSlideDeg: palm);
+			_liveSlideCuts[LiveSlideView.Small] = new(0, "slides_full", me, Side: "right", ActorSize: "small", FaceSlideDeg: palm);
+			_liveSlideCuts[LiveSlideView.Corner] = new(0, "slides_full", me, Side: "right", ActorSize: "corner", FaceSlideDeg: palm);
 			_cameraFollowsScene = true;
 			Log($"{LS}ライブのスライド {_liveSlideCount} 枚：演者だけから始める（{(phone ? "スマートフォン 1 台・隅" : "演者 普通")}）・窓の作り {(_slidePlate!.Windowed ? "あり" : "なし")}・並べ方で演者がスライドへ向いて見える角度 {(palm is { } a ? a.ToString("0.#", CultureInfo.InvariantCulture) + "°" : "なし（今までの写し方）")}");
 		}
