@@ -209,9 +209,9 @@ public partial class DemoPage : RbfxHostPage
     /// <summary>
     /// With no preset the follow light uses fixed values: intensity 1.8, switched on, white.
     /// </summary>
-    protected override float RbfxLightIntensity => _scene.Lights?.Preset == null ? 1.8f : _scene.Lights.FollowSpot.Intensity;
-    protected override bool RbfxLightOn => _scene.Lights?.Preset == null || _scene.Lights.FollowSpot.On;
-    protected override (float R, float G, float B) RbfxLightColor => _scene.Lights?.Preset == null ? (1f, 1f, 1f) : _scene.Lights.FollowSpot.Color;
+    protected override float RbfxLightIntensity => _scene.Lights?.Preset == null ? 1.8f : _scene.Lights.FollowSpot.intensity;
+    protected override bool RbfxLightOn => _scene.Lights?.Preset == null || _scene.Lights.FollowSpot.handled;
+    protected override (float R, float G, float B) RbfxLightColor => _scene.Lights?.Preset == null ? (1f, 1f, 1f) : _scene.Lights.FollowSpot.rgb;
 
     /// <summary>
     /// A set-specific override for this id wins over the built-in preset, with its warnings logged.
