@@ -263,7 +263,7 @@ public partial class DemoPage
         close.Clicked += (_, _) => popup.CloseAsync();
         var stack = new VerticalStackLayout { Spacing = 6 };
         stack.Children.Add(new Label { Text = Str.Slides_PopupTitle, FontSize = 13, FontAttributes = FontAttributes.Bold });
-        Button Choice(bool p) => new() { Text = p ? Str.Slides_Manual : Str.Slides_AutoTimed, FontSize = 12, Padding = new Thickness(6, 4) };
+        Button Choice(bool p) => new() { Text = p ? Str.Slides_PopupManual : Str.Slides_PopupTime, FontSize = 12, Padding = new Thickness(6, 4) };
         var manual = Choice(true); var auto = Choice(false);
         manual.Clicked += (_, _) => { chosen = true; popup.CloseAsync(); };
         auto.Clicked += (_, _) => { chosen = false; popup.CloseAsync(); };
