@@ -54,9 +54,9 @@ public partial class DemoPage : RbfxHostPage
             {
             // 作り方は書き出しと同じ（寸法を決める VideoExportPlan 一つに頼る）。
             _exportAspect = NorroRia.Media.VideoExportPlan.ParseAspect(aspectText);
-            // Any value other than exactly "720" selects Full quality.
+            // Any value other than exactly "720" selects 1080p quality.
             _exportQuality = Env("ATOI_CAPTION_H", "1080") == "720"
-                ? NorroRia.Media.ExportQuality.Standard : NorroRia.Media.ExportQuality.Full;
+                ? NorroRia.Media.ExportQuality.Fast720 : NorroRia.Media.ExportQuality.Standard1080;
             var (w, h) = NorroRia.Media.VideoExportPlan.SizeOf(_exportAspect, _exportQuality);
             // The overlay is built only after style, aspect and quality are assigned; if it is
             // null, one NG is counted and this aspect is skipped.
