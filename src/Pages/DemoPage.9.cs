@@ -51,22 +51,22 @@ public partial class DemoPage
         }
 
         await PickWait(() => Click(card), "小物 メガネ", 120d);
-        var baseImg = await H3D("07_glasses_default", closed.Shot, 500, 24);
+        var baseImg = await H3D("07_glasses_default", closed.path, 500, 24);
         // Both conditions must hold: the open panel is the glasses one, and the frame differs from
         // the bare face by more than 0.002, shown by P1 as 0.2%.
-        if (ItemPanelForCheck == GlassesItemId && baseImg.Diff > 0.002)
+        if (ItemPanelForCheck == GlassesItemId && baseImg.diff > 0.002)
         {
-            HOk($"メガネ：板が出た・画の差 {baseImg.Diff:P1}");
+            HOk($"メガネ：板が出た・画の差 {baseImg.diff:P1}");
         }
         else
         {
-            HNg($"メガネ：板 {ItemPanelForCheck}・差 {baseImg.Diff:P2}");
+            HNg($"メガネ：板 {ItemPanelForCheck}・差 {baseImg.diff:P2}");
         }
 
         _hclip += ChromeCheck.LogClipped(this, "小物の板（メガネ）", "[HairCheck]", null);
         await HShot(this, "07_glasses_panel");
 
-        var prev = baseImg.Shot;
+        var prev = baseImg.path;
         var ok = 0;
         foreach (var sh in GlassesShapes)
         {
@@ -75,18 +75,18 @@ public partial class DemoPage
             var img = await H3D($"07_shape_{sh.Id}", prev, 500, 24);
             // The width read through TailorNum is compared within 1e-6, not with ==, because it
             // comes back from JSON as a floating-point number.
-            if (Math.Abs(TailorNum(lens?["width_cm"]) - sh.W) < 1e-6 && img.Diff > 0.001)
+            if (Math.Abs(TailorNum(lens?["width_cm"]) - sh.W) < 1e-6 && img.diff > 0.001)
             {
                 ok++;
             }
             else
             {
-                HNg($"メガネの形 {sh.Id}：{lens?.ToJsonString()}・差 {img.Diff:P2}");
+                HNg($"メガネの形 {sh.Id}：{lens?.ToJsonString()}・差 {img.diff:P2}");
             }
 
             // Chaining the shots means each option is judged against the option picked just before
             // it.
-            prev = img.Shot;
+            prev = img.path;
         }
 
         // The summary is written only when every shape passed; failures were already reported one
@@ -107,16 +107,16 @@ public partial class DemoPage
         var sunOpacity = TailorNum(LookItem(GlassesItemId)?["glasses"]?["lens"]?["material"]?["opacity"]);
         // The sun lens preset must set the lens material opacity to 0.78 and visibly change the
         // frame.
-        if (Math.Abs(sunOpacity - 0.78) < 1e-6 && sun.Diff > 0.002)
+        if (Math.Abs(sunOpacity - 0.78) < 1e-6 && sun.diff > 0.002)
         {
-            HOk($"サングラス：レンズの不透明度 {sunOpacity}・画の差 {sun.Diff:P1}");
+            HOk($"サングラス：レンズの不透明度 {sunOpacity}・画の差 {sun.diff:P1}");
         }
         else
         {
-            HNg($"サングラス：{sunOpacity}・差 {sun.Diff:P2}");
+            HNg($"サングラス：{sunOpacity}・差 {sun.diff:P2}");
         }
 
-        prev = sun.Shot;
+        prev = sun.path;
         ok = 0;
         foreach (var c in FrameColors)
         {
@@ -127,16 +127,16 @@ public partial class DemoPage
             // otherwise the texture string must equal the pattern. The lower 0.0005 threshold
             // allows for small color changes.
             if ((c.texture == null ? mat?["texture"] == null : mat?["texture"]?.GetValue<string>() == c.texture)
-                && img.Diff > 0.0005)
+                && img.diff > 0.0005)
             {
                 ok++;
             }
             else
             {
-                HNg($"枠の色 {c.key}：{mat?.ToJsonString()}・差 {img.Diff:P2}");
+                HNg($"枠の色 {c.key}：{mat?.ToJsonString()}・差 {img.diff:P2}");
             }
 
-            prev = img.Shot;
+            prev = img.path;
         }
 
         if (ok == FrameColors.Length)
@@ -150,16 +150,16 @@ public partial class DemoPage
             await PanelPick("item_glasses_thickness", th.key);
             var r = TailorNum(LookItem(GlassesItemId)?["glasses"]?["rim"]?["radius_mm"]);
             var img = await H3D($"07_thick_{th.key}", prev, 500, 24);
-            if (Math.Abs(r - th.rimMm) < 1e-6 && img.Diff > 0.0005)
+            if (Math.Abs(r - th.rimMm) < 1e-6 && img.diff > 0.0005)
             {
                 ok++;
             }
             else
             {
-                HNg($"太さ {th.key}：{r}・差 {img.Diff:P2}");
+                HNg($"太さ {th.key}：{r}・差 {img.diff:P2}");
             }
 
-            prev = img.Shot;
+            prev = img.path;
         }
 
         // The summary needs exactly three passes, matching the three thickness names in its
@@ -213,7 +213,7 @@ public partial class DemoPage
         var prevImg = await H3D("08_lash_base", null, 600, 24);
         _hclip += ChromeCheck.LogClipped(this, "小物の板（つけまつ毛）", "[HairCheck]", null);
         await HShot(this, "08_lashes_panel");
-        var prev = prevImg.Shot;
+        var prev = prevImg.path;
         var ok = 0;
         foreach (var row in new[] { "item_lashes_length", "item_lashes_color", "item_lashes_amount" })
         {
@@ -241,8 +241,8 @@ public partial class DemoPage
                     HNg($"つけまつ毛 {key} {id}：{LookItem(LashesItemId)?.ToJsonString()}");
                 }
 
-                HLog($"[HairCheck] つけまつ毛 {key} {id}：画の差 {img.Diff:P3}");
-                prev = img.Shot;
+                HLog($"[HairCheck] つけまつ毛 {key} {id}：画の差 {img.diff:P3}");
+                prev = img.path;
             }
         }
 
@@ -261,14 +261,14 @@ public partial class DemoPage
         await PanelPick("item_lashes_length", "volume");
         await PanelPick("item_lashes_color", "blue");
         await PanelPick("item_lashes_amount", "many");
-        var b = await H3D("08_lash_volume_blue_many", a.Shot, 500, 24);
-        if (b.Diff > 0.0003)
+        var b = await H3D("08_lash_volume_blue_many", a.path, 500, 24);
+        if (b.diff > 0.0003)
         {
-            HOk($"短め・黒・少なめ → ボリューム・青・多め で目元の画が替わる（差 {b.Diff:P3}）");
+            HOk($"短め・黒・少なめ → ボリューム・青・多め で目元の画が替わる（差 {b.diff:P3}）");
         }
         else
         {
-            HNg($"つけまつ毛の画の差 {b.Diff:P3}");
+            HNg($"つけまつ毛の画の差 {b.diff:P3}");
         }
 
         FreezeForCheck("head", -20f, 4f);

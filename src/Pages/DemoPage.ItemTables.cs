@@ -67,6 +67,7 @@ public partial class DemoPage
         ("black", () => Str.Tailor_HairBlack, "#141414"),
         ("dark_brown", () => Str.Tailor_HairDarkBrown, "#3A2618"),
         ("brown", () => Str.Tailor_HairBrown, "#6A4528"),
+        ("blue", () => Str.Tailor_HairBlue, "#23407A"),
     ];
 
     /// <summary>
