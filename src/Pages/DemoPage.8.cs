@@ -475,8 +475,8 @@ public partial class DemoPage
             {
                 // The video flag alone decides between saving a video and saving an image.
                 var r = video
-                    ? await library.SaveVideoAsync(path)
-                    : await library.SaveImageAsync(path);
+                    ? await library.SaveVideoAsync(path, CancellationToken.None)
+                    : await library.SaveImageAsync(path, CancellationToken.None);
                 var msg = r.Ok
                     ? (r.Location is { } loc
                         ? Str.Export_SavedToPhotosAt(Path.GetFileName(path), loc)
