@@ -60,7 +60,7 @@ public partial class DemoPage : RbfxHostPage
             // その人のカメラの目印がまだ据わっていないときは測らない。
             if (anc == null || !RbfxSceneUtilities.IsHandleValid(s.HeadNode)) continue;
             // An actor whose head position cannot be read produces no row for this frame.
-            if (RbfxBridge.NodeGetWorldPosition(s.HeadNode, out var hw) != RbfxApiResult.Ok) continue;
+            if (RbfxBridge.NodeGetWorldPosition(s.HeadNode, out var hw) != RbfxMauiHost.Native.RbfxApiResult.Ok) continue;
             var head = ToM(hw);
 
             // The top of the head is the head node raised along world Y by the anchor's
