@@ -239,7 +239,7 @@ public partial class DemoPage : Rbfx.RbfxHostPage
         toward = toward.LengthSquared() > 1e-6f ? Vector3.Normalize(toward) : new Vector3(0, 0, -1);
         float el = elDeg * MathF.PI / 180f;
         var dir = toward * MathF.Cos(el) + new Vector3(0, MathF.Sin(el), 0);
-        ApplyPose(new SceneCamera.Pose(target + dir * 9f, target), azDeg: azDeg, elDeg: 0f);
+        ApplyPose(new SceneCamera.Pose(target + dir * 9f, target), dAz: azDeg, dEl: 0f);
     }
 
     /// <summary>
