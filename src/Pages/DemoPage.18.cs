@@ -198,11 +198,11 @@ public partial class DemoPage : RbfxHostPage
         _blendFrom = _player.BaseFromAt(from);
         _blendFromElapsed0 = 0;
         _holdSeconds = 0;
-        _clock = videoStop?.Seconds ?? next!.Start!.Value;
+        _clock = videoStop?.Item1 ?? next!.Start!.Value;
         _resumeAt = _clock;
         _lastCut = null;
         Log(string.Create(SlidesInv, $"[Slides] 次へ（{source}）：流れている間に {from:0.000} → {_clock:0.000} 秒（"
-            + $"{videoStop?.Reason ?? $"{next!.Index} 枚目のめくり"}）へ飛んだ"));
+            + $"{videoStop?.Item2 ?? $"{next!.Index} 枚目のめくり"}）へ飛んだ"));
         if (videoStop != null) UpdateVideoSlides();
     }
 
