@@ -124,7 +124,7 @@ public partial class DemoPage : RbfxHostPage
 
         // Only post-warm-up frames that kept a pose are counted for solve timing.
         var solved = run.Loop.Done.Where(r => r.T >= steady && !r.Lost).ToList();
-        Add($"C 当て（当てのスレッド）Step {Stat(solved.Select(r => r.StepMs))}・骨の差分へ {Stat(solved.Select(r => r.BonesMs))}・計 {Stat(solved.Select(r => (r.SolveEnd - r.SolveStart) * 1000d))} ms／描画のスレッドで書く {Stat(run.WriteMs)} ms");
+        Add($"C 当て（当てのスレッド）Step {Stat(solved.Select(r => r.StepMs))}・骨の差分へ {Stat(solved.Select(r => r.DeltasMs))}・計 {Stat(solved.Select(r => (r.SolveEnd - r.SolveStart) * 1000d))} ms／描画のスレッドで書く {Stat(run.WriteMs)} ms");
 
         var prep = recv.Prep;
         if (prep is not null)
