@@ -188,7 +188,7 @@ public partial class DemoPage : RbfxHostPage
     /// With live slides off, the player's camera at time t is used. With them on, the cut is
     /// resolved directly at offset 0.
     /// </summary>
-    private Pose CutPose(CameraCut cut, double t, Anchors anchors, float aspect)
+    private SceneCamera.Pose CutPose(CameraCut cut, double t, Anchors anchors, float aspect)
     {
         // ライブの全面へ寄る切り替えが有効なときは切り替えの姿を解く。それ以外はプレイヤーのカメラ
         if (!_liveSlidesOn)
