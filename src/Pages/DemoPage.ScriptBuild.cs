@@ -28,7 +28,7 @@ public partial class DemoPage
         int? pages = null;
         try
         {
-            if (PdfPageImage.Create() is { } renderer) pages = renderer.PageCount(pdfPath);
+            if (PdfRenderers.Create() is { } renderer) pages = renderer.PageCount(pdfPath);
         }
         catch (Exception ex) { Log("[ScriptUI] PDF のページを数えられない：" + ex.Message); }
 
