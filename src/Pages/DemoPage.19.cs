@@ -289,7 +289,7 @@ public partial class DemoPage : RbfxHostPage
     {
         try
         {
-            await ScenesUiCheckCoreAsync();
+            await RunScenesUiCheckAsync();
         }
         catch (Exception ex)
         {

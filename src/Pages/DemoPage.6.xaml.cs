@@ -120,7 +120,7 @@ public partial class DemoPage
     async Task LineTimingCheckAsync()
     {
         // The end marker is logged whether the check finished or threw.
-        try { await LineTimingCheckCoreAsync(); }
+        try { await DemoLineTimingAsync(); }
         catch (Exception ex) { Log($"[LineTiming] 例外: {ex}"); }
         Log("[LineTiming] ===== 字幕の時刻の確認 終了 =====");
     }
@@ -128,7 +128,7 @@ public partial class DemoPage
     async Task EditMemCheckAsync()
     {
         // As with the line-timing check, the end marker is logged even after an exception.
-        try { await EditMemCheckCoreAsync(); }
+        try { await RunEditMemoryCheckAsync(); }
         catch (Exception ex) { Log($"[EditMem] 例外: {ex}"); }
         Log("[EditMem] ===== 置き直しのメモリの確認 終了 =====");
     }
