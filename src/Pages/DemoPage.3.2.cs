@@ -149,7 +149,7 @@ public partial class DemoPage : RbfxHostPage
             case "demo-live-slides": await LiveSlidesShowcaseAsync(); break;
             case "demo-live-prep-text": await RunLivePrepTextAsync(); break;
             case "demo-live-board": await LiveBoardCheckAsync(); break;
-            case "demo-live-stream": await LiveStreamCheckAsync(); break;
+            case "demo-live-stream": await StreamTestAsync(); break;
             case "demo-stream-leak": StreamLeakScanCheck(); break;
             case "demo-stream-key": StreamKeyStoreCheck(); break;
             case "demo-live-ui": await LiveUiLoopAsync(); break;
@@ -162,8 +162,8 @@ public partial class DemoPage : RbfxHostPage
             case "demo-pres-sign": await PresSignCheckAsync(); break;
             case "demo-pres-actor": await PresActorCheckAsync(); break;
             case "demo-pres-edge": await RunPresenterEdgeAsync(); break;
-            case "demo-video-slides": await VideoSlidesCheckAsync(); break;
-            case "demo-export-ui": await ExportUiCheckAsync(); break;
+            case "demo-video-slides": await VideoCheckAsync(); break;
+            case "demo-export-ui": await DevExportThroughUiAsync(); break;
             case "demo-set": await StageSetCheckAsync(); break;
             case "demo-outdoor-probe": await OutdoorProbeAsync(); break;
             case "demo-outdoor-set": await OutdoorSetCheckAsync(); break;
