@@ -160,7 +160,7 @@ public partial class DemoPage : RbfxHostPage
     /// <summary>
     /// Returns null when the dictionary is null or has no entry for the garment.
     /// </summary>
-    private static Fabric.FabricChoice FabricFor(string garmentId, IReadOnlyDictionary<string, Fabric.FabricChoice> fabrics)
+    private static Pattern.Fabric.FabricChoice FabricFor(string garmentId, IReadOnlyDictionary<string, Pattern.Fabric.FabricChoice> fabrics)
         => fabrics != null && fabrics.TryGetValue(garmentId, out var choice) ? choice : null;
 
     /// <summary>
@@ -168,14 +168,14 @@ public partial class DemoPage : RbfxHostPage
     /// in the cache directory on a pool thread. Distinct prevents a choice shared by several
     /// garments from being prepared twice.
     /// </summary>
-    private static Task PrepareFabricTilesAsync(IReadOnlyDictionary<string, Fabric.FabricChoice> fabrics)
+    private static Task PrepareFabricTilesAsync(IReadOnlyDictionary<string, Pattern.Fabric.FabricChoice> fabrics)
     {
         if (fabrics == null || fabrics.Count == 0)
             return Task.CompletedTask;
         return Task.Run(() =>
         {
             foreach (var choice in fabrics.Values.Distinct())
-                Fabric.FabricTiles.EnsureSceneTile(FileSystem.CacheDirectory, choice);
+                Pattern.Fabric.FabricTiles.EnsureSceneTile(FileSystem.CacheDirectory, choice);
         });
     }
 
