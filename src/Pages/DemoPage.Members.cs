@@ -129,6 +129,31 @@ public partial class DemoPage
         return new System.Numerics.Vector3(place.XM + dx, (bodyCm.Y - floorY) / 100, place.ZM + dz);
     }
 
+    /// <summary>画面の物の四隅が画の外へ出た辺と、出た量（画の幅・高さに対する %）。</summary>
+    private static string EdgeWhy(float minX, float maxX, float minY, float maxY)
+    {
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var sides = new List<string>();
+        if (minX < -0.001f) sides.Add(string.Create(inv, $"左へ {-minX * 100:0.0}%"));
+        if (maxX > 1.001f) sides.Add(string.Create(inv, $"右へ {(maxX - 1) * 100:0.0}%"));
+        if (minY < -0.001f) sides.Add(string.Create(inv, $"上へ {-minY * 100:0.0}%"));
+        if (maxY > 1.001f) sides.Add(string.Create(inv, $"下へ {(maxY - 1) * 100:0.0}%"));
+        return "はみ出す：" + string.Join("・", sides);
+    }
+
+    /// <summary>今描いた画を png へ写す。撮れなければ null。</summary>
+    private static string? PcProof(string png)
+    {
+        try
+        {
+            if (RbfxMauiHost.Native.RbfxBridge.SaveVisualProof() != RbfxMauiHost.Native.RbfxApiResult.Ok
+                || !File.Exists(RbfxHostPage.VisualProofPath)) return null;
+            File.Copy(RbfxHostPage.VisualProofPath, png, true);
+            return png;
+        }
+        catch (Exception e) { Log("[Shot] 画を写せない " + png + "：" + e.Message); return null; }
+    }
+
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
 
