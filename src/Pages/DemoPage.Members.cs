@@ -154,6 +154,9 @@ public partial class DemoPage
         catch (Exception e) { Log("[Shot] 画を写せない " + png + "：" + e.Message); return null; }
     }
 
+    /// <summary>見えている字を調べるとき、開発用の数えの欄は除く（その欄は状態ごとに別に確かめる）。</summary>
+    private bool SkipForOpenNotice(VisualElement v) => ReferenceEquals(v, _devOpenCounts);
+
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
 
