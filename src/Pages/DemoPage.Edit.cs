@@ -95,4 +95,12 @@ public partial class DemoPage
         BuildTimeline(blocks, sentences);
         BuildBlockControls(blocks);
     }
+    /// <summary>edit.tsv に一行：何回目・種類・名前・受けたか・段ごとの時間・メモリ・問題。</summary>
+    private static void NoteEditPerformanceSample(List<string> rows, int n, string kind, string label, EditOutcome o)
+    {
+        var (mb, peak) = NorroRia.Utilities.ProcessMemory.Read();
+        var t = o.Timing;
+        rows.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"{n}\t{kind}\t{label}\t{(o.Accepted ? 1 : 0)}\t{t.OpMs:0.0}\t{t.ResolveMs:0.0}\t{t.PoseTableMs:0.0}\t{t.PrepareMs:0.0}\t{t.ApplyMs:0.0}\t{t.SaveMs:0.0}\t{t.TotalMs:0.0}\t{mb:0}\t{peak:0}\t{o.Refusal ?? string.Join(" / ", o.Problems)}"));
+    }
 }
