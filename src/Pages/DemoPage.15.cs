@@ -419,6 +419,38 @@ public partial class DemoPage : RbfxHostPage
             await Task.Delay(300);
             return true;
         }
+
+        // Presses the card, checks the status and the page's own pick, then compares the card's
+        // still with the still of a reopen that keeps the same look.
+        async Task CardCheck(string kind, CardRow row, Button? pick, string head, Button cycle, Func<bool> applied)
+        {
+            if (pick is null)
+            {
+                Log($"[Pick] NG カード {kind}：替える先が無い");
+                return;
+            }
+            var sw = Stopwatch.StartNew();
+            await PressAsync(pick, kind);
+            bool ok = (StatusLabel.Text ?? "").StartsWith(head, StringComparison.Ordinal) && applied() && row.Selected == pick.ClassId;
+            Log($"[Pick] {(ok ? "OK" : "NG")} カード {kind}「{pick.ClassId}」：{sw.Elapsed.TotalSeconds:0.0} 秒・ボタン「{cycle.Text}」・{StatusLabel.Text}");
+            _running = false;
+            _clock = 1.0;
+            _lastCut = null;
+            await Task.Delay(500);
+            await ShootAsync(dir, "card_" + kind, 512, "fixed");
+            _keepLook = new KeepLook(_bodyIndex, _wigIndex, _makeupIndex, _items, _itemsOff);
+            try
+            {
+                await ReopenAsync();
+            }
+            finally
+            {
+                _keepLook = null;
+            }
+            await ShootAsync(dir, "fresh_" + kind, 512, "fixed");
+            (long Over, int Max, double Mean) d = StillDiff(Path.Combine(dir, "card_" + kind + ".png"), Path.Combine(dir, "fresh_" + kind + ".png"));
+            Log("[Pick] " + (d.Over <= Math.Max(400L, noise.Over * 4L) ? "OK" : "NG") + $" {kind} カードとその形で開き直した画の差：" + DiffText(d));
+        }
     }
 
     /// <summary>1 人目のカツラをその場で替えた画と、開き直した画を比べる。</summary>
