@@ -157,6 +157,13 @@ public partial class DemoPage
     /// <summary>見えている字を調べるとき、開発用の数えの欄は除く（その欄は状態ごとに別に確かめる）。</summary>
     private bool SkipForOpenNotice(VisualElement v) => ReferenceEquals(v, _devOpenCounts);
 
+    /// <summary>横では画面の切り欠きと端の帯を避ける：全体の格子を画面の安全な領域の内側に収める。</summary>
+    private void ApplyLandscapeInsets()
+    {
+        if (RootGrid.SafeAreaEdges != Microsoft.Maui.SafeAreaEdges.Container)
+            RootGrid.SafeAreaEdges = Microsoft.Maui.SafeAreaEdges.Container;
+    }
+
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
 
