@@ -1,7 +1,8 @@
 /*
  * Slide-page videos during a live session: the player for the page about to be shown is opened
  * ahead of time (the current page while it is not playing yet, else the next one), and a playing
- * video's sound is mixed into the stream while a stream runs.
+ * video's sound is mixed into the stream while a stream runs; a skip sends the playing video to
+ * its end.
  */
 namespace NorroRia.Pages;
 
@@ -27,5 +28,12 @@ public partial class DemoPage
         if (_stream is not { } s || _lvPlayer is not { WantAudio: true }) return;
         s.AudioOverlay = (pcm, frames, channels, wall) => _lvPlayer?.MixInto(pcm, frames, channels, wall);
         _streamVideoAudio = true;
+    }
+    /// <summary>流している動画を終わりまで送る。終わりの扱いはふだんの終わりと同じ道を通る</summary>
+    private void LiveVideoSkip(string source)
+    {
+        if (_lvPlayer is not { } p) return;
+        p.Seek(p.Duration);
+        Log(LVD + $"動画を飛ばした（{source}）：" + p.Summary());
     }
 }
