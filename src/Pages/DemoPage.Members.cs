@@ -164,6 +164,10 @@ public partial class DemoPage
             RootGrid.SafeAreaEdges = Microsoft.Maui.SafeAreaEdges.Container;
     }
 
+    /// <summary>カメラの姿勢を、位置と注視点の値そのまま（R）で並べた鍵にする。重算した姿勢がそろうかを比べる。</summary>
+    private static string PoseKey(SceneCamera.Pose p) => string.Create(Inv,
+        $"{p.Position.X:R},{p.Position.Y:R},{p.Position.Z:R}|{p.Look.X:R},{p.Look.Y:R},{p.Look.Z:R}");
+
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
 
