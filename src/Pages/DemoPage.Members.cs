@@ -160,8 +160,9 @@ public partial class DemoPage
     /// <summary>横では画面の切り欠きと端の帯を避ける：全体の格子を画面の安全な領域の内側に収める。</summary>
     private void ApplyLandscapeInsets()
     {
-        if (RootGrid.SafeAreaEdges != Microsoft.Maui.SafeAreaEdges.Container)
-            RootGrid.SafeAreaEdges = Microsoft.Maui.SafeAreaEdges.Container;
+        var container = new Microsoft.Maui.SafeAreaEdges(Microsoft.Maui.SafeAreaRegions.Container);
+        if (!RootGrid.SafeAreaEdges.Equals(container))
+            RootGrid.SafeAreaEdges = container;
     }
 
     /// <summary>カメラの姿勢を、位置と注視点の値そのまま（R）で並べた鍵にする。重算した姿勢がそろうかを比べる。</summary>
