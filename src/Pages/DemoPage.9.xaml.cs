@@ -215,7 +215,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         // Width is the X span and depth the Y span, so (-3,-2)–(3,2) reads as 6 × 4.
         if (id == "room" && _plan.Floor is { } fr)
             return Str.Plan_DescRoom(PlanName(id),
-                fr.Max.X - fr.Min.X, fr.Max.Y - fr.Min.Y);
+                fr.Item2.X - fr.Item1.X, fr.Item2.Y - fr.Item1.Y);
         var p = _plan.Props.FirstOrDefault(p => FloorPlan.PropId(p.Key) == id);
         // Props on a wall are described by wall and distance along it, before the general position
         // form.
