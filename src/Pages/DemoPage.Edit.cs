@@ -103,4 +103,8 @@ public partial class DemoPage
         rows.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{n}\t{kind}\t{label}\t{(o.Accepted ? 1 : 0)}\t{t.OpMs:0.0}\t{t.ResolveMs:0.0}\t{t.PoseTableMs:0.0}\t{t.PrepareMs:0.0}\t{t.ApplyMs:0.0}\t{t.SaveMs:0.0}\t{t.TotalMs:0.0}\t{mb:0}\t{peak:0}\t{o.Refusal ?? string.Join(" / ", o.Problems)}"));
     }
+    /// <summary>選んだブロックを delta 秒ずらす（編集の一つの道を通る）。</summary>
+    private Task EditMoveBlockAsync(int actor, string track, int index, double delta) =>
+        EditOpAsync(delta < 0 ? Str.Edit_ShiftEarlier : Str.Edit_ShiftLater, $"{track}/{index}", "",
+            delta.ToString("+0.0;-0.0", Inv) + "s", s => SceneEdit.Shift(s, actor, track, index, delta));
 }
