@@ -143,13 +143,13 @@ public partial class DemoPage : RbfxHostPage
             case "demo-audio": await RunAudioCheckAsync(); break;
             case "demo-expr": await ExpressionShotsAsync(); break;
             case "demo-export": await ExportCheckAsync(); break;
-            case "demo-live": await LiveL1CheckAsync(); break;
+            case "demo-live": await LiveL1DiagAsync(); break;
             case "demo-live-camera": await LiveCameraCheckAsync(); break;
             case "demo-live-recv": await LiveRecvCheckAsync(); break;
-            case "demo-live-slides": await LiveSlidesCheckAsync(); break;
+            case "demo-live-slides": await LiveSlidesShowcaseAsync(); break;
             case "demo-live-prep-text": await RunLivePrepTextAsync(); break;
             case "demo-live-board": await LiveBoardCheckAsync(); break;
-            case "demo-live-stream": await LiveStreamCheckAsync(); break;
+            case "demo-live-stream": await StreamTestAsync(); break;
             case "demo-stream-leak": StreamLeakScanCheck(); break;
             case "demo-stream-key": StreamKeyStoreCheck(); break;
             case "demo-live-ui": await LiveUiLoopAsync(); break;
@@ -162,8 +162,8 @@ public partial class DemoPage : RbfxHostPage
             case "demo-pres-sign": await PresSignCheckAsync(); break;
             case "demo-pres-actor": await PresActorCheckAsync(); break;
             case "demo-pres-edge": await RunPresenterEdgeAsync(); break;
-            case "demo-video-slides": await VideoSlidesCheckAsync(); break;
-            case "demo-export-ui": await ExportUiCheckAsync(); break;
+            case "demo-video-slides": await VideoCheckAsync(); break;
+            case "demo-export-ui": await DevExportThroughUiAsync(); break;
             case "demo-set": await StageSetCheckAsync(); break;
             case "demo-outdoor-probe": await OutdoorProbeAsync(); break;
             case "demo-outdoor-set": await OutdoorSetCheckAsync(); break;
@@ -177,7 +177,7 @@ public partial class DemoPage : RbfxHostPage
             case "demo-record": await RecordCheckAsync(); break;
             case "demo-template": await RunTemplateCheckAsync(); break;
             case "demo-template-ui": await RunTemplateFlowUiCheckAsync(); break;
-            case "demo-crowd": await CrowdCheckAsync(); break;
+            case "demo-crowd": await CrowdProbeAsync(); break;
             case "demo-blocks": await BlocksCheckAsync(); break;
             case "demo-path": await RunPathCheckAsync(); break;
             case "demo-gaze": await RunGazeCheckAsync(); break;

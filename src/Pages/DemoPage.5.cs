@@ -204,6 +204,10 @@ namespace NorroRia.Pages
             var cuts = _player.Source.Camera.OrderBy(c => c.At).ToList();
             var bd = CurrentBackdrop();
             var checks = 0;
+            var headTops = new SortedDictionary<double, System.Numerics.Vector3>();
+            SceneCamera.Pose ResolvePose(ScenePlayer.CameraCut c, double t, SceneCamera.Anchors an, float asp)
+                => SceneCamera.Resolve(c, ScenePlayer.ZoomProgress(c, t), an, _views, asp, bd);
+            System.Numerics.Vector3 HeadTop(double t) => HeadTopAt(t, headTops, a);
             for (int k = 0; k < cuts.Count; k++)
             {
                 var cut = cuts[k];
@@ -228,7 +232,7 @@ namespace NorroRia.Pages
                 bool groupCut = cut.ActorId == "all" && _crowd.Count > 0;
                 // Group cuts add each extra in the group shot. A cut resolved in another scene
                 // lists that scene's anchors as the only "other" point set.
-                var others = groupCut ? _crowd.Where(ExtraInGroupShot).Select(ExtraAnchors).ToList()
+                var others = groupCut ? _crowd.Where(HasActorAnchors).Select(ActorAnchorsOf).ToList()
                     : (sceneAt == null || sceneAt == _scene) ? new List<SceneCamera.Anchors>() : new List<SceneCamera.Anchors> { ca };
                 // `scene` decides whether the page's own character's head and feet are included.
                 var scene = groupCut || sceneAt == null || sceneAt == _scene;
@@ -283,8 +287,8 @@ namespace NorroRia.Pages
                         {
                             if (SceneCamera.Project(sp, aspect, p) is { } v)
                             {
-                                left = Math.Min(left, v.Item1);
-                                right = Math.Max(right, v.Item1);
+                                left = Math.Min(left, (float)v.Item1);
+                                right = Math.Max(right, (float)v.Item1);
                             }
                         }
                         // A tolerance of 0.005 beyond the left and right safe margins is allowed
@@ -319,8 +323,8 @@ namespace NorroRia.Pages
                             {
                                 if (SceneCamera.Project(sp, aspect, p) is { } v)
                                 {
-                                    left = Math.Min(left, v.Item1);
-                                    right = Math.Max(right, v.Item1);
+                                    left = Math.Min(left, (float)v.Item1);
+                                    right = Math.Max(right, (float)v.Item1);
                                 }
                             }
                             if (left < safe.Left - 0.005f || right > 1f - safe.Right + 0.005f)

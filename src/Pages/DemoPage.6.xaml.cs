@@ -86,7 +86,7 @@ public partial class DemoPage
         if (!_running) OnPlayClicked(null, EventArgs.Empty);
         // The start time is logged with three decimals in invariant culture, whatever the user's
         // locale.
-        LogEdit("字幕の時刻", "2 秒前から聞く", "", shiftedStart.ToString("0.000", CultureInfo.InvariantCulture));
+        LogEdit("字幕の時刻", "2 秒前から聞く", "", shiftedStart.ToString("0.000", CultureInfo.InvariantCulture), true, "");
         return Task.CompletedTask;
     }
 
@@ -120,7 +120,7 @@ public partial class DemoPage
     async Task LineTimingCheckAsync()
     {
         // The end marker is logged whether the check finished or threw.
-        try { await LineTimingCheckCoreAsync(); }
+        try { await DemoLineTimingAsync(); }
         catch (Exception ex) { Log($"[LineTiming] 例外: {ex}"); }
         Log("[LineTiming] ===== 字幕の時刻の確認 終了 =====");
     }
@@ -128,7 +128,7 @@ public partial class DemoPage
     async Task EditMemCheckAsync()
     {
         // As with the line-timing check, the end marker is logged even after an exception.
-        try { await EditMemCheckCoreAsync(); }
+        try { await RunEditMemoryCheckAsync(); }
         catch (Exception ex) { Log($"[EditMem] 例外: {ex}"); }
         Log("[EditMem] ===== 置き直しのメモリの確認 終了 =====");
     }
@@ -174,7 +174,7 @@ public partial class DemoPage
         EditProblems.IsVisible = false;
         // A different hint is shown when baked garments were forced into light mode.
         EditStatus.Text = _editForcedLight ? NorroRia.Localization.Str.Edit_HintBaked : NorroRia.Localization.Str.Edit_Hint;
-        LogEdit("区画を開く", _openSceneId, "", "");
+        LogEdit("区画を開く", _openSceneId, "", "", true, "");
         // The panel is rebuilt only after the selection is reset, so it opens with nothing
         // highlighted.
         RebuildEditPanel();
@@ -190,7 +190,7 @@ public partial class DemoPage
         EditPanel.IsVisible = false;
         SceneControls.IsVisible = true;
         ExportSection.IsVisible = true;
-        LogEdit("区画を閉じる", _openSceneId ?? "", "", "");
+        LogEdit("区画を閉じる", _openSceneId ?? "", "", "", true, "");
         UpdateButtons();
     }
 
@@ -308,6 +308,11 @@ public partial class DemoPage
         // Seconds map to x as a 40-pixel left gutter plus 40 pixels per second, so 2.5 s lands at
         // 140.
         double px(double s) => 40 + s * 40;
+        void At(View v, double x, double y, double w, double h)
+        {
+            AbsoluteLayout.SetLayoutBounds(v, new Rect(x, y, w, h));
+            EditTimeline.Children.Add(v);
+        }
         EditTimeline.Clear();
         double len = _player!.LengthSeconds;
         // The canvas adds 20 pixels after the clip's end.

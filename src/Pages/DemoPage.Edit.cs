@@ -69,4 +69,42 @@ public partial class DemoPage
         _scene.ApplyBodyPoseNow();
         return ([], new EditTiming(0, resolveMs, poseTableMs, prepareMs, sw.Elapsed.TotalMilliseconds, 0));
     }
+    /// <summary>
+    /// 編集の区画を、開いている場面の JSON から組み直す：時間の帯、選んだブロックの操作、戻す・やり直すの可否。
+    /// </summary>
+    private void RebuildEditPanelCore()
+    {
+        EditProblems.IsVisible = false;
+        EditTitle.Text = _openSceneId is null ? "" : ShownSceneName(_openSceneId);
+        EditUndoButton.IsEnabled = _editHistory?.CanUndo == true;
+        EditRedoButton.IsEnabled = _editHistory?.CanRedo == true;
+        if (EditJson is null || _player is null)
+        {
+            EditTimeline.Clear();
+            EditBlockControls.Children.Clear();
+            EditBlockControls.IsVisible = false;
+            return;
+        }
+        var root = System.Text.Json.Nodes.JsonNode.Parse(EditJson, documentOptions: new System.Text.Json.JsonDocumentOptions
+        { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true })!;
+        // Every edit works on the first actor, so the timeline shows that actor's tracks.
+        var blocks = ReadBlocks(root["actors"]?[0]?["tracks"] as System.Text.Json.Nodes.JsonObject);
+        // One row of sentences: the captions of the first language only.
+        var lang = _player.Captions.FirstOrDefault()?.Lang;
+        var sentences = _player.Captions.Where(c => c.Lang == lang).ToList();
+        BuildTimeline(blocks, sentences);
+        BuildBlockControls(blocks);
+    }
+    /// <summary>edit.tsv に一行：何回目・種類・名前・受けたか・段ごとの時間・メモリ・問題。</summary>
+    private static void NoteEditPerformanceSample(List<string> rows, int n, string kind, string label, EditOutcome o)
+    {
+        var (mb, peak) = NorroRia.Utilities.ProcessMemory.Read();
+        var t = o.Timing;
+        rows.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"{n}\t{kind}\t{label}\t{(o.Accepted ? 1 : 0)}\t{t.OpMs:0.0}\t{t.ResolveMs:0.0}\t{t.PoseTableMs:0.0}\t{t.PrepareMs:0.0}\t{t.ApplyMs:0.0}\t{t.SaveMs:0.0}\t{t.TotalMs:0.0}\t{mb:0}\t{peak:0}\t{o.Refusal ?? string.Join(" / ", o.Problems)}"));
+    }
+    /// <summary>選んだブロックを delta 秒ずらす（編集の一つの道を通る）。</summary>
+    private Task EditMoveBlockAsync(int actor, string track, int index, double delta) =>
+        EditOpAsync(delta < 0 ? Str.Edit_ShiftEarlier : Str.Edit_ShiftLater, $"{track}/{index}", "",
+            delta.ToString("+0.0;-0.0", Inv) + "s", s => SceneEdit.Shift(s, actor, track, index, delta));
 }

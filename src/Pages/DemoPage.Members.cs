@@ -87,6 +87,19 @@ public partial class DemoPage
         _ => Str.Caption_StyleOutline,
     };
 
+    /// <summary>字幕のボタン：いまの見せ方から 縁どり → 帯 → 出さない → 縁どり の順に次へ送る。</summary>
+    private void OnCycleCaptionStyleClicked(object? sender, EventArgs e)
+    {
+        _uiCaptionStyle = CaptionStyleNow switch
+        {
+            "outline" => "band",
+            "band" => "off",
+            _ => "outline",
+        };
+        RefreshCaptionButton();
+        Log($"[CaptionPreview] 字幕の出し方：{CaptionStyleNow}（ボタン）");
+    }
+
     /// <summary>字幕のボタンの字：選んでいなければ場面のままの見せ方を、選んでいればその見せ方を出す。</summary>
     private string CaptionButtonLabel => _uiCaptionStyle is null
         ? Str.Caption_ButtonAsScene(CaptionStyleName(CaptionStyleNow))
@@ -98,6 +111,63 @@ public partial class DemoPage
         var (p, yaw) = _blocking.At(t);
         return new ScenePlayer.Place(p.X, p.Y, yaw);
     }
+
+    /// <summary>立ち位置の計画で、t 秒の主役の持ち上げ（cm）。再生器の上書きが無ければ 0。</summary>
+    private double BlockingLift(double t) => _player?.LiftOverride?.Invoke(t) ?? 0;
+
+    /// <summary>扉の板の t 秒の回り：計画の開き角に開く向きの符号を掛け、軸（Y）の周りに回す。</summary>
+    private System.Numerics.Quaternion DoorRotation((string Key, System.Numerics.Vector2 Pivot, float OpenSign, List<NorroRia.Motion.WallMount.DoorBox> Boxes) door, double t) =>
+        System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitY, door.OpenSign * (float)_blocking.DoorAngle(door.Key, t) * MathF.PI / 180f);
+
+    /// <summary>人物の計測位置（1 = 1 cm）をワールドの座標（m）に戻す。SitPlan.WorldToBodyCm の逆。</summary>
+    private static System.Numerics.Vector3 BodyToWorld(System.Numerics.Vector3 bodyCm, ScenePlayer.Place place, float floorY)
+    {
+        var yaw = place.YawDeg * MathF.PI / 180;
+        var cs = MathF.Cos(yaw); var sn = MathF.Sin(yaw);
+        var fx = -bodyCm.X / 100; var fz = bodyCm.Z / 100;
+        var dx = fx * cs + fz * sn; var dz = -fx * sn + fz * cs;
+        return new System.Numerics.Vector3(place.XM + dx, (bodyCm.Y - floorY) / 100, place.ZM + dz);
+    }
+
+    /// <summary>画面の物の四隅が画の外へ出た辺と、出た量（画の幅・高さに対する %）。</summary>
+    private static string EdgeWhy(float minX, float maxX, float minY, float maxY)
+    {
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var sides = new List<string>();
+        if (minX < -0.001f) sides.Add(string.Create(inv, $"左へ {-minX * 100:0.0}%"));
+        if (maxX > 1.001f) sides.Add(string.Create(inv, $"右へ {(maxX - 1) * 100:0.0}%"));
+        if (minY < -0.001f) sides.Add(string.Create(inv, $"上へ {-minY * 100:0.0}%"));
+        if (maxY > 1.001f) sides.Add(string.Create(inv, $"下へ {(maxY - 1) * 100:0.0}%"));
+        return "はみ出す：" + string.Join("・", sides);
+    }
+
+    /// <summary>今描いた画を png へ写す。撮れなければ null。</summary>
+    private static string? PcProof(string png)
+    {
+        try
+        {
+            if (RbfxMauiHost.Native.RbfxBridge.SaveVisualProof() != RbfxMauiHost.Native.RbfxApiResult.Ok
+                || !File.Exists(RbfxHostPage.VisualProofPath)) return null;
+            File.Copy(RbfxHostPage.VisualProofPath, png, true);
+            return png;
+        }
+        catch (Exception e) { Log("[Shot] 画を写せない " + png + "：" + e.Message); return null; }
+    }
+
+    /// <summary>見えている字を調べるとき、開発用の数えの欄は除く（その欄は状態ごとに別に確かめる）。</summary>
+    private bool SkipForOpenNotice(VisualElement v) => ReferenceEquals(v, _devOpenCounts);
+
+    /// <summary>横では画面の切り欠きと端の帯を避ける：全体の格子を画面の安全な領域の内側に収める。</summary>
+    private void ApplyLandscapeInsets()
+    {
+        var container = new Microsoft.Maui.SafeAreaEdges(Microsoft.Maui.SafeAreaRegions.Container);
+        if (!RootGrid.SafeAreaEdges.Equals(container))
+            RootGrid.SafeAreaEdges = container;
+    }
+
+    /// <summary>カメラの姿勢を、位置と注視点の値そのまま（R）で並べた鍵にする。重算した姿勢がそろうかを比べる。</summary>
+    private static string PoseKey(SceneCamera.Pose p) => string.Create(Inv,
+        $"{p.Position.X:R},{p.Position.Y:R},{p.Position.Z:R}|{p.Look.X:R},{p.Look.Y:R},{p.Look.Z:R}");
 
     /// <summary>主役の骨の節。無ければ 0。</summary>
     private ulong ActorBone(string name) => _scene.BoneNodes.TryGetValue(name, out var node) ? node : 0;
