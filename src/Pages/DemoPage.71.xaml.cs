@@ -92,7 +92,7 @@ public partial class DemoPage : RbfxHostPage
     }
 
     /// <summary>ストア用の 3D の静止画を 1 枚、指定の大きさ（偶数に丸める）で path に書く。</summary>
-    async Task<bool> TryCaptureStoreStillAsync(int w, int h, string path)
+    internal async Task<bool> TryCaptureStoreStillAsync(int w, int h, string path)
     {
         if (_player == null || _openSceneId == null || _exporting) return false;   // 書いている最中に止めた静止画を撮らない
         // 既定の書き出し設定を使い、大きさだけ偶数に丸める

@@ -21,7 +21,7 @@ public partial class DemoPage : RbfxHostPage
     ///   the first sample actor (or the <c>h165_slender</c> body when there is
     ///   none), and a whole-room <c>first12</c> view fitted to the props.
     /// </summary>
-    static async Task WriteFirstTwelveCheckSceneAsync()
+    internal static async Task WriteFirstTwelveCheckSceneAsync()
     {
         var actors = await ActorStore.SamplesAsync();
         JsonObject appearance = actors.Count > 0

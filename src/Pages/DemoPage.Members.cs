@@ -302,7 +302,7 @@ public partial class DemoPage
     /// 平面図：選んでいる物を dDeg 回す（群を選んでいれば群を回す）。床の物は向きを、上に置いた物は
     /// 置いたときの向きを書く。
     /// </summary>
-    private void PlanTurn(float dDeg)
+    internal void PlanTurn(float dDeg)
     {
         if (_plan is null) return;
         if (_planMultiMode) { PlanTurnGroup(dDeg); return; }

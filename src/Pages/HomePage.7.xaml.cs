@@ -197,7 +197,7 @@ public partial class HomePage : ContentPage             // ホームの画面
                         string stillPath3d = Path.Combine(dir, name + "_3d.png");
                         // A failed 3D still adds to the failure count, but the main still stays
                         // saved.
-                        if (await dp.StoreShotStillAsync(stillPath3d, sx, sy)) jsonStill = Path.GetFileName(stillPath3d);   // 撮った3Dの画
+                        if (await dp.TryCaptureStoreStillAsync(sx, sy, stillPath3d)) jsonStill = Path.GetFileName(stillPath3d);   // 撮った3Dの画
                         else ng++;
                     }
                     string jsonPath = Path.Combine(dir, name + ".json");   // 置き方の箱
