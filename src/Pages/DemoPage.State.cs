@@ -68,7 +68,7 @@ public partial class DemoPage
 	private IReadOnlyDictionary<string, string> _garmentSteps;
 	private NorroRia.Ui.SwatchRow _hairColorRow;
 	private string _hatActorId;
-	private int _hclip;
+	private static int _hclip;
 	private bool _heldSit;
 	private CommunityToolkit.Maui.Views.Popup _helpPopup;
 	private bool _hiddenUndressed;
