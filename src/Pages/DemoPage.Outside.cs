@@ -5,6 +5,7 @@
  * views the page shortens on purpose, which ChromeCheck leaves out of its clipping count.
  */
 using System.Text.Json.Nodes;
+using NorroRia.Rbfx;
 using NorroRia.Pattern.Fabric;
 
 namespace NorroRia.Pages;
