@@ -62,13 +62,6 @@ public partial class DemoPage : RbfxHostPage
     }
 
     // ---- wall-mount viability
-    /// <summary>What the fit recorder compares across frames — a change in ANY
-    /// of it is a solver step (and on a hot re-solve the camera is live so the
-    /// posed rig itself can shift). A hot/cold flip is not a placement change.
-    /// Comparing only box+lift counts unchanged across a re-solve.</summary>
-    private sealed record SitFit(SitPlan Plan, ScenePlayer.Place Place, double LiftCm,
-        List<SitPlan.Box> Boxes, float SoleRest, float SoleSit, float Under, float Rear,
-        float HipZ, float KneeFront, float SeatTop, float Lowered, System.Numerics.Vector3[] Posed);
 
     // ---- make-up tailoring
     /// <summary>What the editor has loaded: which face, the pattern it derived
