@@ -3,7 +3,7 @@
  * attached when the room is edited. It writes two scenes, one with walls and one without. It opens
  * the walled one and works through phases F12 to F16: moving mounts in the floor plan, cycling
  * hinge and swing, resizing the room, saving and reopening, and finally opening the wallless
- * scene. Each phase switches between plan and 3D with SetPlanShownAsync, saves images into dir and
+ * scene. Each phase switches between plan and 3D with SetPlanModeAsync, saves images into dir and
  * records pass or fail through PcJudge, reading shared page state such as _scene, _plan and
  * _planSel. The finally block always leaves plan view and deletes both scene folders, including
  * after an early return or an exception.
@@ -55,7 +55,7 @@ public partial class DemoPage
             // are required.
             PcJudge(_scene.StageSet?.Mounts.Count == 2, $"F12 壁に付いた物 {_scene.StageSet?.Mounts.Count} 個（ドア・窓）");
             await PcShot(dir, "dw0_3d");
-            await SetPlanShownAsync(true);
+            await SetPlanModeAsync(true);
             await Task.Delay(300);
             // Every later step reads _plan, so the run stops here if the plan was not built.
             if (_plan == null)
@@ -95,10 +95,10 @@ public partial class DemoPage
             await FloorPlanPhotoSaveAsync(dir, "dw1_plan");
             // Times the switch back to 3D.
             var sw = Stopwatch.StartNew();
-            await SetPlanShownAsync(false);                       // ここで組み直す
+            await SetPlanModeAsync(false);                       // ここで組み直す
             PcLog($"F12 3D に戻した（組み直しを含む） {sw.ElapsedMilliseconds}ms");
             await PcShot(dir, "dw1_3d");
-            await SetPlanShownAsync(true);
+            await SetPlanModeAsync(true);
             await Task.Delay(300);
             foreach (var want in new[] { "door", "window" })
             {
@@ -120,13 +120,13 @@ public partial class DemoPage
                 SetWallOption("hinge", hinge);
                 SetWallOption("swing", swing);
                 await FloorPlanPhotoSaveAsync(dir, $"dw2_{hinge}_{swing}_plan");
-                await SetPlanShownAsync(false);
+                await SetPlanModeAsync(false);
                 var m = _scene.StageSet!.Mounts["door"];
                 // Opens the door to 60° for the 3D image only; the geometric check below
                 // recomputes the swing itself.
                 _scene.StageSet.SetDoorOpen("door", 60f);
                 await PcShot(dir, $"dw2_{hinge}_{swing}_3d_open60");
-                await SetPlanShownAsync(true);
+                await SetPlanModeAsync(true);
                 await Task.Delay(200);
                 var (ok, desc) = PcWallMatch("door");
                 // f runs from the pivot to the free edge; a is 60° in radians (about 1.047) with
@@ -154,9 +154,9 @@ public partial class DemoPage
                 // growing to 8×6 m.
                 SetRoomSize(w, l);
                 await FloorPlanPhotoSaveAsync(dir, $"dw3_room{w}x{l}_plan");
-                await SetPlanShownAsync(false);
+                await SetPlanModeAsync(false);
                 await PcShot(dir, $"dw3_room{w}x{l}_3d");
-                await SetPlanShownAsync(true);
+                await SetPlanModeAsync(true);
                 await Task.Delay(200);
                 foreach (var key in new[] { "door", "window" })
                 {
@@ -173,7 +173,7 @@ public partial class DemoPage
             }
 
             // ── F15：壁に付く物を持ったまま開き直す ──
-            await SetPlanShownAsync(false);
+            await SetPlanModeAsync(false);
             // Snapshot of the mounts before saving, used as the expected values after reopening.
             var want0 = _scene.StageSet!.Mounts.ToDictionary(x => x.Key, x => x.Value);
             // If the save click assigns _uiTask, the await waits for that work; otherwise it
@@ -208,14 +208,14 @@ public partial class DemoPage
                         key, m?.Hole.Wall, m?.Placed.AlongM, m?.Placed.Hinge, m?.Placed.Swing, m0.Hole.Wall, m0.Placed.AlongM, m0.Placed.Hinge, m0.Placed.Swing));
             }
             ShowTab("set");
-            await SetPlanShownAsync(true);
+            await SetPlanModeAsync(true);
             await Task.Delay(300);
             foreach (var want in new[] { "door", "window" })
             {
                 var (ok, desc) = PcWallMatch(want);
                 PcJudge(ok, $"F15 開き直した平面図 {desc}");
             }
-            await SetPlanShownAsync(false);
+            await SetPlanModeAsync(false);
 
             // ── F16：壁の無いセットでエラーが出ない ──
             if (!await OpenSceneAsync(PlanDoorOpenScene))
@@ -232,13 +232,13 @@ public partial class DemoPage
             PcJudge(_scene.StageSet != null && mounts != null && mounts.Count == 2 && mounts.Values.All(m => m.Hole.Wall == null),
                 $"F16 壁の無いセット：組めた {_scene.StageSet != null}・壁に付く物 {mounts?.Count}（穴の壁 {string.Join(",", mounts?.Values.Select(m => m.Hole.Wall ?? "なし") ?? [])}）・部品 {_scene.StageSet?.Parts.Count}");
             await PcShot(dir, "dw4_open_3d");
-            await SetPlanShownAsync(true);
+            await SetPlanModeAsync(true);
             await Task.Delay(300);
             await FloorPlanPhotoSaveAsync(dir, "dw4_open_plan");
             var pl = _plan?.Props.FirstOrDefault(p => p.Key == "door");
             // A non-null Locked marks the plan door as view-only, and its text is logged.
             PcJudge(pl != null && pl.Locked != null, $"F16 平面図のドアは見るだけ：{pl?.Locked ?? "動かせる"}");
-            await SetPlanShownAsync(false);
+            await SetPlanModeAsync(false);
         }
         catch (Exception ex)
         {
@@ -247,7 +247,7 @@ public partial class DemoPage
         finally
         {
             // Leaves plan view if an early return or an exception left it open.
-            if (_planShown) await SetPlanShownAsync(false);
+            if (_planShown) await SetPlanModeAsync(false);
             foreach (var name in new[] { PlanDoorScene, PlanDoorOpenScene })
             {
                 try

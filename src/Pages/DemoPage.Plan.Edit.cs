@@ -28,7 +28,7 @@ public partial class DemoPage
         PlanModeChips.SetItems(new[] { new PickItem("3d", Str.Plan_Mode3D), new PickItem("plan", Str.Plan_ModePlan) });
         PlanModeChips.Select("3d");
         // The task is discarded, so the chip handler does not wait for the mode switch to finish.
-        PlanModeChips.Picked += id => _ = SetPlanShownAsync(id == "plan");
+        PlanModeChips.Picked += id => _ = SetPlanModeAsync(id == "plan");
         InitPlanEdit();
         PlanPickChips.Picked += SelectPlan;
         // Chip ids are values formatted by F and parsed back below with the invariant culture, so

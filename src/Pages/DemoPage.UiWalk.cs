@@ -126,7 +126,7 @@ public partial class DemoPage
         if (_player is not null && _scene.HasBody)
         {
             ShowTab("set");
-            await SetPlanShownAsync(true);
+            await SetPlanModeAsync(true);
             await Task.Delay(LoadFramesMaxImages);
             // The first actor is always checked, and the room is added only when the plan lets it
             // be resized.
@@ -159,7 +159,7 @@ public partial class DemoPage
             }
             // Closes the plan and returns to the scene tab, so the later steps start from the same
             // view.
-            await SetPlanShownAsync(false);
+            await SetPlanModeAsync(false);
             ShowTab("scene");
             await Task.Delay(300);
         }

@@ -218,7 +218,7 @@ public partial class DemoPage
 
     internal Task PlanShowForCheckAsync(bool on)
     {
-        return SetPlanShownAsync(on);
+        return SetPlanModeAsync(on);
     }
 
     internal IReadOnlyList<double> PlanHideMsForCheck => _planHideMs;
@@ -409,7 +409,7 @@ public partial class DemoPage
             // The plan's set-dirty flag is cleared before the plan is hidden. The plan is shown
             // again only after the set-build scene has opened.
             _planSetDirty = false;
-            await SetPlanShownAsync(false);
+            await SetPlanModeAsync(false);
         }
         ApplySetBuildUi(true);
         // The set-build scene is written before it is opened, so the open loads the chosen base.
@@ -445,7 +445,7 @@ public partial class DemoPage
             if (!_running)
                 OnPlayClicked(null, EventArgs.Empty);
             ShowTab("set");
-            await SetPlanShownAsync(true);
+            await SetPlanModeAsync(true);
         }
         UpdateSetBuildTop();
         // Measures seconds since PendingStartTick in Stopwatch ticks, which covers the time from
@@ -542,7 +542,7 @@ public partial class DemoPage
             Log("[SetBuild] 戻る：" + (_setBuild?.MineId ?? "新しい物") + " → アセットの頁");
             _planSetDirty = false;
             if (_planShown)
-                await SetPlanShownAsync(false);
+                await SetPlanModeAsync(false);
             // Plan edits are reset before the state is cleared, so SetBuildDirty stops counting
             // leftover overrides.
             ResetFloorPlanEdits();
@@ -620,7 +620,7 @@ public partial class DemoPage
         // The plan is hidden and a few frames are awaited, so the 360-pixel square thumbnail shows
         // the 3D view alone.
         if (_planShown)
-            await SetPlanShownAsync(false);
+            await SetPlanModeAsync(false);
         await WaitFramesAsync(2, 3000);
         try
         {
@@ -671,7 +671,7 @@ public partial class DemoPage
         state.Dirty = false;
         UpdateSetBuildTop();
         if (wasPlan)
-            await SetPlanShownAsync(true);
+            await SetPlanModeAsync(true);
         Log($"[SetBuild] OK 保存した {id}「{name}」{sw.Elapsed.TotalSeconds:0.0} 秒・画 {(thumb == null ? "なし" : $"{thumb.Length / 1024} KB")}");
         return id;
     }
