@@ -275,10 +275,10 @@ public partial class DemoPage : RbfxHostPage
         LiveVideoAttachAudio();
         StreamPrepareCaptionsAsync();
 
-        // The screen shows Live only when the run is calibrated and LiveWeight is above 0.5;
-        // otherwise it shows Preparing, or Ended if the run is gone.
+        // The screen shows the actor only when the run is calibrated and LiveWeight is above 0.5;
+        // otherwise it shows Soon, or End if the run is gone.
         var calibrated = _ln is { Calibrated: true } && _scene.LiveWeight > 0.5;
-        StreamSetScreen(_ln == null ? StreamScreen.Ended : calibrated ? StreamScreen.Live : StreamScreen.Preparing, "始めた");
+        StreamSetScreen(_ln == null ? StreamScreen.End : calibrated ? StreamScreen.Actor : StreamScreen.Soon, "始めた");
         Log(LST + string.Create(inv, $"配信を始めた（{via}）：つなぐまで {sw.Elapsed.TotalMilliseconds:0} ms・画面 {_streamScreen}"));
         // The live run stopped while the stream was starting, so the stream is shown as ended
         // right away.

@@ -127,6 +127,8 @@ public partial class DemoPage
     private enum LivePreviewPlace { Op, Corner, Side, Popup }
 
     // ---- 配信（続き）----
+    /// <summary>配信の画面：始まる前の札／演者／終わりの札。</summary>
+    private enum StreamScreen { Soon, Actor, End }
     private StreamScreen _streamScreen;
     private FramePacingMode? _streamPacingBefore;
     private (byte[] rgba, int w, int h)? _streamSoonImg;
