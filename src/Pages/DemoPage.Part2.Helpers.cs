@@ -132,6 +132,9 @@ public partial class DemoPage
 
     private string Surface3DInWindowText() => $"・3D の窓の中 {BoundsInWindow(Demo3DSurface)}";
 
+    /// <summary>UI の歩きのログ：部品が見えるか、大きさと窓の中の位置。</summary>
+    private string V(VisualElement v) => v.IsVisible ? $"{v.Width:0}×{v.Height:0}（{BoundsInWindow(v)}）" : "隠れ";
+
     /// <summary>数の列の指紋：長さと中身の SHA-256 の頭 8 字（同じ焼きかを見比べる）。</summary>
     private static string Fp(float[] values)
     {
