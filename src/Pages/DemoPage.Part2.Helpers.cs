@@ -7,6 +7,7 @@
 using System.Text.Json;
 using NorroRia.Localization;
 using System.Text.Json.Nodes;
+using NorroRia.Motion;
 
 namespace NorroRia.Pages;
 
@@ -34,6 +35,30 @@ public partial class DemoPage
     {
         if (ok) _pcOk++; else _pcNg++;
         PcLog($"{(ok ? "OK" : "NG")} {what}（OK {_pcOk}・NG {_pcNg}）");
+    }
+
+    /// <summary>平面図の壁の口と 3D に付いた物が同じ壁・同じ幅か（1 mm まで）。</summary>
+    private (bool Ok, string Desc) PcWallMatch(string key)
+    {
+        var p = _plan?.Props.FirstOrDefault(p => p.Key == key);
+        var m = _scene.StageSet?.Mounts.GetValueOrDefault(key);
+        if (p?.Opening is not { } o) return (false, $"{key}：平面図に壁の口が無い");
+        if (m is null) return (false, $"{key}：3D に付いていない");
+        // The plan's hole ends are read back along the 3D mount's own wall axis.
+        float a = System.Numerics.Vector2.Dot(o.HoleA, m.AlongAxis), b = System.Numerics.Vector2.Dot(o.HoleB, m.AlongAxis);
+        float lo = MathF.Min(a, b), hi = MathF.Max(a, b);
+        bool ok = o.Wall == m.Hole.Wall && MathF.Abs(lo - m.Hole.AlongMin) < 0.001f && MathF.Abs(hi - m.Hole.AlongMax) < 0.001f;
+        return (ok, string.Format(Inv, "{0}：平面図 {1} {2:0.000}〜{3:0.000}m・3D {4} {5:0.000}〜{6:0.000}m",
+            key, o.Wall, lo, hi, m.Hole.Wall, m.Hole.AlongMin, m.Hole.AlongMax));
+    }
+
+    /// <summary>扉の蝶番が部屋から見て左か右か（軸の位置から求める）。</summary>
+    private static string PcHingeSide(WallMount.Mounted m)
+    {
+        // The same side vector WallMount.Resolve uses to put the hinge on the requested side.
+        var outward = -m.Inward;
+        var side = new System.Numerics.Vector2(-outward.Y, outward.X);
+        return m.Pivot is { } piv && System.Numerics.Vector2.Dot(piv - m.Center, side) < 0 ? "right" : "left";
     }
 
     // ---- 見本の外見の JSON ----

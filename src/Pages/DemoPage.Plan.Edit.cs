@@ -46,6 +46,28 @@ public partial class DemoPage
         RoomDepthChips.Picked += id => SetRoomSize(null, float.Parse(id, System.Globalization.CultureInfo.InvariantCulture));
     }
 
+    // 選ぶ欄の id にする数（不変の書式、要らない 0 は付けない）
+    static string F(float v) => v.ToString("0.##", Inv);
+
+    // 部屋の広さを変える（null の辺は今の床のまま）
+    void SetRoomSize(float? w, float? l)
+    {
+        // Only a room the set lets resize takes a new size; the size goes into the overrides the
+        // way the set file writes it (background.room.size_m).
+        if (_plan?.Floor is not { } fr || (_plan.Walls && !_plan.RoomResizable)) return;
+        float nw = w ?? fr.Item2.X - fr.Item1.X, nl = l ?? fr.Item2.Y - fr.Item1.Y;
+        PushPlanUndo();
+        var bg = _planOverrides["background"] as JsonObject ?? new JsonObject();
+        var room = bg["room"] as JsonObject ?? new JsonObject();
+        room["size_m"] = new JsonArray(nw, nl);
+        bg["room"] = room;
+        _planOverrides["background"] = bg;
+        _planSetDirty = true;
+        Log($"[Plan] 部屋の広さ → {F(nw)}×{F(nl)}m");
+        RefreshPlanProps();
+        RefreshPlanView();
+    }
+
     // 間取りの面を 3D の面と同じ場所・余白に置く
     void SyncPlanPlacement()
     {
