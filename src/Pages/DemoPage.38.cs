@@ -58,10 +58,10 @@ public partial class DemoPage : RbfxHostPage
         Check(opened.Opened && job != null && job.UsingFallback && CurrentActorFaceId() == fallbackFace,
             $"{step}：遅い置き場では既定の演者で始まる（顔 {CurrentActorFaceId().Substring(0, 8)}…・既定で組んだ {job?.UsingFallback}）");
         if (job == null) return;
-        if (step == "camera") await CaptureAsync("D_既定の演者");
+        if (step == "camera") await Shot("D_既定の演者");
 
         // Rewinds to zero so preparation happens while playback runs from the start.
-        SeekTo(0);
+        SeekScene(0);
         // Ends early on success (Prep set) or on either failure (Result not Ok, PrepareFailed), so
         // a failure does not use up the whole wait; the check still demands Prep.
         var prepared = await WaitUntil(() => job.Prep != null || job.Result is { Ok: false } || job.PrepareFailed != null, 60);
@@ -134,7 +134,7 @@ public partial class DemoPage : RbfxHostPage
 
         EndActorStep();
         SetSlideManual(false);
-        if (step == "camera") await CaptureAsync("D_替えた後");
+        if (step == "camera") await Shot("D_替えた後");
     }
 
     private static bool HasResult(PresActorJob job) => job.Result != null;

@@ -30,6 +30,8 @@ public partial class DemoPage
         ActorLog($"===== 演者の確認 開始：{DeviceInfo.Platform} {DeviceInfo.Model}・{Utilities.ProcessMemory.Describe()} =====");
 
         var savedMoments = _actorMoments;
+        _actorSteps = steps;
+        _actorChk = Chk;
         try
         {
         string packBase = Environment.GetEnvironmentVariable("ATOI_PACK_BASE") ?? "";
@@ -38,6 +40,7 @@ public partial class DemoPage
             Chk(false, $"ATOI_PACK_BASE が無い（{packBase}）");
             return;
         }
+        _actorPortal = portal;
 
         // 箱の口録と、送り出す被写体の名
         var casesJson = await System.Net.Http.Json.HttpClientJsonExtensions
@@ -69,7 +72,7 @@ public partial class DemoPage
         Chk(rF.Opened && jF != null, $"速い置き場の包みを開いた（{rF.Outcome}・{rF.Ms} ms）");
         if (jF != null)
         {
-            await WaitAsync(() => jF.Result?.Code == "ok", 20);
+            await WaitUntil(() => jF.Result?.Code == "ok", 20);
             Chk(jF.Result?.Code == "ok",
                 $"演者の包みを落とした（{jF.Result?.Code}・{jF.Result?.Bytes} バイト・落とす {jF.Result?.FetchMs} ms・確かめて置く {jF.Result?.InstallMs} ms・始めてから {jF.ReadyMs} ms）");
             Chk(CurrentActorFaceId() == realFace && (!jF.UsingFallback || jF.Moment == "開く途中（隠している間）"),
@@ -109,7 +112,7 @@ public partial class DemoPage
             ResetActorJobs();
             var r = await OpenPortalCaseAsync(PortalCase(code));
             var j = _presActorFirst;
-            if (j != null) await WaitAsync(() => j.Stopped != null, PopupBottomAllowance);
+            if (j != null) await WaitUntil(() => j.Stopped != null, PopupBottomAllowance);
             SetShotViewRatio(0.5);
             await Task.Delay(1500);
             RestoreShotView();
@@ -121,10 +124,10 @@ public partial class DemoPage
         }
 
         // ---- 送りの途中で替わるか（カメラ・めくり・動画・スライドモード）
-        await ActorOrderAsync("camera", "camera", "カメラの切り替え", null, false);
-        await ActorOrderAsync("slide", "slide", "めくりの暗転", null, false);
-        await ActorOrderAsync("video", "video", "動画のスライド（3D が隠れている間）", CheckVideoActorAsync, false);
-        await ActorOrderAsync("manual", "slide", "めくりの暗転", CheckManualActorAsync, true);
+        await RunActorSwapStepAsync("camera", "camera", false, null, "カメラの切り替え", fbFace, realFace);
+        await RunActorSwapStepAsync("slide", "slide", false, null, "めくりの暗転", fbFace, realFace);
+        await RunActorSwapStepAsync("video", "video", false, CheckVideoActorAsync, "動画のスライド（3D が隠れている間）", fbFace, realFace);
+        await RunActorSwapStepAsync("manual", "slide", true, CheckManualActorAsync, "めくりの暗転", fbFace, realFace);
 
         // ---- 書き出しの前に開きが終わった：書く前に本物へ替える
         if (steps.Contains("export"))
@@ -135,7 +138,7 @@ public partial class DemoPage
         SetSlideManual(false);
         var rE = _presActorFirst;
         SetShotViewRatio(0d);
-        await WaitAsync(() => rE!.ReadyMs >= 0, 60);
+        await WaitUntil(() => rE!.ReadyMs >= 0, 60);
         RestoreShotView();
         var er = await StartExportAsync();
         Chk(rE!.Moment == "書き出しの前" && CurrentActorFaceId() == realFace,
@@ -153,7 +156,7 @@ public partial class DemoPage
         Chk(rD.ReadyMs >= 0 && rD.ReadyMs < exported && (rD.CommittedMs < 0 || rD.CommittedMs > exported),
             $"書き出し：途中で揃っても書き出しの間は替えない（揃った {rD.ReadyMs} ms・書き出し {since}〜{exported} ms・替えた {rD.CommittedMs} ms・{er2?.ToString() ?? "?"}）");
         SetShotViewRatio(0d);
-        bool swapped = await WaitAsync(() => rD!.Moment == "書き出しの後", 60);
+        bool swapped = await WaitUntil(() => rD!.Moment == "書き出しの後", 60);
         RestoreShotView();
         Chk(swapped && CurrentActorFaceId() == realFace,
             $"書き出しの後の再生で替えた（{rD.Moment ?? "替えていない"}）");
@@ -238,6 +241,7 @@ public partial class DemoPage
         finally
         {
             _actorMoments = savedMoments;
+            _actorChk = null;
             SetSlideManual(false);
             MakeShotsReadable();
             ActorLog(string.Create(inv, $"===== 演者の確認 終わり：OK {ok}・NG {ng}・{clock.Elapsed.TotalSeconds:0.0} 秒・{Utilities.ProcessMemory.Describe()} ====="));
