@@ -3,8 +3,10 @@
  * (RunActorSwapStepAsync) share: the portal the check was pointed at and the steps it was asked
  * for, the check's verdict counter, a reset that forgets the page's actor jobs and removes the
  * installed actor items so the next open fetches again, the result code each failing portal case
- * must give, the commit window the memory figures wait for, and the check's screenshots.
+ * must give, the commit window the memory figures wait for, the video and hand-turned steps'
+ * hooks, and the check's screenshots.
  */
+using NorroRia.Media;
 using NorroRia.Presentation;
 
 namespace NorroRia.Pages;
@@ -80,4 +82,19 @@ public partial class DemoPage
     /// <summary>演者の確認の画（atoi_pres_actor の下）。</summary>
     private Task Shot(string name) =>
         CaptureShotAsync(Path.Combine(ShotRoot, "atoi_pres_actor"), name, Height > Width);
+
+    // 動画の段：用意ができても、動画のスライドが 3D を隠すまでは替えない
+    private Task CheckVideoActorAsync(PresActorJob job)
+    {
+        Check(!job.Committed, string.Create(Inv, $"video：用意ができても動画のスライドまでは替えない（場面 {_clock:0.0} 秒）"));
+        return Task.CompletedTask;
+    }
+
+    // 手でめくる段：めくりを待って止まるまで替えず、次へで暗転したところで替わる
+    private async Task CheckManualActorAsync(PresActorJob job)
+    {
+        bool waiting = await WaitUntil(() => _slideWait is not null, 30);
+        Check(waiting && !job.Committed, string.Create(Inv, $"manual：めくりを待つ間は替えない（待った {waiting}・替えた {job.Committed}・場面 {_clock:0.0} 秒）"));
+        PresenterInput.Raise(PresenterInput.Command.Next, "check");
+    }
 }
