@@ -27,7 +27,7 @@ public partial class DemoPage
         if (_player != null && _scene.GazeEyeWorld() is { } main) _gazeEyes[_player.ActorId] = main;
         foreach (var e in _crowd)
             if (e.Scene.GazeEyeWorld() is { } eye) _gazeEyes[e.Id] = eye;
-        if (RbfxBridge.NodeGetWorldPosition(MainCameraNodeHandle, out var cam) == 0) _gazeCamera = new D3(cam.X, cam.Y, cam.Z);
+        if (RbfxBridge.NodeGetWorldPosition(MainCameraNodeHandle, out var cam) == RbfxApiResult.Ok) _gazeCamera = new D3(cam.X, cam.Y, cam.Z);
         _scene.GazeResolve ??= ResolveGazeTarget;
         foreach (var e in _crowd) e.Scene.GazeResolve ??= ResolveGazeTarget;
     }
