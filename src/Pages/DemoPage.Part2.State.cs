@@ -24,6 +24,7 @@ public partial class DemoPage
     // ログの頭
     private const string LST = "[LiveStream] ";
     private const string LB = "[LiveBoard] ";
+    private const string L2 = "[LiveL2] ";
 
     // ---- 録画を流して当てる確かめ（L1）----
     private LiveRecording? _l1Rec;
