@@ -167,7 +167,7 @@ public partial class DemoPage
             string zip = Path.Combine(SceneArchive.ArchivesDir, $"scene_f3s_bad_{id}.zip");
             using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
                 foreach ((string path, string text) in entries) using (StreamWriter w = new(z.CreateEntry(path).Open())) w.Write(text);
-            await RebuildScenesPanelAsync();
+            await BuildScenesListAsync();
             await Hit(FindButton(this, "scenes_zip_" + Path.GetFileName(zip)), $"ZIP を選ぶ（{id}）");
             await Hit(FindButton(this, "scenes_import"), $"読み込む（{id}）");
             Label? shown = ScenesZipSelected.GetVisualTreeDescendants().OfType<Label>()
@@ -203,7 +203,7 @@ public partial class DemoPage
         if (placedId != null && placedId == expectedId) Directory.Delete(SceneArchive.SceneDir(placedId), true);
         File.Delete(badNameZip);
 
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
         await Hit(FindButton(this, "scenes_row_f3s_名前の試し"), "行 f3s_名前の試し");
         double seconds = watch.Elapsed.TotalSeconds - shotWatch.Elapsed.TotalSeconds;
         await Hit(FindButton(this, "scenes_open"), "開く");

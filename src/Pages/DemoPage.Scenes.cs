@@ -125,7 +125,7 @@ public partial class DemoPage : RbfxHostPage
         ScenesProblems.IsVisible = false;
         ScenesStatus.Text = Str.Scenes_Hint;
         LogScenes("一覧を開く", "", true, "");
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>一覧の「戻る」：ホームから来たときはホームへ戻る</summary>
@@ -333,7 +333,7 @@ public partial class DemoPage : RbfxHostPage
         ShowScenesProblem(null);
         _scenesMsg = (null, null, "scene");
         LogScenes("選ぶ", id, true, "");
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     async Task ScenesOpenAsync(string id)
@@ -375,7 +375,7 @@ public partial class DemoPage : RbfxHostPage
             LogScenes("複製", entry.Id, false, ex.Message);
             ShowScenesProblem(Str.Scenes_DuplicateFailed(ex.Message));
         }
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     async Task ScenesRenameAsync(string id, string name)
@@ -433,6 +433,6 @@ public partial class DemoPage : RbfxHostPage
             ShowScenesProblem(Str.Scenes_RenameFailed(ex.Message));
         }
         // The panel is rebuilt after both success and failure.
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 }

@@ -159,7 +159,7 @@ public partial class DemoPage
                 if (_openSceneId == id) _openSceneId = null;
                 PresPack.Delete(key);
                 PackLog("受け取ったプレゼンを消した：" + key);
-                await RebuildScenesPanelAsync();
+                await BuildScenesListAsync();
             }, destructive: true), 1, 0);
             sec.Children.Add(line);
         }
@@ -174,7 +174,7 @@ public partial class DemoPage
         BuildPresSection();
         var opened = (await OpenPresLinkAsync(link)).Opened;
         if (opened) OnScenesBackClicked(null, EventArgs.Empty);     // 開いたので一覧へ戻る
-        else { ShowScenesProblem(StatusLabel.Text, "scene"); await RebuildScenesPanelAsync(); }
+        else { ShowScenesProblem(StatusLabel.Text, "scene"); await BuildScenesListAsync(); }
     }
     /// <summary>欄の URL からプレゼンのリンクの QR を作り、置き場へ保存して欄の下に出す。</summary>
     private async Task PresMakeQrAsync()
