@@ -70,7 +70,7 @@ public partial class DemoPage : RbfxHostPage
             _slideManual = true;
             PresenterReset(); _clock = Math.Max(0, wait.Start!.Value - 1); StartRunning();
             // Until polls for up to 5 seconds. False means playback never reached a waiting slide.
-            bool wasWaiting = await Until(() => _slideWait is not null, 5);
+            bool wasWaiting = await WaitUntil(() => _slideWait is not null, 5);
             // The held clock must sit exactly WaitLeadSeconds before the cue start, within 1e-6,
             // on the same cue found above.
             Check(wasWaiting && _slideWait == wait && Math.Abs(_clock - (wait.Start!.Value - WaitLeadSeconds)) < 0.000001,
@@ -134,14 +134,14 @@ public partial class DemoPage : RbfxHostPage
                 // This step only runs when ATOI_SLIDES_KEYWAIT parses as a positive number.
                 _running = false; PauseAudio(); // 本物のキーを待つ：待つ所の手前へ据えて再生する
                 PresenterReset(); _clock = Math.Max(0, wait.Start!.Value - 1); StartRunning();
-                bool reached = await Until(() => _slideWait is not null, 30);
+                bool reached = await WaitUntil(() => _slideWait is not null, 30);
                 Log(string.Create(SlidesInv, $"[Slides] 本物のキーを待つ（{soak:0} 秒）：待つ所 {(reached ? $"{_slideWait!.Index} 枚目の手前" : "に来ない")}。いまから入れてよい"));
                 // Recording the log length means only commands arriving after the prompt are
                 // counted.
                 int logBefore = _presenterLog.Count;
                 // Waits up to soak seconds. The Check below repeats the condition, so a timeout
                 // counts as NG.
-                await Until(() => _presenterLog.Skip(logBefore).Any(x => x.EndsWith(":key", StringComparison.Ordinal)) && _slideWait is null, soak);
+                await WaitUntil(() => _presenterLog.Skip(logBefore).Any(x => x.EndsWith(":key", StringComparison.Ordinal)) && _slideWait is null, soak);
                 Check(_presenterLog.Skip(logBefore).Any(x => x.EndsWith(":key", StringComparison.Ordinal)) && _slideWait is null,
                     "本物のキーでめくれた（受けた " + string.Join("・", _presenterLog.Skip(logBefore)) + "）");
             }
