@@ -394,10 +394,10 @@ public partial class DemoPage : RbfxHostPage
         try
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            // Record is called twice back to back, and t1 times only the first call.
-            var first = Record();
+            // PoseFileBytes is called twice back to back, and t1 times only the first call.
+            var first = PoseFileBytes(leadIn, frames, bodySkin);
             var t1 = sw.ElapsedMilliseconds;
-            var second = Record();
+            var second = PoseFileBytes(leadIn, frames, bodySkin);
 
             // 内容が単位行列で始まっていること、2回走らせて同じ値になることを実行時に確かめる。
             double worstIdentity = 0;   // ずれの最大
