@@ -167,8 +167,8 @@ public partial class DemoPage : RbfxHostPage
             else
                 nodes.Add(($"{n++:00}_{side}途中で遮られる直前_{nextStart - 0.02:00.00}", nextStart - 0.02));
         }
-        // Times outside the open range between 0 and Duration are skipped.
-        foreach (var (name, t) in nodes.Where(x => x.Time > 0 && x.Time < Duration))
+        // Times outside the open range between 0 and the scene length are skipped.
+        foreach (var (name, t) in nodes.Where(x => x.Time > 0 && x.Time < _player.LengthSeconds))
         {
             _running = false; _clock = t; _cameraFollowsScene = false; _uiView = null;
             await WaitFramesAsync(2, 3000);
