@@ -94,4 +94,21 @@ public partial class DemoPage
         UpdateSlides(_clock);
         return notes;
     }
+
+    // スライドの PDF の頁数（一度数えたら覚える。force なら数え直す）。描けない・開けないときは理由
+    private readonly Dictionary<string, int> _slidePageCounts = new(StringComparer.Ordinal);
+
+    private (int? Pages, string? Error) SlidePageCount(string file, string sceneDir, IPdfPageRenderer? pdf, bool force)
+    {
+        if (pdf == null) return (null, PdfRenderers.NotYet);
+        var path = Path.Combine(sceneDir, file);
+        if (!force && _slidePageCounts.TryGetValue(path, out var known)) return (known, null);
+        try
+        {
+            var n = pdf.PageCount(path);
+            _slidePageCounts[path] = n;
+            return (n, null);
+        }
+        catch (IOException e) { return (null, e.Message); }
+    }
 }
