@@ -180,6 +180,17 @@ public partial class DemoPage
     private bool _opsProbe;
     private double _uiAccum;
     private readonly List<double> _shadowUpdateMs = new();
+    private ShadowTrack _shadowTrack;
+
+    /// <summary>再生中の足元の影：コマ数、中心の動いた範囲、濃さの最小と最大。</summary>
+    private readonly record struct ShadowTrack(int Frames, float MinX, float MaxX, float MinZ, float MaxZ, float MinOpacity, float MaxOpacity)
+    {
+        // The shadow is (centre x, centre z, half u, half v, opacity), as SceneAssembler gives it.
+        public ShadowTrack With((float, float, float, float, float) s) => Frames == 0
+            ? new(1, s.Item1, s.Item1, s.Item2, s.Item2, s.Item5, s.Item5)
+            : new(Frames + 1, MathF.Min(MinX, s.Item1), MathF.Max(MaxX, s.Item1), MathF.Min(MinZ, s.Item2), MathF.Max(MaxZ, s.Item2),
+                MathF.Min(MinOpacity, s.Item5), MathF.Max(MaxOpacity, s.Item5));
+    }
 
     // ---- カメラが場面を追う ----
     private bool _followClampLogged;
