@@ -47,6 +47,33 @@ namespace NorroRia.Pages
                 ? tag
                 : "run";
 
+        // 錠の付いたタブだけが 2 行に積める
+        private static bool TabCanWrap(Dictionary<Button, string> oneLine, Button tab) => TierLock.IsMarked(oneLine[tab]);
+
+        // 行の形に合わせたタブの字（2 行なら錠の印を上に積む）
+        private static string TabTextFor(Dictionary<Button, string> oneLine, Button tab, bool twoLines) =>
+            twoLines && TabCanWrap(oneLine, tab) ? TierLock.Stacked(oneLine[tab]) : oneLine[tab];
+
+        private static LineBreakMode TabLineBreakFor(Dictionary<Button, string> oneLine, Button tab, bool twoLines) =>
+            twoLines && TabCanWrap(oneLine, tab) ? LineBreakMode.WordWrap : LineBreakMode.NoWrap;
+
+        // その字の大きさ・余白・行の形で、いちばん広いタブの幅
+        private static double WidestTabWidth(List<Button> tabs, Dictionary<Button, string> oneLine, double size, Thickness pad, bool twoLines)
+        {
+            double widest = 0;
+            foreach (var b in tabs)
+            {
+                // 計るためだけに置き換えて、すぐ戻す
+                string t0 = b.Text; var w0 = b.LineBreakMode; double s0 = b.FontSize; var p0 = b.Padding;
+                b.Text = TabTextFor(oneLine, b, twoLines); b.LineBreakMode = TabLineBreakFor(oneLine, b, twoLines);
+                b.FontSize = size; b.Padding = pad;
+                widest = Math.Max(widest, b.Measure(double.PositiveInfinity, double.PositiveInfinity).Width);
+                b.Text = t0; b.LineBreakMode = w0; b.FontSize = s0; b.Padding = p0;
+                b.InvalidateMeasure();
+            }
+            return widest;
+        }
+
         // タブの字を、全部が 1 列に収まるまで小さくする（錠のあるタブは最後に 2 行にする）
         private void FitTabTexts()
         {
