@@ -204,4 +204,21 @@ public partial class DemoPage
         Log("[ExportUI] 終わり：" + ProcessMemory.Describe());
         Log("[ExportUI] ===== 動画にする（画面の経路）終了 =====");
     }
+
+    // 書き出しの確認：決めた秒で中止を押す（中止ボタンと同じ口）
+    private void OnDevExportCancelAt(double seconds) => Dispatcher.Dispatch(() =>
+    {
+        Log(string.Create(CultureInfo.InvariantCulture, $"[ExportUI] {seconds:0.0} 秒で中止を押す（書き出し中 {_exporting}）"));
+        OnExportCancelClicked(null, EventArgs.Empty);
+    });
+
+    // 書き出しの確認：決めた秒で裏へ回し、1 秒後に前へ戻す（Window.Stopped／Resumed と同じ口）
+    private void OnDevExportSuspendAt(double seconds) => Dispatcher.Dispatch(async () =>
+    {
+        Log(string.Create(CultureInfo.InvariantCulture, $"[ExportUI] {seconds:0.0} 秒で裏へ回す（書き出し中 {_exporting}）"));
+        HostRuntimeState.SetEngineSuspended(true);
+        await Task.Delay(1000);
+        HostRuntimeState.SetEngineSuspended(false);
+        Log("[ExportUI] 前へ戻した");
+    });
 }
