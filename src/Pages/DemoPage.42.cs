@@ -354,4 +354,8 @@ public partial class DemoPage
         Log("[Blocks] ブロックの境：" + (passed ? "OK（つなぎは踊りの中の動きより急でない）" : "NG"));
         Log("[Blocks] ===== ブロックの境の検査 終了 =====");
     }
+
+    // vocab の窓：切り替えの 1 拍前から、入りが済むまで（動きの段はもう 1 拍、ポーズは入りだけ）
+    private static (double At, double From, double To) VocabWindow(ScenePlayer.Segment s, double beatS, HashSet<string> poseNames) =>
+        (s.Start, s.Start - beatS, s.Start + s.FadeIn + (poseNames.Contains(s.Motion) ? 0 : beatS));
 }
