@@ -31,14 +31,14 @@ public partial class DemoPage : RbfxHostPage
         // ignored.
         if (_player == null) return;
         // 口の動きはクリップ単位ではなく id 単位で引き直す
-        var lips = _player.Lips.ToDictionary(l => l.Clip.Id, l => l.Env, StringComparer.Ordinal);
+        var lips = _player.Lips.ToDictionary(l => l.clip.Id, l => l.envelope, StringComparer.Ordinal);
         scene = scene with { Audio = [.. scene.Audio.Select(a =>
         {
             var saved = a.Lipsync;
             // Only viseme lip sync saved without its track is filled in; any other audio entry is
             // kept exactly as saved.
             if (saved == null || !saved.IsVisemes || saved.Track != null) return a;
-            var track = _player.Lips.FirstOrDefault(l => l.Clip.Id == a.Id).Clip?.Lipsync;
+            var track = _player.Lips.FirstOrDefault(l => l.clip.Id == a.Id).clip?.Lipsync;
             // The live track is borrowed only when it exists and came from the same file, so a
             // clip whose lip file changed keeps its trackless saved entry.
             if (track is not { Track: not null } || track.File != saved.File) return a;

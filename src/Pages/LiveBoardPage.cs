@@ -343,15 +343,15 @@ public sealed class LiveBoardPage : ContentPage
             // log line, and the slide then shows without a picture.
             try
             {
-                var dir = Path.Combine(FileSystem.CacheDirectory, "live_board");
+                var dir = System.IO.Path.Combine(FileSystem.CacheDirectory, "live_board");
                 Directory.CreateDirectory(dir);
                 // The folder is normalised and given a trailing separator, so the prefix check
                 // below cannot match a sibling folder such as live_board2.
-                var root = Path.GetFullPath(dir);
-                if (!root.EndsWith(Path.DirectorySeparatorChar)) root += Path.DirectorySeparatorChar;
+                var root = System.IO.Path.GetFullPath(dir);
+                if (!root.EndsWith(System.IO.Path.DirectorySeparatorChar)) root += System.IO.Path.DirectorySeparatorChar;
                 // The file name is deck + "_" + slide number, e.g. deck "abc" and slide 3 give
                 // abc_3.jpg; GetFullPath resolves any ".." in the deck name before the check.
-                path = Path.GetFullPath(Path.Combine(root, deck + "_" + k + ".jpg"));
+                path = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, deck + "_" + k + ".jpg"));
                 // A deck name that resolves outside the cache folder drops the image without
                 // writing anything.
                 if (!path.StartsWith(root, StringComparison.Ordinal))
