@@ -489,7 +489,7 @@ namespace NorroRia.Pages
             }
         }
 
-        private byte[] PoseFileBytes(int leadIn, int frames, BodySeedSkin bodySkin)
+        private byte[] PoseFileBytes(int leadIn, int frames, BodySeedSkin.Result bodySkin)
         {
             using MemoryStream ms = new MemoryStream();
             using BinaryWriter w = new BinaryWriter(ms);
