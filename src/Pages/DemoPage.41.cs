@@ -393,4 +393,15 @@ public partial class DemoPage : RbfxHostPage
         }
         return notes;
     }
+
+    // 2 人目からの人の座りを、その人の体で測って仕上げる（座らない人は null）
+    private SitFit? FinishCrowdSit(string id, SceneAssembler sc, SceneAnimator animator, ScenePlayer player)
+    {
+        if (!_crowdSitPlans.TryGetValue(id, out var plan)) return null;
+        var fit = MeasureSit(plan, sc, animator, player);
+        if (fit == null) { Log($"[Sit] 注: {id} の体のスキニングが無いので測れない"); return null; }
+        sc.SitLiftCm = fit.LiftCm;
+        LogSitFit(fit, id);
+        return fit;
+    }
 }
