@@ -177,19 +177,19 @@ public partial class DemoPage
             if (library != null)
             {
                 Stopwatch saveWatch = Stopwatch.StartNew();
-                bool saved = await SaveExportAsync(_lastExportPath, putInPhotos: true);
+                bool saved = await SaveExportAsync(_lastExportPath, video: true);
                 Log($"[ExportUI] 写真に保存（{library.Name}）{(saved ? "OK" : "NG")}（{saveWatch.Elapsed.TotalSeconds:0.0}秒）：{ExportStatusLabel.Text}");
                 if (stillPath != null)
                 {
-                    // The still goes through the same save call with putInPhotos false, and this
+                    // The still goes through the same save call with video false, and this
                     // happens only when a library exists and a still was captured.
-                    bool stillSaved = await SaveExportAsync(stillPath, putInPhotos: false);
+                    bool stillSaved = await SaveExportAsync(stillPath, video: false);
                     Log($"[ExportUI] 静止画を写真に保存（{library.Name}）{(stillSaved ? "OK" : "NG")}：{ExportStatusLabel.Text}");
                 }
             }
             else
             {
-                SaveExportAsync(_lastExportPath, putInPhotos: true);
+                SaveExportAsync(_lastExportPath, video: true);
                 Log("[ExportUI] この OS は写真アプリへの保存が無い。保存ダイアログを出した（閉じるのは人）");
             }
         }
