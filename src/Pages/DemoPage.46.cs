@@ -103,7 +103,7 @@ public partial class DemoPage
         string lights = EnvOr("EVSALIA_EXPORT_LIGHTS", "");
         if (lights != null && lights.Length > 0)
         {
-            SetUiLighting(lights);
+            SetUiLighting(lights, null, null);
         }
 
         // The export fields are set first so that the buttons and the estimate logged next reflect
