@@ -134,7 +134,7 @@ public partial class DemoPage
 			try
 			{
 				SetStatus(light ? Str.Main_GarmentLightCollectingPoses(GarmentListText(garments))
-					: Str.Main_GarmentBakingCollectingPoses(GarmentListText(garments)), busy: true);
+					: Str.Main_GarmentBakingCollectingPoses(GarmentListText(garments)), ok: true);
 				ProcessMemory.Activity = light ? "衣服：軽いで作る" : "衣服：焼く（布を解く）";
 				// ATOI_BAKE_THREADS overrides the worker count when it parses as an integer;
 				// otherwise the count is capped at 8, so 12 processors give 8 and 4 give 4.

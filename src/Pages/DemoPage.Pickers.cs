@@ -135,7 +135,7 @@ public partial class DemoPage
             _clock = clock;
             _lastCut = null;
             SetStatus(Str.Main_GarmentModeSwitched(GarmentModeName(GarmentMode), sw.Elapsed.TotalSeconds, clock),
-                normal: true);
+                ok: true);
             return true;
         }
         finally { GarmentModeButton.IsEnabled = OpenSceneButton.IsEnabled = true; }

@@ -160,7 +160,7 @@ public partial class DemoPage
                 PresPack.Delete(key);
                 PackLog("受け取ったプレゼンを消した：" + key);
                 await BuildScenesListAsync();
-            }, destructive: true), 1, 0);
+            }, danger: true), 1, 0);
             sec.Children.Add(line);
         }
     }
