@@ -103,7 +103,7 @@ public partial class DemoPage
         string lights = EnvOr("EVSALIA_EXPORT_LIGHTS", "");
         if (lights != null && lights.Length > 0)
         {
-            SetUiLighting(lights);
+            SetUiLighting(lights, null, null);
         }
 
         // The export fields are set first so that the buttons and the estimate logged next reflect
@@ -177,19 +177,19 @@ public partial class DemoPage
             if (library != null)
             {
                 Stopwatch saveWatch = Stopwatch.StartNew();
-                bool saved = await SaveExportAsync(_lastExportPath, putInPhotos: true);
+                bool saved = await SaveExportAsync(_lastExportPath, video: true);
                 Log($"[ExportUI] 写真に保存（{library.Name}）{(saved ? "OK" : "NG")}（{saveWatch.Elapsed.TotalSeconds:0.0}秒）：{ExportStatusLabel.Text}");
                 if (stillPath != null)
                 {
-                    // The still goes through the same save call with putInPhotos false, and this
+                    // The still goes through the same save call with video false, and this
                     // happens only when a library exists and a still was captured.
-                    bool stillSaved = await SaveExportAsync(stillPath, putInPhotos: false);
+                    bool stillSaved = await SaveExportAsync(stillPath, video: false);
                     Log($"[ExportUI] 静止画を写真に保存（{library.Name}）{(stillSaved ? "OK" : "NG")}：{ExportStatusLabel.Text}");
                 }
             }
             else
             {
-                SaveExportAsync(_lastExportPath, putInPhotos: true);
+                SaveExportAsync(_lastExportPath, video: true);
                 Log("[ExportUI] この OS は写真アプリへの保存が無い。保存ダイアログを出した（閉じるのは人）");
             }
         }
@@ -204,4 +204,21 @@ public partial class DemoPage
         Log("[ExportUI] 終わり：" + ProcessMemory.Describe());
         Log("[ExportUI] ===== 動画にする（画面の経路）終了 =====");
     }
+
+    // 書き出しの確認：決めた秒で中止を押す（中止ボタンと同じ口）
+    private void OnDevExportCancelAt(double seconds) => Dispatcher.Dispatch(() =>
+    {
+        Log(string.Create(CultureInfo.InvariantCulture, $"[ExportUI] {seconds:0.0} 秒で中止を押す（書き出し中 {_exporting}）"));
+        OnExportCancelClicked(null, EventArgs.Empty);
+    });
+
+    // 書き出しの確認：決めた秒で裏へ回し、1 秒後に前へ戻す（Window.Stopped／Resumed と同じ口）
+    private void OnDevExportSuspendAt(double seconds) => Dispatcher.Dispatch(async () =>
+    {
+        Log(string.Create(CultureInfo.InvariantCulture, $"[ExportUI] {seconds:0.0} 秒で裏へ回す（書き出し中 {_exporting}）"));
+        HostRuntimeState.SetEngineSuspended(true);
+        await Task.Delay(1000);
+        HostRuntimeState.SetEngineSuspended(false);
+        Log("[ExportUI] 前へ戻した");
+    });
 }

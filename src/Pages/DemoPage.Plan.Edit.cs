@@ -28,7 +28,7 @@ public partial class DemoPage
         PlanModeChips.SetItems(new[] { new PickItem("3d", Str.Plan_Mode3D), new PickItem("plan", Str.Plan_ModePlan) });
         PlanModeChips.Select("3d");
         // The task is discarded, so the chip handler does not wait for the mode switch to finish.
-        PlanModeChips.Picked += id => _ = SetPlanShownAsync(id == "plan");
+        PlanModeChips.Picked += id => _ = SetPlanModeAsync(id == "plan");
         InitPlanEdit();
         PlanPickChips.Picked += SelectPlan;
         // Chip ids are values formatted by F and parsed back below with the invariant culture, so
@@ -44,6 +44,28 @@ public partial class DemoPage
         // Width and depth change one at a time, passing null for the other side.
         RoomWidthChips.Picked += id => SetRoomSize(float.Parse(id, System.Globalization.CultureInfo.InvariantCulture), null);
         RoomDepthChips.Picked += id => SetRoomSize(null, float.Parse(id, System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    // 選ぶ欄の id にする数（不変の書式、要らない 0 は付けない）
+    static string F(float v) => v.ToString("0.##", Inv);
+
+    // 部屋の広さを変える（null の辺は今の床のまま）
+    void SetRoomSize(float? w, float? l)
+    {
+        // Only a room the set lets resize takes a new size; the size goes into the overrides the
+        // way the set file writes it (background.room.size_m).
+        if (_plan?.Floor is not { } fr || (_plan.Walls && !_plan.RoomResizable)) return;
+        float nw = w ?? fr.Item2.X - fr.Item1.X, nl = l ?? fr.Item2.Y - fr.Item1.Y;
+        PushPlanUndo();
+        var bg = _planOverrides["background"] as JsonObject ?? new JsonObject();
+        var room = bg["room"] as JsonObject ?? new JsonObject();
+        room["size_m"] = new JsonArray(nw, nl);
+        bg["room"] = room;
+        _planOverrides["background"] = bg;
+        _planSetDirty = true;
+        Log($"[Plan] 部屋の広さ → {F(nw)}×{F(nl)}m");
+        RefreshPlanProps();
+        RefreshPlanView();
     }
 
     // 間取りの面を 3D の面と同じ場所・余白に置く

@@ -31,14 +31,14 @@ public partial class DemoPage : RbfxHostPage
         // ignored.
         if (_player == null) return;
         // 口の動きはクリップ単位ではなく id 単位で引き直す
-        var lips = _player.Lips.ToDictionary(l => l.Clip.Id, l => l.Env, StringComparer.Ordinal);
+        var lips = _player.Lips.ToDictionary(l => l.clip.Id, l => l.envelope, StringComparer.Ordinal);
         scene = scene with { Audio = [.. scene.Audio.Select(a =>
         {
             var saved = a.Lipsync;
             // Only viseme lip sync saved without its track is filled in; any other audio entry is
             // kept exactly as saved.
             if (saved == null || !saved.IsVisemes || saved.Track != null) return a;
-            var track = _player.Lips.FirstOrDefault(l => l.Clip.Id == a.Id).Clip?.Lipsync;
+            var track = _player.Lips.FirstOrDefault(l => l.clip.Id == a.Id).clip?.Lipsync;
             // The live track is borrowed only when it exists and came from the same file, so a
             // clip whose lip file changed keeps its trackless saved entry.
             if (track is not { Track: not null } || track.File != saved.File) return a;
@@ -125,7 +125,7 @@ public partial class DemoPage : RbfxHostPage
         ScenesProblems.IsVisible = false;
         ScenesStatus.Text = Str.Scenes_Hint;
         LogScenes("一覧を開く", "", true, "");
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     /// <summary>一覧の「戻る」：ホームから来たときはホームへ戻る</summary>
@@ -333,7 +333,7 @@ public partial class DemoPage : RbfxHostPage
         ShowScenesProblem(null);
         _scenesMsg = (null, null, "scene");
         LogScenes("選ぶ", id, true, "");
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     async Task ScenesOpenAsync(string id)
@@ -375,7 +375,7 @@ public partial class DemoPage : RbfxHostPage
             LogScenes("複製", entry.Id, false, ex.Message);
             ShowScenesProblem(Str.Scenes_DuplicateFailed(ex.Message));
         }
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 
     async Task ScenesRenameAsync(string id, string name)
@@ -433,6 +433,6 @@ public partial class DemoPage : RbfxHostPage
             ShowScenesProblem(Str.Scenes_RenameFailed(ex.Message));
         }
         // The panel is rebuilt after both success and failure.
-        await RebuildScenesPanelAsync();
+        await BuildScenesListAsync();
     }
 }
