@@ -34,6 +34,7 @@ public partial class DemoPage
     public DemoPage()
     {
         InitializeComponent();
+        InitPart2Views();
         Instance = this;
         InitPicks();
         InitTierLocks();

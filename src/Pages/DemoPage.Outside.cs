@@ -17,9 +17,6 @@ public partial class DemoPage : RbfxHostPage
     /// <summary>確かめの間は AR を始めない（Home の確かめが立てる）。</summary>
     internal static bool NoArForCheck;
 
-    /// <summary>3D で見るが開いた（「開いた…」）か開けなかった理由を待つ口（AssetHubPage から）。</summary>
-    internal static TaskCompletionSource<string>? AssetPreviewStarted;
-
     /// <summary>着ている服の一つ（確かめ用）。</summary>
     internal sealed record GarmentForCheck(string Type);
 
@@ -28,14 +25,6 @@ public partial class DemoPage : RbfxHostPage
 
     /// <summary>3D で見るの形のままか。</summary>
     internal bool AssetViewOn => _assetView != null;
-
-    /// <summary>3D で見るの場面が開き、再生の用意ができたか。</summary>
-    internal bool AssetPreviewReadyForCheck =>
-        _assetView != null && !_assetPending && _player != null && _openSceneId == AssetPreviewSceneId;
-
-    /// <summary>3D で見るの帯の形：タブ・再生の列・書き出しが出ていないか。</summary>
-    internal bool AssetPreviewChromeForCheck =>
-        _assetView != null && !TabBar.IsVisible && !TransportRow.IsVisible && !TabExportButton.IsVisible;
 
     /// <summary>見ている素材（または試着）の像を、回さずに正方の JPEG で撮る。見ていなければ null。</summary>
     internal async Task<byte[]?> AssetStillForCheckAsync(int size)
