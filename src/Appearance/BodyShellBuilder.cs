@@ -94,6 +94,15 @@ public static class BodyShellBuilder
         float[]? Uv = null, ShellMaterial? Material = null,
         double LiftCm = 0, bool ClosedSurface = false, double HeelTiltDeg = 0, bool HideUnderCloth = false)
     {
+        /// <summary>三角形の並び。殻の下を外すと、写しの後で入れ替える。</summary>
+        public uint[] Indices { get; set; } = Indices;
+        /// <summary>作り方の報告。写しの後で書き足す。</summary>
+        public string Note { get; set; } = Note;
+        /// <summary>頂点ごとの UV。写しの後で入れ替える。</summary>
+        public float[]? Uv { get; set; } = Uv;
+        /// <summary>殻の材質。写しの後で品物の材質に替える。</summary>
+        public ShellMaterial? Material { get; set; } = Material;
+
         /// <summary>頂点の数。境で切った頂点も数える。</summary>
         public int VertexCount => RestCm.Length;
 

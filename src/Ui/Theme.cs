@@ -26,6 +26,8 @@ public static class Theme
     public static readonly Color DangerText = Color.FromArgb("#E57368");
     public static readonly Color Success = Color.FromArgb("#4CB782");
     public static readonly Color Disabled = Color.FromArgb("#5A5F6B");
+    /// <summary>板や案内の見出しの色。</summary>
+    public static readonly Color Nav = Color.FromArgb("#F3F1EC");
 
     /// <summary>サーフェス上テキストのフォント（MAUI フォント名 = PostScript 名）。</summary>
     public const string Font = "ZenKaku";
