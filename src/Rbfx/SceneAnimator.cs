@@ -48,7 +48,8 @@ public sealed class SceneAnimator
     /// 台本に要る動き・層ごとの専用 .ani をリターゲットして、キャッシュの demo_ani へ書き出す。
     /// </summary>
     /// <param name="clearOld">古い .ani を消す。</param>
-    public async Task<string> PrepareAsync(ScenePlayer player, IReadOnlyList<MotionLibrary.Info> library, bool clearOld = true)
+    /// <param name="includeNeck">首（Head1）の骨の動きも .ani に入れる。false なら首は視線だけで回す。</param>
+    public async Task<string> PrepareAsync(ScenePlayer player, IReadOnlyList<MotionLibrary.Info> library, bool clearOld = true, bool includeNeck = true)
     {
         // Stopping first means _playing never refers to paths that are about to be cleared or
         // deleted.
@@ -109,6 +110,8 @@ public sealed class SceneAnimator
 
                 result = MotionRetargeter.Retarget(ani, _scene.Rest, _scene.RootOffsetScale, motion,
                     true);
+                // Without the neck, the neck bone's track is dropped so only the gaze turns it.
+                if (!includeNeck) result.Ani.Tracks.RemoveAll(t => t.Name == "Head1");
                 retargeted[(motion, mirror, intensity)] = result;
                 foreach (var b in result.MissingBones)
                 {
@@ -118,7 +121,7 @@ public sealed class SceneAnimator
 
             // パスは体・動き・反転・強度・層で決める。
             string path = Path.Combine(dir, $"{_scene.BodyTag}_{motion}{(mirror ? "_M" : "")}"
-                                            + $"{(intensity != 1.0 ? $"_I{(int)Math.Round(intensity * 1000)}" : "")}_L{layer}.ani");
+                                            + $"{(intensity != 1.0 ? $"_I{(int)Math.Round(intensity * 1000)}" : "")}{(includeNeck ? "" : "_NN")}_L{layer}.ani");
             // Example path: a motion walk, mirrored, at intensity 0.5 on layer 1 ends in
             // walk_M_I500_L1.ani.
             result.Ani.Write(path);
