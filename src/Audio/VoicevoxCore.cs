@@ -65,6 +65,21 @@ public sealed class VoicevoxCore : IDisposable
     public static Component FindComponentOrThrow() => FindComponent()
         ?? throw new InvalidOperationException("部品がアプリに無い（Tools/Speech/fetch_voicevox.sh で取ってビルドする）");
 
+    /// <summary>アプリ全体で使い回す合成器。EnsureDefaultData が一度だけ作る（無ければ null）。</summary>
+    public static VoicevoxCore? Default { get; private set; }
+    static readonly object DefaultLock = new();
+
+    /// <summary>同梱の辞書と声のモデルで既定の合成器を用意し、何を読んだかを言う。部品が無ければ理由のある例外。</summary>
+    public static string EnsureDefaultData()
+    {
+        lock (DefaultLock)
+        {
+            // The synthesizer is built once per process; later calls only report what it holds.
+            Default ??= new VoicevoxCore(FindComponentOrThrow());
+            return $"VOICEVOX CORE {Default.Version}・辞書 {Default._component.DictDir}・声 {Default._styles.Keys.Select(k => k.Speaker).Distinct().Count()} 人 {Default._styles.Count} スタイル";
+        }
+    }
+
     [DllImport(Lib)] static extern nint voicevox_get_version();
     [DllImport(Lib)] static extern nint voicevox_error_result_to_message(int code);
     [DllImport(Lib)] static extern LoadOrtOptions voicevox_make_default_load_onnxruntime_options();

@@ -17,7 +17,7 @@ using NorroRia.Utilities;
 namespace NorroRia.Audio;
 
 /// <summary>台本のある録音を、アプリの中で VOICEVOX で合成して、喋り音声と口の形のキーを作る（SPEC-DES-014）。素材 JSON の speech を持つ録音に 1 つずつ当てる。</summary>
-public static class VoicevoxSpeech
+public static partial class VoicevoxSpeech
 {
     /// <summary>
     /// Output rate. It is exactly twice CoreRate, so Upsample2x's doubling lands the engine audio
@@ -78,7 +78,7 @@ public static class VoicevoxSpeech
     /// Start and End are the first consonant onset and last syllable end within Samples. Write uses
     /// them to align lines and ignores the engine's leading and trailing silence.
     /// </summary>
-    sealed record Spoken(double[] Samples, double Start, double End, List<Key> Keys, string Credit, string Version);
+    sealed record LineAudio(double[] Samples, double Start, double End, List<Key> Keys, string Credit, string Version);
 
     /// <summary>
     /// One lip-shape key: time in seconds, viseme name, and weight.
@@ -153,11 +153,11 @@ public static class VoicevoxSpeech
         // synthesized line.
         var total = scriptsOf.Sum(s => s.Lines.Count);
         var done = 0;
-        var synthed = new List<(string Id, SortedDictionary<string, JsonNode?> Voices, List<(ScriptLine Line, Spoken Said)> Parts)>();
+        var synthed = new List<(string Id, SortedDictionary<string, JsonNode?> Voices, List<(ScriptLine Line, LineAudio Said)> Parts)>();
         foreach (var (id, voices, lines) in scriptsOf)
         {
             log?.Invoke($"録音「{id}」：{lines.Count} 文を合成する");
-            var parts = new List<(ScriptLine, Spoken)>();
+            var parts = new List<(ScriptLine, LineAudio)>();
             foreach (var line in lines) { Cancel(); progress?.Invoke(++done, total); parts.Add((line, SynthLine(core, line.Text, line.Voice, log))); }
             synthed.Add((id, voices, parts));
         }
@@ -176,7 +176,7 @@ public static class VoicevoxSpeech
     static double Frames(double sec, double speed) => MathF.Round(MathF.Round((float)sec * (float)Fps) / (float)speed) / Fps;
 
     /// <summary>1 文を合成して、48kHz の音と口の形のキーを返す。</summary>
-    static Spoken SynthLine(VoicevoxCore core, string text, JsonObject voice, Action<string>? log)
+    static LineAudio SynthLine(VoicevoxCore core, string text, JsonObject voice, Action<string>? log)
     {
         var speaker = Str(voice["speaker"]) ?? throw new InvalidOperationException("VOICEVOX の voice には speaker が要る");
         var style = Str(voice["style"]) ?? "ノーマル";
@@ -415,10 +415,10 @@ public static class VoicevoxSpeech
 
     // --- 1 つの録音にまとめる。
 
-    static Written Write(string outDir, string audioId, SortedDictionary<string, JsonNode?> voices, List<(ScriptLine Line, Spoken Said)> parts)
+    static Written Write(string outDir, string audioId, SortedDictionary<string, JsonNode?> voices, List<(ScriptLine Line, LineAudio Said)> parts)
     {
         // 文ごとに開始時刻を決めて、音声を積む。
-        var so = new List<(ScriptLine Line, Spoken Said, double Off, double ArgStart, double ArgEnd)>();
+        var so = new List<(ScriptLine Line, LineAudio Said, double Off, double ArgStart, double ArgEnd)>();
         // pos tracks where the previous line's speech ended on the recording timeline.
         double pos = HeadS;
         for (var i = 0; i < parts.Count; i++)
