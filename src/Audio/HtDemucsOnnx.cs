@@ -74,9 +74,9 @@ public sealed class HtDemucsOnnx : IDisposable
         double mean = 0;
         for (int i = 0; i < n; i++) mean += (pcm[0][i] + pcm[1][i]) * 0.5;
         mean /= Math.Max(1, n);
-        double var = 0;
-        for (int i = 0; i < n; i++) { double d = (pcm[0][i] + pcm[1][i]) * 0.5 - mean; var += d * d; }
-        double std = Math.Sqrt(var / Math.Max(1, n - 1));
+        double sq = 0;
+        for (int i = 0; i < n; i++) { double d = (pcm[0][i] + pcm[1][i]) * 0.5 - mean; sq += d * d; }
+        double std = Math.Sqrt(sq / Math.Max(1, n - 1));
         double scale = std > 1e-8 ? std : 1;
         int padded = n + 2 * MaxShift;
         var mix = new float[Channels][];
