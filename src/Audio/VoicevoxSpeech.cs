@@ -4,7 +4,9 @@
  * keys built from the engine's phoneme timings. SynthScene checks every selected script before it
  * synthesizes anything, and synthesizes every line before it writes anything. Write then lays the
  * lines end to end with pauses, mixes them, and merges their keys. It writes a WAV, a viseme JSON
- * and a description JSON whose shared file stem carries a hash of the voice settings.
+ * and a description JSON whose shared file stem carries a hash of the voice settings. Beside that,
+ * TryOf reads a "speaker key: text" line and Synthesize turns plain jobs into WAV bytes on the
+ * shared engine that VoicevoxCore.EnsureDefaultData prepares.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -17,7 +19,7 @@ using NorroRia.Utilities;
 namespace NorroRia.Audio;
 
 /// <summary>台本のある録音を、アプリの中で VOICEVOX で合成して、喋り音声と口の形のキーを作る（SPEC-DES-014）。素材 JSON の speech を持つ録音に 1 つずつ当てる。</summary>
-public static partial class VoicevoxSpeech
+public static class VoicevoxSpeech
 {
     /// <summary>
     /// Output rate. It is exactly twice CoreRate, so Upsample2x's doubling lands the engine audio
@@ -84,6 +86,42 @@ public static partial class VoicevoxSpeech
     /// One lip-shape key: time in seconds, viseme name, and weight.
     /// </summary>
     readonly record struct Key(double T, string V, double W);
+
+    // --- 既定の合成器で文を 1 つずつ合成する（VoicevoxCore.EnsureDefaultData の後）。
+
+    /// <summary>合成する 1 件：文と、声のスタイルの番号。</summary>
+    public sealed record Job(string Kana, uint Style);
+
+    /// <summary>合成した 1 件：もとの依頼と、CORE が出した WAV。</summary>
+    public sealed record Piece(Job Job, byte[] Payload);
+
+    /// <summary>台本の 1 行を読んだもの：読む文と、話者（CoreSpeakerMap の引いた名前）。</summary>
+    public sealed record Spoken(string Kana, string SpeakerId);
+
+    /// <summary>既定の合成器が用意できているか（VoicevoxCore.EnsureDefaultData の後で true）。</summary>
+    public static bool IsPrepared => VoicevoxCore.Default is not null;
+
+    /// <summary>「話者のキー: 文」の 1 行を読む。キーが知られていないか文が空なら null。</summary>
+    public static Spoken? TryOf(string line)
+    {
+        var at = line.IndexOf(':');
+        if (at <= 0) return null;
+        var key = line[..at].Trim();
+        var text = line[(at + 1)..].Trim();
+        if (text.Length == 0 || !CoreSpeakerMap.TryGet(key, out var speaker)) return null;
+        return new Spoken(text, speaker);
+    }
+
+    /// <summary>依頼を順に合成して、WAV を返す。用意が済んでいなければ理由のある例外。</summary>
+    public static IReadOnlyList<Piece> Synthesize(IReadOnlyList<Job> jobs)
+    {
+        var core = VoicevoxCore.Default
+            ?? throw new InvalidOperationException("VOICEVOX CORE の用意が済んでいない（先に VoicevoxCore.EnsureDefaultData）");
+        var pieces = new List<Piece>(jobs.Count);
+        foreach (var job in jobs)
+            pieces.Add(new Piece(job, core.Synthesize(core.CreateAudioQuery(job.Kana, job.Style), job.Style)));
+        return pieces;
+    }
 
     /// <summary>場面の JSON を読んで、台本のある録音を合成する。</summary>
     /// <param name="onlyAudio">録音の id を絞ったとき、印が付いていても触らない。</param>
