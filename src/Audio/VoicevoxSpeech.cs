@@ -4,7 +4,9 @@
  * keys built from the engine's phoneme timings. SynthScene checks every selected script before it
  * synthesizes anything, and synthesizes every line before it writes anything. Write then lays the
  * lines end to end with pauses, mixes them, and merges their keys. It writes a WAV, a viseme JSON
- * and a description JSON whose shared file stem carries a hash of the voice settings.
+ * and a description JSON whose shared file stem carries a hash of the voice settings. Beside that,
+ * TryOf reads a "speaker key: text" line and Synthesize turns plain jobs into WAV bytes on the
+ * shared engine that VoicevoxCore.EnsureDefaultData prepares.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -78,12 +80,48 @@ public static class VoicevoxSpeech
     /// Start and End are the first consonant onset and last syllable end within Samples. Write uses
     /// them to align lines and ignores the engine's leading and trailing silence.
     /// </summary>
-    sealed record Spoken(double[] Samples, double Start, double End, List<Key> Keys, string Credit, string Version);
+    sealed record LineAudio(double[] Samples, double Start, double End, List<Key> Keys, string Credit, string Version);
 
     /// <summary>
     /// One lip-shape key: time in seconds, viseme name, and weight.
     /// </summary>
     readonly record struct Key(double T, string V, double W);
+
+    // --- 既定の合成器で文を 1 つずつ合成する（VoicevoxCore.EnsureDefaultData の後）。
+
+    /// <summary>合成する 1 件：文と、声のスタイルの番号。</summary>
+    public sealed record Job(string Kana, uint Style);
+
+    /// <summary>合成した 1 件：もとの依頼と、CORE が出した WAV。</summary>
+    public sealed record Piece(Job Job, byte[] Payload);
+
+    /// <summary>台本の 1 行を読んだもの：読む文と、話者（CoreSpeakerMap の引いた名前）。</summary>
+    public sealed record Spoken(string Kana, string SpeakerId);
+
+    /// <summary>既定の合成器が用意できているか（VoicevoxCore.EnsureDefaultData の後で true）。</summary>
+    public static bool IsPrepared => VoicevoxCore.Default is not null;
+
+    /// <summary>「話者のキー: 文」の 1 行を読む。キーが知られていないか文が空なら null。</summary>
+    public static Spoken? TryOf(string line)
+    {
+        var at = line.IndexOf(':');
+        if (at <= 0) return null;
+        var key = line[..at].Trim();
+        var text = line[(at + 1)..].Trim();
+        if (text.Length == 0 || !CoreSpeakerMap.TryGet(key, out var speaker)) return null;
+        return new Spoken(text, speaker);
+    }
+
+    /// <summary>依頼を順に合成して、WAV を返す。用意が済んでいなければ理由のある例外。</summary>
+    public static IReadOnlyList<Piece> Synthesize(IReadOnlyList<Job> jobs)
+    {
+        var core = VoicevoxCore.Default
+            ?? throw new InvalidOperationException("VOICEVOX CORE の用意が済んでいない（先に VoicevoxCore.EnsureDefaultData）");
+        var pieces = new List<Piece>(jobs.Count);
+        foreach (var job in jobs)
+            pieces.Add(new Piece(job, core.Synthesize(core.CreateAudioQuery(job.Kana, job.Style), job.Style)));
+        return pieces;
+    }
 
     /// <summary>場面の JSON を読んで、台本のある録音を合成する。</summary>
     /// <param name="onlyAudio">録音の id を絞ったとき、印が付いていても触らない。</param>
@@ -153,11 +191,11 @@ public static class VoicevoxSpeech
         // synthesized line.
         var total = scriptsOf.Sum(s => s.Lines.Count);
         var done = 0;
-        var synthed = new List<(string Id, SortedDictionary<string, JsonNode?> Voices, List<(ScriptLine Line, Spoken Said)> Parts)>();
+        var synthed = new List<(string Id, SortedDictionary<string, JsonNode?> Voices, List<(ScriptLine Line, LineAudio Said)> Parts)>();
         foreach (var (id, voices, lines) in scriptsOf)
         {
             log?.Invoke($"録音「{id}」：{lines.Count} 文を合成する");
-            var parts = new List<(ScriptLine, Spoken)>();
+            var parts = new List<(ScriptLine, LineAudio)>();
             foreach (var line in lines) { Cancel(); progress?.Invoke(++done, total); parts.Add((line, SynthLine(core, line.Text, line.Voice, log))); }
             synthed.Add((id, voices, parts));
         }
@@ -176,7 +214,7 @@ public static class VoicevoxSpeech
     static double Frames(double sec, double speed) => MathF.Round(MathF.Round((float)sec * (float)Fps) / (float)speed) / Fps;
 
     /// <summary>1 文を合成して、48kHz の音と口の形のキーを返す。</summary>
-    static Spoken SynthLine(VoicevoxCore core, string text, JsonObject voice, Action<string>? log)
+    static LineAudio SynthLine(VoicevoxCore core, string text, JsonObject voice, Action<string>? log)
     {
         var speaker = Str(voice["speaker"]) ?? throw new InvalidOperationException("VOICEVOX の voice には speaker が要る");
         var style = Str(voice["style"]) ?? "ノーマル";
@@ -415,10 +453,10 @@ public static class VoicevoxSpeech
 
     // --- 1 つの録音にまとめる。
 
-    static Written Write(string outDir, string audioId, SortedDictionary<string, JsonNode?> voices, List<(ScriptLine Line, Spoken Said)> parts)
+    static Written Write(string outDir, string audioId, SortedDictionary<string, JsonNode?> voices, List<(ScriptLine Line, LineAudio Said)> parts)
     {
         // 文ごとに開始時刻を決めて、音声を積む。
-        var so = new List<(ScriptLine Line, Spoken Said, double Off, double ArgStart, double ArgEnd)>();
+        var so = new List<(ScriptLine Line, LineAudio Said, double Off, double ArgStart, double ArgEnd)>();
         // pos tracks where the previous line's speech ended on the recording timeline.
         double pos = HeadS;
         for (var i = 0; i < parts.Count; i++)
