@@ -1,6 +1,6 @@
 /*
- * Finds the song separation model (htdemucs.onnx). ATOI_DEMUCS_MODEL names a file outright;
- * otherwise the app data folder's models/ is looked at, and then the app package's models/, whose
+ * Finds the song separation model (htdemucs.onnx): the app data folder's models/ is looked at
+ * first, and then the app package's models/, whose
  * copy is written once into app data so the runtime can open it by path. The model is not bundled
  * with this build, so with none of these present ResolveAsync says so plainly.
  */
@@ -13,12 +13,9 @@ public static class DemucsModel
 {
     public const string FileName = "htdemucs.onnx";
 
-    /// <summary>モデルのパスと、どこから来たか（env・app・package）。無ければ FileNotFoundException。</summary>
+    /// <summary>モデルのパスと、どこから来たか（app・package）。無ければ FileNotFoundException。</summary>
     public static async Task<(string Path, string From)> ResolveAsync()
     {
-        if (Environment.GetEnvironmentVariable("ATOI_DEMUCS_MODEL") is { Length: > 0 } env)
-            return File.Exists(env) ? (env, "env") : throw new FileNotFoundException($"ATOI_DEMUCS_MODEL のモデル {env} が無い", env);
-
         var local = Path.Combine(FileSystem.AppDataDirectory, "models", FileName);
         if (File.Exists(local)) return (local, "app");
 
@@ -26,7 +23,7 @@ public static class DemucsModel
         try { src = await FileSystem.OpenAppPackageFileAsync("models/" + FileName); }
         catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
         {
-            throw new FileNotFoundException($"歌声を分けるモデル {FileName} が無い（アプリに同梱せず、{local} にも無い。ATOI_DEMUCS_MODEL で置き場を指せる）", local);
+            throw new FileNotFoundException($"歌声を分けるモデル {FileName} が無い（アプリに同梱せず、{local} にも無い）", local);
         }
         // The package copy goes through a temporary name so a half-written model is never found.
         await using (src)
