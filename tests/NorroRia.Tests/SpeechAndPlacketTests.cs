@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NorroRia.Tests;
 
-public class LibGaps2Tests
+public class SpeechAndPlacketTests
 {
     const int Rate = 16000;
 
