@@ -79,7 +79,7 @@ public partial class DemoPage : RbfxHostPage
         if (GarmentAssets.Enabled && !GarmentAssets.Building)
         {
             (liveKey, stepNames) = await GarmentAssets.KeyAsync(bodyId, baker.BodyKey, garments, lightLevel,
-                n => CaptureParamsFor(n, garments, steps));
+                n => OverridesFor(n, garments, steps));
             if (!GarmentLiveCache.SkipAssets)   // EVSALIA_GARMENT_ASSETS=skip ならこの箱を開けない
             {
                 // On a hit the plan is stored under memoryKey before returning, so the next call
@@ -100,7 +100,7 @@ public partial class DemoPage : RbfxHostPage
             // Stale entries are purged before the load, and both steps run on the thread pool.
             await Task.Run(() => GarmentLiveCache.PurgeStale(Log));
             cacheLiveKey = GarmentLiveCache.Key(liveKey, cacheKey);
-            if (await Task.Run(() => GarmentLiveCache.TryLoad(cacheLiveKey)) is { } l)
+            if (await Task.Run(() => GarmentLiveCache.TryLoad(bodyId, set, cacheLiveKey, Log)) is { } l)
             {
                 _planCache[memoryKey] = (l.Plan, l.Hidden);
                 return (l.Plan, l.Hidden, $"場面ごとの控えを読んだ {l.ReadMs:0}ms（場面 {l.Meta.Scene}・{l.Meta.BuiltOn} で {l.Meta.Created:yyyy-MM-dd HH:mm} に作った・検査なし・1 フレーム {l.Plan.MsPerFrame:0.00}ms）");
@@ -138,7 +138,7 @@ public partial class DemoPage : RbfxHostPage
             if (hidden is null)
             {
                 var layers = BakeLayers(garments, plan.APoseBakes(), plan);
-                var (keep, line) = await Task.Run(() => BodyExposure.HiddenMask(layers, bodySkin, garments));
+                var (keep, line) = await Task.Run(() => BakeCheck.HiddenBody(bodySkin, layers));
                 Log("[Actors] " + bodyId + "：" + line);
                 BakeStore.SaveMeta(sceneDir, new
                 {
@@ -168,7 +168,7 @@ public partial class DemoPage : RbfxHostPage
                 plan.BuildSeconds, plan.MsPerFrame, plan.Garments.Select(g => g.Verts).ToArray(), 0L, "",
                 "端末で作った控え（検査なし）", plan.Note, null, null);
             var keepBody = hidden;
-            await Task.Run(() => GarmentLiveCache.Save(cacheLiveKey, plan, meta, keepBody));
+            await Task.Run(() => GarmentLiveCache.Save(bodyId, set, cacheLiveKey, plan, keepBody, meta, Log));
         }
 
         // Invariant culture keeps a dot as the decimal point; the total, preparation and plan

@@ -62,7 +62,7 @@ public partial class DemoPage : RbfxHostPage
             // Sorting by At makes each FirstOrDefault below take the earliest matching cut.
             var cuts = _player.Source.Camera.OrderBy(c => c.At).ToList();
             var picks = new List<(string Name, double At, ScenePlayer.CameraCut Cut)>();
-            var pick = cuts.FirstOrDefault(c => Presenter.ViewNever(c.View));
+            var pick = cuts.FirstOrDefault(c => ViewNever(c.View));
             if (pick != null) picks.Add(($"視点 {pick.View}", CameraCatchAt(pick), pick));
             var slides = cuts.FirstOrDefault(c => c.SlidesFull);
             if (slides != null) picks.Add(("全面", CameraCatchAt(slides), slides));

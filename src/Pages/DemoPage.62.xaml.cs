@@ -123,7 +123,7 @@ public partial class DemoPage
                 // If the shifted anchors are missing, the current anchors are used; cam stays null
                 // when neither is available.
                 var anch = Shifted(_player.ActorId, _camAnchors, t) ?? AnchorsNow;
-                var cam = anch is null ? null : (Pose?)_player.CameraAt(t, anch, _views, FrameAspect, CurrentBackdrop());
+                var cam = anch is null ? null : (NorroRia.Motion.SceneCamera.Pose?)_player.CameraAt(t, anch, _views, FrameAspect, CurrentBackdrop());
                 // 寄って撮る位置と名前
                 var shotSpots = new List<(string label, Vector3 p)>();
                 // A recorded point in app centimetres is converted to world metres and gets an
@@ -152,7 +152,7 @@ public partial class DemoPage
                     foreach (var (vn, vd) in views) {
                         // Places the camera 0.55 units out from the spot along the view direction,
                         // looking at the spot.
-                        ApplyPose(new Pose(bz + vd * 0.55f, bz), 0, 0);
+                        ApplyPose(new NorroRia.Motion.SceneCamera.Pose(bz + vd * 0.55f, bz), 0, 0);
                         await Task.Delay(LoadFramesMaxImages);
                         SaveShot(dir, $"{tag}{bl}_{vn}");
                     }

@@ -39,7 +39,7 @@ public partial class DemoPage : RbfxHostPage
         {
             // 待つめくりの手前へ。骨の速さは乗ったこまだけで見るので、
             // この直後の 1 コマ（時刻が飛ぶ）の分は流し始めた後に捨てる。
-            var wait = cues.FirstOrDefault(c => c.Wait);
+            var wait = cues.FirstOrDefault(c => c.Wait == true);
             // With no waiting cue nothing else can run. The return still passes through finally,
             // but no summary line is logged.
             if (wait is null) { Log("[Slides] NG 待つめくりが無い"); return; }
@@ -74,7 +74,7 @@ public partial class DemoPage : RbfxHostPage
             // The held clock must sit exactly WaitLeadSeconds before the cue start, within 1e-6,
             // on the same cue found above.
             Check(wasWaiting && _slideWait == wait && Math.Abs(_clock - (wait.Start!.Value - WaitLeadSeconds)) < 0.000001,
-                string.Create(SlidesInv, $"待つ所で止まった：{wait.Index} 枚目の手前 {_clock:0.000} 秒（めくり {wait.Start:0.000} 秒）・画面 {string.Join("・", _scene.StageSet.Screens.Select(screen => screen.Path))}"));
+                string.Create(SlidesInv, $"待つ所で止まった：{wait.Index} 枚目の手前 {_clock:0.000} 秒（めくり {wait.Start:0.000} 秒）・画面 {string.Join("・", _scene.StageSet.Screens.Select(screen => screen.Key))}"));
             if (wasWaiting)
                 await HintCheckWaitingAsync(hintDir, Have);
             // After 1.5 s the clock must be unchanged within 1e-9, while the probe still sees more
@@ -91,7 +91,7 @@ public partial class DemoPage : RbfxHostPage
             PresenterInput.Raise(PresenterInput.Command.Next, "check");
             await Task.Delay(700);
             Check(_slideWait is null && _running && _clock > wait.Start!.Value,
-                string.Create(SlidesInv, $"次へでめくって流れた（{_clock:0.000} 秒）・画面 {string.Join("・", _scene.StageSet.Screens.Select(screen => screen.Path))}"));
+                string.Create(SlidesInv, $"次へでめくって流れた（{_clock:0.000} 秒）・画面 {string.Join("・", _scene.StageSet.Screens.Select(screen => screen.Key))}"));
             Have(_slideHint is null || !_slideHint.Visible, "めくった後は札が隠れた（見えている " + _slideHint?.Visible + "）");
             Have(SlideCountLabel.Text == Localization.Str.Slides_Count(wait.Index, cues.Count), "めくった後の枚数「" + SlideCountLabel.Text + "」（" + wait.Index + " / " + cues.Count + " のはず）");
             // The limit is 1.3 times the unpaused peak plus 30 cm/s. For a 100 cm/s baseline, the
@@ -99,7 +99,7 @@ public partial class DemoPage : RbfxHostPage
             Have(_motionProbe.MaxSpeed <= plainMaxSpeed * 1.3 + 30, string.Create(SlidesInv, $"続きのつなぎ（0.3 秒）の骨の速さの最大 {_motionProbe.MaxSpeed:0}cm/秒・1 コマの最大 {_motionProbe.MaxCm:0.00}cm（待たずに流した同じ区間 {plainMaxSpeed:0}cm/秒・{plainMax:0.00}cm。速さが 1.3 倍＋30cm/秒まで）"));
 
             // 流れている間も、次へを押せる：動画の流れを止めず、めくりだけ動く
-            var island = cues.FirstOrDefault(c => !c.Wait);
+            var island = cues.FirstOrDefault(c => c.Wait != true);
             if (island is not null)
             {
                 _motionProbe.Reset();

@@ -168,7 +168,7 @@ public partial class DemoPage
                 // after, so it holds the sample only during this pass.
                 Environment.SetEnvironmentVariable("EVSALIA_DEBUG_BODYVERT", string.Join(",", sample));
                 var layers = BakeLayers(plan.Garments.Select(g => g.Id), plan.APoseBakes(), plan, noPuffRim);
-                var (hidden, why) = await Task.Run(() => ExplainHiddenTriangles(skin, layers));
+                var (hidden, why) = await Task.Run(() => BakeCheck.HiddenBody(skin, layers));
                 Environment.SetEnvironmentVariable("EVSALIA_DEBUG_BODYVERT", null);
 
                 int diff = 0;

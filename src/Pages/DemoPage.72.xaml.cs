@@ -82,7 +82,7 @@ public partial class DemoPage
             using (OpSpans.Measure("段の組の資産があるか"))
             {
                 var (key, _) = await GarmentAssets.KeyAsync(pattern.BodyId, bodyKey, garments, LightLevel,
-                    g => GarmentStepParams(g, garments, steps));
+                    g => OverridesFor(g, garments, steps));
                 if (!await GarmentAssets.ExistsAsync(pattern.BodyId, garments, LightLevel, key, tag))
                     return (false, $"前もって作っていない段の組（{GarmentAssets.SetName(garments, LightLevel, tag)}・鍵 {key}）。替えない");
             }

@@ -20,7 +20,7 @@ public partial class DemoPage : RbfxHostPage
 {
 	/// <summary>Writes a short check-only preview scene for one catalog asset, using the first sample
 	/// actor's appearance (or a default body when there are no samples).</summary>
-	protected override async Task RenderAssetPreviewAsync(Asset asset, DemoMode? mode = null, IReadOnlyList<string>? arguments = null)
+	private async Task RenderAssetPreviewAsync(Asset asset, IReadOnlyList<string>? arguments = null)
 	{
 		// Deep-cloning the first sample's appearance lets the sit branch below change garments
 		// without altering the stored sample.
@@ -93,13 +93,13 @@ public partial class DemoPage : RbfxHostPage
 				: new System.Text.Json.Nodes.JsonObject { ["at"] = 0.0, ["frame"] = "full_body", ["actor"] = "a1" });
 		var path = SceneFilePath(AssetPreviewSceneId);
 		// The folder is created first, since writing into a missing directory throws.
-		System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+		System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
 		await File.WriteAllTextAsync(path, scene.ToJsonString(SceneWriteOptions) + "\n");
 	}
 
 	/// <summary>Waits until the renderer has ticked the given number of frames (giving up after 20 s,
 	/// or after 2 s without any draw) and logs how long that took.</summary>
-	protected override async Task WaitForFirstDrawAsync(int frames)
+	private async Task WaitForFirstDrawAsync(int frames)
 	{
 		// Setting ATOI_FIRST_DRAW_WAIT to 0 skips both the wait and the log.
 		if(Environment.GetEnvironmentVariable("ATOI_FIRST_DRAW_WAIT") == "0") return;

@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using NorroRia.Rbfx;
 using NorroRia.Services;
 using NorroRia.Storage;
-using Storage;
 using CommunityToolkit.Maui.Storage;
 using IOFile = System.IO.File;
 using MauiGraphics = Microsoft.Maui.Graphics;

@@ -43,8 +43,8 @@ public partial class DemoPage
 
         var (valid, notes2) = ScenePlayer.ValidateSlides(
             slides, sceneDir, lengthSeconds, file => SlidePageCount(file, sceneDir, pdf, force), screens,
-            videoKeys: known.Where(Rbfx.FrameScreen.IsVideoKey).ToList(),
-            videoReasonOf: VideoUnsupportedReason);
+            otherProps: known,
+            videoUnsupported: VideoUnsupportedReason);
         notes.AddRange(notes2);
 
         var sw       = Stopwatch.StartNew();
@@ -58,7 +58,7 @@ public partial class DemoPage
             {
                 // Each cue is awaited in turn, so pages render one after another, and a failure
                 // drops only that cue with a note.
-                var r = await Task.Run(() => SlideRenderer.Fit(screen, cue.Kind, cue.Index, sceneDir, pdf));
+                var r = await Task.Run(() => SlideRenderer.Render(sceneDir, cue, screen.Aspect, screen.Spec.Back, pdf, force));
                 rendered.Add((cue, r));
                 Log($"[Slides] {cue.Index} 枚目 {cue.Label}：{cue.Start?.ToString("0.000", SlidesInv)} 秒（目印 {cue.Marker}）" +
                     $"・画面 {cue.Screen}・{(r.Cached ? "置き場の絵" : $"描いた {r.Via}・元 {r.SourceW}×{r.SourceH}")}" +

@@ -1,0 +1,166 @@
+/*
+ * Helpers of the Create screen's self-checks. The edge watch counts the frames drawn and the time
+ * taken between a reset and its summary; the window helpers resize or turn the window so the
+ * layout follows; the shot-view helpers shrink or hide the 3D surface while a check waits and put
+ * it back. The hint check looks at the next-page plate while playback waits for a manual turn.
+ * The hair helpers apply a picked hair colour to the wig and turn the tailor screen once to see
+ * that the hair tab survives the new layout. The prop preview places one prop in the plain room
+ * with an asset_view view fitted to it.
+ */
+using System.Diagnostics;
+using System.Globalization;
+using System.Numerics;
+using System.Text.Json.Nodes;
+using NorroRia.Motion;
+using NorroRia.Rbfx;
+using NorroRia.Studio;
+using NorroRia.Ui;
+
+namespace NorroRia.Pages;
+
+public partial class DemoPage
+{
+    // 端の見張り：始めたときの描いたコマと時間
+    private long _edgeWatchFrames0;
+    private readonly Stopwatch _edgeWatchClock = new();
+    // 撮る間に変えた 3D の面の高さと見え方（戻すため）
+    private (double HeightRequest, bool Visible)? _shotViewSaved;
+
+    /// <summary>端の見張りを始め直す（描いたコマと時間をここから数える）。</summary>
+    private void EdgeWatchReset()
+    {
+        _edgeWatchFrames0 = TickedFrames;
+        _edgeWatchClock.Restart();
+    }
+
+    /// <summary>端の見張りのまとめ：始め直してから描いたコマ・時間・1 秒あたりのコマ・最後の Tick。</summary>
+    private void EdgeWatchSummary(string label)
+    {
+        long frames = TickedFrames - _edgeWatchFrames0;
+        double seconds = _edgeWatchClock.Elapsed.TotalSeconds;
+        double fps = seconds > 0 ? frames / seconds : 0;
+        Log(string.Create(CultureInfo.InvariantCulture,
+            $"[EdgeWatch] {label}：描いたコマ {frames}・{seconds:0.0} 秒（{fps:0.0} コマ/秒）・最後の Tick {LastTickMs:0} ms"));
+    }
+
+    /// <summary>切り替えを撮る時刻：切り替わりと寄りの長さの後。</summary>
+    private static double CameraCatchAt(ScenePlayer.CameraCut cut) => cut.At + Math.Max(0, cut.DurationSeconds);
+
+    /// <summary>その視点が画面の物に合わせる視点（fit_props がある）か。</summary>
+    private bool ViewNever(string? view) =>
+        view is not null && _views.Any(v => v.Id == view && v.FitProps is { Count: > 0 });
+
+    /// <summary>画面の物の四隅（無ければ空）。</summary>
+    private IEnumerable<Vector3> Covers(string key) => ScreenFitPoints(key) ?? Array.Empty<Vector3>();
+
+    /// <summary>窓の大きさを変える（並べ直しは大きさの変化で走る）。</summary>
+    private void EdgeSetWindow(double w, double h)
+    {
+        if (Window is not { } win) return;
+        win.Width = w;
+        win.Height = h;
+        ApplyLayout();
+    }
+
+    /// <summary>窓を回す（幅と高さを入れ替える）。合わせた引きと最後の切り替えは捨てる。</summary>
+    private void EdgeReset()
+    {
+        _edgeAppliedPose = null;
+        _lastCut = null;
+        if (Window is { } win) EdgeSetWindow(win.Height, win.Width);
+    }
+
+    /// <summary>撮る間、3D の面をページの高さの ratio にする（0 で隠す）。</summary>
+    private void SetShotViewRatio(double ratio)
+    {
+        _shotViewSaved ??= (Demo3DSurface.HeightRequest, Demo3DSurface.IsVisible);
+        if (ratio <= 0) Demo3DSurface.IsVisible = false;
+        else
+        {
+            Demo3DSurface.IsVisible = true;
+            Demo3DSurface.HeightRequest = Height * ratio;
+        }
+    }
+
+    /// <summary>SetShotViewRatio の前の 3D の面に戻す。</summary>
+    private void RestoreShotView()
+    {
+        if (_shotViewSaved is not { } saved) return;
+        Demo3DSurface.HeightRequest = saved.HeightRequest;
+        Demo3DSurface.IsVisible = saved.Visible;
+        _shotViewSaved = null;
+    }
+
+    /// <summary>待つめくりで止まっている間の「次へ」の札：出ているか・文言が今の案内か・画を撮る。</summary>
+    private async Task HintCheckWaitingAsync(string dir, Action<bool, string> have)
+    {
+        bool shown = await WaitUntil(() => _slideHint is { Visible: true }, 5);
+        have(shown, "待つ間は「次へ」の札が出ている（見えている " + _slideHint?.Visible + "）");
+        if (!shown) return;
+        var hint = _slideHint!;
+        have(hint.Key?.StartsWith(SlideHintText + "|", StringComparison.Ordinal) == true,
+            $"札の文言は今の案内「{SlideHintText}」（鍵 {hint.Key}）");
+        var (x, y, w, h) = hint.Rect;
+        have(w > 0 && h > 0 && x >= 0 && y >= 0 && x + w <= hint.FrameW && y + h <= hint.FrameH,
+            string.Create(SlidesInv, $"札はコマの中（{x},{y} {w}×{h}・コマ {hint.FrameW}×{hint.FrameH}）"));
+        await EdgeWaitFramesAsync(3);
+        SaveShot(dir, "hint_waiting");
+    }
+
+    /// <summary>仕立ての画が描ける（3D ができて仕立ての状態がある）か。</summary>
+    internal bool CanDraw => RbfxReady && _tailor != null;
+
+    /// <summary>差し替えの操作を受けられる（途中の操作が無い）か。</summary>
+    internal bool IdleNow => !PickBlocked;
+
+    /// <summary>窓を回して並べ直し、ヘアのタブが残るかを見て、元の向きへ戻す。</summary>
+    internal async Task HairRotateAsync()
+    {
+        if (Window is not { } win) { HNg("回す：窓が無い"); return; }
+        bool before = Landscape;
+        EdgeSetWindow(win.Height, win.Width);
+        await Task.Delay(1200);
+        bool turned = Landscape != before;
+        var tones = _hairToneRow?.BuiltCount ?? 0;
+        _hclip += ChromeCheck.LogClipped(this, "回した後のヘアのタブ", "[HairCheck]");
+        await HShot(this, "09_hair_rotated");
+        if (turned && tones == 9) HOk($"回して置き直した（{(before ? "横→縦" : "縦→横")}）・色味 {tones}");
+        else HNg($"回した後：向きが替わった {turned}・色味 {tones}");
+        EdgeSetWindow(win.Height, win.Width);
+        await Task.Delay(1200);
+        if (Landscape != before) HNg("元の向きへ戻らない");
+    }
+
+    /// <summary>選んだ髪の色を場面の髪へ入れる（null なら髪の元の色へ戻す）。</summary>
+    private async Task ApplyHairColorAsync((float, float, float)? value, string id)
+    {
+        _scene.HairColor = value;
+        if (value is { } hsv)
+        {
+            // 色相°・彩度・明度（0〜100）をそのまま髪の目標色へ
+            if (!WigAttacher.SetHairColor(_scene.WigMaterial, hsv.Item1, hsv.Item2, hsv.Item3, Log))
+                Log("[Tailor] 髪の色 " + id + "：髪の材質が無い");
+        }
+        else await SwitchWigAsync(_wigIndex);   // 元の色は髪を付け直して戻す
+    }
+
+    /// <summary>物の品目を見る場面の上書き：部屋の真ん中に 1 つ置き、asset_view でそれに合わせる。</summary>
+    private static JsonObject PropPreviewOverrides(AssetCatalog.Asset asset) => new()
+    {
+        ["props"] = new JsonObject
+        {
+            ["preview"] = new JsonObject { ["item"] = asset.Id, ["at_m"] = new JsonArray(0.0, 0.0) },
+        },
+        ["views"] = new JsonObject
+        {
+            ["asset_view"] = new JsonObject
+            {
+                ["display"] = new JsonObject { ["ja"] = asset.Id },
+                ["at_m"] = new JsonArray(0.0, 1.4, -2.4),
+                ["look"] = "floor",
+                ["fit"] = "full_body",
+                ["fit_props"] = new JsonArray("preview"),
+            },
+        },
+    };
+}
