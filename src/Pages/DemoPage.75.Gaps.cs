@@ -5,16 +5,21 @@
  * it back. The hint check looks at the next-page plate while playback waits for a manual turn.
  * The hair helpers apply a picked hair colour to the wig and turn the tailor screen once to see
  * that the hair tab survives the new layout. The prop preview places one prop in the plain room
- * with an asset_view view fitted to it.
+ * with an asset_view view fitted to it. The template check's hand framing projects both hands at
+ * each camera cut for each picture shape; the presenter check turns the slides by Next and
+ * Previous; the layer steps hold the tailor screen at fixed times twice and compare the bones.
+ * The pack-making step writes its packs into a fresh folder for the pack server to serve.
  */
 using System.Diagnostics;
 using System.Globalization;
 using System.Numerics;
 using System.Text.Json.Nodes;
+using NorroRia.Media;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
 using NorroRia.Studio;
 using NorroRia.Ui;
+using RbfxMauiHost.Native;
 
 namespace NorroRia.Pages;
 
@@ -163,4 +168,118 @@ public partial class DemoPage
             },
         },
     };
+
+    /// <summary>撮る前の手立て：撮る大きさで描いて、描いた画をそのまま PNG に写す（読み戻しの buffer を経ない）。</summary>
+    private static class PlayerHooks
+    {
+        internal static void SaveSceneProbePng(string path, int w, int h)
+        {
+            if (RbfxBridge.CaptureBegin(w, h, 0f, 0f, 0f, 1f, 0) != RbfxApiResult.Ok) return;
+            try
+            {
+                if (RbfxBridge.SaveVisualProof() == RbfxApiResult.Ok && File.Exists(VisualProofPath))
+                    File.Copy(VisualProofPath, path, true);
+            }
+            finally { RbfxBridge.CaptureEnd(); }
+        }
+    }
+
+    /// <summary>
+    /// 手の収まり：縦横比ごとに、カメラの切り替えの時刻で両手を写し、画の外に出た切り替えを数える。
+    /// 終わったら今の時刻の姿へ戻す。
+    /// </summary>
+    private List<(string Label, int Bad, int Total, double Rate, string Note)> HandFrameCheck(ScenePlayer p, string[] aspects)
+    {
+        var result = new List<(string Label, int Bad, int Total, double Rate, string Note)>();
+        var cuts = p.Source.Camera.OrderBy(c => c.At).Where(c => c.At <= p.LengthSeconds).ToList();
+        foreach (var label in aspects)
+        {
+            var wh = label.Split(':');
+            float aspect = wh.Length == 2 && float.TryParse(wh[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var aw)
+                && float.TryParse(wh[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var ah) && ah > 0 ? aw / ah : FrameAspect;
+            int bad = 0, total = 0;
+            string note = "";
+            foreach (var cut in cuts)
+            {
+                double t = CameraCatchAt(cut);
+                _animator.Apply(p.Evaluate(t, 0));
+                _scene.ApplyBodyPoseNow();
+                var anch = Shifted(p.ActorId, _camAnchors, t) ?? AnchorsNow;
+                if (anch is null || p.CameraAt(t, anch, _views, aspect, CurrentBackdrop()) is not { } pose) { note = "・カメラなし"; continue; }
+                var hands = new List<Vector3>();
+                foreach (var bone in new[] { "Hand_L", "Hand_R" })
+                    if (_scene.BoneNodes.TryGetValue(bone, out ulong bn) && RbfxBridge.NodeGetWorldPosition(bn, out var rp) == RbfxApiResult.Ok)
+                        hands.Add(new Vector3(rp.X, rp.Y, rp.Z) / Cm);
+                if (hands.Count == 0) { note = "・手の骨なし"; continue; }
+                total++;
+                // 後ろに回った手も、画の外に出た手も外れに数える
+                if (hands.Any(h => SceneCamera.Project(pose, aspect, h) is not { } sp || sp.X < 0 || sp.X > 1 || sp.Y < 0 || sp.Y > 1))
+                    bad++;
+            }
+            result.Add((label, bad, total, total > 0 ? bad * 100.0 / total : 0, note));
+        }
+        _animator.Apply(p.Evaluate(_clock, 0));
+        _scene.ApplyBodyPoseNow();
+        return result;
+    }
+
+    /// <summary>発表者の操作：手でめくる設定で、次へで 1 枚進み、前へで 1 枚戻るか。</summary>
+    private async Task PresenterCheckAsync()
+    {
+        var cues = PresenterCues();
+        if (cues.Count < 2) { Log("[Slides] NG 発表者の操作：めくりが 2 枚無い"); return; }
+        bool wasManual = _slideManual;
+        SetSlideManual(true);
+        PresenterReset();
+        _clock = Math.Max(0, cues[0].Start ?? 0);
+        StartRunning();
+        await Task.Delay(300);
+        int at0 = ScenePlayer.SlideIndexAt(cues, _clock);
+        PresenterInput.Raise(PresenterInput.Command.Next, "check");
+        await Task.Delay(700);
+        int at1 = ScenePlayer.SlideIndexAt(cues, _clock);
+        Log(string.Create(SlidesInv, $"[Slides] {(at1 == at0 + 1 ? "OK" : "NG")} 発表者の次へ：{at0 + 1} 枚目 → {at1 + 1} 枚目（{_clock:0.000} 秒）"));
+        PresenterInput.Raise(PresenterInput.Command.Previous, "check");
+        await Task.Delay(700);
+        int at2 = ScenePlayer.SlideIndexAt(cues, _clock);
+        Log(string.Create(SlidesInv, $"[Slides] {(at2 == at0 ? "OK" : "NG")} 発表者の前へ：{at1 + 1} 枚目 → {at2 + 1} 枚目（{_clock:0.000} 秒）"));
+        _running = false;
+        SetSlideManual(wasManual);
+    }
+
+    /// <summary>着るもののタブで、同じ時刻を 2 回止めて骨・ルート・モーフが揃うかを見る。</summary>
+    internal async Task LayerStepsAsync()
+    {
+        _hclip += ChromeCheck.LogClipped(this, "着るもののタブ", "[LayerCheck]");
+        await HShot(this, "01_wear_tab");
+        var times = new[] { 0.5, 1.0, 2.0 };
+        var first = await HHold(times);
+        var again = await HHold(times);
+        foreach (var t in times)
+        {
+            var (b1, r1, m1) = first[t];
+            var (b2, r2, m2) = again[t];
+            // 骨の向きの違いの最大（度）
+            double worst = 0;
+            foreach (var (n, q) in b1)
+                if (b2.TryGetValue(n, out var q2))
+                    worst = Math.Max(worst, 2 * Math.Acos(Math.Min(1, Math.Abs(Quaternion.Dot(q, q2)))) * 180 / Math.PI);
+            float root = Vector3.Distance(r1, r2);
+            float morph = m1.Keys.Where(m2.ContainsKey).Select(k => Math.Abs(m1[k] - m2[k])).DefaultIfEmpty(0f).Max();
+            var line = string.Create(CultureInfo.InvariantCulture,
+                $"{t:0.0} 秒：骨 {b1.Count}・向きの違い {worst:0.00}°・ルート {root:0.000}・モーフ {morph:0.000}");
+            if (b1.Count > 0 && b1.Count == b2.Count && worst < 0.5 && root < 0.01f && morph < 0.01f) HOk("同じ時刻の姿が揃う " + line);
+            else HNg("同じ時刻の姿が違う " + line);
+        }
+        await H3D("02_layers", null, 500, 24);
+    }
+
+    /// <summary>包みを作る段（ATOI_PACK_STEP=make）：作った包みを新しい置き場へ書き、置き場を記録する。</summary>
+    private async Task PresPackMakeAsync(Action<bool, string> judge)
+    {
+        var outDir = FreshShotDirectory("atoi_pack_make");
+        PackLog("作った包みの置き場：" + outDir);
+        await PresPackMakeSplitAsync(judge, outDir);
+        PackLog("作った包み：" + string.Join("・", Directory.GetFiles(outDir).Select(Path.GetFileName)));
+    }
 }
