@@ -8,8 +8,12 @@
  * with an asset_view view fitted to it. The template check's hand framing projects both hands at
  * each camera cut for each picture shape; the presenter check turns the slides by Next and
  * Previous; the layer steps hold the tailor screen at fixed times twice and compare the bones.
- * The pack-making step writes its packs into a fresh folder for the pack server to serve.
+ * The pack-making step writes its packs into a fresh folder for the pack server to serve; the
+ * background step downloads a slow pack while the page keeps drawing; the overlay step installs a
+ * pack again over its installed copy and checks that one consistent copy stays.
  */
+using System.Net.Http.Json;
+using NorroRia.Presentation;
 using System.Diagnostics;
 using System.Globalization;
 using System.Numerics;
@@ -280,6 +284,48 @@ public partial class DemoPage
         var outDir = FreshShotDirectory("atoi_pack_make");
         PackLog("作った包みの置き場：" + outDir);
         await PresPackMakeSplitAsync(judge, outDir);
-        PackLog("作った包み：" + string.Join("・", Directory.GetFiles(outDir).Select(Path.GetFileName)));
+        PackLog("作った包み：" + string.Join("・", Directory.GetFiles(outDir).Select(f => Path.GetFileName(f))));
+    }
+
+    /// <summary>置き場の一式が名指す小さい包みの名（無ければ small.zip）。</summary>
+    private static async Task<string> PresSmallPackAsync(Func<string, Uri> url)
+    {
+        var cases = await PresFetch.Client.GetFromJsonAsync<JsonObject>(url("cases.json"));
+        return cases?["small"]?.GetValue<string>() ?? "small.zip";
+    }
+
+    /// <summary>包みの段 bg：遅い置き場から落とす間も 3D が描き続け、落とし終えて置けるか。</summary>
+    private async Task PresPackBackgroundAsync(Action<bool, string> judge, Func<string, Uri> url)
+    {
+        var small = await PresSmallPackAsync(url);
+        var link = new PresLink.Parsed(url("/slow/" + small), null, "direct");
+        PresPack.Delete(PresPack.KeyOf(link.PackUrl));
+        long frames0 = TickedFrames;
+        var sw = Stopwatch.StartNew();
+        var job = OpenPresLinkAsync(link, false);
+        long during = 0;
+        while (!job.IsCompleted)
+        {
+            await Task.Delay(100);
+            during = TickedFrames - frames0;
+        }
+        var res = await job;
+        judge(res.Outcome == "installed", string.Create(CultureInfo.InvariantCulture,
+            $"裏で落として置けた（{res.Outcome}・{res.Code}・{sw.ElapsedMilliseconds} ms）"));
+        judge(during > 0 || sw.ElapsedMilliseconds < 200, string.Create(CultureInfo.InvariantCulture,
+            $"落とす間も描き続けた（{during} コマ・{sw.ElapsedMilliseconds} ms）"));
+    }
+
+    /// <summary>包みの段 overlay：置いた包みの上へ同じ包みをもう一度置いても、包みは 1 つで置き場が揃っている。</summary>
+    private async Task PresPackOverlayAsync(Action<bool, string> judge, Func<string, Uri> url)
+    {
+        var small = await PresSmallPackAsync(url);
+        var link = new PresLink.Parsed(url("/ok/" + small), null, "direct");
+        PresPack.Delete(PresPack.KeyOf(link.PackUrl));
+        var first = await OpenPresLinkAsync(link, false);
+        int count = PackCount();
+        var second = await OpenPresLinkAsync(link, false);
+        judge(first.Outcome == "installed" && second.SceneId == first.SceneId && PackCount() == count && PresStorageConsistent(),
+            $"重ねて置いても包みは 1 つ（1 回目 {first.Outcome}・2 回目 {second.Outcome}・包み {count} → {PackCount()}・置き場が揃う {PresStorageConsistent()}）");
     }
 }
