@@ -81,7 +81,7 @@ public partial class DemoPage
             // it on.
             if (Environment.GetEnvironmentVariable("EVSALIA_PIERCE_BAKECHECK") != "0") {
                 var bl = BakeLayers(_garments, _lastBakes);
-                var chk = await Task.Run(() => PierceCheck.BakeCheck(bl, poses.LeadIn, poses.Dt));
+                var chk = await Task.Run(() => BakeCheck.Measure(skin, poses, bl, every, null, hidden));
                 // Describe joins its parts with a full-width slash; each part gets its own log
                 // line.
                 foreach (var part in BakeCheck.Describe(chk, poses.LeadIn, poses.Dt).Split('／')) Log($"[Pierce] 前からの検査 {part}");
