@@ -173,6 +173,20 @@ public partial class DemoPage : RbfxHostPage
                 ? sz.Split(',').Select(v => double.Parse(v, inv)).ToArray() : new double[1];
             // With playback stopped and the camera not following, poses change only through the
             // _clock values set here and in ShootAsync.
+            // 各時刻に骨を読み、向きごとに画面を撮る。返すのは時刻ごとの骨の行列。
+            async Task<Dictionary<double, float[]>> ShootAsync(string label)
+            {
+                var shots = new Dictionary<double, float[]>();
+                foreach (var t in times)
+                {
+                    _clock = t;
+                    await Task.Delay(150);
+                    shots[t] = _animator.FinalMatrices();
+                    foreach (var az in azs)
+                        await SaveShotAsync(root, $"{label}_t{t.ToString("0.00", inv)}_az{az.ToString("0", inv)}", "full_body", (float)az);
+                }
+                return shots;
+            }
             _running = false;
             _cameraFollowsScene = false;
             // Labels start with a step number and then the mode shown: 1 for the starting mode,
@@ -305,7 +319,7 @@ public partial class DemoPage : RbfxHostPage
                     if (Directory.Exists(shotDir)) Directory.Delete(shotDir, true);
                     Directory.CreateDirectory(shotDir);
                     // 撮る時刻：指定があればそれを使い、なければ一周の 6 点（合わせて最悪になる時刻も足す）
-                    var shotTimes = new List<double>(times ?? Enumerable.Range(0, 6).Select(i => i * poses.Duration / 6));
+                    var shotTimes = new List<double>(times ?? Enumerable.Range(0, 6).Select(i => i * (poses.Frames - poses.LeadIn) * (double)poses.Dt / 6));
                     // The worst frame becomes a time as (WorstFrame − LeadIn) × Dt; for example,
                     // frame 130 with LeadIn 10 and Dt 1/60 gives 2.0 s. A worst frame inside the
                     // lead-in gives a negative time.

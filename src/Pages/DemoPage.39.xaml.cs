@@ -381,7 +381,7 @@ public partial class DemoPage : RbfxHostPage
         int height = Math.Max(1, (int)(width / aspect));
         // With push, the pushed garment is evaluated and falls back to the plain pose. Otherwise
         // the garment shown in the scene is used, with the same fallback.
-        var deform = push ? (_scene.EvaluatePushedGarment(0.5, 2)?.Skinned
+        var deform = push ? (_scene.EvaluatePushedGarment(0.5, 2)?.Positions
             ?? garmentPose.Evaluate())
             : _scene.GarmentShownRbfx() ?? garmentPose.Evaluate();
         // Body vertices, the filtered visible skin triangles, garment vertices and triangles, and

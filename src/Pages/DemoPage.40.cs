@@ -51,6 +51,9 @@ public partial class DemoPage : global::NorroRia.Rbfx.RbfxHostPage
 		}
 	}
 
+	/// <summary>顔の口のボタンで開く場面：(作り方のカード, 場面)。</summary>
+	internal static readonly (string, string)[] FaceVisitScenes = { ("talk", DefaultSceneId) };
+
 	private async Task BuildFaceVisitRowAsync()
 	{
 		var genres = await StudioCatalog.LoadAsync();

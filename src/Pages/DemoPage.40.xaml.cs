@@ -183,7 +183,7 @@ public partial class DemoPage : RbfxHostPage
             .OrderBy(x => x.Start).FirstOrDefault();
         // Peaks are cast to double? so that no match gives null rather than 0, which could be a
         // real peak time.
-        var onSmile = smileSeg == null ? (double?)null : peaks.Select(p => (double?)p).FirstOrDefault(p => p!.Value >= smileSeg.Start && p.Value < smileSeg.Start + smileSeg.Hold);
+        var onSmile = smileSeg == null ? (double?)null : peaks.Select(p => (double?)p).FirstOrDefault(p => p!.Value >= smileSeg.Start && p.Value < smileSeg.End);
         if (onSmile is { } pk)
         {
             await ShootLipTimeAsync("笑顔と口パク", clip.At + pk + lag);
@@ -202,7 +202,7 @@ public partial class DemoPage : RbfxHostPage
                 // put the mouth morph weight into the file name.
                 await Task.Delay(60);
                 var pose = _player.Evaluate(t, 0, null, 0, 1);
-                await SaveShotAsync(dir, $"連続_{i:D2}_t{t:00.000}_{expr}{pose.Morphs.GetValueOrDefault(expr):0.00}", "head");
+                await SaveShotAsync(dir, $"連続_{i:D2}_t{t:00.000}_{expr}{pose.Morphs.GetValueOrDefault(expr):0.00}", "head", 0f);
             }
         }
         Log($"[Lipsync] 画面 {k} 枚＋連続 12 枚と記録（frames.csv・envelope.csv）を {dir} に保存");

@@ -288,7 +288,7 @@ public partial class DemoPage : RbfxHostPage
                         if (loadFail is null && actorShells is not null && sc.BodySkin is { } shellSkin)
                         {
                             sc.EnsureBodyPose();
-                            List<string> shellParts = actorShells.Select(x => BuildShells(sc, x.Item1, x.Item2))
+                            List<string> shellParts = actorShells.Select(x => AddShellPart(sc, x.Item1, x.Item2))
                                 .Select(r => (r.Item1 ? "" : "NG ") + r.Item2).ToList();
                             ApplyActorLift(sc, shellSkin, actorLiftCm);
                             (bool hairHideOk, string hairHideMessage) = sc.SetHairHide(actorHair);
@@ -301,7 +301,7 @@ public partial class DemoPage : RbfxHostPage
                         {
                             sc.EnsureBodyPose();
                             List<string> cardParts = BuildCards(cardItems)
-                                .Select(x => AttachCards(sc, x.Item1, x.Item2))
+                                .Select(x => AddCardsPart(sc, x.Item1, x.Item2))
                                 .Select(r => (r.Item1 ? "" : "NG ") + r.Item2).ToList();
                             if (cardParts.Count > 0) sceneDressNote += "／" + string.Join("／", cardParts);
                         }

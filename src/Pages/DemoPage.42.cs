@@ -262,7 +262,7 @@ public partial class DemoPage
             // The lead's segments come first, then each crowd member's, each in its player's own
             // order.
             await File.WriteAllLinesAsync(Path.Combine(dir, "segments_all.csv"), new[] { "actor,motion,mirror,start_s,end_s,fade_in_s,clip_from_s" }
-                .Concat(_crowd.Select(x => (x.Id, x.Player)).Prepend((leadId, player)).SelectMany(item =>
+                .Concat(_crowd.Select(x => (x.Id, x.Player)).Prepend((Id: leadId, Player: player)).SelectMany(item =>
                     item.Player.Segments.Select(s => string.Create(inv, $"{item.Id},{s.Motion},{s.Mirror},{s.Start:0.00},{s.End:0.00},{s.FadeIn:0.00},{s.ClipFrom:0.00}")))));
             await File.WriteAllLinesAsync(Path.Combine(dir, "positions_all.csv"), posCsvAll);
             await File.WriteAllLinesAsync(Path.Combine(dir, "joints_all.csv"), jointCsv);

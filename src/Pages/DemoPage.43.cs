@@ -90,7 +90,7 @@ public partial class DemoPage : RbfxHostPage
             var cols = new ColumnGrid(bv, idx, refs, 2f);
             // A segment is active with both ends inclusive; k keeps its index in playing.
             var segs = playing.Select((s, k) => (s, k)).Where(a =>
-                a.s.Start <= tt && tt <= a.s.Start + a.s.Duration).ToList();
+                a.s.Start <= tt && tt <= a.s.End).ToList();
             // 触れるはずの手
             var touchers = new HashSet<string>(StringComparer.Ordinal);
             // A mirrored segment swaps right and left; motions not found in byDef, or without
