@@ -266,4 +266,20 @@ public partial class DemoPage
         Log($"[Crowd] 足した人物を外した後：{ProcessMemory.Describe()}");
         Log("[Crowd] ===== 複数の人物の重さ 終了 =====");
     }
+
+    /// <summary>
+    /// 場面に n 人目を足す：1 人目の写しを 0.8m ずつ横へずらして置き、2 人目から後を組み直す。
+    /// 足せたら null、足せなければその訳を返す。
+    /// </summary>
+    private async Task<string?> AddCrowdActorAsync(int n)
+    {
+        if (_actorsArgs is not { } args || args.scene.Actors.Count == 0) return "場面が開いていない";
+        var (scene, sceneId, sceneJson, envelopes, groupPriority) = args;
+        var lead = scene.Actors[0];
+        var place = lead.Place ?? ScenePlayer.Place.Origin;
+        var added = lead with { Id = $"crowd{n}", Place = place with { XM = place.XM + 0.8f * (n - 1) } };
+        var grown = scene with { Actors = scene.Actors.Append(added).ToList() };
+        var notes = await ActorsPassAsync(grown, sceneId, sceneJson, envelopes, groupPriority, keepPlans: true);
+        return _crowd.Any(c => c.Id == added.Id) ? null : string.Join("／", notes.DefaultIfEmpty(added.Id + " を組めなかった"));
+    }
 }

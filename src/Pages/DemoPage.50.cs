@@ -128,7 +128,7 @@ public partial class DemoPage {
         var swReal = Stopwatch.StartNew();
         var autoDue = autoSlidesAt;
         var autoDir = 1;
-        if (autoSlidesAt > 0) LiveSlidesBegin(startAtOverview: false);
+        if (autoSlidesAt > 0) LiveSlidesBegin(phone: false);
         // The loop never advances _l1Next itself; it only waits in 50 ms steps and drives the
         // slides.
         while (_l1Next < _l1Rec.Frames.Count && swReal.Elapsed.TotalSeconds < clipDur + LiveSlidesFaceDeg) {

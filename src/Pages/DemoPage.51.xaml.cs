@@ -187,8 +187,8 @@ public partial class DemoPage : RbfxHostPage
     /// </summary>
     NorroRia.Motion.SceneCamera.Anchors ActorAnchorsOf(ExtraActor x) => _actorAnchors[x.Id];
 
-    NorroRia.Motion.SceneCamera.Pose CameraPoseAt(double t, ScenePlayer.CameraCut cut, NorroRia.Motion.SceneCamera.Anchors ca, double aspect, NorroRia.Motion.SceneCamera.Backdrop bd)
-        => FitGroup(cut, _player.CameraAt(t, ca, _views, aspect, bd).Value, aspect, null);
+    NorroRia.Motion.SceneCamera.Pose CameraPoseAt(double t, NorroRia.Motion.ScenePlayer.CameraCut cut, NorroRia.Motion.SceneCamera.Anchors ca, double aspect, NorroRia.Motion.SceneCamera.Backdrop bd)
+        => FitGroup(cut, _player.CameraAt(t, ca, _views, aspect, bd).Value, (float)aspect, null);
 
     static bool IsMapped(KeyValuePair<string, double> kv, HashSet<string> mapped) => mapped.Contains(kv.Key);
 
