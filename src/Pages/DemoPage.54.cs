@@ -44,7 +44,7 @@ namespace NorroRia.Pages
                 // subfolders lands in a subfolder there.
                 string path = global::System.IO.Path.Combine(
                     global::System.IO.Path.GetDirectoryName(SceneFilePath(sceneId))!, clip.File);
-                await global::NorroRia.Rbfx.RbfxHostPage.RefreshBundledSceneFileAsync(
+                await RefreshBundledSceneFileAsync(
                     sceneId, path, [$"scenes/{sceneId}.{clip.File}", $"scenes/{clip.File}"], Log);
                 if (!global::System.IO.File.Exists(path))
                 {

@@ -84,7 +84,7 @@ public partial class DemoPage : RbfxHostPage {
     // The player's actor comes first, which matches row[0] below, and the crowd actors follow in
     // the same order as each others[j] array.
     var speakers = new List<string> { _player.ActorId };
-    speakers.AddRange(_crowd.Select(c => c.ActorId));
+    speakers.AddRange(_crowd.Select(c => c.Id));
 
     if (source.Song is { } song) {
       Log($"[Lipsync] song：録音 {song.AudioId} テンポ {song.Tempo} {song.BeatsPerBar} 拍子 小節 {song.BarSeconds:0.0000} 秒 × {song.Bars}、小節の頭 "
@@ -123,7 +123,7 @@ public partial class DemoPage : RbfxHostPage {
     }
 
     // A "song" clip is preferred, and a "vocal" clip is used only if no song clip exists.
-    var clip = source.Audio.FirstOrDefault(c => c.Role == "song") ?? source.Audio.FirstOrDefault(c => c.Role == "vocal");
+    var clip = source.Audio.FirstOrDefault(c => c.Id == "song") ?? source.Audio.FirstOrDefault(c => c.Id == "vocal");
     if (clip == null || log.Count == 0) return;
     var scripts = clip.Lines
       .Where(l => l.Id != null && l.Id.StartsWith("v.") && l.Id.Contains(".l"))

@@ -200,7 +200,7 @@ public partial class DemoPage : RbfxHostPage
             var swAll = Stopwatch.StartNew();
             // The scene is built on a pool thread, keeping the UI thread free during the long
             // build.
-            BringSongOutcome outcome = await Task.Run(() => BringSongAsync(song, lyr, id, cast));
+            BringSongOutcome outcome = await Task.Run(() => BringSongBuildAsync(song, lyr, id, null, null, null, cast));
             if (outcome.Stopped != null)
             {
                 Log($"[Combo] NG 場面を作れない {outcome.Stopped}・{outcome.StoppedDetail}");
@@ -225,7 +225,7 @@ public partial class DemoPage : RbfxHostPage
             // The main player always comes first, followed by the crowd in order. Every later
             // per-time check requires one shape from each entry in this list.
             var actors = new List<(string Id, SceneAssembler Scene, ScenePlayer Player)> { (_player.ActorId, _scene, _player) };
-            actors.AddRange(_crowd.Select(x => (x.ActorId, x.Scene, x.Player)));
+            actors.AddRange(_crowd.Select(x => (x.Id, x.Scene, x.Player)));
 
             // Written with invariant culture and tabs, one row per segment, sorted by start time
             // within each actor.
@@ -248,7 +248,7 @@ public partial class DemoPage : RbfxHostPage
             _lastScenePose = null;
             _uiView = null;
             _frameDts.Clear();
-            var works = actors.Select(a => new ComboProbe.Work(a.Id, a.Scene, a.Player)).ToList();
+            var works = actors.Select(_ => new ComboProbe.Work()).ToList();
             var rows = new List<ComboProbe.Row>();
             int samples = 0;
             int skipped = 0;
@@ -320,7 +320,7 @@ public partial class DemoPage : RbfxHostPage
                     samples++;
                     // t and shapes are locals of this iteration, so the task measures exactly the
                     // snapshot just taken.
-                    pending = Task.Run(() => rows.AddRange(ComboProbe.Measure(works, shapes, t)));
+                    pending = Task.Run(() => rows.AddRange(ComboProbe.Measure(shapes, works, t)));
                 }
             }
 

@@ -20,7 +20,7 @@ public partial class DemoPage : RbfxHostPage
             var sw = Stopwatch.StartNew();
             var family = await CaptionFont.GetAsync();
             var (cy, blockW, blockH) = await Task.Run(() =>
-                CaptionImage.CaptionPlateCenter(text, family, w, h));
+                CaptionLayout.RenderBadge(text, family, w, h));
 
             // Right margin is 3% of width, e.g. w=1000, blockW=200 gives x=1000-200-30=770.
             var x = w - blockW - (int)Math.Round(w * 0.03);
