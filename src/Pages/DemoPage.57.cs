@@ -46,8 +46,7 @@ public partial class DemoPage
         {
             // The second pass uses the same offset with yaw zeroed, so pure translation is
             // measured apart from rotation.
-            var flat = testPlace;
-            flat.YawDeg = 0f;
+            var flat = testPlace with { YawDeg = 0f };
             foreach (var place in new[] { testPlace, flat })
             {
                 var snaps0 = new List<FollowSnap>();

@@ -137,7 +137,7 @@ public partial class DemoPage
             PauseAudio();
             var s = _player;
             List<(string Lang, string Text, string Lift, bool Metal)> texts =
-                s.Captions.Select(c => (c.Lang, c.Text, c.Lift, c.Metal)).ToList();
+                s.Captions.Select(c => (c.Id, c.Text, c.Lang, false)).ToList();
             (bool Bad, string Msg) judgedOpen = JudgeCaptionLanguage($"開いた「{openId}」の字幕", texts);
             bool bad = judgedOpen.Bad;
             Log(judgedOpen.Msg);
