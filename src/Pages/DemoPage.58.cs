@@ -155,7 +155,7 @@ namespace NorroRia.Pages
 			_blockingShapes = shapes;
 			// The acting area is used if one is given, otherwise the floor size. Walk bounds are
 			// inset 0.35 m on every side. Example: a 4 m wide area gives x from -1.65 to 1.65.
-			var (fw, fd) = set.ActingAreaM ?? (set.Floor.SizeXm, set.Floor.SizeZm);
+			var (fw, fd) = set.StageSizeM ?? (set.Floor.SizeXm, set.Floor.SizeZm);
 			Vector2 walkMin = new(-fw / 2 + 0.35f, -fd / 2 + 0.35f), walkMax = new(fw / 2 - 0.35f, fd / 2 - 0.35f);
 			// Height is read from a body id starting "h<digits>_". Example: "h158_…" gives 158.
 			// Any other id falls back to 165 cm.
