@@ -36,6 +36,18 @@ public partial class DemoPage : RbfxHostPage
         // The boxes are shifted before they go into the key, so the cache follows the shifted
         // positions.
         boxes = ShoeShiftedBoxes(boxes, sc, bodySkin, actorId, shellLiftCm);
+        // 椅子の箱を壁にした焼き手：背もたれの箱だけ、その隙間（cm）を余白にする
+        GarmentBaker BakerFor(float backClearCm)
+        {
+            int threads = int.TryParse(Environment.GetEnvironmentVariable("ATOI_BAKE_THREADS"), out int bth)
+                ? bth : Math.Min(8, Environment.ProcessorCount);
+            var seatBox = boxes.Where(b => b.Name == "seat").Select(b => ((System.Numerics.Vector3, System.Numerics.Vector3)?)(b.Min, b.Max)).FirstOrDefault();
+            return Stoppable(new GarmentBaker(bodyId, bodySkin, threads)
+            {
+                Log = Log, CacheDir = BakeStore.CacheDir, SeatBox = seatBox,
+                FixedWalls = boxes.Select(b => new GarmentBaker.Wall(BoxBake(b), false, null, b.Name == "back" ? backClearCm : -1f)).ToList(),
+            });
+        }
         await GarmentSteps.EnsureLoadedAsync(Log);
         int poseLead = PoseLeadInFrames, hold = HeldHoldFrames;
         PutBodyAtRest(sc);
@@ -132,7 +144,7 @@ public partial class DemoPage : RbfxHostPage
             if (hiddenInBake == null)
             {
                 var layers = BakeLayers(garments, baked, null, null);
-                var (hidden, hiddenMsg) = await Task.Run(() => ComputeHiddenBody(bodySkin, actorId, layers));
+                var (hidden, hiddenMsg) = await Task.Run(() => BakeCheck.HiddenBody(bodySkin, layers));
                 Log("[Held] " + actorId + "：" + hiddenMsg);
                 BakeStore.SaveHiddenBody(dir, hidden);
                 hiddenInBake = hidden;
@@ -163,7 +175,7 @@ public partial class DemoPage : RbfxHostPage
                     var w = System.Diagnostics.Stopwatch.StartNew();
                     var cloth = settledOf[gid];
                     var tris = data.Indices;
-                    var cl = await Task.Run(() => SeatClear.Apply(cloth, tris, seatBox));
+                    var cl = await Task.Run(() => SeatClear.Push(cloth, tris, seatBox.Min, seatBox.Max));
                     Log(string.Create(inv, $"[Held] {actorId} {gid}：座面の角を布の外へ出さない：座面の中の点 {cl.InsideBefore}→{cl.InsideAfter}・座面を切る面 {cl.CutBefore}→{cl.CutAfter}・動かした点 {cl.Moved}（最大 {cl.MaxMoveCm:0.00}cm）・{cl.Iterations} 回（{w.ElapsedMilliseconds}ms）"));
                 }
             }

@@ -106,7 +106,7 @@ public partial class DemoPage
             int round = cast == 1 ? i : (i - 1) / cast + 1;
             string motion = round % 2 == 1 ? (cast == 1 ? "clip_wave" : "idle") : (cast == 1 ? "idle" : "clip_wave");
 
-            var outcome = await ApplyEditAsync(json => SceneEdit.ReplaceMotion(json, actor, "full_body", entry, motion));
+            var outcome = await ApplyEditAsync(json => SceneEdit.Replace(json, actor, "full_body", entry, motion, _motions, _scene!.MorphNames));
             if (!outcome.Accepted) refused++;
 
             var frame = Stopwatch.StartNew();
