@@ -208,10 +208,10 @@ public partial class DemoPage : RbfxHostPage
                         else if (look.Garments.Count > 0 && sc.Pattern is { } patIn && sc.BodySkin is { } skinIn)
                         {
                             await LoadShotAsync(actor.Id + "_服の前", actor.Id, sc);
-                            var spanDress = OpSpans.Measure("衣服の準備（PrepareLivePlanForAsync）");
+                            var spanDress = OpSpans.Measure("衣服の準備（WarmFirstGarmentAsync）");
                             (LivePlan? generatedPlan, bool[]? garmentHidden, string failureReason) =
-                                await PrepareLivePlanForAsync(sc, animator, actorPlayer, patIn.BodyId,
-                                    skinIn, look.Garments, sceneId!, sceneJson, look.Steps);
+                                await WarmFirstGarmentAsync(sceneJson, sceneId!, actorPlayer, sc, animator,
+                                    patIn.BodyId, skinIn, look.Garments, look.Steps);
                             LivePlan? plan = generatedPlan;
                             // If the plan fails, one fallback outfit is tried with null Steps.
                             // Failure of both leaves plan null and fails the actor below.
@@ -223,8 +223,8 @@ public partial class DemoPage : RbfxHostPage
                                 {
                                     Log($"[Dress] {actor.Id} 衣服 {string.Join("+", look.Garments)} を作れない（{failureReason}）→ {string.Join("+", fallback)} で着せる");
                                     (plan, garmentHidden, failureReason)
-                                        = await PrepareLivePlanForAsync(sc, animator, actorPlayer, patIn.BodyId,
-                                            skinIn, fallback, sceneId!, sceneJson, null);
+                                        = await WarmFirstGarmentAsync(sceneJson, sceneId!, actorPlayer, sc, animator,
+                                            patIn.BodyId, skinIn, fallback, null);
                                     if (plan is not null)
                                     {
                                         failureReason = $"{string.Join("+", fallback)} に替えた・{failureReason}";
