@@ -188,7 +188,7 @@ public partial class DemoPage : RbfxHostPage
     NorroRia.Motion.SceneCamera.Anchors ActorAnchorsOf(ExtraActor x) => _actorAnchors[x.Id];
 
     NorroRia.Motion.SceneCamera.Pose CameraPoseAt(double t, NorroRia.Motion.ScenePlayer.CameraCut cut, NorroRia.Motion.SceneCamera.Anchors ca, double aspect, NorroRia.Motion.SceneCamera.Backdrop bd)
-        => FitGroup(cut, _player.CameraAt(t, ca, _views, aspect, bd).Value, (float)aspect, null);
+        => FitGroup(cut, _player.CameraAt(t, ca, _views, (float)aspect, bd).Value, (float)aspect, null);
 
     static bool IsMapped(KeyValuePair<string, double> kv, HashSet<string> mapped) => mapped.Contains(kv.Key);
 

@@ -187,7 +187,7 @@ public partial class DemoPage : RbfxHostPage
         {
             var w = System.Diagnostics.Stopwatch.StartNew();
             var settledLayers = baked.Select(kv => (kv.Key, settledOf[kv.Key], kv.Value.Indices)).ToList();
-            var (extra, msg2) = await Task.Run(() => LightGarments.HideFromSettledCloth(bodySkin.Skeleton, bodySkin.Skinning, actorId, settledLayers));
+            var (extra, msg2) = await Task.Run(() => BakeCheck.HiddenBodySeated(bodySkin, K, settledLayers));
             // An extra mask of a different length is ignored rather than merged.
             if (extra.Length == hiddenInBake.Length)
             {
