@@ -30,7 +30,6 @@ public partial class DemoPage
                 for (int v = 0; v < puff.VertexCount; v++)
                 {
                     int i = puff.First + v;
-                    if (i * 3 + 2 >= pos.Length) break;
                     world[v] = new(-pos[i * 3], pos[i * 3 + 1], pos[i * 3 + 2]);
                 }
                 var sd = scene.MeasureSigned(world);

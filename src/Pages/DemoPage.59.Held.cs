@@ -26,18 +26,19 @@ public partial class DemoPage
         return boxes.Select(b => b with { CenterCm = b.CenterCm with { Y = b.CenterCm.Y - dy } }).ToList();
     }
 
-    /// <summary>箱の 8 隅と外向きの 12 三角形を、1 コマの焼きにする（cm）。</summary>
-    private static BakeData BoxBake(SitPlan.Box box)
+    /// <summary>箱の 8 隅と外向きの 12 三角形を、動かない frames コマの焼きにする（cm）。</summary>
+    private static BakeData BoxBake(SitPlan.Box box, int frames)
     {
         Vector3 lo = box.Min, hi = box.Max;
-        var pos = new float[24];
-        for (int i = 0; i < 8; i++)
-        {
-            // Bit 0 picks X, bit 1 Y and bit 2 Z from the max corner.
-            pos[i * 3] = (i & 1) != 0 ? hi.X : lo.X;
-            pos[i * 3 + 1] = (i & 2) != 0 ? hi.Y : lo.Y;
-            pos[i * 3 + 2] = (i & 4) != 0 ? hi.Z : lo.Z;
-        }
+        var pos = new float[frames * 24];
+        for (int f = 0; f < frames; f++)
+            for (int i = 0; i < 8; i++)
+            {
+                // Bit 0 picks X, bit 1 Y and bit 2 Z from the max corner.
+                pos[f * 24 + i * 3] = (i & 1) != 0 ? hi.X : lo.X;
+                pos[f * 24 + i * 3 + 1] = (i & 2) != 0 ? hi.Y : lo.Y;
+                pos[f * 24 + i * 3 + 2] = (i & 4) != 0 ? hi.Z : lo.Z;
+            }
         uint[] idx =
         {
             0, 2, 1, 1, 2, 3,   // -Z
@@ -47,7 +48,7 @@ public partial class DemoPage
             0, 1, 4, 1, 5, 4,   // -Y
             2, 6, 3, 3, 6, 7,   // +Y
         };
-        return new BakeData(pos, 1, 0, 8, 1f / 60f, idx);
+        return new BakeData(pos, frames, 0, 8, 1f / 60f, idx);
     }
 
     /// <summary>

@@ -36,18 +36,6 @@ public partial class DemoPage : RbfxHostPage
         // The boxes are shifted before they go into the key, so the cache follows the shifted
         // positions.
         boxes = ShoeShiftedBoxes(boxes, sc, bodySkin, actorId, shellLiftCm);
-        // 椅子の箱を壁にした焼き手：背もたれの箱だけ、その隙間（cm）を余白にする
-        GarmentBaker BakerFor(float backClearCm)
-        {
-            int threads = int.TryParse(Environment.GetEnvironmentVariable("ATOI_BAKE_THREADS"), out int bth)
-                ? bth : Math.Min(8, Environment.ProcessorCount);
-            var seatBox = boxes.Where(b => b.Name == "seat").Select(b => ((System.Numerics.Vector3, System.Numerics.Vector3)?)(b.Min, b.Max)).FirstOrDefault();
-            return Stoppable(new GarmentBaker(bodyId, bodySkin, threads)
-            {
-                Log = Log, CacheDir = BakeStore.CacheDir, SeatBox = seatBox,
-                FixedWalls = boxes.Select(b => new GarmentBaker.Wall(BoxBake(b), false, null, b.Name == "back" ? backClearCm : -1f)).ToList(),
-            });
-        }
         await GarmentSteps.EnsureLoadedAsync(Log);
         int poseLead = PoseLeadInFrames, hold = HeldHoldFrames;
         PutBodyAtRest(sc);
@@ -58,6 +46,17 @@ public partial class DemoPage : RbfxHostPage
         {
             animator.Apply(player.Evaluate(0, 0));
             sc.ApplyBodyPoseNow();
+        }
+        // 椅子の箱を壁にした焼き手：背もたれの箱だけ、その隙間（cm）を余白にする
+        GarmentBaker BakerFor(float backClearCm)
+        {
+            int threads = int.TryParse(Environment.GetEnvironmentVariable("ATOI_BAKE_THREADS"), out int bth)
+                ? bth : Math.Min(8, Environment.ProcessorCount);
+            return Stoppable(new GarmentBaker(bodyId, bodySkin, threads)
+            {
+                Log = Log, CacheDir = BakeStore.CacheDir,
+                FixedWalls = boxes.Select(b => new GarmentBaker.Wall(BoxBake(b, bodyPoses.Frames), false, null, b.Name == "back" ? backClearCm : -1f)).ToList(),
+            });
         }
         String flareOf = FlareFor(garments);
         String stepTag = GarmentSteps.Tag(garments, steps);
