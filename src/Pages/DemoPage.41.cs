@@ -208,10 +208,10 @@ public partial class DemoPage : RbfxHostPage
                         else if (look.Garments.Count > 0 && sc.Pattern is { } patIn && sc.BodySkin is { } skinIn)
                         {
                             await LoadShotAsync(actor.Id + "_服の前", actor.Id, sc);
-                            var spanDress = OpSpans.Measure("衣服の準備（PrepareLivePlanForAsync）");
+                            var spanDress = OpSpans.Measure("衣服の準備（WarmFirstGarmentAsync）");
                             (LivePlan? generatedPlan, bool[]? garmentHidden, string failureReason) =
-                                await PrepareLivePlanForAsync(sc, animator, actorPlayer, patIn.BodyId,
-                                    skinIn, look.Garments, sceneId!, sceneJson, look.Steps);
+                                await WarmFirstGarmentAsync(sceneJson, sceneId!, actorPlayer, sc, animator,
+                                    patIn.BodyId, skinIn, look.Garments, look.Steps);
                             LivePlan? plan = generatedPlan;
                             // If the plan fails, one fallback outfit is tried with null Steps.
                             // Failure of both leaves plan null and fails the actor below.
@@ -223,8 +223,8 @@ public partial class DemoPage : RbfxHostPage
                                 {
                                     Log($"[Dress] {actor.Id} 衣服 {string.Join("+", look.Garments)} を作れない（{failureReason}）→ {string.Join("+", fallback)} で着せる");
                                     (plan, garmentHidden, failureReason)
-                                        = await PrepareLivePlanForAsync(sc, animator, actorPlayer, patIn.BodyId,
-                                            skinIn, fallback, sceneId!, sceneJson, null);
+                                        = await WarmFirstGarmentAsync(sceneJson, sceneId!, actorPlayer, sc, animator,
+                                            patIn.BodyId, skinIn, fallback, null);
                                     if (plan is not null)
                                     {
                                         failureReason = $"{string.Join("+", fallback)} に替えた・{failureReason}";
@@ -288,7 +288,7 @@ public partial class DemoPage : RbfxHostPage
                         if (loadFail is null && actorShells is not null && sc.BodySkin is { } shellSkin)
                         {
                             sc.EnsureBodyPose();
-                            List<string> shellParts = actorShells.Select(x => BuildShells(sc, x.Item1, x.Item2))
+                            List<string> shellParts = actorShells.Select(x => AddShellPart(sc, x.Item1, x.Item2))
                                 .Select(r => (r.Item1 ? "" : "NG ") + r.Item2).ToList();
                             ApplyActorLift(sc, shellSkin, actorLiftCm);
                             (bool hairHideOk, string hairHideMessage) = sc.SetHairHide(actorHair);
@@ -301,7 +301,7 @@ public partial class DemoPage : RbfxHostPage
                         {
                             sc.EnsureBodyPose();
                             List<string> cardParts = BuildCards(cardItems)
-                                .Select(x => AttachCards(sc, x.Item1, x.Item2))
+                                .Select(x => AddCardsPart(sc, x.Item1, x.Item2))
                                 .Select(r => (r.Item1 ? "" : "NG ") + r.Item2).ToList();
                             if (cardParts.Count > 0) sceneDressNote += "／" + string.Join("／", cardParts);
                         }

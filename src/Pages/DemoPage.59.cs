@@ -47,6 +47,17 @@ public partial class DemoPage : RbfxHostPage
             animator.Apply(player.Evaluate(0, 0));
             sc.ApplyBodyPoseNow();
         }
+        // 椅子の箱を壁にした焼き手：背もたれの箱だけ、その隙間（cm）を余白にする
+        GarmentBaker BakerFor(float backClearCm)
+        {
+            int threads = int.TryParse(Environment.GetEnvironmentVariable("ATOI_BAKE_THREADS"), out int bth)
+                ? bth : Math.Min(8, Environment.ProcessorCount);
+            return Stoppable(new GarmentBaker(bodyId, bodySkin, threads)
+            {
+                Log = Log, CacheDir = BakeStore.CacheDir,
+                FixedWalls = boxes.Select(b => new GarmentBaker.Wall(BoxBake(b, bodyPoses.Frames), false, null, b.Name == "back" ? backClearCm : -1f)).ToList(),
+            });
+        }
         String flareOf = FlareFor(garments);
         String stepTag = GarmentSteps.Tag(garments, steps);
         // The raw bytes of every pose matrix are hashed, so any change in the recorded motion
@@ -132,7 +143,7 @@ public partial class DemoPage : RbfxHostPage
             if (hiddenInBake == null)
             {
                 var layers = BakeLayers(garments, baked, null, null);
-                var (hidden, hiddenMsg) = await Task.Run(() => ComputeHiddenBody(bodySkin, actorId, layers));
+                var (hidden, hiddenMsg) = await Task.Run(() => BakeCheck.HiddenBody(bodySkin, layers));
                 Log("[Held] " + actorId + "：" + hiddenMsg);
                 BakeStore.SaveHiddenBody(dir, hidden);
                 hiddenInBake = hidden;
@@ -163,7 +174,7 @@ public partial class DemoPage : RbfxHostPage
                     var w = System.Diagnostics.Stopwatch.StartNew();
                     var cloth = settledOf[gid];
                     var tris = data.Indices;
-                    var cl = await Task.Run(() => SeatClear.Apply(cloth, tris, seatBox));
+                    var cl = await Task.Run(() => SeatClear.Push(cloth, tris, seatBox.Min, seatBox.Max));
                     Log(string.Create(inv, $"[Held] {actorId} {gid}：座面の角を布の外へ出さない：座面の中の点 {cl.InsideBefore}→{cl.InsideAfter}・座面を切る面 {cl.CutBefore}→{cl.CutAfter}・動かした点 {cl.Moved}（最大 {cl.MaxMoveCm:0.00}cm）・{cl.Iterations} 回（{w.ElapsedMilliseconds}ms）"));
                 }
             }
@@ -175,7 +186,7 @@ public partial class DemoPage : RbfxHostPage
         {
             var w = System.Diagnostics.Stopwatch.StartNew();
             var settledLayers = baked.Select(kv => (kv.Key, settledOf[kv.Key], kv.Value.Indices)).ToList();
-            var (extra, msg2) = await Task.Run(() => LightGarments.HideFromSettledCloth(bodySkin.Skeleton, bodySkin.Skinning, actorId, settledLayers));
+            var (extra, msg2) = await Task.Run(() => BakeCheck.HiddenBodySeated(bodySkin, K, settledLayers));
             // An extra mask of a different length is ignored rather than merged.
             if (extra.Length == hiddenInBake.Length)
             {
