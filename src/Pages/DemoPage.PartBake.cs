@@ -254,7 +254,7 @@ public partial class DemoPage
 							restAxes = RigLandmarks.BoneAxes(rigDef, RigLandmarks.Evaluate(bodySkin, rigDef));
 						using (OpSpans.Measure("毎フレーム方式の計画"))
 							plan = await LightGarments.BuildPlanAsync(prepared, level,
-								bodySkin.Bones.Select(b => b.Name).ToArray(), baker.Body, samples, Log, restAxes);
+								bodySkin.Bones.Select(b => b.Name).ToArray(), baker.Body, samples, restAxes, Log);
 						_lastSkinMsPerFrame = plan.MsPerFrame;
 						liveBuilt = true;
 					}
@@ -406,7 +406,7 @@ public partial class DemoPage
 					using (OpSpans.Measure("組み立て直す（服の下の肌を外す）"))
 					{
 						if (!await AssembleAsync(hiddenBody)) return false;
-						await _animator!.PrepareAsync(player, _motions, assemble: true);
+						await _animator!.PrepareAsync(player, _motions, clearOld: true);
 						if (Stale(gen)) return false;
 						_player = player;
 						_scene.EnsureBodyPose();
@@ -425,7 +425,7 @@ public partial class DemoPage
 			{
 				if (Stale(gen)) return false;
 				if (!await AssembleAsync(null)) return false;
-				await _animator!.PrepareAsync(player, _motions, assemble: true);
+				await _animator!.PrepareAsync(player, _motions, clearOld: true);
 				if (Stale(gen)) return false;
 				_player = player;
 				_scene.EnsureBodyPose();

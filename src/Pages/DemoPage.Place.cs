@@ -133,7 +133,7 @@ public partial class DemoPage
             {
                 // Each cut is solved at time 0 for each aspect; only the pose is kept and the note
                 // is dropped.
-                Pose pose = ResolveWithNote(cut, 0d, shifted, _views, a, vis).Item1;
+                SceneCamera.Pose pose = ResolveWithNote(cut, 0d, shifted, _views, a, vis).Item1;
                 Coverage r = CheckBackdrop(vis, pose, a);
                 if (r.Ok) continue;
                 // Every failing cut and aspect pair is counted and adds its miss fraction. Only
@@ -265,10 +265,10 @@ public partial class DemoPage
         _cameraFollowsScene = false;
         FrameCut("full_body", -10f, 8f);
         await Task.Delay(300);
-        Pose before_save = CurrentPose();
+        SceneCamera.Pose before_save = CurrentPose();
         string? savedId = await SaveCameraAsViewAsync();
         await Task.Delay(300);
-        Pose after = CurrentPose();
+        SceneCamera.Pose after = CurrentPose();
         Log(string.Format(Inv,
             "[SetEdit] 「いまのカメラを視点として保存」：{0}／保存したカメラ {1}／その視点を選び直した後 {2}／差 {3:0.0000}cm",
             savedId, before_save, after,

@@ -57,7 +57,7 @@ public partial class DemoPage : RbfxHostPage
         }
 
         // The animator is prepared with the new player before it replaces `_player`.
-        await _animator.PrepareAsync(player, _motions, refreshLayered: true);
+        await _animator.PrepareAsync(player, _motions, clearOld: true);
         _player = player;
         SyncSounds(player.Source);
         // Clearing these UI overrides lets the saved scene's own set, view, lights, place and
@@ -201,7 +201,7 @@ public partial class DemoPage : RbfxHostPage
             grid.Add(MakeScenesButton(_scenesArmed == entry.Id ? Str.Scenes_DeleteConfirm : Str.Scenes_Delete, "scenes_delete",
                 async () => await ScenesDeleteAsync(entry.Id), danger: true), 1, 1);
         grid.Add(MakeScenesButton(TL(Str.Pres_MakePack, Feature.PresPackage), "scenes_pres_pack",
-            TA(Feature.PresPackage, () => PresMakePackAsync(entry.Id))), 2, 0);
+            TA(Feature.PresPackage, () => PresMakePackAsync(entry))), 2, 0);
         // The toggle is written to preferences as soon as it is flipped.
         grid.Add(MakeScenesButton(TL(_presSplitActors ? Str.Pres_SplitActorsOn : Str.Pres_SplitActorsOff, Feature.PresPackage), "scenes_pres_split",
             TA(Feature.PresPackage, () => { _presSplitActors = !_presSplitActors; Preferences.Default.Set(PresOptsSplitKey, _presSplitActors); LogScenes("配役を分ける", entry.Id, true, _presSplitActors ? "する" : "しない"); return Task.CompletedTask; })), 2, 1);

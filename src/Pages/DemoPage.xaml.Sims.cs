@@ -273,13 +273,13 @@ namespace NorroRia.Pages
             foreach (var a in _crowd.Select(x => x.Scene).Prepend(_scene))
             {
                 var (cm, cls, mouthCm, bodyCm, restCm) = a.ProbeSync();
-                _syncRows.Add((kind, _syncFrame, t, dt, ++idx, cm, cls, (mouthCm, bodyCm, restCm)));
+                _syncRows.Add((kind, _syncFrame, t, dt, ++idx, cm, cls, mouthCm, bodyCm, restCm));
 
                 if (SceneAssembler.ElbowProbeOn)
                 {
                     var path = Path.Combine(SyncDir, $"elbow_{SyncTag}_{kind}_{idx}.bin");
                     var (e, blend, off, elbowCm, shoulderCm, palmCm) = a.ProbeElbow(path, _syncFrame, t);
-                    _elbowRows.Add((kind, _syncFrame, t, idx, e, blend, off, (elbowCm, shoulderCm, palmCm)));
+                    _elbowRows.Add((kind, _syncFrame, t, idx, e, blend, off, elbowCm, shoulderCm, palmCm));
                 }
             }
 
@@ -290,12 +290,12 @@ namespace NorroRia.Pages
                 var last = _syncRows[^idx];
                 // Until the third measurement value reaches SyncShotStep, the shot stays at the
                 // head of the queue and is checked again on the next play tick.
-                if (last.Item8.Item3 >= SyncShotStep)
+                if (last.bodyStep >= SyncShotStep)
                 {
                     _syncShots.Dequeue();
                     var r = _syncRows[^idx];
                     Log(FormattableString.Invariant(
-                        $"[Sync] 止めた {t:0.000} 秒・刻み {dt * 1000:0}ms・1 人目 布 {r.Item6:0.00}cm（{r.Item7}）・口 {r.Item8.Item1:0.00}cm・体の動き {r.Item8.Item3:0.00}cm"));
+                        $"[Sync] 止めた {t:0.000} 秒・刻み {dt * 1000:0}ms・1 人目 布 {r.Item6:0.00}cm（{r.Item7}）・口 {r.mouthCm:0.00}cm・体の動き {r.bodyStep:0.00}cm"));
                     Thread.Sleep(2500);
                 }
             }

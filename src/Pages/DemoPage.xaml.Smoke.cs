@@ -92,7 +92,7 @@ namespace NorroRia.Pages
 				await Task.Delay(500);
 				clip += LogClipped(name);
 				foreach (var v in LayoutDescendants(RootGrid).OfType<View>().Where(v =>
-					(v is Button || v is Label || v is Switch || v is Entry
+					(v is Button || v is Label || v is Microsoft.Maui.Controls.Switch || v is Entry
 						|| v is Picker || v is ActivityIndicator) && ChainVisible(v)))
 				{
 					if (v.Width <= 0 || v.Height <= 0) continue;
@@ -206,9 +206,9 @@ namespace NorroRia.Pages
 			{
 				var shot = await RootGrid.CaptureAsync();
 				if (shot == null) return;
-				string dir = Path.Combine(Path.GetTempPath(), "atoi_ui_walk");
+				string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "atoi_ui_walk");
 				using var stream = await shot.OpenReadAsync(ScreenshotFormat.Png);
-				using var f = File.Create(Path.Combine(dir, name + ".png"));
+				using var f = File.Create(System.IO.Path.Combine(dir, name + ".png"));
 				await stream.CopyToAsync(f);
 				Log($"[UiWalk] 画 {name}：{shot.Width}×{shot.Height}");
 			}
