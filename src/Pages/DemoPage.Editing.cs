@@ -88,7 +88,7 @@ public partial class DemoPage
                 return;
             }
             ops++;
-            int frames0 = _frameCount;
+            long frames0 = _frameCount;
             var tap = System.Diagnostics.Stopwatch.StartNew();
             _uiTask = Task.CompletedTask;
             ((IButtonController)button).SendClicked();
