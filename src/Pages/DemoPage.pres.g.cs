@@ -195,7 +195,7 @@ public partial class DemoPage
     {
         var (link, why) = NorroRia.Presentation.PresLink.TryParse(_presUrlText, true);
         if (link == null) { ShowScenesProblem(NorroRia.Localization.Str.Pres_BadUrl(why), "scene"); return; }
-        var report = await PresDiagnose.RunAsync(link.PackUrl, 0, 0, _motions, _wigFiles, step => ScenesSay(Str.Pres_DiagRunning(step), "scene"));
+        var report = await PresDiagnose.RunAsync(link.PackUrl, 0, 0, _motions, _wigFiles, step => ScenesSay(Str.Pres_DiagRunning(step), "scene"), CancellationToken.None);
         _presDiagText = report.Text();
         PackLog("置き場の診断：\n" + _presDiagText);
         ScenesSay(Str.Pres_DiagDone(report.Ng, report.Warn), "scene");

@@ -63,9 +63,9 @@ public partial class DemoPage
             ExportSection.IsVisible = false;
             RecordPanel.IsVisible = true;
             var tpl = scene.Template;
-            // Null when the scene has no template, the catalog is not loaded, or no entry's File
-            // equals the template's Scenescript; each of these falls back to the scene-id title.
-            SceneTemplate.Info info = tpl == null ? null : _tplCatalog?.Templates.FirstOrDefault(x => x.File == tpl.Scenescript);
+            // Null when the scene has no template, the catalog is not loaded, or no entry's
+            // Id equals the template's Id; each of these falls back to the scene-id title.
+            SceneTemplate.Info info = tpl == null ? null : _tplCatalog?.Templates.FirstOrDefault(x => x.Id == tpl.Id);
             RecordTitle.Text = info != null
                 ? Str.Record_TitleTemplate(info.Name, _recTexts.Count)
                 : Str.Record_TitleScene(sceneId, _recTexts.Count);
@@ -133,7 +133,7 @@ public partial class DemoPage
             Log($"[Path] 窓 {from:0.000}〜{to:0.000} 秒のコマだけ数える");
         }
 
-        PathCount result = await CountPathAsync(from, to);
+        PathCount result = await TraceTouches(from, to);
         if (result == null)
         {
             // A null count ends the check without writing any report.
