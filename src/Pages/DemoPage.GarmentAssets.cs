@@ -173,7 +173,7 @@ public partial class DemoPage
                             // When no mask was recorded, an all-false array with one entry per
                             // skin triangle (index count divided by three) is used.
                             var hidden = _lastClothHidden ?? new bool[skin.Indices.Length / 3];
-                            var (akey, hashes) = await GarmentAssets.KeyAsync(pat.BodyId, bodyKey, garments, LightLevel, f => _lastExtras);
+                            var (akey, hashes) = await GarmentAssets.KeyAsync(pat.BodyId, bodyKey, garments, LightLevel, f => OverridesFor(f, garments, steps));
                             key = akey;
                             verdict = "OK";
                             // When checking is off, or no poses were kept, the verdict stays OK
@@ -195,8 +195,8 @@ public partial class DemoPage
                                 if (result.Skin.WorstDepthCm >= 1f || worstCloth >= 1f)
                                     verdict = string.Format(inv, "要確認（肌 最深 {0:0.00}cm・服どうし 最深 {1:0.00}cm）", result.Skin.WorstDepthCm, worstCloth);
                                 SetStatus($"伸び・自己交差を数えている（{body} × {set}）…", ok: true);
-                                var stretch = await Task.Run(() => GarmentMetrics.Max(plan, bakes));
-                                var self = await Task.Run(() => GarmentMetrics.SelfIntersections(plan, bakes));
+                                var stretch = await Task.Run(() => GarmentMetrics.EdgeStretch(plan, bakes));
+                                var self = await Task.Run(() => GarmentMetrics.SelfIntersections(plan, bakes, stretch.Frame));
                                 // Converts a frame to seconds after the lead-in. For example,
                                 // frame 130 with lead-in 100 and dt 1/60 gives 0.5 s. A negative
                                 // frame gives NaN, and no extra shot is added for it.
@@ -244,7 +244,7 @@ public partial class DemoPage
                             var meta = new GarmentAssets.Meta(akey, pat.BodyId, garments, set, (int)LightLevel,
                                 "bake-2026-10-07j", "light-2026-10-23a", "garment-assets-2026-10-23a", "", bodyKey, hashes,
                                 sceneId, DateTime.UtcNow, builtOn, // 場面の名前・作った時刻・作った端末の標示
-                                plan.BuildSeconds, plan.MsPerFrame, plan.Garments.Select(g => g.Mesh.VertexCount).ToArray(), 0, checks, verdict, plan.Note, stepNote, metricsJson.Length > 0 ? metricsJson : null);
+                                plan.BuildSeconds, plan.MsPerFrame, plan.Garments.Select(g => g.Verts).ToArray(), 0, checks, verdict, plan.Note, stepNote, metricsJson.Length > 0 ? metricsJson : null);
                             var dir = Path.Combine(outRoot, pat.BodyId, set);
                             // Deleting the old folder keeps files from an earlier run from mixing
                             // with the new ones.
@@ -253,7 +253,7 @@ public partial class DemoPage
                             var mb = written.Bytes.Length / 1024.0;
                             // The size in KB is rounded to a whole number for the manifest.
                             kb = mb.ToString("0", inv);
-                            verts = string.Join("+", plan.Garments.Select(g => g.Mesh.VertexCount));
+                            verts = string.Join("+", plan.Garments.Select(g => g.Verts));
                             msPer = plan.MsPerFrame.ToString("0.00", inv);
                             prep = plan.BuildSeconds.ToString("0.0", inv);
                             Log($"[Assets] {body} × {set}：書いた {written.Bytes.Length / 1024}KB（物 {written.Objects}・型 {written.Types.Count}・構造の指紋 {written.Schema}）{(written.Skipped.Count > 0 ? "・書かなかった欄（デリゲート）" + string.Join("・", written.Skipped.Distinct()) : "")}／大きい配列：{string.Join("・", written.Big.Take(6).Select(b => $"{b.Item1}={b.Item2 / 1024}KB"))}");

@@ -200,7 +200,7 @@ public partial class DemoPage
         if (t.Look["garment_fabrics"] == null)
             t.Look["garment_fabrics"] = material == FabricCatalog.DefaultMaterial && pattern == FabricCatalog.DefaultPattern
                 ? null
-                : JsonNode.Parse(new { material, pattern }.ToJson());
+                : new FabricChoice(material, pattern).ToJson();
         var fabrics = FabricsOf(t.Look);
 
         // A choice already stored for this garment wins over the material and pattern passed in.
