@@ -30,8 +30,8 @@ public static class BodySkinColorizer
     /// </summary>
     public sealed record Options(float TrimPercent, int Bins, float MinAlpha, bool KeepShading, float NeckBlendCm, int SmoothPasses);
 
-    /// <summary>書いたシードと報告、体の肌の色（線形）。</summary>
-    public sealed record Result(string SeedPath, string Note, Vector3 SkinLinear);
+    /// <summary>書いたシードと報告、体の肌の色（線形）、顔の形を入れたならその結果。</summary>
+    public sealed record Result(string SeedPath, string Note, Vector3 SkinLinear, FaceShapeReplacer.Result? FaceShape = null);
 
     /// <summary>メイクの設定を顔の絵に重ねた絵（体の色の元）。層が無ければ null。</summary>
     public static Image<Rgba32>? BuildTone(Image<Rgba32> basis, FaceRegionTable table, MakeupSetting setting,
@@ -62,10 +62,12 @@ public static class BodySkinColorizer
         int[] faceIndices = face?["indices"] is JsonArray fi
             ? fi.Select(x => (int)x!.GetValue<double>()).ToArray()
             : Enumerable.Range(0, (facePositions?.Length ?? 0) / 3).ToArray();
+        FaceShapeReplacer.Result? faceShape = null;
         if (face is not null && facePositions is not null && shape is { } s)
         {
             var normals = Floats(face["normals"]) ?? new float[facePositions.Length];
             var built = FaceShapeReplacer.Build(facePositions, normals, faceIndices, s.Original, s.Options);
+            faceShape = built;
             facePositions = built.Positions;
             face["positions"] = Array(built.Positions);
             face["normals"] = Array(built.Normals);
@@ -130,7 +132,7 @@ public static class BodySkinColorizer
         var tmp = AtomicFile.TempPath(outputSeedPath, ".tmp");
         await File.WriteAllTextAsync(tmp, root.ToJsonString(), ct);
         AtomicFile.Commit(tmp, outputSeedPath);
-        return new Result(outputSeedPath, string.Join("・", notes), skin);
+        return new Result(outputSeedPath, string.Join("・", notes), skin, faceShape);
     }
 
     /// <summary>
