@@ -311,7 +311,7 @@ public partial class DemoPage
             };
             foreach (FabricPatternDef p in FabricCatalog.Patterns)
             {
-                string file = FabricImage.Ensure(baseDir, FabricCatalog.InkPreview(hex0), FabricImage.InkPatternEcho(hex0, p, -1));
+                string? file = FabricTiles.EnsurePatternThumb(baseDir, p.Id, hex0);
                 list.Add(new PickItem(p.Id, Str.Get(p.NameKey), File.Exists(file) ? new Uri(file).AbsoluteUri : hex0));
             }
             return list;

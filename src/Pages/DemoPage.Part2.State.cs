@@ -156,6 +156,8 @@ public partial class DemoPage
     // ---- 手の確かめ ----
     private (int, int) _lastCount;
     private (Vector3, Vector3) _handSnap = (new Vector3(float.NaN), new Vector3(float.NaN));
+    /// <summary>一人分の手：中指の先（左・右, cm）と同じ名前のノードの数（左・右）</summary>
+    private sealed record HandNow(Vector3 Left, Vector3 Right, int NodesLeft, int NodesRight);
 
     // ---- 平面図 ----
     private string _planAddTag = "all";
