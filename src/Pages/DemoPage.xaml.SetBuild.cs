@@ -240,6 +240,35 @@ public partial class DemoPage
         return WritePlanCheckSceneAsync();
     }
 
+    /// <summary>
+    /// 平面図の確かめの作品 plan_check を書く：壁のある部屋に演者を一人、真ん中に立たせる。
+    /// </summary>
+    private static async Task WritePlanCheckSceneAsync()
+    {
+        var scene = new JsonObject
+        {
+            ["schema"] = "atoi-scene-2",
+            ["check_only"] = true,
+            ["length_s"] = 600,
+            ["set"] = new JsonObject { ["id"] = "room_plain" },
+            ["actors"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "a1",
+                ["appearance"] = new JsonObject { ["body"] = "h165_slender" },
+                ["garment_motion"] = "light",
+                ["place"] = new JsonObject { ["at_m"] = new JsonArray { 0d, 0d }, ["yaw_deg"] = 0 },
+                ["tracks"] = new JsonObject
+                {
+                    ["full_body"] = new JsonArray(new JsonObject { ["motion"] = "idle", ["at"] = 0d, ["repeat"] = "until_next" }),
+                },
+            }),
+            ["camera"] = new JsonArray(new JsonObject { ["at"] = 0d, ["frame"] = "full_body", ["actor"] = "a1" }),
+        };
+        var path = SceneFilePath("plan_check");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        await File.WriteAllTextAsync(path, scene.ToJsonString(SceneWriteOptions) + "\n");
+    }
+
     internal IReadOnlyList<PickItem> SetCardItemsForCheck => SetCards.Items;
 
     internal bool PressSetCardForCheck(string id)
