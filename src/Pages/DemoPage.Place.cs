@@ -344,6 +344,55 @@ public partial class DemoPage
     /// 原点から左右・前後・向きの各方向へ動かせる範囲と止まる理由をログに出す。<br/>
     /// dir があれば、各方向の範囲の 9 割（向きは 45° まで）に立たせて 16:9・9:16・横からの静止画を撮る。
     /// </summary>
+    /// <summary>
+    /// 追随の点検：立ち位置を原点・左右・奥・前へ 0.5m 動かし、カメラが追って体（足もとのノード）が
+    /// 画面の中に写るかを調べる。撮る先があれば各位置を 16:9 で撮る。終わったら立ち位置を戻す。
+    /// </summary>
+    private async Task PlaceFollowCheckAsync(string? dir, string bodyId)
+    {
+        Place? keep = _uiPlace;
+        string setId = _scene.StageSet?.Set.Id ?? "none";
+        var spots = new (string Tag, Place Place)[]
+        {
+            ("origin", Place.Origin), ("right", new Place(0.5f, 0f, 0f)), ("left", new Place(-0.5f, 0f, 0f)),
+            ("back", new Place(0f, 0.5f, 0f)), ("front", new Place(0f, -0.5f, 0f)),
+        };
+        int ng = 0;
+        try
+        {
+            foreach ((string tag, Place p) in spots)
+            {
+                _uiPlace = p;
+                _cameraFollowsScene = true;
+                _lastCut = null;
+                ApplyPlaceNow(false);
+                UpdateSceneCamera(_player.Evaluate(_clock, 0d, default, 0d, 1d, 0d));
+                await Task.Delay(200);
+                // The body counts as followed when its node projects in front of the camera and
+                // inside the picture.
+                bool ok = RbfxBridge.NodeGetWorldPosition(_scene.BodyNode, out RbfxVector3 b) == 0
+                    && RbfxBridge.CameraWorldToScreenPoint(MainCameraNodeHandle, b, 1, 1, out var sp) == RbfxApiResult.Ok
+                    && sp.Z > 1f && sp.X is >= 0f and <= 1f && sp.Y is >= 0f and <= 1f;
+                if (!ok) ng++;
+                Log(string.Format(Inv, "[Place] 追随 {0} {1}：{2}", tag, p, ok ? "体が画面の中" : "NG 体が画面に写らない"));
+                if (dir is not null)
+                    await SaveAspectStillAsync(dir, $"{bodyId}_{setId}_follow_{tag}_16x9", 1280, 720, () =>
+                    {
+                        _cameraFollowsScene = true;
+                        _lastCut = null;
+                        UpdateSceneCamera(_player.Evaluate(_clock, 0d, default, 0d, 1d, 0d));
+                    });
+            }
+            Log(string.Format(Inv, "[Place] 追随の点検 {0}×{1}：{2} 箇所・NG {3}", setId, bodyId, spots.Length, ng));
+        }
+        finally
+        {
+            // The user spot is put back even when a shot throws.
+            _uiPlace = keep;
+            ApplyPlaceNow(false);
+        }
+    }
+
     private async Task PlaceSweepAsync(string? dir, string bodyId)
     {
         // The user spot is kept so the finally block can put it back.
