@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
+using RbfxMauiHost.Native;
 
 namespace NorroRia.Pages;
 
@@ -17,6 +18,24 @@ public partial class DemoPage : RbfxHostPage
         if (actor == null || !_scene.HasBody) return rows;
         ulong spine = ActorBone("Spine"), head = _scene.HeadNode;
         var hands = new (string Key, ulong Node)[] { ("Index_bone1_L", ActorBone("Index_bone1_L")), ("Index_bone1_R", ActorBone("Index_bone1_R")) };
+        // 時刻 t の姿勢にして、頭の向き・頭の位置・両手の位置（背骨から、cm）を読む
+        Dictionary<string, Vector3> AbsoluteAt(double t)
+        {
+            _animator.Apply(player.Evaluate(t, 0));
+            _scene.ApplyBodyPoseNow();
+            var at = new Dictionary<string, Vector3>(StringComparer.Ordinal);
+            RbfxBridge.NodeGetWorldPosition(spine, out var sp);
+            RbfxBridge.NodeGetWorldPosition(head, out var hp);
+            RbfxBridge.NodeGetWorldRotation(head, out var hq);
+            at["head_rot"] = Vector3.Transform(Vector3.UnitZ, new Quaternion(hq.X, hq.Y, hq.Z, hq.W));
+            at["head_world"] = new Vector3(hp.X, hp.Y, hp.Z) * Cm;
+            foreach (var (key, node) in hands)
+            {
+                RbfxBridge.NodeGetWorldPosition(node, out var p);
+                at[key] = new Vector3(p.X - sp.X, p.Y - sp.Y, p.Z - sp.Z) * Cm;
+            }
+            return at;
+        }
         var rest = AbsoluteAt(0);
         var markers = player.Captions.Where(c => c.Kind == "caption").ToDictionary(c => c.Id, c => c, StringComparer.Ordinal);
         foreach (var (track, entries) in actor.Tracks)
@@ -230,6 +249,9 @@ public partial class DemoPage : RbfxHostPage
         Log($"[Arms] 体 {body}・組 {string.Join("・", has)}・上着の組 {jacket}・Tシャツ {tshirt}");
         if (jacket == null || tshirt == null) { Log("[Arms] NG 上着の組か Tシャツが無い"); return; }
         int step = 0, bad = 0;
+        var run = new ArmsRun(this, dir, jacket, tshirt);
+        async Task Shot(string what, bool expectArms) { await run.ShotAsync(what, expectArms); step = run.Step; bad = run.Bad; }
+        async Task Clean(string label, bool keepOld) { await run.SwapAbortedAsync(label, keepOld); step = run.Step; bad = run.Bad; }
         // 上着を着た組を土台にして、上着を脱いでTシャツにする
         _tailor = new TailorState { Name = "arms", Look = (JsonObject)a0.Appearance.DeepClone() };
         _tailor.Look["garments"] = new JsonArray(jacket.Split('+').Select(g => (JsonNode)g).ToArray());
