@@ -68,7 +68,7 @@ public partial class DemoPage
         {
             // A null result means packing failed, and ScenesProblems.Text supplies the reason
             // shown in the judgment.
-            var made = await PresMakePackCoreAsync("p5_split_src", includeActor: false, silent: true);
+            var made = await ExportPresScenePackAsync("p5_split_src", false, splitActors: true, fallback: null!);
             if (made is null) { judge(false, "演者を分ける：包みにできなかった（" + ScenesProblems.Text + "）"); return; }
             judge(made.ActorZips is { Count: 1 },
                 $"演者を分ける：演者の包みが 1 つ（{string.Join(",", (made.ActorZips ?? Array.Empty<string>()).Select(Path.GetFileName))}・場面の包み {made.Bytes:N0} バイト）");

@@ -285,7 +285,7 @@ public partial class DemoPage
             using (OpSpans.Measure("撮影セット"))
                 appearanceNotes.AddRange(await ApplyStageSetAsync(scene));
             using (OpSpans.Measure("スライド"))
-                appearanceNotes.AddRange(await PrepareSlidesAsync(sceneId, player.Source, player.LengthSeconds, false));
+                appearanceNotes.AddRange(await LoadSlidesAsync(player.Source, sceneId, player.LengthSeconds, false));
             PreparePresenter(player.Source);
             if (Stale(gen)) return false;
             await LoadShotAsync("a1_セットの後");

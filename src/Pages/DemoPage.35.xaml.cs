@@ -286,8 +286,7 @@ public partial class DemoPage
                     }
                     else
                     {
-                        buckles = parts.Buckles with { };
-                        buckles.Material = spec.Material;
+                        buckles = parts.Buckles with { Material = spec.Material };
                     }
                     eyelets = buckles;
                     BodyShellBuilder.Shell cuff;
@@ -297,8 +296,7 @@ public partial class DemoPage
                     }
                     else
                     {
-                        cuff = parts.Cuff with { };
-                        cuff.Material = spec.Material;
+                        cuff = parts.Cuff with { Material = spec.Material };
                     }
                     laces = cuff;
                     bows = parts.Bows;
@@ -474,9 +472,12 @@ public partial class DemoPage
             float[] uv = shell.Uv;
             // UVs are compacted only when they hold exactly two floats per vertex; any other array
             // is kept as it is.
-            trimmed.Uv = uv != null && uv.Length == shell.VertexCount * 2 ? Pick(uv, 2) : shell.Uv;
-            trimmed.Indices = kept.Select(v => (uint)remap[(int)v]).ToArray();
-            trimmed.Note = shell.Note + $"／外側の殻の下 {dropped} 三角形と頂点 {shell.VertexCount - order.Count} を外した";
+            trimmed = trimmed with
+            {
+                Uv = uv != null && uv.Length == shell.VertexCount * 2 ? Pick(uv, 2) : shell.Uv,
+                Indices = kept.Select(v => (uint)remap[(int)v]).ToArray(),
+                Note = shell.Note + $"／外側の殻の下 {dropped} 三角形と頂点 {shell.VertexCount - order.Count} を外した",
+            };
             Log($"[Shell] {shell.ItemId}：外側の不透明な殻に覆われる三角形 {dropped}/{shell.TriangleCount}・頂点 {shell.VertexCount - order.Count}/{shell.VertexCount} を描かない");
             result.Add((item, trimmed));
         }

@@ -1,8 +1,13 @@
 /*
- * Helpers of the first half's checks that no other file holds: the motion sync check's smallest
- * movement per track and the angle between two head directions.
+ * Helpers of the first half that no other file holds: the motion sync check's smallest movement
+ * per track and the angle between two head directions, the broken-scene notice of the record
+ * panel, the stills taken while a scene opens, and the seat parts of the bake key and of the
+ * baker (the seat box the skirt drapes over, the garments the seat pulls).
  */
 using System.Numerics;
+using NorroRia.Bake;
+using NorroRia.Motion;
+using NorroRia.Rbfx;
 
 namespace NorroRia.Pages;
 
@@ -28,5 +33,37 @@ public partial class DemoPage
 			float deg = MathF.Acos(cos) * 180f / MathF.PI;
 			return Math.Max(0f, deg - deadDeg);
 		}
+	}
+
+	/// <summary>こわれた場面を選んだ時：理由を知らせに出す（録音の板は開かない）。</summary>
+	private void SceneUnfit(string reason) => SetStatus(reason, false);
+
+	/// <summary>開く途中の画を撮る（ATOI_LOAD_SHOTS に置き場があるときだけ）。</summary>
+	private async Task LoadShotAsync(string label, string? actorId = null, SceneAssembler? sc = null)
+	{
+		if (Environment.GetEnvironmentVariable("ATOI_LOAD_SHOTS") is not { Length: > 0 } dir) return;
+		Directory.CreateDirectory(dir);
+		await Task.Delay(LoadFramesMaxImages);
+		SaveShot(dir, SafeName(label));
+		Log($"[LoadShot] {label}{(actorId == null ? "" : "（" + actorId + "）")}{(sc == null ? "" : sc.HasBody ? "・体あり" : "・体なし")} → {dir}");
+	}
+
+	/// <summary>座面に引かれて垂れる服（スカートとワンピース）。</summary>
+	private static bool SeatPulls(string garment) => garment == "skirt" || GarmentKinds.IsDress(garment);
+
+	/// <summary>焼きの鍵に足す、座面に引かれる服の印（軽いときと座らないときは空）。</summary>
+	private string SitPullKey(IReadOnlyList<string> garments, bool light)
+	{
+		if (light || _sit == null) return "";
+		var pulled = garments.Where(SeatPulls).ToList();
+		return pulled.Count == 0 ? "" : "|pull:" + string.Join("+", pulled);
+	}
+
+	/// <summary>スカートを垂らす座面の箱（cm の最小・最大の角）。座面が無い・軽い・垂れる服が無いときは null。</summary>
+	private (Vector3 Min, Vector3 Max)? SeatDrapeBox(IReadOnlyList<string> garments, bool light)
+	{
+		if (light || !SeatDrape.On || _sit == null || !garments.Any(SeatPulls)) return null;
+		if (_sitBoxes.Where(b => b.Name == "seat").Select(b => (SitPlan.Box?)b).FirstOrDefault() is not { } seat) return null;
+		return (seat.CenterCm - seat.SizeCm * 0.5f, seat.CenterCm + seat.SizeCm * 0.5f);
 	}
 }
