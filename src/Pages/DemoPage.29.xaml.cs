@@ -348,7 +348,7 @@ public partial class DemoPage
             // once.
             OpenItemPanelOnReturn = null;
             Log("[Tailor] メイクの頁から戻った：" + tab + " の板を開く");
-            MainThread.BeginInvokeOnMainThread(() => _ = RunPickWhenFreeAsync(async () => { ShowTab("a_wear"); await TailorOpenItemAsync(tab); }, tab + " の板"));
+            MainThread.BeginInvokeOnMainThread(() => _ = RunPickWhenFreeAsync(async () => { ShowTab("a_wear"); await ShowItemPanelForAsync(tab); }, tab + " の板"));
         }
     }
 

@@ -2,7 +2,8 @@
  * Helpers of the first half that no other file holds: the motion sync check's smallest movement
  * per track and the angle between two head directions, the broken-scene notice of the record
  * panel, the stills taken while a scene opens, and the seat parts of the bake key and of the
- * baker (the seat box the skirt drapes over, the garments the seat pulls).
+ * baker (the seat box the skirt drapes over, the garments the seat pulls), and the garment layers
+ * that the bake checks measure.
  */
 using System.Numerics;
 using NorroRia.Bake;
@@ -65,5 +66,25 @@ public partial class DemoPage
 		if (light || !SeatDrape.On || _sit == null || !garments.Any(SeatPulls)) return null;
 		if (_sitBoxes.Where(b => b.Name == "seat").Select(b => (SitPlan.Box?)b).FirstOrDefault() is not { } seat) return null;
 		return (seat.CenterCm - seat.SizeCm * 0.5f, seat.CenterCm + seat.SizeCm * 0.5f);
+	}
+
+	/// <summary>
+	/// 焼いた服を、内から外の順（衣服の並びのまま）に確かめの層にする。焼きの無い服は飛ばす。
+	/// 計画があれば、膨らみ袖の点を縁とみなさない（PuffSeamNotEdge）・noPuffRim なら外す、
+	/// フリルのワンピースには首の余白を付ける。
+	/// </summary>
+	private static List<BakeCheck.Layer> BakeLayers(IEnumerable<string> garments, IReadOnlyDictionary<string, BakeData> bakes,
+		LightGarments.LivePlan? plan = null, bool? noPuffRim = null)
+	{
+		var layers = new List<BakeCheck.Layer>();
+		foreach (var g in garments)
+		{
+			if (!bakes.TryGetValue(g, out var bake)) continue;
+			var gp = plan is null ? null : plan.IndexOf(g) is var i and >= 0 ? plan.Garments[i] : null;
+			IReadOnlySet<int>? puff = gp is { PuffMap.Length: > 0 } ? gp.PuffMap.ToHashSet() : null;
+			double? neck = gp != null && g == "frill_dress" && BakeCheck.FrillNeckMarginCm > 0 ? BakeCheck.FrillNeckMarginCm : null;
+			layers.Add(new BakeCheck.Layer(g, bake, BakeCheck.PuffSeamNotEdge ? puff : null, neck, noPuffRim == true ? puff : null));
+		}
+		return layers;
 	}
 }
