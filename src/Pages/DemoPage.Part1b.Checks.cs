@@ -1,7 +1,7 @@
 /*
  * Helpers of the first half that no other file holds: the motion sync check's smallest movement
  * per track and the angle between two head directions, the broken-scene notice of the record
- * panel, the stills taken while a scene opens, and the seat parts of the bake key and of the
+ * panel, the stills taken and the frame table begun while a scene opens, and the seat parts of the bake key and of the
  * baker (the seat box the skirt drapes over, the garments the seat pulls), and the garment layers
  * that the bake checks measure.
  */
@@ -86,5 +86,31 @@ public partial class DemoPage
 			layers.Add(new BakeCheck.Layer(g, bake, BakeCheck.PuffSeamNotEdge ? puff : null, neck, noPuffRim == true ? puff : null));
 		}
 		return layers;
+	}
+
+	// 開き終えた時のフレームの番号（開く途中の表が無ければ -1）。
+	private int _loadFramesOpenedFrame = -1;
+
+	/// <summary>場面を開く間に描いたフレームの表を始める（LoadFramesDir があるときだけ）。</summary>
+	private void LoadFramesBegin(string sceneId)
+	{
+		_loadFramesOpenedFrame = -1;
+		if (LoadFramesDir is null) return;
+		Directory.CreateDirectory(LoadFramesDir);
+		_loadFramesOn = true;
+		_loadFramesScene = sceneId;
+		_loadFrameN = 0;
+		_loadFramesImages = 0;
+		_loadFrameRows = ["frame\tms\twhat\twho\tbare"];
+		SceneAssembler.DrawProbeOn = true;
+		Log($"[LoadFrames] {sceneId}：開く間のフレームを記録する → {LoadFramesDir}");
+	}
+
+	/// <summary>開き終えた：そのフレームの番号を残す（表はこの後の数フレームまで続ける）。</summary>
+	private void LoadFramesOpened()
+	{
+		if (!_loadFramesOn) return;
+		_loadFramesOpenedFrame = _loadFrameN;
+		Log($"[LoadFrames] {_loadFramesScene}：開き終えた（フレーム {_loadFrameN}）");
 	}
 }
