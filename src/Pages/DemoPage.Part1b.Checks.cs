@@ -39,15 +39,9 @@ public partial class DemoPage
 	/// <summary>こわれた場面を選んだ時：理由を知らせに出す（録音の板は開かない）。</summary>
 	private void SceneUnfit(string reason) => SetStatus(reason, false);
 
-	/// <summary>開く途中の画を撮る（ATOI_LOAD_SHOTS に置き場があるときだけ）。</summary>
-	private async Task LoadShotAsync(string label, string? actorId = null, SceneAssembler? sc = null)
-	{
-		if (Environment.GetEnvironmentVariable("ATOI_LOAD_SHOTS") is not { Length: > 0 } dir) return;
-		Directory.CreateDirectory(dir);
-		await Task.Delay(LoadFramesMaxImages);
-		SaveShot(dir, SafeName(label));
-		Log($"[LoadShot] {label}{(actorId == null ? "" : "（" + actorId + "）")}{(sc == null ? "" : sc.HasBody ? "・体あり" : "・体なし")} → {dir}");
-	}
+	/// <summary>開く途中の様子を記す（画は LoadShotsDir があるときだけ撮る）。LogLoadStateAsync がする。</summary>
+	private Task LoadShotAsync(string label, string? actorId = null, SceneAssembler? sc = null)
+		=> LogLoadStateAsync(label, sc, actorId);
 
 	/// <summary>座面に引かれて垂れる服（スカートとワンピース）。</summary>
 	private static bool SeatPulls(string garment) => garment == "skirt" || GarmentKinds.IsDress(garment);
