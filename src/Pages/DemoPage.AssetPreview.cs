@@ -13,9 +13,6 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage
 {
-    /// <summary>3D で見る場面の id</summary>
-    private const string AssetPreviewSceneId = "asset_preview";
-
     /// <summary>品の「3D で見る」を待つ点検が結果を受け取る</summary>
     internal static TaskCompletionSource<string>? AssetPreviewStarted;
 

@@ -193,7 +193,6 @@ public partial class DemoPage
 	private int _prepBeepErrors;
 	private int _prepBeeps;
 	private NorroRia.Motion.Live.LivePrep.Guide _prepShown;
-	private CancellationTokenSource _presCts;
 	private PresActorJob _presActorFirst;
 	private int _presActorFramesAfter;
 	private string _presActorKey;
@@ -399,8 +398,6 @@ public partial class DemoPage
 	private NorroRia.Rbfx.SceneAssembler _exprTarget;
 	private Dictionary<string, float> _exprHold;
 	private Dictionary<string, Label> _adjustValues = new();
-	private Label _compareCount;
-	private List<(string Path, string Label)> _compareShots = new();
 	private List<(double Clock, string Clip, double Drift, bool Master)> _soundLog = new();
 	private List<(string kind, int frame, double t, double dt, int actor, double clothCm, string bone, double mouthCm, double clothT, double bodyStep)> _syncRows = new();
 	private List<(string kind, int frame, double t, int actor, double moveL, double bulgeL, double angL, double moveR, double bulgeR, double angR)> _elbowRows = new();
