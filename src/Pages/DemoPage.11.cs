@@ -34,6 +34,7 @@ using NorroRia.Localization;
 using NorroRia.Media;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
+using NorroRia.Storage;
 using NorroRia.Studio;
 using NorroRia.Ui;
 using Microsoft.Maui.Controls;
@@ -374,6 +375,45 @@ public partial class DemoPage : RbfxHostPage
 		if (!m.Success) return label;
 		var n = int.Parse(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value, CultureInfo.InvariantCulture);
 		return Str.LiveSlides_FilesLabel(m.Groups[1].Value, n);
+	}
+
+	/// <summary>
+	/// 「資料」の選び：ファイルから・発表の場面から・外す。作った板の結果を知らせ、ボタンの字を今の選びにする
+	/// </summary>
+	async Task ShowLiveSlidesPopupAsync()
+	{
+		var choice = await Dialogs.ActionSheetAsync(this, Str.LiveSlides_PopupTitle, Str.Common_Cancel, null,
+			Str.LiveSlides_PickFiles, Str.LiveSlides_FromPack, Str.LiveSlides_Clear);
+		(bool ok, string note) made;
+		if (choice == Str.LiveSlides_PickFiles)
+		{
+			var picked = await FilePicker.Default.PickMultipleAsync(new PickOptions { PickerTitle = Str.LiveSlides_PickTitle });
+			var files = picked?.Where(f => f != null).Select(f => f!.FullPath).ToList() ?? [];
+			if (files.Count == 0) return;
+			made = LiveSlidesFromFiles(files);
+		}
+		else if (choice == Str.LiveSlides_FromPack)
+		{
+			// 発表の場面はスライドを持つ場面（確かめ用は除く）
+			var packs = (await SceneArchive.ListAsync(BundledSceneIds, 200)).Entries
+				.Where(e => !e.CheckOnly && e.Id != LiveSlidesSceneId && File.Exists(SceneFilePath(e.Id))
+					&& File.ReadAllText(SceneFilePath(e.Id)).Contains("\"slides\"", StringComparison.Ordinal))
+				.Select(e => e.Id).ToArray();
+			if (packs.Length == 0) { SetStatus(Str.LiveSlides_NoPacks, false); return; }
+			var pack = await PickFromListAsync(Str.LiveSlides_PickTitle, packs);
+			if (pack is null) return;
+			made = LiveSlidesFromPack(pack);
+		}
+		else if (choice == Str.LiveSlides_Clear)
+		{
+			if (File.Exists(LiveSlidesSelectionPath)) File.Delete(LiveSlidesSelectionPath);
+			made = (true, "");
+		}
+		else return;
+		Log($"{LS}選んだ：{(made.ok ? "OK" : "NG")} {LiveSlidesLabel()} {made.note}");
+		if (!made.ok) SetStatus(Str.LiveSlides_Failed(made.note), false);
+		else if (made.note.Length > 0) SetStatus(Str.LiveSlides_Notes(made.note), true);
+		LiveSlidesPickButton.Text = LiveSlidesLabel();
 	}
 
 	/// <summary>「資料」の選びの窓を開く</summary>

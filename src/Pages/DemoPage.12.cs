@@ -289,6 +289,45 @@ public partial class DemoPage : RbfxHostPage
         public long NakedTotal;
     }
 
+    sealed partial class NudityRun
+    {
+        /// <summary>静止画を 1 枚撮って置き場に残す。撮れたらファイル名、撮れなければ「撮れず」。</summary>
+        public async Task<string> ShotAsync(string name)
+        {
+            var path = Path.Combine(OutDir, "nudity_" + name + ".png");
+            return await Page.ScreenShotAsync(path) is { } done ? Path.GetFileName(done) : "撮れず";
+        }
+
+        /// <summary>1 件分の行。数えは守りの数え（Summary の 4 つの数）と、板が出た回数から取る。</summary>
+        public void AddRow(string what, double openS, string shots)
+        {
+            var n = System.Text.RegularExpressions.Regex.Matches(ModestyCover.Audit.Summary(), @"\d+")
+                .Select(m => long.Parse(m.Value, Inv)).ToArray();
+            long frames = n.Length > 0 ? n[0] : 0, body = n.Length > 1 ? n[1] : 0, board = n.Length > 2 ? n[2] : 0, bare = n.Length > 3 ? n[3] : 0;
+            NakedTotal += bare;
+            Rows.Add(string.Join('\t', what, openS.ToString("0.0", Inv), frames.ToString(Inv), body.ToString(Inv), bare.ToString(Inv),
+                board.ToString(Inv), Page._nudityBoards[(int)ModestyCover.Part.Chest].ToString(Inv),
+                Page._nudityBoards[(int)ModestyCover.Part.Groin].ToString(Inv), shots, Page.NudityCoverText()));
+            Array.Clear(Page._nudityBoards);
+        }
+    }
+
+    // 板が出た・消えたのを残す（出た回数を部位ごとに数える）
+    void OnNudityBoardChanged(string who, ModestyCover.Part part, bool shown)
+    {
+        if (shown) _nudityBoards[(int)part]++;
+        Log($"[Nudity] 板 {who}・{(part == ModestyCover.Part.Chest ? "胸" : "股間")}・{(shown ? "出た" : "消えた")}");
+    }
+
+    // 人物ごとの服の有無（主役と群れ）
+    string NudityCoverText()
+    {
+        var parts = new List<string> { $"{_player?.ActorId ?? "主"}：{(_garments is { Count: > 0 } g ? string.Join("+", g) : "服なし")}" };
+        foreach (var x in _crowd)
+            parts.Add($"{x.Id}：{(x.Scene.Garment != null || x.Scene.HasLiveGarments ? "服あり" : "服なし")}");
+        return string.Join("・", parts);
+    }
+
     // 裸を出さない守りの確かめ（ATOI_AUTORUN=demo-nudity）
     // 確かめが作る試しの作品（_nudity_check_*）は終わったら消す。
     // ATOI_NUDITY_KEEP=1 で残す（作品を調べたいとき）

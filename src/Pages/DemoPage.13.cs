@@ -110,6 +110,31 @@ public partial class DemoPage : RbfxHostPage
             .Select(t => t!).ToList();
     }
 
+    /// <summary>
+    /// 「宛先'やること'名'値…」の言付けを受ける。screenshot は見えている作品の頁を OpenNoticeShotDir の
+    /// 「name の値.png」に撮る。dispatch なら画面の糸へ回して、待たずに戻る。
+    /// </summary>
+    private void A2a(string message, bool dispatch = false)
+    {
+        var f = message.Split('\'');
+        var args = new Dictionary<string, string>();
+        for (int i = 2; i + 1 < f.Length; i += 2) args[f[i]] = f[i + 1];
+        if (f.Length < 2 || f[1] != "screenshot" || !args.TryGetValue("name", out var name))
+        {
+            OnLog("言付けが読めない：" + message);
+            return;
+        }
+        async Task Shot()
+        {
+            var wv = this.GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.WebView>().FirstOrDefault(x => x.Width > 0 && ChromeCheck.ChainVisible(x));
+            if (wv == null) return;
+            Directory.CreateDirectory(OpenNoticeShotDir);
+            await SaveViewShotAsync(wv, Path.Combine(OpenNoticeShotDir, name + ".png"));
+        }
+        if (dispatch) Dispatcher.Dispatch(() => _ = Shot());
+        else _ = Shot();
+    }
+
     private async Task SaveOpenNoticeShotAsync(string name)
     {
         var save = Task.Run(delegate

@@ -187,6 +187,7 @@ public partial class DemoPage
 	private bool _plateBuilding;
 	private (NorroRia.Motion.ScenePlayer Player, string Style, int W, int H)? _plateKey;
 	private Dictionary<string, string> _pierceMarks = new();
+	private readonly int[] _nudityBoards = new int[2];
 	private NorroRia.Motion.ScenePlayer _player;
 	private double _popupChrome;
 	private double _popupChromeW;
