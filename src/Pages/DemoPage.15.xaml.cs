@@ -50,6 +50,26 @@ public partial class DemoPage
             (data.Count > 0 ? "：" + string.Join("／", groups) : "") + " → " + tsv);
     }
 
+    /// <summary>描いたフレームの表の置き場（ATOI_LOAD_FRAMES）。無いか空なら表を作らない</summary>
+    private static string? LoadFramesDir => Env("ATOI_LOAD_FRAMES", "") is { Length: > 0 } d ? d : null;
+
+    /// <summary>
+    /// 今のフレームの行を表へ移す。drawn はそのフレームが描き終わったか。描き終わらなかったフレームの行は
+    /// 数えずに捨てる
+    /// </summary>
+    private void LoadFramesFinishRows(bool drawn)
+    {
+        if (drawn && _loadFramePending.Count > 0)
+        {
+            _loadFrameRows.AddRange(_loadFramePending);
+            _loadFrameN++;
+        }
+        _loadFramePending.Clear();
+    }
+
+    /// <summary>開き直しの途中の別の作品に、前の作品（座る作品）の字が残っているか</summary>
+    private static bool Stale(string status) => status.Contains("midwork_bake_sit", StringComparison.Ordinal);
+
     // 作品のボタンと同じ道で場面を開き、開き終わるのを待って状態を残す
     private async Task OpenLikeButtonAsync()
     {

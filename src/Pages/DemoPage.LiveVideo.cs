@@ -36,4 +36,11 @@ public partial class DemoPage
         p.Seek(p.Duration);
         Log(LVD + $"動画を飛ばした（{source}）：" + p.Summary());
     }
+
+    /// <summary>動画を見せているかが替わったら欄の写しを替えて数える。欄の頁の字も今に合わせる</summary>
+    private void LiveVideoPanelUpdate()
+    {
+        if (LiveVideoShowing != _lvPanelShowing) { _lvPanelShowing = LiveVideoShowing; _lvPrevShown++; }
+        LiveSlidesPanelUpdate();
+    }
 }

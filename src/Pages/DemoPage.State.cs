@@ -132,6 +132,11 @@ public partial class DemoPage
 	private LiveNetRun _ln;
 	private List<string> _loadFrameRows = new();
 	private bool _loadFramesOn;
+	private Dictionary<string, NorroRia.Bake.BakeData>? _lastBakes;
+	private readonly List<string> _loadFramePending = new();
+	private string _loadFramesScene = "";
+	private int _loadFrameN;
+	private int _loadFramesImages;
 	private bool _logSounds;
 	private bool _lvEnded;
 	private List<double> _lvEndMs = new();
@@ -141,6 +146,7 @@ public partial class DemoPage
 	private int _lvPlays;
 	private int _lvPreloadPage;
 	private int _lvPrevShown;
+	private bool _lvPanelShowing;
 	private List<double> _lvStartMs = new();
 	private int _makeupIndex;
 	private List<NorroRia.Storage.MakeupSettingStore.SettingEntry> _makeups;
