@@ -453,6 +453,58 @@ public partial class DemoPage : RbfxHostPage
         }
     }
 
+    /// <summary>二人目の場面：試着の人を二人目にしてカツラを替えた画と、開き直した画を比べる。</summary>
+    private async Task PickActorCheckAsync(string dir)
+    {
+        if (!await OpenSceneAsync("idol_chorus"))
+        {
+            Log("[Pick] NG 二人目の場面を開けない");
+            return;
+        }
+        if (_crowd.Count == 0)
+        {
+            Log("[Pick] NG 二人目がいない");
+            return;
+        }
+        string second = _crowd[0].Id;
+        _running = false;
+        PauseAudio();
+        _clock = 2.0;
+        _lastCut = null;
+        await Task.Delay(600);
+        SetPickActorForCheck(1);
+        foreach (var r in LookRows)
+            r.Activate();
+        Button? wigPick = FirstOther(WigCards, WigCards.Selected, PickNone);
+        if (wigPick is null)
+        {
+            Log("[Pick] NG 二人目のカツラ：替える先が無い");
+            SetPickActorForCheck(0);
+            return;
+        }
+        await PressAsync(wigPick, "二人目のカツラ");
+        Log($"[Pick] 二人目（{second}）のカツラ「{wigPick.ClassId}」：{StatusLabel.Text}");
+        await ShootAsync(dir, "a2_inplace", 768, "portrait", second);
+        _keepLook = new KeepLook(_bodyIndex, _wigIndex, _makeupIndex, _items, _itemsOff);
+        try
+        {
+            await OpenSceneAsync("idol_chorus");
+        }
+        finally
+        {
+            _keepLook = null;
+        }
+        _running = false;
+        PauseAudio();
+        _clock = 2.0;
+        _lastCut = null;
+        await Task.Delay(600);
+        await ShootAsync(dir, "a2_reopen", 768, "portrait", second);
+        Log("[Pick] 二人目のカツラをその場で替えた画と、開き直した画の差：" +
+            DiffText(StillDiff(Path.Combine(dir, "a2_inplace.png"), Path.Combine(dir, "a2_reopen.png"))));
+        SetPickActorForCheck(0);
+    }
+
     /// <summary>1 人目のカツラをその場で替えた画と、開き直した画を比べる。</summary>
     private async Task PickFirstActorBaseAsync(string dir)
     {
