@@ -26,6 +26,12 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage : RbfxHostPage
 {
+    /// <summary>Every point projects inside the picture with <paramref name="margin"/> (a share
+    /// of it) to spare; a point behind the camera counts as outside.</summary>
+    private static bool PointsInFrame(Pose pose, IReadOnlyList<Vector3> points, float aspect, float margin) =>
+        points.All(p => Project(pose, aspect, p) is { } q
+            && q.X >= margin && q.X <= 1 - margin && q.Y >= margin && q.Y <= 1 - margin);
+
     /// <summary>
     /// Returns the collected notes. Without a player it returns early with only the view and
     /// fit-prop notes, skipping anchor measurement and all cut checks.
@@ -77,14 +83,14 @@ public partial class DemoPage : RbfxHostPage
                 // 比べる横縦比ごとに要る引き戻しを測る
                 foreach (var asp in new[] { 16f / 9f, FrameAspect, 4f / 3f, 9f / 16f })
                 {
-                    var basePose = FitFrame(ViewPose(view, anchors, asp), anchors, asp, view.Fit == "head");
+                    var basePose = FitFrame(PlaceView(view, anchors, asp, null).Pose, anchors, asp, view.Fit == "head");
                     var fit = FitView(view, anchors, asp);
                     // Ratio of the fitted camera distance to the base distance; for example, base
                     // 2 and fit 3 give 1.5. The 1e-6 floor keeps a zero base distance from
                     // dividing by zero.
                     var dist = Vector3.Distance(fit.Position, fit.Look) / MathF.Max(1e-6f, Vector3.Distance(basePose.Position, basePose.Look));
                     var pts = view.FitProps.SelectMany(key => ScreenFitPoints(key) ?? Array.Empty<Vector3>()).ToList();
-                    var suited = FitPoints(basePose, pts, asp, 0.02f, 8f);
+                    var suited = FitPoints(basePose, pts, asp, null, 2f);
                     // 見切れたかどうかは、格好（枠に角を添わせる調え）以前の姿勢で見る
                     var need = PointsInFrame(suited, pts, asp, 0.02f) ? Vector3.Distance(suited.Position, suited.Look) / MathF.Max(1e-6f, Vector3.Distance(basePose.Position, basePose.Look)) : float.NaN;
                     // Points that Project cannot place are dropped, so the corner ranges cover
@@ -93,7 +99,7 @@ public partial class DemoPage : RbfxHostPage
                     string cornerText = corners.Count > 0
                         ? $"四隅 x {corners.Min(q => q.Item1).ToString("0.000", CultureInfo.InvariantCulture)}〜{corners.Max(q => q.Item1).ToString("0.000", CultureInfo.InvariantCulture)}・y {corners.Min(q => q.Item2).ToString("0.000", CultureInfo.InvariantCulture)}〜{corners.Max(q => q.Item2).ToString("0.000", CultureInfo.InvariantCulture)}"
                         : "点なし";
-                    Log($"[Camera] 視点「{view.Id}」の fit_props（{string.Join("・", view.FitProps)}）：横÷縦 {asp.ToString("0.00", CultureInfo.InvariantCulture)} で {dist.ToString("0.000", CultureInfo.InvariantCulture)} 倍（入るのに要る {need.ToString("0.000", CultureInfo.InvariantCulture)} 倍）・{cornerText}・頭の上端の高さ {HeadAt(asp).ToString("0.000", CultureInfo.InvariantCulture)} より下");
+                    Log($"[Camera] 視点「{view.Id}」の fit_props（{string.Join("・", view.FitProps)}）：横÷縦 {asp.ToString("0.00", CultureInfo.InvariantCulture)} で {dist.ToString("0.000", CultureInfo.InvariantCulture)} 倍（入るのに要る {need.ToString("0.000", CultureInfo.InvariantCulture)} 倍）・{cornerText}・頭の上端の高さ {SafeAreaFor(asp).Top.ToString("0.000", CultureInfo.InvariantCulture)} より下");
                 }
             }
         }
@@ -143,7 +149,7 @@ public partial class DemoPage : RbfxHostPage
                 {
                     var move = _player.SlidesMoveAt(cut, cut.At, _camAnchors, _views, asp, CurrentBackdrop(), out var why);
                     Log(string.Create(CultureInfo.InvariantCulture, $"[Camera] 全面へ寄る {cut.At:0.00}秒（寄る {cut.MoveSeconds:0.##}・溶かす {0.4:0.##}・アクター {0.4:0.##} 秒）横÷縦 {asp:0.00}：") +
-                        (move != null ? $"元 {move.Previous.Label} {move.From} → 寄った位置 {move.Fill}"
+                        (move != null ? $"元 {move.Prev.Label} {move.From} → 寄った位置 {move.Fill}"
                                       : $"寄らずに切り替える（{why}）"));
                 }
             }
