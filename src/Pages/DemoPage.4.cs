@@ -103,6 +103,10 @@ public partial class DemoPage : RbfxHostPage
         return all;
     }
 
+    /// <summary>房間錨：視角固定在房間裡，人走動時不跟著平移——腳底移到房間中央的地板（XZ 為 0），高度照原錨。</summary>
+    private static Motion.SceneCamera.Anchors RoomAnchors(Motion.SceneCamera.Anchors a) =>
+        a with { Base = new System.Numerics.Vector3(0, a.Base.Y, 0) };
+
     /// <summary>錨隨演員走動：演員有走位計畫時，把錨整組平移「時刻 t 的站位 − 開頭站位」（只 XZ）。
     /// 主角與每位群演都適用；錨、時刻、演員或站位缺一就原錨照回。</summary>
     private Motion.SceneCamera.Anchors? Shifted(string? actorId, Motion.SceneCamera.Anchors? a, double? t)
@@ -251,5 +255,31 @@ public partial class DemoPage : RbfxHostPage
         public List<System.Numerics.Vector3>? Points;
         public string Baseline;
         public string[] Results;
+
+        /// <summary>重算 n 回（至少 1 回），和基準比；回「label n 回 同じ」或不同的次數與第一個不同的姿態。</summary>
+        public string Run(string label, int n)
+        {
+            int times = Math.Max(1, n), differ = 0;
+            string? first = null;
+            for (int i = 0; i < times; i++)
+            {
+                var key = PoseKey(Compute());
+                if (key != Baseline) { differ++; first ??= key; }
+            }
+            return label + times + " 回 " + (differ == 0 ? "同じ" : $"違う {differ} 回（{first}）");
+        }
+
+        /// <summary>背景執行緒上重算。</summary>
+        public string RunOnWorker() => Run("背景 ", CamRepeat);
+
+        /// <summary>平行的第 i 格。</summary>
+        public void RunSlot(int i) => Results[i] = Run($"並列 {i} ", CamRepeat);
+
+        // 同一時刻、同一組錨與視角再算一次鏡頭；群像再把全員塞進畫面
+        private SceneCamera.Pose Compute()
+        {
+            var pose = Player?.CameraAt(T, Anchors, Views, Aspect, Backdrop) ?? Pose0;
+            return Points is { Count: > 0 } pts ? SceneCamera.FitPoints(pose, pts, Aspect, null, 4f) : pose;
+        }
     }
 }
