@@ -319,6 +319,32 @@ public partial class DemoPage : RbfxHostPage
         return Str.Export_VideoSlidesIncluded(segs.Count, segs.Sum(s => s.Duration));
     }
 
+    /// <summary>
+    /// ATOI_EXPORT_HOLD のフレーム（"0,30,60" のようなカンマ区切り）で書き出しを止め、その時の画を dir に
+    /// 残してから続ける。空なら止めない。
+    /// </summary>
+    private void SetupExportHold(VideoExportOptions o, string dir)
+    {
+        var inv = CultureInfo.InvariantCulture;
+        string hold = Env("ATOI_EXPORT_HOLD", "");
+        if (hold.Length == 0) { o.HoldFrames = null; o.OnHoldAsync = null; return; }
+        o.HoldFrames = hold.Split(',').Select(x => int.Parse(x, inv)).ToHashSet();
+        o.OnHoldAsync = async (frame, t) =>
+        {
+            var path = await ScreenShotAsync(Path.Combine(dir, string.Create(inv, $"hold_{frame:D5}.png")));
+            Log(string.Create(inv, $"[Export] {frame} フレーム（{t:0.000} 秒）で止めた：{(path is null ? "画を撮れない" : Path.GetFileName(path))}"));
+        };
+    }
+
+    /// <summary>扉の計測（扉の開きを 1 行ずつ）を label を付けてログに出し、空にする。</summary>
+    private void LogDoorTrace(string label)
+    {
+        if (_doorTrace is not { Count: > 0 } rows) { Log($"[Door] {label}：扉の計測なし"); return; }
+        Log($"[Door] {label}：扉の計測 {rows.Count} 行");
+        foreach (var r in rows) Log("[Door] " + r);
+        rows.Clear();
+    }
+
     /// <summary>止めている表情の重みを、対象の役者（無ければ主役）の体に毎コマかけ直す。</summary>
     private void ApplyExprHold()
     {

@@ -25,6 +25,7 @@ public partial class DemoPage
 	private List<(string Name, System.Numerics.Vector3[] Pos, System.Numerics.Vector3[][] Rot, System.Numerics.Vector3 Half)> _blkBoxes;
 	private List<(string Key, System.Numerics.Vector2 Pivot, float OpenSign, List<NorroRia.Motion.WallMount.DoorBox> Boxes)> _blkDoors = new();
 	private List<NorroRia.Motion.Blocking.DoorInfo> _blkDoorInfos;
+	private List<string>? _doorTrace;
 	private NorroRia.Motion.Blocking.Timeline _blocking;
 	private bool _blockingScene;
 	private List<NorroRia.Motion.Blocking.PropShape> _blockingShapes;
