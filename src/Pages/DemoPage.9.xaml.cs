@@ -73,10 +73,10 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
                 new System.Numerics.Vector2(pose.Look.X, pose.Look.Z), fov);
         }
         // 光（部屋の灯り）
-        var lamps = (_scene.Lights?.RoomLampsPlaced ?? Array.Empty<(string Name,
-                        System.Numerics.Vector3 Position, bool Optional)>())
-            .Select(l => new FloorPlan.Lamp(l.Name,
-                new System.Numerics.Vector2(l.Position.X, l.Position.Z), l.Optional)).ToList();
+        var lamps = (_scene.Lights?.RoomLampsPlaced ?? Array.Empty<(string id,
+                        System.Numerics.Vector3 pos, bool roomFixed)>())
+            .Select(l => new FloorPlan.Lamp(l.id,
+                new System.Numerics.Vector2(l.pos.X, l.pos.Z), l.roomFixed)).ToList();
         // しるべ（動線）：今の演技の歩く道すじ
         var paths = _blocking?.Segs.OfType<Walk>()
             .Select(w => w.Path).ToList() ?? new List<System.Numerics.Vector2[]>();

@@ -22,4 +22,30 @@ public partial class DemoPage
         DoorHingeChips.IsVisible = DoorSwingChips.IsVisible = kind == "door" && locked is null;
         WindowSillChips.IsVisible = kind == "window" && locked is null;
     }
+
+    /// <summary>
+    /// 間取りで人を動かす：主役は画面の立ち位置、ほかの人は並びの置き直しに書き、今の時刻の姿へ当てる。位置は
+    /// 床の中へ寄せ、センチと度に丸める。
+    /// </summary>
+    private void MovePlanActor(FloorPlan.Actor ac, System.Numerics.Vector2 floor, float yawDeg)
+    {
+        var at = _plan.ClampToFloor(floor);
+        var place = new ScenePlayer.Place(MathF.Round(at.X, 2), MathF.Round(at.Y, 2), MathF.Round(yawDeg));
+        if (ac.Id == _player?.ActorId)
+        {
+            _uiPlace = place;
+            ApplyPlaceNow(true);
+        }
+        else
+        {
+            _planCrowdPlaces[ac.Index] = place;
+            if (_crowd.FirstOrDefault(x => x.Id == ac.Id) is { } c)
+            {
+                c.Player.PlaceOverride = _ => place;
+                ApplyScenePlace(c.Scene, c.Player, _clock);
+            }
+        }
+        Log(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"[Plan] 人 {ac.Id} を置いた：({ac.P.X:0.00},{ac.P.Y:0.00}) → {place}"));
+    }
 }
