@@ -312,6 +312,9 @@ public partial class DemoPage : RbfxHostPage
     /// </summary>
     static void Click(Microsoft.Maui.Controls.Button b) => ((Microsoft.Maui.Controls.IButtonController)b).SendClicked();
 
+    /// <summary>開いている小物の板（試験）。出ていなければ null。</summary>
+    internal Microsoft.Maui.Controls.Element? ItemPanelBodyForCheck => _itemPanel;
+
     /// <summary>アイテム板の行（ra_&lt;行&gt;）を引いて目のボタン（＝値）を押す。行は開いて引く</summary>
     async Task<bool> PanelPick(string rowId, string id)
     {
