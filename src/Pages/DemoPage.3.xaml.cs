@@ -28,7 +28,7 @@ public partial class DemoPage : RbfxHostPage
 {
     /// <summary>Every point projects inside the picture with <paramref name="margin"/> (a share
     /// of it) to spare; a point behind the camera counts as outside.</summary>
-    private static bool PointsInFrame(Pose pose, IReadOnlyList<Vector3> points, float aspect, float margin) =>
+    private static bool PointsInFrame(SceneCamera.Pose pose, IReadOnlyList<Vector3> points, float aspect, float margin) =>
         points.All(p => Project(pose, aspect, p) is { } q
             && q.X >= margin && q.X <= 1 - margin && q.Y >= margin && q.Y <= 1 - margin);
 

@@ -289,6 +289,65 @@ public partial class DemoPage : RbfxHostPage
         RebuildEditPanel();
     }
 
+    /// <summary>
+    /// 直した後の区画を直す前と比べ、消えた区画の印を外し、新しい動きの区画だけ手が胴を通らないかを見る。
+    /// 区画の時間帯（SegmentWindow）を 0.1 秒ごとに姿勢へ当て、左右の手（指の骨の真ん中）が背骨の線
+    /// （Root〜Head）から PierceTorsoRadiusM より内に入った一番深い所を印にする。見終わったら姿勢を今の時刻へ戻す。
+    /// </summary>
+    async Task CheckPierceAsync(IReadOnlyList<ScenePlayer.Segment> segsBefore)
+    {
+        if (_player is null || _animator is null || !_scene.HasBody) return;
+        var oldKeys = segsBefore.Select(SegKey).ToHashSet();
+        var nowKeys = _player.Segments.Select(SegKey).ToHashSet();
+        foreach (var gone in _pierceMarks.Keys.Where(k => IsGone(k, nowKeys)).ToList())
+            _pierceMarks.Remove(gone);
+        var fresh = _player.Segments.Where(s => IsNewSegment(s, oldKeys)).ToList();
+        if (fresh.Count == 0) return;
+        EditStatus.Text = Str.Edit_CheckingPierce;
+        await Task.Yield();
+        int marked = 0;
+        foreach (var seg in fresh)
+        {
+            var (from, to) = SegmentWindow(_player, seg);
+            double worst = 0, worstAt = 0;
+            string worstHand = "";
+            for (double t = from; t <= to + 1e-6; t += 0.1)
+            {
+                _animator.Apply(_player.Evaluate(t));
+                ApplyScenePlace(_scene, _player, t);
+                _scene.ApplyBodyPoseNow();
+                if (BoneAt("Root") is not { } root || BoneAt("Head") is not { } head) continue;
+                foreach (var (side, label) in new[] { ("_R", Str.Edit_RightHand), ("_L", Str.Edit_LeftHand) })
+                {
+                    var pts = new[] { "Index", "Middle", "Ring", "Little" }
+                        .Select(f => BoneAt(f + "_bone2" + side)).OfType<System.Numerics.Vector3>().ToList();
+                    if (pts.Count == 0) continue;
+                    var hand = pts.Aggregate(System.Numerics.Vector3.Zero, (a, b) => a + b) / pts.Count;
+                    // 背骨の線へいちばん近い点までの距離
+                    var axis = head - root;
+                    float k = Math.Clamp(System.Numerics.Vector3.Dot(hand - root, axis) / MathF.Max(1e-6f, axis.LengthSquared()), 0f, 1f);
+                    double depth = PierceTorsoRadiusM - System.Numerics.Vector3.Distance(hand, root + axis * k);
+                    if (depth > worst) { worst = depth; worstAt = t; worstHand = label; }
+                }
+            }
+            if (worst <= 0) continue;
+            _pierceMarks[SegKey(seg)] = Str.Edit_PierceMark(worstHand, NorroRia.Bake.PierceCheck.PartOf("Spine"), worstAt,
+                string.Create(Inv, $"{worst * 100:0.0}cm"));
+            marked++;
+        }
+        // 見るために動かした姿勢を今の時刻へ戻す
+        _animator.Apply(_player.Evaluate(_clock));
+        ApplyScenePlace(_scene, _player, _clock);
+        _scene.ApplyBodyPoseNow();
+        string what = string.Join("・", fresh.Select(s => s.Motion).Distinct());
+        EditStatus.Text = marked > 0 ? Str.Edit_PlacedPierce(what) : Str.Edit_PlacedNoPierce(what);
+        Log($"[EditUI] 貫通の確かめ：新しい区画 {fresh.Count}・印 {marked}（{string.Join(" / ", _pierceMarks.Values)}）");
+
+        System.Numerics.Vector3? BoneAt(string name) =>
+            _scene.BoneNodes.TryGetValue(name, out var h) && RbfxMauiHost.Native.RbfxBridge.NodeGetWorldPosition(h, out var p) == 0
+                ? new System.Numerics.Vector3(p.X, p.Y, p.Z) / Cm : null;
+    }
+
     // 編集操作の入口。前の操作の途中なら受けない。
     async Task EditOpAsync(string what, string target, string before, string after,
                            Func<string,SceneEdit.Result> op, bool clearSelection = false, bool checkPierce = true)

@@ -119,6 +119,8 @@ public partial class DemoPage
     private const int VideoTickMs = 16;
     private const double StartTimeoutSeconds = 2;
     private const int ShotWaitMs = 500;
+    /// <summary>胴の太さの半分（背骨の線から手までこれより近ければ通っている）</summary>
+    private const float PierceTorsoRadiusM = 0.12f;
     private const double OpHeightMin = 160;
     private const double SideColumnWidth = 320;
     private const double RailWidth = 64;
