@@ -220,4 +220,156 @@ public partial class DemoPage : RbfxHostPage
         }
     }
     private bool Stale(int gen) => gen != _engineGen;
+
+    // ---- ATOI_AUTORUN の確かめ（場面を開いて、名のとおりに測る・撮る） ----
+
+    /// <summary>場面を開き、再生を止めて時刻 t の姿勢にする。開けなければ NG を残して false。</summary>
+    private async Task<bool> OpenPinnedAsync(string tag, double t, string? sceneId = null)
+    {
+        if (!await OpenSceneAsync(sceneId))
+        {
+            Log($"[{tag}] NG 場面を開けなかった：{StatusLabel.Text}");
+            return false;
+        }
+        _running = false;
+        PauseAudio();
+        _clock = t;
+        _lastCut = null;
+        await Task.Delay(600);
+        return true;
+    }
+
+    /// <summary>demo-set：場面を開き、いまの立ち位置の確かめ（ATOI_SET_* の通しも）を走らせる。</summary>
+    private async Task StageSetCheckAsync()
+    {
+        Log("[Place] ===== 立ち位置の確かめ 開始 =====");
+        if (await OpenPinnedAsync("Place", 0))
+            await PlaceChecksAsync(FreshShotDirectory("atoi_set"), _scene.Pattern?.BodyId ?? "");
+        Log("[Place] ===== 終わり =====");
+    }
+
+    /// <summary>demo-floorplan：壁に付けた戸と窓の確かめ（F12〜F16）を画の置き場を作って走らせる。</summary>
+    private Task FloorPlanCheckAsync() => PcInspectDoorWindow(FreshShotDirectory("atoi_floorplan"));
+
+    /// <summary>
+    /// demo-aspect：横縦比ごとに、0.5 秒おきのカメラで主役の頭の上端が画の中に入るかを数える。
+    /// </summary>
+    private async Task AspectCheckAsync()
+    {
+        Log("[Aspect] ===== 横縦比ごとの収まり 開始 =====");
+        if (!await OpenPinnedAsync("Aspect", 0)) return;
+        if (_player is null || _camAnchors is not { } anchors) { Log("[Aspect] NG 目印が測れない"); return; }
+        foreach (var asp in new[] { 16f / 9f, 4f / 3f, 1f, 9f / 16f })
+        {
+            int ok = 0, ng = 0;
+            for (double t = 0; t <= _player.LengthSeconds; t += 0.5)
+            {
+                if (_player.CameraAt(t, anchors, _views, asp, CurrentBackdrop()) is not { } pose) continue;
+                if (PointsInFrame(pose, new[] { anchors.HeadTop }, asp, 0f)) ok++;
+                else
+                {
+                    ng++;
+                    Log(string.Create(Inv, $"[Aspect] NG {AspectName(asp)} {t:0.0} 秒：頭の上端が画の外"));
+                }
+            }
+            Log($"[Aspect] {(ng == 0 ? "OK" : "NG")} {AspectName(asp)}：入った {ok}・外 {ng}");
+        }
+        Log("[Aspect] ===== 終わり =====");
+    }
+
+    /// <summary>demo-collar：襟まわりの寄りの画を四方から撮る。</summary>
+    private async Task CollarStillsAsync()
+    {
+        Log("[Collar] ===== 襟の画 開始 =====");
+        if (!await OpenPinnedAsync("Collar", 1.0)) return;
+        string dir = FreshShotDirectory("atoi_collar");
+        foreach (var az in new[] { 0f, 45f, 90f, 180f })
+            await SaveShotAsync(dir, string.Create(Inv, $"collar_{az:0}"), "close", az);
+        Log("[Collar] 画の置き場：" + dir);
+        Log("[Collar] ===== 終わり =====");
+    }
+
+    /// <summary>demo-expr：置ける表情ごとに顔へ止めて、顔の寄りを撮る（初めに素の顔）。</summary>
+    private async Task ExpressionShotsAsync()
+    {
+        Log("[Expr] ===== 表情の画 開始 =====");
+        if (!await OpenPinnedAsync("Expr", 1.0)) return;
+        string dir = FreshShotDirectory("atoi_expr");
+        await SaveShotAsync(dir, "expr_none", "head", 0f);
+        try
+        {
+            foreach (var expr in SceneEdit.PlaceableExprs)
+            {
+                if (!_scene.MorphNames.Contains(expr)) { Log($"[Expr] NG 体に表情 {expr} が無い"); continue; }
+                _exprHold = new Dictionary<string, float> { [expr] = 1f };
+                ApplyExprHold();
+                await Task.Delay(300);
+                await SaveShotAsync(dir, "expr_" + expr, "head", 0f);
+            }
+        }
+        finally { _exprHold = null; }
+        Log("[Expr] 画の置き場：" + dir);
+        Log("[Expr] ===== 終わり =====");
+    }
+
+    /// <summary>
+    /// demo-exposure：0.5 秒おき（ATOI_EXPOSURE_STEP）に姿勢を止め、肌の見え（前腕と手を除く）を量って表にする。
+    /// </summary>
+    private async Task ExposureCheckAsync()
+    {
+        Log("[Exposure] ===== 肌の見え 開始 =====");
+        if (!await OpenPinnedAsync("Exposure", 0) || _player is null) return;
+        double step = double.TryParse(Env("ATOI_EXPOSURE_STEP", "0.5"), System.Globalization.NumberStyles.Float, Inv, out var st) && st > 0 ? st : 0.5;
+        var rows = new List<string> { "t\texposed_px\tgarment_px\tratio" };
+        int max = 0; double maxAt = 0;
+        for (double t = 0; t <= _player.LengthSeconds; t += step)
+        {
+            _clock = t;
+            await Task.Delay(200);
+            if (MeasureExposure(480, true) is not { } r) continue;
+            rows.Add(string.Create(Inv, $"{t:0.00}\t{r.ExposedPixels}\t{r.GarmentPixels}\t{r.ExposedRatio:0.0000}"));
+            if (r.ExposedPixels > max) { max = r.ExposedPixels; maxAt = t; }
+        }
+        string dir = FreshShotDirectory("atoi_exposure");
+        await File.WriteAllLinesAsync(Path.Combine(dir, "exposure.tsv"), rows);
+        Log(string.Create(Inv, $"[Exposure] {rows.Count - 1} 時刻・いちばん見えた {max} 画素（{maxAt:0.00} 秒）→ {dir}"));
+        Log("[Exposure] ===== 終わり =====");
+    }
+
+    /// <summary>demo-pres-sign：ATOI_PRES_SIGN_LINK の発表の包みを開き、署名の判定（受けたか断ったか）を残す。</summary>
+    private async Task PresSignCheckAsync()
+    {
+        Log("[PresSign] ===== 包みの署名 開始 =====");
+        string link = Env("ATOI_PRES_SIGN_LINK", "");
+        if (link.Length == 0) { Log("[PresSign] NG ATOI_PRES_SIGN_LINK が無い"); return; }
+        var r = await OpenPresLinkAsync(link);
+        Log($"[PresSign] {r.Outcome}・{r.Code}・{r.Message}（{r.Ms} ms）");
+        Log("[PresSign] ===== 終わり =====");
+    }
+
+    /// <summary>屋外のセット setId で場面を開き、メモリと画を残す。</summary>
+    private async Task OutdoorSetStillsAsync(string tag, string setId)
+    {
+        Log($"[Outdoor] ===== {tag}（{setId}） 開始 =====");
+        _setCatalog = await Motion.StageSetCatalog.LoadAsync(Log);
+        _uiSet = setId;
+        if (await OpenPinnedAsync("Outdoor", 1.0))
+        {
+            Log("[Outdoor] 開いた：" + Utilities.ProcessMemory.Describe());
+            string dir = FreshShotDirectory("atoi_" + tag);
+            foreach (var az in new[] { 0f, 90f, 180f, 270f })
+                await SaveShotAsync(dir, string.Create(Inv, $"{tag}_{az:0}"), "wide", az);
+            Log("[Outdoor] 画の置き場：" + dir);
+        }
+        Log("[Outdoor] ===== 終わり =====");
+    }
+
+    /// <summary>demo-outdoor-set：ATOI_OUTDOOR_SET の屋外のセット（既定は試しのセット）。</summary>
+    private Task OutdoorSetCheckAsync() => OutdoorSetStillsAsync("outdoor_set", Env("ATOI_OUTDOOR_SET", ProbeSetId));
+
+    /// <summary>demo-outdoor-meadow：草原のセット。</summary>
+    private Task OutdoorMeadowCheckAsync() => OutdoorSetStillsAsync("outdoor_meadow", "outdoor_meadow");
+
+    /// <summary>demo-outdoor-forest：森のセット。</summary>
+    private Task OutdoorForestCheckAsync() => OutdoorSetStillsAsync("outdoor_forest", "outdoor_forest");
 }
