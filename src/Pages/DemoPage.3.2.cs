@@ -269,10 +269,10 @@ public partial class DemoPage : RbfxHostPage
                 else
                 {
                     ng++;
-                    Log(string.Create(Inv, $"[Aspect] NG {AspectName(asp)} {t:0.0} 秒：頭の上端が画の外"));
+                    Log(string.Create(Inv, $"[Aspect] NG {SceneCamera.AspectName(asp)} {t:0.0} 秒：頭の上端が画の外"));
                 }
             }
-            Log($"[Aspect] {(ng == 0 ? "OK" : "NG")} {AspectName(asp)}：入った {ok}・外 {ng}");
+            Log($"[Aspect] {(ng == 0 ? "OK" : "NG")} {SceneCamera.AspectName(asp)}：入った {ok}・外 {ng}");
         }
         Log("[Aspect] ===== 終わり =====");
     }
@@ -372,4 +372,24 @@ public partial class DemoPage : RbfxHostPage
 
     /// <summary>demo-outdoor-forest：森のセット。</summary>
     private Task OutdoorForestCheckAsync() => OutdoorSetStillsAsync("outdoor_forest", "outdoor_forest");
+
+    /// <summary>AR の確かめの置き場（evsalia_ar_out/tag）を空けて、ここでは AR が無いことを残し、done.txt で閉じる。</summary>
+    private async Task ArHostOnlyCheckAsync(string head, string defaultTag, string what)
+    {
+        string tag = Env("EVSALIA_AR_TAG", defaultTag);
+        string outDir = Path.Combine(VideoFitRoot(), "evsalia_ar_out", tag);
+        Directory.CreateDirectory(outDir);
+        foreach (var name in new[] { "done.txt", "error.txt", "summary.txt" })
+            File.Delete(Path.Combine(outDir, name));
+        Log(head + $"===== {what} 開始 tag=" + tag + " =====");
+        Log(head + $"NG {what}は iOS だけ");
+        await File.WriteAllTextAsync(Path.Combine(outDir, "done.txt"), DateTime.Now.ToString("O"));
+        Log(head + $"===== {what} 終了 =====");
+    }
+
+    /// <summary>demo-ar-probe：AR の試し。</summary>
+    private Task ArProbeAsync() => ArHostOnlyCheckAsync("[ARP] ", "arp", "AR の試し");
+
+    /// <summary>demo-ar-math：AR の置き方の計算の確かめ。</summary>
+    private Task ArMathCheckAsync() => ArHostOnlyCheckAsync("[ARMath] ", "armath", "AR の置き方の計算の確かめ");
 }
