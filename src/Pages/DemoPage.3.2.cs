@@ -392,4 +392,32 @@ public partial class DemoPage : RbfxHostPage
 
     /// <summary>demo-ar-math：AR の置き方の計算の確かめ。</summary>
     private Task ArMathCheckAsync() => ArHostOnlyCheckAsync("[ARMath] ", "armath", "AR の置き方の計算の確かめ");
+
+    /// <summary>
+    /// demo-ops：見た目の操作を 1 つずつ量る（場面を開く・化粧をかけ直す・髪の色）。行は ops.tsv に、
+    /// ATOI_OPS_SHOTS=1 なら操作ごとの画も残す。
+    /// </summary>
+    private async Task OpsCheckAsync()
+    {
+        Log("[Ops] ===== 操作の時間 開始 =====");
+        var b = new bod { xlr = this, dir = FreshShotDirectory("atoi_ops"), shots = Env("ATOI_OPS_SHOTS", "0") == "1" };
+        _opsProbe = true;
+        try
+        {
+            var open = await b.RunOpAsync(b.OpenSceneOpAsync, "scene", Env("ATOI_SCENE", DefaultSceneId), "開く");
+            if (open.Ok)
+            {
+                await b.RunOpAsync(b.MakeupOpAsync, "makeup", "化粧", "今の化粧をかけ直す");
+                await b.RunOpAsync(b.HairColorOpAsync, "color", "髪の色", "明るさ 10・色味 7");
+            }
+        }
+        finally { _opsProbe = false; }
+        var lines = new List<string> { "kind\tname\tcondition\tok\top_ms\tshown_ms\tmax_stall_ms\tmem_before\tmem_after\tmem_peak\ttop\tnote" };
+        lines.AddRange(b.rows.Select(r => string.Join('\t', r.Kind, r.Name, r.Condition, r.Ok ? "1" : "0",
+            r.OpMs.ToString("0", Inv), r.ShownMs.ToString("0", Inv), r.MaxStallMs.ToString("0", Inv),
+            r.MemBefore.ToString("0", Inv), r.MemAfter.ToString("0", Inv), r.MemPeak.ToString("0", Inv), r.Top, r.Note)));
+        await File.WriteAllLinesAsync(Path.Combine(b.dir, "ops.tsv"), lines);
+        Log($"[Ops] {b.rows.Count} 操作・NG {b.rows.Count(r => !r.Ok)} → {b.dir}");
+        Log("[Ops] ===== 終わり =====");
+    }
 }
