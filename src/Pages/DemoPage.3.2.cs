@@ -420,4 +420,29 @@ public partial class DemoPage : RbfxHostPage
         Log($"[Ops] {b.rows.Count} 操作・NG {b.rows.Count(r => !r.Ok)} → {b.dir}");
         Log("[Ops] ===== 終わり =====");
     }
+
+    /// <summary>
+    /// demo-jacket-hands：上着の場面（ATOI_SCENE）を開いて流し、開いた時・流し始め・1 秒ごと（ATOI_JH_SECONDS
+    /// 秒まで）の手の骨と描いた布を残す。
+    /// </summary>
+    private async Task JacketHandsCheckAsync()
+    {
+        JhLog("===== 上着と手 開始 =====");
+        if (!await OpenSceneAsync()) { JhLog("NG 場面を開けなかった：" + StatusLabel.Text); return; }
+        HandBones("開いた");
+        JhDraw("開いた");
+        int seconds = int.TryParse(Env("ATOI_JH_SECONDS", "5"), out var n) && n > 0 ? n : 5;
+        _clock = 0;
+        _running = true;
+        for (int k = 0; k <= seconds; k++)
+        {
+            string when = k == 0 ? "流し始め" : $"{k} 秒";
+            HandBones(when);
+            JhDraw(when);
+            await Task.Delay(1000);
+        }
+        _running = false;
+        PauseAudio();
+        JhLog("===== 終わり =====");
+    }
 }
