@@ -445,4 +445,40 @@ public partial class DemoPage : RbfxHostPage
         PauseAudio();
         JhLog("===== 終わり =====");
     }
+
+    /// <summary>
+    /// demo-bring-song：ATOI_SONG（と ATOI_LYRICS）から曲の場面を組み、段ごとの時間とメモリを残す。
+    /// ATOI_BRING_FROM_BAR・ATOI_BRING_BARS で小節を選び、ATOI_BRING_CANCEL_S 秒でやめる。
+    /// </summary>
+    private async Task BringSongCheckAsync()
+    {
+        Log("[BringSong] ===== 曲を持ち込む 開始 =====");
+        string song = Env("ATOI_SONG", ""), lyr = Env("ATOI_LYRICS", "");
+        if (song.Length == 0 || !File.Exists(song)) { Log("[BringSong] NG 曲が無い（ATOI_SONG）"); return; }
+        string id = Env("ATOI_BRING_ID", "bring_song_check");
+        int? fromBar = int.TryParse(Env("ATOI_BRING_FROM_BAR", ""), out var fb) ? fb : null;
+        int? bars = int.TryParse(Env("ATOI_BRING_BARS", ""), out var nb) ? nb : null;
+        using var cancelCts = new CancellationTokenSource();
+        if (double.TryParse(Env("ATOI_BRING_CANCEL_S", ""), System.Globalization.NumberStyles.Float, Inv, out var cancelAt) && cancelAt > 0)
+            cancelCts.CancelAfter(TimeSpan.FromSeconds(cancelAt));
+        var swAll = System.Diagnostics.Stopwatch.StartNew();
+        BringSongOutcome outcome;
+        using (var mem = new MemoryWatch(false))
+        {
+            try
+            {
+                outcome = await Task.Run(() => BringSongWithStagesAsync(song, lyr, id, fromBar, bars, mem, swAll,
+                    new List<System.Text.Json.Nodes.JsonObject>(), cancelCts));
+            }
+            catch (OperationCanceledException) { LogBringSongCancelled(cancelAt); return; }
+            foreach (var st in mem.Finish())
+                Log($"[BringSong] メモリ {st.Name}：{st.StartMb:0}→{st.EndMb:0} MB（最大 {st.MaxMb:0} MB）");
+        }
+        foreach (var (step, ms) in outcome.Timings)
+            Log($"[BringSong] {step} {ms:0} ms");
+        Log(outcome.Stopped is null
+            ? $"[BringSong] OK 場面 {outcome.SceneId}（{swAll.Elapsed.TotalSeconds:0.0} 秒）"
+            : $"[BringSong] NG {outcome.Stopped}：{outcome.StoppedDetail}");
+        Log("[BringSong] ===== 終わり =====");
+    }
 }
