@@ -481,4 +481,26 @@ public partial class DemoPage : RbfxHostPage
             : $"[BringSong] NG {outcome.Stopped}：{outcome.StoppedDetail}");
         Log("[BringSong] ===== 終わり =====");
     }
+
+    /// <summary>
+    /// demo-asset-stills：目録の品（ATOI_ASSETS でカンマ区切りに絞る）をひとつずつ見るだけの場面に組んで開き、
+    /// 全身の画を撮る。
+    /// </summary>
+    private async Task AssetStillsAsync()
+    {
+        Log("[Asset] ===== 品の画 開始 =====");
+        await AssetCatalog.LoadAsync();
+        var only = Env("ATOI_ASSETS", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet();
+        string dir = FreshShotDirectory("atoi_asset_stills");
+        int ok = 0, ng = 0;
+        foreach (var a in AssetCatalog.All.Where(x => only.Count == 0 || only.Contains(x.Key)))
+        {
+            await RenderAssetPreviewAsync(a);
+            if (!await OpenPinnedAsync("Asset", 1.0, AssetPreviewSceneId)) { ng++; continue; }
+            await SaveShotAsync(dir, "asset_" + a.Key, "full_body", 0f);
+            ok++;
+        }
+        Log($"[Asset] 撮った {ok}・開けない {ng} → {dir}");
+        Log("[Asset] ===== 終わり =====");
+    }
 }
