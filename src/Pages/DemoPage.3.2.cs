@@ -160,7 +160,7 @@ public partial class DemoPage : RbfxHostPage
             case "demo-ar-math": await ArMathCheckAsync(); break;
             case "demo-pres-pack": await RunPresPackCheckAsync(); break;
             case "demo-pres-sign": await PresSignCheckAsync(); break;
-            case "demo-pres-actor": await PresActorCheckAsync(); break;
+            case "demo-pres-actor": await RunActorChecksAsync(); break;
             case "demo-pres-edge": await RunPresenterEdgeAsync(); break;
             case "demo-video-slides": await VideoCheckAsync(); break;
             case "demo-export-ui": await DevExportThroughUiAsync(); break;
