@@ -503,4 +503,14 @@ public partial class DemoPage : RbfxHostPage
         Log($"[Asset] 撮った {ok}・開けない {ng} → {dir}");
         Log("[Asset] ===== 終わり =====");
     }
+
+    /// <summary>demo-bring-pick：曲と歌詞を選ぶ画面から曲の場面を作る道を通し、できたか・かかった時間・開いた場面を残す。</summary>
+    private async Task BringPickCheckAsync()
+    {
+        Log("[BringSongPick] ===== 選んで持ち込む 開始 =====");
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        bool made = await BringSongFromPickerAsync();
+        Log($"[BringSongPick] {(made ? "OK 作って開いた " + _openSceneId : "NG 作らなかった（" + StatusLabel.Text + "）")}（{sw.Elapsed.TotalSeconds:0.0} 秒）");
+        Log("[BringSongPick] ===== 終わり =====");
+    }
 }
