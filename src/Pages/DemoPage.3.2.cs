@@ -209,7 +209,9 @@ public partial class DemoPage : RbfxHostPage
             case "demo-floorplan": await FloorPlanCheckAsync(); break;
             case "demo-aspect": await AspectCheckAsync(); break;
             case "demo-ui-look": await UiLookAsync(); break;
+#if TESTMODE
             case "demo-thumbs": await RunThumbShootAsync(); break;
+#endif
             case "demo-actor-stills": await ActorStillsAsync(); break;
             case "demo-tshirt-arms": await TshirtArmsCheckAsync(); break;
             case "demo-learn-stills": await LearnStillsAsync(); break;
@@ -512,5 +514,30 @@ public partial class DemoPage : RbfxHostPage
         bool made = await BringSongFromPickerAsync();
         Log($"[BringSongPick] {(made ? "OK 作って開いた " + _openSceneId : "NG 作らなかった（" + StatusLabel.Text + "）")}（{sw.Elapsed.TotalSeconds:0.0} 秒）");
         Log("[BringSongPick] ===== 終わり =====");
+    }
+
+    /// <summary>
+    /// demo-dress-textures：場面（ATOI_SCENE）を開き、段のある服の部位の布地をパッケージから写さずに描き直して、
+    /// パッケージへ入れる置き場（ATOI_DRESS_TEX_OUT、無ければ新しい置き場）へ写す。
+    /// </summary>
+    private async Task DressTextureBuildAsync()
+    {
+        Log("[DressTex] ===== 服の布地を作る 開始（" + NorroRia.Bake.DressTextures.Version + "） =====");
+        if (!await OpenSceneAsync()) { Log("[DressTex] NG 場面を開けなかった：" + StatusLabel.Text); return; }
+        if (_lastLivePlan is not { } plan) { Log("[DressTex] NG 服の計画が無い（軽いの服でない）"); return; }
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var files = await PrepareLiveTexturesAsync(plan, fromPackage: false);
+        string outDir = Env("ATOI_DRESS_TEX_OUT", "");
+        outDir = outDir.Length > 0 ? Directory.CreateDirectory(outDir).FullName : FreshShotDirectory("atoi_dress_tex");
+        int copied = 0;
+        foreach (var (file, white) in files)
+            foreach (var f in new[] { file, white })
+            {
+                if (string.IsNullOrEmpty(f) || !File.Exists(f)) continue;
+                File.Copy(f, Path.Combine(outDir, Path.GetFileName(f)), true);
+                copied++;
+            }
+        Log($"[DressTex] 部位 {files.Count}・写したファイル {copied}（{sw.Elapsed.TotalSeconds:0.0} 秒）→ {outDir}");
+        Log("[DressTex] ===== 終わり =====");
     }
 }
