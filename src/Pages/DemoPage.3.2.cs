@@ -540,4 +540,34 @@ public partial class DemoPage : RbfxHostPage
         Log($"[DressTex] 部位 {files.Count}・写したファイル {copied}（{sw.Elapsed.TotalSeconds:0.0} 秒）→ {outDir}");
         Log("[DressTex] ===== 終わり =====");
     }
+
+    /// <summary>
+    /// demo-videofit：映像の当て（ATOI_VIDEOFIT_IN、相対の名は一時の置き場の atoi_videofit_in の下）を読み、体に当てた
+    /// 動きを .ani に書いて、段ごとの時間と手の回数を残す。
+    /// </summary>
+    private async Task VideoFitCheckAsync()
+    {
+        Log("[VideoFit] ===== 映像から動きを当てる 開始 =====");
+        string input = Env("ATOI_VIDEOFIT_IN", "");
+        if (input.Length > 0 && !Path.IsPathRooted(input)) input = Path.Combine(VideoFitRoot(), "atoi_videofit_in", input);
+        if (input.Length == 0 || !File.Exists(input)) { Log($"[VideoFit] NG 映像の当てが無い（ATOI_VIDEOFIT_IN={input}）"); return; }
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        _l1Assets ??= Motion.VideoFit.VideoFitPipeline.Assets.FromJson(
+            await ReadPackageText("videofit/rig_h165_muscular.json"),
+            await ReadPackageText("videofit/vocab_h165_muscular.json"),
+            await ReadPackageText("videofit/hand_model_R_h165_muscular.json"),
+            await ReadPackageText("videofit/hand_model_L_h165_muscular.json"),
+            await ReadPackageText("videofit/body_mesh_h165_muscular.json"),
+            await ReadPackageText("bodies/rigdef-1.json"));
+        var assets = _l1Assets;
+        string name = Path.GetFileNameWithoutExtension(input);
+        var video = Motion.VideoFit.VfVideo.Load(input);
+        var result = await Task.Run(() => Motion.VideoFit.VideoFitPipeline.Run(video, assets, name));
+        string outDir = FreshShotDirectory("atoi_videofit");
+        string ani = Path.Combine(outDir, name + ".ani");
+        result.Ani.Write(ani);
+        Log("[VideoFit] 段ごと：" + string.Join("・", result.Ms.Select(kv => string.Create(Inv, $"{kv.Key} {kv.Value:0}"))));
+        Log(string.Create(Inv, $"[VideoFit] OK {name}：後ろに回った手 {result.BehindFrames.Count} 回・{sw.Elapsed.TotalSeconds:0.0} 秒 → {ani}"));
+        Log("[VideoFit] ===== 終わり =====");
+    }
 }
