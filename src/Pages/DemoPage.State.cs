@@ -25,6 +25,7 @@ public partial class DemoPage
 	private List<(string Name, System.Numerics.Vector3[] Pos, System.Numerics.Vector3[][] Rot, System.Numerics.Vector3 Half)> _blkBoxes;
 	private List<(string Key, System.Numerics.Vector2 Pivot, float OpenSign, List<NorroRia.Motion.WallMount.DoorBox> Boxes)> _blkDoors = new();
 	private List<NorroRia.Motion.Blocking.DoorInfo> _blkDoorInfos;
+	private List<string>? _doorTrace;
 	private NorroRia.Motion.Blocking.Timeline _blocking;
 	private bool _blockingScene;
 	private List<NorroRia.Motion.Blocking.PropShape> _blockingShapes;
@@ -132,6 +133,11 @@ public partial class DemoPage
 	private LiveNetRun _ln;
 	private List<string> _loadFrameRows = new();
 	private bool _loadFramesOn;
+	private Dictionary<string, NorroRia.Bake.BakeData>? _lastBakes;
+	private readonly List<string> _loadFramePending = new();
+	private string _loadFramesScene = "";
+	private int _loadFrameN;
+	private int _loadFramesImages;
 	private bool _logSounds;
 	private bool _lvEnded;
 	private List<double> _lvEndMs = new();
@@ -141,6 +147,7 @@ public partial class DemoPage
 	private int _lvPlays;
 	private int _lvPreloadPage;
 	private int _lvPrevShown;
+	private bool _lvPanelShowing;
 	private List<double> _lvStartMs = new();
 	private int _makeupIndex;
 	private List<NorroRia.Storage.MakeupSettingStore.SettingEntry> _makeups;
@@ -187,13 +194,13 @@ public partial class DemoPage
 	private bool _plateBuilding;
 	private (NorroRia.Motion.ScenePlayer Player, string Style, int W, int H)? _plateKey;
 	private Dictionary<string, string> _pierceMarks = new();
+	private readonly int[] _nudityBoards = new int[2];
 	private NorroRia.Motion.ScenePlayer _player;
 	private double _popupChrome;
 	private double _popupChromeW;
 	private int _prepBeepErrors;
 	private int _prepBeeps;
 	private NorroRia.Motion.Live.LivePrep.Guide _prepShown;
-	private CancellationTokenSource _presCts;
 	private PresActorJob _presActorFirst;
 	private int _presActorFramesAfter;
 	private string _presActorKey;
@@ -399,8 +406,6 @@ public partial class DemoPage
 	private NorroRia.Rbfx.SceneAssembler _exprTarget;
 	private Dictionary<string, float> _exprHold;
 	private Dictionary<string, Label> _adjustValues = new();
-	private Label _compareCount;
-	private List<(string Path, string Label)> _compareShots = new();
 	private List<(double Clock, string Clip, double Drift, bool Master)> _soundLog = new();
 	private List<(string kind, int frame, double t, double dt, int actor, double clothCm, string bone, double mouthCm, double clothT, double bodyStep)> _syncRows = new();
 	private List<(string kind, int frame, double t, int actor, double moveL, double bulgeL, double angL, double moveR, double bulgeR, double angR)> _elbowRows = new();
