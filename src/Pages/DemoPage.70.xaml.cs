@@ -104,12 +104,12 @@ public partial class DemoPage : RbfxHostPage
             {
                 var sw = Stopwatch.StartNew();
                 var ok = await ExportStillForCheckAsync(Path.Combine(dir, name2 + ".png"), w, h, t, null);
-                // A screen whose recipe name starts with 'W' reports its window width at t as a
-                // whole percent (0.456 gives 45%). Any other screen reports its shown index, and a
+                // On a windowed plate a screen reports its top layer's share at t as a whole
+                // percent (0.456 gives 45%). Any other screen reports its shown index, and a
                 // null stage set gives an empty list.
                 var placed = string.Join("・", _scene.StageSet?.Screens.Select(sc =>
-                    plate.RecipeFor(sc.Key).Name[0] == 'W'
-                        ? $"{sc.Key}=窓（{(int)(plate.VisualAt(sc.Key, t).Width * 100)}%）"
+                    plate.Windowed
+                        ? $"{sc.Key}=窓（{(int)(plate.VisualAt(sc.Key, t).TopAlpha * 100)}%）"
                         : $"{sc.Key}={plate.ShownIndex(sc.Key)}") ?? Array.Empty<string>());
                 Log(string.Create(SlidesInv, $"[Slides] 画 {name2}（{t:0.000} 秒）：{(ok ? "OK" : "NG")}・出ているめくり {placed}・全面 {(plate.FullVisible ? "出ている" : "なし")}・上の板の書き込み {plate.AlphaWrites} 回・{sw.ElapsedMilliseconds} ms"));
             }
@@ -202,7 +202,7 @@ public partial class DemoPage : RbfxHostPage
                 for (int k = 1; k <= rpt; k++)
                 {
                     var se = Stopwatch.StartNew();
-                    await PrepareSlidesAsync(name, snapshot, player.LengthSeconds, true);
+                    await LoadSlidesAsync(snapshot, name, player.LengthSeconds, true);
                     // Collecting, waiting for finalizers and collecting again also reclaims
                     // objects freed by finalizers before memory is read.
                     System.GC.Collect(); System.GC.WaitForPendingFinalizers(); System.GC.Collect();

@@ -21,14 +21,10 @@ public partial class DemoPage : RbfxHostPage
         foreach (var fall in tl.Falls.Where(f => f.RiseEnd is not null))
         {
             // Taken LiveNetGone before Start, clamped so it never goes below zero.
-            var after = await set.SampleOn(
-                Math.Max(0, fall.Start - LiveNetGone), fall.PropKey, fall.CameraCamera, fall.FrameWidth, fall.FrameHeight);
-            var rested = await set.SampleOn(
-                fall.End + OcclusionSampleStepS, fall.PropKey, fall.CameraCamera, fall.FrameWidth, fall.FrameHeight);
+            var after = await SampleOn(set, Math.Max(0, fall.Start - LiveNetGone), fall.PropKey);
+            var rested = await SampleOn(set, fall.End + OcclusionSampleStepS, fall.PropKey);
             // Clamped so the sample never passes the player's length.
-            var stood = await set.SampleOn(
-                Math.Min(_player.LengthSeconds, fall.RiseEnd.Value + LiveNetGone),
-                fall.PropKey, fall.CameraCamera, fall.FrameWidth, fall.FrameHeight);
+            var stood = await SampleOn(set, Math.Min(_player.LengthSeconds, fall.RiseEnd.Value + LiveNetGone), fall.PropKey);
             // Only the pre-fall and standing samples are required.
             if (after is null || stood is null)
             {
@@ -49,5 +45,16 @@ public partial class DemoPage : RbfxHostPage
             Log(string.Create(cultureInvariant,
                 $"[Upright] {fall.PropKey} が戻った（エンジンから読み戻し）：倒れる前と起き切った後の差 位置 {posGap:0.000}cm・向き {angGap:0.000}°（倒れていた時は {lyingGap:0.0}°）（{(posGap <= 0.5 && angGap <= 0.5 ? "OK" : "NG")}）"));
         }
+    }
+
+    /// <summary>
+    /// Stops playback, sets the clock to t, waits 250 ms for the scene to show that moment and
+    /// reads the prop's pose back from the engine; null when the prop is not placed.
+    /// </summary>
+    private async Task<(Vector3 Position, Quaternion Orientation)?> SampleOn(StageSetBuilder set, double t, string propKey)
+    {
+        _running = false; _clock = t;
+        await Task.Delay(250);
+        return set.PropPoseShown(propKey) is { } p ? (p.PositionM, p.Rotation) : null;
     }
 }

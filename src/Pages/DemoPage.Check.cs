@@ -23,6 +23,12 @@ namespace NorroRia.Pages;
 /// </summary>
 public partial class DemoPage
 {
+	/// <summary>かつらを整えた後に付け直した回数。</summary>
+	internal int AdjustReattachCount { get; private set; }
+
+	/// <summary>見比べで最後に並べた画のパス（まだ無ければ null）。</summary>
+	internal string? LastCompareImage { get; private set; }
+
 	/// <summary>
 	/// Opens the hair tab and waits 1200 ms for its rows to build, then checks the row counts: 9
 	/// tones, the level label, 4 adjust values and the compare counter.
