@@ -62,11 +62,7 @@ public partial class DemoPage
             // The sampling step defaults to 2 when the variable is unset or not an integer; any
             // parsed value, including 0 or a negative number, is passed on unchanged.
             int every = int.TryParse(Environment.GetEnvironmentVariable("EVSALIA_PIERCE_EVERY"), out var e) ? e : 2;
-            var res = await Task.Run(() => PierceCheck.Run(poses, player: _player, body: _birthBody, skin: skin, liftLib: _liftLib,
-                person: (skins: KnownSkins, smallAmong: _smallAmong), bake: bake,
-                clothMask: hidden, resMap: _resMap,
-                clothes: _resClothesA, wornGarments: _garments, scene: _scene, bakeOf: _lastBakes.GetValueOrDefault,
-                speed: PierceRequest.Speed, buckMass: PierceRequest.TightnessParams.Mass, every: every));
+            var res = await Task.Run(() => PierceCheck.Run(poses, skin, skirtId, bake, hidden, every));
             foreach (var line in res.Lines) Log($"[Pierce] {line}");
             // The hidden-skin count is the number of true entries in the mask, or 0 when there is
             // no mask.
