@@ -187,8 +187,8 @@ public partial class DemoPage
                                 checks = BakeCheck.Describe(result, poses.LeadIn, poses.Dt).Replace('\t', ' ').Replace('\n', ' ');
                                 // The worst cloth depth is taken across all cloth pairs, or 0 when
                                 // there are none.
-                                var worstCloth = result.Cloth.Count == 0 ? 0 : result.Cloth.Max(c => c.Poke.DepthCm);
-                                var worstClothCount = result.Cloth.Count == 0 ? 0 : result.Cloth.Max(c => c.Poke.CountOver);
+                                var worstCloth = result.Cloth.Count == 0 ? 0 : result.Cloth.Max(c => c.Between.WorstDepthCm);
+                                var worstClothCount = result.Cloth.Count == 0 ? 0 : result.Cloth.Max(c => c.Between.WorstCount);
                                 // The threshold is 1 cm. A 1.2 cm skin poke sets a "needs
                                 // checking" verdict, which starts with neither NG nor the rejected
                                 // prefix, so it still counts as OK and is installed.

@@ -146,6 +146,25 @@ public partial class DemoPage
         }
     }
 
+    // 開く間の表の最初のフレームの時刻（Stopwatch のタイムスタンプ）
+    private long _loadFramesT0;
+
+    /// <summary>
+    /// 前のフレームに描いた物を開く間の表へ一行残す（表を取っている時だけ）。体を描いたのに
+    /// 布を描き切っていないフレームを裸とする。開き終えてから数フレームで表を閉じる。
+    /// </summary>
+    private void LoadFramesAfterTick()
+    {
+        if (!_loadFramesOn) return;
+        if (_loadFrameN == 0) _loadFramesT0 = Stopwatch.GetTimestamp();
+        var d = _scene.ProbeDrawn();
+        bool bare = d.BodyDrawn && d.Cloth > 0 && d.ClothDrawn < d.Cloth;
+        _loadFramePending.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"{_loadFrameN}\t{Stopwatch.GetElapsedTime(_loadFramesT0).TotalMilliseconds:0}\t布 {d.ClothDrawn}/{d.Cloth}\t{_loadFramesScene}\t{(bare ? 1 : 0)}"));
+        LoadFramesFinishRows(!d.Hidden);
+        if (_loadFramesOpenedFrame >= 0 && _loadFrameN >= _loadFramesOpenedFrame + 5) LoadFramesEnd();
+    }
+
     private void OnRbfxFrameCore(double dt)
     {
         // When the engine's init count changes, old engine holders are forgotten once per new
@@ -161,7 +180,7 @@ public partial class DemoPage
         // updated here, before the pose, and lags one frame.
         bool softBank = !GarmentLagsOneFrame;
         if (_running)
-            _worstGarmentLagCm = Math.Max(_worstGarmentLagCm, _scene.GarmentLagCm());
+            _worstGarmentLagCm = (int)Math.Max(_worstGarmentLagCm, _scene.GarmentLagCm());
         // This also runs without a player or body, so the garment still tracks _clock when nothing
         // is animating.
         if (!softBank || _player == null || !_scene.HasBody)
@@ -174,7 +193,7 @@ public partial class DemoPage
             _frameDts.Add(dt);
             if (_logSounds && dt > 0.05)
                 Log(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"[Audio] 間の長いフレーム {dt * 1000:0.0}ms（場面 {_clock:0.000} 秒）"));
-            _worstGarmentDiff = Math.Max(_worstGarmentDiff, _scene.BodyGarmentPoseDiff(out var worst));
+            _worstGarmentDiff = (int)Math.Max(_worstGarmentDiff, _scene.BodyGarmentPoseDiff(out var worst));
             double t0 = _clock;
             // While the presenter holds, the clock does not advance; t0 gives the video and the
             // presenter check the time before this step.

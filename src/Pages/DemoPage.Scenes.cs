@@ -209,14 +209,14 @@ public partial class DemoPage : RbfxHostPage
         {
             // `left` is the first fallback choice that some motion starts with, or else the first
             // choice; an empty choice list would throw here.
-            var left = _presFallbackChoices.FirstOrDefault(k => _motions.Any(m => m.FirstMotion == k))
+            var left = _presFallbackChoices.FirstOrDefault(k => _motions.Any(m => m.StartPose == k))
                        ?? _presFallbackChoices[0];
             LogScenes("代わりの発表台詞", entry.Id, true, left);
             var pick = await PickFromListAsync(Str.Pres_FallbackTitle, [Str.Pres_FallbackAuto,
-                .. _presFallbackChoices.Select(k => $@"{left}（{Str.Motions_MotionLook(_motions.FirstOrDefault(m => m.FirstMotion == k)?.Name ?? Str.Pres_FallbackUnknown)}）")]);
+                .. _presFallbackChoices.Select(k => $@"{left}（{Str.Motions_MotionLook(_motions.FirstOrDefault(m => m.StartPose == k)?.Name ?? Str.Pres_FallbackUnknown)}）")]);
             // Dismissing the picker leaves the setting unchanged.
             if (pick == null) return;
-            var label = pick == Str.Pres_FallbackAuto ? Str.Pres_FallbackAuto : pick[..^(Str.Motions_MotionLook(_motions.FirstOrDefault(m => m.FirstMotion == left)?.Name ?? Str.Pres_FallbackUnknown).Length + 3)];
+            var label = pick == Str.Pres_FallbackAuto ? Str.Pres_FallbackAuto : pick[..^(Str.Motions_MotionLook(_motions.FirstOrDefault(m => m.StartPose == left)?.Name ?? Str.Pres_FallbackUnknown).Length + 3)];
             _presFallback = pick == Str.Pres_FallbackAuto ? null : left;
             // Choosing auto removes the stored preference instead of saving a value.
             if (_presFallback != null) Preferences.Default.Set(PresOptsFallbackKey, left); else Preferences.Default.Remove(PresOptsFallbackKey);

@@ -202,5 +202,5 @@ public partial class DemoPage
         BuildPresSection();
     }
     /// <summary>シーン一覧の項目からプレゼンパックを作る。</summary>
-    private async Task PresMakePackAsync(SceneArchive.Entry e) => await PresMakePackCoreAsync(e.Id, e.Bundled, _presSplitActors, _presFallback);
+    private async Task PresMakePackAsync(SceneArchive.Entry e) => await ExportPresScenePackAsync(e.Id, e.Bundled, _presSplitActors, _presFallback);
 }

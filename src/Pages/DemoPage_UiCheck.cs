@@ -104,7 +104,7 @@ public partial class DemoPage
         if (target == null) { Log("[TemplateUI] NG 一覧に「" + tid + "」が無い"); return; }
         // The display name comes from the catalog. First throws if the id is absent there, even
         // though a cell matched.
-        if (!await PerformAsync(target, "一覧の「" + _tplCatalog!.Templates.First(i => i.TemplateId == tid).Name + "」")) return;
+        if (!await PerformAsync(target, "一覧の「" + _tplCatalog!.Templates.First(i => i.Id == tid).Name + "」")) return;
 
         // これからの導線での経過秒数は、開いた時点からの差で測る
         var flowAtOpen = _tplFlowWatch.Elapsed;
