@@ -142,7 +142,7 @@ public partial class DemoPage : RbfxHostPage
                 // 決め手・防護の同期窓を食うのを、食われないうちに済ませる（台 38 ms の根治）。
                 // 場合分けで段を変えず常設（budget=0 で告知を足さない＝通常の配信は振る舞い不変）。
                 if (EnvOr("ATOI_LIVE_VIDEO_SCRIPT", "0") == "1")
-                    await LiveVideoScriptAsync(() => StreamParts.StreamLive || start.IsCompleted);
+                    await LiveVideoScriptAsync(() => _stream?.AcceptsVideo == true || start.IsCompleted);
                 // For example, "18:hello,5:hi" becomes (5,"hi") then (18,"hello") after sorting.
                 // Entries without exactly one colon are dropped, and a non-numeric time throws
                 // into the catch below.
@@ -197,6 +197,24 @@ public partial class DemoPage : RbfxHostPage
             // that the evidence for this tag is complete.
             await File.WriteAllTextAsync(Path.Combine(d, "done.txt"), DateTime.Now.ToString("O"));
             Log("[Stream] ===== F-4 配信 終了 =====");
+        }
+    }
+
+    /// <summary>
+    /// 動画の頁の自動（ATOI_LIVE_VIDEO_SCRIPT=1）：<paramref name="ready"/> まで待ち、配信が画を受けていれば
+    /// 動画のある頁を順に開いて終わりまで流す。
+    /// </summary>
+    private async Task LiveVideoScriptAsync(Func<bool> ready)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!ready() && sw.Elapsed.TotalSeconds < 60) await Task.Delay(100);
+        if (_stream?.AcceptsVideo != true) { Log(LVD + "NG 配信が始まらないので動画を流さない"); return; }
+        foreach (var page in _liveVideos.Keys.OrderBy(p => p).ToList())
+        {
+            LiveVideoOnPage(page, "自動");
+            var run = Stopwatch.StartNew();
+            while (_lvPlayer is { Ended: false } && run.Elapsed.TotalSeconds < 300) await Task.Delay(200);
+            Log(LVD + $"{page} 頁の動画（自動）：" + (_lvPlayer?.Summary() ?? "畳まれた"));
         }
     }
 }
