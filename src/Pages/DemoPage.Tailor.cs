@@ -205,11 +205,11 @@ public partial class DemoPage
 
         // A choice already stored for this garment wins over the material and pattern passed in.
         var first = FabricOfLook(t.Look, garment) ?? new FabricChoice(material, pattern);
-        var (ok, why, largeWait) = await FastBakedClothStyleAsync(
-            CheckScene(TailorSceneId), ClothStyleBuilder.New(fabrics).Fabric(garment, first).ToJson());
-        var miss = await MissingAssetsAsync();
-        // Missing assets turn the result into a failure even when the cloth style was applied.
-        if (miss.Count > 0) (ok, why, largeWait) = Fail(Str.Unsupported_MissingAssets(miss));
+        var style = new Dictionary<string, FabricChoice>(fabrics ?? new Dictionary<string, FabricChoice>(), StringComparer.Ordinal) { [garment] = first };
+        _primaryFabrics = style;
+        await PrepareFabricTilesAsync(style);
+        var (_, why) = _scene.SetGarmentFabrics(id => FabricFor(id, style), id => ColorFor(id, _primaryColors));
+        var ok = !why.Contains("NG ", StringComparison.Ordinal);
 
         WriteTailorScene(); MarkTailorDirty();
 
@@ -247,7 +247,7 @@ public partial class DemoPage
         if (t == null) return;
         if (HasItemPanel(id))
         {
-            await TailorOpenItemAsync(id);
+            await ShowItemPanelForAsync(id);
             return;
         }
         if (id == PickNone) CloseItemPanelNow();
