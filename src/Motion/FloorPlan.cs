@@ -120,6 +120,41 @@ public sealed class FloorPlan
         return null;
     }
 
+    /// <summary>The ids of the props and actors that overlap another: props on the floor whose
+    /// footprints cross, standing actors inside a floor prop, and actors closer than two discs.</summary>
+    public HashSet<string> Overlaps()
+    {
+        var ids = new HashSet<string>(StringComparer.Ordinal);
+        // Props standing on another prop (On set) and wall openings are left out.
+        var floor = Props.Where(p => p.On == null && p.Opening is not { Wall: not null } && p.Footprint.Length >= 3).ToList();
+        for (int i = 0; i < floor.Count; i++)
+            for (int j = i + 1; j < floor.Count; j++)
+                if (Blocking.OverlapDepth(floor[i].Footprint, floor[j].Footprint) > 0.005f)
+                {
+                    ids.Add(PropId(floor[i].Key));
+                    ids.Add(PropId(floor[j].Key));
+                }
+        for (int i = 0; i < Actors.Count; i++)
+        {
+            var a = Actors[i];
+            for (int j = i + 1; j < Actors.Count; j++)
+                if (Vector2.Distance(a.P, Actors[j].P) < 0.44f)
+                {
+                    ids.Add(ActorId(a.Index));
+                    ids.Add(ActorId(Actors[j].Index));
+                }
+            // A seated actor sits on a prop, so only standing actors are checked against props.
+            if (a.Seated) continue;
+            foreach (var p in floor)
+                if (PointInPolygon(a.P, p.Footprint))
+                {
+                    ids.Add(ActorId(a.Index));
+                    ids.Add(PropId(p.Key));
+                }
+        }
+        return ids;
+    }
+
     /// <summary>p moved onto the floor rectangle (unchanged when the plan has no floor).</summary>
     public Vector2 ClampToFloor(Vector2 p)
         => Floor is { } f ? Vector2.Clamp(p, Vector2.Min(f.Item1, f.Item2), Vector2.Max(f.Item1, f.Item2)) : p;

@@ -326,12 +326,40 @@ public static class SceneCamera
         return (pose, note);
     }
 
+    /// <summary>The points of a fit prop (null when the key names none), set by the page.</summary>
+    public static Func<string, IReadOnlyList<Vector3>?>? PropFitPoints { get; set; }
+
+    /// <summary>The face of a screen by key (the first screen for null), used when the anchors
+    /// carry none; set by the page.</summary>
+    public static Func<string?, ScreenFace?>? ScreenFaceOf { get; set; }
+
+    /// <summary>A view with fit props is pulled in when the fitted distance is below this share of
+    /// its own (1 always, 0 never).</summary>
+    public static float FitPropsPullWhenShortFrom { get; set; } = 1f;
+
     /// <summary>A set view placed for these anchors: where it looks, and widened along its own
     /// direction when its frame would cut the actor.</summary>
     public static (Pose Pose, string? Note) PlaceView(View view, Anchors a, float aspect, Backdrop? backdrop)
     {
         var look = LookOf(view, a);
         var pose = new Pose(view.AtM, look);
+        // Fit props are fitted together with the actor's frame; the view is pulled in only when
+        // the fitted distance is below FitPropsPullWhenShortFrom of its own.
+        if (view.FitProps is { Count: > 0 } keys && PropFitPoints is { } points)
+        {
+            var pts = keys.SelectMany(k => points(k) ?? Array.Empty<Vector3>()).ToList();
+            if (pts.Count > 0)
+            {
+                var (bottom, top) = FrameSpan(view.Fit is { } f && Array.IndexOf(Frames, f) >= 0 ? f : "full_body", a);
+                pts.Add(a.Base + new Vector3(0, bottom, 0));
+                pts.Add(a.Base + new Vector3(0, top, 0));
+                var fitted = FitPoints(pose, pts, aspect, backdrop, 4f);
+                if (fitted.Distance > pose.Distance + 1e-3f)
+                    return (fitted, string.Format(CultureInfo.InvariantCulture, "視点「{0}」から {1:0.00}m 下がった（{2} が入るように）", view.Id, fitted.Distance - pose.Distance, string.Join("・", keys)));
+                if (fitted.Distance < pose.Distance * FitPropsPullWhenShortFrom) return (fitted, null);
+                return (pose, null);
+            }
+        }
         if (view.Fit is { } fit && Array.IndexOf(Frames, fit) >= 0)
         {
             var (bottom, top) = FrameSpan(fit, a);
@@ -399,7 +427,7 @@ public static class SceneCamera
     public static Pose? ScreenFillPlan(ScenePlayer.CameraCut cut, Anchors anchors, float aspect, out string? why)
     {
         why = null;
-        if (anchors.Screen is not { } s) { why = "セットに画面が無い"; return null; }
+        if ((anchors.Screen ?? ScreenFaceOf?.Invoke(cut.Screen)) is not { } s) { why = "セットに画面が無い"; return null; }
         if (s.WidthM <= 0 || s.HeightM <= 0 || s.NormalM.LengthSquared() < 1e-8f) { why = "画面の大きさか向きが無い"; return null; }
         var n = Vector3.Normalize(s.NormalM);
         var (x0, y0, x1, y1) = SlidesFullRect(aspect, s.WidthM / s.HeightM, cut.Side, cut.ActorSize);

@@ -36,7 +36,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         (System.Numerics.Vector2 Min, System.Numerics.Vector2 Max)? floor = null;
         // The acting area is centred on the origin, so an area of (6, 4) gives a floor from
         // (-3,-2) to (3,2).
-        if (set?.ActingAreaM is { } area)
+        if (set?.StageSizeM is { } area)
             floor = (new System.Numerics.Vector2(-area.Item1 / 2f, -area.Item2 / 2f),
                      new System.Numerics.Vector2(area.Item1 / 2f, area.Item2 / 2f));
         bool walls = set?.Background.Room is not null;
@@ -116,7 +116,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
         _plan.Props.Clear();
         _plan.Props.AddRange(props);
         // If the set has no acting area, the previous floor stays.
-        if (set?.ActingAreaM is { } area)
+        if (set?.StageSizeM is { } area)
             _plan = WithFloor(_plan, (
                 new System.Numerics.Vector2(-area.Item1 / 2f, -area.Item2 / 2f),
                 new System.Numerics.Vector2(area.Item1 / 2f, area.Item2 / 2f)));
