@@ -1,7 +1,8 @@
 /*
  * Tab-separated tables of a choreography expansion for the developer's check folder: ChoreoTable
  * lists every block the expansion placed (actor, time, bar and beat, motion, side, the rule that
- * placed it), and ExclusionTable lists the motions it left out with the reason. Each table starts
+ * placed it), ExclusionTable lists the motions it left out with the reason, and TouchTable lists
+ * the closest points of every actor pair at every touch-check sample. Each table starts
  * with a header row; numbers are written in the invariant culture. ExpandedJson writes the scene
  * as the expansion left it: the choreography section dropped and each actor's choreography tracks
  * written out as plain entries, so the file plays the same without the choreographer.
@@ -24,6 +25,16 @@ public sealed partial class ScenePlayer
                 b.Bar?.ToString(inv) ?? "", b.Beat?.ToString(inv) ?? "", b.Motion, b.Side ?? "",
                 // Rule -2 is a travel move's swing and -1 a hand-placed block, as Describe tells.
                 b.Rule >= 0 ? (b.Rule + 1).ToString(inv) : b.Rule == -2 ? "move" : "hand", b.Event));
+        return rows;
+    }
+
+    /// <summary>触れない検査の表：時刻ごと・二人ごとの一番近い点と距離（1 行目は見出し）。姿勢の点が取れないときは見出しだけ。</summary>
+    public static List<string> TouchTable(ChoreoResult result, IReadOnlyList<MotionLibrary.Info> library, MotionPoseTable? poses)
+    {
+        var rows = new List<string> { "t_s	actor_a	actor_b	cm	point_a	point_b	motion_a	motion_b" };
+        if (poses == null || !poses.CanProbeTouch) return rows;
+        var byName = library.ToDictionary(m => m.Name, StringComparer.Ordinal);
+        TouchCheck(result, byName, poses, rows);
         return rows;
     }
 
