@@ -84,6 +84,11 @@ public static partial class Blocking
         /// <summary>When the moves part ends.</summary>
         public double MovesEnd { get; set; }
 
+        /// <summary>When the timeline ends for door checks: the latest of the moves' end, the last
+        /// segment's end and the last door swing's end.</summary>
+        public double DoorTimelineEnd =>
+            Math.Max(MovesEnd, Math.Max(Segs.Count > 0 ? Segs.Max(s => s.End) : 0, Swings.Count > 0 ? Swings.Max(s => s.End) : 0));
+
         /// <summary>The actor's position at time t. Before the first segment: the start state.
         /// Past a segment's end, it stays at that end unless it is a Walk.</summary>
         public (Vector2 P, float Yaw) At(double t)

@@ -116,6 +116,9 @@ public sealed record PropItem(
     public float MetersPerUnit(StageSet.PropPlacement placement)
         => ToMeters * Sizes.GetValueOrDefault(placement.Size, 1f);
 
+    /// <summary>形の x・z を床の向きへ移す（GLB の x は床では鏡になる。<see cref="WallMount.GlbToFloor"/> と同じ）。</summary>
+    public (float U, float V) YawFrom(float x, float z) => (-x, z);
+
     /// <summary>品目の JSON を読む。形式が違えば <see cref="FormatException"/>。</summary>
     public static PropItem Parse(JsonObject raw, string directory)
     {
