@@ -58,7 +58,7 @@ public partial class DemoPage
     private static int ParseWigIndex(string s) => int.TryParse(s.Trim(), out var n) ? n : 0;
 
     /// <summary>場面が段取り（座る・立つ・速さ・扉・行き先など）を使うか。1 人目の moves と置き場で決める。</summary>
-    private static bool WantsBlocking(string sceneJson)
+    internal static bool WantsBlocking(string sceneJson)
     {
         var actor = (JsonNode.Parse(sceneJson, null, new System.Text.Json.JsonDocumentOptions
             { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true })?["actors"] as JsonArray)?.FirstOrDefault() as JsonObject;

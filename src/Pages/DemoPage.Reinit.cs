@@ -180,7 +180,7 @@ public partial class DemoPage
         // updated here, before the pose, and lags one frame.
         bool softBank = !GarmentLagsOneFrame;
         if (_running)
-            _worstGarmentLagCm = (int)Math.Max(_worstGarmentLagCm, _scene.GarmentLagCm());
+            _worstGarmentLagCm = Math.Max(_worstGarmentLagCm, _scene.GarmentLagCm());
         // This also runs without a player or body, so the garment still tracks _clock when nothing
         // is animating.
         if (!softBank || _player == null || !_scene.HasBody)
@@ -193,7 +193,7 @@ public partial class DemoPage
             _frameDts.Add(dt);
             if (_logSounds && dt > 0.05)
                 Log(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"[Audio] 間の長いフレーム {dt * 1000:0.0}ms（場面 {_clock:0.000} 秒）"));
-            _worstGarmentDiff = (int)Math.Max(_worstGarmentDiff, _scene.BodyGarmentPoseDiff(out var worst));
+            _worstGarmentDiff = Math.Max(_worstGarmentDiff, _scene.BodyGarmentPoseDiff(out var worst));
             double t0 = _clock;
             // While the presenter holds, the clock does not advance; t0 gives the video and the
             // presenter check the time before this step.

@@ -323,8 +323,8 @@ public partial class DemoPage
 	private Label _wearNote;
 	private string[] _wigFiles;
 	private int _wigIndex;
-	private int _worstGarmentDiff;
-	private int _worstGarmentLagCm;
+	private double _worstGarmentDiff;
+	private double _worstGarmentLagCm;
 	private List<ExtraActor> _crowd = new();
 	private NorroRia.Motion.FloorPlan _plan;
 	private List<(double Wall, double Dt, double Clock, string Sig)> _presActorFrames = new();
