@@ -292,8 +292,6 @@ public partial class DemoPage : RbfxHostPage
     {
         // Materializes the times once, so a lazy sequence is not enumerated twice.
         var wanted = times as IList<double> ?? times.ToList();
-        return global::NorroRia.Animation.SceneMotionTools.SampleAsync(
-            _player, _animator, wanted,
-            () => _player.LengthSeconds / Math.Max(1, wanted.Count));
+        return HHold(wanted);
     }
 }

@@ -88,41 +88,21 @@ public partial class DemoPage
             // Recorded before the await so that a concurrent call sees this mask as already
             // applied.
             _lastHiddenBody = hidden;
-            // _scene is replaced on the worker thread by a new assembler that copies every part of
-            // the current one and differs only in hidden.
-            var spec = await Task.Run(() => Template.Build(_scene = new SceneAssembler(
-                _scene.Template,
-                builder: _scene.Builder,
-                correspondence: _scene.Correspondence,
-                pattern: _scene.Pattern,
-                shoes: _scene.Shoes,
-                accessories: _scene.Accessories,
-                groom: _scene.Groom,
-                cloth: _scene.Cloth,
-                bodySkin: _scene.BodySkin,
-                bodyRepresentative: _scene.BodyRepresentative,
-                burn: _scene.Burn,
-                burnOut: _scene.Burn?.OutsideSkin,
-                hidden: hidden)));
-            // If the page's player was swapped while building, the result belongs to a stale scene
+            // The body's index buffer is rewritten on the current assembler so that it draws
+            // everything except the triangles in hidden.
+            (bool ok, string msg) = _scene.SetHiddenBodyTriangles(hidden);
+            // If the page's player was swapped meanwhile, the result belongs to a stale scene
             // and is dropped.
             if (player != _player)
                 return false;
-            EnsureRenderer();
-            (PartSpec Spec, string Label) stage;
-            try
+            if (!ok)
             {
-                stage = AddMainPart(spec);
-            }
-            catch (Exception ex)
-            {
-                // A failed main part ends the rebuild with the error in the status label; the
-                // caller returns that label text as its message.
-                StatusLabel.Text = NorroRia.Localization.Str.Main_SceneNotBuilt(Main.ShortenError(ex.Message));
+                // A failed rebuild ends with the error in the status label; the caller returns
+                // that label text as its message.
+                StatusLabel.Text = NorroRia.Localization.Str.Main_SceneNotBuilt(msg);
                 return false;
             }
-            StatusLabel.Text = Str.Main_StageReady(
-                SceneChooserPage.NameOf(SceneDefaults.DemoId), Main.ScatterSummary(spec), stage.Label);
+            Log("[Reassemble] " + msg);
         }
         return true;
     }

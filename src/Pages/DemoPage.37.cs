@@ -20,7 +20,6 @@ using NorroRia.Media;
 using NorroRia.Storage;
 using NorroRia.Pattern;
 using NorroRia.Localization;
-using DataLabMath = NorroRia.Data.Lab.LabMath;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Maui.Controls;
@@ -33,16 +32,19 @@ namespace NorroRia.Pages;
 /// <summary>Bench（開発用）の本体。撮って合わせ・自動検証など。</summary>
 public partial class DemoPage : RbfxHostPage
 {
-    private async Task LoadFramesAsync(string dir, string tag, int every, DataLabMath.Vec3 eye, float fovY, string? only = null)
+    /// <summary>FrameCut の持つ体の部分の切り方。</summary>
+    private static readonly string[] FrameParts = ["head", "face", "mouth", "portrait", "hat", "feet"];
+
+    private async Task LoadFramesAsync(string dir, string tag, int every, Vector3 eye, float fovY, string? only = null)
     {
-        // The list is split on commas and trimmed, and names missing from PoseTrack.Parts are
+        // The list is split on commas and trimmed, and names missing from FrameParts are
         // dropped, so "head, foo" shoots only head and a list with no known names shoots nothing.
         // Each shot is named tag, underscore, part; for example tag "a" and part "head" give
-        // "a_head".
+        // "a_head", framed by FrameCut's cut of that name.
         foreach (var part in only != null
-            ? only.Split(',').Select(s => s.Trim()).Where(s => PoseTrack.Parts.Contains(s)).ToList()
-            : FrameCapture.ExportParts)
-            await _rbfx.ShootAsync(dir, $"{tag}_{part}", LoadFramesMaxImages, "portrait", part);
+            ? only.Split(',').Select(s => s.Trim()).Where(s => FrameParts.Contains(s)).ToList()
+            : FrameParts)
+            await ShootAsync(dir, $"{tag}_{part}", LoadFramesMaxImages, part);
     }
 
     /// <summary>歌い手の人数と、枠ごとに誰を立てるかを選ぶ（取り消しなら null）</summary>

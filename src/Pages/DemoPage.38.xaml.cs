@@ -310,7 +310,7 @@ public partial class DemoPage : RbfxHostPage
                             stamp, DefaultSceneId, body, outfit, "OK", _lastBakeSeconds.ToString("0", inv),
                             result.Watched, result.Skin.FramesWithPoke, result.Skin.Frames, result.Skin.Total, result.Skin.WorstCount,
                             NorroRia.Bake.BakeCheck.WhenText(result.Skin.WorstFrame, poses.LeadIn, poses.Dt), result.Skin.WorstDepthCm.ToString("0.00", inv), result.Skin.BetweenLayers,
-                            result.Skin.WorstWhere, string.Join(" | ", result.Cloth.Select(p => $"{p.name}({p.poke})")),
+                            result.Skin.WorstWhere, string.Join(" | ", result.Cloth.Select(p => $"{p.Cloth}({p.Between.FramesWithPoke})")),
                             ModeLabel, double.IsNaN(_lastSkinMsPerFrame) ? "" : _lastSkinMsPerFrame.ToString("0.00", inv), StoreMegabytes(_lastStoreDir).ToString("0", inv)) + "\n");
                     // For example "B__tshirt+skirt", with "@" and ModeLabel added only in
                     // LightMode, so light-mode runs get their own folder; the folder is wiped
