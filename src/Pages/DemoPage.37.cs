@@ -42,7 +42,7 @@ public partial class DemoPage : RbfxHostPage
         // Each shot is named tag, underscore, part; for example tag "a" and part "head" give
         // "a_head", framed by FrameCut's cut of that name.
         foreach (var part in only != null
-            ? only.Split(',').Select(s => s.Trim()).Where(s => FrameParts.Contains(s)).ToList()
+            ? only.Split(',').Select(s => s.Trim()).Where(s => FrameParts.Contains(s)).ToArray()
             : FrameParts)
             await ShootAsync(dir, $"{tag}_{part}", LoadFramesMaxImages, part);
     }
