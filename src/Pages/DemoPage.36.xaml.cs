@@ -81,12 +81,11 @@ public partial class DemoPage
     private async Task<bool> ReassembleAsync(ScenePlayer player, bool[] hidden)
     {
         // The parameter never changes, so after the first pass this repeats only if other code
-        // replaced _lastHiddenBody during the await; it is then set back to hidden and the scene
-        // is rebuilt once more.
+        // replaced _lastHiddenBody meanwhile; it is then set back to hidden and the mask is
+        // applied once more.
         while (!SameHidden(_lastHiddenBody, hidden))
         {
-            // Recorded before the await so that a concurrent call sees this mask as already
-            // applied.
+            // Recorded first so that a concurrent call sees this mask as already applied.
             _lastHiddenBody = hidden;
             // The body's index buffer is rewritten on the current assembler so that it draws
             // everything except the triangles in hidden.
