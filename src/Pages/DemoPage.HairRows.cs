@@ -1,11 +1,13 @@
 /*
  * What the hair panel's rows read from the tailor look: the level and tone when hair_color is
  * given that way (a preset colour array has neither), the wig adjustments under wig_adjust with
- * their neutral values, and the count of shots kept for comparison.
+ * their neutral values, and the count of shots kept for comparison. BuildHairRows puts the rows
+ * that show them (tone, level, one per adjustment, the compare count) under the hair swatches.
  */
 using System.Text.Json.Nodes;
 using NorroRia.Localization;
 using NorroRia.Rbfx;
+using NorroRia.Ui;
 
 namespace NorroRia.Pages;
 
@@ -44,5 +46,24 @@ public partial class DemoPage
     private void UpdateCompareCount()
     {
         if (_compareCount != null) _compareCount.Text = Str.Hair_CompareCount(_compareShots.Count);
+    }
+
+    /// <summary>髪の板の読み取りの行（トーン・明るさ・整える値・見比べの数）を並べる</summary>
+    private void BuildHairRows()
+    {
+        _hairToneRow = new SwatchRow { Title = Str.Tailor_HairColor };
+        _hairToneRow.SetItems(HairColorScale.Tones.Select((t, i) => new PickItem($"tone{i}", t.Name, null, null)).ToList());
+        SecAHair.Children.Add(_hairToneRow);
+        _hairLevelValue = new Label { FontSize = 13, TextColor = Theme.Muted, Text = "—", AutomationId = "hair_level_value" };
+        SecAHair.Children.Add(_hairLevelValue);
+        foreach (var d in AdjustDefs)
+        {
+            var value = new Label { FontSize = 13, TextColor = Theme.Muted, AutomationId = "hair_adjust_" + d.Key };
+            _adjustValues[d.Key] = value;
+            SecAHair.Children.Add(new HorizontalStackLayout { Spacing = 8, Children = { new Label { FontSize = 13, Text = d.Key }, value } });
+        }
+        _compareCount = new Label { FontSize = 13, TextColor = Theme.Muted, AutomationId = "hair_compare_count" };
+        SecAHair.Children.Add(_compareCount);
+        UpdateCompareCount();
     }
 }

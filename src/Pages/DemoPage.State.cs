@@ -364,7 +364,7 @@ public partial class DemoPage
 	private Dictionary<string, PresActorJob> _presActorJobs = new();
 	private string _learnTailorTab;
 	private List<double> _garmentUpdateMs = new();
-	private Func<string?> _findVoicevox;
+	private Func<NorroRia.Audio.VoicevoxCore.Component?> _findVoicevox = NorroRia.Audio.VoicevoxCore.FindComponent;
 	private FaceVisit _faceVisit;
 	private List<WeakReference<int[]>> _bakeStops = new();
 	private double _videoStartWall;
