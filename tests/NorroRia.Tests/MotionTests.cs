@@ -1,7 +1,8 @@
-// Tests of the blocking planner: a walk planned across an empty floor, and the rule that only the
-// first actor's moves are planned.
+// Tests of the blocking planner (a walk across an empty floor; only the first actor is planned) and
+// of the body fit from video landmarks made by posing the shipped rig.
 using System.Numerics;
 using NorroRia.Motion;
+using NorroRia.Motion.VideoFit;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -26,5 +27,48 @@ public class MotionTests
     {
         var r = Blocking.Plan("""{"actors":[{"id":"a1","moves":[]},{"id":"a2","moves":[{"to":[1,0]}]}]}""", Floor());
         Assert.Contains(r.Notes, n => n.Contains("a2") && n.Contains("1 人目だけ"));
+    }
+
+    static string Raw(string p) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, p));
+
+    /// <summary>Landmarks of the shipped rig at rest, its left arm swung forward by armDeg about the shoulder.</summary>
+    static VfVideo Landmarks(VfRig rig, double armDeg, int frames)
+    {
+        var pts = new Vector3[33];
+        foreach (var (kp, bone, local) in rig.Points)
+        {
+            var m = rig.Bones[bone].MatrixLocal;
+            double X(int r) => m[r * 4] * local[0] + m[r * 4 + 1] * local[1] + m[r * 4 + 2] * local[2] + m[r * 4 + 3];
+            pts[kp] = new Vector3((float)X(0), (float)X(1), (float)X(2));
+        }
+        var shoulder = pts[11];
+        var swing = Quaternion.CreateFromAxisAngle(Vector3.UnitX, (float)(-armDeg * Math.PI / 180));
+        foreach (int kp in new[] { 13, 15, 17, 19, 21 }) pts[kp] = shoulder + Vector3.Transform(pts[kp] - shoulder, swing);
+        var hip = (pts[23] + pts[24]) / 2;
+        var v = new VfVideo { Fps = 30, Width = 512, Height = 512 };
+        for (int f = 0; f < frames; f++)
+            v.Frames.Add(new VfVideo.Frame
+            {
+                T = f / 30.0,
+                Image = pts.Select(p => new double[] { 0.5 + p.X * 0.4, 0.5 - (p.Z - 1.0) * 0.4, 0 }).ToArray(),
+                Vis = Enumerable.Repeat(1.0, 33).ToArray(),
+                World = pts.Select(p => new double[] { p.X - hip.X, -(p.Z - hip.Z), p.Y - hip.Y }).ToArray(),
+            });
+        return v;
+    }
+
+    [Fact]
+    public void BodyFitRecoversAnArmSwungForwardFromLandmarks()
+    {
+        var assets = VideoFitPipeline.Assets.FromJson(Raw("videofit/rig_h165_muscular.json"), Raw("videofit/vocab_h165_muscular.json"),
+            Raw("videofit/hand_model_R_h165_muscular.json"), Raw("videofit/hand_model_L_h165_muscular.json"),
+            Raw("videofit/body_mesh_h165_muscular.json"), Raw("bodies/rigdef-1.json"));
+        var r = VideoFitPipeline.Run(Landmarks(assets.Rig, 60, 6), assets, "fit");
+        double Deg(AniFile a, string bone) => 2 * Math.Acos(Math.Min(1, Math.Abs(a.Tracks.Single(t => t.Name == bone).Keys[^1].Rotation.W))) * 180 / Math.PI;
+        // The clip names the sides as the mirror sees them: the rig's left arm is Upper_arm_R.
+        Assert.InRange(Deg(r.Ani, "Upper_arm_R"), 50, 70);
+        Assert.InRange(Deg(r.Ani, "Upper_arm_L"), 0, 10);
+        var again = VideoFitPipeline.Run(Landmarks(assets.Rig, 60, 6), assets, "fit");
+        Assert.Equal(r.Ani.Tracks.SelectMany(t => t.Keys), again.Ani.Tracks.SelectMany(t => t.Keys));
     }
 }

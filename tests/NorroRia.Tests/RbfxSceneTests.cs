@@ -1,0 +1,46 @@
+// Tests of body assets on the engine stand-in: a body seed becomes a .mdl through the program's
+// converter path, with its height written into the working copy only.
+using Microsoft.Maui;
+using NorroRia.Rbfx;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class RbfxSceneTests
+{
+    const string Seed = """
+        {"metadata":{"height_cm":165},
+         "skeleton":{"bones":[{"name":"Hips","parent":"","head":[0,90,0]},{"name":"Head","parent":"Hips","head":[0,150,0]}]},
+         "morphs":[{"name":"JawOpen"}],
+         "body_mesh":{"positions":[0,0,0, 1,0,0, 0,1,0],"indices":[0,1,2]}}
+        """;
+
+    // The loader's body list sits under the app data folder, as on the host.
+    public RbfxSceneTests() => AppleEssentials.Install(new MainLoop());
+
+    [Fact]
+    public void SeedBecomesAnMdlWithTheTargetHeightAndItsRigDefinitionBeside()
+    {
+        var src = Directory.CreateTempSubdirectory("seedsrc").FullName;
+        var work = Directory.CreateTempSubdirectory("seedwork").FullName;
+        var seed = Path.Combine(src, "body.rbfxseed.json");
+        File.WriteAllText(seed, Seed);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "bodies/rigdef-1.json"), Path.Combine(src, "rigdef-1.json"));
+
+        Assert.True(BodyMeshLoader.TryPrepareMdl(seed, 170f, work, out var mdl, out var error), error);
+        Assert.True(File.Exists(mdl));
+        Assert.True(File.Exists(Path.Combine(work, "rigdef-1.json")));
+        Assert.Equal(170f, BodyMeshLoader.TryGetTargetHeightCm(Path.Combine(work, "body.rbfxseed.json")));
+        Assert.Null(BodyMeshLoader.TryGetTargetHeightCm(seed));
+    }
+
+    [Fact]
+    public void OnlySeedAndCharacterFilesAreConverted()
+    {
+        var other = Path.Combine(Directory.CreateTempSubdirectory("seedsrc").FullName, "body.json");
+        File.WriteAllText(other, Seed);
+        Assert.False(BodyMeshLoader.TryPrepareMdl(other, null, Path.GetTempPath(), out var mdl, out var error));
+        Assert.Equal("", mdl);
+        Assert.Contains(".rbfxseed.json", error);
+    }
+}
