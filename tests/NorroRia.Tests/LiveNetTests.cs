@@ -1,5 +1,6 @@
 // Tests of live capture over the LAN: a phone-side LiveSender joins a LiveReceiver on 127.0.0.1
-// with the key from a LiveLink, and a wrong key is refused.
+// with the key from a LiveLink, its frames are solved into bone rotations, and a wrong key is
+// refused; a board sends commands and gets the desk's state.
 using NorroRia.LiveNet;
 using NorroRia.Motion.Live;
 using NorroRia.Motion.VideoFit;
@@ -49,5 +50,51 @@ public class LiveNetTests
         Assert.False(bad.Connected);
         Assert.Equal(1, recv.Accepted);
         Assert.Contains("\"ok\":false", bad.LastError);
+    }
+
+    [Fact]
+    public async Task BoardSendsACommandAndReceivesTheDesksState()
+    {
+        using var loop = Loop();
+        await using var recv = new LiveReceiver("s3cret", loop, Directory.CreateTempSubdirectory("live").FullName, "t");
+        recv.Start(0);
+        var cmds = new List<LiveReceiver.BoardCmd>();
+        recv.BoardCommand += c => { lock (cmds) cmds.Add(c); };
+        var states = new List<System.Text.Json.Nodes.JsonObject>();
+        await using var board = new LiveBoardClient(["127.0.0.1"], recv.Port, "s3cret", "wall");
+        board.StateReceived += (st, _) => { lock (states) states.Add(st); };
+        board.Start();
+        Assert.True(await Until(() => board.Connected && recv.BoardCount == 1));
+
+        board.Send("next");
+        Assert.True(await Until(() => { lock (cmds) return cmds.Count == 1; }));
+        Assert.Equal(("next", "wall"), (cmds[0].Cmd, cmds[0].Device));
+        recv.PublishState("""{"page":3}""");
+        Assert.True(await Until(() => { lock (states) return states.Any(st => (int?)st["page"] == 3); }));
+    }
+
+    [Fact]
+    public async Task FramesFromTheSenderAreSolvedIntoBoneRotations()
+    {
+        using var loop = Loop();
+        await using var recv = new LiveReceiver("s3cret", loop, Directory.CreateTempSubdirectory("live").FullName, "t");
+        recv.Start(0);
+        await using var phone = new LiveSender("127.0.0.1", recv.Port, "s3cret", "phone", Header) { CountdownSeconds = 0 };
+        phone.Start();
+        Assert.True(await Until(() => phone.Connected));
+        var rig = VideoFitPipeline.Assets.FromJson(MotionTests.Raw("videofit/rig_h165_muscular.json"), MotionTests.Raw("videofit/vocab_h165_muscular.json"),
+            MotionTests.Raw("videofit/hand_model_R_h165_muscular.json"), MotionTests.Raw("videofit/hand_model_L_h165_muscular.json"),
+            MotionTests.Raw("videofit/body_mesh_h165_muscular.json"), MotionTests.Raw("bodies/rigdef-1.json")).Rig;
+        var video = MotionTests.Landmarks(rig, 60, 40);
+        foreach (var f in video.Frames)
+        {
+            phone.Offer(new LiveFrame { T = f.T, Image = f.Image, Vis = f.Vis, World = f.World }, new Dictionary<string, double>(), new LiveWire.NetTimes());
+            await Task.Delay(25);
+        }
+        Assert.True(await Until(() => loop.Latest?.Upper != null), loop.Error);
+        Assert.Null(loop.Error);
+        Assert.True(recv.Received > 0 && loop.Solved > 0);
+        Assert.Contains("Upper_arm_L", loop.Latest!.Upper!.Keys);
+        Assert.Contains("Lower_arm_R", loop.Latest.Upper.Keys);
     }
 }

@@ -29,10 +29,10 @@ public class MotionTests
         Assert.Contains(r.Notes, n => n.Contains("a2") && n.Contains("1 人目だけ"));
     }
 
-    static string Raw(string p) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, p));
+    internal static string Raw(string p) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, p));
 
     /// <summary>Landmarks of the shipped rig at rest, its left arm swung forward by armDeg about the shoulder.</summary>
-    static VfVideo Landmarks(VfRig rig, double armDeg, int frames)
+    internal static VfVideo Landmarks(VfRig rig, double armDeg, int frames)
     {
         var pts = new Vector3[33];
         foreach (var (kp, bone, local) in rig.Points)
