@@ -1,6 +1,8 @@
 // Tests of the blocking planner (a walk across an empty floor; only the first actor is planned) and
-// of the body fit from video landmarks made by posing the shipped rig.
+// of the body fit from video landmarks made by posing the shipped rig, kept as an .ani clip; a talk
+// script made a scene.
 using System.Numerics;
+using System.Text.Json.Nodes;
 using NorroRia.Motion;
 using NorroRia.Motion.VideoFit;
 using Xunit;
@@ -70,5 +72,32 @@ public class MotionTests
         Assert.InRange(Deg(r.Ani, "Upper_arm_L"), 0, 10);
         var again = VideoFitPipeline.Run(Landmarks(assets.Rig, 60, 6), assets, "fit");
         Assert.Equal(r.Ani.Tracks.SelectMany(t => t.Keys), again.Ani.Tracks.SelectMany(t => t.Keys));
+        // The fitted clip is kept as an .ani file and reads back the same (positions only on tracks whose mask has them).
+        var path = Path.Combine(Directory.CreateTempSubdirectory("ani").FullName, "fit.ani");
+        r.Ani.Write(path);
+        using var file = File.OpenRead(path);
+        var back = AniFile.Read(file);
+        Assert.Equal(r.Ani.Tracks.Select(t => (t.Name, t.Mask)), back.Tracks.Select(t => (t.Name, t.Mask)));
+        Assert.Equal(r.Ani.Tracks.SelectMany(t => t.Keys.Select(k => k.Rotation)), back.Tracks.SelectMany(t => t.Keys.Select(k => k.Rotation)));
+    }
+
+    [Fact]
+    public async Task TalkScriptBecomesASceneOnTheBundledSetAndOlderScriptsAreRefused()
+    {
+        Microsoft.Maui.AppleEssentials.Install(new Microsoft.Maui.MainLoop());
+        var baseScene = JsonNode.Parse(await TalkScript.ReadBundledBaseAsync())!.AsObject();
+        var (info, error) = await PresScript.LoadSetInfoAsync(baseScene);
+        Assert.Null(error);
+        var r = TalkScript.Convert(JsonNode.Parse("""
+            {"schema":"atoi-script-4","title":"Hello","cast":[{"actor":"a1","name":"Mia"}],
+             "lines":[{"actor":"a1","text":"こんにちは。"},{"actor":"a2","text":"元気？","gaze":"a1"}]}
+            """)!.AsObject(), baseScene, info!);
+        Assert.Empty(r.Problems);
+        Assert.Equal((2, 2), (r.Lines, r.Actors));
+        Assert.Equal(2, r.Scene!["actors"]!.AsArray().Count);
+
+        var old = TalkScript.Convert(JsonNode.Parse("""{"schema":"atoi-script-2","lines":[]}""")!.AsObject(), baseScene, info!);
+        Assert.Null(old.Scene);
+        Assert.Contains("atoi-script-2", old.Problems[0]);
     }
 }

@@ -6,6 +6,9 @@ using Xunit;
 
 namespace NorroRia.Tests;
 
+// The converter times its steps with OpSpans, whose one recording other tests read: run these alone.
+[CollectionDefinition(nameof(RbfxSceneTests), DisableParallelization = true)]
+[Collection(nameof(RbfxSceneTests))]
 public class RbfxSceneTests
 {
     const string Seed = """
