@@ -1,6 +1,6 @@
 // Tests of live capture over the LAN: a phone-side LiveSender joins a LiveReceiver on 127.0.0.1
-// with the key from a LiveLink, its frames are solved into bone rotations, and a wrong key is
-// refused; a board sends commands and gets the desk's state.
+// with the key from a LiveLink, its frames are solved into bone rotations and recorded for replay,
+// and a wrong key is refused; a board sends commands and gets the desk's state.
 using NorroRia.LiveNet;
 using NorroRia.Motion.Live;
 using NorroRia.Motion.VideoFit;
@@ -11,16 +11,9 @@ namespace NorroRia.Tests;
 
 public class LiveNetTests
 {
-    const string Header = """{"schema":"live-1","width":640,"height":480,"fps":30}""";
+    const string Header = """{"schema":"atoi-live-1","width":512,"height":512,"fps":30}""";
 
-    static LiveSolveLoop Loop()
-    {
-        string Raw(string p) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, p));
-        var assets = VideoFitPipeline.Assets.FromJson(Raw("videofit/rig_h165_muscular.json"), Raw("videofit/vocab_h165_muscular.json"),
-            Raw("videofit/hand_model_R_h165_muscular.json"), Raw("videofit/hand_model_L_h165_muscular.json"),
-            Raw("videofit/body_mesh_h165_muscular.json"), Raw("bodies/rigdef-1.json"));
-        return new LiveSolveLoop(assets, _ => new LiveOptions());
-    }
+    static LiveSolveLoop Loop(VideoFitPipeline.Assets? assets = null) => new(assets ?? MotionTests.Assets(), _ => new LiveOptions());
 
     static async Task<bool> Until(Func<bool> done)
     {
@@ -76,16 +69,14 @@ public class LiveNetTests
     [Fact]
     public async Task FramesFromTheSenderAreSolvedIntoBoneRotations()
     {
-        using var loop = Loop();
+        var assets = MotionTests.Assets();
+        using var loop = Loop(assets);
         await using var recv = new LiveReceiver("s3cret", loop, Directory.CreateTempSubdirectory("live").FullName, "t");
         recv.Start(0);
         await using var phone = new LiveSender("127.0.0.1", recv.Port, "s3cret", "phone", Header) { CountdownSeconds = 0 };
         phone.Start();
         Assert.True(await Until(() => phone.Connected));
-        var rig = VideoFitPipeline.Assets.FromJson(MotionTests.Raw("videofit/rig_h165_muscular.json"), MotionTests.Raw("videofit/vocab_h165_muscular.json"),
-            MotionTests.Raw("videofit/hand_model_R_h165_muscular.json"), MotionTests.Raw("videofit/hand_model_L_h165_muscular.json"),
-            MotionTests.Raw("videofit/body_mesh_h165_muscular.json"), MotionTests.Raw("bodies/rigdef-1.json")).Rig;
-        var video = MotionTests.Landmarks(rig, 60, 40);
+        var video = MotionTests.Landmarks(assets.Rig, 60, 40);
         foreach (var f in video.Frames)
         {
             phone.Offer(new LiveFrame { T = f.T, Image = f.Image, Vis = f.Vis, World = f.World }, new Dictionary<string, double>(), new LiveWire.NetTimes());
@@ -96,5 +87,14 @@ public class LiveNetTests
         Assert.True(recv.Received > 0 && loop.Solved > 0);
         Assert.Contains("Upper_arm_L", loop.Latest!.Upper!.Keys);
         Assert.Contains("Lower_arm_R", loop.Latest.Upper.Keys);
+
+        // Every frame the loop solved was recorded first (frames shed past its cap are not), and
+        // the recording replays through a solver.
+        loop.Dispose();
+        var rec = LiveRecording.Load(Assert.Single(loop.Records));
+        Assert.InRange(rec.Frames.Count, loop.Solved, recv.Received);
+        var solver = new LiveSolver(assets, rec.Width, rec.Height, rec.Fps);
+        var outs = rec.Frames.Select(solver.Step).ToList();
+        Assert.Contains(outs, o => !o.Lost && o.Joints.Count > 0);
     }
 }

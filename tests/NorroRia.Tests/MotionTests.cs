@@ -31,7 +31,12 @@ public class MotionTests
         Assert.Contains(r.Notes, n => n.Contains("a2") && n.Contains("1 人目だけ"));
     }
 
-    internal static string Raw(string p) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, p));
+    static string Raw(string p) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, p));
+
+    /// <summary>The shipped video-fit assets, as the pages load them.</summary>
+    internal static VideoFitPipeline.Assets Assets() => VideoFitPipeline.Assets.FromJson(Raw("videofit/rig_h165_muscular.json"),
+        Raw("videofit/vocab_h165_muscular.json"), Raw("videofit/hand_model_R_h165_muscular.json"), Raw("videofit/hand_model_L_h165_muscular.json"),
+        Raw("videofit/body_mesh_h165_muscular.json"), Raw("bodies/rigdef-1.json"));
 
     /// <summary>Landmarks of the shipped rig at rest, its left arm swung forward by armDeg about the shoulder.</summary>
     internal static VfVideo Landmarks(VfRig rig, double armDeg, int frames)
@@ -62,9 +67,7 @@ public class MotionTests
     [Fact]
     public void BodyFitRecoversAnArmSwungForwardFromLandmarks()
     {
-        var assets = VideoFitPipeline.Assets.FromJson(Raw("videofit/rig_h165_muscular.json"), Raw("videofit/vocab_h165_muscular.json"),
-            Raw("videofit/hand_model_R_h165_muscular.json"), Raw("videofit/hand_model_L_h165_muscular.json"),
-            Raw("videofit/body_mesh_h165_muscular.json"), Raw("bodies/rigdef-1.json"));
+        var assets = Assets();
         var r = VideoFitPipeline.Run(Landmarks(assets.Rig, 60, 6), assets, "fit");
         double Deg(AniFile a, string bone) => 2 * Math.Acos(Math.Min(1, Math.Abs(a.Tracks.Single(t => t.Name == bone).Keys[^1].Rotation.W))) * 180 / Math.PI;
         // The clip names the sides as the mirror sees them: the rig's left arm is Upper_arm_R.
