@@ -1,6 +1,6 @@
 // Tests of the blocking planner (a walk across an empty floor; only the first actor is planned) and
 // of the body fit from video landmarks made by posing the shipped rig, kept as an .ani clip; a talk
-// script made a scene.
+// script and a presentation script made scenes, with the validator's messages.
 using System.Numerics;
 using System.Text.Json.Nodes;
 using NorroRia.Motion;
@@ -102,5 +102,27 @@ public class MotionTests
         var old = TalkScript.Convert(JsonNode.Parse("""{"schema":"atoi-script-2","lines":[]}""")!.AsObject(), baseScene, info!);
         Assert.Null(old.Scene);
         Assert.Contains("atoi-script-2", old.Problems[0]);
+    }
+
+    [Fact]
+    public async Task PresentationScriptBecomesASceneAndTheValidatorNamesEveryProblem()
+    {
+        Microsoft.Maui.AppleEssentials.Install(new Microsoft.Maui.MainLoop());
+        var baseScene = JsonNode.Parse(await PresScript.ReadBundledBaseAsync())!.AsObject();
+        var (info, _) = await PresScript.LoadSetInfoAsync(baseScene);
+        var ok = PresScript.Convert(JsonNode.Parse("""
+            {"schema":"atoi-script-3","title":"Plan","slides":[{"title":"One"},{"title":"Two"}],
+             "lines":[{"text":"はじめます。","slide":1},{"text":"次です。","slide":2}]}
+            """)!.AsObject(), baseScene, info!);
+        Assert.Empty(ok.Problems);
+        Assert.NotNull(ok.Scene);
+
+        var bad = PresScript.Convert(JsonNode.Parse("""
+            {"schema":"atoi-script-3","start":"x","slides":[{"title":"One"}],"lines":[{"text":" ","mood":1}]}
+            """)!.AsObject(), baseScene, info!, pdfPages: 3);
+        Assert.Null(bad.Scene);
+        Assert.Contains(bad.Problems, p => p.Contains("start"));
+        Assert.Contains(bad.Problems, p => p.Contains("PDF"));
+        Assert.Contains(bad.Problems, p => p.Contains("mood"));
     }
 }
