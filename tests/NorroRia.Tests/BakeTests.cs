@@ -1,5 +1,5 @@
-// Tests of garment bakes kept on disk (BakeStore) and of the sizing steps shipped in
-// garments/steps.json.
+// Tests of garment bakes kept on disk (BakeStore), of the sizing steps shipped in
+// garments/steps.json and of the cached dress textures.
 using Microsoft.Maui;
 using NorroRia.Bake;
 using Xunit;
@@ -39,5 +39,22 @@ public class BakeTests
         var r = GarmentSteps.Resolve(["tshirt"], new Dictionary<string, string> { ["tshirt.length"] = "huge" }, notes);
         Assert.Equal(("base", true), (r[0].Step.Id, r[0].Defaulted));
         Assert.Contains(notes, n => n.Contains("huge"));
+    }
+
+    [Fact]
+    public void DressTextureIsDrawnOnceAndCachedAsAColourAndMaskPair()
+    {
+        var cache = Directory.CreateTempSubdirectory("dresstex").FullName;
+        var spec = new DressTextures.PartSpec(DressTextures.Kind.Skirt, 0, 50, 30, 0, 1);
+        var (file, white) = DressTextures.Ensure(cache, spec);
+        using (var mask = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Rgba32>(white))
+        {
+            bool dress = false;
+            mask.ProcessPixelRows(a => { for (int y = 0; y < a.Height && !dress; y++) foreach (var px in a.GetRowSpan(y)) dress |= px.R > 0; });
+            Assert.True(dress);
+        }
+        var drawn = File.GetLastWriteTimeUtc(file);
+        Assert.Equal((file, white), DressTextures.Ensure(cache, spec));
+        Assert.Equal(drawn, File.GetLastWriteTimeUtc(file));
     }
 }
