@@ -1,7 +1,8 @@
 // Tests of body assets on the engine stand-in: a body seed becomes a .mdl through the program's
-// converter path, with its height written into the working copy only.
+// converter path, with its height written into the working copy only; a wig rides on the head bone.
 using Microsoft.Maui;
 using NorroRia.Rbfx;
+using RbfxMauiHost.Native;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -45,5 +46,29 @@ public class RbfxSceneTests
         Assert.False(BodyMeshLoader.TryPrepareMdl(other, null, Path.GetTempPath(), out var mdl, out var error));
         Assert.Equal("", mdl);
         Assert.Contains(".rbfxseed.json", error);
+    }
+
+    [Fact]
+    public void WigIsAttachedUnderTheHeadBoneAndFollowsIt()
+    {
+        var init = new RbfxInitParams
+        {
+            StructSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf<RbfxInitParams>(),
+            AbiVersion = (uint)RbfxAbiVersion.V1_1, Width = 320, Height = 240, ClearA = 1f,
+        };
+        Assert.Equal(RbfxApiResult.Ok, RbfxBridge.Init(ref init));
+        var src = Path.Combine(Directory.CreateTempSubdirectory("seedsrc").FullName, "body.rbfxseed.json");
+        File.WriteAllText(src, Seed);
+        Assert.True(BodyMeshLoader.TryPrepareMdl(src, null, Directory.CreateTempSubdirectory("seedwork").FullName, out var mdl, out var error), error);
+        Assert.True(WigAttacher.TryCreateAnimatedBodyNode("Body", mdl, out var body, out _));
+
+        Assert.True(WigAttacher.TryAttachWig(body, mdl, out var wig, out _, out _, "Head", 100f, 1.1f));
+        Assert.True(WigAttacher.TryFindNodeByName(body, "Head", out var head));
+        RbfxBridge.NodeSetPosition(body, new RbfxVector3(2, 0, 0));
+        RbfxBridge.NodeGetWorldPosition(wig, out var w);
+        RbfxBridge.NodeGetWorldPosition(head, out var h);
+        Assert.Equal((h.X, h.Y, h.Z), (w.X, w.Y, w.Z));
+        Assert.False(WigAttacher.TryAttachWig(body, mdl, out var none, out _, out _, "NoSuchBone"));
+        Assert.Equal(0ul, none);
     }
 }
