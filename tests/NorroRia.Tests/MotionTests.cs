@@ -1,6 +1,6 @@
 // Tests of the blocking planner (a walk across an empty floor; only the first actor is planned) and
 // of the body fit from video landmarks made by posing the shipped rig, kept as an .ani clip; a talk
-// script and a presentation script made scenes, with the validator's messages.
+// script and a presentation script made scenes, with the validator's messages; the edit history.
 using System.Numerics;
 using System.Text.Json.Nodes;
 using NorroRia.Motion;
@@ -124,5 +124,23 @@ public class MotionTests
         Assert.Contains(bad.Problems, p => p.Contains("start"));
         Assert.Contains(bad.Problems, p => p.Contains("PDF"));
         Assert.Contains(bad.Problems, p => p.Contains("mood"));
+    }
+
+    [Fact]
+    public void SceneHistoryUndoesRedoesAndASaveDropsTheRedos()
+    {
+        var h = SceneHistory.Start(Directory.CreateTempSubdirectory("scene").FullName, "v0");
+        h.Push("v1");
+        h.Push("v2");
+        Assert.Equal("v1", h.Move(-1));
+        Assert.Equal("v2", h.Move(+1));
+        Assert.Null(h.Move(+1));
+        h.Move(-2);
+        h.Push("w1");
+        Assert.False(h.CanRedo);
+        Assert.Equal(("v0", "w1"), (h.Move(-1), h.Move(+1)));
+        for (int i = 0; i < SceneHistory.Keep; i++) h.Push($"x{i}");
+        Assert.Equal(SceneHistory.Keep, h.Last - h.First + 1);
+        Assert.False(File.Exists(Path.Combine(h.Folder, "g000000.json")));
     }
 }
