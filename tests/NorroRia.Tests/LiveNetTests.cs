@@ -97,4 +97,18 @@ public class LiveNetTests
         var outs = rec.Frames.Select(solver.Step).ToList();
         Assert.Contains(outs, o => !o.Lost && o.Joints.Count > 0);
     }
+
+    [Fact]
+    public void LinkFromANewerVersionIsToldApartFromABrokenOne()
+    {
+        var link = LiveLink.Make(["192.168.1.5"], 8780, "k", "desk");
+        var (_, _, tooNew) = LiveLink.TryParse(link.Replace("v=1", "v=2"));
+        Assert.True(tooNew);
+        var (t, why, broken) = LiveLink.TryParse(link.Replace("&k=k", ""));
+        Assert.Null(t);
+        Assert.False(broken);
+        Assert.Contains("k", why);
+        Assert.True(LiveLink.IsPrivate(System.Net.IPAddress.Parse("192.168.1.5")));
+        Assert.False(LiveLink.IsPrivate(System.Net.IPAddress.Parse("8.8.8.8")));
+    }
 }
