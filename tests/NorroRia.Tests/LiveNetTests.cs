@@ -1,6 +1,6 @@
 // Tests of live capture over the LAN: a phone-side LiveSender joins a LiveReceiver on 127.0.0.1
 // with the key from a LiveLink, its frames are solved into bone rotations and recorded for replay,
-// and a wrong key is refused; a board sends commands and gets the desk's state.
+// and a wrong key is refused; a board sends commands and gets the desk's state; the link's version rule.
 using NorroRia.LiveNet;
 using NorroRia.Motion.Live;
 using NorroRia.Motion.VideoFit;
