@@ -109,8 +109,6 @@ public static class AppleHost
     /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL").</summary>
     static void StartInputReader(MainLoop loop)
     {
-        if (Console.IsInputRedirected && Environment.GetEnvironmentVariable("CI") == "true")
-            return;   // no one types into a CI run
         var reader = new Thread(() =>
         {
             try
