@@ -60,31 +60,6 @@ public static class FitMask
                 var key = a < b ? (a, b) : (b, a);
                 count[key] = count.GetValueOrDefault(key) + 1;
             }
-        var next = new Dictionary<int, List<int>>();
-        foreach (var ((a, b), c) in count)
-        {
-            if (c != 1) continue;
-            (next.TryGetValue(a, out var la) ? la : next[a] = []).Add(b);
-            (next.TryGetValue(b, out var lb) ? lb : next[b] = []).Add(a);
-        }
-        var seen = new HashSet<int>();
-        var loops = new List<List<int>>();
-        foreach (int start in next.Keys)
-        {
-            if (seen.Contains(start) || next[start].Count != 2) continue;
-            var loop = new List<int> { start };
-            seen.Add(start);
-            int prev = start, cur = next[start][0];
-            while (cur != start && !seen.Contains(cur) && next[cur].Count == 2)
-            {
-                loop.Add(cur);
-                seen.Add(cur);
-                int nxt = next[cur][0] == prev ? next[cur][1] : next[cur][0];
-                prev = cur;
-                cur = nxt;
-            }
-            if (cur == start) loops.Add(loop);
-        }
-        return loops;
+        return LightGarments.GarmentLoops(count);
     }
 }

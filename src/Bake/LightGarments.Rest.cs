@@ -128,7 +128,7 @@ public static partial class LightGarments
     }
 
     /// <summary>1 枚の三角形にしか使われない辺をつないだ閉じた輪。</summary>
-    static List<List<int>> GarmentLoops(Dictionary<(int, int), int> edgeCount)
+    internal static List<List<int>> GarmentLoops(Dictionary<(int, int), int> edgeCount)
     {
         var next = new Dictionary<int, List<int>>();
         foreach (var ((a, b), c) in edgeCount)
