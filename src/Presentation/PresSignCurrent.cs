@@ -127,7 +127,7 @@ public static class PresSignCurrent
     /// <summary>
     /// True whenever Receipt.BaseUrl differs from the built-in address.
     /// </summary>
-    private static bool ReceiptOverridden => Receipt.BaseUrl.AbsoluteUri != "https://receipt.example/v1/";
+    private static bool ReceiptOverridden => Receipt.BaseUrl.AbsoluteUri != Receipt.DefaultBase;
 
     /// <summary>
     /// 置く前に聞く：zip の中の manifest と署名を読んで受付に聞く。
