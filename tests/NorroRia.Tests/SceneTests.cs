@@ -1,6 +1,7 @@
 // Tests of a scene played through ScenePlayer (a small scene written here, resolved against the
 // bundled motions and body groups, then stepped through its camera cuts), of SceneEdit's edits kept
-// in the edit history with undo and redo; an actor's body loaded from a seed on the engine stand-in.
+// in the edit history with undo and redo; an actor's body loaded from a seed on the engine stand-in,
+// and a swap to another body type refused.
 using System.Text.Json;
 using Microsoft.Maui;
 using Microsoft.Maui.Storage;
@@ -119,6 +120,21 @@ public class SceneAssemblerTests
         actor.DestroyBody();
         Assert.False(actor.HasBody);
         Assert.Equal(0ul, actor.HeadNode);
+    }
+
+    [Fact]
+    public async Task BodySwapToAnotherBodyTypeIsRefusedAndTheBodyStays()
+    {
+        var actor = new SceneAssembler("Actor3", _ => { });
+        var (ok, message) = await actor.LoadBodyAsync(
+            new BodyMeshLoader.BodyPattern("b1", "Body", WriteSeed("body.rbfxseed.json")), null, null, 90f);
+        Assert.True(ok, message);
+        var model = actor.BodyModel;
+        var (swapped, refusal, _) = await actor.ReplaceBodyAsync(
+            new BodyMeshLoader.BodyPattern("b2", "Body", WriteSeed("body.rbfxseed.json")), null, null);
+        Assert.False(swapped);
+        Assert.Contains("b2", refusal);
+        Assert.Equal(model, actor.BodyModel);
     }
 
     [Fact]
