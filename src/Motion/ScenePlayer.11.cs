@@ -24,17 +24,17 @@ namespace NorroRia.Motion
             /// Null means the actor has no tracks; otherwise each key maps to an ordered list of
             /// entries.
             /// </summary>
-            public IReadOnlyDictionary<string, IReadOnlyList<Entry>>? Tracks { get; init; }
+            public IReadOnlyDictionary<string, IReadOnlyList<Entry>>? Tracks { get; init; } = Tracks;
 
-            public GarmentMotion GarmentMotion { get; init; }
+            public GarmentMotion GarmentMotion { get; init; } = GarmentMotion;
 
-            public Place? Place { get; init; }
+            public Place? Place { get; init; } = Place;
 
-            public IReadOnlyList<PlaceMove>? Moves { get; init; }
+            public IReadOnlyList<PlaceMove>? Moves { get; init; } = Moves;
 
-            public IReadOnlyList<GazeEntry>? Gaze { get; init; }
+            public IReadOnlyList<GazeEntry>? Gaze { get; init; } = Gaze;
 
-            public string? Sit { get; init; }
+            public string? Sit { get; init; } = Sit;
         }
 
         /// <summary>

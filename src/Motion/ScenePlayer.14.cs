@@ -21,8 +21,8 @@ public sealed partial class ScenePlayer
         /// <summary>
         /// Null is allowed, so readers must handle a scene that has no slide list.
         /// </summary>
-        public IReadOnlyList<SlideCue>? Slides { get; init; }
-        public PresentationSpec Presentation { get; init; }
+        public IReadOnlyList<SlideCue>? Slides { get; init; } = Slides;
+        public PresentationSpec Presentation { get; init; } = Presentation;
     }
 
     /// <summary>
