@@ -40,9 +40,11 @@ public class SceneTests
     {
         var scene = ScenePlayer.Parse(SceneJson.Replace("\"actors\"",
             "\"camera\": [ { \"at\": 0 }, { \"at\": 2, \"frame\": \"face\" } ], \"actors\""));
+        Assert.NotNull(scene.Actors[0].Tracks);
         var p = ScenePlayer.Resolve(scene, await MotionLibrary.LoadAllAsync(), await GroupsAsync(), Morphs);
         Assert.Equal("full_body", p.Evaluate(1).Camera.Frame);
         Assert.Equal("face", p.Evaluate(3).Camera.Frame);
+        Assert.True(p.Evaluate(2).Morphs.GetValueOrDefault("smile") > 0);
     }
 
     [Fact]
