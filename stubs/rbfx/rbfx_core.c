@@ -1267,6 +1267,11 @@ static int LoadModel(Model *m, const char *path)
     if (!path || !*path) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "model path is empty");
     RbfxModelData data;
     if (!RbfxModelLoad(path, &data)) return rbfx_stub_fail(RBFX_NOT_FOUND, "model not found: %s", path);
+    // The bone nodes of the previous model are kept aside: a bone of the same name under the
+    // same parent is reused, as the engine keeps a skeleton's nodes across a model change.
+    uint64_t *oldBones = m->boneNodes;
+    uint32_t oldCount = m->model.boneCount;
+    m->boneNodes = NULL;
     ClearModel(m);
     m->model = data;
     snprintf(m->modelPath, sizeof m->modelPath, "%s", path);
@@ -1281,7 +1286,13 @@ static int LoadModel(Model *m, const char *path)
         {
             int parent = data.boneParents[i];
             long parentIndex = parent >= 0 && (uint32_t)parent < i && m->boneNodes[parent] ? (long)HANDLE_INDEX(m->boneNodes[parent]) : (owner ? (long)NodeIndex(owner) : SceneRoot());
-            Node *b = NewNode(data.boneNames[i], parentIndex);
+            Node *b = NULL;
+            for (uint32_t j = 0; j < oldCount && !b; j++)
+            {
+                Node *o = oldBones[j] ? NodeAt(oldBones[j]) : NULL;
+                if (o && o->parent == parentIndex && strcmp(o->name, data.boneNames[i]) == 0) { b = o; oldBones[j] = 0; }
+            }
+            if (!b) b = NewNode(data.boneNames[i], parentIndex);
             const float *l = data.boneLocal + i * 7;
             b->position = V3(l[0], l[1], l[2]);
             b->rotation.W = l[3]; b->rotation.X = l[4]; b->rotation.Y = l[5]; b->rotation.Z = l[6];
@@ -1289,6 +1300,12 @@ static int LoadModel(Model *m, const char *path)
             owner = NodeAt(m->node); /* NewNode may move the node array */
         }
     }
+    for (uint32_t j = 0; j < oldCount; j++)
+    {
+        Node *o = oldBones[j] ? NodeAt(oldBones[j]) : NULL;
+        if (o) DestroyNodeTree(NodeIndex(o));
+    }
+    free(oldBones);
     return RBFX_OK;
 }
 

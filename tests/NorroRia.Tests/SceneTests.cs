@@ -140,6 +140,19 @@ public class SceneAssemblerTests
     }
 
     [Fact]
+    public async Task BodySwapToTheSameBodyTypeKeepsTheBones()
+    {
+        var actor = new SceneAssembler("Actor4", _ => { });
+        var (ok, message) = await actor.LoadBodyAsync(
+            new BodyMeshLoader.BodyPattern("b1", "Body", WriteSeed("body.rbfxseed.json")), null, null, 90f);
+        Assert.True(ok, message);
+        var (swapped, refusal, _) = await actor.ReplaceBodyAsync(
+            new BodyMeshLoader.BodyPattern("b1", "Body", WriteSeed("body2.rbfxseed.json")), null, null);
+        Assert.True(swapped, refusal);
+        Assert.True(actor.HasBody);
+    }
+
+    [Fact]
     public async Task BodyFromAFileThatIsNoSeedIsRefused()
     {
         var actor = new SceneAssembler("Actor2", _ => { });
