@@ -36,6 +36,7 @@ public partial class DemoPage
         InitializeComponent();
         InitPart2Views();
         Instance = this;
+        _animator = new NorroRia.Rbfx.SceneAnimator(_scene, Log);
         InitPicks();
         InitTierLocks();
         InitHelp();

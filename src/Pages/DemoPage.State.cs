@@ -230,7 +230,7 @@ public partial class DemoPage
 	private double _resumeAt;
 	private System.Text.Json.JsonElement _rigdef;
 	private bool _running;
-	private NorroRia.Rbfx.SceneAssembler _scene;
+	private NorroRia.Rbfx.SceneAssembler _scene = new("Demo", Log);
 	private string _sceneGarmentMode;
 	private bool _scenePickInFlight;
 	private NorroRia.Motion.ScenePlayer.Place? _scenePlace;
