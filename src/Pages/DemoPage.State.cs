@@ -68,7 +68,7 @@ public partial class DemoPage
 	private List<double> _frameDts = new();
 	private bool _fullView;
 	private VerticalStackLayout _garmentColorBox;
-	private IReadOnlyList<string> _garments;
+	private IReadOnlyList<string> _garments = Array.Empty<string>();
 	private IReadOnlyDictionary<string, string> _garmentSteps;
 	private NorroRia.Ui.SwatchRow _hairColorRow;
 	private string _hatActorId;
@@ -82,7 +82,7 @@ public partial class DemoPage
 	private static string _hshots;
 	private System.Threading.CancellationTokenSource _imageAdjustCts;
 	private int _initPathAt;
-	private IReadOnlyList<JsonNode> _items;
+	private IReadOnlyList<JsonNode> _items = Array.Empty<JsonNode>();
 	private bool _itemsOff;
 	private bool? _landscape;
 	private IReadOnlyList<(string Id, NorroRia.Motion.ScriptAligner.Result R)> _lastAlignments;
@@ -245,7 +245,7 @@ public partial class DemoPage
 	private Button _scriptPopupCreate;
 	private SetBuildState _setBuild;
 	private bool _setBuildPending;
-	private NorroRia.Motion.StageSetCatalog _setCatalog;
+	private NorroRia.Motion.StageSetCatalog _setCatalog = NorroRia.Motion.StageSetCatalog.Empty;
 	private string _shownGarmentMode;
 	private NorroRia.Ui.ChipRow _singerCount;
 	private NorroRia.Motion.SitPlan _sit;
@@ -315,7 +315,7 @@ public partial class DemoPage
 	private double _videoTickWall;
 	private double _videoUiAccum;
 	private CommunityToolkit.Maui.Views.MediaElement _videoView;
-	private IReadOnlyList<NorroRia.Motion.SceneCamera.View> _views;
+	private IReadOnlyList<NorroRia.Motion.SceneCamera.View> _views = Array.Empty<NorroRia.Motion.SceneCamera.View>();
 	private List<string> _voiceCredits;
 	private int _voiceCreditSeq;
 	private NorroRia.Audio.VoiceCredits.Table _voiceCreditTable;
