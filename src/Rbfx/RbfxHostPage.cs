@@ -791,8 +791,7 @@ public abstract class RbfxHostPage : ContentPage
             Flags = flags,
         };
 
-        var mainBundle = NSBundle.MainBundle.BundlePath;
-        var resourcesPath = System.IO.Path.Combine(mainBundle, "Contents", "Resources");
+        var resourcesPath = NSBundle.MainBundle.ResourcePath!;
         var bridgePath = System.IO.Path.Combine(resourcesPath, "librbfx_maui_bridge.dylib");
         var rbfxPath = System.IO.Path.Combine(resourcesPath, "libUrho3D.dylib");
 

@@ -48,8 +48,8 @@ public class SceneJobsTests
         Assert.Empty(p.CaptionsAt(3));
         Assert.Equal(ScenePlayer.GazeCamera, p.GazeAt(1)!.To.Kind);
         Assert.Equal((ScenePlayer.GazePoint, 1.5), (p.GazeAt(5)!.To.Kind, p.GazeAt(5)!.To.Y));
-        Assert.Equal((0f, 0f), (p.PlaceAt(1)!.XM, p.PlaceAt(1)!.ZM));
-        Assert.Equal(1f, p.PlaceAt(4.5)!.XM, 3);
+        Assert.Equal(new ScenePlayer.Place(0, 0, 0), p.PlaceAt(1));
+        Assert.Equal(1f, p.PlaceAt(4.5)!.Value.XM, 3);
     }
 
     [Fact]
