@@ -1,0 +1,93 @@
+// Tests of the makeup page's jobs through the page as the program builds it (its tabs, switches,
+// sliders and save) and the classes it calls: the composer its preview runs and the face brush.
+using System.Numerics;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using NorroRia.Pages;
+using NorroRia.Storage;
+using NorroRia.Ui;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class MakeupTests
+{
+    static MakeupPage NewPage()
+    {
+        AppleEssentials.Install(new MainLoop());
+        return new MakeupPage();
+    }
+
+    static T Find<T>(View root, string automationId) where T : View =>
+        root.GetVisualTreeDescendants().OfType<T>().Single(v => v.AutomationId == automationId);
+
+    static View Tab(MakeupPage page, string id)
+    {
+        page.ShowTabForCheckByName(id);
+        return page.TabViewForCheck(id)!;
+    }
+
+    static FaceRegionTable Table() => FaceRegionTable.Parse(File.ReadAllText(FaceTests.RawFile("face_regions.json")));
+
+    static byte[] Compose(MakeupSetting setting, IReadOnlyDictionary<string, byte[]>? strokes = null)
+    {
+        using var skin = new Image<Rgba32>(256, 256, new Rgba32(210, 170, 150, 255));
+        using var composite = MakeupComposer.Compose(skin, Table(), setting, strokes).Composite;
+        var bytes = new byte[256 * 256 * 4];
+        composite.CopyPixelDataTo(bytes);
+        return bytes;
+    }
+
+    [Fact]
+    public async Task ALookIsCreatedNamedSavedOverwrittenAndSavedAsNew()
+    {
+        var page = NewPage();
+        var created = new List<string>();
+        try
+        {
+            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_new")).SendClicked();
+            Find<Slider>(Tab(page, "lips"), "makeup_opacity_lips").Value = 0.8;
+            Assert.True(page.DirtyForCheck);
+            Assert.EndsWith("＊", page.Title);
+
+            MakeupPage.NameForCheck = "My look";
+            Assert.True(await page.SaveAsync(false));
+            var id = page.SettingForCheck.SettingId;
+            created.Add(id);
+            var entry = MakeupSettingStore.List().Single(s => s.SettingId == id);
+            Assert.True(File.Exists(entry.SettingPath));
+            var stored = MakeupSettingStore.Load(id);
+            Assert.Equal("My look", stored.Name);
+            Assert.Equal(0.8f, stored.Layers.Single(l => l.Type == "lipstick").Opacity);
+            Assert.False(page.DirtyForCheck);
+            Assert.Equal("My look", page.Title);
+            Assert.Contains(Tab(page, "pick").GetVisualTreeDescendants().OfType<CardRow>().SelectMany(r => r.Items), i => i.Id == id);
+
+            // Saving a look of one's own overwrites it and keeps its name; "save as" makes another.
+            Find<Slider>(Tab(page, "brow"), "makeup_opacity_brow").Value = 0.3;
+            MakeupPage.NameForCheck = "unused";
+            Assert.True(await page.SaveAsync(false));
+            Assert.Equal(id, page.SettingForCheck.SettingId);
+            Assert.Equal(0.3f, MakeupSettingStore.Load(id).Layers.Single(l => l.Type == "eyebrow").Opacity);
+            Assert.Equal("My look", MakeupSettingStore.Load(id).Name);
+
+            MakeupPage.NameForCheck = "My look 2";
+            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_save_as")).SendClicked();
+            Assert.NotEqual(id, page.SettingForCheck.SettingId);
+            created.Add(page.SettingForCheck.SettingId);
+            Assert.Equal("My look 2", MakeupSettingStore.Load(page.SettingForCheck.SettingId).Name);
+
+            // A blank name cancels the save.
+            MakeupPage.NameForCheck = " ";
+            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_save_as")).SendClicked();
+            Assert.Equal(2, MakeupSettingStore.List().Count(s => created.Contains(s.SettingId)));
+        }
+        finally
+        {
+            MakeupPage.NameForCheck = null;
+            foreach (var id in created) MakeupSettingStore.Delete(id);
+        }
+    }
+}
