@@ -31,13 +31,19 @@ public class MakeupTests
 
     static FaceRegionTable Table() => FaceRegionTable.Parse(File.ReadAllText(FaceTests.RawFile("face_regions.json")));
 
+    /// <summary>The page's preview compose on a plain skin: its colour bytes, then its specular bytes if any.</summary>
     static byte[] Compose(MakeupSetting setting, IReadOnlyDictionary<string, byte[]>? strokes = null)
     {
         using var skin = new Image<Rgba32>(256, 256, new Rgba32(210, 170, 150, 255));
-        using var composite = MakeupComposer.Compose(skin, Table(), setting, strokes).Composite;
+        var result = MakeupComposer.Compose(skin, Table(), setting, strokes);
+        using var composite = result.Composite;
+        using var specular = result.Specular;
         var bytes = new byte[256 * 256 * 4];
         composite.CopyPixelDataTo(bytes);
-        return bytes;
+        if (specular == null) return bytes;
+        var spec = new byte[specular.Width * specular.Height * specular.PixelType.BitsPerPixel / 8];
+        specular.CopyPixelDataTo(spec);
+        return [.. bytes, .. spec];
     }
 
     [Fact]
@@ -89,5 +95,33 @@ public class MakeupTests
             MakeupPage.NameForCheck = null;
             foreach (var id in created) MakeupSettingStore.Delete(id);
         }
+    }
+
+    [Fact]
+    public void EveryPartTabSwitchesItsPartInThePreview()
+    {
+        var page = NewPage();
+        // A tab of one part shows no part chips.
+        var tabs = new[] { ("base", "overallTone"), ("eyes", ""), ("brow", "eyebrow"), ("cheek", "blush"), ("lips", "") };
+        var seen = new List<string>();
+        foreach (var (tab, single) in tabs)
+        {
+            var view = Tab(page, tab);
+            var chips = view.GetVisualTreeDescendants().OfType<ChipRow>().SingleOrDefault();
+            foreach (var type in chips?.Items.Select(i => i.Id) ?? [single])
+            {
+                if (chips != null) ((IButtonController)chips.ButtonOf(type)!).SendClicked();
+                var on = Find<Switch>(view, "makeup_on_" + tab);
+                on.IsToggled = true;
+                if (type == "overallTone") Find<Slider>(view, "makeup_brightness_" + tab).Value = 1.3;
+                else Find<Slider>(view, "makeup_opacity_" + tab).Value = 1;
+                var shown = Compose(page.SettingForCheck);
+                on.IsToggled = false;
+                Assert.All(page.SettingForCheck.Layers.Where(l => l.Type == type), l => Assert.False(l.Enabled));
+                Assert.NotEqual(shown, Compose(page.SettingForCheck));
+                seen.Add(type);
+            }
+        }
+        Assert.Equal(["overallTone", "eyeshadow", "eyeliner", "underEye", "glitter", "eyebrow", "blush", "lipstick", "gloss"], seen);
     }
 }
