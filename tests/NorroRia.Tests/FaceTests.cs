@@ -35,7 +35,7 @@ public class FaceTests
         => image[(int)(uv.X * image.Width), (int)((1f - uv.Y) * image.Height)];
 
     /// <summary>The canonical face as landmarks in image-like axes (x right, y down).</summary>
-    private static Vector3[] CanonicalLandmarks()
+    internal static Vector3[] CanonicalLandmarks()
     {
         var doc = JsonNode.Parse(File.ReadAllText(RawFile("standard_expressions.json")))!;
         var flat = doc["neutral"]!["landmarks"]!.AsArray().Select(n => n!.GetValue<float>()).ToArray();

@@ -124,4 +124,72 @@ public class MakeupTests
         }
         Assert.Equal(["overallTone", "eyeshadow", "eyeliner", "underEye", "glitter", "eyebrow", "blush", "lipstick", "gloss"], seen);
     }
+
+    [Fact]
+    public void TheBrushPaintsItsStrokeLayerIntoThePreviewAndUndoTakesTheStrokeBack()
+    {
+        var page = NewPage();
+        var brush = Tab(page, "brush");
+        Find<Switch>(brush, "makeup_brush_on").IsToggled = true;
+        Assert.True(page.BrushOnForCheck);
+        var layer = page.SettingForCheck.Layers.Single(l => l.Type == "stroke");
+
+        // The face as the page reads it from the 3D geometry: one vertex per triangle corner.
+        var landmarks = FaceTests.CanonicalLandmarks();
+        var corners = FaceMeshTopology.TriangleIndices;
+        var positions = corners.Select(i => landmarks[i]).ToList();
+        var uvs = corners.Select(i => FaceMeshUvTable.TryGetUv(i, out float u, out float v) ? new Vector2(u, v) : default).ToList();
+        var indices = Enumerable.Range(0, corners.Length).ToList();
+        float size = landmarks.Max(p => p.X) - landmarks.Min(p => p.X);
+
+        var mask = new byte[1024 * 1024];
+        var before = mask.ToArray();
+        var bare = Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = mask });
+        var stroke = FaceBrush.Paint(mask, 1024, 1024, positions, uvs, indices, landmarks[50], size * 0.08f);
+        Assert.True(stroke.PaintedTexels > 0);
+        Assert.NotEqual(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = mask }));
+        Assert.NotEqual(MakeupSettingIo.ComputeStrokeHash(before), MakeupSettingIo.ComputeStrokeHash(mask));
+
+        // Undo puts back the buffer kept at the stroke's start; erasing over the stroke clears it too.
+        Assert.Equal(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = before }));
+        FaceBrush.Paint(mask, 1024, 1024, positions, uvs, indices, landmarks[50], size * 0.2f, hardness: 1f, erase: true);
+        Assert.All(mask, b => Assert.Equal(0, b));
+
+        // Leaving the brush tab puts the brush down.
+        Tab(page, "pick");
+        Assert.False(page.BrushOnForCheck);
+    }
+
+    [Fact]
+    public void TheLightTabSetsAClampedLightAndResetsIt()
+    {
+        var page = NewPage();
+        var bar = page.Content.GetVisualTreeDescendants().OfType<Button>().Single(b => b.AutomationId == "makeup_light");
+        Tab(page, "lips");
+        ((IButtonController)bar).SendClicked();
+        var light = page.TabViewForCheck("light")!;
+        Assert.Equal("light", page.TabForCheck);
+        var reset = Find<Button>(light, "makeup_light_reset");
+        Assert.False(reset.IsEnabled);
+
+        Find<Slider>(light, "makeup_light_brightness").Value = 1.537;
+        Find<Slider>(light, "makeup_light_kelvin").Value = 2700;
+        Assert.Equal(1.55f, page.LightForCheck.Brightness);
+        Assert.True(reset.IsEnabled);
+        var warm = MakeupPage.KelvinToRgb(page.LightForCheck.Kelvin);
+        Assert.True(warm.Item1 == 1f && warm.Item3 < 0.7f);
+        var cool = MakeupPage.KelvinToRgb(10000);
+        Assert.True(cool.Item3 == 1f && cool.Item1 < 0.9f);
+        // Near white the colour snaps to white.
+        Find<Slider>(light, "makeup_light_kelvin").Value = 6600;
+        Assert.Equal((1f, 1f, 1f), MakeupPage.KelvinToRgb(page.LightForCheck.Kelvin));
+
+        page.SetLight(new MakeupPage.LightLook(9f, -90f, 200f, 1000f));
+        Assert.Equal(new MakeupPage.LightLook(2f, MakeupPage.LightHeightMinDeg, MakeupPage.LightSideMaxDeg, MakeupPage.LightKelvinMin), page.LightForCheck);
+
+        ((IButtonController)reset).SendClicked();
+        Assert.Equal(MakeupPage.LightLook.Default, page.LightForCheck);
+        ((IButtonController)bar).SendClicked();
+        Assert.Equal("lips", page.TabForCheck);
+    }
 }
