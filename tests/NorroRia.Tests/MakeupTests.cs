@@ -98,6 +98,35 @@ public class MakeupTests
     }
 
     [Fact]
+    public void ALookOfOnesOwnIsChosenWithItsStrokesAndNewStartsAFreshOne()
+    {
+        var page = NewPage();
+        var look = MakeupSetting.CreateDefault("Chosen") with
+        {
+            Layers = [.. MakeupSetting.CreateDefault("x").Layers, new MakeupLayer { Id = "stroke", Type = "stroke", Color = "#B0304A", Opacity = 0.5f }],
+        };
+        var mask = new byte[1024 * 1024];
+        mask.AsSpan(1000, 50).Fill(255);
+        var id = MakeupSettingStore.Save(look, new Dictionary<string, byte[]> { ["stroke"] = mask }).SettingId;
+        try
+        {
+            var mine = Tab(page, "pick").GetVisualTreeDescendants().OfType<CardRow>().Single(r => r.Items.Any(i => i.Id == id));
+            ((IButtonController)mine.ButtonOf(id)!).SendClicked();
+            Assert.Equal(id, page.SettingForCheck.SettingId);
+            Assert.Equal("Chosen", page.Title);
+            Assert.Equal(50, page.StrokeTexelsForCheck);
+            Assert.False(page.DirtyForCheck);
+            Assert.Equal(id, mine.Selected);
+
+            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_new")).SendClicked();
+            Assert.Equal("", page.SettingForCheck.SettingId);
+            Assert.Equal(0, page.StrokeTexelsForCheck);
+            Assert.DoesNotContain(page.SettingForCheck.Layers, l => l.Type == "stroke");
+        }
+        finally { MakeupSettingStore.Delete(id); }
+    }
+
+    [Fact]
     public void EveryPartTabSwitchesItsPartInThePreview()
     {
         var page = NewPage();
