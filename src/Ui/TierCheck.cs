@@ -166,7 +166,7 @@ internal static class TierCheck {
         // supplies its full plan. Older tickets map their tier number like the short form, so
         // legacy 3 gives (1, 4, 0), and an unknown legacy tier keeps the previous expectation.
         if (want.Tier == 0 && FeatureTiers.ActiveTicket is { } ticket) {
-            want = ticket.Format == "evsalia-tier-ticket-2"
+            want = ticket.Format == "atoi-tier-ticket-2"
                 ? ((int)ticket.Plan.Tier, ticket.Plan.PresSlots, ticket.Plan.StorageGb)
                 : ticket.LegacyTier switch {
                     1 => (1, 1, 0),
@@ -204,7 +204,7 @@ internal static class TierCheck {
     private static void CheckTicketForms() {
         // 1 つの札：作り方・日付を変えずに段だけ変える
         static string T1(int tier) =>
-            $$"""{"format":"evsalia-tier-ticket-1","tier":{{tier}},"kind":"review","device":"{{new string('0', 32)}}","review_id":"PAR-0000-0000","issued":"2026-12-01T00:00:00Z","expires":"2026-12-31T00:00:00Z"}""";
+            $$"""{"format":"atoi-tier-ticket-1","tier":{{tier}},"kind":"review","device":"{{new string('0', 32)}}","review_id":"PAR-0000-0000","issued":"2026-12-01T00:00:00Z","expires":"2026-12-31T00:00:00Z"}""";
         // T1 builds format-1 ticket text that differs only in its tier number, so each case
         // isolates how that number is mapped.
         var bad = 0;
@@ -976,7 +976,7 @@ internal static class TierCheck {
     // ------------------------------------------------------------------ 道具
 
     /// <summary>-2 の形（ストアの札）の中身。</summary>
-    internal static string StoreTicket(string tier, string slots, string org, string gb, string account = "PA-AB12-CD34", string format = "evsalia-tier-ticket-2") =>
+    internal static string StoreTicket(string tier, string slots, string org, string gb, string account = "PA-AB12-CD34", string format = "atoi-tier-ticket-2") =>
         $$"""{"format":"{{format}}","kind":"store","tier":{{tier}},"slots":{{slots}},"org_slots":{{org}},"storage_gb":{{gb}},"account":"{{account}}","device":"{{new string('0', 32)}}","issued":"2026-12-01T00:00:00Z","expires":"2026-12-31T00:00:00Z"}""";
 
     /// <summary>段・枠・置き場を 1 行の字に。</summary>
