@@ -14,6 +14,13 @@ public class PatternTests
     /// <summary>楕円の輪を積んだ胴と 2 本の脚の体（cm、Y が上、+Z が前）を BasicTorsoExtractor で切る。</summary>
     static BasicTorsoFile Torso()
     {
+        var (verts, idx, empties) = Body();
+        return BasicTorsoExtractor.Extract(verts, idx, empties, isFemale: true).Torso;
+    }
+
+    /// <summary>その体の頂点・三角形と目印（目印は m で x, 奥行き, 高さ）。</summary>
+    internal static (List<Vec3> Verts, List<uint> Idx, Dictionary<string, double[]> Empties) Body()
+    {
         (double Y, double Rx, double Rz)[] torso =
         [
             (72, 16, 11.5), (92, 17.5, 12), (105, 13, 9), (118, 16, 11.5), (126, 16, 11),
@@ -32,7 +39,7 @@ public class PatternTests
             ["Empty_Chin"] = [0, -0.04, 1.52], ["Underarm_L"] = [0.15, 0, 1.26], ["Shoulder_center_L"] = [0.17, 0, 1.38],
             ["Coccyx"] = [0, 0.1, 0.84], ["Knee_L"] = [0.085, 0, 0.45],
         };
-        return BasicTorsoExtractor.Extract(verts, idx, empties, isFemale: true).Torso;
+        return (verts, idx, empties);
 
         void Tube(double cx, (double Y, double Rx, double Rz)[] profile)
         {
