@@ -1,8 +1,12 @@
-// Tests of the shell's screens: the licences list read by LicensesPage from licenses/licenses.json
-// (through the program's own "licenses-page" self-check), the presentation prompt built from its bundled template, and the
-// Library's one-shot LAN send and receive of a ZIP over 127.0.0.1.
+// Tests of the shell's screens: the Settings rows and the licences list read by LicensesPage from
+// licenses/licenses.json (through the program's own "licenses-page" self-check), the frame and tabs
+// ("ui-chrome"), the voice credits sheet, the presentation prompt built from its bundled template,
+// and the Library's one-shot LAN send and receive of a ZIP over 127.0.0.1.
 using System.Diagnostics;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
 using NorroRia.Localization;
+using NorroRia.Pages;
 using NorroRia.Presentation;
 using NorroRia.Storage;
 using Xunit;
@@ -44,6 +48,63 @@ public class ShellTests
             Assert.True(finished, "the list was not checked: " + string.Join("\n", lines));
             Assert.Contains(lines, l => l.StartsWith("[Licenses] ") && l.Contains("15"));
             Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK 行の数 15"));
+            Assert.Contains("[LicCheck] OK 「ライセンス」を押して → //licenses", lines);
+            Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK settings_support ") && l.EndsWith("→ https://app-site.example/en/support"));
+            Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK settings_privacy_policy ") && l.EndsWith("→ https://app-site.example/en/privacy"));
+            Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK settings_report ") && l.Contains("→ mailto:support@app-site.example"));
+        }
+    }
+
+    [Fact]
+    public void EveryTabPageIsFramedAndTheTabsAndGearReachTheirPages()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "ui-chrome"), ("ATOI_UICHROME_NO3D", "1"));
+        run.WaitFor("[UiChrome] まとめ", 75);
+        run.Quit();
+        Assert.Contains("[UiChrome] ===== 開始：下の帯 Studio・Actor・Assets・Library・言葉 en =====", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[UiChrome] 向きを変えた home：下の帯"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[UiChrome] settings：題「Settings」・上の帯だけ"));
+        Assert.Contains("[UiChrome] OK 右上の歯車 → //settings", run.Lines);
+        Assert.Contains("[UiChrome] まとめ：NG 0・字の欠け 0", run.Lines);
+    }
+
+    [Fact]
+    public void TheVoiceCreditsRowOfSettingsOpensTheCreditsOfEveryVoice()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "voice-credits"));
+        run.WaitFor("[VoiceCredits] OK 板を閉じた", 60);
+        run.Quit();
+        Assert.Contains("[VoiceCredits] OK 設定：声のクレジットの板が出た", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[VoiceCredits] OK 声の行 9（表の数 9"));
+        Assert.Contains("[VoiceCredits] OK 行の見出し「VOICEVOX:冥鳴ひまり (Meimei Himari)」（「VOICEVOX:冥鳴ひまり (Meimei Himari)」のはず）", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[VoiceCredits] OK 英語の画面でクレジットの外に日本語が混ざっていない"));
+    }
+
+    static List<string> Names(DataManagementPage page) =>
+        ((IEnumerable<DataFileItem>)page.FindByName<CollectionView>("FileListView").ItemsSource).Select(i => i.DisplayName).ToList();
+
+    [Fact]
+    public void TheLibraryListsExpressionsByTheirNamesNewestFirstAndSearchesThem()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var dir = Directory.CreateDirectory(AppStoragePaths.FacialExpressions).FullName;
+        File.WriteAllText(Path.Combine(dir, "fexp_lib1.json"), """{"displayName":"Smile","capturedAt":"2026-01-02T03:04:05Z"}""");
+        File.WriteAllText(Path.Combine(dir, "fexp_lib2.json"), """{"displayName":"Frown","capturedAt":"2026-03-02T03:04:05Z"}""");
+        File.WriteAllText(Path.Combine(dir, "fexp_lib3.json"), "not json");
+        File.WriteAllText(Path.Combine(dir, "note_lib.json"), """{"displayName":"Not an expression"}""");
+        try
+        {
+            var page = new DataManagementPage();
+            var names = Names(page);
+            Assert.True(names.IndexOf("Frown") < names.IndexOf("Smile"), string.Join(",", names));
+            Assert.Contains("fexp_lib3", names);
+            Assert.DoesNotContain("Not an expression", names);
+            page.FindByName<SearchBar>("SearchBar").Text = " smi ";
+            Assert.Equal(new[] { "Smile" }, Names(page));
+        }
+        finally
+        {
+            foreach (var f in Directory.GetFiles(dir, "*_lib*.json")) File.Delete(f);
         }
     }
 

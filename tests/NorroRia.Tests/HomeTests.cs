@@ -1,0 +1,61 @@
+// Tests of the Home (studio) page through its own self-checks (ATOI_AUTORUN): the genre sheets and
+// the start they hand to the Create page, the import sheet, the presentation prompt and the help
+// marks of the import and received-presentation rows.
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class HomeTests
+{
+    static AppRun Run(string mode) => new(("ATOI_AUTORUN", mode), ("EVSALIA_AUTORUN", mode));
+
+    [Fact]
+    public void EveryGenreSheetShowsItsStartsAndSamplesAndASampleStartsTheCreatePage()
+    {
+        using var run = Run("studio-entry");
+        run.WaitFor("[RbfxHost] DemoPage Loaded", 90);
+        run.Quit();
+        var lines = run.Lines;
+        Assert.Contains(lines, l => l.StartsWith("[StudioCheck] ===== 開始：言葉 en・頁 1280×800・カード 5・列 5・AR 使えない"));
+        foreach (var name in new[] { "Talk", "Song", "Presentation", "Live", "AR" })
+            Assert.Contains(lines, l => l.StartsWith($"[StudioCheck] 板「{name}」：ボタン "));
+        Assert.Contains(lines, l => l.StartsWith("[StudioCheck] 板「AR」：ボタン 0（）"));
+        Assert.DoesNotContain(lines, l => l.StartsWith("[StudioCheck] NG 板「"));
+        Assert.DoesNotContain(lines, l => l.StartsWith("[StudioCheck] NG カード"));
+    }
+
+    [Fact]
+    public void TheImportSheetOffersEveryWayInAndGreysVideo()
+    {
+        using var run = Run("studio-import");
+        run.WaitFor("[ImportCheck] OK 外で作った物", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[ImportCheck] OK 取り込むの板のボタン 7：import_zip_pick／import_pres／import_borrow"));
+    }
+
+    [Fact]
+    public void ThePresentationPromptOpensFromTheSheetAndShowsTheBuiltText()
+    {
+        using var run = Run("pres-prompt");
+        run.WaitFor("[PresPromptCheck] OK page_full：ボタンは 1 行", 90);
+        run.Quit();
+        var lines = run.Lines;
+        Assert.Contains("[Studio] 板「Presentation」で選んだ：home:prompt", lines);
+        Assert.Contains("[PresPromptCheck] OK 既定の AI は Claude", lines);
+        Assert.Contains(lines, l => l.StartsWith("[PresPromptCheck] OK 値を入れた画面の指示文は組み立てと同じ"));
+        Assert.DoesNotContain(lines, l => l.StartsWith("[PresPromptCheck] NG"));
+    }
+
+    [Fact]
+    public void TheHelpMarksOfImportAndReceivedPresentationsOpenTheirSheets()
+    {
+        using var run = Run("help-check");
+        run.WaitFor(l => l.StartsWith("[HelpCheck] OK HomePresOpen") && l.Contains("閉じた"), 60);
+        run.Quit();
+        foreach (var id in new[] { "HomeImport", "HomePresOpen" })
+        {
+            Assert.Contains(run.Lines, l => l.StartsWith($"[HelpCheck] OK {id}") && l.EndsWith("押すと板が開く（下の板）"));
+            Assert.Contains(run.Lines, l => l.StartsWith($"[HelpCheck] OK {id}") && l.EndsWith("板の文が resx の文と同じ"));
+        }
+    }
+}
