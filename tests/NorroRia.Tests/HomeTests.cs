@@ -1,6 +1,6 @@
 // Tests of the Home (studio) page through its own self-checks (ATOI_AUTORUN): the genre sheets and
-// the start they hand to the Create page, the import sheet, the presentation prompt and the help
-// marks of the import and received-presentation rows.
+// the start they hand to the Create page, the import sheet, the presentation prompt, the list of
+// received presentations and the help marks of the import and received-presentation rows.
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -57,5 +57,24 @@ public class HomeTests
             Assert.Contains(run.Lines, l => l.StartsWith($"[HelpCheck] OK {id}") && l.EndsWith("押すと板が開く（下の板）"));
             Assert.Contains(run.Lines, l => l.StartsWith($"[HelpCheck] OK {id}") && l.EndsWith("板の文が resx の文と同じ"));
         }
+    }
+
+    [Fact]
+    public void AReceivedPresentationIsListedAndItsRowOpensIt()
+    {
+        var data = Directory.CreateTempSubdirectory("data").FullName;
+        var pack = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "received", "k1")).FullName;
+        File.WriteAllText(Path.Combine(pack, "source.json"), """{"url":"http://127.0.0.1:9/k1.zip","fetched_at":"2026-12-01T10:00:00Z","bytes":2097152}""");
+        File.WriteAllText(Path.Combine(pack, "manifest.json"), """{"title":"Solar talk","total_size":2097152}""");
+        var scene = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "~r_k1")).FullName;
+        File.WriteAllText(Path.Combine(scene, "scene.json"), """{"genre":"pres"}""");
+        using var run = new AppRun(("ATOI_AUTORUN", "demo-home"), ("ATOI_HOME_PRES", "1"), ("XDG_DATA_HOME", data));
+        run.WaitFor("[Home] プレゼンを開く：", 60);
+        run.Quit();
+        var lines = run.Lines;
+        Assert.Contains(lines, l => l.StartsWith("[Home] 前に見たプレゼンのボタン：見える True"));
+        Assert.Contains(lines, l => l.StartsWith("[Home] Popup の行 1：") && l.Contains("Solar talk"));
+        Assert.Contains("[Home] 押す行：home_pres_seen_k1", lines);
+        Assert.Contains("[Home] プレゼンを開く：http://127.0.0.1:9/k1.zip（recent）", lines);
     }
 }

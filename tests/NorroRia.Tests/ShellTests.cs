@@ -1,10 +1,13 @@
 // Tests of the shell's screens: the Settings rows and the licences list read by LicensesPage from
 // licenses/licenses.json (through the program's own "licenses-page" self-check), the frame and tabs
 // ("ui-chrome"), the voice credits sheet, the presentation prompt built from its bundled template,
-// and the Library's one-shot LAN send and receive of a ZIP over 127.0.0.1.
+// the Library's one-shot LAN send and receive of a ZIP over 127.0.0.1, and the QR page that shows
+// the address of a transfer (on the host, alone: it runs its own UIApplication.Main).
 using System.Diagnostics;
+using Foundation;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
 using NorroRia.Localization;
 using NorroRia.Pages;
 using NorroRia.Presentation;
@@ -175,5 +178,76 @@ public class ShellTests
     {
         Assert.Equal(Str.Lib_ErrNeedStandbyQr, LocalHttpTransfer.CheckScannedUrl("http://10.0.0.2:8765/download", "upload"));
         Assert.Equal(Str.Lib_ErrNotLibraryQr, LocalHttpTransfer.CheckScannedUrl("http://10.0.0.2:80/upload", "upload"));
+    }
+}
+
+[CollectionDefinition(nameof(QrDisplayTests), DisableParallelization = true)]
+public class QrDisplayTestsCollection;
+
+[Collection(nameof(QrDisplayTests))]
+public class QrDisplayTests
+{
+    sealed class QrApp(Func<Window> window) : Application
+    {
+        protected override Window CreateWindow(IActivationState? activationState) => window();
+    }
+
+    [Register("QrDelegate")]
+    sealed class QrDelegate : MauiUIApplicationDelegate
+    {
+        public static Func<Window> MakeWindow = () => new Window(new ContentPage());
+
+        protected override MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder.UseMauiApp(_ => new QrApp(MakeWindow));
+            return builder.Build();
+        }
+    }
+
+    [Fact]
+    public void TheQrPageShowsTheReportedAddressAndCancelEndsTheTransferAndClosesIt()
+    {
+        const string url = "http://127.0.0.1:8765/download?key=0123456789abcdef";
+        string? shown = null, after = null;
+        bool? image = null;
+        var took = TimeSpan.MaxValue;
+        int modals = -1;
+        QrDelegate.MakeWindow = () =>
+        {
+            var home = new ContentPage();
+            var w = new Window(home);
+            w.Created += (_, _) => w.Dispatcher.Dispatch(async () =>
+            {
+                QrDisplayPage? page = null;
+                var sw = Stopwatch.StartNew();
+                await QrDisplayPage.ShowAndWaitAsync(home, "Scan", async (report, ct) =>
+                {
+                    report(url);
+                    await Task.Delay(300);
+                    page = (QrDisplayPage)home.Navigation.ModalStack[^1];
+                    (shown, image) = (page.FindByName<Label>("UrlLabel").Text, page.FindByName<Image>("QrImage").IsVisible);
+                    ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single()).SendClicked();
+                    await Task.Delay(5000, ct);
+                });
+                (took, after, modals) = (sw.Elapsed, page?.FindByName<Label>("StatusLabel").Text, home.Navigation.ModalStack.Count);
+                Application.Current!.CloseWindow(w);
+            });
+            return w;
+        };
+        Exception? error = null;
+        var main = new Thread(() =>
+        {
+            try { UIKit.UIApplication.Main([], null, typeof(QrDelegate)); }
+            catch (Exception ex) { error = ex; }
+        });
+        main.Start();
+        Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
+        Assert.Null(error);
+        Assert.Equal(url, shown);
+        Assert.True(image);
+        Assert.True(took < TimeSpan.FromSeconds(4), took.ToString());
+        Assert.Equal(Str.Qr_Waiting, after);
+        Assert.Equal(0, modals);
     }
 }

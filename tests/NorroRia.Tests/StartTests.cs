@@ -22,9 +22,10 @@ public class StartTests
     [Fact]
     public void TheShellHasNoDeveloperRoutesAndTheFreeTierShowsTheLockOnACreatorStart()
     {
-        using var run = new AppRun(("EVSALIA_AUTORUN", "mode-check"));
-        var scene = Directory.CreateDirectory(Path.Combine(run.DataHome, "NorroRia", "scenes", "my_talk")).FullName;
+        var data = Directory.CreateTempSubdirectory("data").FullName;
+        var scene = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "my_talk")).FullName;
         File.WriteAllText(Path.Combine(scene, "scene.json"), """{"genre":"talk"}""");
+        using var run = new AppRun(("EVSALIA_AUTORUN", "mode-check"), ("XDG_DATA_HOME", data));
         run.WaitFor("[ModeCheck] OK [段] 板の sheet_talk_template を押すと案内が出た", 75);
         run.Quit();
         var lines = run.Lines;
