@@ -1,6 +1,8 @@
 // Tests of the Home (studio) page through its own self-checks (ATOI_AUTORUN): the genre sheets and
 // the start they hand to the Create page, the import sheet, the presentation prompt, the list of
-// received presentations and the help marks of the import and received-presentation rows.
+// received presentations and the help marks of the import and received-presentation rows; then the
+// rules of the genre and lesson catalogues the page reads.
+using NorroRia.Studio;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -76,5 +78,56 @@ public class HomeTests
         Assert.Contains(lines, l => l.StartsWith("[Home] Popup の行 1：") && l.Contains("Solar talk"));
         Assert.Contains("[Home] 押す行：home_pres_seen_k1", lines);
         Assert.Contains("[Home] プレゼンを開く：http://127.0.0.1:9/k1.zip（recent）", lines);
+    }
+
+    [Fact]
+    public void TheGenreCatalogueReportsWhatItCannotUseAndKeepsTheRest()
+    {
+        var (bundled, none) = StudioCatalog.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "studio", "genres.json")));
+        Assert.Empty(none);
+        Assert.True(bundled.Single(g => g.Id == "ar").IsOutput);
+        var (list, problems) = StudioCatalog.Parse("""
+            { "schema": "x", "genres": [ { "id": "q", "axis": "side", "icon": "rocket", "color": "nope",
+              "name": { "ja": "き", "en": "" }, "desc": { "ja": "d", "en": "d" },
+              "starts": [ { "id": "fly", "name": { "ja": "a", "en": "a" } }, { "id": "open", "name": { "ja": "b", "en": "b" }, "os": ["android"] } ],
+              "tabs": ["look", "dance"], "intro": { "scene": "s", "name": { "ja": "i", "en": "i" }, "scene_en": "s_en" } } ] }
+            """);
+        Assert.Equal(new[] { "schema が evsalia-studio-genres-1 でない", "q の axis「side」は genre か output", "q のアイコン「rocket」を知らない",
+            "q の color を読めない", "q の始め方「fly」を知らない", "q のタブ「dance」を知らない", "q の intro に seconds_en が無い", "q の name に英語が無い" }, problems);
+        var q = Assert.Single(list);
+        Assert.Equal(new[] { "fly" }, q.StartsHere.Select(s => s.Id));
+        Assert.Equal("\uF850", q.Glyph);
+    }
+
+    [Theory]
+    [InlineData("""{"genre":"song","slides":[1]}""", "song", true)]
+    [InlineData("""{"genre":"live","slides":[1]}""", "pres", false)]
+    [InlineData("""{"song":null}""", "song", false)]
+    [InlineData("""{"song":false,"slides":[]}""", "talk", false)]
+    [InlineData("not json", "talk", false)]
+    public void ASceneIsFiledUnderItsWrittenGenreElseOneInferredFromSongAndSlides(string json, string genre, bool written)
+    {
+        Assert.Equal(genre, StudioCatalog.GenreOfJson(json, out var w));
+        Assert.Equal(written, w);
+    }
+
+    [Fact]
+    public void AGenreIsStampedIntoASceneOnceAndALessonIdIsTakenOnce()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("stamp").FullName, "scene.json");
+        File.WriteAllText(file, """{"slides":[{"t":1}]}""");
+        Assert.Equal("pres", StudioCatalog.StampGenre(file, "live"));
+        Assert.Null(StudioCatalog.StampGenre(file, "song"));
+        Assert.Equal("pres", StudioCatalog.GenreOfJson(File.ReadAllText(file), out var written));
+        Assert.True(written);
+
+        var (lessons, problems) = LearnCatalog.Parse("""
+            { "schema": "atoi-studio-learn-1", "learn": [
+              { "id": "a", "scene": "s", "tab": "a_face", "actor": "a1", "seconds": 20, "name": { "ja": "x", "en": "x" }, "desc": { "ja": "x", "en": "x" } },
+              { "id": "a", "scene": "t", "actor": "a1", "seconds": 5, "name": { "ja": "y", "en": "y" }, "desc": { "ja": "y", "en": "y" } } ] }
+            """);
+        Assert.Equal("s", Assert.Single(lessons).SceneJa);
+        Assert.Equal(new[] { "id「a」が空か重なっている" }, problems);
+        Assert.Empty(LearnCatalog.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "studio", "learn.json"))).Problems);
     }
 }

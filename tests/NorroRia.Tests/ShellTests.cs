@@ -72,6 +72,17 @@ public class ShellTests
     }
 
     [Fact]
+    public void OverlappingNavigationsLeaveNoSectionHalfwayAndEveryPageReachable()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "nav-overlap"), ("ATOI_NAV_OVERLAP_ROUNDS", "1"));
+        run.WaitFor("[NavOverlap]   OK B", 75);
+        run.Quit();
+        Assert.Contains("[NavOverlap]   OK A 同じ順番で 3 つ（アクター・作品・メイク）", run.Lines);
+        Assert.Contains("[NavOverlap]   → 投げた 0・今の頁 //actor・途中のまま なし", run.Lines);
+        Assert.DoesNotContain(run.Lines, l => l.StartsWith("[NavOverlap]   NG"));
+    }
+
+    [Fact]
     public void TheVoiceCreditsRowOfSettingsOpensTheCreditsOfEveryVoice()
     {
         using var run = new AppRun(("EVSALIA_AUTORUN", "voice-credits"));
