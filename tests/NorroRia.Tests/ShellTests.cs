@@ -2,7 +2,8 @@
 // licenses/licenses.json (through the program's own "licenses-page" self-check), the frame and tabs
 // ("ui-chrome"), the voice credits sheet, the presentation prompt built from its bundled template,
 // the Library's one-shot LAN send and receive of a ZIP over 127.0.0.1, and the QR page that shows
-// the address of a transfer (on the host, alone: it runs its own UIApplication.Main).
+// the address of a transfer and the Library's delete of a neutral face that expressions still use
+// (on the host, alone: they run their own UIApplication.Main, where no one answers a dialog).
 using System.Diagnostics;
 using Foundation;
 using Microsoft.Maui;
@@ -192,26 +193,26 @@ public class ShellTests
     }
 }
 
-[CollectionDefinition(nameof(QrDisplayTests), DisableParallelization = true)]
-public class QrDisplayTestsCollection;
+[CollectionDefinition(nameof(ShellHostTests), DisableParallelization = true)]
+public class ShellHostTestsCollection;
 
-[Collection(nameof(QrDisplayTests))]
-public class QrDisplayTests
+[Collection(nameof(ShellHostTests))]
+public class ShellHostTests
 {
-    sealed class QrApp(Func<Window> window) : Application
+    sealed class HostApp(Func<Window> window) : Application
     {
         protected override Window CreateWindow(IActivationState? activationState) => window();
     }
 
-    [Register("QrDelegate")]
-    sealed class QrDelegate : MauiUIApplicationDelegate
+    [Register("ShellHostDelegate")]
+    sealed class ShellHostDelegate : MauiUIApplicationDelegate
     {
         public static Func<Window> MakeWindow = () => new Window(new ContentPage());
 
         protected override MauiApp CreateMauiApp()
         {
             var builder = MauiApp.CreateBuilder();
-            builder.UseMauiApp(_ => new QrApp(MakeWindow));
+            builder.UseMauiApp(_ => new HostApp(MakeWindow));
             return builder.Build();
         }
     }
@@ -224,7 +225,7 @@ public class QrDisplayTests
         bool? image = null;
         var took = TimeSpan.MaxValue;
         int modals = -1;
-        QrDelegate.MakeWindow = () =>
+        ShellHostDelegate.MakeWindow = () =>
         {
             var home = new ContentPage();
             var w = new Window(home);
@@ -246,19 +247,60 @@ public class QrDisplayTests
             });
             return w;
         };
-        Exception? error = null;
-        var main = new Thread(() =>
-        {
-            try { UIKit.UIApplication.Main([], null, typeof(QrDelegate)); }
-            catch (Exception ex) { error = ex; }
-        });
-        main.Start();
-        Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
-        Assert.Null(error);
+        RunHost();
         Assert.Equal(url, shown);
         Assert.True(image);
         Assert.True(took < TimeSpan.FromSeconds(4), took.ToString());
         Assert.Equal(Str.Qr_Waiting, after);
         Assert.Equal(0, modals);
+    }
+
+    static void RunHost()
+    {
+        Exception? error = null;
+        var main = new Thread(() =>
+        {
+            try { UIKit.UIApplication.Main([], null, typeof(ShellHostDelegate)); }
+            catch (Exception ex) { error = ex; }
+        });
+        main.Start();
+        Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
+        Assert.Null(error);
+    }
+
+    [Fact]
+    public void DeletingANeutralFaceFirstWarnsOfTheExpressionsUsingItAndADeclinedWarningKeepsIt()
+    {
+        string? neutral = null;
+        List<string> listed = [];
+        ShellHostDelegate.MakeWindow = () =>
+        {
+            neutral = Path.Combine(Directory.CreateDirectory(AppStoragePaths.FaceNeutrals).FullName, "neut_del.json");
+            File.WriteAllText(neutral, """{"displayName":"Calm"}""");
+            var fexp = Directory.CreateDirectory(AppStoragePaths.FacialExpressions).FullName;
+            foreach (var (name, uses) in new[] { ("a", "neut_del.json"), ("b", "neut_del.json"), ("c", "neut_other.json") })
+                File.WriteAllText(Path.Combine(fexp, $"fexp_del_{name}.json"), $$"""{"displayName":"{{name}}","neutralRef":"{{uses}}"}""");
+            var page = new DataManagementPage();
+            var w = new Window(page);
+            w.Created += (_, _) => w.Dispatcher.Dispatch(async () =>
+            {
+                page.FindByName<Picker>("DataKindPicker").SelectedIndex = 1;
+                var list = page.FindByName<CollectionView>("FileListView");
+                var items = ((IEnumerable<DataFileItem>)list.ItemsSource).ToList();
+                listed = items.Select(i => i.DisplayName).ToList();
+                list.SelectedItems.Add(items.Single(i => i.DisplayName == "Calm"));
+                ((IButtonController)page.FindByName<Button>("DeleteButton")).SendClicked();
+                await Task.Delay(300);
+                Application.Current!.CloseWindow(w);
+            });
+            return w;
+        };
+        AppleEssentials.Requests.Clear();
+        RunHost();
+        Assert.Contains("Calm", listed);
+        Assert.Contains($"alert: {Str.Lib_NeutralWarnTitle} — {Str.Lib_NeutralWarn(2)} → {Str.Lib_Cancel}", AppleEssentials.Requests);
+        Assert.DoesNotContain(AppleEssentials.Requests, r => r.StartsWith("alert: " + Str.Lib_DeleteTitle));
+        Assert.True(File.Exists(neutral));
+        foreach (var f in Directory.GetFiles(AppStoragePaths.FacialExpressions, "fexp_del_*.json").Append(neutral!)) File.Delete(f);
     }
 }
