@@ -71,9 +71,9 @@ public partial class ClothingDesignPage {
         var editorId = "cloth_size_" + key.Replace('.', '_');
         if (row.IsBool) {
             var sw = new Microsoft.Maui.Controls.Switch { IsToggled = row.BoolValue, VerticalOptions = LayoutOptions.Center, AutomationId = editorId };
-            // The switch commits 1 or 0 through SetValue, so the definition's bounds and step
-            // rounding apply to it as well.
-            sw.Toggled += (_, _) => SetValue(row, sw.IsToggled ? 1 : 0);
+            // The switch sets the row's bool, which the garment reads, and commits 1 or 0 through
+            // SetValue, so the definition's bounds and step rounding apply to it as well.
+            sw.Toggled += (_, _) => { row.BoolValue = sw.IsToggled; SetValue(row, sw.IsToggled ? 1 : 0); };
             g.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
             g.Add(label, 0, 0);
             g.Add(sw, 1, 0);
