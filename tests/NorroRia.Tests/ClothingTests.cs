@@ -1,7 +1,10 @@
 // Tests of the clothing workshop and the garment bake: the page's own checks run from the start on
 // a small tube body the test writes as the body seed and base torso the program reads.
 using System.Text.Json;
+using Microsoft.Maui;
+using NorroRia.Bake;
 using NorroRia.Pattern;
+using NorroRia.Storage;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -58,13 +61,94 @@ public class ClothingTests
         return new AppRun(("XDG_DATA_HOME", data), ("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode));
     }
 
-    [Fact]
-    public void TheWorkshopOpensTheSampleActorAndItsCheckPasses()
+    /// <summary>Runs a page check up to the line that starts with last and asserts no NG came before it.</summary>
+    static List<string> CheckUpTo(string mode, string last)
     {
-        using var run = Run("clothing-page");
-        run.WaitFor("[ClothingCheck] まとめ", 300);
+        using var run = Run(mode);
+        run.WaitFor(last, 90);
         run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[ClothingPage] OK 準備"));
-        Assert.DoesNotContain(run.Lines, l => l.StartsWith("[ClothingCheck] NG"));
+        Assert.DoesNotContain(run.Lines, l => l.Contains("Check] NG"));
+        return run.Lines;
+    }
+
+    // The drape that follows in both checks needs cloth from a mesh, which the engine stand-in
+    // does not simulate: each check is followed up to the drape.
+    [Fact]
+    public void TheWorkshopOpensTheActorPicksEachGarmentEditsSizesAndKeepsPresets()
+    {
+        var lines = CheckUpTo("clothing-page", "[ClothingCheck] OK 3D を更新");
+        Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 直接開いた：OK 準備 人体・型紙・3D"));
+        Assert.Equal(8, lines.Count(l => l.StartsWith("[ClothingCheck] OK 服 ")));
+        Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 入切：長袖"));
+        Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 組を選び直す"));
+    }
+
+    [Fact]
+    public void TheFabricTabDesignsEachPieceAndKeepsItInAPreset()
+    {
+        var lines = CheckUpTo("fabric-page", "[FabricCheck] OK 保存した組を選ぶと柄と素材が戻る");
+        Assert.Contains(lines, l => l.StartsWith("[FabricCheck] OK 左右の柄を鏡に"));
+    }
+
+    /// <summary>骨 2 本の動き：腰は動かず、背骨が毎フレーム x へ 0.5 cm ずれる（3×4 の列優先）。</summary>
+    static BodyPoses Poses(int frames, int leadIn)
+    {
+        var m = new float[frames * 2 * 12];
+        for (int f = 0; f < frames; f++)
+            for (int b = 0; b < 2; b++)
+            {
+                var at = (f * 2 + b) * 12;
+                m[at] = m[at + 4] = m[at + 8] = 1;
+                m[at + 9] = b == 1 ? 0.5f * Math.Max(0, f - leadIn) : 0;
+            }
+        return new BodyPoses(m, frames, leadIn, 2, 1 / 30f, ["Hips", "Spine"]);
+    }
+
+    /// <summary>管の体に着せて A 姿勢で落ち着かせたスカート（二つの試しで一度だけ作る）。</summary>
+    static readonly Lazy<Task<(BodySeedSkin.Result Seed, GarmentBaker Baker, GarmentBaker.Garment Skirt)>> Prepared = new(async () =>
+    {
+        AppleEssentials.Install(new MainLoop());
+        var seed = WriteBody(AppStoragePaths.DataRoot, "tube");
+        var baker = new GarmentBaker("tube", seed, 2) { Log = Console.WriteLine };
+        return (seed, baker, await baker.PrepareAsync("skirt"));
+    });
+
+    [Fact]
+    public async Task AGarmentIsBakedOverAMotionStoredReadBackAndMeasured()
+    {
+        var (seed, baker, skirt) = await Prepared.Value;
+        Assert.Equal(skirt.Input.VertexCount * 3, skirt.Settled.Length);
+        var poses = Poses(12, 4);
+        var bakes = await baker.BakeAllAsync([skirt], poses);
+        var bake = bakes["skirt"];
+        Assert.Equal((12, skirt.Input.VertexCount), (bake.Frames, bake.Verts));
+        Assert.All(bake.Positions, x => Assert.True(float.IsFinite(x)));
+
+        var dir = Path.Combine(BakeStore.Root, "tube", "motion");
+        BakeStore.Save(dir, bakes, new { scene = "motion" });
+        Assert.Equal(bake.Positions, BakeStore.TryLoad(dir, ["skirt"])!["skirt"].Positions);
+
+        var check = BakeCheck.Measure(seed, poses, [new BakeCheck.Layer("skirt", bake)]);
+        Assert.True(check.CheckedFrames > 0);
+        Assert.Equal(0, check.Skin.Total);
+    }
+
+    [Fact]
+    public async Task ALightGarmentsPlanIsKeptAsAnAssetReadBackUnderItsKeyAndMeasuredForStretch()
+    {
+        var (_, baker, skirt) = await Prepared.Value;
+        var plan = await LightGarments.BuildPlanAsync([skirt], LightGarments.Level.L1, ["Hips", "Spine"], baker.Body, null, null, null);
+        var (bakes, _) = await LightGarments.BuildAllAsync([skirt], Poses(8, 2), LightGarments.Level.L1, null, baker.Body);
+        Assert.Equal(8, bakes["skirt"].Frames);
+        Assert.True(GarmentMetrics.EdgeStretch(plan, bakes).MaxCm < 5);
+
+        string set = GarmentAssets.SetName(["skirt"], LightGarments.Level.L1);
+        var meta = new GarmentAssets.Meta("k1", "tube", ["skirt"], set, 1, "", "", GarmentAssets.Version, "", baker.BodyKey, [], "", DateTime.UtcNow,
+            "", 0, plan.MsPerFrame, [skirt.Input.VertexCount], 0, "", "", "");
+        GarmentAssets.Save(GarmentAssets.LibraryDir("tube", set), plan, new bool[baker.Body.Xyz.Length / 3], meta);
+        var back = await GarmentAssets.TryLoadAsync("tube", ["skirt"], LightGarments.Level.L1, "k1", null);
+        Assert.Equal(plan.Garments.Select(g => g.Id), back!.Plan.Garments.Select(g => g.Id));
+        // A key that no longer matches (the garment or the body changed) means it is built again.
+        Assert.Null(await GarmentAssets.TryLoadAsync("tube", ["skirt"], LightGarments.Level.L1, "k2", null));
     }
 }
