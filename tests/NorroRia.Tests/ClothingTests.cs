@@ -109,7 +109,7 @@ public class ClothingTests
     {
         AppleEssentials.Install(new MainLoop());
         var seed = WriteBody(AppStoragePaths.DataRoot, "tube");
-        var baker = new GarmentBaker("tube", seed, 2) { Log = Console.WriteLine };
+        var baker = new GarmentBaker("tube", seed, 2);
         return (seed, baker, await baker.PrepareAsync("skirt"));
     });
 
@@ -131,6 +131,14 @@ public class ClothingTests
         var check = BakeCheck.Measure(seed, poses, [new BakeCheck.Layer("skirt", bake)]);
         Assert.True(check.CheckedFrames > 0);
         Assert.Equal(0, check.Skin.Total);
+    }
+
+    [Fact]
+    public async Task ABodyWithoutItsBaseTorsoCannotBeDressed()
+    {
+        var (seed, _, _) = await Prepared.Value;
+        var e = await Assert.ThrowsAsync<InvalidOperationException>(() => new GarmentBaker("no_torso", seed, 1).PrepareAsync("tshirt"));
+        Assert.Contains("no_torso", e.Message);
     }
 
     [Fact]
