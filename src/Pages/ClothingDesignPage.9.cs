@@ -41,7 +41,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         if (!onePoint)
         {
             _fabThumbColor = null;
-            EditLooks(fl => fl.Image = dest, "画像を柄に（" + dest + "）");
+            EditLooks(fl => SetImage(fl, dest), "画像を柄に（" + dest + "）");
             return;
         }
         var targets = FabricTargets();
