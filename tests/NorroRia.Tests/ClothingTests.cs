@@ -90,6 +90,13 @@ public class ClothingTests
         Assert.Contains(lines, l => l.StartsWith("[FabricCheck] OK 左右の柄を鏡に"));
     }
 
+    [Fact]
+    public void AnImportedImageBecomesThePiecesPattern()
+    {
+        var lines = CheckUpTo("user-pattern", "[UserPatternCheck] 数 衣装 tall");
+        Assert.Equal(3, lines.Count(l => l.StartsWith("[UserPatternCheck] OK 衣装・")));
+    }
+
     /// <summary>骨 2 本の動き：腰は動かず、背骨が毎フレーム x へ 0.5 cm ずれる（3×4 の列優先）。</summary>
     static BodyPoses Poses(int frames, int leadIn)
     {
