@@ -48,8 +48,8 @@ public class ClothingTests
     /// <summary>The program run with a page check; the sample actor's body is written first.</summary>
     static AppRun Run(string mode)
     {
-        // RbfxHostPage opens the engine from the bundle's Contents/Resources, two folders above the
-        // program; the build puts it in ../Resources.
+        // RbfxHostPage opens the engine from BundlePath/Contents/Resources, while the host stand-in's
+        // ResourcePath (where the build puts it) is ../Resources: linked until the page reads that.
         var bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../.."));
         if (!Directory.Exists(Path.Combine(bin, "Contents", "Resources")))
         {
