@@ -47,10 +47,25 @@ public class MakeupTests
     }
 
     [Fact]
-    public async Task ALookIsCreatedNamedSavedOverwrittenAndSavedAsNew()
+    public void TheMakeupPageCheckSavesOverwritesAndSavesAsNewFromTheStart()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "makeup-page"), ("ATOI_AUTORUN", "makeup-page"),
+            ("EVSALIA_MAKEUPCHECK_TAILOR", "0"), ("ATOI_MAKEUPCHECK_ROTATE", "0"), ("EVSALIA_MAKEUPCHECK_HAIRDEFAULT", "0"));
+        run.WaitFor("[MakeupCheck] ===== 終わり", 60);
+        Assert.Equal(0, run.Quit());
+        var lines = run.Lines;
+        Assert.Contains("[MakeupCheck] OK 自分のメイクは上書き", lines.Select(l => l.Split('（')[0]));
+        Assert.Contains("[MakeupCheck] OK 別の名前で保存は新しい id", lines);
+        Assert.Contains("[MakeupCheck] OK 選ぶのタブの「自分のメイク」に出た", lines);
+        Assert.Equal(2, lines.Count(l => l.StartsWith("[MakeupPage] OK 保存した") && l.Contains("（新しく")));
+        Assert.Contains("[MakeupCheck] 片付け：作ったメイク 2 を消した", lines);
+    }
+
+    [Fact]
+    public async Task ASavedLookKeepsTheEditedPartAndABlankNameCancelsTheSave()
     {
         var page = NewPage();
-        var created = new List<string>();
+        var id = "";
         try
         {
             ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_new")).SendClicked();
@@ -60,40 +75,22 @@ public class MakeupTests
 
             MakeupPage.NameForCheck = "My look";
             Assert.True(await page.SaveAsync(false));
-            var id = page.SettingForCheck.SettingId;
-            created.Add(id);
-            var entry = MakeupSettingStore.List().Single(s => s.SettingId == id);
-            Assert.True(File.Exists(entry.SettingPath));
+            id = page.SettingForCheck.SettingId;
+            Assert.True(File.Exists(MakeupSettingStore.List().Single(s => s.SettingId == id).SettingPath));
             var stored = MakeupSettingStore.Load(id);
             Assert.Equal("My look", stored.Name);
             Assert.Equal(0.8f, stored.Layers.Single(l => l.Type == "lipstick").Opacity);
             Assert.False(page.DirtyForCheck);
             Assert.Equal("My look", page.Title);
-            Assert.Contains(Tab(page, "pick").GetVisualTreeDescendants().OfType<CardRow>().SelectMany(r => r.Items), i => i.Id == id);
 
-            // Saving a look of one's own overwrites it and keeps its name; "save as" makes another.
-            Find<Slider>(Tab(page, "brow"), "makeup_opacity_brow").Value = 0.3;
-            MakeupPage.NameForCheck = "unused";
-            Assert.True(await page.SaveAsync(false));
-            Assert.Equal(id, page.SettingForCheck.SettingId);
-            Assert.Equal(0.3f, MakeupSettingStore.Load(id).Layers.Single(l => l.Type == "eyebrow").Opacity);
-            Assert.Equal("My look", MakeupSettingStore.Load(id).Name);
-
-            MakeupPage.NameForCheck = "My look 2";
-            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_save_as")).SendClicked();
-            Assert.NotEqual(id, page.SettingForCheck.SettingId);
-            created.Add(page.SettingForCheck.SettingId);
-            Assert.Equal("My look 2", MakeupSettingStore.Load(page.SettingForCheck.SettingId).Name);
-
-            // A blank name cancels the save.
             MakeupPage.NameForCheck = " ";
-            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_save_as")).SendClicked();
-            Assert.Equal(2, MakeupSettingStore.List().Count(s => created.Contains(s.SettingId)));
+            Assert.False(await page.SaveAsync(true));
+            Assert.Equal(id, page.SettingForCheck.SettingId);
         }
         finally
         {
             MakeupPage.NameForCheck = null;
-            foreach (var id in created) MakeupSettingStore.Delete(id);
+            if (id.Length > 0) MakeupSettingStore.Delete(id);
         }
     }
 
