@@ -1,13 +1,17 @@
 // Tests of the makeup page's jobs through the page as the program builds it (its tabs, switches,
 // sliders and save) and the classes it calls: the composer its preview runs and the face brush.
 using System.Numerics;
+using Foundation;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
 using NorroRia.Pages;
 using NorroRia.Storage;
 using NorroRia.Ui;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using UIKit;
+using Point = Microsoft.Maui.Graphics.Point;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -219,3 +223,98 @@ public class MakeupTests
         Assert.Equal("lips", page.TabForCheck);
     }
 }
+
+// The page on the host with the engine stand-in: it starts and shuts down the one engine, so it
+// runs with the other engine tests, alone.
+[Collection(nameof(RbfxSceneTests))]
+public class MakeupPageOnHostTests
+{
+    sealed class MakeupApp(Func<Window> window) : Application
+    {
+        protected override Window CreateWindow(IActivationState? activationState) => window();
+    }
+
+    [Register("MakeupDelegate")]
+    sealed class MakeupDelegate : MauiUIApplicationDelegate
+    {
+        public static Func<Window> MakeWindow = () => new Window(new ContentPage());
+
+        protected override MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder.UseMauiApp(_ => new MakeupApp(MakeWindow));
+            return builder.Build();
+        }
+    }
+
+    /// <summary>A body seed for the first sample actor's body whose face geometry is the canonical face, one vertex per corner, facing the front camera.</summary>
+    static string FaceSeed()
+    {
+        var landmarks = FaceTests.CanonicalLandmarks();
+        var corners = FaceMeshTopology.TriangleIndices;
+        var pos = corners.SelectMany(i => new[] { (landmarks[i].X - 0.5f) * 30f, 152f - (landmarks[i].Y - 0.4f) * 30f, landmarks[i].Z * 30f });
+        var uv = corners.SelectMany(i => FaceMeshUvTable.TryGetUv(i, out float u, out float v) ? new[] { u, v } : new[] { 0f, 0f });
+        string F(IEnumerable<float> v) => string.Join(",", v.Select(x => x.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        return """
+            {"metadata":{"height_cm":165},
+             "skeleton":{"bones":[{"name":"Hips","parent":"","head":[0,90,0]},{"name":"Spine","parent":"Hips","head":[0,110,0]},
+               {"name":"Head","parent":"Spine","head":[0,152,0]}]},
+             "body_mesh":{"positions":[0,0,0, 1,0,0, 0,1,0],"indices":[0,1,2]},
+            """ + $"\"face_mesh\":{{\"positions\":[{F(pos)}],\"uv\":[{F(uv)}],\"indices\":[{string.Join(",", Enumerable.Range(0, corners.Length))}]}}}}";
+    }
+
+    [Fact]
+    public void TheBrushPaintsOnThe3DFaceAndUndoTakesTheStrokeBack()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var seed = NorroRia.Rbfx.BodyMeshLoader.Patterns.Single(p => p.BodyId == "h165_slender").JsonPath;
+        Directory.CreateDirectory(Path.GetDirectoryName(seed)!);
+        File.WriteAllText(seed, FaceSeed());
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "bodies/rigdef-1.json"), Path.Combine(Path.GetDirectoryName(seed)!, "rigdef-1.json"), true);
+        var page = new MakeupPage();
+        Exception? error = null;
+        bool prepared = false, brushOn = false;
+        int before = -1, painted = -1, undone = -1;
+        MakeupDelegate.MakeWindow = () =>
+        {
+            var w = new Window(page) { Width = 1000, Height = 700 };
+            page.Loaded += async (_, _) =>
+            {
+                try
+                {
+                    for (var i = 0; i < 200 && !page.PreparedForCheck; i++) await Task.Delay(50);
+                    prepared = page.PreparedForCheck;
+                    page.ShowTabForCheckByName("brush");
+                    page.TabViewForCheck("brush")!.GetVisualTreeDescendants().OfType<Switch>().First(v => v.AutomationId == "makeup_brush_on").IsToggled = true;
+                    brushOn = page.BrushOnForCheck;
+                    before = page.StrokeTexelsForCheck;
+                    var surface = page.PanelForCheck.Parent.GetVisualTreeDescendants().OfType<BoxView>().First();
+                    var c = new Point(surface.Width / 2, surface.Height / 2);
+                    page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Down, c);
+                    for (var i = 1; i <= 6; i++) page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Move, new Point(c.X + i * 3, c.Y));
+                    page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Up, new Point(c.X + 18, c.Y));
+                    painted = page.StrokeTexelsForCheck;
+                    ((IButtonController)page.TabViewForCheck("brush")!.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == "makeup_brush_undo")).SendClicked();
+                    undone = page.StrokeTexelsForCheck;
+                }
+                catch (Exception ex) { error = ex; }
+                finally { Application.Current!.CloseWindow(w); }
+            };
+            return w;
+        };
+        var main = new Thread(() =>
+        {
+            try { UIApplication.Main([], null, typeof(MakeupDelegate)); }
+            catch (Exception ex) { error ??= ex; }
+        });
+        main.Start();
+        Assert.True(main.Join(TimeSpan.FromSeconds(60)), "the page did not close");
+        File.Delete(seed);
+        if (error != null) throw error;
+        Assert.True(prepared);
+        Assert.True(brushOn);
+        Assert.True(painted > before, $"painted {before}→{painted}");
+        Assert.Equal(before, undone);
+    }
+}
+
