@@ -195,8 +195,14 @@ public partial class MakeupPage
             string facePath = await FaceTexturePathAsync(face);
             await BodyAssetInstaller.EnsureInstalledAsync(pattern.BodyId);
 
-            string work = Path.Combine(FileSystem.AppDataDirectory, "imports", "rbfxseed");
+            // The seed is written beside, not into, the folder LoadBodyAsync copies it to for the
+            // conversion; the seeds of earlier rebuilds are dropped.
+            string work = Path.Combine(FileSystem.CacheDirectory, "makeup_face");
             Directory.CreateDirectory(work);
+            foreach (string old in Directory.EnumerateFiles(work))
+            {
+                try { File.Delete(old); } catch { }
+            }
             string seedPath = Path.Combine(work, $"{pattern.BodyId}_makeup_{DateTime.UtcNow.Ticks}.rbfxseed.json");
             var options = new FaceShapeReplacer.Options(DepthScale: DepthScales[_depthIndex]);
             SetStatus($"顔を載せた体を作っている（{pattern.BodyId} × {face.DisplayName}）…", true);

@@ -267,10 +267,14 @@ public class MakeupPageOnHostTests
     public void TheBrushPaintsOnThe3DFaceAndUndoTakesTheStrokeBack()
     {
         AppleEssentials.Install(new MainLoop());
+        AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
         var seed = NorroRia.Rbfx.BodyMeshLoader.Patterns.Single(p => p.BodyId == "h165_slender").JsonPath;
         Directory.CreateDirectory(Path.GetDirectoryName(seed)!);
         File.WriteAllText(seed, FaceSeed());
         File.Copy(Path.Combine(AppContext.BaseDirectory, "bodies/rigdef-1.json"), Path.Combine(Path.GetDirectoryName(seed)!, "rigdef-1.json"), true);
+        var capture = Directory.CreateTempSubdirectory("capture").FullName;
+        using (var skin = new Image<Rgba32>(256, 256, new Rgba32(210, 170, 150, 255))) { skin.SaveAsPng(Path.Combine(capture, "face_texture_front.png")); skin.SaveAsPng(Path.Combine(capture, "Front.png")); }
+        var face = FaceDataStore.CreateFromCaptureAsync(capture, "Test face").GetAwaiter().GetResult();
         var page = new MakeupPage();
         Exception? error = null;
         bool prepared = false, brushOn = false;
@@ -310,6 +314,7 @@ public class MakeupPageOnHostTests
         main.Start();
         Assert.True(main.Join(TimeSpan.FromSeconds(60)), "the page did not close");
         File.Delete(seed);
+        Directory.Delete(face.DirectoryPath, true);
         if (error != null) throw error;
         Assert.True(prepared);
         Assert.True(brushOn);
