@@ -263,8 +263,12 @@ public class MakeupPageOnHostTests
             """ + $"\"face_mesh\":{{\"positions\":[{F(pos)}],\"uv\":[{F(uv)}],\"indices\":[{string.Join(",", Enumerable.Range(0, corners.Length))}]}}}}";
     }
 
-    [Fact]
-    public void TheBrushPaintsOnThe3DFaceAndUndoTakesTheStrokeBack()
+    /// <summary>
+    /// Opens the page in a window on the host with the first sample actor's body (the seed above),
+    /// a captured face and the body's default wig (a box model), runs the script once the actor is
+    /// prepared, then closes the window and takes the files away.
+    /// </summary>
+    static void RunPrepared(Func<MakeupPage, Task> script)
     {
         AppleEssentials.Install(new MainLoop());
         AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
@@ -272,13 +276,17 @@ public class MakeupPageOnHostTests
         Directory.CreateDirectory(Path.GetDirectoryName(seed)!);
         File.WriteAllText(seed, FaceSeed());
         File.Copy(Path.Combine(AppContext.BaseDirectory, "bodies/rigdef-1.json"), Path.Combine(Path.GetDirectoryName(seed)!, "rigdef-1.json"), true);
+        var wig = Path.Combine(Directory.CreateDirectory(AppStoragePaths.Wigs).FullName, MakeupPage.DefaultWigFor("h165_slender") + ".glb");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "props/chair_wood/chair_wood.glb"), wig, true);
         var capture = Directory.CreateTempSubdirectory("capture").FullName;
-        using (var skin = new Image<Rgba32>(256, 256, new Rgba32(210, 170, 150, 255))) { skin.SaveAsPng(Path.Combine(capture, "face_texture_front.png")); skin.SaveAsPng(Path.Combine(capture, "Front.png")); }
+        using (var skin = new Image<Rgba32>(256, 256, new Rgba32(210, 170, 150, 255)))
+        {
+            skin.SaveAsPng(Path.Combine(capture, "face_texture_front.png"));
+            skin.SaveAsPng(Path.Combine(capture, "Front.png"));
+        }
         var face = FaceDataStore.CreateFromCaptureAsync(capture, "Test face").GetAwaiter().GetResult();
         var page = new MakeupPage();
         Exception? error = null;
-        bool prepared = false, brushOn = false;
-        int before = -1, painted = -1, undone = -1;
         MakeupDelegate.MakeWindow = () =>
         {
             var w = new Window(page) { Width = 1000, Height = 700 };
@@ -287,19 +295,8 @@ public class MakeupPageOnHostTests
                 try
                 {
                     for (var i = 0; i < 200 && !page.PreparedForCheck; i++) await Task.Delay(50);
-                    prepared = page.PreparedForCheck;
-                    page.ShowTabForCheckByName("brush");
-                    page.TabViewForCheck("brush")!.GetVisualTreeDescendants().OfType<Switch>().First(v => v.AutomationId == "makeup_brush_on").IsToggled = true;
-                    brushOn = page.BrushOnForCheck;
-                    before = page.StrokeTexelsForCheck;
-                    var surface = page.PanelForCheck.Parent.GetVisualTreeDescendants().OfType<BoxView>().First();
-                    var c = new Point(surface.Width / 2, surface.Height / 2);
-                    page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Down, c);
-                    for (var i = 1; i <= 6; i++) page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Move, new Point(c.X + i * 3, c.Y));
-                    page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Up, new Point(c.X + 18, c.Y));
-                    painted = page.StrokeTexelsForCheck;
-                    ((IButtonController)page.TabViewForCheck("brush")!.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == "makeup_brush_undo")).SendClicked();
-                    undone = page.StrokeTexelsForCheck;
+                    Assert.True(page.PreparedForCheck, "the actor was not prepared");
+                    await script(page);
                 }
                 catch (Exception ex) { error = ex; }
                 finally { Application.Current!.CloseWindow(w); }
@@ -314,12 +311,95 @@ public class MakeupPageOnHostTests
         main.Start();
         Assert.True(main.Join(TimeSpan.FromSeconds(60)), "the page did not close");
         File.Delete(seed);
+        File.Delete(wig);
         Directory.Delete(face.DirectoryPath, true);
         if (error != null) throw error;
-        Assert.True(prepared);
-        Assert.True(brushOn);
+    }
+
+    static T Find<T>(View root, string automationId) where T : View =>
+        root.GetVisualTreeDescendants().OfType<T>().First(v => v.AutomationId == automationId);
+
+    static void Click(View root, string automationId) => ((IButtonController)Find<Button>(root, automationId)).SendClicked();
+
+    /// <summary>The texture of the newest face material the page put on the head (none: null).</summary>
+    static string? FaceTexture() =>
+        new DirectoryInfo(MakeupTextures.WorkDirectory()).GetFiles("*.material.xml").OrderBy(f => f.LastWriteTimeUtc).LastOrDefault() is { } xml
+            ? System.Xml.Linq.XElement.Load(xml.FullName).Elements("texture").First(t => (string?)t.Attribute("unit") == "diffuse").Attribute("name")!.Value
+            : null;
+
+    static async Task<string?> NextFaceTextureAsync(string? before)
+    {
+        for (var i = 0; i < 100 && FaceTexture() == before; i++) await Task.Delay(50);
+        return FaceTexture();
+    }
+
+    [Fact]
+    public void TheBrushPaintsOnThe3DFaceAndUndoTakesTheStrokeBack()
+    {
+        int before = -1, painted = -1, undone = -1;
+        RunPrepared(async page =>
+        {
+            page.ShowTabForCheckByName("brush");
+            var brush = page.TabViewForCheck("brush")!;
+            Find<Switch>(brush, "makeup_brush_on").IsToggled = true;
+            Assert.True(page.BrushOnForCheck);
+            before = page.StrokeTexelsForCheck;
+            var surface = page.PanelForCheck.Parent.GetVisualTreeDescendants().OfType<BoxView>().First();
+            var c = new Point(surface.Width / 2, surface.Height / 2);
+            page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Down, c);
+            for (var i = 1; i <= 6; i++) page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Move, new Point(c.X + i * 3, c.Y));
+            page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Up, new Point(c.X + 18, c.Y));
+            painted = page.StrokeTexelsForCheck;
+            Click(brush, "makeup_brush_undo");
+            undone = page.StrokeTexelsForCheck;
+            await Task.CompletedTask;
+        });
         Assert.True(painted > before, $"painted {before}→{painted}");
         Assert.Equal(before, undone);
     }
-}
 
+    [Fact]
+    public void EditingAPartPutsANewPreviewOnTheHeadAndBareFaceShowsTheFaceWithoutMakeup()
+    {
+        RunPrepared(async page =>
+        {
+            var made = FaceTexture();
+            page.ShowTabForCheckByName("lips");
+            var opacity = Find<Slider>(page.TabViewForCheck("lips")!, "makeup_opacity_lips");
+            opacity.Value = 1;
+            var strong = await NextFaceTextureAsync(made);
+            Assert.StartsWith("preview_", Path.GetFileName(strong));
+            using var strongImage = SixLabors.ImageSharp.Image.Load<Rgba32>(strong!);
+            opacity.Value = 0;
+            var preview = await NextFaceTextureAsync(strong);
+            using var noneImage = SixLabors.ImageSharp.Image.Load<Rgba32>(preview!);
+            Assert.Equal((strongImage.Width, strongImage.Height), (noneImage.Width, noneImage.Height));
+            Assert.Contains(Enumerable.Range(0, strongImage.Height), y => strongImage[strongImage.Width / 2, y] != noneImage[noneImage.Width / 2, y]);
+
+            Click(page.Content, "makeup_bare");
+            var bare = await NextFaceTextureAsync(preview);
+            Assert.DoesNotContain("preview_", Path.GetFileName(bare));
+            Click(page.Content, "makeup_bare");
+            Assert.StartsWith("preview_", Path.GetFileName(await NextFaceTextureAsync(bare)));
+        });
+    }
+
+    [Fact]
+    public void TheHairButtonTakesTheWigOffAndPutsItBackOn()
+    {
+        RunPrepared(async page =>
+        {
+            var wig = MakeupPage.DefaultWigFor("h165_slender");
+            Assert.Equal(wig, page.WigShownForCheck);
+            Click(page.Content, "makeup_hair");
+            for (var i = 0; i < 100 && page.WigShownForCheck != null; i++) await Task.Delay(50);
+            Assert.Null(page.WigShownForCheck);
+            Assert.False(page.HairOnForCheck);
+            Assert.Equal(NorroRia.Localization.Str.Makeup_HairOn, page.HairButtonForCheck.Text);
+            Click(page.Content, "makeup_hair");
+            for (var i = 0; i < 100 && page.WigShownForCheck == null; i++) await Task.Delay(50);
+            Assert.Equal(wig, page.WigShownForCheck);
+            Assert.Equal(NorroRia.Localization.Str.Makeup_HairOff, page.HairButtonForCheck.Text);
+        });
+    }
+}
