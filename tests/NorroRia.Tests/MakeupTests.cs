@@ -224,10 +224,10 @@ public class MakeupTests
     }
 }
 
-// The page on the host with the engine stand-in: it starts and shuts down the one engine, so it
-// runs with the other engine tests, alone.
+// The makeup and hair pages on the host with the engine stand-in: each starts and shuts down the one
+// engine, so they run with the other engine tests, alone.
 [Collection(nameof(RbfxSceneTests))]
-public class MakeupPageOnHostTests
+public class FacePagesOnHostTests
 {
     sealed class MakeupApp(Func<Window> window) : Application
     {
@@ -245,6 +245,31 @@ public class MakeupPageOnHostTests
             builder.UseMauiApp(_ => new MakeupApp(MakeWindow));
             return builder.Build();
         }
+    }
+
+    /// <summary>Shows the page in a window on the host's main thread, runs the script once the page has loaded, then closes.</summary>
+    static void RunOnHost(Page page, Func<Task> script)
+    {
+        Exception? error = null;
+        MakeupDelegate.MakeWindow = () =>
+        {
+            var w = new Window(page) { Width = 1000, Height = 700 };
+            page.Loaded += async (_, _) =>
+            {
+                try { await script(); }
+                catch (Exception ex) { error = ex; }
+                finally { Application.Current!.CloseWindow(w); }
+            };
+            return w;
+        };
+        var main = new Thread(() =>
+        {
+            try { UIApplication.Main([], null, typeof(MakeupDelegate)); }
+            catch (Exception ex) { error ??= ex; }
+        });
+        main.Start();
+        Assert.True(main.Join(TimeSpan.FromSeconds(60)), "the page did not close");
+        if (error != null) throw error;
     }
 
     /// <summary>A body seed for the first sample actor's body whose face geometry is the canonical face, one vertex per corner, facing the front camera.</summary>
@@ -286,34 +311,21 @@ public class MakeupPageOnHostTests
         }
         var face = FaceDataStore.CreateFromCaptureAsync(capture, "Test face").GetAwaiter().GetResult();
         var page = new MakeupPage();
-        Exception? error = null;
-        MakeupDelegate.MakeWindow = () =>
+        try
         {
-            var w = new Window(page) { Width = 1000, Height = 700 };
-            page.Loaded += async (_, _) =>
+            RunOnHost(page, async () =>
             {
-                try
-                {
-                    for (var i = 0; i < 200 && !page.PreparedForCheck; i++) await Task.Delay(50);
-                    Assert.True(page.PreparedForCheck, "the actor was not prepared");
-                    await script(page);
-                }
-                catch (Exception ex) { error = ex; }
-                finally { Application.Current!.CloseWindow(w); }
-            };
-            return w;
-        };
-        var main = new Thread(() =>
+                for (var i = 0; i < 200 && !page.PreparedForCheck; i++) await Task.Delay(50);
+                Assert.True(page.PreparedForCheck, "the actor was not prepared");
+                await script(page);
+            });
+        }
+        finally
         {
-            try { UIApplication.Main([], null, typeof(MakeupDelegate)); }
-            catch (Exception ex) { error ??= ex; }
-        });
-        main.Start();
-        Assert.True(main.Join(TimeSpan.FromSeconds(60)), "the page did not close");
-        File.Delete(seed);
-        File.Delete(wig);
-        Directory.Delete(face.DirectoryPath, true);
-        if (error != null) throw error;
+            File.Delete(seed);
+            File.Delete(wig);
+            Directory.Delete(face.DirectoryPath, true);
+        }
     }
 
     static T Find<T>(View root, string automationId) where T : View =>
@@ -402,4 +414,42 @@ public class MakeupPageOnHostTests
             Assert.Equal(NorroRia.Localization.Str.Makeup_HairOff, page.HairButtonForCheck.Text);
         });
     }
+
+    [Fact]
+    public void TheHairPageLoadsABodyPutsAWigOnItsHeadAndTintsIt()
+    {
+        AppleEssentials.Install(new MainLoop());
+        AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
+        var wig = Path.Combine(Directory.CreateDirectory(AppStoragePaths.Wigs).FullName, "wig_try_headlocal.glb");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "props/chair_wood/chair_wood.glb"), wig, true);
+        var delta = Path.ChangeExtension(wig, null) + "_delta.png";
+        using (var d = new Image<Rgba32>(4, 4, new Rgba32(128, 128, 128, 255))) d.SaveAsPng(delta);
+        var page = new HairSetPage();
+        string Status() => page.GetVisualTreeDescendants().OfType<Label>().First().Text;
+        string loaded = "", attached = "", tinted = "";
+        try
+        {
+            RunOnHost(page, async () =>
+            {
+                for (var i = 0; i < 200 && !Status().StartsWith("3D初期化完了"); i++) await Task.Delay(50);
+                Assert.Contains(page.GetVisualTreeDescendants().OfType<Button>(), b => b.Text == "カツラ: wig_try_headlocal");
+                ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "人体メッシュ読込")).SendClicked();
+                for (var i = 0; i < 200 && !Status().StartsWith("人体表示"); i++) await Task.Delay(50);
+                loaded = Status();
+                ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "カツラ装着")).SendClicked();
+                attached = Status();
+                page.GetVisualTreeDescendants().OfType<Slider>().First(v => v.Minimum == 4 && v.Maximum == 20).Value = 12;
+                tinted = page.GetVisualTreeDescendants().OfType<Label>().First(l => l.Text?.StartsWith("レベル") == true).Text;
+            });
+        }
+        finally
+        {
+            foreach (var f in Directory.GetFiles(AppStoragePaths.Wigs, "wig_try_*")) File.Delete(f);
+        }
+        Assert.Contains("Head ノード発見", loaded);
+        Assert.StartsWith("カツラ装着（", attached);
+        Assert.Contains("テクスチャ有り", attached);
+        Assert.StartsWith("レベル 12／", tinted);
+    }
 }
+
