@@ -156,7 +156,7 @@ public class MakeupTests
     }
 
     [Fact]
-    public void TheBrushPaintsItsStrokeLayerIntoThePreviewAndUndoTakesTheStrokeBack()
+    public void AStrokeShowsInThePreviewAndErasingTakesItAway()
     {
         var page = NewPage();
         var brush = Tab(page, "brush");
@@ -180,10 +180,9 @@ public class MakeupTests
         Assert.NotEqual(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = mask }));
         Assert.NotEqual(MakeupSettingIo.ComputeStrokeHash(before), MakeupSettingIo.ComputeStrokeHash(mask));
 
-        // Undo puts back the buffer kept at the stroke's start; erasing over the stroke clears it too.
-        Assert.Equal(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = before }));
         FaceBrush.Paint(mask, 1024, 1024, positions, uvs, indices, landmarks[50], size * 0.2f, hardness: 1f, erase: true);
         Assert.All(mask, b => Assert.Equal(0, b));
+        Assert.Equal(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = mask }));
 
         // Leaving the brush tab puts the brush down.
         Tab(page, "pick");
