@@ -246,6 +246,13 @@ public class FacePagesOnHostTests
         }
     }
 
+    /// <summary>The host's Essentials, on the app folder the host's start names from the delegate.</summary>
+    static void InstallHost()
+    {
+        AppleEssentials.Install(new MainLoop());
+        AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
+    }
+
     /// <summary>Shows the page in a window on the host's main thread, runs the script once the page has loaded, then closes.</summary>
     static void RunOnHost(Page page, Func<Task> script)
     {
@@ -294,8 +301,7 @@ public class FacePagesOnHostTests
     /// </summary>
     static void RunPrepared(Func<MakeupPage, Task> script)
     {
-        AppleEssentials.Install(new MainLoop());
-        AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
+        InstallHost();
         var seed = NorroRia.Rbfx.BodyMeshLoader.Patterns.Single(p => p.BodyId == "h165_slender").JsonPath;
         Directory.CreateDirectory(Path.GetDirectoryName(seed)!);
         File.WriteAllText(seed, FaceSeed());
@@ -396,6 +402,30 @@ public class FacePagesOnHostTests
     }
 
     [Fact]
+    public void AnActorFromTheTailorOpensWithItsLookAndWigAndGetsTheSavedLookBack()
+    {
+        InstallHost();
+        var look = MakeupSettingStore.Save(MakeupSetting.CreateDefault("Sora's look")).SettingId;
+        MakeupPage.PendingActor = new MakeupPage.ActorTarget("Sora", "h165_slender", "no-such-face", look, MakeupPage.DefaultWigFor("h165_slender"));
+        try
+        {
+            RunPrepared(async page =>
+            {
+                Assert.Equal(look, page.SettingForCheck.SettingId);
+                Assert.Equal("Sora's look", page.Title);
+                Assert.Equal(MakeupPage.DefaultWigFor("h165_slender"), page.WigShownForCheck);
+                page.ShowTabForCheckByName("eyes");
+                Assert.True(page.LashShortcutForCheck!.IsVisible);
+                Find<Slider>(page.TabViewForCheck("eyes")!, "makeup_opacity_eyes").Value = 0.5;
+                Assert.True(await page.SaveAsync(false));
+                Assert.Equal(look, MakeupPage.TakeSaved());
+                Assert.Equal(0.5f, MakeupSettingStore.Load(look).Layers.First(l => l.Type == "eyeshadow").Opacity);
+            });
+        }
+        finally { MakeupSettingStore.Delete(look); }
+    }
+
+    [Fact]
     public void TheHairButtonTakesTheWigOffAndPutsItBackOn()
     {
         RunPrepared(async page =>
@@ -417,8 +447,7 @@ public class FacePagesOnHostTests
     [Fact]
     public void TheHairPageLoadsABodyPutsAWigOnItsHeadAndTintsIt()
     {
-        AppleEssentials.Install(new MainLoop());
-        AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
+        InstallHost();
         var wig = Path.Combine(Directory.CreateDirectory(AppStoragePaths.Wigs).FullName, "wig_try_headlocal.glb");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "props/chair_wood/chair_wood.glb"), wig, true);
         var delta = Path.ChangeExtension(wig, null) + "_delta.png";
