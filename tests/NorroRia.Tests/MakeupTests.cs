@@ -1,5 +1,7 @@
-// Tests of the makeup page's jobs through the page as the program builds it (its tabs, switches,
-// sliders and save) and the classes it calls: the composer its preview runs and the face brush.
+// Tests of the makeup and hair pages' jobs: the makeup page's own check run from the start; the page
+// as the program builds it (its tabs, switches, sliders and save) and the classes it calls (the
+// composer its preview runs, the face brush); and both pages on the host with the engine stand-in
+// (the preview on the head, the brush on the 3D face, bare face, hair, the hair page's try-on).
 using System.Numerics;
 using Foundation;
 using Microsoft.Maui;
