@@ -1,13 +1,19 @@
-// Tests of the makeup page's jobs through the page as the program builds it (its tabs, switches,
-// sliders and save) and the classes it calls: the composer its preview runs and the face brush.
+// Tests of the makeup and hair pages' jobs: the makeup page's own check run from the start; the page
+// as the program builds it (its tabs, switches, sliders and save) and the classes it calls (the
+// composer its preview runs, the face brush); and both pages on the host with the engine stand-in
+// (the preview on the head, the brush on the 3D face, bare face, hair, the hair page's try-on).
 using System.Numerics;
+using Foundation;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
 using NorroRia.Pages;
 using NorroRia.Storage;
 using NorroRia.Ui;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using UIKit;
+using Point = Microsoft.Maui.Graphics.Point;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -47,10 +53,25 @@ public class MakeupTests
     }
 
     [Fact]
-    public async Task ALookIsCreatedNamedSavedOverwrittenAndSavedAsNew()
+    public void TheMakeupPageCheckSavesOverwritesAndSavesAsNewFromTheStart()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "makeup-page"), ("ATOI_AUTORUN", "makeup-page"),
+            ("EVSALIA_MAKEUPCHECK_TAILOR", "0"), ("ATOI_MAKEUPCHECK_ROTATE", "0"), ("EVSALIA_MAKEUPCHECK_HAIRDEFAULT", "0"));
+        run.WaitFor("[MakeupCheck] ===== 終わり", 60);
+        Assert.Equal(0, run.Quit());
+        var lines = run.Lines;
+        Assert.Contains("[MakeupCheck] OK 自分のメイクは上書き", lines.Select(l => l.Split('（')[0]));
+        Assert.Contains("[MakeupCheck] OK 別の名前で保存は新しい id", lines);
+        Assert.Contains("[MakeupCheck] OK 選ぶのタブの「自分のメイク」に出た", lines);
+        Assert.Equal(2, lines.Count(l => l.StartsWith("[MakeupPage] OK 保存した") && l.Contains("（新しく")));
+        Assert.Contains("[MakeupCheck] 片付け：作ったメイク 2 を消した", lines);
+    }
+
+    [Fact]
+    public async Task ASavedLookKeepsTheEditedPartAndABlankNameCancelsTheSave()
     {
         var page = NewPage();
-        var created = new List<string>();
+        var id = "";
         try
         {
             ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_new")).SendClicked();
@@ -60,40 +81,22 @@ public class MakeupTests
 
             MakeupPage.NameForCheck = "My look";
             Assert.True(await page.SaveAsync(false));
-            var id = page.SettingForCheck.SettingId;
-            created.Add(id);
-            var entry = MakeupSettingStore.List().Single(s => s.SettingId == id);
-            Assert.True(File.Exists(entry.SettingPath));
+            id = page.SettingForCheck.SettingId;
+            Assert.True(File.Exists(MakeupSettingStore.List().Single(s => s.SettingId == id).SettingPath));
             var stored = MakeupSettingStore.Load(id);
             Assert.Equal("My look", stored.Name);
             Assert.Equal(0.8f, stored.Layers.Single(l => l.Type == "lipstick").Opacity);
             Assert.False(page.DirtyForCheck);
             Assert.Equal("My look", page.Title);
-            Assert.Contains(Tab(page, "pick").GetVisualTreeDescendants().OfType<CardRow>().SelectMany(r => r.Items), i => i.Id == id);
 
-            // Saving a look of one's own overwrites it and keeps its name; "save as" makes another.
-            Find<Slider>(Tab(page, "brow"), "makeup_opacity_brow").Value = 0.3;
-            MakeupPage.NameForCheck = "unused";
-            Assert.True(await page.SaveAsync(false));
-            Assert.Equal(id, page.SettingForCheck.SettingId);
-            Assert.Equal(0.3f, MakeupSettingStore.Load(id).Layers.Single(l => l.Type == "eyebrow").Opacity);
-            Assert.Equal("My look", MakeupSettingStore.Load(id).Name);
-
-            MakeupPage.NameForCheck = "My look 2";
-            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_save_as")).SendClicked();
-            Assert.NotEqual(id, page.SettingForCheck.SettingId);
-            created.Add(page.SettingForCheck.SettingId);
-            Assert.Equal("My look 2", MakeupSettingStore.Load(page.SettingForCheck.SettingId).Name);
-
-            // A blank name cancels the save.
             MakeupPage.NameForCheck = " ";
-            ((IButtonController)Find<Button>(Tab(page, "pick"), "makeup_save_as")).SendClicked();
-            Assert.Equal(2, MakeupSettingStore.List().Count(s => created.Contains(s.SettingId)));
+            Assert.False(await page.SaveAsync(true));
+            Assert.Equal(id, page.SettingForCheck.SettingId);
         }
         finally
         {
             MakeupPage.NameForCheck = null;
-            foreach (var id in created) MakeupSettingStore.Delete(id);
+            if (id.Length > 0) MakeupSettingStore.Delete(id);
         }
     }
 
@@ -155,7 +158,7 @@ public class MakeupTests
     }
 
     [Fact]
-    public void TheBrushPaintsItsStrokeLayerIntoThePreviewAndUndoTakesTheStrokeBack()
+    public void AStrokeShowsInThePreviewAndErasingTakesItAway()
     {
         var page = NewPage();
         var brush = Tab(page, "brush");
@@ -179,10 +182,9 @@ public class MakeupTests
         Assert.NotEqual(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = mask }));
         Assert.NotEqual(MakeupSettingIo.ComputeStrokeHash(before), MakeupSettingIo.ComputeStrokeHash(mask));
 
-        // Undo puts back the buffer kept at the stroke's start; erasing over the stroke clears it too.
-        Assert.Equal(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = before }));
         FaceBrush.Paint(mask, 1024, 1024, positions, uvs, indices, landmarks[50], size * 0.2f, hardness: 1f, erase: true);
         Assert.All(mask, b => Assert.Equal(0, b));
+        Assert.Equal(bare, Compose(page.SettingForCheck, new Dictionary<string, byte[]> { [layer.Id] = mask }));
 
         // Leaving the brush tab puts the brush down.
         Tab(page, "pick");
@@ -222,3 +224,262 @@ public class MakeupTests
         Assert.Equal("lips", page.TabForCheck);
     }
 }
+
+// The makeup and hair pages on the host with the engine stand-in: each starts and shuts down the one
+// engine, so they run with the other engine tests, alone.
+[Collection(nameof(RbfxSceneTests))]
+public class FacePagesOnHostTests
+{
+    sealed class MakeupApp(Func<Window> window) : Application
+    {
+        protected override Window CreateWindow(IActivationState? activationState) => window();
+    }
+
+    [Register("MakeupDelegate")]
+    sealed class MakeupDelegate : MauiUIApplicationDelegate
+    {
+        public static Func<Window> MakeWindow = () => new Window(new ContentPage());
+
+        protected override MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder.UseMauiApp(_ => new MakeupApp(MakeWindow));
+            return builder.Build();
+        }
+    }
+
+    /// <summary>The host's Essentials, on the app folder the host's start names from the delegate.</summary>
+    static void InstallHost()
+    {
+        AppleEssentials.Install(new MainLoop());
+        AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
+    }
+
+    /// <summary>Shows the page in a window on the host's main thread, runs the script once the page has loaded, then closes.</summary>
+    static void RunOnHost(Page page, Func<Task> script)
+    {
+        Exception? error = null;
+        MakeupDelegate.MakeWindow = () =>
+        {
+            var w = new Window(page) { Width = 1000, Height = 700 };
+            page.Loaded += async (_, _) =>
+            {
+                try { await script(); }
+                catch (Exception ex) { error = ex; }
+                finally { Application.Current!.CloseWindow(w); }
+            };
+            return w;
+        };
+        var main = new Thread(() =>
+        {
+            try { UIApplication.Main([], null, typeof(MakeupDelegate)); }
+            catch (Exception ex) { error ??= ex; }
+        });
+        main.Start();
+        Assert.True(main.Join(TimeSpan.FromSeconds(60)), "the page did not close");
+        if (error != null) throw error;
+    }
+
+    /// <summary>A body seed for the first sample actor's body whose face geometry is the canonical face, one vertex per corner, facing the front camera.</summary>
+    static string FaceSeed()
+    {
+        var landmarks = FaceTests.CanonicalLandmarks();
+        var corners = FaceMeshTopology.TriangleIndices;
+        var pos = corners.SelectMany(i => new[] { (landmarks[i].X - 0.5f) * 30f, 152f - (landmarks[i].Y - 0.4f) * 30f, landmarks[i].Z * 30f });
+        var uv = corners.SelectMany(i => FaceMeshUvTable.TryGetUv(i, out float u, out float v) ? new[] { u, v } : new[] { 0f, 0f });
+        string F(IEnumerable<float> v) => string.Join(",", v.Select(x => x.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        return """
+            {"metadata":{"height_cm":165},
+             "skeleton":{"bones":[{"name":"Hips","parent":"","head":[0,90,0]},{"name":"Spine","parent":"Hips","head":[0,110,0]},
+               {"name":"Head","parent":"Spine","head":[0,152,0]}]},
+             "body_mesh":{"positions":[0,0,0, 1,0,0, 0,1,0],"indices":[0,1,2]},
+            """ + $"\"face_mesh\":{{\"positions\":[{F(pos)}],\"uv\":[{F(uv)}],\"indices\":[{string.Join(",", Enumerable.Range(0, corners.Length))}]}}}}";
+    }
+
+    /// <summary>
+    /// Opens the page in a window on the host with the first sample actor's body (the seed above),
+    /// a captured face and the body's default wig (a box model), runs the script once the actor is
+    /// prepared, then closes the window and takes the files away.
+    /// </summary>
+    static void RunPrepared(Func<MakeupPage, Task> script)
+    {
+        InstallHost();
+        var seed = NorroRia.Rbfx.BodyMeshLoader.Patterns.Single(p => p.BodyId == "h165_slender").JsonPath;
+        Directory.CreateDirectory(Path.GetDirectoryName(seed)!);
+        File.WriteAllText(seed, FaceSeed());
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "bodies/rigdef-1.json"), Path.Combine(Path.GetDirectoryName(seed)!, "rigdef-1.json"), true);
+        var wig = Path.Combine(Directory.CreateDirectory(AppStoragePaths.Wigs).FullName, MakeupPage.DefaultWigFor("h165_slender") + ".glb");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "props/chair_wood/chair_wood.glb"), wig, true);
+        var capture = Directory.CreateTempSubdirectory("capture").FullName;
+        using (var skin = new Image<Rgba32>(256, 256, new Rgba32(210, 170, 150, 255)))
+        {
+            skin.SaveAsPng(Path.Combine(capture, "face_texture_front.png"));
+            skin.SaveAsPng(Path.Combine(capture, "Front.png"));
+        }
+        var face = FaceDataStore.CreateFromCaptureAsync(capture, "Test face").GetAwaiter().GetResult();
+        var page = new MakeupPage();
+        try
+        {
+            RunOnHost(page, async () =>
+            {
+                for (var i = 0; i < 200 && !page.PreparedForCheck; i++) await Task.Delay(50);
+                Assert.True(page.PreparedForCheck, "the actor was not prepared");
+                await script(page);
+            });
+        }
+        finally
+        {
+            File.Delete(seed);
+            File.Delete(wig);
+            Directory.Delete(face.DirectoryPath, true);
+        }
+    }
+
+    static T Find<T>(View root, string automationId) where T : View =>
+        root.GetVisualTreeDescendants().OfType<T>().First(v => v.AutomationId == automationId);
+
+    static void Click(View root, string automationId) => ((IButtonController)Find<Button>(root, automationId)).SendClicked();
+
+    /// <summary>The texture of the newest face material the page put on the head (none: null).</summary>
+    static string? FaceTexture() =>
+        new DirectoryInfo(MakeupTextures.WorkDirectory()).GetFiles("*.material.xml").OrderBy(f => f.LastWriteTimeUtc).LastOrDefault() is { } xml
+            ? System.Xml.Linq.XElement.Load(xml.FullName).Elements("texture").First(t => (string?)t.Attribute("unit") == "diffuse").Attribute("name")!.Value
+            : null;
+
+    static async Task<string?> NextFaceTextureAsync(string? before)
+    {
+        for (var i = 0; i < 100 && FaceTexture() == before; i++) await Task.Delay(50);
+        return FaceTexture();
+    }
+
+    [Fact]
+    public void TheBrushPaintsOnThe3DFaceAndUndoTakesTheStrokeBack()
+    {
+        int before = -1, painted = -1, undone = -1;
+        RunPrepared(async page =>
+        {
+            page.ShowTabForCheckByName("brush");
+            var brush = page.TabViewForCheck("brush")!;
+            Find<Switch>(brush, "makeup_brush_on").IsToggled = true;
+            Assert.True(page.BrushOnForCheck);
+            before = page.StrokeTexelsForCheck;
+            var surface = page.PanelForCheck.Parent.GetVisualTreeDescendants().OfType<BoxView>().First();
+            var c = new Point(surface.Width / 2, surface.Height / 2);
+            page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Down, c);
+            for (var i = 1; i <= 6; i++) page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Move, new Point(c.X + i * 3, c.Y));
+            page.TouchForCheck.Feed(1, SurfaceTouch.Phase.Up, new Point(c.X + 18, c.Y));
+            painted = page.StrokeTexelsForCheck;
+            Click(brush, "makeup_brush_undo");
+            undone = page.StrokeTexelsForCheck;
+            await Task.CompletedTask;
+        });
+        Assert.True(painted > before, $"painted {before}→{painted}");
+        Assert.Equal(before, undone);
+    }
+
+    [Fact]
+    public void EditingAPartPutsANewPreviewOnTheHeadAndBareFaceShowsTheFaceWithoutMakeup()
+    {
+        RunPrepared(async page =>
+        {
+            var made = FaceTexture();
+            page.ShowTabForCheckByName("lips");
+            var opacity = Find<Slider>(page.TabViewForCheck("lips")!, "makeup_opacity_lips");
+            opacity.Value = 1;
+            var strong = await NextFaceTextureAsync(made);
+            Assert.StartsWith("preview_", Path.GetFileName(strong));
+            using var strongImage = SixLabors.ImageSharp.Image.Load<Rgba32>(strong!);
+            opacity.Value = 0;
+            var preview = await NextFaceTextureAsync(strong);
+            using var noneImage = SixLabors.ImageSharp.Image.Load<Rgba32>(preview!);
+            Assert.Equal((strongImage.Width, strongImage.Height), (noneImage.Width, noneImage.Height));
+            Assert.Contains(Enumerable.Range(0, strongImage.Height), y => strongImage[strongImage.Width / 2, y] != noneImage[noneImage.Width / 2, y]);
+
+            Click(page.Content, "makeup_bare");
+            var bare = await NextFaceTextureAsync(preview);
+            Assert.DoesNotContain("preview_", Path.GetFileName(bare));
+            Click(page.Content, "makeup_bare");
+            Assert.StartsWith("preview_", Path.GetFileName(await NextFaceTextureAsync(bare)));
+        });
+    }
+
+    [Fact]
+    public void AnActorFromTheTailorOpensWithItsLookAndWigAndGetsTheSavedLookBack()
+    {
+        InstallHost();
+        var look = MakeupSettingStore.Save(MakeupSetting.CreateDefault("Sora's look")).SettingId;
+        MakeupPage.PendingActor = new MakeupPage.ActorTarget("Sora", "h165_slender", "no-such-face", look, MakeupPage.DefaultWigFor("h165_slender"));
+        try
+        {
+            RunPrepared(async page =>
+            {
+                Assert.Equal(look, page.SettingForCheck.SettingId);
+                Assert.Equal("Sora's look", page.Title);
+                Assert.Equal(MakeupPage.DefaultWigFor("h165_slender"), page.WigShownForCheck);
+                page.ShowTabForCheckByName("eyes");
+                Assert.True(page.LashShortcutForCheck!.IsVisible);
+                Find<Slider>(page.TabViewForCheck("eyes")!, "makeup_opacity_eyes").Value = 0.5;
+                Assert.True(await page.SaveAsync(false));
+                Assert.Equal(look, MakeupPage.TakeSaved());
+                Assert.Equal(0.5f, MakeupSettingStore.Load(look).Layers.First(l => l.Type == "eyeshadow").Opacity);
+            });
+        }
+        finally { MakeupSettingStore.Delete(look); }
+    }
+
+    [Fact]
+    public void TheHairButtonTakesTheWigOffAndPutsItBackOn()
+    {
+        RunPrepared(async page =>
+        {
+            var wig = MakeupPage.DefaultWigFor("h165_slender");
+            Assert.Equal(wig, page.WigShownForCheck);
+            Click(page.Content, "makeup_hair");
+            for (var i = 0; i < 100 && page.WigShownForCheck != null; i++) await Task.Delay(50);
+            Assert.Null(page.WigShownForCheck);
+            Assert.False(page.HairOnForCheck);
+            Assert.Equal(NorroRia.Localization.Str.Makeup_HairOn, page.HairButtonForCheck.Text);
+            Click(page.Content, "makeup_hair");
+            for (var i = 0; i < 100 && page.WigShownForCheck == null; i++) await Task.Delay(50);
+            Assert.Equal(wig, page.WigShownForCheck);
+            Assert.Equal(NorroRia.Localization.Str.Makeup_HairOff, page.HairButtonForCheck.Text);
+        });
+    }
+
+    [Fact]
+    public void TheHairPageLoadsABodyPutsAWigOnItsHeadAndTintsIt()
+    {
+        InstallHost();
+        var wig = Path.Combine(Directory.CreateDirectory(AppStoragePaths.Wigs).FullName, "wig_try_headlocal.glb");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "props/chair_wood/chair_wood.glb"), wig, true);
+        var delta = Path.ChangeExtension(wig, null) + "_delta.png";
+        using (var d = new Image<Rgba32>(4, 4, new Rgba32(128, 128, 128, 255))) d.SaveAsPng(delta);
+        var page = new HairSetPage();
+        string Status() => page.GetVisualTreeDescendants().OfType<Label>().First().Text;
+        string loaded = "", attached = "", tinted = "";
+        try
+        {
+            RunOnHost(page, async () =>
+            {
+                for (var i = 0; i < 200 && !Status().StartsWith("3D初期化完了"); i++) await Task.Delay(50);
+                Assert.Contains(page.GetVisualTreeDescendants().OfType<Button>(), b => b.Text == "カツラ: wig_try_headlocal");
+                ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "人体メッシュ読込")).SendClicked();
+                for (var i = 0; i < 200 && !Status().StartsWith("人体表示"); i++) await Task.Delay(50);
+                loaded = Status();
+                ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "カツラ装着")).SendClicked();
+                attached = Status();
+                page.GetVisualTreeDescendants().OfType<Slider>().First(v => v.Minimum == 4 && v.Maximum == 20).Value = 12;
+                tinted = page.GetVisualTreeDescendants().OfType<Label>().First(l => l.Text?.StartsWith("レベル") == true).Text;
+            });
+        }
+        finally
+        {
+            foreach (var f in Directory.GetFiles(AppStoragePaths.Wigs, "wig_try_*")) File.Delete(f);
+        }
+        Assert.Contains("Head ノード発見", loaded);
+        Assert.StartsWith("カツラ装着（", attached);
+        Assert.Contains("テクスチャ有り", attached);
+        Assert.StartsWith("レベル 12／", tinted);
+    }
+}
+
