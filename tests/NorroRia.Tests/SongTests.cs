@@ -2,7 +2,8 @@
  * Songs and sound: a song file decoded to 16-bit WAV (WAV as it is, MP3 and M4A through the host's
  * decoding, which runs Debian's ffmpeg) and an unknown kind refused; a made-up song read for its
  * beat, split into lyric sections, given a mood and built into a song scene from the bundled
- * bring_song template; a live voice shifted in pitch after its fixed delay; a scene's audio mixed
+ * bring_song template; a scene's scripted lines spoken by VoicevoxSpeech on the VOICEVOX core
+ * stand-in (48 kHz WAV, mouth shapes, line times; a withheld voice swapped); a live voice shifted in pitch after its fixed delay; a scene's audio mixed
  * down to one 48 kHz track.
  */
 using System.Diagnostics;
@@ -166,6 +167,42 @@ public class SongTests
         Assert.Equal(2, loud.ClippedSamples);
         Assert.Equal(2, loud.PeakBeforeClip, 3);
         Assert.Equal([16384, 32767, -32767], loud.Pcm[..3].Select(v => (int)v));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void A_scenes_script_is_spoken_into_a_wav_with_mouth_shapes_and_line_times()
+    {
+        VoicevoxCore.EnsureDefaultData();
+        Assert.True(VoicevoxSpeech.IsPrepared);
+        var core = VoicevoxCore.Default!;
+        const string scene = """
+            { "actors": [ { "id": "a1", "voice": { "engine": "voicevox", "speaker": "琴詠ニア" } } ],
+              "audio": [ { "id": "talk", "speech": true, "script": [
+                { "id": "s1", "actor": "a1", "text": "こんにちは、みなさん" },
+                { "id": "s2", "actor": "a1", "text": "ぱぴぷぺぽ？", "pause_s": 0.5 } ] } ] }
+            """;
+        var dir = Directory.CreateTempSubdirectory("speech").FullName;
+        var said = new List<string>();
+        var written = Assert.Single(VoicevoxSpeech.SynthScene(core, scene, dir, said.Add));
+        Assert.Equal(("talk", 2), (written.AudioId, written.Lines));
+        // The withheld voice is spoken with the one that stands in for it.
+        Assert.Contains(said, l => l.Contains("栗田まろん"));
+        var wav = File.ReadAllBytes(Path.Combine(dir, written.Wav));
+        var info = LyricLines.WavInfo(wav);
+        Assert.Equal((48000, 1), (info.Rate, info.Channels));
+        Assert.Equal(written.DurationSeconds, info.DataLen / 2 / 48000.0, 2);
+        var meta = JsonNode.Parse(File.ReadAllText(written.MetaPath))!;
+        var lines = meta["lines"]!.AsArray();
+        Assert.Equal(0.2, (double)lines[0]!["at"]!, 2);
+        Assert.Equal((double)lines[0]!["end"]! + 0.5, (double)lines[1]!["at"]!, 2);
+        var visemes = Directory.GetFiles(dir, "*.visemes.json");
+        Assert.Contains("\"MBP\"", File.ReadAllText(Assert.Single(visemes)));
+
+        // Lines with a set time, or actors without a voice, are refused before anything is spoken.
+        Assert.Throws<InvalidOperationException>(() => VoicevoxSpeech.SynthScene(core, scene.Replace("\"id\": \"s1\",", "\"id\": \"s1\", \"at\": 1,"), dir));
+        Assert.Throws<InvalidOperationException>(() => VoicevoxSpeech.SynthScene(core, scene.Replace("\"actor\": \"a1\", \"text\": \"ぱ", "\"actor\": \"a9\", \"text\": \"ぱ"), dir));
+        Assert.Throws<InvalidOperationException>(() => core.Prepare("いない人", "ノーマル"));
         Directory.Delete(dir, true);
     }
 }
