@@ -1,6 +1,7 @@
 /*
  * Sound and streaming: RtmpPublisher publishes to a small RTMP server the test runs on 127.0.0.1
- * (handshake, connect, createStream, publish, then the audio and video messages arrive);
+ * (handshake, connect, createStream, publish, then the audio and video messages arrive), and a
+ * StreamSession publishes the registered encoder's pictures and a WAV played as the microphone to it;
  * LyricSections splits lyrics into sections with their singers' marks; LineTiming shifts a song
  * line and refuses a shift that crosses its neighbour; the presenter keys send the arrows, space
  * and return to next or previous ahead of the system, and a command outside a presentation is
@@ -17,15 +18,12 @@ namespace NorroRia.Tests;
 
 public class MediaTests
 {
-    [Fact]
-    public async Task Rtmp_publish_reaches_the_server_with_its_audio_and_video()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var got = new List<(byte Type, byte[] Body)>();
-        var commands = new List<string>();
-        var server = Task.Run(async () =>
+    /// <summary>
+    /// An RTMP server for one publisher: answers connect, createStream and publish, and keeps the
+    /// commands and the audio, video and data messages until <paramref name="done"/> says so.
+    /// </summary>
+    static Task RtmpServer(TcpListener listener, List<string> commands, List<(byte Type, byte[] Body)> got, Func<List<(byte Type, byte[] Body)>, bool> done) =>
+        Task.Run(async () =>
         {
             using var c = await listener.AcceptTcpClientAsync();
             var s = c.GetStream();
@@ -78,11 +76,20 @@ public class MediaTests
                 }
                 else
                 {
-                    lock (got) got.Add((m.Type, body));
-                    if (m.Type == 9) return;
+                    lock (got) { got.Add((m.Type, body)); if (done(got)) return; }
                 }
             }
         });
+
+    [Fact]
+    public async Task Rtmp_publish_reaches_the_server_with_its_audio_and_video()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var got = new List<(byte Type, byte[] Body)>();
+        var commands = new List<string>();
+        var server = RtmpServer(listener, commands, got, g => g[^1].Type == 9);
 
         await using (var pub = new RtmpPublisher())
         {
@@ -98,6 +105,54 @@ public class MediaTests
         Assert.Equal(new byte[] { 0xAF, 0x01, 1, 2, 3 }, got[0].Body);
         Assert.Equal(9, got[1].Type);
         Assert.Equal(9000, got[1].Body.Length);
+    }
+
+    [Fact]
+    public async Task A_stream_session_publishes_encoded_pictures_and_the_file_mic_to_the_server()
+    {
+        VideoTests.Start();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var got = new List<(byte Type, byte[] Body)>();
+        var commands = new List<string>();
+        // Done once coded pictures and coded sound (not only their headers) have arrived.
+        var server = RtmpServer(listener, commands, got, g => g.Count(m => m.Type == 9 && m.Body[1] == 1) >= 3 && g.Any(m => m.Type == 8 && m.Body[1] == 1));
+        var mic = Path.Combine(Directory.CreateTempSubdirectory("mic").FullName, "mic.wav");
+        File.WriteAllBytes(mic, SongFile.Wav16([new float[48000], new float[48000]], 48000, out _));
+
+        var log = new List<string>();
+        var config = new StreamConfig
+        {
+            Url = $"rtmp://127.0.0.1:{port}/live2", Key = "key-123", Width = 320, Height = 180, Fps = 10,
+            MicFactory = () => new FileMicSource(mic, true, 960), VoiceSemitones = 4, VoiceFormant = 1.12,
+        };
+        await using (var session = new StreamSession(config, l => { lock (log) log.Add(l); }))
+        {
+            Assert.True(await session.StartAsync(), session.FailReason + "\n" + string.Join("\n", log));
+            Assert.Equal(StreamSession.State.On, session.Now);
+            Assert.Equal($"rtmp://127.0.0.1:{port}/live2/***", session.SafeUrl);
+            for (int i = 0; i < 10 && !server.IsCompleted; i++)
+            {
+                Assert.True(session.TryRentBuffer(out var buf));
+                Array.Fill(buf, (byte)(i * 20));
+                session.SubmitVideo(buf, [i * 100L]);
+                await Task.Delay(100);
+            }
+            await server.WaitAsync(TimeSpan.FromSeconds(20));
+            await session.StopAsync();
+            Assert.False(session.Running);
+        }
+        listener.Stop();
+
+        Assert.Equal(["connect", "releaseStream", "FCPublish", "createStream", "publish"], commands.Take(5));
+        Assert.Equal(18, got[0].Type);
+        Assert.Equal("onMetaData", Amf0Reader.ReadAll(got[0].Body)[1]);
+        // The picture's and the sound's decoder headers come first, then the coded key picture.
+        Assert.Contains(got, m => m.Type == 9 && m.Body[0] == 0x17 && m.Body[1] == 0);
+        Assert.Contains(got, m => m.Type == 8 && m.Body[1] == 0);
+        Assert.Equal(0x17, got.First(m => m.Type == 9 && m.Body[1] == 1).Body[0]);
+        Assert.Contains(log, l => l.Contains("file:mic.wav"));
     }
 
     [Fact]

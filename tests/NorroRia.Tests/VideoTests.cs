@@ -23,7 +23,10 @@ public class VideoTests
         return true;
     });
 
-    public VideoTests() => Assert.True(Started.Value);
+    /// <summary>The host's defaults and the program's media registrations, once per test run.</summary>
+    internal static void Start() => Assert.True(Started.Value);
+
+    public VideoTests() => Start();
 
     /// <summary>The program's own start, which registers the media parts of the host.</summary>
     sealed class Registrar : AppDelegate
