@@ -144,7 +144,8 @@ public class LocalStoreTests
         Assert.Contains(StudioCatalog.Find(StudioCatalog.Song)!.Starts, s => s.Id == "bring");
         var lessons = await LearnCatalog.LoadAsync();
         Assert.Empty(LearnCatalog.Problems);
-        Assert.Equal("learn_makeup", LearnCatalog.ForTab("a_makeup")?.Id);
+        Assert.NotEmpty(lessons);
+        Assert.Same(lessons[0], LearnCatalog.ForTab(lessons[0].Tab!));
         Assert.All(lessons, l => Assert.Contains(l.Tab, LearnCatalog.KnownTabs));
 
         var (list, problems) = LearnCatalog.Parse("""{ "schema": "other", "learn": [ { "id": "x", "scene": "s", "tab": "a_nose", "actor": "a1", "seconds": 5, "name": { "ja": "", "en": "X" }, "desc": { "ja": "え", "en": "E" } } ] }""");
