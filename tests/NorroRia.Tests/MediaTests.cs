@@ -132,11 +132,14 @@ public class MediaTests
             Assert.True(await session.StartAsync(), session.FailReason + "\n" + string.Join("\n", log));
             Assert.Equal(StreamSession.State.On, session.Now);
             Assert.Equal($"rtmp://127.0.0.1:{port}/live2/***", session.SafeUrl);
-            for (int i = 0; i < 10 && !server.IsCompleted; i++)
+            // As the page does, a picture is left out while every buffer is still with the sender.
+            for (int i = 0; i < 200 && !server.IsCompleted; i++)
             {
-                Assert.True(session.TryRentBuffer(out var buf));
-                Array.Fill(buf, (byte)(i * 20));
-                session.SubmitVideo(buf, [i * 100L]);
+                if (session.TryRentBuffer(out var buf))
+                {
+                    Array.Fill(buf, (byte)(i * 20));
+                    session.SubmitVideo(buf, [i * 100L]);
+                }
                 await Task.Delay(100);
             }
             await server.WaitAsync(TimeSpan.FromSeconds(20));

@@ -56,8 +56,8 @@ public class VideoTests
         Assert.Equal(RbfxApiResult.Ok, RbfxBridge.Init(ref init));
 
         // The free tier caps the short side at 720 and the length at ten seconds.
-        var (w, h) = VideoExportPlan.SizeOf(ExportAspect.Landscape, ExportQuality.Standard1080);
-        Assert.Equal((1280, 720), (w, h));
+        var (w, h) = VideoExportPlan.SizeOf(ExportAspect.Square, ExportQuality.Standard1080);
+        Assert.Equal((720, 720), (w, h));
         var dir = Directory.CreateTempSubdirectory("export").FullName;
         var o = new VideoExportOptions
         {
@@ -84,7 +84,7 @@ public class VideoTests
         Assert.Equal(0, lead.DelaySeconds, 3);
         Assert.InRange(await VideoProbes.DurationAsync(o.OutputPath), 0.95, 1.1);
         using (var reader = VideoClipReaders.Open(o.OutputPath, 0))
-            Assert.Equal((1280, 720), (reader.Info.Width, reader.Info.Height));
+            Assert.Equal((720, 720), (reader.Info.Width, reader.Info.Height));
 
         // A file without a movie box has no edit list or codec.
         File.WriteAllBytes(Path.Combine(dir, "no.mp4"), Encoding.ASCII.GetBytes("\0\0\0\x10ftypisom\0\0\0\0"));
