@@ -6,7 +6,6 @@
  */
 using System.IO.Compression;
 using System.Text.Json.Nodes;
-using Microsoft.Maui;
 using NorroRia.Presentation;
 using NorroRia.Storage;
 using Xunit;
@@ -17,7 +16,7 @@ public class ArchiveTests
 {
     const string SceneJson = """{ "schema": "atoi-scene-1", "length_s": 4, "actors": [ { "id": "a1", "tracks": {} } ] }""";
 
-    public ArchiveTests() => AppleEssentials.Install(new MainLoop());
+    public ArchiveTests() => VideoTests.Start();
 
     static string NewScene(string prefix)
     {

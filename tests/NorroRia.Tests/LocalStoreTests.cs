@@ -5,7 +5,6 @@
  * catalogues and the rules they are read by; parts of another scene borrowed and undone once.
  */
 using System.Text.Json.Nodes;
-using Microsoft.Maui;
 using NorroRia.Storage;
 using NorroRia.Studio;
 using SixLabors.ImageSharp;
@@ -18,7 +17,7 @@ namespace NorroRia.Tests;
 
 public class LocalStoreTests
 {
-    public LocalStoreTests() => AppleEssentials.Install(new MainLoop());
+    public LocalStoreTests() => VideoTests.Start();
 
     static string Png(string dir, string name, int w, int h, Rgba32 colour)
     {

@@ -17,13 +17,15 @@ public class VideoTests
 {
     static readonly Lazy<bool> Started = new(() =>
     {
+        // The app's folders under the name the host gives them when it starts a delegate of this assembly.
+        Foundation.AppleFolders.AppName = typeof(VideoTests).Assembly.GetName().Name!;
         AppleEssentials.Install(new MainLoop());
         AppleNative.Install();
         new Registrar().Register();
         return true;
     });
 
-    /// <summary>The host's defaults and the program's media registrations, once per test run.</summary>
+    /// <summary>The host's folders and defaults and the program's media registrations, once per test run.</summary>
     internal static void Start() => Assert.True(Started.Value);
 
     public VideoTests() => Start();
