@@ -16,6 +16,11 @@ using Xunit;
 
 namespace NorroRia.Tests;
 
+// The classes that encode through ffmpeg run alone, after the parallel ones, so their load slows no timed test.
+[CollectionDefinition(nameof(MediaTests), DisableParallelization = true)]
+public class MediaTestsCollection;
+
+[Collection(nameof(MediaTests))]
 public class MediaTests
 {
     /// <summary>

@@ -15,6 +15,7 @@ using Xunit;
 
 namespace NorroRia.Tests;
 
+[Collection(nameof(MediaTests))]
 public class SongTests
 {
     /// <summary>A 16-bit stereo WAV of the samples (−1 to 1) on both sides.</summary>

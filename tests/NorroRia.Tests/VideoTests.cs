@@ -14,7 +14,7 @@ using Xunit;
 namespace NorroRia.Tests;
 
 // Alone, after the parallel classes: the engine stand-in has one capture, which other engine tests begin and end.
-[Collection(nameof(RbfxSceneTests))]
+[Collection(nameof(MediaTests))]
 public class VideoTests
 {
     static readonly Lazy<bool> Started = new(() =>
