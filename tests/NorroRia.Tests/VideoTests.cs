@@ -13,17 +13,24 @@ using Xunit;
 
 namespace NorroRia.Tests;
 
+// Alone, after the parallel classes: the engine stand-in has one capture, which other engine tests begin and end.
+[Collection(nameof(MediaTests))]
 public class VideoTests
 {
     static readonly Lazy<bool> Started = new(() =>
     {
+        // The app's folders under the name the host gives them when it starts a delegate of this assembly.
+        Foundation.AppleFolders.AppName = typeof(VideoTests).Assembly.GetName().Name!;
         AppleEssentials.Install(new MainLoop());
         AppleNative.Install();
         new Registrar().Register();
         return true;
     });
 
-    public VideoTests() => Assert.True(Started.Value);
+    /// <summary>The host's folders and defaults and the program's media registrations, once per test run.</summary>
+    internal static void Start() => Assert.True(Started.Value);
+
+    public VideoTests() => Start();
 
     /// <summary>The program's own start, which registers the media parts of the host.</summary>
     sealed class Registrar : AppDelegate
@@ -53,8 +60,8 @@ public class VideoTests
         Assert.Equal(RbfxApiResult.Ok, RbfxBridge.Init(ref init));
 
         // The free tier caps the short side at 720 and the length at ten seconds.
-        var (w, h) = VideoExportPlan.SizeOf(ExportAspect.Landscape, ExportQuality.Standard1080);
-        Assert.Equal((1280, 720), (w, h));
+        var (w, h) = VideoExportPlan.SizeOf(ExportAspect.Square, ExportQuality.Standard1080);
+        Assert.Equal((720, 720), (w, h));
         var dir = Directory.CreateTempSubdirectory("export").FullName;
         var o = new VideoExportOptions
         {
@@ -81,7 +88,7 @@ public class VideoTests
         Assert.Equal(0, lead.DelaySeconds, 3);
         Assert.InRange(await VideoProbes.DurationAsync(o.OutputPath), 0.95, 1.1);
         using (var reader = VideoClipReaders.Open(o.OutputPath, 0))
-            Assert.Equal((1280, 720), (reader.Info.Width, reader.Info.Height));
+            Assert.Equal((720, 720), (reader.Info.Width, reader.Info.Height));
 
         // A file without a movie box has no edit list or codec.
         File.WriteAllBytes(Path.Combine(dir, "no.mp4"), Encoding.ASCII.GetBytes("\0\0\0\x10ftypisom\0\0\0\0"));
