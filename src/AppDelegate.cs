@@ -22,6 +22,7 @@ public class AppDelegate : MauiUIApplicationDelegate
 	{
 		Media.VideoEncoders.Factory = () => new AppleVideoEncoder();
 		Media.PdfRenderers.Factory = () => new ApplePdfRenderer();
+		Media.MediaLibraries.Factory = () => new Media.FolderMediaLibrary();
 		Media.VideoProbes.Factory = AppleVideoProbe.DurationAsync;
 		Media.VideoClipReaders.Factory = AppleVideoClipReader.Open;
 		Media.VideoClipReaders.AudioFactory = AppleVideoClipReader.ReadAudio;
