@@ -2037,12 +2037,12 @@ RBFX_API int rbfx_cloth_release(uint64_t h)
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_cloth_get_counts(uint64_t h, uint32_t *particles, uint32_t *triangles)
+RBFX_API int rbfx_cloth_get_counts(uint64_t h, uint32_t *particles, uint32_t *indices)
 {
     RBFX_LOCK();
-    CHECK_OUT(particles); CHECK_OUT(triangles);
+    CHECK_OUT(particles); CHECK_OUT(indices);
     GET_CLOTH(c, h);
-    *particles = c->count; *triangles = c->triCount;
+    *particles = c->count; *indices = c->triCount * 3;
     return RBFX_OK;
 }
 
