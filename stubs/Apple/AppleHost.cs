@@ -449,7 +449,8 @@ public static class AppleHost
                 : v is IText { Text: { Length: > 0 } text } ? TextSize(v, text, widthConstraint)
                 : Size.Zero;
             double w = v.Width >= 0 ? v.Width : size.Width, h = v.Height >= 0 ? v.Height : size.Height;
-            w = Math.Max(w, v.MinimumWidth); h = Math.Max(h, v.MinimumHeight);
+            if (v.MinimumWidth > w) w = v.MinimumWidth;
+            if (v.MinimumHeight > h) h = v.MinimumHeight;
             return new Size(Math.Min(w, widthConstraint), Math.Min(h, heightConstraint));
         }
 
