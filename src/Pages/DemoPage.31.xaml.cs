@@ -73,6 +73,7 @@ public partial class DemoPage : RbfxHostPage
             bool fix = Environment.GetEnvironmentVariable("EVSALIA_GARMENT_FIX") != "0";
             bool noBaseGarment = Environment.GetEnvironmentVariable("EVSALIA_NO_BASE_GARMENT") == "1";
             using IDisposable bodySpan = OpSpans.Measure(hiddenBody == null ? "体と顔を読む" : "体と顔を読む（服の下の肌を外して）");
+            await BodyAssetInstaller.EnsureInstalledAsync(pattern.BodyId);
             // The first garment goes to LoadBodyAsync only for bone-driven dressing (fix on, baked
             // mode off, base garment allowed). The hidden-skin mask goes only in baked mode with
             // fix on, so the two arguments are never both non-null.
