@@ -1,0 +1,89 @@
+// Tests of the Create screen (DemoPage): its own self-checks run from the start on the host and
+// engine stand-ins (a bundled scene opened, its stills taken along the timeline, a take placed
+// from a WAV, a free-tier video export), and the scene list's classes the page calls in-process.
+using Microsoft.Maui;
+using NorroRia.Motion;
+using NorroRia.Pages;
+using NorroRia.Storage;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class DemoTests
+{
+    private static AppRun Run(string mode, params (string, string)[] env) =>
+        new([("EVSALIA_AUTORUN", "demo-" + mode), ("ATOI_AUTORUN", "demo-" + mode), .. env]);
+
+    private static string Bundled(string file) => Path.Combine(AppContext.BaseDirectory, "scenes", file);
+
+    [Fact]
+    public void ABundledSceneOpensAsTheOpenButtonOpensIt()
+    {
+        using var run = Run("open-ui");
+        Assert.Contains("終了：Opened \"demo_narrated\"", run.WaitFor("[OpenUi] ===== ボタンと同じ道で開く 終了", 60));
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Audio] 鳴らす部品 1「narration」：0.000〜2.000 秒"));
+    }
+
+    [Fact]
+    public void TheSceneIsPosedAlongItsTimelineAndShot()
+    {
+        using var run = Run("scene");
+        run.WaitFor(l => l.StartsWith("[SceneCheck]") && l.Contains(" 枚を "), 90);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Export] 静止画 t=26.200"));
+    }
+
+    [Fact]
+    public void ATakeFromAWavIsPlacedAndTimesTheCaptions()
+    {
+        using var run = Run("record", ("EVSALIA_SCENE", "my_talk"), ("EVSALIA_RECORD_WAV", Bundled("demo_narrated.narration.wav")));
+        var dir = Path.Combine(run.DataHome, "NorroRia", "scenes", "my_talk");
+        Directory.CreateDirectory(dir);
+        File.Copy(Bundled("demo_narrated.scene.json"), Path.Combine(dir, "scene.json"));
+        run.WaitFor("[Record] ===== 録音の確認 終わり", 60);
+        run.Quit();
+        Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
+        Assert.Contains(run.Lines, l => l.Contains("caption narration/s2   1.10〜  1.70秒"));
+    }
+
+    [Fact]
+    public void AFreeTierVideoExportKeepsTheWatermark()
+    {
+        using var run = Run("export");
+        run.WaitFor("[Export] ===== 動画の書き出し 終了", 90);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.Contains("透かし 入"));
+        var written = run.Lines.Single(l => l.StartsWith("[Export] 最大メモリ"));
+        Assert.True(new FileInfo(written[(written.LastIndexOf(' ') + 1)..]).Length > 0);
+    }
+
+    [Fact]
+    public async Task EveryBundledSceneIsListedReadable()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var (entries, _) = await SceneArchive.ListAsync(DemoPage.BundledScenes, 0);
+        Assert.Equal(DemoPage.BundledScenes, entries.Select(e => e.Id));
+        // A narrated scene's length is known once its take is copied; the rest have theirs.
+        Assert.All(entries, e => Assert.True(e.LengthSeconds > 0 || e.LengthApprox, e.Id + ": " + e.Note));
+        Assert.Equal("pres", entries.Single(e => e.Id == "pres_video_6").Genre);
+    }
+
+    [Fact]
+    public async Task ASceneGoesOutAsAZipAndComesBackUnderAFreeName()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var id = "zip_" + Guid.NewGuid().ToString("N")[..8];
+        Directory.CreateDirectory(SceneArchive.SceneDir(id));
+        File.Copy(Bundled("demo_narrated.scene.json"), Path.Combine(SceneArchive.SceneDir(id), "scene.json"));
+        File.Copy(Bundled("demo_narrated.narration.wav"), Path.Combine(SceneArchive.SceneDir(id), "narration.wav"));
+        var motions = await MotionLibrary.LoadAllAsync();
+        var zip = await SceneArchive.ExportAsync(id, motions, [], DateTime.Now, "test");
+        Assert.Equal(2, zip.Files);
+        var back = await SceneArchive.ImportAsync(zip.ZipPath, motions, [], DemoPage.BundledScenes);
+        Assert.Null(back.Refusal);
+        Assert.NotEqual(id, back.SceneId);
+        Assert.True(File.Exists(Path.Combine(SceneArchive.SceneDir(back.SceneId!), "narration.wav")));
+        Assert.Equal(SceneArchive.NameProblem.Bundled, SceneArchive.CheckName("demo_narrated", DemoPage.BundledScenes, null));
+    }
+}
