@@ -153,7 +153,7 @@ public partial class DemoPage : RbfxHostPage
             case "demo-stream-leak": StreamLeakScanCheck(); break;
             case "demo-stream-key": StreamKeyStoreCheck(); break;
             case "demo-live-ui": await LiveUiLoopAsync(); break;
-            case "demo-slides": await RunSlidesCheckAsync(); break;
+            case "demo-slides": await CheckSlidesAsync(); break;
             case "demo-ar-probe": await ArProbeAsync(); break;
             case "demo-ar": await ArModeAutorunAsync(); break;
             case "demo-arcore-probe": await ArCoreProbeAsync(); break;
