@@ -86,4 +86,16 @@ public class DemoTests
         Assert.True(File.Exists(Path.Combine(SceneArchive.SceneDir(back.SceneId!), "narration.wav")));
         Assert.Equal(SceneArchive.NameProblem.Bundled, SceneArchive.CheckName("demo_narrated", DemoPage.BundledScenes, null));
     }
+
+    [Fact]
+    public async Task ATemplateMakesASceneWithItsFieldsFilledIn()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var problems = new List<string>();
+        var id = await SceneTemplate.CreateSceneAsync("talk_intro", new Dictionary<string, string> { ["name"] = "Aoi", ["like"] = "tea" },
+            null, false, DateTime.Now, problems);
+        Assert.Empty(problems);
+        var scene = ScenePlayer.Parse(File.ReadAllText(Path.Combine(SceneTemplate.SceneDir(id!), "scene.json")));
+        Assert.Equal(["はじめまして、Aoiです。", "teaが好きです。"], scene.Audio.Single().Lines.Select(l => ScenePlayer.FillFields(l.Text, scene.Template!.Fields)));
+    }
 }
