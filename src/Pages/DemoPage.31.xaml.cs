@@ -96,6 +96,8 @@ public partial class DemoPage : RbfxHostPage
                 SetStatus(bodyMessage, false);
                 return false;
             }
+            // A body built on the running engine is drawn again.
+            _oldEngineScene = false;
             // Rest points are captured right after a successful body load, before the wig or
             // garments change the scene.
             CaptureRestPoints(_scene, pattern.BodyId);

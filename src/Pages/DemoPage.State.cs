@@ -390,7 +390,7 @@ public partial class DemoPage
 	private Label _hairLevelValue;
 	private System.Diagnostics.Stopwatch _editPanelWatch = new();
 	private double _camAnchorsLiftCm;
-	private System.Diagnostics.Stopwatch _wall = new();
+	private System.Diagnostics.Stopwatch _wall = System.Diagnostics.Stopwatch.StartNew();
 	private List<double> _videoLag = new();
 	private List<string> _videoEvents = new();
 	private List<string> _presenterLog;
