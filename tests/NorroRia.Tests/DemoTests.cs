@@ -26,6 +26,16 @@ public class DemoTests
     }
 
     [Fact]
+    public void ASceneAndItsSoundPlayToTheEndAndAgainAfterRewinding()
+    {
+        using var run = Run("audio");
+        run.WaitFor("[AudioCheck] ===== 録音の確認 終了", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[AudioCheck] 通し：0.000 秒から") && l.EndsWith("場面の 2.500 秒まで"));
+        Assert.Equal(2, run.Lines.Count(l => l.StartsWith("[Audio] 鳴らし始めた「narration」：場面 0.000 秒")));
+    }
+
+    [Fact]
     public void TheSceneIsPosedAlongItsTimelineAndShot()
     {
         using var run = Run("scene");
