@@ -348,7 +348,7 @@ public partial class DemoPage
 	private IDispatcherTimer _videoTimer;
 	private List<View> _tailorExtras = new();
 	private List<Button> _scenePopupRows;
-	private NorroRia.Ui.FloorPlanDrawable _planDraw;
+	private NorroRia.Ui.FloorPlanDrawable _planDraw = new();
 	private KeepLook _keepLook;
 	private DipPhase _dipPhase;
 	private Dictionary<string, CrowdLook> _crowdLook = new();
