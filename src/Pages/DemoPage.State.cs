@@ -348,7 +348,7 @@ public partial class DemoPage
 	private IDispatcherTimer _videoTimer;
 	private List<View> _tailorExtras = new();
 	private List<Button> _scenePopupRows;
-	private NorroRia.Ui.FloorPlanDrawable _planDraw;
+	private NorroRia.Ui.FloorPlanDrawable _planDraw = new();
 	private KeepLook _keepLook;
 	private DipPhase _dipPhase;
 	private Dictionary<string, CrowdLook> _crowdLook = new();
@@ -390,7 +390,7 @@ public partial class DemoPage
 	private Label _hairLevelValue;
 	private System.Diagnostics.Stopwatch _editPanelWatch = new();
 	private double _camAnchorsLiftCm;
-	private System.Diagnostics.Stopwatch _wall = new();
+	private System.Diagnostics.Stopwatch _wall = System.Diagnostics.Stopwatch.StartNew();
 	private List<double> _videoLag = new();
 	private List<string> _videoEvents = new();
 	private List<string> _presenterLog;
