@@ -38,7 +38,7 @@ public sealed partial class ScenePlayer
     }
 
     /// <summary>The repeat mode that loops an entry until the next one (or the scene's end).</summary>
-    public const string RepeatLoop = "loop";
+    public const string RepeatLoop = "until_next";
 
     /// <summary>場面を 1 人分の再生に解く。問題は Problems に、注記は Notes に書く。</summary>
     public static ScenePlayer Resolve(Scene scene, IReadOnlyList<MotionLibrary.Info> library,

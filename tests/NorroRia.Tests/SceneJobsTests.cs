@@ -25,7 +25,7 @@ public class SceneJobsTests
             "moves": [ { "at": 2, "to_m": [1, 0], "duration_s": 2 } ],
             "gaze": [ { "at": 0, "target": "camera" }, { "at": 3, "target": { "point_m": [1, 1.5, 2] } } ],
             "tracks": {
-              "full_body": [ { "motion": "idle", "at": 0, "repeat": "loop" } ],
+              "full_body": [ { "motion": "idle", "at": 0, "repeat": "until_next" } ],
               "face": [ { "expr": "smile", "at": 4, "weight": 0.8, "duration_s": 1 } ] } } ] }
         """;
 

@@ -17,7 +17,7 @@ public class SceneTests
     const string SceneJson = """
         { "schema": "atoi-scene-1", "length_s": 6,
           "actors": [ { "id": "a1", "tracks": {
-            "full_body": [ { "motion": "idle", "at": 0, "repeat": "loop" } ],
+            "full_body": [ { "motion": "idle", "at": 0, "repeat": "until_next" } ],
             "face": [ { "expr": "smile", "at": 1, "weight": 0.8, "duration_s": 2 } ] } } ] }
         """;
 
