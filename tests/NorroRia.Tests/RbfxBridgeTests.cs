@@ -6,6 +6,7 @@ using Xunit;
 
 namespace NorroRia.Tests;
 
+[Collection(nameof(RbfxSceneTests))]
 public class RbfxBridgeTests
 {
     private const string Seed = """

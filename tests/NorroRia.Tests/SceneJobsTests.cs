@@ -12,6 +12,7 @@ using Xunit;
 
 namespace NorroRia.Tests;
 
+[Collection(nameof(RbfxSceneTests))]
 public class SceneJobsTests
 {
     public SceneJobsTests() => AppleEssentials.Install(new MainLoop());
