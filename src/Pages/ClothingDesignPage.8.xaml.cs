@@ -444,8 +444,9 @@ public partial class ClothingDesignPage
         }
 
         await using var bindingsStream = File.OpenRead(bindingsPath);
-        var saved = await JsonSerializer.DeserializeAsync<GarmentBoneBindingsSnapshot>(
-            bindingsStream)
+        var bindings = await JsonSerializer.DeserializeAsync<GarmentBindingsSnapshot>(
+            bindingsStream);
+        var saved = bindings?.BoneBindings
             ?? throw new InvalidDataException("ドレープ側の結線を読み戻せません。");
         // Validate runs against the live vertex count before the equality test.
         saved.Validate(drapedVertexCount);
@@ -457,7 +458,7 @@ public partial class ClothingDesignPage
         var appliqueSummary = await ValidateSavedAppliquesAsync(
             bindingsPath,
             drapedMeshPath,
-            saved.Appliques,
+            bindings.Appliques,
             livePatches,
             panelMaskPaths.Keys);
         return $"ドレープ資産: {GarmentDrapeSnapshot.RuntimeAssetWalkPath} v{version} / 頂点{vertexCount} / パネル{panelCount}{appliqueSummary}";

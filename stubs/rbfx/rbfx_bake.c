@@ -1,7 +1,8 @@
 /*
  * Stand-in for the bridge's cloth bakes (rbfx_cloth_bake_motion, _motion2, _motion3 and
  * _settle). No cloth is simulated: a motion bake carries the garment's start shape through the
- * frames by its own skin weights (each pose is one 3x4 row-major skinning matrix per bone), and a
+ * frames by its own skin weights (each pose is one skinning matrix per bone, twelve floats: the
+ * images of the x, y and z axes, then the translation, as SkinnedPose writes them), and a
  * settle bake hands back the start shape as already at rest. Progress counts finished frames, and
  * a set cancel flag stops the bake with InvalidState.
  */
@@ -40,9 +41,9 @@ static int SkinFrames(uint32_t clothVerts, const float *restXyz, const float *st
                 float w = skinWeights[(size_t)v * 4 + k];
                 if (w <= 0 || bone < 0 || (uint32_t)bone >= boneCount) continue;
                 const float *m = pose + (size_t)bone * 12;
-                x += w * (m[0] * p[0] + m[1] * p[1] + m[2] * p[2] + m[3]);
-                y += w * (m[4] * p[0] + m[5] * p[1] + m[6] * p[2] + m[7]);
-                z += w * (m[8] * p[0] + m[9] * p[1] + m[10] * p[2] + m[11]);
+                x += w * (m[0] * p[0] + m[3] * p[1] + m[6] * p[2] + m[9]);
+                y += w * (m[1] * p[0] + m[4] * p[1] + m[7] * p[2] + m[10]);
+                z += w * (m[2] * p[0] + m[5] * p[1] + m[8] * p[2] + m[11]);
                 total += w;
             }
             if (total > 0) { out[v * 3] = x / total; out[v * 3 + 1] = y / total; out[v * 3 + 2] = z / total; }

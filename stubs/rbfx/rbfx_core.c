@@ -5,8 +5,8 @@
  * main camera, static and animated models (model path, materials per geometry, masks, bones as
  * child nodes, morph names and weights), animation layers (time, weight, speed, advanced by
  * tick), lights, materials created from a path (colour, technique, cull mode, named parameters),
- * the scene's default zone, dynamic meshes, geometry readback, cloth particle grids and capture
- * buffers. Nothing is drawn.
+ * the scene's default zone, dynamic meshes, geometry readback, cloth (particle grids and triangle
+ * meshes) and capture buffers. Nothing is drawn.
  */
 #include "rbfx_stub.h"
 #include "rbfx_model.h"
@@ -1979,25 +1979,33 @@ static void AddLink(Cloth *c, uint32_t a, uint32_t b)
     c->linkCount++;
 }
 
+static Cloth *NewCloth(uint32_t count, size_t *index)
+{
+    if (clothCount_ == clothCapacity_)
+    {
+        clothCapacity_ = clothCapacity_ ? clothCapacity_ * 2 : 8;
+        cloths_ = (Cloth *)realloc(cloths_, clothCapacity_ * sizeof(Cloth));
+    }
+    *index = clothCount_++;
+    Cloth *c = &cloths_[*index];
+    memset(c, 0, sizeof(*c));
+    c->alive = 1;
+    c->count = count;
+    c->pos = (RbfxVector3 *)malloc(c->count * sizeof(RbfxVector3));
+    c->prev = (RbfxVector3 *)malloc(c->count * sizeof(RbfxVector3));
+    c->fixed = (int *)calloc(c->count, sizeof(int));
+    return c;
+}
+
 RBFX_API int rbfx_cloth_create_rect(uint32_t cols, uint32_t rows, float spacing, RbfxVector3 origin, RbfxVector3 right, RbfxVector3 down, uint64_t *out)
 {
     RBFX_LOCK();
     CHECK_OUT(out);
     *out = 0;
     if (cols < 2 || rows < 2 || spacing <= 0) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "cloth grid %ux%u spacing %g", cols, rows, spacing);
-    if (clothCount_ == clothCapacity_)
-    {
-        clothCapacity_ = clothCapacity_ ? clothCapacity_ * 2 : 8;
-        cloths_ = (Cloth *)realloc(cloths_, clothCapacity_ * sizeof(Cloth));
-    }
-    size_t index = clothCount_++;
-    Cloth *c = &cloths_[index];
-    memset(c, 0, sizeof(*c));
-    c->alive = 1;
-    c->cols = cols; c->rows = rows; c->count = cols * rows;
-    c->pos = (RbfxVector3 *)malloc(c->count * sizeof(RbfxVector3));
-    c->prev = (RbfxVector3 *)malloc(c->count * sizeof(RbfxVector3));
-    c->fixed = (int *)calloc(c->count, sizeof(int));
+    size_t index;
+    Cloth *c = NewCloth(cols * rows, &index);
+    c->cols = cols; c->rows = rows;
     right = Normalize(right);
     down = Normalize(down);
     for (uint32_t y = 0; y < rows; y++)
@@ -2024,6 +2032,47 @@ RBFX_API int rbfx_cloth_create_rect(uint32_t cols, uint32_t rows, float spacing,
             }
         }
     }
+    *out = MAKE_HANDLE(K_CLOTH, index);
+    return RBFX_OK;
+}
+
+static int CompareEdges(const void *a, const void *b)
+{
+    uint64_t x = *(const uint64_t *)a, y = *(const uint64_t *)b;
+    return x < y ? -1 : x > y;
+}
+
+/* A cloth of any triangle mesh: one particle per vertex and one link per distinct triangle edge. */
+RBFX_API int rbfx_cloth_create_from_mesh(uint32_t vertexCount, const RbfxVector3 *vertices, uint32_t indexCount, const uint32_t *indices, uint64_t *out)
+{
+    RBFX_LOCK();
+    CHECK_OUT(out);
+    *out = 0;
+    if (!vertices || vertexCount == 0 || !indices || indexCount == 0 || indexCount % 3 != 0)
+        return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "cloth mesh of %u vertices and %u indices", vertexCount, indexCount);
+    for (uint32_t i = 0; i < indexCount; i++)
+        if (indices[i] >= vertexCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "cloth index %u of %u vertices", indices[i], vertexCount);
+    size_t index;
+    Cloth *c = NewCloth(vertexCount, &index);
+    memcpy(c->pos, vertices, c->count * sizeof(RbfxVector3));
+    memcpy(c->prev, c->pos, c->count * sizeof(RbfxVector3));
+    c->triCount = indexCount / 3;
+    c->tris = (uint32_t *)malloc(indexCount * sizeof(uint32_t));
+    memcpy(c->tris, indices, indexCount * sizeof(uint32_t));
+    uint64_t *edges = (uint64_t *)malloc(indexCount * sizeof(uint64_t));
+    for (uint32_t i = 0; i < indexCount; i++)
+    {
+        uint32_t a = indices[i], b = indices[i % 3 == 2 ? i - 2 : i + 1];
+        edges[i] = a < b ? ((uint64_t)a << 32) | b : ((uint64_t)b << 32) | a;
+    }
+    qsort(edges, indexCount, sizeof(uint64_t), CompareEdges);
+    c->links = (ClothLink *)malloc(indexCount * sizeof(ClothLink));
+    for (uint32_t i = 0; i < indexCount; i++)
+    {
+        uint32_t a = (uint32_t)(edges[i] >> 32), b = (uint32_t)edges[i];
+        if ((i == 0 || edges[i] != edges[i - 1]) && a != b) AddLink(c, a, b);
+    }
+    free(edges);
     *out = MAKE_HANDLE(K_CLOTH, index);
     return RBFX_OK;
 }

@@ -713,14 +713,6 @@ RBFX_API int32_t rbfx_cloth_clear_tethers(uint64_t a0)
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_cloth_create_from_mesh(uint32_t a0, RbfxVector3 *a1, uint32_t a2, uint32_t *a3, uint64_t *a4)
-{
-    RBFX_LOCK();
-    if (a4) memset(a4, 0, sizeof *a4);
-    if (a4) *a4 = rbfx_stub_new_handle();
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_cloth_set_bend_compliance(uint64_t a0, float a1, uint32_t *a2)
 {
     RBFX_LOCK();

@@ -46,19 +46,11 @@ public class ClothingTests
     }
 
     /// <summary>The program run with a page check; the sample actor's body is written first.</summary>
-    static AppRun Run(string mode)
+    static AppRun Run(string mode, params (string, string)[] more)
     {
-        // RbfxHostPage opens the engine from BundlePath/Contents/Resources, while the host stand-in's
-        // ResourcePath (where the build puts it) is ../Resources: linked until the page reads that.
-        var bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../.."));
-        if (!Directory.Exists(Path.Combine(bin, "Contents", "Resources")))
-        {
-            Directory.CreateDirectory(Path.Combine(bin, "Contents"));
-            Directory.CreateSymbolicLink(Path.Combine(bin, "Contents", "Resources"), Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../Resources")));
-        }
         var data = Directory.CreateTempSubdirectory("clothing").FullName;
         WriteBody(Path.Combine(data, "NorroRia"), "h165_slender");
-        return new AppRun(("XDG_DATA_HOME", data), ("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode));
+        return new AppRun([("XDG_DATA_HOME", data), ("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode), .. more]);
     }
 
     /// <summary>Runs a page check up to the line that starts with last and asserts no NG came before it.</summary>
@@ -95,6 +87,15 @@ public class ClothingTests
     {
         var lines = CheckUpTo("user-pattern", "[UserPatternCheck] 数 衣装 tall");
         Assert.Equal(3, lines.Count(l => l.StartsWith("[UserPatternCheck] OK 衣装・")));
+    }
+
+    [Fact]
+    public void TheDrapedGarmentIsSavedAndReadBack()
+    {
+        using var run = Run("garment-save", ("ATOI_BODY", "h165_slender"));
+        var saved = run.WaitFor("[GarmentSave] 保存の結果", 120);
+        run.Quit();
+        Assert.Contains("ドレープ状態を保存しました", saved);
     }
 
     /// <summary>骨 2 本の動き：腰は動かず、背骨が毎フレーム x へ 0.5 cm ずれる（3×4 の列優先）。</summary>
