@@ -131,14 +131,18 @@ public class ClothingTests
         var bake = bakes["skirt"];
         Assert.Equal((12, skirt.Input.VertexCount), (bake.Frames, bake.Verts));
         Assert.All(bake.Positions, x => Assert.True(float.IsFinite(x)));
+        // The cloth follows its bones: what the spine carries has moved 7 × 0.5 cm by the last frame, the rest stays.
+        var moved = Enumerable.Range(0, bake.Verts).Select(v => bake.Frame(11)[v * 3] - bake.Frame(0)[v * 3]).ToArray();
+        Assert.Equal(bake.Verts, moved.Count(m => Math.Abs(m) < 0.01f || Math.Abs(m - 3.5f) < 0.01f));
+        Assert.Contains(moved, m => m > 3.49f);
 
         var dir = Path.Combine(BakeStore.Root, "tube", "motion");
         BakeStore.Save(dir, bakes, new { scene = "motion" });
         Assert.Equal(bake.Positions, BakeStore.TryLoad(dir, ["skirt"])!["skirt"].Positions);
 
         var check = BakeCheck.Measure(seed, poses, [new BakeCheck.Layer("skirt", bake)]);
-        Assert.True(check.CheckedFrames > 0);
-        Assert.Equal(0, check.Skin.Total);
+        // Frames 4, 6, 8 and 10 are checked; the cloth pokes through only where the spine has moved off the hips.
+        Assert.Equal((4, 3), (check.CheckedFrames, check.Skin.FramesWithPoke));
     }
 
     [Fact]
