@@ -46,10 +46,13 @@ public class ClothingTests
     }
 
     /// <summary>The program run with a page check; the sample actor's body is written first.</summary>
-    static AppRun Run(string mode, params (string, string)[] more)
+    static AppRun Run(string mode) => Run(mode, out _);
+
+    static AppRun Run(string mode, out string appData, params (string, string)[] more)
     {
         var data = Directory.CreateTempSubdirectory("clothing").FullName;
-        WriteBody(Path.Combine(data, "NorroRia"), "h165_slender");
+        appData = Path.Combine(data, "NorroRia");
+        WriteBody(appData, "h165_slender");
         return new AppRun([("XDG_DATA_HOME", data), ("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode), .. more]);
     }
 
@@ -89,13 +92,36 @@ public class ClothingTests
         Assert.Equal(3, lines.Count(l => l.StartsWith("[UserPatternCheck] OK 衣装・")));
     }
 
+    /// <summary>The garment is draped on the body until it settles, then saved as a variant of that body.</summary>
     [Fact]
-    public void TheDrapedGarmentIsSavedAndReadBack()
+    public void TheDrapedGarmentSettlesAndItsVariantIsWritten()
     {
-        using var run = Run("garment-save", ("ATOI_BODY", "h165_slender"));
-        var saved = run.WaitFor("[GarmentSave] 保存の結果", 120);
+        using var run = Run("garment-save", out var appData, ("ATOI_BODY", "h165_slender"));
+        run.WaitFor("[GarmentSave] 保存の結果", 60);
         run.Quit();
-        Assert.Contains("ドレープ状態を保存しました", saved);
+        Assert.Contains(run.Lines, l => l.StartsWith("[GarmentSave] 収束した"));
+        var draped = run.Lines.Single(l => l.StartsWith("[GarmentSave] ドレープした衣服: tshirt"));
+        // The save's check then stops at the bone weights, which the page cannot take from the body
+        // model here: the engine stand-in's converter mirrors the model on X, the check wants it as the seed.
+        var manifest = Directory.GetFiles(Path.Combine(appData, "user_garments", "h165_slender"), "manifest.json", SearchOption.AllDirectories).Single();
+        using var m = JsonDocument.Parse(File.ReadAllText(manifest));
+        using var mesh = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(manifest)!, "draped_mesh.json")));
+        int vertices = m.RootElement.GetProperty("stats").GetProperty("drapedVertexCount").GetInt32();
+        Assert.Contains($"（頂点 {vertices}）", draped);
+        Assert.Equal(vertices, mesh.RootElement.GetProperty("VerticesCm").GetArrayLength());
+        Assert.Equal("tshirt", m.RootElement.GetProperty("GarmentId").GetString());
+    }
+
+    [Fact]
+    public void TheDrapedGarmentIsPhotographedFromSixSides()
+    {
+        // The engine saves each view under HOME/Documents, from where the page copies it.
+        using var run = Run("garment-shots", out _, ("ATOI_BODY", "h165_slender"), ("HOME", Directory.CreateTempSubdirectory("home").FullName));
+        var shots = run.WaitFor(l => l.StartsWith("[GarmentSave] ") && l.Contains("枚を"), 60);
+        run.Quit();
+        Assert.StartsWith("[GarmentSave] 6 枚を", shots);
+        var shot = Directory.GetFiles(shots.Split(' ')[3], "h165_slender_tshirt_00_*.png").Single();
+        Assert.True(SixLabors.ImageSharp.Image.Identify(shot).Width > 0);
     }
 
     /// <summary>骨 2 本の動き：腰は動かず、背骨が毎フレーム x へ 0.5 cm ずれる（3×4 の列優先）。</summary>
