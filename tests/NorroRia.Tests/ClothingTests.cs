@@ -92,18 +92,18 @@ public class ClothingTests
         Assert.Equal(3, lines.Count(l => l.StartsWith("[UserPatternCheck] OK 衣装・")));
     }
 
-    /// <summary>The garment is draped on the body until it settles, then saved as a variant of that body.</summary>
+    /// <summary>The garment is draped on the bundled body until it settles, then saved as a variant of that body.</summary>
     [Fact]
     public void TheDrapedGarmentSettlesAndItsVariantIsWritten()
     {
-        using var run = Run("garment-save", out var appData, ("ATOI_BODY", "h165_slender"));
+        using var run = Run("garment-save", out var appData);
         run.WaitFor("[GarmentSave] 保存の結果", 60);
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[GarmentSave] 収束した"));
         var draped = run.Lines.Single(l => l.StartsWith("[GarmentSave] ドレープした衣服: tshirt"));
         // The save's check then stops at the bone weights, which the page cannot take from the body
         // model here: the engine stand-in's converter mirrors the model on X, the check wants it as the seed.
-        var manifest = Directory.GetFiles(Path.Combine(appData, "user_garments", "h165_slender"), "manifest.json", SearchOption.AllDirectories).Single();
+        var manifest = Directory.GetFiles(Path.Combine(appData, "user_garments", "h165_muscular"), "manifest.json", SearchOption.AllDirectories).Single();
         using var m = JsonDocument.Parse(File.ReadAllText(manifest));
         using var mesh = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(manifest)!, "draped_mesh.json")));
         int vertices = m.RootElement.GetProperty("stats").GetProperty("drapedVertexCount").GetInt32();
