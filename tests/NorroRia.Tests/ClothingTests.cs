@@ -66,16 +66,14 @@ public class ClothingTests
         return run.Lines;
     }
 
-    // The drape that follows in both checks needs cloth from a mesh, which the engine stand-in
-    // does not simulate: each check is followed up to the drape.
+    // Each check is followed up to the jobs its test names; the drape has tests of its own below.
     [Fact]
     public void TheWorkshopOpensTheActorPicksEachGarmentEditsSizesAndKeepsPresets()
     {
-        var lines = CheckUpTo("clothing-page", "[ClothingCheck] OK 3D を更新");
+        var lines = CheckUpTo("clothing-page", "[ClothingCheck] OK 組を選び直す");
         Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 直接開いた：OK 準備 人体・型紙・3D"));
         Assert.Equal(8, lines.Count(l => l.StartsWith("[ClothingCheck] OK 服 ")));
         Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 入切：長袖"));
-        Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 組を選び直す"));
     }
 
     [Fact]
