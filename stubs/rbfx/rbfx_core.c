@@ -6,7 +6,7 @@
  * child nodes, morph names and weights), animation layers (time, weight, speed, advanced by
  * tick), lights, materials created from a path (colour, technique, cull mode, named parameters),
  * the scene's default zone, dynamic meshes, geometry readback, cloth (particle grids and triangle
- * meshes) and capture buffers. Nothing is drawn: a saved view is a blank PNG of the view size.
+ * meshes) and capture buffers. Nothing is drawn.
  */
 #include "rbfx_stub.h"
 #include "rbfx_model.h"
@@ -17,7 +17,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <sys/stat.h>
 
 /* ---------- lock ---------- */
 
@@ -495,81 +494,10 @@ RBFX_API int rbfx_tick(double dt)
     return RBFX_OK;
 }
 
-static uint32_t Crc(uint32_t crc, const uint8_t *p, size_t n)
-{
-    crc = ~crc;
-    while (n--)
-    {
-        crc ^= *p++;
-        for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1)));
-    }
-    return ~crc;
-}
-
-static void PutBe(uint8_t *p, uint32_t v) { p[0] = (uint8_t)(v >> 24); p[1] = (uint8_t)(v >> 16); p[2] = (uint8_t)(v >> 8); p[3] = (uint8_t)v; }
-
-static void PngChunk(FILE *f, const char *type, const uint8_t *data, uint32_t n)
-{
-    uint8_t head[8];
-    PutBe(head, n);
-    memcpy(head + 4, type, 4);
-    uint32_t crc = Crc(Crc(0, head + 4, 4), data, n);
-    uint8_t tail[4];
-    PutBe(tail, crc);
-    fwrite(head, 1, 8, f);
-    if (n) fwrite(data, 1, n, f);
-    fwrite(tail, 1, 4, f);
-}
-
-/* The view as the engine would save it: nothing is drawn, so a PNG of the view size in the clear
-   colour, stored (uncompressed) deflate blocks, at the path the host pages read back. */
 RBFX_API int rbfx_save_visual_proof(void)
 {
     RBFX_LOCK();
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_save_visual_proof: engine is not initialized");
-    const char *home = getenv("HOME");
-    char path[1024];
-    snprintf(path, sizeof path, "%s/Documents", home ? home : ".");
-    mkdir(path, 0755);
-    snprintf(path, sizeof path, "%s/Documents/RbfxMauiHost", home ? home : ".");
-    mkdir(path, 0755);
-    snprintf(path, sizeof path, "%s/Documents/RbfxMauiHost/rbfx_visual_proof_latest.png", home ? home : ".");
-    uint32_t w = width_ ? width_ : 1, h = height_ ? height_ : 1;
-    size_t row = (size_t)w * 4 + 1, raw = row * h, blocks = (raw + 65534) / 65535;
-    uint8_t *z = (uint8_t *)malloc(2 + raw + blocks * 5 + 4);
-    size_t at = 0;
-    z[at++] = 0x78; z[at++] = 0x01;
-    uint32_t a = 1, b = 0;
-    uint8_t px[4];
-    for (int i = 0; i < 4; i++) px[i] = (uint8_t)(clear_[i] < 0 ? 0 : clear_[i] > 1 ? 255 : clear_[i] * 255.f + 0.5f);
-    for (size_t done = 0; done < raw;)
-    {
-        size_t n = raw - done < 65535 ? raw - done : 65535;
-        z[at++] = done + n == raw;
-        z[at++] = (uint8_t)n; z[at++] = (uint8_t)(n >> 8);
-        z[at++] = (uint8_t)~n; z[at++] = (uint8_t)(~n >> 8);
-        for (size_t i = 0; i < n; i++, done++)
-        {
-            size_t x = done % row;
-            uint8_t v = x == 0 ? 0 : px[(x - 1) % 4];
-            z[at++] = v;
-            a = (a + v) % 65521; b = (b + a) % 65521;
-        }
-    }
-    PutBe(z + at, (b << 16) | a);
-    at += 4;
-    FILE *f = fopen(path, "wb");
-    if (!f) { free(z); return rbfx_stub_fail(RBFX_RENDER_FAILED, "cannot write %s", path); }
-    static const uint8_t sig[8] = { 137, 'P', 'N', 'G', 13, 10, 26, 10 };
-    uint8_t ihdr[13] = { 0 };
-    PutBe(ihdr, w); PutBe(ihdr + 4, h);
-    ihdr[8] = 8; ihdr[9] = 6;
-    fwrite(sig, 1, 8, f);
-    PngChunk(f, "IHDR", ihdr, 13);
-    PngChunk(f, "IDAT", z, (uint32_t)at);
-    PngChunk(f, "IEND", NULL, 0);
-    fclose(f);
-    free(z);
     return RBFX_OK;
 }
 

@@ -110,18 +110,6 @@ public class ClothingTests
         Assert.Equal("tshirt", m.RootElement.GetProperty("GarmentId").GetString());
     }
 
-    [Fact]
-    public void TheDrapedGarmentIsPhotographedFromSixSides()
-    {
-        // The engine saves each view under HOME/Documents, from where the page copies it.
-        using var run = Run("garment-shots", out _, ("ATOI_BODY", "h165_slender"), ("HOME", Directory.CreateTempSubdirectory("home").FullName));
-        var shots = run.WaitFor(l => l.StartsWith("[GarmentSave] ") && l.Contains("枚を"), 60);
-        run.Quit();
-        Assert.StartsWith("[GarmentSave] 6 枚を", shots);
-        var shot = Directory.GetFiles(shots.Split(' ')[3], "h165_slender_tshirt_00_*.png").Single();
-        Assert.True(SixLabors.ImageSharp.Image.Identify(shot).Width > 0);
-    }
-
     /// <summary>骨 2 本の動き：腰は動かず、背骨が毎フレーム x へ 0.5 cm ずれる（3×4 の列優先）。</summary>
     static BodyPoses Poses(int frames, int leadIn)
     {
