@@ -48,12 +48,12 @@ public class ClothingTests
     /// <summary>The program run with a page check; the sample actor's body is written first.</summary>
     static AppRun Run(string mode) => Run(mode, out _);
 
-    static AppRun Run(string mode, out string appData, params (string, string)[] more)
+    static AppRun Run(string mode, out string appData)
     {
         var data = Directory.CreateTempSubdirectory("clothing").FullName;
         appData = Path.Combine(data, "NorroRia");
         WriteBody(appData, "h165_slender");
-        return new AppRun([("XDG_DATA_HOME", data), ("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode), .. more]);
+        return new AppRun(("XDG_DATA_HOME", data), ("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode));
     }
 
     /// <summary>Runs a page check up to the line that starts with last and asserts no NG came before it.</summary>
