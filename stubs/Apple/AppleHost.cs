@@ -440,7 +440,7 @@ public static class AppleHost
         /// <summary>
         /// Nothing is drawn here: a layout (or page, border, scroll view) wants what its
         /// cross-platform measure says, as a UIKit container view asks it; a view with text wants
-        /// the text's size (see TextSize); any view takes the size it requests, and at least its minimum.
+        /// the text's size (see TextSize); any view takes the size it requests.
         /// </summary>
         public override Size GetDesiredSize(double widthConstraint, double heightConstraint)
         {
@@ -449,8 +449,6 @@ public static class AppleHost
                 : v is IText { Text: { Length: > 0 } text } ? TextSize(v, text, widthConstraint)
                 : Size.Zero;
             double w = v.Width >= 0 ? v.Width : size.Width, h = v.Height >= 0 ? v.Height : size.Height;
-            if (v.MinimumWidth > w) w = v.MinimumWidth;
-            if (v.MinimumHeight > h) h = v.MinimumHeight;
             return new Size(Math.Min(w, widthConstraint), Math.Min(h, heightConstraint));
         }
 
