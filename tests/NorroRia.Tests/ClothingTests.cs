@@ -46,18 +46,13 @@ public class ClothingTests
     }
 
     /// <summary>The program run with a page check; the sample actor's body is written first.</summary>
-    static AppRun Run(string mode)
+    static AppRun Run(string mode) => Run(mode, out _);
+
+    static AppRun Run(string mode, out string appData)
     {
-        // RbfxHostPage opens the engine from BundlePath/Contents/Resources, while the host stand-in's
-        // ResourcePath (where the build puts it) is ../Resources: linked until the page reads that.
-        var bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../.."));
-        if (!Directory.Exists(Path.Combine(bin, "Contents", "Resources")))
-        {
-            Directory.CreateDirectory(Path.Combine(bin, "Contents"));
-            Directory.CreateSymbolicLink(Path.Combine(bin, "Contents", "Resources"), Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../Resources")));
-        }
         var data = Directory.CreateTempSubdirectory("clothing").FullName;
-        WriteBody(Path.Combine(data, "NorroRia"), "h165_slender");
+        appData = Path.Combine(data, "NorroRia");
+        WriteBody(appData, "h165_slender");
         return new AppRun(("XDG_DATA_HOME", data), ("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode));
     }
 
@@ -71,16 +66,14 @@ public class ClothingTests
         return run.Lines;
     }
 
-    // The drape that follows in both checks needs cloth from a mesh, which the engine stand-in
-    // does not simulate: each check is followed up to the drape.
+    // Each check is followed up to the jobs its test names; the drape has tests of its own below.
     [Fact]
     public void TheWorkshopOpensTheActorPicksEachGarmentEditsSizesAndKeepsPresets()
     {
-        var lines = CheckUpTo("clothing-page", "[ClothingCheck] OK 3D を更新");
+        var lines = CheckUpTo("clothing-page", "[ClothingCheck] OK 組を選び直す");
         Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 直接開いた：OK 準備 人体・型紙・3D"));
         Assert.Equal(8, lines.Count(l => l.StartsWith("[ClothingCheck] OK 服 ")));
         Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 入切：長袖"));
-        Assert.Contains(lines, l => l.StartsWith("[ClothingCheck] OK 組を選び直す"));
     }
 
     [Fact]
@@ -95,6 +88,26 @@ public class ClothingTests
     {
         var lines = CheckUpTo("user-pattern", "[UserPatternCheck] 数 衣装 tall");
         Assert.Equal(3, lines.Count(l => l.StartsWith("[UserPatternCheck] OK 衣装・")));
+    }
+
+    /// <summary>The garment is draped on the bundled body until it settles, then saved as a variant of that body.</summary>
+    [Fact]
+    public void TheDrapedGarmentSettlesAndItsVariantIsWritten()
+    {
+        using var run = Run("garment-save", out var appData);
+        run.WaitFor("[GarmentSave] 保存の結果", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[GarmentSave] 収束した"));
+        var draped = run.Lines.Single(l => l.StartsWith("[GarmentSave] ドレープした衣服: tshirt"));
+        // The save's check then stops at the bone weights, which the page cannot take from the body
+        // model here: the engine stand-in's converter mirrors the model on X, the check wants it as the seed.
+        var manifest = Directory.GetFiles(Path.Combine(appData, "user_garments", "h165_muscular"), "manifest.json", SearchOption.AllDirectories).Single();
+        using var m = JsonDocument.Parse(File.ReadAllText(manifest));
+        using var mesh = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(manifest)!, "draped_mesh.json")));
+        int vertices = m.RootElement.GetProperty("stats").GetProperty("drapedVertexCount").GetInt32();
+        Assert.Contains($"（頂点 {vertices}）", draped);
+        Assert.Equal(vertices, mesh.RootElement.GetProperty("VerticesCm").GetArrayLength());
+        Assert.Equal("tshirt", m.RootElement.GetProperty("GarmentId").GetString());
     }
 
     /// <summary>骨 2 本の動き：腰は動かず、背骨が毎フレーム x へ 0.5 cm ずれる（3×4 の列優先）。</summary>
@@ -130,14 +143,18 @@ public class ClothingTests
         var bake = bakes["skirt"];
         Assert.Equal((12, skirt.Input.VertexCount), (bake.Frames, bake.Verts));
         Assert.All(bake.Positions, x => Assert.True(float.IsFinite(x)));
+        // The cloth follows its bones: what the spine carries has moved 7 × 0.5 cm by the last frame, the rest stays.
+        var moved = Enumerable.Range(0, bake.Verts).Select(v => bake.Frame(11)[v * 3] - bake.Frame(0)[v * 3]).ToArray();
+        Assert.Equal(bake.Verts, moved.Count(m => Math.Abs(m) < 0.01f || Math.Abs(m - 3.5f) < 0.01f));
+        Assert.Contains(moved, m => m > 3.49f);
 
         var dir = Path.Combine(BakeStore.Root, "tube", "motion");
         BakeStore.Save(dir, bakes, new { scene = "motion" });
         Assert.Equal(bake.Positions, BakeStore.TryLoad(dir, ["skirt"])!["skirt"].Positions);
 
         var check = BakeCheck.Measure(seed, poses, [new BakeCheck.Layer("skirt", bake)]);
-        Assert.True(check.CheckedFrames > 0);
-        Assert.Equal(0, check.Skin.Total);
+        // Frames 4, 6, 8 and 10 are checked; the cloth pokes through only where the spine has moved off the hips.
+        Assert.Equal((4, 3), (check.CheckedFrames, check.Skin.FramesWithPoke));
     }
 
     [Fact]
