@@ -20,7 +20,7 @@ public class DemoTests
     public void ABundledSceneOpensAsTheOpenButtonOpensIt()
     {
         using var run = Run("open-ui");
-        Assert.Contains("終了：Opened \"demo_narrated\"", run.WaitFor("[OpenUi] ===== ボタンと同じ道で開く 終了", 60));
+        Assert.Contains("終了：Opened \"Narrated sample\"", run.WaitFor("[OpenUi] ===== ボタンと同じ道で開く 終了", 60));
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[Audio] 鳴らす部品 1「narration」：0.000〜2.000 秒"));
     }
