@@ -49,6 +49,8 @@ public partial class DemoPage
 
     // ---------- 描き込み ----------
 
+    protected override void AfterScreenTick() => StreamAfterTick();
+
     /// <summary>本線の 1 周のあと、配信の目盛りに来た画を読んで送る。
     /// 抜けた目盛りは同じ画で埋める（多くて 30 枚）。演者を隠している間は札の字を重ねる。</summary>
     private void StreamAfterTick()
