@@ -1,8 +1,16 @@
-// Tests of the shell's screens: the licences list read by LicensesPage from licenses/licenses.json
-// (through the program's own "licenses-page" self-check), the presentation prompt built from its bundled template, and the
-// Library's one-shot LAN send and receive of a ZIP over 127.0.0.1.
+// Tests of the shell's screens: the Settings rows and the licences list read by LicensesPage from
+// licenses/licenses.json (through the program's own "licenses-page" self-check), the frame and tabs
+// ("ui-chrome"), the voice credits sheet, the presentation prompt built from its bundled template,
+// the Library's one-shot LAN send and receive of a ZIP over 127.0.0.1, and the QR page that shows
+// the address of a transfer and the Library's delete of a neutral face that expressions still use
+// (on the host, alone: they run their own UIApplication.Main, where no one answers a dialog).
 using System.Diagnostics;
+using Foundation;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
 using NorroRia.Localization;
+using NorroRia.Pages;
 using NorroRia.Presentation;
 using NorroRia.Storage;
 using Xunit;
@@ -44,6 +52,74 @@ public class ShellTests
             Assert.True(finished, "the list was not checked: " + string.Join("\n", lines));
             Assert.Contains(lines, l => l.StartsWith("[Licenses] ") && l.Contains("15"));
             Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK 行の数 15"));
+            Assert.Contains("[LicCheck] OK 「ライセンス」を押して → //licenses", lines);
+            Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK settings_support ") && l.EndsWith("→ https://app-site.example/en/support"));
+            Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK settings_privacy_policy ") && l.EndsWith("→ https://app-site.example/en/privacy"));
+            Assert.Contains(lines, l => l.StartsWith("[LicCheck] OK settings_report ") && l.Contains("→ mailto:support@app-site.example"));
+        }
+    }
+
+    [Fact]
+    public void EveryTabPageIsFramedAndTheTabsAndGearReachTheirPages()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "ui-chrome"), ("ATOI_UICHROME_NO3D", "1"));
+        run.WaitFor("[UiChrome] まとめ", 75);
+        run.Quit();
+        Assert.Contains("[UiChrome] ===== 開始：下の帯 Studio・Actor・Assets・Library・言葉 en =====", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[UiChrome] 向きを変えた home：下の帯"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[UiChrome] settings：題「Settings」・上の帯だけ"));
+        Assert.Contains("[UiChrome] OK 右上の歯車 → //settings", run.Lines);
+        Assert.Contains("[UiChrome] まとめ：NG 0・字の欠け 0", run.Lines);
+    }
+
+    [Fact]
+    public void OverlappingNavigationsLeaveNoSectionHalfwayAndEveryPageReachable()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "nav-overlap"), ("ATOI_NAV_OVERLAP_ROUNDS", "1"));
+        run.WaitFor("[NavOverlap]   OK B", 75);
+        run.Quit();
+        Assert.Contains("[NavOverlap]   OK A 同じ順番で 3 つ（アクター・作品・メイク）", run.Lines);
+        Assert.Contains("[NavOverlap]   → 投げた 0・今の頁 //actor・途中のまま なし", run.Lines);
+        Assert.DoesNotContain(run.Lines, l => l.StartsWith("[NavOverlap]   NG"));
+    }
+
+    [Fact]
+    public void TheVoiceCreditsRowOfSettingsOpensTheCreditsOfEveryVoice()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "voice-credits"));
+        run.WaitFor("[VoiceCredits] OK 板を閉じた", 60);
+        run.Quit();
+        Assert.Contains("[VoiceCredits] OK 設定：声のクレジットの板が出た", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[VoiceCredits] OK 声の行 9（表の数 9"));
+        Assert.Contains("[VoiceCredits] OK 行の見出し「VOICEVOX:冥鳴ひまり (Meimei Himari)」（「VOICEVOX:冥鳴ひまり (Meimei Himari)」のはず）", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[VoiceCredits] OK 英語の画面でクレジットの外に日本語が混ざっていない"));
+    }
+
+    static List<string> Names(DataManagementPage page) =>
+        ((IEnumerable<DataFileItem>)page.FindByName<CollectionView>("FileListView").ItemsSource).Select(i => i.DisplayName).ToList();
+
+    [Fact]
+    public void TheLibraryListsExpressionsByTheirNamesNewestFirstAndSearchesThem()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var dir = Directory.CreateDirectory(AppStoragePaths.FacialExpressions).FullName;
+        File.WriteAllText(Path.Combine(dir, "fexp_lib1.json"), """{"displayName":"Smile","capturedAt":"2026-01-02T03:04:05Z"}""");
+        File.WriteAllText(Path.Combine(dir, "fexp_lib2.json"), """{"displayName":"Frown","capturedAt":"2026-03-02T03:04:05Z"}""");
+        File.WriteAllText(Path.Combine(dir, "fexp_lib3.json"), "not json");
+        File.WriteAllText(Path.Combine(dir, "note_lib.json"), """{"displayName":"Not an expression"}""");
+        try
+        {
+            var page = new DataManagementPage();
+            var names = Names(page);
+            Assert.True(names.IndexOf("Frown") < names.IndexOf("Smile"), string.Join(",", names));
+            Assert.Contains("fexp_lib3", names);
+            Assert.DoesNotContain("Not an expression", names);
+            page.FindByName<SearchBar>("SearchBar").Text = " smi ";
+            Assert.Equal(new[] { "Smile" }, Names(page));
+        }
+        finally
+        {
+            foreach (var f in Directory.GetFiles(dir, "*_lib*.json")) File.Delete(f);
         }
     }
 
@@ -114,5 +190,117 @@ public class ShellTests
     {
         Assert.Equal(Str.Lib_ErrNeedStandbyQr, LocalHttpTransfer.CheckScannedUrl("http://10.0.0.2:8765/download", "upload"));
         Assert.Equal(Str.Lib_ErrNotLibraryQr, LocalHttpTransfer.CheckScannedUrl("http://10.0.0.2:80/upload", "upload"));
+    }
+}
+
+[CollectionDefinition(nameof(ShellHostTests), DisableParallelization = true)]
+public class ShellHostTestsCollection;
+
+[Collection(nameof(ShellHostTests))]
+public class ShellHostTests
+{
+    sealed class HostApp(Func<Window> window) : Application
+    {
+        protected override Window CreateWindow(IActivationState? activationState) => window();
+    }
+
+    [Register("ShellHostDelegate")]
+    sealed class ShellHostDelegate : MauiUIApplicationDelegate
+    {
+        public static Func<Window> MakeWindow = () => new Window(new ContentPage());
+
+        protected override MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder.UseMauiApp(_ => new HostApp(MakeWindow));
+            return builder.Build();
+        }
+    }
+
+    [Fact]
+    public void TheQrPageShowsTheReportedAddressAndCancelEndsTheTransferAndClosesIt()
+    {
+        const string url = "http://127.0.0.1:8765/download?key=0123456789abcdef";
+        string? shown = null, after = null;
+        bool? image = null;
+        var took = TimeSpan.MaxValue;
+        int modals = -1;
+        ShellHostDelegate.MakeWindow = () =>
+        {
+            var home = new ContentPage();
+            var w = new Window(home);
+            w.Created += (_, _) => w.Dispatcher.Dispatch(async () =>
+            {
+                QrDisplayPage? page = null;
+                var sw = Stopwatch.StartNew();
+                await QrDisplayPage.ShowAndWaitAsync(home, "Scan", async (report, ct) =>
+                {
+                    report(url);
+                    await Task.Delay(300);
+                    page = (QrDisplayPage)home.Navigation.ModalStack[^1];
+                    (shown, image) = (page.FindByName<Label>("UrlLabel").Text, page.FindByName<Image>("QrImage").IsVisible);
+                    ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single()).SendClicked();
+                    await Task.Delay(5000, ct);
+                });
+                (took, after, modals) = (sw.Elapsed, page?.FindByName<Label>("StatusLabel").Text, home.Navigation.ModalStack.Count);
+                Application.Current!.CloseWindow(w);
+            });
+            return w;
+        };
+        RunHost();
+        Assert.Equal(url, shown);
+        Assert.True(image);
+        Assert.True(took < TimeSpan.FromSeconds(4), took.ToString());
+        Assert.Equal(Str.Qr_Waiting, after);
+        Assert.Equal(0, modals);
+    }
+
+    static void RunHost()
+    {
+        Exception? error = null;
+        var main = new Thread(() =>
+        {
+            try { UIKit.UIApplication.Main([], null, typeof(ShellHostDelegate)); }
+            catch (Exception ex) { error = ex; }
+        });
+        main.Start();
+        Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
+        Assert.Null(error);
+    }
+
+    [Fact]
+    public void DeletingANeutralFaceFirstWarnsOfTheExpressionsUsingItAndADeclinedWarningKeepsIt()
+    {
+        string? neutral = null;
+        List<string> listed = [];
+        ShellHostDelegate.MakeWindow = () =>
+        {
+            neutral = Path.Combine(Directory.CreateDirectory(AppStoragePaths.FaceNeutrals).FullName, "neut_del.json");
+            File.WriteAllText(neutral, """{"displayName":"Calm"}""");
+            var fexp = Directory.CreateDirectory(AppStoragePaths.FacialExpressions).FullName;
+            foreach (var (name, uses) in new[] { ("a", "neut_del.json"), ("b", "neut_del.json"), ("c", "neut_other.json") })
+                File.WriteAllText(Path.Combine(fexp, $"fexp_del_{name}.json"), $$"""{"displayName":"{{name}}","neutralRef":"{{uses}}"}""");
+            var page = new DataManagementPage();
+            var w = new Window(page);
+            w.Created += (_, _) => w.Dispatcher.Dispatch(async () =>
+            {
+                page.FindByName<Picker>("DataKindPicker").SelectedIndex = 1;
+                var list = page.FindByName<CollectionView>("FileListView");
+                var items = ((IEnumerable<DataFileItem>)list.ItemsSource).ToList();
+                listed = items.Select(i => i.DisplayName).ToList();
+                list.SelectedItems.Add(items.Single(i => i.DisplayName == "Calm"));
+                ((IButtonController)page.FindByName<Button>("DeleteButton")).SendClicked();
+                await Task.Delay(300);
+                Application.Current!.CloseWindow(w);
+            });
+            return w;
+        };
+        AppleEssentials.Requests.Clear();
+        RunHost();
+        Assert.Contains("Calm", listed);
+        Assert.Contains($"alert: {Str.Lib_NeutralWarnTitle} — {Str.Lib_NeutralWarn(2)} → {Str.Lib_Cancel}", AppleEssentials.Requests);
+        Assert.DoesNotContain(AppleEssentials.Requests, r => r.StartsWith("alert: " + Str.Lib_DeleteTitle));
+        Assert.True(File.Exists(neutral));
+        foreach (var f in Directory.GetFiles(AppStoragePaths.FacialExpressions, "fexp_del_*.json").Append(neutral!)) File.Delete(f);
     }
 }
