@@ -162,4 +162,20 @@ public class DemoLiveTests
         Assert.Contains(run.Lines, l => l.StartsWith("[LiveStream] 配信は終わった"));
         lock (media) Assert.True(media.GetValueOrDefault(9) > 0 && media.GetValueOrDefault(8) > 0, string.Join(",", media));
     }
+
+    /// <summary>The page's own self-checks of a job, each from the start on its ATOI_AUTORUN switch.</summary>
+    [Theory]
+    // The live preparation guide: every banner fits its band (the live stage scene behind it).
+    [InlineData("demo-live-prep-text", "[PrepText] まとめ：", "NG 0")]
+    // The export settings held to the free tier: 720p and the watermark, whatever was chosen.
+    [InlineData("demo-export-ui", "[ExportUI] 確認画面：", "Fast 720p・Length: all (2.5 s)・Audio: on・Watermark: on")]
+    // The standing-spot limits: the actor's spot of the narrated scene can be stood on.
+    [InlineData("demo-set", "[Place] h165_muscular：立ち位置", "判定 立てる")]
+    public void ASelfCheckOfTheCreatePageRunsItsJob(string mode, string line, string expected)
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode));
+        var got = run.WaitFor(line, 80);
+        run.Quit();
+        Assert.Contains(expected, got);
+    }
 }
