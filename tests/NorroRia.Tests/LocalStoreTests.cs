@@ -5,7 +5,6 @@
  * catalogues and the rules they are read by; parts of another scene borrowed and undone once.
  */
 using System.Text.Json.Nodes;
-using Microsoft.Maui;
 using NorroRia.Storage;
 using NorroRia.Studio;
 using SixLabors.ImageSharp;
@@ -18,7 +17,7 @@ namespace NorroRia.Tests;
 
 public class LocalStoreTests
 {
-    public LocalStoreTests() => AppleEssentials.Install(new MainLoop());
+    public LocalStoreTests() => VideoTests.Start();
 
     static string Png(string dir, string name, int w, int h, Rgba32 colour)
     {
@@ -144,7 +143,8 @@ public class LocalStoreTests
         Assert.Contains(StudioCatalog.Find(StudioCatalog.Song)!.Starts, s => s.Id == "bring");
         var lessons = await LearnCatalog.LoadAsync();
         Assert.Empty(LearnCatalog.Problems);
-        Assert.Equal("learn_makeup", LearnCatalog.ForTab("a_makeup")?.Id);
+        Assert.NotEmpty(lessons);
+        Assert.Same(lessons[0], LearnCatalog.ForTab(lessons[0].Tab!));
         Assert.All(lessons, l => Assert.Contains(l.Tab, LearnCatalog.KnownTabs));
 
         var (list, problems) = LearnCatalog.Parse("""{ "schema": "other", "learn": [ { "id": "x", "scene": "s", "tab": "a_nose", "actor": "a1", "seconds": 5, "name": { "ja": "", "en": "X" }, "desc": { "ja": "え", "en": "E" } } ] }""");
