@@ -306,7 +306,7 @@ public partial class DemoPage
     /// </summary>
     private void ForgetOldEngineHolders()
     {
-        _oldEngineScene = RbfxInitCount > 1;
+        _oldEngineScene = true;
         _crowd.Clear();
         Log($"[Reinit] 前の 3D の持ち物を手放した（初期化 {RbfxInitCount} 回目）");
     }
