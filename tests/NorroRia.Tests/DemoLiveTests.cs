@@ -15,12 +15,7 @@ namespace NorroRia.Tests;
 
 public class DemoLiveTests
 {
-    // Every run here starts the page's engine. Since the host stand-in left an unset minimum out of a
-    // view's size (0f0c024) the page's 3D surface is laid out 1280×0 and the engine never starts
-    // (reported); these runs passed before it.
-    const string NeedsTheEngine = "the Create page's 3D surface gets no height on the host, so its engine does not start";
-
-    [Fact(Skip = NeedsTheEngine)]
+    [Fact]
     public async Task TheRemoteBoardTurnsSlidesAndStopsTheDeskWithALongHold()
     {
         // The desk: a live receiver whose state follows the board's commands.
@@ -65,7 +60,7 @@ public class DemoLiveTests
         return port;
     }
 
-    [Fact(Skip = NeedsTheEngine)]
+    [Fact]
     public async Task APhoneSendersFramesDriveTheLiveAvatar()
     {
         int port = FreePort();
@@ -151,7 +146,7 @@ public class DemoLiveTests
         catch (Exception e) when (e is EndOfStreamException or IOException) { }
     });
 
-    [Fact(Skip = NeedsTheEngine)]
+    [Fact]
     public async Task TheLiveAvatarStreamsToAnRtmpServerAndStopsOnTheHold()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -171,7 +166,7 @@ public class DemoLiveTests
     }
 
     /// <summary>The page's own self-checks of a job, each from the start on its ATOI_AUTORUN switch.</summary>
-    [Theory(Skip = NeedsTheEngine)]
+    [Theory]
     // The live preparation guide: every banner fits its band (the live stage scene behind it).
     [InlineData("demo-live-prep-text", "[PrepText] まとめ：", "NG 0")]
     // The export settings held to the free tier: 720p and the watermark, whatever was chosen.
