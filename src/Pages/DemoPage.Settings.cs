@@ -109,7 +109,7 @@ public partial class DemoPage
     private const int LoadFramesMaxImages = 512;
     private const int LoadFramesTail = 40;
     private const double OcclusionSampleStepS = 0.5;
-    private const int StreamMaxFill = 32;
+    private const int StreamMaxFill = 30;
     private const int EdgeWatchFrames = 10;
     private const double TailorSpinSeconds = 8;
     private const int RecordSampleRate = 48000;
