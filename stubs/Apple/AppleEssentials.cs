@@ -227,10 +227,22 @@ public static class AppleEssentials
                 .Select(p => new FileResult(Path.GetFullPath(p)))
                 .ToList();
 
+        /// <summary>The extensions of the uniform type identifiers the program names.</summary>
+        static readonly Dictionary<string, string[]> TypeExtensions = new()
+        {
+            ["public.plain-text"] = new[] { ".txt" }, ["public.text"] = new[] { ".txt", ".json", ".csv", ".lrc" },
+            ["public.json"] = new[] { ".json" }, ["com.microsoft.waveform-audio"] = new[] { ".wav" },
+            ["public.mpeg-4-audio"] = new[] { ".m4a" }, ["public.mp3"] = new[] { ".mp3" },
+            ["public.png"] = new[] { ".png" }, ["public.jpeg"] = new[] { ".jpg", ".jpeg" }, ["com.adobe.pdf"] = new[] { ".pdf" },
+        };
+
         static Func<string, bool> Suits(PickOptions? options)
         {
-            var types = options?.FileTypes?.Value?.Where(t => t.StartsWith('.') || !t.Contains('.')).ToArray();
-            // Uniform type identifiers (public.item, com.adobe.pdf) can't be checked here: any file suits.
+            if (options?.FileTypes?.Value?.Contains("public.item") == true) return _ => true;
+            var types = options?.FileTypes?.Value?
+                .SelectMany(t => TypeExtensions.TryGetValue(t, out var exts) ? exts : new[] { t })
+                .Where(t => t.StartsWith('.') || !t.Contains('.')).ToArray();
+            // Other uniform type identifiers can't be checked here: any file suits.
             if (types is null || types.Length == 0) return _ => true;
             return p => types.Any(t => string.Equals(Path.GetExtension(p), t.StartsWith('.') ? t : "." + t, StringComparison.OrdinalIgnoreCase));
         }
