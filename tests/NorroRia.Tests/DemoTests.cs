@@ -69,6 +69,28 @@ public class DemoTests
     }
 
     [Fact]
+    public void AnEditedTemplateSceneKeepsItsFileAndUndoStopsAtTheStart()
+    {
+        using var run = Run("edit");
+        run.WaitFor("[Edit] ===== 編集の土台の確認 終了", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 0 番のファイルの形はひな形の元のファイルと中身が同じ"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 取り消し") && l.Contains("It cannot go any earlier."));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 8 件を起こそうとした後：ファイルが変わらない"));
+    }
+
+    [Fact]
+    public void TheCameraOrbitsTheSceneAndAnItemGoesOnAndOff()
+    {
+        using var run = Run("shell");
+        run.WaitFor("[Shell] ===== 殻の確認 終了", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Shell] 品目を「glasses」へ：OK"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Shell] 品目を「なし」へ：OK"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Export] 静止画 t=8.500") && l.Contains("_az180.png"));
+    }
+
+    [Fact]
     public async Task EveryBundledSceneIsListedReadable()
     {
         AppleEssentials.Install(new MainLoop());
