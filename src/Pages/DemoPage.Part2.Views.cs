@@ -94,5 +94,6 @@ public partial class DemoPage
         SceneCycleButton.AutomationId = "scene_cycle";
         SetCycleButton.AutomationId = "set_cycle";
         GarmentModeButton.AutomationId = "garment_mode";
+        InitFloorPlan();
     }
 }

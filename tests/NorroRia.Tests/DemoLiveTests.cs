@@ -173,6 +173,8 @@ public class DemoLiveTests
     [InlineData("demo-export-ui", "[ExportUI] 確認画面：", "Fast 720p・Length: all (2.5 s)・Audio: on・Watermark: on")]
     // The standing-spot limits: the actor's spot of the narrated scene can be stood on.
     [InlineData("demo-set", "[Place] h165_muscular：立ち位置", "判定 立てる")]
+    // Slide playback: the slide shown while playing is the one its time gives.
+    [InlineData("demo-slides", "[Slides] 再生の道：", "OK")]
     public void ASelfCheckOfTheCreatePageRunsItsJob(string mode, string line, string expected)
     {
         using var run = new AppRun(("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode));
