@@ -165,6 +165,22 @@ public class DemoLiveTests
         lock (media) Assert.True(media.GetValueOrDefault(9) > 0 && media.GetValueOrDefault(8) > 0, string.Join(",", media));
     }
 
+    [Fact]
+    public void TheNarrationPanelSplitsAGivenTakeIntoItsScriptLines()
+    {
+        // The bundled scene demo_record stands in the data folder as the page keeps its scenes.
+        var data = Directory.CreateTempSubdirectory("rec").FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "demo_record")).FullName;
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "demo_record.scene.json"), Path.Combine(dir, "scene.json"));
+        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-record"), ("ATOI_AUTORUN", "demo-record"), ("XDG_DATA_HOME", data),
+            ("EVSALIA_RECORD_WAV", Path.Combine(AppContext.BaseDirectory, "scenes", "demo_narrated.narration.wav")));
+        run.WaitFor("[Record] ===== 録音の確認 終わり", 80);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Record] 録音アプリを開いた（scene_id=demo_record・narration.wav・2 文）"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Record]   caption narration/s2"));
+        Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
+    }
+
     /// <summary>The page's own self-checks of a job, each from the start on its ATOI_AUTORUN switch.</summary>
     [Theory]
     // The live preparation guide: every banner fits its band (the live stage scene behind it).
