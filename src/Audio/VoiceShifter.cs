@@ -702,16 +702,16 @@ public sealed class VoiceShifter
 
         CultureInfo inv = CultureInfo.InvariantCulture;
         // A missing name means none, and an unknown name falls back to neutral.
-        string name = Read("EVSALIA_LIVE_VOICE") ?? "none";
+        string name = Read("ATOI_LIVE_VOICE") ?? "none";
         (double semi, double formant) = Preset(name) ?? (0d, 1d);
 
         // Unparsable overrides are ignored; parsing uses the invariant culture.
-        string semiText = Read("EVSALIA_LIVE_VOICE_SEMI");
+        string semiText = Read("ATOI_LIVE_VOICE_SEMI");
         if (semiText != null && double.TryParse(semiText, NumberStyles.Float, inv, out double semiValue))
         {
             semi = semiValue;
         }
-        string formantText = Read("EVSALIA_LIVE_VOICE_FORMANT");
+        string formantText = Read("ATOI_LIVE_VOICE_FORMANT");
         if (formantText != null && double.TryParse(formantText, NumberStyles.Float, inv, out double formantValue))
         {
             formant = formantValue;

@@ -16,7 +16,7 @@ public partial class DemoPage
 
     // ---- 覚えておく設定の鍵 ----
     private const string StreamMicPref = "stream_mic";
-    private const string StreamVoicePref = "stream_voice";
+    private const string StreamVoicePref = "live_voice";
     private const string PresOptsSplitKey = "pres_split_actors";
     private const string PresOptsFallbackKey = "pres_fallback";
 
