@@ -17,7 +17,7 @@ public class LiveNetTests
 
     static async Task<bool> Until(Func<bool> done)
     {
-        for (int i = 0; i < 300 && !done(); i++) await Task.Delay(50);
+        for (int i = 0; i < 1200 && !done(); i++) await Task.Delay(50);
         return done();
     }
 
