@@ -47,13 +47,14 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
             // 5000 against 4998 is rejected.
             if (torso.VertexCount != mdlPosBuffer.Count)
                 return (null, $"ボーンウェイト: .mdl とシードの頂点数が違う（{mdlPosBuffer.Count} 対 {torso.VertexCount}）");
-            // Per vertex, the horizontal difference is the larger of |dX| and |dZ|. Only that
-            // value can reject the pair, against the 0.05 limit. The Y difference is measured but
-            // only reported, so the two meshes may differ in height.
+            // Per vertex, the horizontal difference is the larger of |dX| and |dZ|, X taken against
+            // the seed mirrored on X as the engine imports it. Only that value can reject the pair,
+            // against the 0.05 limit. The Y difference is measured but only reported, so the two
+            // meshes may differ in height.
             double maxHorizontalDiff = 0, maxVerticalDiff = 0;
             for (int i = 0; i < torso.VertexCount; i++)
             {
-                maxHorizontalDiff = Math.Max(maxHorizontalDiff, Math.Max(Math.Abs(mdlPosBuffer[i].X - torso.Vertices[i].X), Math.Abs(mdlPosBuffer[i].Z - torso.Vertices[i].Z)));
+                maxHorizontalDiff = Math.Max(maxHorizontalDiff, Math.Max(Math.Abs(mdlPosBuffer[i].X + torso.Vertices[i].X), Math.Abs(mdlPosBuffer[i].Z - torso.Vertices[i].Z)));
                 maxVerticalDiff = Math.Max(maxVerticalDiff, Math.Abs(mdlPosBuffer[i].Y - torso.Vertices[i].Y));
             }
             if (maxHorizontalDiff > 0.05)
