@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.Maui;
 using NorroRia.Bake;
 using NorroRia.Pattern;
+using NorroRia.Rbfx;
 using NorroRia.Storage;
 using Xunit;
 
@@ -90,24 +91,39 @@ public class ClothingTests
         Assert.Equal(3, lines.Count(l => l.StartsWith("[UserPatternCheck] OK 衣装・")));
     }
 
-    /// <summary>The garment is draped on the bundled body until it settles, then saved as a variant of that body.</summary>
+    /// <summary>
+    /// The garment is draped on the bundled body until it settles, saved as a variant of that body with
+    /// its bone weights, and read back as a scene that wears it finds and builds it.
+    /// </summary>
     [Fact]
-    public void TheDrapedGarmentSettlesAndItsVariantIsWritten()
+    public void TheDrapedGarmentSettlesIsSavedWithItsBoneWeightsAndReadBack()
     {
         using var run = Run("garment-save", out var appData);
-        run.WaitFor("[GarmentSave] 保存の結果", 60);
+        var saved = run.WaitFor("[GarmentSave] 保存の結果", 60);
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[GarmentSave] 収束した"));
         var draped = run.Lines.Single(l => l.StartsWith("[GarmentSave] ドレープした衣服: tshirt"));
-        // The save's check then stops at the bone weights, which the page cannot take from the body
-        // model here: the engine stand-in's converter mirrors the model on X, the check wants it as the seed.
         var manifest = Directory.GetFiles(Path.Combine(appData, "user_garments", "h165_muscular"), "manifest.json", SearchOption.AllDirectories).Single();
         using var m = JsonDocument.Parse(File.ReadAllText(manifest));
-        using var mesh = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(manifest)!, "draped_mesh.json")));
         int vertices = m.RootElement.GetProperty("stats").GetProperty("drapedVertexCount").GetInt32();
         Assert.Contains($"（頂点 {vertices}）", draped);
-        Assert.Equal(vertices, mesh.RootElement.GetProperty("VerticesCm").GetArrayLength());
         Assert.Equal("tshirt", m.RootElement.GetProperty("GarmentId").GetString());
+        // The page read its files back and found them as it holds them: counts, format and bone ids.
+        Assert.Contains($"ドレープ状態を保存しました（パネル4枚・頂点{vertices}", saved);
+        Assert.Contains($"v5 / 頂点{vertices} / パネル4", saved);
+
+        AppleEssentials.Install(new MainLoop());
+        var body = "saved_" + Guid.NewGuid().ToString("N");
+        var copy = Directory.CreateDirectory(Path.Combine(AppStoragePaths.UserGarments, body, "h165_00", "tshirt", "v1")).FullName;
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(manifest)!)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        var asset = GarmentOnBody.FindNewest(body, "tshirt", 165, out var note);
+        Assert.True(asset != null, note);
+        var seed = Path.Combine(appData, "body_mesh", "h165_muscular", "body_seed.rbfxseed.json");
+        Assert.True(GarmentOnBody.TryBuild(asset, seed, Directory.CreateTempSubdirectory("garment").FullName, out var built, out var error), error);
+        Assert.Equal(vertices, built!.VerticesCm.Length);
+        Assert.True(File.Exists(built.MdlPath));
+        // A body of another height does not wear it: the weights were taken at 165 cm.
+        Assert.Null(GarmentOnBody.FindNewest(body, "tshirt", 184, out _));
     }
 
     /// <summary>骨 2 本の動き：腰は動かず、背骨が毎フレーム x へ 0.5 cm ずれる（3×4 の列優先）。</summary>
