@@ -116,10 +116,15 @@ public class ClothingTests
         var body = "saved_" + Guid.NewGuid().ToString("N");
         var copy = Directory.CreateDirectory(Path.Combine(AppStoragePaths.UserGarments, body, "h165_00", "tshirt", "v1")).FullName;
         foreach (var file in Directory.GetFiles(Path.GetDirectoryName(manifest)!)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
-        var asset = GarmentOnBody.FindNewest(body, "tshirt", 165, out var note);
-        Assert.True(asset != null, note);
+        // A newer save without bone weights (an older format) is passed over.
+        var old = Directory.CreateDirectory(Path.Combine(AppStoragePaths.UserGarments, body, "h165_00", "tshirt", "v2")).FullName;
+        File.WriteAllText(Path.Combine(old, "draped_mesh.json"), "{}");
+        File.WriteAllText(Path.Combine(old, "manifest.json"), """{"TargetHeightCm":165,"SavedAtUtc":"2100-01-01T00:00:00Z"}""");
+        File.WriteAllText(Path.Combine(old, "garment_bindings.json"), "{}");
+        var asset = GarmentOnBody.FindNewest(body, "tshirt", 165, out _);
+        Assert.Equal(copy, asset?.Dir);
         var seed = Path.Combine(appData, "body_mesh", "h165_muscular", "body_seed.rbfxseed.json");
-        Assert.True(GarmentOnBody.TryBuild(asset, seed, Directory.CreateTempSubdirectory("garment").FullName, out var built, out var error), error);
+        Assert.True(GarmentOnBody.TryBuild(asset!, seed, Directory.CreateTempSubdirectory("garment").FullName, out var built, out var error), error);
         Assert.Equal(vertices, built!.VerticesCm.Length);
         Assert.True(File.Exists(built.MdlPath));
         // A body of another height does not wear it: the weights were taken at 165 cm.
