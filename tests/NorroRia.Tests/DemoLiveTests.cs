@@ -1,14 +1,28 @@
 // The Create screen's second half as the program runs it: the remote board (LiveBoardPage and its
 // client) against a desk on 127.0.0.1, the live avatar driven by a phone sender on 127.0.0.1, the
-// stream to an RTMP server the test runs, and the page's self-checks of the preparation guide, the
-// free-tier export settings and the standing-spot limits.
+// stream to an RTMP server the test runs, a presentation pack made, then opened by link from an
+// https server on 127.0.0.1 (refused unsigned, opened once signed under a test root), and the
+// page's self-checks of the preparation guide, the free-tier export settings and the standing-spot
+// limits.
 using System.Buffers.Binary;
+using System.IO.Compression;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json.Nodes;
 using NorroRia.LiveNet;
 using NorroRia.LiveStream;
 using NorroRia.Motion.Live;
 using NorroRia.Presentation;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -179,6 +193,149 @@ public class DemoLiveTests
         Assert.Contains(run.Lines, l => l.StartsWith("[Record] 録音アプリを開いた（scene_id=demo_record・narration.wav・2 文）"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Record]   caption narration/s2"));
         Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
+    }
+
+    /// <summary>An https server on 127.0.0.1 for whole files by name, its certificate from a test CA (base64 in Ca).</summary>
+    sealed class FileHost : IDisposable
+    {
+        readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        readonly X509Certificate2 _leaf;
+        public readonly Dictionary<string, byte[]> Files = new();
+        public readonly string Ca;
+
+        public FileHost()
+        {
+            using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var caReq = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256);
+            caReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var ca = caReq.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            Ca = Convert.ToBase64String(ca.Export(X509ContentType.Cert));
+            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var req = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddIpAddress(IPAddress.Loopback);
+            req.CertificateExtensions.Add(san.Build());
+            using var cert = req.Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(12), [7]);
+            using var withKey = cert.CopyWithPrivateKey(key);
+            _leaf = X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient c;
+                    try { c = await _listener.AcceptTcpClientAsync(); } catch { return; }
+                    _ = Task.Run(() => ServeAsync(c));
+                }
+            });
+        }
+
+        public Uri Url(string name) => new($"https://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/{name}");
+
+        async Task ServeAsync(TcpClient c)
+        {
+            using (c)
+            using (var ssl = new SslStream(c.GetStream()))
+            {
+                await ssl.AuthenticateAsServerAsync(_leaf);
+                var head = new StringBuilder();
+                var one = new byte[1];
+                while (!head.ToString().EndsWith("\r\n\r\n") && await ssl.ReadAsync(one) == 1) head.Append((char)one[0]);
+                var name = head.ToString().Split(' ')[1].TrimStart('/');
+                var body = Files.GetValueOrDefault(name);
+                await ssl.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {(body is null ? "404 Not Found" : "200 OK")}\r\nContent-Length: {body?.Length ?? 0}\r\nConnection: close\r\n\r\n"));
+                await ssl.WriteAsync(body ?? []);
+            }
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+
+    /// <summary>An Ed25519 key: its public half and a signer.</summary>
+    static (byte[] Public, Func<string, string> Sign) Key()
+    {
+        var gen = new Ed25519KeyPairGenerator();
+        gen.Init(new Ed25519KeyGenerationParameters(new SecureRandom()));
+        var pair = gen.GenerateKeyPair();
+        return (((Ed25519PublicKeyParameters)pair.Public).GetEncoded(), text =>
+        {
+            var signer = new Ed25519Signer();
+            signer.Init(true, pair.Private);
+            var m = Encoding.UTF8.GetBytes(text);
+            signer.BlockUpdate(m, 0, m.Length);
+            return Convert.ToBase64String(signer.GenerateSignature());
+        });
+    }
+
+    static JsonObject Cert(string id, string kind, byte[] key, string issuer, Func<string, string> issuerSign)
+    {
+        var c = new PresSign.Cert(id, kind, kind, key, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), issuer, []);
+        return new JsonObject
+        {
+            ["format"] = PresSign.CertFormat, ["id"] = id, ["kind"] = kind, ["name"] = kind, ["public_key"] = Convert.ToBase64String(key),
+            ["not_before"] = PresSign.Iso(c.NotBefore), ["not_after"] = PresSign.Iso(c.NotAfter), ["issuer"] = issuer, ["signature"] = issuerSign(c.SignedText()),
+        };
+    }
+
+    /// <summary>The pack with a signature.json of an org under an intermediate of the given root.</summary>
+    static byte[] Signed(byte[] pack, byte[] rootKey, Func<string, string> rootSign)
+    {
+        var (mid, midSign) = Key();
+        var (org, orgSign) = Key();
+        using var m = new MemoryStream();
+        m.Write(pack);
+        using (var zip = new ZipArchive(m, ZipArchiveMode.Update, true))
+        {
+            using var manifest = new MemoryStream();
+            using (var e = zip.GetEntry("manifest.json")!.Open()) e.CopyTo(manifest);
+            var sha = Convert.ToHexString(SHA256.HashData(manifest.ToArray())).ToLowerInvariant();
+            DateTimeOffset at = DateTimeOffset.UtcNow.AddHours(-1), until = DateTimeOffset.UtcNow.AddDays(10);
+            var sig = new JsonObject
+            {
+                ["format"] = PresSign.SigFormat, ["manifest_sha256"] = sha, ["signer"] = "org1",
+                ["signed_at"] = PresSign.Iso(at), ["expires"] = PresSign.Iso(until),
+                ["signature"] = orgSign(PresSign.PackSignedText(sha, "org1", at, until)),
+                ["chain"] = new JsonArray(Cert("org1", "org", org, "mid1", midSign), Cert("mid1", "intermediate", mid, PresSign.KeyId(rootKey), rootSign)),
+            };
+            using var w = new StreamWriter(zip.CreateEntry(PresSign.SignatureFileName).Open());
+            w.Write(sig.ToJsonString());
+        }
+        return m.ToArray();
+    }
+
+    [Fact]
+    public void APresentationPackIsMadeThenRefusedUnsignedAndOpenedByLinkOnceSigned()
+    {
+        // A face of the user's own, and the user's copy of pres_video_6 whose actor wears the
+        // first starter's face: the make step swaps that face for the user's and packs it apart.
+        var data = Directory.CreateTempSubdirectory("pack").FullName;
+        var face = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "faces", "f00dface00000000000000000000cafe")).FullName;
+        File.WriteAllText(Path.Combine(face, "face.json"), """{"faceId":"f00dface00000000000000000000cafe","displayName":"Mine"}""");
+        using (var skin = new Image<Rgba32>(8, 8, new Rgba32(210, 170, 150, 255))) skin.SaveAsPng(Path.Combine(face, "face_base.png"));
+        var scene = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "scenes", "pres_video_6.scene.json")))!;
+        scene["actors"]![0]!["appearance"]!["face"] = PresActor.Starters[0].Face;
+        var sceneDir = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "pres_video_6")).FullName;
+        File.WriteAllText(Path.Combine(sceneDir, "scene.json"), scene.ToJsonString());
+
+        using var host = new FileHost();
+        var (root, rootSign) = Key();
+        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-pres-pack"), ("ATOI_AUTORUN", "demo-pres-pack"), ("ATOI_PACK_STEP", "make"),
+            ("EVSALIA_PACK_AUTOCONFIRM", "1"), ("XDG_DATA_HOME", data), ("EVSALIA_PACK_TEST_CA", host.Ca),
+            ("ATOI_SIGN_TEST_ROOT", Convert.ToBase64String(root)));
+        run.WaitFor("[PresPack] ===== 包みの確認 終わり", 80);
+        Assert.Contains(run.Lines, l => l.StartsWith("[PresPack] OK 演者を分ける：演者の包みが 1 つ"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[PresPack] 自動確認なので署名しない"));
+        var made = run.Lines.Single(l => l.StartsWith("[PresPack] 作った包みの置き場："))["[PresPack] 作った包みの置き場：".Length..];
+        foreach (var f in Directory.GetFiles(made)) host.Files[Path.GetFileName(f)] = File.ReadAllBytes(f);
+        host.Files["signed.zip"] = Signed(host.Files["split_app.zip"], root, rootSign);
+
+        run.Send("open " + PresLink.MakeScheme(host.Url("split_app.zip")));
+        Assert.Contains("unsigned", run.WaitFor("[PresPack] 包みを拒んだ：", 30));
+        run.Send("open " + PresLink.MakeScheme(host.Url("signed.zip"), "Signed"));
+        var opened = run.WaitFor("[PresPack] リンクの包み：", 40);
+        run.Quit();
+        Assert.Contains("installed", opened);
+        Assert.Contains("開いた True", opened);
     }
 
     /// <summary>The page's own self-checks of a job, each from the start on its ATOI_AUTORUN switch.</summary>
