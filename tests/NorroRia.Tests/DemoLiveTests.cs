@@ -277,26 +277,31 @@ public class DemoLiveTests
         };
     }
 
-    /// <summary>The pack with a signature.json of an org under an intermediate of the given root.</summary>
-    static byte[] Signed(byte[] pack, byte[] rootKey, Func<string, string> rootSign)
+    /// <summary>A signature.json for the manifest, by an issuer of the kind under an intermediate of the given root.</summary>
+    static JsonObject Signature(byte[] manifest, byte[] rootKey, Func<string, string> rootSign, string kind, DateTimeOffset at, DateTimeOffset until)
     {
         var (mid, midSign) = Key();
-        var (org, orgSign) = Key();
+        var (issuer, issuerSign) = Key();
+        var sha = Convert.ToHexString(SHA256.HashData(manifest)).ToLowerInvariant();
+        return new JsonObject
+        {
+            ["format"] = PresSign.SigFormat, ["manifest_sha256"] = sha, ["signer"] = "iss1",
+            ["signed_at"] = PresSign.Iso(at), ["expires"] = PresSign.Iso(until),
+            ["signature"] = issuerSign(PresSign.PackSignedText(sha, "iss1", at, until)),
+            ["chain"] = new JsonArray(Cert("iss1", kind, issuer, "mid1", midSign), Cert("mid1", "intermediate", mid, PresSign.KeyId(rootKey), rootSign)),
+        };
+    }
+
+    /// <summary>The pack with an org's signature.json under the given root.</summary>
+    static byte[] Signed(byte[] pack, byte[] rootKey, Func<string, string> rootSign)
+    {
         using var m = new MemoryStream();
         m.Write(pack);
         using (var zip = new ZipArchive(m, ZipArchiveMode.Update, true))
         {
             using var manifest = new MemoryStream();
             using (var e = zip.GetEntry("manifest.json")!.Open()) e.CopyTo(manifest);
-            var sha = Convert.ToHexString(SHA256.HashData(manifest.ToArray())).ToLowerInvariant();
-            DateTimeOffset at = DateTimeOffset.UtcNow.AddHours(-1), until = DateTimeOffset.UtcNow.AddDays(10);
-            var sig = new JsonObject
-            {
-                ["format"] = PresSign.SigFormat, ["manifest_sha256"] = sha, ["signer"] = "org1",
-                ["signed_at"] = PresSign.Iso(at), ["expires"] = PresSign.Iso(until),
-                ["signature"] = orgSign(PresSign.PackSignedText(sha, "org1", at, until)),
-                ["chain"] = new JsonArray(Cert("org1", "org", org, "mid1", midSign), Cert("mid1", "intermediate", mid, PresSign.KeyId(rootKey), rootSign)),
-            };
+            var sig = Signature(manifest.ToArray(), rootKey, rootSign, "org", DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(10));
             using var w = new StreamWriter(zip.CreateEntry(PresSign.SignatureFileName).Open());
             w.Write(sig.ToJsonString());
         }
@@ -336,6 +341,53 @@ public class DemoLiveTests
         run.Quit();
         Assert.Contains("installed", opened);
         Assert.Contains("開いた True", opened);
+    }
+
+    [Fact]
+    public void APackSignatureHoldsOnlyUnderAKnownRootWithinItsTimesAndUnchanged()
+    {
+        var (root, rootSign) = Key();
+        var manifest = Encoding.UTF8.GetBytes("""{"format":"atoi-pres-1"}""");
+        var now = DateTimeOffset.UtcNow;
+        byte[] Sig(string kind, DateTimeOffset until) => Encoding.UTF8.GetBytes(Signature(manifest, root, rootSign, kind, now.AddHours(-1), until).ToJsonString());
+        string? Code(byte[] sig, DateTimeOffset at) => PresSign.Verify(manifest, sig, at).Refused?.Code;
+        var good = Sig("org", now.AddDays(10));
+
+        // Without the test root set, the chain ends at a root the app does not know.
+        Assert.Equal("sig_chain", Code(good, now));
+        Environment.SetEnvironmentVariable("ATOI_SIGN_TEST_ROOT", Convert.ToBase64String(root));
+        try
+        {
+            var info = PresSign.Verify(manifest, good, now).Info;
+            Assert.Equal((PresSign.KeyId(root), "org"), (info?.Root, info?.Kind));
+            Assert.Equal("sig_expired", Code(good, now.AddDays(11)));
+            Assert.Equal("sig_not_yet", Code(good, now.AddDays(-3)));
+            // A signed field changed afterwards, or a manifest other than the one signed.
+            Assert.Equal("sig_bad", Code(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(good).Replace(PresSign.Iso(now.AddDays(10)), PresSign.Iso(now.AddDays(20)))), now));
+            Assert.Equal("sig_mismatch", PresSign.Verify(Encoding.UTF8.GetBytes("{}"), good, now).Refused?.Code);
+            // A pack may not outlive its issuer; a service signs as an org does.
+            Assert.Equal("sig_chain", Code(Sig("org", now.AddDays(40)), now));
+            Assert.Null(Code(Sig("service", now.AddDays(29)), now));
+        }
+        finally { Environment.SetEnvironmentVariable("ATOI_SIGN_TEST_ROOT", null); }
+    }
+
+    [Fact]
+    public void APresentationLinkCarriesAnHttpsPackAndOtherFormsAreRefused()
+    {
+        var pack = new Uri("https://127.0.0.1:8443/a b/p.zip");
+        foreach (var made in new[] { PresLink.MakeScheme(pack, "題"), PresLink.Make(pack, "題"), "norroria://p?u=" + Uri.EscapeDataString(pack.AbsoluteUri) })
+        {
+            var (link, why) = PresLink.TryParse(made, false);
+            Assert.True(link?.PackUrl == pack, made + " " + why);
+            Assert.True(PresLink.IsForUs(made));
+        }
+        // A pack over http, a link of ours without its fragment, and a bare pack address from outside.
+        Assert.Contains("https", PresLink.TryParse("pocketactor://p?u=http%3A%2F%2F127.0.0.1%2Fp.zip", false).Reason);
+        Assert.Null(PresLink.TryParse("https://" + PresLink.OurDomain + "/p?u=" + Uri.EscapeDataString(pack.AbsoluteUri), false).Ok);
+        Assert.Null(PresLink.TryParse(pack.AbsoluteUri, false).Ok);
+        Assert.Equal("direct", PresLink.TryParse(pack.AbsoluteUri, true).Ok?.Form);
+        Assert.False(PresLink.IsForUs(pack.AbsoluteUri));
     }
 
     /// <summary>The page's own self-checks of a job, each from the start on its ATOI_AUTORUN switch.</summary>
