@@ -182,7 +182,8 @@ public class DemoLiveTests
     [Fact]
     public void TheNarrationPanelSplitsAGivenTakeIntoItsScriptLines()
     {
-        // The bundled scene demo_record stands in the data folder as the page keeps its scenes.
+        // The record check opens its panel on a scene already in the data folder (it places none),
+        // so the bundled demo_record is put there as the page's EnsureSceneFileAsync would.
         var data = Directory.CreateTempSubdirectory("rec").FullName;
         var dir = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "demo_record")).FullName;
         File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "demo_record.scene.json"), Path.Combine(dir, "scene.json"));
@@ -341,6 +342,8 @@ public class DemoLiveTests
         run.Quit();
         Assert.Contains("installed", opened);
         Assert.Contains("開いた True", opened);
+        // The actor's own pack came from beside the scene's, with the user's face.
+        Assert.Contains(run.Lines, l => l.StartsWith("[PresActor] a1：ok"));
     }
 
     [Fact]
