@@ -6,7 +6,8 @@
  * Preferences live in NSUserDefaults suites (JSON files); MainThread runs on the main loop;
  * device and display info describe a Mac; Clipboard is kept in memory; Share, Launcher, Browser
  * and haptics record what was asked; the file and media pickers answer with the files named in
- * ATOI_PICK_FILES (paths joined by the path separator), or as cancelled when it is unset.
+ * ATOI_PICK_FILES (paths joined by the path separator), or as cancelled when it is unset; picked
+ * files open for reading.
  */
 using System;
 using System.Collections.Generic;
@@ -224,8 +225,40 @@ public static class AppleEssentials
             => (Environment.GetEnvironmentVariable("ATOI_PICK_FILES") ?? "")
                 .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Where(p => File.Exists(p) && fits(p))
-                .Select(p => new FileResult(Path.GetFullPath(p)))
+                .Select(p => Readable.Value(Path.GetFullPath(p)))
                 .ToList();
+
+        /// <summary>
+        /// Makes picked files that open for reading. FileResult reads through an internal platform
+        /// method that plain net10.0 leaves throwing, so a subclass overriding it with a plain
+        /// File.OpenRead of the full path is built once at run time (the runtime allows the
+        /// override under IgnoresAccessChecksTo).
+        /// </summary>
+        static readonly Lazy<Func<string, FileResult>> Readable = new(() =>
+        {
+            var essentials = typeof(FileResult).Assembly;
+            var ab = System.Reflection.Emit.AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("AppleHostFiles"), System.Reflection.Emit.AssemblyBuilderAccess.Run);
+            ab.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder(
+                typeof(System.Runtime.CompilerServices.IgnoresAccessChecksToAttribute).GetConstructor(new[] { typeof(string) })!, new object[] { essentials.GetName().Name! }));
+            var tb = ab.DefineDynamicModule("AppleHostFiles").DefineType("PickedFile", TypeAttributes.Public | TypeAttributes.Sealed, typeof(FileResult));
+            var ctor = tb.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, new[] { typeof(string) });
+            var il = ctor.GetILGenerator();
+            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
+            il.Emit(System.Reflection.Emit.OpCodes.Call, typeof(FileResult).GetConstructor(new[] { typeof(string) })!);
+            il.Emit(System.Reflection.Emit.OpCodes.Ret);
+            var baseOpen = typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            var open = tb.DefineMethod(baseOpen.Name, MethodAttributes.Assembly | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(Task<Stream>), Type.EmptyTypes);
+            il = open.GetILGenerator();
+            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+            il.Emit(System.Reflection.Emit.OpCodes.Call, typeof(FileBase).GetProperty(nameof(FileBase.FullPath))!.GetGetMethod()!);
+            il.Emit(System.Reflection.Emit.OpCodes.Call, typeof(File).GetMethod(nameof(File.OpenRead), new[] { typeof(string) })!);
+            il.Emit(System.Reflection.Emit.OpCodes.Call, typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(typeof(Stream)));
+            il.Emit(System.Reflection.Emit.OpCodes.Ret);
+            tb.DefineMethodOverride(open, baseOpen);
+            var type = tb.CreateType();
+            return path => (FileResult)Activator.CreateInstance(type, path)!;
+        });
 
         /// <summary>The extensions of the uniform type identifiers the program names.</summary>
         static readonly Dictionary<string, string[]> TypeExtensions = new()

@@ -9,7 +9,8 @@
  * (then Deactivated, Stopped, Destroying and WillTerminate). Other input lines: "stop" and
  * "resume" send the app to the background and back, "open URL" opens a link in the scene, and
  * "key NAME" (right, left, up, down, pageup, pagedown, space, return, backspace) presses a key:
- * the app delegate's key command for it calls its exported selector.
+ * the app delegate's key command for it calls its exported selector; "tap ID" taps the button of
+ * that automation id on the page a person sees.
  */
 using System;
 using System.Collections.Generic;
@@ -122,6 +123,11 @@ public static class AppleHost
                     else if (cmd == "resume") loop.Post(() => ForEachWindow(w => { w.Resumed(); w.Activated(); }));
                     else if (cmd.StartsWith("key ", StringComparison.Ordinal) && KeyInputs.TryGetValue(cmd[4..].Trim(), out var input))
                         loop.Post(() => PressKey(input));
+                    else if (cmd.StartsWith("tap ", StringComparison.Ordinal))
+                    {
+                        var id = cmd[4..].Trim();
+                        loop.Post(() => { HostWindow[] all; lock (Windows) all = Windows.ToArray(); foreach (var h in all) h.Tap(id); });
+                    }
                     else if (cmd.StartsWith("open ", StringComparison.Ordinal) && IsLink(cmd[5..].Trim()))
                     {
                         var url = cmd[5..].Trim();
@@ -285,6 +291,13 @@ public static class AppleHost
         /// page. The containers on the way (Shell, navigation, tabbed and flyout pages) are given
         /// handlers too, as the platform's renderers of those containers stand there.
         /// </summary>
+        /// <summary>Taps the enabled button of that automation id on the shown page.</summary>
+        public void Tap(string id)
+        {
+            if (ShownPage()?.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.AutomationId == id && b.IsEnabled) is IButtonController b)
+                b.SendClicked();
+        }
+
         Page? ShownPage()
         {
             if (Window is not Controls.Window w) return null;

@@ -169,13 +169,16 @@ public class DemoLiveTests
         var media = new Dictionary<int, int>();
         var server = RtmpServer(listener, media);
         using var run = new AppRun(("EVSALIA_AUTORUN", "demo-live-stream"), ("ATOI_AUTORUN", "demo-live-stream"),
-            ("EVSALIA_SCENE", "demo_narrated"), ("ATOI_STREAM_URL", $"rtmp://127.0.0.1:{port}/live2/k3y"), ("ATOI_STREAM_SECONDS", "4"));
+            ("EVSALIA_SCENE", "demo_narrated"), ("ATOI_STREAM_URL", $"rtmp://127.0.0.1:{port}/live2/k3y"), ("ATOI_STREAM_SECONDS", "4"),
+            ("ATOI_LIVE_VOICE", "low"));
         run.WaitFor("[Stream] ===== F-4 配信 終了", 80);
         run.Quit();
         await server.WaitAsync(TimeSpan.FromSeconds(10));
         listener.Stop();
 
         Assert.Contains(run.Lines, l => l.StartsWith("[LiveStream] 配信は終わった"));
+        // The voice the Create page shows is the one the stream speaks with.
+        Assert.Contains(run.Lines, l => l.Contains("始めた：") && l.Contains("声 low"));
         lock (media) Assert.True(media.GetValueOrDefault(9) > 0 && media.GetValueOrDefault(8) > 0, string.Join(",", media));
     }
 
@@ -194,6 +197,22 @@ public class DemoLiveTests
         Assert.Contains(run.Lines, l => l.StartsWith("[Record] 録音アプリを開いた（scene_id=demo_record・narration.wav・2 文）"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Record]   caption narration/s2"));
         Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
+    }
+
+    [Fact]
+    public void ASongAndLyricsPickedFromFilesGoToTheSingersAndTheRecognizer()
+    {
+        var lyrics = Path.Combine(Directory.CreateTempSubdirectory("lyr").FullName, "lyrics.txt");
+        File.WriteAllText(lyrics, "la la la\nsing along\n");
+        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-bring-pick"), ("ATOI_AUTORUN", "demo-bring-pick"),
+            ("ATOI_PICK_FILES", Path.Combine(AppContext.BaseDirectory, "scenes", "demo_narrated.narration.wav") + Path.PathSeparator + lyrics));
+        run.WaitFor("[BringSongPick] 選ぶ画面を開く", 80);
+        run.Send("tap bring_pick_make");
+        run.WaitFor("[BringSongPick] ===== 終わり", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[BringSongUI] 曲「demo_narrated.narration.wav」・歌詞「lyrics.txt」・歌う人 A sample_a1"));
+        // This machine has no speech recogniser: the build stops there, and says so.
+        Assert.Contains(run.Lines, l => l.StartsWith("[BringSongUI] 止めた os_version"));
     }
 
     /// <summary>An https server on 127.0.0.1 for whole files by name, its certificate from a test CA (base64 in Ca).</summary>
