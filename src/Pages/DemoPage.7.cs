@@ -173,7 +173,7 @@ public partial class DemoPage : RbfxHostPage
                 SceneEdit.Time.Of("narration/s5"), lib!)),
             ("表情 驚き @s2", j => SceneEdit.PlaceExpr(j, 0, "surprise",
                 SceneEdit.Time.Of("narration/s2"), exprs!)),
-            ("表情 目を閉じる @s4+0.5 1秒", j => SceneEdit.PlaceExpr(j, 0, "blink",
+            ("表情 目を閉じる @s4+0.5 1秒", j => SceneEdit.PlaceExpr(j, 0, "eyesClosed",
                 SceneEdit.Time.Of("narration/s4", 0.5), exprs!, duration: 1.0)),
             ("ずらす 手を振る +0.5", j => SceneEdit.Shift(j, 0, "full_body",
                 SceneEdit.Find(j, 0, "full_body", "clip_wave"), 0.5)),
