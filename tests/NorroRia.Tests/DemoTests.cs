@@ -1,6 +1,7 @@
 // Tests of the Create screen (DemoPage): its own self-checks run from the start on the host and
 // engine stand-ins (a bundled scene opened, its stills taken along the timeline, a take placed
-// from a WAV, a free-tier video export), and the scene list's classes the page calls in-process.
+// from a WAV, a free-tier video export, a body picked from its card, an actor seated on the set's
+// chair), and the scene list's classes the page calls in-process.
 using Microsoft.Maui;
 using NorroRia.Motion;
 using NorroRia.Pages;
@@ -77,6 +78,29 @@ public class DemoTests
         Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 0 番のファイルの形はひな形の元のファイルと中身が同じ"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 取り消し") && l.Contains("It cannot go any earlier."));
         Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 8 件を起こそうとした後：ファイルが変わらない"));
+    }
+
+    [Fact]
+    public void APickedBodyCardLooksAsTheSceneOpenedWithThatBody()
+    {
+        using var run = Run("pick");
+        run.WaitFor("[Pick] ===== 終わり =====", 90);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] カード body「h165_slender」") && l.Contains("体 h165_slender・Body switched"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK body カードとその体型で開いた画の差"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK チップ 画質：Fast 720p"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK 行「") && l.Contains("を押して開いた場面"));
+    }
+
+    [Fact]
+    public void AnActorSeatedOnTheSetsChairStaysThereWhenMoved()
+    {
+        using var run = Run("set", ("ATOI_SET_EDITOR", "1"));
+        run.WaitFor("[Place] ===== 終わり =====", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Sit] h165_muscular が chair1/seat に座る：椅子 chair_wood"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Place] h165_muscular：立ち位置 x -0.70m・z +0.20m・向き +20°") && l.Contains("判定 立てる"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[SetEdit] h165_muscular：「右へ」を押し続けた：") && l.EndsWith("止まった「A sitting actor cannot be moved.」"));
     }
 
     [Fact]
