@@ -1,6 +1,6 @@
 // Tests of the Create screen (DemoPage): its own self-checks run from the start on the host and
 // engine stand-ins (a bundled scene opened, its stills taken along the timeline, a take placed
-// from a WAV, a free-tier video export, a body picked from its card, an actor seated on the set's
+// from a WAV, a free-tier video export, a look picked from its cards, an actor seated on the set's
 // chair), and the scene list's classes the page calls in-process.
 using Microsoft.Maui;
 using NorroRia.Motion;
@@ -81,11 +81,15 @@ public class DemoTests
     }
 
     [Fact]
-    public void APickedBodyCardLooksAsTheSceneOpenedWithThatBody()
+    public void APickedCardLooksAsTheSceneOpenedWithThatLook()
     {
         using var run = Run("pick");
         run.WaitFor("[Pick] ===== 終わり =====", 90);
         run.Quit();
+        // The bundled starter's wig and makeup: picked for the first actor, then for the second.
+        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK wig カードとその形で開き直した画の差"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK makeup カードとその形で開き直した画の差"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] 二人目（a2）のカツラ「wig_flip_out_bob_headlocal」：Person 2: hair switched"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Pick] カード body「h165_slender」") && l.Contains("体 h165_slender・Body switched"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK body カードとその体型で開いた画の差"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK チップ 画質：Fast 720p"));
