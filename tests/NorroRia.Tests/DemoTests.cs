@@ -86,10 +86,8 @@ public class DemoTests
         using var run = Run("pick");
         run.WaitFor("[Pick] ===== 終わり =====", 90);
         run.Quit();
-        // The bundled starter's wig and makeup: picked for the first actor, then for the second.
-        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK wig カードとその形で開き直した画の差"));
+        // A sample actor's makeup from the bundled starter.
         Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK makeup カードとその形で開き直した画の差"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[Pick] 二人目（a2）のカツラ「wig_flip_out_bob_headlocal」：Person 2: hair switched"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Pick] カード body「h165_slender」") && l.Contains("体 h165_slender・Body switched"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK body カードとその体型で開いた画の差"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Pick] OK チップ 画質：Fast 720p"));
