@@ -70,13 +70,15 @@ public class DemoTests
     }
 
     [Fact]
-    public void AnEditedTemplateSceneKeepsItsFileAndUndoStopsAtTheStart()
+    public void TimelineEditsOnATemplateSceneAreUndoneAndRedoneToTheSameFile()
     {
         using var run = Run("edit");
         run.WaitFor("[Edit] ===== 編集の土台の確認 終了", 60);
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 0 番のファイルの形はひな形の元のファイルと中身が同じ"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 取り消し") && l.Contains("It cannot go any earlier."));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 操作 10 回のうち受け入れ 10"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 取り消し 10 回のうち戻った 10：ファイルが 0 番とバイトまで同じ") && l.Contains("It cannot go any earlier."));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Edit] やり直し 10 回のうち進んだ 10：ファイルが 10 番とバイトまで同じ"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Edit] 8 件を起こそうとした後：ファイルが変わらない"));
     }
 
