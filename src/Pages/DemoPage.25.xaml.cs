@@ -105,10 +105,10 @@ public partial class DemoPage : RbfxHostPage
             }
 
             // 元が -1 で、撮り方を足すときだけ書き先を分ける。
-            var fromV1 = root["schema"]?.GetValue<string>() == "evsalia-scene-1";
+            var fromV1 = root["schema"]?.GetValue<string>() == "atoi-scene-1";
             // Existing -2 scenes stay -2; a -1 scene with no shooting fields or captions keeps its
             // schema and is overwritten in place.
-            if (needsV2) root["schema"] = "evsalia-scene-2";
+            if (needsV2) root["schema"] = "atoi-scene-2";
             var sourceId = _openSceneId;
             // Example: a -1 scene "walk" that gains a camera view is written as "walk_set1" (or
             // the next free number) and walk's own file is left as it was.
@@ -344,7 +344,7 @@ public partial class DemoPage : RbfxHostPage
             return true;
         // With no shooting field, a scene already on -2 still reports true, keeping its schema and
         // its name.
-        return root["schema"]?.GetValue<string>() == "evsalia-scene-2";
+        return root["schema"]?.GetValue<string>() == "atoi-scene-2";
     }
 
     /// <summary>
