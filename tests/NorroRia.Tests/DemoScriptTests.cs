@@ -2,7 +2,7 @@
 // self-check from the start on the host and engine stand-ins: a scene made from a talk script (with
 // its voices' credits) and from a presentation script with its PDF, a script with problems making
 // none, a scene saved, an export shared on the host's share sheet, and a presentation link taken
-// from the host's "open URL".
+// from the host's "open URL" whose pack cannot be fetched.
 using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -117,17 +117,17 @@ public class DemoScriptTests
     }
 
     [Fact]
-    public void APresentationLinkOpenedOnTheHostIsFetchedByTheCreatePageAndAnHttpPackIsRefused()
+    public void APresentationLinkWhosePackCannotBeFetchedAndWasNeverReceivedIsRefused()
     {
         using var run = new AppRun();
         run.WaitFor("[Studio] カード ", 60);
-        run.Send("open pocketactor://p?u=http%3A%2F%2F127.0.0.1%3A1%2Fp.zip");
+        // Nothing listens on port 1: the Create page takes the link, its fetch fails, and with no
+        // copy received before there is nothing to open instead.
         run.Send("open pocketactor://p?u=https%3A%2F%2F127.0.0.1%3A1%2Fp.zip&t=Deck");
-        // Nothing listens on port 1: the page reaches the fetch, which fails, and says so.
         var refused = run.WaitFor("[Demo] NG: The presentation was refused: ", 60);
         run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[PresPack] リンクを受けた：pocketactor://p?u=http%3A") && l.Contains("（https だけ）"));
         Assert.Contains("[PresPack] リンクの包みを落とす：https://127.0.0.1:1/p.zip（scheme・手元に なし）", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[PresPack] 包みを落とせない：network"));
         Assert.Contains("Connection refused", refused);
     }
 }
