@@ -57,6 +57,7 @@ public class DemoScriptTests
         run.WaitFor("[TalkImport] ===== 終了", 60);
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[TalkUI] 自動確認：Popup は出ていた True・作って開くを押す"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[TalkImport] 開けた True"));
         var scene = JsonNode.Parse(File.ReadAllText(Path.Combine(run.DataHome, "NorroRia", "scenes", "talk_script_import", "scene.json")), null,
             new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip })!;
         Assert.Equal(["a1", "a2"], scene["actors"]!.AsArray().Select(a => (string?)a!["id"]));
