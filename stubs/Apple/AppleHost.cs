@@ -242,7 +242,7 @@ public static class AppleHost
         public readonly IWindow Window;
         public readonly UIWindow UIWindow;
         public readonly IMauiContext Context;
-        Page? _shown;
+        Page? _shown, _under;
         bool _refreshQueued;
         bool _closed;
 
@@ -282,7 +282,8 @@ public static class AppleHost
         {
             _closed = true;
             if (_shown != null) ((IPageController)_shown).SendDisappearing();
-            _shown = null;
+            SetLoaded(_under, false);
+            _shown = _under = null;
             foreach (var v in UIWindow.Subviews) v.RemoveFromSuperview();
         }
 
@@ -298,11 +299,19 @@ public static class AppleHost
                 b.SendClicked();
         }
 
-        Page? ShownPage()
+        /// <summary>Raises Loaded or Unloaded on the page and its views, as their platform views join or leave the window.</summary>
+        static void SetLoaded(Page? page, bool loaded)
+        {
+            if (page is null) return;
+            var send = typeof(VisualElement).GetMethod(loaded ? "SendLoaded" : "SendUnloaded", BindingFlags.Instance | BindingFlags.NonPublic, new[] { typeof(bool) });
+            foreach (var e in page.GetVisualTreeDescendants().OfType<VisualElement>().Prepend(page).ToList())
+                send?.Invoke(e, new object[] { false });
+        }
+
+        Page? ShownPage(bool modal = true)
         {
             if (Window is not Controls.Window w) return null;
-            var modal = w.Navigation.ModalStack.LastOrDefault();
-            var page = modal ?? w.Page;
+            var page = (modal ? w.Navigation.ModalStack.LastOrDefault() : null) ?? w.Page;
             for (int guard = 0; page != null && guard < 16; guard++)
             {
                 if (page is Shell or FlyoutPage or IPageContainer<Page> && page.Handler is null)
@@ -347,6 +356,17 @@ public static class AppleHost
                 var old = _shown;
                 _shown = page;
                 if (old != null) ((IPageController)old).SendDisappearing();
+            }
+            // As on the device, a page that leaves the window (not one a modal covers) is unloaded,
+            // and loaded again when it comes back.
+            var under = ShownPage(modal: false);
+            if (under != null && Window is Controls.Window { Page: { } root0 } win && (win.Navigation.ModalStack.Contains(under) || root0.Navigation.ModalStack.Contains(under)))
+                under = _under;
+            if (!ReferenceEquals(under, _under))
+            {
+                SetLoaded(_under, false);
+                SetLoaded(under, true);
+                _under = under;
             }
             if (page is null) return;
             var root = Attach(page, UIWindow);

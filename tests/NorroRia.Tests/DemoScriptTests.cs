@@ -2,7 +2,8 @@
 // self-check from the start on the host and engine stand-ins: a scene made from a talk script (with
 // its voices' credits) and from a presentation script with its PDF, a script with problems making
 // none, a scene saved, an export shared on the host's share sheet, and a presentation link taken
-// from the host's "open URL" whose pack cannot be fetched.
+// from the host's "open URL" whose pack cannot be fetched; and the way back home, after which Home starts
+// the next scene.
 using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -130,5 +131,16 @@ public class DemoScriptTests
         Assert.Contains("[PresPack] リンクの包みを落とす：https://127.0.0.1:1/p.zip（scheme・手元に なし）", run.Lines);
         Assert.Contains(run.Lines, l => l.StartsWith("[PresPack] 包みを落とせない：network"));
         Assert.Contains("Connection refused", refused);
+    }
+
+    [Fact]
+    public void BackHomeFromTheCreatePageLetsHomeStartTheNextScene()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "studio-entry"), ("ATOI_AUTORUN", "studio-entry"));
+        run.WaitFor("[Studio] 頼み「song:sample:idol_chorus」の後", 120);
+        run.Quit();
+        // The ← takes the page off the window (its engine stops), and Home, shown again, starts the next scene.
+        Assert.Contains(run.Lines, l => l.StartsWith("[RbfxHost] DemoPage Unloaded"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Studio] 頼み「song:sample:idol_chorus」の後：開いた idol_chorus"));
     }
 }
