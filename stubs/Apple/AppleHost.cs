@@ -4,7 +4,8 @@
  * SynchronizationContext all post to it), the app delegate's launch, one headless window per
  * IApplication.CreateWindow with a UIWindow of the window's size (1280×800 unless the app sets
  * one, screen scale 2), headless handlers whose PlatformView is a UIView for every view of the
- * shown page, a layout pass that sizes those views, and the window lifecycle. The loop ends when
+ * shown page, a layout pass that sizes those views, pages unloaded when they leave the window and
+ * loaded when they come back, and the window lifecycle. The loop ends when
  * the last window closes, when the app quits, or on Ctrl+C or a "quit" line on standard input
  * (then Deactivated, Stopped, Destroying and WillTerminate). Other input lines: "stop" and
  * "resume" send the app to the background and back, "open URL" opens a link in the scene, and
