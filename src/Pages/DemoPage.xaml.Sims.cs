@@ -19,8 +19,6 @@ namespace NorroRia.Pages
     {
         private enum LiveUiMode
         {
-            None,
-
             Native,
 
             Studio,
@@ -30,6 +28,9 @@ namespace NorroRia.Pages
             Send,
 
             Camera,
+
+            /// <summary>No live panel: the page as it is, the same state as Native.</summary>
+            None = Native,
         }
 
         /// <summary>
