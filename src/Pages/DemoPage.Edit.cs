@@ -78,6 +78,7 @@ public partial class DemoPage
         EditTitle.Text = _openSceneId is null ? "" : ShownSceneName(_openSceneId);
         EditUndoButton.IsEnabled = _editHistory?.CanUndo == true;
         EditRedoButton.IsEnabled = _editHistory?.CanRedo == true;
+        BuildSongTempo();
         if (EditJson is null || _player is null)
         {
             EditTimeline.Clear();

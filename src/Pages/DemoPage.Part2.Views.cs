@@ -72,6 +72,12 @@ public partial class DemoPage
         ExportEstimateLabel.FontSize = 12;
         EditUndoButton.AutomationId = "edit_undo";
         EditRedoButton.AutomationId = "edit_redo";
+        // 編集の区画を開く・閉じるボタンと、曲のテンポの列
+        EditButton.Clicked += OnOpenEditClicked;
+        var editBack = new Button { Text = NorroRia.Localization.Str.Common_Back, AutomationId = "edit_back" };
+        editBack.Clicked += OnEditBackClicked;
+        EditPanel.Children.Insert(0, editBack);
+        EditPanel.Children.Insert(EditPanel.Children.IndexOf(EditTitle) + 1, EditSongTempo);
         FloorPlanPanel.Spacing = 6;
         FloorPlanPanel.IsVisible = false;
         SetNormalPanel.Spacing = 6;
