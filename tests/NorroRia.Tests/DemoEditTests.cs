@@ -1,0 +1,77 @@
+// The Create screen's editing jobs as the program runs them: a song scene's tempo halved in the
+// edit panel (its lyrics retimed, undone, redone and kept on reopening), and the tempo rules under
+// it through SongTempo, the class the panel calls.
+using System.Text.Json.Nodes;
+using NorroRia.Audio;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class DemoEditTests
+{
+    /// <summary>Puts the bundled scene male_sleeve1 (scene, recording, lyrics) in a data folder as the page keeps its scenes.</summary>
+    static string DataWithSongScene()
+    {
+        var data = Directory.CreateTempSubdirectory("song").FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "male_sleeve1")).FullName;
+        foreach (var name in new[] { "scene.json", "song.wav", "song.lyrics.json" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "male_sleeve1." + name), Path.Combine(dir, name));
+        return data;
+    }
+
+    [Fact]
+    public void HalvingASongsTempoRetimesItsLyricsAndUndoRedoAndReopeningKeepIt()
+    {
+        var data = DataWithSongScene();
+        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-edit-tempo"), ("ATOI_AUTORUN", "demo-edit-tempo"), ("XDG_DATA_HOME", data));
+        run.WaitFor("[EditTempo] ===== テンポの編集の確認 終了", 60);
+        run.Quit();
+        var lines = run.Lines;
+        Assert.Contains("[EditTempo] 押した後：60 BPM・1 拍目 0 秒・1 小節・4 拍", lines);
+        Assert.Contains("[EditTempo] 取り消した後：120 BPM・1 拍目 0 秒・2 小節・4 拍", lines);
+        Assert.Contains("[EditTempo] 開き直した後：60 BPM・1 拍目 0 秒・1 小節・4 拍", lines);
+        Assert.Contains(lines, l => l.StartsWith("[EditTempo] NG 0・"));
+        // The second lyrics line (2 s) is now the third beat of the first bar.
+        var lyrics = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "NorroRia", "scenes", "male_sleeve1_tempo", "song.lyrics.json")))!;
+        Assert.Equal(60, lyrics["tempo"]!.GetValue<double>());
+        Assert.Equal(1, lyrics["lines"]![1]!["bar"]!.GetValue<int>());
+        Assert.Equal(3, lyrics["lines"]![1]!["beat"]!.GetValue<double>());
+    }
+
+    static string Song(double tempo, string sections = "") =>
+        $$"""{"song":{"audio":"song","tempo":{{tempo}},"beats_per_bar":4,"first_beat_s":0,"bars":4{{sections}}},"audio":[{"id":"song","file":"song.wav","at":0}]}""";
+
+    [Fact]
+    public void TempoChangesStayInRangeAndCarryTheSectionsBarsAlong()
+    {
+        Assert.False(SongTempo.Half(Song(50), 0).Ok);
+        Assert.False(SongTempo.Double(Song(200)).Ok);
+        Assert.False(SongTempo.Double("""{"genre":"talk"}""").Ok);
+
+        var sections = ""","sections":[{"id":"a","kind":"verse","bar":1,"bars":2},{"id":"b","kind":"chorus","bar":3,"bars":2}]""";
+        var half = SongTempo.Read(SongTempo.Half(Song(120, sections), 0).Json)!;
+        Assert.Equal((60, 2), (half.Tempo, half.Bars));
+        var s = JsonNode.Parse(SongTempo.Half(Song(120, sections), 0).Json)!["song"]!["sections"]!.AsArray();
+        Assert.Equal([(1, 1), (2, 1)], s.Select(x => (x!["bar"]!.GetValue<int>(), x["bars"]!.GetValue<int>())));
+        var twice = JsonNode.Parse(SongTempo.Double(Song(120, sections)).Json)!["song"]!;
+        Assert.Equal(8, twice["bars"]!.GetValue<int>());
+        Assert.Equal([(1, 4), (5, 4)], twice["sections"]!.AsArray().Select(x => (x!["bar"]!.GetValue<int>(), x["bars"]!.GetValue<int>())));
+    }
+
+    [Fact]
+    public void HalfTempoKeepsTheBeatsThatCarryTheBassAndLyricsWithoutTimesAreLeft()
+    {
+        // A low drum on every second beat starting from the second (0.5 s, 1.5 s, … at 120 BPM).
+        const int rate = 8000;
+        var audio = new float[rate * 4];
+        for (double t = 0.5; t < 4; t += 1)
+            for (int i = 0; i < 400; i++) audio[(int)(t * rate) + i] = (float)Math.Sin(2 * Math.PI * 60 * i / rate);
+        var timing = SongTempo.Read(Song(120))!;
+        var (picked, strengths) = SongTempo.PickHalfPhase(timing, audio, rate);
+        Assert.Equal(1, picked);
+        Assert.True(strengths[1] > strengths[0]);
+        Assert.Equal(0.5, SongTempo.Read(SongTempo.Half(Song(120), picked).Json)!.FirstBeatSeconds);
+
+        Assert.Null(SongTempo.RetimeLyrics("""{"lines":[{"id":"l1","text":"la"}]}""", timing));
+    }
+}
