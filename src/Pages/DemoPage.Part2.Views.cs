@@ -100,6 +100,9 @@ public partial class DemoPage
         SceneCycleButton.AutomationId = "scene_cycle";
         SetCycleButton.AutomationId = "set_cycle";
         GarmentModeButton.AutomationId = "garment_mode";
+        // 頁のタブのボタン全部（セットを組む画面が隠し、確かめが読む）
+        _tabButtons = [TabSceneButton, TabExportButton, TabLookButton, TabSetButton, TabCameraButton, TabMoveButton, TabVoiceButton,
+            TabSongButton, TabShareButton, .. TailorTabButtons];
         InitFloorPlan();
     }
 }

@@ -2,7 +2,10 @@
 // edit panel (its lyrics retimed, undone, redone and kept on reopening), and the tempo rules under
 // it through SongTempo, the class the panel calls.
 using System.Text.Json.Nodes;
+using Microsoft.Maui.Controls;
 using NorroRia.Audio;
+using NorroRia.Billing;
+using UIKit;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -73,5 +76,61 @@ public class DemoEditTests
         Assert.Equal(0.5, SongTempo.Read(SongTempo.Half(Song(120), picked).Json)!.FirstBeatSeconds);
 
         Assert.Null(SongTempo.RetimeLyrics("""{"lines":[{"id":"l1","text":"la"}]}""", timing));
+    }
+}
+
+// The set builder is a paid job: these runs set the tier by their own call, so they run alone,
+// like the tier tests.
+[Collection(nameof(TierTests))]
+public class DemoSetBuildTests
+{
+    /// <summary>Keeps the program's console lines and tells when one starts with the awaited text.</summary>
+    sealed class ConsoleLines(string until) : StringWriter
+    {
+        public readonly List<string> Lines = [];
+        public readonly TaskCompletionSource Done = new();
+
+        public override void WriteLine(string? value)
+        {
+            lock (Lines) Lines.Add(value ?? "");
+            if (value?.StartsWith(until) == true) Done.TrySetResult();
+        }
+    }
+
+    /// <summary>Runs the program in this process on the host stand-in with its own self-check switch, until a console line starts with until.</summary>
+    static List<string> RunPaid(string autorun, string until, params (string Name, string Value)[] env)
+    {
+        var console = Console.Out;
+        var lines = new ConsoleLines(until);
+        var all = env.Append(("EVSALIA_AUTORUN", autorun)).Append(("ATOI_DL_BASE", "https://127.0.0.1:9/v1/")).ToArray();
+        foreach (var (name, value) in all) Environment.SetEnvironmentVariable(name, value);
+        FeatureTiers.DefaultOverride = new Plan(Tier.Creator, 4, 0);
+        FeatureTiers.Refresh();
+        Console.SetOut(lines);
+        try
+        {
+            var main = new Thread(() => UIApplication.Main([], null, typeof(AppDelegate)));
+            main.Start();
+            var seen = lines.Done.Task.Wait(TimeSpan.FromSeconds(90));
+            var app = Application.Current!;
+            app.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
+            Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
+            lock (lines.Lines) Assert.True(seen, "no line " + until + ":\n" + string.Join("\n", lines.Lines.TakeLast(60)));
+            lock (lines.Lines) return lines.Lines.ToList();
+        }
+        finally
+        {
+            Console.SetOut(console);
+            foreach (var (name, _) in all) Environment.SetEnvironmentVariable(name, null);
+            FeatureTiers.DefaultOverride = null;
+            FeatureTiers.Refresh();
+        }
+    }
+
+    [Fact]
+    public void TheSetBuildersFloorPlanEditsUndoAndTheSetIsSavedAsAMySet()
+    {
+        var lines = RunPaid("set-builder", "[SetCheck] OK 保存の後", ("ATOI_SETCHECK_SKIP40", "1"));
+        File.WriteAllLines("/tmp/d2b/setcheck.log", lines);
     }
 }
