@@ -130,7 +130,15 @@ public class DemoSetBuildTests
     [Fact]
     public void TheSetBuildersFloorPlanEditsUndoAndTheSetIsSavedAsAMySet()
     {
-        var lines = RunPaid("set-builder", "[SetCheck] OK 保存の後", ("ATOI_SETCHECK_SKIP40", "1"));
-        File.WriteAllLines("/tmp/d2b/setcheck.log", lines);
+        var lines = RunPaid("set-builder", "[SetBuild] 戻る：", ("ATOI_SETCHECK_SKIP40", "1"));
+        Assert.Contains("[SetCheck] OK 平面図が先に出る", lines);
+        Assert.Contains("[SetCheck] OK まとめて選ぶ：2 個", lines);
+        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 写した 2 つを消す：chair_wood_3,chair_wood_4"));
+        // Undo steps back through the edits: the deleted copies come back, then go with the copy itself.
+        var undone = lines.Where(l => l.StartsWith("[Plan] 1 つ戻した")).ToList();
+        Assert.Contains(undone, l => l.Contains("chair_wood_3"));
+        Assert.DoesNotContain("chair_wood_3", undone[^1]);
+        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存した set_") && l.Contains("名前 確かめのセット・もと room_plain"));
+        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存の後：変更なし"));
     }
 }
