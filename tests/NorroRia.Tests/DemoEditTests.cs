@@ -41,6 +41,31 @@ public class DemoEditTests
         Assert.Equal(3, lyrics["lines"]![1]!["beat"]!.GetValue<double>());
     }
 
+    /// <summary>The download store's address on 127.0.0.1 with nothing listening there.</summary>
+    internal static string NoStore()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return $"https://127.0.0.1:{port}/v1/";
+    }
+
+    [Fact]
+    public void ASampleActorTailoredOnTheCreatePageIsSavedAsTheUsersOwn()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "actor-studio"), ("ATOI_AUTORUN", "actor-studio"), ("ATOI_DL_BASE", NoStore()));
+        run.WaitFor("[ActorCheck] 一覧に戻った", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK a_hair haircolor=blue"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Tailor] OK 保存した mine_"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK 保存：") && l.EndsWith("もと sample_a1"));
+        var saved = JsonNode.Parse(File.ReadAllText(Assert.Single(
+            Directory.GetFiles(Path.Combine(run.DataHome, "NorroRia", "actors"), "actor.json", SearchOption.AllDirectories))))!;
+        Assert.Equal("sample_a1", saved["based_on"]!.GetValue<string>());
+        Assert.Equal(220, saved["appearance"]!["hair_color"]![0]!.GetValue<double>());
+    }
+
     static string Song(double tempo, string sections = "") =>
         $$"""{"song":{"audio":"song","tempo":{{tempo}},"beats_per_bar":4,"first_beat_s":0,"bars":4{{sections}}},"audio":[{"id":"song","file":"song.wav","at":0}]}""";
 
@@ -102,7 +127,7 @@ public class DemoSetBuildTests
     {
         var console = Console.Out;
         var lines = new ConsoleLines(until);
-        var all = env.Append(("EVSALIA_AUTORUN", autorun)).Append(("ATOI_DL_BASE", "https://127.0.0.1:9/v1/")).ToArray();
+        var all = env.Append(("EVSALIA_AUTORUN", autorun)).Append(("ATOI_DL_BASE", DemoEditTests.NoStore())).ToArray();
         foreach (var (name, value) in all) Environment.SetEnvironmentVariable(name, value);
         FeatureTiers.DefaultOverride = new Plan(Tier.Creator, 4, 0);
         FeatureTiers.Refresh();
