@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Maui.Controls;
 using NorroRia.Audio;
 using NorroRia.Billing;
+using NorroRia.Pages;
 using UIKit;
 using Xunit;
 
@@ -104,8 +105,8 @@ public class DemoEditTests
     }
 }
 
-// The set builder is a paid job: these runs set the tier by their own call, so they run alone,
-// like the tier tests.
+// The set builder is a paid job: these runs set the tier by their own call, and run the program in
+// this process, so they run alone, like the tier tests.
 [Collection(nameof(TierTests))]
 public class DemoSetBuildTests
 {
@@ -122,20 +123,32 @@ public class DemoSetBuildTests
         }
     }
 
-    /// <summary>Runs the program in this process on the host stand-in with its own self-check switch, until a console line starts with until.</summary>
-    static List<string> RunPaid(string autorun, string until, params (string Name, string Value)[] env)
+    /// <summary>
+    /// Runs the program in this process on the host stand-in, on the given tier and switches, until a console line starts
+    /// with until; drive, when given, runs on the main thread once the shell is up and prints until when it ends.
+    /// </summary>
+    static List<string> RunHere(Plan? plan, string until, Func<Task>? drive, params (string Name, string Value)[] env)
     {
         var console = Console.Out;
         var lines = new ConsoleLines(until);
-        var all = env.Append(("EVSALIA_AUTORUN", autorun)).Append(("ATOI_DL_BASE", DemoEditTests.NoStore())).ToArray();
+        var all = env.Append(("ATOI_DL_BASE", DemoEditTests.NoStore())).ToArray();
         foreach (var (name, value) in all) Environment.SetEnvironmentVariable(name, value);
-        FeatureTiers.DefaultOverride = new Plan(Tier.Creator, 4, 0);
+        FeatureTiers.DefaultOverride = plan;
         FeatureTiers.Refresh();
         Console.SetOut(lines);
         try
         {
             var main = new Thread(() => UIApplication.Main([], null, typeof(AppDelegate)));
             main.Start();
+            if (drive != null)
+            {
+                Assert.True(SpinWait.SpinUntil(() => Shell.Current != null, 30_000), "the shell did not start");
+                Shell.Current!.Dispatcher.Dispatch(async () =>
+                {
+                    try { await drive(); }
+                    finally { Console.WriteLine(until); }
+                });
+            }
             var seen = lines.Done.Task.Wait(TimeSpan.FromSeconds(90));
             var app = Application.Current!;
             app.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
@@ -155,7 +168,8 @@ public class DemoSetBuildTests
     [Fact]
     public void TheSetBuildersFloorPlanEditsUndoAndTheSetIsSavedAsAMySet()
     {
-        var lines = RunPaid("set-builder", "[SetBuild] 戻る：", ("ATOI_SETCHECK_SKIP40", "1"));
+        var lines = RunHere(new Plan(Tier.Creator, 4, 0), "[SetBuild] 戻る：", null,
+            ("EVSALIA_AUTORUN", "set-builder"), ("ATOI_SETCHECK_SKIP40", "1"));
         Assert.Contains("[SetCheck] OK 平面図が先に出る", lines);
         Assert.Contains("[SetCheck] OK まとめて選ぶ：2 個", lines);
         Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 写した 2 つを消す：chair_wood_3,chair_wood_4"));
@@ -165,5 +179,44 @@ public class DemoSetBuildTests
         Assert.DoesNotContain("chair_wood_3", undone[^1]);
         Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存した set_") && l.Contains("名前 確かめのセット・もと room_plain"));
         Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存の後：変更なし"));
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void OnTheFreeTierTheTailoredFaceVisitsASampleSceneWithoutWritingItAndComesBack()
+    {
+        string? opened = null, face = null, tab = null, back = null;
+        var visiting = false;
+        var lines = RunHere(null, "[DemoEditTests] visited", async () =>
+        {
+            var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
+            await Shell.Current.GoToAsync("//actor");
+            await Task.Delay(1000);
+            await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync("sample_a1");
+            await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            var d = DemoPage.Instance!;
+            await Until(() => d.TailorReadyForCheck);
+            d.ShowTabForCheck("a_face");
+            var visit = DemoPage.FaceVisitStarted = new TaskCompletionSource<string>();
+            Assert.True(d.PressFaceVisitForCheck(DemoPage.DefaultSceneId));
+            opened = await visit.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            (visiting, face, tab) = (d.FaceVisitOn, d.FirstActorFaceForCheck, d.CurrentTabForCheck);
+            d.PressBackHome();
+            await Until(() => d.TailorReadyForCheck && !d.FaceVisitOn);
+            back = d.TabForCheck;
+        });
+        Assert.StartsWith("開いた demo_narrated", opened);
+        Assert.True(visiting);
+        Assert.Equal("ee20cebe518a40f980d8fa8d69828c5e", face);
+        Assert.Equal("export", tab);
+        // The sample scene's own file keeps its actor's face.
+        Assert.DoesNotContain(face, File.ReadAllText(DemoPage.ScenePathForCheck(DemoPage.DefaultSceneId)));
+        Assert.Equal("a_face", back);
+        Assert.Contains(lines, l => l.StartsWith("[FaceVisit] 戻る：demo_narrated → 仕立て（タブ a_face・開いた"));
     }
 }
