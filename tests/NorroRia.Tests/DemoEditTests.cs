@@ -1,7 +1,9 @@
 // The Create screen's editing jobs as the program runs them: a song scene's tempo halved in the
-// edit panel (its lyrics retimed, undone, redone and kept on reopening), and the tempo rules under
-// it through SongTempo, the class the panel calls.
+// edit panel (its lyrics retimed, undone, redone and kept on reopening) and the tempo rules under
+// it through SongTempo, the class the panel calls; a sample actor tailored and saved; the set
+// builder, the face visit and the timeline's block edits in DemoEditHostTests below.
 using System.Text.Json.Nodes;
+using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using NorroRia.Audio;
 using NorroRia.Billing;
@@ -105,10 +107,11 @@ public class DemoEditTests
     }
 }
 
-// The set builder is a paid job: these runs set the tier by their own call, and run the program in
-// this process, so they run alone, like the tier tests.
+// The program run in this process, driven through the page's own controls and checks: the set
+// builder (a paid job: the run sets the tier by its own call), the face visit and the timeline's
+// block edits. They run alone, like the tier tests.
 [Collection(nameof(TierTests))]
-public class DemoSetBuildTests
+public class DemoEditHostTests
 {
     /// <summary>Keeps the program's console lines and tells when one starts with the awaited text.</summary>
     sealed class ConsoleLines(string until) : StringWriter
@@ -146,6 +149,7 @@ public class DemoSetBuildTests
                 Shell.Current!.Dispatcher.Dispatch(async () =>
                 {
                     try { await drive(); }
+                    catch (Exception e) { Console.WriteLine("[DemoEditTests] " + e); }
                     finally { Console.WriteLine(until); }
                 });
             }
@@ -185,6 +189,39 @@ public class DemoSetBuildTests
     {
         for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
         Assert.True(done());
+    }
+
+    static void Tap(Element page, string automationId) =>
+        ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == automationId)).SendClicked();
+
+    [Fact]
+    public void ATimelineBlockOfASongSceneIsShiftedAndRemovedInTheEditPanelAndUndoBringsItBack()
+    {
+        var dir = "";
+        string Blocks() => string.Join(" ", JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "scene.json")))!["actors"]![0]!["tracks"]!["full_body"]!
+            .AsArray().Select(b => b!["motion"] + "@" + b["at"]));
+        var seen = new List<string>();
+        RunHere(null, "[DemoEditTests] edited", async () =>
+        {
+            // The bundled scene stands in the data folder as the page keeps its scenes.
+            dir = Directory.CreateDirectory(Path.GetDirectoryName(DemoPage.ScenePathForCheck("male_sleeve1"))!).FullName;
+            foreach (var name in new[] { "scene.json", "song.wav", "song.lyrics.json" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "male_sleeve1." + name), Path.Combine(dir, name), true);
+            DemoPage.PendingStart = "scene:male_sleeve1";
+            await DemoPage.GoWithPendingAsync("DemoEditTests");
+            await Until(() => DemoPage.Instance?.SceneReadyForCheck("male_sleeve1") == true);
+            var d = DemoPage.Instance!;
+            ((IButtonController)d.FindByName<Button>("EditButton")).SendClicked();
+            await Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
+            foreach (var id in new[] { "edit_b_full_body_1", "edit_shift_plus", "edit_delete", "edit_undo", "edit_undo" })
+            {
+                var before = Blocks();
+                Tap(d, id);
+                if (id != "edit_b_full_body_1") await Until(() => Blocks() != before);
+                seen.Add(Blocks());
+            }
+        });
+        Assert.Equal(["idle@0 test_arm_raise@2", "idle@0 test_arm_raise@2.5", "idle@0", "idle@0 test_arm_raise@2.5", "idle@0 test_arm_raise@2"], seen);
     }
 
     [Fact]
