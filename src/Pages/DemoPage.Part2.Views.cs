@@ -2,7 +2,8 @@
  * Controls of the page's second half that only its code names (the live preview box, the stream
  * key state, the song tempo row, the transport and start rows the UI walks look at), and the look
  * of the second half's controls that DemoPage.xaml names: InitPart2Views gives them their spacing,
- * starting visibility and automation ids once the XAML has built them; the panels' code fills,
+ * starting visibility and automation ids once the XAML has built them, joins the edit panel's open
+ * and back buttons and its tempo row, and lists the page's tab buttons; the panels' code fills,
  * shows and hides them.
  */
 using NorroRia.Ui;
