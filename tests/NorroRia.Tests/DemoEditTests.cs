@@ -126,6 +126,10 @@ public class DemoEditHostTests
         }
     }
 
+    /// <summary>The program's own delegate, from this assembly, so the host keeps the tests' app name and data folders.</summary>
+    [Foundation.Register("DemoEditDelegate")]
+    sealed class EditDelegate : AppDelegate;
+
     /// <summary>
     /// Runs the program in this process on the host stand-in, on the given tier and switches, until a console line starts
     /// with until; drive, when given, runs on the main thread once the shell is up and prints until when it ends.
@@ -141,7 +145,7 @@ public class DemoEditHostTests
         Console.SetOut(lines);
         try
         {
-            var main = new Thread(() => UIApplication.Main([], null, typeof(AppDelegate)));
+            var main = new Thread(() => UIApplication.Main([], null, typeof(EditDelegate)));
             main.Start();
             if (drive != null)
             {
