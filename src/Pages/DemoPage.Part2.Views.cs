@@ -2,7 +2,8 @@
  * Controls of the page's second half that only its code names (the live preview box, the stream
  * key state, the song tempo row, the transport and start rows the UI walks look at), and the look
  * of the second half's controls that DemoPage.xaml names: InitPart2Views gives them their spacing,
- * starting visibility and automation ids once the XAML has built them; the panels' code fills,
+ * starting visibility and automation ids once the XAML has built them, joins the edit panel's open
+ * and back buttons and its tempo row, and lists the page's tab buttons; the panels' code fills,
  * shows and hides them.
  */
 using NorroRia.Ui;
@@ -72,6 +73,12 @@ public partial class DemoPage
         ExportEstimateLabel.FontSize = 12;
         EditUndoButton.AutomationId = "edit_undo";
         EditRedoButton.AutomationId = "edit_redo";
+        // 編集の区画を開く・閉じるボタンと、曲のテンポの列
+        EditButton.Clicked += OnOpenEditClicked;
+        var editBack = new Button { Text = NorroRia.Localization.Str.Common_Back, AutomationId = "edit_back" };
+        editBack.Clicked += OnEditBackClicked;
+        EditPanel.Children.Insert(0, editBack);
+        EditPanel.Children.Insert(EditPanel.Children.IndexOf(EditTitle) + 1, EditSongTempo);
         FloorPlanPanel.Spacing = 6;
         FloorPlanPanel.IsVisible = false;
         SetNormalPanel.Spacing = 6;
@@ -94,6 +101,9 @@ public partial class DemoPage
         SceneCycleButton.AutomationId = "scene_cycle";
         SetCycleButton.AutomationId = "set_cycle";
         GarmentModeButton.AutomationId = "garment_mode";
+        // 頁のタブのボタン全部（セットを組む画面が隠し、確かめが読む）
+        _tabButtons = [TabSceneButton, TabExportButton, TabLookButton, TabSetButton, TabCameraButton, TabMoveButton, TabVoiceButton,
+            TabSongButton, TabShareButton, .. TailorTabButtons];
         InitFloorPlan();
     }
 }

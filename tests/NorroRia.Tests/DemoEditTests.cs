@@ -1,0 +1,263 @@
+// The Create screen's editing jobs as the program runs them: a song scene's tempo halved in the
+// edit panel (its lyrics retimed, undone, redone and kept on reopening) and the tempo rules under
+// it through SongTempo, the class the panel calls; a sample actor tailored and saved; the set
+// builder, the face visit and the timeline's block edits in DemoEditHostTests below.
+using System.Text.Json.Nodes;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using NorroRia.Audio;
+using NorroRia.Billing;
+using NorroRia.Pages;
+using UIKit;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class DemoEditTests
+{
+    /// <summary>Puts the bundled scene male_sleeve1 (scene, recording, lyrics) in a data folder as the page keeps its scenes.</summary>
+    static string DataWithSongScene()
+    {
+        var data = Directory.CreateTempSubdirectory("song").FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "male_sleeve1")).FullName;
+        foreach (var name in new[] { "scene.json", "song.wav", "song.lyrics.json" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "male_sleeve1." + name), Path.Combine(dir, name));
+        return data;
+    }
+
+    [Fact]
+    public void HalvingASongsTempoRetimesItsLyricsAndUndoRedoAndReopeningKeepIt()
+    {
+        var data = DataWithSongScene();
+        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-edit-tempo"), ("ATOI_AUTORUN", "demo-edit-tempo"), ("XDG_DATA_HOME", data));
+        run.WaitFor("[EditTempo] ===== テンポの編集の確認 終了", 60);
+        run.Quit();
+        var lines = run.Lines;
+        Assert.Contains("[EditTempo] 押した後：60 BPM・1 拍目 0 秒・1 小節・4 拍", lines);
+        Assert.Contains("[EditTempo] 取り消した後：120 BPM・1 拍目 0 秒・2 小節・4 拍", lines);
+        Assert.Contains("[EditTempo] 開き直した後：60 BPM・1 拍目 0 秒・1 小節・4 拍", lines);
+        Assert.Contains(lines, l => l.StartsWith("[EditTempo] NG 0・"));
+        // The second lyrics line (2 s) is now the third beat of the first bar.
+        var lyrics = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "NorroRia", "scenes", "male_sleeve1_tempo", "song.lyrics.json")))!;
+        Assert.Equal(60, lyrics["tempo"]!.GetValue<double>());
+        Assert.Equal(1, lyrics["lines"]![1]!["bar"]!.GetValue<int>());
+        Assert.Equal(3, lyrics["lines"]![1]!["beat"]!.GetValue<double>());
+    }
+
+    /// <summary>The download store's address on 127.0.0.1 with nothing listening there.</summary>
+    internal static string NoStore()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return $"https://127.0.0.1:{port}/v1/";
+    }
+
+    [Fact]
+    public void ASampleActorTailoredOnTheCreatePageIsSavedAsTheUsersOwn()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "actor-studio"), ("ATOI_AUTORUN", "actor-studio"), ("ATOI_DL_BASE", NoStore()));
+        run.WaitFor("[ActorCheck] 一覧に戻った", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK a_hair haircolor=blue"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Tailor] OK 保存した mine_"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK 保存：") && l.EndsWith("もと sample_a1"));
+        var saved = JsonNode.Parse(File.ReadAllText(Assert.Single(
+            Directory.GetFiles(Path.Combine(run.DataHome, "NorroRia", "actors"), "actor.json", SearchOption.AllDirectories))))!;
+        Assert.Equal("sample_a1", saved["based_on"]!.GetValue<string>());
+        Assert.Equal(220, saved["appearance"]!["hair_color"]![0]!.GetValue<double>());
+    }
+
+    static string Song(double tempo, string sections = "") =>
+        $$"""{"song":{"audio":"song","tempo":{{tempo}},"beats_per_bar":4,"first_beat_s":0,"bars":4{{sections}}},"audio":[{"id":"song","file":"song.wav","at":0}]}""";
+
+    [Fact]
+    public void TempoChangesStayInRangeAndCarryTheSectionsBarsAlong()
+    {
+        Assert.False(SongTempo.Half(Song(50), 0).Ok);
+        Assert.False(SongTempo.Double(Song(200)).Ok);
+        Assert.False(SongTempo.Double("""{"genre":"talk"}""").Ok);
+
+        var sections = ""","sections":[{"id":"a","kind":"verse","bar":1,"bars":2},{"id":"b","kind":"chorus","bar":3,"bars":2}]""";
+        var half = SongTempo.Read(SongTempo.Half(Song(120, sections), 0).Json)!;
+        Assert.Equal((60, 2), (half.Tempo, half.Bars));
+        var s = JsonNode.Parse(SongTempo.Half(Song(120, sections), 0).Json)!["song"]!["sections"]!.AsArray();
+        Assert.Equal([(1, 1), (2, 1)], s.Select(x => (x!["bar"]!.GetValue<int>(), x["bars"]!.GetValue<int>())));
+        var twice = JsonNode.Parse(SongTempo.Double(Song(120, sections)).Json)!["song"]!;
+        Assert.Equal(8, twice["bars"]!.GetValue<int>());
+        Assert.Equal([(1, 4), (5, 4)], twice["sections"]!.AsArray().Select(x => (x!["bar"]!.GetValue<int>(), x["bars"]!.GetValue<int>())));
+    }
+
+    [Fact]
+    public void HalfTempoKeepsTheBeatsThatCarryTheBassAndLyricsWithoutTimesAreLeft()
+    {
+        // A low drum on every second beat starting from the second (0.5 s, 1.5 s, … at 120 BPM).
+        const int rate = 8000;
+        var audio = new float[rate * 4];
+        for (double t = 0.5; t < 4; t += 1)
+            for (int i = 0; i < 400; i++) audio[(int)(t * rate) + i] = (float)Math.Sin(2 * Math.PI * 60 * i / rate);
+        var timing = SongTempo.Read(Song(120))!;
+        var (picked, strengths) = SongTempo.PickHalfPhase(timing, audio, rate);
+        Assert.Equal(1, picked);
+        Assert.True(strengths[1] > strengths[0]);
+        Assert.Equal(0.5, SongTempo.Read(SongTempo.Half(Song(120), picked).Json)!.FirstBeatSeconds);
+
+        Assert.Null(SongTempo.RetimeLyrics("""{"lines":[{"id":"l1","text":"la"}]}""", timing));
+    }
+}
+
+// The program run in this process, driven through the page's own controls and checks: the set
+// builder (a paid job: the run sets the tier by its own call), the face visit and the timeline's
+// block edits. They run alone, like the tier tests.
+[Collection(nameof(TierTests))]
+public class DemoEditHostTests
+{
+    /// <summary>Keeps the program's console lines and tells when one starts with the awaited text.</summary>
+    sealed class ConsoleLines(string until) : StringWriter
+    {
+        public readonly List<string> Lines = [];
+        public readonly TaskCompletionSource Done = new();
+
+        public override void WriteLine(string? value)
+        {
+            lock (Lines) Lines.Add(value ?? "");
+            if (value?.StartsWith(until) == true) Done.TrySetResult();
+        }
+    }
+
+    /// <summary>The program's own delegate, from this assembly, so the host keeps the tests' app name and data folders.</summary>
+    [Foundation.Register("DemoEditDelegate")]
+    sealed class EditDelegate : AppDelegate;
+
+    /// <summary>
+    /// Runs the program in this process on the host stand-in, on the given tier and switches, until a console line starts
+    /// with until; drive, when given, runs on the main thread once the shell is up and prints until when it ends.
+    /// </summary>
+    static List<string> RunHere(Plan? plan, string until, Func<Task>? drive, params (string Name, string Value)[] env)
+    {
+        var console = Console.Out;
+        var lines = new ConsoleLines(until);
+        var all = env.Append(("ATOI_DL_BASE", DemoEditTests.NoStore())).ToArray();
+        foreach (var (name, value) in all) Environment.SetEnvironmentVariable(name, value);
+        FeatureTiers.DefaultOverride = plan;
+        FeatureTiers.Refresh();
+        Console.SetOut(lines);
+        try
+        {
+            var main = new Thread(() => UIApplication.Main([], null, typeof(EditDelegate)));
+            main.Start();
+            if (drive != null)
+            {
+                Assert.True(SpinWait.SpinUntil(() => Shell.Current != null, 30_000), "the shell did not start");
+                Shell.Current!.Dispatcher.Dispatch(async () =>
+                {
+                    try { await drive(); }
+                    catch (Exception e) { Console.WriteLine("[DemoEditTests] " + e); }
+                    finally { Console.WriteLine(until); }
+                });
+            }
+            var seen = lines.Done.Task.Wait(TimeSpan.FromSeconds(90));
+            var app = Application.Current!;
+            app.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
+            Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
+            lock (lines.Lines) Assert.True(seen, "no line " + until + ":\n" + string.Join("\n", lines.Lines.TakeLast(60)));
+            lock (lines.Lines) return lines.Lines.ToList();
+        }
+        finally
+        {
+            Console.SetOut(console);
+            foreach (var (name, _) in all) Environment.SetEnvironmentVariable(name, null);
+            FeatureTiers.DefaultOverride = null;
+            FeatureTiers.Refresh();
+        }
+    }
+
+    [Fact]
+    public void TheSetBuildersFloorPlanEditsUndoAndTheSetIsSavedAsAMySet()
+    {
+        var lines = RunHere(new Plan(Tier.Creator, 4, 0), "[SetBuild] 戻る：", null,
+            ("EVSALIA_AUTORUN", "set-builder"), ("ATOI_SETCHECK_SKIP40", "1"));
+        Assert.Contains("[SetCheck] OK 平面図が先に出る", lines);
+        Assert.Contains("[SetCheck] OK まとめて選ぶ：2 個", lines);
+        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 写した 2 つを消す：chair_wood_3,chair_wood_4"));
+        // Undo steps back through the edits: the deleted copies come back, then go with the copy itself.
+        var undone = lines.Where(l => l.StartsWith("[Plan] 1 つ戻した")).ToList();
+        Assert.Contains(undone, l => l.Contains("chair_wood_3"));
+        Assert.DoesNotContain("chair_wood_3", undone[^1]);
+        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存した set_") && l.Contains("名前 確かめのセット・もと room_plain"));
+        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存の後：変更なし"));
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
+        Assert.True(done());
+    }
+
+    static void Tap(Element page, string automationId) =>
+        ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == automationId)).SendClicked();
+
+    [Fact]
+    public void ATimelineBlockOfASongSceneIsShiftedAndRemovedInTheEditPanelAndUndoBringsItBack()
+    {
+        var dir = "";
+        string Blocks() => string.Join(" ", JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "scene.json")))!["actors"]![0]!["tracks"]!["full_body"]!
+            .AsArray().Select(b => b!["motion"] + "@" + b["at"]));
+        var seen = new List<string>();
+        RunHere(null, "[DemoEditTests] edited", async () =>
+        {
+            // The bundled scene stands in the data folder as the page keeps its scenes.
+            dir = Directory.CreateDirectory(Path.GetDirectoryName(DemoPage.ScenePathForCheck("male_sleeve1"))!).FullName;
+            foreach (var name in new[] { "scene.json", "song.wav", "song.lyrics.json" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "male_sleeve1." + name), Path.Combine(dir, name), true);
+            DemoPage.PendingStart = "scene:male_sleeve1";
+            await DemoPage.GoWithPendingAsync("DemoEditTests");
+            await Until(() => DemoPage.Instance?.SceneReadyForCheck("male_sleeve1") == true);
+            var d = DemoPage.Instance!;
+            ((IButtonController)d.FindByName<Button>("EditButton")).SendClicked();
+            await Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
+            foreach (var id in new[] { "edit_b_full_body_1", "edit_shift_plus", "edit_delete", "edit_undo", "edit_undo" })
+            {
+                var before = Blocks();
+                Tap(d, id);
+                if (id != "edit_b_full_body_1") await Until(() => Blocks() != before);
+                seen.Add(Blocks());
+            }
+        });
+        Assert.Equal(["idle@0 test_arm_raise@2", "idle@0 test_arm_raise@2.5", "idle@0", "idle@0 test_arm_raise@2.5", "idle@0 test_arm_raise@2"], seen);
+    }
+
+    [Fact]
+    public void OnTheFreeTierTheTailoredFaceVisitsASampleSceneWithoutWritingItAndComesBack()
+    {
+        string? opened = null, face = null, tab = null, back = null;
+        var visiting = false;
+        var lines = RunHere(null, "[DemoEditTests] visited", async () =>
+        {
+            var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
+            await Shell.Current.GoToAsync("//actor");
+            await Task.Delay(1000);
+            await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync("sample_a1");
+            await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            var d = DemoPage.Instance!;
+            await Until(() => d.TailorReadyForCheck);
+            d.ShowTabForCheck("a_face");
+            var visit = DemoPage.FaceVisitStarted = new TaskCompletionSource<string>();
+            Assert.True(d.PressFaceVisitForCheck(DemoPage.DefaultSceneId));
+            opened = await visit.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            (visiting, face, tab) = (d.FaceVisitOn, d.FirstActorFaceForCheck, d.CurrentTabForCheck);
+            d.PressBackHome();
+            await Until(() => d.TailorReadyForCheck && !d.FaceVisitOn);
+            back = d.TabForCheck;
+        });
+        Assert.StartsWith("開いた demo_narrated", opened);
+        Assert.True(visiting);
+        Assert.Equal("ee20cebe518a40f980d8fa8d69828c5e", face);
+        Assert.Equal("export", tab);
+        // The sample scene's own file keeps its actor's face.
+        Assert.DoesNotContain(face, File.ReadAllText(DemoPage.ScenePathForCheck(DemoPage.DefaultSceneId)));
+        Assert.Equal("a_face", back);
+        Assert.Contains(lines, l => l.StartsWith("[FaceVisit] 戻る：demo_narrated → 仕立て（タブ a_face・開いた"));
+    }
+}
