@@ -4,7 +4,8 @@
  * SynchronizationContext all post to it), the app delegate's launch, one headless window per
  * IApplication.CreateWindow with a UIWindow of the window's size (1280×800 unless the app sets
  * one, screen scale 2), headless handlers whose PlatformView is a UIView for every view of the
- * shown page, a layout pass that sizes those views, pages unloaded when they leave the window and
+ * shown page, a layout pass that sizes those views (graphics views draw their drawables when shown
+ * or invalidated), pages unloaded when they leave the window and
  * loaded when they come back, and the window lifecycle. The loop ends when
  * the last window closes, when the app quits, or on Ctrl+C or a "quit" line on standard input
  * (then Deactivated, Stopped, Destroying and WillTerminate). Other input lines: "stop" and
@@ -424,8 +425,10 @@ public static class AppleHost
             if (element is IView v && v.Handler?.PlatformView is UIView u)
             {
                 var f = v.Frame;
+                bool moved = u.Frame.Width != f.Width || u.Frame.Height != f.Height;
                 if (f.Width >= 0 && f.Height >= 0)
                     u.Frame = new CGRect(f.X, f.Y, f.Width, f.Height);
+                if (moved && v is IGraphicsView g) HeadlessViewHandler.Draw(g);
             }
             foreach (var child in element.GetVisualChildren()) SyncFrames(child);
         }
@@ -435,6 +438,15 @@ public static class AppleHost
     internal sealed class HeadlessViewHandler : ViewHandler<IView, UIView>, IPlatformViewHandler
     {
         readonly HostWindow _host;
+
+        /// <summary>Draws a graphics view's drawable at its size, as the platform does when it shows or invalidates it; the picture is not kept.</summary>
+        internal static void Draw(IGraphicsView g)
+        {
+            var f = g.Frame;
+            if (g.Drawable is null || f.Width <= 0 || f.Height <= 0) return;
+            using var canvas = new PictureCanvas(0, 0, (float)f.Width, (float)f.Height);
+            g.Drawable.Draw(canvas, new RectF(0, 0, (float)f.Width, (float)f.Height));
+        }
 
         static readonly PropertyMapper<IView, HeadlessViewHandler> Mapper = new(ViewHandler.ViewMapper)
         {
@@ -448,6 +460,7 @@ public static class AppleHost
         static readonly CommandMapper<IView, HeadlessViewHandler> Commands = new(ViewHandler.ViewCommandMapper)
         {
             [nameof(IView.InvalidateMeasure)] = (h, _, _) => h._host.RequestRefresh(),
+            [nameof(IGraphicsView.Invalidate)] = (_, v, _) => { if (v is IGraphicsView g) Draw(g); },
             // A navigation page's push or pop is done at once: the new stack is the one shown.
             [nameof(IStackNavigation.RequestNavigation)] = (h, v, args) =>
             {

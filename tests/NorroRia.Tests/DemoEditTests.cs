@@ -180,6 +180,7 @@ public class DemoEditHostTests
             ("EVSALIA_AUTORUN", "set-builder"), ("ATOI_SETCHECK_SKIP40", "1"));
         Assert.Contains("[SetCheck] OK 平面図が先に出る", lines);
         Assert.Contains("[SetCheck] OK まとめて選ぶ：2 個", lines);
+        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK まとめて動かす："));
         Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 写した 2 つを消す：chair_wood_3,chair_wood_4"));
         // Undo steps back through the edits: the deleted copies come back, then go with the copy itself.
         var undone = lines.Where(l => l.StartsWith("[Plan] 1 つ戻した")).ToList();
