@@ -3,7 +3,7 @@
 // its voices' credits) and from a presentation script with its PDF, a script with problems making
 // none, a scene saved, an export shared on the host's share sheet, and a presentation link taken
 // from the host's "open URL" whose pack cannot be fetched; and the way back home, after which Home starts
-// the next scene.
+// the next scene; and a lesson played from the studio.
 using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -142,5 +142,16 @@ public class DemoScriptTests
         // The ← takes the page off the window (its engine stops), and Home, shown again, starts the next scene.
         Assert.Contains(run.Lines, l => l.StartsWith("[RbfxHost] DemoPage Unloaded"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Studio] 頼み「song:sample:idol_chorus」の後：開いた idol_chorus"));
+    }
+
+    [Fact]
+    public void ALessonOpensOnTheCreatePagePlaysToItsEndAndGoesBackToTheStudio()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "learn-check"), ("ATOI_AUTORUN", "learn-check"));
+        run.WaitFor("[LearnCheck] ===== 終わり", 90);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK 1. スタジオから learn_face：開いた learn_face（demo_narrated"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK learn_face：押さずに最後まで流れた"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK learn_wear：← でスタジオへ"));
     }
 }
