@@ -3,7 +3,7 @@
 // its voices' credits) and from a presentation script with its PDF, a script with problems making
 // none, a scene saved, an export shared on the host's share sheet, and a presentation link taken
 // from the host's "open URL" whose pack cannot be fetched; and the way back home, after which Home starts
-// the next scene; and a lesson played from the studio.
+// the next scene; a lesson played from the studio; and the scenes list.
 using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -153,5 +153,16 @@ public class DemoScriptTests
         Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK 1. スタジオから learn_face：開いた learn_face（demo_narrated"));
         Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK learn_face：押さずに最後まで流れた"));
         Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK learn_wear：← でスタジオへ"));
+    }
+
+    [Fact]
+    public void TheScenesButtonListsTheUsersSceneAndTheFreeTierLocksItsDuplicate()
+    {
+        using var run = Run("scenes-ui");
+        run.WaitFor("[ScenesUI] ===== 場面の一覧の確認 終了", 60);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Scenes] 一覧を組んだ：") && l.Contains("自分の場面 1 件のうち 1"));
+        Assert.Contains("[Tier] 錠の案内：CreateScene（Creator から、今は Free）", run.Lines);
+        Assert.False(Directory.Exists(Path.Combine(run.DataHome, "NorroRia", "scenes", "f3s_self_intro_複製")));
     }
 }
