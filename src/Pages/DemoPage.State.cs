@@ -184,7 +184,7 @@ public partial class DemoPage
 	private Button _planDeleteButton;
 	private HashSet<string> _planMulti = new();
 	private bool _planMultiMode;
-	private JsonObject _planOverrides;
+	private JsonObject _planOverrides = new();
 	private Button _planSaveMySetButton;
 	private string _planSel;
 	private bool _planSetDirty;

@@ -358,7 +358,7 @@ public partial class DemoPage
             SetBuildState state = _setBuild;
             // The state counts as dirty when its own flag is set or when plan overrides are
             // pending. It is always false outside set building.
-            return state != null && (state.Dirty || _planOverrides?.Count > 0);
+            return state != null && (state.Dirty || _planOverrides.Count > 0);
         }
     }
 
