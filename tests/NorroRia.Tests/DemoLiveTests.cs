@@ -422,6 +422,8 @@ public class DemoLiveTests
     [InlineData("demo-set", "[Place] h165_muscular：立ち位置", "判定 立てる")]
     // Slide playback: the slide shown while playing is the one its time gives.
     [InlineData("demo-slides", "[Slides] 再生の道：", "OK")]
+    // Captions: each script line drawn in its time, inside the band, at every export aspect.
+    [InlineData("demo-captions", "[Captions] ===== 字幕の確認 終わり", "NG 0 件")]
     public void ASelfCheckOfTheCreatePageRunsItsJob(string mode, string line, string expected)
     {
         using var run = new AppRun(("EVSALIA_AUTORUN", mode), ("ATOI_AUTORUN", mode));
