@@ -340,11 +340,11 @@ public class FacePagesOnHostTests
 
     static void Click(View root, string automationId) => ((IButtonController)Find<Button>(root, automationId)).SendClicked();
 
-    /// <summary>The texture of the newest face material the page put on the head (none: null).</summary>
+    /// <summary>The texture of the newest face material the page put on the head (none: null); materials without a diffuse texture are passed over.</summary>
     static string? FaceTexture() =>
-        new DirectoryInfo(MakeupTextures.WorkDirectory()).GetFiles("*.material.xml").OrderBy(f => f.LastWriteTimeUtc).LastOrDefault() is { } xml
-            ? System.Xml.Linq.XElement.Load(xml.FullName).Elements("texture").First(t => (string?)t.Attribute("unit") == "diffuse").Attribute("name")!.Value
-            : null;
+        new DirectoryInfo(MakeupTextures.WorkDirectory()).GetFiles("*.material.xml").OrderBy(f => f.LastWriteTimeUtc)
+            .Select(f => System.Xml.Linq.XElement.Load(f.FullName).Elements("texture").FirstOrDefault(t => (string?)t.Attribute("unit") == "diffuse")?.Attribute("name")?.Value)
+            .LastOrDefault(n => n != null);
 
     static async Task<string?> NextFaceTextureAsync(string? before)
     {
