@@ -104,82 +104,26 @@ public class DemoLiveTests
         Assert.True(int.Parse(n.Groups[1].Value) > 0 && int.Parse(n.Groups[2].Value) > 0, got);
     }
 
-    /// <summary>A small RTMP ingest on 127.0.0.1: answers connect, createStream and publish, and counts the media messages (8 audio, 9 video).</summary>
-    static Task RtmpServer(TcpListener listener, Dictionary<int, int> media) => Task.Run(async () =>
-    {
-        using var c = await listener.AcceptTcpClientAsync();
-        var s = c.GetStream();
-        async Task Read(byte[] b) { int o = 0; while (o < b.Length) { int n = await s.ReadAsync(b.AsMemory(o)); if (n <= 0) throw new EndOfStreamException(); o += n; } }
-        async Task Reply(uint streamId, byte[] body)
-        {
-            var h = new byte[12];
-            h[0] = 3; h[4] = (byte)(body.Length >> 16); h[5] = (byte)(body.Length >> 8); h[6] = (byte)body.Length; h[7] = 20;
-            BinaryPrimitives.WriteUInt32LittleEndian(h.AsSpan(8), streamId);
-            await s.WriteAsync(h.Concat(body).ToArray());
-        }
-        var c0c1 = new byte[1537];
-        await Read(c0c1);
-        await s.WriteAsync(new byte[] { 3 }.Concat(new byte[1536]).Concat(c0c1[1..]).ToArray());
-        await Read(new byte[1536]);
-        int chunkSize = 128;
-        var open = new Dictionary<int, (byte Type, int Len, MemoryStream Body)>();
-        var one = new byte[1];
-        try
-        {
-            while (true)
-            {
-                await Read(one);
-                int cs = one[0] & 0x3F;
-                if (one[0] >> 6 == 0)
-                {
-                    var mh = new byte[11];
-                    await Read(mh);
-                    open[cs] = (mh[6], (mh[3] << 16) | (mh[4] << 8) | mh[5], new MemoryStream());
-                }
-                var m = open[cs];
-                var part = new byte[Math.Min(chunkSize, m.Len - (int)m.Body.Length)];
-                await Read(part);
-                m.Body.Write(part);
-                if (m.Body.Length < m.Len) continue;
-                var body = m.Body.ToArray();
-                open.Remove(cs);
-                if (m.Type == 1) chunkSize = (int)BinaryPrimitives.ReadUInt32BigEndian(body);
-                else if (m.Type == 20)
-                {
-                    var v = Amf0Reader.ReadAll(body);
-                    if (v[0] as string == "connect")
-                        await Reply(0, new Amf0Writer().String("_result").Number((double)v[1]!).Null().Object(("code", "NetConnection.Connect.Success")).ToArray());
-                    else if (v[0] as string == "createStream")
-                        await Reply(0, new Amf0Writer().String("_result").Number((double)v[1]!).Null().Number(1).ToArray());
-                    else if (v[0] as string == "publish")
-                        await Reply(1, new Amf0Writer().String("onStatus").Number(0).Null().Object(("level", "status"), ("code", "NetStream.Publish.Start")).ToArray());
-                }
-                else lock (media) media[m.Type] = media.GetValueOrDefault(m.Type) + 1;
-            }
-        }
-        catch (Exception e) when (e is EndOfStreamException or IOException) { }
-    });
-
     [Fact]
     public async Task TheLiveAvatarStreamsToAnRtmpServerAndStopsOnTheHold()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var media = new Dictionary<int, int>();
-        var server = RtmpServer(listener, media);
+        var got = new List<(byte Type, byte[] Body)>();
+        var server = MediaTests.RtmpServer(listener, new List<string>(), got, _ => false);
         using var run = new AppRun(("EVSALIA_AUTORUN", "demo-live-stream"), ("ATOI_AUTORUN", "demo-live-stream"),
             ("EVSALIA_SCENE", "demo_narrated"), ("ATOI_STREAM_URL", $"rtmp://127.0.0.1:{port}/live2/k3y"), ("ATOI_STREAM_SECONDS", "4"),
             ("ATOI_LIVE_VOICE", "low"));
         run.WaitFor("[Stream] ===== F-4 配信 終了", 80);
         run.Quit();
-        await server.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.WhenAny(server, Task.Delay(TimeSpan.FromSeconds(10)));
         listener.Stop();
 
         Assert.Contains(run.Lines, l => l.StartsWith("[LiveStream] 配信は終わった"));
         // The voice the Create page shows is the one the stream speaks with.
         Assert.Contains(run.Lines, l => l.Contains("始めた：") && l.Contains("声 low"));
-        lock (media) Assert.True(media.GetValueOrDefault(9) > 0 && media.GetValueOrDefault(8) > 0, string.Join(",", media));
+        lock (got) Assert.True(got.Any(m => m.Type == 9) && got.Any(m => m.Type == 8), string.Join(",", got.Select(m => m.Type)));
     }
 
     [Fact]

@@ -27,7 +27,7 @@ public class MediaTests
     /// An RTMP server for one publisher: answers connect, createStream and publish, and keeps the
     /// commands and the audio, video and data messages until <paramref name="done"/> says so.
     /// </summary>
-    static Task RtmpServer(TcpListener listener, List<string> commands, List<(byte Type, byte[] Body)> got, Func<List<(byte Type, byte[] Body)>, bool> done) =>
+    internal static Task RtmpServer(TcpListener listener, List<string> commands, List<(byte Type, byte[] Body)> got, Func<List<(byte Type, byte[] Body)>, bool> done) =>
         Task.Run(async () =>
         {
             using var c = await listener.AcceptTcpClientAsync();
