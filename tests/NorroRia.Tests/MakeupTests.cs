@@ -256,7 +256,7 @@ public class FacePagesOnHostTests
     }
 
     /// <summary>Shows the page in a window on the host's main thread, runs the script once the page has loaded, then closes.</summary>
-    static void RunOnHost(Page page, Func<Task> script)
+    internal static void RunOnHost(Page page, Func<Task> script)
     {
         Exception? error = null;
         MakeupDelegate.MakeWindow = () =>
