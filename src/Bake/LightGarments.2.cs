@@ -99,7 +99,8 @@ public static partial class LightGarments
                     && x.Input.HasSleeves && x.LightSkinWeights == null);
                 // Only sleeved shirt-role garments without their own light skin weights get the
                 // arm treatment; every other garment keeps its plain skinned result.
-                foreach (var g in garments.Where(x => GetsArmPush(x, sleevedOuter) && x.LightSkinWeights == null))
+                foreach (var g in garments.Where(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.InnerTop && x.Input.HasSleeves
+                    && x.LightSkinWeights == null))
                 {
                     // 袖だけ：上半身服のうち、本体（胴）を頂点属性で落とした頂点
                     var sleeve = new bool[g.Input.VertexCount];

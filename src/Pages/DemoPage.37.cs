@@ -32,19 +32,16 @@ namespace NorroRia.Pages;
 /// <summary>Bench（開発用）の本体。撮って合わせ・自動検証など。</summary>
 public partial class DemoPage : RbfxHostPage
 {
-    /// <summary>FrameCut の持つ体の部分の切り方。</summary>
-    private static readonly string[] FrameParts = ["head", "face", "mouth", "portrait", "hat", "feet"];
-
     private async Task LoadFramesAsync(string dir, string tag, int every, Vector3 eye, float fovY, string? only = null)
     {
-        // The list is split on commas and trimmed, and names missing from FrameParts are
+        // The list is split on commas and trimmed, and names missing from PoseTrack.Parts are
         // dropped, so "head, foo" shoots only head and a list with no known names shoots nothing.
         // Each shot is named tag, underscore, part; for example tag "a" and part "head" give
-        // "a_head", framed by FrameCut's cut of that name.
+        // "a_head".
         foreach (var part in only != null
-            ? only.Split(',').Select(s => s.Trim()).Where(s => FrameParts.Contains(s)).ToArray()
-            : FrameParts)
-            await ShootAsync(dir, $"{tag}_{part}", LoadFramesMaxImages, part);
+            ? only.Split(',').Select(s => s.Trim()).Where(s => PoseTrack.Parts.Contains(s)).ToList()
+            : FrameCapture.ExportParts)
+            await _rbfx.ShootAsync(dir, $"{tag}_{part}", LoadFramesMaxImages, "portrait", part);
     }
 
     /// <summary>歌い手の人数と、枠ごとに誰を立てるかを選ぶ（取り消しなら null）</summary>

@@ -200,16 +200,16 @@ public partial class DemoPage
         if (t.Look["garment_fabrics"] == null)
             t.Look["garment_fabrics"] = material == FabricCatalog.DefaultMaterial && pattern == FabricCatalog.DefaultPattern
                 ? null
-                : new FabricChoice(material, pattern).ToJson();
+                : JsonNode.Parse(new { material, pattern }.ToJson());
         var fabrics = FabricsOf(t.Look);
 
         // A choice already stored for this garment wins over the material and pattern passed in.
         var first = FabricOfLook(t.Look, garment) ?? new FabricChoice(material, pattern);
-        var style = new Dictionary<string, FabricChoice>(fabrics ?? new Dictionary<string, FabricChoice>(), StringComparer.Ordinal) { [garment] = first };
-        _primaryFabrics = style;
-        await PrepareFabricTilesAsync(style);
-        var (_, why) = _scene.SetGarmentFabrics(id => FabricFor(id, style), id => ColorFor(id, _primaryColors));
-        var ok = !why.Contains("NG ", StringComparison.Ordinal);
+        var (ok, why, largeWait) = await FastBakedClothStyleAsync(
+            CheckScene(TailorSceneId), ClothStyleBuilder.New(fabrics).Fabric(garment, first).ToJson());
+        var miss = await MissingAssetsAsync();
+        // Missing assets turn the result into a failure even when the cloth style was applied.
+        if (miss.Count > 0) (ok, why, largeWait) = Fail(Str.Unsupported_MissingAssets(miss));
 
         WriteTailorScene(); MarkTailorDirty();
 
