@@ -262,9 +262,9 @@ public static partial class Blocking
                 if (Vector2.Distance(path[0], path[1]) > plan.TravelEnd + GoMinRestM)
                 {
                     Vector2[] shifted = new[] { path[0] + Facing(walkYaw) * (float)plan.TravelEnd }.Concat(path.Skip(1)).ToArray();
-                    // This fit only supplies the cycle's speed at the turn's end phase.
-                    var turnFit = new WalkEval { walk = walk, prefer = prefer };
-                    WalkCycle cyc = FitWalk(shifted, plan.EndPhase, ref turnFit).Item1;
+                    // This fit only supplies the cycle's speed at the turn's end phase; walk and
+                    // prefer are passed by ref and may change.
+                    WalkCycle cyc = FitWalkCycle(shifted, plan.EndPhase, ref walk, ref prefer).Item1;
                     double ratio = mps / cyc.SpeedMps;
                     double walkEndSpeed = cyc.SlopeAt(plan.EndPhase) * cyc.DistanceM * ratio / cyc.LengthS;
                     double nominal = TurnClipSpeed(speedName);
@@ -285,8 +285,7 @@ public static partial class Blocking
                 }
             }
         }
-        var walkFit = new WalkEval { walk = walk, prefer = prefer };
-        (WalkCycle cycle, string cycleNote) = FitWalk(route, phase0, ref walkFit);
+        (WalkCycle cycle, string cycleNote) = FitWalkCycle(route, phase0, ref walk, ref prefer);
         walk = cycle;
         double clipRatio = mps / walk.SpeedMps;
         if (sharp)

@@ -27,4 +27,14 @@ public static partial class Blocking
         /// <summary>Stop phases to land on first; null to use the cycle's own pass phases.</summary>
         public IReadOnlyList<double>? prefer;
     }
+
+    /// <summary>FitWalk に歩きの周期と止まる周りを渡し、FitWalk が残した値をそれぞれへ戻す。</summary>
+    private static (WalkCycle walk, string note) FitWalkCycle(System.Numerics.Vector2[] p, double phase0,
+        ref WalkCycle walk, ref IReadOnlyList<double>? prefer)
+    {
+        var a = new WalkEval { walk = walk, prefer = prefer };
+        var r = FitWalk(p, phase0, ref a);
+        walk = a.walk; prefer = a.prefer;
+        return r;
+    }
 }

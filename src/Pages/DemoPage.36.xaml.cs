@@ -75,8 +75,8 @@ public partial class DemoPage
     }
 
     /// <summary>
-    /// いじる印が変わったとき、板が生み直してあるなら、身体を生み直してから
-    /// つなぎ直す。途中で替わった分は、それが終わってからもう一度だけやる。
+    /// いじる印が変わったとき、身体の描く三角形をその印に合わせて書き直す（隠す三角形を外す）。
+    /// 途中で替わった分は、それが終わってからもう一度だけやる。
     /// </summary>
     private async Task<bool> ReassembleAsync(ScenePlayer player, bool[] hidden)
     {
