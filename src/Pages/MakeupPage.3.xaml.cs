@@ -375,7 +375,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
 
     internal static long MsBetween(long from, long to) => (to - from) * 1000L / Stopwatch.Frequency;
 
-    internal readonly partial record struct LightLook(float Brightness, float HeightDeg, float SideDeg, float Kelvin)
+    internal partial record struct LightLook(float Brightness, float HeightDeg, float SideDeg, float Kelvin)
     {
         /// <summary>
         /// Full brightness, the default height angle, no side angle, and the white colour

@@ -261,4 +261,35 @@ public class DemoEditHostTests
         Assert.Equal("a_face", back);
         Assert.Contains(lines, l => l.StartsWith("[FaceVisit] 戻る：demo_narrated → 仕立て（タブ a_face・開いた"));
     }
+
+    [Fact]
+    public void PickingAFabricForAGarmentWhosePictureIsNotOnThisDeviceFailsNamingThePicture()
+    {
+        const string picture = "0123456789abcdef";
+        string? status = null;
+        var lines = RunHere(null, "[DemoEditTests] picked", async () =>
+        {
+            var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
+            await Shell.Current.GoToAsync("//actor");
+            await Task.Delay(1000);
+            await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync("sample_a1");
+            await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            var d = DemoPage.Instance!;
+            await Until(() => d.TailorReadyForCheck && d.GarmentsForCheck.Count > 0);
+            d.ShowTabForCheck("a_wear");
+            var garment = d.GarmentsForCheck.Select(g => g.Type).First(g => d.RowForCheck("gmat:" + g) != null);
+            // The look dresses the garment in a user picture that this device does not hold, as an
+            // actor made on another device does.
+            d.TailorLookForCheck!["garment_fabrics"] = new JsonObject
+            {
+                [garment] = new NorroRia.Pattern.Fabric.FabricChoice("cotton", NorroRia.Pattern.Fabric.FabricCatalog.ImagePattern, picture).ToJson(),
+            };
+            var before = d.StatusForCheck;
+            Assert.True(d.PressPickForCheck("gmat:" + garment, "denim"));
+            await Until(() => d.StatusForCheck != before);
+            status = d.StatusForCheck;
+        });
+        Assert.Contains("[Tailor] NG 着せ替え", lines);
+        Assert.Equal(NorroRia.Localization.Str.Tailor_ApplyFailed(NorroRia.Localization.Str.Unsupported_MissingAssets(picture)), status);
+    }
 }
