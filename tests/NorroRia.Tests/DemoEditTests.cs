@@ -269,23 +269,29 @@ public class DemoEditHostTests
         string? status = null;
         var lines = RunHere(null, "[DemoEditTests] picked", async () =>
         {
+            // An actor made on another device: its T-shirt is printed with a user picture that this
+            // device does not hold.
+            var look = new JsonObject
+            {
+                ["body"] = "h165_slender", ["face"] = "ee20cebe518a40f980d8fa8d69828c5e", ["makeup"] = "f45ad996653d4989968b5716f120ba10",
+                ["garments"] = new JsonArray("tshirt", "skirt"),
+                ["garment_fabrics"] = new JsonObject
+                {
+                    ["tshirt"] = new NorroRia.Pattern.Fabric.FabricChoice("cotton", NorroRia.Pattern.Fabric.FabricCatalog.ImagePattern, picture).ToJson(),
+                },
+            };
+            var actor = await NorroRia.Storage.ActorStore.SaveAsync(NorroRia.Storage.ActorStore.NewId(), "from elsewhere", look, null, null);
             var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
             await Shell.Current.GoToAsync("//actor");
             await Task.Delay(1000);
-            await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync("sample_a1");
+            await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync(actor.Id);
             await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
             var d = DemoPage.Instance!;
-            await Until(() => d.TailorReadyForCheck && d.GarmentsForCheck.Count > 0);
+            await Until(() => d.TailorReadyForCheck);
             d.ShowTabForCheck("a_wear");
-            var garment = d.GarmentsForCheck.Select(g => g.Type).First(g => d.RowForCheck("gmat:" + g) != null);
-            // The look dresses the garment in a user picture that this device does not hold, as an
-            // actor made on another device does.
-            d.TailorLookForCheck!["garment_fabrics"] = new JsonObject
-            {
-                [garment] = new NorroRia.Pattern.Fabric.FabricChoice("cotton", NorroRia.Pattern.Fabric.FabricCatalog.ImagePattern, picture).ToJson(),
-            };
+            await Until(() => d.RowForCheck("gmat:tshirt") != null);
             var before = d.StatusForCheck;
-            Assert.True(d.PressPickForCheck("gmat:" + garment, "denim"));
+            Assert.True(d.PressPickForCheck("gmat:tshirt", "denim"));
             await Until(() => d.StatusForCheck != before);
             status = d.StatusForCheck;
         });
