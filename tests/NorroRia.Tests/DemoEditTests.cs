@@ -267,6 +267,7 @@ public class DemoEditHostTests
     {
         const string picture = "0123456789abcdef";
         string? status = null;
+        var locked = false;
         var lines = RunHere(null, "[DemoEditTests] picked", async () =>
         {
             // An actor made on another device: its T-shirt is printed with a user picture that this
@@ -281,10 +282,20 @@ public class DemoEditHostTests
                 },
             };
             var actor = await NorroRia.Storage.ActorStore.SaveAsync(NorroRia.Storage.ActorStore.NewId(), "from elsewhere", look, null, null);
-            var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
             await Shell.Current.GoToAsync("//actor");
             await Task.Delay(1000);
-            await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync(actor.Id);
+            var hub = (ActorHubPage)Shell.Current.CurrentPage;
+            // Dressing one's own actor is a paid job: on the free tier its card shows the lock.
+            Tap(hub, "actor_card_" + actor.Id);
+            await Until(() => Shell.Current.Navigation.ModalStack.LastOrDefault() is { } m
+                && m.GetVisualTreeDescendants().OfType<Button>().Any(b => b.AutomationId == "tier_lock_close"));
+            locked = true;
+            Tap(Shell.Current.Navigation.ModalStack[^1], "tier_lock_close");
+            FeatureTiers.DefaultOverride = new Plan(Tier.Creator, 4, 0);
+            FeatureTiers.Refresh();
+            await hub.RefreshAsync();
+            var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
+            Tap(hub, "actor_card_" + actor.Id);
             await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
             var d = DemoPage.Instance!;
             await Until(() => d.TailorReadyForCheck);
@@ -295,6 +306,7 @@ public class DemoEditHostTests
             await Until(() => d.StatusForCheck != before);
             status = d.StatusForCheck;
         });
+        Assert.True(locked);
         Assert.Contains("[Tailor] NG 着せ替え", lines);
         Assert.Equal(NorroRia.Localization.Str.Tailor_ApplyFailed(NorroRia.Localization.Str.Unsupported_MissingAssets(picture)), status);
     }
