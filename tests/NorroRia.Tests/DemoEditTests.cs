@@ -113,70 +113,10 @@ public class DemoEditTests
 [Collection(nameof(TierTests))]
 public class DemoEditHostTests
 {
-    /// <summary>Keeps the program's console lines and tells when one starts with the awaited text.</summary>
-    sealed class ConsoleLines(string until) : StringWriter
-    {
-        public readonly List<string> Lines = [];
-        public readonly TaskCompletionSource Done = new();
-
-        public override void WriteLine(string? value)
-        {
-            lock (Lines) Lines.Add(value ?? "");
-            if (value?.StartsWith(until) == true) Done.TrySetResult();
-        }
-    }
-
-    /// <summary>The program's own delegate, from this assembly, so the host keeps the tests' app name and data folders.</summary>
-    [Foundation.Register("DemoEditDelegate")]
-    sealed class EditDelegate : AppDelegate;
-
-    /// <summary>
-    /// Runs the program in this process on the host stand-in, on the given tier and switches, until a console line starts
-    /// with until; drive, when given, runs on the main thread once the shell is up and prints until when it ends.
-    /// </summary>
-    static List<string> RunHere(Plan? plan, string until, Func<Task>? drive, params (string Name, string Value)[] env)
-    {
-        var console = Console.Out;
-        var lines = new ConsoleLines(until);
-        var all = env.Append(("ATOI_DL_BASE", DemoEditTests.NoStore())).ToArray();
-        foreach (var (name, value) in all) Environment.SetEnvironmentVariable(name, value);
-        FeatureTiers.DefaultOverride = plan;
-        FeatureTiers.Refresh();
-        Console.SetOut(lines);
-        try
-        {
-            var main = new Thread(() => UIApplication.Main([], null, typeof(EditDelegate)));
-            main.Start();
-            if (drive != null)
-            {
-                Assert.True(SpinWait.SpinUntil(() => Shell.Current != null, 30_000), "the shell did not start");
-                Shell.Current!.Dispatcher.Dispatch(async () =>
-                {
-                    try { await drive(); }
-                    catch (Exception e) { Console.WriteLine("[DemoEditTests] " + e); }
-                    finally { Console.WriteLine(until); }
-                });
-            }
-            var seen = lines.Done.Task.Wait(TimeSpan.FromSeconds(90));
-            var app = Application.Current!;
-            app.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
-            Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
-            lock (lines.Lines) Assert.True(seen, "no line " + until + ":\n" + string.Join("\n", lines.Lines.TakeLast(60)));
-            lock (lines.Lines) return lines.Lines.ToList();
-        }
-        finally
-        {
-            Console.SetOut(console);
-            foreach (var (name, _) in all) Environment.SetEnvironmentVariable(name, null);
-            FeatureTiers.DefaultOverride = null;
-            FeatureTiers.Refresh();
-        }
-    }
-
     [Fact]
     public void TheSetBuildersFloorPlanEditsUndoAndTheSetIsSavedAsAMySet()
     {
-        var lines = RunHere(new Plan(Tier.Creator, 4, 0), "[SetBuild] 戻る：", null,
+        var lines = OnHost.RunProgram(new Plan(Tier.Creator, 4, 0), "[SetBuild] 戻る：", null,
             ("EVSALIA_AUTORUN", "set-builder"), ("ATOI_SETCHECK_SKIP40", "1"));
         Assert.Contains("[SetCheck] OK 平面図が先に出る", lines);
         Assert.Contains("[SetCheck] OK まとめて選ぶ：2 個", lines);
@@ -206,7 +146,7 @@ public class DemoEditHostTests
         string Blocks() => string.Join(" ", JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "scene.json")))!["actors"]![0]!["tracks"]!["full_body"]!
             .AsArray().Select(b => b!["motion"] + "@" + b["at"]));
         var seen = new List<string>();
-        RunHere(null, "[DemoEditTests] edited", async () =>
+        OnHost.RunProgram(null, "[DemoEditTests] edited", async () =>
         {
             // The bundled scene stands in the data folder as the page keeps its scenes.
             dir = Directory.CreateDirectory(Path.GetDirectoryName(DemoPage.ScenePathForCheck("male_sleeve1"))!).FullName;
@@ -234,7 +174,7 @@ public class DemoEditHostTests
     {
         string? opened = null, face = null, tab = null, back = null;
         var visiting = false;
-        var lines = RunHere(null, "[DemoEditTests] visited", async () =>
+        var lines = OnHost.RunProgram(null, "[DemoEditTests] visited", async () =>
         {
             var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
             await Shell.Current.GoToAsync("//actor");

@@ -230,56 +230,6 @@ public class MakeupTests
 [Collection(nameof(RbfxSceneTests))]
 public class FacePagesOnHostTests
 {
-    sealed class MakeupApp(Func<Window> window) : Application
-    {
-        protected override Window CreateWindow(IActivationState? activationState) => window();
-    }
-
-    [Register("MakeupDelegate")]
-    sealed class MakeupDelegate : MauiUIApplicationDelegate
-    {
-        public static Func<Window> MakeWindow = () => new Window(new ContentPage());
-
-        protected override MauiApp CreateMauiApp()
-        {
-            var builder = MauiApp.CreateBuilder();
-            builder.UseMauiApp(_ => new MakeupApp(MakeWindow));
-            return builder.Build();
-        }
-    }
-
-    /// <summary>The host's Essentials, on the app folder the host's start names from the delegate.</summary>
-    static void InstallHost()
-    {
-        AppleEssentials.Install(new MainLoop());
-        AppleFolders.AppName = typeof(MakeupDelegate).Assembly.GetName().Name!;
-    }
-
-    /// <summary>Shows the page in a window on the host's main thread, runs the script once the page has loaded, then closes.</summary>
-    internal static void RunOnHost(Page page, Func<Task> script)
-    {
-        Exception? error = null;
-        MakeupDelegate.MakeWindow = () =>
-        {
-            var w = new Window(page) { Width = 1000, Height = 700 };
-            page.Loaded += async (_, _) =>
-            {
-                try { await script(); }
-                catch (Exception ex) { error = ex; }
-                finally { Application.Current!.CloseWindow(w); }
-            };
-            return w;
-        };
-        var main = new Thread(() =>
-        {
-            try { UIApplication.Main([], null, typeof(MakeupDelegate)); }
-            catch (Exception ex) { error ??= ex; }
-        });
-        main.Start();
-        Assert.True(main.Join(TimeSpan.FromSeconds(60)), "the page did not close");
-        if (error != null) throw error;
-    }
-
     /// <summary>A body seed for the first sample actor's body whose face geometry is the canonical face, one vertex per corner, facing the front camera.</summary>
     static string FaceSeed()
     {
@@ -303,7 +253,7 @@ public class FacePagesOnHostTests
     /// </summary>
     static void RunPrepared(Func<MakeupPage, Task> script)
     {
-        InstallHost();
+        OnHost.Install();
         var seed = NorroRia.Rbfx.BodyMeshLoader.Patterns.Single(p => p.BodyId == "h165_slender").JsonPath;
         Directory.CreateDirectory(Path.GetDirectoryName(seed)!);
         File.WriteAllText(seed, FaceSeed());
@@ -320,7 +270,7 @@ public class FacePagesOnHostTests
         var page = new MakeupPage();
         try
         {
-            RunOnHost(page, async () =>
+            OnHost.RunPage(page, async () =>
             {
                 for (var i = 0; i < 200 && !page.PreparedForCheck; i++) await Task.Delay(50);
                 Assert.True(page.PreparedForCheck, "the actor was not prepared");
@@ -406,7 +356,7 @@ public class FacePagesOnHostTests
     [Fact]
     public void AnActorFromTheTailorOpensWithItsLookAndWigAndGetsTheSavedLookBack()
     {
-        InstallHost();
+        OnHost.Install();
         var look = MakeupSettingStore.Save(MakeupSetting.CreateDefault("Sora's look")).SettingId;
         MakeupPage.PendingActor = new MakeupPage.ActorTarget("Sora", "h165_slender", "no-such-face", look, MakeupPage.DefaultWigFor("h165_slender"));
         try
@@ -449,7 +399,7 @@ public class FacePagesOnHostTests
     [Fact]
     public void TheHairPageLoadsABodyPutsAWigOnItsHeadAndTintsIt()
     {
-        InstallHost();
+        OnHost.Install();
         var wig = Path.Combine(Directory.CreateDirectory(AppStoragePaths.Wigs).FullName, "wig_try_headlocal.glb");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "props/chair_wood/chair_wood.glb"), wig, true);
         var delta = Path.ChangeExtension(wig, null) + "_delta.png";
@@ -459,7 +409,7 @@ public class FacePagesOnHostTests
         string loaded = "", attached = "", tinted = "";
         try
         {
-            RunOnHost(page, async () =>
+            OnHost.RunPage(page, async () =>
             {
                 for (var i = 0; i < 200 && !Status().StartsWith("3D初期化完了"); i++) await Task.Delay(50);
                 Assert.Contains(page.GetVisualTreeDescendants().OfType<Button>(), b => b.Text == "カツラ: wig_try_headlocal");

@@ -199,24 +199,6 @@ public class ShellHostTestsCollection;
 [Collection(nameof(ShellHostTests))]
 public class ShellHostTests
 {
-    sealed class HostApp(Func<Window> window) : Application
-    {
-        protected override Window CreateWindow(IActivationState? activationState) => window();
-    }
-
-    [Register("ShellHostDelegate")]
-    sealed class ShellHostDelegate : MauiUIApplicationDelegate
-    {
-        public static Func<Window> MakeWindow = () => new Window(new ContentPage());
-
-        protected override MauiApp CreateMauiApp()
-        {
-            var builder = MauiApp.CreateBuilder();
-            builder.UseMauiApp(_ => new HostApp(MakeWindow));
-            return builder.Build();
-        }
-    }
-
     [Fact]
     public void TheQrPageShowsTheReportedAddressAndCancelEndsTheTransferAndClosesIt()
     {
@@ -225,7 +207,7 @@ public class ShellHostTests
         bool? image = null;
         var took = TimeSpan.MaxValue;
         int modals = -1;
-        ShellHostDelegate.MakeWindow = () =>
+        Func<Window> window = () =>
         {
             var home = new ContentPage();
             var w = new Window(home);
@@ -247,7 +229,7 @@ public class ShellHostTests
             });
             return w;
         };
-        RunHost();
+        OnHost.Run(window, 30);
         Assert.Equal(url, shown);
         Assert.True(image);
         Assert.True(took < TimeSpan.FromSeconds(4), took.ToString());
@@ -255,25 +237,12 @@ public class ShellHostTests
         Assert.Equal(0, modals);
     }
 
-    static void RunHost()
-    {
-        Exception? error = null;
-        var main = new Thread(() =>
-        {
-            try { UIKit.UIApplication.Main([], null, typeof(ShellHostDelegate)); }
-            catch (Exception ex) { error = ex; }
-        });
-        main.Start();
-        Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
-        Assert.Null(error);
-    }
-
     [Fact]
     public void DeletingANeutralFaceFirstWarnsOfTheExpressionsUsingItAndADeclinedWarningKeepsIt()
     {
         string? neutral = null;
         List<string> listed = [];
-        ShellHostDelegate.MakeWindow = () =>
+        Func<Window> window = () =>
         {
             neutral = Path.Combine(Directory.CreateDirectory(AppStoragePaths.FaceNeutrals).FullName, "neut_del.json");
             File.WriteAllText(neutral, """{"displayName":"Calm"}""");
@@ -296,7 +265,7 @@ public class ShellHostTests
             return w;
         };
         AppleEssentials.Requests.Clear();
-        RunHost();
+        OnHost.Run(window, 30);
         Assert.Contains("Calm", listed);
         Assert.Contains($"alert: {Str.Lib_NeutralWarnTitle} — {Str.Lib_NeutralWarn(2)} → {Str.Lib_Cancel}", AppleEssentials.Requests);
         Assert.DoesNotContain(AppleEssentials.Requests, r => r.StartsWith("alert: " + Str.Lib_DeleteTitle));
