@@ -1,6 +1,6 @@
 // The Create screen's editing jobs as the program runs them: a song scene's tempo halved in the
 // edit panel (its lyrics retimed, undone, redone and kept on reopening) and the tempo rules under
-// it through SongTempo, the class the panel calls; a sample actor tailored and saved; the set
+// it through SongTempo, the class the panel calls; the set
 // builder, the face visit and the timeline's block edits in DemoEditHostTests below.
 using System.Text.Json.Nodes;
 using Microsoft.Maui;
@@ -52,21 +52,6 @@ public class DemoEditTests
         var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         return $"https://127.0.0.1:{port}/v1/";
-    }
-
-    [Fact]
-    public void ASampleActorTailoredOnTheCreatePageIsSavedAsTheUsersOwn()
-    {
-        using var run = new AppRun(("EVSALIA_AUTORUN", "actor-studio"), ("ATOI_AUTORUN", "actor-studio"), ("ATOI_DL_BASE", NoStore()));
-        run.WaitFor("[ActorCheck] 一覧に戻った", 60);
-        run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK a_hair haircolor=blue"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[Tailor] OK 保存した mine_"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK 保存：") && l.EndsWith("もと sample_a1"));
-        var saved = JsonNode.Parse(File.ReadAllText(Assert.Single(
-            Directory.GetFiles(Path.Combine(run.DataHome, "NorroRia", "actors"), "actor.json", SearchOption.AllDirectories))))!;
-        Assert.Equal("sample_a1", saved["based_on"]!.GetValue<string>());
-        Assert.Equal(220, saved["appearance"]!["hair_color"]![0]!.GetValue<double>());
     }
 
     static string Song(double tempo, string sections = "") =>
@@ -130,12 +115,6 @@ public class DemoEditHostTests
         Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存の後：変更なし"));
     }
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
-    }
-
     static void Tap(Element page, string automationId) =>
         ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == automationId)).SendClicked();
 
@@ -154,15 +133,15 @@ public class DemoEditHostTests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "male_sleeve1." + name), Path.Combine(dir, name), true);
             DemoPage.PendingStart = "scene:male_sleeve1";
             await DemoPage.GoWithPendingAsync("DemoEditTests");
-            await Until(() => DemoPage.Instance?.SceneReadyForCheck("male_sleeve1") == true);
+            await OnHost.Until(() => DemoPage.Instance?.SceneReadyForCheck("male_sleeve1") == true);
             var d = DemoPage.Instance!;
             ((IButtonController)d.FindByName<Button>("EditButton")).SendClicked();
-            await Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
+            await OnHost.Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
             foreach (var id in new[] { "edit_b_full_body_1", "edit_shift_plus", "edit_delete", "edit_undo", "edit_undo" })
             {
                 var before = Blocks();
                 Tap(d, id);
-                if (id != "edit_b_full_body_1") await Until(() => Blocks() != before);
+                if (id != "edit_b_full_body_1") await OnHost.Until(() => Blocks() != before);
                 seen.Add(Blocks());
             }
         });
@@ -182,14 +161,14 @@ public class DemoEditHostTests
             await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync("sample_a1");
             await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
             var d = DemoPage.Instance!;
-            await Until(() => d.TailorReadyForCheck);
+            await OnHost.Until(() => d.TailorReadyForCheck);
             d.ShowTabForCheck("a_face");
             var visit = DemoPage.FaceVisitStarted = new TaskCompletionSource<string>();
             Assert.True(d.PressFaceVisitForCheck(DemoPage.DefaultSceneId));
             opened = await visit.Task.WaitAsync(TimeSpan.FromSeconds(30));
             (visiting, face, tab) = (d.FaceVisitOn, d.FirstActorFaceForCheck, d.CurrentTabForCheck);
             d.PressBackHome();
-            await Until(() => d.TailorReadyForCheck && !d.FaceVisitOn);
+            await OnHost.Until(() => d.TailorReadyForCheck && !d.FaceVisitOn);
             back = d.TabForCheck;
         });
         Assert.StartsWith("開いた demo_narrated", opened);

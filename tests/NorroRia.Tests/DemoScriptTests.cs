@@ -1,7 +1,6 @@
 // Tests of the Create screen (DemoPage) making and handing on scenes, each through the page's own
 // self-check from the start on the host and engine stand-ins: a scene made from a talk script (with
-// its voices' credits) and from a presentation script with its PDF, a script with problems making
-// none, a scene saved, an export shared on the host's share sheet, and a presentation link taken
+// its voices' credits), a scene saved, an export shared on the host's share sheet, and a presentation link taken
 // from the host's "open URL" whose pack cannot be fetched; and the way back home, after which Home starts
 // the next scene; a lesson played from the studio; and the scenes list.
 using System.Text;
@@ -24,7 +23,7 @@ public class DemoScriptTests
     }
 
     /// <summary>A PDF of blank 160×90 pages.</summary>
-    private static string Pdf(int pages)
+    internal static string Pdf(int pages)
     {
         var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>",
             $"<< /Type /Pages /Kids [{string.Join(" ", Enumerable.Range(3, pages).Select(i => i + " 0 R"))}] /Count {pages} >>" };
@@ -42,7 +41,7 @@ public class DemoScriptTests
         return Write("deck.pdf", sb.ToString());
     }
 
-    private const string PresScript = """
+    internal const string PresScript = """
         {"schema":"atoi-script-3","title":"Plan","slides":[{"title":"One"},{"title":"Two"}],
          "lines":[{"text":"はじめます。","slide":1},{"text":"次です。","slide":2}]}
         """;
@@ -63,29 +62,6 @@ public class DemoScriptTests
             new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip })!;
         Assert.Equal(["a1", "a2"], scene["actors"]!.AsArray().Select(a => (string?)a!["id"]));
         Assert.Contains("[VoiceCredits] talk_script_import：VOICEVOX:栗田まろん", run.Lines);
-    }
-
-    [Fact]
-    public void APresentationScriptAndItsPdfBecomeASceneThatOpensOnItsSlides()
-    {
-        using var run = Run("script-import", ("ATOI_SCRIPT_FILE", Write("plan.json", PresScript)), ("ATOI_SCRIPT_PDF", Pdf(2)));
-        run.WaitFor("[ScriptImport] ===== 終了", 60);
-        run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[ScriptImport] 開けた True"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[ScriptImport] ファイル slides/deck.pdf "));
-        Assert.Contains(run.Lines, l => l.StartsWith("[Slides] 2 枚目 slides/deck.pdf の 2 ページ"));
-    }
-
-    [Fact]
-    public void AScriptWhoseSlidesTheDeckDoesNotHaveMakesNoScene()
-    {
-        using var run = Run("script-import", ("ATOI_SCRIPT_FILE", Write("plan.json", PresScript)), ("ATOI_SCRIPT_PDF", Pdf(3)));
-        run.WaitFor("[ScriptImport] ===== 終了", 60);
-        run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[ScriptUI] 問題: ") && l.Contains("PDF"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[ScriptUI] 結果の Popup：作れる False"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[ScriptImport] 開けた False"));
-        Assert.False(Directory.Exists(Path.Combine(run.DataHome, "NorroRia", "scenes", "pres_script_import")));
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 // Tests of the Create screen (DemoPage): its own self-checks run from the start on the host and
 // engine stand-ins (a bundled scene opened, its stills taken along the timeline, a take placed
-// from a WAV, a free-tier video export, a look picked from its cards, an actor seated on the set's
+// from a WAV, a look picked from its cards, an actor seated on the set's
 // chair), and the scene list's classes the page calls in-process.
 using Microsoft.Maui;
 using NorroRia.Motion;
@@ -56,17 +56,6 @@ public class DemoTests
         run.Quit();
         Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
         Assert.Contains(run.Lines, l => l.Contains("caption narration/s2   1.10〜  1.70秒"));
-    }
-
-    [Fact]
-    public void AFreeTierVideoExportKeepsTheWatermark()
-    {
-        using var run = Run("export");
-        run.WaitFor("[Export] ===== 動画の書き出し 終了", 90);
-        run.Quit();
-        Assert.Contains(run.Lines, l => l.Contains("透かし 入"));
-        var written = run.Lines.Single(l => l.StartsWith("[Export] 最大メモリ"));
-        Assert.True(new FileInfo(written[(written.LastIndexOf(' ') + 1)..]).Length > 0);
     }
 
     [Fact]

@@ -135,6 +135,13 @@ internal static class OnHost
         }
     }
 
+    /// <summary>Waits on the main thread (up to 30 s) until done holds.</summary>
+    internal static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
+        Assert.True(done());
+    }
+
     /// <summary>Goes to the shell's route and waits for its page to be shown.</summary>
     internal static async Task<T> GoToAsync<T>(string route) where T : Page
     {
