@@ -1,9 +1,7 @@
 // The Create screen's second half as the program runs it: the remote board (LiveBoardPage and its
-// client) against a desk on 127.0.0.1, the live avatar driven by a phone sender on 127.0.0.1, the
-// stream to an RTMP server the test runs, a presentation pack made, then opened by link from an
-// https server on 127.0.0.1 (refused unsigned, opened once signed under a test root), and the
-// page's self-checks of the preparation guide, the free-tier export settings and the standing-spot
-// limits.
+// client) against a desk on 127.0.0.1, presentation pack signatures under a test root (the https
+// server and keys that PaidJobsTests' pack and live tests use), and the page's self-checks of the
+// preparation guide, the free-tier export settings and the standing-spot limits.
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Net;
@@ -65,67 +63,6 @@ public class DemoLiveTests
         }
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    [Fact]
-    public async Task APhoneSendersFramesDriveTheLiveAvatar()
-    {
-        int port = FreePort();
-        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-live-recv"), ("ATOI_AUTORUN", "demo-live-recv"),
-            ("EVSALIA_SCENE", "demo_narrated"), ("ATOI_LIVE_RECV_KEY", "k3y"), ("ATOI_LIVE_RECV_PORT", port.ToString()),
-            ("ATOI_LIVE_SECONDS", "12"), ("EVSALIA_LIVE_PREP", "0"));
-        run.WaitFor("[L3] 受け口を開いた", 60);
-
-        var assets = MotionTests.Assets();
-        var video = MotionTests.Landmarks(assets.Rig, 60, 120);
-        await using (var phone = new LiveSender("127.0.0.1", port, "k3y", "phone",
-            """{"schema":"atoi-live-1","width":512,"height":512,"fps":30}""") { CountdownSeconds = 0 })
-        {
-            phone.Start();
-            foreach (var f in video.Frames)
-            {
-                phone.Offer(new LiveFrame { T = f.T, Image = f.Image, Vis = f.Vis, World = f.World }, new Dictionary<string, double>(), new LiveWire.NetTimes());
-                await Task.Delay(30);
-            }
-        }
-        run.WaitFor("[L3] F 板", 60);
-        run.Quit();
-        // The solved pose reached the avatar once the loop had calibrated.
-        Assert.Contains(run.Lines, l => l.StartsWith("[L3] 校正が終わった：当てに入る"));
-        var got = run.Lines.First(l => l.StartsWith("[LiveL3] A 受けた"));
-        var n = System.Text.RegularExpressions.Regex.Match(got, @"受けた (\d+)・当てた (\d+)");
-        Assert.True(int.Parse(n.Groups[1].Value) > 0 && int.Parse(n.Groups[2].Value) > 0, got);
-    }
-
-    [Fact]
-    public async Task TheLiveAvatarStreamsToAnRtmpServerAndStopsOnTheHold()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var got = new List<(byte Type, byte[] Body)>();
-        var server = MediaTests.RtmpServer(listener, new List<string>(), got, _ => false);
-        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-live-stream"), ("ATOI_AUTORUN", "demo-live-stream"),
-            ("EVSALIA_SCENE", "demo_narrated"), ("ATOI_STREAM_URL", $"rtmp://127.0.0.1:{port}/live2/k3y"), ("ATOI_STREAM_SECONDS", "4"),
-            ("ATOI_LIVE_VOICE", "low"));
-        run.WaitFor("[Stream] ===== F-4 配信 終了", 80);
-        run.Quit();
-        await Task.WhenAny(server, Task.Delay(TimeSpan.FromSeconds(10)));
-        listener.Stop();
-
-        Assert.Contains(run.Lines, l => l.StartsWith("[LiveStream] 配信は終わった"));
-        // The voice the Create page shows is the one the stream speaks with.
-        Assert.Contains(run.Lines, l => l.Contains("始めた：") && l.Contains("声 low"));
-        lock (got) Assert.True(got.Any(m => m.Type == 9) && got.Any(m => m.Type == 8), string.Join(",", got.Select(m => m.Type)));
-    }
-
     [Fact]
     public void TheNarrationPanelSplitsAGivenTakeIntoItsScriptLines()
     {
@@ -160,7 +97,7 @@ public class DemoLiveTests
     }
 
     /// <summary>An https server on 127.0.0.1 for whole files by name, its certificate from a test CA (base64 in Ca).</summary>
-    sealed class FileHost : IDisposable
+    internal sealed class FileHost : IDisposable
     {
         readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         readonly X509Certificate2 _leaf;
@@ -216,7 +153,7 @@ public class DemoLiveTests
     }
 
     /// <summary>An Ed25519 key: its public half and a signer.</summary>
-    static (byte[] Public, Func<string, string> Sign) Key()
+    internal static (byte[] Public, Func<string, string> Sign) Key()
     {
         var gen = new Ed25519KeyPairGenerator();
         gen.Init(new Ed25519KeyGenerationParameters(new SecureRandom()));
@@ -257,7 +194,7 @@ public class DemoLiveTests
     }
 
     /// <summary>The pack with an org's signature.json under the given root.</summary>
-    static byte[] Signed(byte[] pack, byte[] rootKey, Func<string, string> rootSign)
+    internal static byte[] Signed(byte[] pack, byte[] rootKey, Func<string, string> rootSign)
     {
         using var m = new MemoryStream();
         m.Write(pack);
@@ -270,43 +207,6 @@ public class DemoLiveTests
             w.Write(sig.ToJsonString());
         }
         return m.ToArray();
-    }
-
-    [Fact]
-    public void APresentationPackIsMadeThenRefusedUnsignedAndOpenedByLinkOnceSigned()
-    {
-        // A face of the user's own, and the user's copy of pres_video_6 whose actor wears the
-        // first starter's face: the make step swaps that face for the user's and packs it apart.
-        var data = Directory.CreateTempSubdirectory("pack").FullName;
-        var face = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "faces", "f00dface00000000000000000000cafe")).FullName;
-        File.WriteAllText(Path.Combine(face, "face.json"), """{"faceId":"f00dface00000000000000000000cafe","displayName":"Mine"}""");
-        using (var skin = new Image<Rgba32>(8, 8, new Rgba32(210, 170, 150, 255))) skin.SaveAsPng(Path.Combine(face, "face_base.png"));
-        var scene = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "scenes", "pres_video_6.scene.json")))!;
-        scene["actors"]![0]!["appearance"]!["face"] = PresActor.Starters[0].Face;
-        var sceneDir = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "pres_video_6")).FullName;
-        File.WriteAllText(Path.Combine(sceneDir, "scene.json"), scene.ToJsonString());
-
-        using var host = new FileHost();
-        var (root, rootSign) = Key();
-        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-pres-pack"), ("ATOI_AUTORUN", "demo-pres-pack"), ("ATOI_PACK_STEP", "make"),
-            ("EVSALIA_PACK_AUTOCONFIRM", "1"), ("XDG_DATA_HOME", data), ("EVSALIA_PACK_TEST_CA", host.Ca),
-            ("ATOI_SIGN_TEST_ROOT", Convert.ToBase64String(root)));
-        run.WaitFor("[PresPack] ===== 包みの確認 終わり", 80);
-        Assert.Contains(run.Lines, l => l.StartsWith("[PresPack] OK 演者を分ける：演者の包みが 1 つ"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[PresPack] 自動確認なので署名しない"));
-        var made = run.Lines.Single(l => l.StartsWith("[PresPack] 作った包みの置き場："))["[PresPack] 作った包みの置き場：".Length..];
-        foreach (var f in Directory.GetFiles(made)) host.Files[Path.GetFileName(f)] = File.ReadAllBytes(f);
-        host.Files["signed.zip"] = Signed(host.Files["split_app.zip"], root, rootSign);
-
-        run.Send("open " + PresLink.MakeScheme(host.Url("split_app.zip")));
-        Assert.Contains("unsigned", run.WaitFor("[PresPack] 包みを拒んだ：", 30));
-        run.Send("open " + PresLink.MakeScheme(host.Url("signed.zip"), "Signed"));
-        var opened = run.WaitFor("[PresPack] リンクの包み：", 40);
-        run.Quit();
-        Assert.Contains("installed", opened);
-        Assert.Contains("開いた True", opened);
-        // The actor's own pack came from beside the scene's, with the user's face.
-        Assert.Contains(run.Lines, l => l.StartsWith("[PresActor] a1：ok"));
     }
 
     [Fact]

@@ -80,6 +80,7 @@ internal static class OnHost
     /// <summary>Keeps the program's console lines and tells when one starts with the awaited text.</summary>
     sealed class ConsoleLines(string until) : StringWriter
     {
+        public static ConsoleLines? Now;
         public readonly List<string> Lines = [];
         public readonly TaskCompletionSource Done = new();
 
@@ -97,7 +98,7 @@ internal static class OnHost
     internal static List<string> RunProgram(Plan? plan, string until, Func<Task>? drive, params (string Name, string Value)[] env)
     {
         var console = Console.Out;
-        var lines = new ConsoleLines(until);
+        var lines = ConsoleLines.Now = new ConsoleLines(until);
         Exception? error = null;
         var all = env.Append(("ATOI_DL_BASE", DemoEditTests.NoStore())).ToArray();
         foreach (var (name, value) in all) Environment.SetEnvironmentVariable(name, value);
@@ -140,6 +141,15 @@ internal static class OnHost
     {
         for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
         Assert.True(done());
+    }
+
+    /// <summary>Waits on the main thread (up to 60 s) for a console line of the running program that starts with the text, and returns it.</summary>
+    internal static async Task<string> LineAsync(string start)
+    {
+        string? Seen() { lock (ConsoleLines.Now!.Lines) return ConsoleLines.Now.Lines.FirstOrDefault(l => l.StartsWith(start)); }
+        for (var i = 0; i < 600 && Seen() == null; i++) await Task.Delay(100);
+        lock (ConsoleLines.Now!.Lines)
+            return Seen() ?? throw new Xunit.Sdk.XunitException("no line " + start + ":\n" + string.Join("\n", ConsoleLines.Now.Lines.TakeLast(40)));
     }
 
     /// <summary>Goes to the shell's route and waits for its page to be shown.</summary>
