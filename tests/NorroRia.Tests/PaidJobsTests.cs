@@ -1,4 +1,4 @@
-// The paid jobs of the Create page, each driven in this process as a user drives it: pressed on the
+// The paid jobs, each driven in this process as a user drives it: pressed on the
 // free tier, the job shows its lock and does nothing; once the test has set the paid tier by its own
 // call, the same press runs the job to its result. They run alone, like the tier tests.
 using Microsoft.Maui.Controls;
@@ -267,5 +267,37 @@ public class PaidJobsTests
         // The voice the Create page shows is the one the stream speaks with; video and sound reached the server.
         Assert.Contains(lines, l => l.Contains("始めた：") && l.Contains("声 low"));
         lock (got) Assert.True(got.Any(m => m.Type == 9) && got.Any(m => m.Type == 8), string.Join(",", got.Select(m => m.Type)));
+    }
+
+    [Fact]
+    public void ASetBuiltFromTheAssetsHubIsLockedOnTheFreeTierAndSavedAsAMySetOnThePaidOne()
+    {
+        int locks = 0;
+        NorroRia.Storage.MySetStore.MySet? saved = null;
+        OnHost.RunProgram(null, "[PaidJobsTests] set saved", async () =>
+        {
+            var hub = await OnHost.GoToAsync<AssetHubPage>("//assets");
+            var before = TierLock.ShownCount;
+            await hub.OpenSetBuildAsync("set:new:room_plain");
+            locks = TierLock.ShownCount - before;
+            Assert.Equal(Feature.SetAndEdit, TierLock.LastShown);
+            await CloseLockAsync();
+
+            OnHost.SetTier(Paid);
+            await hub.OpenSetBuildAsync("set:new:room_plain");
+            await OnHost.Until(() => DemoPage.Instance?.SetBuildReadyForCheck == true);
+            var d = DemoPage.Instance!;
+            DemoPage.MySetNameForCheck = "My room";
+            try
+            {
+                Press(d, "TailorSaveButton");
+                await OnHost.Until(() => d.SetBuildMineIdForCheck != null);
+                saved = NorroRia.Storage.MySetStore.Find(d.SetBuildMineIdForCheck);
+                NorroRia.Storage.MySetStore.Delete(saved.Id);
+            }
+            finally { DemoPage.MySetNameForCheck = null; }
+        });
+        Assert.Equal(1, locks);
+        Assert.Equal("My room", saved!.Name);
     }
 }
