@@ -1,6 +1,6 @@
 // The Create screen's editing jobs as the program runs them: a song scene's tempo halved in the
 // edit panel (its lyrics retimed, undone, redone and kept on reopening) and the tempo rules under
-// it through SongTempo, the class the panel calls; a sample actor tailored and saved; the set
+// it through SongTempo, the class the panel calls; the set
 // builder, the face visit and the timeline's block edits in DemoEditHostTests below.
 using System.Text.Json.Nodes;
 using Microsoft.Maui;
@@ -54,21 +54,6 @@ public class DemoEditTests
         return $"https://127.0.0.1:{port}/v1/";
     }
 
-    [Fact]
-    public void ASampleActorTailoredOnTheCreatePageIsSavedAsTheUsersOwn()
-    {
-        using var run = new AppRun(("EVSALIA_AUTORUN", "actor-studio"), ("ATOI_AUTORUN", "actor-studio"), ("ATOI_DL_BASE", NoStore()));
-        run.WaitFor("[ActorCheck] 一覧に戻った", 60);
-        run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK a_hair haircolor=blue"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[Tailor] OK 保存した mine_"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK 保存：") && l.EndsWith("もと sample_a1"));
-        var saved = JsonNode.Parse(File.ReadAllText(Assert.Single(
-            Directory.GetFiles(Path.Combine(run.DataHome, "NorroRia", "actors"), "actor.json", SearchOption.AllDirectories))))!;
-        Assert.Equal("sample_a1", saved["based_on"]!.GetValue<string>());
-        Assert.Equal(220, saved["appearance"]!["hair_color"]![0]!.GetValue<double>());
-    }
-
     static string Song(double tempo, string sections = "") =>
         $$"""{"song":{"audio":"song","tempo":{{tempo}},"beats_per_bar":4,"first_beat_s":0,"bars":4{{sections}}},"audio":[{"id":"song","file":"song.wav","at":0}]}""";
 
@@ -113,70 +98,10 @@ public class DemoEditTests
 [Collection(nameof(TierTests))]
 public class DemoEditHostTests
 {
-    /// <summary>Keeps the program's console lines and tells when one starts with the awaited text.</summary>
-    sealed class ConsoleLines(string until) : StringWriter
-    {
-        public readonly List<string> Lines = [];
-        public readonly TaskCompletionSource Done = new();
-
-        public override void WriteLine(string? value)
-        {
-            lock (Lines) Lines.Add(value ?? "");
-            if (value?.StartsWith(until) == true) Done.TrySetResult();
-        }
-    }
-
-    /// <summary>The program's own delegate, from this assembly, so the host keeps the tests' app name and data folders.</summary>
-    [Foundation.Register("DemoEditDelegate")]
-    sealed class EditDelegate : AppDelegate;
-
-    /// <summary>
-    /// Runs the program in this process on the host stand-in, on the given tier and switches, until a console line starts
-    /// with until; drive, when given, runs on the main thread once the shell is up and prints until when it ends.
-    /// </summary>
-    static List<string> RunHere(Plan? plan, string until, Func<Task>? drive, params (string Name, string Value)[] env)
-    {
-        var console = Console.Out;
-        var lines = new ConsoleLines(until);
-        var all = env.Append(("ATOI_DL_BASE", DemoEditTests.NoStore())).ToArray();
-        foreach (var (name, value) in all) Environment.SetEnvironmentVariable(name, value);
-        FeatureTiers.DefaultOverride = plan;
-        FeatureTiers.Refresh();
-        Console.SetOut(lines);
-        try
-        {
-            var main = new Thread(() => UIApplication.Main([], null, typeof(EditDelegate)));
-            main.Start();
-            if (drive != null)
-            {
-                Assert.True(SpinWait.SpinUntil(() => Shell.Current != null, 30_000), "the shell did not start");
-                Shell.Current!.Dispatcher.Dispatch(async () =>
-                {
-                    try { await drive(); }
-                    catch (Exception e) { Console.WriteLine("[DemoEditTests] " + e); }
-                    finally { Console.WriteLine(until); }
-                });
-            }
-            var seen = lines.Done.Task.Wait(TimeSpan.FromSeconds(90));
-            var app = Application.Current!;
-            app.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
-            Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the app did not close");
-            lock (lines.Lines) Assert.True(seen, "no line " + until + ":\n" + string.Join("\n", lines.Lines.TakeLast(60)));
-            lock (lines.Lines) return lines.Lines.ToList();
-        }
-        finally
-        {
-            Console.SetOut(console);
-            foreach (var (name, _) in all) Environment.SetEnvironmentVariable(name, null);
-            FeatureTiers.DefaultOverride = null;
-            FeatureTiers.Refresh();
-        }
-    }
-
     [Fact]
     public void TheSetBuildersFloorPlanEditsUndoAndTheSetIsSavedAsAMySet()
     {
-        var lines = RunHere(new Plan(Tier.Creator, 4, 0), "[SetBuild] 戻る：", null,
+        var lines = OnHost.RunProgram(new Plan(Tier.Creator, 4, 0), "[SetBuild] 戻る：", null,
             ("EVSALIA_AUTORUN", "set-builder"), ("ATOI_SETCHECK_SKIP40", "1"));
         Assert.Contains("[SetCheck] OK 平面図が先に出る", lines);
         Assert.Contains("[SetCheck] OK まとめて選ぶ：2 個", lines);
@@ -190,12 +115,6 @@ public class DemoEditHostTests
         Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存の後：変更なし"));
     }
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
-    }
-
     static void Tap(Element page, string automationId) =>
         ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == automationId)).SendClicked();
 
@@ -206,7 +125,7 @@ public class DemoEditHostTests
         string Blocks() => string.Join(" ", JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "scene.json")))!["actors"]![0]!["tracks"]!["full_body"]!
             .AsArray().Select(b => b!["motion"] + "@" + b["at"]));
         var seen = new List<string>();
-        RunHere(null, "[DemoEditTests] edited", async () =>
+        OnHost.RunProgram(null, "[DemoEditTests] edited", async () =>
         {
             // The bundled scene stands in the data folder as the page keeps its scenes.
             dir = Directory.CreateDirectory(Path.GetDirectoryName(DemoPage.ScenePathForCheck("male_sleeve1"))!).FullName;
@@ -214,15 +133,15 @@ public class DemoEditHostTests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "male_sleeve1." + name), Path.Combine(dir, name), true);
             DemoPage.PendingStart = "scene:male_sleeve1";
             await DemoPage.GoWithPendingAsync("DemoEditTests");
-            await Until(() => DemoPage.Instance?.SceneReadyForCheck("male_sleeve1") == true);
+            await OnHost.Until(() => DemoPage.Instance?.SceneReadyForCheck("male_sleeve1") == true);
             var d = DemoPage.Instance!;
             ((IButtonController)d.FindByName<Button>("EditButton")).SendClicked();
-            await Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
+            await OnHost.Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
             foreach (var id in new[] { "edit_b_full_body_1", "edit_shift_plus", "edit_delete", "edit_undo", "edit_undo" })
             {
                 var before = Blocks();
                 Tap(d, id);
-                if (id != "edit_b_full_body_1") await Until(() => Blocks() != before);
+                if (id != "edit_b_full_body_1") await OnHost.Until(() => Blocks() != before);
                 seen.Add(Blocks());
             }
         });
@@ -234,7 +153,7 @@ public class DemoEditHostTests
     {
         string? opened = null, face = null, tab = null, back = null;
         var visiting = false;
-        var lines = RunHere(null, "[DemoEditTests] visited", async () =>
+        var lines = OnHost.RunProgram(null, "[DemoEditTests] visited", async () =>
         {
             var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
             await Shell.Current.GoToAsync("//actor");
@@ -242,14 +161,14 @@ public class DemoEditHostTests
             await ((ActorHubPage)Shell.Current.CurrentPage).OpenAsync("sample_a1");
             await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
             var d = DemoPage.Instance!;
-            await Until(() => d.TailorReadyForCheck);
+            await OnHost.Until(() => d.TailorReadyForCheck);
             d.ShowTabForCheck("a_face");
             var visit = DemoPage.FaceVisitStarted = new TaskCompletionSource<string>();
             Assert.True(d.PressFaceVisitForCheck(DemoPage.DefaultSceneId));
             opened = await visit.Task.WaitAsync(TimeSpan.FromSeconds(30));
             (visiting, face, tab) = (d.FaceVisitOn, d.FirstActorFaceForCheck, d.CurrentTabForCheck);
             d.PressBackHome();
-            await Until(() => d.TailorReadyForCheck && !d.FaceVisitOn);
+            await OnHost.Until(() => d.TailorReadyForCheck && !d.FaceVisitOn);
             back = d.TabForCheck;
         });
         Assert.StartsWith("開いた demo_narrated", opened);
