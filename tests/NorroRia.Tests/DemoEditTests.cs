@@ -187,7 +187,7 @@ public class DemoEditHostTests
         const string picture = "0123456789abcdef";
         string? status = null;
         var locked = false;
-        var lines = RunHere(null, "[DemoEditTests] picked", async () =>
+        var lines = OnHost.RunProgram(null, "[DemoEditTests] picked", async () =>
         {
             // An actor made on another device: its T-shirt is printed with a user picture that this
             // device does not hold.
@@ -201,28 +201,25 @@ public class DemoEditHostTests
                 },
             };
             var actor = await NorroRia.Storage.ActorStore.SaveAsync(NorroRia.Storage.ActorStore.NewId(), "from elsewhere", look, null, null);
-            await Shell.Current.GoToAsync("//actor");
-            await Task.Delay(1000);
-            var hub = (ActorHubPage)Shell.Current.CurrentPage;
+            var hub = await OnHost.GoToAsync<ActorHubPage>("//actor");
             // Dressing one's own actor is a paid job: on the free tier its card shows the lock.
             Tap(hub, "actor_card_" + actor.Id);
-            await Until(() => Shell.Current.Navigation.ModalStack.LastOrDefault() is { } m
+            await OnHost.Until(() => Shell.Current.Navigation.ModalStack.LastOrDefault() is { } m
                 && m.GetVisualTreeDescendants().OfType<Button>().Any(b => b.AutomationId == "tier_lock_close"));
             locked = true;
             Tap(Shell.Current.Navigation.ModalStack[^1], "tier_lock_close");
-            FeatureTiers.DefaultOverride = new Plan(Tier.Creator, 4, 0);
-            FeatureTiers.Refresh();
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
             await hub.RefreshAsync();
             var started = DemoPage.TailorStarted = new TaskCompletionSource<string>();
             Tap(hub, "actor_card_" + actor.Id);
             await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
             var d = DemoPage.Instance!;
-            await Until(() => d.TailorReadyForCheck);
+            await OnHost.Until(() => d.TailorReadyForCheck);
             d.ShowTabForCheck("a_wear");
-            await Until(() => d.RowForCheck("gmat:tshirt") != null);
+            await OnHost.Until(() => d.RowForCheck("gmat:tshirt") != null);
             var before = d.StatusForCheck;
             Assert.True(d.PressPickForCheck("gmat:tshirt", "denim"));
-            await Until(() => d.StatusForCheck != before);
+            await OnHost.Until(() => d.StatusForCheck != before);
             status = d.StatusForCheck;
         });
         Assert.True(locked);
