@@ -251,7 +251,7 @@ public partial class DemoPage : RbfxHostPage
                 // Bodies with no rest points or no Head entry give null to CastBodyScale. Without
                 // a cast the scale stays 1.
                 castBody = SongScene.CastBodyScale(cast,
-                    b => rest.TryGetValue(b, out var pts) && pts.TryGetValue("Head", out var head)
+                    b => rest != null && rest.TryGetValue(b, out var pts) && pts.TryGetValue("Head", out var head)
                         ? (double?)head.Y
                         : null,
                     151.7223);
