@@ -134,7 +134,7 @@ public class DemoEditHostTests
     /// Runs the program in this process on the host stand-in, on the given tier and switches, until a console line starts
     /// with until; drive, when given, runs on the main thread once the shell is up and prints until when it ends.
     /// </summary>
-    static List<string> RunHere(Plan? plan, string until, Func<Task>? drive, params (string Name, string Value)[] env)
+    internal static List<string> RunHere(Plan? plan, string until, Func<Task>? drive, params (string Name, string Value)[] env)
     {
         var console = Console.Out;
         var lines = new ConsoleLines(until);
@@ -190,7 +190,7 @@ public class DemoEditHostTests
         Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存の後：変更なし"));
     }
 
-    static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
         Assert.True(done());

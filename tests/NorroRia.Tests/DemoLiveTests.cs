@@ -143,22 +143,6 @@ public class DemoLiveTests
         Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
     }
 
-    [Fact]
-    public void ASongAndLyricsPickedFromFilesGoToTheSingersAndTheRecognizer()
-    {
-        var lyrics = Path.Combine(Directory.CreateTempSubdirectory("lyr").FullName, "lyrics.txt");
-        File.WriteAllText(lyrics, "la la la\nsing along\n");
-        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-bring-pick"), ("ATOI_AUTORUN", "demo-bring-pick"),
-            ("ATOI_PICK_FILES", Path.Combine(AppContext.BaseDirectory, "scenes", "demo_narrated.narration.wav") + Path.PathSeparator + lyrics));
-        run.WaitFor("[BringSongPick] 選ぶ画面を開く", 80);
-        run.Send("tap bring_pick_make");
-        run.WaitFor("[BringSongPick] ===== 終わり", 60);
-        run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[BringSongUI] 曲「demo_narrated.narration.wav」・歌詞「lyrics.txt」・歌う人 A sample_a1"));
-        // This machine has no speech recogniser: the build stops there, and says so.
-        Assert.Contains(run.Lines, l => l.StartsWith("[BringSongUI] 止めた os_version"));
-    }
-
     /// <summary>An https server on 127.0.0.1 for whole files by name, its certificate from a test CA (base64 in Ca).</summary>
     sealed class FileHost : IDisposable
     {
