@@ -161,6 +161,8 @@ public class PaidJobsTests
     {
         using var host = new DemoLiveTests.FileHost();
         var (root, rootSign) = DemoLiveTests.Key();
+        // The fetch client keeps the test CA it was made with: made afresh, it takes this host's.
+        typeof(NorroRia.Presentation.PresFetch).GetField("_client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
         int locks = 0;
         string? refused = null, opened = null;
         var lines = OnHost.RunProgram(null, "[PaidJobsTests] packed", async () =>
