@@ -61,6 +61,8 @@ public class DemoEditTests
         run.WaitFor("[ActorCheck] 一覧に戻った", 60);
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK a_hair haircolor=blue"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK a_wear outfit=tshirt+skirt"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Set] セット studio_white"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Tailor] OK 保存した mine_"));
         Assert.Contains(run.Lines, l => l.StartsWith("[ActorCheck] OK 保存：") && l.EndsWith("もと sample_a1"));
         var saved = JsonNode.Parse(File.ReadAllText(Assert.Single(
