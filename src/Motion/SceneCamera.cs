@@ -73,7 +73,8 @@ public static class SceneCamera
         public float HipsY => float.IsNaN(Hips) ? HeadY * 0.53f : Hips;
     }
 
-    /// <summary>A camera position the set names: where it stands (metres), what it looks at
+    /// <summary>A camera position the set names: where it stands (metres from the actor's feet, as
+    /// the page saves a view), what it looks at
     /// ("floor" under the actor, "actor" at the hips, "head") with an offset, and the frame it
     /// widens to when the actor would not fit, and the keys of the props (screens) it must also
     /// hold in frame.</summary>
@@ -342,7 +343,7 @@ public static class SceneCamera
     public static (Pose Pose, string? Note) PlaceView(View view, Anchors a, float aspect, Backdrop? backdrop)
     {
         var look = LookOf(view, a);
-        var pose = new Pose(view.AtM, look);
+        var pose = new Pose(a.Base + view.AtM, look);
         // Fit props are fitted together with the actor's frame; the view is pulled in only when
         // the fitted distance is below FitPropsPullWhenShortFrom of its own.
         if (view.FitProps is { Count: > 0 } keys && PropFitPoints is { } points)
@@ -378,7 +379,7 @@ public static class SceneCamera
         var look = LookOf(view, a);
         var (bottom, top) = FrameSpan(view.Fit ?? "full_body", a);
         var pts = new[] { a.Base + new Vector3(0, bottom, 0), a.Base + new Vector3(0, top, 0) };
-        return FitPoints(new Pose(view.AtM, look), pts, aspect, null, 4f);
+        return FitPoints(new Pose(a.Base + view.AtM, look), pts, aspect, null, 4f);
     }
 
     static Vector3 LookOf(View view, Anchors a) => view.Look switch

@@ -3,7 +3,7 @@
  * lights, wall width, view, captions and export options, and hooks each row's Picked event to a
  * field update or an async apply that runs through RunPick. The display-name helpers turn stored
  * ids, paths and preset names into localized labels, and thumbnail paths come from a bundled index
- * that LoadThumbIndexAsync must load before ThumbOf is used. ActivatePicksFor turns on only the
+ * that LoadThumbIndexAsync loads (until then ThumbOf finds none). ActivatePicksFor turns on only the
  * rows that belong to the tab being shown. It also lists exports still waiting for a signature,
  * and Winding tests whether a point lies inside a closed triangle mesh.
  */

@@ -1,6 +1,7 @@
 /*
  * The scene side of the section narration panel: why a scene cannot be opened for recording (its
- * scene.json is missing or does not parse), and the audio clips of a scene that carry script
+ * scene.json is missing or does not parse; a bundled scene is placed in its folder first, as
+ * opening it does), and the audio clips of a scene that carry script
  * lines, whose line texts are kept in _clipTexts under the clip's file name.
  */
 using NorroRia.Motion;
@@ -12,7 +13,8 @@ public partial class DemoPage
     /// <summary>場面が開けないわけ（開ければ null）。</summary>
     private static async Task<string?> SceneUnfitReasonAsync(string sceneId)
     {
-        string path = SceneFilePath(sceneId);
+        // 同梱の場面は、まだ無ければ作品のフォルダへ置いてから見る
+        string path = BundledSceneIds.Contains(sceneId) ? await EnsureSceneFileAsync(sceneId) : SceneFilePath(sceneId);
         if (!File.Exists(path)) return "scene.json が無い";
         try
         {

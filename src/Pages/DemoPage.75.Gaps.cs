@@ -119,8 +119,8 @@ public partial class DemoPage
     /// <summary>仕立ての画が描ける（3D ができて仕立ての状態がある）か。</summary>
     internal bool CanDraw => RbfxReady && _tailor != null;
 
-    /// <summary>差し替えの操作を受けられる（途中の操作が無い）か。</summary>
-    internal bool IdleNow => !PickBlocked;
+    /// <summary>途中の操作が済むのを待っている（差し替えの操作をまだ受けられない）か。</summary>
+    internal bool IdleNow => PickBlocked;
 
     /// <summary>窓を回して並べ直し、ヘアのタブが残るかを見て、元の向きへ戻す。</summary>
     internal async Task HairRotateAsync()

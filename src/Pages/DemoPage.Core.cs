@@ -1,9 +1,9 @@
 /*
  * Builds the page: the view from DemoPage.xaml, the static Instance that other pages and checks
  * reach, and the one-time wiring of the pick rows, the tier locks, the help marks and the line
- * timing editor. ShowTab shows one tab's section and marks its tab button; OnTabClicked is the
- * tab buttons' handler and keeps a tier lock in force before showing the tab. The view's own
- * Loaded, copy-path and open-folder handlers live here too.
+ * timing editor. ShowTab shows one tab's section, marks its tab button and fills that tab's pick
+ * rows; OnTabClicked is the tab buttons' handler and keeps a tier lock in force before showing the
+ * tab. The view's own Loaded, copy-path and open-folder handlers live here too.
  */
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -56,6 +56,8 @@ public partial class DemoPage
             section.IsVisible = tab == id;
         foreach (var b in TabBar.Children.OfType<Button>().Concat(RailBar.Children.OfType<Button>()))
             b.BorderColor = b.ClassId == id ? Ui.Theme.Accent : Colors.Transparent;
+        // そのタブの選ぶ列に枚を並べる（まだなら）
+        ActivatePicksFor(id);
     }
 
     /// タブのボタン：段階が足りなければ🔒の案内だけ出して、タブは替えない。

@@ -70,7 +70,8 @@ public partial class DemoPage
         return ([], new EditTiming(0, resolveMs, poseTableMs, prepareMs, sw.Elapsed.TotalMilliseconds, 0));
     }
     /// <summary>
-    /// 編集の区画を、開いている場面の JSON から組み直す：時間の帯、選んだブロックの操作、戻す・やり直すの可否。
+    /// 編集の区画を、開いている場面の JSON から組み直す：文の一覧と置ける物の板、字幕の時刻、時間の帯、
+    /// 選んだブロックの操作、戻す・やり直すの可否。
     /// </summary>
     private void RebuildEditPanelCore()
     {
@@ -79,8 +80,11 @@ public partial class DemoPage
         EditUndoButton.IsEnabled = _editHistory?.CanUndo == true;
         EditRedoButton.IsEnabled = _editHistory?.CanRedo == true;
         BuildSongTempo();
+        BuildLineTiming();
         if (EditJson is null || _player is null)
         {
+            EditSentences.Children.Clear();
+            EditPalette.Children.Clear();
             EditTimeline.Clear();
             EditBlockControls.Children.Clear();
             EditBlockControls.IsVisible = false;
@@ -89,10 +93,12 @@ public partial class DemoPage
         var root = System.Text.Json.Nodes.JsonNode.Parse(EditJson, documentOptions: new System.Text.Json.JsonDocumentOptions
         { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true })!;
         // Every edit works on the first actor, so the timeline shows that actor's tracks.
-        var blocks = ReadBlocks(root["actors"]?[0]?["tracks"] as System.Text.Json.Nodes.JsonObject);
+        var tracks = root["actors"]?[0]?["tracks"] as System.Text.Json.Nodes.JsonObject;
+        var blocks = ReadBlocks(tracks);
         // One row of sentences: the captions of the first language only.
         var lang = _player.Captions.FirstOrDefault()?.Lang;
         var sentences = _player.Captions.Where(c => c.Lang == lang).ToList();
+        BuildSentencesAndPalette(tracks, sentences);
         BuildTimeline(blocks, sentences);
         BuildBlockControls(blocks);
     }

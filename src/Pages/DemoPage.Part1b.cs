@@ -57,7 +57,8 @@ public partial class DemoPage
     /// <summary>ATOI_SWITCH_WIGS の一つ（1 から数える）。読めなければ 0。</summary>
     private static int ParseWigIndex(string s) => int.TryParse(s.Trim(), out var n) ? n : 0;
 
-    /// <summary>場面が段取り（座る・立つ・速さ・扉・行き先など）を使うか。1 人目の moves と置き場で決める。</summary>
+    /// <summary>場面が段取り（座る・立つ・速さ・扉・行き先など）を使うか。1 人目の moves と置き場で決める。
+    /// 物（prop）や自分から測る点（self_m）を見る視線も、段取りが場所へ直すので使う。</summary>
     internal static bool WantsBlocking(string sceneJson)
     {
         var actor = (JsonNode.Parse(sceneJson, null, new System.Text.Json.JsonDocumentOptions
@@ -66,6 +67,8 @@ public partial class DemoPage
         if (actor["moves"] is JsonArray moves && moves.Any(m => m is JsonObject o
                 && (o.ContainsKey("sit") || o.ContainsKey("stand") || o.ContainsKey("speed") || o.ContainsKey("face_deg")
                     || o.ContainsKey("door") || o.ContainsKey("to") || o.ContainsKey("upright"))))
+            return true;
+        if (actor["gaze"] is JsonArray gaze && gaze.Any(g => g?["target"] is JsonObject t && (t.ContainsKey("prop") || t.ContainsKey("self_m"))))
             return true;
         return actor["place"] is JsonObject p && (p.ContainsKey("outside") || p.ContainsKey("stand"));
     }

@@ -58,7 +58,7 @@ public partial class DemoPage
             if (install.Refused is { } r)
             {
                 PackLog($"包みを拒んだ：{r.Code}・{r.Message}");
-                SetStatus(Str.Pres_Refused(r.Message), false);
+                SetStatus(Str.Pres_Refused(PresSign.UserMessage(r)), false);
                 return new PresOpenResult("refused", r.Code, r.Message, sceneId, sw.ElapsedMilliseconds, fetch, install, false, false, false);
             }
             sceneId = install.SceneId ?? sceneId;

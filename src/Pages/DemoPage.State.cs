@@ -284,7 +284,7 @@ public partial class DemoPage
 	private bool _tailorPending;
 	private bool _tailorRowsBuilt;
 	private View _tailorSaveHelp;
-	private HashSet<string> _thumbs;
+	private HashSet<string> _thumbs = new(StringComparer.Ordinal);
 	private List<(Button Button, NorroRia.Billing.Feature Need)> _tierButtons = new();
 	private bool _tplBackHome;
 	private bool _tplCatalogEnglish;
@@ -339,7 +339,7 @@ public partial class DemoPage
 	private Dictionary<int, LiveVideoSpec> _liveVideos = new();
 	private NorroRia.Rbfx.CaptionPlate _captionPlate;
 	private Dictionary<(NorroRia.Motion.ScenePlayer.CameraCut Cut, float Aspect, NorroRia.Motion.SceneCamera.Backdrop Backdrop), OcclusionSamples> _occlusionSampleCache = new();
-	private System.Diagnostics.Stopwatch _videoWall = new();
+	private System.Diagnostics.Stopwatch _videoWall = System.Diagnostics.Stopwatch.StartNew();
 	private Plugin.Maui.Audio.IAudioRecorder _recorder;
 	private NorroRia.Motion.ScenePlayer.SlideCue _videoFailedCue;
 	private Dictionary<LiveSlideView, NorroRia.Motion.ScenePlayer.CameraCut> _liveSlideCuts = new();

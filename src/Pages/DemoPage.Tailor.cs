@@ -237,7 +237,8 @@ public partial class DemoPage
     }
 
     /// <summary>
-    /// Ids with their own panel open that panel and change nothing else. PickNone closes the panel
+    /// Ids with their own panel are put on when not worn (a hat in place of the one worn), then
+    /// their panel opens. PickNone closes the panel
     /// without awaiting it and removes every item. Any other id is toggled: removed if present, or
     /// appended as a plain string value.
     /// </summary>
@@ -247,7 +248,7 @@ public partial class DemoPage
         if (t == null) return;
         if (HasItemPanel(id))
         {
-            await ShowItemPanelForAsync(id);
+            await AddTailorItemAsync(id);
             return;
         }
         if (id == PickNone) CloseItemPanelNow();
