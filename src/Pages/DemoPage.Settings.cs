@@ -26,8 +26,8 @@ public partial class DemoPage
     internal static string? OpenLightOnce;
     /// <summary>化粧の頁から戻ったときに開く品の板</summary>
     internal static string? OpenItemPanelOnReturn;
-    /// <summary>点検が見ている品の板</summary>
-    internal static string? ItemPanelForCheck;
+    /// <summary>点検が見ている品の板（いま開いている品の板）</summary>
+    internal static string? ItemPanelForCheck => Instance?._itemPanelFor;
 
     // ---- 書式 ----
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

@@ -230,6 +230,36 @@ public class DemoEditHostTests
     }
 
     [Fact]
+    public void AMotionAndAnExpressionFromThePaletteLandOnTheChosenLineAndUndoTakesThemOff()
+    {
+        var file = "";
+        string Tracks() => JsonNode.Parse(File.ReadAllText(file))!["actors"]![0]!["tracks"]!.ToJsonString();
+        var seen = new List<string>();
+        RunHere(null, "[DemoEditTests] placed", async () =>
+        {
+            DemoPage.PendingStart = "scene:demo_narrated";
+            await DemoPage.GoWithPendingAsync("DemoEditTests");
+            await Until(() => DemoPage.Instance?.SceneReadyForCheck("demo_narrated") == true);
+            var d = DemoPage.Instance!;
+            file = DemoPage.ScenePathForCheck("demo_narrated");
+            Tap(d, "edit_open");
+            await Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
+            Tap(d, "edit_s_narration/s2");
+            foreach (var id in new[] { "edit_m_clip_wave", "edit_e_surprise", "edit_undo", "edit_undo" })
+            {
+                var before = Tracks();
+                Tap(d, id);
+                await Until(() => Tracks() != before);
+                seen.Add(Tracks());
+            }
+        });
+        Assert.Equal("""{"full_body":[{"motion":"clip_wave","at":{"marker":"narration/s2"}}]}""", seen[0]);
+        Assert.Contains("""{"expr":"surprise","at":{"marker":"narration/s2"}""", seen[1]);
+        Assert.Equal(seen[0], seen[2]);
+        Assert.Equal("{}", seen[3]);
+    }
+
+    [Fact]
     public void OnTheFreeTierTheTailoredFaceVisitsASampleSceneWithoutWritingItAndComesBack()
     {
         string? opened = null, face = null, tab = null, back = null;
