@@ -150,7 +150,7 @@ public partial class DemoPage
 	private bool _lvPanelShowing;
 	private List<double> _lvStartMs = new();
 	private int _makeupIndex;
-	private List<NorroRia.Storage.MakeupSettingStore.SettingEntry> _makeups;
+	private List<NorroRia.Storage.MakeupSettingStore.SettingEntry> _makeups = new();
 	private MotionProbe _motionProbe;
 	private IReadOnlyList<NorroRia.Motion.MotionLibrary.Info> _motions;
 	private int _mouthProbeFrame;
@@ -321,7 +321,7 @@ public partial class DemoPage
 	private NorroRia.Audio.VoiceCredits.Table _voiceCreditTable;
 	private bool _voicePackStopped;
 	private Label _wearNote;
-	private string[] _wigFiles;
+	private string[] _wigFiles = [];
 	private int _wigIndex;
 	private double _worstGarmentDiff;
 	private double _worstGarmentLagCm;

@@ -260,6 +260,61 @@ public class DemoEditHostTests
     }
 
     [Fact]
+    public void TheSetTabShowsItsLockOnTheFreeTierAndOnCreatorItsCardsToPickFrom()
+    {
+        Feature? locked = null;
+        int before = -1, after = -1;
+        var status = "";
+        RunHere(null, "[DemoEditTests] picked", async () =>
+        {
+            DemoPage.PendingStart = "scene:demo_narrated";
+            await DemoPage.GoWithPendingAsync("DemoEditTests");
+            await Until(() => DemoPage.Instance?.SceneReadyForCheck("demo_narrated") == true);
+            var d = DemoPage.Instance!;
+            var tab = (IButtonController)d.FindByName<Button>("TabSetButton");
+            var sets = d.FindByName<NorroRia.Ui.CardRow>("SetCards");
+            tab.SendClicked();
+            await Until(() => TierLock.Open != null);
+            (locked, before) = (TierLock.LastShown, sets.BuiltCount);
+            await TierLock.CloseForCheckAsync();
+            FeatureTiers.DefaultOverride = new Plan(Tier.Creator, 4, 0);
+            FeatureTiers.Refresh();
+            tab.SendClicked();
+            after = sets.BuiltCount;
+            Tap(d, "pick_" + sets.Title + "_pres_stage");
+            var label = d.FindByName<Label>("StatusLabel");
+            await Until(() => label.Text.StartsWith("Set: "));
+            status = label.Text;
+        });
+        Assert.Equal(Feature.SetAndEdit, locked);
+        Assert.Equal(0, before);
+        Assert.True(after >= 2, "set cards " + after);
+        Assert.StartsWith("Set: ", status);
+    }
+
+    [Fact]
+    public void BackHomeBeforeTheViewIsReadyGoesHome()
+    {
+        var ready = true;
+        Page? back = null;
+        var lines = RunHere(null, "[DemoEditTests] home", async () =>
+        {
+            DemoPage.PendingStart = "scene:demo_narrated";
+            var going = DemoPage.GoWithPendingAsync("DemoEditTests");
+            while (DemoPage.Instance is null) await Task.Delay(1);
+            var d = DemoPage.Instance;
+            ready = d.SceneReadyForCheck("demo_narrated");
+            d.PressBackHome();
+            await going;
+            await Until(() => Shell.Current.CurrentPage is HomePage);
+            back = Shell.Current.CurrentPage;
+        });
+        Assert.False(ready);
+        Assert.IsType<HomePage>(back);
+        Assert.DoesNotContain(lines, l => l.Contains("NullReferenceException"));
+    }
+
+    [Fact]
     public void OnTheFreeTierTheTailoredFaceVisitsASampleSceneWithoutWritingItAndComesBack()
     {
         string? opened = null, face = null, tab = null, back = null;
