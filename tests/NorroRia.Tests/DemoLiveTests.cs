@@ -129,11 +129,9 @@ public class DemoLiveTests
     [Fact]
     public void TheNarrationPanelSplitsAGivenTakeIntoItsScriptLines()
     {
-        // The record check opens its panel on a scene already in the data folder (it places none),
-        // so the bundled demo_record is put there as the page's EnsureSceneFileAsync would.
+        // A fresh data folder: opening the panel places the bundled demo_record there first.
         var data = Directory.CreateTempSubdirectory("rec").FullName;
-        var dir = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "demo_record")).FullName;
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "demo_record.scene.json"), Path.Combine(dir, "scene.json"));
+        var dir = Path.Combine(data, "NorroRia", "scenes", "demo_record");
         using var run = new AppRun(("EVSALIA_AUTORUN", "demo-record"), ("ATOI_AUTORUN", "demo-record"), ("XDG_DATA_HOME", data),
             ("EVSALIA_RECORD_WAV", Path.Combine(AppContext.BaseDirectory, "scenes", "demo_narrated.narration.wav")));
         run.WaitFor("[Record] ===== 録音の確認 終わり", 80);
