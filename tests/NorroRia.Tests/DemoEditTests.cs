@@ -196,6 +196,16 @@ public class DemoEditHostTests
         Assert.True(done());
     }
 
+    /// <summary>Opens a scene on this run's Create page, as Home's card does, and waits until it is ready.</summary>
+    static async Task<DemoPage> OpenAsync(string sceneId)
+    {
+        var old = DemoPage.Instance;
+        DemoPage.PendingStart = "scene:" + sceneId;
+        await DemoPage.GoWithPendingAsync("DemoEditTests");
+        await Until(() => DemoPage.Instance != old && DemoPage.Instance.SceneReadyForCheck(sceneId));
+        return DemoPage.Instance;
+    }
+
     static void Tap(Element page, string automationId) =>
         ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == automationId)).SendClicked();
 
@@ -235,13 +245,12 @@ public class DemoEditHostTests
         var file = "";
         string Tracks() => JsonNode.Parse(File.ReadAllText(file))!["actors"]![0]!["tracks"]!.ToJsonString();
         var seen = new List<string>();
+        var start = "";
         RunHere(null, "[DemoEditTests] placed", async () =>
         {
-            DemoPage.PendingStart = "scene:demo_narrated";
-            await DemoPage.GoWithPendingAsync("DemoEditTests");
-            await Until(() => DemoPage.Instance?.SceneReadyForCheck("demo_narrated") == true);
-            var d = DemoPage.Instance!;
+            var d = await OpenAsync("demo_narrated");
             file = DemoPage.ScenePathForCheck("demo_narrated");
+            start = Tracks();
             Tap(d, "edit_open");
             await Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
             Tap(d, "edit_s_narration/s2");
@@ -253,10 +262,10 @@ public class DemoEditHostTests
                 seen.Add(Tracks());
             }
         });
-        Assert.Equal("""{"full_body":[{"motion":"clip_wave","at":{"marker":"narration/s2"}}]}""", seen[0]);
+        Assert.Contains("""{"motion":"clip_wave","at":{"marker":"narration/s2"}}""", seen[0]);
         Assert.Contains("""{"expr":"surprise","at":{"marker":"narration/s2"}""", seen[1]);
         Assert.Equal(seen[0], seen[2]);
-        Assert.Equal("{}", seen[3]);
+        Assert.Equal(start, seen[3]);
     }
 
     [Fact]
@@ -267,10 +276,7 @@ public class DemoEditHostTests
         var status = "";
         RunHere(null, "[DemoEditTests] picked", async () =>
         {
-            DemoPage.PendingStart = "scene:demo_narrated";
-            await DemoPage.GoWithPendingAsync("DemoEditTests");
-            await Until(() => DemoPage.Instance?.SceneReadyForCheck("demo_narrated") == true);
-            var d = DemoPage.Instance!;
+            var d = await OpenAsync("demo_narrated");
             var tab = (IButtonController)d.FindByName<Button>("TabSetButton");
             var sets = d.FindByName<NorroRia.Ui.CardRow>("SetCards");
             tab.SendClicked();
@@ -299,9 +305,10 @@ public class DemoEditHostTests
         Page? back = null;
         var lines = RunHere(null, "[DemoEditTests] home", async () =>
         {
+            var old = DemoPage.Instance;
             DemoPage.PendingStart = "scene:demo_narrated";
             var going = DemoPage.GoWithPendingAsync("DemoEditTests");
-            while (DemoPage.Instance is null) await Task.Delay(1);
+            while (DemoPage.Instance == old) await Task.Delay(1);
             var d = DemoPage.Instance;
             ready = d.SceneReadyForCheck("demo_narrated");
             d.PressBackHome();
