@@ -1,7 +1,8 @@
 // Tests of a scene played through ScenePlayer (a small scene written here, resolved against the
 // bundled motions and body groups, then stepped through its camera cuts), of SceneEdit's edits kept
-// in the edit history with undo and redo; an actor's body loaded from a seed on the engine stand-in,
-// and a swap to another body type refused.
+// in the edit history with undo and redo; a set view saved from where the actor stands placed back
+// there; an actor's body loaded from a seed on the engine stand-in, and a swap to another body type
+// refused.
 using System.Text.Json;
 using Microsoft.Maui;
 using Microsoft.Maui.Storage;
@@ -45,6 +46,20 @@ public class SceneTests
         Assert.Equal("full_body", p.Evaluate(1).Camera.Frame);
         Assert.Equal("face", p.Evaluate(3).Camera.Frame);
         Assert.True(p.Evaluate(2).Morphs.GetValueOrDefault("smile") > 0);
+    }
+
+    [Fact]
+    public void ASetViewSavedFromWhereTheActorStandsComesBackWhereItWasSaved()
+    {
+        // The Create page saves the camera as a set view less the actor's feet (at_m, look_offset_m from anchors.Base).
+        var anchors = new SceneCamera.Anchors(new System.Numerics.Vector3(-0.7f, 0, 0.2f), 1.52f, float.NaN, float.NaN);
+        var raw = System.Text.Json.Nodes.JsonNode.Parse("""
+            {"views":{"view_1":{"at_m":[-0.44,1.19,-2.51],"look":"floor","look_offset_m":[0,0.83,0]}}}
+            """)!.AsObject();
+        var view = SceneCamera.ViewsOf(raw, _ => { }).Single();
+        var (pose, _) = SceneCamera.PlaceView(view, anchors, 16f / 9f, null);
+        Assert.True(System.Numerics.Vector3.Distance(new(-1.14f, 1.19f, -2.31f), pose.Position) < 1e-4f, pose.ToString());
+        Assert.True(System.Numerics.Vector3.Distance(new(-0.7f, 0.83f, 0.2f), pose.Look) < 1e-4f, pose.ToString());
     }
 
     [Fact]
