@@ -1,7 +1,9 @@
 // The Create screen's editing jobs as the program runs them: a song scene's tempo halved in the
 // edit panel (its lyrics retimed, undone, redone and kept on reopening) and the tempo rules under
 // it through SongTempo, the class the panel calls; a sample actor tailored and saved; the set
-// builder, the face visit and the timeline's block edits in DemoEditHostTests below.
+// builder, the face visit, the timeline's block edits, a motion and an expression placed on a line
+// from the palette, the set tab's cards behind the free-tier lock and leaving the page before its
+// 3D view is ready in DemoEditHostTests below.
 using System.Text.Json.Nodes;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -108,8 +110,9 @@ public class DemoEditTests
 }
 
 // The program run in this process, driven through the page's own controls and checks: the set
-// builder (a paid job: the run sets the tier by its own call), the face visit and the timeline's
-// block edits. They run alone, like the tier tests.
+// builder (a paid job: the run sets the tier by its own call), the face visit, the timeline's
+// block edits and the edit palette, the set tab (locked on the free tier, then Creator by the
+// test's own call) and back home early. They run alone, like the tier tests.
 [Collection(nameof(TierTests))]
 public class DemoEditHostTests
 {
