@@ -1,7 +1,8 @@
 // Tests of the Create screen (DemoPage): its own self-checks run from the start on the host and
 // engine stand-ins (a bundled scene opened, its stills taken along the timeline, a take placed
-// from a WAV, a free-tier video export, a look picked from its cards, an actor seated on the set's
-// chair), and the scene list's classes the page calls in-process.
+// from a WAV, a video slide played to its end, a free-tier video export, a look picked from its
+// cards, an actor seated on the set's chair), and the scene list's classes the page calls
+// in-process.
 using Microsoft.Maui;
 using NorroRia.Motion;
 using NorroRia.Pages;
@@ -56,6 +57,17 @@ public class DemoTests
         run.Quit();
         Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
         Assert.Contains(run.Lines, l => l.Contains("caption narration/s2   1.10〜  1.70秒"));
+    }
+
+    [Fact]
+    public void AVideoSlidePlaysToItsEndOnTheWallClockAndTheSceneComesBack()
+    {
+        using var run = Run("video-slides");
+        run.WaitFor("[Video] ===== 動画のスライドの確認 終わり", 90);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[Video] OK ") && l.Contains("終わりで 3D に戻り動画を隠した"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Video] OK ") && l.Contains("秒を壁時計"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Video] 結果 OK") && l.EndsWith("NG 0"));
     }
 
     [Fact]
