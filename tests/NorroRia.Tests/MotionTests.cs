@@ -1,6 +1,7 @@
 // Tests of the blocking planner (a walk across an empty floor; only the first actor is planned) and
 // of the body fit from video landmarks made by posing the shipped rig, kept as an .ani clip; a talk
-// script and a presentation script made scenes, with the validator's messages; the edit history.
+// script and a presentation script made scenes, with the validator's messages, and a presentation
+// script that looks at the screen opened through blocking; the edit history.
 using System.Numerics;
 using System.Text.Json.Nodes;
 using NorroRia.Motion;
@@ -124,6 +125,25 @@ public class MotionTests
         Assert.Contains(bad.Problems, p => p.Contains("start"));
         Assert.Contains(bad.Problems, p => p.Contains("PDF"));
         Assert.Contains(bad.Problems, p => p.Contains("mood"));
+    }
+
+    [Fact]
+    public async Task APresentationScriptThatLooksAtTheScreenAndPointsIsOpenedThroughBlocking()
+    {
+        Microsoft.Maui.AppleEssentials.Install(new Microsoft.Maui.MainLoop());
+        var baseScene = JsonNode.Parse(await PresScript.ReadBundledBaseAsync())!.AsObject();
+        var (info, _) = await PresScript.LoadSetInfoAsync(baseScene);
+        var r = PresScript.Convert(JsonNode.Parse("""
+            {"schema":"atoi-script-3","title":"Plan","slides":[{"title":"One"},{"title":"Two"}],
+             "lines":[{"text":"はじめます。今日はこの図を見ながら、順に話していきます。","slide":1,"gaze":"screen"},
+                      {"text":"次です。こちらの図の右側をご覧ください、ここが大切です。","slide":2,"point":true}]}
+            """)!.AsObject(), baseScene, info!);
+        Assert.Empty(r.Problems);
+        var scene = r.Scene!.ToJsonString();
+        // Gaze targets that only the blocking planner turns into points on the set.
+        Assert.Contains("\"self_m\"", scene);
+        Assert.DoesNotContain("\"moves\"", scene);
+        Assert.True(NorroRia.Pages.DemoPage.WantsBlocking(scene));
     }
 
     [Fact]
