@@ -150,7 +150,7 @@ public partial class DemoPage
 	private bool _lvPanelShowing;
 	private List<double> _lvStartMs = new();
 	private int _makeupIndex;
-	private List<NorroRia.Storage.MakeupSettingStore.SettingEntry> _makeups;
+	private List<NorroRia.Storage.MakeupSettingStore.SettingEntry> _makeups = new();
 	private MotionProbe _motionProbe;
 	private IReadOnlyList<NorroRia.Motion.MotionLibrary.Info> _motions;
 	private int _mouthProbeFrame;
@@ -284,7 +284,7 @@ public partial class DemoPage
 	private bool _tailorPending;
 	private bool _tailorRowsBuilt;
 	private View _tailorSaveHelp;
-	private HashSet<string> _thumbs;
+	private HashSet<string> _thumbs = new(StringComparer.Ordinal);
 	private List<(Button Button, NorroRia.Billing.Feature Need)> _tierButtons = new();
 	private bool _tplBackHome;
 	private bool _tplCatalogEnglish;
@@ -321,7 +321,7 @@ public partial class DemoPage
 	private NorroRia.Audio.VoiceCredits.Table _voiceCreditTable;
 	private bool _voicePackStopped;
 	private Label _wearNote;
-	private string[] _wigFiles;
+	private string[] _wigFiles = [];
 	private int _wigIndex;
 	private double _worstGarmentDiff;
 	private double _worstGarmentLagCm;
@@ -339,7 +339,7 @@ public partial class DemoPage
 	private Dictionary<int, LiveVideoSpec> _liveVideos = new();
 	private NorroRia.Rbfx.CaptionPlate _captionPlate;
 	private Dictionary<(NorroRia.Motion.ScenePlayer.CameraCut Cut, float Aspect, NorroRia.Motion.SceneCamera.Backdrop Backdrop), OcclusionSamples> _occlusionSampleCache = new();
-	private System.Diagnostics.Stopwatch _videoWall = new();
+	private System.Diagnostics.Stopwatch _videoWall = System.Diagnostics.Stopwatch.StartNew();
 	private Plugin.Maui.Audio.IAudioRecorder _recorder;
 	private NorroRia.Motion.ScenePlayer.SlideCue _videoFailedCue;
 	private Dictionary<LiveSlideView, NorroRia.Motion.ScenePlayer.CameraCut> _liveSlideCuts = new();

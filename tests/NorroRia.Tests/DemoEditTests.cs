@@ -1,7 +1,8 @@
 // The Create screen's editing jobs as the program runs them: a song scene's tempo halved in the
 // edit panel (its lyrics retimed, undone, redone and kept on reopening) and the tempo rules under
-// it through SongTempo, the class the panel calls; the set
-// builder, the face visit and the timeline's block edits in DemoEditHostTests below.
+// it through SongTempo, the class the panel calls; the set builder, the face visit, the timeline's
+// block edits, a motion and an expression placed on a line from the palette, the set tab's cards
+// behind the free-tier lock and leaving the page before its 3D view is ready in DemoEditHostTests below.
 using System.Text.Json.Nodes;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -93,8 +94,9 @@ public class DemoEditTests
 }
 
 // The program run in this process, driven through the page's own controls and checks: the set
-// builder (a paid job: the run sets the tier by its own call), the face visit and the timeline's
-// block edits. They run alone, like the tier tests.
+// builder (a paid job: the run sets the tier by its own call), the face visit, the timeline's
+// block edits and the edit palette, the set tab (locked on the free tier, then Creator by the
+// test's own call) and back home early. They run alone, like the tier tests.
 [Collection(nameof(TierTests))]
 public class DemoEditHostTests
 {
@@ -146,6 +148,88 @@ public class DemoEditHostTests
             }
         });
         Assert.Equal(["idle@0 test_arm_raise@2", "idle@0 test_arm_raise@2.5", "idle@0", "idle@0 test_arm_raise@2.5", "idle@0 test_arm_raise@2"], seen);
+    }
+
+    [Fact]
+    public void AMotionAndAnExpressionFromThePaletteLandOnTheChosenLineAndUndoTakesThemOff()
+    {
+        var file = "";
+        string Tracks() => JsonNode.Parse(File.ReadAllText(file))!["actors"]![0]!["tracks"]!.ToJsonString();
+        var seen = new List<string>();
+        var start = "";
+        OnHost.RunProgram(null, "[DemoEditTests] placed", async () =>
+        {
+            var d = await OnHost.OpenSceneAsync("demo_narrated");
+            file = DemoPage.ScenePathForCheck("demo_narrated");
+            start = Tracks();
+            Tap(d, "edit_open");
+            await OnHost.Until(() => d.FindByName<VisualElement>("EditPanel").IsVisible);
+            Tap(d, "edit_s_narration/s2");
+            foreach (var id in new[] { "edit_m_clip_wave", "edit_e_surprise", "edit_undo", "edit_undo" })
+            {
+                var before = Tracks();
+                Tap(d, id);
+                await OnHost.Until(() => Tracks() != before);
+                seen.Add(Tracks());
+            }
+        });
+        Assert.Contains("""{"motion":"clip_wave","at":{"marker":"narration/s2"}}""", seen[0]);
+        Assert.Contains("""{"expr":"surprise","at":{"marker":"narration/s2"}""", seen[1]);
+        Assert.Equal(seen[0], seen[2]);
+        Assert.Equal(start, seen[3]);
+    }
+
+    [Fact]
+    public void TheSetTabShowsItsLockOnTheFreeTierAndOnCreatorItsCardsToPickFrom()
+    {
+        Feature? locked = null;
+        int before = -1, after = -1;
+        var status = "";
+        OnHost.RunProgram(null, "[DemoEditTests] picked", async () =>
+        {
+            var d = await OnHost.OpenSceneAsync("demo_narrated");
+            var tab = (IButtonController)d.FindByName<Button>("TabSetButton");
+            var sets = d.FindByName<NorroRia.Ui.CardRow>("SetCards");
+            tab.SendClicked();
+            await OnHost.Until(() => TierLock.Open != null);
+            (locked, before) = (TierLock.LastShown, sets.BuiltCount);
+            await TierLock.CloseForCheckAsync();
+            FeatureTiers.DefaultOverride = new Plan(Tier.Creator, 4, 0);
+            FeatureTiers.Refresh();
+            tab.SendClicked();
+            after = sets.BuiltCount;
+            Tap(d, "pick_" + sets.Title + "_pres_stage");
+            var label = d.FindByName<Label>("StatusLabel");
+            await OnHost.Until(() => label.Text.StartsWith("Set: "));
+            status = label.Text;
+        });
+        Assert.Equal(Feature.SetAndEdit, locked);
+        Assert.Equal(0, before);
+        Assert.True(after >= 2, "set cards " + after);
+        Assert.StartsWith("Set: ", status);
+    }
+
+    [Fact]
+    public void BackHomeBeforeTheViewIsReadyGoesHome()
+    {
+        var ready = true;
+        Page? back = null;
+        var lines = OnHost.RunProgram(null, "[DemoEditTests] home", async () =>
+        {
+            var old = DemoPage.Instance;
+            DemoPage.PendingStart = "scene:demo_narrated";
+            var going = DemoPage.GoWithPendingAsync("DemoEditTests");
+            while (DemoPage.Instance == old) await Task.Delay(1);
+            var d = DemoPage.Instance;
+            ready = d.SceneReadyForCheck("demo_narrated");
+            d.PressBackHome();
+            await going;
+            await OnHost.Until(() => Shell.Current.CurrentPage is HomePage);
+            back = Shell.Current.CurrentPage;
+        });
+        Assert.False(ready);
+        Assert.IsType<HomePage>(back);
+        Assert.DoesNotContain(lines, l => l.Contains("NullReferenceException"));
     }
 
     [Fact]

@@ -152,6 +152,16 @@ internal static class OnHost
             return Seen() ?? throw new Xunit.Sdk.XunitException("no line " + start + ":\n" + string.Join("\n", ConsoleLines.Now.Lines.TakeLast(40)));
     }
 
+    /// <summary>Opens a scene on this run's Create page, as Home's card does, and waits until it is ready.</summary>
+    internal static async Task<NorroRia.Pages.DemoPage> OpenSceneAsync(string sceneId)
+    {
+        var old = NorroRia.Pages.DemoPage.Instance;
+        NorroRia.Pages.DemoPage.PendingStart = "scene:" + sceneId;
+        await NorroRia.Pages.DemoPage.GoWithPendingAsync("OnHost");
+        await Until(() => NorroRia.Pages.DemoPage.Instance != old && NorroRia.Pages.DemoPage.Instance.SceneReadyForCheck(sceneId));
+        return NorroRia.Pages.DemoPage.Instance!;
+    }
+
     /// <summary>Goes to the shell's route and waits for its page to be shown.</summary>
     internal static async Task<T> GoToAsync<T>(string route) where T : Page
     {

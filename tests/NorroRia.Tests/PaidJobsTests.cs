@@ -15,15 +15,6 @@ public class PaidJobsTests
 {
     static readonly Plan Paid = new(Tier.Creator, 4, 0);
 
-    /// <summary>Opens the Create page on the bundled scene, as Home's scene card does, and waits until it is ready.</summary>
-    static async Task<DemoPage> OpenCreatePageAsync(string scene = DemoPage.DefaultSceneId)
-    {
-        DemoPage.PendingStart = "scene:" + scene;
-        await DemoPage.GoWithPendingAsync("PaidJobsTests");
-        await OnHost.Until(() => DemoPage.Instance?.SceneReadyForCheck(scene) == true);
-        return DemoPage.Instance!;
-    }
-
     static void Press(Page page, string name) => ((IButtonController)page.FindByName<Button>(name)).SendClicked();
 
     /// <summary>Waits for a button of the automation id on the window's page or a popup above it, and presses it.</summary>
@@ -64,7 +55,7 @@ public class PaidJobsTests
         VideoExporter.Outcome? made = null;
         OnHost.RunProgram(null, "[PaidJobsTests] exported", async () =>
         {
-            var d = await OpenCreatePageAsync();
+            var d = await OnHost.OpenSceneAsync(DemoPage.DefaultSceneId);
             d.ShowTabForCheck("export");
             locks += PressLocked(d, "ExportQualityButton", Feature.Export1080);
             locks += PressLocked(d, "ExportWatermarkButton", Feature.ExportNoWatermark);
@@ -127,7 +118,7 @@ public class PaidJobsTests
         string? opened = null;
         var lines = OnHost.RunProgram(null, "[PaidJobsTests] imported", async () =>
         {
-            var d = await OpenCreatePageAsync();
+            var d = await OnHost.OpenSceneAsync(DemoPage.DefaultSceneId);
             var before = TierLock.ShownCount;
             Press(d, "ScenePickButton");
             await PressShownAsync("scene_pick_from_script");
@@ -175,7 +166,7 @@ public class PaidJobsTests
             var scene = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "scenes", "pres_video_6.scene.json")))!;
             scene["actors"]![0]!["appearance"]!["face"] = "f00dface00000000000000000000cafe";
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(NorroRia.Storage.SceneArchive.SceneDir("pres_video_6")).FullName, "scene.json"), scene.ToJsonString());
-            var d = await OpenCreatePageAsync("pres_video_6");
+            var d = await OnHost.OpenSceneAsync("pres_video_6");
             Press(d, "ScenesButton");
             var before = TierLock.ShownCount;
             await PressShownAsync("scenes_pres_pack");
@@ -217,7 +208,7 @@ public class PaidJobsTests
         int locks = 0;
         var lines = OnHost.RunProgram(null, "[PaidJobsTests] received", async () =>
         {
-            var d = await OpenCreatePageAsync();
+            var d = await OnHost.OpenSceneAsync(DemoPage.DefaultSceneId);
             locks += PressLocked(d, "LiveRecvButton", Feature.Live);
             await CloseLockAsync();
             locks += PressLocked(d, "StreamStartButton", Feature.Live);
