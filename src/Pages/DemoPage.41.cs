@@ -149,8 +149,9 @@ public partial class DemoPage : RbfxHostPage
                             sc.EnsureBodyPose();
                         await LoadShotAsync(actor.Id + "_カツラ", actor.Id, sc);
                         var animator = new SceneAnimator(sc, Log);
+                        // The first actor's clips lie in the same folder: each further actor adds its own and clears none.
                         using (var spanPrep = OpSpans.Measure("動きの用意（人ごと）"))
-                            await animator.PrepareAsync(actorPlayer, _motions);
+                            await animator.PrepareAsync(actorPlayer, _motions, clearOld: false);
                         // The sit fit needs the prepared animator, so PrepareAsync must finish
                         // first. A non-null fit later supplies the place and enables the
                         // held-garment branch.
