@@ -4,7 +4,7 @@
  * scene of nodes (names, parents, local transforms, world transforms composed up the tree), the
  * main camera, static and animated models (model path, materials per geometry, masks, bones as
  * child nodes, morph names and weights), animation layers (time, weight, speed, advanced by
- * tick), lights, materials created from a path (colour, technique, cull mode, named parameters),
+ * tick; their .ani clips pose the bone nodes on each tick and apply_pose_now), lights, materials created from a path (colour, technique, cull mode, named parameters),
  * the scene's default zone, dynamic meshes, geometry readback, cloth (particle grids and triangle
  * meshes) and capture buffers. Nothing is drawn.
  */
@@ -1376,7 +1376,8 @@ RBFX_API int rbfx_animated_model_set_update_invisible(uint64_t h, int32_t on) { 
 RBFX_API int rbfx_animated_model_set_animation_lod_bias(uint64_t h, float v) { RBFX_LOCK(); GET_MODEL(m, h); m->animationLodBias = v; return RBFX_OK; }
 RBFX_API int rbfx_animated_model_get_bone_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.boneCount; return RBFX_OK; }
 RBFX_API int rbfx_animated_model_get_morph_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_MODEL(m, h); *out = m->model.morphCount; return RBFX_OK; }
-RBFX_API int rbfx_animated_model_apply_pose_now(uint64_t h) { RBFX_LOCK(); GET_MODEL(m, h); (void)m; return RBFX_OK; }
+static void ApplyAnimations(Model *m);
+RBFX_API int rbfx_animated_model_apply_pose_now(uint64_t h) { RBFX_LOCK(); GET_MODEL(m, h); ApplyAnimations(m); return RBFX_OK; }
 
 RBFX_API int rbfx_animated_model_get_bone_parent_index_by_index(uint64_t h, uint32_t index, int32_t *out)
 {
@@ -1488,6 +1489,86 @@ static AnimLayer *AddAnim(Model *m, const char *name, int layer)
     return a;
 }
 
+/* Key of a track at time t (seconds): position xyz, rotation wxyz, scale xyz, between the two keys
+   around t (rotation by normalized lerp along the shorter arc). */
+static void SampleTrack(const RbfxAniTrack *tr, float t, float *out)
+{
+    uint32_t k = 0;
+    while (k + 1 < tr->keyCount && tr->keys[(k + 1) * 11] <= t) k++;
+    const float *a = tr->keys + k * 11;
+    if (k + 1 >= tr->keyCount || t <= a[0]) { memcpy(out, a + 1, 10 * sizeof(float)); return; }
+    const float *b = a + 11;
+    float span = b[0] - a[0], f = span > 0 ? (t - a[0]) / span : 0;
+    for (int i = 0; i < 10; i++) out[i] = a[1 + i] + (b[1 + i] - a[1 + i]) * f;
+    float d = a[4] * b[4] + a[5] * b[5] + a[6] * b[6] + a[7] * b[7];
+    if (d < 0) for (int i = 3; i < 7; i++) out[i] = a[1 + i] - (b[1 + i] + a[1 + i]) * f;
+}
+
+static RbfxQuaternion QNlerp(RbfxQuaternion a, RbfxQuaternion b, float f)
+{
+    if (a.W * b.W + a.X * b.X + a.Y * b.Y + a.Z * b.Z < 0) { b.W = -b.W; b.X = -b.X; b.Y = -b.Y; b.Z = -b.Z; }
+    RbfxQuaternion q = { a.W + (b.W - a.W) * f, a.X + (b.X - a.X) * f, a.Y + (b.Y - a.Y) * f, a.Z + (b.Z - a.Z) * f };
+    float l = sqrtf(q.W * q.W + q.X * q.X + q.Y * q.Y + q.Z * q.Z);
+    if (l > 1e-12f) { q.W /= l; q.X /= l; q.Y /= l; q.Z /= l; } else q = Identity;
+    return q;
+}
+
+/* The engine's pose update: bones that a playing layer animates go back to their rest transform,
+   then the layers apply in layer order, each blended over what is below it by its weight. The
+   layer time is normalized (0..1 of the clip). Bones that no playing layer animates keep what the
+   caller wrote to them. */
+static void ApplyAnimations(Model *m)
+{
+    if (m->kind != K_ANIMATED || !m->boneNodes || m->animCount == 0) return;
+    for (size_t a = 0; a < m->animCount; a++)
+    {
+        const RbfxAniClip *c = m->anims[a].playing ? RbfxAniLoad(m->anims[a].name) : NULL;
+        for (uint32_t t = 0; c && t < c->trackCount; t++)
+            for (uint32_t i = 0; i < m->model.boneCount; i++)
+            {
+                Node *b = strcmp(m->model.boneNames[i], c->tracks[t].name) ? NULL : NodeAt(m->boneNodes[i]);
+                if (!b) continue;
+                const float *l = m->model.boneLocal + i * 7;
+                b->position = V3(l[0], l[1], l[2]);
+                b->rotation.W = l[3]; b->rotation.X = l[4]; b->rotation.Y = l[5]; b->rotation.Z = l[6];
+                b->scale = V3(1, 1, 1);
+            }
+    }
+    int lowest = INT32_MIN;
+    for (;;)
+    {
+        /* next layer number above the ones applied */
+        int layer = INT32_MAX, found = 0;
+        for (size_t a = 0; a < m->animCount; a++)
+            if (m->anims[a].playing && m->anims[a].layer > lowest && m->anims[a].layer <= layer) { layer = m->anims[a].layer; found = 1; }
+        if (!found) break;
+        lowest = layer;
+        for (size_t a = 0; a < m->animCount; a++)
+        {
+            AnimLayer *l = &m->anims[a];
+            const RbfxAniClip *c = l->playing && l->layer == layer && l->weight > 0 ? RbfxAniLoad(l->name) : NULL;
+            if (!c) continue;
+            float norm = l->time < 0 ? 0 : l->time > 1 ? 1 : l->time;
+            float w = l->weight > 1 ? 1 : l->weight;
+            for (uint32_t t = 0; t < c->trackCount; t++)
+            {
+                const RbfxAniTrack *tr = &c->tracks[t];
+                if (tr->keyCount == 0) continue;
+                for (uint32_t i = 0; i < m->model.boneCount; i++)
+                {
+                    Node *b = strcmp(m->model.boneNames[i], tr->name) ? NULL : NodeAt(m->boneNodes[i]);
+                    if (!b) continue;
+                    float k[10];
+                    SampleTrack(tr, norm * c->length, k);
+                    if (tr->mask & 1) b->position = Add(b->position, Scale(Sub(V3(k[0], k[1], k[2]), b->position), w));
+                    if (tr->mask & 2) { RbfxQuaternion q = { k[3], k[4], k[5], k[6] }; b->rotation = QNlerp(b->rotation, q, w); }
+                    if (tr->mask & 4) b->scale = Add(b->scale, Scale(Sub(V3(k[7], k[8], k[9]), b->scale), w));
+                }
+            }
+        }
+    }
+}
+
 static void AdvanceAnimations(float dt)
 {
     for (size_t i = 0; i < modelCount_; i++)
@@ -1498,7 +1579,14 @@ static void AdvanceAnimations(float dt)
         {
             AnimLayer *l = &m->anims[a];
             if (!l->playing) continue;
-            l->time += l->speed * dt;
+            /* time is normalized: a clip of length s advances by dt / s */
+            const RbfxAniClip *c = l->speed != 0 ? RbfxAniLoad(l->name) : NULL;
+            if (c && c->length > 0)
+            {
+                l->time += l->speed * dt / c->length;
+                if (l->looped) l->time -= floorf(l->time);
+                else if (l->time > 1.f) l->time = 1.f;
+            }
             if (l->fade != 0)
             {
                 l->weight += l->fade * dt;
@@ -1506,6 +1594,7 @@ static void AdvanceAnimations(float dt)
                 if (l->weight <= 0.f) { l->weight = 0.f; l->fade = 0; l->playing = 0; }
             }
         }
+        ApplyAnimations(m);
     }
 }
 

@@ -4,7 +4,8 @@
  * file with the skeleton (bone names, parents and rest transforms), the morph names and each
  * geometry's positions, UVs and indices, all mirrored on X like the engine's importer.
  * RbfxModelLoad reads such a file back for the static and animated models; any other existing
- * file loads as one empty geometry.
+ * file loads as one empty geometry. RbfxAniLoad reads the engine's animation clips (.ani, UANI or
+ * UAN2) for the animated models' bones.
  */
 #include "rbfx_model.h"
 #include "rbfx_json.h"
@@ -13,6 +14,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 
 #define MODEL_MAGIC "RBFXSTUB-MDL 1"
 
@@ -29,6 +31,98 @@ static char *ReadAll(const char *path, size_t *length)
     data[got] = 0;
     *length = got;
     return data;
+}
+
+/* ---------- animation clips ---------- */
+
+static RbfxAniClip *clips_;
+static size_t clipCount_;
+
+static int ReadBytes(const char *data, size_t length, size_t *at, void *out, size_t n)
+{
+    if (*at + n > length) return 0;
+    memcpy(out, data + *at, n);
+    *at += n;
+    return 1;
+}
+
+static int ReadText(const char *data, size_t length, size_t *at, char *out, size_t cap)
+{
+    size_t start = *at;
+    while (*at < length && data[*at]) (*at)++;
+    if (*at >= length) return 0;
+    snprintf(out, cap, "%.*s", (int)(*at - start), data + start);
+    (*at)++;
+    return 1;
+}
+
+static void FreeClip(RbfxAniClip *c)
+{
+    for (uint32_t i = 0; i < c->trackCount; i++) free(c->tracks[i].keys);
+    free(c->tracks);
+}
+
+const RbfxAniClip *RbfxAniLoad(const char *path)
+{
+    if (!path || !*path) return NULL;
+    struct stat st;
+    if (stat(path, &st) != 0) return NULL;
+    long long stamp = (long long)st.st_size * 1000003LL + (long long)st.st_mtim.tv_sec * 1000000000LL + st.st_mtim.tv_nsec;
+    RbfxAniClip *slot = NULL;
+    for (size_t i = 0; i < clipCount_ && !slot; i++)
+        if (!strcmp(clips_[i].path, path)) slot = &clips_[i];
+    if (slot && slot->stamp == stamp) return slot;
+    size_t length = 0, at = 4;
+    char *data = ReadAll(path, &length);
+    if (!data) return NULL;
+    RbfxAniClip c;
+    memset(&c, 0, sizeof c);
+    snprintf(c.path, sizeof c.path, "%s", path);
+    c.stamp = stamp;
+    uint32_t version = 1, count = 0;
+    char name[256];
+    int ok = length >= 4 && (!memcmp(data, "UANI", 4) || !memcmp(data, "UAN2", 4));
+    if (ok && !memcmp(data, "UAN2", 4)) ok = ReadBytes(data, length, &at, &version, 4);
+    ok = ok && ReadText(data, length, &at, name, sizeof name) && ReadBytes(data, length, &at, &c.length, 4)
+         && ReadBytes(data, length, &at, &count, 4);
+    if (ok)
+    {
+        c.tracks = (RbfxAniTrack *)calloc(count + 1, sizeof(RbfxAniTrack));
+        for (uint32_t t = 0; ok && t < count; t++)
+        {
+            RbfxAniTrack *tr = &c.tracks[c.trackCount++];
+            float weights[3];
+            ok = ReadText(data, length, &at, tr->name, sizeof tr->name) && ReadBytes(data, length, &at, &tr->mask, 1)
+                 && (version < 3 || ReadBytes(data, length, &at, weights, version >= 4 ? 12 : 4))
+                 && ReadBytes(data, length, &at, &tr->keyCount, 4);
+            if (!ok) break;
+            tr->keys = (float *)calloc((size_t)tr->keyCount * 11 + 1, sizeof(float));
+            for (uint32_t k = 0; ok && k < tr->keyCount; k++)
+            {
+                float *key = tr->keys + k * 11;
+                key[4] = 1.f; key[8] = key[9] = key[10] = 1.f;
+                ok = ReadBytes(data, length, &at, key, 4)
+                     && (!(tr->mask & 1) || ReadBytes(data, length, &at, key + 1, 12))
+                     && (!(tr->mask & 2) || ReadBytes(data, length, &at, key + 4, 16))
+                     && (!(tr->mask & 4) || ReadBytes(data, length, &at, key + 8, 12));
+            }
+        }
+    }
+    free(data);
+    if (!ok)
+    {
+        FreeClip(&c);
+        return NULL;
+    }
+    if (slot)
+    {
+        FreeClip(slot);
+        *slot = c;
+        return slot;
+    }
+    clips_ = (RbfxAniClip *)realloc(clips_, (clipCount_ + 1) * sizeof(RbfxAniClip));
+    clips_[clipCount_] = c;
+    return &clips_[clipCount_++];
 }
 
 void RbfxModelFree(RbfxModelData *m)
