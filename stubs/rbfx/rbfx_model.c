@@ -2,7 +2,8 @@
  * Stand-in for the engine's model import and .mdl conversion: the converters read an rbfxseed or
  * rbfxchar JSON file or a binary glTF (.glb) and write the stand-in's own model file, a short text
  * file with the skeleton (bone names, parents and rest transforms), the morph names and each
- * geometry's positions, UVs and indices, all mirrored on X like the engine's importer.
+ * geometry's positions, UVs and indices, all mirrored on X like the engine's importer (which, for
+ * the JSON sources, also gives each _L bone the _R name and each _R bone the _L name).
  * RbfxModelLoad reads such a file back for the static and animated models; any other existing
  * file loads as one empty geometry. RbfxAniLoad reads the engine's animation clips (.ani, UANI or
  * UAN2) for the animated models' bones.
@@ -342,6 +343,27 @@ static void GeometryFromJson(RbfxModelData *m, const JsonValue *mesh)
     for (uint32_t i = 0; i < g->indexCount; i++) g->indices[i] = (uint32_t)JsonNumber(idx->items[i], 0);
 }
 
+/* With X mirrored, a side's bones stand where the other side's were: a bone named ..._L takes the
+   name ..._R and the other way round, where the skeleton has both. */
+static void SwapSides(RbfxModelData *m)
+{
+    char **swapped = (char **)calloc(m->boneCount + 1, sizeof(char *));
+    for (uint32_t i = 0; i < m->boneCount; i++)
+    {
+        const char *name = m->boneNames[i];
+        size_t n = strlen(name);
+        if (n < 2 || name[n - 2] != '_' || (name[n - 1] != 'L' && name[n - 1] != 'R')) continue;
+        char *other = strdup(name);
+        other[n - 1] = name[n - 1] == 'L' ? 'R' : 'L';
+        for (uint32_t j = 0; j < m->boneCount && !swapped[i]; j++)
+            if (!strcmp(m->boneNames[j], other)) swapped[i] = other;
+        if (!swapped[i]) free(other);
+    }
+    for (uint32_t i = 0; i < m->boneCount; i++)
+        if (swapped[i]) { free(m->boneNames[i]); m->boneNames[i] = swapped[i]; }
+    free(swapped);
+}
+
 int RbfxConvertJsonToModel(const char *inputPath, const char *outputPath)
 {
     size_t length = 0;
@@ -389,6 +411,7 @@ int RbfxConvertJsonToModel(const char *inputPath, const char *outputPath)
         LocalFromWorld(&m, world);
         free(world);
     }
+    SwapSides(&m);
     const JsonValue *morphs = JsonGet(root, "morphs");
     for (size_t i = 0; morphs && morphs->kind == JSON_ARRAY && i < morphs->count; i++)
         AddMorph(&m, JsonText(JsonGet(morphs->items[i], "name")));
