@@ -1,5 +1,6 @@
 // Tests of the clothing workshop and the garment bake: the page's own checks run from the start on
-// a small tube body the test writes as the body seed and base torso the program reads.
+// a small tube body the test writes as the body seed and base torso the program reads; a sample
+// actor's bundled body gets a skirt pattern from its bundled base torso.
 using System.Text.Json;
 using Microsoft.Maui;
 using NorroRia.Bake;
@@ -184,6 +185,21 @@ public class ClothingTests
         var (seed, _, _) = await Prepared.Value;
         var e = await Assert.ThrowsAsync<InvalidOperationException>(() => new GarmentBaker("no_torso", seed, 1).PrepareAsync("tshirt"));
         Assert.Contains("no_torso", e.Message);
+    }
+
+    [Fact]
+    public async Task SampleA2sBundledBodyGetsASkirtPattern()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var body = (await ActorStore.SamplesAsync()).Single(a => a.Id == "sample_a2").Appearance!["body"]!.GetValue<string>();
+        // Installed afresh from the bundle: a torso left in the shared data folder by an earlier run is taken out first.
+        var torso = Path.Combine(AppStoragePaths.Library, "canonical_torsos", body + ".json");
+        if (File.Exists(torso)) File.Delete(torso);
+        await BodyAssetInstaller.EnsureInstalledAsync(body);
+        BodySeedSkin.Result seed;
+        using (var s = File.OpenRead(Path.Combine(AppStoragePaths.BodyMesh, body, "body_seed.rbfxseed.json"))) seed = BodySeedSkin.Load(s);
+        var skirt = await new GarmentBaker(body, seed, 1).PrepareAsync("skirt");
+        Assert.True(skirt.Input.VertexCount > 0);
     }
 
     [Fact]
