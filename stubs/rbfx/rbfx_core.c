@@ -524,6 +524,7 @@ typedef struct
     uint64_t *boneNodes;
     AnimLayer *anims;
     size_t animCount;
+    int poseDirty; /* a layer changed since the clips last posed the bones */
     uint64_t dynamicMesh;
 } Model;
 
@@ -1306,6 +1307,7 @@ static int LoadModel(Model *m, const char *path)
         if (o) DestroyNodeTree(NodeIndex(o));
     }
     free(oldBones);
+    m->poseDirty = 1;
     return RBFX_OK;
 }
 
@@ -1516,9 +1518,10 @@ static RbfxQuaternion QNlerp(RbfxQuaternion a, RbfxQuaternion b, float f)
 /* The engine's pose update: bones that a playing layer animates go back to their rest transform,
    then the layers apply in layer order, each blended over what is below it by its weight. The
    layer time is normalized (0..1 of the clip). Bones that no playing layer animates keep what the
-   caller wrote to them. */
+   caller wrote to them, and so do the animated ones until a layer changes again. */
 static void ApplyAnimations(Model *m)
 {
+    m->poseDirty = 0;
     if (m->kind != K_ANIMATED || !m->boneNodes || m->animCount == 0) return;
     for (size_t a = 0; a < m->animCount; a++)
     {
@@ -1583,18 +1586,20 @@ static void AdvanceAnimations(float dt)
             const RbfxAniClip *c = l->speed != 0 ? RbfxAniLoad(l->name) : NULL;
             if (c && c->length > 0)
             {
+                m->poseDirty = 1;
                 l->time += l->speed * dt / c->length;
                 if (l->looped) l->time -= floorf(l->time);
                 else if (l->time > 1.f) l->time = 1.f;
             }
             if (l->fade != 0)
             {
+                m->poseDirty = 1;
                 l->weight += l->fade * dt;
                 if (l->weight >= 1.f) { l->weight = 1.f; l->fade = 0; }
                 if (l->weight <= 0.f) { l->weight = 0.f; l->fade = 0; l->playing = 0; }
             }
         }
-        ApplyAnimations(m);
+        if (m->poseDirty) ApplyAnimations(m);
     }
 }
 
@@ -1610,6 +1615,7 @@ RBFX_API int rbfx_animation_controller_play(uint64_t h, const char *name, int32_
     if (!FileExists(name)) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation not found: %s", name);
     AnimLayer *a = AddAnim(m, name, layer);
     a->playing = 1; a->looped = looped != 0; a->weight = 1.f; a->fade = 0;
+    m->poseDirty = 1;
     return RBFX_OK;
 }
 
@@ -1621,6 +1627,7 @@ RBFX_API int rbfx_animation_controller_fade_in(uint64_t h, const char *name, int
     AnimLayer *a = AddAnim(m, name, layer);
     a->playing = 1;
     if (seconds > 0) a->fade = 1.f / seconds; else { a->weight = 1.f; a->fade = 0; }
+    m->poseDirty = 1;
     return RBFX_OK;
 }
 
@@ -1631,6 +1638,7 @@ RBFX_API int rbfx_animation_controller_fade_out(uint64_t h, const char *name, in
     AnimLayer *a = FindAnim(m, name, layer);
     if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name);
     if (seconds > 0) a->fade = -1.f / seconds; else { a->weight = 0; a->playing = 0; }
+    m->poseDirty = 1;
     return RBFX_OK;
 }
 
@@ -1642,6 +1650,7 @@ RBFX_API int rbfx_animation_controller_stop(uint64_t h, const char *name, int32_
     AnimLayer *a = FindAnim(m, name, layer);
     if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name);
     *a = m->anims[--m->animCount];
+    m->poseDirty = 1;
     return RBFX_OK;
 }
 
@@ -1649,7 +1658,7 @@ RBFX_API int rbfx_animation_controller_stop(uint64_t h, const char *name, int32_
     AnimLayer *a = FindAnim(m, name, layer);                                             \
     if (!a) return rbfx_stub_fail(RBFX_NOT_FOUND, "animation is not playing: %s", name)
 
-RBFX_API int rbfx_animation_controller_set_time(uint64_t h, const char *name, int32_t layer, float t) { RBFX_LOCK(); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->time = t; return RBFX_OK; }
+RBFX_API int rbfx_animation_controller_set_time(uint64_t h, const char *name, int32_t layer, float t) { RBFX_LOCK(); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->time = t; m->poseDirty = 1; return RBFX_OK; }
 RBFX_API int rbfx_animation_controller_set_speed(uint64_t h, const char *name, int32_t layer, float s) { RBFX_LOCK(); GET_ANIM_MODEL(m, h, name); GET_ANIM(a, m, name, layer); a->speed = s; return RBFX_OK; }
 
 RBFX_API int rbfx_animation_controller_set_weight(uint64_t h, const char *name, int32_t layer, float w, float fade)
@@ -1657,6 +1666,7 @@ RBFX_API int rbfx_animation_controller_set_weight(uint64_t h, const char *name, 
     RBFX_LOCK();
     GET_ANIM_MODEL(m, h, name);
     GET_ANIM(a, m, name, layer);
+    if (w != a->weight) m->poseDirty = 1;
     if (fade > 0 && w != a->weight) a->fade = (w - a->weight) / fade; else { a->weight = w; a->fade = 0; }
     return RBFX_OK;
 }
