@@ -3,7 +3,8 @@
  * rbfxchar JSON file or a binary glTF (.glb) and write the stand-in's own model file, a short text
  * file with the skeleton (bone names, parents and rest transforms), the morph names and each
  * geometry's positions, UVs and indices, all mirrored on X like the engine's importer (which, for
- * the JSON sources, also gives each _L bone the _R name and each _R bone the _L name).
+ * the JSON sources, also gives each _L bone the _R name and each _R bone the _L name, and takes
+ * the morph targets written beside a seed).
  * RbfxModelLoad reads such a file back for the static and animated models; any other existing
  * file loads as one empty geometry. RbfxAniLoad reads the engine's animation clips (.ani, UANI or
  * UAN2) for the animated models' bones.
@@ -364,6 +365,27 @@ static void SwapSides(RbfxModelData *m)
     free(swapped);
 }
 
+/* The morph targets written beside a seed for the converter (name.body_morphs.json beside
+   name.rbfxseed.json) join the model's morphs. */
+static void AddSidecarMorphs(RbfxModelData *m, const char *inputPath)
+{
+    char side[1100];
+    snprintf(side, sizeof side, "%s", inputPath);
+    size_t n = strlen(side);
+    if (n > 5 && !strcmp(side + n - 5, ".json")) side[n -= 5] = 0;
+    if (n > 9 && !strcmp(side + n - 9, ".rbfxseed")) side[n -= 9] = 0;
+    snprintf(side + n, sizeof side - n, ".body_morphs.json");
+    size_t length = 0;
+    char *text = ReadAll(side, &length);
+    if (!text) return;
+    JsonValue *root = JsonParse(text, length);
+    free(text);
+    const JsonValue *morphs = JsonGet(root, "morphs");
+    for (size_t i = 0; morphs && morphs->kind == JSON_ARRAY && i < morphs->count; i++)
+        AddMorph(m, JsonText(JsonGet(morphs->items[i], "name")));
+    JsonFree(root);
+}
+
 int RbfxConvertJsonToModel(const char *inputPath, const char *outputPath)
 {
     size_t length = 0;
@@ -415,6 +437,7 @@ int RbfxConvertJsonToModel(const char *inputPath, const char *outputPath)
     const JsonValue *morphs = JsonGet(root, "morphs");
     for (size_t i = 0; morphs && morphs->kind == JSON_ARRAY && i < morphs->count; i++)
         AddMorph(&m, JsonText(JsonGet(morphs->items[i], "name")));
+    AddSidecarMorphs(&m, inputPath);
     GeometryFromJson(&m, JsonGet(root, "body_mesh"));
     GeometryFromJson(&m, JsonGet(root, "face_mesh"));
     GeometryFromJson(&m, JsonGet(root, "mesh"));
