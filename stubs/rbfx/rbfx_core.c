@@ -4,7 +4,8 @@
  * scene of nodes (names, parents, local transforms, world transforms composed up the tree), the
  * main camera, static and animated models (model path, materials per geometry, masks, bones as
  * child nodes, morph names and weights), animation layers (time, weight, speed, advanced by
- * tick; their .ani clips pose the bone nodes on each tick and apply_pose_now), lights, materials created from a path (colour, technique, cull mode, named parameters),
+ * tick; their .ani clips pose the bone nodes on apply_pose_now and on a tick after a change),
+ * lights, materials created from a path (colour, technique, cull mode, named parameters),
  * the scene's default zone, dynamic meshes, geometry readback, cloth (particle grids and triangle
  * meshes) and capture buffers. Nothing is drawn.
  */
@@ -1591,6 +1592,7 @@ static void AdvanceAnimations(float dt)
                 if (l->looped) l->time -= floorf(l->time);
                 else if (l->time > 1.f) l->time = 1.f;
             }
+            else l->time += l->speed * dt;
             if (l->fade != 0)
             {
                 m->poseDirty = 1;
