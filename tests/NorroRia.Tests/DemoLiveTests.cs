@@ -361,7 +361,7 @@ public class DemoLiveTests
     // The live preparation guide: every banner fits its band (the live stage scene behind it).
     [InlineData("demo-live-prep-text", "[PrepText] まとめ：", "NG 0")]
     // The export settings held to the free tier: 720p and the watermark, whatever was chosen.
-    [InlineData("demo-export-ui", "[ExportUI] 確認画面：", "Fast 720p・Length: all (2.5 s)・Audio: on・Watermark: on")]
+    [InlineData("demo-export-ui", "[ExportUI] 確認画面：", "Fast 720p・Length: all (10.0 s)・Audio: on・Watermark: on")]
     // The standing-spot limits: the actor's spot of the narrated scene can be stood on.
     [InlineData("demo-set", "[Place] h165_muscular：立ち位置", "判定 立てる")]
     // Slide playback: the slide shown while playing is the one its time gives.

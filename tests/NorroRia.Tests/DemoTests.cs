@@ -23,7 +23,7 @@ public class DemoTests
         using var run = Run("open-ui");
         Assert.Contains("終了：Opened \"Narrated sample\"", run.WaitFor("[OpenUi] ===== ボタンと同じ道で開く 終了", 60));
         run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[Audio] 鳴らす部品 1「narration」：0.000〜2.000 秒"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[Audio] 鳴らす部品 1「narration」：0.000〜29.500 秒"));
     }
 
     [Fact]
@@ -32,7 +32,7 @@ public class DemoTests
         using var run = Run("audio");
         run.WaitFor("[AudioCheck] ===== 録音の確認 終了", 60);
         run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[AudioCheck] 通し：0.000 秒から") && l.EndsWith("場面の 2.500 秒まで"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[AudioCheck] 通し：0.000 秒から") && l.EndsWith("場面の 30.000 秒まで"));
         Assert.Equal(2, run.Lines.Count(l => l.StartsWith("[Audio] 鳴らし始めた「narration」：場面 0.000 秒")));
     }
 
@@ -55,7 +55,7 @@ public class DemoTests
         run.WaitFor("[Record] ===== 録音の確認 終わり", 60);
         run.Quit();
         Assert.True(File.Exists(Path.Combine(dir, "narration.wav")));
-        Assert.Contains(run.Lines, l => l.Contains("caption narration/s2   1.10〜  1.70秒"));
+        Assert.Contains(run.Lines, l => l.Contains("caption narration/s2   3.80〜  7.00秒"));
     }
 
     [Fact]
