@@ -150,7 +150,7 @@ public class DemoScriptTests
         using var run = new AppRun(("EVSALIA_AUTORUN", "learn-check"), ("ATOI_AUTORUN", "learn-check"));
         run.WaitFor("[LearnCheck] ===== 終わり", 90);
         run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK 1. スタジオから learn_face：開いた learn_face（demo_narrated"));
+        Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK 1. スタジオから learn_face：開いた learn_face（f3s_self_intro"));
         Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK learn_face：押さずに最後まで流れた"));
         Assert.Contains(run.Lines, l => l.StartsWith("[LearnCheck] OK learn_wear：← でスタジオへ"));
     }
