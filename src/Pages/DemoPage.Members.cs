@@ -24,7 +24,7 @@ public partial class DemoPage
     private static readonly IReadOnlyList<string> BundledSceneIds =
     [
         "demo_narrated", "demo_narrated_aligned", "demo_narrated_captions", "demo_explainer",
-        "pres_intro_5", "pres_video_6", "pres_sample", "pres_sample_en", "demo_record", "male_sleeve1",
+        "pres_intro_5", "pres_video_6", "pres_sample", "pres_sample_en", "demo_record", "male_sleeve1", "idol_chorus", "male_chorus",
     ];
 
     /// <summary>環境変数。無いか空なら d。</summary>
