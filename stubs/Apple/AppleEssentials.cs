@@ -6,8 +6,9 @@
  * Preferences live in NSUserDefaults suites (JSON files); MainThread runs on the main loop;
  * device and display info describe a Mac; Clipboard is kept in memory; Share, Launcher, Browser
  * and haptics record what was asked; the file and media pickers answer with the files named in
- * ATOI_PICK_FILES (paths joined by the path separator), or as cancelled when it is unset; picked
- * files open for reading.
+ * ATOI_PICK_FILES (paths joined by the path separator) that suit the asked file types, or as
+ * cancelled when none does; picked files open for reading. Permissions and the picker's file
+ * types are patched in (EssentialsPatches.cs).
  */
 using System;
 using System.Collections.Generic;
@@ -51,6 +52,7 @@ public static class AppleEssentials
         Set(typeof(HapticFeedback), "SetDefault", new AppleHaptics());
         Set(typeof(FilePicker), "SetDefault", new ApplePicker());
         Set(typeof(MediaPicker), "SetDefault", new ApplePicker());
+        EssentialsPatches.Install();
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, new object[] { (Func<bool>)(() => loop.IsMainThread), (Action<Action>)loop.Post });
     }
@@ -267,6 +269,7 @@ public static class AppleEssentials
             ["public.json"] = new[] { ".json" }, ["com.microsoft.waveform-audio"] = new[] { ".wav" },
             ["public.mpeg-4-audio"] = new[] { ".m4a" }, ["public.mp3"] = new[] { ".mp3" },
             ["public.png"] = new[] { ".png" }, ["public.jpeg"] = new[] { ".jpg", ".jpeg" }, ["com.adobe.pdf"] = new[] { ".pdf" },
+            ["public.image"] = Photos, ["public.movie"] = Videos, ["public.video"] = Videos,
         };
 
         static Func<string, bool> Suits(PickOptions? options)

@@ -11,8 +11,11 @@
  * (then Deactivated, Stopped, Destroying and WillTerminate). Other input lines: "stop" and
  * "resume" send the app to the background and back, "open URL" opens a link in the scene, and
  * "key NAME" (right, left, up, down, pageup, pagedown, space, return, backspace) presses a key:
- * the app delegate's key command for it calls its exported selector; "tap ID" taps the button of
- * that automation id on the page a person sees.
+ * the app delegate's key command for it calls its exported selector; "tap ID" and "set ID VALUE"
+ * touch the control of that automation id or shown text on the page a person sees (see
+ * HostGestures.cs; an ID with spaces may stand in double quotes); "answer TEXT" queues the answer
+ * for the next dialog (see HostDialogs.cs). A scroll view's scroll request moves its offset at once
+ * and completes, as UIKit's scroll view does.
  */
 using System;
 using System.Collections.Generic;
@@ -127,8 +130,21 @@ public static class AppleHost
                         loop.Post(() => PressKey(input));
                     else if (cmd.StartsWith("tap ", StringComparison.Ordinal))
                     {
-                        var id = cmd[4..].Trim();
-                        loop.Post(() => { HostWindow[] all; lock (Windows) all = Windows.ToArray(); foreach (var h in all) h.Tap(id); });
+                        var id = Unquote(cmd[4..].Trim());
+                        loop.Post(() => ForEachHost(h => HostGestures.Tap(h.ShownPage(), id)));
+                    }
+                    else if (cmd.StartsWith("set ", StringComparison.Ordinal))
+                    {
+                        var rest = cmd[4..].Trim();
+                        var end = rest.StartsWith('"') ? rest.IndexOf('"', 1) + 1 : rest.IndexOf(' ');
+                        if (end <= 0) end = rest.Length;
+                        var (id, value) = (Unquote(rest[..end]), rest[end..].Trim());
+                        loop.Post(() => ForEachHost(h => HostGestures.Set(h.ShownPage(), id, value)));
+                    }
+                    else if (cmd == "answer" || cmd.StartsWith("answer ", StringComparison.Ordinal))
+                    {
+                        var text = cmd[6..].Trim();
+                        loop.Post(() => HostServices.QueueAnswer(text));
                     }
                     else if (cmd.StartsWith("open ", StringComparison.Ordinal) && IsLink(cmd[5..].Trim()))
                     {
@@ -142,6 +158,15 @@ public static class AppleHost
         })
         { IsBackground = true, Name = "host input" };
         reader.Start();
+    }
+
+    static string Unquote(string s) => s.Length >= 2 && s[0] == '"' && s[^1] == '"' ? s[1..^1] : s;
+
+    static void ForEachHost(Action<HostWindow> act)
+    {
+        HostWindow[] all;
+        lock (Windows) all = Windows.ToArray();
+        foreach (var h in all) act(h);
     }
 
     static readonly Dictionary<string, string> KeyInputs = new(StringComparer.OrdinalIgnoreCase)
@@ -289,18 +314,6 @@ public static class AppleHost
             foreach (var v in UIWindow.Subviews) v.RemoveFromSuperview();
         }
 
-        /// <summary>
-        /// The page a person would see: the top modal page, else the current page of the window's
-        /// page. The containers on the way (Shell, navigation, tabbed and flyout pages) are given
-        /// handlers too, as the platform's renderers of those containers stand there.
-        /// </summary>
-        /// <summary>Taps the enabled button of that automation id on the shown page.</summary>
-        public void Tap(string id)
-        {
-            if (ShownPage()?.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.AutomationId == id && b.IsEnabled) is IButtonController b)
-                b.SendClicked();
-        }
-
         /// <summary>Raises Loaded or Unloaded on the page and its views, as their platform views join or leave the window.</summary>
         static void SetLoaded(Page? page, bool loaded)
         {
@@ -310,7 +323,12 @@ public static class AppleHost
                 send?.Invoke(e, new object[] { false });
         }
 
-        Page? ShownPage(bool modal = true)
+        /// <summary>
+        /// The page a person would see: the top modal page, else the current page of the window's
+        /// page. The containers on the way (Shell, navigation, tabbed and flyout pages) are given
+        /// handlers too, as the platform's renderers of those containers stand there.
+        /// </summary>
+        internal Page? ShownPage(bool modal = true)
         {
             if (Window is not Controls.Window w) return null;
             var page = (modal ? w.Navigation.ModalStack.LastOrDefault() : null) ?? w.Page;
@@ -461,6 +479,13 @@ public static class AppleHost
         {
             [nameof(IView.InvalidateMeasure)] = (h, _, _) => h._host.RequestRefresh(),
             [nameof(IGraphicsView.Invalidate)] = (_, v, _) => { if (v is IGraphicsView g) Draw(g); },
+            [nameof(IScrollView.RequestScrollTo)] = (_, v, args) =>
+            {
+                if (v is not IScrollView scroll || args is not ScrollToRequest request) return;
+                scroll.HorizontalOffset = request.HorizontalOffset;
+                scroll.VerticalOffset = request.VerticalOffset;
+                scroll.ScrollFinished();
+            },
             // A navigation page's push or pop is done at once: the new stack is the one shown.
             [nameof(IStackNavigation.RequestNavigation)] = (h, v, args) =>
             {
