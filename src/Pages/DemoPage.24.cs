@@ -333,6 +333,7 @@ public partial class DemoPage
             TemplateList.IsVisible = false;
             TemplateForm.IsVisible = true;
             TemplateCreateButton.IsVisible = true;
+            TemplateCreateButton.Text = Localization.Str.Template_Create;
             TemplateProblems.IsVisible = false;
             // 作る前は一覧へ戻る
             TemplateBackButton.Text = Localization.Str.Template_BackToList;

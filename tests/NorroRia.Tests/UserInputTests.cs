@@ -3,6 +3,8 @@
 // consent in Settings, the Library's rename and delete, a My Set deleted in the Assets hub, a named
 // makeup look, and the Licences page's own check, which scrolls its pages.
 using System.Text.Json.Nodes;
+using NorroRia.Billing;
+using UIKit;
 using Xunit;
 
 namespace NorroRia.Tests;
@@ -12,7 +14,7 @@ public class UserInputTests
     [Fact]
     public void TappingAStudioCardOpensItsSheetAndTheSampleOnItOpensInCreate()
     {
-        using var run = new AppRun();
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
         run.WaitFor("[Studio] カード 5 枚", 60);
         run.Send("tap Talk");
         run.Send("tap Narrated sample");
@@ -23,7 +25,7 @@ public class UserInputTests
     [Fact]
     public void TheCrashReportSwitchInSettingsTurnsConsentOnAndOff()
     {
-        using var run = new AppRun(("ATOI_DL_BASE", "http://127.0.0.1:9/"));
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
         run.WaitFor("[Studio] カード 5 枚", 60);
         run.Send("tap chrome_settings_home");
         run.WaitFor("[Chrome] settings", 30);
@@ -37,7 +39,7 @@ public class UserInputTests
     [Fact]
     public void TheLibraryRenamesAndDeletesAnExpressionPickedFromItsList()
     {
-        using var run = new AppRun();
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
         var dir = Directory.CreateDirectory(Path.Combine(run.DataHome, "NorroRia", "facial_expressions")).FullName;
         var file = Path.Combine(dir, "fexp_1.json");
         File.WriteAllText(file, """{"displayName":"Big smile","capturedAt":"2026-01-02T03:04:05"}""");
@@ -48,11 +50,19 @@ public class UserInputTests
         run.Send("answer Grin");
         run.Send("tap Rename");
         run.WaitFor("[Host] prompt: Rename", 30);
-        Assert.Equal("Grin", (string?)JsonNode.Parse(File.ReadAllText(file))!["displayName"]);
+        // Read again while the program is still writing it.
+        string? Name()
+        {
+            try { return (string?)JsonNode.Parse(File.ReadAllText(file))?["displayName"]; }
+            catch (System.Text.Json.JsonException) { return null; }
+        }
+        for (var i = 0; i < 50 && Name() != "Grin"; i++) Thread.Sleep(100);
+        Assert.Equal("Grin", Name());
         run.Send("tap Grin");
         run.Send("answer Delete");
         run.Send("tap Delete");
         run.WaitFor("[Host] alert: Delete?", 30);
+        for (var i = 0; i < 50 && File.Exists(file); i++) Thread.Sleep(100);
         run.Quit();
         Assert.False(File.Exists(file));
     }
@@ -60,7 +70,7 @@ public class UserInputTests
     [Fact]
     public void AMySetDeletedInTheAssetsHubLeavesTheShelf()
     {
-        using var run = new AppRun();
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
         var set = Directory.CreateDirectory(Path.Combine(run.DataHome, "NorroRia", "sets", "my_room")).FullName;
         File.WriteAllText(Path.Combine(set, "set.json"), """{"id":"my_room","version":1,"display":{"en":"My room","ja":"My room"}}""");
         run.WaitFor("[Studio] カード 5 枚", 60);
@@ -80,7 +90,7 @@ public class UserInputTests
     [Fact]
     public void AMakeupLookIsNamedAndSavedWithTheLipsOpacitySet()
     {
-        using var run = new AppRun();
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
         run.WaitFor("[Studio] カード 5 枚", 60);
         run.Send("tap Actor");
         run.WaitFor("[Chrome] actor", 30);
@@ -101,10 +111,153 @@ public class UserInputTests
     [Fact]
     public void TheLicencesPagesOwnCheckPagesThroughALicenceAndRunsToItsEnd()
     {
-        using var run = new AppRun(("EVSALIA_AUTORUN", "licenses-page"));
+        using var run = new AppRun(("EVSALIA_AUTORUN", "licenses-page"), ("ATOI_DL_BASE", DemoEditTests.NoStore()));
         run.WaitFor("[LicCheck] ===== 終わり", 90);
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[LicCheck] OK めくり："));
         Assert.Contains("[LicCheck] OK ← → //settings", run.Lines);
+    }
+}
+
+/// <summary>
+/// The paid jobs of the same kind: each first meets its lock on the free tier, then passes it on
+/// the Creator tier set here in-process; the program runs in this process from UIApplication.Main,
+/// its input lines fed through standard input.
+/// </summary>
+[Collection(nameof(TierTests))]
+public class UserInputPaidTests
+{
+    [Foundation.Register("UserInputDelegate")]
+    sealed class InputDelegate : AppDelegate;
+
+    /// <summary>Standard input whose lines the test sends; it ends when the test is done.</summary>
+    sealed class Lines : TextReader
+    {
+        public readonly System.Collections.Concurrent.BlockingCollection<string> Queue = new();
+        public override string? ReadLine() => Queue.TryTake(out var line, Timeout.Infinite) && line != "\0" ? line : null;
+    }
+
+    /// <summary>The console, with a wait for a line that starts so.</summary>
+    sealed class Output : StringWriter
+    {
+        public readonly List<string> All = new();
+        public override void WriteLine(string? value) { lock (All) { All.Add(value ?? ""); Monitor.PulseAll(All); } }
+
+        public string WaitFor(string start, int seconds = 60)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            lock (All)
+                while (true)
+                {
+                    if (All.FirstOrDefault(l => l.StartsWith(start)) is { } seen) return seen;
+                    var left = end - DateTime.UtcNow;
+                    Assert.True(left > TimeSpan.Zero, "no line " + start + ":\n" + string.Join("\n", All.TakeLast(60)));
+                    Monitor.Wait(All, left);
+                }
+        }
+    }
+
+    /// <summary>Runs the program here on the plan (null: the free tier); drive sends lines and waits, and may raise the tier.</summary>
+    static void Run(Plan? plan, Action<Action<string>, Output> drive, params (string Name, string Value)[] env)
+    {
+        var (stdin, stdout) = (Console.In, Console.Out);
+        var input = new Lines();
+        var output = new Output();
+        env = [.. env, ("EVSALIA_UI_LANG", "en"), ("ATOI_DL_BASE", DemoEditTests.NoStore())];
+        foreach (var (name, value) in env) Environment.SetEnvironmentVariable(name, value);
+        FeatureTiers.DefaultOverride = plan;
+        FeatureTiers.Refresh();
+        Console.SetIn(input);
+        Console.SetOut(output);
+        var main = new Thread(() => UIApplication.Main([], null, typeof(InputDelegate)));
+        try
+        {
+            main.Start();
+            output.WaitFor("[Studio] カード 5 枚");
+            drive(input.Queue.Add, output);
+        }
+        finally
+        {
+            input.Queue.Add("quit");
+            var ended = main.Join(TimeSpan.FromSeconds(30));
+            input.Queue.Add("\0");
+            Console.SetIn(stdin);
+            Console.SetOut(stdout);
+            foreach (var (name, _) in env) Environment.SetEnvironmentVariable(name, null);
+            FeatureTiers.DefaultOverride = null;
+            FeatureTiers.Refresh();
+            Assert.True(ended, "the program did not end on quit");
+        }
+    }
+
+    static readonly Plan CreatorPlan = new(Tier.Creator, 4, 0);
+
+    static void Creator()
+    {
+        FeatureTiers.DefaultOverride = CreatorPlan;
+        FeatureTiers.Refresh();
+    }
+
+    [Fact]
+    public void ANarrationTakeIsRecordedWithTheMicrophoneIntoAWork()
+    {
+        var wav = Path.Combine(Directory.CreateTempSubdirectory("mic").FullName, "voice.wav");
+        var tone = Enumerable.Range(0, 48000 * 2).Select(i => 0.3f * MathF.Sin(i * 2 * MathF.PI * 220 / 48000)).ToArray();
+        File.WriteAllBytes(wav, NorroRia.Audio.SongFile.Wav16([tone], 48000, out _));
+        Run(null, (send, output) =>
+        {
+            send("tap home_import");
+            send("tap import_record");
+            output.WaitFor("[Tier] 錠の案内：CreateScene");
+            send("tap tier_lock_close");
+            Creator();
+            Thread.Sleep(1000);
+            send("tap Talk");
+            send("tap sheet_talk_template");
+            output.WaitFor("[TemplateUI] 一覧を出した");
+            send("tap template_talk_intro");
+            output.WaitFor("[TemplateUI] ひな形「talk_intro」を選んだ");
+            send("set field_name Mika");
+            send("set Favourite tea");
+            send("tap Create");
+            output.WaitFor("[Record] 録音アプリを開いた");
+            send("tap Record");
+            output.WaitFor("[Record] マイクの権限：Granted");
+            output.WaitFor("[Record] 録り始めた");
+            Thread.Sleep(1500);
+            send("tap Stop");
+            var placed = output.WaitFor("[Record] The new recordingを置いた → ");
+            var take = placed[(placed.IndexOf("→ ", StringComparison.Ordinal) + 2)..placed.IndexOf("：長さ", StringComparison.Ordinal)];
+            Assert.EndsWith("narration.wav", take);
+            Assert.True(new FileInfo(take).Length > 48000, "the take holds no sound");
+        }, ("ATOI_MIC_WAV", wav));
+    }
+
+    [Fact]
+    public void AnImageIsPickedAsAUserPatternInTheClothingWorkshop()
+    {
+        var png = Path.Combine(Directory.CreateTempSubdirectory("pattern").FullName, "dots.png");
+        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(64, 64, new SixLabors.ImageSharp.PixelFormats.Rgba32(200, 40, 90)))
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, png);
+        // The Actor page marks and locks its tool rows as it is built.
+        Run(null, (send, output) =>
+        {
+            send("tap Actor");
+            output.WaitFor("[Chrome] actor");
+            send("tap actor_clothingDesign");
+            output.WaitFor("[Tier] 錠の案内：Dressup");
+        });
+        Run(CreatorPlan, (send, output) =>
+        {
+            send("tap Actor");
+            output.WaitFor("[Chrome] actor");
+            send("tap actor_clothingDesign");
+            output.WaitFor("[ClothingPage] OK 準備", 90);
+            send("tap Fabric");
+            Thread.Sleep(1500);
+            send("tap pick_Pattern_image");
+            Assert.Contains("64×64", output.WaitFor("[UserPattern] 衣装の頁・柄：画像「"));
+            output.WaitFor("[ClothingFabric] 画像を柄に（");
+        }, ("ATOI_PICK_FILES", png));
     }
 }
