@@ -112,7 +112,7 @@ public static class AppleHost
 
     static bool IsLink(string a) => Uri.TryCreate(a, UriKind.Absolute, out var u) && !u.IsFile;
 
-    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL").</summary>
+    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL", "tap ID", "set ID VALUE", "answer TEXT").</summary>
     static void StartInputReader(MainLoop loop)
     {
         var reader = new Thread(() =>
