@@ -41,7 +41,7 @@ sealed class HostServices(IServiceProvider inner) : IServiceProvider, IKeyedServ
     {
         var pressed = Pressed(a.Accept, a.Cancel);
         var answer = pressed is null ? a.Cancel is null : pressed == a.Accept;
-        AppleEssentials.Record($"alert: {a.Title} — {a.Message} [{a.Accept} / {a.Cancel}] → {(answer ? a.Accept : a.Cancel)}");
+        AppleEssentials.Record($"alert: {a.Title} — {a.Message} → {(answer ? a.Accept : a.Cancel)}");
         return Task.FromResult(answer);
     };
 
