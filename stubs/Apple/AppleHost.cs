@@ -63,6 +63,7 @@ public static class AppleHost
         AppleFolders.AppName = delegateType.Assembly.GetName().Name ?? AppleFolders.AppName;
         AppleEssentials.Install(loop);
         AppleNative.Install();
+        HostServices.ForgetAnswers();
 
         // The first Ctrl+C ends the app in order on the main thread; a second one, while the main
         // thread is still busy, ends the process at once.

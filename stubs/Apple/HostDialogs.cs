@@ -30,6 +30,9 @@ sealed class HostServices(IServiceProvider inner) : IServiceProvider, IKeyedServ
     /// <summary>Queues the answer a person gives to the next dialog (main thread).</summary>
     public static void QueueAnswer(string text) => Answers.Enqueue(text);
 
+    /// <summary>Drops the answers no dialog took (a new launch starts with none).</summary>
+    public static void ForgetAnswers() => Answers.Clear();
+
     /// <summary>The next queued answer when it is one of the buttons (by text, case aside), else null; it is used up either way.</summary>
     static string? Pressed(params string?[] buttons)
     {
