@@ -178,7 +178,9 @@ public class UserInputPaidTests
         }
         finally
         {
-            input.Queue.Add("quit");
+            // Closed as the other in-process runs close it: a "quit" would leave the engine suspended for them.
+            var app = Application.Current;
+            app?.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
             var ended = main.Join(TimeSpan.FromSeconds(30));
             input.Queue.Add("\0");
             Console.SetIn(stdin);
@@ -246,6 +248,8 @@ public class UserInputPaidTests
             output.WaitFor("[Chrome] actor");
             send("tap actor_clothingDesign");
             output.WaitFor("[Tier] 錠の案内：Dressup");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
         });
         Run(CreatorPlan, (send, output) =>
         {
