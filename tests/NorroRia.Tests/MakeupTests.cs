@@ -412,7 +412,10 @@ public class FacePagesOnHostTests
             OnHost.RunPage(page, async () =>
             {
                 for (var i = 0; i < 200 && !Status().StartsWith("3D初期化完了"); i++) await Task.Delay(50);
-                Assert.Contains(page.GetVisualTreeDescendants().OfType<Button>(), b => b.Text == "カツラ: wig_try_headlocal");
+                // The bundled wigs are listed too: the wig button steps to the test's own.
+                var wigButton = page.FindByName<Button>("WigCycleButton");
+                for (var i = 0; i < 10 && wigButton.Text != "カツラ: wig_try_headlocal"; i++) ((IButtonController)wigButton).SendClicked();
+                Assert.Equal("カツラ: wig_try_headlocal", wigButton.Text);
                 ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "人体メッシュ読込")).SendClicked();
                 for (var i = 0; i < 200 && !Status().StartsWith("人体表示"); i++) await Task.Delay(50);
                 loaded = Status();

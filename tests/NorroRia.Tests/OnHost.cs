@@ -1,7 +1,7 @@
 // The program's pages and the program itself run in this process on the host stand-in: one
 // helper for every in-process host test. A window of the test's own (a page or the program's
 // AppShell) runs on the host's main loop until it closes; the program itself runs through its own
-// AppDelegate on a tier the test sets by its own call.
+// AppDelegate on a tier the test sets by its own call, driven on its main thread or by input lines.
 using Foundation;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -133,6 +133,69 @@ internal static class OnHost
             foreach (var (name, _) in all) Environment.SetEnvironmentVariable(name, null);
             FeatureTiers.DefaultOverride = null;
             FeatureTiers.Refresh();
+        }
+    }
+
+    /// <summary>Standard input whose lines the test sends; it ends when the test is done.</summary>
+    sealed class InputLines : TextReader
+    {
+        public readonly System.Collections.Concurrent.BlockingCollection<string> Queue = new();
+        public override string? ReadLine() => Queue.TryTake(out var line, Timeout.Infinite) && line != "\0" ? line : null;
+    }
+
+    /// <summary>The console, with a wait for a line that starts so.</summary>
+    internal sealed class Output : StringWriter
+    {
+        public readonly List<string> All = new();
+        public override void WriteLine(string? value) { lock (All) { All.Add(value ?? ""); Monitor.PulseAll(All); } }
+
+        public string WaitFor(string start, int seconds = 60)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            lock (All)
+                while (true)
+                {
+                    if (All.FirstOrDefault(l => l.StartsWith(start)) is { } seen) return seen;
+                    var left = end - DateTime.UtcNow;
+                    Assert.True(left > TimeSpan.Zero, "no line " + start + ":\n" + string.Join("\n", All.TakeLast(60)));
+                    Monitor.Wait(All, left);
+                }
+        }
+    }
+
+    /// <summary>
+    /// Runs the program here on the plan (null: the free tier) on the English UI, its input lines fed through standard
+    /// input as the host reads them; drive sends lines and waits for console lines, and may raise the tier.
+    /// </summary>
+    internal static void RunWithInput(Plan? plan, Action<Action<string>, Output> drive, params (string Name, string Value)[] env)
+    {
+        var (stdin, stdout) = (Console.In, Console.Out);
+        var input = new InputLines();
+        var output = new Output();
+        env = [.. env, ("EVSALIA_UI_LANG", "en"), ("ATOI_DL_BASE", DemoEditTests.NoStore())];
+        foreach (var (name, value) in env) Environment.SetEnvironmentVariable(name, value);
+        SetTier(plan);
+        Console.SetIn(input);
+        Console.SetOut(output);
+        var main = new Thread(() => UIApplication.Main([], null, typeof(ProgramDelegate)));
+        try
+        {
+            main.Start();
+            output.WaitFor("[Studio] カード 5 枚");
+            drive(input.Queue.Add, output);
+        }
+        finally
+        {
+            // Closed as the other in-process runs close it: a "quit" would leave the engine suspended for them.
+            var app = Application.Current;
+            app?.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
+            var ended = main.Join(TimeSpan.FromSeconds(30));
+            input.Queue.Add("\0");
+            Console.SetIn(stdin);
+            Console.SetOut(stdout);
+            foreach (var (name, _) in env) Environment.SetEnvironmentVariable(name, null);
+            SetTier(null);
+            Assert.True(ended, "the program did not end");
         }
     }
 

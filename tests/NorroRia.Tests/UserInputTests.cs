@@ -127,78 +127,7 @@ public class UserInputTests
 [Collection(nameof(TierTests))]
 public class UserInputPaidTests
 {
-    [Foundation.Register("UserInputDelegate")]
-    sealed class InputDelegate : AppDelegate;
-
-    /// <summary>Standard input whose lines the test sends; it ends when the test is done.</summary>
-    sealed class Lines : TextReader
-    {
-        public readonly System.Collections.Concurrent.BlockingCollection<string> Queue = new();
-        public override string? ReadLine() => Queue.TryTake(out var line, Timeout.Infinite) && line != "\0" ? line : null;
-    }
-
-    /// <summary>The console, with a wait for a line that starts so.</summary>
-    sealed class Output : StringWriter
-    {
-        public readonly List<string> All = new();
-        public override void WriteLine(string? value) { lock (All) { All.Add(value ?? ""); Monitor.PulseAll(All); } }
-
-        public string WaitFor(string start, int seconds = 60)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            lock (All)
-                while (true)
-                {
-                    if (All.FirstOrDefault(l => l.StartsWith(start)) is { } seen) return seen;
-                    var left = end - DateTime.UtcNow;
-                    Assert.True(left > TimeSpan.Zero, "no line " + start + ":\n" + string.Join("\n", All.TakeLast(60)));
-                    Monitor.Wait(All, left);
-                }
-        }
-    }
-
-    /// <summary>Runs the program here on the plan (null: the free tier); drive sends lines and waits, and may raise the tier.</summary>
-    static void Run(Plan? plan, Action<Action<string>, Output> drive, params (string Name, string Value)[] env)
-    {
-        var (stdin, stdout) = (Console.In, Console.Out);
-        var input = new Lines();
-        var output = new Output();
-        env = [.. env, ("EVSALIA_UI_LANG", "en"), ("ATOI_DL_BASE", DemoEditTests.NoStore())];
-        foreach (var (name, value) in env) Environment.SetEnvironmentVariable(name, value);
-        FeatureTiers.DefaultOverride = plan;
-        FeatureTiers.Refresh();
-        Console.SetIn(input);
-        Console.SetOut(output);
-        var main = new Thread(() => UIApplication.Main([], null, typeof(InputDelegate)));
-        try
-        {
-            main.Start();
-            output.WaitFor("[Studio] カード 5 枚");
-            drive(input.Queue.Add, output);
-        }
-        finally
-        {
-            // Closed as the other in-process runs close it: a "quit" would leave the engine suspended for them.
-            var app = Application.Current;
-            app?.Dispatcher.Dispatch(() => app.CloseWindow(app.Windows[0]));
-            var ended = main.Join(TimeSpan.FromSeconds(30));
-            input.Queue.Add("\0");
-            Console.SetIn(stdin);
-            Console.SetOut(stdout);
-            foreach (var (name, _) in env) Environment.SetEnvironmentVariable(name, null);
-            FeatureTiers.DefaultOverride = null;
-            FeatureTiers.Refresh();
-            Assert.True(ended, "the program did not end on quit");
-        }
-    }
-
     static readonly Plan CreatorPlan = new(Tier.Creator, 4, 0);
-
-    static void Creator()
-    {
-        FeatureTiers.DefaultOverride = CreatorPlan;
-        FeatureTiers.Refresh();
-    }
 
     [Fact]
     public void ANarrationTakeIsRecordedWithTheMicrophoneIntoAWork()
@@ -206,13 +135,13 @@ public class UserInputPaidTests
         var wav = Path.Combine(Directory.CreateTempSubdirectory("mic").FullName, "voice.wav");
         var tone = Enumerable.Range(0, 48000 * 2).Select(i => 0.3f * MathF.Sin(i * 2 * MathF.PI * 220 / 48000)).ToArray();
         File.WriteAllBytes(wav, NorroRia.Audio.SongFile.Wav16([tone], 48000, out _));
-        Run(null, (send, output) =>
+        OnHost.RunWithInput(null, (send, output) =>
         {
             send("tap home_import");
             send("tap import_record");
             output.WaitFor("[Tier] 錠の案内：CreateScene");
             send("tap tier_lock_close");
-            Creator();
+            OnHost.SetTier(CreatorPlan);
             Thread.Sleep(1000);
             send("tap Talk");
             send("tap sheet_talk_template");
@@ -242,7 +171,7 @@ public class UserInputPaidTests
         using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(64, 64, new SixLabors.ImageSharp.PixelFormats.Rgba32(200, 40, 90)))
             SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, png);
         // The Actor page marks and locks its tool rows as it is built.
-        Run(null, (send, output) =>
+        OnHost.RunWithInput(null, (send, output) =>
         {
             send("tap Actor");
             output.WaitFor("[Chrome] actor");
@@ -251,7 +180,7 @@ public class UserInputPaidTests
             send("tap tier_lock_close");
             output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
         });
-        Run(CreatorPlan, (send, output) =>
+        OnHost.RunWithInput(CreatorPlan, (send, output) =>
         {
             send("tap Actor");
             output.WaitFor("[Chrome] actor");
