@@ -178,7 +178,7 @@ public partial class HomePage
         doIt.Style = (Style)Application.Current!.Resources["AccentButton"];
         doIt.Opacity = 0.45;        // 部品がひとつもなければ押せない
         // go is set only by this button, so closing the sheet any other way leaves it false.
-        doIt.Clicked += (_, _) => go = true;
+        doIt.Clicked += async (_, _) => { go = true; await BottomSheet.CloseAsync(); };
         _sheetButtons.Add(doIt);
         body.Children.Add(doIt);
         Log($"[Import] 部品の板：先 {target}・元 {source}（{(bundled ? "サンプル" : "自分の作品")}）・灰色 {LastPartsOff.Count}（{string.Join("・", LastPartsOff.Select(kv => $"{kv.Key}={kv.Value}"))}）");
