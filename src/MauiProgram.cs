@@ -14,6 +14,8 @@ public static class MauiProgram
 		// 同意があれば不具合の記録を送る仕組みも動き出す。
 		NorroRia.Diagnostics.AppLog.Install();
 		NorroRia.Diagnostics.CrashUpload.Start();
+		// monkey／midwork の時は、依頼主のデータに触らない作業場所へ移してから組み立てる。
+		NorroRia.Diagnostics.MonkeyWorkspace.EnterIfRequested();
 
 		var builder = MauiApp.CreateBuilder();
 
