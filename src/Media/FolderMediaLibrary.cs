@@ -15,8 +15,9 @@ public sealed class FolderMediaLibrary : IMediaLibrary
 
     public FolderMediaLibrary(string? videosRoot = null, string? picturesRoot = null)
     {
-        _videos = Path.Combine(videosRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), SubFolder);
-        _pictures = Path.Combine(picturesRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), SubFolder);
+        // DoNotVerify：まだ無い Movies／Pictures も利用者のフォルダの中の道を返す（空の道で作業場所へ落ちない）。
+        _videos = Path.Combine(videosRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), SubFolder);
+        _pictures = Path.Combine(picturesRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify), SubFolder);
     }
 
     public string Name => "フォルダ（" + Path.GetDirectoryName(_videos) + "）";
