@@ -76,11 +76,13 @@ public sealed partial class ActorHubPage : ContentPage
         _list.Add(_mineEmpty);
         _list.Add(_mineGrid);
 
-        // The detailed tools, one row each; hair and clothes need the dress-up feature.
+        // The detailed tools, one row each; clothes need the dress-up feature.
         _list.Add(Heading(Str.ActorList_Tools));
+        // 顔を撮る頁は殻が隠しているので、出してから行を置く（隠した頁へは移れない）。
+        foreach (var c in Shell.Current?.Items.SelectMany(i => i.Items).SelectMany(s => s.Items)
+                     .Where(c => c.Route == "faceLandmarker") ?? []) c.IsVisible = true;
         _list.Add(Row("\uF5BE", Str.Shell_FaceCapture, Str.Actor_FaceDesc, "faceLandmarker"));
         _list.Add(Row("\uF5BE", Str.Shell_Makeup, Str.Actor_MakeupDesc, "makeup"));
-        _list.Add(Row("\uF5BE", Str.Shell_HairSet, Str.Actor_HairDesc, "hairSet", Feature.Dressup));
         _list.Add(Row("\uF5BE", Str.Shell_ClothingDesign, Str.Actor_WardrobeDesc, "clothingDesign", Feature.Dressup));
         Content = new ScrollView { Content = _list };
     }
