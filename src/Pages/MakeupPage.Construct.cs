@@ -390,6 +390,8 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         ResetLightOnOpen();
         try
         {
+            // 見本（顔・メイク・ヘア）を読む前に、初めての起動でも配布物から照らしておく。
+            await StarterAssets.EnsureInstalledAsync(m => Console.WriteLine(m));
             ActorTarget? target = PendingActor;
             PendingActor = null;
             // The lash shortcut is shown only when an actor was handed in.
