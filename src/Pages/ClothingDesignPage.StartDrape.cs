@@ -227,8 +227,9 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         foreach (var panel in _clothPanels)
             RbfxBridge.NodeSetEnabled(panel.Node, _clothVisible ? 1 : 0);
 
-        _clothStrictConvergence = false;
-        _clothHangsFree = false;
+        // 焼きと同じ判断：胴の部品を持たない型紙とワンピースの段2は吊り下がる布で、厳しい収束まで動かす。
+        _clothHangsFree = _viewModel.Recipe is { } recipe && !recipe.Modules.Contains("torso") || stage2 != null;
+        _clothStrictConvergence = _clothHangsFree;
         _clothSimulatedSeconds = 0.0;
         _clothStepCount = 0;
         _clothStepMsTotal = 0.0;
