@@ -55,12 +55,12 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         return set;
     }
 
-    /// <summary>2 つの png の違う画素の割合（0〜1）。</summary>
+    /// <summary>2 つの png の違う画素の割合（0〜1）。画が無い・読めなければ NaN（どの比べも偽で、その段は通らない）。</summary>
     static double ImageDiff(string a, string b)
     {
         try
         {
-            if (!File.Exists(a) || !File.Exists(b)) return 1.0;
+            if (!File.Exists(a) || !File.Exists(b)) return double.NaN;
             using var ia = SixLabors.ImageSharp.Image.Load<Rgba32>(a);
             using var ib = SixLabors.ImageSharp.Image.Load<Rgba32>(b);
             return PixelDiff(ia, ib);
@@ -68,7 +68,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         catch (Exception e)
         {
             CLog("[ClothingCheck] 画を比べられない：" + e.Message);
-            return 1.0;
+            return double.NaN;
         }
     }
 
