@@ -6,7 +6,8 @@
  * child nodes, morph names and weights), animation layers (time, weight, speed, advanced by
  * tick), lights, materials created from a path (colour, technique, cull mode, named parameters),
  * the scene's default zone, dynamic meshes, geometry readback, cloth (particle grids and triangle
- * meshes) and capture buffers. Nothing is drawn.
+ * meshes, with the body mesh they collide with) and capture buffers. Nothing is drawn: a saved
+ * view is a blank PNG of the view size, as a capture is.
  */
 #include "rbfx_stub.h"
 #include "rbfx_model.h"
@@ -17,6 +18,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 
 /* ---------- lock ---------- */
 
@@ -494,10 +496,82 @@ RBFX_API int rbfx_tick(double dt)
     return RBFX_OK;
 }
 
+static uint32_t Crc(uint32_t crc, const uint8_t *p, size_t n)
+{
+    crc = ~crc;
+    while (n--)
+    {
+        crc ^= *p++;
+        for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1)));
+    }
+    return ~crc;
+}
+
+static void PutBe(uint8_t *p, uint32_t v) { p[0] = (uint8_t)(v >> 24); p[1] = (uint8_t)(v >> 16); p[2] = (uint8_t)(v >> 8); p[3] = (uint8_t)v; }
+
+static void PngChunk(FILE *f, const char *type, const uint8_t *data, uint32_t n)
+{
+    uint8_t head[8];
+    PutBe(head, n);
+    memcpy(head + 4, type, 4);
+    uint32_t crc = Crc(Crc(0, head + 4, 4), data, n);
+    uint8_t tail[4];
+    PutBe(tail, crc);
+    fwrite(head, 1, 8, f);
+    if (n) fwrite(data, 1, n, f);
+    fwrite(tail, 1, 4, f);
+}
+
+/* The view as the engine would save it: nothing is drawn, so a PNG of the view size in the clear
+   colour (as a capture gives), stored (uncompressed) deflate blocks, at the path the host pages
+   read back (Documents/RbfxMauiHost under the user's home). */
 RBFX_API int rbfx_save_visual_proof(void)
 {
     RBFX_LOCK();
     if (!initialized_) return rbfx_stub_fail(RBFX_INVALID_STATE, "rbfx_save_visual_proof: engine is not initialized");
+    const char *home = getenv("HOME");
+    char path[1024];
+    snprintf(path, sizeof path, "%s/Documents", home ? home : ".");
+    mkdir(path, 0755);
+    snprintf(path, sizeof path, "%s/Documents/RbfxMauiHost", home ? home : ".");
+    mkdir(path, 0755);
+    snprintf(path, sizeof path, "%s/Documents/RbfxMauiHost/rbfx_visual_proof_latest.png", home ? home : ".");
+    uint32_t w = width_ ? width_ : 1, h = height_ ? height_ : 1;
+    size_t row = (size_t)w * 4 + 1, raw = row * h, blocks = (raw + 65534) / 65535;
+    uint8_t *z = (uint8_t *)malloc(2 + raw + blocks * 5 + 4);
+    size_t at = 0;
+    z[at++] = 0x78; z[at++] = 0x01;
+    uint32_t a = 1, b = 0;
+    uint8_t px[4];
+    for (int i = 0; i < 4; i++) px[i] = (uint8_t)(clear_[i] < 0 ? 0 : clear_[i] > 1 ? 255 : clear_[i] * 255.f + 0.5f);
+    for (size_t done = 0; done < raw;)
+    {
+        size_t n = raw - done < 65535 ? raw - done : 65535;
+        z[at++] = done + n == raw;
+        z[at++] = (uint8_t)n; z[at++] = (uint8_t)(n >> 8);
+        z[at++] = (uint8_t)~n; z[at++] = (uint8_t)(~n >> 8);
+        for (size_t i = 0; i < n; i++, done++)
+        {
+            size_t x = done % row;
+            uint8_t v = x == 0 ? 0 : px[(x - 1) % 4];
+            z[at++] = v;
+            a = (a + v) % 65521; b = (b + a) % 65521;
+        }
+    }
+    PutBe(z + at, (b << 16) | a);
+    at += 4;
+    FILE *f = fopen(path, "wb");
+    if (!f) { free(z); return rbfx_stub_fail(RBFX_RENDER_FAILED, "cannot write %s", path); }
+    static const uint8_t sig[8] = { 137, 'P', 'N', 'G', 13, 10, 26, 10 };
+    uint8_t ihdr[13] = { 0 };
+    PutBe(ihdr, w); PutBe(ihdr + 4, h);
+    ihdr[8] = 8; ihdr[9] = 6;
+    fwrite(sig, 1, 8, f);
+    PngChunk(f, "IHDR", ihdr, 13);
+    PngChunk(f, "IDAT", z, (uint32_t)at);
+    PngChunk(f, "IEND", NULL, 0);
+    fclose(f);
+    free(z);
     return RBFX_OK;
 }
 
@@ -1939,6 +2013,9 @@ RBFX_API int rbfx_shutdown(void)
 
 /* ---------- cloth ---------- */
 
+/* A hashed grid of cells of size s: items are bucketed by the cells their boxes cover. */
+typedef struct { float s; uint32_t buckets, *start, *items; } Grid;
+static void GridFree(Grid *g) { free(g->start); free(g->items); }
 typedef struct { uint32_t a, b; float rest; } ClothLink;
 typedef struct { RbfxVector3 a, b; float radius; } Capsule;
 typedef struct { uint32_t particle; RbfxVector3 target; float length; } Tether;
@@ -1954,6 +2031,12 @@ typedef struct
     Capsule *capsules;
     Tether *tethers;
     uint32_t meshContacts;
+    RbfxVector3 *body;         /* the body mesh it collides with (rbfx_cloth_set_mesh_collider) */
+    uint32_t *bodyTris, *bodySeen, bodyStamp;
+    uint32_t bodyCount, bodyTriCount;
+    int *bodyClosed;
+    float bodyMargin, bodyReach, bodyOutward;
+    Grid bodyGrid;
 } Cloth;
 
 static Cloth *cloths_;
@@ -2082,6 +2165,7 @@ RBFX_API int rbfx_cloth_release(uint64_t h)
     RBFX_LOCK();
     GET_CLOTH(c, h);
     free(c->pos); free(c->prev); free(c->fixed); free(c->tris); free(c->links); free(c->capsules); free(c->tethers);
+    free(c->body); free(c->bodyTris); free(c->bodyClosed); free(c->bodySeen); GridFree(&c->bodyGrid);
     c->alive = 0;
     return RBFX_OK;
 }
@@ -2207,7 +2291,179 @@ static RbfxVector3 ClosestOnSegment(RbfxVector3 p, RbfxVector3 a, RbfxVector3 b)
     return Add(a, Scale(ab, t));
 }
 
-/* Verlet integration with distance links, tethers and capsule push-out. */
+/* Closest point of triangle abc to p (Ericson, Real-Time Collision Detection 5.1.5). */
+static RbfxVector3 ClosestOnTriangle(RbfxVector3 p, RbfxVector3 a, RbfxVector3 b, RbfxVector3 c)
+{
+    RbfxVector3 ab = Sub(b, a), ac = Sub(c, a), ap = Sub(p, a);
+    float d1 = Dot(ab, ap), d2 = Dot(ac, ap);
+    if (d1 <= 0 && d2 <= 0) return a;
+    RbfxVector3 bp = Sub(p, b);
+    float d3 = Dot(ab, bp), d4 = Dot(ac, bp);
+    if (d3 >= 0 && d4 <= d3) return b;
+    float vc = d1 * d4 - d3 * d2;
+    if (vc <= 0 && d1 >= 0 && d3 <= 0) return Add(a, Scale(ab, d1 / (d1 - d3)));
+    RbfxVector3 cp = Sub(p, c);
+    float d5 = Dot(ab, cp), d6 = Dot(ac, cp);
+    if (d6 >= 0 && d5 <= d6) return c;
+    float vb = d5 * d2 - d1 * d6;
+    if (vb <= 0 && d2 >= 0 && d6 <= 0) return Add(a, Scale(ac, d2 / (d2 - d6)));
+    float va = d3 * d6 - d5 * d4;
+    if (va <= 0 && (d4 - d3) >= 0 && (d5 - d6) >= 0) return Add(b, Scale(Sub(c, b), (d4 - d3) / ((d4 - d3) + (d5 - d6))));
+    float den = 1.f / (va + vb + vc);
+    return Add(a, Add(Scale(ab, vb * den), Scale(ac, vc * den)));
+}
+
+/* A hashed grid of cells of size s: items are bucketed by the cells their boxes cover. */
+static uint32_t CellHash(int x, int y, int z, uint32_t n) { return ((uint32_t)x * 73856093u ^ (uint32_t)y * 19349663u ^ (uint32_t)z * 83492791u) % n; }
+static int CellOf(float v, float s) { return (int)floorf(v / s); }
+
+/* Fills the grid with n boxes (lo/hi per item); pass 0 counts, pass 1 places. */
+static void GridBuild(Grid *g, float s, uint32_t n, const RbfxVector3 *lo, const RbfxVector3 *hi)
+{
+    g->s = s;
+    g->buckets = n * 2 + 1;
+    g->start = (uint32_t *)calloc(g->buckets + 1, sizeof(uint32_t));
+    uint32_t *fill = (uint32_t *)calloc(g->buckets + 1, sizeof(uint32_t));
+    g->items = NULL;
+    for (int pass = 0; pass < 2; pass++)
+    {
+        for (uint32_t i = 0; i < n; i++)
+            for (int x = CellOf(lo[i].X, s); x <= CellOf(hi[i].X, s); x++)
+                for (int y = CellOf(lo[i].Y, s); y <= CellOf(hi[i].Y, s); y++)
+                    for (int z = CellOf(lo[i].Z, s); z <= CellOf(hi[i].Z, s); z++)
+                    {
+                        uint32_t k = CellHash(x, y, z, g->buckets);
+                        if (pass == 0) g->start[k + 1]++;
+                        else g->items[g->start[k] + fill[k]++] = i;
+                    }
+        if (pass == 0)
+        {
+            for (uint32_t k = 0; k < g->buckets; k++) g->start[k + 1] += g->start[k];
+            g->items = (uint32_t *)malloc((g->start[g->buckets] + 1) * sizeof(uint32_t));
+        }
+    }
+    free(fill);
+}
+
+static void TriangleBox(const RbfxVector3 *v, const uint32_t *t, float pad, RbfxVector3 *lo, RbfxVector3 *hi)
+{
+    RbfxVector3 a = v[t[0]], b = v[t[1]], c = v[t[2]];
+    *lo = V3(fminf(a.X, fminf(b.X, c.X)) - pad, fminf(a.Y, fminf(b.Y, c.Y)) - pad, fminf(a.Z, fminf(b.Z, c.Z)) - pad);
+    *hi = V3(fmaxf(a.X, fmaxf(b.X, c.X)) + pad, fmaxf(a.Y, fmaxf(b.Y, c.Y)) + pad, fmaxf(a.Z, fmaxf(b.Z, c.Z)) + pad);
+}
+
+static float MeanEdge(const RbfxVector3 *v, const uint32_t *t, uint32_t triCount)
+{
+    double sum = 0;
+    for (uint32_t i = 0; i < triCount * 3; i++) sum += Length(Sub(v[t[i]], v[t[i % 3 == 2 ? i - 2 : i + 1]]));
+    return triCount ? (float)(sum / (triCount * 3)) : 0.f;
+}
+
+/* The body mesh the cloth collides with, in world space (cm); null arrays clear it. Kept with
+   what each query needs: a grid of its triangles, the side its faces turn out to (by the mesh's
+   signed volume), and which triangles lie on a closed part of it (every edge shared). */
+RBFX_API int rbfx_cloth_set_mesh_collider(uint64_t h, const RbfxVector3 *vertices, uint32_t vertexCount, const uint32_t *indices, uint32_t indexCount, float margin)
+{
+    RBFX_LOCK();
+    GET_CLOTH(c, h);
+    if (indexCount % 3 != 0 || (vertexCount && !vertices) || (indexCount && !indices))
+        return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "mesh collider of %u vertices and %u indices", vertexCount, indexCount);
+    for (uint32_t i = 0; i < indexCount; i++)
+        if (indices[i] >= vertexCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "collider index %u of %u vertices", indices[i], vertexCount);
+    free(c->body); free(c->bodyTris); free(c->bodyClosed); free(c->bodySeen); GridFree(&c->bodyGrid);
+    memset(&c->bodyGrid, 0, sizeof c->bodyGrid);
+    c->bodyCount = vertexCount;
+    c->bodyTriCount = indexCount / 3;
+    c->bodyMargin = margin;
+    c->body = (RbfxVector3 *)malloc((vertexCount + 1) * sizeof(RbfxVector3));
+    c->bodyTris = (uint32_t *)malloc((indexCount + 1) * sizeof(uint32_t));
+    c->bodyClosed = (int *)calloc(c->bodyTriCount + 1, sizeof(int));
+    c->bodySeen = (uint32_t *)calloc(c->bodyTriCount + 1, sizeof(uint32_t));
+    c->bodyStamp = 0;
+    if (vertexCount) memcpy(c->body, vertices, vertexCount * sizeof(RbfxVector3));
+    if (indexCount) memcpy(c->bodyTris, indices, indexCount * sizeof(uint32_t));
+    if (!c->bodyTriCount) return RBFX_OK;
+    const RbfxVector3 *v = c->body;
+    const uint32_t *t = c->bodyTris;
+    c->bodyReach = fminf(fmaxf(2.f * MeanEdge(v, t, c->bodyTriCount), 2.f), 10.f);
+    double volume = 0;
+    RbfxVector3 *lo = (RbfxVector3 *)malloc(c->bodyTriCount * sizeof(RbfxVector3)), *hi = (RbfxVector3 *)malloc(c->bodyTriCount * sizeof(RbfxVector3));
+    uint64_t *edges = (uint64_t *)malloc(indexCount * sizeof(uint64_t)), *sorted = (uint64_t *)malloc(indexCount * sizeof(uint64_t));
+    for (uint32_t k = 0; k < c->bodyTriCount; k++)
+    {
+        TriangleBox(v, t + k * 3, 0, &lo[k], &hi[k]);
+        volume += Dot(v[t[k * 3]], Cross(v[t[k * 3 + 1]], v[t[k * 3 + 2]]));
+    }
+    for (uint32_t i = 0; i < indexCount; i++)
+    {
+        uint32_t x = t[i], y = t[i % 3 == 2 ? i - 2 : i + 1];
+        edges[i] = x < y ? ((uint64_t)x << 32) | y : ((uint64_t)y << 32) | x;
+    }
+    memcpy(sorted, edges, indexCount * sizeof(uint64_t));
+    qsort(sorted, indexCount, sizeof(uint64_t), CompareEdges);
+    for (uint32_t k = 0; k < c->bodyTriCount; k++)
+    {
+        int shared = 1;
+        for (int e = 0; e < 3; e++)
+        {
+            const uint64_t *at = (const uint64_t *)bsearch(&edges[k * 3 + e], sorted, indexCount, sizeof(uint64_t), CompareEdges);
+            const uint64_t *first = at, *last = at;
+            while (first > sorted && first[-1] == *at) first--;
+            while (last + 1 < sorted + indexCount && last[1] == *at) last++;
+            if (last == first) shared = 0;
+        }
+        c->bodyClosed[k] = shared;
+    }
+    c->bodyOutward = volume < 0 ? -1.f : 1.f;
+    GridBuild(&c->bodyGrid, c->bodyReach, c->bodyTriCount, lo, hi);
+    free(lo); free(hi); free(edges); free(sorted);
+    return RBFX_OK;
+}
+
+/* The body triangle nearest to p within reach (0 when none), the point on it and its distance. p
+   is inside when every face that near lies on a closed part of the body and turns its back to p. */
+static int BodyNearest(Cloth *c, RbfxVector3 p, RbfxVector3 *at, RbfxVector3 *normal, float *dist, int *inside)
+{
+    const RbfxVector3 *v = c->body;
+    const uint32_t *t = c->bodyTris;
+    const Grid *g = &c->bodyGrid;
+    float reach = c->bodyReach, best = reach;
+    int found = 0, in = 0;
+    if (!c->bodyTriCount) return 0;
+    int cx = CellOf(p.X, reach), cy = CellOf(p.Y, reach), cz = CellOf(p.Z, reach);
+    for (int pass = 0; pass < 2 && (pass == 0 || found); pass++)   /* the nearest distance, then the side of every face that near */
+    {
+        uint32_t stamp = ++c->bodyStamp;
+        for (int x = cx - 1; x <= cx + 1; x++)
+            for (int y = cy - 1; y <= cy + 1; y++)
+                for (int z = cz - 1; z <= cz + 1; z++)
+                {
+                    uint32_t b = CellHash(x, y, z, g->buckets);
+                    for (uint32_t e = g->start[b]; e < g->start[b + 1]; e++)
+                    {
+                        uint32_t k = g->items[e];
+                        if (c->bodySeen[k] == stamp) continue;
+                        c->bodySeen[k] = stamp;
+                        const uint32_t *tk = t + k * 3;
+                        RbfxVector3 q = ClosestOnTriangle(p, v[tk[0]], v[tk[1]], v[tk[2]]);
+                        float d = Length(Sub(p, q));
+                        if (pass == 0) { if (d < best) { best = d; found = 1; *at = q; } continue; }
+                        if (d > best + 1e-4f) continue;
+                        RbfxVector3 n = Normalize(Scale(Cross(Sub(v[tk[1]], v[tk[0]]), Sub(v[tk[2]], v[tk[0]])), c->bodyOutward));
+                        int behind = c->bodyClosed[k] && Dot(Sub(p, q), n) < 0;
+                        if (in == 0) { in = behind ? 1 : -1; *normal = n; }
+                        else if (!behind) in = -1;
+                    }
+                }
+    }
+    if (!found) return 0;
+    *dist = best;
+    *inside = in == 1;
+    return 1;
+}
+
+/* Verlet integration with distance links, tethers and capsule push-out; then, once a step, a
+   particle found inside the body mesh is put back on its surface, the collider's margin out. */
 RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t substeps, uint32_t iterations)
 {
     RBFX_LOCK();
@@ -2263,10 +2519,18 @@ RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t
             }
         }
     }
+    for (uint32_t i = 0; i < c->count; i++)
+    {
+        RbfxVector3 q, n;
+        float d;
+        int in;
+        if (!c->fixed[i] && BodyNearest(c, c->pos[i], &q, &n, &d, &in) && in) c->pos[i] = Add(q, Scale(n, c->bodyMargin));
+    }
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_cloth_get_strain_stats(uint64_t h, float threshold, float *avg, float *max, uint32_t *count, uint32_t *over)
+RBFX_API int rbfx_cloth_get_strain_stats(
+uint64_t h, float threshold, float *avg, float *max, uint32_t *count, uint32_t *over)
 {
     RBFX_LOCK();
     CHECK_OUT(avg); CHECK_OUT(max); CHECK_OUT(count); CHECK_OUT(over);
@@ -2307,22 +2571,136 @@ RBFX_API int rbfx_cloth_get_worst_strain_particle(uint64_t h, float *strain, uin
     return RBFX_OK;
 }
 
-RBFX_API int rbfx_cloth_get_mesh_collision_stats(uint64_t h, uint32_t *tests, uint32_t *contacts, uint32_t *pushed, float *maxDepth, float *avgDepth)
+/* Each particle against the body mesh: tested when a body triangle is within reach, inside (and
+   how deep) as BodyNearest tells. */
+static void BodyContacts(Cloth *c, uint32_t *tested, uint32_t *none, uint32_t *inside, float *avg, float *max)
+{
+    *tested = *none = *inside = 0;
+    *avg = *max = 0;
+    double sum = 0;
+    for (uint32_t i = 0; i < c->count; i++)
+    {
+        RbfxVector3 q, n;
+        float d;
+        int in;
+        if (!BodyNearest(c, c->pos[i], &q, &n, &d, &in)) { (*none)++; continue; }
+        (*tested)++;
+        if (!in) continue;
+        (*inside)++;
+        sum += d;
+        if (d > *max) *max = d;
+    }
+    *avg = *inside ? (float)(sum / *inside) : 0.f;
+}
+
+RBFX_API int rbfx_cloth_get_mesh_collision_stats(uint64_t h, uint32_t *tested, uint32_t *noCandidate, uint32_t *inside, float *avgDepth, float *maxDepth)
 {
     RBFX_LOCK();
-    CHECK_OUT(tests); CHECK_OUT(contacts); CHECK_OUT(pushed); CHECK_OUT(maxDepth); CHECK_OUT(avgDepth);
+    CHECK_OUT(tested); CHECK_OUT(noCandidate); CHECK_OUT(inside); CHECK_OUT(avgDepth); CHECK_OUT(maxDepth);
     GET_CLOTH(c, h);
-    *tests = c->count * c->capsuleCount;
-    *contacts = c->meshContacts;
-    *pushed = c->meshContacts;
-    *maxDepth = 0; *avgDepth = 0;
+    BodyContacts(c, tested, noCandidate, inside, avgDepth, maxDepth);
     return RBFX_OK;
 }
 
-/* Self collision is not simulated by the stand-in: no pairs and no contacts. */
-RBFX_API int rbfx_cloth_get_self_collision_pair_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
-RBFX_API int rbfx_cloth_get_self_collision_triangle_contact_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
-RBFX_API int rbfx_cloth_get_self_collision_crossed_contact_count(uint64_t h, uint32_t *out) { RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h); (void)c; *out = 0; return RBFX_OK; }
+static int Linked(const uint64_t *keys, uint32_t n, uint32_t a, uint32_t b)
+{
+    uint64_t key = a < b ? ((uint64_t)a << 32) | b : ((uint64_t)b << 32) | a;
+    return bsearch(&key, keys, n, sizeof(uint64_t), CompareEdges) != NULL;
+}
+
+/* Self contact within half the cloth's mean link length: pairs of particles that no link joins,
+   particles near a triangle that is not theirs or a neighbour's (no corner linked to them), and of
+   those the ones that passed through that triangle since the previous step (their side changed). */
+static void SelfContacts(Cloth *c, uint32_t *pairs, uint32_t *triangles, uint32_t *crossed)
+{
+    *pairs = *triangles = *crossed = 0;
+    if (!c->linkCount || !c->count) return;
+    double sum = 0;
+    for (uint32_t l = 0; l < c->linkCount; l++) sum += c->links[l].rest;
+    float d = (float)(sum / c->linkCount) * 0.5f;
+    if (d <= 0) return;
+    uint64_t *keys = (uint64_t *)malloc(c->linkCount * sizeof(uint64_t));
+    for (uint32_t l = 0; l < c->linkCount; l++)
+    {
+        uint32_t a = c->links[l].a, b = c->links[l].b;
+        keys[l] = a < b ? ((uint64_t)a << 32) | b : ((uint64_t)b << 32) | a;
+    }
+    qsort(keys, c->linkCount, sizeof(uint64_t), CompareEdges);
+    Grid g;
+    GridBuild(&g, d, c->count, c->pos, c->pos);
+    for (uint32_t i = 0; i < c->count; i++)
+    {
+        RbfxVector3 p = c->pos[i];
+        int cx = CellOf(p.X, d), cy = CellOf(p.Y, d), cz = CellOf(p.Z, d);
+        for (int x = cx - 1; x <= cx + 1; x++)
+            for (int y = cy - 1; y <= cy + 1; y++)
+                for (int z = cz - 1; z <= cz + 1; z++)
+                {
+                    uint32_t b = CellHash(x, y, z, g.buckets);
+                    for (uint32_t e = g.start[b]; e < g.start[b + 1]; e++)
+                    {
+                        uint32_t j = g.items[e];
+                        if (j <= i || Length(Sub(c->pos[j], p)) >= d) continue;
+                        if (CellHash(CellOf(c->pos[j].X, d), CellOf(c->pos[j].Y, d), CellOf(c->pos[j].Z, d), g.buckets) == b
+                            && (CellOf(c->pos[j].X, d) != x || CellOf(c->pos[j].Y, d) != y || CellOf(c->pos[j].Z, d) != z)) continue;
+                        if (!Linked(keys, c->linkCount, i, j)) (*pairs)++;
+                    }
+                }
+    }
+    uint32_t *seen = (uint32_t *)calloc(c->count, sizeof(uint32_t));
+    for (uint32_t k = 0; k < c->triCount; k++)
+    {
+        const uint32_t *tk = c->tris + k * 3;
+        RbfxVector3 lo, hi;
+        TriangleBox(c->pos, tk, d, &lo, &hi);
+        RbfxVector3 n = Cross(Sub(c->pos[tk[1]], c->pos[tk[0]]), Sub(c->pos[tk[2]], c->pos[tk[0]]));
+        RbfxVector3 n0 = Cross(Sub(c->prev[tk[1]], c->prev[tk[0]]), Sub(c->prev[tk[2]], c->prev[tk[0]]));
+        for (int x = CellOf(lo.X, d); x <= CellOf(hi.X, d); x++)
+            for (int y = CellOf(lo.Y, d); y <= CellOf(hi.Y, d); y++)
+                for (int z = CellOf(lo.Z, d); z <= CellOf(hi.Z, d); z++)
+                {
+                    uint32_t b = CellHash(x, y, z, g.buckets);
+                    for (uint32_t e = g.start[b]; e < g.start[b + 1]; e++)
+                    {
+                        uint32_t j = g.items[e];
+                        if (seen[j] == k + 1 || j == tk[0] || j == tk[1] || j == tk[2]) continue;
+                        seen[j] = k + 1;
+                        if (Linked(keys, c->linkCount, j, tk[0]) || Linked(keys, c->linkCount, j, tk[1]) || Linked(keys, c->linkCount, j, tk[2])) continue;
+                        RbfxVector3 p = c->pos[j];
+                        if (Length(Sub(p, ClosestOnTriangle(p, c->pos[tk[0]], c->pos[tk[1]], c->pos[tk[2]]))) >= d) continue;
+                        (*triangles)++;
+                        float now = Dot(Sub(p, c->pos[tk[0]]), n), before = Dot(Sub(c->prev[j], c->prev[tk[0]]), n0);
+                        if ((now < 0) != (before < 0)) (*crossed)++;
+                    }
+                }
+    }
+    free(seen); free(keys);
+    GridFree(&g);
+}
+
+RBFX_API int rbfx_cloth_get_self_collision_pair_count(uint64_t h, uint32_t *out)
+{
+    RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h);
+    uint32_t tris, crossed;
+    SelfContacts(c, out, &tris, &crossed);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_self_collision_triangle_contact_count(uint64_t h, uint32_t *out)
+{
+    RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h);
+    uint32_t pairs, crossed;
+    SelfContacts(c, &pairs, out, &crossed);
+    return RBFX_OK;
+}
+
+RBFX_API int rbfx_cloth_get_self_collision_crossed_contact_count(uint64_t h, uint32_t *out)
+{
+    RBFX_LOCK(); CHECK_OUT(out); GET_CLOTH(c, h);
+    uint32_t pairs, tris;
+    SelfContacts(c, &pairs, &tris, out);
+    return RBFX_OK;
+}
 
 /* ---------- further reads of the state kept above ---------- */
 

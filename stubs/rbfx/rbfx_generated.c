@@ -754,26 +754,6 @@ RBFX_API int32_t rbfx_cloth_set_damping(uint64_t a0, float a1)
     return RBFX_OK;
 }
 
-RBFX_API int32_t rbfx_cloth_set_mesh_collider(uint64_t a0, RbfxVector3 *a1, uint32_t a2, uint32_t *a3, uint32_t a4, float a5)
-{
-    RBFX_LOCK();
-    int rc = rbfx_stub_handle_ok(a0, "rbfx_cloth_set_mesh_collider");
-    if (rc != RBFX_OK) return rc;
-    char key[160];
-    int kn = snprintf(key, sizeof key, "%s", "cloth_mesh_collider");
-    (void)kn;
-    unsigned char blob[2048];
-    size_t used = 0;
-    memcpy(blob + used, &a2, sizeof a2);
-    used += sizeof a2;
-    memcpy(blob + used, &a4, sizeof a4);
-    used += sizeof a4;
-    memcpy(blob + used, &a5, sizeof a5);
-    used += sizeof a5;
-    rbfx_stub_prop_set(a0, key, blob, used);
-    return RBFX_OK;
-}
-
 RBFX_API int32_t rbfx_cloth_set_self_collision_distance(uint64_t a0, float a1, uint32_t *a2)
 {
     RBFX_LOCK();
