@@ -60,6 +60,8 @@ public class MakeupTests
         run.WaitFor("[MakeupCheck] ===== 終わり", 60);
         Assert.Equal(0, run.Quit());
         var lines = run.Lines;
+        // On a fresh install the page opens on the first sample's face and look.
+        Assert.Contains(lines, l => l.StartsWith("[MakeupCheck] OK 直接開いた") && l.Contains("顔 A1・メイク Natural"));
         Assert.Contains("[MakeupCheck] OK 自分のメイクは上書き", lines.Select(l => l.Split('（')[0]));
         Assert.Contains("[MakeupCheck] OK 別の名前で保存は新しい id", lines);
         Assert.Contains("[MakeupCheck] OK 選ぶのタブの「自分のメイク」に出た", lines);
