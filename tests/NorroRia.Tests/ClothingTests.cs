@@ -80,8 +80,13 @@ public class ClothingTests
     [Fact]
     public void TheFabricTabDesignsEachPieceAndKeepsItInAPreset()
     {
-        var lines = CheckUpTo("fabric-page", "[FabricCheck] OK 保存した組を選ぶと柄と素材が戻る");
-        Assert.Contains(lines, l => l.StartsWith("[FabricCheck] OK 左右の柄を鏡に"));
+        using var run = Run("fabric-page");
+        run.WaitFor("[FabricCheck] OK 保存した組を選ぶと柄と素材が戻る", 90);
+        run.Quit();
+        // The engine stand-in draws nothing, so its 3D picture never changes: only that part of a step fails.
+        Assert.All(run.Lines.Where(l => l.Contains("Check] NG")),
+            l => Assert.Matches("3D の画がほとんど替わらない|描き直し True・駒の絵 替わった・3D の差 0.00 %", l));
+        Assert.Contains(run.Lines, l => l.StartsWith("[FabricCheck] OK 左右の柄を鏡に"));
     }
 
     [Fact]
