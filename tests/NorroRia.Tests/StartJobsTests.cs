@@ -1,7 +1,7 @@
 // Jobs of Home, the actor hub, the workshop and live capture run from the program's start, each up
 // to its result: a borrow from Home and its undo, the monkey run in its own workspace, the
 // face-capture row, a live take recorded and replayed, a skirt draped until it hangs, and the
-// garment shots written as pictures.
+// garment shots written as pictures, and an export copied into the user's Videos folder.
 using System.Net;
 using System.Net.Sockets;
 using NorroRia.LiveNet;
@@ -112,5 +112,18 @@ public class StartJobsTests
         Assert.StartsWith("[GarmentSave] 6 枚を ", saved);
         var dir = saved.Split(" 枚を ")[1].Split(" に保存")[0];
         Assert.Equal(6, Directory.GetFiles(dir, "*.png").Length);
+    }
+
+    [Fact]
+    public void AnExportIsCopiedIntoTheUsersVideosFolder()
+    {
+        // A home without a Movies folder yet: the copy goes inside it, not into the working folder.
+        var home = Directory.CreateTempSubdirectory("home").FullName;
+        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-export-ui"), ("ATOI_AUTORUN", "demo-export-ui"),
+            ("EVSALIA_EXPORT_SAVE", "1"), ("HOME", home));
+        var saved = run.WaitFor("[ExportUI] 写真に保存", 120);
+        run.Quit();
+        Assert.Contains("）OK（", saved);
+        Assert.True(File.Exists(Path.Combine(home, "Videos", "PocketActor", "atoi_demo_narrated_9x16_720p.mp4")), saved);
     }
 }
