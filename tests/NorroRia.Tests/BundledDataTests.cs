@@ -24,6 +24,10 @@ public class BundledDataTests
         scene["set_overrides"] = JsonNode.Parse("""{"props":{"desk":{"item":"desk","at_m":[1.0,0.12]},"mug":{"item":"mug","on":"desk/top","offset_m":[0.2,0]}}}""");
         scene["actors"]![0]!["place"] = JsonNode.Parse("""{"at_m":[-1,0],"yaw_deg":0}""");
         scene["actors"]![0]!["moves"] = JsonNode.Parse("""[{"at":0.5,"to":[1,-0.6]}]""");
+        // The sample's own tracks and looks run past these six seconds.
+        scene["actors"]![0]!["tracks"] = new JsonObject();
+        scene["actors"]![0]!.AsObject().Remove("gaze");
+        scene.Remove("camera");
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "walk_desk")).FullName, "scene.json"), scene.ToJsonString());
         using var run = Run("path", ("XDG_DATA_HOME", data), ("ATOI_SCENE", "walk_desk"));
         run.WaitFor("[Path] ===== 手の通り道の検査 終了", 90);

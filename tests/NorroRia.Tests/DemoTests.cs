@@ -40,9 +40,10 @@ public class DemoTests
     public void TheSceneIsPosedAlongItsTimelineAndShot()
     {
         using var run = Run("scene");
-        run.WaitFor(l => l.StartsWith("[SceneCheck]") && l.Contains(" 枚を "), 90);
+        var saved = run.WaitFor(l => l.StartsWith("[SceneCheck]") && l.Contains(" 枚を "), 90);
         run.Quit();
-        Assert.Contains(run.Lines, l => l.StartsWith("[Export] 静止画 t=26.200"));
+        var dir = saved[(saved.IndexOf(" 枚を ") + 4)..saved.LastIndexOf(" に保存")];
+        Assert.NotEmpty(Directory.GetFiles(dir, "*_t26.2_*.png"));
     }
 
     [Fact]
@@ -113,9 +114,10 @@ public class DemoTests
         using var run = Run("shell");
         run.WaitFor("[Shell] ===== 殻の確認 終了", 60);
         run.Quit();
+        var dir = run.Lines.Single(l => l.StartsWith("[Shell] 画面 → "))["[Shell] 画面 → ".Length..];
         Assert.Contains(run.Lines, l => l.StartsWith("[Shell] 品目を「glasses」へ：OK"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Shell] 品目を「なし」へ：OK"));
-        Assert.Contains(run.Lines, l => l.StartsWith("[Export] 静止画 t=8.500") && l.Contains("_az180.png"));
+        Assert.True(File.Exists(Path.Combine(dir, "t08.5_full_body_az180.png")));
     }
 
     [Fact]

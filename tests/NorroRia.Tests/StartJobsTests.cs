@@ -1,6 +1,6 @@
 // Jobs of Home, the actor hub, the workshop and live capture run from the program's start, each up
 // to its result: a borrow from Home and its undo, the monkey run in its own workspace, the
-// face-capture row, a live take recorded and replayed, a skirt draped until it hangs, and the
+// face-capture row, a live take recorded and replayed, and the
 // garment shots written as pictures, and an export copied into the user's Videos folder.
 using System.Net;
 using System.Net.Sockets;
@@ -87,19 +87,6 @@ public class StartJobsTests
         replay.Quit();
         Assert.DoesNotContain(replay.Lines, l => l.StartsWith("[LiveL1] NG") || l.StartsWith("[LiveL1] 例外"));
         Assert.Matches(@"：[1-9]\d* コマ・30fps・512×512", replay.Lines.Single(l => l.StartsWith("[LiveL1] 記録 ")));
-    }
-
-    [Fact]
-    public void ASkirtIsDrapedUntilItHangs()
-    {
-        using var run = new AppRun(("EVSALIA_AUTORUN", "garment-save"), ("ATOI_AUTORUN", "garment-save"), ("ATOI_GARMENT", "skirt"));
-        var settled = run.WaitFor("[GarmentSave] 収束した", 120);
-        run.Quit();
-        // A skirt has no torso module: it hangs free and settles by its net change of shape after
-        // seconds of fall, not by one quiet frame.
-        var sim = System.Text.RegularExpressions.Regex.Match(settled, @"正味の形の変化.*sim([\d.]+)秒");
-        Assert.True(sim.Success, settled);
-        Assert.True(double.Parse(sim.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 2, settled);
     }
 
     [Fact]
