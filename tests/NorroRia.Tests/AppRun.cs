@@ -24,6 +24,8 @@ public sealed class AppRun : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        // A home of its own: the engine stand-in saves its view under the home's Documents, which runs side by side would share.
+        psi.Environment["HOME"] = home;
         psi.Environment["XDG_DATA_HOME"] = DataHome;
         psi.Environment["XDG_CACHE_HOME"] = Path.Combine(home, "cache");
         psi.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName;
