@@ -4,9 +4,7 @@
  * keys built from the engine's phoneme timings. SynthScene checks every selected script before it
  * synthesizes anything, and synthesizes every line before it writes anything. Write then lays the
  * lines end to end with pauses, mixes them, and merges their keys. It writes a WAV, a viseme JSON
- * and a description JSON whose shared file stem carries a hash of the voice settings. Beside that,
- * TryOf reads a "speaker key: text" line and Synthesize turns plain jobs into WAV bytes on the
- * shared engine that VoicevoxCore.EnsureDefaultData prepares.
+ * and a description JSON whose shared file stem carries a hash of the voice settings.
  */
 using System.Globalization;
 using System.Security.Cryptography;

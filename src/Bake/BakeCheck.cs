@@ -596,17 +596,21 @@ public static class BakeCheck
         }
         return (hidden, $"座った姿勢の服の下の肌: 三角形 {hidden.Count(h => h)}/{hidden.Length}（{string.Join("・", notes)}）");
     }
-    /// <summary>
-    /// leadIn and dt are passed in, not stored in Result, so they must be the first layer's lead-in
-    /// and time step for times to agree with Measure's text.
-    /// </summary>
     /// <summary>フレームの時刻（助走の後からの秒）。まだ -1 のフレームは「-」。</summary>
     public static string WhenText(int frame, int leadIn, float dt) =>
         frame >= 0 ? $"{(frame - leadIn) * dt:0.00}秒" : "-";
 
+    /// <summary>
+    /// leadIn and dt are passed in, not stored in Result, so they must be the first layer's lead-in
+    /// and time step for times to agree with Measure's text.
+    /// </summary>
     public static string Describe(Result r, int leadIn, float dt)
     {
-        string atphd(int f) => WhenText(f, leadIn, dt);
+        string atphd(int f)
+        {
+            // Frame fields still at -1 print as a dash.
+            return f >= 0 ? $"{(f - leadIn) * dt:0.00}秒" : "-";
+        }
         string atpps(Poke p)
         {
             return $"出ている時刻 {p.FramesWithPoke}/{p.Frames}・延べ {p.Total} 点・最大 {p.WorstCount} 点（{atphd(p.WorstFrame)}）・最深 {p.WorstDepthCm:0.00}cm（{atphd(p.WorstDepthFrame)}）・層の間 延べ {p.BetweenLayers}";

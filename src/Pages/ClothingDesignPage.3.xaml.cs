@@ -159,6 +159,9 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
         StatusLabel.Text = string.Join("\n", new[] { summary }.Concat(extraLines));
     }
 
+    /// <summary>収束したと言わない表示は、まだ収束していない扱い。</summary>
+    private void UpdateConvergenceUi(string text) => UpdateConvergenceUi(text, false);
+
     /// <summary>
     /// 収束判定の表示と「この形」ボタンの有効状態をまとめて更新する。
     /// </summary>

@@ -214,7 +214,7 @@ public partial class ClothingDesignPage
             // _convergenceTotalSamples.
             _convergencePreviousPositions = _clothParticleBuffer.ToArray();
             _convergenceLastSummary = "収束状況: 判定中...";
-            UpdateConvergenceUi(_convergenceLastSummary, false);
+            UpdateConvergenceUi(_convergenceLastSummary);
             return;
         }
 
@@ -553,14 +553,14 @@ public partial class ClothingDesignPage
             {
                 _convergenceLastSummary += "\n" + ringText;
             }
-            UpdateConvergenceUi(_convergenceLastSummary, false);
+            UpdateConvergenceUi(_convergenceLastSummary);
             SetStatus("ドレープは未収束のため自動停止しました。要因: " + reason + worstStrainText);
         }
         else
         {
             _convergenceLastSummary =
                 $"収束状況: 判定中（{settledText}, {strainText}, {collisionText}, 安定連続{_convergenceStableSamples}/{4}）";
-            UpdateConvergenceUi(_convergenceLastSummary, false);
+            UpdateConvergenceUi(_convergenceLastSummary);
         }
 
         // 点の所属・隣接は不変なので並んだ2配列の中身だけ差し替える。
@@ -592,7 +592,7 @@ public partial class ClothingDesignPage
         var converged = _clothParticleBuffer
             .Select(p => new Vec3(p.X / 100d, -p.Z / 100d, p.Y / 100d))
             .ToArray();
-        UpdateConvergenceUi("収束状況: 身頃が収束。スカートを縫い付けて段2を準備中", false);
+        UpdateConvergenceUi("収束状況: 身頃が収束。スカートを縫い付けて段2を準備中");
         // The method returns true immediately; the assembly and the new drape run later on the
         // main thread.
         MainThread.BeginInvokeOnMainThread(async () =>

@@ -205,7 +205,7 @@ public partial class HomePage : ContentPage
 	{
 		try
 		{
-			var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes, 200)).Entries;
+			var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes)).Entries;
 			// Bundled and check-only entries are dropped; the result is kept in _mine for the
 			// genre sheets.
 			_mine = all.Where(e => !e.Bundled && !e.CheckOnly).ToList();

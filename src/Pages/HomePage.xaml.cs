@@ -413,7 +413,7 @@ public partial class HomePage : ContentPage
     /// </summary>
     async Task<List<SceneArchive.Entry>> WorksAsync()
     {
-        var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes, 200)).Item1;
+        var all = (await SceneArchive.ListAsync(DemoPage.BundledScenes)).Item1;
         var check = ImportShowsCheckOnly;
         return all.Where(e => !e.Bundled && (check || !e.CheckOnly)).ToList();
     }

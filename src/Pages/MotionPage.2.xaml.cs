@@ -132,13 +132,14 @@ public partial class MotionPage : RbfxHostPage
     {
         // With no garment bones, nothing is compared and the drift clock does not advance.
         if (_scene.GarmentBoneNodes.Count == 0) { return; }
-        var d = _scene.BodyGarmentPoseDiff(out var worst);
+        var d = _scene.BodyGarmentPoseDiff(out var top);
         var drifting = d > 1.0;
         if (drifting != _poseDrifting)
         {
             _poseDrifting = drifting;
             Log($"[PoseDrift] t={_driftClock:F2} ずれ {(drifting ? "開始" : "解消")}: 最大 {d:F2}°"
-                + (worst.Length > 0 ? $"（{worst}）" : ""));
+                + (top.Count > 0 ? "／" + string.Join("・", top.OrderByDescending(x => x.Ang).Take(4)
+                    .Select(x => $"{x.Name} {x.Ang:F1}°")) : "") + $"／ずれている骨 {top.Count}本");
             Log("[PoseDrift]   体　: " + PlayingText(_scene.BodyModel));
             Log("[PoseDrift]   衣服: " + PlayingText(_scene.GarmentModel));
         }

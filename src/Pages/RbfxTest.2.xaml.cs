@@ -301,7 +301,7 @@ public partial class RbfxTestPage : ContentPage
         var countApi = RbfxBridge.AnimatedModelGetBoneCount(animatedModelHandle, out var boneCount);
         if (countApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"bone count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}", false);
+            SetJawStatus($"bone count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}");
             return false;
         }
 
@@ -349,13 +349,13 @@ public partial class RbfxTestPage : ContentPage
         var countApi = RbfxBridge.AnimatedModelGetMorphCount(animatedModelHandle, out var morphCount);
         if (countApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"morph count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}", false);
+            SetJawStatus($"morph count read failed: rc={countApi}, err={RbfxBridge.GetLastError()}");
             return false;
         }
 
         if (morphCount == 0)
         {
-            SetJawStatus("morphが見つかりません (count=0)", false);
+            SetJawStatus("morphが見つかりません (count=0)");
             return false;
         }
 
@@ -427,7 +427,7 @@ public partial class RbfxTestPage : ContentPage
         // otherwise always supplies an index.
         if (jawMorphIndex_ < 0)
         {
-            SetJawStatus("jawOpen候補のmorphを特定できません", false);
+            SetJawStatus("jawOpen候補のmorphを特定できません");
             return false;
         }
 
@@ -443,7 +443,7 @@ public partial class RbfxTestPage : ContentPage
     {
         if (!RbfxSceneUtilities.IsHandleValid(demoAnimatedModelHandle_))
         {
-            SetJawStatus("AnimatedModelハンドルが無効です（モデル再ロード後に再試行してください）", false);
+            SetJawStatus("AnimatedModelハンドルが無効です（モデル再ロード後に再試行してください）");
             return false;
         }
 
@@ -459,7 +459,7 @@ public partial class RbfxTestPage : ContentPage
         var setApi = RbfxBridge.AnimatedModelSetMorphWeight(demoAnimatedModelHandle_, (uint)jawMorphIndex_, clamped);
         if (setApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"morph適用失敗 rc={setApi}, morph='{jawMorphName_}', err={RbfxBridge.GetLastError()}", false);
+            SetJawStatus($"morph適用失敗 rc={setApi}, morph='{jawMorphName_}', err={RbfxBridge.GetLastError()}");
             return false;
         }
 
@@ -468,7 +468,7 @@ public partial class RbfxTestPage : ContentPage
         var getApi = RbfxBridge.AnimatedModelGetMorphWeight(demoAnimatedModelHandle_, (uint)jawMorphIndex_, out var readback);
         if (getApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"morph readback失敗 rc={getApi}, err={RbfxBridge.GetLastError()}", false);
+            SetJawStatus($"morph readback失敗 rc={getApi}, err={RbfxBridge.GetLastError()}");
             return false;
         }
 
@@ -499,7 +499,7 @@ public partial class RbfxTestPage : ContentPage
 
         if (string.IsNullOrWhiteSpace(jawBoneName_))
         {
-            SetJawStatus($"jawBone未検出 (bones={lastAnimatedBoneCount_}, morphs={lastAnimatedMorphCount_})", false);
+            SetJawStatus($"jawBone未検出 (bones={lastAnimatedBoneCount_}, morphs={lastAnimatedMorphCount_})");
             return false;
         }
 
@@ -519,7 +519,7 @@ public partial class RbfxTestPage : ContentPage
 
         if (!RbfxSceneUtilities.IsHandleValid(jawBoneNodeHandle_))
         {
-            SetJawStatus($"jawBoneノード解決失敗: '{jawBoneName_}'", false);
+            SetJawStatus($"jawBoneノード解決失敗: '{jawBoneName_}'");
             return false;
         }
 
@@ -787,7 +787,7 @@ public partial class RbfxTestPage : ContentPage
         var setApi = RbfxBridge.NodeSetRotation(jawBoneNodeHandle_, combined);
         if (setApi != RbfxApiResult.Ok)
         {
-            SetJawStatus($"jawBone回転適用失敗 rc={setApi}, err={RbfxBridge.GetLastError()}", false);
+            SetJawStatus($"jawBone回転適用失敗 rc={setApi}, err={RbfxBridge.GetLastError()}");
             return false;
         }
 

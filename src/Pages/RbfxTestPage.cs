@@ -261,6 +261,9 @@ public partial class RbfxTestPage
         lastAnimatedMorphCount_ = 0;
     }
 
+    /// <summary>メッセージだけなら失敗として書く。</summary>
+    private void SetJawStatus(string message) => SetJawStatus(message, false);
+
     /// <summary>
     /// Writes a PASS or FAIL line to the status label, which all the tests here share. Off the UI
     /// thread the write is dispatched and the method returns at once, so the label may update after

@@ -2,15 +2,13 @@
  * Holds a garment's bone bindings as flat arrays with four bone slots per vertex, and maps them to
  * snake_case JSON names. From fills a snapshot from a body's bone list and a weight-transfer
  * result. IsUsable checks it against the draped mesh and gives the reason for the first failed
- * check, and Validate throws with that reason. DiffAgainst reports the first structural difference
- * between two snapshots, or else a one-line summary of index mismatches and the largest weight gap.
- * The appliques saved with the bindings travel alongside them.
+ * check. DiffAgainst reports the first structural difference between two snapshots, or else a
+ * one-line summary of index mismatches and the largest weight gap.
  */
 using System;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using NorroRia.Storage;
 
 namespace NorroRia.Pattern;
 
@@ -45,9 +43,6 @@ public sealed class GarmentBoneBindingsSnapshot
     [JsonPropertyName("weights")] public float[] Weights { get; init; } = Array.Empty<float>();
     /// <summary>転写元の体表面までの距離の最大値 (cm)。</summary>
     [JsonPropertyName("max_source_distance_cm")] public float MaxSourceDistanceCm { get; init; }
-
-    /// <summary>結線と一緒に保存したアップリケ（無ければ null）。</summary>
-    [JsonPropertyName("appliques")] public GarmentAppliqueSnapshot[]? Appliques { get; init; }
 
     /// <summary>体の骨と重み転写の結果からスナップショットを作る。</summary>
     public static GarmentBoneBindingsSnapshot From(BodySeedSkin.Result body, BoneWeightTransfer.Result transfer, string bodyId, float targetHeightCm)

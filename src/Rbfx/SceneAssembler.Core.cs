@@ -476,10 +476,10 @@ public sealed partial class SceneAssembler
         }
     }
 
-    /// <summary>体と服の同じ名前の骨の向きの差（度）の最大。worst はその骨の名前。</summary>
-    public double BodyGarmentPoseDiff(out string worst)
+    /// <summary>体と服の同じ名前の骨の向きの差（度）の最大。top は 1 度を超えてずれている骨とその差。</summary>
+    public double BodyGarmentPoseDiff(out List<(string Name, double Ang)> top)
     {
-        worst = "";
+        top = new();
         double max = 0;
         foreach (var (name, garmentBone) in GarmentBoneNodes)
         {
@@ -487,7 +487,8 @@ public sealed partial class SceneAssembler
             if (RbfxBridge.NodeGetWorldRotation(bodyBone, out var a) != 0
                 || RbfxBridge.NodeGetWorldRotation(garmentBone, out var b) != 0) continue;
             var d = Motion.MotionRetargeter.AngleDeg(new Quaternion(a.X, a.Y, a.Z, a.W), new Quaternion(b.X, b.Y, b.Z, b.W));
-            if (d > max) { max = d; worst = name; }
+            if (d > 1.0) top.Add((name, d));
+            max = Math.Max(max, d);
         }
         return max;
     }

@@ -90,6 +90,9 @@ public static partial class SceneArchive
         IReadOnlyList<ImportNote> Notes, int Files,
         IReadOnlyList<(string Kind, string Id)>? Missing = null);
 
+    /// <summary>ユーザーの場面 200 件までの一覧。</summary>
+    public static Task<(List<Entry> Entries, int UserCount)> ListAsync(IReadOnlyList<string> bundled) => ListAsync(bundled, 200);
+
     /// <summary>場面の一覧。ユーザーの場面は新しい順に <paramref name="userLimit"/> 件まで（<paramref name="keep"/> は必ず入れる）、続けて同梱の場面。2 つめはユーザーの場面の数。</summary>
     public static async Task<(List<Entry> Entries, int UserCount)> ListAsync(IReadOnlyList<string> bundled, int userLimit, string? keep = null)
     {

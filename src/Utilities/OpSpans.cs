@@ -3,8 +3,7 @@
  * the origin that Start sets. Start clears the list, marks the calling thread as the main one,
  * resets the depth and turns recording on. Each Measure scope takes its depth from the
  * async-flowing counter, raises the counter for scopes nested inside it, and on Dispose restores
- * the counter and appends its span under the lock. Each scope also takes a fresh id and the id of
- * the scope it opened inside, so a span names its parent. Stop returns a sorted copy of the spans, which
+ * the counter and appends its span under the lock. Stop returns a sorted copy of the spans, which
  * Covering, Describe and Totals then read.
  */
 using System.Diagnostics;
