@@ -75,33 +75,54 @@ public partial class DemoPage
     }
 
     /// <summary>
-    /// いじる印が変わったとき、身体の描く三角形をその印に合わせて書き直す（隠す三角形を外す）。
-    /// 途中で替わった分は、それが終わってからもう一度だけやる。
+    /// いじる印が変わったとき、板が生み直してあるなら、身体を生み直してから
+    /// つなぎ直す。途中で替わった分は、それが終わってからもう一度だけやる。
     /// </summary>
     private async Task<bool> ReassembleAsync(ScenePlayer player, bool[] hidden)
     {
         // The parameter never changes, so after the first pass this repeats only if other code
-        // replaced _lastHiddenBody meanwhile; it is then set back to hidden and the mask is
-        // applied once more.
+        // replaced _lastHiddenBody during the await; it is then set back to hidden and the scene
+        // is rebuilt once more.
         while (!SameHidden(_lastHiddenBody, hidden))
         {
-            // Recorded first so that a concurrent call sees this mask as already applied.
+            // Recorded before the await so that a concurrent call sees this mask as already
+            // applied.
             _lastHiddenBody = hidden;
-            // The body's index buffer is rewritten on the current assembler so that it draws
-            // everything except the triangles in hidden.
-            (bool ok, string msg) = _scene.SetHiddenBodyTriangles(hidden);
-            // If the page's player was swapped meanwhile, the result belongs to a stale scene
+            // _scene is replaced on the worker thread by a new assembler that copies every part of
+            // the current one and differs only in hidden.
+            var spec = await Task.Run(() => Template.Build(_scene = new SceneAssembler(
+                _scene.Template,
+                builder: _scene.Builder,
+                correspondence: _scene.Correspondence,
+                pattern: _scene.Pattern,
+                shoes: _scene.Shoes,
+                accessories: _scene.Accessories,
+                groom: _scene.Groom,
+                cloth: _scene.Cloth,
+                bodySkin: _scene.BodySkin,
+                bodyRepresentative: _scene.BodyRepresentative,
+                burn: _scene.Burn,
+                burnOut: _scene.Burn?.OutsideSkin,
+                hidden: hidden)));
+            // If the page's player was swapped while building, the result belongs to a stale scene
             // and is dropped.
             if (player != _player)
                 return false;
-            if (!ok)
+            EnsureRenderer();
+            (PartSpec Spec, string Label) stage;
+            try
             {
-                // A failed rebuild ends with the error in the status label; the caller returns
-                // that label text as its message.
-                StatusLabel.Text = NorroRia.Localization.Str.Main_SceneNotBuilt(msg);
+                stage = AddMainPart(spec);
+            }
+            catch (Exception ex)
+            {
+                // A failed main part ends the rebuild with the error in the status label; the
+                // caller returns that label text as its message.
+                StatusLabel.Text = NorroRia.Localization.Str.Main_SceneNotBuilt(Main.ShortenError(ex.Message));
                 return false;
             }
-            Log("[Reassemble] " + msg);
+            StatusLabel.Text = Str.Main_StageReady(
+                SceneChooserPage.NameOf(SceneDefaults.DemoId), Main.ScatterSummary(spec), stage.Label);
         }
         return true;
     }

@@ -74,7 +74,7 @@ public sealed class ModestyCover
     public RegionLayout Layout => _plan.Layout;
     private readonly Plan _plan;
     private readonly ulong _bodyNode;
-    private readonly Func<GuardState> _state;
+    private Func<GuardState> _state;
     private readonly Action<string> _log;
     private readonly string _name;
     private readonly float _scale;
@@ -242,6 +242,9 @@ public sealed class ModestyCover
         }
         return Attach(bodyNode, plan, State, log, name, placeImmediately, scale);
     }
+
+    /// <summary>守りの入力をこれから読む先に替える（体を組み直した持ち主）。</summary>
+    public void Follow(Func<GuardState> state) => _state = state;
 
     /// <summary>付いている板をすべて守る（描く前に毎コマ呼ぶ）。</summary>
     public static void GuardAll()

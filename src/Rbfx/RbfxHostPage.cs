@@ -365,7 +365,7 @@ public abstract class RbfxHostPage : ContentPage
     {
         try
         {
-            ModestyCover.GuardAll();
+            NorroRia.Platforms.MacCatalyst.ModestyCover.BeforeTick();
         }
         catch (Exception)
         {
