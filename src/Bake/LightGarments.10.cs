@@ -27,8 +27,8 @@ namespace NorroRia.Bake
         /// </summary>
         public static async Task<LivePlan> BuildPlanAsync(
             IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames,
-            BodyMesh? body, BodyPoses? samples, IReadOnlyDictionary<string, (Vec3 A, Vec3 B)>? boneAxes,
-            Action<string>? log)
+            BodyMesh? body, BodyPoses? samples, Action<string>? log,
+            IReadOnlyDictionary<string, (Vec3 A, Vec3 B)>? boneAxes)
         {
             // Runs across the whole build, including the frame timing near the end; its elapsed
             // seconds become plan.BuildSeconds, so the optional checks logged after that are not

@@ -23,6 +23,14 @@ public static partial class Blocking
         Vector2? Inward, Vector2? WallCenter, Vector2? HallMin, Vector2? HallMax,
         IReadOnlyDictionary<string, (string File, double At)> Sounds)
     {
+        /// <summary>The wall centre's x and z (0 when WallCenter is missing).</summary>
+        public double Cx => WallCenter?.X ?? 0;
+        public double Cz => WallCenter?.Y ?? 0;
+
+        /// <summary>The door's facing in whole degrees, from Inward (0 faces +z, and 0 when Inward
+        /// is missing).</summary>
+        public double Yaw => Inward is { } i ? Math.Round(Math.Atan2(i.X, i.Y) * 180 / Math.PI) : 0;
+
         /// <summary>Signed depth of a point along Inward, measured from the
         /// wall centre. 0 when Inward or WallCenter is missing.</summary>
         public float Depth(Vector2 p)

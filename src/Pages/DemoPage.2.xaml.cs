@@ -254,9 +254,9 @@ partial class DemoPage
             Vector3 c = sum / cnt;
             double t = frameIndex * dt;
             var pl = BlockingPlace(t);
-            // Only door infos with a pivot are listed, each as the pivot's x↔z rounded to centimetres.
-            string defs = string.Join("・", _blkDoorInfos.Where(d => d.Pivot is not null)
-                .Select(d => $"{(int)Math.Round(d.Pivot!.Value.X * 100)}cm↔{(int)Math.Round(d.Pivot!.Value.Y * 100)}cm"));
+            // Only door infos with Yaw 0 are listed, each as Cx↔Cz rounded to centimetres.
+            string defs = string.Join("・", _blkDoorInfos.Where(d => d.Yaw == 0)
+                .Select(d => $"{(int)Math.Round(d.Cx * 100)}cm↔{(int)Math.Round(d.Cz * 100)}cm"));
             Log(string.Create(inv, $"[Door] 扉の板の箱に入った体の頂点 {t:0.00} 秒：{cnt} 点・平均の位置 ({c.X:0.000},{c.Y:0.000},{c.Z:0.000})・高さ {lo:0.00}〜{hi:0.00}m・立ち位置 ({pl.XM:0.000},{pl.ZM:0.000})・向き {pl.YawDeg:0.0}°／{defs}"));
         }
         Log("[Blocking] 体と物の箱の重なり（0.1 秒ごと・体の頂点の半分）：" + (stackWorst.Count == 0 ? "無し" : string.Join("・", stackWorst.Select(kv => kv.Key + "　" + kv.Value.Count + " 回"))));

@@ -101,7 +101,7 @@ public partial class DemoPage
         {
             return shells;
         }
-        if (_catalog == null || _rigdef is not { ValueKind: not JsonValueKind.Undefined } rigdef)
+        if (_catalog == null || _rigdef is not JsonElement rigdef)
         {
             Log("[Shell] 品目の一覧か骨格の定義が無いので殻を作らない");
             return shells;

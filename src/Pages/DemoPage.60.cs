@@ -125,7 +125,7 @@ public partial class DemoPage : RbfxHostPage
         // Without a rig definition, axes is null and the plan is built without bone axes.
         var axes = _rigdef is { } rdef ? RigLandmarks.BoneAxes(rdef, RigLandmarks.Evaluate(bodySkin, rdef)) : null;
         var plan = await LightGarments.BuildPlanAsync(list, lightLevel,
-            [.. bodySkin.Bones.Select(b => b.Name)], baker.Body, poses, axes, Log);
+            [.. bodySkin.Bones.Select(b => b.Name)], baker.Body, poses, Log, axes);
 
         // 服の下に隠れる体の面を割り出す（EVSALIA_GARMENT_FIX=0 で切る）
         bool[]? hidden = null;

@@ -28,9 +28,9 @@ public partial class DemoPage : RbfxHostPage
             var sw = Stopwatch.StartNew();
             var (batch, ownCount) = await SceneArchive.ListAsync(
                 BundledSceneIds, _scenesLimit, _scenesSel);
-            // Entries whose note says unreadable are dropped here, so the selection check, the rows and the
+            // Entries with ReadOk false are dropped here, so the selection check, the rows and the
             // logged counts only see readable scenes.
-            _scenesEntries = batch.Where(e => e.Note?.StartsWith(Str.Scenes_Unreadable) != true).ToList();
+            _scenesEntries = batch.Where(e => e.ReadOk).ToList();
             var loadMs = sw.Elapsed.TotalMilliseconds;
 
             // 選んでいた場面が一覧から消えていたら、選びを外す

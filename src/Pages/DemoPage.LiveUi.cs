@@ -23,6 +23,7 @@ using NorroRia.Rbfx;
 using NorroRia.Ui;
 using RbfxMauiHost.Native;
 using System.Runtime.CompilerServices;
+using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Microsoft.Maui.Dispatching;
 

@@ -254,7 +254,7 @@ public partial class DemoPage
 							restAxes = RigLandmarks.BoneAxes(rigDef, RigLandmarks.Evaluate(bodySkin, rigDef));
 						using (OpSpans.Measure("毎フレーム方式の計画"))
 							plan = await LightGarments.BuildPlanAsync(prepared, level,
-								bodySkin.Bones.Select(b => b.Name).ToArray(), baker.Body, samples, restAxes, Log);
+								bodySkin.Bones.Select(b => b.Name).ToArray(), baker.Body, samples, Log, restAxes);
 						_lastSkinMsPerFrame = plan.MsPerFrame;
 						liveBuilt = true;
 					}

@@ -228,7 +228,7 @@ public partial class DemoPage
 	private string _requestedSceneId;
 	private bool _restoring;
 	private double _resumeAt;
-	private System.Text.Json.JsonElement _rigdef;
+	private System.Text.Json.JsonElement? _rigdef;
 	private bool _running;
 	private NorroRia.Rbfx.SceneAssembler _scene = new("Demo", Log);
 	private string _sceneGarmentMode;

@@ -60,7 +60,11 @@ public static partial class SceneArchive
     /// <summary>一覧の 1 行。<paramref name="CheckOnly"/>＝scene.json の check_only が true。</summary>
     public sealed record Entry(string Id, bool Bundled, bool Copied, double? LengthSeconds,
         bool LengthApprox, DateTime? UpdatedAt, string? Note, bool CheckOnly = false,
-        string Genre = "talk", bool GenreWritten = false);
+        string Genre = "talk", bool GenreWritten = false)
+    {
+        /// <summary>scene.json を読めたか（読めなかった行の Note は Scenes_Unreadable で始まる）。</summary>
+        public bool ReadOk => Note?.StartsWith(Str.Scenes_Unreadable) != true;
+    }
 
     /// <summary>書き出したもの。</summary>
     public sealed record ExportResult(string ZipPath, int Files, long Bytes,
