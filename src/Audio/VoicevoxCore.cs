@@ -198,6 +198,9 @@ public sealed class VoicevoxCore : IDisposable
         }
     }
 
+    /// <summary>話者の「ノーマル」のスタイルを引く（<see cref="Prepare"/> と同じく、無ければ理由のある例外）。</summary>
+    public uint KeyOf(string speaker) => Prepare(speaker, "ノーマル");
+
     /// <summary>スタイル名で引く。無いときは理由を言う（UI に渡る。表示計画規約 7・9）。</summary>
     public uint Prepare(string speaker, string style)
     {
