@@ -28,6 +28,8 @@ public partial class DemoPage
 	private List<string>? _doorTrace;
 	private NorroRia.Motion.Blocking.Timeline _blocking;
 	private bool _blockingScene;
+	// The synthesizer the voicevox check reads style keys from; null until preparation has succeeded.
+	private NorroRia.Audio.VoicevoxCore? _cvi => NorroRia.Audio.VoicevoxCore.Default;
 	private List<NorroRia.Motion.Blocking.PropShape> _blockingShapes;
 	private int _bodyIndex;
 	private System.Threading.CancellationTokenSource _bringCts;
@@ -228,7 +230,7 @@ public partial class DemoPage
 	private string _requestedSceneId;
 	private bool _restoring;
 	private double _resumeAt;
-	private System.Text.Json.JsonElement _rigdef;
+	private System.Text.Json.JsonElement? _rigdef;
 	private bool _running;
 	private NorroRia.Rbfx.SceneAssembler _scene = new("Demo", Log);
 	private string _sceneGarmentMode;
