@@ -331,7 +331,7 @@ public partial class DemoPage
 				// as a failure.
 				if (BakeGaveUp(gen, player, "例外 " + ex.GetType().Name + " の後")) return false;
 				Log($"[Bake] 失敗: {ex}");
-				SetStatus(Str.Main_GarmentBakeFailed(ex.Message), ok: true);
+				SetStatus(Str.Main_GarmentBakeFailed(ex.Message), ok: false);
 				return false;
 			}
 			if (BakeGaveUp(gen, player, light ? "軽いで作った後" : "焼いた後")) return false;
