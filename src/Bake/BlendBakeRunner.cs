@@ -12,6 +12,13 @@ public static class BlendBakeRunner
     public static BakeData SkinAcrossFrames(GarmentBaker.Garment g, float[] rest, int[] idx, float[] w, BodyPoses poses) =>
         SkinAcrossFrames(g.OrientedIndices, rest, idx, w, poses);
 
+    /// <summary>
+    /// 行列の列 m（骨 bones 本・frames コマ）で skin する形。助走と 1 コマの時間は 0 のまま（腕の網のように、
+    /// 押す相手にだけ使う焼き用）。
+    /// </summary>
+    public static BakeData SkinAcrossFrames(GarmentBaker.Garment g, float[] rest, int[] idx, float[] w, float[] m, int bones, int frames) =>
+        SkinAcrossFrames(g.OrientedIndices, rest, idx, w, new BodyPoses(m, frames, 0, bones, 0f, []));
+
     public static BakeData SkinAcrossFrames(uint[] indices, float[] rest, int[] idx, float[] w, BodyPoses poses)
     {
         int n3 = rest.Length;

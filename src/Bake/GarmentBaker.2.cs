@@ -272,7 +272,7 @@ public sealed partial class GarmentBaker
             return (null, 0, null, "");
 
         string path = Path.Combine(PostRoot, "_resume", $"post_{name}_{Key(keyParts)}.bin");
-        _postPaths[name] = path;
+        _postPaths[name] = (path, hashes);
         (int done, float[] positions, string note) = PostResume.Begin(path, hashes, verts, PostRoot);
         return (path, done, positions, note);
     }

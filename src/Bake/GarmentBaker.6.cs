@@ -9,6 +9,8 @@ public sealed partial class GarmentBaker
     {
         Bottom,
         InnerTop,
+        /// <summary>シャツ（内側の上）。</summary>
+        Shirt = InnerTop,
         OuterTop,
         OnePiece
     }

@@ -219,13 +219,20 @@ public sealed partial class GarmentBaker
     }
 
     /// <summary>後処理の名前 → PostBegin が開いた控えの置き場。</summary>
-    readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _postPaths = new(StringComparer.Ordinal);
+    readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string Path, ulong[] Hashes)> _postPaths = new(StringComparer.Ordinal);
 
     /// <summary>後処理を終えた動きを、PostBegin が開いた控えへ書き、次の回が途中から続けられるようにする。</summary>
     internal void PostEnd(string name, ulong[] hashes, BakeData bake)
     {
-        if (!BakeResume.On || CacheDir == null || !_postPaths.TryRemove(name, out var path)) return;
-        PostSave(path, hashes, bake.Positions, bake.Verts, name);
+        if (!BakeResume.On || CacheDir == null || !_postPaths.TryRemove(name, out var open)) return;
+        PostSave(open.Path, hashes, bake.Positions, bake.Verts, name);
+    }
+
+    /// <summary>PostBegin が開いた控え path へ、開いたときの指紋とともに書く。</summary>
+    internal void PostEnd(string? path, BakeData bake)
+    {
+        var open = _postPaths.FirstOrDefault(p => p.Value.Path == path);
+        if (path != null && open.Key != null) PostEnd(open.Key, open.Value.Hashes, bake);
     }
 
     static void WriteArray<T>(BinaryWriter w, T[] values) where T : unmanaged => BakeFile.WriteArray(w, values);

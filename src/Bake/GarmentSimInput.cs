@@ -96,6 +96,30 @@ public sealed class GarmentSimInput
     /// </summary>
     public int VertexCount => RestXyz.Length / 3;
 
+    /// <summary>型紙から作った服なら 1。体の網を服として扱うもの（BodyMesh.AsGarment）は 0。</summary>
+    public int Pattern { get; init; }
+
+    /// <summary>服の重なりの側："outer"（外側の上）・"inner"（内側の上）・"bottom"（下）・"dress"（ワンピース）。</summary>
+    public string Garment => GarmentBaker.RoleOf(GarmentId) switch
+    {
+        GarmentBaker.Role.OuterTop => "outer", GarmentBaker.Role.Bottom => "bottom", GarmentBaker.Role.OnePiece => "dress", _ => "inner",
+    };
+
+    /// <summary>頂点ごとの、服の中の頂点番号。</summary>
+    public int[] GarmentVertexIndex => [.. Enumerable.Range(0, VertexCount)];
+
+    /// <summary>頂点ごとの、休止形状の縦の軸（x・z の平均を通る）からの水平の距離（cm）。</summary>
+    public float[] BodyCylinderRadius
+    {
+        get
+        {
+            int n = VertexCount;
+            float cx = 0, cz = 0;
+            for (int v = 0; v < n; v++) { cx += RestXyz[v * 3] / n; cz += RestXyz[v * 3 + 2] / n; }
+            return [.. Enumerable.Range(0, n).Select(v => MathF.Sqrt((RestXyz[v * 3] - cx) * (RestXyz[v * 3] - cx) + (RestXyz[v * 3 + 2] - cz) * (RestXyz[v * 3 + 2] - cz)))];
+        }
+    }
+
     /// <summary>
     /// Converts pattern coordinates to simulator coordinates by scaling by 100, making the
     /// pattern's Z the world y, and negating Y into the world z; for example (0.1, 0.2, 1.5)
@@ -386,7 +410,7 @@ public sealed class GarmentSimInput
         // with no lap pairs it equals the self-collision value alone.
         return new GarmentSimInput
         {
-            BodyId = bodyId, GarmentId = garmentId,
+            BodyId = bodyId, GarmentId = garmentId, Pattern = 1,
             RestXyz = rest,
             StartXyz = startVertices.Length == restVertices.Length
                 ? ToWorld(startVertices) : rest,

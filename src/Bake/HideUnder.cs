@@ -122,6 +122,15 @@ public static class HideUnder
         return new Result(inner with { Indices = [.. kept] }, hidden, kept.Count / 3, coveredAll, coveredOnce, islands, lowered, "");
     }
 
+    /// <summary>
+    /// 外側の服 other に隠れる三角形を外す。mask は内側の服の見る点、outerIsFront または outWins なら外側の服の覆いの面。
+    /// outWins なら内側の服の見る点は hiddenLower。keepBelowY（腰の高さ）があれば、それより下の島を数える。
+    /// </summary>
+    public static Result HideUnderOther(BakeData inner, BakeData other, bool[] mask, bool outerIsFront = false,
+        bool outWins = false, float? keepBelowY = null, bool[]? hiddenLower = null) =>
+        Apply(inner, other, 10, 3f, 8f, 3f, false, 60, outWins ? hiddenLower : outerIsFront ? null : mask,
+            outWins || outerIsFront ? mask : null, false, keepBelowY);
+
     /// <summary>外側の服に場面全体で隠れる三角形を外す。</summary>
     public static Result Bake(BakeData inner, GarmentBaker.Garment outer, BakeData outerBake) =>
         Apply(inner, outerBake, 10, 3f, 8f, 3f, false, 60, null, OuterFace(outer, outerBake), false, null);

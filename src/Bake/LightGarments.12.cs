@@ -1,7 +1,7 @@
 /*
- * Rebakes each sleeved garment that gets the arm push so that its sleeve vertices stay outside the
- * animated arm. It first cuts an arm-only submesh out of the body mesh and skins it over every
- * frame. Each qualifying garment then has its sleeve vertices tagged by side and may get a
+ * Rebakes each patterned outer garment so that its sleeve vertices stay outside the animated arm.
+ * It first cuts an arm-only submesh out of the body mesh and solves it over every frame with
+ * SkinFrame. Each qualifying garment then has its sleeve vertices tagged by side and may get a
  * cache lookup keyed on arm hashes. After that come a TuckInside pass, optional cuff closing and
  * forearm tucking on that pass's position buffer, and a second TuckInside pass when cuffs were
  * closed. Each result replaces the garment's entry in result, and the per-garment counts are
@@ -22,6 +22,7 @@ public static partial class LightGarments
     {
         L1 = 1,
         L2 = 2,
+        Two = L2,
     }
 
     /// <summary>
@@ -80,7 +81,7 @@ public static partial class LightGarments
             float xCenF = 0; for (var v = 0; v < nm; v++) xCenF += bm.Xyz[v * 3]; xCenF /= nm;
             var sleevedOuter = garments.FirstOrDefault(x =>
                 GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.OuterTop && x.Input.HasSleeves && x.LightSkinWeights == null);
-            foreach (var g in garments.Where(x => GetsArmPush(x, sleevedOuter)))
+            foreach (var g in garments.Where(x => x.Input.Garment == "outer" && x.Input.Pattern >= 1))
             {
                 var id = g.Input.GarmentId;
                 var bake = result[id];
@@ -99,18 +100,18 @@ public static partial class LightGarments
                     : armCut with { Positions = armCut.Positions.AsSpan(0, frm * naTotal * 3).ToArray(), Frames = frm };
                 var inner = frm == bake.Frames ? bake
                     : bake with { Positions = bake.Positions.AsSpan(0, frm * bake.Verts * 3).ToArray(), Frames = frm };
-                ulong[]? hashes = post == null ? null : await Task.Run(() => post.HashSources(g, armArm));
+                ulong[]? hashes = post == null ? null : await Task.Run(() => Catalog.ShaderHashes(armArm.Positions.AsSpan(), frm, naTotal, armTris, naTotal, naTotal * 3));
 
-                int from; float[]? prefix; string reason1;
+                string? postPath; int from; float[]? prefix; string reason1;
                 if (post != null && hashes != null)
                 {
                     // Every setting and mask that shapes the result goes into the key list. The
                     // returned frame and prefix let the push resume from there.
-                    var (_, pFrom, pPrefix, reason) = post.PostBegin($"sleeve_{id}", hashes, bake.Verts,
+                    var (pPath, pFrom, pPrefix, reason) = post.PostBegin($"sleeve_{id}", hashes, bake.Verts,
                         new object[] { "sleeve-1", id, ArmPushCm, ArmReachCm, CloseCuff, TuckUnderForearm, sleeve.Select(x => x ? 1 : 0).ToArray(), sside.Select(x => (int)x).ToArray(), g.Settled, g.OrientedIndices, armTris.ToArray(), apart.Select(x => (int)x).ToArray(), frm });
-                    from = pFrom; prefix = pPrefix; reason1 = reason;
+                    postPath = pPath; from = pFrom; prefix = pPrefix; reason1 = reason;
                 }
-                else { from = 0; prefix = null; reason1 = ""; }
+                else { postPath = null; from = 0; prefix = null; reason1 = ""; }
                 // The first pass starts from the garment's existing baked positions.
                 var cut = await Task.Run(() => TuckInside.Apply(inner, armArm, allArm, ArmPushCm, 3, ArmReachCm, 100f,
                     null, sleeve, 12, 0, null, float.PositiveInfinity, from, prefix, false, false));
@@ -136,7 +137,7 @@ public static partial class LightGarments
                 // When cuffs were closed, the second pass's bake replaces cb.
                 result[id] = recut?.Bake ?? cb;
                 // 袖の素材を記録する
-                if (post != null && hashes != null) await Task.Run(() => post.PostEnd($"sleeve_{id}", hashes, result[id]));
+                if (post != null && hashes != null) await Task.Run(() => post.PostEnd(postPath, result[id]));
                 // The parenthetical with from/frm appears only when PostBegin gave a non-empty
                 // reason.
                 notes.Add($"{id}: 袖を腕の外へ 延べ {cut.MovedTotal} 点・袖口を閉じた 延べ {cm} 点・閉じた後に腕の外へ 延べ {recut?.MovedTotal ?? 0L} 点{(reason1.Length > 0 ? $"（前のフレームを写した {from}/{frm}：{reason1}）" : "")}");

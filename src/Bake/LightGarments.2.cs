@@ -26,7 +26,7 @@ public static partial class LightGarments
             // ── Level 1〜3：服の形を調える。いずれも体に載せる前に一度だけ行う ──
             // ════════════════════════════════════════════════════════════
             var (rest, skinIdx, skinW, notes, bottom, inner, outer, onePiece) =
-                await BuildRestStageAsync(garments, body, level, poses.BoneNames);
+                await BuildRestAsync(garments, level, poses.BoneNames, body);
 
         // Keyed by garment id, and every later stage reads and replaces entries here, so each
         // stage sees the output of the ones before it.
@@ -92,14 +92,15 @@ public static partial class LightGarments
                         System.Array.Copy(bm.SkinWeights, v * 4, aW, map[v] * 4, 4);
                     }
                 var armBake = await Task.Run(() => BlendBakeRunner.SkinAcrossFrames(
-                    armTris.ToArray(), aRest, aIdx, aW, poses));
+                    BodyMesh.AsGarment(aRest, armTris.ToArray(), Enumerable.Repeat(true, na).ToArray()),
+                    aRest, aIdx, aW, poses.Matrices, poses.BoneCount, poses.Frames));
                 var allArm = Enumerable.Repeat(true, na).ToArray();
                 int armFrames = 0;
                 var sleevedOuter = garments.FirstOrDefault(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.OuterTop
                     && x.Input.HasSleeves && x.LightSkinWeights == null);
                 // Only sleeved shirt-role garments without their own light skin weights get the
                 // arm treatment; every other garment keeps its plain skinned result.
-                foreach (var g in garments.Where(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.InnerTop && x.Input.HasSleeves
+                foreach (var g in garments.Where(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.Shirt && x.Input.HasSleeves
                     && x.LightSkinWeights == null))
                 {
                     // 袖だけ：上半身服のうち、本体（胴）を頂点属性で落とした頂点
@@ -129,7 +130,7 @@ public static partial class LightGarments
                     {
                         var ids = dbgs.Split(',').Select(int.Parse)
                             .Where(v => v >= 0 && v < g.Input.VertexCount && sleeve[v])
-                            .Select(v => $"{v}(x={g.Settled[v * 3]:F1} y={g.Settled[v * 3 + 1]:F1} z={g.Settled[v * 3 + 2]:F1})");
+                            .Select(v => $"{v}(i={g.Input.GarmentVertexIndex[v]} r={g.Input.BodyCylinderRadius[v]:F1})");
                         notes.Add(id + " 袖の印：" + string.Join("・", ids));
                     }
                     // 袖を、腕に沿わせる。
@@ -168,7 +169,9 @@ public static partial class LightGarments
                     }
                     // 袖を腕の外へ押し出す
                     var r = await Task.Run(() => TuckInside.Apply(BlendInput(result[id]), BlendInput(armBake), allArm,
-                        ArmPushCm, 3, ArmReachCm, 100f, null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false));
+                        ArmPushCm, pad: ArmReachCm, reach: ArmReachCm,
+                        body: new BakeData(bm.Xyz, bm.Indices, bm.Normals, bm.Tangents, bm.Uvs, 0, 1, 1),
+                        parts: bm.ArmPart, sleeve: sleeve, board: 12));
                     result[id] = r.Bake;
                     armFrames++;
                     // 袖口を肘の内側で閉じ、前腕にかぶさる袖を上腕へ寄せる
@@ -210,7 +213,7 @@ public static partial class LightGarments
                             // A second outward push runs after the cuff and forearm steps, because
                             // those steps move sleeve vertices again after the first push.
                             var res = await Task.Run(() => TuckInside.Apply(BlendInput(result[id]), BlendInput(armBake), allArm,
-                                ArmPushCm, 3, ArmReachCm, 100f, null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false));
+                                ArmPushCm, pad: ArmReachCm, reach: 100f));
                             result[id] = res.Bake;
                             notes.Add($"{id}: 袖口を肘の内側で閉じた 延べ {n0} 点・閉じた後に腕の外へ 延べ {res.MovedTotal} 点");
                         }
@@ -251,8 +254,8 @@ public static partial class LightGarments
         // ── Level 2〜4：外側の服の裾を内側に隠れる方へ寄せる ──
         // ════════════════════════════════════════════════════════════
         double tuckMsPerFrame = 0;
-        // Layer tucking and hidden-face removal run only at level L2 and above.
-        if (level >= Level.L2)
+        // Layer tucking and hidden-face removal run only at level Two and above.
+        if (level >= Level.Two)
         {
                 var t0 = Stopwatch.GetTimestamp();
                 var tuckFrames = 0;
@@ -299,7 +302,7 @@ public static partial class LightGarments
                             cover0.Input.TorsoVertex, outFraction: 1.5f,
                             hemBelowCm: GarmentBaker.TuckHemBelowCm);
                         tuckFrames += pre.Frames;
-                        if (FrameRadial && bottom.Input.GarmentId == "skirt") { tucked = await RadialAll(pre, tucked, result[cover0.Input.GarmentId], cover0.Input.TorsoVertex, bottom, 0); notes.Add("skirt: 毎フレームの寄せを水平に縮める量に直した"); }
+                        if (FrameRadial && bottom.Input.GarmentId == "skirt") { tucked = await RadialAll(pre, tucked, result[cover0.Input.GarmentId], cover0.Input.TorsoVertex, bottom); notes.Add("skirt: 毎フレームの寄せを水平に縮める量に直した"); }
                         result[bottom.Input.GarmentId] = tucked;
                     }
                 }
@@ -343,8 +346,8 @@ public static partial class LightGarments
                     var id = onePiece.Input.GarmentId;
                     // Faces of the one-piece that stay under the outer garment are removed; only
                     // the one-piece bake is replaced.
-                    var hidden = await Task.Run(() => HideUnder.Apply(result[id], result[outer.Input.GarmentId],
-                        10, 3f, 8f, 3f, false, 60, onePiece.Input.TorsoVertex, null, false, null));
+                    var hidden = await Task.Run(() => HideUnder.HideUnderOther(result[id], result[outer.Input.GarmentId],
+                        onePiece.Input.TorsoVertex, outerIsFront: false));
                     result[id] = hidden.Bake;
                     notes.Add($"{id}: 隠れる部分を外した {hidden.Hidden} 枚・残り {hidden.Kept} 枚");
                 }
@@ -360,9 +363,9 @@ public static partial class LightGarments
                     }
                     // The outer mask matches the one used when tucking the inner garment, sleeves
                     // included only when the outer has them.
-                    var hid2 = await Task.Run(() => HideUnder.Apply(result[id], result[outer.Input.GarmentId],
-                        10, 3f, 8f, 3f, false, 60, inner.Input.TorsoVertex,
-                        outer.Input.HasSleeves ? outer.Input.TorsoOrSleeveVertex : outer.Input.TorsoVertex, false, waistY));
+                    var hid2 = await Task.Run(() => HideUnder.HideUnderOther(result[id], result[outer.Input.GarmentId],
+                        outer.Input.HasSleeves ? outer.Input.TorsoOrSleeveVertex : outer.Input.TorsoVertex,
+                        outWins: true, keepBelowY: waistY, hiddenLower: inner.Input.TorsoVertex));
                     result[id] = hid2.Bake;
                     notes.Add($"{id}: 隠れる部分を外した {hid2.Hidden} 枚・残り {hid2.Kept} 枚 {hid2.SleeveNote}");
                 }

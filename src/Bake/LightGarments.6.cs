@@ -23,6 +23,18 @@ public static partial class LightGarments
         /// than null.
         /// </summary>
         public sbyte[] ArmPart { get; init; } = [];
+
+        /// <summary>頂点ごとの法線・接線（3 つずつ）と UV（2 つずつ）。持たない体の網では空。</summary>
+        public float[] Normals { get; init; } = [];
+        public float[] Tangents { get; init; } = [];
+        public float[] Uvs { get; init; } = [];
+
+        /// <summary>体の一部（腕など）を、骨で動かす服として扱う形。torso の点を胴とみなす。</summary>
+        public static GarmentBaker.Garment AsGarment(float[] xyz, uint[] tris, bool[] torso) => new(new GarmentSimInput
+        {
+            BodyId = "", GarmentId = "body", RestXyz = xyz, StartXyz = xyz, SimIndices = tris, Pins = [], Settings = new(0, 0, 0, 0, false, false, 0),
+            HangsFree = false, TorsoVertex = torso, TorsoOrSleeveVertex = torso, Diagnostics = "", MotionPins = [],
+        }, xyz, 0, 0, [], [], tris, "");
     }
     public sealed record RestStage(Dictionary<string, float[]> Rest, Dictionary<string, int[]> SkinIdx, Dictionary<string, float[]> SkinW, List<string> Notes, GarmentBaker.Garment Bottom, GarmentBaker.Garment Inner, GarmentBaker.Garment Outer, GarmentBaker.Garment OnePiece);
 

@@ -135,6 +135,14 @@ public static partial class LightGarments
     /// <summary>パフスリーブの付け根の縁の、布の頂点。</summary>
     static IEnumerable<int> PuffSeamVertices(PuffSleeve puff) => puff.SeamVertices;
 
+    /// <summary>元の形・骨番号・重みの段を、水準・骨の名前・体の順で受けて作る。</summary>
+    static Task<RestStage> BuildRestAsync(IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames, BodyMesh? body) =>
+        BuildRestStageAsync(garments, body, level, boneNames);
+
+    /// <summary>RadialAll を、最初の点から動かしてよいとして掛ける。</summary>
+    static Task<BakeData> RadialAll(BakeData pre, BakeData tucked, BakeData cover, bool[] coverTorso, GarmentBaker.Garment g) =>
+        RadialAll(pre, tucked, cover, coverTorso, g, 0);
+
     /// <summary>焼きそのもの、または window（最初のフレーム・数）で切ったフレームの写し。</summary>
     static BakeData BlendInput(BakeData bake, (int from, int cnt)? window = null)
     {

@@ -406,6 +406,14 @@ public static class TuckInside
     }
 
     /// <summary>
+    /// 名前で渡す形：pad は点が外側の三角形を探す距離、reach は縁の点（裾・袖口）の探す距離、sleeve は動かしてよい点、
+    /// board は 1 点が比べる三角形の数。body（体の網）と parts（体の頂点の腕の部分）は受けるが、押す相手は outer だけ。
+    /// </summary>
+    public static Result Apply(BakeData inner, BakeData outer, bool[]? outerFace, float depthCm, float pad, float reach,
+        BakeData? body = null, sbyte[]? parts = null, bool[]? sleeve = null, int board = 12) =>
+        Apply(inner, outer, outerFace, depthCm, 3, pad, reach, null, sleeve, board, 0, null, float.PositiveInfinity, 0, null, false, false);
+
+    /// <summary>
     /// GarmentBaker の形：外側の服の覆いの面（袖があれば袖も）の内へ、内側の焼きを寄せる。
     /// </summary>
     public static Result Bake(BakeData inner, GarmentBaker.Garment outer, BakeData outerBake, float depthCm,
