@@ -225,4 +225,16 @@ public class ClothingTests
         // A key that no longer matches (the garment or the body changed) means it is built again.
         Assert.Null(await GarmentAssets.TryLoadAsync("tube", ["skirt"], LightGarments.Level.L1, "k2", null));
     }
+
+    [Fact]
+    public async Task AtLevelTwoTheLightBuildHidesTheShirtUnderTheCardiganAndKeepsItsLeadIn()
+    {
+        var (_, baker, _) = await Prepared.Value;
+        var shirt = await baker.PrepareAsync("tshirt");
+        var cardigan = await baker.PrepareAsync("cardigan");
+        var (bakes, _) = await LightGarments.BuildAllAsync([shirt, cardigan], Poses(8, 2), LightGarments.Level.L2, null, baker.Body);
+        // Faces of the shirt that stay under the cardigan in every frame are no longer drawn; the timing stays the track's.
+        Assert.True(bakes["tshirt"].TriangleCount < shirt.OrientedIndices.Length / 3);
+        Assert.Equal((8, 2), (bakes["tshirt"].Frames, bakes["tshirt"].LeadIn));
+    }
 }
