@@ -1,6 +1,6 @@
 /*
  * Builds, once per load or change of outfit, the plan that dresses the avatar each frame, so
- * per-frame work only runs prepared steps. BuildPlanAsync gets rest shapes and skin weights,
+ * per-frame work only runs prepared steps. BuildLivePlan gets rest shapes and skin weights,
  * smooths bodice spikes, builds hanging bones, then skins every garment at the first sample frame
  * into an A-pose buffer. Sleeve fitting, cuff closing, tier framing, tucks and hang push-out write
  * into those buffers in that order, and the result becomes each GarmentPlan.APose. Later stages
@@ -25,7 +25,7 @@ namespace NorroRia.Bake
         /// 【計画系の工程】毎フレーム方式の準備。起動・着せ替えのときに 1 回だけ計画を立て、
         /// 実際に着せるときはその計画を毎フレーム働かせるだけにする。
         /// </summary>
-        public static async Task<LivePlan> BuildPlanAsync(
+        private static async Task<LivePlan> BuildLivePlan(
             IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames,
             BodyMesh? body, BodyPoses? samples, IReadOnlyDictionary<string, (Vec3 A, Vec3 B)>? boneAxes,
             Action<string>? log)
@@ -41,8 +41,8 @@ namespace NorroRia.Bake
             // The rest shapes, skin indices and skin weights come back as dictionaries keyed by
             // GarmentId; skirt, inner, outer and dress are role slots that may each be null and
             // are read by the hang, tuck and hiding stages.
-            var (rest, skinIdx, skinW, notes, skirt, inner, outer, dress) = await BuildRestStageAsync(
-                garments, body, level, boneNames);
+            var (rest, skinIdx, skinW, notes, skirt, inner, outer, dress) = await BuildRestAsync(
+                garments, level, boneNames, body);
             opA?.Dispose();
             // Each bone takes 12 floats in a matrix frame, so frame 0 is the first bones * 12
             // floats of samples.Matrices; for example 60 bones give 720 floats.

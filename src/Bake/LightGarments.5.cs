@@ -166,7 +166,7 @@ public static partial class LightGarments
             {
                 // Each rebuild gets exactly the same arguments, so any difference comes from the
                 // build or the stage pass itself.
-                var again = await BuildPlanAsync(garments, level, boneNames, body, samples, boneAxes, null);
+                var again = await BuildPlanAsync(garments, level, boneNames, body, samples, boneAxes);
                 var diff = FirstFingerprintDiff(fp0, PlanFingerprint(again, samples, M0));
                 if (diff != null)
                 {

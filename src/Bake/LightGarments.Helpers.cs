@@ -135,6 +135,11 @@ public static partial class LightGarments
     /// <summary>パフスリーブの付け根の縁の、布の頂点。</summary>
     static IEnumerable<int> PuffSeamVertices(PuffSleeve puff) => puff.SeamVertices;
 
+    /// <summary>毎フレーム方式の計画を立てる（BuildLivePlan）。log があれば途中の所見を渡す。</summary>
+    public static Task<LivePlan> BuildPlanAsync(IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames, BodyMesh? body,
+        BodyPoses? samples, IReadOnlyDictionary<string, (NorroRia.Pattern.Vec3 A, NorroRia.Pattern.Vec3 B)>? boneAxes, Action<string>? log = null) =>
+        BuildLivePlan(garments, level, boneNames, body, samples, boneAxes, log);
+
     /// <summary>元の形・骨番号・重みの段を、水準・骨の名前・体の順で受けて作る。</summary>
     static Task<RestStage> BuildRestAsync(IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames, BodyMesh? body) =>
         BuildRestStageAsync(garments, body, level, boneNames);
