@@ -135,6 +135,24 @@ public static partial class LightGarments
     /// <summary>パフスリーブの付け根の縁の、布の頂点。</summary>
     static IEnumerable<int> PuffSeamVertices(PuffSleeve puff) => puff.SeamVertices;
 
+    /// <summary>毎フレーム方式の計画を立てる（BuildLivePlan）。log があれば途中の所見を渡す。</summary>
+    public static Task<LivePlan> BuildPlanAsync(IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames, BodyMesh? body,
+        BodyPoses? samples, Action<string>? log, IReadOnlyDictionary<string, (NorroRia.Pattern.Vec3 A, NorroRia.Pattern.Vec3 B)>? boneAxes) =>
+        BuildLivePlan(garments, level, boneNames, body, samples, boneAxes, log);
+
+    /// <summary>計画を、記録なしで立てる。</summary>
+    static Task<LivePlan> BuildPlanAsync(IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames, BodyMesh? body,
+        BodyPoses? samples, IReadOnlyDictionary<string, (NorroRia.Pattern.Vec3 A, NorroRia.Pattern.Vec3 B)>? boneAxes) =>
+        BuildLivePlan(garments, level, boneNames, body, samples, boneAxes, null);
+
+    /// <summary>元の形・骨番号・重みの段を、水準・骨の名前・体の順で受けて作る。</summary>
+    static Task<RestStage> BuildRestAsync(IReadOnlyList<GarmentBaker.Garment> garments, Level level, string[] boneNames, BodyMesh? body) =>
+        BuildRestStageAsync(garments, body, level, boneNames);
+
+    /// <summary>RadialAll を、最初の点から動かしてよいとして掛ける。</summary>
+    static Task<BakeData> RadialAll(BakeData pre, BakeData tucked, BakeData cover, bool[] coverTorso, GarmentBaker.Garment g) =>
+        RadialAll(pre, tucked, cover, coverTorso, g, 0);
+
     /// <summary>焼きそのもの、または window（最初のフレーム・数）で切ったフレームの写し。</summary>
     static BakeData BlendInput(BakeData bake, (int from, int cnt)? window = null)
     {
