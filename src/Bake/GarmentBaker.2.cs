@@ -386,5 +386,9 @@ public sealed partial class GarmentBaker
         public float[] LightSkinWeights { get; init; }
 
         public DressTiers Tiers { get; init; }
+
+        /// <summary>服の種類（<see cref="RoleOf"/>）に、上着なら Layer、ズボンなら Leg の印を足したもの。</summary>
+        public Role Role => RoleOf(Input.GarmentId) | (RoleOf(Input.GarmentId) == Role.OuterTop ? Role.Layer : 0)
+            | (Input.GarmentId == "pants" ? Role.Leg : 0);
     }
 }

@@ -41,7 +41,7 @@ public sealed partial class GarmentBaker
         bool singleGarmentBake = garments.Count == 1;
         if (LightGarments.CreaseOnDeg > 0f && singleGarmentBake)
         {
-            foreach (var g in garments.Where(g => RoleOf(g.Input.GarmentId) != Role.OuterTop))
+            foreach (var g in garments.Where(g => !g.Role.HasFlag(Role.Layer)))
             {
                 string gid = g.Input.GarmentId;
                 BakeData bake = result[gid];
@@ -60,13 +60,13 @@ public sealed partial class GarmentBaker
         }
         // 1 着だけのベイクでは、袖口の縁をならす。
         if (LightGarments.HemIters > 0 && singleGarmentBake)
-            foreach (var g in garments.Where(g => RoleOf(g.Input.GarmentId) != Role.OuterTop))
+            foreach (var g in garments.Where(g => !g.Role.HasFlag(Role.Layer)))
             {
                 BakeData bake = result[g.Input.GarmentId];
                 if (bake.Verts != g.Input.VertexCount) continue;
                 // The settled state is passed only for leg garments; other garments get null.
                 int h = await Task.Run(() => FitMask.SmoothCuffBoundary(bake,
-                    g.Input.GarmentId == "pants" ? g.Settled : null));
+                    g.Role.HasFlag(Role.Leg) ? g.Settled : null));
                 if (h > 0) Log?.Invoke($"[Bake] {g.Input.GarmentId}: 袖口の縁をならした {h} 点");
             }
         return result;

@@ -1,5 +1,6 @@
 /*
- * Nests a four-value Role enum inside GarmentBaker, with no other members.
+ * Nests the Role enum inside GarmentBaker: four garment kinds, and two marks (Layer, Leg) that a
+ * garment's Role adds to its kind.
  */
 namespace NorroRia.Bake;
 
@@ -10,6 +11,10 @@ public sealed partial class GarmentBaker
         Bottom,
         InnerTop,
         OuterTop,
-        OnePiece
+        OnePiece,
+        /// <summary>重ねて着る上着の印（Garment.Role だけが持つ）。</summary>
+        Layer = 4,
+        /// <summary>脚を包む服の印（Garment.Role だけが持つ）。</summary>
+        Leg = 8
     }
 }
