@@ -256,8 +256,8 @@ public static class LayeredBody
         for (int t = 0; t < garment.Triangles.Length; t++)
         {
             var p = garment.TrianglePanels[t];
-            if (p is PanelId.CollarStand or PanelId.CollarFall or PanelId.LapelLeft
-                   or PanelId.LapelRight or PanelId.CollarFallRight)
+            if (p is PanelId.FrontRibT0 or PanelId.FrontRibT1 or PanelId.FrontRibSoraT
+                   or PanelId.FrontRibSoraPeel or PanelId.CollarFallRight)
             {
                 continue;
             }

@@ -1,6 +1,6 @@
 /*
- * Names every panel a pattern can produce; with no explicit values, members take 0 to 15 in
- * declaration order.
+ * Names every panel a pattern can produce, and the front ribs that LayeredBody's torso filter
+ * leaves out; with no explicit values, members take 0 to 19 in declaration order.
  */
 namespace NorroRia.Pattern;
 
@@ -21,5 +21,9 @@ public enum PanelId
     FrontLeft,
     FrontRight,
     LapelLeft,
-    LapelRight
+    LapelRight,
+    FrontRibT0,
+    FrontRibT1,
+    FrontRibSoraT,
+    FrontRibSoraPeel
 }
