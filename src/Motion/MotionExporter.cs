@@ -114,4 +114,11 @@ public sealed record VideoExportStats(
     IReadOnlyList<(int Index, double TSec, int Shown)> CaptionLog = null,
     StageStat Video = null,
     IReadOnlyList<int> VideoFrameLog = null,
-    IReadOnlyList<string> VideoNotes = null);
+    IReadOnlyList<string> VideoNotes = null)
+{
+    /// <summary>二度回しの確かめをしない書き出し（静止画）の内訳。確かめた数・変わった数は 0。</summary>
+    public VideoExportStats(int Frames, double TotalSeconds, double SetupSeconds, double FinishSeconds,
+        StageStat Apply, StageStat Render, StageStat Read, StageStat Watermark, StageStat Encode, double PeakMb, long OutputBytes,
+        IReadOnlyList<(int Index, double TSec, ulong State, double Weight)> FrameLog)
+        : this(Frames, TotalSeconds, SetupSeconds, FinishSeconds, Apply, Render, Read, Watermark, Encode, PeakMb, OutputBytes, FrameLog, 0, 0) { }
+}

@@ -476,7 +476,7 @@ internal static class VideoExporter
                 StageStat.From("読み戻す", new List<double>()),
                 StageStat.From("透かし", new List<double>()),
                 StageStat.From("エンコード", new List<double>()),
-                double.NaN, size, new List<(int, double, ulong, double)> { (0, t, hash, source.MouthWeight) }, 0, 0);
+                double.NaN, size, new List<(int, double, ulong, double)> { (0, t, hash, source.MouthWeight) });
             return new Outcome(true, $"静止画を書いた（{w}×{h}・{size / 1048576.0:0.0}MB・{total.Elapsed.TotalSeconds:0.0}秒）", stats, OutcomeKind.Ok);
         }
         catch (Exception ex)
