@@ -1,6 +1,7 @@
 /*
  * Lets the asset page's views, built in code, be adjusted inside the expression that makes them:
- * Press runs the given setter on the view and hands the same view back.
+ * Press runs the given setter on the view and hands the same view back, and Id does so with the
+ * view's AutomationId.
  */
 using Microsoft.Maui.Controls;
 
@@ -14,4 +15,7 @@ internal static class ViewPress
         set(view);
         return view;
     }
+
+    /// <summary>AutomationId を id にして、同じ物を返す。</summary>
+    internal static T Id<T>(this T view, string id) where T : View => view.Press(v => v.AutomationId = id);
 }

@@ -33,11 +33,11 @@ public sealed class QrListPage : ContentPage
 
     // ── 画面 ──
     internal readonly Label StatusLabel = new Label { FontSize = 13, LineBreakMode = LineBreakMode.WordWrap }
-        .Press(v => v.AutomationId = "qr_list_status");
+        .Id("qr_list_status");
     /// <summary>
     /// Holds the slots-and-used summary and is blanked when loading fails.
     /// </summary>
-    private readonly Label _slots = new Label { FontSize = 15, FontAttributes = FontAttributes.Bold }.Press(v => v.AutomationId = "qr_list_slots");
+    private readonly Label _slots = new Label { FontSize = 15, FontAttributes = FontAttributes.Bold }.Id("qr_list_slots");
     private readonly VerticalStackLayout _orgs = new() { Spacing = 2 };
     /// <summary>
     /// Starts hidden. LoadAsync shows it only when the next subscription has fewer slots than are
@@ -45,9 +45,9 @@ public sealed class QrListPage : ContentPage
     /// </summary>
     private readonly Label _down = new Label
     { FontSize = 13, LineBreakMode = LineBreakMode.WordWrap, TextColor = Theme.DangerText, IsVisible = false }
-        .Press(v => v.AutomationId = "qr_list_down");
-    private readonly VerticalStackLayout _active = new VerticalStackLayout { Spacing = 6 }.Press(v => v.AutomationId = "qr_list_active");
-    private readonly VerticalStackLayout _stopped = new VerticalStackLayout { Spacing = 4 }.Press(v => v.AutomationId = "qr_list_stopped");
+        .Id("qr_list_down");
+    private readonly VerticalStackLayout _active = new VerticalStackLayout { Spacing = 6 }.Id("qr_list_active");
+    private readonly VerticalStackLayout _stopped = new VerticalStackLayout { Spacing = 4 }.Id("qr_list_stopped");
     /// <summary>
     /// Stays hidden until at least one stopped row is added, so an empty stopped section has no
     /// heading.
@@ -73,7 +73,7 @@ public sealed class QrListPage : ContentPage
     {
         Title = Str.QrList_Title;
 
-        var close = new Button { Text = Str.Common_Close, FontSize = 14 }.Press(v => v.AutomationId = "qr_list_close");
+        var close = new Button { Text = Str.Common_Close, FontSize = 14 }.Id("qr_list_close");
         close.Clicked += async (_, _) => await CloseAsync();
 
         Content = new ScrollView { Content = new VerticalStackLayout
@@ -217,7 +217,7 @@ public sealed class QrListPage : ContentPage
             {
                 Text = Str.QrList_Row(NameOf(q) + (where is null ? "" : $"（{where}）"), Day(q.Created), Day(q.SigExpires)),
                 FontSize = 13, LineBreakMode = LineBreakMode.WordWrap,
-            }.Press(v => v.AutomationId = "qr_row_" + q.QrId);
+            }.Id("qr_row_" + q.QrId);
             name.VerticalOptions = LayoutOptions.Center;
             grid.Add(name, 0, 0);
 
@@ -228,7 +228,7 @@ public sealed class QrListPage : ContentPage
                 FontSize = 13, Padding = new Thickness(10, 4),
                 BackgroundColor = _armed == q.QrId ? Theme.DangerText : null,
                 TextColor = _armed == q.QrId ? Colors.White : null,
-            }.Press(v => v.AutomationId = "qr_stop_" + q.QrId);
+            }.Id("qr_stop_" + q.QrId);
             var id = q.QrId;
             stop.Clicked += async (_, _) => await StopClickedAsync(id);
             // The indexer overwrites, so with a duplicate QrId only the last button is kept.
@@ -247,7 +247,7 @@ public sealed class QrListPage : ContentPage
             {
                 Text = Str.QrList_RowStopped(NameOf(q), Day(q.Stopped), why),
                 FontSize = 12, TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap,
-            }.Press(v => v.AutomationId = "qr_stopped_" + q.QrId));
+            }.Id("qr_stopped_" + q.QrId));
         }
         LoadCount++;
     }
