@@ -389,10 +389,7 @@ public partial class RbfxTestPage : ContentPage
         string urhoStatus = "skip";
         string bridgeStatus = "skip";
         if (urhoExists) {
-            // Where no "libdl" can be bound (glibc ships only libdl.so.2) dlopen itself is missing,
-            // which counts as a failed dlopen.
-            try { urhoStatus = DlOpen(urhoPath, RtldLazy | RtldGlobal) != IntPtr.Zero ? "OK(global)" : "FAIL(dlopen)"; }
-            catch (DllNotFoundException) { urhoStatus = "FAIL(dlopen)"; }
+            urhoStatus = DlOpen(urhoPath, RtldLazy | RtldGlobal) != IntPtr.Zero ? "OK(global)" : "FAIL(dlopen)";
         }
         if (bridgeExists) {
             try {

@@ -800,10 +800,7 @@ public abstract class RbfxHostPage : ContentPage
         // here.
         if (System.IO.File.Exists(rbfxPath))
         {
-            // Where no "libdl" can be bound (glibc ships only libdl.so.2) dlopen itself is missing,
-            // which counts as a failed dlopen.
-            try { _ = DlOpen(rbfxPath, RtldLazy | RtldGlobal); }
-            catch (DllNotFoundException) { }
+            _ = DlOpen(rbfxPath, RtldLazy | RtldGlobal);
         }
 
         // A missing bridge library or a load failure makes this attempt fail, and the retry loop

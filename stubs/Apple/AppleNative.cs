@@ -1,7 +1,8 @@
 /*
  * Stands in for the Apple system libraries the app opens by path (/usr/lib/libobjc.dylib and the
  * CoreMedia framework): when the default search can't find them, the host hands over
- * libapple_stand_in.so, built from native/apple_stand_in.c beside the program.
+ * libapple_stand_in.so, built from native/apple_stand_in.c beside the program. For "libdl"
+ * (libdl.dylib on Apple; glibc ships only libdl.so.2) it hands over the system's libdl.so.2.
  */
 using System;
 using System.IO;
@@ -31,6 +32,7 @@ public static class AppleNative
 
     static IntPtr Resolve(Assembly assembly, string name)
     {
+        if (name == "libdl") return NativeLibrary.TryLoad("libdl.so.2", out var dl) ? dl : IntPtr.Zero;
         if (Array.IndexOf(Names, name) < 0) return IntPtr.Zero;
         if (_handle == IntPtr.Zero)
         {
