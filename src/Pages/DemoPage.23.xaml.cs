@@ -168,7 +168,7 @@ public partial class DemoPage
     {
         // A broken scene only selects the scene and shows the reason. No panel state changes, and
         // false is returned.
-        if (await SceneUnfitReasonAsync(sceneId) is { } reason)
+        if (await _scene!.SceneUnfitReasonAsync(sceneId) is { } reason)
         {
             _uiSceneId = sceneId;
             SceneUnfit(reason);
@@ -176,7 +176,7 @@ public partial class DemoPage
             return false;
         }
         // Only the first recordable clip of the scene is used.
-        var clip = RecordsOf(sceneId).FirstOrDefault();
+        var clip = _scene.RecordsOf(sceneId).FirstOrDefault();
         if (clip is null) { Log($"[Record] 場面(scene_id={sceneId})：録音できる区画がない"); return false; }
         _recSceneId = sceneId;
         _recClip = clip;
@@ -185,7 +185,7 @@ public partial class DemoPage
         _recIndex = 0;
         // Any alignment from a previous clip is dropped, so no stale start times are shown.
         _recAlign = null;
-        RecordSceneName.Text = sceneId;
+        RecordSceneName.Text = _scene.OpenScene()?.Name ?? sceneId;
         RecordStatus.Text = "";
         RecordWarn.IsVisible = false;
         RecordPanel.IsVisible = true;

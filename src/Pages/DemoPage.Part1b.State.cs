@@ -22,8 +22,8 @@ public partial class DemoPage
 	// 平面図で置き直した、並んでいる人たちの場所（役者の番号ごと）。
 	private readonly Dictionary<int, ScenePlayer.Place> _planCrowdPlaces = new();
 
-	// 録音できる区画の台詞（区画のファイル名ごと）。
-	private readonly Dictionary<string, List<string>> _clipTexts = new(StringComparer.Ordinal);
+	// 録音できる区画の台詞（区画のファイル名ごと、場面の組み立てが持つ）。
+	private Dictionary<string, List<string>> _clipTexts => _scene.ClipTexts;
 
 	// 速さを測る合成に渡す台詞（読みの形の文）。
 	private readonly List<string> _speechTexts = new();
