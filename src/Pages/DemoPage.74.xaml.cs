@@ -20,7 +20,7 @@ public partial class DemoPage : RbfxHostPage
 {
 	/// <summary>Writes a short check-only preview scene for one catalog asset, using the first sample
 	/// actor's appearance (or a default body when there are no samples).</summary>
-	private async Task RenderAssetPreviewAsync(Asset asset, IReadOnlyList<string>? arguments = null)
+	protected override async Task RenderAssetPreviewAsync(Asset asset, DemoMode? mode = null, IReadOnlyList<string>? arguments = null)
 	{
 		// Deep-cloning the first sample's appearance lets the sit branch below change garments
 		// without altering the stored sample.
@@ -99,7 +99,7 @@ public partial class DemoPage : RbfxHostPage
 
 	/// <summary>Waits until the renderer has ticked the given number of frames (giving up after 20 s,
 	/// or after 2 s without any draw) and logs how long that took.</summary>
-	private async Task WaitForFirstDrawAsync(int frames)
+	protected override async Task WaitForFirstDrawAsync(int frames)
 	{
 		// Setting ATOI_FIRST_DRAW_WAIT to 0 skips both the wait and the log.
 		if(Environment.GetEnvironmentVariable("ATOI_FIRST_DRAW_WAIT") == "0") return;

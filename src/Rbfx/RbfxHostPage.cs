@@ -963,6 +963,12 @@ public abstract class RbfxHostPage : ContentPage
     {
     }
 
+    /// <summary>Writes a preview scene for one catalog asset; a page that previews assets does it.</summary>
+    protected virtual Task RenderAssetPreviewAsync(NorroRia.Studio.AssetCatalog.Asset asset, DemoMode? mode = null, IReadOnlyList<string>? arguments = null) => Task.CompletedTask;
+
+    /// <summary>Waits until the engine has ticked the given number of frames; a page that waits for them does it.</summary>
+    protected virtual Task WaitForFirstDrawAsync(int frames) => Task.CompletedTask;
+
     internal bool EngineSuspended => engineSuspended_;
 
     internal int EngineSuspendCount { get; private set; }
