@@ -196,16 +196,17 @@ public static class SceneCamera
     }
 
     /// <summary>Keeps the pose's direction and look point and sets its distance so every point
-    /// sits inside the picture with <paramref name="marginPercent"/> of it to spare. With a
+    /// sits inside the picture with <paramref name="marginPercent"/> of it to spare, and the camera
+    /// no nearer the look point than <paramref name="nearest"/> metres (0.05 when null). With a
     /// backdrop, the camera stays in front of it.</summary>
-    public static Pose FitPoints(Pose pose, IReadOnlyList<Vector3> points, float aspect, Backdrop? backdrop, float marginPercent)
+    public static Pose FitPoints(Pose pose, IReadOnlyList<Vector3> points, float aspect, float? nearest, float marginPercent, Backdrop? backdrop = null)
     {
         if (points.Count == 0) return pose;
         var (fwd, right, up) = Basis(pose);
         float tv = MathF.Tan(FovDeg * MathF.PI / 360f) * (1 - marginPercent / 50f);
         float th = tv * aspect;
         // For each point, the distance from the look point along −fwd that puts it on the edge.
-        float need = 0.05f;
+        float need = nearest ?? 0.05f;
         foreach (var p in points)
         {
             var d = p - pose.Look;
@@ -354,7 +355,7 @@ public static class SceneCamera
                 var (bottom, top) = FrameSpan(view.Fit is { } f && Array.IndexOf(Frames, f) >= 0 ? f : "full_body", a);
                 pts.Add(a.Base + new Vector3(0, bottom, 0));
                 pts.Add(a.Base + new Vector3(0, top, 0));
-                var fitted = FitPoints(pose, pts, aspect, backdrop, 4f);
+                var fitted = FitPoints(pose, pts, aspect, null, 4f, backdrop);
                 if (fitted.Distance > pose.Distance + 1e-3f)
                     return (fitted, string.Format(CultureInfo.InvariantCulture, "視点「{0}」から {1:0.00}m 下がった（{2} が入るように）", view.Id, fitted.Distance - pose.Distance, string.Join("・", keys)));
                 if (fitted.Distance < pose.Distance * FitPropsPullWhenShortFrom) return (fitted, null);
@@ -365,7 +366,7 @@ public static class SceneCamera
         {
             var (bottom, top) = FrameSpan(fit, a);
             var pts = new[] { a.Base + new Vector3(0, bottom, 0), a.Base + new Vector3(0, top, 0) };
-            var fitted = FitPoints(pose, pts, aspect, backdrop, 4f);
+            var fitted = FitPoints(pose, pts, aspect, null, 4f, backdrop);
             if (fitted.Distance > pose.Distance + 1e-3f)
                 return (fitted, string.Format(CultureInfo.InvariantCulture, "視点「{0}」から {1:0.00}m 下がった（{2} が入るように）", view.Id, fitted.Distance - pose.Distance, fit));
         }

@@ -90,7 +90,7 @@ public partial class DemoPage : RbfxHostPage
                     // dividing by zero.
                     var dist = Vector3.Distance(fit.Position, fit.Look) / MathF.Max(1e-6f, Vector3.Distance(basePose.Position, basePose.Look));
                     var pts = view.FitProps.SelectMany(key => ScreenFitPoints(key) ?? Array.Empty<Vector3>()).ToList();
-                    var suited = FitPoints(basePose, pts, asp, null, 2f);
+                    var suited = FitPoints(basePose, pts, asp, 0.02f, 8f);
                     // 見切れたかどうかは、格好（枠に角を添わせる調え）以前の姿勢で見る
                     var need = PointsInFrame(suited, pts, asp, 0.02f) ? Vector3.Distance(suited.Position, suited.Look) / MathF.Max(1e-6f, Vector3.Distance(basePose.Position, basePose.Look)) : float.NaN;
                     // Points that Project cannot place are dropped, so the corner ranges cover
