@@ -141,6 +141,9 @@ public static partial class Str
     public static string Edit_Speed => Get("Edit_Speed");
     public static string Edit_Delete => Get("Edit_Delete");
     public static string Edit_DeleteTarget(object a0, object a1) => Format("Edit_DeleteTarget", a0, a1);
+    public static string Edit_Len(object a0, object a1) => Format("Edit_Len", a0, a1);
+    public static string Edit_LeftRight => Get("Edit_LeftRight");
+    public static string Edit_DefaultAuto => Get("Edit_DefaultAuto");
     public static string Edit_CannotPlace(object a0) => Format("Edit_CannotPlace", a0);
     public static string Edit_CheckingPierce => Get("Edit_CheckingPierce");
     public static string Edit_RightHand => Get("Edit_RightHand");

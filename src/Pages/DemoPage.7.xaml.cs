@@ -68,9 +68,9 @@ public partial class DemoPage : RbfxHostPage
             // Length moves in 0.5 s steps with a floor of 0.5 s and is rounded to one decimal.
             // From 0.7 s, minus gives max(0.5, 0.2) = 0.5 s, and from 2.0 s, plus gives 2.5 s.
             // checkPierce is false, so length changes skip the segment comparison.
-            adjusted.Add((Str.Edit_LengthMinus, "edit_len_minus", () => EditOpAsync(Str.Edit_LengthMinus, $"{track}/{index}", $"{dur:0.0}s", $"{Math.Max(0.5, dur - 0.5):0.0}s",
+            adjusted.Add((Str.Edit_LengthMinus, "edit_len_minus", () => EditOpAsync(Str.Edit_Len(track!, index), $"{track}/{index}", $"{dur:0.0}s", $"{Math.Max(0.5, dur - 0.5):0.0}s",
                     s => SceneEdit.SetParam(s, 0, track!, index, "duration_s", Math.Round(Math.Max(0.5, dur - 0.5), 1)), checkPierce: false)));
-            adjusted.Add((Str.Edit_LengthPlus, "edit_len_plus", () => EditOpAsync(Str.Edit_LengthPlus, $"{track}/{index}", $"{dur:0.0}s", $"{dur + 0.5:0.0}s",
+            adjusted.Add((Str.Edit_LengthPlus, "edit_len_plus", () => EditOpAsync(Str.Edit_Len(track!, index), $"{track}/{index}", $"{dur:0.0}s", $"{dur + 0.5:0.0}s",
                     s => SceneEdit.SetParam(s, 0, track!, index, "duration_s", Math.Round(dur + 0.5, 1)), checkPierce: false)));
             EditBlockControls.Children.Add(ButtonGrid(adjusted, 2));
             // The strength slider runs from 0.1 to 1 and starts at the stored weight.
@@ -88,12 +88,12 @@ public partial class DemoPage : RbfxHostPage
                 // becomes "left".
                 var cur = blkNode["side"]?.GetValue<string>();
                 var next = cur == "left" ? "right" : "left";
-                adjusted.Add((Str.Edit_Mirror, "edit_mirror", () => EditOpAsync(Str.Edit_Mirror, $"{track}/{index}", cur!, next,
+                adjusted.Add((Str.Edit_Mirror, "edit_mirror", () => EditOpAsync(Str.Edit_LeftRight, $"{track}/{index}", cur!, next,
                     s => SceneEdit.SetParam(s, 0, track!, index, "side", next))));
             }
             // Passing null intensity returns the block to automatic intensity. The log records the
             // block path as the after-value.
-            adjusted.Add((Str.Edit_ResetAuto, "edit_auto", () => EditOpAsync(Str.Edit_ResetAuto, $"{track}/{index}", "追加指定", $"{track}/{index}",
+            adjusted.Add((Str.Edit_ResetAuto, "edit_auto", () => EditOpAsync(Str.Edit_DefaultAuto, $"{track}/{index}", "追加指定", $"{track}/{index}",
                 s => SceneEdit.SetParam(s, 0, track!, index, "intensity", null))));
             EditBlockControls.Children.Add(ButtonGrid(adjusted, 2));
             var intensity = info?.Params?.Intensity;
