@@ -396,6 +396,13 @@ public partial class DemoPage : RbfxHostPage
         return (bonesCm, skinCm, shellsCm);
     }
 
+    private void OnSetEditorButtonClicked(object sender, EventArgs e)
+    {
+        // Tier gate applies only to the button, as for saving a view; the checks open the editor directly.
+        if (TierLocked(Feature.SetAndEdit)) { return; }
+        OnOpenSetEditorClicked(sender, e);
+    }
+
     private void OnOpenSetEditorClicked(object sender, EventArgs e)
     {
         SceneControls.IsVisible = false;

@@ -136,6 +136,7 @@ public partial class DemoPage : RbfxHostPage
         LockLabel(SaveSceneButton, Billing.Feature.CreateScene);
         LockLabel(TailorSaveButton, Billing.Feature.FaceAnyActor);
         LockLabel(CameraSaveViewButton, Billing.Feature.SetAndEdit);
+        LockLabel(OpenSetEditorButton, Billing.Feature.SetAndEdit);
         foreach (var b in new[] { LiveCameraButton, LiveSendButton, LiveRecvButton, LiveBoardButton, StreamStartButton })
             LockLabel(b, Billing.Feature.Live);
         // 1 行は置き場の幅に合わせる（大きさが変わるたびに直す）

@@ -194,6 +194,8 @@ public partial class DemoPage
         PlanTapAtView(_planDraw.ToView(new Vector2(x, z)));
     }
 
+    internal PointF PlanViewPointForCheck(float x, float z) => _planDraw.ToView(new Vector2(x, z));
+
     internal void PlanPickAddForCheck(string itemId)
     {
         PickPlanAddItem(itemId);

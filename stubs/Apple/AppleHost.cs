@@ -11,7 +11,7 @@
  * (then Deactivated, Stopped, Destroying and WillTerminate). Other input lines: "stop" and
  * "resume" send the app to the background and back, "open URL" opens a link in the scene, and
  * "key NAME" (right, left, up, down, pageup, pagedown, space, return, backspace) presses a key:
- * the app delegate's key command for it calls its exported selector; "tap ID" and "set ID VALUE"
+ * the app delegate's key command for it calls its exported selector; "tap ID", "tap ID X,Y" and "set ID VALUE"
  * touch the control of that automation id or shown text on the page a person sees (see
  * HostGestures.cs; an ID with spaces may stand in double quotes); "answer TEXT" queues the answer
  * for the next dialog (see HostDialogs.cs). A scroll view's scroll request moves its offset at once
@@ -113,7 +113,7 @@ public static class AppleHost
 
     static bool IsLink(string a) => Uri.TryCreate(a, UriKind.Absolute, out var u) && !u.IsFile;
 
-    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL", "tap ID", "set ID VALUE", "answer TEXT").</summary>
+    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL", "tap ID", "tap ID X,Y", "set ID VALUE", "answer TEXT").</summary>
     static void StartInputReader(MainLoop loop)
     {
         var reader = new Thread(() =>
@@ -131,7 +131,15 @@ public static class AppleHost
                         loop.Post(() => PressKey(input));
                     else if (cmd.StartsWith("tap ", StringComparison.Ordinal))
                     {
-                        var id = Unquote(cmd[4..].Trim());
+                        var rest = cmd[4..].Trim();
+                        var space = rest.LastIndexOf(' ');
+                        if (space > 0 && TryPoint(rest[(space + 1)..], out var at))
+                        {
+                            var on = Unquote(rest[..space].Trim());
+                            loop.Post(() => ForEachHost(h => HostGestures.TapPoint(h.ShownPage(), on, at)));
+                            continue;
+                        }
+                        var id = Unquote(rest);
                         loop.Post(() => ForEachHost(h => HostGestures.Tap(h.ShownPage(), id)));
                     }
                     else if (cmd.StartsWith("set ", StringComparison.Ordinal))
@@ -159,6 +167,17 @@ public static class AppleHost
         })
         { IsBackground = true, Name = "host input" };
         reader.Start();
+    }
+
+    /// <summary>"X,Y": a point in a view's own coordinates.</summary>
+    static bool TryPoint(string s, out Point at)
+    {
+        var xy = s.Split(',');
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        at = default;
+        if (xy.Length != 2 || !double.TryParse(xy[0], inv, out var x) || !double.TryParse(xy[1], inv, out var y)) return false;
+        at = new Point(x, y);
+        return true;
     }
 
     static string Unquote(string s) => s.Length >= 2 && s[0] == '"' && s[^1] == '"' ? s[1..^1] : s;

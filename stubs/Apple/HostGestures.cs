@@ -1,13 +1,14 @@
 /*
- * Stands in for a person's touches on the page the window shows (the "tap ID" and "set ID VALUE"
- * input lines). A control is found among the shown page's visible views by its automation id,
+ * Stands in for a person's touches on the page the window shows (the "tap ID", "tap ID X,Y" and
+ * "set ID VALUE" input lines). A control is found among the shown page's visible views by its automation id,
  * else by the text it shows (a button's or label's text, a radio button's content, an entry's
  * text or placeholder, a picker's chosen item or title; case aside); a disabled one takes no
  * touch. A tap lands on the middle of that view, where the topmost view that takes a tap there
  * (the view itself first) takes it: a button is pressed (Pressed, Released, Clicked), a radio
  * button checked, a switch or check box toggled, and a view with single-tap gesture recognizers
  * fires them; where no such view is laid out there, the view's nearest ancestor with tap gesture
- * recognizers takes it. Views that are input transparent (or inside a cascading one) take no
+ * recognizers takes it. "tap ID X,Y" taps that view at the point X,Y of its own bounds, and its tap
+ * gesture recognizers read that position. Views that are input transparent (or inside a cascading one) take no
  * touch. A set drags a slider to VALUE (DragStarted, ValueChanged,
  * DragCompleted), sets a stepper's value, types VALUE into an entry or editor in place of its
  * text (focused, text changed, completed as by the return key or the end of editing, unfocused;
@@ -35,6 +36,21 @@ static class HostGestures
             if (TapAt(e, page, shown)) return;
         if (TapItem(shown, id)) return;
         Console.WriteLine($"[Host] tap {id}: no enabled control of that automation id or text is shown");
+    }
+
+    /// <summary>Taps the first shown view of that automation id (else text) at the point in its own coordinates: its tap gesture recognizers read that position.</summary>
+    public static void TapPoint(Page? page, string id, Point at)
+    {
+        if (page is null) return;
+        foreach (var e in Find(Shown(page), id))
+        {
+            if (e is not View view || !Takes(e, page) || Bounds(e, page) is not { } b) continue;
+            // The position relative to another element, or to the page when none is given.
+            Point? Position(IElement? to) => to is VisualElement v && Bounds(v, page) is { } r
+                ? new Point(b.X + at.X - r.X, b.Y + at.Y - r.Y) : new Point(b.X + at.X, b.Y + at.Y);
+            if (Tapped(view, Position)) return;
+        }
+        Console.WriteLine($"[Host] tap {id} {at.X},{at.Y}: no shown view of that automation id or text takes a tap there");
     }
 
     /// <summary>Gives the first shown slider, stepper, entry, editor or picker of that automation id (else text) the value.</summary>
@@ -144,11 +160,11 @@ static class HostGestures
     }
 
     /// <summary>Fires the view's single-tap gesture recognizers; false when it has none.</summary>
-    static bool Tapped(View view)
+    static bool Tapped(View view, Func<IElement?, Point?>? position = null)
     {
         var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>()
             .Where(t => t.NumberOfTapsRequired == 1 && t.Buttons.HasFlag(ButtonsMask.Primary)).ToList();
-        foreach (var t in taps) SendTapped.Invoke(t, new object?[] { view, null });
+        foreach (var t in taps) SendTapped.Invoke(t, new object?[] { view, position });
         return taps.Count > 0;
     }
 

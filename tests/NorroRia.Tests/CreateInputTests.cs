@@ -1,0 +1,105 @@
+// The Create page's jobs driven from the program's start with the host's input lines only: a
+// photo picked for the wall, the narration recorder on a fresh data folder, the camera's orbit
+// and zoom buttons, and the set editor (locked on the free tier) whose floor plan moves a prop.
+using Microsoft.Maui.Controls;
+using NorroRia.Billing;
+using NorroRia.Pages;
+using Xunit;
+
+namespace NorroRia.Tests;
+
+public class CreateInputTests
+{
+    static AppRun OpenSample(params (string, string)[] env)
+    {
+        var run = new AppRun([("ATOI_DL_BASE", DemoEditTests.NoStore()), .. env]);
+        run.WaitFor("[Studio] カード 5 枚", 60);
+        run.Send("tap Talk");
+        run.Send("tap Narrated sample");
+        run.WaitFor("[Demo] Opened \"Narrated sample\"", 90);
+        return run;
+    }
+
+    [Fact]
+    public void APhotoPickedForTheWallBecomesTheSetBehindTheScene()
+    {
+        var png = Path.Combine(Directory.CreateTempSubdirectory("wall").FullName, "beach.png");
+        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(96, 64, new SixLabors.ImageSharp.PixelFormats.Rgba32(40, 120, 200)))
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, png);
+        using var run = OpenSample(("ATOI_PICK_FILES", png));
+        run.Send("tap wall_photo");
+        Assert.Contains("96×64", run.WaitFor("[Set] 写真の壁を作った：", 60));
+        run.Quit();
+    }
+
+    [Fact]
+    public void TheNarrationRecorderOpensOnAFreshDataFolder()
+    {
+        using var run = OpenSample();
+        run.Send("tap record_open");
+        run.WaitFor("[Record] 録音アプリを開いた（scene_id=demo_narrated", 30);
+        run.Quit();
+    }
+}
+
+[Collection(nameof(TierTests))]
+public class CreateInputHostTests
+{
+    static T OnMain<T>(Func<T> read)
+    {
+        var done = new TaskCompletionSource<T>();
+        Application.Current!.Dispatcher.Dispatch(() => done.SetResult(read()));
+        return done.Task.Result;
+    }
+
+    static DemoPage OpenSample(Action<string> send, OnHost.Output output)
+    {
+        send("tap Talk");
+        send("tap Narrated sample");
+        output.WaitFor("[Demo] Opened \"Narrated sample\"", 90);
+        return DemoPage.Instance!;
+    }
+
+    [Fact]
+    public void TheCameraOrbitsAndZoomsByItsButtons()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            var d = OpenSample(send, output);
+            var (az, dist) = OnMain(() => (d.OrbitAngles.azimuth, d.OrbitDistance));
+            send("tap orbit_left");
+            send("tap zoom_in");
+            for (var i = 0; i < 50 && OnMain(() => d.OrbitDistance) == dist; i++) Thread.Sleep(100);
+            Assert.Equal((az - 20, dist * 0.85f), OnMain(() => (d.OrbitAngles.azimuth, d.OrbitDistance)));
+        });
+    }
+
+    [Fact]
+    public void TheSetEditorIsLockedOnTheFreeTierAndOnCreatorItsFloorPlanMovesAProp()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            // A song sample: its singers stand, so its set's props move (a seated actor holds them).
+            send("tap Song");
+            send("tap Male chorus sample");
+            output.WaitFor("[Demo] Opened ", 90);
+            var d = DemoPage.Instance!;
+            send("tap set_editor_open");
+            output.WaitFor("[Tier] 錠の案内：SetAndEdit");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap set_editor_open");
+            send("tap Plan");
+            output.WaitFor("[Plan] 平面図を出した");
+            // The second chair of the bundled room (at its edge away from the singer beside it), then a clear spot in front of it.
+            string At(float x, float z) => OnMain(() => d.PlanViewPointForCheck(x, z)) is var p ? FormattableString.Invariant($"{p.X:0.#},{p.Y:0.#}") : "";
+            send("tap floor_plan " + At(0.8f, 0.05f));
+            output.WaitFor("[Plan] 選んだ：prop:chair2");
+            // Looked at again: the plan is laid out and drawn anew once the chair is chosen.
+            Thread.Sleep(500);
+            send("tap floor_plan " + At(0.7f, -1.5f));
+            Assert.EndsWith("→ (0.70,-1.50)", output.WaitFor("[Plan] 物 chair2 を置いた："));
+        });
+    }
+}
