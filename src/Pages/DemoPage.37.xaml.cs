@@ -353,7 +353,7 @@ public partial class DemoPage : RbfxHostPage
             List<int> wigs = !string.IsNullOrEmpty(wigEnv)
                 ? wigEnv.Split(',').Select(ParseWigIndex).Where(i => i > 0).ToList()
                 : Enumerable.Range(1, Math.Min(3, _wigFiles.Length)).ToList();
-            Log("[Appear] メイク " + string.Join("・", makeups.Select(i => MakeupName(_makeups[i - 1]))) + "／カツラ " + string.Join("・", wigs.Select(i => WigName(_wigFiles[i - 1]))));
+            Log("[Appear] メイク " + string.Join("・", makeups.Select(MakeupName)) + "／カツラ " + string.Join("・", wigs.Select(WigName)));
 
             _running = false;
             _cameraFollowsScene = false;
@@ -430,4 +430,8 @@ public partial class DemoPage : RbfxHostPage
             Log("[Appear] ===== 外見の切り替え 終了 =====");
         }
     }
+
+    // 1 始まりの番号で引くメイクとカツラの名
+    string MakeupName(int i) => MakeupName(_makeups[i - 1]);
+    string WigName(int i) => WigName(_wigFiles[i - 1]);
 }

@@ -18,6 +18,7 @@ using NorroRia.Pattern.Fabric;
 using NorroRia.Rbfx;
 using NorroRia.Storage;
 using NorroRia.Ui;
+using CoreGraphics;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Layouts;
