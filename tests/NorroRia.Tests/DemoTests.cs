@@ -127,8 +127,8 @@ public class DemoTests
         using var run = Run("nudity", ("ATOI_NUDITY_AUDIT", "1"), ("ATOI_NUDITY_OUT", outDir));
         run.WaitFor("[Nudity] ===== 終わり", 240);
         run.Quit();
-        // The guard counts each frame it sees before a tick; none is bare.
-        Assert.Contains(run.Lines, l => l.StartsWith("[Nudity] 表 服なし") && int.Parse(l.Split('\t')[2]) > 0);
+        // The guard counts each frame with a body it sees before a tick; none is bare.
+        Assert.Contains(run.Lines, l => l.StartsWith("[Nudity] 表 服なし") && int.Parse(l.Split('\t')[3]) > 0);
         Assert.Contains(run.Lines, l => l.StartsWith("[Nudity] まとめ：裸のコマ 合計 0"));
     }
 
