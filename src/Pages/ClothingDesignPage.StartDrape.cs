@@ -77,13 +77,15 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             indices[t * 3 + 1] = (uint)triangles[t][1];
             indices[t * 3 + 2] = (uint)triangles[t][2];
         }
-        var created = RbfxBridge.ClothCreateFromMesh(worldVertices, indices, out ulong sim);
+        // The links take their lengths from the garment's own shape; the particles then start at its start pose.
+        var created = RbfxBridge.ClothCreateFromMesh(garment.Vertices.Select(ToEngineVector).ToArray(), indices, out ulong sim);
         if (created != RbfxApiResult.Ok)
         {
             SetStatus($"ドレープ失敗: 布を作れない（{created}）", RbfxBridge.GetLastError());
             return;
         }
         _clothSim = sim;
+        RbfxBridge.ClothSetParticlePositions(sim, worldVertices);
 
         // 体に当たる：人体メッシュと体のカプセル
         if (RbfxSceneUtilities.TryGetMeshDataFromStaticModel(_bodyStaticModelHandle, 0,

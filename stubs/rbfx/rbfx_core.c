@@ -2133,6 +2133,7 @@ typedef struct
     Tether *tethers;
     uint32_t meshContacts;
     RbfxVector3 *body;         /* the body mesh it collides with (rbfx_cloth_set_mesh_collider) */
+    RbfxVector3 *bodyLo, *bodyHi;   /* each body triangle's box */
     uint32_t *bodyTris, *bodySeen, bodyStamp;
     uint32_t bodyCount, bodyTriCount;
     int *bodyClosed;
@@ -2266,7 +2267,7 @@ RBFX_API int rbfx_cloth_release(uint64_t h)
     RBFX_LOCK();
     GET_CLOTH(c, h);
     free(c->pos); free(c->prev); free(c->fixed); free(c->tris); free(c->links); free(c->capsules); free(c->tethers);
-    free(c->body); free(c->bodyTris); free(c->bodyClosed); free(c->bodySeen); GridFree(&c->bodyGrid);
+    free(c->body); free(c->bodyTris); free(c->bodyClosed); free(c->bodySeen); free(c->bodyLo); free(c->bodyHi); GridFree(&c->bodyGrid);
     c->alive = 0;
     return RBFX_OK;
 }
@@ -2422,7 +2423,10 @@ static int CellOf(float v, float s) { return (int)floorf(v / s); }
 static void GridBuild(Grid *g, float s, uint32_t n, const RbfxVector3 *lo, const RbfxVector3 *hi)
 {
     g->s = s;
-    g->buckets = n * 2 + 1;
+    uint64_t cells = 0;   /* twice as many buckets as the cells the boxes cover keeps each bucket short */
+    for (uint32_t i = 0; i < n; i++)
+        cells += (uint64_t)(CellOf(hi[i].X, s) - CellOf(lo[i].X, s) + 1) * (CellOf(hi[i].Y, s) - CellOf(lo[i].Y, s) + 1) * (CellOf(hi[i].Z, s) - CellOf(lo[i].Z, s) + 1);
+    g->buckets = (uint32_t)(cells * 2 + 1);
     g->start = (uint32_t *)calloc(g->buckets + 1, sizeof(uint32_t));
     uint32_t *fill = (uint32_t *)calloc(g->buckets + 1, sizeof(uint32_t));
     g->items = NULL;
@@ -2471,8 +2475,9 @@ RBFX_API int rbfx_cloth_set_mesh_collider(uint64_t h, const RbfxVector3 *vertice
         return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "mesh collider of %u vertices and %u indices", vertexCount, indexCount);
     for (uint32_t i = 0; i < indexCount; i++)
         if (indices[i] >= vertexCount) return rbfx_stub_fail(RBFX_OUT_OF_RANGE, "collider index %u of %u vertices", indices[i], vertexCount);
-    free(c->body); free(c->bodyTris); free(c->bodyClosed); free(c->bodySeen); GridFree(&c->bodyGrid);
+    free(c->body); free(c->bodyTris); free(c->bodyClosed); free(c->bodySeen); free(c->bodyLo); free(c->bodyHi); GridFree(&c->bodyGrid);
     memset(&c->bodyGrid, 0, sizeof c->bodyGrid);
+    c->bodyLo = c->bodyHi = NULL;
     c->bodyCount = vertexCount;
     c->bodyTriCount = indexCount / 3;
     c->bodyMargin = margin;
@@ -2517,7 +2522,8 @@ RBFX_API int rbfx_cloth_set_mesh_collider(uint64_t h, const RbfxVector3 *vertice
     }
     c->bodyOutward = volume < 0 ? -1.f : 1.f;
     GridBuild(&c->bodyGrid, c->bodyReach, c->bodyTriCount, lo, hi);
-    free(lo); free(hi); free(edges); free(sorted);
+    c->bodyLo = lo; c->bodyHi = hi;
+    free(edges); free(sorted);
     return RBFX_OK;
 }
 
@@ -2545,6 +2551,9 @@ static int BodyNearest(Cloth *c, RbfxVector3 p, RbfxVector3 *at, RbfxVector3 *no
                         uint32_t k = g->items[e];
                         if (c->bodySeen[k] == stamp) continue;
                         c->bodySeen[k] = stamp;
+                        RbfxVector3 lo = c->bodyLo[k], hi = c->bodyHi[k];   /* a box farther than the nearest so far holds nothing nearer */
+                        RbfxVector3 out = V3(fmaxf(fmaxf(lo.X - p.X, p.X - hi.X), 0), fmaxf(fmaxf(lo.Y - p.Y, p.Y - hi.Y), 0), fmaxf(fmaxf(lo.Z - p.Z, p.Z - hi.Z), 0));
+                        if (Dot(out, out) > (best + 1e-4f) * (best + 1e-4f)) continue;
                         const uint32_t *tk = t + k * 3;
                         RbfxVector3 q = ClosestOnTriangle(p, v[tk[0]], v[tk[1]], v[tk[2]]);
                         float d = Length(Sub(p, q));
@@ -2563,7 +2572,7 @@ static int BodyNearest(Cloth *c, RbfxVector3 p, RbfxVector3 *at, RbfxVector3 *no
     return 1;
 }
 
-/* Verlet integration with distance links, tethers and capsule push-out; then, once a step, a
+/* Verlet integration with distance links, tethers and capsule push-out; then, each substep, a
    particle found inside the body mesh is put back on its surface, the collider's margin out. */
 RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t substeps, uint32_t iterations)
 {
@@ -2574,6 +2583,10 @@ RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t
     if (iterations == 0) iterations = 1;
     float sdt = dt / (float)substeps;
     c->meshContacts = 0;
+    /* How far each particle is clear of the body; it is looked up again once it has moved that far. */
+    float *clear = (float *)malloc((c->count + 1) * sizeof(float));
+    RbfxVector3 *from = (RbfxVector3 *)malloc((c->count + 1) * sizeof(RbfxVector3));
+    for (uint32_t i = 0; i < c->count; i++) { clear[i] = 0; from[i] = c->pos[i]; }
     for (uint32_t s = 0; s < substeps; s++)
     {
         for (uint32_t i = 0; i < c->count; i++)
@@ -2618,15 +2631,17 @@ RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t
                     c->meshContacts++;
                 }
             }
+            RbfxVector3 q, n;
+            float d;
+            int in;
+            if (c->fixed[i] || Length(Sub(c->pos[i], from[i])) < clear[i]) continue;
+            int found = BodyNearest(c, c->pos[i], &q, &n, &d, &in);
+            if (found && in) c->pos[i] = Add(q, Scale(n, c->bodyMargin));
+            from[i] = c->pos[i];
+            clear[i] = !found ? c->bodyReach : in ? 0 : d;
         }
     }
-    for (uint32_t i = 0; i < c->count; i++)
-    {
-        RbfxVector3 q, n;
-        float d;
-        int in;
-        if (!c->fixed[i] && BodyNearest(c, c->pos[i], &q, &n, &d, &in) && in) c->pos[i] = Add(q, Scale(n, c->bodyMargin));
-    }
+    free(clear); free(from);
     return RBFX_OK;
 }
 
@@ -2672,8 +2687,8 @@ RBFX_API int rbfx_cloth_get_worst_strain_particle(uint64_t h, float *strain, uin
     return RBFX_OK;
 }
 
-/* Each particle against the body mesh: tested when a body triangle is within reach, inside (and
-   how deep) as BodyNearest tells. */
+/* Each particle the step moves (not a fixed one) against the body mesh: tested when a body
+   triangle is within reach, inside (and how deep) as BodyNearest tells. */
 static void BodyContacts(Cloth *c, uint32_t *tested, uint32_t *none, uint32_t *inside, float *avg, float *max)
 {
     *tested = *none = *inside = 0;
@@ -2684,6 +2699,7 @@ static void BodyContacts(Cloth *c, uint32_t *tested, uint32_t *none, uint32_t *i
         RbfxVector3 q, n;
         float d;
         int in;
+        if (c->fixed[i]) continue;
         if (!BodyNearest(c, c->pos[i], &q, &n, &d, &in)) { (*none)++; continue; }
         (*tested)++;
         if (!in) continue;

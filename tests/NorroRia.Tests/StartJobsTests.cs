@@ -90,6 +90,19 @@ public class StartJobsTests
     }
 
     [Fact]
+    public void ASkirtIsDrapedUntilItHangs()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "garment-save"), ("ATOI_AUTORUN", "garment-save"), ("ATOI_GARMENT", "skirt"));
+        var settled = run.WaitFor("[GarmentSave] 収束した", 120);
+        run.Quit();
+        // A skirt has no torso module: it hangs free and settles by its net change of shape after
+        // seconds of fall, not by one quiet frame.
+        var sim = System.Text.RegularExpressions.Regex.Match(settled, @"正味の形の変化.*sim([\d.]+)秒");
+        Assert.True(sim.Success, settled);
+        Assert.True(double.Parse(sim.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 2, settled);
+    }
+
+    [Fact]
     public void GarmentShotsWriteTheirPictures()
     {
         var home = Directory.CreateTempSubdirectory("home").FullName;
