@@ -2583,7 +2583,9 @@ RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t
     if (iterations == 0) iterations = 1;
     float sdt = dt / (float)substeps;
     c->meshContacts = 0;
-    /* How far each particle is clear of the body; it is looked up again once it has moved that far. */
+    /* How far each particle is clear of the body; it is looked up again once it has moved that far, and
+       in the last substep in any case: where closed parts overlap (an arm within the torso) one judged
+       clear may lie inside. A push that lands inside another part is pushed again (up to 8 times). */
     float *clear = (float *)malloc((c->count + 1) * sizeof(float));
     RbfxVector3 *from = (RbfxVector3 *)malloc((c->count + 1) * sizeof(RbfxVector3));
     for (uint32_t i = 0; i < c->count; i++) { clear[i] = 0; from[i] = c->pos[i]; }
@@ -2634,9 +2636,9 @@ RBFX_API int rbfx_cloth_step(uint64_t h, float dt, RbfxVector3 gravity, uint32_t
             RbfxVector3 q, n;
             float d;
             int in;
-            if (c->fixed[i] || Length(Sub(c->pos[i], from[i])) < clear[i]) continue;
+            if (c->fixed[i] || (s + 1 < substeps && Length(Sub(c->pos[i], from[i])) < clear[i])) continue;
             int found = BodyNearest(c, c->pos[i], &q, &n, &d, &in);
-            if (found && in) c->pos[i] = Add(q, Scale(n, c->bodyMargin));
+            for (int r = 0; r < 8 && found && in; r++) { c->pos[i] = Add(q, Scale(n, c->bodyMargin)); found = BodyNearest(c, c->pos[i], &q, &n, &d, &in); }
             from[i] = c->pos[i];
             clear[i] = !found ? c->bodyReach : in ? 0 : d;
         }
