@@ -54,7 +54,7 @@ public partial class DemoPage
         };
         foreach (var (tab, section) in sections)
             section.IsVisible = tab == id;
-        foreach (var b in TabBar.Children.OfType<Button>().Concat(RailBar.Children.OfType<Button>()))
+        foreach (var b in TabBar.Children.OfType<Button>().Concat(TopBar.Children.OfType<Button>()))
             b.BorderColor = b.ClassId == id ? Ui.Theme.Accent : Colors.Transparent;
         // そのタブの選ぶ列に枚を並べる（まだなら）
         ActivatePicksFor(id);

@@ -102,4 +102,67 @@ public class CreateInputHostTests
             Assert.EndsWith("→ (0.70,-1.50)", output.WaitFor("[Plan] 物 chair2 を置いた："));
         });
     }
+
+    [Fact]
+    public void TheVoiceCreditOfASceneMadeFromATalkScriptIsCopiedFromTheExportTab()
+    {
+        var script = Path.Combine(Directory.CreateTempSubdirectory("script").FullName, "talk.json");
+        File.WriteAllText(script, """{"schema":"atoi-script-4","title":"Hello","lines":[{"actor":"a1","text":"本を読みます。"}]}""");
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap Talk");
+            send("tap From a script");
+            output.WaitFor("[TalkUI] 結果の Popup：作れる True");
+            send("tap script_create");
+            output.WaitFor("[Studio] 頼み「talk:script」の後", 90);
+            send("tap tab_export");
+            send("tap export_copy_credit");
+            output.WaitFor("[VoiceCredits] クレジットを写した");
+            Assert.Equal("VOICEVOX:栗田まろん", Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.GetTextAsync().Result);
+        }, ("ATOI_PICK_FILES", script));
+    }
+
+    [Fact]
+    public void GlassesPickedInTheActorsWearTabAreWornOnCreatorAfterTheLockOnTheFreeTier()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap tab_actor");
+            output.WaitFor("[ActorList] 見本");
+            send("tap actor_card_sample_a1");
+            output.WaitFor("[Tailor] 開いた", 90);
+            send("tap tab_a_wear");
+            output.WaitFor("[Tier] 錠の案内：Dressup");
+            send("tap tier_lock_close");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap tab_a_wear");
+            send("tap pick_Items_glasses");
+            Assert.Contains("（今 glasses", output.WaitFor("[Item] OK glasses を付けた"));
+        });
+    }
+
+    [Fact]
+    public void APresentationScriptThatLooksAtTheScreenAndPointsOpensAndPlaysAfterTheLock()
+    {
+        var dir = Directory.CreateTempSubdirectory("script").FullName;
+        File.WriteAllText(Path.Combine(dir, "plan.json"), """
+            {"schema":"atoi-script-3","title":"Plan","slides":[{"title":"One"},{"title":"Two"}],
+             "lines":[{"text":"はじめます。今日はこの図を見ながら、順に話していきます。","slide":1,"gaze":"screen"},
+                      {"text":"次です。こちらの図の右側をご覧ください、ここが大切です。","slide":2,"point":true}]}
+            """);
+        File.Copy(DemoScriptTests.Pdf(2), Path.Combine(dir, "deck.pdf"));
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap Presentation");
+            send("tap From a script");
+            output.WaitFor("[Tier] 錠の案内：PresCreate");
+            send("tap tier_lock_close");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap From a script");
+            output.WaitFor("[ScriptUI] 結果の Popup：作れる True");
+            send("tap script_create");
+            output.WaitFor("[Demo] Opened \"Plan\"", 90);
+        }, ("ATOI_PICK_FILES", string.Join(Path.PathSeparator, Path.Combine(dir, "plan.json"), Path.Combine(dir, "deck.pdf"))));
+    }
 }
