@@ -155,14 +155,18 @@ public class CreateInputHostTests
         OnHost.RunWithInput(null, (send, output) =>
         {
             send("tap Presentation");
-            send("tap From a script");
+            send("tap sheet_pres_script");
             output.WaitFor("[Tier] 錠の案内：PresCreate");
             send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
             OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
-            send("tap From a script");
+            send("tap Presentation");
+            send("tap sheet_pres_script");
             output.WaitFor("[ScriptUI] 結果の Popup：作れる True");
             send("tap script_create");
-            output.WaitFor("[Demo] Opened \"Plan\"", 90);
+            output.WaitFor("[Demo] Opened \"pres_", 90);
+            send("tap Play");
+            output.WaitFor("[Mem] 再生の終わり", 60);
         }, ("ATOI_PICK_FILES", string.Join(Path.PathSeparator, Path.Combine(dir, "plan.json"), Path.Combine(dir, "deck.pdf"))));
     }
 }
