@@ -482,9 +482,10 @@ public partial class DemoPage : RbfxHostPage
             return null;
         }
         var current = CurrentPose();
-        var pose = SceneCamera.FitFrame(current, anchors, FrameAspect, false);
-        // The fitted pose may move the camera out; the increase, multiplied by Cm, is reported
-        // when above 0.05.
+        var fitted = SceneCamera.FitFrame(current, anchors, FrameAspect, false);
+        // The camera is kept as it stands unless the fitted pose moves it out to frame the whole
+        // body; the increase, multiplied by Cm, is reported when above 0.05.
+        var pose = fitted.Distance > current.Distance ? fitted : current;
         float pulled = (pose.Distance - current.Distance) * Cm;
         // Position and look are stored relative to anchors.Base, with look set to "floor".
         Vector3 at = pose.Position - anchors.Base;

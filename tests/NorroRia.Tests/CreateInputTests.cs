@@ -169,4 +169,38 @@ public class CreateInputHostTests
             output.WaitFor("[Mem] 再生の終わり", 60);
         }, ("ATOI_PICK_FILES", string.Join(Path.PathSeparator, Path.Combine(dir, "plan.json"), Path.Combine(dir, "deck.pdf"))));
     }
+
+    [Fact]
+    public void AViewSavedOnCreatorAfterTheLockPutsTheCameraBackWhereItWasSaved()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            var d = OpenSample(send, output);
+            send("tap camera_save_view");
+            output.WaitFor("[Tier] 錠の案内：SetAndEdit");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            // Views are kept in the user's own set: the bundled set is saved as one first.
+            send("tap set_editor_open");
+            send("tap Plan");
+            output.WaitFor("[Plan] 平面図を出した");
+            send("answer Mine");
+            send("tap plan_save_myset");
+            output.WaitFor("[MySet] 作品");
+            send("tap set_editor_back");
+            (float, float, float, float) Camera() => OnMain(() => (d.OrbitAngles.azimuth, d.OrbitAngles.elevation, d.OrbitDistance, d.OrbitCenter.Y));
+            var saved = Camera();
+            send("tap camera_save_view");
+            output.WaitFor("[SetEdit] 視点を足した：");
+            send("tap orbit_left");
+            send("tap zoom_in");
+            for (var i = 0; i < 50 && Camera().Item1 != saved.Item1 - 20; i++) Thread.Sleep(100);
+            send("tap 視点 1");
+            for (var i = 0; i < 50 && Math.Abs(Camera().Item1 - saved.Item1) > 0.1f; i++) Thread.Sleep(100);
+            var back = Camera();
+            Assert.True(Math.Abs(back.Item1 - saved.Item1) < 0.1f && Math.Abs(back.Item2 - saved.Item2) < 0.1f
+                && Math.Abs(back.Item3 - saved.Item3) < 0.5f && Math.Abs(back.Item4 - saved.Item4) < 0.5f, $"{saved} → {back}");
+        });
+    }
 }
