@@ -1,6 +1,8 @@
 // The Create page's jobs driven from the program's start with the host's input lines only: a
 // photo picked for the wall, the narration recorder on a fresh data folder, the camera's orbit
-// and zoom buttons, and the set editor (locked on the free tier) whose floor plan moves a prop.
+// and zoom buttons, and the set editor (locked on the free tier) whose floor plan moves a prop; the
+// voice credit copied from the export tab, glasses worn, a presentation script that looks at the
+// screen played, and a saved view picked again.
 using Microsoft.Maui.Controls;
 using NorroRia.Billing;
 using NorroRia.Pages;
