@@ -1,6 +1,8 @@
 // The Create page's jobs driven from the program's start with the host's input lines only: a
 // photo picked for the wall, the narration recorder on a fresh data folder, the camera's orbit
-// and zoom buttons, and the set editor (locked on the free tier) whose floor plan moves a prop.
+// and zoom buttons, and the set editor (locked on the free tier) whose floor plan moves a prop; the
+// voice credit copied from the export tab, glasses worn, a presentation script that looks at the
+// screen played, and a saved view picked again.
 using Microsoft.Maui.Controls;
 using NorroRia.Billing;
 using NorroRia.Pages;
@@ -100,6 +102,107 @@ public class CreateInputHostTests
             Thread.Sleep(500);
             send("tap floor_plan " + At(0.7f, -1.5f));
             Assert.EndsWith("→ (0.70,-1.50)", output.WaitFor("[Plan] 物 chair2 を置いた："));
+        });
+    }
+
+    [Fact]
+    public void TheVoiceCreditOfASceneMadeFromATalkScriptIsCopiedFromTheExportTab()
+    {
+        var script = Path.Combine(Directory.CreateTempSubdirectory("script").FullName, "talk.json");
+        File.WriteAllText(script, """{"schema":"atoi-script-4","title":"Hello","lines":[{"actor":"a1","text":"本を読みます。"}]}""");
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap Talk");
+            send("tap From a script");
+            output.WaitFor("[TalkUI] 結果の Popup：作れる True");
+            send("tap script_create");
+            output.WaitFor("[Studio] 頼み「talk:script」の後", 90);
+            send("tap tab_export");
+            send("tap export_copy_credit");
+            output.WaitFor("[VoiceCredits] クレジットを写した");
+            Assert.Equal("VOICEVOX:栗田まろん", Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.GetTextAsync().Result);
+        }, ("ATOI_PICK_FILES", script));
+    }
+
+    [Fact]
+    public void GlassesPickedInTheActorsWearTabAreWornOnCreatorAfterTheLockOnTheFreeTier()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap tab_actor");
+            output.WaitFor("[ActorList] 見本");
+            send("tap actor_card_sample_a1");
+            output.WaitFor("[Tailor] 開いた", 90);
+            send("tap tab_a_wear");
+            output.WaitFor("[Tier] 錠の案内：Dressup");
+            send("tap tier_lock_close");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap tab_a_wear");
+            send("tap pick_Items_glasses");
+            Assert.Contains("（今 glasses", output.WaitFor("[Item] OK glasses を付けた"));
+        });
+    }
+
+    [Fact]
+    public void APresentationScriptThatLooksAtTheScreenAndPointsOpensAndPlaysAfterTheLock()
+    {
+        var dir = Directory.CreateTempSubdirectory("script").FullName;
+        File.WriteAllText(Path.Combine(dir, "plan.json"), """
+            {"schema":"atoi-script-3","title":"Plan","slides":[{"title":"One"},{"title":"Two"}],
+             "lines":[{"text":"はじめます。今日はこの図を見ながら、順に話していきます。","slide":1,"gaze":"screen"},
+                      {"text":"次です。こちらの図の右側をご覧ください、ここが大切です。","slide":2,"point":true}]}
+            """);
+        File.Copy(DemoScriptTests.Pdf(2), Path.Combine(dir, "deck.pdf"));
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap Presentation");
+            send("tap sheet_pres_script");
+            output.WaitFor("[Tier] 錠の案内：PresCreate");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap Presentation");
+            send("tap sheet_pres_script");
+            output.WaitFor("[ScriptUI] 結果の Popup：作れる True");
+            send("tap script_create");
+            output.WaitFor("[Demo] Opened \"pres_", 90);
+            send("tap Play");
+            output.WaitFor("[Mem] 再生の終わり", 60);
+        }, ("ATOI_PICK_FILES", string.Join(Path.PathSeparator, Path.Combine(dir, "plan.json"), Path.Combine(dir, "deck.pdf"))));
+    }
+
+    [Fact]
+    public void AViewSavedOnCreatorAfterTheLockPutsTheCameraBackWhereItWasSaved()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            var d = OpenSample(send, output);
+            send("tap camera_save_view");
+            output.WaitFor("[Tier] 錠の案内：SetAndEdit");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            // Views are kept in the user's own set: the bundled set is saved as one first.
+            send("tap set_editor_open");
+            send("tap Plan");
+            output.WaitFor("[Plan] 平面図を出した");
+            send("answer Mine");
+            send("tap plan_save_myset");
+            output.WaitFor("[MySet] 作品");
+            send("tap set_editor_back");
+            (float, float, float, float) Camera() => OnMain(() => (d.OrbitAngles.azimuth, d.OrbitAngles.elevation, d.OrbitDistance, d.OrbitCenter.Y));
+            var saved = Camera();
+            send("tap camera_save_view");
+            output.WaitFor("[SetEdit] 視点を足した：");
+            send("tap orbit_left");
+            send("tap zoom_in");
+            for (var i = 0; i < 50 && Camera().Item1 != saved.Item1 - 20; i++) Thread.Sleep(100);
+            send("tap 視点 1");
+            for (var i = 0; i < 50 && Math.Abs(Camera().Item1 - saved.Item1) > 0.1f; i++) Thread.Sleep(100);
+            var back = Camera();
+            Assert.True(Math.Abs(back.Item1 - saved.Item1) < 0.1f && Math.Abs(back.Item2 - saved.Item2) < 0.1f
+                && Math.Abs(back.Item3 - saved.Item3) < 0.5f && Math.Abs(back.Item4 - saved.Item4) < 0.5f, $"{saved} → {back}");
         });
     }
 }
