@@ -1,8 +1,9 @@
 /*
  * What ReassembleAsync puts on stage after the hidden body triangles change: Template.Build takes
- * the assembler made from the current one and gives its main part, AddMainPart puts the part's
- * hidden mask on the body, EnsureRenderer has the page's animator drive the new assembler, and
- * Main words the outcome for the status label under the scene's name.
+ * the assembler made from the current one and gives its main part, AddMainPart takes the old item
+ * parts off and puts the part's hidden mask on the body, EnsureRenderer has the page's animator
+ * drive the new assembler, and Main words the outcome (with the items the page puts on) for the
+ * status label under the scene's name.
  */
 using System.Reflection;
 using NorroRia.Rbfx;
@@ -30,24 +31,31 @@ public partial class DemoPage
         public static string NameOf(string id) => id;
     }
 
-    private static class Main
+    /// <summary>Words a rebuild's outcome for the page's status label.</summary>
+    private MainText Main => new(this);
+
+    private sealed class MainText(DemoPage page)
     {
         /// <summary>An error's first line, at most 120 characters.</summary>
-        public static string ShortenError(string message) =>
+        public string ShortenError(string message) =>
             message.Split('\n')[0] is var line && line.Length > 120 ? line[..120] + "…" : line;
 
-        /// <summary>The items the rebuilt actor wears, shoes first, or "-" for none.</summary>
-        public static string ScatterSummary(PartSpec spec) =>
-            string.Join(", ", spec.Scene.Shoes.Concat(spec.Scene.Accessories).DefaultIfEmpty("-"));
+        /// <summary>The items the page puts on the rebuilt actor (their shells join after its main part).</summary>
+        public string ScatterSummary(PartSpec _) => page.ItemsLabel;
     }
 
     /// <summary>The page's animator was made on the assembler before the rebuild; it drives the new one.</summary>
     private void EnsureRenderer() =>
         typeof(SceneAnimator).GetField("_scene", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(_animator, _scene);
 
-    /// <summary>Puts the part's mask on its body; a failure throws with the reason.</summary>
+    /// <summary>
+    /// Puts the part's mask on its body; a failure throws with the reason. The rebuilt stage holds
+    /// its main part alone: the shells and cards taken over from the old one are removed, and the
+    /// caller adds the worn items' parts again.
+    /// </summary>
     private (PartSpec Spec, string Label) AddMainPart(PartSpec spec)
     {
+        spec.Scene.RemoveShells();
         var (ok, msg) = spec.Scene.SetHiddenBodyTriangles(spec.Hidden);
         return ok ? (spec, msg) : throw new InvalidOperationException(msg);
     }

@@ -1,6 +1,7 @@
 // The Create page's jobs driven from the program's start with the host's input lines only: a
 // photo picked for the wall, the narration recorder on a fresh data folder, the camera's orbit
-// and zoom buttons, and the set editor (locked on the free tier) whose floor plan moves a prop.
+// and zoom buttons, socks that hide skin (the stage rebuilt), and the set editor (locked on the
+// free tier) whose floor plan moves a prop.
 using Microsoft.Maui.Controls;
 using NorroRia.Billing;
 using NorroRia.Pages;
@@ -71,6 +72,30 @@ public class CreateInputHostTests
             send("tap zoom_in");
             for (var i = 0; i < 50 && OnMain(() => d.OrbitDistance) == dist; i++) Thread.Sleep(100);
             Assert.Equal((az - 20, dist * 0.85f), OnMain(() => (d.OrbitAngles.azimuth, d.OrbitDistance)));
+        });
+    }
+
+    [Fact]
+    public void SocksRebuildTheStageWithTheSkinUnderThemHiddenTheActorMovesOnAndACapTakesThemOff()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            var d = OpenSample(send, output);
+            var label = OnMain(() => d.FindByName<Label>("StatusLabel"));
+            var status = new List<string>();
+            label.PropertyChanged += (_, e) => { if (e.PropertyName == "Text") status.Add(label.Text); };
+            send("tap socks");
+            output.WaitFor("[Demo] Items switched");
+            // The rebuilt stage hides the 40 body triangles under the socks.
+            Assert.Contains("Stage ready: demo_narrated (items: Socks; 描かない三角形 40/1040).", OnMain(() => status.ToList()));
+            var scene = OnMain(() => (NorroRia.Rbfx.SceneAssembler)typeof(DemoPage).GetField("_scene", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(d)!);
+            RbfxMauiHost.Native.RbfxQuaternion Arm() => OnMain(() => RbfxMauiHost.Native.RbfxBridge.NodeGetWorldRotation(scene.BoneNodes["Upper_arm_R"], out var q) == 0 ? q : default);
+            var arm = Arm();
+            Thread.Sleep(1000);
+            Assert.NotEqual(arm, Arm());
+            // Taking the socks off rebuilds again: only the cap's parts are worn.
+            send("tap cap");
+            Assert.DoesNotContain("socks", output.WaitFor("[Modesty] Demo：服 殻 cap"));
         });
     }
 
