@@ -791,7 +791,8 @@ public abstract class RbfxHostPage : ContentPage
             Flags = flags,
         };
 
-        var resourcesPath = NSBundle.MainBundle.ResourcePath!;
+        var mainBundle = NSBundle.MainBundle.BundlePath;
+        var resourcesPath = System.IO.Path.Combine(mainBundle, "Contents", "Resources");
         var bridgePath = System.IO.Path.Combine(resourcesPath, "librbfx_maui_bridge.dylib");
         var rbfxPath = System.IO.Path.Combine(resourcesPath, "libUrho3D.dylib");
 
