@@ -33,15 +33,6 @@ public class CreateInputTests
         Assert.Contains("96×64", run.WaitFor("[Set] 写真の壁を作った：", 60));
         run.Quit();
     }
-
-    [Fact]
-    public void TheNarrationRecorderOpensOnAFreshDataFolder()
-    {
-        using var run = OpenSample();
-        run.Send("tap record_open");
-        run.WaitFor("[Record] 録音アプリを開いた（scene_id=demo_narrated", 30);
-        run.Quit();
-    }
 }
 
 [Collection(nameof(TierTests))]

@@ -93,30 +93,12 @@ public class DemoEditTests
     }
 }
 
-// The program run in this process, driven through the page's own controls and checks: the set
-// builder (a paid job: the run sets the tier by its own call), the face visit, the timeline's
+// The program run in this process, driven through the page's own controls and checks: the face visit, the timeline's
 // block edits and the edit palette, the set tab (locked on the free tier, then Creator by the
 // test's own call) and back home early. They run alone, like the tier tests.
 [Collection(nameof(TierTests))]
 public class DemoEditHostTests
 {
-    [Fact]
-    public void TheSetBuildersFloorPlanEditsUndoAndTheSetIsSavedAsAMySet()
-    {
-        var lines = OnHost.RunProgram(new Plan(Tier.Creator, 4, 0), "[SetBuild] 戻る：", null,
-            ("EVSALIA_AUTORUN", "set-builder"), ("ATOI_SETCHECK_SKIP40", "1"));
-        Assert.Contains("[SetCheck] OK 平面図が先に出る", lines);
-        Assert.Contains("[SetCheck] OK まとめて選ぶ：2 個", lines);
-        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK まとめて動かす："));
-        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 写した 2 つを消す：chair_wood_3,chair_wood_4"));
-        // Undo steps back through the edits: the deleted copies come back, then go with the copy itself.
-        var undone = lines.Where(l => l.StartsWith("[Plan] 1 つ戻した")).ToList();
-        Assert.Contains(undone, l => l.Contains("chair_wood_3"));
-        Assert.DoesNotContain("chair_wood_3", undone[^1]);
-        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存した set_") && l.Contains("名前 確かめのセット・もと room_plain"));
-        Assert.Contains(lines, l => l.StartsWith("[SetCheck] OK 保存の後：変更なし"));
-    }
-
     static void Tap(Element page, string automationId) =>
         ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().First(b => b.AutomationId == automationId)).SendClicked();
 

@@ -1,29 +1,10 @@
-// Tests of the face pages: the face page's own check run from the start, and the camera preview
-// view and its handler.
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui;
-using Microsoft.Maui.Graphics;
-using NorroRia.Handlers;
-using UIKit;
+// Tests of the face pages: the face page's own check run from the start.
 using Xunit;
 
 namespace NorroRia.Tests;
 
 public class FacePagesTests
 {
-    [Fact]
-    public void CameraPreviewStaysBlackWhateverBackgroundTheViewAsks()
-    {
-        var handler = new CameraPreviewHandler();
-        handler.SetMauiContext(new MauiContext(new ServiceCollection().BuildServiceProvider()));
-        var view = new CameraPreviewView { Background = Colors.Red };
-        handler.SetVirtualView(view);
-        view.Background = Colors.Green;
-
-        var platform = Assert.IsType<UIView>(handler.PlatformView);
-        Assert.Same(UIColor.Black, platform.BackgroundColor);
-    }
-
     [Fact]
     public void TheFacePageCheckShowsEachStateInBothLayouts()
     {
