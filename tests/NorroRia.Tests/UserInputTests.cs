@@ -170,7 +170,6 @@ public class UserInputPaidTests
         var png = Path.Combine(Directory.CreateTempSubdirectory("pattern").FullName, "dots.png");
         using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(64, 64, new SixLabors.ImageSharp.PixelFormats.Rgba32(200, 40, 90)))
             SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, png);
-        // The Actor page marks and locks its tool rows as it is built.
         OnHost.RunWithInput(null, (send, output) =>
         {
             send("tap Actor");
@@ -178,13 +177,12 @@ public class UserInputPaidTests
             send("tap actor_clothingDesign");
             output.WaitFor("[Tier] 錠の案内：Dressup");
             send("tap tier_lock_close");
-            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
-        });
-        OnHost.RunWithInput(CreatorPlan, (send, output) =>
-        {
-            send("tap Actor");
-            output.WaitFor("[Chrome] actor");
-            send("tap actor_clothingDesign");
+            // The Actor page keeps the lock it was built with; the tailor screen's wear tool leads there too.
+            OnHost.SetTier(CreatorPlan);
+            send("tap actor_card_sample_a1");
+            output.WaitFor("[Tailor] 開いた", 90);
+            send("tap tab_a_wear");
+            send("tap tailor_tool_wear");
             output.WaitFor("[ClothingPage] OK 準備", 90);
             send("tap Fabric");
             Thread.Sleep(1500);
