@@ -61,11 +61,11 @@ public static class SceneCamera
     /// <summary>The points framing is built from: the feet (Base), the head node's height above
     /// them, the hips' height, and how far a wig reaches above the head (NaN when unmeasured).
     /// <c>Screen</c> is the set's screen a slides cut fills.</summary>
-    public sealed record Anchors(Vector3 Base, float HeadY, float Hips, float WigUpper, ScreenFace? Screen = null)
+    public sealed record Anchors(Vector3 Base, float HeadY, float Hips, float HeadTopAboveHeadM, ScreenFace? Screen = null)
     {
         public Vector3 Head => Base + new Vector3(0, HeadY, 0);
         /// <summary>The top of the hair above the head node: the measured wig, never less than bare hair.</summary>
-        public float HeadTopAboveHead => float.IsNaN(WigUpper) ? HeadTopDefaultM : MathF.Max(HeadTopDefaultM, WigUpper);
+        public float HeadTopAboveHead => float.IsNaN(HeadTopAboveHeadM) ? HeadTopDefaultM : MathF.Max(HeadTopDefaultM, HeadTopAboveHeadM);
         public Vector3 HeadTop => Head + new Vector3(0, HeadTopAboveHead, 0);
         /// <summary>The top of the hair above the feet: the actor's height with hair.</summary>
         public float HeadTopAboveFloorM => HeadY + HeadTopAboveHead;
@@ -406,7 +406,7 @@ public static class SceneCamera
         var b = all.Aggregate(Vector3.Zero, (s, a) => s + a.Base) / all.Count;
         float floor = all.Min(a => a.Base.Y);
         var tallest = all.OrderByDescending(a => a.Base.Y + a.HeadY + a.HeadTopAboveHead).First();
-        return new Anchors(b with { Y = floor }, tallest.Base.Y + tallest.HeadY - floor, all.Average(a => a.HipsY), tallest.WigUpper);
+        return new Anchors(b with { Y = floor }, tallest.Base.Y + tallest.HeadY - floor, all.Average(a => a.HipsY), tallest.HeadTopAboveHeadM);
     }
 
     /// <summary>The picture rectangle (0–1, x0 y0 x1 y1) the slides fill in a slides cut: the whole

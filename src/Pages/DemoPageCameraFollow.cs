@@ -504,6 +504,6 @@ public partial class DemoPage
         // The new floor point sits under the head at the original floor height, head height is
         // measured from that floor, and the head-top offset is carried over unchanged.
         return new(new(head.X / Cm, spring, head.Z / Cm), head.Y / Cm - spring, leg,
-            at0.HeadTopAboveHead);
+            at0.HeadTopAboveHeadM);
     }
 }
