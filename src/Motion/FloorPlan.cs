@@ -16,7 +16,7 @@ public sealed class FloorPlan
     /// inward unit, and for a door its pivot, free edge, opening angle and the sign of its swing.</summary>
     public sealed record WallSymbol(string Kind, string? Wall, Vector2 HoleA, Vector2 HoleB, Vector2 Inward,
         Vector2? Pivot, Vector2? FreeEdge, float OpenDeg, float Sign, string Hinge, string Swing,
-        float BaseYM, float AlongM);
+        float SillM, float AlongM);
 
     public sealed record Prop(string Key, string Name, Vector2 Center, float YawDeg, Vector2[] Footprint,
         string? On, string? Locked, WallSymbol? Opening);

@@ -152,7 +152,7 @@ public partial class DemoPage : RbfxHostPage
         if (_player is null || !global::RbfxMauiHost.Native.RbfxSceneUtilities.IsHandleValid(_scene.HeadNode)) return;
         // Only items with a Rigid setting are checked, and shells whose ItemId contains '/' are
         // skipped.
-        foreach (var pair in _lastShells.Where(x => x.Item1.Rigid is not null && !x.Item2.ItemId.Contains('/')))
+        foreach (var pair in _lastShells.Where(x => x.item.Rigid is not null && !x.shell.ItemId.Contains('/')))
         {
             var (item, shell) = pair;
             var n = shell.VertexCount;

@@ -403,15 +403,17 @@ public partial class DemoPage : RbfxHostPage
         // Frames at 60 per second with both ends counted: a 3.0 s scene gives 180 + 1 = 181
         // frames.
         var frames = (int)Math.Round(_player.LengthSeconds / (1.0 / 60)) + 1;
+        // 姿勢を一通り書き出したファイルの中身
+        byte[] Record() => PoseFileBytes(leadIn, frames, bodySkin);
         // The flag stays set only across the two recordings and is cleared in finally.
         _recordingPoses = true;
         try
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            // PoseFileBytes is called twice back to back, and t1 times only the first call.
-            var first = PoseFileBytes(leadIn, frames, bodySkin);
+            // Record is called twice back to back, and t1 times only the first call.
+            var first = Record();
             var t1 = sw.ElapsedMilliseconds;
-            var second = PoseFileBytes(leadIn, frames, bodySkin);
+            var second = Record();
 
             // 内容が単位行列で始まっていること、2回走らせて同じ値になることを実行時に確かめる。
             double worstIdentity = 0;   // ずれの最大

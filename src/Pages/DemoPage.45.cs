@@ -88,8 +88,8 @@ public partial class DemoPage
             SetWallOption("sill_m", "1");
             var ho = _plan.Props.First(p => p.Key == "door").Opening;
             var wo = _plan.Props.First(p => p.Key == "window").Opening;
-            PcJudge(ho.Wall == "-x" && MathF.Abs(ho.AlongM + 0.5f) < 0.001f && wo.Wall == "+z" && MathF.Abs(wo.AlongM - 1.0f) < 0.001f && MathF.Abs(wo.BaseYM - 1.0f) < 0.001f,
-                string.Format(Inv, "F12 平面図：ドア {0} {1:0.000}m・窓 {2} {3:0.000}m 高さ {4:0.00}m", ho.Wall, ho.AlongM, wo.Wall, wo.AlongM, wo.BaseYM));
+            PcJudge(ho.Wall == "-x" && MathF.Abs(ho.AlongM + 0.5f) < 0.001f && wo.Wall == "+z" && MathF.Abs(wo.AlongM - 1.0f) < 0.001f && MathF.Abs(wo.SillM - 1.0f) < 0.001f,
+                string.Format(Inv, "F12 平面図：ドア {0} {1:0.000}m・窓 {2} {3:0.000}m 高さ {4:0.00}m", ho.Wall, ho.AlongM, wo.Wall, wo.AlongM, wo.SillM));
 
             // ── F12：組み直して戻った後も ──
             await FloorPlanPhotoSaveAsync(dir, "dw1_plan");

@@ -93,7 +93,7 @@ public partial class DemoPage : RbfxHostPage
 				: new System.Text.Json.Nodes.JsonObject { ["at"] = 0.0, ["frame"] = "full_body", ["actor"] = "a1" });
 		var path = SceneFilePath(AssetPreviewSceneId);
 		// The folder is created first, since writing into a missing directory throws.
-		System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+		System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 		await File.WriteAllTextAsync(path, scene.ToJsonString(SceneWriteOptions) + "\n");
 	}
 

@@ -97,7 +97,7 @@ public partial class DemoPage
 	private NorroRia.Motion.ScenePlayer.LightCue _lastLightCue;
 	private NorroRia.Bake.LightGarments.LivePlan _lastLivePlan;
 	private NorroRia.Motion.SceneCamera.Pose? _lastScenePose;
-	private List<(NorroRia.Appearance.AppearanceItem, NorroRia.Appearance.BodyShellBuilder.Shell)> _lastShells;
+	private List<(NorroRia.Appearance.AppearanceItem item, NorroRia.Appearance.BodyShellBuilder.Shell shell)> _lastShells;
 	private string _lastStoreDir;
 	private string _lastThumbPath;
 	private NorroRia.Studio.LearnCatalog.Entry _learn;

@@ -17,7 +17,7 @@ namespace NorroRia.Studio;
 public static class AssetCatalog
 {
     public const string Schema = "atoi-asset-catalog-1";
-    public const string Path = "studio/assets.json";
+    public const string CatalogPath = "studio/assets.json";
 
     /// <summary>種類の並び（チップの順）。</summary>
     public static readonly string[] Kinds = ["set", "prop", "outfit", "hair", "makeup", "item", "light", "motion", "sound"];
@@ -79,7 +79,7 @@ public static class AssetCatalog
     {
         try
         {
-            await using var s = await FileSystem.OpenAppPackageFileAsync(Path);
+            await using var s = await FileSystem.OpenAppPackageFileAsync(CatalogPath);
             using var reader = new StreamReader(s);
             var (list, tags, groups, problems) = Parse(await reader.ReadToEndAsync());
             _bundled = list;
@@ -89,7 +89,7 @@ public static class AssetCatalog
         }
         catch (Exception e) when (e is IOException or JsonException)
         {
-            Problems = [Path + " を読めない：" + e.Message];
+            Problems = [CatalogPath + " を読めない：" + e.Message];
         }
         foreach (var p in Problems) Console.WriteLine("[AssetCatalog] " + p);
     }
