@@ -119,7 +119,7 @@ public partial class AppShell : Shell
         }
         if (Environment.GetEnvironmentVariable("EVSALIA_AUTORUN") == "hair-items")
         {
-            Dispatcher.Dispatch(async () => await NorroRia.Pages.DemoPage.RunHairCheckAsync());
+            Dispatcher.Dispatch(async () => await NorroRia.Pages.DemoPage.RunHairItemsCheckAsync());
         }
         if (Environment.GetEnvironmentVariable("EVSALIA_AUTORUN") == "layer-fabric")
         {

@@ -3,13 +3,12 @@
  * way LyricSections.Parse does, so both lists match index for index. WavInfo and ReadStereo16 read
  * PCM WAV bytes. AlignLines matches each line's romanised letters against the recognised tokens'
  * letters (a longest common subsequence) and takes each line's times from the letters it hit;
- * LowRuns, CutFrames and CutRatios re-check runs of weak lines on a cut of the recording.
+ * LowRuns, CutFrames, CutWav and CutRatios re-check runs of weak lines on a cut of the recording.
  * LevelsAsTsv and VoiceBlocks turn the voice envelope into sung blocks, and SnapAppleB3C1 snaps the
  * aligned lines to those blocks and spreads the lines that were not heard over the gaps.
  */
 using System.Globalization;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace NorroRia.Audio;
 
@@ -57,31 +56,9 @@ public static class LyricLines
 
     // --- 歌詞 ---
 
-    /// <summary>
-    /// 歌う行だけを順に拾う。見出し【…】があれば LyricSections.Parse と同じく最初の見出しより前は捨て、
-    /// 〈…〉の印は外す（印だけの行は行にしない）。見出しが無ければ空でない行すべて。
-    /// </summary>
-    public static List<LyricLine> ParseLyrics(string text)
-    {
-        var rows = text.Split('\n').Select(r => r.Trim()).Where(r => r.Length > 0).ToList();
-        bool headed = rows.Any(r => Regex.IsMatch(r, @"^【(.+?)】$"));
-        bool inSection = !headed;
-        var list = new List<LyricLine>();
-        foreach (var row in rows)
-        {
-            if (Regex.IsMatch(row, @"^【(.+?)】$")) { inSection = true; continue; }
-            if (!inSection) continue;
-            var l = row;
-            var m = Regex.Match(l, @"^〈(.+?)〉(.*)$");
-            if (m.Success)
-            {
-                l = m.Groups[2].Value.Trim();
-                if (l.Length == 0) continue;
-            }
-            list.Add(new LyricLine(list.Count, l));
-        }
-        return list;
-    }
+    /// <summary>歌う行だけを LyricSections.Parse のとおりに順に拾う（最初の見出し【…】より前と印だけの行は行にしない）。</summary>
+    public static List<LyricLine> ParseLyrics(string text) =>
+        LyricSections.Parse(text).Lines.Select((l, i) => new LyricLine(i, l.Text)).ToList();
 
     /// <summary>突き合わせ用：小文字の英字と数字だけにする（空白・記号・アクセントは落とす）。</summary>
     public static string Norm(string s)
@@ -292,6 +269,9 @@ public static class LyricLines
         }
         return runs;
     }
+
+    /// <summary>録音の標本 ap〜aq（aq は含まない）だけの WAV。</summary>
+    public static byte[] CutWav(byte[] wav, int ap, int aq) => SongScene.CutWav(wav, ap, aq - ap, out _, out _);
 
     /// <summary>
     /// 行 p〜q を聞き直すための切り出し（標本の番号）：前の行の終わりから次の行の開始まで、前後に CutPad 秒を足す。

@@ -201,7 +201,7 @@ public static partial class SpeechLines
         {
             var (ap, aq) = LyricLines.CutFrames(aligned.Lines, p, q, totalFrames, (int)sr);
             var cutPath = Path.Combine(workDir, $"cut_{p}_{q}.wav");
-            File.WriteAllBytes(cutPath, SongScene.CutWav(wav, ap, aq - ap, out _, out _));
+            File.WriteAllBytes(cutPath, LyricLines.CutWav(wav, ap, aq));
             try
             {
                 var json = TranscribeJson(cutPath, o.Language);

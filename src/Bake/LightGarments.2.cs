@@ -43,7 +43,8 @@ public static partial class LightGarments
             // Each garment is skinned on the thread pool but awaited one at a time, so skinMs adds
             // up wall-clock time across garments.
             var baked = await Task.Run(() => BlendBakeRunner.SkinAcrossFrames(
-                g, rest[id], skinIdx[id], skinW[id], poses));
+                g, rest[id], skinIdx[id], skinW[id], poses.Matrices, poses.BoneCount, poses.Frames));
+            baked = baked with { LeadIn = poses.LeadIn, Dt = poses.Dt };
             skinMs += Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
             // Drift is the largest absolute difference over every coordinate between frame 0 and
             // the rest positions; it only goes into the notes and the baked positions are left as

@@ -31,7 +31,7 @@ public sealed class FloorPlan
 
     public string SetName { get; init; } = "";
     /// <summary>The floor's min and max corners, when the set has a floor.</summary>
-    public (Vector2, Vector2)? Floor { get; init; }
+    public (Vector2 min, Vector2 max)? Floor { get; init; }
     public bool Walls { get; init; }
     public bool RoomResizable { get; init; }
     /// <summary>Radius and arc of a cyclorama backdrop around the origin.</summary>

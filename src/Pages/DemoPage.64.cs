@@ -20,7 +20,7 @@ using Microsoft.Maui.Devices;
 public partial class DemoPage: RbfxHostPage
 {
 	/// <summary>髪・小物まわりを通しで確かめ、結果を HOk／HNg で記録する。</summary>
-	public static async Task RunHairCheckAsync()
+	public static async Task RunHairItemsCheckAsync()
 	{
 		// 画の置き場を空にしてから始める
 		_hshots = Path.Combine(Path.GetTempPath(), "atoi_hair_items");

@@ -92,23 +92,23 @@ public sealed class FloorPlanDrawable : IDrawable
             canvas.FillColor = FloorFill;
             // The world top-left corner (min X, max Y) maps to the view's top-left, so the width
             // and height passed to FillRectangle come out positive.
-            var p1 = ToView(new Vector2(fl.Item1.X, fl.Item2.Y));
-            var p2 = ToView(new Vector2(fl.Item2.X, fl.Item1.Y));
+            var p1 = ToView(new Vector2(fl.min.X, fl.max.Y));
+            var p2 = ToView(new Vector2(fl.max.X, fl.min.Y));
             canvas.FillRectangle(p1.X, p1.Y, p2.X - p1.X, p2.Y - p1.Y);
         }
         
         // Starts at the first multiple of 0.5 m at or above min; e.g. min.X = -1.3 gives
         // ceil(-2.6)/2 = -1.0. The 1e-4 tolerance keeps the last line despite float drift.
-        for (float x = MathF.Ceiling(floor.Item1.X * 2) / 2; x <= floor.Item2.X + 1e-4f; x += 0.5f)
+        for (float x = MathF.Ceiling(floor.min.X * 2) / 2; x <= floor.max.X + 1e-4f; x += 0.5f)
         {
-            var a = ToView(new Vector2(x, floor.Item1.Y)); var b = ToView(new Vector2(x, floor.Item2.Y));
+            var a = ToView(new Vector2(x, floor.min.Y)); var b = ToView(new Vector2(x, floor.max.Y));
             // The line through world zero is drawn twice as thick, marking the axis.
             canvas.StrokeSize = MathF.Abs(x) < 1e-4f ? 2 : 1;
             canvas.DrawLine(a, b);
         }
-        for (float y = MathF.Ceiling(floor.Item1.Y * 2) / 2; y <= floor.Item2.Y + 1e-4f; y += 0.5f)
+        for (float y = MathF.Ceiling(floor.min.Y * 2) / 2; y <= floor.max.Y + 1e-4f; y += 0.5f)
         {
-            var a = ToView(new Vector2(floor.Item1.X, y)); var b = ToView(new Vector2(floor.Item2.X, y));
+            var a = ToView(new Vector2(floor.min.X, y)); var b = ToView(new Vector2(floor.max.X, y));
             canvas.StrokeSize = MathF.Abs(y) < 1e-4f ? 2 : 1;
             canvas.DrawLine(a, b);
         }
@@ -119,14 +119,14 @@ public sealed class FloorPlanDrawable : IDrawable
             // The wall outline turns blue only when the room is both resizable and selected.
             canvas.StrokeColor = m.RoomResizable && Selected == "room" ? SelectColor : WallColor;
             canvas.StrokeSize = 4;
-            var wp1 = ToView(new Vector2(fl2.Item1.X, fl2.Item2.Y)); var wp2 = ToView(new Vector2(fl2.Item2.X, fl2.Item1.Y));
+            var wp1 = ToView(new Vector2(fl2.min.X, fl2.max.Y)); var wp2 = ToView(new Vector2(fl2.max.X, fl2.min.Y));
             canvas.DrawRectangle(wp1.X, wp1.Y, wp2.X - wp1.X, wp2.Y - wp1.Y);
         }
         else if (m.Floor is { } fl3 && Selected == "room")
         {
             canvas.StrokeColor = SelectColor;
             canvas.StrokeSize = 2;
-            var p1 = ToView(new Vector2(fl3.Item1.X, fl3.Item2.Y)); var p2 = ToView(new Vector2(fl3.Item2.X, fl3.Item1.Y));
+            var p1 = ToView(new Vector2(fl3.min.X, fl3.max.Y)); var p2 = ToView(new Vector2(fl3.max.X, fl3.min.Y));
             canvas.DrawRectangle(p1.X, p1.Y, p2.X - p1.X, p2.Y - p1.Y);
         }
 

@@ -2,10 +2,14 @@
 // import is locked on the free tier and, on the tier the test sets by its own call, the recogniser
 // (the speech bridge stand-in on Debian's pocketsphinx) times the scene's lines where they are
 // spoken. The song is spoken line by line with espeak-ng, with known pauses between the lines.
+// Lyrics with no section heading have no sung line on either side that the song job joins (the
+// timed lines and the lyric sections), so the song is refused for it.
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.Controls;
+using NorroRia.Audio;
 using NorroRia.Billing;
+using NorroRia.Motion;
 using NorroRia.Pages;
 using Xunit;
 
@@ -55,6 +59,23 @@ public class SongFromLyricsTests
     {
         await OnHost.Until(() => Shown(id) != null);
         Shown(id)!.SendClicked();
+    }
+
+    [Fact]
+    public void LyricsWithoutAHeadingLeaveNoSungLineToTime()
+    {
+        var dir = Directory.CreateTempSubdirectory("unheaded").FullName;
+        var song = Path.Combine(dir, "song.wav");
+        SpeakSong(song);
+        var lyrics = Path.Combine(dir, "lyrics.txt");
+        File.WriteAllText(lyrics, string.Join("\n", Lines));
+        // As the song job joins them: the lines timed on the recording, then the lyric sections.
+        var timed = SpeechLines.RunApple(song, lyrics, Path.Combine(dir, ".cut"));
+        Assert.Null(timed.Stopped);
+        var (pcm, rate, _, _) = AudioEnvelope.ReadWav(new MemoryStream(File.ReadAllBytes(song)));
+        var refused = Assert.Throws<InvalidDataException>(() => LyricSections.FromSong(LyricSections.Parse(File.ReadAllText(lyrics)),
+            timed.Lines.Select(l => l.Start).ToList(), timed.Lines.Select(l => l.End).ToList(), SongReader.Read(pcm, rate, 0.3)));
+        Assert.Equal("歌う行の無い段落がある", refused.Message);
     }
 
     [Fact]
