@@ -10,8 +10,6 @@ public sealed partial class GarmentBaker
     {
         Bottom,
         InnerTop,
-        /// <summary>シャツ（内側の上）。</summary>
-        Shirt = InnerTop,
         OuterTop,
         OnePiece,
         /// <summary>重ねて着る上着の印（Garment.Role だけが持つ）。</summary>

@@ -22,7 +22,6 @@ public static partial class LightGarments
     {
         L1 = 1,
         L2 = 2,
-        Two = L2,
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ public static partial class LightGarments
                     && x.Input.HasSleeves && x.LightSkinWeights == null);
                 // Only sleeved shirt-role garments without their own light skin weights get the
                 // arm treatment; every other garment keeps its plain skinned result.
-                foreach (var g in garments.Where(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.Shirt && x.Input.HasSleeves
+                foreach (var g in garments.Where(x => GarmentBaker.RoleOf(x.Input.GarmentId) == GarmentBaker.Role.InnerTop && x.Input.HasSleeves
                     && x.LightSkinWeights == null))
                 {
                     // 袖だけ：上半身服のうち、本体（胴）を頂点属性で落とした頂点
@@ -256,7 +256,7 @@ public static partial class LightGarments
         // ════════════════════════════════════════════════════════════
         double tuckMsPerFrame = 0;
         // Layer tucking and hidden-face removal run only at level Two and above.
-        if (level >= Level.Two)
+        if (level >= Level.L2)
         {
                 var t0 = Stopwatch.GetTimestamp();
                 var tuckFrames = 0;
