@@ -143,7 +143,7 @@ public static class SceneCamera
 
     /// <summary>Where a slides cut's move stands: the phase and its progress, the pose it starts
     /// from, the pose that fills the screen, and the cut before it.</summary>
-    public sealed record SlidesMove(SlidesPhase Phase, double K, Pose From, Pose Fill, ScenePlayer.CameraCut Prev);
+    public sealed record SlidesMove(SlidesPhase Phase, double K, Pose From, Pose Fill, ScenePlayer.CameraCut Previous);
 
     /// <summary>Margins of the picture (shares of its height and width) that heads and faces should
     /// stay out of: wider at the bottom for captions, and taller on a portrait picture.</summary>
@@ -172,7 +172,7 @@ public static class SceneCamera
 
     /// <summary>A world point in picture coordinates (0–1, x to the right, y down), or null when
     /// it is behind the camera.</summary>
-    public static (double X, double Y)? Project(Pose pose, float aspect, Vector3 p)
+    public static (float X, float Y)? Project(Pose pose, float aspect, Vector3 p)
     {
         var (fwd, right, up) = Basis(pose);
         var d = p - pose.Position;
@@ -181,7 +181,7 @@ public static class SceneCamera
         float t = MathF.Tan(FovDeg * MathF.PI / 360f);
         double x = Vector3.Dot(d, right) / (z * t * aspect);
         double y = Vector3.Dot(d, up) / (z * t);
-        return (0.5 + x / 2, 0.5 - y / 2);
+        return ((float)(0.5 + x / 2), (float)(0.5 - y / 2));
     }
 
     static (Vector3 Fwd, Vector3 Right, Vector3 Up) Basis(Pose pose)

@@ -320,7 +320,7 @@ public sealed partial class ScenePlayer
         return new ScenePlayer.Frame(t, layers, exprWeights, cut, light, ScenePlayer.ZoomProgress(cut, t), this.GazeAt(t));
     }
     /// <summary>時刻 t での表情（口パクを含む）ひとつの重み。台本に無い名なら 0。</summary>
-    public double ExpressionAt(double t, string expr) => Evaluate(t).Morphs.GetValueOrDefault(expr);
+    public float ExpressionAt(double t, string expr) => (float)Evaluate(t).Morphs.GetValueOrDefault(expr);
     /// <summary>立ち位置の上書き。あれば PlaceAt は台本の行程の代わりにこれを返す。</summary>
     public System.Func<double, ScenePlayer.Place>? PlaceOverride { get; set; }
     /// <summary>持ち上げの上書き（時刻を受けて高さを返す）。</summary>

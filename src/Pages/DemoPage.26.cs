@@ -246,7 +246,7 @@ public partial class DemoPage : RbfxHostPage
     /// </summary>
     internal Task<PresPack.ExportResult> ExportTailorPresPackForCheckAsync() =>
         PresPack.ExportAsync(TailorSceneId, _motions, _wigFiles, DateTime.Now,
-            "check", "user-pattern-check");
+            "check", "user-pattern-check", includeSource: false, scenarioSourceZip: null);
 
     /// <summary>包みを検証して入れ、断られたらその理由を返す（通れば null）。</summary>
     internal async Task<string?> VerifyPresPackForCheckAsync(string zip)

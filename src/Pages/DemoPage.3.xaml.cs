@@ -149,7 +149,7 @@ public partial class DemoPage : RbfxHostPage
                 {
                     var move = _player.SlidesMoveAt(cut, cut.At, _camAnchors, _views, asp, CurrentBackdrop(), out var why);
                     Log(string.Create(CultureInfo.InvariantCulture, $"[Camera] 全面へ寄る {cut.At:0.00}秒（寄る {cut.MoveSeconds:0.##}・溶かす {0.4:0.##}・アクター {0.4:0.##} 秒）横÷縦 {asp:0.00}：") +
-                        (move != null ? $"元 {move.Prev.Label} {move.From} → 寄った位置 {move.Fill}"
+                        (move != null ? $"元 {move.Previous.Label} {move.From} → 寄った位置 {move.Fill}"
                                       : $"寄らずに切り替える（{why}）"));
                 }
             }

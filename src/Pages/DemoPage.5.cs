@@ -287,8 +287,8 @@ namespace NorroRia.Pages
                         {
                             if (SceneCamera.Project(sp, aspect, p) is { } v)
                             {
-                                left = Math.Min(left, (float)v.Item1);
-                                right = Math.Max(right, (float)v.Item1);
+                                left = Math.Min(left, v.Item1);
+                                right = Math.Max(right, v.Item1);
                             }
                         }
                         // A tolerance of 0.005 beyond the left and right safe margins is allowed
@@ -323,8 +323,8 @@ namespace NorroRia.Pages
                             {
                                 if (SceneCamera.Project(sp, aspect, p) is { } v)
                                 {
-                                    left = Math.Min(left, (float)v.Item1);
-                                    right = Math.Max(right, (float)v.Item1);
+                                    left = Math.Min(left, v.Item1);
+                                    right = Math.Max(right, v.Item1);
                                 }
                             }
                             if (left < safe.Left - 0.005f || right > 1f - safe.Right + 0.005f)

@@ -332,12 +332,12 @@ public partial class DemoPage : RbfxHostPage
 		// Only the Start phase of a slide move is handled; any other phase returns null with no
 		// reason.
 		if (mv is null || mv.Phase != SceneCamera.SlidesPhase.Push) return null;
-		var prevId = mv.Prev.View;
+		var prevId = mv.Previous.View;
 		// 寄りの元のスクリーンX（Zoom）・演者（Follow）・画面の物を入れない作り（safe でない視点＝めだまの拡大など。49）は引かれていない
-		if (prevId is null || mv.Prev.Zoom is not null || mv.Prev.Follow is not null) { why = "寄りの元は画面の物を入れない切り替え"; return null; }
+		if (prevId is null || mv.Previous.Zoom is not null || mv.Previous.Follow is not null) { why = "寄りの元は画面の物を入れない切り替え"; return null; }
 		if (!_edgeViewClass.TryGetValue(prevId, out var pc) || !pc.Safe) { why = "寄りの元の視点 " + prevId + " は除く作り"; return null; }
 		double worst = 0;
-		foreach (var key in mv.Prev.Screen is { } one ? new[] { one } : pc.FitProps)
+		foreach (var key in mv.Previous.Screen is { } one ? new[] { one } : pc.FitProps)
 		{
 			foreach (var p in ScreenFitPoints(key) ?? [])
 			{

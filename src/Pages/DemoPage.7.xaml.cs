@@ -349,13 +349,16 @@ public partial class DemoPage : RbfxHostPage
     }
 
     // 編集操作の入口。前の操作の途中なら受けない。
+    // sync は拍の時刻を替える操作（取り消し・やり直しと同じく、貫通の印は付け直さずに消す）、select が偽ならブロックの選びを外す。
     async Task EditOpAsync(string what, string target, string before, string after,
-                           Func<string,SceneEdit.Result> op, bool clearSelection = false, bool checkPierce = true)
+                           Func<string,SceneEdit.Result> op, bool clearSelection = false, bool checkPierce = true,
+                           bool sync = false, bool select = true)
     {
         // A second edit that arrives while one is running is logged and dropped, not queued.
         if (_editBusy) { Log("[EditUI] 前の操作の途中なので「" + what + "」は受けない"); return; }
         _editBusy = true; EditPanel.IsEnabled = false;
-        try { await EditOpCoreAsync(what, target, before, after, op, clearSelection, checkPierce); }
+        if (sync) _pierceMarks.Clear();
+        try { await EditOpCoreAsync(what, target, before, after, op, clearSelection || !select, checkPierce && !sync); }
         finally { _editBusy = false; EditPanel.IsEnabled = true; }
     }
 

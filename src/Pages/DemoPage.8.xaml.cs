@@ -83,8 +83,8 @@ public partial class DemoPage : RbfxHostPage
                 && v.Y >= safe.Top && v.Y <= 1 - safe.Bottom);
             // The horizontal extent uses only samples that projected, and becomes NaN when none
             // did.
-            float left = (float)pts.Where(q => q != null).Select(q => q!.Value.X).DefaultIfEmpty(float.NaN).Min();
-            float right = (float)pts.Where(q => q != null).Select(q => q!.Value.X).DefaultIfEmpty(float.NaN).Max();
+            float left = pts.Where(q => q != null).Select(q => q!.Value.X).DefaultIfEmpty(float.NaN).Min();
+            float right = pts.Where(q => q != null).Select(q => q!.Value.X).DefaultIfEmpty(float.NaN).Max();
             var topPt = pts[0] ?? (float.NaN, float.NaN);
             var chinPt = pts[1] ?? (float.NaN, float.NaN);
             // The invariant culture keeps a decimal point in every number, and the columns follow

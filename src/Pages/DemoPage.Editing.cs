@@ -190,7 +190,7 @@ public partial class DemoPage
                 note = changed.Note;
                 return changed.Ok ? new NorroRia.Motion.SceneEdit.Result(changed.Json, null)
                                   : NorroRia.Motion.SceneEdit.Result.No(changed.Refusal);
-            });
+            }, sync: true, select: false);
         var after = NorroRia.Audio.SongTempo.Read(_openSceneJson);
         if (after is not null && Math.Abs(after.Tempo - timing.Tempo) > 1e-9)
         {

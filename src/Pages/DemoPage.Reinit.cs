@@ -230,7 +230,7 @@ public partial class DemoPage
             _lipLog.Add((_wall.Elapsed.TotalSeconds,
                 _audio is { } a && _audioStarted ? (_audioClip?.At ?? 0) + a.CurrentPosition : double.NaN,
                 _clock, frame.Morphs.GetValueOrDefault(expr), _audio?.IsPlaying == true));
-            _lipLogOthers.Add(_crowd.Select(x => (float)x.Player.ExpressionAt(_clock, "mouthOpen")).ToArray());
+            _lipLogOthers.Add(_crowd.Select(x => x.Player.ExpressionAt(_clock, "mouthOpen")).ToArray());
         }
         // Only one pose application runs per frame: with softBank the garment follows it;
         // otherwise shells, gaze or a live upper body each still need the pose pushed.

@@ -8,6 +8,7 @@
  */
 using System.Globalization;
 using System.Numerics;
+using static System.Numerics.Vector3;
 using NorroRia.Appearance;
 using NorroRia.Motion;
 using NorroRia.Rbfx;
@@ -94,10 +95,10 @@ public partial class DemoPage
             // It is flipped when it points away from the nose tip, so it always leans toward the
             // nose.
             var forward = Vector3.Normalize(Vector3.Cross(axisX, Vector3.UnitY));
-            if (Vector3.Dot(forward, nose - eyeMid) < 0f) forward = -forward;
+            if (Dot(forward, nose - eyeMid) < 0f) forward = -forward;
             // Stored as components along the face frame's axes, so later frames can rebuild it
             // from the posed axes without measuring it again.
-            rigs[id] = (rig, new Vector3(Vector3.Dot(forward, axisX), Vector3.Dot(forward, axisY), Vector3.Dot(forward, axisZ)));
+            rigs[id] = (rig, new Vector3(Dot(forward, axisX), Dot(forward, axisY), Dot(forward, axisZ)));
             Log(string.Create(inv,
                 $"[Gaze] {id}：静止の顔の正面（アプリの座標）({forward.X:0.000}, {forward.Y:0.000}, {forward.Z:0.000})・目尻の中ほど ({eyeMid.X:0.0}, {eyeMid.Y:0.0}, {eyeMid.Z:0.0})cm"));
         }
@@ -191,11 +192,11 @@ public partial class DemoPage
                         var dir = Vector3.Normalize(aim - eye);
                         // The angle between the face's front direction and the direction to the
                         // target; a dot product of 0.5 gives 60°.
-                        theta = Math.Acos(Math.Clamp(Vector3.Dot(faceDir, dir), -1f, 1f)) * 180 / Math.PI;
+                        theta = Math.Acos(Math.Clamp(Dot(faceDir, dir), -1f, 1f)) * 180 / Math.PI;
                         var side = Vector3.Normalize(Vector3.Cross(Vector3.UnitY, ahead));
                         // Azimuth is signed around the body's ahead direction, and elevation comes
                         // from the world Y part of the target direction.
-                        azimuth = Math.Atan2(Vector3.Dot(dir, side), Vector3.Dot(dir, ahead)) * 180 / Math.PI;
+                        azimuth = Math.Atan2(Dot(dir, side), Dot(dir, ahead)) * 180 / Math.PI;
                         elevation = Math.Asin(Math.Clamp(dir.Y, -1f, 1f)) * 180 / Math.PI;
                     }
                     if (last is { } measured && measured.Item5 > 0d) gazeMs.Add(measured.Item5);

@@ -376,7 +376,8 @@ public static partial class PresPack
     /// </summary>
     public static async Task<ExportResult> ExportAsync(string sceneId,
         IReadOnlyList<MotionLibrary.Info> library, IReadOnlyList<string> wigFiles, DateTime now, string device,
-        string? title = null, bool splitActors = false, string? fallback = null)
+        string? title = null, bool splitActors = false, string? fallback = null,
+        bool includeSource = false, string? scenarioSourceZip = null)
     {
         // Steps: take SceneArchive's plan, drop left-out files, refuse device-only motions and
         // unsynthesised speech, extend the manifest, optionally split performer packs, list and
@@ -384,6 +385,8 @@ public static partial class PresPack
         var plan = await NorroRia.Storage.SceneArchive.PlanExportAsync(sceneId, library, wigFiles, now, device);
         // 顔の元の写真（front.png）は包みに入れない。
         var packFiles = plan.Files.Where(f => !IsLeftOut(f.Entry)).ToList();
+        // 台本の元（scenarioSourceZip）は includeSource のときだけ場面の中（scene/source/）に入れる。
+        if (includeSource && scenarioSourceZip != null) packFiles.Add(("scene/source/" + Path.GetFileName(scenarioSourceZip), scenarioSourceZip));
         // 端末で作った動き（user_motions）は包みに入らない。
         if (plan.ExternalMotions.Count > 0)
             throw new InvalidOperationException("端末で作った動き（" + string.Join("・", plan.ExternalMotions) + "）は包みに入らないので、包みにできない");
