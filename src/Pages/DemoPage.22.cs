@@ -414,6 +414,8 @@ public partial class DemoPage : RbfxHostPage
     {
         SetEditorPanel.IsVisible = false;
         SceneControls.IsVisible = true;
+        // The bars come back with the scene controls (the floor plan's layout hid them).
+        ApplyLayout();
         UpdateButtons();
     }
 

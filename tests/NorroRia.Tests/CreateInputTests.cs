@@ -1,8 +1,9 @@
-// The Create page's jobs driven from the program's start with the host's input lines only: a
-// photo picked for the wall, the narration recorder on a fresh data folder, the camera's orbit
-// and zoom buttons, socks that hide skin (the stage rebuilt), and the set editor (locked on the
-// free tier) whose floor plan moves a prop; the voice credit copied from the export tab, glasses
-// worn, a presentation script that looks at the screen played, and a saved view picked again.
+// The Create page's jobs driven from the program's start with the host's input lines only: the
+// scene list opened by its caption and a sample opened from it; behind their tabs' locks on the
+// free tier, a photo picked for the wall, the camera's orbit and zoom buttons, socks that hide skin
+// (the stage rebuilt) and the set editor whose floor plan moves a prop; the voice credit copied
+// from the export tab, glasses worn, a presentation script that looks at the screen played, and a
+// saved view picked again.
 using Microsoft.Maui.Controls;
 using NorroRia.Billing;
 using NorroRia.Pages;
@@ -23,14 +24,14 @@ public class CreateInputTests
     }
 
     [Fact]
-    public void APhotoPickedForTheWallBecomesTheSetBehindTheScene()
+    public void TheSceneListOpensByItsCaptionAndASampleOpensFromIt()
     {
-        var png = Path.Combine(Directory.CreateTempSubdirectory("wall").FullName, "beach.png");
-        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(96, 64, new SixLabors.ImageSharp.PixelFormats.Rgba32(40, 120, 200)))
-            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, png);
-        using var run = OpenSample(("ATOI_PICK_FILES", png));
-        run.Send("tap wall_photo");
-        Assert.Contains("96×64", run.WaitFor("[Set] 写真の壁を作った：", 60));
+        using var run = OpenSample();
+        run.Send("tap Scenes");
+        run.WaitFor("[Scenes] 一覧を組んだ：場面 12");
+        run.Send("tap scenes_row_demo_explainer");
+        run.Send("tap scenes_open");
+        run.WaitFor("[Demo] Opened \"demo_explainer\"", 90);
         run.Quit();
     }
 }
@@ -53,12 +54,41 @@ public class CreateInputHostTests
         return DemoPage.Instance!;
     }
 
+    // A tab's button: not shown on the free tier, where the tab shows its lock; on Creator the tab opens.
+    static void PassTabLock(Action<string> send, OnHost.Output output, string tab, string feature, string button)
+    {
+        send("tap " + button);
+        output.WaitFor($"[Host] tap {button}: no enabled control");
+        send("tap " + tab);
+        output.WaitFor("[Tier] 錠の案内：" + feature);
+        send("tap tier_lock_close");
+        output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+        OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+        send("tap " + tab);
+    }
+
     [Fact]
-    public void TheCameraOrbitsAndZoomsByItsButtons()
+    public void APhotoPickedForTheWallInTheSetTabAfterItsLockBecomesTheSetBehindTheScene()
+    {
+        var png = Path.Combine(Directory.CreateTempSubdirectory("wall").FullName, "beach.png");
+        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(96, 64, new SixLabors.ImageSharp.PixelFormats.Rgba32(40, 120, 200)))
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, png);
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OpenSample(send, output);
+            PassTabLock(send, output, "tab_set", "SetAndEdit", "wall_photo");
+            send("tap wall_photo");
+            Assert.Contains("96×64", output.WaitFor("[Set] 写真の壁を作った：", 60));
+        }, ("ATOI_PICK_FILES", png));
+    }
+
+    [Fact]
+    public void TheCameraOrbitsAndZoomsByTheCameraTabsButtonsAfterItsLock()
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
             var d = OpenSample(send, output);
+            PassTabLock(send, output, "tab_camera", "SetAndEdit", "orbit_left");
             var (az, dist) = OnMain(() => (d.OrbitAngles.azimuth, d.OrbitDistance));
             send("tap orbit_left");
             send("tap zoom_in");
@@ -68,11 +98,12 @@ public class CreateInputHostTests
     }
 
     [Fact]
-    public void SocksRebuildTheStageWithTheSkinUnderThemHiddenTheActorMovesOnAndACapTakesThemOff()
+    public void SocksFromTheLookTabAfterItsLockRebuildTheStageWithTheSkinUnderThemHiddenTheActorMovesOnAndACapTakesThemOff()
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
             var d = OpenSample(send, output);
+            PassTabLock(send, output, "tab_look", "Dressup", "socks");
             var label = OnMain(() => d.FindByName<Label>("StatusLabel"));
             var status = new List<string>();
             label.PropertyChanged += (_, e) => { if (e.PropertyName == "Text") status.Add(label.Text); };
@@ -101,11 +132,7 @@ public class CreateInputHostTests
             send("tap Male chorus sample");
             output.WaitFor("[Demo] Opened ", 90);
             var d = DemoPage.Instance!;
-            send("tap set_editor_open");
-            output.WaitFor("[Tier] 錠の案内：SetAndEdit");
-            send("tap tier_lock_close");
-            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
-            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            PassTabLock(send, output, "tab_set", "SetAndEdit", "set_editor_open");
             send("tap set_editor_open");
             send("tap Plan");
             output.WaitFor("[Plan] 平面図を出した");
@@ -193,12 +220,9 @@ public class CreateInputHostTests
         OnHost.RunWithInput(null, (send, output) =>
         {
             var d = OpenSample(send, output);
-            send("tap camera_save_view");
-            output.WaitFor("[Tier] 錠の案内：SetAndEdit");
-            send("tap tier_lock_close");
-            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
-            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            PassTabLock(send, output, "tab_camera", "SetAndEdit", "camera_save_view");
             // Views are kept in the user's own set: the bundled set is saved as one first.
+            send("tap tab_set");
             send("tap set_editor_open");
             send("tap Plan");
             output.WaitFor("[Plan] 平面図を出した");
@@ -206,6 +230,7 @@ public class CreateInputHostTests
             send("tap plan_save_myset");
             output.WaitFor("[MySet] 作品");
             send("tap set_editor_back");
+            send("tap tab_camera");
             (float, float, float, float) Camera() => OnMain(() => (d.OrbitAngles.azimuth, d.OrbitAngles.elevation, d.OrbitDistance, d.OrbitCenter.Y));
             var saved = Camera();
             send("tap camera_save_view");

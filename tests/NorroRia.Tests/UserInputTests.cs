@@ -156,7 +156,7 @@ public class UserInputPaidTests
             output.WaitFor("[Record] マイクの権限：Granted");
             output.WaitFor("[Record] 録り始めた");
             Thread.Sleep(1500);
-            send("tap Stop");
+            send("tap record_toggle");
             var placed = output.WaitFor("[Record] The new recordingを置いた → ");
             var take = placed[(placed.IndexOf("→ ", StringComparison.Ordinal) + 2)..placed.IndexOf("：長さ", StringComparison.Ordinal)];
             Assert.EndsWith("narration.wav", take);
