@@ -103,11 +103,11 @@ public class CreateInputHostTests
         OnHost.RunWithInput(null, (send, output) =>
         {
             var d = OpenSample(send, output);
-            PassTabLock(send, output, "tab_look", "Dressup", "socks");
+            PassTabLock(send, output, "tab_look", "Dressup", "pick_Items_socks");
             var label = OnMain(() => d.FindByName<Label>("StatusLabel"));
             var status = new List<string>();
             label.PropertyChanged += (_, e) => { if (e.PropertyName == "Text") status.Add(label.Text); };
-            send("tap socks");
+            send("tap pick_Items_socks");
             output.WaitFor("[Demo] Items switched");
             // The rebuilt stage hides the 40 body triangles under the socks.
             Assert.Contains("Stage ready: demo_narrated (items: Socks; 描かない三角形 40/1040).", OnMain(() => status.ToList()));
