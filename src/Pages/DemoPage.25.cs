@@ -224,7 +224,7 @@ public partial class DemoPage : RbfxHostPage
     }
     internal double ExportLengthForCheck => ExportLengthSeconds;
     /// <summary>使えるタブを利用者が押したのと同じ道で開く。</summary>
-    internal void ShowTabByUserForCheck(Button tab) => OnTabClicked(tab, EventArgs.Empty);
+    internal void ShowTabByUserForCheck(Button tab) => TapTab(tab, EventArgs.Empty);
     internal string CurrentTabForCheck => _tab;
     /// <summary>書き出しの道をそのまま通す。</summary>
     internal async Task<VideoExporter.Outcome> ExportForCheckAsync() => await StartExportAsync();

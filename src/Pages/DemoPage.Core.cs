@@ -2,9 +2,8 @@
  * Builds the page: the view from DemoPage.xaml, the static Instance that other pages and checks
  * reach, and the one-time wiring of the pick rows, the tier locks, the help marks and the line
  * timing editor. ShowTab shows one tab's section, marks its tab button and fills that tab's pick
- * rows; OnTabClicked is the tab buttons' handler (TapTab, as the tab bar names it, goes through it)
- * and keeps a tier lock in force before showing the tab. The view's own Loaded handler and the
- * function menu's handlers, by the names the menu gives them, live here too.
+ * rows; TapTab is the tab buttons' handler and keeps a tier lock in force before showing the
+ * tab. The view's own Loaded, copy-path and open-folder handlers live here too.
  */
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -63,7 +62,7 @@ public partial class DemoPage
     }
 
     /// タブのボタン：段階が足りなければ🔒の案内だけ出して、タブは替えない。
-    private void OnTabClicked(object? sender, EventArgs e)
+    private void TapTab(object? sender, EventArgs e)
     {
         if (sender is not Button { ClassId: { } id })
             return;
@@ -71,8 +70,6 @@ public partial class DemoPage
             return;
         ShowTab(id);
     }
-
-    private void TapTab(object? sender, EventArgs e) => OnTabClicked(sender, e);
 
     private void PageLoaded(object? sender, EventArgs e) => ApplyLayout();
 
@@ -93,17 +90,4 @@ public partial class DemoPage
         string dir = Path.GetDirectoryName(SceneFilePath(_openSceneId))!;
         await Launcher.Default.OpenAsync(new Uri(dir));
     }
-
-    // 機能の一覧の行：それぞれの行の仕事をする頁の道へ渡す。
-    private void SelectSE(object sender, EventArgs e) => OnRecordPickWavClicked(sender, e);
-    private void SelectBGM(object sender, EventArgs e) { if (!TierLocked(Feature.BringSong)) OnBringSongClicked(sender, e); }
-    private void CreateSequenseCode(object sender, EventArgs e) => OnOpenTemplateClicked(sender, e);
-    private void SelectNode(object sender, EventArgs e) => OnOpenScenesClicked(sender, e);
-    private void Delete(object sender, EventArgs e) => OnOpenScenesClicked(sender, e);
-    private void Revert(object sender, EventArgs e) => OnOpenSceneClicked(sender, e);
-    private void LoadNode(object sender, EventArgs e) => OnScenePickClicked(sender, e);
-    private void OpenContents(object sender, EventArgs e) => OnDetailsClicked(sender, e);
-    private void PlayOnlyGame(object sender, EventArgs e) => OnPlayClicked(sender, e);
-    private void KeyBack(object sender, EventArgs e) => OnEditUndoClicked(sender, e);
-    private void GotoTop(object sender, EventArgs e) => OnBackHomeClicked(sender, e);
 }
