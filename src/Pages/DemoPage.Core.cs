@@ -2,7 +2,7 @@
  * Builds the page: the view from DemoPage.xaml, the static Instance that other pages and checks
  * reach, and the one-time wiring of the pick rows, the tier locks, the help marks and the line
  * timing editor. ShowTab shows one tab's section, marks its tab button and fills that tab's pick
- * rows; OnTabClicked is the tab buttons' handler and keeps a tier lock in force before showing the
+ * rows; TapTab is the tab buttons' handler and keeps a tier lock in force before showing the
  * tab. The view's own Loaded, copy-path and open-folder handlers live here too.
  */
 using Microsoft.Maui.ApplicationModel;
@@ -49,6 +49,7 @@ public partial class DemoPage
         _tab = id;
         var sections = new (string Tab, VisualElement Section)[]
         {
+            ("look", SecLook), ("set", SecSet), ("camera", SecCamera),
             ("a_face", SecAFace), ("a_body", SecABody), ("a_makeup", SecAMakeup), ("a_hair", SecAHair), ("a_wear", SecAWear),
             ("learn", SecLearn), ("song", SecSong), ("share", SecShare), ("export", ExportSection),
         };
@@ -61,7 +62,7 @@ public partial class DemoPage
     }
 
     /// タブのボタン：段階が足りなければ🔒の案内だけ出して、タブは替えない。
-    private void OnTabClicked(object? sender, EventArgs e)
+    private void TapTab(object? sender, EventArgs e)
     {
         if (sender is not Button { ClassId: { } id })
             return;
