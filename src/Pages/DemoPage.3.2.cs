@@ -469,8 +469,7 @@ public partial class DemoPage : RbfxHostPage
         {
             try
             {
-                outcome = await Task.Run(() => BringSongWithStagesAsync(song, lyr, id, fromBar, bars, mem, swAll,
-                    new List<System.Text.Json.Nodes.JsonObject>(), cancelCts));
+                outcome = await Task.Run(() => BringSongWithStagesAsync(song, lyr, id, fromBar, bars, mem, swAll, null, cancelCts));
             }
             catch (OperationCanceledException) { LogBringSongCancelled(cancelAt); return; }
             foreach (var st in mem.Finish())

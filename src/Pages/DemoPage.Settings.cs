@@ -56,7 +56,7 @@ public partial class DemoPage
     private const string ProbeTreeId = "probe_tree";
     private const string MdScene = "md_scene";
     private const string MdSetId = "md_set";
-    private const string LashesItemId = "lashes";
+    private const string LashesItemId = "lashes_natural";
 
     // ---- 並び ----
     /// <summary>固定のタブ（ジャンルがタブを決めないとき全部）</summary>

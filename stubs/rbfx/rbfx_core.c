@@ -1252,7 +1252,9 @@ RBFX_API int rbfx_material_create_from_path(const char *path, uint64_t *out)
     CHECK_OUT(out);
     *out = 0;
     if (!path || !*path) return rbfx_stub_fail(RBFX_INVALID_ARGUMENT, "material path is empty");
-    if (!FileExists(path)) return rbfx_stub_fail(RBFX_NOT_FOUND, "material not found: %s", path);
+    // The engine's own default material is found in its CoreData by resource name.
+    if (!FileExists(path) && strcmp(path, "Materials/DefaultGrey.xml") && strcmp(path, "CoreData/Materials/DefaultGrey.xml"))
+        return rbfx_stub_fail(RBFX_NOT_FOUND, "material not found: %s", path);
     *out = NewMaterial(path);
     return RBFX_OK;
 }

@@ -1,10 +1,14 @@
 // Tests of the accessory builders: a shell cut from a body by its region and laid in layers, a
 // necktie on a shirt, glasses fitted to face landmarks, and a hat read from a glb with the
-// hair-hide volume of its opening. Bodies, faces and hats are small meshes the tests make.
+// hair-hide volume of its opening. Bodies, faces and hats are small meshes the tests make. From the
+// program's start, behind the lock: lashes worn through the makeup page's shortcut, and a colour
+// picked for the worn T-shirt recolours it.
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Maui.Controls;
 using NorroRia.Appearance;
+using NorroRia.Billing;
 using NorroRia.Pattern;
 using Xunit;
 
@@ -190,5 +194,78 @@ public class AppearanceTests
         Assert.All(tie.RestCm, p => Assert.True(p.Z < -9 && Math.Abs(p.X) < 5));
         Assert.InRange(tie.RestCm.Max(p => p.Y), 95, 100);
         Assert.InRange(tie.RestCm.Min(p => p.Y), 58, 64);
+    }
+}
+
+/// <summary>
+/// The actor's tailoring tabs from the program's start with the host's input lines: locked on the free tier,
+/// then on the Creator tier the test sets by its own call.
+/// </summary>
+[Collection(nameof(TierTests))]
+public class AppearanceInputTests
+{
+    /// <summary>
+    /// Presses the tailoring tab's button once it is shown with no card above the page, on the main thread as a tap
+    /// does (the makeup tab's button has no automation id to tap), and returns when it is pressed.
+    /// </summary>
+    static void PressTab(string tab)
+    {
+        var pressed = new TaskCompletionSource<bool>();
+        Application.Current!.Dispatcher.Dispatch(async () =>
+        {
+            Button? Shown() => Application.Current!.Windows[0].Navigation.ModalStack.Count > 0 ? null
+                : Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.ClassId == tab && b.IsVisible);
+            for (var i = 0; i < 300 && Shown() == null; i++) await Task.Delay(100);
+            var button = Shown();
+            ((IButtonController?)button)?.SendClicked();
+            pressed.SetResult(button != null);
+        });
+        Assert.True(pressed.Task.Wait(TimeSpan.FromSeconds(40)) && pressed.Task.Result, "no tab " + tab + " shown");
+    }
+
+    [Fact]
+    public void LashesChosenThroughTheMakeupPagesShortcutAreWornAfterTheLock()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap tab_actor");
+            output.WaitFor("[ActorList] 見本");
+            send("tap actor_card_sample_a1");
+            output.WaitFor("[Tailor] 開いた", 90);
+            PressTab("a_makeup");
+            output.WaitFor("[Tier] 錠の案内：Dressup");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            PressTab("a_makeup");
+            send("tap tailor_tool_makeup");
+            output.WaitFor("[Chrome] makeup");
+            send("tap makeup_tab_eyes");
+            send("tap makeup_lash_shortcut");
+            output.WaitFor("[Tailor] 戻った後に選ぶ：lashes_natural の板", 120);
+            send("tap pick_Items_lashes_natural");
+            Assert.Contains("カード lashes_natural：線 2", output.WaitFor("[Item] OK lashes_natural を付けた"));
+        });
+    }
+
+    [Fact]
+    public void AGarmentColourPickedInTheWearTabRecoloursTheWornTShirtAfterTheLock()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap tab_actor");
+            output.WaitFor("[ActorList] 見本");
+            send("tap actor_card_sample_a1");
+            output.WaitFor("[Tailor] 開いた", 90);
+            send("tap tab_a_wear");
+            output.WaitFor("[Tier] 錠の案内：Dressup");
+            send("tap tier_lock_close");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap tab_a_wear");
+            send("tap pick_Outfit_tshirt+skirt");
+            output.WaitFor("[Tailor] OK 衣服 tshirt+skirt を当てた", 180);
+            send("tap \"pick_T-shirt color_navy\"");
+            output.WaitFor("[Tailor] OK tshirt の色 navy を当てた");
+        });
     }
 }

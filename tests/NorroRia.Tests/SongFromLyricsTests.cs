@@ -1,7 +1,8 @@
 // A song made from known English lyrics, as a user brings it in from Home on the English UI: the
 // import is locked on the free tier and, on the tier the test sets by its own call, the recogniser
 // (the speech bridge stand-in on Debian's pocketsphinx) times the scene's lines where they are
-// spoken. The song is spoken line by line with espeak-ng, with known pauses between the lines.
+// spoken; the same song brought in by the program's own bring-song check runs to its end. The song is
+// spoken line by line with espeak-ng, with known pauses between the lines.
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.Controls;
@@ -99,5 +100,19 @@ public class SongFromLyricsTests
             Assert.InRange(start, spans[i].Start - 0.2, spans[i].Start + 0.4);
             Assert.InRange(end, spans[i].End - 0.6, spans[i].End + 0.3);
         }
+    }
+
+    [Fact]
+    public void TheBringSongCheckBuildsTheSpokenSongsSceneToItsEnd()
+    {
+        var dir = Directory.CreateTempSubdirectory("sung").FullName;
+        var song = Path.Combine(dir, "song.wav");
+        SpeakSong(song);
+        var lyrics = Path.Combine(dir, "lyrics.txt");
+        File.WriteAllText(lyrics, $"【Aメロ】\n{Lines[0]}\n{Lines[1]}\n【サビ】\n{Lines[2]}\n{Lines[3]}\n");
+        using var run = new AppRun(("EVSALIA_AUTORUN", "demo-bring-song"), ("ATOI_AUTORUN", "demo-bring-song"), ("ATOI_SONG", song), ("ATOI_LYRICS", lyrics));
+        run.WaitFor("[BringSong] ===== 終わり", 180);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith("[BringSong] OK 場面 bring_song_check"));
     }
 }
