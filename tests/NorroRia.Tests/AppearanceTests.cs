@@ -204,25 +204,6 @@ public class AppearanceTests
 [Collection(nameof(TierTests))]
 public class AppearanceInputTests
 {
-    /// <summary>
-    /// Presses the tailoring tab's button once it is shown with no card above the page, on the main thread as a tap
-    /// does (the makeup tab's button has no automation id to tap), and returns when it is pressed.
-    /// </summary>
-    static void PressTab(string tab)
-    {
-        var pressed = new TaskCompletionSource<bool>();
-        Application.Current!.Dispatcher.Dispatch(async () =>
-        {
-            Button? Shown() => Application.Current!.Windows[0].Navigation.ModalStack.Count > 0 ? null
-                : Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.ClassId == tab && b.IsVisible);
-            for (var i = 0; i < 300 && Shown() == null; i++) await Task.Delay(100);
-            var button = Shown();
-            ((IButtonController?)button)?.SendClicked();
-            pressed.SetResult(button != null);
-        });
-        Assert.True(pressed.Task.Wait(TimeSpan.FromSeconds(40)) && pressed.Task.Result, "no tab " + tab + " shown");
-    }
-
     [Fact]
     public void LashesChosenThroughTheMakeupPagesShortcutAreWornAfterTheLock()
     {
@@ -232,12 +213,12 @@ public class AppearanceInputTests
             output.WaitFor("[ActorList] 見本");
             send("tap actor_card_sample_a1");
             output.WaitFor("[Tailor] 開いた", 90);
-            PressTab("a_makeup");
+            send("tap tab_a_makeup");
             output.WaitFor("[Tier] 錠の案内：Dressup");
             send("tap tier_lock_close");
             output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
             OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
-            PressTab("a_makeup");
+            send("tap tab_a_makeup");
             send("tap tailor_tool_makeup");
             output.WaitFor("[Chrome] makeup");
             send("tap makeup_tab_eyes");
