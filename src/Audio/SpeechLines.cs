@@ -99,8 +99,10 @@ public static partial class SpeechLines
     /// <summary>この OS や部品ではできないこと。</summary>
     public static string? Unavailable(string probeJson)
     {
-        // The bridge's api flag says whether this OS has the recogniser; with it, isAvailable and
-        // installed_exact must be present or GetProperty throws. Null means recognition can run.
+        // Below OS 26 the probe is not parsed; otherwise isAvailable and installed_exact must be
+        // present or GetProperty throws. Null means recognition can run.
+        if (!OperatingSystem.IsIOSVersionAtLeast(26) && !OperatingSystem.IsMacCatalystVersionAtLeast(26))
+            return "os_version";
         using var doc = JsonDocument.Parse(probeJson);
         var root = doc.RootElement;
         if (!root.TryGetProperty("api", out var api) || !api.GetBoolean()) return "os_version";

@@ -41,6 +41,7 @@ public partial class DemoPage
         InitTierLocks();
         InitHelp();
         BuildLineTiming();
+        SizeChanged += (_, _) => ApplyLayout();
     }
 
     /// <summary>タブの置き場を一つだけ見せ、そのタブのボタンに印を付ける。</summary>

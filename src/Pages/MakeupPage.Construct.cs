@@ -185,6 +185,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         // measured.
         ApplyLayout();
 
+        Body3DSurface.AutomationId = "makeup_surface";
         _touch.Attach(Body3DSurface);
         _touch.Began += OnTouchBegan;
         _touch.Dragged += OnTouchDragged;

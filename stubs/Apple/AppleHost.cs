@@ -11,8 +11,9 @@
  * (then Deactivated, Stopped, Destroying and WillTerminate). Other input lines: "stop" and
  * "resume" send the app to the background and back, "open URL" opens a link in the scene, and
  * "key NAME" (right, left, up, down, pageup, pagedown, space, return, backspace) presses a key:
- * the app delegate's key command for it calls its exported selector; "tap ID", "tap ID X,Y" and "set ID VALUE"
- * touch the control of that automation id or shown text on the page a person sees (see
+ * the app delegate's key command for it calls its exported selector; "tap ID", "tap ID X,Y",
+ * "drag ID X1,Y1 X2,Y2" and "set ID VALUE" touch the control of that automation id or shown
+ * text on the page a person sees (see
  * HostGestures.cs; an ID with spaces may stand in double quotes); "answer TEXT" queues the answer
  * for the next dialog (see HostDialogs.cs). A scroll view's scroll request moves its offset at once
  * and completes, as UIKit's scroll view does.
@@ -113,7 +114,7 @@ public static class AppleHost
 
     static bool IsLink(string a) => Uri.TryCreate(a, UriKind.Absolute, out var u) && !u.IsFile;
 
-    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL", "tap ID", "tap ID X,Y", "set ID VALUE", "answer TEXT").</summary>
+    /// <summary>Reads commands from standard input on a background thread ("quit", "stop", "resume", "key NAME", "open URL", "tap ID", "tap ID X,Y", "drag ID X1,Y1 X2,Y2", "set ID VALUE", "answer TEXT").</summary>
     static void StartInputReader(MainLoop loop)
     {
         var reader = new Thread(() =>
@@ -141,6 +142,15 @@ public static class AppleHost
                         }
                         var id = Unquote(rest);
                         loop.Post(() => ForEachHost(h => HostGestures.Tap(h.ShownPage(), id)));
+                    }
+                    else if (cmd.StartsWith("drag ", StringComparison.Ordinal))
+                    {
+                        var parts = cmd[5..].Trim().Split(' ');
+                        if (parts.Length >= 3 && TryPoint(parts[^2], out var from) && TryPoint(parts[^1], out var to))
+                        {
+                            var on = Unquote(string.Join(' ', parts[..^2]).Trim());
+                            loop.Post(() => ForEachHost(h => HostGestures.Drag(h.ShownPage(), on, from, to)));
+                        }
                     }
                     else if (cmd.StartsWith("set ", StringComparison.Ordinal))
                     {
@@ -532,7 +542,8 @@ public static class AppleHost
         /// <summary>
         /// Nothing is drawn here: a layout (or page, border, scroll view) wants what its
         /// cross-platform measure says, as a UIKit container view asks it; a view with text wants
-        /// the text's size (see TextSize); any view takes the size it requests.
+        /// the text's size (see TextSize). As MAUI's iOS layer resolves it, a view then takes the
+        /// size it requests, else the measured one, held to its maximum and then its minimum.
         /// </summary>
         public override Size GetDesiredSize(double widthConstraint, double heightConstraint)
         {
@@ -540,8 +551,15 @@ public static class AppleHost
             var size = v is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint)
                 : v is IText { Text: { Length: > 0 } text } ? TextSize(v, text, widthConstraint)
                 : Size.Zero;
-            double w = v.Width >= 0 ? v.Width : size.Width, h = v.Height >= 0 ? v.Height : size.Height;
-            return new Size(Math.Min(w, widthConstraint), Math.Min(h, heightConstraint));
+            return new Size(Resolve(size.Width, v.Width, v.MinimumWidth, v.MaximumWidth), Resolve(size.Height, v.Height, v.MinimumHeight, v.MaximumHeight));
+        }
+
+        /// <summary>The requested length if set, else the measured one; the maximum wins over both, the minimum over all (an unset one is NaN).</summary>
+        static double Resolve(double measured, double requested, double min, double max)
+        {
+            var length = requested >= 0 ? requested : measured;
+            if (length > max) length = max;
+            return length < min ? min : length;
         }
 
         /// <summary>

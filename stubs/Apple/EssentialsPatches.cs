@@ -1,12 +1,16 @@
 /*
  * Stands in for the Apple implementations of the MAUI Essentials members that have no default to
- * swap: Permissions and FilePickerFileType. On plain net10.0 their bodies throw, so the host
- * replaces those bodies at launch with Lib.Harmony (x64 and arm64). What they answer here:
+ * swap: Permissions and FilePickerFileType; and for the Apple runtime's OS version checks,
+ * OperatingSystem.IsIOSVersionAtLeast and IsMacCatalystVersionAtLeast. On plain net10.0 the
+ * Essentials bodies throw and the version checks answer false, so the host replaces those bodies
+ * at launch with Lib.Harmony (x64 and arm64). What they answer here:
  * every permission check and request (Microphone, Camera and the rest) answers Granted, as on a
  * device whose user allowed it, and no rationale is to be shown; the picker's file types
  * (Images, Png, Jpeg, Videos, Pdf) are the platform's uniform type identifiers on iOS and
  * Mac Catalyst, as the iOS layer gives them (public.image, public.png, public.jpeg,
- * public.movie, com.adobe.pdf).
+ * public.movie, com.adobe.pdf); both version checks answer as the Mac Catalyst device the host
+ * stands for, whose OS is 26.0 (true for 26.0 and below, false above), as Mac Catalyst answers
+ * both. IsIOS() and IsMacCatalyst() themselves are not patched: they answer false here.
  */
 using System.Collections.Generic;
 using System.Reflection;
@@ -32,6 +36,9 @@ static class EssentialsPatches
         ["PlatformPdfFileType"] = new[] { "com.adobe.pdf" },
     };
 
+    /// <summary>The OS version of the device the host stands for.</summary>
+    static readonly (int, int, int) OsVersion = (26, 0, 0);
+
     public static void Install()
     {
         if (_installed) return;
@@ -44,6 +51,14 @@ static class EssentialsPatches
         harmony.Patch(permission.GetMethod(nameof(Permissions.BasePermission.EnsureDeclared), BindingFlags.Instance | BindingFlags.Public)!, prefix: new HarmonyMethod(typeof(EssentialsPatches), nameof(Declared)));
         foreach (var name in FileTypes.Keys)
             harmony.Patch(typeof(FilePickerFileType).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic)!, prefix: new HarmonyMethod(typeof(EssentialsPatches), nameof(PlatformFileType)));
+        foreach (var name in new[] { nameof(System.OperatingSystem.IsIOSVersionAtLeast), nameof(System.OperatingSystem.IsMacCatalystVersionAtLeast) })
+            harmony.Patch(typeof(System.OperatingSystem).GetMethod(name, new[] { typeof(int), typeof(int), typeof(int) })!, prefix: new HarmonyMethod(typeof(EssentialsPatches), nameof(VersionAtLeast)));
+    }
+
+    static bool VersionAtLeast(int major, int minor, int build, ref bool __result)
+    {
+        __result = (major, minor, build).CompareTo(OsVersion) <= 0;
+        return false;
     }
 
     static bool Granted(Permissions.BasePermission __instance, MethodBase __originalMethod, ref Task<PermissionStatus> __result)

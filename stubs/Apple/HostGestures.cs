@@ -1,6 +1,7 @@
 /*
- * Stands in for a person's touches on the page the window shows (the "tap ID", "tap ID X,Y" and
- * "set ID VALUE" input lines). A control is found among the shown page's visible views by its automation id,
+ * Stands in for a person's touches on the page the window shows (the "tap ID", "tap ID X,Y",
+ * "drag ID X1,Y1 X2,Y2" and "set ID VALUE" input lines). A control is found among the shown
+ * page's visible views by its automation id,
  * else by the text it shows (a button's or label's text, a radio button's content, an entry's
  * text or placeholder, a picker's chosen item or title; case aside); a disabled one takes no
  * touch. A tap lands on the middle of that view, where the topmost view that takes a tap there
@@ -8,8 +9,10 @@
  * button checked, a switch or check box toggled, and a view with single-tap gesture recognizers
  * fires them; where no such view is laid out there, the view's nearest ancestor with tap gesture
  * recognizers takes it. "tap ID X,Y" taps that view at the point X,Y of its own bounds, and its tap
- * gesture recognizers read that position. Views that are input transparent (or inside a cascading one) take no
- * touch. A set drags a slider to VALUE (DragStarted, ValueChanged,
+ * gesture recognizers read that position. "drag ID X1,Y1 X2,Y2" moves one finger over that view
+ * from one point of its own bounds to the other, through the UIKit gesture recognizers the app put
+ * on its platform view or the views above it (see Drag). Views that are input transparent (or
+ * inside a cascading one) take no touch. A set drags a slider to VALUE (DragStarted, ValueChanged,
  * DragCompleted), sets a stepper's value, types VALUE into an entry or editor in place of its
  * text (focused, text changed, completed as by the return key or the end of editing, unfocused;
  * cut to its maximum length), or picks the item of that text in a picker. An item of a collection
@@ -20,8 +23,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using CoreGraphics;
+using Foundation;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using UIKit;
 
 namespace Microsoft.Maui;
 
@@ -51,6 +57,40 @@ static class HostGestures
             if (Tapped(view, Position)) return;
         }
         Console.WriteLine($"[Host] tap {id} {at.X},{at.Y}: no shown view of that automation id or text takes a tap there");
+    }
+
+    /// <summary>The steps a drag's touch moves in, after it lands and before it lifts.</summary>
+    const int DragSteps = 8;
+
+    /// <summary>
+    /// Drags one finger over the first shown view of that automation id (else text) from one point of its own bounds
+    /// to the other: the touch lands on the deepest touchable platform view there (the view's own, else one inside it),
+    /// moves in even steps and lifts, each phase given to the gesture recognizers of that platform view and of every
+    /// view above it, as UIKit gives a touch; they are reset once it lifts.
+    /// </summary>
+    public static void Drag(Page? page, string id, Point from, Point to)
+    {
+        if (page is null) return;
+        foreach (var e in Find(Shown(page), id))
+        {
+            if (!Takes(e, page) || e.Handler?.PlatformView is not UIView view || view.HitTest(new CGPoint(from.X, from.Y), null) is not { } hit) continue;
+            var recognizers = new List<UIGestureRecognizer>();
+            for (var v = hit; v != null; v = v.Superview) recognizers.AddRange(v.GestureRecognizers ?? []);
+            if (recognizers.Count == 0) continue;
+            var touch = new UITouch(hit, view.ConvertPointToView(new CGPoint(from.X, from.Y), hit));
+            var evt = new UIEvent();
+            foreach (var r in recognizers) r.TouchesBegan(new NSSet(touch), evt);
+            for (int i = 1; i <= DragSteps; i++)
+            {
+                double f = (double)i / DragSteps;
+                touch.Location = view.ConvertPointToView(new CGPoint(from.X + (to.X - from.X) * f, from.Y + (to.Y - from.Y) * f), hit);
+                foreach (var r in recognizers) r.TouchesMoved(new NSSet(touch), evt);
+            }
+            foreach (var r in recognizers) r.TouchesEnded(new NSSet(touch), evt);
+            foreach (var r in recognizers) r.Reset();
+            return;
+        }
+        Console.WriteLine($"[Host] drag {id} {from.X},{from.Y} {to.X},{to.Y}: no shown view of that automation id or text takes a touch there");
     }
 
     /// <summary>Gives the first shown slider, stepper, entry, editor or picker of that automation id (else text) the value.</summary>

@@ -109,7 +109,8 @@ public class UITouch : NSObject
     }
 
     public UIView? View { get; }
-    CGPoint Location { get; }
+    /// <summary>Where the touch is now, in its view's space (the host moves it along a drag).</summary>
+    internal CGPoint Location { get; set; }
 
     public CGPoint LocationInView(UIView? view) => View is null ? Location : View.ConvertPointToView(Location, view);
 }

@@ -1,7 +1,8 @@
 // Jobs a person does with their own hands, run from the program's start with the host's input
-// lines only (tap by automation id or shown text, set, answer): a Home studio card, the crash-report
+// lines only (tap by automation id or shown text, set, drag, answer): a Home studio card, the crash-report
 // consent in Settings, the Library's rename and delete, a My Set deleted in the Assets hub, a named
-// makeup look, and the Licences page's own check, which scrolls its pages.
+// makeup look, a brush stroke saved with a look, and the Licences page's own check, which scrolls its
+// pages and finds no fault.
 using System.Text.Json.Nodes;
 using NorroRia.Billing;
 using UIKit;
@@ -109,6 +110,28 @@ public class UserInputTests
     }
 
     [Fact]
+    public void ABrushStrokeDraggedOnTheMakeupFaceIsSavedWithTheLook()
+    {
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
+        run.WaitFor("[Studio] カード 5 枚", 60);
+        run.Send("tap Actor");
+        run.WaitFor("[Chrome] actor", 30);
+        run.Send("tap Makeup");
+        run.WaitFor("[MakeupPage] OK 準備", 90);
+        run.Send("tap makeup_tab_brush");
+        run.Send("tap makeup_brush_on");
+        run.WaitFor("[MakeupPage] 筆：入", 30);
+        run.Send("drag makeup_surface 430,360 470,380");
+        run.Send("answer Brushed look");
+        run.Send("tap Save");
+        var saved = run.WaitFor("[MakeupPage] OK 保存した", 60);
+        run.Quit();
+        var folder = saved[(saved.LastIndexOf("→ ", StringComparison.Ordinal) + 2)..];
+        var stroke = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "setting.json")))!["layers"]!.AsArray().Single(l => (string?)l!["type"] == "stroke")!;
+        Assert.Contains(NorroRia.MakeupSettingIo.ReadStroke(Path.Combine(folder, "masks", (string)stroke["strokeMask"]!))!, b => b > 0);
+    }
+
+    [Fact]
     public void TheLicencesPagesOwnCheckPagesThroughALicenceAndRunsToItsEnd()
     {
         using var run = new AppRun(("EVSALIA_AUTORUN", "licenses-page"), ("ATOI_DL_BASE", DemoEditTests.NoStore()));
@@ -116,6 +139,7 @@ public class UserInputTests
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[LicCheck] OK めくり："));
         Assert.Contains("[LicCheck] OK ← → //settings", run.Lines);
+        Assert.Contains(run.Lines, l => l.StartsWith("[LicCheck] まとめ：NG 0・"));
     }
 }
 
