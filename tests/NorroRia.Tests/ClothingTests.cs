@@ -1,6 +1,7 @@
 // Tests of the clothing workshop and the garment bake: the page's own checks run from the start on
 // a small tube body the test writes as the body seed and base torso the program reads; a sample
-// actor's bundled body gets a skirt pattern from its bundled base torso.
+// actor's bundled body gets a skirt pattern from its bundled base torso, and each bundled body a shirt
+// draft of its own shape.
 using System.Text.Json;
 using Microsoft.Maui;
 using NorroRia.Bake;
@@ -205,6 +206,27 @@ public class ClothingTests
         using (var s = File.OpenRead(Path.Combine(AppStoragePaths.BodyMesh, body, "body_seed.rbfxseed.json"))) seed = BodySeedSkin.Load(s);
         var skirt = await new GarmentBaker(body, seed, 1).PrepareAsync("skirt");
         Assert.True(skirt.Input.VertexCount > 0);
+    }
+
+    /// <summary>Each bundled body's base torso is cut from its own mesh, so the shirt drafted on it has a front of its own size.</summary>
+    [Fact]
+    public async Task EachBundledBodyGetsAShirtDraftOfItsOwnShape()
+    {
+        AppleEssentials.Install(new MainLoop());
+        var (recipe, definitions) = await GarmentRecipeCatalog.LoadByRecipeIdAsync("tshirt");
+        var fronts = new List<string>();
+        foreach (var body in BodyMeshLoader.Patterns.Select(p => p.BodyId))
+        {
+            var torso = Path.Combine(AppStoragePaths.Library, "canonical_torsos", body + ".json");
+            if (File.Exists(torso)) File.Delete(torso);
+            await BodyAssetInstaller.EnsureInstalledAsync(body);
+            var asset = (await CanonicalTorsoLibrary.LoadAsync(body))!;
+            var runtime = CanonicalTorsoLibrary.CreateRuntime(asset, asset.NativeHeightCm);
+            var parameters = SleeveArmPath.Inject(await GarmentRecipeCatalog.ResolveForBodyAsync(definitions, body, null, recipe.Overrides), runtime.BaseEmpties);
+            var front = GarmentRecipeRunner.CreateDefaultRunner().Run(recipe, runtime.Torso, parameters).Pieces[0];
+            fronts.Add($"{100 * (front.U.Max() - front.U.Min()):F1}×{100 * (front.V.Max() - front.V.Min()):F1} cm");
+        }
+        Assert.Equal(5, fronts.Distinct().Count());
     }
 
     [Fact]

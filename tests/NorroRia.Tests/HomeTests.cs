@@ -39,7 +39,8 @@ public class HomeTests
     public void ThePresentationPromptOpensFromTheSheetAndShowsTheBuiltText()
     {
         using var run = Run("pres-prompt");
-        run.WaitFor("[PresPromptCheck] OK page_full：ボタンは 1 行", 90);
+        // To its end: switching the AI to ChatGPT gives ChatGPT's own template.
+        Assert.EndsWith("NG 0", run.WaitFor("[PresPromptCheck] まとめ", 120));
         run.Quit();
         var lines = run.Lines;
         Assert.Contains("[Studio] 板「Presentation」で選んだ：home:prompt", lines);

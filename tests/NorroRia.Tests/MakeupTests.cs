@@ -1,4 +1,4 @@
-// Tests of the makeup and hair pages' jobs: the makeup page's own check run from the start; the page
+// Tests of the makeup and hair pages' jobs: the makeup page's check and sample looks from the start; the page
 // as the program builds it (its tabs, switches, sliders and save) and the classes it calls (the
 // composer its preview runs, the face brush); and both pages on the host with the engine stand-in
 // (the preview on the head, the brush on the 3D face, bare face, hair, the hair page's try-on).
@@ -67,6 +67,20 @@ public class MakeupTests
         Assert.Contains("[MakeupCheck] OK 選ぶのタブの「自分のメイク」に出た", lines);
         Assert.Equal(2, lines.Count(l => l.StartsWith("[MakeupPage] OK 保存した") && l.Contains("（新しく")));
         Assert.Contains("[MakeupCheck] 片付け：作ったメイク 2 を消した", lines);
+    }
+
+    /// <summary>The looks the sample actors wear ship as samples: the page lists them on its pick tab, none under the user's own.</summary>
+    [Fact]
+    public void TheSampleActorsLooksAreListedAsSamples()
+    {
+        OnHost.RunProgram(null, "[MakeupTests] listed", async () =>
+        {
+            var page = await OnHost.GoToAsync<MakeupPage>("//makeup");
+            await OnHost.LineAsync("[MakeupPage] 開く");
+            var looks = (await ActorStore.SamplesAsync()).Select(a => a.Appearance?["makeup"]?.GetValue<string>()).OfType<string>();
+            var samples = Tab(page, "pick").GetVisualTreeDescendants().OfType<CardRow>().Single(r => r.Title == NorroRia.Localization.Str.Makeup_Samples);
+            Assert.Equal(looks.Order(), samples.Items.Select(i => i.Id).Order());
+        });
     }
 
     [Fact]
