@@ -208,13 +208,17 @@ public class ClothingTests
         Assert.True(skirt.Input.VertexCount > 0);
     }
 
-    /// <summary>Each bundled body's base torso is cut from its own mesh, so the shirt drafted on it has a front of its own size.</summary>
+    /// <summary>
+    /// Each bundled body's base torso is cut from its own mesh, so the shirt drafted on it has a front of its own size,
+    /// about half the body's girth, and sleeves wide enough for an arm.
+    /// </summary>
     [Fact]
     public async Task EachBundledBodyGetsAShirtDraftOfItsOwnShape()
     {
         AppleEssentials.Install(new MainLoop());
         var (recipe, definitions) = await GarmentRecipeCatalog.LoadByRecipeIdAsync("tshirt");
         var fronts = new List<string>();
+        static double Width(PatternPiece p) => 100 * (p.U.Max() - p.U.Min());
         foreach (var body in BodyMeshLoader.Patterns.Select(p => p.BodyId))
         {
             var torso = Path.Combine(AppStoragePaths.Library, "canonical_torsos", body + ".json");
@@ -223,8 +227,12 @@ public class ClothingTests
             var asset = (await CanonicalTorsoLibrary.LoadAsync(body))!;
             var runtime = CanonicalTorsoLibrary.CreateRuntime(asset, asset.NativeHeightCm);
             var parameters = SleeveArmPath.Inject(await GarmentRecipeCatalog.ResolveForBodyAsync(definitions, body, null, recipe.Overrides), runtime.BaseEmpties);
-            var front = GarmentRecipeRunner.CreateDefaultRunner().Run(recipe, runtime.Torso, parameters).Pieces[0];
-            fronts.Add($"{100 * (front.U.Max() - front.U.Min()):F1}×{100 * (front.V.Max() - front.V.Min()):F1} cm");
+            var pieces = GarmentRecipeRunner.CreateDefaultRunner().Run(recipe, runtime.Torso, parameters).Pieces;
+            var front = pieces[0];
+            fronts.Add($"{Width(front):F1}×{100 * (front.V.Max() - front.V.Min()):F1} cm");
+            double girth = asset.Torso.Landmarks.Values.Max(l => l.CircumferenceCm);
+            Assert.InRange(Width(front), 0.5 * girth, 0.7 * girth);
+            Assert.InRange(Width(pieces.Single(p => p.Id == "left_sleeve")), 22, 40);
         }
         Assert.Equal(5, fronts.Distinct().Count());
     }

@@ -79,7 +79,7 @@ public class CreateInputHostTests
             send("tap socks");
             output.WaitFor("[Demo] Items switched");
             // The rebuilt stage hides the 40 body triangles under the socks.
-            Assert.Contains("Stage ready: demo_narrated (items: Socks; 描かない三角形 40/1040).", OnMain(() => status.ToList()));
+            Assert.Contains("Stage ready: demo_narrated (items: Socks; 描かない三角形 40/1128).", OnMain(() => status.ToList()));
             var scene = OnMain(() => (NorroRia.Rbfx.SceneAssembler)typeof(DemoPage).GetField("_scene", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(d)!);
             RbfxMauiHost.Native.RbfxQuaternion Arm() => OnMain(() => RbfxMauiHost.Native.RbfxBridge.NodeGetWorldRotation(scene.BoneNodes["Upper_arm_R"], out var q) == 0 ? q : default);
             var arm = Arm();
