@@ -117,7 +117,7 @@ public class CreateInputHostTests
             Thread.Sleep(1000);
             Assert.NotEqual(arm, Arm());
             // Taking the socks off rebuilds again: only the cap's parts are worn.
-            send("tap cap");
+            send("tap pick_Items_cap");
             Assert.DoesNotContain("socks", output.WaitFor("[Modesty] Demo：服 殻 cap"));
         });
     }
