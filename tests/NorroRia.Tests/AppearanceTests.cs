@@ -228,25 +228,4 @@ public class AppearanceInputTests
             Assert.Contains("カード lashes_natural：線 2", output.WaitFor("[Item] OK lashes_natural を付けた"));
         });
     }
-
-    [Fact]
-    public void AGarmentColourPickedInTheWearTabRecoloursTheWornTShirtAfterTheLock()
-    {
-        OnHost.RunWithInput(null, (send, output) =>
-        {
-            send("tap tab_actor");
-            output.WaitFor("[ActorList] 見本");
-            send("tap actor_card_sample_a1");
-            output.WaitFor("[Tailor] 開いた", 90);
-            send("tap tab_a_wear");
-            output.WaitFor("[Tier] 錠の案内：Dressup");
-            send("tap tier_lock_close");
-            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
-            send("tap tab_a_wear");
-            send("tap pick_Outfit_tshirt+skirt");
-            output.WaitFor("[Tailor] OK 衣服 tshirt+skirt を当てた", 180);
-            send("tap \"pick_T-shirt color_navy\"");
-            output.WaitFor("[Tailor] OK tshirt の色 navy を当てた");
-        });
-    }
 }

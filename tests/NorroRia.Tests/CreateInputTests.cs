@@ -167,22 +167,41 @@ public class CreateInputHostTests
         }, ("ATOI_PICK_FILES", script));
     }
 
+    /// <summary>Opens the first sample actor's tailor screen, meets the wear tab's lock on the free tier, then opens it on Creator.</summary>
+    static void PassWearTabLock(Action<string> send, OnHost.Output output)
+    {
+        send("tap tab_actor");
+        output.WaitFor("[ActorList] 見本");
+        send("tap actor_card_sample_a1");
+        output.WaitFor("[Tailor] 開いた", 90);
+        send("tap tab_a_wear");
+        output.WaitFor("[Tier] 錠の案内：Dressup");
+        send("tap tier_lock_close");
+        OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+        send("tap tab_a_wear");
+    }
+
     [Fact]
     public void GlassesPickedInTheActorsWearTabAreWornOnCreatorAfterTheLockOnTheFreeTier()
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
-            send("tap tab_actor");
-            output.WaitFor("[ActorList] 見本");
-            send("tap actor_card_sample_a1");
-            output.WaitFor("[Tailor] 開いた", 90);
-            send("tap tab_a_wear");
-            output.WaitFor("[Tier] 錠の案内：Dressup");
-            send("tap tier_lock_close");
-            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
-            send("tap tab_a_wear");
+            PassWearTabLock(send, output);
             send("tap pick_Items_glasses");
             Assert.Contains("（今 glasses", output.WaitFor("[Item] OK glasses を付けた"));
+        });
+    }
+
+    [Fact]
+    public void AGarmentColourPickedInTheWearTabRecoloursTheWornTShirtAfterTheLock()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            PassWearTabLock(send, output);
+            send("tap pick_Outfit_tshirt+skirt");
+            output.WaitFor("[Tailor] OK 衣服 tshirt+skirt を当てた", 180);
+            send("tap \"pick_T-shirt color_navy\"");
+            output.WaitFor("[Tailor] OK tshirt の色 navy を当てた");
         });
     }
 

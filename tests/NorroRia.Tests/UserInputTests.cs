@@ -88,15 +88,22 @@ public class UserInputTests
         Assert.False(Directory.Exists(set));
     }
 
-    [Fact]
-    public void AMakeupLookIsNamedAndSavedWithTheLipsOpacitySet()
+    /// <summary>Starts the program and goes to the makeup page from the Actor tab.</summary>
+    static AppRun OpenMakeupPage()
     {
-        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
+        var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
         run.WaitFor("[Studio] カード 5 枚", 60);
         run.Send("tap Actor");
         run.WaitFor("[Chrome] actor", 30);
         run.Send("tap Makeup");
         run.WaitFor("[MakeupPage] OK 準備", 90);
+        return run;
+    }
+
+    [Fact]
+    public void AMakeupLookIsNamedAndSavedWithTheLipsOpacitySet()
+    {
+        using var run = OpenMakeupPage();
         run.Send("tap Lips");
         run.Send("set makeup_opacity_lips 0.4");
         run.Send("answer Evening look");
@@ -112,12 +119,7 @@ public class UserInputTests
     [Fact]
     public void ABrushStrokeDraggedOnTheMakeupFaceIsSavedWithTheLook()
     {
-        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
-        run.WaitFor("[Studio] カード 5 枚", 60);
-        run.Send("tap Actor");
-        run.WaitFor("[Chrome] actor", 30);
-        run.Send("tap Makeup");
-        run.WaitFor("[MakeupPage] OK 準備", 90);
+        using var run = OpenMakeupPage();
         run.Send("tap makeup_tab_brush");
         run.Send("tap makeup_brush_on");
         run.WaitFor("[MakeupPage] 筆：入", 30);
