@@ -7,12 +7,14 @@
  * the dialog is dismissed as when no one is there to press a button (an alert with a cancel
  * button answers false, one with only its accept button true; an action sheet answers its cancel
  * button; a prompt answers null, as when cancelled).
+ * The views' animations run on one animation manager whose frames tick on the main loop.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Animations;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
 
@@ -63,7 +65,11 @@ sealed class HostServices(IServiceProvider inner) : IServiceProvider, IKeyedServ
         return Task.FromResult(answer);
     };
 
-    public object? GetService(Type serviceType) => inner.GetService(serviceType);
+    IAnimationManager? _animations;
+
+    public object? GetService(Type serviceType) => serviceType == typeof(IAnimationManager) && AppleHost.Loop is { } loop
+        ? _animations ??= new AnimationManager(new MainLoopTicker(loop))
+        : inner.GetService(serviceType);
 
     public object? GetKeyedService(Type serviceType, object? serviceKey) => serviceKey switch
     {

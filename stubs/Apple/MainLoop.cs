@@ -2,11 +2,13 @@
  * Stands in for the main run loop of an Apple app (the thread UIApplication.Main keeps): a queue of
  * actions, each run on the main thread when due, with MAUI's dispatcher, dispatcher timers and a
  * SynchronizationContext posting into it, so awaits in UI code come back to the main thread.
+ * Animation frames tick on it too, as the display link of MAUI's iOS ticker fires on the main run loop.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using Microsoft.Maui.Animations;
 using Microsoft.Maui.Dispatching;
 
 namespace Microsoft.Maui;
@@ -164,4 +166,30 @@ public sealed class MainLoopDispatcherProvider(MainLoop loop) : IDispatcherProvi
     readonly MainLoopDispatcher _dispatcher = new(loop);
 
     public IDispatcher? GetForCurrentThread() => loop.IsMainThread ? _dispatcher : null;
+}
+
+/// <summary>
+/// Animation frames on the main loop, at the ticker's rate. (MAUI's ticker for other targets fires on a pool
+/// thread, where the animation manager, which takes no lock, can stop its ticker just as the main thread adds
+/// an animation: that animation then never ends.)
+/// </summary>
+public sealed class MainLoopTicker : Ticker
+{
+    readonly IDispatcherTimer _frames;
+
+    public MainLoopTicker(MainLoop loop)
+    {
+        _frames = new MainLoopDispatcher(loop).CreateTimer();
+        _frames.Tick += (_, _) => Fire?.Invoke();
+    }
+
+    public override bool IsRunning => _frames.IsRunning;
+
+    public override void Start()
+    {
+        _frames.Interval = TimeSpan.FromSeconds(1.0 / MaxFps);
+        _frames.Start();
+    }
+
+    public override void Stop() => _frames.Stop();
 }
