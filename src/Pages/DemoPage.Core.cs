@@ -19,12 +19,10 @@ public partial class DemoPage
     {
         ["look"] = Feature.Dressup,
         ["set"] = Feature.SetAndEdit,
-        ["camera"] = Feature.SetAndEdit,
         ["move"] = Feature.SetAndEdit,
         ["voice"] = Feature.CreateScene,
         ["song"] = Feature.CreateScene,
         ["share"] = Feature.PresPackage,
-        ["a_face"] = Feature.FaceAnyActor,
         ["a_body"] = Feature.Dressup,
         ["a_makeup"] = Feature.Dressup,
         ["a_hair"] = Feature.Dressup,

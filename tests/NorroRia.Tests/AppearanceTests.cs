@@ -228,4 +228,19 @@ public class AppearanceInputTests
             Assert.Contains("カード lashes_natural：線 2", output.WaitFor("[Item] OK lashes_natural を付けた"));
         });
     }
+
+    [Fact]
+    public void TheFaceTabOpensOnTheFreeTierAndItsVisitButtonOpensTheSample()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap tab_actor");
+            output.WaitFor("[ActorList] 見本");
+            send("tap actor_card_sample_a1");
+            output.WaitFor("[Tailor] 開いた", 90);
+            send("tap tab_a_face");
+            send("tap tailor_face_visit_demo_narrated");
+            output.WaitFor("[FaceVisit] 仕立て → 見本「demo_narrated」");
+        });
+    }
 }

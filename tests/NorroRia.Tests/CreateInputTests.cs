@@ -83,12 +83,12 @@ public class CreateInputHostTests
     }
 
     [Fact]
-    public void TheCameraOrbitsAndZoomsByTheCameraTabsButtonsAfterItsLock()
+    public void TheCameraOrbitsAndZoomsByTheCameraTabsButtonsOnTheFreeTier()
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
             var d = OpenSample(send, output);
-            PassTabLock(send, output, "tab_camera", "SetAndEdit", "orbit_left");
+            send("tap tab_camera");
             var (az, dist) = OnMain(() => (d.OrbitAngles.azimuth, d.OrbitDistance));
             send("tap orbit_left");
             send("tap zoom_in");
@@ -239,7 +239,13 @@ public class CreateInputHostTests
         OnHost.RunWithInput(null, (send, output) =>
         {
             var d = OpenSample(send, output);
-            PassTabLock(send, output, "tab_camera", "SetAndEdit", "camera_save_view");
+            // The camera tab opens on the free tier; its save-view button shows the lock.
+            send("tap tab_camera");
+            send("tap camera_save_view");
+            output.WaitFor("[Tier] 錠の案内：SetAndEdit");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
             // Views are kept in the user's own set: the bundled set is saved as one first.
             send("tap tab_set");
             send("tap set_editor_open");
