@@ -34,6 +34,22 @@ public class CreateInputTests
         run.WaitFor("[Demo] Opened \"demo_explainer\"", 90);
         run.Quit();
     }
+
+    [Fact]
+    public void ResetPutsTheActorMovedByAPlaceButtonBackAtTheScenesPlace()
+    {
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
+        run.WaitFor("[Studio] カード 5 枚", 60);
+        // A song sample: its first singer stands (a seated actor is not moved).
+        run.Send("tap Song");
+        run.Send("tap Male chorus sample");
+        run.WaitFor("[Demo] Opened \"Male chorus sample\"", 90);
+        run.Send("tap Forward");
+        Assert.EndsWith("→ x -1.35m・z +0.25m・向き +0°", run.WaitFor("[Place] 動かす"));
+        run.Send("tap place_reset");
+        run.WaitFor("[Place] 立ち位置 x -1.35m・z +0.50m・向き +0°（場面のとおり）");
+        run.Quit();
+    }
 }
 
 [Collection(nameof(TierTests))]
@@ -262,6 +278,26 @@ public class CreateInputHostTests
             var back = Camera();
             Assert.True(Math.Abs(back.Item1 - saved.Item1) < 0.1f && Math.Abs(back.Item2 - saved.Item2) < 0.1f
                 && Math.Abs(back.Item3 - saved.Item3) < 0.5f && Math.Abs(back.Item4 - saved.Item4) < 0.5f, $"{saved} → {back}");
+        });
+    }
+
+    [Fact]
+    public void TheEditPanelsPlayAndStopButtonsPlayAndStopTheScene()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            var d = OpenSample(send, output);
+            // Opening the edit panel stops the scene and hides the transport row.
+            send("tap edit_open");
+            output.WaitFor("[Demo] Editing");
+            var start = OnMain(() => d.LearnClockForCheck);
+            send("tap edit_play");
+            for (var i = 0; i < 50 && OnMain(() => d.LearnClockForCheck) < start + 0.5; i++) Thread.Sleep(100);
+            send("tap edit_stop");
+            Thread.Sleep(300);
+            var stopped = OnMain(() => d.LearnClockForCheck);
+            Thread.Sleep(500);
+            Assert.True(stopped >= start + 0.5 && OnMain(() => d.LearnClockForCheck) == stopped, $"{start} → {stopped}");
         });
     }
 }
