@@ -148,6 +148,22 @@ public class CreateInputHostTests
     }
 
     [Fact]
+    public void TheSetEditorSavesTheOpenSetAsMySetAfterItsLock()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OpenSample(send, output);
+            PassTabLock(send, output, "tab_set", "SetAndEdit", "set_editor_open");
+            send("tap set_editor_open");
+            send("answer Mine");
+            send("tap set_editor_save_myset");
+            var dir = output.WaitFor("[MySet] OK 新しく").Split(" → ")[1];
+            Assert.True(File.Exists(Path.Combine(dir, "set.json")), dir);
+            output.WaitFor("[MySet] 作品");
+        });
+    }
+
+    [Fact]
     public void TheVoiceCreditOfASceneMadeFromATalkScriptIsCopiedFromTheExportTab()
     {
         var script = Path.Combine(Directory.CreateTempSubdirectory("script").FullName, "talk.json");
