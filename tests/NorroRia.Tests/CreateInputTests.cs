@@ -34,6 +34,27 @@ public class CreateInputTests
         run.WaitFor("[Demo] Opened \"demo_explainer\"", 90);
         run.Quit();
     }
+
+    [Fact]
+    public void TheSceneListOpenedByHomesContinueAllGoesBackHome()
+    {
+        // A scene of the user's own, so Home shows "Continue all".
+        var data = Directory.CreateTempSubdirectory("data").FullName;
+        var mine = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "mine")).FullName;
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "demo_explainer.scene.json"), Path.Combine(mine, "scene.json"));
+        using var run = new AppRun(("XDG_DATA_HOME", data));
+        run.WaitFor("[Studio] カード 5 枚", 60);
+        // Home shows the button once it has read the scenes, which it does not log: tap until it takes.
+        for (var i = 0; i < 60 && !run.Lines.Any(l => l.StartsWith("[Studio] 頼み「all:scenes」")); i++, Thread.Sleep(500))
+            run.Send("tap home_continue_all");
+        run.WaitFor("[Scenes] 一覧を組んだ：場面 13", 90);
+        run.Send("tap scenes_back");
+        run.WaitFor("[Scenes] 一覧の「戻る」：ホームから来たのでホームへ戻る");
+        run.WaitFor("[RbfxHost] DemoPage Unloaded");
+        run.Send("tap Talk");
+        run.WaitFor("[Studio] 板「Talk」：ボタン");
+        run.Quit();
+    }
 }
 
 [Collection(nameof(TierTests))]
