@@ -198,8 +198,8 @@ public class AppearanceTests
 }
 
 /// <summary>
-/// The actor's tailoring tabs from the program's start with the host's input lines: locked on the free tier,
-/// then on the Creator tier the test sets by its own call.
+/// The actor's tailoring tabs from the program's start with the host's input lines: the face tab on the free
+/// tier; the others locked on the free tier, then on the Creator tier the test sets by its own call.
 /// </summary>
 [Collection(nameof(TierTests))]
 public class AppearanceInputTests

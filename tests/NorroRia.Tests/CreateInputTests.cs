@@ -1,9 +1,10 @@
 // The Create page's jobs driven from the program's start with the host's input lines only: the
-// scene list opened by its caption and a sample opened from it; behind their tabs' locks on the
-// free tier, a photo picked for the wall, the camera's orbit and zoom buttons, socks that hide skin
-// (the stage rebuilt) and the set editor whose floor plan moves a prop; the voice credit copied
-// from the export tab, glasses worn, a presentation script that looks at the screen played, and a
-// saved view picked again.
+// scene list opened by its caption and a sample opened from it, and its Back to Home when Home
+// opened it; a moved actor put back by Reset; the camera's orbit and zoom buttons on the free tier;
+// behind their locks on the free tier, a photo picked for the wall, socks that hide skin (the stage
+// rebuilt), the set editor whose floor plan moves a prop and which saves the set as the user's
+// own; the voice credit copied from the export tab, glasses worn, a presentation script that looks
+// at the screen played, a saved view picked again, and the edit panel's Play and Stop.
 using Microsoft.Maui.Controls;
 using NorroRia.Billing;
 using NorroRia.Pages;
@@ -32,6 +33,27 @@ public class CreateInputTests
         run.Send("tap scenes_row_demo_explainer");
         run.Send("tap scenes_open");
         run.WaitFor("[Demo] Opened \"demo_explainer\"", 90);
+        run.Quit();
+    }
+
+    [Fact]
+    public void TheSceneListOpenedByHomesContinueAllGoesBackHome()
+    {
+        // A scene of the user's own, so Home shows "Continue all".
+        var data = Directory.CreateTempSubdirectory("data").FullName;
+        var mine = Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "mine")).FullName;
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "scenes", "demo_explainer.scene.json"), Path.Combine(mine, "scene.json"));
+        using var run = new AppRun(("XDG_DATA_HOME", data));
+        run.WaitFor("[Studio] カード 5 枚", 60);
+        // Home shows the button once it has read the scenes, which it does not log: tap until it takes.
+        for (var i = 0; i < 60 && !run.Lines.Any(l => l.StartsWith("[Studio] 頼み「all:scenes」")); i++, Thread.Sleep(500))
+            run.Send("tap home_continue_all");
+        run.WaitFor("[Scenes] 一覧を組んだ：場面 13", 90);
+        run.Send("tap scenes_back");
+        run.WaitFor("[Scenes] 一覧の「戻る」：ホームから来たのでホームへ戻る");
+        run.WaitFor("[RbfxHost] DemoPage Unloaded");
+        run.Send("tap Talk");
+        run.WaitFor("[Studio] 板「Talk」：ボタン");
         run.Quit();
     }
 
