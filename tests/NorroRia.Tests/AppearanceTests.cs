@@ -204,15 +204,21 @@ public class AppearanceTests
 [Collection(nameof(TierTests))]
 public class AppearanceInputTests
 {
+    /// <summary>Opens the first sample actor's tailor screen from the Actor tab.</summary>
+    internal static void OpenSampleTailoring(Action<string> send, OnHost.Output output)
+    {
+        send("tap tab_actor");
+        output.WaitFor("[ActorList] 見本");
+        send("tap actor_card_sample_a1");
+        output.WaitFor("[Tailor] 開いた", 90);
+    }
+
     [Fact]
     public void LashesChosenThroughTheMakeupPagesShortcutAreWornAfterTheLock()
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
-            send("tap tab_actor");
-            output.WaitFor("[ActorList] 見本");
-            send("tap actor_card_sample_a1");
-            output.WaitFor("[Tailor] 開いた", 90);
+            OpenSampleTailoring(send, output);
             send("tap tab_a_makeup");
             output.WaitFor("[Tier] 錠の案内：Dressup");
             send("tap tier_lock_close");
@@ -234,10 +240,7 @@ public class AppearanceInputTests
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
-            send("tap tab_actor");
-            output.WaitFor("[ActorList] 見本");
-            send("tap actor_card_sample_a1");
-            output.WaitFor("[Tailor] 開いた", 90);
+            OpenSampleTailoring(send, output);
             send("tap tab_a_face");
             send("tap tailor_face_visit_demo_narrated");
             output.WaitFor("[FaceVisit] 仕立て → 見本「demo_narrated」");

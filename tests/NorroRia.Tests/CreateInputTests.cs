@@ -224,10 +224,7 @@ public class CreateInputHostTests
     /// <summary>Opens the first sample actor's tailor screen, meets the wear tab's lock on the free tier, then opens it on Creator.</summary>
     static void PassWearTabLock(Action<string> send, OnHost.Output output)
     {
-        send("tap tab_actor");
-        output.WaitFor("[ActorList] 見本");
-        send("tap actor_card_sample_a1");
-        output.WaitFor("[Tailor] 開いた", 90);
+        AppearanceInputTests.OpenSampleTailoring(send, output);
         send("tap tab_a_wear");
         output.WaitFor("[Tier] 錠の案内：Dressup");
         send("tap tier_lock_close");
