@@ -72,6 +72,16 @@ public class CreateInputTests
         run.WaitFor("[Place] 立ち位置 x -1.35m・z +0.50m・向き +0°（場面のとおり）");
         run.Quit();
     }
+
+    [Fact]
+    public void TheExportTabsGreenBackChipNamedByItsRowsTitleShowsItsLockOnTheFreeTier()
+    {
+        using var run = OpenSample();
+        run.Send("tap tab_export");
+        run.Send("tap pick_Background_on");
+        run.WaitFor("[Tier] 錠の案内：GreenBack");
+        run.Quit();
+    }
 }
 
 [Collection(nameof(TierTests))]
