@@ -60,7 +60,7 @@ internal static class OnHost
     }
 
     /// <summary>Shows the page in a window on the host's main thread, runs the script once the page has loaded, then closes.</summary>
-    internal static void RunPage(Page page, Func<Task> script)
+    internal static void RunPage(Page page, Func<Task> script, int seconds = 60)
     {
         Exception? error = null;
         Run(() =>
@@ -73,8 +73,20 @@ internal static class OnHost
                 finally { Application.Current!.CloseWindow(w); }
             };
             return w;
-        });
+        }, seconds);
         if (error != null) throw error;
+    }
+
+    /// <summary>Runs the page as RunPage does with its console lines kept, so the script waits for one by LineAsync (the window gets that wait's 60 s besides its own); returns the lines.</summary>
+    internal static List<string> RunPageLines(Page page, Func<Task> script)
+    {
+        var console = Console.Out;
+        // Nothing awaits an end line here: the page's run ends when its window closes.
+        var lines = ConsoleLines.Now = new ConsoleLines("");
+        Console.SetOut(lines);
+        try { RunPage(page, script, 120); }
+        finally { Console.SetOut(console); }
+        lock (lines.Lines) return lines.Lines.ToList();
     }
 
     /// <summary>Keeps the program's console lines and tells when one starts with the awaited text.</summary>
