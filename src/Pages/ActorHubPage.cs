@@ -36,6 +36,7 @@ public sealed partial class ActorHubPage : ContentPage
     private readonly Grid _sampleGrid;
     private readonly Grid _mineGrid;
     private readonly Label _mineEmpty;
+    private readonly Label _tierNote;
     private readonly List<View> _sampleCards;
     private readonly List<View> _mineCards;
     /// <summary>
@@ -72,17 +73,23 @@ public sealed partial class ActorHubPage : ContentPage
                                  TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap };
         _list.Add(Heading(Str.ActorList_Samples));
         _list.Add(_sampleGrid);
+        // 無償の段では見本の顔だけ使えることを、見本の札の下で言う
+        _tierNote = new Label { Text = Str.Tier_FaceSampleOnly, FontSize = 13, AutomationId = "actor_tier_note",
+                                TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap };
+        _list.Add(_tierNote);
         _list.Add(Heading(Str.ActorList_Mine));
         _list.Add(_mineEmpty);
         _list.Add(_mineGrid);
 
-        // The detailed tools, one row each; clothes need the dress-up feature.
+        // The detailed tools, one row each; makeup and clothes need the dress-up feature, and the
+        // face scan, offered only on iOS and Android, needs FaceAnyActor.
         _list.Add(Heading(Str.ActorList_Tools));
         // 顔を撮る頁は殻が隠しているので、出してから行を置く（隠した頁へは移れない）。
         foreach (var c in Shell.Current?.Items.SelectMany(i => i.Items).SelectMany(s => s.Items)
                      .Where(c => c.Route == "faceLandmarker") ?? []) c.IsVisible = true;
-        _list.Add(Row("\uF5BE", Str.Shell_FaceCapture, Str.Actor_FaceDesc, "faceLandmarker"));
-        _list.Add(Row("\uF5BE", Str.Shell_Makeup, Str.Actor_MakeupDesc, "makeup"));
+        var scan = DeviceInfo.Current.Platform == DevicePlatform.iOS || DeviceInfo.Current.Platform == DevicePlatform.Android;
+        _list.Add(Row("\uF5BE", Str.Shell_FaceCapture, Str.Actor_FaceDesc, "faceLandmarker", scan ? Feature.FaceAnyActor : null));
+        _list.Add(Row("\uF5BE", Str.Shell_Makeup, Str.Actor_MakeupDesc, "makeup", Feature.Dressup));
         _list.Add(Row("\uF5BE", Str.Shell_ClothingDesign, Str.Actor_WardrobeDesc, "clothingDesign", Feature.Dressup));
         Content = new ScrollView { Content = _list };
     }
@@ -124,6 +131,7 @@ public sealed partial class ActorHubPage : ContentPage
                 lockedBy: Feature.Dressup));
 
         _mineEmpty.IsVisible = Mine.Count == 0;
+        _tierNote.IsVisible = !FeatureTiers.Allows(Feature.FaceAnyActor);
         // Zeroing the count forces LayoutCards to re-fill both grids with the new card lists even
         // when the width has not changed.
         _cols = 0;

@@ -87,7 +87,7 @@ public partial class DemoPage
         ["wig_soft_mash_short_headlocal"] = "Pick_WigSoftMash",
     };
     /// <summary>書き出しの長さの選び（秒）</summary>
-    private static readonly double[] ExportLengthChoices = [10, 15, 30, 60];
+    private static readonly double[] ExportLengthChoices = [15, 30, 60];
     /// <summary>台詞の時刻をずらす一押し（秒）</summary>
     private static readonly double[] LineTimingSteps = [-0.5, -0.1, 0.1, 0.5];
     /// <summary>開いたときの知らせに出てはいけない、数えの言葉</summary>

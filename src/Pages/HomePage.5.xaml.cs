@@ -36,7 +36,10 @@ public partial class HomePage : ContentPage
 		// 板の始め方のボタン。錠の掛かった始め方は「🔒 」を付け、選ぶと "lock:<Feature>" を返す
 		Button Choice(string text, string start, string aid, bool accent = false)
 		{
-			var locked = DemoPage.LockedStart(start);
+			// "home:" の始め方（指示文の頁・受け取ったプレゼンを開く板）はプレゼンの道なので、
+			// "pres" と選ぶものの id（"sheet_<ジャンル>_<id>" の末尾）で錠を見る
+			var locked = DemoPage.LockedStart(start.StartsWith("home:", StringComparison.Ordinal)
+				? "pres:" + aid[(aid.LastIndexOf('_') + 1)..] : start);
 			var b = SheetButton(locked is null ? text : "🔒 " + text, aid, null, c => chosen = c,
 				locked is { } f ? "lock:" + f : start);
 			if (accent) b.Style = (Style)Application.Current!.Resources["AccentButton"];

@@ -36,20 +36,6 @@ public class HomeTests
     }
 
     [Fact]
-    public void ThePresentationPromptOpensFromTheSheetAndShowsTheBuiltText()
-    {
-        using var run = Run("pres-prompt");
-        // To its end: switching the AI to ChatGPT gives ChatGPT's own template.
-        Assert.EndsWith("NG 0", run.WaitFor("[PresPromptCheck] まとめ", 120));
-        run.Quit();
-        var lines = run.Lines;
-        Assert.Contains("[Studio] 板「Presentation」で選んだ：home:prompt", lines);
-        Assert.Contains("[PresPromptCheck] OK 既定の AI は Claude", lines);
-        Assert.Contains(lines, l => l.StartsWith("[PresPromptCheck] OK 値を入れた画面の指示文は組み立てと同じ"));
-        Assert.DoesNotContain(lines, l => l.StartsWith("[PresPromptCheck] NG"));
-    }
-
-    [Fact]
     public void TheHelpMarksOfImportAndReceivedPresentationsOpenTheirSheets()
     {
         using var run = Run("help-check");
@@ -130,5 +116,36 @@ public class HomeTests
         Assert.Equal("s", Assert.Single(lessons).SceneJa);
         Assert.Equal(new[] { "id「a」が空か重なっている" }, problems);
         Assert.Empty(LearnCatalog.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "studio", "learn.json"))).Problems);
+    }
+}
+
+/// <summary>
+/// The Home page's self-check of a paid start: its lock met on the free tier first, then run on Creator, set by the
+/// test's own call; in this process, alone like the tier tests.
+/// </summary>
+[Collection(nameof(TierTests))]
+public class HomePaidTests
+{
+    [Fact]
+    public void ThePresentationPromptOpensFromTheSheetAndShowsTheBuiltText()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap Presentation");
+            send("tap sheet_pres_prompt");
+            output.WaitFor("[Tier] 錠の案内：PresCreate");
+            OnHost.SetTier(new NorroRia.Billing.Plan(NorroRia.Billing.Tier.Creator, 4, 0));
+            // The check starts when Home appears again, as the lock closes.
+            Environment.SetEnvironmentVariable("ATOI_AUTORUN", "pres-prompt");
+            send("tap tier_lock_close");
+            // To its end: switching the AI to ChatGPT gives ChatGPT's own template.
+            Assert.EndsWith("NG 0", output.WaitFor("[PresPromptCheck] まとめ", 120));
+            List<string> lines;
+            lock (output.All) lines = output.All.ToList();
+            Assert.Contains("[Studio] 板「Presentation」で選んだ：home:prompt", lines);
+            Assert.Contains("[PresPromptCheck] OK 既定の AI は Claude", lines);
+            Assert.Contains(lines, l => l.StartsWith("[PresPromptCheck] OK 値を入れた画面の指示文は組み立てと同じ"));
+            Assert.DoesNotContain(lines, l => l.StartsWith("[PresPromptCheck] NG"));
+        }, ("ATOI_AUTORUN", ""));   // named here so the run's end clears it
     }
 }

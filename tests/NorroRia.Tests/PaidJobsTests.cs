@@ -74,6 +74,28 @@ public class PaidJobsTests
     }
 
     [Fact]
+    public void TheExportLengthsOfFifteenThirtyAndSixtySecondsAreLockedOnTheFreeTierAndCutOnThePaidOne()
+    {
+        int locks = 0;
+        List<string>? chips = null;
+        double first = 0;
+        OnHost.RunProgram(null, "[PaidJobsTests] length", async () =>
+        {
+            var d = await OnHost.OpenSceneAsync(DemoPage.DefaultSceneId);
+            d.ShowTabForCheck("export");
+            chips = d.ExportChipRowsForCheck.ElementAt(1).Buttons.Select(b => b.Text).ToList();
+            locks = PressLocked(d, "ExportLengthButton", Feature.ExportLong);
+
+            OnHost.SetTier(Paid);
+            Press(d, "ExportLengthButton");
+            first = d.ExportLengthForCheck;
+        });
+        Assert.Equal(["All", "🔒 15 s", "🔒 30 s", "🔒 60 s"], chips);
+        Assert.Equal(1, locks);
+        Assert.Equal(15, first);
+    }
+
+    [Fact]
     public void ASampleActorTailoredOnTheCreatePageIsSavedAsTheUsersOwnOnlyOnThePaidTier()
     {
         int locks = 0;

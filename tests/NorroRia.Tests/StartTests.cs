@@ -38,7 +38,7 @@ public class StartTests
         Assert.Contains("[ModeCheck] OK [段] 板のボタン sheet_talk_template：錠（正しい）", lines);
         Assert.Contains("[ModeCheck] OK [段] 板のボタン sheet_talk_open：錠なし（正しい）", lines);
         Assert.Contains(lines, l => l.StartsWith("[Tier] 錠の案内：CreateScene（Creator から、今は Free）"));
-        Assert.DoesNotContain(lines, l => l.StartsWith("[ModeCheck] NG") && !l.Contains("sheet_pres_prompt") && !l.Contains("アクターの頁"));
+        Assert.DoesNotContain(lines, l => l.StartsWith("[ModeCheck] NG"));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 // Jobs a person does with their own hands, run from the program's start with the host's input
-// lines only (tap by automation id or shown text, set, drag, answer): a Home studio card, the crash-report
+// lines only (tap by automation id or shown text, set, drag, answer): a Home studio card, the
+// presentation sheet's prompt start behind its lock, the crash-report
 // consent in Settings, the Library's rename and delete, a My Set deleted in the Assets hub, a named
 // makeup look, a brush stroke saved with a look, and the Licences page's own check, which scrolls its
 // pages and finds no fault.
@@ -88,51 +89,6 @@ public class UserInputTests
         Assert.False(Directory.Exists(set));
     }
 
-    /// <summary>Starts the program and goes to the makeup page from the Actor tab.</summary>
-    static AppRun OpenMakeupPage()
-    {
-        var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
-        run.WaitFor("[Studio] カード 5 枚", 60);
-        run.Send("tap Actor");
-        run.WaitFor("[Chrome] actor", 30);
-        run.Send("tap Makeup");
-        run.WaitFor("[MakeupPage] OK 準備", 90);
-        return run;
-    }
-
-    [Fact]
-    public void AMakeupLookIsNamedAndSavedWithTheLipsOpacitySet()
-    {
-        using var run = OpenMakeupPage();
-        run.Send("tap Lips");
-        run.Send("set makeup_opacity_lips 0.4");
-        run.Send("answer Evening look");
-        run.Send("tap Save");
-        var saved = run.WaitFor("[MakeupPage] OK 保存した", 60);
-        run.Quit();
-        Assert.Contains("「Evening look」", saved);
-        var folder = saved[(saved.LastIndexOf("→ ", StringComparison.Ordinal) + 2)..];
-        var layers = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "setting.json")))!["layers"]!.AsArray();
-        Assert.Equal(0.4, (double)layers.Single(l => (string?)l!["type"] == "lipstick")!["opacity"]!, 3);
-    }
-
-    [Fact]
-    public void ABrushStrokeDraggedOnTheMakeupFaceIsSavedWithTheLook()
-    {
-        using var run = OpenMakeupPage();
-        run.Send("tap makeup_tab_brush");
-        run.Send("tap makeup_brush_on");
-        run.WaitFor("[MakeupPage] 筆：入", 30);
-        run.Send("drag makeup_surface 430,360 470,380");
-        run.Send("answer Brushed look");
-        run.Send("tap Save");
-        var saved = run.WaitFor("[MakeupPage] OK 保存した", 60);
-        run.Quit();
-        var folder = saved[(saved.LastIndexOf("→ ", StringComparison.Ordinal) + 2)..];
-        var stroke = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "setting.json")))!["layers"]!.AsArray().Single(l => (string?)l!["type"] == "stroke")!;
-        Assert.Contains(NorroRia.MakeupSettingIo.ReadStroke(Path.Combine(folder, "masks", (string)stroke["strokeMask"]!))!, b => b > 0);
-    }
-
     [Fact]
     public void TheLicencesPagesOwnCheckPagesThroughALicenceAndRunsToItsEnd()
     {
@@ -188,6 +144,78 @@ public class UserInputPaidTests
             Assert.EndsWith("narration.wav", take);
             Assert.True(new FileInfo(take).Length > 48000, "the take holds no sound");
         }, ("ATOI_MIC_WAV", wav));
+    }
+
+    /// <summary>
+    /// Goes to the makeup page from the Actor tab: its row shows the lock on the free tier; on Creator, set by the
+    /// test's own call, the first sample's tailor screen leads there (the Actor page keeps the lock it was built with).
+    /// </summary>
+    static void OpenMakeupPage(Action<string> send, OnHost.Output output)
+    {
+        send("tap Actor");
+        output.WaitFor("[Chrome] actor");
+        send("tap actor_makeup");
+        output.WaitFor("[Tier] 錠の案内：Dressup");
+        send("tap tier_lock_close");
+        OnHost.SetTier(CreatorPlan);
+        AppearanceInputTests.OpenSampleTailoring(send, output);
+        send("tap tab_a_makeup");
+        send("tap tailor_tool_makeup");
+        output.WaitFor("[MakeupPage] OK 準備", 90);
+    }
+
+    [Fact]
+    public void AMakeupLookIsNamedAndSavedWithTheLipsOpacitySet()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OpenMakeupPage(send, output);
+            send("tap Lips");
+            send("set makeup_opacity_lips 0.4");
+            send("answer Evening look");
+            send("tap Save");
+            var saved = output.WaitFor("[MakeupPage] OK 保存した", 60);
+            Assert.Contains("「Evening look」", saved);
+            var folder = saved[(saved.LastIndexOf("→ ", StringComparison.Ordinal) + 2)..];
+            var layers = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "setting.json")))!["layers"]!.AsArray();
+            Assert.Equal(0.4, (double)layers.Single(l => (string?)l!["type"] == "lipstick")!["opacity"]!, 3);
+        });
+    }
+
+    [Fact]
+    public void ABrushStrokeDraggedOnTheMakeupFaceIsSavedWithTheLook()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OpenMakeupPage(send, output);
+            send("tap makeup_tab_brush");
+            send("tap makeup_brush_on");
+            output.WaitFor("[MakeupPage] 筆：入", 30);
+            send("drag makeup_surface 430,360 470,380");
+            send("answer Brushed look");
+            send("tap Save");
+            var saved = output.WaitFor("[MakeupPage] OK 保存した", 60);
+            var folder = saved[(saved.LastIndexOf("→ ", StringComparison.Ordinal) + 2)..];
+            var stroke = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "setting.json")))!["layers"]!.AsArray().Single(l => (string?)l!["type"] == "stroke")!;
+            Assert.Contains(NorroRia.MakeupSettingIo.ReadStroke(Path.Combine(folder, "masks", (string)stroke["strokeMask"]!))!, b => b > 0);
+        });
+    }
+
+    [Fact]
+    public void ThePresentationSheetsPromptIsLockedOnTheFreeTierAndOpensThePromptPageOnCreator()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            send("tap Presentation");
+            send("tap 🔒 Ask an AI for a script");
+            output.WaitFor("[Tier] 錠の案内：PresCreate");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(CreatorPlan);
+            send("tap Presentation");
+            send("tap Ask an AI for a script");
+            output.WaitFor("[PresPrompt] 雛形を読んだ");
+        });
     }
 
     [Fact]
