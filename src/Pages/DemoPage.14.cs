@@ -120,7 +120,7 @@ public partial class DemoPage : RbfxHostPage
                 Log($"[Pick] 3D の作り直しの途中なので断った（作り直しの道 {_reinitPending}・開き直し {_restoring}・用意 {RbfxReady}）");
             return;
         }
-        _uiTask = act();
+        _uiTask = RunPickAsync(act);
     }
 
     private async Task PickItemAsync(string id)

@@ -1,8 +1,8 @@
 // Tests of the accessory builders: a shell cut from a body by its region and laid in layers, a
 // necktie on a shirt, glasses fitted to face landmarks, and a hat read from a glb with the
 // hair-hide volume of its opening. Bodies, faces and hats are small meshes the tests make. From the
-// program's start, behind the lock: lashes worn through the makeup page's shortcut, and a colour
-// picked for the worn T-shirt recolours it.
+// program's start, behind the lock: lashes worn through the makeup page's shortcut, a colour
+// picked for the worn T-shirt recolours it, and a wig picked for the tailored sample is saved with it.
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -244,6 +244,26 @@ public class AppearanceInputTests
             send("tap tab_a_face");
             send("tap tailor_face_visit_demo_narrated");
             output.WaitFor("[FaceVisit] 仕立て → 見本「demo_narrated」");
+        });
+    }
+
+    [Fact]
+    public void AWigPickedForTheTailoredSampleAfterTheLockIsSavedWithTheActor()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OpenSampleTailoring(send, output);
+            send("tap tab_a_hair");
+            output.WaitFor("[Tier] 錠の案内：Dressup");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap tab_a_hair");
+            send("tap pick__wig_twin_tails_headlocal");
+            output.WaitFor("[Demo] Hair switched");
+            send("answer Mine");
+            send("tap tailor_save");
+            Assert.Contains("\"wig\":\"wig_twin_tails_headlocal\"", output.WaitFor("[Tailor] OK 保存した", 90));
         });
     }
 }
