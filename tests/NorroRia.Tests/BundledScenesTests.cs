@@ -1,7 +1,8 @@
 // Tests of the bundled sample scenes and templates, run from the start on the host and engine
 // stand-ins: the narrated sample poses the actor at the times its scene check names, the scenes the
 // open-notice check names open with their actors moving, the Male chorus sample opens from Home's
-// song card, and a scene made from each template opens with its trial take.
+// song card, its four-singer sample's first singer wears sample A1's face, and a scene made from each
+// template opens with its trial take.
 using System.Text;
 using Xunit;
 
@@ -72,6 +73,18 @@ public class BundledScenesTests
         run.Quit();
         Assert.Contains("：開いた male_chorus", after);
         Assert.DoesNotContain("動き 0 本", run.Lines.Last(l => l.StartsWith("[Demo] 数え：作品「male_chorus」")));
+    }
+
+    [Fact]
+    public void TheFourSingerSampleOpensWithItsFirstSingerInSampleA1sFace()
+    {
+        using var run = new AppRun(("ATOI_DL_BASE", DemoEditTests.NoStore()));
+        run.WaitFor("[Studio] カード 5 枚", 60);
+        run.Send("tap Song");
+        run.Send("tap sheet_song_sample_idol_chorus");
+        var built = run.WaitFor("[Demo] 数え：組み立てた：", 120);
+        run.Quit();
+        Assert.Contains("／顔 A1／", built);
     }
 
     [Fact]
