@@ -2,7 +2,7 @@
 // necktie on a shirt, glasses fitted to face landmarks, and a hat read from a glb with the
 // hair-hide volume of its opening. Bodies, faces and hats are small meshes the tests make. From the
 // program's start, behind the lock: lashes worn through the makeup page's shortcut, and a colour
-// picked for the worn T-shirt recolours it.
+// picked for the worn T-shirt recolours it; the hair tab's level, wig adjust and compare buttons.
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -232,6 +232,32 @@ public class AppearanceInputTests
             output.WaitFor("[Tailor] 戻った後に選ぶ：lashes_natural の板", 120);
             send("tap pick_Items_lashes_natural");
             Assert.Contains("カード lashes_natural：線 2", output.WaitFor("[Item] OK lashes_natural を付けた"));
+        });
+    }
+
+    [Fact]
+    public void TheHairTabsLevelAdjustAndCompareButtonsAfterTheLockChangeTheLookAndTheShotList()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            OpenSampleTailoring(send, output);
+            send("tap 🔒 Hair");
+            output.WaitFor("[Tier] 錠の案内：Dressup");
+            send("tap tier_lock_close");
+            output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
+            OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
+            send("tap 🔒 Hair");
+            send("tap hair_level_plus");
+            send("tap hair_adjust_up_cm_plus");
+            output.WaitFor("[Tailor] 整えた後にかつらを付け直した", 90);
+            send("tap hair_compare_add");
+            output.WaitFor("[Tailor] 見比べに加えた");
+            var d = NorroRia.Pages.DemoPage.Instance!;
+            var shots = typeof(NorroRia.Pages.DemoPage).GetField("_compareShots", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            var (look, count) = Application.Current!.Dispatcher.DispatchAsync(() => (d.TailorLookForCheck!, ((System.Collections.ICollection)shots.GetValue(d)!).Count)).Result;
+            // A look without a level starts from level 8 of the first tone.
+            Assert.Equal((9.0, "ナチュラル", "{\"up_cm\":0.2}"), ((double)look["hair_color"]!["level"]!, (string)look["hair_color"]!["tone"]!, look["wig_adjust"]!.ToJsonString()));
+            Assert.Equal(1, count);
         });
     }
 
