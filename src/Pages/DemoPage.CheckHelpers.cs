@@ -272,11 +272,19 @@ public partial class DemoPage
         var head = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
         head.Add(new Label { Text = label, FontSize = 14, FontAttributes = FontAttributes.Bold, VerticalOptions = LayoutOptions.Center }, 0, 0);
         head.Add(close, 1, 0);
+        var content = new VerticalStackLayout { Spacing = 6, Children = { head, panel } };
+        // 眼鏡・まつ毛・帽子の板には、付けている物を外すボタン
+        if (HasItemPanel(id))
+        {
+            var remove = new Button { Text = Str.Item_Remove, AutomationId = "item_panel_remove" };
+            remove.Clicked += (_, _) => _ = TailorRemoveItemAsync(id);
+            content.Children.Add(remove);
+        }
         var border = new Border
         {
             Padding = new Thickness(10),
             AutomationId = "item_panel_" + id,
-            Content = new VerticalStackLayout { Spacing = 6, Children = { head, panel } },
+            Content = content,
         };
         _itemPanel = border;
         _itemPanelFor = id;

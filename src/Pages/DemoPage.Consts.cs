@@ -62,21 +62,23 @@ public partial class DemoPage
     private static readonly float? CameraFixedScale = float.TryParse(Environment.GetEnvironmentVariable("ATOI_CAMERA_FIXED"),
         System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var fix) ? fix : null;
 
-    // 衣服と帽子の色（生地のカタログの見本の色を、名前は画面の言葉で）
-    private static readonly (string Id, Func<string> Name, string Hex)[] GarmentSwatches =
-        NorroRia.Pattern.Fabric.FabricCatalog.Swatches
-            .Select(s => (s.Id, (Func<string>)(() => NorroRia.Localization.Str.Get(s.LabelKey)), s.Hex)).ToArray();
+    // 衣服と帽子の色（先頭の none は色を外す。見本は生地のカタログの色を、名前は画面の言葉で）
+    private static readonly (string Id, Func<string> Name, string? Hex)[] GarmentSwatches =
+    [
+        ("none", () => NorroRia.Localization.Str.Tailor_ColorDefault, null),
+        .. NorroRia.Pattern.Fabric.FabricCatalog.Swatches
+            .Select(s => (s.Id, (Func<string>)(() => NorroRia.Localization.Str.Get(s.LabelKey)), (string?)s.Hex)),
+    ];
 
-    // 帽子の柄（先頭は無地。柄は生地のカタログの柄と素材を使う）
+    // 帽子の柄（先頭は無地。柄は生地のカタログの柄と素材を使い、デニムとニットは無地の布目）
     private static readonly (string Id, Func<string> Name, string Family, string Pat)[] HatPatterns =
-        new (string Pat, string Family)[]
-        {
-            ("solid", "cotton"), ("stripe_narrow", "knit"), ("gingham", "cotton"),
-            ("tartan", "linen"), ("dot", "cotton"), ("houndstooth", "cotton"),
-        }
-        .Select(p => (p.Pat,
-            (Func<string>)(() => NorroRia.Localization.Str.Get(NorroRia.Pattern.Fabric.FabricCatalog.PatternOf(p.Pat)!.NameKey)),
-            p.Family, p.Pat)).ToArray();
+    [
+        ("solid", () => NorroRia.Localization.Str.Fabric_PatSolid, "cotton", "solid"),
+        ("check", () => NorroRia.Localization.Str.Item_PatCheck, "cotton", "gingham"),
+        ("stripe", () => NorroRia.Localization.Str.Item_PatStripe, "knit", "stripe_narrow"),
+        ("denim", () => NorroRia.Localization.Str.Item_PatDenim, "denim", "solid"),
+        ("knit", () => NorroRia.Localization.Str.Item_PatKnit, "knit", "solid"),
+    ];
 
     // 平面図の部屋の幅・奥行きと窓の下端の高さの選べる値（m）
     private static readonly float[] RoomWidths = [3f, 4f, 5f, 6f, 8f];

@@ -309,10 +309,10 @@ public partial class DemoPage
             {
                 new PickItem("solid", Str.Fabric_PatSolid, hex0),
             };
-            foreach (FabricPatternDef p in FabricCatalog.Patterns)
+            foreach (var p in HatPatterns.Skip(1))
             {
-                string? file = FabricTiles.EnsurePatternThumb(baseDir, p.Id, hex0);
-                list.Add(new PickItem(p.Id, Str.Get(p.NameKey), File.Exists(file) ? new Uri(file).AbsoluteUri : hex0));
+                string? file = p.Pat == "solid" ? FabricTiles.EnsureMaterialThumb(baseDir, p.Family, hex0) : FabricTiles.EnsurePatternThumb(baseDir, p.Pat, hex0);
+                list.Add(new PickItem(p.Id, p.Name(), File.Exists(file) ? new Uri(file).AbsoluteUri : hex0));
             }
             return list;
         });

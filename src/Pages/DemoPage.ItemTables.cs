@@ -72,13 +72,14 @@ public partial class DemoPage
 
     /// <summary>
     /// Stores one panel pick: the row key is item_&lt;id&gt;_&lt;field&gt;, so the worn item
-    /// &lt;id&gt; gets style[field] = value and is rebuilt, stored and shown again.
+    /// &lt;id&gt; (LashesItemId for the item_lashes_ rows) gets style[field] = value and is
+    /// rebuilt, stored and shown again.
     /// </summary>
     private Task PersistEditsAsync(string row, string value)
     {
         var rest = row["item_".Length..];
         var cut = rest.LastIndexOf('_');
-        var id = rest[..cut];
+        var id = rest[..cut] is "lashes" ? LashesItemId : rest[..cut];
         var field = rest[(cut + 1)..];
         return TailorRestyleItemAsync(id, st => { st[field] = value; return st; }, field);
     }

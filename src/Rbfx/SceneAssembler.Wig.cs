@@ -242,7 +242,7 @@ public sealed partial class SceneAssembler
             var outGlb = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(glb)}__hat_{key:x8}.glb");
             GlbMesh.WriteWithGeometry(doc, outGlb, geoms);
             var note = (hat.Mode == "push"
-                ? $"{hat.ItemId}：髪を冠の内へ {moved} 点・裏返り {flipAll}（見える所 {flipSeen}・直した後 {flipAfter}）"
+                ? $"{hat.ItemId}：髪を冠の内へ {moved} 点押し込んだ・裏返り {flipAll}（見える所 {flipSeen}・直した後 {flipAfter}）"
                   + string.Concat(Enumerable.Range(0, doc.Parts.Length).Select(i => $"／{doc.Parts[i].Name} {FlipWhereText(i, ref flips)}"))
                 : $"{hat.ItemId}：開口より上の三角形 {hidden} 枚を描かない") + $"・本体の面の外 {outside}";
             return (outGlb, note);

@@ -1,8 +1,9 @@
 // Tests of the accessory builders: a shell cut from a body by its region and laid in layers, a
 // necktie on a shirt, glasses fitted to face landmarks, and a hat read from a glb with the
 // hair-hide volume of its opening. Bodies, faces and hats are small meshes the tests make. From the
-// program's start, behind the lock: lashes worn through the makeup page's shortcut, and a colour
-// picked for the worn T-shirt recolours it.
+// program's start, behind the lock: lashes worn through the makeup page's shortcut, a colour
+// picked for the worn T-shirt recolours it, and the item panel's Remove, hat pattern and no-colour
+// picks and lash length pick change the worn item.
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -232,6 +233,67 @@ public class AppearanceInputTests
             output.WaitFor("[Tailor] 戻った後に選ぶ：lashes_natural の板", 120);
             send("tap pick_Items_lashes_natural");
             Assert.Contains("カード lashes_natural：線 2", output.WaitFor("[Item] OK lashes_natural を付けた"));
+        });
+    }
+
+    /// <summary>The worn item of that id in the tailor look (null when not worn), read on the main thread.</summary>
+    static JsonNode? Worn(string id)
+    {
+        var done = new TaskCompletionSource<JsonNode?>();
+        Application.Current!.Dispatcher.Dispatch(() => done.SetResult((Pages.DemoPage.Instance!.TailorLookForCheck?["items"] as JsonArray)
+            ?.FirstOrDefault(n => AppearanceItem.IdOf(n) == id)?.DeepClone()));
+        return done.Task.Result;
+    }
+
+    [Fact]
+    public void TheItemPanelsRemoveButtonTakesTheWornCapOffAfterTheLock()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            CreateInputHostTests.PassWearTabLock(send, output);
+            send("tap pick_Items_cap");
+            // The cap's panel shows once its pattern cards are drawn.
+            Assert.True(SpinWait.SpinUntil(() => Pages.DemoPage.ItemPanelForCheck == "cap", 60_000));
+            send("tap item_panel_remove");
+            output.WaitFor("[Item] OK cap を外した");
+            Assert.Null(Worn("cap"));
+        });
+    }
+
+    [Fact]
+    public void ACheckPatternAndThenNoColourPickedInTheCapsPanelDressTheWornCapInItsOwnColourAfterTheLock()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            CreateInputHostTests.PassWearTabLock(send, output);
+            send("tap pick_Items_cap");
+            // The cap's panel shows once its pattern cards are drawn.
+            Assert.True(SpinWait.SpinUntil(() => Pages.DemoPage.ItemPanelForCheck == "cap", 60_000));
+            send("tap pick_Color_red");
+            output.WaitFor("[Item] OK cap の色");
+            send("tap pick_Pattern_check");
+            output.WaitFor("[Item] OK cap の柄");
+            send("tap pick_Color_none");
+            // With no colour the check is drawn in the cap's own colour from its definition.
+            var texture = "gen:fabric/cotton/gingham/" + NorroRia.Pattern.Fabric.FabricCatalog.ToHex((0.2f, 0.3f, 0.6f));
+            Assert.True(SpinWait.SpinUntil(() => Worn("cap")?["parts"]?["crown"]?["material"]?["texture"]?.GetValue<string>() == texture, 30_000),
+                Worn("cap")?.ToJsonString());
+        });
+    }
+
+    [Fact]
+    public void ALashLengthPickedInTheLashesPanelIsWrittenOnTheWornLashesAfterTheLock()
+    {
+        OnHost.RunWithInput(null, (send, output) =>
+        {
+            CreateInputHostTests.PassWearTabLock(send, output);
+            send("tap pick_Items_lashes_natural");
+            output.WaitFor("[Item] OK lashes_natural を付けた");
+            send("tap pick_Length_long");
+            output.WaitFor("[Item] OK lashes_natural のlength");
+            var lashes = Worn("lashes_natural");
+            Assert.Equal("long", lashes?["style"]?["length"]?.GetValue<string>());
+            Assert.Equal(1.2, lashes?["cards"]?["length_cm"]?.GetValue<double>());
         });
     }
 

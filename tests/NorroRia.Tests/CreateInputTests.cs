@@ -222,7 +222,7 @@ public class CreateInputHostTests
     }
 
     /// <summary>Opens the first sample actor's tailor screen, meets the wear tab's lock on the free tier, then opens it on Creator.</summary>
-    static void PassWearTabLock(Action<string> send, OnHost.Output output)
+    internal static void PassWearTabLock(Action<string> send, OnHost.Output output)
     {
         AppearanceInputTests.OpenSampleTailoring(send, output);
         send("tap tab_a_wear");
