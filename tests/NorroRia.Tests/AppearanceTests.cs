@@ -348,7 +348,7 @@ public class AppearanceInputTests
             output.WaitFor("[Chrome] 板・案内を出したまま頁が移った：PopToRoot");
             OnHost.SetTier(new Plan(Tier.Creator, 4, 0));
             send("tap tab_a_hair");
-            send("tap pick__wig_twin_tails_headlocal");
+            send("tap pick_Hair_wig_twin_tails_headlocal");
             output.WaitFor("[Demo] Hair switched");
             send("answer Mine");
             send("tap tailor_save");

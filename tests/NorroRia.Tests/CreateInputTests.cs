@@ -1,10 +1,11 @@
 // The Create page's jobs driven from the program's start with the host's input lines only: the
 // scene list opened by its caption and a sample opened from it, and its Back to Home when Home
 // opened it; a moved actor put back by Reset; the camera's orbit and zoom buttons on the free tier;
-// behind their locks on the free tier, a photo picked for the wall, socks that hide skin (the stage
-// rebuilt), the set editor whose floor plan moves a prop and which saves the set as the user's
-// own; the voice credit copied from the export tab, glasses worn, a presentation script that looks
-// at the screen played, a saved view picked again, and the edit panel's Play and Stop.
+// behind their locks on the free tier, the export tab's green-back chip reached by its row's
+// title, a photo picked for the wall, socks that hide skin (the stage rebuilt), the set editor
+// whose floor plan moves a prop and which saves the set as the user's own; the voice credit copied
+// from the export tab, glasses worn, a presentation script that looks at the screen played, a
+// saved view picked again, and the edit panel's Play and Stop.
 using Microsoft.Maui.Controls;
 using NorroRia.Billing;
 using NorroRia.Pages;
