@@ -2,9 +2,10 @@
  * Creates the two puff sleeves of a dress from its cloth sleeves. For each side, the cloth sleeve's
  * seam ring (sleeve points next to the bodice) and cuff ring (the sleeve's open edge) are found and
  * ordered by angle around the sleeve axis. Each grid point of the puff then sits between the cuff
- * point and the seam point of its column (rows run from the cuff at row 0 to the armhole), so Place
- * rebuilds the puff from the cloth in any pose. Triangles close the grid around the sleeve, plus
- * the lip under the cuff row; UVs run around (u) and along (v) the sleeve.
+ * point and the seam point of its column (rows run from the cuff at row 0 to the armhole), and each
+ * lip point after the grid takes its column's row-0 weights, so Place and Fit rebuild the puff from
+ * the cloth in any pose. Triangles close the grid around the sleeve, plus the lip under the cuff
+ * row; UVs run around (u) and along (v) the sleeve.
  */
 using System.Numerics;
 
@@ -93,7 +94,7 @@ public sealed partial class PuffSleeve
         int cols = PuffCols;
         int rows = Math.Max(4, (int)MathF.Round(length / RowStepCm) + 1);
         int count = rows * cols;
-        var puff = new PuffSleeve(CodeBase + index, side < 0 ? "右袖のパフ" : "左袖のパフ", first, rows, cols, puffCm, gapCm, count, seam, cuff);
+        var puff = new PuffSleeve(CodeBase + index, side < 0 ? "右袖のパフ" : "左袖のパフ", first, rows, cols, puffCm, gapCm, count + (LipCm > 0f ? cols : 0), seam, cuff);
         for (int c = 0; c < cols; c++)
         {
             float angle = -MathF.PI + 2 * MathF.PI * c / cols;
@@ -108,6 +109,8 @@ public sealed partial class PuffSleeve
                 puff._tb[i] = sv; puff._wb[i] = t;
                 puff._tc[i] = sv; puff._wc[i] = 0f;
             }
+            // 格子の後ろの下端の点は行 0（袖口）と同じ重み。
+            if (LipCm > 0f) { puff._ta[count + c] = cv; puff._wa[count + c] = 1f; puff._tb[count + c] = sv; puff._tc[count + c] = sv; }
         }
         var triangles = new List<uint>();
         for (int r = 0; r + 1 < rows; r++)
