@@ -1,5 +1,5 @@
 // Tests of garment bakes kept on disk (BakeStore), of the sizing steps shipped in
-// garments/steps.json, of the cached dress textures and of the light plan of a dress with puff sleeves.
+// garments/steps.json and of the cached dress textures.
 using Microsoft.Maui;
 using NorroRia.Bake;
 using Xunit;
@@ -56,19 +56,5 @@ public class BakeTests
         var drawn = File.GetLastWriteTimeUtc(file);
         Assert.Equal((file, white), DressTextures.Ensure(cache, spec));
         Assert.Equal(drawn, File.GetLastWriteTimeUtc(file));
-    }
-
-    [Fact]
-    public async Task ADressWithPuffSleevesGetsALightPlan()
-    {
-        AppleEssentials.Install(new MainLoop());
-        var seed = ClothingTests.WriteBody(NorroRia.Storage.AppStoragePaths.DataRoot, "puff_tube");
-        var baker = new GarmentBaker("puff_tube", seed, 2);
-        var dress = await baker.PrepareAsync("frill_dress");
-        Assert.Equal(2, dress.Tiers!.Puffs.Length);
-        var plan = await LightGarments.BuildPlanAsync([dress], LightGarments.Level.L1, ["Hips", "Spine"], baker.Body, null, null, null);
-        // The lip under each puff's cuff row moves with that row: the same bone weights.
-        var (puff, fit) = (dress.Tiers.Puffs[0], plan.Garments[0].Puffs[0]);
-        Assert.Equal(fit.W[..(puff.Cols * 4)], fit.W[(puff.GridCount * 4)..]);
     }
 }

@@ -1,7 +1,7 @@
 // Tests of the clothing workshop and the garment bake: the page's own checks run from the start on
 // a small tube body the test writes as the body seed and base torso the program reads; a sample
 // actor's bundled body gets a skirt pattern from its bundled base torso, and each bundled body a shirt
-// draft of its own shape.
+// draft of its own shape; a dress with puff sleeves gets a light plan.
 using System.Text.Json;
 using Microsoft.Maui;
 using NorroRia.Bake;
@@ -254,6 +254,18 @@ public class ClothingTests
         Assert.Equal(plan.Garments.Select(g => g.Id), back!.Plan.Garments.Select(g => g.Id));
         // A key that no longer matches (the garment or the body changed) means it is built again.
         Assert.Null(await GarmentAssets.TryLoadAsync("tube", ["skirt"], LightGarments.Level.L1, "k2", null));
+    }
+
+    [Fact]
+    public async Task ADressWithPuffSleevesGetsALightPlan()
+    {
+        var (_, baker, _) = await Prepared.Value;
+        var dress = await baker.PrepareAsync("frill_dress");
+        Assert.Equal(2, dress.Tiers!.Puffs.Length);
+        var plan = await LightGarments.BuildPlanAsync([dress], LightGarments.Level.L1, ["Hips", "Spine"], baker.Body, null, null, null);
+        // The lip under each puff's cuff row moves with that row: the same bone weights.
+        var (puff, fit) = (dress.Tiers.Puffs[0], plan.Garments[0].Puffs[0]);
+        Assert.Equal(fit.W[..(puff.Cols * 4)], fit.W[(puff.GridCount * 4)..]);
     }
 
     [Fact]
