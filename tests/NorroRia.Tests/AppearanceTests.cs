@@ -246,15 +246,20 @@ public class AppearanceInputTests
         return done.Task.Result;
     }
 
+    /// <summary>Passes the wear tab's lock, wears the cap and waits for its panel, which shows once its pattern cards are drawn.</summary>
+    static void OpenWornCapPanel(Action<string> send, OnHost.Output output)
+    {
+        CreateInputHostTests.PassWearTabLock(send, output);
+        send("tap pick_Items_cap");
+        Assert.True(SpinWait.SpinUntil(() => Pages.DemoPage.ItemPanelForCheck == "cap", 60_000));
+    }
+
     [Fact]
     public void TheItemPanelsRemoveButtonTakesTheWornCapOffAfterTheLock()
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
-            CreateInputHostTests.PassWearTabLock(send, output);
-            send("tap pick_Items_cap");
-            // The cap's panel shows once its pattern cards are drawn.
-            Assert.True(SpinWait.SpinUntil(() => Pages.DemoPage.ItemPanelForCheck == "cap", 60_000));
+            OpenWornCapPanel(send, output);
             send("tap item_panel_remove");
             output.WaitFor("[Item] OK cap を外した");
             Assert.Null(Worn("cap"));
@@ -266,10 +271,7 @@ public class AppearanceInputTests
     {
         OnHost.RunWithInput(null, (send, output) =>
         {
-            CreateInputHostTests.PassWearTabLock(send, output);
-            send("tap pick_Items_cap");
-            // The cap's panel shows once its pattern cards are drawn.
-            Assert.True(SpinWait.SpinUntil(() => Pages.DemoPage.ItemPanelForCheck == "cap", 60_000));
+            OpenWornCapPanel(send, output);
             send("tap pick_Color_red");
             output.WaitFor("[Item] OK cap の色");
             send("tap pick_Pattern_check");
