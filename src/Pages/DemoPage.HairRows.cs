@@ -121,8 +121,8 @@ public partial class DemoPage
             Spacing = 8,
             Children =
             {
-                HairButton(Str.Hair_CompareAdd, "hair_compare_add", () => RunPick(() => RunPickAsync(CompareAddAsync))),
-                HairButton(Str.Hair_CompareShow, "hair_compare_show", () => RunPick(() => RunPickAsync(CompareShowAsync))),
+                HairButton(Str.Hair_CompareAdd, "hair_compare_add", () => RunPick(CompareAddAsync)),
+                HairButton(Str.Hair_CompareShow, "hair_compare_show", () => RunPick(CompareShowAsync)),
                 HairButton(Str.Hair_CompareClear, "hair_compare_clear", CompareClear),
                 _compareCount,
             },
