@@ -1,7 +1,8 @@
 // Tests of the Create screen (DemoPage): its own self-checks run from the start on the host and
 // engine stand-ins (a bundled scene opened, its stills taken along the timeline, a take placed
 // from a WAV, a video slide played to its end, a look picked from its cards, an actor seated on the
-// set's chair), and the scene list's classes the page calls in-process.
+// set's chair, a seated scene left mid-bake and reopened), and the scene list's classes the page
+// calls in-process.
 using Microsoft.Maui;
 using NorroRia.Motion;
 using NorroRia.Pages;
@@ -106,6 +107,13 @@ public class DemoTests
         Assert.Contains(run.Lines, l => l.StartsWith("[Sit] h165_muscular が chair1/seat に座る：椅子 chair_wood"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Place] h165_muscular：立ち位置 x -0.70m・z +0.20m・向き +20°") && l.Contains("判定 立てる"));
         Assert.Contains(run.Lines, l => l.StartsWith("[SetEdit] h165_muscular：「右へ」を押し続けた：") && l.EndsWith("止まった「A sitting actor cannot be moved.」"));
+    }
+
+    [Fact]
+    public void ASeatedSceneLeftMidBakeGoesHomeAndReopensToItsFullBake()
+    {
+        using var run = new AppRun(("EVSALIA_AUTORUN", "midwork"), ("ATOI_AUTORUN", "midwork"), ("ATOI_MIDWORK", "bake"));
+        Assert.StartsWith("[Midwork] まとめ：OK 7・NG 0", run.WaitFor("[Midwork] まとめ", 180));
     }
 
     [Fact]
