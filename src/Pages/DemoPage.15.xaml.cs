@@ -266,7 +266,7 @@ public partial class DemoPage
                 // Clears progress left on the previous page, so a finished value from the last
                 // pass cannot be caught again.
                 if (Instance is { } previous) previous.BakeProgressForCheck = null;
-                if (!await GoOpenSceneForCheckAsync("midwork_bake_sit")) { HNg(want + "：座る作品を開けない（" + Here + "）"); return; }
+                if (!await OpenSceneForCheckAsync("midwork_bake_sit")) { HNg(want + "：座る作品を開けない（" + Here + "）"); return; }
                 var demo = Instance!;
                 var sw0 = Stopwatch.StartNew();
                 var caught = false;
@@ -307,7 +307,7 @@ public partial class DemoPage
 
                 await Task.Delay(700);
                 sw.Restart();
-                if (!await GoOpenSceneForCheckAsync("midwork_bake_look")) { HNg(want + "：別の作品を開けない（" + Here + "）"); return; }
+                if (!await OpenSceneForCheckAsync("midwork_bake_look")) { HNg(want + "：別の作品を開けない（" + Here + "）"); return; }
                 var stale = "";
                 double ready = -1;
                 // Runs until 120 s, or 6 s after the scene became ready, whichever comes first.
@@ -336,7 +336,7 @@ public partial class DemoPage
             }
             // やめた作品を開き直し、布が最後までできるかを見る
             var full = Stopwatch.StartNew();
-            if (!await GoOpenSceneForCheckAsync("midwork_bake_sit")) { HNg("やめた作品を開き直せない"); return; }
+            if (!await OpenSceneForCheckAsync("midwork_bake_sit")) { HNg("やめた作品を開き直せない"); return; }
             // The seated scene wears two garments, tshirt and skirt, so a complete re-bake is
             // expected to leave exactly two results in _lastBakes.
             if (await HWait(() => Instance!.SceneReadyForCheck("midwork_bake_sit"), 900)
@@ -347,16 +347,16 @@ public partial class DemoPage
             await HWait(() => Here.StartsWith("//home"), 40);
         }
         finally { BakeStore.RootOverride = keepRoot; }
-    }
 
-    /// <summary>作品 id を作品の頁で開き始める（頼み「scene:」を持って頁へ行く）。頁が出たら true。
-    /// 開き終わるのは待たない：布を作る途中を捕まえるため。</summary>
-    private static async Task<bool> GoOpenSceneForCheckAsync(string id)
-    {
-        PendingStartTick = Stopwatch.GetTimestamp();
-        PendingStart = "scene:" + id;
-        return await GoWithPendingAsync("中断の確かめ " + id)
-            && await HWait(() => Instance is { } m && ReferenceEquals(Shell.Current.CurrentPage, m), 30);
+        // 作品 id を作品の頁で開き始める（頼み「scene:」を持って頁へ行く）。頁が出たら true。
+        // 開き終わるのは待たない：布を作る途中を捕まえるため。
+        static async Task<bool> OpenSceneForCheckAsync(string id)
+        {
+            PendingStartTick = Stopwatch.GetTimestamp();
+            PendingStart = "scene:" + id;
+            return await GoWithPendingAsync("中断の確かめ " + id)
+                && await HWait(() => Instance is { } m && ReferenceEquals(Shell.Current.CurrentPage, m), 30);
+        }
     }
 
     /// <summary>
