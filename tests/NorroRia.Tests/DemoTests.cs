@@ -100,7 +100,11 @@ public class DemoTests
     [Fact]
     public void AnActorSeatedOnTheSetsChairStaysThereWhenMoved()
     {
-        using var run = Run("set", ("ATOI_SET_EDITOR", "1"));
+        // The check opens the narrated sample, which stands; the user's copy of it here is the
+        // aligned sample, which sits.
+        var data = Directory.CreateTempSubdirectory("data").FullName;
+        File.Copy(Bundled("demo_narrated_aligned.scene.json"), Path.Combine(Directory.CreateDirectory(Path.Combine(data, "NorroRia", "scenes", "demo_narrated")).FullName, "scene.json"));
+        using var run = Run("set", ("ATOI_SET_EDITOR", "1"), ("XDG_DATA_HOME", data));
         run.WaitFor("[Place] ===== 終わり =====", 60);
         run.Quit();
         Assert.Contains(run.Lines, l => l.StartsWith("[Sit] h165_muscular が chair1/seat に座る：椅子 chair_wood"));

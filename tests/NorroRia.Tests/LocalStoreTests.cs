@@ -2,9 +2,11 @@
  * The device's own stores in the app's data folder on the host's Essentials defaults: faces,
  * makeup settings, My Sets, user patterns and wall photos stored and read back; QR images that
  * decode back to their text (a small reader of versions 1 to 3 here); the bundled genre and lesson
- * catalogues and the rules they are read by; parts of another scene borrowed and undone once.
+ * catalogues and the rules they are read by; parts of another scene borrowed and undone once, and a
+ * sample's set borrowed into a copy of the narrated sample.
  */
 using System.Text.Json.Nodes;
+using NorroRia.Pages;
 using NorroRia.Storage;
 using NorroRia.Studio;
 using SixLabors.ImageSharp;
@@ -191,5 +193,14 @@ public class LocalStoreTests
         Assert.Equal(before, File.ReadAllText(Path.Combine(SceneArchive.SceneDir(target), "scene.json")));
         Assert.False(await SceneBorrow.UndoAsync(target));
         await Assert.ThrowsAsync<InvalidOperationException>(() => SceneBorrow.ApplyAsync(target, sourceDir, [SceneBorrow.Part.Set]));
+    }
+
+    [Fact]
+    public async Task A_copy_of_the_narrated_sample_takes_the_set_of_a_sample()
+    {
+        var target = "narrated_" + Guid.NewGuid().ToString("N")[..8];
+        SceneArchive.CopySceneFolder(await DemoPage.EnsureBundledSceneDirAsync("demo_narrated"), SceneArchive.SceneDir(target));
+        var applied = await SceneBorrow.ApplyAsync(target, await DemoPage.EnsureBundledSceneDirAsync("idol_chorus"), [SceneBorrow.Part.Set]);
+        Assert.Equal([SceneBorrow.Part.Set], applied.Parts);
     }
 }
