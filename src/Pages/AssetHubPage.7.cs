@@ -27,7 +27,7 @@ public sealed partial class AssetHubPage
     [
         ("set", 2),
         ("prop", 4),
-        ("motion", 3),
+        ("motion", 5),
     ];
 
     /// <summary>確かめで作ったマイセットの id。終わりに消す。</summary>
