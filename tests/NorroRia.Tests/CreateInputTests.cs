@@ -187,12 +187,12 @@ public class CreateInputHostTests
             output.WaitFor("[Plan] 平面図を出した");
             // The second chair of the bundled room (at its edge away from the singer beside it), then a clear spot in front of it.
             string At(float x, float z) => OnMain(() => d.PlanViewPointForCheck(x, z)) is var p ? FormattableString.Invariant($"{p.X:0.#},{p.Y:0.#}") : "";
-            send("tap floor_plan " + At(0.8f, 0.05f));
-            output.WaitFor("[Plan] 選んだ：prop:chair2");
+            send("tap floor_plan " + At(0.2f, -0.05f));
+            output.WaitFor("[Plan] 選んだ：prop:chair（");
             // Looked at again: the plan is laid out and drawn anew once the chair is chosen.
             Thread.Sleep(500);
             send("tap floor_plan " + At(0.7f, -1.5f));
-            Assert.EndsWith("→ (0.70,-1.50)", output.WaitFor("[Plan] 物 chair2 を置いた："));
+            Assert.EndsWith("→ (0.70,-1.50)", output.WaitFor("[Plan] 物 chair を置いた："));
         });
     }
 

@@ -75,7 +75,7 @@ public class SceneJobsTests
         var (set, _) = sets.Resolve(new StageSet.Ref("room_plain"));
         var (items, problems) = props.Resolve(set!);
         Assert.Empty(problems);
-        Assert.Equal(["chair1", "chair2", "door"], items.Select(i => i.Placement.Key).Order());
+        Assert.Equal(["chair", "chair1", "desk", "door"], items.Select(i => i.Placement.Key).Order());
         var (none, warnings) = sets.Resolve(new StageSet.Ref("no_such_set"));
         Assert.Null(none);
         Assert.Contains(warnings, w => w.Contains("no_such_set"));
