@@ -187,7 +187,7 @@ public class CreateInputHostTests
             output.WaitFor("[Plan] 平面図を出した");
             // The second chair of the bundled room (at its edge away from the singer beside it), then a clear spot in front of it.
             string At(float x, float z) => OnMain(() => d.PlanViewPointForCheck(x, z)) is var p ? FormattableString.Invariant($"{p.X:0.#},{p.Y:0.#}") : "";
-            send("tap floor_plan " + At(0.2f, -0.05f));
+            send("tap floor_plan " + At(0.3f, -0.1f));
             output.WaitFor("[Plan] 選んだ：prop:chair（");
             // Looked at again: the plan is laid out and drawn anew once the chair is chosen.
             Thread.Sleep(500);
