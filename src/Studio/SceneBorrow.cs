@@ -106,9 +106,9 @@ public static partial class SceneBorrow
     static bool ActorsPresent(JsonObject root)
     {
         HashSet<string?> ids = (root["actors"] as JsonArray)?.OfType<JsonObject>().Select(x => x["id"]?.GetValue<string>()).Where(x => x != null).ToHashSet() ?? [];
-        // "all" always passes. A camera with no actor references passes, since All over an empty
-        // sequence is true.
-        return CameraActors(root["camera"]).All(x => x == "all" || ids.Contains(x));
+        // "all" and "singer" (whoever sings, ScenePlayer.CameraSinger) always pass. A camera with no
+        // actor references passes, since All over an empty sequence is true.
+        return CameraActors(root["camera"]).All(x => x == "all" || x == ScenePlayer.CameraSinger || ids.Contains(x));
     }
 
     /// <summary>カメラの指示から指している役の id。入れ子も辿る。</summary>

@@ -2,8 +2,9 @@
  * The device's own stores in the app's data folder on the host's Essentials defaults: faces,
  * makeup settings, My Sets, user patterns and wall photos stored and read back; QR images that
  * decode back to their text (a small reader of versions 1 to 3 here); the bundled genre and lesson
- * catalogues and the rules they are read by; parts of another scene borrowed and undone once, and a
- * sample's set borrowed into a copy of the narrated sample.
+ * catalogues and the rules they are read by; parts of another scene borrowed and undone once, a
+ * sample's set borrowed into a copy of the narrated sample, and a song sample's camera into a song
+ * copy of the user's.
  */
 using System.Text.Json.Nodes;
 using NorroRia.Pages;
@@ -202,5 +203,22 @@ public class LocalStoreTests
         SceneArchive.CopySceneFolder(await DemoPage.EnsureBundledSceneDirAsync("demo_narrated"), SceneArchive.SceneDir(target));
         var applied = await SceneBorrow.ApplyAsync(target, await DemoPage.EnsureBundledSceneDirAsync("idol_chorus"), [SceneBorrow.Part.Set]);
         Assert.Equal([SceneBorrow.Part.Set], applied.Parts);
+    }
+
+    [Fact]
+    public async Task A_song_copy_of_the_users_takes_the_camera_of_a_song_sample()
+    {
+        var target = "my_song_" + Guid.NewGuid().ToString("N")[..8];
+        SceneArchive.CopySceneFolder(await DemoPage.EnsureBundledSceneDirAsync("idol_quartet"), SceneArchive.SceneDir(target));
+        // The user's copy frames its first cut otherwise, so the sample's camera is seen to replace it.
+        var file = Path.Combine(SceneArchive.SceneDir(target), "scene.json");
+        var own = SceneBorrow.Parse(File.ReadAllText(file));
+        own["camera"]![0]!["frame"] = "full_body";
+        File.WriteAllText(file, own.ToJsonString());
+        var sourceDir = await DemoPage.EnsureBundledSceneDirAsync("idol_chorus");
+        var applied = await SceneBorrow.ApplyAsync(target, sourceDir, [SceneBorrow.Part.Camera]);
+        Assert.Equal([SceneBorrow.Part.Camera], applied.Parts);
+        JsonNode? Camera(string dir) => SceneBorrow.Parse(File.ReadAllText(Path.Combine(dir, "scene.json")))["camera"];
+        Assert.Equal(Camera(sourceDir)!.ToJsonString(), Camera(SceneArchive.SceneDir(target))!.ToJsonString());
     }
 }
