@@ -443,7 +443,7 @@ public sealed class FaceCardsBuilder {
                 if (MathF.Abs(splayN) > 1e-6f) {
                     var res = Quaternion.CreateFromAxisAngle(normal, -splayN);
                     var s1 = Vector3.Transform(d, res);
-                    if (Vector3.Dot(s1, tangentIn) < Vector3.Dot(d, tangentIn))
+                    if (Vector3.Dot(s1, tangentIn) > Vector3.Dot(d, tangentIn))
                         s1 = Vector3.Transform(d, Quaternion.CreateFromAxisAngle(normal, splayN));
                     d = s1;
                 }
