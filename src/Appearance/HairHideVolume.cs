@@ -170,6 +170,7 @@ public sealed class HairHideVolume
         for (int b = 0; b < Bins; b++)
         {
             var validElevations = Enumerable.Range(0, ElBins).Where(e => cnt[b * ElBins + e] > 0).ToArray();
+            foreach (var v in validElevations) crown[b * ElBins + v] = (float)(crown2[b * ElBins + v] / cnt[b * ElBins + v]);
             for (int e = 0; e < ElBins; e++)
             {
                 if (cnt[b * ElBins + e] > 0) crown[b * ElBins + e] = (float)(crown2[b * ElBins + e] / cnt[b * ElBins + e]);

@@ -100,16 +100,23 @@ public class AppearanceTests
             Spec(new ShellRegion(new HeightBound("Knee", 0), null, [], [], 0), 2), Marks));
     }
 
-    [Fact]
-    public void AHatFromAGlbSitsOnTheHeadTopAndHidesTheHairUnderItsCrown()
+    /// <summary>頭頂 y 20 へ閉じる筒（cm、開口は y 10、半径 9cm）に y 22 の天辺を足した帽子の形。</summary>
+    static (List<Vec3> Verts, List<uint> Tris, uint Top) CappedTube()
     {
-        // 頭頂 y 20 へ閉じる筒の帽子（cm）：開口は y 10、半径 9cm。glb には m で書く。
         var (v, idx) = Tube(9, 10, 20);
         var list = v.ToList();
         uint top = (uint)list.Count;
         list.Add(new Vec3(0, 22, 0));
         var tris = idx.ToList();
         for (uint s = 0; s < 16; s++) tris.AddRange([top, 32 + (s + 1) % 16, 32 + s]);
+        return (list, tris, top);
+    }
+
+    [Fact]
+    public void AHatFromAGlbSitsOnTheHeadTopAndHidesTheHairUnderItsCrown()
+    {
+        // 頭頂 y 20 へ閉じる筒の帽子（cm）：開口は y 10、半径 9cm。glb には m で書く。
+        var (list, tris, top) = CappedTube();
         var pos = list.Select(p => new Vector3((float)p.X, (float)p.Y, (float)p.Z) / 100).ToArray();
         var blank = new GlbMesh.Document
         {
@@ -138,6 +145,15 @@ public class AppearanceTests
             Assert.False(hide.Contains(new Vector3(3, 67, 0)));
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void AHatPushingHairInKeepsItsCrownRadiusBetweenItsRings()
+    {
+        // 輪は y 10・15・20：押し込みの中心（y 7）から仰角 30° の行には点が無く、上下の輪の半径の間を取る。
+        var (list, tris, top) = CappedTube();
+        var hide = HairHideVolume.FromOpening("hat", list.ToArray(), tris.ToArray(), 0.5, "push");
+        Assert.InRange(hide.CrownRadiusAt(MathF.Cos(MathF.PI / 6), 0.5f, 0), 9.4f, 12.1f);
     }
 
     [Fact]
