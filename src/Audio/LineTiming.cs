@@ -84,15 +84,15 @@ public static class LineTiming
         var n = 0;
         foreach (var s in script.OfType<JsonObject>())
         {
-            // Every object is counted, even one without a numeric at, so Index (n - 1) stays that
-            // object's position, which Shift uses to find its node.
+            // Every object is counted, even one without a numeric at; Index is the entry's
+            // position in the raw script array, which Shift uses to find its node.
             n++;
             if (s["at"] is JsonValue sv && sv.TryGetValue<double>(out var start))
             {
                 var shift = s["shift_s"] is JsonValue hv && hv.TryGetValue<double>(out var h) ? h : 0;
                 // An entry without an id gets one from its 1-based position, e.g. the third
                 // becomes "s3".
-                list.Add(new Line(clipId, s["id"]?.GetValue<string>() ?? $"s{n}", n - 1,
+                list.Add(new Line(clipId, s["id"]?.GetValue<string>() ?? $"s{n}", script.IndexOf(s),
                     at + start, shift, s["text"]?.GetValue<string>() ?? ""));
             }
         }
@@ -175,7 +175,7 @@ public static class LineTiming
         if (root["lines"] is not JsonArray lines)
             return null;
         // Keyed by line id alone, ignoring the clip id.
-        var shift = Read(sceneJson).ToDictionary(l => l.Id, l => l.Shift);
+        var shift = Read(sceneJson).GroupBy(l => l.Id).ToDictionary(g => g.Key, g => g.First().Shift);
         var changed = false;
         foreach (var cue in lines.OfType<JsonObject>())
         {

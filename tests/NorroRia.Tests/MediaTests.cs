@@ -3,7 +3,8 @@
  * (handshake, connect, createStream, publish, then the audio and video messages arrive), and a
  * StreamSession publishes the registered encoder's pictures and a WAV played as the microphone to it;
  * LyricSections splits lyrics into sections with their singers' marks; LineTiming shifts a song
- * line and refuses a shift that crosses its neighbour; the presenter keys send the arrows, space
+ * line and refuses a shift that crosses its neighbour, and lyrics take the shift of a line whose
+ * id the scene uses twice; the presenter keys send the arrows, space
  * and return to next or previous ahead of the system, and a command outside a presentation is
  * dropped.
  */
@@ -187,6 +188,15 @@ public class MediaTests
         Assert.Equal(5.25, lines[1].Shifted, 6);
         Assert.Equal("order", LineTiming.Shift(scene, "l1", 2.2, 60).Refusal);
         Assert.Equal("before_start", LineTiming.Shift(scene, null, -3.5, 60).Refusal);
+    }
+
+    [Fact]
+    public void Lyrics_take_the_shift_of_a_line_whose_id_the_scene_uses_twice()
+    {
+        const string scene = "{ \"song\": { \"audio\": \"v\" }, \"audio\": [ { \"id\": \"v\", \"script\": ["
+            + " { \"id\": \"l1\", \"at\": 1.0, \"shift_s\": 0.5 }, { \"id\": \"l1\", \"at\": 3.0, \"shift_s\": 0.5 } ] } ] }";
+        var synced = LineTiming.SyncLyrics("{ \"lines\": [ { \"id\": \"l1\", \"text\": \"a\" } ] }", scene);
+        Assert.Contains("\"shift_s\": 0.5", synced);
     }
 
     [Fact]
