@@ -140,11 +140,15 @@ public sealed class VoicevoxCore : IDisposable
         }
         finally { f.Free(); }
 
-        Check(voicevox_open_jtalk_rc_new(Utf8(component.DictDir), out _openJtalk), "辞書を読む");
-        // The synthesizer takes both the runtime and dictionary handles, so it can only be built
-        // after both calls above have succeeded.
-        Check(voicevox_synthesizer_new(ort, _openJtalk, voicevox_make_default_initialize_options(), out _synthesizer), "合成器を作る");
-        ScanModels();
+        try
+        {
+            Check(voicevox_open_jtalk_rc_new(Utf8(component.DictDir), out _openJtalk), "辞書を読む");
+            // The synthesizer takes both the runtime and dictionary handles, so it can only be built
+            // after both calls above have succeeded.
+            Check(voicevox_synthesizer_new(ort, _openJtalk, voicevox_make_default_initialize_options(), out _synthesizer), "合成器を作る");
+            ScanModels();
+        }
+        catch { Dispose(); throw; }
     }
 
     /// <summary>
@@ -214,14 +218,14 @@ public sealed class VoicevoxCore : IDisposable
                 ? $"話者「{speaker}」が無い（{string.Join("・", _styles.Keys.Select(k => k.Speaker).Distinct())}）"
                 : $"話者「{speaker}」にスタイル「{style}」が無い（{string.Join("・", speakers)}）");
         }
-        // HashSet.Add is true only the first time a path is seen, so each model file is loaded at
-        // most once per instance.
-        if (_loaded.Add(hit.Model))
+        // A path is recorded only after its model loads successfully, so each model file is loaded
+        // at most once per instance.
+        if (!_loaded.Contains(hit.Model))
         {
             // The handle opened during the scan was deleted there, so the file is reopened here
             // and deleted again once loading finishes.
             Check(voicevox_voice_model_file_open(Utf8(hit.Model), out var m), $"声のファイル {Path.GetFileName(hit.Model)} を開く");
-            try { Check(voicevox_synthesizer_load_voice_model(_synthesizer, m, voicevox_make_default_load_voice_model_options()), $"声 {Path.GetFileName(hit.Model)} を読む"); }
+            try { Check(voicevox_synthesizer_load_voice_model(_synthesizer, m, voicevox_make_default_load_voice_model_options()), $"声 {Path.GetFileName(hit.Model)} を読む"); _loaded.Add(hit.Model); }
             finally { voicevox_voice_model_file_delete(m); }
         }
         return hit.Id;
