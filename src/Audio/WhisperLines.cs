@@ -28,6 +28,28 @@ public static class WhisperLines
     /// </summary>
     private static readonly UTF8Encoding Strict = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
+    /// <summary>Decodes strictly; bytes that no later fragment can complete are decoded with replacement characters.</summary>
+    private static string Decode(byte[] b, int n)
+    {
+        try { return Strict.GetString(b, 0, n); }
+        catch (ArgumentException) when (!Pending(b, n)) { return Encoding.UTF8.GetString(b, 0, n); }
+    }
+
+    /// <summary>True when only an incomplete multi-byte character at the end keeps the bytes from decoding.</summary>
+    private static bool Pending(byte[] b, int n)
+    {
+        for (int k = 1; k <= Math.Min(3, n); k++)
+        {
+            byte c = b[n - k];
+            if (c < 0x80) return false;
+            if (c < 0xC0) continue;
+            int need = c >= 0xF0 ? 4 : c >= 0xE0 ? 3 : 2;
+            if (k >= need) return false;
+            try { Strict.GetString(b, 0, n - k); return true; } catch (ArgumentException) { return false; }
+        }
+        return false;
+    }
+
     public readonly record struct Segment(byte[] Text, long T0Ms, long T1Ms, bool Beg, bool Tt);
 
     /// <summary>断片を UTF-8 として読める所までつないで語にし、beg/tt の区切りごとに区の時刻を集める。</summary>
@@ -54,7 +76,7 @@ public static class WhisperLines
             buf.Write(s.Text);
             try
             {
-                var w = Strict.GetString(buf.GetBuffer(), 0, (int)buf.Length).Trim();
+                var w = Decode(buf.GetBuffer(), (int)buf.Length).Trim();
                 if (w.Length > 0)
                     runs.Add(new Run { Text = w, Start = t0m.Value / 1000.0, End = s.T1Ms / 1000.0, Seg = first });
                 // Whitespace-only text still clears the buffer without adding a run; bytes that
