@@ -204,7 +204,7 @@ public static class DressTextures
             var xml = Path.ChangeExtension(g, ".xml");
             // Wrap in u lets the print repeat around the garment, and clamp in v keeps the top and
             // bottom edges from sampling each other.
-            if (!File.Exists(xml)) File.WriteAllText(xml,
+            lock (DrawLock) if (!File.Exists(xml)) File.WriteAllText(xml,
                 "<texture>\n    <address coord=\"u\" mode=\"wrap\" />\n" +
                 "    <address coord=\"v\" mode=\"clamp\" />\n" +
                 "    <filter mode=\"anisotropic\" anisotropy=\"8\" />\n" +
