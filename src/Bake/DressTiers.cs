@@ -126,7 +126,7 @@ public sealed class DressTiers
         // Checks run in vertex-layout order: tier range first, then frills, then puff sleeves,
         // then ornaments. Tier vertices return their layer number (1 or 2), frills and puffs
         // return their own Code, and anything outside all ranges returns -1.
-        if (v < TrimStart) return VertexLayer[v - BaseCount];
+        if (v < TrimStart) return v < BaseCount ? -1 : VertexLayer[v - BaseCount];
         if (TrimOf(v) is { } t) return t.Code;
         foreach (var p in Puffs) if (p.Contains(v)) return p.Code;
         return Ornaments is { } o && v >= o.First && v < o.TotalCount ? o.CodeOf(v) : -1;
