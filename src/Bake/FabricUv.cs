@@ -240,7 +240,7 @@ public static class FabricUv
         }
         // The placement part is added only for a non-default layout and uses invariant culture, so
         // its decimals always print with a period.
-        return new Result(dup.ToArray(), corrected, uvOut.ToArray(), $"柄の座標：胴の半径 {radius:0.0}cm・袖 {sleeves.Count} 本・継ぎ目の写し {dup.Count - n}（頂点 {n}→{dup.Count}）"
+        return new Result(dup.ToArray(), corrected, uvOut.ToArray(), $"柄の座標：胴の半径 {radius:0.0}cm・袖 {sleeves.Count} 本・継ぎ目の写し {dup.Count - dup.Distinct().Count()}（頂点 {n}→{dup.Count}）"
             + (place.Single || place.AngleDeg != 0 || place.OffsetXCm != 0 || place.OffsetYCm != 0 || place.RepeatUCm != place.RepeatVCm
                 ? FormattableString.Invariant($"・置き方 {(place.Single ? "1 枚" : "繰り返す")} {place.RepeatUCm:0.#}×{place.RepeatVCm:0.#}cm・{place.AngleDeg:0}°・ずらし {place.OffsetXCm:0.#},{place.OffsetYCm:0.#}") : "")
         );
