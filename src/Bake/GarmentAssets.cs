@@ -121,6 +121,8 @@ public static class GarmentAssets
         // The library copy is used only when its meta.json exists and its key matches. On a
         // mismatch the event is logged and the package is tried next, so a stale local copy never
         // hides a current bundled one.
+        try
+        {
         if (File.Exists(Path.Combine(dir, "meta.json")))
         {
             var meta = JsonSerializer.Deserialize<Meta>(await File.ReadAllTextAsync(Path.Combine(dir, "meta.json")));
@@ -134,6 +136,8 @@ public static class GarmentAssets
             }
             log?.Invoke($"[Assets] {bodyId}/{set}：端末の置き場の資産は鍵が違う（{meta?.Key} ≠ {key}）。古いので読まない");
         }
+        }
+        catch (Exception e) { log?.Invoke($"[Assets] {bodyId}/{set}：端末の置き場の資産を読めない（{e.GetType().Name}: {e.Message}）"); }
         // meta.json is read from the package first, so plan.bin and body_hidden.bin are opened
         // only when the key matches.
         try
