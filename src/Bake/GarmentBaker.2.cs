@@ -81,7 +81,7 @@ public sealed partial class GarmentBaker
         var parts = new List<object>
         {
             "motion-1", input.RestXyz, input.SimIndices, start, g.Settled, input.MotionPins, tether, BodyKey,
-            g.ClothSkinIndices, g.ClothSkinWeights, poses.BoneCount, poses.Frames, ArrayKey(poses.Matrices),
+            g.ClothSkinIndices, g.ClothSkinWeights, poses.BoneCount, poses.Frames, poses.LeadIn, ArrayKey(poses.Matrices),
         };
         parts.AddRange(SettingsParts(settings));
         // Fixed walls are always added after the given walls, so a change in either gives a new
