@@ -216,7 +216,8 @@ public static class GarmentParts
         // The repeat count comes from the tier's bottom row: a 200 cm hem perimeter gives 200 / 8
         // = 25. Each row's U is its fraction along that row × 25, so the count stays the same in
         // every row and the print widens toward the hem.
-        int hemRow = layer == 0 ? nr : tiers!.HemRow[layer];
+        int tier = layer % 100;
+        int hemRow = tier == 0 ? nr : tiers!.HemRow[tier];
         // 横の刻み：裾の行の周長を RepeatCm ごとに刻んだ本数（少なくとも 1）。
         float w = MathF.Max(1f, MathF.Round((float)arc[hemRow, cols] / RepeatCm));
         // 横 = その行の周長での位置 × 刻みの本数（段の中で本数を揃える）。
