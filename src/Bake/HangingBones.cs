@@ -1672,7 +1672,10 @@ public sealed class HangingBones
         if (dumpDir != null && !double.IsNaN(time) && _boneCount > 0)
         {
             string stamp = time.ToString("0.000", CultureInfo.InvariantCulture);
-            _dumped.Add(stamp);
+            lock (_dumped)
+            {
+                _dumped.Add(stamp);
+            }
             using var writer = new BinaryWriter(File.Create(Path.Combine(dumpDir, "pose_" + stamp + ".bin")));
             writer.Write(_boneCount);
             for (int i = 0; i < _boneCount * 12; i++)
@@ -2769,7 +2772,7 @@ public sealed class HangingBones
         PosedCapsule[] caps = st.Caps;
         // The capsule range is clipped to what the last Apply posed.
         c1 = Math.Min(c1, caps.Length);
-        bool hands = c0 >= _legCount;
+        bool hands = c0 >= _legCount && c0 < c1;
         float x0 = 0f, y0 = 0f, z0 = 0f, x1 = 0f, y1 = 0f, z1 = 0f;
         if (hands)
         {
