@@ -1211,10 +1211,11 @@ namespace NorroRia.Bake
                 var live = plan.NewLive();
                 // Times up to 120 sample frames, or 30 frames with no samples; each total is
                 // divided by that count to give milliseconds per frame.
-                int cnt = samples is not null ? Math.Min(samples.Frames, 120) : 30;
+                var timed = samples is { Frames: > 0 } ? samples : null;
+                int cnt = timed is not null ? Math.Min(timed.Frames, 120) : 30;
                 // The timing runs on a worker thread with a fresh live state from the finished
                 // plan, so it measures the steps prepared above.
-                var (skin, armMs, tuck, all, hang) = await Task.Run(() => TimeFrames(plan, live, samples, M0, cnt));
+                var (skin, armMs, tuck, all, hang) = await Task.Run(() => TimeFrames(plan, live, timed, M0, cnt));
                 plan.SkinMs = skin / cnt;
                 plan.ArmMs = armMs / cnt;
                 plan.TuckMs = tuck / cnt;
