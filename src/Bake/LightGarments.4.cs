@@ -146,6 +146,7 @@ public static partial class LightGarments
         {
             // StrainVert sees only frame f, whose positions start at f·n·3.
             var hot = StrainVert(new(bake.Positions, f * n * 3, n * 3), tris, n);
+            long before = acc.Item2;
             foreach (var (t0, t1) in cand)
             {
                 int good = 0;
@@ -180,10 +181,9 @@ public static partial class LightGarments
                 // Only a zero-heat choice adds to the totals; the pair then counts once in the
                 // second total.
                 if (bs > 0) continue;
-                foreach (int x in new[] { best.t0, best.t1 })
-                    for (int k = 0; k < 3; k++) acc.Item1 |= 1 << (int)tris[x * 3 + k];
                 acc.Item2++;
             }
+            if (acc.Item2 > before) acc.Item1++;
             return acc;
         }, acc => { Interlocked.Add(ref frames, acc.Item1); Interlocked.Add(ref relaxed, acc.Item2); });
         return (frames, relaxed);
@@ -410,7 +410,7 @@ public static partial class LightGarments
                 var nAo = Normal(orig, t0); var nBo = Normal(orig, t1);
                 if (!(Vector3.Dot(nAo, nBo) >= -0.2f)) continue;
                 foreach (int t in new[] { t0, t1 })
-                    for (int k = 0; k < 3; k++) Array.Copy(orig, (int)tris[t * 3 + k] * 3, xyz, (int)tris[t * 3 + k] * 3, 3);
+                    for (int k = 0; k < 3; k++) { Array.Copy(orig, (int)tris[t * 3 + k] * 3, xyz, (int)tris[t * 3 + k] * 3, 3); everMoved[(int)tris[t * 3 + k]] = false; }
                 restored += 2;
             }
 
