@@ -28,11 +28,11 @@ public static partial class LightGarments
         {
             var (a, u, has) = UpperArmDir(armRest, 0, part, s);
             if (!has) continue;
-            // Arm samples come from part s+2 vertices and are stored as axial position, unit
+            // Arm samples come from part s vertices and are stored as axial position, unit
             // radial direction and radius; samples lying on the axis are dropped because they have
             // no direction.
             var arm = new List<(float t, Vector3 dir, float rad)>();
-            for (var i = 0; i < part.Length; i++) if (part[i] == s + 2)
+            for (var i = 0; i < part.Length; i++) if (part[i] == s)
             {
                 var w = new Vector3(armRest[i*3], armRest[i*3+1], armRest[i*3+2]) - a;
                 var tb = Vector3.Dot(w, u); var r = w - u * tb; var rd = r.Length();
