@@ -321,12 +321,19 @@ public static class PackSign
     public static class Store
     {
         /// <summary>
-        /// Put and ForgetQr call All while already holding this lock, which works because lock is
-        /// re-entrant on the same thread.
+        /// Put reads the map through Load while holding this lock, so a read error reaches it
+        /// before anything is saved. ForgetQr calls All while already holding this lock, which
+        /// works because lock is re-entrant on the same thread.
         /// </summary>
         static readonly object Lock = new();
 
         static string PathOf => Path.Combine(PresPack.PacksDir, "qr_map.json");
+
+        static List<Item> Load()
+        {
+            if (!File.Exists(PathOf)) return new List<Item>();
+            return JsonSerializer.Deserialize<List<Item>>(File.ReadAllText(PathOf)) ?? new List<Item>();
+        }
 
         public static List<Item> All()
         {
@@ -367,7 +374,7 @@ public static class PackSign
             {
                 // Keeps at most one item per scene: any earlier item for the same scene is dropped
                 // before the new one is added.
-                var items = All().Where(i => i.SceneId != it.SceneId).ToList();
+                var items = Load().Where(i => i.SceneId != it.SceneId).ToList();
                 items.Add(it);
                 Save(items);
             }
