@@ -1103,6 +1103,8 @@ public static class Monkey
         File.WriteAllLines(Path.Combine(_out, "pressed.tsv"), _distinctPressed.OrderBy(x => x, StringComparer.Ordinal));
         Log("まとめ：" + summary.ToString().Replace("\n", " ／ "));
         // The writers are disposed before the log ring is copied and the workspace is left.
+        AppLog.Reported -= OnReported;
+        MonkeyWorkspace.BlockedEvent -= OnBlocked;
         _steps?.Dispose();
         _findings?.Dispose();
         AppLog.Flush();
