@@ -44,7 +44,7 @@ public static class StallProbe
     {
         if (!On) return;
         while (_rows.TryDequeue(out _)) { }
-        _origin = originWall; _lastFrame = double.NaN; _wakeLoops = 0; _wakeMaxMs = 0;
+        _origin = originWall; _lastFrame = double.NaN; _wakeLoops = 0; _wakeMaxMs = 0; Interlocked.Exchange(ref GcListener.Seen, 0);
         _baseUtc = DateTime.UtcNow; _baseWall = Wall;
         _running = true;
 
