@@ -36,7 +36,12 @@ public sealed record FaceRegion
 
     public string Name { get; init; }
     public string Kind { get; init; }
-    public int[] Landmarks { get; init; }
+    public int[] Landmarks
+    {
+        get => _landmarks;
+        init { _landmarks = value; _polygon = null; _bounds = null; }
+    }
+    private int[] _landmarks = new int[0];
     public string Outer { get; init; }
     public string Inner { get; init; }
     public Vector2? CenterUv { get; init; }
@@ -44,8 +49,8 @@ public sealed record FaceRegion
     public string? Note { get; init; }
 
     /// <summary>
-    /// Filled lazily on first use and never reset, so each instance computes its polygon and box
-    /// only once.
+    /// Filled lazily on first use and reset only when Landmarks is set, so each instance computes
+    /// its polygon and box only once per landmark set.
     /// </summary>
     private Vector2[]? _polygon;
     private (float Left, float Top, float Right, float Bottom)? _bounds;
