@@ -114,7 +114,8 @@ public sealed record MakeupLayer
         var color = Color;
         // The color must be at least seven characters long and start with '#'. Any characters
         // after the sixth hex digit are ignored, so "#RRGGBBAA" yields only RGB.
-        if (color == null || color.Length < 7 || color[0] != '#')
+        if (color == null || color.Length < 7 || color[0] != '#'
+            || !int.TryParse(color.AsSpan(1, 6), System.Globalization.NumberStyles.AllowHexSpecifier, null, out _))
         {
             return null;
         }
@@ -126,7 +127,7 @@ public sealed record MakeupLayer
     internal static float ParseHexByte(string s, int at)
     {
         // Each two-character pair is parsed on its own. An invalid pair such as "ZZ" makes only
-        // that channel 0, and the whole color still returns a value instead of null.
+        // that channel 0; ColorSrgb returns null for such a color before calling this.
         if (!int.TryParse(s.AsSpan(at, 2), System.Globalization.NumberStyles.HexNumber, null, out var value))
         {
             return 0f;
