@@ -198,7 +198,17 @@ public sealed class AppleVideoEncoder : IVideoEncoder, IDisposable
         var pixelBuffer = RgbaToPixelBuffer.Convert(rgba, _w, _h);
         // This only waits when three frames are already queued, and a cancelled token makes
         // WriteAsync throw.
-        await _queue.Writer.WriteAsync((pixelBuffer, frameIndex), ct).ConfigureAwait(false);
+        try
+        {
+            await _queue.Writer.WriteAsync((pixelBuffer, frameIndex), ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or ChannelClosedException)
+        {
+            pixelBuffer.Dispose();
+            // A cancelled token still throws, so the caller can tell a cancel from a failure.
+            if (ex is OperationCanceledException) throw;
+            return EncodeResult.Fail("キャンセルされた");
+        }
         return EncodeResult.Success;
     }
 
@@ -260,12 +270,13 @@ public sealed class AppleVideoEncoder : IVideoEncoder, IDisposable
         if (_audio is null || _pcm is null || _audioFormat is null) return;
         // The goal is clamped to the track length. EndAsync passes double.MaxValue, which
         // overflows to infinity, so Min returns the full length. 3 s at 48000 Hz gives 144000.
-        var goal = (long)Math.Min(_pcm.Length, Math.Ceiling(seconds * _sampleRate));
+        var totalFrames = _pcm.Length / _channels;
+        var goal = (long)Math.Min(totalFrames, Math.Ceiling(seconds * _sampleRate));
         // Chunks of 24000 at 48000 Hz.
         var chunk = _sampleRate / 2;   // 半秒ずつ
         while (_audioAppended < goal && _error is null)
         {
-            var count = (int)Math.Min(chunk, _pcm.Length - _audioAppended);
+            var count = (int)Math.Min(chunk, totalFrames - _audioAppended);
             if (count <= 0) break;   // 足り切っている
             while (!_audio.ReadyForMoreMediaData)
             {
@@ -280,7 +291,7 @@ public sealed class AppleVideoEncoder : IVideoEncoder, IDisposable
                 Thread.Sleep(1);
             }
             var bytes = new byte[count * 2 * _channels];
-            Buffer.BlockCopy(_pcm, (int)_audioAppended * 2, bytes, 0, bytes.Length);
+            Buffer.BlockCopy(_pcm, (int)(_audioAppended * 2 * _channels), bytes, 0, bytes.Length);
             var block = CoreMedia.CMBlockBuffer.FromMemoryBlock(
                 bytes, 0, CoreMedia.CMBlockBufferFlags.AssureMemoryNow, out var bbError);
             try
@@ -319,7 +330,7 @@ public sealed class AppleVideoEncoder : IVideoEncoder, IDisposable
         }
         // The audio input is closed as soon as the whole track has been handed over, so the writer
         // stops waiting on audio.
-        if (!_audioFinished && _audioAppended >= _pcm.Length && _error is null)
+        if (!_audioFinished && _audioAppended >= totalFrames && _error is null)
         {
             _audio.MarkAsFinished();
             _audioFinished = true;
@@ -374,6 +385,8 @@ public sealed class AppleVideoEncoder : IVideoEncoder, IDisposable
 
     public void Dispose()
     {
+        // While the pump still runs, the native objects are released once it has stopped.
+        if (_pump is { IsCompleted: false } pump) { pump.ContinueWith(_ => Dispose(), TaskScheduler.Default); return; }
         // Each field is cleared after it is disposed, so calling Dispose again, as Cancel and
         // EndAsync may do, does nothing.
         _adaptor?.Dispose(); _adaptor = null;
