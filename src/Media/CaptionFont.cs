@@ -19,13 +19,14 @@ public static class CaptionFont
     public const string PackagePath = "fonts/NotoSansJP-Bold.ttf";
 
     private static FontFamily? _family;
+    private static bool _loaded;
     /// <summary>字体の読み込みにかかった時間（ミリ秒）。0 なら未読み込み。</summary>
     public static double LoadMs { get; private set; }
 
     /// <param name="filePath">字体ファイルのパス。null ならパッケージ同梱の字体を使う。</param>
     public static async Task<FontFamily> GetAsync(string? filePath = null)
     {
-        if (_family is { } family) return family;
+        if (Volatile.Read(ref _loaded) && _family is { } family) return family;
         await Gate.WaitAsync();
         try
         {
@@ -50,6 +51,7 @@ public static class CaptionFont
                 _family = collection.Add(buffered);
             }
             LoadMs = clock.Elapsed.TotalMilliseconds;
+            Volatile.Write(ref _loaded, true);
             return _family.Value;
         }
         finally { Gate.Release(); }
