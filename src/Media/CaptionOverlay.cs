@@ -103,9 +103,9 @@ public sealed class CaptionOverlay
                     // Moves each channel toward the caption colour by cov/255, with rounding. For
                     // example, 0 toward 255 at cov 128 gives 128. The frame's alpha byte is left
                     // unchanged.
-                    frame[j] = (byte)(frame[j] + ((o[i] - frame[j]) * cov + 127) / 255);
-                    frame[j + 1] = (byte)(frame[j + 1] + ((o[i + 1] - frame[j + 1]) * cov + 127) / 255);
-                    frame[j + 2] = (byte)(frame[j + 2] + ((o[i + 2] - frame[j + 2]) * cov + 127) / 255);
+                    frame[j] = (byte)(frame[j] + ((o[i] - frame[j]) * cov + (o[i] >= frame[j] ? 127 : -127)) / 255);
+                    frame[j + 1] = (byte)(frame[j + 1] + ((o[i + 1] - frame[j + 1]) * cov + (o[i + 1] >= frame[j + 1] ? 127 : -127)) / 255);
+                    frame[j + 2] = (byte)(frame[j + 2] + ((o[i + 2] - frame[j + 2]) * cov + (o[i + 2] >= frame[j + 2] ? 127 : -127)) / 255);
                 }
                 i += 4; j += 4;
             }
