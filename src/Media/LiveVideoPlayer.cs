@@ -558,7 +558,7 @@ namespace NorroRia.Media
             _disposed = true;
             _wake.Set();
             // Waits at most two seconds for the decode thread to stop before clearing the queue.
-            try { _thread.Join(2000); } catch { }
+            try { if (_thread.Join(2000)) _wake.Dispose(); } catch { }
             lock (_fr)
             {
                 _frames.Clear();
