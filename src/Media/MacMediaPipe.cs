@@ -110,7 +110,12 @@ namespace NorroRia.Media
                 // handler prepares and restarts the engine, and any exception ends up in the log.
                 _cfgObs=NSNotificationCenter.DefaultCenter.AddObserver(AVAudioEngine.ConfigurationChangeNotification,_=>
                 {
-                    try{var cur=eng.InputNode.GetBusOutputFormat(0);eng.Prepare();var started=eng.StartAndReturnError(out var err);Log?.Invoke($"[Mic] 入出力の形が替わった（{cur.SampleRate:0} Hz・{cur.ChannelCount} ch）→ 起こし直す {(started?"OK":"NG "+err?.LocalizedDescription)}");}
+                    try{var cur=eng.InputNode.GetBusOutputFormat(0);
+                        var sink=_sink;
+                        if(sink!=null&&(cur.SampleRate!=48000||cur.CommonFormat!=AVAudioCommonFormat.PCMFloat32)){eng.DetachNode(sink);_sink=null;sink=null;}
+                        if(sink!=null)eng.Connect(eng.InputNode,sink,cur);
+                        else{try{eng.InputNode.RemoveTapOnBus(0);}catch(Exception){}_conv=new AVAudioConverter(cur,_mid!);eng.InputNode.InstallTapOnBus(0,1024,cur,(buffer,when)=>OnTap(buffer));}
+                        eng.Prepare();var started=eng.StartAndReturnError(out var err);Log?.Invoke($"[Mic] 入出力の形が替わった（{cur.SampleRate:0} Hz・{cur.ChannelCount} ch）→ 起こし直す {(started?"OK":"NG "+err?.LocalizedDescription)}");}
                     catch(Exception e){Log?.Invoke("[Mic] 起こし直しで例外："+e.Message);}
                 },_engine);
                 _engine.Prepare();
