@@ -246,6 +246,7 @@ public static class Mp4EditList
                 if (stss == null) keys.AddRange(dts.Select(d => (double)(d - shift) / mediaScale));
                 else
                 {
+                    if (stss.Length < 8) return null;
                     uint sc2 = BinaryPrimitives.ReadUInt32BigEndian(stss.AsSpan(4));
                     // stss lists 1-based sample numbers, 4 bytes each after the 8-byte header;
                     // numbers outside the sample list, including 0, are dropped.
