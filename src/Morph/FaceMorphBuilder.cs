@@ -620,12 +620,21 @@ public static class FaceMorphBuilder
             var tmpPath = AtomicFile.TempPath(rbfxSeedJsonPath, ".tmp");
             // The whole document goes to a temporary path and is committed only when large enough,
             // so a failed or short write leaves the existing file as it was.
-            await File.WriteAllTextAsync(tmpPath, root.ToJsonString());
-            var len = new FileInfo(tmpPath).Length;
+            long len;
+            try
+            {
+                await File.WriteAllTextAsync(tmpPath, root.ToJsonString());
+                len = new FileInfo(tmpPath).Length;
 
-            // A result under 100,000 bytes is rejected before commit.
-            if (len < 100_000) throw new InvalidDataException($"書き込みサイズ異常: {len} bytes (期待値 > 100KB)");
-            AtomicFile.Commit(tmpPath, rbfxSeedJsonPath);
+                // A result under 100,000 bytes is rejected before commit.
+                if (len < 100_000) throw new InvalidDataException($"書き込みサイズ異常: {len} bytes (期待値 > 100KB)");
+                AtomicFile.Commit(tmpPath, rbfxSeedJsonPath);
+            }
+            catch
+            {
+                try { File.Delete(tmpPath); } catch (IOException) { }
+                throw;
+            }
 
             // The size in the message is in whole kilobytes.
             return (true, $"morph '{morphName}' saved ({faceMeshDeltas.Length} deltas, {len / 1024}KB)", ySpan);
@@ -668,16 +677,19 @@ public static class FaceMorphBuilder
         var singles = morphs.Where(m => !m.MorphName.Contains(CorrectiveSeparator))
             .Select(m => (m, d: ByLandmark(m, corners))).ToList();
         var made = new List<FaceMorphResult>();
+        var firsts = new HashSet<object>(ReferenceEqualityComparer.Instance);
         foreach (var (m, da) in singles)
         {
             // Only morphs that alone bring some lid pair within 0.015 cm are tried as the first of
             // a pair.
             if (!s_eyelidPairs.Any(p => Gap(da, p.Item1, p.Item2) < 0.015f)) continue;
+            firsts.Add(m);
             foreach (var (m2, db) in singles)
             {
-                // Skips pairing a result with itself. Pairs are ordered, so A*B and B*A can both
-                // be made, and distinct results with equal names are still paired.
+                // Skips pairing a result with itself. A pair already tried with the other result
+                // first is skipped, and distinct results with equal names are still paired.
                 if (ReferenceEquals(m, m2)) continue;
+                if (firsts.Contains(m2)) continue;
                 // Weights 1 and 1 mean the plain sum of both offsets.
                 var sum = da.Zip(db, (x, y) => x + y).ToArray();
                 var fix = new Vector3[468];
