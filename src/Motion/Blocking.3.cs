@@ -219,7 +219,8 @@ namespace NorroRia.Motion
             // Checks that the last segment is a walk whose blend-out ends at start, with the stand
             // pose placed 0.003 s before that point; only then are phase-matched from-walk clips
             // preferred.
-            if (track.Items.Count > 0 && track.Items[^1]["motion"]?.GetValue<string>() == "pose_stand"
+            if (NearestTurn(standing, delta).LeadS > 0.0
+                && track.Items.Count > 0 && track.Items[^1]["motion"]?.GetValue<string>() == "pose_stand"
                 && tl.Segs.LastOrDefault() is Walk walk && Math.Abs(walk.End + walk.BlendOut - start) < 1e-6
                 && Math.Abs(walk.End + walk.BlendOut - 0.003 - track.Items[^1]["at"].GetValue<double>()) < 0.001)
             {
