@@ -118,13 +118,13 @@ public static class ChoreoChains
             // 並び：2 枚なら組そのまま、それより多ければ元へ戻らない 3 枚
             var seqs = new List<string[]>();
             // With pairs A–B and B–C passing, a Chain of 2 yields A→B and B→A; any Chain above 2
-            // yields three-pose sequences such as A→B→C, where only adjacent poses are checked and
-            // a sequence never returns to its first pose.
+            // yields three-pose sequences such as A→B→C, where only adjacent poses are checked (and,
+            // for a loop, the last pose against the first) and a sequence never revisits its first pose.
             foreach (var (first, second) in insep)
             {
                 if (key.Chain <= 2) { seqs.Add([first, second]); continue; }
                 foreach (var (head, next) in insep)
-                    if (head == second && next != first) seqs.Add([first, second, next]);
+                    if (head == second && next != first && (!key.ChainLoop || insep.Contains((next, first)))) seqs.Add([first, second, next]);
             }
             // Distinct by name drops repeated sequences, since the name holds the beats, loop flag
             // and every pose in order.
