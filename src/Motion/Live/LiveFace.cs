@@ -57,6 +57,7 @@ public sealed class LiveFace
     /// </summary>
     public double SpeakWindowS = 1.2, SpeakSwingLo = 0.05, SpeakSwingHi = 0.15;
     private readonly List<(double T, double Jaw)> _jawHist = new();
+    private double _jawClock;
 
     public LiveFace()
     {
@@ -121,6 +122,7 @@ public sealed class LiveFace
     public (Dictionary<string, double> raw, Dictionary<string, double> output) Step(IReadOnlyDictionary<string, double>? blend, double dt, double t = double.NaN)
     {
         var raw = new Dictionary<string, double>();
+        _jawClock += dt;
         // Automatic calibration runs only when a face is present and t is given.
         if (!Calibrated && blend != null && !double.IsNaN(t))
         {
@@ -148,9 +150,10 @@ public sealed class LiveFace
                 raw[m] = Math.Clamp((rb[m] - n) / (span - n), 0, 1);
             }
             double jaw = G(blend, "jawOpen");
-            _jawHist.Add((t, jaw));
-            // Pruning happens only when t is given.
-            _jawHist.RemoveAll(h => !double.IsNaN(t) && h.T < t - SpeakWindowS);
+            double ht = double.IsNaN(t) ? _jawClock : t;
+            _jawHist.Add((ht, jaw));
+            // Without t, the summed dt serves as the time base for pruning.
+            _jawHist.RemoveAll(h => h.T < ht - SpeakWindowS);
             // Range of jaw in the window, minus the net change since the oldest sample:
             // 0.1→0.3→0.1 gives 0.2, a plain open 0.1→0.3 gives 0, so only back-and-forth movement
             // counts as speech.
