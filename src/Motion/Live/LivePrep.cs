@@ -164,7 +164,7 @@ public sealed class LivePrep
         var pitch = win.Where(x => x.Gravity is { Length: 3 })
             .Select(x => LiveSolver.GravityAngles(x.Gravity!).Item2).Where(double.IsFinite).ToList();
         double pit = pitch.Count > 0 ? Med(pitch) : double.NaN;
-        if (det.Count == 0 || det.Count * 2 < win.Count) return (Keys.Enter, double.NaN, pit);
+        if (det.Count == 0 || det.Count * 2 <= win.Count) return (Keys.Enter, double.NaN, pit);
 
         // Pixel distance between points 7 and 8.
         double Adv(LiveFrame x) => Math.Sqrt(Math.Pow((x.Image![7][0] - x.Image[8][0]) * _w, 2) +
@@ -248,7 +248,7 @@ public sealed class LivePrep
         // Only wrists and elbows (13–16) that stay in frame and visible in every window frame are
         // used. If none qualify, the shoulders are used instead.
         var pts = new[] { 13, 14, 15, 16 }
-            .Where(i => win.All(x => ok(x.Image![i]) && x.Vis![i] >= VisMin)).ToList();
+            .Where(i => win.All(x => ok(x.Image![i]) && x.Vis is not null && x.Vis[i] >= VisMin)).ToList();
         if (pts.Count == 0) pts = [11, 12];
 
         // Example: a 300 px shoulder width with pct 3 lets each point drift 9 px from its current
