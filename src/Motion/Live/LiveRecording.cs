@@ -31,6 +31,8 @@ public sealed class LiveRecording
 
     /// <summary>リズム準備の校正記録の末尾位置（Frames に入ったコマ数）。-1＝準備無し。</summary>
     public int PrepCalibEnd = -1;
+    /// <summary>リズム準備の校正記録の先頭位置（Frames に入ったコマ数）。</summary>
+    private int prepCalibStart;
     /// <summary>準備区間中に読んだ全コマ。</summary>
     public List<LiveFrame> PrepFrames { get; } = new();
     /// <summary>
@@ -42,8 +44,8 @@ public sealed class LiveRecording
     public void BeforeStep(LiveSolver s, int i)
     {
         if (PrepCalibEnd < 0) return;
-        // If PrepCalibEnd is 0, both calls happen at frame 0, begin first.
-        if (i == 0) s.BeginPrepCalib();
+        // If the calibration holds no frames, both calls happen at the same frame, begin first.
+        if (i == prepCalibStart) s.BeginPrepCalib();
         if (i == PrepCalibEnd) s.EndPrepCalib();
     }
 
@@ -54,7 +56,8 @@ public sealed class LiveRecording
         // An empty file or a wrong schema throws FormatException; a missing fps, width or height
         // throws from GetProperty.
         var headLine = rd.ReadLine() ?? throw new FormatException("空のファイル");
-        var head = JsonDocument.Parse(headLine).RootElement;
+        using var headDoc = JsonDocument.Parse(headLine);
+        var head = headDoc.RootElement;
         if (head.GetProperty("schema").GetString() != "atoi-live-1") throw new FormatException("atoi-live-1 ではない");
         r.Fps = head.GetProperty("fps").GetDouble();
         r.Width = head.GetProperty("width").GetInt32();
@@ -81,6 +84,7 @@ public sealed class LiveRecording
                 var cal = prepDriver.Mark(line);
                 if (cal != null)
                 {
+                    r.prepCalibStart = r.Frames.Count;
                     r.Frames.AddRange(cal.Frames);
                     // If several calibrations complete, the last one sets PrepCalibEnd.
                     r.PrepCalibEnd = r.Frames.Count;
