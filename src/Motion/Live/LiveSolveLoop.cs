@@ -264,9 +264,18 @@ public sealed class LiveSolveLoop : IDisposable
         {
         }
 
+        // A step never writes the record, so it is closed at once and holds every line on return.
         _rec?.Dispose();
-        _deltas?.Dispose();
         _rec = null;
+        if (!_task.IsCompleted)
+        {
+            // The loop is still inside a step, which may yet write a delta line; close that file
+            // once it has stopped.
+            _task.ContinueWith(_ => _deltas?.Dispose());
+            return;
+        }
+
+        _deltas?.Dispose();
         _deltas = null;
     }
 }
