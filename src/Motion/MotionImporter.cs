@@ -98,12 +98,11 @@ public static class MotionImporter
         // One dictionary per frame from bone name to world rotation. ForwardKinematics,
         // JointReport and ClearArms read and edit these same dictionaries before they become keys.
         var byFrame = new List<Dictionary<string, Quaternion>>();
-        // 腕ごとの前のフレームの蝶番の向きと、その数え（フレーム数・保った数＋1000×制限した数・曲げの和・捨てた数）
+        // 腕ごとの前のフレームの蝶番の向きと、その数え（フレーム数・保った数・制限した数・曲げの和・捨てた数）
         var hingeByArm = new Dictionary<string, Vector3>();
-        // Held packs two counts: each frame that kept the previous hinge adds 1, and each frame
-        // clamped to 45° adds 1000. The report splits them with % 1000 and / 1000. Only the upper
-        // arm's pass writes stats, so each arm is counted once per frame.
-        var elbowStats = new Dictionary<string, (int Frames, int Held, float BendSum, float Flipped)>();
+        // Held counts frames that kept the previous hinge, and Clamped counts frames clamped to
+        // 45°. Only the upper arm's pass writes stats, so each arm is counted once per frame.
+        var elbowStats = new Dictionary<string, (int Frames, int Held, int Clamped, float BendSum, float Flipped)>();
 
         // Bones are handled in ourRig order. A bone that inherits its parent can only see the
         // parent if the parent comes earlier in the list.
@@ -210,7 +209,7 @@ public static class MotionImporter
                                         // Example: phi of +70° turns the carried hinge by +45°
                                         // about the upper arm, not 70°; the rest is left for later
                                         // frames.
-                                        stats.Held += 1000;
+                                        stats.Clamped++;
                                     }
                                     else
                                     {
@@ -225,7 +224,7 @@ public static class MotionImporter
                                     // Only the upper arm stores the hinge and stats, so the lower
                                     // arm's pass never changes the carried state.
                                     hingeByArm[key] = newHinge;
-                                    elbowStats[key] = (stats.Frames + 1, stats.Held, stats.BendSum + bendDeg, stats.Flipped);
+                                    elbowStats[key] = (stats.Frames + 1, stats.Held, stats.Clamped, stats.BendSum + bendDeg, stats.Flipped);
                                 }
                                 var boneDir = upper ? uDir : lSrc;
                                 var restAxis = upper ? aUn : aLn;
@@ -271,10 +270,9 @@ public static class MotionImporter
         // torso push.
         report.Append(JointReport(ourRig, byFrame));
         if (mapped.Count > 0) report.AppendLine($"子の骨が無く、鏡の骨の静止時の向き＋回転の差分で向きを出した骨：{string.Join("・", mapped.OrderBy(x => x))}");
-        // Held % 1000 gives frames that kept the hinge and Held / 1000 gives frames clamped to
-        // 45°, following the packing above.
+        // Held gives frames that kept the hinge and Clamped gives frames clamped to 45°.
         foreach (var (arm, s) in elbowStats)
-            report.AppendLine($"肘の枠 {arm}：曲げ 平均 {s.BendSum / Math.Max(s.Frames, 1):F1}°（{s.Frames} フレーム、伸びきりで前の蝶番を保った {s.Held % 1000}・裏返り（120° 超）を捨てた {(int)s.Flipped}・1 キー 45° に制限した {s.Held / 1000}）");
+            report.AppendLine($"肘の枠 {arm}：曲げ 平均 {s.BendSum / Math.Max(s.Frames, 1):F1}°（{s.Frames} フレーム、伸びきりで前の蝶番を保った {s.Held}・裏返り（120° 超）を捨てた {(int)s.Flipped}・1 キー 45° に制限した {s.Clamped}）");
         // ClearArms rewrites byFrame in place, so the arm keys written below include the torso
         // push.
         if (o.Torso is { } tc) report.Append(ClearArms(ourRig, byFrame, tc));
@@ -888,14 +886,14 @@ public static class MotionImporter
         var forward = rest[toe].Position - rest[ankle].Position;
         forward.Y = 0f;
         forward = ScalarVector3.Normalize(forward);
-        // Yaw is 0 when the toe already points along −Z, and the turn is that yaw negated about Y.
+        // Yaw is 0 when the toe already points along −Z, and the turn is that yaw about Y.
         float yaw = MathF.Atan2(forward.X, -forward.Z);
-        var turn = Quaternion.CreateFromAxisAngle(Vector3.UnitY, -yaw);
+        var turn = Quaternion.CreateFromAxisAngle(Vector3.UnitY, yaw);
         // Foot X after the turn, returned so the caller can tell which named foot lands on which
         // side.
         var left = ScalarVector3.Transform(rest[leftFoot].Position, turn);
         var right = ScalarVector3.Transform(rest[rightFoot].Position, turn);
-        string note = $"取り込み元の正面 ({forward.X:F2}, {forward.Z:F2}) → Y まわり {-yaw * 180f / MathF.PI:F1}° 回して我々の正面(−Z)へ。"
+        string note = $"取り込み元の正面 ({forward.X:F2}, {forward.Z:F2}) → Y まわり {yaw * 180f / MathF.PI:F1}° 回して我々の正面(−Z)へ。"
             + $"回したあとの足の X：左と呼ばれる足 {left.X:F2}／右 {right.X:F2}（rbfx では本人の左が +X。左が正なら名前どおり）";
         return (turn, left.X, right.X, note);
     }

@@ -86,6 +86,21 @@ public class MotionTests
     }
 
     [Fact]
+    public void AnImportedClipWhoseToesPointSidewaysIsTurnedToFaceForward()
+    {
+        // The source rig's toes point along +X at rest; the turn must bring that to our front, −Z.
+        var rest = new Dictionary<string, (Quaternion Rotation, Vector3 Position)>
+        {
+            ["LeftFoot"] = (Quaternion.Identity, new Vector3(0, 10, -10)),
+            ["LeftToeBase"] = (Quaternion.Identity, new Vector3(15, 2, -10)),
+            ["RightFoot"] = (Quaternion.Identity, new Vector3(0, 10, 10)),
+        };
+        var (turn, _, _, _) = MotionImporter.MeasureFacing(rest, "LeftFoot", "LeftToeBase", "LeftFoot", "RightFoot");
+        var front = Vector3.Transform(Vector3.UnitX, turn);
+        Assert.True(Vector3.Distance(front, -Vector3.UnitZ) < 1e-4f, front.ToString());
+    }
+
+    [Fact]
     public async Task TalkScriptBecomesASceneOnTheBundledSetAndOlderScriptsAreRefused()
     {
         Microsoft.Maui.AppleEssentials.Install(new Microsoft.Maui.MainLoop());
