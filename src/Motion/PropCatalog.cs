@@ -401,10 +401,10 @@ public sealed class PropCatalog
         foreach (var pl in set.Props)
         {
             // Only placements using the set prefix are expected in props/; the rest are left to
-            // the catalogue. The Contains check keeps a folder that already failed from being
-            // reported twice, and it matches any problem text that contains the id.
+            // the catalogue. The folder check keeps a folder that already failed from being
+            // reported twice.
             if (pl.Item.StartsWith(set.Id + "_", StringComparison.Ordinal) && !names.Contains(pl.Item)
-                && !problems.Any(p => p.Contains(pl.Item)))
+                && !Directory.Exists(Path.Combine(folder, pl.Item)))
             {
                 problems.Add($"物「{pl.Key}」の品目 {pl.Item} がセットの {LocalPropsFolder}/ に無い");
             }
