@@ -246,6 +246,10 @@ public static class SceneEdit
                 // A missing offset counts as 0; for an offset of 0.5 and a delta of -0.5, the
                 // result is 0, so the key is removed, the same way AtNode writes it.
                 double o = ((a["offset_s"] as JsonValue)?.TryGetValue(out double v) ?? false ? v : 0) + delta;
+                if (a["marker"]?.GetValue<string>() is { } mk
+                    && ScenePlayer.Parse(json).Markers.TryGetValue(mk, out double mb)
+                    && mb + o < -1e-9)
+                    return Result.No($"{mb + o:0.##} 秒（0 秒より前）にはずらせない");
                 if (Math.Abs(o = Round(o)) < 1e-9)
                     a.Remove("offset_s");
                 else

@@ -86,6 +86,17 @@ public class SceneTests
     }
 
     [Fact]
+    public void AnEntryTimedByAMarkerIsNotShiftedBeforeTheStart()
+    {
+        var scene = SceneJson.Replace("\"actors\"", "\"markers\": { \"hello\": 1.5 }, \"actors\"");
+        var placed = SceneEdit.PlaceExpr(scene, 0, "surprise", SceneEdit.Time.Of("hello", 0.5), Morphs, duration: 1);
+        Assert.True(placed.Ok, placed.Refusal);
+        var index = SceneEdit.Find(placed.Json!, 0, "face", "surprise");
+        Assert.True(SceneEdit.Shift(placed.Json!, 0, "face", index, -2).Ok);
+        Assert.False(SceneEdit.Shift(placed.Json!, 0, "face", index, -2.5).Ok);
+    }
+
+    [Fact]
     public async Task EditsThatDoNotFitAreRefused()
     {
         var lib = await MotionLibrary.LoadAllAsync();
