@@ -89,10 +89,10 @@ public sealed partial class ScenePlayer
             if (s.Layer >= 2 && s.AutoFade && byName.TryGetValue(s.Motion, out var info))
             {
                 // When the motion owns bone groups, the distance is measured over those groups
-                // only, after passing each through MirrorGroup. With no owned groups, null is
-                // passed and every bone counts.
+                // only, after passing each through MirrorGroup when the segment is mirrored. With
+                // no owned groups, null is passed and every bone counts.
                 System.Collections.Generic.HashSet<string>? only = info.Owns is { Count: > 0 } owns
-                    ? new System.Collections.Generic.HashSet<string>(owns.Select(x => MirrorGroup(x)), System.StringComparer.Ordinal) : null;
+                    ? new System.Collections.Generic.HashSet<string>(owns.Select(x => s.Mirror ? MirrorGroup(x) : x), System.StringComparer.Ordinal) : null;
                 // Half the segment length, so the fade-in and fade-out ramps can never overlap.
                 var cap = (s.End - s.Start) / 2;
                 double dist(double at)
