@@ -190,7 +190,9 @@ public sealed partial class ScenePlayer
                 if (whoEl.ValueKind == JsonValueKind.String)
                     who = whoEl.GetString();
                 else if (whoEl.ValueKind == JsonValueKind.Array)
-                    whoIds = whoEl.EnumerateArray().Select(x => x.GetString() ?? "").ToList();
+                    whoIds = whoEl.EnumerateArray().Select(x => x.ValueKind is JsonValueKind.String or JsonValueKind.Null
+                        ? x.GetString() ?? ""
+                        : throw new FormatException($"choreo の決まり {no}：who は all・singer・others か人物の id の配列")).ToList();
                 else
                     throw new FormatException($"choreo の決まり {no}：who は all・singer・others か人物の id の配列");
             }
@@ -360,7 +362,7 @@ public sealed partial class ScenePlayer
                     notes.Add(string.Format(CultureInfo.InvariantCulture,
                         "並びの間：触れない検査の割れが残ったので広げた（{0}）・展開 {1} 回・{2:0.00} 秒",
                         string.Join("・", widen.Select(kv => string.Format(CultureInfo.InvariantCulture,
-                            "{0} {1:0.00} 倍", rulesOf[kv.Key].Formation, kv.Value))),
+                            "{0} {1:0.00} 倍", kv.Key < 0 ? "立ち位置" : rulesOf[kv.Key].Formation, kv.Value))),
                         rounds, clock.Elapsed.TotalSeconds));
                 }
                 return result with { Notes = notes.Concat(result.Notes).ToList() };
