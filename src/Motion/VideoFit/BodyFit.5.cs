@@ -187,7 +187,7 @@ public sealed partial class BodyFit {
                     double dk = wv * c[k];
                     double resv = dk * (X[i + 1][k] - X[i][k]);
                     Jf[i][k * nv + k] += dk * dk; Jf[i + 1][k * nv + k] += dk * dk;
-                    Jf2[i][k * nv + k] -= dk * dk;
+                    Jf2[i][k] -= dk * dk;
                     Jty[i][k] -= dk * resv; Jty[i + 1][k] += dk * resv;
                 }
             // The acceleration residual has coefficients 1, -2, 1 on frames i-1, i, i+1. The
@@ -199,8 +199,8 @@ public sealed partial class BodyFit {
                         double resa = dk * (X[i + 1][k] - 2 * X[i][k] + X[i - 1][k]);
                         double w2 = dk * dk;
                         Jf[i - 1][k * nv + k] += w2; Jf[i][k * nv + k] += 4 * w2; Jf[i + 1][k * nv + k] += w2;
-                        Jf2[i - 1][k * nv + k] -= 2 * w2; Jf2[i][k * nv + k] -= 2 * w2;
-                        Jf3[i - 1][k * nv + k] += w2;
+                        Jf2[i - 1][k] -= 2 * w2; Jf2[i][k] -= 2 * w2;
+                        Jf3[i - 1][k] += w2;
                         Jty[i - 1][k] += dk * resa; Jty[i][k] -= 2 * dk * resa; Jty[i + 1][k] += dk * resa;
                     }
             // held coordinates: confine the system to the freed coordinates
