@@ -418,7 +418,7 @@ public static class ContactDetect
         // is at most 0.15.
         bool D = C && near && delta is <= 0.15 && WristHeight(f.Image, kk) <= 0.7;
         return new FrameCue(sd, cos, hand is not null, B, seg!, delta, WristHeight(f.Image, kk),
-            C, near, D, (B && near && C) || D);
+            near, C, D, (B && near && C) || D);
     }
 
     // --- Tramos ------------------------------------------------------------
