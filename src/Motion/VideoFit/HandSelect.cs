@@ -306,7 +306,8 @@ public static class HandSelect
             var idx = _names.Select((n, i) => (n, i)).ToDictionary(t => t.n, t => t.i);
             var rest = _names.Select(n => Mat4(r.GetProperty("rest").GetProperty(n))).ToArray();
             _parent = _names.Select(n =>
-                r.GetProperty("parent").TryGetProperty(n, out var p) && p.GetString() is string pn
+                r.GetProperty("parent").TryGetProperty(n, out var p) && p.ValueKind == JsonValueKind.String
+                && p.GetString() is string pn
                 && idx.TryGetValue(pn, out int q) ? q : -1).ToArray();
             _rel = new double[_names.Count][];
             for (int i = 0; i < _names.Count; i++)
