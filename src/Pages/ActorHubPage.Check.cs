@@ -37,7 +37,7 @@ public sealed partial class ActorHubPage
         // An exception ends the run, but the finally block still clears the save name and prints
         // the totals.
         try { await ActorCheckCoreAsync(); }
-        catch (Exception ex) { Log("[ActorCheck] NG 例外で止まった：" + ex); }
+        catch (Exception ex) { Ng("例外で止まった：" + ex); }
         finally
         {
             DemoPage.TailorNameForCheck = null;
@@ -118,7 +118,11 @@ public sealed partial class ActorHubPage
             Ng(id + "：" + tcs.Task.Result);
             return null;
         }
-        await WaitAsync(() => demo.TailorReadyForCheck, 60);
+        if (!await WaitAsync(() => demo.TailorReadyForCheck, 60))
+        {
+            Ng(id + "：60 秒待っても仕立ての画面が整わない");
+            return null;
+        }
         await Task.Delay(800);
         Log($"[ActorCheck] OK {id} を開いた {sw.Elapsed.TotalSeconds:0.0} 秒：{tcs.Task.Result}");
         return demo;
