@@ -398,7 +398,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             double s = uvArea > 1e-14 ? Math.Max(area / uvArea, uvArea / area) : double.PositiveInfinity;
             // Only finite ratios can raise the maximum.
             max = Math.Max(max, double.IsFinite(s) ? s : max);
-            weightedMean += s * area; sumArea += area;
+            if (double.IsFinite(s)) { weightedMean += s * area; sumArea += area; }
         }
         double mean = sumArea > 0 ? weightedMean / sumArea : 1.0;
         return (max, mean);
