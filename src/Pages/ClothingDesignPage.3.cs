@@ -224,8 +224,8 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         {
             // Drags are ignored until _prepared is set. The horizontal movement is negated and
             // scaled by 0.45, and the vertical movement is scaled by
-            // ClearanceSectionCylinderRadiusCm, giving OrbitCamera's first two arguments.
-            if (_prepared) OrbitCamera((float)(-d.X * 0.45), (float)(d.Y * ClearanceSectionCylinderRadiusCm), 1f);
+            // 0.30, giving OrbitCamera's first two arguments.
+            if (_prepared) OrbitCamera((float)(-d.X * 0.45), (float)(d.Y * 0.30), 1f);
         };
         _touch.Pinched += f =>
         {
