@@ -117,10 +117,10 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             {
                // A placket or pocket with no vertices is skipped and gets no layout entry.
                if (piece.U.Length == 0) continue;
-               _pieceLayout[piece.Id] = (frontOffsetU - frontBounds.Item1, topBaseV - frontBounds.Item2);
+               _pieceLayout[piece.Id] = (frontOffsetU - frontBounds.Item1, topBaseV + frontCollarBottom + 0.04 - frontBounds.Item2);
                var baseIndex = u.Count;
                u.AddRange(piece.U.Select(x => frontOffsetU - frontBounds.Item1 + x));
-               v.AddRange(piece.V.Select(y => topBaseV - frontBounds.Item2 + y));
+               v.AddRange(piece.V.Select(y => topBaseV + frontCollarBottom + 0.04 - frontBounds.Item2 + y));
                triangles.AddRange(piece.Triangles.Select(triangle => triangle.Select(index => index + baseIndex).ToArray()));
             }
          }
