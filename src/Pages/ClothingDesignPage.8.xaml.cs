@@ -414,7 +414,7 @@ public partial class ClothingDesignPage
         }
 
         await using var stream = File.OpenRead(manifestPath);
-        var document = await JsonDocument.ParseAsync(stream);
+        using var document = await JsonDocument.ParseAsync(stream);
         var root = document.RootElement;
         var format = GetString(root, "format");
         var version = GetInt(root, "formatVersion");
@@ -620,8 +620,8 @@ public partial class ClothingDesignPage
                 .ToArray();
             if (caps.Length >= 2)
             {
-                string capU = string.Join(",", caps.Select(p => p.U.ToString("R")));
-                string capV = string.Join(",", caps.Select(p => p.V.ToString("R")));
+                string capU = string.Join(",", caps.Select(p => p.U.ToString("R", CultureInfo.InvariantCulture)));
+                string capV = string.Join(",", caps.Select(p => p.V.ToString("R", CultureInfo.InvariantCulture)));
                 // The cuff is made of vertices within 1e-6 of the lowest V, and cuffRatio = cuff
                 // width / cap U span: cap U from 0.30 to -0.30 and cuff U from -0.2 to 0.2 give
                 // 0.4 / 0.6 ≈ 0.667. Fewer than two cuff points or a zero span give 1.0.
@@ -631,8 +631,8 @@ public partial class ClothingDesignPage
                 double cuffRatio = cuffU.Length >= 2 && cuffFlatLen > 1e-9
                     ? (cuffU.Max() - cuffU.Min()) / cuffFlatLen
                     : 1.0;
-                extra = $",\"capU\":[{capU}],\"capV\":[{capV}],\"hemV\":{hemV:R}"
-                    + $",\"cuffRatio\":{cuffRatio:R}";
+                extra = $",\"capU\":[{capU}],\"capV\":[{capV}],\"hemV\":{hemV.ToString("R", CultureInfo.InvariantCulture)}"
+                    + $",\"cuffRatio\":{cuffRatio.ToString("R", CultureInfo.InvariantCulture)}";
             }
         }
 
@@ -640,7 +640,7 @@ public partial class ClothingDesignPage
         // points, leaving only the four bounds.
         File.WriteAllText(
             IoPath.Combine(dir, $"{textureId}.uv.json"),
-            $"{{\"uvScaleVersion\":{2},\"uMin\":{tex.UMin:R},"
-            + $"\"uMax\":{tex.UMax:R},\"vMin\":{tex.VMin:R},\"vMax\":{tex.VMax:R}{extra}}}");
+            $"{{\"uvScaleVersion\":{2},\"uMin\":{tex.UMin.ToString("R", CultureInfo.InvariantCulture)},"
+            + $"\"uMax\":{tex.UMax.ToString("R", CultureInfo.InvariantCulture)},\"vMin\":{tex.VMin.ToString("R", CultureInfo.InvariantCulture)},\"vMax\":{tex.VMax.ToString("R", CultureInfo.InvariantCulture)}{extra}}}");
     }
 }
