@@ -80,7 +80,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         await Task.Delay(1500);
         // An unchanged layout is only logged, as a device that cannot rotate, rather than reported
         // through Ok.
-        if (_wide == wideBefore)
+        if (_wide.GetValueOrDefault() == wideBefore)
             CLog($"[ClothingCheck] 向きを替えても配置が同じ（{(_wide.GetValueOrDefault() ? "広い" : "縦")}・頁 {Width:0}×{Height:0}。この端末は回せない）");
         else
             Ok($"向きを替えた配置：{(_wide.GetValueOrDefault() ? "広い（左に操作・右に見る所）" : "縦（見る所が上）")}・頁 {Width:0}×{Height:0}・見る所 {CurrentViewMode}");
@@ -129,7 +129,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                 {
                     result = "人体を読めない";
                     Notice(Str.Cloth_PrepareFailed);
-                    return;
+                    goto prepareDone;
                 }
                 _frameDistance = OrbitDistance;
                 sw.Restart();
@@ -139,7 +139,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                 {
                     result = "型紙を作れない";
                     Notice(Str.Cloth_PatternFailed);
-                    return;
+                    goto prepareDone;
                 }
                 if (gen != _prepareGen)
                     return;
@@ -167,6 +167,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             RebuildRecipeTabs();
         }
         // A superseded run leaves _prepared, _dirty and the Prepared result to the newer run.
+        prepareDone:
         if (gen != _prepareGen)
             return;
         _prepared = ok;
