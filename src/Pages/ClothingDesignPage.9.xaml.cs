@@ -257,6 +257,7 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
     private async Task ExecuteAsync(Func<Task<(string Label, Vec3[] Vertices, int[][] Triangles, string? Diagnostics, int SnpLeftIndex, int SnpRightIndex)>> loadAndBuild, double? necklineDropRatio = null,
         string? textureFileBaseName = null, double shoulderAngleDeg = 25)
     {
+        var cacheParams = ReadParams();
         try
         {
             StatusLabel.Text = "読み込み・メッシュ構築中...";
@@ -331,8 +332,8 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
             {
                 var tex = await ExportCheckerTextureAsync(textureFileBaseName, drawU, drawV, drawTriangles, PatternTextureDirectory());
                 WritePatternTextureSidecars(textureFileBaseName, tex, drawU, drawV);
-                // The cache entry stores the parameters as read again at this moment.
-                CachePatternTexture(textureFileBaseName, tex.Path, ReadParams());
+                // The cache entry stores the parameters as read when this build started.
+                CachePatternTexture(textureFileBaseName, tex.Path, cacheParams);
             }
         }
         catch (Exception ex)
