@@ -467,7 +467,7 @@ public partial class ClothingDesignPage
 
         if (_clothStrictConvergence && _convergenceTotalSamples % WorstStrainLogIntervalSamples == 0)
         {
-            RbfxBridge.ClothGetSelfCollisionTriangleContactCount(_clothSim, out _);
+            Debug.WriteLine("最悪の拘束: " + DescribeWorstStrainConstraint());
         }
 
         // Any non-candidate sample resets the streak, so convergence needs four consecutive
