@@ -338,10 +338,10 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         Press(_tabButtons["fit"]);
         await Task.Delay(300);
         Press(DrapeGarmentButton);
-        // Draping counts as started when it is stepping past the given simulated time, or when it
+        // Draping counts as started when it is stepping with simulated time past zero, or when it
         // has already converged.
         var started = await WaitAsync(
-            () => (SteppingForCheck && SimSecondsForCheck > ClearanceSectionCylinderRadiusCm) || ConvergedForCheck,
+            () => (SteppingForCheck && SimSecondsForCheck > 0) || ConvergedForCheck,
             ConvergenceStrictMaxWallClockSeconds);
         await Task.Delay(700);
         RefreshFit();
