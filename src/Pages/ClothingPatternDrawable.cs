@@ -190,7 +190,7 @@ internal sealed class ClothingPatternDrawable : IDrawable
     {
         // Without data, Draw returns before updating LastScale and _lastFit, so they keep the
         // previous pass's values.
-        if (_u is null || _v is null || _triangles is null) return;
+        if (_u is null || _v is null || _triangles is null || _u.Length == 0 || _v.Length == 0) return;
 
         // The extent and scale are recomputed here with the same steps as Fit, so Fit(Extent,
         // width, height) reproduces this pass.
