@@ -258,7 +258,7 @@ public partial class DemoPage : RbfxHostPage
 		// 演者以外の写し方は、大きさの選びとして残す
 		if (v != LiveSlideView.Actor) _liveSlideSize = v;
 		// Choosing a slide layout from the actor-only start page also moves to page 1.
-		if (v != LiveSlideView.Actor && _liveSlidePage == 0) _liveSlidePage = 1;	// 演者だけから始まった頁からは、最初のスライドへ寄る
+		if (v != LiveSlideView.Actor && _liveSlidePage == 0) { LiveSlideStep(1, source); return; }	// 演者だけから始まった頁からは、最初のスライドへ寄る
 		// Choosing the current layout again only refreshes the panel and starts no timing.
 		if (v == _liveSlideView) { LiveSlidesPanelUpdate(); return; }
 		var old = _liveSlideView;
