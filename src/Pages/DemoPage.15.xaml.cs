@@ -308,6 +308,7 @@ public partial class DemoPage
                 await Task.Delay(700);
                 sw.Restart();
                 if (!await OpenSceneForCheckAsync("midwork_bake_look")) { HNg(want + "：別の作品を開けない（" + Here + "）"); return; }
+                demo = Instance!;
                 var stale = "";
                 double ready = -1;
                 // Runs until 120 s, or 6 s after the scene became ready, whichever comes first.
