@@ -312,7 +312,10 @@ public partial class DemoPage : RbfxHostPage
         // otherwise a new measurement starts.
         if (job != null && job.Body == _scene.BodyNode && ReferenceEquals(job.Player, _player) && _reachTask is { } running)
             return running;
-        return _reachTask = MeasureReachAsync();
+        Task task = MeasureReachAsync();
+        if (!task.IsCompleted)
+            _reachTask = task;
+        return task;
     }
 
     /// <summary>場面の動きを小分けに主スレッドで進めて姿勢を集め、凸包は裏で作る。</summary>
