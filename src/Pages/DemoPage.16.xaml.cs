@@ -212,6 +212,7 @@ public partial class DemoPage : Rbfx.RbfxHostPage
             // cannot be deleted is only logged.
             _running = false;
             _uiSet = null;
+            Rbfx.StageSetBuilder.SharePropMaterials = Environment.GetEnvironmentVariable("ATOI_PROP_SHARED_MAT") == "1";
             try
             {
                 if (Directory.Exists(setDir)) Directory.Delete(setDir, recursive: true);
