@@ -93,7 +93,7 @@ public partial class DemoPage
             }
             // A new save records basedOn; an overwrite keeps whatever BasedOn the store already
             // holds for this id.
-            await MySetStore.WriteHeaderAsync(id, name, mineId == null ? basedOn : MySetStore.Find(id)?.BasedOn, thumb);
+            await MySetStore.WriteHeaderAsync(id, name, id != mineId ? basedOn : MySetStore.Find(id)?.BasedOn, thumb);
             _mySetGen = MySetStore.Generation;                 // 自分で書いた分は見ている名簿の新しさに入れる
             _uiSet = id;
             _uiLights = null;
