@@ -206,8 +206,8 @@ public partial class DemoPage : RbfxHostPage
 							System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, object> { ["reason"] = secErr }, opts));
 						Log($"[SongLines] {tag}：歌い手・段落を止めた {secErr}");
 					}
-					// Counts aligned lines whose ratio reaches MobileLandscapeMin.
-					int hits = a.Lines.Count(x => x.Ratio >= MobileLandscapeMin);
+					// Counts aligned lines whose ratio reaches 0.8.
+					int hits = a.Lines.Count(x => x.Ratio >= 0.8);
 					Log($"[SongLines] {tag}：行 {o.Lines.Length}・0.8 以上 {hits}・配った {o.Distributed}・塊 {o.Blocks}・計 {o.Timings.Sum(t => t.Ms):0} ms（{string.Join("・", o.Timings.Select(t => $"{t.Stage} {t.Ms:0}"))}）・起動からの最大 {memMaxMb:0} MB");
 				}
 				// Inputs are deleted only after every repeat of a song has run, whether or not a
