@@ -266,10 +266,19 @@ public partial class DemoPage : RbfxHostPage
         // A fixed cache name, so each pick overwrites the previous copy; a file with no extension
         // is saved as .jpg.
         string temp = Path.Combine(FileSystem.CacheDirectory, "wall_photo_pick" + (string.IsNullOrEmpty(ext) ? ".jpg" : ext));
-        await using (var src = await picked.OpenReadAsync())
+        try
         {
-            await using var dst = File.Create(temp);
-            await src.CopyToAsync(dst);
+            await using (var src = await picked.OpenReadAsync())
+            {
+                await using var dst = File.Create(temp);
+                await src.CopyToAsync(dst);
+            }
+        }
+        catch (Exception ex)
+        {
+            Log($"[Set] NG 写真を取り込めない：{ex}");
+            SetStatus(Str.Set_PhotoImportFailed(ex.Message), false);
+            return;
         }
         double copyMs = sw.Elapsed.TotalMilliseconds;
         // The file name without extension becomes the title.
