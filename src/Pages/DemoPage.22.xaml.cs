@@ -39,8 +39,9 @@ public partial class DemoPage
             _presActorFrames.RemoveAt(0);
 
         var job = _presActorFirst;
-        // Negative preparation times mean unset.
-        if (job.PrepWallStart >= 0d)
+        // Negative preparation times mean unset. The peak runs until the commit window closes,
+        // 2 s after the swap, as the step check reads it.
+        if (job.PrepWallStart >= 0d && !CommitWindowClosed(job))
             job.MemMaxDuring = Math.Max(job.MemMaxDuring, ProcessMemory.Read().Item1);
 
         // Runs once, because CountPrepStall sets PrepStall; the 0.25 s wait lets frames just after
