@@ -11,6 +11,7 @@ namespace NorroRia.Pages;
 
 using System.Globalization;
 using System.Text.Json.Nodes;
+using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using NorroRia.Bake;
@@ -186,14 +187,14 @@ public partial class DemoPage : RbfxHostPage
         if (_garmentColorBox != null)
             foreach (var box in _garmentColorBox.Children.OfType<VerticalStackLayout>())
                 foreach (var inner in box.Children.OfType<VerticalStackLayout>()
-                    .Where(v => (v.ClassId ?? "").StartsWith("img:", StringComparison.Ordinal)))
+                    .Where(v => v.ClassId == "img:" + garment))
                     UpdateImageAdjust(inner, next);
         Log($"[Tailor] 画像の置き方 {garment} {what}：{next.Key}（0.4 秒後に網を作り直す）");
         // Each edit cancels the previous pending rebuild, so three clicks within 0.4 s rebuild the
         // mesh once with the last choice.
         _imageAdjustCts?.Cancel();
         var run = _imageAdjustCts = new CancellationTokenSource();
-        _ = Task.Run(async () =>
+        _ = Dispatcher.DispatchAsync(async () =>
         {
             await Task.Delay(400);
             // Also gives up if the tailor state was cleared during the wait.
