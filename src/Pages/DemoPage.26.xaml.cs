@@ -323,6 +323,8 @@ public partial class DemoPage : RbfxHostPage
                 Log("[Separate] モデルを読む " + loadMs.ToString("0") + " ms・WAV を読む " + rtMs.ToString("0") +
                     " ms（" + rate + "Hz・" + ((double)n / rate).ToString("0.000") + " 秒）・" + MemText());
                 var runs = new List<Dictionary<string, object>>();
+                try
+                {
                 for (var i = 0; i < repeat; i++)
                 {
                     var stats = new HtDemucsOnnx.Stats();
@@ -381,6 +383,13 @@ public partial class DemoPage : RbfxHostPage
                     stems = null;
                     // 周と周の間でメモリを畳んで、次の周がこの周の残りに圧されないようにする。
                     GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
+                }
+                }
+                catch
+                {
+                    htd.Dispose();
+                    options?.Dispose();
+                    throw;
                 }
                 // Profiling is ended before the session is disposed, and the options are disposed
                 // only after the session.
