@@ -239,7 +239,7 @@ public partial class DemoPage : RbfxHostPage
                         (frames.Count == 0 ? "" : $"・先頭 {frames[0].Time:0.###} 後尾 {frames[^1].Time:0.###}秒") + $"・書いた root={fname} ---");
 
                     var refSynth = pieces[i].Payload;
-                    var qwav = pieces[i].Payload;
+                    var qwav = File.ReadAllBytes(Path.Combine(root, fname));
                     // Reading the first four bytes throws if a payload is shorter than that, which
                     // Step reports as NG.
                     Say($"--- 合成 {i} qfile：{qwav.Length} バイト・ref≡qfile {refSynth.SequenceEqual(qwav)}・先頭4 {Encoding.ASCII.GetString(qwav, 0, 4)} ---");
@@ -424,6 +424,7 @@ public partial class DemoPage : RbfxHostPage
             // Clean-up errors go into the report rather than escaping from finally.
             try { if (Directory.Exists(dir)) Directory.Delete(dir, true); } catch (Exception ex) { Say("後片付けに失敗 " + ex.Message); }
         }
+        File.WriteAllText(reportPath, report.ToString());
         // Reached after success or a caught exception alike, so done.txt always marks the end.
         File.WriteAllText(Path.Combine(root, "done.txt"), DateTime.Now.ToString("O"));
     }
