@@ -46,7 +46,7 @@ public partial class DemoPage : RbfxHostPage
         // time and body time differ by more than 1e-6 seconds.
         foreach (var g in _syncRows.GroupBy(r => (r.kind, r.actor)).OrderBy(g => g.Key.kind).ThenBy(g => g.Key.actor))
             Log($"[Sync] {label} {g.Key.kind} {g.Key.actor} 人目：布 {Dist(g.Select(r => r.clothCm))}／口 {Dist(g.Select(r => r.mouthCm))}／刻み 平均 {g.Average(r => r.dt) * 1000:0.0}ms" +
-                $"／布の秒が体と違うコマ {g.Count(r => Math.Abs(r.t - r.clothT) > 1e-6)}／体が動いたコマ {g.Count(r => r.bodyStep > WaitLeadSeconds)}");
+                $"／布の秒が体と違うコマ {g.Count(r => Math.Abs(r.t - r.clothT) > 1e-6)}／体が動いたコマ {g.Count(r => r.bodyStep > 0.2)}");
         foreach (var g in _elbowRows.GroupBy(r => (r.kind, r.actor)).OrderBy(g => g.Key.kind).ThenBy(g => g.Key.actor))
         {
             // Left and right arms are pooled, so each row contributes up to two arm-frames to
