@@ -341,7 +341,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
             create_b.Clicked += (_, _) => { create = true; _ = PopupClose.SafeAsync(popup); };
             row.Children.Add(create_b);
         }
-        var close = new Button { Text = ok ? Str.Common_Cancel : Str.Common_Close, FontSize = ReachChunkMs, Padding = new Thickness(6, 4) };
+        var close = new Button { Text = ok ? Str.Common_Cancel : Str.Common_Close, FontSize = 15, Padding = new Thickness(6, 4) };
         close.AutomationId = "script_close";
         close.Clicked += (_, _) => _ = PopupClose.SafeAsync(popup);
         row.Children.Add(close);
