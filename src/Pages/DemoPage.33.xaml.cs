@@ -353,6 +353,7 @@ public partial class DemoPage
                              + Str.Main_SceneOpened(ShownSceneName(sceneId), player.LengthSeconds),
                 "作品「" + sceneId + "」" + counts, true);
             LogOpenedCaptionLanguage(sceneId, player);
+            ours = null; // 開けたので、この場面の演者をそのまま残す。
             return true;
         }
         catch (Exception ex)
@@ -388,6 +389,8 @@ public partial class DemoPage
                 OpenSceneButton.IsEnabled = true;
             }
 
+            // 開けずに抜けた時は、この呼び出しが置いた演者を残さない。
+            if (ours is not null && ReferenceEquals(_player, ours)) _player = null;
             // Closes the frame loading begun by LoadFramesBegin, on every path through the try.
             LoadFramesOpened();
             _opsInFlight--;
