@@ -628,9 +628,9 @@ public partial class DemoPage
             }
             string dir = Path.Combine(FileSystem.CacheDirectory, "appearance_textures");
             Directory.CreateDirectory(dir);
-            // Packaged textures are cached under their bare file name, so two with the same name
-            // in different folders share one cache file.
-            string path = Path.Combine(dir, Path.GetFileName(texture));
+            // Packaged textures are cached under their relative path with slashes turned into
+            // underscores, so two with the same name in different folders get separate cache files.
+            string path = Path.Combine(dir, texture.Replace('/', '_').Replace('\\', '_'));
             using Stream source = FileSystem.OpenAppPackageFileAsync("appearance/textures/" + texture).GetAwaiter().GetResult();
             using var memory = new MemoryStream();
             source.CopyTo(memory);
