@@ -87,10 +87,11 @@ public partial class DemoPage
         {
             // Recorded before the await so that a concurrent call sees this mask as already
             // applied.
+            var previous = _lastHiddenBody;
             _lastHiddenBody = hidden;
-            // _scene is replaced on the worker thread by a new assembler that copies every part of
-            // the current one and differs only in hidden.
-            var spec = await Task.Run(() => Template.Build(_scene = new SceneAssembler(
+            // _scene is replaced on the calling thread by a new assembler that copies every part of
+            // the current one and differs only in hidden; only the build runs on the worker thread.
+            var scene = _scene = new SceneAssembler(
                 _scene.Template,
                 builder: _scene.Builder,
                 correspondence: _scene.Correspondence,
@@ -103,7 +104,8 @@ public partial class DemoPage
                 bodyRepresentative: _scene.BodyRepresentative,
                 burn: _scene.Burn,
                 burnOut: _scene.Burn?.OutsideSkin,
-                hidden: hidden)));
+                hidden: hidden);
+            var spec = await Task.Run(() => Template.Build(scene));
             // If the page's player was swapped while building, the result belongs to a stale scene
             // and is dropped.
             if (player != _player)
@@ -118,6 +120,7 @@ public partial class DemoPage
             {
                 // A failed main part ends the rebuild with the error in the status label; the
                 // caller returns that label text as its message.
+                _lastHiddenBody = previous;
                 StatusLabel.Text = NorroRia.Localization.Str.Main_SceneNotBuilt(Main.ShortenError(ex.Message));
                 return false;
             }
