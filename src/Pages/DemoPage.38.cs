@@ -57,7 +57,12 @@ public partial class DemoPage : RbfxHostPage
         // the fallback, and the visible face is the fallback face.
         Check(opened.Opened && job != null && job.UsingFallback && CurrentActorFaceId() == fallbackFace,
             $"{step}：遅い置き場では既定の演者で始まる（顔 {CurrentActorFaceId().Substring(0, 8)}…・既定で組んだ {job?.UsingFallback}）");
-        if (job == null) return;
+        if (job == null)
+        {
+            EndActorStep();
+            SetSlideManual(false);
+            return;
+        }
         if (step == "camera") await Shot("D_既定の演者");
 
         // Rewinds to zero so preparation happens while playback runs from the start.
