@@ -332,7 +332,7 @@ public partial class DemoPage : RbfxHostPage
                         // Each cut and azimuth pair is applied once, and then every shot time is
                         // stepped through under it.
                         FrameCut(cut, a, elev);
-                        await Task.Delay(LoadFramesMaxImages);   // 載せ替えが効く時間
+                        await Task.Delay(512);   // 載せ替えが効く時間
                         foreach (var t in shotTimes)
                         {
                             _clock = t;
