@@ -82,9 +82,9 @@ public partial class DemoPage : RbfxHostPage
         {
             var gaps = lit.Select(l => (l.T - l.Audio) * 1000).ToList();
             Log($"[Lipsync] 録音が鳴っている間 {lit.Count} フレーム：場面の時刻 − 録音の位置 最大 {gaps.Max():0.0}ms・最小 {gaps.Min():0.0}ms（0 なら録音が親。戻る向きには取り込まない）");
-            // Keeps entries whose first index lies strictly between those of the first and last
-            // lit entries, trimming the ends.
-            var moved = lit.Where(l => lit.IndexOf(l) is var i && i > lit.IndexOf(lit[0]) && i < lit.IndexOf(lit[^1])).ToList();
+            // Keeps entries whose wall time lies more than one second after the first and before
+            // the last lit entry, trimming the ends.
+            var moved = lit.Where(l => l.Play > lit[0].Play + 1 && l.Play < lit[^1].Play - 1).ToList();
             var first = moved.Count > 1 ? moved[0] : lit[0];
             var last = moved.Count > 1 ? moved[^1] : lit[^1];
             // Audio advance is divided by wall advance, and the 1e-9 floor avoids dividing by
@@ -174,10 +174,12 @@ public partial class DemoPage : RbfxHostPage
         foreach (var p in peaks.Where((_, i) => i % step == 0).Take(4))
         {
             await ShootLipTimeAsync("山", clip.At + p + lag);
+            k++;
         }
         foreach (var g in valleys.Take(3))
         {
             await ShootLipTimeAsync("谷", g);
+            k++;
         }
         var smileSeg = _player.Exprs.Where(x => x.Expr == "smile" && x.Weight >= 0.5)
             .OrderBy(x => x.Start).FirstOrDefault();
@@ -188,6 +190,7 @@ public partial class DemoPage : RbfxHostPage
         {
             await ShootLipTimeAsync("笑顔と口パク", clip.At + pk + lag);
             await ShootLipTimeAsync("笑顔と口パク_横", clip.At + pk + lag, 60);
+            k += 2;
         }
         if (peaks.Count > 0)
         {
