@@ -121,7 +121,7 @@ public partial class DemoPage
         // that exist in BoneNodes are kept.
         var select = _scene.BoneNodes.Keys.Where(n =>
                 all ||
-                n == "Root" || n == "Head" || n == "Foot1_R" ||
+                n == "Root" || n == "Head" || n == "Foot1_L" || n == "Foot1_R" ||
                 n is "Upper_arm_L" or "Upper_arm_R" or "Neck1" or "Neck2" or "Neck3" or "Chest" ||
                 n is "Clavicle_L" or "Clavicle_R" ||
                 n is "Lower_arm_L" or "Lower_arm_R" ||
