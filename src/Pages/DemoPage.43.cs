@@ -119,6 +119,7 @@ public partial class DemoPage : RbfxHostPage
                     signedD[j] = HandAnimationWindow.SignedGap(cols, bv[near[j].v],
                         HandAnimationWindow.Normal(bv, idx, near[j].v), 1f);
                 });
+                dis = near.Count(h => bv[h.v] is var p && (cols.Crossings(p.X, p.Y, p.Z, +1) != 0) != (cols.Crossings(p.X, p.Y, p.Z, -1) != 0));
                 disTotal += dis;
                 string dbgT = Environment.GetEnvironmentVariable("ATOI_PATH_DEBUG_T");
                 // Runs only when the variable is set and this frame lies within half a frame (1/60
