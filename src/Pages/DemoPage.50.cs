@@ -174,6 +174,7 @@ public partial class DemoPage {
       Log($"[LiveL1] 例外: {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
     } finally {
       _l1Realtime = false; _l1Export = false;
+      _l1DeltasOut?.Dispose(); _l1DeltasOut = null;
       // Clears the scene's live upper-body and morph overrides on every exit, whether the run
       // succeeded, failed or returned early.
       _scene.LiveUpper = null; _scene.LiveMorphs = null;
