@@ -89,11 +89,13 @@ namespace NorroRia.Pages
             }
 
             // HeightRequest is only rewritten when the measured chrome differs from the cached
-            // value by more than 1, with a floor of 120.
-            if (Math.Abs(chrome - _popupChrome) > 1)
+            // value or the target height differs from the current request by more than 1, with a
+            // floor of 120.
+            double height = Math.Max(120, h - chrome);
+            if (Math.Abs(chrome - _popupChrome) > 1 || Math.Abs(height - popup.HeightRequest) > 1)
             {
                 _popupChrome = chrome;
-                popup.HeightRequest = Math.Max(120, h - chrome);
+                popup.HeightRequest = height;
             }
 
             if (!land)
