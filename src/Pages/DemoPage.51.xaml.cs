@@ -59,14 +59,15 @@ public partial class DemoPage : RbfxHostPage
 
         public async Task SwapAbortedAsync(string label, bool keepOld)
         {
-            // The caller's keepOld choice holds for the whole sequence, and the final line resets
-            // it.
+            // The caller's keepOld choice holds for the whole sequence, and it is reset before
+            // every return.
             page._testKeepClothHidden = keepOld;
             Log("[Arms] ── " + label + " ──");
             page._tailor.Look["garments"] = new JsonArray(jacket.Split('+').Select(g => (JsonNode)g).ToArray());
             if (!await page.ReopenTailorAsync("上着の組"))
             {
                 Log("[Arms] NG 上着の組を開けない");
+                page._testKeepClothHidden = false;
                 return;
             }
             await ShotAsync(label + "_上着の組", false);
