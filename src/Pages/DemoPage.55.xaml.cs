@@ -462,7 +462,7 @@ public partial class DemoPage : RbfxHostPage
             summary["frame_avg_ms"] = Math.Round(stats.Item5, 2);
             // fps is derived from the mean frame time and is 0 when that mean is not positive.
             summary["fps"] = stats.Item5 > 0 ? Math.Round(1000 / stats.Item5, 1) : 0d;
-            summary["frame_p95_ms"] = Math.Round(p95, 1);
+            summary["frame_p95_ms"] = double.IsNaN(p95) ? 0d : Math.Round(p95, 1);
             summary["frames_over_50ms"] = dts.Count(d => d > 0.05);
             summary["tick_avg_ms"] = Math.Round(stats.Item2, 2);
             summary["memory_peak_mb"] = Math.Round(memPeak);
