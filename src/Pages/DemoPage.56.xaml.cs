@@ -33,7 +33,7 @@ public partial class DemoPage : RbfxHostPage
         }
         catch (Exception e)
         {
-            _slideHintRetryAt = DateTime.UtcNow.AddSeconds(LiveSlidesFaceDeg);
+            _slideHintRetryAt = DateTime.UtcNow.AddSeconds(2);
             Log($"[Slides] 札を作れない：{e.Message}");
         }
         finally
