@@ -62,7 +62,7 @@ public partial class DemoPage : RbfxHostPage
         String stepTag = GarmentSteps.Tag(garments, steps);
         // The raw bytes of every pose matrix are hashed, so any change in the recorded motion
         // gives a new key and a new bake folder.
-        String posesHash = Convert.ToHexString(SHA256.HashData(MemoryMarshal.AsBytes(bodyPoses.Matrices.AsSpan()))).Substring(0, VideoTickMs);
+        String posesHash = Convert.ToHexString(SHA256.HashData(MemoryMarshal.AsBytes(bodyPoses.Matrices.AsSpan()))).Substring(0, 16);
         // The clearance list is part of the key, so editing HeldBackClearCandidates invalidates
         // earlier bakes even when the chosen value stays the same.
         String bodyKey = HeldVersion + "|poses:" + posesHash + "|hold:" + hold + "|boxes:" + string.Join(";", boxes.Select(b => string.Create(inv, $"{b.Name}{b.CenterCm.X:0},{b.CenterCm.Y:0},{b.CenterCm.Z:0}/{b.SizeCm.X:0}x{b.SizeCm.Y:0}x{b.SizeCm.Z:0}"))) + "|back_clear:" + string.Join(",", HeldBackClearCandidates.Select(v => v.ToString("0.#", inv)));
