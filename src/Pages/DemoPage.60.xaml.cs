@@ -75,6 +75,7 @@ public partial class DemoPage : RbfxHostPage
         catch
         {
             loop.Dispose();
+            LiveSlidesEnd();
             _running = false;
             PlayButton.Text = Str.Common_Play;
             throw;
