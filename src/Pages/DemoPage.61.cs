@@ -39,6 +39,7 @@ public partial class DemoPage : RbfxHostPage
         int pass = 0, ng = 0, portrait = 0;
 
         EdgeWatchReset();
+        bool? wasManual = null;
         EdgeLog($"===== 開始：{sceneId}・{DeviceInfo.Platform} {DeviceInfo.Model}・{(Landscape ? "横" : "縦")}・ページ {Width:0}×{Height:0}・3D {Demo3DSurface.Width:0}×{Demo3DSurface.Height:0}・窓 {Window?.Width:0}×{Window?.Height:0} =====");
         try
         {
@@ -84,7 +85,7 @@ public partial class DemoPage : RbfxHostPage
             _edgeFramesAtDrawn = TickedFrames;
 
             // The manual flag is saved here and written back after all passes.
-            bool wasManual = _slideManual;
+            wasManual = _slideManual;
             _slideManual = false; // 全面を 指で変えない（視点ごとの撮り方に 邪魔しない）
             PresenterReset();
             _running = false;
@@ -225,7 +226,7 @@ public partial class DemoPage : RbfxHostPage
                     UpdateViewPick(); ApplyUiView();
                 }
             }
-            _slideManual = wasManual;
+            _slideManual = wasManual.Value;
 
             // The verdict depends only on ng; portrait shots and excluded views never make it NG.
             EdgeLog($"{(ng == 0 ? "OK" : "NG")} まとめ：OK {pass}・NG {ng}・縦（引かない作り）{portrait}・除く視点 {rot}（直し方 {EdgeFitMode}）");
@@ -236,6 +237,12 @@ public partial class DemoPage : RbfxHostPage
             // An exception is logged with its full text and not rethrown, so the method returns
             // normally.
             EdgeLog($"NG 例外：{e}");
+            if (wasManual is { } manual)
+            {
+                _slideManual = manual;
+                _uiView = null;
+                UpdateViewPick(); ApplyUiView();
+            }
         }
         finally
         {
