@@ -82,12 +82,11 @@ public partial class DemoPage : RbfxHostPage
 
                 // 自分の場面の最後の行（次に同梱が続くところ）の後に、まだ残りがあれば続きを出すボタンを置く
                 if (!s.Bundled
-                    && _scenesEntries.IndexOf(s) + 1 < _scenesEntries.Count
-                    && _scenesEntries[_scenesEntries.IndexOf(s) + 1].Bundled
+                    && !_scenesEntries.Skip(_scenesEntries.IndexOf(s) + 1).Any(x => !x.Bundled)
                     && ownCount > _scenesLimit)
                 {
-                    // The button appears only where an own row is directly followed by a bundled
-                    // row. For example, ownCount 35 with limit 20 offers Min(20, 15) = 15 more.
+                    // The button appears only after the last own row. For example, ownCount 35
+                    // with limit 20 offers Min(20, 15) = 15 more.
                     ScenesList.Children.Add(MakeScenesButton(
                         Str.Scenes_ShowMore(Math.Min(20, ownCount - _scenesLimit), ownCount, _scenesLimit),
                         "scenes_more", () => ScenesLoadMoreAsync(), false));
