@@ -206,7 +206,8 @@ public partial class DemoPage
                                 grab.SetFrameAspect((float)sw2 / sh2);
                             grab.Apply(5);
                             grab.Tick(1.0 / 30);
-                            RbfxBridge.CaptureReadRgba(new byte[sw2 * sh2 * 4], out _, out _);
+                            var (rw, rh) = sizes[0];
+                            RbfxBridge.CaptureReadRgba(new byte[rw * rh * 4], out _, out _);
                             if (i == stillRepeat) { RbfxBridge.CaptureEnd(); grab.SetFrameAspect(null); }
                         }
                         finally { ResumeFrameLoop(); }
@@ -233,7 +234,7 @@ public partial class DemoPage
             Log($"[Template] 開いた {sw.Elapsed.TotalSeconds:0.0}秒・体型 {BodyMeshLoader.Patterns[_bodyIndex].BodyId}・長さ {p.LengthSeconds:0.00}秒（目安 {info.LengthSeconds:0} 秒）");
             foreach (var (name, a) in _lastAlignments)
             {
-                Log($"[Template] 区切り（録音の中の秒）：{string.Join(" ", a.Starts.Select(s => s.ToString("0.00", culture)))}・end {a.End:0.00}{(a.ByRatio ? "（文字数の比で割った）" : "")}{(a.Notes.Count > 0 ? "／注 " + string.Join("／", a.Notes) : "")}");
+                Log($"[Template] 区切り（録音の中の秒）：{string.Join(" ", a.Starts.Select(s => s.ToString("0.00", culture)))}・end {a.End.ToString("0.00", culture)}{(a.ByRatio ? "（文字数の比で割った）" : "")}{(a.Notes.Count > 0 ? "／注 " + string.Join("／", a.Notes) : "")}");
             }
             foreach (var c in p.Captions)
                 Log(string.Format(culture, "[Template]   {0,-7} {1,-16} {2,6:0.00}〜{3,6:0.00}秒 「{4}」",
