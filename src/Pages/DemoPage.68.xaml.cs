@@ -65,7 +65,7 @@ public partial class DemoPage : RbfxHostPage
                     return;
                 }
                 demo = opened;
-                if (!await HWait(() => demo._tailor != null, OpHeightMin))
+                if (!await HWait(() => demo._tailor != null, 160))
                 {
                     HNg("仕立ての画面が用意できない");
                     return;
