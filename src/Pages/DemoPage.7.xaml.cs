@@ -88,7 +88,7 @@ public partial class DemoPage : RbfxHostPage
                 // becomes "left".
                 var cur = blkNode["side"]?.GetValue<string>();
                 var next = cur == "left" ? "right" : "left";
-                adjusted.Add((Str.Edit_Mirror, "edit_mirror", () => EditOpAsync(Str.Edit_LeftRight, $"{track}/{index}", cur!, next,
+                adjusted.Add((Str.Edit_Mirror, "edit_mirror", () => EditOpAsync(Str.Edit_LeftRight, $"{track}/{index}", cur ?? "", next,
                     s => SceneEdit.SetParam(s, 0, track!, index, "side", next))));
             }
             // Passing null intensity returns the block to automatic intensity. The log records the
