@@ -253,6 +253,8 @@ public partial class DemoPage : RbfxHostPage
             await session.StopAsync();
             _stream = null;
             StreamTop(Str.Stream_Failed(begin.ToString()), "#B71C1C", 0);
+            StreamUiRefresh();
+            if (_ln is { } beginRun) LiveBoardPublish(beginRun, "配信");
             return false;
         }
 
