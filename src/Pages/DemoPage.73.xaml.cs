@@ -36,11 +36,11 @@ public partial class DemoPage : RbfxHostPage
             // stops rounding from making Acos return NaN.
             var angGap = 2 * Math.Acos(Math.Min(1,
                 Math.Abs(Quaternion.Dot(
-                    Quaternion.Normalize(stood.Value.Orientation), Quaternion.Normalize(after.Value.Orientation))))) * OpHeightMin / Math.PI;
+                    Quaternion.Normalize(stood.Value.Orientation), Quaternion.Normalize(after.Value.Orientation))))) * 180 / Math.PI;
             // A missing resting sample logs NaN and never affects the verdict.
             var lyingGap = rested is null ? double.NaN : 2 * Math.Acos(Math.Min(1,
                 Math.Abs(Quaternion.Dot(
-                    Quaternion.Normalize(rested.Value.Orientation), Quaternion.Normalize(after.Value.Orientation))))) * OpHeightMin / Math.PI;
+                    Quaternion.Normalize(rested.Value.Orientation), Quaternion.Normalize(after.Value.Orientation))))) * 180 / Math.PI;
             // OK needs both gaps at most 0.5.
             Log(string.Create(cultureInvariant,
                 $"[Upright] {fall.PropKey} が戻った（エンジンから読み戻し）：倒れる前と起き切った後の差 位置 {posGap:0.000}cm・向き {angGap:0.000}°（倒れていた時は {lyingGap:0.0}°）（{(posGap <= 0.5 && angGap <= 0.5 ? "OK" : "NG")}）"));
