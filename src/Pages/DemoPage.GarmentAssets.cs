@@ -159,6 +159,7 @@ public partial class DemoPage
                         // Clearing these stops a failed retry from carrying over values from the
                         // previous attempt.
                         roundTrip = ""; checks = ""; key = ""; kb = ""; verts = ""; msPer = ""; prep = ""; metricsJson = ""; vsDefault = "";
+                        Action<string>? toNg = null;
                         try
                         {
                             // A failed open is turned into an exception, so the catch records an
@@ -250,6 +251,17 @@ public partial class DemoPage
                             // with the new ones.
                             if (Directory.Exists(dir)) Directory.Delete(dir, true);
                             var written = GarmentAssets.Save(dir, plan, hidden, meta);
+                            var installed = false;
+                            toNg = v =>
+                            {
+                                if (installed) { var dest = GarmentAssets.LibraryDir(pat.BodyId, set); if (Directory.Exists(dest)) Directory.Delete(dest, true); }
+                                if (!Directory.Exists(dir)) return;
+                                var ngTarget = Path.Combine(outRoot, "_ng", pat.BodyId, set);
+                                if (Directory.Exists(ngTarget)) Directory.Delete(ngTarget, true);
+                                Directory.CreateDirectory(Path.GetDirectoryName(ngTarget)!);
+                                Directory.Move(dir, ngTarget);
+                                File.WriteAllText(Path.Combine(ngTarget, "meta.json"), JsonSerializer.Serialize(meta with { Schema = written.Schema, PlanBytes = written.Bytes.Length, Verdict = v }, new JsonSerializerOptions { WriteIndented = true }));
+                            };
                             var mb = written.Bytes.Length / 1024.0;
                             // The size in KB is rounded to a whole number for the manifest.
                             kb = mb.ToString("0", inv);
@@ -311,6 +323,7 @@ public partial class DemoPage
                                     // Installing first deletes the destination, then copies only
                                     // the top-level files of the set folder.
                                     var dest = GarmentAssets.LibraryDir(pat.BodyId, set);
+                                    installed = true;
                                     if (Directory.Exists(dest)) Directory.Delete(dest, true);
                                     Directory.CreateDirectory(dest);
                                     foreach (var f in Directory.EnumerateFiles(dir)) File.Copy(f, Path.Combine(dest, Path.GetFileName(f)));
@@ -323,12 +336,18 @@ public partial class DemoPage
                             // stays a single TSV line.
                             verdict = $"NG（{ex.Message.Replace('\t', ' ').Replace('\n', ' ')}）";
                             Log($"[Assets] {body} × {set}：NG {ex}");
+                            try { toNg?.Invoke(verdict); } catch (Exception mex) { Log($"[Assets] {body} × {set}：_ng へ移せない {mex}"); }
                         }
                         // A matching suspend count means the whole attempt ran in the foreground.
                         // Otherwise the set is rebuilt, up to four builds in all, before giving up
                         // as NG.
                         if (HostRuntimeState.SuspendCount == suspends0) break; // この組は来た時と同じ前面で作った
-                        if (attempts >= 3) { verdict = "NG（途中で描画が止まった。3 回作り直しても止まった）"; break; }
+                        if (attempts >= 3)
+                        {
+                            verdict = "NG（途中で描画が止まった。3 回作り直しても止まった）";
+                            try { toNg?.Invoke(verdict); } catch (Exception mex) { Log($"[Assets] {body} × {set}：_ng へ移せない {mex}"); }
+                            break;
+                        }
                         Log($"[Assets] {body} × {set}：途中で描画が止まった（裏へ回った）。画と検査が当てにならないので作り直す（{attempts + 1} 回目）");
                         } // for（作り直し）
                         // Verdicts are counted by prefix, so any verdict that is neither NG nor
