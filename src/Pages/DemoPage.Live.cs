@@ -24,7 +24,9 @@ public partial class DemoPage
     void LiveBoardStopped(LiveNetRun run)
     {
         var b = _lb; if (b is null) return;
-        var o = System.Text.Json.Nodes.JsonNode.Parse(b.Core) as System.Text.Json.Nodes.JsonObject ?? new System.Text.Json.Nodes.JsonObject();
+        System.Text.Json.Nodes.JsonObject o;
+        try { o = System.Text.Json.Nodes.JsonNode.Parse(b.Core) as System.Text.Json.Nodes.JsonObject ?? new System.Text.Json.Nodes.JsonObject(); }
+        catch (System.Text.Json.JsonException) { o = new System.Text.Json.Nodes.JsonObject(); }
         o["live"] = "stopped"; o["stoppedBy"] = run.StopBy ?? run.Recv.PeerStopped ?? ""; o["stoppedByDevice"] = b.StoppedBy;
         o["stream"] = StreamStateName();
         b.Rev++; b.RevAt[b.Rev] = LiveWire.Now; o["rev"] = b.Rev; o["since"] = -1;
