@@ -90,8 +90,8 @@ public partial class DemoPage
                     t.Drawn.Add(((double.IsNaN(at) ? LiveWire.Now : at) - sent) * 1000d);
             });
         // A board joining or leaving gets the full state at once and has the voice resent.
-        run.Recv.BoardChanged += (dev, deck, shown) => MainThread.BeginInvokeOnMainThread(() => LiveBoardPublish(run, dev));
-        run.Recv.BoardChanged += (dev, deck, shown) => MainThread.BeginInvokeOnMainThread(() => StreamResendVoice("板・" + dev));
+        run.Recv.BoardChanged += (dev, deck, shown) => MainThread.BeginInvokeOnMainThread(() => { if (ReferenceEquals(_lb, t)) LiveBoardPublish(run, dev); });
+        run.Recv.BoardChanged += (dev, deck, shown) => MainThread.BeginInvokeOnMainThread(() => { if (ReferenceEquals(_lb, t)) StreamResendVoice("板・" + dev); });
         // Loaded before the first publish so that state already carries notes and deck.
         LiveSlidesBoardLoad();
         // リモコンが見ているあいだだけ、板は Esc を受け取る。
