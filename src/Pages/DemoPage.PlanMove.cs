@@ -351,11 +351,15 @@ public partial class DemoPage
 		if (keys.Count == 0) return removed;
 		PushPlanUndo();
 		var gone = new HashSet<string>(keys, StringComparer.Ordinal);
-		foreach (var p in _plan.Props)
+		for (var grew = true; grew;)
 		{
-			var parent = p.On?.Split('/')[0];
-			// Props resting on a deleted parent are deleted with it.
-			if (parent is not null && gone.Contains(parent)) gone.Add(p.Key);
+			grew = false;
+			foreach (var p in _plan.Props)
+			{
+				var parent = p.On?.Split('/')[0];
+				// Props resting on a deleted parent are deleted with it.
+				if (parent is not null && gone.Contains(parent) && gone.Add(p.Key)) grew = true;
+			}
 		}
 		var props = PlanPropsNode();
 		// Each deleted key receives a JSON null in the overrides node.
