@@ -62,6 +62,7 @@ public partial class DemoPage
         AbandonCrowd("3D を作り直した");
         // 場を組む途中の作業が終わるのを待つ
         for (int i = 0; i < 300 && _opsInFlight > 0; i++) await Task.Delay(100);
+        if (Stale(gen)) return; // 新しい読み直しが始まっていたら任せる
         // The wait above gives up after 300 × 100 ms = 30 s and continues even if operations are
         // still in flight; while leaving the page, the restore stops here before anything is torn
         // down.
@@ -85,6 +86,7 @@ public partial class DemoPage
         _animator = new SceneAnimator(_scene, Log);
         // これから届くリンクを少し待つ
         for (int i = 0; i < 50 && _awaitingOverlayLink && PendingLink == null; i++) await Task.Delay(100);
+        if (Stale(gen)) return; // 新しい読み直しが始まっていたら任せる
         // 引数が無ければ保留中のリンクを使う（使ったら消す）
         link ??= PendingLink is { } p ? (PendingLink = null, p).p : null;
         // The link wait above lasts at most 50 × 100 ms = 5 s and ends as soon as a link arrives;
