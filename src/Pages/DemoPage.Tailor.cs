@@ -195,17 +195,24 @@ public partial class DemoPage
         var t = _tailor;
         if (t == null) return;
         var sw = Stopwatch.StartNew();
-        // This runs only when the look has no garment_fabrics yet. The default material with the
-        // default pattern stores a null node. Any other choice stores an object with just material
-        // and pattern.
-        if (t.Look["garment_fabrics"] == null)
-            t.Look["garment_fabrics"] = material == FabricCatalog.DefaultMaterial && pattern == FabricCatalog.DefaultPattern
+        // A pick passes only the material or only the pattern; the other half comes from the
+        // garment's stored choice, and an image pattern keeps its image when only the material
+        // changes.
+        var current = FabricOfLook(t.Look, garment);
+        var first = pattern == null && current is { IsImage: true }
+            ? current with { Material = material }
+            : new FabricChoice(material ?? current?.Material ?? FabricCatalog.DefaultMaterial,
+                pattern ?? current?.Pattern ?? FabricCatalog.DefaultPattern);
+        // The map is created when the look has no garment_fabrics yet. The default material with
+        // the default pattern stores a null node for the garment. Any other choice stores its
+        // JSON object.
+        if (t.Look["garment_fabrics"] is not JsonObject fs)
+            t.Look["garment_fabrics"] = fs = new JsonObject();
+        fs[garment] = first is { Material: FabricCatalog.DefaultMaterial, Pattern: FabricCatalog.DefaultPattern }
                 ? null
-                : JsonNode.Parse(new { material, pattern }.ToJson());
+                : first.ToJson();
         var fabrics = FabricsOf(t.Look);
 
-        // A choice already stored for this garment wins over the material and pattern passed in.
-        var first = FabricOfLook(t.Look, garment) ?? new FabricChoice(material, pattern);
         var (ok, why, largeWait) = await FastBakedClothStyleAsync(
             CheckScene(TailorSceneId), ClothStyleBuilder.New(fabrics).Fabric(garment, first).ToJson());
         var miss = await MissingAssetsAsync();
