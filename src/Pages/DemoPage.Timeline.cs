@@ -43,7 +43,9 @@ public partial class DemoPage
         var garments = Environment.GetEnvironmentVariable("ATOI_GAZE_GARMENTS");
         // The overrides below only affect OpenSceneAsync; the finally block clears them whether or
         // not the scene opens.
-        if (garments is not { Length: > 0 }) _overrideGarments = Array.Empty<string>();
+        _overrideGarments = garments is { Length: > 0 }
+            ? garments.Split(new[] { ',', '+' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            : Array.Empty<string>();
 
         try
         {
