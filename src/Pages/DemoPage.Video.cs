@@ -27,6 +27,7 @@ public partial class DemoPage
             Log((pass ? "[Video] OK " : "[Video] NG ") + what);
         }
 
+        bool? savedManual = null;
         try
         {
             _videoLog = true;
@@ -42,7 +43,7 @@ public partial class DemoPage
             Ok(cues.Count > 0, $"動画のめくりが {cues.Count} 本");
             if (cues.Count == 0) return;
             // 触る前の構えを覚えておき、終わってから戻す。戻し忘れると動画のページは動かなくなる。
-            bool savedManual = _slideManual;
+            savedManual = _slideManual;
             foreach (var cue in cues)
             {
                 var video = cue.Video!;
@@ -167,11 +168,18 @@ public partial class DemoPage
                 PauseAudio();
                 PlayButton.Text = Str.Common_Play;
             }
-            _slideManual = savedManual;
+            _slideManual = savedManual.Value;
         }
-        catch (Exception e) { ng++; Log($"[Video] NG 例外: {e}"); }
+        catch (Exception e)
+        {
+            ng++; Log($"[Video] NG 例外: {e}");
+            _running = false;
+            PauseAudio();
+            PlayButton.Text = Str.Common_Play;
+        }
         finally
         {
+            if (savedManual is bool m) _slideManual = m;
             StopVideoNow("確かめの終わり");
             _videoLog = Environment.GetEnvironmentVariable("ATOI_VIDEO_TRACE") == "1";
             Log($"[Video] 結果 OK {ok}・NG {ng}");
