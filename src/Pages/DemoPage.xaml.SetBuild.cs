@@ -693,7 +693,11 @@ public partial class DemoPage
         // leaves the state untouched.
         string id = await WriteMySetAsync(name, state.MineId, state.BaseId, thumb);
         if (id == null)
+        {
+            if (wasPlan)
+                await SetPlanModeAsync(true);
             return null;
+        }
         // Base and mine both move to the saved id, so later saves overwrite this set and do not
         // ask for a name again.
         state.MineId = id;
