@@ -113,7 +113,7 @@ public partial class DemoPage
         shotWatch.Reset();
 
         // まず、空欄を残したまま場面を作ると、問題が出て止まることを確かめる
-        await ShotAsync("2_空欄と文_既定");
+        shotWatch.Start(); await ShotAsync("2_空欄と文_既定"); shotWatch.Stop();
         // Needs at least one field entry and two line editors; indexing throws otherwise. The
         // original values are kept so both edits can be undone at 98–99.
         var field = _tplFieldEntries[0];
@@ -129,7 +129,7 @@ public partial class DemoPage
         // a flow scene id was assigned.
         if (!TemplateProblems.IsVisible || RecordPanel.IsVisible || _tplFlowSceneId != null)
         { Log("[TemplateUI] NG 問題があるのに場面を作った"); ng++; }
-        await ShotAsync("3_問題");
+        shotWatch.Start(); await ShotAsync("3_問題"); shotWatch.Stop();
 
         // 直して作り直す（欄・文を入れ、差し込みの印を戻して、今度は場面ができる）
         field.Entry.Text = keepValue;
@@ -155,7 +155,7 @@ public partial class DemoPage
         Log("[TemplateUI] 空欄：" + string.Join("・", _tplFieldEntries.Select(x => x.Field.Label + "=" + x.Entry.Text)));
         for (int i = 0; i < _tplLineEditors.Count; i++)
             Log($"[TemplateUI]   {i + 1}. {_tplLineEditors[i].Editor.Text}　{_tplLineEditors[i].Item2.Text}");
-        await ShotAsync("4_空欄と文_直した後");
+        shotWatch.Start(); await ShotAsync("4_空欄と文_直した後"); shotWatch.Stop();
         if (!await PerformAsync(TemplateCreateButton, "この原稿で場面を作って録音へ")) return;
         string? flowSceneId = _tplFlowSceneId;
         if (flowSceneId == null || !RecordPanel.IsVisible)
@@ -169,7 +169,7 @@ public partial class DemoPage
         string sceneDir = Path.GetDirectoryName(sceneFile)!;
         Log($"[TemplateUI] 作った場面のフォルダ：{string.Join("・", Directory.GetFiles(sceneDir).Select(Path.GetFileName))}" +
             $"（試験の録音は写していない＝{!File.Exists(Path.Combine(sceneDir, "narration.wav"))}）");
-        await ShotAsync("5_録音_録る前");
+        shotWatch.Start(); await ShotAsync("5_録音_録る前"); shotWatch.Stop();
 
         // 録音に入る（ATOI_TEMPLATE_UI_MIC に秒数があればマイクで録り、無ければ渡した録音を置く）
         string wav = EnvOr("ATOI_TEMPLATE_WAV", "");
@@ -227,7 +227,7 @@ public partial class DemoPage
             Log($"[TemplateUI] 録音を置いた（人なら「録る」「止める」の 2 回、読む時間 {talk:0.0} 秒）：{RecordStatus.Text}");
         }
         foreach (var hint in RecordLines.Children.OfType<Label>()) Log("[TemplateUI]   " + hint.Text);
-        await ShotAsync("6_録音_区切りの後");
+        shotWatch.Start(); await ShotAsync("6_録音_区切りの後"); shotWatch.Stop();
         // ③ 「この録音で場面を開く」を押してから場面が開くまで
         var openWatch = Stopwatch.StartNew();
         if (!await PerformAsync(RecordOpenSceneButton, "この録音で場面を開く")) return;
@@ -242,7 +242,7 @@ public partial class DemoPage
         }
         foreach (var cue in _player.Captions)   // 字幕の始まり・終わり
             Log(string.Format(inv, "[TemplateUI]   {0,-7} {1,-16} {2,6:0.00}〜{3,6:0.00}秒 「{4}」", cue.Kind, cue.Id, cue.Start, cue.End, cue.Text));
-        await ShotAsync("7_場面を開いた後");
+        shotWatch.Start(); await ShotAsync("7_場面を開いた後"); shotWatch.Stop();
 
         Log($"[TemplateUI] 動画にするの設定（既定のまま）：{ExportAspectButton.Text}・{ExportQualityButton.Text}・{ExportLengthButton.Text}・{ExportAudioButton.Text}・{ExportWatermarkButton.Text}・{ExportBackgroundButton.Text}");
         // 設定をいじらず、既定のまま書き出す
