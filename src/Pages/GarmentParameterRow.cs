@@ -4,6 +4,7 @@
  * them back into JSON according to the definition's type. ResetToDefault applies the stored
  * default again.
  */
+using System.Globalization;
 using System.Text.Json;
 using NorroRia.Pattern;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -59,9 +60,11 @@ public partial class GarmentParameterRow : ObservableObject
     }
 
     /// <summary>
-    /// ValueText read as a number in the current culture; text that does not parse gives 0.
+    /// ValueText read as a number in the invariant culture, then in the current culture; text that
+    /// does not parse gives 0.
     /// </summary>
-    public double NumericValue => double.TryParse(ValueText, out double number) ? number : 0d;
+    public double NumericValue => double.TryParse(ValueText, NumberStyles.Float, CultureInfo.InvariantCulture, out double number)
+        || double.TryParse(ValueText, out number) ? number : 0d;
 
     public bool IsNumber => Definition.Type == "number";
     public bool IsEnum => Definition.Type == "enum";
@@ -82,9 +85,10 @@ public partial class GarmentParameterRow : ObservableObject
             return JsonSerializer.SerializeToElement(BoolValue);
         }
 
-        // Parsing uses the current culture. Text that fails to parse, such as "abc", falls through
-        // and is returned as the JSON string "abc".
-        if (IsNumber && double.TryParse(ValueText, out double number))
+        // Parsing tries the invariant culture first, then the current culture. Text that fails to
+        // parse, such as "abc", falls through and is returned as the JSON string "abc".
+        if (IsNumber && (double.TryParse(ValueText, NumberStyles.Float, CultureInfo.InvariantCulture, out double number)
+            || double.TryParse(ValueText, out number)))
         {
             return JsonSerializer.SerializeToElement(number);
         }

@@ -138,6 +138,19 @@ public class PatternTests
     }
 
     [Fact]
+    public void AFractionalDefaultGoesBackUnchangedUnderACommaDecimalCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var row = new Pages.GarmentParameterRow(new ParameterDefinition { Key = "fit.clearance" }, JsonSerializer.SerializeToElement(1.5));
+            Assert.Equal(1.5, row.ToJsonValue().GetDouble());
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void MoreClearanceMakesALargerPanel()
     {
         var torso = Torso();
