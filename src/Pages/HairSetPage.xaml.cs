@@ -1049,10 +1049,11 @@ public partial class HairSetPage : RbfxHostPage
 
         // Slider values go in unscaled along each axis: up 2 with forward -1 gives 2·up −
         // 1·forward.
+        var cmUnit = Math.Max(_unitsPerMeter, 0.001f) * 0.01f;
         var position = new RbfxVector3(
-            up.X * upCm + right.X * sideCm + forward.X * fwdCm,
-            up.Y * upCm + right.Y * sideCm + forward.Y * fwdCm,
-            up.Z * upCm + right.Z * sideCm + forward.Z * fwdCm);
+            (up.X * upCm + right.X * sideCm + forward.X * fwdCm) * cmUnit,
+            (up.Y * upCm + right.Y * sideCm + forward.Y * fwdCm) * cmUnit,
+            (up.Z * upCm + right.Z * sideCm + forward.Z * fwdCm) * cmUnit);
         RbfxBridge.NodeSetPosition(_wigNodeHandle, position);
 
         // 単位と頭幅の倍率が主、スライダーの倍率（0.85–1.15）は微調整。
@@ -1065,9 +1066,9 @@ public partial class HairSetPage : RbfxHostPage
         {
             // 前髪は本体とまったく同じ調整に載せる。
             var bangsPosition = new RbfxVector3(
-                up.X * upCm + right.X * sideCm + forward.X * fwdCm,
-                up.Y * upCm + right.Y * sideCm + forward.Y * fwdCm,
-                up.Z * upCm + right.Z * sideCm + forward.Z * fwdCm);
+                (up.X * upCm + right.X * sideCm + forward.X * fwdCm) * cmUnit,
+                (up.Y * upCm + right.Y * sideCm + forward.Y * fwdCm) * cmUnit,
+                (up.Z * upCm + right.Z * sideCm + forward.Z * fwdCm) * cmUnit);
             RbfxBridge.NodeSetPosition(_bangsNodeHandle, bangsPosition);
             RbfxBridge.NodeSetScale(_bangsNodeHandle, new RbfxVector3(adjust, adjust, adjust));
         }
@@ -1248,7 +1249,8 @@ public partial class HairSetPage : RbfxHostPage
             // Takes the same path as the button; success is judged afterwards by the wig node
             // handle.
             OnAttachWigClicked(null, EventArgs.Empty);
-            if (!RbfxSceneUtilities.IsHandleValid(_wigNodeHandle))
+            if (!RbfxSceneUtilities.IsHandleValid(_wigNodeHandle)
+                || _lastWigMdlPath != Path.ChangeExtension(_wigFiles[wig], ".mdl"))
             {
                 ShotLog("[HairShots] " + wigName + ": 装着できなかった: " + StatusLabel.Text);
                 continue;
@@ -1472,6 +1474,7 @@ public partial class HairSetPage : RbfxHostPage
             return;
         }
         var names = WigAttacher.ListDescendantNames(_bodyNodeHandle);
+        ShotLog("[HairSetPage] ノード: " + string.Join(", ", names));
         // Looks for a node named exactly Head after trimming spaces.
         var head = names.FirstOrDefault(n => n.Trim().Equals("Head", StringComparison.Ordinal));
         // The status reports the node count, and ok is true only when Head is found.
