@@ -186,7 +186,7 @@ public partial class HomePage : ContentPage
 		// is still recorded for the checks.
 		void add(Button? b, string name)
 		{
-			if (b != null) bodyInner.Add(b);
+			if (b != null) { bodyInner.Add(b); _sheetButtons.Add(b); }
 			else _sheetButtons.Add(new Button { AutomationId = "sheet_" + name });
 		}
 		add(PresScanButton, "scan");
@@ -263,6 +263,12 @@ public partial class HomePage : ContentPage
 		await GoAsync("all:scenes");
 	}
 
+	static T? TryListPres<T>(Func<T> list) where T : class
+	{
+		try { return list(); }
+		catch (Exception ex) { Log("[Home] 受け取ったプレゼンを読めなかった：" + ex.Message); return null; }
+	}
+
 	void RefreshPresRecent()
 	{
 		var n = 0;
@@ -276,7 +282,8 @@ public partial class HomePage : ContentPage
 	async void OnPresSeenClicked(object? sender, EventArgs e)
 	{
 		if (_moving) return;
-		var items = PresPack.List();
+		var items = TryListPres(() => PresPack.List());
+		if (items == null) return;
 		// The list can empty between showing the button and the tap, so the button is refreshed
 		// instead of showing an empty popup.
 		if (items.Count == 0) { RefreshPresRecent(); return; }
