@@ -119,11 +119,11 @@ public partial class HomePage : ContentPage             // ホームの画面
                             .FirstOrDefault();
                         if (sub is not null && sub.Content is not null)   // 送る窓（末端か、しおりの所まで）
                         {
-                            // For "id:" tabs the whole tab string, prefix included, is matched
+                            // For "id:" tabs the prefix is removed and the rest is matched
                             // against AutomationId.
                             Element tgt = tab == "end" ? sub.Content
                                 : page.GetVisualTreeDescendants().OfType<Element>()
-                                    .FirstOrDefault(x => x.AutomationId == tab);
+                                    .FirstOrDefault(x => x.AutomationId == tab.Substring(3));
                             if (tgt is not null)
                             {
                                 await sub.ScrollToAsync(tgt, tab == "end" ? ScrollToPosition.End : ScrollToPosition.Start, false);
@@ -180,9 +180,9 @@ public partial class HomePage : ContentPage             // ホームの画面
                     await System.Threading.Tasks.Task.Delay(1500);
                     VisualElement? still = dp.Content;      // 頁の中身
                     string? stillPath = still is null ? null : await NorroRia.Ui.ChromeCheck.SaveShot(still, "atoi_store_shots", name);
-                    // When the 3D flag is set, the rectangle is null, so no 3D still is made and
+                    // When the 3D flag is not set, the rectangle is null, so no 3D still is made and
                     // the JSON gets zeros for x, y, w and h.
-                    Rect? rectForPage = three ? null : dp.StoreShot3DRect();   // 3Dの枠
+                    Rect? rectForPage = three ? dp.StoreShot3DRect() : null;   // 3Dの枠
                     double pageShotWidth = still is null ? 0 : still.Width;
                     double pageShotHeight = still is null ? 0 : still.Height;
                     string jsonStill = "";
