@@ -156,6 +156,7 @@ public partial class HomePage
             if (why is not null) LastPartsOff[p] = why;
             b.Clicked += (_, _) =>
             {
+                if (why is not null) return;
                 // Remove returns true only when the part was already on, so one handler toggles it
                 // off or on and sets the matching colours.
                 if (on.Remove(p)) { b.BackgroundColor = Theme.ChipBg(false); b.TextColor = Theme.ChipText(false); }
@@ -350,6 +351,7 @@ public partial class HomePage
         catch (Exception e) { IbJudge(false, $"例外で止まった：{e}"); }
         finally
         {
+            DemoPage.NoArForCheck = false;
             if (real is not null)
             {
                 MonkeyWorkspace.SwapFilePicker(real);
