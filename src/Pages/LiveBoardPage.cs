@@ -895,7 +895,7 @@ public sealed class LiveBoardPage : ContentPage
                 {
                     await _client.DisposeAsync();   // 前の回で止まったので、つなぎ直す
                     _client = MakeClient();
-                    _state = null; Ended = false;
+                    _state = null; Ended = false; _autoStarted = false;
                     _client.Start();
                     if (!await WaitRemoteAsync())
                     {
