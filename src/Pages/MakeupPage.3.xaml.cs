@@ -109,7 +109,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
             if (preview)
             {
                 var t0 = Stopwatch.GetTimestamp();
-                var basis = await EnsurePreviewBaseAsync(face);
+                using var basis = (await EnsurePreviewBaseAsync(face)).Clone();
                 var t1 = Stopwatch.GetTimestamp();
                 var strokes = SnapshotStrokes();
                 // Composing runs on the thread pool. The token only stops it from starting; a
@@ -120,7 +120,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
                     var t2 = Stopwatch.GetTimestamp();
                     // Checked after composing and again before applying, so a cancelled run never
                     // replaces the texture on the head.
-                    if (ct.IsCancellationRequested) return;
+                    if (ct.IsCancellationRequested) { result.Specular?.Dispose(); return; }
                     var dir = MakeupTextures.WorkDirectory();
                     var path = Path.Combine(dir, $"preview_{DateTime.UtcNow.Ticks}.png");
                     await result.Composite.SaveAsync(path, PreviewPngEncoder, ct);
@@ -197,6 +197,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         if (_previewBase != null && string.Equals(_previewBaseFaceId, face.FaceId, StringComparison.Ordinal))
             return _previewBase;
         _previewBase?.Dispose();
+        _previewBase = null;
         using var source = await SixLabors.ImageSharp.Image.LoadAsync<SixLabors.ImageSharp.PixelFormats.Rgba32>(
             await FaceTexturePathAsync(face));
         // Resized to a PreviewSize square regardless of the source aspect ratio.
