@@ -54,6 +54,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         var target = _target;
         if (target == null) return;
         _preparing = true;
+        _preparingGen = gen;
         _prepareStart = Stopwatch.GetTimestamp();
         Notice(Str.Makeup_Preparing);
         bool ok = false;
@@ -84,8 +85,8 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
             what = "NG " + ex.Message;
             Notice(Str.Makeup_PrepareFailed);
         }
-        finally { _preparing = false; }
-        // A superseded run still clears _preparing in finally but publishes nothing.
+        finally { if (gen == _preparingGen) _preparing = false; }
+        // A run superseded by a newer preparing run leaves _preparing to it and publishes nothing.
         if (gen != _prepareGen) return;
         _prepared = ok;
         // Ticks divided by Frequency give seconds: a gap of 3 × Frequency prints "3.0".

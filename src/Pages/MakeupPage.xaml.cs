@@ -104,6 +104,8 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
     ActorTarget _target = ActorTarget.Mock;
     int _prepareGen;
     bool _preparing;
+    // The run that last set _preparing; only that run clears it
+    int _preparingGen;
     // 最後に組んだのが今か
     bool _prepared;
     bool _dirty;
