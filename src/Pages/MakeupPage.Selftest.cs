@@ -26,7 +26,7 @@ public partial class MakeupPage
         var sw = Stopwatch.StartNew();
         var ok = await SaveAsync(false);
         var newId = _setting.SettingId;
-        if (newId.Length > 0) created.Add(newId);
+        if (newId.Length > 0 && newId != sampleId) created.Add(newId);
         var same = sample != null && before != null
             && (await File.ReadAllBytesAsync(sample)).AsSpan().SequenceEqual(before);
         if (ok && !_isSample && newId != sampleId && same && !_dirty && _setting.Name == "確かめ_メイク")
@@ -47,7 +47,7 @@ public partial class MakeupPage
 
         NameForCheck = "確かめ_メイク_2";
         ok = await SaveAsync(true);
-        if (_setting.SettingId.Length > 0) created.Add(_setting.SettingId);
+        if (_setting.SettingId.Length > 0 && _setting.SettingId != sampleId) created.Add(_setting.SettingId);
         if (ok && _setting.SettingId != newId && _setting.Name == "確かめ_メイク_2")
             Ok("別の名前で保存は新しい id");
         else Ng("別の名前で保存：" + _setting.SettingId + "・" + _setting.Name);
