@@ -466,7 +466,7 @@ public partial class MakeupPage
             // in the same folder. For example, "wig_x_headlocal" becomes
             // "wig_x_bangs_headlocal.glb".
             string bangsGlb = Path.Combine(Path.GetDirectoryName(glb)!,
-                stem.Substring(0, stem.Length - "_headlocal".Length) + "_bangs_headlocal.glb");
+                (stem.EndsWith("_headlocal", StringComparison.Ordinal) ? stem.Substring(0, stem.Length - "_headlocal".Length) : stem) + "_bangs_headlocal.glb");
             bool hasBangs = stem.EndsWith("_headlocal", StringComparison.Ordinal) && File.Exists(bangsGlb);
 
             // The body handle is captured before the push. If hair was turned off, the body
