@@ -491,6 +491,11 @@ public partial class MotionPage : RbfxHostPage
             RbfxBridge.AnimationControllerSetSpeed(_scene.BodyModel, ap, 0, 1f);
             RbfxBridge.AnimationControllerStop(_scene.BodyModel, ap, 0, 0);
             _currentPath = null;
+            if (rows.Count == 0)
+            {
+                Log($"[MotionCheck] {name}: 記録できなかった");
+                continue;
+            }
 
             // 要約
             Log($"[MotionCheck] {name}（1/10 の速さ、{rows.Count}枚、動作時間 "
