@@ -233,7 +233,7 @@ public partial class MotionPage : RbfxHostPage
             string ourRightFoot = prefix + (sourceLeftIsOurR ? "Left" : "Right") + "Foot";
             string ourLeftFoot = prefix + (sourceLeftIsOurR ? "Right" : "Left") + "Foot";
 
-            // The adduction angle defaults to 9 degrees and is parsed with the current culture.
+            // The adduction angle defaults to 9 degrees and is parsed with invariant culture.
             // In-place import is on only for the value 1. Elbow twist is on unless the value is 0.
             var options = new MotionImporter.Options(
                 outName,
@@ -245,7 +245,7 @@ public partial class MotionPage : RbfxHostPage
                 ourLeftFoot,
                 facing,
                 BuildDirectionMatch(sourceLeftIsOurR, prefix),
-                BuildLegAdduction(float.TryParse(Environment.GetEnvironmentVariable("EVSALIA_ADDUCTION"), out float adduction) ? adduction : 9f),
+                BuildLegAdduction(float.TryParse(Environment.GetEnvironmentVariable("EVSALIA_ADDUCTION"), NumberStyles.Float, CultureInfo.InvariantCulture, out float adduction) ? adduction : 9f),
                 referenceHip,
                 2f,
                 20f,
