@@ -190,6 +190,7 @@ public partial class MotionPage : RbfxHostPage
         {
             // This runs even on early return or exception, putting the body back and restoring the
             // current motion.
+            RbfxBridge.AnimationControllerStop(_scene.BodyModel, path, 0, 0f);
             RbfxBridge.NodeSetPosition(_scene.BodyNode, body0);
             _currentInfo = oldInfo;
         }
