@@ -232,8 +232,8 @@ public partial class MotionPage : RbfxHostPage
                 var np = trace.Select(x => x.P["Root"].Y).ToList();
                 var lat = trace.Select(x => x.P["Root"].X).ToList();
                 var fwd = trace.Select(x => x.P["Root"].Z).ToList();
-                // Forward travel is printed as min minus max, so it is always zero or negative.
-                Log($"[MotionCheck] 取り込んだ歩き 腰: 上下の振れ {np.Max() - np.Min():F1}cm 左右の振れ {lat.Max() - lat.Min():F1}cm 前進 {fwd.Min() - fwd.Max():F1}cm");
+                // Forward travel is printed as max minus min, so it is always zero or positive.
+                Log($"[MotionCheck] 取り込んだ歩き 腰: 上下の振れ {np.Max() - np.Min():F1}cm 左右の振れ {lat.Max() - lat.Min():F1}cm 前進 {fwd.Max() - fwd.Min():F1}cm");
                 await PlayMotionAsync(stand, 0.4f);
             }
         }
