@@ -133,6 +133,13 @@ public sealed class PcConnectPhonePage : ContentPage
         }
     }
 
+    protected override bool OnBackButtonPressed()
+    {
+        // 戻るボタンや戻る操作でも、閉じるボタンと同じ道で閉じる
+        _ = CloseAsync();
+        return true;
+    }
+
     internal async Task CloseAsync()
     {
         // A failed pop is logged but _closed is still completed, so ShowAsync never keeps waiting.
