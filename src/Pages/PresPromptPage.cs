@@ -624,13 +624,18 @@ public sealed class PresPromptPage : ContentPage
     private static Rect? WindowBounds(VisualElement v)
     {
         // Adds up X and Y from the button through each VisualElement parent until the first
-        // non-visual ancestor; for example, a button at (0, 0) in a grid at (12, 8) inside a stack
-        // at (0, 500) ends at (12, 508).
+        // non-visual ancestor, less the offset of any ScrollView passed; for example, a button at
+        // (0, 0) in a grid at (12, 8) inside a stack at (0, 500) ends at (12, 508) when unscrolled.
         double x = 0, y = 0;
         for (Element? e = v; e is VisualElement ve; e = ve.Parent)
         {
             x += ve.X;
             y += ve.Y;
+            if (ve is ScrollView sv)
+            {
+                x -= sv.ScrollX;
+                y -= sv.ScrollY;
+            }
         }
         // Zero width means the button has not been laid out yet, so no bounds are returned.
         return v.Width > 0 ? new Rect(x, y, v.Width, v.Height) : null;
