@@ -119,6 +119,13 @@ public sealed class QrListPage : ContentPage
         _ = LoadAsync();
     }
 
+    protected override bool OnBackButtonPressed()
+    {
+        // The system back button closes through CloseAsync so that _closed completes.
+        _ = CloseAsync();
+        return true;
+    }
+
     /// <summary>二度閉じても、上に別の頁があっても、余計なモーダルを閉じない。</summary>
     internal async Task CloseAsync()
     {

@@ -2,7 +2,8 @@
 // licenses/licenses.json (through the program's own "licenses-page" self-check), the frame and tabs
 // ("ui-chrome"), the voice credits sheet, the presentation prompt built from its bundled template,
 // the Library's one-shot LAN send and receive of a ZIP over 127.0.0.1, and the QR page that shows
-// the address of a transfer and the Library's delete of a neutral face that expressions still use
+// the address of a transfer, the QR list that the system back closes, and the Library's delete of a
+// neutral face that expressions still use
 // (on the host, alone: they run their own UIApplication.Main, where no one answers a dialog).
 using System.Diagnostics;
 using Foundation;
@@ -234,6 +235,34 @@ public class ShellHostTests
         Assert.True(image);
         Assert.True(took < TimeSpan.FromSeconds(4), took.ToString());
         Assert.Equal(Str.Qr_Waiting, after);
+        Assert.Equal(0, modals);
+    }
+
+    [Fact]
+    public void TheSystemBackClosesTheQrListAndLetsItOpenAgain()
+    {
+        bool ended = false;
+        QrListPage? current = null;
+        int modals = -1;
+        Func<Window> window = () =>
+        {
+            var home = new ContentPage();
+            var w = new Window(home);
+            w.Created += (_, _) => w.Dispatcher.Dispatch(async () =>
+            {
+                var shown = QrListPage.ShowAsync(home.Navigation);
+                await Task.Delay(300);
+                // A back press the page does not take is a pop, as the system does it.
+                if (!QrListPage.Current!.SendBackButtonPressed()) await home.Navigation.PopModalAsync();
+                ended = await Task.WhenAny(shown, Task.Delay(2000)) == shown;
+                (current, modals) = (QrListPage.Current, home.Navigation.ModalStack.Count);
+                Application.Current!.CloseWindow(w);
+            });
+            return w;
+        };
+        OnHost.Run(window, 30);
+        Assert.True(ended);
+        Assert.Null(current);
         Assert.Equal(0, modals);
     }
 
