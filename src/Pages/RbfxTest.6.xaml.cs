@@ -301,9 +301,14 @@ public partial class RbfxTestPage
         var axis = PoseCross(from, to);
         float len = (float)Math.Sqrt(PoseDot(axis, axis));
         // Parallel vectors give the identity. Opposite vectors have no defined axis, so the code
-        // uses a fixed 180° turn about Y, (0,0,1,0).
+        // uses a 180° turn about an axis perpendicular to from.
         if (len < 1e-6f)
-            return d > 0f ? new RbfxQuaternion(1f, 0f, 0f, 0f) : new RbfxQuaternion(0f, 0f, 1f, 0f);
+        {
+            if (d > 0f) return new RbfxQuaternion(1f, 0f, 0f, 0f);
+            var perp = PoseCross(from, Math.Abs(from.X) > Math.Abs(from.Y) ? new RbfxVector3(0f, 1f, 0f) : new RbfxVector3(1f, 0f, 0f));
+            float pl = (float)Math.Sqrt(PoseDot(perp, perp));
+            return pl < 1e-6f ? new RbfxQuaternion(0f, 0f, 1f, 0f) : new RbfxQuaternion(0f, perp.X / pl, perp.Y / pl, perp.Z / pl);
+        }
         float angle = (float)Math.Atan2(len, d);
         var an = new RbfxVector3(axis.X / len, axis.Y / len, axis.Z / len);
         float hs = angle * 0.5f;
