@@ -309,7 +309,7 @@ namespace NorroRia.Pages
                 var diff = PoseSubtract(adjEnd, adjStart);
                 float length = PoseLength(diff);
                 // Segments shorter than 0.0001 are skipped so a zero vector is never normalized.
-                if (length < 0.0001f) continue;
+                if (length < 0.0001f) { RbfxBridge.NodeSetVisible(nodeH, false); continue; }
 
                 var dir = PoseNormalize(diff);
                 // The rotation turns the cylinder's +Y axis onto the segment direction, so scaling
@@ -344,7 +344,7 @@ namespace NorroRia.Pages
                 }
                 BuildBoneOverlay();
             }
-            SetBoneOverlayVisible(_boneOverlayEnabled);
+            if (!_boneOverlayEnabled) SetBoneOverlayVisible(false);
             // The character model is kept visible whichever way the overlay is switched.
             if (RbfxSceneUtilities.IsHandleValid(demoNodeHandle_))
                 RbfxBridge.NodeSetVisible(demoNodeHandle_, true);
