@@ -65,6 +65,7 @@ public partial class RbfxTestPage : ContentPage
     /// Ensures at most one delayed retry is pending at a time.
     /// </summary>
     private bool initRetryScheduled_;
+    private int initRetryGeneration_;
     private bool frameTickScheduled_;
     private bool resizePending_;
     private uint pendingWidth_;
@@ -240,6 +241,7 @@ public partial class RbfxTestPage : ContentPage
         ApplyAdaptiveLayout();
         fatalError_ = false;
         meshReadbackTestDone_ = false;
+        HostSurface.SizeChanged -= OnHostSurfaceSizeChanged;
         HostSurface.SizeChanged += OnHostSurfaceSizeChanged;
         if (!TryInitialize()) {
             ScheduleInitRetry();
@@ -253,6 +255,7 @@ public partial class RbfxTestPage : ContentPage
     /// while the bridge is still initialized and only afterwards calls Shutdown.
     /// </summary>
     private void OnUnloaded(object? sender, EventArgs e) {
+        initRetryGeneration_++;
         initRetryScheduled_ = false;
         frameTickScheduled_ = false;
         sceneBuildWaitingLogged_ = false;
@@ -286,14 +289,18 @@ public partial class RbfxTestPage : ContentPage
     /// <summary>
     /// The callback clears initRetryScheduled_ before trying again, so its own recursive call can
     /// schedule the next attempt; the loop ends only when init succeeds, a fatal error is set, or
-    /// unload clears the flag.
+    /// unload clears the flag and discards any pending attempt.
     /// </summary>
     private void ScheduleInitRetry() {
         if (initRetryScheduled_ || fatalError_ || initialized_) {
             return;
         }
         initRetryScheduled_ = true;
+        int generation = initRetryGeneration_;
         Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(32), () => {
+            if (generation != initRetryGeneration_) {
+                return;
+            }
             initRetryScheduled_ = false;
             if (fatalError_ || initialized_) {
                 return;
