@@ -84,11 +84,11 @@ namespace NorroRia.Pages
             var rFore = PoseNormalize(rightForearmDir ?? rightArmDir);
             var rWrist = PoseAdd(rElbow, PoseScale(rFore, 0.194f));
             // The operands are reversed relative to the left hand, and the pinky/index signs below
-            // are swapped, so the right hand is a mirror of the left for the same palm normal.
+            // match the left hand, so the right hand is a mirror of the left for the same palm normal.
             var rNrm = PoseNormalize(PoseCross(rPal, rFore));
             var rInv = new RbfxVector3(-rNrm.X, -rNrm.Y, -rNrm.Z);
-            var rPinky = PoseAdd(PoseAdd(rWrist, PoseScale(rFore, 0.06f)), PoseScale(rNrm, 0.04f));
-            var rIndex = PoseAdd(PoseAdd(rWrist, PoseScale(rFore, 0.06f)), PoseScale(rInv, 0.04f));
+            var rPinky = PoseAdd(PoseAdd(rWrist, PoseScale(rFore, 0.06f)), PoseScale(rInv, 0.04f));
+            var rIndex = PoseAdd(PoseAdd(rWrist, PoseScale(rFore, 0.06f)), PoseScale(rNrm, 0.04f));
             var rThumbDir = PoseNormalize(PoseAdd(PoseScale(rFore, 0.06f), PoseScale(rNrm, 0.04f)));
             var rThumb = PoseAdd(rWrist, PoseScale(PoseNormalize(PoseAdd(rNrm, rThumbDir)), 0.07f));
             var lThigh = PoseNormalize(leftThighDir ?? restLeftThighDir);
