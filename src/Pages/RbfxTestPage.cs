@@ -228,6 +228,9 @@ public partial class RbfxTestPage
         demoNodeHandle_ = 0;
         demoStaticModelHandle_ = 0;
         demoAnimatedModelHandle_ = 0;
+        // The engine shuts down after this, so a later create must not release these old handles.
+        dynamicMeshTestHandle_ = 0;
+        dynamicMeshTestNodeHandle_ = 0;
         mainCameraNodeHandle_ = 0;
         mainCameraLightNodeHandle_ = 0;
         mainCameraLightHandle_ = 0;
@@ -416,6 +419,16 @@ public partial class RbfxTestPage
             "Materials/DynamicMeshTest.xml");
 
         // 成功：ハンドルを保存して更新ボタンを有効化
+        if (dynamicMeshTestNodeHandle_ != 0)
+        {
+            RbfxBridge.DestroyNode(dynamicMeshTestNodeHandle_);
+        }
+
+        if (dynamicMeshTestHandle_ != 0)
+        {
+            RbfxBridge.DynamicMeshRelease(dynamicMeshTestHandle_);
+        }
+
         dynamicMeshTestHandle_ = meshHandle;
         // The handles are stored only at this point, so any earlier return leaves the previous
         // test's fields and the update button as they were.
