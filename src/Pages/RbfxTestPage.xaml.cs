@@ -477,20 +477,20 @@ public partial class RbfxTestPage
         try
         {
             var json = await File.ReadAllTextAsync(result.FullPath);
-            // Names are matched case-insensitively. The field is assigned before validation, so a
-            // file that parses to null or to zero frames still replaces the previously loaded
-            // sequence.
-            _poseSequence = System.Text.Json.JsonSerializer.Deserialize<Pose.PoseSequenceData>(json, new System.Text.Json.JsonSerializerOptions
+            // Names are matched case-insensitively. The field is assigned only after validation, so
+            // a file that parses to null or to zero frames keeps the previously loaded sequence.
+            var loaded = System.Text.Json.JsonSerializer.Deserialize<Pose.PoseSequenceData>(json, new System.Text.Json.JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
             });
             // Both null and an empty sequence show the same alert and stop before any status is
             // updated.
-            if (_poseSequence is null || _poseSequence.FrameCount == 0)
+            if (loaded is null || loaded.FrameCount == 0)
             {
                 await Ui.Dialogs.AlertAsync(this, "Pose JSON", "データが空またはフォーマットが不正です。", "OK");
                 return;
             }
+            _poseSequence = loaded;
             var msg = $"Pose読込完了: {_poseSequence.FrameCount}フレーム ({_poseSequence.PoseModel})";
             SetJawStatus(msg, pass: true);
             if (LmMorphStatusLabel is { } lbl) lbl.Text = msg;
