@@ -305,6 +305,7 @@ public partial class HomePage
                 if (er < 0) TplBackNg($"{tag1}：「戻る」を押してもホームへ戻らない（一覧 {(demo.TemplatePanelOpenForCheck ? "出たまま" : "閉じた")}・← {(demo.BackHomeButtonForCheck.IsVisible ? "見える" : "見えない")}・頁 {ShellWhere()}）");
                 else Log($"[TplBack] OK {tag1}：「戻る」→ ホーム {er} ms（頁 {ShellWhere()}）");
                 await Task.Delay(1000);
+                Directory.CreateDirectory(StudioShotDir);
                 await SaveShot(Content, StudioShotDir, $"tplback_{line}_after_back");
                 // If back did not reach home, the page's home action is pressed so the next case
                 // still starts from home.
