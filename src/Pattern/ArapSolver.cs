@@ -251,10 +251,11 @@ public static class ArapSolver
         if (chordLength < 1e-12)
             return;
 
-        // The map turns by the chord's angle minus 90 degrees: a chord along +u (dx = L, dy = 0)
-        // gives cos 0 and sin -1, a quarter turn clockwise that sends pin2 to (0, -L).
+        // The map turns by 90 degrees minus the chord's angle, so pin2 always lands at (0, L), as
+        // LscmSolver pins it on the mirror plane: a chord along +u (dx = L, dy = 0) gives cos 0 and
+        // sin 1, a quarter turn counter-clockwise.
         double cos = dy / chordLength;
-        double sin = -dx / chordLength;
+        double sin = dx / chordLength;
 
         for (int i = 0; i < n; i++)
         {

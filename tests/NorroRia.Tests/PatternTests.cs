@@ -189,6 +189,18 @@ public class PatternTests
     }
 
     [Fact]
+    public void ArapTurnsTheMapSoTheSecondPinSitsStraightAboveTheFirst()
+    {
+        // X=0 の面の 1×1 の正方形。始めの UV は形どおりで、ピン 0→2 の弦は 45 度を向く。
+        Vec3[] v = [new(0, 0, 0), new(0, 1, 0), new(0, 1, 1), new(0, 0, 1)];
+        var (u, w) = ArapSolver.Refine(v, [[0, 1, 2], [0, 2, 3]], [0, 1, 1, 0], [0, 0, 1, 1], 0, 2, 5);
+        Assert.Equal(0, u[0], 6);
+        Assert.Equal(0, w[0], 6);
+        Assert.Equal(0, u[2], 6);
+        Assert.Equal(Math.Sqrt(2), w[2], 6);
+    }
+
+    [Fact]
     public void TuckPullsAnUncoveredInnerPointUnderTheOuterLayer()
     {
         // 体の点は原点、外の層は z=5 の大きな板、内の層の三角形は z=6（外より外）。
