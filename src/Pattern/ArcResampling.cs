@@ -89,9 +89,9 @@ public static class ArcResampling
         for (int k = 0; k <= count; k++)
         {
             double targetX = minX + (maxX - minX) * k / count;
-            // The scan stops at the first segment whose end X is at least targetX, so for a chain
-            // whose X rises from start to end, t stays between 0 and 1.
-            while (segment < n - 2 && arc[segment + 1].X < targetX)
+            // The scan stops at the first segment whose end X reaches targetX in the direction from
+            // start to end, so for a chain whose X runs monotonically, t stays between 0 and 1.
+            while (segment < n - 2 && (maxX > minX ? arc[segment + 1].X < targetX : arc[segment + 1].X > targetX))
                 segment++;
             double span = arc[segment + 1].X - arc[segment].X;
             double t = Math.Abs(span) > 1e-12 ? (targetX - arc[segment].X) / span : 0.0;
