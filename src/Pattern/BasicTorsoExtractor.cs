@@ -598,7 +598,7 @@ public static class BasicTorsoExtractor
         // Each walk starts from an unvisited edge and follows a link that is neither the previous
         // edge nor already visited. It stops on returning to the start or at a dead end, so open
         // chains along mesh boundaries are returned as loops too.
-        foreach ((uint, uint) startKey in adjacency.Keys.ToList())
+        foreach ((uint, uint) startKey in adjacency.Keys.OrderBy(k => adjacency[k].Count == 1 ? 0 : 1).ToList())
         {
             if (visited.Contains(startKey))
             {
