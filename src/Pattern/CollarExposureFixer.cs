@@ -658,11 +658,25 @@ public static partial class CollarExposureFixer
 
         // Probes 0.3 cm to each side of the centroid.
         Vec3 m = Centroid(a, b, c);
-        double front = NearestBodyDistance(new Vec3(m.X + nx * 0.3, m.Y + ny * 0.3, m.Z + nz * 0.3), body, grid);
-        double back = NearestBodyDistance(new Vec3(m.X - nx * 0.3, m.Y - ny * 0.3, m.Z - nz * 0.3), body, grid);
+        double front = ProbeBodyDistance(new Vec3(m.X + nx * 0.3, m.Y + ny * 0.3, m.Z + nz * 0.3), body, grid);
+        double back = ProbeBodyDistance(new Vec3(m.X - nx * 0.3, m.Y - ny * 0.3, m.Z - nz * 0.3), body, grid);
         // The side with the larger body distance wins; on a tie, such as when both probes find no
-        // body vertex nearby and both get 2.0, the normal is kept in its cross-product direction.
+        // body vertex nearby and both get infinity, the normal is kept in its cross-product direction.
         return front >= back ? new Vec3(nx, ny, nz) : new Vec3(-nx, -ny, -nz);
+    }
+
+    /// <summary>Nearest body distance for side probes; infinity when no body vertex lies in the
+    /// 27 cells searched.</summary>
+    static double ProbeBodyDistance(Vec3 p, IReadOnlyList<Vec3> body, Dictionary<(int, int, int), List<int>> grid)
+    {
+        var (ix, iy, iz) = CellOf(p);
+        for (int dx = -1; dx <= 1; dx++)
+        for (int dy = -1; dy <= 1; dy++)
+        for (int dz = -1; dz <= 1; dz++)
+        {
+            if (grid.ContainsKey((ix + dx, iy + dy, iz + dz))) return NearestBodyDistance(p, body, grid);
+        }
+        return double.PositiveInfinity;
     }
 
     /// <summary>Outward normal of the first panel triangle the segment
