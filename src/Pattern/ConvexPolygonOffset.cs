@@ -1,5 +1,5 @@
 /*
- * Shifts each edge of a convex polygon sideways by offset along its right normal, after putting
+ * Shifts each edge of a convex polygon sideways by offset along its left normal, after putting
  * clockwise input into counter-clockwise order. Each new vertex is placed where the shifted
  * previous edge meets the shifted current edge.
  */
@@ -8,7 +8,7 @@ namespace NorroRia.Pattern;
 /// <summary>
 /// 凸多角形をその内側へ uniform offset する純関数。
 ///
-/// 数式: 多角形を CCW にそろえ、辺 i を右（内側）に offset ずらした新辺を作り、
+/// 数式: 多角形を CCW にそろえ、辺 i を左（内側）に offset ずらした新辺を作り、
 /// 隣り合う新辺どうしの交点を新しい頂点 i' とする。各頂点は 2 辺の交点として一意に定まる。
 /// offset が負なら外側へずれる。
 /// </summary>
@@ -33,7 +33,7 @@ public static class ConvexPolygonOffset
             ? convexPolygonCcw.Reverse().ToArray()
             : convexPolygonCcw;
 
-        // 辺 i を右に offset ずらした新辺（A'i, B'i）
+        // 辺 i を左に offset ずらした新辺（A'i, B'i）
         var edges = new (double Ax, double Ay, double Bx, double By)[n];
         for (int i = 0; i < n; i++)
         {
@@ -49,10 +49,10 @@ public static class ConvexPolygonOffset
                 edges[i] = (a.X, a.Y, b.X, b.Y);
                 continue;
             }
-            // 右法線 (dy, -dx)/len
-            var nx = dy / len;
-            var ny = -dx / len;
-            // For example, edge (0,0)→(1,0) with offset 0.1 becomes (0,-0.1)→(1,-0.1).
+            // 左法線 (-dy, dx)/len
+            var nx = -dy / len;
+            var ny = dx / len;
+            // For example, edge (0,0)→(1,0) with offset 0.1 becomes (0,0.1)→(1,0.1).
             edges[i] = (a.X + nx * offset, a.Y + ny * offset, b.X + nx * offset, b.Y + ny * offset);
         }
 
