@@ -90,10 +90,11 @@ public static class DartLineInserter
         }
 
         // When no edge was split, every chain lies on existing vertices and the input garment is
-        // returned as it is.
+        // returned with only its dart lines set.
         if (splitOnEdge.Count == 0)
         {
-            return new Result(garment, chains, notes.Count > 0 ? "ダーツの線: " + string.Join(" / ", notes) : string.Empty);
+            var unsplit = chains.Count > 0 ? garment with { BustDartLines = chains.ToArray() } : garment;
+            return new Result(unsplit, chains, notes.Count > 0 ? "ダーツの線: " + string.Join(" / ", notes) : string.Empty);
         }
 
         // All garment triangles are passed, not only the front ones, so any triangle sharing a
