@@ -148,6 +148,8 @@ public static class StartPoseSettler
                 if (dist >= marginCm) continue;
                 var dir = start[v] - closest;
                 var len = dir.Length();
+                var inside = dir.X * grid.LastNormal.X + dir.Y * grid.LastNormal.Y + dir.Z * grid.LastNormal.Z < 0;
+                if (inside) dir = closest - start[v];
                 // A vertex lying on the surface has no usable offset direction, so the nearest
                 // triangle's normal is used instead; a degenerate normal skips the vertex.
                 if (len < 1e-6)
@@ -158,7 +160,7 @@ public static class StartPoseSettler
                 }
                 // Moves exactly up to the margin: margin 1 cm and distance 0.3 cm push the vertex
                 // 0.7 cm.
-                var push = marginCm - dist;
+                var push = inside ? marginCm + dist : marginCm - dist;
                 start[v] = new Vec3(start[v].X + dir.X / len * push, start[v].Y + dir.Y / len * push, start[v].Z + dir.Z / len * push);
                 pushedThisIter++;
                 maxPushCm = Math.Max(maxPushCm, push);
@@ -204,13 +206,15 @@ public static class StartPoseSettler
             if (dist >= marginCm) continue;
             var dir = start[v] - closest;
             var len = dir.Length();
+            var inside = dir.X * grid.LastNormal.X + dir.Y * grid.LastNormal.Y + dir.Z * grid.LastNormal.Z < 0;
+            if (inside) dir = closest - start[v];
             if (len < 1e-6)
             {
                 dir = grid.LastNormal;
                 len = dir.Length();
                 if (len < 1e-9) continue;
             }
-            var push = marginCm - dist;
+            var push = inside ? marginCm + dist : marginCm - dist;
             start[v] = new Vec3(start[v].X + dir.X / len * push, start[v].Y + dir.Y / len * push, start[v].Z + dir.Z / len * push);
         }
 
