@@ -108,7 +108,7 @@ public sealed class FabricLook
                 Image ?? "",
                 ImageMode ?? "",
                 // The one-piece layout is part of the key, so the image is regenerated when it changes.
-                op != null ? $"{op.Image}@{op.XCm:0.##},{op.YCm:0.##},{op.SizeCm:0.##},{op.AngleDeg:0.#}" : "");
+                op != null ? FormattableString.Invariant($"{op.Image}@{op.XCm:0.##},{op.YCm:0.##},{op.SizeCm:0.##},{op.AngleDeg:0.#}") : "");
         }
     }
 }
