@@ -241,20 +241,22 @@ public static class FabricTiles
     }
 
     // 周期 period のバリューノイズ（0..1）。周期で折り返すのでタイルがつなぎ目無く続く
-    private static float ValueNoise(float x, float y, int period)
+    private static float ValueNoise(float x, float y, int period, int periodV = -1)
     {
         // When period > 0, lattice indices wrap into [0, period), so the noise repeats every
         // period units. A period of 0 leaves them unwrapped, which is how RenderPiece gets
         // non-repeating grain.
         int W(int k) { return period > 0 ? ((k % period) + period) % period : k; }
+        if (periodV < 0) periodV = period;
+        int Wv(int k) { return periodV > 0 ? ((k % periodV) + periodV) % periodV : k; }
         int i0 = (int)MathF.Floor(x), j0 = (int)MathF.Floor(y);
         float fx = x - i0, fy = y - j0;
         // The smoothstep fade 3t² − 2t³ has zero slope at the lattice points, which hides the grid
         // in the blend.
         fx = fx * fx * (3 - 2 * fx);
         fy = fy * fy * (3 - 2 * fy);
-        float a = Hash(W(i0), W(j0)), b = Hash(W(i0 + 1), W(j0));
-        float c = Hash(W(i0), W(j0 + 1)), d = Hash(W(i0 + 1), W(j0 + 1));
+        float a = Hash(W(i0), Wv(j0)), b = Hash(W(i0 + 1), Wv(j0));
+        float c = Hash(W(i0), Wv(j0 + 1)), d = Hash(W(i0 + 1), Wv(j0 + 1));
         float ab = a + (b - a) * fx, cd = c + (d - c) * fx;
         return ab + (cd - ab) * fy;
     }
@@ -264,7 +266,7 @@ public static class FabricTiles
     // t: 1本の糸の間隔 mm
     // wrap: >0 ならこの糸数で折り返す（タイル）
     private static void WeaveAt(FabricMaterial m, float xMm, float yMm, float t, int wrap,
-        out float shade, out float white)
+        out float shade, out float white, int wrapV = -1)
     {
         // Strength is the depth of the shading: at s = 0 every weave comes out flat.
         float s = m.Strength;
@@ -273,7 +275,8 @@ public static class FabricTiles
         float fu = u - iu, fv = v - iv;
         // The thread indices wrap only for tiled output, so the per-thread hashes repeat with the
         // tile. Without wrapping, a tile edge would join two different threads.
-        if (wrap > 0) { iu = ((iu % wrap) + wrap) % wrap; iv = ((iv % wrap) + wrap) % wrap; }
+        if (wrapV < 0) wrapV = wrap;
+        if (wrap > 0) { iu = ((iu % wrap) + wrap) % wrap; iv = ((iv % wrapV) + wrapV) % wrapV; }
         // Gives a bump across one thread: f = 0.5 gives 1, and f = 0 or f = 1 gives 0. For
         // example, f = 0.25 gives 0.75.
         float bu = 4 * fu * (1 - fu), bv = 4 * fv * (1 - fv); // 糸の山で1・谷で0（中央に山）
@@ -323,7 +326,8 @@ public static class FabricTiles
             }
             case WeaveKind.Grain: // 革：しぼのかたまり（折り返すノイズ）
             {
-                float gv = ValueNoise(u, v, wrap) * 0.7f + ValueNoise(u * 2.3f, v * 2.3f, wrap > 0 ? (int)MathF.Round(wrap * 2.3f) : 0) * 0.3f;
+                float g2 = wrap > 0 ? MathF.Round(wrap * 2.3f) / wrap : 2.3f, g2v = wrapV > 0 ? MathF.Round(wrapV * 2.3f) / wrapV : 2.3f;
+                float gv = ValueNoise(u, v, wrap, wrapV) * 0.7f + ValueNoise(u * g2, v * g2v, wrap > 0 ? (int)MathF.Round(wrap * 2.3f) : 0, wrapV > 0 ? (int)MathF.Round(wrapV * 2.3f) : 0) * 0.3f;
                 // Noise above 0.55 darkens with full strength, and anything below darkens at most
                 // 0.33·s. The jump between the two forms the separate grain clumps.
                 shade = 1 - s * (gv > 0.55f ? 1f : gv * 0.6f);
@@ -332,7 +336,7 @@ public static class FabricTiles
             case WeaveKind.Pile: // 毛並み：ふわっとしたむら
                 // When wrap is 0, the second octave's period is also 0, so both octaves stay
                 // non-repeating.
-                shade = 1 - s * (ValueNoise(u, v, wrap) * 0.7f + 0.3f * ValueNoise(u * 3, v * 3, wrap * 3));
+                shade = 1 - s * (ValueNoise(u, v, wrap, wrapV) * 0.7f + 0.3f * ValueNoise(u * 3, v * 3, wrap * 3, wrapV * 3));
                 break;
         }
         // Shading never darkens below half brightness, whatever the strength or the twill hash
@@ -804,6 +808,8 @@ public static class FabricTiles
         float tileMm = repU * 10f, tileVMm = repV * 10f;
         int threads = Math.Max(4, (int)MathF.Round(tileMm / mat.ThreadMm / 4f) * 4);
         float te = tileMm / threads;
+        int threadsV = Math.Max(4, (int)MathF.Round(tileVMm / mat.ThreadMm / 4f) * 4);
+        float tileVw = single ? tileVMm : threadsV * te;
         // Only repeating images wrap the weave, with threads rounded as in EnsureSceneTile, so the
         // weave is seamless at the tile edge.
         int wrap = single ? 0 : threads; // 繰り返しのときだけ布目を折り返す
@@ -825,8 +831,8 @@ public static class FabricTiles
                 }
 
                 var rp = im.Px[iy * im.W + ix];
-                WeaveAt(mat, (ix + 0.5f) / im.W * tileMm, (iy + 0.5f) / im.H * tileVMm, te, wrap,
-                    out float shade, out float white);
+                WeaveAt(mat, (ix + 0.5f) / im.W * tileMm, (iy + 0.5f) / im.H * tileVw, te, wrap,
+                    out float shade, out float white, single ? 0 : threadsV);
                 float a = rp.A / 255f;
                 // The image colour is scaled by its alpha before the white lift, so a transparent
                 // pixel leaves only the white term in the colour image.
