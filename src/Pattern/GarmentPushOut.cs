@@ -30,7 +30,7 @@ public static class GarmentPushOut
         {
             Vec3 point = garment[v];
             grid.ClosestPoint(point, out int triangle, out Vec3 bary, out double dist);
-            if (triangle < 0 || dist > marginCm + 1e-9) continue; // 離れているものには手を出さない
+            if (triangle < 0) continue; // 最近点が見つからないものには手を出さない
             Vec3 pa = body[bodyIndices[triangle * 3]], pb = body[bodyIndices[triangle * 3 + 1]], pc = body[bodyIndices[triangle * 3 + 2]];
             Vec3 surface = new Vec3(pa.X * bary.X + pb.X * bary.Y + pc.X * bary.Z, pa.Y * bary.X + pb.Y * bary.Y + pc.Y * bary.Z, pa.Z * bary.X + pb.Z * bary.Y + pc.Z * bary.Z);
             Vec3 na = normals[bodyIndices[triangle * 3]], nb = normals[bodyIndices[triangle * 3 + 1]], nc = normals[bodyIndices[triangle * 3 + 2]];
