@@ -189,12 +189,16 @@ public static class LapelApplique
                 uvFallback++;
                 // The weights come from ClosestOnTriangle and always sum to 1, so the result is a
                 // UV inside the triangle's UV image.
-                u[index] = panelUv.U[hostTriangle[0]] * bestProjection.b0
-                    + panelUv.U[hostTriangle[1]] * bestProjection.b1
-                    + panelUv.U[hostTriangle[2]] * bestProjection.b2;
-                v[index] = panelUv.V[hostTriangle[0]] * bestProjection.b0
-                    + panelUv.V[hostTriangle[1]] * bestProjection.b1
-                    + panelUv.V[hostTriangle[2]] * bestProjection.b2;
+                if (Math.Max(hostTriangle[0], Math.Max(hostTriangle[1], hostTriangle[2]))
+                    < Math.Min(panelUv.U.Length, panelUv.V.Length))
+                {
+                    u[index] = panelUv.U[hostTriangle[0]] * bestProjection.b0
+                        + panelUv.U[hostTriangle[1]] * bestProjection.b1
+                        + panelUv.U[hostTriangle[2]] * bestProjection.b2;
+                    v[index] = panelUv.V[hostTriangle[0]] * bestProjection.b0
+                        + panelUv.V[hostTriangle[1]] * bestProjection.b1
+                        + panelUv.V[hostTriangle[2]] * bestProjection.b2;
+                }
             }
         }
 
