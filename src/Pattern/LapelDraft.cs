@@ -184,7 +184,7 @@ public static class LapelDraft
             var pNp = npIdx >= 0 ? new P2(uv.U[npIdx], uv.V[npIdx]) : pTop;
             var topNote = npIdx < 0
                 ? "★①が取れず肩先を使った"
-                : $"①(X{lv[npIdx].X * 100:F1},Z{lv[npIdx].Z * 100:F1}／返り線から{npDist * 100:F2}cm、次の点は{nextDist * 100:F2}cm)";
+                : $"①(X{lv[npIdx].X * 100:F1},Z{lv[npIdx].Z * 100:F1}／返り線から{npDist / scale * 100:F2}cm、次の点は{nextDist / scale * 100:F2}cm)";
 
             // 22のすぐ脇に頂点があればそこへ寄せる
             var snapNote = string.Empty;
