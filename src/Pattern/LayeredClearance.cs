@@ -118,7 +118,8 @@ public static class LayeredClearance
             double current = values.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetDouble() : 0;
             // The metre addition becomes centimetres; round-trip invariant formatting gives
             // parseable JSON, and Clone detaches the element from the temporary document.
-            values[key] = JsonDocument.Parse((current + more * 100.0).ToString("R", CultureInfo.InvariantCulture)).RootElement.Clone();
+            using var doc = JsonDocument.Parse((current + more * 100.0).ToString("R", CultureInfo.InvariantCulture));
+            values[key] = doc.RootElement.Clone();
         }
         return new ResolvedParameters(values);
     }
