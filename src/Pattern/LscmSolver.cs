@@ -76,7 +76,7 @@ public static class LscmSolver
         {
             // Pins on the plane: smallest Z and largest Z
             pin1 = onAxis.OrderBy(i => vertices[i].Z).First();
-            pin2 = onAxis.OrderByDescending(i => vertices[i].Z).First();
+            pin2 = onAxis.OrderByDescending(i => vertices[i].Z).ThenByDescending(i => i).First();
 
             var delta2 = vertices[pin2] - vertices[pin1];
             double d2 = delta2.Length();

@@ -201,6 +201,24 @@ public class PatternTests
     }
 
     [Fact]
+    public void AFlatPanelWhosePinLineSharesOneZUnwrapsToItsTrueSize()
+    {
+        // 3×3 の平らな格子（Z=0）。X=0 の列の点はどれも同じ Z。
+        var verts = new Vec3[9];
+        for (int r = 0; r < 3; r++) for (int c = 0; c < 3; c++) verts[r * 3 + c] = new Vec3(c - 1, r, 0);
+        var tris = new List<int[]>();
+        for (int r = 0; r < 2; r++) for (int c = 0; c < 2; c++)
+        {
+            int a = r * 3 + c;
+            tris.Add(new[] { a, a + 1, a + 4 });
+            tris.Add(new[] { a, a + 4, a + 3 });
+        }
+        var uv = LscmSolver.Solve(verts, tris.ToArray());
+        Assert.NotEqual(uv.PinVertex1, uv.PinVertex2);
+        Assert.Equal(Math.Sqrt(8), Math.Sqrt(Math.Pow(uv.U[8] - uv.U[0], 2) + Math.Pow(uv.V[8] - uv.V[0], 2)), 3);
+    }
+
+    [Fact]
     public void TuckPullsAnUncoveredInnerPointUnderTheOuterLayer()
     {
         // 体の点は原点、外の層は z=5 の大きな板、内の層の三角形は z=6（外より外）。
