@@ -138,7 +138,7 @@ public sealed class MeshSurfaceGrid
                     }
             // Example: with 4 cm cells, a best distance of 6 cm ends the search after ring 2 (8
             // cm) but not after ring 1 (4 cm).
-            if (triangle >= 0 && distance <= ring * CellCm)
+            if (triangle >= 0 && distance <= ring * CellCm && distance <= maxDistance)
                 return;
             // With maxDistance 10, rings 0 to 2 (up to 8 cm) continue and ring 3 (12 cm) stops,
             // discarding a best candidate farther than 10. With the default MaxValue this never
