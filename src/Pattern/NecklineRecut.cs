@@ -404,8 +404,8 @@ public static class NecklineRecut
                            ? (LeftIndex: leftShoulderIndex, RightIndex: rightShoulderIndex)
                            : FindShoulderVertexIndices((vertices));
 
-            // These defaults give the two sides opposite signs, from the shoulder angle.
-            double leftSlope = -armTanHalf;
+            // These defaults give both sides the same slope, from the shoulder angle.
+            double leftSlope = armTanHalf;
             double rightSlope = armTanHalf;
 
             if (fromAnchor != null)
@@ -441,7 +441,7 @@ public static class NecklineRecut
             {
                 var tt = resolved.Value;
                 var lsMeasured = MeasureOutwardBoundarySlope(edgeCount, u, v, tt.LeftVertexIndex);
-                var leftS  = lsMeasured is double lsV ? -lsV : -armTanHalf;
+                var leftS  = lsMeasured is double lsV ? -lsV : armTanHalf;
                 var rsMeasured = MeasureOutwardBoundarySlope(edgeCount, u, v, tt.RightVertexIndex);
                 var rightS = rsMeasured is double rsV ? rsV : armTanHalf;
 
@@ -496,7 +496,7 @@ public static class NecklineRecut
 
                             var lsMeasured = MeasureOutwardBoundarySlope(edgeCount, u, v, chosenL);
                             var rsMeasured = MeasureOutwardBoundarySlope(edgeCount, u, v, chosenR);
-                            var slopeL = lsMeasured is double ls2 ? -ls2 : -armTanHalf;
+                            var slopeL = lsMeasured is double ls2 ? -ls2 : armTanHalf;
                             var slopeR = rsMeasured is double rs2 ? rs2 : armTanHalf;
 
                             anchors = new NeckAnchors(chosenUL, chosenVL, chosenUR, chosenVR, centerVChosen, slopeL, slopeR);

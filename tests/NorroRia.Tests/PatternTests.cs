@@ -219,6 +219,28 @@ public class PatternTests
     }
 
     [Fact]
+    public void TheHermiteNeckRecutIsSymmetricWithoutMeasuredShoulderSlopes()
+    {
+        // u −0.2..0.2・v 0..0.5 の格子。対角は u=0 を挟んで鏡映し、肩は保存した目印から。
+        var u = new List<double>();
+        var v = new List<double>();
+        for (int r = 0; r <= 10; r++) for (int c = 0; c <= 8; c++) { u.Add(-0.2 + c * 0.05); v.Add(r * 0.05); }
+        var tris = new List<int[]>();
+        for (int r = 0; r < 10; r++) for (int c = 0; c < 8; c++)
+        {
+            int a = r * 9 + c, b = a + 1, d = a + 9, e = d + 1;
+            if (c < 4) { tris.Add(new[] { a, b, e }); tris.Add(new[] { a, e, d }); }
+            else { tris.Add(new[] { a, b, d }); tris.Add(new[] { b, e, d }); }
+        }
+        var anchors = new Dictionary<string, (double U, double V)> { ["leftShoulder"] = (-0.1, 0.5), ["rightShoulder"] = (0.1, 0.5) };
+        var (ru, rv, rt) = NecklineRecut.Apply(u.ToArray(), v.ToArray(), tris.ToArray(), 0.15, useHermiteCurve: true, uvAnchors: anchors);
+        double Area(bool right) => rt.Where(t => (ru[t[0]] + ru[t[1]] + ru[t[2]] > 0) == right)
+            .Sum(t => 0.5 * Math.Abs((ru[t[1]] - ru[t[0]]) * (rv[t[2]] - rv[t[0]]) - (ru[t[2]] - ru[t[0]]) * (rv[t[1]] - rv[t[0]])));
+        Assert.True(Area(false) < 0.1 - 1e-6, "衿ぐりが切られていない");
+        Assert.Equal(Area(false), Area(true), 6);
+    }
+
+    [Fact]
     public void TuckPullsAnUncoveredInnerPointUnderTheOuterLayer()
     {
         // 体の点は原点、外の層は z=5 の大きな板、内の層の三角形は z=6（外より外）。
