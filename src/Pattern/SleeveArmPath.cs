@@ -82,6 +82,9 @@ public static class SleeveArmPath
     /// Formats with "R" under the invariant culture so the number parses back exactly. Clone
     /// detaches the element from the parsed document.
     /// </summary>
-    private static JsonElement Number(double value) =>
-        JsonDocument.Parse(value.ToString("R", System.Globalization.CultureInfo.InvariantCulture)).RootElement.Clone();
+    private static JsonElement Number(double value)
+    {
+        using var document = JsonDocument.Parse(value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+        return document.RootElement.Clone();
+    }
 }
