@@ -146,7 +146,7 @@ public static class MySetStore
             ["sign"] = "none",
             ["uses"] = new JsonArray("set_tab", "floorplan"),
             ["based_on"] = basedOn,                     // 無改変ならnull
-            ["updated"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
+            ["updated"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
         };
         await AtomicFile.WriteAllTextAsync(Path.Combine(dir, HeaderFile), header.ToJsonString(Motion.StageSet.WriteOptions));
         // Incremented only after the header is committed, so a caller that sees the new generation
