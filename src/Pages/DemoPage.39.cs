@@ -31,7 +31,7 @@ public partial class DemoPage : RbfxHostPage
     {
         /// <summary>
         /// For each azimuth it frames "full_body" at that angle with zero elevation and waits
-        /// LoadFramesMaxImages ms, then for each time sets zbs.zbn._clock, waits 150 ms and stores
+        /// 512 ms, then for each time sets zbs.zbn._clock, waits 150 ms and stores
         /// zbs.zbr() under that time. The dictionary is keyed by time alone, so every azimuth
         /// writes the same keys and the returned map holds the last azimuth's values. The image
         /// file names carry both time and azimuth, so images from every azimuth are kept.
@@ -42,7 +42,7 @@ public partial class DemoPage : RbfxHostPage
             foreach (double az in azs)
             {
                 zbs.zbn.FrameCut("full_body", (float)az, 0f);
-                await Task.Delay(LoadFramesMaxImages);
+                await Task.Delay(512);
                 foreach (double t in times)
                 {
                     zbs.zbn._clock = t;
@@ -239,11 +239,11 @@ public partial class DemoPage : RbfxHostPage
                     await Task.Delay(waitMs);
                 }
                 // This is a reference comparison, so any new cut object set during the waits earns
-                // the extra LoadFramesMaxImages ms delay, even if its values match the previous
+                // the extra 512 ms delay, even if its values match the previous
                 // cut.
                 if (!ReferenceEquals(previousCut, page._lastCut))
                 {
-                    await Task.Delay(LoadFramesMaxImages);
+                    await Task.Delay(512);
                 }
                 // A frame that fails here is skipped entirely: no file, no diagnostics, and saved
                 // stays unchanged.
