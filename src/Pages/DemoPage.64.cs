@@ -54,7 +54,7 @@ public partial class DemoPage: RbfxHostPage
 			demo = opened == TailorStarted.Task ? DemoPage.Instance : null;
 				if(demo is null) { HNg("仕立ての画面が開かない"); return; }
 			// 仕立ての画が座る前に HairTabAsync() しても GraphicsView が無いので「描けない」で落ちる
-			if(!await HWait(() => demo.CanDraw && !demo.IdleNow, OpHeightMin))
+			if(!await HWait(() => demo.CanDraw && !demo.IdleNow, 160))
 			{
 				HNg("仕立ての画面が用意できない"); return;
 			}
