@@ -72,7 +72,7 @@ public partial class DemoPage
                     HNg(actor.Id + "：仕立ての画面が開かない");
                     return;
                 }
-                if (!await HWait(() => demo.TailorReadyForCheck, OpHeightMin))
+                if (!await HWait(() => demo.TailorReadyForCheck, 160))
                 {
                     HNg(actor.Id + "：仕立ての画面が用意できない");
                     return;
