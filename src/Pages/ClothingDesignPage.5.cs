@@ -116,9 +116,10 @@ public partial class ClothingDesignPage {
     internal void Step(GarmentParameterRow row, int dir) {
         // A null, zero or negative Step falls back to 0.5.
         var step = row.Definition.Step is > 0 ? row.Definition.Step.Value : 0.5;
-        // Reads the displayed ValueText in the current culture, and treats unparseable text as 0,
-        // so pressing plus on bad text yields one step before clamping.
-        var current = double.TryParse(row.ValueText, NumberStyles.Float, CultureInfo.CurrentCulture, out var cur) ? cur : 0;
+        // Reads the displayed ValueText through NumericValue (the invariant default text or the
+        // current-culture text), and treats unparseable text as 0, so pressing plus on bad text
+        // yields one step before clamping.
+        var current = row.NumericValue;
         SetValue(row, current + dir * step);
     }
 
