@@ -222,6 +222,7 @@ public partial class HomePage : ContentPage
         // written.
         try { await LearnCheckCoreAsync(); }
         catch (Exception e) { LearnNg("例外で止まった：" + e); }
+        DemoPage.NoArForCheck = false;
         Log($"[LearnCheck] ===== 終わり OK {_learnOk}・NG {_learnNg}・字の欠け {_learnClip} =====");
     }
 
