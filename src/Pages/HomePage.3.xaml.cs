@@ -145,6 +145,7 @@ public partial class HomePage : ContentPage
         }
         // Setting this stops the beat timer on its next tick.
         _upDone = true;
+        DemoPage.NoArForCheck = false;
         UpLog($"まとめ：OK {_upOk}・NG {_upNg}・UI の拍の最大の空き {_upMaxGapMs:0} ms・例外の溜め場 {AppLog.ReportCount}・{all.Elapsed.TotalSeconds:0} 秒・{ProcessMemory.Describe()}");
         UpLog("===== 終わり =====");
     }
