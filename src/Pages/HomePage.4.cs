@@ -376,6 +376,7 @@ public partial class HomePage
             StudioNg($"開発の版なのに動き・表情の行が一度も出ない（空 {_infoEmpty} 回）");
         Log($"[StudioCheck] 動き・表情の行：出た {_infoShown}・空 {_infoEmpty}（{(DevUi.Visible ? "開発の版" : "ストアの版・リリースの見た目")}）");
         Log($"[StudioCheck] まとめ：NG {_studioNg}・字の欠け {_studioClip}");
+        DemoPage.NoArForCheck = false;
         Log("[StudioCheck] ===== 終わり =====");
     }
 }
