@@ -316,9 +316,10 @@ public partial class MakeupPage
             // NameForCheck is set only for the duration of SaveAsync and cleared right after it.
             await SaveAsync(false);
             NameForCheck = null;
-            // A non-empty saved id goes into the caller's created list.
+            // A non-empty saved id goes into the caller's created list, unless a failed save left
+            // the actor's own look.
             string savedId = _setting.SettingId;
-            if (savedId.Length > 0) created.Add(savedId);
+            if (savedId.Length > 0 && savedId != makeup) created.Add(savedId);
 
             // ← で仕立ての画面に戻ると、保存したメイクが選ばれている
             var back = base.Content?.GetVisualTreeDescendants()
