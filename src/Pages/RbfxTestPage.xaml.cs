@@ -568,7 +568,7 @@ public partial class RbfxTestPage
                 return;
             }
             // Overlays are rebuilt on every switch-on. The bone overlay is built only for a valid
-            // character node, although its visibility is still set below.
+            // character node; building shows just the cylinders it could place.
             BuildSkeletonOverlay();
             // ボーンオーバーレイはキャラクターノードが有効な場合のみ構築
             if (RbfxSceneUtilities.IsHandleValid(demoNodeHandle_))
@@ -577,7 +577,7 @@ public partial class RbfxTestPage
         // Visibility is set after building, so a freshly built overlay appears at once; when
         // switching off, the overlays are hidden but not rebuilt.
         SetSkeletonOverlayVisible(_skelOverlayEnabled);
-        SetBoneOverlayVisible(_boneOverlayEnabled);
+        if (!_boneOverlayEnabled) SetBoneOverlayVisible(false);
         // オーバーレイ表示中はキャラクターのメッシュを非表示
         if (RbfxSceneUtilities.IsHandleValid(demoNodeHandle_))
             RbfxBridge.NodeSetVisible(demoNodeHandle_, !_skelOverlayEnabled);
