@@ -84,4 +84,12 @@ public partial class QrDisplayPage : ContentPage
     {
         _cts.Cancel();
     }
+
+    protected override bool OnBackButtonPressed()
+    {
+        // The system back button cancels like the Cancel button, so the transfer ends and the
+        // page is popped by ShowAndWaitAsync.
+        _cts.Cancel();
+        return true;
+    }
 }
