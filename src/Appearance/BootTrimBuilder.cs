@@ -397,7 +397,7 @@ public static class BootTrimBuilder
         }
         var seen = new HashSet<(int, int)>();
         var best = new List<Vec3>();
-        foreach (var k0 in adj.Keys)
+        foreach (var k0 in adj.Keys.OrderBy(k => adj[k].Count == 1 ? 0 : 1))
         {
             if (seen.Contains(k0)) continue;
             var loop = new List<Vec3>();
@@ -406,7 +406,7 @@ public static class BootTrimBuilder
             {
                 seen.Add(k); loop.Add(point[k]);
                 // The walk follows any unseen neighbour. A closed ring is visited once without
-                // repeating its start, and an open chain started mid-way keeps only one side.
+                // repeating its start, and an open chain is walked from one of its ends.
                 var next = adj[k].FirstOrDefault(x => !seen.Contains(x));
                 // A real key always has its first index smaller than its second, so (0, 0) can
                 // only mean no neighbour was found.
