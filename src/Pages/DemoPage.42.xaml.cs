@@ -518,11 +518,11 @@ namespace NorroRia.Pages
         }
 
         /// <summary>
-        /// Parses with the current culture. An unset or unparsable variable yields fallback.
+        /// Parses with the invariant culture. An unset or unparsable variable yields fallback.
         /// </summary>
         internal static double EnvDouble(string name, double fallback)
         {
-            return double.TryParse(Environment.GetEnvironmentVariable(name), out double a) ? a : fallback;
+            return double.TryParse(Environment.GetEnvironmentVariable(name), NumberStyles.Float, CultureInfo.InvariantCulture, out double a) ? a : fallback;
         }
 
         /// <summary>
