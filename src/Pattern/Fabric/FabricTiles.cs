@@ -680,7 +680,7 @@ public static class FabricTiles
             // The sidecar XML is written only if absent and sets wrap addressing, so the renderer
             // repeats the texture.
             var xml = Path.ChangeExtension(p, ".xml");
-            if (!File.Exists(xml))
+            lock (DrawLock) if (!File.Exists(xml))
                 File.WriteAllText(xml, "<texture>\n    <address coord=\"u\" mode=\"wrap\" />\n    <address coord=\"v\" mode=\"wrap\" />\n    <filter mode=\"anisotropic\" anisotropy=\"8\" />\n    <mipmap enable=\"true\" />\n</texture>\n");
         }
         // The fast path checks for both files without locking. The check is repeated inside the
@@ -791,7 +791,7 @@ public static class FabricTiles
         foreach (var p in new[] { baseP, weightP })
         {
             string xml = Path.ChangeExtension(p, ".xml");
-            if (!File.Exists(xml)) File.WriteAllText(xml, sidecar);
+            lock (DrawLock) if (!File.Exists(xml)) File.WriteAllText(xml, sidecar);
         }
 
         // 縁の分を PadU/PadV で知らせる
@@ -895,7 +895,7 @@ public static class FabricTiles
         string p = Path.Combine(dir, $"{Version}_" + new string(name[4..].Select(ch => char.IsLetterOrDigit(ch) ? ch : '_').ToArray()) + ".png");
         // テクスチャ設定（XML）は一度だけ書く
         string xmlPath = Path.ChangeExtension(p, ".xml");
-        if (!File.Exists(xmlPath))
+        lock (DrawLock) if (!File.Exists(xmlPath))
             File.WriteAllText(xmlPath, "<texture>\n    <address coord=\"u\" mode=\"wrap\" />\n    <address coord=\"v\" mode=\"wrap\" />\n    <filter mode=\"anisotropic\" anisotropy=\"8\" />\n    <mipmap enable=\"true\" />\n</texture>\n");
         if (File.Exists(p)) return p;
 
