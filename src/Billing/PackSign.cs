@@ -341,11 +341,10 @@ public static class PackSign
             {
                 try
                 {
-                    if (!File.Exists(PathOf)) return new List<Item>();
                     // A missing, empty-JSON or unreadable map yields an empty list. A parse error
                     // is logged, never thrown, so callers cannot tell a corrupt map from an empty
                     // one.
-                    return JsonSerializer.Deserialize<List<Item>>(File.ReadAllText(PathOf)) ?? new List<Item>();
+                    return Load();
                 }
                 catch (Exception e)
                 {
