@@ -137,7 +137,8 @@ public static partial class PresActor
                         // Moves the already verified staged directory, laid out as
                         // private/kind/id, into place. The parent is created first because
                         // Directory.Move does not create it.
-                        Directory.Move(Path.Combine(staging, "private", it.Kind, it.Id), d);
+                        try { Directory.Move(Path.Combine(staging, "private", it.Kind, it.Id), d); }
+                        catch (IOException) when (Directory.Exists(d)) { had++; } // 指紋が同じ＝中身が同じ
                     }
                 }
                 // Items that were already in the store are registered too, so the scene records
