@@ -60,6 +60,12 @@ public static partial class PresPack
     /// </summary>
     public static string SharedPrivateDir => Path.Combine(ReceivedDir, "_private");
 
+    /// <summary>
+    /// Held while private items are moved into the shared store and named in private.json, and
+    /// while the store is collected.
+    /// </summary>
+    static readonly object SharedPrivateLock = new();
+
     /// <summary>私物の種類（置き場・受付の棚・scene_id の __private/ と同じ）。</summary>
     public static readonly string[] PrivateKinds = { "faces", "makeup_settings", "sets", "user_patterns" };
 
@@ -237,32 +243,35 @@ public static partial class PresPack
     {
         // First gathers every kind/hash named by any received folder's private.json, then deletes
         // each hash folder in the store that nobody names.
-        if (!Directory.Exists(SharedPrivateDir)) return 0;
-        var used = new HashSet<string>(StringComparer.Ordinal);
-        if (Directory.Exists(ReceivedDir))
-            foreach (var d in Directory.EnumerateDirectories(ReceivedDir))
-            {
-                var key = Path.GetFileName(d);
-                if (key.StartsWith('_')) continue;  // 受付・落とし場
-                foreach (var it in ReadPrivateList(key))
-                    used.Add(it.Kind + "/" + it.Hash);
-            }
-        int removed = 0;
-        foreach (var kindDir in Directory.EnumerateDirectories(SharedPrivateDir))
+        lock (SharedPrivateLock)
         {
-            foreach (var hashDir in Directory.EnumerateDirectories(kindDir))
+            if (!Directory.Exists(SharedPrivateDir)) return 0;
+            var used = new HashSet<string>(StringComparer.Ordinal);
+            if (Directory.Exists(ReceivedDir))
+                foreach (var d in Directory.EnumerateDirectories(ReceivedDir))
+                {
+                    var key = Path.GetFileName(d);
+                    if (key.StartsWith('_')) continue;  // 受付・落とし場
+                    foreach (var it in ReadPrivateList(key))
+                        used.Add(it.Kind + "/" + it.Hash);
+                }
+            int removed = 0;
+            foreach (var kindDir in Directory.EnumerateDirectories(SharedPrivateDir))
             {
-                if (used.Contains(Path.GetFileName(kindDir) + "/" + Path.GetFileName(hashDir))) continue;
-                // A folder that cannot be deleted is neither counted nor retried until the next
-                // call.
-                try { Directory.Delete(hashDir, true); removed++; } catch { }
+                foreach (var hashDir in Directory.EnumerateDirectories(kindDir))
+                {
+                    if (used.Contains(Path.GetFileName(kindDir) + "/" + Path.GetFileName(hashDir))) continue;
+                    // A folder that cannot be deleted is neither counted nor retried until the next
+                    // call.
+                    try { Directory.Delete(hashDir, true); removed++; } catch { }
+                }
+                // Removes the kind folder once it is empty. Errors are ignored, because another pack
+                // may be writing there.
+                try { if (!Directory.EnumerateFileSystemEntries(kindDir).Any()) Directory.Delete(kindDir); }
+                catch { }
             }
-            // Removes the kind folder once it is empty. Errors are ignored, because another pack
-            // may be writing there.
-            try { if (!Directory.EnumerateFileSystemEntries(kindDir).Any()) Directory.Delete(kindDir); }
-            catch { }
+            return removed;
         }
-        return removed;
     }
 
     /// <summary>受け取った物の使っている量（場面の中身＋私物。共有の私物は一つで数える）。</summary>
@@ -522,6 +531,8 @@ public static partial class PresPack
         manifest["total_size"] = total;
         // The +1 is manifest.json, which is added to the zip but not to the list. This matches the
         // receiver counting every zip entry.
+        if (packFiles.Count + 1 > MaxEntries || total > MaxTotalBytes)
+            foreach (var a in actorZips) File.Delete(a);
         if (packFiles.Count + 1 > MaxEntries) throw new InvalidOperationException($"項目が多すぎる（{packFiles.Count}、{MaxEntries} まで）");
         if (total > MaxTotalBytes) throw new InvalidOperationException($"大きすぎる（{total / 1048576.0:0.0}MB、{MaxTotalBytes >> 20}MB まで）");
 
@@ -542,6 +553,7 @@ public static partial class PresPack
         if (packBytes > MaxPackBytes)
         {
             File.Delete(zipPath);
+            foreach (var a in actorZips) File.Delete(a);
             throw new InvalidOperationException($"包みが大きすぎる（{packBytes / 1048576.0:0.0}MB、{MaxPackBytes >> 20}MB まで）");
         }
         // HasFace is taken from the plan's private list, so it also reports faces that were moved
@@ -655,31 +667,34 @@ public static partial class PresPack
             Directory.Move(Path.Combine(staging, "scene"), sceneDir);
 
             // 私物は共有の置き場に（同じ物が既にあれば写さない）
-            var items = core.Private ?? Array.Empty<PrivateItem>();
-            int reused = 0;
-            foreach (var it in items)
+            lock (SharedPrivateLock)
             {
-                var dest = SharedItemDir(it);
-                // When the store already holds this kind, hash and id, the staged copy is not
-                // moved and is deleted with staging; the count goes into a note.
-                if (Directory.Exists(dest)) { reused++; continue; }
-                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                Directory.Move(Path.Combine(staging, "private", it.Kind, it.Id), dest);
-            }
-            if (items.Count > 0)
-                notes.Add($"私物 {items.Count} 個のうち {reused} 個は前に受け取った物を使う（写さない）");
+                var items = core.Private ?? Array.Empty<PrivateItem>();
+                int reused = 0;
+                foreach (var it in items)
+                {
+                    var dest = SharedItemDir(it);
+                    // When the store already holds this kind, hash and id, the staged copy is not
+                    // moved and is deleted with staging; the count goes into a note.
+                    if (Directory.Exists(dest)) { reused++; continue; }
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    Directory.Move(Path.Combine(staging, "private", it.Kind, it.Id), dest);
+                }
+                if (items.Count > 0)
+                    notes.Add($"私物 {items.Count} 個のうち {reused} 個は前に受け取った物を使う（写さない）");
 
-            File.Move(Path.Combine(staging, "manifest.json"), Path.Combine(recvDir, "manifest.json"));
-            if (File.Exists(Path.Combine(staging, "signature.json")))
-                File.Move(Path.Combine(staging, "signature.json"), Path.Combine(recvDir, "signature.json"));
-            // The list names every item, reused ones included, so CollectSharedPrivate keeps their
-            // shared folders.
-            WritePrivateList(recvDir, items);
-            WriteSource(recvDir, source);
-            PresSignCurrent.Remember(recvDir, current);
-            // Runs after the new list is written, so folders used only by a replaced install of
-            // this key are now removed.
-            CollectSharedPrivate();
+                File.Move(Path.Combine(staging, "manifest.json"), Path.Combine(recvDir, "manifest.json"));
+                if (File.Exists(Path.Combine(staging, "signature.json")))
+                    File.Move(Path.Combine(staging, "signature.json"), Path.Combine(recvDir, "signature.json"));
+                // The list names every item, reused ones included, so CollectSharedPrivate keeps their
+                // shared folders.
+                WritePrivateList(recvDir, items);
+                WriteSource(recvDir, source);
+                PresSignCurrent.Remember(recvDir, current);
+                // Runs after the new list is written, so folders used only by a replaced install of
+                // this key are now removed.
+                CollectSharedPrivate();
+            }
             return new InstallResult(SceneIdOf(key), null, core.Title, core.Total, core.Files, notes, sw.ElapsedMilliseconds);
         }
         catch (Exception ex)
