@@ -119,8 +119,8 @@ public static class PullPush
                         // A partly valid pixel keeps its share of its own value: weight 0.3 gives
                         // 0.3 × old + 0.7 × interpolated.
                         currentValues[i * channels + c] =
-                            currentValues[i * channels + c] * currentWeights[i] +
-                            newValue * (1 - currentWeights[i]);
+                            currentValues[i * channels + c] * Math.Max(0f, currentWeights[i]) +
+                            newValue * (1 - Math.Max(0f, currentWeights[i]));
                     }
                     // Every pixel at this level now counts as valid, so the weights array passed
                     // by the caller ends up filled with 1s.
