@@ -155,6 +155,7 @@ internal sealed class LightRig
             }
             parts.Add($"{key} {KindName(lamp.Kind)} 方位{lamp.AzDeg:0}° 仰角{lamp.ElDeg:0}° {LightingPresets.ShiftKelvin(lamp.Kelvin, Warmth):0}K 強さ{intensity:0.00}");
         }
+        for (; i < 3; i++) { SetSlotEnabled(i, false); }
 
         // Room lamps are placed after the slots and append their own entries to the same summary.
         ApplyRoomLamps(preset, focusCm, parts, log);
