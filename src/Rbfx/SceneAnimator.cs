@@ -159,10 +159,6 @@ public sealed class SceneAnimator
             if (!_playing.Contains(key)
                 || RbfxBridge.AnimationControllerGetTime(body, path, layer.Layer, out _) != RbfxApiResult.Ok)
             {
-                if (_playing.Contains(key))
-                {
-                    Replays++;      // 打ち直し
-                }
                 // On failure the key is neither added to _playing nor counted as a replay, so the
                 // next frame tries again.
                 var rc = RbfxBridge.AnimationControllerPlay(body, path, layer.Layer, 1);
@@ -175,7 +171,10 @@ public sealed class SceneAnimator
                 // Speed 0 stops the controller from advancing time, so the SetTime call on each
                 // frame is the only clock.
                 RbfxBridge.AnimationControllerSetSpeed(body, path, layer.Layer, 0f);
-                _playing.Add(key);
+                if (!_playing.Add(key))
+                {
+                    Replays++;      // 打ち直し
+                }
             }
 
             // Time is normalized to 0..1. For example, Time 3 with length 2 gives 1.5, clamped to
