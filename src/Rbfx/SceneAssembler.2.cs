@@ -193,25 +193,38 @@ public sealed partial class SceneAssembler
             // the tone. The null-conditional disposes allow Measure to return null.
             var toneSpan = OpSpans.Measure("体の色合いの元");
             var basisSpan = OpSpans.Measure("顔の絵を読む（縮める）");
-            var basis = await MakeupTextures.LoadResizedAsync(facePath);
+            IDisposable seedSpan = null;
             try
             {
-                basisSpan?.Dispose();
-                // BuildTone runs on the thread pool. A null tone writes the seed without body
-                // colouring, and the note says so.
-                using var tone = await Task.Run(() => BodySkinColorizer.BuildTone(basis, table, setting, strokes));
-                toneSpan?.Dispose();
-                var seedSpan = OpSpans.Measure("顔の形・頭の追従・肌の色のシード");
-                var written = await FaceOnBody.WriteSeedAsync(pattern.JsonPath, face, outputSeedPath, true, shapeOptions, default, tone);
-                seedSpan?.Dispose();
-                seedPath = written.SeedPath;
-                toneNote = tone == null ? "体の色合いなし" : "体にも色合い";
+                var basis = await MakeupTextures.LoadResizedAsync(facePath);
+                try
+                {
+                    basisSpan?.Dispose();
+                    basisSpan = null;
+                    // BuildTone runs on the thread pool. A null tone writes the seed without body
+                    // colouring, and the note says so.
+                    using var tone = await Task.Run(() => BodySkinColorizer.BuildTone(basis, table, setting, strokes));
+                    toneSpan?.Dispose();
+                    toneSpan = null;
+                    seedSpan = OpSpans.Measure("顔の形・頭の追従・肌の色のシード");
+                    var written = await FaceOnBody.WriteSeedAsync(pattern.JsonPath, face, outputSeedPath, true, shapeOptions, default, tone);
+                    seedSpan?.Dispose();
+                    seedSpan = null;
+                    seedPath = written.SeedPath;
+                    toneNote = tone == null ? "体の色合いなし" : "体にも色合い";
+                }
+                finally
+                {
+                    // The resized image is disposed even when seed writing throws; there is no catch
+                    // here, so that exception reaches the caller.
+                    basis?.Dispose();
+                }
             }
             finally
             {
-                // The resized image is disposed even when seed writing throws; there is no catch
-                // here, so that exception reaches the caller.
-                basis?.Dispose();
+                basisSpan?.Dispose();
+                toneSpan?.Dispose();
+                seedSpan?.Dispose();
             }
         }
         long tSeed = ElapsedMs();
