@@ -70,6 +70,7 @@ public sealed partial class SceneAssembler
         // A scene builder that has been abandoned refuses to add meshes, so an old build cannot
         // put garments into a new scene.
         if (Abandoned) return (false, "3D を作り直した後の古い組み立てなので服を出さない");
+        IDisposable? openSpan = null;
         try
         {
             // The fabric chooser is stored for AddPlainOrFabricGarment, which reads it for every
@@ -80,6 +81,7 @@ public sealed partial class SceneAssembler
             // This span times only the mesh and detail creation; it is closed before the elbow fix
             // and the first evaluation, which are timed separately.
             var span = OpSpans.Measure("衣服の網を場面に作る（部位・テクスチャ）");
+            openSpan = span;
             for (var i = 0; i < plan.Garments.Length; i++)
             {
                 var p = plan.Garments[i];
@@ -277,6 +279,7 @@ public sealed partial class SceneAssembler
             }
             // The span may be null, hence the conditional dispose.
             span?.Dispose();
+            openSpan = null;
             // The elbow fix is attached to the new evaluation before it becomes current, and it
             // adds a note only when it reports something.
             var elbow = AttachElbowFix(live, plan);
@@ -293,6 +296,10 @@ public sealed partial class SceneAssembler
         {
             // Any other exception is returned as a failure message rather than thrown.
             return (false, "軽い布を出せない: " + ex.Message);
+        }
+        finally
+        {
+            openSpan?.Dispose();
         }
     }
 
