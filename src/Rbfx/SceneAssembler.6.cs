@@ -287,17 +287,22 @@ public sealed partial class SceneAssembler
         if (BodyPose == null) return (false, "体のスキニングを作れない");
         if (texturePath == null || !File.Exists(texturePath))
             return (false, $"カード {itemId} の絵が無い（{spec.Material.Texture}）");
+        ulong mesh = 0, node = 0;
         try
         {
             var builder = new FaceCardsBuilder(spec, face);
             // The chain stops at the first failing step and reports the bridge's last error; the
             // model must be tracked as drawn before the card counts as shown.
-            if (RbfxBridge.DynamicMeshCreate((uint)builder.VertexCount, builder.Indices, out ulong mesh, builder.Uv, true) != 0
-                || RbfxBridge.CreateNode($"{_name}Cards{_cards.Count}", out ulong node) != 0
+            if (RbfxBridge.DynamicMeshCreate((uint)builder.VertexCount, builder.Indices, out mesh, builder.Uv, true) != 0
+                || RbfxBridge.CreateNode($"{_name}Cards{_cards.Count}", out node) != 0
                 || RbfxBridge.NodeAttachStaticModel(node, out ulong model) != 0
                 || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != 0
                 || !TrackDrawn(model, false, "カード", 0))
-                return (false, "カードを出せない（err=" + RbfxBridge.GetLastError() + "）");
+            {
+                string err = RbfxBridge.GetLastError();
+                ReleaseCardParts(mesh, node);
+                return (false, "カードを出せない（err=" + err + "）");
+            }
 
             string dir = Path.Combine(FileSystem.CacheDirectory, _name.ToLowerInvariant() + "_cards");
             Directory.CreateDirectory(dir);
@@ -337,8 +342,15 @@ public sealed partial class SceneAssembler
         }
         catch (Exception ex)
         {
+            if (!_cards.Any(c => c.Mesh == mesh)) ReleaseCardParts(mesh, node);
             return (false, "カードを出せない: " + ex.Message);
         }
+    }
+
+    private static void ReleaseCardParts(ulong mesh, ulong node)
+    {
+        if (IsHandleValid(node)) RbfxBridge.DestroyNode(node);
+        if (mesh != 0) RbfxBridge.DynamicMeshRelease(mesh);
     }
 
     public void RemoveCards()
