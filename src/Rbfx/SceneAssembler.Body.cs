@@ -382,6 +382,7 @@ public sealed partial class SceneAssembler
         FaceDataStore.FaceData? face, MakeupSettingStore.SettingEntry? makeup)
     {
         if (!HasBody) return (false, "体が無い");
+        if (face is null) return (false, "顔が無い");
         var workDir = Path.Combine(FileSystem.CacheDirectory, _name.ToLowerInvariant() + "_body");
         Directory.CreateDirectory(workDir);
         string texture;
