@@ -332,7 +332,7 @@ public sealed class SlidePlate
 					loaded++;
 				}
 			}
-			else if (_pages[i].Loaded)
+			else if (_pages[i].Loaded && !IsBound(_pages[i]))
 			{
 				Unload(_pages[i]);
 				unloaded++;
@@ -357,6 +357,10 @@ public sealed class SlidePlate
 				$"（置き場 −{trashMb:0.0}MB）・持っている {LoadedCount} 枚・{started.Elapsed.TotalMilliseconds:0.0} ms"));
 		}
 	}
+
+	// いずれかの画面がいま持っている枚か
+	private bool IsBound(Page p) => _shown.Any(kv =>
+		PageOf(kv.Key, kv.Value.Bottom) == p || PageOf(kv.Key, kv.Value.Top) == p);
 
 	// 材質の記述を書き出して読み込む。作れなければ 0
 	private ulong MakeMaterial(string name, string technique, string? texture, Rgb? color)
@@ -643,6 +647,10 @@ public sealed class SlidePlate
 		_fullGeom = default;
 		_coverGeom = default;
 		_coverAlpha = -1f;
+		if (_coverMaterial != 0)
+		{
+			RbfxBridge.StaticModelSetMaterialHandle(_fullCover.Model, _coverMaterial);
+		}
 		_fullShown.Bottom = _fullShown.Top = int.MinValue;
 		_fullShown.Alpha = -1f;
 		return true;
