@@ -409,7 +409,12 @@ public sealed partial class StageSetBuilder
         if (RbfxBridge.CreateNode(_name + "Set" + part, out var node) != RbfxApiResult.Ok
             || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
             || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok)
-        { RbfxBridge.DynamicMeshRelease(mesh); error = "StaticModel（err=" + RbfxBridge.GetLastError() + "）"; return false; }
+        {
+            error = "StaticModel（err=" + RbfxBridge.GetLastError() + "）";
+            RbfxBridge.DynamicMeshRelease(mesh);
+            if (node != 0 && RbfxSceneUtilities.IsHandleValid(node)) { RbfxBridge.DestroyNode(node); }
+            return false;
+        }
         var pos = new RbfxVector3[(int)vertexCount];
         for (int i = 0; i < (int)vertexCount; i++) { pos[i] = new RbfxVector3(xyzCm[i * 3], xyzCm[i * 3 + 1], xyzCm[i * 3 + 2]); }
         RbfxBridge.DynamicMeshSetPositions(mesh, pos);
@@ -470,7 +475,11 @@ public sealed partial class StageSetBuilder
         if (RbfxBridge.CreateNode(_name + "Set" + nodeName, out var node) != RbfxApiResult.Ok
             || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
             || RbfxBridge.StaticModelSetModelPath(model, modelCache) != RbfxApiResult.Ok)
-        { error = "モデル（err=" + RbfxBridge.GetLastError() + "）"; return false; }
+        {
+            error = "モデル（err=" + RbfxBridge.GetLastError() + "）";
+            if (node != 0 && RbfxSceneUtilities.IsHandleValid(node)) { RbfxBridge.DestroyNode(node); }
+            return false;
+        }
 
         // 系列の倍率 × 置き方の倍率。高さ・向きは置き方のもの
         float scale = item.MetersPerUnit(placement);
