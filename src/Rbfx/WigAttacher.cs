@@ -385,8 +385,8 @@ public static class WigAttacher
     /// </summary>
     internal static bool ApplyPitch(ulong wigNodeHandle, ulong bodyNodeHandle, float pitchDeg, Action<string>? log = null)
     {
-        // A zero angle returns false and leaves the node's current rotation as it is.
-        if (!RbfxSceneUtilities.IsHandleValid(wigNodeHandle) || pitchDeg == 0f) return false;
+        // A zero angle sets the identity rotation, returning the wig upright.
+        if (!RbfxSceneUtilities.IsHandleValid(wigNodeHandle)) return false;
         // The bone is always looked up by DefaultBoneName here, not by the name used when
         // attaching.
         var boneOk = TryFindNodeByName(bodyNodeHandle, DefaultBoneName, out var boneHandle);

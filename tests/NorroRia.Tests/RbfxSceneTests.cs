@@ -68,6 +68,10 @@ public class RbfxSceneTests
         RbfxBridge.NodeGetWorldPosition(wig, out var w);
         RbfxBridge.NodeGetWorldPosition(head, out var h);
         Assert.Equal((h.X, h.Y, h.Z), (w.X, w.Y, w.Z));
+        Assert.True(WigAttacher.ApplyPitch(wig, body, 10f));
+        WigAttacher.ApplyPitch(wig, body, 0f);
+        RbfxBridge.NodeGetRotation(wig, out var r);
+        Assert.Equal(1f, r.W, 5);
         Assert.False(WigAttacher.TryAttachWig(body, mdl, out var none, out _, out _, "NoSuchBone"));
         Assert.Equal(0ul, none);
     }
