@@ -163,9 +163,9 @@ internal static partial class WigHeadPush
                 {
                     // Each coordinate is scaled by 100000, rounded, xored in and multiplied, so
                     // positions equal to 1e-5 yield the same file name and reuse the written GLB.
-                    h = (h ^ (uint)MathF.Round(p.X * 100000)) * 16777619U;
-                    h = (h ^ (uint)MathF.Round(p.Y * 100000)) * 16777619U;
-                    h = (h ^ (uint)MathF.Round(p.Z * 100000)) * 16777619U;
+                    h = unchecked((h ^ (uint)(int)MathF.Round(p.X * 100000)) * 16777619U);
+                    h = unchecked((h ^ (uint)(int)MathF.Round(p.Y * 100000)) * 16777619U);
+                    h = unchecked((h ^ (uint)(int)MathF.Round(p.Z * 100000)) * 16777619U);
                 }
             }
         }
