@@ -236,8 +236,8 @@ public static partial class LocalHttpTransfer
     /// 相手の待ち受け URL へ ZIP を送る。
     public static async Task UploadZipAsync(string uploadUrl, string zipPath, CancellationToken ct)
     {
-        // The 60-second timeout covers the whole request, so a slow transfer of a large ZIP also
-        // fails on it.
+        // The client sets no overall timeout, so a slow transfer of a large ZIP runs until it ends
+        // or ct is cancelled.
         using var client = NewClient();
         await using var fs = File.OpenRead(zipPath);
         using var content = new StreamContent(fs);
@@ -339,7 +339,7 @@ public static partial class LocalHttpTransfer
             await CopyExactAsync(s, Stream.Null, l, ct);
     }
 
-    private static HttpClient NewClient() => new() { Timeout = TimeSpan.FromSeconds(60) };
+    private static HttpClient NewClient() => new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
     private static (TcpListener listener, string url) CreateListener(string endpoint)
     {
