@@ -54,7 +54,10 @@ public static class MakeupCompositeCache
         var path = Path.Combine(directory, FileNameFor(key));
         // The new image is saved before anything is deleted, so a failed save leaves the previous
         // composite in place.
-        await composite.SaveAsync(path, CachePngEncoder, ct);
+        var tempPath = path + ".tmp";
+        try { await composite.SaveAsync(tempPath, CachePngEncoder, ct); }
+        catch { try { File.Delete(tempPath); } catch { } throw; }
+        File.Move(tempPath, path, true);
         // The pattern needs the underscore, so composite.json is never matched and never deleted
         // here.
         foreach (var file in Directory.EnumerateFiles(directory, "composite_*.*"))
