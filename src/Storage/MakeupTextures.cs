@@ -82,6 +82,7 @@ public static class MakeupTextures
         var result = await Task.Run(() => MakeupComposer.Compose(basis, table, setting, strokes), ct);
 
         using var composite = result.Composite;
+        using var specular = result.Specular;
         var compose = Stopwatch.GetTimestamp();
         string output;
         // A setting with no id has no cache folder, so its result gets a unique tick-named file in
@@ -118,7 +119,10 @@ public static class MakeupTextures
         // because with makes a copy.
         var onBody = setting.Layers.Where(l => l.Enabled && l.ApplyToBody).ToArray();
         // The caller owns the returned image and must dispose it.
-        return onBody.Length == 0 ? null : MakeupComposer.Compose(basis512, table, setting with { Layers = onBody }, strokes).Composite;
+        if (onBody.Length == 0) return null;
+        var result = MakeupComposer.Compose(basis512, table, setting with { Layers = onBody }, strokes);
+        result.Specular?.Dispose();
+        return result.Composite;
     }
 
     /// <summary>
