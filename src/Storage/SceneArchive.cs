@@ -754,7 +754,8 @@ public static partial class SceneArchive
             {
                 // The relative path is what follows "private/kind/id/" in the entry name.
                 var same = group.All(e => SameBytes(e, Path.Combine(target, e.FullName.Substring(group.Key.Length + 1))))
-                    && Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories).Count() == group.Count();
+                    && Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories)
+                        .Count(f => key[1] != "user_patterns" || Path.GetFileName(f) == "pattern.png") == group.Count();
                 if (same)
                     AddNote(ImportNoteKind.Same, Str.Zip_NoteSame(label, key[2]));
                 else
