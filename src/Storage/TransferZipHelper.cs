@@ -21,11 +21,14 @@ public static class TransferZipHelper
     public static async Task<string> PackAsync(IReadOnlyList<DataFileItem> items, CancellationToken ct = default)
     {
         Directory.CreateDirectory(AppStoragePaths.ShareArchives);
-        // The name has a timestamp to the second, so two packs in the same second use the same
-        // path.
+        // The name has a timestamp to the second; a numeric suffix is added when that path is
+        // already taken.
+        var stamp = $"{DateTimeOffset.Now:yyyyMMdd_HHmmss}";
         var zipPath = Path.Combine(
             AppStoragePaths.ShareArchives,
-            $"transfer_{DateTimeOffset.Now:yyyyMMdd_HHmmss}.zip");
+            $"transfer_{stamp}.zip");
+        for (var n = 2; File.Exists(zipPath); n++)
+            zipPath = Path.Combine(AppStoragePaths.ShareArchives, $"transfer_{stamp}_{n}.zip");
         // The token is only passed to Task.Run, so it can stop the work before it starts but not
         // partway through the loop.
         await Task.Run(() =>
@@ -95,6 +98,8 @@ public static class TransferZipHelper
         {
             // Cancellation is checked between entries, so files already extracted stay in place.
             if (ct.IsCancellationRequested) break;
+            // Folder entries have no file name; their folders are created when their files are extracted.
+            if (entry.Name.Length == 0) continue;
             var destPath = ResolveDestPath(entry.FullName, entry.Name);
             if (destPath is null) { result.Unknown.Add(entry.Name); continue; }
 

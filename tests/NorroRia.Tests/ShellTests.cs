@@ -187,6 +187,24 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task AReceivedZipWithFolderEntriesIsUnpackedWhole()
+    {
+        VideoTests.Start();
+        var id = "unpack" + Guid.NewGuid().ToString("N")[..8];
+        var zip = Path.Combine(Directory.CreateTempSubdirectory("lan").FullName, "in.zip");
+        using (var z = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            z.CreateEntry($"faces/{id}/");
+            using var w = new StreamWriter(z.CreateEntry($"faces/{id}/faceprint.json").Open());
+            w.Write("{}");
+        }
+        var r = await TransferZipHelper.UnpackAsync(zip, _ => Task.FromResult(OverwriteChoice.AllSkip));
+        Assert.Equal(1, r.Saved);
+        Assert.True(File.Exists(Path.Combine(AppStoragePaths.Faces, id, "faceprint.json")));
+        Directory.Delete(Path.Combine(AppStoragePaths.Faces, id), true);
+    }
+
+    [Fact]
     public void AQrOfTheOtherDirectionIsNamedAsSuch()
     {
         Assert.Equal(Str.Lib_ErrNeedStandbyQr, LocalHttpTransfer.CheckScannedUrl("http://10.0.0.2:8765/download", "upload"));
