@@ -109,7 +109,7 @@ public static class LearnCatalog
         using var doc = JsonDocument.Parse(json,
             new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var root = doc.RootElement;
-        if (!root.TryGetProperty("schema", out var sc) || sc.GetString() != Schema)
+        if (!root.TryGetProperty("schema", out var sc) || sc.ValueKind != JsonValueKind.String || sc.GetString() != Schema)
             problems.Add($"schema が {Schema} でない");
         if (!root.TryGetProperty("learn", out var arr) || arr.ValueKind != JsonValueKind.Array)
         { problems.Add("learn の並びが無い"); return (list, problems); }
@@ -132,10 +132,10 @@ public static class LearnCatalog
             if (actor.Length == 0) problems.Add($"{id} の actor が無い");
             // A missing or non-integer value becomes 0, which is reported but kept; for example,
             // 2.5 fails TryGetInt32 and gives 0.
-            var secs = e.TryGetProperty("seconds", out var n) && n.TryGetInt32(out var v) ? v : 0;
+            var secs = e.TryGetProperty("seconds", out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out var v) ? v : 0;
             if (secs <= 0) problems.Add($"{id} の seconds が無い");
             var sceneEn = S(e, "scene_en");
-            var secsEn = e.TryGetProperty("seconds_en", out var m) && m.TryGetInt32(out var w) ? w : 0;
+            var secsEn = e.TryGetProperty("seconds_en", out var m) && m.ValueKind == JsonValueKind.Number && m.TryGetInt32(out var w) ? w : 0;
             // Required only alongside scene_en, because Seconds reads SecondsEn only in that case.
             if (sceneEn.Length > 0 && secsEn <= 0) problems.Add($"{id} の seconds_en が無い");
             list.Add(new Entry(id, scene, tab, actor,
