@@ -165,7 +165,7 @@ public static partial class SceneBorrow
             done.Clear();
             c = Build(target, source, want, [], done);
         }
-        var doc = JsonDocument.Parse(c.ToJsonString());
+        using var doc = JsonDocument.Parse(c.ToJsonString());
         // Genre is read from the merged result, not from either input.
         var genre = StudioCatalog.GenreOf(doc.RootElement, out _);
         return new(Reorder(c), [.. done.OrderBy(p => p)], notes, genre);
@@ -196,7 +196,7 @@ public static partial class SceneBorrow
             }
             if (ActorCount(target) != ActorCount(source)) notes.Add(Str.Import_ContentActorCount(ActorCount(target), ActorCount(source)));
             // ジャンルは、持ってきた物がやっている方にする。
-            c["genre"] = StudioCatalog.GenreOf(JsonDocument.Parse(source.ToJsonString()).RootElement, out _);
+            using (var sourceDoc = JsonDocument.Parse(source.ToJsonString())) c["genre"] = StudioCatalog.GenreOf(sourceDoc.RootElement, out _);
             done.Add(Part.Content);
             // Parts laid in from the target are not listed; only the parts taken from the source
             // are.
@@ -238,7 +238,7 @@ public static partial class SceneBorrow
         string[] order = ["schema", "genre", "length_s", "set", "set_overrides", "lights", "audio",
             "actors", "camera"];
         var d = new JsonObject();
-        foreach (var k in order.Where(root.ContainsKey)) d[k] = root[k]!.DeepClone();
+        foreach (var k in order.Where(root.ContainsKey)) d[k] = root[k]?.DeepClone();
         // ToList takes a snapshot before the loop.
         foreach (var (k, v) in root.Where(kv => !order.Contains(kv.Key)).ToList()) d[k] = v?.DeepClone();
         return d;
