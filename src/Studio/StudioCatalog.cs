@@ -150,8 +150,10 @@ public static class StudioCatalog
             if (e.TryGetProperty("intro", out var ii) && ii.ValueKind == JsonValueKind.Object)
             {
                 // A missing or non-number seconds value becomes 0.
-                var sec = ii.TryGetProperty("seconds", out var s) && s.ValueKind == JsonValueKind.Number ? s.GetInt32() : 0;
-                var secEn = ii.TryGetProperty("seconds_en", out var se) && se.ValueKind == JsonValueKind.Number ? se.GetInt32() : 0;
+                var sec = ii.TryGetProperty("seconds", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt32(out var sv) ? sv : 0;
+                var secEn = ii.TryGetProperty("seconds_en", out var se) && se.ValueKind == JsonValueKind.Number && se.TryGetInt32(out var sev) ? sev : 0;
+                if (s.ValueKind == JsonValueKind.Number && !s.TryGetInt32(out _)) problems.Add($"{id} の intro の seconds を読めない");
+                if (se.ValueKind == JsonValueKind.Number && !se.TryGetInt32(out _)) problems.Add($"{id} の intro の seconds_en を読めない");
                 intro = new Intro(S(ii, "scene"), T(ii, "name", $"{id}/intro"), sec, S(ii, "scene_en"), secEn);
                 if (intro.SceneJa.Length == 0) problems.Add($"{id} の intro に scene が無い");
                 // seconds_en is only required when an English scene is present; a Japanese-only
@@ -261,9 +263,9 @@ public static class StudioCatalog
         // The field is inserted right after the first '{'. For "{}" this gives "{\n  \"genre\":
         // \"talk\",}", which is only valid because trailing commas are allowed.
         var put = txt[..(i + 1)] + "\n  \"genre\": \"" + g + "\"," + txt[(i + 1)..];
-        // The edited text is parsed again before writing; if it fails to parse, null is returned
-        // and the file is not changed.
-        try { System.Text.Json.Nodes.JsonNode.Parse(put, default, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }); }
+        // The edited text is parsed again before writing; if it fails to parse or its root is not
+        // an object, null is returned and the file is not changed.
+        try { if (System.Text.Json.Nodes.JsonNode.Parse(put, default, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) is not System.Text.Json.Nodes.JsonObject) return null; }
         catch { return null; }
         File.WriteAllText(sceneFile, put);
         return g;
