@@ -49,7 +49,7 @@ public static class ChromeCheck
 		// 撮る頁——3D の頁（makeup・demo）は ATOI_UICHROME_NO3D=1 で外す
 		var pages = nd3
 			? new[] { "home", "actor", "assets", "dataManagement", "settings" }
-			: new[] { "home", "actor", "assets", "dataManagement", "settings", "makeup", "actor", "demo" };
+			: new[] { "home", "actor", "assets", "dataManagement", "settings", "makeup", "demo" };
 		foreach (var path in pages)
 		{
 			var wall = System.Diagnostics.Stopwatch.StartNew();
