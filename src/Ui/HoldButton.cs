@@ -113,6 +113,7 @@ public sealed class HoldButton : ContentView
         // Repeated presses, presses after completion and presses while disabled do nothing.
         if (_down || _fired || !IsEnabled) return;
         _down = true;
+        this.AbortAnimation("holdback");
         _sw.Restart();
         _label.Text = _holdingText;
         Log?.Invoke("押した");
