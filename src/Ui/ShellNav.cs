@@ -34,9 +34,10 @@ public static class ShellNav
 	public static Task GoCoreAsync(string location)
 	{
 		var shell = Shell.Current;
-		// With no current Shell this returns a completed task, so RunAsync reports true although
-		// nothing moved.
-		return shell is null ? Task.CompletedTask : shell.GoToAsync(location);
+		// With no current Shell this returns a faulted task, so RunAsync reports false.
+		return shell is null
+			? Task.FromException(new InvalidOperationException("Shell.Current is null."))
+			: shell.GoToAsync(location);
 	}
 
 	/// <summary>いま並んでいる（待っているものも含む）移りの数。</summary>

@@ -285,6 +285,10 @@ public class ShellHostTests
     }
 
     [Fact]
+    public async Task ANavigationWithNoShellIsReportedAsFailed() =>
+        Assert.False(await NorroRia.Ui.ShellNav.GoAsync("//home", "test"));
+
+    [Fact]
     public void DeletingANeutralFaceFirstWarnsOfTheExpressionsUsingItAndADeclinedWarningKeepsIt()
     {
         string? neutral = null;
