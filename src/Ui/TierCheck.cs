@@ -596,7 +596,7 @@ internal static class TierCheck {
         }
 
         // 動画にするタブ（書き出しのチップ）
-        d.ShowTabForCheck("scene");
+        d.ShowTabForCheck("export");
         await Task.Delay(500);
         // Keys cover the quality ids, the length chip ids "0" to "3", and watermark on/off.
         Dictionary<string, int> chipMin = new(StringComparer.Ordinal) {
