@@ -114,7 +114,7 @@ public static class UserPatternPicker
             // own stream.
             var result = await UserPatternStore.ImportAsync(injected);
             var (memAfter, peakAfter) = ProcessMemory.Read();
-            var picked2 = new Picked(result, copyMs, copyMs + stopwatch.Elapsed.TotalMilliseconds,
+            var picked2 = new Picked(result, copyMs, stopwatch.Elapsed.TotalMilliseconds,
                 memBefore, memAfter, peakBefore, peakAfter);
             Console.WriteLine($"[UserPattern] {tag}：{picked2.Describe()}");
             return picked2;
