@@ -139,7 +139,9 @@ public static class ObjectGraphFile
                 var full = comma > 0 ? aqn.Substring(0, comma) : aqn;
                 t = AppDomain.CurrentDomain.GetAssemblies()
                     .Select(a => a.GetType(full, false))
-                    .FirstOrDefault(x => x is not null);
+                    .FirstOrDefault(x => x is not null)
+                    // 総称の引数の型のアセンブリも、読み込み済みのものから名前で探す。
+                    ?? Type.GetType(aqn, n => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == n.Name), null, false);
             }
             return s_resolved[aqn] = t ?? throw new InvalidDataException("型が見つからない：" + aqn);
         }
