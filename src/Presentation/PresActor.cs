@@ -127,23 +127,26 @@ public static partial class PresActor
                 var (fail, local) = VerifyCore(zipPath, r, staging);
                 if (fail is not null) return fail;
                 int had = 0;
-                foreach (var it in local)
+                lock (PresPack.SharedPrivateLock)
                 {
-                    var d = PresPack.SharedItemDir(it);
-                    if (Directory.Exists(d)) had++; // 指紋が同じ＝中身が同じ
-                    else
+                    foreach (var it in local)
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(d));
-                        // Moves the already verified staged directory, laid out as
-                        // private/kind/id, into place. The parent is created first because
-                        // Directory.Move does not create it.
-                        try { Directory.Move(Path.Combine(staging, "private", it.Kind, it.Id), d); }
-                        catch (IOException) when (Directory.Exists(d)) { had++; } // 指紋が同じ＝中身が同じ
+                        var d = PresPack.SharedItemDir(it);
+                        if (Directory.Exists(d)) had++; // 指紋が同じ＝中身が同じ
+                        else
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(d));
+                            // Moves the already verified staged directory, laid out as
+                            // private/kind/id, into place. The parent is created first because
+                            // Directory.Move does not create it.
+                            try { Directory.Move(Path.Combine(staging, "private", it.Kind, it.Id), d); }
+                            catch (IOException) when (Directory.Exists(d)) { had++; } // 指紋が同じ＝中身が同じ
+                        }
                     }
+                    // Items that were already in the store are registered too, so the scene records
+                    // every item it uses.
+                    PresPack.AddPrivateItems(sceneKey, local);
                 }
-                // Items that were already in the store are registered too, so the scene records
-                // every item it uses.
-                PresPack.AddPrivateItems(sceneKey, local);
                 notes.Add($"演者の私物 {local.Count} 個（うち {had} 個は前から置き場にあった）");
                 return null;
             }

@@ -64,7 +64,7 @@ public static partial class PresPack
     /// Held while private items are moved into the shared store and named in private.json, and
     /// while the store is collected.
     /// </summary>
-    static readonly object SharedPrivateLock = new();
+    internal static readonly object SharedPrivateLock = new();
 
     /// <summary>私物の種類（置き場・受付の棚・scene_id の __private/ と同じ）。</summary>
     public static readonly string[] PrivateKinds = { "faces", "makeup_settings", "sets", "user_patterns" };
