@@ -638,7 +638,7 @@ public sealed partial class StageSetBuilder
         if (RbfxBridge.CreateNode(_name + "Set" + nodeName, out var node) != RbfxApiResult.Ok
             || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
             || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok)
-        { RbfxBridge.DynamicMeshRelease(mesh); error = "StaticModel（err=" + RbfxBridge.GetLastError() + "）"; return false; }
+        { RbfxBridge.DynamicMeshRelease(mesh); error = "StaticModel（err=" + RbfxBridge.GetLastError() + "）"; if (RbfxSceneUtilities.IsHandleValid(node)) { RbfxBridge.DestroyNode(node); } return false; }
         var pos = new RbfxVector3[4];
         for (int i = 0; i < 4; i++) { pos[i] = new RbfxVector3(xyz[i * 3], xyz[i * 3 + 1], xyz[i * 3 + 2]); }
         RbfxBridge.DynamicMeshSetPositions(mesh, pos);
@@ -681,6 +681,7 @@ public sealed partial class StageSetBuilder
             {
                 RbfxBridge.DynamicMeshRelease(topMeshH);
                 _log($"[{_name}] 画面 {placement.Key} の上の板を作れない（めくり方は切り替えだけになる。err={RbfxBridge.GetLastError()}）");
+                if (RbfxSceneUtilities.IsHandleValid(topNodeH)) { RbfxBridge.DestroyNode(topNodeH); }
             }
         }
         // The top plate is not in _parts, so Destroy releases it through this record.
