@@ -43,6 +43,7 @@ public sealed partial class SceneAssembler
             if (shell.Indices.Length == 0) return (true, $"殻 {shell.ItemId}：全部が服の下で描かない{underNote}");
         }
 
+        ulong mesh = 0, node = 0;
         try
         {
             float[]? uv = null;
@@ -61,13 +62,17 @@ public sealed partial class SceneAssembler
             }
             // The || chain stops at the first call that does not return 0 and reports the bridge's
             // last error.
-            if (RbfxBridge.DynamicMeshCreate((uint)shell.VertexCount, shell.Indices, out ulong mesh,
+            if (RbfxBridge.DynamicMeshCreate((uint)shell.VertexCount, shell.Indices, out mesh,
                     uvs: uv) != 0
-                || RbfxBridge.CreateNode($"{_name}Shell{_shells.Count}", out ulong node) != 0
+                || RbfxBridge.CreateNode($"{_name}Shell{_shells.Count}", out node) != 0
                 || RbfxBridge.NodeAttachStaticModel(node, out ulong model) != 0
                 || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != 0
                 || !TrackDrawn(model, false, "殻"))
-                return (false, $"殻を出せない（err={RbfxBridge.GetLastError()}）");
+            {
+                string err = RbfxBridge.GetLastError();
+                ReleaseCardParts(mesh, node);
+                return (false, $"殻を出せない（err={err}）");
+            }
 
             // Opacity decides whether a back copy may be made and how the message describes the
             // shell.
@@ -155,6 +160,7 @@ public sealed partial class SceneAssembler
         catch (Exception ex)
         {
             // Any exception from the bridge or the array work becomes a failure message.
+            if (!_shells.Any(x => x.Mesh == mesh)) ReleaseCardParts(mesh, node);
             return (false, "殻を出せない: " + ex.Message);
         }
     }
