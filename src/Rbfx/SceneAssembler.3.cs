@@ -329,12 +329,14 @@ public sealed partial class SceneAssembler
     {
         // The tuple is (ok, node, mesh, back node, back mesh, front material, back material); on
         // failure everything is 0.
-        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh, uvs) != RbfxApiResult.Ok
-            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxApiResult.Ok
+        ulong mesh = 0, node = 0;
+        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out mesh, uvs) != RbfxApiResult.Ok
+            || RbfxBridge.CreateNode(nodeName, out node) != RbfxApiResult.Ok
             || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
             || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok
             || !TrackDrawn(model, false, "布", mesh))
         {
+            ReleaseCardParts(mesh, node);
             return (false, 0, 0, 0, 0, 0, 0);
         }
 
@@ -413,12 +415,14 @@ public sealed partial class SceneAssembler
     {
         // Same layout as the textured version, but with a flat DefaultGrey material tinted to the
         // given RGB.
-        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh) != RbfxApiResult.Ok
-            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxApiResult.Ok
+        ulong mesh = 0, node = 0;
+        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out mesh) != RbfxApiResult.Ok
+            || RbfxBridge.CreateNode(nodeName, out node) != RbfxApiResult.Ok
             || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
             || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok
             || !TrackDrawn(model, false, "布", mesh))
         {
+            ReleaseCardParts(mesh, node);
             return (false, 0, 0, 0, 0, 0, 0);
         }
 
@@ -518,12 +522,14 @@ public sealed partial class SceneAssembler
         CreateDetailMesh(int verts, uint[] indices, string nodeName, float r, float g, float b,
             float? roughness)
     {
-        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out var mesh) != RbfxApiResult.Ok
-            || RbfxBridge.CreateNode(nodeName, out var node) != RbfxApiResult.Ok
+        ulong mesh = 0, node = 0;
+        if (RbfxBridge.DynamicMeshCreate((uint)verts, indices, out mesh) != RbfxApiResult.Ok
+            || RbfxBridge.CreateNode(nodeName, out node) != RbfxApiResult.Ok
             || RbfxBridge.NodeAttachStaticModel(node, out var model) != RbfxApiResult.Ok
             || RbfxBridge.DynamicMeshAttachToStaticModel(mesh, model) != RbfxApiResult.Ok
             || !TrackDrawn(model, false, "布", mesh))
         {
+            ReleaseCardParts(mesh, node);
             return (false, 0, 0, 0);
         }
 
