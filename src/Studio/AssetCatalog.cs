@@ -149,7 +149,7 @@ public static class AssetCatalog
 
         using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var root = doc.RootElement;
-        if (!root.TryGetProperty("schema", out var sch) || sch.GetString() != Schema)
+        if (!root.TryGetProperty("schema", out var sch) || sch.ValueKind != JsonValueKind.String || sch.GetString() != Schema)
             problems.Add($"schema が {Schema} でない");
         var tags = new Dictionary<string, StudioCatalog.Text>(StringComparer.Ordinal);
         if (root.TryGetProperty("tags", out var tg) && tg.ValueKind == JsonValueKind.Object)

@@ -118,7 +118,7 @@ public static class StudioCatalog
         // Comments and trailing commas are allowed because the bundled file may be hand-edited.
         using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var root = doc.RootElement;
-        if (!root.TryGetProperty("schema", out var sch) || sch.GetString() != Schema)
+        if (!root.TryGetProperty("schema", out var sch) || sch.ValueKind != JsonValueKind.String || sch.GetString() != Schema)
             problems.Add($"schema が {Schema} でない");
         foreach (var e in root.GetProperty("genres").EnumerateArray())
         {
