@@ -115,6 +115,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
                 // Composing runs on the thread pool. The token only stops it from starting; a
                 // compose already running completes and is checked afterwards.
                 var result = await Task.Run(() => MakeupComposer.Compose(basis, table, setting, strokes), ct);
+                using var specular = result.Specular;
                 using (result.Composite)
                 {
                     var t2 = Stopwatch.GetTimestamp();
