@@ -117,6 +117,22 @@ public class HomeTests
         Assert.Equal(new[] { "id「a」が空か重なっている" }, problems);
         Assert.Empty(LearnCatalog.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "studio", "learn.json"))).Problems);
     }
+
+    [Fact]
+    public void AnArraySceneIsNotStampedAndAWordForSecondsLosesNoLesson()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("stamp").FullName, "scene.json");
+        File.WriteAllText(file, """[{"t":1}]""");
+        Assert.Null(StudioCatalog.StampGenre(file, null));
+        Assert.Equal("""[{"t":1}]""", File.ReadAllText(file));
+
+        var (lessons, problems) = LearnCatalog.Parse("""
+            { "schema": "atoi-studio-learn-1", "learn": [
+              { "id": "a", "scene": "s", "actor": "a1", "seconds": "20", "name": { "ja": "x", "en": "x" }, "desc": { "ja": "x", "en": "x" } } ] }
+            """);
+        Assert.Single(lessons);
+        Assert.Equal(new[] { "a の seconds が無い" }, problems);
+    }
 }
 
 /// <summary>
