@@ -52,7 +52,7 @@ public class AppDelegate : MauiUIApplicationDelegate
 	public override bool FinishedLaunching(UIApplication application, NSDictionary? launchOptions)
 	{
 		var ok = base.FinishedLaunching(application, launchOptions);
-		// Tab/矢印キーを macOS 標準フォーカス移動として食われる前に拾う（SYSTEM §3.13.3）
+		// Tab/矢印キーを macOS 標準フォーカス移動として食われる前に拾う
 		NorroRia.Platforms.MacCatalyst.MacPresenterMonitor.Install();
 		return ok;
 	}

@@ -18,8 +18,7 @@ using System.Text.Json.Nodes;
 namespace NorroRia;
 
 /// <summary>
-/// メイク設定の直列化。作業場がこれを書き、常駐ビューアがこれを読む
-/// （契約: 18-e-contract-compile.md §1.3、艤装 §1.2）。
+/// メイク設定の直列化。作業場がこれを書き、常駐ビューアがこれを読む。
 ///
 /// <para>
 /// JSON を自分で組み立てているのは、生成もバイト列も決定的にするため。
@@ -29,7 +28,7 @@ public static class MakeupSettingIo
 {
     static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
 
-    /// <summary>設定 JSON をメモリから読む（破損は例外。黙って既定値に倒さない＝艤装 §4.3）。</summary>
+    /// <summary>設定 JSON をメモリから読む（破損は例外。黙って既定値に倒さない）。</summary>
     public static MakeupSetting Parse(string json)
     {
         // A JSON null root reaches the throw below, while a root of another kind fails earlier,
@@ -205,7 +204,7 @@ public static class MakeupSettingIo
             if (l.CornerFade is { } cf)
                 o["cornerFade"] = new JsonObject { ["width"] = cf.Width, ["min"] = cf.Min };
 
-            // 色調は null が「触らない」。0 とは意味が違う（契約 §4.2、評価の Skin）。
+            // 色調は null が「触らない」。0 とは意味が違う（評価の Skin）。
             if (l.HueShift is { } hu) o["hueShift"] = hu;
             if (l.Saturation is { } sa) o["saturation"] = sa;
             if (l.Brightness is { } br) o["brightness"] = br;
@@ -240,7 +239,7 @@ public static class MakeupSettingIo
     }
 
     /// <summary>
-    /// 筆のマスクを無彩（赤=緑=青）・不透明の PNG として書く（契約 §1.2）。
+    /// 筆のマスクを無彩（赤=緑=青）・不透明の PNG として書く。
     /// </summary>
     public static void WriteStroke(string path, byte[] mask)
     {
@@ -286,7 +285,7 @@ public static class MakeupSettingIo
         return m;
     }
 
-    /// <summary>ストロークマスクの SHA-256 先頭32bit（契約 §1.4）。</summary>
+    /// <summary>ストロークマスクの SHA-256 先頭32bit。</summary>
     public static string ComputeStrokeHash(byte[] mask)
     {
         // The hash covers the raw mask bytes, not the PNG, and keeps the first 4 of 32 digest
@@ -295,7 +294,7 @@ public static class MakeupSettingIo
         return Convert.ToHexString(h, 0, 4).ToLowerInvariant();
     }
 
-    /// <summary>合成キーの一致検査（契約 §1.6）。</summary>
+    /// <summary>合成キーの一致検査。</summary>
     public static string ComputeCacheKey(string faceTexturePath, MakeupSetting setting)
     {
         // The texture's file bytes are followed by the UTF-8 text "composer-v1\n" and ToJson's

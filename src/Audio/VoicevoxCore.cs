@@ -240,7 +240,7 @@ public sealed class VoicevoxCore : IDisposable
         finally { voicevox_string_free(p); }
     }
 
-    /// <summary>AudioQuery の JSON（audio_query_json：表示計画から音響へ写す §4）から WAV。</summary>
+    /// <summary>AudioQuery の JSON（audio_query_json：表示計画から音響へ写す）から WAV。</summary>
     public byte[] Synthesize(string audioQueryJson, uint style)
     {
         Check(voicevox_synthesizer_synthesis(_synthesizer, Utf8(audioQueryJson), style, voicevox_make_default_synthesis_options(), out var len, out var p), "合成");

@@ -8,8 +8,8 @@
 namespace NorroRia.Media;
 
 /// <summary>
-/// ライブ配信用の取り込みエンコード。ui.md §19 の方針どおり、端末のエンコーダを使う:
-/// Android は MediaCodec（H.264 High・AAC-LC。録画の標準設定と一致させる。ui.md §13.3）、
+/// ライブ配信用の取り込みエンコード。端末のエンコーダを使う:
+/// Android は MediaCodec（H.264 High・AAC-LC。録画の標準設定と一致させる）、
 /// dotnet-ios は VideoToolbox への P/Invoke。
 /// アプリとして押し出す送出先（LiveKit）がなく、配信には RTMPS くらいしか口がないため採る（端末側で前例を調べ切れていないので、採用時に再確認する）。
 /// 入力は端末の保存済み制作物の再生と同じ合成中間形式。視点を切るのは録画済みペアーからで、カメラを動かすのではない。

@@ -13,7 +13,7 @@ namespace NorroRia.Motion;
 
 /// <summary>
 /// 人物を椅子や机に座らせる計画を、役者と物の定義から計算する
-/// （言語設計書 §5.1・§5.2：「人物を物の目印に座らせる」s命令）。
+/// （「人物を物の目印に座らせる」s命令）。
 ///
 /// 座らせる先は物の定義の目印だけ見る。目印を一つ選んで、座る点をそこに置く。
 /// </summary>
@@ -54,7 +54,7 @@ public sealed record SitPlan(
         if (!hit.Item.Anchors.TryGetValue(anchor, out var anchorRaw))
             return (null, $"座る指定「{sit}」：物「{key}」に目印「{anchor}」が無い");
 
-        // 言語設計書 §5.2.1：大きさを書かないと、座る先の椅子は人物に合わせて決める。
+        // 大きさを書かないと、座る先の椅子は人物に合わせて決める。
         var placement = hit.Placement;
         if (!placement.SizeWritten)
         {
@@ -68,7 +68,7 @@ public sealed record SitPlan(
     }
 
     /// <summary>
-    /// 言語設計書 §5.2.1：大きさを書いていない物の大きさを、
+    /// 大きさを書いていない物の大きさを、
     /// 人物の大きさとの関係で決める。身長が <see cref="LargeChairFromCm"/> 以上の
     /// 人物は大きい椅子、それ以外は標準。
     /// </summary>

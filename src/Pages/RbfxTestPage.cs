@@ -556,7 +556,7 @@ public partial class RbfxTestPage
     }
 
     // ============================================================
-    // 布シミュレーション（Phase 5a: 矩形固定端、Phase 5b: 骨アタッチ＋カプセル衝突回避）
+    // 布シミュレーション（矩形固定端、骨アタッチ＋カプセル衝突回避）
     // ============================================================
     private void ClothTestButton_Clicked(object sender, EventArgs e)
     {

@@ -242,7 +242,7 @@ public static class AssetDownloads
     public static Installed? Find(string kind, string id) => ReadInstalled().List.FirstOrDefault(a => a.Kind == kind && a.Id == id);
     public static int SeenVersion => ReadInstalled().Seen;
 
-    /// <summary>作りかけの資産と落としかけを消す。（§11.8-6）</summary>
+    /// <summary>作りかけの資産と落としかけを消す。</summary>
     public static int CleanUpLeftovers() => CleanUpLeftovers(parts: true);
 
     /// <summary>
@@ -313,7 +313,7 @@ public static class AssetDownloads
         // The no-cache request headers ask caches along the way not to serve a stale head.json or
         // index.
         using var resp = (await PresFetch.SendAsync(HttpMethod.Get, url, h =>
-        {   // 古い目録の取り違えを避ける（§9.6）。
+        {   // 古い目録の取り違えを避ける。
             h.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
             h.Pragma.ParseAdd("no-cache");
         }, ct)).Resp;
@@ -418,7 +418,7 @@ public static class AssetDownloads
             Last = idx with { SignText = vr.Info.Text };
             LastError = null;
 
-            // 見た版の印を上げる（§11.8-3）。
+            // 見た版の印を上げる。
             var (seenBefore, list) = ReadInstalled();
             // index_seen only ever goes up here; it is written even when nothing is installed, so
             // later refreshes refuse older indexes.
@@ -469,7 +469,7 @@ public static class AssetDownloads
             // Defaults of 0 and -1 make a missing version or size fail the checks below.
             var ver = a["version"] is JsonValue v1 && v1.TryGetValue<int>(out var v1n) ? v1n : 0;
             var size = a["size"] is JsonValue v2 && v2.TryGetValue<long>(out var v2n) ? v2n : -1;
-            // 壊れた見出しで全滅させない（§11.8-5 / §11.6-3）。
+            // 壊れた見出しで全滅させない。
             if (!Kinds.Contains(kind)) { skipped.Add(kind + "/" + id + "：この版のアプリが知らない種類"); continue; }
             // The sha256 is only length-checked here and lowercased at construction, so uppercase
             // hex still matches the lowercase hash computed at install.
@@ -484,7 +484,7 @@ public static class AssetDownloads
             var desc = a["desc"] as JsonObject;
             // Descriptions pass through CleanDesc; a missing language gives "".
             string D(string lang) => desc?[lang] is JsonValue v && v.TryGetValue<string>(out var s) ? CleanDesc(s) : "";
-            // 画は表示だけ。壊れていたら画だけ読み飛ばす（§10.1-6）。
+            // 画は表示だけ。壊れていたら画だけ読み飛ばす。
             var preview = ParsePreview(a["preview"], S(a, "file"), out var pvIssue);
             if (pvIssue != null) Console.WriteLine($"[AssetDl] 画だけ読み飛ばし {kind}/{id}：{pvIssue}");
             // A missing Japanese name falls back to the id, any tier except "paid" becomes "free",
@@ -517,7 +517,7 @@ public static class AssetDownloads
         return string.Concat(runes.Take(DescMaxChars).Select(r => r.ToString()));
     }
 
-    /// <summary>preview はそろうか無いか。壊れていたら画だけ作らない（壊れた目録で画面が崩れない。§10.1-6）。</summary>
+    /// <summary>preview はそろうか無いか。壊れていたら画だけ作らない（壊れた目録で画面が崩れない）。</summary>
     internal static PreviewSet? ParsePreview(JsonNode? node, string zipFile, out string? problem)
     {
         // No preview gives null with no problem. A malformed preview gives null with a problem,
@@ -574,7 +574,7 @@ public static class AssetDownloads
     // ── 画のキャッシュ ──────────────────────────────────────────────
 
     /// <summary>JPEG の見出しから縦横を取る。読めなければ null。
-    /// 拡張子だけで信じない（§10.1-6）。</summary>
+    /// 拡張子だけで信じない。</summary>
     internal static (int W, int H)? JpegSize(ReadOnlySpan<byte> b)
     {
         // The file must start with the JPEG start-of-image marker. The walk then goes segment by
@@ -742,7 +742,7 @@ public static class AssetDownloads
     public static Task<Outcome> InstallAsync(Entry e, IProgress<PresFetch.Progress>? progress = null,
         CancellationToken ct = default) => Task.Run(() => InstallCoreAsync(e, progress, ct), CancellationToken.None);
 
-    /// <summary>確かめのための仕掛け：ファイルを移す直前に失敗させる（§11.8-2）。</summary>
+    /// <summary>確かめのための仕掛け：ファイルを移す直前に失敗させる。</summary>
     internal static bool FailBeforeCommitForCheck { get; set; }
 
     /// <summary>
@@ -772,7 +772,7 @@ public static class AssetDownloads
             { DeleteQuietly(); return Nope(r.Code ?? r.Outcome.ToString().ToLowerInvariant(), r.Message ?? "落とせませんでした"); }
             Console.WriteLine($"[AssetDl] 落とした {e.Key} 版 {e.Version}：{r.Bytes} バイト・試し {r.Attempts}・続きから {r.Resumes}・{r.Ms} ms");
 
-            // 大きさと中身の sha で確かめてから開く（§9.14）
+            // 大きさと中身の sha で確かめてから開く
             string sha;
             // The whole file is hashed before the zip is opened; a mismatch in size or hash
             // deletes the part file.
@@ -783,14 +783,14 @@ public static class AssetDownloads
             { DeleteQuietly(); return Nope("hash", $"落とした物が目録と合いません（{dlSize} バイト・SHA-256 {sha[..16]}…、" +
                 $"目録は {e.Size} バイト・{e.Sha256[..16]}…）。入れません"); }
 
-            // 前の作りかけをここでも片付ける（§11.8-6）。
+            // 前の作りかけをここでも片付ける。
             CleanUpLeftovers(parts: false);
             // A fresh random folder for each install; CleanUpLeftovers clears older ones.
             staging = Path.Combine(Staging, Guid.NewGuid().ToString("N")[..12]);
             Directory.CreateDirectory(staging);
             using (var zip = ZipFile.OpenRead(part))
             {
-                // 入っているものが asset.json の files と完全に一致しているか（知らないファイルは無い・足りないのも無い。§11.1-3）
+                // 入っているものが asset.json の files と完全に一致しているか（知らないファイルは無い・足りないのも無い）
                 var map = new Dictionary<string, ZipArchiveEntry>(StringComparer.Ordinal);
                 // Directory entries are skipped. Every file name must pass SafeName and appear
                 // only once, or the install stops.
@@ -856,11 +856,11 @@ public static class AssetDownloads
                     await src.CopyToAsync(outf, ct);
             }
 
-            // 入る中身がアプリの決まりに合うか（動きは書式どおり・セットは中の資産も全部揃うか。§11.4-3、§9.3-5）
+            // 入る中身がアプリの決まりに合うか（動きは書式どおり・セットは中の資産も全部揃うか）
             var bad = CheckPayload(e, staging);
             if (bad != null) return Nope("payload", bad);
 
-            // 版の部屋に置いてから印を上げる（§11.8-2）。
+            // 版の部屋に置いてから印を上げる。
             if (FailBeforeCommitForCheck)
             { FailBeforeCommitForCheck = false; throw new IOException("確かめのためにわざと止めた（移す前）"); }
             // The folder name is v<version>-<first 8 hex of sha>. An existing folder of the same
@@ -988,7 +988,7 @@ public static class AssetDownloads
         return name.Split('/').All(s => s.Length > 0 && s != "." && s != ".." && !s.Any(c => c < 0x20 || ":*?\"<>|".Contains(c)));
     }
 
-    /// <summary>動きは動きの読み込みで、セットはセットの読み込みで通す（書式が違えば入らない。§11.4-3、§9.3）。</summary>
+    /// <summary>動きは動きの読み込みで、セットはセットの読み込みで通す（書式が違えば入らない）。</summary>
     private static string? CheckPayload(Entry e, string dir)
     {
         // Any exception from a loader becomes a message, so a broken payload fails the install
@@ -1031,7 +1031,7 @@ public static class AssetDownloads
         catch (Exception ex) { return "中身を読めません（" + ex.Message + "）"; }
     }
 
-    /// <summary>set.json と、そこから参照されるファイル・道具を確かめる。（§11.4-3、§9.3-5）</summary>
+    /// <summary>set.json と、そこから参照されるファイル・道具を確かめる。</summary>
     internal static string? CheckSetPayload(string id, string dir)
     {
         try

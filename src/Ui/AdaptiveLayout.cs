@@ -6,7 +6,7 @@ using Microsoft.Maui.Controls;
 
 namespace NorroRia.Ui;
 
-/// <summary>左パネルの幅をウィンドウ幅から決める純粋関数（#331。Android 等の長辺 756pt 未満の端末で
+/// <summary>左パネルの幅をウィンドウ幅から決める純粋関数（Android 等の長辺 756pt 未満の端末で
 /// 左 320 固定がメイン列を 0px に潰していた事の是正）。ウィンドウは回転・画面分割等で
 /// いつでも変わるので、画面遷移時の一回きりではなく SizeChanged の度に呼ぶ。</summary>
 internal static class AdaptiveLayout

@@ -6,7 +6,7 @@
 namespace NorroRia.Utilities;
 
 /// <summary>
-/// 一時ファイルに全体を書いてから置き換えるための道具（SYSTEM §7.14）。
+/// 一時ファイルに全体を書いてから置き換えるための道具。
 /// </summary>
 public static class AtomicFile
 {
