@@ -12,12 +12,12 @@ using Microsoft.Maui.Storage;
 namespace NorroRia.Appearance;
 
 /// <summary>
-/// 外見の品目（#121）：定義（部材の組み）の目録を、アプリ同梱の資源（<c>appearance/</c>）から読む。
+/// 外見の品目：定義（部材の組み）の目録を、アプリ同梱の資源（<c>appearance/</c>）から読む。
 ///
-/// #118（決定）の問は「どちらが正か」だった——外側が正／定義が正の二択で同じ形を行き来していた。
+/// 問は「どちらが正か」だった——外側が正／定義が正の二択で同じ形を行き来していた。
 /// 目録はそれに答える：頭装飾の定義は 資源 にある。アプリはその器と使い方を持つ
-/// （#120、<see cref="AppearanceItem"/> が器）。定義が無い品目は、
-/// 正当な空集合として none に戻る——静かな判定（server#176 の原則）。
+/// （<see cref="AppearanceItem"/> が器）。定義が無い品目は、
+/// 正当な空集合として none に戻る——静かな判定。
 /// </summary>
 public sealed class AppearanceItemCatalog
 {

@@ -104,7 +104,7 @@ public sealed record RigidSpec(string Bone, string Generate, string Glb, RigidFi
                 JNum(temple, "hinge_back_cm", 0.5), JNum(temple, "ear_rest_up_cm", 3.0),
                 JNum(temple, "drop_cm", 2.5), JNum(temple, "beyond_ear_cm", 1.0),
                 Math.Max(4, (int)JNum(g, "tube_sides", 8)), pads,
-                // 形の数字（〈前カメラの形に合わせて〉調整 AToISim#156）。taper は末広、
+                // 形の数字（〈前カメラの形に合わせて〉調整）。taper は末広、
                 // corner_lift_cm は上のエッジの揚がり（中央 0＝据え置き）。
                 Math.Clamp(JNum(lens, "taper", 0.0), -0.4, 0.4),
                 Math.Max(0, JNum(lens, "corner_lift_cm", 0.0)),
@@ -121,8 +121,8 @@ public sealed record RigidSpec(string Bone, string Generate, string Glb, RigidFi
             // accepted.
             throw new FormatException($"品目 {id} の model.generate「{generate}」は知らない（glasses だけ）");
         }
-        // 付属アセット（#39 剛体の外部モデル化）。glb があれば外部モデルとして頭部に載る。
-        // 名前付きマテリアル ＝ AToI の定義色（NorroRia#1 決定）。
+        // 付属アセット（剛体の外部モデル化）。glb があれば外部モデルとして頭部に載る。
+        // 名前付きマテリアル ＝ AToI の定義色。
         RigidModelSpec? rigidModel = null;
         HairHideSpec? hair = null;
         // Hair hiding is read only together with an external model, so a hair block on a
@@ -140,7 +140,7 @@ public sealed record RigidSpec(string Bone, string Generate, string Glb, RigidFi
             var off = offArr != null && offArr.Count >= 3
                 ? offArr.Select(x => ShellSpec.Number(x, 0)).ToArray()
                 : new[] { 0.0, 0.0, 0.0 };
-            // 素材色の名前継ぎ（#39）。parts の部材名 → 定義色（部材の material から読む）。
+            // 素材色の名前継ぎ。parts の部材名 → 定義色（部材の material から読む）。
             var mats = new Dictionary<string, ShellMaterial>(StringComparer.Ordinal);
             // Part names are matched ordinally, so case matters; parts without a material object
             // are skipped.
