@@ -2,11 +2,12 @@
  * Holds the state and helper methods for several garment bake steps. One set tucks an inner
  * garment's frames under an outer or arm mesh with TuckInside.Apply and hides hems with
  * HideUnder.Apply. Others sort points into angle buckets around a centre and rank bones by name
- * prefix. fgz smooths vertices around creased triangle pairs frame by frame, fhc and fhd find mesh
- * edges that pass through triangles, and fhj reruns the hanging-bone simulation to check that it
- * repeats. The classes reach each other's fields by reference: fhd reads fhc's arrays, fhe reads
- * fhd's skip distance, and fgo reaches results through fgk.avyo. Parallel work keeps per-thread
- * totals and merges them with Interlocked adds.
+ * prefix. CreaseRelax smooths vertices around creased triangle pairs frame by frame, fhc and fhd
+ * find mesh edges that pass through triangles, and fhj reruns the hanging-bone simulation to check
+ * that it repeats. The classes reach each other's fields by reference: fhd reads fhc's arrays,
+ * SkipNearTest reads fhd's skip distance, and HemHidePass reaches results through
+ * FrameTuckPass.layering. Parallel work keeps per-thread totals and merges them with Interlocked
+ * adds.
  */
 #nullable enable
 using System;
@@ -27,18 +28,19 @@ namespace NorroRia.Bake
         {
             /// <summary>
             /// Passes this garment's current result as the inner bake and the arm bake with its
-            /// face mask as the outer one. By the parameter order of avyp below, the rim reach is
-            /// 100, only vertices flagged in sleeve may move, and no hem height limit applies.
+            /// face mask as the outer one. By the parameter order of TuckFramesAsync below, the rim
+            /// reach is 100, only vertices flagged in sleeve may move, and no hem height limit
+            /// applies.
             /// </summary>
-            internal TuckInside.Result avyc() => TuckInside.Apply(avxz.avxv.result[id],
+            internal TuckInside.Result PushSleeveOut() => TuckInside.Apply(avxz.avxv.result[id],
                 avxz.armBake, avxz.allArm, ArmPushCm, 3, ArmReachCm, 100f,
                 null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false);
 
             /// <summary>
-            /// Makes exactly the same call as avyc, so both return equivalent results for the same
-            /// state.
+            /// Makes exactly the same call as PushSleeveOut, so both return equivalent results for the
+            /// same state.
             /// </summary>
-            internal TuckInside.Result avyd() => TuckInside.Apply(avxz.avxv.result[id],
+            internal TuckInside.Result PushSleeveOutAgain() => TuckInside.Apply(avxz.avxv.result[id],
                 avxz.armBake, avxz.allArm, ArmPushCm, 3, ArmReachCm, 100f,
                 null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false);
 
@@ -47,26 +49,26 @@ namespace NorroRia.Bake
             /// with Verts=1000, from=10 and cnt=5, it takes floats 30000 to 44999. Dt and Indices
             /// are kept.
             /// </summary>
-            internal BakeData avye(BakeData b) => new BakeData(
+            internal BakeData FrameWindow(BakeData b) => new BakeData(
                 b.Positions.AsSpan(from * b.Verts * 3, cnt * b.Verts * 3).ToArray(), cnt, 0, b.Verts, b.Dt, b.Indices);
         }
 
-        sealed class fgk
+        sealed class FrameTuckPass
         {
             /// <summary>
             /// Grows only when a tuck actually runs. Skipped or failed calls add nothing.
             /// </summary>
             public int tuckFrames;
-            public fgb avyo = null!;
+            public fgb layering = null!;
 
-            internal async Task<BakeData> avyp(BakeData innerBake, BakeData outerBake, bool[] outerFace,
+            internal async Task<BakeData> TuckFramesAsync(BakeData innerBake, BakeData outerBake, bool[] outerFace,
                 float rimReach = 1.5f, bool[]? movable = null, float hemBelow = float.PositiveInfinity)
             {
                 // With the variable set to "1", the input bake is returned unchanged and no frames
                 // are counted.
                 if (Environment.GetEnvironmentVariable("ATOI_LIGHT_NOFRAMETUCK") == "1") return innerBake;
                 // Runs on the thread pool so the caller can await it. Only the rim reach, the
-                // movable mask and the hem limit differ from the fixed arguments used by avyc.
+                // movable mask and the hem limit differ from the fixed arguments used by PushSleeveOut.
                 var r = await Task.Run(() => TuckInside.Apply(innerBake, outerBake, outerFace,
                     0.5f, 3, 6f, rimReach,
                     null, movable, 12, 0, null, hemBelow, 0, null, false, false));
@@ -75,22 +77,22 @@ namespace NorroRia.Bake
             }
         }
 
-        sealed class fgo
+        sealed class HemHidePass
         {
             public string id = null!;
-            public fgk avyw = null!;
+            public FrameTuckPass tuckPass = null!;
 
             /// <summary>
             /// Looks up both this garment's result and the outer garment's result by id in
-            /// avyo.result, so both must already be stored there.
+            /// layering.result, so both must already be stored there.
             /// </summary>
-            internal HideUnder.Result avyx() => HideUnder.Apply(
-                avyw.avyo.result[id], avyw.avyo.result[avyw.avyo.outer.Input.GarmentId],
+            internal HideUnder.Result HideUnderOuter() => HideUnder.Apply(
+                tuckPass.layering.result[id], tuckPass.layering.result[tuckPass.layering.outer.Input.GarmentId],
                 10, 3f, 8f, 3f,
                 false, 60, null, null, false, null);
         }
 
-        sealed class fgp
+        sealed class AngleBuckets
         {
             public float oz, ox;
             public int[] buckets = null!;
@@ -102,31 +104,31 @@ namespace NorroRia.Bake
             /// lands in bucket 90, and one on +z lands in bucket 135. The double modulo turns
             /// exactly 180 into 0 and keeps the result non-negative.
             /// </summary>
-            internal int avyy(float x, float z)
+            internal int BucketOf(float x, float z)
                 => ((int)Math.Floor((Math.Atan2(z - oz, x - ox) + Math.PI) / (2 * Math.PI) * 180d) % 180 + 180) % 180;
 
             /// <summary>
             /// Returns null for an empty bucket so callers can skip it. Otherwise the label gives
             /// the point count and the bucket's Y range with at most one decimal.
             /// </summary>
-            internal string? avyz(string nm, int k) => buckets[k] == 0 ? null
+            internal string? BucketLabel(string nm, int k) => buckets[k] == 0 ? null
                 : $"{nm}cm {buckets[k]} 点 裾から{bucketY[k].lo:0.#}〜{bucketY[k].hi:0.#}cm";
         }
 
-        sealed class fgu
+        sealed class BoneRanking
         {
             public bool[] torso = null!;
             public string[] boneNames = null!;
-            public Func<int, bool>? avzd;
+            public Func<int, bool>? isTorsoCached;
 
-            internal bool avze(int j) => torso[j];
+            internal bool IsTorso(int j) => torso[j];
 
             /// <summary>
             /// Ranks a bone by name: 0 upper arm, 1 lower arm or any name containing "_bone", 2
             /// chest, 3 spine, 4 for anything else or an index past boneNames. Checks run in order,
             /// so "Chest_bone" gets 1.
             /// </summary>
-            internal int avzf(int b)
+            internal int RankOf(int b)
             {
                 string n = b < boneNames.Length ? boneNames[b] : "";
                 if (n.StartsWith("Upper_arm", StringComparison.Ordinal)) return 0;
@@ -138,7 +140,7 @@ namespace NorroRia.Bake
             }
         }
 
-        sealed class fgz
+        sealed class CreaseRelax
         {
             public uint[] tris = null!;
             public float[] rest = null!;
@@ -156,7 +158,7 @@ namespace NorroRia.Bake
             /// Returns the unit normal of triangle t from flat xyz data. A near-zero-area triangle
             /// gives the zero vector, so its dot product with any normal is 0.
             /// </summary>
-            internal Vector3 avzq(ReadOnlySpan<float> p, int t)
+            internal Vector3 UnitNormal(ReadOnlySpan<float> p, int t)
             {
                 int a = (int)tris[t * 3], b = (int)tris[t * 3 + 1], c = (int)tris[t * 3 + 2];
                 var pa = new Vector3(p[a * 3], p[a * 3 + 1], p[a * 3 + 2]);
@@ -170,14 +172,14 @@ namespace NorroRia.Bake
             /// True when the two triangles' rest normals are closer than the angle whose cosine is
             /// cosRest.
             /// </summary>
-            internal bool avzr((int, int) pr)
-                => Vector3.Dot(avzq(rest, pr.Item1), avzq(rest, pr.Item2)) > cosRest;
+            internal bool FlatAtRest((int, int) pr)
+                => Vector3.Dot(UnitNormal(rest, pr.Item1), UnitNormal(rest, pr.Item2)) > cosRest;
 
             /// <summary>
             /// Acts as the body of a parallel loop over frames with a per-thread (frames, edges)
             /// total. It smooths frame f in place inside bake.Positions.
             /// </summary>
-            internal (int, long) avzs(int f, ParallelLoopState loopState, (int fr, long ed) acc)
+            internal (int, long) RelaxFrame(int f, ParallelLoopState loopState, (int fr, long ed) acc)
             {
                 var p = bake.Positions.AsSpan(f * n * 3, n * 3);
                 bool[]? hit = null;
@@ -186,7 +188,7 @@ namespace NorroRia.Bake
                 {
                     // A pair counts as creased when its normals' dot product falls below cosOn.
                     // For example, cosOn=0.5 flags pairs bent more than 60 degrees.
-                    if (Vector3.Dot(avzq(p, t1), avzq(p, t2)) >= cosOn) continue;
+                    if (Vector3.Dot(UnitNormal(p, t1), UnitNormal(p, t2)) >= cosOn) continue;
                     // Allocated only on the first crease, so a frame without creases returns the
                     // total unchanged and is not counted.
                     hit ??= new bool[n];
@@ -237,7 +239,7 @@ namespace NorroRia.Bake
             /// Merges one thread's totals once it finishes. The Interlocked adds keep concurrent
             /// merges from losing counts.
             /// </summary>
-            internal void avzt((int, long) acc)
+            internal void AddTotals((int, long) acc)
             {
                 Interlocked.Add(ref frames, acc.Item1);
                 Interlocked.Add(ref edges, acc.Item2);
@@ -336,15 +338,15 @@ namespace NorroRia.Bake
             }
         }
 
-        sealed class fhe
+        sealed class SkipNearTest
         {
             public Vector3 hp;
-            public LightGarments.fhd awac = null!;
+            public LightGarments.fhd edgeScan = null!;
 
             /// <summary>
             /// Applies the same height test as the skipNear check in awab to a single point.
             /// </summary>
-            internal bool awad(Vector3 q) => hp.Y < q.Y + awac.awaa.skipCm;
+            internal bool IsBelowSkip(Vector3 q) => hp.Y < q.Y + edgeScan.awaa.skipCm;
         }
 
         sealed class fhj
@@ -356,7 +358,7 @@ namespace NorroRia.Bake
             public float[] rest = null!;
             public CultureInfo inv = null!;
             public string[] par = null!;
-            public Action<int>? awaf;
+            public Action<int>? parallelSlot;
 
             /// <summary>
             /// Reruns hb.Apply count times on fresh copies of input, each with a new recorder.
@@ -394,12 +396,12 @@ namespace NorroRia.Bake
             /// Creates the per-index delegate on first use. Each index writes only its own slot in
             /// par.
             /// </summary>
-            internal ParallelLoopResult awai() => Parallel.For(0, par.Length, awaf ??= awaj);
+            internal ParallelLoopResult awai() => Parallel.For(0, par.Length, parallelSlot ??= RunParallelSlot);
 
             /// <summary>
             /// Each parallel worker runs half of HangRepeat, but at least once.
             /// </summary>
-            internal void awaj(int i) => par[i] = awag($"並列{i}", Math.Max(1, HangRepeat / 2));
+            internal void RunParallelSlot(int i) => par[i] = awag($"並列{i}", Math.Max(1, HangRepeat / 2));
         }
     }
 }

@@ -367,7 +367,7 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, IChromePag
         var greenMat = CreateSolidMaterial(0f, 1f, 0f);
 
         var handles = new List<ulong>();
-        var nyaws = _extractedTorso.WarpAnchors;
+        var anchors = _extractedTorso.WarpAnchors;
         int placed = 0;
 
         foreach (var name in new[] { "hip", "waist", "underbust", "bust" })
@@ -375,7 +375,7 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, IChromePag
             if (!_extractedTorso.Landmarks.TryGetValue(name, out var lm)) continue;
             // The landmark T is a fraction between ankle and neck. For example ankle 8, neck 148
             // and T 0.5 give y = 78 cm.
-            var y = nyaws.AnkleYCm + lm.T * (nyaws.NeckYCm - nyaws.AnkleYCm);
+            var y = anchors.AnkleYCm + lm.T * (anchors.NeckYCm - anchors.AnkleYCm);
 
             // Each slice can return several closed loops of (X, Z) points at height y. Every loop
             // is drawn.
