@@ -76,7 +76,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                 }
                 // A particle is skipped when its row has no body vertex near the midline or when
                 // its z is more than 0.5 above that row's minimum body z.
-                if (!bodyZByRow.TryGetValue((int)Math.Floor((double)particle.Y), out double bodyZ) || particle.Z > bodyZ + 0.5)
+                if (!bodyZByRow.TryGetValue((int)Math.Floor(particle.Y), out double bodyZ) || particle.Z > bodyZ + 0.5)
                 {
                     continue;
                 }
