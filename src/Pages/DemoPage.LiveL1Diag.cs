@@ -21,7 +21,7 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage {
   /// <summary>
-  /// ライブ L-1：記録を読み、写して育つ身体を当てて、実時間で再生し、書き出して量る。
+  /// ライブ：記録を読み、写して育つ身体を当てて、実時間で再生し、書き出して量る。
   ///   環境変数：ATOI_LIVE_REC＝記録される .atoilive／
   ///             ATOI_SCENE＝場面の綴じを開く（既定 live_l1_stage）／
   ///             ATOI_EXPORT_TO＝書き出しの長さ・未設定なら記録の長さ／

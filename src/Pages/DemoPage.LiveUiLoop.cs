@@ -1,5 +1,5 @@
 /*
- * Runs the F-1 live test `reps` times against a peer, and each run is stopped in the mode picked
+ * Runs the live test `reps` times against a peer, and each run is stopped in the mode picked
  * for it: mac (hold from this side), esc (key) or phone (wait for the peer). Each run starts a
  * receive with `LiveRecvUiAsync`, then polls `_ln` and `ln.Recv` until the port is open and
  * connected. It checks that a short hold does not stop the run and measures the time from stop to
@@ -21,7 +21,7 @@ namespace NorroRia.Pages;
 public partial class DemoPage: NorroRia.Rbfx.RbfxHostPage
 {
     // ============================================================
-    //  F-1 をくり返す（止め方＝mac／phone／esc を順に使う）
+    //  ライブの試しをくり返す（止め方＝mac／phone／esc を順に使う）
     //  mac＝こちらで押して止める／phone＝相手が止めるのを待つ（来なければこちらで止める）
     //  esc＝キーで止める
     //  成功の目安：止めた側が合う・止めてから 1 秒以内に閉じる・閉じた番号につなげない・

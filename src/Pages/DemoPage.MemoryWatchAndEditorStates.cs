@@ -15,7 +15,7 @@ using Microsoft.Maui.Controls;
 namespace NorroRia.Pages;
 
 /// <summary>
-/// Step 3 — scene, cut, camera, HDRI.
+/// Scene, cut, camera, HDRI.
 /// </summary>
 public partial class DemoPage : RbfxHostPage
 {

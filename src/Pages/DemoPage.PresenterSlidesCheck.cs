@@ -2,7 +2,7 @@
  * Runs a scripted self-check of presenter-driven slides. It drives the scene clock and sends
  * simulated Next and Previous commands, and it uses a MotionProbe to sample bone motion so paused
  * and resumed playback can be compared against an unpaused baseline. Results are tallied
- * separately: Check covers the core path and Have covers the P-2b hint, counter and smoothness
+ * separately: Check covers the core path and Have covers the hint, counter and smoothness
  * items. The steps share page state and must run in order, because later expectations are computed
  * from where earlier steps left the clock. A finally block restores manual mode.
  */
@@ -29,7 +29,7 @@ public partial class DemoPage : RbfxHostPage
         _presenterLog = [];
         _motionProbe = new MotionProbe();
         int ok = 0, ng = 0;
-        // Check counts into ok/ng. Have below counts into hok/hng so the P-2b summary is logged
+        // Check counts into ok/ng. Have below counts into hok/hng so the hint summary is logged
         // separately.
         void Check(bool pass, string message) { if (pass) ok++; else ng++; Log($"[Slides] {(pass ? "OK" : "NG")} {message}"); }
         int hok = 0, hng = 0;
@@ -65,7 +65,7 @@ public partial class DemoPage : RbfxHostPage
             double plainMax = _motionProbe.MaxCm, plainMaxSpeed = _motionProbe.MaxSpeed;
             Log(string.Create(SlidesInv, $"[Slides] 待たずに流した {wait.Start:0.000} 秒から 0.7 秒：1 コマの動きの最大 {plainMax:0.00}cm・速さの最大 {plainMaxSpeed:0}cm/秒"));
 
-            // いまの持ち方（P-2）：待つめくりの手前で止まり、次へで据えて進む
+            // いまの持ち方：待つめくりの手前で止まり、次へで据えて進む
             _running = false; PauseAudio();
             _slideManual = true;
             PresenterReset(); _clock = Math.Max(0, wait.Start!.Value - 1); StartRunning();
@@ -123,7 +123,7 @@ public partial class DemoPage : RbfxHostPage
             Check(!_running && Math.Abs(_clock - expectedPrevious) < 0.000001,
                 string.Create(SlidesInv, $"前へで {expectedPrevious:0.000} 秒（スライドの頭）へ戻って止まった（前 {before:0.000} 秒）"));
 
-            // 止まった後の次へも、めくって流れる（P-2）
+            // 止まった後の次へも、めくって流れる
             PresenterInput.Raise(PresenterInput.Command.Next, "check");
             await Task.Delay(1500);
             Check(_running && _clock > expectedPrevious, string.Create(SlidesInv, $"止まった後の次へで流れた（{_clock:0.000} 秒）"));
@@ -148,7 +148,7 @@ public partial class DemoPage : RbfxHostPage
 
             _running = false; PauseAudio(); PresenterReset();
             Log($"[Slides] 手でめくる道の確かめ：OK {ok}・NG {ng}（受けた入力 {string.Join("・", _presenterLog)}）");
-            // These closing hint checks report through Have, so they are included in the P-2b
+            // These closing hint checks report through Have, so they are included in the hint
             // totals logged next.
             await HintCheckLastAndPopupAsync(hintDir, Have);
             Log($"[Slides] めくりの分かりやすさ（P-2b）の確かめ：OK {hok}・NG {hng}（画 {hintDir}）");

@@ -23,7 +23,7 @@ namespace NorroRia.Pages;
 /// </summary>
 public partial class DemoPage : RbfxHostPage
 {
-    #region 向きを替えても画面が壊れないかを見る（#143 の再発見張り）
+    #region 向きを替えても画面が壊れないかを見る
 
     /// <summary>
     /// 端末の向きを替えて、ヘアと衣装のタブ・板が画面からはみ出さないかを見る。
@@ -77,7 +77,7 @@ public partial class DemoPage : RbfxHostPage
     }
     #endregion
 
-    #region 待つ間の札とスライド送りを見る（#147 の再発見張り）
+    #region 待つ間の札とスライド送りを見る
 
     /// <summary>
     /// 待つ間に札が出ていること、枚数とスライド送りが出ていることを見る。
