@@ -189,40 +189,38 @@ namespace NorroRia.Pages
 			// 向きを変える：単発の回る振りクリップ群を読む
 			float rsL = _scene.RootOffsetScale;
 			bool noGo = Environment.GetEnvironmentVariable("EVSALIA_BLOCKING_NO_GO") == "1";
-			var clips0 = _motions;
 			// Each turn_step_ clip lacking readable JSON or a blocking_turn block is skipped.
 			// Missing optional fields default to stand, phase 0, no lead or tail time, and speed
 			// "normal".
-			foreach (var mi in clips0.Where(m => m.Name.StartsWith("turn_step_", StringComparison.Ordinal)))
+			foreach (var mi in _motions.Where(m => m.Name.StartsWith("turn_step_", StringComparison.Ordinal)))
 			{
 				var tj = await Motion.MotionLibrary.TryReadTextAsync(mi.Name + ".motion.json");
 				if (tj is null || JsonNode.Parse(tj) is not JsonObject trj || trj["blocking_turn"] is not JsonObject bk) continue;
 				turns.Add(new NorroRia.Motion.Blocking.TurnClip(mi.Name,
-					(double)bk["angle_deg"]!.GetValue<double>(), (double)trj["length_s"]!.GetValue<double>(),
-					(int)bk["steps"]!.GetValue<int>(), (double)bk["fps"]!.GetValue<double>(),
-					bk["yaw_deg"]!.AsArray().Select(x => (double)x!.GetValue<double>()).ToList(),
+					bk["angle_deg"]!.GetValue<double>(), trj["length_s"]!.GetValue<double>(),
+					bk["steps"]!.GetValue<int>(), bk["fps"]!.GetValue<double>(),
+					bk["yaw_deg"]!.AsArray().Select(x => x!.GetValue<double>()).ToList(),
 					bk["lead_s"]?.GetValue<double>() ?? 0, bk["tail_s"]?.GetValue<double>() ?? 0,
 					bk["start"]?.GetValue<string>() ?? "stand", bk["start_phase"]?.GetValue<double>() ?? 0,
 					bk["end"]?.GetValue<string>() ?? "stand", bk["end_phase"]?.GetValue<double>() ?? 0,
-					(bk["travel_m"] as JsonArray)?.Select(x => (double)x!.GetValue<double>()).ToList(),
+					(bk["travel_m"] as JsonArray)?.Select(x => x!.GetValue<double>()).ToList(),
 					(bk["end_speed_mps"]?.GetValue<double>() ?? 0) * rsL, bk["speed_name"]?.GetValue<string>() ?? "normal"));
 			}
 			// With no turn clips, planning still runs and the user is warned that turns will
 			// slide.
 			if (turns.Count == 0) notes.Add(Localization.Str.Blocking_Note("回る振り turn_step_ が無いので、立ち姿のまま回す（足が滑る）"));
 			// 扉の開け閉め：単発の開ける／閉める振りクリップ群を読む
-			var clipsU = _motions;
 			var dclips = new List<NorroRia.Motion.Blocking.DoorClip>();
 			// Door clips need a blocking_door block. Timing fields read through OptionalSeconds
 			// may be absent, while the door, start and path fields are read directly.
-			foreach (var mi in clipsU.Where(m => m.Name.StartsWith("door_", StringComparison.Ordinal)))
+			foreach (var mi in _motions.Where(m => m.Name.StartsWith("door_", StringComparison.Ordinal)))
 			{
 				var dj = await Motion.MotionLibrary.TryReadTextAsync(mi.Name + ".motion.json");
 				if (dj is null || JsonNode.Parse(dj) is not JsonObject drj || drj["blocking_door"] is not JsonObject bk) continue;
 				var door = bk["door"].AsObject(); var start = bk["start"].AsObject();
 				dclips.Add(new NorroRia.Motion.Blocking.DoorClip(mi.Name,
 					bk["kind"].GetValue<string>(), bk["hand"].GetValue<string>(),
-					(double)drj["length_s"]!.GetValue<double>(), (double)bk["fps"].GetValue<double>(),
+					drj["length_s"]!.GetValue<double>(), bk["fps"].GetValue<double>(),
 					bk["path"].AsArray().Select(r => (r[0].GetValue<double>(), r[1].GetValue<double>(), r[2].GetValue<double>())).ToList(),
 					start["a_m"].GetValue<double>(), start["n_m"].GetValue<double>(),
 					OptionalSeconds("open_at_s", bk), OptionalSeconds("release_s", bk), OptionalSeconds("close_after_s", bk),
@@ -238,10 +236,9 @@ namespace NorroRia.Pages
 			}
 			// 立たせる振り
 			var upright = new List<NorroRia.Motion.Blocking.UprightClip>();
-			var clipsB = _motions;
 			// Chair-righting clips need a blocking_upright block. Their grip box fraction becomes
 			// a Vector3, and build_root_scale defaults to 1.
-			foreach (var mi in clipsB.Where(m => m.Name.StartsWith("chair_upright_", StringComparison.Ordinal)))
+			foreach (var mi in _motions.Where(m => m.Name.StartsWith("chair_upright_", StringComparison.Ordinal)))
 			{
 				var uj = await Motion.MotionLibrary.TryReadTextAsync(mi.Name + ".motion.json");
 				if (uj is null || JsonNode.Parse(uj) is not JsonObject urj || urj["blocking_upright"] is not JsonObject bk) continue;
@@ -249,7 +246,7 @@ namespace NorroRia.Pages
 				var chair = bk["chair"].AsObject();
 				var fr = chair["grip_box"]!["frac"]!.AsArray();
 				upright.Add(new NorroRia.Motion.Blocking.UprightClip(mi.Name, bk["fall"].GetValue<string>(),
-					bk["hand"].GetValue<string>(), (double)urj["length_s"]!.GetValue<double>(), (double)bk["fps"].GetValue<double>(),
+					bk["hand"].GetValue<string>(), urj["length_s"]!.GetValue<double>(), bk["fps"].GetValue<double>(),
 					bk["path"].AsArray().Select(r => (r[0].GetValue<double>(), r[1].GetValue<double>(), r[2].GetValue<double>())).ToList(),
 					start["du_m"].GetValue<double>(), start["dw_m"].GetValue<double>(), start["dyaw_deg"].GetValue<double>(),
 					bk["grip_s"].GetValue<double>(), bk["rise_start_s"].GetValue<double>(), bk["rise_end_s"].GetValue<double>(),
