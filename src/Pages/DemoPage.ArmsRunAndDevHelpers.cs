@@ -130,7 +130,7 @@ public partial class DemoPage : RbfxHostPage
     {
         // Only cancellation ends the wait early. A newer change can cancel this one, so only the
         // last change in a burst reaches the fabric.
-        try { await Task.Delay(LoadFramesMaxImages, cts.Token); }
+        try { await Task.Delay(512, cts.Token); }
         catch (TaskCanceledException) { return; }
         Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() => RunPickWhenFreeAsync(async () =>
         {

@@ -98,9 +98,9 @@ public partial class DemoPage : RbfxHostPage
 
     private Action SeekBeforeStart(SceneSound s) => () => SeekScene(s.Clip.At - 0.3);
 
-    private Action SeekIntoGap(SceneSound s) => () => SeekScene(s.Clip.At + LiveNetGone);
+    private Action SeekIntoGap(SceneSound s) => () => SeekScene(s.Clip.At + 1.0);
 
-    private Action SeekNearEnd(SceneSound s) => () => SeekScene(s.End - EditWindowPadSeconds);
+    private Action SeekNearEnd(SceneSound s) => () => SeekScene(s.End - 0.5);
 
     /// <summary>
     /// If the two clips start at 10.0 and 12.0, this seeks to 11.5.

@@ -59,8 +59,8 @@ public partial class DemoPage : RbfxHostPage
             // ceil(Duration/step)+1 samples include Start and reach End or just past it: a 0.45 s
             // swing with a 0.1 s step gives 6 samples, the last 0.05 s after End.
             string samples = string.Join(" ", System.Linq.Enumerable.Range(0,
-                (int)System.Math.Ceiling(sw.Duration / OcclusionSampleStepS) + 1)
-                .Select(i => sw.AngleAt(sw.Start + i * OcclusionSampleStepS).ToString("0")));
+                (int)System.Math.Ceiling(sw.Duration / 0.5) + 1)
+                .Select(i => sw.AngleAt(sw.Start + i * 0.5).ToString("0")));
             Log(string.Create(inv, $"[Door] {sw.Key} {(sw.Closing ? "閉まる" : "開く")} {sw.Start:0.00}〜{sw.End:0.00} 秒 {sw.FromDeg:0.#}° → {sw.ToDeg:0.#}°：速さの最大 {rateMax:0}°/秒（始まりから {rateMaxAt:0.00} 秒）・最後の {margin:0}° に {toMarginS:0.00} 秒・終わりの 1/600 秒の速さ {endRate:0.0}°/秒・1/30 秒のコマの差の最大 {frameJump:0.0}°"));
             Log($"[Door]   0.1 秒ごとの角度：{samples}");
         }
@@ -71,7 +71,7 @@ public partial class DemoPage : RbfxHostPage
         {
             bounds.Add(sw.Start + sw.Duration * 0.30);
             bounds.Add(sw.Start + sw.Duration * 0.50);
-            bounds.Add(sw.End + OcclusionSampleStepS); // 終わった直後
+            bounds.Add(sw.End + 0.5); // 終わった直後
         }
         bounds = bounds.Where(t => t <= tl.DoorTimelineEnd).Distinct().OrderBy(t => t).ToList();
         // 時刻を行き来しても同じ景色が出るか（前へ・後ろへ）
@@ -161,7 +161,7 @@ public partial class DemoPage : RbfxHostPage
             // next start.
             if (sw.End <= nextStart + 1e-6)
             {
-                double aftT = System.Math.Min(sw.End + OcclusionSampleStepS, nextStart - 0.02);
+                double aftT = System.Math.Min(sw.End + 0.5, nextStart - 0.02);
                 nodes.Add(($"{n++:00}_{(sw.Closing ? "閉まった" : "開いた")}_{aftT:00.00}", aftT));
             }
             else

@@ -33,11 +33,11 @@ public partial class DemoPage : RbfxHostPage
             ["frame_painting_1"] = WallPropJson("+z", "frame_painting", -0.6),
             ["bookshelf_1"] = FloorPropJson("bookshelf", 1.6, 1.5, 0),
             ["floor_lamp_1"] = FloorPropJson("floor_lamp", -1.9, 1.5, 0),
-            ["wall_clock_1"] = WallPropJson("+x", "wall_clock", LiveNetGone),
+            ["wall_clock_1"] = WallPropJson("+x", "wall_clock", 1.0),
             ["plant_large_1"] = FloorPropJson("plant_large", 2, -1.4, 0),
             ["sculpture_abstract_1"] = FloorPropJson("sculpture_abstract", -2, -0.4, 0),
-            ["rug_1"] = FloorPropJson("rug", EditWindowPadSeconds, -0.75, 90, "small"),
-            ["ikebana_1"] = FloorPropJson("ikebana", 2, EditWindowPadSeconds, 0),
+            ["rug_1"] = FloorPropJson("rug", 0.5, -0.75, 90, "small"),
+            ["ikebana_1"] = FloorPropJson("ikebana", 2, 0.5, 0),
             ["vase_white_1"] = DeskPropJson("vase_white", -0.40),
             ["plant_small_1"] = DeskPropJson("plant_small", -0.15),
             ["bust_marble_1"] = DeskPropJson("bust_marble", DipHalfSeconds),
@@ -61,7 +61,7 @@ public partial class DemoPage : RbfxHostPage
                         ["display"] = new JsonObject { ["ja"] = "部屋の全体" },
                         ["at_m"] = new JsonArray { 0d, 1.7, -1.9 },
                         ["look"] = "floor",
-                        ["look_offset_m"] = new JsonArray { 0d, MobileLandscapeMin, EditWindowPadSeconds },
+                        ["look_offset_m"] = new JsonArray { 0d, 0.8, 0.5 },
                         ["fit"] = "full_body",
                         ["fit_props"] = clean,
                     },
@@ -104,8 +104,8 @@ public partial class DemoPage : RbfxHostPage
             && background["kind"]?.GetValue<string>() == "room"
             && background["size_m"] is JsonArray size && size.Count == 2)
         {
-            atX = -(size[0]!.GetValue<double>() / 2 - EditWindowPadSeconds);
-            atZ = -(size[1]!.GetValue<double>() / 2 - EditWindowPadSeconds);
+            atX = -(size[0]!.GetValue<double>() / 2 - 0.5);
+            atZ = -(size[1]!.GetValue<double>() / 2 - 0.5);
         }
         string? firstView = (def?["views"] as JsonObject)?.Select(kv => kv.Key).FirstOrDefault();
         var scene = new JsonObject

@@ -154,10 +154,10 @@ public partial class DemoPage
         PauseAudio();
         PlayButton.Text = Str.Common_Play;
         // Speed is measured over the 1.5 s that follow the first 0.5 s. For example, going from
-        // 3.0 to 4.5 gives 1.0. The run passes only if the total advance reaches LiveNetGone and
-        // the speed reaches MobileLandscapeMin.
+        // 3.0 to 4.5 gives 1.0. The run passes only if the total advance reaches 1 s and
+        // the speed reaches 0.8.
         double speed = (_clock - midClock) / 1.5;
-        Log($"[ExportUI] 書き出しの後の再生：{startClock:0.00} → {midClock:0.00} → {_clock:0.00} 秒（最初の 0.5 秒で {midClock - startClock:0.00} 秒・続く 1.5 秒の速さ {speed:0.00} 倍：{((_clock - startClock >= LiveNetGone && speed >= MobileLandscapeMin) ? "進んだ" : "NG 進まない")}）");
+        Log($"[ExportUI] 書き出しの後の再生：{startClock:0.00} → {midClock:0.00} → {_clock:0.00} 秒（最初の 0.5 秒で {midClock - startClock:0.00} 秒・続く 1.5 秒の速さ {speed:0.00} 倍：{((_clock - startClock >= 1.0 && speed >= 0.8) ? "進んだ" : "NG 進まない")}）");
         string stillPath = null;
         if (EnvOr("EVSALIA_EXPORT_STILL", "0") == "1")
         {

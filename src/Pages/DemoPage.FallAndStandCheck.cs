@@ -20,11 +20,11 @@ public partial class DemoPage : RbfxHostPage
         var cultureInvariant = System.Globalization.CultureInfo.InvariantCulture;
         foreach (var fall in tl.Falls.Where(f => f.RiseEnd is not null))
         {
-            // Taken LiveNetGone before Start, clamped so it never goes below zero.
-            var after = await SampleOn(set, Math.Max(0, fall.Start - LiveNetGone), fall.PropKey);
-            var rested = await SampleOn(set, fall.End + OcclusionSampleStepS, fall.PropKey);
+            // Taken 1 s before Start, clamped so it never goes below zero.
+            var after = await SampleOn(set, Math.Max(0, fall.Start - 1.0), fall.PropKey);
+            var rested = await SampleOn(set, fall.End + 0.5, fall.PropKey);
             // Clamped so the sample never passes the player's length.
-            var stood = await SampleOn(set, Math.Min(_player.LengthSeconds, fall.RiseEnd.Value + LiveNetGone), fall.PropKey);
+            var stood = await SampleOn(set, Math.Min(_player.LengthSeconds, fall.RiseEnd.Value + 1.0), fall.PropKey);
             // Only the pre-fall and standing samples are required.
             if (after is null || stood is null)
             {

@@ -174,10 +174,10 @@ public partial class DemoPage
         // The gap is taken after the +0.5 and −0.1 shifts, between this line's shifted time and
         // the next line's.
         var gap = shifted[lineNo].Shifted - shifted[lineNo - 1].Shifted;
-        // Presses needed to cross the gap less OcclusionSampleStepS: if that difference is 1.2 s,
+        // Presses needed to cross the gap less 0.5 s: if that difference is 1.2 s,
         // ceil(2.4) = 3, so two presses are accepted and the third should be refused; the 1e-9
         // turns an exact 1.0 into 3 presses instead of 2.
-        var presses = (int)Math.Ceiling((gap - OcclusionSampleStepS + 1e-9) / 0.5);
+        var presses = (int)Math.Ceiling((gap - 0.5 + 1e-9) / 0.5);
         var sceneBeforeRefusal = File.ReadAllText(scenePath);
         // Labels count on from the first +0.5 press, so the first extra press is number 2.
         for (var i = 0; i < presses - 1; i++)

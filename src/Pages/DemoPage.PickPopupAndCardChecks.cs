@@ -159,9 +159,9 @@ namespace NorroRia.Pages
             PauseAudio();
             _clock = t;
             _lastCut = null;
-            // The delay is LoadFramesMaxImages milliseconds; hair colour is then reset and the wig
+            // The delay is 512 milliseconds; hair colour is then reset and the wig
             // at the current index applied again.
-            await Task.Delay(LoadFramesMaxImages);
+            await Task.Delay(512);
             _scene.HairColor = null;
             await SwitchWigAsync(_wigIndex);
             await Task.Delay(200);
@@ -211,9 +211,9 @@ namespace NorroRia.Pages
 
         async Task WaitStatusAsync(string prefix)
         {
-            // Polls every 50 ms, at most LoadFramesMaxImages times, then waits 300 ms whether or
+            // Polls every 50 ms, at most 512 times, then waits 300 ms whether or
             // not the prefix appeared.
-            for (int i = 0; i < LoadFramesMaxImages && !StatusLabel.Text.StartsWith(prefix, StringComparison.Ordinal); i++)
+            for (int i = 0; i < 512 && !StatusLabel.Text.StartsWith(prefix, StringComparison.Ordinal); i++)
                 await Task.Delay(50);
             await Task.Delay(300);
         }

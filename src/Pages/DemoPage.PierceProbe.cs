@@ -149,7 +149,7 @@ public partial class DemoPage
                         // Places the camera 0.55 units out from the spot along the view direction,
                         // looking at the spot.
                         ApplyPose(new NorroRia.Motion.SceneCamera.Pose(bz + vd * 0.55f, bz), 0, 0);
-                        await Task.Delay(LoadFramesMaxImages);
+                        await Task.Delay(512);
                         SaveShot(dir, $"{tag}{bl}_{vn}");
                     }
                 }
@@ -158,7 +158,7 @@ public partial class DemoPage
                 // A scene-camera frame is saved only when a camera pose was found for t.
                 if (cam is { } cp) {
                     ApplyPose(cp, 0, 0);
-                    await Task.Delay(LoadFramesMaxImages);
+                    await Task.Delay(512);
                     SaveShot(dir, $"{tag}_場面のカメラ");
                 }
             }

@@ -112,7 +112,7 @@ public partial class DemoPage
             ResetActorJobs();
             var r = await OpenPortalCaseAsync(PortalCase(code));
             var j = _presActorFirst;
-            if (j != null) await WaitUntil(() => HasResult(j), PopupBottomAllowance);
+            if (j != null) await WaitUntil(() => HasResult(j), 30);
             SetShotViewRatio(0.5);
             await Task.Delay(1500);
             RestoreShotView();

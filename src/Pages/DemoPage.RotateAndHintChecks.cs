@@ -119,7 +119,7 @@ public partial class DemoPage : RbfxHostPage
                 // x and y are fractions of the image, printed as percent, and pw×ph is its pixel
                 // size. x0 above 0.5 puts the plate's left edge in the right half.
                 var ((x0, y0, x1, y1), (pw, ph)) = box;
-                hint(x0 > 0.5 && y0 > EditWindowPadSeconds,
+                hint(x0 > 0.5 && y0 > 0.5,
                      string.Create(SlidesInv, $"画面の画に札：x {x0 * 100:0.0}〜{x1 * 100:0.0}%・y {y0 * 100:0.0}〜{y1 * 100:0.0}%（{pw}×{ph}、右下にあるはず）"));
             }
         }

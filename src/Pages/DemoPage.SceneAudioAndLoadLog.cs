@@ -129,7 +129,7 @@ namespace NorroRia.Pages
             if (LoadShotsDir != null)
             {
                 global::System.IO.Directory.CreateDirectory(LoadShotsDir);
-                await global::System.Threading.Tasks.Task.Delay(LoadFramesMaxImages);
+                await global::System.Threading.Tasks.Task.Delay(512);
                 // The counter is shared across calls and padded to two digits. The third call with
                 // label "ready" yields "03_ready".
                 string fileLabel = $"{++_loadShotN:00}_{label}";

@@ -37,7 +37,7 @@ public partial class DemoPage
         foreach (float az in azs)
         {
             FrameCut("full_body", az, 0f);
-            await Task.Delay(LoadFramesMaxImages);       // 設定が届いたあとに撮る
+            await Task.Delay(512);       // 設定が届いたあとに撮る
             foreach (double cut in times)
             {
                 _clock = cut;

@@ -74,7 +74,7 @@ public partial class DemoPage : RbfxHostPage
                 // becomes 300ms).
                 var tr = TransitionOf(cue, player.Source.Presentation);
                 if (tr == null || tr.Type == "cut") continue;
-                foreach (var off in new[] { OcclusionSampleStepS, LiveNetGone, 0.3 })
+                foreach (var off in new[] { 0.5, 1.0, 0.3 })
                     shots.Add((cue.Start!.Value + off, string.Create(SlidesInv, $"slide_{cue.Index:D2}_{tr.Type}_{off*1000:000}ms")));
             }
             foreach (var c in player.Source.Camera.Where(c => c.SlidesFull))
@@ -85,7 +85,7 @@ public partial class DemoPage : RbfxHostPage
                 // 切った直後（カメラが動いている最中）に食われないか
                 if (c.MoveSeconds > 0)
                     foreach (var (o, nm) in new[] { (c.MoveSeconds * 0.5, "move50"), (c.MoveSeconds + 0.02, "move_end"),
-                        (c.MoveSeconds + LiveNetGone, "dissolve50"), (c.MoveSeconds + 0.4 + LiveNetGone, "reveal50") })
+                        (c.MoveSeconds + 1.0, "dissolve50"), (c.MoveSeconds + 0.4 + 1.0, "reveal50") })
                         shots.Add((Math.Min(player.LengthSeconds, c.At + o), string.Create(SlidesInv, $"full_{c.At:00.00}_{nm}")));
             }
             // Sorting makes the stills export in timeline order, whichever list they came from.

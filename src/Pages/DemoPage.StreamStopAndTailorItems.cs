@@ -54,7 +54,7 @@ public partial class DemoPage
         // Cleanup runs only after the stop has finished, and the ended banner follows with the
         // local wall time.
         await StreamCleanupAsync("止めた");
-        StreamTop(Str.Stream_Ended(DateTime.Now.ToString("HH:mm:ss", culture)), "#2E7D32", PopupBottomAllowance);
+        StreamTop(Str.Stream_Ended(DateTime.Now.ToString("HH:mm:ss", culture)), "#2E7D32", 30);
     }
 
     /// <summary>段の組を替えて着せ直す。軽さで前もって作った資産が要る時は、無ければ替えない</summary>

@@ -214,7 +214,7 @@ public partial class DemoPage : RbfxHostPage
         int most = 0;
         // Samples just outside along the normal and 0.1 inside it, keeping the larger absolute
         // crossing count.
-        foreach (double e in new double[] { OcclusionSampleStepS, -0.1 })
+        foreach (double e in new double[] { 0.5, -0.1 })
             most = Math.Max(most, Math.Abs(cols.Crossings(p.X + nx * e, p.Y + ny * e, p.Z + nz * e, dir)));
         return most;
     }

@@ -283,7 +283,7 @@ public partial class DemoPage
         double narrationEnd = player.Source.Markers.TryGetValue("narration/end", out var sc) ? sc : player.LengthSeconds - 3;
         var stills = new[]
         {
-            ("0_全身と名前",   EditWindowPadSeconds),
+            ("0_全身と名前",   0.5),
             ("1_寄る途中",     1.6),
             ("2_話し始め",     player.Source.Markers.GetValueOrDefault("narration/s1") + 0.5),
             ("3_お辞儀",       narrationEnd + 1.4),      // 読み終わりの後

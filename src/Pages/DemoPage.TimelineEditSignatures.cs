@@ -34,8 +34,8 @@ public partial class DemoPage : RbfxHostPage
         int clipped = 0;
         try
         {
-            // Waits for LoadFramesMaxImages before counting and capturing.
-            await Task.Delay(LoadFramesMaxImages);
+            // Waits 512 ms before counting and capturing.
+            await Task.Delay(512);
             clipped += ChromeCheck.LogClipped(EditLineTiming, "字幕の時刻の区画（" + tag + "）", "[LineTiming]", null);
             int outside = ChromeCheck.LogClipped(EditPanel, "参考：編集の画面全体（" + tag + "）", "[LineTiming] 参考", null);
             if (outside > 0)
@@ -110,11 +110,11 @@ public partial class DemoPage : RbfxHostPage
         cap0[kv.Key] == kv.Value;
 
     /// <summary>
-    /// True when capB's start is capA's start minus OcclusionSampleStepS, within 1e-6. For example,
+    /// True when capB's start is capA's start minus 0.5, within 1e-6. For example,
     /// with capA at 2.0, capB must sit one step earlier.
     /// </summary>
     private static bool ShiftedByStep(string key, Dictionary<string, (double, double)> capB, Dictionary<string, (double, double)> capA) =>
-        Math.Abs(capB[key].Item1 - capA[key].Item1 + OcclusionSampleStepS) < 1e-06;
+        Math.Abs(capB[key].Item1 - capA[key].Item1 + 0.5) < 1e-06;
 
     /// <summary>
     /// A key missing from capSaved counts as a mismatch rather than throwing; both start and end
@@ -231,7 +231,7 @@ public partial class DemoPage : RbfxHostPage
         shotWatch.Start();
         try
         {
-            await Task.Delay(LoadFramesMaxImages);
+            await Task.Delay(512);
             // Returns without logging when the parent is not a VisualElement, unlike the
             // failed-capture case below.
             if (EditPanel.Parent is not VisualElement host) return;

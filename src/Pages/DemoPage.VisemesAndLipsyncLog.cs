@@ -137,9 +137,9 @@ public partial class DemoPage : RbfxHostPage {
       double end = i + 1 < scripts.Count ? clip.At + scripts[i + 1].At!.Value : source.LengthSeconds;
       var rows = new List<double[]>();
       for (int j = 0; j < log.Count; j++) {
-        // Frames within LiveNetGone of either boundary are dropped so that transitions between
+        // Frames within 1 s of either boundary are dropped so that transitions between
         // lines don't count.
-        if (log[j].t < start + LiveNetGone || log[j].t > end - LiveNetGone) continue;
+        if (log[j].t < start + 1.0 || log[j].t > end - 1.0) continue;
         var row = new double[speakers.Count];
         row[0] = log[j].last;
         // Crowd weights that are missing for a frame stay at 0.

@@ -44,7 +44,7 @@ public partial class DemoPage : RbfxHostPage
             Log($"[Pick] 人物のチップ：{ActorChips.Items.Count} 個・見える {ChainVisible(ActorChips)}");
             var ids = new List<string> { "a1" };
             ids.AddRange(_crowd.Select(c => c.Id));
-            await ShootAsync(dir, "a", LoadFramesMaxImages, "portrait"); await ShootAsync(dir, "b", LoadFramesMaxImages, "portrait");
+            await ShootAsync(dir, "a", 512, "portrait"); await ShootAsync(dir, "b", 512, "portrait");
             // The a and b shots come from an unchanged scene, so each actor's diff here is its
             // noise floor for the later checks.
             var noise = ids.ToDictionary(a => a, a => StillDiff(Path.Combine(dir, "a_" + a + ".png"), Path.Combine(dir, "b_" + a + ".png"), false));
@@ -72,14 +72,14 @@ public partial class DemoPage : RbfxHostPage
             var sw = Stopwatch.StartNew();
             await PressAsync(wig, "2 人目のカツラ");
             Log($"[Pick] 2 人目のカツラ：{before} → {WigCards.Selected}・{sw.ElapsedMilliseconds}ms・{StatusLabel.Text}");
-            await ShootAsync(dir, "wig", LoadFramesMaxImages, "portrait");
+            await ShootAsync(dir, "wig", 512, "portrait");
             CheckKeeps("a", "wig", "カツラ", "a2");
             var beforeMakeup = MakeupCards.Selected;
             var makeup = FirstOther(MakeupCards, beforeMakeup, PickNone);
             sw.Restart();
             await PressAsync(makeup, "2 人目のメイク");
             Log($"[Pick] 2 人目のメイク：{beforeMakeup} → {MakeupCards.Selected}・{sw.ElapsedMilliseconds}ms・{StatusLabel.Text}");
-            await ShootAsync(dir, "makeup", LoadFramesMaxImages, "portrait");
+            await ShootAsync(dir, "makeup", 512, "portrait");
             CheckKeeps("wig", "makeup", "メイク", "a2");
             // These card values are the reference for both the saved JSON and the cards shown
             // after reopening.
@@ -109,7 +109,7 @@ public partial class DemoPage : RbfxHostPage
             _clock = 2;
             _lastCut = null;
             await Task.Delay(600);
-            await ShootAsync(dir, "reopen", LoadFramesMaxImages, "portrait");
+            await ShootAsync(dir, "reopen", 512, "portrait");
             foreach (var a in ids)
             {
                 // For a2 the diff runs with the flag set, which the log labels as excluding the
@@ -125,7 +125,7 @@ public partial class DemoPage : RbfxHostPage
             // Pressing the kept wig again and shooting a2 as a portrait checks whether reapplying
             // the wig matches the reopened result, the first change, or neither.
             await PressAsync(WigCards.ButtonOf(keptWig), "同じカツラを付け直す");
-            await ShootAsync(dir, "again_a2", LoadFramesMaxImages, "portrait", "a2");
+            await ShootAsync(dir, "again_a2", 512, "portrait", "a2");
             Log("[Pick] 付け直した a2 と開き直した a2：" + DiffText(StillDiff(Path.Combine(dir, "again_a2.png"), Path.Combine(dir, "reopen_a2.png"), false)));
             Log("[Pick] 付け直した a2 と最初に変えた a2：" + DiffText(StillDiff(Path.Combine(dir, "again_a2.png"), Path.Combine(dir, "makeup_a2.png"), false)));
             await PressAsync(ActorChips.ButtonOf("0"), "1 人目");

@@ -39,10 +39,10 @@ public partial class DemoPage
                 holdClip = tl.Segs.OfType<DoorPass>().FirstOrDefault(x =>
                     x.Clip.Kind != "reach" && Math.Abs(x.Start - dp.End) < 1e-6)?.Clip ?? dp.Clip;
             // The window is chosen in order, and later cases overwrite earlier ones: a reach looks
-            // at its final OcclusionSampleStepS, a plain pass runs from Start to ReleaseS (one
+            // at its final 0.5 s, a plain pass runs from Start to ReleaseS (one
             // sample at Start if ReleaseS is null), Closes runs from grip to release or to
             // LengthS, and IsFlow runs from grip to release, clamped to End.
-            var tA = dp.Clip.Kind == "reach" ? dp.End - OcclusionSampleStepS : dp.Start;
+            var tA = dp.Clip.Kind == "reach" ? dp.End - 0.5 : dp.Start;
             var tB = dp.Clip.Kind == "reach" ? dp.End : dp.Start + (dp.Clip.ReleaseS ?? 0);
             if (dp.Clip.Closes) { tA = dp.Start + (dp.Clip.GripS ?? 0); tB = dp.Start + (dp.Clip.ReleaseS ?? dp.Clip.LengthS); }
             if (dp.Clip.IsFlow) { tA = dp.Start + (dp.Clip.GripS ?? 0); tB = Math.Min(dp.End, dp.Start + (dp.Clip.ReleaseS ?? 0)); }
@@ -131,9 +131,9 @@ public partial class DemoPage
                 var yaw = shape.BoxYawDeg * MathF.PI / 180;
                 var cy = MathF.Cos(yaw); var sy = MathF.Sin(yaw);
                 var low = double.MaxValue; var lowAt = 0.0;
-                // The sweep runs at 1/60 s from one OcclusionSampleStepS before the rise to one
+                // The sweep runs at 1/60 s from 0.5 s before the rise to 0.5 s
                 // after it, so it also covers the moments just before and after.
-                for (var s = fa.RiseStart.Value - OcclusionSampleStepS; s <= fa.RiseEnd.Value + OcclusionSampleStepS; s += 0.1 / 6.0)
+                for (var s = fa.RiseStart.Value - 0.5; s <= fa.RiseEnd.Value + 0.5; s += 0.1 / 6.0)
                     foreach (var box in shape.Boxes)
                     {
                         var c0 = box.Item2;
