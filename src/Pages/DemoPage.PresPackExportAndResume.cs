@@ -111,11 +111,11 @@ namespace NorroRia.Pages
         /// 裏から戻った落とし直し：落とし始めてすぐ裏へ回し、戻ってから届き切るまで見届ける。
         /// 開いて動くこと・再生が進むこと・落としかけが残らないことを確かめる。
         /// </summary>
-        public async Task VerifyFetchAbandonAsync(Func<string, Uri> U, Action<bool, string> judge)
+        public async Task VerifyFetchAbandonAsync(Func<string, Uri> urlOf, Action<bool, string> judge)
         {
             var inv = CultureInfo.InvariantCulture;
             var path = Environment.GetEnvironmentVariable("ATOI_PACK_BG_PATH") ?? "/slow/medium.zip";
-            var url = U(path);
+            var url = urlOf(path);
             var key = PresPack.KeyOf(url);
             // The stored pack and every partial file are removed so the download starts from zero;
             // deletion errors are ignored.

@@ -25,7 +25,7 @@ public partial class DemoPage
     /// 向きと時刻ごとに、普通の画と裏面を色付けした画を撮り、裏の画素がどれだけ増えるかを数える。
     /// 差の大きい画は小さく残し、最大・合計・撮れなかった数を返す。
     /// </summary>
-    public async Task<(int worst, string note)> A4d_RunSighthideSearch(string shotDir, float[] azs, double[] times, IReadOnlyList<(string id, double t)>? worstTimes)
+    public async Task<(int worst, string note)> RunSighthideSearch(string shotDir, float[] azs, double[] times, IReadOnlyList<(string id, double t)>? worstTimes)
     {
         // The output folder must exist before any shot or small copy is written into it.
         Directory.CreateDirectory(shotDir);
