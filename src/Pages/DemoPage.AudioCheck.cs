@@ -122,12 +122,12 @@ public partial class DemoPage
         if (speech.Count >= 2)
         {
             var second = speech[1];
-            await RunAudioCheckAsync(inv, "飛んで再生（" + second.Clip.Id + " の 1.0 秒目へ）",
+            await RunAudioCheckStepAsync(inv, "飛んで再生（" + second.Clip.Id + " の 1.0 秒目へ）",
                 SeekPastStart(second), 1.5);
-            await RunAudioCheckAsync(inv, "一時停止から再開", null, 1.5);
-            await RunAudioCheckAsync(inv, "後ろへ飛んで再生（" + speech[0].Clip.Id + " の 1.0 秒目へ）",
+            await RunAudioCheckStepAsync(inv, "一時停止から再開", null, 1.5);
+            await RunAudioCheckStepAsync(inv, "後ろへ飛んで再生（" + speech[0].Clip.Id + " の 1.0 秒目へ）",
                 SeekPastStart(speech[0]), 1.5);
-            await RunAudioCheckAsync(inv, "録音の終わりをまたぐ（" + second.Clip.Id + " の終わりの 0.6 秒前から）",
+            await RunAudioCheckStepAsync(inv, "録音の終わりをまたぐ（" + second.Clip.Id + " の終わりの 0.6 秒前から）",
                 SeekNearEnd(second), 1.5);
         }
 
@@ -136,9 +136,9 @@ public partial class DemoPage
         var door = others.FirstOrDefault(x => x.Clip.Id.EndsWith("_sfx", StringComparison.Ordinal));
         if (door != null)
         {
-            await RunAudioCheckAsync(inv, "扉の音の前から（" + door.Clip.Id + " の 0.3 秒前）",
+            await RunAudioCheckStepAsync(inv, "扉の音の前から（" + door.Clip.Id + " の 0.3 秒前）",
                 SeekBeforeStart(door), 1d);
-            await RunAudioCheckAsync(inv, "扉の音の途中へ飛ぶ（" + door.Clip.Id + " の 0.2 秒目）",
+            await RunAudioCheckStepAsync(inv, "扉の音の途中へ飛ぶ（" + door.Clip.Id + " の 0.2 秒目）",
                 SeekIntoGap(door), 1d);
         }
 
@@ -146,7 +146,7 @@ public partial class DemoPage
         // A default tuple with a null Item1 means no overlap was found.
         if (overlap.Item1 != null)
         {
-            await RunAudioCheckAsync(inv, $"重なり（{overlap.Item2.Clip.Id} と {overlap.Item1.Clip.Id}）",
+            await RunAudioCheckStepAsync(inv, $"重なり（{overlap.Item2.Clip.Id} と {overlap.Item1.Clip.Id}）",
                 SeekBeforeOverlap(overlap), 2d);
         }
         else
@@ -154,7 +154,7 @@ public partial class DemoPage
             Log("[AudioCheck] 台詞と扉の音が重なる所は無い");
         }
 
-        await RunAudioCheckAsync(inv, "巻き戻して再生", RewindAction(), 1d);
+        await RunAudioCheckStepAsync(inv, "巻き戻して再生", RewindAction(), 1d);
 
         // Sound logging stays on afterwards only when ATOI_AUDIO_TRACE is exactly "1".
         _logSounds = Environment.GetEnvironmentVariable("ATOI_AUDIO_TRACE") == "1";

@@ -1,5 +1,5 @@
 /*
- * Runs timed audio checks and panel walks on the preview page. RunAudioCheckAsync runs an optional
+ * Runs timed audio checks and panel walks on the preview page. RunAudioCheckStepAsync runs an optional
  * seek action from the Seek helpers and lets the scene play for a set wall-clock time while rows
  * build up in _soundLog. It then pauses audio and hands a copy of the rows to ReportAudioCheck,
  * which groups them by clip and summarizes offsets in milliseconds. WalkPanelAsync counts visible
@@ -18,7 +18,7 @@ namespace NorroRia.Pages;
 public partial class DemoPage : RbfxHostPage
 {
     // 場面を一定の長さだけ鳴らし、鳴った録音ごとのずれを記録する。
-    private async Task RunAudioCheckAsync(System.Globalization.CultureInfo inv, string label, Action? act, double playSeconds)
+    private async Task RunAudioCheckStepAsync(System.Globalization.CultureInfo inv, string label, Action? act, double playSeconds)
     {
         // The seek runs before from is read, so the report starts from the scene time after the
         // seek.
