@@ -14,14 +14,14 @@ using NorroRia.Motion.Live;
 using NorroRia.Rbfx;
 using Microsoft.Maui.Controls;
 
-// DemoPage — F-4 (Live YouTube streaming) and live receiver panel.
+// DemoPage — Live YouTube streaming and live receiver panel.
 namespace NorroRia.Pages;
 
 public partial class DemoPage : RbfxHostPage
 {
-    /// <summary>自動 F-4（ターミナル専用）— 実機配線の結線試験。
+    /// <summary>自動（ターミナル専用）— 実機配線の結線試験。
     /// 20 件自動テストと人が振る（Look.Live.TestAsync・bin / Stream.cs）は
-    /// 信頼度がまるで違う（AI 責任 Rev23）。次段の結線特定のための試験で、
+    /// 信頼度がまるで違う。次段の結線特定のための試験で、
     /// そのために組む・人の Watch も入ったら格下げ（無差別に置かない）。
     /// このモードでは人の決め手行（配信ボタン）が
     /// 一行も出ない（確認モーダルは鍵を立て直すが隠しモードでは開かない）。
@@ -29,11 +29,11 @@ public partial class DemoPage : RbfxHostPage
     /// （通じないキーは "NG …" で名指し、成果物は stream に丸ごと残す）。
     /// 配線（ATOI_STREAM_*・Mono 側の doc_shot_mono サーバで試す）:
     ///   ATOI_STREAM_START = before|after（既定 before・演者が動く前/動き出したあとに始める）
-    ///   ATOI_STREAM_VIA   = auto|video|board（既定 auto: 映像を見て始める→カメラ（案 B）待ち）
+    ///   ATOI_STREAM_VIA   = auto|video|board（既定 auto: 映像を見て始める→カメラ待ち）
     ///   ATOI_STREAM_SECONDS 既定 60（EDT 0:58 の秒）/ ATOI_STREAM_VOICE_SCRIPT 自動の声（例 18:童謡）
     /// 完了時に run 証拠（frames/state TSV は LiveNetRun が書く）＋stream 証拠（leak.txt・
     /// 音声ログ）を doc_shot 側へ出し、最後に done.txt を落とす（check.zsh の終了時刻読みが
-    /// 足で待てる。Stream.cs Rev9 の経験値を反映・57 秒送りきれて切られていた）。</summary>
+    /// 足で待てる。Stream.cs の経験値を反映・57 秒送りきれて切られていた）。</summary>
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Performance", "CA1416")]
     private async Task StreamTestAsync()
     {
@@ -90,7 +90,7 @@ public partial class DemoPage : RbfxHostPage
             if (net == null) { Log("[Stream] NG 受け口を開けない"); await start; return; }
 
             // ―― 始める前：演者の動き出し（体の高さ＋マカトン列の長さが見えるあと） ――
-            // scene はここまでタイマーでしか進んでいなかった（Rev14）。
+            // scene はここまでタイマーでしか進んでいなかった。
             // special も進めて 2.3 秒押す（人がボタンを押したのと同型）。タイムアウトは 2 分。
             if (startAt == "after")
             {
@@ -103,11 +103,11 @@ public partial class DemoPage : RbfxHostPage
                 Log(LST + string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"演者が動き出した（{sw.Elapsed.TotalSeconds:0.0} 秒）→ 配信を始める"));
             }
-            // 固定遅延（案 A・同行図から工学判定）——見えない条件を待たない。
-            // 準備完了の定義「体の高さ＋マカトン列が見える＋50px 床相当」（1_手順とα 3.1）が
+            // 固定遅延（同行図から工学判定）——見えない条件を待たない。
+            // 準備完了の定義「体の高さ＋マカトン列が見える＋50px 床相当」が
             // マカトン以外（法規図=特殊語動作域高 80px・人体図=アクセント核/断音）の声で
             // 品質保証できない恐れ → 見えた瞬間は「開始点だと推測」列に落とし、
-            // 固定遅延（条件ごとに計測して実装に数字）へ移行する（3_思索とα 応答2）。
+            // 固定遅延（条件ごとに計測して実装に数字）へ移行する。
             if (double.TryParse(EnvOr("ATOI_STREAM_WAIT_S", "0"),
                                 System.Globalization.NumberStyles.Float,
                                 System.Globalization.CultureInfo.InvariantCulture, out double wait) && wait > 0)
@@ -133,10 +133,10 @@ public partial class DemoPage : RbfxHostPage
             }
             else
             {
-                // カメラ（案 B）を待たず押す（押した瞬間に 5 秒ロールが据わる＝ Stream.cs）
+                // カメラを待たず押す（押した瞬間に 5 秒ロールが据わる＝ Stream.cs）
                 if (!await StreamStartAsync("auto", confirm: false))
                 { Log("[Stream] NG 配信を始められない"); net.StopAt = LiveWire.Now; net.StopBy = "mac"; await start; return; }
-                // 音声自動：自分の送出の t を針にして声を足す（オーバーレイレーン・画への影響なし——Stream.cs Rev12）
+                // 音声自動：自分の送出の t を針にして声を足す（オーバーレイレーン・画への影響なし——Stream.cs）
                 var swv = Stopwatch.StartNew();
                 // ついでに声を用意する：録音→登録→画の直前で結合まで＝ストアハウスの反復 GC が
                 // 決め手・防護の同期窓を食うのを、食われないうちに済ませる（台 38 ms の根治）。
@@ -189,7 +189,7 @@ public partial class DemoPage : RbfxHostPage
         }
         finally
         {
-            // ―― 証拠の echo 確定（Rev14）：Stream.cs が書く leak.txt は消去（Record）で
+            // ―― 証拠の echo 確定：Stream.cs が書く leak.txt は消去（Record）で
             // 飲まれて echo に出ない＝ test が特性として弾かない（→bin TestIsProperty）。
             // 落とすたびに開いて読む（mio:// は VideoFitRoot/mio_music に出る）。
             if (streamKey is { Length: > 0 } key) StreamLeakScan(key, d);

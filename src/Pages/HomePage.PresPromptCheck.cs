@@ -19,7 +19,7 @@ public partial class HomePage : ContentPage
     // ---------------------------------------------------------- 指示文の確認（PresPromptCheck）
 
     /// <summary>
-    /// プレゼンの指示文の組み立てと、指示文の頁を端末で確かめる（EvsaLia−95 §指示文を作る頁）。
+    /// プレゼンの指示文の組み立てと、指示文の頁を端末で確かめる。
     /// 組み立てた指示文と頁の字を db/prompt_check に置く。
     /// </summary>
     private async Task PresPromptCheckAsync()
@@ -268,7 +268,7 @@ public partial class HomePage : ContentPage
         return page;
     }
 
-    /// <summary>頁の字の欠けとボタンの折り返しを見て、頁の図を置く（EvsaLia−95）。</summary>
+    /// <summary>頁の字の欠けとボタンの折り返しを見て、頁の図を置く。</summary>
     private async Task PpShotAsync(PresPromptPage page, string dir, string name)
     {
         // Passes only when LogClipped reports zero clipped text on the page.
