@@ -124,7 +124,7 @@ public partial class HomePage : ContentPage
         // bytes, and the data size is n*2 because each sample takes two bytes.
         w.Write("RIFF"u8.ToArray()); w.Write(36 + n * 2); w.Write("WAVE"u8.ToArray());
         w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
-        w.Write((int)rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+        w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
         w.Write("data"u8.ToArray()); w.Write(n * 2);
         int i = 0;
         // i keeps counting across segments, so the 220 Hz sine stays continuous from one segment

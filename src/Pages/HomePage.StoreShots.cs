@@ -47,9 +47,9 @@ public partial class HomePage : ContentPage             // ホームの画面
         // "1280,800" gives ww 1280 and wh 800.
         if (win.Length == 2)
         {
-            var 窓 = home.Window;
+            var window = home.Window;
             if (
-                窓 is not null
+                window is not null
                 && double.TryParse(win[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double ww)
                 && double.TryParse(win[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double wh)
             )
@@ -61,11 +61,11 @@ public partial class HomePage : ContentPage             // ホームの画面
                     // Window size minus page size is the frame. A window of 1300×860 holding a
                     // page of 1280×800 gives dw 20 and dh 60, so a target of 1280×800 sets the
                     // window to 1300×860.
-                    double dw = 窓.Width - home.Width,  // 飾り枠の横
-                        dh = 窓.Height - home.Height;   // 飾り枠・題の縦
-                    窓.Width = ww + dw; 窓.Height = wh + dh;
+                    double dw = window.Width - home.Width,  // 飾り枠の横
+                        dh = window.Height - home.Height;   // 飾り枠・題の縦
+                    window.Width = ww + dw; window.Height = wh + dh;
                     await System.Threading.Tasks.Task.Delay(2500);
-                    Log(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"[StoreShots] 窓 {窓.Width:0.#}×{窓.Height:0.#}・頁 {home.Width:0.#}×{home.Height:0.#}（{ww:0}×{wh:0} のはず）"));
+                    Log(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"[StoreShots] 窓 {window.Width:0.#}×{window.Height:0.#}・頁 {home.Width:0.#}×{home.Height:0.#}（{ww:0}×{wh:0} のはず）"));
                     // Both sides must be within 0.6 pt of the target to stop early.
                     if (Math.Abs(home.Width - ww) < 0.6 && Math.Abs(home.Height - wh) < 0.6)
                         break;                          // 着いた

@@ -128,7 +128,7 @@ public partial class HomePage
             {
                 // The stream is disposed as soon as it opens; a successful open is enough to show
                 // the file is in the app package.
-                await using var kaza = await FileSystem.OpenAppPackageFileAsync(g.Image);
+                await using var stream = await FileSystem.OpenAppPackageFileAsync(g.Image);
             }
             catch (Exception ex)
             {
