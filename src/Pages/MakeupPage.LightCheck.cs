@@ -17,7 +17,7 @@ namespace NorroRia.Pages
         /// 明るさ・方向・色温度の端を一本ずつ動かして、端と端の顔の数字と、
         /// 真ん中に戻した時の数字を出し、終わりに元に戻す。
         /// </summary>
-        public static async Task MakeupLightCheckAsync(MakeupPage step)
+        public static async Task MakeupLightCheckAsync(MakeupPage page)
         {
             SkipPromptsForCheck = true;
             _shots = Path.Combine(Path.GetTempPath(), "evsalia_makeup_light");
@@ -33,55 +33,55 @@ namespace NorroRia.Pages
                 Prepared = null;
                 if (prepared.Task.Result.StartsWith("OK", StringComparison.Ordinal)) LOk("準備：" + prepared.Task.Result);
                 else { LNg("準備：" + prepared.Task.Result); return; }
-                step.FrameCameraOnHead();
+                page.FrameCameraOnHead();
                 await Task.Delay(1500);
-                CLog($"[MakeupLight] 配置：頁 {step.Width:0}×{step.Height:0}・3D {step.Body3DSurface.Bounds.X:0},{step.Body3DSurface.Bounds.Y:0} {step.Body3DSurface.Width:0}×{step.Body3DSurface.Height:0}・操作 {step._panel.Bounds.X:0},{step._panel.Bounds.Y:0} {step._panel.Width:0}×{step._panel.Height:0}・帯 {step._viewBar.Bounds.X:0},{step._viewBar.Bounds.Y:0} {step._viewBar.Width:0}×{step._viewBar.Height:0}");
+                CLog($"[MakeupLight] 配置：頁 {page.Width:0}×{page.Height:0}・3D {page.Body3DSurface.Bounds.X:0},{page.Body3DSurface.Bounds.Y:0} {page.Body3DSurface.Width:0}×{page.Body3DSurface.Height:0}・操作 {page._panel.Bounds.X:0},{page._panel.Bounds.Y:0} {page._panel.Width:0}×{page._panel.Height:0}・帯 {page._viewBar.Bounds.X:0},{page._viewBar.Bounds.Y:0} {page._viewBar.Width:0}×{page._viewBar.Height:0}");
 
-                var before = step.SavedFingerprint();
-                var beforePrints = step._previewCount;
-                var beforeDirty = step._dirty;
-                var open = step._light;
+                var before = page.SavedFingerprint();
+                var beforePrints = page._previewCount;
+                var beforeDirty = page._dirty;
+                var open = page._light;
                 CLog($"[MakeupLight] 保存される値（前）：{before.Describe}");
                 if (open == LightLook.Default)
-                    LOk($"照明は既定（明るさ ×{open.Brightness:0.00}＝{step.RbfxLightIntensity:0.00}・高さ {open.HeightDeg:0.00}°・左右 {open.SideDeg:0}°・{open.Kelvin:0}K）");
+                    LOk($"照明は既定（明るさ ×{open.Brightness:0.00}＝{page.RbfxLightIntensity:0.00}・高さ {open.HeightDeg:0.00}°・左右 {open.SideDeg:0}°・{open.Kelvin:0}K）");
                 else LNg($"開いた時の照明が既定でない：{open}");
 
-                await Shot(step, "00_page_default");
-                FaceStats? def = await step.MeasureAsync("00_default");
+                await Shot(page, "00_page_default");
+                FaceStats? def = await page.MeasureAsync("00_default");
                 if (def == null) { LNg("既定の 3D の画を数えられない"); return; }
                 FaceStats defF = def.Value;
 
                 // 欄を開く
-                step._lightButton.SendClicked();
+                page._lightButton.SendClicked();
                 await Task.Delay(1000);
-                if (step._tab == LightTabId && step.LightBrightnessSlider != null && step.LightResetButton != null)
-                    LOk($"「{step._lightButton.Text}」で照明の欄が出た（タブの列は {step._tabButtons.Count(kv => kv.Value.IsVisible)} のまま）");
-                else { LNg($"照明の欄が出ない（タブ {step._tab}）"); return; }
-                int clipped = ChromeCheck.LogClipped(step, "照明の欄", "[MakeupLight]");
+                if (page._tab == LightTabId && page.LightBrightnessSlider != null && page.LightResetButton != null)
+                    LOk($"「{page._lightButton.Text}」で照明の欄が出た（タブの列は {page._tabButtons.Count(kv => kv.Value.IsVisible)} のまま）");
+                else { LNg($"照明の欄が出ない（タブ {page._tab}）"); return; }
+                int clipped = ChromeCheck.LogClipped(page, "照明の欄", "[MakeupLight]");
                 if (clipped == 0) LOk("照明の欄：字の欠け 0"); else LNg($"照明の欄：字の欠け {clipped}");
-                step.CheckInside();
-                await Shot(step, "01_page_light_panel");
+                page.CheckInside();
+                await Shot(page, "01_page_light_panel");
 
                 // 端へ動かして数える
                 var ends = new (string Key, string Name, Slider Slider)[]
                 {
-                    ("brightness", "明るさ", step.LightBrightnessSlider),
-                    ("height", "高さ", step.LightHeightSlider),
-                    ("side", "左右", step.LightSideSlider),
-                    ("kelvin", "色温度", step.LightKelvinSlider),
+                    ("brightness", "明るさ", page.LightBrightnessSlider),
+                    ("height", "高さ", page.LightHeightSlider),
+                    ("side", "左右", page.LightSideSlider),
+                    ("kelvin", "色温度", page.LightKelvinSlider),
                 };
                 var faces = new Dictionary<string, (FaceStats Low, FaceStats High)>();
                 foreach (var (key, name, slider) in ends)
                 {
                     slider.Value = slider.Minimum;
                     await Task.Delay(700);
-                    FaceStats? low = await step.MeasureAsync(key + "_min");
-                    var lowLook = step._light;
+                    FaceStats? low = await page.MeasureAsync(key + "_min");
+                    var lowLook = page._light;
                     slider.Value = slider.Maximum;
                     await Task.Delay(700);
-                    FaceStats? high = await step.MeasureAsync(key + "_max");
-                    var highLook = step._light;
-                    if (key == "kelvin") await Shot(step, "02_page_light_moved");
+                    FaceStats? high = await page.MeasureAsync(key + "_max");
+                    var highLook = page._light;
+                    if (key == "kelvin") await Shot(page, "02_page_light_moved");
                     if (low != null && high != null)
                     {
                         faces[key] = (low.Value, high.Value);
@@ -89,12 +89,12 @@ namespace NorroRia.Pages
                         CLog($"[MakeupLight] {name} 端（{Describe(highLook)}）：{high.Value}");
                     }
                     else LNg(name + "：画を数えられない");
-                    if (step._dirty != beforeDirty || step._previewCount != beforePrints)
-                        LNg($"{name}：メイクが変わった扱いになった（変更の印 {step._dirty}・貼り直し {step._previewCount - beforePrints} 回）");
-                    step.LightResetButton.SendClicked();
+                    if (page._dirty != beforeDirty || page._previewCount != beforePrints)
+                        LNg($"{name}：メイクが変わった扱いになった（変更の印 {page._dirty}・貼り直し {page._previewCount - beforePrints} 回）");
+                    page.LightResetButton.SendClicked();
                     await Task.Delay(500);
-                    if (step._light == LightLook.Default) LOk(name + "：「元に戻す」で既定に戻った");
-                    else LNg(name + "：「元に戻す」の後 " + Describe(step._light));
+                    if (page._light == LightLook.Default) LOk(name + "：「元に戻す」で既定に戻った");
+                    else LNg(name + "：「元に戻す」の後 " + Describe(page._light));
                 }
                 if (faces.TryGetValue("brightness", out var b))
                     (b.Low.Luma < defF.Luma - 2 && b.High.Luma > defF.Luma + 2 ? (Action<string>)LOk : LNg)(
@@ -122,7 +122,7 @@ namespace NorroRia.Pages
                 }
 
                 await Task.Delay(500);
-                FaceStats? rest = await step.MeasureAsync("99_reset");
+                FaceStats? rest = await page.MeasureAsync("99_reset");
                 if (rest != null)
                 {
                     var d = Math.Abs(rest.Value.Luma - defF.Luma) + Math.Abs(rest.Value.Top - defF.Top) + Math.Abs(rest.Value.Left - defF.Left) + Math.Abs(rest.Value.R - defF.R) + Math.Abs(rest.Value.B - defF.B);
@@ -130,19 +130,19 @@ namespace NorroRia.Pages
                 }
 
                 // 消す前と戻った後で、保存の欄に残るもの
-                step.SetLight(step._light with { Brightness = 1.5f, SideDeg = 30 });
-                step.ResetLightOnOpen();
-                if (step._light == LightLook.Default && step._tab != LightTabId) LOk($"開き直すと照明は既定・欄は閉じてタブ「{step._tab}」");
-                else LNg($"開き直した後 {Describe(step._light)}・タブ {step._tab}");
-                step.RefreshCameraFollowLight();
-                var after = step.SavedFingerprint();
+                page.SetLight(page._light with { Brightness = 1.5f, SideDeg = 30 });
+                page.ResetLightOnOpen();
+                if (page._light == LightLook.Default && page._tab != LightTabId) LOk($"開き直すと照明は既定・欄は閉じてタブ「{page._tab}」");
+                else LNg($"開き直した後 {Describe(page._light)}・タブ {page._tab}");
+                page.RefreshCameraFollowLight();
+                var after = page.SavedFingerprint();
                 CLog($"[MakeupLight] 保存される値（後）：{after.Describe}");
                 if (before.Equals(after))
                     LOk($"保存されるメイクの値はバイトで同じ（設定 {after.SettingSha[..12]}・保存のファイル {after.FilesSha[..12]}（{after.Files} 個）・貼った絵 {after.TextureSha[..12]}）");
                 else LNg($"保存されるメイクの値が変わった：前 {before.Describe}／後 {after.Describe}");
-                if (step._dirty == beforeDirty && step._previewCount == beforePrints)
-                    LOk($"メイクは変わった扱いにならない（変更の印 {step._dirty}・貼り直し 0 回）");
-                else LNg($"変更の印 {beforeDirty}→{step._dirty}・貼り直し {step._previewCount - beforePrints} 回");
+                if (page._dirty == beforeDirty && page._previewCount == beforePrints)
+                    LOk($"メイクは変わった扱いにならない（変更の印 {page._dirty}・貼り直し 0 回）");
+                else LNg($"変更の印 {beforeDirty}→{page._dirty}・貼り直し {page._previewCount - beforePrints} 回");
             }
             catch (Exception ex) { LNg("例外：" + ex); }
             finally
