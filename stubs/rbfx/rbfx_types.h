@@ -1,7 +1,7 @@
 /*
  * The sequential structs that RbfxBridge passes by pointer, field for field in the managed
- * declaration order (RbfxInteropModels.cs, RbfxAgentInteropModels.cs, RbfxBridge.16.cs and
- * RbfxValueTypes.cs). Generated from those declarations.
+ * declaration order (RbfxInteropModels.cs, RbfxAgentInteropModels.cs,
+ * RbfxBridge.ClothBakeStructs.cs and RbfxValueTypes.cs). Generated from those declarations.
  */
 #ifndef RBFX_TYPES_H
 #define RBFX_TYPES_H
