@@ -20,7 +20,7 @@ public partial class RbfxTestPage : ContentPage
     private static bool _armsFollowTorsoRatio = true;
 
     // ERBボーン書き込み対象ボーン（決められた19本のみ）
-    // 修正6: Spine追加
+    // Spine追加
     private static readonly string[] PoseBoneNames =
     [
         // 腕・足

@@ -16,7 +16,7 @@ namespace RbfxMauiHost.Native;
 
 internal static partial class RbfxBridge
 {
-    // ── M39.11: Material swap on models ──────────────────────────────────
+    // ── Material swap on models ──────────────────────────────────
 
     internal static RbfxApiResult StaticModelGetStateSnapshot(
         ulong componentHandle,
@@ -231,7 +231,7 @@ internal static partial class RbfxBridge
         }
     }
 
-    // ── M37: Geometry data-handle surface ─────────────────────────────
+    // ── Geometry data-handle surface ─────────────────────────────
 
     /// <summary>
     /// Gets a geometry data handle for the given geometry
@@ -451,7 +451,7 @@ internal static partial class RbfxBridge
         catch (EntryPointNotFoundException ex) { interopError_ = ex.Message; return RbfxApiResult.NotImplemented; }
     }
 
-    // ── M39.4: DynamicMesh ───────────────────────────────────────────────
+    // ── DynamicMesh ───────────────────────────────────────────────
 
     /// <summary>
     /// Creates a manually-built renderable mesh. The caller supplies positions
@@ -554,7 +554,7 @@ internal static partial class RbfxBridge
         catch (EntryPointNotFoundException ex) { interopError_ = ex.Message; return RbfxApiResult.NotImplemented; }
     }
 
-    // ── M39.3: Position-based cloth ──────────────────────────────────────
+    // ── Position-based cloth ──────────────────────────────────────
 
     public static RbfxApiResult ClothCreateRect(
         uint width, uint height, float spacing,
