@@ -199,7 +199,7 @@ public sealed partial class SceneAssembler
                 ApplyTexturedColor(g.Material, t, band, ref n);
                 ApplyTexturedColor(g.BackMaterial, t, band, ref n);
             }
-            else if (g.Detail) ApplyColorPair(g.Material, g.BackMaterial, ((float)(c.R * g.Shade), (float)(c.G * g.Shade), (float)(c.B * g.Shade)), ref n);
+            else if (g.Detail) ApplyColorPair(g.Material, g.BackMaterial, (c.R * g.Shade, c.G * g.Shade, c.B * g.Shade), ref n);
             else
             {
                 // 【色は層ごとに】層のある部品は層に合わせた色にする
@@ -234,7 +234,7 @@ public sealed partial class SceneAssembler
             var c = g.Layer is int L ? PartColor(color(g.Id), L) : color(g.Id);
             (float r, float gg, float b) back = on
                 ? (1f, 0f, 1f)
-                : ((float)(c.R * BackShade), (float)(c.G * BackShade), (float)(c.B * BackShade));
+                : (c.R * BackShade, c.G * BackShade, c.B * BackShade);
             if (RbfxBridge.MaterialSetColorRgba(g.BackMaterial,
                     back.r, back.gg, back.b, 1f) == 0) n++;
         }

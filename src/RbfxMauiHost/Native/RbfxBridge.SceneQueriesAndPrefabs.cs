@@ -572,10 +572,7 @@ internal static partial class RbfxBridge
         try
         {
             interopError_ = string.Empty;
-            // The native code is held in a local before returning, keeping the shape used by the
-            // other prefab lifecycle wrappers.
-            var code = (RbfxPrefabResultCode)rbfx_prefab_load(resourcePath, out resourceHandle, out reason);
-            return code;
+            return (RbfxPrefabResultCode)rbfx_prefab_load(resourcePath, out resourceHandle, out reason);
         }
         catch (DllNotFoundException ex)
         {
@@ -624,9 +621,8 @@ internal static partial class RbfxBridge
             if (initialScale.HasValue) pScale = AllocStruct(initialScale.Value);
             // The pointers are only valid during this call. The native side must not keep them
             // past its return.
-            var code = (RbfxPrefabResultCode)rbfx_prefab_instantiate(
+            return (RbfxPrefabResultCode)rbfx_prefab_instantiate(
                 resourceHandle, parentNodeHandle, pPos, pRot, pScale, out instanceNodeHandle, out reason);
-            return code;
         }
         catch (DllNotFoundException ex)
         {
@@ -662,8 +658,7 @@ internal static partial class RbfxBridge
         try
         {
             interopError_ = string.Empty;
-            var code = (RbfxPrefabResultCode)rbfx_prefab_release(resourceHandle, out reason);
-            return code;
+            return (RbfxPrefabResultCode)rbfx_prefab_release(resourceHandle, out reason);
         }
         catch (DllNotFoundException ex)
         {
@@ -691,8 +686,7 @@ internal static partial class RbfxBridge
         try
         {
             interopError_ = string.Empty;
-            var code = (RbfxPrefabResultCode)rbfx_prefab_destroy_instance(instanceNodeHandle, out reason);
-            return code;
+            return (RbfxPrefabResultCode)rbfx_prefab_destroy_instance(instanceNodeHandle, out reason);
         }
         catch (DllNotFoundException ex)
         {
