@@ -509,7 +509,7 @@ public sealed partial class SceneAssembler
         // then 0.85; an unset or unparsable variable falls through to the next source.
         var value = Read("ATOI_CLOTH_ROUGH_" + id.ToUpperInvariant())
                     ?? Read("ATOI_CLOTH_ROUGH")
-                    ?? (ClothRoughnessById.TryGetValue(id, out var own) ? own : 0.85f);
+                    ?? (ClothRoughnessById.TryGetValue(id, out var own) ? own : ClothRoughnessDefault);
         // Any negative value, e.g. ATOI_CLOTH_ROUGH=-1, turns roughness writing off.
         return value >= 0f ? value : null;
     }
@@ -630,7 +630,7 @@ public sealed partial class SceneAssembler
         // ATOI_HELD_ROUGH overrides the roughness already set from the label, defaulting to 0.85;
         // a negative value leaves the earlier setting in place.
         var rough = float.TryParse(System.Environment.GetEnvironmentVariable("ATOI_HELD_ROUGH"),
-            NumberStyles.Float, CultureInfo.InvariantCulture, out var rg) ? rg : 0.85f;
+            NumberStyles.Float, CultureInfo.InvariantCulture, out var rg) ? rg : HeldClothRoughness;
         if (rough >= 0f)
             foreach (var m in new[] { cloth.Material, cloth.BackMaterial })
                 if (m != 0)
