@@ -402,7 +402,7 @@ internal static partial class RbfxBridge
             int elementBytes;
             // IndexFormat 0 means 16-bit indices and any other value is read as 32-bit. For
             // example IndexCount 6 needs 12 bytes with format 0 and 24 bytes with format 1.
-            if (info.IndexFormat == 0) { elementBytes = 2; byteCount = info.IndexCount * (uint)elementBytes; }
+            if (info.IndexFormat == (int)RbfxIndexFormat.Uint16) { elementBytes = 2; byteCount = info.IndexCount * (uint)elementBytes; }
             else                       { elementBytes = 4; byteCount = info.IndexCount * (uint)elementBytes; }
 
             var raw = new byte[byteCount];
@@ -415,7 +415,7 @@ internal static partial class RbfxBridge
                 // 16-bit path: written * 2 bytes are reinterpreted as ushorts and each is widened
                 // to uint, so callers get uint indices whatever the stored format; 6 indices use
                 // 12 bytes and yield six uint entries.
-                if (info.IndexFormat == 0)
+                if (info.IndexFormat == (int)RbfxIndexFormat.Uint16)
                 {
                     var shorts = new ushort[written];
                     Buffer.BlockCopy(raw, 0, shorts, 0, (int)written * 2);
