@@ -163,7 +163,7 @@ public partial class DemoPage : RbfxHostPage
         Log("[VoiceCredits] " + sceneId + "：" + (_voiceCredits.Count == 0 ? "声のクレジットなし" : string.Join("・", _voiceCredits)));
     }
 
-    // §8 #4/#17（プロ版補遺 #14）クレジット表示（編集枠・書き出し枠）。
+    // クレジット表示（編集枠・書き出し枠）。
     private void UpdateVoiceCreditUi()
     {
         // Both the credits and the table are needed; otherwise every credit element is hidden and
@@ -179,7 +179,7 @@ public partial class DemoPage : RbfxHostPage
         ExportCreditBox.IsVisible = show;
     }
 
-    // §8 #17（プロ版補遺 #14）：クレジットをクリップボードへ・状態欄に結果を出す。
+    // クレジットをクリップボードへ・状態欄に結果を出す。
     private async void OnExportCopyCreditClicked(object? sender, EventArgs e)
     {
         // With nothing to show, the button does nothing and sets no status.
