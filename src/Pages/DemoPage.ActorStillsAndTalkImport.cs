@@ -299,7 +299,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
             body.Children.Add(new Label
             {
                 Text = text,
-                FontSize = ReachChunkMs,
+                FontSize = 15,
                 TextColor = red ? Ui.Theme.DangerText : Ui.Theme.Muted,
                 FontAttributes = head ? FontAttributes.Bold : FontAttributes.None,
             });

@@ -223,7 +223,7 @@ public partial class DemoPage : RbfxHostPage
         var button = new Button
         {
             Text = (current ? Str.Slides_PopupCurrent : "") + (manual ? Str.Slides_PopupManual : Str.Slides_PopupTime),
-            FontSize = ReachChunkMs,
+            FontSize = 15,
             Padding = new Thickness(8, 6),
             LineBreakMode = LineBreakMode.WordWrap,
         };

@@ -336,7 +336,7 @@ public partial class DemoPage : RbfxHostPage
                 // follow the hat actor through HatTarget().
                 if (_scene.FaceCenterWorld() is { } faceCenter)
                 {
-                    float dist = PlanTapSlopPt;
+                    float dist = 12f;
                     SetCameraPerspective(dist);
                     SetOrbitTarget(new RbfxVector3(faceCenter.X, faceCenter.Y, faceCenter.Z), dist, azimuthDeg, elevationDeg);
                     return;

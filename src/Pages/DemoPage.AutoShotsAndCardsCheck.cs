@@ -80,7 +80,7 @@ public partial class DemoPage : RbfxHostPage
         async Task Save(string label, bool whole, float az, float el)
         {
             FrameCut(whole ? "全身_上" : "頭_上", az, el);
-            await Task.Delay(LoadFramesMaxImages);
+            await Task.Delay(512);
             var r = RbfxBridge.SaveVisualProof();
             // The proof file is moved into the shot folder and overwrites any earlier file with
             // that label, so the next capture can check File.Exists against a missing file.
@@ -90,7 +90,7 @@ public partial class DemoPage : RbfxHostPage
                 Log($"[Shot] 画面の保存が出ない（{r}・{(File.Exists(VisualProofPath) ? "ファイルあり" : "ファイル無し")}）。書き出しの経路で撮る：{label}");
                 // Same even-height rule as in SaveShotAsync. For example, a 900×600 page gives
                 // 1280/1.5 = 853.3, which rounds to 853 and clears the low bit to 852.
-                int w = 1280, h = Math.Max(2, (int)Math.Round(w / Math.Max(OcclusionSampleStepS, Width / Math.Max(1, Height))) & ~1);
+                int w = 1280, h = Math.Max(2, (int)Math.Round(w / Math.Max(0.5, Width / Math.Max(1, Height))) & ~1);
                 await SaveAspectStillAsync(dir, label, w, h, () => FrameCut(whole ? "全身_上" : "頭_上", az, el));
             }
         }
@@ -197,7 +197,7 @@ public partial class DemoPage : RbfxHostPage
                 else if (Math.Abs(dHead - dHead0) > dHeadMax) { dHeadMax = Math.Abs(dHead - dHead0); dHeadAt = u; }
             }
             // 固い物（Rigid）として付いているなら、形（頂点どうしの距離）も、頭の骨からの距離も変わらない。
-            Log($"[Rigid] {item.Id}：全フレームで、頂点どうしの距離の変化 最大 {dPairMax * LiveSlidesFaceDeg:0.000}mm・頭の骨からの距離（開始 {dHead0:F2}cm）の変化 最大 {dHeadMax * LiveSlidesFaceDeg:0.000}mm（{dHeadAt:0.0}秒）→ {(dPairMax < 1e-2 && dHeadMax < 5e-2 ? "固い物として頭と動く" : "**形か位置が変わる**")}");
+            Log($"[Rigid] {item.Id}：全フレームで、頂点どうしの距離の変化 最大 {dPairMax * 10.0:0.000}mm・頭の骨からの距離（開始 {dHead0:F2}cm）の変化 最大 {dHeadMax * 10.0:0.000}mm（{dHeadAt:0.0}秒）→ {(dPairMax < 1e-2 && dHeadMax < 5e-2 ? "固い物として頭と動く" : "**形か位置が変わる**")}");
         }
     }
 
@@ -246,7 +246,7 @@ public partial class DemoPage : RbfxHostPage
         // Assumes both samples return arrays of equal length for the same card.
         for (var i = 0; i < pos0.Length; i++) dPoint = Math.Max(dPoint, Vector3.Distance(pos0[i], pos1[i]));
         for (var i = 0; i < verts0.Length; i++) { dBase = Math.Max(dBase, Vector3.Distance(verts0[i], verts1[i])); dEdge = Math.Max(dEdge, Vector3.Distance(edge0[i], edge1[i])); }
-        Log($"[Cards] 表情で動くか：t={tZero:0.0}（表情 0）→ t={tMax:0.0}（重み {wMax:0.00}、骨は t={tZero:0.0} のまま）で、線の目印 {pos0.Length} 点の最大の動き {dPoint * LiveSlidesFaceDeg:0.00}mm・カードの根元 {dBase * LiveSlidesFaceDeg:0.00}mm・先 {dEdge * LiveSlidesFaceDeg:0.00}mm → {(dBase > 0 ? "動く" : "**動かない**")}");
+        Log($"[Cards] 表情で動くか：t={tZero:0.0}（表情 0）→ t={tMax:0.0}（重み {wMax:0.00}、骨は t={tZero:0.0} のまま）で、線の目印 {pos0.Length} 点の最大の動き {dPoint * 10.0:0.00}mm・カードの根元 {dBase * 10.0:0.00}mm・先 {dEdge * 10.0:0.00}mm → {(dBase > 0 ? "動く" : "**動かない**")}");
         // The method has no other await; this line only keeps it asynchronous.
         await Task.CompletedTask;
     }
@@ -275,13 +275,13 @@ public partial class DemoPage : RbfxHostPage
     async Task SaveShotAsync(string dir, string label, string frame, float az, float el = 0f)
     {
         FrameCut(frame, az, el);
-        await Task.Delay(LoadFramesMaxImages);
+        await Task.Delay(512);
         var r = RbfxBridge.SaveVisualProof();
         var p = VisualProofPath;
         if (r == RbfxApiResult.Ok && File.Exists(p)) { File.Copy(p, Path.Combine(dir, label + ".png"), true); File.Delete(p); return; }
         Log($"[Shot] 画面の保存が出ない（{r}・{(File.Exists(p) ? "ファイルあり" : "ファイル無し")}）。書き出しの経路で撮る：{label}");
         // 横は 1280、縦はこの画面の縦横比に合わせ、偶数に切り捨てて渡す。
-        int w = 1280, h = Math.Max(2, (int)Math.Round(w / Math.Max(OcclusionSampleStepS, Width / Math.Max(1, Height))) & ~1);
+        int w = 1280, h = Math.Max(2, (int)Math.Round(w / Math.Max(0.5, Width / Math.Max(1, Height))) & ~1);
         await SaveAspectStillAsync(dir, label, w, h, () => FrameCut(frame, az, el));
     }
 

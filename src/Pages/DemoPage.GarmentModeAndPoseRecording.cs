@@ -80,7 +80,7 @@ public partial class DemoPage : RbfxHostPage
         "jacket" or "cardigan" or "coat" or "vest" => (0.62f, 0.5f, 0.38f),
         "dress" => (0.55f, 0.33f, 0.45f),
         "frill_dress" => (0.96f, 0.62f, 0.72f),
-        "poloshirt" => (PlanCopyShiftWallM, 0.88f, 0.82f),
+        "poloshirt" => (0.5f, 0.88f, 0.82f),
         _ => (0.85f, 0.87f, 0.92f)
     };
 

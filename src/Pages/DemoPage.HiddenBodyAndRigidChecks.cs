@@ -213,9 +213,9 @@ public partial class DemoPage
 
         var spec = rigid.Glasses;
         int tubeSides = spec.TubeSides;
-        // trim is the rim radius divided by LiveSlidesFaceDeg and is the same value in every tube
+        // trim is the rim radius divided by 10 and is the same value in every tube
         // solve below.
-        float trim = (float)(spec.RimRadiusMm / LiveSlidesFaceDeg);
+        float trim = (float)(spec.RimRadiusMm / 10.0);
         // Number of tube vertices expected: one ring of tubeSides per outline point, for example
         // 40 points times 8 sides gives 320.
         int floats = first.Fit.OutlineR.Length * tubeSides;

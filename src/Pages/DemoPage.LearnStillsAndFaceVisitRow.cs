@@ -60,7 +60,7 @@ public partial class DemoPage : global::NorroRia.Rbfx.RbfxHostPage
 		_faceVisitNote = new Label
 		{
 			Text = Str.Tailor_FaceVisitNote,
-			FontSize = ReachChunkMs,
+			FontSize = 15,
 			TextColor = Theme.Muted,
 			LineBreakMode = LineBreakMode.WordWrap,
 			AutomationId = "tailor_face_visit_note",
@@ -79,7 +79,7 @@ public partial class DemoPage : global::NorroRia.Rbfx.RbfxHostPage
 				ClassId = scene,
 				AutomationId = "tailor_face_visit_" + scene,
 				FontSize = 13.0,
-				Padding = new Thickness(ReachChunkMs, 6.0),
+				Padding = new Thickness(15.0, 6.0),
 				MinimumHeightRequest = 44.0,
 				LineBreakMode = LineBreakMode.WordWrap,
 				HorizontalOptions = LayoutOptions.Start

@@ -53,8 +53,8 @@ public partial class DemoPage : RbfxHostPage
         _running = true;
         var sw = Stopwatch.StartNew();
         // Polls every 100 ms until something clears _running or the wall-clock limit of scene
-        // length plus LiveSlidesFaceDeg seconds passes.
-        while (_running && sw.Elapsed.TotalSeconds < _player.LengthSeconds + LiveSlidesFaceDeg)
+        // length plus 10 seconds passes.
+        while (_running && sw.Elapsed.TotalSeconds < _player.LengthSeconds + 10)
             await Task.Delay(100);
         _logLips = false;
         // Logging is switched off first so the buffers are no longer appended to while they are
@@ -120,11 +120,11 @@ public partial class DemoPage : RbfxHostPage
                 if (a0 <= aud && a1 > aud) tAtAudio = track[i - 1].Play + (track[i].Play - track[i - 1].Play) * (aud - a0) / (a1 - a0);
             }
             if (tAtAudio == null) continue;
-            // Takes the first local mouth maximum from 30 ms before that time to LiveNetGone after
+            // Takes the first local mouth maximum from 30 ms before that time to 1 s after
             // it; >= on the left and > on the right make a flat top count at its last frame. A
             // peak at wall 10.05 against 10.01 records +40 ms.
             for (var i = 1; i < log.Count - 1; i++)
-                if (log[i].Play >= tAtAudio - 0.03 && log[i].Play <= tAtAudio + LiveNetGone
+                if (log[i].Play >= tAtAudio - 0.03 && log[i].Play <= tAtAudio + 1.0
                     && log[i].Mouth >= log[i - 1].Mouth && log[i].Mouth > log[i + 1].Mouth)
                 {
                     lags.Add((p, (log[i].Play - tAtAudio.Value) * 1000));
@@ -135,9 +135,9 @@ public partial class DemoPage : RbfxHostPage
         {
             // Sorting lets the median and percentiles be read by index.
             var ms = lags.Select(o => o.LagMs).OrderBy(x => x).ToList();
-            Log($"[Lipsync] 山 {lags.Count}／{peaks.Count} 個のずれ（口の山の画 − 音の山）：中央値 {ms[ms.Count / 2]:0.0}ms・平均 {ms.Average():0.0}ms・10% {ms[ms.Count / EdgeWatchFrames]:0.0}ms・90% {ms[ms.Count * 9 / EdgeWatchFrames]:0.0}ms・最小 {ms[0]:0.0}ms・最大 {ms[^1]:0.0}ms"
+            Log($"[Lipsync] 山 {lags.Count}／{peaks.Count} 個のずれ（口の山の画 − 音の山）：中央値 {ms[ms.Count / 2]:0.0}ms・平均 {ms.Average():0.0}ms・10% {ms[ms.Count / 10]:0.0}ms・90% {ms[ms.Count * 9 / 10]:0.0}ms・最小 {ms[0]:0.0}ms・最大 {ms[^1]:0.0}ms"
                 + $"（ならしの遅れ {env.SmoothingLagMs():0}ms＋フレームの刻み。スピーカーと画面の遅れは含まない）");
-            foreach (var (raw, lagMs) in lags.Take(EdgeWatchFrames))
+            foreach (var (raw, lagMs) in lags.Take(10))
                 Log($"[Lipsync]   山 {raw:0.00}秒 → {lagMs:+0.0;-0.0}ms");
         }
         else Log("[Lipsync] 山のずれを測れなかった（記録が足りない）");
@@ -194,12 +194,12 @@ public partial class DemoPage : RbfxHostPage
         }
         if (peaks.Count > 0)
         {
-            // Starts LiveNetGone before the middle peak and advances 1/PopupBottomAllowance
+            // Starts 1 s before the middle peak and advances 1/30
             // seconds per frame.
-            var t0 = clip.At + peaks[peaks.Count / 2] - LiveNetGone;
+            var t0 = clip.At + peaks[peaks.Count / 2] - 1.0;
             for (var i = 0; i < 12; i++)
             {
-                var t = t0 + i / PopupBottomAllowance;
+                var t = t0 + i / 30.0;
                 _clock = t;
                 // The wait lets the page render at the new _clock; the pose is evaluated only to
                 // put the mouth morph weight into the file name.

@@ -47,9 +47,9 @@ public partial class DemoPage : RbfxHostPage
         PlayButton.Text = NorroRia.Localization.Str.Common_Pause;
         sw.Restart();
         // Polls every 250 ms and stops as soon as _running turns false, or at four times the scene
-        // length plus PopupBottomAllowance seconds; for a 10 s scene, the cap is 40 s plus that
+        // length plus 30 seconds; for a 10 s scene, the cap is 40 s plus that
         // allowance.
-        while (_running && sw.Elapsed.TotalSeconds < _player.LengthSeconds * 4 + PopupBottomAllowance)
+        while (_running && sw.Elapsed.TotalSeconds < _player.LengthSeconds * 4 + 30)
             await Task.Delay(250);
         var fs = EndFrameStats();
         Log($"[Mem] Tick：平均 {fs.avgMs:0.00}ms・95%点 {fs.p95Ms:0.00}ms・最大 {fs.maxMs:0.00}ms／フレームの間隔の平均 {fs.avgDeltaMs:0.00}ms（{fs.count} フレーム）");
@@ -120,9 +120,9 @@ public partial class DemoPage : RbfxHostPage
                     }
                     // An interim reading is taken only once the time since block start, minus the
                     // span the last reading already covers (last.Seconds − start.Seconds), reaches
-                    // PopupBottomAllowance seconds; with the 500 ms poll, readings come no faster
+                    // 30 seconds; with the 500 ms poll, readings come no faster
                     // than that.
-                    if (sw.Elapsed.TotalSeconds - (last.Seconds - start.Seconds) < PopupBottomAllowance) continue;
+                    if (sw.Elapsed.TotalSeconds - (last.Seconds - start.Seconds) < 30) continue;
                     var now = await NorroRia.Utilities.PowerProbe.ReadAsync();
                     log($"[Power] {RbfxHostPage.FramePacing} 途中 {sw.Elapsed.TotalSeconds:0}秒：{NorroRia.Utilities.PowerProbe.DescribeDelta(last, now)}");
                     last = now;

@@ -256,8 +256,8 @@ public partial class DemoPage : RbfxHostPage
                     saved++;
                     string liveNote = page._scene.LiveNote;
                     // Without vtNames the live note is logged only when saved modulo
-                    // EdgeWatchFrames is 1, which thins it out over long runs.
-                    if (liveNote != null && liveNote.Length > 0 && (vtNames || saved % EdgeWatchFrames == 1))
+                    // 10 is 1, which thins it out over long runs.
+                    if (liveNote != null && liveNote.Length > 0 && (vtNames || saved % 10 == 1))
                     {
                         Log($"[Video] t={t:0.00} 揺れ骨：{liveNote}");
                     }

@@ -549,7 +549,7 @@ public partial class DemoPage
     {
         // The material comes from the shell first, then the item's shell spec, then the rigid
         // spec, and finally a mid-grey default.
-        ShellMaterial material = shell.Material ?? item.Shell?.Material ?? item.Rigid?.Material ?? new ShellMaterial(0.5f, 0.5f, 0.5f, 1f, 0.7f, null, LiveSlidesFaceDeg);
+        ShellMaterial material = shell.Material ?? item.Shell?.Material ?? item.Rigid?.Material ?? new ShellMaterial(0.5f, 0.5f, 0.5f, 1f, 0.7f, null, 10);
         // Generated rigid parts, and parts whose ids end in /eyelets, /laces or /sole, are treated
         // as closed surfaces even without the flag.
         bool closed = shell.ClosedSurface

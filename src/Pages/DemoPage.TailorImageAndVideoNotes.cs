@@ -96,7 +96,7 @@ public partial class DemoPage : RbfxHostPage
     {
         // Starts hidden; UpdateImageAdjust shows it only while the garment's fabric is an image.
         var box = new VerticalStackLayout { Spacing = 4, ClassId = "img:" + garment, IsVisible = false };
-        box.Add(new Label { Text = Str.Tailor_GarmentImage(rowName), FontSize = ReachChunkMs,
+        box.Add(new Label { Text = Str.Tailor_GarmentImage(rowName), FontSize = 15,
             FontAttributes = FontAttributes.Bold });
         var mode = new ChipRow { Title = Str.Fabric_ImageMode, ClassId = "imgmode:" + garment };
         mode.SetItems(new List<PickItem>
@@ -110,7 +110,7 @@ public partial class DemoPage : RbfxHostPage
             Single = id == "single", ScaleCm = 0, OffsetXCm = 0, OffsetYCm = 0,
         }, "貼り方 " + id);
         box.Add(mode);
-        var now = new Label { FontSize = ReachChunkMs,
+        var now = new Label { FontSize = 15,
             TextColor = Theme.Muted, LineBreakMode = Microsoft.Maui.LineBreakMode.WordWrap,
             ClassId = "imgline:" + garment, AutomationId = "img_line_" + garment };
         box.Add(now);
@@ -135,7 +135,7 @@ public partial class DemoPage : RbfxHostPage
             () => EditTailorImage(garment, c => c with { OffsetXCm = Math.Round(c.OffsetXCm - 2, 2) }, "左へ 2cm"),
             () => EditTailorImage(garment, c => c with { OffsetXCm = Math.Round(c.OffsetXCm + 2, 2) }, "右へ 2cm")));
         // Reset clears scale, angle and offsets but leaves the tile or single mode as it is.
-        var reset = new Button { Text = Str.Tailor_ImageReset, FontSize = ReachChunkMs, MinimumHeightRequest = 44,
+        var reset = new Button { Text = Str.Tailor_ImageReset, FontSize = 15, MinimumHeightRequest = 44,
             AutomationId = k + "_reset" };
         reset.Clicked += (_, _) => EditTailorImage(garment,
             c => c with { ScaleCm = 0, AngleDeg = 0, OffsetXCm = 0, OffsetYCm = 0 }, "置き方を元に戻す");
@@ -144,7 +144,7 @@ public partial class DemoPage : RbfxHostPage
     }
 
     /// <summary>画像の大きさの押し幅（cm）：小さいときは細かく、大きいときは大きく進める。</summary>
-    private static double ImageScaleStep(double cm) => cm < LiveSlidesFaceDeg ? 1 : cm < PopupBottomAllowance ? 2 : 4;
+    private static double ImageScaleStep(double cm) => cm < 10 ? 1 : cm < 30 ? 2 : 4;
 
     /// <summary>
     /// C# % keeps the sign, so −15 % 360 is −15 and gets 360 added to become 345, while 725 becomes

@@ -144,8 +144,8 @@ public partial class DemoPage
         // Math.Round rounds to even, giving 128 (hex 80).
         int B(float x) => (int)System.Math.Round(System.Math.Clamp(x, 0f, 1f) * 255f);
         // Hue in degrees is divided by 360, so 180 becomes 0.5. Saturation and value are divided
-        // by Cm.
-        var c = Color.FromHsv(h[0] / 360f, h[1] / Cm, h[2] / Cm);
+        // by 100.
+        var c = Color.FromHsv(h[0] / 360f, h[1] / 100f, h[2] / 100f);
         return $"#{B(c.Red):X2}{B(c.Green):X2}{B(c.Blue):X2}";
     }
 

@@ -181,7 +181,7 @@ public partial class DemoPage
                 var sbtn = new Button
                 {
                     Text = Localization.Str.Template_ListItem(info.Name, defs.Count, info.LengthSeconds),
-                    FontSize = ReachChunkMs, Padding = new Thickness(6, 4),
+                    FontSize = 15, Padding = new Thickness(6, 4),
                     LineBreakMode = LineBreakMode.TailTruncation,
                     AutomationId = "template_" + info.Id,
                 };
@@ -278,7 +278,7 @@ public partial class DemoPage
             _tplFieldEntries.Clear();
             _tplLineEditors.Clear();
             TemplateForm.Children.Add(new Label
-            { Text = Localization.Str.Template_Blanks, FontSize = ReachChunkMs,
+            { Text = Localization.Str.Template_Blanks, FontSize = 15,
                 FontAttributes = FontAttributes.Bold });
             foreach (var field in info.Fields)
             {
@@ -290,7 +290,7 @@ public partial class DemoPage
                     AutomationId = "field_" + field.Id,
                 };
                 entry.TextChanged += (_, _) => UpdateTemplatePreview();
-                TemplateForm.Children.Add(new Label { Text = field.Label, FontSize = ReachChunkMs });
+                TemplateForm.Children.Add(new Label { Text = field.Label, FontSize = 15 });
                 TemplateForm.Children.Add(entry);
                 _tplFieldEntries.Add((field, entry));
             }
@@ -300,7 +300,7 @@ public partial class DemoPage
             TemplateForm.Children.Add(new Label
             {
                 Text = Localization.Str.Template_ScriptHeader(lines.Count, names),
-                FontSize = ReachChunkMs, FontAttributes = FontAttributes.Bold,
+                FontSize = 15, FontAttributes = FontAttributes.Bold,
                 LineBreakMode = LineBreakMode.WordWrap,
                 Margin = new Thickness(0, 6, 0, 0),
             });

@@ -130,7 +130,7 @@ public partial class DemoPage : RbfxHostPage
                     foreach (int v in sd.hand)
                     {
                         var p = bv[v];
-                        string k = $"{cols.Crossings(p.X, p.Y, p.Z + WaitLeadSeconds, +1)},{cols.Crossings(p.X, p.Y, p.Z - WaitLeadSeconds, -1)}";
+                        string k = $"{cols.Crossings(p.X, p.Y, p.Z + 0.2, +1)},{cols.Crossings(p.X, p.Y, p.Z - 0.2, -1)}";
                         hits[k] = hits.GetValueOrDefault(k) + 1;
                     }
                     Log($"[PathDbg] t={tt:0.000} {sd.Item1} 全部の手の点 {sd.hand.Length} の (+Z,−Z) の数：{string.Join("・", hits.Select(h => $"{h.Key}={h.Value}"))}");
@@ -166,9 +166,9 @@ public partial class DemoPage : RbfxHostPage
                 }
             }
             tC += System.Diagnostics.Stopwatch.GetTimestamp() - a2;
-            // n counts every frame, including skipped ones, so this yields every StreamMaxFill
+            // n counts every frame, including skipped ones, so this yields every 30
             // frames of the whole timeline.
-            if (n % StreamMaxFill == 0) await Task.Yield();
+            if (n % 30 == 0) await Task.Yield();
         }
         } finally { ResumeFrameLoop(); }   // ここだけ再生に戻す（正常な終りでも倒れるでも）
         // Converts ticks to milliseconds per counted frame; for example, tA equal to Frequency/2

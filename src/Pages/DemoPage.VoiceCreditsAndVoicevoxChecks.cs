@@ -321,8 +321,8 @@ public partial class DemoPage : RbfxHostPage
         // The session is built from the in-memory model bytes and disposed when the method
         // returns.
         using var session = new Microsoft.ML.OnnxRuntime.InferenceSession(model);
-        // A one-element tensor of shape [1] holding PlaceStepM, fed under the input name "x".
-        var x = new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(new[] { PlaceStepM }, new[] { 1 });
+        // A one-element tensor of shape [1] holding 0.25, fed under the input name "x".
+        var x = new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(new[] { 0.25f }, new[] { 1 });
         using var r = session.Run(new[] { Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("x", x) });
         // Returns the runtime's version string and the first output value, so a caller can compare
         // answers taken before and after other native code runs.
