@@ -84,10 +84,10 @@ public partial class DemoPage : RbfxHostPage
             // worst is an index into tierChecked and ts, not a garment vertex number; minDepth
             // covers near points only.
             int near = 0, deep = 0, worst = -1; double minDepth = double.PositiveInfinity; string worstBone = "";
-            var _dgf = NorroRia.Bake.LightGarments.PuffDiag;
+            var puffDiag = NorroRia.Bake.LightGarments.PuffDiag;
             // deepList exists only when the PuffDiag flag is on, and collects (checked index,
             // nearest hand vertex) pairs whose signed distance is negative.
-            var deepList = _dgf ? new List<(int, int)>() : null;
+            var deepList = puffDiag ? new List<(int, int)>() : null;
             for (int q = 0; q < tierChecked.Length; q++)
             {
                 float d2 = float.MaxValue; int bv = -1;

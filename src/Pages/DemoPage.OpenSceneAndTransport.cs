@@ -449,12 +449,12 @@ public partial class DemoPage
         // lead-in frames, flare, plan tag, light mode and level or baked plan tag, steps, sitting
         // parts and the operation overrides. Changing any of them yields a new key, so a bake made
         // under other settings is not reused.
-        var sgd = PoseLeadInFrames;
+        var leadIn = PoseLeadInFrames;
         var flare = FlareFor(garments);
         var light = LightMode;
         var lv = LightLevel;
         var steps = NorroRia.Bake.GarmentSteps.Tag(garments, _garmentSteps); /* 工程を当てた出来上がりは、工程なしの焼きと鍵で分ける */
-        var k = NorroRia.Bake.BakeStore.Key(sceneJson, bodyId, garments, sgd,
+        var k = NorroRia.Bake.BakeStore.Key(sceneJson, bodyId, garments, leadIn,
             flare + NorroRia.Bake.GarmentBaker.PlanTag(garments) + (light ? $"|light-2026-10-23a|L{(int)lv}" : NorroRia.Bake.GarmentBaker.BakedPlanTag(garments)) + (steps.Length > 0 ? "|steps:" + steps : "")
             + (SitBakeKey is { } s ? "|sit:" + s + SitPullKey(garments, light) + (SeatDrapeBox(garments, light) == null ? "" : "|seatdrape2") : "")
             + (_opsOverrides.Count > 0 ? "|" + string.Join(",", _opsOverrides.OrderBy(o => o.Key, StringComparer.Ordinal).Select(o => o.Key + "=" + o.Value)) : ""));

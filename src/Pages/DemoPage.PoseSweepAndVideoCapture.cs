@@ -480,15 +480,15 @@ public partial class DemoPage : RbfxHostPage
         /// </summary>
         internal string DominantBone(int v)
         {
-            int num = 0;
+            int best = 0;
             for (int i = 1; i < 4; i++)
             {
-                if (skin.BoneWeights[v * 4 + i] > skin.BoneWeights[v * 4 + num])
+                if (skin.BoneWeights[v * 4 + i] > skin.BoneWeights[v * 4 + best])
                 {
-                    num = i;
+                    best = i;
                 }
             }
-            return skin.Bones[skin.BoneIndices[v * 4 + num]].Name;
+            return skin.Bones[skin.BoneIndices[v * 4 + best]].Name;
         }
 
         /// <summary>
@@ -498,16 +498,16 @@ public partial class DemoPage : RbfxHostPage
         /// </summary>
         internal string DescribeTriangle((int tri, int n, string a, float inside) x)
         {
-            int num = (int)skin.Indices[x.tri * 3];
-            int num2 = (int)skin.Indices[x.tri * 3 + 1];
-            int num3 = (int)skin.Indices[x.tri * 3 + 2];
+            int v0 = (int)skin.Indices[x.tri * 3];
+            int v1 = (int)skin.Indices[x.tri * 3 + 1];
+            int v2 = (int)skin.Indices[x.tri * 3 + 2];
             if (x.n >= 3)
             {
-                seen.seen.Add(num);
-                seen.seen.Add(num2);
-                seen.seen.Add(num3);
+                seen.seen.Add(v0);
+                seen.seen.Add(v1);
+                seen.seen.Add(v2);
             }
-            return $"△{x.tri} {x.n}画素（#{num},#{num2},#{num3} {DominantBone(num)}/{DominantBone(num2)}/{DominantBone(num3)} A姿勢 x{skin.Vertices[num].X:0.0} y{skin.Vertices[num].Y:0.0} z{skin.Vertices[num].Z:0.0}・奥の布 {x.a} 差 {x.inside:0.00}cm）";
+            return $"△{x.tri} {x.n}画素（#{v0},#{v1},#{v2} {DominantBone(v0)}/{DominantBone(v1)}/{DominantBone(v2)} A姿勢 x{skin.Vertices[v0].X:0.0} y{skin.Vertices[v0].Y:0.0} z{skin.Vertices[v0].Z:0.0}・奥の布 {x.a} 差 {x.inside:0.00}cm）";
         }
     }
 
@@ -548,9 +548,9 @@ public partial class DemoPage : RbfxHostPage
     {
         internal Vector3[] bp;
 
-        internal Vector3[] bvz;
+        internal Vector3[] bodyVertices;
 
-        internal BodySeedSkin.Result bskz;
+        internal BodySeedSkin.Result bodySkin;
 
         internal Vector3 PointAt(int i)
         {
@@ -558,37 +558,37 @@ public partial class DemoPage : RbfxHostPage
         }
 
         /// <summary>
-        /// Returns "?" when either lookup array is missing. Otherwise it scans bvz linearly for the
+        /// Returns "?" when either lookup array is missing. Otherwise it scans bodyVertices linearly for the
         /// point closest to w, using squared distance, which orders points the same way without a
         /// square root, and keeps the first point on ties. It then returns that vertex's heaviest
-        /// bone as in DominantBone. An empty bvz leaves index 0.
+        /// bone as in DominantBone. An empty bodyVertices leaves index 0.
         /// </summary>
         internal string NearestBone(Vector3 w)
         {
-            if (bvz == null || bskz == null)
+            if (bodyVertices == null || bodySkin == null)
             {
                 return "?";
             }
-            int num = 0;
-            float num2 = float.MaxValue;
-            for (int i = 0; i < bvz.Length; i++)
+            int nearest = 0;
+            float bestDist = float.MaxValue;
+            for (int i = 0; i < bodyVertices.Length; i++)
             {
-                float num3 = ScalarVector3.DistanceSquared(bvz[i], w);
-                if (num3 < num2)
+                float dist = ScalarVector3.DistanceSquared(bodyVertices[i], w);
+                if (dist < bestDist)
                 {
-                    num2 = num3;
-                    num = i;
+                    bestDist = dist;
+                    nearest = i;
                 }
             }
-            int num4 = 0;
+            int best = 0;
             for (int j = 1; j < 4; j++)
             {
-                if (bskz.BoneWeights[num * 4 + j] > bskz.BoneWeights[num * 4 + num4])
+                if (bodySkin.BoneWeights[nearest * 4 + j] > bodySkin.BoneWeights[nearest * 4 + best])
                 {
-                    num4 = j;
+                    best = j;
                 }
             }
-            return bskz.Bones[bskz.BoneIndices[num * 4 + num4]].Name;
+            return bodySkin.Bones[bodySkin.BoneIndices[nearest * 4 + best]].Name;
         }
     }
 
