@@ -17,13 +17,13 @@ public sealed partial class ScenePlayer
     public sealed record FormationSpacing(bool Body, double WidenMax);
 
     /// <summary>育て直し(regenCity)で残す決まり。
-    ///   Pose — 選手との約束＝「座る」そのもの。選手から動けず再生成で無言に飛んで行って消える（MOT-214）。
+    ///   Pose — 選手との約束＝「座る」そのもの。選手から動けず再生成で無言に飛んで行って消える。
     ///          守るのは選手から動けないものだけ（座り・詰め戻し・幅出し）。その上を崩す動きだけ消す。
     ///   Move — 踊るポーズになった pose 選手の「動き」。フロアが急に無言に止まるのを防ぐ。
     ///   チェーンの連はそのコーナーが pose「chain-corner」へ動くか。move「chain-*」ではない（動きの規則は全て Travel）。
-    ///   だから「連/コーナー参加者で Move/Travel 決まり」という条件は常に居ない＝連が捨てられていた（MOT-235）。
+    ///   だから「連/コーナー参加者で Move/Travel 決まり」という条件は常に居ない＝連が捨てられていた。
     ///   移動の軌跡と延長はチェーン規則の Beats より KEEP。
-    ///   Chain — コーナーから↗で逆走へ移る → コーナー群の規則 → 来なくなり戻れない（MOT-235・1 回通しは仕様＝一本道）。</summary>
+    ///   Chain — コーナーから↗で逆走へ移る → コーナー群の規則 → 来なくなり戻れない（1 回通しは仕様＝一本道）。</summary>
     public sealed record ChoreoKeep(int? Pose, int? Move, int? Chain);
 
     /// <summary>説明チャット（chat = both）が選んだ 1 行。</summary>

@@ -14,8 +14,8 @@ using RbfxMauiHost.Native;
 namespace NorroRia.Pages;
 
 /// <summary>
-/// モーション（MVIL）の一覧・再生・選んだモーションでレンダリング（BATCH-047 段階3）。
-/// 進捗と完了は ApngNotification の「届く」通知になる（CR-014.1 と同じ仕組み）。
+/// モーション（MVIL）の一覧・再生・選んだモーションでレンダリング。
+/// 進捗と完了は ApngNotification の「届く」通知になる。
 /// </summary>
 public partial class MotionPage : RbfxHostPage
 {
@@ -56,8 +56,8 @@ public partial class MotionPage : RbfxHostPage
 
             Vector3 Weight(int k) => steps[Math.Clamp(k, 0, steps.Count - 1)];
 
-            // 速さの基準はいつでも同じ場所＝ TimeLoop（ADR-048）。一本通して進めると
-            // （ループの上に）もう一度ループが起こり、区間内が逆方向へ戻る（ADR-049）。
+            // 速さの基準はいつでも同じ場所＝ TimeLoop。一本通して進めると
+            // （ループの上に）もう一度ループが起こり、区間内が逆方向へ戻る。
             foreach (var t in samples)
             {
                 // Controller time is normalized, so a key at 0.5s in a 2s clip becomes 0.25.
@@ -81,7 +81,7 @@ public partial class MotionPage : RbfxHostPage
                 // The step is the negated XZ movement of the support foot since the previous
                 // sample, so a planted foot sliding back 5 moves the root 5 forward; Y is dropped.
                 if (prev is { } pp)
-                    //（移動の向き）を動作の座標の値に返す（ADR-050）
+                    //（移動の向き）を動作の座標の値に返す
                     steps.Add(-new Vector3(plant.X - (support == "Foot1_L" ? pp.L : pp.R).X, 0, plant.Z - (support == "Foot1_L" ? pp.L : pp.R).Z));
                 else steps.Add(Vector3.Zero);
                 prev = (L, R);
@@ -90,7 +90,7 @@ public partial class MotionPage : RbfxHostPage
             }
 
             // ほぐす：足から取った経路（Root）ではなく、足と腰を動作の値にしたとき
-            // の（描かれている速さ）で移す（ADR-050）。これが前進の本体。
+            // の（描かれている速さ）で移す。これが前進の本体。
             var accumulated = Vector3.Zero;
             for (var i = 0; i < steps.Count; i++)
             {
@@ -129,7 +129,7 @@ public partial class MotionPage : RbfxHostPage
                     $"（この体型の静止では {floor:F1}cm）");
 
             // 支えている間に、足（Foot1）と腰（Root）がたどった差（つま先の動き）
-            // （ADR-050）／支えかえ（Foot1）（ADR-052）
+            // ／支えかえ（Foot1）
             var statsText = "残りの滑り: 測れず";
             if (feet.Count > 2)
             {
