@@ -120,8 +120,8 @@ public partial class MotionPage : RbfxHostPage
                 model, i, out var an, out var layer) != RbfxApiResult.Ok) { continue; }
             // A null name is passed as an empty string. The return codes of the time and weight
             // calls are not checked.
-            RbfxBridge.AnimationControllerGetTime(model, an ?? "", (int)layer, out var t);
-            RbfxBridge.AnimationControllerGetWeightCurrent(model, an ?? "", (int)layer, out var w);
+            RbfxBridge.AnimationControllerGetTime(model, an ?? "", layer, out var t);
+            RbfxBridge.AnimationControllerGetWeightCurrent(model, an ?? "", layer, out var w);
             parts.Add($"層{layer} {Path.GetFileNameWithoutExtension(an!)} t={t:F3} 重み{w:F2}");
         }
         return n == 0 ? "何も再生していない（骨は最後の姿勢のまま）" : string.Join("／", parts);

@@ -58,7 +58,7 @@ public sealed partial class BodyFit
 			// of visibility, so 0.64 gives 0.8.
 			if (vis[t] >= _opt.ObsVisMin)
 			{
-				fr.Obs.Add((t, img[t][0] * (double)W, img[t][1] * (double)H, Math.Sqrt(vis[t])));
+				fr.Obs.Add((t, img[t][0] * W, img[t][1] * H, Math.Sqrt(vis[t])));
 			}
 		}
 		// A NaN HandSigma turns smoothing off: raw hand points at the HandMp indices are used with
@@ -113,11 +113,11 @@ public sealed partial class BodyFit
 		// 0 to the midpoint of 27 and 28 times 1.12, so the thresholds are relative; for a 500 px
 		// span, hpxv is 560 and a factor of 0.1 means closer than 56 px.
 		bool merged = false;
-		double dnm = (img[15][0] - img[16][0]) * (double)W;
-		double dnm2 = (img[15][1] - img[16][1]) * (double)H;
+		double dnm = (img[15][0] - img[16][0]) * W;
+		double dnm2 = (img[15][1] - img[16][1]) * H;
 		double dng = Math.Sqrt(dnm * dnm + dnm2 * dnm2);
-		double dnx = img[0][0] * (double)W - (img[27][0] * (double)W + img[28][0] * (double)W) / 2.0;
-		double dny = img[0][1] * (double)H - (img[27][1] * (double)H + img[28][1] * (double)H) / 2.0;
+		double dnx = img[0][0] * W - (img[27][0] * W + img[28][0] * W) / 2.0;
+		double dny = img[0][1] * H - (img[27][1] * H + img[28][1] * H) / 2.0;
 		double hpxv = Math.Sqrt(dnx * dnx + dny * dny) * 1.12;
 		if (!double.IsNaN(_opt.HandPriorMerged) && f.Hands.Count == 1)
 		{
@@ -164,10 +164,10 @@ public sealed partial class BodyFit
 						double dSwap = WDist(oIdx);
 						double WDist(int m)
 						{
-							double n2 = (img[m][0] - raw[15][0]) * (double)W;
-							double m3 = (img[m][1] - raw[15][1]) * (double)H;
-							double i2 = (img[m][0] - raw[16][0]) * (double)W;
-							double k = (img[m][1] - raw[16][1]) * (double)H;
+							double n2 = (img[m][0] - raw[15][0]) * W;
+							double m3 = (img[m][1] - raw[15][1]) * H;
+							double i2 = (img[m][0] - raw[16][0]) * W;
+							double k = (img[m][1] - raw[16][1]) * H;
 							return Math.Min(n2 * n2 + m3 * m3, i2 * i2 + k * k);
 						}
 						if (dSwap < dOrig)
@@ -209,8 +209,8 @@ public sealed partial class BodyFit
 				fr.Prior[i][1] = 0.0 - fr.Prior[i][1];
 			}
 		}
-		double lenX = img[0][0] * (double)W - (img[27][0] * (double)W + img[28][0] * (double)W) / 2.0;
-		double lenY = img[0][1] * (double)H - (img[27][1] * (double)H + img[28][1] * (double)H) / 2.0;
+		double lenX = img[0][0] * W - (img[27][0] * W + img[28][0] * W) / 2.0;
+		double lenY = img[0][1] * H - (img[27][1] * H + img[28][1] * H) / 2.0;
 		fr.Hpx = Math.Sqrt(lenX * lenX + lenY * lenY) * 1.12;
 		// For each side, a pair is recorded when that side has no hand detection and the other
 		// side does, point bi is not at or above 0.7 visibility, oi is not below 0.8, and the two
@@ -230,8 +230,8 @@ public sealed partial class BodyFit
 				var (bi, oi, h1, h2) = checks[j];
 				if (!f.Hands.Any(((string Side, double[][]) h) => h.Side == h1) && f.Hands.Any(((string Side, double[][]) h) => h.Side == h2) && !(vis[bi] >= 0.7) && !(vis[oi] < 0.8))
 				{
-					cmX = (img[bi][0] - img[oi][0]) * (double)W;
-					cmY = (img[bi][1] - img[oi][1]) * (double)H;
+					cmX = (img[bi][0] - img[oi][0]) * W;
+					cmY = (img[bi][1] - img[oi][1]) * H;
 					cmd = Math.Sqrt(cmX * cmX + cmY * cmY);
 					if (cmd < 0.08 * fr.Hpx)
 					{
@@ -376,7 +376,7 @@ public sealed partial class BodyFit
 			if (d.HasValue)
 			{
 				var (dw, di) = d.GetValueOrDefault();
-				double g = VfDetMath.Exp(-0.5 * (double)((j - tIdx) * (j - tIdx)) / (sig * sig));
+				double g = VfDetMath.Exp(-0.5 * ((j - tIdx) * (j - tIdx)) / (sig * sig));
 				for (int i = 0; i < 3; i++)
 				{
 					accW[i] += g * dw[i];
@@ -404,8 +404,8 @@ public sealed partial class BodyFit
 		for (int k = 0; k < n; k++)
 		{
 			double[][] im = _video.Frames[k].Image;
-			double cx = im[0][0] * (double)W - (im[27][0] * (double)W + im[28][0] * (double)W) / 2.0;
-			double cy = im[0][1] * (double)H - (im[27][1] * (double)H + im[28][1] * (double)H) / 2.0;
+			double cx = im[0][0] * W - (im[27][0] * W + im[28][0] * W) / 2.0;
+			double cy = im[0][1] * H - (im[27][1] * H + im[28][1] * H) / 2.0;
 			hpx[k] = Math.Sqrt(cx * cx + cy * cy) * 1.12;
 		}
 		Func<double, double> w = (double d) => Math.Exp(-0.5 * d * d / (sig * sig));
@@ -528,8 +528,8 @@ public sealed partial class BodyFit
 						{
 							if (m2 != v && m2 != i0 + v)
 							{
-								o[m2 * 2] = bx + tt * tx * (double)(m2 - v);
-								o[m2 * 2 + 1] = by + tt * ty * (double)(m2 - v);
+								o[m2 * 2] = bx + tt * tx * (m2 - v);
+								o[m2 * 2 + 1] = by + tt * ty * (m2 - v);
 							}
 						}
 					}
