@@ -359,20 +359,20 @@ public partial class MotionPage
                 var near = c.Deltas.MinBy(d => Math.Abs(d.T - target));
                 var mine = near.Q1;                                      // アプリが骨に渡した回転の差分（静止姿勢から）
                 var theirs = worldAt(c.UpperBone, target);
-                var mine1 = near.Q2;
-                var theirs1 = worldAt(c.LowerBone, target);
+                var mineLower = near.Q2;
+                var theirsLower = worldAt(c.LowerBone, target);
                 // The rotation difference includes spin around the bone, while the direction
                 // difference does not. For example, a pure 30° twist about the bone gives a
                 // rotation difference of 30° and a direction difference of 0°.
-                float da = MotionRetargeter.AngleDeg(mine, theirs), db = MotionRetargeter.AngleDeg(mine1, theirs1);
+                float da = MotionRetargeter.AngleDeg(mine, theirs), db = MotionRetargeter.AngleDeg(mineLower, theirsLower);
                 // 回したあとの骨の向き。回転の差だけでなく、骨の向きとしての差も見る。
-                var uhM1 = System.Numerics.Vector3.Transform(rest[c.UpperBone], mine);
-                var uhT1 = System.Numerics.Vector3.Transform(rest[c.UpperBone], theirs);
-                var eaM1 = System.Numerics.Vector3.Transform(rest[c.LowerBone], mine1);
-                var eaT1 = System.Numerics.Vector3.Transform(rest[c.LowerBone], theirs1);
-                float dhined = MathF.Acos(Math.Clamp(System.Numerics.Vector3.Dot(System.Numerics.Vector3.Normalize(uhM1), System.Numerics.Vector3.Normalize(uhT1)), -1, 1)) * 180f / MathF.PI;
-                float deaned = MathF.Acos(Math.Clamp(System.Numerics.Vector3.Dot(System.Numerics.Vector3.Normalize(eaM1), System.Numerics.Vector3.Normalize(eaT1)), -1, 1)) * 180f / MathF.PI;
-                Log($"[JointDump] t={target:0.00}（記録 {near.T:0.00}）{c.Label}：上腕 回転の差 {da:F1}°（向きの差 {dhined:F1}°）・前腕 回転の差 {db:F1}°（向きの差 {deaned:F1}°）／アプリ 上腕 ({mine.X:F3},{mine.Y:F3},{mine.Z:F3},{mine.W:F3}) .ani ({theirs.X:F3},{theirs.Y:F3},{theirs.Z:F3},{theirs.W:F3})");
+                var upperMine = System.Numerics.Vector3.Transform(rest[c.UpperBone], mine);
+                var upperTheirs = System.Numerics.Vector3.Transform(rest[c.UpperBone], theirs);
+                var lowerMine = System.Numerics.Vector3.Transform(rest[c.LowerBone], mineLower);
+                var lowerTheirs = System.Numerics.Vector3.Transform(rest[c.LowerBone], theirsLower);
+                float upperDirDiff = MathF.Acos(Math.Clamp(System.Numerics.Vector3.Dot(System.Numerics.Vector3.Normalize(upperMine), System.Numerics.Vector3.Normalize(upperTheirs)), -1, 1)) * 180f / MathF.PI;
+                float lowerDirDiff = MathF.Acos(Math.Clamp(System.Numerics.Vector3.Dot(System.Numerics.Vector3.Normalize(lowerMine), System.Numerics.Vector3.Normalize(lowerTheirs)), -1, 1)) * 180f / MathF.PI;
+                Log($"[JointDump] t={target:0.00}（記録 {near.T:0.00}）{c.Label}：上腕 回転の差 {da:F1}°（向きの差 {upperDirDiff:F1}°）・前腕 回転の差 {db:F1}°（向きの差 {lowerDirDiff:F1}°）／アプリ 上腕 ({mine.X:F3},{mine.Y:F3},{mine.Z:F3},{mine.W:F3}) .ani ({theirs.X:F3},{theirs.Y:F3},{theirs.Z:F3},{theirs.W:F3})");
             }
         }
     }

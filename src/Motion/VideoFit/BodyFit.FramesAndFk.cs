@@ -113,9 +113,9 @@ public sealed partial class BodyFit
 		// 0 to the midpoint of 27 and 28 times 1.12, so the thresholds are relative; for a 500 px
 		// span, hpxv is 560 and a factor of 0.1 means closer than 56 px.
 		bool merged = false;
-		double dnm = (img[15][0] - img[16][0]) * W;
-		double dnm2 = (img[15][1] - img[16][1]) * H;
-		double dng = Math.Sqrt(dnm * dnm + dnm2 * dnm2);
+		double wristDx = (img[15][0] - img[16][0]) * W;
+		double wristDy = (img[15][1] - img[16][1]) * H;
+		double dng = Math.Sqrt(wristDx * wristDx + wristDy * wristDy);
 		double dnx = img[0][0] * W - (img[27][0] * W + img[28][0] * W) / 2.0;
 		double dny = img[0][1] * H - (img[27][1] * H + img[28][1] * H) / 2.0;
 		double hpxv = Math.Sqrt(dnx * dnx + dny * dny) * 1.12;
@@ -164,11 +164,11 @@ public sealed partial class BodyFit
 						double dSwap = WDist(oIdx);
 						double WDist(int m)
 						{
-							double n2 = (img[m][0] - raw[15][0]) * W;
-							double m3 = (img[m][1] - raw[15][1]) * H;
-							double i2 = (img[m][0] - raw[16][0]) * W;
-							double k = (img[m][1] - raw[16][1]) * H;
-							return Math.Min(n2 * n2 + m3 * m3, i2 * i2 + k * k);
+							double dx15 = (img[m][0] - raw[15][0]) * W;
+							double dy15 = (img[m][1] - raw[15][1]) * H;
+							double dx16 = (img[m][0] - raw[16][0]) * W;
+							double dy16 = (img[m][1] - raw[16][1]) * H;
+							return Math.Min(dx15 * dx15 + dy15 * dy15, dx16 * dx16 + dy16 * dy16);
 						}
 						if (dSwap < dOrig)
 						{
@@ -192,19 +192,19 @@ public sealed partial class BodyFit
 		}
 		// The prior frame is time times prior fps, rounded and clamped to the last prior frame;
 		// for example, T = 2.04 s at 30 fps gives 61.2, so frame 61.
-		int _tIdx = Math.Min((int)Math.Round(f.T * _prior.Fps), _prior.Frames.Count - 1);
-		Dictionary<int, double[]> pr2 = _prior.Frames[_tIdx];
+		int priorIdx = Math.Min((int)Math.Round(f.T * _prior.Fps), _prior.Frames.Count - 1);
+		Dictionary<int, double[]> priorFrame = _prior.Frames[priorIdx];
 		fr.Prior = new double[Segs.Length][];
 		// Each segment prior is the unit vector from its start point to its end point, either of
 		// which may be a two-point midpoint, with Y negated where PriorFlip marks this prior frame
 		// and segment.
 		for (int i = 0; i < Segs.Length; i++)
 		{
-			double[] a = SegPt(pr2, Segs[i].Item2);
-			double[] b = SegPt(pr2, Segs[i].Item3);
+			double[] a = SegPt(priorFrame, Segs[i].Item2);
+			double[] b = SegPt(priorFrame, Segs[i].Item3);
 			fr.Prior[i] = Unit(b[0] - a[0], b[1] - a[1], b[2] - a[2]);
 			bool[][] flip = _opt.PriorFlip;
-			if (flip != null && flip[_tIdx][i])
+			if (flip != null && flip[priorIdx][i])
 			{
 				fr.Prior[i][1] = 0.0 - fr.Prior[i][1];
 			}
