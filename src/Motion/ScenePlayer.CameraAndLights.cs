@@ -73,14 +73,14 @@ namespace NorroRia.Motion
                 {
                     // A set View takes precedence over Frame, and "full_body" is used only when
                     // Frame is null.
-                    var light = View is { } ? $"視点 {View}" : Frame ?? "full_body";
+                    var viewText = View is { } ? $"視点 {View}" : Frame ?? "full_body";
                     // Zoom "in" reads 寄る and any other non-null value reads 引く, and "0.#" drops a
                     // zero decimal. For example, Zoom "out", ZoomTo "face" and DurationSeconds 2
                     // give "・引く（face へ） 2秒".
                     var zoom = Zoom is null ? "" : $"・{(Zoom == "in" ? "寄る" : "引く")}{(ZoomTo is { } ? $"（{ZoomTo} へ）" : "")} {DurationSeconds:0.#}秒";
                     // MoveSeconds 0 adds nothing; MoveSeconds 1.5 appends "・寄る 1.5秒" after any
                     // zoom text.
-                    return light + zoom + (MoveSeconds > 0 ? $"・寄る {MoveSeconds:0.#}秒" : "");
+                    return viewText + zoom + (MoveSeconds > 0 ? $"・寄る {MoveSeconds:0.#}秒" : "");
                 }
             }
         }
@@ -100,8 +100,8 @@ namespace NorroRia.Motion
             string? Script = null,
             string? Mode = null,
             string? File = null,
-            double BlendSeconds = 0.05,
-            double LeadSeconds = 0.04,
+            double BlendSeconds = Lipsync.DefaultBlendSeconds,
+            double LeadSeconds = Lipsync.DefaultLeadSeconds,
             VisemeTrack? Track = null)
         {
             /// <summary><see cref="Mode"/> の口形素モード。</summary>
