@@ -54,7 +54,7 @@ public static partial class Blocking
         // The falling prop is excluded by Key so it is never tested against itself.
         var others = input.Props.Where(p => p.Key != shape.Key).ToList();
 
-        var feels = new List<string>();
+        var outcomes = new List<string>();
         Fall chosen = null; Fall best = null; float bestOverlap = float.MaxValue;
         // OrderBy is stable, so the preferred direction is tried first and the others keep their
         // FallDirs order.
@@ -69,7 +69,7 @@ public static partial class Blocking
             // A direction is off the floor when any corner of the fallen rectangle lies outside
             // FloorMin..FloorMax.
             var offStage = foot.Any(p => p.X < input.FloorMin.X || p.X > input.FloorMax.X || p.Y < input.FloorMin.Y || p.Y > input.FloorMax.Y);
-            feels.Add(F($"{name} は ") + (offStage ? "床の外へ出る" : overlap > 0.005f ? F($"{string.Join("・", others.Where(o => OverlapDepth(foot, o.Footprint) > 0.005f).Select(o => o.Key))} に当たる（重なり {overlap * 100:0.0}cm）") : F($"当たらない（{fall.AngleDeg:0.0}°で床に着く）")));
+            outcomes.Add(F($"{name} は ") + (offStage ? "床の外へ出る" : overlap > 0.005f ? F($"{string.Join("・", others.Where(o => OverlapDepth(foot, o.Footprint) > 0.005f).Select(o => o.Key))} に当たる（重なり {overlap * 100:0.0}cm）") : F($"当たらない（{fall.AngleDeg:0.0}°で床に着く）")));
             // Leaving the floor adds 1 to the score. Example: an in-floor fall with 0.3 m overlap
             // scores 0.3, while an off-floor fall with no overlap scores 1, so the in-floor one is
             // kept as best.
@@ -82,7 +82,7 @@ public static partial class Blocking
             if (score <= 0.005f) { chosen = fall; break; }
         }
         var pick = chosen ?? best;
-        var reason = $"望み {want}（{prefer}）：" + string.Join("／", feels) + " → " + pick.DirName + (chosen == null ? "（どの向きも当たるので、重なりの最も小さい向き）" : "");
+        var reason = $"望み {want}（{prefer}）：" + string.Join("／", outcomes) + " → " + pick.DirName + (chosen == null ? "（どの向きも当たるので、重なりの最も小さい向き）" : "");
         log.Add(F($"{start:0.00} 秒 物 {shape.Key} が倒れる：{reason}・軸の点 ({pick.Pivot.X:0.000}, {pick.Pivot.Z:0.000})・{pick.AngleDeg:0.0}°"));
         // The `with` expression returns the chosen Fall with Reason filled in, since MakeFall
         // leaves it empty.

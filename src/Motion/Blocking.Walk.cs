@@ -73,10 +73,10 @@ namespace NorroRia.Motion
                     // overlapping windows go to the earlier corner.
                     if (t > from && t < to)
                     {
-                        float yin = YawOf(Path[c + 1] - Path[c]);
-                        float yhap = YawOf(Path[c + 2] - Path[c + 1]);
+                        float yawIn = YawOf(Path[c + 1] - Path[c]);
+                        float yawOut = YawOf(Path[c + 2] - Path[c + 1]);
                         // The turn spans the whole window, 0.4 s unless clipped at Start.
-                        facing = LerpYaw(yin, yhap, Smooth((t - from) / (to - from)));
+                        facing = LerpYaw(yawIn, yawOut, Smooth((t - from) / (to - from)));
                         break;
                     }
                 }
