@@ -16,7 +16,7 @@ public sealed partial class ScenePlayer
     ///   WidenMax（off のとき）— 軸座標を最大 2 倍まで広げ、人がいない外周へ出した分を中心へ詰め戻し、陣形重心を原座標に保つ（0 なら off の効果なし）。</summary>
     public sealed record FormationSpacing(bool Body, double WidenMax);
 
-    /// <summary>育て直し(regenCity)で残す決まり。
+    /// <summary>育て直しで残す決まり。
     ///   Pose — 選手との約束＝「座る」そのもの。選手から動けず再生成で無言に飛んで行って消える。
     ///          守るのは選手から動けないものだけ（座り・詰め戻し・幅出し）。その上を崩す動きだけ消す。
     ///   Move — 踊るポーズになった pose 選手の「動き」。フロアが急に無言に止まるのを防ぐ。
