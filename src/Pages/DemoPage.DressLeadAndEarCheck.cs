@@ -19,7 +19,7 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage : RbfxHostPage
 {
-	// ------------------------------------------------------------------ 着せ替え（資料 15 の布を着せる工程）
+	// ------------------------------------------------------------------ 着せ替え（布を着せる工程）
 	// 体の板を着せる場面（デモの 1 人目）を、布を着せた姿で読み直す。
 
 	private async Task<bool> DressPrimaryAsync(string sceneId, string sceneJson, ScenePlayer player, List<string>? notes = null)
@@ -40,7 +40,7 @@ public partial class DemoPage : RbfxHostPage
 			}
 			return true;
 		}
-		// 服を着せられずに裸のまま踊らせないよう、1 人目を隠す（2 人目の芝居は見せる。16a）
+		// 服を着せられずに裸のまま踊らせないよう、1 人目を隠す（2 人目の芝居は見せる）
 		if (!_bakeGaveUp && _scene.HasBody && !_scene.BuildHidden)
 		{
 			_scene.BuildHidden = true;
@@ -106,7 +106,7 @@ public partial class DemoPage : RbfxHostPage
 	/// </summary>
 	private async Task EarHeightCheckAsync()
 	{
-		// デモ場面を、体を直立で置き骨を持たせ直してから量る（資料 36）。
+		// デモ場面を、体を直立で置き骨を持たせ直してから量る。
 		Log("[Ears] ===== 耳の高さ 開始 =====");
 		if (!await OpenSceneAsync())
 		{
@@ -185,7 +185,7 @@ public partial class DemoPage : RbfxHostPage
 						["position"] = new[] { cp.X, cp.Y, cp.Z }, ["rotation_xyzw"] = new[] { cr.X, cr.Y, cr.Z, cr.W },
 					});
 				}
-				// 撮り終えたあとの骨も残す（資料 29）
+				// 撮り終えたあとの骨も残す
 				RbfxBridge.NodeGetWorldPosition(s.HeadNode, out var boneWorld);
 				if (s.EarNodes.Count > 0) Log($"[Ears] {id}：撮り終えたときの頭の骨 ({boneWorld.X:0.00},{boneWorld.Y:0.00},{boneWorld.Z:0.00})");
 			}
@@ -200,12 +200,12 @@ public partial class DemoPage : RbfxHostPage
 		Log("[Ears] ===== 耳の高さ 終了 =====");
 	}
 
-	// ------------------------------------------------------------------ 画面の物の外の目印を置かないカメラ（資料 44）
+	// ------------------------------------------------------------------ 画面の物の外の目印を置かないカメラ
 
 	private void EdgeClassifyViews()
 	{
 		// 手順 1：視点を順番に見て、画面の物を入れられる作りかを決める。fit_props の視点は直し方の引き先だから、
-		// その目の前の物（screens/screensets）の四隅が 16:9 の安全領域［5%,95%］の内側に入る作りまで見る（資料 44・画面板 16）
+		// その目の前の物（screens/screensets）の四隅が 16:9 の安全領域［5%,95%］の内側に入る作りまで見る
 		_edgeViewClass.Clear();
 		// A stage with no screens leaves the table empty, and EdgeTargetNow then excludes every
 		// view.
@@ -323,7 +323,7 @@ public partial class DemoPage : RbfxHostPage
 	/// </summary>
 	private static float FovOfTan(double t) => (float)(Math.Atan(t) * 360.0 / Math.PI);
 
-	/// <summary>全面移しの開始で、寄りの元の視点の画面の物が 16:9 の安全領域に収まるよう引く力（tan。_slidesMoveNow。資料 40）。
+	/// <summary>全面移しの開始で、寄りの元の視点の画面の物が 16:9 の安全領域に収まるよう引く力（tan。_slidesMoveNow）。
 	/// 移しが進むにつれ元の引きに戻す。引かなくてよいとき null（理由があれば why）</summary>
 	private double? EdgeMoveNeedTan(float aspect, out string? why)
 	{

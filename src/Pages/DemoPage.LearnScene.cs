@@ -26,7 +26,7 @@ namespace NorroRia.Pages;
 public partial class DemoPage
 {
     // スタジオの「学ぶ」タブ／started=learn:<id>：その作品を流し、説明と次の手をそっと添える。
-    // 残作業 95。残作業 105 で仕立てからも開けるふたつの入り口を足した：
+    // 仕立てからも開けるよう、入り口はふたつ：
     //   started=learn:<id>        … スタジオ（タブ学ぶ）から：スタジオへ戻る。
     //   started=learn:<id>:tailor … 仕立てのタブ学ぶから：押した時のアクターの仕立てを残したまま流し、
     //                               「このアクターで試す」で仕立てへ戻す（保存していない仕立ては残す）。
@@ -108,7 +108,7 @@ public partial class DemoPage
         UpdateButtons();
 
         // 誰かが 3D の初期化をやり直した最中（作り直しの道）なら、開き直しに学ぶ作品を頼んで待つ。
-        // 自分も開けると、作り直しの開きと重なって 3D を組み直してしまう（残作業 104）。
+        // 自分も開けると、作り直しの開きと重なって 3D を組み直してしまう。
         var seqBefore = _openSeq;
         // seqBefore is taken first so OpenGaveUp and OpenWord can compare against the open
         // sequence afterwards; the reinit branch applies only after more than one 3D init.
@@ -157,7 +157,7 @@ public partial class DemoPage
         LearnStarted?.TrySetResult(detail);
     }
 
-    // 学ぶ枠を出す／閉じてスタジオのタブへ戻す（残作業 95）。
+    // 学ぶ枠を出す／閉じてスタジオのタブへ戻す。
     void ApplyLearnUi(bool on)
     {
         // On drops the selected studio card and genre and hides the live start controls; off
@@ -192,7 +192,7 @@ public partial class DemoPage
         }
         _learnTitle = new Label { FontSize = 16, FontAttributes = FontAttributes.Bold, LineBreakMode = LineBreakMode.WordWrap };
         _learnNote = new Label { FontSize = 13, TextColor = Theme.Muted, LineBreakMode = LineBreakMode.WordWrap };
-        // 残りの秒数か流し終わりを出す行（残作業 105）。
+        // 残りの秒数か流し終わりを出す行。
         _learnProgress = new Label { FontSize = 13, LineBreakMode = LineBreakMode.WordWrap };
         // No text is set here, because the label depends on whether a tailor state is kept.
         _learnPrimary = new Button { Style = (Style)Application.Current!.Resources["AccentButton"], FontSize = 14, Padding = new Thickness(14, 6), MinimumHeightRequest = 44, LineBreakMode = LineBreakMode.WordWrap, AutomationId = "learn_primary" };
@@ -214,7 +214,7 @@ public partial class DemoPage
         {
             return;
         }
-        // 上段：何の作品か（残作業 95）。
+        // 上段：何の作品か。
         TopSceneName.Text = e.Name.Value;
         // The top scene name is set even before the box exists; the remaining lines need its
         // labels.
@@ -249,7 +249,7 @@ public partial class DemoPage
         }
         // A length of zero, with no player or an empty scene, clears the line instead of counting.
         var length = _player?.LengthSeconds ?? 0;
-        // 終わりの WaitLeadSeconds 手前からは流し終わりとして扱う（残作業 99）。
+        // 終わりの WaitLeadSeconds 手前からは流し終わりとして扱う。
         var done = length > 0 && _clock >= length - WaitLeadSeconds;
         // Remaining seconds are rounded up and kept at zero or above: a length of 30 with the
         // clock at 12.3 gives ceil(17.7) = 18.
@@ -306,7 +306,7 @@ public partial class DemoPage
     }
 
     // 仕立てから開けたとき（キーあり）は「このアクターで試す」＝仕立てへ戻る。ふだんは
-    // 作品のアクターで仕立てを始め、作品のタブを開く（残作業 95）。
+    // 作品のアクターで仕立てを始め、作品のタブを開く。
     async Task LearnPrimaryAsync()
     {
         var e = _learn;
@@ -369,7 +369,7 @@ public partial class DemoPage
         {
             Log($"[Learn] 戻る：{e.Id} → スタジオ");
             ApplyLearnUi(false);
-            _uiGarmentMode = null; // ScenesPanel_Back がスタジオの服を重ね直せるよう自分の体を出しておく（残作業 95）
+            _uiGarmentMode = null; // ScenesPanel_Back がスタジオの服を重ね直せるよう自分の体を出しておく
             await ShellNav.GoAsync("//home", "見るだけの形の ←");
             return;
         }
@@ -379,7 +379,7 @@ public partial class DemoPage
         _tailor = keep;
         ApplyLearnUi(false);
         await ApplyTailorUiAsync(true);
-        _uiGarmentMode = "light"; // 制作者の体は出さない（残作業 78・95）
+        _uiGarmentMode = "light"; // 制作者の体は出さない
         _uiSceneId = TailorSceneId;
         UpdateButtons();
         // seqBefore lets the log tell an abandoned reopen from a failed one through OpenGaveUp.

@@ -55,7 +55,7 @@ public partial class DemoPage : RbfxHostPage
 {
 	/// <summary>
 	/// 前の版のライブの演者（顔「latest」＋wig_medium_loose_wave_headlocal）をやめ、
-	/// 見本のスミレに書き換える（残作業 16）。
+	/// 見本のスミレに書き換える。
 	/// <br/>書き換えるのは外見（appearance）だけで、ほかはそのまま残す。
 	/// </summary>
 	static void LiveSlidesMigrateActor()
@@ -203,7 +203,7 @@ public partial class DemoPage : RbfxHostPage
 		var view = page == 0 ? LiveSlideView.Actor
 			: _liveSlideSize;
 		// A page with a video always uses the actor view, whatever size was chosen.
-		if (_liveVideos.ContainsKey(page)) view = LiveSlideView.Actor; // ビデオのページは普通にならない（残作業 20）
+		if (_liveVideos.ContainsKey(page)) view = LiveSlideView.Actor; // ビデオのページは普通にならない
 		// 最後の頁で次へを押した時は、動画を飛ばす
 		if (d > 0 && page == old && _lvPlayer != null)
 		{
@@ -249,7 +249,7 @@ public partial class DemoPage : RbfxHostPage
 	void SetLiveSlideView(LiveSlideView v, string source)
 	{
 		if (!_liveSlidesOn) return;
-		if (LiveVideoShowing)	// 動画を見せている間は、並べ方を効かせない（残作業 26）
+		if (LiveVideoShowing)	// 動画を見せている間は、並べ方を効かせない
 		{
 			Log($"{LS}並べ方（{source}）{v}：動画の頁の間は効かせない（配信の画は動画）");
 			LiveSlidesPanelUpdate();
@@ -309,7 +309,7 @@ public partial class DemoPage : RbfxHostPage
 		LiveSlidesPageLabel.Text = _liveSlidePage == 0
 			? Str.LiveSlides_ActorOnlyStart
 			: LiveVideoShowing
-				? Str.LiveVideo_PageOf(_liveSlidePage, _liveSlideCount)	// ビデオの窓を見せている頁（残作業 20）
+				? Str.LiveVideo_PageOf(_liveSlidePage, _liveSlideCount)	// ビデオの窓を見せている頁
 				: _liveSlideView == LiveSlideView.Actor
 				? Str.LiveSlides_ActorOnlyPage(_liveSlidePage, _liveSlideCount)
 				: Str.LiveSlides_PageOf(_liveSlidePage, _liveSlideCount);

@@ -237,7 +237,7 @@ public partial class DemoPage : RbfxHostPage
 		Log("[SongLines] ===== 行の時刻 終了 =====");
 	}
 
-	/// <summary>$ATOI_SONG_WAVS の曲を読む仕事を走らせ、書く（S-35）。</summary>
+	/// <summary>$ATOI_SONG_WAVS の曲を読む仕事を走らせ、書く。</summary>
 	async Task SongReadCheckAsync()
 	{
 		Log("[SongRead] ===== 曲を読む 開始 =====");
@@ -310,7 +310,7 @@ public partial class DemoPage : RbfxHostPage
 		Log("[SongRead] ===== 曲を読む 終了 =====");
 	}
 
-	/// <summary>場面の台詞で足りない音をアプリの中で合成し、台詞を埋め直す（S-14／11.1）。</summary>
+	/// <summary>場面の台詞で足りない音をアプリの中で合成し、台詞を埋め直す。</summary>
 	async Task<NorroRia.Motion.SpeechResolver.Result> FillSpeechAsync(
 		string sceneJson, string sceneDir, Func<bool> stale)
 	{

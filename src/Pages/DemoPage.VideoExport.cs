@@ -276,7 +276,7 @@ public partial class DemoPage
             // stopwatch captured above.
             var progress = new DirectProgress(p =>
             {
-                // 残り (#268)：進んだだけ ETA が縮む
+                // 残り：進んだだけ ETA が縮む
                 ExportProgress.Progress = p;
                 // Once more than 2 % is done, time left is extrapolated from time elapsed: at p =
                 // 0.25 after 20 s, 20×0.75/0.25 = 60 s. Before that it uses the estimate minus
