@@ -2,7 +2,7 @@
  * Records each frame's wall time, frame gap, scene clock and a text signature of draw state in a
  * rolling list. While a swap is watched, it waits until two seconds have passed after the first
  * frame showing the new face, then logs the frames over 50 ms around that frame and clears the
- * list. RecordActorFrame runs once per frame. It drops entries older than ReachChunkMs (compared
+ * list. RecordActorFrame runs once per frame. It drops entries older than 15 seconds (compared
  * with wall seconds) only while no swap is watched, tracks peak memory during preparation, and
  * calls CountPrepStall once. Both logging paths read GC counts back out of the signatures through
  * GcNote.
@@ -35,7 +35,7 @@ public partial class DemoPage
         _presActorFrames.Add((wall, dt, _clock, sig));
         // A negative _presActorFramesAfter means no swap is watched; while one is, nothing is
         // trimmed, so the frames before the swap survive.
-        while (_presActorFrames.Count > 0 && _presActorFramesAfter < 0 && wall - _presActorFrames[0].Item1 > ReachChunkMs)
+        while (_presActorFrames.Count > 0 && _presActorFramesAfter < 0 && wall - _presActorFrames[0].Item1 > 15)
             _presActorFrames.RemoveAt(0);
 
         var job = _presActorFirst;

@@ -107,9 +107,9 @@ partial class DemoPage
             {
                 var pc = BodyToWorld(verts[v], placeNow, liftNow);
                 // A tabletop hit needs the vertex's XZ inside the footprint and its height within
-                // ScreenBezelM below TopM.
+                // 0.02 m below TopM.
                 foreach (var s in stackShapes)
-                    if (pc.Y < s.TopM && pc.Y > s.TopM - ScreenBezelM
+                    if (pc.Y < s.TopM && pc.Y > s.TopM - 0.02f
                         && Inside(new Vector2(pc.X, pc.Z), s.Footprint))
                         late[s.Key + "（天板）"] = late.GetValueOrDefault(s.Key + "（天板）", 0) + 1;
                 if (_blkBoxes == null) continue;

@@ -215,7 +215,7 @@ public partial class DemoPage : RbfxHostPage
 	/// </summary>
 	async Task<string?> ScreenShotAsync(string dst)
 	{
-		await Task.Delay(LoadFramesMaxImages);
+		await Task.Delay(512);
 		var src = VisualProofPath;
 		if (RbfxBridge.SaveVisualProof() != 0 || !File.Exists(src)) return null;
 		File.Copy(src, dst, true);
@@ -227,7 +227,7 @@ public partial class DemoPage : RbfxHostPage
 	async Task<bool> ExportStillForCheckAsync(string path, int w, int h, double t, CaptionOverlay? captions)
 	{
 		// A null captions argument produces the caption-free still. Audio and watermark are off.
-		var opt = new VideoExportOptions { Width = w, Height = h, Fps = StreamMaxFill, Watermark = false, WithAudio = false, Captions = captions };
+		var opt = new VideoExportOptions { Width = w, Height = h, Fps = 30, Watermark = false, WithAudio = false, Captions = captions };
 		var src = new ExportFrameSource(this) { LipsyncLeadSeconds = 0 };
 		_cameraFollowsScene = true; _lastCut = null;
 		// The live frame loop is paused during capture, and finally resumes it even if the capture

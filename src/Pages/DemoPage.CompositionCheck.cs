@@ -272,7 +272,7 @@ namespace NorroRia.Pages
                     // top safe band. For example, `worst = -0.03` reports a 3% cut at `worstAt`.
                     if (behind) lens.Add(Localization.Str.Camera_HeadBehind);
                     else if (worst < 0) lens.Add(Localization.Str.Camera_HeadCutTop(-worst * 100, worstAt));
-                    else if (worst < safe.Top) lens.Add(Localization.Str.Camera_HeadInSafeTop(safe.Top * Cm, worst * 100, worstAt));
+                    else if (worst < safe.Top) lens.Add(Localization.Str.Camera_HeadInSafeTop(safe.Top * 100, worst * 100, worstAt));
 
                     double feetY = double.NaN;
                     string scoreSide = "";
@@ -294,9 +294,9 @@ namespace NorroRia.Pages
                         // A tolerance of 0.005 beyond the left and right safe margins is allowed
                         // before reporting.
                         if (left < safe.Left - 0.005f || right > 1f - safe.Right + 0.005f)
-                            lens.Add(Localization.Str.Camera_FacesOutSide(left * Cm, (1f - right) * Cm, safe.Left * Cm));
+                            lens.Add(Localization.Str.Camera_FacesOutSide(left * 100, (1f - right) * 100, safe.Left * 100));
                         scoreSide = string.Format(C, "・{0} 人の顔 左 {1:0.0}%〜右 {2:0.0}%（足元は切ってよい）",
-                            others.Count + (scene ? 1 : 0), left * Cm, (1f - right) * Cm);
+                            others.Count + (scene ? 1 : 0), left * 100, (1f - right) * 100);
                     }
                     else if (personCut)
                     {
@@ -313,8 +313,8 @@ namespace NorroRia.Pages
                             if (double.IsNaN(feetY) || v.Item2 > feetY) feetY = v.Item2;
                             // y above 1 is below the frame. Between `1 - safe.Bottom` and 1 the
                             // foot is inside the bottom safe band.
-                            if (v.Item2 > 1f) lens.Add(Localization.Str.Camera_FeetCutBottom((v.Item2 - 1f) * Cm));
-                            else if (v.Item2 > 1f - safe.Bottom) lens.Add(Localization.Str.Camera_FeetNearBottom((1f - v.Item2) * Cm, safe.Bottom * Cm));
+                            if (v.Item2 > 1f) lens.Add(Localization.Str.Camera_FeetCutBottom((v.Item2 - 1f) * 100));
+                            else if (v.Item2 > 1f - safe.Bottom) lens.Add(Localization.Str.Camera_FeetNearBottom((1f - v.Item2) * 100, safe.Bottom * 100));
                         }
                         if (groupCut)
                         {
@@ -328,9 +328,9 @@ namespace NorroRia.Pages
                                 }
                             }
                             if (left < safe.Left - 0.005f || right > 1f - safe.Right + 0.005f)
-                                lens.Add(Localization.Str.Camera_GroupOutSide(left * Cm, (1f - right) * Cm, safe.Left * Cm));
+                                lens.Add(Localization.Str.Camera_GroupOutSide(left * 100, (1f - right) * 100, safe.Left * 100));
                             scoreSide = string.Format(C, "・{0} 人 左 {1:0.0}%〜右 {2:0.0}%",
-                                others.Count + (scene ? 1 : 0), left * Cm, (1f - right) * Cm);
+                                others.Count + (scene ? 1 : 0), left * 100, (1f - right) * 100);
                         }
                     }
 
@@ -417,7 +417,7 @@ namespace NorroRia.Pages
             _cameraFollowsScene = false;
             placeCamera();
             Log("[Camera] 画 " + label + "：" + DescribeCameraNow((float)w / h));
-            var opts = new VideoExportOptions { Width = w, Height = h, Fps = StreamMaxFill, Watermark = false, WithAudio = false };
+            var opts = new VideoExportOptions { Width = w, Height = h, Fps = 30, Watermark = false, WithAudio = false };
             // 口の形は先読みせず、静止画の時刻で作る。
             var source = new ExportFrameSource(this) { LipsyncLeadSeconds = 0 };
             // The frame loop stays paused during capture. The `finally` block resumes it and

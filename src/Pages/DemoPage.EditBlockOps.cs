@@ -44,7 +44,7 @@ public partial class DemoPage : RbfxHostPage
         {
             Text = Str.Edit_SelectedBlock(blk.Name,
                 SceneEdit.TrackDisplay.GetValueOrDefault(track, track), blk.Start),
-            FontSize = ReachChunkMs, FontAttributes = FontAttributes.Bold, LineBreakMode = LineBreakMode.WordWrap
+            FontSize = 15, FontAttributes = FontAttributes.Bold, LineBreakMode = LineBreakMode.WordWrap
         });
 
         // Each entry is a caption, an automation id and a deferred action, laid out two per row by
@@ -115,7 +115,7 @@ public partial class DemoPage : RbfxHostPage
         }
         var deleteBtn = new Button
         {
-            Text = Str.Edit_Delete, FontSize = ReachChunkMs, Padding = new Thickness(6, 4),
+            Text = Str.Edit_Delete, FontSize = 15, Padding = new Thickness(6, 4),
             AutomationId = "edit_delete", BackgroundColor = Theme.Danger, TextColor = Colors.White
         };
         // Clears the selection before the edit so the rebuilt panel does not point at this track
@@ -136,7 +136,7 @@ public partial class DemoPage : RbfxHostPage
     {
         // Shows the value with two decimals. The fixed width keeps the slider column steady while
         // the text changes.
-        var lbl = new Label { Text = $"{shown} {value:0.00}", FontSize = ReachChunkMs, VerticalOptions = LayoutOptions.Center, WidthRequest = 80 };
+        var lbl = new Label { Text = $"{shown} {value:0.00}", FontSize = 15, VerticalOptions = LayoutOptions.Center, WidthRequest = 80 };
         var sl = new Slider { Minimum = min, Maximum = max, AutomationId = "edit_slider_" + key };
         // Sets the flag around the initial assignment so the ValueChanged handler ignores it. Only
         // user changes rewrite the label.

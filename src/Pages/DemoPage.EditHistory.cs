@@ -205,7 +205,7 @@ public partial class DemoPage : RbfxHostPage
         int undone = 0;
         // Only calls that moved and adopted count as undone. Calls past the lower end come back
         // refused and are still recorded as rows.
-        for (int i = 0; i < EdgeWatchFrames; i++)
+        for (int i = 0; i < 10; i++)
         {
             var o = await MoveEditAsync(-1);
             if (o.Accepted) undone++;
@@ -222,7 +222,7 @@ public partial class DemoPage : RbfxHostPage
         Log($"[Edit] 取り消し 10 回のうち戻った {undone}：ファイルが 0 番と" + (undoSame ? "バイトまで同じ" : "違う")
             + $"・区間の表が{(undoDesc ? "同じ" : "違う")}・11 回目は「{o2.Refusal}」");
         int redone = 0;
-        for (int i = 0; i < EdgeWatchFrames; i++)
+        for (int i = 0; i < 10; i++)
         {
             var o = await MoveEditAsync(+1);
             if (o.Accepted) redone++;

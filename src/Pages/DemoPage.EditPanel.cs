@@ -292,9 +292,9 @@ public partial class DemoPage
                     double sp = e["speed"] is System.Text.Json.Nodes.JsonValue sv && sv.TryGetValue<double>(out var su) ? su : 1.0;
                     end = start + (mi?.LengthSeconds ?? 1f) / sp;
                 }
-                // The shown end is at least start + LiveNetGone and at most the clip length. The
+                // The shown end is at least start + 1 second and at most the clip length. The
                 // last argument marks body tracks, which get their own rows.
-                blocks.Add(new(track, i, NameOf(e), isExpr, start, Math.Min(Math.Max(end, start + LiveNetGone), len), track != "full_body" && track != "face")
+                blocks.Add(new(track, i, NameOf(e), isExpr, start, Math.Min(Math.Max(end, start + 1.0), len), track != "full_body" && track != "face")
                     { Lane = body.IndexOf(track) });
                 // The next start time without a value follows on from the unclamped end.
                 prev = end;

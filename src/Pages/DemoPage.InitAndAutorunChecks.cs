@@ -41,7 +41,7 @@ public partial class DemoPage : RbfxHostPage
 
     protected override BoxView RbfxHostSurface => Demo3DSurface;
 
-    protected override (float R, float G, float B, float A) RbfxClearColor => (0.24f, PlaceStepM, 0.28f, 1f);
+    protected override (float R, float G, float B, float A) RbfxClearColor => (0.24f, 0.25f, 0.28f, 1f);
 
     protected override float RbfxLightHeightOffset => 30f;
 

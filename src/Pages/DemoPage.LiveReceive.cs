@@ -193,12 +193,12 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
             if (tag.StartsWith("ui_", StringComparison.Ordinal))
             {
                 // Sorting descending puts the newest sessions first. The keep set is the two
-                // newest plus up to EdgeWatchFrames entries whose names end in .jpg; every other
+                // newest plus up to 10 entries whose names end in .jpg; every other
                 // ui_* folder is deleted, and delete failures are ignored so a locked folder
                 // cannot block the start. Caller-supplied tags skip this cleanup.
                 var old = Directory.GetDirectories(outRoot, "ui_*").OrderByDescending(d => d, StringComparer.Ordinal).ToList();
                 var keep = old.Take(2).Concat(old.Where(d => Path.GetFileName(d).EndsWith(".jpg", StringComparison.Ordinal))
-                                                 .Take(EdgeWatchFrames)).ToHashSet();
+                                                 .Take(10)).ToHashSet();
                 foreach (string d in old.Where(d => !keep.Contains(d)))
                 { try { Directory.Delete(d, true); } catch (Exception) { } }
             }
@@ -389,9 +389,9 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
     {
         await Task.Delay(300);    // 前の画を閉じたばかり。片づけの間を置く
         var sw = Stopwatch.StartNew();
-        // Polls every 100 ms for up to PopupBottomAllowance seconds until RbfxReady is true and
+        // Polls every 100 ms for up to 30 seconds until RbfxReady is true and
         // _restoring is false, then opens the page even if the wait timed out.
-        while (sw.Elapsed.TotalSeconds < PopupBottomAllowance && (!RbfxReady || _restoring))
+        while (sw.Elapsed.TotalSeconds < 30 && (!RbfxReady || _restoring))
             await Task.Delay(100);
         Log(LU + $"板を開く：{t.Name}・候補 {string.Join(",", t.Hosts)}・番号 {t.Port}（{t.Form}）");
         var page = new LiveBoardPage(t);
@@ -430,9 +430,9 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
             {
                 await Ui.ShellNav.GoAsync("//demo", "ライブのリンク");
                 var dl = Stopwatch.StartNew();
-                // Waits up to PopupBottomAllowance seconds for Instance after navigation. If it is
+                // Waits up to 30 seconds for Instance after navigation. If it is
                 // still null, the link is dropped after that log.
-                while (Instance == null && dl.Elapsed.TotalSeconds < PopupBottomAllowance)
+                while (Instance == null && dl.Elapsed.TotalSeconds < 30)
                     await Task.Delay(100);
                 if (Instance is { } pg) await pg.LiveSendFromTextAsync(text, confirm, via);
             }

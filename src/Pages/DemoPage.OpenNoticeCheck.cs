@@ -67,7 +67,7 @@ public partial class DemoPage : RbfxHostPage
                 NG(counts.Count == 0, $"{id}：知らせに数えが無い" + (counts.Count > 0 ? $"（{string.Join("・", counts)}）" : ""));
                 // The scene id is removed first so the id itself is never judged.
                 if (en) NG(!HasCjk(status.Replace(id, "")), $"{id}：英語の知らせに日本語が無い");
-                NG(status.Length <= LoadFramesTail, $"{id}：知らせは短い（{status.Length} 字）");
+                NG(status.Length <= 40, $"{id}：知らせは短い（{status.Length} 字）");
                 // Stays empty in Japanese mode, so no line is marked as mixed.
                 var midCjk = en ? seen.Where(t => HasCjk(t.Replace(id, ""))).Distinct().ToList() : [];
                 OnLog($"{id}：途中の知らせ {seen.Count} 回{(en ? $"・日本語の混じり {midCjk.Count}" : "")}");
@@ -83,7 +83,7 @@ public partial class DemoPage : RbfxHostPage
                 }
                 // Scans what is on screen after opening, not just the status label.
                 if (en) { var vis = VisibleTextsForOpenNotice().Where(t => HasCjk(t.Replace(id, ""))).Distinct().ToList(); NG(vis.Count == 0, $"{id}：作品の頁の見えている字に日本語が無い（{vis.Count} 個）{(vis.Count > 0 ? "：" + string.Join("｜", vis.Select(t => Cut(t, 60))) : "")}"); }
-                await Task.Delay(LoadFramesMaxImages);
+                await Task.Delay(512);
                 await SaveOpenNoticeShotAsync($"{(en ? "en" : "ja")}_{state}_{id}");
             }
         }

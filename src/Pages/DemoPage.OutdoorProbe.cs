@@ -189,7 +189,7 @@ public partial class DemoPage : Rbfx.RbfxHostPage
                     // The new camera view must be rendered before capture, hence the frame wait
                     // and the extra delay.
                     await WaitFramesAsync(3, 3000);
-                    await Task.Delay(LoadFramesMaxImages);
+                    await Task.Delay(512);
                     // Colons become underscores in the file name, for example
                     // card_40_shared_side.png.
                     string png = System.IO.Path.Combine(shots, c.Replace(':', '_') + "_" + tag + ".png");
@@ -319,7 +319,7 @@ public partial class DemoPage : Rbfx.RbfxHostPage
             ["display"] = new JsonObject { ["ja"] = "試しの木", ["en"] = "Probe tree" },
             ["model"] = "model.glb", ["texture"] = "leaves.png", ["to_meters"] = 1.0,
             ["front_yaw_deg"] = 0,   // 葉の板は薄い——表から見る
-            ["sizes"] = new JsonObject { ["small"] = MobileLandscapeMin, ["standard"] = 1.0, ["large"] = 1.2 },
+            ["sizes"] = new JsonObject { ["small"] = 0.8, ["standard"] = 1.0, ["large"] = 1.2 },
             ["alpha_mask"] = true, ["two_sided"] = true
         };
         File.WriteAllText(Path.Combine(treeDir, "prop.json"), prop.ToJsonString(StageSet.WriteOptions));

@@ -372,8 +372,8 @@ public partial class DemoPage : RbfxHostPage
         // 最後のスライドで、枚数が n / n になり、▶ が薄れる。
         var cues = PresenterCues();
         // cues[^1] needs at least one cue. The clock goes half a second past the last cue, but no
-        // later than OcclusionSampleStepS before the end.
-        _clock = System.Math.Min(_player!.LengthSeconds - OcclusionSampleStepS, cues[^1].Start!.Value + 0.5);
+        // later than half a second before the end.
+        _clock = System.Math.Min(_player!.LengthSeconds - 0.5, cues[^1].Start!.Value + 0.5);
         _lastCut = null;
         await Task.Delay(200);
         hint(SlideCountLabel.Text == Str.Slides_Count(cues.Count, cues.Count) && SlideNextButton.Opacity < 0.5,
@@ -385,7 +385,7 @@ public partial class DemoPage : RbfxHostPage
         var popup = ShowSlideAdvancePopupAsync();
         // This polls up to 40 times at 50 ms for the popup content to get a height.
         for (int i = 0; i < 40 && !(_slideAdvancePopup?.Content?.Height > 0); i++) await Task.Delay(50);
-        await Task.Delay(LoadFramesMaxImages);
+        await Task.Delay(512);
         if (_slideAdvancePopup is { Content: View pc } pop)
         {
             var popupRect = BoundsInWindow(pc);

@@ -221,8 +221,8 @@ public partial class DemoPage : RbfxHostPage
                 var p = x[i, j];
                 var q = y[i, j];
                 // With skipBlue, a pixel is skipped when, in either image, blue exceeds red by
-                // more than StreamMaxFill.
-                if (skipBlue && (p.B > p.R + StreamMaxFill || q.B > q.R + StreamMaxFill))
+                // more than 30.
+                if (skipBlue && (p.B > p.R + 30 || q.B > q.R + 30))
                     continue; /* 青い画素は比べない */
                 // A pixel's difference is the largest of its three colour channel differences, and
                 // alpha is ignored. For example, (10,20,30) against (12,25,30) gives max(2,5,0) =
@@ -570,7 +570,7 @@ public partial class DemoPage : RbfxHostPage
         if (int.TryParse(Environment.GetEnvironmentVariable("ATOI_PICK_HOLD"), out int holdMs))
             await Task.Delay(holdMs);
 
-        await Task.Delay(LoadFramesMaxImages);
+        await Task.Delay(512);
         Grid plane = (Grid)_scenePopup.Content;
         Button close = plane.OfType<Button>().First();
         Log($"[Pick] Popup：行 {_scenePopupRows.Count}・Popup の高さ {_scenePopup.Height:0}・上端 {_scenePopup.Y:0}・親の高さ {(_scenePopup.Parent as VisualElement)?.Height:0}・中身の高さ {plane.Height:0}・幅 {plane.Width:0}・一番上 {_scenePopupRows[0].Text.Replace('\n', ' ')}");

@@ -65,13 +65,13 @@ public partial class DemoPage : RbfxHostPage
         snapSource.Apply(0);
         var poseNow = CurrentPose();
         o["camera_t0"] = new JsonArray { poseNow.Position.X, poseNow.Position.Y, poseNow.Position.Z, poseNow.Look.X, poseNow.Look.Y, poseNow.Look.Z };
-        // 時刻の写像（t=0/5/ReachChunkMs/25 秒のカメラの値）
+        // 時刻の写像（t=0/5/15/25 秒のカメラの値）
         var shotCalc = new JsonArray();
         var camAnchors = _camAnchors;
         // Without anchors camera_calc stays an empty array instead of null.
         if (camAnchors is not null)
         {
-            foreach (var tSec in new[] { 0d, 5d, ReachChunkMs, 25d })
+            foreach (var tSec in new[] { 0d, 5d, 15d, 25d })
             {
                 var p = _player.CameraAt(tSec, camAnchors, _views, 16f / 9f, CurrentBackdrop());
                 // Times whose pose comes back null are left out, so the array can hold fewer than

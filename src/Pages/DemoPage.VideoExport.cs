@@ -63,7 +63,7 @@ public partial class DemoPage
         {
             Width = w,
             Height = h,
-            Fps = StreamMaxFill,
+            Fps = 30,
             FromSeconds = 0.0,
             ToSeconds = ExportLengthSeconds,
             Watermark = _exportWatermark || FeatureTiers.WatermarkForced,
