@@ -114,7 +114,7 @@ public partial class DemoPage : RbfxHostPage
     /// 「宛先'やること'名'値…」の言付けを受ける。screenshot は見えている作品の頁を OpenNoticeShotDir の
     /// 「name の値.png」に撮る。dispatch なら画面の糸へ回して、待たずに戻る。
     /// </summary>
-    private void A2a(string message, bool dispatch = false)
+    private void HandleShotMessage(string message, bool dispatch = false)
     {
         var f = message.Split('\'');
         var args = new Dictionary<string, string>();
@@ -148,7 +148,7 @@ public partial class DemoPage : RbfxHostPage
                 }
                 else
                 {
-                    A2a("DemoOpenNotice'screenshot'name'screenshot-" + name, dispatch: true);
+                    HandleShotMessage("DemoOpenNotice'screenshot'name'screenshot-" + name, dispatch: true);
                     Thread.Sleep(ShotWaitMs);
                     var path = Path.Combine(OpenNoticeShotDir, "screenshot-" + name + ".png");
                     // Success is judged only by the PNG existing after ShotWaitMs.
