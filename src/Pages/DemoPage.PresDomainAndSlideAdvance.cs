@@ -16,7 +16,7 @@ namespace NorroRia.Pages;
 public partial class DemoPage
 {
     private async System.Threading.Tasks.Task PresDomainCheckAsync(
-        System.Action<bool, string> judge, System.Func<string, System.Uri> U)
+        System.Action<bool, string> judge, System.Func<string, System.Uri> serverUrl)
     {
         string? testHost = Environment.GetEnvironmentVariable("EVSALIA_PRES_TEST_HOST");
         string host = testHost is { Length: > 0 } ? testHost.ToLowerInvariant() : PresLink.OurDomain;
@@ -24,26 +24,26 @@ public partial class DemoPage
         if (host.Length == 0 || !PresLink.OurHosts.Contains(host, StringComparer.OrdinalIgnoreCase))
         { judge(false, "確かめるホストが無い（EVSALIA_PRES_TEST_HOST も csproj のドメインも空・形が違う：" + host + "）"); return; }
 
-        const string g = "https://example.com/a b/x.zip?sig=1&e=2";
-        string e = Uri.EscapeDataString(g);
+        const string packUrl = "https://example.com/a b/x.zip?sig=1&e=2";
+        string escapedPackUrl = Uri.EscapeDataString(packUrl);
 
         foreach (var (u, wantNative, want) in new[]
         {
-            ($"https://{host}/p#u={e}&t=%E9%A1%8C",        false, g),
-            ($"https://{host}/p/#u={e}",                   false, g),
-            ($"https://{host.ToUpperInvariant()}/p#u={e}", false, g),                   // ホストは大文字小文字を問わない
-            ($"https://{host}/p#u={e}&zz=1",               false, g),                   // 他のキーは無視
-            ($"https://{host}/p?u={e}",                    false, null),                // 包みの場所は # だけ
-            ($"https://{host}/p?u={e}",                    true,  null),
-            ($"https://{host}/q#u={e}",                    false, null),                // 形が違う
+            ($"https://{host}/p#u={escapedPackUrl}&t=%E9%A1%8C",        false, packUrl),
+            ($"https://{host}/p/#u={escapedPackUrl}",                   false, packUrl),
+            ($"https://{host.ToUpperInvariant()}/p#u={escapedPackUrl}", false, packUrl),                   // ホストは大文字小文字を問わない
+            ($"https://{host}/p#u={escapedPackUrl}&zz=1",               false, packUrl),                   // 他のキーは無視
+            ($"https://{host}/p?u={escapedPackUrl}",                    false, null),                // 包みの場所は # だけ
+            ($"https://{host}/p?u={escapedPackUrl}",                    true,  null),
+            ($"https://{host}/q#u={escapedPackUrl}",                    false, null),                // 形が違う
             ($"https://{host}/p#u={Uri.EscapeDataString("http://example.com/x.zip")}",   false, null),
             ($"https://{host}/p#u={Uri.EscapeDataString("file:///etc/passwd")}",         false, null),
             ($"https://{host}/p#t=only",                   false, null),                 // u が無い
             ($"https://{host}/p",                          false, null),
-            ($"http://{host}/p#u={e}",                     false, null),                 // 読むのは https
-            ($"https://other.example/p#u={e}",             false, null),                 // ほかのドメイン
-            ($"https://{host}.evil.example/p#u={e}",       false, null),                 // ホストの中身を入れ替えない
-            ($"https://evil-{host}/p#u={e}",               false, null),
+            ($"http://{host}/p#u={escapedPackUrl}",                     false, null),                 // 読むのは https
+            ($"https://other.example/p#u={escapedPackUrl}",             false, null),                 // ほかのドメイン
+            ($"https://{host}.evil.example/p#u={escapedPackUrl}",       false, null),                 // ホストの中身を入れ替えない
+            ($"https://evil-{host}/p#u={escapedPackUrl}",               false, null),
         })
         {
             var (link, why) = PresLink.TryParse(u, wantNative);
@@ -62,33 +62,33 @@ public partial class DemoPage
             judge(PresLink.IsForUs(u) == want, $"受け口が拾う「{u}」→ {PresLink.IsForUs(u)}（期待 {want}）");
 
         // 作った我々の形は読み戻せる
-        string own = PresLink.Make(new Uri(g), "題", host);
+        string own = PresLink.Make(new Uri(packUrl), "題", host);
         var back = PresLink.TryParse(own, false).Item1;
-        judge(own.StartsWith($"https://{host}/p#u=", StringComparison.Ordinal) && back?.PackUrl.AbsoluteUri == new Uri(g).AbsoluteUri
+        judge(own.StartsWith($"https://{host}/p#u=", StringComparison.Ordinal) && back?.PackUrl.AbsoluteUri == new Uri(packUrl).AbsoluteUri
             && back.Title == "題" && back.Form == "ours", "作った我々の形を読み戻せる（" + own + "）");
         // ページのボタンが渡す形は pocketactor://
-        string mine = PresLink.MakeScheme(new Uri(g), "題");
-        judge(PresLink.TryParse(mine, false).Item1?.PackUrl.AbsoluteUri == new Uri(g).AbsoluteUri,
+        string mine = PresLink.MakeScheme(new Uri(packUrl), "題");
+        judge(PresLink.TryParse(mine, false).Item1?.PackUrl.AbsoluteUri == new Uri(packUrl).AbsoluteUri,
             "ページのボタンと同じ pocketactor:// の形を読み戻せる（" + mine + "）");
         judge(mine.StartsWith("pocketactor://p?u=", StringComparison.Ordinal), "ボタンの形は新しい始まり（" + mine + "）");
         // ドメインが無いビルドの QR は pocketactor://
         if (PresLink.OurDomain.Length == 0)
-            judge(PresLink.Make(new Uri(g), null, null).StartsWith("pocketactor://", StringComparison.Ordinal),
-                $"ドメインが無いビルドの QR は pocketactor://（{PresLink.Make(new Uri(g), null, null)}）");
+            judge(PresLink.Make(new Uri(packUrl), null, null).StartsWith("pocketactor://", StringComparison.Ordinal),
+                $"ドメインが無いビルドの QR は pocketactor://（{PresLink.Make(new Uri(packUrl), null, null)}）");
         else
-            judge(PresLink.Make(new Uri(g), null, null).StartsWith($"https://{PresLink.OurDomain}/p#u=", StringComparison.Ordinal),
-                $"ドメインのビルドの QR は我々の形（{PresLink.Make(new Uri(g), null, null)}）");
+            judge(PresLink.Make(new Uri(packUrl), null, null).StartsWith($"https://{PresLink.OurDomain}/p#u=", StringComparison.Ordinal),
+                $"ドメインのビルドの QR は我々の形（{PresLink.Make(new Uri(packUrl), null, null)}）");
 
-        var cold = await OpenPresLinkAsync(new PresLink.Parsed(U("/ok/small.zip"), null, "direct"), true);
+        var cold = await OpenPresLinkAsync(new PresLink.Parsed(serverUrl("/ok/small.zip"), null, "direct"), true);
         judge(cold.Opened, "前の場面として小さい包みを開いた（" + cold.Outcome + "）");
         await PresSettleAsync(1000);
 
         string prev = _openSceneId;
         foreach (var (what, u, native, taken) in new[]
         {
-            ("他のホスト",   $"https://other.example/p#u={Uri.EscapeDataString(U("/ok/medium.zip").AbsoluteUri)}", true,  false),
-            ("違う種類（Handoff・共有）", PresHandoffLink(U("/ok/medium.zip"), null), false, false),
-            ("?u= の形",      $"https://{host}/p?u={Uri.EscapeDataString(U("/ok/medium.zip").AbsoluteUri)}", true,  true),
+            ("他のホスト",   $"https://other.example/p#u={Uri.EscapeDataString(serverUrl("/ok/medium.zip").AbsoluteUri)}", true,  false),
+            ("違う種類（Handoff・共有）", PresHandoffLink(serverUrl("/ok/medium.zip"), null), false, false),
+            ("?u= の形",      $"https://{host}/p?u={Uri.EscapeDataString(serverUrl("/ok/medium.zip").AbsoluteUri)}", true,  true),
             ("http の包み",    $"https://{host}/p#u={Uri.EscapeDataString("http://example.com/x.zip")}",   true,  true),
         })
         {
@@ -99,7 +99,7 @@ public partial class DemoPage
         }
 
         // 道 A：実演のページで我々の形のリンクを受けて開く
-        Uri urlA = U("/ok/medium.zip");
+        Uri urlA = serverUrl("/ok/medium.zip");
         string wantA = PresPack.SceneIdOf(PresPack.KeyOf(urlA));
         int handedBefore = RbfxInitCount;
         int seqNavA = _openSeq;
@@ -111,7 +111,7 @@ public partial class DemoPage
         await DomainStill("実演のページから");
 
         // 道 B：ホームへ移ってから我々の形のリンクで頼む
-        Uri urlB = U("/ok/face_alone.zip");
+        Uri urlB = serverUrl("/ok/face_alone.zip");
         string wantB = PresPack.SceneIdOf(PresPack.KeyOf(urlB));
         if (Shell.Current is { } nav) await nav.GoToAsync("//home");
         await Task.Delay(2000);
