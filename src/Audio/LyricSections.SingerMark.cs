@@ -15,7 +15,7 @@ public static partial class LyricSections
             return new[] { "all" };
         var list = new List<string>();
         foreach (var c in mark)
-            if (Num.TryGetValue(c, out var a) && !list.Contains(a)) list.Add(a);
+            if (CircledActors.TryGetValue(c, out var a) && !list.Contains(a)) list.Add(a);
         foreach (Match m in Regex.Matches(mark, @"a[1-4]"))
             if (!list.Contains(m.Value)) list.Add(m.Value);
         if (list.Count == 0) throw new FormatException($"歌い手の印が分からない：{mark}");

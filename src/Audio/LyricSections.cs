@@ -55,7 +55,7 @@ public static partial class LyricSections
         ("サビ", "chorus"), ("アウトロ", "outro"),
     };
 
-    static readonly Dictionary<char, string> Num = new()
+    static readonly Dictionary<char, string> CircledActors = new()
     { ['①'] = "a1", ['②'] = "a2", ['③'] = "a3", ['④'] = "a4" };
 
     public static Parsed Parse(string text)

@@ -146,14 +146,14 @@ public static partial class LightGarments
     /// <summary>揺れ骨を、元のスレッド・裏のスレッド・並列で繰り返し、最初の回の記録と比べる。</summary>
     static async Task<string> HangRepeatCheckAsync(HangingBones hang, float[] M0, float[] before, float[] rest, HangingBones.Recorder rec0)
     {
-        var f = new fhj
+        var f = new HangRepeatCheck
         {
             input = before, hb = hang, M0 = M0, rec0 = rec0, rest = rest,
             inv = CultureInfo.InvariantCulture, par = new string[Math.Max(2, Math.Min(4, Environment.ProcessorCount))],
         };
-        string here = f.awag("元のスレッド", HangRepeat);
-        string back = await Task.Run(f.awah);
-        await Task.Run(f.awai);
+        string here = f.RunRepeats("元のスレッド", HangRepeat);
+        string back = await Task.Run(f.RunOnPoolThread);
+        await Task.Run(f.RunParallel);
         return string.Join("／", new[] { here, back }.Concat(f.par));
     }
 

@@ -25,7 +25,7 @@ public static partial class LightGarments
                 int a = (int)tris[t + e], b = (int)tris[t + (e + 1) % 3];
                 edgeSet.Add(a < b ? (a, b) : (b, a));
             }
-        var c = new fhc
+        var c = new UntangleState
         {
             tc = tris.Length / 3, edges = [.. edgeSet], xyz = xyz, tris = tris, skipNear = skip,
             skipCm = UntangleSkipPitCm, everMoved = new bool[n], original = (float[])xyz.Clone(),
@@ -36,7 +36,7 @@ public static partial class LightGarments
         {
             foreach (var (ea, eb, t) in found)
             {
-                var nrm = c.avzy(xyz, t);
+                var nrm = c.UnitNormal(xyz, t);
                 if (nrm == Vector3.Zero) continue;
                 var a0 = new Vector3(xyz[tris[t * 3] * 3], xyz[tris[t * 3] * 3 + 1], xyz[tris[t * 3] * 3 + 2]);
                 float sa = Vector3.Dot(P(ea) - a0, nrm), sb = Vector3.Dot(P(eb) - a0, nrm);
@@ -51,9 +51,9 @@ public static partial class LightGarments
         }
         if (RestoreFlipped)
         {
-            var counts = new fhf();
+            var counts = new RestoreCount();
             for (int t = 0; t < c.tc; t++)
-                if (Vector3.Dot(c.avzy(xyz, t), c.avzy(c.original, t)) < 0f) c.avzz(t, ref counts);
+                if (Vector3.Dot(c.UnitNormal(xyz, t), c.UnitNormal(c.original, t)) < 0f) c.RestoreTriangle(t, ref counts);
             if (counts.restored > 0) found = Find();
         }
         return (before, found.Count, c.everMoved.Count(m => m));
@@ -62,8 +62,8 @@ public static partial class LightGarments
 
         List<(int, int, int)> Find()
         {
-            var d = new fhd { grid = new TriangleGrid(xyz, tris, 2f), found = new ConcurrentBag<(int, int, int)>(), awaa = c };
-            Parallel.ForEach(Partitioner.Create(0, c.edges.Count, 2048), d.awab);
+            var d = new EdgeCrossingScan { grid = new TriangleGrid(xyz, tris, 2f), found = new ConcurrentBag<(int, int, int)>(), state = c };
+            Parallel.ForEach(Partitioner.Create(0, c.edges.Count, 2048), d.ScanRange);
             return [.. d.found];
         }
     }

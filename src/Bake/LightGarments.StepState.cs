@@ -2,10 +2,10 @@
  * Holds the state and helper methods for several garment bake steps. One set tucks an inner
  * garment's frames under an outer or arm mesh with TuckInside.Apply and hides hems with
  * HideUnder.Apply. Others sort points into angle buckets around a centre and rank bones by name
- * prefix. CreaseRelax smooths vertices around creased triangle pairs frame by frame, fhc and fhd
- * find mesh edges that pass through triangles, and fhj reruns the hanging-bone simulation to check
- * that it repeats. The classes reach each other's fields by reference: fhd reads fhc's arrays,
- * SkipNearTest reads fhd's skip distance, and HemHidePass reaches results through
+ * prefix. CreaseRelax smooths vertices around creased triangle pairs frame by frame, UntangleState and EdgeCrossingScan
+ * find mesh edges that pass through triangles, and HangRepeatCheck reruns the hanging-bone simulation to check
+ * that it repeats. The classes reach each other's fields by reference: EdgeCrossingScan reads UntangleState's arrays,
+ * SkipNearTest reads EdgeCrossingScan's skip distance, and HemHidePass reaches results through
  * FrameTuckPass.layering. Parallel work keeps per-thread totals and merges them with Interlocked
  * adds.
  */
@@ -24,7 +24,7 @@ namespace NorroRia.Bake
 {
     public static partial class LightGarments
     {
-        sealed partial class fgh
+        sealed partial class SleevePush
         {
             /// <summary>
             /// Passes this garment's current result as the inner bake and the arm bake with its
@@ -32,16 +32,16 @@ namespace NorroRia.Bake
             /// reach is 100, only vertices flagged in sleeve may move, and no hem height limit
             /// applies.
             /// </summary>
-            internal TuckInside.Result PushSleeveOut() => TuckInside.Apply(avxz.avxv.result[id],
-                avxz.armBake, avxz.allArm, ArmPushCm, 3, ArmReachCm, 100f,
+            internal TuckInside.Result PushSleeveOut() => TuckInside.Apply(arm.layering.result[id],
+                arm.armBake, arm.allArm, ArmPushCm, 3, ArmReachCm, 100f,
                 null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false);
 
             /// <summary>
             /// Makes exactly the same call as PushSleeveOut, so both return equivalent results for the
             /// same state.
             /// </summary>
-            internal TuckInside.Result PushSleeveOutAgain() => TuckInside.Apply(avxz.avxv.result[id],
-                avxz.armBake, avxz.allArm, ArmPushCm, 3, ArmReachCm, 100f,
+            internal TuckInside.Result PushSleeveOutAgain() => TuckInside.Apply(arm.layering.result[id],
+                arm.armBake, arm.allArm, ArmPushCm, 3, ArmReachCm, 100f,
                 null, sleeve, 12, 0, null, float.PositiveInfinity, 0, null, false, false);
 
             /// <summary>
@@ -59,7 +59,7 @@ namespace NorroRia.Bake
             /// Grows only when a tuck actually runs. Skipped or failed calls add nothing.
             /// </summary>
             public int tuckFrames;
-            public fgb layering = null!;
+            public LayeringResults layering = null!;
 
             internal async Task<BakeData> TuckFramesAsync(BakeData innerBake, BakeData outerBake, bool[] outerFace,
                 float rimReach = 1.5f, bool[]? movable = null, float hemBelow = float.PositiveInfinity)
@@ -246,7 +246,7 @@ namespace NorroRia.Bake
             }
         }
 
-        sealed class fhc
+        sealed class UntangleState
         {
             public int tc;
             public List<(int a, int b)> edges = null!;
@@ -257,7 +257,7 @@ namespace NorroRia.Bake
             public bool[] everMoved = null!;
             public float[] original = null!;
 
-            internal Vector3 avzy(float[] p, int t)
+            internal Vector3 UnitNormal(float[] p, int t)
             {
                 int a = (int)tris[t * 3], b = (int)tris[t * 3 + 1], c = (int)tris[t * 3 + 2];
                 var pa = new Vector3(p[a * 3], p[a * 3 + 1], p[a * 3 + 2]);
@@ -271,7 +271,7 @@ namespace NorroRia.Bake
             /// Puts triangle t's moved vertices back at their original positions and clears
             /// everMoved, so each vertex is restored and counted at most once.
             /// </summary>
-            internal void avzz(int t, ref LightGarments.fhf counts)
+            internal void RestoreTriangle(int t, ref LightGarments.RestoreCount counts)
             {
                 for (int k = 0; k < 3; k++)
                 {
@@ -284,27 +284,27 @@ namespace NorroRia.Bake
             }
         }
 
-        sealed class fhd
+        sealed class EdgeCrossingScan
         {
             public TriangleGrid grid = null!;
             public ConcurrentBag<(int, int, int)> found = null!;
-            public LightGarments.fhc awaa = null!;
+            public LightGarments.UntangleState state = null!;
 
             /// <summary>
             /// Tests edges in the half-open range [Item1, Item2). The seen array and a stamp that
             /// rises per edge stop the grid from listing a triangle twice, without clearing the
             /// array between edges.
             /// </summary>
-            internal void awab(Tuple<int, int> range)
+            internal void ScanRange(Tuple<int, int> range)
             {
                 var cand = new List<int>();
-                var seen = new int[awaa.tc];
+                var seen = new int[state.tc];
                 int stamp = 0;
                 for (int e = range.Item1; e < range.Item2; e++)
                 {
-                    var (ea, eb) = awaa.edges[e];
-                    var pa = new Vector3(awaa.xyz[ea * 3], awaa.xyz[ea * 3 + 1], awaa.xyz[ea * 3 + 2]);
-                    var pb = new Vector3(awaa.xyz[eb * 3], awaa.xyz[eb * 3 + 1], awaa.xyz[eb * 3 + 2]);
+                    var (ea, eb) = state.edges[e];
+                    var pa = new Vector3(state.xyz[ea * 3], state.xyz[ea * 3 + 1], state.xyz[ea * 3 + 2]);
+                    var pb = new Vector3(state.xyz[eb * 3], state.xyz[eb * 3 + 1], state.xyz[eb * 3 + 2]);
                     var d = pb - pa;
                     var lo = Vector3.Min(pa, pb);
                     var hi = Vector3.Max(pa, pb);
@@ -312,23 +312,23 @@ namespace NorroRia.Bake
                     grid.Query(lo.X, lo.Y, lo.Z, hi.X, hi.Y, hi.Z, cand, seen, ++stamp);
                     foreach (int t in cand)
                     {
-                        int ta = (int)awaa.tris[t * 3], tb = (int)awaa.tris[t * 3 + 1], tc = (int)awaa.tris[t * 3 + 2];
+                        int ta = (int)state.tris[t * 3], tb = (int)state.tris[t * 3 + 1], tc = (int)state.tris[t * 3 + 2];
                         // Triangles that share an endpoint with the edge are skipped, because the
                         // edge meets them anyway.
                         if (ta == ea || ta == eb || tb == ea || tb == eb || tc == ea || tc == eb) continue;
                         float u = TriMath.RayHit(pa, d,
-                            new Vector3(awaa.xyz[ta * 3], awaa.xyz[ta * 3 + 1], awaa.xyz[ta * 3 + 2]),
-                            new Vector3(awaa.xyz[tb * 3], awaa.xyz[tb * 3 + 1], awaa.xyz[tb * 3 + 2]),
-                            new Vector3(awaa.xyz[tc * 3], awaa.xyz[tc * 3 + 1], awaa.xyz[tc * 3 + 2]));
+                            new Vector3(state.xyz[ta * 3], state.xyz[ta * 3 + 1], state.xyz[ta * 3 + 2]),
+                            new Vector3(state.xyz[tb * 3], state.xyz[tb * 3 + 1], state.xyz[tb * 3 + 2]),
+                            new Vector3(state.xyz[tc * 3], state.xyz[tc * 3 + 1], state.xyz[tc * 3 + 2]));
                         // u measures along pa + d*u, so only hits inside the segment count. The
                         // negated test also rejects NaN.
                         if (!(u >= 0 && u <= 1)) continue;
-                        if (awaa.skipNear != null && awaa.skipCm > 0)
+                        if (state.skipNear != null && state.skipCm > 0)
                         {
                             var hp = pa + d * u;
                             // Ignores the hit if it lies below any skipNear point's Y plus skipCm.
                             // With skipCm=2 and a point at Y=10, hits below Y=12 are dropped.
-                            if (awaa.skipNear.Any(q => hp.Y < q.Y + awaa.skipCm)) continue;
+                            if (state.skipNear.Any(q => hp.Y < q.Y + state.skipCm)) continue;
                         }
                         // A ConcurrentBag is used because ranges may run on several threads at
                         // once.
@@ -341,15 +341,15 @@ namespace NorroRia.Bake
         sealed class SkipNearTest
         {
             public Vector3 hp;
-            public LightGarments.fhd edgeScan = null!;
+            public LightGarments.EdgeCrossingScan edgeScan = null!;
 
             /// <summary>
-            /// Applies the same height test as the skipNear check in awab to a single point.
+            /// Applies the same height test as the skipNear check in ScanRange to a single point.
             /// </summary>
-            internal bool IsBelowSkip(Vector3 q) => hp.Y < q.Y + edgeScan.awaa.skipCm;
+            internal bool IsBelowSkip(Vector3 q) => hp.Y < q.Y + edgeScan.state.skipCm;
         }
 
-        sealed class fhj
+        sealed class HangRepeatCheck
         {
             public float[] input = null!;
             public HangingBones hb = null!;
@@ -365,7 +365,7 @@ namespace NorroRia.Bake
             /// Every trace is compared with rec0 and every result with rest, and the outcome is
             /// returned as a one-line summary.
             /// </summary>
-            internal string awag(string where, int count)
+            internal string RunRepeats(string where, int count)
             {
                 int bad = 0;
                 string? first = null;
@@ -390,18 +390,18 @@ namespace NorroRia.Bake
                 return $"{where} {bad}/{count} 回違う（差 最大 {worst:0.000000}{(badN.Count > 0 ? "、違う回 " + string.Join(",", badN.Take(8)) : "")}）{(first == null ? "" : "：" + first)}";
             }
 
-            internal string awah() => awag("裏のスレッド", HangRepeat);
+            internal string RunOnPoolThread() => RunRepeats("裏のスレッド", HangRepeat);
 
             /// <summary>
             /// Creates the per-index delegate on first use. Each index writes only its own slot in
             /// par.
             /// </summary>
-            internal ParallelLoopResult awai() => Parallel.For(0, par.Length, parallelSlot ??= RunParallelSlot);
+            internal ParallelLoopResult RunParallel() => Parallel.For(0, par.Length, parallelSlot ??= RunParallelSlot);
 
             /// <summary>
             /// Each parallel worker runs half of HangRepeat, but at least once.
             /// </summary>
-            internal void RunParallelSlot(int i) => par[i] = awag($"並列{i}", Math.Max(1, HangRepeat / 2));
+            internal void RunParallelSlot(int i) => par[i] = RunRepeats($"並列{i}", Math.Max(1, HangRepeat / 2));
         }
     }
 }

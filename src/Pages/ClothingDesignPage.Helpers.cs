@@ -2,7 +2,7 @@
  * Small helpers of the clothing design page: number and JSON reads, the fabric design as stored
  * with a size preset, the fabric pixels handed to the saved drape state, nearest-vertex UV
  * lookups on a panel, and the fields of the row layout
- * helper bdk that DrawPatternPieces fills. Pattern space is Z-up in metres; engine space is Y-up
+ * helper RowLayout that DrawPatternPieces fills. Pattern space is Z-up in metres; engine space is Y-up
  * in centimetres.
  */
 using System.Globalization;
@@ -19,11 +19,11 @@ namespace NorroRia.Pages;
 public partial class ClothingDesignPage : RbfxHostPage, IChromePage
 {
     // 型紙シートの段組みで共有する値
-    private sealed partial class bdk
+    private sealed partial class RowLayout
     {
-        public ClothingDesignPage qxm;
-        public Func<PatternPiece, (double U, double V, double W, double H)> pzi;
-        public Func<IReadOnlyList<PatternPiece>, double> pzj;
+        public ClothingDesignPage page;
+        public Func<PatternPiece, (double U, double V, double W, double H)> pieceBounds;
+        public Func<IReadOnlyList<PatternPiece>, double> rowWidth;
         public double totalWidth;
         public double topBaseV;
         public List<double> u = new List<double>();

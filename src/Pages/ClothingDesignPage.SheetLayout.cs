@@ -21,7 +21,7 @@ namespace NorroRia.Pages;
 public partial class ClothingDesignPage : RbfxHostPage, IChromePage
 {
     // 型紙シート上に1行ぶんのピースを中央寄せで並べ、UV・三角形・ガイド線・ボタン位置を集める。
-    private sealed partial class bdk
+    private sealed partial class RowLayout
     {
         /// <summary>
         /// Places the pieces of one row at height baseV, left to right, so each row must be
@@ -30,8 +30,8 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         internal void AppendRow(IReadOnlyList<PatternPiece> row, double baseV)
         {
             // Starts half of the spare width in from the left, which centres the row; e.g.
-            // totalWidth 2.0 and pzj(row) 1.2 gives offsetU 0.4.
-            double offsetU = (totalWidth - pzj(row)) / 2d;
+            // totalWidth 2.0 and rowWidth(row) 1.2 gives offsetU 0.4.
+            double offsetU = (totalWidth - rowWidth(row)) / 2d;
             foreach (PatternPiece piece in row)
             {
                 // A piece with no U values is skipped entirely: no layout entry, no triangles, and
@@ -41,7 +41,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                     continue;
                 }
 
-                var bounds = pzi(piece);
+                var bounds = pieceBounds(piece);
                 // Points already appended belong to earlier pieces, so this piece's local triangle
                 // indices must be raised by this count.
                 int baseIndex = u.Count;
@@ -55,7 +55,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                 v.AddRange(piece.V.Select(value => value - bounds.Item2 + baseV));
                 // Stores the shift per piece id so later code can move that piece's own
                 // coordinates onto the sheet; a duplicate id overwrites the earlier entry.
-                qxm._pieceLayout[piece.Id] = (offsetU - bounds.Item1, baseV - bounds.Item2);
+                page._pieceLayout[piece.Id] = (offsetU - bounds.Item1, baseV - bounds.Item2);
                 // Each triangle is copied with its indices shifted by baseIndex so it points into
                 // the combined point list.
                 triangles.AddRange(piece.Triangles.Select(triangle => triangle.Select(index => index + baseIndex).ToArray()));
@@ -68,7 +68,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                     }
                 }
 
-                if (qxm._frontGuideRoll.TryGetValue(piece.Id, out var rolls))
+                if (page._frontGuideRoll.TryGetValue(piece.Id, out var rolls))
                 {
                     foreach ((double, double)[] roll in rolls)
                     {
@@ -76,7 +76,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                     }
                 }
 
-                if (qxm._frontGuideOutline.TryGetValue(piece.Id, out var outlines))
+                if (page._frontGuideOutline.TryGetValue(piece.Id, out var outlines))
                 {
                     foreach ((double, double)[] outline in outlines)
                     {
@@ -84,7 +84,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                     }
                 }
 
-                if (qxm._frontGuideLapel.TryGetValue(piece.Id, out var lapels))
+                if (page._frontGuideLapel.TryGetValue(piece.Id, out var lapels))
                 {
                     foreach ((double, double)[] lapel in lapels)
                     {
@@ -103,13 +103,13 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
                             placedPiece.Select(q => q.Item1).ToArray(),
                             placedPiece.Select(q => q.Item2).ToArray(),
                             lapelTri,
-                            qxm._frontGuideUvPerM.GetValueOrDefault(piece.Id, 0d),
+                            page._frontGuideUvPerM.GetValueOrDefault(piece.Id, 0d),
                             out _);
                         drawnLapelChecks.Add(check);
                     }
                 }
 
-                if (qxm._frontGuideButtons.TryGetValue(piece.Id, out var buttons))
+                if (page._frontGuideButtons.TryGetValue(piece.Id, out var buttons))
                 {
                     foreach ((double, double) button in buttons)
                     {
@@ -129,7 +129,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
     {
         public (double, double, double, double) FrontBounds;
         public double FrontOffsetU;
-        public bdk Layout;
+        public RowLayout Layout;
 
         /// <summary>
         /// Same shift AppendRow uses, so Layout and FrontOffsetU must be set before mapping.

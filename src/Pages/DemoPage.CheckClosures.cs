@@ -1,8 +1,8 @@
 /*
- * Fields of the lost closure classes that the timing and pose-sweep checks run on. `bod` carries
+ * Fields of the lost closure classes that the timing and pose-sweep checks run on. `OpsRun` carries
  * the page, the output folder, the finished rows and whether shots are saved for each styling
- * operation; `sqj` sums how far garment vertices moved between two reads. `PoseSweep` carries the
- * azimuths and times to sweep, the reference poses it is compared against, and through `zbs` the
+ * operation; `DescribeMove` sums how far garment vertices moved between two reads. `PoseSweep` carries the
+ * azimuths and times to sweep, the reference poses it is compared against, and through `scope` the
  * page, the bone reader and the proof image paths. `LearnStillsRun` carries the learn stills run:
  * its folder, filter, counters and the sample actors whose looks the shots start from.
  * `SingerPickState` gets the singer popup's handlers: slots rebuilt per count, swaps between slots,
@@ -14,9 +14,9 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage
 {
-    private sealed partial class bod
+    private sealed partial class OpsRun
     {
-        internal DemoPage xlr;
+        internal DemoPage page;
         internal CultureInfo inv = CultureInfo.InvariantCulture;
         internal string dir = "";
         internal bool shots;
@@ -25,7 +25,7 @@ public partial class DemoPage
         /// <summary>
         /// 二つの読みの間に衣服の頂点がどれだけ動いたか：頂点の数・最大と平均の移動（cm）。長さが違えば数だけ。
         /// </summary>
-        internal string sqj(float[] before, float[] after)
+        internal string DescribeMove(float[] before, float[] after)
         {
             if (before.Length != after.Length)
                 return $"頂点 {before.Length / 3}→{after.Length / 3}";
@@ -47,14 +47,14 @@ public partial class DemoPage
         internal IReadOnlyList<double> azs = [0d];
         internal IReadOnlyList<double> times = [];
         internal Dictionary<double, float[]> reference = new();
-        internal SweepScope zbs;
+        internal SweepScope scope;
     }
 
     /// <summary>姿勢の掃引が使うページ・骨の読み手・証拠の画の置き場。</summary>
     private sealed class SweepScope
     {
-        internal DemoPage zbn;
-        internal Func<float[]> zbr;
+        internal DemoPage page;
+        internal Func<float[]> readPose;
         internal string source = "";
         internal string root = "";
         internal CultureInfo inv = CultureInfo.InvariantCulture;

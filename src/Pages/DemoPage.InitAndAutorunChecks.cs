@@ -402,7 +402,7 @@ public partial class DemoPage : RbfxHostPage
     private async Task OpsCheckAsync()
     {
         Log("[Ops] ===== 操作の時間 開始 =====");
-        var b = new bod { xlr = this, dir = FreshShotDirectory("atoi_ops"), shots = Env("ATOI_OPS_SHOTS", "0") == "1" };
+        var b = new OpsRun { page = this, dir = FreshShotDirectory("atoi_ops"), shots = Env("ATOI_OPS_SHOTS", "0") == "1" };
         _opsProbe = true;
         try
         {

@@ -46,7 +46,7 @@ public partial class DemoPage
         string Q(List<double> v)
         {
             if (v.Count == 0) return "なし";
-            var q = LnQ(v);
+            var q = LatencyQuantiles(v);
             return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{v.Count} 回 中央 {q.Med:0.0}・95% {q.P95:0.0}・最大 {q.Max:0.0} ms");
         }
 
@@ -140,7 +140,7 @@ public partial class DemoPage
     /// median is a[5] and the 95% rank is min(9, 9) = a[9]. With 100 values, they are a[50] and
     /// a[95]. With no finite input, all three are NaN.
     /// </summary>
-    static (double Med, double P95, double Max) LnQ(IEnumerable<double> src)
+    static (double Med, double P95, double Max) LatencyQuantiles(IEnumerable<double> src)
     {
         var a = src.Where(x => double.IsFinite(x)).OrderBy(x => x).ToArray();
         if (a.Length == 0) return (double.NaN, double.NaN, double.NaN);

@@ -536,7 +536,7 @@ public partial class DemoPage : NorroRia.Rbfx.RbfxHostPage
             string Q(List<double> v)
             {
                 if (v.Count == 0) return "なし";
-                var q = LnQ(v);
+                var q = LatencyQuantiles(v);
                 return string.Create(inv, $"{v.Count} 回 中央 {q.Item1:0.0}・95% {q.Item2:0.0}・最大 {q.Item3:0.0} ms");
             }
             Log(LVD + $"まとめ：動画の頁 {_liveVideos.Count}・流し始めた {_lvPlays} 回・配信の画に出した {_lvSlots} 枚（コマが無く 3D のまま {_lvSlotsMiss}）・押してから配信の画が動画になるまで {Q(_lvStartMs)}・終わりから演者の画まで {Q(_lvEndMs)}・欄の写しを替えた {_lvPrevShown} 回");

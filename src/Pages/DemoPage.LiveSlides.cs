@@ -150,9 +150,9 @@ public partial class DemoPage : RbfxHostPage
 		if (!_liveSlidesOn) { LiveSlidesBox.IsVisible = false; return; }
 		if (_liveSlideLatMs.Count > 0)
 		{
-			// LnQ returns the median, 95th percentile and maximum of the latencies that
+			// LatencyQuantiles returns the median, 95th percentile and maximum of the latencies that
 			// LiveSlidesFrameStart recorded.
-			var (med, p95, max) = LnQ(_liveSlideLatMs);
+			var (med, p95, max) = LatencyQuantiles(_liveSlideLatMs);
 			Log(LS + string.Create(CultureInfo.InvariantCulture, $"まとめ：命令 {_liveSlideCmds}・動いた {_liveSlideMoves}・端で動かない {_liveSlideEdges}・押してから描くまで {_liveSlideLatMs.Count} 回 中央 {med:0.0}・95% {p95:0.0}・最大 {max:0.0} ms"));
 		}
 		_liveSlidesOn = false;

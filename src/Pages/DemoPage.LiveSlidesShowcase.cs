@@ -148,7 +148,7 @@ public async Task LiveSlidesShowcaseAsync()
         SetLiveSlideView(LiveSlideView.Normal, "check");
         // The running flag is set again before the timed pass.
         _running = true;
-        (double lm, double l95, double lx) = LnQ(_liveSlideLatMs);
+        (double lm, double l95, double lx) = LatencyQuantiles(_liveSlideLatMs);
         // This figure covers every step taken so far and is only logged; the list is cleared so
         // that check ② measures only the paced pass.
         Log(string.Create(cul, $"[LiveSlides] ② の参考（①・並べ方の間。静止画の前後を含む）{_liveSlideLatMs.Count} 回：中央 {lm:0.0}・95% {l95:0.0}・最大 {lx:0.0} ms"));
@@ -175,7 +175,7 @@ public async Task LiveSlidesShowcaseAsync()
         // recorded.
         double fps = (double)ds.Count / Math.Max(1e-6, ds.Sum());
         Ok(fps >= 55, string.Create(cul, $"④ 描画 {fps:0.0} fps（{ds.Count} コマ・コマの間 最大 {(ds.Count > 0 ? ds.Max() * 1000 : 0):0.0} ms・50ms 超え {ds.Count(d => d > 0.05)} 回）"));
-        (double am, double a95, double ax) = LnQ(_liveSlideLatMs);
+        (double am, double a95, double ax) = LatencyQuantiles(_liveSlideLatMs);
         // This passes when the value logged as the median is at most 50 ms and the 95% value is at
         // most 100 ms.
         Ok(am <= 50 && a95 <= 100,

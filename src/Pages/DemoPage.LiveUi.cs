@@ -348,9 +348,9 @@ public partial class DemoPage
     private void StreamSummary(StreamSession s, string why)
     {
         var ci = CultureInfo.InvariantCulture;
-        // LnQ's three results are used as median, 95th percentile and maximum read-plus-blend
+        // LatencyQuantiles's three results are used as median, 95th percentile and maximum read-plus-blend
         // time.
-        var (mid, p95, max) = LnQ(_streamReadMs);
+        var (mid, p95, max) = LatencyQuantiles(_streamReadMs);
         var lines = new List<string>
         {
             string.Create(ci, $"S 配信（{why}）：{s.Summary()}"),

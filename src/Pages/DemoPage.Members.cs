@@ -433,7 +433,7 @@ public partial class DemoPage
     }
 
     /// <summary>演者の包みを落とした結果を頼みに置き、記録に残す。</summary>
-    private static void St(PresActorJob job, NorroRia.Presentation.PresActor.Outcome outcome)
+    private static void RecordFetchOutcome(PresActorJob job, NorroRia.Presentation.PresActor.Outcome outcome)
     {
         job.Result = outcome;
         ActorLog(string.Create(Inv, $"{job.Ref.Actor}：{outcome.Code}{(outcome.Message is null ? "" : "・" + outcome.Message)}（{outcome.Bytes} バイト・落とす {outcome.FetchMs}ms・入れる {outcome.InstallMs}ms）"));

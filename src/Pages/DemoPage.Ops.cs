@@ -1,5 +1,5 @@
 /*
- * Times one styling operation at a time against the shared `xlr` state. Each op method returns
+ * Times one styling operation at a time against the shared `page` state. Each op method returns
  * (ok, body) for `RunOpAsync`, which reads memory, resets the frame-gap counters, starts span
  * recording, runs the op and then waits for two more frames. It then logs duration, stalls and
  * spans, appends an `OpRow` to `rows` and can save screenshots. `RunOpAsync` only resets and reads
@@ -13,26 +13,26 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage
 {
-    private sealed partial class bod
+    private sealed partial class OpsRun
     {
         internal async Task<(bool ok, string body)> OpenSceneOpAsync()
-            => (await xlr.OpenSceneAsync(null),
-                $"{xlr._openSceneId}・{xlr.ModeLabel}・衣服 {string.Join("+", xlr._garments)}");
+            => (await page.OpenSceneAsync(null),
+                $"{page._openSceneId}・{page.ModeLabel}・衣服 {string.Join("+", page._garments)}");
 
         /// <summary>
         /// Concatenates positions in garment order, and a garment returning null adds nothing.
         /// </summary>
         internal float[] GarmentPositions()
-            => xlr._garments.SelectMany(g => xlr._scene.LiveGarmentPositions(g) ?? Array.Empty<float>()).ToArray();
+            => page._garments.SelectMany(g => page._scene.LiveGarmentPositions(g) ?? Array.Empty<float>()).ToArray();
 
         internal async Task<(bool ok, string body)> SwitchColorsOpAsync(IReadOnlyDictionary<string, (float, float, float)> colors)
         {
-            // Reads positions before the switch and again 50 ms after it, then appends the `sqj`
+            // Reads positions before the switch and again 50 ms after it, then appends the `DescribeMove`
             // result for both arrays to the body.
             var before = GarmentPositions();
-            var (ok, body) = xlr.SwitchGarmentColors(colors);
+            var (ok, body) = page.SwitchGarmentColors(colors);
             await Task.Delay(50);
-            return (ok, string.Concat(body, "・", sqj(before, GarmentPositions())));
+            return (ok, string.Concat(body, "・", DescribeMove(before, GarmentPositions())));
         }
 
         /// <summary>
@@ -40,22 +40,22 @@ public partial class DemoPage
         /// position 2 gives 3.
         /// </summary>
         internal int WigIndexOf(string n)
-            => Array.FindIndex(xlr._wigFiles, f => Path.GetFileNameWithoutExtension(f).Contains(n.Trim())) + 1;
+            => Array.FindIndex(page._wigFiles, f => Path.GetFileNameWithoutExtension(f).Contains(n.Trim())) + 1;
 
         internal Task<(bool ok, string body)> HairColorOpAsync()
         {
             // Uses fixed level 10 and tone 7, and the body is always the same label.
             var (r, g, b) = HairColorScale.FromLevelTone(10f, 7);
-            return Task.FromResult((WigAttacher.SetHairColor(xlr._scene.WigMaterial, r, g, b, Log), "HairTargetHSV"));
+            return Task.FromResult((WigAttacher.SetHairColor(page._scene.WigMaterial, r, g, b, Log), "HairTargetHSV"));
         }
 
         internal bool HasDefinition(string id)
-            => xlr._catalog?.DefinitionOf(id) is not null;
+            => page._catalog?.DefinitionOf(id) is not null;
 
         internal async Task<(bool ok, string body)> MakeupOpAsync()
         {
             // Reapplies the current makeup index with the flag true and drops the middle result.
-            var (ok, _, body) = await xlr.SwitchMakeupAsync(xlr._makeupIndex, true);
+            var (ok, _, body) = await page.SwitchMakeupAsync(page._makeupIndex, true);
             return (ok, body);
         }
 
@@ -64,9 +64,9 @@ public partial class DemoPage
             await Task.Delay(LoadFramesMaxImages);
             var (memBefore, _) = ProcessMemory.Read();
             // Reset before the op so the stall and gap figures cover only this run.
-            xlr._opsMaxGapMs = 0;
-            xlr._opsLastFrameTs = Stopwatch.GetTimestamp();
-            xlr._opsGaps.Clear();
+            page._opsMaxGapMs = 0;
+            page._opsLastFrameTs = Stopwatch.GetTimestamp();
+            page._opsGaps.Clear();
             OpSpans.Start();
             var sw = Stopwatch.StartNew();
 
@@ -84,19 +84,19 @@ public partial class DemoPage
 
             var opMs = sw.Elapsed.TotalMilliseconds;
             var spans = OpSpans.Stop();
-            var frames = xlr._opsFrames;
+            var frames = page._opsFrames;
             // Polls every 2 ms until two frames pass the count taken at op end, giving up 5000 ms
             // after opMs, so `shownMs` includes this wait.
-            while (xlr._opsFrames < frames + 2 && sw.Elapsed.TotalMilliseconds < opMs + 5000)
+            while (page._opsFrames < frames + 2 && sw.Elapsed.TotalMilliseconds < opMs + 5000)
                 await Task.Delay(2);
 
             var shownMs = sw.Elapsed.TotalMilliseconds;
-            var maxStall = xlr._opsMaxGapMs;
+            var maxStall = page._opsMaxGapMs;
             var (memAfter, memPeak) = ProcessMemory.Read();
             var top = string.Join("・", OpSpans.Totals(spans, 0).Select(t => $"{t.Item1} {t.Item2:0}ms×{t.Item3}"));
             // Without those two frames the row is NG even if the op succeeded, and the body gets a
             // prefixed note.
-            var drawn = xlr._opsFrames >= frames + 2;
+            var drawn = page._opsFrames >= frames + 2;
             if (!drawn)
                 result.body = "**描画が止まっていた（数えない）**／" + result.body;
 
@@ -107,10 +107,10 @@ public partial class DemoPage
                 Log("[Ops]    " + line);
             // Logs the five longest gaps; end 900 and length 200 give 700 to 900, and spans are
             // looked up at 800.
-            foreach (var (end, length) in xlr._opsGaps.OrderByDescending(g => g.Item2).Take(5))
+            foreach (var (end, length) in page._opsGaps.OrderByDescending(g => g.Item2).Take(5))
                 Log($"[Ops]    止まり {length:0}ms（{end - length:0}〜{end:0}ms）：{OpSpans.Covering(spans, end - length / 2)}");
-            if (xlr._opsGaps.Count > 0)
-                Log($"[Ops]    止まり 100ms 超 {xlr._opsGaps.Count} 回・合計 {xlr._opsGaps.Sum(g => g.Item2):0}ms");
+            if (page._opsGaps.Count > 0)
+                Log($"[Ops]    止まり 100ms 超 {page._opsGaps.Count} 回・合計 {page._opsGaps.Sum(g => g.Item2):0}ms");
 
             rows.Add(row);
             if (shots)
@@ -119,15 +119,15 @@ public partial class DemoPage
                 // two-digit row count, as in "03_wig_Long_1".
                 var slug = string.Concat(name.Select(c => char.IsLetterOrDigit(c) ? c : '_'));
                 var prefix = $"{rows.Count:00}_{kind}_{slug}";
-                await xlr.SaveShotAsync(dir, prefix + "_full", "full_body", 0f, 0f);
+                await page.SaveShotAsync(dir, prefix + "_full", "full_body", 0f, 0f);
                 // These kinds also get front and 90-degree side upper-body shots.
                 if (kind is "face" or "makeup" or "wig" or "item" or "color")
                 {
-                    await xlr.SaveShotAsync(dir, prefix + "_upper", "upper_body", 0f, 0f);
-                    await xlr.SaveShotAsync(dir, prefix + "_side", "upper_body", 90f, 0f);
+                    await page.SaveShotAsync(dir, prefix + "_upper", "upper_body", 0f, 0f);
+                    await page.SaveShotAsync(dir, prefix + "_side", "upper_body", 90f, 0f);
                 }
                 // Returns the framing to full body after the shots.
-                xlr.FrameCut("full_body", 0f, 0f);
+                page.FrameCut("full_body", 0f, 0f);
             }
             return row;
         }

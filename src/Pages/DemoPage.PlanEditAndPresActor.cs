@@ -164,7 +164,7 @@ public partial class DemoPage : RbfxHostPage
         // after verification at the end.
         if (job.Url == null)
         {
-            St(job, new("actor_url", "演者の包みの URL「" + r.Url + "」が https でない・読めない", 0, 0, 0, 0));
+            RecordFetchOutcome(job, new("actor_url", "演者の包みの URL「" + r.Url + "」が https でない・読めない", 0, 0, 0, 0));
             return;
         }
         ActorLog($"{r.Actor}：演者の包みを裏で落とし始める {job.Url}（{r.Size} バイト）");
@@ -176,20 +176,20 @@ public partial class DemoPage : RbfxHostPage
         }
         catch (PresFetch.FetchRefused fr)
         {
-            St(job, new(fr.Code, fr.Message, 0, 0, 0, 0));
+            RecordFetchOutcome(job, new(fr.Code, fr.Message, 0, 0, 0, 0));
             return;
         }
         catch (Exception ex)
         {
             // Exceptions other than a refusal are split into "cert" or "network" according to
             // PresFetch.IsCertError.
-            St(job, new(PresFetch.IsCertError(ex) ? "cert" : "network", PresFetch.Inner(ex), 0, 0, 0, 0));
+            RecordFetchOutcome(job, new(PresFetch.IsCertError(ex) ? "cert" : "network", PresFetch.Inner(ex), 0, 0, 0, 0));
             return;
         }
         if (dl.Outcome != PresFetch.Outcome.Done)
         {
             // An outcome with no explicit code uses the lowercased outcome name.
-            St(job, new(dl.Code ?? dl.Outcome.ToString().ToLowerInvariant(), dl.Message, dl.Bytes, dl.Ms, 0, 0));
+            RecordFetchOutcome(job, new(dl.Code ?? dl.Outcome.ToString().ToLowerInvariant(), dl.Message, dl.Bytes, dl.Ms, 0, 0));
             return;
         }
         if (PresActorTestHold)
@@ -219,11 +219,11 @@ public partial class DemoPage : RbfxHostPage
         // become the job's result.
         if (v != null)
         {
-            St(job, new(v.Code, v.Message, dl.Bytes, dl.Ms, t0.ElapsedMilliseconds, 0));
+            RecordFetchOutcome(job, new(v.Code, v.Message, dl.Bytes, dl.Ms, t0.ElapsedMilliseconds, 0));
         }
         else
         {
-            St(job, new("ok", null, dl.Bytes, dl.Ms, t0.ElapsedMilliseconds, 0));
+            RecordFetchOutcome(job, new("ok", null, dl.Bytes, dl.Ms, t0.ElapsedMilliseconds, 0));
         }
     }
 

@@ -31,8 +31,8 @@ public partial class DemoPage : RbfxHostPage
     {
         /// <summary>
         /// For each azimuth it frames "full_body" at that angle with zero elevation and waits
-        /// 512 ms, then for each time sets zbs.zbn._clock, waits 150 ms and stores
-        /// zbs.zbr() under that time. The dictionary is keyed by time alone, so every azimuth
+        /// 512 ms, then for each time sets scope.page._clock, waits 150 ms and stores
+        /// scope.readPose() under that time. The dictionary is keyed by time alone, so every azimuth
         /// writes the same keys and the returned map holds the last azimuth's values. The image
         /// file names carry both time and azimuth, so images from every azimuth are kept.
         /// </summary>
@@ -41,18 +41,18 @@ public partial class DemoPage : RbfxHostPage
             var captured = new Dictionary<double, float[]>();
             foreach (double az in azs)
             {
-                zbs.zbn.FrameCut("full_body", (float)az, 0f);
+                scope.page.FrameCut("full_body", (float)az, 0f);
                 await Task.Delay(512);
                 foreach (double t in times)
                 {
-                    zbs.zbn._clock = t;
+                    scope.page._clock = t;
                     await Task.Delay(150);
-                    captured[t] = zbs.zbr();
-                    if (RbfxBridge.SaveVisualProof() == 0 && File.Exists(zbs.source))
+                    captured[t] = scope.readPose();
+                    if (RbfxBridge.SaveVisualProof() == 0 && File.Exists(scope.source))
                     {
                         // With t = 1.5, az = 90 and tag "ref", the name is "t01.50_az90_ref.png";
                         // an existing file of that name is replaced.
-                        File.Copy(zbs.source, Path.Combine(zbs.root, $"t{t.ToString("00.00", zbs.inv)}_az{az:0}_{tag}.png"), overwrite: true);
+                        File.Copy(scope.source, Path.Combine(scope.root, $"t{t.ToString("00.00", scope.inv)}_az{az:0}_{tag}.png"), overwrite: true);
                     }
                 }
             }

@@ -29,7 +29,7 @@ public partial class DemoPage
 	private NorroRia.Motion.Blocking.Timeline _blocking;
 	private bool _blockingScene;
 	// The synthesizer the voicevox check reads style keys from; null until preparation has succeeded.
-	private NorroRia.Audio.VoicevoxCore? _cvi => NorroRia.Audio.VoicevoxCore.Default;
+	private NorroRia.Audio.VoicevoxCore? _voicevoxCore => NorroRia.Audio.VoicevoxCore.Default;
 	private List<NorroRia.Motion.Blocking.PropShape> _blockingShapes;
 	private int _bodyIndex;
 	private System.Threading.CancellationTokenSource _bringCts;

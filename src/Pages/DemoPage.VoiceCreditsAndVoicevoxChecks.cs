@@ -219,13 +219,13 @@ public partial class DemoPage : RbfxHostPage
             {
                 // 辞書の用意が済んだときだけ合成する
                 if (!NorroRia.Audio.VoicevoxSpeech.IsPrepared) return;
-                // Speaker keys come from _cvi, which must already be set when preparation has
+                // Speaker keys come from _voicevoxCore, which must already be set when preparation has
                 // succeeded.
                 var pieces = NorroRia.Audio.VoicevoxSpeech.Synthesize(new[]
                 {
-                    new NorroRia.Audio.VoicevoxSpeech.Job("/EK /Wa ど、る、ち", _cvi!.KeyOf(Audio.CoreSpeakerMap.SpeakerId("esupeakuto"))),
-                    new NorroRia.Audio.VoicevoxSpeech.Job("/Wa え、す、ぷら、れ、あく[  え、す。ぷ、っ]と\nど、す。え、す。ぷ[  っと]。るち。きぬて[い、か、る。と]え【-】ど、す", _cvi.KeyOf(Audio.CoreSpeakerMap.SpeakerId("jgk"))),
-                    new NorroRia.Audio.VoicevoxSpeech.Job("/Wa え、す、ぷら、れ、あく[  え、す。ぷ、っ]と\nど、す。え、す。ぷ[  っと]。るち。きぬて[い、か、る。と]え【-】ど、す", _cvi.KeyOf(Audio.CoreSpeakerMap.SpeakerId("esupeakuto"))),
+                    new NorroRia.Audio.VoicevoxSpeech.Job("/EK /Wa ど、る、ち", _voicevoxCore!.KeyOf(Audio.CoreSpeakerMap.SpeakerId("esupeakuto"))),
+                    new NorroRia.Audio.VoicevoxSpeech.Job("/Wa え、す、ぷら、れ、あく[  え、す。ぷ、っ]と\nど、す。え、す。ぷ[  っと]。るち。きぬて[い、か、る。と]え【-】ど、す", _voicevoxCore.KeyOf(Audio.CoreSpeakerMap.SpeakerId("jgk"))),
+                    new NorroRia.Audio.VoicevoxSpeech.Job("/Wa え、す、ぷら、れ、あく[  え、す。ぷ、っ]と\nど、す。え、す。ぷ[  っと]。るち。きぬて[い、か、る。と]え【-】ど、す", _voicevoxCore.KeyOf(Audio.CoreSpeakerMap.SpeakerId("esupeakuto"))),
                 });
                 Say($"--- 合成 戻り {pieces.Count} 節 ---");
                 for (int i = 0; i < pieces.Count; i++)
@@ -399,7 +399,7 @@ public partial class DemoPage : RbfxHostPage
                     // dropped silently.
                     var written = await Task.Run(
                         () => Audio.VoicevoxSpeech.Synthesize(_speechTexts.Select(NorroRia.Audio.VoicevoxSpeech.TryOf).OfType<NorroRia.Audio.VoicevoxSpeech.Spoken>()
-                            .Select(u => new NorroRia.Audio.VoicevoxSpeech.Job(u.Kana, _cvi!.KeyOf(u.SpeakerId))).ToList()));
+                            .Select(u => new NorroRia.Audio.VoicevoxSpeech.Job(u.Kana, _voicevoxCore!.KeyOf(u.SpeakerId))).ToList()));
                     Say($"[{i} 回目] 結果 {written.Count} 組・{sw.ElapsedMilliseconds}ms");
                 }
                 ProbeRelease(Say);

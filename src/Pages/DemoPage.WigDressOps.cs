@@ -1,7 +1,7 @@
 /*
  * Defines helpers that can be passed as operation delegates for timing. They keep a player, the
  * current wig name, a device label and the shared `ops` object. Dressing writes the garment list
- * into `ops.xlr` before calling `DressPrimaryAsync`, and `FormatRow` turns a finished `OpRow` into
+ * into `ops.page` before calling `DressPrimaryAsync`, and `FormatRow` turns a finished `OpRow` into
  * one tab-separated result line.
  */
 using NorroRia.Motion;
@@ -15,7 +15,7 @@ public partial class DemoPage : Rbfx.RbfxHostPage
         public ScenePlayer player;
         public string wigNow;
         public string device;
-        public bod ops;
+        public OpsRun ops;
         public Func<Task<(bool ok, string body)>> redress;
 
         /// <summary>
@@ -25,22 +25,22 @@ public partial class DemoPage : Rbfx.RbfxHostPage
         /// </summary>
         internal async Task<(bool ok, string body)> DressAsync(IReadOnlyList<string> garments)
         {
-            ops.xlr._garments = garments;
-            var ok = await ops.xlr.DressPrimaryAsync(ops.xlr._openSceneId, ops.xlr._openSceneJson, player, null);
-            ops.xlr._player = player;
+            ops.page._garments = garments;
+            var ok = await ops.page.DressPrimaryAsync(ops.page._openSceneId, ops.page._openSceneJson, player, null);
+            ops.page._player = player;
             return (ok, ok
-                ? string.Join("+", ops.xlr._garments) + "（" + ops.xlr.ModeLabel + "）"
-                : ops.xlr.StatusLabel.Text);
+                ? string.Join("+", ops.page._garments) + "（" + ops.page.ModeLabel + "）"
+                : ops.page.StatusLabel.Text);
         }
 
         internal Task<(bool ok, string body)> AttachWigOpAsync()
-            => Task.FromResult(ops.xlr._scene.AttachWig(wigNow));
+            => Task.FromResult(ops.page._scene.AttachWig(wigNow));
 
         /// <summary>
         /// Dresses again with whatever garment list is currently stored.
         /// </summary>
         internal Task<(bool ok, string body)> RedressOpAsync()
-            => DressAsync(ops.xlr._garments);
+            => DressAsync(ops.page._garments);
 
         /// <summary>
         /// Writes thirteen columns in a fixed order, with numbers rounded to whole values using

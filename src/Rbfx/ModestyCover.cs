@@ -308,7 +308,7 @@ public sealed class ModestyCover
     private static bool TryWorld(ulong node, out Matrix4x4 world)
     {
         world = Matrix4x4.Identity;
-        if (!SceneAssembler.TryGetUtilityBoneBridge(node, out var p, out var q, out var s)) return false;
+        if (!SceneAssembler.TryGetWorldTransform(node, out var p, out var q, out var s)) return false;
         world = Matrix4x4.CreateScale(s) * Matrix4x4.CreateFromQuaternion(q) * Matrix4x4.CreateTranslation(p);
         return true;
     }

@@ -320,7 +320,7 @@ public sealed partial class SceneAssembler
     /// </summary>
     public static Vector3? AppLocalToWorld(ulong node, Vector3 local)
     {
-        if (!TryGetUtilityBoneBridge(node, out var origin, out var rot, out var scale)) return null;
+        if (!TryGetWorldTransform(node, out var origin, out var rot, out var scale)) return null;
         return origin + Vector3.Transform(new Vector3(-local.X, local.Y, local.Z) * scale, rot);
     }
 
@@ -328,7 +328,7 @@ public sealed partial class SceneAssembler
     public Vector3[]? BodyPoseWorld()
     {
         if (BodyPose is null) return null;
-        if (!TryGetUtilityBoneBridge(BodyNode, out var origin, out var rot, out var scale)) return null;
+        if (!TryGetWorldTransform(BodyNode, out var origin, out var rot, out var scale)) return null;
         var local = BodyPose.Evaluate();
         var world = new Vector3[local.Length];
         for (int i = 0; i < local.Length; i++)

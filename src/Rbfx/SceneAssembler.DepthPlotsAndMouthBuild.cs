@@ -3,7 +3,7 @@
  * clothing surface or other geometry lies nearest the camera at each pixel. It also builds skinned
  * mouth-part meshes through the native bridge. CameraProjection turns world points into pixel
  * coordinates plus view depth, and the rasterizers consume those points. Small plot objects carry
- * a triangle index or clothing id and keep the nearest hit per pixel in arrays held by aib. Report
+ * a triangle index or clothing id and keep the nearest hit per pixel in arrays held by DepthGrid. Report
  * helpers turn the hits into rows with labels and bone names, while MouthBuild skins each mouth
  * part, creates its node, model and material, and appends its buffers to gpu.
  */
@@ -16,7 +16,7 @@ namespace NorroRia.Rbfx;
 
 public sealed partial class SceneAssembler
 {
-    private sealed partial class aib
+    private sealed partial class DepthGrid
     {
         /// <summary>
         /// Calls plot for every pixel whose centre lies inside the projected triangle, edges
@@ -86,12 +86,12 @@ public sealed partial class SceneAssembler
             int best = 0;
             for (int slot = 1; slot < 4; slot++)
             {
-                if (lbd.BodySkin.BoneWeights[vertex * 4 + slot] > lbd.BodySkin.BoneWeights[vertex * 4 + best])
+                if (owner.BodySkin.BoneWeights[vertex * 4 + slot] > owner.BodySkin.BoneWeights[vertex * 4 + best])
                 {
                     best = slot;
                 }
             }
-            return lbd.BodySkin.Bones[lbd.BodySkin.BoneIndices[vertex * 4 + best]].Name;
+            return owner.BodySkin.Bones[owner.BodySkin.BoneIndices[vertex * 4 + best]].Name;
         }
         /// <summary>
         /// Ids pack a label index and a local index as label*1000000 + local, so 2000015 reads as
@@ -122,7 +122,7 @@ public sealed partial class SceneAssembler
     private sealed class BodyDepthPlot
     {
         public int tri;
-        public SceneAssembler.aib outer;
+        public SceneAssembler.DepthGrid outer;
         internal void Plot(int i, float z, float area)
         {
             // Strictly nearer only, so at equal depth the triangle drawn first keeps the pixel.
@@ -137,7 +137,7 @@ public sealed partial class SceneAssembler
     private sealed class ClothDepthPlot
     {
         public int id;
-        public SceneAssembler.aib outer;
+        public SceneAssembler.DepthGrid outer;
         internal void Plot(int i, float z, float area)
         {
             if (z < outer.clothDepth[i])

@@ -38,7 +38,7 @@ public sealed partial class SceneAssembler
     /// <summary>
     /// ノードの世界での位置・回転・拡大を読む。ノードが無効か、どれか 1 つでも読めなければ false。
     /// </summary>
-    internal static bool TryGetUtilityBoneBridge(
+    internal static bool TryGetWorldTransform(
         ulong node,
         out System.Numerics.Vector3 origin,
         out System.Numerics.Quaternion rot,

@@ -154,7 +154,7 @@ public sealed partial class SceneAssembler
     }
 
     /// <summary>Depth buffers and lookups shared by the rasterizer callbacks of SkirtGapDiag.</summary>
-    private sealed partial class aib
+    private sealed partial class DepthGrid
     {
         public int width, height;
         public float[] bodyDepth = Array.Empty<float>(), clothDepth = Array.Empty<float>(), otherDepth = Array.Empty<float>();
@@ -162,7 +162,7 @@ public sealed partial class SceneAssembler
         public sbyte[] clothSign = Array.Empty<sbyte>();
         /// <summary>The body's triangle list and the assembler whose skin weights name the bones.</summary>
         public uint[] idx = Array.Empty<uint>();
-        public SceneAssembler lbd = null!;
+        public SceneAssembler owner = null!;
         public List<string> labels = new();
         public Dictionary<int, string> boneCache = new();
     }

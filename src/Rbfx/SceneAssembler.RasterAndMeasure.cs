@@ -65,7 +65,7 @@ public sealed partial class SceneAssembler
         float tanY = MathF.Tan(fovYDeg * MathF.PI / 360f);
         float tanX = tanY * aspect;
         var cam = new CameraProjection { cameraPosition = cameraPosition, inv = inv, tanX = tanX, tanY = tanY, width = width, height = height };
-        var grid = new aib { width = width, height = height, idx = BodySkin.Indices, lbd = this };
+        var grid = new DepthGrid { width = width, height = height, idx = BodySkin.Indices, owner = this };
         // Projects a world point to pixel X, Y and view depth Z.
         Vector3 ToCameraAxes(Vector3 p) => cam.Project(p);
         void Raster(Vector3 p0, Vector3 p1, Vector3 p2, Action<int, float, float> plot) => grid.RasterizeTriangle(p0, p1, p2, plot);

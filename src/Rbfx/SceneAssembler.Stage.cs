@@ -159,13 +159,13 @@ public sealed partial class SceneAssembler
             parts.Add(("体", KeepEvery(body, max)));
         foreach (var g in _liveGarments)
         {
-            if (!MeshCounts(g.Mesh) || !TryGetUtilityBoneBridge(g.Node, out var o, out var r, out var s)) continue;
+            if (!MeshCounts(g.Mesh) || !TryGetWorldTransform(g.Node, out var o, out var r, out var s)) continue;
             var world = g.Buffer.Select(v => o + Vector3.Transform(new Vector3(v.X, v.Y, v.Z) * s, r)).ToArray();
             parts.Add((g.Label, KeepEvery(world, max)));
         }
         foreach (var b in _bakedGarments)
         {
-            if (!MeshCounts(b.Mesh) || !TryGetUtilityBoneBridge(b.Node, out var o, out var r, out var s)) continue;
+            if (!MeshCounts(b.Mesh) || !TryGetWorldTransform(b.Node, out var o, out var r, out var s)) continue;
             var world = b.Buffer.Select(v => o + Vector3.Transform(new Vector3(v.X, v.Y, v.Z) * s, r)).ToArray();
             parts.Add((b.Id, KeepEvery(world, max)));
         }
@@ -212,7 +212,7 @@ public sealed partial class SceneAssembler
         }
         foreach (var live in _liveGarments)
         {
-            if (live.Indices.Length == 0 || !TryGetUtilityBoneBridge(live.Node, out var o, out var r, out var s)) continue;
+            if (live.Indices.Length == 0 || !TryGetWorldTransform(live.Node, out var o, out var r, out var s)) continue;
             int label = cam.labels.Count;
             cam.labels.Add(live.Label);
             var now = live.Buffer.Select(v => cam.Project(o + Vector3.Transform(new Vector3(v.X, v.Y, v.Z) * s, r))).ToArray();
