@@ -1,5 +1,5 @@
 /*
- * The captured-variable holders that the lambda bodies in LightGarments.9.cs read: the garment
+ * The captured-variable holders that the lambda bodies in LightGarments.StepState.cs read: the garment
  * results and outer garment of a layering pass (LayeringResults), the arm bake and arm face mask shared by the
  * sleeve pushes (ArmPushShared), each sleeve push's own garment id, sleeve mask and frame window (SleevePush), and
  * the restore counter of the untangling pass (RestoreCount).

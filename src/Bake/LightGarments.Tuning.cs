@@ -1,5 +1,5 @@
 /*
- * The tuning values of the light garment steps. The static constructor in LightGarments.5.cs reads
+ * The tuning values of the light garment steps. The static constructor in LightGarments.RepeatCheck.cs reads
  * each one once from its EVSALIA_* environment variable, or takes its default; the profile
  * counters are arrays that the steps add their elapsed ticks to.
  */
