@@ -53,10 +53,10 @@ public sealed record CardsSpec(
                 var o = n as JsonObject ?? throw new FormatException($"品目 {id} の cards.lines は {{name, landmarks, away_from}} の並び");
                 var lms = Ints("landmarks");
                 if (lms.Length < 2) throw new FormatException($"品目 {id} の cards.lines の landmarks は 2 点以上");
-                var Away = Ints("away_from");
-                if (Away.Length == 0) throw new FormatException($"品目 {id} の cards.lines に away_from（離れる向きの基準の目印）が無い");
+                var awayFrom = Ints("away_from");
+                if (awayFrom.Length == 0) throw new FormatException($"品目 {id} の cards.lines に away_from（離れる向きの基準の目印）が無い");
                 // An unnamed line is named from its first landmark; landmarks [5,9] give "line5".
-                return new CardLine(o["name"]?.GetValue<string>() ?? $"line{lms[0]}", lms, Away);
+                return new CardLine(o["name"]?.GetValue<string>() ?? $"line{lms[0]}", lms, awayFrom);
                 // Entries that read as negative, including the -1 default, are dropped, so the
                 // length checks count only usable indices.
                 int[] Ints(string key) => o[key] is JsonArray ia
