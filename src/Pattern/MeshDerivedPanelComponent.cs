@@ -300,7 +300,7 @@ internal sealed class MeshDerivedPanelComponent : IPatternComponent
         // is 0.12.
         foreach (int from in adj[snp])
         {
-            double a = Nxv(from);
+            double a = WalkToEnd(from);
             if (a >= 0 && (uvSpan < 0 || a < uvSpan)) uvSpan = a;
         }
         why = uvSpan > 0
@@ -311,7 +311,7 @@ internal sealed class MeshDerivedPanelComponent : IPatternComponent
         // A span of exactly 0 is reported the same way as an unreachable end.
         return uvSpan > 0 ? uvSpan : 0.0;
 
-        double Nxv(int from)
+        double WalkToEnd(int from)
         {
             // Seeding seen with the start stops the walk from circling the neckline back to where
             // it began; it ends at the target, at a dead end, or after 5000 steps.
