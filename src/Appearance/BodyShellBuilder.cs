@@ -19,7 +19,7 @@ using NorroRia.Pattern;
 /// </summary>
 public static class BodyShellBuilder
 {
-    /// <summary>重み（0〜1）を距離（cm）へ、mm を cm へ直す係数。</summary>
+    /// <summary>重み（0〜1）を距離（cm）へ直す係数。</summary>
     public const double WeightToCm = 10d;
 
     /// <summary>溶接：位置が同じ頂点を畳んだ体。重みと法線は代表の頂点から引く。</summary>
@@ -241,7 +241,7 @@ public static class BodyShellBuilder
         // or written.
         if (stackedCm != null && stackedCm.Length != n) throw new ArgumentException("stackedCm の長さが溶接後の頂点数と合わない");
         // Converts millimetres to cm, e.g. 2 mm becomes 0.2 cm.
-        var thickness = spec.ThicknessMm / WeightToCm;
+        var thickness = spec.ThicknessMm / 10d;
 
         // 辺で切った点は辺ごとに一つだけ作り、隣の三角形と共有する。
         var shellOf = new int[n]; Array.Fill(shellOf, -1);
