@@ -162,15 +162,15 @@ public static class FrontLapReport
                 }
             }
         }
-        var sWTxt = widths.Count > 0 ? $"\n  実際の重なり幅（設計{lapCm:F1}cm）: " + string.Join(" ", widths) : "";
+        var widthText = widths.Count > 0 ? $"\n  実際の重なり幅（設計{lapCm:F1}cm）: " + string.Join(" ", widths) : "";
         // Under 1 cm² of covered under-front means no overlap; otherwise reversed area above a
         // quarter of it, such as 60 against 200, flags reversed order.
         var verdict = bL.above < 1 ? "**重なっていない**（設計どおりに裁ってあっても、収束後に離れている）" : bR.above > bL.above * 0.25 ? "**順序が逆の場所が多い**（上前身頃が下前身頃に潜っている）" : "上が下を覆っている";
-        var s = $"\n打ち合わせ（設計{lapCm:F1}cm）: {verdict}\n  下前身頃のうち上に覆われている={bL.above:F0}cm²／{bL.total:F0}cm²" +
+        var lapText = $"\n打ち合わせ（設計{lapCm:F1}cm）: {verdict}\n  下前身頃のうち上に覆われている={bL.above:F0}cm²／{bL.total:F0}cm²" +
                 $"\n  上前身頃のうち下に潜っている（順序が逆）={bR.above:F0}cm²／{bR.total:F0}cm²";
-        var s2 = bR.above > 1 && badX.Item2 > badX.Item1 ? $"\n  逆転の場所（cm）: X {badX.Item1:F1}〜{badX.Item2:F1} / 高さ {badY.Item1:F1}〜{badY.Item2:F1}" : "";
-        var s3 = lapTopY is { } topF ? $"\n  区間の上（V字、{topF:F1}cm より上）で光線が右に当たる={aboveHit:F0}cm²（打ち合わせではないので数えない）" : "";
+        var reversedText = bR.above > 1 && badX.Item2 > badX.Item1 ? $"\n  逆転の場所（cm）: X {badX.Item1:F1}〜{badX.Item2:F1} / 高さ {badY.Item1:F1}〜{badY.Item2:F1}" : "";
+        var aboveTopText = lapTopY is { } topF ? $"\n  区間の上（V字、{topF:F1}cm より上）で光線が右に当たる={aboveHit:F0}cm²（打ち合わせではないので数えない）" : "";
         // Each part begins with a newline, so the result can be appended to a longer report.
-        return s + s2 + s3 + sWTxt;
+        return lapText + reversedText + aboveTopText + widthText;
     }
 }
