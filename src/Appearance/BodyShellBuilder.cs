@@ -411,9 +411,9 @@ public static class BodyShellBuilder
 
         // The note ends with the region note from ScalarField, so one string explains both the
         // clipping and the region counts.
-        var note2 = $"{itemId}: 殻 頂点 {basePos.Count}（境で切った {cutCount}）・三角形 {tris.Count / 3}・厚み {spec.ThicknessMm:0.#}mm・縁の輪 {loopHeights.Length}{(loopHeights.Length == 0 ? "" : "（高さ " + string.Join("/", loopHeights.Select(y => y.ToString("F1"))) + "cm）")}・覆う体の三角形 {light.Count(c => c)}/{consideredTriangles}（縁から {spec.EdgeMarginCm:0.#}cm）・不透明度 {spec.Material.Opacity:F2}→肌を{(spec.HidesSkin ? "隠す" : "描く")}／{note}";
+        var shellNote = $"{itemId}: 殻 頂点 {basePos.Count}（境で切った {cutCount}）・三角形 {tris.Count / 3}・厚み {spec.ThicknessMm:0.#}mm・縁の輪 {loopHeights.Length}{(loopHeights.Length == 0 ? "" : "（高さ " + string.Join("/", loopHeights.Select(y => y.ToString("F1"))) + "cm）")}・覆う体の三角形 {light.Count(c => c)}/{consideredTriangles}（縁から {spec.EdgeMarginCm:0.#}cm）・不透明度 {spec.Material.Opacity:F2}→肌を{(spec.HidesSkin ? "隠す" : "描く")}／{note}";
         return new Shell(itemId, restN, basePos.ToArray(), normals.ToArray(), tris.ToArray(),
-            boneIdx.ToArray(), boneW.ToArray(), bodyVertex.ToArray(), inRegion, light, loopHeights.Length, loopHeights, cutCount, note2,
+            boneIdx.ToArray(), boneW.ToArray(), bodyVertex.ToArray(), inRegion, light, loopHeights.Length, loopHeights, cutCount, shellNote,
             Uv: null, Material: null, LiftCm: 0, HeelTiltDeg: 0, HideUnderCloth: false);
     }
 }
