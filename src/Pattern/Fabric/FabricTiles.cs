@@ -622,10 +622,10 @@ public static class FabricTiles
                     // Uses xRaw, not the mirrored xm, so the logo keeps its orientation on
                     // mirrored pieces.
                     float odx = xRaw - (float)op.XCm, ody = ym - (float)op.YCm;
-                    float opU = (odx * oca + ody * osa) / opW, opV2 = (-odx * osa + ody * oca) / opH;
+                    float opU = (odx * oca + ody * osa) / opW, opV = (-odx * osa + ody * oca) / opH;
                     // 0.5 − u puts the image centre on the logo point, and SampleImage returns
                     // transparent outside the logo rectangle.
-                    var rp = SampleImage(opImg, 0.5f - opU, 0.5f - opV2, false);
+                    var rp = SampleImage(opImg, 0.5f - opU, 0.5f - opV, false);
                     if (rp.A > 0)
                     {
                         float ai = rp.A / 255f;
