@@ -397,7 +397,7 @@ internal sealed class PoloCollarComponent : IPatternComponent
         }
 
         // Uses the same two-triangles-per-cell split as the rectangle grids.
-        var fd3 =
+        var cellTriangles =
             from ry in Enumerable.Range(0, ny)
             from rx in Enumerable.Range(0, nt)
             let p00 = Idx(rx, ry)
@@ -406,7 +406,7 @@ internal sealed class PoloCollarComponent : IPatternComponent
             let p11 = Idx(rx + 1, ry + 1)
             from tri in new[] { new[] { p00, p10, p11 }, new[] { p00, p11, p01 } }
             select tri;
-        var tris = fd3.ToArray();
+        var tris = cellTriangles.ToArray();
 
         // The sector is kept on the piece together with its grid.
         return new PatternPiece(id, label, [], tris, u, v, new Dictionary<string, int[]>(), null, sector);
