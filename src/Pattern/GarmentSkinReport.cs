@@ -187,9 +187,9 @@ public static class GarmentSkinReport
         // sign and prints an exact zero as 0.0.
         sb.AppendLine("    　→ 超過（布の率−人体の率）    " + string.Concat(Thresholds.Select(t =>
         {
-            double g3 = bodyBelow.Length > 0 ? 100.0 * bodyBelow.Count(v => armMass[v] >= t) / bodyBelow.Length : 0;
-            double c3 = control.Count > 0 ? 100.0 * control.Count(x => x >= t) / control.Count : 0;
-            return $"{g3 - c3,10:+0.0;-0.0;0.0}%";
+            double garmentPct = bodyBelow.Length > 0 ? 100.0 * bodyBelow.Count(v => armMass[v] >= t) / bodyBelow.Length : 0;
+            double bodyPct = control.Count > 0 ? 100.0 * control.Count(x => x >= t) / control.Count : 0;
+            return $"{garmentPct - bodyPct,10:+0.0;-0.0;0.0}%";
         })));
         // |X|>2cm の布の点について、反対側の腕・脚の骨から受けている重さ
         var oppositeMass = new double[n];
