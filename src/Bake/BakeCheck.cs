@@ -267,16 +267,16 @@ public static class BakeCheck
                 if (!hitBy.ContainsKey(v))
                 {
                     c2.Hit(body[v], -n[v], MinDepthCm, 3f);
-                    int hov = c2.LastVertex;
+                    int hitVertex = c2.LastVertex;
                     int hl = 0;
                     // Walks offsets to find the layer that owns the vertex: with offsets 0, 100
                     // and 250, vertex 130 is layer 1, local vertex 30.
-                    while (hl + 1 < layers.Count && hov >= offsets[hl + 1])
+                    while (hl + 1 < layers.Count && hitVertex >= offsets[hl + 1])
                     {
                         hl++;
                     }
                     // どの点が、どのくらい深くめり込んでいたか
-                    hitBy[v] = hov < 0 ? "?" : $"{layers[hl].GarmentId}#{hov - offsets[hl]} 深さ {d:F2}cm 時刻 {(f - lead) * dt:F2}秒";
+                    hitBy[v] = hitVertex < 0 ? "?" : $"{layers[hl].GarmentId}#{hitVertex - offsets[hl]} 深さ {d:F2}cm 時刻 {(f - lead) * dt:F2}秒";
                 }
             }
             // Add is called for every checked frame, including frames with no pokes, so FramesWith
@@ -326,17 +326,17 @@ public static class BakeCheck
         }
         // Converts a frame to seconds after the lead-in: with lead 10 and dt 0.02, frame 130 gives
         // 2.40秒.
-        string atphd(int f)
+        string TimeText(int f)
         {
             return $"{(f - lead) * dt:0.00}秒";
         }
         // The WorstWhere text is the time of the worst frame plus its four busiest bones.
         // FramesByWhere lists every bone with the number of checked frames it poked in, most
         // first.
-        Poke atpot(Acc a)
+        Poke ToPoke(Acc a)
         {
             return new Poke(checkedFrames, a.FramesWith, a.Total, a.WorstCount, a.WorstFrame, a.WorstDepth, a.WorstDepthFrame, a.Between,
-                a.WorstWhere is null ? "" : atphd(a.WorstFrame) + "：" + string.Join("・", a.WorstWhere.OrderByDescending(kv => kv.Value).Take(4).Select(kv => $"{kv.Key} {kv.Value}")),
+                a.WorstWhere is null ? "" : TimeText(a.WorstFrame) + "：" + string.Join("・", a.WorstWhere.OrderByDescending(kv => kv.Value).Take(4).Select(kv => $"{kv.Key} {kv.Value}")),
                 string.Join("・", a.FramesByWhere.OrderByDescending(kv => kv.Value).Select(kv => $"{kv.Key} {kv.Value}")));
         }
         // Bones are ordered by their most frequent vertex. Each lists its time span, its number of
@@ -344,7 +344,7 @@ public static class BakeCheck
         // cloth point hit. Every entry holds at least one vertex, since it is created in the same
         // step that counts one.
         SkinDetail = string.Join("／", bySkinVertexWhere.OrderByDescending(kv => kv.Value.Item3.Values.Max())
-            .Select(kv => $"{kv.Key} {atphd(kv.Value.From)}〜{atphd(kv.Value.To)} 点 {kv.Value.Item3.Count} 個（"
+            .Select(kv => $"{kv.Key} {TimeText(kv.Value.From)}〜{TimeText(kv.Value.To)} 点 {kv.Value.Item3.Count} 個（"
                 + string.Join("・", kv.Value.Item3.OrderByDescending(x => x.Value).Take(3)
                     .Select(x => $"#{x.Key} {x.Value}回 A姿勢 x{rest[x.Key].X:0.0} y{rest[x.Key].Y:0.0} z{rest[x.Key].Z:0.0} 当たった布 {hitBy.GetValueOrDefault(x.Key, "?")}"))
                 + "）"));
@@ -355,11 +355,11 @@ public static class BakeCheck
             var f0 = layers[x.p.Upper].Bake.Frame(0).ToArray();
             return $"{x.p.Cloth} 点 {clothSeen[x.k].Count} 個（"
                 + string.Join("・", clothSeen[x.k].OrderByDescending(kv => kv.Value.Frames).Take(3)
-                    .Select(kv => $"#{kv.Key} {kv.Value.Frames}回 A姿勢 x{f0[kv.Key * 3]:0.0} y{f0[kv.Key * 3 + 1]:0.0} z{f0[kv.Key * 3 + 2]:0.0} 最深 {kv.Value.Worst:F2}cm（{atphd(kv.Value.WorstFrame)}）"))
+                    .Select(kv => $"#{kv.Key} {kv.Value.Frames}回 A姿勢 x{f0[kv.Key * 3]:0.0} y{f0[kv.Key * 3 + 1]:0.0} z{f0[kv.Key * 3 + 2]:0.0} 最深 {kv.Value.Worst:F2}cm（{TimeText(kv.Value.WorstFrame)}）"))
                 + "）";
         }));
-        return new Result(checkedFrames, skinVertices.Count, atpot(acc0),
-            pairs.Select((p, k) => (p.Cloth, atpot(clothAccs[k]))).ToList());
+        return new Result(checkedFrames, skinVertices.Count, ToPoke(acc0),
+            pairs.Select((p, k) => (p.Cloth, ToPoke(clothAccs[k]))).ToList());
     }
     /// <summary>
     /// 服の下の肌を三角形で判定する。
@@ -606,17 +606,17 @@ public static class BakeCheck
     /// </summary>
     public static string Describe(Result r, int leadIn, float dt)
     {
-        string atphd(int f)
+        string TimeText(int f)
         {
             // Frame fields still at -1 print as a dash.
             return f >= 0 ? $"{(f - leadIn) * dt:0.00}秒" : "-";
         }
-        string atpps(Poke p)
+        string PokeText(Poke p)
         {
-            return $"出ている時刻 {p.FramesWithPoke}/{p.Frames}・延べ {p.Total} 点・最大 {p.WorstCount} 点（{atphd(p.WorstFrame)}）・最深 {p.WorstDepthCm:0.00}cm（{atphd(p.WorstDepthFrame)}）・層の間 延べ {p.BetweenLayers}";
+            return $"出ている時刻 {p.FramesWithPoke}/{p.Frames}・延べ {p.Total} 点・最大 {p.WorstCount} 点（{TimeText(p.WorstFrame)}）・最深 {p.WorstDepthCm:0.00}cm（{TimeText(p.WorstDepthFrame)}）・層の間 延べ {p.BetweenLayers}";
         }
-        return $"肌（見張る頂点 {r.Watched}）: {atpps(r.Skin)}" + (r.Skin.WorstWhere.Length > 0 ? "［" + r.Skin.WorstWhere + "］" : "")
-            + string.Concat(r.Cloth.Select(c => "／服どうし " + c.Cloth + ": " + atpps(c.Between)));
+        return $"肌（見張る頂点 {r.Watched}）: {PokeText(r.Skin)}" + (r.Skin.WorstWhere.Length > 0 ? "［" + r.Skin.WorstWhere + "］" : "")
+            + string.Concat(r.Cloth.Select(c => "／服どうし " + c.Cloth + ": " + PokeText(c.Between)));
     }
     /// <summary>
     /// Adds each triangle's cross product to its three vertices, so larger triangles weigh more and
