@@ -98,12 +98,12 @@ internal static class EarHeightProbe
 
             // 耳の重心から 8 cm 以内に頂点をもつ体の三角形
             var tri = new List<(Vector3, Vector3, Vector3)>();
-            var eearc = ear.Aggregate(Vector3.Zero, (a, b8) => a + b8) / ear.Length;
+            var earCentre = ear.Aggregate(Vector3.Zero, (a, b) => a + b) / ear.Length;
             for (var t = 0; t + 2 < idx.Length; t += 3)
             {
                 var (p, q, r) = (pos[idx[t]], pos[idx[t + 1]], pos[idx[t + 2]]);
-                if (ScalarVector3.DistanceSquared(p, eearc) < 64 || ScalarVector3.DistanceSquared(q, eearc) < 64 ||
-                    ScalarVector3.DistanceSquared(r, eearc) < 64) tri.Add((p, q, r));
+                if (ScalarVector3.DistanceSquared(p, earCentre) < 64 || ScalarVector3.DistanceSquared(q, earCentre) < 64 ||
+                    ScalarVector3.DistanceSquared(r, earCentre) < 64) tri.Add((p, q, r));
             }
 
             // 点ごとに、一番近い体の三角形までの符号付き距離（頭の中が負）

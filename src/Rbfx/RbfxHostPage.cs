@@ -301,14 +301,14 @@ public abstract class RbfxHostPage : ContentPage
     /// </summary>
     private sealed class HostWorkScope : IDisposable
     {
-        private RbfxHostPage kow;
+        private RbfxHostPage _page;
         private int _done;
-        public HostWorkScope(RbfxHostPage page) => kow = page;
+        public HostWorkScope(RbfxHostPage page) => _page = page;
         public void Dispose()
         {
             if (System.Threading.Interlocked.Exchange(ref _done, 1) == 0)
             {
-                System.Threading.Interlocked.Decrement(ref kow.hostWork_);
+                System.Threading.Interlocked.Decrement(ref _page.hostWork_);
             }
         }
     }
