@@ -465,11 +465,10 @@ public sealed partial class PuffSleeve
         for (int c = 0; c < Cols; c++)
         {
             float x = 0, y = 0, z = 0;
-            int col2 = c;
-            Acc(pos, _ta[col2], _wa[col2], ref x, ref y, ref z);
-            Acc(pos, _tb[col2], _wb[col2], ref x, ref y, ref z);
-            Acc(pos, _tc[col2], _wc[col2], ref x, ref y, ref z);
-            int p = (First + col2) * 3;
+            Acc(pos, _ta[c], _wa[c], ref x, ref y, ref z);
+            Acc(pos, _tb[c], _wb[c], ref x, ref y, ref z);
+            Acc(pos, _tc[c], _wc[c], ref x, ref y, ref z);
+            int p = (First + c) * 3;
             float dx = pos[p] - x, dy = pos[p + 1] - y, dz = pos[p + 2] - z;
             worst = MathF.Max(worst, MathF.Sqrt(dx * dx + dy * dy + dz * dz));
         }
@@ -550,8 +549,8 @@ public sealed partial class PuffSleeve
         int over = 0; float mx = 0f; string worst = "";
         // Reports whether vertex v is flagged in pushed after subtracting pushedBase; a null array
         // or out-of-range index counts as not pushed.
-        bool pt(int v) => pushed != null && (v - pushedBase) >= 0 && (v - pushedBase) < pushed.Length && pushed[v - pushedBase];
-        void uhit(int q0, int q1, string @where, int va, int vb)
+        bool IsPushed(int v) => pushed != null && (v - pushedBase) >= 0 && (v - pushedBase) < pushed.Length && pushed[v - pushedBase];
+        void CheckSeam(int q0, int q1, string @where, int va, int vb)
         {
             // An edge is skipped when either of its two vertices is hidden.
             if (visible != null && (!visible(va) || !visible(vb))) return;
@@ -563,19 +562,19 @@ public sealed partial class PuffSleeve
             if (deg > limitDeg) { over++; list?.Add($"{(@where[0] == '行' ? "R" + @where.Substring(1, @where.IndexOf('の') - 1) + "c" + @where.Substring(@where.IndexOf('列') + 1) : "C" + @where.Substring(1, @where.IndexOf('の') - 1) + "r" + @where.Substring(@where.IndexOf('行') + 1))}:{deg:0}"); }
             // worst keeps the label of the sharpest edge, plus whether either of its vertices was
             // pushed.
-            if (deg > mx) { mx = deg; worst = $"{@where}{(pt(va) || pt(vb) ? "・押された" : "・押されていない")}"; }
+            if (deg > mx) { mx = deg; worst = $"{@where}{(IsPushed(va) || IsPushed(vb) ? "・押された" : "・押されていない")}"; }
         }
 
         // 継ぎ目（行方向・列方向の折れ線のつなぎ目）。肩ベースは捨てて数える
         // （継ぎ目は行 1…R-2。液（行 R-3／R-2）だけは数える・しまう形もたしかめる）。
         for (int r = 1; r + 1 < R; r++)
             for (int c = 0; c < C; c++)
-                uhit((r - 1) * C + c, r * C + c, $"行{r}の継ぎ目 列{c}", First + r * C + c, First + r * C + (c + 1) % C);
+                CheckSeam((r - 1) * C + c, r * C + c, $"行{r}の継ぎ目 列{c}", First + r * C + c, First + r * C + (c + 1) % C);
         // Column seams compare each quad with its left neighbour, wrapping column 0 to Cols-1; the
         // loop above compares each quad with the one below it in the same column.
         for (int r = 0; r + 1 < R; r++)
             for (int c = 0; c < C; c++)
-                uhit(r * C + (c + C - 1) % C, r * C + c, $"列{c}の継ぎ目 行{r}", First + r * C + c, First + (r + 1) * C + c);
+                CheckSeam(r * C + (c + C - 1) % C, r * C + c, $"列{c}の継ぎ目 行{r}", First + r * C + c, First + (r + 1) * C + c);
         return (over, mx, worst);
     }
 
