@@ -204,7 +204,7 @@ public sealed partial class SceneAssembler
         var world = new Numerics.Vector3(bp.X, bp.Y, bp.Z)
                   + Numerics.Vector3.Transform(local, new Numerics.Quaternion(br.X, br.Y, br.Z, br.W));
         // E.g. body at (100,0,0) with no rotation and local (0,150,0) gives (1, 1.5, 0) metres.
-        return world / (float)UnitsPerMeter;
+        return world / UnitsPerMeter;
     }
 
     public string Name => _name;
