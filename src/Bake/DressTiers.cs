@@ -417,9 +417,9 @@ public sealed class DressTiers
         // positions into the enlarged array.
         if (n2 > n)
         {
-            var no2 = new float[n2 * 3];
-            Array.Copy(pos, no2, n * 3);
-            pos = no2;
+            var grown = new float[n2 * 3];
+            Array.Copy(pos, grown, n * 3);
+            pos = grown;
             foreach (var tr in trims) tr.Finish(pos);
         }
         tiers.Trims = trims.ToArray();
@@ -517,7 +517,7 @@ public sealed class DressTiers
 
         // A copy of the input with the widened pose and flag arrays and the added triangles; every
         // other field is passed through unchanged.
-        var inp2 = new GarmentSimInput
+        var widenedInput = new GarmentSimInput
         {
             BodyId = input.BodyId, GarmentId = input.GarmentId,
             RestXyz = outPose, StartXyz = outStart,
@@ -532,7 +532,7 @@ public sealed class DressTiers
             ButtonVertices = input.ButtonVertices, LapClearanceCm = input.LapClearanceCm,
             SkirtGrid = input.SkirtGrid, SkirtLengthCm = input.SkirtLengthCm, Tiers = input.Tiers,
         };
-        return (inp2, pos, tiers);
+        return (widenedInput, pos, tiers);
     }
 
     /// <summary>

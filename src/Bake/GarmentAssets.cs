@@ -153,16 +153,16 @@ public static class GarmentAssets
                 return null;
             }
 
-            using var psp = await Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync(PackagePath(bodyId, set, "plan.bin"));
+            using var planStream = await Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync(PackagePath(bodyId, set, "plan.bin"));
             byte[] hidden;
-            using (var ms2 = await Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync(PackagePath(bodyId, set, "body_hidden.bin")))
+            using (var hiddenStream = await Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync(PackagePath(bodyId, set, "body_hidden.bin")))
             {
                 // The hidden flags are copied into memory because Finish takes a byte array, while
                 // plan.bin is passed on as a stream.
-                using var mem = new MemoryStream(); await ms2.CopyToAsync(mem);
+                using var mem = new MemoryStream(); await hiddenStream.CopyToAsync(mem);
                 hidden = mem.ToArray();
             }
-            return Finish(psp, hidden, meta, "同梱", sw, log);
+            return Finish(planStream, hidden, meta, "同梱", sw, log);
         }
         catch (FileNotFoundException) { return null; }          // 同梱していない
         catch (DirectoryNotFoundException) { return null; }     // 同梱の部屋がない

@@ -156,10 +156,10 @@ public sealed class GarmentSimInput
         var (recipe, schema) = await GarmentRecipeCatalog.LoadByRecipeIdAsync(garmentId);
         // Copies the caller's overrides into an ordinal-keyed dictionary, so a null overrides
         // argument resolves with recipe defaults only.
-        var jex = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
+        var overrideMap = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
         if (overrides is not null)
-            foreach (var (k, v) in overrides) jex[k] = v;
-        var parameters = await GarmentRecipeCatalog.ResolveForBodyAsync(schema, bodyId, jex, recipe.Overrides);
+            foreach (var (k, v) in overrides) overrideMap[k] = v;
+        var parameters = await GarmentRecipeCatalog.ResolveForBodyAsync(schema, bodyId, overrideMap, recipe.Overrides);
         // Read here for every garment, but read again further down when a dress swaps in the skirt
         // recipe's drape values.
         double bodyMargin = parameters.GetNumber("drape.bodyMargin");
