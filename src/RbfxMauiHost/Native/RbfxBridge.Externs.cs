@@ -132,13 +132,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_animated_model_set_cast_shadows(ulong componentHandle, int castShadows);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_geometry_indices", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_set_geometry_indices(ulong componentHandle, uint geometryIndex, uint[] indices, uint arg3);
+    private static extern int rbfx_animated_model_set_geometry_indices(ulong componentHandle, uint geometryIndex, uint[] indices, uint indexCount);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_lod_bias", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_set_lod_bias(ulong componentHandle, float lodBias);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_material_batch", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_animated_model_set_material_batch(ulong componentHandle, ulong[] handlesArray, uint[] indicesArray, uint arg3);
+    private static extern int rbfx_animated_model_set_material_batch(ulong componentHandle, ulong[] handlesArray, uint[] indicesArray, uint materialCount);
 
     [DllImport(DllName, EntryPoint = "rbfx_animated_model_set_material_handle", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_animated_model_set_material_handle(ulong componentHandle, uint geometryIndex, ulong materialHandle);
@@ -399,7 +399,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_camera_screen_to_world_ray(ulong cameraNodeHandle, float screenX, float screenY, uint viewportWidth, uint viewportHeight, nint rayOrigin, nint rayDirection);
 
     [DllImport(DllName, EntryPoint = "rbfx_camera_set_follow_target", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_camera_set_follow_target(ulong cameraNodeHandle, ulong targetNodeHandle, int arg2, RbfxVector3 offset);
+    private static extern int rbfx_camera_set_follow_target(ulong cameraNodeHandle, ulong targetNodeHandle, int mode, RbfxVector3 offset);
 
     [DllImport(DllName, EntryPoint = "rbfx_camera_set_fov", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_camera_set_fov(ulong cameraNodeHandle, float fovYDeg);
@@ -450,13 +450,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_add_tether(ulong handle, uint particleIndex, RbfxVector3 target, float maxDistance, out uint outIndex);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_bake_motion", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_bake_motion(ref ClothBakeSettings settings, uint count, float[] restXyz, uint count2, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint count3, uint[] pins, float[] tetherMax, uint count4, float[] bodyXyz, uint count5, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint arg18, int frames, float[] poses, uint count6, [In, Out] ClothBakeExtraNative[] extraNative, float[] outXyz, out ClothBakeStats stats, int[] progress, int[] cancel);
+    private static extern int rbfx_cloth_bake_motion(ref ClothBakeSettings settings, uint particleCount, float[] restXyz, uint clothIndexCount, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint pinCount, uint[] pins, float[] tetherMax, uint bodyVertexCount, float[] bodyXyz, uint bodyIndexCount, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint boneCount, int frames, float[] poses, uint extraCount, [In, Out] ClothBakeExtraNative[] extraNative, float[] outXyz, out ClothBakeStats stats, int[] progress, int[] cancel);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_bake_motion2", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_bake_motion2(ref ClothBakeSettings settings, uint count, float[] restXyz, uint count2, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint count3, uint[] pins, float[] tetherMax, uint count4, float[] bodyXyz, uint count5, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint arg18, int frames, float[] poses, uint count6, [In, Out] ClothBakeExtra2Native[] extraNative, nint sidesPtr, float[] outXyz, out ClothBakeStats2 stats, int[] progress, int[] cancel);
+    private static extern int rbfx_cloth_bake_motion2(ref ClothBakeSettings settings, uint particleCount, float[] restXyz, uint clothIndexCount, uint[] clothIndices, float[] setupXyz, float[] startXyz, uint pinCount, uint[] pins, float[] tetherMax, uint bodyVertexCount, float[] bodyXyz, uint bodyIndexCount, uint[] bodyIndices, int[] bodySkinIndices, float[] bodySkinWeights, int[] clothSkinIndices, float[] clothSkinWeights, uint boneCount, int frames, float[] poses, uint extraCount, [In, Out] ClothBakeExtra2Native[] extraNative, nint sidesPtr, float[] outXyz, out ClothBakeStats2 stats, int[] progress, int[] cancel);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_bake_settle", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_bake_settle(ref ClothBakeSettings settings, uint restXyzLength, float[] restXyz, uint count, uint[] clothIndices, float[] startXyz, uint count2, uint[] pins, uint bodyXyzLength, float[] bodyXyz, uint count3, uint[] bodyIndices, int maxFrames, float settleCm, float[] outXyz, out float netCm, out int framesUsed, int[] progress, int[] cancel);
+    private static extern int rbfx_cloth_bake_settle(ref ClothBakeSettings settings, uint restXyzLength, float[] restXyz, uint clothIndexCount, uint[] clothIndices, float[] startXyz, uint pinCount, uint[] pins, uint bodyXyzLength, float[] bodyXyz, uint bodyIndexCount, uint[] bodyIndices, int maxFrames, float settleCm, float[] outXyz, out float netCm, out int framesUsed, int[] progress, int[] cancel);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_clear_capsule_colliders", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_clear_capsule_colliders(ulong handle);
@@ -465,7 +465,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_clear_tethers(ulong handle);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_create_from_mesh", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_create_from_mesh(uint count, [In, Out] RbfxVector3[] vertices, uint count2, uint[] indices, out ulong h);
+    private static extern int rbfx_cloth_create_from_mesh(uint vertexCount, [In, Out] RbfxVector3[] vertices, uint indexCount, uint[] indices, out ulong h);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_create_rect", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_create_rect(uint width, uint height, float spacing, RbfxVector3 origin, RbfxVector3 rightDir, RbfxVector3 downDir, out ulong h);
@@ -477,7 +477,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_get_mesh_collision_stats(ulong handle, out uint testedCount, out uint noCandidateCount, out uint insideCount, out float averagePenetrationDepth, out float maxPenetrationDepth);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_get_particle_positions", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_get_particle_positions(ulong handle, [In, Out] RbfxVector3[] outPositions, uint arg2, out uint written);
+    private static extern int rbfx_cloth_get_particle_positions(ulong handle, [In, Out] RbfxVector3[] outPositions, uint capacity, out uint written);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_get_self_collision_crossed_contact_count", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_get_self_collision_crossed_contact_count(ulong handle, out uint outCount);
@@ -492,7 +492,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_get_strain_stats(ulong handle, float overStrainThreshold, out float averageStrain, out float maxStrain, out uint constraintCount, out uint overStretchedCount);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_get_triangle_indices", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_get_triangle_indices(ulong handle, uint[] outIndices, uint arg2, out uint written);
+    private static extern int rbfx_cloth_get_triangle_indices(ulong handle, uint[] outIndices, uint capacity, out uint written);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_get_worst_strain_particle", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_get_worst_strain_particle(ulong handle, out float maxStrain, out uint particle0, out uint particle1, out RbfxVector3 particle0Position, out RbfxVector3 particle1Position, out float restLength);
@@ -513,13 +513,13 @@ internal static partial class RbfxBridge
     private static extern int rbfx_cloth_set_damping(ulong handle, float damping);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_mesh_collider", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_mesh_collider(ulong handle, [In, Out] RbfxVector3[] vertices, uint vertices2, uint[] indices, uint indices2, float skinMargin);
+    private static extern int rbfx_cloth_set_mesh_collider(ulong handle, [In, Out] RbfxVector3[] vertices, uint vertexCount, uint[] indices, uint indexCount, float skinMargin);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_particle_fixed", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_set_particle_fixed(ulong handle, uint particleIndex, int fixedFlag);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_particle_positions", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_cloth_set_particle_positions(ulong handle, [In, Out] RbfxVector3[] positions, uint arg2, int resetVelocity);
+    private static extern int rbfx_cloth_set_particle_positions(ulong handle, [In, Out] RbfxVector3[] positions, uint positionCount, int resetVelocity);
 
     [DllImport(DllName, EntryPoint = "rbfx_cloth_set_row_fixed", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_cloth_set_row_fixed(ulong handle, uint row, int fixedFlag);
@@ -558,16 +558,16 @@ internal static partial class RbfxBridge
     private static extern int rbfx_dynamic_mesh_attach_to_static_model(ulong dynamicMeshHandle, ulong componentHandle);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_mesh_create", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_dynamic_mesh_create(uint vertexCount, uint[] indices, uint count, float[] uvs, uint uvs2, out ulong h);
+    private static extern int rbfx_dynamic_mesh_create(uint vertexCount, uint[] indices, uint count, float[] uvs, uint uvCount, out ulong h);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_mesh_create_lit", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_dynamic_mesh_create_lit(uint vertexCount, uint[] indices, uint count, float[] uvs, uint uvs2, out ulong h);
+    private static extern int rbfx_dynamic_mesh_create_lit(uint vertexCount, uint[] indices, uint count, float[] uvs, uint uvCount, out ulong h);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_mesh_release", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_dynamic_mesh_release(ulong handle);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_mesh_set_positions", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_dynamic_mesh_set_positions(ulong handle, [In, Out] RbfxVector3[] positions, uint arg2);
+    private static extern int rbfx_dynamic_mesh_set_positions(ulong handle, [In, Out] RbfxVector3[] positions, uint positionCount);
 
     [DllImport(DllName, EntryPoint = "rbfx_dynamic_navigation_mesh_build", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_dynamic_navigation_mesh_build(ulong navmeshHandle);
@@ -681,7 +681,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_joint_set_hinge_motor(ulong jointHandle, in RbfxJointHingeMotorDesc desc);
 
     [DllImport(DllName, EntryPoint = "rbfx_key_event", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_key_event(int keycode, int scancode, int arg2, uint modifiers, int repeat);
+    private static extern int rbfx_key_event(int keycode, int scancode, int action, uint modifiers, int repeat);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_get_cast_shadows", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_light_get_cast_shadows(ulong lightHandle, out int raw);
@@ -786,7 +786,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_light_set_spot_angle(ulong lightHandle, float angleDeg);
 
     [DllImport(DllName, EntryPoint = "rbfx_light_set_type", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_light_set_type(ulong lightHandle, int arg1);
+    private static extern int rbfx_light_set_type(ulong lightHandle, int lightType);
 
     [DllImport(DllName, EntryPoint = "rbfx_material_apply_bundle", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_material_apply_bundle(ulong materialHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string colorParamName, float colorRgb, float colorRgb2, float colorRgb3, float colorA, [MarshalAs(UnmanagedType.LPUTF8Str)] string roughnessParamName, float roughness, [MarshalAs(UnmanagedType.LPUTF8Str)] string metallicParamName, float metallic, uint textureUnit, [MarshalAs(UnmanagedType.LPUTF8Str)] string texturePath);
@@ -1431,10 +1431,10 @@ internal static partial class RbfxBridge
     private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_kind_by_code(int reasonCode, out int outReasonKind);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_sleep_reason_dictionary_entry_name_at", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_at(int entryIndex, nint namePtr, uint needed, out uint needed2);
+    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_at(int entryIndex, nint namePtr, uint capacity, out uint needed);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_sleep_reason_dictionary_entry_name_by_code", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_by_code(int reasonCode, nint namePtr, int needed, out int needed2);
+    private static extern int rbfx_physics_world_get_sleep_reason_dictionary_entry_name_by_code(int reasonCode, nint namePtr, int capacity, out int needed);
 
     [DllImport(DllName, EntryPoint = "rbfx_physics_world_get_sleep_states_aggregate", CallingConvention = CallingConvention.Cdecl)]
     private static extern bool rbfx_physics_world_get_sleep_states_aggregate(out int sleepingBodiesCount, out int activeIslandCount, out int totalBodiesCount);
@@ -1521,7 +1521,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_physics_world_set_update_enabled(int enabled);
 
     [DllImport(DllName, EntryPoint = "rbfx_pointer_event", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_pointer_event(int pointerId, int arg1, int arg2, float x, float y, float dx, float dy, uint buttons, float pressure);
+    private static extern int rbfx_pointer_event(int pointerId, int action, int source, float x, float y, float dx, float dy, uint buttons, float pressure);
 
     [DllImport(DllName, EntryPoint = "rbfx_prefab_destroy_instance", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_prefab_destroy_instance(ulong instanceNodeHandle, out RbfxPrefabReason reason);
@@ -2145,7 +2145,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_rigidbody_set_use_gravity(ulong rigidBodyHandle, int useGravity);
 
     [DllImport(DllName, EntryPoint = "rbfx_rigidbody_shape_set_offset", CallingConvention = CallingConvention.Cdecl)]
-    private static extern bool rbfx_rigidbody_shape_set_offset(ulong rigidBodyHandle, ulong shapeHandle, float offset, float offset2, float offset3);
+    private static extern bool rbfx_rigidbody_shape_set_offset(ulong rigidBodyHandle, ulong shapeHandle, float offsetX, float offsetY, float offsetZ);
 
     [DllImport(DllName, EntryPoint = "rbfx_save_visual_proof", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_save_visual_proof();
@@ -2415,7 +2415,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_static_model_set_lod_bias(ulong componentHandle, float lodBias);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_set_material_batch", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_static_model_set_material_batch(ulong componentHandle, ulong[] handlesArray, uint[] indicesArray, uint arg3);
+    private static extern int rbfx_static_model_set_material_batch(ulong componentHandle, ulong[] handlesArray, uint[] indicesArray, uint materialCount);
 
     [DllImport(DllName, EntryPoint = "rbfx_static_model_set_material_color", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_static_model_set_material_color(ulong componentHandle, float r, float g, float b, float a);
