@@ -195,7 +195,7 @@ internal static class BakeResumeNative
                 : System.Text.Encoding.UTF8.GetBytes(resume.TracePath + '\0');
             // Pin maps each null array to zero, so every absent resume buffer arrives as a null
             // pointer, and a FirstFrame of 0 with nulls runs a full bake.
-            var rn = new ResumeNative
+            var resumeNative = new ResumeNative
             {
                 FirstFrame = resume.FirstFrame,
                 State = Pin(resume.State, pinned), Crossing = Pin(resume.Crossing, pinned),
@@ -208,7 +208,7 @@ internal static class BakeResumeNative
                 TraceFrom = resume.TraceFrom, TraceTo = resume.TraceTo,
             };
             resumePtr = Marshal.AllocHGlobal(Marshal.SizeOf<ResumeNative>());
-            Marshal.StructureToPtr(rn, resumePtr, false);
+            Marshal.StructureToPtr(resumeNative, resumePtr, false);
 
             LastError = string.Empty;
             // Empty pins and extras are passed as null instead of zero-length arrays. outXyz goes

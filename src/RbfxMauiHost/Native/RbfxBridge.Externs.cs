@@ -789,7 +789,7 @@ internal static partial class RbfxBridge
     private static extern int rbfx_light_set_type(ulong lightHandle, int lightType);
 
     [DllImport(DllName, EntryPoint = "rbfx_material_apply_bundle", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int rbfx_material_apply_bundle(ulong materialHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string colorParamName, float colorRgb, float colorRgb2, float colorRgb3, float colorA, [MarshalAs(UnmanagedType.LPUTF8Str)] string roughnessParamName, float roughness, [MarshalAs(UnmanagedType.LPUTF8Str)] string metallicParamName, float metallic, uint textureUnit, [MarshalAs(UnmanagedType.LPUTF8Str)] string texturePath);
+    private static extern int rbfx_material_apply_bundle(ulong materialHandle, [MarshalAs(UnmanagedType.LPUTF8Str)] string colorParamName, float colorR, float colorG, float colorB, float colorA, [MarshalAs(UnmanagedType.LPUTF8Str)] string roughnessParamName, float roughness, [MarshalAs(UnmanagedType.LPUTF8Str)] string metallicParamName, float metallic, uint textureUnit, [MarshalAs(UnmanagedType.LPUTF8Str)] string texturePath);
 
     [DllImport(DllName, EntryPoint = "rbfx_material_create_from_path", CallingConvention = CallingConvention.Cdecl)]
     private static extern int rbfx_material_create_from_path([MarshalAs(UnmanagedType.LPUTF8Str)] string materialPath, out ulong materialHandle);
