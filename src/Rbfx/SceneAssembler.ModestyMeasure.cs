@@ -34,7 +34,7 @@ public sealed partial class SceneAssembler
         Mix(GarmentModel); Mix(_garmentMesh == 0 && ModelDrawn(GarmentModel, true) ? 1UL : 0UL);
         foreach (var s in _shells) { Mix(s.Model); Mix(s.Opaque && ModelDrawn(s.Model) ? 1UL : 0UL); }
         Mix(ClothAwayFromBody() ? 1UL : 0UL);
-        return (long)h;
+        return h;
     }
 
     /// <summary>服の節（生きた布、焼いた布、なければ服の節）が体から 3cm 以上離れているか。位置が読めないときは離れたとみなす。</summary>
