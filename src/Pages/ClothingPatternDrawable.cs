@@ -203,8 +203,6 @@ internal sealed class ClothingPatternDrawable : IDrawable
         float availH = dirtyRect.Height - Margin * 2;
         float scale = (float)Math.Min(availW / du, availH / dv);
 
-        const float margin = Margin;
-
         // Mirror horizontally.
         float OffsetX(double ax) => Margin + (float)((maxU - ax) * scale);
         // Lower v is drawn at the bottom.
@@ -213,7 +211,7 @@ internal sealed class ClothingPatternDrawable : IDrawable
         // These use the same formulas as the local OffsetX and OffsetY, which keeps ToView and
         // HitTest aligned with what is drawn.
         LastScale = scale;
-        _lastFit = new FitMap(margin, scale, maxU, minV, availH);
+        _lastFit = new FitMap(Margin, scale, maxU, minV, availH);
         foreach (var (id, pts) in _outlines)
         {
             bool sel = _selected.Contains(id);
