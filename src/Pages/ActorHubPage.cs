@@ -55,7 +55,7 @@ public sealed partial class ActorHubPage : ContentPage
 
     private static Label Heading(string text) => new()
     {
-        Text = text, FontSize = Pad, FontAttributes = FontAttributes.Bold,
+        Text = text, FontSize = 16, FontAttributes = FontAttributes.Bold,
         Margin = new Thickness(0, 8, 0, 0)
     };
 
@@ -240,7 +240,7 @@ public sealed partial class ActorHubPage : ContentPage
         var card = new Border
         {
             Content = body, Padding = 0, BackgroundColor = Theme.Surface, Stroke = Theme.Line, StrokeThickness = 1,
-            StrokeShape = new RoundRectangle { CornerRadius = CardGap }
+            StrokeShape = new RoundRectangle { CornerRadius = 10 }
         };
         // 画の高さは札の幅の 4/3 に合わせる
         card.SizeChanged += (_, _) =>
@@ -321,7 +321,7 @@ public sealed partial class ActorHubPage : ContentPage
         return new Border
         {
             Content = grid, Padding = 0, BackgroundColor = Theme.Surface, Stroke = Theme.Line, StrokeThickness = 1,
-            StrokeShape = new RoundRectangle { CornerRadius = CardGap }
+            StrokeShape = new RoundRectangle { CornerRadius = 10 }
         };
     }
 }

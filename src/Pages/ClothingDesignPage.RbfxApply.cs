@@ -360,7 +360,7 @@ public partial class ClothingDesignPage
             return null;
         }
         var demo = d1;
-        if (!await WaitAsync(() => demo.TailorReadyForCheck, ConvergenceStrictMaxWallClockSeconds))
+        if (!await WaitAsync(() => demo.TailorReadyForCheck, 90))
         {
             UNg("仕立ての画面が用意できない");
             return null;

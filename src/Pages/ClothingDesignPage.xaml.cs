@@ -238,7 +238,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
         for (int i = 1; i <= 10; i++)
         {
             _touch.Feed(1, SurfaceTouch.Phase.Move, new Point(center.X - i * 10, center.Y));
-            await Task.Delay(WorstStrainLogIntervalSamples);
+            await Task.Delay(50);
         }
         _touch.Feed(1, SurfaceTouch.Phase.Up, new Point(center.X - 100, center.Y));
         await Task.Delay(300);

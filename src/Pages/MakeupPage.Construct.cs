@@ -67,7 +67,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         },
         "glitter" => new()
         {
-            Id = id, Type = type, Color = "#FFF6E8", Opacity = LightBrightnessMin,
+            Id = id, Type = type, Color = "#FFF6E8", Opacity = 0.3f,
             Glitter = new() { Target = "paint" },
         },
         _ => new()

@@ -34,14 +34,14 @@ public partial class MakeupPage
         else Ng($"見本の保存：ok {ok}・id {sampleId}→{newId}・見本は同じ {same}・＊ {_dirty}・名前 {_setting.Name}");
 
         // 自分のメイクは上書き。また選ぶ タブに出る。
-        EditPart("eyebrow", l => l with { Opacity = LightBrightnessMin });
+        EditPart("eyebrow", l => l with { Opacity = 0.3f });
         // The check below expects the overwritten look to keep 確かめ_メイク, not this name.
         NameForCheck = "使わない名前";
         sw.Restart();
         ok = await SaveAsync(false);
         // Reloads from the store rather than trusting the in-memory setting.
         if (ok && _setting.SettingId == newId && _setting.Name == "確かめ_メイク"
-            && MakeupSettingStore.Load(newId).Layers.First(l => l.Type == "eyebrow").Opacity == LightBrightnessMin)
+            && MakeupSettingStore.Load(newId).Layers.First(l => l.Type == "eyebrow").Opacity == 0.3f)
             Ok($"自分のメイクは上書き（同じ id・{sw.Elapsed.TotalSeconds:0.0} 秒）");
         else Ng($"上書き：ok {ok}・id {newId}→{_setting.SettingId}・名前 {_setting.Name}");
 

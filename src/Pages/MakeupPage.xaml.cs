@@ -343,7 +343,7 @@ public partial class MakeupPage : RbfxHostPage, IChromePage
         var keep = _target;
         var views = new (string Name, float U, float V)[]
         { ("正面", 0f, 0f), ("斜め後ろ右", 135f, 0f), ("斜め後ろ左", -135f, 0f),
-          ("真後ろ", 180f, 0f), ("後ろ見下ろし", 180f, 35f), ("真上", 180f, LightSideMaxDeg) };
+          ("真後ろ", 180f, 0f), ("後ろ見下ろし", 180f, 35f), ("真上", 180f, 80f) };
         foreach (var wig in wigs)
         {
             var note = await RePrepareForCheckAsync(keep with { Wig = wig });

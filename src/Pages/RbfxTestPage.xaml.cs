@@ -105,10 +105,10 @@ public partial class RbfxTestPage
                 torsoOffset.X + mlkitHipMidScaled.X * torsoScale,
                 torsoOffset.Y + mlkitHipMidScaled.Y * torsoScale, torsoOffset.Z);
             var mlTorsoDir = PoseSubtract(mlkitShoulderMid, mlkitHipMid);
-            // HeightRulerBandMeters serves as the minimum torso length; a shorter vector is
+            // 0.1 m serves as the minimum torso length; a shorter vector is
             // ignored, which avoids normalizing a near-zero direction that would give an unstable
             // rotation.
-            if (PoseLength(mlTorsoDir) > HeightRulerBandMeters)
+            if (PoseLength(mlTorsoDir) > 0.1f)
             {
                 // ── 最小回転計算 ──
                 // Tポーズ時の Spine ワールド回転に対して、ML Kit 体幹方向への最小回転を求める。
