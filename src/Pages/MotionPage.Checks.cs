@@ -84,20 +84,20 @@ public partial class MotionPage : RbfxHostPage
             name = checkMotion;
             Log($"[MotionCheck] 取り込みを飛ばし 同梱の {name} を検査する");
         }
-        else if (Environment.GetEnvironmentVariable("ATOI_CHECK_ANI") is { Length: > 0 } cheki && File.Exists(cheki))
+        else if (Environment.GetEnvironmentVariable("ATOI_CHECK_ANI") is { Length: > 0 } checkAni && File.Exists(checkAni))
         {
             // 取り込まずに既に作った .ani を調べる（処理を変えて取り込みし直す前に試すとき）
-            string cjson = Path.ChangeExtension(cheki, null) + ".motion.json";
+            string cjson = Path.ChangeExtension(checkAni, null) + ".motion.json";
             // The .ani file must have a matching .motion.json beside it; "walk.ani" looks for
             // "walk.motion.json".
             if (!File.Exists(cjson)) { Log($"[MotionCheck] {cjson} が無い"); return; }
-            _importedAni[name] = cheki;
+            _importedAni[name] = checkAni;
             _retargeted.Remove(name);
             var mi = MotionLibrary.Parse(File.ReadAllText(cjson));
             // Any motion already listed under this name is dropped before the parsed one is
             // appended, so the name appears only once.
             _motions = _motions!.Where(m => m.Name != name).Append(mi).ToList();
-            Log($"[MotionCheck] 取り込みを飛ばし {cheki} を {name} として検査する");
+            Log($"[MotionCheck] 取り込みを飛ばし {checkAni} を {name} として検査する");
         }
         else if (!await (external
             ? ImportSampleAsync("", sourceClip, externalPrefix, externalModel, name, loop: loop)
