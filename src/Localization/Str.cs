@@ -90,10 +90,10 @@ public static partial class Str
         string lang = env is "en" or "ja" ? env : (osLang.StartsWith("ja", StringComparison.OrdinalIgnoreCase) ? "ja" : "en");
         // Repeats the override test so the log names the source actually used, either the variable
         // and its value or the raw OS tag such as ja-JP.
-        string How = env is "en" or "ja" ? $"EVSALIA_UI_LANG={env}" : $"OS の言語 {osLang}";
+        string source = env is "en" or "ja" ? $"EVSALIA_UI_LANG={env}" : $"OS の言語 {osLang}";
         // Written to standard output once per Detect run, which happens on the first read of
         // Culture.
-        Console.WriteLine($"[Lang] 画面の言語：{lang}（{How}）");
+        Console.WriteLine($"[Lang] 画面の言語：{lang}（{source}）");
         // The result is a neutral culture, "en" or "ja", with no region part.
         return new CultureInfo(lang);
     }
