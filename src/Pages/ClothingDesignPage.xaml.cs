@@ -35,7 +35,7 @@ using VerticalStackLayout = Microsoft.Maui.Controls.VerticalStackLayout;
 
 namespace NorroRia.Pages;
 
-/// <summary>用途④－a 服の設計。型紙を描いて見せ、直したらまた作る。</summary>
+/// <summary>服の設計。型紙を描いて見せ、直したらまた作る。</summary>
 public partial class ClothingDesignPage : RbfxHostPage, IChromePage
 {
     #region A 型紙と3D

@@ -13,7 +13,7 @@ using Microsoft.Maui.Graphics;
 
 namespace NorroRia.Ui;
 
-/// <summary>画面の下から出て、残りを暗くして、下に下がる（シートON/OFF Step 5a）。</summary>
+/// <summary>画面の下から出て、残りを暗くして、下に下がる。</summary>
 public static class BottomSheet
 {
     /// <summary>横に広げても、幅がこれを越さない（視聴覚デザイン：常に広い ≠ 最良）。</summary>
@@ -49,7 +49,7 @@ public static class BottomSheet
         return Task.CompletedTask;
     }
 
-    /// <summary>置き去りを防ぐ（翻訳①：板が開いたまま頁が移る → 先を遮る）。頁の OnAppearing から呼ぶ。</summary>
+    /// <summary>置き去りを防ぐ（板が開いたまま頁が移る → 先を遮る）。頁の OnAppearing から呼ぶ。</summary>
     public static void OnNavigated(Page current)
     {
         // Closes only a sheet whose page is still alive and differs from current.
@@ -126,7 +126,7 @@ public static class BottomSheet
         var layer = new Grid();
         layer.Children.Add(dim);
         layer.Children.Add(sheet);
-        //箱の寸法を作業域（Wide なら SafeArea の内側）に合わせる（翻訳②：SafeArea 拡大後の遅れた配置でも、はみ出させない）
+        //箱の寸法を作業域（Wide なら SafeArea の内側）に合わせる（SafeArea 拡大後の遅れた配置でも、はみ出させない）
         layer.SizeChanged += (_, _) =>
         {
             // Refits the width once the layer has its real size; differences under 0.5 are
