@@ -591,7 +591,7 @@ public partial class RbfxTestPage
             clothSimHandle_ = 0;
         }
 
-        // v5.1: Tether および衝突用ボーンの再捕捉状態をリセットする
+        // Tether および衝突用ボーンの再捕捉状態をリセットする
         clothTetherBoneNodeHandle_ = 0;
         // Bone and capsule state from the previous run is cleared, and the branches below set it
         // again only when they succeed.
@@ -604,14 +604,14 @@ public partial class RbfxTestPage
         // 衝突用カプセルは Spine1 付近に配置する。
         var isHorizontalStart = ClothHorizontalStartSwitch.IsToggled;
 
-        // v5.2: 上端を水平方向に置くトグルで、重力方向に垂らす通常モードとの比較を
+        // 上端を水平方向に置くトグルで、重力方向に垂らす通常モードとの比較を
         // 視覚的に行う（Tether／カプセルの物理挙動自体は同じ）。
         var clothV = new RbfxVector3 { X = 1f, Y = 0f, Z = 0f };
 
         // clothV is world +X, the axis along which the tether points are spread. clothU is -Y
         // normally, or +Z when the horizontal-start switch is on.
         var clothU = isHorizontalStart
-            ? new RbfxVector3 { X = 0f, Y = 0f, Z = 1f }    // v5.2: +Z 側方（背面）
+            ? new RbfxVector3 { X = 0f, Y = 0f, Z = 1f }    // +Z 側方（背面）
             : new RbfxVector3 { X = 0f, Y = -1f, Z = 0f };  // -Y（懸垂）
         var clothRows = 8;
         var rowStep = 0.06f;

@@ -7,7 +7,7 @@ using Microsoft.Maui.Graphics;
 
 namespace NorroRia.Ui;
 
-/// <summary>デザイン v2.0「Broadcast Sports Desk」= ダーク専用。トークンはイメージ通りの hex 値。</summary>
+/// <summary>デザイン「Broadcast Sports Desk」= ダーク専用。トークンはイメージ通りの hex 値。</summary>
 public static class Theme
 {
     /// <summary>
