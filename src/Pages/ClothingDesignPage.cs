@@ -25,7 +25,6 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Media;
 using NorroRia.PageModels;
-using GraphicsPath = Microsoft.Maui.Graphics.PathF;
 using NorroRia.Ui;
 namespace NorroRia.Pages;
 
