@@ -18,7 +18,6 @@ using System.Threading.Tasks;
 using NorroRia.Diagnostics;
 using NorroRia.Localization;
 using NorroRia.Pattern.Fabric;
-using FabThumb = NorroRia.Pattern.Fabric.FabricTiles;
 using NorroRia.Storage;
 using NorroRia.Ui;
 using Microsoft.Maui.Controls;
@@ -137,14 +136,14 @@ public partial class ClothingDesignPage
                 {
                     ct.ThrowIfCancellationRequested();
                     materials.Add(new PickItem(m.Id, Str.Get(m.NameKey),
-                        FabThumb.EnsureMaterialThumb(cache, m.Id, first)));
+                        FabricTiles.EnsureMaterialThumb(cache, m.Id, first)));
                 }
                 var patterns = new List<PickItem>();
                 foreach (FabricPatternDef p in FabricCatalog.Patterns)
                 {
                     ct.ThrowIfCancellationRequested();
                     patterns.Add(new PickItem(p.Id, Str.Get(p.NameKey),
-                        FabThumb.EnsurePatternThumb(cache, p.Id, first)));
+                        FabricTiles.EnsurePatternThumb(cache, p.Id, first)));
                 }
                 // 取り込んだ絵は最後尾に足す。
                 patterns.AddRange(UserImageItems(cache));
@@ -186,7 +185,7 @@ public partial class ClothingDesignPage
         // The first card lets the user add a picture; stored pictures follow it, at most six,
         // numbered from 1 and given ids made of UserImagePrefix plus the stored name.
         yield return new PickItem(UserImageCard, Str.Fabric_UserImage,
-            FabThumb.EnsureAddImageThumb(cacheDir));
+            FabricTiles.EnsureAddImageThumb(cacheDir));
         int n = 0;
         foreach (string name in UserPatternStore.List(6))
         {
@@ -306,7 +305,7 @@ public partial class ClothingDesignPage
         {
             string dir = Path.Combine(PatternTextureDirectory(), "fabric");
             Directory.CreateDirectory(dir);
-            var todo = new List<(string Id, FabricLook Look, FabThumb.PieceFrame F, byte[] Mask, string Key)>();
+            var todo = new List<(string Id, FabricLook Look, FabricTiles.PieceFrame F, byte[] Mask, string Key)>();
             foreach (string tid in FabricPieceIds())
             {
                 if (LoadMask(tid) is not { } m) continue;
@@ -322,14 +321,14 @@ public partial class ClothingDesignPage
                 // bounds. Example: W = 512 over a span of 0.25 gives 2048. The 1e-06 floor avoids
                 // dividing by zero.
                 double scale = m.W / Math.Max(1e-06, (double)(tex.Item3 - tex.Item2));
-                todo.Add((tid, look, new FabThumb.PieceFrame(m.W, m.H, tex.Item2, tex.Item5, scale, sx, sy, sgn), m.A, key));
+                todo.Add((tid, look, new FabricTiles.PieceFrame(m.W, m.H, tex.Item2, tex.Item5, scale, sx, sy, sgn), m.A, key));
             }
             // With nothing to redraw, finished fabrics are still applied to the 3D view, and the
             // finally block still runs.
             if (todo.Count == 0) { Apply3DFabric(); return; }
             var done = await Task.WhenAll(todo.Select(x => Task.Run(() =>
             {
-                var p = FabThumb.RenderPiece(x.Look, x.F, x.Mask);
+                var p = FabricTiles.RenderPiece(x.Look, x.F, x.Mask);
                 // The shared serial gives every render a new file name, so a file the 3D view may
                 // still use is never overwritten.
                 int n = Interlocked.Increment(ref _fabricSerial);
