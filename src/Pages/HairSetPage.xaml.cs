@@ -759,7 +759,7 @@ public partial class HairSetPage : RbfxHostPage
     /// Near and far planes scale with distance, at 1% and 200 times it. A distance of 90 gives 0.9
     /// and 18000, so the ratio stays 1:20000.
     /// </summary>
-    private void SetCameraPerspectiveForScene(float dist, float fovYDeg = 40f)
+    private void SetCameraPerspectiveForScene(float dist, float fovYDeg = CameraFovYDeg)
     {
         if (RbfxSceneUtilities.IsHandleValid(MainCameraNodeHandle))
             RbfxBridge.CameraSetPerspective(MainCameraNodeHandle, fovYDeg, dist * 0.01f, dist * 200f);
