@@ -45,9 +45,9 @@ public static class ChromeCheck
 		// ------ 帯にある全頁を順に開く ------
 		int clipped = 0, ng = 0;   // 字の欠けの数・頁の NG の数
 		// Only the exact value "1" drops the 3D pages. Unset or any other value keeps them.
-		bool nd3 = Environment.GetEnvironmentVariable("ATOI_UICHROME_NO3D") == "1";
+		bool no3d = Environment.GetEnvironmentVariable("ATOI_UICHROME_NO3D") == "1";
 		// 撮る頁——3D の頁（makeup・demo）は ATOI_UICHROME_NO3D=1 で外す
-		var pages = nd3
+		var pages = no3d
 			? new[] { "home", "actor", "assets", "dataManagement", "settings" }
 			: new[] { "home", "actor", "assets", "dataManagement", "settings", "makeup", "demo" };
 		foreach (var path in pages)
@@ -113,11 +113,11 @@ public static class ChromeCheck
 		}
 
 		// ------ 押して歩く ------
-		if (!nd3) await Press("demo の ←", () => DemoPage.Instance?.PressBackHome(), "//home");
+		if (!no3d) await Press("demo の ←", () => DemoPage.Instance?.PressBackHome(), "//home");
 		await Press("下の帯 アクター", () => ChromeCheck.Click(Shell.Current.CurrentPage, "tab_actor"), "//actor");
 		await Press("下の帯 アセット", () => ChromeCheck.Click(Shell.Current.CurrentPage, "tab_assets"), "//assets");
 		await Press("下の帯 アクター（戻す）", () => ChromeCheck.Click(Shell.Current.CurrentPage, "tab_actor"), "//actor");
-		if (!nd3)
+		if (!no3d)
 		{
 			await Press("アクターの メイク", () => ChromeCheck.Click(Shell.Current.CurrentPage, "actor_makeup"), "//makeup");
 			await Press("メイクの ←", () => ChromeCheck.Click(Shell.Current.CurrentPage, "chrome_back_makeup"), "//actor");
