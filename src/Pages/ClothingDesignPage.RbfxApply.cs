@@ -234,39 +234,39 @@ public partial class ClothingDesignPage
         {
             // The scene ZIP must hold exactly one entry under private/user_patterns/, and that
             // entry must be the last image's pattern.png.
-            var szp = await demo.ExportTailorSceneForCheckAsync();
-            cleanup.Add(szp.ZipPath);
-            using (var z = ZipFile.OpenRead(szp.ZipPath))
+            var sceneZip = await demo.ExportTailorSceneForCheckAsync();
+            cleanup.Add(sceneZip.ZipPath);
+            using (var z = ZipFile.OpenRead(sceneZip.ZipPath))
             {
                 var ups = z.Entries.Where(e => e.FullName.StartsWith("private/user_patterns/", StringComparison.Ordinal))
                     .Select(e => e.FullName).ToList();
                 if (ups.Contains($"private/user_patterns/{lastName}/pattern.png") && ups.Count == 1)
                 {
-                    UOk($"場面の ZIP に画像が入る：{string.Join("・", ups)}（{szp.Bytes / 1024}KB・私物 {string.Join("・", szp.Private)}）");
+                    UOk($"場面の ZIP に画像が入る：{string.Join("・", ups)}（{sceneZip.Bytes / 1024}KB・私物 {string.Join("・", sceneZip.Private)}）");
                 }
                 else
                 {
-                    UNg("場面の ZIP の画像：" + string.Join("・", ups) + "・私物 " + string.Join("・", szp.Private));
+                    UNg("場面の ZIP の画像：" + string.Join("・", ups) + "・私物 " + string.Join("・", sceneZip.Private));
                 }
             }
             // The local image is deleted before importing the ZIP. If PathOf finds the image
             // afterwards, only the ZIP can have restored it.
             UserPatternStore.Delete(lastName);
-            var sir = await demo.ImportSceneZipForCheckAsync(szp.ZipPath);
-            var sid = sir.SceneId;
+            var sceneImport = await demo.ImportSceneZipForCheckAsync(sceneZip.ZipPath);
+            var sid = sceneImport.SceneId;
             if (sid != null)
             {
                 // The imported scene folder is queued for cleanup as soon as its id is known,
                 // whether or not the check passes.
                 cleanup.Add(SceneArchive.SceneDir(sid));
             }
-            if (sir.SceneId != null && UserPatternStore.PathOf(lastName) != null)
+            if (sceneImport.SceneId != null && UserPatternStore.PathOf(lastName) != null)
             {
-                UOk("画像を消して ZIP を読み込むと戻る（" + string.Join("・", sir.Notes.Where(n => n.Text.Contains(Localization.Str.Zip_KindPattern, StringComparison.Ordinal))) + "）");
+                UOk("画像を消して ZIP を読み込むと戻る（" + string.Join("・", sceneImport.Notes.Where(n => n.Text.Contains(Localization.Str.Zip_KindPattern, StringComparison.Ordinal))) + "）");
             }
             else
             {
-                UNg($"ZIP の読み込み：{sir.Refusal}・{string.Join("・", sir.Notes)}・画像 {(UserPatternStore.PathOf(lastName) == null ? "無い" : "ある")}");
+                UNg($"ZIP の読み込み：{sceneImport.Refusal}・{string.Join("・", sceneImport.Notes)}・画像 {(UserPatternStore.PathOf(lastName) == null ? "無い" : "ある")}");
             }
         }
         catch (Exception e)
@@ -276,19 +276,19 @@ public partial class ClothingDesignPage
 
         try
         {
-            var pyp = await demo.ExportTailorPresPackForCheckAsync();
-            cleanup.Add(pyp.ZipPath);
-            using (var z = ZipFile.OpenRead(pyp.ZipPath))
+            var presPack = await demo.ExportTailorPresPackForCheckAsync();
+            cleanup.Add(presPack.ZipPath);
+            using (var z = ZipFile.OpenRead(presPack.ZipPath))
             {
                 var upp = z.Entries.Where(e => e.FullName.StartsWith("private/user_patterns/", StringComparison.Ordinal))
                     .Select(e => e.FullName).ToList();
-                if (upp.Count == 1) UOk($"プレゼンの包みに画像が入る：{upp[0]}（{pyp.Bytes / 1024}KB）");
+                if (upp.Count == 1) UOk($"プレゼンの包みに画像が入る：{upp[0]}（{presPack.Bytes / 1024}KB）");
                 else UNg("プレゼンの包みの画像：" + string.Join("・", upp));
                 // VerifyPresPackForCheckAsync returns null when the pack passes, and an error text
                 // otherwise.
-                var verr = await demo.VerifyPresPackForCheckAsync(pyp.ZipPath);
-                if (verr == null) UOk("プレゼンの包みを受け取る側の確かめを通る（柄の画像の項目を知らない項目にしない）");
-                else UNg("プレゼンの包みの確かめ：" + verr);
+                var verifyError = await demo.VerifyPresPackForCheckAsync(presPack.ZipPath);
+                if (verifyError == null) UOk("プレゼンの包みを受け取る側の確かめを通る（柄の画像の項目を知らない項目にしない）");
+                else UNg("プレゼンの包みの確かめ：" + verifyError);
             }
         }
         catch (Exception e)
