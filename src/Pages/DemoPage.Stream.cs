@@ -40,10 +40,10 @@ public partial class DemoPage
             return (false, notes.Count > 0 ? string.Join("・", notes) : "スライドが 1 枚も無い");
         // Overflow is trimmed rather than rejected: the note gives the original count and the
         // first dropped position (the cap plus one).
-        if (items.Count > StreamMaxFill)
+        if (items.Count > NorroRia.Motion.ScenePlayer.MaxSlides)
         {
-            notes.Add($"スライドは {StreamMaxFill} 枚まで（{items.Count} 枚。{StreamMaxFill + 1} 枚目からは外した）");
-            items = items.Take(StreamMaxFill).ToList();
+            notes.Add($"スライドは {NorroRia.Motion.ScenePlayer.MaxSlides} 枚まで（{items.Count} 枚。{NorroRia.Motion.ScenePlayer.MaxSlides + 1} 枚目からは外した）");
+            items = items.Take(NorroRia.Motion.ScenePlayer.MaxSlides).ToList();
         }
         try
         {
