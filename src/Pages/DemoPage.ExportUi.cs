@@ -59,11 +59,11 @@ public partial class DemoPage
         if (_player is null) return NorroRia.Localization.Str.Export_EstimateNoScene;
         var (width, height) = NorroRia.Media.VideoExportPlan.SizeOf(_exportAspect, _exportQuality);
         var length = ExportLengthSeconds;
-        var allSeconds = (int)Math.Floor(length * PopupBottomAllowance + 1e-6);
+        var allSeconds = (int)Math.Floor(length * 30.0 + 1e-6);
         var bytes = NorroRia.Media.VideoExportPlan.EstimateBytes(length,
             NorroRia.Motion.VideoExportOptions.BitrateFor(NorroRia.Media.VideoExportPlan.ShortSideOf(_exportQuality)), _exportAudio);
         var text = NorroRia.Localization.Str.Export_Estimate(
-            width, height, StreamMaxFill, length,
+            width, height, 30, length,
             NorroRia.Media.VideoExportPlan.HumanSeconds(NorroRia.Media.VideoExportPlan.EstimateSeconds(allSeconds)),
             NorroRia.Media.VideoExportPlan.HumanBytes(bytes));
         var free = NorroRia.Media.VideoExportPlan.FreeBytes(FileSystem.CacheDirectory);

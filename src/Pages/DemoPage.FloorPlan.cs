@@ -89,7 +89,7 @@ public partial class DemoPage
     {
         Button button = new()
         {
-            Text = text, FontSize = ReachChunkMs, Padding = new Thickness(4, 4), LineBreakMode = LineBreakMode.WordWrap,
+            Text = text, FontSize = 15, Padding = new Thickness(4, 4), LineBreakMode = LineBreakMode.WordWrap,
         };
 
         button.AutomationId = id; // 画面写し・計測の目印

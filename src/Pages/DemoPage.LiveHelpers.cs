@@ -95,7 +95,7 @@ public partial class DemoPage
             // do not share state.
             var player = Plugin.Maui.Audio.AudioManager.Current.CreatePlayer(
                 new MemoryStream(wav));
-            player.Volume = EditWindowPadSeconds;
+            player.Volume = 0.5;
             player.Play();
             _prepBeeps++; // 鳴らした音の数
             // The player is disposed on a background continuation after a fixed 1.5 s delay, which
@@ -212,7 +212,7 @@ public partial class DemoPage
         // The caption is always replaced, but the layout reruns only when the aspect moves by at
         // least the threshold.
         _lpDraw.Caption = caption;
-        if (Math.Abs(aspect - _lpAspect) < WaitLeadSeconds) return;
+        if (Math.Abs(aspect - _lpAspect) < 0.2) return;
         _lpAspect = aspect;
         LivePreviewLayout();
     }
@@ -355,7 +355,7 @@ public partial class DemoPage
                     w = Math.Round(h * aspect);
                     // When the width passes the cap, it is clamped and the height is recomputed
                     // from it to keep the aspect.
-                    if (w > pageW * EditWindowPadSeconds) { w = Math.Round(pageW * EditWindowPadSeconds); h = Math.Round(w / aspect); }
+                    if (w > pageW * 0.5) { w = Math.Round(pageW * 0.5); h = Math.Round(w / aspect); }
                     foreach (var v in views)
                         LpPut(v, opRow, 0, 1, 1,
                             LayoutOptions.Start, LayoutOptions.Start, w, h,
@@ -407,9 +407,9 @@ public partial class DemoPage
                         + OpArea.Height
                         + (TabBar.IsVisible ? TabBar.Height + RootGrid.RowSpacing : 0);
                     double pageW = Width - RootGrid.Padding.HorizontalThickness;
-                    h = Math.Round(barsH - ReachChunkMs);
+                    h = Math.Round(barsH - 15);
                     w = Math.Round(h * aspect);
-                    if (w > pageW - ReachChunkMs) { w = Math.Round(pageW - ReachChunkMs); h = Math.Round(w / aspect); }
+                    if (w > pageW - 15) { w = Math.Round(pageW - 15); h = Math.Round(w / aspect); }
                     LpPut(LiveCameraBackdrop, belowRow, 0, rowSpan, 1,
                         LayoutOptions.Fill, LayoutOptions.Fill, -1, -1, new Microsoft.Maui.Thickness(0));
                     foreach (var v in views)

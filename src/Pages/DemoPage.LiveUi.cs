@@ -135,11 +135,11 @@ public partial class DemoPage
         // Only the extra copies count as filled, not the slot that was actually read.
         _streamFilled += pts.Length - 1;
 
-        // Once the End screen has been up longer than DipHalfSeconds, this buffer is held from the
+        // Once the End screen has been up longer than 0.3 s, this buffer is held from the
         // next slot on. Later passes then take the Holding branch above and only check the end
         // timer.
         if (_streamScreen == StreamScreen.End && !s.Holding && _streamThanksImg.HasValue
-            && !double.IsNaN(_streamEndAt) && LiveWire.Now - _streamEndAt > DipHalfSeconds)
+            && !double.IsNaN(_streamEndAt) && LiveWire.Now - _streamEndAt > 0.3)
             s.HoldFrame(buf, slot + 1);
         s.SubmitVideo(buf, pts);
         _streamFrames++;

@@ -414,18 +414,18 @@ public partial class DemoPage
     /// <summary>見出し・−・値・＋ の一行。ボタンの AutomationId は id_minus と id_plus。</summary>
     private static View StepRow(string title, Label value, string id, Action minus, Action plus)
     {
-        var down = new Button { Text = "−", FontSize = ReachChunkMs, MinimumHeightRequest = 44, MinimumWidthRequest = 44, AutomationId = id + "_minus" };
-        var up = new Button { Text = "＋", FontSize = ReachChunkMs, MinimumHeightRequest = 44, MinimumWidthRequest = 44, AutomationId = id + "_plus" };
+        var down = new Button { Text = "−", FontSize = 15, MinimumHeightRequest = 44, MinimumWidthRequest = 44, AutomationId = id + "_minus" };
+        var up = new Button { Text = "＋", FontSize = 15, MinimumHeightRequest = 44, MinimumWidthRequest = 44, AutomationId = id + "_plus" };
         down.Clicked += (_, _) => minus();
         up.Clicked += (_, _) => plus();
-        value.FontSize = ReachChunkMs;
+        value.FontSize = 15;
         value.VerticalOptions = LayoutOptions.Center;
         var row = new Grid
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             ColumnSpacing = 6,
         };
-        row.Add(new Label { Text = title, FontSize = ReachChunkMs, VerticalOptions = LayoutOptions.Center }, 0, 0);
+        row.Add(new Label { Text = title, FontSize = 15, VerticalOptions = LayoutOptions.Center }, 0, 0);
         row.Add(down, 1, 0);
         row.Add(value, 2, 0);
         row.Add(up, 3, 0);

@@ -277,9 +277,9 @@ public partial class DemoPage
         UpdateSlideCount();
 
         _uiAccum += dt;
-        // Labels refresh once accumulated dt reaches OcclusionSampleStepS while running, and every
+        // Labels refresh once accumulated dt reaches 0.5 s while running, and every
         // frame while paused.
-        if (_uiAccum >= OcclusionSampleStepS || !_running)
+        if (_uiAccum >= 0.5 || !_running)
         {
             _uiAccum = 0;
             SceneTimeLabel.Text = Str.Main_TimeOfLength(_clock, _player.LengthSeconds);

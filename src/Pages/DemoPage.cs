@@ -395,7 +395,7 @@ public partial class DemoPage : RbfxHostPage
         // An empty reason means a silent update, which is what live slider movement uses.
         if (why.Length > 0)
             Log(ArM + string.Create(CultureInfo.InvariantCulture,
-                $"大きさ → {scale * Cm:0}%（身長 {ArActorHeightCm(scale):0}cm、{why}）"));
+                $"大きさ → {scale * 100f:0}%（身長 {ArActorHeightCm(scale):0}cm、{why}）"));
     }
 
     /// <summary>
@@ -411,10 +411,10 @@ public partial class DemoPage : RbfxHostPage
         // label.
         ArScaleButton.Text = scale > 0.5f ? Str.Ar_ScaleTable : Str.Ar_ScaleLife;
         float heightCm = ArActorHeightCm(scale);
-        // Without anchors the label shows scale times Cm as a percentage. Otherwise it shows the
+        // Without anchors the label shows scale times 100 as a percentage. Otherwise it shows the
         // height rounded to a whole number.
         ArSizeLabel.Text = float.IsNaN(heightCm)
-            ? $"{scale * Cm:0}%"
+            ? $"{scale * 100f:0}%"
             : Str.Ar_SizeHeight(((int)MathF.Round(heightCm)).ToString(CultureInfo.InvariantCulture));
     }
 
