@@ -81,7 +81,7 @@ public partial class DemoPage : RbfxHostPage
                     moments.Add(($"{(transition.SitDown ? "座る途中" : "立つ途中")}_{middle:00.0}", middle));
                     if (transition.SitDown)
                     {
-                        moments.Add(($"座った_{transition.End + EditWindowPadSeconds:00.0}", transition.End + EditWindowPadSeconds));
+                        moments.Add(($"座った_{transition.End + 0.5:00.0}", transition.End + 0.5));
                     }
                 }
             }
@@ -136,7 +136,7 @@ public partial class DemoPage : RbfxHostPage
                         // passing midpoint is 10.
                         foreach (var (label, time) in new (string, double)[]
                         {
-                            ("開ける_手を伸ばす", grip - LiveNetGone),
+                            ("開ける_手を伸ばす", grip - 1.0),
                             ("開ける_握った", grip),
                             ("開ける_開ける途中", (openAt + release) / 2d),
                             ("開ける_離した", Math.Min(door.End, release + 0.05)),
@@ -173,10 +173,10 @@ public partial class DemoPage : RbfxHostPage
                 var riseEnd = upright.Start + upright.Clip.RiseEndS;
                 foreach (var (label, time) in new (string, double)[]
                 {
-                    ("かがむ", upright.Start + upright.Clip.GripS * EditWindowPadSeconds),
+                    ("かがむ", upright.Start + upright.Clip.GripS * 0.5),
                     ("握る", grip + 0.05),
                     ("起こす途中", (riseStart + riseEnd) / 2d),
-                    ("戻った後", upright.End + LiveNetGone),
+                    ("戻った後", upright.End + 1.0),
                 })
                 {
                     moments.Add(($"椅子_{label}_{time:00.00}", time));
@@ -218,11 +218,11 @@ public partial class DemoPage : RbfxHostPage
                         Path.Combine(shotDir, $"回る{turnNo}_{turn.Start:00.00}_{turn.Clip.Motion}")).FullName;
                     var frame = 0;
                     var followed = blocking.Segs.Any(seg => FollowsTurn(turn, seg));
-                    // The end point is End plus MobileLandscapeMin when FollowsTurn matches some
-                    // segment, otherwise plus LiveNetGone; the 1e-06 keeps the last step despite
+                    // The end point is End plus 0.8 s when FollowsTurn matches some
+                    // segment, otherwise plus 1 s; the 1e-06 keeps the last step despite
                     // accumulated rounding, and the scene length also caps it.
                     for (var time = turn.Start - 0.4;
-                         time <= turn.End + (followed ? MobileLandscapeMin : LiveNetGone) + 1e-06
+                         time <= turn.End + (followed ? 0.8 : 1.0) + 1e-06
                          && time <= _player.LengthSeconds;
                          time += 0.125)
                     {
@@ -261,8 +261,8 @@ public partial class DemoPage : RbfxHostPage
             _running = true;
             var playWatch = Stopwatch.StartNew();
             // Polls every 250 ms until _running is false, or until wall time passes four times the
-            // scene length plus PopupBottomAllowance.
-            while (_running && playWatch.Elapsed.TotalSeconds < _player.LengthSeconds * 4d + PopupBottomAllowance)
+            // scene length plus 30 seconds.
+            while (_running && playWatch.Elapsed.TotalSeconds < _player.LengthSeconds * 4d + 30d)
             {
                 await Task.Delay(250);
             }

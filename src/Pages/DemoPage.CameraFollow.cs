@@ -379,9 +379,9 @@ public partial class DemoPage
                 pose0.Distance, pose0.AzimuthDeg, pose0.ElevationDeg), OccluderCapsules(targetId, t),
                 aspect, 5f, 10f, 30f);
         }
-        // The closing window m is LiveSlidesFaceDeg rounded, counted in samples on each side.
+        // The closing window m is 10 samples on each side.
         return new(times, arrays, pose0.ElevationDeg,
-            CloseOverTime(arrays, (int)Math.Round(LiveSlidesFaceDeg)));
+            CloseOverTime(arrays, 10));
     }
 
     /// 各時刻の array の上に、前後 m 個の array を重ねる（時間で閉じる）

@@ -159,7 +159,7 @@ public partial class DemoPage
             var d = miOff + fwd;
             if (!(d >= 0.099999)) bad++;
             all++;
-            HLog($"[FitCheck] {tag} メガネ {shape}：頬との隙間 最小 {miOff * LiveSlidesFaceDeg:+0.0;-0.0}mm（{who}）・静止 {restOff * LiveSlidesFaceDeg:+0.0;-0.0}mm・前へ {fwd * LiveSlidesFaceDeg:0.0}mm → 出した後 {d * LiveSlidesFaceDeg:+0.0;-0.0}mm");
+            HLog($"[FitCheck] {tag} メガネ {shape}：頬との隙間 最小 {miOff * 10.0:+0.0;-0.0}mm（{who}）・静止 {restOff * 10.0:+0.0;-0.0}mm・前へ {fwd * 10.0:0.0}mm → 出した後 {d * 10.0:+0.0;-0.0}mm");
             var gaz = Environment.GetEnvironmentVariable("ATOI_FITCHECK_GAZ");
             // Head azimuths are parsed with the invariant culture and default to -35. A bad number
             // throws out to RunFitCheckAsync.

@@ -61,7 +61,7 @@ public partial class DemoPage
 
         internal async Task<OpRow> RunOpAsync(Func<Task<(bool ok, string body)>> op, string kind, string name, string condition)
         {
-            await Task.Delay(LoadFramesMaxImages);
+            await Task.Delay(512);
             var (memBefore, _) = ProcessMemory.Read();
             // Reset before the op so the stall and gap figures cover only this run.
             page._opsMaxGapMs = 0;

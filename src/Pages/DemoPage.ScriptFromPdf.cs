@@ -156,7 +156,7 @@ public partial class DemoPage
         {
             var content = _singerPopup?.Content;
             return content != null && content.Width > 0d;
-        }, LiveSlidesFaceDeg))
+        }, 10d))
         {
             await Task.Delay(800);
             await HelpTip.CheckOneAsync(_singerPopup, "SongSingers", "歌う人を選ぶ", null, 44d, "inline");
@@ -180,7 +180,7 @@ public partial class DemoPage
         {
             var content = _scriptPopup?.Content;
             return content != null && content.Width > 0d;
-        }, LiveSlidesFaceDeg))
+        }, 10d))
         {
             await Task.Delay(800);
             await HelpTip.CheckOneAsync(_scriptPopup, "PresScript", "台本と PDF から作るの結果", null, 44d, "inline");
@@ -222,7 +222,7 @@ public partial class DemoPage
         {
             var content = _helpPopup?.Content;
             return content != null && content.Width > 0d;
-        }, LiveSlidesFaceDeg);
+        }, 10d);
         // pop is set only if the content actually laid out; otherwise case (a) fails without
         // closing anything.
         Popup pop = appeared ? _helpPopup : null;
@@ -300,12 +300,12 @@ public partial class DemoPage
         ShowTab("scene");
         await Task.Delay(800);
         int reportsBefore = AppLog.ReportCount;
-        // Opens the picker and the scenes list only 60 ms apart, then waits LoadFramesTail before
+        // Opens the picker and the scenes list only 60 ms apart, then waits 40 ms before
         // looking for the QR button.
         OnScenePickClicked(ScenePickButton, EventArgs.Empty);
         await Task.Delay(60);
         OnOpenScenesClicked(ScenesButton, EventArgs.Empty);
-        await Task.Delay(LoadFramesTail);
+        await Task.Delay(40);
         // The button is found by AutomationId and pressed through IButtonController, which raises
         // Clicked the way a tap does.
         Button qrButton = ScenesPanel.GetVisualTreeDescendants().OfType<Button>()

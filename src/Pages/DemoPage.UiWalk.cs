@@ -127,7 +127,7 @@ public partial class DemoPage
         {
             ShowTab("set");
             await SetPlanModeAsync(true);
-            await Task.Delay(LoadFramesMaxImages);
+            await Task.Delay(512);
             // The first actor is always checked, and the room is added only when the plan lets it
             // be resized.
             var plans = new List<string? > { FloorPlan.ActorId(0) };
@@ -136,7 +136,7 @@ public partial class DemoPage
             foreach (string? p in plans)
             {
                 SelectPlan(p);
-                await Task.Delay(LoadFramesMaxImages);
+                await Task.Delay(512);
                 // Buttons and rows seen here join the same sets as the tab pass, so controls that
                 // appear only with the floor plan are not reported as unreachable.
                 var list = LayoutDescendants(RootGrid).OfType<Button>().Where(b => !legacy.Contains(b) && ChainVisible(b)).ToList();

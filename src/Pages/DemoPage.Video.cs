@@ -76,7 +76,7 @@ public partial class DemoPage
                 _running = false;
                 PauseAudio();
                 PlayButton.Text = Str.Common_Play;
-                await Task.Delay(LoadFramesMaxImages);    // 戻りが動画へ伝わるのを待つ
+                await Task.Delay(512);    // 戻りが動画へ伝わるのを待つ
 
                 // たしかめたこと：始まりの前に読ませた／動画の間は 3D を隠した／終わりで動画を隠した。
                 bool begin = _videoEvents.Any(e => e.Contains("読ませた（始まりの"));
@@ -91,10 +91,10 @@ public partial class DemoPage
                        $"{cue.Index} 枚目：流せない動画と分かった");
                     Ok(!hid && _videoPhase == VideoPhase.None,
                        $"{cue.Index} 枚目：流せない動画では 3D を隠さない（いま {_videoPhase}）");
-                    bool expectWindow = loopWall > videoEndWall - EditWindowPadSeconds &&
-                                        loopWall < videoEndWall + StartTimeoutSeconds + EditWindowPadSeconds;
+                    bool expectWindow = loopWall > videoEndWall - 0.5 &&
+                                        loopWall < videoEndWall + StartTimeoutSeconds + 0.5;
                     Ok(expectWindow, string.Create(VideoInv, $"{cue.Index} 枚目：流せない動画でも場面 {videoEndWall:0.00} 秒を壁時計 " +
-                                     $"{loopWall:0.00} 秒で流した（{videoEndWall - EditWindowPadSeconds:0.0}〜{videoEndWall + StartTimeoutSeconds + EditWindowPadSeconds:0.0} 秒）"));
+                                     $"{loopWall:0.00} 秒で流した（{videoEndWall - 0.5:0.0}〜{videoEndWall + StartTimeoutSeconds + 0.5:0.0} 秒）"));
 
                     // 真ん中へ動かしても 3D のまま。
                     _clock = video.Start!.Value + video.Duration / 2.0;
@@ -108,13 +108,13 @@ public partial class DemoPage
                 Ok(hid, $"{cue.Index} 枚目：動画の間は 3D を隠した");
                 Ok(show && _videoPhase == VideoPhase.None, $"{cue.Index} 枚目：終わりで 3D に戻り動画を隠した（いま {_videoPhase}）");
                 // 場面の時計が壁時計どおりに進んだかを見る。
-                bool roughWall = Math.Abs(loopWall - videoEndWall) < EditWindowPadSeconds;
+                bool roughWall = Math.Abs(loopWall - videoEndWall) < 0.5;
                 Ok(roughWall, string.Create(VideoInv, $"{cue.Index} 枚目：場面 {videoEndWall:0.00} 秒を壁時計 {loopWall:0.00} 秒で流した（差 {loopWall - videoEndWall:+0.00;-0.00} 秒、0.6 秒以内）"));
                 if (_videoLag.Count > 0)
                 {
                     var lags = _videoLag.Select(Math.Abs).ToList();
                     Log(string.Create(VideoInv, $"[Video] {cue.Index} 枚目：時計の見込みと部品の位置の差 {_videoLag.Count} 回・平均 {_videoLag.Average() * 1000:+0;-0;0} ms・絶対値の最大 {lags.Max() * 1000:0} ms"));
-                    Ok(lags.Max() < DipHalfSeconds, string.Create(VideoInv, $"{cue.Index} 枚目：時計と動画の位置の差の最大 {lags.Max() * 1000:0} ms（150 ms 未満）"));
+                    Ok(lags.Max() < 0.3, string.Create(VideoInv, $"{cue.Index} 枚目：時計と動画の位置の差の最大 {lags.Max() * 1000:0} ms（150 ms 未満）"));
                 }
                 else Ok(false, $"{cue.Index} 枚目：部品の位置を 1 回も読めなかった");
 
@@ -133,7 +133,7 @@ public partial class DemoPage
                 double? prevKey = keys?.Where(k => k <= mid).DefaultIfEmpty(0).Max();
                 bool posOk = prevKey is double q
                     ? pos >= q - 0.05 && pos <= mid + 0.05
-                    : Math.Abs(pos - mid) < LiveNetGone;
+                    : Math.Abs(pos - mid) < 1.0;
                 Ok(_videoPhase == VideoPhase.Shown & posOk, string.Create(VideoInv,
                     $"{cue.Index} 枚目：止めたまま真ん中へ飛んだ：{_videoPhase}・部品の位置 {pos:0.000} 秒（目的 {mid:0.000} 秒・{(prevKey is double r ? $"手前のキーフレーム {r:0.000} 秒（キーフレーム {keys!.Count} 個）以上・目的以下" : "キーフレームを読めない：±0.2 秒")}）"));
 
