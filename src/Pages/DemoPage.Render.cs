@@ -55,7 +55,7 @@ public partial class DemoPage
             garmentShots.Add(new LearnShot("outfit_" + set.Replace('+', '-'), "full_body", l =>
             {
                 l["garments"] = JsonStrings(gs);
-                // frill_dress 以外は服の色を落とし、下の服があればスニーカー、無ければタイツとスニーカーを足す（残作業 111）。
+                // frill_dress 以外は服の色を落とし、下の服があればスニーカー、無ければタイツとスニーカーを足す。
                 bool hasLower = gs.Any(g => g is "skirt" or "pants" or "dress" or "frill_dress");
                 if (set != "frill_dress")
                 {
@@ -64,7 +64,7 @@ public partial class DemoPage
                 }
             }));
         }
-        // 同じシャツとスカートを 4 色に染めた四図（残作業 108）。
+        // 同じシャツとスカートを 4 色に染めた四図。
         foreach (var (file, c) in new[] { ("color_1", new[] { ("tshirt", "#F2F2EE"), ("skirt", "#1F2A44") }), ("color_2", new[] { ("tshirt", "#F2A0BC"), ("skirt", "#F2F2EE") }), ("color_3", new[] { ("tshirt", "#F2C14E"), ("skirt", "#3E7D5A") }), ("color_4", new[] { ("tshirt", "#9FCBF0"), ("skirt", "#C7B2EC") }) })
         {
             // Each tuple pairs a file name with part-to-color pairs for JsonColors; all four shots
@@ -76,7 +76,7 @@ public partial class DemoPage
                 l["items"] = JsonStrings(["sneakers"]);
             }));
         }
-        // 色の上に織り柄を懸けた四図（残作業 110）。
+        // 色の上に織り柄を懸けた四図。
         foreach (var (file, c, f) in new[] { ("fabric_1", new[] { ("tshirt", "#F2F2EE"), ("skirt", "#1F2A44") }, new[] { ("tshirt", "cotton", "stripe_narrow"), ("skirt", "denim", "solid") }), ("fabric_2", new[] { ("tshirt", "#F2F2EE"), ("skirt", "#C8283C") }, new[] { ("tshirt", "knit", "solid"), ("skirt", "cotton", "tartan") }), ("fabric_3", new[] { ("tshirt", "#9FCBF0"), ("skirt", "#24262B") }, new[] { ("tshirt", "cotton", "gingham"), ("skirt", "leather", "solid") }), ("fabric_4", new[] { ("tshirt", "#F2F2EE"), ("skirt", "#F2A0BC") }, new[] { ("tshirt", "linen", "dot"), ("skirt", "chiffon", "floral_large") }) })
         {
             // Each part's kind and pattern become one garment_fabrics entry, such as skirt with
@@ -94,7 +94,7 @@ public partial class DemoPage
                 l["items"] = JsonStrings(["sneakers"]);
             }));
         }
-        // 白いシャツと紺のスカートに小物（帽子・眼鏡・靴下・靴）を足した四図（残作業 108）。
+        // 白いシャツと紺のスカートに小物（帽子・眼鏡・靴下・靴）を足した四図。
         var itemSets = new[] { new[] { GlassesItemId, "cap", "socks", "sneakers" }, new[] { "knit_beanie", "tights", "pumps" }, new[] { "bucket_hat", "socks", "sneakers" }, new[] { GlassesItemId, "thigh_highs", "lace_up_boots" } };
         // The file name uses y at once, while the lambda captures its, a fresh local on each pass;
         // capturing the shared loop variable would give every shot the value left after the loop.
@@ -131,7 +131,7 @@ public partial class DemoPage
             // sample named after it.
             await LearnStillAsync("makeup", s, new LearnShot("same_" + s, "head", LearnMakeupSame));
         }
-        // 髪型 4 形と髪色 8 色を撮る（残作業 108・110）。
+        // 髪型 4 形と髪色 8 色を撮る。
         var hairTargets = new[] { "wig_twin_tails_headlocal", "wig_long_wave_fringe_headlocal", "wig_chin_bob_thick_fringe_headlocal", "wig_medium_layered_seethrough_headlocal" };
         var hairShots = new List<LearnShot>();
         foreach (var h in hairTargets)

@@ -8,13 +8,13 @@ namespace NorroRia.Pages;
 
 public partial class DemoPage
 {
-    // 打ち切りの最中か（照合用、残作業 104）。
+    // 打ち切りの最中か（照合用）。
     internal bool LeavingForCheck => _leaving;
 
-    // 作業中の印（照合用、残作業 104）。
+    // 作業中の印（照合用）。
     internal bool WorkInFlightForCheck => WorkInFlight;
 
-    // 打ち切りの回数と待ちの最長（照合用、残作業 103・104）。
+    // 打ち切りの回数と待ちの最長（照合用）。
     internal int LeaveAbandonCountForCheck { get; private set; }
     internal long LeaveWaitMaxMsForCheck { get; private set; }
 
