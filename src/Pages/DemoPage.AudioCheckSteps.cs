@@ -64,9 +64,9 @@ public partial class DemoPage : RbfxHostPage
     {
         // This returns early because Average, Min and Max throw on an empty list.
         if (v.Count == 0) return "なし";
-        // The format always shows a sign, so a result of 1.26 from sla prints as +1.3.
+        // The format always shows a sign, so a result of 1.26 from SecondsToMs prints as +1.3.
         return string.Create(inv,
-            $"{v.Count} フレーム・平均 {sla(v.Average()):+0.0;-0.0;0.0}ms・最小 {sla(v.Min()):+0.0;-0.0;0.0}ms・最大 {sla(v.Max()):+0.0;-0.0;0.0}ms");
+            $"{v.Count} フレーム・平均 {SecondsToMs(v.Average()):+0.0;-0.0;0.0}ms・最小 {SecondsToMs(v.Min()):+0.0;-0.0;0.0}ms・最大 {SecondsToMs(v.Max()):+0.0;-0.0;0.0}ms");
     }
 
     private static string FormatSoundRow(System.Globalization.CultureInfo inv, (double Scene, string ClipId, double Offset, bool IsParent) r)

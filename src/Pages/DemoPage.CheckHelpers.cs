@@ -23,7 +23,7 @@ public partial class DemoPage
     }
 
     /// <summary>秒を ms に。</summary>
-    private static double sla(double seconds) => seconds * 1000d;
+    private static double SecondsToMs(double seconds) => seconds * 1000d;
 
     // ---- 平面図の確かめ（F12〜F16）----
     private int _pcOk;
@@ -95,7 +95,7 @@ public partial class DemoPage
         new(portal.AbsoluteUri.TrimEnd('/') + "/" + file.TrimStart('/'));
 
     /// <summary>字幕の印に付いた効果の一つを「種類:値」の字にする。</summary>
-    private static string smc(JsonNode? e)
+    private static string CaptionEffectText(JsonNode? e)
     {
         if (e is not JsonObject o) return "";
         var kv = o.FirstOrDefault(p => p.Key != "at");
@@ -168,7 +168,7 @@ public partial class DemoPage
     }
 
     /// <summary>ノードの名前（読めなければ ?）。</summary>
-    private static string sod(ulong node) =>
+    private static string NodeNameOf(ulong node) =>
         RbfxMauiHost.Native.RbfxBridge.NodeGetName(node, out string name) == RbfxMauiHost.Native.RbfxApiResult.Ok ? name : "?";
 
     /// <summary>手の法線を作るための骨の世界での位置（骨が無いか読めなければ null）。</summary>

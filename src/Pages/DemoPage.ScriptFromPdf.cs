@@ -506,7 +506,7 @@ public partial class DemoPage
                 }
             }
             RbfxBridge.NodeGetName(sc.BodyNode, out string bodyName);
-            JhLog($"{when}：体のノード {sc.BodyNode}「{bodyName}」の子 {kids.Count}（{string.Join(",", kids.Take(8).Select(k => $"{k}:{sod(k)}"))}）・子孫 {total - 1}・BoneNodes {sc.BoneNodes.Count}・Root の骨 {(sc.BoneNodes.TryGetValue("Root", out ulong root) ? $"{root}:{sod(root)}" : "無し")}");
+            JhLog($"{when}：体のノード {sc.BodyNode}「{bodyName}」の子 {kids.Count}（{string.Join(",", kids.Take(8).Select(k => $"{k}:{NodeNameOf(k)}"))}）・子孫 {total - 1}・BoneNodes {sc.BoneNodes.Count}・Root の骨 {(sc.BoneNodes.TryGetValue("Root", out ulong root) ? $"{root}:{NodeNameOf(root)}" : "無し")}");
         }
         // Invariant culture with one decimal prints 12.34 as 12.3 with a dot whatever the system
         // locale is.

@@ -141,7 +141,7 @@ public partial class DemoPage : RbfxHostPage
     private IEnumerable<string> CueEffects(KeyValuePair<string, JsonNode?> kv, ScenePlayer.CaptionCue c) =>
         (kv.Value as JsonArray ?? new JsonArray())
             .Where(e => (e?["at"] as JsonObject)?["marker"]?.GetValue<string>() == c.Id)
-            .Select(smc);
+            .Select(CaptionEffectText);
 
     /// <summary>印を押すとその文を選ぶ。</summary>
     private EventHandler MarkerTapped(string marker) =>
