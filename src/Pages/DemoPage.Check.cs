@@ -285,24 +285,24 @@ public partial class DemoPage
 
 		string hatSpec = "bucket_hat";
 		await PanelPick("item_hat_color", "red");
-		var (p1, ddd) = await H3D("06_hat_red", prev, 500, 24);
+		var (p1, redDiff) = await H3D("06_hat_red", prev, 500, 24);
 		// The colour check reads the "bucket_hat" entry; with part "all", red must reach both
 		// crown and brim material colours.
 		var crown1 = (LookItem(hatSpec) as JsonNode)?["parts"]?["crown"]?["material"]?["color"] as JsonArray;
 		var brim1 = (LookItem(hatSpec) as JsonNode)?["parts"]?["brim"]?["material"]?["color"] as JsonArray;
-		if (crown1 != null && brim1 != null && ddd > 0.002)
-			HOk($"帽子の色（全部）赤：本体 {crown1.ToJsonString()}・つば {brim1.ToJsonString()}・画の差 {ddd:P1}");
-		else HNg($"帽子の色：{(LookItem(hatSpec) as JsonNode)?.ToJsonString()}・差 {ddd:P2}");
+		if (crown1 != null && brim1 != null && redDiff > 0.002)
+			HOk($"帽子の色（全部）赤：本体 {crown1.ToJsonString()}・つば {brim1.ToJsonString()}・画の差 {redDiff:P1}");
+		else HNg($"帽子の色：{(LookItem(hatSpec) as JsonNode)?.ToJsonString()}・差 {redDiff:P2}");
 
 		await PanelPick("item_hat_part", "brim");
 		await PanelPick("item_hat_color", "navy");
-		var (p2, dd1) = await H3D("06_hat_brim_navy", p1, 500, 24);
+		var (p2, navyDiff) = await H3D("06_hat_brim_navy", p1, 500, 24);
 		// Colours chosen per part are read from style.parts by name; the crown must stay red while
 		// the brim turns navy.
 		var parts2 = (LookItem(hatSpec) as JsonNode)?["style"]?["parts"];
-		if (parts2?["crown"]?["color"]?.GetValue<string>() == "red" && parts2?["brim"]?["color"]?.GetValue<string>() == "navy" && dd1 > 0.002)
-			HOk($"部位ごと：つばだけ紺（本体は赤のまま）・画の差 {dd1:P1}");
-		else HNg($"部位ごと：{parts2?.ToJsonString()}・差 {dd1:P2}");
+		if (parts2?["crown"]?["color"]?.GetValue<string>() == "red" && parts2?["brim"]?["color"]?.GetValue<string>() == "navy" && navyDiff > 0.002)
+			HOk($"部位ごと：つばだけ紺（本体は赤のまま）・画の差 {navyDiff:P1}");
+		else HNg($"部位ごと：{parts2?.ToJsonString()}・差 {navyDiff:P2}");
 
 		await PanelPick("item_hat_part", "all"); // 部位ごとの段は元にもどす
 
