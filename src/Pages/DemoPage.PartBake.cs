@@ -373,14 +373,12 @@ public partial class DemoPage
 			if (liveKey != null && liveBuilt && plan != null)
 			{
 				string set = GarmentAssets.SetName(garments, level, GarmentSteps.Tag(garments, _garmentSteps));
-				string lk = liveKey, mine = pattern.BodyId;
-				var gs = garments.ToArray(); string nm = set; var lv = level;
-				string pl = "bake-2026-10-07j", sp = "light-2026-10-23a", rs = "garment-assets-2026-10-23a", asIs = "";
-				string bk = liveBodyKey ?? ""; var hs = liveHashes ?? Array.Empty<string>(); string sn = sceneId;
+				string lk = liveKey;
 				var keepPlan = plan;
 				var keepHidden = hiddenBody;
 				var meta = new GarmentAssets.Meta(
-					lk, mine, gs, nm, (int)lv, pl, sp, rs, asIs, bk, hs, sn,
+					lk, pattern.BodyId, garments.ToArray(), set, (int)level,
+					"bake-2026-10-07j", "light-2026-10-23a", "garment-assets-2026-10-23a", "", liveBodyKey ?? "", liveHashes ?? Array.Empty<string>(), sceneId,
 					DateTime.UtcNow, $"{Microsoft.Maui.Devices.DeviceInfo.Current.Model} {Microsoft.Maui.Devices.DeviceInfo.Current.Platform} {(IsReleaseBuild ? "Release" : "Debug")}",
 					keepPlan.BuildSeconds, keepPlan.MsPerFrame, keepPlan.Garments.Select(g => g.Verts).ToArray(),
 					0, "", "端末で作った控え（検査なし）", keepPlan.Note,
