@@ -1,5 +1,0 @@
-namespace NorroRia.Pages;
-
-public partial class DemoPage
-{
-}
