@@ -271,13 +271,13 @@ public partial class DemoPage
     }
     // v を RootGrid の升目に置き、寄せ・大きさ・余白を決める
     private static void LpPut(View v, int row, int col, int rowSpan, int colSpan,
-        LayoutOptions h, LayoutOptions vo, double w, double hh, Microsoft.Maui.Thickness m)
+        LayoutOptions horizontal, LayoutOptions vertical, double w, double h, Microsoft.Maui.Thickness m)
     {
         Grid.SetRow(v, row); Grid.SetColumn(v, col);
         Grid.SetRowSpan(v, rowSpan); Grid.SetColumnSpan(v, colSpan);
-        v.HorizontalOptions = h; v.VerticalOptions = vo;
+        v.HorizontalOptions = horizontal; v.VerticalOptions = vertical;
         // A width or height of -1 means automatic size.
-        v.WidthRequest = w; v.HeightRequest = hh; v.Margin = m;
+        v.WidthRequest = w; v.HeightRequest = h; v.Margin = m;
     }
     private void LivePreviewLayout()
     {
