@@ -1,5 +1,5 @@
 /*
- * Members of the page's files 20 to 37 that the first commit lost. For opening a scene: whether it
+ * Members that the first commit lost. For opening a scene: whether it
  * asks for blocking, clearing and finishing the blocking plan, the chairs of the other actors who
  * sit, reloading the motions after a download and logging the caption languages. For the set:
  * the floor-plan edits laid over the effective set. For songs and tailoring: the singers a song
