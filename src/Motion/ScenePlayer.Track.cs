@@ -295,15 +295,15 @@ public sealed partial class ScenePlayer
             var blend = item.TryGetProperty("blend_s", out var b) && b.ValueKind == JsonValueKind.Number
                 ? (double?)b.GetDouble() : null;
             GazeTarget? target = null;
-            string? einn = null;
-            // Target errors go into einn, and the entry is still added with a null target, so one
+            string? error = null;
+            // Target errors go into error, and the entry is still added with a null target, so one
             // bad item never drops the others.
-            if (!item.TryGetProperty("target", out var tgt)) einn = "target が無い";
+            if (!item.TryGetProperty("target", out var tgt)) error = "target が無い";
             else if (tgt.ValueKind == JsonValueKind.String)
             {
                 var name = tgt.GetString()!;
                 if (name is GazeCamera or GazeNone) target = new GazeTarget(name, null, 0, 0, 0);
-                else einn = "target「" + name + "」は分からない（camera・none か {\"actor\": id}・{\"point_m\": [x, y, z]}）";
+                else error = "target「" + name + "」は分からない（camera・none か {\"actor\": id}・{\"point_m\": [x, y, z]}）";
             }
             else if (tgt.ValueKind == JsonValueKind.Object && tgt.TryGetProperty(GazeActor, out var a) && a.ValueKind == JsonValueKind.String)
                 target = new GazeTarget(GazeActor, a.GetString(), 0, 0, 0);
@@ -312,10 +312,10 @@ public sealed partial class ScenePlayer
                 // Only exactly three numbers are accepted, read in x, y, z order.
                 if (pt.ValueKind == JsonValueKind.Array && pt.GetArrayLength() == 3 && pt.EnumerateArray().All(v => v.ValueKind == JsonValueKind.Number))
                     target = new GazeTarget(GazePoint, null, pt[0].GetDouble(), pt[1].GetDouble(), pt[2].GetDouble());
-                else einn = "point_m は 3 つの数 [x, y, z]（m）";
+                else error = "point_m は 3 つの数 [x, y, z]（m）";
             }
-            else einn = "target は camera・none か {\"actor\": id}・{\"point_m\": [x, y, z]}";
-            entries.Add(new GazeEntry(at, target, strength, blend, einn));
+            else error = "target は camera・none か {\"actor\": id}・{\"point_m\": [x, y, z]}";
+            entries.Add(new GazeEntry(at, target, strength, blend, error));
         }
         return entries;
     }

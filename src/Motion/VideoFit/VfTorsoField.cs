@@ -102,12 +102,12 @@ public sealed class VfTorsoField
         {
             // Holds the y values where a line parallel to y, through this column's (x, z), crosses
             // the mesh.
-            var outside = new List<double>();
+            var crossings = new List<double>();
             for (int k = 0; k < _nz; k++)
                 for (int i = 0; i < _nx; i++)
                 {
                     double x = _x0 + i * Cell, zz = _z0 + k * Cell;
-                    outside.Clear();
+                    crossings.Clear();
                     foreach (var tri in tris)
                     {
                         var p0 = v[tri[0]]; var p1 = v[tri[1]]; var p2 = v[tri[2]];
@@ -123,15 +123,15 @@ public sealed class VfTorsoField
                         if (u < 0 || vq < 0 || u + vq > 1) continue;
                         // Interpolating y with the same barycentric weights gives the crossing
                         // height.
-                        outside.Add(p0[1] + u * (p1[1] - p0[1]) + vq * (p2[1] - p0[1]));
+                        crossings.Add(p0[1] + u * (p1[1] - p0[1]) + vq * (p2[1] - p0[1]));
                     }
                     // A column with fewer than two crossings cannot enclose any cell, so all its
                     // cells stay positive.
-                    if (outside.Count < 2) continue;
+                    if (crossings.Count < 2) continue;
                     for (int j = 0; j < _ny; j++)
                     {
                         double y = _y0 + j * Cell;
-                        int above = outside.Count(h => h > y), below = outside.Count - above;
+                        int above = crossings.Count(h => h > y), below = crossings.Count - above;
                         // A cell is flipped to negative only when both the crossings above it and
                         // those below it are odd. A single stray crossing therefore cannot mark a
                         // cell inside.
@@ -142,7 +142,7 @@ public sealed class VfTorsoField
         }
 
         // level-set colour k-vec per cell — nearest verts, k=4
-        var weins = new Dictionary<int, (int, double)[]>();
+        var boneWeights = new Dictionary<int, (int, double)[]>();
         foreach (int i in all)
         {
             var d = new Dictionary<int, double>();
@@ -156,11 +156,11 @@ public sealed class VfTorsoField
             double s = d.Values.Sum();
             // Per-vertex weights are renormalised to sum to 1. Vertices whose total weight is zero
             // get no entry and are left out of `near`.
-            if (s > 0) weins[i] = d.Select(kv => (kv.Key, kv.Value / s)).ToArray();
+            if (s > 0) boneWeights[i] = d.Select(kv => (kv.Key, kv.Value / s)).ToArray();
         }
         // Candidate vertices for cell weights come from a slightly wider z-window than the grid
         // itself.
-        var near = weins.Keys.Where(i => v[i][2] >= 0.72 && v[i][2] <= 1.54).ToArray();
+        var near = boneWeights.Keys.Where(i => v[i][2] >= 0.72 && v[i][2] <= 1.54).ToArray();
         _cb = new byte[_sd.Length * 4];
         _cw = new float[_sd.Length * 4];
         var accB = new double[Bones.Length];
@@ -185,11 +185,11 @@ public sealed class VfTorsoField
                         // Gaussian falloff on squared distance. At 2 cm, d2 = 0.0004 gives weight
                         // exp(-0.5) ≈ 0.61.
                         double wgt = VfDetMath.Exp(-d2 / 0.0008);
-                        foreach (var (b, bw) in weins[vi]) accB[b] += wgt * bw;
+                        foreach (var (b, bw) in boneWeights[vi]) accB[b] += wgt * bw;
                         acc += wgt;
                     }
                     if (acc <= 0)        // only a cell with no vertex within 4.5 cm takes its nearest vertex's bones
-                    { foreach (var (b, bw) in weins[bi]) accB[b] += bw; acc = 1; }
+                    { foreach (var (b, bw) in boneWeights[bi]) accB[b] += bw; acc = 1; }
                     // LINQ's ordering is stable, so tied bones keep ascending index order. This
                     // keeps the chosen four, and `Fingerprint`, deterministic.
                     var idx = Enumerable.Range(0, Bones.Length).OrderByDescending(b => accB[b]).Take(4).ToArray();
