@@ -106,32 +106,32 @@ public sealed class VfRig
         foreach (var (n, v) in Bones) r.Bones[n] = v;
         r.Points.AddRange(Points);
 
-        // kids maps each parent name to its child bones and is what Artg walks.
+        // kids maps each parent name to its child bones and is what Subtree walks.
         var kids = Bones.GroupBy(b => b.Value.Parent)
             .ToDictionary(g => g.Key, g => g.Select(b => b.Key).ToList());
         // その骨と、その下の骨すべて
-        IEnumerable<string> Artg(string n)
-            => new[] { n }.Concat(kids.TryGetValue(n, out var c) ? c.SelectMany(Artg) : Array.Empty<string>());
+        IEnumerable<string> Subtree(string n)
+            => new[] { n }.Concat(kids.TryGetValue(n, out var c) ? c.SelectMany(Subtree) : Array.Empty<string>());
         // s needs four entries, and each side's Upper_arm, Lower_arm and Middle_bone1 bones must
         // exist.
         foreach (var (t, kR, kf) in new[] { ("L", s[0], s[1]), ("R", s[2], s[3]) })
         {
             var e0 = Bones[$"Upper_arm_{t}"].Head;     // 肩
-            var hand = Bones[$"Lower_arm_{t}"].Head;   // 肘
+            var elbow = Bones[$"Lower_arm_{t}"].Head;  // 肘
             var mid = Bones[$"Middle_bone1_{t}"].Head; // 中指の根
             // du is the elbow's shift: a kR of 1.1 moves the elbow by a tenth of the
             // shoulder-to-elbow vector, and every bone below it moves with it.
-            var du = new[] { (kR - 1) * (hand[0] - e0[0]), (kR - 1) * (hand[1] - e0[1]), (kR - 1) * (hand[2] - e0[2]) };
-            var fa = new[] { mid[0] - hand[0], mid[1] - hand[1], mid[2] - hand[2] };
+            var du = new[] { (kR - 1) * (elbow[0] - e0[0]), (kR - 1) * (elbow[1] - e0[1]), (kR - 1) * (elbow[2] - e0[2]) };
+            var fa = new[] { mid[0] - elbow[0], mid[1] - elbow[1], mid[2] - elbow[2] };
             double l2 = fa[0] * fa[0] + fa[1] * fa[1] + fa[2] * fa[2];
-            var hand_ = new HashSet<string>(Artg($"Middle_bone1_{t}"));
+            var handBones = new HashSet<string>(Subtree($"Middle_bone1_{t}"));
             // The result is 0 at the elbow and 1 at Middle_bone1's head, the projection along fa
             // clamped to that range.
             double Frac(double[] p)
             {
-                if (hand_.Count <= 0) return 0;
+                if (handBones.Count <= 0) return 0;
                 return Math.Clamp((
-                    (p[0] - hand[0]) * fa[0] + (p[1] - hand[1]) * fa[1] + (p[2] - hand[2]) * fa[2]) / l2, 0, 1);
+                    (p[0] - elbow[0]) * fa[0] + (p[1] - elbow[1]) * fa[1] + (p[2] - elbow[2]) * fa[2]) / l2, 0, 1);
             }
             // With kf 1.2, a point at f 0.5 moves by du plus a tenth of fa.
             double[] Sh(double[] p, double f) => new[]
@@ -140,12 +140,12 @@ public sealed class VfRig
                 p[1] + du[1] + (kf - 1) * f * fa[1],
                 p[2] + du[2] + (kf - 1) * f * fa[2],
             };
-            foreach (var n in Artg($"Lower_arm_{t}"))
+            foreach (var n in Subtree($"Lower_arm_{t}"))
             {
                 var b = Bones[n];
                 // 中指から先は丸ごと、前腕上の点は肘からの割合だけずらす
-                double f1 = hand_.Contains(n) ? 1 : Frac(b.Head);
-                double f2 = hand_.Contains(n) || n == $"Lower_arm_{t}" ? 1 : Frac(b.Tail); // 前腕の終端は丸ごと動く
+                double f1 = handBones.Contains(n) ? 1 : Frac(b.Head);
+                double f2 = handBones.Contains(n) || n == $"Lower_arm_{t}" ? 1 : Frac(b.Tail); // 前腕の終端は丸ごと動く
                 var h0 = Sh(b.Head, f1);
                 var h1 = Sh(b.Tail, f2);
                 var m = (double[])b.MatrixLocal.Clone();
