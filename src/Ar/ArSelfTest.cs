@@ -16,7 +16,7 @@ namespace NorroRia.Ar;
 /// 仕掛け同士の写しを試すためのもの（ふだんは動かさない）
 /// ----------------------------------------------------------------------
 /// 写しが合っているかは、画面の上で目で見ても分からない。
-/// 映像に合わせた時の数式（ar_plane.js）と RBFXR の側とで、
+/// 映像に合わせた時の数式（ar_plane.js）と RBFX の側とで、
 /// **同じ点を写した時に同じ位置へ行くか**で確かめる。
 /// </summary>
 public static class ArSelfTest
@@ -37,8 +37,8 @@ public static class ArSelfTest
         float Rf(float a, float b) => a + (float)rnd.NextDouble() * (b - a);
 
         // --- 1. 投影：映像に合わせた字（ar_plane.js の projection / view）で写した位置と、
-        // RBFXR の側で写した位置が合うか。
-        // RBFXR のほうは ToRbfxCamera / ToRbfxPoint で同じ状態へ写したものを使う。
+        // RBFX の側で写した位置が合うか。
+        // RBFX のほうは ToRbfxCamera / ToRbfxPoint で同じ状態へ写したものを使う。
         // 主点のずれを入れない場合も一緒に見る：入れない時はずれが出るので、入れた時の
         // 合い方と比べて、主点を入れることの利き目が分かる。
         foreach (float K in new[] { 1f, 0.25f })
@@ -56,30 +56,30 @@ public static class ArSelfTest
                 var q = Quaternion.Normalize(new Quaternion(Rf(-1, 1), Rf(-1, 1), Rf(-1, 1), Rf(-1, 1)));
                 Vector3 r = Vector3.Transform(Vector3.UnitX, q);      // 画面の右
                 Vector3 u = Vector3.Transform(Vector3.UnitY, q);      // 上
-                Vector3 BaF = -Vector3.Transform(Vector3.UnitZ, q);   // 前は −Z
+                Vector3 fwd = -Vector3.Transform(Vector3.UnitZ, q);   // 前は −Z
                 // The eye sits 0.8 to 1.8 above Tx and within ±1 sideways, which keeps it above
                 // the origin's floor.
                 Vector3 C = Tx + new Vector3(Rf(-1, 1), Rf(0.8f, 1.8f), Rf(-1, 1)); // 目（カメラ）
-                float near = Rf(1.5f, 3.2f), far = Rf(0.45f, 2.2f);
-                float aspect = near / far;
-                float pmx = Rf(-0.05f, 0.05f), pmy = Rf(-0.08f, 0.08f);
+                float p11 = Rf(1.5f, 3.2f), aspect = Rf(0.45f, 2.2f);
+                float p00 = p11 / aspect;
+                float p02 = Rf(-0.05f, 0.05f), p12 = Rf(-0.08f, 0.08f);
 
-                var rbfCam = ArMath.ToRbfxCamera(C, r, u, BaF, Tx, yawTx, K, 100f);
-                float fovYdeg = ArMath.FovYDeg(near);
-                Vector2 sphereOffset = ArMath.ProjectionOffset(pmx, pmy);
+                var rbfCam = ArMath.ToRbfxCamera(C, r, u, fwd, Tx, yawTx, K, 100f);
+                float fovYdeg = ArMath.FovYDeg(p11);
+                Vector2 projOffset = ArMath.ProjectionOffset(p02, p12);
 
                 for (int s = 0; s < 5; s++)
                 {
                     // Points lie 0.5 to 5 along the viewing direction with up to ±1 offset along
                     // right and up, so most fall in front of the camera.
-                    var P = C + BaF * Rf(0.5f, 5f)
+                    var P = C + fwd * Rf(0.5f, 5f)
                              + r * Rf(-1f, 1f) + u * Rf(-1f, 1f);
-                    var arp = ArMath.ProjectAr(P, C, r, u, BaF, aspect, near, pmx, pmy);
+                    var arp = ArMath.ProjectAr(P, C, r, u, fwd, p00, p11, p02, p12);
                     var rbf = ArMath.ProjectRbfx(ArMath.ToRbfxPoint(P, Tx, yawTx, K, 100f),
-                        rbfCam, fovYdeg, far, sphereOffset);
-                    // 主点のずれを実値で調べるための RBFXR の転写（0,0 を入れる）
+                        rbfCam, fovYdeg, aspect, projOffset);
+                    // 主点のずれを実値で調べるための RBFX の転写（0,0 を入れる）
                     var rbfNs = ArMath.ProjectRbfx(ArMath.ToRbfxPoint(P, Tx, yawTx, K, 100f),
-                        rbfCam, fovYdeg, far, Vector2.Zero);
+                        rbfCam, fovYdeg, aspect, Vector2.Zero);
                     // Either projection may return null; a sample is counted in n only when all
                     // three projections return a value.
                     if (arp is { } ab && rbf is { } rb && rbfNs is { } rn)
@@ -153,24 +153,24 @@ public static class ArSelfTest
             var view = ArMath.RowMajorFromColumnMajor(viewRaw); // 直す側で戻す
             var back = ArMath.CameraFromView((i, j) => view[i * 4 + j]);
 
-            float sFovX = 1.6f, sCam = 2.1f, sZbase = 0.03f, sZdyn = -0.05f;
+            float p00 = 1.6f, p11 = 2.1f, p02 = 0.03f, p12 = -0.05f;
             var projRaw = new float[16]
             {
-                sFovX, 0, 0, 0,
-                0, sCam, 0, 0,
-                sZbase, sZdyn, -1.001f, -1,
+                p00, 0, 0, 0,
+                0, p11, 0, 0,
+                p02, p12, -1.001f, -1,
                 0, 0, -0.1f, 0
             };
             var proj = ArMath.RowMajorFromColumnMajor(projRaw);
-            // After conversion, proj[2] and proj[6] are row 0 and row 1 of column 2, i.e. sZbase
-            // and sZdyn; the check expects the offset to be minus half of each, here (−0.015,
+            // After conversion, proj[2] and proj[6] are row 0 and row 1 of column 2, i.e. p02
+            // and p12; the check expects the offset to be minus half of each, here (−0.015,
             // 0.025).
             var shift = ArMath.ProjectionOffset(proj[2], proj[6]);
 
             double d = Vector3.Distance(back.Position, pos) + Vector3.Distance(back.Right, r)
                      + Vector3.Distance(back.Up, u) + Vector3.Distance(back.Forward, -f)
-                     + Math.Abs(proj[14] - -1f) + Math.Abs(shift.X + sZbase / 2f)
-                     + Math.Abs(shift.Y + sZdyn / 2f) + Math.Abs(ArMath.FovYDeg(proj[5]) - ArMath.FovYDeg(sCam));
+                     + Math.Abs(proj[14] - -1f) + Math.Abs(shift.X + p02 / 2f)
+                     + Math.Abs(shift.Y + p12 / 2f) + Math.Abs(ArMath.FovYDeg(proj[5]) - ArMath.FovYDeg(p11));
             res.Add(new("ARCore の列優先の行列から戻す", d < 1e-5,
                 string.Create(inv, $"差 {d:0.0e0}・主点のずれ ({shift.X:0.000},{shift.Y:0.000})")));
         }
