@@ -95,8 +95,7 @@ public static class ArMath
         Vector3 r = new(-rbfx.X, rbfx.Y, rbfx.Z);      // inverse mirror
         Vector3 d = r * (scale / unitsPerMeter);       // back to metres
         float cy = MathF.Cos(-yaw), sy = MathF.Sin(-yaw);
-        Vector3 p = new Vector3(d.X * cy + d.Z * sy, d.Y, -d.X * sy + d.Z * cy) + origin;
-        return p;
+        return new Vector3(d.X * cy + d.Z * sy, d.Y, -d.X * sy + d.Z * cy) + origin;
     }
 
     /// <summary>
