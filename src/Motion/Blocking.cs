@@ -48,11 +48,11 @@ public static partial class Blocking
     public const float SpotNearM = 0.3f;
 
     /// <summary>
-    /// Unknown or null names fall to the default 1.1; "slow" reuses the 0.6 value of FallSeconds.
+    /// Unknown or null names fall to the default 1.1; "slow" gives 0.6.
     /// </summary>
     public static double SpeedOf(string name) => name switch
     {
-        "slow" => FallSeconds,
+        "slow" => 0.6,
 
         "fast" => 1.9,
 
@@ -69,7 +69,7 @@ public static partial class Blocking
     {
         "slow" => 0.85,
 
-        "fast" => SitSeconds,
+        "fast" => 1.2,
 
         _ => 1,
     };
@@ -78,7 +78,7 @@ public static partial class Blocking
     {
         "slow" => 1,
 
-        "fast" => FallSeconds,
+        "fast" => 0.6,
 
         _ => 0.8,
     };

@@ -69,8 +69,7 @@ public static class PresScript
     const double TailS = 0.8;                                // 最後の台詞の後にここまで残す / 最后一句话后保留到这里
     /// <summary>
     /// Closing slide_full cut comes 0.3 s after the last line ends and moves over EndMoveS; the
-    /// scene then holds EndHoldS after the audio. EndFullAfterS is also the default delay for a
-    /// nod.
+    /// scene then holds EndHoldS after the audio.
     /// </summary>
     const double EndFullAfterS = 0.3;
     const double EndHoldS = 4.3;
@@ -490,7 +489,7 @@ public static class PresScript
             }
             // The default gesture delay is 0.3 s for a nod and 0.2 s otherwise; an invalid
             // gesture_delay_s falls back to 0.2.
-            double motionAfter = gv == "nod" ? EndFullAfterS : 0.2;
+            double motionAfter = gv == "nod" ? 0.3 : 0.2;
             if (ln.TryGetPropertyValue("gesture_delay_s", out var gdv))
             {
                 if (!(IsNum(gdv) && Num(gdv!) >= 0 && Num(gdv!) <= 1.0))

@@ -49,8 +49,7 @@ public static class TalkScript
     private const double MaxPause = 2.0;
 
     /// <summary>
-    /// Also serves as the extra gap a hand needs before it can be reused, the time the title card
-    /// appears, and the offset of the speaker's worried face.
+    /// Also serves as the extra gap a hand needs before it can be reused.
     /// </summary>
     private const double DefaultGestureDelay = 0.2;
     /// <summary>
@@ -531,9 +530,8 @@ public static class TalkScript
         scene["length_s"] = new JsonObject { ["after_audio"] = AudioId, ["offset_s"] = LeadSeconds };
         if (titled is not "（題名なし）")
         {
-            // The title card shows for 2.6 s and appears DefaultGestureDelay seconds into the
-            // scene.
-            var t = new JsonObject { ["kind"] = "name", ["at"] = DefaultGestureDelay, ["duration_s"] = 2.6, ["text"] = titled };
+            // The title card shows for 2.6 s and appears 0.2 s into the scene.
+            var t = new JsonObject { ["kind"] = "name", ["at"] = 0.2, ["duration_s"] = 2.6, ["text"] = titled };
             var titleEn = Str(script["title_en"])?.Trim() is { Length: > 0 } e ? e : null;
             if (titleEn is not null) t["text_en"] = titleEn;
             scene["titles"] = new JsonArray(t);
@@ -810,7 +808,7 @@ public static class TalkScript
                 case "surprise": // 弱い驚き（行の初めから）
                     face.Add(new FaceReaction(l.Actor, i, 0, est[i].s, "surprise", 0.35, 1.2, 0.25)); Count("話す人の驚き"); break;
                 case "worry": // 弱い心配顔
-                    face.Add(new FaceReaction(l.Actor, i, DefaultGestureDelay, est[i].s + DefaultGestureDelay, "angry", 0.12, Math.Max(1, dur * 0.8), 0.5)); Count("話す人の心配顔"); break;
+                    face.Add(new FaceReaction(l.Actor, i, 0.2, est[i].s + 0.2, "angry", 0.12, Math.Max(1, dur * 0.8), 0.5)); Count("話す人の心配顔"); break;
             }
         }
         // Reports how many lines got each tone and how many reactions of each kind were actually
