@@ -104,7 +104,7 @@ public sealed class LiveRecordWriter : IDisposable
         if (f.HasPose)
         {
             g.Image = R6(f.Image, 3);
-            g.Vis = ((IEnumerable<double>)f.Vis).Select(R6).ToArray();
+            g.Vis = f.Vis.Select(R6).ToArray();
             g.World = R6(f.World, 3);
         }
 
@@ -114,12 +114,12 @@ public sealed class LiveRecordWriter : IDisposable
         if (f.Blend != null && f.FaceMatrix != null)
         {
             g.Blend = f.Blend.ToDictionary(kv => kv.Key, kv => R6(kv.Value));
-            g.FaceMatrix = ((IEnumerable<double>)f.FaceMatrix).Select(R6).ToArray();
+            g.FaceMatrix = f.FaceMatrix.Select(R6).ToArray();
         }
 
         // Gravity is copied only when it has exactly three components, matching WriteFrame.
         if (f.Gravity is { Length: 3 } gv)
-            g.Gravity = ((IEnumerable<double>)gv).Select(R6).ToArray();
+            g.Gravity = gv.Select(R6).ToArray();
         return g;
     }
 

@@ -841,7 +841,7 @@ public sealed class ApplyFit
             // A side missing from the live shapes falls back to "relaxed" with no adjustments.
             var h = _liveHands.TryGetValue(side, out var g)
                 ? g
-                : ("relaxed", (IReadOnlyDictionary<string, double>)new Dictionary<string, double>());
+                : ("relaxed", new Dictionary<string, double>());
             HandShape(side, h.Item1, h.Item2);
             return;
         }
