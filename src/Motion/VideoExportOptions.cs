@@ -80,7 +80,7 @@ internal interface IExportFrameSource {
     void SetFrameAspect(float? aspect) { }
 }
 
-/// <summary>MotionExporter が積むフレーム別の時間行（ミリ秒）。</summary>
+/// <summary>VideoExporter が積むフレーム別の時間行（ミリ秒）。</summary>
 public sealed record StageStat(string Name, int Count, double AvgMs, double P95Ms, double MaxMs) {
 
     public static StageStat From(string name, List<double> ms) {
