@@ -352,7 +352,7 @@ public static partial class Blocking
             // A handle table is sampled at 30 per second: 31 points take 1.0 s.
             if (hasTable)
                 dt = (e.Table!.Count - 1) / 30.0;
-            var sw = new DoorSwing(e.Key, e.Start, dt, angle, target, closing ? 0.25 : DoorOpenPeak, closing)
+            var sw = new DoorSwing(e.Key, e.Start, dt, angle, target, closing ? DoorClosePeak : DoorOpenPeak, closing)
             { Table = hasTable ? e.Table : null };
             tl.Swings.Add(sw);
             string kind = closing ? "close" : "open";
