@@ -17,19 +17,19 @@ using Foundation;
 namespace NorroRia.Audio;
 
 
-// 曲の素材をコードに渡す前に呼吸させる層（ADR 0015）。録音（MicRecorder）の手前に置く
+// 曲の素材をコードに渡す前に呼吸させる層。録音（MicRecorder）の手前に置く
 // もう一つの口で、戻りは同じ —— 標本 [ch][軸]（2ch は L,R＝信号AからB）と標本化周波数
 //
 // 素材は三つの形で来る：.wav（左右一組をそのまま）・単音の録音（呼吸させ、子音を戻して
 // 右右左）・曲（複数音を呼吸させ、歌の帯に下ろす）。呼吸はすべて同じ一つの口
-// （SoundIsolationVoice.Separate）を通る。一台の上で降りることが先にあって（noen{53}）、
+// （SoundIsolationVoice.Separate）を通る。一台の上で降りることが先にあって、
 // 曲を持たない端末も同じ組から読める
 public static class SongFile
 {
     // MP3 デコーダが頭に置く立ち上げ音の前置（標本の数）
     public const int Mp3DecoderDelay = 529;
 
-    // 止められた理由。失敗は種で攻める（ADR 0020）——呼び出し元がボタンへ落とす
+    // 止められた理由。失敗は種で攻める——呼び出し元がボタンへ落とす
     //   no_mac_route ／ no_key_black·no_key_music ／ read_failed ／
     //   separation_failed ／ convert_failed ／ send_failed ／ unsupported_format
     public sealed class StoppedException : Exception
@@ -117,7 +117,7 @@ public static class SongFile
     }
 
     // Apple のデコーダ（AVAudioFile）で m4a を開き標本化周波数と左右そのままで読む。
-    // Frames は入口の標本の数——戻る立ち上げ音の前置（ADR 0031）も、戻りの標本を入口の
+    // Frames は入口の標本の数——戻る立ち上げ音の前置も、戻りの標本を入口の
     // 標本のそばへ置かねばならない限り、この数に掛かる（03 の編の +529 標本が導いた原因）
     private static byte[] DecodeApple(string path, string kind, out Info info)
     {
@@ -237,7 +237,7 @@ public static class SongFile
             $"{tag}・{encoder}・コマ {frames}・前置き {delay}・詰め物 {padding}・{sr}Hz");
     }
 
-    // AAC（m4a）の隙間なし箇所（ADR 0031）
+    // AAC（m4a）の隙間なし箇所
     //   Apple・AVAssetWriter：moov/meta/ilst の iTunSMPB 原子（utf‑8 の行）が尻詰めの数を
     //     持つ——前置きは数えずに置かれ、歌に前置きが挟まる（09/30 の立ち上げ音は入口に聞こえて戻りに消えていた）。
     //     前置きはまず入口に持ち込む——4096（編ごとの前置された数）+529（03 の
@@ -271,12 +271,12 @@ public static class SongFile
     }
 
     // 教材が付けた読み出しの数の呼び名（媒体・前置き・詰め物）。貼り付く時の標識から間違える
-    // ので検査格子では上げず、可視板の台帳にだけ載せる（ADR 0031）
+    // ので検査格子では上げず、可視板の台帳にだけ載せる
     public static System.Collections.Generic.Dictionary<string, object>
         LastDetail { get; private set; } = new();
 
     // 読んだ媒体の形。Samples＝媒体が運ぶ標本の数（コマ×編−前つめ−詰め物）。
-    // 戻る立ち上げ音の前置（ADR 0031）は入口のNode績に置かれた数——decode.Frames へ返し、
+    // 戻る立ち上げ音の前置は入口のNode績に置かれた数——decode.Frames へ返し、
     // 入口の標本のそばへ戻す
     public sealed record Info(string Kind, int SampleRate, int Channels, long Frames, int Clipped);
     /// <summary>

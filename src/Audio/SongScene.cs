@@ -17,7 +17,7 @@ using System.Text.Json.Nodes;
 namespace NorroRia.Audio;
 
 /// <summary>
-/// 持ち込みの曲 S-9（引継書 5-54）：曲と 歌詞 を「シーン」にする。
+/// 持ち込みの曲：曲と 歌詞 を「シーン」にする。
 /// </summary>
 public static partial class SongScene
 {
@@ -48,7 +48,7 @@ public static partial class SongScene
     }
 
     /// <summary>
-    /// 振りの種（引継書 5-58）：歌詞の字・小節数・テンポから作る FNV-1a。
+    /// 振りの種：歌詞の字・小節数・テンポから作る FNV-1a。
     /// 同じ 歌詞・同じ小節数なら何度作っても同じ振りになる。0 にはしない。
     /// </summary>
     public static int ChoreoSeed(int bars, double tempo, IEnumerable<string> lineTexts)
@@ -126,7 +126,7 @@ public static partial class SongScene
     /// <param name="lyricsJson">曲の 歌詞</param>
     /// <param name="mixWav">完成した曲（伴奏 + 歌声、WAV）</param>
     /// <param name="vocalWav">歌声だけの声</param>
-    /// <param name="fromBar">1 始まりの小節。ここから切り出す（決まり 5-54）</param>
+    /// <param name="fromBar">1 始まりの小節。ここから切り出す</param>
     /// <param name="bars">作る小節数（始まりの小節からの数）</param>
     /// <param name="note">シーンで断る出処</param>
     /// <param name="mood">振りの雰囲気（choreo_by_mood のキー。無ければ mid）</param>
@@ -368,7 +368,7 @@ public static partial class SongScene
         if (cast is not null)
             ApplyCast(doc, cast);
 
-        // 並びの替え（SA7 案 A、11-27）：体が大きいときは formation_taller の並びにする
+        // 並びの替え：体が大きいときは formation_taller の並びにする
         if (cast is not null && castBody > 1.0 && formationTaller is not null
             && doc["choreo"]?["rules"] is JsonArray rules)
         {
@@ -391,7 +391,7 @@ public static partial class SongScene
             }
         }
 
-        // 床を広げる（SA8 案 A、11-27）
+        // 床を広げる
         if (cast is not null && castBody > 1.0 && setTaller is not null)
         {
             // set_overrides is created when missing, and overrides then refers to the object
@@ -433,7 +433,7 @@ public static partial class SongScene
     }
 
     /// <summary>
-    /// 振りを組む（決まり 5-58）：choreo_parts の決まりと雰囲気の rules・exclude から
+    /// 振りを組む：choreo_parts の決まりと雰囲気の rules・exclude から
     /// choreo を一本に組む。
     /// </summary>
     public static JsonObject ComposeChoreo(JsonObject parts, JsonObject mood)
@@ -532,7 +532,7 @@ public static partial class SongScene
         public string? SetOverridesTaller;
         public string ChoreoSeedSource = "";
         public string Lang = LyricLanguage.Japanese.SceneLang;
-        /// <summary>SA7 案 A（11-27）：並びを替えた決まりの列。空なら並びの替えなし。</summary>
+        /// <summary>並びを替えた決まりの列。空なら並びの替えなし。</summary>
         public List<string> FormationSwaps = [];
     }
 

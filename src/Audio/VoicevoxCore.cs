@@ -27,7 +27,7 @@ public sealed class VoicevoxCore : IDisposable
     /// </summary>
     const string Lib = "voicevox_core";
 
-    // 部品（アプリに同梱したもの）の場所。アプリの外を掻くのは ソフトが決める（規約 6）。
+    // 部品（アプリに同梱したもの）の場所。アプリの外を掻くのは ソフトが決める。
     public sealed record Component(string CoreLib, string OrtLib, string DictDir, string ModelsDir);
 
     /// <summary>
@@ -44,8 +44,8 @@ public sealed class VoicevoxCore : IDisposable
     /// </summary>
     public static Component? FindComponent()
     {
-        // 部品はアプリにだけ住む。部品を掻いて持つことを規範にしない（規約 21）。
-        // 置き先は アプリの箱ごとの場所（規約 23・24・28。利用者には見えない）。
+        // 部品はアプリにだけ住む。部品を掻いて持つことを規範にしない。
+        // 置き先は アプリの箱ごとの場所（利用者には見えない）。
         string? res = Foundation.NSBundle.MainBundle.ResourcePath;
         // With no resource path there is nowhere to look, so the component counts as absent rather
         // than throwing.
@@ -61,7 +61,7 @@ public sealed class VoicevoxCore : IDisposable
             && Directory.Exists(c.DictDir) && Directory.Exists(c.ModelsDir) ? c : null;
     }
 
-    /// <summary>部品を探し、無いときは理由のある例外にする（規約 8・下の芽）。</summary>
+    /// <summary>部品を探し、無いときは理由のある例外にする。</summary>
     public static Component FindComponentOrThrow() => FindComponent()
         ?? throw new InvalidOperationException("部品がアプリに無い（Tools/Speech/fetch_voicevox.sh で取ってビルドする）");
 
@@ -190,7 +190,7 @@ public sealed class VoicevoxCore : IDisposable
                         var type = st["type"]?.GetValue<string>() ?? "talk"; // type 欠落は talk
                         // A missing type counts as talk; only talk and streaming_talk styles are
                         // stored, all others are skipped.
-                        if (type is not ("talk" or "streaming_talk")) continue; // song は別途（規約 12）
+                        if (type is not ("talk" or "streaming_talk")) continue; // song は別途
                         // Indexer assignment, so a later file with the same speaker and style
                         // overwrites an earlier one.
                         _styles[(name, st["name"]!.GetValue<string>())] =
@@ -205,7 +205,7 @@ public sealed class VoicevoxCore : IDisposable
     /// <summary>話者の「ノーマル」のスタイルを引く（<see cref="Prepare"/> と同じく、無ければ理由のある例外）。</summary>
     public uint KeyOf(string speaker) => Prepare(speaker, "ノーマル");
 
-    /// <summary>スタイル名で引く。無いときは理由を言う（UI に渡る。表示計画規約 7・9）。</summary>
+    /// <summary>スタイル名で引く。無いときは理由を言う（UI に渡る）。</summary>
     public uint Prepare(string speaker, string style)
     {
         if (!_styles.TryGetValue((speaker, style), out var hit))

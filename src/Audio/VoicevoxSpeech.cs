@@ -16,7 +16,7 @@ using NorroRia.Utilities;
 
 namespace NorroRia.Audio;
 
-/// <summary>台本のある録音を、アプリの中で VOICEVOX で合成して、喋り音声と口の形のキーを作る（SPEC-DES-014）。素材 JSON の speech を持つ録音に 1 つずつ当てる。</summary>
+/// <summary>台本のある録音を、アプリの中で VOICEVOX で合成して、喋り音声と口の形のキーを作る。素材 JSON の speech を持つ録音に 1 つずつ当てる。</summary>
 public static class VoicevoxSpeech
 {
     /// <summary>
@@ -45,13 +45,13 @@ public static class VoicevoxSpeech
     static readonly JsonSerializerOptions Compact = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     static readonly JsonSerializerOptions Indented = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, WriteIndented = true, IndentSize = 1 };
 
-    /// <summary>歌唱の席を、歌わない人に渡さない（残作業 72・SPEC-DES-014）。ここにある声は、代わりの声で合成する。</summary>
+    /// <summary>歌唱の席を、歌わない人に渡さない。ここにある声は、代わりの声で合成する。</summary>
     public static readonly IReadOnlyDictionary<string, string> Withheld = new Dictionary<string, string>(StringComparer.Ordinal)
     {
         ["琴詠ニア"] = "栗田まろん" // https://zunko.jp/guide_userratio.html
     };
 
-    /// <summary>アプリが当てる声にした定義——歌声の席に当たる声は、人とひも付けず当てる（残作業 72・SPEC.md 付録 A.3）。代えた声だけ JSON を写す。</summary>
+    /// <summary>アプリが当てる声にした定義——歌声の席に当たる声は、人とひも付けず当てる。代えた声だけ JSON を写す。</summary>
     public static JsonObject Usable(JsonObject voice)
     {
         // Only a voicevox voice whose speaker appears in Withheld is changed. Every other voice,
@@ -207,7 +207,7 @@ public static class VoicevoxSpeech
     /// </summary>
     static string? Str(JsonNode? n) => n is JsonValue v && v.GetValueKind() == JsonValueKind.String ? n.GetValue<string>() : null;
 
-    // --- 声を出す（残作業 72・SPEC-DES-014）。
+    // --- 声を出す。
 
     static double Frames(double sec, double speed) => MathF.Round(MathF.Round((float)sec * (float)Fps) / (float)speed) / Fps;
 
@@ -224,7 +224,7 @@ public static class VoicevoxSpeech
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // The id from Prepare is reused for both the query and the synthesis, so both use the same
         // prepared voice.
-        var sid = core.Prepare(speaker, style);    // この答えで選んだ声——合成するときも使う（SPEC-DES-012）
+        var sid = core.Prepare(speaker, style);    // この答えで選んだ声——合成するときも使う
         var tPrepare = sw.ElapsedMilliseconds;
         sw.Restart();
         var q = JsonNode.Parse(core.CreateAudioQuery(text, sid))!.AsObject();
@@ -250,7 +250,7 @@ public static class VoicevoxSpeech
         // syllable's end, not from the WAV edges.
         var wavSec = samples.Length / (double)Rate;
         log?.Invoke($"  声の用意 {tPrepare}ms・解析 {tQuery}ms・合成 {tSynth}ms・2 倍 {tUp}ms／計算の長さ {total:F3} 秒・WAV {wavSec:F3} 秒（差 {Math.Round((wavSec - total) * 1000.0, 1):+0.0;-0.0;+0.0}ms）");
-        // 台本の音素の開始・終わりを WAV の時刻に直したもの（残作業 94）。
+        // 台本の音素の開始・終わりを WAV の時刻に直したもの。
         return new(samples, syl[0].ConsonantStart, syl[^1].End, keys, "VOICEVOX:" + speaker, "VOICEVOX CORE " + core.Version);
     }
 
@@ -286,7 +286,7 @@ public static class VoicevoxSpeech
         throw new InvalidDataException("CORE の WAV に data が無い");
     }
 
-    /// <summary>周波数領域で 2 倍にする。FFT にかけ、高い帯域をゼロで埋めて逆変換する（付録 A.3）。</summary>
+    /// <summary>周波数領域で 2 倍にする。FFT にかけ、高い帯域をゼロで埋めて逆変換する。</summary>
     static double[] Upsample2x(short[] x)
     {
         // Transform size n is the smallest power of two that is at least 4 and holds all samples.
@@ -321,7 +321,7 @@ public static class VoicevoxSpeech
         return outn;
     }
 
-    // --- 音素の時刻（VOICEVOX のクエリ・付録 A.3）。
+    // --- 音素の時刻（VOICEVOX のクエリ）。
 
     sealed record Syllable(string Kana, string Romaji, string Vowel, double ConsonantStart, double Start, double End);
 
@@ -549,7 +549,7 @@ public static class VoicevoxSpeech
         return new(audioId, metaPath, wav, duration, parts.Count);
     }
 
-    /// <summary>素材 JSON は名前順（キー順）を直列化の決まりにしている（SPEC-DES-041）。ハッシュを取る前に、ここでも揃える（残作業 71）。</summary>
+    /// <summary>素材 JSON は名前順（キー順）を直列化の決まりにしている。ハッシュを取る前に、ここでも揃える。</summary>
     static JsonNode? Sorted(JsonNode? n) => n switch
     {
         JsonObject o => new JsonObject(o.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => KeyValuePair.Create(kv.Key, Sorted(kv.Value)))),

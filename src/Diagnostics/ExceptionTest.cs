@@ -12,7 +12,7 @@ using NorroRia.Utilities;
 namespace NorroRia.Diagnostics;
 
 /// <summary>
-/// 例外経路の受入れ試験（EX-1）。ATOI_EXTEST=caught,crash,…（既定は
+/// 例外経路の受入れ試験。ATOI_EXTEST=caught,crash,…（既定は
 /// "caught,faf,task,sync"。落ちる試しは種類ごとに起動し直す）。結果は
 /// <see cref="OutDir"/> に書く（ATOI_EXTEST_TAG で種類ごとに分ける）。クラッシュ確認を挟む試しは
 /// 書いた後に落ちる。

@@ -15,9 +15,9 @@ using NorroRia.Motion;
 namespace NorroRia.Presentation;
 
 /// <summary>
-/// US-P-07：置き場（URL）が本番に出すに足るかを、手元での測定と目安計算だけで確かめる。本番側には何も送らない
+/// 置き場（URL）が本番に出すに足るかを、手元での測定と目安計算だけで確かめる。本番側には何も送らない
 ///（外から同じ置き場を検査させない＝ StorageGuard の対になる設計）。検査に出る通信は見る側（viewer）のもの
-/// ―いま開いている URL だけに対し、US-P-03 と同じ上限・拒否条件で行う。
+/// ―いま開いている URL だけに対し、同じ上限・拒否条件で行う。
 /// </summary>
 public static class PresDiagnose
 {
@@ -184,7 +184,7 @@ public static class PresDiagnose
         finally { try { File.Delete(tmp); File.Delete(tmp + ".json"); } catch { } }
 
         // 7：速さ（HEAD の数回目を栓にし、Range 16MB を栓から本体到着までで測る。参考値
-        //    ＝会場の実測は US-P-09 のテストプロトコル 4 で行う）
+        //    ＝会場の実測は別に行う）
         say?.Invoke("7／8 速さ");
         try
         {
@@ -228,7 +228,7 @@ public static class PresDiagnose
         }
         catch (Exception e) { add(7, "速さ", Level.Warn, $"測れない（{PresFetch.Inner(e)}）"); }
 
-        // 8：同時・会場回線の目安（US-P-03 の式を人数と会場回線で引く＝置き場には一度も撃たない）
+        // 8：同時・会場回線の目安（式を人数と会場回線で引く＝置き場には一度も撃たない）
         if (probe.Length is long sz && people > 0 && venueMbps > 0)
         {
             // The estimate assumes the venue line is shared evenly and fully used; for example, 30
