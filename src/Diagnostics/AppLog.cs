@@ -575,11 +575,11 @@ public static class AppLog
                 inner.GetType().FullName
                     ?? inner.GetType().Name,
                 frames);
-            // Newlines are flattened and the text cut to TailLines characters for the console
+            // Newlines are flattened and the text cut to 200 characters for the console
             // summary only; the report keeps the full message.
             string msg = inner.Message.Replace('\n', ' ');
             Log(
-                $"[AppLog] 例外を溜めた：重さ {severity}・指紋 {fp}・{inner.GetType().Name}: {(msg.Length > TailLines ? msg.Substring(0, TailLines) + "…" : msg)}（{source}{(where == null ? "" : "・" + where)}）");
+                $"[AppLog] 例外を溜めた：重さ {severity}・指紋 {fp}・{inner.GetType().Name}: {(msg.Length > 200 ? msg.Substring(0, 200) + "…" : msg)}（{source}{(where == null ? "" : "・" + where)}）");
             // The report stores the original exception's full text as "stack", wrappers included,
             // while type and message come from the core.
             string path = WriteReport(severity, source, where, fp,

@@ -215,12 +215,12 @@ public static class CrashUpload
         string id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(g.Fingerprint + "|" + files))).Substring(0, 32).ToLowerInvariant();
 
         JsonArray frames = new();
-        foreach (JsonNode? v in (d["frames"] as JsonArray ?? new JsonArray()).Take(MaxPerSend))
+        foreach (JsonNode? v in (d["frames"] as JsonArray ?? new JsonArray()).Take(20))
         {
             if (v is JsonValue { } jv && jv.TryGetValue(out string? s)) { frames.Add(Cut(r.Apply(s), 300)); }
         }
         JsonArray tail = new();
-        foreach (string s in (d["log_tail"] as JsonArray ?? new JsonArray()).OfType<JsonValue>().Select(v => v.TryGetValue(out string? x) ? x : "").TakeLast(slim ? MaxPerSend : TailLines))
+        foreach (string s in (d["log_tail"] as JsonArray ?? new JsonArray()).OfType<JsonValue>().Select(v => v.TryGetValue(out string? x) ? x : "").TakeLast(slim ? 20 : TailLines))
         {
             tail.Add(Cut(r.Apply(s), 400));
         }
