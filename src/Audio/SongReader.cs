@@ -57,8 +57,7 @@ public static class SongReader
     /// </summary>
     public const double PeakMin = 0.15;
     /// <summary>
-    /// Half-width in beats of the checkerboard kernel; Read passes the same number as a literal to
-    /// Novelty.
+    /// Half-width in beats of the checkerboard kernel; Read passes it to Novelty.
     /// </summary>
     public const int NoveltyHalf = 16;
 
@@ -331,7 +330,7 @@ public static class SongReader
         res.Steps.BeatDb = lowAt;
 
         // 境らしさ — 特徴量の自己相似
-        double[] nov = Novelty(F, K: 16);
+        double[] nov = Novelty(F, K: NoveltyHalf);
         // Peaks are novelty values that equal the maximum of a five-beat window centred on them
         // and reach PeakMin; the first and last two beats can never be peaks.
         res.Steps.Novelty = nov;
