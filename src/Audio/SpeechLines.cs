@@ -201,7 +201,7 @@ public static partial class SpeechLines
         // overwrites any line index an earlier run set.
         foreach (var (p, q) in LyricLines.LowRuns(aligned.Lines))
         {
-            var (ap, aq) = LyricLines.CutFrames(aligned.Lines, p, q, totalFrames, (int)sr);
+            var (ap, aq) = LyricLines.CutFrames(aligned.Lines, p, q, totalFrames, sr);
             var cutPath = Path.Combine(workDir, $"cut_{p}_{q}.wav");
             File.WriteAllBytes(cutPath, LyricLines.CutWav(wav, ap, aq));
             try
@@ -235,7 +235,7 @@ public static partial class SpeechLines
         // file's sample rate.
         var mid = Resample16k.Mid(l, ch);
         var sep = Step(o, "分ける", () =>
-            SoundIsolationVoice.Separate(new[] { mid }, (int)sr, SoundIsolationVoice.Kind.HighQualityVoice));
+            SoundIsolationVoice.Separate(new[] { mid }, sr, SoundIsolationVoice.Kind.HighQualityVoice));
         o.Detail["separate"] = new Dictionary<string, object?>
         {
             ["latency_s"] = sep.LatencySeconds, ["wet"] = sep.WetRead,
@@ -247,7 +247,7 @@ public static partial class SpeechLines
         {
             // The isolated voice is kept as 16-bit WAV bytes in VoiceWav, and the envelope is read
             // back from those bytes; the clip count is discarded.
-            o.VoiceWav = SoundIsolationVoice.Wav16Bytes(sep.Channels, (int)sr, out _);
+            o.VoiceWav = SoundIsolationVoice.Wav16Bytes(sep.Channels, sr, out _);
             return Motion.AudioEnvelope.FromWav(new MemoryStream(o.VoiceWav));
         });
         o.Envelope = env;
