@@ -111,7 +111,7 @@ public static class SpeedProbe
         }
 
         // 囲み枠の読み。
-        long boundsBoxMs = 0, boundsRingMs2 = 0;
+        long boundsBoxMs = 0, boundsRingMs = 0;
         double sum5 = 0;
         if (table is not null && table.Regions.ContainsKey("face_oval"))
         {
@@ -131,14 +131,14 @@ public static class SpeedProbe
                 var (bxl, bxt, bxr, bxb) = table.BoundsUv("lips");
                 sum5 += bxr - bxl;
             }
-            boundsRingMs2 = sw.ElapsedMilliseconds;
+            boundsRingMs = sw.ElapsedMilliseconds;
         }
 
         // Checksum adds up the output of every loop, so each measured loop contributes to the
         // value the caller receives.
         return new Result(plainMs, arrayMs, floatMs, polyMs, vecMs,
             sum + sum2 + sum3 + hits + acc.X + hits2 + sum5)
-        { TableMs = tableMs, SkinMs = skinMs, BoundsMs = boundsBoxMs, BoundsRingMs = boundsRingMs2 };
+        { TableMs = tableMs, SkinMs = skinMs, BoundsMs = boundsBoxMs, BoundsRingMs = boundsRingMs };
     }
 
     // 肌の抜きで顔領域から引く口・目・眉の5つ。

@@ -300,12 +300,12 @@ public static class CrashUpload
             while (queue.Count > 0 && batch.Count < MaxPerSend)
             {
                 Group g = queue.Peek();
-                Dictionary<string, int> before1 = new(redact.Counts);
+                Dictionary<string, int> countsBefore = new(redact.Counts);
                 JsonObject body = BuildReport(g, redact);
                 int size = Encoding.UTF8.GetByteCount(body.ToJsonString());
-                if (size > 40 * 1024) { before1 = new(redact.Counts); body = BuildReport(g, redact, slim: true); size = Encoding.UTF8.GetByteCount(body.ToJsonString()); }
+                if (size > 40 * 1024) { countsBefore = new(redact.Counts); body = BuildReport(g, redact, slim: true); size = Encoding.UTF8.GetByteCount(body.ToJsonString()); }
                 JsonObject red = new();
-                foreach (KeyValuePair<string, int> kv in redact.Counts) { red[kv.Key] = kv.Value - before1[kv.Key]; }
+                foreach (KeyValuePair<string, int> kv in redact.Counts) { red[kv.Key] = kv.Value - countsBefore[kv.Key]; }
                 body["redacted"] = red;
                 if (batch.Count > 0 && bodyBytes + size > MaxBodyBytes) { break; }
                 queue.Dequeue();

@@ -911,7 +911,7 @@ public static class Monkey
                             await Task.Delay(250);
                             (top, modal) = TopPage(shell);
                             var onRoute = planned["on"]?.GetValue<string>();
-                            if (!string.IsNullOrEmpty(onRoute) && PageOfRoute(shell, onRoute) is { } al2) top = al2;
+                            if (!string.IsNullOrEmpty(onRoute) && PageOfRoute(shell, onRoute) is { } routePage) top = routePage;
                             cands = Collect(top);
                             c = Find(cands, planned);
                         }

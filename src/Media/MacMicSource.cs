@@ -119,7 +119,7 @@ namespace NorroRia.Media
                     catch(Exception e){Log?.Invoke("[Mic] 起こし直しで例外："+e.Message);}
                 },_engine);
                 _engine.Prepare();
-                if(!_engine.StartAndReturnError(out var err3))return(false,"始められない："+err3?.LocalizedDescription);
+                if(!_engine.StartAndReturnError(out var startErr))return(false,"始められない："+startErr?.LocalizedDescription);
                 return(true,null);
             }
             catch(Exception e){return(false,e.GetType().Name+": "+e.Message);}

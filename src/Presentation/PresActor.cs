@@ -223,9 +223,9 @@ public static partial class PresActor
         var minRead = minV is not null && minV.TryGetValue<int>(out var mr) ? mr : -1;
         if (minRead < 0) return Refuse("bad_manifest", "演者の包みの manifest.json に min_reader がありません");
         if (minRead > ReaderVersion) return Refuse("newer", "この演者の包みは新しい版のアプリで作られています。アプリを更新して下さい");
-        if (m["files"] is not JsonArray files2) return Refuse("bad_manifest", "演者の包みの manifest.json に files がありません");
+        if (m["files"] is not JsonArray files) return Refuse("bad_manifest", "演者の包みの manifest.json に files がありません");
         var listed = new Dictionary<string, (long size, string sha)>(StringComparer.Ordinal);
-        foreach (var node in files2)
+        foreach (var node in files)
         {
             // Each entry needs a string path, an integer size and a 64-character sha256. A wrong
             // JSON type throws from GetValue and surfaces as actor_error through the caller's

@@ -195,7 +195,7 @@ public static class PresDiagnose
             // The timed read is capped at 16 MB, or at the whole package when smaller, and the cap
             // stays 16 MB when the length is unknown.
             var want = Math.Min(16L * 1024 * 1024, probe.Length ?? 16L * 1024 * 1024);
-            var sw2 = System.Diagnostics.Stopwatch.StartNew();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
             // A Range header is sent only if the probe reported range support; otherwise a full
             // GET is made and reading simply stops once it reaches want.
             var (r2, _, _) = await PresFetch.SendAsync(HttpMethod.Get, url,
@@ -214,7 +214,7 @@ public static class PresDiagnose
             }, CancellationToken.None);
             // The timer started before the GET, so this rate includes request latency, and Max
             // prevents division by zero; for example, 16 MB read in 2 s gives about 67 Mbps.
-            var mbps = got * 8.0 / 1e6 / Math.Max(0.001, sw2.Elapsed.TotalSeconds);
+            var mbps = got * 8.0 / 1e6 / Math.Max(0.001, sw.Elapsed.TotalSeconds);
             // The better of the two rates decides the verdict, and anything below 5 Mbps warns.
             var fastest = Math.Max(bps ?? 0, mbps);
             // This estimate appears only with a known length and a positive rate; for example,
