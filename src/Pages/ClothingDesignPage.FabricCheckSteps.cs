@@ -379,7 +379,7 @@ public partial class ClothingDesignPage : RbfxHostPage, Ui.IChromePage
         // Waits up to 600,000 ms for the start signal. It also needs DemoPage.Instance to be set.
         if (await Task.WhenAny(started.Task, Task.Delay(600_000)) != started.Task || DemoPage.Instance is not { } demo)
         { FNg("仕立ての画面が開かない"); return; }
-        if (!await WaitAsync(() => demo.ControlsConnectedForCheck && demo.GarmentsForCheck.Count > 0, ConvergenceStrictMaxWallClockSeconds)) { FNg("仕立ての画面が用意できない"); return; }
+        if (!await WaitAsync(() => demo.ControlsConnectedForCheck && demo.GarmentsForCheck.Count > 0, 90)) { FNg("仕立ての画面が用意できない"); return; }
         FLog("[FabricCheck] 仕立ての画面：" + started.Task.Result);
         demo.ShowTabForCheck("a_wear");
         await Task.Delay(1200);

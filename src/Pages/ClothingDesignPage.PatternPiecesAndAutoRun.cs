@@ -431,9 +431,9 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             var source = RbfxHostPage.VisualProofPath;
             RbfxBridge.NodeGetWorldPosition(_bodyNodeHandle, out var bodyAt);
             // Camera distance scales with the cloth world scale. The near plane is that distance
-            // times `ConvergenceHangingNoProgressCm`, and the far plane is 200 times the distance.
+            // times 0.05, and the far plane is 200 times the distance.
             var dist = 2.6f * _clothWorldScale;
-            RbfxBridge.CameraSetPerspective(MainCameraNodeHandle, 40f, dist * ConvergenceHangingNoProgressCm, dist * 200f);
+            RbfxBridge.CameraSetPerspective(MainCameraNodeHandle, 40f, dist * 0.05f, dist * 200f);
             var centre = new RbfxVector3
             {
                X = bodyAt.X,

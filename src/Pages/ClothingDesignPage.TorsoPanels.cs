@@ -362,7 +362,7 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
     /// <summary>部品ごとの市松マスの大きさ(m)。</summary>
     private static float CheckerTileM(string pieceId) => pieceId switch
     {
-        "placket" or "pocket" => ConvergenceHangingNoProgressCm,
+        "placket" or "pocket" => 0.05f,
         "lapel_left" or "lapel_right" => 0.025f,
         _ => 0.05f,
     };
@@ -386,10 +386,10 @@ public partial class ClothingDesignPage : NorroRia.Rbfx.RbfxHostPage, NorroRia.U
             if (v[i] < vMin) vMin = (float)v[i];
             if (v[i] > vMax) vMax = (float)v[i];
         }
-        // Pads each side by ConvergenceHangingNoProgressCm. The padded bounds are returned so the
+        // Pads each side by 0.05. The padded bounds are returned so the
         // sidecars map UV to the image with the same box.
-        uMin -= ConvergenceHangingNoProgressCm; uMax += ConvergenceHangingNoProgressCm;
-        vMin -= ConvergenceHangingNoProgressCm; vMax += ConvergenceHangingNoProgressCm;
+        uMin -= 0.05f; uMax += 0.05f;
+        vMin -= 0.05f; vMax += 0.05f;
 
         // Example: a padded extent of 0.4 by 0.6 at 800 px/m gives a 320 by 480 image, and never
         // less than 1 by 1.

@@ -264,7 +264,7 @@ public partial class ClothingDesignPage : RbfxHostPage, IChromePage
             var pieces = await BuildSelectedRecipeAsync();
             DrawPatternPieces(pieces);
             await ExportPatternTexturesAsync(pieces);
-            ScheduleFabricRepaint(ConvergenceHangingMinSamples);
+            ScheduleFabricRepaint(120);
             _lastPatternMs = sw.Elapsed.TotalMilliseconds;
             _patternCount++;
             SetStatus($"{_viewModel.Recipe?.Name ?? "衣服"}型紙を生成しました: {pieces.Length}パネル（{_lastPatternMs:0} ms）");

@@ -44,7 +44,7 @@ public partial class MakeupPage
                 height.Value = page._light.HeightDeg;
                 side.Value = page._light.SideDeg;
                 kelvin.Value = page._light.Kelvin;
-                bText.Text = Str.Makeup_LightBrightnessValue(MathF.Round(page._light.Brightness * EarUnitsPerMeter));
+                bText.Text = Str.Makeup_LightBrightnessValue(MathF.Round(page._light.Brightness * 100f));
                 hText.Text = HeightText(page._light.HeightDeg);
                 sText.Text = SideText(page._light.SideDeg);
                 kText.Text = KelvinText(page._light.Kelvin);
@@ -101,9 +101,9 @@ public partial class MakeupPage
             {
                 return;
             }
-            // Rounds the slider value to the nearest whole multiple of EarUnitsPerMeter before the
+            // Rounds the slider value to the nearest whole multiple of 100 before the
             // snap to white below is checked.
-            float value = MathF.Round((float)e.NewValue / EarUnitsPerMeter) * EarUnitsPerMeter;
+            float value = MathF.Round((float)e.NewValue / 100f) * 100f;
             // 白の近く(±150K)は白へ吸着させる。
             if (MathF.Abs(value - LightKelvinWhite) <= 150f)
             {
