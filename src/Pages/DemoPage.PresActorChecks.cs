@@ -63,7 +63,7 @@ public partial class DemoPage
         // 箱を直のリンクとして開く
         Task<PresOpenResult> OpenPortalCaseAsync(Uri url) => OpenPresLinkAsync(new Presentation.PresLink.Parsed(url, null, "direct"), true);
 
-        if (steps.Contains("fast"))
+        if (StepSelected("fast"))
         {
         // ---- 速い置き場から
         ResetActorJobs();
@@ -91,7 +91,7 @@ public partial class DemoPage
         }
 
         // ---- 隠したまま開く（「開く途中（隠している間）」）
-        if (steps.Contains("hidden"))
+        if (StepSelected("hidden"))
         {
         ResetActorJobs();
         PresActorTestHold = true;
@@ -105,7 +105,7 @@ public partial class DemoPage
         }
 
         // ---- 演者の包みが駄目なら既定のまま
-        if (steps.Contains("fail"))
+        if (StepSelected("fail"))
         {
         foreach (string code in new[] { "not_found", "bad_sha", "bad_size", "bad_items", "format", "too_big", "http" })
         {
@@ -130,7 +130,7 @@ public partial class DemoPage
         await RunActorSwapStepAsync("manual", "slide", true, CheckManualActorAsync, "めくりの暗転", fbFace, realFace);
 
         // ---- 書き出しの前に開きが終わった：書く前に本物へ替える
-        if (steps.Contains("export"))
+        if (StepSelected("export"))
         {
         ResetActorJobs();
         _actorMoments = new HashSet<string>();
@@ -164,7 +164,7 @@ public partial class DemoPage
 
         // ---- メモリ 1 回ごとの体積：同じ組みを 10 回替える。2〜4 回目と 8〜10 回目で
         // 増え方が頭打ちになるかを見る
-        if (steps.Contains("mem") && _presActorFirst != null && CurrentActorFaceId() == realFace)
+        if (StepSelected("mem") && _presActorFirst != null && CurrentActorFaceId() == realFace)
         {
             var caseList = Storage.FaceDataStore.List();
             var mKosu = Storage.MakeupSettingStore.List();

@@ -3,6 +3,9 @@
 // from a WAV, a video slide played to its end, a look picked from its cards, an actor seated on the
 // set's chair, a seated scene left mid-bake and reopened), and the scene list's classes the page
 // calls in-process.
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Microsoft.Maui;
 using NorroRia.Motion;
 using NorroRia.Pages;
@@ -130,6 +133,26 @@ public class DemoTests
         Assert.Contains(run.Lines, l => l.StartsWith("[Shell] 品目を「glasses」へ：OK"));
         Assert.Contains(run.Lines, l => l.StartsWith("[Shell] 品目を「なし」へ：OK"));
         Assert.True(File.Exists(Path.Combine(dir, "t08.5_full_body_az180.png")));
+    }
+
+    [Fact]
+    public void TheActorCheckWithNoStepsNamedRunsItsFastStoreStep()
+    {
+        // Only the list of cases is served: the check opens its packs over plain http, which the
+        // app refuses before fetching, so the opens log where they go and nothing more.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var cases = Encoding.UTF8.GetBytes("""{"actor":{"face":"f1","fallback_face":"f0","cases":{"ok":"ok.zip"}}}""");
+        _ = Task.Run(async () => { var ctx = await http.GetContextAsync(); await ctx.Response.OutputStream.WriteAsync(cases); ctx.Response.Close(); });
+        using var run = Run("pres-actor", ("ATOI_PACK_BASE", $"http://127.0.0.1:{port}/"));
+        run.WaitFor("[PresActor] ===== 演者の確認 終わり", 90);
+        run.Quit();
+        Assert.Contains(run.Lines, l => l.StartsWith($"[PresPack] リンクの包みを落とす：http://127.0.0.1:{port}/ok.zip"));
     }
 
     [Fact]
