@@ -159,8 +159,9 @@ public static class NecktieBuilder
                 double rf = b / 4.0 - 0.5;
                 double x0b = cx + w * rf;
                 var hit = RayHit(baseShell, new Vec3(x0b, v, -80), dirIn) ?? RayHit(baseShell, new Vec3(cx, v, -80), dirIn);
-                // Missed grid points are counted in near and get no vertex.
-                if (!hit.HasValue) { near++; continue; }
+                // Missed grid points are counted in near and get no vertex; -1 makes Quad skip
+                // every quad that uses them.
+                if (!hit.HasValue) { near++; bKnot[a2, b] = nBack[a2, b] = -1; continue; }
                 var pr = surface.Project(hit.Value);
                 Vec3 nk = pr.N.Z > 0 ? Mul(pr.N, -1) : pr.N;
                 // The bulge falls off toward the sides: the centre (rf = 0) keeps the full th2,
@@ -264,8 +265,8 @@ public static class NecktieBuilder
         }
 
         /// <summary>
-        /// Splits the quad along its a–c diagonal.
+        /// Splits the quad along its a–c diagonal; a quad with a missing (-1) corner is skipped.
         /// </summary>
-        public void Quad(int a, int b, int c, int d, Vec3 want) { Tri(a, b, c, want); Tri(a, c, d, want); }
+        public void Quad(int a, int b, int c, int d, Vec3 want) { if (Math.Min(Math.Min(a, b), Math.Min(c, d)) < 0) return; Tri(a, b, c, want); Tri(a, c, d, want); }
     }
 }

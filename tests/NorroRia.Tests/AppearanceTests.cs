@@ -213,6 +213,24 @@ public class AppearanceTests
         Assert.InRange(tie.RestCm.Max(p => p.Y), 95, 100);
         Assert.InRange(tie.RestCm.Min(p => p.Y), 58, 64);
     }
+
+    [Fact]
+    public void AKnotAboveTheShirtStitchesNoTriangleToTheBladesFirstVertex()
+    {
+        var shirt = BodyShellBuilder.Build("shirt", Body(),
+            Spec(new ShellRegion(null, new HeightBound("Waist", -10), [], [], 0), 2), Marks);
+        var spec = ShellSpec.Parse("tie", JsonNode.Parse("""{"region": {}, "necktie": {}}""")!.AsObject());
+        // 筒は y 100 まで：結び目（y 107〜111）の光線はどれも殻に当たらない。
+        var marks = new Dictionary<string, Vec3>
+        {
+            ["Shoulder_L"] = new Vec3(10, 95, 0), ["Shoulder_R"] = new Vec3(-10, 95, 0),
+            ["Neck"] = new Vec3(0, 110, 0), ["Navel"] = new Vec3(0, 65, 0),
+        };
+        var tie = NecktieBuilder.Build("tie", shirt, spec.Necktie!, marks);
+        Assert.True(tie.TriangleCount > 0);
+        for (int t = 0; t < tie.TriangleCount; t++)
+            Assert.Equal(3, tie.Indices.Skip(t * 3).Take(3).Distinct().Count());
+    }
 }
 
 /// <summary>
