@@ -1,8 +1,9 @@
 /*
  * Saves a reference torso as a JSON file named by its body id, and loads it back only when the
  * schema version and body id match. It can also build a runtime copy stretched to a target height.
- * The stretch keeps everything at or below the ankle fixed and scales heights above it linearly,
- * so the ankle-to-neck span fills the target height minus the native head length. Landmark heights
+ * The stretch keeps everything at or below the ankle fixed, scales heights up to the neck linearly,
+ * so the ankle-to-neck span fills the target height minus the native head length, and moves heights
+ * above the neck with the neck, so the head keeps its native length. Landmark heights
  * in BaseEmpties are warped the same way. The exception is arm landmarks when arms do not follow
  * the torso ratio: they shift by the shoulder's displacement instead.
  */
@@ -96,10 +97,11 @@ public static class CanonicalTorsoLibrary
         var factor = Math.Abs(targetHeightCm - nativeHeight) < 0.01
             ? 1.0 : targetControl / nativeControl;
 
-        // The ankle is a fixed point: heights at or below it are unchanged, and heights above it
-        // scale by the factor from the ankle.
+        // The ankle is a fixed point: heights at or below it are unchanged, heights up to the neck
+        // scale by the factor from the ankle, and heights above the neck keep their distance from
+        // it, so the head top in the example lands on 150 + 20 = 170.
         double WarpHeightCm(double value)
-            => value <= ankle ? value : ankle + (value - ankle) * factor;
+            => value <= ankle ? value : ankle + (Math.Min(value, neck) - ankle) * factor + Math.Max(0, value - neck);
 
         var warpedAnchors = new WarpAnchors
         {

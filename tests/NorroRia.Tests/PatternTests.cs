@@ -266,4 +266,24 @@ public class PatternTests
         Assert.Contains("近接だが非直結の頂点ペア(<3.0mm): 1件", report);
         Assert.Contains("辺の隣接三角形数異常(0枚 or 3枚以上): 0件", report);
     }
+
+    [Fact]
+    public void ARuntimeTorsoStretchedToATargetHeightEndsAtThatHeight()
+    {
+        // 足首 8・首 140・頭頂 160 の 160cm を 170cm へ：頭の長さ 20 はそのまま、頭頂は 170。
+        var asset = new CanonicalTorsoAsset
+        {
+            SchemaVersion = 1, BodyId = "b", NativeHeightCm = 160, ArmsFollowTorsoRatio = true,
+            Torso = new BasicTorsoFile
+            {
+                WarpAnchors = new WarpAnchors { AnkleYCm = 8, NeckYCm = 140, HeadTopYCm = 160 },
+                Landmarks = new(), CrossSections = [],
+            },
+            BaseEmpties = new() { ["Shoulder_L"] = [0.2, 0, 1.35], ["HeadTop"] = [0, 0, 1.60] },
+        };
+        var runtime = CanonicalTorsoLibrary.CreateRuntime(asset, 170);
+        Assert.Equal(150, runtime.Torso.WarpAnchors.NeckYCm, 6);
+        Assert.Equal(170, runtime.Torso.WarpAnchors.HeadTopYCm, 6);
+        Assert.Equal(1.70, runtime.BaseEmpties["HeadTop"][2], 6);
+    }
 }
