@@ -185,9 +185,10 @@ public static class CollarBuilder
         SectorPanelMesh[] fallMeshes;
         if (splitFallCol < cols)
         {
-            // The right panel's UVs are shifted by twice the larger sector radius plus 2 cm, so
-            // the two flat pieces lie side by side. The panels share column splitFallCol.
-            double fallWrap = 2.0 * Math.Max(spec.Fall.RInner, spec.Fall.ROuter) + 0.02;
+            // The right panel's UVs are shifted by twice the larger sector radius, or the longer
+            // arc when that is shorter (a flat sector's radius is huge), plus 2 cm, so the two
+            // flat pieces lie side by side. The panels share column splitFallCol.
+            double fallWrap = Math.Min(2.0 * Math.Max(spec.Fall.RInner, spec.Fall.ROuter), Math.Max(spec.Fall.OuterArcM, spec.Fall.InnerArcM)) + 0.02;
             fallMeshes = new[]
             {
                 BuildPanelMesh(PanelId.CollarFall, fallRows_, fallUv.ToArray(), spec.Fall, false, 0, splitFallCol),

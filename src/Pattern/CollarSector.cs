@@ -40,9 +40,9 @@ public sealed record CollarSector(double RInner, double ROuter, double Theta, bo
             double r = widthM * innerArcM / (innerArcM - outerArcM);
             return new CollarSector(r, r - widthM, innerArcM / r, poleAtTop);
         }
-        // Arcs equal within 1e-9 take an outer radius of width plus 0.1 m, so the angle becomes
-        // the outer arc divided by that radius.
-        double rOuter = dArc > 1e-9 ? widthM * outerArcM / dArc : widthM + 0.1;
+        // Arcs equal within 1e-9 take the difference as 1e-9, so the radius grows so large that
+        // the sector is flat and the inner arc stays equal to the outer one.
+        double rOuter = widthM * outerArcM / Math.Max(dArc, 1e-9);
         double rIn = rOuter - widthM;
         // An outer radius near zero takes an angle of π instead of dividing by it.
         double th = rOuter > 1e-9 ? outerArcM / rOuter : Math.PI;

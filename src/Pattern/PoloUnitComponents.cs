@@ -295,7 +295,8 @@ internal sealed class PoloCollarComponent : IPatternComponent
             },
             StandHalfOpeningAt);
         // One sector serves both fall halves: the left takes s in [0, 0.5] and the right [0.5, 1],
-        // shifted in U by twice the larger radius plus 2 cm so the two pieces do not overlap.
+        // shifted in U by twice the larger radius, or the longer arc when that is shorter (a flat
+        // sector's radius is huge), plus 2 cm so the two pieces do not overlap.
         CollarSector fallSector = CollarSector.FromArcs(edgeLengthForCollarM, foldLengthForCollarM, fallWidthM, false) with
         {
             Taper = fallTaper,
@@ -319,7 +320,7 @@ internal sealed class PoloCollarComponent : IPatternComponent
         [
             BuildAnnularSector("collar_fall", "上襟(左)", fallSector, FallOpeningAt, 0.0, 0.5),
             BuildAnnularSector("collar_fall_right", "上襟(右)", fallSector, FallOpeningAt, 0.5, 1.0,
-                2.0 * Math.Max(fallSector.RInner, fallSector.ROuter) + 0.02),
+                Math.Min(2.0 * Math.Max(fallSector.RInner, fallSector.ROuter), Math.Max(fallSector.OuterArcM, fallSector.InnerArcM)) + 0.02),
         ];
 
         // Stored for components later in the same pipeline.

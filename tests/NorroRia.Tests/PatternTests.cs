@@ -286,4 +286,19 @@ public class PatternTests
         Assert.Equal(170, runtime.Torso.WarpAnchors.HeadTopYCm, 6);
         Assert.Equal(1.70, runtime.BaseEmpties["HeadTop"][2], 6);
     }
+
+    [Fact]
+    public void AStraightCollarKeepsItsInnerArcAsLongAsItsOuterArc()
+    {
+        var sector = CollarSector.FromArcs(0.40, 0.40, 0.05, false);
+        Assert.Equal(0.40, sector.InnerArcM, 6);
+        Assert.Equal(0.40, sector.OuterArcM, 6);
+        Assert.Equal(0.05, sector.WidthM, 6);
+        // 平らな帯：内周の両端は y 0 のまま、幅 40cm に並ぶ。
+        var (x0, y0) = sector.Uv(0, 0);
+        var (x1, y1) = sector.Uv(1, 0);
+        Assert.Equal(0.40, x1 - x0, 6);
+        Assert.Equal(0, y0, 6);
+        Assert.Equal(0, y1, 6);
+    }
 }
