@@ -248,9 +248,13 @@ public sealed class LiveBoardClient : IAsyncDisposable
                 // it was sent before.
                 List<Pending> snapshot; lock (_pending) snapshot = _pending.ToList();
                 foreach (var p in snapshot) TrySend(p);
+                // The server pings every second, so 5 seconds without a line means the link died
+                // without a close; the cancelled read drops this connection and the loop reconnects.
+                using var idle = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                 while (!_cts.Token.IsCancellationRequested)
                 {
-                    var line = await reader.ReadLineAsync(_cts.Token);
+                    idle.CancelAfter(5000);
+                    var line = await reader.ReadLineAsync(idle.Token);
                     // Null means the server closed the stream; whether to reconnect depends on
                     // StoppedSeen.
                     if (line == null) break;

@@ -67,6 +67,36 @@ public class LiveNetTests
     }
 
     [Fact]
+    public async Task BoardRedialsAServerThatFallsSilentWithoutClosing()
+    {
+        // Answers the hello and then sends nothing, as a link that died without a close or reset.
+        using var server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        server.Start();
+        var held = new List<System.Net.Sockets.TcpClient>();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var c = await server.AcceptTcpClientAsync();
+                    lock (held) held.Add(c);
+                    await new StreamReader(c.GetStream()).ReadLineAsync();
+                    await c.GetStream().WriteAsync(System.Text.Encoding.UTF8.GetBytes(LiveWire.OkBoard + "\n"));
+                }
+            }
+            catch (Exception) { }
+        });
+        await using var board = new LiveBoardClient(["127.0.0.1"], ((System.Net.IPEndPoint)server.LocalEndpoint).Port, "k", "wall");
+        var drops = 0;
+        board.ConnectionChanged += up => { if (!up) Interlocked.Increment(ref drops); };
+        board.Start();
+        Assert.True(await Until(() => board.Connects >= 2));
+        Assert.True(drops >= 1);
+        lock (held) held.ForEach(c => c.Dispose());
+    }
+
+    [Fact]
     public async Task FramesFromTheSenderAreSolvedIntoBoneRotations()
     {
         var assets = MotionTests.Assets();
