@@ -228,6 +228,9 @@ public sealed class LiveSender : IAsyncDisposable
             try
             {
                 client = await ConnectAnyAsync(ct);
+                // A link that died without a close stops taking bytes; a write blocked 5 s on the
+                // full send buffer throws, and the loop reconnects.
+                client.SendTimeout = 5000;
                 var s = client.GetStream();
                 var rd = new StreamReader(s, new UTF8Encoding(false), false, 4096);
                 var w = new StreamWriter(s, new UTF8Encoding(false), 16384) { AutoFlush = false };
@@ -267,9 +270,13 @@ public sealed class LiveSender : IAsyncDisposable
                 // the send loop stops when it sees this task complete.
                 var readTask = Task.Run(async () =>
                 {
+                    // The receiver pings every second, so 5 seconds without a line means the link
+                    // died without a close; the cancelled read ends this reader.
+                    using var idle = CancellationTokenSource.CreateLinkedTokenSource(lc.Token);
                     while (!lc.IsCancellationRequested)
                     {
-                        var l = await rd.ReadLineAsync(lc.Token);
+                        idle.CancelAfter(5000);
+                        var l = await rd.ReadLineAsync(idle.Token);
                         if (l == null) break;
                         switch (LiveWire.KindOf(l))
                         {

@@ -66,13 +66,12 @@ public class LiveNetTests
         Assert.True(await Until(() => { lock (states) return states.Any(st => (int?)st["page"] == 3); }));
     }
 
-    [Fact]
-    public async Task BoardRedialsAServerThatFallsSilentWithoutClosing()
+    // Answers each hello with ok and then sends and reads nothing, as a link that died without a
+    // close or reset; the accepted sockets are held so that none of them closes.
+    static System.Net.Sockets.TcpListener SilentServer(string ok, List<System.Net.Sockets.TcpClient> held)
     {
-        // Answers the hello and then sends nothing, as a link that died without a close or reset.
-        using var server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        var server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         server.Start();
-        var held = new List<System.Net.Sockets.TcpClient>();
         _ = Task.Run(async () =>
         {
             try
@@ -82,18 +81,39 @@ public class LiveNetTests
                     var c = await server.AcceptTcpClientAsync();
                     lock (held) held.Add(c);
                     await new StreamReader(c.GetStream()).ReadLineAsync();
-                    await c.GetStream().WriteAsync(System.Text.Encoding.UTF8.GetBytes(LiveWire.OkBoard + "\n"));
+                    await c.GetStream().WriteAsync(System.Text.Encoding.UTF8.GetBytes(ok + "\n"));
                 }
             }
             catch (Exception) { }
         });
-        await using var board = new LiveBoardClient(["127.0.0.1"], ((System.Net.IPEndPoint)server.LocalEndpoint).Port, "k", "wall");
+        return server;
+    }
+
+    [Fact]
+    public async Task BoardAndSenderRedialAServerThatFallsSilentWithoutClosing()
+    {
+        var held = new List<System.Net.Sockets.TcpClient>();
+        using var boards = SilentServer(LiveWire.OkBoard, held);
+        using var cameras = SilentServer(LiveWire.Ok(true), held);
+        await using var board = new LiveBoardClient(["127.0.0.1"], ((System.Net.IPEndPoint)boards.LocalEndpoint).Port, "k", "wall");
         var drops = 0;
         board.ConnectionChanged += up => { if (!up) Interlocked.Increment(ref drops); };
-        board.Start();
-        Assert.True(await Until(() => board.Connects >= 2));
-        Assert.True(drops >= 1);
+        // One sender has nothing to send and waits on its read; the other keeps offering large
+        // frames until its writes stall on the full send buffer.
+        var port = ((System.Net.IPEndPoint)cameras.LocalEndpoint).Port;
+        await using var quiet = new LiveSender("127.0.0.1", port, "k", "phone", Header) { CountdownSeconds = 0 };
+        await using var busy = new LiveSender("127.0.0.1", port, "k", "phone", Header) { CountdownSeconds = 0 };
+        var big = new LiveFrame { Image = [[0.5, 0.5, 0]], Vis = Enumerable.Repeat(0.123456, 100_000).ToArray(), World = [[0, 0, 0]] };
+        board.Start(); quiet.Start(); busy.Start();
+        var redialed = await Until(() =>
+        {
+            busy.Offer(big, new Dictionary<string, double>(), new LiveWire.NetTimes());
+            return board.Connects >= 2 && quiet.Connects >= 2 && busy.Connects >= 2;
+        });
+        // Closing the held sockets first frees a write still stalled on them.
         lock (held) held.ForEach(c => c.Dispose());
+        Assert.True(redialed, $"board {board.Connects}, quiet {quiet.Connects}, busy {busy.Connects}");
+        Assert.True(drops >= 1);
     }
 
     [Fact]
