@@ -274,9 +274,10 @@ public static class ObjectGraphFile
             else if (IsHashSet(actual))
             {
                 var et = actual.GetGenericArguments()[0];
-                var s = (ICollection)v;
+                // HashSet<T> は非総称の ICollection を持たないので、数は Count から読む。
+                var n = (int)actual.GetProperty("Count")!.GetValue(v)!;
                 _w.Write(ComparerKind(actual.GetProperty("Comparer")!.GetValue(v)!));
-                _w.Write(s.Count);
+                _w.Write(n);
                 foreach (var x in (IEnumerable)v) Value(x, et, path + "[]");
             }
             else

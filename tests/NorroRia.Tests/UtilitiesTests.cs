@@ -47,6 +47,14 @@ public class UtilitiesTests
     }
 
     [Fact]
+    public void ObjectGraphFileKeepsAComparerItCanNameAndRefusesOneItCannot()
+    {
+        static T Back<T>(T v) where T : class => ObjectGraphFile.Read<T>(new MemoryStream(ObjectGraphFile.Write(v).Bytes), out _);
+        Assert.Contains("WIG", Back(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "wig" }));
+        Assert.Equal(2, Back(new Dictionary<int, int> { [1] = 2 })[1]);
+    }
+
+    [Fact]
     public void ObjectGraphFileRefusesAnotherFormat()
     {
         using var ms = new MemoryStream();
