@@ -147,11 +147,13 @@ public static class ObjectGraphFile
         }
     }
 
-    private static byte ComparerKind(object comparer) => comparer switch
+    // 既定の比べ方は 0。名前を書けない比べ方を既定として書くと読み戻しで引き方が変わるので、書かない。
+    private static byte ComparerKind(object comparer, Type t, string path) => comparer switch
     {
         _ when comparer == StringComparer.Ordinal => 1,
         _ when comparer == StringComparer.OrdinalIgnoreCase => 2,
-        _ => 0,
+        _ when comparer == typeof(EqualityComparer<>).MakeGenericType(t).GetProperty("Default")!.GetValue(null) => 0,
+        _ => throw new NotSupportedException($"{path}: 比べ方 {comparer.GetType()} は書けない"),
     };
 
     private static object? ComparerOf(byte kind) => kind switch
@@ -267,7 +269,7 @@ public static class ObjectGraphFile
             {
                 var args = actual.GetGenericArguments();
                 var d = (IDictionary)v;
-                _w.Write(ComparerKind(actual.GetProperty("Comparer")!.GetValue(v)!));
+                _w.Write(ComparerKind(actual.GetProperty("Comparer")!.GetValue(v)!, args[0], path));
                 _w.Write(d.Count);
                 foreach (DictionaryEntry e in d) { Value(e.Key, args[0], path + ".key"); Value(e.Value, args[1], path + "[]"); }
             }
@@ -276,7 +278,7 @@ public static class ObjectGraphFile
                 var et = actual.GetGenericArguments()[0];
                 // HashSet<T> は非総称の ICollection を持たないので、数は Count から読む。
                 var n = (int)actual.GetProperty("Count")!.GetValue(v)!;
-                _w.Write(ComparerKind(actual.GetProperty("Comparer")!.GetValue(v)!));
+                _w.Write(ComparerKind(actual.GetProperty("Comparer")!.GetValue(v)!, et, path));
                 _w.Write(n);
                 foreach (var x in (IEnumerable)v) Value(x, et, path + "[]");
             }

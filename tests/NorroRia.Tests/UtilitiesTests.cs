@@ -52,6 +52,8 @@ public class UtilitiesTests
         static T Back<T>(T v) where T : class => ObjectGraphFile.Read<T>(new MemoryStream(ObjectGraphFile.Write(v).Bytes), out _);
         Assert.Contains("WIG", Back(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "wig" }));
         Assert.Equal(2, Back(new Dictionary<int, int> { [1] = 2 })[1]);
+        var culture = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase) { ["wig"] = 1 };
+        Assert.Throws<NotSupportedException>(() => ObjectGraphFile.Write(culture));
     }
 
     [Fact]
