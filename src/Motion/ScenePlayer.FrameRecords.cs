@@ -35,11 +35,11 @@ public sealed partial class ScenePlayer
             if (Progress is not null && t >= Start)
             {
                 // Progress applies only from Start on, and once End is reached it is forced to 1
-                // so that axis ends exactly on its target. Axis 0 ignores it and keeps the Smooth
-                // curve on both axes.
+                // so that axis ends exactly on its target. Axis 0 moves both axes by it.
                 var moving = End > Start && t < End ? Math.Clamp(Progress(t), 0, 1) : 1;
                 if (Axis == 1) x = moving;
                 else if (Axis == 2) z = moving;
+                else x = z = moving;
             }
             return ((float)(FromX + (ToX - FromX) * x), (float)(FromZ + (ToZ - FromZ) * z));
         }

@@ -1,7 +1,8 @@
 // Tests of the blocking planner (a walk across an empty floor; only the first actor is planned) and
 // of the body fit from video landmarks made by posing the shipped rig, kept as an .ani clip; a talk
 // script and a presentation script made scenes, with the validator's messages, and a presentation
-// script that looks at the screen opened through blocking; the edit history.
+// script that looks at the screen opened through blocking; the edit history; a floor move along a
+// travel curve.
 using System.Numerics;
 using System.Text.Json.Nodes;
 using NorroRia.Motion;
@@ -177,5 +178,12 @@ public class MotionTests
         for (int i = 0; i < SceneHistory.Keep; i++) h.Push($"x{i}");
         Assert.Equal(SceneHistory.Keep, h.Last - h.First + 1);
         Assert.False(File.Exists(Path.Combine(h.Folder, "g000000.json")));
+    }
+
+    [Fact]
+    public void AMoveWithATravelCurveOnBothAxesFollowsThatCurve()
+    {
+        var seg = new ScenePlayer.PlaceSeg(0, 2, 0, 0, 2, 4, 0, _ => 0.25);
+        Assert.Equal((0.5f, 1f), seg.At(1));
     }
 }
