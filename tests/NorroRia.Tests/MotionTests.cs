@@ -2,7 +2,7 @@
 // of the body fit from video landmarks made by posing the shipped rig, kept as an .ani clip; a talk
 // script and a presentation script made scenes, with the validator's messages, and a presentation
 // script that looks at the screen opened through blocking; the edit history; a floor move along a
-// travel curve.
+// travel curve; the live calibration's camera scale.
 using System.Numerics;
 using System.Text.Json.Nodes;
 using NorroRia.Motion;
@@ -185,5 +185,16 @@ public class MotionTests
     {
         var seg = new ScenePlayer.PlaceSeg(0, 2, 0, 0, 2, 4, 0, _ => 0.25);
         Assert.Equal((0.5f, 1f), seg.At(1));
+    }
+
+    [Fact]
+    public void LiveCalibrationFitsTheCameraScale()
+    {
+        var assets = Assets();
+        // The landmarks put 0.4 of the 512-pixel frame to a rig unit: 204.8 px.
+        var solver = new NorroRia.Motion.Live.LiveSolver(assets, 512, 512, 30);
+        foreach (var f in Landmarks(assets.Rig, 0, 90).Frames)
+            solver.Step(new NorroRia.Motion.Live.LiveFrame { T = f.T, Image = f.Image, Vis = f.Vis, World = f.World });
+        Assert.InRange(solver.Scale, 204.8 * 0.99, 204.8 * 1.01);
     }
 }

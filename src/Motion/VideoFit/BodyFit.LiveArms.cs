@@ -278,13 +278,13 @@ namespace NorroRia.Motion.VideoFit
                 for (int k = 0; k < free.Length; k++) { int i = free[k]; double xk = q[k], p = 0;
                     if (_lo[i] > -9.0 && xk < _lo[i]) p += xk - _lo[i]; if (_hi[i] < 9.0 && xk > _hi[i]) p += xk - _hi[i];
                     outp[k] = Math.Sqrt(2000.0) * p; }
-                // `full` receives x0 with the free values put in, with its second entry shifted by
-                // `-zRef`, before the image term is evaluated.
-                Array.Copy(x0, full, x0.Length); for (int k = 0; k < free.Length; k++) full[free[k]] = q[k]; full[1] -= zRef;
+                // `full` receives x0 with the free values put in, with its root height (third
+                // entry) shifted by `-zRef`, before the image term is evaluated.
+                Array.Copy(x0, full, x0.Length); for (int k = 0; k < free.Length; k++) full[free[k]] = q[k]; full[2] -= zRef;
                 Fk(full, w);
                 // The image term is divided by `_imgW`, which puts it on a width-relative scale
                 // next to the bound rows.
-                outp[free.Length] = EvalVel2dSw(w.Bp, fr, cu, cv0, s0, camR) / _imgW;
+                outp[free.Length] = EvalVel2dSw(w.Bp, fr, cu, cv0, s0 * q[free.Length], camR) / _imgW;
                 return outp;
             }
             var lov = V(i => _lo[i], 0.7);
