@@ -2,7 +2,7 @@
 // of the body fit from video landmarks made by posing the shipped rig, kept as an .ani clip; a talk
 // script and a presentation script made scenes, with the validator's messages, and a presentation
 // script that looks at the screen opened through blocking; the edit history; a floor move along a
-// travel curve; the live calibration's camera scale.
+// travel curve; the live calibration's camera scale and the arm fit to a template.
 using System.Numerics;
 using System.Text.Json.Nodes;
 using NorroRia.Motion;
@@ -196,5 +196,17 @@ public class MotionTests
         foreach (var f in Landmarks(assets.Rig, 0, 90).Frames)
             solver.Step(new NorroRia.Motion.Live.LiveFrame { T = f.T, Image = f.Image, Vis = f.Vis, World = f.World });
         Assert.InRange(solver.Scale, 204.8 * 0.99, 204.8 * 1.01);
+    }
+
+    [Fact]
+    public void LiveArmFitToATemplateRuns()
+    {
+        // The arms fitted to the rest pose's own bones, as the cross template is fitted.
+        var assets = Assets();
+        var fit = BodyFit.ForLive(assets.FaceDepthRig, 512, 512, 30, new BodyFit.Options(), 0);
+        var rest = new ApplyFit(assets.FaceDepthRig, assets.Vocab).LivePosed(new Dictionary<string, double[]>(), assets.Rigdef, null);
+        var (x, rms) = fit.LiveFitArms(rest, rest);
+        Assert.Equal(fit.VarCount, x.Length);
+        Assert.True(rms < 0.01, rms.ToString());
     }
 }

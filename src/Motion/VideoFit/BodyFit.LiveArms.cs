@@ -356,16 +356,16 @@ namespace NorroRia.Motion.VideoFit
                 var xl = new double[_nv];
                 foreach (string sd in new[] { "L", "R" })
                 {
-                    var mb = w.W[_bi[_midBone.Length == 33 ? "Middle_bone1_" + (sd == "L" ? "L" : "R") : ""]];
+                    var mb = w.W[_midBone[sd == "L" ? 0 : 1]];
                     foreach (var (n, vv) in loc)
                         if (n.EndsWith(sd))
                         {
                             var q = new double[3]; var lc = vv;
                             MulPoint(mb, new[] { lc[0], lc[1], lc[2], 1 }, q);
-                            xl[_sl[n].Item1 + 1] += Math.PI;
-                            void th(double c, double bnd) => xl[_sl[n].Item1 + 1] -= Math.Max(0, c - bnd) / Math.Max(0.01, q[2]);
+                            xl[_sl["hand_" + sd].Item1 + 1] += Math.PI;
+                            void th(double c, double bnd) => xl[_sl["hand_" + sd].Item1 + 1] -= Math.Max(0, c - bnd) / Math.Max(0.01, q[2]);
                             th(0.02, 0.0); th(0.012, 0.006); th(-0.006, -0.012);
-                            xl[_sl[n].Item1 + 2] += Math.Max(0, -q[1]) / Math.Max(0.01, q[2]);
+                            xl[_sl["hand_" + sd].Item1 + 2] += Math.Max(0, -q[1]) / Math.Max(0.01, q[2]);
                         }
                 }
                 var rr = new double[_lo.Length + 1];
